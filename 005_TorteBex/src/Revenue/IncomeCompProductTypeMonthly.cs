@@ -1,0 +1,1486 @@
+using ClosedXML.Excel;
+using Infrastructure.Common;
+using Infrastructure.Common.Classes.DB;
+using Infrastructure.Common.Enums;
+using Infrastructure.Common.Models;
+using Infrastructure.Common.Models.SdlReportModels;
+using Infrastructure.Common.Structs;
+using TorteBex.ReportConverter;
+using BelraBex;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+
+namespace TorteBex.Revenue
+{
+  /// <summary>
+  /// Fixed COM GUID for this class; changing it breaks any COM client that references it.
+  /// </summary>
+  [Guid("A853B7DA-A112-4D96-8CEB-6D1626C14CBE")]
+  public class IncomeCompProductTypeMonthly
+  {
+    private ReportParams mReportParams;
+    private ClosedXML mExcelView;
+    private int mCol;
+    private int mRow;
+    private DateTime mStartDate;
+    private DateTime mEndDate;
+    private DateTime mStartMonth;
+    private DateTime mEndMonth;
+    private int mMonths;
+    private DateTime mSelectedStartMonth;
+    private DateTime mSelectedEndMonth;
+    private bool mIsLastCol;
+    private bool mIsOneMonth;
+    private List<SdhProductTypeModel> mProductTypes;
+    private List<SdhProductTypeModel> mSelectedProductTypes;
+    private bool mHasRowsToDelete;
+    private string ROWS_TO_DELETE_RANGE
+    {
+      get
+      {
+        return "RowsToDelete";
+      }
+    }
+
+    /// <summary>
+    /// Builds the whole report. Parameters are normalised in place, the sheet is filled, rows
+    /// marked for deletion are emptied, and the result is converted to a report model.
+    /// </summary>
+    public async Task<ReportModel> IncomeCompProductTypeMonthlyReport(
+      ReportParams pParams)
+    {
+      this.mReportParams = pParams;
+      // The start is truncated to midnight. The end becomes 23:59:59 of the end day, so a range of
+      // 1 to 31 Mar includes all of 31 Mar.
+      this.mReportParams.StartDate = this.mReportParams.StartDate.Date;
+      this.mReportParams.EndDate = this.mReportParams.EndDate.Date.AddDays(1.0).AddSeconds(-1.0);
+      List<SdhProductTypeModel> productTypes = await IncomeCompProduct.GetAllRoomProductTypes();
+      this.mProductTypes = productTypes;
+      // Needs mProductTypes loaded first, because selection filters the full list by the report
+      // options.
+      this.mSelectedProductTypes = this.getSelectedProductTypes(this.mProductTypes);
+      this.mIncludeConf = true;
+      this.mStartDate = this.mReportParams.StartDate;
+      this.mEndDate = this.mReportParams.EndDate;
+      List<string> reporthtmllines = new List<string>();
+      string filename = "Income by Categories Monthly";
+      reporthtmllines.Add("Income by Categories Monthly");
+      reporthtmllines.Add("This report generates a list of all the charges, levies, expenses and payments connected to the products and are grouped together by product type.");
+      reporthtmllines.Add("Statistics such as number of room reservations, number of available beds and room occupancy % are generated for each month selected.");
+      List<string> subHeaderDates;
+      this.getSubHeaderDates(out subHeaderDates);
+      this.mExcelView = new ClosedXML("Income by Categories Monthly");
+      this.mCol = 1;
+      this.mRow = 1;
+      await this.getIncomeComparisonByCategoriesMonthly();
+      // Rows marked during the last month column have a zero or empty total. Their content is
+      // removed only after every month has been written, so no earlier column's values are
+      // affected.
+      if (this.mHasRowsToDelete)
+        this.mExcelView.RemoveNamedRangeContent(this.ROWS_TO_DELETE_RANGE, XLScope.Workbook);
+      return Converter.ConvertFromExcel(this.mExcelView, filename, subHeaderDates, reporthtmllines, this.mReportParams.StartDate, this.mReportParams.EndDate, true);
+    }
+
+    /// <summary>
+    /// Uses month and year only. Two dates in the same month give a single "MM/yyyy" label.
+    /// </summary>
+    private void getSubHeaderDates(out List<string> subHeaderDates)
+    {
+      subHeaderDates = new List<string>();
+      if (this.mStartDate.Month == this.mEndDate.Month && this.mStartDate.Year == this.mEndDate.Year)
+      {
+        subHeaderDates.Add("Generated for " + this.mStartDate.ToString("MM/yyyy"));
+      }
+      else
+      {
+        subHeaderDates.Add("Generated for " + this.mStartDate.ToString("MM/yyyy") + " to " + this.mEndDate.ToString("MM/yyyy"));
+      }
+    }
+
+    /// <summary>
+    /// Keeps a product type only when it passes the ghost and hourly options and its ID appears in
+    /// the requested types. Hourly types pass without InclHourlyRooms only if they are conference
+    /// types. A type requested twice is added twice. A null request list or type list yields an
+    /// empty selection.
+    /// </summary>
+    private List<SdhProductTypeModel> getSelectedProductTypes(
+      List<SdhProductTypeModel> pAllProductTypes)
+    {
+      List<SdhProductTypeModel> productTypeModelList = new List<SdhProductTypeModel>();
+      if (this.mReportParams.ProductTypes == null || pAllProductTypes == null)
+        return new List<SdhProductTypeModel>();
+      for (int index1 = 0; index1 < pAllProductTypes.Count; ++index1)
+      {
+        if (this.mReportParams.InclGhostRooms || !pAllProductTypes[index1].IsGhostRoom)
+        {
+          if (this.mReportParams.InclHourlyRooms || pAllProductTypes[index1].Is24Hours || (pAllProductTypes[index1].IsConference || pAllProductTypes[index1].IsConferenceRoom))
+          {
+            for (int index2 = 0; index2 < this.mReportParams.ProductTypes.Count; ++index2)
+            {
+              if (pAllProductTypes[index1].ProductTypeID == this.mReportParams.ProductTypes[index2].TypeID)
+                productTypeModelList.Add(pAllProductTypes[index1]);
+            }
+          }
+        }
+      }
+      return productTypeModelList;
+    }
+
+    /// <summary>
+    /// A zero or negative denominator is replaced by 1, so the numerator comes back unchanged. 500
+    /// / 0 gives 500, and 500 / -3 also gives 500.
+    /// </summary>
+    private decimal getSafeDivisionResult(decimal pNumerator, decimal pDenominator)
+    {
+      return pNumerator / (pDenominator <= Decimal.Zero ? Decimal.One : pDenominator);
+    }
+
+    /// <summary>
+    /// Moves to the next statistics row. Rows are inserted only for the first month; later months
+    /// reuse them, so every month must call this the same number of times.
+    /// </summary>
+    private int getNextRow(bool pIsFirstMonth)
+    {
+      if (pIsFirstMonth)
+        this.mExcelView.InsertRowsBelow(this.mRow, 1);
+      ++this.mRow;
+      this.mExcelView.setRowFontRegular(this.mRow);
+      return this.mRow;
+    }
+
+    /// <summary>
+    /// Writes one column per month. Each pass writes the income sections first, then the statistics
+    /// block at the top of the sheet.
+    /// </summary>
+    private async Task getIncomeComparisonByCategoriesMonthly()
+    {
+      bool isByProduct = false;
+      int rowIndexStartStatistics = 1;
+      int rowIndexAfterStatistics = 2;
+      // Column 1 holds labels; columns 2 to 4 get a currency format up front.
+      int[] currencyCols = new int[3] { 2, 3, 4 };
+      decimal totRoom = new Decimal();
+      decimal totConf = new Decimal();
+      decimal totExtra = new Decimal();
+      decimal levies = new Decimal();
+      decimal num = new Decimal();
+      bool ConfFeature = await Devices.MayExecuteApp(ModuleTypes.Conferences) && this.mProductTypes.Any<SdhProductTypeModel>(PT => PT.ProductTypeType == ProductTypeTypes.Conference || PT.IsConference || PT.IsConferenceRoom);
+      this.mExcelView.setColFormat(1, "@");
+      this.mExcelView.setColAlignment(1, XLDrawingHorizontalAlignment.Left);
+      this.mExcelView.setColAlignment(2, XLDrawingHorizontalAlignment.Center);
+      this.mExcelView.setColAlignment(3, XLDrawingHorizontalAlignment.Center);
+      this.mExcelView.setColAlignment(4, XLDrawingHorizontalAlignment.Center);
+      this.mExcelView.setColAlignment(5, XLDrawingHorizontalAlignment.Center);
+      this.mExcelView.setColWidth(1, 65);
+      this.mExcelView.setColWidth(2, 16);
+      this.mExcelView.setColWidth(3, 16);
+      this.mExcelView.setColWidth(4, 16);
+      this.mRow = rowIndexAfterStatistics;
+      // Called while mRow is 2, so only row 1 of columns 2 to 4 gets the "0" format.
+      this.setFormats(currencyCols);
+      this.mStartDate = new DateTime(this.mStartDate.Year, this.mStartDate.Month, 1);
+      this.mEndDate = new DateTime(this.mEndDate.Year, this.mEndDate.Month, 1);
+      this.mStartMonth = this.mStartDate;
+      // mStartDate and mEndDate are now the first of their months, so this lands two days before
+      // the end of mEndDate's month. For mEndDate = 1 Mar, AddMonths(1) gives 1 Apr and AddDays(-1
+      // - 1) gives 30 Mar. Only its Month is read later, and that is still the same month.
+      this.mEndMonth = this.mEndDate.AddMonths(1).AddDays((double) (-this.mEndDate.Day - 1));
+      int months;
+      if (this.mStartDate.Year != this.mEndDate.Year)
+      {
+        // Across a year boundary the month gap comes from year and month together. For Nov 2023 to
+        // Feb 2024 that is (1 * 12) + 2 - 11 = 3, and line 167 turns it into 4 columns.
+        months = (this.mEndDate.Year - this.mStartDate.Year) * 12 + this.mEndDate.Month - this.mStartDate.Month;
+      }
+      else
+      {
+        // Within one year only the month numbers are compared. Mar to Jun gives 3, which becomes 4
+        // columns after the increment below.
+        int monthsMinus1 = this.mEndMonth.Month - this.mStartMonth.Month;
+        months = monthsMinus1;
+      }
+      this.mCol = 2;
+      ++months;
+      this.mMonths = months;
+      // Month columns start at column 2, so the per-row total lands right after the last month.
+      // With 3 months the months fill columns 2 to 4 and the totals go in column 5.
+      int totalPerMonthColumn = months + 2;
+      int daysInMonth = 0;
+      int col = this.mCol;
+      decimal pivotPeriod = new Decimal();
+      this.mIsOneMonth = months == 1;
+      for (int monthIndex = 0; monthIndex < months; ++monthIndex)
+      {
+        this.mExcelView.setColWidth(this.mCol, 16);
+        this.mExcelView.setColAlignment(this.mCol, XLDrawingHorizontalAlignment.Center);
+        if (monthIndex > 0)
+        {
+          this.mSelectedStartMonth = this.mSelectedStartMonth.AddMonths(1);
+          // Each month window runs from midnight on the 1st to one second past midnight on the 1st
+          // of the next month. For Mar that is 1 Mar 00:00:00 to 1 Apr 00:00:01, which gives
+          // daysInMonth = 31 on line 188. The income queries subtract 2 seconds from the end,
+          // ending the window at 31 Mar 23:59:59.
+          this.mSelectedEndMonth = this.mSelectedStartMonth.AddMonths(1).AddSeconds(1.0);
+        }
+        else
+        {
+          this.mSelectedStartMonth = this.mStartMonth.Date;
+          this.mSelectedEndMonth = this.mSelectedStartMonth.AddMonths(1).AddSeconds(1.0);
+        }
+        daysInMonth = (this.mSelectedEndMonth - this.mSelectedStartMonth).Days;
+        // Guards the per-day statistics loops and the room-night multipliers against a zero-day
+        // window.
+        if (daysInMonth <= 0)
+          daysInMonth = 1;
+        // Only the last month column relabels the section rows as "Total ..." and formats them.
+        // Earlier columns just drop their amount into the row the section query left mRow on.
+        this.mIsLastCol = monthIndex == months - 1;
+        // The income sections always start just below the statistics block. The statistics are
+        // written after the income, and in the first month they insert rows above it.
+        // rowIndexAfterStatistics is updated at the end of each pass, so later months start where
+        // the shifted income rows now are.
+        this.mRow = rowIndexAfterStatistics;
+        this.mExcelView.setRowFontBold(this.mRow);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "Charges (Sales) - (Selected by effective date)");
+        // onlyAccom = true restricts this query to room-type product types (ProductTypeType 0)
+        // within the selected products. The row it ends on carries the month's room total.
+        this.getIncomeComparisonMonthly("ProductID", "DateEffective", true, isByProduct, false, out pivotPeriod, true);
+        // Every month column writes its values at the same row positions that the first month
+        // produced. The sections line up only while each month's queries yield the same rows in
+        // the same order.
+        if (!this.mIsLastCol)
+        {
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          totRoom = pivotPeriod;
+        }
+        else if (this.mIsLastCol)
+        {
+          this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          totRoom = pivotPeriod;
+          this.mExcelView.setCellValue(this.mRow, 1, (object) "Total Room income");
+          this.mExcelView.setRowFontBold(this.mRow);
+          // With a single month there is no total column, so no SUM formula is written. The same
+          // rule applies to every mIsOneMonth check below.
+          if (!this.mIsOneMonth)
+            this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        }
+        ++this.mRow;
+        // Conference income rows are produced only when the Conferences module may run and at
+        // least one product type is a conference type. Otherwise the section is left out entirely
+        // and the following rows move up.
+        if (ConfFeature)
+        {
+          this.getIncomeComparisonMonthly("ProductID", "DateEffective", false, isByProduct, false, out pivotPeriod);
+          if (!this.mIsLastCol)
+          {
+            this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+            totConf = pivotPeriod;
+          }
+          else if (this.mIsLastCol)
+          {
+            this.mExcelView.setRowFontBold(this.mRow);
+            this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+            this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+            totConf = pivotPeriod;
+            this.mExcelView.setCellValue(this.mRow, 1, (object) "Total Conference income");
+            if (!this.mIsOneMonth)
+              this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+          }
+          ++this.mRow;
+        }
+        // onlyExstra selects ProductTypeType 1, the extra charges.
+        this.getIncomeComparisonMonthly("ProductID", "DateEffective", false, isByProduct, false, out pivotPeriod, true, true);
+        if (!this.mIsLastCol)
+        {
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          totExtra = pivotPeriod;
+        }
+        else if (this.mIsLastCol)
+        {
+          this.mExcelView.setRowFontBold(this.mRow);
+          this.mExcelView.setCellValue(this.mRow, 1, (object) "Total Extra income");
+          this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          if (!this.mIsOneMonth)
+            this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+          totExtra = pivotPeriod;
+        }
+        ++this.mRow;
+        ++this.mRow;
+        this.mExcelView.setRowFontBold(this.mRow);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "Total income");
+        if (!this.mIsOneMonth)
+          this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+        // Total income is room plus conference plus extra for this month only. The totals from
+        // earlier months are overwritten on every pass.
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) (totRoom + totConf + totExtra));
+        num = totRoom + totConf + totExtra;
+        ++this.mRow;
+        ++this.mRow;
+        this.mExcelView.setRowFontBold(this.mRow);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "Levies - (Selected by effective date)");
+        // The four-argument overload always groups by the given ID field, one row per levy,
+        // expense, or payment type.
+        this.getIncomeComparisonMonthly("LevyID", "DateEffective", out pivotPeriod, false);
+        if (!this.mIsLastCol)
+        {
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+        }
+        else if (this.mIsLastCol)
+        {
+          this.mExcelView.setRowFontBold(this.mRow);
+          this.mExcelView.setCellValue(this.mRow, 1, (object) "Total levies");
+          this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          if (!this.mIsOneMonth)
+            this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        }
+        ++this.mRow;
+        ++this.mRow;
+        this.mExcelView.setRowFontBold(this.mRow);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "Expenses");
+        this.getIncomeComparisonMonthly("ExpenseTypeID", "DateEffective", out pivotPeriod, false);
+        if (!this.mIsLastCol)
+        {
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+        }
+        else if (this.mIsLastCol)
+        {
+          this.mExcelView.setRowFontBold(this.mRow);
+          this.mExcelView.setCellValue(this.mRow, 1, (object) "Total expenses");
+          this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          if (!this.mIsOneMonth)
+            this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        }
+        ++this.mRow;
+        // At this point pivotPeriod holds the expenses total, not the levies total. The GP row
+        // below adds it to total income.
+        levies = pivotPeriod;
+        ++this.mRow;
+        this.mExcelView.setRowFontBold(this.mRow);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "GP (Total income less total expenses)");
+        this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+        // GP is total income plus the value captured on line 294. It nets out expenses only if
+        // expense amounts are stored with the opposite sign to income.
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) (num + levies));
+        if (!this.mIsOneMonth)
+          this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        ++this.mRow;
+        ++this.mRow;
+        this.mExcelView.setRowFontBold(this.mRow);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "Refunds");
+        // pIsRefunds = true keeps only the refund payment types. The two payment sections below
+        // pass false, which excludes those same types.
+        this.getIncomeComparisonMonthly("PaymentTypeID", "DateEffective", out pivotPeriod, true);
+        if (!this.mIsLastCol)
+        {
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+        }
+        else if (this.mIsLastCol)
+        {
+          this.mExcelView.setRowFontBold(this.mRow);
+          this.mExcelView.setCellValue(this.mRow, 1, (object) "Total refunds");
+          this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          if (!this.mIsOneMonth)
+            this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        }
+        ++this.mRow;
+        ++this.mRow;
+        this.mExcelView.setRowFontBold(this.mRow);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "Payments (Income) recorded - (Selected by capture date)");
+        // Recorded payments are selected by capture date (DateCreated). The bank-date section
+        // below selects the same payment types by BankDate, so the two totals can differ for the
+        // same month.
+        this.getIncomeComparisonMonthly("PaymentTypeID", "DateCreated", out pivotPeriod, false);
+        // This relabels the last row written by the payment query as the total row in every month,
+        // not only the last column. Because of that the total sits on a type's row instead of on a
+        // separate line.
+        this.mExcelView.setRowFontBold(this.mRow);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "Total payments recorded");
+        this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+        if (!this.mIsOneMonth)
+          this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        ++this.mRow;
+        ++this.mRow;
+        this.mExcelView.setRowFontBold(this.mRow);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "Payments - by bank date - (Selected by bank date)");
+        this.getIncomeComparisonMonthly("PaymentTypeID", "BankDate", out pivotPeriod, false);
+        this.mExcelView.setRowFontBold(this.mRow);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "Total payments as they appear in your bank account");
+        this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+        if (!this.mIsOneMonth)
+          this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        ++this.mRow;
+        // The statistics block is written at the top of the sheet, starting at row 1. It is
+        // positioned after the income rows so that the rows inserted in the first month push the
+        // income rows down rather than overwrite them.
+        this.mRow = rowIndexStartStatistics;
+        int totalRooms = 0;
+        int totalRoomBeds = 0;
+        int totalGRooms = 0;
+        int totalGBeds = 0;
+        int totalHRooms = 0;
+        int totalHBeds = 0;
+        // Capacity counts are room-nights and bed-nights, meaning product counts multiplied by the
+        // days in the month.
+        this.getTotalRooms(daysInMonth, out totalRooms, out totalRoomBeds);
+        this.getTotalGhostRooms(daysInMonth, out totalGRooms, out totalGBeds);
+        this.getTotalHourlyRooms(daysInMonth, out totalHRooms, out totalHBeds);
+        int totalBlockedRooms = 0;
+        int totalBlockedBeds = 0;
+        int totalSoldRooms = 0;
+        int totalSoldRoomBeds = 0;
+        int totalUnSoldRoomBeds = 0;
+        int totalSoldCRooms = 0;
+        int totalSoldCBeds = 0;
+        int totalSoldGRooms = 0;
+        int totalSoldGBeds = 0;
+        int totalSoldHRooms = 0;
+        int totalSoldHBeds = 0;
+        this.getTotalBlockedRooms(daysInMonth, out totalBlockedRooms, out totalBlockedBeds);
+        this.getTotalSoldRooms(daysInMonth, out totalSoldRooms, out totalSoldRoomBeds, out totalUnSoldRoomBeds);
+        this.getTotalSoldComplimentaryRooms(daysInMonth, out totalSoldCRooms, out totalSoldCBeds);
+        this.getTotalSoldGhostRooms(daysInMonth, out totalSoldGRooms, out totalSoldGBeds);
+        this.getTotalSoldHourlyRooms(daysInMonth, out totalSoldHRooms, out totalSoldHBeds);
+        // Row 1 holds the month headers and is registered as the column-header row for the report
+        // converter.
+        this.mExcelView.addRowToColumnHeadersRange(this.mRow);
+        this.mExcelView.setRowFontBold(this.mRow);
+        // The header row is formatted as "MMM yyyy". The month label itself is written as text by
+        // printIncomeComparisonByMonthsHeaders, which also advances mCol. mCol is reset to col
+        // right after.
+        this.mExcelView.setRowFormat(this.mRow, "MMM yyyy");
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "Statistics");
+        this.mExcelView.setRowFontBold(this.mRow);
+        this.mExcelView.setRowFormat(this.mRow, "MMM yyyy");
+        this.printIncomeComparisonByMonthsHeaders(this.mStartMonth.AddMonths(monthIndex).ToString("MMM yyyy"));
+        this.mCol = col;
+        // getNextRow inserts a new sheet row only during the first month. Later months write into
+        // the rows the first month created, so each later pass must follow the same row sequence.
+        this.mRow = this.getNextRow(monthIndex == 0);
+        this.mExcelView.setRowFormat(this.mRow, "");
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Days");
+        // The day count is written as text, so the SUM in the total column may not include it,
+        // depending on how the spreadsheet treats text cells.
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) DateTime.DaysInMonth(this.mStartDate.AddMonths(monthIndex).Year, this.mStartDate.AddMonths(monthIndex).Month).ToString());
+        if (!this.mIsOneMonth)
+          this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        this.mRow = this.getNextRow(monthIndex == 0);
+        this.mCol = col;
+        this.mExcelView.setRowFormat(this.mRow, "");
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "Total Rooms");
+        // getTotalRooms counts only 24-hour, non-conference room types. Ghost rooms are subtracted
+        // here again from that figure.
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) (totalRooms - totalGRooms));
+        if (!this.mIsOneMonth)
+          this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        this.mRow = this.getNextRow(monthIndex == 0);
+        // The optional rows depend on report flags that stay the same for every month. This keeps
+        // the row sequence the same across all month columns.
+        if (this.mReportParams.InclGhostRooms)
+        {
+          this.mCol = col;
+          this.mExcelView.setRowFormat(this.mRow, "");
+          this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Ghost/House Rooms");
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalGRooms);
+          if (!this.mIsOneMonth)
+            this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+          this.mRow = this.getNextRow(monthIndex == 0);
+        }
+        this.mCol = col;
+        this.mExcelView.setRowFormat(this.mRow, "");
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Out of Service Rooms");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalBlockedRooms);
+        if (!this.mIsOneMonth)
+          this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        this.mRow = this.getNextRow(monthIndex == 0);
+        // Example: 300 room-nights, 30 ghost room-nights and 10 blocked room-nights leave 260
+        // room-nights available to sell.
+        int accomRoomsAvailable = totalRooms - totalGRooms - totalBlockedRooms;
+        this.mCol = col;
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Accom Rooms Available to Sell");
+        this.mExcelView.setRowFormat(this.mRow, "");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) accomRoomsAvailable);
+        if (!this.mIsOneMonth)
+          this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        this.mRow = this.getNextRow(monthIndex == 0);
+        this.mCol = col;
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Accom Rooms Sold");
+        this.mExcelView.setRowFormat(this.mRow, "");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldRooms);
+        if (!this.mIsOneMonth)
+          this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        this.mRow = this.getNextRow(monthIndex == 0);
+        if (this.mReportParams.InclGhostRooms)
+        {
+          this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Ghost/House Rooms Sold");
+          this.mExcelView.setRowFormat(this.mRow, "");
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldGRooms);
+          if (!this.mIsOneMonth)
+            this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+          this.mRow = this.getNextRow(monthIndex == 0);
+        }
+        if (this.mReportParams.InclComplimentaryTypes)
+        {
+          this.mCol = col;
+          this.mExcelView.setRowFormat(this.mRow, "");
+          this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Complimentary Rooms Sold");
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldCRooms);
+          if (!this.mIsOneMonth)
+            this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+          this.mRow = this.getNextRow(monthIndex == 0);
+        }
+        // This second getNextRow leaves an empty separator row between the room and bed sections.
+        this.mRow = this.getNextRow(monthIndex == 0);
+        this.mCol = col;
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "Total Beds");
+        this.mExcelView.setRowFormat(this.mRow, "");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalRoomBeds);
+        if (!this.mIsOneMonth)
+          this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        this.mRow = this.getNextRow(monthIndex == 0);
+        this.mCol = col;
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Guests");
+        this.mExcelView.setRowFormat(this.mRow, "");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldRoomBeds);
+        if (!this.mIsOneMonth)
+          this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        this.mRow = this.getNextRow(monthIndex == 0);
+        if (this.mReportParams.InclComplimentaryTypes)
+        {
+          this.mCol = col;
+          this.mExcelView.setRowFormat(this.mRow, "");
+          this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Complimentary Guests");
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldCBeds);
+          if (!this.mIsOneMonth)
+            this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+          this.mRow = this.getNextRow(monthIndex == 0);
+        }
+        if (this.mReportParams.InclGhostRooms)
+        {
+          this.mCol = col;
+          this.mExcelView.setRowFormat(this.mRow, "");
+          this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Ghost/House Guests");
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldGBeds);
+          if (!this.mIsOneMonth)
+            this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+          this.mRow = this.getNextRow(monthIndex == 0);
+        }
+        this.mCol = col;
+        this.mExcelView.setRowFormat(this.mRow, "");
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Available Beds in Existing Reservations");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalUnSoldRoomBeds);
+        if (!this.mIsOneMonth)
+          this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        this.mRow = this.getNextRow(monthIndex == 0);
+        // Guests of complimentary and ghost stays are subtracted only when those types are shown.
+        // Example: 600 bed-nights - 400 guests - 20 complimentary guests = 180 available beds.
+        int availableRoomBeds = totalRoomBeds - totalSoldRoomBeds;
+        if (this.mReportParams.InclComplimentaryTypes)
+          availableRoomBeds -= totalSoldCBeds;
+        if (this.mReportParams.InclGhostRooms)
+          availableRoomBeds -= totalSoldGBeds;
+        this.mCol = col;
+        this.mExcelView.setRowFormat(this.mRow, "");
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Available Beds");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) availableRoomBeds);
+        if (!this.mIsOneMonth)
+          this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        this.mRow = this.getNextRow(monthIndex == 0);
+        this.mRow = this.getNextRow(monthIndex == 0);
+        Decimal dividerRooms = Decimal.One;
+        this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+        this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "Average Room Rate");
+        // Complimentary rooms count as occupied for the average rate, even when the complimentary
+        // rows are hidden.
+        dividerRooms = (Decimal) (totalSoldRooms + totalSoldCRooms);
+        if (!this.mIsLastCol)
+        {
+          // If no rooms were sold the divisor falls back to 1, so the cell shows the whole room
+          // income rather than failing.
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          if (!this.mIsOneMonth)
+            this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        }
+        else
+        {
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          // Only the last column divides the total-column SUM by the number of months. This turns
+          // the monthly average rates into their mean; for example, 3 months summing 1500 give
+          // 500. The other rate rows keep a plain SUM in the total column.
+          if (!this.mIsOneMonth)
+            this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")/" + months.ToString());
+        }
+        this.mRow = this.getNextRow(monthIndex == 0);
+        this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+        this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "RevPAR (Income per available room) – Rooms Only");
+        dividerRooms = (Decimal) accomRoomsAvailable;
+        if (!this.mIsLastCol)
+        {
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          if (!this.mIsOneMonth)
+            this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        }
+        else
+        {
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          if (!this.mIsOneMonth)
+            this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        }
+        this.mRow = this.getNextRow(monthIndex == 0);
+        dividerRooms = (Decimal) accomRoomsAvailable;
+        this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+        this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "RevPAR (Revenue per available room) – All Income");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(num, dividerRooms));
+        if (!this.mIsOneMonth)
+          this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        this.mRow = this.getNextRow(monthIndex == 0);
+        this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+        this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "RevPOR (Revenue per occupied room) – Rooms Only");
+        dividerRooms = (Decimal) (totalSoldRooms + totalSoldCRooms);
+        if (!this.mIsLastCol)
+        {
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          if (!this.mIsOneMonth)
+            this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        }
+        else
+        {
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          if (!this.mIsOneMonth)
+            this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        }
+        this.mRow = this.getNextRow(monthIndex == 0);
+        dividerRooms = (Decimal) (totalSoldRooms + totalSoldCRooms);
+        this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+        this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "RevPOR (Revenue per occupied room) – All Income");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(num, dividerRooms));
+        if (!this.mIsOneMonth)
+          this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        this.mRow = this.getNextRow(monthIndex == 0);
+        this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+        this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "Income Per Guest – Rooms Only");
+        // The guest divisor adds complimentary and ghost guests only when their report options are
+        // on. A change to those flags therefore changes the per-guest figures.
+        dividerRooms = (Decimal) totalSoldRoomBeds;
+        if (this.mReportParams.InclComplimentaryTypes)
+          dividerRooms += (Decimal) totalSoldCBeds;
+        if (this.mReportParams.InclGhostRooms)
+          dividerRooms += (Decimal) totalSoldGBeds;
+        if (!this.mIsLastCol)
+        {
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          if (!this.mIsOneMonth)
+            this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        }
+        else
+        {
+          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          if (!this.mIsOneMonth)
+            this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        }
+        this.mRow = this.getNextRow(monthIndex == 0);
+        dividerRooms = (Decimal) totalSoldRoomBeds;
+        if (this.mReportParams.InclComplimentaryTypes)
+          dividerRooms += (Decimal) totalSoldCBeds;
+        if (this.mReportParams.InclGhostRooms)
+          dividerRooms += (Decimal) totalSoldGBeds;
+        this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+        this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "Income Per Guest – All Income");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(num, dividerRooms));
+        if (!this.mIsOneMonth)
+          this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+        this.mRow = this.getNextRow(monthIndex == 0);
+        // Occupancy cells are written as text such as "85.5%", so no total formula is written for
+        // them.
+        this.mExcelView.setRowFormatText(this.mRow);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "Room Occupancy %");
+        Decimal num1 = (Decimal) (totalSoldRooms + totalSoldCRooms);
+        dividerRooms = (Decimal) accomRoomsAvailable;
+        // Occupancy = (sold + complimentary room-nights) / rooms available to sell * 100, rounded
+        // to 2 decimals. For example, 221 / 260 gives 85.00%. With nothing available to sell the
+        // divisor becomes 1, which can push the figure past 100%.
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) string.Format("{0}%", (object) Math.Round(this.getSafeDivisionResult(num1, dividerRooms) * new Decimal(100), 2)));
+        this.mRow = this.getNextRow(monthIndex == 0);
+        this.mExcelView.setRowFormatText(this.mRow);
+        this.mExcelView.setCellValue(this.mRow, 1, (object) "Bed Occupancy %");
+        // Bed occupancy divides guests by all bed-nights. For example, 400 / 600 gives 66.67%.
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) string.Format("{0}%", (object) Math.Round(this.getSafeDivisionResult((Decimal) totalSoldRoomBeds, (Decimal) totalRoomBeds) * new Decimal(100), 2)));
+        this.mRow = this.getNextRow(monthIndex == 0);
+        this.mRow = this.getNextRow(monthIndex == 0);
+        if (this.mReportParams.InclHourlyRooms)
+        {
+          // Hourly rows appear only when hourly rooms are included and at least one loaded product
+          // type is not 24-hour. Both conditions are the same for every month, so the rows stay
+          // aligned.
+          bool flag = this.mProductTypes.Any<SdhProductTypeModel>(PT => !PT.Is24Hours);
+          if (flag)
+          {
+            this.mExcelView.setRowFormat(this.mRow, "");
+            this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Hourly Rooms");
+            this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalHRooms);
+            if (!this.mIsOneMonth)
+              this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+            this.mRow = this.getNextRow(monthIndex == 0);
+            this.mExcelView.setRowFormat(this.mRow, "");
+            this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Hourly Reservations");
+            this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldHRooms);
+            if (!this.mIsOneMonth)
+              this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+            this.mRow = this.getNextRow(monthIndex == 0);
+            this.mExcelView.setRowFormat(this.mRow, "");
+            this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Hourly Guests");
+            this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldHBeds);
+            if (!this.mIsOneMonth)
+              this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
+            this.mRow = this.getNextRow(monthIndex == 0);
+          }
+        }
+        ++this.mRow;
+        ++this.mCol;
+        // The next month writes one column to the right. col remembers it, because the header
+        // writer advances mCol and each statistics row resets mCol from col.
+        col = this.mCol;
+        // Records where the statistics block now ends, after any rows inserted this month, so the
+        // next month's income sections start below it.
+        rowIndexAfterStatistics = this.mRow;
+      }
+      // A single-month report has no total column and therefore no "Total" header.
+      if (this.mIsOneMonth)
+        return;
+      this.mExcelView.setRowFontBold(rowIndexStartStatistics);
+      this.mExcelView.setColWidth(this.mCol, 16);
+      this.mExcelView.setCellValue(rowIndexStartStatistics, this.mCol, (object) "Total");
+      this.mExcelView.setColAlignment(this.mCol, XLDrawingHorizontalAlignment.Center);
+    }
+
+    /// <summary>
+    /// Applies the currency format to whole columns, then overrides rows above mRow with a plain
+    /// "0" number format.
+    /// </summary>
+    private void setFormats(int[] pCols)
+    {
+      foreach (int pCol in pCols)
+        this.mExcelView.setColFormat(pCol, this.mExcelView.getCurrencyFormat());
+      for (int pRow = 1; pRow < this.mRow; ++pRow)
+      {
+        foreach (int pCol in pCols)
+          this.mExcelView.setCellFormat(pRow, pCol, "0");
+      }
+    }
+
+    private void printIncomeComparisonByMonthsHeaders(string pSourceHeader)
+    {
+      this.mExcelView.setCellValue(this.mRow, this.mCol++, (object) pSourceHeader.ToString());
+    }
+
+    /// <summary>
+    /// Counts active products of active, 24-hour, non-conference room types in the selection. The
+    /// counts are multiplied by the days in the month; for example, 10 rooms of 2 beds over 30 days
+    /// gives 300 room-nights and 600 bed-nights.
+    /// </summary>
+    private void getTotalRooms(int pDaysInMonth, out int outTotalRooms, out int outTotalBeds)
+    {
+      outTotalRooms = 0;
+      outTotalBeds = 0;
+      List<SdhProductTypeModel> list = this.mSelectedProductTypes.ToList<SdhProductTypeModel>();
+      if (list == null || SdlCache.Products == null)
+        return;
+      foreach (SdhProductTypeModel pt in list)
+      {
+        if (pt.IsActive && pt.Is24Hours && (!pt.IsConferenceRoom && !pt.IsConference) && pt.ProductTypeType == ProductTypeTypes.Room)
+        {
+          foreach (SdhProductModel product in SdlCache.Products)
+          {
+            if (product.IsActive && pt.ProductTypeID == product.ProductTypeID)
+            {
+              ++outTotalRooms;
+              outTotalBeds += pt.MaxPax;
+            }
+          }
+        }
+      }
+      outTotalRooms *= pDaysInMonth;
+      outTotalBeds *= pDaysInMonth;
+    }
+
+    private void getTotalGhostRooms(int pDaysInMonth, out int outTotalRooms, out int outTotalBeds)
+    {
+      outTotalRooms = 0;
+      outTotalBeds = 0;
+      List<SdhProductTypeModel> list = this.mSelectedProductTypes.ToList<SdhProductTypeModel>();
+      if (list == null || SdlCache.Products == null)
+        return;
+      foreach (SdhProductTypeModel pt in list)
+      {
+        // The second half of the OR is implied by the first, so any ghost room type matches
+        // whether or not it is 24-hour.
+        if (pt.IsActive && !pt.IsConferenceRoom && !pt.IsConference && (pt.IsGhostRoom || pt.IsGhostRoom && !pt.Is24Hours) && pt.ProductTypeType == ProductTypeTypes.Room)
+        {
+          foreach (SdhProductModel product in SdlCache.Products)
+          {
+            if (product.IsActive && pt.ProductTypeID == product.ProductTypeID)
+            {
+              ++outTotalRooms;
+              outTotalBeds += pt.MaxPax;
+            }
+          }
+        }
+      }
+      outTotalRooms *= pDaysInMonth;
+      outTotalBeds *= pDaysInMonth;
+    }
+
+    private void getTotalHourlyRooms(
+      int pDaysInMonth,
+      out int outTotalHourlyRooms,
+      out int outTotalHourlyBeds)
+    {
+      outTotalHourlyRooms = 0;
+      outTotalHourlyBeds = 0;
+      List<SdhProductTypeModel> list = this.mSelectedProductTypes.ToList<SdhProductTypeModel>();
+      if (list == null || SdlCache.Products == null)
+        return;
+      foreach (SdhProductTypeModel pt in list)
+      {
+        // Hourly rooms are non-ghost, non-conference room types that are not 24-hour.
+        if (pt.IsActive && !pt.IsConferenceRoom && !pt.IsConference && !pt.IsGhostRoom && (!pt.Is24Hours && pt.ProductTypeType == ProductTypeTypes.Room))
+        {
+          foreach (SdhProductModel product in SdlCache.Products)
+          {
+            if (product.IsActive && pt.ProductTypeID == product.ProductTypeID)
+            {
+              ++outTotalHourlyRooms;
+              outTotalHourlyBeds += pt.MaxPax;
+            }
+          }
+        }
+      }
+      outTotalHourlyRooms *= pDaysInMonth;
+      outTotalHourlyBeds *= pDaysInMonth;
+    }
+
+    /// <summary>
+    /// Counts, day by day, reservations with ReservationStatusID 5 on selected 24-hour, non-ghost
+    /// room types. One database query runs per day of the month.
+    /// </summary>
+    private void getTotalBlockedRooms(
+      int pDaysInMonth,
+      out int outTotalBlockedRooms,
+      out int outTotalBlockedBeds)
+    {
+      outTotalBlockedRooms = 0;
+      outTotalBlockedBeds = 0;
+      string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
+      // A stay occupies a day when it arrives on or before that midnight and departs after it. A
+      // stay from the 3rd to the 5th counts on the 3rd and 4th, so 2 room-nights.
+      string sql = "SELECT ProductID FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID=" + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
+      for (int index1 = 0; index1 < pDaysInMonth; ++index1)
+      {
+        List<DBParam> dbParams = new List<DBParam>();
+        DateTime dateTime = this.mSelectedStartMonth.AddDays((double) index1);
+        dbParams.Add(new DBParam()
+        {
+          Name = "@DateArrival",
+          DBType = DbType.DateTime,
+          Value = (object) dateTime
+        });
+        dbParams.Add(new DBParam()
+        {
+          Name = "@DateDepart",
+          DBType = DbType.DateTime,
+          Value = (object) dateTime
+        });
+        // .Result blocks the calling thread until each daily query finishes.
+        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sql, dbParams).Result).Rows)
+        {
+          int prodID = DBUtils.SQLObjectGetId(row[0]);
+          int productTypeId = SdhProduct.GetProductTypeID(prodID);
+          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
+          // The SQL already limits rows to the selected product types. The type is still checked
+          // again in memory to drop ghost, hourly, and conference types.
+          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && productType.Is24Hours && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId)))
+          {
+            ++outTotalBlockedRooms;
+            outTotalBlockedBeds += productType.MaxPax;
+          }
+        }
+      }
+    }
+
+    /// <summary>
+    /// Counts stays with status other than 5 and type other than 1, per day. Unsold beds are the
+    /// product type's MaxPax minus guests; this is negative when guests exceed MaxPax.
+    /// </summary>
+    private void getTotalSoldRooms(
+      int pDaysInMonth,
+      out int outTotalSoldRooms,
+      out int outTotalSoldBeds,
+      out int outTotalUnSoldBeds)
+    {
+      outTotalSoldRooms = 0;
+      outTotalSoldBeds = 0;
+      outTotalUnSoldBeds = 0;
+      string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
+      string str2 = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5.ToString() + " AND ReservationTypeID <> " + 1.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
+      for (int index1 = 0; index1 < pDaysInMonth; ++index1)
+      {
+        List<DBParam> dbParams = new List<DBParam>();
+        DateTime dateTime = this.mSelectedStartMonth.AddDays((double) index1);
+        dbParams.Add(new DBParam()
+        {
+          Name = "@DateArrival",
+          DBType = DbType.DateTime,
+          Value = (object) dateTime
+        });
+        dbParams.Add(new DBParam()
+        {
+          Name = "@DateDepart",
+          DBType = DbType.DateTime,
+          Value = (object) dateTime
+        });
+        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(str2, dbParams).Result).Rows)
+        {
+          int prodID = DBUtils.SQLObjectGetId(row[0]);
+          // A null guest sum counts as 0 guests. Convert.ToInt16 throws on sums above 32767.
+          int num1 = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
+          int productTypeId = SdhProduct.GetProductTypeID(prodID);
+          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
+          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && productType.Is24Hours && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId)))
+          {
+            ++outTotalSoldRooms;
+            outTotalSoldBeds += num1;
+            outTotalUnSoldBeds += productType.MaxPax - num1;
+          }
+        }
+      }
+    }
+
+    /// <summary>
+    /// The same per-day counting as getTotalSoldRooms, but only for ReservationTypeID 1.
+    /// </summary>
+    private void getTotalSoldComplimentaryRooms(
+      int pDaysInMonth,
+      out int outTotalSoldComplRooms,
+      out int outTotalSoldComplBeds)
+    {
+      outTotalSoldComplRooms = 0;
+      outTotalSoldComplBeds = 0;
+      string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
+      string str2 = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationTypeID = " + 1.ToString() + " AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
+      for (int index1 = 0; index1 < pDaysInMonth; ++index1)
+      {
+        List<DBParam> dbParams = new List<DBParam>();
+        DateTime dateTime = this.mSelectedStartMonth.AddDays((double) index1);
+        dbParams.Add(new DBParam()
+        {
+          Name = "@DateArrival",
+          DBType = DbType.DateTime,
+          Value = (object) dateTime
+        });
+        dbParams.Add(new DBParam()
+        {
+          Name = "@DateDepart",
+          DBType = DbType.DateTime,
+          Value = (object) dateTime
+        });
+        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(str2, dbParams).Result).Rows)
+        {
+          int prodID = DBUtils.SQLObjectGetId(row[0]);
+          int num1 = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
+          int productTypeId = SdhProduct.GetProductTypeID(prodID);
+          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
+          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && productType.Is24Hours && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId)))
+          {
+            ++outTotalSoldComplRooms;
+            outTotalSoldComplBeds += num1;
+          }
+        }
+      }
+    }
+
+    /// <summary>
+    /// This query has no reservation-type filter, so ghost-room stays of every type are counted.
+    /// </summary>
+    private void getTotalSoldGhostRooms(
+      int pDaysInMonth,
+      out int outTotalSoldGhostRooms,
+      out int outTotalSoldGhostBeds)
+    {
+      outTotalSoldGhostRooms = 0;
+      outTotalSoldGhostBeds = 0;
+      string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
+      string str2 = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
+      for (int index1 = 0; index1 < pDaysInMonth; ++index1)
+      {
+        List<DBParam> dbParams = new List<DBParam>();
+        DateTime dateTime = this.mSelectedStartMonth.AddDays((double) index1);
+        dbParams.Add(new DBParam()
+        {
+          Name = "@DateArrival",
+          DBType = DbType.DateTime,
+          Value = (object) dateTime
+        });
+        dbParams.Add(new DBParam()
+        {
+          Name = "@DateDepart",
+          DBType = DbType.DateTime,
+          Value = (object) dateTime
+        });
+        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(str2, dbParams).Result).Rows)
+        {
+          int prodID = DBUtils.SQLObjectGetId(row[0]);
+          int num1 = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
+          int productTypeId = SdhProduct.GetProductTypeID(prodID);
+          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
+          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId) && (productType.IsGhostRoom || productType.IsGhostRoom && !productType.Is24Hours))
+          {
+            ++outTotalSoldGhostRooms;
+            outTotalSoldGhostBeds += num1;
+          }
+        }
+      }
+    }
+
+    private void getTotalSoldHourlyRooms(
+      int pDaysInMonth,
+      out int outTotalSoldHourlyRooms,
+      out int outTotalSoldHourlyBeds)
+    {
+      outTotalSoldHourlyRooms = 0;
+      outTotalSoldHourlyBeds = 0;
+      string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
+      // The extra OR clause also matches stays whose arrival and departure are both exactly this
+      // midnight. That clause covers zero-length hourly bookings.
+      string str2 = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND ((DateArrival<=@DateArrival AND DateDepart>@DateDepart) OR (DateArrival=@DateArrival AND DateDepart=@DateDepart)) AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
+      for (int index1 = 0; index1 < pDaysInMonth; ++index1)
+      {
+        List<DBParam> dbParams = new List<DBParam>();
+        DateTime dateTime = this.mSelectedStartMonth.AddDays((double) index1);
+        dbParams.Add(new DBParam()
+        {
+          Name = "@DateArrival",
+          DBType = DbType.DateTime,
+          Value = (object) dateTime
+        });
+        dbParams.Add(new DBParam()
+        {
+          Name = "@DateDepart",
+          DBType = DbType.DateTime,
+          Value = (object) dateTime
+        });
+        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(str2, dbParams).Result).Rows)
+        {
+          int prodID = DBUtils.SQLObjectGetId(row[0]);
+          int num1 = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
+          int productTypeId = SdhProduct.GetProductTypeID(prodID);
+          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
+          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId) && !productType.Is24Hours))
+          {
+            ++outTotalSoldHourlyRooms;
+            outTotalSoldHourlyBeds += num1;
+          }
+        }
+      }
+    }
+
+    /// <summary>
+    /// Per-type listing where every row is grouped by the ID field itself (pIsByProduct = true).
+    /// </summary>
+    private void getIncomeComparisonMonthly(
+      string IDFieldName,
+      string DateFieldName,
+      out Decimal totalPerMonth,
+      bool pIsRefunds)
+    {
+      this.getIncomeComparisonMonthly(IDFieldName, DateFieldName, false, true, pIsRefunds, out totalPerMonth);
+    }
+
+    /// <summary>
+    /// Writes one row per group for the current month column and returns their sum in
+    /// totalPerMonth. mRow is left on the row after the last group, and that is where callers put
+    /// the section total.
+    /// </summary>
+    private void getIncomeComparisonMonthly(
+      string IDFieldName,
+      string DateFieldName,
+      bool onlyAccom,
+      bool pIsByProduct,
+      bool pIsRefunds,
+      out Decimal totalPerMonth,
+      bool pExcludeConferences = false,
+      bool onlyExstra = false)
+    {
+      int PRODID = -1;
+      int PRODTYPEID = -1;
+      Decimal Amount = new Decimal();
+      string str1 = "";
+      string sql = "";
+      totalPerMonth = new Decimal();
+      try
+      {
+        // Amounts are either VAT-inclusive, or net of Tax1 when ShowAmountsVatIncl is off.
+        str1 = this.mReportParams.ShowAmountsVatIncl ? "SELECT SUM(sumTrans.Amount)" : "SELECT SUM(sumTrans.Amount - sumTrans.Tax1)";
+        if (IDFieldName.ToLower() == "productid" && !pIsByProduct)
+        {
+          // In this mode the correlated subquery sums all transactions whose product shares the
+          // outer row's product type. The result is one total per product type.
+          str1 += " FROM SdTransactions AS sumTrans WITH (NOLOCK) WHERE sumTrans.Cancel_TransactionID IS NULL AND (SELECT ProdSum.ProductTypeID FROM SdlProducts AS ProdSum WITH (NOLOCK) WHERE sumTrans.ProductID = ProdSum.ProductID) = SdlProducts.ProductTypeID";
+        }
+        else
+        {
+          str1 = str1 + " FROM SdTransactions AS sumTrans WITH (NOLOCK) WHERE sumTrans.Cancel_TransactionID IS NULL AND sumTrans." + IDFieldName + " = SdTransactions_1." + IDFieldName;
+        }
+        if (IDFieldName.ToLower() == "productid" && !pIsByProduct)
+          sql = "SELECT SdlProducts.ProductTypeID,";
+        else
+          sql = "SELECT SdTransactions_1." + IDFieldName + ",";
+        // Both date bounds are inclusive. The end parameter is pulled back 2 seconds (line 1038)
+        // to the last second of the month.
+        string str2 = sql + "(" + str1 + " AND sumTrans." + DateFieldName + " >= @mSelectedStartMonth AND sumTrans." + DateFieldName + " <= @mSelectedEndMonth) FROM SdTransactions AS SdTransactions_1 WITH (NOLOCK)";
+        if (IDFieldName.ToLower() == "productid")
+          str2 += " INNER JOIN SdlProducts WITH (NOLOCK) ON SdTransactions_1.ProductID=SdlProducts.ProductID INNER JOIN SdlProductTypes WITH (NOLOCK) ON SdlProducts.ProductTypeID=SdlProductTypes.ProductTypeID";
+        string str3 = str2 + " WHERE SdTransactions_1.Cancel_TransactionID IS NULL AND SdTransactions_1." + IDFieldName + " IS NOT NULL";
+        // The alias decides whether the product and complimentary filters apply to the transaction
+        // columns or to the reservation subquery alias R.
+        string parametersString = this.getSelectedParametersString(onlyAccom || !pExcludeConferences ? "SdTransactions_1" : "R");
+        if (!string.IsNullOrEmpty(parametersString.Trim()))
+        {
+          // Strips the leading " AND" so the clause can go inside the OR below. Line 999 adds "
+          // AND" back when it appends the same text as a standalone filter.
+          parametersString = parametersString.Substring(4, parametersString.Length - 4);
+          str3 = str3 + " AND (SdTransactions_1.ReservationID IS NULL OR (SdTransactions_1.ReservationID IS NOT NULL AND SdTransactions_1.ReservationID IN (SELECT R.ReservationID FROM SdReservations R WITH (NOLOCK) WHERE R.IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " OR  (R.ReservationID = SdTransactions_1.ReservationID OR SdTransactions_1.PaymentTypeID IS NOT NULL OR SdTransactions_1.ExpenseTypeID IS NOT NULL) OR " + parametersString + ")))";
+        }
+        if (IDFieldName.ToLower() == "productid")
+        {
+          if (onlyAccom)
+          {
+            str3 = str3 + " AND (SdlProductTypes.ProductTypeType = " + 0.ToString() + ")";
+            if (!string.IsNullOrEmpty(parametersString.Trim()))
+              str3 = str3 + " AND" + parametersString;
+          }
+          else if (onlyExstra)
+          {
+            str3 = str3 + " AND (SdlProductTypes.ProductTypeType = " + 1.ToString() + ")";
+          }
+          else if (!pExcludeConferences)
+          {
+            str3 = str3 + " AND (SdlProductTypes.ProductTypeType = " + 2.ToString() + ")";
+            if (!string.IsNullOrEmpty(parametersString.Trim()))
+              str3 = str3 + " AND" + parametersString;
+          }
+        }
+        if (IDFieldName.ToLower() == "paymenttypeid")
+        {
+          if (pIsRefunds)
+          {
+            // Refund types are the four fixed payment type IDs plus any type flagged ShowRefund.
+            // The else branch excludes exactly the same set, so each payment falls in only one of
+            // the two sections.
+            str3 = str3 + " AND ((SdTransactions_1.PaymentTypeID = " + 25.ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + 29.ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + 27.ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + 28.ToString() + ") OR (SdTransactions_1.PaymentTypeID IN (SELECT P.PaymentTypeID FROM SdlPaymentTypes P WITH (NOLOCK) WHERE P.ShowRefund=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + ")))";
+          }
+          else
+          {
+            str3 = str3 + " AND ((SdTransactions_1.PaymentTypeID <> " + 25.ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + 29.ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + 27.ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + 28.ToString() + ") AND (SdTransactions_1.PaymentTypeID NOT IN (SELECT P.PaymentTypeID FROM SdlPaymentTypes P WITH (NOLOCK) WHERE P.ShowRefund=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + ")))";
+          }
+        }
+        if (IDFieldName.ToLower() == "productid" && !pIsByProduct)
+        {
+          str3 += " GROUP BY SdlProducts.ProductTypeID ORDER BY SdlProducts.ProductTypeID";
+        }
+        else
+        {
+          str3 = str3 + " GROUP BY SdTransactions_1." + IDFieldName + " ORDER BY SdTransactions_1." + IDFieldName;
+        }
+        DBParam dbParam1 = new DBParam();
+        dbParam1.Name = "@mSelectedStartMonth";
+        dbParam1.DBType = DbType.DateTime;
+        dbParam1.Value = (object) this.mSelectedStartMonth;
+        DBParam dbParam2 = new DBParam();
+        dbParam2.Name = "@mSelectedEndMonth";
+        dbParam2.DBType = DbType.DateTime;
+        // The month window ends at 23:59:59 of the last day. See line 181 for the +1 second this
+        // undoes.
+        dbParam2.Value = (object) this.mSelectedEndMonth.AddSeconds(-2.0);
+        List<DBParam> dbParams = new List<DBParam>()
+        {
+          dbParam1,
+          dbParam2
+        };
+        List<int> intList = new List<int>();
+        // These are structs, so each Add stores a copy. Reusing one instance for every row does
+        // not make list entries share values.
+        IncomeCompProductTypeMonthly.HasProductAmounts hasProductAmounts1 = new IncomeCompProductTypeMonthly.HasProductAmounts();
+        List<IncomeCompProductTypeMonthly.HasProductAmounts> productAmountsList = new List<IncomeCompProductTypeMonthly.HasProductAmounts>();
+        IncomeCompProductTypeMonthly.HasProductTypeAmounts hasProductTypeAmounts1 = new IncomeCompProductTypeMonthly.HasProductTypeAmounts();
+        List<IncomeCompProductTypeMonthly.HasProductTypeAmounts> productTypeAmountsList = new List<IncomeCompProductTypeMonthly.HasProductTypeAmounts>();
+        IncomeCompProductTypeMonthly.HasTypeAmounts hasTypeAmounts1 = new IncomeCompProductTypeMonthly.HasTypeAmounts();
+        List<IncomeCompProductTypeMonthly.HasTypeAmounts> hasTypeAmountsList = new List<IncomeCompProductTypeMonthly.HasTypeAmounts>();
+        DataTable dataSetTable = HelperClass.GetDataSetTable(HelperClass.GetDataSet2(str3, dbParams).Result);
+        // Same column as totalPerMonthColumn: months + 2.
+        int num = this.mMonths + 2;
+        int index1 = 0;
+        productAmountsList.Clear();
+        productTypeAmountsList.Clear();
+        hasTypeAmountsList.Clear();
+        if (dataSetTable.Rows.Count > 0)
+        {
+          foreach (DataRow row in dataSetTable.Rows)
+          {
+            ++index1;
+            if (IDFieldName == "ProductID")
+            {
+              if (pIsByProduct)
+              {
+                PRODID = DBUtils.SQLObjectGetId(row[0]);
+                Amount = DBUtils.SQLObjectGetDecimal(row[1]);
+                hasProductAmounts1.ProdID = PRODID;
+                hasProductAmounts1.Amount = Amount;
+                productAmountsList.Add(hasProductAmounts1);
+              }
+              else
+              {
+                PRODTYPEID = DBUtils.SQLObjectGetId(row[0]);
+                Amount = DBUtils.SQLObjectGetDecimal(row[1]);
+                hasProductTypeAmounts1.ProdTypeID = PRODTYPEID;
+                hasProductTypeAmounts1.Amount = Amount;
+                productTypeAmountsList.Add(hasProductTypeAmounts1);
+              }
+            }
+            else
+            {
+              PRODID = DBUtils.SQLObjectGetId(row[0]);
+              Amount = DBUtils.SQLObjectGetDecimal(row[1]);
+              hasTypeAmounts1.TypesID = PRODID;
+              hasTypeAmounts1.Amount = Amount;
+              hasTypeAmountsList.Add(hasTypeAmounts1);
+            }
+          }
+        }
+        if (IDFieldName == "ProductID")
+        {
+          if (pIsByProduct)
+          {
+            if (productAmountsList != null)
+            {
+              ++this.mRow;
+              foreach (IncomeCompProductTypeMonthly.HasProductAmounts current in productAmountsList)
+              {
+                // Rows with non-positive amounts show the text "0.00" instead of the amount, but
+                // the amount is still added to the total.
+                if (current.Amount > Decimal.Zero)
+                {
+                  this.mExcelView.setCellValue(this.mRow, 1, (object) (SdhProduct.GetProductName(current.ProdID) + " - " + SdhProduct.GetProductDescription(current.ProdID)));
+                  this.mExcelView.setCellValue(this.mRow, this.mCol, (object) current.Amount);
+                  if (!this.mIsOneMonth)
+                    this.mExcelView.setCellSumFormula1(this.mRow, num, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, num - 1) + ")");
+                  this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+                  this.mExcelView.setCellWrapText(this.mRow, num);
+                }
+                else
+                {
+                  this.mExcelView.setCellValue(this.mRow, 1, (object) (SdhProduct.GetProductName(current.ProdID) + " - " + SdhProduct.GetProductDescription(current.ProdID)));
+                  this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+                  this.mExcelView.setCellValue(this.mRow, this.mCol, (object) "0.00");
+                  if (!this.mIsOneMonth)
+                    this.mExcelView.setCellSumFormula1(this.mRow, num, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, num - 1) + ")");
+                }
+                intList.Add(this.mRow);
+                ++this.mRow;
+                totalPerMonth += current.Amount;
+              }
+              // Only after the last month is written can a row's total-column cell be read. Rows
+              // with an empty or zero total are then marked for removal.
+              if (this.mIsLastCol && intList.Count > 0)
+              {
+                int num2 = intList.Max();
+                try
+                {
+                  for (int index2 = intList.Min(); num2 > index2; --num2)
+                  {
+                    this.mExcelView.getCellText(num2, 1);
+                    string cellText = this.mExcelView.getCellText(num2, num);
+                    if (string.IsNullOrEmpty(cellText) || cellText == "0.00" || cellText == "0")
+                    {
+                      this.mHasRowsToDelete = true;
+                      this.mExcelView.addRowToNamedRange(num2, this.ROWS_TO_DELETE_RANGE, XLScope.Workbook);
+                    }
+                  }
+                }
+                catch (Exception)
+                {
+                }
+              }
+            }
+          }
+          else if (productTypeAmountsList != null)
+          {
+            ++this.mRow;
+            foreach (IncomeCompProductTypeMonthly.HasProductTypeAmounts productTypeAmounts in productTypeAmountsList)
+            {
+              // Accommodation rows are always written. Other product types that round to zero at 2
+              // decimals show "0.00", and are marked for removal when the last column has no
+              // total.
+              if (onlyAccom || !this.mayNotShowMonthly(productTypeAmounts.Amount))
+              {
+                this.mExcelView.setCellValue(this.mRow, 1, (object) (SdhProductType.GetName(productTypeAmounts.ProdTypeID) + " - " + SdhProductType.GetDescription(productTypeAmounts.ProdTypeID)));
+                this.mExcelView.setCellValue(this.mRow, this.mCol, (object) productTypeAmounts.Amount);
+                this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+                if (!this.mIsOneMonth)
+                  this.mExcelView.setCellSumFormula1(this.mRow, num, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, num - 1) + ")");
+              }
+              else
+              {
+                this.mExcelView.setCellValue(this.mRow, 1, (object) (SdhProductType.GetName(productTypeAmounts.ProdTypeID) + " - " + SdhProductType.GetDescription(productTypeAmounts.ProdTypeID)));
+                this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+                this.mExcelView.setCellValue(this.mRow, this.mCol, (object) "0.00");
+                if (this.mIsLastCol && this.mExcelView.getCellText(this.mRow, num) == "")
+                {
+                  this.mHasRowsToDelete = true;
+                  this.mExcelView.addRowToNamedRange(this.mRow, this.ROWS_TO_DELETE_RANGE, XLScope.Workbook);
+                }
+              }
+              ++this.mRow;
+              totalPerMonth += productTypeAmounts.Amount;
+            }
+          }
+        }
+        else if (hasTypeAmountsList != null)
+        {
+          ++this.mRow;
+          foreach (IncomeCompProductTypeMonthly.HasTypeAmounts current in hasTypeAmountsList)
+          {
+            if (IDFieldName == "LevyID")
+            {
+              // The levy name lookup needs a cached levy for every ID the query returns; a missing
+              // one fails at the next line.
+              LevyInfo levyInfo = SdlCache.Levies.Where<LevyInfo>(L => L.mLevyID == current.TypesID).FirstOrDefault<LevyInfo>();
+              this.mExcelView.setCellValue(this.mRow, 1, (object) ((levyInfo.mName != null ? levyInfo.mName : "") + " - " + (levyInfo.mDescription != null ? levyInfo.mDescription : "")));
+              this.mExcelView.setCellValue(this.mRow, this.mCol, (object) current.Amount);
+              this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+              if (!this.mIsOneMonth)
+                this.mExcelView.setCellSumFormula1(this.mRow, num, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, num - 1) + ")");
+            }
+            else if (IDFieldName == "ExpenseTypeID")
+            {
+              SdlExpenseTypeModel expenseTypeModel = SdlCache.ExpenseTypes.Where<SdlExpenseTypeModel>(ET => ET.ExpenseTypeID == current.TypesID).FirstOrDefault<SdlExpenseTypeModel>();
+              this.mExcelView.setCellValue(this.mRow, 1, (object) ((expenseTypeModel != null ? expenseTypeModel.Name : "") + " - " + (expenseTypeModel != null ? expenseTypeModel.Description : "")));
+              this.mExcelView.setCellValue(this.mRow, this.mCol, (object) current.Amount);
+              this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+              if (!this.mIsOneMonth)
+                this.mExcelView.setCellSumFormula1(this.mRow, num, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, num - 1) + ")");
+            }
+            else if (IDFieldName == "PaymentTypeID")
+            {
+              SdlPaymentTypeModel paymentTypeModel = SdlCache.PaymentTypes.Where<SdlPaymentTypeModel>(PT => PT.PaymentTypeID == current.TypesID).FirstOrDefault<SdlPaymentTypeModel>();
+              this.mExcelView.setCellValue(this.mRow, 1, (object) ((paymentTypeModel != null ? paymentTypeModel.Name : "") + " - " + (paymentTypeModel != null ? paymentTypeModel.Description : "")));
+              this.mExcelView.setCellValue(this.mRow, this.mCol, (object) current.Amount);
+              this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
+              if (!this.mIsOneMonth)
+                this.mExcelView.setCellSumFormula1(this.mRow, num, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, num - 1) + ")");
+            }
+            else
+              this.mExcelView.setCellValue(this.mRow, 1, (object) "");
+            ++this.mRow;
+            totalPerMonth += current.Amount;
+          }
+        }
+      }
+      catch (Exception ex)
+      {
+        // Rethrows with the original exception kept as InnerException.
+        throw new Exception(ex.Message, ex);
+      }
+    }
+
+    /// <summary>
+    /// True when the amount rounds to zero at 2 decimals. 0.004 counts as zero, 0.005 does not.
+    /// </summary>
+    private bool mayNotShowMonthly(Decimal pPeriod)
+    {
+      return Decimal.Round(pPeriod, 2) == Decimal.Zero;
+    }
+
+    /// <summary>
+    /// Builds " AND (alias.ProductID = a OR alias.ProductID = b ...)" from active products of
+    /// selected room or conference types. When nothing matches it becomes "alias.ProductID IS
+    /// NULL", which selects no product rows.
+    /// </summary>
+    private string getSelectedParametersString(string pTableAlias)
+    {
+      List<SdhProductTypeModel> mSelectedProductTypes = this.mSelectedProductTypes;
+      bool inclComplimentaryTypes = this.mReportParams.InclComplimentaryTypes;
+      string str1 = "";
+      if (!string.IsNullOrEmpty(pTableAlias.Trim()))
+        pTableAlias += ".";
+      if (mSelectedProductTypes.Count > 0)
+      {
+        foreach (SdhProductModel product in SdlCache.Products)
+        {
+          if (product.IsActive)
+          {
+            SdhProductTypeModel productTypeModel = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(PT => PT.ProductTypeID == product.ProductTypeID);
+            if (productTypeModel != null && (productTypeModel.ProductTypeType == ProductTypeTypes.Room || productTypeModel.ProductTypeType == ProductTypeTypes.Conference) && (this.mIncludeConf || !productTypeModel.IsConferenceRoom) && mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == product.ProductTypeID))
+              str1 = str1 + pTableAlias + "ProductID = " + product.ProductID.ToString() + " OR ";
+          }
+        }
+      }
+      // Cuts the trailing " OR " (4 characters) from the joined list.
+      string str2 = !string.IsNullOrEmpty(str1.Trim()) ? " AND (" + str1.Substring(0, str1.Length - 4) + ")" : " AND " + pTableAlias + "ProductID IS NULL";
+      // Complimentary stays are excluded only for the reservation alias. Transaction aliases are
+      // left unfiltered.
+      if (!inclComplimentaryTypes && !pTableAlias.Contains("SdTransactions"))
+        str2 = str2 + " AND " + pTableAlias + "ReservationTypeID <>" + 1.ToString();
+      return str2;
+    }
+
+    /// <summary>
+    /// Always true, so conference-room products are never dropped in getSelectedParametersString.
+    /// </summary>
+    private bool mIncludeConf = true;
+
+    /// <summary>
+    /// One amount per product from a by-product income query.
+    /// </summary>
+    public struct HasProductAmounts
+    {
+      public int ProdID;
+      public Decimal Amount;
+    }
+
+    /// <summary>
+    /// One amount per product type from a grouped income query.
+    /// </summary>
+    public struct HasProductTypeAmounts
+    {
+      public int ProdTypeID;
+      public Decimal Amount;
+    }
+
+    /// <summary>
+    /// One amount per levy, expense, or payment type ID.
+    /// </summary>
+    public struct HasTypeAmounts
+    {
+      public int TypesID;
+      public Decimal Amount;
+    }
+  }
+}
