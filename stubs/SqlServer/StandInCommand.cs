@@ -1,0 +1,263 @@
+// Stand-in for SQL Server: a command, run as a T-SQL batch over SQLite.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Globalization;
+using System.Text;
+using Microsoft.Data.Sqlite;
+
+namespace SqlServerStandIn
+{
+    /// <summary>
+    /// Runs its T-SQL batch statement by statement: IF blocks and DECLARE/SET of variables are
+    /// worked out here, the other statements run on SQLite in their rewritten form.
+    /// </summary>
+    public sealed class StandInCommand : DbCommand
+    {
+        private readonly StandInParameterCollection mParameters = new StandInParameterCollection();
+
+        public override string CommandText { get; set; } = string.Empty;
+        public override int CommandTimeout { get; set; } = 30;
+        public override CommandType CommandType { get; set; } = CommandType.Text;
+        public override bool DesignTimeVisible { get; set; }
+        public override UpdateRowSource UpdatedRowSource { get; set; }
+        protected override DbConnection DbConnection { get; set; }
+        protected override DbParameterCollection DbParameterCollection => mParameters;
+        protected override DbTransaction DbTransaction { get; set; }
+
+        public override void Cancel()
+        {
+        }
+
+        public override void Prepare()
+        {
+        }
+
+        protected override DbParameter CreateDbParameter()
+        {
+            return new StandInParameter();
+        }
+
+        public override int ExecuteNonQuery()
+        {
+            return Run(false, out _);
+        }
+
+        public override object ExecuteScalar()
+        {
+            Run(true, out DbDataReader reader);
+            using (reader)
+            {
+                return reader.Read() && reader.FieldCount > 0 ? reader.GetValue(0) : null;
+            }
+        }
+
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior pBehavior)
+        {
+            Run(true, out DbDataReader reader);
+            return reader;
+        }
+
+        #region The batch
+
+        private int Run(bool pReader, out DbDataReader rReader)
+        {
+            if (CommandType != CommandType.Text)
+            {
+                throw new NotSupportedException("SQL Server stand-in: stored procedures can't run on SQLite: " + CommandText);
+            }
+            StandInConnection connection = Connection as StandInConnection;
+            if (connection == null || connection.State != ConnectionState.Open)
+            {
+                throw new InvalidOperationException("SQL Server stand-in: the command's connection is not open.");
+            }
+
+            List<TSql.Node> nodes;
+            try
+            {
+                nodes = TSql.Parse(CommandText);
+            }
+            catch (Exception e) when (!(e is InvalidOperationException))
+            {
+                throw new InvalidOperationException("SQL Server stand-in can't run this T-SQL (" + e.Message + "): " + CommandText, e);
+            }
+
+            mInner = connection.Inner;
+            mInnerTransaction = (Transaction as StandInTransaction)?.Inner;
+            mVariables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            mPending = new StringBuilder();
+            mAffected = -1;
+            RunNodes(nodes);
+
+            rReader = null;
+            if (!pReader)
+            {
+                Flush();
+                return mAffected;
+            }
+            string sql = mPending.Length > 0 ? mPending.ToString() : "SELECT NULL WHERE 0";
+            SqliteCommand command = Make(sql);
+            try
+            {
+                rReader = new StandInReader(command.ExecuteReader(), command);
+            }
+            catch (SqliteException e)
+            {
+                command.Dispose();
+                throw Fail(e, sql);
+            }
+            return -1;
+        }
+
+        private SqliteConnection mInner;
+        private SqliteTransaction mInnerTransaction;
+        private Dictionary<string, object> mVariables;
+        private StringBuilder mPending;
+        private int mAffected;
+
+        private void RunNodes(List<TSql.Node> pNodes)
+        {
+            foreach (TSql.Node node in pNodes)
+            {
+                if (node.Condition != null)
+                {
+                    Flush();
+                    bool holds = Convert.ToInt64(Scalar("SELECT CASE WHEN " + node.Condition + " THEN 1 ELSE 0 END")) == 1;
+                    RunNodes(holds ? node.Then : node.Else);
+                }
+                else if (node.Variable != null)
+                {
+                    Flush();
+                    mVariables[node.Variable] = node.Sql == null ? DBNull.Value : Scalar("SELECT " + node.Sql) ?? DBNull.Value;
+                }
+                else
+                {
+                    mPending.Append(node.Sql).Append(";\n");
+                }
+            }
+        }
+
+        private void Flush()
+        {
+            if (mPending.Length == 0)
+            {
+                return;
+            }
+            string sql = mPending.ToString();
+            mPending.Clear();
+            using (SqliteCommand command = Make(sql))
+            {
+                int affected;
+                try
+                {
+                    affected = command.ExecuteNonQuery();
+                }
+                catch (SqliteException e)
+                {
+                    throw Fail(e, sql);
+                }
+                if (affected >= 0)
+                {
+                    mAffected = Math.Max(mAffected, 0) + affected;
+                }
+            }
+        }
+
+        private object Scalar(string pSql)
+        {
+            using (SqliteCommand command = Make(pSql))
+            {
+                try
+                {
+                    object value = command.ExecuteScalar();
+                    return value is DBNull ? null : value;
+                }
+                catch (SqliteException e)
+                {
+                    throw Fail(e, pSql);
+                }
+            }
+        }
+
+        private SqliteCommand Make(string pSql)
+        {
+            SqliteCommand command = mInner.CreateCommand();
+            command.Transaction = mInnerTransaction;
+            command.CommandText = pSql;
+            command.CommandTimeout = CommandTimeout;
+            foreach (DbParameter parameter in mParameters)
+            {
+                string name = parameter.ParameterName.StartsWith("@") ? parameter.ParameterName : "@" + parameter.ParameterName;
+                command.Parameters.AddWithValue(name, ToSqlite(parameter.Value, parameter.DbType));
+            }
+            foreach (KeyValuePair<string, object> variable in mVariables)
+            {
+                if (!command.Parameters.Contains(variable.Key))
+                {
+                    command.Parameters.AddWithValue(variable.Key, variable.Value);
+                }
+            }
+            return command;
+        }
+
+        private Exception Fail(SqliteException pError, string pSql)
+        {
+            return new InvalidOperationException("SQL Server stand-in could not run the statement (" + pError.Message + ").\nT-SQL: " + CommandText + "\nAs SQLite: " + pSql, pError);
+        }
+
+        /// <summary>
+        /// A value in the form that the stand-in stores: dates as text, bits as 0/1, money as
+        /// real, unique identifiers as upper-case text.
+        /// </summary>
+        internal static object ToSqlite(object pValue, DbType pType)
+        {
+            if (pValue == null || pValue is DBNull)
+            {
+                return DBNull.Value;
+            }
+            switch (pType)
+            {
+                case DbType.DateTime:
+                case DbType.DateTime2:
+                case DbType.Date:
+                case DbType.DateTimeOffset:
+                    if (pValue is string text)
+                    {
+                        pValue = DateTime.Parse(text, CultureInfo.InvariantCulture);
+                    }
+                    break;
+                case DbType.Decimal:
+                case DbType.Currency:
+                case DbType.Double:
+                    if (pValue is string number)
+                    {
+                        return double.Parse(number, CultureInfo.InvariantCulture);
+                    }
+                    break;
+            }
+            switch (pValue)
+            {
+                case DateTime date:
+                    return TSqlFunctions.FormatDate(date);
+                case DateTimeOffset offset:
+                    return TSqlFunctions.FormatDate(offset.DateTime);
+                case bool flag:
+                    return flag ? 1L : 0L;
+                case decimal amount:
+                    return (double)amount;
+                case Guid guid:
+                    return guid.ToString().ToUpperInvariant();
+                case TimeSpan time:
+                    return time.ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture);
+                case Enum value:
+                    return Convert.ToInt64(value, CultureInfo.InvariantCulture);
+                case char letter:
+                    return letter.ToString();
+            }
+            return pValue;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,1030 @@
+// Stand-in for SQL Server: reads a T-SQL batch and rewrites it into SQLite's dialect.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+
+namespace SqlServerStandIn
+{
+    /// <summary>
+    /// Splits a T-SQL batch into statements, IF blocks and variable assignments, and rewrites each
+    /// statement for SQLite: table hints, TOP, ISNULL, the date functions, CONVERT and CAST,
+    /// string +, N'..', #temp tables, SELECT INTO, UPDATE .. FROM, CREATE TABLE and SEQUENCE,
+    /// identity values. Anything else is left to SQLite, which rejects what it can't run.
+    /// </summary>
+    internal static class TSql
+    {
+        #region Tokens
+
+        internal enum Kind { Space, Word, Text, Number, Symbol }
+
+        internal sealed class Token
+        {
+            public Kind Kind;
+            public string Value;
+            public string Upper => Kind == Kind.Word ? Value.ToUpperInvariant() : Value;
+            public bool Is(string pUpper) => Kind != Kind.Space && Kind != Kind.Text && string.Equals(Value, pUpper, StringComparison.OrdinalIgnoreCase);
+            public override string ToString() => Value;
+        }
+
+        private static Token T(Kind pKind, string pValue) => new Token { Kind = pKind, Value = pValue };
+
+        internal static List<Token> Tokenize(string pSql)
+        {
+            List<Token> tokens = new List<Token>();
+            int i = 0;
+            while (i < pSql.Length)
+            {
+                char c = pSql[i];
+                int start = i;
+                if (char.IsWhiteSpace(c))
+                {
+                    while (i < pSql.Length && char.IsWhiteSpace(pSql[i])) i++;
+                    tokens.Add(T(Kind.Space, " "));
+                }
+                else if (c == '-' && At(pSql, i + 1) == '-')
+                {
+                    while (i < pSql.Length && pSql[i] != '\n') i++;
+                    tokens.Add(T(Kind.Space, " "));
+                }
+                else if (c == '/' && At(pSql, i + 1) == '*')
+                {
+                    int end = pSql.IndexOf("*/", i + 2, StringComparison.Ordinal);
+                    i = end < 0 ? pSql.Length : end + 2;
+                    tokens.Add(T(Kind.Space, " "));
+                }
+                else if (c == '\'' || ((c == 'N' || c == 'n') && At(pSql, i + 1) == '\''))
+                {
+                    i = c == '\'' ? i + 1 : i + 2;
+                    while (i < pSql.Length)
+                    {
+                        if (pSql[i] == '\'' && At(pSql, i + 1) == '\'') i += 2;
+                        else if (pSql[i] == '\'') break;
+                        else i++;
+                    }
+                    i++;
+                    string literal = pSql.Substring(start, Math.Min(i, pSql.Length) - start);
+                    tokens.Add(T(Kind.Text, literal[0] == '\'' ? literal : literal.Substring(1)));
+                }
+                else if (c == '[')
+                {
+                    int end = pSql.IndexOf(']', i);
+                    i = end < 0 ? pSql.Length : end + 1;
+                    tokens.Add(T(Kind.Word, Name(pSql.Substring(start + 1, i - start - 2))));
+                }
+                else if (c == '"')
+                {
+                    int end = pSql.IndexOf('"', i + 1);
+                    i = end < 0 ? pSql.Length : end + 1;
+                    tokens.Add(T(Kind.Word, pSql.Substring(start, i - start)));
+                }
+                else if (char.IsDigit(c) || (c == '.' && char.IsDigit(At(pSql, i + 1))))
+                {
+                    while (i < pSql.Length && (char.IsLetterOrDigit(pSql[i]) || pSql[i] == '.')) i++;
+                    tokens.Add(T(Kind.Number, pSql.Substring(start, i - start)));
+                }
+                else if (char.IsLetter(c) || c == '_' || c == '@' || c == '#' || c == '$')
+                {
+                    while (i < pSql.Length && (char.IsLetterOrDigit(pSql[i]) || pSql[i] == '_' || pSql[i] == '@' || pSql[i] == '#' || pSql[i] == '$')) i++;
+                    string word = pSql.Substring(start, i - start);
+                    tokens.Add(T(Kind.Word, word[0] == '#' ? Name(word) : word));
+                }
+                else
+                {
+                    string two = i + 1 < pSql.Length ? pSql.Substring(i, 2) : string.Empty;
+                    if (two == "<=" || two == ">=" || two == "<>" || two == "!=" || two == "||")
+                    {
+                        i += 2;
+                        tokens.Add(T(Kind.Symbol, two));
+                    }
+                    else
+                    {
+                        i++;
+                        tokens.Add(T(Kind.Symbol, c.ToString()));
+                    }
+                }
+            }
+            return tokens;
+        }
+
+        private static char At(string pText, int pIndex) => pIndex < pText.Length ? pText[pIndex] : '\0';
+
+        /// <summary>
+        /// A bracketed or temporary name, quoted for SQLite.
+        /// </summary>
+        private static string Name(string pName)
+        {
+            return pName.All(ch => char.IsLetterOrDigit(ch) || ch == '_') && !char.IsDigit(pName[0]) ? pName : "\"" + pName.Replace("\"", "\"\"") + "\"";
+        }
+
+        private static string Join(IEnumerable<Token> pTokens) => string.Concat(pTokens.Select(t => t.Value)).Trim();
+
+        #endregion
+
+        #region Statements
+
+        /// <summary>
+        /// A statement (Sql), an IF (Condition, Then, Else) or a variable's value (Variable, Sql the
+        /// expression, null for none).
+        /// </summary>
+        internal sealed class Node
+        {
+            public string Sql;
+            public string Condition;
+            public List<Node> Then = new List<Node>();
+            public List<Node> Else = new List<Node>();
+            public string Variable;
+        }
+
+        private static readonly HashSet<string> mStarts = new HashSet<string>
+        {
+            "SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "DROP", "ALTER", "TRUNCATE", "IF", "ELSE", "BEGIN", "END",
+            "DECLARE", "SET", "EXEC", "EXECUTE", "PRINT", "RETURN", "WITH", "MERGE", "WHILE"
+        };
+
+        internal static List<Node> Parse(string pSql)
+        {
+            List<Token> tokens = Rewrite(Tokenize(pSql));
+            int i = 0;
+            List<Node> nodes = ParseBlock(tokens, ref i, false);
+            return nodes;
+        }
+
+        private static List<Node> ParseBlock(List<Token> pTokens, ref int i, bool pUntilEnd)
+        {
+            List<Node> nodes = new List<Node>();
+            while (true)
+            {
+                Skip(pTokens, ref i);
+                if (i >= pTokens.Count)
+                {
+                    if (pUntilEnd) throw new NotSupportedException("BEGIN without END");
+                    return nodes;
+                }
+                if (pUntilEnd && pTokens[i].Is("END"))
+                {
+                    i++;
+                    return nodes;
+                }
+                nodes.AddRange(ParseOne(pTokens, ref i));
+            }
+        }
+
+        private static void Skip(List<Token> pTokens, ref int i)
+        {
+            while (i < pTokens.Count && (pTokens[i].Kind == Kind.Space || pTokens[i].Value == ";")) i++;
+        }
+
+        private static List<Node> ParseOne(List<Token> pTokens, ref int i)
+        {
+            Skip(pTokens, ref i);
+            Token first = pTokens[i];
+            if (first.Is("BEGIN"))
+            {
+                int next = NextWord(pTokens, i + 1);
+                if (next < pTokens.Count && (pTokens[next].Is("TRAN") || pTokens[next].Is("TRANSACTION")))
+                {
+                    throw new NotSupportedException("BEGIN TRANSACTION inside a batch; the stand-in runs transactions from ADO.NET");
+                }
+                i++;
+                return ParseBlock(pTokens, ref i, true);
+            }
+            if (first.Is("IF"))
+            {
+                int start = i + 1;
+                int j = start;
+                int depth = 0;
+                while (j < pTokens.Count)
+                {
+                    Token token = pTokens[j];
+                    if (token.Value == "(") depth++;
+                    else if (token.Value == ")") depth--;
+                    else if (depth == 0 && token.Kind == Kind.Word && mStarts.Contains(token.Upper) && !token.Is("ELSE") && !token.Is("END")) break;
+                    j++;
+                }
+                Node node = new Node { Condition = Expression(pTokens.GetRange(start, j - start)) };
+                i = j;
+                node.Then = ParseOne(pTokens, ref i);
+                int after = i;
+                Skip(pTokens, ref after);
+                if (after < pTokens.Count && pTokens[after].Is("ELSE"))
+                {
+                    i = after + 1;
+                    node.Else = ParseOne(pTokens, ref i);
+                }
+                return new List<Node> { node };
+            }
+            int end = StatementEnd(pTokens, i);
+            List<Token> statement = pTokens.GetRange(i, end - i);
+            i = end;
+            if (first.Is("DECLARE"))
+            {
+                return Declare(statement);
+            }
+            if (first.Is("SET"))
+            {
+                int name = NextWord(statement, 1);
+                if (name < statement.Count && statement[name].Value.StartsWith("@"))
+                {
+                    int equals = statement.FindIndex(name, t => t.Value == "=");
+                    return new List<Node> { new Node { Variable = statement[name].Value, Sql = Expression(statement.Skip(equals + 1).ToList()) } };
+                }
+                return new List<Node>();
+            }
+            if (first.Is("PRINT"))
+            {
+                return new List<Node>();
+            }
+            if (first.Is("EXEC") || first.Is("EXECUTE") || first.Is("MERGE") || first.Is("WHILE") || first.Is("RETURN"))
+            {
+                throw new NotSupportedException(first.Upper + " is not run by the stand-in: " + Join(statement));
+            }
+            return Statement(statement).Select(s => new Node { Sql = s }).ToList();
+        }
+
+        private static int NextWord(List<Token> pTokens, int i)
+        {
+            while (i < pTokens.Count && pTokens[i].Kind == Kind.Space) i++;
+            return i;
+        }
+
+        private static int PreviousWord(List<Token> pTokens, int i)
+        {
+            while (i >= 0 && pTokens[i].Kind == Kind.Space) i--;
+            return i;
+        }
+
+        /// <summary>
+        /// Where the statement that starts at pStart ends: at a ';' or where the next one starts.
+        /// </summary>
+        private static int StatementEnd(List<Token> pTokens, int pStart)
+        {
+            string first = pTokens[pStart].Upper;
+            bool seenSelect = first == "SELECT";
+            int depth = 0;
+            int cases = 0;
+            for (int j = pStart + 1; j < pTokens.Count; j++)
+            {
+                Token token = pTokens[j];
+                if (token.Value == "(") { depth++; continue; }
+                if (token.Value == ")") { depth--; continue; }
+                if (depth > 0 || token.Kind != Kind.Word)
+                {
+                    if (depth == 0 && token.Value == ";") return j;
+                    continue;
+                }
+                string word = token.Upper;
+                if (word == "CASE") { cases++; continue; }
+                if (word == "ELSE" && cases > 0) continue;
+                if (word == "END" && cases > 0) { cases--; continue; }
+                if (!mStarts.Contains(word)) continue;
+                int previous = PreviousWord(pTokens, j - 1);
+                string before = previous >= 0 ? pTokens[previous].Upper : string.Empty;
+                switch (word)
+                {
+                    case "SELECT":
+                        if (before == "UNION" || before == "ALL" || before == "EXCEPT" || before == "INTERSECT" || ((first == "INSERT" || first == "WITH" || first == "CREATE") && !seenSelect))
+                        {
+                            seenSelect = true;
+                            continue;
+                        }
+                        return j;
+                    case "INSERT":
+                    case "UPDATE":
+                    case "DELETE":
+                        if (before == "ON" || before == "THEN") continue;
+                        return j;
+                    case "SET":
+                        if (first == "UPDATE" || before == "DELETE" || before == "UPDATE") continue;
+                        return j;
+                    case "WITH":
+                        continue;
+                    case "DROP":
+                        if (first == "ALTER") continue;
+                        return j;
+                    default:
+                        return j;
+                }
+            }
+            return pTokens.Count;
+        }
+
+        private static List<Node> Declare(List<Token> pStatement)
+        {
+            List<Node> nodes = new List<Node>();
+            List<List<Token>> parts = SplitTop(pStatement.Skip(1).ToList(), ",");
+            foreach (List<Token> part in parts)
+            {
+                int name = NextWord(part, 0);
+                if (name >= part.Count || !part[name].Value.StartsWith("@"))
+                {
+                    throw new NotSupportedException("DECLARE " + Join(part));
+                }
+                int type = NextWord(part, name + 1);
+                if (type < part.Count && part[type].Is("AS")) type = NextWord(part, type + 1);
+                if (type < part.Count && (part[type].Is("TABLE") || part[type].Is("CURSOR")))
+                {
+                    throw new NotSupportedException("table and cursor variables: DECLARE " + Join(part));
+                }
+                int equals = part.FindIndex(t => t.Value == "=");
+                nodes.Add(new Node { Variable = part[name].Value, Sql = equals < 0 ? null : Expression(part.Skip(equals + 1).ToList()) });
+            }
+            return nodes;
+        }
+
+        private static List<List<Token>> SplitTop(List<Token> pTokens, string pSeparator)
+        {
+            List<List<Token>> parts = new List<List<Token>> { new List<Token>() };
+            int depth = 0;
+            foreach (Token token in pTokens)
+            {
+                if (token.Value == "(") depth++;
+                if (token.Value == ")") depth--;
+                if (depth == 0 && token.Value == pSeparator && token.Kind == Kind.Symbol)
+                {
+                    parts.Add(new List<Token>());
+                    continue;
+                }
+                parts[parts.Count - 1].Add(token);
+            }
+            return parts;
+        }
+
+        #endregion
+
+        #region Statement rewrites
+
+        private static string Expression(List<Token> pTokens)
+        {
+            Top(pTokens);
+            return Join(pTokens);
+        }
+
+        /// <summary>
+        /// One statement in SQLite's dialect; some become several.
+        /// </summary>
+        private static List<string> Statement(List<Token> pTokens)
+        {
+            List<Token> tokens = pTokens.ToList();
+            int first = NextWord(tokens, 0);
+            string word = tokens[first].Upper;
+            if (word == "TRUNCATE")
+            {
+                int table = NextWord(tokens, NextWord(tokens, first + 1) + 1);
+                return new List<string> { "DELETE FROM " + Join(tokens.Skip(table)) };
+            }
+            if (word == "CREATE")
+            {
+                int what = NextWord(tokens, first + 1);
+                if (tokens[what].Is("SEQUENCE"))
+                {
+                    return Sequence(tokens.Skip(what + 1).ToList());
+                }
+                if (tokens[what].Is("TABLE"))
+                {
+                    return new List<string> { CreateTable(tokens, what) };
+                }
+            }
+            if (word == "ALTER")
+            {
+                return AlterTable(tokens);
+            }
+            Top(tokens);
+            if (word == "SELECT")
+            {
+                SelectInto(tokens);
+            }
+            if (word == "UPDATE")
+            {
+                UpdateFrom(tokens);
+            }
+            if (word == "DELETE")
+            {
+                DeleteFrom(tokens);
+            }
+            return new List<string> { Join(tokens) };
+        }
+
+        /// <summary>
+        /// TOP n becomes LIMIT n at the end of its SELECT (its parentheses or the statement).
+        /// </summary>
+        private static void Top(List<Token> pTokens)
+        {
+            for (int i = 0; i < pTokens.Count; i++)
+            {
+                if (!pTokens[i].Is("TOP")) continue;
+                int count = NextWord(pTokens, i + 1);
+                int last = count;
+                string limit;
+                if (pTokens[count].Value == "(")
+                {
+                    last = Close(pTokens, count);
+                    limit = Join(pTokens.GetRange(count, last - count + 1));
+                }
+                else
+                {
+                    limit = pTokens[count].Value;
+                }
+                int percent = NextWord(pTokens, last + 1);
+                bool isPercent = percent < pTokens.Count && pTokens[percent].Is("PERCENT");
+                if (isPercent) last = percent;
+                pTokens.RemoveRange(i, last - i + 1);
+                if (isPercent) continue;
+                int depth = 0;
+                int end = pTokens.Count;
+                for (int j = i; j < pTokens.Count; j++)
+                {
+                    if (pTokens[j].Value == "(") depth++;
+                    else if (pTokens[j].Value == ")" && depth-- == 0)
+                    {
+                        end = j;
+                        break;
+                    }
+                }
+                pTokens.InsertRange(end, new[] { T(Kind.Space, " "), T(Kind.Word, "LIMIT"), T(Kind.Space, " "), T(Kind.Word, limit), T(Kind.Space, " ") });
+            }
+        }
+
+        private static int Close(List<Token> pTokens, int pOpen)
+        {
+            int depth = 0;
+            for (int j = pOpen; j < pTokens.Count; j++)
+            {
+                if (pTokens[j].Value == "(") depth++;
+                else if (pTokens[j].Value == ")" && --depth == 0) return j;
+            }
+            throw new NotSupportedException("unbalanced parentheses");
+        }
+
+        /// <summary>
+        /// SELECT .. INTO #t FROM .. becomes CREATE TEMP TABLE #t AS SELECT .. FROM ..
+        /// </summary>
+        private static void SelectInto(List<Token> pTokens)
+        {
+            int depth = 0;
+            for (int i = 0; i < pTokens.Count; i++)
+            {
+                if (pTokens[i].Value == "(") depth++;
+                else if (pTokens[i].Value == ")") depth--;
+                else if (depth == 0 && pTokens[i].Is("INTO"))
+                {
+                    int name = NextWord(pTokens, i + 1);
+                    string table = pTokens[name].Value;
+                    pTokens.RemoveRange(i, name - i + 1);
+                    pTokens.Insert(0, T(Kind.Word, (table.StartsWith("\"#") ? "CREATE TEMP TABLE " : "CREATE TABLE ") + table + " AS "));
+                    return;
+                }
+            }
+        }
+
+        /// <summary>
+        /// UPDATE A SET .. FROM Table A JOIN .. ON c WHERE w becomes UPDATE Table AS A SET .. FROM ..
+        /// WHERE c AND w; SET columns lose their qualifier.
+        /// </summary>
+        private static void UpdateFrom(List<Token> pTokens)
+        {
+            int target = NextWord(pTokens, NextWord(pTokens, 0) + 1);
+            string alias = pTokens[target].Value;
+            int set = NextWord(pTokens, target + 1);
+            if (set >= pTokens.Count || !pTokens[set].Is("SET")) return;
+            int from = FindTop(pTokens, set, "FROM");
+            int where = FindTop(pTokens, set, "WHERE");
+            int setEnd = from >= 0 ? from : where >= 0 ? where : pTokens.Count;
+            for (int i = set + 1; i < setEnd; i++)
+            {
+                if (pTokens[i].Value == "." && i >= 1 && pTokens[i - 1].Kind == Kind.Word && (i < 2 || pTokens[PreviousWord(pTokens, i - 2)].Value == "," || PreviousWord(pTokens, i - 2) == set) && NextEquals(pTokens, i + 2))
+                {
+                    pTokens.RemoveRange(i - 1, 2);
+                    setEnd -= 2;
+                    if (from >= 0) from -= 2;
+                    if (where >= 0) where -= 2;
+                    i -= 2;
+                }
+            }
+            if (from < 0) return;
+            int fromEnd = where >= 0 ? where : pTokens.Count;
+            List<Token> source = pTokens.GetRange(from + 1, fromEnd - from - 1);
+            List<List<Token>> items = SplitJoins(source);
+            int own = items.FindIndex(item => ItemNames(item).Contains(alias, StringComparer.OrdinalIgnoreCase));
+            if (own < 0) return;
+            List<Token> ownItem = items[own];
+            string table = Join(ItemTable(ownItem));
+            string condition = null;
+            if (own == 0)
+            {
+                items.RemoveAt(0);
+                if (items.Count > 0)
+                {
+                    condition = Unjoin(items[0]);
+                }
+            }
+            else
+            {
+                condition = Unjoin(ownItem);
+                items.RemoveAt(own);
+            }
+            string rest = string.Join(" ", items.Select(Join));
+            string whereText = where >= 0 ? Join(pTokens.Skip(where + 1)) : null;
+            string sets = Join(pTokens.GetRange(set, from - set));
+            string clauses = sets + (rest.Length > 0 ? " FROM " + rest : string.Empty);
+            List<string> conditions = new List<string>();
+            if (!string.IsNullOrEmpty(condition)) conditions.Add("(" + condition + ")");
+            if (!string.IsNullOrEmpty(whereText)) conditions.Add("(" + whereText + ")");
+            string text = "UPDATE " + table + (string.Equals(table, alias, StringComparison.OrdinalIgnoreCase) ? "" : " AS " + alias) + " " + clauses + (conditions.Count > 0 ? " WHERE " + string.Join(" AND ", conditions) : string.Empty);
+            pTokens.Clear();
+            pTokens.Add(T(Kind.Word, text));
+        }
+
+        private static bool NextEquals(List<Token> pTokens, int i)
+        {
+            i = NextWord(pTokens, i);
+            return i < pTokens.Count && pTokens[i].Value == "=";
+        }
+
+        /// <summary>
+        /// DELETE A FROM Table A JOIN .. becomes DELETE FROM Table WHERE rowid IN (SELECT A.rowid ..).
+        /// </summary>
+        private static void DeleteFrom(List<Token> pTokens)
+        {
+            int target = NextWord(pTokens, NextWord(pTokens, 0) + 1);
+            if (target >= pTokens.Count || pTokens[target].Is("FROM")) return;
+            string alias = pTokens[target].Value;
+            int from = FindTop(pTokens, target, "FROM");
+            if (from < 0)
+            {
+                pTokens.Insert(target, T(Kind.Word, "FROM "));
+                return;
+            }
+            string rest = Join(pTokens.Skip(from));
+            int where = FindTop(pTokens, from, "WHERE");
+            List<List<Token>> items = SplitJoins(pTokens.GetRange(from + 1, (where >= 0 ? where : pTokens.Count) - from - 1));
+            List<Token> own = items.FirstOrDefault(item => ItemNames(item).Contains(alias, StringComparer.OrdinalIgnoreCase));
+            if (own == null) return;
+            string text = "DELETE FROM " + Join(ItemTable(own)) + " WHERE rowid IN (SELECT " + alias + ".rowid " + rest + ")";
+            pTokens.Clear();
+            pTokens.Add(T(Kind.Word, text));
+        }
+
+        private static int FindTop(List<Token> pTokens, int pFrom, string pWord)
+        {
+            int depth = 0;
+            for (int i = pFrom; i < pTokens.Count; i++)
+            {
+                if (pTokens[i].Value == "(") depth++;
+                else if (pTokens[i].Value == ")") depth--;
+                else if (depth == 0 && pTokens[i].Is(pWord)) return i;
+            }
+            return -1;
+        }
+
+        private static readonly string[] mJoinWords = { "INNER", "LEFT", "RIGHT", "FULL", "CROSS", "JOIN", "OUTER" };
+
+        /// <summary>
+        /// The items of a FROM clause: the first, then each join with its words and ON condition.
+        /// </summary>
+        private static List<List<Token>> SplitJoins(List<Token> pTokens)
+        {
+            List<List<Token>> items = new List<List<Token>> { new List<Token>() };
+            int depth = 0;
+            bool inJoinWords = false;
+            foreach (Token token in pTokens)
+            {
+                if (token.Value == "(") depth++;
+                if (token.Value == ")") depth--;
+                bool joinWord = depth == 0 && token.Kind == Kind.Word && mJoinWords.Contains(token.Upper);
+                if (joinWord && !inJoinWords && items[items.Count - 1].Any(t => t.Kind != Kind.Space))
+                {
+                    items.Add(new List<Token>());
+                }
+                inJoinWords = joinWord || (inJoinWords && token.Kind == Kind.Space);
+                items[items.Count - 1].Add(token);
+            }
+            return items;
+        }
+
+        private static List<Token> ItemTable(List<Token> pItem)
+        {
+            List<Token> words = pItem.Where(t => t.Kind != Kind.Space).SkipWhile(t => mJoinWords.Contains(t.Upper)).ToList();
+            return words.Take(1).ToList();
+        }
+
+        private static List<string> ItemNames(List<Token> pItem)
+        {
+            List<Token> words = pItem.Where(t => t.Kind != Kind.Space).SkipWhile(t => mJoinWords.Contains(t.Upper)).ToList();
+            List<string> names = words.Take(1).Select(t => t.Value).ToList();
+            int next = words.Count > 1 && words[1].Is("AS") ? 2 : 1;
+            if (words.Count > next && !words[next].Is("ON")) names.Add(words[next].Value);
+            return names;
+        }
+
+        /// <summary>
+        /// The ON condition of a join item, which becomes a WHERE condition.
+        /// </summary>
+        private static string Unjoin(List<Token> pItem)
+        {
+            int on = FindTop(pItem, 0, "ON");
+            if (pItem.Any(t => t.Is("LEFT") || t.Is("RIGHT") || t.Is("FULL")))
+            {
+                throw new NotSupportedException("UPDATE .. FROM with an outer join on its own table");
+            }
+            if (on < 0) return null;
+            string condition = Join(pItem.Skip(on + 1));
+            pItem.RemoveRange(on, pItem.Count - on);
+            int keep = pItem.FindIndex(t => t.Kind != Kind.Space && !mJoinWords.Contains(t.Upper));
+            pItem.RemoveRange(0, keep);
+            return condition;
+        }
+
+        /// <summary>
+        /// CREATE TABLE in SQLite's form: #tables temporary, IDENTITY as AUTOINCREMENT, text
+        /// compared without case as SQL Server's default collation does, the storage options gone.
+        /// </summary>
+        private static string CreateTable(List<Token> pTokens, int pTable)
+        {
+            int name = NextWord(pTokens, pTable + 1);
+            string table = pTokens[name].Value;
+            int open = NextWord(pTokens, name + 1);
+            if (open >= pTokens.Count || pTokens[open].Value != "(")
+            {
+                return Join(pTokens);
+            }
+            int close = Close(pTokens, open);
+            List<List<Token>> columns = SplitTop(pTokens.GetRange(open + 1, close - open - 1), ",");
+            bool identity = columns.Any(c => c.Any(t => t.Is("IDENTITY")));
+            List<string> parts = new List<string>();
+            foreach (List<Token> column in columns)
+            {
+                List<Token> words = column.Where(t => t.Kind != Kind.Space).ToList();
+                if (words.Count == 0) continue;
+                if (words[0].Is("CONSTRAINT") || words[0].Is("PRIMARY") || words[0].Is("UNIQUE") || words[0].Is("FOREIGN") || words[0].Is("INDEX"))
+                {
+                    int primary = words.FindIndex(t => t.Is("PRIMARY"));
+                    if (primary >= 0 && identity) continue;
+                    if (primary >= 0 || words.Any(t => t.Is("UNIQUE")))
+                    {
+                        int list = words.FindIndex(t => t.Value == "(");
+                        int end = words.FindIndex(list, t => t.Value == ")");
+                        parts.Add((primary >= 0 ? "PRIMARY KEY " : "UNIQUE ") + string.Join(" ", words.Skip(list).Take(end - list + 1).Where(t => !t.Is("ASC") && !t.Is("DESC"))));
+                    }
+                    continue;
+                }
+                StringBuilder text = new StringBuilder(words[0].Value);
+                string type = words.Count > 1 ? words[1].Upper.ToLowerInvariant() : string.Empty;
+                for (int k = 1; k < words.Count; k++)
+                {
+                    Token word = words[k];
+                    if (word.Is("IDENTITY"))
+                    {
+                        if (k + 1 < words.Count && words[k + 1].Value == "(") k = words.FindIndex(k, t => t.Value == ")");
+                        text.Clear().Append(words[0].Value).Append(" INTEGER PRIMARY KEY AUTOINCREMENT");
+                        type = "identity";
+                        continue;
+                    }
+                    if (type == "identity" && (word.Is("PRIMARY") || word.Is("KEY") || word.Is("CLUSTERED") || word.Is("NONCLUSTERED"))) continue;
+                    if (word.Is("CLUSTERED") || word.Is("NONCLUSTERED") || word.Is("ROWGUIDCOL") || word.Is("SPARSE")) continue;
+                    if (word.Is("COLLATE")) { k++; continue; }
+                    if (word.Is("CONSTRAINT")) { k++; continue; }
+                    if (word.Is("max")) { text.Append("max"); continue; }
+                    text.Append(word.Kind == Kind.Symbol && (word.Value == "(" || word.Value == ")" || word.Value == ",") ? word.Value : " " + word.Value);
+                }
+                string definition = text.ToString().Replace("(max)", string.Empty);
+                if (type.Contains("char") || type == "text" || type == "ntext" || type == "xml")
+                {
+                    definition += " COLLATE NOCASE";
+                }
+                parts.Add(definition);
+            }
+            string head = table.StartsWith("\"#") ? "CREATE TEMP TABLE " : "CREATE TABLE ";
+            return head + table + " (" + string.Join(", ", parts) + ")";
+        }
+
+        /// <summary>
+        /// ALTER TABLE t ADD c type, d type becomes one ADD COLUMN each; DROP CONSTRAINT goes,
+        /// as SQLite keeps no named defaults.
+        /// </summary>
+        private static List<string> AlterTable(List<Token> pTokens)
+        {
+            int table = NextWord(pTokens, NextWord(pTokens, NextWord(pTokens, 0) + 1) + 1);
+            string name = pTokens[table].Value;
+            int action = NextWord(pTokens, table + 1);
+            List<Token> rest = pTokens.Skip(action + 1).ToList();
+            if (pTokens[action].Is("ADD"))
+            {
+                return SplitTop(rest, ",").Select(c => "ALTER TABLE " + name + " ADD COLUMN " + CreateTable(Tokenize("CREATE TABLE x (" + Join(c) + ")"), 2).Split('(', 2)[1][..^1]).ToList();
+            }
+            if (pTokens[action].Is("DROP"))
+            {
+                int what = NextWord(rest, 0);
+                if (what < rest.Count && rest[what].Is("COLUMN"))
+                {
+                    return SplitTop(rest.Skip(what + 1).ToList(), ",").Select(c => "ALTER TABLE " + name + " DROP COLUMN " + Join(c)).ToList();
+                }
+                return new List<string>();
+            }
+            return new List<string> { Join(pTokens) };
+        }
+
+        /// <summary>
+        /// CREATE SEQUENCE s [AS type] [START WITH n] [INCREMENT BY m] becomes a row of __Sequences,
+        /// which NEXT VALUE FOR reads.
+        /// </summary>
+        private static List<string> Sequence(List<Token> pTokens)
+        {
+            List<Token> words = pTokens.Where(t => t.Kind != Kind.Space).ToList();
+            string name = words[0].Value.Trim('"');
+            long start = 1;
+            long increment = 1;
+            for (int k = 1; k + 1 < words.Count; k++)
+            {
+                if (words[k].Is("START") && words[k + 1].Is("WITH")) start = Signed(words, k + 2);
+                if (words[k].Is("INCREMENT") && words[k + 1].Is("BY")) increment = Signed(words, k + 2);
+            }
+            return new List<string>
+            {
+                "CREATE TABLE IF NOT EXISTS __Sequences (Name TEXT PRIMARY KEY COLLATE NOCASE, Value INTEGER, Increment INTEGER)",
+                "INSERT INTO __Sequences (Name, Value, Increment) VALUES ('" + name.Replace("'", "''") + "', " + (start - increment).ToString(CultureInfo.InvariantCulture) + ", " + increment.ToString(CultureInfo.InvariantCulture) + ")"
+            };
+        }
+
+        private static long Signed(List<Token> pWords, int k)
+        {
+            return pWords[k].Value == "-" ? -long.Parse(pWords[k + 1].Value, CultureInfo.InvariantCulture) : long.Parse(pWords[k].Value, CultureInfo.InvariantCulture);
+        }
+
+        #endregion
+
+        #region Token rewrites
+
+        private static readonly HashSet<string> mHints = new HashSet<string>
+        {
+            "NOLOCK", "READUNCOMMITTED", "UPDLOCK", "ROWLOCK", "HOLDLOCK", "READPAST", "PAGLOCK", "TABLOCK", "TABLOCKX",
+            "XLOCK", "NOWAIT", "SERIALIZABLE", "READCOMMITTED", "REPEATABLEREAD", "INDEX", "FORCESEEK", "NOEXPAND"
+        };
+
+        private static readonly HashSet<string> mDateParts = new HashSet<string> { "DATEADD", "DATEDIFF", "DATEPART", "DATENAME" };
+
+        private static readonly HashSet<string> mStringFunctions = new HashSet<string>
+        {
+            "SUBSTR", "LTRIM", "RTRIM", "TRIM", "REPLACE", "UPPER", "LOWER", "SQLLEFT", "SQLRIGHT", "NEWID"
+        };
+
+        /// <summary>
+        /// The rewrites that need no statement around them.
+        /// </summary>
+        private static List<Token> Rewrite(List<Token> pTokens)
+        {
+            List<Token> tokens = new List<Token>();
+            for (int i = 0; i < pTokens.Count; i++)
+            {
+                Token token = pTokens[i];
+                int next = NextWord(pTokens, i + 1);
+                bool call = next < pTokens.Count && pTokens[next].Value == "(";
+                if (token.Kind == Kind.Word)
+                {
+                    string word = token.Upper;
+                    if (word == "WITH" && call && IsHint(pTokens, next))
+                    {
+                        i = Close(pTokens, next);
+                        continue;
+                    }
+                    if (word == "COLLATE")
+                    {
+                        i = NextWord(pTokens, i + 1);
+                        continue;
+                    }
+                    if ((word == "DBO" || word == "\"DBO\"") && next < pTokens.Count && pTokens[next].Value == ".")
+                    {
+                        i = next;
+                        continue;
+                    }
+                    int qualified = next + 1 < pTokens.Count && pTokens[next].Value == "." ? NextWord(pTokens, next + 1) : -1;
+                    if (qualified >= 0 && qualified < pTokens.Count && pTokens[qualified].Is("DBO"))
+                    {
+                        i = qualified - 1;
+                        continue;
+                    }
+                    if (next + 1 < pTokens.Count && pTokens[next].Value == "." && pTokens[next + 1].Value == "." )
+                    {
+                        i = next + 1;
+                        continue;
+                    }
+                    if (word == "ISNULL" && call) { tokens.Add(T(Kind.Word, "IFNULL")); continue; }
+                    if (word == "SUBSTRING" && call) { tokens.Add(T(Kind.Word, "SUBSTR")); continue; }
+                    if ((word == "LEFT" || word == "RIGHT") && call) { tokens.Add(T(Kind.Word, "SQL" + word)); continue; }
+                    if ((word == "SCOPE_IDENTITY" || word == "@@IDENTITY") )
+                    {
+                        tokens.Add(T(Kind.Word, "last_insert_rowid()"));
+                        if (call) i = Close(pTokens, next);
+                        continue;
+                    }
+                    if (word == "@@ROWCOUNT") { tokens.Add(T(Kind.Word, "changes()")); continue; }
+                    if (mDateParts.Contains(word) && call)
+                    {
+                        int part = NextWord(pTokens, next + 1);
+                        tokens.Add(token);
+                        tokens.Add(T(Kind.Symbol, "("));
+                        tokens.Add(T(Kind.Text, "'" + pTokens[part].Value + "'"));
+                        i = part;
+                        continue;
+                    }
+                    if (word == "CONVERT" && call)
+                    {
+                        int comma = FindTopSymbol(pTokens, next + 1, ",");
+                        tokens.Add(token);
+                        tokens.Add(T(Kind.Symbol, "("));
+                        tokens.Add(T(Kind.Text, "'" + Join(pTokens.GetRange(next + 1, comma - next - 1)) + "'"));
+                        i = comma - 1;
+                        continue;
+                    }
+                    if (word == "CAST" && call)
+                    {
+                        int close = Close(pTokens, next);
+                        int asWord = FindTopWord(pTokens, next + 1, close, "AS");
+                        string type = Join(pTokens.GetRange(asWord + 1, close - asWord - 1)).ToLowerInvariant();
+                        List<Token> inner = Rewrite(pTokens.GetRange(next + 1, asWord - next - 1));
+                        if (type.StartsWith("date") || type.StartsWith("smalldatetime") || type.StartsWith("time"))
+                        {
+                            tokens.Add(T(Kind.Word, "CONVERT('" + type + "', " + Join(inner) + ")"));
+                        }
+                        else
+                        {
+                            string target = type.Contains("char") ? "TEXT" : type.StartsWith("int") || type.StartsWith("bigint") || type.StartsWith("smallint") || type.StartsWith("tinyint") || type.StartsWith("bit") ? "INTEGER" : type.StartsWith("uniqueidentifier") ? "TEXT" : "REAL";
+                            tokens.Add(T(Kind.Word, "CAST(" + Join(inner) + " AS " + target + ")"));
+                        }
+                        i = close;
+                        continue;
+                    }
+                    if (word == "NEXT" && next < pTokens.Count && pTokens[next].Is("VALUE"))
+                    {
+                        int forWord = NextWord(pTokens, next + 1);
+                        int sequence = NextWord(pTokens, forWord + 1);
+                        if (pTokens[sequence].Is("dbo")) sequence = NextWord(pTokens, NextWord(pTokens, sequence + 1) + 1);
+                        tokens.Add(T(Kind.Word, "NEXTVAL('" + pTokens[sequence].Value.Trim('"') + "')"));
+                        i = sequence;
+                        continue;
+                    }
+                    if ((word == "OBJECT_ID" || word == "COL_LENGTH") && call)
+                    {
+                        int close = Close(pTokens, next);
+                        List<Token> args = pTokens.GetRange(next + 1, close - next - 1).Where(t => t.Kind == Kind.Text).ToList();
+                        string table = args.Count > 0 ? args[0].Value.Trim('\'') : string.Empty;
+                        table = table.Substring(table.LastIndexOf('.') + 1).Trim('[', ']');
+                        if (word == "OBJECT_ID")
+                        {
+                            tokens.Add(T(Kind.Word, "(SELECT 1 FROM (SELECT name FROM sqlite_master UNION ALL SELECT name FROM sqlite_temp_master) WHERE name = '" + table + "' COLLATE NOCASE)"));
+                        }
+                        else
+                        {
+                            string column = args.Count > 1 ? args[1].Value.Trim('\'') : string.Empty;
+                            tokens.Add(T(Kind.Word, "(SELECT 1 FROM pragma_table_info('" + table + "') WHERE name = '" + column + "' COLLATE NOCASE)"));
+                        }
+                        i = close;
+                        continue;
+                    }
+                }
+                if (token.Value == "(" && IsHint(pTokens, i) && tokens.Count > 0 && PreviousIsName(tokens))
+                {
+                    i = Close(pTokens, i);
+                    continue;
+                }
+                tokens.Add(token);
+            }
+            Concatenation(tokens);
+            return tokens;
+        }
+
+        private static bool PreviousIsName(List<Token> pTokens)
+        {
+            int previous = PreviousWord(pTokens, pTokens.Count - 1);
+            return previous >= 0 && pTokens[previous].Kind == Kind.Word && !mStarts.Contains(pTokens[previous].Upper) && !pTokens[previous].Is("IN") && !pTokens[previous].Is("EXISTS");
+        }
+
+        private static bool IsHint(List<Token> pTokens, int pOpen)
+        {
+            int word = NextWord(pTokens, pOpen + 1);
+            return word < pTokens.Count && pTokens[word].Kind == Kind.Word && mHints.Contains(pTokens[word].Upper);
+        }
+
+        private static int FindTopSymbol(List<Token> pTokens, int pFrom, string pSymbol)
+        {
+            int depth = 0;
+            for (int j = pFrom; j < pTokens.Count; j++)
+            {
+                if (pTokens[j].Value == "(") depth++;
+                else if (pTokens[j].Value == ")") depth--;
+                else if (depth == 0 && pTokens[j].Value == pSymbol) return j;
+            }
+            throw new NotSupportedException("CONVERT without a value");
+        }
+
+        private static int FindTopWord(List<Token> pTokens, int pFrom, int pTo, string pWord)
+        {
+            int depth = 0;
+            for (int j = pFrom; j < pTo; j++)
+            {
+                if (pTokens[j].Value == "(") depth++;
+                else if (pTokens[j].Value == ")") depth--;
+                else if (depth == 0 && pTokens[j].Is(pWord)) return j;
+            }
+            throw new NotSupportedException("CAST without AS");
+        }
+
+        /// <summary>
+        /// A '+' chain that holds a string literal or a string function joins strings: ||.
+        /// </summary>
+        private static void Concatenation(List<Token> pTokens)
+        {
+            bool changed = true;
+            while (changed)
+            {
+                changed = false;
+                for (int i = 0; i < pTokens.Count; i++)
+                {
+                    if (pTokens[i].Kind != Kind.Symbol || pTokens[i].Value != "+") continue;
+                    int left = PreviousWord(pTokens, i - 1);
+                    int right = NextWord(pTokens, i + 1);
+                    if (left < 0 || right >= pTokens.Count) continue;
+                    if (IsStringOperand(pTokens, left, false) || IsStringOperand(pTokens, right, true) || NeighbourJoins(pTokens, left, false) || NeighbourJoins(pTokens, right, true))
+                    {
+                        pTokens[i] = T(Kind.Symbol, "||");
+                        changed = true;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Whether the operand that ends (or starts) at pIndex is a string.
+        /// </summary>
+        private static bool IsStringOperand(List<Token> pTokens, int pIndex, bool pForward)
+        {
+            Token token = pTokens[pIndex];
+            if (token.Kind == Kind.Text) return true;
+            if (pForward)
+            {
+                return token.Kind == Kind.Word && mStringFunctions.Contains(token.Upper) || token.Kind == Kind.Word && token.Value.EndsWith(" AS TEXT)") || token.Is("CONVERT") && NextText(pTokens, pIndex);
+            }
+            if (token.Value == ")")
+            {
+                int open = Open(pTokens, pIndex);
+                int name = PreviousWord(pTokens, open - 1);
+                return name >= 0 && (pTokens[name].Kind == Kind.Word && mStringFunctions.Contains(pTokens[name].Upper) || pTokens[name].Is("CONVERT") && NextText(pTokens, name));
+            }
+            return token.Kind == Kind.Word && token.Value.EndsWith(" AS TEXT)");
+        }
+
+        private static bool NextText(List<Token> pTokens, int pName)
+        {
+            int open = NextWord(pTokens, pName + 1);
+            int type = NextWord(pTokens, open + 1);
+            return type < pTokens.Count && pTokens[type].Kind == Kind.Text && pTokens[type].Value.Contains("char", StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Whether the operator beyond the operand at pIndex is a string join already.
+        /// </summary>
+        private static bool NeighbourJoins(List<Token> pTokens, int pIndex, bool pForward)
+        {
+            int beyond;
+            if (pForward)
+            {
+                int end = pIndex;
+                if (pTokens[end].Kind == Kind.Word)
+                {
+                    int after = NextWord(pTokens, end + 1);
+                    while (after + 1 < pTokens.Count && pTokens[after].Value == ".") { end = after + 1; after = NextWord(pTokens, end + 1); }
+                    if (after < pTokens.Count && pTokens[after].Value == "(") end = Close(pTokens, after);
+                }
+                else if (pTokens[end].Value == "(") end = Close(pTokens, end);
+                beyond = NextWord(pTokens, end + 1);
+            }
+            else
+            {
+                int start = pIndex;
+                if (pTokens[start].Value == ")")
+                {
+                    start = Open(pTokens, start);
+                    int name = PreviousWord(pTokens, start - 1);
+                    if (name >= 0 && pTokens[name].Kind == Kind.Word) start = name;
+                }
+                while (start >= 2 && pTokens[start - 1].Value == ".") start -= 2;
+                beyond = PreviousWord(pTokens, start - 1);
+            }
+            return beyond >= 0 && beyond < pTokens.Count && pTokens[beyond].Value == "||";
+        }
+
+        private static int Open(List<Token> pTokens, int pClose)
+        {
+            int depth = 0;
+            for (int j = pClose; j >= 0; j--)
+            {
+                if (pTokens[j].Value == ")") depth++;
+                else if (pTokens[j].Value == "(" && --depth == 0) return j;
+            }
+            return 0;
+        }
+
+        #endregion
+    }
+}
