@@ -1,0 +1,14 @@
+namespace Infrastructure.Common.Structs
+{
+    /// <summary>
+    /// The result of a server call: success, the record it concerns and the texts to show.
+    /// The support window (net48) links this file too.
+    /// </summary>
+    public struct ResponseStruct
+    {
+        public int ID;
+        public bool Result;
+        public string MessageText;
+        public string CaptionText;
+    }
+}
