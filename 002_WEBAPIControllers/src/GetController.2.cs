@@ -605,6 +605,22 @@ namespace WEBAPI.Controllers
             return Response;
         }
 
+        #region << InvoiceAllHistoryTransactions >>
+        /// <summary>
+        /// Invoice All History Transactions
+        /// </summary>
+        /// <param name="pInvDate">Inv Date</param>
+        /// <param name="pActiveUserID">Active User ID</param>
+        /// <returns>Response</returns>
+        [HttpGet("InvoiceAllHistoryTransactions")]
+        #endregion
+        public async Task<ResponseStruct> InvoiceAllHistoryTransactions(DateTime pInvDate, int pActiveUserID)
+        {
+            var Response = await SdhReservation.InvoiceAllHistoryTransactions(pInvDate, pActiveUserID);
+
+            return Response;
+        }
+
         #region << VerifyCommisions >>
         /// <summary>
         /// Verify Commisions
@@ -806,6 +822,20 @@ namespace WEBAPI.Controllers
             await SdlAccountingExports.ClearMBO();
 
             return true;
+        }
+
+        #region << ClearLastAccountingExport >>
+        /// <summary>
+        /// Clear Last Accounting Export
+        /// </summary>
+        /// <returns>Cleared Export ID, -1 when there is none</returns>
+        [HttpGet("ClearLastAccountingExport")]
+        #endregion
+        public async Task<int> ClearLastAccountingExport()
+        {
+            var Response = await SdlAccountingExports.ClearLastExport();
+
+            return Response;
         }
 
         #region << CreateRefund >>

@@ -433,6 +433,17 @@ namespace WEBAPI.Controllers
         return -1;
       }
     }
+    [HttpGet("AddActivity")]
+    public async Task<bool> AddActivity(string pDescription, ActivityCategory pCategory, int pLinkID, int pActiveUserID)
+    {
+      await SdlActivityLog.AddActivity(pDescription, pCategory, pLinkID, pActiveUserID);
+      return true;
+    }
+    [HttpGet("LoadDBScripts")]
+    public async Task<List<DBScriptInfo>> LoadDBScripts()
+    {
+      return await SdlDBScripts.LoadScripts();
+    }
     [HttpGet("GetHashedComboData")]
     public async Task<DataTable> GetHashedComboData(string pLuIDField, string pLuDisplayField, string pLuTable, string pLuFilter)
     {

@@ -572,5 +572,38 @@ namespace WEBAPI.Controllers
         }
 
         #endregion CashUpManagement
+
+        #region Support window
+        /// <summary>
+        /// Runs a command with parameters; each value travels as JSON text (ID 57 as "57").
+        /// </summary>
+        [HttpPost("SetDataSet2")]
+        public async Task<int> SetDataSet2(string pSQLstr, [FromBody] List<DBParamOLD> pParams)
+        {
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler(""))
+            {
+                DB.CreateCommand(pSQLstr, null);
+                DB.SetCommandTimeout(0);
+
+                foreach (DBParamOLD P in pParams)
+                {
+                    DB.AddParameter(P.Name, P.DBType, Newtonsoft.Json.JsonConvert.DeserializeObject(P.Value) ?? DBNull.Value, System.Data.ParameterDirection.Input);
+                }
+
+                return await DB.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
+        /// Runs the database scripts and then the meta-update.
+        /// </summary>
+        [HttpPost("DoMetaUpdate")]
+        public async Task<bool> DoMetaUpdate([FromBody] List<DBScriptInfo> pScripts)
+        {
+            bool Result = await SdlDBScripts.ExecuteScripts(pScripts, SdlCache.ActiveVenue.VenueID);
+            await SdlDBScripts.DoMetaUpdate(SdlCache.ActiveVenue.VenueID);
+            return Result;
+        }
+        #endregion Support window
     }
 }

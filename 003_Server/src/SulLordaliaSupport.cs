@@ -51,6 +51,8 @@ namespace Server
         private Button buttonCheckRates;
         private Button buttonRecalcCloses;
         private Button buttonReverseLastStockClose;
+        private Button buttonReverseLastGLRecon;
+        private Button InvAllCancellationFeesButton;
         private Panel HeaderPanel;
         private Label FormHeader;
         /// <summary>
@@ -128,6 +130,8 @@ namespace Server
             buttonCheckRates = new Button();
             buttonRecalcCloses = new Button();
             buttonReverseLastStockClose = new Button();
+            buttonReverseLastGLRecon = new Button();
+            InvAllCancellationFeesButton = new Button();
             HeaderPanel = new Panel();
             FormHeader = new Label();
             HeaderPanel.SuspendLayout();
@@ -452,6 +456,36 @@ namespace Server
             buttonReverseLastStockClose.UseVisualStyleBackColor = false;
             buttonReverseLastStockClose.Click += new EventHandler(buttonReverseLastStockClose_Click);
             // 
+            // buttonReverseLastGLRecon
+            // 
+            buttonReverseLastGLRecon.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            buttonReverseLastGLRecon.BackColor = Color.FromArgb(52, 149, 239);
+            buttonReverseLastGLRecon.FlatAppearance.BorderSize = 0;
+            buttonReverseLastGLRecon.FlatStyle = FlatStyle.Flat;
+            buttonReverseLastGLRecon.ForeColor = Color.White;
+            buttonReverseLastGLRecon.Location = new Point(324, 366);
+            buttonReverseLastGLRecon.Name = "buttonReverseLastGLRecon";
+            buttonReverseLastGLRecon.Size = new Size(161, 44);
+            buttonReverseLastGLRecon.TabIndex = 23;
+            buttonReverseLastGLRecon.Text = "Reverse Last GL Reconciliation";
+            buttonReverseLastGLRecon.UseVisualStyleBackColor = false;
+            buttonReverseLastGLRecon.Click += new EventHandler(buttonReverseLastGLRecon_Click);
+            // 
+            // InvAllCancellationFeesButton
+            // 
+            InvAllCancellationFeesButton.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            InvAllCancellationFeesButton.BackColor = Color.FromArgb(52, 149, 239);
+            InvAllCancellationFeesButton.FlatAppearance.BorderSize = 0;
+            InvAllCancellationFeesButton.FlatStyle = FlatStyle.Flat;
+            InvAllCancellationFeesButton.ForeColor = Color.White;
+            InvAllCancellationFeesButton.Location = new Point(324, 416);
+            InvAllCancellationFeesButton.Name = "InvAllCancellationFeesButton";
+            InvAllCancellationFeesButton.Size = new Size(161, 44);
+            InvAllCancellationFeesButton.TabIndex = 24;
+            InvAllCancellationFeesButton.Text = "Invoice All Cancellation Fees";
+            InvAllCancellationFeesButton.UseVisualStyleBackColor = false;
+            InvAllCancellationFeesButton.Click += new EventHandler(InvAllCancellationFeesButton_Click);
+            // 
             // HeaderPanel
             // 
             HeaderPanel.BackColor = Color.FromArgb(25, 118, 210);
@@ -483,6 +517,8 @@ namespace Server
             ClientSize = new Size(649, 574);
             ControlBox = false;
             Controls.Add(HeaderPanel);
+            Controls.Add(buttonReverseLastGLRecon);
+            Controls.Add(InvAllCancellationFeesButton);
             Controls.Add(buttonReverseLastStockClose);
             Controls.Add(buttonRecalcCloses);
             Controls.Add(buttonCheckRates);

@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Starts the property server (its own Program, on port 8601) and runs the support window under
+    /// Mono with Xvfb through SupportWindow/SupportWindowDriver.cs, pointed at that server.
+    /// </summary>
+    public class SupportWindowFixture : IDisposable
+    {
+        public const string ServerURL = "http://127.0.0.1:8601";
+
+        private readonly Process mServer;
+        private readonly string mDir = Path.Combine(Path.GetTempPath(), "SupportWindowTests" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>
+        /// The driver's lines, by scenario.
+        /// </summary>
+        public readonly Dictionary<string, string> Results = new Dictionary<string, string>();
+
+        public SupportWindowFixture()
+        {
+            string vBin = AppContext.BaseDirectory;
+            string vConfig = new DirectoryInfo(vBin).Parent.Name;
+            string vRoot = vBin;
+
+            while (!File.Exists(Path.Combine(vRoot, "Program.sln")))
+            {
+                vRoot = Path.GetDirectoryName(vRoot.TrimEnd(Path.DirectorySeparatorChar));
+            }
+
+            string vServerDir = Path.Combine(vRoot, "002_WEBAPIControllers", "bin", vConfig, "net10.0");
+            mServer = Process.Start(new ProcessStartInfo("dotnet", "WEBAPI.dll --urls " + ServerURL) { WorkingDirectory = vServerDir, UseShellExecute = false, RedirectStandardOutput = true });
+            mServer.OutputDataReceived += (s, e) => { };
+            mServer.BeginOutputReadLine();
+            waitForServer();
+
+            Directory.CreateDirectory(mDir);
+
+            foreach (string vFile in Directory.GetFiles(Path.Combine(vRoot, "003_Server", "bin", vConfig, "net48")))
+            {
+                File.Copy(vFile, Path.Combine(mDir, Path.GetFileName(vFile)));
+            }
+
+            File.WriteAllText(Path.Combine(mDir, "SupportWindowDriver.exe.config"), "<configuration><appSettings><add key=\"ServerURL\" value=\"" + ServerURL + "/LordaliaServer/Web/\" /></appSettings></configuration>");
+            run("mcs", "-out:SupportWindowDriver.exe -r:System.Windows.Forms -r:System.Drawing -r:SulLordaliaSupport.exe " + Path.Combine(vRoot, "Tests", "SupportWindow", "SupportWindowDriver.cs"));
+
+            foreach (string vLine in run("xvfb-run", "-a mono SupportWindowDriver.exe").Split('\n'))
+            {
+                int vColon = vLine.IndexOf(": ");
+
+                if (vColon > 0)
+                {
+                    Results[vLine.Substring(0, vColon)] = vLine.Substring(vColon + 2);
+                }
+            }
+        }
+
+        private void waitForServer()
+        {
+            using (HttpClient vClient = new HttpClient())
+            {
+                for (int A = 0; A < 120; A++)
+                {
+                    try
+                    {
+                        vClient.GetAsync(ServerURL + "/").Wait();
+                        return;
+                    }
+                    catch (AggregateException)
+                    {
+                        Thread.Sleep(250);
+                    }
+                }
+            }
+        }
+
+        private string run(string pFile, string pArgs)
+        {
+            using (Process vProcess = Process.Start(new ProcessStartInfo(pFile, pArgs) { WorkingDirectory = mDir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                string vError = "";
+                vProcess.ErrorDataReceived += (s, e) => { vError += e.Data + "\n"; };
+                vProcess.BeginErrorReadLine();
+                string vOutput = vProcess.StandardOutput.ReadToEnd();
+
+                if (!vProcess.WaitForExit(180000) || vProcess.ExitCode != 0)
+                {
+                    throw new Exception(pFile + " failed:\n" + vOutput + vError);
+                }
+
+                return vOutput;
+            }
+        }
+
+        public void Dispose()
+        {
+            mServer.Kill();
+            mServer.Dispose();
+            Directory.Delete(mDir, true);
+        }
+    }
+
+    /// <summary>
+    /// The support window's start and the handlers that need no password.
+    /// </summary>
+    public class SupportWindowTests : IClassFixture<SupportWindowFixture>
+    {
+        private readonly Dictionary<string, string> mResults;
+
+        public SupportWindowTests(SupportWindowFixture pFixture)
+        {
+            mResults = pFixture.Results;
+        }
+
+        [Fact]
+        public void ProgramMainOpensTheWindow()
+        {
+            Assert.Equal("SulLordaliaSupport []", mResults["start"]);
+        }
+
+        [Fact]
+        public void ExecuteAndOpenTableNeedText()
+        {
+            Assert.Equal("disabled disabled", mResults["blank"]);
+            Assert.Equal("enabled enabled", mResults["text"]);
+        }
+
+        [Fact]
+        public void OpenTableRefusesChangesBeforeAskingForThePassword()
+        {
+            Assert.Equal("MessageBoxForm [Lordalia] Only Select Statements are Allowed !!", mResults["table-update"]);
+            // A query asks for the execute password; cancelled, no table is opened.
+            Assert.Equal("SupportExecutePassword [Execute Password]", mResults["table-select"]);
+        }
+
+        [Fact]
+        public void CheckRatesReportsTheServersAnswerAndFreesTheForm()
+        {
+            Assert.StartsWith("MessageBoxForm [Lordalia] ", mResults["checkrates"]);
+            Assert.EndsWith(" / busy False", mResults["checkrates"]);
+        }
+    }
+}
