@@ -46,7 +46,7 @@ namespace BelraBex
                 // the same struct skip the fetch.
                 if (reportdata.ExportDate <= System.Data.SqlTypes.SqlDateTime.MinValue.Value)
                 {
-                    reportdata = GarletorMonthEnds.GetAcountingSummaryData(AccountingType, pReconID);
+                    reportdata = SdlMonthEnds.GetAcountingSummaryData(AccountingType, pReconID);
                 }
 
                 var vParentRow = pItem.Tag;
@@ -136,7 +136,7 @@ namespace BelraBex
                                                                         // its invoice is marked as processed, so a later
                                                                         // transaction on the same invoice can still produce
                                                                         // the row.
-                                                                        if (SelectedPostedTypeDepositsSalesRow.IsDeposit != GarletorAccountingExports.IsDeposit(reportdata.Transactions[i], reportdata.Balances.CloseDate))
+                                                                        if (SelectedPostedTypeDepositsSalesRow.IsDeposit != SdlAccountingExports.IsDeposit(reportdata.Transactions[i], reportdata.Balances.CloseDate))
                                                                         {
                                                                             continue;
                                                                         }
@@ -251,7 +251,7 @@ namespace BelraBex
                                                                     // transaction's deposit status at the close date
                                                                     // matches the selected row. Both payments and
                                                                     // deposits go through this single check.
-                                                                    if (SelectedPostedTypeDepositsSalesRow.IsDeposit == GarletorAccountingExports.IsDeposit(reportdata.Transactions[i], reportdata.Balances.CloseDate))
+                                                                    if (SelectedPostedTypeDepositsSalesRow.IsDeposit == SdlAccountingExports.IsDeposit(reportdata.Transactions[i], reportdata.Balances.CloseDate))
                                                                     {
                                                                         // Only the credit value gets the sign flip. The
                                                                         // CR/DR column is still chosen from the unflipped
@@ -299,7 +299,7 @@ namespace BelraBex
                                                                         // transaction rather than copying the selected row's
                                                                         // flag. Because of the check above, the two are
                                                                         // equal here.
-                                                                        vInvoiceRow.IsDeposit = GarletorAccountingExports.IsDeposit(reportdata.Transactions[i], reportdata.Balances.CloseDate);
+                                                                        vInvoiceRow.IsDeposit = SdlAccountingExports.IsDeposit(reportdata.Transactions[i], reportdata.Balances.CloseDate);
 
                                                                         vTrailBalanceRow.Tag = vInvoiceRow;
 
@@ -678,7 +678,7 @@ namespace BelraBex
             {
                 return reportdata.Transactions.Where(T => (T.ReconID == pReconID || T.IsReversal)
                     && T.PaymentTypeID > 0 && pSelectedGLCode == T.GLCode &&
-                        pIsDeposits == GarletorAccountingExports.IsDeposit(T, reportdata.Balances.CloseDate) && pTax.Value == T.TaxPercentage).ToList();
+                        pIsDeposits == SdlAccountingExports.IsDeposit(T, reportdata.Balances.CloseDate) && pTax.Value == T.TaxPercentage).ToList();
             }
             return null;
         }

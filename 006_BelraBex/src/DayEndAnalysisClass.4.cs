@@ -31,7 +31,7 @@ namespace BelraBex
             if (GarletorCache.ListIsNullOrEmpty(ReportData.Transactions))
             {
                 LedgerMovements LedgerMovements;
-                ReportData = GarletorMonthEnds.GetDebtorLedgerReportData(pReconID, out LedgerMovements);
+                ReportData = SdlMonthEnds.GetDebtorLedgerReportData(pReconID, out LedgerMovements);
             }
 
             // If the load also returned nothing, no rows are produced.

@@ -56,7 +56,7 @@ namespace BelraBex
             myBalances.OpeningBalance = pOpeningBalance;
             myBalances.PrevCloseDate = pPrevCloseDate;
 
-            AccountingExportStruct myData = GarletorAccountingExports.GetAccountingExportData(pReconID, myBalances, pDateExported);
+            AccountingExportStruct myData = SdlAccountingExports.GetAccountingExportData(pReconID, myBalances, pDateExported);
 
             ReportAccountingType myAccountingType = ReportAccountingType.POSAccountCodes;
 
@@ -92,7 +92,7 @@ namespace BelraBex
                     // leads to fetching the data here.
                     if (GarletorCache.ListIsNullOrEmpty(pReportData.Transactions))
                     {
-                        ReportData = GarletorMonthEnds.GetAcountingSummaryData(AccountingType, pStartReconID, pReconID);
+                        ReportData = SdlMonthEnds.GetAcountingSummaryData(AccountingType, pStartReconID, pReconID);
                     }
                     else
                     {
@@ -232,7 +232,7 @@ namespace BelraBex
                                         {
                                             // For expense rows, the deposit classification, which
                                             // depends on the close date, must match the row's.
-                                            if (myTag.IsDeposit != GarletorAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate))
+                                            if (myTag.IsDeposit != SdlAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate))
                                             {
                                                 continue;
                                             }
@@ -242,7 +242,7 @@ namespace BelraBex
                                         { 
                                             if (!myTag.ExcludeOthers)
                                             {
-                                                if (myTag.IsDeposit != GarletorAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate))
+                                                if (myTag.IsDeposit != SdlAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate))
                                                 {
                                                     continue;
                                                 }
@@ -258,7 +258,7 @@ namespace BelraBex
                                             {
                                                 // Payments the venue's accounting system cannot
                                                 // accept are left out.
-                                                if (!GarletorAccountingExports.CanPostToAccountingSystem(GarletorCache.ActiveVenue.AccountingSystem, ReportData.Transactions[i], ReportData.Balances.CloseDate))
+                                                if (!SdlAccountingExports.CanPostToAccountingSystem(GarletorCache.ActiveVenue.AccountingSystem, ReportData.Transactions[i], ReportData.Balances.CloseDate))
                                                 {
                                                     continue;
                                                 }
@@ -279,7 +279,7 @@ namespace BelraBex
                                                         {
                                                             if (myTag.IsPayment)
                                                             {
-                                                                if (myTag.IsDeposit != GarletorAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate))
+                                                                if (myTag.IsDeposit != SdlAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate))
                                                                 {
                                                                     continue;
                                                                 }
@@ -383,7 +383,7 @@ namespace BelraBex
                                             {
                                                 if (myTag.IsPayment)
                                                 {
-                                                    if (myTag.IsDeposit == GarletorAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate))
+                                                    if (myTag.IsDeposit == SdlAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate))
                                                     {
                                                         if (myTag.IsDeposit)
                                                         {
@@ -451,7 +451,7 @@ namespace BelraBex
                                                         // The tag's deposit flag is taken from the
                                                         // transaction itself, not copied from the parent
                                                         // row. The check above guarantees the two are equal.
-                                                        myItemTag.IsDeposit = GarletorAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate);
+                                                        myItemTag.IsDeposit = SdlAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate);
                                                         myItemTag.IsPaymentMade = myTag.IsPaymentMade;
                                                         myItemTag.IsInvoiced = myTag.IsInvoiced;
                                                         myItem.Tag = myItemTag;
@@ -805,7 +805,7 @@ namespace BelraBex
                     {
                         if (pIsPayment)
                         {
-                            if (pIsDeposit != GarletorAccountingExports.IsDeposit(reportData.Transactions[i], reportData.Balances.CloseDate))
+                            if (pIsDeposit != SdlAccountingExports.IsDeposit(reportData.Transactions[i], reportData.Balances.CloseDate))
                             {
                                 continue;
                             }

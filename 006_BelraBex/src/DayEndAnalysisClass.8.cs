@@ -48,7 +48,7 @@ namespace BelraBex
                         }
                         if (pBalanceStruct.CheckDeposits)
                         {
-                            if (GarletorAccountingExports.IsDeposit(pBalanceStruct.Transactions[i], pBalanceStruct.CloseDate) != pBalanceStruct.IsDeposit) continue;
+                            if (SdlAccountingExports.IsDeposit(pBalanceStruct.Transactions[i], pBalanceStruct.CloseDate) != pBalanceStruct.IsDeposit) continue;
                         }
                         if (pBalanceStruct.GLCode != pBalanceStruct.Transactions[i].GLCode) continue;
                         if (pBalanceStruct.Tax.Value != pBalanceStruct.Transactions[i].TaxPercentage) continue;
@@ -113,7 +113,7 @@ namespace BelraBex
                         {
                             if (pBalanceStruct.Transactions[i].PosRevenueID != pBalanceStruct.PosRevenueID) continue;
                         }
-                        if (GarletorAccountingExports.CanPostToAccountingSystem(GarletorCache.ActiveVenue.AccountingSystem, pBalanceStruct.Transactions[i], pBalanceStruct.CloseDate))
+                        if (SdlAccountingExports.CanPostToAccountingSystem(GarletorCache.ActiveVenue.AccountingSystem, pBalanceStruct.Transactions[i], pBalanceStruct.CloseDate))
                         {
                             if (pBalanceStruct.GLCode != pBalanceStruct.Transactions[i].GLCode) continue;
                             if (pBalanceStruct.AllTaxes == false)
@@ -140,7 +140,7 @@ namespace BelraBex
                                     continue;
                                 }
 
-                                if (GarletorAccountingExports.IsDeposit(pBalanceStruct.Transactions[i], pBalanceStruct.CloseDate)) continue;
+                                if (SdlAccountingExports.IsDeposit(pBalanceStruct.Transactions[i], pBalanceStruct.CloseDate)) continue;
                             }
                             if (pBalanceStruct.AccountingType == ReportAccountingType.Export)
                             {
@@ -183,10 +183,10 @@ namespace BelraBex
         /// </summary>
         public async static Task VerifyMultiLedgers(int pStartReconID, int pReconID)
         {
-            var reportData = GarletorMonthEnds.GetAcountingSummaryData(ReportAccountingType.Final, pStartReconID, pReconID);
+            var reportData = SdlMonthEnds.GetAcountingSummaryData(ReportAccountingType.Final, pStartReconID, pReconID);
             AccountingSummaryExportModel fullReportData = AccountingSummaryExportPrintReport(reportData, pStartReconID, pReconID, ReportAccountingType.Final);
 
-            var DayEndsForPeriod = await GarletorMonthEnds.ListDayEnds();
+            var DayEndsForPeriod = await SdlMonthEnds.ListDayEnds();
 
 
             var dayEndsReportDatas = new List<AccountingSummaryExportModel>();
@@ -205,7 +205,7 @@ namespace BelraBex
                     break;
                 }
 
-                var reportDataDayEnd = GarletorMonthEnds.GetAcountingSummaryData(ReportAccountingType.Final, dayEnd.No);
+                var reportDataDayEnd = SdlMonthEnds.GetAcountingSummaryData(ReportAccountingType.Final, dayEnd.No);
                 dayEndsReportDatas.Add(AccountingSummaryExportPrintReport(reportDataDayEnd, dayEnd.No, ReportAccountingType.Final));
             }
 
@@ -287,7 +287,7 @@ namespace BelraBex
 
         static public async Task VerifyDayEndLedgers()
         {
-            var DayEnds = await GarletorMonthEnds.ListDayEnds();
+            var DayEnds = await SdlMonthEnds.ListDayEnds();
             decimal depositLedgerOpening = 0;
             decimal inHouseLedgerOpening = 0;
             decimal debtorLedgerOpening = 0;
@@ -358,7 +358,7 @@ namespace BelraBex
         /// </summary>
         static public async Task<bool> VerifyDayEndLedgers(int pReconID)
         {
-            var DayEndsForPeriod = await GarletorMonthEnds.ListDayEnds();
+            var DayEndsForPeriod = await SdlMonthEnds.ListDayEnds();
             DayEndModel previousDayEnd = new DayEndModel()
             {
                 No = -1,
@@ -393,14 +393,14 @@ namespace BelraBex
                 }
             }
             //Deposits
-            AccountingReconStruct depositLedgerReportData = GarletorMonthEnds.GetDepositLedgerReportData(previousDayEnd.No, previousDayEnd.Date, prePreviousDayEnd.No, prePreviousDayEnd.Date, out DayEndAnalysisClass.LedgerMovements depositLedgerMovements);
+            AccountingReconStruct depositLedgerReportData = SdlMonthEnds.GetDepositLedgerReportData(previousDayEnd.No, previousDayEnd.Date, prePreviousDayEnd.No, prePreviousDayEnd.Date, out DayEndAnalysisClass.LedgerMovements depositLedgerMovements);
             // InHouse
-            AccountingReconStruct guestLedgerReportData = GarletorMonthEnds.GetGuestLedgerReportData(previousDayEnd.No, previousDayEnd.Date, prePreviousDayEnd.No, prePreviousDayEnd.Date, out DayEndAnalysisClass.LedgerMovements guestLedgerMovements);
+            AccountingReconStruct guestLedgerReportData = SdlMonthEnds.GetGuestLedgerReportData(previousDayEnd.No, previousDayEnd.Date, prePreviousDayEnd.No, prePreviousDayEnd.Date, out DayEndAnalysisClass.LedgerMovements guestLedgerMovements);
             //Debtors
-            AccountingReconStruct debtorLedgerReportData = GarletorMonthEnds.GetDebtorLedgerReportData(previousDayEnd.No, previousDayEnd.Date, prePreviousDayEnd.No, prePreviousDayEnd.Date, out DayEndAnalysisClass.LedgerMovements debtorLedgerMovements);
+            AccountingReconStruct debtorLedgerReportData = SdlMonthEnds.GetDebtorLedgerReportData(previousDayEnd.No, previousDayEnd.Date, prePreviousDayEnd.No, prePreviousDayEnd.Date, out DayEndAnalysisClass.LedgerMovements debtorLedgerMovements);
 
 
-            AccountingExportStruct reportData = GarletorMonthEnds.GetAcountingSummaryData(ReportAccountingType.Final, previousDayEnd.No);
+            AccountingExportStruct reportData = SdlMonthEnds.GetAcountingSummaryData(ReportAccountingType.Final, previousDayEnd.No);
 
             decimal depositLedgerOpening = depositLedgerReportData.DepositLedgerOpening;
             decimal inHouseLedgerOpening = guestLedgerReportData.InHouseLedgerOpening;
@@ -449,7 +449,7 @@ namespace BelraBex
             TrailBalanceReport(pDayEnd.No, ReportAccountingType.Final,out reportdata);
             #region deposits balance check
             //Deposits balance check
-            AccountingReconStruct depositLedgerReportData = GarletorMonthEnds.GetDepositLedgerReportData(pDayEnd.No, pDayEnd.Date, pPrevDayEnd.No, pPrevDayEnd.Date, out DayEndAnalysisClass.LedgerMovements depositLedgerMovements);
+            AccountingReconStruct depositLedgerReportData = SdlMonthEnds.GetDepositLedgerReportData(pDayEnd.No, pDayEnd.Date, pPrevDayEnd.No, pPrevDayEnd.Date, out DayEndAnalysisClass.LedgerMovements depositLedgerMovements);
             // On the starting day end the opening is taken from the ledger instead of checked,
             // which seeds the running total; with the default of -2 this only happens when a day
             // end is numbered -2.
@@ -465,7 +465,7 @@ namespace BelraBex
             //Calc new deposit ledger opening
             depositLedgerOpening = depositLedgerOpening + depositLedgerMovements.Movement;
             //Check total deposits applied balance
-            reportdata = GarletorMonthEnds.GetAcountingSummaryData(ReportAccountingType.Final, pDayEnd.No);
+            reportdata = SdlMonthEnds.GetAcountingSummaryData(ReportAccountingType.Final, pDayEnd.No);
             _ = AccountingSummaryDeposits(reportdata, AccountingSummaryDepositsReportType.Applied, ReportAccountingType.Final, pDayEnd.No, out decimal depositsAppliedTotal);
             
             // Applied deposits are compared at one decimal place and with the sign flipped, since
@@ -576,7 +576,7 @@ namespace BelraBex
             #endregion
 
             // check InHouse balance
-            guestLedgerReportData = GarletorMonthEnds.GetGuestLedgerReportData(pDayEnd.No, pDayEnd.Date, pPrevDayEnd.No, pPrevDayEnd.Date, out DayEndAnalysisClass.LedgerMovements guestLedgerMovements);
+            guestLedgerReportData = SdlMonthEnds.GetGuestLedgerReportData(pDayEnd.No, pDayEnd.Date, pPrevDayEnd.No, pPrevDayEnd.Date, out DayEndAnalysisClass.LedgerMovements guestLedgerMovements);
             if (pDayEnd.No == startDayEnd)
             {
                 inHouseLedgerOpening = guestLedgerReportData.InHouseLedgerOpening;
@@ -588,7 +588,7 @@ namespace BelraBex
             inHouseLedgerOpening = inHouseLedgerOpening + guestLedgerMovements.Movement;
 
             //Debtors Balance check
-            debtorLedgerReportData = GarletorMonthEnds.GetDebtorLedgerReportData(pDayEnd.No, pDayEnd.Date, pPrevDayEnd.No, pPrevDayEnd.Date, out DayEndAnalysisClass.LedgerMovements debtorLedgerMovements);
+            debtorLedgerReportData = SdlMonthEnds.GetDebtorLedgerReportData(pDayEnd.No, pDayEnd.Date, pPrevDayEnd.No, pPrevDayEnd.Date, out DayEndAnalysisClass.LedgerMovements debtorLedgerMovements);
             if (pDayEnd.No == startDayEnd)
             {
                 debtorLedgerOpening = debtorLedgerReportData.DebtorLedgerOpening;

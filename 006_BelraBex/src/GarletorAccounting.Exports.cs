@@ -27,7 +27,7 @@ using GarletorSecurity = Infrastructure.Common.Structs.GarletorSecurity;
 
 namespace BelraBex
 {
-    public partial class GarletorAccountingExports
+    public partial class SdlAccountingExports
     {
         /// <summary>
         /// Builds summary ledger lines from pReportData for one recon. Sections are appended in a

@@ -14,7 +14,7 @@ namespace BelraBex
     using System.Collections.Generic;
     using System.Linq;
 
-    public partial class GarletorAccountingExports
+    public partial class SdlAccountingExports
     {
 		public static bool PostDebtors(List<JObject> pObjList, int pStartExportID, int pExportID, out string pMessage)
         {

@@ -9,7 +9,7 @@ using GarletorSecurityProviders;
 
 namespace BelraBex
 {
-    public partial class GarletorAccountingExports
+    public partial class SdlAccountingExports
     {
         public static bool CreditNotes(bool pDoPost, ref List<JObject> pObjList, ref List<JObject> pPayObjList,
             bool pIsDetailedReport, int pStartExportID, int pExportID, out string pMessage, int pAccountID = -1)

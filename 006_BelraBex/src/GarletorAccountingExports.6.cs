@@ -17,7 +17,7 @@ using Newtonsoft.Json.Linq;
 
 namespace BelraBex
 {
-    public partial class GarletorAccountingExports
+    public partial class SdlAccountingExports
     {
         /// <summary>
         /// Builds the tax-invoice JSON for one export into pObjClass and, when pDoPost is set,

@@ -47,7 +47,7 @@ using SharpPDF;
 
 namespace BelraBex
 {
-    public partial class GarletorAccountingExports
+    public partial class SdlAccountingExports
     {
         /// <summary>
         /// Builds one JSON entry for each grouped line item, adds the ones not yet posted to

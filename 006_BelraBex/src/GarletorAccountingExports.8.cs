@@ -15,7 +15,7 @@ using Newtonsoft.Json;
 
 namespace BelraBex
 {
-    public partial class GarletorAccountingExports
+    public partial class SdlAccountingExports
     {
         private static string quoteColumnName(string pName)
         {

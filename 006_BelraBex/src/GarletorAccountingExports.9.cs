@@ -19,7 +19,7 @@ namespace BelraBex
     /// <summary>
     /// Class is used to manage Xero accounting exports and handling
     /// </summary>
-    public partial class GarletorAccountingExports
+    public partial class SdlAccountingExports
     {
         /// <summary>
         /// Used to validate Xero tracking caterory
@@ -353,10 +353,10 @@ namespace BelraBex
                     switch (pAccountingType)
                     {
                         case (int)ReportAccountingType.MonthEnd:
-                            lData = GarletorMonthEnds.GetAcountingSummaryData(ReportAccountingType.MonthEnd, lExportID);
+                            lData = SdlMonthEnds.GetAcountingSummaryData(ReportAccountingType.MonthEnd, lExportID);
                             break;
                         case (int)ReportAccountingType.SalesRecon:
-                            lData = GarletorMonthEnds.GetAcountingSummaryData(ReportAccountingType.SalesRecon, lExportID);
+                            lData = SdlMonthEnds.GetAcountingSummaryData(ReportAccountingType.SalesRecon, lExportID);
                             break;
                     }
                     var lMappingData = new AccountingPostData

@@ -18,7 +18,7 @@ using System.Web;
 
 namespace BelraBex
 {
-    public static partial class GarletorAccountingExports
+    public static partial class SdlAccountingExports
     {
         #region RetainedCredits
 
@@ -81,7 +81,7 @@ namespace BelraBex
                     "LEFT OUTER JOIN GarletorGLCodes WITH (NOLOCK) ON SdTransactions.PaymentTypeID=GarletorGLCodes.PaymentTypeID " +
                     "WHERE SdTransactions.PaymentTypeID = " + 31.ToString() + " AND " + getIDString("SdTransactions", pStartExportID, pExportID) +
                     (pAccountID > 0 ? " AND SdTransactions.AccountID=" + pAccountID.ToString() : "") +
-                    " AND (X.InvoiceID IS NULL OR (SdTransactions.DateEffective>(SELECT E.DateClosed FROM GarletorAccountingExports E WITH (NOLOCK) WHERE E.AccountingExportID=X.Pastel_ExportID)))";
+                    " AND (X.InvoiceID IS NULL OR (SdTransactions.DateEffective>(SELECT E.DateClosed FROM SdlAccountingExports E WITH (NOLOCK) WHERE E.AccountingExportID=X.Pastel_ExportID)))";
 
                 // Keeps only credits with no reservation, or negative amounts.
                 vSQl += " AND (SdTransactions.ReservationID IS NULL OR SdTransactions.Amount < 0)";
@@ -121,11 +121,11 @@ namespace BelraBex
 
                 // The original transaction counts as a deposit when it took effect after its own
                 // export closed. Its close date is kept for the test at line 199.
-                vSQl += " UPDATE #TempRetCredits SET OrigTranIsDeposit=T.IsDeposit,OrigTranCloseDate=T.DateClosed FROM (SELECT C.RetainedCreditSource_TransactionID,(CASE WHEN (T.DateEffective>A.DateClosed) THEN (SELECT 1) ELSE (SELECT 0) END) AS IsDeposit,A.DateClosed FROM #TempRetCredits C INNER JOIN SdTransactions T WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("T.TransactionID", "C.RetainedCreditSource_TransactionID") + " INNER JOIN GarletorAccountingExports A WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("A.AccountingExportID", "T.Pastel_ExportID") + " WHERE C.RetainedCreditSource_TransactionID IS NOT NULL) T WHERE #TempRetCredits.RetainedCreditSource_TransactionID=T.RetainedCreditSource_TransactionID;";
+                vSQl += " UPDATE #TempRetCredits SET OrigTranIsDeposit=T.IsDeposit,OrigTranCloseDate=T.DateClosed FROM (SELECT C.RetainedCreditSource_TransactionID,(CASE WHEN (T.DateEffective>A.DateClosed) THEN (SELECT 1) ELSE (SELECT 0) END) AS IsDeposit,A.DateClosed FROM #TempRetCredits C INNER JOIN SdTransactions T WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("T.TransactionID", "C.RetainedCreditSource_TransactionID") + " INNER JOIN SdlAccountingExports A WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("A.AccountingExportID", "T.Pastel_ExportID") + " WHERE C.RetainedCreditSource_TransactionID IS NOT NULL) T WHERE #TempRetCredits.RetainedCreditSource_TransactionID=T.RetainedCreditSource_TransactionID;";
 
                 // IsDeposit is set only for negative credits tied to a reservation. It is read
                 // back as column 30, but it is not used below.
-                vSQl += " UPDATE #TempRetCredits SET IsDeposit=T.IsDeposit FROM (SELECT C.TransactionID,(CASE WHEN (T.DateEffective>A.DateClosed) THEN (SELECT 1) ELSE (SELECT 0) END) AS IsDeposit,A.DateClosed FROM #TempRetCredits C INNER JOIN SdTransactions T WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("T.TransactionID", "C.TransactionID") + " INNER JOIN GarletorAccountingExports A WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("A.AccountingExportID", "T.Pastel_ExportID") + " WHERE C.TransactionID IS NOT NULL AND C.Amount < 0 AND C.ReservationID IS NOT NULL) T WHERE #TempRetCredits.TransactionID=T.TransactionID;";
+                vSQl += " UPDATE #TempRetCredits SET IsDeposit=T.IsDeposit FROM (SELECT C.TransactionID,(CASE WHEN (T.DateEffective>A.DateClosed) THEN (SELECT 1) ELSE (SELECT 0) END) AS IsDeposit,A.DateClosed FROM #TempRetCredits C INNER JOIN SdTransactions T WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("T.TransactionID", "C.TransactionID") + " INNER JOIN SdlAccountingExports A WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("A.AccountingExportID", "T.Pastel_ExportID") + " WHERE C.TransactionID IS NOT NULL AND C.Amount < 0 AND C.ReservationID IS NOT NULL) T WHERE #TempRetCredits.TransactionID=T.TransactionID;";
 
                 // Reader ordinals below depend on this column order. DateEffective is listed
                 // twice, so the ordinals are: 3 DateEffective, 4 PaymentTypeID, 5

@@ -65,7 +65,7 @@ using AutoMapper;
 
 namespace BelraBex
 {
-    public partial class GarletorAccountingExports
+    public partial class SdlAccountingExports
     {
         //DT6059 - Added pSupplierProducts
         private static bool Products(ref Newtonsoft.Json.Linq.JArray pObjList, ref string pMessage, bool pSupplierProducts = false)

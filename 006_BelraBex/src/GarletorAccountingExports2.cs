@@ -13,7 +13,7 @@ using DatabaseHandlers;
 
 namespace BelraBex
 {
-    public partial class GarletorAccountingExports
+    public partial class SdlAccountingExports
     {
         /// <summary>
         /// Builds an AddLinkStruct where every ID is -1 and every string is "". addLink and the

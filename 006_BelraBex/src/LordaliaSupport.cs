@@ -135,7 +135,7 @@ namespace BelraBex
             };
             // Entries are sorted newest first, so reversal walks backwards from the latest day end
             // down to pFromSalesReconID.
-            List<DayEndModel> DayendIDs = await GarletorMonthEnds.ListDayEnds();
+            List<DayEndModel> DayendIDs = await SdlMonthEnds.ListDayEnds();
             // With no day ends, nothing is touched and -1 is returned.
             if (DayendIDs.IsNullOrEmpty()) return SalesReconID;
             DayendIDs = DayendIDs.OrderByDescending(D => D.No).ToList();
@@ -241,8 +241,8 @@ namespace BelraBex
                 "UPDATE SdTransactions SET Reversed_MonthEndID = NULL WHERE Reversed_MonthEndID = @MonthEndID",
                 "UPDATE GarletorGoodsReceivedHeader SET MonthEndID = NULL WHERE MonthEndID = @MonthEndID",
                 "UPDATE GarletorGoodsReturnedDetail SET MonthEndID = NULL WHERE MonthEndID = @MonthEndID",
-                "DELETE FROM GarletorMonthEnds WHERE MonthEndID = @MonthEndID",
-                "UPDATE GarletorMonthEnds SET GLOpenBalance = 0, GLCloseBalance = 0, GLDateCreated = NULL WHERE MonthEndID = @MonthEndID",
+                "DELETE FROM SdlMonthEnds WHERE MonthEndID = @MonthEndID",
+                "UPDATE SdlMonthEnds SET GLOpenBalance = 0, GLCloseBalance = 0, GLDateCreated = NULL WHERE MonthEndID = @MonthEndID",
                 "DELETE FROM GarletorMonthlySuspense WHERE MonthEndID = @MonthEndID",
                 "DECLARE @sql NVARCHAR(MAX) = 'ALTER SEQUENCE [Seq_GarletorMonthEnds] RESTART WITH ' + CAST(@MonthEndID AS NVARCHAR(20));"
                         + "\r\n\t\t\t\t\t\t EXEC sp_executesql @sql;"
@@ -253,7 +253,7 @@ namespace BelraBex
             {
                 // Only the highest MonthEndID is considered. Months are reversed one at a time,
                 // newest first.
-                SQLstr = "SELECT TOP 1 MonthEndID FROM GarletorMonthEnds WITH (NOLOCK) ORDER BY MonthEndID DESC";
+                SQLstr = "SELECT TOP 1 MonthEndID FROM SdlMonthEnds WITH (NOLOCK) ORDER BY MonthEndID DESC";
                 DB.CreateCommand(SQLstr, dbTran);
                 DbDataReader SQLdta;
                 using (SQLdta = await DB.ExecuteReader())
@@ -267,7 +267,7 @@ namespace BelraBex
                 if (MonthEndID > 0)
                 {
                     //check if the month has been exported
-                    SQLstr = "SELECT DateExported FROM GarletorMonthEnds WITH (NOLOCK) WHERE MonthEndID=" + MonthEndID;
+                    SQLstr = "SELECT DateExported FROM SdlMonthEnds WITH (NOLOCK) WHERE MonthEndID=" + MonthEndID;
                     DB.CreateCommand(SQLstr, dbTran);
                     using (SQLdta = await DB.ExecuteReader())
                     {
@@ -395,9 +395,9 @@ namespace BelraBex
         {
             // Looks only at the newest accounting export by ID.
             string sqlQuery = "SELECT DateExported " +
-                              "FROM GarletorAccountingExports " +
+                              "FROM SdlAccountingExports " +
                               "WITH (NOLOCK) " +
-                              "WHERE AccountingExportID=(SELECT MAX(AccountingExportID) FROM GarletorAccountingExports)";
+                              "WHERE AccountingExportID=(SELECT MAX(AccountingExportID) FROM SdlAccountingExports)";
             using (var DB = DatabaseHandler.GetDatabaseHandler())
             {
                 DB.CreateCommand(sqlQuery, null);
@@ -427,12 +427,12 @@ namespace BelraBex
             string SQLstr;
             List<string> SQLscripts = new List<string>
             {
-                "UPDATE GarletorMonthEnds SET GLOpenBalance = 0, GLCloseBalance = 0, GLDateCreated = NULL WHERE MonthEndID = @MonthEndID",
+                "UPDATE SdlMonthEnds SET GLOpenBalance = 0, GLCloseBalance = 0, GLDateCreated = NULL WHERE MonthEndID = @MonthEndID",
                 "DELETE FROM GarletorMonthlySuspense WHERE MonthEndID = @MonthEndID"
             };
             // Finds the newest month end that has GL reconciliation data. Older month ends are
             // left untouched.
-            SQLstr = "SELECT TOP 1 MonthEndID FROM GarletorMonthEnds WITH (NOLOCK) " +
+            SQLstr = "SELECT TOP 1 MonthEndID FROM SdlMonthEnds WITH (NOLOCK) " +
                      "WHERE GLDateCreated IS NOT NULL ORDER BY MonthEndID DESC";
             using (var DB = DatabaseHandler.GetDatabaseHandler())
             {

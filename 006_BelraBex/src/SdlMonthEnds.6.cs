@@ -6,7 +6,7 @@ namespace BelraBex
     using Infrastructure.Common.Enums;
     using Infrastructure.Common.Structs;
     using Logging;
-    public class SdlMonthEnds
+    public partial class SdlMonthEnds
     {
         /// <summary>
         /// Runs the GetLedgerTransactions stored procedure for one reconciliation period. It

@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 
 namespace BelraBex
 {
-	public class SdlMonthEnds
+	public partial class SdlMonthEnds
 	{
 		#region "Public Methods"
 

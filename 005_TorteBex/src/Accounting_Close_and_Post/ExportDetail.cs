@@ -26,9 +26,9 @@ namespace TorteBex.Accounting_Close_and_Post {
         {
             AccountingExportStruct AccSummary;
             if(AccountingType==ReportAccountingType.AccountingExport)
-                AccSummary = GarletorAccountingExports.GetAccountingExportData(pReconID);
+                AccSummary = SdlAccountingExports.GetAccountingExportData(pReconID);
             else
-                AccSummary = GarletorMonthEnds.GetAcountingSummaryData(AccountingType, pStartReconID, pReconID);
+                AccSummary = SdlMonthEnds.GetAcountingSummaryData(AccountingType, pStartReconID, pReconID);
 
             AccountingSummaryExportModel AccountingSummaryModel = DayEndAnalysisClass.AccountingSummaryExportPrintReport(AccSummary,pStartReconID,pReconID, AccountingType, pDisplayRevCentres);
             // Rows are fetched on demand here: a row that comes back with no sub-rows gets them
