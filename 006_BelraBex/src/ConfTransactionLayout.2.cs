@@ -1,6 +1,6 @@
 namespace BelraBex
 {
-    public partial class ConfTransactionLayout
+    public partial class ConfTransactionLayout : SdhTransactionLayout
     {
         /// <summary>
         /// Private value type; copies are independent, so edits to one copy never reach others.

@@ -1,0 +1,10 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// The settings of a venue.
+    /// </summary>
+    public class SdlVenueInfoModel
+    {
+        public ConfInvoiceSetupClass ConfInvoiceSetup;
+    }
+}
