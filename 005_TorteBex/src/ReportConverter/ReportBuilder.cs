@@ -883,6 +883,11 @@ namespace TorteBex.ReportConverter
     {
         private Infrastructure.Common.Models.ReportModel mReport;
 
+        public PdfReport(Infrastructure.Common.Models.ReportModel pReport)
+        {
+            mReport = pReport;
+        }
+
         /// <summary>
         /// This always returns an empty array.
         /// </summary>

@@ -1,0 +1,15 @@
+using System;
+
+namespace Infrastructure.Common.Utilities
+{
+    /// <summary>
+    /// General helpers that every part uses.
+    /// </summary>
+    public class Methods
+    {
+        public static DateTime GetCurrentDate()
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
