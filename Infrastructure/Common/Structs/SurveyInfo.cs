@@ -7,8 +7,8 @@ namespace Infrastructure.Common.Structs
     /// </summary>
     public struct SurveyInfo
     {
-        public short Pax;
-        public short Visits;
+        public int Pax;
+        public int Visits;
         public DateTime Arrival;
         public DateTime Departure;
         public DateTime BirthDate;
@@ -42,8 +42,8 @@ namespace Infrastructure.Common.Structs
         public string ContactNum;
         public int ReservationStatusID;
         public string ReservationStatus;
-        public short Adults;
-        public short Children;
+        public int Adults;
+        public int Children;
         public string BookedByContact;
         public string ReservationReason;
         public string ContactRequests;
