@@ -1,10 +1,11 @@
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// A venue's settings, as loaded from SdVenues.
+    /// The settings of a venue.
     /// </summary>
     public class SdlVenueInfoModel
     {
+        public ConfInvoiceSetupClass ConfInvoiceSetup;
         public int VenueID { get; set; }
         public bool IsSymDSSlave { get; set; }
     }
