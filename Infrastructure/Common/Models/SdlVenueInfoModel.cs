@@ -6,5 +6,7 @@ namespace Infrastructure.Common.Models
     public class SdlVenueInfoModel
     {
         public ConfInvoiceSetupClass ConfInvoiceSetup;
+        public int VenueID { get; set; }
+        public bool IsSymDSSlave { get; set; }
     }
 }
