@@ -21,7 +21,7 @@ namespace Server
             TableGrid = new DataGridView() { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false };
             Controls.Add(TableGrid);
 
-            TableGrid.DataSource = SdlDB.GetDataSetTable(Legacy2API.GetDataSet1(pSQLstr.Trim()).Result);
+            TableGrid.DataSource = SdlDB.GetDataSetTable(Legacy2API.GetDataSet1(pSQLstr).Result);
         }
     }
 }
