@@ -7,9 +7,8 @@ using System.Text;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
 using DatabaseHandlers;
-using BelraBex.Args;
+using DatabaseInterface = DatabaseHandlers.DatabaseInterface;
 using Logging;
-using NightsbridgePosApi;
 
 namespace BelraBex
 {

@@ -5,42 +5,17 @@ using System.Data;
 
 using Newtonsoft.Json;
 
-using SdlConstants;
-using SdlDBConstants;
-using SdlEnums;
-using SdlStructs;
 
-using FastDeepCloner;
 
 using Infrastructure.Common;
-using Infrastructure.Address;
-using Infrastructure.Common.Config;
-using Infrastructure.Common.DataObjects;
 using Infrastructure.Common.Enums;
-using Infrastructure.Common.Extensions;
-using Infrastructure.Common.Logger;
-using Infrastructure.Common.Manager;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Utilities;
-using Infrastructure.Currency;
-using Infrastructure.Language;
 
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 
-using indck_specific;
 
-using ESCR = Infrastructure.Common.Enums.SDUserRightEnum.SDUserRights;
-using FDR = Infrastructure.Common.Enums.SDUserRightEnum.SDFixedDailyRights;
-using URR = Infrastructure.Common.Enums.SDUserRightEnum.SDUserResRights;
-using URRS = Infrastructure.Common.Enums.SDUserRightEnum.SDUserResRightStates;
-using URSS = Infrastructure.Common.Enums.SDUserRightEnum.SDUserSettingsRights;
-using URST = Infrastructure.Common.Enums.SDUserRightEnum.SDUserResRightTypes;
-using LConsts = Infrastructure.Address.Language.Consts;
-using LState = Infrastructure.Address.Language.State;
-using LStCountry = Infrastructure.Address.Language.Country;
-using LSubdv = Infrastructure.Address.Language.Subdivision;
-using LPer = Infrastructure.Language.Person;
 
 
 namespace BelraBex {

@@ -1,7 +1,5 @@
 using DatabaseHandlers;
-using DatabaseHandlers.DatabaseExtentions;
 using DatabaseHandlers.DatabaseInterface;
-using DatabaseHandlers.InterfaceHandler;
 using Infrastructure.Common.Structs;
 using System;
 using System.Collections.Generic;

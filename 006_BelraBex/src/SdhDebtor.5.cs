@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Data;
 using System.Data.Common;
 using DatabaseHandlers;
+using DatabaseInterface = DatabaseHandlers.DatabaseInterface;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure;
 using Infrastructure.Common.Enums;

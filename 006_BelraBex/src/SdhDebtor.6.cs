@@ -1,10 +1,8 @@
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;
-using Infrastructure.Common.Interfaces;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
-using Infrastructure.Common.UI;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlTypes;

@@ -1,9 +1,7 @@
 using Infrastructure.Common.Enums;
-using Infrastructure.Common.Exceptions;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Utilities;
-using Logging.Interface;
 using SdlDB = DatabaseHandlers;
 using System;
 using System.Collections.Generic;

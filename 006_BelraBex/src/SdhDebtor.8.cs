@@ -12,7 +12,7 @@ using System.Data.Common;
 
 namespace BelraBex
 {
-    public class SdhDebtor
+    public partial class SdhDebtor
     {
         /// <summary>
         /// Load debtor details for a given res

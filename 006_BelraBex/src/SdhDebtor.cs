@@ -1,4 +1,3 @@
-using DatabaseHandlers.DatabaseHandler;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;

@@ -10,8 +10,6 @@ using Infrastructure.Common.Models;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Utilities;
-using Infrastructure.Common.Interfaces;
-using DatabaseHandlers.DatabaseHandler;
 using Logging;
 
 namespace BelraBex

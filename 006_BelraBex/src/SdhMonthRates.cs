@@ -1,10 +1,7 @@
 using System;
-using System.Data.SqlClient;
 using Infrastructure.Common.Models;
 using Newtonsoft.Json;
-using Infrastructure.Common.Interface;
 using Infrastructure.Common;
-using Logging.Services;
 using System.Net.Http;
 
 namespace BelraBex

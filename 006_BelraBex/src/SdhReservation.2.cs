@@ -7,13 +7,10 @@ using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Logging;
 using Infrastructure.Common.Models;
-using Infrastructure.Common.Cache;
 using Infrastructure.Common;
-using Infrastructure.Common.Methods.Sap5Methods;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Utilities;
-using Infrastructure.Common.Extensions;
 
 namespace BelraBex
 {

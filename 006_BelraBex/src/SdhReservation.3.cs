@@ -5,19 +5,13 @@ using System.Linq;
 using System.Threading.Tasks;
 using DatabaseHandlers;
 using Infrastructure.Common;
-using Infrastructure.Common.Constants;
 using Infrastructure.Common.Enums;
-using Infrastructure.Common.Interfaces;
-using Infrastructure.Common.Methods;
 using Infrastructure.Common.Models;
-using Infrastructure.Common.Models.SysPro;
 using Infrastructure.Common.Structs;
-using Infrastructure.Common.Text.SA.SLAlert;
 using Logging;
 using Newtonsoft.Json.Linq;
 using DatabaseHandlers.DatabaseInterface;
 using System.Data.Common;
-using CLV = Logging.CLV;
 
 namespace BelraBex
 {

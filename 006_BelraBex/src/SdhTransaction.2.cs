@@ -1,9 +1,6 @@
 using Infrastructure.Common;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
-using Infrastructure.Common.ModelStructures;
-using Infrastructure.Common.Requests;
-using Infrastructure.Common.Responses;
 using Infrastructure.Common.Structs;
 using Logging;
 using Newtonsoft.Json;
@@ -21,7 +18,7 @@ namespace BelraBex
     /// Transaction logic for guest and point-of-sale charges: terminal choice, levy splitting and
     /// saving, and group billing moves.
     /// </summary>
-    public class SdhTransaction
+    public partial class SdhTransaction
     {
 
         /// <summary>

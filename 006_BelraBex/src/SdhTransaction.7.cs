@@ -23,7 +23,7 @@ namespace BelraBex
     /// Reads transfer records for one quote and transaction from the merchant database and returns
     /// them as string-valued models.
     /// </summary>
-    public class SdhTransaction
+    public partial class SdhTransaction
     {
         /// <summary>
         /// Returns an empty list when no row matches both pQuoteID and pTransID; it never returns

@@ -12,7 +12,7 @@ namespace BelraBex
 /// Loads quote transaction rows into SdhTransactionModel records; reads columns by position, so
 /// field order in the SELECT must match the reader indexes below.
 /// </summary>
-public class SdhTransaction
+public partial class SdhTransaction
 {
   /// <summary>
   /// QuoteID wins when both arguments are positive; with neither positive the method returns null

@@ -1,0 +1,26 @@
+using System;
+using System.Collections.Generic;
+
+namespace Infrastructure.Common.Enums
+{
+    public enum totAgeing
+    {
+        AllPast,
+        Current,
+        Days120,
+        Days30,
+        Days60,
+        Days7,
+        Days90,
+        LedgerDebtorTotal,
+        Statement,
+        ToDate,
+        balance,
+        current,
+        days120,
+        days30,
+        days60,
+        days7,
+        days90,
+    }
+}

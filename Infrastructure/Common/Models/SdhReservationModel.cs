@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+
+namespace Infrastructure.Common.Models
+{
+    public class SdhReservationModel
+    {
+        public decimal AccommodationTotal { get; set; }
+        public short Adults { get; set; }
+        public int AgentID { get; set; }
+        public DateTime AutoCancelDate { get; set; }
+        public DateTime CancelDate { get; set; }
+        public bool ChargeMaster { get; set; }
+        public short Child1 { get; set; }
+        public short Child2 { get; set; }
+        public short Child3 { get; set; }
+        public object Clone { get; set; }
+        public bool CommissionRecalc { get; set; }
+        public int ConfResID { get; set; }
+        public int ContactID { get; set; }
+        public bool CustomDeposit { get; set; }
+        public int CustomRateID { get; set; }
+        public DateTime DateArrival { get; set; }
+        public DateTime DateCreated { get; set; }
+        public DateTime DateDeparture { get; set; }
+        public decimal DepositAmount { get; set; }
+        public DateTime DepositDate { get; set; }
+        public int DepositDateType { get; set; }
+        public int DepositNoDays { get; set; }
+        public object DepositPercentage { get; set; }
+        public bool ForceLongStayRule { get; set; }
+        public int GroupReservationFolio { get; set; }
+        public bool Is24Hours { get; set; }
+        public bool IsActive { get; set; }
+        public bool IsAutoCancel { get; set; }
+        public bool IsConfRoom { get; set; }
+        public bool IsConference { get; set; }
+        public object OriginalClass { get; set; }
+        public int OtherAccID { get; set; }
+        public int ProductID { get; set; }
+        public int RateNameID { get; set; }
+        public int ReservationID { get; set; }
+        public int ReservationStatusID { get; set; }
+        public bool Saved { get; set; }
+        public int VenueID { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+
+namespace Infrastructure.Common.Structs
+{
+    public struct Function
+    {
+        public decimal mAmount { get; set; }
+        public int mCount { get; set; }
+        public string mDescription { get; set; }
+        public object mFunction { get; set; }
+    }
+}

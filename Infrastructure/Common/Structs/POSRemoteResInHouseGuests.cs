@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+
+namespace Infrastructure.Common.Structs
+{
+    public struct POSRemoteResInHouseGuests
+    {
+        public int AccountID { get; set; }
+        public int ContactID { get; set; }
+        public DateTime DateArrival { get; set; }
+        public DateTime DateDepart { get; set; }
+        public int GroupReservationID { get; set; }
+        public string LastName { get; set; }
+        public object Products { get; set; }
+        public int ReservationID { get; set; }
+        public string ReservationStatus { get; set; }
+        public string RoomName { get; set; }
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Generic;
+
+namespace Infrastructure.Common.Structs
+{
+    public struct ReadyForCheckOutReservations
+    {
+        public int AccountID { get; set; }
+        public DateTime ArrivalDate { get; set; }
+        public decimal Balance { get; set; }
+        public int ContactID { get; set; }
+        public DateTime DepartureDate { get; set; }
+        public string Group { get; set; }
+        public int Name { get; set; }
+        public int ReservationID { get; set; }
+        public string Room { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+
+namespace Infrastructure.Common.Structs
+{
+    public struct ReservationAllocateDetails
+    {
+        public List<DebtorCommTrans> DebtorCommisionsPaid { get; set; }
+        public List<DebtorTrans> DebtorExpenses { get; set; }
+        public List<DebtorInvoice> DebtorInvoices { get; set; }
+        public List<DebtorTrans> DebtorPayments { get; set; }
+        public bool IsStatement { get; set; }
+        public List<DebtorTrans> PaymentAllocations { get; set; }
+    }
+}
