@@ -6,12 +6,9 @@ namespace Logging
     /// <summary>
     /// Writes the program's log entries.
     /// </summary>
-    public static class CustomLogger
+    public class CustomLogger
     {
-        /// <summary>
-        /// Writes one log entry for a venue, with the exception that caused it if there is one.
-        /// </summary>
-        public static void CreateLog(int pVenueID, LordaliaLogType pLogType, string pMessage, Exception pException = null, bool pNotify = false, LordaliaLogCategory pCategory = LordaliaLogCategory.Unassigned)
+        public static void CreateLog(int pVenueID, LordaliaLogType pLogType, string pMessage, Exception pException = null, bool pShowMessage = false, LordaliaLogCategory pCategory = default(LordaliaLogCategory))
         {
             throw new NotImplementedException();
         }
