@@ -131,7 +131,7 @@ namespace Infrastructure.Common.Models
         public bool ConfInvoiceBanking { get; set; }
         public bool ConfInvoiceCancel { get; set; }
         public bool ConfInvoicePackage { get; set; }
-        public object ConfInvoiceSetup { get; set; }
+        public ConfInvoiceSetupClass ConfInvoiceSetup { get; set; }
         public short ConfPaymentDue { get; set; }
         public object ConfPaymentPercentage { get; set; }
         public bool ConfProformaBanking { get; set; }
