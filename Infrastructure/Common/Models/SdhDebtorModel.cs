@@ -9,7 +9,7 @@ namespace Infrastructure.Common.Models
         public int AccountID { get; set; }
         public List<DebtorCommTrans> DebtorCommisionsPaid { get; set; }
         public List<DebtorTrans> DebtorExpenses { get; set; }
-        public object DebtorInvoices { get; set; }
+        public List<DebtorInvoice> DebtorInvoices { get; set; }
         public List<DebtorTrans> DebtorPayments { get; set; }
         public List<DebtorTrans> DebtorTransactions { get; set; }
         public List<ResTrans> DepositTrans { get; set; }

@@ -1,13 +1,14 @@
 using System;
 using System.Collections.Generic;
+using Infrastructure.Common.Structs;
 
 namespace Infrastructure.Common.Models
 {
     public class SdhDebtorsModel
     {
-        public object ActiveoutRes { get; set; }
-        public object ConfirmedRes { get; set; }
-        public object InhouseRes { get; set; }
-        public object ProvisionalRes { get; set; }
+        public Function ActiveoutRes { get; set; }
+        public Function ConfirmedRes { get; set; }
+        public Function InhouseRes { get; set; }
+        public Function ProvisionalRes { get; set; }
     }
 }

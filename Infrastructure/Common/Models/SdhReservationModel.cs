@@ -5,6 +5,26 @@ namespace Infrastructure.Common.Models
 {
     public class SdhReservationModel
     {
+        public SdhReservationModel()
+        {
+        }
+
+        /// <summary>
+        /// A new reservation of the venue pVenueID.
+        /// </summary>
+        public SdhReservationModel(int pVenueID)
+        {
+            VenueID = pVenueID;
+        }
+
+        /// <summary>
+        /// A shallow copy of this reservation.
+        /// </summary>
+        public SdhReservationModel Clone()
+        {
+            return (SdhReservationModel)MemberwiseClone();
+        }
+
         public decimal AccommodationTotal { get; set; }
         public short Adults { get; set; }
         public int AgentID { get; set; }
@@ -14,7 +34,6 @@ namespace Infrastructure.Common.Models
         public short Child1 { get; set; }
         public short Child2 { get; set; }
         public short Child3 { get; set; }
-        public object Clone { get; set; }
         public bool CommissionRecalc { get; set; }
         public int ConfResID { get; set; }
         public int ContactID { get; set; }
@@ -27,7 +46,7 @@ namespace Infrastructure.Common.Models
         public DateTime DepositDate { get; set; }
         public int DepositDateType { get; set; }
         public int DepositNoDays { get; set; }
-        public object DepositPercentage { get; set; }
+        public float DepositPercentage { get; set; }
         public bool ForceLongStayRule { get; set; }
         public int GroupReservationFolio { get; set; }
         public bool Is24Hours { get; set; }
@@ -35,7 +54,7 @@ namespace Infrastructure.Common.Models
         public bool IsAutoCancel { get; set; }
         public bool IsConfRoom { get; set; }
         public bool IsConference { get; set; }
-        public object OriginalClass { get; set; }
+        public SdhReservationModel OriginalClass { get; set; }
         public int OtherAccID { get; set; }
         public int ProductID { get; set; }
         public int RateNameID { get; set; }

@@ -1,3 +1,4 @@
+using Infrastructure.Common.Enums;
 using System;
 using System.Collections.Generic;
 
@@ -5,6 +6,19 @@ namespace Infrastructure.Common.Models
 {
     public class SdhTransactionModel
     {
+        public SdhTransactionModel()
+        {
+        }
+
+        /// <summary>
+        /// A new transaction of pTransactionType for the venue pVenueID.
+        /// </summary>
+        public SdhTransactionModel(int pVenueID, TransactionTypes pTransactionType = TransactionTypes.Sales)
+        {
+            VenueID = pVenueID;
+            TransactionType = pTransactionType;
+        }
+
         public int AccountID { get; set; }
         public short Adults { get; set; }
         public decimal Amount { get; set; }
@@ -104,7 +118,7 @@ namespace Infrastructure.Common.Models
         public int Tip_UserID { get; set; }
         public int TomsaTransID { get; set; }
         public int TransactionID { get; set; }
-        public int TransactionType { get; set; }
+        public TransactionTypes TransactionType { get; set; }
         public decimal UnitPrice { get; set; }
         public int UserID { get; set; }
         public bool ValueChanged { get; set; }

@@ -1,3 +1,4 @@
+using Infrastructure.Common.Enums;
 using System;
 using System.Collections.Generic;
 using Infrastructure.Common.Structs;
@@ -50,7 +51,7 @@ namespace Infrastructure.Common.Models
         public int AutoLogoutTime { get; set; }
         public bool AutoSendAccomConfirmation { get; set; }
         public bool AutoSendConfConfirmation { get; set; }
-        public object AutomateTrans { get; set; }
+        public AutomateTransConsts AutomateTrans { get; set; }
         public bool AutomateTransactionsAtDayEnd { get; set; }
         public bool AutomateTransactionsBool { get; set; }
         public string AutomatedEmailMessage { get; set; }
@@ -125,7 +126,7 @@ namespace Infrastructure.Common.Models
         public bool ConfDepositCancel { get; set; }
         public short ConfDepositDue { get; set; }
         public bool ConfDepositPackage { get; set; }
-        public object ConfDepositPercentage { get; set; }
+        public float ConfDepositPercentage { get; set; }
         public bool ConfGuestStatementBanking { get; set; }
         public bool ConfGuestStatementCancel { get; set; }
         public bool ConfInvoiceBanking { get; set; }
@@ -133,7 +134,7 @@ namespace Infrastructure.Common.Models
         public bool ConfInvoicePackage { get; set; }
         public ConfInvoiceSetupClass ConfInvoiceSetup { get; set; }
         public short ConfPaymentDue { get; set; }
-        public object ConfPaymentPercentage { get; set; }
+        public float ConfPaymentPercentage { get; set; }
         public bool ConfProformaBanking { get; set; }
         public bool ConfProformaCancel { get; set; }
         public bool ConfProformaPackage { get; set; }
@@ -184,7 +185,7 @@ namespace Infrastructure.Common.Models
         public bool DepositLessComm { get; set; }
         public string DepositMessage { get; set; }
         public bool DepositPackage { get; set; }
-        public object DepositPercentage { get; set; }
+        public float DepositPercentage { get; set; }
         public string DinnerEndTime { get; set; }
         public string DinnerStartTime { get; set; }
         public string Directions { get; set; }
@@ -240,9 +241,9 @@ namespace Infrastructure.Common.Models
         public string EventsActivities { get; set; }
         public string ExpiryValue { get; set; }
         public string ExportPath { get; set; }
-        public object ExtWebsites { get; set; }
+        public List<string> ExtWebsites { get; set; }
         public int FacilitiesImageID { get; set; }
-        public object FacilitiesProvided { get; set; }
+        public List<string> FacilitiesProvided { get; set; }
         public bool FixCommission { get; set; }
         public bool ForceCashupsBeforeDayEnd { get; set; }
         public int ForceDayEndDays { get; set; }
@@ -315,7 +316,7 @@ namespace Infrastructure.Common.Models
         public double Latitude { get; set; }
         public string LevyHeading { get; set; }
         public byte LinesToSkip { get; set; }
-        public object Location { get; set; }
+        public List<string> Location { get; set; }
         public int LogoImageID { get; set; }
         public int LongStayTaxCode { get; set; }
         public double Longitude { get; set; }
@@ -449,11 +450,11 @@ namespace Infrastructure.Common.Models
         public string ReservationText3 { get; set; }
         public string ReservationText4 { get; set; }
         public bool ResetReserColor { get; set; }
-        public object ReviewCleanScore { get; set; }
-        public object ReviewComfortScore { get; set; }
-        public object ReviewLocationScore { get; set; }
-        public object ReviewTotalScore { get; set; }
-        public object ReviewValueScore { get; set; }
+        public float ReviewCleanScore { get; set; }
+        public float ReviewComfortScore { get; set; }
+        public float ReviewLocationScore { get; set; }
+        public float ReviewTotalScore { get; set; }
+        public float ReviewValueScore { get; set; }
         public int RoomsImageID { get; set; }
         public bool RoundAccAmnts { get; set; }
         public string SMSConfNumbers { get; set; }
@@ -517,7 +518,7 @@ namespace Infrastructure.Common.Models
         public string TimeDepart { get; set; }
         public string TimeZoneID { get; set; }
         public bool TomsaDisplay { get; set; }
-        public object TomsaPercentage { get; set; }
+        public float TomsaPercentage { get; set; }
         public bool TransportArranged { get; set; }
         public decimal TransportPrice { get; set; }
         public string TransportType { get; set; }
@@ -526,7 +527,7 @@ namespace Infrastructure.Common.Models
         public bool UseOLDDocs { get; set; }
         public bool UseProductTypeRate { get; set; }
         public string VATRegNo { get; set; }
-        public object VenueBackupSetting { get; set; }
+        public BackupSetting VenueBackupSetting { get; set; }
         public int VenueID { get; set; }
         public string VenueSupport { get; set; }
         public string VenueType { get; set; }

@@ -5,9 +5,9 @@ namespace Infrastructure.Common.Structs
 {
     public struct ChargeProductTransStruct
     {
-        public object Adults { get; set; }
+        public int Adults { get; set; }
         public decimal Amount { get; set; }
-        public object AmountInclLevies { get; set; }
+        public decimal AmountInclLevies { get; set; }
         public string BuyerAddress { get; set; }
         public int BuyerCertificateNumber { get; set; }
         public int BuyerInvoiceType { get; set; }
@@ -19,9 +19,9 @@ namespace Infrastructure.Common.Structs
         public string BuyerTaxAccName { get; set; }
         public int BuyerType { get; set; }
         public int CategoryID { get; set; }
-        public object Child1 { get; set; }
-        public object Child2 { get; set; }
-        public object Child3 { get; set; }
+        public int Child1 { get; set; }
+        public int Child2 { get; set; }
+        public int Child3 { get; set; }
         public string Comments { get; set; }
         public DateTime EffectiveDate { get; set; }
         public int ExpenseTypeID { get; set; }

@@ -5,8 +5,8 @@ namespace Infrastructure.Common.Structs
 {
     public class CheckedOutPastReservationsModel
     {
-        public object ActiveOut { get; set; }
-        public object CheckedOut { get; set; }
+        public int ActiveOut { get; set; }
+        public int CheckedOut { get; set; }
         public bool Saved { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using Infrastructure.Common.Enums;
 using System;
 using System.Collections.Generic;
 
@@ -8,6 +9,6 @@ namespace Infrastructure.Common.Structs
         public decimal mAmount { get; set; }
         public int mCount { get; set; }
         public string mDescription { get; set; }
-        public object mFunction { get; set; }
+        public functions mFunction { get; set; }
     }
 }

@@ -11,7 +11,7 @@ namespace Infrastructure.Common.Structs
         public DateTime DateDepart { get; set; }
         public int GroupReservationID { get; set; }
         public string LastName { get; set; }
-        public object Products { get; set; }
+        public List<ReservationProductDetails> Products { get; set; }
         public int ReservationID { get; set; }
         public string ReservationStatus { get; set; }
         public string RoomName { get; set; }

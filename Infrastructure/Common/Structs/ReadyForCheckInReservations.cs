@@ -10,7 +10,7 @@ namespace Infrastructure.Common.Structs
         public DateTime DepartureDate { get; set; }
         public string FirstName { get; set; }
         public string GroupName { get; set; }
-        public object HousekeepingStatus { get; set; }
+        public string HousekeepingStatus { get; set; }
         public string LastName { get; set; }
         public DateTime PreCheckIn { get; set; }
         public DateTime PreCheckInSent { get; set; }

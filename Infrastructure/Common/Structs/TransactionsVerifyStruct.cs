@@ -6,9 +6,9 @@ namespace Infrastructure.Common.Structs
     public struct TransactionsVerifyStruct
     {
         public DateTime pEndDate { get; set; }
-        public object pExpenses { get; set; }
-        public object pPayments { get; set; }
+        public bool pExpenses { get; set; }
+        public bool pPayments { get; set; }
         public DateTime pStartDate { get; set; }
-        public object pVerifyZeroValueAccom { get; set; }
+        public bool pVerifyZeroValueAccom { get; set; }
     }
 }
