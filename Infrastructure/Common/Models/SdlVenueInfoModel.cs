@@ -567,5 +567,6 @@ namespace Infrastructure.Common.Models
         public Guid ZapperToken { get; set; }
         public int ZeroRatedTaxCode { get; set; }
         public string eGuestTextLordalia { get; set; }
-    }
+        public bool IsSymDSSlave { get; set; }
+}
 }
