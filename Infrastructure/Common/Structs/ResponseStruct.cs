@@ -1,13 +1,14 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// The result of a server call: success, the record it concerns and the texts to show.
+    /// The support window (net48) links this file too.
+    /// </summary>
     public struct ResponseStruct
     {
-        public string CaptionText { get; set; }
-        public int ID { get; set; }
-        public string MessageText { get; set; }
-        public bool Result { get; set; }
+        public int ID;
+        public bool Result;
+        public string MessageText;
+        public string CaptionText;
     }
 }
