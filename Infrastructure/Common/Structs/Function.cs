@@ -1,0 +1,14 @@
+using Infrastructure.Common.Enums;
+using System;
+using System.Collections.Generic;
+
+namespace Infrastructure.Common.Structs
+{
+    public struct Function
+    {
+        public decimal mAmount { get; set; }
+        public int mCount { get; set; }
+        public string mDescription { get; set; }
+        public functions mFunction { get; set; }
+    }
+}
