@@ -1,0 +1,23 @@
+using System;
+
+namespace Infrastructure.Common.Utilities
+{
+    /// <summary>
+    /// General helpers that every part uses.
+    /// </summary>
+    public class Methods
+    {
+        public static DateTime GetCurrentDate()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Whether this machine is one of the company's own.
+        /// </summary>
+        public static bool IsLordaliaPC()
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
