@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
-using DatabaseHandlers.DatabaseHandler;
 using DatabaseHandlers.DatabaseInterface;
 using Logging;
 using Newtonsoft.Json.Linq;

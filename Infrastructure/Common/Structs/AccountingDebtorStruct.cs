@@ -3,13 +3,16 @@ using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// One guest or account of a ledger, with its balance and transactions.
+    /// </summary>
     public struct AccountingDebtorStruct
     {
-        public int AccountID { get; set; }
-        public decimal Balance { get; set; }
-        public int ContactID { get; set; }
-        public string Debtor { get; set; }
-        public int ReservationID { get; set; }
-        public List<AccountingTransStruct> Transactions { get; set; }
+        public int ReservationID;
+        public int ContactID;
+        public int AccountID;
+        public string Debtor;
+        public decimal Balance;
+        public List<AccountingTransStruct> Transactions;
     }
 }

@@ -3,11 +3,23 @@ using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A ledger (deposit, guest or debtor) for one reconciliation, with its transactions and the guests and accounts that owe.
+    /// </summary>
     public struct AccountingReconStruct
     {
-        public List<AccountingDebtorStruct> Accounts { get; set; }
-        public decimal ClosingBalance { get; set; }
-        public List<AccountingDebtorStruct> Guests { get; set; }
-        public List<AccountingTransStruct> Transactions { get; set; }
+        public int ReconID;
+        public int MinReconID;
+        public DateTime ReconDate;
+        public DateTime PrevReconDate;
+        public decimal OpeningBalance;
+        public decimal ClosingBalance;
+        public decimal DepositLedgerOpening;
+        public decimal InHouseLedgerOpening;
+        public decimal DebtorLedgerOpening;
+        public decimal DebtorLedgerClosing;
+        public List<AccountingTransStruct> Transactions;
+        public List<AccountingDebtorStruct> Guests;
+        public List<AccountingDebtorStruct> Accounts;
     }
 }

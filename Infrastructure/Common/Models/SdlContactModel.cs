@@ -1,0 +1,21 @@
+using System;
+
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A contact (guest or customer) of a venue.
+    /// </summary>
+    public class SdlContactModel
+    {
+        public int VenueID { get; set; }
+
+        public SdlContactModel()
+        {
+        }
+
+        public SdlContactModel(int pVenueID)
+        {
+            VenueID = pVenueID;
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+
+namespace Infrastructure.Common.Structs
+{
+    /// <summary>
+    /// One line posted to an accounting system: a GL code's amount and tax, with the transactions it sums.
+    /// </summary>
+    public struct AccountingLineItem
+    {
+        public string GLCode;
+        public string GLDescription;
+        public string Debtor;
+        public decimal Amount;
+        public decimal AmountExl;
+        public decimal TaxAmount;
+        public double TaxPerc;
+        public int TaxID;
+        public long TaxTypeID;
+        public string TaxTypeCode;
+        public int PosRevenueID;
+        public int ExpenseTypeID;
+        public int PaymentTypeID;
+        public long Pastel_InternalID;
+        public Guid? InternalGuid;
+        public DateTime DateCreated;
+        public DateTime EffectiveDate;
+        public bool IsWriteOff;
+        public bool IsRefund;
+        public bool IsReturns;
+        public bool IsCreditNote;
+        public bool IsPayment;
+        public bool IsDepositPayment;
+        public bool IsPaymentMade;
+        public bool IsAccom;
+        public bool IsAllocation;
+        public List<AccountingTransStruct> TransIds;
+    }
+}

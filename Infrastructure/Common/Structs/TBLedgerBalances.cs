@@ -1,0 +1,18 @@
+using System;
+
+namespace Infrastructure.Common.Structs
+{
+    /// <summary>
+    /// The ledger movements of a trial balance.
+    /// </summary>
+    public struct TBLedgerBalances
+    {
+        public decimal Charges;
+        public decimal ChargeReversals;
+        public decimal Expenses;
+        public decimal ExpenseReversals;
+        public decimal Payments;
+        public decimal PaymentReversals;
+        public decimal Deposits;
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace Infrastructure.Common.Structs
+{
+    /// <summary>
+    /// A tax of the venue and the code that the accounting system knows it by.
+    /// </summary>
+    public struct TaxMapping
+    {
+        public int TaxID;
+        public string Name;
+        public double Percentage;
+        public int InternalID;
+        public string InternalCode;
+        public bool IsActive;
+        public bool IsAccommodation;
+        public bool IsLongStay;
+        public bool IsPurchases;
+        public bool IsExpenses;
+    }
+}
