@@ -1,4 +1,3 @@
-using Infrastructure.Common.Constants;
 using Infrastructure.Common.Utilities;
 
 namespace BelraBex
