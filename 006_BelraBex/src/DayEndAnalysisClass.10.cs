@@ -52,7 +52,7 @@ namespace BelraBex
 
                     // This is read once from the cache and may be null. It is checked before use
                     // in the deposits section.
-                    var VenueInfo = GarletorCache.ActiveVenue;
+                    var VenueInfo = SdlCache.ActiveVenue;
                     #endregion
                     #endregion
 

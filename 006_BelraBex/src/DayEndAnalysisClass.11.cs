@@ -31,7 +31,7 @@ namespace BelraBex
             TrailBalanceRow vTrailBalanceRow;
             List<Int32> vProcessedAccountingIDs;
 
-            GarletorVenueInfoModel VenueInfo = null;
+            SdlVenueInfoModel VenueInfo = null;
 
             // A row without a Tag has nothing to expand, so the empty list is returned before any
             // data is loaded.
@@ -280,7 +280,7 @@ namespace BelraBex
                                                                         // balance debtor is used.
                                                                         if (SelectedPostedTypeDepositsSalesRow.IsDeposit)
                                                                         {
-                                                                            VenueInfo = GarletorCache.ActiveVenue;
+                                                                            VenueInfo = SdlCache.ActiveVenue;
                                                                             if (VenueInfo != null && !string.IsNullOrEmpty(VenueInfo.PastelGLDepositCode))
                                                                                 accountingDebtor = VenueInfo.PastelGLDepositCode;
                                                                         }

@@ -28,7 +28,7 @@ namespace BelraBex
 
             // Loads only when the caller supplied no transactions. The LedgerMovements output is
             // not used here.
-            if (GarletorCache.ListIsNullOrEmpty(ReportData.Transactions))
+            if (SdlCache.ListIsNullOrEmpty(ReportData.Transactions))
             {
                 LedgerMovements LedgerMovements;
                 ReportData = SdlMonthEnds.GetDebtorLedgerReportData(pReconID, out LedgerMovements);

@@ -90,7 +90,7 @@ namespace BelraBex
                 default:
                     // An empty default struct has a null Transactions list, and that null also
                     // leads to fetching the data here.
-                    if (GarletorCache.ListIsNullOrEmpty(pReportData.Transactions))
+                    if (SdlCache.ListIsNullOrEmpty(pReportData.Transactions))
                     {
                         ReportData = SdlMonthEnds.GetAcountingSummaryData(AccountingType, pStartReconID, pReconID);
                     }
@@ -113,7 +113,7 @@ namespace BelraBex
                 List<int> myPostedInvoices = new List<int>();
                 List<int> myInvoices = new List<int>();
 
-                GarletorVenueInfoModel xIsDepositVenue = null;
+                SdlVenueInfoModel xIsDepositVenue = null;
 
                 // Stays at 0 when the summary row has no tax percentage or when it cannot be
                 // parsed. The empty catch below means a malformed value quietly becomes 0 rather
@@ -258,7 +258,7 @@ namespace BelraBex
                                             {
                                                 // Payments the venue's accounting system cannot
                                                 // accept are left out.
-                                                if (!SdlAccountingExports.CanPostToAccountingSystem(GarletorCache.ActiveVenue.AccountingSystem, ReportData.Transactions[i], ReportData.Balances.CloseDate))
+                                                if (!SdlAccountingExports.CanPostToAccountingSystem(SdlCache.ActiveVenue.AccountingSystem, ReportData.Transactions[i], ReportData.Balances.CloseDate))
                                                 {
                                                     continue;
                                                 }
@@ -273,7 +273,7 @@ namespace BelraBex
                                             {
                                                 if (!myTag.IsPaymentMade)
                                                 {
-                                                    if (!myPostedInvoices.Contains(ReportData.Transactions[i].InvoiceID) && !GarletorCache.ListIsNullOrEmpty(myInvoices))
+                                                    if (!myPostedInvoices.Contains(ReportData.Transactions[i].InvoiceID) && !SdlCache.ListIsNullOrEmpty(myInvoices))
                                                     {
                                                         if (myInvoices.Contains(ReportData.Transactions[i].InvoiceID))
                                                         {
@@ -432,7 +432,7 @@ namespace BelraBex
                                                         // back to the balance's debtor.
                                                         if (myTag.IsDeposit)
                                                         {
-                                                            xIsDepositVenue = GarletorCache.ActiveVenue;
+                                                            xIsDepositVenue = SdlCache.ActiveVenue;
                                                             if (xIsDepositVenue != null && !string.IsNullOrEmpty(xIsDepositVenue.PastelGLDepositCode))
                                                             {
                                                                 xDebtor = xIsDepositVenue.PastelGLDepositCode;
@@ -780,7 +780,7 @@ namespace BelraBex
             {
                 // This uses ActiveVenue without a null check, so if no venue is active the logging
                 // itself throws from inside the catch.
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", ex, false, LordaliaLogCategory.Unassigned);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", ex, false, LordaliaLogCategory.Unassigned);
             }
 
             return SubItems;
@@ -836,7 +836,7 @@ namespace BelraBex
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", ex, false, LordaliaLogCategory.Unassigned);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", ex, false, LordaliaLogCategory.Unassigned);
             }
         }
 

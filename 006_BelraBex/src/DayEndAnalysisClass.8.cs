@@ -61,7 +61,7 @@ namespace BelraBex
             }
             catch (Exception e)
             {
-                Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Error, "", e);
+                Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Error, "", e);
             }
             return ret;
         }
@@ -113,7 +113,7 @@ namespace BelraBex
                         {
                             if (pBalanceStruct.Transactions[i].PosRevenueID != pBalanceStruct.PosRevenueID) continue;
                         }
-                        if (SdlAccountingExports.CanPostToAccountingSystem(GarletorCache.ActiveVenue.AccountingSystem, pBalanceStruct.Transactions[i], pBalanceStruct.CloseDate))
+                        if (SdlAccountingExports.CanPostToAccountingSystem(SdlCache.ActiveVenue.AccountingSystem, pBalanceStruct.Transactions[i], pBalanceStruct.CloseDate))
                         {
                             if (pBalanceStruct.GLCode != pBalanceStruct.Transactions[i].GLCode) continue;
                             if (pBalanceStruct.AllTaxes == false)
@@ -169,7 +169,7 @@ namespace BelraBex
             }
             catch (Exception e)
             {
-                Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Error, "", e);
+                Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Error, "", e);
             }
             return ret;
         }

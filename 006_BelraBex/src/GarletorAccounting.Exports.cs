@@ -81,7 +81,7 @@ namespace BelraBex
                         name = "Unspecified"
                     }
                 };
-                lookups.AddRange(GarletorCache.LuLookupPOSRevenueIDs.List);
+                lookups.AddRange(SdlCache.LuLookupPOSRevenueIDs.List);
 
                 #region "Sales"
 
@@ -119,7 +119,7 @@ namespace BelraBex
                                             // single request with -1. For example, 3 cached
                                             // centres and 2 tax pairs give up to 8 lines per GL
                                             // code.
-                                            if (GarletorCache.ActiveVenue.MapRevCentres)
+                                            if (SdlCache.ActiveVenue.MapRevCentres)
                                             {
                                                 foreach (GarletorLookupElement el in lookups)
                                                 {
@@ -215,7 +215,7 @@ namespace BelraBex
                                             decimal bal = 0;
                                             decimal tax = 0;
                                             List<BalanceStruct> toBalance = new List<BalanceStruct>();
-                                            if (GarletorCache.ActiveVenue.MapRevCentres)
+                                            if (SdlCache.ActiveVenue.MapRevCentres)
                                             {
                                                 foreach (GarletorLookupElement el in lookups)
                                                 {
@@ -327,7 +327,7 @@ namespace BelraBex
                                                 decimal bal = 0;
                                                 decimal tax = 0;
                                                 List<BalanceStruct> toBalance = new List<BalanceStruct>();
-                                                if (GarletorCache.ActiveVenue.MapRevCentres)
+                                                if (SdlCache.ActiveVenue.MapRevCentres)
                                                 {
                                                     foreach (GarletorLookupElement el in lookups)
                                                     {
@@ -371,7 +371,7 @@ namespace BelraBex
                                                     // The line's TransIds stays an empty list. Amounts
                                                     // come from getBalances split by revenue centre when
                                                     // MapRevCentres is on.
-                                                    getBalances(s, out bal, out tax, out toBalanceIds, GarletorCache.ActiveVenue.MapRevCentres);
+                                                    getBalances(s, out bal, out tax, out toBalanceIds, SdlCache.ActiveVenue.MapRevCentres);
                                                     if (bal != 0)
                                                     {
                                                         result.Add(new AccountingLineItem()
@@ -429,7 +429,7 @@ namespace BelraBex
                                         decimal bal = 0;
                                         decimal tax = 0;
                                         List<BalanceStruct> toBalance = new List<BalanceStruct>();
-                                        if (GarletorCache.ActiveVenue.MapRevCentres)
+                                        if (SdlCache.ActiveVenue.MapRevCentres)
                                         {
                                             foreach (GarletorLookupElement el in lookups)
                                             {
@@ -521,7 +521,7 @@ namespace BelraBex
                                     decimal bal = 0;
                                     decimal tax = 0;
                                     List<BalanceStruct> toBalance = new List<BalanceStruct>();
-                                    if (GarletorCache.ActiveVenue.MapRevCentres && !isPayment)
+                                    if (SdlCache.ActiveVenue.MapRevCentres && !isPayment)
                                     {
                                         foreach (GarletorLookupElement el in lookups)
                                         {
@@ -696,7 +696,7 @@ namespace BelraBex
                                 // by the payments section.
                                 if ((!(pReportData.Transactions[index].IsReFund)) &&
                                 (pReportData.Transactions[index].PaymentTypeID != 31) &&
-                                ((GarletorCache.ActiveVenue.AccountingSystem != (int) AccountingSystem.Pastel) || (!(pReportData.Transactions[index].IsReversal))))
+                                ((SdlCache.ActiveVenue.AccountingSystem != (int) AccountingSystem.Pastel) || (!(pReportData.Transactions[index].IsReversal))))
                                 {
                                     continue;
                                 }
@@ -706,7 +706,7 @@ namespace BelraBex
                                 // refund amount. For example, OrigTranAmount 100 with Amount -80
                                 // is skipped because -100 < -80, while Amount -100 or -120 is
                                 // kept. A zero OrigTranAmount never triggers this skip.
-                                if ((GarletorCache.ActiveVenue.AccountingSystem == (int)AccountingSystem.Pastel) && pReportData.Transactions[index].IsReFund &&
+                                if ((SdlCache.ActiveVenue.AccountingSystem == (int)AccountingSystem.Pastel) && pReportData.Transactions[index].IsReFund &&
                                     (pReportData.Transactions[index].OrigTranAmount != 0 && -1 * pReportData.Transactions[index].OrigTranAmount < pReportData.Transactions[index].Amount))
                                 {
                                     continue;
@@ -725,7 +725,7 @@ namespace BelraBex
                                 // the venue has PostPaymentReversals on. For example,
                                 // EffectiveDate after CloseDate makes isDepositNow true, so the
                                 // row is skipped.
-                                if ((GarletorCache.ActiveVenue.AccountingSystem == (int)AccountingSystem.Pastel) && pReportData.Transactions[index].IsReversal)
+                                if ((SdlCache.ActiveVenue.AccountingSystem == (int)AccountingSystem.Pastel) && pReportData.Transactions[index].IsReversal)
                                 {
                                     bool wasDeposit = pReportData.Transactions[index].ReservationID > 0 &&
                                                       pReportData.Transactions[index].EffectiveDate >
@@ -734,7 +734,7 @@ namespace BelraBex
                                                         pReportData.Transactions[index].EffectiveDate >
                                                         pReportData.Balances.CloseDate;
                                     if ((wasDeposit != isDepositNow) || isDepositNow ||
-                                        !GarletorCache.ActiveVenue.PostPaymentReversals)
+                                        !SdlCache.ActiveVenue.PostPaymentReversals)
                                     {
                                         continue;
                                     }
@@ -760,7 +760,7 @@ namespace BelraBex
                                     // is separate from the flip of pAmt below, so the line Amount
                                     // and the TransIds amount can carry different signs.
                                     decimal amount = pReportData.Transactions[index].Amount;
-                                    if (GarletorCache.ActiveVenue.AccountingSystem ==
+                                    if (SdlCache.ActiveVenue.AccountingSystem ==
                                         (int) AccountingSystem.Pastel &&
                                         pAccountingType != ReportAccountingType.IndividualTransaction)
                                     {
@@ -835,7 +835,7 @@ namespace BelraBex
                                         GLDescription = pReportData.Transactions[index].GLDescription,
                                         Debtor = pReportData.Balances.Debtor,
                                         IsWriteOff = pReportData.Transactions[index].ExpenseTypeID == 14,
-                                        IsPayment = GarletorCache.ActiveVenue.AccountingSystem == (int) AccountingSystem.Pastel ? pReportData.Transactions[index].IsReversal : false,
+                                        IsPayment = SdlCache.ActiveVenue.AccountingSystem == (int) AccountingSystem.Pastel ? pReportData.Transactions[index].IsReversal : false,
                                         IsRefund = isRefund,
                                         IsCreditNote = false,
                                         IsDepositPayment = isDeposit,
@@ -847,7 +847,7 @@ namespace BelraBex
                                         TaxID = pReportData.Transactions[index].TaxID,
                                         EffectiveDate = pReportData.Transactions[index].EffectiveDate,
                                         DateCreated =
-                                            GarletorCache.ActiveVenue.AccountingSystem ==
+                                            SdlCache.ActiveVenue.AccountingSystem ==
                                             (int) AccountingSystem.Pastel &&
                                             pReportData.Transactions[index].IsReversal
                                                 ? pReportData.Transactions[index].DateChanged
@@ -897,7 +897,7 @@ namespace BelraBex
                                         // deposits on that code are skipped. With it off, every
                                         // deposit gets its own line, and the list is recorded but
                                         // never consulted.
-                                        if (GarletorCache.ActiveVenue.PostPaymentsSummary)
+                                        if (SdlCache.ActiveVenue.PostPaymentsSummary)
                                         {
                                             if (processedGLS.Contains(pReportData.Transactions[index].GLCode))
                                             {
@@ -921,7 +921,7 @@ namespace BelraBex
                                        
                                        DateTime postDate;
                                         
-                                        if (GarletorCache.ActiveVenue.PostPaymentsSummary)
+                                        if (SdlCache.ActiveVenue.PostPaymentsSummary)
                                         {
                                             // Summary lines are dated by the export CloseDate.
                                             // Per-transaction lines are dated by the transaction's
@@ -1007,7 +1007,7 @@ namespace BelraBex
                                     // AccountingSystem.Pastel reversals were posted in the refunds
                                     // and reversals section above, so they are skipped here to
                                     // avoid a second line.
-                                    if (GarletorCache.ActiveVenue.AccountingSystem == (int)AccountingSystem.Pastel && pReportData.Transactions[index].IsReversal)
+                                    if (SdlCache.ActiveVenue.AccountingSystem == (int)AccountingSystem.Pastel && pReportData.Transactions[index].IsReversal)
                                     {
                                         continue;
                                     }
@@ -1022,7 +1022,7 @@ namespace BelraBex
                                     }
                                     if (
                                         !IsDeposit(pReportData.Transactions[index],pReportData.Balances.CloseDate)) {
-                                        if (GarletorCache.ActiveVenue.PostPaymentsSummary)
+                                        if (SdlCache.ActiveVenue.PostPaymentsSummary)
                                         {
                                             if (processedGLS.Contains(pReportData.Transactions[index].GLCode))
                                             {
@@ -1041,7 +1041,7 @@ namespace BelraBex
                                         
                                         
                                         DateTime postDate;
-                                        if (GarletorCache.ActiveVenue.PostPaymentsSummary) {
+                                        if (SdlCache.ActiveVenue.PostPaymentsSummary) {
                                             postDate = pReportData.Balances.CloseDate;
                                             // AllTaxes is true, so one summary line per GL code
                                             // spans every tax rate. The line therefore carries no
@@ -1127,11 +1127,11 @@ namespace BelraBex
                             {
                                 if ((pReportData.Transactions[index].InvoiceID <= 0))
                                 {
-                                    if ( GarletorCache.ActiveVenue.AccountingSystem == (int)AccountingSystem.Pastel && pReportData.Transactions[index].IsReversal) {
+                                    if ( SdlCache.ActiveVenue.AccountingSystem == (int)AccountingSystem.Pastel && pReportData.Transactions[index].IsReversal) {
                                         continue;
                                     }
 
-                                    if (GarletorCache.ActiveVenue.PostPaymentsSummary) {
+                                    if (SdlCache.ActiveVenue.PostPaymentsSummary) {
                                         if (processedGLS.Contains(pReportData.Transactions[index].GLCode)) {
                                             continue;
                                         }
@@ -1150,7 +1150,7 @@ namespace BelraBex
                                         List<AccountingTransStruct> transactionIds = new List<AccountingTransStruct>();
 
                                         DateTime postDate;
-                                        if (GarletorCache.ActiveVenue.PostPaymentsSummary)
+                                        if (SdlCache.ActiveVenue.PostPaymentsSummary)
                                         {
                                             postDate = pReportData.Balances.CloseDate;
                                             getPaymentBalances(new BalanceStruct()
@@ -1229,13 +1229,13 @@ namespace BelraBex
                                 {
                                     if ((pReportData.Transactions[index].InvoiceID <= 0))
                                     {
-                                        if (GarletorCache.ActiveVenue.AccountingSystem ==
+                                        if (SdlCache.ActiveVenue.AccountingSystem ==
                                             (int)AccountingSystem.Pastel && pReportData.Transactions[index].IsReversal)
                                         {
                                             continue;
                                         }
 
-                                        if (GarletorCache.ActiveVenue.PostPaymentsSummary)
+                                        if (SdlCache.ActiveVenue.PostPaymentsSummary)
                                         {
                                             if (processedGLS.Contains(pReportData.Transactions[index].GLCode))
                                             {
@@ -1254,7 +1254,7 @@ namespace BelraBex
 
                                             DateTime postDate;
 
-                                            if (GarletorCache.ActiveVenue.PostPaymentsSummary)
+                                            if (SdlCache.ActiveVenue.PostPaymentsSummary)
                                             {
                                                 postDate = pReportData.Balances.CloseDate;
                                                 getPaymentBalances(new BalanceStruct()
@@ -1358,7 +1358,7 @@ namespace BelraBex
                                         // are grouped by GL code only when PostPaymentsSummary is
                                         // on. Otherwise the GL code is not recorded, so each such
                                         // transaction gets its own line.
-                                        if (!(isPayment) || GarletorCache.ActiveVenue.PostPaymentsSummary)
+                                        if (!(isPayment) || SdlCache.ActiveVenue.PostPaymentsSummary)
                                         {
                                             processedGLS.Add(pReportData.Transactions[index].GLCode);
                                         }
@@ -1375,7 +1375,7 @@ namespace BelraBex
                                             // default, and yield a line only for the tax pair that
                                             // matches the row.
                                             if (!(isPayment) ||
-                                                GarletorCache.ActiveVenue.PostPaymentsSummary)
+                                                SdlCache.ActiveVenue.PostPaymentsSummary)
                                             {
                                                 s = new BalanceStruct()
                                                 {
@@ -1469,7 +1469,7 @@ namespace BelraBex
             {
                 // The error is logged against the active venue, and the partial result below is
                 // still returned.
-                Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", ex, false, LordaliaLogCategory.General);
+                Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", ex, false, LordaliaLogCategory.General);
             }
             return result;
         }

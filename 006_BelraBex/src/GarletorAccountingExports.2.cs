@@ -27,8 +27,8 @@ namespace BelraBex
             pMessage = string.Empty;
 
             // Touches the venue property only for its side effect, so the cached venue is loaded
-            // from the database before anything below reads GarletorCache.ActiveVenue.
-            _ = GarletorCache.ActiveVenueFromDB;
+            // from the database before anything below reads SdlCache.ActiveVenue.
+            _ = SdlCache.ActiveVenueFromDB;
             using (var DB = DatabaseHandler.GetDatabaseHandler(""))
             {
                 DbTransaction tr = null;
@@ -54,7 +54,7 @@ namespace BelraBex
                     // Clears both flags on the early failure, so a later call does not start with
                     // stale post or re-post state.
                     mRePost = mIsPost = false;
-                    CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.BelraBex_Sage, "", ex);
+                    CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.BelraBex_Sage, "", ex);
                     return false;
                 }
                 finally
@@ -86,7 +86,7 @@ namespace BelraBex
                 }
 
                 //Post all Suppliers
-                if (!mRePost && pExportID > 1 && !GarletorCache.ActiveVenue.PastelExludeSuppliersGRVs && !Suppliers(true, ref ObjList, pExportID, pExportID, out pMessage, ReportAccountingType.Tax))
+                if (!mRePost && pExportID > 1 && !SdlCache.ActiveVenue.PastelExludeSuppliersGRVs && !Suppliers(true, ref ObjList, pExportID, pExportID, out pMessage, ReportAccountingType.Tax))
                 {
                     return false;
                 }
@@ -106,7 +106,7 @@ namespace BelraBex
                 Task<AccountingTaskStruct> RetainedCreditsTask = null;
                 // Retained credits are built even on a re-post, unless payments are excluded for
                 // the venue.
-                if (!GarletorCache.ActiveVenue.PastelExcludePayments)
+                if (!SdlCache.ActiveVenue.PastelExcludePayments)
                 {
                     RetainedCreditsTask = Task.Run(() =>
                     {
@@ -126,7 +126,7 @@ namespace BelraBex
                 // re-posted area is never waited on.
                 if (!mRePost)
                 {
-                    if (!GarletorCache.ActiveVenue.PastelExcludePayments)
+                    if (!SdlCache.ActiveVenue.PastelExcludePayments)
                     {
                         //get payment JSON
                         PaymentTask = Task.Run(() =>
@@ -141,7 +141,7 @@ namespace BelraBex
                     {
 
                         //get supplier invoice and credit notes JSON
-                        if (!GarletorCache.ActiveVenue.PastelExludeSuppliersGRVs)
+                        if (!SdlCache.ActiveVenue.PastelExludeSuppliersGRVs)
                         {
                             SupplierInvoiceTask = Task.Run(() =>
                             {
@@ -151,7 +151,7 @@ namespace BelraBex
                             });
                         }
 
-                        if (!GarletorCache.ActiveVenue.PastelExludeSuppliersGRVs)
+                        if (!SdlCache.ActiveVenue.PastelExludeSuppliersGRVs)
                         {
                             SupplierCreditNoteTask = Task.Run(() =>
                             {
@@ -168,7 +168,7 @@ namespace BelraBex
                             var success = CreditNotes(true, ref payObjs, ref Objects, false, pExportID, pExportID, out var message);
                             return new AccountingTaskStruct { Success = success, ObjList = payObjs, PayObjList = Objects, Message = message };
                         });
-                        if (!GarletorCache.ActiveVenue.PastelExcludePayments)
+                        if (!SdlCache.ActiveVenue.PastelExcludePayments)
                         {
                             //get payment allocations JSON
                             PaymentAllocationTask = Task.Run(() =>
@@ -209,7 +209,7 @@ namespace BelraBex
                 // The venue flag is checked again here, not just the task for null. A change to
                 // the cached venue while the tasks run can therefore skip a task that was already
                 // started.
-                if (!GarletorCache.ActiveVenue.PastelExcludePayments && RetainedCreditsTask != null)
+                if (!SdlCache.ActiveVenue.PastelExcludePayments && RetainedCreditsTask != null)
                 {
                     
                     //Wait for the JSON to be created
@@ -235,7 +235,7 @@ namespace BelraBex
                 {
 
 
-                    if (!GarletorCache.ActiveVenue.PastelExcludePayments && PaymentTask != null)
+                    if (!SdlCache.ActiveVenue.PastelExcludePayments && PaymentTask != null)
                     {
                         //Wait for the JSON to be created
                         PaymentTask.Wait();
@@ -253,7 +253,7 @@ namespace BelraBex
                     if (pExportID > 1)
                     {
                         //Supplier invoices
-                        if (!GarletorCache.ActiveVenue.PastelExludeSuppliersGRVs && SupplierInvoiceTask != null)
+                        if (!SdlCache.ActiveVenue.PastelExludeSuppliersGRVs && SupplierInvoiceTask != null)
                         {
                             SupplierInvoiceTask.Wait();
                             if (!SupplierInvoiceTask.Result.Success)
@@ -268,7 +268,7 @@ namespace BelraBex
                         }
 
                         //Supplier CN's
-                        if (!GarletorCache.ActiveVenue.PastelExludeSuppliersGRVs && SupplierCreditNoteTask != null)
+                        if (!SdlCache.ActiveVenue.PastelExludeSuppliersGRVs && SupplierCreditNoteTask != null)
                         {
                             SupplierCreditNoteTask.Wait();
                             if (!SupplierCreditNoteTask.Result.Success)
@@ -296,7 +296,7 @@ namespace BelraBex
                                 return false;
                             }
                         }
-                        if (!GarletorCache.ActiveVenue.PastelExcludePayments && PaymentAllocationTask != null)
+                        if (!SdlCache.ActiveVenue.PastelExcludePayments && PaymentAllocationTask != null)
                         {
                             PaymentAllocationTask.Wait();
                             if (!PaymentAllocationTask.Result.Success)
@@ -341,7 +341,7 @@ namespace BelraBex
             {
                 pMessage = ex.Message;
                 mRePost = mIsPost = false;
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.BelraBex_Sage, "", ex);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.BelraBex_Sage, "", ex);
                 return false;
             }
             return true;
@@ -393,10 +393,10 @@ namespace BelraBex
 
             // A category ID of zero or below means the guest category has not been created yet. It
             // is created once and its new ID is persisted, so later runs reuse it.
-            if (GarletorCache.ActiveVenue.PastelCustomerCatGuest <= 0 && GarletorCache.ActiveVenue.AccountingSystem != (int)AccountingSystemLookup.SAGE)
+            if (SdlCache.ActiveVenue.PastelCustomerCatGuest <= 0 && SdlCache.ActiveVenue.AccountingSystem != (int)AccountingSystemLookup.SAGE)
             {
                 Resp = "";
-                Obj = new JObject { { "ID", GarletorCache.ActiveVenue.PastelCustomerCatGuest }, { "Description", "Guest" } };
+                Obj = new JObject { { "ID", SdlCache.ActiveVenue.PastelCustomerCatGuest }, { "Description", "Guest" } };
                 if (!getWebResponse("CustomerCategory/Save", Obj, ref Resp, pExportID))
                 {
                     pMessage = Resp;
@@ -404,7 +404,7 @@ namespace BelraBex
                 }
 
                 Obj = JObject.Parse(Resp);
-                GarletorCache.ActiveVenue.PastelCustomerCatGuest = (long)Obj["ID"];
+                SdlCache.ActiveVenue.PastelCustomerCatGuest = (long)Obj["ID"];
                 saveVenueDetail().Wait();
             }
 
@@ -415,15 +415,15 @@ namespace BelraBex
                 { "AccountID", -1 },
                 { "ReservationID", -1 },
                 { "ContactID", -1 },
-                { "ContactName",  GarletorCache.ActiveVenue.PastelDebtorControlAccount},
-                { "Category", new JObject(new JProperty("ID", GarletorCache.ActiveVenue.PastelCustomerCatGuest)) },
-                { "ID",  (GarletorCache.ActiveVenue.PastelGuestControlID > 0 ? GarletorCache.ActiveVenue.PastelGuestControlID : 0) },
-                { "InternalGuid",  GarletorCache.ActiveVenue.PastelDebtorControlGuid },
+                { "ContactName",  SdlCache.ActiveVenue.PastelDebtorControlAccount},
+                { "Category", new JObject(new JProperty("ID", SdlCache.ActiveVenue.PastelCustomerCatGuest)) },
+                { "ID",  (SdlCache.ActiveVenue.PastelGuestControlID > 0 ? SdlCache.ActiveVenue.PastelGuestControlID : 0) },
+                { "InternalGuid",  SdlCache.ActiveVenue.PastelDebtorControlGuid },
                 { "Active", true },
                 { "EnableCustomerZone", false },
                 { "AutoAllocateToOldestInvoice", false },
                 { "CommunicationMethod", 1 },
-                { "Name", GarletorCache.ActiveVenue.PastelDebtorControlAccount },
+                { "Name", SdlCache.ActiveVenue.PastelDebtorControlAccount },
                 { "AccountNumber", ""},
                 { "TaxReference", "" },
                 { "Email", "" },
@@ -438,12 +438,12 @@ namespace BelraBex
             };
             pObjList.Add(Obj);
 
-            if (GarletorCache.ActiveVenue.AccountingSystem == (int)AccountingSystemLookup.KeVaMaSoft)
+            if (SdlCache.ActiveVenue.AccountingSystem == (int)AccountingSystemLookup.KeVaMaSoft)
             {
-                if (GarletorCache.ActiveVenue.PastelCatDeposit <= 0)
+                if (SdlCache.ActiveVenue.PastelCatDeposit <= 0)
                 {
                     Resp = "";
-                    Obj = new JObject { { "ID", GarletorCache.ActiveVenue.PastelCatDeposit }, { "Description", "Deposit" } };
+                    Obj = new JObject { { "ID", SdlCache.ActiveVenue.PastelCatDeposit }, { "Description", "Deposit" } };
                     if (!getWebResponse("CustomerCategory/Save", Obj, ref Resp, pExportID))
                     {
                         pMessage = Resp;
@@ -451,7 +451,7 @@ namespace BelraBex
                     }
 
                     Obj = JObject.Parse(Resp);
-                    GarletorCache.ActiveVenue.PastelCatDeposit = (long)Obj["ID"];
+                    SdlCache.ActiveVenue.PastelCatDeposit = (long)Obj["ID"];
                     saveVenueDetail().Wait();
                 }
 
@@ -462,14 +462,14 @@ namespace BelraBex
                     { "AccountID", -1 },
                     { "ReservationID", -1 },
                     { "ContactID", -1 },
-                    { "ContactName",  GarletorCache.ActiveVenue.PastelGLDepositCode},
-                    { "Category", new JObject(new JProperty("ID", GarletorCache.ActiveVenue.PastelCustomerCatGuest)) },
-                    { "ID", (GarletorCache.ActiveVenue.PastelDepositID > 0 ? GarletorCache.ActiveVenue.PastelDepositID : 0) },
+                    { "ContactName",  SdlCache.ActiveVenue.PastelGLDepositCode},
+                    { "Category", new JObject(new JProperty("ID", SdlCache.ActiveVenue.PastelCustomerCatGuest)) },
+                    { "ID", (SdlCache.ActiveVenue.PastelDepositID > 0 ? SdlCache.ActiveVenue.PastelDepositID : 0) },
                     { "Active", true },
                     { "EnableCustomerZone", false },
                     { "AutoAllocateToOldestInvoice", false },
                     { "CommunicationMethod", 1 },
-                    { "Name", GarletorCache.ActiveVenue.PastelGLDepositCode },
+                    { "Name", SdlCache.ActiveVenue.PastelGLDepositCode },
                     { "AccountNumber", ""},
                     { "TaxReference", "" },
                     { "Email", "" },
@@ -486,7 +486,7 @@ namespace BelraBex
             }
 
             // For SAGE, the objects are only returned in pObjList and nothing is sent from here.
-            if (GarletorCache.ActiveVenue.AccountingSystem != (int)AccountingSystemLookup.SAGE)
+            if (SdlCache.ActiveVenue.AccountingSystem != (int)AccountingSystemLookup.SAGE)
             {
                 foreach (JObject _obj in pObjList)
                 {
@@ -503,17 +503,17 @@ namespace BelraBex
                     // objects that set more than one.
                     if ((bool)_obj["GuestControl"])
                     {
-                        GarletorCache.ActiveVenue.PastelGuestControlID = (long)Obj["ID"];
+                        SdlCache.ActiveVenue.PastelGuestControlID = (long)Obj["ID"];
                         saveVenueDetail().Wait();
                     }
                     else if ((bool)_obj["DepositControl"])
                     {
-                        GarletorCache.ActiveVenue.PastelDepositID = (long)Obj["ID"];
+                        SdlCache.ActiveVenue.PastelDepositID = (long)Obj["ID"];
                         saveVenueDetail().Wait();
                     }
                     else if ((bool)_obj["CashSale"])
                     {
-                        GarletorCache.ActiveVenue.PastelCashSaleID = (long)Obj["ID"];
+                        SdlCache.ActiveVenue.PastelCashSaleID = (long)Obj["ID"];
                         saveVenueDetail().Wait();
                     }
                     else

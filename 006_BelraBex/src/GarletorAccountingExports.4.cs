@@ -28,8 +28,8 @@ namespace BelraBex
 
             try
             {
-                var lTableName = GarletorCache.GetSharedTableName("SdAccounts");
-                var lContactTable = GarletorCache.GetSharedTableName("SdContacts");
+                var lTableName = SdlCache.GetSharedTableName("SdAccounts");
+                var lContactTable = SdlCache.GetSharedTableName("SdContacts");
 
                 lQuery = string.Format("SELECT SdInvoices.InvoiceID,TransactionID,SdTransactions.DateCreated,SdInvoices.Comments," +
                                        "isnull((CASE WHEN (SdInvoices.AccountID IS NOT NULL) THEN (SELECT TOP 1 GarletorPastelMappings.Pastel_InternalID FROM GarletorPastelMappings WITH (NOLOCK) WHERE GarletorPastelMappings.Pastel_InternalID IS NOT NULL AND GarletorPastelMappings.AccountID=SdInvoices.AccountID) ELSE (SELECT NULL) END), " +
@@ -89,19 +89,19 @@ namespace BelraBex
                             // When summary posting is on and the invoice has a contact, the guest
                             // control account is used instead of any per-customer mapping. The ID
                             // and the Guid are replaced together.
-                            if ((GarletorCache.ActiveVenue.PostSummary) && (lDbn.SQLGetId(reader, 8).Result > 0))
+                            if ((SdlCache.ActiveVenue.PostSummary) && (lDbn.SQLGetId(reader, 8).Result > 0))
                             {
-                                customerId = GarletorCache.ActiveVenue.PastelGuestControlID;
-                                customerGuid = GarletorCache.ActiveVenue.PastelDebtorControlGuid;
+                                customerId = SdlCache.ActiveVenue.PastelGuestControlID;
+                                customerGuid = SdlCache.ActiveVenue.PastelDebtorControlGuid;
                             }
 
                             // Any invoice that still has no mapped customer falls back to the
                             // cash-sale customer. The ID and the Guid are checked separately, so
                             // one may come from a mapping and the other from the fallback.
                             if (customerId <= 0)
-                                customerId = GarletorCache.ActiveVenue.PastelCashSaleID;
-                            if(GarletorCache.GuidIsNullOrEmpty(customerGuid))
-                                customerGuid = GarletorCache.ActiveVenue.PastelCashSaleGuid;
+                                customerId = SdlCache.ActiveVenue.PastelCashSaleID;
+                            if(SdlCache.GuidIsNullOrEmpty(customerGuid))
+                                customerGuid = SdlCache.ActiveVenue.PastelCashSaleGuid;
                             lRecord["CustomerId"] = customerId;
                             lRecord["CustomerGuid"] = customerGuid;
 
@@ -156,7 +156,7 @@ namespace BelraBex
                                       ")";
                         }
 
-                        if (!pIsDetailedReport && GarletorCache.ActiveVenue.PostSummary)
+                        if (!pIsDetailedReport && SdlCache.ActiveVenue.PostSummary)
                         {
                             // With summary posting, unit prices are averages worked back from the
                             // totals. For example, amounts of 30 and 70 over a quantity of 4 give
@@ -220,7 +220,7 @@ namespace BelraBex
                             // its own line. Grouping by the terminal columns also splits summary
                             // lines per terminal.
                             lQuery += " GROUP BY GarletorGLCodes.GLAccount,GarletorGLCodes.GLAccountDescription,Tax1_TaxID"; 
-                            if (!GarletorCache.ActiveVenue.PostSummary)
+                            if (!SdlCache.ActiveVenue.PostSummary)
                                 lQuery += ",SdTransactions.UnitPrice,SdTransactions.Tax1";
                             // These grouping columns must stay in line with the non-aggregated
                             // columns selected above, including the revenue-centre subqueries.
@@ -294,7 +294,7 @@ namespace BelraBex
                                 var lPosRevenueId = lDbn.SQLGetId(reader, pIsDetailedReport ? 23 : 14).Result;
                                 // Revenue-centre details are only exported when the venue maps
                                 // revenue centres and the line has a revenue ID.
-                                if (lPosRevenueId > 0 && GarletorCache.ActiveVenue.MapRevCentres)
+                                if (lPosRevenueId > 0 && SdlCache.ActiveVenue.MapRevCentres)
                                 {
                                     lLineRecord["AnalysisCategoryId1"] = lDbn.SQLGetLongId(reader, pIsDetailedReport ? 22 : 13).Result.ToString();
                                     lLineRecord["PosRevenueID"] = lPosRevenueId.ToString();
@@ -312,7 +312,7 @@ namespace BelraBex
                         lQuery = "SELECT GLAccountDescription," + ((pIsDetailedReport) ? "Quantity" : "SUM(Quantity)") +
                                  ",TaxTypeID,(SELECT TOP 1 GarletorPastelMappings.Pastel_InternalID FROM GarletorPastelMappings WITH (NOLOCK) WHERE GarletorPastelMappings.ExpenseTypeID IN (SELECT G.ExpenseTypeID FROM GarletorGLCodes G WITH (NOLOCK) WHERE G.ExpenseTypeID IS NOT NULL AND G.GLAccount=GarletorGLCodes.GLAccount) AND GarletorPastelMappings.CloseID IS NULL)";
 
-                        if (!pIsDetailedReport && GarletorCache.ActiveVenue.PostSummary)
+                        if (!pIsDetailedReport && SdlCache.ActiveVenue.PostSummary)
                         {
                             lQuery += ",(sum(Amount)/sum(Quantity)),sum(Amount),((sum(Amount)-sum(Tax1))/sum(Quantity)),(sum(Amount)-sum(Tax1)),sum(Tax1)";
                         }
@@ -348,7 +348,7 @@ namespace BelraBex
                         if (!pIsDetailedReport)
                         {
                             lQuery += " GROUP BY GarletorGLCodes.GLAccount,GarletorGLCodes.GLAccountDescription,Tax1_TaxID";
-                            if (!GarletorCache.ActiveVenue.PostSummary)
+                            if (!SdlCache.ActiveVenue.PostSummary)
                                 lQuery += ",SdTransactions.UnitPrice,SdTransactions.Tax1";
                             lQuery += ",SdTransactions.Tax1Perc,SdTransactions.TaxTypeID";
                         }
@@ -505,7 +505,7 @@ namespace BelraBex
                 // On any failure the message is returned and logged and the method returns false.
                 // pObjList may already hold records, some with only part of their lines.
                 pMessage = lEx.Message;
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Export, "", lEx);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Export, "", lEx);
                 return false;
             }
             return true;

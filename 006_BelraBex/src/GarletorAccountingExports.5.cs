@@ -66,7 +66,7 @@ namespace BelraBex
             catch (Exception ex)
             {
                 pMessage = ex.Message;
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Transaction, "", ex);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Transaction, "", ex);
                 return false;
             }
             return true;
@@ -83,8 +83,8 @@ namespace BelraBex
                 // AccountingSystem 3 and 4 read GL codes only, so both ID columns come back NULL
                 // and pWhere is ignored. All other systems also fill Pastel_InternalID and
                 // InternalGUID from open mappings through a temp table.
-                bool flagToLeaveOutPastelInternalID = (GarletorCache.ActiveVenue.AccountingSystem == 3
-                                                    || GarletorCache.ActiveVenue.AccountingSystem == 4);
+                bool flagToLeaveOutPastelInternalID = (SdlCache.ActiveVenue.AccountingSystem == 3
+                                                    || SdlCache.ActiveVenue.AccountingSystem == 4);
 
                 string sql;
 
@@ -164,9 +164,9 @@ namespace BelraBex
                     // list can be empty.
                     pastelMapping = new PastelMapping()
                     {
-                        Pastel_InternalID = GarletorCache.ActiveVenue.PastelCreateItemID,
+                        Pastel_InternalID = SdlCache.ActiveVenue.PastelCreateItemID,
                         GLAccount = "Undefined",
-                        InternalGuid = GarletorCache.ActiveVenue.PastelCreateItemGuid
+                        InternalGuid = SdlCache.ActiveVenue.PastelCreateItemGuid
                     };
                     _retVal.Add(pastelMapping);
                 }
@@ -174,7 +174,7 @@ namespace BelraBex
             catch (Exception ex)
             {
                 pMessage = ex.Message;
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Transaction, "", ex);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Transaction, "", ex);
             }
 
             return _retVal;
@@ -326,7 +326,7 @@ namespace BelraBex
 
             try
             {
-                Venue _ActiveVenue = GarletorCache.ActiveVenueFromDB;
+                Venue _ActiveVenue = SdlCache.ActiveVenueFromDB;
 
                 // Taxes go first and run in their own try block, so a tax failure resets mIsPost
                 // and mRePost before any repost check runs.
@@ -341,7 +341,7 @@ namespace BelraBex
             {
                 pMessage = ex.Message;
                 mIsPost = mRePost = false;
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Transaction, "", ex);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Transaction, "", ex);
                 return false;
             }
 
@@ -402,17 +402,17 @@ namespace BelraBex
                 // This sends mIsPost, which was set true just above, not mRePost, so the value
                 // here is always true.
                 jSent["IsRepost"] = mIsPost;
-                jSent["MapRevCentres"] = GarletorCache.ActiveVenue.MapRevCentres;
+                jSent["MapRevCentres"] = SdlCache.ActiveVenue.MapRevCentres;
 
                 if (!mRePost)
                 {
-                    if (!GarletorCache.ActiveVenue.PastelExcludePayments)
+                    if (!SdlCache.ActiveVenue.PastelExcludePayments)
                     {
                         #region Retained Credits
 
                         List<JObject> retainedCreditsX = new List<JObject>();
                         // The last argument is false only for AccountingSystem 2.
-                        if (!RetainedCredits(pData, pastelMapX, ref retainedCreditsX, out pMessage, GarletorCache.ActiveVenue.AccountingSystem != 2))
+                        if (!RetainedCredits(pData, pastelMapX, ref retainedCreditsX, out pMessage, SdlCache.ActiveVenue.AccountingSystem != 2))
                         {
                             return false;
                         }
@@ -446,8 +446,8 @@ namespace BelraBex
                     // export, but for a Normal export only when ExportID is greater than 1.
                     if (pData.ExportID > 1 || pData.ReportAccountingType != ReportAccountingType.Normal)
                     {
-                        jSent["COSItemCode"] = GarletorCache.ActiveVenue.PastelCOSCode;
-                        jSent["COSItemDescription"] = GarletorCache.ActiveVenue.PastelCOSDescription;
+                        jSent["COSItemCode"] = SdlCache.ActiveVenue.PastelCOSCode;
+                        jSent["COSItemDescription"] = SdlCache.ActiveVenue.PastelCOSDescription;
 
                         #region Suppliers
 
@@ -464,11 +464,11 @@ namespace BelraBex
                             // before SupplierInvoicesNew and SupplierCreditNotesNew read
                             // pReportData. GRVInvoices holds structs, so the edited copy is
                             // written back by index.
-                            if (GarletorCache.ActiveVenue.AccountingSystem == 1)
+                            if (SdlCache.ActiveVenue.AccountingSystem == 1)
                             {
                                 int accountID = JsonExtensions.GetValue<int>(obj["AccountID"]);
                                 long supplierID = JsonExtensions.GetValue<long>(obj["ID"]);
-                                if (!GarletorCache.ListIsNullOrEmpty(pReportData.GRVInvoices))
+                                if (!SdlCache.ListIsNullOrEmpty(pReportData.GRVInvoices))
                                 {
                                     for (int i = 0; i < pReportData.GRVInvoices.Count; i++)
                                     {
@@ -538,7 +538,7 @@ namespace BelraBex
 
                     // For AccountingSystem 2 the posting date is not saved here, and the Taxes
                     // array set at the start is rebuilt by Taxes() instead.
-                    if (GarletorCache.ActiveVenue.AccountingSystem != 2)
+                    if (SdlCache.ActiveVenue.AccountingSystem != 2)
                     {
                         // Wait() blocks until the posting date is saved, so the payload is
                         // returned only after that write.
@@ -556,7 +556,7 @@ namespace BelraBex
             {
                 pMessage = ex.Message;
                 mIsPost = mRePost = false;
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Transaction, "", ex);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Transaction, "", ex);
                 return false;
             }
             // The payload replaces pAccData only on full success. Every early return leaves the

@@ -37,9 +37,9 @@ namespace BelraBex
                 pObjClass["Date"] = pObjClass["DueDate"];
                 pObjClass["Reference"] = "Post " + pData.ExportID.ToString();
 
-                pObjClass["CustomerId"] = GarletorCache.ActiveVenue.PastelGuestControlID;
-                pObjClass["CustomerGuid"] = GarletorCache.ActiveVenue.PastelDebtorControlGuid;
-                pObjClass["Debtor"] = GarletorCache.ActiveVenue.PastelDebtorControlAccount;
+                pObjClass["CustomerId"] = SdlCache.ActiveVenue.PastelGuestControlID;
+                pObjClass["CustomerGuid"] = SdlCache.ActiveVenue.PastelDebtorControlGuid;
+                pObjClass["Debtor"] = SdlCache.ActiveVenue.PastelDebtorControlAccount;
 
                 // Validation pass: every line that could be sent must have a mapping before
                 // anything is built, so a single unmapped code fails the whole invoice instead of
@@ -49,7 +49,7 @@ namespace BelraBex
                     if (L.IsCreditNote)
                         continue;
 
-                    if (L.IsPayment && GarletorCache.ActiveVenue.PastelExcludePayments)
+                    if (L.IsPayment && SdlCache.ActiveVenue.PastelExcludePayments)
                         continue;
 
                     bool found = false;
@@ -72,7 +72,7 @@ namespace BelraBex
                 }
                 // Retained-credit mappings (payment type 31) are only carried onto the invoice for
                 // Sage Pastel, and never for deposit payments.
-                bool includeRetainedCredits = GarletorCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemSage_Pastel;
+                bool includeRetainedCredits = SdlCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemSage_Pastel;
                 
 
 				// A list of Line items to add, removing anything we won't add here, so as not to print every skipped item...
@@ -82,13 +82,13 @@ namespace BelraBex
 
                 JArray Transactions = new JArray();
                 decimal totalAmount = 0, totalTax = 0;
-                List<GarletorLookupElement> pastelPosRevenue = GarletorCache.LuLookupPOSRevenueIDs.List;
+                List<GarletorLookupElement> pastelPosRevenue = SdlCache.LuLookupPOSRevenueIDs.List;
                 for (int t = 0; t < lineItems.Count; t++)
                 {
                     // Mappings tied to a revenue centre are left out here; only the first plain GL
                     // mapping supplies the item selection and the expense type.
                     List<PastelMapping> mapping = pMappings.Where(M => M.GLAccount == lineItems[t].GLCode.ToString() && !(M.PosRevenueID > 0)).ToList();
-                    if (GarletorCache.ListIsNullOrEmpty(mapping))
+                    if (SdlCache.ListIsNullOrEmpty(mapping))
                     {
                         pMessage = "Could not post data, GlAccount (" + lineItems[t].GLCode + ") not mapped to accounting system";
                         return false;
@@ -122,12 +122,12 @@ namespace BelraBex
                     {
                         if (Convert.ToDouble(L["TaxPercentageNonDivided"]) > 0)
                         {
-                            L["TaxTypeId"] = GarletorCache.ActiveVenue.PastelExpensesTaxItemID;
-                            L["TaxTypeCode"] = GarletorCache.ActiveVenue.PastelExpensesTaxItemCode;
+                            L["TaxTypeId"] = SdlCache.ActiveVenue.PastelExpensesTaxItemID;
+                            L["TaxTypeCode"] = SdlCache.ActiveVenue.PastelExpensesTaxItemCode;
                         }
                         else
                         {
-                            L["TaxTypeId"] = GarletorCache.ActiveVenue.PastelZeroTaxItemID;
+                            L["TaxTypeId"] = SdlCache.ActiveVenue.PastelZeroTaxItemID;
                             L["TaxTypeCode"] = "NONE";
                         }
                     }
@@ -138,17 +138,17 @@ namespace BelraBex
                     }
                     // why are there different flags used for the same thing? essentially checking if there is no tax.
                     bool zeroTaxCode = false;
-                    if (GarletorCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemSage_Pastel)
+                    if (SdlCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemSage_Pastel)
                     {
                         zeroTaxCode = L["TaxTypeCode"].GetValue<string>() == "NONE";
                     }
-                    else if (GarletorCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemXero || GarletorCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemVerify)
+                    else if (SdlCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemXero || SdlCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemVerify)
                     {
                         zeroTaxCode = lineItems[t].TaxAmount == 0;
                     }
                     else
                     {
-                        zeroTaxCode = (int)L["TaxTypeId"] == GarletorCache.ActiveVenue.PastelZeroTaxItemID;
+                        zeroTaxCode = (int)L["TaxTypeId"] == SdlCache.ActiveVenue.PastelZeroTaxItemID;
                     }
 
                     // A zero-tax line is sent with exclusive equal to inclusive and all tax fields
@@ -162,7 +162,7 @@ namespace BelraBex
                         L["TaxPercentage"] = 0.0;
                         L["TaxTypeCode"] = "NONE";
 
-                        if(GarletorCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemXero)
+                        if(SdlCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemXero)
                         {
                             // Xero is sent an empty tax code rather than "NONE".
                             L["TaxTypeCode"] = "";
@@ -198,7 +198,7 @@ namespace BelraBex
                     // "Open Bal" when that is empty.
                     if (lineItems[t].GLDescription == "Opening Balance" && L["Code"].ToString() == "Undefined")
                     {
-                        L["Code"] = !string.IsNullOrEmpty(GarletorCache.ActiveVenue.PastelCreateItemCode) ? GarletorCache.ActiveVenue.PastelCreateItemCode : "Open Bal";
+                        L["Code"] = !string.IsNullOrEmpty(SdlCache.ActiveVenue.PastelCreateItemCode) ? SdlCache.ActiveVenue.PastelCreateItemCode : "Open Bal";
                         L["OpeningBalanceItem"] = true;
                     }
                     // When a revenue-centre mapping exists, its tracking details are sent.
@@ -210,7 +210,7 @@ namespace BelraBex
                         if(P.PosRevenueID > 0)
                         {
                             L["AnalysisCategoryId1"] = P.Pastel_InternalID <= 0 ? 0 : P.Pastel_InternalID; //should always be the internal Pastel ID for sanity checks in the bridge.
-                            L["TrackingOptionID"] = GarletorCache.GuidIsNullOrEmpty(P.InternalGuid) ? Guid.Empty : P.InternalGuid;
+                            L["TrackingOptionID"] = SdlCache.GuidIsNullOrEmpty(P.InternalGuid) ? Guid.Empty : P.InternalGuid;
                             L["PosRevenueID"] = P.PosRevenueID <= 0 ? -1 : P.PosRevenueID;
                             L["RevCentre"] = P.PosRevenueID <= 0 ? string.Empty : P.GLAccount;
                         }
@@ -223,8 +223,8 @@ namespace BelraBex
                             L["RevCentre"] = posRevElem.name;
                         }
 
-                        L["AccountingAnalysisTypeID"] = GarletorCache.ActiveVenue.AccountingAnalysisTypeID;
-                        L["AccAnalysisTypeDescription"] = GarletorCache.ActiveVenue.AccAnalysisTypeDescription;
+                        L["AccountingAnalysisTypeID"] = SdlCache.ActiveVenue.AccountingAnalysisTypeID;
+                        L["AccAnalysisTypeDescription"] = SdlCache.ActiveVenue.AccAnalysisTypeDescription;
                     }
                     Transactions.Add(L);
                 }
@@ -240,7 +240,7 @@ namespace BelraBex
                 {
                     // For Sage, an export that already has a link is treated as done and is not
                     // sent again.
-                    if(GarletorCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemSage)
+                    if(SdlCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemSage)
                     {
                         if (sageID > 0) //if sage, linkage has been made. Quite sure this is safe
                             return true;
@@ -257,7 +257,7 @@ namespace BelraBex
                 {
                     // Sage Pastel invoices are built but never sent from here, so no link is
                     // recorded for them.
-                    if (GarletorCache.ActiveVenue.AccountingSystem != Venue.AccountingSystemSage_Pastel)
+                    if (SdlCache.ActiveVenue.AccountingSystem != Venue.AccountingSystemSage_Pastel)
                     {
                         if (!getWebResponse("TaxInvoice/Save", fixSageQTYBug(pObjClass), ref result, Convert.ToInt32(pObjClass["InvoiceID"])))
                         {
@@ -284,7 +284,7 @@ namespace BelraBex
                 // Any exception is logged against the active venue and returned as the message, so
                 // callers only see a false result.
                 pMessage = ex.Message;
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.PastelError, "", ex);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.PastelError, "", ex);
                 return false;
             }
             return true;

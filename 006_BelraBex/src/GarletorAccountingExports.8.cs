@@ -43,7 +43,7 @@ namespace BelraBex
         private static async Task<long> getInternalID(string pField, string pValue, bool pIsSupplier = false)
         {
             long internalID = -1;
-            if (GarletorCache.ActiveVenue.AccountingSystem != AccountingSystemType.PASTEL)
+            if (SdlCache.ActiveVenue.AccountingSystem != AccountingSystemType.PASTEL)
             {
                 return internalID;
             }
@@ -74,7 +74,7 @@ namespace BelraBex
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
             }
             return internalID;
         }
@@ -84,7 +84,7 @@ namespace BelraBex
             // This equals Guid.Empty. Callers get Guid.Empty, never null, for "not POSTLOGIC", "no
             // row" and "query failed" alike.
             Guid? internalGUID = new Guid(System.Guid.Empty.ToString());
-            if (GarletorCache.ActiveVenue.AccountingSystem != AccountingSystemType.POSTLOGIC)
+            if (SdlCache.ActiveVenue.AccountingSystem != AccountingSystemType.POSTLOGIC)
             {
                 return internalGUID;
             }
@@ -111,7 +111,7 @@ namespace BelraBex
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
             }
             return internalGUID;
         }
@@ -119,7 +119,7 @@ namespace BelraBex
         private static async Task<Guid?> getInternalGUID(List<int> pTransactions, string pFieldName, int pCloseID)
         {
             Guid? internalGUID = new Guid(System.Guid.Empty.ToString());
-            if (GarletorCache.ActiveVenue.AccountingSystem != AccountingSystemType.POSTLOGIC)
+            if (SdlCache.ActiveVenue.AccountingSystem != AccountingSystemType.POSTLOGIC)
             {
                 return internalGUID;
             }
@@ -159,7 +159,7 @@ namespace BelraBex
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
             }
             return internalGUID;
         }
@@ -204,7 +204,7 @@ namespace BelraBex
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
             }
             return internalGUID;
         }
@@ -251,7 +251,7 @@ namespace BelraBex
                                     Guid? internalGUID = await DB.SQLGetGuid(SQLdta, 0);
                                     // An empty or null GUID gives an empty string rather than a
                                     // string of zeros.
-                                    taxNumber = !GarletorCache.GuidIsNullOrEmpty(internalGUID)
+                                    taxNumber = !SdlCache.GuidIsNullOrEmpty(internalGUID)
                                         ? internalGUID.ToString()
                                         : string.Empty;
                                     break;
@@ -262,7 +262,7 @@ namespace BelraBex
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
             }
             return taxNumber;
         }

@@ -117,7 +117,7 @@ namespace BelraBex
             {
                 // The failure is logged against the active venue and then rethrown wrapped, so
                 // callers never get a false result for a database error.
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.AccountExport, "", lEx);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.AccountExport, "", lEx);
                 throw (new Exception("Could not check export info", lEx));
             }
             return true;
@@ -348,7 +348,7 @@ namespace BelraBex
                 // Summary posting happens only when the venue is set to post summary totals. For
                 // types other than MonthEnd and SalesRecon, lData is the BTM data or a new empty
                 // struct, and Balances.CloseDate is read from it.
-                if (GarletorCache.ActiveVenue.PostSummaryTotals)
+                if (SdlCache.ActiveVenue.PostSummaryTotals)
                 {
                     switch (pAccountingType)
                     {
@@ -371,7 +371,7 @@ namespace BelraBex
                     // message is returned, so callers must check for "Error".
                     if (PostToSummary(lMappingData, lData, ref lResponse, out lPostMessage) == false)
                     {
-                        CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.AccountExport, lPostMessage);
+                        CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.AccountExport, lPostMessage);
                         lResponse = new JObject();
                         lResponse["Error"] = lPostMessage;
                         return lResponse;
@@ -385,7 +385,7 @@ namespace BelraBex
             {
                 // Exceptions are logged as Debug and are not rethrown, so the caller gets whatever
                 // lResponse held before the failure.
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Debug, "", lEx);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Debug, "", lEx);
             }
             return lResponse;
         }

@@ -38,8 +38,8 @@ namespace BelraBex
 
             try
             {
-                string vContactTable = GarletorCache.GetSharedTableName(GarletorTableNames.SdContacts.ToString());
-                string vAccountTable = GarletorCache.GetSharedTableName(GarletorTableNames.SdAccounts.ToString());
+                string vContactTable = SdlCache.GetSharedTableName(GarletorTableNames.SdContacts.ToString());
+                string vAccountTable = SdlCache.GetSharedTableName(GarletorTableNames.SdAccounts.ToString());
 
                 // Placeholder columns are cast NULL or 0 so that the temp table gets typed
                 // columns. The UPDATE statements that follow fill them in. A transaction is taken
@@ -165,15 +165,15 @@ namespace BelraBex
 
                             // For accounting system 1 only the debtor code is set. Other systems
                             // also get the deposit account code and ID.
-                            if(GarletorCache.ActiveVenue.AccountingSystem == 1)
+                            if(SdlCache.ActiveVenue.AccountingSystem == 1)
                             {
-                                vPaymentObj[GarletorSageCoreConstants.Debtor] = GarletorCache.ActiveVenue.PastelGLDepositCode;
+                                vPaymentObj[GarletorSageCoreConstants.Debtor] = SdlCache.ActiveVenue.PastelGLDepositCode;
                             }
                             else
                             {
-                                vPaymentObj[GarletorSageCoreConstants.Account] = GarletorCache.ActiveVenue.PastelGLDepositCode;
-                                vPaymentObj[GarletorSageCoreConstants.Debtor] = GarletorCache.ActiveVenue.PastelGLDepositCode;
-                                vPaymentObj[GarletorSageCoreConstants.AccountId] = GarletorCache.ActiveVenue.PastelDepositID;
+                                vPaymentObj[GarletorSageCoreConstants.Account] = SdlCache.ActiveVenue.PastelGLDepositCode;
+                                vPaymentObj[GarletorSageCoreConstants.Debtor] = SdlCache.ActiveVenue.PastelGLDepositCode;
+                                vPaymentObj[GarletorSageCoreConstants.AccountId] = SdlCache.ActiveVenue.PastelDepositID;
                             }
 
                             vPaymentObj[GarletorSageCoreConstants.ReportDebtor] = dbHandler.SQLGetString(dataReader, 12).Result;
@@ -205,7 +205,7 @@ namespace BelraBex
                             if (String.IsNullOrEmpty((string)vPaymentObj[GarletorSageCoreConstants.GLCode])) { vPaymentObj[GarletorSageCoreConstants.GLCode] = "Undefined"; }
                             vPaymentObj[GarletorSageCoreConstants.GLDesc] = dbHandler.SQLGetString(dataReader, 17).Result;
                             if (String.IsNullOrEmpty((string)vPaymentObj[GarletorSageCoreConstants.GLDesc])) { vPaymentObj[GarletorSageCoreConstants.GLDesc] = "Undefined"; }
-                            if (GarletorCache.ActiveVenue.AccountingSystem == 1)
+                            if (SdlCache.ActiveVenue.AccountingSystem == 1)
                             {
                                 vPaymentObj[GarletorSageCoreConstants.Description] = "Retained credit";
                             }
@@ -226,14 +226,14 @@ namespace BelraBex
                             Int64 vCustomerId = dbHandler.SQLGetLongId(dataReader, 6).Result;
                             Guid? vCustomerGuid = dbHandler.SQLGetGuid(dataReader, 21).Result;
 
-                            if (GarletorCache.ActiveVenue.PostSummary && dbHandler.SQLGetId(dataReader, 13).Result > 0)
+                            if (SdlCache.ActiveVenue.PostSummary && dbHandler.SQLGetId(dataReader, 13).Result > 0)
                             {
-                                vCustomerId = GarletorCache.ActiveVenue.PastelGuestControlID;
-                                vCustomerGuid = GarletorCache.ActiveVenue.PastelDebtorControlGuid;
+                                vCustomerId = SdlCache.ActiveVenue.PastelGuestControlID;
+                                vCustomerGuid = SdlCache.ActiveVenue.PastelDebtorControlGuid;
                             }
                             if (vCustomerId <= 0)
                             {
-                                vCustomerId = GarletorCache.ActiveVenue.PastelCashSaleID;
+                                vCustomerId = SdlCache.ActiveVenue.PastelCashSaleID;
                             }
 
                             bool vOrigTranIsDeposit = dbHandler.SQLGetId(dataReader, 29).Result == 1;
@@ -246,14 +246,14 @@ namespace BelraBex
                             // the previous day goes to the deposit customer.
                             if (vOrigTranIsDeposit || vTotal < decimal.Zero && dbHandler.SQLGetDateTime(dataReader, 9).Result > vOrigTranCloseDate)
                             {
-                                vCustomerId = GarletorCache.ActiveVenue.PastelDepositID;
+                                vCustomerId = SdlCache.ActiveVenue.PastelDepositID;
                             }
 
                             // The GUID fallback to cash sale happens independently of the ID, so
                             // the two can refer to different customers.
-                            if (GarletorCache.GuidIsNullOrEmpty(vCustomerGuid))
+                            if (SdlCache.GuidIsNullOrEmpty(vCustomerGuid))
                             {
-                                vCustomerGuid = GarletorCache.ActiveVenue.PastelCashSaleGuid;
+                                vCustomerGuid = SdlCache.ActiveVenue.PastelCashSaleGuid;
                             }
 
                             vPaymentObj[GarletorSageCoreConstants.CustomerId] = vCustomerId;
@@ -268,8 +268,8 @@ namespace BelraBex
                             vPaymentObj[GarletorSageCoreConstants.TaxID] = dbHandler.SQLGetId(dataReader, 24).Result;
                             vPaymentObj[GarletorSageCoreConstants.TaxPercentageNonDivided] = 0;
                             vPaymentObj[GarletorSageCoreConstants.TaxPercentage] = 0;
-                            vPaymentObj[GarletorSageCoreConstants.TaxTypeId] = GarletorCache.ActiveVenue.PastelZeroTaxItemID;
-                            vPaymentObj[GarletorSageCoreConstants.TaxTypeCode] = GarletorCache.ActiveVenue.ZeroRatedTaxCode;
+                            vPaymentObj[GarletorSageCoreConstants.TaxTypeId] = SdlCache.ActiveVenue.PastelZeroTaxItemID;
+                            vPaymentObj[GarletorSageCoreConstants.TaxTypeCode] = SdlCache.ActiveVenue.ZeroRatedTaxCode;
                             // Without tax, the record keeps the zero-rated type. With tax, the
                             // stored percentage, e.g. 15, becomes the fraction 0.15.
                             if (vTax != decimal.Zero)
@@ -292,7 +292,7 @@ namespace BelraBex
             }
             catch (Exception vEx)
             {
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", vEx);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", vEx);
                 return false;
             }
 
@@ -336,7 +336,7 @@ namespace BelraBex
             }
             catch (Exception vEx)
             {
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", vEx);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", vEx);
                 return false;
             }
 
@@ -362,7 +362,7 @@ namespace BelraBex
                 List<AccountingLineItem> vRetainedCredit = pData.LineItems.Where(L => pMappings.Any(
                         M => M.GLAccount == L.GLCode &&
                         M.PaymentTypeID > 0 &&
-                        M.PaymentTypeID == 31 && (L.IsDepositPayment || GarletorCache.ActiveVenue.AccountingSystem == 1) && !L.IsPayment)).ToList();
+                        M.PaymentTypeID == 31 && (L.IsDepositPayment || SdlCache.ActiveVenue.AccountingSystem == 1) && !L.IsPayment)).ToList();
                  
                 for (int i = 0; i < vRetainedCredit.Count; i++) 
                 {
@@ -404,28 +404,28 @@ namespace BelraBex
 
                             jsonResult[GarletorSageCoreConstants.ContraAccountId] = vMapping[0].Pastel_InternalID;
 
-                            if(GarletorCache.ActiveVenue.AccountingSystem == 1)
+                            if(SdlCache.ActiveVenue.AccountingSystem == 1)
                             {
                                 // For system 1, Reference is replaced by the export ID, and the
                                 // customer depends on whether the item is a deposit payment.
                                 jsonResult[GarletorSageCoreConstants.Reference] = pData.ExportID;
-                                jsonResult[GarletorSageCoreConstants.Debtor] = vRetainedCredit[i].IsDepositPayment ? GarletorCache.ActiveVenue.PastelGLDepositCode : GarletorCache.ActiveVenue.PastelDebtorControlAccount;
-                                jsonResult[GarletorSageCoreConstants.CustomerId] = vRetainedCredit[i].IsDepositPayment ? GarletorCache.ActiveVenue.PastelDepositID : GarletorCache.ActiveVenue.PastelGuestControlID;
+                                jsonResult[GarletorSageCoreConstants.Debtor] = vRetainedCredit[i].IsDepositPayment ? SdlCache.ActiveVenue.PastelGLDepositCode : SdlCache.ActiveVenue.PastelDebtorControlAccount;
+                                jsonResult[GarletorSageCoreConstants.CustomerId] = vRetainedCredit[i].IsDepositPayment ? SdlCache.ActiveVenue.PastelDepositID : SdlCache.ActiveVenue.PastelGuestControlID;
                             }
                             else
                             {
-                                jsonResult[GarletorSageCoreConstants.Account] = GarletorCache.ActiveVenue.PastelGLDepositCode;
-                                jsonResult[GarletorSageCoreConstants.Debtor] = GarletorCache.ActiveVenue.PastelGLDepositCode;
-                                jsonResult[GarletorSageCoreConstants.AccountId] = GarletorCache.ActiveVenue.PastelDepositID;
+                                jsonResult[GarletorSageCoreConstants.Account] = SdlCache.ActiveVenue.PastelGLDepositCode;
+                                jsonResult[GarletorSageCoreConstants.Debtor] = SdlCache.ActiveVenue.PastelGLDepositCode;
+                                jsonResult[GarletorSageCoreConstants.AccountId] = SdlCache.ActiveVenue.PastelDepositID;
                             }
 
-                            jsonResult[GarletorSageCoreConstants.AccountGuid] = GarletorCache.ActiveVenue.PastelDepositGuid;
+                            jsonResult[GarletorSageCoreConstants.AccountGuid] = SdlCache.ActiveVenue.PastelDepositGuid;
 
                             jsonResult[GarletorSageCoreConstants.GLCode] = vRetainedCredit[i].GLCode;
                             if (String.IsNullOrEmpty((string)jsonResult[GarletorSageCoreConstants.GLCode])) { jsonResult[GarletorSageCoreConstants.GLCode] = "Undefined"; }
                             jsonResult[GarletorSageCoreConstants.GLDesc] = vRetainedCredit[i].GLDescription;
                             if (String.IsNullOrEmpty((string)jsonResult[GarletorSageCoreConstants.GLDesc])) { jsonResult[GarletorSageCoreConstants.GLDesc] = "Undefined"; }
-                            if (GarletorCache.ActiveVenue.AccountingSystem == 1)
+                            if (SdlCache.ActiveVenue.AccountingSystem == 1)
                             {
                                 jsonResult[GarletorSageCoreConstants.Description] = "Retain credit";
                             }
@@ -439,9 +439,9 @@ namespace BelraBex
                             jsonResult[GarletorSageCoreConstants.TaxID] = vRetainedCredit[i].TaxID;
                             jsonResult[GarletorSageCoreConstants.TaxPercentageNonDivided] = 0;
                             jsonResult[GarletorSageCoreConstants.TaxPercentage] = 0;
-                            jsonResult[GarletorSageCoreConstants.TaxTypeId] = GarletorCache.ActiveVenue.PastelZeroTaxItemID;
-                            jsonResult[GarletorSageCoreConstants.TaxTypeCode] = GarletorCache.ActiveVenue.ZeroRatedTaxCode;
-                            jsonResult[GarletorSageCoreConstants.DepositAccount] = GarletorCache.ActiveVenue.PastelGLDepositCode;
+                            jsonResult[GarletorSageCoreConstants.TaxTypeId] = SdlCache.ActiveVenue.PastelZeroTaxItemID;
+                            jsonResult[GarletorSageCoreConstants.TaxTypeCode] = SdlCache.ActiveVenue.ZeroRatedTaxCode;
+                            jsonResult[GarletorSageCoreConstants.DepositAccount] = SdlCache.ActiveVenue.PastelGLDepositCode;
                             if (vRetainedCredit[i].TaxAmount != decimal.Zero)
                             {
                                 jsonResult[GarletorSageCoreConstants.TaxPercentageNonDivided] = vRetainedCredit[i].TaxPerc;
@@ -505,7 +505,7 @@ namespace BelraBex
             {
                 // Here the exception message is returned to the caller as well as logged.
                 pMessage = vEx.Message;
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", vEx);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", vEx);
                 return false;
             }
 

@@ -82,22 +82,22 @@ namespace BelraBex
                 if (pSupplierProducts)
                 {
                     objClass = new Newtonsoft.Json.Linq.JObject();
-                    objClass["Name"] = GarletorCache.ActiveVenue.PastelDeliveryCode;
-                    objClass["Description"] = GarletorCache.ActiveVenue.PastelDeliveryDescription;
+                    objClass["Name"] = SdlCache.ActiveVenue.PastelDeliveryCode;
+                    objClass["Description"] = SdlCache.ActiveVenue.PastelDeliveryDescription;
                     objClass["Active"] = true;
                     objClass["SupplierItem"] = false;
                     objClass["SupplierDiscItem"] = false;
                     objClass["SupplierDelItem"] = true;
                     objCategory = new Newtonsoft.Json.Linq.JObject();
-                    objCategory["ID"] = GarletorCache.ActiveVenue.AccountingSystem == (int)GarletorEnums.AccountingSystem.Xero ? 7 : 4;
+                    objCategory["ID"] = SdlCache.ActiveVenue.AccountingSystem == (int)GarletorEnums.AccountingSystem.Xero ? 7 : 4;
                     objCategory["Description"] = "Expenses";
                     objClass["Category"] = objCategory;
-                    objClass["ID"] = GarletorCache.ActiveVenue.PastelDeliveryID > 0 ? GarletorCache.ActiveVenue.PastelDeliveryID : 0;
-                    objClass["InternalGuid"] = !GarletorCache.GuidIsNullOrEmpty(GarletorCache.ActiveVenue.PastelDeliveryGuid) ? GarletorCache.ActiveVenue.PastelDeliveryGuid : Guid.Empty;
+                    objClass["ID"] = SdlCache.ActiveVenue.PastelDeliveryID > 0 ? SdlCache.ActiveVenue.PastelDeliveryID : 0;
+                    objClass["InternalGuid"] = !SdlCache.GuidIsNullOrEmpty(SdlCache.ActiveVenue.PastelDeliveryGuid) ? SdlCache.ActiveVenue.PastelDeliveryGuid : Guid.Empty;
                     List.Add(objClass);
                     objClass = new Newtonsoft.Json.Linq.JObject();
-                    objClass["Name"] = GarletorCache.ActiveVenue.PastelSupDiscCode;
-                    objClass["Description"] = GarletorCache.ActiveVenue.PastelSupDiscDescription;
+                    objClass["Name"] = SdlCache.ActiveVenue.PastelSupDiscCode;
+                    objClass["Description"] = SdlCache.ActiveVenue.PastelSupDiscDescription;
                     objClass["Active"] = true;
                     objClass["SupplierItem"] = false;
                     objClass["SupplierDiscItem"] = true;
@@ -106,8 +106,8 @@ namespace BelraBex
                     objCategory["ID"] = 4;
                     objCategory["Description"] = "Expenses";
                     objClass["Category"] = objCategory;
-                    objClass["ID"] = GarletorCache.ActiveVenue.PastelSupDiscID > 0 ? GarletorCache.ActiveVenue.PastelSupDiscID : 0;
-                    objClass["InternalGuid"] = !GarletorCache.GuidIsNullOrEmpty(GarletorCache.ActiveVenue.PastelSupDiscGuid) ? GarletorCache.ActiveVenue.PastelSupDiscGuid : Guid.Empty;
+                    objClass["ID"] = SdlCache.ActiveVenue.PastelSupDiscID > 0 ? SdlCache.ActiveVenue.PastelSupDiscID : 0;
+                    objClass["InternalGuid"] = !SdlCache.GuidIsNullOrEmpty(SdlCache.ActiveVenue.PastelSupDiscGuid) ? SdlCache.ActiveVenue.PastelSupDiscGuid : Guid.Empty;
                     List.Add(objClass);
                 }
                 //DT6059
@@ -144,7 +144,7 @@ namespace BelraBex
                             {
                                 //DT6059 - Added support for Xero
                                 objCategory = new Newtonsoft.Json.Linq.JObject();
-                                objCategory["ID"] = GarletorCache.ActiveVenue.AccountingSystem == 1 ? 2 : 5;
+                                objCategory["ID"] = SdlCache.ActiveVenue.AccountingSystem == 1 ? 2 : 5;
                                 objCategory["Description"] = "Cost of Sales";
                                 objClass["Category"] = objCategory;
                                 objClass["Purchase_ProductID"] = lDatabase.SQLGetId(lReader, 3).Result;
@@ -154,7 +154,7 @@ namespace BelraBex
                             else
                             {
                                 //DT6046 - Added support for Xero
-                                int lCategoryID = GarletorCache.ActiveVenue.AccountingSystem == 1 ? 1 : 16;
+                                int lCategoryID = SdlCache.ActiveVenue.AccountingSystem == 1 ? 1 : 16;
                                 objCategory["ID"] = lReader.IsDBNull(8) ? lCategoryID : lDatabase.SQLGetId(lReader, 8).Result;
                                 objCategory["Description"] = lReader.IsDBNull(9) ? "Sales" : lDatabase.SQLGetString(lReader, 9).Result;
                                 objClass["Category"] = objCategory;
@@ -174,7 +174,7 @@ namespace BelraBex
                     }
                 }
 
-                if (GarletorCache.ActiveVenue.AccountingSystem == (int)GarletorEnums.AccountingSystem.Xero)
+                if (SdlCache.ActiveVenue.AccountingSystem == (int)GarletorEnums.AccountingSystem.Xero)
                 {
                     foreach (Newtonsoft.Json.Linq.JObject objJObject in List)
                     {
@@ -234,17 +234,17 @@ namespace BelraBex
 
                                 if ((bool) objJObject["SupplierItem"])
                                 {
-                                    GarletorCache.ActiveVenue.PastelSupplierItemID = (long) objClass["ID"];
+                                    SdlCache.ActiveVenue.PastelSupplierItemID = (long) objClass["ID"];
                                     saveVenueDetail().Wait();
                                 }
                                 else if ((bool)objJObject["SupplierDiscItem"])
                                 {
-                                    GarletorCache.ActiveVenue.PastelSupDiscID = (long)objClass["ID"];
+                                    SdlCache.ActiveVenue.PastelSupDiscID = (long)objClass["ID"];
                                     saveVenueDetail().Wait();
                                 }
                                 else if ((bool)objJObject["SupplierDelItem"])
                                 {
-                                    GarletorCache.ActiveVenue.PastelDeliveryID = (long)objClass["ID"];
+                                    SdlCache.ActiveVenue.PastelDeliveryID = (long)objClass["ID"];
                                     saveVenueDetail().Wait();
                                 }
                                 else
@@ -275,7 +275,7 @@ namespace BelraBex
             }
             catch (Exception lException)
             {
-                Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", lException, false);
+                Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", lException, false);
                 Result = false;
             }
             return Result;
@@ -322,11 +322,11 @@ namespace BelraBex
                             objClass["IsRefund"] = lIsRefund;
 
                             //DT3931 - Any payment types other than pure refunds are not bank returns.
-                            if (lIsRefund || GarletorCache.ActiveVenue.AccountingSystem == (int)GarletorEnums.AccountingSystem.Xero)
+                            if (lIsRefund || SdlCache.ActiveVenue.AccountingSystem == (int)GarletorEnums.AccountingSystem.Xero)
                             {
                                 string lGLAccountType = lDatabase.SQLGetString(lReader, 5).Result;
                                 int lGLAccountTypeID = lDatabase.SQLGetId(lReader, 6).Result;
-                                if (GarletorCache.ActiveVenue.AccountingSystem == (int)GarletorEnums.AccountingSystem.Xero || (!string.IsNullOrEmpty(lGLAccountType) && lGLAccountType.ToLower() != "bank")) //DT4935
+                                if (SdlCache.ActiveVenue.AccountingSystem == (int)GarletorEnums.AccountingSystem.Xero || (!string.IsNullOrEmpty(lGLAccountType) && lGLAccountType.ToLower() != "bank")) //DT4935
                                 {
                                     Newtonsoft.Json.Linq.JObject objCategory = new Newtonsoft.Json.Linq.JObject();
                                     objCategory["ID"] = lGLAccountTypeID > 0 ? (int)lGLAccountTypeID : 1;
@@ -376,7 +376,7 @@ namespace BelraBex
                 }
 
                 //DT6046
-                if (GarletorCache.ActiveVenue.AccountingSystem == (int)GarletorEnums.AccountingSystem.Xero)
+                if (SdlCache.ActiveVenue.AccountingSystem == (int)GarletorEnums.AccountingSystem.Xero)
                 {
                     foreach (Newtonsoft.Json.Linq.JObject objJObject in List)
                     {
@@ -455,7 +455,7 @@ namespace BelraBex
             }
             catch (Exception lException)
             {
-                Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", lException, false);
+                Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", lException, false);
                 Result = false;
             }
             return Result;

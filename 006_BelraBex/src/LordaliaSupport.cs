@@ -82,10 +82,10 @@ namespace BelraBex
             try
             {
                 // Back up the venue database when a support agreement is in place
-                if (GarletorVenueInfo.CheckSupportAgreement(GarletorCache.ActiveVenue, out GARLETORError) & GARLETORError == "")
+                if (SdlVenueInfo.CheckSupportAgreement(SdlCache.ActiveVenue, out GARLETORError) & GARLETORError == "")
                 {
                     // Perform back up method
-                    if (DBBackups.DataBaseBackup(pActiveVenueID, GarletorCache.ActiveVenue.IsSymDSSlave, out BackupFileName, out BackupFilePath, BackupTime, false))
+                    if (DBBackups.DataBaseBackup(pActiveVenueID, SdlCache.ActiveVenue.IsSymDSSlave, out BackupFileName, out BackupFilePath, BackupTime, false))
                     {
                         // With no internet connection the local backup is still kept; only the
                         // upload is skipped.
@@ -202,7 +202,7 @@ namespace BelraBex
                     $"Day-end{(string.IsNullOrEmpty(ActivityLog) ? "" : "s")} #{(DayendIDs[index].No == -2 ? 0 : DayendIDs[index].No)} ({DayendIDs[index].Date:dd MMM yyyy HH:mm::ss}) {ActivityLog} was reversed";
                 // Logged inside the same transaction, so the log entry is kept only if the
                 // reversal commits.
-                await GarletorActivityLog.AddActivity(ActivityLog, ActivityCategory.EndOfMonth, -1, pActiveUserID, DB, dbTran);
+                await SdlActivityLog.AddActivity(ActivityLog, ActivityCategory.EndOfMonth, -1, pActiveUserID, DB, dbTran);
 
                 dbTran.Commit();
             }
@@ -535,7 +535,7 @@ namespace BelraBex
 		        {
                     // The activity entry is written before the procedure runs, so it remains even
                     // if the clearing fails.
-                    await GarletorActivityLog.AddActivity("All history before " + pHistoryDate.Date.ToShortDateString() + " was cleared", ActivityCategory.EndOfMonth, -1, pActiveUserID, DB);
+                    await SdlActivityLog.AddActivity("All history before " + pHistoryDate.Date.ToShortDateString() + " was cleared", ActivityCategory.EndOfMonth, -1, pActiveUserID, DB);
                     DB.CreateCommand("ClearHistory", null);
 		            // A timeout of 0 is passed because clearing large history can exceed the
 		            // default command timeout.
@@ -553,7 +553,7 @@ namespace BelraBex
 		    {
 		        // Failures are logged against the active venue and reported as false instead of
 		        // being thrown.
-		        Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.SQL, "", e);
+		        Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.SQL, "", e);
 		        return false;
 		    }
 		    return true;
@@ -569,7 +569,7 @@ namespace BelraBex
 	        {
 	            using (var DB = DatabaseHandler.GetDatabaseHandler())
 	            {
-	                await GarletorActivityLog.AddActivity("All Stock history before " + pHistoryDate.Date.ToShortDateString() + " was cleared", ActivityCategory.EndOfMonth, -1, pActiveUserID, DB);
+	                await SdlActivityLog.AddActivity("All Stock history before " + pHistoryDate.Date.ToShortDateString() + " was cleared", ActivityCategory.EndOfMonth, -1, pActiveUserID, DB);
 	                DB.CreateCommand("ClearStockHistory", null);
 	                DB.SetCommandTimeout(0);
 	                DB.SetCommandType(CommandType.StoredProcedure);
@@ -581,7 +581,7 @@ namespace BelraBex
 	        }
 	        catch (Exception e)
 	        {
-	            Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.SQL, "", e);
+	            Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.SQL, "", e);
 	            return false;
 	        }
 	        return true;

@@ -26,7 +26,7 @@ namespace BelraBex
 
         public NightsBridgePosAPI()
         {
-            string idString = GarletorCache.ActiveVenue.NightsBridgeBBID;
+            string idString = SdlCache.ActiveVenue.NightsBridgeBBID;
             mNightsBridgeAPI = new PosApi(idString);
         }
 
@@ -88,7 +88,7 @@ namespace BelraBex
             {
                 // Errors are logged and swallowed. A caller gets an empty list either way and
                 // cannot tell a failure from a day with no guests.
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Empty, ex);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Empty, ex);
                 return new List<POSNightsBridgeInHouseRoom>();
             }
             return RoomList;
@@ -130,7 +130,7 @@ namespace BelraBex
             try
             {
                 var lTransactions = BrameviaTransaction.LoadPosTableTransactions(pPosTab.PosTabID).Result;
-                string aCurrencyCode = GarletorCache.CurrencyCodes.GetCode(GarletorCache.ActiveVenue.CurrencyNumber);
+                string aCurrencyCode = SdlCache.CurrencyCodes.GetCode(SdlCache.ActiveVenue.CurrencyNumber);
                 foreach (BrameviaTransactionModel aTran in lTransactions)
                 {
                     // Already-posted transactions are skipped, so running this again on the same
@@ -153,7 +153,7 @@ namespace BelraBex
                         // First throws if the product is missing from the cache. The outer catch
                         // then stops the loop, and transactions already sent in this call stay
                         // sent and marked.
-                        string aProductName = GarletorCache.Products.First(pr => pr.ProductID == aTran.ProductID).Name;
+                        string aProductName = SdlCache.Products.First(pr => pr.ProductID == aTran.ProductID).Name;
                         Extra aRequestExtra = new Extra()
                         {
                             AccountID = pNightsBridgeRoom.AccountID,
@@ -248,7 +248,7 @@ namespace BelraBex
                 // The inner exception message is added when present. Without one the message ends
                 // in an empty line.
                 pErrMessage = string.Format("There was an error while trying to post the Table({0}) to NightsBridge", pPosTab.PosTabID) + "\n\n" + ex.Message + "\n" + ex.InnerException?.Message;
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, pErrMessage, ex);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, pErrMessage, ex);
                 return false;
             }
 
@@ -308,13 +308,13 @@ namespace BelraBex
                     // nothing is rolled back.
                     if (lResult <= 0)
                     {
-                        CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Format("Transactions not marked as Posted To NightsBridge ({0})", pTran.TransactionID));
+                        CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Format("Transactions not marked as Posted To NightsBridge ({0})", pTran.TransactionID));
                     }
                 }
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Format("Transactions not marked as Posted To NightsBridge ({0})", pTran.TransactionID), ex);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Format("Transactions not marked as Posted To NightsBridge ({0})", pTran.TransactionID), ex);
             }
         }
 
@@ -338,13 +338,13 @@ namespace BelraBex
                     int lResult = await DB.ExecuteNonQuery();
                     if (lResult <= 0)
                     {
-                        CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Format("PosTab was not marked as posted to NightsBridge (PosTabID:{0}, ExternalReservationID:{1})", pPosTabID, pNightsBridgeRoom.BookingID));
+                        CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Format("PosTab was not marked as posted to NightsBridge (PosTabID:{0}, ExternalReservationID:{1})", pPosTabID, pNightsBridgeRoom.BookingID));
                     }
                 }
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Format("PosTab was not marked as posted to NightsBridge (PosTabID:{0}, ExternalReservationID:{1})", pPosTabID, pNightsBridgeRoom.BookingID), ex);
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Format("PosTab was not marked as posted to NightsBridge (PosTabID:{0}, ExternalReservationID:{1})", pPosTabID, pNightsBridgeRoom.BookingID), ex);
             }
         }
 

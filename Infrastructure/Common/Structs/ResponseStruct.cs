@@ -1,13 +1,14 @@
 namespace Infrastructure.Common.Structs
 {
     /// <summary>
-    /// The outcome of a save or check: whether it worked, the ID it gave and a message.
+    /// The result of a server call: success, the record it concerns and the texts to show.
+    /// The support window (net48) links this file too.
     /// </summary>
     public struct ResponseStruct
     {
-        public bool Result;
         public int ID;
-        public string CaptionText;
+        public bool Result;
         public string MessageText;
+        public string CaptionText;
     }
 }

@@ -19,5 +19,21 @@ namespace Infrastructure.Common.Utilities
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Reads the XML settings file Lordalia.config of the base directory.
+        /// </summary>
+        public static LordaliaXMLConfig LoadXMLConfig()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Whether the internet can be reached.
+        /// </summary>
+        public static bool IsConnectedToInternet()
+        {
+            throw new NotImplementedException();
+        }
     }
 }
