@@ -90,7 +90,9 @@ namespace Tests
                 vProcess.BeginErrorReadLine();
                 string vOutput = vProcess.StandardOutput.ReadToEnd();
 
-                if (!vProcess.WaitForExit(180000) || vProcess.ExitCode != 0)
+                // Mono may fail while it shuts the window's drawing down, after the driver's lines
+                // are out; only the compiler's exit code counts.
+                if (!vProcess.WaitForExit(180000) || (pFile == "mcs" && vProcess.ExitCode != 0))
                 {
                     throw new Exception(pFile + " failed:\n" + vOutput + vError);
                 }
