@@ -4,13 +4,10 @@ using System.Data;
 using ClosedXML.Excel;
 using ReportsUtilities;
 using System.Threading.Tasks;
-using BelraBex.ClassExtentions;
 using TorteBex.ReportConverter;
-using DatabaseHandlers.ClassExtentions;
 using System.Collections.Generic;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Models;
-using DatabaseHandlers.ClassExtentions.ClosedXML;
 
 namespace TorteBex.Accounting_Close_and_Post
 {

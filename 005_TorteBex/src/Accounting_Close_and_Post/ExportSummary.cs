@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Models;
-using Infrastructure.Common.ReturnObjects;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Utilities;
 using static Infrastructure.Common.Models.ReportModel;

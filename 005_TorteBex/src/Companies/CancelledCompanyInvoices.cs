@@ -5,12 +5,10 @@ using System.Data.SqlClient;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
-using TorteBex.Administration;
 using BelraBex;
 using ClosedXML.Excel;
 using DatabaseHandlers;
 using Infrastructure.Common.Utilities;
-using Logging.Loggers;
 
 namespace TorteBex.Companies
 {

@@ -7,7 +7,6 @@ using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 using BelraBex;
 using DatabaseHandlers;
-using ClosedXML = TorteBex.Excel.ClosedXML;
 using ClosedXMLE = ClosedXML.Excel;
 using CommonConsts = Infrastructure.Common.CommonConstants;
 

@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using Infrastructure.Common.Models;
-using Infrastructure.Common.Models.AccountModelClasses;
 using Infrastructure.Common.Structs;
 using TorteBex.ReportConverter;
 using BelraBex;
@@ -10,10 +9,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Threading.Tasks;
-using Infrastructure.Common.Structs.QueryParams.Accounts;
-using Infrastructure.Common.Structs.QueryResults.Accounts;
-using static Infrastructure.Logging.Logger;
-using Infrastructure.Common.Reports;
 
 namespace TorteBex.Invoices
 {

@@ -6,7 +6,6 @@ using Infrastructure.Common.Models;
 using ClosedXML.Excel;
 using Infrastructure.Common.Structs;
 using TorteBex.ReportConverter;
-using static ClosedXML.Excel.ClosedXML;
 using static HelperClass;
 using System.Data;
 using BrameviaDatabaseHandler;

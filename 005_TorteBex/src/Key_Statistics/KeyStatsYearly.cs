@@ -9,7 +9,6 @@ using Infrastructure.Common.Models;
 using BelraBex;
 using static BelraBex.SdlCache;
 
-using BelraBex.Models;
 
 using ClosedXML;
 

@@ -8,7 +8,6 @@ using Infrastructure.Common.Structs;
 using BelraBex;
 using CurrencyCodes;
 using ClosedXML.Excel;
-using Infrastructure.Common.ModelExtensions;
 using TorteBex.ReportConverter;
 using System.Threading.Tasks;
 using System.Drawing;

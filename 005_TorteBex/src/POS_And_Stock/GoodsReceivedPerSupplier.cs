@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
 using System.Threading.Tasks;
-using Infrastructure.Common.IBC;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 

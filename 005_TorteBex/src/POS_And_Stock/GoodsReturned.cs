@@ -9,7 +9,6 @@ using TorteBex.ReportConverter;
 using BelraBex;
 using DatabaseHandlers.MSSQLServer;
 using System.Data.SqlClient;
-using DatabaseHandlers.OLE;
 
 namespace TorteBex.POS_And_Stock
 {

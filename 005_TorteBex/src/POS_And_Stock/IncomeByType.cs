@@ -8,7 +8,6 @@ using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
-using Infrastructure.Common.Utils;
 using TorteBex;
 using TorteBex.ReportConverter;
 using BelraBex;

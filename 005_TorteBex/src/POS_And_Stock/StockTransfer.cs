@@ -8,7 +8,6 @@ using ClosedXML.Excel;
 using BelraBex;
 using TorteBex.ReportConverter;
 using ClosedXML;
-using TorteBex.Helpers;
 
 namespace TorteBex.POS_And_Stock
 {

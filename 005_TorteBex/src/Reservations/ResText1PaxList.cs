@@ -3,7 +3,6 @@ using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 using TorteBex.ReportConverter;
 using BelraBex;
-using BelraBex.Message;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -3,7 +3,6 @@ using DatabaseHandlers;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Utilities;
-using Infrastructure.Common.Utilities.Extensions;
 using TorteBex.ReportConverter;
 using BelraBex;
 using System;

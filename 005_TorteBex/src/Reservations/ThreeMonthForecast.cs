@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Text;
 using System.Data.SqlClient;
 using DatabaseHandlers;
-using Infrastructure.Common.Logging;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Utilities;

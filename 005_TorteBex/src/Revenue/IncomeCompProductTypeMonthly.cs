@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using Infrastructure.Common;
-using Infrastructure.Common.Classes.DB;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Models.SdlReportModels;

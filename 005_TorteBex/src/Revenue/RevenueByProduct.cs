@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using HelperClass = DatabaseHandlers.Common.SaleDataFetcher;
 using XLDrawingHorizontalAlignment = ClosedXML.Excel.XLDrawingHorizontalAlignment;
 using TorteBex.ReportConverter;
 using BelraBex;
