@@ -11,5 +11,13 @@ namespace Infrastructure.Common.Utilities
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Whether this machine is one of the company's own.
+        /// </summary>
+        public static bool IsLordaliaPC()
+        {
+            throw new NotImplementedException();
+        }
     }
 }
