@@ -2,7 +2,6 @@ using System;
 using BelraBex;
 using System.Data;
 using ClosedXML.Excel;
-using ReportsUtilities;
 using System.Threading.Tasks;
 using TorteBex.ReportConverter;
 using System.Collections.Generic;

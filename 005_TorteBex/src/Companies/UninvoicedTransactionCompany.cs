@@ -8,7 +8,6 @@ using Infrastructure.Common.Structs;
 using BelraBex;
 using DatabaseHandlers;
 using ClosedXMLE = ClosedXML.Excel;
-using CommonConsts = Infrastructure.Common.CommonConstants;
 
 namespace TorteBex.Companies
 {

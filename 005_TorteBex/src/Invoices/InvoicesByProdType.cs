@@ -6,10 +6,8 @@ using Infrastructure.Common.Models;
 using ClosedXML.Excel;
 using Infrastructure.Common.Structs;
 using TorteBex.ReportConverter;
-using static HelperClass;
+using static TorteBex.HelperClass;
 using System.Data;
-using BrameviaDatabaseHandler;
-using static GARLETORLogger.GARLETORLogger;
 using BelraBex;
 using static DatabaseHandlers.DatabaseHandler;
 

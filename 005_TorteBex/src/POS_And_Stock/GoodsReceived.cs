@@ -2,7 +2,6 @@ using ClosedXML;
 using ClosedXML.Excel;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
-using ResponseHandlerCls;
 using BelraBex;
 using System;
 using System.Collections.Generic;

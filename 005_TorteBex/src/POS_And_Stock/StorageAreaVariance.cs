@@ -1,7 +1,5 @@
 using ClosedXML.Excel;
-using ExcelUtils;
 using Infrastructure.Common;
-using Infrastructure.Common.Models.BrameviaModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;
