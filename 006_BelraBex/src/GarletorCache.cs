@@ -1,13 +1,9 @@
-using System;
-using Infrastructure.Common.Models;
-
 namespace BelraBex
 {
     /// <summary>
-    /// The active venue's settings and lookup lists, kept in memory.
+    /// The cache under its older name: every member is SdlCache's.
     /// </summary>
-    public static class GarletorCache
+    public class GarletorCache : SdlCache
     {
-        public static GarletorVenueInfoModel ActiveVenue { get; set; }
     }
 }

@@ -7,7 +7,7 @@ namespace BelraBex
     /// <summary>
     /// The active venue's settings and lookup lists, kept in memory.
     /// </summary>
-    public static class SdlCache
+    public class SdlCache
     {
         public static SdlVenueInfoModel ActiveVenue { get; set; }
         public static SdlInterfacesModel Interfaces { get; set; }

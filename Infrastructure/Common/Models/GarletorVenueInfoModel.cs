@@ -1,12 +1,12 @@
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// A venue's settings.
+    /// A venue's settings under their older name: the base of SdlVenueInfoModel, which holds the
+    /// rest of them.
     /// </summary>
     public class GarletorVenueInfoModel
     {
-        public int VenueID { get; set; }
-        public string Name { get; set; }
-        public string CurrencySymbol { get; set; }
+        public string PastelGLDepositCode { get; set; }
+        public byte YearEnd { get; set; }
     }
 }

@@ -5,7 +5,7 @@ using Infrastructure.Common.Structs;
 
 namespace Infrastructure.Common.Models
 {
-    public class SdlVenueInfoModel
+    public class SdlVenueInfoModel : GarletorVenueInfoModel
     {
         public string AccAnalysisTypeDescription { get; set; }
         public int AccountID { get; set; }
@@ -371,7 +371,6 @@ namespace Infrastructure.Common.Models
         public string PastelExpensesDescription { get; set; }
         public string PastelExpensesTaxItemCode { get; set; }
         public Int64 PastelExpensesTaxItemID { get; set; }
-        public string PastelGLDepositCode { get; set; }
         public string PastelGLDepositDescription { get; set; }
         public string PastelGLSupplierCode { get; set; }
         public string PastelGLSupplierDescription { get; set; }
@@ -557,7 +556,6 @@ namespace Infrastructure.Common.Models
         public int WordQuotationTemplate { get; set; }
         public int WordTemplate { get; set; }
         public int WordWaitlistTemplate { get; set; }
-        public byte YearEnd { get; set; }
         public int ZapperCurrencyID { get; set; }
         public string ZapperIP { get; set; }
         public Guid ZapperKey { get; set; }
