@@ -1,12 +1,14 @@
-using System;
-using System.Collections.Generic;
+using System.Data;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// One named parameter of an SQL statement.
+    /// </summary>
     public struct DBParam
     {
-        public int DBType { get; set; }
         public string Name { get; set; }
-        public DateTime Value { get; set; }
+        public DbType DBType { get; set; }
+        public object Value { get; set; }
     }
 }
