@@ -1,5 +1,4 @@
 using DatabaseHandlers.DatabaseInterface;
-using Infrastructure.Common.Constants;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
@@ -10,7 +9,6 @@ using System.Data.Common;
 using System.Threading.Tasks;
 using DatabaseHandlers;
 using Infrastructure.Common.Utilities;
-using NightsbridgePosApi;
 
 
 namespace BelraBex

@@ -13,5 +13,6 @@ namespace Infrastructure.Common.Models
         public int ProductID { get; set; }
         public int ProductTypeID { get; set; }
         public decimal SalesQuantity { get; set; }
+        public int SubCategoryID { get; set; }
     }
 }
