@@ -1,9 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using BelraBex;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Models;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
@@ -15,6 +20,17 @@ namespace Tests
     /// </summary>
     public class DatabaseTests : IClassFixture<WebApplicationFactory<WEBAPI.Program>>
     {
+        /// <summary>
+        /// Every test run starts the property server on an empty database file of its own.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void UseEmptyDatabase()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "Lordalia-tests-" + Guid.NewGuid().ToString("N") + ".db");
+            Environment.SetEnvironmentVariable("Database__ConnectionString", "Data Source=" + file);
+            AppDomain.CurrentDomain.ProcessExit += (pSender, pArgs) => File.Delete(file);
+        }
+
         public DatabaseTests(WebApplicationFactory<WEBAPI.Program> pFactory)
         {
             pFactory.CreateClient().Dispose();
@@ -24,6 +40,20 @@ namespace Tests
         {
             pDB.CreateCommand("SELECT NEXT VALUE FOR [Seq_SdTransactions]");
             return Convert.ToInt32(await pDB.ExecuteScalar());
+        }
+
+        [Fact]
+        public async Task StockTakeScheduleIsSavedAndLoaded()
+        {
+            DateTime date = new DateTime(2026, 5, 1, 8, 0, 0);
+            StockTakeScheduleModel saved = await StockTakeSchedule.SaveStockSchedule(new StockTakeScheduleModel { StorageAreaID = 3, ScheduleDate = date });
+            Assert.True(saved.Saved);
+            StockTakeScheduleModel loaded = await StockTakeSchedule.Load(saved.ScheduleID);
+            Assert.Equal(3, loaded.StorageAreaID);
+            Assert.Equal(date, loaded.ScheduleDate);
+            Assert.True(loaded.IsActive);
+            Assert.False(loaded.IsCompleted);
+            Assert.True((await StockTakeSchedule.SaveStockSchedule(new StockTakeScheduleModel { StorageAreaID = 3, ScheduleDate = date })).ScheduleID > saved.ScheduleID);
         }
 
         [Fact]

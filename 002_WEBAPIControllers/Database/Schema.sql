@@ -1,6 +1,7 @@
 -- The tables, columns and sequences that the parts' SQL names, in T-SQL. The property server
 -- applies this file to an empty database at start (README); the parts' own scripts (DBScripts)
--- change the tables from there. Every table has a sequence Seq_<table> and its row in SsSequences,
+-- change the tables from there. Bit columns default to 0 (IsActive to 1). Every table has a
+-- sequence Seq_<table> and its row in SsSequences,
 -- which SdlSequence.GetNextValue hands out.
 
 CREATE TABLE [dbo].[GarletorAccountTypes] (
@@ -53,8 +54,9 @@ CREATE TABLE [dbo].[GarletorGoodsOnHand] (
 GO
 
 CREATE TABLE [dbo].[GarletorGoodsReceivedDetail] (
-    [NumUnitsReceived] nvarchar(255) NULL,
-    [NumUnitsReturned] nvarchar(255) NULL,
+    [GoodsOnHand] nvarchar(255) NULL,
+    [NumUnitsReceived] money NULL,
+    [NumUnitsReturned] money NULL,
     [OrderNumber] nvarchar(255) NULL,
     [ProductID] int NULL,
     [TaxPerc] decimal(18, 4) NULL,
@@ -70,7 +72,7 @@ CREATE TABLE [dbo].[GarletorGoodsReceivedHeader] (
     [DeliveryCostInclTax] money NULL,
     [DiscountAmount] money NULL,
     [DiscountIncTax] money NULL,
-    [ForeignRate] nvarchar(255) NULL,
+    [ForeignRate] decimal(18, 4) NULL,
     [InvoiceAmount] money NULL,
     [InvoiceNumber] nvarchar(255) NULL,
     [MonthEndID] int NULL,
@@ -85,7 +87,7 @@ GO
 CREATE TABLE [dbo].[GarletorGoodsReturnedDetail] (
     [DateReturned] datetime NULL,
     [MonthEndID] int NULL,
-    [NumUnitsReturned] nvarchar(255) NULL,
+    [NumUnitsReturned] money NULL,
     [OrderNumber] nvarchar(255) NULL,
     [ProductID] int NULL,
     [SalesReconID] int NULL,
@@ -137,8 +139,8 @@ CREATE TABLE [dbo].[GarletorPastelMappings] (
     [InternalCode] nvarchar(255) NULL,
     [InternalGUID] uniqueidentifier NULL,
     [InvoiceID] int NULL,
-    [IsAllocated] nvarchar(255) NULL,
-    [IsDeposit] money NULL,
+    [IsAllocated] bit NULL DEFAULT ((0)),
+    [IsDeposit] bit NULL DEFAULT ((0)),
     [LevyID] int NULL,
     [Link_TransactionID] int NULL,
     [MappingID] int NULL,
@@ -162,7 +164,7 @@ GO
 CREATE TABLE [dbo].[GarletorPaymentTypes] (
     [Name] nvarchar(255) NULL,
     [PaymentTypeID] int NULL,
-    [ShowRefund] nvarchar(255) NULL
+    [ShowRefund] bit NULL DEFAULT ((0))
 )
 GO
 
@@ -175,9 +177,9 @@ GO
 CREATE TABLE [dbo].[GarletorProducts] (
     [CostPrice] money NULL,
     [Description] nvarchar(max) NULL,
-    [IsActive] nvarchar(255) NULL,
-    [IsBulkProduct] nvarchar(255) NULL,
-    [IsTaxable] nvarchar(255) NULL,
+    [IsActive] bit NULL DEFAULT ((1)),
+    [IsBulkProduct] bit NULL DEFAULT ((0)),
+    [IsTaxable] bit NULL DEFAULT ((0)),
     [Name] nvarchar(255) NULL,
     [ProductID] int NULL,
     [ProductTypeID] int NULL,
@@ -186,8 +188,8 @@ CREATE TABLE [dbo].[GarletorProducts] (
 GO
 
 CREATE TABLE [dbo].[GarletorProductTypes] (
-    [Is24Hours] nvarchar(255) NULL,
-    [IsMiniBar] nvarchar(255) NULL,
+    [Is24Hours] bit NULL DEFAULT ((0)),
+    [IsMiniBar] bit NULL DEFAULT ((0)),
     [Name] nvarchar(255) NULL,
     [ProductTypeID] int NULL,
     [ProductTypeType] int NULL
@@ -347,13 +349,13 @@ CREATE TABLE [dbo].[SdInvoices] (
     [Comments] nvarchar(max) NULL,
     [ContactID] int NULL,
     [DateCreated] datetime NULL,
-    [ESDHasNoLineItems] nvarchar(255) NULL,
+    [ESDHasNoLineItems] bit NULL DEFAULT ((0)),
     [ESDInvoiceNumber] nvarchar(255) NULL,
-    [ESDRequireAuthenticationCode] nvarchar(255) NULL,
-    [ESD_Printed] nvarchar(255) NULL,
+    [ESDRequireAuthenticationCode] bit NULL DEFAULT ((0)),
+    [ESD_Printed] bit NULL DEFAULT ((0)),
     [InvoiceID] int NULL,
-    [IsCancelled] nvarchar(255) NULL,
-    [IssueDate] datetime NULL,
+    [IsCancelled] bit NULL DEFAULT ((0)),
+    [IssueDate] bit NULL DEFAULT ((0)),
     [Pastel_ExportID] int NULL,
     [PosRevenueID] int NULL,
     [ReservationID] int NULL,
@@ -370,17 +372,18 @@ CREATE TABLE [dbo].[SdlAccountingExports] (
     [DateClosed] datetime NULL,
     [DateCreated] datetime NULL,
     [DateExported] datetime NULL,
-    [Expenses] nvarchar(255) NULL,
+    [Expenses] money NULL,
     [NAME] nvarchar(255) NULL,
     [OpenBalance] money NULL,
-    [Payments] nvarchar(255) NULL,
-    [Sales] nvarchar(255) NULL,
+    [Payments] money NULL,
+    [Sales] money NULL,
     [UserID] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdlAccountTypes] (
-    [AccountTypeID] int NULL
+    [AccountTypeID] int NULL,
+    [Name] nvarchar(255) NULL
 )
 GO
 
@@ -389,23 +392,23 @@ CREATE TABLE [dbo].[SdlAutomatedReports] (
     [AutomatedReportType] int NULL,
     [DateCreated] datetime NULL,
     [Email] nvarchar(255) NULL,
-    [EndBefore] nvarchar(255) NULL,
-    [EndDays] nvarchar(255) NULL,
-    [Frequency] nvarchar(255) NULL,
-    [Interval] nvarchar(255) NULL,
+    [EndBefore] bit NULL DEFAULT ((0)),
+    [EndDays] int NULL,
+    [Frequency] int NULL,
+    [Interval] int NULL,
     [ProductID] int NULL,
     [ProductTypeID] int NULL,
     [ReportID] int NULL,
     [ReportName] nvarchar(255) NULL,
-    [ReportOption1] nvarchar(255) NULL,
-    [ReportOption2] nvarchar(255) NULL,
-    [ReportOption3] nvarchar(255) NULL,
-    [ReportOption4] nvarchar(255) NULL,
-    [ReportOption5] nvarchar(255) NULL,
-    [ReportOption6] nvarchar(255) NULL,
-    [ReportOptionsJson] nvarchar(max) NULL,
-    [StartBefore] nvarchar(255) NULL,
-    [StartDays] nvarchar(255) NULL,
+    [ReportOption1] bit NULL DEFAULT ((0)),
+    [ReportOption2] bit NULL DEFAULT ((0)),
+    [ReportOption3] bit NULL DEFAULT ((0)),
+    [ReportOption4] bit NULL DEFAULT ((0)),
+    [ReportOption5] bit NULL DEFAULT ((0)),
+    [ReportOption6] bit NULL DEFAULT ((0)),
+    [ReportOptionsJson] bit NULL DEFAULT ((0)),
+    [StartBefore] bit NULL DEFAULT ((0)),
+    [StartDays] int NULL,
     [Weekdays] nvarchar(255) NULL
 )
 GO
@@ -416,9 +419,14 @@ CREATE TABLE [dbo].[SdlConferenceTypes] (
 )
 GO
 
+CREATE TABLE [dbo].[SdlContactTypes] (
+    [Name] nvarchar(255) NULL
+)
+GO
+
 CREATE TABLE [dbo].[SdlExpenseTypes] (
     [ExpenseTypeID] int NULL,
-    [IsActive] nvarchar(255) NULL,
+    [IsActive] bit NULL DEFAULT ((1)),
     [Name] nvarchar(255) NULL,
     [RepByEffDate] datetime NULL
 )
@@ -449,11 +457,11 @@ GO
 
 CREATE TABLE [dbo].[SdlGoodsReceivedDetail] (
     [Discount] money NULL,
-    [NumUnitsReceived] nvarchar(255) NULL,
+    [NumUnitsReceived] money NULL,
     [OrderNumber] nvarchar(255) NULL,
     [ProductID] int NULL,
     [TaxPerc] decimal(18, 4) NULL,
-    [TotUnitsReceived] nvarchar(255) NULL,
+    [TotUnitsReceived] decimal(18, 4) NULL,
     [UnitPrice] money NULL
 )
 GO
@@ -472,7 +480,7 @@ CREATE TABLE [dbo].[SdlGoodsReturnedDetail] (
     [CreditNoteID] int NULL,
     [DateReturned] datetime NULL,
     [MonthEndID] int NULL,
-    [NumUnitsReturned] nvarchar(255) NULL,
+    [NumUnitsReturned] money NULL,
     [OrderNumber] nvarchar(255) NULL,
     [Pastel_ExportID] int NULL,
     [ProductID] int NULL,
@@ -502,7 +510,7 @@ CREATE TABLE [dbo].[SdlIssuedStock] (
 GO
 
 CREATE TABLE [dbo].[SdlLevies] (
-    [IsActive] nvarchar(255) NULL,
+    [IsActive] bit NULL DEFAULT ((1)),
     [LevyID] int NULL,
     [Name] nvarchar(255) NULL
 )
@@ -517,19 +525,20 @@ GO
 CREATE TABLE [dbo].[SdlMonthEnds] (
     [DateCreated] datetime NULL,
     [DateExported] datetime NULL,
-    [DepStillToAllocate] nvarchar(255) NULL,
+    [DepStillToAllocate] money NULL,
     [GLCloseBalance] money NULL,
     [GLDateCreated] datetime NULL,
     [GLOpenBalance] money NULL,
     [MonthEndDate] datetime NULL,
     [MonthEndID] int NULL,
     [OpenBalance] money NULL,
-    [TB_Closing] nvarchar(255) NULL,
+    [SalesReconID] int NULL,
+    [TB_Closing] money NULL,
     [TB_GuestLedgerClosingBalance] money NULL,
     [TB_GuestLedgerOpeningBalance] money NULL,
     [TB_HotelClosingBalance] money NULL,
     [TB_HotelOpeningBalance] money NULL,
-    [TB_Opening] nvarchar(255) NULL,
+    [TB_Opening] money NULL,
     [UserID] int NULL
 )
 GO
@@ -550,8 +559,8 @@ CREATE TABLE [dbo].[SdlPastelMappings] (
     [InternalCode] nvarchar(255) NULL,
     [InternalGUID] uniqueidentifier NULL,
     [InvoiceID] int NULL,
-    [IsAllocated] nvarchar(255) NULL,
-    [IsDeposit] money NULL,
+    [IsAllocated] bit NULL DEFAULT ((0)),
+    [IsDeposit] bit NULL DEFAULT ((0)),
     [LevyID] int NULL,
     [Link_TransactionID] int NULL,
     [OrderNumber] nvarchar(255) NULL,
@@ -570,51 +579,51 @@ CREATE TABLE [dbo].[SdlPastelMappings] (
 GO
 
 CREATE TABLE [dbo].[SdlPaymentTypes] (
-    [IsActive] nvarchar(255) NULL,
+    [IsActive] bit NULL DEFAULT ((1)),
     [Name] nvarchar(255) NULL,
     [PaymentTypeID] int NULL,
-    [ShowRefund] nvarchar(255) NULL
+    [ShowRefund] bit NULL DEFAULT ((0))
 )
 GO
 
 CREATE TABLE [dbo].[SdlPOSRevenueCentres] (
-    [Accomodation] nvarchar(255) NULL,
-    [Conference] nvarchar(255) NULL,
-    [IsActive] nvarchar(255) NULL,
+    [Accomodation] bit NULL DEFAULT ((0)),
+    [Conference] bit NULL DEFAULT ((0)),
+    [IsActive] bit NULL DEFAULT ((1)),
     [Name] nvarchar(255) NULL,
-    [POS] nvarchar(255) NULL,
+    [POS] bit NULL DEFAULT ((0)),
     [POSRevenueID] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdlProducts] (
-    [CategoryID2] nvarchar(255) NULL,
-    [CategoryID3] nvarchar(255) NULL,
-    [CategoryID4] nvarchar(255) NULL,
-    [CategoryID5] nvarchar(255) NULL,
+    [CategoryID2] int NULL,
+    [CategoryID3] int NULL,
+    [CategoryID4] int NULL,
+    [CategoryID5] int NULL,
     [CostPrice] money NULL,
     [Description] nvarchar(max) NULL,
-    [ExcludeFromSurveys] nvarchar(255) NULL,
-    [IsActive] nvarchar(255) NULL,
-    [IsHidden] nvarchar(255) NULL,
-    [IsRecipe] nvarchar(255) NULL,
-    [IsSmallProduct] nvarchar(255) NULL,
-    [IsTaxable] nvarchar(255) NULL,
+    [ExcludeFromSurveys] bit NULL DEFAULT ((0)),
+    [IsActive] bit NULL DEFAULT ((1)),
+    [IsHidden] bit NULL DEFAULT ((0)),
+    [IsRecipe] bit NULL DEFAULT ((0)),
+    [IsSmallProduct] bit NULL DEFAULT ((0)),
+    [IsTaxable] bit NULL DEFAULT ((0)),
     [LocationID] int NULL,
     [MasterProductID] int NULL,
     [Name] nvarchar(255) NULL,
     [ProductID] int NULL,
     [ProductTypeID] int NULL,
     [SmallUnitProductID] int NULL,
-    [StockItem] nvarchar(255) NULL,
+    [StockItem] bit NULL DEFAULT ((0)),
     [SubCategoryID] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdlProductTypes] (
     [Description] nvarchar(max) NULL,
-    [IsMiniBar] nvarchar(255) NULL,
-    [MaxPax] nvarchar(255) NULL,
+    [IsMiniBar] bit NULL DEFAULT ((0)),
+    [MaxPax] int NULL,
     [Name] nvarchar(255) NULL,
     [ProductID] int NULL,
     [ProductTypeID] int NULL,
@@ -628,22 +637,22 @@ CREATE TABLE [dbo].[SdlPurchaseOrderDetail] (
     [DateTimeCancelled] datetime NULL,
     [DateTimeRecieved] datetime NULL,
     [EmployeeID] int NULL,
-    [ExcludeVat] nvarchar(255) NULL,
+    [ExcludeVat] bit NULL DEFAULT ((0)),
     [GoodsID] int NULL,
-    [IsCancelled] nvarchar(255) NULL,
+    [IsCancelled] bit NULL DEFAULT ((0)),
     [MeasurementID] int NULL,
     [OrderNumber] nvarchar(255) NULL,
     [PriceIncl] money NULL,
     [ProductID] int NULL,
     [Remarks] nvarchar(max) NULL,
-    [UnitsOrdered] nvarchar(255) NULL,
-    [UnitsReceived] nvarchar(255) NULL
+    [UnitsOrdered] decimal(18, 4) NULL,
+    [UnitsReceived] decimal(18, 4) NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdlPurchaseOrderHeader] (
     [CaptureDateTime] datetime NULL,
-    [CompletedIndicator] nvarchar(255) NULL,
+    [CompletedIndicator] bit NULL DEFAULT ((0)),
     [DeliveryCost] money NULL,
     [DeliveryCostInclTax] money NULL,
     [DeliveryDateTime] datetime NULL,
@@ -656,7 +665,7 @@ CREATE TABLE [dbo].[SdlPurchaseOrderHeader] (
     [SupplierContacTelNo] nvarchar(255) NULL,
     [SupplierContactID] int NULL,
     [SupplierID] int NULL,
-    [TaxPercent] nvarchar(255) NULL,
+    [TaxPercent] decimal(18, 4) NULL,
     [TotalAmount] money NULL,
     [TotalOrderAmount] money NULL,
     [TotalTax] money NULL,
@@ -697,19 +706,21 @@ GO
 
 CREATE TABLE [dbo].[SdlReservationTypes] (
     [Code] nvarchar(255) NULL,
-    [IsActive] nvarchar(255) NULL,
-    [IsComplimentary] nvarchar(255) NULL,
+    [IsActive] bit NULL DEFAULT ((1)),
+    [IsComplimentary] bit NULL DEFAULT ((0)),
     [ReservationTypeID] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdlSalesProductTypes] (
+    [Name] nvarchar(255) NULL,
     [SalesProductTypeID] int NULL,
     [SalesSubCategoryID] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdlSalesSubCategories] (
+    [Name] nvarchar(255) NULL,
     [SalesProductTypeID] int NULL,
     [SalesSubCategoryID] int NULL
 )
@@ -723,8 +734,8 @@ GO
 
 CREATE TABLE [dbo].[SdlStockSchedule] (
     [DateStockUpdated] datetime NULL,
-    [IsActive] nvarchar(255) NULL,
-    [IsCompleted] nvarchar(255) NULL,
+    [IsActive] bit NULL DEFAULT ((1)),
+    [IsCompleted] bit NULL DEFAULT ((0)),
     [ScheduleID] int NULL,
     [ScheduledDateTime] datetime NULL,
     [StockListCreatedDateTime] datetime NULL,
@@ -738,6 +749,7 @@ GO
 CREATE TABLE [dbo].[SdlStockTake] (
     [BalanceAvailCost] money NULL,
     [BalanceAvailable] money NULL,
+    [IsTransCreated] bit NULL DEFAULT ((0)),
     [ProductID] int NULL,
     [ProductTypeID] int NULL,
     [ScheduleID] int NULL,
@@ -746,7 +758,7 @@ CREATE TABLE [dbo].[SdlStockTake] (
     [StockTakeID] int NULL,
     [StorageAreaID] int NULL,
     [SubCategoryID] int NULL,
-    [UnitsRecorded] nvarchar(255) NULL,
+    [UnitsRecorded] decimal(18, 4) NULL,
     [UserID] int NULL
 )
 GO
@@ -756,7 +768,7 @@ CREATE TABLE [dbo].[SdlStockTransfer] (
     [ProductID] int NULL,
     [ToStorageAreaID] int NULL,
     [TransferDate] datetime NULL,
-    [Units] nvarchar(255) NULL,
+    [Units] decimal(18, 4) NULL,
     [UserID] int NULL
 )
 GO
@@ -774,11 +786,11 @@ CREATE TABLE [dbo].[SdlSubCategories] (
 GO
 
 CREATE TABLE [dbo].[SdlTaxes] (
-    [IsActive] nvarchar(255) NULL,
+    [IsActive] bit NULL DEFAULT ((1)),
     [Name] nvarchar(255) NULL,
     [Percentage] decimal(18, 4) NULL,
     [ProductTypeID] int NULL,
-    [RuleActive] nvarchar(255) NULL,
+    [RuleActive] bit NULL DEFAULT ((0)),
     [TaxID] int NULL
 )
 GO
@@ -790,21 +802,21 @@ CREATE TABLE [dbo].[SdlTitles] (
 GO
 
 CREATE TABLE [dbo].[SdMonthRates] (
-    [IsActive] nvarchar(255) NULL,
-    [MonthVal] nvarchar(255) NULL,
+    [IsActive] bit NULL DEFAULT ((1)),
+    [MonthVal] int NULL,
     [ProductID] int NULL,
     [RateNameID] int NULL,
     [Unit] nvarchar(255) NULL,
-    [YearVal] nvarchar(255) NULL
+    [YearVal] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdPosTabs] (
-    [Covers] nvarchar(255) NULL,
+    [Covers] int NULL,
     [DateCreated] datetime NULL,
     [ExternalAccountID] int NULL,
     [ExternalReservationID] int NULL,
-    [IsDeleted] nvarchar(255) NULL,
+    [IsDeleted] bit NULL DEFAULT ((0)),
     [Name] nvarchar(255) NULL,
     [Open_POSTerminalID] int NULL,
     [POSTabID] int NULL,
@@ -860,21 +872,21 @@ CREATE TABLE [dbo].[SdReservations] (
     [AutoCancelDate] datetime NULL,
     [BalanceCompany] money NULL,
     [BalanceGuest] money NULL,
-    [CCReported] nvarchar(255) NULL,
+    [CCReported] bit NULL DEFAULT ((0)),
     [CRSFolio] nvarchar(255) NULL,
     [CancelDate] datetime NULL,
     [CancelReason] nvarchar(255) NULL,
     [Cancel_UserID] int NULL,
     [CardType] nvarchar(255) NULL,
     [ChannelID] int NULL,
-    [ChargeMaster] nvarchar(255) NULL,
-    [Child1] nvarchar(255) NULL,
-    [Child2] nvarchar(255) NULL,
-    [Child3] nvarchar(255) NULL,
+    [ChargeMaster] bit NULL DEFAULT ((0)),
+    [Child1] int NULL,
+    [Child2] int NULL,
+    [Child3] int NULL,
     [Conf_ReservationID] int NULL,
     [ConferenceTypeID] int NULL,
     [ContactID] int NULL,
-    [CurrencyRate] nvarchar(255) NULL,
+    [CurrencyRate] decimal(18, 4) NULL,
     [CustomRateID] int NULL,
     [DateArrival] datetime NULL,
     [DateCreated] datetime NULL,
@@ -885,20 +897,20 @@ CREATE TABLE [dbo].[SdReservations] (
     [FromVenueID] int NULL,
     [GroupName] nvarchar(255) NULL,
     [Group_ReservationID] int NULL,
-    [HasVirtualCardPayment] nvarchar(255) NULL,
-    [IntChecked] nvarchar(255) NULL,
+    [HasVirtualCardPayment] bit NULL DEFAULT ((0)),
+    [IntChecked] bit NULL DEFAULT ((0)),
     [IntTourOperatorID] int NULL,
-    [Is24Hours] nvarchar(255) NULL,
-    [IsActive] nvarchar(255) NULL,
-    [IsAutoCancel] nvarchar(255) NULL,
-    [IsConfRoom] nvarchar(255) NULL,
-    [IsConference] nvarchar(255) NULL,
-    [IsTentative] nvarchar(255) NULL,
-    [KeyCardCreated] nvarchar(255) NULL,
+    [Is24Hours] bit NULL DEFAULT ((0)),
+    [IsActive] bit NULL DEFAULT ((1)),
+    [IsAutoCancel] bit NULL DEFAULT ((0)),
+    [IsConfRoom] bit NULL DEFAULT ((0)),
+    [IsConference] bit NULL DEFAULT ((0)),
+    [IsTentative] bit NULL DEFAULT ((0)),
+    [KeyCardCreated] bit NULL DEFAULT ((0)),
     [MarketCategoryID] int NULL,
-    [NoShow] nvarchar(255) NULL,
+    [NoShow] bit NULL DEFAULT ((0)),
     [Other_AccountID] int NULL,
-    [POSBlock] nvarchar(255) NULL,
+    [POSBlock] bit NULL DEFAULT ((0)),
     [ProductID] int NULL,
     [RateNameID] int NULL,
     [RateTotal] money NULL,
@@ -910,9 +922,9 @@ CREATE TABLE [dbo].[SdReservations] (
     [ReservationTypeID] int NULL,
     [Responsible_UserID] int NULL,
     [StartTime] nvarchar(255) NULL,
-    [SurveyManualControl] nvarchar(255) NULL,
-    [SurveyUploaded] nvarchar(255) NULL,
-    [TempStorage] nvarchar(255) NULL,
+    [SurveyManualControl] bit NULL DEFAULT ((0)),
+    [SurveyUploaded] bit NULL DEFAULT ((0)),
+    [TempStorage] bit NULL DEFAULT ((0)),
     [UserField1] nvarchar(255) NULL,
     [UserField3] nvarchar(255) NULL,
     [UserID] int NULL,
@@ -936,16 +948,17 @@ CREATE TABLE [dbo].[SdSalesRecon] (
     [DateExported] datetime NULL,
     [DayEndTotal] money NULL,
     [DebtorAmount] money NULL,
-    [DebtorLedger_Closing] nvarchar(255) NULL,
-    [DepStillToAllocate] nvarchar(255) NULL,
+    [DebtorLedger_Closing] money NULL,
+    [DebtorLedger_Opening] money NULL,
+    [DepStillToAllocate] money NULL,
     [DepositAmount] money NULL,
-    [DepositLedger_Closing] nvarchar(255) NULL,
+    [DepositLedger_Closing] money NULL,
     [GuestAmount] money NULL,
-    [InHouseLedger_Closing] nvarchar(255) NULL,
+    [InHouseLedger_Closing] money NULL,
     [OpeningBalance] money NULL,
     [SalesReconDate] datetime NULL,
     [SalesReconID] int NULL,
-    [TB_Closing] nvarchar(255) NULL,
+    [TB_Closing] money NULL,
     [TB_GuestLedgerClosingBalance] money NULL,
     [TB_HotelClosingBalance] money NULL,
     [TotalExpenses] money NULL,
@@ -984,26 +997,26 @@ CREATE TABLE [dbo].[SdTransactions] (
     [DateCreated] datetime NULL,
     [DateEffective] datetime NULL,
     [Debtor] nvarchar(255) NULL,
-    [Debtors_DayEnd] nvarchar(255) NULL,
-    [ExcludeMonthEnds] nvarchar(255) NULL,
+    [Debtors_DayEnd] money NULL,
+    [ExcludeMonthEnds] bit NULL DEFAULT ((0)),
     [ExpenseTypeID] int NULL,
     [ForexAmount] money NULL,
     [ForexCurrencyID] int NULL,
     [ForexSymbol] nvarchar(255) NULL,
     [GlAccount] int NULL,
-    [InHouse_DayEnd] nvarchar(255) NULL,
+    [InHouse_DayEnd] money NULL,
     [InternalGuid] uniqueidentifier NULL,
     [InvoiceID] int NULL,
     [Invoice_AccountID] int NULL,
     [Invoice_ContactID] int NULL,
-    [IsCashSale] nvarchar(255) NULL,
-    [IsDeposit] money NULL,
-    [IsIncome] nvarchar(255) NULL,
-    [IsLongStay] nvarchar(255) NULL,
-    [IsPostedToNightsBridge] nvarchar(255) NULL,
-    [IsRefundCandidate] datetime NULL,
-    [IsStockProcessed] nvarchar(255) NULL,
-    [IsTransferred] nvarchar(255) NULL,
+    [IsCashSale] bit NULL DEFAULT ((0)),
+    [IsDeposit] bit NULL DEFAULT ((0)),
+    [IsIncome] bit NULL DEFAULT ((0)),
+    [IsLongStay] bit NULL DEFAULT ((0)),
+    [IsPostedToNightsBridge] bit NULL DEFAULT ((0)),
+    [IsRefundCandidate] bit NULL DEFAULT ((0)),
+    [IsStockProcessed] bit NULL DEFAULT ((0)),
+    [IsTransferred] bit NULL DEFAULT ((0)),
     [LevyID] int NULL,
     [LevySource_TransactionID] int NULL,
     [MainCategoryID] int NULL,
@@ -1028,7 +1041,7 @@ CREATE TABLE [dbo].[SdTransactions] (
     [PromotionalValue] money NULL,
     [Quantity] decimal(18, 4) NULL,
     [Refund_TransactionID] int NULL,
-    [Refunded] bit NULL,
+    [Refunded] bit NULL DEFAULT ((0)),
     [ReservationID] int NULL,
     [RetainedCreditSource_TransactionID] int NULL,
     [ReturnedDate] datetime NULL,
@@ -1036,16 +1049,16 @@ CREATE TABLE [dbo].[SdTransactions] (
     [RevGroup] nvarchar(255) NULL,
     [RevenueCentreID] int NULL,
     [Reversed_] nvarchar(255) NULL,
-    [Reversed_CashUpNumber] nvarchar(255) NULL,
+    [Reversed_CashUpNumber] int NULL,
     [Reversed_MonthEndID] int NULL,
     [Reversed_SalesReconID] int NULL,
     [SalesReconID] int NULL,
     [ScheduleID] int NULL,
-    [StockExcluded] bit NULL,
-    [StockUpdated] bit NULL,
+    [StockExcluded] bit NULL DEFAULT ((0)),
+    [StockUpdated] bit NULL DEFAULT ((0)),
     [StorageAreaID] int NULL,
     [SubCategoryID] int NULL,
-    [Tax] nvarchar(255) NULL,
+    [Tax] money NULL,
     [Tax1] money NULL,
     [Tax1Perc] decimal(18, 4) NULL,
     [Tax1_TaxID] int NULL,
@@ -1072,7 +1085,7 @@ GO
 
 CREATE TABLE [dbo].[SdUsers] (
     [FirstName] nvarchar(255) NULL,
-    [FloatControl] nvarchar(255) NULL,
+    [FloatControl] bit NULL DEFAULT ((0)),
     [LastName] nvarchar(255) NULL,
     [UserID] int NULL,
     [Username] nvarchar(255) NULL
@@ -1085,7 +1098,7 @@ CREATE TABLE [dbo].[SdVenues] (
     [ContactText1] nvarchar(255) NULL,
     [ContactText2] nvarchar(255) NULL,
     [CurrencySymbol] nvarchar(255) NULL,
-    [ForceDayEndDays] nvarchar(255) NULL,
+    [ForceDayEndDays] int NULL,
     [PastelAccommodationTaxItemCode] nvarchar(255) NULL,
     [PastelAccommodationTaxItemID] int NULL,
     [PastelCashSaleGuid] uniqueidentifier NULL,
@@ -1124,7 +1137,7 @@ GO
 
 CREATE TABLE [dbo].[SsScripts] (
     [Name] nvarchar(255) NULL,
-    [ReplicationOnly] bit NULL,
+    [ReplicationOnly] bit NULL DEFAULT ((0)),
     [Script] nvarchar(max) NULL,
     [ScriptID] int NULL
 )
@@ -1144,7 +1157,7 @@ GO
 
 CREATE TABLE [dbo].[SxConsCashup] (
     [CashUpNumber] int NULL,
-    [ConsCashUpNumber] nvarchar(255) NULL,
+    [ConsCashUpNumber] int NULL,
     [DateCashedUp] datetime NULL
 )
 GO
@@ -1158,9 +1171,9 @@ CREATE TABLE [dbo].[SxInvoiceTransaction] (
     [Amount] money NULL,
     [DateCreated] datetime NULL,
     [InvoiceID] int NULL,
-    [IsAllocated] nvarchar(255) NULL,
-    [IsCancelled] nvarchar(255) NULL,
-    [IsPayment] nvarchar(255) NULL,
+    [IsAllocated] bit NULL DEFAULT ((0)),
+    [IsCancelled] bit NULL DEFAULT ((0)),
+    [IsPayment] bit NULL DEFAULT ((0)),
     [Pastel_ExportID] int NULL,
     [TransactionID] int NULL
 )
@@ -1185,7 +1198,7 @@ CREATE TABLE [dbo].[SxPOSRateRules] (
 GO
 
 CREATE TABLE [dbo].[SxProductTypeTax] (
-    [IsMainCategory] nvarchar(255) NULL,
+    [IsMainCategory] bit NULL DEFAULT ((0)),
     [ProductTypeID] int NULL,
     [TaxID] int NULL
 )
@@ -1208,8 +1221,8 @@ GO
 CREATE TABLE [dbo].[SxReservationContacts] (
     [ContactID] int NULL,
     [HaveAccount] int NULL,
-    [PreCheckIn] nvarchar(255) NULL,
-    [PreCheckInSent] nvarchar(255) NULL,
+    [PreCheckIn] bit NULL DEFAULT ((0)),
+    [PreCheckInSent] bit NULL DEFAULT ((0)),
     [ReservationID] int NULL
 )
 GO

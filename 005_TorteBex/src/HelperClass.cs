@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Structs;
 
 namespace TorteBex
@@ -14,43 +17,70 @@ namespace TorteBex
         #region Data sets
 
         /// <summary>
-        /// Runs the SQL and returns its rows as a data set whose table has the given name.
+        /// Runs the SQL on the database pSharedDBName (the venue's own when empty) and returns its
+        /// rows as a data set.
         /// </summary>
-        public static async Task<DataSet> GetDataSet1(string pSQL, string pTableName)
+        public static Task<DataSet> GetDataSet1(string pSQL, string pSharedDBName = "")
         {
-            throw new NotImplementedException();
+            return Fill(pSQL, pSharedDBName, CommandType.Text, null);
         }
 
         /// <summary>
         /// Runs the SQL with its parameters and returns its rows as a data set.
         /// </summary>
-        public static async Task<DataSet> GetDataSet2(string pSQL, List<DBParam> pParams)
+        public static Task<DataSet> GetDataSet2(string pSQL, List<DBParam> pParams)
         {
-            throw new NotImplementedException();
+            return Fill(pSQL, "", CommandType.Text, pParams);
         }
 
         /// <summary>
         /// Runs the stored procedure with its parameters and returns its rows as a data set.
         /// </summary>
-        public static async Task<DataSet> GetDataSetStoredProcedure2(string pProcedureName, List<DBParam> pParams)
+        public static Task<DataSet> GetDataSetStoredProcedure2(string pProcedureName, List<DBParam> pParams)
         {
-            throw new NotImplementedException();
+            return Fill(pProcedureName, "", CommandType.StoredProcedure, pParams);
+        }
+
+        private static async Task<DataSet> Fill(string pSQL, string pDBName, CommandType pType, List<DBParam> pParams)
+        {
+            DataSet lDataSet = new DataSet();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler(pDBName))
+            {
+                DB.CreateCommand(pSQL);
+                DB.SetCommandType(pType);
+                DB.SetCommandTimeout(0);
+                foreach (DBParam lParam in pParams ?? new List<DBParam>())
+                {
+                    DB.AddParameter(lParam.Name, lParam.DBType, lParam.Value);
+                }
+                using (DbDataAdapter lAdapter = await DB.CreateAdapter())
+                {
+                    lAdapter.Fill(lDataSet);
+                }
+            }
+            return lDataSet;
         }
 
         /// <summary>
-        /// The first table of the data set.
+        /// The first table of the data set, or an empty table when there is none.
         /// </summary>
         public static DataTable GetDataSetTable(DataSet pDataSet)
         {
-            throw new NotImplementedException();
+            if (pDataSet == null || pDataSet.Tables.Count < 1)
+            {
+                return new DataTable();
+            }
+            return pDataSet.Tables[0];
         }
 
         /// <summary>
-        /// The value of the named column in the first row that the SQL returns.
+        /// The value of the named column in the first row that the SQL returns, empty when there
+        /// is no row.
         /// </summary>
         public static string GetValueFromDB(string pSQL, string pColumnName)
         {
-            throw new NotImplementedException();
+            DataTable lTable = GetDataSetTable(GetDataSet1(pSQL).Result);
+            return lTable.Rows.Count > 0 ? Convert.ToString(lTable.Rows[0][pColumnName]) : string.Empty;
         }
 
         #endregion
@@ -59,7 +89,7 @@ namespace TorteBex
 
         public static bool IsLastDayOfMonth(DateTime pDate)
         {
-            throw new NotImplementedException();
+            return pDate.Day == DateTime.DaysInMonth(pDate.Year, pDate.Month);
         }
 
         #endregion

@@ -1,12 +1,16 @@
 using System;
+using System.Data;
 using System.Data.Common;
+using System.Data.SqlTypes;
 using System.Threading.Tasks;
+using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 
 namespace BelraBex
 {
     /// <summary>
-    /// Helpers that build SQL values and read column values.
+    /// Helpers that build SQL values and read column values. An ID of -1 stands for NULL, a
+    /// date of SqlDateTime.MinValue for a NULL date.
     /// </summary>
     public class DBUtils
     {
@@ -15,9 +19,9 @@ namespace BelraBex
         /// <summary>
         /// Whether pTable holds a row that matches pWhere.
         /// </summary>
-        public static Task<bool> Exists(string pTable, string pWhere, object pParameters = null, IDatabase DB = null, DbTransaction pTran = null)
+        public static Task<bool> Exists(string pTable, string pWhere = "", object pParameters = null, IDatabase DB = null, DbTransaction pTran = null)
         {
-            throw new NotImplementedException();
+            return Exists(pTable, pWhere, DB, pTran);
         }
 
         /// <summary>
@@ -25,103 +29,187 @@ namespace BelraBex
         /// </summary>
         public static Task<bool> Exists(string pTable, string pWhere, IDatabase pDB, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            return Exists(pTable, pWhere, pDB, pDBTran, null);
+        }
+
+        /// <summary>
+        /// Whether pTable holds a row that matches pWhere, which names pDate as pDateParam.
+        /// </summary>
+        public static Task<bool> Exists(string pTable, DateTime pDate, string pWhere, string pDateParam = "@Date")
+        {
+            return Exists(pTable, pWhere, null, null, lDB => lDB.AddParameter(pDateParam, DbType.DateTime, pDate));
+        }
+
+        /// <summary>
+        /// Whether pTable holds a row that matches pWhere, which names pStart and pEnd as
+        /// pStartParam and pEndParam.
+        /// </summary>
+        public static Task<bool> Exists(string pTable, DateTime pStart, DateTime pEnd, string pWhere, string pStartParam, string pEndParam)
+        {
+            return Exists(pTable, pWhere, null, null, lDB =>
+            {
+                lDB.AddParameter(pStartParam, DbType.DateTime, pStart);
+                lDB.AddParameter(pEndParam, DbType.DateTime, pEnd);
+            });
+        }
+
+        private static async Task<bool> Exists(string pTable, string pWhere, IDatabase pDB, DbTransaction pDBTran, Action<IDatabase> pParameters)
+        {
+            string lSQL = "SELECT CASE WHEN EXISTS (SELECT 1 FROM " + pTable + " WITH (NOLOCK) " + pWhere + ") THEN 1 ELSE 0 END";
+            return Convert.ToInt32(await Scalar(lSQL, pDB, pDBTran, pParameters)) == 1;
         }
 
         /// <summary>
         /// The number of rows of pTable that match pWhere.
         /// </summary>
-        public static Task<int> CountRows(string pTable, string pWhere)
+        public static async Task<int> CountRows(string pTable, string pWhere)
         {
-            throw new NotImplementedException();
+            return Convert.ToInt32(await Scalar("SELECT COUNT(*) FROM " + pTable + " WITH (NOLOCK) " + pWhere, null, null, null));
         }
 
+        /// <summary>
+        /// The name of the database server.
+        /// </summary>
         public static string DatabaseServerName()
         {
-            throw new NotImplementedException();
+            return Convert.ToString(Scalar("SELECT @@SERVERNAME", null, null, null).Result);
         }
 
+        /// <summary>
+        /// The name of the venue's database.
+        /// </summary>
         public static string DatabaseName()
         {
-            throw new NotImplementedException();
+            return Convert.ToString(Scalar("SELECT DB_NAME()", null, null, null).Result);
+        }
+
+        private static async Task<object> Scalar(string pSQL, IDatabase pDB, DbTransaction pDBTran, Action<IDatabase> pParameters)
+        {
+            IDatabase lDB = pDB ?? DatabaseHandler.GetDatabaseHandler();
+            try
+            {
+                lDB.CreateCommand(pSQL, pDBTran);
+                pParameters?.Invoke(lDB);
+                return await lDB.ExecuteScalar();
+            }
+            finally
+            {
+                if (pDB == null)
+                {
+                    lDB.Dispose();
+                }
+            }
         }
 
         #endregion
 
         #region SQL values
 
+        /// <summary>
+        /// pValue as a string literal; with pAllowNull an empty value is NULL.
+        /// </summary>
         public static string SQLString(string pValue, bool pAllowNull = false)
         {
-            throw new NotImplementedException();
+            if (pAllowNull && string.IsNullOrEmpty(pValue))
+            {
+                return SQLNull();
+            }
+            return "N'" + (pValue ?? string.Empty).Replace("'", "''") + "'";
         }
 
+        /// <summary>
+        /// An ID as SQL, NULL for a negative one.
+        /// </summary>
         public static string SQLSetIdStr(int pID)
         {
-            throw new NotImplementedException();
+            return pID < 0 ? SQLNull() : pID.ToString();
         }
 
         public static string SQLSetIDLongStr(long pID)
         {
-            throw new NotImplementedException();
+            return pID < 0 ? SQLNull() : pID.ToString();
         }
 
+        /// <summary>
+        /// An ID as a parameter value, DBNull for a negative one.
+        /// </summary>
         public static object SQLSetIdParm(int pID)
         {
-            throw new NotImplementedException();
+            return pID < 0 ? DBNull.Value : pID;
         }
 
+        /// <summary>
+        /// A date as a parameter value, DBNull for SqlDateTime.MinValue or earlier.
+        /// </summary>
         public static object SQLSetDateTimeParm(DateTime pDate)
         {
-            throw new NotImplementedException();
+            return pDate <= SqlDateTime.MinValue.Value ? DBNull.Value : pDate;
         }
 
+        /// <summary>
+        /// The date part of the column or parameter pField, as SQL.
+        /// </summary>
         public static string SQLSetDateNoTimeStr(string pField)
         {
-            throw new NotImplementedException();
+            return "CONVERT(DATE, " + pField + ")";
         }
 
         public static string SQLNull()
         {
-            throw new NotImplementedException();
+            return "NULL";
         }
 
         #endregion
 
         #region Column values
 
+        private static bool IsNull(object pValue)
+        {
+            return pValue == null || pValue is DBNull;
+        }
+
         public static string SQLObjectGetString(object pValue)
         {
-            throw new NotImplementedException();
+            return IsNull(pValue) ? string.Empty : Convert.ToString(pValue);
         }
 
         public static decimal SQLObjectGetDecimal(object pValue)
         {
-            throw new NotImplementedException();
+            return IsNull(pValue) ? 0m : Convert.ToDecimal(pValue);
         }
 
+        /// <summary>
+        /// An ID column's value, -1 when it is NULL.
+        /// </summary>
         public static int SQLObjectGetId(object pValue)
         {
-            throw new NotImplementedException();
+            return IsNull(pValue) ? -1 : Convert.ToInt32(pValue);
         }
 
+        /// <summary>
+        /// An ID column's value, 0 when it is NULL.
+        /// </summary>
         public static int SQLGetObjectZeroId(object pValue)
         {
-            throw new NotImplementedException();
+            return IsNull(pValue) ? 0 : Convert.ToInt32(pValue);
         }
 
+        /// <summary>
+        /// A date column's value, SqlDateTime.MinValue when it is NULL.
+        /// </summary>
         public static DateTime SQLObjectGetDateTime(object pValue)
         {
-            throw new NotImplementedException();
+            return IsNull(pValue) ? SqlDateTime.MinValue.Value : Convert.ToDateTime(pValue);
         }
 
         public static bool SQLGetObjectBoolean(object pValue)
         {
-            throw new NotImplementedException();
+            return !IsNull(pValue) && Convert.ToBoolean(pValue);
         }
 
         public static double SQLGetDouble(object pValue)
         {
-            throw new NotImplementedException();
+            return IsNull(pValue) ? 0d : Convert.ToDouble(pValue);
         }
 
         #endregion

@@ -819,6 +819,23 @@ namespace SqlServerStandIn
                         continue;
                     }
                     if (word == "@@ROWCOUNT") { tokens.Add(T(Kind.Word, "changes()")); continue; }
+                    if (word == "@@SERVERNAME") { tokens.Add(T(Kind.Word, "SERVERNAME()")); continue; }
+                    if (word == "INFORMATION_SCHEMA" && next + 1 < pTokens.Count && pTokens[next].Value == ".")
+                    {
+                        int view = NextWord(pTokens, next + 1);
+                        if (pTokens[view].Is("TABLES"))
+                        {
+                            tokens.Add(T(Kind.Word, "(SELECT name COLLATE NOCASE AS TABLE_NAME, 'dbo' AS TABLE_SCHEMA, 'BASE TABLE' AS TABLE_TYPE FROM sqlite_master WHERE type = 'table')"));
+                            i = view;
+                            continue;
+                        }
+                        if (pTokens[view].Is("COLUMNS"))
+                        {
+                            tokens.Add(T(Kind.Word, "(SELECT m.name COLLATE NOCASE AS TABLE_NAME, p.name COLLATE NOCASE AS COLUMN_NAME, p.type AS DATA_TYPE, COLLENGTH(p.type) AS CHARACTER_MAXIMUM_LENGTH, p.cid + 1 AS ORDINAL_POSITION FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table')"));
+                            i = view;
+                            continue;
+                        }
+                    }
                     if (mDateParts.Contains(word) && call)
                     {
                         int part = NextWord(pTokens, next + 1);
@@ -843,6 +860,7 @@ namespace SqlServerStandIn
                         int asWord = FindTopWord(pTokens, next + 1, close, "AS");
                         string type = Join(pTokens.GetRange(asWord + 1, close - asWord - 1)).ToLowerInvariant();
                         List<Token> inner = Rewrite(pTokens.GetRange(next + 1, asWord - next - 1));
+                        Top(inner);
                         if (type.StartsWith("date") || type.StartsWith("smalldatetime") || type.StartsWith("time"))
                         {
                             tokens.Add(T(Kind.Word, "CONVERT('" + type + "', " + Join(inner) + ")"));

@@ -46,10 +46,27 @@ namespace SqlServerStandIn
             pConnection.CreateFunction("SQLRIGHT", (object[] a) => Null(a[0]) ? null : Text(a[0]).Substring(Math.Max(0, Text(a[0]).Length - Convert.ToInt32(a[1]))), true);
             pConnection.CreateFunction("FLOOR", (object[] a) => Null(a[0]) ? null : (object)Math.Floor(Convert.ToDouble(a[0], CultureInfo.InvariantCulture)), true);
             pConnection.CreateFunction("CEILING", (object[] a) => Null(a[0]) ? null : (object)Math.Ceiling(Convert.ToDouble(a[0], CultureInfo.InvariantCulture)), true);
+            pConnection.CreateFunction("DB_NAME", (object[] a) => System.IO.Path.GetFileNameWithoutExtension(pConnection.DataSource), false);
+            pConnection.CreateFunction("SERVERNAME", (object[] a) => Environment.MachineName, false);
+            pConnection.CreateFunction("COLLENGTH", (object[] a) => ColumnLength(Text(a[0])), true);
             pConnection.CreateFunction("NEXTVAL", (object[] a) => NextValue(pConnection, Convert.ToString(a[0])), false);
         }
 
         #region Helpers
+
+        /// <summary>
+        /// The length of a character column's declared type, -1 for one without (max).
+        /// </summary>
+        private static object ColumnLength(string pType)
+        {
+            string type = pType.ToLowerInvariant();
+            if (!type.Contains("char"))
+            {
+                return null;
+            }
+            Match length = Regex.Match(type, @"\(\s*(\d+)\s*\)");
+            return length.Success ? long.Parse(length.Groups[1].Value, CultureInfo.InvariantCulture) : -1L;
+        }
 
         private static bool Null(params object[] pValues)
         {
