@@ -7,8 +7,6 @@ using Lordalia.Api.Services.Builders;
 using Lordalia.Api.Services.Communication;
 using Lordalia.Api.Services.Utility;
 using Lordalia.Domain;
-using Lordalia.Domain.DTOs;
-using Lordalia.Domain.DTOs.Other;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,7 +14,6 @@ using System.Security.Claims;
 using System.Security.Principal;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http.Extensions;
-using Lordalia.Api.Services.Enums;
 
 ///LordaliaLogType enum is stored at >Infrastructure.Common< library 
 using Infrastructure.Common.Enums;

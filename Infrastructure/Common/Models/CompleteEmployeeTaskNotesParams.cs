@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// The task notes that the dashboard marks complete, posted to the property server.
+    /// </summary>
+    public class CompleteEmployeeTaskNotesParams
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A rate name.
+    /// </summary>
+    public class SdhRateNameModel
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A note.
+    /// </summary>
+    public class SdlNoteModel
+    {
+    }
+}

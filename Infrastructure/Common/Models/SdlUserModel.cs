@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A user of the property.
+    /// </summary>
+    public class SdlUserModel
+    {
+    }
+}

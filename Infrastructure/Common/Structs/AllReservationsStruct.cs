@@ -1,0 +1,10 @@
+namespace Infrastructure.Common.Structs
+{
+    /// <summary>
+    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
+    /// the members, is still missing (README).
+    /// </summary>
+    public class AllReservationsStruct
+    {
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+
+namespace Infrastructure.Common.Utilities
+{
+    /// <summary>
+    /// Helpers that every part uses.
+    /// </summary>
+    public static class Methods
+    {
+        /// <summary>
+        /// Whether this machine is a development machine, whose property server answers at
+        /// localhost: set by the environment variable LORDALIA_DEVELOPMENT_PC=1 (README).
+        /// </summary>
+        public static bool IsLordaliaDevelopmentPC()
+        {
+            return Environment.GetEnvironmentVariable("LORDALIA_DEVELOPMENT_PC") == "1";
+        }
+
+        /// <summary>
+        /// Whether this is a hosted install, whose companies' addresses the hosted database holds:
+        /// set by the environment variable LORDALIA_HOSTED=1 (README).
+        /// </summary>
+        public static bool IsHosted()
+        {
+            return Environment.GetEnvironmentVariable("LORDALIA_HOSTED") == "1";
+        }
+    }
+}
