@@ -3,10 +3,15 @@ using System;
 namespace Infrastructure.Common.Utilities
 {
     /// <summary>
-    /// Helpers that every part uses.
+    /// General helpers that every part uses.
     /// </summary>
-    public static class Methods
+    public class Methods
     {
+        public static DateTime GetCurrentDate()
+        {
+            throw new NotImplementedException();
+        }
+
         /// <summary>
         /// Whether this machine is a development machine, whose property server answers at
         /// localhost: set by the environment variable LORDALIA_DEVELOPMENT_PC=1 (README).
