@@ -29,5 +29,13 @@ namespace Infrastructure.Common.Utilities
         {
             return Environment.GetEnvironmentVariable("LORDALIA_HOSTED") == "1";
         }
+
+        /// <summary>
+        /// Whether this machine is one of the company's own.
+        /// </summary>
+        public static bool IsLordaliaPC()
+        {
+            throw new NotImplementedException();
+        }
     }
 }
