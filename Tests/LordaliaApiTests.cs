@@ -21,6 +21,9 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Xunit;
 
+// The hosts under test share the one DatabaseHandler and the environment of the process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>
@@ -136,8 +139,8 @@ namespace Tests
             HttpResponseMessage response = await Get("/Dashboard/GetSuperUsers", ("x-api-key", ApiKey), ("x-session-token", "user-504"), ("x-VenueID", "504"));
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             JObject answer = JObject.Parse(await response.Content.ReadAsStringAsync());
-            Assert.Equal(JTokenType.Null, answer["Message"].Type);
-            Assert.Equal("no users", (string)answer["InnerException"]["Message"]);
+            Assert.Equal(JTokenType.Null, answer["message"].Type);
+            Assert.Equal("no users", (string)answer["innerException"]["message"]);
         }
 
         [Fact]

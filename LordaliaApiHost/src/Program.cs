@@ -10,8 +10,10 @@ using Lordalia.Domain.Interfaces;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using SqlServerStandIn;
 using System;
 using System.Data.Common;
+using System.Data.SqlClient;
 using System.IO;
 
 namespace Lordalia.Api
@@ -37,6 +39,8 @@ namespace Lordalia.Api
             builder.Services.AddAutoMapper(pConfig => { }, typeof(Program));
             builder.Services.AddControllers().AddNewtonsoftJson();
 
+            DbProviderFactories.RegisterFactory("System.Data.SqlClient", SqlClientFactory.Instance);
+            DbProviderFactories.RegisterFactory(StandInFactory.ProviderName, StandInFactory.Instance);
             DatabaseHandler.Configure(builder.Configuration["Database:Provider"], builder.Configuration["Database:ConnectionString"]);
             ApplySchema();
 
@@ -58,27 +62,14 @@ namespace Lordalia.Api
         }
 
         /// <summary>
-        /// Creates the cloud API's tables (Schema.sql) in a database that has none yet.
+        /// Creates the cloud API's tables (Schema.sql) where they are missing.
         /// </summary>
         private static void ApplySchema()
         {
             using (IDatabase db = DatabaseHandler.GetDatabaseHandler())
             {
-                try
-                {
-                    db.CreateCommand("SELECT COUNT(*) FROM LoginSessions");
-                    db.ExecuteScalar().GetAwaiter().GetResult();
-                    return;
-                }
-                catch (DbException)
-                {
-                }
-                foreach (string statement in File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema.sql")).Split(';'))
-                {
-                    if (string.IsNullOrWhiteSpace(statement)) continue;
-                    db.CreateCommand(statement);
-                    db.ExecuteNonQuery().GetAwaiter().GetResult();
-                }
+                db.CreateCommand(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema.sql")));
+                db.ExecuteNonQuery().GetAwaiter().GetResult();
             }
         }
     }
