@@ -10,7 +10,6 @@ using Lordalia.Domain.Interfaces;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
-using SqlServerStandIn;
 using System;
 using System.Data.Common;
 using System.Data.SqlClient;
@@ -40,7 +39,6 @@ namespace Lordalia.Api
             builder.Services.AddControllers().AddNewtonsoftJson();
 
             DbProviderFactories.RegisterFactory("System.Data.SqlClient", SqlClientFactory.Instance);
-            DbProviderFactories.RegisterFactory(StandInFactory.ProviderName, StandInFactory.Instance);
             DatabaseHandler.Configure(builder.Configuration["Database:Provider"], builder.Configuration["Database:ConnectionString"]);
             ApplySchema();
 
