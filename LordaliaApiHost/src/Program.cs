@@ -10,6 +10,7 @@ using Lordalia.Domain.Interfaces;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using SqlServerStandIn;
 using System;
 using System.Data.Common;
 using System.Data.SqlClient;
@@ -39,6 +40,7 @@ namespace Lordalia.Api
             builder.Services.AddControllers().AddNewtonsoftJson();
 
             DbProviderFactories.RegisterFactory("System.Data.SqlClient", SqlClientFactory.Instance);
+            DbProviderFactories.RegisterFactory(StandInFactory.ProviderName, StandInFactory.Instance);
             DatabaseHandler.Configure(builder.Configuration["Database:Provider"], builder.Configuration["Database:ConnectionString"]);
             ApplySchema();
 

@@ -1,0 +1,203 @@
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
+using Lordalia.Api.Services.Communication;
+using Lordalia.Api.Services.Interfaces;
+using Lordalia.Api.Services.Models.Manager;
+using Lordalia.Api.Services.Utility;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using RestSharp;
+using System;
+using System.Collections.Concurrent;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Xunit;
+
+// The hosts under test share the one DatabaseHandler and the environment of the process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// Starts the cloud API through its own Program, beside a loopback property server that
+    /// answers the routes that the tests call and records the x-VenueID header it receives.
+    /// </summary>
+    public class LordaliaApiTests : IClassFixture<WebApplicationFactory<Lordalia.Api.Program>>, IAsyncLifetime
+    {
+        private readonly WebApplicationFactory<Lordalia.Api.Program> mFactory;
+        private WebApplication mPropertyServer;
+        private string mPropertyServerUrl;
+        private readonly ConcurrentQueue<string> mVenueHeaders = new ConcurrentQueue<string>();
+
+        public LordaliaApiTests(WebApplicationFactory<Lordalia.Api.Program> pFactory)
+        {
+            mFactory = pFactory;
+        }
+
+        public async Task InitializeAsync()
+        {
+            mPropertyServer = WebApplication.CreateBuilder().Build();
+            mPropertyServer.Urls.Add("http://127.0.0.1:0");
+            mPropertyServer.MapGet("/LordaliaServer/Web/GetCurrencySymbol", (HttpContext pContext) =>
+            {
+                mVenueHeaders.Enqueue(pContext.Request.Headers["x-VenueID"].FirstOrDefault() ?? "");
+                return Results.Json("$");
+            });
+            mPropertyServer.MapGet("/LordaliaServer/Web/GetSuperUsers", () => Results.Content("{\"Message\":\"no users\"}", "application/json", null, 500));
+            await mPropertyServer.StartAsync();
+            mPropertyServerUrl = mPropertyServer.Urls.First() + "/LordaliaServer/Web/";
+            // The host reads its settings at start: a new database file for each run.
+            Environment.SetEnvironmentVariable("Database__ConnectionString", $"Data Source={Path.Combine(Path.GetTempPath(), $"lordalia-api-{Guid.NewGuid():N}.db")}");
+            _ = mFactory.Services;
+            Environment.SetEnvironmentVariable("Database__ConnectionString", null);
+        }
+
+        public async Task DisposeAsync()
+        {
+            await mPropertyServer.DisposeAsync();
+        }
+
+        #region Helpers
+
+        private string ApiKey => mFactory.Services.GetRequiredService<IConfiguration>()["MySettings:ApiKey"];
+
+        private static void AddRow(string pSQL, params (string Name, DbType Type, object Value)[] pValues)
+        {
+            using (IDatabase db = DatabaseHandler.GetDatabaseHandler())
+            {
+                db.CreateCommand(pSQL);
+                foreach (var value in pValues) db.AddParameter(value.Name, value.Type, value.Value);
+                db.ExecuteNonQuery().GetAwaiter().GetResult();
+            }
+        }
+
+        /// <summary>
+        /// An active session of pVenueID, whose property server is the loopback one.
+        /// </summary>
+        private void AddSession(string pToken, int pVenueID, string pRole)
+        {
+            AddRow("INSERT INTO LoginSessions (SessionToken, SessionLordaliaUserID, SessionLordaliaVenueID, Role, SessionStatus, SessionDateTime) VALUES (@Token, 1, @VenueID, @Role, 1, @Date)",
+                   ("@Token", DbType.String, pToken), ("@VenueID", DbType.Int32, pVenueID), ("@Role", DbType.String, pRole), ("@Date", DbType.DateTime, DateTime.Now));
+            MemoryCacher.Add($"url_{pVenueID}", new DatabaseConfigManager { ApiPath = mPropertyServerUrl });
+        }
+
+        private async Task<HttpResponseMessage> Get(string pRoute, params (string Name, string Value)[] pHeaders)
+        {
+            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, pRoute);
+            foreach (var header in pHeaders) request.Headers.Add(header.Name, header.Value);
+            return await mFactory.CreateClient().SendAsync(request);
+        }
+
+        #endregion
+
+        [Fact]
+        public async Task GoodKeyAndSessionReachThePropertyServerThroughTheBuilder()
+        {
+            AddSession("user-501", 501, "User");
+            HttpResponseMessage response = await Get("/Dashboard/GetCurrencySymbol", ("x-api-key", ApiKey), ("x-session-token", "user-501"), ("x-VenueID", "501"));
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("$", (await response.Content.ReadAsStringAsync()).Trim('"'));
+            Assert.Contains("501", mVenueHeaders);
+        }
+
+        [Theory]
+        [InlineData(0)]
+        [InlineData(1)]
+        [InlineData(2)]
+        public async Task MissingWrongOrRepeatedKeyIsRefused(int pCase)
+        {
+            AddSession("user-502-" + pCase, 502, "User");
+            (string, string)[] key = pCase == 0 ? new (string, string)[0]
+                                   : pCase == 1 ? new[] { ("x-api-key", ApiKey + "x") }
+                                   : new[] { ("x-api-key", ApiKey), ("x-api-key", ApiKey) };
+            HttpResponseMessage response = await Get("/Dashboard/GetCurrencySymbol", key.Concat(new[] { ("x-session-token", "user-502-" + pCase), ("x-VenueID", "502") }).ToArray());
+            Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+        }
+
+        [Fact]
+        public async Task ServerCallerPassesOnlyWithTheServerSessionToken()
+        {
+            AddSession("server-503", 503, "ServerToken");
+            HttpResponseMessage wrong = await Get("/Dashboard/GetCurrencySymbol", ("x-api-key", ApiKey), ("x-session-token", "other-503"), ("x-VenueID", "503"), ("x-IsServer", "1"));
+            Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
+            HttpResponseMessage right = await Get("/Dashboard/GetCurrencySymbol", ("x-api-key", ApiKey), ("x-session-token", "server-503"), ("x-VenueID", "503"), ("x-IsServer", "1"));
+            Assert.Equal(HttpStatusCode.OK, right.StatusCode);
+        }
+
+        [Fact]
+        public async Task PropertyServerErrorIsAnsweredAsNestedException()
+        {
+            AddSession("user-504", 504, "User");
+            HttpResponseMessage response = await Get("/Dashboard/GetSuperUsers", ("x-api-key", ApiKey), ("x-session-token", "user-504"), ("x-VenueID", "504"));
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            JObject answer = JObject.Parse(await response.Content.ReadAsStringAsync());
+            Assert.Equal(JTokenType.Null, answer["message"].Type);
+            Assert.Equal("no users", (string)answer["innerException"]["message"]);
+        }
+
+        [Fact]
+        public async Task RestClientFactoryRefusesEmptyAddressAndSendsVenueOnlyAboveZero()
+        {
+            var factory = mFactory.Services.GetRequiredService<Func<IHttpClientFactory, string, int, ICommunicationWrapper>>();
+            IHttpClientFactory httpClientFactory = mFactory.Services.GetRequiredService<IHttpClientFactory>();
+            Assert.Throws<ArgumentNullException>(() => factory(httpClientFactory, "", 5));
+
+            await factory(httpClientFactory, mPropertyServerUrl, 0).WebApiCall<string>("GetCurrencySymbol", Method.Get);
+            Assert.True(mVenueHeaders.TryDequeue(out string none));
+            Assert.Equal("", none);
+            await factory(httpClientFactory, mPropertyServerUrl, 7).WebApiCall<string>("GetCurrencySymbol", Method.Get);
+            Assert.True(mVenueHeaders.TryDequeue(out string seven));
+            Assert.Equal("7", seven);
+        }
+
+        [Fact]
+        public void GetUrlsTriesCacheDevelopmentMachineHostedDatabaseThenRegistry()
+        {
+            IDatabaseConfigManagerBuilder builder = mFactory.Services.GetRequiredService<IDatabaseConfigManagerBuilder>();
+            AddRow("INSERT INTO DatabaseConfig (CompanyCode, apiValue, apiName, keyValue) VALUES (@Code, @Url, 'api', 'key')", ("@Code", DbType.Int32, 601), ("@Url", DbType.String, "http://127.0.0.1:1/hosted/"));
+            try
+            {
+                Environment.SetEnvironmentVariable("LORDALIA_DEVELOPMENT_PC", "1");
+                Environment.SetEnvironmentVariable("LORDALIA_HOSTED", "1");
+                MemoryCacher.Add("url_601", new DatabaseConfigManager { ApiPath = "http://127.0.0.1:1/cached/" });
+                Assert.Equal("http://127.0.0.1:1/cached/", builder.GetUrls(601)[0].ApiPath);
+
+                MemoryCacher.Delete("url_601");
+                Assert.Equal("http://localhost:8523/LordaliaServer/Web/", builder.GetUrls(601)[0].ApiPath);
+
+                Environment.SetEnvironmentVariable("LORDALIA_DEVELOPMENT_PC", null);
+                Assert.Equal("http://127.0.0.1:1/hosted/", builder.GetUrls(601)[0].ApiPath);
+                Assert.NotNull(MemoryCacher.GetValue("url_601"));
+                // A hosted company without a row throws, and nothing is cached for it.
+                Assert.Throws<ArgumentOutOfRangeException>(() => builder.GetUrls(602));
+                Assert.Null(MemoryCacher.GetValue("url_602"));
+
+                Environment.SetEnvironmentVariable("LORDALIA_HOSTED", null);
+                MemoryCacher.Delete("url_601");
+                if (OperatingSystem.IsWindows())
+                {
+                    Assert.Equal("http://localhost:8523/LordaliaServer/Web/", builder.GetUrls(601)[0].ApiPath);
+                }
+                else
+                {
+                    // The registry is next, and this platform has none.
+                    Assert.Throws<PlatformNotSupportedException>(() => builder.GetUrls(601));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("LORDALIA_DEVELOPMENT_PC", null);
+                Environment.SetEnvironmentVariable("LORDALIA_HOSTED", null);
+                MemoryCacher.Delete("url_601");
+            }
+        }
+    }
+}
