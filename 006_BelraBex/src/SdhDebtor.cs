@@ -1,4 +1,5 @@
 using DatabaseHandlers.DatabaseInterface;
+using DatabaseHandlers;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
 using Newtonsoft.Json;

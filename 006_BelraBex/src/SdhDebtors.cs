@@ -5,6 +5,7 @@ using System.Data.SqlTypes;
 using System.Linq;
 using System.Threading.Tasks;
 using DatabaseHandlers.DatabaseInterface;
+using DatabaseHandlers;
 using System.Data.Common;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Enums;

@@ -29,5 +29,10 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
-    }
+
+        /// <summary>
+        /// The currency codes and symbols.
+        /// </summary>
+        public static global::CurrencyCodes.CurrencyCodes CurrencyCodes { get; set; }
+}
 }

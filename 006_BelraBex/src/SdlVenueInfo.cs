@@ -1862,5 +1862,13 @@ namespace BelraBex
             // and possibly the contact labels have been filled in.
             return venueInfo;
         }
-    }
+
+        /// <summary>
+        /// Whether the venue takes its contacts from the shared contact database pDatabaseName.
+        /// </summary>
+        private static bool ShareContactDatabase(string pDatabaseName)
+        {
+            throw new NotImplementedException();
+        }
+}
 }

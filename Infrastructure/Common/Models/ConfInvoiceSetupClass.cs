@@ -1,3 +1,6 @@
+using DatabaseHandlers.DatabaseInterface;
+using System.Threading.Tasks;
+using System;
 namespace Infrastructure.Common.Models
 {
     /// <summary>
@@ -11,5 +14,13 @@ namespace Infrastructure.Common.Models
         public int AccomSummariseBy;
         public int NonAccomSummariseBy;
         public int PayExpSummariseBy;
-    }
+
+        /// <summary>
+        /// Loads the venue's conference invoice setup.
+        /// </summary>
+        public static async Task<ConfInvoiceSetupClass> Load(IDatabase pDB)
+        {
+            throw new NotImplementedException();
+        }
+}
 }

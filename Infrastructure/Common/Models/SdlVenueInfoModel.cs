@@ -492,7 +492,7 @@ namespace Infrastructure.Common.Models
         public bool ShowVenueContactLocation { get; set; }
         public bool SingleGroupContact { get; set; }
         public decimal SinglesFrom { get; set; }
-        public int SkinType { get; set; }
+        public SkinTypes SkinType { get; set; }
         public int SmallImageID { get; set; }
         public bool SmallRemarksBox { get; set; }
         public int SrvPortNo { get; set; }

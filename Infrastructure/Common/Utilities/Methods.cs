@@ -19,5 +19,18 @@ namespace Infrastructure.Common.Utilities
         {
             throw new NotImplementedException();
         }
-    }
+
+        /// <summary>
+        /// The time zone of the venue that was loaded last.
+        /// </summary>
+        public static string mTimeZoneID;
+
+        /// <summary>
+        /// Reads Lordalia.config from the program's folder.
+        /// </summary>
+        public static LordaliaXMLConfig LoadXMLConfig()
+        {
+            throw new NotImplementedException();
+        }
+}
 }

@@ -75,6 +75,11 @@ namespace DatabaseHandlers.DatabaseInterface
         Task<string> SQLGetString(DbDataReader pReader, int pIndex);
 
         /// <summary>
+        /// The string, or pDefault for a NULL column.
+        /// </summary>
+        Task<string> SQLGetString(DbDataReader pReader, int pIndex, string pDefault);
+
+        /// <summary>
         /// The string cut to at most pMaxLength characters.
         /// </summary>
         Task<string> SQLGetStringMax(DbDataReader pReader, int pIndex, int pMaxLength);

@@ -166,6 +166,11 @@ namespace DatabaseHandlers.MSSQLServer
             return await pReader.IsDBNullAsync(pIndex) ? string.Empty : Convert.ToString(pReader.GetValue(pIndex));
         }
 
+        public async Task<string> SQLGetString(DbDataReader pReader, int pIndex, string pDefault)
+        {
+            return await pReader.IsDBNullAsync(pIndex) ? pDefault : Convert.ToString(pReader.GetValue(pIndex));
+        }
+
         public async Task<string> SQLGetStringMax(DbDataReader pReader, int pIndex, int pMaxLength)
         {
             string value = await SQLGetString(pReader, pIndex);

@@ -1,0 +1,18 @@
+using System;
+
+namespace CurrencyCodes
+{
+    /// <summary>
+    /// The currencies by their ISO 4217 number, code and symbol.
+    /// </summary>
+    public class CurrencyCodes
+    {
+        /// <summary>
+        /// The symbol of the currency numbered pCurrencyNumber.
+        /// </summary>
+        public string GetSymbol(int pCurrencyNumber)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
