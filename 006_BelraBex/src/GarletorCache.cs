@@ -9,5 +9,13 @@ namespace BelraBex
     public static class GarletorCache
     {
         public static GarletorVenueInfoModel ActiveVenue { get; set; }
-    }
+
+        /// <summary>
+        /// The name under which a table shared between venues is reached.
+        /// </summary>
+        public static string GetSharedTableName(string pTableName)
+        {
+            throw new NotImplementedException();
+        }
+}
 }

@@ -1,4 +1,5 @@
 using DatabaseHandlers;
+using DatabaseInterface = DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Structs;
 using System;
 using System.Data;

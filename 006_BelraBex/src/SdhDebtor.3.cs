@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 
 using Infrastructure.Common;
 using Infrastructure.Common.Enums;
+using Infrastructure.Common.Extensions;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Utilities;
 

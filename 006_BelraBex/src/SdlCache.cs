@@ -34,5 +34,18 @@ namespace BelraBex
         /// The currency codes and symbols.
         /// </summary>
         public static global::CurrencyCodes.CurrencyCodes CurrencyCodes { get; set; }
+
+        /// <summary>
+        /// The users of the venue.
+        /// </summary>
+        public static List<SdlUserModel> Users { get; set; }
+
+        /// <summary>
+        /// Whether pAmount is zero within the rounding of the venue's amounts.
+        /// </summary>
+        public static bool IsZero(decimal pAmount)
+        {
+            throw new NotImplementedException();
+        }
 }
 }

@@ -1,3 +1,4 @@
+using Infrastructure.Common.Models;
 using System;
 using System.Threading.Tasks;
 using Infrastructure.Common.Structs;
@@ -13,5 +14,21 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
-    }
+
+        /// <summary>
+        /// Loads the contact pContactID.
+        /// </summary>
+        public static async Task<SdlContactModel> Load(int pContactID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The first name and surname of the contact pContactID.
+        /// </summary>
+        public static async Task<string> GetNameSurname(int pContactID)
+        {
+            throw new NotImplementedException();
+        }
+}
 }

@@ -1,3 +1,4 @@
+using System.Data;
 using System;
 using System.Collections.Generic;
 
@@ -5,8 +6,8 @@ namespace Infrastructure.Common.Structs
 {
     public struct DBParam
     {
-        public int DBType { get; set; }
+        public DbType DBType { get; set; }
         public string Name { get; set; }
-        public DateTime Value { get; set; }
+        public object Value { get; set; }
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
-    public struct DebtorAgeing
+    public class DebtorAgeing
     {
         public int AccountID { get; set; }
         public int AccountTypeID { get; set; }

@@ -1,3 +1,4 @@
+using Infrastructure.Common.Enums;
 using System;
 using System.Collections.Generic;
 
@@ -13,6 +14,6 @@ namespace Infrastructure.Common.Structs
         public int mResStatusID { get; set; }
         public int mReservationID { get; set; }
         public int mTransactionID { get; set; }
-        public int mType { get; set; }
+        public TransType mType { get; set; }
     }
 }

@@ -1,0 +1,18 @@
+using System;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// Members of SdhTransaction that the program uses and none of its other pieces holds.
+    /// </summary>
+    public partial class SdhTransaction
+    {
+        /// <summary>
+        /// The SQL condition that a row of pTable is a deposit.
+        /// </summary>
+        public static string GetIsDepositString(string pTable)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

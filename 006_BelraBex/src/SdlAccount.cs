@@ -1,0 +1,28 @@
+using System;
+using System.Threading.Tasks;
+using Infrastructure.Common.Models;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// The venue's accounts (companies and debtors).
+    /// </summary>
+    public class SdlAccount
+    {
+        /// <summary>
+        /// Loads the account pAccountID.
+        /// </summary>
+        public static async Task<SdlAccountModel> Load(int pAccountID, bool pLoadContacts)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The name of the account pAccountID.
+        /// </summary>
+        public static string GetAccountName(int pAccountID)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace BelraBex
+{
+    /// <summary>
+    /// Payment types with a fixed meaning, as stored in SdTransactions.PaymentTypeID.
+    /// </summary>
+    public enum TransactionPaymentTypes
+    {
+        AccountCredit
+    }
+}

@@ -1,0 +1,27 @@
+using System;
+using Infrastructure.Common.Enums;
+
+namespace Infrastructure.Common.Extensions
+{
+    /// <summary>
+    /// Helpers on strings of SQL.
+    /// </summary>
+    public static class StringExtensions
+    {
+        /// <summary>
+        /// pSQL followed by the name of the table pTable.
+        /// </summary>
+        public static string Tad(this string pSQL, SdBalanceTables pTable)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// pSQL followed by the name of the table pTable.
+        /// </summary>
+        public static string Tad(this string pSQL, SdBookingTables pTable)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

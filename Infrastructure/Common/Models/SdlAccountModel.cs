@@ -1,0 +1,10 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// An account (company or debtor) of a venue.
+    /// </summary>
+    public class SdlAccountModel
+    {
+        public string EmailAddress { get; set; }
+    }
+}
