@@ -1,10 +1,10 @@
 namespace Infrastructure.Common.Utilities
 {
     /// <summary>
-    /// The settings of LordaliaConfig.json, one folder above the program's.
+    /// The JSON settings file LordaliaConfig.json.
     /// </summary>
     public class LordaliaConfig
     {
-        public string IDPrefix { get; set; }
+        public string IDPrefix;
     }
 }

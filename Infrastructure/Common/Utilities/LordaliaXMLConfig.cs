@@ -1,10 +1,10 @@
 namespace Infrastructure.Common.Utilities
 {
     /// <summary>
-    /// The settings of Lordalia.config in the program's folder.
+    /// The XML settings file Lordalia.config.
     /// </summary>
     public class LordaliaXMLConfig
     {
-        public string IDPrefix { get; set; }
+        public string IDPrefix;
     }
 }

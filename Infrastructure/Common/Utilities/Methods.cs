@@ -26,11 +26,19 @@ namespace Infrastructure.Common.Utilities
         public static string mTimeZoneID;
 
         /// <summary>
-        /// Reads Lordalia.config from the program's folder.
+        /// Reads the XML settings file Lordalia.config of the base directory.
         /// </summary>
         public static LordaliaXMLConfig LoadXMLConfig()
         {
             throw new NotImplementedException();
         }
-}
+
+        /// <summary>
+        /// Whether the internet can be reached.
+        /// </summary>
+        public static bool IsConnectedToInternet()
+        {
+            throw new NotImplementedException();
+        }
+    }
 }
