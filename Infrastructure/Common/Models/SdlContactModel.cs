@@ -1,10 +1,22 @@
+using System;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// A contact (guest or person of an account).
+    /// A contact (guest or customer) of a venue.
     /// </summary>
     public class SdlContactModel
     {
+        public int VenueID { get; set; }
+
+        public SdlContactModel()
+        {
+        }
+
+        public SdlContactModel(int pVenueID)
+        {
+            VenueID = pVenueID;
+        }
         public string EmailAddress { get; set; }
-    }
+}
 }
