@@ -17,5 +17,5 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
-}
+    }
 }

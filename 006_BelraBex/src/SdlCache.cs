@@ -47,5 +47,5 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
-}
+    }
 }

@@ -30,5 +30,5 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
-}
+    }
 }

@@ -1870,5 +1870,5 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
-}
+    }
 }

@@ -22,5 +22,5 @@ namespace Infrastructure.Common.Models
         {
             throw new NotImplementedException();
         }
-}
+    }
 }

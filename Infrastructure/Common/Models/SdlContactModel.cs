@@ -17,6 +17,7 @@ namespace Infrastructure.Common.Models
         {
             VenueID = pVenueID;
         }
+
         public string EmailAddress { get; set; }
-}
+    }
 }

@@ -568,5 +568,5 @@ namespace Infrastructure.Common.Models
         public int ZeroRatedTaxCode { get; set; }
         public string eGuestTextLordalia { get; set; }
         public bool IsSymDSSlave { get; set; }
-}
+    }
 }
