@@ -7,15 +7,14 @@ using Infrastructure.Common.Enums;
 namespace BelraBex
 {
     /// <summary>
-    /// The log of what the users did.
+    /// The activity log: what users did, by category.
     /// </summary>
     public class SdlActivityLog
     {
         /// <summary>
-        /// Logs pDescription under pCategory for the record pID and the user pActiveUserID, inside
-        /// pDBTran when one is given.
+        /// Logs pDescription under pCategory for the record pID and the user pUserID.
         /// </summary>
-        public static async Task AddActivity(string pDescription, ActivityCategory pCategory, int pID, int pActiveUserID, IDatabase pDB = null, DbTransaction pDBTran = null)
+        public static Task AddActivity(string pDescription, ActivityCategory pCategory, int pID, int pUserID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
             throw new NotImplementedException();
         }

@@ -1,13 +1,14 @@
 using System.Data;
-using System;
-using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// One named parameter of an SQL statement.
+    /// </summary>
     public struct DBParam
     {
-        public DbType DBType { get; set; }
         public string Name { get; set; }
+        public DbType DBType { get; set; }
         public object Value { get; set; }
     }
 }
