@@ -9,14 +9,14 @@ namespace TorteBex
     /// <summary>
     /// Reads the data of the reports from the venue's database.
     /// </summary>
-    public class HelperClass
+    public static class HelperClass
     {
         #region Data sets
 
         /// <summary>
         /// Runs the SQL and returns its rows as a data set whose table has the given name.
         /// </summary>
-        public static async Task<DataSet> GetDataSet1(string pSQL, string pTableName)
+        public static async Task<DataSet> GetDataSet1(string pSQL, string pTableName = "")
         {
             throw new NotImplementedException();
         }
@@ -40,7 +40,7 @@ namespace TorteBex
         /// <summary>
         /// The first table of the data set.
         /// </summary>
-        public static DataTable GetDataSetTable(DataSet pDataSet)
+        public static DataTable GetDataSetTable(this DataSet pDataSet)
         {
             throw new NotImplementedException();
         }

@@ -49,5 +49,42 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        public static string GetProductName(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The unit that the product is measured in, as it is shown after a quantity.
+        /// </summary>
+        public static string GetProductMeasurementString(SdhProductModel pProduct)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static bool Is24Hours(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static async Task<decimal> GetProductLastPrice(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static async Task<decimal> GetCurrentBalanceInAllStorageAreas(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Splits a stock quantity into whole units of the product and the rest in its smaller
+        /// size product.
+        /// </summary>
+        public static void doStockProductFractionUnits(SdhProductModel pProduct, ref decimal pQuantity, ref decimal pFractionQuantity, ref SdhProductModel pSmallerSizeProduct)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Infrastructure.Common.Models;
+using Infrastructure.Common.Structs;
 
 namespace BelraBex
 {
@@ -26,6 +27,44 @@ namespace BelraBex
         /// Whether this server is a replication slave of another.
         /// </summary>
         public static bool IsSymDSSlave()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The amounts that CalculateAmountsFromPriceIncl works out from a selling price.
+        /// </summary>
+        public struct CalculationType
+        {
+            public decimal mPriceExcl;
+            public decimal mGpAmount;
+            public decimal mGpPercentage;
+        }
+
+        public static List<SdhProductModel> Products { get; set; }
+        public static List<AccountsStruct> Accounts { get; set; }
+        public static List<SdhCurrencyModel> Currencies { get; set; }
+        public static List<AppSecurityInfo> AppSecurities { get; set; }
+
+        public static bool IsZero(decimal pValue)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static bool ListIsNullOrEmpty<T>(IList<T> pList)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static T DeepCopy<T>(T pObject)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Works out the price excluding tax and the gross profit of a selling price that includes tax.
+        /// </summary>
+        public static CalculationType CalculateAmountsFromPriceIncl(decimal pPriceIncl, decimal pCostPrice, decimal pTaxPercentage = 0, bool pTaxable = false)
         {
             throw new NotImplementedException();
         }

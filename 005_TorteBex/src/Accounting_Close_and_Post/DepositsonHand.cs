@@ -1,5 +1,6 @@
 using System;
 using BelraBex;
+using DatabaseHandlers;
 using System.Data;
 using ClosedXML.Excel;
 using System.Threading.Tasks;

@@ -331,12 +331,12 @@ namespace TorteBex.Reservations
                 // detail rows.
                 mExcelView.setColFormat(mCol, mExcelView.getCurrencyFormat()); //Tax
                 mExcelView.setColFontSize(mCol, 8);
-                mExcelView.setColAlignment(mCol, XLDrawingHorizontalAlignment.Centered);
+                mExcelView.setColAlignment(mCol, XLDrawingHorizontalAlignment.Center);
                 mExcelView.setColWidth(mCol++, 11);
 
                 mExcelView.setColFormat(mCol, mExcelView.getCurrencyFormat()); //AmountInclTax
                 mExcelView.setColFontSize(mCol, 8);
-                mExcelView.setColAlignment(mCol, XLDrawingHorizontalAlignment.Centered);
+                mExcelView.setColAlignment(mCol, XLDrawingHorizontalAlignment.Center);
                 mExcelView.setColWidth(mCol++, 15);
 
                 mExcelView.setColFormat(mCol, "@"); //User

@@ -119,22 +119,22 @@ namespace TorteBex.Transactions
             // Text format keeps GL codes as typed, so codes with leading zeros are not turned into
             // numbers.
             mExcelView.setColFormat(mCol, "@"); //"@" Text
-            mExcelView.setCellAlignment(mRow, mCol, ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
+            mExcelView.setCellAlignment(mRow, mCol, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
             mExcelView.setColWidth(mCol, 20);
             mExcelView.setCellValue(mRow, mCol++, "GL Code");
 
             mExcelView.setColFormat(mCol, mExcelView.getCurrencyFormat());
-            mExcelView.setColAlignment(mCol, ClosedXML.Excel.XLDrawingHorizontalAlignment.Right);
+            mExcelView.setColAlignment(mCol, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Right);
             mExcelView.setColWidth(mCol, 16);
             mExcelView.setCellValue(mRow, mCol++, "Excluding Tax");
 
             mExcelView.setColFormat(mCol, mExcelView.getCurrencyFormat());
-            mExcelView.setColAlignment(mCol, ClosedXML.Excel.XLDrawingHorizontalAlignment.Right);
+            mExcelView.setColAlignment(mCol, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Right);
             mExcelView.setColWidth(mCol, 16);
             mExcelView.setCellValue(mRow, mCol++, "Tax");
 
             mExcelView.setColFormat(mCol, mExcelView.getCurrencyFormat());
-            mExcelView.setColAlignment(mCol, ClosedXML.Excel.XLDrawingHorizontalAlignment.Right);
+            mExcelView.setColAlignment(mCol, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Right);
             mExcelView.setColWidth(mCol, 16);
             mExcelView.setCellValue(mRow, mCol++, "Amount");
 
@@ -149,7 +149,7 @@ namespace TorteBex.Transactions
             decimal AmtExclTax = mTotalAmount - mTotalTax;
             mCol = 1;
             mExcelView.setRowFontBold(mRow);
-            mExcelView.setCellAlignment(mRow, mCol, ClosedXML.Excel.XLDrawingHorizontalAlignment.Right);
+            mExcelView.setCellAlignment(mRow, mCol, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Right);
             mExcelView.setCellValue(mRow, mCol++, "Totals");
             mExcelView.setCellValue(mRow, mCol++, AmtExclTax);
             mExcelView.setCellValue(mRow, mCol++, mTotalTax);
@@ -217,7 +217,7 @@ namespace TorteBex.Transactions
                             // sum that nets to zero is hidden the same way.
                             if( Amount != 0)
                             {
-                                mExcelView.setCellAlignment(mRow, mCol, ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
+                                mExcelView.setCellAlignment(mRow, mCol, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
                                 mExcelView.setCellValue(mRow, mCol++, pGLName);
                                 mExcelView.setCellValue(mRow, mCol++, AmtExclTax);
                                 mExcelView.setCellValue(mRow, mCol++, Tax);

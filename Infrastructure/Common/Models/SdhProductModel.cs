@@ -14,5 +14,22 @@ namespace Infrastructure.Common.Models
         public int ProductTypeID { get; set; }
         public decimal SalesQuantity { get; set; }
         public int SubCategoryID { get; set; }
+        public bool IsActive { get; set; }
+        public bool IsRecipe { get; set; }
+        public bool IsStockItem { get; set; }
+        public bool IsBulkProduct { get; set; }
+        public bool IsTaxable { get; set; }
+        public bool NeverSold { get; set; }
+        public decimal CostPrice { get; set; }
+        public double ReOrderLevel { get; set; }
+        public int SmallUnitsProductID { get; set; }
+        public int CategoryID2 { get; set; }
+        public int CategoryID3 { get; set; }
+        public int CategoryID4 { get; set; }
+        public int CategoryID5 { get; set; }
+        public int SubCategoryID2 { get; set; }
+        public int SubCategoryID3 { get; set; }
+        public int SubCategoryID4 { get; set; }
+        public int SubCategoryID5 { get; set; }
     }
 }
