@@ -46,11 +46,6 @@ namespace BelraBex
         public static List<SdhCurrencyModel> Currencies { get; set; }
         public static List<AppSecurityInfo> AppSecurities { get; set; }
 
-        public static bool IsZero(decimal pValue)
-        {
-            throw new NotImplementedException();
-        }
-
         public static bool ListIsNullOrEmpty<T>(IList<T> pList)
         {
             throw new NotImplementedException();
@@ -65,6 +60,24 @@ namespace BelraBex
         /// Works out the price excluding tax and the gross profit of a selling price that includes tax.
         /// </summary>
         public static CalculationType CalculateAmountsFromPriceIncl(decimal pPriceIncl, decimal pCostPrice, decimal pTaxPercentage = 0, bool pTaxable = false)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The currency codes and symbols.
+        /// </summary>
+        public static global::CurrencyCodes.CurrencyCodes CurrencyCodes { get; set; }
+
+        /// <summary>
+        /// The users of the venue.
+        /// </summary>
+        public static List<SdlUserModel> Users { get; set; }
+
+        /// <summary>
+        /// Whether pAmount is zero within the rounding of the venue's amounts.
+        /// </summary>
+        public static bool IsZero(decimal pAmount)
         {
             throw new NotImplementedException();
         }

@@ -1,3 +1,4 @@
+using Infrastructure.Common.Models;
 using System;
 using System.Threading.Tasks;
 using Infrastructure.Common.Structs;
@@ -10,6 +11,22 @@ namespace BelraBex
         /// Stores a guest's survey result.
         /// </summary>
         public static async Task AddSurvey(Survey pSurvey)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Loads the contact pContactID.
+        /// </summary>
+        public static async Task<SdlContactModel> Load(int pContactID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The first name and surname of the contact pContactID.
+        /// </summary>
+        public static async Task<string> GetNameSurname(int pContactID)
         {
             throw new NotImplementedException();
         }
