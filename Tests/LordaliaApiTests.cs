@@ -35,6 +35,7 @@ namespace Tests
         private readonly WebApplicationFactory<Lordalia.Api.Program> mFactory;
         private WebApplication mPropertyServer;
         private string mPropertyServerUrl;
+        private static bool mHostStarted;
         private readonly ConcurrentQueue<string> mVenueHeaders = new ConcurrentQueue<string>();
 
         public LordaliaApiTests(WebApplicationFactory<Lordalia.Api.Program> pFactory)
@@ -54,10 +55,16 @@ namespace Tests
             mPropertyServer.MapGet("/LordaliaServer/Web/GetSuperUsers", () => Results.Content("{\"Message\":\"no users\"}", "application/json", null, 500));
             await mPropertyServer.StartAsync();
             mPropertyServerUrl = mPropertyServer.Urls.First() + "/LordaliaServer/Web/";
-            // The host reads its settings at start: a new database file for each run.
-            Environment.SetEnvironmentVariable("Database__ConnectionString", $"Data Source={Path.Combine(Path.GetTempPath(), $"lordalia-api-{Guid.NewGuid():N}.db")}");
-            _ = mFactory.Services;
-            Environment.SetEnvironmentVariable("Database__ConnectionString", null);
+            if (!mHostStarted)
+            {
+                // The host reads its settings at start: an empty database file for each run.
+                string file = Path.Combine(AppContext.BaseDirectory, "lordalia-api-tests.db");
+                File.Delete(file);
+                Environment.SetEnvironmentVariable("Database__ConnectionString", "Data Source=" + file);
+                _ = mFactory.Services;
+                Environment.SetEnvironmentVariable("Database__ConnectionString", null);
+                mHostStarted = true;
+            }
         }
 
         public async Task DisposeAsync()
