@@ -277,12 +277,9 @@ GO
 
 CREATE TABLE [dbo].[SdAccounts] (
     [AccountID] int NULL,
-    [AccountNumber] nvarchar(255) NULL,
     [AccountTypeID] int NULL,
-    [AccountingExportID] int NULL,
     [Comment] nvarchar(255) NULL,
     [ContactID] int NULL,
-    [DateClosed] datetime NULL,
     [Email] nvarchar(255) NULL,
     [NAME] nvarchar(255) NULL,
     [TelNumberWork] nvarchar(255) NULL
@@ -365,15 +362,12 @@ CREATE TABLE [dbo].[SdInvoices] (
 GO
 
 CREATE TABLE [dbo].[SdlAccountingExports] (
-    [AccountID] int NULL,
-    [AccountNumber] nvarchar(255) NULL,
     [AccountingExportID] int NULL,
     [CloseBalance] money NULL,
     [DateClosed] datetime NULL,
     [DateCreated] datetime NULL,
     [DateExported] datetime NULL,
     [Expenses] money NULL,
-    [NAME] nvarchar(255) NULL,
     [OpenBalance] money NULL,
     [Payments] money NULL,
     [Sales] money NULL,
@@ -552,7 +546,6 @@ CREATE TABLE [dbo].[SdlPastelMappings] (
     [AccountID] int NULL,
     [CategoryID] int NULL,
     [CloseID] int NULL,
-    [ContactID] int NULL,
     [ExpenseTypeID] int NULL,
     [GLAccount] int NULL,
     [GRV_CreditNoteID] int NULL,
@@ -574,7 +567,8 @@ CREATE TABLE [dbo].[SdlPastelMappings] (
     [ReservationID] int NULL,
     [SubCategoryID] int NULL,
     [TaxID] int NULL,
-    [TransactionID] int NULL
+    [TransactionID] int NULL,
+    [contactid] int NULL
 )
 GO
 
@@ -625,7 +619,6 @@ CREATE TABLE [dbo].[SdlProductTypes] (
     [IsMiniBar] bit NULL DEFAULT ((0)),
     [MaxPax] int NULL,
     [Name] nvarchar(255) NULL,
-    [ProductID] int NULL,
     [ProductTypeID] int NULL,
     [ProductTypeType] int NULL,
     [StorageAreas] nvarchar(255) NULL
@@ -714,14 +707,12 @@ GO
 
 CREATE TABLE [dbo].[SdlSalesProductTypes] (
     [Name] nvarchar(255) NULL,
-    [SalesProductTypeID] int NULL,
-    [SalesSubCategoryID] int NULL
+    [SalesProductTypeID] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdlSalesSubCategories] (
     [Name] nvarchar(255) NULL,
-    [SalesProductTypeID] int NULL,
     [SalesSubCategoryID] int NULL
 )
 GO
@@ -789,7 +780,6 @@ CREATE TABLE [dbo].[SdlTaxes] (
     [IsActive] bit NULL DEFAULT ((1)),
     [Name] nvarchar(255) NULL,
     [Percentage] decimal(18, 4) NULL,
-    [ProductTypeID] int NULL,
     [RuleActive] bit NULL DEFAULT ((0)),
     [TaxID] int NULL
 )
@@ -863,12 +853,10 @@ GO
 
 CREATE TABLE [dbo].[SdReservations] (
     [AccomodationTotal] money NULL,
-    [AccountID] int NULL,
     [Account_ContactID] int NULL,
     [Adults] int NULL,
     [Agent2_AccountID] int NULL,
     [Agent_AccountID] int NULL,
-    [Amount] money NULL,
     [AutoCancelDate] datetime NULL,
     [BalanceCompany] money NULL,
     [BalanceGuest] money NULL,
@@ -963,8 +951,7 @@ CREATE TABLE [dbo].[SdSalesRecon] (
     [TB_HotelClosingBalance] money NULL,
     [TotalExpenses] money NULL,
     [TotalPayments] money NULL,
-    [TotalSales] money NULL,
-    [TransactionID] int NULL
+    [TotalSales] money NULL
 )
 GO
 
@@ -1014,7 +1001,6 @@ CREATE TABLE [dbo].[SdTransactions] (
     [IsIncome] bit NULL DEFAULT ((0)),
     [IsLongStay] bit NULL DEFAULT ((0)),
     [IsPostedToNightsBridge] bit NULL DEFAULT ((0)),
-    [IsRefundCandidate] bit NULL DEFAULT ((0)),
     [IsStockProcessed] bit NULL DEFAULT ((0)),
     [IsTransferred] bit NULL DEFAULT ((0)),
     [LevyID] int NULL,

@@ -46,6 +46,7 @@ namespace SqlServerStandIn
             pConnection.CreateFunction("SQLRIGHT", (object[] a) => Null(a[0]) ? null : Text(a[0]).Substring(Math.Max(0, Text(a[0]).Length - Convert.ToInt32(a[1]))), true);
             pConnection.CreateFunction("FLOOR", (object[] a) => Null(a[0]) ? null : (object)Math.Floor(Convert.ToDouble(a[0], CultureInfo.InvariantCulture)), true);
             pConnection.CreateFunction("CEILING", (object[] a) => Null(a[0]) ? null : (object)Math.Ceiling(Convert.ToDouble(a[0], CultureInfo.InvariantCulture)), true);
+            pConnection.CreateFunction("ROUND", (object[] a) => Null(a[0]) ? null : (object)Round(Convert.ToDecimal(a[0], CultureInfo.InvariantCulture), a.Length > 1 ? Convert.ToInt32(a[1]) : 0, a.Length > 2 && Convert.ToInt32(a[2]) != 0), true);
             pConnection.CreateFunction("DB_NAME", (object[] a) => System.IO.Path.GetFileNameWithoutExtension(pConnection.DataSource), false);
             pConnection.CreateFunction("SERVERNAME", (object[] a) => Environment.MachineName, false);
             pConnection.CreateFunction("COLLENGTH", (object[] a) => ColumnLength(Text(a[0])), true);
@@ -53,6 +54,21 @@ namespace SqlServerStandIn
         }
 
         #region Helpers
+
+        /// <summary>
+        /// ROUND(value, length[, function]): a function other than 0 truncates.
+        /// </summary>
+        private static double Round(decimal pValue, int pLength, bool pTruncate)
+        {
+            decimal scale = 1m;
+            for (int i = 0; i < Math.Abs(pLength); i++)
+            {
+                scale *= 10m;
+            }
+            decimal shifted = pLength >= 0 ? pValue * scale : pValue / scale;
+            shifted = pTruncate ? decimal.Truncate(shifted) : Math.Round(shifted, MidpointRounding.AwayFromZero);
+            return (double)(pLength >= 0 ? shifted / scale : shifted * scale);
+        }
 
         /// <summary>
         /// The length of a character column's declared type, -1 for one without (max).

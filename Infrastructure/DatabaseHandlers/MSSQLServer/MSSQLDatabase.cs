@@ -30,9 +30,11 @@ namespace DatabaseHandlers.MSSQLServer
 
         #region Commands
 
+        /// <summary>
+        /// The previous command is left to its reader, which may still be open.
+        /// </summary>
         public void CreateCommand(string pSQL, DbTransaction pTransaction = null)
         {
-            mCommand?.Dispose();
             mCommand = mConnection.CreateCommand();
             mCommand.CommandText = pSQL;
             mCommand.Transaction = pTransaction;
