@@ -189,15 +189,7 @@ namespace Tests
 
                 Environment.SetEnvironmentVariable("LORDALIA_HOSTED", null);
                 MemoryCacher.Delete("url_601");
-                if (OperatingSystem.IsWindows())
-                {
-                    Assert.Equal("http://localhost:8523/LordaliaServer/Web/", builder.GetUrls(601)[0].ApiPath);
-                }
-                else
-                {
-                    // The registry is next, and this platform has none.
-                    Assert.Throws<PlatformNotSupportedException>(() => builder.GetUrls(601));
-                }
+                Assert.Equal("http://localhost:8523/LordaliaServer/Web/", builder.GetUrls(601)[0].ApiPath);
             }
             finally
             {

@@ -67,8 +67,9 @@ namespace Lordalia.Api.Services.Builders
             {
                 // The 32-bit view is tried first so that installs under WOW6432Node are found on
                 // 64-bit Windows. The key path embeds the company code, for example LO42. The key
-                // is opened read-only.
-                using (RegistryKey key1 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey($"SOFTWARE\\Lordalia\\LO{companyCode}\\Server", false))
+                // is opened read-only. Off Windows there is no registry, and the localhost default
+                // is used.
+                using (RegistryKey key1 = !System.OperatingSystem.IsWindows() ? null : RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey($"SOFTWARE\\Lordalia\\LO{companyCode}\\Server", false))
                 {
                     if (key1 != null)
                     {
@@ -80,7 +81,7 @@ namespace Lordalia.Api.Services.Builders
                     }
                     else
                     {
-                        using (RegistryKey key2 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey($"SOFTWARE\\Lordalia\\LO{companyCode}\\Server", false))
+                        using (RegistryKey key2 = !System.OperatingSystem.IsWindows() ? null : RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey($"SOFTWARE\\Lordalia\\LO{companyCode}\\Server", false))
                         {
                             if (key2 != null)
                             {
