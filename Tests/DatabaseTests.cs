@@ -3,13 +3,15 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using BelraBex;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Tests
@@ -18,22 +20,32 @@ namespace Tests
     /// The database through DatabaseHandler as the jobs use it, on the database that the property
     /// server configures and gives its schema at start.
     /// </summary>
-    public class DatabaseTests : IClassFixture<WebApplicationFactory<WEBAPI.Program>>
+    public class DatabaseTests : IClassFixture<DatabaseTests.PropertyServer>
     {
         /// <summary>
-        /// Every test run starts the property server on an empty database file of its own.
+        /// The property server on an empty database file of this test run.
         /// </summary>
-        [ModuleInitializer]
-        internal static void UseEmptyDatabase()
+        public class PropertyServer : WebApplicationFactory<WEBAPI.Program>
         {
-            string file = Path.Combine(Path.GetTempPath(), "Lordalia-tests-" + Guid.NewGuid().ToString("N") + ".db");
-            Environment.SetEnvironmentVariable("Database__ConnectionString", "Data Source=" + file);
-            AppDomain.CurrentDomain.ProcessExit += (pSender, pArgs) => File.Delete(file);
+            private readonly string mFile = Path.Combine(Path.GetTempPath(), "Lordalia-tests-" + Guid.NewGuid().ToString("N") + ".db");
+
+            protected override void ConfigureWebHost(IWebHostBuilder pBuilder)
+            {
+                pBuilder.UseSetting("Database:ConnectionString", "Data Source=" + mFile);
+            }
+
+            protected override void Dispose(bool pDisposing)
+            {
+                base.Dispose(pDisposing);
+                File.Delete(mFile);
+            }
         }
 
-        public DatabaseTests(WebApplicationFactory<WEBAPI.Program> pFactory)
+        public DatabaseTests(PropertyServer pFactory)
         {
-            pFactory.CreateClient().Dispose();
+            // Other hosts of this test process may have pointed the one DatabaseHandler elsewhere.
+            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
+            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
         }
 
         private static async Task<int> NextTransactionID(IDatabase pDB)
