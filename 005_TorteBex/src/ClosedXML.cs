@@ -154,7 +154,7 @@ namespace TorteBex
             throw new NotImplementedException();
         }
 
-        public void mergeAndAlign(int pFirstRow, int pFirstCol, int pLastRow, int pLastCol, XLDrawingHorizontalAlignment pHorizontal, XLDrawingVerticalAlignment pVertical)
+        public void mergeAndAlign(int pFirstRow, int pFirstCol, int pLastRow, int pLastCol, XLDrawingHorizontalAlignment pHorizontal = XLDrawingHorizontalAlignment.Left, XLDrawingVerticalAlignment pVertical = XLDrawingVerticalAlignment.Bottom)
         {
             throw new NotImplementedException();
         }

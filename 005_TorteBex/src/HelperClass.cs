@@ -9,7 +9,7 @@ namespace TorteBex
     /// <summary>
     /// Reads the data of the reports from the venue's database.
     /// </summary>
-    public static class HelperClass
+    public class HelperClass
     {
         #region Data sets
 
@@ -40,7 +40,7 @@ namespace TorteBex
         /// <summary>
         /// The first table of the data set.
         /// </summary>
-        public static DataTable GetDataSetTable(this DataSet pDataSet)
+        public static DataTable GetDataSetTable(DataSet pDataSet)
         {
             throw new NotImplementedException();
         }

@@ -126,7 +126,7 @@ namespace TorteBex.Reservations
 
             List<DBParam> listDBParams = new List<DBParam>();
 
-            DataTable dataTable = (await HelperClass.GetDataSet2(pSQL, listDBParams)).GetDataSetTable();
+            DataTable dataTable = HelperClass.GetDataSetTable(await HelperClass.GetDataSet2(pSQL, listDBParams));
 
             foreach (DataRow dataRow in dataTable.Rows)
             {

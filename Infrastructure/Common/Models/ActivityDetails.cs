@@ -8,6 +8,7 @@ namespace Infrastructure.Common.Models
     public class ActivityDetails
     {
         public int Category { get; set; }
+        public int UserID { get; set; }
         public string UserName { get; set; }
         public DateTime ActionDate { get; set; }
         public int Tag { get; set; }

@@ -108,6 +108,7 @@ namespace Infrastructure.Common.Models
         public bool ExcludeGeneratedForText { get; set; }
         public string DateGenerated { get; set; }
         public bool HideDefaultPage { get; set; }
+        public bool Oversize { get; set; }
         public List<Section> Sections { get; set; } = new List<Section>();
         public List<Page> Pages { get; set; } = new List<Page>();
         public byte[] Spreadsheet { get; set; }

@@ -21,7 +21,7 @@ namespace Infrastructure.Common.Models
         public bool IsTaxable { get; set; }
         public bool NeverSold { get; set; }
         public decimal CostPrice { get; set; }
-        public double ReOrderLevel { get; set; }
+        public decimal ReOrderLevel { get; set; }
         public int SmallUnitsProductID { get; set; }
         public int CategoryID2 { get; set; }
         public int CategoryID3 { get; set; }

@@ -1,0 +1,17 @@
+namespace Infrastructure.Common
+{
+    /// <summary>
+    /// Numbers that the database stores for fixed types.
+    /// </summary>
+    public class DatabaseEnumerators
+    {
+        /// <summary>
+        /// The account types that are patron and employee accounts (SdAccounts.AccountTypeID).
+        /// </summary>
+        public enum AccountTypes
+        {
+            Employee = 2,
+            Patron = 7
+        }
+    }
+}
