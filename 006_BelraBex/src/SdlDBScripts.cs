@@ -1,7 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Common;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
+using Logging;
 
 namespace BelraBex
 {
@@ -15,14 +21,69 @@ namespace BelraBex
             throw new NotImplementedException();
         }
 
-        public static Task<List<DBScriptInfo>> LoadScripts()
+        /// <summary>
+        /// Every script that SsScripts holds, in the order of their IDs.
+        /// </summary>
+        public static async Task<List<DBScriptInfo>> LoadScripts()
         {
-            throw new NotImplementedException();
+            List<DBScriptInfo> scripts = new List<DBScriptInfo>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT ScriptID,Name,ReplicationOnly,Script FROM SsScripts WITH (NOLOCK) ORDER BY ScriptID");
+                using (DbDataReader SQLdta = await DB.ExecuteReader())
+                {
+                    while (await SQLdta.ReadAsync())
+                    {
+                        scripts.Add(new DBScriptInfo
+                        {
+                            mScriptID = await DB.SQLGetId(SQLdta, 0),
+                            mName = await DB.SQLGetString(SQLdta, 1),
+                            mReplicationOnly = await DB.SQLGetBoolean(SQLdta, 2),
+                            mScript = await DB.SQLGetString(SQLdta, 3)
+                        });
+                    }
+                }
+            }
+            return scripts;
         }
 
-        public static Task<bool> ExecuteScripts(List<DBScriptInfo> pScripts, int pVenueID)
+        /// <summary>
+        /// Runs the scripts, their batches split at GO lines; a replication-only script runs only
+        /// on a replicated database (one with sym_ tables). A failing script is logged and the
+        /// others still run; the result is false when any failed.
+        /// </summary>
+        public static async Task<bool> ExecuteScripts(List<DBScriptInfo> pScripts, int pVenueID)
         {
-            throw new NotImplementedException();
+            bool replicated = await DBUtils.CountRows("INFORMATION_SCHEMA.TABLES", "WHERE TABLE_NAME like 'sym_%'") > 0;
+            bool result = true;
+            foreach (DBScriptInfo script in pScripts)
+            {
+                if (script.mReplicationOnly && !replicated)
+                {
+                    continue;
+                }
+                try
+                {
+                    using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+                    {
+                        foreach (string batch in Regex.Split(script.mScript ?? string.Empty, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
+                        {
+                            if (batch.Trim().Length > 0)
+                            {
+                                DB.CreateCommand(batch);
+                                DB.SetCommandTimeout(0);
+                                await DB.ExecuteNonQuery();
+                            }
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    CustomLogger.CreateLog(pVenueID, LordaliaLogType.eError, "Database script " + script.mScriptID + " " + script.mName + " failed", e);
+                    result = false;
+                }
+            }
+            return result;
         }
     }
 }
