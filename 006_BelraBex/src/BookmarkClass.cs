@@ -5,8 +5,6 @@ using Infrastructure.Common;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Enums;
-using CyvavelPosApi;
-using Builder;
 using System.Data.SqlTypes;
 
 namespace BelraBex

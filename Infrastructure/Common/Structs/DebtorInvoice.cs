@@ -6,6 +6,7 @@ namespace Infrastructure.Common.Structs
     public struct DebtorInvoice
     {
         public DateTime mArrivalDate { get; set; }
+        public decimal mBalance { get; set; }
         public decimal mCharges { get; set; }
         public int mCreditNoteTransID { get; set; }
         public DateTime mDate { get; set; }
