@@ -1,7 +1,7 @@
 namespace BelraBex
 {
     /// <summary>
-    /// What a debtor statement shows: every transaction, or the account summary only.
+    /// What a statement shows: its transactions, or the account summary only.
     /// </summary>
     public enum StatementType
     {

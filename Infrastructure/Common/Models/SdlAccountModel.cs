@@ -1,5 +1,3 @@
-using System;
-
 namespace Infrastructure.Common.Models
 {
     /// <summary>
@@ -7,5 +5,6 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class SdlAccountModel
     {
+        public string EmailAddress { get; set; }
     }
 }

@@ -21,6 +21,11 @@ namespace Infrastructure.Common.Utilities
         }
 
         /// <summary>
+        /// The time zone of the venue that was loaded last.
+        /// </summary>
+        public static string mTimeZoneID;
+
+        /// <summary>
         /// Reads the XML settings file Lordalia.config of the base directory.
         /// </summary>
         public static LordaliaXMLConfig LoadXMLConfig()
