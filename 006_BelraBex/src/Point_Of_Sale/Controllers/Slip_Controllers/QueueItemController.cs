@@ -1,0 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Infrastructure.Common.Enums;
+using Infrastructure.Common.Models;
+
+namespace BelraBex.Point_Of_Sale.Controllers.Slip_Controllers
+{
+    /// <summary>
+    /// A slip waiting in SlipQueue to be printed.
+    /// </summary>
+    public class QueueItemController
+    {
+        #region Properties
+
+        public int QueueID { get; set; }
+        public int PosTabID { get; set; }
+        public int UserID { get; set; }
+        public int POSTerminalID { get; set; }
+        public SlipTypes SlipType { get; set; }
+        public DateTime DateQueued { get; set; }
+        public List<int> TransactionIDs { get; set; }
+        public int CashupID { get; set; }
+        public int ReservationID { get; set; }
+        public string AccountName { get; set; }
+        public string RoomName { get; set; }
+        public bool PrintRaw { get; set; }
+        public int SupervisorID { get; set; }
+        public bool ShowDeletedTables { get; set; }
+        public int InvoiceID { get; set; }
+        public string FailureReason { get; set; }
+        public List<POSProductsPerPrinter> ProductsPerPrinterList { get; set; }
+        public List<PosTransactionListViewDetails> OrderItems { get; set; }
+        public bool IsVoid { get; set; }
+        public bool IsCashDrawer { get; set; }
+        public bool CMIsSummaryCashup { get; set; }
+        public DateTime CMStartDate { get; set; }
+        public DateTime CMEndDate { get; set; }
+        public List<int> CMSummaryUserIDs { get; set; }
+        public DateTime CMCashupDate { get; set; }
+        public bool IsStandalone { get; set; }
+        public List<int> CashupIDs { get; set; }
+        public List<int> CMRevenueCentreIDs { get; set; }
+
+        #endregion
+
+        #region Queue
+
+        /// <summary>
+        /// The object that the JSON text pJson holds.
+        /// </summary>
+        public static T GetObjectFromJson<T>(string pJson)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Takes a slip off the queue.
+        /// </summary>
+        public static Task<bool> Delete(int pQueueID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Records why a queued slip could not be printed.
+        /// </summary>
+        public static Task PrintFailure(int pQueueID, string pReason)
+        {
+            throw new NotImplementedException();
+        }
+
+        #endregion
+    }
+}
