@@ -104,11 +104,11 @@ namespace BelraBex
 
             // Blocks on the load. The offline check above runs first, so no load happens when the
             // service is unreachable.
-            BrameviaPosTabModel lPosTab = BrameviaPosTab.Load(pPosTabID).Result;
+            SdhPosTabModel lPosTab = SdhPosTab.Load(pPosTabID).Result;
             return postTable(lPosTab, pNightsBridgeRoom, out pErrMessage);
         }
 
-        private bool postTable(BrameviaPosTabModel pPosTab, POSNightsBridgeInHouseRoom pNightsBridgeRoom, out string pErrMessage)
+        private bool postTable(SdhPosTabModel pPosTab, POSNightsBridgeInHouseRoom pNightsBridgeRoom, out string pErrMessage)
         {
             bool hasPosted = false;
             pErrMessage = string.Empty;
@@ -129,9 +129,9 @@ namespace BelraBex
 
             try
             {
-                var lTransactions = BrameviaTransaction.LoadPosTableTransactions(pPosTab.PosTabID).Result;
+                var lTransactions = SdhTransaction.LoadPosTableTransactions(pPosTab.PosTabID).Result;
                 string aCurrencyCode = SdlCache.CurrencyCodes.GetCode(SdlCache.ActiveVenue.CurrencyNumber);
-                foreach (BrameviaTransactionModel aTran in lTransactions)
+                foreach (SdhTransactionModel aTran in lTransactions)
                 {
                     // Already-posted transactions are skipped, so running this again on the same
                     // table sends only what was added since. The check asks the database each time
@@ -196,7 +196,7 @@ namespace BelraBex
                     }
                     else if (aTran.ExpenseTypeID > 0)
                     {
-                        string aExpenseTypeName = GarletorExpenseType.GetExpenseTypeName(aTran.ExpenseTypeID);
+                        string aExpenseTypeName = SdlExpenseType.GetExpenseTypeName(aTran.ExpenseTypeID);
                         Extra aRequestExtra = new Extra()
                         {
                             AccountID = pNightsBridgeRoom.AccountID,
@@ -218,7 +218,7 @@ namespace BelraBex
                     }
                     else if (aTran.LevyID > 0)
                     {
-                        string aLevyName = BrameviaLevies.GetLevyName(aTran.LevyID);
+                        string aLevyName = SdhLevies.GetLevyName(aTran.LevyID);
                         Extra aRequestExtra = new Extra()
                         {
                             AccountID = pNightsBridgeRoom.AccountID,
@@ -280,7 +280,7 @@ namespace BelraBex
             }
         }
 
-        private async Task markTranAsPosted(BrameviaTransactionModel pTran, int pNBAccountID, int pNBExtraID)
+        private async Task markTranAsPosted(SdhTransactionModel pTran, int pNBAccountID, int pNBExtraID)
         {
             try
             {
@@ -348,7 +348,7 @@ namespace BelraBex
             }
         }
 
-        private async Task<bool> isPostedToNightsBridge(BrameviaTransactionModel pTran)
+        private async Task<bool> isPostedToNightsBridge(SdhTransactionModel pTran)
         {
             // A transaction without a positive ID counts as not posted, so it is always sent.
             if (pTran.TransactionID <= 0)

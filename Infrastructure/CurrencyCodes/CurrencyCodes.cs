@@ -14,5 +14,14 @@ namespace CurrencyCodes
         {
             throw new NotImplementedException();
         }
+    
+
+        /// <summary>
+        /// The ISO 4217 code of the currency numbered pCurrencyNumber.
+        /// </summary>
+        public string GetCode(int pCurrencyNumber)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

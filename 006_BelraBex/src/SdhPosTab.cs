@@ -1,0 +1,17 @@
+using System;
+using System.Threading.Tasks;
+using Infrastructure.Common.Models;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// The point-of-sale tables (tabs).
+    /// </summary>
+    public class SdhPosTab
+    {
+        public static Task<SdhPosTabModel> Load(int pPosTabID)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
