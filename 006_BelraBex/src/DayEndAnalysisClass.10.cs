@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Infrastructure.Common.Constants;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
-using Infrastructure.DatabaseHandlers.ProcedureClasses;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Extensions;
-using Infrastructure.DatabaseHandlers;
-using Infrastructure.DatabaseHandlers.ProcedureModels;
 using Newtonsoft.Json;
-using Infrastructure.Common.Helpers;
 
 namespace BelraBex
 {

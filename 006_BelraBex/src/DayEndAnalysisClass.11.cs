@@ -1,5 +1,4 @@
 using Infrastructure.Common.Enums;
-using Infrastructure.Common.Resources;
 using Infrastructure.Common.Structs;
 using System.Data;
 using Infrastructure.Common;

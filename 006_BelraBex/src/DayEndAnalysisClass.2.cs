@@ -3,7 +3,6 @@ using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
 using Logging;
 using Newtonsoft.Json;
-using GarletorInterfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,13 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using System.Linq;
-using DatabaseHandlers.DataHandler;
-using DatabaseHandlers.DataSetConvertor;
-using DatabaseHandlers.NoDataSetHandler;
 using System.Data.SqlClient;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Enums;
-using Infrastructure.Common.ExtensionMethods;
 
 namespace BelraBex
 {

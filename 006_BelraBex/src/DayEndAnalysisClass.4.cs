@@ -6,7 +6,6 @@ using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
 using System.Linq;
 using Logging;
-using Infrastructure.Structs;
 namespace BelraBex
 {
     public partial class DayEndAnalysisClass

@@ -3,7 +3,6 @@ using Infrastructure.Common.Structs;
 using Logging;
 using System;
 using System.Collections.Generic;
-using DatabaseHandlers.SDAPI;
 
 namespace BelraBex
 {

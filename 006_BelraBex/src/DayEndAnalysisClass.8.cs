@@ -4,15 +4,10 @@ using System;
 using System.Collections.Generic;
 
 
-using DataAccess.Common;
 
 
 using System.Net.Http;
 using Newtonsoft.Json;
-using AccountingSystems;
-using ExportTypes;
-using Infrastructure.Common.Dtos;
-using Zapper.Common.Utility;
 using System.Threading.Tasks;
 using Logging;
 

@@ -3,7 +3,6 @@ using Infrastructure.Common.Structs;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using BrameviaDebtors;
 
 namespace BelraBex
 {

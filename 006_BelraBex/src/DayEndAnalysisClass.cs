@@ -8,7 +8,6 @@ using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Utilities;
-using Infrastructure.Common.Utilities.Strings;
 using Logging;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;

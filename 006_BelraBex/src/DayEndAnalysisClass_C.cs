@@ -1,22 +1,12 @@
 using System;
 using System.Collections.Generic;
-using Infrastructure.Common.Classes;
 using Infrastructure.Common.Structs;
-using Infrastructure.Common.ReportingStructs;
-using Infrastructure.Common.Structs.Reports;
-using DatabaseHandlers.ReconDbHandlers;
 using System.Xml.Serialization;
 using System.Data.SqlClient;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using AutoMapper;
-using Infrastructure.Common.ApiData.Requests;
-using Infrastructure.Common.Structs.Pms;
-using BelraBex.Day_End;
-using Infrastructure.Common.Classes.Reports;
 using Infrastructure.Common.Enums;
-using DatabaseHandlers.AccountingDbHandlers;
-using static BelraBex.AccountingIntegration.FileExport.MyobSupplierItemInvoiceClass;
 
 namespace BelraBex
 {
