@@ -13,7 +13,6 @@ namespace BelraBex
     public partial class DayEndAnalysisClass
     {
         #region Constants...
-        private const string mSuppliersGLCode = "Suppliers";
         #endregion 
 
         #region Functions...	
