@@ -22,7 +22,7 @@ namespace BelraBex
 			{
 				List<DayEndDataTableModel> mDayEnds = new List<DayEndDataTableModel>();
 
-				using (DatabaseInterface.IDatabase DB = DatabaseHandler.GetDatabaseHandler(""))
+				using (DatabaseHandlers.DatabaseInterface.IDatabase DB = DatabaseHandler.GetDatabaseHandler(""))
 				{
 					// The reader ordinals used below follow the order of this column list, so a
 					// column added or moved here must be matched in every SQLGet call.
@@ -79,7 +79,7 @@ namespace BelraBex
 
 								DateTime dateCreated = await DB.SQLGetDateTime(reader, 9);
 								DateTime dateExported = await DB.SQLGetDateTime(reader, 16);
-								dayEnd.ID = (saleReconId == -2 ? 0 : saleReconId).ToString();
+								dayEnd.ID = (saleReconId == -2 ? 0 : saleReconId);
 								dayEnd.DateClosed = (await DB.SQLGetDateTime(reader, 1)).ToString("dd MMM yyyy HH:mm:ss"); //SalesReconDate
 								dayEnd.OpeningBalance = formatStringForDayEnd(await DB.SQLGetDecimal(reader, 2));
 								dayEnd.totalsales = formatStringForDayEnd(await DB.SQLGetDecimal(reader, 5));

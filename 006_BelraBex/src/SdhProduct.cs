@@ -86,5 +86,11 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+    
+
+        public static bool IsGeneralExpense(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

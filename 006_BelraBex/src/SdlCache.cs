@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Infrastructure.Common.Models;
+using Infrastructure.Common.Utilities;
 using Infrastructure.Common.Structs;
 
 namespace BelraBex
@@ -14,6 +15,8 @@ namespace BelraBex
         public static SdlInterfacesModel Interfaces { get; set; }
         public static List<SdlReservationStatusModel> ReservationStatuses { get; set; }
         public static SdlLookupList LuLookupTitles { get; set; }
+        public static SdlLookupList LuLookupPOSRevenueIDs { get; set; }
+        public static LordaliaConfig Config { get; set; }
 
         /// <summary>
         /// The name under which a table shared between venues is reached.

@@ -12,6 +12,7 @@ namespace Infrastructure.Common.Structs
         public string Debtor;
         public DateTime CloseDate;
         public DateTime PrevCloseDate;
+        public DateTime FromDate;
         public decimal OpeningBalance;
         public decimal ClosingBalance;
     }

@@ -1,9 +1,22 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A row of the accounting summary of deposits.
+    /// </summary>
     public class AccountingSummaryDepositsModel
     {
+        public string Folio { get; set; }
+        public string Tag { get; set; }
+        public bool FontBold { get; set; }
+        public string EffectiveDate { get; set; }
+        public string BankDate { get; set; }
+        public string CaptureDate { get; set; }
+        public string PaymentDescription { get; set; }
+        public string CompanyName { get; set; }
+        public string GuestName { get; set; }
+        public string Amount { get; set; }
+        public decimal AmountNumber { get; set; }
+        public string RefundAmount { get; set; }
+        public string CancellationFee { get; set; }
     }
 }

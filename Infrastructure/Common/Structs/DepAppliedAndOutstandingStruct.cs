@@ -1,9 +1,11 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// How much of a deposit is applied and how much is still outstanding.
+    /// </summary>
     public struct DepAppliedAndOutstandingStruct
     {
+        public decimal AmountAllocated;
+        public decimal AmountOutstanding;
     }
 }

@@ -1,9 +1,22 @@
-using System;
-using System.Collections.Generic;
+using Infrastructure.Common.Enums;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A row of the deposit ledger report.
+    /// </summary>
     public class DepositLedgerRow
     {
+        public string OBHeader { get; set; }
+        public bool FontBold { get; set; }
+        public string Description { get; set; }
+        public string Folio { get; set; }
+        public string EffectiveDate { get; set; }
+        public string CaptureDate { get; set; }
+        public string DR { get; set; }
+        public string CR { get; set; }
+        public TagStruct Tag { get; set; }
+        public tranType TransTypeID { get; set; }
+        public string SubRowDropDownName { get; set; }
     }
 }

@@ -3,7 +3,7 @@ namespace Infrastructure.Common.Structs
     /// <summary>
     /// The tag of an accounting report row: which figures it sums and how to find its detail lines.
     /// </summary>
-    public struct TagStruct
+    public class TagStruct
     {
         public string GLCode;
         public string Description;
