@@ -3,6 +3,7 @@ using Infrastructure.Common.Structs;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using static BelraBex.SdhDebtors;
 
 namespace BelraBex
 {
