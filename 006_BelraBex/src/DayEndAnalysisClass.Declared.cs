@@ -10,6 +10,18 @@ namespace BelraBex
     /// </summary>
     public partial class DayEndAnalysisClass
     {
+        #region Report types
+
+        /// <summary>
+        /// The kind of period a ledger report covers, passed on as @ReportType; the numbers are
+        /// those of ReportAccountingType (MonthEnd, AccountingExport, SalesRecon).
+        /// </summary>
+        public const int ACC_REPORT_TYPE_MONTH_END_MTD = (int)ReportAccountingType.MonthEnd;
+        public const int ACC_REPORT_TYPE_PASTELEXPORT = (int)ReportAccountingType.AccountingExport;
+        public const int ACC_REPORT_TYPE_DAYEND = (int)ReportAccountingType.SalesRecon;
+
+        #endregion
+
         /// <summary>
         /// Which transactions a balance sums: the GL code, tax, period and kind that they must
         /// match.

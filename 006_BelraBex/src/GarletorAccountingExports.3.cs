@@ -4,8 +4,6 @@ namespace BelraBex
     using DatabaseHandlers.DatabaseInterface;
     using Infrastructure.Common;
     using Infrastructure.Common.Enums;
-    using Infrastructure.Common.Flags;
-    using Infrastructure.Common.Functions;
     using Infrastructure.Common.Structs;
     using Logging;
     using Newtonsoft.Json;

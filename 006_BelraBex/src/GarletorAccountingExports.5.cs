@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
 using DatabaseHandlers.DatabaseInterface;
-using Utils;
 using Logging;
 using System.Data;
 using Newtonsoft.Json.Linq;
