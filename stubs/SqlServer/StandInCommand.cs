@@ -88,6 +88,7 @@ namespace SqlServerStandIn
             mVariables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             mPending = new StringBuilder();
             mAffected = -1;
+            mReturned = false;
             RunNodes(nodes);
 
             rReader = null;
@@ -115,12 +116,26 @@ namespace SqlServerStandIn
         private Dictionary<string, object> mVariables;
         private StringBuilder mPending;
         private int mAffected;
+        private bool mReturned;
 
         private void RunNodes(List<TSql.Node> pNodes)
         {
             foreach (TSql.Node node in pNodes)
             {
-                if (node.Condition != null)
+                if (mReturned)
+                {
+                    return;
+                }
+                if (node.Return)
+                {
+                    mReturned = true;
+                }
+                else if (node.Execute != null)
+                {
+                    Flush();
+                    RunNodes(TSql.Parse(Convert.ToString(Scalar("SELECT " + node.Execute), CultureInfo.InvariantCulture)));
+                }
+                else if (node.Condition != null)
                 {
                     Flush();
                     bool holds = Convert.ToInt64(Scalar("SELECT CASE WHEN " + node.Condition + " THEN 1 ELSE 0 END")) == 1;

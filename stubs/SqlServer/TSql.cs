@@ -125,8 +125,9 @@ namespace SqlServerStandIn
         #region Statements
 
         /// <summary>
-        /// A statement (Sql), an IF (Condition, Then, Else) or a variable's value (Variable, Sql the
-        /// expression, null for none).
+        /// A statement (Sql), an IF (Condition, Then, Else), a variable's value (Variable, Sql the
+        /// expression, null for none), a RETURN, or an EXEC of the SQL that the expression Execute
+        /// gives.
         /// </summary>
         internal sealed class Node
         {
@@ -135,6 +136,8 @@ namespace SqlServerStandIn
             public List<Node> Then = new List<Node>();
             public List<Node> Else = new List<Node>();
             public string Variable;
+            public bool Return;
+            public string Execute;
         }
 
         private static readonly HashSet<string> mStarts = new HashSet<string>
@@ -236,11 +239,42 @@ namespace SqlServerStandIn
             {
                 return new List<Node>();
             }
-            if (first.Is("EXEC") || first.Is("EXECUTE") || first.Is("MERGE") || first.Is("WHILE") || first.Is("RETURN"))
+            if (first.Is("RETURN"))
+            {
+                return new List<Node> { new Node { Return = true } };
+            }
+            if (first.Is("EXEC") || first.Is("EXECUTE"))
+            {
+                return Execute(statement);
+            }
+            if (first.Is("MERGE") || first.Is("WHILE"))
             {
                 throw new NotSupportedException(first.Upper + " is not run by the stand-in: " + Join(statement));
             }
             return Statement(statement).Select(s => new Node { Sql = s }).ToList();
+        }
+
+        /// <summary>
+        /// EXEC sp_executesql @sql, EXEC (@sql) and EXEC sp_rename 'table.column', 'name', 'COLUMN'.
+        /// </summary>
+        private static List<Node> Execute(List<Token> pStatement)
+        {
+            List<Token> words = pStatement.Where(t => t.Kind != Kind.Space).ToList();
+            if (words.Count > 1 && words[1].Value == "(")
+            {
+                return new List<Node> { new Node { Execute = Join(pStatement.GetRange(pStatement.IndexOf(words[1]) + 1, Close(pStatement, pStatement.IndexOf(words[1])) - pStatement.IndexOf(words[1]) - 1)) } };
+            }
+            if (words.Count > 2 && words[1].Is("sp_executesql"))
+            {
+                List<List<Token>> args = SplitTop(pStatement.Skip(pStatement.IndexOf(words[1]) + 1).ToList(), ",");
+                return new List<Node> { new Node { Execute = Join(args[0]) } };
+            }
+            if (words.Count > 5 && words[1].Is("sp_rename") && (words.Count < 7 || words[6].Value.Trim('\'').Equals("COLUMN", StringComparison.OrdinalIgnoreCase)))
+            {
+                string[] column = words[2].Value.Trim('\'').Split('.');
+                return new List<Node> { new Node { Sql = "ALTER TABLE " + column[0] + " RENAME COLUMN " + column[1] + " TO " + words[4].Value.Trim('\'') } };
+            }
+            throw new NotSupportedException("EXEC is not run by the stand-in: " + Join(pStatement));
         }
 
         private static int NextWord(List<Token> pTokens, int i)
@@ -262,6 +296,7 @@ namespace SqlServerStandIn
         {
             string first = pTokens[pStart].Upper;
             bool seenSelect = first == "SELECT";
+            bool seenMain = false;
             int depth = 0;
             int cases = 0;
             for (int j = pStart + 1; j < pTokens.Count; j++)
@@ -281,6 +316,13 @@ namespace SqlServerStandIn
                 if (!mStarts.Contains(word)) continue;
                 int previous = PreviousWord(pTokens, j - 1);
                 string before = previous >= 0 ? pTokens[previous].Upper : string.Empty;
+                if (first == "WITH" && !seenMain && (word == "SELECT" || word == "INSERT" || word == "UPDATE" || word == "DELETE"))
+                {
+                    seenMain = true;
+                    first = word;
+                    seenSelect = word == "SELECT";
+                    continue;
+                }
                 switch (word)
                 {
                     case "SELECT":
@@ -369,6 +411,29 @@ namespace SqlServerStandIn
             List<Token> tokens = pTokens.ToList();
             int first = NextWord(tokens, 0);
             string word = tokens[first].Upper;
+            if (word == "WITH")
+            {
+                int main = FindTop(tokens, first + 1, "SELECT");
+                foreach (string other in new[] { "UPDATE", "DELETE", "INSERT" })
+                {
+                    int at = FindTop(tokens, first + 1, other);
+                    if (at >= 0 && (main < 0 || at < main)) main = at;
+                }
+                if (main > 0)
+                {
+                    List<string> rest = Statement(tokens.Skip(main).ToList());
+                    rest[0] = Join(tokens.Take(main)) + " " + rest[0];
+                    return rest;
+                }
+            }
+            if (word == "ALTER" && tokens[NextWord(tokens, first + 1)].Is("SEQUENCE"))
+            {
+                List<Token> words = tokens.Where(t => t.Kind != Kind.Space).ToList();
+                int restart = words.FindIndex(t => t.Is("RESTART"));
+                string value = restart >= 0 && restart + 2 < words.Count && words[restart + 1].Is("WITH") ? Join(words.Skip(restart + 2)) : null;
+                if (value == null) throw new NotSupportedException("ALTER SEQUENCE without RESTART WITH");
+                return new List<string> { "UPDATE __Sequences SET Value = (" + value + ") - Increment WHERE Name = '" + words[2].Value.Trim('"') + "'" };
+            }
             if (word == "TRUNCATE")
             {
                 int table = NextWord(tokens, NextWord(tokens, first + 1) + 1);
@@ -510,6 +575,11 @@ namespace SqlServerStandIn
             if (own < 0) return;
             List<Token> ownItem = items[own];
             string table = Join(ItemTable(ownItem));
+            if (source.Any(t => t.Is("LEFT") || t.Is("RIGHT") || t.Is("FULL") || t.Is("OUTER")))
+            {
+                UpdateByRow(pTokens, set, from, where, table, alias);
+                return;
+            }
             string condition = null;
             if (own == 0)
             {
@@ -532,6 +602,28 @@ namespace SqlServerStandIn
             if (!string.IsNullOrEmpty(condition)) conditions.Add("(" + condition + ")");
             if (!string.IsNullOrEmpty(whereText)) conditions.Add("(" + whereText + ")");
             string text = "UPDATE " + table + (string.Equals(table, alias, StringComparison.OrdinalIgnoreCase) ? "" : " AS " + alias) + " " + clauses + (conditions.Count > 0 ? " WHERE " + string.Join(" AND ", conditions) : string.Empty);
+            pTokens.Clear();
+            pTokens.Add(T(Kind.Word, text));
+        }
+
+        /// <summary>
+        /// UPDATE A SET c = e FROM .. (outer joins) WHERE w becomes UPDATE Table AS __target SET c = (SELECT e
+        /// FROM .. WHERE A.rowid = __target.rowid AND w) WHERE rowid IN (SELECT A.rowid FROM .. WHERE w).
+        /// </summary>
+        private static void UpdateByRow(List<Token> pTokens, int pSet, int pFrom, int pWhere, string pTable, string pAlias)
+        {
+            List<string> columns = new List<string>();
+            List<string> values = new List<string>();
+            foreach (List<Token> assignment in SplitTop(pTokens.GetRange(pSet + 1, pFrom - pSet - 1), ","))
+            {
+                int equals = assignment.FindIndex(t => t.Value == "=");
+                columns.Add(pTokens.Count > 0 ? assignment[PreviousWord(assignment, equals - 1)].Value : string.Empty);
+                values.Add(Join(assignment.Skip(equals + 1)));
+            }
+            string source = Join(pTokens.GetRange(pFrom, (pWhere >= 0 ? pWhere : pTokens.Count) - pFrom));
+            string where = pWhere >= 0 ? Join(pTokens.Skip(pWhere + 1)) : null;
+            string row = pAlias + ".rowid";
+            string text = "UPDATE " + pTable + " AS __target SET " + (columns.Count == 1 ? columns[0] : "(" + string.Join(", ", columns) + ")") + " = (SELECT " + string.Join(", ", values) + " " + source + " WHERE " + row + " = __target.rowid" + (where != null ? " AND (" + where + ")" : string.Empty) + " LIMIT 1) WHERE rowid IN (SELECT " + row + " " + source + (where != null ? " WHERE " + where : string.Empty) + ")";
             pTokens.Clear();
             pTokens.Add(T(Kind.Word, text));
         }
@@ -784,6 +876,11 @@ namespace SqlServerStandIn
                 {
                     string word = token.Upper;
                     if (word == "WITH" && call && IsHint(pTokens, next))
+                    {
+                        i = Close(pTokens, next);
+                        continue;
+                    }
+                    if (word == "OPTION" && call)
                     {
                         i = Close(pTokens, next);
                         continue;
