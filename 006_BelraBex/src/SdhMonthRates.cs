@@ -1,3 +1,7 @@
+using Infrastructure.Common.Enums;
+using DatabaseHandlers.DatabaseInterface;
+using System.Data.Common;
+using System.Threading.Tasks;
 using System;
 using Infrastructure.Common.Models;
 using Newtonsoft.Json;
@@ -16,6 +20,23 @@ namespace BelraBex
             public Int32 RateNameID;
             public Int32 Month;
             public Int32 Year;
+        }
+
+        /// <summary>
+        /// Loads the month rates of the rate pRateNameID for pMonth of pYear.
+        /// </summary>
+        public static async Task<SdhMonthRatesModel> Load(int pRateNameID, int pMonth, int pYear, IDatabase pDB = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// How the rate pRateNameID charges the product type pProductTypeID on pDate for the
+        /// reservation pReservationID.
+        /// </summary>
+        public static async Task<DefEnums.RateType> GetRateType(DateTime pDate, int pRateNameID, int pProductTypeID, int pReservationID, IDatabase pDB = null, DbTransaction pDBTran = null)
+        {
+            throw new NotImplementedException();
         }
     }
 }

@@ -1,3 +1,5 @@
+using Infrastructure.Common.Structs;
+using System.Collections.Generic;
 using System;
 using System.Data.Common;
 using System.Threading.Tasks;
@@ -46,6 +48,46 @@ namespace BelraBex
         /// The units of the product on hand in the storage area.
         /// </summary>
         public static Task<decimal> GetCurrentBalanceInStorageArea(int pProductID, int pStorageAreaID, IDatabase pDB = null, DbTransaction pDBTran = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The name of the product pProductID.
+        /// </summary>
+        public static string GetProductName(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The sub-category of the product pProductID.
+        /// </summary>
+        public static int GetSubCategoryID(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Whether the product pProductID is charged on the day of arrival.
+        /// </summary>
+        public static async Task<bool> IsChargedOnArrival(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Whether the product type pProductTypeID is accommodation.
+        /// </summary>
+        public static bool IsTypeAccommodation(int pProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Books pQuantityChange of the product pProductID in or out of the storage area pStorageAreaID.
+        /// </summary>
+        public static async Task UpdateStockOnHand(int pProductID, int pStorageAreaID, decimal pQuantityChange, decimal pQuantity, bool pIsReceived, int pActiveUserID, decimal pCostPrice, string pReference, string pComment, int pTransactionID)
         {
             throw new NotImplementedException();
         }

@@ -221,7 +221,7 @@ namespace BelraBex
                         }
 
                         //Booking Sources check when reservation modified
-                        if (Utils.IsConnectedToInternet())
+                        if (Methods.IsConnectedToInternet())
                         {
                             // The departure date from before the modification is passed so the
                             // channel check can see date changes.

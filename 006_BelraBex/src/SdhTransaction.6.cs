@@ -332,7 +332,7 @@ namespace BelraBex
                                             // this line's. The cast to short truncates quantities
                                             // above 32767.
                                             tModel.Quantity = (short)qty;
-                                            tModel.TerminalID = pTerminalNo;
+                                            tModel.TerminalID = pTerminalNo.ToString();
 
                                             if (resModel != null && resModel.IsConference)
                                             {
@@ -621,7 +621,7 @@ namespace BelraBex
                                     tModel.AccountID = pAccountID;
                                     tModel.ContactID = pContactID;
                                     tModel.Quantity = (short)qty;
-                                    tModel.TerminalID = pTerminalNo;
+                                    tModel.TerminalID = pTerminalNo.ToString();
 
                                     if (resModel != null && resModel.IsConference)
                                     {

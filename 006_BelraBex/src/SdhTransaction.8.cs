@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Data.SqlTypes;
 using System.Threading.Tasks;
 using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
+using Enums = Infrastructure.Common.Enums;
 using Infrastructure.Common;
 using Infrastructure.Common.Models;
 
@@ -32,7 +34,7 @@ public partial class SdhTransaction
       // through LevySource_TransactionID, excluding levies of rate type 3; if no such levy line
       // exists the SUM is NULL, so the whole expression is NULL.
       string lSql = "SELECT QuoteTransactionID,SdQuoteTransactions.QuoteID,IsIncome,VenueID,ProductID,SdQuoteTransactions.UserID,AccountID,SdQuoteTransactions.DateCreated,DateEffective,DateChanged,DateCashedUp,ChangeReason,Comments,Amount,InvRecp,0,IsCashSale,PaymentTypeID,Tax1_TaxID,Tax1,IsTransferred,Tomsa_TransactionID,Comm_TransactionID,Package_RateNameID,CreditNoteID,BPayRefund_TransactionID,LevyID,ExpenseTypeID,CommissionPaid,ExportDate,IsOpenBalance,Change_UserID,Quantity,TransferedFrom_ReservationID,PosTabID,Conf_ReservationID,NULL,Refund_Date,Refund_Comment,Refund_UserID,IsPOSPrinted,POSComment,Cancel_TransactionID,Original_AccountID,BankDate,POSRevenueID,PackageGroupID,Adults,Child1,Child2,Child3,LevySource_TransactionID,SdQuoteTransactions.RateNameID,StockUpdated,StockExcluded,Room_ProductID,CostPrice,IsPrePaid,Pastel_ExportID,CreditNote_InvoiceID,WriteOff_InvoiceID,IsLongStay,(SELECT SUM(T.Amount) FROM SdQuoteTransactions T WITH (NOLOCK) WHERE T.LevyID in (SELECT X.LevyID FROM SxRateNameLevy X WITH (NOLOCK) WHERE X.LevyRateType <> " + 3.ToString() + " AND X.RateNameID = SdQuoteTransactions.RateNameID) AND T.LevySource_TransactionID = SdQuoteTransactions.QuoteTransactionID) + SdQuoteTransactions.Amount,CategoryID,Tip_UserID,RateType,Tip_AccountID,SubCategoryID,ProductTypeType,BPayRefund_TransactionID,Cancellation_TransactionID,SdQuotes.ContactID FROM SdQuoteTransactions WITH (NOLOCK) LEFT JOIN SdQuotes ON SdQuoteTransactions.QuoteID = SdQuotes.QuoteID " + lWhere + " ORDER BY ProductID DESC,LevyID DESC,PaymentTypeID DESC,ExpenseTypeID DESC,DateEffective,LevySource_TransactionID,RateNameID";
-      using (DatabaseHandler db = DatabaseHandler.GetDatabaseHandler(""))
+      using (IDatabase db = DatabaseHandler.GetDatabaseHandler(""))
       {
         db.CreateCommand(lSql, null);
         using (var lReader = await db.ExecuteReader(true))

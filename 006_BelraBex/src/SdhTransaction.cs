@@ -568,11 +568,11 @@ namespace BelraBex
                             // other saves stamp them with the current date.
                             if (pModel.SaveIsCreateFromEdit)    //Levies are created from the originating transaction in split edits (which contains all the levies)
                             {
-                                pModel = await saveLevyTransactions(pModel, pModel.TransactionID, isaCashSale, pIsQuote, pUserID, pModel.TerminalID, pModel.POSTerminalID, pDateCreated, pDB: DB, pDBTran: pDBTran);
+                                pModel = await saveLevyTransactions(pModel, pModel.TransactionID, isaCashSale, pIsQuote, pUserID, pModel.TerminalID, pModel.POSTerminalID, pDateCreated, DB: DB, pDBTran: pDBTran);
                             }
                             else
                             {
-                                pModel = await saveLevyTransactions(pModel, pModel.TransactionID, isaCashSale, pIsQuote, pUserID, pModel.TerminalID, pModel.POSTerminalID, Methods.GetCurrentDate(), pDB: DB, pDBTran: pDBTran);
+                                pModel = await saveLevyTransactions(pModel, pModel.TransactionID, isaCashSale, pIsQuote, pUserID, pModel.TerminalID, pModel.POSTerminalID, Methods.GetCurrentDate(), DB: DB, pDBTran: pDBTran);
                             }
                         }
 
@@ -652,7 +652,7 @@ namespace BelraBex
                         // This waits 10 seconds before loading the booking and sending
                         // correspondence.
                         await Task.Delay(10000);
-                        var res = await SdhReservation.Load(reservationID: pModel.ReservationID, pDB: null, pDBTran: null);
+                        var res = await SdhReservation.Load(pResID: pModel.ReservationID, DB: null, pDBTran: null);
                         AutomateWebCorrespondence.DoAutomatedCorrespondence(AutomatedCorrespondenceType.TransactionSaved, null, res, pModel);
                     }
                 }

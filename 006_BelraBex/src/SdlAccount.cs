@@ -1,3 +1,5 @@
+using Infrastructure.Common.Structs;
+using System.Collections.Generic;
 using System;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
@@ -12,7 +14,7 @@ namespace BelraBex
         /// <summary>
         /// Loads the account pAccountID.
         /// </summary>
-        public static async Task<SdlAccountModel> Load(int pAccountID, bool pLoadContacts)
+        public static async Task<SdlAccountModel> Load(int pAccountID, bool pLoadContacts = false)
         {
             throw new NotImplementedException();
         }
@@ -21,6 +23,14 @@ namespace BelraBex
         /// The name of the account pAccountID.
         /// </summary>
         public static string GetAccountName(int pAccountID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The name of the account pAccountID.
+        /// </summary>
+        public static async Task<string> GetName(int pAccountID)
         {
             throw new NotImplementedException();
         }

@@ -1,3 +1,4 @@
+using Infrastructure.Common.Structs;
 using System;
 using System.Collections.Generic;
 using Infrastructure.Common.Models;
@@ -46,6 +47,52 @@ namespace BelraBex
         public static bool IsZero(decimal pAmount)
         {
             throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The active venue's settings read again from the database.
+        /// </summary>
+        public static SdlVenueInfoModel ActiveVenueFromDB { get { throw new NotImplementedException(); } }
+
+        /// <summary>
+        /// The venue's payment types.
+        /// </summary>
+        public static List<SdlPaymentTypeModel> PaymentTypes { get; set; }
+
+        /// <summary>
+        /// The venue's products by their ID.
+        /// </summary>
+        public static Dictionary<int, SdhProductModel> ProductsDict { get; set; }
+
+        /// <summary>
+        /// The venue's taxes.
+        /// </summary>
+        public static List<TaxInfo> Taxes { get; set; }
+
+        /// <summary>
+        /// The volumes that products are sold in.
+        /// </summary>
+        public static List<ProductVolume> ProductVolumes { get; set; }
+
+        /// <summary>
+        /// The weights that products are sold in.
+        /// </summary>
+        public static List<ProductWeight> ProductWeights { get; set; }
+
+        /// <summary>
+        /// The dates of a stay from pDateArrival to pDateDeparture, one a night; a group booking's stay as the group's.
+        /// </summary>
+        public static List<DateTime> GetDates(DateTime pDateArrival, DateTime pDateDeparture, bool pIsGroupBooking)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Whether pList is null or holds nothing.
+        /// </summary>
+        public static bool ListIsNullOrEmpty<T>(List<T> pList)
+        {
+            return pList == null || pList.Count == 0;
         }
     }
 }

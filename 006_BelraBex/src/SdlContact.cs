@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Infrastructure.Common.Models;
 using System;
 using System.Threading.Tasks;
@@ -27,6 +28,14 @@ namespace BelraBex
         /// The first name and surname of the contact pContactID.
         /// </summary>
         public static async Task<string> GetNameSurname(int pContactID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Loads the contact pContactID.
+        /// </summary>
+        public static async Task<SdlContactModel> getContact(int pContactID)
         {
             throw new NotImplementedException();
         }

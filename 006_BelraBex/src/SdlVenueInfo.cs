@@ -1870,5 +1870,14 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// How the venue raises the transactions of pRes: automatically, at the day end, not at
+        /// all, or by raising its deposit.
+        /// </summary>
+        public static async System.Threading.Tasks.Task<AutomateTransConsts> AutomateTransactions(SdhReservationModel pRes)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

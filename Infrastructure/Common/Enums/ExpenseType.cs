@@ -9,6 +9,9 @@ namespace Infrastructure.Common.Enums
         Commission = 2,
         Paid_Comm,
         Agent_Comm,
-        Loan
+        Loan,
+        CashFloat,
+        Deposit,
+        Tax_Rem
     }
 }

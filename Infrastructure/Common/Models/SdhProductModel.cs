@@ -14,5 +14,7 @@ namespace Infrastructure.Common.Models
         public int ProductTypeID { get; set; }
         public decimal SalesQuantity { get; set; }
         public int SubCategoryID { get; set; }
+        public bool IsBulkProduct { get; set; }
+        public bool IsRecipe { get; set; }
     }
 }

@@ -28,7 +28,7 @@ namespace Infrastructure.Common.Models
         public int CancelTransactionID { get; set; }
         public int CancellationID { get; set; }
         public decimal CashChangeAmount { get; set; }
-        public DateTime CashUpDate { get; set; }
+        public string CashUpDate { get; set; }
         public int CashUpNumber { get; set; }
         public int CategoryID { get; set; }
         public int ChangeByUserID { get; set; }
@@ -81,17 +81,17 @@ namespace Infrastructure.Common.Models
         public decimal OwnerCommissionPerc { get; set; }
         public string POSComment { get; set; }
         public int POSRevenueID { get; set; }
-        public int POSTerminalID { get; set; }
+        public string POSTerminalID { get; set; }
         public int PackageGroupID { get; set; }
         public int PackageID { get; set; }
         public int Pastel_ExportID { get; set; }
         public int PaymentTypeID { get; set; }
         public int PosTabID { get; set; }
         public int ProductID { get; set; }
-        public byte ProductTypeType { get; set; }
+        public ProductTypeTypes ProductTypeType { get; set; }
         public short Quantity { get; set; }
         public int RateNameID { get; set; }
-        public byte RateType { get; set; }
+        public int RateType { get; set; }
         public int ReceiptID { get; set; }
         public string RefundComments { get; set; }
         public DateTime RefundDate { get; set; }
@@ -99,7 +99,7 @@ namespace Infrastructure.Common.Models
         public int RefundUserID { get; set; }
         public int ReservationID { get; set; }
         public int RetainedCreditSource_TransactionID { get; set; }
-        public int ReturnedType { get; set; }
+        public ReturnedTypes ReturnedType { get; set; }
         public int RevenueCentreID { get; set; }
         public int Room_ProductID { get; set; }
         public bool SaveIsCreateFromEdit { get; set; }
@@ -124,5 +124,8 @@ namespace Infrastructure.Common.Models
         public bool ValueChanged { get; set; }
         public int VenueID { get; set; }
         public int WriteOff_InvoiceID { get; set; }
+        public int ChangeTransactionID { get; set; }
+        public int RecipeCredit_TransactionID { get; set; }
+        public int SalesDepartmentID { get; set; }
     }
 }

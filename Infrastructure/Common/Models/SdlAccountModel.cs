@@ -6,5 +6,6 @@ namespace Infrastructure.Common.Models
     public class SdlAccountModel
     {
         public string EmailAddress { get; set; }
+        public int BuyerInvoiceType { get; set; }
     }
 }

@@ -19,5 +19,8 @@ namespace Infrastructure.Common.Models
         }
 
         public string EmailAddress { get; set; }
+        public int BuyerInvoiceType { get; set; }
+        public string Firstname { get; set; }
+        public string Lastname { get; set; }
     }
 }

@@ -5,13 +5,13 @@ namespace Infrastructure.Common.Structs
 {
     public struct ChargeProductTransStruct
     {
-        public int Adults { get; set; }
+        public short Adults { get; set; }
         public decimal Amount { get; set; }
         public decimal AmountInclLevies { get; set; }
         public string BuyerAddress { get; set; }
-        public int BuyerCertificateNumber { get; set; }
+        public string BuyerCertificateNumber { get; set; }
         public int BuyerInvoiceType { get; set; }
-        public int BuyerLPONumber { get; set; }
+        public string BuyerLPONumber { get; set; }
         public string BuyerProjectName { get; set; }
         public string BuyerRegName { get; set; }
         public string BuyerTPIN { get; set; }
@@ -19,9 +19,9 @@ namespace Infrastructure.Common.Structs
         public string BuyerTaxAccName { get; set; }
         public int BuyerType { get; set; }
         public int CategoryID { get; set; }
-        public int Child1 { get; set; }
-        public int Child2 { get; set; }
-        public int Child3 { get; set; }
+        public short Child1 { get; set; }
+        public short Child2 { get; set; }
+        public short Child3 { get; set; }
         public string Comments { get; set; }
         public DateTime EffectiveDate { get; set; }
         public int ExpenseTypeID { get; set; }
@@ -33,7 +33,7 @@ namespace Infrastructure.Common.Structs
         public int PackageID { get; set; }
         public int PaymentTypeID { get; set; }
         public int ProductID { get; set; }
-        public decimal Quantity { get; set; }
+        public int Quantity { get; set; }
         public int QuoteID { get; set; }
         public int RateNameID { get; set; }
         public int ReservationID { get; set; }

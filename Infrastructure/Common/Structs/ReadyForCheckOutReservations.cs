@@ -11,7 +11,7 @@ namespace Infrastructure.Common.Structs
         public int ContactID { get; set; }
         public DateTime DepartureDate { get; set; }
         public string Group { get; set; }
-        public int Name { get; set; }
+        public string Name { get; set; }
         public int ReservationID { get; set; }
         public string Room { get; set; }
     }

@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Threading.Tasks;
+using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Enums;
+using Infrastructure.Common.Models;
+using Infrastructure.Common.Structs;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// The venue's invoices.
+    /// </summary>
+    public class SdhInvoice
+    {
+        /// <summary>
+        /// Cancels the invoices that hold the transaction pTransactionID.
+        /// </summary>
+        public static async Task CancelTransactionInvoices(int pTransactionID, string pReason, int pActiveUserID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Takes the payment pTransactionID off the invoices it was allocated to.
+        /// </summary>
+        public static async Task ReversePaymentAllocation(int pTransactionID, int pActiveUserID, int pInvoiceID, IDatabase pDB = null, DbTransaction pDBTran = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Saves the invoice pModel; pMessage tells why it could not be saved.
+        /// </summary>
+        public static SdhInvoiceModel SaveInvoice(SdhInvoiceModel pModel, int pActiveUserID, out string pMessage)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

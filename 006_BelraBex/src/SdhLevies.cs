@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Threading.Tasks;
+using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Enums;
+using Infrastructure.Common.Models;
+using Infrastructure.Common.Structs;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// The venue's levies.
+    /// </summary>
+    public class SdhLevies
+    {
+        /// <summary>
+        /// The levies of the rate pRateNameID.
+        /// </summary>
+        public static async Task<List<RateLevyInfo>> GetLevies(int pRateNameID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The levies of the package pPackageID, inside pDBTran when one is given.
+        /// </summary>
+        public static async Task<List<RateLevyInfo>> GetLevies(int pPackageID, IDatabase pDB, DbTransaction pDBTran)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The name of the levy pLevyID.
+        /// </summary>
+        public static string GetLevyName(int pLevyID)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

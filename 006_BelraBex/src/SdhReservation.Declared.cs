@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Threading.Tasks;
+using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Enums;
+using Infrastructure.Common.Models;
+using Infrastructure.Common.Structs;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// Members of SdhReservation that the program uses and none of its other pieces holds.
+    /// </summary>
+    public partial class SdhReservation
+    {
+        /// <summary>
+        /// Loads the reservations that pSQL selects, with the parameters pParams.
+        /// </summary>
+        private static async Task<List<SdhReservationModel>> doLoad(string pSQL, List<DBParam> pParams, IDatabase DB = null, DbTransaction pDBTran = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Saves pModel; with pDoGroupFolioSave the group folio is saved too, with pSkipActivityLog nothing is logged.
+        /// </summary>
+        private static async Task<SdhReservationModel> doSave(SdhReservationModel pModel, int pActiveUserID, bool pSkipActivityLog, bool pDoGroupFolioSave, IDatabase DB = null, DbTransaction pDBTran = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The query that selects the reservation with the web identifier pWebGUID.
+        /// </summary>
+        private static string selectQueryString(Guid pWebGUID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The query that selects the reservation pResID.
+        /// </summary>
+        private static string selectQueryString(int pResID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The query that selects the reservations pResIDs.
+        /// </summary>
+        private static string selectQueryString(List<int> pResIDs)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The select list and joins of a reservation query, ending where a WHERE clause follows.
+        /// </summary>
+        private static string getQueryString()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// pText with its commas taken out.
+        /// </summary>
+        private static string getNoCommaString(string pText)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The amount on which the deposit of the reservation pResID is worked out, accommodation only or all charges, less commission or not, with the date of its first accommodation entry.
+        /// </summary>
+        private static async Task<(decimal Amount, DateTime FirstAccomDateCreated)> CalculateDepositAmount1(int pResID, bool pAccomOnly, bool pInclCommission)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Whether the change pReportType of pRes may be reported to Booking.com.
+        /// </summary>
+        private static async Task<bool> CanReportToBookingCom(SdhReservationModel pRes, BookingComReportType pReportType, DateTime pDepartureDateBeforeModification)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Reports the change pReportType of pRes to Booking.com.
+        /// </summary>
+        private static async Task ReportToBookingCom(SdhReservationModel pRes, BookingComReportType pReportType, bool checkCanReport = true, DateTime pDepartureDateBeforeModification = default(DateTime))
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Runs the checks that a reservation must pass before it is saved.
+        /// </summary>
+        private static async Task<ResponseStruct> DoAllChecks(SdhReservationModel pRes)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The activity log lines that describe the changes from pOld to pNew.
+        /// </summary>
+        private static async Task<List<string>> GetActivityLogs(SdhReservationModel pOld, SdhReservationModel pNew)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The deposit percentage of the account pAccountID, or of the venue.
+        /// </summary>
+        private static float GetDepositPerc(int pAccountID, bool pIsConference)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Saves the deposit values of a reservation.
+        /// </summary>
+        private static async Task SaveDepositValues(ReservationDepositValues pValues)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The contact of the reservation pResID.
+        /// </summary>
+        public static async Task<int> GetContactID(int pResID, IDatabase pDB = null, DbTransaction pDBTran = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The guest name of the reservation pResID.
+        /// </summary>
+        public static async Task<string> GetGuestName(int pResID, IDatabase pDB = null, DbTransaction pDBTran = null)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

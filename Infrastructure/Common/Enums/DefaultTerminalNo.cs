@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+
+namespace Infrastructure.Common.Enums
+{
+    public enum DefaultTerminalNo
+    {
+        One,
+        T101,
+        T201,
+        T301,
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+
+namespace Infrastructure.Common.Enums
+{
+    public enum PaymentTypes
+    {
+        BPayRefund,
+        InvoiceIncome,
+    }
+}

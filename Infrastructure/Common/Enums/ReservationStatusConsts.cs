@@ -1,0 +1,9 @@
+using System;
+using System.Collections.Generic;
+
+namespace Infrastructure.Common.Enums
+{
+    public enum ReservationStatusConsts
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+using System.Collections.Generic;
+
+namespace Infrastructure.Common.Enums
+{
+    public enum SpecSdlUserFunctions
+    {
+        AllowManagerSecurity,
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+
+namespace Infrastructure.Common.Structs
+{
+    public struct ReservationDepositValues
+    {
+        public bool CustomDeposit { get; set; }
+        public decimal DepositAmount { get; set; }
+        public DateTime DepositDate { get; set; }
+        public int DepositDateType { get; set; }
+        public int DepositNoDays { get; set; }
+        public float DepositPercentage { get; set; }
+        public int ReservationID { get; set; }
+        public int VenueID { get; set; }
+    }
+}
