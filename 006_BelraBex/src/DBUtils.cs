@@ -60,15 +60,6 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// Whether pTable holds a row that matches pWhere, where the parameter pDateParamName
-        /// stands for pDate.
-        /// </summary>
-        public static Task<bool> Exists(string pTable, DateTime pDate, string pWhere, string pDateParamName = "@Date")
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>
         /// The number of rows of pTable that match pWhere.
         /// </summary>
         public static async Task<int> CountRows(string pTable, string pWhere)

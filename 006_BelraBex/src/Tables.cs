@@ -1,8 +1,3 @@
-using System.Collections.Generic;
-using System.Data.Common;
-using Infrastructure.Common.Enums;
-using Infrastructure.Common.Models;
-using Infrastructure.Common.Structs;
 using System;
 using System.Data;
 using System.Threading.Tasks;
@@ -35,14 +30,6 @@ namespace BelraBex
                 }
             }
             return DBUtils.SQLString(pValue, pAllowNull);
-        }
-
-        /// <summary>
-        /// pValue as an SQL string literal, cut to the length of the column pColumn of pTable.
-        /// </summary>
-        public static async Task<string> SQLString(string pTable, string pColumn, string pValue)
-        {
-            throw new NotImplementedException();
         }
     }
 }
