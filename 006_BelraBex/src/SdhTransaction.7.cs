@@ -3,19 +3,8 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Structs;
-using BelraBex.Structs;
 using Infrastructure.Common.Models;
-using Infrastructure.Common.NonDBModels.Coinflow;
-using static Infrastructure.Common.Domain.ConstAndReadOnly;
-using static Infrastructure.Common.Domain.StringResources;
-using static Infrastructure.Common.Domain.SqlQueries;
-using static Infrastructure.Common.Domain.SqlStoredProc;
-using static Infrastructure.Common.Domain.InvalidResonseCode;
 using static BelraBex.ConfigResolver;
-using static BelraBex.CommonSqlFunctions;
-using static BelraBex.CommonFunctions;
-using static BelraBex.CurrencyExchangeRate;
-using static BelraBex.PurchaseThings;
 
 namespace BelraBex
 {

@@ -127,5 +127,23 @@ namespace Infrastructure.Common.Models
         public int ChangeTransactionID { get; set; }
         public int RecipeCredit_TransactionID { get; set; }
         public int SalesDepartmentID { get; set; }
+
+        // The merchant transfer record of a quote, each column as its text.
+        public string ID { get; set; }
+        public string TransDate { get; set; }
+        public string ReceivedAmount { get; set; }
+        public string TargetAmount { get; set; }
+        public string Freight { get; set; }
+        public string QuotedDueAmount { get; set; }
+        public string OriginalAmount { get; set; }
+        public string QAmount { get; set; }
+        public string QCurrency { get; set; }
+        public string QCurrRate { get; set; }
+        public string QFreight { get; set; }
+        public string QAccountID { get; set; }
+        public string DcRef { get; set; }
+        public string CountryFrom { get; set; }
+        public string CountryTo { get; set; }
+        public string Currency { get; set; }
     }
 }
