@@ -3,7 +3,7 @@ using Infrastructure.Common.Structs;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using BrameviaDebtors;
+using static BelraBex.SdhDebtors;
 
 namespace BelraBex
 {

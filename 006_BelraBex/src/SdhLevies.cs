@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Threading.Tasks;
@@ -6,14 +5,20 @@ using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
+using System;
 
 namespace BelraBex
 {
     /// <summary>
-    /// The venue's levies.
+    /// The levies charged on products.
     /// </summary>
     public class SdhLevies
     {
+        public static string GetLevyName(int pLevyID)
+        {
+            throw new NotImplementedException();
+        }
+
         /// <summary>
         /// The levies of the rate pRateNameID.
         /// </summary>
@@ -26,14 +31,6 @@ namespace BelraBex
         /// The levies of the package pPackageID, inside pDBTran when one is given.
         /// </summary>
         public static async Task<List<RateLevyInfo>> GetLevies(int pPackageID, IDatabase pDB, DbTransaction pDBTran)
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>
-        /// The name of the levy pLevyID.
-        /// </summary>
-        public static string GetLevyName(int pLevyID)
         {
             throw new NotImplementedException();
         }

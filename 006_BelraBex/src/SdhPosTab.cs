@@ -1,19 +1,24 @@
-using System;
 using System.Collections.Generic;
 using System.Data.Common;
-using System.Threading.Tasks;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;
-using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
+using System;
+using System.Threading.Tasks;
+using Infrastructure.Common.Models;
 
 namespace BelraBex
 {
     /// <summary>
-    /// The point-of-sale tabs.
+    /// The point-of-sale tables (tabs).
     /// </summary>
     public class SdhPosTab
     {
+        public static Task<SdhPosTabModel> Load(int pPosTabID)
+        {
+            throw new NotImplementedException();
+        }
+
         /// <summary>
         /// The unprocessed products of the reservation pResID, for the account or contact when given.
         /// </summary>

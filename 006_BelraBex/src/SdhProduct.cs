@@ -88,6 +88,12 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+    
+
+        public static bool IsGeneralExpense(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
 
         /// <summary>
         /// The sub-category of the product pProductID.

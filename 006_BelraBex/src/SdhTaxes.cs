@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Threading.Tasks;
@@ -6,14 +5,23 @@ using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
+using System;
 
 namespace BelraBex
 {
     /// <summary>
-    /// The venue's taxes and the tax of a charge.
+    /// The taxes and their calculation.
     /// </summary>
     public class SdhTaxes
     {
+        /// <summary>
+        /// The tax included in pAmount at pTaxPercentage.
+        /// </summary>
+        public static decimal CalcTax(decimal pAmount, decimal pTaxPercentage)
+        {
+            throw new NotImplementedException();
+        }
+
         /// <summary>
         /// The taxes of the product category pCategoryID for the reservation pReservationID.
         /// </summary>

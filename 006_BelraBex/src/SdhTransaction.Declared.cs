@@ -1,10 +1,10 @@
-using System;
-using System.Collections.Generic;
 using System.Data.Common;
-using System.Threading.Tasks;
 using DatabaseHandlers.DatabaseInterface;
-using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
+using System;
+using Infrastructure.Common.Models;
+using System.Threading.Tasks;
+using System.Collections.Generic;
 
 namespace BelraBex
 {
@@ -17,6 +17,15 @@ namespace BelraBex
         /// The SQL condition that a row of pTable is a deposit.
         /// </summary>
         public static string GetIsDepositString(string pTable)
+        {
+            throw new NotImplementedException();
+        }
+    
+
+        /// <summary>
+        /// The transactions of the point-of-sale table pPosTabID.
+        /// </summary>
+        public static Task<List<SdhTransactionModel>> LoadPosTableTransactions(int pPosTabID)
         {
             throw new NotImplementedException();
         }

@@ -2,6 +2,7 @@ using Infrastructure.Common.Structs;
 using System;
 using System.Collections.Generic;
 using Infrastructure.Common.Models;
+using Infrastructure.Common.Utilities;
 using Infrastructure.Common.Structs;
 
 namespace BelraBex
@@ -15,6 +16,8 @@ namespace BelraBex
         public static SdlInterfacesModel Interfaces { get; set; }
         public static List<SdlReservationStatusModel> ReservationStatuses { get; set; }
         public static SdlLookupList LuLookupTitles { get; set; }
+        public static SdlLookupList LuLookupPOSRevenueIDs { get; set; }
+        public static LordaliaConfig Config { get; set; }
 
         /// <summary>
         /// The name under which a table shared between venues is reached.

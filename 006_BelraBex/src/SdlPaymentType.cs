@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Threading.Tasks;
@@ -6,16 +5,17 @@ using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
+using System;
 
 namespace BelraBex
 {
     /// <summary>
-    /// The venue's payment types.
+    /// The payment types.
     /// </summary>
     public class SdlPaymentType
     {
         /// <summary>
-        /// Whether the payment type pPaymentTypeID is a refund.
+        /// Whether payments of the type pPaymentTypeID are refunds (ShowRefund).
         /// </summary>
         public static bool IsRefund(int pPaymentTypeID)
         {
