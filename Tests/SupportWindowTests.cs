@@ -2,20 +2,21 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>
-    /// Starts the property server (its own Program, on port 8601) and runs the support window under
-    /// Mono with Xvfb through SupportWindow/SupportWindowDriver.cs, pointed at that server.
+    /// Starts the property server (its own Program, on a free loopback port) and runs the support
+    /// window under Mono with Xvfb through SupportWindow/SupportWindowDriver.cs, pointed at it.
     /// </summary>
     public class SupportWindowFixture : IDisposable
     {
-        public const string ServerURL = "http://127.0.0.1:8601";
-
+        private readonly string mServerURL;
         private readonly Process mServer;
         private readonly string mDir = Path.Combine(Path.GetTempPath(), "SupportWindowTests" + Guid.NewGuid().ToString("N"));
 
@@ -26,6 +27,11 @@ namespace Tests
 
         public SupportWindowFixture()
         {
+            TcpListener vFree = new TcpListener(IPAddress.Loopback, 0);
+            vFree.Start();
+            mServerURL = "http://127.0.0.1:" + ((IPEndPoint)vFree.LocalEndpoint).Port;
+            vFree.Stop();
+
             string vBin = AppContext.BaseDirectory;
             string vConfig = new DirectoryInfo(vBin).Parent.Name;
             string vRoot = vBin;
@@ -35,21 +41,39 @@ namespace Tests
                 vRoot = Path.GetDirectoryName(vRoot.TrimEnd(Path.DirectorySeparatorChar));
             }
 
-            string vServerDir = Path.Combine(vRoot, "002_WEBAPIControllers", "bin", vConfig, "net10.0");
-            mServer = Process.Start(new ProcessStartInfo("dotnet", "WEBAPI.dll --urls " + ServerURL) { WorkingDirectory = vServerDir, UseShellExecute = false, RedirectStandardOutput = true });
-            mServer.OutputDataReceived += (s, e) => { };
-            mServer.BeginOutputReadLine();
-            waitForServer();
-
             Directory.CreateDirectory(mDir);
 
-            foreach (string vFile in Directory.GetFiles(Path.Combine(vRoot, "003_Server", "bin", vConfig, "net48")))
+            // The server runs on a database of its own, in the test's folder.
+            ProcessStartInfo vStart = new ProcessStartInfo("dotnet") { WorkingDirectory = Path.Combine(vRoot, "002_WEBAPIControllers", "bin", vConfig, "net10.0"), UseShellExecute = false, RedirectStandardOutput = true };
+            foreach (string vArg in new[] { "WEBAPI.dll", "--urls", mServerURL, "--Database:ConnectionString", "Data Source=" + Path.Combine(mDir, "Support.db") })
+            {
+                vStart.ArgumentList.Add(vArg);
+            }
+            mServer = Process.Start(vStart);
+            mServer.OutputDataReceived += (s, e) => { };
+            mServer.BeginOutputReadLine();
+
+            try
+            {
+                waitForServer();
+                runDriver(vRoot, vConfig);
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
+        }
+
+        private void runDriver(string pRoot, string pConfig)
+        {
+            foreach (string vFile in Directory.GetFiles(Path.Combine(pRoot, "003_Server", "bin", pConfig, "net48")))
             {
                 File.Copy(vFile, Path.Combine(mDir, Path.GetFileName(vFile)));
             }
 
-            File.WriteAllText(Path.Combine(mDir, "SupportWindowDriver.exe.config"), "<configuration><appSettings><add key=\"ServerURL\" value=\"" + ServerURL + "/LordaliaServer/Web/\" /></appSettings></configuration>");
-            run("mcs", "-out:SupportWindowDriver.exe -r:System.Windows.Forms -r:System.Drawing -r:SulLordaliaSupport.exe " + Path.Combine(vRoot, "Tests", "SupportWindow", "SupportWindowDriver.cs"));
+            File.WriteAllText(Path.Combine(mDir, "SupportWindowDriver.exe.config"), "<configuration><appSettings><add key=\"ServerURL\" value=\"" + mServerURL + "/LordaliaServer/Web/\" /></appSettings></configuration>");
+            run("mcs", "-out:SupportWindowDriver.exe -r:System.Windows.Forms -r:System.Drawing -r:SulLordaliaSupport.exe " + Path.Combine(pRoot, "Tests", "SupportWindow", "SupportWindowDriver.cs"));
 
             foreach (string vLine in run("xvfb-run", "-a mono SupportWindowDriver.exe").Split('\n'))
             {
@@ -70,7 +94,7 @@ namespace Tests
                 {
                     try
                     {
-                        vClient.GetAsync(ServerURL + "/").Wait();
+                        vClient.GetAsync(mServerURL + "/").Wait();
                         return;
                     }
                     catch (AggregateException)
