@@ -1,5 +1,4 @@
 using Infrastructure.Common.Enums;
-using Infrastructure.Common.Resources;
 using Infrastructure.Common.Structs;
 using System.Data;
 using Infrastructure.Common;
@@ -14,7 +13,6 @@ namespace BelraBex
     public partial class DayEndAnalysisClass
     {
         #region Constants...
-        private const string mSuppliersGLCode = "Suppliers";
         #endregion 
 
         #region Functions...	
