@@ -1,3 +1,10 @@
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Threading.Tasks;
+using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Enums;
+using Infrastructure.Common.Models;
+using Infrastructure.Common.Structs;
 using System;
 
 namespace BelraBex
@@ -8,6 +15,22 @@ namespace BelraBex
     public class SdhLevies
     {
         public static string GetLevyName(int pLevyID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The levies of the rate pRateNameID.
+        /// </summary>
+        public static async Task<List<RateLevyInfo>> GetLevies(int pRateNameID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The levies of the package pPackageID, inside pDBTran when one is given.
+        /// </summary>
+        public static async Task<List<RateLevyInfo>> GetLevies(int pPackageID, IDatabase pDB, DbTransaction pDBTran)
         {
             throw new NotImplementedException();
         }
