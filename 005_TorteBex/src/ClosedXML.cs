@@ -154,6 +154,11 @@ namespace TorteBex
             throw new NotImplementedException();
         }
 
+        public void mergeAndAlign(int pFirstRow, int pFirstCol, int pLastRow, int pLastCol)
+        {
+            throw new NotImplementedException();
+        }
+
         public void mergeAndAlign(int pFirstRow, int pFirstCol, int pLastRow, int pLastCol, XLDrawingHorizontalAlignment pHorizontal, XLDrawingVerticalAlignment pVertical)
         {
             throw new NotImplementedException();

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
 
@@ -21,6 +22,23 @@ namespace BelraBex
         /// The name of the account pAccountID.
         /// </summary>
         public static string GetAccountName(int pAccountID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The name of the account pAccountID.
+        /// </summary>
+        public static async Task<string> GetName(int pAccountID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Fills pRatesDetails with the agent rates of the account pAccountID: AccountName,
+        /// RateName, Commission, the default contact, UserName and Link.
+        /// </summary>
+        public static void GetAgentRateData(int pAccountID, ref DataTable pRatesDetails)
         {
             throw new NotImplementedException();
         }

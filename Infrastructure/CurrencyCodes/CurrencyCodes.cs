@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace CurrencyCodes
 {
@@ -7,6 +8,14 @@ namespace CurrencyCodes
     /// </summary>
     public class CurrencyCodes
     {
+        /// <summary>
+        /// Every currency.
+        /// </summary>
+        public List<CurrencyCode> CurrCodes
+        {
+            get { throw new NotImplementedException(); }
+        }
+
         /// <summary>
         /// The symbol of the currency numbered pCurrencyNumber.
         /// </summary>

@@ -1,6 +1,7 @@
 using ClosedXML.Excel;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
+using Infrastructure.Common.Enums;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -53,8 +54,8 @@ namespace TorteBex.Companies
             // Only invoices linked to an account are listed, and guest and internal account types
             // are left out.
             whereStr = " AND SdInvoices.AccountID IS NOT NULL " +
-                       " AND " + BelraBex.SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + (int)DefaultAccountType.Guest +
-                       " AND " + BelraBex.SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + (int)DefaultAccountType.Internal;
+                       " AND " + BelraBex.SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + (int)AccountType.Guest +
+                       " AND " + BelraBex.SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + (int)AccountType.Internal;
 
             await getInvTransactions(mStartDate, mEndDate, whereStr, joinStr, pIsCancelled);
         }

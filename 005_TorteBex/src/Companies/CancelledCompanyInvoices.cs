@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
+using Infrastructure.Common.Enums;
 using BelraBex;
 using ClosedXML.Excel;
 using DatabaseHandlers;

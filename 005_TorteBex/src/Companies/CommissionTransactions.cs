@@ -7,6 +7,7 @@ using ClosedXML.Excel;
 using DatabaseHandlers;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
+using Infrastructure.Common.Enums;
 using TorteBex.ReportConverter;
 using BelraBex;
 

@@ -7,6 +7,7 @@ using Infrastructure.Common.Models;
 using ClosedXML.Excel;
 using DatabaseHandlers;
 using Infrastructure.Common.Structs;
+using Infrastructure.Common.Enums;
 using Infrastructure.Common.Utilities;
 using BelraBex;
 

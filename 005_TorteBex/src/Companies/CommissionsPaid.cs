@@ -2,6 +2,7 @@ using ClosedXML.Excel;
 using DatabaseHandlers;
 using Infrastructure.Common.Utilities;
 using Infrastructure.Common.Models;
+using Infrastructure.Common.Enums;
 using BelraBex;
 using System;
 using System.Collections.Generic;

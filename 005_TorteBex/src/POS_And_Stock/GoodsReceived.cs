@@ -175,7 +175,7 @@ namespace TorteBex.POS_And_Stock
             pageTitle = "Goods Received";
             reportDescription.Add("This report displays a list of all stock received within the user specified time period.");
             reportDescription.Add("The report can be sorted according to names of suppliers or receival dates. The option is given to show only goods received entries logged for a certain user or for all users.");
-            List<Infrastructure.Common.Models.BrameviaCurrencyModel> currencies = null;
+            List<Infrastructure.Common.Models.SdhCurrencyModel> currencies = null;
             foreach (DataRow grh in pDtHeader.Rows)
             {
                 // Column 9 is the count of detail lines. Deliveries with no product lines are

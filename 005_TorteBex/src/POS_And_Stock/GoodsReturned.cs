@@ -78,7 +78,7 @@ namespace TorteBex.POS_And_Stock
                 // repeat of itself.
                 DataRow _previousRow = _parentData.Rows[0];
                 int _dataRow = 0;
-                List<BrameviaCurrencyModel> _currencies = null;
+                List<SdhCurrencyModel> _currencies = null;
                 List<CurrencyCodes.CurrencyCode> _codes = null;
                 foreach (DataRow r in _parentData.Rows)
                 {
@@ -394,7 +394,7 @@ namespace TorteBex.POS_And_Stock
         /// list. An unknown number gives an empty symbol. pCurrencies is filled from the cache only
         /// on the first call, while pCodes is reloaded on every fallback.
         /// </summary>
-        string getCurrencySymbol(ref List<BrameviaCurrencyModel> pCurrencies, ref List<CurrencyCodes.CurrencyCode> pCodes, int pCurrencyNumber)
+        string getCurrencySymbol(ref List<SdhCurrencyModel> pCurrencies, ref List<CurrencyCodes.CurrencyCode> pCodes, int pCurrencyNumber)
         {
             if (pCurrencies == null)
                 pCurrencies = GarletorCache.Currencies;

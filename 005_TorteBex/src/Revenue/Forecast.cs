@@ -1,5 +1,4 @@
 using ClosedXML.Excel;
-using CommunicationWrapper;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;

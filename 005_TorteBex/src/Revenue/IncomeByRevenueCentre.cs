@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using ClosedXML.Excel;
 using Infrastructure.Common.Structs;
 using BelraBex;
-using Infrastructure.CommunicationWrapper;
 using Infrastructure.Common.Models;
 
 namespace TorteBex.Revenue

@@ -2,13 +2,17 @@ namespace Infrastructure.Common.Enums
 {
     /// <summary>
     /// Expense types with a fixed meaning, as stored in SdTransactions.ExpenseTypeID: 2 is the
-    /// commission.
+    /// commission, 6 the agent's commission (allowance) and 14 the loan, which counts as paid
+    /// commission when CommissionPaid is set (the debtor statements compare the same numbers
+    /// written out).
     /// </summary>
     public enum ExpenseType
     {
         Commission = 2,
-        Paid_Comm,
-        Agent_Comm,
-        Loan
+        Paid_Comm = 2,
+        Expense_Commission = 2,
+        Agent_Comm = 6,
+        Expense_Allowance = 6,
+        Loan = 14
     }
 }
