@@ -1,7 +1,7 @@
 using ClosedXML.Excel;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
-using Infrastructure.Common.Enums;
+using BelraBex;
 using System;
 using System.Collections.Generic;
 using System.Data;
