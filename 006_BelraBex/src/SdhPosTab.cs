@@ -1,3 +1,8 @@
+using System.Collections.Generic;
+using System.Data.Common;
+using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Enums;
+using Infrastructure.Common.Structs;
 using System;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
@@ -10,6 +15,14 @@ namespace BelraBex
     public class SdhPosTab
     {
         public static Task<SdhPosTabModel> Load(int pPosTabID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The unprocessed products of the reservation pResID, for the account or contact when given.
+        /// </summary>
+        public static async Task<List<ReservationProductDetails>> GetResUnProcessedProducts(int pResID, int pAccountID, int pContactID)
         {
             throw new NotImplementedException();
         }

@@ -1,3 +1,5 @@
+using Infrastructure.Common.Structs;
+using System.Collections.Generic;
 using System;
 using System.Data;
 using System.Threading.Tasks;
@@ -13,7 +15,7 @@ namespace BelraBex
         /// <summary>
         /// Loads the account pAccountID.
         /// </summary>
-        public static async Task<SdlAccountModel> Load(int pAccountID, bool pLoadContacts)
+        public static async Task<SdlAccountModel> Load(int pAccountID, bool pLoadContacts = false)
         {
             throw new NotImplementedException();
         }

@@ -4,7 +4,8 @@ namespace Infrastructure.Common.Enums
     /// Expense types with a fixed meaning, as stored in SdTransactions.ExpenseTypeID: 2 is the
     /// commission, 6 the agent's commission (allowance) and 14 the loan, which counts as paid
     /// commission when CommissionPaid is set (the debtor statements compare the same numbers
-    /// written out).
+    /// written out). No SQL of the code fixes the numbers of the cash float, the deposit and the
+    /// tax remainder.
     /// </summary>
     public enum ExpenseType
     {
@@ -13,6 +14,9 @@ namespace Infrastructure.Common.Enums
         Expense_Commission = 2,
         Agent_Comm = 6,
         Expense_Allowance = 6,
-        Loan = 14
+        Loan = 14,
+        CashFloat,
+        Deposit,
+        Tax_Rem
     }
 }
