@@ -455,6 +455,7 @@ namespace SqlServerStandIn
             {
                 return AlterTable(tokens);
             }
+            Apply(tokens);
             Top(tokens);
             if (word == "SELECT")
             {
@@ -509,6 +510,117 @@ namespace SqlServerStandIn
                 }
                 pTokens.InsertRange(end, new[] { T(Kind.Space, " "), T(Kind.Word, "LIMIT"), T(Kind.Space, " "), T(Kind.Word, limit), T(Kind.Space, " ") });
             }
+        }
+
+        /// <summary>
+        /// OUTER/CROSS APPLY (SELECT [TOP n] e AS c, .. FROM ..) A: each A.c becomes the scalar
+        /// subquery (SELECT e FROM .. LIMIT 1); a CROSS APPLY also keeps only the rows for which
+        /// the subquery has a row.
+        /// </summary>
+        private static void Apply(List<Token> pTokens)
+        {
+            for (int i = 0; i < pTokens.Count; i++)
+            {
+                if (!pTokens[i].Is("OUTER") && !pTokens[i].Is("CROSS")) continue;
+                int apply = NextWord(pTokens, i + 1);
+                if (apply >= pTokens.Count || !pTokens[apply].Is("APPLY")) continue;
+                bool cross = pTokens[i].Is("CROSS");
+                int open = NextWord(pTokens, apply + 1);
+                if (open >= pTokens.Count || pTokens[open].Value != "(") throw new NotSupportedException("APPLY of a function");
+                int close = Close(pTokens, open);
+                int aliasAt = NextWord(pTokens, close + 1);
+                if (aliasAt < pTokens.Count && pTokens[aliasAt].Is("AS")) aliasAt = NextWord(pTokens, aliasAt + 1);
+                string alias = pTokens[aliasAt].Value;
+                List<Token> inner = pTokens.GetRange(open + 1, close - open - 1);
+                int select = NextWord(inner, 0);
+                int from = FindTop(inner, select + 1, "FROM");
+                if (!inner[select].Is("SELECT") || from < 0) throw new NotSupportedException("APPLY of " + Join(inner));
+                int items = NextWord(inner, select + 1);
+                if (inner[items].Is("TOP"))
+                {
+                    int count = NextWord(inner, items + 1);
+                    items = NextWord(inner, (inner[count].Value == "(" ? Close(inner, count) : count) + 1);
+                }
+                List<Token> restTokens = inner.Skip(from).ToList();
+                Top(restTokens);
+                string rest = Join(restTokens);
+                Dictionary<string, string> columns = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                bool star = false;
+                foreach (List<Token> item in SplitTop(inner.GetRange(items, from - items), ","))
+                {
+                    List<Token> words = item.Where(t => t.Kind != Kind.Space).ToList();
+                    if (words.Count == 0) continue;
+                    if (words[words.Count - 1].Value == "*")
+                    {
+                        star = true;
+                        continue;
+                    }
+                    int asWord = -1;
+                    for (int k = FindTop(item, 0, "AS"); k >= 0; k = FindTop(item, k + 1, "AS")) asWord = k;
+                    List<Token> expression = item;
+                    string name;
+                    if (asWord >= 0)
+                    {
+                        name = item[NextWord(item, asWord + 1)].Value;
+                        expression = item.Take(asWord).ToList();
+                    }
+                    else if (words.Count >= 3 && words[words.Count - 2].Value == ".")
+                    {
+                        name = words[words.Count - 1].Value;
+                    }
+                    else if (words.Count == 1)
+                    {
+                        name = words[0].Value;
+                    }
+                    else
+                    {
+                        continue;
+                    }
+                    Top(expression);
+                    columns[name.Trim('"')] = Join(expression);
+                }
+                pTokens.RemoveRange(i, aliasAt - i + 1);
+                if (cross)
+                {
+                    Condition(pTokens, i, "EXISTS (SELECT 1 " + rest + ")");
+                }
+                for (int j = 0; j + 2 < pTokens.Count; j++)
+                {
+                    if (pTokens[j].Kind != Kind.Word || !string.Equals(pTokens[j].Value, alias, StringComparison.OrdinalIgnoreCase) || pTokens[j + 1].Value != "." || pTokens[j + 2].Kind != Kind.Word) continue;
+                    string column = pTokens[j + 2].Value;
+                    if (!columns.TryGetValue(column.Trim('"'), out string expression))
+                    {
+                        if (!star) throw new NotSupportedException("APPLY " + alias + " has no column " + column);
+                        expression = column;
+                    }
+                    pTokens.RemoveRange(j, 3);
+                    pTokens.Insert(j, T(Kind.Word, "(SELECT " + expression + " " + rest + " LIMIT 1)"));
+                }
+                i = -1;
+            }
+        }
+
+        /// <summary>
+        /// Adds pCondition to the WHERE of the SELECT that holds position pAt.
+        /// </summary>
+        private static void Condition(List<Token> pTokens, int pAt, string pCondition)
+        {
+            int depth = 0;
+            for (int j = pAt; j < pTokens.Count; j++)
+            {
+                if (pTokens[j].Value == "(") depth++;
+                else if (pTokens[j].Value == ")" && depth-- == 0 || depth == 0 && (pTokens[j].Is("GROUP") || pTokens[j].Is("ORDER") || pTokens[j].Is("HAVING") || pTokens[j].Is("UNION")))
+                {
+                    pTokens.Insert(j, T(Kind.Word, " WHERE " + pCondition + " "));
+                    return;
+                }
+                else if (depth == 0 && pTokens[j].Is("WHERE"))
+                {
+                    pTokens.Insert(j + 1, T(Kind.Word, " " + pCondition + " AND "));
+                    return;
+                }
+            }
+            pTokens.Add(T(Kind.Word, " WHERE " + pCondition));
         }
 
         private static int Close(List<Token> pTokens, int pOpen)
@@ -730,7 +842,8 @@ namespace SqlServerStandIn
 
         /// <summary>
         /// CREATE TABLE in SQLite's form: #tables temporary, IDENTITY as AUTOINCREMENT, text
-        /// compared without case as SQL Server's default collation does, the storage options gone.
+        /// compared without case as SQL Server's default collation does, money and decimal kept as
+        /// reals (their type names get _REAL), the storage options gone.
         /// </summary>
         private static string CreateTable(List<Token> pTokens, int pTable)
         {
@@ -778,6 +891,11 @@ namespace SqlServerStandIn
                     if (word.Is("COLLATE")) { k++; continue; }
                     if (word.Is("CONSTRAINT")) { k++; continue; }
                     if (word.Is("max")) { text.Append("max"); continue; }
+                    if (k == 1 && (type == "money" || type == "smallmoney" || type == "decimal" || type == "numeric"))
+                    {
+                        text.Append(" " + word.Value + "_REAL");
+                        continue;
+                    }
                     text.Append(word.Kind == Kind.Symbol && (word.Value == "(" || word.Value == ")" || word.Value == ",") ? word.Value : " " + word.Value);
                 }
                 string definition = text.ToString().Replace("(max)", string.Empty);
