@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
+using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Utils;
 using Logging;

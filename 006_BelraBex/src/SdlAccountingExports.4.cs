@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
+using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Logging;
 using Newtonsoft.Json.Linq;

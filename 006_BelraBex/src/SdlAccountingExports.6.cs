@@ -1,5 +1,6 @@
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
+using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Logging;
 using Newtonsoft.Json.Linq;

@@ -1,0 +1,14 @@
+namespace Infrastructure.Common.Enums
+{
+    /// <summary>
+    /// Expense types of the accounting system's bank transactions.
+    /// </summary>
+    public enum eExpenseTypes
+    {
+        CALL_ACCOUNT = 1,
+        CREDIT_NOTE = 2,
+        GENERAL_MISCELLANEOUS = 3,
+        INT_ACCOUNT_OVERDRAFT = 4,
+        INT_CREDIT_BALANCE = 5
+    }
+}
