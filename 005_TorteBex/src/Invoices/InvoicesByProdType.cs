@@ -6,11 +6,8 @@ using Infrastructure.Common.Models;
 using ClosedXML.Excel;
 using Infrastructure.Common.Structs;
 using TorteBex.ReportConverter;
-using static ClosedXML.Excel.ClosedXML;
-using static HelperClass;
+using static TorteBex.HelperClass;
 using System.Data;
-using BrameviaDatabaseHandler;
-using static GARLETORLogger.GARLETORLogger;
 using BelraBex;
 using static DatabaseHandlers.DatabaseHandler;
 
