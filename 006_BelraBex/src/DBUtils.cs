@@ -15,7 +15,7 @@ namespace BelraBex
         /// <summary>
         /// Whether pTable holds a row that matches pWhere.
         /// </summary>
-        public static Task<bool> Exists(string pTable, string pWhere, object pParameters = null, IDatabase DB = null, DbTransaction pTran = null)
+        public static Task<bool> Exists(string pTable, string pWhere = "", object pParameters = null, IDatabase DB = null, DbTransaction pTran = null)
         {
             throw new NotImplementedException();
         }
@@ -24,6 +24,15 @@ namespace BelraBex
         /// Whether pTable holds a row that matches pWhere, read on pDB.
         /// </summary>
         public static Task<bool> Exists(string pTable, string pWhere, IDatabase pDB, DbTransaction pDBTran = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Whether pTable holds a row that matches pWhere, with pDate as the parameter
+        /// pDateParameter of pWhere.
+        /// </summary>
+        public static Task<bool> Exists(string pTable, DateTime pDate, string pWhere, string pDateParameter = "@Date")
         {
             throw new NotImplementedException();
         }

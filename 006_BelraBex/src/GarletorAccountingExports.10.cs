@@ -20,7 +20,11 @@ namespace BelraBex
             Cash        = 1,
             Cheque      = 2,
             CreditCard  = 3,
-            EFT         = 4
+            EFT         = 4,
+            SnapScan    = 5,
+            ZappperCC   = 6,
+            ZapperEFT   = 7,
+            APartyZiGoMoGo = 8
         }
         
         public struct PastelMapping
@@ -46,6 +50,9 @@ namespace BelraBex
             public int PosRevenueID;
 
             public int RefundBankCtrlID;
+            public int RefundPayTypeID;
+            public int Transtype;
+            public TransactionSource Source;
 
         }
 

@@ -4,6 +4,7 @@ namespace BelraBex
     using DatabaseHandlers.DatabaseInterface;
     using Infrastructure.Common;
     using Infrastructure.Common.Enums;
+    using Enums = Infrastructure.Common.Enums;
     using Infrastructure.Common.Flags;
     using Infrastructure.Common.Functions;
     using Infrastructure.Common.Structs;
@@ -165,7 +166,7 @@ namespace BelraBex
 					lStruct.TaxID = pTaxMapping[i].TaxID;
 					lStruct.IsTax = true;
 
-					switch ((AccountingSystem)pAccountingSystem)
+					switch (pAccountingSystem)
 					{
 						case AccountingSystem.Syspro:
 

@@ -327,7 +327,7 @@ namespace BelraBex
 
             try
             {
-                Venue _ActiveVenue = SdlCache.ActiveVenueFromDB;
+                var _ActiveVenue = SdlCache.ActiveVenueFromDB;
 
                 // Taxes go first and run in their own try block, so a tax failure resets mIsPost
                 // and mRePost before any repost check runs.

@@ -684,7 +684,7 @@ VALUES (@MappingID," +
         /// Starts each call with an empty code list, so getAllCodes runs at most once within this
         /// call and its result is not shared with other calls.
         /// </summary>
-        private static bool getWebResponse(string pRequestUrl, JObject pOriginalData, ref string pResponse, int pExportID, bool pCheckDuplicate = false)
+        private static bool getWebResponse(string pRequestUrl, JObject pOriginalData, ref string pResponse, int pExportID = 0, bool pCheckDuplicate = false)
         {
             List<JObject> CodeLibrary = null;
             return getWebResponse(pRequestUrl, pOriginalData, ref pResponse, pExportID, ref CodeLibrary, pCheckDuplicate);

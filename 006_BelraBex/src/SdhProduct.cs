@@ -49,5 +49,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Whether the product is a general expense rather than stock.
+        /// </summary>
+        public static bool IsGeneralExpense(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -1,4 +1,5 @@
 using Infrastructure.Common.Enums;
+using Enums = Infrastructure.Common.Enums;
 using Logging;
 using Newtonsoft.Json.Linq;
 using System;
@@ -103,7 +104,7 @@ namespace BelraBex
                             "IsPayment=" + DatabaseHandler.SQLBoolean(true) + " AND " +
                             "SdTransactions.PaymentTypeID IS NOT NULL AND " +
                             "SdTransactions.Pastel_ExportID>0 AND " +
-                            "SdTransactions.PaymentTypeID<>" + ((int)PaymentTypes.PettyCash).ToString() + " AND " +
+                            "SdTransactions.PaymentTypeID<>" + ((int)Enums.PaymentTypes.PettyCash).ToString() + " AND " +
                             "SxInvoiceTransaction.InvoiceID IN (SELECT SdInvoices.InvoiceID FROM SdInvoices WITH (NOLOCK) WHERE SdInvoices.Pastel_ExportID>0) AND " +
                             "SxInvoiceTransaction.InvoiceID IN (SELECT SdlPastelMappings.InvoiceID FROM SdlPastelMappings WITH (NOLOCK) WHERE SdlPastelMappings.InvoiceID=SxInvoiceTransaction.InvoiceID)";
 
@@ -319,7 +320,7 @@ namespace BelraBex
                         lQuery = "CREATE TABLE #TempPayAllocate(InvoiceGuid uniqueidentifier,ExportID INT,PayType NVARCHAR(50), GLAccount NVARCHAR(250), IsDeposit BIT, InternalGuid uniqueidentifier, Amount DECIMAL(18, 2), AllDepAmount DECIMAL(18, 2)); "
                                     + "INSERT INTO #TempPayAllocate "
                                     + "SELECT (SELECT TOP 1 SdlPastelMappings.InternalGuid FROM SdlPastelMappings WITH (NOLOCK) WHERE SdlPastelMappings.Post_InvoiceID=SdTransactions." + lRepotIdField + "),SdTransactions." + lRepotIdField + ",(CASE WHEN (DateEffective > E." + lReportDateField
-                                        + ") THEN (SELECT ' (Deposit)') ELSE CASE WHEN (SdTransactions.PaymentTypeID = " + ((int)PaymentTypes.GiftVoucherGenerated).ToString() + " AND ((SELECT SxInvoiceTransaction.TransactionID FROM SxInvoiceTransaction WITH (NOLOCK) WHERE IsCancelled = " + DatabaseHandler.SQLBoolean(false) 
+                                        + ") THEN (SELECT ' (Deposit)') ELSE CASE WHEN (SdTransactions.PaymentTypeID = " + ((int)Enums.PaymentTypes.GiftVoucherGenerated).ToString() + " AND ((SELECT SxInvoiceTransaction.TransactionID FROM SxInvoiceTransaction WITH (NOLOCK) WHERE IsCancelled = " + DatabaseHandler.SQLBoolean(false) 
                                         + " AND SdTransactions.TransactionID=SxInvoiceTransaction.TransactionID) IS NULL)) THEN (SELECT ' (PayOut)') ELSE (SELECT '') END END),"
                                     + "(SELECT GLAccount FROM SdlGLCodes WITH (NOLOCK) WHERE SdlGLCodes.PaymentTypeID=SdTransactions.PaymentTypeID),(CASE WHEN (DateEffective > E." + lReportDateField + ") THEN (SELECT 1) ELSE (SELECT 0) END),"
                                     + "(SELECT M2.InternalGuid FROM SdlPastelMappings M2 WHERE M2.GLAccount=(SELECT SdlGLCodes.GLAccount FROM SdlGLCodes WITH (NOLOCK) WHERE SdlGLCodes.PaymentTypeID=SdTransactions.PaymentTypeID) AND M2.CloseID IS NOT NULL AND M2.CloseID = SdTransactions." + lRepotIdField + " AND M2.IsDeposit=(CASE WHEN (DateEffective > E." + lReportDateField + ") THEN (SELECT 1) ELSE (SELECT 0) END)),"

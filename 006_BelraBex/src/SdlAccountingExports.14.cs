@@ -12,6 +12,7 @@ using sharpPDF.Enumerators;
 using Logging;
 using Infrastructure.Common;
 using Infrastructure.Common.Enums;
+using Enums = Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Models;
 
@@ -474,11 +475,11 @@ namespace BelraBex
 
                                 //FILTER ON ACCEPTED TRANS TYPES
                                 SQLStr += " (T.ProductID IS NOT NULL) OR (T.LevyID IS NOT NULL) OR " +
-                                    "((T.ExpenseTypeID IS NOT NULL) AND T.ExpenseTypeID<>" + (int)ExpenseTypes.ACCOMMODATION +
-                                    " AND T.ExpenseTypeID<>" + (int)ExpenseTypes.REVENUE +
-                                    " AND T.ExpenseTypeID<>" + (int)ExpenseTypes.ROOM_BALANCE_CF +
-                                    " AND T.ExpenseTypeID<>" + (int)ExpenseTypes.ROOM_BALANCE_BF +
-                                    " AND T.ExpenseTypeID<>" + (int)ExpenseTypes.ROOM_SALES +
+                                    "((T.ExpenseTypeID IS NOT NULL) AND T.ExpenseTypeID<>" + (int)Enums.ExpenseTypes.ACCOMMODATION +
+                                    " AND T.ExpenseTypeID<>" + (int)Enums.ExpenseTypes.REVENUE +
+                                    " AND T.ExpenseTypeID<>" + (int)Enums.ExpenseTypes.ROOM_BALANCE_CF +
+                                    " AND T.ExpenseTypeID<>" + (int)Enums.ExpenseTypes.ROOM_BALANCE_BF +
+                                    " AND T.ExpenseTypeID<>" + (int)Enums.ExpenseTypes.ROOM_SALES +
                                     ")) AND X.IsCancelled = " + DatabaseHandler.SQLBoolean(false)
                                     + " AND ((X.IsAllocated = " + DatabaseHandler.SQLBoolean(false) + ") OR ((X.IsAllocated = " + DatabaseHandler.SQLBoolean(true)
                                         + ") AND (X.DateCreated <= @DateCreated)))";

@@ -446,7 +446,7 @@ namespace BelraBex
             List<string> lSdlGLCodeMissing = new List<string>();
             try
             {
-                SdlVenueInfo lVenue=SdlCache.ActiveVenueFromDB;
+                var lVenue=SdlCache.ActiveVenueFromDB;
                 // A tax counts as linked only when its SdlPastelMappings row has the identifier
                 // for the chosen system. The branches below add the matching column test.
                 string lTaxErrorSQLSelection="FROM SdlPastelMappings P WITH (NOLOCK) WHERE P.TaxID IS NOT NULL";

@@ -2,6 +2,7 @@ using DatabaseHandlers;
 using DatabaseHandlers.Core;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;
+using Enums = Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Utilities;

@@ -15,5 +15,13 @@ namespace Infrastructure.Common.Enums
         {
             public const int Xero = 2;
         }
+
+        /// <summary>
+        /// Point of sale payment types with a fixed meaning.
+        /// </summary>
+        public enum PosPayType
+        {
+            RetainedCredit = 1
+        }
     }
 }

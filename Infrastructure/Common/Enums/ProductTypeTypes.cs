@@ -1,26 +1,27 @@
 namespace Infrastructure.Common.Enums
 {
     /// <summary>
-    /// The kind of a product type (SdlProductTypes).
+    /// The kind of a product type, as SdlProductTypes.ProductTypeType stores it: 1 is
+    /// accommodation. Names of one kind share its number.
     /// </summary>
     public enum ProductTypeTypes
     {
         None = 0,
+        Accommodation = 1,
         ACCOMMODATION = 1,
-        ACCOMODATION = 2,
-        Accommodation = 3,
-        Bookable = 4,
-        CONFERENCE = 5,
-        Conference = 6,
-        ConferenceRoom = 7,
-        Departmental = 8,
-        EXTRAS = 9,
-        Exstra = 10,
-        Linked = 11,
-        Menu = 12,
-        POS = 13,
-        Room = 14,
-        RoomType = 15,
-        SDLACCOMMODATION = 16
+        ACCOMODATION = 1,
+        SDLACCOMMODATION = 1,
+        Conference = 2,
+        CONFERENCE = 2,
+        POS = 3,
+        Linked = 4,
+        Bookable = 5,
+        Departmental = 6,
+        EXTRAS = 7,
+        Exstra = 7,
+        Menu = 8,
+        Room = 9,
+        RoomType = 10,
+        ConferenceRoom = 11
     }
 }

@@ -566,5 +566,6 @@ namespace Infrastructure.Common.Models
         public int ZeroRatedTaxCode { get; set; }
         public string eGuestTextLordalia { get; set; }
         public bool IsSymDSSlave { get; set; }
+        public int NumberOfDaysForAuditing { get; set; }
 }
 }

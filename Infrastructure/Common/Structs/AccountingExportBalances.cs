@@ -14,5 +14,6 @@ namespace Infrastructure.Common.Structs
         public DateTime PrevCloseDate;
         public decimal OpeningBalance;
         public decimal ClosingBalance;
+        public DateTime FromDate;
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Infrastructure.Common.Enums;
 
 namespace Infrastructure.Common.Structs
 {
@@ -35,5 +36,11 @@ namespace Infrastructure.Common.Structs
         public bool IsAccom;
         public bool IsAllocation;
         public List<AccountingTransStruct> TransIds;
+        public bool IsTipPayout;
+        public bool IsXeroCommissionPayout;
+        public bool IsSpecialDiscount;
+        public int TransType;
+        public TransactionSource TransSource;
+        public int PayMethodID;
     }
 }

@@ -14,5 +14,10 @@ namespace Infrastructure.Common.Structs
         public decimal Payments;
         public decimal PaymentReversals;
         public decimal Deposits;
+        public decimal OpeningBalance;
+        public decimal TBOpeningBalance;
+        public decimal HotelOpeningBalance;
+        public decimal ARAllocatedPayments;
+        public decimal ARUnAllocatedPayments;
     }
 }

@@ -10,7 +10,7 @@ namespace Infrastructure.Common.Structs
         public int TaxID;
         public string Name;
         public double Percentage;
-        public int InternalID;
+        public long InternalID;
         public string InternalCode;
         public bool IsActive;
         public bool IsAccommodation;

@@ -13,6 +13,14 @@ namespace Infrastructure.Common.Utilities
         }
 
         /// <summary>
+        /// The current date and time of the venue.
+        /// </summary>
+        public static DateTime GetCurrentDateTime()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
         /// Whether this machine is one of the company's own.
         /// </summary>
         public static bool IsLordaliaPC()

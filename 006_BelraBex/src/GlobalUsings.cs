@@ -1,0 +1,2 @@
+// Older names of types that the files of this part still use.
+global using GarletorLookupElement = Infrastructure.Common.Models.SdlLookupElement;

@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// Tests on lists.
+    /// </summary>
+    public static class ListExtensions
+    {
+        /// <summary>
+        /// Whether a list is null or holds nothing.
+        /// </summary>
+        public static bool ListIsNullOrEmpty<T>(this ICollection<T> pList)
+        {
+            return SdlCache.ListIsNullOrEmpty(pList);
+        }
+    }
+}

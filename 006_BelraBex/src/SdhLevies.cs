@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Infrastructure.Common.Models;
+using Infrastructure.Common.Structs;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// The levies of the venue.
+    /// </summary>
+    public class SdhLevies
+    {
+        /// <summary>
+        /// The levies of the venue.
+        /// </summary>
+        public static Task<List<LevyInfo>> LoadAll(bool pActiveOnly)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

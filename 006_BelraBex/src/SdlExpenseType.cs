@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Infrastructure.Common.Models;
+using Infrastructure.Common.Structs;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// The expense types of the venue (SdlExpenseTypes).
+    /// </summary>
+    public class SdlExpenseType
+    {
+        /// <summary>
+        /// The expense types of the venue.
+        /// </summary>
+        public static Task<List<SdlExpenseTypeModel>> LoadAll(bool pActiveOnly)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

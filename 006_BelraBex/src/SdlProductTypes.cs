@@ -1,0 +1,17 @@
+namespace BelraBex
+{
+    /// <summary>
+    /// The product types of the venue (SdlProductTypes).
+    /// </summary>
+    public class SdlProductTypes
+    {
+        /// <summary>
+        /// The kind of a product type, as SdlProductTypes.ProductTypeType stores it (see
+        /// ProductTypeTypes).
+        /// </summary>
+        public enum ProductType
+        {
+            Inventory = 3
+        }
+    }
+}

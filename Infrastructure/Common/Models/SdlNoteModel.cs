@@ -1,0 +1,16 @@
+using System;
+
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A note or reminder for a user.
+    /// </summary>
+    public class SdlNoteModel
+    {
+        public string Description { get; set; }
+        public bool IsReminded { get; set; }
+        public int UserID { get; set; }
+        public DateTime DueDate { get; set; }
+        public bool Saved { get; set; }
+    }
+}

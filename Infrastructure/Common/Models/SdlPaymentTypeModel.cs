@@ -1,0 +1,18 @@
+using System;
+
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A payment type of the venue (SdlPaymentTypes).
+    /// </summary>
+    public class SdlPaymentTypeModel
+    {
+        public int ID { get; set; }
+        public int PaymentTypeID { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public bool IsActive { get; set; }
+        public bool ShowAsRefund { get; set; }
+        public int ProductTypeID { get; set; }
+    }
+}
