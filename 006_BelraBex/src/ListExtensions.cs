@@ -11,7 +11,7 @@ namespace BelraBex
         /// <summary>
         /// Whether a list is null or holds nothing.
         /// </summary>
-        public static bool ListIsNullOrEmpty<T>(this ICollection<T> pList)
+        public static bool ListIsNullOrEmpty<T>(this IList<T> pList)
         {
             return SdlCache.ListIsNullOrEmpty(pList);
         }

@@ -32,6 +32,57 @@ namespace BelraBex
         }
 
         /// <summary>
+        /// The amounts that CalculateAmountsFromPriceIncl works out from a selling price.
+        /// </summary>
+        public struct CalculationType
+        {
+            public decimal mPriceExcl;
+            public decimal mGpAmount;
+            public decimal mGpPercentage;
+        }
+
+        public static List<SdhProductModel> Products { get; set; }
+        public static List<AccountsStruct> Accounts { get; set; }
+        public static List<SdhCurrencyModel> Currencies { get; set; }
+        public static List<AppSecurityInfo> AppSecurities { get; set; }
+
+        public static bool ListIsNullOrEmpty<T>(IList<T> pList)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static T DeepCopy<T>(T pObject)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Works out the price excluding tax and the gross profit of a selling price that includes tax.
+        /// </summary>
+        public static CalculationType CalculateAmountsFromPriceIncl(decimal pPriceIncl, decimal pCostPrice, decimal pTaxPercentage = 0, bool pTaxable = false)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The currency codes and symbols.
+        /// </summary>
+        public static global::CurrencyCodes.CurrencyCodes CurrencyCodes { get; set; }
+
+        /// <summary>
+        /// The users of the venue.
+        /// </summary>
+        public static List<SdlUserModel> Users { get; set; }
+
+        /// <summary>
+        /// Whether pAmount is zero within the rounding of the venue's amounts.
+        /// </summary>
+        public static bool IsZero(decimal pAmount)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
         /// The active venue's settings read anew from the database.
         /// </summary>
         public static SdlVenueInfoModel ActiveVenueFromDB
@@ -40,16 +91,10 @@ namespace BelraBex
         }
 
         public static SdlLookupList LuLookupPOSRevenueIDs { get; set; }
-        public static List<TaxInfo> Taxes { get; set; }
-        public static List<SdlPaymentTypeModel> PaymentTypes { get; set; }
 
-        /// <summary>
-        /// Whether a list is null or holds nothing.
-        /// </summary>
-        public static bool ListIsNullOrEmpty<T>(ICollection<T> pList)
-        {
-            return pList == null || pList.Count == 0;
-        }
+        public static List<TaxInfo> Taxes { get; set; }
+
+        public static List<SdlPaymentTypeModel> PaymentTypes { get; set; }
 
         /// <summary>
         /// Whether a Guid is null or empty.

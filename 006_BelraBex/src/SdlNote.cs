@@ -1,20 +1,18 @@
 using System;
-using System.Collections.Generic;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
-using Infrastructure.Common.Structs;
 
 namespace BelraBex
 {
     /// <summary>
-    /// The notes and reminders of users.
+    /// The venue's notes.
     /// </summary>
     public class SdlNote
     {
         /// <summary>
-        /// Saves a note.
+        /// Saves pNote for the user pActiveUserID.
         /// </summary>
-        public static Task Save(SdlNoteModel pNote, int pActiveUserID)
+        public static async Task Save(SdlNoteModel pNote, int pActiveUserID)
         {
             throw new NotImplementedException();
         }

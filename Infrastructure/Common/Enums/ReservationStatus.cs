@@ -2,7 +2,7 @@ namespace Infrastructure.Common.Enums
 {
     /// <summary>
     /// Reservation statuses as stored in SdReservations.ReservationStatusID (0 provisional, which
-    /// auto-cancel applies to; 2 in house; 3 checked out; 4 cancelled, which lists leave out).
+    /// auto-cancel applies to; 2 in house; 3 checked out; 5 cancelled).
     /// </summary>
     public enum ReservationStatus
     {
@@ -10,7 +10,7 @@ namespace Infrastructure.Common.Enums
         Confirmed = 1,
         inhouse = 2,
         CheckedOut = 3,
-        Cancelled = 4,
-        NoShow = 6
+        Cancelled = 5,
+        NoShow
     }
 }

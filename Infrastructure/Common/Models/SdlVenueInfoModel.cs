@@ -491,7 +491,7 @@ namespace Infrastructure.Common.Models
         public bool ShowVenueContactLocation { get; set; }
         public bool SingleGroupContact { get; set; }
         public decimal SinglesFrom { get; set; }
-        public int SkinType { get; set; }
+        public SkinTypes SkinType { get; set; }
         public int SmallImageID { get; set; }
         public bool SmallRemarksBox { get; set; }
         public int SrvPortNo { get; set; }
@@ -567,5 +567,5 @@ namespace Infrastructure.Common.Models
         public string eGuestTextLordalia { get; set; }
         public bool IsSymDSSlave { get; set; }
         public int NumberOfDaysForAuditing { get; set; }
-}
+    }
 }

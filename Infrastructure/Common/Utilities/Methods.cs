@@ -13,11 +13,21 @@ namespace Infrastructure.Common.Utilities
         }
 
         /// <summary>
-        /// The current date and time of the venue.
+        /// Whether this machine is a development machine, whose property server answers at
+        /// localhost: set by the environment variable LORDALIA_DEVELOPMENT_PC=1 (README).
         /// </summary>
-        public static DateTime GetCurrentDateTime()
+        public static bool IsLordaliaDevelopmentPC()
         {
-            throw new NotImplementedException();
+            return Environment.GetEnvironmentVariable("LORDALIA_DEVELOPMENT_PC") == "1";
+        }
+
+        /// <summary>
+        /// Whether this is a hosted install, whose companies' addresses the hosted database holds:
+        /// set by the environment variable LORDALIA_HOSTED=1 (README).
+        /// </summary>
+        public static bool IsHosted()
+        {
+            return Environment.GetEnvironmentVariable("LORDALIA_HOSTED") == "1";
         }
 
         /// <summary>
@@ -27,6 +37,11 @@ namespace Infrastructure.Common.Utilities
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The time zone of the venue that was loaded last.
+        /// </summary>
+        public static string mTimeZoneID;
 
         /// <summary>
         /// Reads the XML settings file Lordalia.config of the base directory.
@@ -40,6 +55,14 @@ namespace Infrastructure.Common.Utilities
         /// Whether the internet can be reached.
         /// </summary>
         public static bool IsConnectedToInternet()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The current date and time of the venue.
+        /// </summary>
+        public static DateTime GetCurrentDateTime()
         {
             throw new NotImplementedException();
         }
