@@ -134,5 +134,13 @@ namespace BelraBex
         }
 
         #endregion
+
+        /// <summary>
+        /// The e-mail address as it may be sent on: empty when it is not a valid address.
+        /// </summary>
+        public static string VerifyEmail(string pEmail)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

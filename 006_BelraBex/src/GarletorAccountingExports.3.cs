@@ -322,7 +322,7 @@ namespace BelraBex
 							lClass["AccountID"] = lDB.SQLGetId(lData, 0).Result;
 							lClass["Name"] = lDB.SQLGetString(lData, 1).Result;
 							lClass["TaxReference"] = lDB.SQLGetString(lData, 2).Result;
-							lClass["Email"] = Utils.VerifyEmail(lDB.SQLGetString(lData, 3).Result);
+							lClass["Email"] = DBUtils.VerifyEmail(lDB.SQLGetString(lData, 3).Result);
 							lClass["WebAddress"] = lDB.SQLGetString(lData, 4).Result;
 							lClass["Mobile"] = lDB.SQLGetString(lData, 5).Result;
 							lClass["Telephone"] = lDB.SQLGetString(lData, 6).Result;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using DatabaseHandlers;
+using DatabaseInterface = DatabaseHandlers.DatabaseInterface;
 using AutoMapper;
 using Logging;
 using Lordalia_Everywhere_Common;

@@ -370,7 +370,7 @@ namespace BelraBex
 							obj["AccountID"] = xDB.SQLGetId(xResult, 0).Result;
 							obj["Name"] = xDB.SQLGetString(xResult,	1).Result;
 							obj["TaxReference"] = xDB.SQLGetString(xResult,	2).Result;
-							obj["Email"] = Utils.VerifyEmail(xDB.SQLGetString(xResult, 3).Result);
+							obj["Email"] = DBUtils.VerifyEmail(xDB.SQLGetString(xResult, 3).Result);
 							obj["WebAddress"] = xDB.SQLGetString(xResult, 4).Result;
 							obj["Mobile"] = xDB.SQLGetString(xResult, 5).Result;
 							obj["Telephone"] = xDB.SQLGetString(xResult, 6).Result;
@@ -537,7 +537,7 @@ namespace BelraBex
 								obj["AccountID"] = -1;
 								obj["ReservationID"] = xDB.SQLGetId(xResult, 0).Result;
 								obj["ContactID"] = xDB.SQLGetId(xResult, 1).Result;
-								obj["Email"] = Utils.VerifyEmail(xDB.SQLGetString(xResult, 2).Result);
+								obj["Email"] = DBUtils.VerifyEmail(xDB.SQLGetString(xResult, 2).Result);
 								obj["Mobile"] = xDB.SQLGetString(xResult, 3).Result;
 								obj["Telephone"] = xDB.SQLGetString(xResult, 4).Result;
 								obj["Fax"] = xDB.SQLGetString(xResult, 5).Result;

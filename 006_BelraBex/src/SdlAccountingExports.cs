@@ -26,6 +26,14 @@ namespace BelraBex
 
         private static long mOldLongTaxTypeID { get; set; }
 
+        /// <summary>
+        /// The name of the active venue's database connection.
+        /// </summary>
+        private static string ActiveVenueConnection
+        {
+            get { throw new NotImplementedException(); }
+        }
+
         private static string trimName(string pName)
         {
             // A name longer than 100 characters is cut to its first 100, so 120 characters become

@@ -14,5 +14,13 @@ namespace CurrencyCodes
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The currency of the given ISO 4217 number.
+        /// </summary>
+        public CurrencyCode GetCurrencyCode(int pCurrencyNumber)
+        {
+            throw new NotImplementedException();
+        }
     }
 }
