@@ -60,15 +60,6 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// Whether pTable holds a row that matches pWhere, with pDate as the parameter
-        /// pDateParameter of pWhere.
-        /// </summary>
-        public static Task<bool> Exists(string pTable, DateTime pDate, string pWhere, string pDateParameter = "@Date")
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>
         /// The number of rows of pTable that match pWhere.
         /// </summary>
         public static async Task<int> CountRows(string pTable, string pWhere)
