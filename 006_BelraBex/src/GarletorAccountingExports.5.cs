@@ -7,7 +7,6 @@ using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
-using Utils;
 using Logging;
 using System.Data;
 using Newtonsoft.Json.Linq;

@@ -8,7 +8,6 @@ using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Models;
 using Logging;
-using Utils;
 using Repository.Common.Definitions;
 using Frontier.RepositoryFactory;
 using Newtonsoft.Json.Linq;

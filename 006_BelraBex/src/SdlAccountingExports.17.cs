@@ -16,7 +16,6 @@ using Infrastructure.Common.Utilities;
 using Logging;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using Utils;
 using Infrastructure.Common.Models;
 
 namespace BelraBex

@@ -4,7 +4,6 @@ using Infrastructure.Common.Enums;
 using Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Utils;
 
 namespace BelraBex
 {

@@ -7,7 +7,6 @@ using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Logging;
 using Newtonsoft.Json.Linq;
-using Utils;
 using Newtonsoft.Json;
 using Infrastructure.Common;
 using System.Data.Common;

@@ -11,7 +11,7 @@ using System.Data;
 using Newtonsoft.Json.Linq;
 using System.Security.Cryptography;
 using Logging;
-using Utils;
+using BelraBex.Utils;
 using Newtonsoft.Json;
 using System.Web;
 using CurrencyCodes;

@@ -11,7 +11,6 @@ using Logging;
 using Newtonsoft.Json.Linq;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
-using Utils;
 
 namespace BelraBex
 {
