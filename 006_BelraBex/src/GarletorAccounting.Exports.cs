@@ -1,9 +1,7 @@
 using AutoMapper;
-using Google.Authenticator;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
-using GarletorParameters;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -13,17 +11,12 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Security.Policy;
-using TCPClient;
 using Twilio;
 using Twilio.Exceptions;
 using Twilio.Rest.Api.V2010.Account;
 using Twilio.TwiML;
 using Twilio.TwiML.Voice;
 using Twilio.Types;
-using Zapper.Common;
-using CustomerReservationRequest = GarletorParameters.CustomerReservationRequest;
-using CustomerReservationResponse = GarletorParameters.CustomerReservationResponse;
-using GarletorSecurity = Infrastructure.Common.Structs.GarletorSecurity;
 
 namespace BelraBex
 {

@@ -1,6 +1,4 @@
 using System;
-using Oledb;
-using Infrastructure.Common.Exceptions;
 using Infrastructure.Common.Structs;
 using System.Collections.Generic;
 using Infrastructure.Common.Enums;

@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Net;using System.Threading.Tasks;
-using static Infrastructure.Common.Enums.LordaliaEnums;
 
 namespace BelraBex
 {

@@ -5,8 +5,6 @@ namespace BelraBex
     using Infrastructure.Common;
     using Infrastructure.Common.Enums;
     using Enums = Infrastructure.Common.Enums;
-    using Infrastructure.Common.Flags;
-    using Infrastructure.Common.Functions;
     using Infrastructure.Common.Structs;
     using Logging;
     using Newtonsoft.Json;

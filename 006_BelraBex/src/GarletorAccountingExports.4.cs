@@ -5,7 +5,6 @@ using Infrastructure.Common;
 using Infrastructure.Common.Enums;
 using Logging;
 using Newtonsoft.Json.Linq;
-using GarletorSecurityProviders;
 
 namespace BelraBex
 {

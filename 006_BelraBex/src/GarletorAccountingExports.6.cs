@@ -8,8 +8,6 @@ using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Models;
 using Logging;
-using Repository.Common.Definitions;
-using Frontier.RepositoryFactory;
 using Newtonsoft.Json.Linq;
 
 #endregion

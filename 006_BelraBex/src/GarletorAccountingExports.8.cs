@@ -4,12 +4,7 @@ using System.Collections.Generic;
 using DatabaseHandlers;
 using System.Data.Common;
 using DatabaseHandlers.DatabaseInterface;
-using GarletorAccountingHandlers.AccountingProcesses;
 using Infrastructure.Common.Enums;
-using Infrastructure.Entities;
-using CommunicationWrapper;
-using CommunicationWrapper.Infrastructure.Entities;
-using Infrastructure.Entities.Constants;
 using Logging;
 using Newtonsoft.Json;
 

@@ -11,8 +11,6 @@ using DatabaseHandlers;
 using Newtonsoft.Json.Linq;
 using System.Threading.Tasks;
 using AutoMapper.Internal;
-using AccountingTypes;
-using Communication.Enums;
 
 namespace BelraBex
 {

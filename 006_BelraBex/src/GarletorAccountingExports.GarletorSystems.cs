@@ -1,7 +1,6 @@
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;
-using Infrastructure.Common.Helpers;
 using Infrastructure.Common.Structs;
 using Logging;
 using Newtonsoft.Json;

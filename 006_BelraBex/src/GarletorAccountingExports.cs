@@ -12,7 +12,6 @@ using System.Net.Http.Headers;
 
 using System.Resources;
 
-using Infrastructure.Common.Email;
 
 using Microsoft.Win32;
 #pragma warning disable 618
@@ -20,8 +19,6 @@ using Microsoft.Win32;
 
 #if ! XAMARIN
 using System.Web;
-using System.Web.Security;
-using Infrastructure.Common.Email;
 using CurrencyCodes;
 #endif
 
@@ -37,26 +34,18 @@ using Ionic.Zip;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 
-using Infrastructure.Common.Debug;
 using Infrastructure.Common.Enums;
 
 #if ! XAMARIN
-using Infrastructure.Common.SDK.Apps;
-using Infrastructure.Common.SDK.Payments;
-using Infrastructure.Common.SDK.Printing;
 #endif
 
-using Infrastructure.Common.Misc;
 // DT3621 E-Voucher
 #if ! XAMARIN
-using Infrastructure.Common.SDK.Reports;
 #endif
 
 using Logging;
 
-using NightsbridgePosApi.NightsbridgePeripherals;
 
-using Infrastructure.Common.SDK.Fiscal;
 
 
 #if ! XAMARIN

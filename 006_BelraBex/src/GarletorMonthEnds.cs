@@ -227,7 +227,7 @@ namespace BelraBex
             return success;
         }
 
-        public static async Task UpdateReconBalances(int pReconID, decimal pOpeningBalance, bool pDoReset)
+        public static async Task UpdateReconBalances(int pReconID, decimal pOpeningBalance, bool pDoReset = false)
         {
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {

@@ -11,7 +11,6 @@ using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 
 using Infrastructure.Common;
-using Infrastructure.Common.DbContracts;
 using System.Net.Http;
 using System.Web;
 

@@ -5,7 +5,6 @@ using Infrastructure.Common.Enums;
 using Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using BelraBex.Accounting;
 using System;
 using System.Collections.Generic;
 using System.Data;

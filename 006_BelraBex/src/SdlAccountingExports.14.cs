@@ -6,8 +6,6 @@ using System.Data.Common;
 using System.Threading.Tasks;
 using Twilio;
 using QRCoder;
-using sharpPDF;
-using sharpPDF.Enumerators;
 
 using Logging;
 using Infrastructure.Common;
@@ -24,7 +22,6 @@ using DatabaseHandlers.DatabaseInterface;
 
 using Ionic.Zip;
 
-using SdlFiscalPrinter;
 
 namespace BelraBex
 {

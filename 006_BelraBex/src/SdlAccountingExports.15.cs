@@ -7,13 +7,10 @@ using DatabaseHandlers;
 using DatabaseInterface = DatabaseHandlers.DatabaseInterface;
 using AutoMapper;
 using Logging;
-using Lordalia_Everywhere_Common;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
-using Infrastructure.Common.Constants;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using Common;
 
 namespace BelraBex
 {

@@ -10,16 +10,11 @@ using System.IO.Compression;
 using System.Net.Http;
 using DatabaseHandlers;
 using Infrastructure.Common;
-using Infrastructure.Common.Classes;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
 using Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SdlObjects.XeroAPI;
-using SdlObjects.PastelAPI;
-using SdlObjects.AccountingAPI;
-using SdlObjects;
 using DatabaseHandlers.DatabaseInterface;
 
 namespace BelraBex

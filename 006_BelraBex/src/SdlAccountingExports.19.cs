@@ -1,5 +1,4 @@
 using System;
-using DatabaseHandlers.GetHandlers;
 using Infrastructure.Common.Enums;
 using Logging;
 using Newtonsoft.Json;

@@ -13,9 +13,6 @@ using DatabaseHandlers.DatabaseInterface;
 using DatabaseHandlers;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using Infrastructure.Common.Metering;
-using Infrastructure.Common.GLCodes;
-using static CurrencyCodes.CodeValues;
 
 namespace BelraBex
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Infrastructure.Common.Enums;
-using Infrastructure.Common.Objects;
 using Infrastructure.Common.Structs;
 using Logging;
 using Newtonsoft.Json.Linq;

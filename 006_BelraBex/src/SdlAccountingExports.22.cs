@@ -1,20 +1,9 @@
 using Newtonsoft.Json;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Enums;
-using Guests;
-using Lordalia.Cache.Structure;
-using Infrastructure.Common.ViewModel;
 using DatabaseHandlers.DatabaseInterface;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using AccountingCodeMappings;
-using AccountingXtra;
-using QuickBooks;
-using SdiSales;
-using Lordalia.Cache.Cachers;
-using Lordalia.Cache.Structure.Base;
-using Lordalia.Cache.Structure.Cards;
-using UtilityWrapper;
 using PrintingService;
 using Logging;
 using System;
@@ -23,7 +12,6 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SqlTypes;
 using System.Threading.Tasks;
-using Lordalia.Cache;
 
 namespace BelraBex
 {

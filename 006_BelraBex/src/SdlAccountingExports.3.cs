@@ -1,4 +1,3 @@
-using Infrastructure.Common.Statics;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Enums;
 using Newtonsoft.Json;
@@ -9,7 +8,6 @@ using System.Data.Common;
 using Infrastructure.Common.Utilities;
 using System.Threading.Tasks;
 using Logging;
-using Infrastructure.Common.Interfaces;
 
 namespace BelraBex
 {

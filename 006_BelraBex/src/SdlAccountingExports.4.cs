@@ -12,7 +12,6 @@ using Infrastructure.Common;
 using System.Data.Common;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Infrastructure.Common.Interfaces;
 
 namespace BelraBex
 {

@@ -3,9 +3,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using CommunicationWrapper;
 using System.Linq;
-using Infrastructure.Common.Helpers;
 using System.Net.Http;
 using Logging;
 using Infrastructure.Common.Enums;
@@ -13,9 +11,7 @@ using DatabaseHandlers;
 using Newtonsoft.Json;
 using DatabaseHandlers.DatabaseInterface;
 using System.Data.Common;
-using sharpPDF;
 using static BelraBex.SdlAccountingExports;
-using jsreport.Client;
 
 namespace BelraBex
 {

@@ -10,15 +10,12 @@ namespace BelraBex {
 
     using Infrastructure.Common.Enums;
     using Infrastructure.Common.Models;
-    using Infrastructure.Env;
 
     using Logging;
 
     using Newtonsoft.Json.Linq;
 
-    using PastelConfig;
 
-    using BelraBex.Export;
 
     public partial class SdlAccountingExports {
         /// <summary>

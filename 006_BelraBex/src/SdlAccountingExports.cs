@@ -6,7 +6,6 @@ using System.Web;
 using System.Threading.Tasks;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
-using DatabaseHandlers.Enums;
 using Infrastructure.Common;
 using Infrastructure.Common.Enums;
 using Logging;

@@ -15,19 +15,10 @@ using Newtonsoft.Json;
 using ZXing;
 using Ionic.Zip;
 using Infrastructure.Common;
-using Lordalia.Reports.DataLayer;
 using System.Data.Common;
 using System.Data;
 using System.Data.SqlTypes;
-using Lordalia.Reports.Utilities;
 using Logging;
-using Lordalia.Database.QueryHelpers.Accounting;
-using Google.Authenticator;
-using ThirdParty.SightMachine;
-using Lordalia.Venue.DataDefinitions;
-using Lordalia.Database.QueryHelpers.Pos;
-using Lordalia.POS;
-using NightsbridgePosApi;
 using AutoMapper;
 
 

@@ -3,9 +3,6 @@ using DatabaseHandlers.DatabaseInterface;
 
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
-using Infrastructure.Common.Reports;
-using Infrastructure.Common.Reports.DataSources;
-using Infrastructure.Common.Reports.PrintingService;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common;
 

@@ -1,7 +1,6 @@
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common;
-using Infrastructure.Common.Entities;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
 using System;

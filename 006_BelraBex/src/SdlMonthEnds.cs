@@ -1,5 +1,4 @@
 using DatabaseHandlers;
-using DatabaseHandlers.Core;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;
 using Enums = Infrastructure.Common.Enums;

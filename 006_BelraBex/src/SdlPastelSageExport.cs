@@ -1,15 +1,11 @@
-using DatabaseHandlers.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using NSToLordalia;
 using System.IO;
 using System.Data;
-using Lordalia;
 using Newtonsoft.Json.Linq;
 using Infrastructure.Common.Structs;
-using Infrastructure.Common.Response;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Enums;
 
