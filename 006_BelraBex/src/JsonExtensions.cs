@@ -31,5 +31,21 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Whether the array is null or holds nothing.
+        /// </summary>
+        public static bool IsNullOrEmpty(this JArray pArray)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Whether the object is null or holds nothing.
+        /// </summary>
+        public static bool IsNullOrEmpty(this JObject pObject)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -7,10 +7,15 @@ using Infrastructure.Common.Structs;
 namespace BelraBex
 {
     /// <summary>
-    /// The levies of the venue.
+    /// The levies charged on products.
     /// </summary>
     public class SdhLevies
     {
+        public static string GetLevyName(int pLevyID)
+        {
+            throw new NotImplementedException();
+        }
+
         /// <summary>
         /// The levies of the venue.
         /// </summary>

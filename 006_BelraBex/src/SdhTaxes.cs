@@ -7,10 +7,18 @@ using Infrastructure.Common.Structs;
 namespace BelraBex
 {
     /// <summary>
-    /// The taxes of the venue: their settings and the tax in an amount.
+    /// The taxes and their calculation.
     /// </summary>
-    public static class SdhTaxes
+    public class SdhTaxes
     {
+        /// <summary>
+        /// The tax included in pAmount at pTaxPercentage.
+        /// </summary>
+        public static decimal CalcTax(decimal pAmount, decimal pTaxPercentage)
+        {
+            throw new NotImplementedException();
+        }
+
         /// <summary>
         /// The ID of the venue's default tax.
         /// </summary>
@@ -23,14 +31,6 @@ namespace BelraBex
         /// The tax of the given ID.
         /// </summary>
         public static TaxInfo GetTaxInfo(int pTaxID)
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>
-        /// The tax included in an amount at the given percentage.
-        /// </summary>
-        public static decimal CalcTax(decimal pAmount, decimal pTaxPercentage)
         {
             throw new NotImplementedException();
         }

@@ -7,10 +7,15 @@ using Infrastructure.Common.Structs;
 namespace BelraBex
 {
     /// <summary>
-    /// The expense types of the venue (SdlExpenseTypes).
+    /// The expense types.
     /// </summary>
     public class SdlExpenseType
     {
+        public static string GetExpenseTypeName(int pExpenseTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
         /// <summary>
         /// The expense types of the venue.
         /// </summary>

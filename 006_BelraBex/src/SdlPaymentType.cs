@@ -7,12 +7,12 @@ using Infrastructure.Common.Structs;
 namespace BelraBex
 {
     /// <summary>
-    /// The payment types of the venue (SdlPaymentTypes).
+    /// The payment types.
     /// </summary>
     public class SdlPaymentType
     {
         /// <summary>
-        /// Whether the payment type is a refund.
+        /// Whether payments of the type pPaymentTypeID are refunds (ShowRefund).
         /// </summary>
         public static bool IsRefund(int pPaymentTypeID)
         {

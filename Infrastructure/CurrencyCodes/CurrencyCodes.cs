@@ -14,6 +14,15 @@ namespace CurrencyCodes
         {
             throw new NotImplementedException();
         }
+    
+
+        /// <summary>
+        /// The ISO 4217 code of the currency numbered pCurrencyNumber.
+        /// </summary>
+        public string GetCode(int pCurrencyNumber)
+        {
+            throw new NotImplementedException();
+        }
 
         /// <summary>
         /// The currency of the given ISO 4217 number.

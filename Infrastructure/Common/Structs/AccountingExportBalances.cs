@@ -12,8 +12,8 @@ namespace Infrastructure.Common.Structs
         public string Debtor;
         public DateTime CloseDate;
         public DateTime PrevCloseDate;
+        public DateTime FromDate;
         public decimal OpeningBalance;
         public decimal ClosingBalance;
-        public DateTime FromDate;
     }
 }

@@ -1,4 +1,4 @@
-namespace Infrastructure.Common.Enums
+namespace Infrastructure.Common
 {
     /// <summary>
     /// Payment types (SdTransactions.PaymentTypeID) with a fixed meaning: 1 cash, 20 a payment of
