@@ -1,19 +1,17 @@
 using System;
+using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
-    /// <summary>
-    /// A tax of the venue with its percentage and the rule (such as long stay) that changes it.
-    /// </summary>
     public struct TaxInfo
     {
-        public int mTaxID;
-        public string mName;
-        public double mPercentage;
-        public double mRulePercentage;
-        public int mRuleRefNumber;
-        public string mESDTaxCategoryCode;
-        public bool mIsActive;
-        public bool mRuleActive;
+        public string mESDTaxCategoryCode { get; set; }
+        public bool mIsActive { get; set; }
+        public double mPercentage { get; set; }
+        public double mRulePercentage { get; set; }
+        public int mTaxID { get; set; }
+        public string mName { get; set; }
+        public int mRuleRefNumber { get; set; }
+        public bool mRuleActive { get; set; }
     }
 }
