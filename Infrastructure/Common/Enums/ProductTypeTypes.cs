@@ -14,6 +14,7 @@ namespace Infrastructure.Common.Enums
         Conference = 2,
         CONFERENCE = 2,
         POS = 3,
+        Restaurant = 3,
         Linked = 4,
         Bookable = 5,
         Departmental = 6,
