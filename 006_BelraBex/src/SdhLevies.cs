@@ -34,5 +34,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The levies of the venue.
+        /// </summary>
+        public static Task<List<LevyInfo>> LoadAll(bool pActiveOnly)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

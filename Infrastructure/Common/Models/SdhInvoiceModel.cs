@@ -28,5 +28,8 @@ namespace Infrastructure.Common.Models
         public string Comments { get; set; }
         public int InvoiceID { get; set; }
         public List<SdhTransactionModel> Transactions { get; set; }
+        public int ReservationID { get; set; }
+        public int ContactID { get; set; }
+        public int AccountID { get; set; }
     }
 }

@@ -8,5 +8,9 @@ namespace Infrastructure.Common.Models
         public string Description { get; set; }
         public string Name { get; set; }
         public int PaymentTypeID { get; set; }
+        public int ID { get; set; }
+        public bool IsActive { get; set; }
+        public bool ShowAsRefund { get; set; }
+        public int ProductTypeID { get; set; }
     }
 }
