@@ -4,8 +4,19 @@
 -- sequence Seq_<table> and its row in SsSequences,
 -- which SdlSequence.GetNextValue hands out.
 
+CREATE TABLE [dbo].[AutomatedReportsSent] (
+    [AutomatedReportID] int NULL,
+    [DateSent] datetime NULL,
+    [ReportName] nvarchar(255) NULL,
+    [tAutomatedReportID] int NULL,
+    [tDateSent] datetime NULL,
+    [tReportName] nvarchar(255) NULL
+)
+GO
+
 CREATE TABLE [dbo].[GarletorAccountTypes] (
-    [AccountTypeID] int NULL
+    [AccountTypeID] int NULL,
+    [Name] nvarchar(255) NULL
 )
 GO
 
@@ -23,7 +34,9 @@ GO
 
 CREATE TABLE [dbo].[GarletorExpenseTypes] (
     [ExpenseTypeID] int NULL,
-    [Name] nvarchar(255) NULL
+    [IsActive] bit NULL DEFAULT ((1)),
+    [Name] nvarchar(255) NULL,
+    [RepByEffDate] datetime NULL
 )
 GO
 
@@ -47,6 +60,7 @@ CREATE TABLE [dbo].[GarletorGLCodes] (
 GO
 
 CREATE TABLE [dbo].[GarletorGoodsOnHand] (
+    [BalanceAvail] money NULL,
     [DateTimeReceived] datetime NULL,
     [ProductID] int NULL,
     [StorageAreaID] int NULL
@@ -54,12 +68,15 @@ CREATE TABLE [dbo].[GarletorGoodsOnHand] (
 GO
 
 CREATE TABLE [dbo].[GarletorGoodsReceivedDetail] (
+    [Discount] money NULL,
+    [GoodsID] int NULL,
     [GoodsOnHand] nvarchar(255) NULL,
     [NumUnitsReceived] money NULL,
     [NumUnitsReturned] money NULL,
     [OrderNumber] nvarchar(255) NULL,
     [ProductID] int NULL,
     [TaxPerc] decimal(18, 4) NULL,
+    [TotUnitsReceived] decimal(18, 4) NULL,
     [UnitPrice] money NULL
 )
 GO
@@ -77,6 +94,7 @@ CREATE TABLE [dbo].[GarletorGoodsReceivedHeader] (
     [InvoiceNumber] nvarchar(255) NULL,
     [MonthEndID] int NULL,
     [OrderNumber] nvarchar(255) NULL,
+    [Pastel_ExportID] int NULL,
     [ReceivingUserID] int NULL,
     [SalesReconID] int NULL,
     [StorageAreaID] int NULL,
@@ -85,10 +103,12 @@ CREATE TABLE [dbo].[GarletorGoodsReceivedHeader] (
 GO
 
 CREATE TABLE [dbo].[GarletorGoodsReturnedDetail] (
+    [CreditNoteID] int NULL,
     [DateReturned] datetime NULL,
     [MonthEndID] int NULL,
     [NumUnitsReturned] money NULL,
     [OrderNumber] nvarchar(255) NULL,
+    [Pastel_ExportID] int NULL,
     [ProductID] int NULL,
     [SalesReconID] int NULL,
     [StorageAreaID] int NULL,
@@ -112,6 +132,7 @@ CREATE TABLE [dbo].[GarletorIssuedStock] (
 GO
 
 CREATE TABLE [dbo].[GarletorLevies] (
+    [IsActive] bit NULL DEFAULT ((1)),
     [LevyID] int NULL,
     [Name] nvarchar(255) NULL
 )
@@ -162,6 +183,7 @@ CREATE TABLE [dbo].[GarletorPastelMappings] (
 GO
 
 CREATE TABLE [dbo].[GarletorPaymentTypes] (
+    [IsActive] bit NULL DEFAULT ((1)),
     [Name] nvarchar(255) NULL,
     [PaymentTypeID] int NULL,
     [ShowRefund] bit NULL DEFAULT ((0))
@@ -169,30 +191,50 @@ CREATE TABLE [dbo].[GarletorPaymentTypes] (
 GO
 
 CREATE TABLE [dbo].[GarletorPOSRevenueCentres] (
+    [Accomodation] bit NULL DEFAULT ((0)),
+    [Conference] bit NULL DEFAULT ((0)),
+    [IsActive] bit NULL DEFAULT ((1)),
     [Name] nvarchar(255) NULL,
-    [POSRevenueId] int NULL
+    [POS] bit NULL DEFAULT ((0)),
+    [POSRevenueID] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[GarletorProducts] (
+    [CategoryID2] int NULL,
+    [CategoryID3] int NULL,
+    [CategoryID4] int NULL,
+    [CategoryID5] int NULL,
     [CostPrice] money NULL,
     [Description] nvarchar(max) NULL,
+    [ExcludeFromSurveys] bit NULL DEFAULT ((0)),
     [IsActive] bit NULL DEFAULT ((1)),
     [IsBulkProduct] bit NULL DEFAULT ((0)),
+    [IsHidden] bit NULL DEFAULT ((0)),
+    [IsRecipe] bit NULL DEFAULT ((0)),
+    [IsSmallProduct] bit NULL DEFAULT ((0)),
     [IsTaxable] bit NULL DEFAULT ((0)),
+    [LocationID] int NULL,
+    [MasterProductID] int NULL,
     [Name] nvarchar(255) NULL,
+    [Price] money NULL,
     [ProductID] int NULL,
     [ProductTypeID] int NULL,
+    [SmallUnitProductID] int NULL,
+    [StockItem] bit NULL DEFAULT ((0)),
     [SubCategoryID] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[GarletorProductTypes] (
+    [Description] nvarchar(max) NULL,
     [Is24Hours] bit NULL DEFAULT ((0)),
     [IsMiniBar] bit NULL DEFAULT ((0)),
+    [MaxPax] int NULL,
     [Name] nvarchar(255) NULL,
     [ProductTypeID] int NULL,
-    [ProductTypeType] int NULL
+    [ProductTypeType] int NULL,
+    [StorageAreas] nvarchar(255) NULL
 )
 GO
 
@@ -201,9 +243,56 @@ CREATE TABLE [dbo].[GarletorProvinces] (
 )
 GO
 
+CREATE TABLE [dbo].[GarletorPurchaseOrderDetail] (
+    [CancelledEmployeeID] int NULL,
+    [DateTimeCancelled] datetime NULL,
+    [DateTimeRecieved] datetime NULL,
+    [EmployeeID] int NULL,
+    [ExcludeVat] bit NULL DEFAULT ((0)),
+    [GoodsID] int NULL,
+    [IsCancelled] bit NULL DEFAULT ((0)),
+    [MeasurementID] int NULL,
+    [OrderNumber] nvarchar(255) NULL,
+    [PriceIncl] money NULL,
+    [ProductID] int NULL,
+    [Remarks] nvarchar(max) NULL,
+    [UnitsOrdered] decimal(18, 4) NULL,
+    [UnitsReceived] decimal(18, 4) NULL
+)
+GO
+
+CREATE TABLE [dbo].[GarletorPurchaseOrderHeader] (
+    [CaptureDateTime] datetime NULL,
+    [CompletedIndicator] bit NULL DEFAULT ((0)),
+    [DeliveryCost] money NULL,
+    [DeliveryCostInclTax] money NULL,
+    [DeliveryDateTime] datetime NULL,
+    [DiscountAmount] money NULL,
+    [DiscountInclTax] money NULL,
+    [InternalOrderNumber] nvarchar(255) NULL,
+    [OrderNumber] nvarchar(255) NULL,
+    [StorageAreaID] int NULL,
+    [SupplierContacCellNo] nvarchar(255) NULL,
+    [SupplierContacTelNo] nvarchar(255) NULL,
+    [SupplierContactID] int NULL,
+    [SupplierID] int NULL,
+    [TaxPercent] decimal(18, 4) NULL,
+    [TotalAmount] money NULL,
+    [TotalOrderAmount] money NULL,
+    [TotalTax] money NULL,
+    [UserID] int NULL,
+    [VenueAccountName] nvarchar(255) NULL
+)
+GO
+
 CREATE TABLE [dbo].[GarletorRateNames] (
     [Name] nvarchar(255) NULL,
     [RateNameID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[GarletorRecipeProductsQty] (
+    [CostPrice] money NULL
 )
 GO
 
@@ -214,6 +303,7 @@ CREATE TABLE [dbo].[GarletorReferals] (
 GO
 
 CREATE TABLE [dbo].[GarletorReservationReasons] (
+    [Description] nvarchar(max) NULL,
     [ReservationReasonID] int NULL
 )
 GO
@@ -233,6 +323,8 @@ GO
 CREATE TABLE [dbo].[GarletorReservationTypes] (
     [Code] nvarchar(255) NULL,
     [Description] nvarchar(max) NULL,
+    [IsActive] bit NULL DEFAULT ((1)),
+    [IsComplimentary] bit NULL DEFAULT ((0)),
     [ReservationTypeID] int NULL
 )
 GO
@@ -249,11 +341,50 @@ CREATE TABLE [dbo].[GarletorSalesSubCategories] (
 )
 GO
 
-CREATE TABLE [dbo].[GarletorStockTake] (
-    [ProductID] int NULL,
-    [ProductTypeId] int NULL,
+CREATE TABLE [dbo].[GarletorStockLoss] (
+    [DateCreated] datetime NULL,
+    [TransactionID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[GarletorStockSchedule] (
+    [DateStockUpdated] datetime NULL,
+    [IsActive] bit NULL DEFAULT ((1)),
+    [IsCompleted] bit NULL DEFAULT ((0)),
     [ScheduleID] int NULL,
-    [SubCategoryId] int NULL
+    [ScheduledDateTime] datetime NULL,
+    [StockListCreatedDateTime] datetime NULL,
+    [StockListUserID] int NULL,
+    [StockTakenDateTime] datetime NULL,
+    [StockTakenUserID] int NULL,
+    [StorageAreaID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[GarletorStockTake] (
+    [BalanceAvailCost] money NULL,
+    [BalanceAvailable] money NULL,
+    [IsTransCreated] bit NULL DEFAULT ((0)),
+    [ProductID] int NULL,
+    [ProductTypeID] int NULL,
+    [ScheduleID] int NULL,
+    [ScheduledDateTime] datetime NULL,
+    [StockTakeDateTime] datetime NULL,
+    [StockTakeID] int NULL,
+    [StorageAreaID] int NULL,
+    [SubCategoryID] int NULL,
+    [UnitsRecorded] decimal(18, 4) NULL,
+    [UserID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[GarletorStockTransfer] (
+    [FromStorageAreaID] int NULL,
+    [ProductID] int NULL,
+    [ToStorageAreaID] int NULL,
+    [TransferDate] datetime NULL,
+    [Units] decimal(18, 4) NULL,
+    [UserID] int NULL
 )
 GO
 
@@ -270,29 +401,47 @@ CREATE TABLE [dbo].[GarletorSubCategories] (
 GO
 
 CREATE TABLE [dbo].[GarletorTaxes] (
+    [IsActive] bit NULL DEFAULT ((1)),
+    [Name] nvarchar(255) NULL,
     [Percentage] decimal(18, 4) NULL,
+    [RuleActive] bit NULL DEFAULT ((0)),
     [TaxID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[GuestOnlineComments] (
+    [Comments] nvarchar(max) NULL,
+    [ContactID] int NULL,
+    [DateCreated] datetime NULL,
+    [ReservationID] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdAccounts] (
     [AccountID] int NULL,
     [AccountTypeID] int NULL,
+    [AddressPostalCntryID] int NULL,
+    [AddressWorkCntryID] int NULL,
     [Comment] nvarchar(255) NULL,
     [ContactID] int NULL,
+    [CountryID] int NULL,
     [Email] nvarchar(255) NULL,
+    [IsActive] bit NULL DEFAULT ((1)),
     [NAME] nvarchar(255) NULL,
-    [TelNumberWork] nvarchar(255) NULL
+    [TelNumberWork] nvarchar(255) NULL,
+    [VATRegNo] nvarchar(255) NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdClosingStock] (
+    [ClosingStockID] int NULL,
     [ClosingStockListID] int NULL,
     [DayEndID] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdClosingStockData] (
+    [ClosingStockDataID] int NULL,
     [ClosingStockListID] int NULL
 )
 GO
@@ -304,6 +453,7 @@ CREATE TABLE [dbo].[SdClosingStockList] (
 GO
 
 CREATE TABLE [dbo].[SdClosingStockOnHandData] (
+    [ClosingStockDataID] int NULL,
     [ClosingStockListID] int NULL
 )
 GO
@@ -313,14 +463,19 @@ CREATE TABLE [dbo].[SdContacts] (
     [ActiveCampaignID] int NULL,
     [AddressHomeCntryID] int NULL,
     [AddressPostalProv] nvarchar(255) NULL,
+    [AddressWorkAddress] nvarchar(255) NULL,
     [AnniversaryDate] datetime NULL,
     [Birthdate] datetime NULL,
     [ContactID] int NULL,
+    [ContactTypeID] int NULL,
     [CountryID] int NULL,
+    [DateCreated] datetime NULL,
     [EmailAddress] nvarchar(255) NULL,
     [FirstName] nvarchar(255) NULL,
+    [IsActive] bit NULL DEFAULT ((1)),
     [LastName] nvarchar(255) NULL,
     [Name] nvarchar(255) NULL,
+    [SdContacts] nvarchar(255) NULL,
     [TelNumberCell] nvarchar(255) NULL,
     [TelNumberWork] nvarchar(255) NULL,
     [TitleID] int NULL
@@ -414,6 +569,7 @@ CREATE TABLE [dbo].[SdlConferenceTypes] (
 GO
 
 CREATE TABLE [dbo].[SdlContactTypes] (
+    [ContactTypeID] int NULL,
     [Name] nvarchar(255) NULL
 )
 GO
@@ -437,13 +593,17 @@ CREATE TABLE [dbo].[SdlGLCodes] (
     [PaymentTypeID] int NULL,
     [PosRevenueID] int NULL,
     [ProductID] int NULL,
+    [Purchase_CategoryID] int NULL,
     [Purchase_ProductID] int NULL,
+    [Purchase_SubCategoryID] int NULL,
+    [RefundBankCtrlID] int NULL,
     [SubCategoryID] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdlGoodsOnHand] (
     [BalanceAvail] money NULL,
+    [DateTimeReceived] datetime NULL,
     [ProductID] int NULL,
     [StorageAreaID] int NULL
 )
@@ -451,7 +611,10 @@ GO
 
 CREATE TABLE [dbo].[SdlGoodsReceivedDetail] (
     [Discount] money NULL,
+    [GoodsID] int NULL,
+    [GoodsOnHand] nvarchar(255) NULL,
     [NumUnitsReceived] money NULL,
+    [NumUnitsReturned] money NULL,
     [OrderNumber] nvarchar(255) NULL,
     [ProductID] int NULL,
     [TaxPerc] decimal(18, 4) NULL,
@@ -461,11 +624,22 @@ CREATE TABLE [dbo].[SdlGoodsReceivedDetail] (
 GO
 
 CREATE TABLE [dbo].[SdlGoodsReceivedHeader] (
+    [CurrencyNumber] nvarchar(255) NULL,
+    [DateCreated] datetime NULL,
     [DateTimeReceived] datetime NULL,
+    [DeliveryCost] money NULL,
+    [DeliveryCostInclTax] money NULL,
+    [DiscountAmount] money NULL,
+    [DiscountIncTax] money NULL,
+    [ForeignRate] decimal(18, 4) NULL,
+    [InvoiceAmount] money NULL,
+    [InvoiceNumber] nvarchar(255) NULL,
     [MonthEndID] int NULL,
     [OrderNumber] nvarchar(255) NULL,
     [Pastel_ExportID] int NULL,
+    [ReceivingUserID] int NULL,
     [SalesReconID] int NULL,
+    [StorageAreaID] int NULL,
     [SupplierID] int NULL
 )
 GO
@@ -479,6 +653,7 @@ CREATE TABLE [dbo].[SdlGoodsReturnedDetail] (
     [Pastel_ExportID] int NULL,
     [ProductID] int NULL,
     [SalesReconID] int NULL,
+    [StorageAreaID] int NULL,
     [TaxPerc] decimal(18, 4) NULL,
     [UnitPrice] money NULL
 )
@@ -500,6 +675,12 @@ CREATE TABLE [dbo].[SdlIssuedStock] (
     [ReceivingUserID] int NULL,
     [RecipeID] int NULL,
     [StorageAreaID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlLanguages] (
+    [LanguageID] int NULL,
+    [Name] nvarchar(255) NULL
 )
 GO
 
@@ -546,6 +727,7 @@ CREATE TABLE [dbo].[SdlPastelMappings] (
     [AccountID] int NULL,
     [CategoryID] int NULL,
     [CloseID] int NULL,
+    [ContactID] int NULL,
     [ExpenseTypeID] int NULL,
     [GLAccount] int NULL,
     [GRV_CreditNoteID] int NULL,
@@ -556,6 +738,7 @@ CREATE TABLE [dbo].[SdlPastelMappings] (
     [IsDeposit] bit NULL DEFAULT ((0)),
     [LevyID] int NULL,
     [Link_TransactionID] int NULL,
+    [MappingID] int NULL,
     [OrderNumber] nvarchar(255) NULL,
     [Pastel_InternalID] bigint NULL,
     [Pastel_Supplier_InternalID] bigint NULL,
@@ -563,12 +746,13 @@ CREATE TABLE [dbo].[SdlPastelMappings] (
     [PosRevenueID] int NULL,
     [Post_InvoiceID] int NULL,
     [ProductID] int NULL,
+    [Purchase_CategoryID] int NULL,
     [Purchase_ProductID] int NULL,
+    [Purchase_SubCategoryID] int NULL,
     [ReservationID] int NULL,
     [SubCategoryID] int NULL,
     [TaxID] int NULL,
-    [TransactionID] int NULL,
-    [contactid] int NULL
+    [TransactionID] int NULL
 )
 GO
 
@@ -599,6 +783,7 @@ CREATE TABLE [dbo].[SdlProducts] (
     [Description] nvarchar(max) NULL,
     [ExcludeFromSurveys] bit NULL DEFAULT ((0)),
     [IsActive] bit NULL DEFAULT ((1)),
+    [IsBulkProduct] bit NULL DEFAULT ((0)),
     [IsHidden] bit NULL DEFAULT ((0)),
     [IsRecipe] bit NULL DEFAULT ((0)),
     [IsSmallProduct] bit NULL DEFAULT ((0)),
@@ -606,6 +791,7 @@ CREATE TABLE [dbo].[SdlProducts] (
     [LocationID] int NULL,
     [MasterProductID] int NULL,
     [Name] nvarchar(255) NULL,
+    [Price] money NULL,
     [ProductID] int NULL,
     [ProductTypeID] int NULL,
     [SmallUnitProductID] int NULL,
@@ -616,6 +802,7 @@ GO
 
 CREATE TABLE [dbo].[SdlProductTypes] (
     [Description] nvarchar(max) NULL,
+    [Is24Hours] bit NULL DEFAULT ((0)),
     [IsMiniBar] bit NULL DEFAULT ((0)),
     [MaxPax] int NULL,
     [Name] nvarchar(255) NULL,
@@ -673,6 +860,11 @@ CREATE TABLE [dbo].[SdlRateNames] (
 )
 GO
 
+CREATE TABLE [dbo].[SdlRecipeProductsQty] (
+    [CostPrice] money NULL
+)
+GO
+
 CREATE TABLE [dbo].[SdlReferals] (
     [Name] nvarchar(255) NULL,
     [ReferalID] int NULL
@@ -699,6 +891,7 @@ GO
 
 CREATE TABLE [dbo].[SdlReservationTypes] (
     [Code] nvarchar(255) NULL,
+    [Description] nvarchar(max) NULL,
     [IsActive] bit NULL DEFAULT ((1)),
     [IsComplimentary] bit NULL DEFAULT ((0)),
     [ReservationTypeID] int NULL
@@ -810,6 +1003,7 @@ CREATE TABLE [dbo].[SdPosTabs] (
     [Name] nvarchar(255) NULL,
     [Open_POSTerminalID] int NULL,
     [POSTabID] int NULL,
+    [SdTransactions] nvarchar(255) NULL,
     [TableTypeID] int NULL,
     [UserID] int NULL
 )
@@ -1010,6 +1204,7 @@ CREATE TABLE [dbo].[SdTransactions] (
     [Modifier_TransactionID] int NULL,
     [MonthEndID] int NULL,
     [Original_AccountID] int NULL,
+    [Originator_UserID] int NULL,
     [Override_UserID] int NULL,
     [POSComment] nvarchar(255) NULL,
     [POSRateRuleID] int NULL,
@@ -1040,6 +1235,7 @@ CREATE TABLE [dbo].[SdTransactions] (
     [Reversed_SalesReconID] int NULL,
     [SalesReconID] int NULL,
     [ScheduleID] int NULL,
+    [SdTransactions] nvarchar(255) NULL,
     [StockExcluded] bit NULL DEFAULT ((0)),
     [StockUpdated] bit NULL DEFAULT ((0)),
     [StorageAreaID] int NULL,
@@ -1073,6 +1269,7 @@ CREATE TABLE [dbo].[SdUsers] (
     [FirstName] nvarchar(255) NULL,
     [FloatControl] bit NULL DEFAULT ((0)),
     [LastName] nvarchar(255) NULL,
+    [SdUsers] nvarchar(255) NULL,
     [UserID] int NULL,
     [Username] nvarchar(255) NULL
 )
@@ -1121,6 +1318,38 @@ CREATE TABLE [dbo].[SdVenues] (
 )
 GO
 
+CREATE TABLE [dbo].[SlipQueue] (
+    [AccountName] nvarchar(255) NULL,
+    [CMCashupDate] datetime NULL,
+    [CMEndDate] datetime NULL,
+    [CMIsSummaryCashup] nvarchar(255) NULL,
+    [CMRevenueCentreIDs] nvarchar(255) NULL,
+    [CMStartDate] datetime NULL,
+    [CMSummaryUserIDs] nvarchar(255) NULL,
+    [CashupID] int NULL,
+    [CashupIDs] nvarchar(255) NULL,
+    [DateQueued] datetime NULL,
+    [FailureReason] nvarchar(255) NULL,
+    [InvoiceID] int NULL,
+    [IsCashDrawer] bit NULL DEFAULT ((0)),
+    [IsStandalone] bit NULL DEFAULT ((0)),
+    [IsVoid] int NULL,
+    [OrderItems] nvarchar(255) NULL,
+    [POSTerminalID] int NULL,
+    [PosTabID] int NULL,
+    [PrintRaw] nvarchar(255) NULL,
+    [ProductsPerPrinterList] nvarchar(255) NULL,
+    [QueueID] int NULL,
+    [ReservationID] int NULL,
+    [RoomName] nvarchar(255) NULL,
+    [ShowDeletedTables] bit NULL DEFAULT ((0)),
+    [SlipType] int NULL,
+    [SupervisorID] int NULL,
+    [TransactionIDs] nvarchar(255) NULL,
+    [UserID] int NULL
+)
+GO
+
 CREATE TABLE [dbo].[SsScripts] (
     [Name] nvarchar(255) NULL,
     [ReplicationOnly] bit NULL DEFAULT ((0)),
@@ -1154,13 +1383,17 @@ CREATE TABLE [dbo].[SxContactProfileInstance] (
 GO
 
 CREATE TABLE [dbo].[SxInvoiceTransaction] (
+    [A] nvarchar(255) NULL,
     [Amount] money NULL,
+    [C] nvarchar(255) NULL,
     [DateCreated] datetime NULL,
     [InvoiceID] int NULL,
     [IsAllocated] bit NULL DEFAULT ((0)),
     [IsCancelled] bit NULL DEFAULT ((0)),
     [IsPayment] bit NULL DEFAULT ((0)),
     [Pastel_ExportID] int NULL,
+    [SdTransactions] nvarchar(255) NULL,
+    [SxInvoiceTransaction] nvarchar(255) NULL,
     [TransactionID] int NULL
 )
 GO
@@ -1220,6 +1453,7 @@ CREATE TABLE [dbo].[SxSalesCategoryProducts] (
 )
 GO
 
+CREATE SEQUENCE [dbo].[Seq_AutomatedReportsSent] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_GarletorAccountTypes] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_GarletorContactText1s] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_GarletorContactText2s] AS int START WITH 1 INCREMENT BY 1;
@@ -1257,6 +1491,7 @@ CREATE SEQUENCE [dbo].[Seq_GarletorStockTransfer] AS int START WITH 1 INCREMENT 
 CREATE SEQUENCE [dbo].[Seq_GarletorStorageAreas] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_GarletorSubCategories] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_GarletorTaxes] AS int START WITH 1 INCREMENT BY 1;
+CREATE SEQUENCE [dbo].[Seq_GuestOnlineComments] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_SdAccounts] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_SdClosingStock] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_SdClosingStockData] AS int START WITH 1 INCREMENT BY 1;
@@ -1320,6 +1555,7 @@ CREATE SEQUENCE [dbo].[Seq_SdSalesRecon] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_SdTransactions] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_SdUsers] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_SdVenues] AS int START WITH 1 INCREMENT BY 1;
+CREATE SEQUENCE [dbo].[Seq_SlipQueue] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_SsScripts] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_SXCashUps] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_SxCategoryStorageArea] AS int START WITH 1 INCREMENT BY 1;
@@ -1337,6 +1573,7 @@ CREATE SEQUENCE [dbo].[Seq_SxSalesCategoryProducts] AS int START WITH 1 INCREMEN
 GO
 
 INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES
+    ('AutomatedReportsSent', 1),
     ('GarletorAccountTypes', 1),
     ('GarletorContactText1s', 1),
     ('GarletorContactText2s', 1),
@@ -1374,6 +1611,7 @@ INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES
     ('GarletorStorageAreas', 1),
     ('GarletorSubCategories', 1),
     ('GarletorTaxes', 1),
+    ('GuestOnlineComments', 1),
     ('SdAccounts', 1),
     ('SdClosingStock', 1),
     ('SdClosingStockData', 1),
@@ -1437,6 +1675,7 @@ INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES
     ('SdTransactions', 1),
     ('SdUsers', 1),
     ('SdVenues', 1),
+    ('SlipQueue', 1),
     ('SsScripts', 1),
     ('SXCashUps', 1),
     ('SxCategoryStorageArea', 1),

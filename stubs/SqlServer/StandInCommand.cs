@@ -89,7 +89,14 @@ namespace SqlServerStandIn
             mPending = new StringBuilder();
             mAffected = -1;
             mReturned = false;
+            mTables = pReader && nodes.Exists(n => n.Sql == null || n.Variable != null) ? new List<DataTable>() : null;
             RunNodes(nodes);
+            if (mTables != null)
+            {
+                Flush();
+                rReader = new DataTableReader(mTables.Count > 0 ? mTables.ToArray() : new[] { new DataTable() });
+                return -1;
+            }
 
             rReader = null;
             if (!pReader)
@@ -117,6 +124,7 @@ namespace SqlServerStandIn
         private StringBuilder mPending;
         private int mAffected;
         private bool mReturned;
+        private List<DataTable> mTables;
 
         private void RunNodes(List<TSql.Node> pNodes)
         {
@@ -135,11 +143,16 @@ namespace SqlServerStandIn
                     Flush();
                     RunNodes(TSql.Parse(Convert.ToString(Scalar("SELECT " + node.Execute), CultureInfo.InvariantCulture)));
                 }
+                else if (node.Loop)
+                {
+                    while (!mReturned && Holds(node.Condition))
+                    {
+                        RunNodes(node.Then);
+                    }
+                }
                 else if (node.Condition != null)
                 {
-                    Flush();
-                    bool holds = Convert.ToInt64(Scalar("SELECT CASE WHEN " + node.Condition + " THEN 1 ELSE 0 END")) == 1;
-                    RunNodes(holds ? node.Then : node.Else);
+                    RunNodes(Holds(node.Condition) ? node.Then : node.Else);
                 }
                 else if (node.Variable != null)
                 {
@@ -153,8 +166,56 @@ namespace SqlServerStandIn
             }
         }
 
+        private bool Holds(string pCondition)
+        {
+            Flush();
+            return Convert.ToInt64(Scalar("SELECT CASE WHEN " + pCondition + " THEN 1 ELSE 0 END")) == 1;
+        }
+
+        /// <summary>
+        /// Runs the statements gathered so far: when a batch with IF, WHILE or variables is read,
+        /// their rows are kept as tables, which the reader hands back in order.
+        /// </summary>
         private void Flush()
         {
+            if (mTables != null && mPending.Length > 0)
+            {
+                string text = mPending.ToString();
+                mPending.Clear();
+                SqliteCommand reading = Make(text);
+                try
+                {
+                    using (StandInReader reader = new StandInReader(reading.ExecuteReader(), reading))
+                    {
+                        do
+                        {
+                            if (reader.FieldCount == 0)
+                            {
+                                continue;
+                            }
+                            DataTable table = new DataTable();
+                            for (int i = 0; i < reader.FieldCount; i++)
+                            {
+                                string name = reader.GetName(i);
+                                table.Columns.Add(table.Columns.Contains(name) ? "Column" + (i + 1) : name, reader.GetFieldType(i));
+                            }
+                            object[] values = new object[reader.FieldCount];
+                            while (reader.Read())
+                            {
+                                reader.GetValues(values);
+                                table.Rows.Add(values);
+                            }
+                            mTables.Add(table);
+                        }
+                        while (reader.NextResult());
+                    }
+                }
+                catch (SqliteException e)
+                {
+                    throw Fail(e, text);
+                }
+                return;
+            }
             if (mPending.Length == 0)
             {
                 return;

@@ -125,7 +125,7 @@ namespace SqlServerStandIn
         #region Statements
 
         /// <summary>
-        /// A statement (Sql), an IF (Condition, Then, Else), a variable's value (Variable, Sql the
+        /// A statement (Sql), an IF (Condition, Then, Else) or WHILE (Loop, Condition, Then), a variable's value (Variable, Sql the
         /// expression, null for none), a RETURN, or an EXEC of the SQL that the expression Execute
         /// gives.
         /// </summary>
@@ -137,6 +137,7 @@ namespace SqlServerStandIn
             public List<Node> Else = new List<Node>();
             public string Variable;
             public bool Return;
+            public bool Loop;
             public string Execute;
         }
 
@@ -193,7 +194,7 @@ namespace SqlServerStandIn
                 i++;
                 return ParseBlock(pTokens, ref i, true);
             }
-            if (first.Is("IF"))
+            if (first.Is("IF") || first.Is("WHILE"))
             {
                 int start = i + 1;
                 int j = start;
@@ -206,9 +207,13 @@ namespace SqlServerStandIn
                     else if (depth == 0 && token.Kind == Kind.Word && mStarts.Contains(token.Upper) && !token.Is("ELSE") && !token.Is("END")) break;
                     j++;
                 }
-                Node node = new Node { Condition = Expression(pTokens.GetRange(start, j - start)) };
+                Node node = new Node { Condition = Expression(pTokens.GetRange(start, j - start)), Loop = first.Is("WHILE") };
                 i = j;
                 node.Then = ParseOne(pTokens, ref i);
+                if (node.Loop)
+                {
+                    return new List<Node> { node };
+                }
                 int after = i;
                 Skip(pTokens, ref after);
                 if (after < pTokens.Count && pTokens[after].Is("ELSE"))
@@ -235,6 +240,14 @@ namespace SqlServerStandIn
                 }
                 return new List<Node>();
             }
+            if (first.Is("SELECT"))
+            {
+                int target = NextWord(statement, 1);
+                if (target < statement.Count && statement[target].Value.StartsWith("@") && NextEquals(statement, target + 1))
+                {
+                    return Assignments(statement, target);
+                }
+            }
             if (first.Is("PRINT"))
             {
                 return new List<Node>();
@@ -247,7 +260,7 @@ namespace SqlServerStandIn
             {
                 return Execute(statement);
             }
-            if (first.Is("MERGE") || first.Is("WHILE"))
+            if (first.Is("MERGE"))
             {
                 throw new NotSupportedException(first.Upper + " is not run by the stand-in: " + Join(statement));
             }
@@ -371,6 +384,28 @@ namespace SqlServerStandIn
                 }
                 int equals = part.FindIndex(t => t.Value == "=");
                 nodes.Add(new Node { Variable = part[name].Value, Sql = equals < 0 ? null : Expression(part.Skip(equals + 1).ToList()) });
+            }
+            return nodes;
+        }
+
+        /// <summary>
+        /// SELECT @a = e, @b = f FROM .. sets each variable to (SELECT e FROM ..).
+        /// </summary>
+        private static List<Node> Assignments(List<Token> pStatement, int pFirst)
+        {
+            int from = FindTop(pStatement, pFirst, "FROM");
+            List<Token> rest = from >= 0 ? pStatement.Skip(from).ToList() : new List<Token>();
+            List<Node> nodes = new List<Node>();
+            foreach (List<Token> item in SplitTop(pStatement.GetRange(pFirst, (from >= 0 ? from : pStatement.Count) - pFirst), ","))
+            {
+                int name = NextWord(item, 0);
+                int equals = item.FindIndex(t => t.Value == "=");
+                List<Token> query = new List<Token> { T(Kind.Symbol, "("), T(Kind.Word, "SELECT"), T(Kind.Space, " ") };
+                query.AddRange(item.Skip(equals + 1));
+                query.Add(T(Kind.Space, " "));
+                query.AddRange(rest);
+                query.Add(T(Kind.Symbol, ")"));
+                nodes.Add(new Node { Variable = item[name].Value, Sql = Expression(query) });
             }
             return nodes;
         }
