@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Enums
 {
+    /// <summary>
+    /// The events that send automated correspondence.
+    /// </summary>
     public enum AutomatedCorrespondenceType
     {
         ReservationModified,

@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Enums
 {
+    /// <summary>
+    /// The changes of a reservation that are reported to Booking.com.
+    /// </summary>
     public enum BookingComReportType
     {
         Modified,

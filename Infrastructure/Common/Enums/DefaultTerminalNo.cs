@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Enums
 {
+    /// <summary>
+    /// The default terminal numbers that transactions are posted on.
+    /// </summary>
     public enum DefaultTerminalNo
     {
         One,

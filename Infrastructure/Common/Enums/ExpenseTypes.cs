@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Enums
 {
+    /// <summary>
+    /// Expense types of the accounting exports.
+    /// </summary>
     public enum ExpenseTypes
     {
         IntlFreightInsurance,

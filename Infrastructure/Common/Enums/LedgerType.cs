@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Enums
 {
     /// <summary>

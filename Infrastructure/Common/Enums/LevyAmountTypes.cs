@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Enums
 {
+    /// <summary>
+    /// Whether a levy is a percentage or a fixed amount.
+    /// </summary>
     public enum LevyAmountTypes
     {
         Percentage,

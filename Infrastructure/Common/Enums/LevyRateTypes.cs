@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Enums
 {
+    /// <summary>
+    /// How a levy of a rate is charged, as stored in SxRateNameLevy.LevyRateType.
+    /// </summary>
     public enum LevyRateTypes
     {
         DepartureLevy,

@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Enums
 {
+    /// <summary>
+    /// How a product is measured, as stored in its MeasurementTypeID.
+    /// </summary>
     public enum MeasurementType
     {
         Volume,

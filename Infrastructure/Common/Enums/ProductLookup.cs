@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Enums
 {
+    /// <summary>
+    /// Products with a fixed ID.
+    /// </summary>
     public enum ProductLookup
     {
         ReservationInvoiced,

@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Enums
 {
+    /// <summary>
+    /// The type of a product type, as stored in SdlProductTypes.ProductTypeType.
+    /// </summary>
     public enum ProductTypeTypes
     {
         None,

@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Enums
 {
+    /// <summary>
+    /// Reservation statuses as the reservation management filter sends them.
+    /// </summary>
     public enum ReservationStatusConsts
     {
     }

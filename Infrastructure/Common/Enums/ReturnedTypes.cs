@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Enums
 {
+    /// <summary>
+    /// Whether and how a point-of-sale line was returned.
+    /// </summary>
     public enum ReturnedTypes
     {
         None,

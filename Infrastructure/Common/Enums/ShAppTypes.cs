@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Enums
 {
+    /// <summary>
+    /// The applications that open a quote.
+    /// </summary>
     public enum ShAppTypes
     {
         HRC_CASHIERING,

@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Enums
 {
+    /// <summary>
+    /// User functions whose rights are checked.
+    /// </summary>
     public enum SpecSdlUserFunctions
     {
         AllowManagerSecurity,

@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Enums
 {
+    /// <summary>
+    /// The tax labels printed on fiscal slips.
+    /// </summary>
     public enum TaxLabels
     {
         A,

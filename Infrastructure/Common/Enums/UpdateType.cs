@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Enums
 {
+    /// <summary>
+    /// Which ID of a transaction is changed.
+    /// </summary>
     public enum UpdateType
     {
         Folio,

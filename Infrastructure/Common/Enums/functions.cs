@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Enums
 {
+    /// <summary>
+    /// The reservation summaries of an agent account.
+    /// </summary>
     public enum functions
     {
         activeout,

@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Enums
 {
+    /// <summary>
+    /// The ageing bucket or total that a debtor query fills.
+    /// </summary>
     public enum totAgeing
     {
         AllPast,

@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Models
 {
+    /// <summary>
+    /// The venue's rules for cancelling unconfirmed reservations.
+    /// </summary>
     public class AutoCancelReservationsModel
     {
         public bool ByCreatedDate { get; set; }

@@ -4,6 +4,9 @@ using System.Collections.Generic;
 
 namespace Infrastructure.Common.Models
 {
+    /// <summary>
+    /// A custom rate of a reservation: per unit, per person or per room.
+    /// </summary>
     public class SdhCustomRateModel
     {
         public decimal Adult1 { get; set; }

@@ -4,6 +4,9 @@ using Infrastructure.Common.Structs;
 
 namespace Infrastructure.Common.Models
 {
+    /// <summary>
+    /// A debtor (account or guest) with its invoices, transactions and allocations.
+    /// </summary>
     public class SdhDebtorModel
     {
         public int AccountID { get; set; }

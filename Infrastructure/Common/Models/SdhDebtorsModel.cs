@@ -4,6 +4,9 @@ using Infrastructure.Common.Structs;
 
 namespace Infrastructure.Common.Models
 {
+    /// <summary>
+    /// The reservation summaries of an agent account.
+    /// </summary>
     public class SdhDebtorsModel
     {
         public Function ActiveoutRes { get; set; }

@@ -1,8 +1,10 @@
-using System;
 using System.Collections.Generic;
 
 namespace Infrastructure.Common.Models
 {
+    /// <summary>
+    /// An invoice, with the buyer details of the fiscal device.
+    /// </summary>
     public class SdhInvoiceModel
     {
         public SdhInvoiceModel()

@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Models
 {
+    /// <summary>
+    /// A product of the venue.
+    /// </summary>
     public class SdhProductModel
     {
         public string Description { get; set; }

@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Models
 {
+    /// <summary>
+    /// The housekeeping status of a room.
+    /// </summary>
     public class SdhProductStatusModel
     {
         public string ProductStatusName { get; set; }

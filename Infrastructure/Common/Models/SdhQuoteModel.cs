@@ -1,8 +1,10 @@
 using System;
-using System.Collections.Generic;
 
 namespace Infrastructure.Common.Models
 {
+    /// <summary>
+    /// A quote for a stay or an event.
+    /// </summary>
     public class SdhQuoteModel
     {
         public DateTime DateArrival { get; set; }

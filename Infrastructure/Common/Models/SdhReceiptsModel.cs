@@ -1,8 +1,10 @@
 using System;
-using System.Collections.Generic;
 
 namespace Infrastructure.Common.Models
 {
+    /// <summary>
+    /// The receipt of a payment.
+    /// </summary>
     public class SdhReceiptsModel
     {
         public SdhReceiptsModel()

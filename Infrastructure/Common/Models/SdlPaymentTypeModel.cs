@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Models
 {
+    /// <summary>
+    /// A payment type of the venue.
+    /// </summary>
     public class SdlPaymentTypeModel
     {
         public string Description { get; set; }

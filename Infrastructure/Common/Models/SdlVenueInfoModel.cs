@@ -5,6 +5,9 @@ using Infrastructure.Common.Structs;
 
 namespace Infrastructure.Common.Models
 {
+    /// <summary>
+    /// A venue's settings, as loaded from SdVenues.
+    /// </summary>
     public class SdlVenueInfoModel : GarletorVenueInfoModel
     {
         public string AccAnalysisTypeDescription { get; set; }

@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Models
 {
+    /// <summary>
+    /// Stock lost on a cancelled sale.
+    /// </summary>
     public class StockLossModel
     {
         public int PosTabID { get; set; }

@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// The reservations and their amount due by status.
+    /// </summary>
     public struct AllResersTransactionsStruct
     {
         public decimal AmountDuo { get; set; }

@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// An account that a conference reservation can be billed to.
+    /// </summary>
     public struct BillAccount
     {
         public int AccountID { get; set; }

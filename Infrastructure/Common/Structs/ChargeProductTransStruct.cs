@@ -1,8 +1,10 @@
 using System;
-using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A product charged at the point of sale, with its buyer details.
+    /// </summary>
     public struct ChargeProductTransStruct
     {
         public short Adults { get; set; }

@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// How many reservations were checked out and how many left active out.
+    /// </summary>
     public class CheckedOutPastReservationsModel
     {
         public int ActiveOut { get; set; }

@@ -1,8 +1,10 @@
 using System;
-using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A debtor's balance by ageing bucket.
+    /// </summary>
     public class DebtorAgeing
     {
         public int AccountID { get; set; }

@@ -1,8 +1,10 @@
 using System;
-using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A commission line of a debtor's statement.
+    /// </summary>
     public struct DebtorCommTrans
     {
         public decimal mAmount { get; set; }

@@ -1,8 +1,10 @@
 using System;
-using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// An invoice of a debtor's statement.
+    /// </summary>
     public struct DebtorInvoice
     {
         public DateTime mArrivalDate { get; set; }

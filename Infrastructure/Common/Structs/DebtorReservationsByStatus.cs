@@ -1,8 +1,10 @@
 using System;
-using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A reservation of a debtor in a given status.
+    /// </summary>
     public struct DebtorReservationsByStatus
     {
         public decimal Amount { get; set; }

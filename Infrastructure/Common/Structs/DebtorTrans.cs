@@ -4,6 +4,9 @@ using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A line of a debtor's statement.
+    /// </summary>
     public struct DebtorTrans
     {
         public decimal mAmount { get; set; }

@@ -1,8 +1,10 @@
 using System;
-using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A reservation of a debtor that is not invoiced.
+    /// </summary>
     public struct DebtorUninvoicedReservations
     {
         public DateTime Arrival { get; set; }

@@ -1,8 +1,10 @@
-using System;
 using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// The uninvoiced reservations of a debtor with their running total.
+    /// </summary>
     public struct DebtorUninvoicedReservationsStruct
     {
         public List<DebtorUninvoicedReservations> DebtorReservations { get; set; }

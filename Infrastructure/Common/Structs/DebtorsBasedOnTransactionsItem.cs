@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A debtor's charges, payments, expenses and refunds.
+    /// </summary>
     public struct DebtorsBasedOnTransactionsItem
     {
         public int AccountID { get; set; }

@@ -1,8 +1,10 @@
 using System;
-using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A deposit paid on a reservation.
+    /// </summary>
     public struct DepositsPaid
     {
         public DateTime ArrivalDate { get; set; }

@@ -4,6 +4,9 @@ using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// One reservation summary of an agent account: its count and amount.
+    /// </summary>
     public struct Function
     {
         public decimal mAmount { get; set; }

@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// The totals of an invoice.
+    /// </summary>
     public struct InvoiceDetailsStruct
     {
         public decimal Charges { get; set; }

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// An in-house guest or account as the remote point of sale sees it.
+    /// </summary>
     public struct POSRemoteResInHouseGuests
     {
         public int AccountID { get; set; }

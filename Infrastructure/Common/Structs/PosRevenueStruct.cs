@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A revenue centre of the point of sale.
+    /// </summary>
     public struct PosRevenueStruct
     {
         public bool Accomodation { get; set; }

@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A volume that products are sold in.
+    /// </summary>
     public struct ProductVolume
     {
         public int VolumeID { get; set; }

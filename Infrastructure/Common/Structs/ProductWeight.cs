@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A weight that products are sold in.
+    /// </summary>
     public struct ProductWeight
     {
         public int WeightID { get; set; }

@@ -1,8 +1,10 @@
 using System;
-using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A reservation that is ready to check in.
+    /// </summary>
     public struct ReadyForCheckInReservations
     {
         public DateTime ArrivalDate { get; set; }

@@ -1,8 +1,10 @@
 using System;
-using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A reservation that is ready to check out.
+    /// </summary>
     public struct ReadyForCheckOutReservations
     {
         public int AccountID { get; set; }

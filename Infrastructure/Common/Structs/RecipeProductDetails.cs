@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A product of a recipe, with its quantity and cost.
+    /// </summary>
     public struct RecipeProductDetails
     {
         public decimal CostPrice { get; set; }

@@ -4,6 +4,9 @@ using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A deposit line of a debtor's statement.
+    /// </summary>
     public struct ResTrans
     {
         public decimal mAmount { get; set; }

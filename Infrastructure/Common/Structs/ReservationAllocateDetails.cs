@@ -1,8 +1,10 @@
-using System;
 using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// What a payment of a reservation can be allocated to.
+    /// </summary>
     public struct ReservationAllocateDetails
     {
         public List<DebtorCommTrans> DebtorCommisionsPaid { get; set; }

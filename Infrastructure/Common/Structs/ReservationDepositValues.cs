@@ -1,8 +1,10 @@
 using System;
-using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// The deposit of a reservation: its amount, percentage and due date.
+    /// </summary>
     public struct ReservationDepositValues
     {
         public bool CustomDeposit { get; set; }

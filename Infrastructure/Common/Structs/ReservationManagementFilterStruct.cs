@@ -1,8 +1,10 @@
 using System;
-using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// The filter of the reservation management list.
+    /// </summary>
     public struct ReservationManagementFilterStruct
     {
         public int AccountID { get; set; }

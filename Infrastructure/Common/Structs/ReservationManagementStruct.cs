@@ -1,8 +1,10 @@
 using System;
-using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A line of the reservation management list.
+    /// </summary>
     public struct ReservationManagementStruct
     {
         public short Adults { get; set; }

@@ -4,6 +4,9 @@ using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// One parameter of an SQL statement.
+    /// </summary>
     public struct SqlParamaterStruct
     {
         public string Name { get; set; }

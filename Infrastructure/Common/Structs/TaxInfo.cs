@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A tax of the venue.
+    /// </summary>
     public struct TaxInfo
     {
         public string mESDTaxCategoryCode { get; set; }

@@ -1,8 +1,10 @@
-using System;
 using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// The INSERT statement of a transaction with its parameters.
+    /// </summary>
     public struct TransactionInsertData
     {
         public string InsertStr { get; set; }

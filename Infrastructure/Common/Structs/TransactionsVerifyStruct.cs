@@ -1,8 +1,10 @@
 using System;
-using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// What the transaction verification list shows.
+    /// </summary>
     public struct TransactionsVerifyStruct
     {
         public DateTime pEndDate { get; set; }

@@ -1,8 +1,8 @@
-using System;
-using System.Collections.Generic;
-
 namespace Infrastructure.Common.Structs
 {
+    /// <summary>
+    /// A line of the transaction verification list.
+    /// </summary>
     public struct VerifyTransactionsStruct
     {
         public decimal AmountDuo { get; set; }
