@@ -26,6 +26,28 @@ namespace BelraBex
             {
                 throw new NotImplementedException();
             }
+
+            /// <summary>
+            /// The lines of the goods-received notes of the given order numbers.
+            /// </summary>
+            public static async Task<List<DetailsStruct>> LoadGoodsReceivedDetails(List<string> pOrderNumbers)
+            {
+                throw new NotImplementedException();
+            }
+        }
+
+        /// <summary>
+        /// The lines of a goods-returned note.
+        /// </summary>
+        public class GoodsReturnedDetails
+        {
+            /// <summary>
+            /// The lines of the goods-returned notes of the given order numbers.
+            /// </summary>
+            public static async Task<List<DetailsStruct>> LoadGoodsReturnedDetails(List<string> pOrderNumbers)
+            {
+                throw new NotImplementedException();
+            }
         }
     }
 }

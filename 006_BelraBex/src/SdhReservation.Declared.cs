@@ -141,5 +141,14 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Invoices the point of sale transactions from pFromDate to pToDate that are not yet
+        /// invoiced.
+        /// </summary>
+        public static async Task<bool> InvoiceAllPOSHistory(DateTime pFromDate, DateTime pToDate, int pUserID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

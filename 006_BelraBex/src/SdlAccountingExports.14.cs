@@ -6,8 +6,6 @@ using System.Data.Common;
 using System.Threading.Tasks;
 using Twilio;
 using QRCoder;
-using sharpPDF;
-using sharpPDF.Enumerators;
 
 using Logging;
 using Infrastructure.Common;
@@ -23,7 +21,6 @@ using DatabaseHandlers.DatabaseInterface;
 
 using Ionic.Zip;
 
-using SdlFiscalPrinter;
 
 namespace BelraBex
 {
@@ -474,11 +471,11 @@ namespace BelraBex
 
                                 //FILTER ON ACCEPTED TRANS TYPES
                                 SQLStr += " (T.ProductID IS NOT NULL) OR (T.LevyID IS NOT NULL) OR " +
-                                    "((T.ExpenseTypeID IS NOT NULL) AND T.ExpenseTypeID<>" + (int)ExpenseTypes.ACCOMMODATION +
-                                    " AND T.ExpenseTypeID<>" + (int)ExpenseTypes.REVENUE +
-                                    " AND T.ExpenseTypeID<>" + (int)ExpenseTypes.ROOM_BALANCE_CF +
-                                    " AND T.ExpenseTypeID<>" + (int)ExpenseTypes.ROOM_BALANCE_BF +
-                                    " AND T.ExpenseTypeID<>" + (int)ExpenseTypes.ROOM_SALES +
+                                    "((T.ExpenseTypeID IS NOT NULL) AND T.ExpenseTypeID<>" + (int)Infrastructure.Common.Enums.ExpenseTypes.ACCOMMODATION +
+                                    " AND T.ExpenseTypeID<>" + (int)Infrastructure.Common.Enums.ExpenseTypes.REVENUE +
+                                    " AND T.ExpenseTypeID<>" + (int)Infrastructure.Common.Enums.ExpenseTypes.ROOM_BALANCE_CF +
+                                    " AND T.ExpenseTypeID<>" + (int)Infrastructure.Common.Enums.ExpenseTypes.ROOM_BALANCE_BF +
+                                    " AND T.ExpenseTypeID<>" + (int)Infrastructure.Common.Enums.ExpenseTypes.ROOM_SALES +
                                     ")) AND X.IsCancelled = " + DatabaseHandler.SQLBoolean(false)
                                     + " AND ((X.IsAllocated = " + DatabaseHandler.SQLBoolean(false) + ") OR ((X.IsAllocated = " + DatabaseHandler.SQLBoolean(true)
                                         + ") AND (X.DateCreated <= @DateCreated)))";

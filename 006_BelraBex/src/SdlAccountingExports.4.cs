@@ -3,16 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
+using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Logging;
 using Newtonsoft.Json.Linq;
-using Utils;
 using Newtonsoft.Json;
 using Infrastructure.Common;
 using System.Data.Common;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Infrastructure.Common.Interfaces;
 
 namespace BelraBex
 {

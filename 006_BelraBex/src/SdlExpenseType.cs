@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Infrastructure.Common.Models;
+using Infrastructure.Common.Structs;
 
 namespace BelraBex
 {
@@ -8,6 +12,14 @@ namespace BelraBex
     public class SdlExpenseType
     {
         public static string GetExpenseTypeName(int pExpenseTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The expense types of the venue.
+        /// </summary>
+        public static Task<List<SdlExpenseTypeModel>> LoadAll(bool pActiveOnly)
         {
             throw new NotImplementedException();
         }

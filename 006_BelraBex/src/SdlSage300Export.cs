@@ -4,14 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
-using System.Web.UI;
-using System.Web.UI.WebControls;
 
 using Logging;
 using Newtonsoft.Json.Linq;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
-using Utils;
 
 namespace BelraBex
 {
