@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.Common;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -16,9 +17,37 @@ namespace BelraBex
     /// </summary>
     public class SdlDBScripts
     {
-        public static Task DoMetaUpdate(int pVenueID)
+        /// <summary>
+        /// Refreshes the metadata of every view, so that views over tables that the scripts
+        /// changed see the tables' current columns.
+        /// </summary>
+        public static async Task DoMetaUpdate(int pVenueID)
         {
-            throw new NotImplementedException();
+            List<string> views = new List<string>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT name FROM sys.views");
+                using (DbDataReader SQLdta = await DB.ExecuteReader())
+                {
+                    while (await SQLdta.ReadAsync())
+                    {
+                        views.Add(await DB.SQLGetString(SQLdta, 0));
+                    }
+                }
+                foreach (string view in views)
+                {
+                    try
+                    {
+                        DB.CreateCommand("EXEC sp_refreshview @View");
+                        DB.AddParameter("@View", DbType.String, view);
+                        await DB.ExecuteNonQuery();
+                    }
+                    catch (Exception e)
+                    {
+                        CustomLogger.CreateLog(pVenueID, LordaliaLogType.eError, "Could not refresh view " + view, e);
+                    }
+                }
+            }
         }
 
         /// <summary>

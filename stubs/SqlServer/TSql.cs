@@ -268,7 +268,8 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// EXEC sp_executesql @sql, EXEC (@sql) and EXEC sp_rename 'table.column', 'name', 'COLUMN'.
+        /// EXEC sp_executesql @sql, EXEC (@sql), EXEC sp_rename 'table.column', 'name', 'COLUMN' and
+        /// EXEC sp_refreshview, which SQLite needs not (its views are read afresh each time).
         /// </summary>
         private static List<Node> Execute(List<Token> pStatement)
         {
@@ -281,6 +282,10 @@ namespace SqlServerStandIn
             {
                 List<List<Token>> args = SplitTop(pStatement.Skip(pStatement.IndexOf(words[1]) + 1).ToList(), ",");
                 return new List<Node> { new Node { Execute = Join(args[0]) } };
+            }
+            if (words.Count > 1 && words[1].Is("sp_refreshview"))
+            {
+                return new List<Node>();
             }
             if (words.Count > 5 && words[1].Is("sp_rename") && (words.Count < 7 || words[6].Value.Trim('\'').Equals("COLUMN", StringComparison.OrdinalIgnoreCase)))
             {
@@ -1070,6 +1075,12 @@ namespace SqlServerStandIn
                     }
                     if (word == "@@ROWCOUNT") { tokens.Add(T(Kind.Word, "changes()")); continue; }
                     if (word == "@@SERVERNAME") { tokens.Add(T(Kind.Word, "SERVERNAME()")); continue; }
+                    if (word == "SYS" && next + 1 < pTokens.Count && pTokens[next].Value == "." && pTokens[NextWord(pTokens, next + 1)].Is("VIEWS"))
+                    {
+                        tokens.Add(T(Kind.Word, "(SELECT name FROM sqlite_master WHERE type = 'view')"));
+                        i = NextWord(pTokens, next + 1);
+                        continue;
+                    }
                     if (word == "INFORMATION_SCHEMA" && next + 1 < pTokens.Count && pTokens[next].Value == ".")
                     {
                         int view = NextWord(pTokens, next + 1);
