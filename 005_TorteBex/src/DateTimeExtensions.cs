@@ -14,5 +14,13 @@ namespace TorteBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The last second of the date's month.
+        /// </summary>
+        public static DateTime ToEndOfMonth(this DateTime pDate)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

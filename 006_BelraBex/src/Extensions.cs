@@ -31,5 +31,21 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The database value pValue as a decimal, as DBUtils.SQLObjectGetDecimal reads it.
+        /// </summary>
+        public static decimal SQLObjectGetDecimal(this object pValue)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The database value pValue as an ID, as DBUtils.SQLObjectGetId reads it.
+        /// </summary>
+        public static int SQLObjectGetId(this object pValue)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

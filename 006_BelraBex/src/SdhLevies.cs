@@ -34,5 +34,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The description of the levy pLevyID.
+        /// </summary>
+        public static string GetLevyDescription(int pLevyID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -29,5 +29,45 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The name of the product type pProductTypeID.
+        /// </summary>
+        public static string GetName(int pProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The description of the product type pProductTypeID.
+        /// </summary>
+        public static string GetDescription(int pProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The description of the product type pProductTypeID, for report headings.
+        /// </summary>
+        public static string GetProductTypeDescription(int pProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The description of the sales product type pSalesProductTypeID.
+        /// </summary>
+        public static string GetSalesProductTypeDescription(int pSalesProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Every product type of the venue.
+        /// </summary>
+        public static async Task<List<SdhProductTypeModel>> LoadAll()
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -11,5 +11,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The description of the rate name pRateNameID.
+        /// </summary>
+        public static string GetRateDescription(int pRateNameID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -97,6 +97,46 @@ namespace BelraBex
         public static List<SdlPaymentTypeModel> PaymentTypes { get; set; }
 
         /// <summary>
+        /// The venue's expense types.
+        /// </summary>
+        public static List<SdlExpenseTypeModel> ExpenseTypes { get; set; }
+
+        /// <summary>
+        /// The venue's levies.
+        /// </summary>
+        public static List<LevyInfo> Levies { get; set; }
+
+        /// <summary>
+        /// The venue's product types (categories).
+        /// </summary>
+        public static List<SdhProductTypeModel> ProductTypes { get; set; }
+
+        /// <summary>
+        /// The venue's sales product types.
+        /// </summary>
+        public static List<SalesProductTypeModel> SalesProductTypes { get; set; }
+
+        /// <summary>
+        /// The venue's rate names.
+        /// </summary>
+        public static List<SdhRateNameModel> RateNames { get; set; }
+
+        /// <summary>
+        /// The venue's reservation types.
+        /// </summary>
+        public static List<SdlReservationTypeModel> ResTypes { get; set; }
+
+        /// <summary>
+        /// The venue's referrals (business sources).
+        /// </summary>
+        public static List<SdlReferalModel> Referals { get; set; }
+
+        /// <summary>
+        /// The venue's stock storage areas.
+        /// </summary>
+        public static List<StorageAreaModel> StorageAreas { get; set; }
+
+        /// <summary>
         /// The venue's products by their ID.
         /// </summary>
         public static Dictionary<int, SdhProductModel> ProductsDict { get; set; }

@@ -39,5 +39,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The title and surname of the contact pContactID.
+        /// </summary>
+        public static async Task<string> GetTitleSurname(int pContactID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -1,10 +1,19 @@
 using System;
+using Infrastructure.Common.Models;
 
 namespace BelraBex
 {
     public class SdlCountry
     {
         public static string GetCountryString(int pCountryID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The country whose ID is pCountryID, written as text.
+        /// </summary>
+        public static SdlCountryModel CountryGet(string pCountryID)
         {
             throw new NotImplementedException();
         }

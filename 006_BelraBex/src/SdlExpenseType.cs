@@ -11,5 +11,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The description of the expense type pExpenseTypeID.
+        /// </summary>
+        public static string GetExpenseTypeDescription(int pExpenseTypeID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -29,5 +29,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The name of the payment type pPaymentTypeID.
+        /// </summary>
+        public static string GetPaymentTypeName(int pPaymentTypeID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -318,7 +318,7 @@ namespace TorteBex.POS_And_Stock
                         if (r[1].ToString() != _requiredRow[0].ToString() || r[0].ToString() != _requiredRow[5].ToString())
                             continue;
 
-                        BrameviaProductModel _product = BrameviaProduct.GetProduct(DBUtils.SQLObjectGetId(_requiredRow[1]));
+                        SdhProductModel _product = BrameviaProduct.GetProduct(DBUtils.SQLObjectGetId(_requiredRow[1]));
 
                         // The line total before tax is unit price times units returned. For
                         // example, 12.50 × 4 gives 50.00.
@@ -332,7 +332,7 @@ namespace TorteBex.POS_And_Stock
 
                         // Break up the returned quantity into foldable units and base units, if required.
                         decimal _quantityBase = 0.0M, _quantityFolding = 0.0M;
-                        BrameviaProductModel _foldingProduct = null;
+                        SdhProductModel _foldingProduct = null;
                         decimal _numUnitsReturned = Convert.ToDecimal(_requiredRow[2]);
                         // This may split the returned quantity. After the call, _numUnitsReturned
                         // holds the base-unit part and _quantityFolding holds the folded part,

@@ -179,8 +179,8 @@ namespace TorteBex.POS_And_Stock
                 string pStockQty = "";
                 string pQty = "";
                 int ProductID = DBUtils.SQLObjectGetId(r[0]);
-                BrameviaProductModel product = BrameviaProduct.GetProduct(ProductID);
-                BrameviaProductModel smallProd = null;
+                SdhProductModel product = BrameviaProduct.GetProduct(ProductID);
+                SdhProductModel smallProd = null;
 
                 // Products listed by the query can still total zero across all storage areas.
                 // Those rows are skipped by the check below.

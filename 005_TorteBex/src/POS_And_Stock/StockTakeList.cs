@@ -158,7 +158,7 @@ namespace TorteBex.POS_And_Stock
 			string cProductType = "";
 			foreach (DataRow dr in dt.Rows)
 			{
-				BrameviaProductModel product = BrameviaProduct.GetProduct(DBUtils.SQLObjectGetId(dr[0]));
+				SdhProductModel product = BrameviaProduct.GetProduct(DBUtils.SQLObjectGetId(dr[0]));
 				// Every mode except Product gets group headings. A heading row is written whenever
 				// the type name differs from the previous product's, with a blank row left above
 				// it.
@@ -186,7 +186,7 @@ namespace TorteBex.POS_And_Stock
 					}
 					// When no cached volume equals the sales quantity, the Measure cell stays
 					// empty.
-					foreach (GarletorProductVolumeModel item in GarletorCache.ProductVolumes)
+					foreach (ProductVolume item in GarletorCache.ProductVolumes)
 					{
 						if (product.SalesQuantity == item.AmountInML)
 						{
@@ -203,7 +203,7 @@ namespace TorteBex.POS_And_Stock
 					}
 					// Sales quantity is compared in milligrams here. When no weight matches, the
 					// cell stays empty.
-					foreach (GarletorProductWeightModel productWeight in GarletorCache.ProductWeights)
+					foreach (ProductWeight productWeight in GarletorCache.ProductWeights)
 					{
 						if (product.SalesQuantity == productWeight.AmountInMG)
 						{
@@ -220,7 +220,7 @@ namespace TorteBex.POS_And_Stock
 				// stay blank.
 				if (product.SmallUnitsProductID > 0)
 				{
-					BrameviaProductModel smallProduct = BrameviaProduct.GetProduct(product.SmallUnitsProductID);
+					SdhProductModel smallProduct = BrameviaProduct.GetProduct(product.SmallUnitsProductID);
 					if (smallProduct != null)
 					{
 						mExcelView.setCellValue(mRow, 5, smallProduct.Name);

@@ -27,7 +27,7 @@ namespace TorteBex.POS_And_Stock {
             // Keeps only the selected category IDs that exist in the cached product types. Unknown
             // IDs are dropped, and duplicates in the selection are kept once per match.
             foreach ( int item in pSelected.SelectedCategoryIDs ) {
-                foreach ( BrameviaProductTypeModel x in GarletorCache.ProductTypes ) {
+                foreach ( SdhProductTypeModel x in GarletorCache.ProductTypes ) {
                     if ( x.ProductTypeID == item ) {
                         mProductTypes.Add(x.ProductTypeID);
                     }
@@ -97,7 +97,7 @@ namespace TorteBex.POS_And_Stock {
         /// </summary>
         async Task getProductInfo (int pStorageArea, int pProductType, bool pIsRecipe) {
             //get the product info and insert into excel
-            foreach ( BrameviaProductModel product in GarletorCache.Products ) {
+            foreach ( SdhProductModel product in GarletorCache.Products ) {
                 List<int> recipeProductIDs = null;
                 // Only active, stock-tracked, non-small products of this category are listed. The
                 // recipe flag must match the pass, so each product appears in exactly one of the
@@ -155,7 +155,7 @@ namespace TorteBex.POS_And_Stock {
                     // level of 10 with 3.5 on hand gives 6.5; at or above the level it gives 0.
                     decimal mReorderQty = quantityOnHand < (decimal)product.ReOrderLevel ? (decimal)product.ReOrderLevel - quantityOnHand : 0;
                     decimal oFractionQty = 0;
-                    BrameviaProductModel oProductModel2 = null;
+                    SdhProductModel oProductModel2 = null;
                     // Passes quantityOnHand by ref. From here on, the column 4 value and the
                     // comment checks further down use whatever this call leaves in it, not the raw
                     // on-hand figure.
@@ -224,7 +224,7 @@ namespace TorteBex.POS_And_Stock {
                             // They also have no fraction columns, so their cells shift left
                             // compared with the header.
                             int col = 2;
-                            BrameviaProductModel recipeProduct = BrameviaProduct.GetProduct(item);
+                            SdhProductModel recipeProduct = BrameviaProduct.GetProduct(item);
                             // Ingredient stock is read from the parent product's first storage
                             // area, falling back to area 1 when it has none. The storage area
                             // being reported on is not used here.

@@ -7,6 +7,7 @@ using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 using TorteBex.ReportConverter;
 using BelraBex;
+using Infrastructure.Common.Enums;
 
 namespace TorteBex.Transactions
 {

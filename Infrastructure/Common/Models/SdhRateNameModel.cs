@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
@@ -5,5 +7,8 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class SdhRateNameModel
     {
+        public int RateNameID { get; set; }
+        public string Name { get; set; }
+        public List<int> ProductIDs { get; set; }
     }
 }

@@ -22,5 +22,6 @@ namespace Infrastructure.Common.Models
         public int BuyerInvoiceType { get; set; }
         public string Firstname { get; set; }
         public string Lastname { get; set; }
+        public int CountryID { get; set; }
     }
 }

@@ -8,5 +8,6 @@ namespace Infrastructure.Common.Models
         public string Description { get; set; }
         public string Name { get; set; }
         public int PaymentTypeID { get; set; }
+        public bool ShowAsRefund { get; set; }
     }
 }

@@ -9,6 +9,7 @@ namespace Infrastructure.Common.Structs
     public struct LevyInfo
     {
         public int mLevyID;
+        public string mName;
         public string mDescription;
         public double mAmount;
         public LevyAmountTypes mAmountType;

@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Infrastructure.Common.Models;
+using Infrastructure.Common.Structs;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// The users of the program.
+    /// </summary>
+    public class SdlUser
+    {
+        /// <summary>
+        /// The name that a user is shown by.
+        /// </summary>
+        public static string UserDisplayName(int pUserID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The first and last name of the user pUserID.
+        /// </summary>
+        public static string GetUserFirstLastName(int pUserID)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
