@@ -36,6 +36,14 @@ namespace BelraBex
         }
 
         /// <summary>
+        /// The levies of the venue.
+        /// </summary>
+        public static Task<List<LevyInfo>> LoadAll(bool pActiveOnly)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
         /// The description of the levy pLevyID.
         /// </summary>
         public static string GetLevyDescription(int pLevyID)

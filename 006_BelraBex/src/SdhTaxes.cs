@@ -77,5 +77,21 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The ID of the venue's default tax.
+        /// </summary>
+        public static int GetDefaultTaxID()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The tax of the given ID.
+        /// </summary>
+        public static TaxInfo GetTaxInfo(int pTaxID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

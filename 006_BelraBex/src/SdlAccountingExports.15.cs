@@ -4,15 +4,13 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using DatabaseHandlers;
+using DatabaseInterface = DatabaseHandlers.DatabaseInterface;
 using AutoMapper;
 using Logging;
-using Lordalia_Everywhere_Common;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
-using Infrastructure.Common.Constants;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using Common;
 
 namespace BelraBex
 {

@@ -171,5 +171,37 @@ namespace BelraBex
         {
             return pList == null || pList.Count == 0;
         }
+
+        /// <summary>
+        /// Whether a Guid is null or empty.
+        /// </summary>
+        public static bool GuidIsNullOrEmpty(Guid? pGuid)
+        {
+            return pGuid == null || pGuid.Value == Guid.Empty;
+        }
+
+        /// <summary>
+        /// The cached user of the given ID, or null.
+        /// </summary>
+        public static SdlUserModel GetUser(int pUserID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The name of a point of sale transaction type.
+        /// </summary>
+        public static string GetTransactionTypeName(int pTransactionType)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The name of a point of sale sale type.
+        /// </summary>
+        public static string GetSaleTypeName(int pSaleType)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

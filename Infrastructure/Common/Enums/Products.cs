@@ -1,11 +1,12 @@
 namespace Infrastructure.Common.Enums
 {
     /// <summary>
-    /// Products with a fixed meaning, as stored in SdTransactions.ProductID: 3 is the cancellation
-    /// fee (the month end counts product 3 as cancellations).
+    /// Products that the program itself charges, by their SdlProducts.ProductID.
     /// </summary>
     public enum Products
     {
-        CancellationFee = 3
+        Levy = 1,
+        Cancellation,
+        CancellationFee
     }
 }

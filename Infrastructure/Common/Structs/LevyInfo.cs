@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Infrastructure.Common.Enums;
 
 namespace Infrastructure.Common.Structs
@@ -15,5 +16,6 @@ namespace Infrastructure.Common.Structs
         public LevyAmountTypes mAmountType;
         public bool mAccomOnly;
         public bool mIsActive;
+        public List<TaxInfo> mTaxes;
     }
 }

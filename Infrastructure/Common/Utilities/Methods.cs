@@ -58,5 +58,13 @@ namespace Infrastructure.Common.Utilities
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The current date and time of the venue.
+        /// </summary>
+        public static DateTime GetCurrentDateTime()
+        {
+            throw new NotImplementedException();
+        }
     }
 }
