@@ -2,7 +2,8 @@ namespace Infrastructure.Common
 {
     /// <summary>
     /// Payment types (SdTransactions.PaymentTypeID) with a fixed meaning: 1 cash, 20 a payment of
-    /// an invoice, 31 petty cash (cash paid out for an expense).
+    /// an invoice, 31 petty cash (cash paid out for an expense); the refunds are 25, 29, 27 and 28
+    /// (the product type report writes them out in the same query).
     /// </summary>
     public enum PaymentTypes
     {
@@ -14,9 +15,9 @@ namespace Infrastructure.Common
         Journal,
         GiftVoucherGenerated,
         BPayRefund,
-        REFUND,
-        REFUND_CASH,
-        REFUND_CC,
-        REFUND_EFT
+        REFUND = 25,
+        REFUND_CC = 27,
+        REFUND_EFT = 28,
+        REFUND_CASH = 29
     }
 }
