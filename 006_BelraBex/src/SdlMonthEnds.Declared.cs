@@ -27,5 +27,14 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The sums of the ledger movements, the deposits and the payments of the reconciliation
+        /// pReconID.
+        /// </summary>
+        public static void GetLedgerMovements(int pReconID, out decimal pMovementSum, out decimal pDepositSum, out decimal pPaymentSum)
+        {
+            throw new NotImplementedException();
+        }
     }
 }
