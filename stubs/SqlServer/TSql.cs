@@ -81,8 +81,12 @@ namespace SqlServerStandIn
                 }
                 else if (char.IsDigit(c) || (c == '.' && char.IsDigit(At(pSql, i + 1))))
                 {
-                    while (i < pSql.Length && (char.IsLetterOrDigit(pSql[i]) || pSql[i] == '.')) i++;
+                    while (i < pSql.Length && (char.IsDigit(pSql[i]) || pSql[i] == '.' || ((pSql[i] == 'e' || pSql[i] == 'E') && char.IsDigit(At(pSql, i + 1))))) i++;
                     tokens.Add(T(Kind.Number, pSql.Substring(start, i - start)));
+                    if (i < pSql.Length && char.IsLetter(pSql[i]))
+                    {
+                        tokens.Add(T(Kind.Space, " "));
+                    }
                 }
                 else if (char.IsLetter(c) || c == '_' || c == '@' || c == '#' || c == '$')
                 {
