@@ -45,5 +45,38 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Every recipe on pDate, the active ones only when pActiveOnly is set.
+        /// </summary>
+        public static async Task<List<RecipeStruct>> LoadAll(bool pActiveOnly, DateTime pDate)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Works the cost prices of the recipes out again for the user pActiveUserID; the second
+        /// item holds the recipes with their new cost prices.
+        /// </summary>
+        public static async Task<Tuple<bool, List<RecipeStruct>>> UpdateRecipesCostPrices(int pActiveUserID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The IDs of the products of the recipe pProductID on pDate.
+        /// </summary>
+        public static async Task<List<int>> GetRecipeProductIDs(int pProductID, DateTime pDate)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The quantity of the product pProductID in the recipe pRecipeID on pDate.
+        /// </summary>
+        public static async Task<decimal> GetRecipeProductQty(int pRecipeID, int pProductID, DateTime pDate)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Data;
 using Infrastructure.Common.Models;
-using Infrastructure.Common.Constants;
 using BelraBex;
 using DatabaseHandlers;
 using Infrastructure.Common.Utilities;

@@ -1,6 +1,4 @@
 using Infrastructure.Common.Models;
-using TorteBex.DbQueryComponents;
-using TorteBex.ReportModels;
 using BelraBex;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Enums;

@@ -160,7 +160,7 @@ namespace TorteBex.POS_And_Stock
             excelView.setCellValue(row++, 1, "Non-Bulk Products");
 
 
-            BrameviaMonthRatesModel pRateVals1 = new BrameviaMonthRatesModel();
+            SdhMonthRatesModel pRateVals1 = new SdhMonthRatesModel();
             DataTable dt = HelperClass.GetDataSetTable(await HelperClass.GetDataSet1("SELECT DISTINCT GarletorGoodsOnHand.ProductID,GarletorProducts.Name,GarletorProducts.IsBulkProduct FROM GarletorGoodsOnHand WITH (NOLOCK) INNER JOIN GarletorProducts WITH (NOLOCK) ON " +
                             "GarletorGoodsOnHand.ProductID = GarletorProducts.ProductID WHERE BalanceAvail <> 0" + " ORDER BY GarletorProducts.IsBulkProduct,GarletorProducts.Name", ""));
 
@@ -492,7 +492,7 @@ namespace TorteBex.POS_And_Stock
         /// This blocks on the async Load and returns whether the loaded rates are marked as saved.
         /// ApplicationException is rethrown unchanged.
         /// </summary>
-        private bool loadMonthRates(ref BrameviaMonthRatesModel pMonthRates, int pRateNameID, int pMonth, int pYear)
+        private bool loadMonthRates(ref SdhMonthRatesModel pMonthRates, int pRateNameID, int pMonth, int pYear)
         {
             try
             {

@@ -4,8 +4,9 @@ namespace Infrastructure.Common.Enums
     /// Expense types with a fixed meaning, as stored in SdTransactions.ExpenseTypeID: 2 is the
     /// commission, 6 the agent's commission (allowance) and 14 the loan, which counts as paid
     /// commission when CommissionPaid is set (the debtor statements compare the same numbers
-    /// written out). No SQL of the code fixes the numbers of the cash float, the deposit and the
-    /// tax remainder.
+    /// written out); 5 is the discount (the reservation report sums expense type 5 as the
+    /// discount). No SQL of the code fixes the numbers of the cash float, the deposit, the tax
+    /// remainder and the income adjustment.
     /// </summary>
     public enum ExpenseType
     {
@@ -29,6 +30,8 @@ namespace Infrastructure.Common.Enums
         ClientChargebackINC,
         ClientChargebackEXC,
         ClientBreakageINC,
-        ClientBreakageEXC
+        ClientBreakageEXC,
+        IncomeAdjustment,
+        Discount = 5
     }
 }

@@ -8,5 +8,6 @@ namespace Infrastructure.Common.Structs
         public decimal CostPrice { get; set; }
         public int ProductId { get; set; }
         public decimal Qty { get; set; }
+        public decimal Units { get; set; }
     }
 }
