@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using DatabaseHandlers;
-using DatabaseHandlers.Header;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.PMS2WEB.Models;
@@ -11,6 +10,7 @@ using Infrastructure.Common.Structs;
 using Logging;
 using BelraBex;
 using Wrapper;
+using VenueChannelInfo = Infrastructure.Common.PMS2WEB.Structs.VenueChannelInfo;
 
 namespace ChannelManagement
 {

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 
 using Infrastructure.Common.PMS2WEB.Structs;
+using VenueChannelInfo = Infrastructure.Common.PMS2WEB.Structs.VenueChannelInfo;
 
 
 namespace ChannelManagement

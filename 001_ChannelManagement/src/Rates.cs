@@ -25,6 +25,7 @@ namespace ChannelManagement
     using Wrapper;
 
     using CM = Logging.CustomLogger;
+    using VenueChannelInfo = Infrastructure.Common.PMS2WEB.Structs.VenueChannelInfo;
 
     #endregion using Directives
 

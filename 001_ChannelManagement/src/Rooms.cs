@@ -6,7 +6,6 @@ using System.Linq;
 using Wrapper;
 using Infrastructure.Common.PMS2WEB.Models;
 using Infrastructure.Common.PMS2WEB.Structs;
-using Infrastructure.Common.SDBTypes.ObjectsRequestStructs;
 using Infrastructure.Common;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
@@ -24,11 +23,13 @@ using Infrastructure.Common.Structs.ChannelManagement;
 using static ChannelManagement.VenueChannels;
 using ChannelManagementStructs = Infrastructure.Common.Structs.ChannelManagement;
 using static Logging.CustomLogger;
-using static Infrastructure.Common.Enums;
+using Infrastructure.Common.Enums;
 using static Infrastructure.Common.Models.SdhMonthRatesModel;
 using static Infrastructure.Common.Structs.AccountRatesInfo;
 using Infrastructure.Common.IntegrationsAPI.Models;
 using static DatabaseHandlers.DatabaseHandler;
+using RoomsSetup = ChannelManagement.ChannelManagementStructs.RoomsSetup;
+using VenueChannelInfo = Infrastructure.Common.PMS2WEB.Structs.VenueChannelInfo;
 
 namespace ChannelManagement
 {

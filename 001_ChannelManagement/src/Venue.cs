@@ -9,6 +9,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Wrapper;
+using RoomsSetup = ChannelManagement.ChannelManagementStructs.RoomsSetup;
+using VenueChannelInfo = Infrastructure.Common.PMS2WEB.Structs.VenueChannelInfo;
 
 namespace ChannelManagement
 {

@@ -5,7 +5,6 @@ using Infrastructure.Common.PMS2WEB.Models;
 using Infrastructure.Common.PMS2WEB.Structs;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Models;
-using Infrastructure.Common.Attributes.PmsApi;
 using BelraBex;
 using Wrapper;
 using System;
@@ -15,6 +14,11 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using ChannelManagement.Classes;
+using AirbnbCancelReason = ChannelManagement.Classes.AirbnbCancelReason;
+using CancelChannelRes = ChannelManagement.Classes.CancelChannelRes;
+using ChannelDiscount = ChannelManagement.Classes.ChannelDiscount;
+using RoomTypeDescription = ChannelManagement.Classes.RoomTypeDescription;
+using RoomTypeExpectation = ChannelManagement.Classes.RoomTypeExpectation;
 
 namespace ChannelManagement.Channels
 {

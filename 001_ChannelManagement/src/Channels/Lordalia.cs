@@ -14,9 +14,10 @@ using Infrastructure.Common.Utilities;
 using Logging;
 using BelraBex;
 using Wrapper;
-using static ChannelManagementStructs;
+using static ChannelManagement.ChannelManagementStructs;
 using Structs = Infrastructure.Common.Structs;
 using ImageStruct = Infrastructure.Common.PMS2WEB.Structs.ImageStruct;
+using VenueChannelInfo = Infrastructure.Common.PMS2WEB.Structs.VenueChannelInfo;
 
 namespace ChannelManagement.Channels
 {

@@ -1,0 +1,11 @@
+using System;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// Product types.
+    /// </summary>
+    public class SdhProductType
+    {
+    }
+}

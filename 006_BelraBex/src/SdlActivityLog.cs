@@ -1,0 +1,11 @@
+using System;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// The activity log.
+    /// </summary>
+    public class SdlActivityLog
+    {
+    }
+}

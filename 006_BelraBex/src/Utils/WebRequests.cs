@@ -1,0 +1,11 @@
+using System;
+
+namespace BelraBex.Utils
+{
+    /// <summary>
+    /// Web requests to outside services.
+    /// </summary>
+    public class WebRequests
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A company's rates.
+    /// </summary>
+    public class SdhAccountRatesModel
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// An attraction near the venue.
+    /// </summary>
+    public class SdlAttractionsModel
+    {
+    }
+}

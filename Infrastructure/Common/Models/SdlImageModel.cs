@@ -1,0 +1,11 @@
+using System;
+
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// An image kept by the venue.
+    /// </summary>
+    public class SdlImageModel
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// The venue's restaurant.
+    /// </summary>
+    public class SdlRestaurantModel
+    {
+    }
+}

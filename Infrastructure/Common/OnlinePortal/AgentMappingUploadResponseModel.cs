@@ -1,0 +1,11 @@
+using System;
+
+namespace Infrastructure.Common.OnlinePortal
+{
+    /// <summary>
+    /// The answer to an agent mapping upload.
+    /// </summary>
+    public class AgentMappingUploadResponseModel
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Infrastructure.Common.OnlinePortal
+{
+    /// <summary>
+    /// The online portal's general settings.
+    /// </summary>
+    public class OnlinePortalGeneralSettigns
+    {
+    }
+}

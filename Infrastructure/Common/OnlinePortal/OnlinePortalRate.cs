@@ -1,0 +1,11 @@
+using System;
+
+namespace Infrastructure.Common.OnlinePortal
+{
+    /// <summary>
+    /// A rate shown on the online portal.
+    /// </summary>
+    public class OnlinePortalRate
+    {
+    }
+}

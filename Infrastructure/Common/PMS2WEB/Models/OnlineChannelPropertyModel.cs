@@ -1,0 +1,11 @@
+using System;
+
+namespace Infrastructure.Common.PMS2WEB.Models
+{
+    /// <summary>
+    /// A property that a venue has on a channel.
+    /// </summary>
+    public class OnlineChannelPropertyModel
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Infrastructure.Common.PMS2WEB.Models
+{
+    /// <summary>
+    /// A venue special offered on a channel.
+    /// </summary>
+    public class OnlineChannelVenueSpecialModel
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Infrastructure.Common.PMS2WEB.Structs
+{
+    /// <summary>
+    /// A channel contract's details.
+    /// </summary>
+    public struct ContractDetailsStruct
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Infrastructure.Common.PMS2WEB.Structs
+{
+    /// <summary>
+    /// A special as the booking engine keeps it.
+    /// </summary>
+    public struct LordaliaSpecial
+    {
+    }
+}

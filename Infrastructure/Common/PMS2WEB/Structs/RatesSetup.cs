@@ -1,0 +1,11 @@
+using System;
+
+namespace Infrastructure.Common.PMS2WEB.Structs
+{
+    /// <summary>
+    /// A rate row chosen for upload to a channel.
+    /// </summary>
+    public struct RatesSetup
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Infrastructure.Common.PMS2WEB.Structs
+{
+    /// <summary>
+    /// A room type expectation: its type and details.
+    /// </summary>
+    public struct RoomTypeExpectation
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Infrastructure.Common.PMS2WEB.Structs
+{
+    /// <summary>
+    /// A rate of a venue on a channel.
+    /// </summary>
+    public struct VenueChannelRatesStruct
+    {
+    }
+}

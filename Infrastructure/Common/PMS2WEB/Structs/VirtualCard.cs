@@ -1,0 +1,11 @@
+using System;
+
+namespace Infrastructure.Common.PMS2WEB.Structs
+{
+    /// <summary>
+    /// A virtual credit card sent with a channel booking.
+    /// </summary>
+    public struct VirtualCard
+    {
+    }
+}

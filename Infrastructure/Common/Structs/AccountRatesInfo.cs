@@ -1,0 +1,11 @@
+using System;
+
+namespace Infrastructure.Common.Structs
+{
+    /// <summary>
+    /// A company's rates.
+    /// </summary>
+    public class AccountRatesInfo
+    {
+    }
+}

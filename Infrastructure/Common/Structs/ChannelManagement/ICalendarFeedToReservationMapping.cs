@@ -1,0 +1,11 @@
+using System;
+
+namespace Infrastructure.Common.Structs.ChannelManagement
+{
+    /// <summary>
+    /// A reservation made from a calendar feed's event.
+    /// </summary>
+    public class ICalendarFeedToReservationMapping
+    {
+    }
+}

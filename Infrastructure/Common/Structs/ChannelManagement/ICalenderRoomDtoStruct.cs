@@ -1,0 +1,11 @@
+using System;
+
+namespace Infrastructure.Common.Structs.ChannelManagement
+{
+    /// <summary>
+    /// A room with its calendar feeds.
+    /// </summary>
+    public struct ICalenderRoomDtoStruct
+    {
+    }
+}
