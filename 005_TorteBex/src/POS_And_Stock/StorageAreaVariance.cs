@@ -1,7 +1,5 @@
 using ClosedXML.Excel;
-using ExcelUtils;
 using Infrastructure.Common;
-using Infrastructure.Common.Models.BrameviaModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,10 +7,8 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using Infrastructure.Common.Utilities;
-using Infrastructure.Common.Models.GarletorModels;
 using Infrastructure.Common.Models;
 using BelraBex;
-using Infrastructure.Common.Models.GarletorReportModels;
 using System.Data;
 using System.Drawing;
 using DatabaseHandlers;

@@ -1,5 +1,3 @@
-using System;
-
 namespace Infrastructure.Common.Models
 {
     /// <summary>
@@ -7,5 +5,8 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class SdlUserModel
     {
+        public int UserID { get; set; }
+        public string Firstname { get; set; }
+        public string Lastname { get; set; }
     }
 }
