@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using Infrastructure.Common.Structs;
 
 namespace Infrastructure.Common.Models
 {
@@ -7,5 +9,6 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class SdhAccountRatesModel
     {
+        public List<AccountRatesInfo> AgentRates { get; set; }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Infrastructure.Common.Models
 {
@@ -7,8 +8,13 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class SdhMonthRatesModel
     {
+        public List<kRateVals> mRateVals { get; set; }
         public class kRateVals
         {
+            public int mProductID { get; set; }
+            public int mRateType { get; set; }
+            public int mYear { get; set; }
+            public int mMonth { get; set; }
         }
     }
 }

@@ -7,5 +7,7 @@ namespace Infrastructure.Common.OnlinePortal
     /// </summary>
     public class AgentMappingUploadResponseModel
     {
+        public bool IsSuccess { get; set; }
+        public string ErrorMessage { get; set; }
     }
 }

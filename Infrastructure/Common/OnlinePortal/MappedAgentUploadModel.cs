@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using Infrastructure.Common.PMS2WEB.Models;
 
 namespace Infrastructure.Common.OnlinePortal
 {
@@ -7,5 +9,8 @@ namespace Infrastructure.Common.OnlinePortal
     /// </summary>
     public class MappedAgentUploadModel
     {
+        public OnlineAgentModel OnlineAgent { get; set; }
+        public List<OnlinePortalRate> Rates { get; set; }
+        public int VenueID { get; set; }
     }
 }

@@ -7,5 +7,6 @@ namespace Infrastructure.Common.OnlinePortal
     /// </summary>
     public class OnlinePortalGeneralSettigns
     {
+        public int OnlinePortalRateID { get; set; }
     }
 }

@@ -7,5 +7,7 @@ namespace Infrastructure.Common.Structs
     /// </summary>
     public struct ComboStruct
     {
+        public int ID;
+        public string Text;
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using Infrastructure.Common.PMS2WEB.Models;
 
 namespace Infrastructure.Common.Structs
 {
@@ -7,5 +9,8 @@ namespace Infrastructure.Common.Structs
     /// </summary>
     public struct VenueChannelInfo
     {
+        public OnlineChannelModel Channel;
+        public OnlineVenueChannelModel VenueChannel;
+        public List<int> ProductIDs;
     }
 }

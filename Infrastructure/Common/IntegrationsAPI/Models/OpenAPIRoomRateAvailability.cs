@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Infrastructure.Common.IntegrationsAPI.Models
 {
@@ -7,5 +8,11 @@ namespace Infrastructure.Common.IntegrationsAPI.Models
     /// </summary>
     public class OpenAPIRoomRateAvailability
     {
+        public int Total { get; set; }
+        public int MaxPax { get; set; }
+        public int OutOfService { get; set; }
+        public List<OpenApiRateReducedModel> Rate { get; set; }
+        public DateTime Date { get; set; }
+        public int Available { get; set; }
     }
 }

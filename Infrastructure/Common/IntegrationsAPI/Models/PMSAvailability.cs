@@ -7,5 +7,10 @@ namespace Infrastructure.Common.IntegrationsAPI.Models
     /// </summary>
     public class PMSAvailability
     {
+        public DateTime Date { get; set; }
+        public int Available { get; set; }
+        public int OutOfService { get; set; }
+        public int Total { get; set; }
+        public int MaxPax { get; set; }
     }
 }

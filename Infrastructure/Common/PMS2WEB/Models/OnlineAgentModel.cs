@@ -7,5 +7,6 @@ namespace Infrastructure.Common.PMS2WEB.Models
     /// </summary>
     public class OnlineAgentModel
     {
+        public int RateNameID { get; set; }
     }
 }

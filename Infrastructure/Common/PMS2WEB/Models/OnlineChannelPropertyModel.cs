@@ -7,5 +7,11 @@ namespace Infrastructure.Common.PMS2WEB.Models
     /// </summary>
     public class OnlineChannelPropertyModel
     {
+        public int VenueID { get; set; }
+        public bool CAPIAuthorised { get; set; }
+        public int ChannelPropertyID { get; set; }
+        public string HotelCode { get; set; }
+        public int ChannelID { get; set; }
+        public string PropertyName { get; set; }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Infrastructure.Common.PMS2WEB.Structs
 {
@@ -7,5 +8,7 @@ namespace Infrastructure.Common.PMS2WEB.Structs
     /// </summary>
     public struct AirbnbCancelReason
     {
+        public string Reason;
+        public List<string> SubReasons;
     }
 }

@@ -7,5 +7,14 @@ namespace Infrastructure.Common.PMS2WEB.Structs
     /// </summary>
     public struct CancelChannelRes
     {
+        public string CancelReason;
+        public string CancelSubReason;
+        public int ChannelID;
+        public int ChannelPropertyID;
+        public string MessageToChannel;
+        public string MessageToGuest;
+        public int VenueID;
+        public string WebResNumber;
+        public int ReservationID;
     }
 }

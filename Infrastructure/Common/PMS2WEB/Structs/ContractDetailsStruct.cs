@@ -7,5 +7,7 @@ namespace Infrastructure.Common.PMS2WEB.Structs
     /// </summary>
     public struct ContractDetailsStruct
     {
+        public int VenueID;
+        public int ChannelID;
     }
 }

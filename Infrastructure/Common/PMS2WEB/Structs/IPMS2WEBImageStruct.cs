@@ -7,5 +7,9 @@ namespace Infrastructure.Common.PMS2WEB.Structs
     /// </summary>
     public struct IPMS2WEBImageStruct
     {
+        public string Image;
+        public string ImageFieldName;
+        public int TagID;
+        public string TableName;
     }
 }

@@ -7,5 +7,7 @@ namespace Infrastructure.Common.PMS2WEB.Structs
     /// </summary>
     public struct LordaliaSpecial
     {
+        public int SpecialID;
+        public string Description;
     }
 }

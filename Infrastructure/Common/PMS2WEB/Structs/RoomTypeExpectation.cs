@@ -7,5 +7,7 @@ namespace Infrastructure.Common.PMS2WEB.Structs
     /// </summary>
     public struct RoomTypeExpectation
     {
+        public string Type;
+        public string Details;
     }
 }

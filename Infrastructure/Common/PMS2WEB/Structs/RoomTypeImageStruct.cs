@@ -1,4 +1,5 @@
 using System;
+using Infrastructure.Common.Models;
 
 namespace Infrastructure.Common.PMS2WEB.Structs
 {
@@ -7,5 +8,10 @@ namespace Infrastructure.Common.PMS2WEB.Structs
     /// </summary>
     public struct RoomTypeImageStruct
     {
+        public int ProductTypeID;
+        public SdlImageModel Image1;
+        public SdlImageModel Image2;
+        public SdlImageModel Image3;
+        public SdlImageModel Image4;
     }
 }

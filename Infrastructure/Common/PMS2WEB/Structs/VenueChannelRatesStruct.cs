@@ -7,5 +7,9 @@ namespace Infrastructure.Common.PMS2WEB.Structs
     /// </summary>
     public struct VenueChannelRatesStruct
     {
+        public int ChannelID;
+        public int RateNameID;
+        public string IncludedPriceText;
+        public string RateName;
     }
 }

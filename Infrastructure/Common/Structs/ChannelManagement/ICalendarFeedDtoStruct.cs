@@ -7,5 +7,11 @@ namespace Infrastructure.Common.Structs.ChannelManagement
     /// </summary>
     public struct ICalendarFeedDtoStruct
     {
+        public int ICalendarFeedID;
+        public int ProductID;
+        public string URL;
+        public string Name;
+        public bool HasEvents;
+        public bool IsActive;
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Infrastructure.Common.Structs.ChannelManagement
 {
@@ -7,5 +8,11 @@ namespace Infrastructure.Common.Structs.ChannelManagement
     /// </summary>
     public struct ICalenderRoomDtoStruct
     {
+        public int ProductID;
+        public string ProductName;
+        public int ProductTypeID;
+        public string ProductTypeName;
+        public List<ICalendarFeedDtoStruct> Feeds;
+        public bool ExportToICalendarFile;
     }
 }
