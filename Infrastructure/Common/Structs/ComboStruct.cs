@@ -1,13 +1,12 @@
-using System;
-
 namespace Infrastructure.Common.Structs
 {
     /// <summary>
-    /// An entry of a pick list: its ID and text.
+    /// An entry of a selection list.
     /// </summary>
-    public struct ComboStruct
+    public class ComboStruct
     {
-        public int ID;
-        public string Text;
+        public int ID { get; set; }
+
+        public string Text { get; set; }
     }
 }

@@ -13,6 +13,24 @@ namespace Infrastructure.Common.Utilities
         }
 
         /// <summary>
+        /// Whether this machine is a development machine, whose property server answers at
+        /// localhost: set by the environment variable LORDALIA_DEVELOPMENT_PC=1 (README).
+        /// </summary>
+        public static bool IsLordaliaDevelopmentPC()
+        {
+            return Environment.GetEnvironmentVariable("LORDALIA_DEVELOPMENT_PC") == "1";
+        }
+
+        /// <summary>
+        /// Whether this is a hosted install, whose companies' addresses the hosted database holds:
+        /// set by the environment variable LORDALIA_HOSTED=1 (README).
+        /// </summary>
+        public static bool IsHosted()
+        {
+            return Environment.GetEnvironmentVariable("LORDALIA_HOSTED") == "1";
+        }
+
+        /// <summary>
         /// Whether this machine is one of the company's own.
         /// </summary>
         public static bool IsLordaliaPC()
