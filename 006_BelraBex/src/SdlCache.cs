@@ -48,7 +48,7 @@ namespace BelraBex
 
         public static bool ListIsNullOrEmpty<T>(IList<T> pList)
         {
-            throw new NotImplementedException();
+            return pList == null || pList.Count == 0;
         }
 
         public static T DeepCopy<T>(T pObject)

@@ -11,6 +11,30 @@ namespace Infrastructure.Common.Models
         public List<kRateVals> mRateVals { get; set; }
         public class kRateVals
         {
+            public bool mIsPackage { get; set; }
+            public int mProductTypeID { get; set; }
+            public int mMonthRateID { get; set; }
+            public int mVenueID { get; set; }
+            public int mRateNameID { get; set; }
+            public bool mIsActive { get; set; }
+            public List<decimal> mAdult1 { get; set; }
+            public List<decimal> mAdult2 { get; set; }
+            public List<decimal> mAdult3 { get; set; }
+            public List<decimal> mAdult4 { get; set; }
+            public List<decimal> mAdult5 { get; set; }
+            public List<decimal> mAdult6 { get; set; }
+            public List<decimal> mAdult7 { get; set; }
+            public List<decimal> mAdult8 { get; set; }
+            public List<decimal> mAdult9p { get; set; }
+            public List<decimal> mChild1 { get; set; }
+            public List<decimal> mChild2 { get; set; }
+            public List<decimal> mChild3 { get; set; }
+            public List<decimal> mUnit { get; set; }
+            public List<decimal> mAdultpp { get; set; }
+            public List<decimal> mChild1pp { get; set; }
+            public List<decimal> mChild2pp { get; set; }
+            public List<decimal> mChild3pp { get; set; }
+            public List<int> mQuantity { get; set; }
             public int mProductID { get; set; }
             public int mRateType { get; set; }
             public int mYear { get; set; }

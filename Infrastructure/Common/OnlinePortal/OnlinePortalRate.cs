@@ -7,5 +7,6 @@ namespace Infrastructure.Common.OnlinePortal
     /// </summary>
     public class OnlinePortalRate
     {
+        public int RateNameID { get; set; }
     }
 }

@@ -7,5 +7,6 @@ namespace Infrastructure.Common.Structs
     /// </summary>
     public class AccountRatesInfo
     {
+        public int mRateNameID { get; set; }
     }
 }

@@ -7,6 +7,7 @@ namespace Infrastructure.Common.PMS2WEB.Models
     /// </summary>
     public class OnlineAgentModel
     {
+        public int AgentID { get; set; }
         public int RateNameID { get; set; }
     }
 }

@@ -7,6 +7,7 @@ namespace Infrastructure.Common.PMS2WEB.Models
     /// </summary>
     public class OnlineChannelPropertyModel
     {
+        public string TaxRegNo { get; set; }
         public int VenueID { get; set; }
         public bool CAPIAuthorised { get; set; }
         public int ChannelPropertyID { get; set; }

@@ -17,6 +17,7 @@ namespace Infrastructure.Common.PMS2WEB.Models
         public int MaxPax { get; set; }
         public class ChannelRooms
         {
+            public bool ExportToCalendarFile { get; set; }
             public int ProductID { get; set; }
             public int ProductTypeID { get; set; }
             public int ChannelPropertyID { get; set; }

@@ -56,10 +56,13 @@ namespace Infrastructure.Common.PMS2WEB.Models
         public bool IsDorm { get; set; }
         public class RoomTypeBedSetup
         {
+            public int ChannelPropertyID { get; set; }
         }
 
         public class OnlineRoomTypeFacility
         {
+            public int ChannelPropertyID { get; set; }
+            public int ChannelID { get; set; }
             public string Description { get; set; }
         }
 

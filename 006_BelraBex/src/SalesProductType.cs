@@ -1,0 +1,11 @@
+using System;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// Sales categories of products.
+    /// </summary>
+    public class SalesProductType
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// Sales sub categories of products.
+    /// </summary>
+    public class SalesSubCategory
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// The active venue's settings.
+    /// </summary>
+    public class VenueInfo
+    {
+    }
+}

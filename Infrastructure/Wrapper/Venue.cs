@@ -1,0 +1,11 @@
+using System;
+
+namespace Wrapper
+{
+    /// <summary>
+    /// Converts venue settings to the web services' form.
+    /// </summary>
+    public class Venue
+    {
+    }
+}
