@@ -12,7 +12,7 @@ namespace TorteBex
     /// <summary>
     /// Reads the data of the reports from the venue's database.
     /// </summary>
-    public static class HelperClass
+    public class HelperClass
     {
         #region Data sets
 
@@ -64,7 +64,7 @@ namespace TorteBex
         /// <summary>
         /// The first table of the data set, or an empty table when there is none.
         /// </summary>
-        public static DataTable GetDataSetTable(this DataSet pDataSet)
+        public static DataTable GetDataSetTable(DataSet pDataSet)
         {
             if (pDataSet == null || pDataSet.Tables.Count < 1)
             {
