@@ -309,7 +309,7 @@ namespace ChannelManagement
         /// <param name="pActiveUserID">Active pms user</param>
         /// <param name="pChannelID">Channel</param>
         /// <returns>Result for the process</returns>
-        public async Task<ResponseStruct> UploadVenueChannelRates(List<RatesSetup> pRatesSetup, int pActiveUserID, int pChannelID, int pOnlinePortalAgentID)
+        public async Task<ResponseStruct> UploadVenueChannelRates(List<RatesSetup> pRatesSetup, int pActiveUserID, int pChannelID, int pOnlinePortalAgentID = -1)
         {
             ResponseStruct resp = new ResponseStruct() { Result = true, MessageText = "Channel Rates uploaded successfully." };
 

@@ -93,7 +93,7 @@ namespace ChannelManagement
                         mVenueChannelInfo.mChannel.ChannelID == 549 ||
                         mVenueChannelInfo.mChannel.ChannelID == 84;
 
-                    if (ProductTypes != null && Products != null)
+                    if (ProductTypes != null && SdlCache.Products != null)
                     {
                         foreach (var T in ProductTypes)
                         {
@@ -113,7 +113,7 @@ namespace ChannelManagement
                                     {
                                         OnlineRoomTypeModel room = ListIsNullOrEmpty(mWebRoomTypes) ? null : mWebRoomTypes.FirstOrDefault(R => R.ProductTypeID == T.ProductTypeID);
 
-                                        foreach (var P in Products)
+                                        foreach (var P in SdlCache.Products)
                                         {
                                             if (P.IsActive && P.ProductTypeID == T.ProductTypeID && !P.IsHidden)
                                             {
@@ -172,7 +172,7 @@ namespace ChannelManagement
                     var products = await this.GetChannelRoomsLinkedToChannel();
                     var linkedProductIDs = products.Select(R => R.ProductID).ToList();
                     productIDs = string.Join(",", linkedProductIDs);
-                    if (string.IsNullOrEmpty(productIDs) || !Products.Any(P => P.ProductTypeID == pRoomTypeID && linkedProductIDs.Any(R => R == P.ProductID)))
+                    if (string.IsNullOrEmpty(productIDs) || !SdlCache.Products.Any(P => P.ProductTypeID == pRoomTypeID && linkedProductIDs.Any(R => R == P.ProductID)))
                     {
                         return roomRateAvailability;
                     }
@@ -508,7 +508,7 @@ namespace ChannelManagement
 
                 // Only accommodation products are looked up. Rows in pData for any other product
                 // are skipped in both the delete and the upload steps.
-                var productLookup = Products
+                var productLookup = SdlCache.Products
                     .Where(p => IsAccommodation(p.ProductID))                     // keep your IsAccommodation check
                     .ToDictionary(p => p.ProductID, p => p);
 

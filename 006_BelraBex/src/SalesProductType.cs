@@ -1,3 +1,4 @@
+using Infrastructure.Common.Models;
 using System;
 
 namespace BelraBex
@@ -7,5 +8,10 @@ namespace BelraBex
     /// </summary>
     public class SalesProductType
     {
+
+        public static SalesProductTypeModel GetSalesProductType(int pSalesProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -1,3 +1,4 @@
+using Infrastructure.Common.Models;
 using System;
 using System.Threading.Tasks;
 
@@ -9,6 +10,11 @@ namespace BelraBex
     public class SdhAccountRates
     {
         public static Task FixAgentRates()
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Task<SdhAccountRatesModel> LoadAll(int pAccountID)
         {
             throw new NotImplementedException();
         }

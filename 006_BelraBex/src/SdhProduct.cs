@@ -86,5 +86,20 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        public static string GetProductTypeName(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static bool IsTypeAccommodation(int pProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Task<SdhProductModel> Save(SdhProductModel pProduct)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -1,3 +1,5 @@
+using Infrastructure.Common.Models;
+using System.Threading.Tasks;
 using System;
 
 namespace BelraBex
@@ -7,5 +9,35 @@ namespace BelraBex
     /// </summary>
     public class SdhProductType
     {
+
+        public static int GetMaxPax(int pProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static string GetName(int pProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static SdhProductTypeModel GetProductType(int pProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static string GetProductTypeNameFromProductID(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static string GetProductTypeNameFromProductTypeID(int pProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Task<SdhProductTypeModel> Save(SdhProductTypeModel pProductType)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

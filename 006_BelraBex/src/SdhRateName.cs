@@ -1,3 +1,6 @@
+using Infrastructure.Common.Models;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using System;
 
 namespace BelraBex
@@ -8,6 +11,44 @@ namespace BelraBex
     public class SdhRateName
     {
         public static bool IsPackage(int pPackageID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static bool GetRateIsPackage(int pRateNameID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static string GetRateName(int pRateNameID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Task<bool> IsConfOnlyRate(int pRateNameID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static bool IsPackageInclusive(int pRateNameID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Whether the package rate pRateNameID may be offered on a channel, the own website or another.
+        /// </summary>
+        public static Task<bool> IsValidChannelPackage(int pRateNameID, bool pOwnWebsiteChannel)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Task<List<SdhRateNameModel>> LoadAll(bool pActiveOnly)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static SdhRateNameModel LoadRateName(int pRateNameID)
         {
             throw new NotImplementedException();
         }

@@ -81,5 +81,26 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The active venue's settings as the database holds them now.
+        /// </summary>
+        public static SdlVenueInfoModel ActiveVenueFromDB { get { throw new NotImplementedException(); } }
+
+        /// <summary>
+        /// Whether the channel pChannelID is an online channel rather than the venue's own website.
+        /// </summary>
+        public static bool IsOnlineChannel(int pChannelID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static List<SdlMealCategoryModel> MealCategories { get; set; }
+
+        public static List<SdlPaymentTypeModel> PaymentTypes { get; set; }
+
+        public static List<SdhProductTypeModel> ProductTypes { get; set; }
+
+        public static List<SdhRateNameModel> RateNames { get; set; }
     }
 }

@@ -1,3 +1,6 @@
+using Infrastructure.Common.Models;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using System;
 
 namespace BelraBex
@@ -7,5 +10,10 @@ namespace BelraBex
     /// </summary>
     public class SdlFeePolicies
     {
+
+        public static Task<List<SdlFeePoliciesModel>> LoadAll(int pChannelPropertyID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -1,3 +1,6 @@
+using Infrastructure.Common.Models;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using System;
 
 namespace BelraBex
@@ -7,5 +10,38 @@ namespace BelraBex
     /// </summary>
     public class SdlImage
     {
+
+        public static Task Delete(int pImageID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Task DeleteGalleryImages()
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Task<SdlImageModel> Load(int pImageID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Task<List<SdlImageModel>> LoadGalleryImages()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The image as the web services sent it, in the venue's form.
+        /// </summary>
+        public static SdlImageModel Map(Infrastructure.Common.PMS2WEB.Structs.ImageStruct pImage)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Task<SdlImageModel> Save(SdlImageModel pImage)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

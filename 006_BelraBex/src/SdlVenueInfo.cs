@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System;
 using System.Collections.Generic;
 using Infrastructure.Common.Models;
@@ -1867,6 +1868,30 @@ namespace BelraBex
         /// Whether the venue takes its contacts from the shared contact database pDatabaseName.
         /// </summary>
         private static bool ShareContactDatabase(string pDatabaseName)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Saves the venue's settings and answers them as saved.
+        /// </summary>
+        public static Task<SdlVenueInfoModel> Save(SdlVenueInfoModel pVenueInfo)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Saves the online portal's general settings to the venue.
+        /// </summary>
+        public static Task<bool> SetOnlinePortalSettings(Infrastructure.Common.OnlinePortal.OnlinePortalGeneralSettigns pSettings)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Marks whether the venue pVenueID takes reservations from the reservation service.
+        /// </summary>
+        public static Task UpdateCRSActive(int pVenueID, bool pActive)
         {
             throw new NotImplementedException();
         }

@@ -1,3 +1,5 @@
+using Infrastructure.Common.Models;
+using System.Threading.Tasks;
 using System;
 
 namespace BelraBex
@@ -7,5 +9,13 @@ namespace BelraBex
     /// </summary>
     public class VenueInfo
     {
+
+        /// <summary>
+        /// The active venue's settings as the cache holds them.
+        /// </summary>
+        public static Task<SdlVenueInfoModel> LoadFromCache()
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -8,7 +8,7 @@ namespace Logging
     /// </summary>
     public class CustomLogger
     {
-        public static void CreateLog(int pVenueID, LordaliaLogType pLogType, string pMessage, Exception pException = null, bool pShowMessage = false, LordaliaLogCategory pCategory = default(LordaliaLogCategory))
+        public static void CreateLog(int pVenueID, LordaliaLogType pLogType, string pMessage, Exception exception = null, bool pShowMessage = false, LordaliaLogCategory pCategory = default(LordaliaLogCategory))
         {
             throw new NotImplementedException();
         }

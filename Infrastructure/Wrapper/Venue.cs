@@ -1,3 +1,5 @@
+using Infrastructure.Common.Models;
+using System.Threading.Tasks;
 using System;
 
 namespace Wrapper
@@ -7,5 +9,13 @@ namespace Wrapper
     /// </summary>
     public class Venue
     {
+
+        /// <summary>
+        /// The venue's settings in the form that the web services keep.
+        /// </summary>
+        public static Task<Infrastructure.Common.PMS2WEB.Models.OnlineVenueModel> GetOnlineVenueFromVenueInfo(SdlVenueInfoModel pVenueInfo)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

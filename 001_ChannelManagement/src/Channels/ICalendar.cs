@@ -9,6 +9,7 @@ using Infrastructure.Common.Structs;
 using Infrastructure.Common.Structs.ChannelManagement;
 using BelraBex;
 using Wrapper;
+using RoomsSetup = ChannelManagement.ChannelManagementStructs.RoomsSetup;
 
 namespace ChannelManagement.Channels
 {

@@ -77,7 +77,7 @@ namespace ChannelManagement.OnlinePortal
                 {
                     // -1 is passed for the admin and user IDs because these calls run without an
                     // active admin.
-                    Rates rates = new Rates(pMappedAgent.VenueID, (int)Infrastructure.Common.IntegratorPartners.onlineportal, activeAdminID: -1);
+                    Rates rates = new Rates(pMappedAgent.VenueID, (int)Infrastructure.Common.IntegratorPartners.onlineportal, -1);
                     List<RatesSetup> rateSetups = new List<RatesSetup>();
 
                     foreach (var rate in pMappedAgent.Rates)
@@ -99,7 +99,7 @@ namespace ChannelManagement.OnlinePortal
 
                     // The AgentID ties these rates to the mapped agent. Without it they would be
                     // uploaded as venue-wide portal rates.
-                    var rateResult = await rates.UploadVenueChannelRates(rateSetups, activeUserID: -1, integratorID: (int)Infrastructure.Common.IntegratorPartners.onlineportal, agentID: pMappedAgent.OnlineAgent.AgentID);
+                    var rateResult = await rates.UploadVenueChannelRates(rateSetups, pActiveUserID: -1, pChannelID: (int)Infrastructure.Common.IntegratorPartners.onlineportal, pOnlinePortalAgentID: pMappedAgent.OnlineAgent.AgentID);
 
                     if(!rateResult.Result)
                     {
@@ -216,11 +216,11 @@ namespace ChannelManagement.OnlinePortal
                 {
                     var rates = new Rates(SdlCache.ActiveVenue.VenueID,
                         (int)Infrastructure.Common.IntegratorPartners.onlineportal,
-                        activeAdminID: -1);
+                        -1);
 
                     var rate = new Rates(SdlCache.ActiveVenue.VenueID,
                         (int)Infrastructure.Common.IntegratorPartners.onlineportal,
-                        activeAdminID: -1);
+                        -1);
 
                     var rateSetups = rate.GetVenueChannelRates();
 

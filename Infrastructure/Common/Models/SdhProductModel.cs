@@ -5,6 +5,12 @@ namespace Infrastructure.Common.Models
 {
     public class SdhProductModel
     {
+        public int MealCategoryID { get; set; }
+        public decimal Price { get; set; }
+        public int Image1ID { get; set; }
+        public int Image2ID { get; set; }
+        public int Image3ID { get; set; }
+        public int Image4ID { get; set; }
         public string Description { get; set; }
         public bool IsSmallProduct { get; set; }
         public int MasterProductID { get; set; }
@@ -31,5 +37,7 @@ namespace Infrastructure.Common.Models
         public int SubCategoryID3 { get; set; }
         public int SubCategoryID4 { get; set; }
         public int SubCategoryID5 { get; set; }
+        public bool IsHidden { get; set; }
+        public int DisplaySequence { get; set; }
     }
 }

@@ -1,3 +1,5 @@
+using System;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
@@ -5,5 +7,13 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class SdhRateNameModel
     {
+        public int RateNameID { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public bool IsActive { get; set; }
+        public bool IsChargeMonthlyRate { get; set; }
+        public DateTime LastDate { get; set; }
+        public bool IsPackage { get; set; }
+        public bool ConfOnlyRate { get; set; }
     }
 }

@@ -7,6 +7,7 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class SdlMealCategoryModel
     {
+        public int MealCategoryID { get; set; }
         public bool ChargeOnArrival { get; set; }
     }
 }

@@ -259,6 +259,10 @@ namespace Infrastructure.Common.Models
         public bool GenAccommFromRates { get; set; }
         public bool GenerateAllDays { get; set; }
         public bool GoogleHotelActivated { get; set; }
+        /// <summary>
+        /// GoogleHotelActivated under the name that the Google hotel settings set it by.
+        /// </summary>
+        public bool GoogleHotelActive { get { return GoogleHotelActivated; } set { GoogleHotelActivated = value; } }
         public bool GoogleHotelLinked { get; set; }
         public string GoogleHotelPropertyName { get; set; }
         public string GoogleMapsPin { get; set; }

@@ -10,5 +10,13 @@ namespace Infrastructure.Common.Structs
         public bool Result;
         public string MessageText;
         public string CaptionText;
+
+        public ResponseStruct(bool pResult, string pMessageText)
+        {
+            ID = 0;
+            Result = pResult;
+            MessageText = pMessageText;
+            CaptionText = null;
+        }
     }
 }

@@ -58,5 +58,13 @@ namespace Infrastructure.Common.Utilities
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The address of the contract of the channel pChannelID.
+        /// </summary>
+        public static string GetContractUrl(int pChannelID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using Infrastructure.Common.Enums;
 
 namespace Infrastructure.Common.PMS2WEB.Models
 {
@@ -10,7 +11,7 @@ namespace Infrastructure.Common.PMS2WEB.Models
         public int CompanyRateID { get; set; }
         public DateTime FromDate { get; set; }
         public DateTime ToDate { get; set; }
-        public string Type { get; set; }
+        public SPMSRateRuleType Type { get; set; }
         public string OffsetType { get; set; }
         public int Value { get; set; }
         public bool IsActive { get; set; }

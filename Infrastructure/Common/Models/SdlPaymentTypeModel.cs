@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+
+namespace Infrastructure.Common.Models
+{
+    public class SdlPaymentTypeModel
+    {
+        public bool IsActive { get; set; }
+        public bool DispSelection { get; set; }
+        public string Description { get; set; }
+        public string Name { get; set; }
+        public int PaymentTypeID { get; set; }
+    }
+}
