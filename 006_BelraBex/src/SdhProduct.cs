@@ -101,5 +101,10 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        public static bool IsGeneralExpense(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }
