@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
@@ -10,6 +11,35 @@ namespace BelraBex
     public class SdhPosTab
     {
         public static Task<SdhPosTabModel> Load(int pPosTabID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The name of the table pPosTabID.
+        /// </summary>
+        public static Task<string> GetName(int pPosTabID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Task<SdhPosTabModel> Save(SdhPosTabModel pPosTab)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The user who holds the table pPosTabID.
+        /// </summary>
+        public static Task<int> GetUserIDForPosTab(int pPosTabID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The IDs of the tables that are open.
+        /// </summary>
+        public static Task<List<int>> GetOpenPostabIDs()
         {
             throw new NotImplementedException();
         }

@@ -24,5 +24,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The main contact of the account pAccountID.
+        /// </summary>
+        public static Task<SdlContactModel> GetMainContact(int pAccountID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -105,5 +105,10 @@ namespace BelraBex
         public static List<SdhProductTypeModel> ProductTypes { get; set; }
 
         public static List<SdhRateNameModel> RateNames { get; set; }
+
+        /// <summary>
+        /// The Zapper sites whose payments are being fetched.
+        /// </summary>
+        public static List<long> ActiveZapperSites { get; set; }
     }
 }

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 namespace Infrastructure.Common.Models
 {
     /// <summary>
@@ -9,5 +11,14 @@ namespace Infrastructure.Common.Models
         public string Name { get; set; }
         public bool Closed { get; set; }
         public bool IsDeleted { get; set; }
+        public List<int> Rooms { get; set; }
+        public int ExternalReservationID { get; set; }
+        public bool Saved { get; set; }
+        public int OpenTerminalID { get; set; }
+        public int HeldByUserID { get; set; }
+        public int AccountID { get; set; }
+        public int ContactID { get; set; }
+        public int Closed_UserID { get; set; }
+        public DateTime Closed_Date { get; set; }
     }
 }

@@ -124,5 +124,6 @@ namespace Infrastructure.Common.Models
         public bool ValueChanged { get; set; }
         public int VenueID { get; set; }
         public int WriteOff_InvoiceID { get; set; }
+        public string ZapperID { get; set; }
     }
 }

@@ -7,6 +7,7 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class SdlContactModel
     {
+        public int ContactID { get; set; }
         public int VenueID { get; set; }
 
         public SdlContactModel()

@@ -1,3 +1,5 @@
+using Infrastructure.Common.Models;
+using System.Collections.Generic;
 using System;
 using System.Threading.Tasks;
 
@@ -20,6 +22,14 @@ namespace BelraBex.Point_Of_Sale.Printing.Formatted
         /// Counts one more print of the docket of a table.
         /// </summary>
         public static Task UpdateDocketPrintCount(int pPosTabID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Prints the docket of a table: its transactions, on the terminal's docket printer.
+        /// </summary>
+        public Task PrintDocket(List<SdhTransactionModel> pTransactions, SdhTerminalModel pTerminal, string pTableName, bool pReprint, string pUserName, string pRoomName, int pReservationID, long pSiteID)
         {
             throw new NotImplementedException();
         }
