@@ -63,5 +63,14 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// How the rate pRateNameID charges the product type pProductTypeID on pDate for the
+        /// reservation pReservationID.
+        /// </summary>
+        public static async Task<DefEnums.RateType> GetRateType(DateTime pDate, int pRateNameID, int pProductTypeID, int pReservationID, IDatabase pDB = null, DbTransaction pDBTran = null)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -1,4 +1,8 @@
 using System.Collections.Generic;
+using System.Data.Common;
+using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Enums;
+using Infrastructure.Common.Structs;
 using System;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
@@ -40,6 +44,13 @@ namespace BelraBex
         /// The IDs of the tables that are open.
         /// </summary>
         public static Task<List<int>> GetOpenPostabIDs()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// The unprocessed products of the reservation pResID, for the account or contact when given.
+        /// </summary>
+        public static async Task<List<ReservationProductDetails>> GetResUnProcessedProducts(int pResID, int pAccountID, int pContactID)
         {
             throw new NotImplementedException();
         }

@@ -1,14 +1,34 @@
-using Infrastructure.Common.Models;
-using System.Threading.Tasks;
 using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Threading.Tasks;
+using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Enums;
+using Infrastructure.Common.Models;
+using Infrastructure.Common.Structs;
 
 namespace BelraBex
 {
     /// <summary>
-    /// Product types.
+    /// The venue's product types (categories).
     /// </summary>
     public class SdhProductType
     {
+        /// <summary>
+        /// Whether the product type pProductTypeID is not accommodation.
+        /// </summary>
+        public static bool IsTypeNonAccommodation(int pProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The product type pProductTypeID.
+        /// </summary>
+        public static SdhProductTypeModel GetProductType(int pProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
 
         public static int GetMaxPax(int pProductTypeID)
         {
@@ -16,11 +36,6 @@ namespace BelraBex
         }
 
         public static string GetName(int pProductTypeID)
-        {
-            throw new NotImplementedException();
-        }
-
-        public static SdhProductTypeModel GetProductType(int pProductTypeID)
         {
             throw new NotImplementedException();
         }

@@ -1,3 +1,5 @@
+using Infrastructure.Common.Structs;
+using System.Collections.Generic;
 using System;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
@@ -12,7 +14,7 @@ namespace BelraBex
         /// <summary>
         /// Loads the account pAccountID.
         /// </summary>
-        public static async Task<SdlAccountModel> Load(int pAccountID, bool pLoadContacts)
+        public static async Task<SdlAccountModel> Load(int pAccountID, bool pLoadContacts = false)
         {
             throw new NotImplementedException();
         }
@@ -29,6 +31,13 @@ namespace BelraBex
         /// The main contact of the account pAccountID.
         /// </summary>
         public static Task<SdlContactModel> GetMainContact(int pAccountID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// The name of the account pAccountID.
+        /// </summary>
+        public static async Task<string> GetName(int pAccountID)
         {
             throw new NotImplementedException();
         }

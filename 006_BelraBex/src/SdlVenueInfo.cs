@@ -1895,5 +1895,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// How the venue raises the transactions of pRes: automatically, at the day end, not at
+        /// all, or by raising its deposit.
+        /// </summary>
+        public static async System.Threading.Tasks.Task<AutomateTransConsts> AutomateTransactions(SdhReservationModel pRes)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

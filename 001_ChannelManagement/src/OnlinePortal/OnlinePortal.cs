@@ -267,7 +267,7 @@ namespace ChannelManagement.OnlinePortal
                 // The error is logged against the active venue before it is rethrown. The wrapper
                 // keeps the original exception as InnerException.
                 CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Error, "",
-                    exception: e);
+                    ex: e);
                 throw new Exception("Could not upload OnlinePortal general settings", e);
             }
 
