@@ -21,15 +21,8 @@ namespace Infrastructure.Common.Models
         public bool AlwaysVisible { get; set; }
         public string InternetDescription { get; set; }
         public ProductTypeTypes ProductTypeType { get; set; }
-        public int ProductTypeID { get; set; }
-        public string Name { get; set; }
-        public string Description { get; set; }
-        public bool IsActive { get; set; }
         public bool IsConference { get; set; }
         public bool IsConferenceRoom { get; set; }
-        public bool Is24Hours { get; set; }
         public bool IsGhostRoom { get; set; }
-        public bool AlwaysVisible { get; set; }
-        public int MaxPax { get; set; }
     }
 }
