@@ -213,5 +213,13 @@ namespace BelraBex
         }
 
         #endregion
+
+        /// <summary>
+        /// The number of rows of pTable that match pWhere, with pDate1 and pDate2 bound to the parameters pDate1Name and pDate2Name.
+        /// </summary>
+        public static Task<int> CountRows(string pTable, DateTime pDate1, DateTime pDate2, string pWhere, string pDate1Name, string pDate2Name)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

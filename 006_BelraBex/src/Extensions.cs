@@ -21,7 +21,7 @@ namespace BelraBex
         /// </summary>
         public static bool ListIsNullOrEmpty<T>(this IList<T> pList)
         {
-            throw new NotImplementedException();
+            return SdlCache.ListIsNullOrEmpty(pList);
         }
 
         /// <summary>

@@ -21,5 +21,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Sends the venue's reservations to the reservation service again.
+        /// </summary>
+        public static async Task ResendSRSReservations()
+        {
+            throw new NotImplementedException();
+        }
     }
 }

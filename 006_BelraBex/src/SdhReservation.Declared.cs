@@ -141,5 +141,37 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Whether the product pProductID is free from pDateArrival to pDateDeparture.
+        /// </summary>
+        public static async Task<bool> IsAvailable(DateTime pDateArrival, DateTime pDateDeparture, int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Clears the reservation service IDs of the venue's reservations, so that they are sent again.
+        /// </summary>
+        public static async Task ResetCRSIDs()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The name of the room of the reservation pReservationID.
+        /// </summary>
+        public static async Task<string> GetRoomName(int pReservationID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The free rooms of the room type pProductTypeID on each day from pStartDate up to pEndDate, counting only the products pProductIDs when given (a comma list).
+        /// </summary>
+        public static async Task<List<Infrastructure.Common.IntegrationsAPI.Models.PMSAvailability>> GetAvailability(DateTime pStartDate, DateTime pEndDate, int pProductTypeID, string pProductIDs)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -77,5 +77,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The IDs of the taxes of the product category pCategoryID.
+        /// </summary>
+        public static async Task<List<int>> GetTaxIDs(int pCategoryID, bool pIsMainCategory = false)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

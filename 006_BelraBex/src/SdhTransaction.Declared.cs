@@ -107,7 +107,7 @@ namespace BelraBex
         /// <summary>
         /// Loads the transactions that pWhere selects.
         /// </summary>
-        public static async Task<List<SdhTransactionModel>> LoadTransactions(string pWhere)
+        public static async Task<List<SdhTransactionModel>> LoadTransactions(string pWhere, int pQuoteID = 0)
         {
             throw new NotImplementedException();
         }
@@ -332,6 +332,14 @@ namespace BelraBex
         /// Saves the channel commission of pTran.
         /// </summary>
         private static async Task<bool> SaveChannelComms(SdhTransactionModel pTran)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Books the tip pAmount on the payment pPayment as a gratuity.
+        /// </summary>
+        public static async Task AddGratuity(SdhTransactionModel pPayment, decimal pAmount)
         {
             throw new NotImplementedException();
         }

@@ -62,5 +62,6 @@ namespace Infrastructure.Common.Models
         public int ReservationStatusID { get; set; }
         public bool Saved { get; set; }
         public int VenueID { get; set; }
+        public bool IsTempStorage { get; set; }
     }
 }
