@@ -221,5 +221,12 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// The e-mail address as it may be sent on: empty when it is not a valid address.
+        /// </summary>
+        public static string VerifyEmail(string pEmail)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

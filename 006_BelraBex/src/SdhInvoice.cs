@@ -37,5 +37,21 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Saves an invoice within the given transaction.
+        /// </summary>
+        public static SdhInvoiceModel SaveInvoice(SdhInvoiceModel pInvoice, int pUserID, DateTime pPrevReserDate, out string pError, bool pDoPrint, IDatabase pDB, DbTransaction pTransaction, bool pDoCommit)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Adds a transaction to an invoice.
+        /// </summary>
+        public static void AddTransaction(ref SdhInvoiceModel pInvoice, int pTransactionID, IDatabase pDB, DbTransaction pTransaction)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -173,5 +173,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// Invoices the point of sale transactions from pFromDate to pToDate that are not yet
+        /// invoiced.
+        /// </summary>
+        public static async Task<bool> InvoiceAllPOSHistory(DateTime pFromDate, DateTime pToDate, int pUserID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

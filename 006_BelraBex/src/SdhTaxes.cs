@@ -85,5 +85,20 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// The ID of the venue's default tax.
+        /// </summary>
+        public static int GetDefaultTaxID()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The tax of the given ID.
+        /// </summary>
+        public static TaxInfo GetTaxInfo(int pTaxID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -235,7 +235,7 @@ namespace BelraBex
         /// <summary>
         /// The tax percentage that pTax is of pAmount.
         /// </summary>
-        private static double calcTaxPercentage(decimal pTax, decimal pAmount)
+        public static double calcTaxPercentage(decimal pTax, decimal pAmount)
         {
             throw new NotImplementedException();
         }

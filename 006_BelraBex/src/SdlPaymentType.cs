@@ -29,5 +29,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The payment types of the venue.
+        /// </summary>
+        public static Task<List<SdlPaymentTypeModel>> LoadAll(bool pActiveOnly)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

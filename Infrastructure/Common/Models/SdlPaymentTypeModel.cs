@@ -10,5 +10,8 @@ namespace Infrastructure.Common.Models
         public string Description { get; set; }
         public string Name { get; set; }
         public int PaymentTypeID { get; set; }
+        public int ID { get; set; }
+        public bool ShowAsRefund { get; set; }
+        public int ProductTypeID { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Infrastructure.Common.Enums;
 
 namespace Infrastructure.Common.Structs
@@ -14,5 +15,7 @@ namespace Infrastructure.Common.Structs
         public LevyAmountTypes mAmountType;
         public bool mAccomOnly;
         public bool mIsActive;
+        public string mName;
+        public List<TaxInfo> mTaxes;
     }
 }

@@ -10,5 +10,8 @@ namespace Infrastructure.Common.Structs
         public double mPercentage { get; set; }
         public double mRulePercentage { get; set; }
         public int mTaxID { get; set; }
+        public string mName { get; set; }
+        public int mRuleRefNumber { get; set; }
+        public bool mRuleActive { get; set; }
     }
 }

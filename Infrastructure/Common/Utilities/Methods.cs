@@ -66,5 +66,12 @@ namespace Infrastructure.Common.Utilities
         {
             throw new NotImplementedException();
         }
+
+        /// The current date and time of the venue.
+        /// </summary>
+        public static DateTime GetCurrentDateTime()
+        {
+            throw new NotImplementedException();
+        }
     }
 }
