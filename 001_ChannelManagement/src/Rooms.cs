@@ -93,9 +93,9 @@ namespace ChannelManagement
                         mVenueChannelInfo.mChannel.ChannelID == 549 ||
                         mVenueChannelInfo.mChannel.ChannelID == 84;
 
-                    if (ProductTypes != null && SdlCache.Products != null)
+                    if (SdlCache.ProductTypes != null && SdlCache.Products != null)
                     {
-                        foreach (var T in ProductTypes)
+                        foreach (var T in SdlCache.ProductTypes)
                         {
                             if (T.IsActive && T.ProductTypeType == ProductTypeTypes.ACCOMODATION)
                             {

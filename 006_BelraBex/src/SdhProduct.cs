@@ -138,5 +138,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// How the product pProductID is measured.
+        /// </summary>
+        public static Infrastructure.Common.Enums.MeasurementTypes GetProductMeasurementType(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

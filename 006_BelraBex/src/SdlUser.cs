@@ -18,5 +18,21 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The user pUserID from the cached users, or null when the cache does not hold it.
+        /// </summary>
+        public static SdlUserModel GetUserFromUserID(int pUserID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Loads the venue's users.
+        /// </summary>
+        public static async Task<List<SdlUserModel>> LoadAll()
+        {
+            throw new NotImplementedException();
+        }
     }
 }
