@@ -1,6 +1,6 @@
-using Infrastructure.Common.Models;
-using System.Collections.Generic;
 using System.Threading.Tasks;
+using System.Collections.Generic;
+using Infrastructure.Common.Models;
 using System;
 
 namespace BelraBex
@@ -11,6 +11,14 @@ namespace BelraBex
     public class SdhRateName
     {
         public static bool IsPackage(int pPackageID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The description of the rate name pRateNameID.
+        /// </summary>
+        public static string GetRateDescription(int pRateNameID)
         {
             throw new NotImplementedException();
         }

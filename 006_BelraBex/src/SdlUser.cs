@@ -20,6 +20,14 @@ namespace BelraBex
         }
 
         /// <summary>
+        /// The first and last name of the user pUserID.
+        /// </summary>
+        public static string GetUserFirstLastName(int pUserID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
         /// The user pUserID from the cached users, or null when the cache does not hold it.
         /// </summary>
         public static SdlUserModel GetUserFromUserID(int pUserID)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Infrastructure.Common.Models
 {
@@ -15,5 +16,6 @@ namespace Infrastructure.Common.Models
         public DateTime LastDate { get; set; }
         public bool IsPackage { get; set; }
         public bool ConfOnlyRate { get; set; }
+        public List<int> ProductIDs { get; set; }
     }
 }
