@@ -25,6 +25,7 @@ namespace ChannelManagement
     using Wrapper;
 
     using CM = Logging.CustomLogger;
+    using VenueChannelInfo = Infrastructure.Common.PMS2WEB.Structs.VenueChannelInfo;
 
     #endregion using Directives
 
@@ -308,7 +309,7 @@ namespace ChannelManagement
         /// <param name="pActiveUserID">Active pms user</param>
         /// <param name="pChannelID">Channel</param>
         /// <returns>Result for the process</returns>
-        public async Task<ResponseStruct> UploadVenueChannelRates(List<RatesSetup> pRatesSetup, int pActiveUserID, int pChannelID, int pOnlinePortalAgentID)
+        public async Task<ResponseStruct> UploadVenueChannelRates(List<RatesSetup> pRatesSetup, int pActiveUserID, int pChannelID, int pOnlinePortalAgentID = -1)
         {
             ResponseStruct resp = new ResponseStruct() { Result = true, MessageText = "Channel Rates uploaded successfully." };
 

@@ -69,5 +69,25 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        public static int GetMaxPax(int pProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static string GetProductTypeNameFromProductID(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static string GetProductTypeNameFromProductTypeID(int pProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Task<SdhProductTypeModel> Save(SdhProductTypeModel pProductType)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

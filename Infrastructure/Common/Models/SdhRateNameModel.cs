@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace Infrastructure.Common.Models
@@ -9,6 +10,12 @@ namespace Infrastructure.Common.Models
     {
         public int RateNameID { get; set; }
         public string Name { get; set; }
+        public string Description { get; set; }
+        public bool IsActive { get; set; }
+        public bool IsChargeMonthlyRate { get; set; }
+        public DateTime LastDate { get; set; }
+        public bool IsPackage { get; set; }
+        public bool ConfOnlyRate { get; set; }
         public List<int> ProductIDs { get; set; }
     }
 }

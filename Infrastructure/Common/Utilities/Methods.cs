@@ -60,6 +60,13 @@ namespace Infrastructure.Common.Utilities
         }
 
         /// <summary>
+        /// The address of the contract of the channel pChannelID.
+        /// </summary>
+        public static string GetContractUrl(int pChannelID)
+        {
+            throw new NotImplementedException();
+        }
+
         /// The current date and time of the venue.
         /// </summary>
         public static DateTime GetCurrentDateTime()
