@@ -124,6 +124,7 @@ namespace Infrastructure.Common.Models
         public bool ValueChanged { get; set; }
         public int VenueID { get; set; }
         public int WriteOff_InvoiceID { get; set; }
+        public string ZapperID { get; set; }
         public int ChangeTransactionID { get; set; }
         public int RecipeCredit_TransactionID { get; set; }
         public int SalesDepartmentID { get; set; }

@@ -5,11 +5,12 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class SdlPaymentTypeModel
     {
+        public bool IsActive { get; set; }
+        public bool DispSelection { get; set; }
         public string Description { get; set; }
         public string Name { get; set; }
         public int PaymentTypeID { get; set; }
         public int ID { get; set; }
-        public bool IsActive { get; set; }
         public bool ShowAsRefund { get; set; }
         public int ProductTypeID { get; set; }
     }
