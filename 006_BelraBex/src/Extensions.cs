@@ -17,14 +17,6 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// Whether pList is null or holds no item.
-        /// </summary>
-        public static bool ListIsNullOrEmpty<T>(this IList<T> pList)
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>
         /// Whether pValue is a whole number that fits an int.
         /// </summary>
         public static bool IsInt(this string pValue)

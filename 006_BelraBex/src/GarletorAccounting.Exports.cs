@@ -66,9 +66,9 @@ namespace BelraBex
                 // Revenue centre -1, "Unspecified", comes first, so it is the first line per GL
                 // code and tax pair when centres are mapped. It also matches the -1 used when they
                 // are not mapped.
-                List<SdlLookupElement> lookups = new List<SdlLookupElement>()
+                List<GarletorLookupElement> lookups = new List<GarletorLookupElement>()
                 {
-                    new SdlLookupElement()
+                    new GarletorLookupElement()
                     {
                         ID = -1,
                         name = "Unspecified"
@@ -114,7 +114,7 @@ namespace BelraBex
                                             // code.
                                             if (SdlCache.ActiveVenue.MapRevCentres)
                                             {
-                                                foreach (SdlLookupElement el in lookups)
+                                                foreach (GarletorLookupElement el in lookups)
                                                 {
                                                     toBalance.Add(new BalanceStruct()
                                                     {
@@ -210,7 +210,7 @@ namespace BelraBex
                                             List<BalanceStruct> toBalance = new List<BalanceStruct>();
                                             if (SdlCache.ActiveVenue.MapRevCentres)
                                             {
-                                                foreach (SdlLookupElement el in lookups)
+                                                foreach (GarletorLookupElement el in lookups)
                                                 {
                                                     toBalance.Add(new BalanceStruct()
                                                     {
@@ -322,7 +322,7 @@ namespace BelraBex
                                                 List<BalanceStruct> toBalance = new List<BalanceStruct>();
                                                 if (SdlCache.ActiveVenue.MapRevCentres)
                                                 {
-                                                    foreach (SdlLookupElement el in lookups)
+                                                    foreach (GarletorLookupElement el in lookups)
                                                     {
                                                         toBalance.Add(new BalanceStruct()
                                                         {
@@ -424,7 +424,7 @@ namespace BelraBex
                                         List<BalanceStruct> toBalance = new List<BalanceStruct>();
                                         if (SdlCache.ActiveVenue.MapRevCentres)
                                         {
-                                            foreach (SdlLookupElement el in lookups)
+                                            foreach (GarletorLookupElement el in lookups)
                                             {
                                                 toBalance.Add(new BalanceStruct()
                                                 {
@@ -516,7 +516,7 @@ namespace BelraBex
                                     List<BalanceStruct> toBalance = new List<BalanceStruct>();
                                     if (SdlCache.ActiveVenue.MapRevCentres && !isPayment)
                                     {
-                                        foreach (SdlLookupElement el in lookups)
+                                        foreach (GarletorLookupElement el in lookups)
                                         {
                                             toBalance.Add(new BalanceStruct()
                                             {

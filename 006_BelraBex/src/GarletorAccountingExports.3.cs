@@ -330,7 +330,7 @@ namespace BelraBex
 							lClass["PostalAddress02"] = lDB.SQLGetStringMax(lData, 9, 99).Result;
 							lClass["PostalAddress03"] = lDB.SQLGetStringMax(lData, 10, 99).Result;
 							lClass["PostalAddress04"] = lDB.SQLGetStringMax(lData, 11, 99).Result;
-							lClass["PostalAddress05"] = SdlCountry.GetCountryString(lDB.SQLGetId(lData, 12).Result);
+							lClass["PostalAddress05"] = GarletorCountry.GetCountryString(lDB.SQLGetId(lData, 12).Result);
 							// The placeholder for an unset country is sent as an empty string
 							// rather than as text.
 							if (lClass["PostalAddress05"].ToString().Trim() == "<Unspecified>") { lClass["PostalAddress05"] = string.Empty; }

@@ -79,7 +79,7 @@ namespace BelraBex
 
                 JArray Transactions = new JArray();
                 decimal totalAmount = 0, totalTax = 0;
-                List<SdlLookupElement> pastelPosRevenue = SdlCache.LuLookupPOSRevenueIDs.List;
+                List<GarletorLookupElement> pastelPosRevenue = SdlCache.LuLookupPOSRevenueIDs.List;
                 for (int t = 0; t < lineItems.Count; t++)
                 {
                     // Mappings tied to a revenue centre are left out here; only the first plain GL
@@ -213,7 +213,7 @@ namespace BelraBex
                         }
                         else
                         {
-                            SdlLookupElement posRevElem = pastelPosRevenue.Find(E => E.ID == lineItems[t].PosRevenueID);
+                            GarletorLookupElement posRevElem = pastelPosRevenue.Find(E => E.ID == lineItems[t].PosRevenueID);
                             L["AnalysisCategoryId1"] = 0;
                             L["TrackingOptionID"] = Guid.Empty;
                             L["PosRevenueID"] = lineItems[t].PosRevenueID;

@@ -307,7 +307,7 @@ namespace BelraBex
                             objClass["InternalGuid"] = lDatabase.SQLGetGuid(lReader, 3).Result;     //We need to keep track of these locally as the API doesn't return it...
                             int lPaymentTypeID = lDatabase.SQLGetId(lReader, 4).Result;
                             objClass["PaymentTypeID"] = lPaymentTypeID;
-                            bool lIsRefund = SdlPaymentType.IsRefund(lPaymentTypeID);
+                            bool lIsRefund = GarletorPaymentType.IsRefund(lPaymentTypeID);
                             objClass["IsRefund"] = lIsRefund;
 
                             //DT3931 - Any payment types other than pure refunds are not bank returns.

@@ -158,7 +158,7 @@ namespace BelraBex
                 decimal openBal = 0;
                 // All work is gated on the API accepting the busy flag. If the flag is refused,
                 // nothing is changed and false is returned.
-                apiUpdated = await SdlInterfaces.SetDayEndResetBalBusy(true, pActiveUserID);
+                apiUpdated = await GarletorInterfaces.SetDayEndResetBalBusy(true, pActiveUserID);
                 if (apiUpdated)
                 {
                     try
@@ -200,7 +200,7 @@ namespace BelraBex
                         ActivityCategory.Event,
                         -1,
                         pActiveUserID);
-                    await SdlNote.Save(new SdlNoteModel() { Description = "Openening balances recalculated successfully.", IsReminded = false, UserID = pActiveUserID, DueDate = Methods.GetCurrentDate(), Saved = false }, pActiveUserID);
+                    await GarletorNote.Save(new GarletorNoteModel() { Description = "Openening balances recalculated successfully.", IsReminded = false, UserID = pActiveUserID, DueDate = Methods.GetCurrentDate(), Saved = false }, pActiveUserID);
                 }
             }
             catch (Exception ex)
@@ -210,7 +210,7 @@ namespace BelraBex
                 // original exception being rethrown.
                 try
                 {
-                    SdlNote.Save(new SdlNoteModel() { Description = "Error recalculating opening balances. Contact Lordalia Support.", IsReminded = false, UserID = pActiveUserID, DueDate = Methods.GetCurrentDate(), Saved = false }, pActiveUserID);
+                    GarletorNote.Save(new GarletorNoteModel() { Description = "Error recalculating opening balances. Contact Lordalia Support.", IsReminded = false, UserID = pActiveUserID, DueDate = Methods.GetCurrentDate(), Saved = false }, pActiveUserID);
                 }
                 catch { }
                 throw new Exception("Could not update Trial Balance balances", ex);
@@ -221,7 +221,7 @@ namespace BelraBex
                 // clears a flag held elsewhere.
                 if (apiUpdated)
                 {
-                    await SdlInterfaces.SetDayEndResetBalBusy(false, pActiveUserID);
+                    await GarletorInterfaces.SetDayEndResetBalBusy(false, pActiveUserID);
                 }
             }
             return success;
