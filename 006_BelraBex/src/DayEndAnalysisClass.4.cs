@@ -332,7 +332,7 @@ namespace BelraBex
         }
 
         public static AccountingSummaryExportModel AccountingSummaryExportPrintReport(AccountingExportStruct ReportData,
-                                       int pReconID, ReportAccountingType AccountingType, bool pDisplayRevCentres)
+                                       int pReconID, ReportAccountingType AccountingType, bool pDisplayRevCentres = false)
         {
             // Passes pReconID for both recon arguments of the wider overload.
             return AccountingSummaryExportPrintReport(ReportData, pReconID, pReconID, AccountingType, pDisplayRevCentres);

@@ -19,7 +19,7 @@ namespace BelraBex
         /// The labels are always filled. Body rows are built only when there are transactions or
         /// GRV invoices. Any exception is rethrown unchanged to the caller.
         /// </summary>
-        public static AccountingSummaryExportModel AccountingSummaryExportPrintReport(AccountingExportStruct pReportData, int pStartReconID, int pReconID, ReportAccountingType AccountingType, bool pDisplayRevCentres)
+        public static AccountingSummaryExportModel AccountingSummaryExportPrintReport(AccountingExportStruct pReportData, int pStartReconID, int pReconID, ReportAccountingType AccountingType, bool pDisplayRevCentres = false)
         {
             #region Accomodation Tags
             try
