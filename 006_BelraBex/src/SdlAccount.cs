@@ -1,6 +1,7 @@
 using Infrastructure.Common.Structs;
 using System.Collections.Generic;
 using System;
+using System.Data;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
 
@@ -31,6 +32,15 @@ namespace BelraBex
         /// The name of the account pAccountID.
         /// </summary>
         public static async Task<string> GetName(int pAccountID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Fills pRatesDetails with the agent rates of the account pAccountID: AccountName,
+        /// RateName, Commission, the default contact, UserName and Link.
+        /// </summary>
+        public static void GetAgentRateData(int pAccountID, ref DataTable pRatesDetails)
         {
             throw new NotImplementedException();
         }
