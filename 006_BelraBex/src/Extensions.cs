@@ -17,9 +17,33 @@ namespace BelraBex
         }
 
         /// <summary>
+        /// Whether pList is null or holds no item.
+        /// </summary>
+        public static bool ListIsNullOrEmpty<T>(this IList<T> pList)
+        {
+            return SdlCache.ListIsNullOrEmpty(pList);
+        }
+
+        /// <summary>
         /// Whether pValue is a whole number that fits an int.
         /// </summary>
         public static bool IsInt(this string pValue)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The database value pValue as a decimal, as DBUtils.SQLObjectGetDecimal reads it.
+        /// </summary>
+        public static decimal SQLObjectGetDecimal(this object pValue)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The database value pValue as an ID, as DBUtils.SQLObjectGetId reads it.
+        /// </summary>
+        public static int SQLObjectGetId(this object pValue)
         {
             throw new NotImplementedException();
         }

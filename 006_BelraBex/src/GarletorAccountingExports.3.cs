@@ -4,6 +4,7 @@ namespace BelraBex
     using DatabaseHandlers.DatabaseInterface;
     using Infrastructure.Common;
     using Infrastructure.Common.Enums;
+    using Enums = Infrastructure.Common.Enums;
     using Infrastructure.Common.Structs;
     using Logging;
     using Newtonsoft.Json;
@@ -163,7 +164,7 @@ namespace BelraBex
 					lStruct.TaxID = pTaxMapping[i].TaxID;
 					lStruct.IsTax = true;
 
-					switch ((AccountingSystem)pAccountingSystem)
+					switch (pAccountingSystem)
 					{
 						case AccountingSystem.Syspro:
 
@@ -319,7 +320,7 @@ namespace BelraBex
 							lClass["AccountID"] = lDB.SQLGetId(lData, 0).Result;
 							lClass["Name"] = lDB.SQLGetString(lData, 1).Result;
 							lClass["TaxReference"] = lDB.SQLGetString(lData, 2).Result;
-							lClass["Email"] = Utils.VerifyEmail(lDB.SQLGetString(lData, 3).Result);
+							lClass["Email"] = DBUtils.VerifyEmail(lDB.SQLGetString(lData, 3).Result);
 							lClass["WebAddress"] = lDB.SQLGetString(lData, 4).Result;
 							lClass["Mobile"] = lDB.SQLGetString(lData, 5).Result;
 							lClass["Telephone"] = lDB.SQLGetString(lData, 6).Result;

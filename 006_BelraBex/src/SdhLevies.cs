@@ -34,5 +34,21 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The levies of the venue.
+        /// </summary>
+        public static Task<List<LevyInfo>> LoadAll(bool pActiveOnly)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The description of the levy pLevyID.
+        /// </summary>
+        public static string GetLevyDescription(int pLevyID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -77,5 +77,28 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The IDs of the taxes of the product category pCategoryID.
+        /// </summary>
+        public static async Task<List<int>> GetTaxIDs(int pCategoryID, bool pIsMainCategory = false)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// The ID of the venue's default tax.
+        /// </summary>
+        public static int GetDefaultTaxID()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The tax of the given ID.
+        /// </summary>
+        public static TaxInfo GetTaxInfo(int pTaxID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -10,16 +10,11 @@ using System.IO.Compression;
 using System.Net.Http;
 using DatabaseHandlers;
 using Infrastructure.Common;
-using Infrastructure.Common.Classes;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
 using Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SdlObjects.XeroAPI;
-using SdlObjects.PastelAPI;
-using SdlObjects.AccountingAPI;
-using SdlObjects;
 using DatabaseHandlers.DatabaseInterface;
 
 namespace BelraBex
@@ -446,7 +441,7 @@ namespace BelraBex
             List<string> lSdlGLCodeMissing = new List<string>();
             try
             {
-                SdlVenueInfo lVenue=SdlCache.ActiveVenueFromDB;
+                var lVenue=SdlCache.ActiveVenueFromDB;
                 // A tax counts as linked only when its SdlPastelMappings row has the identifier
                 // for the chosen system. The branches below add the matching column test.
                 string lTaxErrorSQLSelection="FROM SdlPastelMappings P WITH (NOLOCK) WHERE P.TaxID IS NOT NULL";

@@ -1,10 +1,8 @@
 using System;
-using DatabaseHandlers.GetHandlers;
 using Infrastructure.Common.Enums;
 using Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Utils;
 
 namespace BelraBex
 {

@@ -52,7 +52,7 @@ namespace BelraBex
 
         public static bool ListIsNullOrEmpty<T>(IList<T> pList)
         {
-            throw new NotImplementedException();
+            return pList == null || pList.Count == 0;
         }
 
         public static T DeepCopy<T>(T pObject)
@@ -92,9 +92,56 @@ namespace BelraBex
         public static SdlVenueInfoModel ActiveVenueFromDB { get { throw new NotImplementedException(); } }
 
         /// <summary>
+        /// Whether the channel pChannelID is an online channel rather than the venue's own website.
+        /// </summary>
+        public static bool IsOnlineChannel(int pChannelID)
+        {
+            throw new NotImplementedException();
+        }
+
         /// The venue's payment types.
         /// </summary>
         public static List<SdlPaymentTypeModel> PaymentTypes { get; set; }
+
+        /// <summary>
+        /// The venue's expense types.
+        /// </summary>
+        public static List<SdlExpenseTypeModel> ExpenseTypes { get; set; }
+
+        /// <summary>
+        /// The venue's levies.
+        /// </summary>
+        public static List<LevyInfo> Levies { get; set; }
+
+        /// <summary>
+        /// The venue's product types (categories).
+        /// </summary>
+        public static List<SdhProductTypeModel> ProductTypes { get; set; }
+
+        /// <summary>
+        /// The venue's sales product types.
+        /// </summary>
+        public static List<SalesProductTypeModel> SalesProductTypes { get; set; }
+
+        /// <summary>
+        /// The venue's rate names.
+        /// </summary>
+        public static List<SdhRateNameModel> RateNames { get; set; }
+
+        /// <summary>
+        /// The venue's reservation types.
+        /// </summary>
+        public static List<SdlReservationTypeModel> ResTypes { get; set; }
+
+        /// <summary>
+        /// The venue's referrals (business sources).
+        /// </summary>
+        public static List<SdlReferalModel> Referals { get; set; }
+
+        /// <summary>
+        /// The venue's stock storage areas.
+        /// </summary>
+        public static List<StorageAreaModel> StorageAreas { get; set; }
 
         /// <summary>
         /// The venue's products by their ID.
@@ -124,12 +171,51 @@ namespace BelraBex
             throw new NotImplementedException();
         }
 
+        public static List<SdlMealCategoryModel> MealCategories { get; set; }
+
+        /// <summary>
+        /// The Zapper sites whose payments are being fetched.
+        /// </summary>
+        public static List<long> ActiveZapperSites { get; set; }
+
         /// <summary>
         /// Whether pList is null or holds nothing.
         /// </summary>
         public static bool ListIsNullOrEmpty<T>(List<T> pList)
         {
             return pList == null || pList.Count == 0;
+        }
+
+        /// <summary>
+        /// Whether a Guid is null or empty.
+        /// </summary>
+        public static bool GuidIsNullOrEmpty(Guid? pGuid)
+        {
+            return pGuid == null || pGuid.Value == Guid.Empty;
+        }
+
+        /// <summary>
+        /// The cached user of the given ID, or null.
+        /// </summary>
+        public static SdlUserModel GetUser(int pUserID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The name of a point of sale transaction type.
+        /// </summary>
+        public static string GetTransactionTypeName(int pTransactionType)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The name of a point of sale sale type.
+        /// </summary>
+        public static string GetSaleTypeName(int pSaleType)
+        {
+            throw new NotImplementedException();
         }
     }
 }

@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Infrastructure.Common.Models;
+using Infrastructure.Common.Structs;
 
 namespace BelraBex
 {
@@ -8,6 +12,22 @@ namespace BelraBex
     public class SdlExpenseType
     {
         public static string GetExpenseTypeName(int pExpenseTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The expense types of the venue.
+        /// </summary>
+        public static Task<List<SdlExpenseTypeModel>> LoadAll(bool pActiveOnly)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The description of the expense type pExpenseTypeID.
+        /// </summary>
+        public static string GetExpenseTypeDescription(int pExpenseTypeID)
         {
             throw new NotImplementedException();
         }

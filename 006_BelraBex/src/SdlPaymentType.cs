@@ -29,5 +29,21 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The payment types of the venue.
+        /// </summary>
+        public static Task<List<SdlPaymentTypeModel>> LoadAll(bool pActiveOnly)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The name of the payment type pPaymentTypeID.
+        /// </summary>
+        public static string GetPaymentTypeName(int pPaymentTypeID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

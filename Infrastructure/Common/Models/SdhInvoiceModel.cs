@@ -1,8 +1,10 @@
-using System;
 using System.Collections.Generic;
 
 namespace Infrastructure.Common.Models
 {
+    /// <summary>
+    /// An invoice, with the buyer details of the fiscal device.
+    /// </summary>
     public class SdhInvoiceModel
     {
         public SdhInvoiceModel()
@@ -28,5 +30,8 @@ namespace Infrastructure.Common.Models
         public string Comments { get; set; }
         public int InvoiceID { get; set; }
         public List<SdhTransactionModel> Transactions { get; set; }
+        public int ReservationID { get; set; }
+        public int ContactID { get; set; }
+        public int AccountID { get; set; }
     }
 }

@@ -1,49 +1,43 @@
-using System;
 using System.Collections.Generic;
 
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// The rates of one rate name for one month, a value a day of the month.
+    /// A rate's values for one month.
     /// </summary>
     public class SdhMonthRatesModel
     {
-        public List<RateValues> mRateVals { get; set; }
-
-        /// <summary>
-        /// The rates of one product type of the month, each array indexed by the day of the month
-        /// less one.
-        /// </summary>
-        public class RateValues
+        public List<kRateVals> mRateVals { get; set; }
+        public class kRateVals
         {
-            public int mMonthRateID;
-            public int mVenueID;
-            public int mRateNameID;
-            public int mProductTypeID;
-            public int mProductID;
-            public int mMonth;
-            public int mYear;
-            public int mRateType;
-            public bool mIsActive;
-            public bool mIsPackage;
-            public int[] mQuantity;
-            public decimal[] mUnit;
-            public decimal[] mAdult1;
-            public decimal[] mAdult2;
-            public decimal[] mAdult3;
-            public decimal[] mAdult4;
-            public decimal[] mAdult5;
-            public decimal[] mAdult6;
-            public decimal[] mAdult7;
-            public decimal[] mAdult8;
-            public decimal[] mAdult9p;
-            public decimal[] mAdultpp;
-            public decimal[] mChild1;
-            public decimal[] mChild2;
-            public decimal[] mChild3;
-            public decimal[] mChild1pp;
-            public decimal[] mChild2pp;
-            public decimal[] mChild3pp;
+            public bool mIsPackage { get; set; }
+            public int mProductTypeID { get; set; }
+            public int mMonthRateID { get; set; }
+            public int mVenueID { get; set; }
+            public int mRateNameID { get; set; }
+            public bool mIsActive { get; set; }
+            public List<decimal> mAdult1 { get; set; }
+            public List<decimal> mAdult2 { get; set; }
+            public List<decimal> mAdult3 { get; set; }
+            public List<decimal> mAdult4 { get; set; }
+            public List<decimal> mAdult5 { get; set; }
+            public List<decimal> mAdult6 { get; set; }
+            public List<decimal> mAdult7 { get; set; }
+            public List<decimal> mAdult8 { get; set; }
+            public List<decimal> mAdult9p { get; set; }
+            public List<decimal> mChild1 { get; set; }
+            public List<decimal> mChild2 { get; set; }
+            public List<decimal> mChild3 { get; set; }
+            public List<decimal> mUnit { get; set; }
+            public List<decimal> mAdultpp { get; set; }
+            public List<decimal> mChild1pp { get; set; }
+            public List<decimal> mChild2pp { get; set; }
+            public List<decimal> mChild3pp { get; set; }
+            public List<int> mQuantity { get; set; }
+            public int mProductID { get; set; }
+            public int mRateType { get; set; }
+            public int mYear { get; set; }
+            public int mMonth { get; set; }
         }
     }
 }

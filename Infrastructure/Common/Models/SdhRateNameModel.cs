@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
@@ -5,5 +8,14 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class SdhRateNameModel
     {
+        public int RateNameID { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public bool IsActive { get; set; }
+        public bool IsChargeMonthlyRate { get; set; }
+        public DateTime LastDate { get; set; }
+        public bool IsPackage { get; set; }
+        public bool ConfOnlyRate { get; set; }
+        public List<int> ProductIDs { get; set; }
     }
 }

@@ -7,6 +7,7 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class SdlContactModel
     {
+        public int ContactID { get; set; }
         public int VenueID { get; set; }
 
         public SdlContactModel()
@@ -22,5 +23,6 @@ namespace Infrastructure.Common.Models
         public int BuyerInvoiceType { get; set; }
         public string Firstname { get; set; }
         public string Lastname { get; set; }
+        public int CountryID { get; set; }
     }
 }

@@ -5,6 +5,9 @@ using Infrastructure.Common.Structs;
 
 namespace Infrastructure.Common.Models
 {
+    /// <summary>
+    /// A venue's settings, as loaded from SdVenues.
+    /// </summary>
     public class SdlVenueInfoModel : GarletorVenueInfoModel
     {
         public string AccAnalysisTypeDescription { get; set; }
@@ -259,6 +262,10 @@ namespace Infrastructure.Common.Models
         public bool GenAccommFromRates { get; set; }
         public bool GenerateAllDays { get; set; }
         public bool GoogleHotelActivated { get; set; }
+        /// <summary>
+        /// GoogleHotelActivated under the name that the Google hotel settings set it by.
+        /// </summary>
+        public bool GoogleHotelActive { get { return GoogleHotelActivated; } set { GoogleHotelActivated = value; } }
         public bool GoogleHotelLinked { get; set; }
         public string GoogleHotelPropertyName { get; set; }
         public string GoogleMapsPin { get; set; }
@@ -566,5 +573,6 @@ namespace Infrastructure.Common.Models
         public int ZeroRatedTaxCode { get; set; }
         public string eGuestTextLordalia { get; set; }
         public bool IsSymDSSlave { get; set; }
+        public int NumberOfDaysForAuditing { get; set; }
     }
 }

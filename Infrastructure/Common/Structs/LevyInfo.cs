@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Infrastructure.Common.Enums;
 
 namespace Infrastructure.Common.Structs
@@ -9,10 +10,12 @@ namespace Infrastructure.Common.Structs
     public struct LevyInfo
     {
         public int mLevyID;
+        public string mName;
         public string mDescription;
         public double mAmount;
         public LevyAmountTypes mAmountType;
         public bool mAccomOnly;
         public bool mIsActive;
+        public List<TaxInfo> mTaxes;
     }
 }

@@ -58,5 +58,20 @@ namespace Infrastructure.Common.Utilities
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The address of the contract of the channel pChannelID.
+        /// </summary>
+        public static string GetContractUrl(int pChannelID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// The current date and time of the venue.
+        /// </summary>
+        public static DateTime GetCurrentDateTime()
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -1,0 +1,17 @@
+using Infrastructure.Common.Models;
+using System;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// Sales categories of products.
+    /// </summary>
+    public class SalesProductType
+    {
+
+        public static SalesProductTypeModel GetSalesProductType(int pSalesProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
