@@ -6,11 +6,12 @@ namespace BelraBex
     public class ProductTypes
     {
         /// <summary>
-        /// Whether a type holds products.
+        /// Whether a type holds products: the ProductTypeType (0) whose GL lines the exports mark
+        /// as accommodation.
         /// </summary>
         public enum Type
         {
-            Product = 1
+            Product = 0
         }
     }
 }

@@ -6,12 +6,12 @@ namespace BelraBex
     public class SdlProductTypes
     {
         /// <summary>
-        /// The kind of a product type, as SdlProductTypes.ProductTypeType stores it (see
-        /// ProductTypeTypes).
+        /// The kind of a product type, as SdlProductTypes.ProductTypeType stores it: 1 the
+        /// extras, whose stock items are counted (see ProductTypeTypes).
         /// </summary>
         public enum ProductType
         {
-            Inventory = 3
+            Inventory = 1
         }
     }
 }

@@ -1,9 +1,10 @@
 namespace Infrastructure.Common
 {
     /// <summary>
-    /// Payment types (SdTransactions.PaymentTypeID) with a fixed meaning: 1 cash, 20 a payment of
-    /// an invoice, 31 petty cash (cash paid out for an expense); the refunds are 25, 29, 27 and 28
-    /// (the product type report writes them out in the same query).
+    /// Payment types (SdTransactions.PaymentTypeID) with a fixed meaning: 1 cash, 2 credit card,
+    /// 4 journal (the POS posting maps these three), 20 a payment of an invoice, 31 the deposit
+    /// account, also paid out as petty cash; the refunds are 25, 27 cash (the cash-up), 28 credit
+    /// card and 29 EFT (the accounting exports pay them from those banks).
     /// </summary>
     public enum PaymentTypes
     {
@@ -11,13 +12,13 @@ namespace Infrastructure.Common
         Cash = 1,
         InvoiceIncome = 20,
         PettyCash = 31,
-        CreditCard = 32,
-        Journal,
-        GiftVoucherGenerated,
-        BPayRefund,
+        CreditCard = 2,
+        Journal = 4,
+        GiftVoucherGenerated = 34,
+        BPayRefund = 35,
         REFUND = 25,
-        REFUND_CC = 27,
-        REFUND_EFT = 28,
-        REFUND_CASH = 29
+        REFUND_CASH = 27,
+        REFUND_CC = 28,
+        REFUND_EFT = 29
     }
 }

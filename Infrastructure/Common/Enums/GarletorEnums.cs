@@ -17,11 +17,11 @@ namespace Infrastructure.Common.Enums
         }
 
         /// <summary>
-        /// Point of sale payment types with a fixed meaning.
+        /// Point of sale payment types with a fixed meaning: 31 the retained credit.
         /// </summary>
         public enum PosPayType
         {
-            RetainedCredit = 1
+            RetainedCredit = 31
         }
     }
 }

@@ -1,11 +1,12 @@
 namespace Infrastructure.Common.Enums
 {
     /// <summary>
-    /// Payment types (SdTransactions.PaymentTypeID) with a fixed meaning.
+    /// Payment types (SdTransactions.PaymentTypeID) with a fixed meaning: 31 the deposit
+    /// account, 4 journal (see PaymentTypes).
     /// </summary>
     public enum PaymentType
     {
-        Deposit = 1,
-        Journal
+        Deposit = 31,
+        Journal = 4
     }
 }

@@ -1,11 +1,12 @@
 namespace Infrastructure.Common.Enums
 {
     /// <summary>
-    /// Payment types (SdTransactions.PaymentTypeID) with a fixed meaning: 31 petty cash.
+    /// Payment types (SdTransactions.PaymentTypeID) with a fixed meaning: 31 the deposit account
+    /// (SdlPastelSageExport's DepositAccountPaymentTypeID), also paid out as petty cash.
     /// </summary>
     public enum PaymentsEnum
     {
-        Deposit = 30,
+        Deposit = 31,
         PettyCash = 31
     }
 }
