@@ -6,8 +6,28 @@
 
 CREATE TABLE [dbo].[AutomatedReportsSent] (
     [AutomatedReportID] int NULL,
+    [AutomatedReportType] int NULL,
+    [DateCreated] datetime NULL,
     [DateSent] datetime NULL,
+    [Email] nvarchar(255) NULL,
+    [EndBefore] bit NULL DEFAULT ((0)),
+    [EndDays] int NULL,
+    [Frequency] int NULL,
+    [Interval] int NULL,
+    [ProductID] int NULL,
+    [ProductTypeID] int NULL,
+    [ReportID] int NULL,
     [ReportName] nvarchar(255) NULL,
+    [ReportOption1] bit NULL DEFAULT ((0)),
+    [ReportOption2] bit NULL DEFAULT ((0)),
+    [ReportOption3] bit NULL DEFAULT ((0)),
+    [ReportOption4] bit NULL DEFAULT ((0)),
+    [ReportOption5] bit NULL DEFAULT ((0)),
+    [ReportOption6] bit NULL DEFAULT ((0)),
+    [ReportOptionsJson] bit NULL DEFAULT ((0)),
+    [StartBefore] bit NULL DEFAULT ((0)),
+    [StartDays] int NULL,
+    [Weekdays] nvarchar(255) NULL,
     [tAutomatedReportID] int NULL,
     [tDateSent] datetime NULL,
     [tReportName] nvarchar(255) NULL
@@ -558,7 +578,10 @@ CREATE TABLE [dbo].[SdlAutomatedReports] (
     [ReportOptionsJson] bit NULL DEFAULT ((0)),
     [StartBefore] bit NULL DEFAULT ((0)),
     [StartDays] int NULL,
-    [Weekdays] nvarchar(255) NULL
+    [Weekdays] nvarchar(255) NULL,
+    [tAutomatedReportID] int NULL,
+    [tDateSent] datetime NULL,
+    [tReportName] nvarchar(255) NULL
 )
 GO
 

@@ -261,7 +261,7 @@ namespace SqlServerStandIn
             SqliteCommand command = mInner.CreateCommand();
             command.Transaction = mInnerTransaction;
             command.CommandText = pSql;
-            command.CommandTimeout = CommandTimeout;
+            command.CommandTimeout = CommandTimeout == 0 ? int.MaxValue / 1000 : CommandTimeout;
             foreach (DbParameter parameter in mParameters)
             {
                 string name = parameter.ParameterName.StartsWith("@") ? parameter.ParameterName : "@" + parameter.ParameterName;

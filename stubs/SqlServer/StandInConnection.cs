@@ -63,6 +63,12 @@ namespace SqlServerStandIn
             Directory.CreateDirectory(folder);
             mInner = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, Pooling = false }.ToString());
             mInner.Open();
+            using (SqliteCommand journal = mInner.CreateCommand())
+            {
+                // Readers and a writer then do not wait for each other.
+                journal.CommandText = "PRAGMA journal_mode=WAL";
+                journal.ExecuteNonQuery();
+            }
             TSqlFunctions.Register(mInner);
         }
 
