@@ -70,7 +70,7 @@ namespace TorteBex
             throw new NotImplementedException();
         }
 
-        public void setHeader(string pHeader)
+        public int setHeader(string pHeader)
         {
             throw new NotImplementedException();
         }
@@ -317,6 +317,11 @@ namespace TorteBex
         }
 
         public void setCellValue(int pRow, int pCol, object pValue)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void setCellValue(int pRow, string pCol, object pValue)
         {
             throw new NotImplementedException();
         }

@@ -26,7 +26,7 @@ namespace BelraBex
         /// <summary>
         /// Loads the month rates of the rate pRateNameID for pMonth of pYear.
         /// </summary>
-        public static async Task<SdhMonthRatesModel> Load(int pRateNameID, int pMonth, int pYear, IDatabase pDB = null)
+        public static async Task<SdhMonthRatesModel> Load(int pRateNameID, int pMonth, int pYear, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
             throw new NotImplementedException();
         }

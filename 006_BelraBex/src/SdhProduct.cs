@@ -5,6 +5,7 @@ using System.Data.Common;
 using System.Threading.Tasks;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
+using Infrastructure.Common.Enums;
 
 namespace BelraBex
 {
@@ -143,6 +144,48 @@ namespace BelraBex
         /// How the product pProductID is measured.
         /// </summary>
         public static Infrastructure.Common.Enums.MeasurementTypes GetProductMeasurementType(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The average cost price of pQuantity units of the product pProduct in stock.
+        /// </summary>
+        public static async Task<decimal> GetAvgPrice(SdhProductModel pProduct, decimal pQuantity)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The name of the measurement of the product pProductID, for labels.
+        /// </summary>
+        public static string GetProductMeasurementTypeString(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The measurement of the product pProductID as a label, for example "750 ml".
+        /// </summary>
+        public static string GetProductMeasurementString(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The kind of the product type pProductTypeID.
+        /// </summary>
+        public static ProductTypeTypes GetProductTypesType(int pProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The products of the category pCategoryID and subcategory pSubCategoryID (-1 for all)
+        /// whose name holds pSearchStr, as the product list shows them; inactive products too when
+        /// pNotActive is set.
+        /// </summary>
+        public static async Task<List<ProductsList>> LoadProductsListStruct(int pCategoryID, int pSubCategoryID, bool pShowSmallerUnits, string pSearchStr, bool pIsMainCategory, bool pNotActive = false)
         {
             throw new NotImplementedException();
         }

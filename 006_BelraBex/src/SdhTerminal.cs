@@ -13,5 +13,14 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Whether some terminal sells the product type pProductTypeID from the storage area
+        /// pStorageAreaID.
+        /// </summary>
+        public static bool IsCategoryAndStorageLinkedToTerminal(int pProductTypeID, int pStorageAreaID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -144,6 +144,11 @@ namespace BelraBex
         public static List<StorageAreaModel> StorageAreas { get; set; }
 
         /// <summary>
+        /// The venue's selling options (modifier comments).
+        /// </summary>
+        public static List<SellingOptionsModel> SellingOptions { get; set; }
+
+        /// <summary>
         /// The venue's products by their ID.
         /// </summary>
         public static Dictionary<int, SdhProductModel> ProductsDict { get; set; }

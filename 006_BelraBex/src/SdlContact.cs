@@ -47,5 +47,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The title, first name and surname of the contact pContactID.
+        /// </summary>
+        public static async Task<string> GetTitleNameSurname(int pContactID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

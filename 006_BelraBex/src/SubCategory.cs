@@ -18,5 +18,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The subcategory pSubCategoryID.
+        /// </summary>
+        public static SubCategoryModel GetSubCategory(int pSubCategoryID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -393,12 +393,12 @@ namespace TorteBex.POS_And_Stock
                             excelView.setCellFormatText(row, col);
                             excelView.setCellValue(row, 1, prod.Name);
                             decimal numFullOrPart;
-                            decimal numberFraction;
+                            decimal numberFraction = 0;
                             SdhProductModel unitFraction = null;
                             numFullOrPart = Convert.ToDecimal(dtD[2]);
-                            // numFullOrPart is passed by ref and may be changed. The out values
+                            // numFullOrPart is passed by ref and may be changed. The other ref values
                             // carry any fractional quantity and the unit it is measured in.
-                            BrameviaProduct.doStockProductFractionUnits(prod, ref numFullOrPart,out numberFraction, out unitFraction);
+                            BrameviaProduct.doStockProductFractionUnits(prod, ref numFullOrPart,ref numberFraction, ref unitFraction);
 
                             excelView.setCellValue(row, 2, numFullOrPart +" x "+BrameviaProduct.GetProductMeasurementString(prod));
                             // Left blank when there is no fraction. The unit is added only when a

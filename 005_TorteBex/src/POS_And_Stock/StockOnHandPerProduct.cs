@@ -12,7 +12,7 @@ using Infrastructure.Common.Utilities;
 using Infrastructure.Common.Enums;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
-using static BelraBex.GarletorCache;
+using static BelraBex.SdlCache;
 using BelraBex;
 
 namespace TorteBex.POS_And_Stock

@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
+using Infrastructure.Common.Structs;
 
 
 namespace TorteBex.POS_And_Stock

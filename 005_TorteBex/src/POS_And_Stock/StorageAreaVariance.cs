@@ -13,6 +13,7 @@ using System.Data;
 using System.Drawing;
 using DatabaseHandlers;
 using TorteBex.ReportConverter;
+using Infrastructure.Common.Enums;
 namespace TorteBex.POS_And_Stock {
     public class StorageAreaVariance {
         ClosedXML mExcel;
@@ -139,9 +140,9 @@ namespace TorteBex.POS_And_Stock {
                     // divided by 1,000, so 2,500 becomes 2.5. Milliliters are divided by
                     // 1,000,000. Other measurement types are left as they are.
                     if ( product.IsBulkProduct ) {
-                        if(product.MeasurementTypeID == (int)enMeasurementType.Grams){
+                        if(product.MeasurementTypeID == (int)MeasurementTypes.Grams){
                             quantityOnHand = quantityOnHand / 1000;
-                        }else if(product.MeasurementTypeID == (int)enMeasurementType.Milliliters) {
+                        }else if(product.MeasurementTypeID == (int)MeasurementTypes.Milliliters) {
                             quantityOnHand = quantityOnHand / 1000000;
                         }
                     }
@@ -234,9 +235,9 @@ namespace TorteBex.POS_And_Stock {
                             // is written, it no longer holds the parent's value.
                             quantityOnHand = recipeProductOnHand / recipeOSaleQty;
                             if ( recipeProduct.IsBulkProduct ) {
-                                if ( recipeProduct.MeasurementTypeID == (int)enMeasurementType.Grams ) {
+                                if ( recipeProduct.MeasurementTypeID == (int)MeasurementTypes.Grams ) {
                                     quantityOnHand = quantityOnHand / 1000;
-                                } else if ( recipeProduct.MeasurementTypeID == (int)enMeasurementType.Milliliters ) {
+                                } else if ( recipeProduct.MeasurementTypeID == (int)MeasurementTypes.Milliliters ) {
                                     quantityOnHand = quantityOnHand / 1000000;
                                 }
                             }

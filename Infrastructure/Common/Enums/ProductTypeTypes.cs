@@ -2,16 +2,19 @@ namespace Infrastructure.Common.Enums
 {
     /// <summary>
     /// The kind of a product type, as SdlProductTypes.ProductTypeType stores it: 1 is
-    /// accommodation. Names of one kind share its number.
+    /// accommodation. Names of one kind share its number. No SQL of the code fixes the number of
+    /// the delegates.
     /// </summary>
     public enum ProductTypeTypes
     {
         None = 0,
         Accommodation = 1,
+        ACCOMM = 1,
         ACCOMMODATION = 1,
         ACCOMODATION = 1,
         SDLACCOMMODATION = 1,
         Conference = 2,
+        CONFS = 2,
         CONFERENCE = 2,
         POS = 3,
         Restaurant = 3,
@@ -23,6 +26,8 @@ namespace Infrastructure.Common.Enums
         Menu = 8,
         Room = 9,
         RoomType = 10,
-        ConferenceRoom = 11
+        ConferenceRoom = 11,
+        Delegates = 12,
+        DELEGATES = 12
     }
 }

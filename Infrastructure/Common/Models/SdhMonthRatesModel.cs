@@ -7,6 +7,7 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class SdhMonthRatesModel
     {
+        public bool Saved { get; set; }
         public List<kRateVals> mRateVals { get; set; }
         public class kRateVals
         {

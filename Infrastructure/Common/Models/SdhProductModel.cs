@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 namespace Infrastructure.Common.Models
 {
     /// <summary>
@@ -39,5 +40,9 @@ namespace Infrastructure.Common.Models
         public int SubCategoryID5 { get; set; }
         public bool IsHidden { get; set; }
         public int DisplaySequence { get; set; }
+        public string BarCode { get; set; }
+        public decimal ProfitMargin { get; set; }
+        public List<int> StorageAreas { get; set; }
+        public List<SellingOptionsModel> SellingOptions { get; set; }
     }
 }

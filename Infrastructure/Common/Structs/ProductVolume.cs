@@ -7,5 +7,6 @@ namespace Infrastructure.Common.Structs
     {
         public int VolumeID { get; set; }
         public int AmountInML { get; set; }
+        public string Name { get; set; }
     }
 }

@@ -7,5 +7,6 @@ namespace Infrastructure.Common.Structs
     {
         public int WeightID { get; set; }
         public int AmountInMG { get; set; }
+        public string Name { get; set; }
     }
 }
