@@ -15,9 +15,9 @@ namespace BelraBex
     public class SdhCommission
     {
         /// <summary>
-        /// Raises or corrects the commission of the reservation pResID.
+        /// Raises or corrects the commission of the reservation pResID, on pDB when given.
         /// </summary>
-        public static async Task CheckCommissionForReservation(int pResID, int pActiveUserID)
+        public static async Task CheckCommissionForReservation(int pResID, int pActiveUserID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
             throw new NotImplementedException();
         }
