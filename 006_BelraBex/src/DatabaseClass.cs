@@ -1,6 +1,10 @@
 using System;
+using System.Data;
 using System.Data.Common;
+using System.Reflection;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 
 namespace BelraBex
 {
@@ -10,12 +14,14 @@ namespace BelraBex
     /// </summary>
     public class DatabaseClass : IDisposable
     {
+        private readonly IDatabase mDB;
+
         /// <summary>
-        /// Opens the database pConnectionName.
+        /// Opens the database pConnectionName of the configured server.
         /// </summary>
         public DatabaseClass(string pConnectionName)
         {
-            throw new NotImplementedException();
+            mDB = DatabaseHandler.GetDatabaseHandler(pConnectionName);
         }
 
         /// <summary>
@@ -23,12 +29,31 @@ namespace BelraBex
         /// </summary>
         public async Task<DbDataReader> LoadDataReaderfinal(string pSQL, object pParameters)
         {
-            throw new NotImplementedException();
+            mDB.CreateCommand(pSQL);
+            foreach (PropertyInfo lProperty in pParameters?.GetType().GetProperties() ?? new PropertyInfo[0])
+            {
+                object lValue = lProperty.GetValue(pParameters);
+                mDB.AddParameter("@" + lProperty.Name, TypeOf(lProperty.PropertyType), lValue);
+            }
+            return await mDB.ExecuteReader();
+        }
+
+        private static DbType TypeOf(Type pType)
+        {
+            Type lType = Nullable.GetUnderlyingType(pType) ?? pType;
+            if (lType == typeof(int)) return DbType.Int32;
+            if (lType == typeof(long)) return DbType.Int64;
+            if (lType == typeof(decimal)) return DbType.Decimal;
+            if (lType == typeof(double)) return DbType.Double;
+            if (lType == typeof(bool)) return DbType.Boolean;
+            if (lType == typeof(DateTime)) return DbType.DateTime;
+            if (lType == typeof(Guid)) return DbType.Guid;
+            return DbType.String;
         }
 
         public void Dispose()
         {
-            throw new NotImplementedException();
+            mDB.Dispose();
         }
     }
 }
