@@ -1,5 +1,5 @@
-using Infrastructure.Common.Models;
 using System;
+using Infrastructure.Common.Models;
 
 namespace BelraBex
 {
@@ -8,7 +8,6 @@ namespace BelraBex
     /// </summary>
     public class SalesProductType
     {
-
         public static SalesProductTypeModel GetSalesProductType(int pSalesProductTypeID)
         {
             throw new NotImplementedException();

@@ -1,7 +1,7 @@
-using Infrastructure.Common.Models;
+using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using System;
+using Infrastructure.Common.Models;
 
 namespace BelraBex
 {
@@ -10,7 +10,6 @@ namespace BelraBex
     /// </summary>
     public class SdlImage
     {
-
         public static Task Delete(int pImageID)
         {
             throw new NotImplementedException();

@@ -1,6 +1,6 @@
-using Infrastructure.Common.Models;
-using System.Threading.Tasks;
 using System;
+using System.Threading.Tasks;
+using Infrastructure.Common.Models;
 
 namespace BelraBex
 {
@@ -9,7 +9,6 @@ namespace BelraBex
     /// </summary>
     public class VenueInfo
     {
-
         /// <summary>
         /// The active venue's settings as the cache holds them.
         /// </summary>

@@ -1,6 +1,6 @@
-using Infrastructure.Common.Models;
-using System.Threading.Tasks;
 using System;
+using System.Threading.Tasks;
+using Infrastructure.Common.Models;
 
 namespace Wrapper
 {
@@ -9,7 +9,6 @@ namespace Wrapper
     /// </summary>
     public class Venue
     {
-
         /// <summary>
         /// The venue's settings in the form that the web services keep.
         /// </summary>
