@@ -1173,6 +1173,7 @@ namespace SqlServerStandIn
                 }
                 tokens.Add(token);
             }
+            DateArithmetic(tokens);
             Concatenation(tokens);
             return tokens;
         }
@@ -1211,6 +1212,32 @@ namespace SqlServerStandIn
                 else if (depth == 0 && pTokens[j].Is(pWord)) return j;
             }
             throw new NotSupportedException("CAST without AS");
+        }
+
+        /// <summary>
+        /// A date column or variable plus or minus a number of days (DateValue + 1), as SQL Server
+        /// adds to a datetime, becomes DATEADD.
+        /// </summary>
+        private static void DateArithmetic(List<Token> pTokens)
+        {
+            for (int i = 0; i < pTokens.Count; i++)
+            {
+                Token token = pTokens[i];
+                if (token.Kind != Kind.Word || token.Value.IndexOf("Date", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                int sign = NextWord(pTokens, i + 1);
+                if (sign >= pTokens.Count || (pTokens[sign].Value != "+" && pTokens[sign].Value != "-") || (i + 1 < pTokens.Count && pTokens[i + 1].Value == ".")) continue;
+                int number = NextWord(pTokens, sign + 1);
+                if (number >= pTokens.Count || pTokens[number].Kind != Kind.Number) continue;
+                int after = NextWord(pTokens, number + 1);
+                if (after < pTokens.Count && (pTokens[after].Value == "*" || pTokens[after].Value == "/")) continue;
+                int start = i;
+                while (start >= 2 && pTokens[start - 1].Value == "." && pTokens[start - 2].Kind == Kind.Word) start -= 2;
+                string operand = string.Concat(pTokens.GetRange(start, i - start + 1).Select(t => t.Value));
+                string days = (pTokens[sign].Value == "-" ? "-" : string.Empty) + pTokens[number].Value;
+                pTokens.RemoveRange(start, number - start + 1);
+                pTokens.Insert(start, T(Kind.Word, "DATEADD('dd', " + days + ", " + operand + ")"));
+                i = start;
+            }
         }
 
         /// <summary>
