@@ -1,5 +1,8 @@
 using System;
 using System.Threading.Tasks;
+using DatabaseHandlers.DatabaseInterface;
+using System.Data.Common;
+using System.Data;
 using Infrastructure.Common.Models;
 
 namespace BelraBex
@@ -21,6 +24,23 @@ namespace BelraBex
         /// The name of the account pAccountID.
         /// </summary>
         public static string GetAccountName(int pAccountID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The name of the account pAccountID.
+        /// </summary>
+        public static async Task<string> GetName(int pAccountID, IDatabase pDB = null, DbTransaction pDBTran = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The rates linked to the agent account pAccountID, with their commission and the
+        /// account's default contact.
+        /// </summary>
+        public static void GetAgentRateData(int pAccountID, ref DataTable pRates)
         {
             throw new NotImplementedException();
         }

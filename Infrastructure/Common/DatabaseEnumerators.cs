@@ -10,8 +10,8 @@ namespace Infrastructure.Common
         /// </summary>
         public enum AccountTypes
         {
-            Employee = 2,
-            Patron = 7
+            Patron = 2,
+            Employee = 7
         }
     }
 }

@@ -8,5 +8,6 @@ namespace Infrastructure.Common.Models
         public int UserID { get; set; }
         public string Firstname { get; set; }
         public string Lastname { get; set; }
+        public string FullName { get; set; }
     }
 }

@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Infrastructure.Common.Models;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// The users of the program.
+    /// </summary>
+    public class SdlUser
+    {
+        /// <summary>
+        /// The name that a user is shown by.
+        /// </summary>
+        public static string UserDisplayName(int pUserID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The user's first and last name.
+        /// </summary>
+        public static string GetUserFirstLastName(int pUserID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static async Task<SdlUserModel> Load(int pUserID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static async Task<List<SdlUserModel>> LoadAll()
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
