@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Infrastructure.Common.Models;
 
 namespace BelraBex
@@ -12,6 +13,22 @@ namespace BelraBex
         /// The unit cost and unit price of the product in the storage area.
         /// </summary>
         public static void GetCostPricesForProductInStorageArea(SdhProductModel pProduct, int pStorageAreaID, ref decimal pUnitCost, ref decimal pUnitPrice)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The cost prices of the products' stock in the storage area, by product.
+        /// </summary>
+        public static Dictionary<int, ProductCostPrices> GetCostPricesForProducts(List<int> pProductIDs, int pStorageAreaID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The cost prices of the given units of the products' stock in the storage area, by product.
+        /// </summary>
+        public static Dictionary<int, ProductCostPrices> GetCostPricesForProducts(List<int> pProductIDs, List<decimal> pUnits, int pStorageAreaID)
         {
             throw new NotImplementedException();
         }

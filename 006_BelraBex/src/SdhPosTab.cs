@@ -13,5 +13,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The name of the table pPosTabID.
+        /// </summary>
+        public static async Task<string> GetName(int pPosTabID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

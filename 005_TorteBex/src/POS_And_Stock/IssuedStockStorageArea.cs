@@ -2,6 +2,7 @@ using ClosedXML.Excel;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 using BelraBex;
+using Infrastructure.Common.Enums;
 using System;
 using System.Collections.Generic;
 using System.Data;
