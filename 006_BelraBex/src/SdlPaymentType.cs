@@ -1,3 +1,10 @@
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Threading.Tasks;
+using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Enums;
+using Infrastructure.Common.Models;
+using Infrastructure.Common.Structs;
 using System;
 
 namespace BelraBex
@@ -11,6 +18,14 @@ namespace BelraBex
         /// Whether payments of the type pPaymentTypeID are refunds (ShowRefund).
         /// </summary>
         public static bool IsRefund(int pPaymentTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The description of the payment type pPaymentTypeID.
+        /// </summary>
+        public static string GetPaymentTypeDescription(int pPaymentTypeID)
         {
             throw new NotImplementedException();
         }
