@@ -1,6 +1,7 @@
 using Infrastructure.Common.Structs;
 using System.Collections.Generic;
 using System;
+using System.Data;
 using System.Threading.Tasks;
 using DatabaseHandlers.DatabaseInterface;
 using System.Data.Common;
@@ -43,6 +44,15 @@ namespace BelraBex
         /// account's default contact.
         /// </summary>
         public static void GetAgentRateData(int pAccountID, ref DataTable pRates)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Fills pRatesDetails with the agent rates of the account pAccountID: AccountName,
+        /// RateName, Commission, the default contact, UserName and Link.
+        /// </summary>
+        public static void GetAgentRateData(int pAccountID, ref DataTable pRatesDetails)
         {
             throw new NotImplementedException();
         }
