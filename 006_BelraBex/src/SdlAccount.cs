@@ -40,15 +40,6 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// The rates linked to the agent account pAccountID, with their commission and the
-        /// account's default contact.
-        /// </summary>
-        public static void GetAgentRateData(int pAccountID, ref DataTable pRates)
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>
         /// Fills pRatesDetails with the agent rates of the account pAccountID: AccountName,
         /// RateName, Commission, the default contact, UserName and Link.
         /// </summary>
