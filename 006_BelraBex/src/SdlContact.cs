@@ -39,5 +39,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The contact's title and surname.
+        /// </summary>
+        public static async Task<string> GetTitleSurname(int pContactID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

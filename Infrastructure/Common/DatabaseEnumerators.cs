@@ -13,5 +13,13 @@ namespace Infrastructure.Common
             Patron = 2,
             Employee = 7
         }
+
+        /// <summary>
+        /// Fixed products (SdTransactions.ProductID): 3 is the cancellation fee.
+        /// </summary>
+        public enum Products
+        {
+            Cancellation = 3
+        }
     }
 }

@@ -8,6 +8,7 @@ using Infrastructure.Common.Structs;
 using Infrastructure.Common.Utilities;
 using TorteBex.ReportConverter;
 using BelraBex;
+using Infrastructure.Common.Enums;
 
 namespace TorteBex.Deposits
 {
