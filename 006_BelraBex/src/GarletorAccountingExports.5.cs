@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
+using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Logging;
 using System.Data;
@@ -325,7 +326,7 @@ namespace BelraBex
 
             try
             {
-                Venue _ActiveVenue = SdlCache.ActiveVenueFromDB;
+                var _ActiveVenue = SdlCache.ActiveVenueFromDB;
 
                 // Taxes go first and run in their own try block, so a tax failure resets mIsPost
                 // and mRePost before any repost check runs.

@@ -88,8 +88,10 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
-    
 
+        /// <summary>
+        /// Whether the product is a general expense rather than stock.
+        /// </summary>
         public static bool IsGeneralExpense(int pProductID)
         {
             throw new NotImplementedException();

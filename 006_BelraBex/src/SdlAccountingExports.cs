@@ -6,7 +6,6 @@ using System.Web;
 using System.Threading.Tasks;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
-using DatabaseHandlers.Enums;
 using Infrastructure.Common;
 using Infrastructure.Common.Enums;
 using Logging;
@@ -25,6 +24,14 @@ namespace BelraBex
         private static long mOldTaxTypeID { get; set; }
 
         private static long mOldLongTaxTypeID { get; set; }
+
+        /// <summary>
+        /// The name of the active venue's database connection.
+        /// </summary>
+        private static string ActiveVenueConnection
+        {
+            get { throw new NotImplementedException(); }
+        }
 
         private static string trimName(string pName)
         {

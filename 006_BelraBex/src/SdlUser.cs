@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
+using Infrastructure.Common.Structs;
 
 namespace BelraBex
 {

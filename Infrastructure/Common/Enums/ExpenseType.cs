@@ -17,6 +17,18 @@ namespace Infrastructure.Common.Enums
         Loan = 14,
         CashFloat,
         Deposit,
-        Tax_Rem
+        Tax_Rem,
+        TillShortOver,
+        Credit,
+        Tender,
+        Payment,
+        GeneralAdjustment,
+        StaffMealLodged,
+        Petty_Cash,
+        Insurance,
+        ClientChargebackINC,
+        ClientChargebackEXC,
+        ClientBreakageINC,
+        ClientBreakageEXC
     }
 }

@@ -1,10 +1,12 @@
 namespace Infrastructure.Common.Enums
 {
     /// <summary>
-    /// Fixed products, by the ProductID that SdTransactions stores: 3 is the cancellation fee.
+    /// Products that the program itself charges, by their SdlProducts.ProductID.
     /// </summary>
     public enum Products
     {
-        CancellationFee = 3
+        Levy = 1,
+        Cancellation,
+        CancellationFee
     }
 }

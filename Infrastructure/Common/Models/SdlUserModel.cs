@@ -9,5 +9,6 @@ namespace Infrastructure.Common.Models
         public string Firstname { get; set; }
         public string Lastname { get; set; }
         public string FullName { get; set; }
+        public string Name { get; set; }
     }
 }

@@ -5,6 +5,9 @@ using Infrastructure.Common.Structs;
 
 namespace Infrastructure.Common.Models
 {
+    /// <summary>
+    /// A venue's settings, as loaded from SdVenues.
+    /// </summary>
     public class SdlVenueInfoModel : GarletorVenueInfoModel
     {
         public string AccAnalysisTypeDescription { get; set; }
@@ -566,5 +569,6 @@ namespace Infrastructure.Common.Models
         public int ZeroRatedTaxCode { get; set; }
         public string eGuestTextLordalia { get; set; }
         public bool IsSymDSSlave { get; set; }
+        public int NumberOfDaysForAuditing { get; set; }
     }
 }
