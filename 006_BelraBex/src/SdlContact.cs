@@ -41,7 +41,7 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// The contact's title and surname.
+        /// The title and surname of the contact pContactID.
         /// </summary>
         public static async Task<string> GetTitleSurname(int pContactID)
         {

@@ -20,7 +20,7 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// The user's first and last name.
+        /// The first and last name of the user pUserID.
         /// </summary>
         public static string GetUserFirstLastName(int pUserID)
         {
