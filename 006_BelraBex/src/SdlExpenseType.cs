@@ -31,5 +31,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The IDs of the expense types that are payments, as an SQL list "(..)".
+        /// </summary>
+        public static string GetExpensePayments()
+        {
+            throw new NotImplementedException();
+        }
     }
 }

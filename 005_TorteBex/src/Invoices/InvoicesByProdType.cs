@@ -340,7 +340,7 @@ namespace TorteBex.Invoices
             decimal lAmount = 0, totalRowAmount = 0;
             if (GarletorCache.PaymentTypes != null)
             {
-                foreach (GarletorPaymentTypeModel PayT in GarletorCache.PaymentTypes)
+                foreach (SdlPaymentTypeModel PayT in GarletorCache.PaymentTypes)
                 {
                     if (PayT.IsActive == true)
                     {
@@ -379,7 +379,7 @@ namespace TorteBex.Invoices
             decimal lAmount = 0, totalRowAmount = 0;
             if (GarletorCache.ExpenseTypes != null)
             {
-                foreach (GarletorExpenseTypeModel ExpT in GarletorCache.ExpenseTypes)
+                foreach (SdlExpenseTypeModel ExpT in GarletorCache.ExpenseTypes)
                 {
                     if (ExpT.IsActive == true)
                     {
@@ -520,7 +520,7 @@ namespace TorteBex.Invoices
         {
             if (GarletorCache.PaymentTypes != null)
             {
-                foreach (GarletorPaymentTypeModel PayT in GarletorCache.PaymentTypes)
+                foreach (SdlPaymentTypeModel PayT in GarletorCache.PaymentTypes)
                 {
                     if (PayT.IsActive == true)
                     {
@@ -540,7 +540,7 @@ namespace TorteBex.Invoices
         {
             if (GarletorCache.ExpenseTypes != null)
             {
-                foreach (GarletorExpenseTypeModel ExpT in GarletorCache.ExpenseTypes)
+                foreach (SdlExpenseTypeModel ExpT in GarletorCache.ExpenseTypes)
                 {
                     if (ExpT.IsActive == true)
                     {

@@ -656,7 +656,7 @@ namespace TorteBex.Reservations
 
 			if (GarletorCache.ReservationStatuses != null)
 			{
-				foreach (GarletorReservationStatusModel ResStat in GarletorCache.ReservationStatuses)
+				foreach (SdlReservationStatusModel ResStat in GarletorCache.ReservationStatuses)
 				{
 					if (ResStat.IsActive)
 					{

@@ -1,28 +1,30 @@
 namespace Infrastructure.Common.Enums
 {
     /// <summary>
-    /// The kind of a product type, as SdlProductTypes.ProductTypeType stores it: 1 is
-    /// accommodation. Names of one kind share its number.
+    /// The kind of a product type, as SdlProductTypes.ProductTypeType and
+    /// SdTransactions.ProductTypeType store it. The SQL of the reports gives the numbers: 0 is
+    /// accommodation (rooms), 1 extras (point-of-sale sales and other charges), 2 conference.
+    /// Names of one kind share its number.
     /// </summary>
     public enum ProductTypeTypes
     {
-        None = 0,
-        Accommodation = 1,
-        ACCOMMODATION = 1,
-        ACCOMODATION = 1,
-        SDLACCOMMODATION = 1,
+        Accommodation = 0,
+        ACCOMMODATION = 0,
+        ACCOMODATION = 0,
+        SDLACCOMMODATION = 0,
+        Room = 0,
+        RoomType = 0,
+        Bookable = 0,
+        EXTRAS = 1,
+        Exstra = 1,
+        POS = 1,
+        Restaurant = 1,
+        Linked = 1,
         Conference = 2,
         CONFERENCE = 2,
-        POS = 3,
-        Restaurant = 3,
-        Linked = 4,
-        Bookable = 5,
+        ConferenceRoom = 2,
+        None = 3,
         Departmental = 6,
-        EXTRAS = 7,
-        Exstra = 7,
-        Menu = 8,
-        Room = 9,
-        RoomType = 10,
-        ConferenceRoom = 11
+        Menu = 8
     }
 }

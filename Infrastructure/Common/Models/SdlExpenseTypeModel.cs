@@ -11,5 +11,6 @@ namespace Infrastructure.Common.Models
         public string Name { get; set; }
         public string Description { get; set; }
         public bool ShowAsRefund { get; set; }
+        public bool IsActive { get; set; }
     }
 }
