@@ -70,7 +70,7 @@ namespace TorteBex
             throw new NotImplementedException();
         }
 
-        public void setHeader(string pHeader)
+        public int setHeader(string pHeader)
         {
             throw new NotImplementedException();
         }

@@ -69,5 +69,10 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        public static bool IsTypeAccommodation(int pProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

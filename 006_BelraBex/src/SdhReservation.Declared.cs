@@ -150,5 +150,30 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The reservations and conferences whose transactions balance to zero and that have a
+        /// refund to process, filtered by who pays.
+        /// </summary>
+        public static async Task<List<RefundReservations>> GetRefundReservations(bool pProcessed, bool pGuest, bool pCompany, bool pAccount, int pPayBy)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The reservations of the status that arrive between the dates and have an outstanding balance.
+        /// </summary>
+        public static async Task<List<OutstandingBalanceReportData>> GetOutstandingBalanceReportData(DateTime pStartDate, DateTime pEndDate, int pReservationStatus)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The name of the conference of the reservation pReservationID.
+        /// </summary>
+        public static async Task<string> GetConferenceName(int pReservationID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -47,5 +47,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The name that a contact is shown by.
+        /// </summary>
+        public static string ContactDisplayName(SdlContactModel pContact)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

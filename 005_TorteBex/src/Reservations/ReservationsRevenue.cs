@@ -5,6 +5,7 @@ using Infrastructure.Common.Structs;
 using Infrastructure.Common.Utilities;
 using TorteBex.ReportConverter;
 using BelraBex;
+using Infrastructure.Common.Enums;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -29,6 +29,7 @@ namespace Infrastructure.Common.Enums
         ClientChargebackINC,
         ClientChargebackEXC,
         ClientBreakageINC,
-        ClientBreakageEXC
+        ClientBreakageEXC,
+        External
     }
 }

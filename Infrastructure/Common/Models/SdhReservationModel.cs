@@ -61,5 +61,6 @@ namespace Infrastructure.Common.Models
         public int ReservationStatusID { get; set; }
         public bool Saved { get; set; }
         public int VenueID { get; set; }
+        public int BookedByContactID { get; set; }
     }
 }

@@ -7,5 +7,7 @@ namespace Infrastructure.Common.Models
     {
         public string EmailAddress { get; set; }
         public int BuyerInvoiceType { get; set; }
+        public string TelNo { get; set; }
+        public string FaxNo { get; set; }
     }
 }

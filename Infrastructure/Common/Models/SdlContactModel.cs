@@ -23,5 +23,7 @@ namespace Infrastructure.Common.Models
         public string Firstname { get; set; }
         public string Lastname { get; set; }
         public int CountryID { get; set; }
+        public string TelNumberWork { get; set; }
+        public string FaxNumberWork { get; set; }
     }
 }
