@@ -6,7 +6,6 @@ using System.Linq;
 using Wrapper;
 using Infrastructure.Common.PMS2WEB.Models;
 using Infrastructure.Common.PMS2WEB.Structs;
-using Infrastructure.Common.SDBTypes.ObjectsRequestStructs;
 using Infrastructure.Common;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
@@ -24,11 +23,13 @@ using Infrastructure.Common.Structs.ChannelManagement;
 using static ChannelManagement.VenueChannels;
 using ChannelManagementStructs = Infrastructure.Common.Structs.ChannelManagement;
 using static Logging.CustomLogger;
-using static Infrastructure.Common.Enums;
+using Infrastructure.Common.Enums;
 using static Infrastructure.Common.Models.SdhMonthRatesModel;
 using static Infrastructure.Common.Structs.AccountRatesInfo;
 using Infrastructure.Common.IntegrationsAPI.Models;
 using static DatabaseHandlers.DatabaseHandler;
+using RoomsSetup = ChannelManagement.ChannelManagementStructs.RoomsSetup;
+using VenueChannelInfo = Infrastructure.Common.PMS2WEB.Structs.VenueChannelInfo;
 
 namespace ChannelManagement
 {
@@ -92,9 +93,9 @@ namespace ChannelManagement
                         mVenueChannelInfo.mChannel.ChannelID == 549 ||
                         mVenueChannelInfo.mChannel.ChannelID == 84;
 
-                    if (ProductTypes != null && Products != null)
+                    if (SdlCache.ProductTypes != null && SdlCache.Products != null)
                     {
-                        foreach (var T in ProductTypes)
+                        foreach (var T in SdlCache.ProductTypes)
                         {
                             if (T.IsActive && T.ProductTypeType == ProductTypeTypes.ACCOMODATION)
                             {
@@ -112,7 +113,7 @@ namespace ChannelManagement
                                     {
                                         OnlineRoomTypeModel room = ListIsNullOrEmpty(mWebRoomTypes) ? null : mWebRoomTypes.FirstOrDefault(R => R.ProductTypeID == T.ProductTypeID);
 
-                                        foreach (var P in Products)
+                                        foreach (var P in SdlCache.Products)
                                         {
                                             if (P.IsActive && P.ProductTypeID == T.ProductTypeID && !P.IsHidden)
                                             {
@@ -171,7 +172,7 @@ namespace ChannelManagement
                     var products = await this.GetChannelRoomsLinkedToChannel();
                     var linkedProductIDs = products.Select(R => R.ProductID).ToList();
                     productIDs = string.Join(",", linkedProductIDs);
-                    if (string.IsNullOrEmpty(productIDs) || !Products.Any(P => P.ProductTypeID == pRoomTypeID && linkedProductIDs.Any(R => R == P.ProductID)))
+                    if (string.IsNullOrEmpty(productIDs) || !SdlCache.Products.Any(P => P.ProductTypeID == pRoomTypeID && linkedProductIDs.Any(R => R == P.ProductID)))
                     {
                         return roomRateAvailability;
                     }
@@ -507,7 +508,7 @@ namespace ChannelManagement
 
                 // Only accommodation products are looked up. Rows in pData for any other product
                 // are skipped in both the delete and the upload steps.
-                var productLookup = Products
+                var productLookup = SdlCache.Products
                     .Where(p => IsAccommodation(p.ProductID))                     // keep your IsAccommodation check
                     .ToDictionary(p => p.ProductID, p => p);
 

@@ -22,12 +22,32 @@ namespace BelraBex
         /// <summary>
         /// The name of the table pPosTabID.
         /// </summary>
-        public static async Task<string> GetName(int pPosTabID)
+        public static Task<string> GetName(int pPosTabID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Task<SdhPosTabModel> Save(SdhPosTabModel pPosTab)
         {
             throw new NotImplementedException();
         }
 
         /// <summary>
+        /// The user who holds the table pPosTabID.
+        /// </summary>
+        public static Task<int> GetUserIDForPosTab(int pPosTabID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The IDs of the tables that are open.
+        /// </summary>
+        public static Task<List<int>> GetOpenPostabIDs()
+        {
+            throw new NotImplementedException();
+        }
+
         /// The unprocessed products of the reservation pResID, for the account or contact when given.
         /// </summary>
         public static async Task<List<ReservationProductDetails>> GetResUnProcessedProducts(int pResID, int pAccountID, int pContactID)

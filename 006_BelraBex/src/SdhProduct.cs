@@ -89,6 +89,16 @@ namespace BelraBex
             throw new NotImplementedException();
         }
 
+        public static string GetProductTypeName(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static Task<SdhProductModel> Save(SdhProductModel pProduct)
+        {
+            throw new NotImplementedException();
+        }
+
         /// <summary>
         /// Whether the product is a general expense rather than stock.
         /// </summary>
@@ -125,6 +135,14 @@ namespace BelraBex
         /// Books pQuantityChange of the product pProductID in or out of the storage area pStorageAreaID.
         /// </summary>
         public static async Task UpdateStockOnHand(int pProductID, int pStorageAreaID, decimal pQuantityChange, decimal pQuantity, bool pIsReceived, int pActiveUserID, decimal pCostPrice, string pReference, string pComment, int pTransactionID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// How the product pProductID is measured.
+        /// </summary>
+        public static Infrastructure.Common.Enums.MeasurementTypes GetProductMeasurementType(int pProductID)
         {
             throw new NotImplementedException();
         }

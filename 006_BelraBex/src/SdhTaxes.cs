@@ -79,6 +79,13 @@ namespace BelraBex
         }
 
         /// <summary>
+        /// The IDs of the taxes of the product category pCategoryID.
+        /// </summary>
+        public static async Task<List<int>> GetTaxIDs(int pCategoryID, bool pIsMainCategory = false)
+        {
+            throw new NotImplementedException();
+        }
+
         /// The ID of the venue's default tax.
         /// </summary>
         public static int GetDefaultTaxID()

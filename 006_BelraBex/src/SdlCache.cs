@@ -52,7 +52,7 @@ namespace BelraBex
 
         public static bool ListIsNullOrEmpty<T>(IList<T> pList)
         {
-            throw new NotImplementedException();
+            return pList == null || pList.Count == 0;
         }
 
         public static T DeepCopy<T>(T pObject)
@@ -92,6 +92,13 @@ namespace BelraBex
         public static SdlVenueInfoModel ActiveVenueFromDB { get { throw new NotImplementedException(); } }
 
         /// <summary>
+        /// Whether the channel pChannelID is an online channel rather than the venue's own website.
+        /// </summary>
+        public static bool IsOnlineChannel(int pChannelID)
+        {
+            throw new NotImplementedException();
+        }
+
         /// The venue's payment types.
         /// </summary>
         public static List<SdlPaymentTypeModel> PaymentTypes { get; set; }
@@ -163,6 +170,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        public static List<SdlMealCategoryModel> MealCategories { get; set; }
+
+        /// <summary>
+        /// The Zapper sites whose payments are being fetched.
+        /// </summary>
+        public static List<long> ActiveZapperSites { get; set; }
 
         /// <summary>
         /// Whether pList is null or holds nothing.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Infrastructure.Common.Enums;
 
 namespace BelraBex.Utils
@@ -9,20 +10,33 @@ namespace BelraBex.Utils
     public class WebRequests
     {
         /// <summary>
-        /// A request: its method, address, credentials and the log type that its errors go to.
+        /// A header sent with a request besides the usual ones.
         /// </summary>
-        public struct RequestStruct
+        public struct ExtraHeader
         {
-            public string Method;
-            public string URL;
-            public bool AuthorizeHeader;
-            public string UserName;
-            public string Password;
-            public LordaliaLogType LogType;
+            public string Name;
+            public string Value;
         }
 
         /// <summary>
-        /// Sends the request and returns the response's body.
+        /// What a request sends and how: its address, method, credentials, content types and
+        /// headers, and the log type that its failures are logged under.
+        /// </summary>
+        public struct RequestStruct
+        {
+            public string URL;
+            public string Method;
+            public bool AuthorizeHeader;
+            public string UserName;
+            public string Password;
+            public string ContentType;
+            public string Accept;
+            public LordaliaLogType LogType;
+            public List<ExtraHeader> ExtraHeaders;
+        }
+
+        /// <summary>
+        /// Sends the request and answers the response's text.
         /// </summary>
         public static string DoWebRequest(RequestStruct pRequest, bool pLogErrors)
         {

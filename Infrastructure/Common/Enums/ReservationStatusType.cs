@@ -6,6 +6,7 @@ namespace Infrastructure.Common.Enums
     /// </summary>
     public enum ReservationStatusType
     {
-        Cancelled = 5
+        Cancelled = 5,
+        CheckedIn = 2
     }
 }

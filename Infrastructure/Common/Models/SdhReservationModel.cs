@@ -62,5 +62,6 @@ namespace Infrastructure.Common.Models
         public bool Saved { get; set; }
         public int VenueID { get; set; }
         public int BookedByContactID { get; set; }
+        public bool IsTempStorage { get; set; }
     }
 }

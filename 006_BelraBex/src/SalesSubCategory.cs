@@ -1,0 +1,17 @@
+using Infrastructure.Common.Models;
+using System;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// Sales sub categories of products.
+    /// </summary>
+    public class SalesSubCategory
+    {
+
+        public static SalesSubCategoryModel GetSalesSubCategory(int pSalesSubCategoryID)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
