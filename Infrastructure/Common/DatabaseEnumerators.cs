@@ -10,8 +10,8 @@ namespace Infrastructure.Common
         /// </summary>
         public enum AccountTypes
         {
-            Patron = 2,
-            Employee = 7
+            Employee = 2,
+            Patron = 7
         }
 
         /// <summary>

@@ -13,7 +13,6 @@ using BelraBex;
 using TorteBex;
 using TorteBex.ReportConverter;
 using Infrastructure.Common.Models;
-using Infrastructure.Common.Messaging;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Utilities;
 

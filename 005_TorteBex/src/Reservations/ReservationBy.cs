@@ -6,11 +6,9 @@ using ClosedXML.Excel;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
-using Infrastructure.Common.Models.GarletorReportModels;
 using TorteBex.ReportConverter;
 using BelraBex;
 using DatabaseHandlers;
-using Wrapper;
 
 namespace TorteBex.Reservations
 {

@@ -6,12 +6,12 @@ namespace Infrastructure.Common.Models
     public class SdlAccountTypes
     {
         /// <summary>
-        /// The account types that every venue has (SdAccounts.AccountTypeID): 2 the patrons', 7 the staff's.
+        /// The account types that every venue has (SdAccounts.AccountTypeID): 2 the staff's, 7 the patrons'.
         /// </summary>
         public enum DefaultTypeEnum
         {
-            patron = 2,
-            staff = 7
+            staff = 2,
+            patron = 7
         }
     }
 }

@@ -1,0 +1,10 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A location of the venue that rooms belong to.
+    /// </summary>
+    public class Location
+    {
+        public int LocationID { get; set; }
+    }
+}
