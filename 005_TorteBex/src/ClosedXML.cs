@@ -321,6 +321,11 @@ namespace TorteBex
             throw new NotImplementedException();
         }
 
+        public void setCellValue(int pRow, string pCol, object pValue)
+        {
+            throw new NotImplementedException();
+        }
+
         public void setCellFormat(int pRow, int pCol, string pFormat)
         {
             throw new NotImplementedException();

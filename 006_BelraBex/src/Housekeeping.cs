@@ -6,12 +6,12 @@ using Infrastructure.Common.Models;
 namespace BelraBex
 {
     /// <summary>
-    /// Housekeeping: the venue's locations and their rooms.
+    /// Housekeeping of the rooms.
     /// </summary>
     public class Housekeeping
     {
         /// <summary>
-        /// The venue's locations.
+        /// Every location of the venue.
         /// </summary>
         public static async Task<List<Location>> GetLocations()
         {

@@ -4,11 +4,12 @@ namespace Infrastructure.Common.Enums
     /// The kind of a product type, as SdlProductTypes.ProductTypeType and
     /// SdTransactions.ProductTypeType store it. The SQL of the reports gives the numbers: 0 is
     /// accommodation (rooms), 1 extras (point-of-sale sales and other charges), 2 conference.
-    /// Names of one kind share its number.
+    /// Names of one kind share its number. No SQL of the code fixes the number of the delegates.
     /// </summary>
     public enum ProductTypeTypes
     {
         Accommodation = 0,
+        ACCOMM = 0,
         ACCOMMODATION = 0,
         ACCOMODATION = 0,
         SDLACCOMMODATION = 0,
@@ -21,10 +22,13 @@ namespace Infrastructure.Common.Enums
         Restaurant = 1,
         Linked = 1,
         Conference = 2,
+        CONFS = 2,
         CONFERENCE = 2,
         ConferenceRoom = 2,
         None = 3,
         Departmental = 6,
-        Menu = 8
+        Menu = 8,
+        Delegates = 12,
+        DELEGATES = 12
     }
 }

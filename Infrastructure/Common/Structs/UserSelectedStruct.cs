@@ -1,30 +1,30 @@
 namespace Infrastructure.Common.Structs
 {
     /// <summary>
-    /// The options that the user chose for the user-selected transactions report.
+    /// The user's choices for the user-selected transaction report.
     /// </summary>
     public struct UserSelectedStruct
     {
-        public int AccountID;
-        public int ByDateRadio;
-        public int CategoryTypeSelection;
-        public int FilterBySelection;
-        public int LocationSelection;
-        public int RoomTypeSelection;
-        public int TransOptionsID;
-        public int UserID;
-        public bool AccountChecked;
-        public bool ArrivalChecked;
-        public bool BookedByChecked;
-        public bool DepartureChecked;
-        public bool DetailedTrans;
-        public bool GuestChecked;
-        public bool InActiveProds;
-        public bool LocationChecked;
-        public bool MainCategory;
-        public bool NationalityChecked;
-        public bool NoShowChecked;
-        public bool RoomTypeChecked;
-        public bool UserChecked;
+        public int UserID { get; set; }
+        public int AccountID { get; set; }
+        public int ByDateRadio { get; set; }
+        public int CategoryTypeSelection { get; set; }
+        public int TransOptionsID { get; set; }
+        public int FilterBySelection { get; set; }
+        public int RoomTypeSelection { get; set; }
+        public int LocationSelection { get; set; }
+        public bool DetailedTrans { get; set; }
+        public bool InActiveProds { get; set; }
+        public bool MainCategory { get; set; }
+        public bool AccountChecked { get; set; }
+        public bool ArrivalChecked { get; set; }
+        public bool BookedByChecked { get; set; }
+        public bool DepartureChecked { get; set; }
+        public bool GuestChecked { get; set; }
+        public bool LocationChecked { get; set; }
+        public bool NationalityChecked { get; set; }
+        public bool NoShowChecked { get; set; }
+        public bool RoomTypeChecked { get; set; }
+        public bool UserChecked { get; set; }
     }
 }
