@@ -70,6 +70,11 @@ namespace BelraBex
             throw new NotImplementedException();
         }
 
+        public static bool IsTypeAccommodation(int pProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
         public static int GetMaxPax(int pProductTypeID)
         {
             throw new NotImplementedException();

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System;
 using System.Data;
 using System.Threading.Tasks;
+using DatabaseHandlers.DatabaseInterface;
+using System.Data.Common;
+using System.Data;
 using Infrastructure.Common.Models;
 
 namespace BelraBex
@@ -38,7 +41,7 @@ namespace BelraBex
 
         /// The name of the account pAccountID.
         /// </summary>
-        public static async Task<string> GetName(int pAccountID)
+        public static async Task<string> GetName(int pAccountID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
             throw new NotImplementedException();
         }

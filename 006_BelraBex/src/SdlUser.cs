@@ -27,6 +27,11 @@ namespace BelraBex
             throw new NotImplementedException();
         }
 
+        public static async Task<SdlUserModel> Load(int pUserID)
+        {
+            throw new NotImplementedException();
+        }
+
         /// <summary>
         /// The user pUserID from the cached users, or null when the cache does not hold it.
         /// </summary>

@@ -6,11 +6,9 @@ using ClosedXML.Excel;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
-using Infrastructure.Common.Models.GarletorReportModels;
 using TorteBex.ReportConverter;
 using BelraBex;
 using DatabaseHandlers;
-using Wrapper;
 
 namespace TorteBex.Reservations
 {
@@ -656,7 +654,7 @@ namespace TorteBex.Reservations
 
 			if (GarletorCache.ReservationStatuses != null)
 			{
-				foreach (GarletorReservationStatusModel ResStat in GarletorCache.ReservationStatuses)
+				foreach (SdlReservationStatusModel ResStat in GarletorCache.ReservationStatuses)
 				{
 					if (ResStat.IsActive)
 					{

@@ -61,6 +61,7 @@ namespace Infrastructure.Common.Models
         public int ReservationStatusID { get; set; }
         public bool Saved { get; set; }
         public int VenueID { get; set; }
+        public int BookedByContactID { get; set; }
         public bool IsTempStorage { get; set; }
     }
 }
