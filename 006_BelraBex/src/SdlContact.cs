@@ -47,5 +47,21 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The name that a contact is shown by.
+        /// </summary>
+        public static string ContactDisplayName(SdlContactModel pContact)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The title, first name and surname of the contact pContactID.
+        /// </summary>
+        public static async Task<string> GetTitleNameSurname(int pContactID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

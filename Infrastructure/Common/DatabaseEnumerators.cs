@@ -13,5 +13,13 @@ namespace Infrastructure.Common
             Employee = 2,
             Patron = 7
         }
+
+        /// <summary>
+        /// Fixed products (SdTransactions.ProductID): 3 is the cancellation fee.
+        /// </summary>
+        public enum Products
+        {
+            Cancellation = 3
+        }
     }
 }

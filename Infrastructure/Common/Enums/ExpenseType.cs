@@ -31,6 +31,7 @@ namespace Infrastructure.Common.Enums
         ClientChargebackEXC,
         ClientBreakageINC,
         ClientBreakageEXC,
+        External,
         IncomeAdjustment,
         Discount = 5
     }
