@@ -180,19 +180,19 @@ namespace TorteBex.Cashup
 
             mExcel.setRowFontBold(mRow);
 
-            mCol = 1; mExcel.setColAlignment(mCol++, ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
-            mExcel.setColAlignment(mCol++, ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
-            mExcel.setColAlignment(mCol++, ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
-            mExcel.setColAlignment(mCol++, ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
-            mExcel.setColAlignment(mCol++, ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
-            mExcel.setColAlignment(mCol++, ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
-            mExcel.setColAlignment(mCol++, ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
-            mExcel.setColAlignment(mCol++, ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
-            mExcel.setColAlignment(mCol++, ClosedXML.Excel.XLDrawingHorizontalAlignment.Right);
-            mExcel.setColAlignment(mCol++, ClosedXML.Excel.XLDrawingHorizontalAlignment.Right);
-            mExcel.setColAlignment(mCol++, ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
-            mExcel.setColAlignment(mCol++, ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
-            mExcel.setColAlignment(mCol++, ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
+            mCol = 1; mExcel.setColAlignment(mCol++, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
+            mExcel.setColAlignment(mCol++, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
+            mExcel.setColAlignment(mCol++, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
+            mExcel.setColAlignment(mCol++, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
+            mExcel.setColAlignment(mCol++, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
+            mExcel.setColAlignment(mCol++, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
+            mExcel.setColAlignment(mCol++, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
+            mExcel.setColAlignment(mCol++, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
+            mExcel.setColAlignment(mCol++, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Right);
+            mExcel.setColAlignment(mCol++, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Right);
+            mExcel.setColAlignment(mCol++, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
+            mExcel.setColAlignment(mCol++, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
+            mExcel.setColAlignment(mCol++, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
 
             mCol = 1;
             mExcel.setColWidth(mCol++, 18);

@@ -245,12 +245,12 @@ namespace TorteBex.Invoices
             decimal totalRowAmount = 0, productTypeAmount = 0;
             if (GarletorCache.ProductTypes != null)
             { 
-                foreach (BrameviaProductTypeModel ProdT in GarletorCache.ProductTypes)
+                foreach (SdhProductTypeModel ProdT in GarletorCache.ProductTypes)
                 {
                     if (ProdT.IsActive == true)
                     {
                         productTypeAmount = 0;
-                        foreach (BrameviaProductModel Prod in GarletorCache.Products)
+                        foreach (SdhProductModel Prod in GarletorCache.Products)
                         {
                             if (ProdT.ProductTypeID == Prod.ProductTypeID)
                             {
@@ -480,7 +480,7 @@ namespace TorteBex.Invoices
         {
             if (GarletorCache.ProductTypes != null)
             {
-                foreach (BrameviaProductTypeModel ProdT in GarletorCache.ProductTypes)
+                foreach (SdhProductTypeModel ProdT in GarletorCache.ProductTypes)
                 {
                     if (ProdT.IsActive == true)
                     {

@@ -6,5 +6,6 @@ namespace Infrastructure.Common.Models
     public class ProductCostPrices
     {
         public decimal AverageCostPrice { get; set; }
+        public decimal TotalCostPrice { get; set; }
     }
 }
