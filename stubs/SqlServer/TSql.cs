@@ -1173,6 +1173,7 @@ namespace SqlServerStandIn
                 }
                 tokens.Add(token);
             }
+            ForXmlPath(tokens);
             DateArithmetic(tokens);
             Concatenation(tokens);
             return tokens;
@@ -1212,6 +1213,58 @@ namespace SqlServerStandIn
                 else if (depth == 0 && pTokens[j].Is(pWord)) return j;
             }
             throw new NotSupportedException("CAST without AS");
+        }
+
+        /// <summary>
+        /// (SELECT e [AS [text()]] FROM .. FOR XML PATH('')), which joins the rows' e, becomes
+        /// (SELECT group_concat(__x, '') FROM (SELECT e AS __x FROM ..)).
+        /// </summary>
+        private static void ForXmlPath(List<Token> pTokens)
+        {
+            for (int i = 0; i < pTokens.Count; i++)
+            {
+                if (!pTokens[i].Is("FOR")) continue;
+                int xml = NextWord(pTokens, i + 1);
+                if (xml >= pTokens.Count || !pTokens[xml].Is("XML")) continue;
+                int path = NextWord(pTokens, xml + 1);
+                int open = NextWord(pTokens, path + 1);
+                if (!pTokens[path].Is("PATH") || open >= pTokens.Count || pTokens[open].Value != "(") throw new NotSupportedException("FOR XML other than PATH('')");
+                int close = Close(pTokens, open);
+                int start = Open(pTokens, FindEnclosingClose(pTokens, i));
+                int select = NextWord(pTokens, start + 1);
+                if (!pTokens[select].Is("SELECT")) throw new NotSupportedException("FOR XML outside a subquery");
+                int from = -1;
+                int depth = 0;
+                for (int j = select + 1; j < i; j++)
+                {
+                    if (pTokens[j].Value == "(") depth++;
+                    else if (pTokens[j].Value == ")") depth--;
+                    else if (depth == 0 && pTokens[j].Is("FROM")) { from = j; break; }
+                }
+                List<Token> items = pTokens.GetRange(select + 1, (from >= 0 ? from : i) - select - 1);
+                int alias = -1;
+                for (int k = FindTop(items, 0, "AS"); k >= 0; k = FindTop(items, k + 1, "AS")) alias = k;
+                if (alias >= 0) items = items.Take(alias).ToList();
+                List<Token> replacement = new List<Token> { T(Kind.Word, "SELECT group_concat(__x, '') FROM "), T(Kind.Symbol, "("), T(Kind.Word, "SELECT"), T(Kind.Space, " ") };
+                replacement.AddRange(items);
+                replacement.Add(T(Kind.Word, " AS __x "));
+                if (from >= 0) replacement.AddRange(pTokens.GetRange(from, i - from));
+                replacement.Add(T(Kind.Symbol, ")"));
+                pTokens.RemoveRange(select, close - select + 1);
+                pTokens.InsertRange(select, replacement);
+                i = select;
+            }
+        }
+
+        private static int FindEnclosingClose(List<Token> pTokens, int pFrom)
+        {
+            int depth = 0;
+            for (int j = pFrom; j < pTokens.Count; j++)
+            {
+                if (pTokens[j].Value == "(") depth++;
+                else if (pTokens[j].Value == ")" && depth-- == 0) return j;
+            }
+            throw new NotSupportedException("FOR XML outside a subquery");
         }
 
         /// <summary>

@@ -44,6 +44,7 @@ namespace SqlServerStandIn
             pConnection.CreateFunction("CHARINDEX", (object[] a) => Null(a[0], a[1]) ? null : (object)(long)(Text(a[1]).IndexOf(Text(a[0]), a.Length > 2 ? Math.Max(0, Convert.ToInt32(a[2]) - 1) : 0, StringComparison.OrdinalIgnoreCase) + 1), true);
             pConnection.CreateFunction("SQLLEFT", (object[] a) => Null(a[0]) ? null : Text(a[0]).Substring(0, Math.Min(Text(a[0]).Length, Convert.ToInt32(a[1]))), true);
             pConnection.CreateFunction("SQLRIGHT", (object[] a) => Null(a[0]) ? null : Text(a[0]).Substring(Math.Max(0, Text(a[0]).Length - Convert.ToInt32(a[1]))), true);
+            pConnection.CreateFunction("STUFF", (object[] a) => Null(a[0], a[1], a[2]) ? null : Stuff(Text(a[0]), Convert.ToInt32(a[1]), Convert.ToInt32(a[2]), Null(a[3]) ? string.Empty : Text(a[3])), true);
             pConnection.CreateFunction("FLOOR", (object[] a) => Null(a[0]) ? null : (object)Math.Floor(Convert.ToDouble(a[0], CultureInfo.InvariantCulture)), true);
             pConnection.CreateFunction("CEILING", (object[] a) => Null(a[0]) ? null : (object)Math.Ceiling(Convert.ToDouble(a[0], CultureInfo.InvariantCulture)), true);
             pConnection.CreateFunction("ROUND", (object[] a) => Null(a[0]) ? null : (object)Round(Convert.ToDecimal(a[0], CultureInfo.InvariantCulture), a.Length > 1 ? Convert.ToInt32(a[1]) : 0, a.Length > 2 && Convert.ToInt32(a[2]) != 0), true);
@@ -54,6 +55,18 @@ namespace SqlServerStandIn
         }
 
         #region Helpers
+
+        /// <summary>
+        /// STUFF(text, start, length, replacement): NULL when start is outside the text.
+        /// </summary>
+        private static string Stuff(string pText, int pStart, int pLength, string pReplacement)
+        {
+            if (pStart < 1 || pStart > pText.Length || pLength < 0)
+            {
+                return null;
+            }
+            return pText.Substring(0, pStart - 1) + pReplacement + pText.Substring(Math.Min(pText.Length, pStart - 1 + pLength));
+        }
 
         /// <summary>
         /// ROUND(value, length[, function]): a function other than 0 truncates.
