@@ -1,6 +1,5 @@
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
-using Google.Authenticator;
 using Infrastructure.Common;
 using Infrastructure.Common.Constants;
 using Infrastructure.Common.Enums;
@@ -35,7 +34,6 @@ using System.Data;
 using System.Data.Common;
 using System.IO;
 using System.Threading.Tasks;
-using WEBAPI.Attributes;
 using ZapperInterface;
 using static CommunicationWrapper.CommunicationCode;
 

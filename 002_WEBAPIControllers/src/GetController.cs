@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using System.Collections.Generic;
-using WEBAPI.Attributes;
 using DatabaseHandlers;
 using Logging;
 using Infrastructure.Common.Utilities;

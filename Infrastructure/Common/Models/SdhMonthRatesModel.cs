@@ -44,5 +44,12 @@ namespace Infrastructure.Common.Models
             public decimal[] mChild2pp;
             public decimal[] mChild3pp;
         }
+
+        /// <summary>
+        /// The rates of a rate name as the rate change manager reads and saves them.
+        /// </summary>
+        public class APIRateValues
+        {
+        }
     }
 }

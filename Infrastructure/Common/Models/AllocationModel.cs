@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// An allocation of products to an account.
+    /// </summary>
+    public class AllocationModel
+    {
+    }
+}

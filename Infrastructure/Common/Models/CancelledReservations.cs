@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A cancelled reservation that can be restored.
+    /// </summary>
+    public class CancelledReservations
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A user's cash-ups, summarised.
+    /// </summary>
+    public class CashUpManagementReportData
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// What the cash-up management report covers.
+    /// </summary>
+    public class CashUpManagementReportParams
+    {
+    }
+}

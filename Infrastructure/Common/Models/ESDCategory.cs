@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A category of the ESD (fiscal device) interface.
+    /// </summary>
+    public class ESDCategory
+    {
+    }
+}

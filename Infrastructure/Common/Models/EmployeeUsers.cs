@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// An employee in a drop-down list.
+    /// </summary>
+    public class EmployeeUsers
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A product that the invoice layout lists on its own line.
+    /// </summary>
+    public class InvoiceSetupDoNotSummarizeModel
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A unit of measurement of a product.
+    /// </summary>
+    public class Measurements
+    {
+    }
+}

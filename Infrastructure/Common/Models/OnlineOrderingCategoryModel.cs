@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A sales category of online ordering.
+    /// </summary>
+    public class OnlineOrderingCategoryModel
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// The operating hours of online ordering.
+    /// </summary>
+    public class OnlineOrderingOperatingHoursModel
+    {
+    }
+}

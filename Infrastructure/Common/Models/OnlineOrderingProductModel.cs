@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A product offered by online ordering.
+    /// </summary>
+    public class OnlineOrderingProductModel
+    {
+    }
+}

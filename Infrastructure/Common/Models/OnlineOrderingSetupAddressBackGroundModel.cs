@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// The address background image of the online ordering website.
+    /// </summary>
+    public class OnlineOrderingSetupAddressBackGroundModel
+    {
+    }
+}

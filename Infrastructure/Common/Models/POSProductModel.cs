@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A product as the POS shows it.
+    /// </summary>
+    public class POSProductModel
+    {
+    }
+}

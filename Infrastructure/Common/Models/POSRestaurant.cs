@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A restaurant of the tablet POS interface.
+    /// </summary>
+    public class POSRestaurant
+    {
+    }
+}

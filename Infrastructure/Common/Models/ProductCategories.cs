@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A product type with its main and sub categories.
+    /// </summary>
+    public class ProductCategories
+    {
+    }
+}

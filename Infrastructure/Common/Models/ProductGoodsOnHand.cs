@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A product's goods on hand in a storage area.
+    /// </summary>
+    public class ProductGoodsOnHand
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A day end with its revenue budget.
+    /// </summary>
+    public class RevenueBudgetsDayEnds
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A contact type of the lookup list.
+    /// </summary>
+    public class SdlContactTypeModel
+    {
+    }
+}

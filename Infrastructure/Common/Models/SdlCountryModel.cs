@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A country.
+    /// </summary>
+    public class SdlCountryModel
+    {
+    }
+}

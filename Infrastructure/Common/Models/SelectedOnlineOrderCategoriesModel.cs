@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A category selected for an online ordering terminal.
+    /// </summary>
+    public class SelectedOnlineOrderCategoriesModel
+    {
+    }
+}

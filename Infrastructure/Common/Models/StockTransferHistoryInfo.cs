@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A stock transfer in the transfer history.
+    /// </summary>
+    public class StockTransferHistoryInfo
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// What the stock transfer history is searched for.
+    /// </summary>
+    public class StockTransferHistorySearchParams
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A stock transfer to save.
+    /// </summary>
+    public class StockTransferInfo
+    {
+    }
+}

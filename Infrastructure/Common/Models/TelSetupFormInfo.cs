@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// The settings of the telephone interface setup form.
+    /// </summary>
+    public class TelSetupFormInfo
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Infrastructure.Common.Structs
+{
+    /// <summary>
+    /// Which reservation status changes the user may make.
+    /// </summary>
+    public struct StatusChangeAllowed
+    {
+    }
+}
