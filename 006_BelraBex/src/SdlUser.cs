@@ -18,5 +18,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The first and last name of the user pUserID.
+        /// </summary>
+        public static string GetUserFirstLastName(int pUserID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -1,7 +1,7 @@
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// A referal (how the guest heard of the venue).
+    /// A referral (business source) of the venue (SdlReferals).
     /// </summary>
     public class SdlReferalModel
     {

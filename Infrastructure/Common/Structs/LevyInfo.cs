@@ -10,12 +10,12 @@ namespace Infrastructure.Common.Structs
     public struct LevyInfo
     {
         public int mLevyID;
+        public string mName;
         public string mDescription;
         public double mAmount;
         public LevyAmountTypes mAmountType;
         public bool mAccomOnly;
         public bool mIsActive;
-        public string mName;
         public List<TaxInfo> mTaxes;
     }
 }
