@@ -3,15 +3,8 @@ using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common;
 using Infrastructure.Common.Constants;
 using Infrastructure.Common.Enums;
-using Infrastructure.Common.EventModels;
 using Infrastructure.Common.Models;
-using Infrastructure.Common.Models.AccountModels;
-using Infrastructure.Common.Models.CRSModels;
-using Infrastructure.Common.Models.Point_Of_Sale;
 using Infrastructure.Common.Models.SdlReportModels;
-using Infrastructure.Common.Models.LordaliaEntityModels;
-using Infrastructure.Common.Models.User;
-using Infrastructure.Common.Models.User.Permission;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Utilities;
 using Logging;
@@ -35,7 +28,6 @@ using System.Data.Common;
 using System.IO;
 using System.Threading.Tasks;
 using ZapperInterface;
-using static CommunicationWrapper.CommunicationCode;
 
 namespace WEBAPI.Controllers
 {

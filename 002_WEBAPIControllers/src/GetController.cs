@@ -11,20 +11,12 @@ using Infrastructure.Common.Structs;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Enums;
 
-using MethodsCore = BelraBex.SdlCore;
-using MethodsGeneral = BelraBex.SdlGeneral;
-using Methods = BelraBex.ReservationGuest;
 using MethodsInterface = BelraBex.SdlInterfaces;
-using static Infrastructure.Common.Models.Reservation;
 using TorteBex;
 using System;
-using Infrastructure.NEWHome;
-using BelraBex.Model;
-using BelraBex.Objects;
 using Microsoft.AspNetCore.StaticFiles;
 using System.Data;
 using System.Resources;
-using BelraBex.Localiser;
 using System.Data.Common;
 
 using TorteBex.Day_End;

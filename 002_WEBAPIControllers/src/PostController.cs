@@ -7,10 +7,7 @@ using System.Linq;
 using Microsoft.AspNetCore.Hosting;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Enums;
-using Infrastructure.Common.Structs.PMS2WEB.Models;
 using Infrastructure.Common.PMS2WEB.Models;
-using Infrastructure.Common.Models.PMSOnlinePortal;
-using WEBAPI.Models.Interfaces.SKC;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
 using System.Net.Http;
@@ -19,13 +16,10 @@ using Infrastructure.Common.Structs;
 using ZapperInterface;
 using Microsoft.Extensions.DependencyInjection;
 using BelraBex;
-using Infrastructure.Common.Structs.PMS2WEB;
-using Infrastructure.Common.Structs.DataBuilder;
 using DatabaseHandlers.DatabaseInterface;
 using DatabaseHandlers;
 using Infrastructure.Common.Utilities;
 using static Infrastructure.Common.Models.SdhMonthRatesModel;
-using Logging.Interface;
 
 namespace WEBAPI.Controllers
 {
