@@ -1,3 +1,5 @@
+using Infrastructure.Common.Models;
+using System.Collections.Generic;
 using System;
 using System.Threading.Tasks;
 
@@ -12,6 +14,14 @@ namespace BelraBex
         /// The date of the sales reconciliation pReconID.
         /// </summary>
         public static async Task<DateTime> GetSalesReconDate(int pReconID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The revenue summary of the product types for the dashboard.
+        /// </summary>
+        public static Task<DashboardRevenueModel> GetRevenueSummaryReportData(List<int> pProductType, bool pGross, DateTime pStartDate, DateTime pEndDate)
         {
             throw new NotImplementedException();
         }

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System;
 using System.Collections.Generic;
 
@@ -44,6 +45,14 @@ namespace BelraBex
         /// The database value pValue as an ID, as DBUtils.SQLObjectGetId reads it.
         /// </summary>
         public static int SQLObjectGetId(this object pValue)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Keeps the report pFile online for the user pActiveUserID.
+        /// </summary>
+        public static Task SaveToFile(this byte[] pFile, string pReportName, int pActiveUserID)
         {
             throw new NotImplementedException();
         }

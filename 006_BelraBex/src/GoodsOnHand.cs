@@ -1,3 +1,5 @@
+using System.Threading.Tasks;
+using System.Collections.Generic;
 using System;
 using Infrastructure.Common.Models;
 
@@ -12,6 +14,30 @@ namespace BelraBex
         /// The unit cost and unit price of the product in the storage area.
         /// </summary>
         public static void GetCostPricesForProductInStorageArea(SdhProductModel pProduct, int pStorageAreaID, ref decimal pUnitCost, ref decimal pUnitPrice)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The stock transfers that match the search.
+        /// </summary>
+        public static Task<List<StockTransferHistoryInfo>> LoadStockTransferHistory(StockTransferHistorySearchParams pSearchParams)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The goods on hand of the products in the storage area.
+        /// </summary>
+        public static Task<List<ProductGoodsOnHand>> GetProductOnHandData(int pStorageAreaID, List<int> pMasterProductIDs)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Saves the stock transfer on pDate.
+        /// </summary>
+        public static Task<bool> SaveStockTransferInfo(StockTransferInfo pTransferInfo, DateTime pDate)
         {
             throw new NotImplementedException();
         }

@@ -45,5 +45,21 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The products of the recipe on pForDate.
+        /// </summary>
+        public static Task<List<int>> GetRecipeProductIDs(int pRecipeID, DateTime pForDate)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The recipe products that contain the product on pForDate.
+        /// </summary>
+        public static Task<List<SdhProductModel>> LoadRecipeProductsContainingProduct(int pProductID, DateTime pForDate)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

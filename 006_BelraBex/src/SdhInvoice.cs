@@ -53,5 +53,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Whether all transactions of the reservation are invoiced.
+        /// </summary>
+        public static Task<bool> IsReservationFullyInvoiced(int pResID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

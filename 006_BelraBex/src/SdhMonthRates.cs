@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Infrastructure.Common.Enums;
 using DatabaseHandlers.DatabaseInterface;
 using System.Data.Common;
@@ -35,6 +36,22 @@ namespace BelraBex
         /// reservation pReservationID.
         /// </summary>
         public static async Task<DefEnums.RateType> GetRateType(DateTime pDate, int pRateNameID, int pProductTypeID, int pReservationID, IDatabase pDB = null, DbTransaction pDBTran = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The rates of the rate names for the months.
+        /// </summary>
+        public static Task<List<SdhMonthRatesModel.APIRateValues>> LoadAPIRates(int pFromMonth, int pFromYear, int pToMonth, int pToYear, List<int> pRateNameIDs)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Saves the rates from the channel.
+        /// </summary>
+        public static Task<bool> SaveAPIRates(List<SdhMonthRatesModel.APIRateValues> pRates, int pChannelID)
         {
             throw new NotImplementedException();
         }

@@ -26,5 +26,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Saves the POS tab.
+        /// </summary>
+        public static Task<SdhPosTabModel> Save(SdhPosTabModel pPosTab)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

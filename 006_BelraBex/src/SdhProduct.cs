@@ -128,5 +128,101 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Activates or deactivates the smaller unit product pSmallUnitProductID.
+        /// </summary>
+        public static Task<bool> RemoveSmallerUnitFromProduct(bool pIsActive, int pSmallUnitProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The next free scale product code.
+        /// </summary>
+        public static Task<string> GetNextScaleProdID()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The price of the smaller unit of the product.
+        /// </summary>
+        public static Task<decimal> GetSmallerUnitPrice(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The tax percentage of the product type.
+        /// </summary>
+        public static Task<string> GetProductTaxPerc(int pProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The highest tax percentage of the product.
+        /// </summary>
+        public static Task<string> GetProductHighestTaxPerc(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Whether stock was taken on the product.
+        /// </summary>
+        public static Task<bool> IsStockPerformedOnProduct(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Whether a rate uses the product.
+        /// </summary>
+        public static Task<bool> IsProductLinkedToRate(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Sets the product's price pPrice in the rates.
+        /// </summary>
+        public static Task<bool> DoProductRates(int pProductID, decimal pPrice)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The price of the product in the rate pRateNameID.
+        /// </summary>
+        public static Task<decimal> GetProductPrice(int pProductID, int pRateNameID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The deleted products or categories of the kinds asked for.
+        /// </summary>
+        public static List<DeletedProductsList> LoadDeletedProductsListStruct(bool pMainCategory, bool pProduct, bool pCategory, bool pSubCategory, bool pIsSmallerUnits, int pCategoryID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The products of the category that match pSearchStr.
+        /// </summary>
+        public static Task<List<ProductsList>> LoadProductsListStruct(int pCategoryID, int pSubCategoryID, bool pShowSmallerUnits, string pSearchStr, bool pIsMainCategory)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The telephone extension of the product (room).
+        /// </summary>
+        public static string GetProductTellExt(int pProdID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -21,5 +21,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Whether no product uses the status, so that it may be deactivated.
+        /// </summary>
+        public static Task<bool> MayDeactivate(int pProductStatusID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -69,5 +69,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The product type with its main and sub categories.
+        /// </summary>
+        public static ProductCategories GetAllMainAndSubCategories(int pProductTypeID, int pCategoryID2, int pCategoryID3, int pCategoryID4, int pCategoryID5)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

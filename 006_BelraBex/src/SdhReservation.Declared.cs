@@ -150,5 +150,117 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Invoices the cancellation fees of all history reservations up to pInvDate.
+        /// </summary>
+        public static Task<bool> InvoiceAllHistoryCancellationFees(DateTime pInvDate, int pActiveUserID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Invoices the transactions of all history reservations up to pInvDate.
+        /// </summary>
+        public static Task<ResponseStruct> InvoiceAllHistoryTransactions(DateTime pInvDate, int pActiveUserID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The cancelled reservations, only future ones if pFutureChecked.
+        /// </summary>
+        public static Task<List<CancelledReservations>> GetCancelledReservationStruct(bool pFutureChecked)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The cancelled conferences, only future ones if pFutureChecked.
+        /// </summary>
+        public static Task<List<CancelledConference>> GetCancelledConferenceStruct(bool pFutureChecked)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Records that the reservation was restored as pRestoredID.
+        /// </summary>
+        public static Task UpdateRestoredID(int pResID, int pRestoredID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The reservations that did not arrive.
+        /// </summary>
+        public static Task<List<NoShowReservations>> NoShowsReservations(bool pByArrivalDate, bool pByBalance, DateTime pArrivalDate)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Moves the reservation to the product pProductID.
+        /// </summary>
+        public static bool MoveReservationTo(ref SdhReservationModel pRes, int pProductID, bool pDoRate, ref string pMessage, ref string pCaption, bool pApplyTargetRate, int pActiveUserID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Changes the status of the reservation (and of its group if pEntireGroup).
+        /// </summary>
+        public static bool ChangeReservationStatus(ref SdhReservationModel pRes, int pChangeToStatus, bool pCheckGroup, bool pActiveUserMayCheckout, ref string pErrMessage, bool pEntireGroup, StatusChangeAllowed pAllowedStatus, int pActiveUserID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Whether the reservation has open POS tables.
+        /// </summary>
+        public static Task<bool> ReservationHasInHouseTables(SdhReservationModel pReservation)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Whether the reservations have a conference venue charge.
+        /// </summary>
+        public static Task<bool> CheckForConfVenueCharge(List<int> pOriginalResIDs)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Marks the reservations for the survey interface again.
+        /// </summary>
+        public static Task ResetSurveyReservations()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Marks the reservations as updated to the channel.
+        /// </summary>
+        public static Task<bool> SetResersUpdated(List<int> pResers, int pReservationStatusID, int pChannelID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Adds the contact to the reservation.
+        /// </summary>
+        public static Task AddContact(SdhReservationModel pModel, int pContactID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Saves the downloaded remark on its reservation.
+        /// </summary>
+        public static Task SaveLegacyRemark(DownloadStruct pRequest, int pActiveUserID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

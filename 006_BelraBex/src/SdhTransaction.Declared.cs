@@ -335,5 +335,85 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Whether the group has accommodation charges.
+        /// </summary>
+        public static Task<bool> GroupAccomChargeExist(SdhReservationModel pRes)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Moves the transactions of the reservation from one account to another.
+        /// </summary>
+        public static Task TransferAccountTransactions(int pResID, int pOldAccountID, int pNewAccountID, int pActiveUserID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Books a refund of pAmount.
+        /// </summary>
+        public static Task<bool> CreateRefund(int pResID, int pAccountID, decimal pAmount, int pRefundTypeID, int pActiveUserID, string pTerminalID, int pConfID, int pOriginalTranID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Books a cancellation fee of pAmount.
+        /// </summary>
+        public static Task CreateCancellationFee(int pResID, int pAccountID, decimal pAmount, int pActiveUserID, string pTerminalID, int pConfID, int pCancellationTransID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The payments of the reservation that can be refunded.
+        /// </summary>
+        public static Task<List<RefundTransactions>> GetRefundTransactions(int pResID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The payments that can be refunded, processed ones too if pIncludeProcessed.
+        /// </summary>
+        public static Task<List<RefundTransactions>> GetRefundTransactions(bool pIncludeProcessed)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The refunds of the payment.
+        /// </summary>
+        public static Task<List<RefundTransactions>> GetRefundedTransactions(int pPaymentTranID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The balance that can be refunded on the reservation.
+        /// </summary>
+        public static Task<decimal> GetRefundReservationBalance(int pResID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The number of transactions to fix.
+        /// </summary>
+        public static Task<int> CountTransactionsToFix()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Fixes the transactions that CountTransactionsToFix counts.
+        /// </summary>
+        public static Task<bool> FixTransactions(int pActiveUserID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

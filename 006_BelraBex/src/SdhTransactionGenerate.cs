@@ -1,3 +1,5 @@
+using Infrastructure.Common.Models;
+using System.Collections.Generic;
 using System;
 using System.Threading.Tasks;
 using Infrastructure.Common.Structs;
@@ -14,7 +16,7 @@ namespace BelraBex
             throw new NotImplementedException();
         }
 
-        public SdhTransactionGenerate(int pActiveTerminalID)
+        public SdhTransactionGenerate(string pActiveTerminalID)
         {
             throw new NotImplementedException();
         }
@@ -23,6 +25,14 @@ namespace BelraBex
         /// Books the charge pCharge for the user pActiveUserID.
         /// </summary>
         public Task ChargeReservation(ChargeInfo pCharge, int pActiveUserID, bool pIsDayEnd, bool pIsManual)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The room charges of the reservation at the rate pRateNameID, booked when pDoSave.
+        /// </summary>
+        public Task<List<SdhTransactionModel>> ChargeReservation(SdhReservationModel pRes, bool pDoSave, int pRateNameID, int pActiveUserID, bool pDoAccommodation, bool pDoExtras, bool pNoLongStay)
         {
             throw new NotImplementedException();
         }

@@ -44,5 +44,29 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Saves the account.
+        /// </summary>
+        public static Task<SdlAccountModel> Save(SdlAccountModel pAccount, int pActiveUserID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The accounts without a valid accounting code.
+        /// </summary>
+        public static Task<List<string>> GetInValidPastelAccounts(int pReconID, bool pIsDayEnd)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The account numbers that more than one account has.
+        /// </summary>
+        public static Task<List<string>> GetDuplicateAccNumbers()
+        {
+            throw new NotImplementedException();
+        }
     }
 }

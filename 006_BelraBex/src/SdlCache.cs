@@ -1,3 +1,5 @@
+using Infrastructure.Common.Enums;
+using System.Threading.Tasks;
 using Infrastructure.Common.Structs;
 using System;
 using System.Collections.Generic;
@@ -200,6 +202,45 @@ namespace BelraBex
         /// The name of a point of sale sale type.
         /// </summary>
         public static string GetSaleTypeName(int pSaleType)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The invoice layout of the venue.
+        /// </summary>
+        public static SdhInvoiceLayoutModel InvoiceLayout { get; set; }
+
+        /// <summary>
+        /// The contact types of the lookup list.
+        /// </summary>
+        public static List<SdlContactTypeModel> LuContactTypes { get; set; }
+
+        /// <summary>
+        /// The cache of the survey data for the web, loaded on first use.
+        /// </summary>
+        public static object SHD2WebCache { get { throw new NotImplementedException(); } }
+
+        /// <summary>
+        /// The rows that pSQL selects.
+        /// </summary>
+        public static Task<System.Data.DataSet> GetDataSet(string pSQL, string pSharedDBName, List<DBParam> pParams)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The first table of pDataSet.
+        /// </summary>
+        public static System.Data.DataTable GetDataTable(System.Data.DataSet pDataSet)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The name of the application pProd.
+        /// </summary>
+        public static string GetAppName(ShAppTypes pProd, bool pShortName)
         {
             throw new NotImplementedException();
         }

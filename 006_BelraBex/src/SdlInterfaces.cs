@@ -18,5 +18,21 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Saves the categories of the ESD interface.
+        /// </summary>
+        public static Task<bool> SaveCategories(List<ESDCategory> pCategories)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The settings of the telephone interface.
+        /// </summary>
+        public static Task<TelSetupFormInfo> GetTelSetupFormInfo(int pVenueID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

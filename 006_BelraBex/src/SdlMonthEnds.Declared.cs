@@ -1,3 +1,5 @@
+using Infrastructure.Common.Models;
+using System.Threading.Tasks;
 using System;
 using System.Collections.Generic;
 using Infrastructure.Common.Enums;
@@ -33,6 +35,14 @@ namespace BelraBex
         /// pReconID.
         /// </summary>
         public static void GetLedgerMovements(int pReconID, out decimal pMovementSum, out decimal pDepositSum, out decimal pPaymentSum)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Runs the month end pMonthEndID at pMonthEndDate.
+        /// </summary>
+        public static Task<bool> doMonthEnd(int pMonthEndID, DateTime pMonthEndDate, bool pDetailedRadioButton, MonthEndFilter pMonthEndFilter, bool pAccountSummaryButton, int pActiveUserID)
         {
             throw new NotImplementedException();
         }

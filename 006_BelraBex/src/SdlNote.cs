@@ -12,7 +12,7 @@ namespace BelraBex
         /// <summary>
         /// Saves pNote for the user pActiveUserID.
         /// </summary>
-        public static async Task Save(SdlNoteModel pNote, int pActiveUserID)
+        public static async Task<SdlNoteModel> Save(SdlNoteModel pNote, int pActiveUserID)
         {
             throw new NotImplementedException();
         }

@@ -1875,7 +1875,7 @@ namespace BelraBex
         /// How the venue raises the transactions of pRes: automatically, at the day end, not at
         /// all, or by raising its deposit.
         /// </summary>
-        public static async System.Threading.Tasks.Task<AutomateTransConsts> AutomateTransactions(SdhReservationModel pRes)
+        public static async System.Threading.Tasks.Task<AutomateTransConsts> AutomateTransactions(SdhReservationModel pRes, bool pIsCopy = false)
         {
             throw new NotImplementedException();
         }

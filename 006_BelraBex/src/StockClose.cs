@@ -15,5 +15,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The date of the last stock close.
+        /// </summary>
+        public static Task<DateTime> GetLastStockCloseDate()
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -13,5 +13,6 @@ namespace Infrastructure.Common.Models
         public int UserID { get; set; }
         public DateTime DueDate { get; set; }
         public bool Saved { get; set; }
+        public int EmployeeGroupID { get; set; }
     }
 }

@@ -66,5 +66,13 @@ namespace Infrastructure.Common.Utilities
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The IP address of this machine.
+        /// </summary>
+        public static string GetCurrentIP()
+        {
+            throw new NotImplementedException();
+        }
     }
 }
