@@ -47,9 +47,34 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// The products of the recipe on pForDate.
+        /// Every recipe on pDate, the active ones only when pActiveOnly is set.
         /// </summary>
-        public static Task<List<int>> GetRecipeProductIDs(int pRecipeID, DateTime pForDate)
+        public static async Task<List<RecipeStruct>> LoadAll(bool pActiveOnly, DateTime pDate)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Works the cost prices of the recipes out again for the user pActiveUserID; the second
+        /// item holds the recipes with their new cost prices.
+        /// </summary>
+        public static async Task<Tuple<bool, List<RecipeStruct>>> UpdateRecipesCostPrices(int pActiveUserID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The IDs of the products of the recipe pProductID on pDate.
+        /// </summary>
+        public static async Task<List<int>> GetRecipeProductIDs(int pProductID, DateTime pDate)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The quantity of the product pProductID in the recipe pRecipeID on pDate.
+        /// </summary>
+        public static async Task<decimal> GetRecipeProductQty(int pRecipeID, int pProductID, DateTime pDate)
         {
             throw new NotImplementedException();
         }

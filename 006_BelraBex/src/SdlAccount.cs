@@ -29,6 +29,13 @@ namespace BelraBex
         }
 
         /// <summary>
+        /// The main contact of the account pAccountID.
+        /// </summary>
+        public static Task<SdlContactModel> GetMainContact(int pAccountID)
+        {
+            throw new NotImplementedException();
+        }
+
         /// The name of the account pAccountID.
         /// </summary>
         public static async Task<string> GetName(int pAccountID)

@@ -1,0 +1,21 @@
+using Infrastructure.Common.Models;
+using System.Threading.Tasks;
+using System;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// The active venue's settings.
+    /// </summary>
+    public class VenueInfo
+    {
+
+        /// <summary>
+        /// The active venue's settings as the cache holds them.
+        /// </summary>
+        public static Task<SdlVenueInfoModel> LoadFromCache()
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
