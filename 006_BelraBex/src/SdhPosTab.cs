@@ -48,17 +48,10 @@ namespace BelraBex
             throw new NotImplementedException();
         }
 
+        /// <summary>
         /// The unprocessed products of the reservation pResID, for the account or contact when given.
         /// </summary>
         public static async Task<List<ReservationProductDetails>> GetResUnProcessedProducts(int pResID, int pAccountID, int pContactID)
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>
-        /// Saves the POS tab.
-        /// </summary>
-        public static Task<SdhPosTabModel> Save(SdhPosTabModel pPosTab)
         {
             throw new NotImplementedException();
         }
