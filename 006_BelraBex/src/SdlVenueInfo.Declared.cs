@@ -1,16 +1,24 @@
-using System;
-using System.Collections.Generic;
-using System.Threading.Tasks;
-using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
+using System.Threading.Tasks;
+using System.Collections.Generic;
+using System;
+using Infrastructure.Common.Models;
 
 namespace BelraBex
 {
     /// <summary>
-    /// Members of SdlVenueInfo that the controllers call and SdlVenueInfo.cs does not hold.
+    /// Members of SdlVenueInfo that the program uses and none of its pieces holds.
     /// </summary>
     public partial class SdlVenueInfo
     {
+        /// <summary>
+        /// Whether pVenue has a support agreement in force; pMessage tells why not.
+        /// </summary>
+        public static bool CheckSupportAgreement(SdlVenueInfoModel pVenue, out string pMessage)
+        {
+            throw new NotImplementedException();
+        }
+
         /// <summary>
         /// All venues.
         /// </summary>
@@ -31,14 +39,6 @@ namespace BelraBex
         /// The number of reservations on the product in the period.
         /// </summary>
         public static Task<int> CountReservationsOnProduct(DateTime pDateArrival, DateTime pDateDeparture, string pStartTime, string pEndTime, int pProductID, int pIgnoreResID)
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>
-        /// Whether the venue's support agreement is valid; pBadDate tells when it ran out.
-        /// </summary>
-        public static bool CheckSupportAgreement(SdlVenueInfoModel pVenue, out string pBadDate)
         {
             throw new NotImplementedException();
         }
