@@ -5,6 +5,7 @@ using System.Data.Common;
 using System.Threading.Tasks;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
+using Infrastructure.Common.Enums;
 
 namespace BelraBex
 {
@@ -148,6 +149,48 @@ namespace BelraBex
         }
 
         /// <summary>
+        /// The average cost price of pQuantity units of the product pProduct in stock.
+        /// </summary>
+        public static async Task<decimal> GetAvgPrice(SdhProductModel pProduct, decimal pQuantity)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The name of the measurement of the product pProductID, for labels.
+        /// </summary>
+        public static string GetProductMeasurementTypeString(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The measurement of the product pProductID as a label, for example "750 ml".
+        /// </summary>
+        public static string GetProductMeasurementString(int pProductID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The kind of the product type pProductTypeID.
+        /// </summary>
+        public static ProductTypeTypes GetProductTypesType(int pProductTypeID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The products of the category pCategoryID and subcategory pSubCategoryID (-1 for all)
+        /// whose name holds pSearchStr, as the product list shows them; inactive products too when
+        /// pNotActive is set.
+        /// </summary>
+        public static async Task<List<ProductsList>> LoadProductsListStruct(int pCategoryID, int pSubCategoryID, bool pShowSmallerUnits, string pSearchStr, bool pIsMainCategory, bool pNotActive = false)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
         /// Activates or deactivates the smaller unit product pSmallUnitProductID.
         /// </summary>
         public static Task<bool> RemoveSmallerUnitFromProduct(bool pIsActive, int pSmallUnitProductID)
@@ -223,14 +266,6 @@ namespace BelraBex
         /// The deleted products or categories of the kinds asked for.
         /// </summary>
         public static List<DeletedProductsList> LoadDeletedProductsListStruct(bool pMainCategory, bool pProduct, bool pCategory, bool pSubCategory, bool pIsSmallerUnits, int pCategoryID)
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>
-        /// The products of the category that match pSearchStr.
-        /// </summary>
-        public static Task<List<ProductsList>> LoadProductsListStruct(int pCategoryID, int pSubCategoryID, bool pShowSmallerUnits, string pSearchStr, bool pIsMainCategory)
         {
             throw new NotImplementedException();
         }
