@@ -1,9 +1,0 @@
-namespace Infrastructure.Common.Models
-{
-    /// <summary>
-    /// A product in the products list.
-    /// </summary>
-    public class ProductsList
-    {
-    }
-}
