@@ -40,5 +40,12 @@ namespace Infrastructure.Common.Models
             public int mYear { get; set; }
             public int mMonth { get; set; }
         }
+
+        /// <summary>
+        /// The rates of a rate name as the rate change manager reads and saves them.
+        /// </summary>
+        public class APIRateValues
+        {
+        }
     }
 }
