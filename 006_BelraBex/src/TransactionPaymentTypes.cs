@@ -1,10 +1,12 @@
 namespace BelraBex
 {
     /// <summary>
-    /// Payment types with a fixed meaning, as stored in SdTransactions.PaymentTypeID.
+    /// Payment types with a fixed meaning, as stored in SdTransactions.PaymentTypeID: 31
+    /// the account (retained) credit, which the debtor ageing takes apart when retained credit
+    /// is asked for.
     /// </summary>
     public enum TransactionPaymentTypes
     {
-        AccountCredit
+        AccountCredit = 31
     }
 }

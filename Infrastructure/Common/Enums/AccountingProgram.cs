@@ -1,10 +1,11 @@
 namespace Infrastructure.Common.Enums
 {
     /// <summary>
-    /// The accounting program that a venue exports to (SdlVenueInfo.AccountingSystem).
+    /// The accounting program that a venue exports to (SdlVenueInfo.AccountingSystem), with
+    /// the numbers of AccountingSystem: 2 is Xero.
     /// </summary>
     public enum AccountingProgram
     {
-        Xero = 5
+        Xero = 2
     }
 }

@@ -6,13 +6,14 @@ namespace Infrastructure.Common.Enums
     public static class DefEnums
     {
         /// <summary>
-        /// How a rate is charged, as stored with the month rates.
+        /// How a rate is charged, as stored with the month rates (the numbers of
+        /// RateTypeConsts): 2 is per room, the rate that a package's extras may not have.
         /// </summary>
         public enum RateType
         {
-            PersonPerRoom,
-            PersonPerPeron,
-            Unit
+            Unit = 0,
+            PersonPerPeron = 1,
+            PersonPerRoom = 2
         }
     }
 }
