@@ -47,7 +47,7 @@ namespace BelraBex
 
                     // This is read once from the cache and may be null. It is checked before use
                     // in the deposits section.
-                    var VenueInfo = SdlCache.ActiveVenue;
+                    var VenueInfo = GarletorCache.ActiveVenue;
                     #endregion
                     #endregion
 

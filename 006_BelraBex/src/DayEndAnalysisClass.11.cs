@@ -29,7 +29,7 @@ namespace BelraBex
             TrailBalanceRow vTrailBalanceRow;
             List<Int32> vProcessedAccountingIDs;
 
-            SdlVenueInfoModel VenueInfo = null;
+            GarletorVenueInfoModel VenueInfo = null;
 
             // A row without a Tag has nothing to expand, so the empty list is returned before any
             // data is loaded.
@@ -44,7 +44,7 @@ namespace BelraBex
                 // the same struct skip the fetch.
                 if (reportdata.ExportDate <= System.Data.SqlTypes.SqlDateTime.MinValue.Value)
                 {
-                    reportdata = SdlMonthEnds.GetAcountingSummaryData(AccountingType, pReconID);
+                    reportdata = GarletorMonthEnds.GetAcountingSummaryData(AccountingType, pReconID);
                 }
 
                 var vParentRow = pItem.Tag;
@@ -134,7 +134,7 @@ namespace BelraBex
                                                                         // its invoice is marked as processed, so a later
                                                                         // transaction on the same invoice can still produce
                                                                         // the row.
-                                                                        if (SelectedPostedTypeDepositsSalesRow.IsDeposit != SdlAccountingExports.IsDeposit(reportdata.Transactions[i], reportdata.Balances.CloseDate))
+                                                                        if (SelectedPostedTypeDepositsSalesRow.IsDeposit != GarletorAccountingExports.IsDeposit(reportdata.Transactions[i], reportdata.Balances.CloseDate))
                                                                         {
                                                                             continue;
                                                                         }
@@ -249,7 +249,7 @@ namespace BelraBex
                                                                     // transaction's deposit status at the close date
                                                                     // matches the selected row. Both payments and
                                                                     // deposits go through this single check.
-                                                                    if (SelectedPostedTypeDepositsSalesRow.IsDeposit == SdlAccountingExports.IsDeposit(reportdata.Transactions[i], reportdata.Balances.CloseDate))
+                                                                    if (SelectedPostedTypeDepositsSalesRow.IsDeposit == GarletorAccountingExports.IsDeposit(reportdata.Transactions[i], reportdata.Balances.CloseDate))
                                                                     {
                                                                         // Only the credit value gets the sign flip. The
                                                                         // CR/DR column is still chosen from the unflipped
@@ -278,7 +278,7 @@ namespace BelraBex
                                                                         // balance debtor is used.
                                                                         if (SelectedPostedTypeDepositsSalesRow.IsDeposit)
                                                                         {
-                                                                            VenueInfo = SdlCache.ActiveVenue;
+                                                                            VenueInfo = GarletorCache.ActiveVenue;
                                                                             if (VenueInfo != null && !string.IsNullOrEmpty(VenueInfo.PastelGLDepositCode))
                                                                                 accountingDebtor = VenueInfo.PastelGLDepositCode;
                                                                         }
@@ -297,7 +297,7 @@ namespace BelraBex
                                                                         // transaction rather than copying the selected row's
                                                                         // flag. Because of the check above, the two are
                                                                         // equal here.
-                                                                        vInvoiceRow.IsDeposit = SdlAccountingExports.IsDeposit(reportdata.Transactions[i], reportdata.Balances.CloseDate);
+                                                                        vInvoiceRow.IsDeposit = GarletorAccountingExports.IsDeposit(reportdata.Transactions[i], reportdata.Balances.CloseDate);
 
                                                                         vTrailBalanceRow.Tag = vInvoiceRow;
 
@@ -676,7 +676,7 @@ namespace BelraBex
             {
                 return reportdata.Transactions.Where(T => (T.ReconID == pReconID || T.IsReversal)
                     && T.PaymentTypeID > 0 && pSelectedGLCode == T.GLCode &&
-                        pIsDeposits == SdlAccountingExports.IsDeposit(T, reportdata.Balances.CloseDate) && pTax.Value == T.TaxPercentage).ToList();
+                        pIsDeposits == GarletorAccountingExports.IsDeposit(T, reportdata.Balances.CloseDate) && pTax.Value == T.TaxPercentage).ToList();
             }
             return null;
         }

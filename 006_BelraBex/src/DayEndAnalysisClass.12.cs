@@ -118,7 +118,7 @@ namespace BelraBex
 
                     // The out LedgerMovements and the final argument 4 are not used further in
                     // this branch.
-                    var reportedRepnData = SdlMonthEnds.GetDepositLedgerReportData(pReconID, ReportData.Balances.CloseDate, -1, ReportData.Balances.PrevCloseDate, out BelraBex.DayEndAnalysisClass.LedgerMovements LedgerMovements, (int)pAccountingType, 4);
+                    var reportedRepnData = GarletorMonthEnds.GetDepositLedgerReportData(pReconID, ReportData.Balances.CloseDate, -1, ReportData.Balances.PrevCloseDate, out BelraBex.DayEndAnalysisClass.LedgerMovements LedgerMovements, (int)pAccountingType, 4);
                     var Transactions = reportedRepnData.Transactions;
 
                     for (i = 0; i < Transactions.Count; i++)
@@ -257,19 +257,19 @@ namespace BelraBex
                     DateTime ReconDate, PrevReconDate; int PrevReconID;
                     // PrevReconID comes back as -1 when there is no earlier recon; the
                     // PrevDeposits line below relies on that value.
-                    SdlMonthEnds.GetDayEndDates(pReconID, out ReconDate, out PrevReconID, out PrevReconDate);
+                    GarletorMonthEnds.GetDayEndDates(pReconID, out ReconDate, out PrevReconID, out PrevReconDate);
                     int PrevReconID2 = -1;
 
                     // When there is no recon before the previous one, the earliest SQL date stands
                     // in as the lower bound, so the lookup is effectively unbounded.
                     var DateFrom = SqlDateTime.MinValue.Value;
                     if (PrevReconID > 0)
-                        SdlMonthEnds.GetDayEndDates(PrevReconID, out DateTime dt, out PrevReconID2, out DateFrom);
+                        GarletorMonthEnds.GetDayEndDates(PrevReconID, out DateTime dt, out PrevReconID2, out DateFrom);
                     var LedgerMovements = new BelraBex.DayEndAnalysisClass.LedgerMovements();
                     // The previous recon's deposits are loaded only to find payments that are
                     // refunded or cancelled in this recon.
-                    var PrevDeposits = PrevReconID == -1 ? new List<AccountingTransStruct>() : SdlMonthEnds.GetLedgerTransactions(PrevReconID, LedgerType.Deposits, PrevReconID2, DateFrom, out LedgerMovements, true, true);
-                    var Deposits = SdlMonthEnds.GetLedgerTransactions(pReconID, LedgerType.Deposits, PrevReconID, PrevReconDate, out LedgerMovements, false, true);
+                    var PrevDeposits = PrevReconID == -1 ? new List<AccountingTransStruct>() : GarletorMonthEnds.GetLedgerTransactions(PrevReconID, LedgerType.Deposits, PrevReconID2, DateFrom, out LedgerMovements, true, true);
+                    var Deposits = GarletorMonthEnds.GetLedgerTransactions(pReconID, LedgerType.Deposits, PrevReconID, PrevReconDate, out LedgerMovements, false, true);
                     // transactions from current
                     var trans = Deposits.Where(T => T.Section == (int)ReservationSection.Folio || (T.Section == (int)ReservationSection.Records && (T.IsReFund || T.ProductID == (int)ProductClass.PaymentProtection || T.LevySourceTranID > 0))).ToList();
                     // add transactions from last month that were not refunded last month and are now
@@ -386,8 +386,8 @@ namespace BelraBex
                     }
 
                     string strSql = " SELECT T.ReservationID,T.TransactionID,T.DateEffective,T.BankDate,T.DateCreated,T.Comments," +
-                        "(SELECT ISNULL(A.Name,'') FROM " + SdlCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) WHERE A.AccountID=T.AccountID)," +
-                        "(SELECT ISNULL(FirstName,'') + ' ' + ISNULL(LastName,'') FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=T.ContactID)," +
+                        "(SELECT ISNULL(A.Name,'') FROM " + GarletorCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) WHERE A.AccountID=T.AccountID)," +
+                        "(SELECT ISNULL(FirstName,'') + ' ' + ISNULL(LastName,'') FROM " + GarletorCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=T.ContactID)," +
                         "T.Amount";
 
                     // PaymentProtection products are treated as cancellation or refund fees
@@ -399,29 +399,29 @@ namespace BelraBex
                         // column 10 is the fee subquery, and column 11 is the refund flag. The
                         // reader below depends on this order.
                         strSql += ",T.PaymentTypeID," +
-                            "(CASE WHEN (" + SdlMonthEnds.GetIsRefundString(false, "T", "P") + ") THEN (SELECT (ISNULL((SELECT SUM(T3.Amount) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T3 WITH (NOLOCK) WHERE" +
+                            "(CASE WHEN (" + GarletorMonthEnds.GetIsRefundString(false, "T", "P") + ") THEN (SELECT (ISNULL((SELECT SUM(T3.Amount) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " T3 WITH (NOLOCK) WHERE" +
                                 string.Format(" (T3.{0} IS NOT NULL AND T3.{1} < {2})", strExportIDCol, strExportIDCol, pReconID) +
                                 (pAccountingType == ReportAccountingType.Pastel ? "" : string.Format(" AND (T3.Reversed_{0} IS NULL OR T3.Reversed_{1} > {2})", strExportIDCol, strExportIDCol, pReconID)) +
-                                " AND T3.ReservationID =T.ReservationID AND ((T.AccountID IS NOT NULL AND T3.AccountID=T.AccountID) OR (T.ContactID IS NOT NULL AND T3.ContactID=T.ContactID)) AND ((T3.Refund_TransactionID IS NOT NULL AND T3.Refund_TransactionID=T.TransactionID) OR (T3.Cancellation_TransactionID IS NOT NULL AND T3.Cancellation_TransactionID=T.TransactionID) OR (T3.LevySource_TransactionID IS NOT NULL AND ((SELECT CF.TransactionID FROM " + SdlCache.GetSharedTableName("SdTransactions") + " CF WITH (NOLOCK) WHERE CF.TransactionID=T3.LevySource_TransactionID AND CF.Cancellation_TransactionID IS NOT NULL AND CF.Cancellation_TransactionID=T.TransactionID) IS NOT NULL)) OR (((T3.Refund_TransactionID IS NULL AND T3.Cancellation_TransactionID IS NULL)) AND (" +
-                                string.Format("(T3.ProductID={0})", (int)ProductClass.PaymentProtection) + string.Format(" OR (T3.LevySource_TransactionID IS NOT NULL AND ((SELECT CF.ProductID FROM {0} CF WITH (NOLOCK) WHERE CF.TransactionID=T3.LevySource_TransactionID)={1}))", SdlCache.GetSharedTableName("SdTransactions"), (int)ProductClass.PaymentProtection) + " OR (T3.PaymentTypeID IS NOT NULL AND ((T3.DateCreated<T.DateCreated) OR (" + SdlMonthEnds.GetIsRefundString(true, "T3") + ")))" +
+                                " AND T3.ReservationID =T.ReservationID AND ((T.AccountID IS NOT NULL AND T3.AccountID=T.AccountID) OR (T.ContactID IS NOT NULL AND T3.ContactID=T.ContactID)) AND ((T3.Refund_TransactionID IS NOT NULL AND T3.Refund_TransactionID=T.TransactionID) OR (T3.Cancellation_TransactionID IS NOT NULL AND T3.Cancellation_TransactionID=T.TransactionID) OR (T3.LevySource_TransactionID IS NOT NULL AND ((SELECT CF.TransactionID FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " CF WITH (NOLOCK) WHERE CF.TransactionID=T3.LevySource_TransactionID AND CF.Cancellation_TransactionID IS NOT NULL AND CF.Cancellation_TransactionID=T.TransactionID) IS NOT NULL)) OR (((T3.Refund_TransactionID IS NULL AND T3.Cancellation_TransactionID IS NULL)) AND (" +
+                                string.Format("(T3.ProductID={0})", (int)ProductClass.PaymentProtection) + string.Format(" OR (T3.LevySource_TransactionID IS NOT NULL AND ((SELECT CF.ProductID FROM {0} CF WITH (NOLOCK) WHERE CF.TransactionID=T3.LevySource_TransactionID)={1}))", GarletorCache.GetSharedTableName("SdTransactions"), (int)ProductClass.PaymentProtection) + " OR (T3.PaymentTypeID IS NOT NULL AND ((T3.DateCreated<T.DateCreated) OR (" + GarletorMonthEnds.GetIsRefundString(true, "T3") + ")))" +
                                 ") AND " +
-                                "((SELECT COUNT(*) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T2 WITH (NOLOCK)" +
+                                "((SELECT COUNT(*) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " T2 WITH (NOLOCK)" +
                                 string.Format(" WHERE (T2.{0} IS NOT NULL AND T2.{1} < {2}) AND T2.TransactionID<>T3.TransactionID AND T2.ReservationID =T3.ReservationID AND ((T3.AccountID IS NOT NULL AND T2.AccountID=T3.AccountID) OR (T3.ContactID IS NOT NULL AND T2.ContactID=T3.ContactID))", strExportIDCol, strExportIDCol, pReconID) +
                                 " AND ((T2.Refund_TransactionID IS NOT NULL AND T2.Refund_TransactionID=T.TransactionID) OR (T2.Cancellation_TransactionID IS NOT NULL AND T2.Cancellation_TransactionID=T.TransactionID))" +
                                 ") <= 0)))" +
                                 " AND " +
-                                "((SELECT COUNT(*) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T2 WITH (NOLOCK)" +
+                                "((SELECT COUNT(*) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " T2 WITH (NOLOCK)" +
                                 string.Format(" WHERE (T2.{0} IS NOT NULL AND T2.{1} < {2}) AND T2.ReservationID =T3.ReservationID AND ((T3.AccountID IS NOT NULL AND T2.AccountID=T3.AccountID) OR (T3.ContactID IS NOT NULL AND T2.ContactID=T3.ContactID))", strExportIDCol, strExportIDCol, pReconID) +
-                                " AND (" + string.Format("(T2.ProductID={0})", (int)ProductClass.PaymentProtection) + " OR (T2.LevySource_TransactionID IS NOT NULL AND ((SELECT CF.TransactionID FROM " + SdlCache.GetSharedTableName("SdTransactions") + " CF WITH (NOLOCK) WHERE CF.TransactionID=T2.LevySource_TransactionID AND CF.Cancellation_TransactionID IS NOT NULL AND CF.Cancellation_TransactionID=T.TransactionID) IS NOT NULL)) OR (" + SdlMonthEnds.GetIsRefundString(true, "T2") + "))" +
+                                " AND (" + string.Format("(T2.ProductID={0})", (int)ProductClass.PaymentProtection) + " OR (T2.LevySource_TransactionID IS NOT NULL AND ((SELECT CF.TransactionID FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " CF WITH (NOLOCK) WHERE CF.TransactionID=T2.LevySource_TransactionID AND CF.Cancellation_TransactionID IS NOT NULL AND CF.Cancellation_TransactionID=T.TransactionID) IS NOT NULL)) OR (" + GarletorMonthEnds.GetIsRefundString(true, "T2") + "))" +
                                 ") > 0)),0))) ELSE (SELECT 0) END)";
 
-                        strSql += ",(CASE WHEN " + SdlMonthEnds.GetIsRefundString(true, "T", "P") + " THEN (SELECT 1) ELSE (SELECT 0) END)";
+                        strSql += ",(CASE WHEN " + GarletorMonthEnds.GetIsRefundString(true, "T", "P") + " THEN (SELECT 1) ELSE (SELECT 0) END)";
                     }
 
                     // The column order of the SELECT is fixed and is read by index: 0 reservation,
                     // 1 transaction, 2 to 4 dates, 5 comments, 6 account name, 7 contact name, 8
                     // amount.
-                    strSql += " FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T WITH (NOLOCK)";
+                    strSql += " FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " T WITH (NOLOCK)";
 
                     if (pReportType != AccountingSummaryDepositsReportType.Transactions)
                     {
@@ -448,12 +448,12 @@ namespace BelraBex
                         // deposits, refunds and fees exported in this recon. For the latter, the
                         // latest related refund or cancellation (defaulting to @Date) must fall
                         // after @Date.
-                        strSql += "(((" + SQLSetDateNoTimeStr("T.DateEffective") + ">" + SQLSetDateNoTimeStr("@Date") + ") AND ((" + SdlMonthEnds.GetIsRefundString(false) + "))) OR " +
-                            string.Format("((((T.PaymentTypeID={0}) AND T.ReservationID IS NOT NULL AND T.Amount > 0) OR ((T.PaymentTypeID<>{1}) AND {2}) OR ({3}))", (int)PaymentTypeClass.Deposit, (int)PaymentTypeClass.Deposit, SdlMonthEnds.GetIsRefundString(true), strIsCancellationOrRefundFee) +
+                        strSql += "(((" + SQLSetDateNoTimeStr("T.DateEffective") + ">" + SQLSetDateNoTimeStr("@Date") + ") AND ((" + GarletorMonthEnds.GetIsRefundString(false) + "))) OR " +
+                            string.Format("((((T.PaymentTypeID={0}) AND T.ReservationID IS NOT NULL AND T.Amount > 0) OR ((T.PaymentTypeID<>{1}) AND {2}) OR ({3}))", (int)PaymentTypeClass.Deposit, (int)PaymentTypeClass.Deposit, GarletorMonthEnds.GetIsRefundString(true), strIsCancellationOrRefundFee) +
                             string.Format(" AND T.{0}={1}", strExportIDCol, pReconID) +
-                            " AND (ISNULL((SELECT TOP 1 " + SQLSetDateNoTimeStr("T2.DateEffective") + " FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T2 WITH (NOLOCK) WHERE (T2.TransactionID<>T.TransactionID) AND (T2.ReservationID=T.ReservationID)" +
+                            " AND (ISNULL((SELECT TOP 1 " + SQLSetDateNoTimeStr("T2.DateEffective") + " FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " T2 WITH (NOLOCK) WHERE (T2.TransactionID<>T.TransactionID) AND (T2.ReservationID=T.ReservationID)" +
                             string.Format(" AND ((T2.PaymentTypeID={0} AND (T2.Amount < 0)) OR ((SELECT P.ShowRefund FROM GarletorPaymentTypes P WITH (NOLOCK) WHERE P.PaymentTypeID=T2.PaymentTypeID) = {1}))", (int)PaymentTypeClass.Deposit, DatabaseHandler.SQLBoolean(false)) +
-                            " AND (((" + strIsCancellationOrRefundFee + ") AND (" + SdlMonthEnds.GetCancellationIDString() + "=T2.TransactionID)) OR ((" + SdlMonthEnds.GetIsRefundString(true) + ") AND (" + SdlMonthEnds.GetRefundIDString() + "=T2.TransactionID)) ) ORDER BY " + SQLSetDateNoTimeStr("T2.DateEffective") + " DESC)," + SQLSetDateNoTimeStr("@Date") + ")>" + SQLSetDateNoTimeStr("@Date") + ")))";
+                            " AND (((" + strIsCancellationOrRefundFee + ") AND (" + GarletorMonthEnds.GetCancellationIDString() + "=T2.TransactionID)) OR ((" + GarletorMonthEnds.GetIsRefundString(true) + ") AND (" + GarletorMonthEnds.GetRefundIDString() + "=T2.TransactionID)) ) ORDER BY " + SQLSetDateNoTimeStr("T2.DateEffective") + " DESC)," + SQLSetDateNoTimeStr("@Date") + ")>" + SQLSetDateNoTimeStr("@Date") + ")))";
                     }
 
                     if (pAccountingType == ReportAccountingType.Automation)
@@ -625,7 +625,7 @@ namespace BelraBex
                     }
                 }
             }
-            catch (Exception ex) { CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Bug, "", ex); }
+            catch (Exception ex) { CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Bug, "", ex); }
 
             return result;
         }

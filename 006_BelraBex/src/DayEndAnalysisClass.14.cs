@@ -5,6 +5,7 @@ using System.Data.SqlTypes;
 using Infrastructure.Common;
 using Infrastructure.Common.Structs;
 using DatabaseHandlers;
+using DatabaseInterface = DatabaseHandlers.DatabaseInterface;
 using System.Threading.Tasks;
 
 namespace BelraBex
@@ -22,7 +23,7 @@ namespace BelraBex
 			{
 				List<DayEndDataTableModel> mDayEnds = new List<DayEndDataTableModel>();
 
-				using (DatabaseHandlers.DatabaseInterface.IDatabase DB = DatabaseHandler.GetDatabaseHandler(""))
+				using (DatabaseInterface.IDatabase DB = DatabaseHandler.GetDatabaseHandler(""))
 				{
 					// The reader ordinals used below follow the order of this column list, so a
 					// column added or moved here must be matched in every SQLGet call.

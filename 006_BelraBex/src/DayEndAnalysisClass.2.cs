@@ -491,7 +491,7 @@ namespace BelraBex
             if (pReportData.ReconID != pReconID)
             {
                 LedgerMovements _mw;
-                pReportData = SdlMonthEnds.GetGuestLedgerReportData(pReconID, out _mw);
+                pReportData = GarletorMonthEnds.GetGuestLedgerReportData(pReconID, out _mw);
             }
             List<GuestLedgerRow> _mWorkList = new List<GuestLedgerRow>();
             GuestLedgerRow _mWorkRow = new GuestLedgerRow();

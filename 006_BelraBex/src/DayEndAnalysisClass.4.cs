@@ -27,10 +27,10 @@ namespace BelraBex
 
             // Loads only when the caller supplied no transactions. The LedgerMovements output is
             // not used here.
-            if (SdlCache.ListIsNullOrEmpty(ReportData.Transactions))
+            if (GarletorCache.ListIsNullOrEmpty(ReportData.Transactions))
             {
                 LedgerMovements LedgerMovements;
-                ReportData = SdlMonthEnds.GetDebtorLedgerReportData(pReconID, out LedgerMovements);
+                ReportData = GarletorMonthEnds.GetDebtorLedgerReportData(pReconID, out LedgerMovements);
             }
 
             // If the load also returned nothing, no rows are produced.

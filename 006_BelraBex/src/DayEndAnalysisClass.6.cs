@@ -56,7 +56,7 @@ namespace BelraBex
             myBalances.OpeningBalance = pOpeningBalance;
             myBalances.PrevCloseDate = pPrevCloseDate;
 
-            AccountingExportStruct myData = SdlAccountingExports.GetAccountingExportData(pReconID, myBalances, pDateExported);
+            AccountingExportStruct myData = GarletorAccountingExports.GetAccountingExportData(pReconID, myBalances, pDateExported);
 
             ReportAccountingType myAccountingType = ReportAccountingType.POSAccountCodes;
 
@@ -90,9 +90,9 @@ namespace BelraBex
                 default:
                     // An empty default struct has a null Transactions list, and that null also
                     // leads to fetching the data here.
-                    if (SdlCache.ListIsNullOrEmpty(pReportData.Transactions))
+                    if (GarletorCache.ListIsNullOrEmpty(pReportData.Transactions))
                     {
-                        ReportData = SdlMonthEnds.GetAcountingSummaryData(AccountingType, pStartReconID, pReconID);
+                        ReportData = GarletorMonthEnds.GetAcountingSummaryData(AccountingType, pStartReconID, pReconID);
                     }
                     else
                     {
@@ -113,7 +113,7 @@ namespace BelraBex
                 List<int> myPostedInvoices = new List<int>();
                 List<int> myInvoices = new List<int>();
 
-                SdlVenueInfoModel xIsDepositVenue = null;
+                GarletorVenueInfoModel xIsDepositVenue = null;
 
                 // Stays at 0 when the summary row has no tax percentage or when it cannot be
                 // parsed. The empty catch below means a malformed value quietly becomes 0 rather
@@ -232,7 +232,7 @@ namespace BelraBex
                                         {
                                             // For expense rows, the deposit classification, which
                                             // depends on the close date, must match the row's.
-                                            if (myTag.IsDeposit != SdlAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate))
+                                            if (myTag.IsDeposit != GarletorAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate))
                                             {
                                                 continue;
                                             }
@@ -242,7 +242,7 @@ namespace BelraBex
                                         { 
                                             if (!myTag.ExcludeOthers)
                                             {
-                                                if (myTag.IsDeposit != SdlAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate))
+                                                if (myTag.IsDeposit != GarletorAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate))
                                                 {
                                                     continue;
                                                 }
@@ -258,7 +258,7 @@ namespace BelraBex
                                             {
                                                 // Payments the venue's accounting system cannot
                                                 // accept are left out.
-                                                if (!SdlAccountingExports.CanPostToAccountingSystem(SdlCache.ActiveVenue.AccountingSystem, ReportData.Transactions[i], ReportData.Balances.CloseDate))
+                                                if (!GarletorAccountingExports.CanPostToAccountingSystem(GarletorCache.ActiveVenue.AccountingSystem, ReportData.Transactions[i], ReportData.Balances.CloseDate))
                                                 {
                                                     continue;
                                                 }
@@ -273,13 +273,13 @@ namespace BelraBex
                                             {
                                                 if (!myTag.IsPaymentMade)
                                                 {
-                                                    if (!myPostedInvoices.Contains(ReportData.Transactions[i].InvoiceID) && !SdlCache.ListIsNullOrEmpty(myInvoices))
+                                                    if (!myPostedInvoices.Contains(ReportData.Transactions[i].InvoiceID) && !GarletorCache.ListIsNullOrEmpty(myInvoices))
                                                     {
                                                         if (myInvoices.Contains(ReportData.Transactions[i].InvoiceID))
                                                         {
                                                             if (myTag.IsPayment)
                                                             {
-                                                                if (myTag.IsDeposit != SdlAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate))
+                                                                if (myTag.IsDeposit != GarletorAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate))
                                                                 {
                                                                     continue;
                                                                 }
@@ -383,7 +383,7 @@ namespace BelraBex
                                             {
                                                 if (myTag.IsPayment)
                                                 {
-                                                    if (myTag.IsDeposit == SdlAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate))
+                                                    if (myTag.IsDeposit == GarletorAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate))
                                                     {
                                                         if (myTag.IsDeposit)
                                                         {
@@ -432,7 +432,7 @@ namespace BelraBex
                                                         // back to the balance's debtor.
                                                         if (myTag.IsDeposit)
                                                         {
-                                                            xIsDepositVenue = SdlCache.ActiveVenue;
+                                                            xIsDepositVenue = GarletorCache.ActiveVenue;
                                                             if (xIsDepositVenue != null && !string.IsNullOrEmpty(xIsDepositVenue.PastelGLDepositCode))
                                                             {
                                                                 xDebtor = xIsDepositVenue.PastelGLDepositCode;
@@ -451,7 +451,7 @@ namespace BelraBex
                                                         // The tag's deposit flag is taken from the
                                                         // transaction itself, not copied from the parent
                                                         // row. The check above guarantees the two are equal.
-                                                        myItemTag.IsDeposit = SdlAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate);
+                                                        myItemTag.IsDeposit = GarletorAccountingExports.IsDeposit(ReportData.Transactions[i], ReportData.Balances.CloseDate);
                                                         myItemTag.IsPaymentMade = myTag.IsPaymentMade;
                                                         myItemTag.IsInvoiced = myTag.IsInvoiced;
                                                         myItem.Tag = myItemTag;
@@ -780,7 +780,7 @@ namespace BelraBex
             {
                 // This uses ActiveVenue without a null check, so if no venue is active the logging
                 // itself throws from inside the catch.
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", ex, false, LordaliaLogCategory.Unassigned);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", ex, false, LordaliaLogCategory.Unassigned);
             }
 
             return SubItems;
@@ -805,7 +805,7 @@ namespace BelraBex
                     {
                         if (pIsPayment)
                         {
-                            if (pIsDeposit != SdlAccountingExports.IsDeposit(reportData.Transactions[i], reportData.Balances.CloseDate))
+                            if (pIsDeposit != GarletorAccountingExports.IsDeposit(reportData.Transactions[i], reportData.Balances.CloseDate))
                             {
                                 continue;
                             }
@@ -836,7 +836,7 @@ namespace BelraBex
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", ex, false, LordaliaLogCategory.Unassigned);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", ex, false, LordaliaLogCategory.Unassigned);
             }
         }
 

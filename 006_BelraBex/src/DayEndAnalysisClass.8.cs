@@ -43,7 +43,7 @@ namespace BelraBex
                         }
                         if (pBalanceStruct.CheckDeposits)
                         {
-                            if (SdlAccountingExports.IsDeposit(pBalanceStruct.Transactions[i], pBalanceStruct.CloseDate) != pBalanceStruct.IsDeposit) continue;
+                            if (GarletorAccountingExports.IsDeposit(pBalanceStruct.Transactions[i], pBalanceStruct.CloseDate) != pBalanceStruct.IsDeposit) continue;
                         }
                         if (pBalanceStruct.GLCode != pBalanceStruct.Transactions[i].GLCode) continue;
                         if (pBalanceStruct.Tax.Value != pBalanceStruct.Transactions[i].TaxPercentage) continue;
@@ -56,7 +56,7 @@ namespace BelraBex
             }
             catch (Exception e)
             {
-                Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Error, "", e);
+                Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Error, "", e);
             }
             return ret;
         }
@@ -108,7 +108,7 @@ namespace BelraBex
                         {
                             if (pBalanceStruct.Transactions[i].PosRevenueID != pBalanceStruct.PosRevenueID) continue;
                         }
-                        if (SdlAccountingExports.CanPostToAccountingSystem(SdlCache.ActiveVenue.AccountingSystem, pBalanceStruct.Transactions[i], pBalanceStruct.CloseDate))
+                        if (GarletorAccountingExports.CanPostToAccountingSystem(GarletorCache.ActiveVenue.AccountingSystem, pBalanceStruct.Transactions[i], pBalanceStruct.CloseDate))
                         {
                             if (pBalanceStruct.GLCode != pBalanceStruct.Transactions[i].GLCode) continue;
                             if (pBalanceStruct.AllTaxes == false)
@@ -135,7 +135,7 @@ namespace BelraBex
                                     continue;
                                 }
 
-                                if (SdlAccountingExports.IsDeposit(pBalanceStruct.Transactions[i], pBalanceStruct.CloseDate)) continue;
+                                if (GarletorAccountingExports.IsDeposit(pBalanceStruct.Transactions[i], pBalanceStruct.CloseDate)) continue;
                             }
                             if (pBalanceStruct.AccountingType == ReportAccountingType.Export)
                             {
@@ -164,7 +164,7 @@ namespace BelraBex
             }
             catch (Exception e)
             {
-                Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Error, "", e);
+                Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Error, "", e);
             }
             return ret;
         }
@@ -178,10 +178,10 @@ namespace BelraBex
         /// </summary>
         public async static Task VerifyMultiLedgers(int pStartReconID, int pReconID)
         {
-            var reportData = SdlMonthEnds.GetAcountingSummaryData(ReportAccountingType.Final, pStartReconID, pReconID);
+            var reportData = GarletorMonthEnds.GetAcountingSummaryData(ReportAccountingType.Final, pStartReconID, pReconID);
             AccountingSummaryExportModel fullReportData = AccountingSummaryExportPrintReport(reportData, pStartReconID, pReconID, ReportAccountingType.Final);
 
-            var DayEndsForPeriod = await SdlMonthEnds.ListDayEnds();
+            var DayEndsForPeriod = await GarletorMonthEnds.ListDayEnds();
 
 
             var dayEndsReportDatas = new List<AccountingSummaryExportModel>();
@@ -200,7 +200,7 @@ namespace BelraBex
                     break;
                 }
 
-                var reportDataDayEnd = SdlMonthEnds.GetAcountingSummaryData(ReportAccountingType.Final, dayEnd.No);
+                var reportDataDayEnd = GarletorMonthEnds.GetAcountingSummaryData(ReportAccountingType.Final, dayEnd.No);
                 dayEndsReportDatas.Add(AccountingSummaryExportPrintReport(reportDataDayEnd, dayEnd.No, ReportAccountingType.Final));
             }
 
@@ -282,7 +282,7 @@ namespace BelraBex
 
         static public async Task VerifyDayEndLedgers()
         {
-            var DayEnds = await SdlMonthEnds.ListDayEnds();
+            var DayEnds = await GarletorMonthEnds.ListDayEnds();
             decimal depositLedgerOpening = 0;
             decimal inHouseLedgerOpening = 0;
             decimal debtorLedgerOpening = 0;
@@ -353,7 +353,7 @@ namespace BelraBex
         /// </summary>
         static public async Task<bool> VerifyDayEndLedgers(int pReconID)
         {
-            var DayEndsForPeriod = await SdlMonthEnds.ListDayEnds();
+            var DayEndsForPeriod = await GarletorMonthEnds.ListDayEnds();
             DayEndModel previousDayEnd = new DayEndModel()
             {
                 No = -1,
@@ -388,14 +388,14 @@ namespace BelraBex
                 }
             }
             //Deposits
-            AccountingReconStruct depositLedgerReportData = SdlMonthEnds.GetDepositLedgerReportData(previousDayEnd.No, previousDayEnd.Date, prePreviousDayEnd.No, prePreviousDayEnd.Date, out DayEndAnalysisClass.LedgerMovements depositLedgerMovements);
+            AccountingReconStruct depositLedgerReportData = GarletorMonthEnds.GetDepositLedgerReportData(previousDayEnd.No, previousDayEnd.Date, prePreviousDayEnd.No, prePreviousDayEnd.Date, out DayEndAnalysisClass.LedgerMovements depositLedgerMovements);
             // InHouse
-            AccountingReconStruct guestLedgerReportData = SdlMonthEnds.GetGuestLedgerReportData(previousDayEnd.No, previousDayEnd.Date, prePreviousDayEnd.No, prePreviousDayEnd.Date, out DayEndAnalysisClass.LedgerMovements guestLedgerMovements);
+            AccountingReconStruct guestLedgerReportData = GarletorMonthEnds.GetGuestLedgerReportData(previousDayEnd.No, previousDayEnd.Date, prePreviousDayEnd.No, prePreviousDayEnd.Date, out DayEndAnalysisClass.LedgerMovements guestLedgerMovements);
             //Debtors
-            AccountingReconStruct debtorLedgerReportData = SdlMonthEnds.GetDebtorLedgerReportData(previousDayEnd.No, previousDayEnd.Date, prePreviousDayEnd.No, prePreviousDayEnd.Date, out DayEndAnalysisClass.LedgerMovements debtorLedgerMovements);
+            AccountingReconStruct debtorLedgerReportData = GarletorMonthEnds.GetDebtorLedgerReportData(previousDayEnd.No, previousDayEnd.Date, prePreviousDayEnd.No, prePreviousDayEnd.Date, out DayEndAnalysisClass.LedgerMovements debtorLedgerMovements);
 
 
-            AccountingExportStruct reportData = SdlMonthEnds.GetAcountingSummaryData(ReportAccountingType.Final, previousDayEnd.No);
+            AccountingExportStruct reportData = GarletorMonthEnds.GetAcountingSummaryData(ReportAccountingType.Final, previousDayEnd.No);
 
             decimal depositLedgerOpening = depositLedgerReportData.DepositLedgerOpening;
             decimal inHouseLedgerOpening = guestLedgerReportData.InHouseLedgerOpening;
@@ -444,7 +444,7 @@ namespace BelraBex
             TrailBalanceReport(pDayEnd.No, ReportAccountingType.Final,out reportdata);
             #region deposits balance check
             //Deposits balance check
-            AccountingReconStruct depositLedgerReportData = SdlMonthEnds.GetDepositLedgerReportData(pDayEnd.No, pDayEnd.Date, pPrevDayEnd.No, pPrevDayEnd.Date, out DayEndAnalysisClass.LedgerMovements depositLedgerMovements);
+            AccountingReconStruct depositLedgerReportData = GarletorMonthEnds.GetDepositLedgerReportData(pDayEnd.No, pDayEnd.Date, pPrevDayEnd.No, pPrevDayEnd.Date, out DayEndAnalysisClass.LedgerMovements depositLedgerMovements);
             // On the starting day end the opening is taken from the ledger instead of checked,
             // which seeds the running total; with the default of -2 this only happens when a day
             // end is numbered -2.
@@ -460,7 +460,7 @@ namespace BelraBex
             //Calc new deposit ledger opening
             depositLedgerOpening = depositLedgerOpening + depositLedgerMovements.Movement;
             //Check total deposits applied balance
-            reportdata = SdlMonthEnds.GetAcountingSummaryData(ReportAccountingType.Final, pDayEnd.No);
+            reportdata = GarletorMonthEnds.GetAcountingSummaryData(ReportAccountingType.Final, pDayEnd.No);
             _ = AccountingSummaryDeposits(reportdata, AccountingSummaryDepositsReportType.Applied, ReportAccountingType.Final, pDayEnd.No, out decimal depositsAppliedTotal);
             
             // Applied deposits are compared at one decimal place and with the sign flipped, since
@@ -571,7 +571,7 @@ namespace BelraBex
             #endregion
 
             // check InHouse balance
-            guestLedgerReportData = SdlMonthEnds.GetGuestLedgerReportData(pDayEnd.No, pDayEnd.Date, pPrevDayEnd.No, pPrevDayEnd.Date, out DayEndAnalysisClass.LedgerMovements guestLedgerMovements);
+            guestLedgerReportData = GarletorMonthEnds.GetGuestLedgerReportData(pDayEnd.No, pDayEnd.Date, pPrevDayEnd.No, pPrevDayEnd.Date, out DayEndAnalysisClass.LedgerMovements guestLedgerMovements);
             if (pDayEnd.No == startDayEnd)
             {
                 inHouseLedgerOpening = guestLedgerReportData.InHouseLedgerOpening;
@@ -583,7 +583,7 @@ namespace BelraBex
             inHouseLedgerOpening = inHouseLedgerOpening + guestLedgerMovements.Movement;
 
             //Debtors Balance check
-            debtorLedgerReportData = SdlMonthEnds.GetDebtorLedgerReportData(pDayEnd.No, pDayEnd.Date, pPrevDayEnd.No, pPrevDayEnd.Date, out DayEndAnalysisClass.LedgerMovements debtorLedgerMovements);
+            debtorLedgerReportData = GarletorMonthEnds.GetDebtorLedgerReportData(pDayEnd.No, pDayEnd.Date, pPrevDayEnd.No, pPrevDayEnd.Date, out DayEndAnalysisClass.LedgerMovements debtorLedgerMovements);
             if (pDayEnd.No == startDayEnd)
             {
                 debtorLedgerOpening = debtorLedgerReportData.DebtorLedgerOpening;

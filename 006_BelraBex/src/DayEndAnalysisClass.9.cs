@@ -329,7 +329,7 @@ namespace BelraBex
         {
             ReportAccountingType pMode;
 
-            List<DayEndModel> days = await SdlMonthEnds.ListDayEnds();
+            List<DayEndModel> days = await GarletorMonthEnds.ListDayEnds();
 
             // Only the in-house and debtors summaries are supported. Any other type throws before
             // any day-end is examined.
@@ -350,7 +350,7 @@ namespace BelraBex
 
             foreach (DayEndModel de in days)
             {
-                AccountingExportStruct reportData = SdlMonthEnds.GetAcountingSummaryData(pMode, de.No);
+                AccountingExportStruct reportData = GarletorMonthEnds.GetAcountingSummaryData(pMode, de.No);
                 AccountingSummaryExportModel model = AccountingSummaryExportPrintReport(reportData, de.No, pMode, true);
 
                 // An opening balance of zero restarts the running chain. Such a day always passes
@@ -403,11 +403,11 @@ namespace BelraBex
             // The summary data is fetched on a worker task while the ledger movements are read on
             // this thread. Wait() then blocks until both are ready, and an exception from the task
             // comes out of Wait wrapped in an AggregateException.
-            var ret = Task.Run(() => SdlMonthEnds.GetAcountingSummaryData(AccountingType, pReconID));
+            var ret = Task.Run(() => GarletorMonthEnds.GetAcountingSummaryData(AccountingType, pReconID));
             decimal movementsum;
             decimal depositsum;
             decimal paymentsum;
-            SdlMonthEnds.GetLedgerMovements(pReconID, out movementsum, out depositsum, out paymentsum);
+            GarletorMonthEnds.GetLedgerMovements(pReconID, out movementsum, out depositsum, out paymentsum);
             ret.Wait();
 
             reportdata = ret.Result;

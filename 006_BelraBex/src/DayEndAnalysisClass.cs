@@ -279,7 +279,7 @@ namespace BelraBex
             if (pTran.PaymentTypeID <= 0 && pTran.ProductID != (int)InternalProducts.deposit)
                 return false;
 
-            return (pTran.LedgerTypeID == (int)LedgerType.Deposits && pTran.Section == 2);
+            return (pTran.LedgerTypeID == (int)ledgerType.deposits && pTran.Section == 2);
         }
 
         /// <summary>
@@ -297,7 +297,7 @@ namespace BelraBex
             // A miss gives Find's default value, and the > 0 test treats that as not found. True
             // only when this transaction comes from this recon and a deposits-ledger entry with
             // the same ID goes to this recon.
-            return (pTrans.Find(T => T.TransactionID == pTran.TransactionID && T.ToSalesReconID == pReconID && T.LedgerTypeID == (int)LedgerType.Deposits).TransactionID > 0);
+            return (pTrans.Find(T => T.TransactionID == pTran.TransactionID && T.ToSalesReconID == pReconID && T.LedgerTypeID == (int)ledgerType.deposits).TransactionID > 0);
         }
 
         /// <summary>
@@ -314,7 +314,7 @@ namespace BelraBex
             if (pTran.IsReversal == false || (pTran.IsReFund == false && pTran.ProductID != (int)InternalProducts.deposit) || pTran.OrigTranIsDeposit == false)
                 return false;
 
-            return (pTrans.Find(T => T.TransactionID == pTran.TransactionID && T.FromSalesReconID == pReconID && T.LedgerTypeID == (int)LedgerType.Deposits).TransactionID > 0);
+            return (pTrans.Find(T => T.TransactionID == pTran.TransactionID && T.FromSalesReconID == pReconID && T.LedgerTypeID == (int)ledgerType.deposits).TransactionID > 0);
         }
 
         /// <summary>
@@ -331,7 +331,7 @@ namespace BelraBex
             if (pTran.IsReversal == false || (pTran.IsReFund == false && pTran.ProductID != (int)InternalProducts.deposit) || pTran.OrigTranIsDeposit == true)
                 return false;
 
-            return (pTrans.Find(T => T.TransactionID == pTran.TransactionID && T.FromSalesReconID == pReconID && T.LedgerTypeID == (int)LedgerType.DebtorsLedger).TransactionID > 0);
+            return (pTrans.Find(T => T.TransactionID == pTran.TransactionID && T.FromSalesReconID == pReconID && T.LedgerTypeID == (int)ledgerType.debtors).TransactionID > 0);
         }
 
         /// <summary>
@@ -350,8 +350,8 @@ namespace BelraBex
 
             // Only debtor entries going to this recon count, and only when the same transaction
             // also has an in-house ledger entry.
-            if (pTran.LedgerTypeID == (int)LedgerType.DebtorsLedger && pTran.ToSalesReconID == pReconID)
-                return (pTrans.Find(T => T.TransactionID == pTran.TransactionID && T.LedgerTypeID == (int)LedgerType.InHouse).TransactionID == pTran.TransactionID);
+            if (pTran.LedgerTypeID == (int)ledgerType.debtors && pTran.ToSalesReconID == pReconID)
+                return (pTrans.Find(T => T.TransactionID == pTran.TransactionID && T.LedgerTypeID == (int)ledgerType.inhouse).TransactionID == pTran.TransactionID);
 
             return false;
         }
@@ -369,7 +369,7 @@ namespace BelraBex
                 return false;
 
             // Section 1 deposits-ledger entries count as applied.
-            if (pTran.LedgerTypeID == (int)LedgerType.Deposits && pTran.Section == 1)
+            if (pTran.LedgerTypeID == (int)ledgerType.deposits && pTran.Section == 1)
                 return true;
 
             if (pTran.RefundID <= 0 && pTran.CancellationID <= 0)
@@ -379,7 +379,7 @@ namespace BelraBex
             // ID. On a miss, the default entry's ledger type is checked.
             var vExcludeTran = pTrans.Find(T => T.TransactionID == pTran.RefundID || T.TransactionID == pTran.CancellationID);
 
-            if (vExcludeTran.LedgerTypeID == (int)LedgerType.Deposits)
+            if (vExcludeTran.LedgerTypeID == (int)ledgerType.deposits)
                 return true; // set to true because it was originally in the deposit ledger and has been refunded/cancelled so should be excluded
 
             return false;

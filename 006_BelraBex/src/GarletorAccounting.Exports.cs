@@ -74,7 +74,7 @@ namespace BelraBex
                         name = "Unspecified"
                     }
                 };
-                lookups.AddRange(SdlCache.LuLookupPOSRevenueIDs.List);
+                lookups.AddRange(GarletorCache.LuLookupPOSRevenueIDs.List);
 
                 #region "Sales"
 
@@ -112,7 +112,7 @@ namespace BelraBex
                                             // single request with -1. For example, 3 cached
                                             // centres and 2 tax pairs give up to 8 lines per GL
                                             // code.
-                                            if (SdlCache.ActiveVenue.MapRevCentres)
+                                            if (GarletorCache.ActiveVenue.MapRevCentres)
                                             {
                                                 foreach (GarletorLookupElement el in lookups)
                                                 {
@@ -208,7 +208,7 @@ namespace BelraBex
                                             decimal bal = 0;
                                             decimal tax = 0;
                                             List<BalanceStruct> toBalance = new List<BalanceStruct>();
-                                            if (SdlCache.ActiveVenue.MapRevCentres)
+                                            if (GarletorCache.ActiveVenue.MapRevCentres)
                                             {
                                                 foreach (GarletorLookupElement el in lookups)
                                                 {
@@ -320,7 +320,7 @@ namespace BelraBex
                                                 decimal bal = 0;
                                                 decimal tax = 0;
                                                 List<BalanceStruct> toBalance = new List<BalanceStruct>();
-                                                if (SdlCache.ActiveVenue.MapRevCentres)
+                                                if (GarletorCache.ActiveVenue.MapRevCentres)
                                                 {
                                                     foreach (GarletorLookupElement el in lookups)
                                                     {
@@ -364,7 +364,7 @@ namespace BelraBex
                                                     // The line's TransIds stays an empty list. Amounts
                                                     // come from getBalances split by revenue centre when
                                                     // MapRevCentres is on.
-                                                    getBalances(s, out bal, out tax, out toBalanceIds, SdlCache.ActiveVenue.MapRevCentres);
+                                                    getBalances(s, out bal, out tax, out toBalanceIds, GarletorCache.ActiveVenue.MapRevCentres);
                                                     if (bal != 0)
                                                     {
                                                         result.Add(new AccountingLineItem()
@@ -422,7 +422,7 @@ namespace BelraBex
                                         decimal bal = 0;
                                         decimal tax = 0;
                                         List<BalanceStruct> toBalance = new List<BalanceStruct>();
-                                        if (SdlCache.ActiveVenue.MapRevCentres)
+                                        if (GarletorCache.ActiveVenue.MapRevCentres)
                                         {
                                             foreach (GarletorLookupElement el in lookups)
                                             {
@@ -514,7 +514,7 @@ namespace BelraBex
                                     decimal bal = 0;
                                     decimal tax = 0;
                                     List<BalanceStruct> toBalance = new List<BalanceStruct>();
-                                    if (SdlCache.ActiveVenue.MapRevCentres && !isPayment)
+                                    if (GarletorCache.ActiveVenue.MapRevCentres && !isPayment)
                                     {
                                         foreach (GarletorLookupElement el in lookups)
                                         {
@@ -689,7 +689,7 @@ namespace BelraBex
                                 // by the payments section.
                                 if ((!(pReportData.Transactions[index].IsReFund)) &&
                                 (pReportData.Transactions[index].PaymentTypeID != 31) &&
-                                ((SdlCache.ActiveVenue.AccountingSystem != (int) AccountingSystem.Pastel) || (!(pReportData.Transactions[index].IsReversal))))
+                                ((GarletorCache.ActiveVenue.AccountingSystem != (int) AccountingSystem.Pastel) || (!(pReportData.Transactions[index].IsReversal))))
                                 {
                                     continue;
                                 }
@@ -699,7 +699,7 @@ namespace BelraBex
                                 // refund amount. For example, OrigTranAmount 100 with Amount -80
                                 // is skipped because -100 < -80, while Amount -100 or -120 is
                                 // kept. A zero OrigTranAmount never triggers this skip.
-                                if ((SdlCache.ActiveVenue.AccountingSystem == (int)AccountingSystem.Pastel) && pReportData.Transactions[index].IsReFund &&
+                                if ((GarletorCache.ActiveVenue.AccountingSystem == (int)AccountingSystem.Pastel) && pReportData.Transactions[index].IsReFund &&
                                     (pReportData.Transactions[index].OrigTranAmount != 0 && -1 * pReportData.Transactions[index].OrigTranAmount < pReportData.Transactions[index].Amount))
                                 {
                                     continue;
@@ -718,7 +718,7 @@ namespace BelraBex
                                 // the venue has PostPaymentReversals on. For example,
                                 // EffectiveDate after CloseDate makes isDepositNow true, so the
                                 // row is skipped.
-                                if ((SdlCache.ActiveVenue.AccountingSystem == (int)AccountingSystem.Pastel) && pReportData.Transactions[index].IsReversal)
+                                if ((GarletorCache.ActiveVenue.AccountingSystem == (int)AccountingSystem.Pastel) && pReportData.Transactions[index].IsReversal)
                                 {
                                     bool wasDeposit = pReportData.Transactions[index].ReservationID > 0 &&
                                                       pReportData.Transactions[index].EffectiveDate >
@@ -727,7 +727,7 @@ namespace BelraBex
                                                         pReportData.Transactions[index].EffectiveDate >
                                                         pReportData.Balances.CloseDate;
                                     if ((wasDeposit != isDepositNow) || isDepositNow ||
-                                        !SdlCache.ActiveVenue.PostPaymentReversals)
+                                        !GarletorCache.ActiveVenue.PostPaymentReversals)
                                     {
                                         continue;
                                     }
@@ -753,7 +753,7 @@ namespace BelraBex
                                     // is separate from the flip of pAmt below, so the line Amount
                                     // and the TransIds amount can carry different signs.
                                     decimal amount = pReportData.Transactions[index].Amount;
-                                    if (SdlCache.ActiveVenue.AccountingSystem ==
+                                    if (GarletorCache.ActiveVenue.AccountingSystem ==
                                         (int) AccountingSystem.Pastel &&
                                         pAccountingType != ReportAccountingType.IndividualTransaction)
                                     {
@@ -828,7 +828,7 @@ namespace BelraBex
                                         GLDescription = pReportData.Transactions[index].GLDescription,
                                         Debtor = pReportData.Balances.Debtor,
                                         IsWriteOff = pReportData.Transactions[index].ExpenseTypeID == 14,
-                                        IsPayment = SdlCache.ActiveVenue.AccountingSystem == (int) AccountingSystem.Pastel ? pReportData.Transactions[index].IsReversal : false,
+                                        IsPayment = GarletorCache.ActiveVenue.AccountingSystem == (int) AccountingSystem.Pastel ? pReportData.Transactions[index].IsReversal : false,
                                         IsRefund = isRefund,
                                         IsCreditNote = false,
                                         IsDepositPayment = isDeposit,
@@ -840,7 +840,7 @@ namespace BelraBex
                                         TaxID = pReportData.Transactions[index].TaxID,
                                         EffectiveDate = pReportData.Transactions[index].EffectiveDate,
                                         DateCreated =
-                                            SdlCache.ActiveVenue.AccountingSystem ==
+                                            GarletorCache.ActiveVenue.AccountingSystem ==
                                             (int) AccountingSystem.Pastel &&
                                             pReportData.Transactions[index].IsReversal
                                                 ? pReportData.Transactions[index].DateChanged
@@ -890,7 +890,7 @@ namespace BelraBex
                                         // deposits on that code are skipped. With it off, every
                                         // deposit gets its own line, and the list is recorded but
                                         // never consulted.
-                                        if (SdlCache.ActiveVenue.PostPaymentsSummary)
+                                        if (GarletorCache.ActiveVenue.PostPaymentsSummary)
                                         {
                                             if (processedGLS.Contains(pReportData.Transactions[index].GLCode))
                                             {
@@ -914,7 +914,7 @@ namespace BelraBex
                                        
                                        DateTime postDate;
                                         
-                                        if (SdlCache.ActiveVenue.PostPaymentsSummary)
+                                        if (GarletorCache.ActiveVenue.PostPaymentsSummary)
                                         {
                                             // Summary lines are dated by the export CloseDate.
                                             // Per-transaction lines are dated by the transaction's
@@ -1000,7 +1000,7 @@ namespace BelraBex
                                     // AccountingSystem.Pastel reversals were posted in the refunds
                                     // and reversals section above, so they are skipped here to
                                     // avoid a second line.
-                                    if (SdlCache.ActiveVenue.AccountingSystem == (int)AccountingSystem.Pastel && pReportData.Transactions[index].IsReversal)
+                                    if (GarletorCache.ActiveVenue.AccountingSystem == (int)AccountingSystem.Pastel && pReportData.Transactions[index].IsReversal)
                                     {
                                         continue;
                                     }
@@ -1015,7 +1015,7 @@ namespace BelraBex
                                     }
                                     if (
                                         !IsDeposit(pReportData.Transactions[index],pReportData.Balances.CloseDate)) {
-                                        if (SdlCache.ActiveVenue.PostPaymentsSummary)
+                                        if (GarletorCache.ActiveVenue.PostPaymentsSummary)
                                         {
                                             if (processedGLS.Contains(pReportData.Transactions[index].GLCode))
                                             {
@@ -1034,7 +1034,7 @@ namespace BelraBex
                                         
                                         
                                         DateTime postDate;
-                                        if (SdlCache.ActiveVenue.PostPaymentsSummary) {
+                                        if (GarletorCache.ActiveVenue.PostPaymentsSummary) {
                                             postDate = pReportData.Balances.CloseDate;
                                             // AllTaxes is true, so one summary line per GL code
                                             // spans every tax rate. The line therefore carries no
@@ -1120,11 +1120,11 @@ namespace BelraBex
                             {
                                 if ((pReportData.Transactions[index].InvoiceID <= 0))
                                 {
-                                    if ( SdlCache.ActiveVenue.AccountingSystem == (int)AccountingSystem.Pastel && pReportData.Transactions[index].IsReversal) {
+                                    if ( GarletorCache.ActiveVenue.AccountingSystem == (int)AccountingSystem.Pastel && pReportData.Transactions[index].IsReversal) {
                                         continue;
                                     }
 
-                                    if (SdlCache.ActiveVenue.PostPaymentsSummary) {
+                                    if (GarletorCache.ActiveVenue.PostPaymentsSummary) {
                                         if (processedGLS.Contains(pReportData.Transactions[index].GLCode)) {
                                             continue;
                                         }
@@ -1143,7 +1143,7 @@ namespace BelraBex
                                         List<AccountingTransStruct> transactionIds = new List<AccountingTransStruct>();
 
                                         DateTime postDate;
-                                        if (SdlCache.ActiveVenue.PostPaymentsSummary)
+                                        if (GarletorCache.ActiveVenue.PostPaymentsSummary)
                                         {
                                             postDate = pReportData.Balances.CloseDate;
                                             getPaymentBalances(new BalanceStruct()
@@ -1222,13 +1222,13 @@ namespace BelraBex
                                 {
                                     if ((pReportData.Transactions[index].InvoiceID <= 0))
                                     {
-                                        if (SdlCache.ActiveVenue.AccountingSystem ==
+                                        if (GarletorCache.ActiveVenue.AccountingSystem ==
                                             (int)AccountingSystem.Pastel && pReportData.Transactions[index].IsReversal)
                                         {
                                             continue;
                                         }
 
-                                        if (SdlCache.ActiveVenue.PostPaymentsSummary)
+                                        if (GarletorCache.ActiveVenue.PostPaymentsSummary)
                                         {
                                             if (processedGLS.Contains(pReportData.Transactions[index].GLCode))
                                             {
@@ -1247,7 +1247,7 @@ namespace BelraBex
 
                                             DateTime postDate;
 
-                                            if (SdlCache.ActiveVenue.PostPaymentsSummary)
+                                            if (GarletorCache.ActiveVenue.PostPaymentsSummary)
                                             {
                                                 postDate = pReportData.Balances.CloseDate;
                                                 getPaymentBalances(new BalanceStruct()
@@ -1351,7 +1351,7 @@ namespace BelraBex
                                         // are grouped by GL code only when PostPaymentsSummary is
                                         // on. Otherwise the GL code is not recorded, so each such
                                         // transaction gets its own line.
-                                        if (!(isPayment) || SdlCache.ActiveVenue.PostPaymentsSummary)
+                                        if (!(isPayment) || GarletorCache.ActiveVenue.PostPaymentsSummary)
                                         {
                                             processedGLS.Add(pReportData.Transactions[index].GLCode);
                                         }
@@ -1368,7 +1368,7 @@ namespace BelraBex
                                             // default, and yield a line only for the tax pair that
                                             // matches the row.
                                             if (!(isPayment) ||
-                                                SdlCache.ActiveVenue.PostPaymentsSummary)
+                                                GarletorCache.ActiveVenue.PostPaymentsSummary)
                                             {
                                                 s = new BalanceStruct()
                                                 {
@@ -1462,7 +1462,7 @@ namespace BelraBex
             {
                 // The error is logged against the active venue, and the partial result below is
                 // still returned.
-                Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", ex, false, LordaliaLogCategory.General);
+                Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", ex, false, LordaliaLogCategory.General);
             }
             return result;
         }

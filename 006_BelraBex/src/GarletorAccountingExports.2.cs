@@ -26,8 +26,8 @@ namespace BelraBex
             pMessage = string.Empty;
 
             // Touches the venue property only for its side effect, so the cached venue is loaded
-            // from the database before anything below reads SdlCache.ActiveVenue.
-            _ = SdlCache.ActiveVenueFromDB;
+            // from the database before anything below reads GarletorCache.ActiveVenue.
+            _ = GarletorCache.ActiveVenueFromDB;
             using (var DB = DatabaseHandler.GetDatabaseHandler(""))
             {
                 DbTransaction tr = null;
@@ -53,7 +53,7 @@ namespace BelraBex
                     // Clears both flags on the early failure, so a later call does not start with
                     // stale post or re-post state.
                     mRePost = mIsPost = false;
-                    CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.BelraBex_Sage, "", ex);
+                    CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.BelraBex_Sage, "", ex);
                     return false;
                 }
                 finally
@@ -85,7 +85,7 @@ namespace BelraBex
                 }
 
                 //Post all Suppliers
-                if (!mRePost && pExportID > 1 && !SdlCache.ActiveVenue.PastelExludeSuppliersGRVs && !Suppliers(true, ref ObjList, pExportID, pExportID, out pMessage, ReportAccountingType.Tax))
+                if (!mRePost && pExportID > 1 && !GarletorCache.ActiveVenue.PastelExludeSuppliersGRVs && !Suppliers(true, ref ObjList, pExportID, pExportID, out pMessage, ReportAccountingType.Tax))
                 {
                     return false;
                 }
@@ -105,7 +105,7 @@ namespace BelraBex
                 Task<AccountingTaskStruct> RetainedCreditsTask = null;
                 // Retained credits are built even on a re-post, unless payments are excluded for
                 // the venue.
-                if (!SdlCache.ActiveVenue.PastelExcludePayments)
+                if (!GarletorCache.ActiveVenue.PastelExcludePayments)
                 {
                     RetainedCreditsTask = Task.Run(() =>
                     {
@@ -125,7 +125,7 @@ namespace BelraBex
                 // re-posted area is never waited on.
                 if (!mRePost)
                 {
-                    if (!SdlCache.ActiveVenue.PastelExcludePayments)
+                    if (!GarletorCache.ActiveVenue.PastelExcludePayments)
                     {
                         //get payment JSON
                         PaymentTask = Task.Run(() =>
@@ -140,7 +140,7 @@ namespace BelraBex
                     {
 
                         //get supplier invoice and credit notes JSON
-                        if (!SdlCache.ActiveVenue.PastelExludeSuppliersGRVs)
+                        if (!GarletorCache.ActiveVenue.PastelExludeSuppliersGRVs)
                         {
                             SupplierInvoiceTask = Task.Run(() =>
                             {
@@ -150,7 +150,7 @@ namespace BelraBex
                             });
                         }
 
-                        if (!SdlCache.ActiveVenue.PastelExludeSuppliersGRVs)
+                        if (!GarletorCache.ActiveVenue.PastelExludeSuppliersGRVs)
                         {
                             SupplierCreditNoteTask = Task.Run(() =>
                             {
@@ -167,7 +167,7 @@ namespace BelraBex
                             var success = CreditNotes(true, ref payObjs, ref Objects, false, pExportID, pExportID, out var message);
                             return new AccountingTaskStruct { Success = success, ObjList = payObjs, PayObjList = Objects, Message = message };
                         });
-                        if (!SdlCache.ActiveVenue.PastelExcludePayments)
+                        if (!GarletorCache.ActiveVenue.PastelExcludePayments)
                         {
                             //get payment allocations JSON
                             PaymentAllocationTask = Task.Run(() =>
@@ -208,7 +208,7 @@ namespace BelraBex
                 // The venue flag is checked again here, not just the task for null. A change to
                 // the cached venue while the tasks run can therefore skip a task that was already
                 // started.
-                if (!SdlCache.ActiveVenue.PastelExcludePayments && RetainedCreditsTask != null)
+                if (!GarletorCache.ActiveVenue.PastelExcludePayments && RetainedCreditsTask != null)
                 {
                     
                     //Wait for the JSON to be created
@@ -234,7 +234,7 @@ namespace BelraBex
                 {
 
 
-                    if (!SdlCache.ActiveVenue.PastelExcludePayments && PaymentTask != null)
+                    if (!GarletorCache.ActiveVenue.PastelExcludePayments && PaymentTask != null)
                     {
                         //Wait for the JSON to be created
                         PaymentTask.Wait();
@@ -252,7 +252,7 @@ namespace BelraBex
                     if (pExportID > 1)
                     {
                         //Supplier invoices
-                        if (!SdlCache.ActiveVenue.PastelExludeSuppliersGRVs && SupplierInvoiceTask != null)
+                        if (!GarletorCache.ActiveVenue.PastelExludeSuppliersGRVs && SupplierInvoiceTask != null)
                         {
                             SupplierInvoiceTask.Wait();
                             if (!SupplierInvoiceTask.Result.Success)
@@ -267,7 +267,7 @@ namespace BelraBex
                         }
 
                         //Supplier CN's
-                        if (!SdlCache.ActiveVenue.PastelExludeSuppliersGRVs && SupplierCreditNoteTask != null)
+                        if (!GarletorCache.ActiveVenue.PastelExludeSuppliersGRVs && SupplierCreditNoteTask != null)
                         {
                             SupplierCreditNoteTask.Wait();
                             if (!SupplierCreditNoteTask.Result.Success)
@@ -295,7 +295,7 @@ namespace BelraBex
                                 return false;
                             }
                         }
-                        if (!SdlCache.ActiveVenue.PastelExcludePayments && PaymentAllocationTask != null)
+                        if (!GarletorCache.ActiveVenue.PastelExcludePayments && PaymentAllocationTask != null)
                         {
                             PaymentAllocationTask.Wait();
                             if (!PaymentAllocationTask.Result.Success)
@@ -340,7 +340,7 @@ namespace BelraBex
             {
                 pMessage = ex.Message;
                 mRePost = mIsPost = false;
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.BelraBex_Sage, "", ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.BelraBex_Sage, "", ex);
                 return false;
             }
             return true;
@@ -392,10 +392,10 @@ namespace BelraBex
 
             // A category ID of zero or below means the guest category has not been created yet. It
             // is created once and its new ID is persisted, so later runs reuse it.
-            if (SdlCache.ActiveVenue.PastelCustomerCatGuest <= 0 && SdlCache.ActiveVenue.AccountingSystem != (int)AccountingSystemLookup.SAGE)
+            if (GarletorCache.ActiveVenue.PastelCustomerCatGuest <= 0 && GarletorCache.ActiveVenue.AccountingSystem != (int)AccountingSystemLookup.SAGE)
             {
                 Resp = "";
-                Obj = new JObject { { "ID", SdlCache.ActiveVenue.PastelCustomerCatGuest }, { "Description", "Guest" } };
+                Obj = new JObject { { "ID", GarletorCache.ActiveVenue.PastelCustomerCatGuest }, { "Description", "Guest" } };
                 if (!getWebResponse("CustomerCategory/Save", Obj, ref Resp, pExportID))
                 {
                     pMessage = Resp;
@@ -403,7 +403,7 @@ namespace BelraBex
                 }
 
                 Obj = JObject.Parse(Resp);
-                SdlCache.ActiveVenue.PastelCustomerCatGuest = (long)Obj["ID"];
+                GarletorCache.ActiveVenue.PastelCustomerCatGuest = (long)Obj["ID"];
                 saveVenueDetail().Wait();
             }
 
@@ -414,15 +414,15 @@ namespace BelraBex
                 { "AccountID", -1 },
                 { "ReservationID", -1 },
                 { "ContactID", -1 },
-                { "ContactName",  SdlCache.ActiveVenue.PastelDebtorControlAccount},
-                { "Category", new JObject(new JProperty("ID", SdlCache.ActiveVenue.PastelCustomerCatGuest)) },
-                { "ID",  (SdlCache.ActiveVenue.PastelGuestControlID > 0 ? SdlCache.ActiveVenue.PastelGuestControlID : 0) },
-                { "InternalGuid",  SdlCache.ActiveVenue.PastelDebtorControlGuid },
+                { "ContactName",  GarletorCache.ActiveVenue.PastelDebtorControlAccount},
+                { "Category", new JObject(new JProperty("ID", GarletorCache.ActiveVenue.PastelCustomerCatGuest)) },
+                { "ID",  (GarletorCache.ActiveVenue.PastelGuestControlID > 0 ? GarletorCache.ActiveVenue.PastelGuestControlID : 0) },
+                { "InternalGuid",  GarletorCache.ActiveVenue.PastelDebtorControlGuid },
                 { "Active", true },
                 { "EnableCustomerZone", false },
                 { "AutoAllocateToOldestInvoice", false },
                 { "CommunicationMethod", 1 },
-                { "Name", SdlCache.ActiveVenue.PastelDebtorControlAccount },
+                { "Name", GarletorCache.ActiveVenue.PastelDebtorControlAccount },
                 { "AccountNumber", ""},
                 { "TaxReference", "" },
                 { "Email", "" },
@@ -437,12 +437,12 @@ namespace BelraBex
             };
             pObjList.Add(Obj);
 
-            if (SdlCache.ActiveVenue.AccountingSystem == (int)AccountingSystemLookup.KeVaMaSoft)
+            if (GarletorCache.ActiveVenue.AccountingSystem == (int)AccountingSystemLookup.KeVaMaSoft)
             {
-                if (SdlCache.ActiveVenue.PastelCatDeposit <= 0)
+                if (GarletorCache.ActiveVenue.PastelCatDeposit <= 0)
                 {
                     Resp = "";
-                    Obj = new JObject { { "ID", SdlCache.ActiveVenue.PastelCatDeposit }, { "Description", "Deposit" } };
+                    Obj = new JObject { { "ID", GarletorCache.ActiveVenue.PastelCatDeposit }, { "Description", "Deposit" } };
                     if (!getWebResponse("CustomerCategory/Save", Obj, ref Resp, pExportID))
                     {
                         pMessage = Resp;
@@ -450,7 +450,7 @@ namespace BelraBex
                     }
 
                     Obj = JObject.Parse(Resp);
-                    SdlCache.ActiveVenue.PastelCatDeposit = (long)Obj["ID"];
+                    GarletorCache.ActiveVenue.PastelCatDeposit = (long)Obj["ID"];
                     saveVenueDetail().Wait();
                 }
 
@@ -461,14 +461,14 @@ namespace BelraBex
                     { "AccountID", -1 },
                     { "ReservationID", -1 },
                     { "ContactID", -1 },
-                    { "ContactName",  SdlCache.ActiveVenue.PastelGLDepositCode},
-                    { "Category", new JObject(new JProperty("ID", SdlCache.ActiveVenue.PastelCustomerCatGuest)) },
-                    { "ID", (SdlCache.ActiveVenue.PastelDepositID > 0 ? SdlCache.ActiveVenue.PastelDepositID : 0) },
+                    { "ContactName",  GarletorCache.ActiveVenue.PastelGLDepositCode},
+                    { "Category", new JObject(new JProperty("ID", GarletorCache.ActiveVenue.PastelCustomerCatGuest)) },
+                    { "ID", (GarletorCache.ActiveVenue.PastelDepositID > 0 ? GarletorCache.ActiveVenue.PastelDepositID : 0) },
                     { "Active", true },
                     { "EnableCustomerZone", false },
                     { "AutoAllocateToOldestInvoice", false },
                     { "CommunicationMethod", 1 },
-                    { "Name", SdlCache.ActiveVenue.PastelGLDepositCode },
+                    { "Name", GarletorCache.ActiveVenue.PastelGLDepositCode },
                     { "AccountNumber", ""},
                     { "TaxReference", "" },
                     { "Email", "" },
@@ -485,7 +485,7 @@ namespace BelraBex
             }
 
             // For SAGE, the objects are only returned in pObjList and nothing is sent from here.
-            if (SdlCache.ActiveVenue.AccountingSystem != (int)AccountingSystemLookup.SAGE)
+            if (GarletorCache.ActiveVenue.AccountingSystem != (int)AccountingSystemLookup.SAGE)
             {
                 foreach (JObject _obj in pObjList)
                 {
@@ -502,17 +502,17 @@ namespace BelraBex
                     // objects that set more than one.
                     if ((bool)_obj["GuestControl"])
                     {
-                        SdlCache.ActiveVenue.PastelGuestControlID = (long)Obj["ID"];
+                        GarletorCache.ActiveVenue.PastelGuestControlID = (long)Obj["ID"];
                         saveVenueDetail().Wait();
                     }
                     else if ((bool)_obj["DepositControl"])
                     {
-                        SdlCache.ActiveVenue.PastelDepositID = (long)Obj["ID"];
+                        GarletorCache.ActiveVenue.PastelDepositID = (long)Obj["ID"];
                         saveVenueDetail().Wait();
                     }
                     else if ((bool)_obj["CashSale"])
                     {
-                        SdlCache.ActiveVenue.PastelCashSaleID = (long)Obj["ID"];
+                        GarletorCache.ActiveVenue.PastelCashSaleID = (long)Obj["ID"];
                         saveVenueDetail().Wait();
                     }
                     else

@@ -43,17 +43,17 @@ namespace BelraBex
 					// and the whole export returns false.
 					if ((bool)lInvoice["GuestControl"])
 					{
-						SdlCache.ActiveVenue.PastelGuestControlID = (long)lClass["ID"];
+						GarletorCache.ActiveVenue.PastelGuestControlID = (long)lClass["ID"];
 						saveVenueDetail().Wait();
 					}
 					else if ((bool)lInvoice["DepositControl"])
 					{
-						SdlCache.ActiveVenue.PastelDepositID = (long)lClass["ID"];
+						GarletorCache.ActiveVenue.PastelDepositID = (long)lClass["ID"];
 						saveVenueDetail().Wait();
 					}
 					else if ((bool)lInvoice["CashSale"])
 					{
-						SdlCache.ActiveVenue.PastelCashSaleID = (long)lClass["ID"];
+						GarletorCache.ActiveVenue.PastelCashSaleID = (long)lClass["ID"];
 						saveVenueDetail().Wait();
 					}
 					else if ((int)lInvoice["AccountID"] > 0)
@@ -75,14 +75,14 @@ namespace BelraBex
 					}
 				}
 
-				var lUpdateVenue = SdlCache.ActiveVenueFromDB; // Very important to update the same instance on save!
+				var lUpdateVenue = GarletorCache.ActiveVenueFromDB; // Very important to update the same instance on save!
 			}
 			catch (Exception ex)
 			{
 				// The raw response is logged before the exception so a reply that failed to parse
 				// can still be inspected.
-				if (!string.IsNullOrEmpty(lResponse)) { CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.SupplierPostResponse, lResponse); }
-				CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.SupplierPostResponse, string.Empty, ex);
+				if (!string.IsNullOrEmpty(lResponse)) { CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.SupplierPostResponse, lResponse); }
+				CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.SupplierPostResponse, string.Empty, ex);
 				return false;
 			}
 
@@ -106,13 +106,13 @@ namespace BelraBex
 					{
 						// An unchanged code skips the venue save; an empty stored code is always
 						// overwritten, even with another empty code.
-						if (!string.IsNullOrEmpty(SdlCache.ActiveVenue.PastelPurchasesTaxItemCode)) { if (SdlCache.ActiveVenue.PastelPurchasesTaxItemCode == pTaxMapping[i].InternalCode) { continue; } }
-						SdlCache.ActiveVenue.PastelPurchasesTaxItemCode = pTaxMapping[i].InternalCode;
+						if (!string.IsNullOrEmpty(GarletorCache.ActiveVenue.PastelPurchasesTaxItemCode)) { if (GarletorCache.ActiveVenue.PastelPurchasesTaxItemCode == pTaxMapping[i].InternalCode) { continue; } }
+						GarletorCache.ActiveVenue.PastelPurchasesTaxItemCode = pTaxMapping[i].InternalCode;
 					}
 					else if (pAccountingSystem == (int)AccountingSystem.Syspro)
 					{
-						if (SdlCache.ActiveVenue.PastelPurchasesTaxItemID != 0) { if (SdlCache.ActiveVenue.PastelPurchasesTaxItemID == pTaxMapping[i].InternalID) { continue; } }
-						SdlCache.ActiveVenue.PastelPurchasesTaxItemID = pTaxMapping[i].InternalID;
+						if (GarletorCache.ActiveVenue.PastelPurchasesTaxItemID != 0) { if (GarletorCache.ActiveVenue.PastelPurchasesTaxItemID == pTaxMapping[i].InternalID) { continue; } }
+						GarletorCache.ActiveVenue.PastelPurchasesTaxItemID = pTaxMapping[i].InternalID;
 					}
 					saveVenueDetail().Wait();
 				}
@@ -120,13 +120,13 @@ namespace BelraBex
 				{
 					if (pAccountingSystem == (int)AccountingSystem.Sage)
 					{
-						if (!string.IsNullOrEmpty(SdlCache.ActiveVenue.PastelAccommodationTaxItemCode)) { if (SdlCache.ActiveVenue.PastelAccommodationTaxItemCode == pTaxMapping[i].InternalCode) { continue; } }
-						SdlCache.ActiveVenue.PastelAccommodationTaxItemCode = pTaxMapping[i].InternalCode;
+						if (!string.IsNullOrEmpty(GarletorCache.ActiveVenue.PastelAccommodationTaxItemCode)) { if (GarletorCache.ActiveVenue.PastelAccommodationTaxItemCode == pTaxMapping[i].InternalCode) { continue; } }
+						GarletorCache.ActiveVenue.PastelAccommodationTaxItemCode = pTaxMapping[i].InternalCode;
 					}
 					else if (pAccountingSystem == (int)AccountingSystem.Syspro)
 					{
-						if (SdlCache.ActiveVenue.PastelAccommodationTaxItemID != 0) { if (SdlCache.ActiveVenue.PastelAccommodationTaxItemID == pTaxMapping[i].InternalID) { continue; } }
-						SdlCache.ActiveVenue.PastelAccommodationTaxItemID = pTaxMapping[i].InternalID;
+						if (GarletorCache.ActiveVenue.PastelAccommodationTaxItemID != 0) { if (GarletorCache.ActiveVenue.PastelAccommodationTaxItemID == pTaxMapping[i].InternalID) { continue; } }
+						GarletorCache.ActiveVenue.PastelAccommodationTaxItemID = pTaxMapping[i].InternalID;
 					}
 					saveVenueDetail().Wait();
 				}
@@ -134,13 +134,13 @@ namespace BelraBex
 				{
 					if (pAccountingSystem == (int)AccountingSystem.Sage)
 					{
-						if (!string.IsNullOrEmpty(SdlCache.ActiveVenue.PastelExpensesTaxItemCode)) { if (SdlCache.ActiveVenue.PastelExpensesTaxItemCode == pTaxMapping[i].InternalCode) { continue; } }
-						SdlCache.ActiveVenue.PastelExpensesTaxItemCode = pTaxMapping[i].InternalCode;
+						if (!string.IsNullOrEmpty(GarletorCache.ActiveVenue.PastelExpensesTaxItemCode)) { if (GarletorCache.ActiveVenue.PastelExpensesTaxItemCode == pTaxMapping[i].InternalCode) { continue; } }
+						GarletorCache.ActiveVenue.PastelExpensesTaxItemCode = pTaxMapping[i].InternalCode;
 					}
 					else if (pAccountingSystem == (int)AccountingSystem.Syspro)
 					{
-						if (SdlCache.ActiveVenue.PastelExpensesTaxItemID != 0) { if (SdlCache.ActiveVenue.PastelExpensesTaxItemID == pTaxMapping[i].InternalID) { continue; } }
-						SdlCache.ActiveVenue.PastelExpensesTaxItemID = pTaxMapping[i].InternalID;
+						if (GarletorCache.ActiveVenue.PastelExpensesTaxItemID != 0) { if (GarletorCache.ActiveVenue.PastelExpensesTaxItemID == pTaxMapping[i].InternalID) { continue; } }
+						GarletorCache.ActiveVenue.PastelExpensesTaxItemID = pTaxMapping[i].InternalID;
 					}
 					saveVenueDetail().Wait();
 				}
@@ -148,13 +148,13 @@ namespace BelraBex
 				{
 					if (pAccountingSystem == (int)AccountingSystem.Sage)
 					{
-						if (!string.IsNullOrEmpty(SdlCache.ActiveVenue.PastelLongStayTaxItemCode)) { if (SdlCache.ActiveVenue.PastelLongStayTaxItemCode == pTaxMapping[i].InternalCode) { continue; } }
-						SdlCache.ActiveVenue.PastelLongStayTaxItemCode = pTaxMapping[i].InternalCode;
+						if (!string.IsNullOrEmpty(GarletorCache.ActiveVenue.PastelLongStayTaxItemCode)) { if (GarletorCache.ActiveVenue.PastelLongStayTaxItemCode == pTaxMapping[i].InternalCode) { continue; } }
+						GarletorCache.ActiveVenue.PastelLongStayTaxItemCode = pTaxMapping[i].InternalCode;
 					}
 					else if (pAccountingSystem == (int)AccountingSystem.Syspro)
 					{
-						if (SdlCache.ActiveVenue.PastelLongStayTaxItemID != 0) { if (SdlCache.ActiveVenue.PastelLongStayTaxItemID == pTaxMapping[i].InternalID) { continue; } }
-						SdlCache.ActiveVenue.PastelLongStayTaxItemID = pTaxMapping[i].InternalID;
+						if (GarletorCache.ActiveVenue.PastelLongStayTaxItemID != 0) { if (GarletorCache.ActiveVenue.PastelLongStayTaxItemID == pTaxMapping[i].InternalID) { continue; } }
+						GarletorCache.ActiveVenue.PastelLongStayTaxItemID = pTaxMapping[i].InternalID;
 					}
 					saveVenueDetail().Wait();
 				}
@@ -244,7 +244,7 @@ namespace BelraBex
 				objClass["ContactName"] = "Misc";
 				// Reusing the stored ID makes the web service update the same misc supplier rather
 				// than create a new one on every export.
-				objClass["ID"] = SdlCache.ActiveVenue.PastelPayoutSuppAccountID > 0 ? SdlCache.ActiveVenue.PastelPayoutSuppAccountID : 0;
+				objClass["ID"] = GarletorCache.ActiveVenue.PastelPayoutSuppAccountID > 0 ? GarletorCache.ActiveVenue.PastelPayoutSuppAccountID : 0;
 				objClass["Active"] = true;
 				objClass["AutoAllocateToOldestInvoice"] = false;
 				// Email is always empty here, so the communication method always ends up as
@@ -253,18 +253,18 @@ namespace BelraBex
 
 				// Suppliers are not posted for Sage; the object is still built and returned to the
 				// caller.
-				if (pDoPost && SdlCache.ActiveVenue.AccountingSystem != (int)AccountingSystem.Sage)
+				if (pDoPost && GarletorCache.ActiveVenue.AccountingSystem != (int)AccountingSystem.Sage)
 				{
 					string lResponse = string.Empty;
 					if (!getWebResponse("Supplier/Save", objClass, ref lResponse, pExportID, true)) { pMessage = lResponse; return false; }
 					objClass = JObject.Parse(lResponse);
-					SdlCache.ActiveVenue.PastelPayoutSuppAccountID = (long)objClass["ID"];
+					GarletorCache.ActiveVenue.PastelPayoutSuppAccountID = (long)objClass["ID"];
 					saveVenueDetail().Wait();
 				}
 			}
 			catch (Exception ex)
 			{
-				CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.SupplierPostResponse, string.Empty, ex);
+				CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.SupplierPostResponse, string.Empty, ex);
 				return false;
 			}
 			return true;
@@ -277,7 +277,7 @@ namespace BelraBex
 			mIsPost = pDoPost;
 			pMessage = "";
 			// Returning here leaves pObjList as the caller passed it, not as a new empty list.
-			if (SdlCache.ActiveVenue.PastelExludeSuppliersGRVs) { return true; } // GRV's are the only transactions that require suppliers (except Misc Supplier) and this flag is used to exclude them
+			if (GarletorCache.ActiveVenue.PastelExludeSuppliersGRVs) { return true; } // GRV's are the only transactions that require suppliers (except Misc Supplier) and this flag is used to exclude them
 			JObject lClass = new JObject();
 			pObjList = new List<JObject>();
 
@@ -285,8 +285,8 @@ namespace BelraBex
 
 			try
 			{
-				string lSharedContactsName = SdlCache.GetSharedTableName("SdContacts");
-				string lSharedAccountsName = SdlCache.GetSharedTableName("SdAccounts");
+				string lSharedContactsName = GarletorCache.GetSharedTableName("SdContacts");
+				string lSharedAccountsName = GarletorCache.GetSharedTableName("SdAccounts");
 
 				// The join to goods-received headers limits suppliers to those with receipts in
 				// the selected range; one supplier with several receipts yields several rows, so
@@ -296,7 +296,7 @@ namespace BelraBex
 							LEFT JOIN GarletorGoodsReceivedHeader GH WITH (NOLOCK) ON GH.SupplierID=A.AccountID
 							LEFT JOIN {lSharedContactsName} C WITH (NOLOCK) ON C.ContactID=A.ContactID
 							LEFT JOIN GarletorPastelMappings AM WITH (NOLOCK) ON AM.Pastel_Supplier_InternalID IS NOT NULL AND AM.AccountID=A.AccountID
-						WHERE GH.SupplierID <> {SdlCache.ActiveVenue.AccountID}";
+						WHERE GH.SupplierID <> {GarletorCache.ActiveVenue.AccountID}";
 				// Any other report type adds no filter, so suppliers from every goods-received
 				// header are selected.
 				switch (pReportAccountingType)
@@ -350,12 +350,12 @@ namespace BelraBex
 							if (string.IsNullOrEmpty(lClass["Email"].ToString())) { lClass["CommunicationMethod"] = (int)Enums.SupplierCommunicationMethod.XMLEDIOnly; } else { lClass["CommunicationMethod"] = (int)Enums.SupplierCommunicationMethod.Email; }
 							// The venue's own account is skipped here as well as in the query,
 							// since a supplier row can still carry it.
-							if ((int)lClass["AccountID"] != SdlCache.ActiveVenue.AccountID) { pObjList.Add(lClass); }
+							if ((int)lClass["AccountID"] != GarletorCache.ActiveVenue.AccountID) { pObjList.Add(lClass); }
 						}
 					}
 				}
 
-				if (pDoPost && SdlCache.ActiveVenue.AccountingSystem != (int)AccountingSystem.Sage)
+				if (pDoPost && GarletorCache.ActiveVenue.AccountingSystem != (int)AccountingSystem.Sage)
 				{
 					List<JObject> lClasses = null;
 
@@ -383,7 +383,7 @@ namespace BelraBex
 			catch (Exception ex)
 			{
 				pMessage = ex.Message;
-				CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.SupplierPostResponse, string.Empty, ex);
+				CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.SupplierPostResponse, string.Empty, ex);
 				return false;
 			}
 

@@ -27,8 +27,8 @@ namespace BelraBex
 
             try
             {
-                var lTableName = SdlCache.GetSharedTableName("SdAccounts");
-                var lContactTable = SdlCache.GetSharedTableName("SdContacts");
+                var lTableName = GarletorCache.GetSharedTableName("SdAccounts");
+                var lContactTable = GarletorCache.GetSharedTableName("SdContacts");
 
                 lQuery = string.Format("SELECT SdInvoices.InvoiceID,TransactionID,SdTransactions.DateCreated,SdInvoices.Comments," +
                                        "isnull((CASE WHEN (SdInvoices.AccountID IS NOT NULL) THEN (SELECT TOP 1 GarletorPastelMappings.Pastel_InternalID FROM GarletorPastelMappings WITH (NOLOCK) WHERE GarletorPastelMappings.Pastel_InternalID IS NOT NULL AND GarletorPastelMappings.AccountID=SdInvoices.AccountID) ELSE (SELECT NULL) END), " +
@@ -88,19 +88,19 @@ namespace BelraBex
                             // When summary posting is on and the invoice has a contact, the guest
                             // control account is used instead of any per-customer mapping. The ID
                             // and the Guid are replaced together.
-                            if ((SdlCache.ActiveVenue.PostSummary) && (lDbn.SQLGetId(reader, 8).Result > 0))
+                            if ((GarletorCache.ActiveVenue.PostSummary) && (lDbn.SQLGetId(reader, 8).Result > 0))
                             {
-                                customerId = SdlCache.ActiveVenue.PastelGuestControlID;
-                                customerGuid = SdlCache.ActiveVenue.PastelDebtorControlGuid;
+                                customerId = GarletorCache.ActiveVenue.PastelGuestControlID;
+                                customerGuid = GarletorCache.ActiveVenue.PastelDebtorControlGuid;
                             }
 
                             // Any invoice that still has no mapped customer falls back to the
                             // cash-sale customer. The ID and the Guid are checked separately, so
                             // one may come from a mapping and the other from the fallback.
                             if (customerId <= 0)
-                                customerId = SdlCache.ActiveVenue.PastelCashSaleID;
-                            if(SdlCache.GuidIsNullOrEmpty(customerGuid))
-                                customerGuid = SdlCache.ActiveVenue.PastelCashSaleGuid;
+                                customerId = GarletorCache.ActiveVenue.PastelCashSaleID;
+                            if(GarletorCache.GuidIsNullOrEmpty(customerGuid))
+                                customerGuid = GarletorCache.ActiveVenue.PastelCashSaleGuid;
                             lRecord["CustomerId"] = customerId;
                             lRecord["CustomerGuid"] = customerGuid;
 
@@ -155,7 +155,7 @@ namespace BelraBex
                                       ")";
                         }
 
-                        if (!pIsDetailedReport && SdlCache.ActiveVenue.PostSummary)
+                        if (!pIsDetailedReport && GarletorCache.ActiveVenue.PostSummary)
                         {
                             // With summary posting, unit prices are averages worked back from the
                             // totals. For example, amounts of 30 and 70 over a quantity of 4 give
@@ -219,7 +219,7 @@ namespace BelraBex
                             // its own line. Grouping by the terminal columns also splits summary
                             // lines per terminal.
                             lQuery += " GROUP BY GarletorGLCodes.GLAccount,GarletorGLCodes.GLAccountDescription,Tax1_TaxID"; 
-                            if (!SdlCache.ActiveVenue.PostSummary)
+                            if (!GarletorCache.ActiveVenue.PostSummary)
                                 lQuery += ",SdTransactions.UnitPrice,SdTransactions.Tax1";
                             // These grouping columns must stay in line with the non-aggregated
                             // columns selected above, including the revenue-centre subqueries.
@@ -293,7 +293,7 @@ namespace BelraBex
                                 var lPosRevenueId = lDbn.SQLGetId(reader, pIsDetailedReport ? 23 : 14).Result;
                                 // Revenue-centre details are only exported when the venue maps
                                 // revenue centres and the line has a revenue ID.
-                                if (lPosRevenueId > 0 && SdlCache.ActiveVenue.MapRevCentres)
+                                if (lPosRevenueId > 0 && GarletorCache.ActiveVenue.MapRevCentres)
                                 {
                                     lLineRecord["AnalysisCategoryId1"] = lDbn.SQLGetLongId(reader, pIsDetailedReport ? 22 : 13).Result.ToString();
                                     lLineRecord["PosRevenueID"] = lPosRevenueId.ToString();
@@ -311,7 +311,7 @@ namespace BelraBex
                         lQuery = "SELECT GLAccountDescription," + ((pIsDetailedReport) ? "Quantity" : "SUM(Quantity)") +
                                  ",TaxTypeID,(SELECT TOP 1 GarletorPastelMappings.Pastel_InternalID FROM GarletorPastelMappings WITH (NOLOCK) WHERE GarletorPastelMappings.ExpenseTypeID IN (SELECT G.ExpenseTypeID FROM GarletorGLCodes G WITH (NOLOCK) WHERE G.ExpenseTypeID IS NOT NULL AND G.GLAccount=GarletorGLCodes.GLAccount) AND GarletorPastelMappings.CloseID IS NULL)";
 
-                        if (!pIsDetailedReport && SdlCache.ActiveVenue.PostSummary)
+                        if (!pIsDetailedReport && GarletorCache.ActiveVenue.PostSummary)
                         {
                             lQuery += ",(sum(Amount)/sum(Quantity)),sum(Amount),((sum(Amount)-sum(Tax1))/sum(Quantity)),(sum(Amount)-sum(Tax1)),sum(Tax1)";
                         }
@@ -347,7 +347,7 @@ namespace BelraBex
                         if (!pIsDetailedReport)
                         {
                             lQuery += " GROUP BY GarletorGLCodes.GLAccount,GarletorGLCodes.GLAccountDescription,Tax1_TaxID";
-                            if (!SdlCache.ActiveVenue.PostSummary)
+                            if (!GarletorCache.ActiveVenue.PostSummary)
                                 lQuery += ",SdTransactions.UnitPrice,SdTransactions.Tax1";
                             lQuery += ",SdTransactions.Tax1Perc,SdTransactions.TaxTypeID";
                         }
@@ -504,7 +504,7 @@ namespace BelraBex
                 // On any failure the message is returned and logged and the method returns false.
                 // pObjList may already hold records, some with only part of their lines.
                 pMessage = lEx.Message;
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Export, "", lEx);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Export, "", lEx);
                 return false;
             }
             return true;

@@ -66,7 +66,7 @@ namespace BelraBex
             catch (Exception ex)
             {
                 pMessage = ex.Message;
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Transaction, "", ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Transaction, "", ex);
                 return false;
             }
             return true;
@@ -83,8 +83,8 @@ namespace BelraBex
                 // AccountingSystem 3 and 4 read GL codes only, so both ID columns come back NULL
                 // and pWhere is ignored. All other systems also fill Pastel_InternalID and
                 // InternalGUID from open mappings through a temp table.
-                bool flagToLeaveOutPastelInternalID = (SdlCache.ActiveVenue.AccountingSystem == 3
-                                                    || SdlCache.ActiveVenue.AccountingSystem == 4);
+                bool flagToLeaveOutPastelInternalID = (GarletorCache.ActiveVenue.AccountingSystem == 3
+                                                    || GarletorCache.ActiveVenue.AccountingSystem == 4);
 
                 string sql;
 
@@ -164,9 +164,9 @@ namespace BelraBex
                     // list can be empty.
                     pastelMapping = new PastelMapping()
                     {
-                        Pastel_InternalID = SdlCache.ActiveVenue.PastelCreateItemID,
+                        Pastel_InternalID = GarletorCache.ActiveVenue.PastelCreateItemID,
                         GLAccount = "Undefined",
-                        InternalGuid = SdlCache.ActiveVenue.PastelCreateItemGuid
+                        InternalGuid = GarletorCache.ActiveVenue.PastelCreateItemGuid
                     };
                     _retVal.Add(pastelMapping);
                 }
@@ -174,7 +174,7 @@ namespace BelraBex
             catch (Exception ex)
             {
                 pMessage = ex.Message;
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Transaction, "", ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Transaction, "", ex);
             }
 
             return _retVal;
@@ -277,11 +277,11 @@ namespace BelraBex
             switch (pData.ReportAccountingType)
             {
                 case ReportAccountingType.NormalMonthEnd:
-                    reportData = SdlMonthEnds.GetAcountingSummaryData(pData.ReportAccountingType, pData.ExportID);
+                    reportData = GarletorMonthEnds.GetAcountingSummaryData(pData.ReportAccountingType, pData.ExportID);
                     break;
                 //Sales Recon
                 case ReportAccountingType.SalesRecon:
-                    reportData = SdlMonthEnds.GetAcountingSummaryData(pData.ReportAccountingType, pData.ExportID);
+                    reportData = GarletorMonthEnds.GetAcountingSummaryData(pData.ReportAccountingType, pData.ExportID);
                     break;
                 case ReportAccountingType.Normal:
                     reportData = GetAccountingExportData(pData.ExportID, out jObjRetVal);
@@ -341,7 +341,7 @@ namespace BelraBex
             {
                 pMessage = ex.Message;
                 mIsPost = mRePost = false;
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Transaction, "", ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Transaction, "", ex);
                 return false;
             }
 
@@ -402,17 +402,17 @@ namespace BelraBex
                 // This sends mIsPost, which was set true just above, not mRePost, so the value
                 // here is always true.
                 jSent["IsRepost"] = mIsPost;
-                jSent["MapRevCentres"] = SdlCache.ActiveVenue.MapRevCentres;
+                jSent["MapRevCentres"] = GarletorCache.ActiveVenue.MapRevCentres;
 
                 if (!mRePost)
                 {
-                    if (!SdlCache.ActiveVenue.PastelExcludePayments)
+                    if (!GarletorCache.ActiveVenue.PastelExcludePayments)
                     {
                         #region Retained Credits
 
                         List<JObject> retainedCreditsX = new List<JObject>();
                         // The last argument is false only for AccountingSystem 2.
-                        if (!RetainedCredits(pData, pastelMapX, ref retainedCreditsX, out pMessage, SdlCache.ActiveVenue.AccountingSystem != 2))
+                        if (!RetainedCredits(pData, pastelMapX, ref retainedCreditsX, out pMessage, GarletorCache.ActiveVenue.AccountingSystem != 2))
                         {
                             return false;
                         }
@@ -446,8 +446,8 @@ namespace BelraBex
                     // export, but for a Normal export only when ExportID is greater than 1.
                     if (pData.ExportID > 1 || pData.ReportAccountingType != ReportAccountingType.Normal)
                     {
-                        jSent["COSItemCode"] = SdlCache.ActiveVenue.PastelCOSCode;
-                        jSent["COSItemDescription"] = SdlCache.ActiveVenue.PastelCOSDescription;
+                        jSent["COSItemCode"] = GarletorCache.ActiveVenue.PastelCOSCode;
+                        jSent["COSItemDescription"] = GarletorCache.ActiveVenue.PastelCOSDescription;
 
                         #region Suppliers
 
@@ -464,11 +464,11 @@ namespace BelraBex
                             // before SupplierInvoicesNew and SupplierCreditNotesNew read
                             // pReportData. GRVInvoices holds structs, so the edited copy is
                             // written back by index.
-                            if (SdlCache.ActiveVenue.AccountingSystem == 1)
+                            if (GarletorCache.ActiveVenue.AccountingSystem == 1)
                             {
                                 int accountID = JsonExtensions.GetValue<int>(obj["AccountID"]);
                                 long supplierID = JsonExtensions.GetValue<long>(obj["ID"]);
-                                if (!SdlCache.ListIsNullOrEmpty(pReportData.GRVInvoices))
+                                if (!GarletorCache.ListIsNullOrEmpty(pReportData.GRVInvoices))
                                 {
                                     for (int i = 0; i < pReportData.GRVInvoices.Count; i++)
                                     {
@@ -538,7 +538,7 @@ namespace BelraBex
 
                     // For AccountingSystem 2 the posting date is not saved here, and the Taxes
                     // array set at the start is rebuilt by Taxes() instead.
-                    if (SdlCache.ActiveVenue.AccountingSystem != 2)
+                    if (GarletorCache.ActiveVenue.AccountingSystem != 2)
                     {
                         // Wait() blocks until the posting date is saved, so the payload is
                         // returned only after that write.
@@ -556,7 +556,7 @@ namespace BelraBex
             {
                 pMessage = ex.Message;
                 mIsPost = mRePost = false;
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Transaction, "", ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Transaction, "", ex);
                 return false;
             }
             // The payload replaces pAccData only on full success. Every early return leaves the

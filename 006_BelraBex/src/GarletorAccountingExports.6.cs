@@ -34,9 +34,9 @@ namespace BelraBex
                 pObjClass["Date"] = pObjClass["DueDate"];
                 pObjClass["Reference"] = "Post " + pData.ExportID.ToString();
 
-                pObjClass["CustomerId"] = SdlCache.ActiveVenue.PastelGuestControlID;
-                pObjClass["CustomerGuid"] = SdlCache.ActiveVenue.PastelDebtorControlGuid;
-                pObjClass["Debtor"] = SdlCache.ActiveVenue.PastelDebtorControlAccount;
+                pObjClass["CustomerId"] = GarletorCache.ActiveVenue.PastelGuestControlID;
+                pObjClass["CustomerGuid"] = GarletorCache.ActiveVenue.PastelDebtorControlGuid;
+                pObjClass["Debtor"] = GarletorCache.ActiveVenue.PastelDebtorControlAccount;
 
                 // Validation pass: every line that could be sent must have a mapping before
                 // anything is built, so a single unmapped code fails the whole invoice instead of
@@ -46,7 +46,7 @@ namespace BelraBex
                     if (L.IsCreditNote)
                         continue;
 
-                    if (L.IsPayment && SdlCache.ActiveVenue.PastelExcludePayments)
+                    if (L.IsPayment && GarletorCache.ActiveVenue.PastelExcludePayments)
                         continue;
 
                     bool found = false;
@@ -69,7 +69,7 @@ namespace BelraBex
                 }
                 // Retained-credit mappings (payment type 31) are only carried onto the invoice for
                 // Sage Pastel, and never for deposit payments.
-                bool includeRetainedCredits = SdlCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemSage_Pastel;
+                bool includeRetainedCredits = GarletorCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemSage_Pastel;
                 
 
 				// A list of Line items to add, removing anything we won't add here, so as not to print every skipped item...
@@ -85,7 +85,7 @@ namespace BelraBex
                     // Mappings tied to a revenue centre are left out here; only the first plain GL
                     // mapping supplies the item selection and the expense type.
                     List<PastelMapping> mapping = pMappings.Where(M => M.GLAccount == lineItems[t].GLCode.ToString() && !(M.PosRevenueID > 0)).ToList();
-                    if (SdlCache.ListIsNullOrEmpty(mapping))
+                    if (GarletorCache.ListIsNullOrEmpty(mapping))
                     {
                         pMessage = "Could not post data, GlAccount (" + lineItems[t].GLCode + ") not mapped to accounting system";
                         return false;
@@ -119,12 +119,12 @@ namespace BelraBex
                     {
                         if (Convert.ToDouble(L["TaxPercentageNonDivided"]) > 0)
                         {
-                            L["TaxTypeId"] = SdlCache.ActiveVenue.PastelExpensesTaxItemID;
-                            L["TaxTypeCode"] = SdlCache.ActiveVenue.PastelExpensesTaxItemCode;
+                            L["TaxTypeId"] = GarletorCache.ActiveVenue.PastelExpensesTaxItemID;
+                            L["TaxTypeCode"] = GarletorCache.ActiveVenue.PastelExpensesTaxItemCode;
                         }
                         else
                         {
-                            L["TaxTypeId"] = SdlCache.ActiveVenue.PastelZeroTaxItemID;
+                            L["TaxTypeId"] = GarletorCache.ActiveVenue.PastelZeroTaxItemID;
                             L["TaxTypeCode"] = "NONE";
                         }
                     }
@@ -135,17 +135,17 @@ namespace BelraBex
                     }
                     // why are there different flags used for the same thing? essentially checking if there is no tax.
                     bool zeroTaxCode = false;
-                    if (SdlCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemSage_Pastel)
+                    if (GarletorCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemSage_Pastel)
                     {
                         zeroTaxCode = L["TaxTypeCode"].GetValue<string>() == "NONE";
                     }
-                    else if (SdlCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemXero || SdlCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemVerify)
+                    else if (GarletorCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemXero || GarletorCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemVerify)
                     {
                         zeroTaxCode = lineItems[t].TaxAmount == 0;
                     }
                     else
                     {
-                        zeroTaxCode = (int)L["TaxTypeId"] == SdlCache.ActiveVenue.PastelZeroTaxItemID;
+                        zeroTaxCode = (int)L["TaxTypeId"] == GarletorCache.ActiveVenue.PastelZeroTaxItemID;
                     }
 
                     // A zero-tax line is sent with exclusive equal to inclusive and all tax fields
@@ -159,7 +159,7 @@ namespace BelraBex
                         L["TaxPercentage"] = 0.0;
                         L["TaxTypeCode"] = "NONE";
 
-                        if(SdlCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemXero)
+                        if(GarletorCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemXero)
                         {
                             // Xero is sent an empty tax code rather than "NONE".
                             L["TaxTypeCode"] = "";
@@ -195,7 +195,7 @@ namespace BelraBex
                     // "Open Bal" when that is empty.
                     if (lineItems[t].GLDescription == "Opening Balance" && L["Code"].ToString() == "Undefined")
                     {
-                        L["Code"] = !string.IsNullOrEmpty(SdlCache.ActiveVenue.PastelCreateItemCode) ? SdlCache.ActiveVenue.PastelCreateItemCode : "Open Bal";
+                        L["Code"] = !string.IsNullOrEmpty(GarletorCache.ActiveVenue.PastelCreateItemCode) ? GarletorCache.ActiveVenue.PastelCreateItemCode : "Open Bal";
                         L["OpeningBalanceItem"] = true;
                     }
                     // When a revenue-centre mapping exists, its tracking details are sent.
@@ -207,7 +207,7 @@ namespace BelraBex
                         if(P.PosRevenueID > 0)
                         {
                             L["AnalysisCategoryId1"] = P.Pastel_InternalID <= 0 ? 0 : P.Pastel_InternalID; //should always be the internal Pastel ID for sanity checks in the bridge.
-                            L["TrackingOptionID"] = SdlCache.GuidIsNullOrEmpty(P.InternalGuid) ? Guid.Empty : P.InternalGuid;
+                            L["TrackingOptionID"] = GarletorCache.GuidIsNullOrEmpty(P.InternalGuid) ? Guid.Empty : P.InternalGuid;
                             L["PosRevenueID"] = P.PosRevenueID <= 0 ? -1 : P.PosRevenueID;
                             L["RevCentre"] = P.PosRevenueID <= 0 ? string.Empty : P.GLAccount;
                         }
@@ -220,8 +220,8 @@ namespace BelraBex
                             L["RevCentre"] = posRevElem.name;
                         }
 
-                        L["AccountingAnalysisTypeID"] = SdlCache.ActiveVenue.AccountingAnalysisTypeID;
-                        L["AccAnalysisTypeDescription"] = SdlCache.ActiveVenue.AccAnalysisTypeDescription;
+                        L["AccountingAnalysisTypeID"] = GarletorCache.ActiveVenue.AccountingAnalysisTypeID;
+                        L["AccAnalysisTypeDescription"] = GarletorCache.ActiveVenue.AccAnalysisTypeDescription;
                     }
                     Transactions.Add(L);
                 }
@@ -237,7 +237,7 @@ namespace BelraBex
                 {
                     // For Sage, an export that already has a link is treated as done and is not
                     // sent again.
-                    if(SdlCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemSage)
+                    if(GarletorCache.ActiveVenue.AccountingSystem == Venue.AccountingSystemSage)
                     {
                         if (sageID > 0) //if sage, linkage has been made. Quite sure this is safe
                             return true;
@@ -254,7 +254,7 @@ namespace BelraBex
                 {
                     // Sage Pastel invoices are built but never sent from here, so no link is
                     // recorded for them.
-                    if (SdlCache.ActiveVenue.AccountingSystem != Venue.AccountingSystemSage_Pastel)
+                    if (GarletorCache.ActiveVenue.AccountingSystem != Venue.AccountingSystemSage_Pastel)
                     {
                         if (!getWebResponse("TaxInvoice/Save", fixSageQTYBug(pObjClass), ref result, Convert.ToInt32(pObjClass["InvoiceID"])))
                         {
@@ -281,7 +281,7 @@ namespace BelraBex
                 // Any exception is logged against the active venue and returned as the message, so
                 // callers only see a false result.
                 pMessage = ex.Message;
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.PastelError, "", ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.PastelError, "", ex);
                 return false;
             }
             return true;

@@ -43,7 +43,7 @@ namespace BelraBex
 
             // A venue that excludes payments returns false before any entries are built, and
             // pObjList is left as an empty list.
-            if (SdlCache.ActiveVenue.PastelExcludePayments) return false;
+            if (GarletorCache.ActiveVenue.PastelExcludePayments) return false;
             
             try
             {
@@ -55,7 +55,7 @@ namespace BelraBex
                     payments = pData.LineItems.Where(x => x.IsPaymentMade == false && x.IsRefund == false && x.IsTipPayout == false && x.IsXeroCommissionPayout == false && x.IsSpecialDiscount == false).ToList(),
                     supplierPayments = pData.LineItems.Where(x => x.IsPaymentMade == true).ToList(),
                     refunds = pData.LineItems.Where(x => x.IsRefund == true).ToList(),
-                    retCredits = (SdlCache.ActiveVenue.AccountingSystem != 1 && SdlCache.ActiveVenue.AccountingSystem != 2) ? pData.LineItems.Where(x => x.IsSpecialDiscount == true).ToList() : new List<AccountingLineItem>(),
+                    retCredits = (GarletorCache.ActiveVenue.AccountingSystem != 1 && GarletorCache.ActiveVenue.AccountingSystem != 2) ? pData.LineItems.Where(x => x.IsSpecialDiscount == true).ToList() : new List<AccountingLineItem>(),
                     gratuities = pData.LineItems.Where(x => x.IsTipPayout == true).ToList(),
                     commissions = pData.LineItems.Where(x => x.IsXeroCommissionPayout == true).ToList()
                 };
@@ -196,22 +196,22 @@ namespace BelraBex
                         wSupPayData["PaymentMethod"] = (Int32)wPaymentType;
 
                         // Make sure we have a valid Customer ID for the Payment
-                        wSupPayData["CustomerId"] = wPayData.payments[i].IsDepositPayment ? SdlCache.ActiveVenue.PastelDepositID : SdlCache.ActiveVenue.PastelGuestControlID;
+                        wSupPayData["CustomerId"] = wPayData.payments[i].IsDepositPayment ? GarletorCache.ActiveVenue.PastelDepositID : GarletorCache.ActiveVenue.PastelGuestControlID;
 
                         // Only accounting system 1 splits the debtor account by deposit. Every
                         // other system always uses the debtor control account.
-                        if (SdlCache.ActiveVenue.AccountingSystem == 1)
+                        if (GarletorCache.ActiveVenue.AccountingSystem == 1)
                         {
                             // For Deposits, we need to debit the Suspense Control Account in stead of the Debtors Control
-                            wSupPayData["Debtor"] = wPayData.payments[i].IsDepositPayment ? SdlCache.ActiveVenue.PastelGLDepositCode : SdlCache.ActiveVenue.PastelDebtorControlAccount;
+                            wSupPayData["Debtor"] = wPayData.payments[i].IsDepositPayment ? GarletorCache.ActiveVenue.PastelGLDepositCode : GarletorCache.ActiveVenue.PastelDebtorControlAccount;
                         }
                         else
                         {
-                            wSupPayData["Debtor"] = SdlCache.ActiveVenue.PastelDebtorControlAccount;
+                            wSupPayData["Debtor"] = GarletorCache.ActiveVenue.PastelDebtorControlAccount;
                         }
 
-                        wSupPayData["CustomerGuid"] = SdlCache.ActiveVenue.PastelDebtorControlGuid;
-                        wSupPayData["DepositAccount"] = SdlCache.ActiveVenue.PastelGLDepositCode;
+                        wSupPayData["CustomerGuid"] = GarletorCache.ActiveVenue.PastelDebtorControlGuid;
+                        wSupPayData["DepositAccount"] = GarletorCache.ActiveVenue.PastelGLDepositCode;
                         // A value above zero means these transactions were already posted for this
                         // export.
                         long wSageReturnID = getSageID(wPayData.payments[i].TransIds.Select(x => x.TransactionID).ToList(), "TransactionID", pData.ExportID).Result;
@@ -219,7 +219,7 @@ namespace BelraBex
                         // On accounting system 1 with posting on, an entry that already has an ID
                         // is left out of the list entirely. In every other case it is added, and
                         // the post loop then skips it by its ID.
-                        if (!pDoPost || SdlCache.ActiveVenue.AccountingSystem != 1 || wSageReturnID <= 0)
+                        if (!pDoPost || GarletorCache.ActiveVenue.AccountingSystem != 1 || wSageReturnID <= 0)
                         {
                             wSupPayData["InternalGuid"] = getInternalGUID(wPayData.payments[i].TransIds.Select(x => x.TransactionID).ToList(), "TransactionID", pData.ExportID).Result;
                             wSupPayData["IsReversal"] = wPayIsReversal;
@@ -236,7 +236,7 @@ namespace BelraBex
                     // The supplier lookup runs once before the loop, and all supplier payouts
                     // share the same wResp. Its flag argument is true when no payout supplier
                     // account is configured, meaning the ID is zero or less.
-                    miscSupplier(SdlCache.ActiveVenue.PastelPayoutSuppAccountID <= 0, pData.ExportID, out pMessage, out wResp);
+                    miscSupplier(GarletorCache.ActiveVenue.PastelPayoutSuppAccountID <= 0, pData.ExportID, out pMessage, out wResp);
                 }
 
                 for (int i = 0; i < wPayData.supplierPayments.Count; i++)
@@ -252,7 +252,7 @@ namespace BelraBex
                         wSupPayData = new JObject();
                         wSupPayData["TransactionIDs"] = ConvertJsonToString(wPayData.supplierPayments[i].TransIds.Select(x => x.TransactionID).ToList());
                         wSupPayData["PostSupplierPayment"] = true;
-                        wSupPayData["SupplierId"] = SdlCache.ActiveVenue.PastelPayoutSuppAccountID;
+                        wSupPayData["SupplierId"] = GarletorCache.ActiveVenue.PastelPayoutSuppAccountID;
                         wSupPayData["BankAccountId"] = wPayCtrls[0].Pastel_InternalID;
                         wSupPayData["BankAccountGuid"] = wPayCtrls[0].InternalGuid;
                         wSupPayData["Reference"] = wPayData.supplierPayments[i].GLDescription;
@@ -294,9 +294,9 @@ namespace BelraBex
                         // Supplier payouts always go out as Cash, whatever mapping matched.
                         wSupPayData["PaymentMethod"] = (Int32)wPaymentType;
 
-                        wSupPayData["CustomerId"] = SdlCache.ActiveVenue.PastelGuestControlID;
-                        wSupPayData["Debtor"] = SdlCache.ActiveVenue.PastelDebtorControlAccount;
-                        wSupPayData["CustomerGuid"] = SdlCache.ActiveVenue.PastelDebtorControlGuid;
+                        wSupPayData["CustomerId"] = GarletorCache.ActiveVenue.PastelGuestControlID;
+                        wSupPayData["Debtor"] = GarletorCache.ActiveVenue.PastelDebtorControlAccount;
+                        wSupPayData["CustomerGuid"] = GarletorCache.ActiveVenue.PastelDebtorControlGuid;
 
                         long wSageReturnID = getSageID(wPayData.supplierPayments[i].TransIds.Select(x => x.TransactionID).ToList(), "TransactionID", pData.ExportID).Result;
                         wSupPayData["ID"] = wSageReturnID;
@@ -304,7 +304,7 @@ namespace BelraBex
                         // when they are later left out of the list.
                         wSupPayData["InternalGuid"] = getInternalGUID(wPayData.supplierPayments[i].TransIds.Select(x => x.TransactionID).ToList(), "TransactionID", pData.ExportID).Result;
 
-                        if (!pDoPost || SdlCache.ActiveVenue.AccountingSystem != 1 || wSageReturnID <= 0)
+                        if (!pDoPost || GarletorCache.ActiveVenue.AccountingSystem != 1 || wSageReturnID <= 0)
                         {
                             // The bank account object reuses the GL code as its name, its XeroCode
                             // and its bank name. Its ID is the mapping's internal ID, the same
@@ -393,25 +393,25 @@ namespace BelraBex
 
                         wSupPayData["PaymentMethod"] = (Int32)wPaymentType;
 
-                        wSupPayData["CustomerId"] = SdlCache.ActiveVenue.PastelGuestControlID;
+                        wSupPayData["CustomerId"] = GarletorCache.ActiveVenue.PastelGuestControlID;
 
-                        if (SdlCache.ActiveVenue.AccountingSystem == 1)
+                        if (GarletorCache.ActiveVenue.AccountingSystem == 1)
                         {
                             // For Deposits, we need to debit the Suspense Control Account in stead of the Debtors Control
-                            wSupPayData["Debtor"] = wPayData.retCredits[i].IsDepositPayment ? SdlCache.ActiveVenue.PastelGLDepositCode : SdlCache.ActiveVenue.PastelDebtorControlAccount;
+                            wSupPayData["Debtor"] = wPayData.retCredits[i].IsDepositPayment ? GarletorCache.ActiveVenue.PastelGLDepositCode : GarletorCache.ActiveVenue.PastelDebtorControlAccount;
                         }
                         else
                         {
-                            wSupPayData["Debtor"] = SdlCache.ActiveVenue.PastelDebtorControlAccount;
+                            wSupPayData["Debtor"] = GarletorCache.ActiveVenue.PastelDebtorControlAccount;
                         }
 
-                        wSupPayData["CustomerGuid"] = SdlCache.ActiveVenue.PastelDebtorControlGuid;
-                        wSupPayData["DepositAccount"] = SdlCache.ActiveVenue.PastelGLDepositCode;
+                        wSupPayData["CustomerGuid"] = GarletorCache.ActiveVenue.PastelDebtorControlGuid;
+                        wSupPayData["DepositAccount"] = GarletorCache.ActiveVenue.PastelGLDepositCode;
                         long wSageReturnID = getSageID(wPayData.retCredits[i].TransIds.Select(x => x.TransactionID).ToList(), "TransactionID", pData.ExportID).Result;
                         wSupPayData["ID"] = wSageReturnID;
                         wSupPayData["InternalGuid"] = getInternalGUID(wPayData.retCredits[i].TransIds.Select(x => x.TransactionID).ToList(), "TransactionID", pData.ExportID).Result;
 
-                        if (!pDoPost || SdlCache.ActiveVenue.AccountingSystem != 1 || wSageReturnID <= 0)
+                        if (!pDoPost || GarletorCache.ActiveVenue.AccountingSystem != 1 || wSageReturnID <= 0)
                         {
                             pObjList.Add(wSupPayData);
                         }
@@ -481,23 +481,23 @@ namespace BelraBex
                         
                         wSupPayData["PaymentMethod"] = (Int32)wPaymentType;
 
-                        wSupPayData["CustomerId"] = SdlCache.ActiveVenue.PastelGuestControlID;
-                        if (SdlCache.ActiveVenue.AccountingSystem == 1)
+                        wSupPayData["CustomerId"] = GarletorCache.ActiveVenue.PastelGuestControlID;
+                        if (GarletorCache.ActiveVenue.AccountingSystem == 1)
                         {
                             // For Deposits, we need to debit the Suspense Control Account in stead of the Debtors Control
-                            wSupPayData["Debtor"] = wPayData.gratuities[i].IsDepositPayment ? SdlCache.ActiveVenue.PastelGLDepositCode : SdlCache.ActiveVenue.PastelDebtorControlAccount;
+                            wSupPayData["Debtor"] = wPayData.gratuities[i].IsDepositPayment ? GarletorCache.ActiveVenue.PastelGLDepositCode : GarletorCache.ActiveVenue.PastelDebtorControlAccount;
                         }
                         else
                         {
-                            wSupPayData["Debtor"] = SdlCache.ActiveVenue.PastelDebtorControlAccount;
+                            wSupPayData["Debtor"] = GarletorCache.ActiveVenue.PastelDebtorControlAccount;
                         }
 
-                        wSupPayData["CustomerGuid"] = SdlCache.ActiveVenue.PastelDebtorControlGuid;
-                        wSupPayData["DepositAccount"] = SdlCache.ActiveVenue.PastelGLDepositCode;
+                        wSupPayData["CustomerGuid"] = GarletorCache.ActiveVenue.PastelDebtorControlGuid;
+                        wSupPayData["DepositAccount"] = GarletorCache.ActiveVenue.PastelGLDepositCode;
                         long wSageReturnID = getSageID(wPayData.gratuities[i].TransIds.Select(x => x.TransactionID).ToList(), "TransactionID", pData.ExportID).Result;
                         wSupPayData["ID"] = wSageReturnID;
                         wSupPayData["InternalGuid"] = getInternalGUID(wPayData.gratuities[i].TransIds.Select(x => x.TransactionID).ToList(), "TransactionID", pData.ExportID).Result;
-                        if (!pDoPost || SdlCache.ActiveVenue.AccountingSystem != 1 || wSageReturnID <= 0)
+                        if (!pDoPost || GarletorCache.ActiveVenue.AccountingSystem != 1 || wSageReturnID <= 0)
                         {
                             pObjList.Add(wSupPayData);
                         }
@@ -552,24 +552,24 @@ namespace BelraBex
                         // taken from the PaymentMethods enum.
                         wSupPayData["PaymentMethod"] = 4;
 
-                        wSupPayData["CustomerId"] = SdlCache.ActiveVenue.PastelGuestControlID;
+                        wSupPayData["CustomerId"] = GarletorCache.ActiveVenue.PastelGuestControlID;
 
-                        if (SdlCache.ActiveVenue.AccountingSystem == 1)
+                        if (GarletorCache.ActiveVenue.AccountingSystem == 1)
                         {
                             // For Deposits, we need to debit the Suspense Control Account in stead of the Debtors Control
-                            wSupPayData["Debtor"] = wPayData.commissions[i].IsDepositPayment ? SdlCache.ActiveVenue.PastelGLDepositCode : SdlCache.ActiveVenue.PastelDebtorControlAccount;
+                            wSupPayData["Debtor"] = wPayData.commissions[i].IsDepositPayment ? GarletorCache.ActiveVenue.PastelGLDepositCode : GarletorCache.ActiveVenue.PastelDebtorControlAccount;
                         }
                         else
                         {
-                            wSupPayData["Debtor"] = SdlCache.ActiveVenue.PastelDebtorControlAccount;
+                            wSupPayData["Debtor"] = GarletorCache.ActiveVenue.PastelDebtorControlAccount;
                         }
 
-                        wSupPayData["CustomerGuid"] = SdlCache.ActiveVenue.PastelDebtorControlGuid;
-                        wSupPayData["DepositAccount"] = SdlCache.ActiveVenue.PastelGLDepositCode;
+                        wSupPayData["CustomerGuid"] = GarletorCache.ActiveVenue.PastelDebtorControlGuid;
+                        wSupPayData["DepositAccount"] = GarletorCache.ActiveVenue.PastelGLDepositCode;
                         long wSageReturnID = getSageID(wPayData.commissions[i].TransIds.Select(x => x.TransactionID).ToList(), "TransactionID", pData.ExportID).Result;
                         wSupPayData["ID"] = wSageReturnID;
                         wSupPayData["InternalGuid"] = getInternalGUID(wPayData.commissions[i].TransIds.Select(x => x.TransactionID).ToList(), "TransactionID", pData.ExportID).Result;
-                        if (!pDoPost || SdlCache.ActiveVenue.AccountingSystem != 1 || wSageReturnID <= 0)
+                        if (!pDoPost || GarletorCache.ActiveVenue.AccountingSystem != 1 || wSageReturnID <= 0)
                         {
                             pObjList.Add(wSupPayData);
                         }
@@ -612,7 +612,7 @@ namespace BelraBex
                         }
 
                         // For Xero we have to add the date and the transaction IDs to the reference
-                        if (SdlCache.ActiveVenue.AccountingSystem == 2)
+                        if (GarletorCache.ActiveVenue.AccountingSystem == 2)
                             wSupPayData["Reference"] = wPayData.refunds[i].GLDescription + " " + (isDateMinValue(wPayData.refunds[i].EffectiveDate) ? pData.ExportDate : wPayData.refunds[i].EffectiveDate) + wSupPayData["TransactionIDs"].ToString().Replace('[', '(').Replace(']', ')');
                         else
                             wSupPayData["Reference"] = wPayData.refunds[i].GLDescription;
@@ -620,7 +620,7 @@ namespace BelraBex
                         wSupPayData["Date"] = isDateMinValue(wPayData.refunds[i].DateCreated) ? pData.ExportDate : wPayData.refunds[i].DateCreated;
                         // With PostRefundsToRefundCtrl on, the sign of the amount is flipped. A
                         // refund of 50 is sent as -50.
-                        wSupPayData["Total"] = SdlCache.ActiveVenue.PostRefundsToRefundCtrl ? -wPayData.refunds[i].Amount : wPayData.refunds[i].Amount;
+                        wSupPayData["Total"] = GarletorCache.ActiveVenue.PostRefundsToRefundCtrl ? -wPayData.refunds[i].Amount : wPayData.refunds[i].Amount;
                         wSupPayData["PaymentTypeID"] = wPayCtrlID;
                         wExpenseType = -1;
                         wSupPayData["ExpenseTypeID"] = wExpenseType;
@@ -657,31 +657,31 @@ namespace BelraBex
                             wPaymentType = PaymentMethods.EFT;
 
                         wSupPayData["PaymentMethod"] = (Int32)wPaymentType;
-                        wSupPayData["CustomerId"] = SdlCache.ActiveVenue.PastelGuestControlID;
+                        wSupPayData["CustomerId"] = GarletorCache.ActiveVenue.PastelGuestControlID;
 
                         // Only system 1 moves a deposit refund to the deposit customer and the GL
                         // deposit code. Other systems keep the guest control customer and the
                         // debtor control account.
-                        if (SdlCache.ActiveVenue.AccountingSystem == 1)
+                        if (GarletorCache.ActiveVenue.AccountingSystem == 1)
                         {
                             // For Deposits, we need to debit the Suspense Control Account in stead of the Debtors Control
-                            wSupPayData["CustomerId"] = wPayData.refunds[i].IsDepositPayment ? SdlCache.ActiveVenue.PastelDepositID : SdlCache.ActiveVenue.PastelGuestControlID;
-                            wSupPayData["Debtor"] = wPayData.refunds[i].IsDepositPayment ? SdlCache.ActiveVenue.PastelGLDepositCode : SdlCache.ActiveVenue.PastelDebtorControlAccount;
+                            wSupPayData["CustomerId"] = wPayData.refunds[i].IsDepositPayment ? GarletorCache.ActiveVenue.PastelDepositID : GarletorCache.ActiveVenue.PastelGuestControlID;
+                            wSupPayData["Debtor"] = wPayData.refunds[i].IsDepositPayment ? GarletorCache.ActiveVenue.PastelGLDepositCode : GarletorCache.ActiveVenue.PastelDebtorControlAccount;
                         }
                         else
                         {
-                            wSupPayData["Debtor"] = SdlCache.ActiveVenue.PastelDebtorControlAccount;
+                            wSupPayData["Debtor"] = GarletorCache.ActiveVenue.PastelDebtorControlAccount;
                         }
 
-                        wSupPayData["CustomerGuid"] = SdlCache.ActiveVenue.PastelDebtorControlGuid;
-                        wSupPayData["DepositAccount"] = SdlCache.ActiveVenue.PastelGLDepositCode;
+                        wSupPayData["CustomerGuid"] = GarletorCache.ActiveVenue.PastelDebtorControlGuid;
+                        wSupPayData["DepositAccount"] = GarletorCache.ActiveVenue.PastelGLDepositCode;
                         long wSageReturnID = getSageID(wPayData.refunds[i].TransIds.Select(x => x.TransactionID).ToList(), "TransactionID", pData.ExportID).Result;
                         wSupPayData["ID"] = wSageReturnID;
                         wSupPayData["InternalGuid"] = getInternalGUID(wPayData.refunds[i].TransIds.Select(x => x.TransactionID).ToList(), "TransactionID", pData.ExportID).Result;
                         // The refund entry carries the IDs of the payments it refunds, looked up
                         // from its transactions for this export.
                         wSupPayData["RefundedPayIDs"] = getRefundedPayments(wPayData.refunds[i].TransIds, pData.ExportID).Result;
-                        if (!pDoPost || SdlCache.ActiveVenue.AccountingSystem != 1 || wSageReturnID <= 0)
+                        if (!pDoPost || GarletorCache.ActiveVenue.AccountingSystem != 1 || wSageReturnID <= 0)
                         {
                             pObjList.Add(wSupPayData);
                         }
@@ -689,7 +689,7 @@ namespace BelraBex
                 } // Refunds
 
                 // Now post all the data
-                if (pDoPost && SdlCache.ActiveVenue.AccountingSystem != 2)
+                if (pDoPost && GarletorCache.ActiveVenue.AccountingSystem != 2)
                 {
                     foreach (JObject wPayment in pObjList)
                     {
@@ -759,7 +759,7 @@ namespace BelraBex
                 // Any exception, including a null bank mapping or a failed lookup, ends the run
                 // with the exception message. It is logged against the active venue.
                 pMessage = e.Message;
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Problem, "", e);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Problem, "", e);
                 return false;
             }
 

@@ -38,7 +38,7 @@ namespace BelraBex
         private static async Task<long> getInternalID(string pField, string pValue, bool pIsSupplier = false)
         {
             long internalID = -1;
-            if (SdlCache.ActiveVenue.AccountingSystem != AccountingSystemType.PASTEL)
+            if (GarletorCache.ActiveVenue.AccountingSystem != AccountingSystemType.PASTEL)
             {
                 return internalID;
             }
@@ -69,7 +69,7 @@ namespace BelraBex
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
             }
             return internalID;
         }
@@ -79,7 +79,7 @@ namespace BelraBex
             // This equals Guid.Empty. Callers get Guid.Empty, never null, for "not POSTLOGIC", "no
             // row" and "query failed" alike.
             Guid? internalGUID = new Guid(System.Guid.Empty.ToString());
-            if (SdlCache.ActiveVenue.AccountingSystem != AccountingSystemType.POSTLOGIC)
+            if (GarletorCache.ActiveVenue.AccountingSystem != AccountingSystemType.POSTLOGIC)
             {
                 return internalGUID;
             }
@@ -106,7 +106,7 @@ namespace BelraBex
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
             }
             return internalGUID;
         }
@@ -114,7 +114,7 @@ namespace BelraBex
         private static async Task<Guid?> getInternalGUID(List<int> pTransactions, string pFieldName, int pCloseID)
         {
             Guid? internalGUID = new Guid(System.Guid.Empty.ToString());
-            if (SdlCache.ActiveVenue.AccountingSystem != AccountingSystemType.POSTLOGIC)
+            if (GarletorCache.ActiveVenue.AccountingSystem != AccountingSystemType.POSTLOGIC)
             {
                 return internalGUID;
             }
@@ -154,7 +154,7 @@ namespace BelraBex
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
             }
             return internalGUID;
         }
@@ -199,7 +199,7 @@ namespace BelraBex
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
             }
             return internalGUID;
         }
@@ -246,7 +246,7 @@ namespace BelraBex
                                     Guid? internalGUID = await DB.SQLGetGuid(SQLdta, 0);
                                     // An empty or null GUID gives an empty string rather than a
                                     // string of zeros.
-                                    taxNumber = !SdlCache.GuidIsNullOrEmpty(internalGUID)
+                                    taxNumber = !GarletorCache.GuidIsNullOrEmpty(internalGUID)
                                         ? internalGUID.ToString()
                                         : string.Empty;
                                     break;
@@ -257,7 +257,7 @@ namespace BelraBex
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, string.Empty, ex);
             }
             return taxNumber;
         }

@@ -115,7 +115,7 @@ namespace BelraBex
             {
                 // The failure is logged against the active venue and then rethrown wrapped, so
                 // callers never get a false result for a database error.
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.AccountExport, "", lEx);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.AccountExport, "", lEx);
                 throw (new Exception("Could not check export info", lEx));
             }
             return true;
@@ -346,15 +346,15 @@ namespace BelraBex
                 // Summary posting happens only when the venue is set to post summary totals. For
                 // types other than MonthEnd and SalesRecon, lData is the BTM data or a new empty
                 // struct, and Balances.CloseDate is read from it.
-                if (SdlCache.ActiveVenue.PostSummaryTotals)
+                if (GarletorCache.ActiveVenue.PostSummaryTotals)
                 {
                     switch (pAccountingType)
                     {
                         case (int)ReportAccountingType.MonthEnd:
-                            lData = SdlMonthEnds.GetAcountingSummaryData(ReportAccountingType.MonthEnd, lExportID);
+                            lData = GarletorMonthEnds.GetAcountingSummaryData(ReportAccountingType.MonthEnd, lExportID);
                             break;
                         case (int)ReportAccountingType.SalesRecon:
-                            lData = SdlMonthEnds.GetAcountingSummaryData(ReportAccountingType.SalesRecon, lExportID);
+                            lData = GarletorMonthEnds.GetAcountingSummaryData(ReportAccountingType.SalesRecon, lExportID);
                             break;
                     }
                     var lMappingData = new AccountingPostData
@@ -369,7 +369,7 @@ namespace BelraBex
                     // message is returned, so callers must check for "Error".
                     if (PostToSummary(lMappingData, lData, ref lResponse, out lPostMessage) == false)
                     {
-                        CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.AccountExport, lPostMessage);
+                        CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.AccountExport, lPostMessage);
                         lResponse = new JObject();
                         lResponse["Error"] = lPostMessage;
                         return lResponse;
@@ -383,7 +383,7 @@ namespace BelraBex
             {
                 // Exceptions are logged as Debug and are not rethrown, so the caller gets whatever
                 // lResponse held before the failure.
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Debug, "", lEx);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Debug, "", lEx);
             }
             return lResponse;
         }

@@ -80,7 +80,7 @@ namespace BelraBex
                     "LEFT OUTER JOIN GarletorGLCodes WITH (NOLOCK) ON SdTransactions.PaymentTypeID=GarletorGLCodes.PaymentTypeID " +
                     "WHERE SdTransactions.PaymentTypeID = " + 31.ToString() + " AND " + getIDString("SdTransactions", pStartExportID, pExportID) +
                     (pAccountID > 0 ? " AND SdTransactions.AccountID=" + pAccountID.ToString() : "") +
-                    " AND (X.InvoiceID IS NULL OR (SdTransactions.DateEffective>(SELECT E.DateClosed FROM SdlAccountingExports E WITH (NOLOCK) WHERE E.AccountingExportID=X.Pastel_ExportID)))";
+                    " AND (X.InvoiceID IS NULL OR (SdTransactions.DateEffective>(SELECT E.DateClosed FROM GarletorAccountingExports E WITH (NOLOCK) WHERE E.AccountingExportID=X.Pastel_ExportID)))";
 
                 // Keeps only credits with no reservation, or negative amounts.
                 vSQl += " AND (SdTransactions.ReservationID IS NULL OR SdTransactions.Amount < 0)";
@@ -120,11 +120,11 @@ namespace BelraBex
 
                 // The original transaction counts as a deposit when it took effect after its own
                 // export closed. Its close date is kept for the test at line 199.
-                vSQl += " UPDATE #TempRetCredits SET OrigTranIsDeposit=T.IsDeposit,OrigTranCloseDate=T.DateClosed FROM (SELECT C.RetainedCreditSource_TransactionID,(CASE WHEN (T.DateEffective>A.DateClosed) THEN (SELECT 1) ELSE (SELECT 0) END) AS IsDeposit,A.DateClosed FROM #TempRetCredits C INNER JOIN SdTransactions T WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("T.TransactionID", "C.RetainedCreditSource_TransactionID") + " INNER JOIN SdlAccountingExports A WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("A.AccountingExportID", "T.Pastel_ExportID") + " WHERE C.RetainedCreditSource_TransactionID IS NOT NULL) T WHERE #TempRetCredits.RetainedCreditSource_TransactionID=T.RetainedCreditSource_TransactionID;";
+                vSQl += " UPDATE #TempRetCredits SET OrigTranIsDeposit=T.IsDeposit,OrigTranCloseDate=T.DateClosed FROM (SELECT C.RetainedCreditSource_TransactionID,(CASE WHEN (T.DateEffective>A.DateClosed) THEN (SELECT 1) ELSE (SELECT 0) END) AS IsDeposit,A.DateClosed FROM #TempRetCredits C INNER JOIN SdTransactions T WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("T.TransactionID", "C.RetainedCreditSource_TransactionID") + " INNER JOIN GarletorAccountingExports A WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("A.AccountingExportID", "T.Pastel_ExportID") + " WHERE C.RetainedCreditSource_TransactionID IS NOT NULL) T WHERE #TempRetCredits.RetainedCreditSource_TransactionID=T.RetainedCreditSource_TransactionID;";
 
                 // IsDeposit is set only for negative credits tied to a reservation. It is read
                 // back as column 30, but it is not used below.
-                vSQl += " UPDATE #TempRetCredits SET IsDeposit=T.IsDeposit FROM (SELECT C.TransactionID,(CASE WHEN (T.DateEffective>A.DateClosed) THEN (SELECT 1) ELSE (SELECT 0) END) AS IsDeposit,A.DateClosed FROM #TempRetCredits C INNER JOIN SdTransactions T WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("T.TransactionID", "C.TransactionID") + " INNER JOIN SdlAccountingExports A WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("A.AccountingExportID", "T.Pastel_ExportID") + " WHERE C.TransactionID IS NOT NULL AND C.Amount < 0 AND C.ReservationID IS NOT NULL) T WHERE #TempRetCredits.TransactionID=T.TransactionID;";
+                vSQl += " UPDATE #TempRetCredits SET IsDeposit=T.IsDeposit FROM (SELECT C.TransactionID,(CASE WHEN (T.DateEffective>A.DateClosed) THEN (SELECT 1) ELSE (SELECT 0) END) AS IsDeposit,A.DateClosed FROM #TempRetCredits C INNER JOIN SdTransactions T WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("T.TransactionID", "C.TransactionID") + " INNER JOIN GarletorAccountingExports A WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("A.AccountingExportID", "T.Pastel_ExportID") + " WHERE C.TransactionID IS NOT NULL AND C.Amount < 0 AND C.ReservationID IS NOT NULL) T WHERE #TempRetCredits.TransactionID=T.TransactionID;";
 
                 // Reader ordinals below depend on this column order. DateEffective is listed
                 // twice, so the ordinals are: 3 DateEffective, 4 PaymentTypeID, 5
@@ -164,7 +164,7 @@ namespace BelraBex
 
                             // For accounting system 1 only the debtor code is set. Other systems
                             // also get the deposit account code and ID.
-                            if(SdlCache.ActiveVenue.AccountingSystem == 1)
+                            if(GarletorCache.ActiveVenue.AccountingSystem == 1)
                             {
                                 vPaymentObj[GarletorSageCoreConstants.Debtor] = SdlCache.ActiveVenue.PastelGLDepositCode;
                             }
@@ -204,7 +204,7 @@ namespace BelraBex
                             if (String.IsNullOrEmpty((string)vPaymentObj[GarletorSageCoreConstants.GLCode])) { vPaymentObj[GarletorSageCoreConstants.GLCode] = "Undefined"; }
                             vPaymentObj[GarletorSageCoreConstants.GLDesc] = dbHandler.SQLGetString(dataReader, 17).Result;
                             if (String.IsNullOrEmpty((string)vPaymentObj[GarletorSageCoreConstants.GLDesc])) { vPaymentObj[GarletorSageCoreConstants.GLDesc] = "Undefined"; }
-                            if (SdlCache.ActiveVenue.AccountingSystem == 1)
+                            if (GarletorCache.ActiveVenue.AccountingSystem == 1)
                             {
                                 vPaymentObj[GarletorSageCoreConstants.Description] = "Retained credit";
                             }
@@ -225,14 +225,14 @@ namespace BelraBex
                             Int64 vCustomerId = dbHandler.SQLGetLongId(dataReader, 6).Result;
                             Guid? vCustomerGuid = dbHandler.SQLGetGuid(dataReader, 21).Result;
 
-                            if (SdlCache.ActiveVenue.PostSummary && dbHandler.SQLGetId(dataReader, 13).Result > 0)
+                            if (GarletorCache.ActiveVenue.PostSummary && dbHandler.SQLGetId(dataReader, 13).Result > 0)
                             {
-                                vCustomerId = SdlCache.ActiveVenue.PastelGuestControlID;
-                                vCustomerGuid = SdlCache.ActiveVenue.PastelDebtorControlGuid;
+                                vCustomerId = GarletorCache.ActiveVenue.PastelGuestControlID;
+                                vCustomerGuid = GarletorCache.ActiveVenue.PastelDebtorControlGuid;
                             }
                             if (vCustomerId <= 0)
                             {
-                                vCustomerId = SdlCache.ActiveVenue.PastelCashSaleID;
+                                vCustomerId = GarletorCache.ActiveVenue.PastelCashSaleID;
                             }
 
                             bool vOrigTranIsDeposit = dbHandler.SQLGetId(dataReader, 29).Result == 1;
@@ -245,14 +245,14 @@ namespace BelraBex
                             // the previous day goes to the deposit customer.
                             if (vOrigTranIsDeposit || vTotal < decimal.Zero && dbHandler.SQLGetDateTime(dataReader, 9).Result > vOrigTranCloseDate)
                             {
-                                vCustomerId = SdlCache.ActiveVenue.PastelDepositID;
+                                vCustomerId = GarletorCache.ActiveVenue.PastelDepositID;
                             }
 
                             // The GUID fallback to cash sale happens independently of the ID, so
                             // the two can refer to different customers.
-                            if (SdlCache.GuidIsNullOrEmpty(vCustomerGuid))
+                            if (GarletorCache.GuidIsNullOrEmpty(vCustomerGuid))
                             {
-                                vCustomerGuid = SdlCache.ActiveVenue.PastelCashSaleGuid;
+                                vCustomerGuid = GarletorCache.ActiveVenue.PastelCashSaleGuid;
                             }
 
                             vPaymentObj[GarletorSageCoreConstants.CustomerId] = vCustomerId;
@@ -291,7 +291,7 @@ namespace BelraBex
             }
             catch (Exception vEx)
             {
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", vEx);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", vEx);
                 return false;
             }
 
@@ -335,7 +335,7 @@ namespace BelraBex
             }
             catch (Exception vEx)
             {
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", vEx);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", vEx);
                 return false;
             }
 
@@ -361,7 +361,7 @@ namespace BelraBex
                 List<AccountingLineItem> vRetainedCredit = pData.LineItems.Where(L => pMappings.Any(
                         M => M.GLAccount == L.GLCode &&
                         M.PaymentTypeID > 0 &&
-                        M.PaymentTypeID == 31 && (L.IsDepositPayment || SdlCache.ActiveVenue.AccountingSystem == 1) && !L.IsPayment)).ToList();
+                        M.PaymentTypeID == 31 && (L.IsDepositPayment || GarletorCache.ActiveVenue.AccountingSystem == 1) && !L.IsPayment)).ToList();
                  
                 for (int i = 0; i < vRetainedCredit.Count; i++) 
                 {
@@ -403,7 +403,7 @@ namespace BelraBex
 
                             jsonResult[GarletorSageCoreConstants.ContraAccountId] = vMapping[0].Pastel_InternalID;
 
-                            if(SdlCache.ActiveVenue.AccountingSystem == 1)
+                            if(GarletorCache.ActiveVenue.AccountingSystem == 1)
                             {
                                 // For system 1, Reference is replaced by the export ID, and the
                                 // customer depends on whether the item is a deposit payment.
@@ -424,7 +424,7 @@ namespace BelraBex
                             if (String.IsNullOrEmpty((string)jsonResult[GarletorSageCoreConstants.GLCode])) { jsonResult[GarletorSageCoreConstants.GLCode] = "Undefined"; }
                             jsonResult[GarletorSageCoreConstants.GLDesc] = vRetainedCredit[i].GLDescription;
                             if (String.IsNullOrEmpty((string)jsonResult[GarletorSageCoreConstants.GLDesc])) { jsonResult[GarletorSageCoreConstants.GLDesc] = "Undefined"; }
-                            if (SdlCache.ActiveVenue.AccountingSystem == 1)
+                            if (GarletorCache.ActiveVenue.AccountingSystem == 1)
                             {
                                 jsonResult[GarletorSageCoreConstants.Description] = "Retain credit";
                             }
@@ -504,7 +504,7 @@ namespace BelraBex
             {
                 // Here the exception message is returned to the caller as well as logged.
                 pMessage = vEx.Message;
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", vEx);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", vEx);
                 return false;
             }
 

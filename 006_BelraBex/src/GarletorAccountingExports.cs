@@ -71,8 +71,8 @@ namespace BelraBex
                 if (pSupplierProducts)
                 {
                     objClass = new Newtonsoft.Json.Linq.JObject();
-                    objClass["Name"] = SdlCache.ActiveVenue.PastelDeliveryCode;
-                    objClass["Description"] = SdlCache.ActiveVenue.PastelDeliveryDescription;
+                    objClass["Name"] = GarletorCache.ActiveVenue.PastelDeliveryCode;
+                    objClass["Description"] = GarletorCache.ActiveVenue.PastelDeliveryDescription;
                     objClass["Active"] = true;
                     objClass["SupplierItem"] = false;
                     objClass["SupplierDiscItem"] = false;
@@ -81,12 +81,12 @@ namespace BelraBex
                     objCategory["ID"] = SdlCache.ActiveVenue.AccountingSystem == (int)GarletorEnums.AccountingSystem.Xero ? 7 : 4;
                     objCategory["Description"] = "Expenses";
                     objClass["Category"] = objCategory;
-                    objClass["ID"] = SdlCache.ActiveVenue.PastelDeliveryID > 0 ? SdlCache.ActiveVenue.PastelDeliveryID : 0;
-                    objClass["InternalGuid"] = !SdlCache.GuidIsNullOrEmpty(SdlCache.ActiveVenue.PastelDeliveryGuid) ? SdlCache.ActiveVenue.PastelDeliveryGuid : Guid.Empty;
+                    objClass["ID"] = GarletorCache.ActiveVenue.PastelDeliveryID > 0 ? GarletorCache.ActiveVenue.PastelDeliveryID : 0;
+                    objClass["InternalGuid"] = !GarletorCache.GuidIsNullOrEmpty(GarletorCache.ActiveVenue.PastelDeliveryGuid) ? GarletorCache.ActiveVenue.PastelDeliveryGuid : Guid.Empty;
                     List.Add(objClass);
                     objClass = new Newtonsoft.Json.Linq.JObject();
-                    objClass["Name"] = SdlCache.ActiveVenue.PastelSupDiscCode;
-                    objClass["Description"] = SdlCache.ActiveVenue.PastelSupDiscDescription;
+                    objClass["Name"] = GarletorCache.ActiveVenue.PastelSupDiscCode;
+                    objClass["Description"] = GarletorCache.ActiveVenue.PastelSupDiscDescription;
                     objClass["Active"] = true;
                     objClass["SupplierItem"] = false;
                     objClass["SupplierDiscItem"] = true;
@@ -95,8 +95,8 @@ namespace BelraBex
                     objCategory["ID"] = 4;
                     objCategory["Description"] = "Expenses";
                     objClass["Category"] = objCategory;
-                    objClass["ID"] = SdlCache.ActiveVenue.PastelSupDiscID > 0 ? SdlCache.ActiveVenue.PastelSupDiscID : 0;
-                    objClass["InternalGuid"] = !SdlCache.GuidIsNullOrEmpty(SdlCache.ActiveVenue.PastelSupDiscGuid) ? SdlCache.ActiveVenue.PastelSupDiscGuid : Guid.Empty;
+                    objClass["ID"] = GarletorCache.ActiveVenue.PastelSupDiscID > 0 ? GarletorCache.ActiveVenue.PastelSupDiscID : 0;
+                    objClass["InternalGuid"] = !GarletorCache.GuidIsNullOrEmpty(GarletorCache.ActiveVenue.PastelSupDiscGuid) ? GarletorCache.ActiveVenue.PastelSupDiscGuid : Guid.Empty;
                     List.Add(objClass);
                 }
                 //DT6059
@@ -133,7 +133,7 @@ namespace BelraBex
                             {
                                 //DT6059 - Added support for Xero
                                 objCategory = new Newtonsoft.Json.Linq.JObject();
-                                objCategory["ID"] = SdlCache.ActiveVenue.AccountingSystem == 1 ? 2 : 5;
+                                objCategory["ID"] = GarletorCache.ActiveVenue.AccountingSystem == 1 ? 2 : 5;
                                 objCategory["Description"] = "Cost of Sales";
                                 objClass["Category"] = objCategory;
                                 objClass["Purchase_ProductID"] = lDatabase.SQLGetId(lReader, 3).Result;
@@ -143,7 +143,7 @@ namespace BelraBex
                             else
                             {
                                 //DT6046 - Added support for Xero
-                                int lCategoryID = SdlCache.ActiveVenue.AccountingSystem == 1 ? 1 : 16;
+                                int lCategoryID = GarletorCache.ActiveVenue.AccountingSystem == 1 ? 1 : 16;
                                 objCategory["ID"] = lReader.IsDBNull(8) ? lCategoryID : lDatabase.SQLGetId(lReader, 8).Result;
                                 objCategory["Description"] = lReader.IsDBNull(9) ? "Sales" : lDatabase.SQLGetString(lReader, 9).Result;
                                 objClass["Category"] = objCategory;
@@ -223,17 +223,17 @@ namespace BelraBex
 
                                 if ((bool) objJObject["SupplierItem"])
                                 {
-                                    SdlCache.ActiveVenue.PastelSupplierItemID = (long) objClass["ID"];
+                                    GarletorCache.ActiveVenue.PastelSupplierItemID = (long) objClass["ID"];
                                     saveVenueDetail().Wait();
                                 }
                                 else if ((bool)objJObject["SupplierDiscItem"])
                                 {
-                                    SdlCache.ActiveVenue.PastelSupDiscID = (long)objClass["ID"];
+                                    GarletorCache.ActiveVenue.PastelSupDiscID = (long)objClass["ID"];
                                     saveVenueDetail().Wait();
                                 }
                                 else if ((bool)objJObject["SupplierDelItem"])
                                 {
-                                    SdlCache.ActiveVenue.PastelDeliveryID = (long)objClass["ID"];
+                                    GarletorCache.ActiveVenue.PastelDeliveryID = (long)objClass["ID"];
                                     saveVenueDetail().Wait();
                                 }
                                 else
@@ -264,7 +264,7 @@ namespace BelraBex
             }
             catch (Exception lException)
             {
-                Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", lException, false);
+                Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", lException, false);
                 Result = false;
             }
             return Result;
@@ -444,7 +444,7 @@ namespace BelraBex
             }
             catch (Exception lException)
             {
-                Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", lException, false);
+                Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", lException, false);
                 Result = false;
             }
             return Result;

@@ -202,7 +202,7 @@ namespace BelraBex
                         ret.Append("IF (EXISTS(SELECT 1 FROM GarletorPastelMappings WITH (NOLOCK) " + filter + ")) BEGIN SELECT 1; RETURN; END;");
                     }
                 }
-                else if (SdlCache.GuidIsNullOrEmpty(pAddLinkStruct.InternalGuid) == false)
+                else if (GarletorCache.GuidIsNullOrEmpty(pAddLinkStruct.InternalGuid) == false)
                 {
                     filter = " WHERE " + pAddLinkStruct.UpdateFieldName + " = '" + pAddLinkStruct.InternalGuid + "'";
                     if (pAddLinkStruct.PosRevenueID > 0)
@@ -312,7 +312,7 @@ namespace BelraBex
             }
             catch (Exception ex)
             {
-                Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Connection, "", ex);
+                Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Connection, "", ex);
                 return false;
             }
             return result;
@@ -359,7 +359,7 @@ namespace BelraBex
             {
                 internalId = DBUtils.SQLSetIDLongStr(pAddLinkStruct.Pastel_InternalID);
             }
-            else if (SdlCache.GuidIsNullOrEmpty(pAddLinkStruct.InternalGuid) == false)
+            else if (GarletorCache.GuidIsNullOrEmpty(pAddLinkStruct.InternalGuid) == false)
             {
                 internalId = "'" + pAddLinkStruct.InternalGuid + "'";
             }
@@ -421,7 +421,7 @@ VALUES (@MappingID," +
             }
             catch (Exception ex)
             {
-                Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Connection, "", ex);
+                Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Connection, "", ex);
                 return false;
             }
             return result;
@@ -448,7 +448,7 @@ VALUES (@MappingID," +
             }
             catch (Exception ex)
             {
-                Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Connection, "", ex);
+                Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Connection, "", ex);
                 return false;
             }
             return result;
@@ -475,7 +475,7 @@ VALUES (@MappingID," +
             }
             catch (Exception ex)
             {
-                Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Connection, "", ex);
+                Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Connection, "", ex);
                 return false;
             }
             return result;
@@ -490,14 +490,14 @@ VALUES (@MappingID," +
         {
             pUserName = "";
             pPassword = "";
-            if (SdlCache.ActiveVenue.AccountingSystem == 1)
+            if (GarletorCache.ActiveVenue.AccountingSystem == 1)
             {
                 pUserName = mSageLiveUserName;
                 pPassword = mSagePassword;
-                if (!string.IsNullOrEmpty(SdlCache.ActiveVenue.SageUserName))
+                if (!string.IsNullOrEmpty(GarletorCache.ActiveVenue.SageUserName))
                 {
-                    pUserName = SdlCache.ActiveVenue.SageUserName;
-                    pPassword = SdlCache.ActiveVenue.SagePassword;
+                    pUserName = GarletorCache.ActiveVenue.SageUserName;
+                    pPassword = GarletorCache.ActiveVenue.SagePassword;
                 }
             }
         }
@@ -574,11 +574,11 @@ VALUES (@MappingID," +
             }
             catch (WebException ex)
             {
-                Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Connection, "", ex);
+                Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Connection, "", ex);
             }
             catch (Exception ex)
             {
-                Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Connection, "", ex);
+                Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Connection, "", ex);
             }
             return Convert.ToInt64(pData["ID"]);
         }
@@ -607,7 +607,7 @@ VALUES (@MappingID," +
             {
                 // Save URLs are turned into their Get counterpart for reading, for example
                 // "Account/Save" becomes "Account/Get".
-                url = getURL() + pRequestUrl.Replace("Save", "Get") + "?$skip=" + (100 * skipCount).ToString() + "&apikey=" + getAPIKey() + "&companyid=" + SdlCache.ActiveVenue.PastelCompanyID.ToString();
+                url = getURL() + pRequestUrl.Replace("Save", "Get") + "?$skip=" + (100 * skipCount).ToString() + "&apikey=" + getAPIKey() + "&companyid=" + GarletorCache.ActiveVenue.PastelCompanyID.ToString();
                 skipCount++;
                 HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create((url));
                 request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(userName + ":" + password)));
@@ -615,7 +615,7 @@ VALUES (@MappingID," +
                 // The timeout is 100000 ms, which is 100 seconds per page.
                 request.Timeout = 100000;
                 request.Method = "GET";
-                if (SdlCache.ActiveVenue.AccountingSystem == 1)
+                if (GarletorCache.ActiveVenue.AccountingSystem == 1)
                 {
                     // Calls are throttled only for AccountingSystem 1, before each page.
                     RateLimiter.WaitUntilLimit();

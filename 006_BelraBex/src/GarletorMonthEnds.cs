@@ -9,6 +9,7 @@ using System.Data.Common;
 using System.Threading.Tasks;
 using DatabaseHandlers;
 using Infrastructure.Common.Utilities;
+using NightsbridgePosApi;
 
 
 namespace BelraBex
@@ -25,13 +26,13 @@ namespace BelraBex
                     "DECLARE @GLAmount AS DECIMAL(18,2); " +
                     "DECLARE @TBAmount AS DECIMAL(18,2); " +
                     "DECLARE @HotelAmount AS DECIMAL(18,2); " +
-                    "UPDATE " + SdlCache.GetSharedTableName(pIsMonthEnd ? "SdlMonthEnds" : "SdSalesRecon") + " " +
+                    "UPDATE " + GarletorCache.GetSharedTableName(pIsMonthEnd ? "SdlMonthEnds" : "SdSalesRecon") + " " +
                     "SET TB_GuestLedgerOpeningBalance = @GL_Opening," +
                     "TB_Opening = @TB_Opening," +
                     "TB_HotelOpeningBalance = @Hotel_Opening " +
                     "WHERE " + (pIsMonthEnd ? "MonthEndID=" : "SalesReconID=") + pReconID.ToString() + "; " +
-                    "SET @CurrentDate = " + (pIsMonthEnd ? "(SELECT MonthEndDate FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = " + pReconID.ToString() : "(SELECT R.SalesReconDate FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " R WITH (NOLOCK) WHERE R.SalesReconID = " + pReconID.ToString()) + "); " +
-                    "SET @GLAmount = ISNULL((SELECT SUM(T.Amount) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T WITH (NOLOCK) WHERE ";
+                    "SET @CurrentDate = " + (pIsMonthEnd ? "(SELECT MonthEndDate FROM " + GarletorCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = " + pReconID.ToString() : "(SELECT R.SalesReconDate FROM " + GarletorCache.GetSharedTableName("SdSalesRecon") + " R WITH (NOLOCK) WHERE R.SalesReconID = " + pReconID.ToString()) + "); " +
+                    "SET @GLAmount = ISNULL((SELECT SUM(T.Amount) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " T WITH (NOLOCK) WHERE ";
                 if (pIsMonthEnd)
                 {
                     // GL movement covers transactions effective after the previous month end's
@@ -40,9 +41,9 @@ namespace BelraBex
                     // row matches and the sum falls back to 0.
                     sql = sql + "T.MonthEndID = " + pReconID.ToString() + " " +
                     "AND T.DateEffective <= @CurrentDate " +
-                    "AND T.DateEffective > (SELECT MonthEndDate FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = (SELECT TOP 1 (MonthEndID) FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " ME WITH (NOLOCK) WHERE ME.MonthEndID < " + pReconID.ToString() + " ORDER BY ME.MonthEndID DESC)) " +
-                    "AND (((SELECT IssueDate FROM " + SdlCache.GetSharedTableName("SdInvoices") + " I WITH (NOLOCK) WHERE I.InvoiceID=T.InvoiceID) IS NULL) " +
-                    "OR ((SELECT IssueDate FROM " + SdlCache.GetSharedTableName("SdInvoices") + " I WITH (NOLOCK) WHERE I.InvoiceID=T.InvoiceID) > @CurrentDate))" +
+                    "AND T.DateEffective > (SELECT MonthEndDate FROM " + GarletorCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = (SELECT TOP 1 (MonthEndID) FROM " + GarletorCache.GetSharedTableName("SdlMonthEnds") + " ME WITH (NOLOCK) WHERE ME.MonthEndID < " + pReconID.ToString() + " ORDER BY ME.MonthEndID DESC)) " +
+                    "AND (((SELECT IssueDate FROM " + GarletorCache.GetSharedTableName("SdInvoices") + " I WITH (NOLOCK) WHERE I.InvoiceID=T.InvoiceID) IS NULL) " +
+                    "OR ((SELECT IssueDate FROM " + GarletorCache.GetSharedTableName("SdInvoices") + " I WITH (NOLOCK) WHERE I.InvoiceID=T.InvoiceID) > @CurrentDate))" +
                     "),0);";
                 }
                 else
@@ -52,23 +53,23 @@ namespace BelraBex
                     // GLAmount is 0.
                     sql = sql + "T.SalesReconID = " + pReconID.ToString() + " " +
                     "AND T.DateEffective <= @CurrentDate " +
-                    "AND T.DateEffective > (SELECT R.SalesReconDate FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " R WITH (NOLOCK) WHERE R.SalesReconID = (SELECT TOP 1 (SR.SalesReconID) FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " SR WITH (NOLOCK) WHERE SR.SalesReconID < " + pReconID.ToString() + " ORDER BY SR.SalesReconID DESC))" +
+                    "AND T.DateEffective > (SELECT R.SalesReconDate FROM " + GarletorCache.GetSharedTableName("SdSalesRecon") + " R WITH (NOLOCK) WHERE R.SalesReconID = (SELECT TOP 1 (SR.SalesReconID) FROM " + GarletorCache.GetSharedTableName("SdSalesRecon") + " SR WITH (NOLOCK) WHERE SR.SalesReconID < " + pReconID.ToString() + " ORDER BY SR.SalesReconID DESC))" +
                     "),0);";
                 }
                 // The three sums are independent, so a row that matches more than one filter adds
                 // its Amount once for each filter it matches. All three filter on SalesReconID in
                 // both modes.
-                sql = sql + " SET @TBAmount = ((ISNULL((SELECT SUM(T.Amount) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T WITH (NOLOCK) WHERE T.SalesReconID = " + pReconID.ToString() + " AND (T.ProductID IS NOT NULL OR T.LevyID IS NOT NULL)), 0)) + (ISNULL((SELECT SUM(T.Amount) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T WHERE T.SalesReconID = " + pReconID.ToString() + " AND T.ExpenseTypeID IS NOT NULL), 0)) + (ISNULL((SELECT SUM(T.Amount) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T WHERE T.SalesReconID = " + pReconID.ToString() + " AND T.PaymentTypeID IS NOT NULL), 0)));"
-                + " SET @HotelAmount = ((ISNULL((SELECT SUM(T.Amount) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T WITH (NOLOCK) WHERE T.SalesReconID = " + pReconID.ToString() + " AND T.PaymentTypeID IS NOT NULL" + (pIsMonthEnd ? " AND T.DateEffective > (SELECT MonthEndDate FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = " + pReconID.ToString() + ")" : " AND T.DateEffective > (SELECT R.SalesReconDate FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " R WITH (NOLOCK) WHERE R.SalesReconID = " + pReconID.ToString() + ")") + "), 0)) + @GLAmount);" +
-                "UPDATE " + SdlCache.GetSharedTableName(pIsMonthEnd ? "SdlMonthEnds" : "SdSalesRecon") + " " +
+                sql = sql + " SET @TBAmount = ((ISNULL((SELECT SUM(T.Amount) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " T WITH (NOLOCK) WHERE T.SalesReconID = " + pReconID.ToString() + " AND (T.ProductID IS NOT NULL OR T.LevyID IS NOT NULL)), 0)) + (ISNULL((SELECT SUM(T.Amount) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " T WHERE T.SalesReconID = " + pReconID.ToString() + " AND T.ExpenseTypeID IS NOT NULL), 0)) + (ISNULL((SELECT SUM(T.Amount) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " T WHERE T.SalesReconID = " + pReconID.ToString() + " AND T.PaymentTypeID IS NOT NULL), 0)));"
+                + " SET @HotelAmount = ((ISNULL((SELECT SUM(T.Amount) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " T WITH (NOLOCK) WHERE T.SalesReconID = " + pReconID.ToString() + " AND T.PaymentTypeID IS NOT NULL" + (pIsMonthEnd ? " AND T.DateEffective > (SELECT MonthEndDate FROM " + GarletorCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = " + pReconID.ToString() + ")" : " AND T.DateEffective > (SELECT R.SalesReconDate FROM " + GarletorCache.GetSharedTableName("SdSalesRecon") + " R WITH (NOLOCK) WHERE R.SalesReconID = " + pReconID.ToString() + ")") + "), 0)) + @GLAmount);" +
+                "UPDATE " + GarletorCache.GetSharedTableName(pIsMonthEnd ? "SdlMonthEnds" : "SdSalesRecon") + " " +
                 "SET TB_GuestLedgerClosingBalance = (ISNULL(TB_GuestLedgerOpeningBalance,0) + @GLAmount) " +
-                ", TB_Revenue = ISNULL((SELECT SUM(Amount - Tax1) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " WITH (NOLOCK)  WHERE SalesReconID=" + pReconID.ToString() + " AND ExpenseTypeID IS NULL AND PaymentTypeID IS NULL AND ProductID IS NOT NULL), 0) " +
-                ", TB_NonRevenue = ISNULL((SELECT SUM(Amount - Tax1) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " WITH (NOLOCK)  WHERE SalesReconID=" + pReconID.ToString() + " AND ExpenseTypeID IS NOT NULL AND PaymentTypeID IS NULL AND ProductID IS NULL), 0) " +
-                ", TB_Deposit = ISNULL((SELECT SUM(Amount - Tax1) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " WITH (NOLOCK)  WHERE SalesReconID=" + pReconID.ToString() + " AND ExpenseTypeID IS NULL AND PaymentTypeID IS NOT NULL AND ProductID IS NULL AND DateEffective > BankDate), 0)" +
+                ", TB_Revenue = ISNULL((SELECT SUM(Amount - Tax1) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " WITH (NOLOCK)  WHERE SalesReconID=" + pReconID.ToString() + " AND ExpenseTypeID IS NULL AND PaymentTypeID IS NULL AND ProductID IS NOT NULL), 0) " +
+                ", TB_NonRevenue = ISNULL((SELECT SUM(Amount - Tax1) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " WITH (NOLOCK)  WHERE SalesReconID=" + pReconID.ToString() + " AND ExpenseTypeID IS NOT NULL AND PaymentTypeID IS NULL AND ProductID IS NULL), 0) " +
+                ", TB_Deposit = ISNULL((SELECT SUM(Amount - Tax1) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " WITH (NOLOCK)  WHERE SalesReconID=" + pReconID.ToString() + " AND ExpenseTypeID IS NULL AND PaymentTypeID IS NOT NULL AND ProductID IS NULL AND DateEffective > BankDate), 0)" +
                 ",TB_HotelClosingBalance = (ISNULL(TB_HotelOpeningBalance,0) + @HotelAmount) " +
                 ",TB_Closing = (ISNULL(TB_Opening,0) + @TBAmount) " +
                 "WHERE " + (pIsMonthEnd ? "MonthEndID=" : "SalesReconID=") + pReconID.ToString() + "; " +
-                "SELECT ISNULL((MIN(" + (pIsMonthEnd ? "MonthEndID" : "SalesReconID") + ")),0) FROM " + SdlCache.GetSharedTableName(pIsMonthEnd ? "SdlMonthEnds" : "SdSalesRecon") + " WITH (NOLOCK) WHERE " + (pIsMonthEnd ? "MonthEndID" : "SalesReconID") + " > " + pReconID.ToString() + ";";
+                "SELECT ISNULL((MIN(" + (pIsMonthEnd ? "MonthEndID" : "SalesReconID") + ")),0) FROM " + GarletorCache.GetSharedTableName(pIsMonthEnd ? "SdlMonthEnds" : "SdSalesRecon") + " WITH (NOLOCK) WHERE " + (pIsMonthEnd ? "MonthEndID" : "SalesReconID") + " > " + pReconID.ToString() + ";";
 
                 using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
                 {
@@ -95,39 +96,39 @@ namespace BelraBex
                         // nearest lower ID, rather than from the parameters, which apply only to
                         // pReconID.
                         sql = "DECLARE @CurrentDate AS DATETIME; DECLARE @GLAmount AS DECIMAL(18,2); DECLARE @TBAmount AS DECIMAL(18,2); DECLARE @HotelAmount AS DECIMAL(18,2); " +
-                            "UPDATE " + SdlCache.GetSharedTableName(pIsMonthEnd ? "SdlMonthEnds" : "SdSalesRecon") + " SET TB_GuestLedgerOpeningBalance = " + (pIsMonthEnd ? "(SELECT M.TB_GuestLedgerClosingBalance FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = (SELECT TOP 1 (MonthEndID) FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " ME WITH (NOLOCK) WHERE ME.MonthEndID < " + nextReconID.ToString() + " ORDER BY ME.MonthEndID DESC))" : "(SELECT R.TB_GuestLedgerClosingBalance FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " R WITH (NOLOCK) WHERE R.SalesReconID = (SELECT TOP 1 (SR.SalesReconID) FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " SR WITH (NOLOCK) WHERE SR.SalesReconID < " + nextReconID.ToString() + " ORDER BY SR.SalesReconID DESC))") + ", " +
-                            "TB_Revenue = ISNULL((SELECT SUM(Amount - Tax1) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " WITH (NOLOCK) WHERE SalesReconID=" + nextReconID.ToString() + " AND ExpenseTypeID IS NULL AND PaymentTypeID IS NULL AND ProductID IS NOT NULL), 0) " +
-                            ", TB_NonRevenue = ISNULL((SELECT SUM(Amount - Tax1) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " WITH (NOLOCK) WHERE SalesReconID=" + nextReconID.ToString() + " AND ExpenseTypeID IS NOT NULL AND PaymentTypeID IS NULL AND ProductID IS NULL), 0) " +
-                            ", TB_Deposit = ISNULL((SELECT SUM(Amount - Tax1) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " WITH (NOLOCK) WHERE SalesReconID=" + nextReconID.ToString() + " AND ExpenseTypeID IS NULL AND PaymentTypeID IS NOT NULL AND ProductID IS NULL AND DateEffective > BankDate), 0)" +
-                            ",TB_HotelOpeningBalance = " + (pIsMonthEnd ? "(SELECT M.TB_HotelClosingBalance FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = (SELECT TOP 1 (MonthEndID) FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " ME WITH (NOLOCK) WHERE ME.MonthEndID < " + nextReconID.ToString() + " ORDER BY ME.MonthEndID DESC))" : "(SELECT R.TB_HotelClosingBalance FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " R WITH (NOLOCK) WHERE R.SalesReconID = (SELECT TOP 1 (SR.SalesReconID) FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " SR WITH (NOLOCK) WHERE SR.SalesReconID < " + nextReconID.ToString() + " ORDER BY SR.SalesReconID DESC))") + "" +
-                            ",TB_Opening = " + (pIsMonthEnd ? "(SELECT M.TB_Closing FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = (SELECT TOP 1 (MonthEndID) FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " ME WITH (NOLOCK) WHERE ME.MonthEndID < " + nextReconID.ToString() + " ORDER BY ME.MonthEndID DESC))" : "(SELECT R.TB_Closing FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " R WITH (NOLOCK) WHERE R.SalesReconID = (SELECT TOP 1 (SR.SalesReconID) FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " SR WITH (NOLOCK) WHERE SR.SalesReconID < " + nextReconID.ToString() + " ORDER BY SR.SalesReconID DESC))") + "" +
+                            "UPDATE " + GarletorCache.GetSharedTableName(pIsMonthEnd ? "SdlMonthEnds" : "SdSalesRecon") + " SET TB_GuestLedgerOpeningBalance = " + (pIsMonthEnd ? "(SELECT M.TB_GuestLedgerClosingBalance FROM " + GarletorCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = (SELECT TOP 1 (MonthEndID) FROM " + GarletorCache.GetSharedTableName("SdlMonthEnds") + " ME WITH (NOLOCK) WHERE ME.MonthEndID < " + nextReconID.ToString() + " ORDER BY ME.MonthEndID DESC))" : "(SELECT R.TB_GuestLedgerClosingBalance FROM " + GarletorCache.GetSharedTableName("SdSalesRecon") + " R WITH (NOLOCK) WHERE R.SalesReconID = (SELECT TOP 1 (SR.SalesReconID) FROM " + GarletorCache.GetSharedTableName("SdSalesRecon") + " SR WITH (NOLOCK) WHERE SR.SalesReconID < " + nextReconID.ToString() + " ORDER BY SR.SalesReconID DESC))") + ", " +
+                            "TB_Revenue = ISNULL((SELECT SUM(Amount - Tax1) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " WITH (NOLOCK) WHERE SalesReconID=" + nextReconID.ToString() + " AND ExpenseTypeID IS NULL AND PaymentTypeID IS NULL AND ProductID IS NOT NULL), 0) " +
+                            ", TB_NonRevenue = ISNULL((SELECT SUM(Amount - Tax1) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " WITH (NOLOCK) WHERE SalesReconID=" + nextReconID.ToString() + " AND ExpenseTypeID IS NOT NULL AND PaymentTypeID IS NULL AND ProductID IS NULL), 0) " +
+                            ", TB_Deposit = ISNULL((SELECT SUM(Amount - Tax1) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " WITH (NOLOCK) WHERE SalesReconID=" + nextReconID.ToString() + " AND ExpenseTypeID IS NULL AND PaymentTypeID IS NOT NULL AND ProductID IS NULL AND DateEffective > BankDate), 0)" +
+                            ",TB_HotelOpeningBalance = " + (pIsMonthEnd ? "(SELECT M.TB_HotelClosingBalance FROM " + GarletorCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = (SELECT TOP 1 (MonthEndID) FROM " + GarletorCache.GetSharedTableName("SdlMonthEnds") + " ME WITH (NOLOCK) WHERE ME.MonthEndID < " + nextReconID.ToString() + " ORDER BY ME.MonthEndID DESC))" : "(SELECT R.TB_HotelClosingBalance FROM " + GarletorCache.GetSharedTableName("SdSalesRecon") + " R WITH (NOLOCK) WHERE R.SalesReconID = (SELECT TOP 1 (SR.SalesReconID) FROM " + GarletorCache.GetSharedTableName("SdSalesRecon") + " SR WITH (NOLOCK) WHERE SR.SalesReconID < " + nextReconID.ToString() + " ORDER BY SR.SalesReconID DESC))") + "" +
+                            ",TB_Opening = " + (pIsMonthEnd ? "(SELECT M.TB_Closing FROM " + GarletorCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = (SELECT TOP 1 (MonthEndID) FROM " + GarletorCache.GetSharedTableName("SdlMonthEnds") + " ME WITH (NOLOCK) WHERE ME.MonthEndID < " + nextReconID.ToString() + " ORDER BY ME.MonthEndID DESC))" : "(SELECT R.TB_Closing FROM " + GarletorCache.GetSharedTableName("SdSalesRecon") + " R WITH (NOLOCK) WHERE R.SalesReconID = (SELECT TOP 1 (SR.SalesReconID) FROM " + GarletorCache.GetSharedTableName("SdSalesRecon") + " SR WITH (NOLOCK) WHERE SR.SalesReconID < " + nextReconID.ToString() + " ORDER BY SR.SalesReconID DESC))") + "" +
                             " WHERE " + (pIsMonthEnd ? "MonthEndID=" : "SalesReconID=") + nextReconID.ToString() + "; " +
-                            "SET @CurrentDate = " + (pIsMonthEnd ? "(SELECT MonthEndDate FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = " + nextReconID.ToString() : "(SELECT R.SalesReconDate FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " R WITH (NOLOCK) WHERE R.SalesReconID = " + nextReconID.ToString()) + "); " +
-                            "SET @GLAmount = ISNULL((SELECT SUM(T.Amount) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T WITH (NOLOCK) WHERE ";
+                            "SET @CurrentDate = " + (pIsMonthEnd ? "(SELECT MonthEndDate FROM " + GarletorCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = " + nextReconID.ToString() : "(SELECT R.SalesReconDate FROM " + GarletorCache.GetSharedTableName("SdSalesRecon") + " R WITH (NOLOCK) WHERE R.SalesReconID = " + nextReconID.ToString()) + "); " +
+                            "SET @GLAmount = ISNULL((SELECT SUM(T.Amount) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " T WITH (NOLOCK) WHERE ";
                         if (pIsMonthEnd)
                         {
                             sql = sql + "T.MonthEndID = " + nextReconID.ToString() + " " +
                             "AND T.DateEffective <= @CurrentDate " +
-                            "AND T.DateEffective > (SELECT MonthEndDate FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = (SELECT TOP 1 (MonthEndID) FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " ME WITH (NOLOCK) WHERE ME.MonthEndID < " + nextReconID.ToString() + " ORDER BY ME.MonthEndID DESC)) " +
-                            "AND (((SELECT IssueDate FROM " + SdlCache.GetSharedTableName("SdInvoices") + " I WITH (NOLOCK) WHERE I.InvoiceID=T.InvoiceID) IS NULL) " +
-                            "OR ((SELECT IssueDate FROM " + SdlCache.GetSharedTableName("SdInvoices") + " I WITH (NOLOCK) WHERE I.InvoiceID=T.InvoiceID) > @CurrentDate))" +
+                            "AND T.DateEffective > (SELECT MonthEndDate FROM " + GarletorCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = (SELECT TOP 1 (MonthEndID) FROM " + GarletorCache.GetSharedTableName("SdlMonthEnds") + " ME WITH (NOLOCK) WHERE ME.MonthEndID < " + nextReconID.ToString() + " ORDER BY ME.MonthEndID DESC)) " +
+                            "AND (((SELECT IssueDate FROM " + GarletorCache.GetSharedTableName("SdInvoices") + " I WITH (NOLOCK) WHERE I.InvoiceID=T.InvoiceID) IS NULL) " +
+                            "OR ((SELECT IssueDate FROM " + GarletorCache.GetSharedTableName("SdInvoices") + " I WITH (NOLOCK) WHERE I.InvoiceID=T.InvoiceID) > @CurrentDate))" +
                             "),0);";
                         }
                         else
                         {
                             sql = sql + "T.SalesReconID = " + nextReconID.ToString() + " " +
                             "AND T.DateEffective <= @CurrentDate " +
-                            "AND T.DateEffective > (SELECT R.SalesReconDate FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " R WITH (NOLOCK) WHERE R.SalesReconID = (SELECT TOP 1 (SR.SalesReconID) FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " SR WITH (NOLOCK) WHERE SR.SalesReconID < " + nextReconID.ToString() + " ORDER BY SR.SalesReconID DESC))" +
+                            "AND T.DateEffective > (SELECT R.SalesReconDate FROM " + GarletorCache.GetSharedTableName("SdSalesRecon") + " R WITH (NOLOCK) WHERE R.SalesReconID = (SELECT TOP 1 (SR.SalesReconID) FROM " + GarletorCache.GetSharedTableName("SdSalesRecon") + " SR WITH (NOLOCK) WHERE SR.SalesReconID < " + nextReconID.ToString() + " ORDER BY SR.SalesReconID DESC))" +
                             "),0);";
                         }
-                        sql = sql + " SET @TBAmount = ((ISNULL((SELECT SUM(T.Amount) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T WITH (NOLOCK) WHERE T.SalesReconID = " + nextReconID.ToString() + " AND (T.ProductID IS NOT NULL OR T.LevyID IS NOT NULL)), 0)) + (ISNULL((SELECT SUM(T.Amount) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T WHERE T.SalesReconID = " + nextReconID.ToString() + " AND T.ExpenseTypeID IS NOT NULL), 0)) + (ISNULL((SELECT SUM(T.Amount) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T WHERE T.SalesReconID = " + nextReconID.ToString() + " AND T.PaymentTypeID IS NOT NULL), 0)));"
-                        + " SET @HotelAmount = ((ISNULL((SELECT SUM(T.Amount) FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T WITH (NOLOCK) WHERE T.SalesReconID = " + nextReconID.ToString() + " AND T.PaymentTypeID IS NOT NULL" + (pIsMonthEnd ? " AND T.DateEffective > (SELECT MonthEndDate FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = " + nextReconID.ToString() + ")" : " AND T.DateEffective > (SELECT R.SalesReconDate FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " R WITH (NOLOCK) WHERE R.SalesReconID = " + nextReconID.ToString() + ")") + "), 0)) + @GLAmount);" +
-                        "UPDATE " + SdlCache.GetSharedTableName(pIsMonthEnd ? "SdlMonthEnds" : "SdSalesRecon") + " " +
+                        sql = sql + " SET @TBAmount = ((ISNULL((SELECT SUM(T.Amount) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " T WITH (NOLOCK) WHERE T.SalesReconID = " + nextReconID.ToString() + " AND (T.ProductID IS NOT NULL OR T.LevyID IS NOT NULL)), 0)) + (ISNULL((SELECT SUM(T.Amount) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " T WHERE T.SalesReconID = " + nextReconID.ToString() + " AND T.ExpenseTypeID IS NOT NULL), 0)) + (ISNULL((SELECT SUM(T.Amount) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " T WHERE T.SalesReconID = " + nextReconID.ToString() + " AND T.PaymentTypeID IS NOT NULL), 0)));"
+                        + " SET @HotelAmount = ((ISNULL((SELECT SUM(T.Amount) FROM " + GarletorCache.GetSharedTableName("SdTransactions") + " T WITH (NOLOCK) WHERE T.SalesReconID = " + nextReconID.ToString() + " AND T.PaymentTypeID IS NOT NULL" + (pIsMonthEnd ? " AND T.DateEffective > (SELECT MonthEndDate FROM " + GarletorCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = " + nextReconID.ToString() + ")" : " AND T.DateEffective > (SELECT R.SalesReconDate FROM " + GarletorCache.GetSharedTableName("SdSalesRecon") + " R WITH (NOLOCK) WHERE R.SalesReconID = " + nextReconID.ToString() + ")") + "), 0)) + @GLAmount);" +
+                        "UPDATE " + GarletorCache.GetSharedTableName(pIsMonthEnd ? "SdlMonthEnds" : "SdSalesRecon") + " " +
                         "SET TB_GuestLedgerClosingBalance = (ISNULL(TB_GuestLedgerOpeningBalance,0) + @GLAmount) " +
                         ",TB_HotelClosingBalance = (ISNULL(TB_HotelOpeningBalance,0) + @HotelAmount) " +
                         ",TB_Closing = (ISNULL(TB_Opening,0) + @TBAmount) " +
                         "WHERE " + (pIsMonthEnd ? "MonthEndID=" : "SalesReconID=") + nextReconID.ToString() + ";";
-                        sql = sql + " SELECT ISNULL((MIN(" + (pIsMonthEnd ? "MonthEndID" : "SalesReconID") + ")),0) FROM " + SdlCache.GetSharedTableName(pIsMonthEnd ? "SdlMonthEnds" : "SdSalesRecon") + " WITH (NOLOCK) WHERE " + (pIsMonthEnd ? "MonthEndID" : "SalesReconID") + " > " + nextReconID.ToString() + ";";
+                        sql = sql + " SELECT ISNULL((MIN(" + (pIsMonthEnd ? "MonthEndID" : "SalesReconID") + ")),0) FROM " + GarletorCache.GetSharedTableName(pIsMonthEnd ? "SdlMonthEnds" : "SdSalesRecon") + " WITH (NOLOCK) WHERE " + (pIsMonthEnd ? "MonthEndID" : "SalesReconID") + " > " + nextReconID.ToString() + ";";
                         DB.CreateCommand(sql);
                         using (DbDataReader SQLdta = await DB.ExecuteReader())
                         {
@@ -143,7 +144,7 @@ namespace BelraBex
             {
                 // This logs under the active venue before wrapping the exception, so the original
                 // error is kept as the inner exception.
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Database, "", ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Database, "", ex);
                 throw new Exception("Could not update Trial Balance balances", ex);
             }
             return success;
@@ -188,13 +189,13 @@ namespace BelraBex
                     {
                         // This logs, then rethrows to the outer handler, which logs the same
                         // failure again and saves the error note.
-                        CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Database, "", ex);
+                        CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Database, "", ex);
                         throw new Exception("Could not update Trial Balance balances", ex);
                     }
                     // The activity entry and the success note are written only after the reset has
                     // succeeded. If either of them fails, the outer handler still saves the error
                     // note. An ID of -2 is shown as 0.
-                    await SdlActivityLog.AddActivity($"User reset day-end opening balance for Day-End #{(pReconID == -2 ? 0 : pReconID)}:\n"
+                    await GarletorActivityLog.AddActivity($"User reset day-end opening balance for Day-End #{(pReconID == -2 ? 0 : pReconID)}:\n"
                         + $"\nOriginal Opening Balance: {openBal.ToString("0.00")}"
                          + $"\nNew Opening Balance: {pOpeningBalance.ToString("0.00")}",
                         ActivityCategory.Event,
@@ -205,7 +206,7 @@ namespace BelraBex
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Database, "", ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Database, "", ex);
                 // A failure to save the error note is swallowed so that it cannot replace the
                 // original exception being rethrown.
                 try
@@ -293,7 +294,7 @@ namespace BelraBex
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Database, "", ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Database, "", ex);
                 throw new Exception("Could not update Ledger balances", ex);
             }
         }

@@ -82,10 +82,10 @@ namespace BelraBex
             try
             {
                 // Back up the venue database when a support agreement is in place
-                if (SdlVenueInfo.CheckSupportAgreement(SdlCache.ActiveVenue, out GARLETORError) & GARLETORError == "")
+                if (GarletorVenueInfo.CheckSupportAgreement(GarletorCache.ActiveVenue, out GARLETORError) & GARLETORError == "")
                 {
                     // Perform back up method
-                    if (DBBackups.DataBaseBackup(pActiveVenueID, SdlCache.ActiveVenue.IsSymDSSlave, out BackupFileName, out BackupFilePath, BackupTime, false))
+                    if (DBBackups.DataBaseBackup(pActiveVenueID, GarletorCache.ActiveVenue.IsSymDSSlave, out BackupFileName, out BackupFilePath, BackupTime, false))
                     {
                         // With no internet connection the local backup is still kept; only the
                         // upload is skipped.
@@ -134,7 +134,7 @@ namespace BelraBex
             };
             // Entries are sorted newest first, so reversal walks backwards from the latest day end
             // down to pFromSalesReconID.
-            List<DayEndModel> DayendIDs = await SdlMonthEnds.ListDayEnds();
+            List<DayEndModel> DayendIDs = await GarletorMonthEnds.ListDayEnds();
             // With no day ends, nothing is touched and -1 is returned.
             if (DayendIDs.IsNullOrEmpty()) return SalesReconID;
             DayendIDs = DayendIDs.OrderByDescending(D => D.No).ToList();
@@ -202,7 +202,7 @@ namespace BelraBex
                     $"Day-end{(string.IsNullOrEmpty(ActivityLog) ? "" : "s")} #{(DayendIDs[index].No == -2 ? 0 : DayendIDs[index].No)} ({DayendIDs[index].Date:dd MMM yyyy HH:mm::ss}) {ActivityLog} was reversed";
                 // Logged inside the same transaction, so the log entry is kept only if the
                 // reversal commits.
-                await SdlActivityLog.AddActivity(ActivityLog, ActivityCategory.EndOfMonth, -1, pActiveUserID, DB, dbTran);
+                await GarletorActivityLog.AddActivity(ActivityLog, ActivityCategory.EndOfMonth, -1, pActiveUserID, DB, dbTran);
 
                 dbTran.Commit();
             }
@@ -240,8 +240,8 @@ namespace BelraBex
                 "UPDATE SdTransactions SET Reversed_MonthEndID = NULL WHERE Reversed_MonthEndID = @MonthEndID",
                 "UPDATE GarletorGoodsReceivedHeader SET MonthEndID = NULL WHERE MonthEndID = @MonthEndID",
                 "UPDATE GarletorGoodsReturnedDetail SET MonthEndID = NULL WHERE MonthEndID = @MonthEndID",
-                "DELETE FROM SdlMonthEnds WHERE MonthEndID = @MonthEndID",
-                "UPDATE SdlMonthEnds SET GLOpenBalance = 0, GLCloseBalance = 0, GLDateCreated = NULL WHERE MonthEndID = @MonthEndID",
+                "DELETE FROM GarletorMonthEnds WHERE MonthEndID = @MonthEndID",
+                "UPDATE GarletorMonthEnds SET GLOpenBalance = 0, GLCloseBalance = 0, GLDateCreated = NULL WHERE MonthEndID = @MonthEndID",
                 "DELETE FROM GarletorMonthlySuspense WHERE MonthEndID = @MonthEndID",
                 "DECLARE @sql NVARCHAR(MAX) = 'ALTER SEQUENCE [Seq_GarletorMonthEnds] RESTART WITH ' + CAST(@MonthEndID AS NVARCHAR(20));"
                         + "\r\n\t\t\t\t\t\t EXEC sp_executesql @sql;"
@@ -252,7 +252,7 @@ namespace BelraBex
             {
                 // Only the highest MonthEndID is considered. Months are reversed one at a time,
                 // newest first.
-                SQLstr = "SELECT TOP 1 MonthEndID FROM SdlMonthEnds WITH (NOLOCK) ORDER BY MonthEndID DESC";
+                SQLstr = "SELECT TOP 1 MonthEndID FROM GarletorMonthEnds WITH (NOLOCK) ORDER BY MonthEndID DESC";
                 DB.CreateCommand(SQLstr, dbTran);
                 DbDataReader SQLdta;
                 using (SQLdta = await DB.ExecuteReader())
@@ -266,7 +266,7 @@ namespace BelraBex
                 if (MonthEndID > 0)
                 {
                     //check if the month has been exported
-                    SQLstr = "SELECT DateExported FROM SdlMonthEnds WITH (NOLOCK) WHERE MonthEndID=" + MonthEndID;
+                    SQLstr = "SELECT DateExported FROM GarletorMonthEnds WITH (NOLOCK) WHERE MonthEndID=" + MonthEndID;
                     DB.CreateCommand(SQLstr, dbTran);
                     using (SQLdta = await DB.ExecuteReader())
                     {
@@ -394,9 +394,9 @@ namespace BelraBex
         {
             // Looks only at the newest accounting export by ID.
             string sqlQuery = "SELECT DateExported " +
-                              "FROM SdlAccountingExports " +
+                              "FROM GarletorAccountingExports " +
                               "WITH (NOLOCK) " +
-                              "WHERE AccountingExportID=(SELECT MAX(AccountingExportID) FROM SdlAccountingExports)";
+                              "WHERE AccountingExportID=(SELECT MAX(AccountingExportID) FROM GarletorAccountingExports)";
             using (var DB = DatabaseHandler.GetDatabaseHandler())
             {
                 DB.CreateCommand(sqlQuery, null);
@@ -426,12 +426,12 @@ namespace BelraBex
             string SQLstr;
             List<string> SQLscripts = new List<string>
             {
-                "UPDATE SdlMonthEnds SET GLOpenBalance = 0, GLCloseBalance = 0, GLDateCreated = NULL WHERE MonthEndID = @MonthEndID",
+                "UPDATE GarletorMonthEnds SET GLOpenBalance = 0, GLCloseBalance = 0, GLDateCreated = NULL WHERE MonthEndID = @MonthEndID",
                 "DELETE FROM GarletorMonthlySuspense WHERE MonthEndID = @MonthEndID"
             };
             // Finds the newest month end that has GL reconciliation data. Older month ends are
             // left untouched.
-            SQLstr = "SELECT TOP 1 MonthEndID FROM SdlMonthEnds WITH (NOLOCK) " +
+            SQLstr = "SELECT TOP 1 MonthEndID FROM GarletorMonthEnds WITH (NOLOCK) " +
                      "WHERE GLDateCreated IS NOT NULL ORDER BY MonthEndID DESC";
             using (var DB = DatabaseHandler.GetDatabaseHandler())
             {
@@ -535,7 +535,7 @@ namespace BelraBex
 		        {
                     // The activity entry is written before the procedure runs, so it remains even
                     // if the clearing fails.
-                    await SdlActivityLog.AddActivity("All history before " + pHistoryDate.Date.ToShortDateString() + " was cleared", ActivityCategory.EndOfMonth, -1, pActiveUserID, DB);
+                    await GarletorActivityLog.AddActivity("All history before " + pHistoryDate.Date.ToShortDateString() + " was cleared", ActivityCategory.EndOfMonth, -1, pActiveUserID, DB);
                     DB.CreateCommand("ClearHistory", null);
 		            // A timeout of 0 is passed because clearing large history can exceed the
 		            // default command timeout.
@@ -553,7 +553,7 @@ namespace BelraBex
 		    {
 		        // Failures are logged against the active venue and reported as false instead of
 		        // being thrown.
-		        Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.SQL, "", e);
+		        Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.SQL, "", e);
 		        return false;
 		    }
 		    return true;
@@ -569,7 +569,7 @@ namespace BelraBex
 	        {
 	            using (var DB = DatabaseHandler.GetDatabaseHandler())
 	            {
-	                await SdlActivityLog.AddActivity("All Stock history before " + pHistoryDate.Date.ToShortDateString() + " was cleared", ActivityCategory.EndOfMonth, -1, pActiveUserID, DB);
+	                await GarletorActivityLog.AddActivity("All Stock history before " + pHistoryDate.Date.ToShortDateString() + " was cleared", ActivityCategory.EndOfMonth, -1, pActiveUserID, DB);
 	                DB.CreateCommand("ClearStockHistory", null);
 	                DB.SetCommandTimeout(0);
 	                DB.SetCommandType(CommandType.StoredProcedure);
@@ -581,7 +581,7 @@ namespace BelraBex
 	        }
 	        catch (Exception e)
 	        {
-	            Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.SQL, "", e);
+	            Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.SQL, "", e);
 	            return false;
 	        }
 	        return true;

@@ -26,7 +26,7 @@ namespace BelraBex
 
         public NightsBridgePosAPI()
         {
-            string idString = SdlCache.ActiveVenue.NightsBridgeBBID;
+            string idString = GarletorCache.ActiveVenue.NightsBridgeBBID;
             mNightsBridgeAPI = new PosApi(idString);
         }
 
@@ -88,7 +88,7 @@ namespace BelraBex
             {
                 // Errors are logged and swallowed. A caller gets an empty list either way and
                 // cannot tell a failure from a day with no guests.
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Empty, ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Empty, ex);
                 return new List<POSNightsBridgeInHouseRoom>();
             }
             return RoomList;
@@ -104,11 +104,11 @@ namespace BelraBex
 
             // Blocks on the load. The offline check above runs first, so no load happens when the
             // service is unreachable.
-            SdhPosTabModel lPosTab = SdhPosTab.Load(pPosTabID).Result;
+            BrameviaPosTabModel lPosTab = BrameviaPosTab.Load(pPosTabID).Result;
             return postTable(lPosTab, pNightsBridgeRoom, out pErrMessage);
         }
 
-        private bool postTable(SdhPosTabModel pPosTab, POSNightsBridgeInHouseRoom pNightsBridgeRoom, out string pErrMessage)
+        private bool postTable(BrameviaPosTabModel pPosTab, POSNightsBridgeInHouseRoom pNightsBridgeRoom, out string pErrMessage)
         {
             bool hasPosted = false;
             pErrMessage = string.Empty;
@@ -129,9 +129,9 @@ namespace BelraBex
 
             try
             {
-                var lTransactions = SdhTransaction.LoadPosTableTransactions(pPosTab.PosTabID).Result;
-                string aCurrencyCode = SdlCache.CurrencyCodes.GetCode(SdlCache.ActiveVenue.CurrencyNumber);
-                foreach (SdhTransactionModel aTran in lTransactions)
+                var lTransactions = BrameviaTransaction.LoadPosTableTransactions(pPosTab.PosTabID).Result;
+                string aCurrencyCode = GarletorCache.CurrencyCodes.GetCode(GarletorCache.ActiveVenue.CurrencyNumber);
+                foreach (BrameviaTransactionModel aTran in lTransactions)
                 {
                     // Already-posted transactions are skipped, so running this again on the same
                     // table sends only what was added since. The check asks the database each time
@@ -153,7 +153,7 @@ namespace BelraBex
                         // First throws if the product is missing from the cache. The outer catch
                         // then stops the loop, and transactions already sent in this call stay
                         // sent and marked.
-                        string aProductName = SdlCache.Products.First(pr => pr.ProductID == aTran.ProductID).Name;
+                        string aProductName = GarletorCache.Products.First(pr => pr.ProductID == aTran.ProductID).Name;
                         Extra aRequestExtra = new Extra()
                         {
                             AccountID = pNightsBridgeRoom.AccountID,
@@ -196,7 +196,7 @@ namespace BelraBex
                     }
                     else if (aTran.ExpenseTypeID > 0)
                     {
-                        string aExpenseTypeName = SdlExpenseType.GetExpenseTypeName(aTran.ExpenseTypeID);
+                        string aExpenseTypeName = GarletorExpenseType.GetExpenseTypeName(aTran.ExpenseTypeID);
                         Extra aRequestExtra = new Extra()
                         {
                             AccountID = pNightsBridgeRoom.AccountID,
@@ -218,7 +218,7 @@ namespace BelraBex
                     }
                     else if (aTran.LevyID > 0)
                     {
-                        string aLevyName = SdhLevies.GetLevyName(aTran.LevyID);
+                        string aLevyName = BrameviaLevies.GetLevyName(aTran.LevyID);
                         Extra aRequestExtra = new Extra()
                         {
                             AccountID = pNightsBridgeRoom.AccountID,
@@ -248,7 +248,7 @@ namespace BelraBex
                 // The inner exception message is added when present. Without one the message ends
                 // in an empty line.
                 pErrMessage = string.Format("There was an error while trying to post the Table({0}) to NightsBridge", pPosTab.PosTabID) + "\n\n" + ex.Message + "\n" + ex.InnerException?.Message;
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, pErrMessage, ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, pErrMessage, ex);
                 return false;
             }
 
@@ -280,7 +280,7 @@ namespace BelraBex
             }
         }
 
-        private async Task markTranAsPosted(SdhTransactionModel pTran, int pNBAccountID, int pNBExtraID)
+        private async Task markTranAsPosted(BrameviaTransactionModel pTran, int pNBAccountID, int pNBExtraID)
         {
             try
             {
@@ -308,13 +308,13 @@ namespace BelraBex
                     // nothing is rolled back.
                     if (lResult <= 0)
                     {
-                        CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Format("Transactions not marked as Posted To NightsBridge ({0})", pTran.TransactionID));
+                        CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Format("Transactions not marked as Posted To NightsBridge ({0})", pTran.TransactionID));
                     }
                 }
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Format("Transactions not marked as Posted To NightsBridge ({0})", pTran.TransactionID), ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Format("Transactions not marked as Posted To NightsBridge ({0})", pTran.TransactionID), ex);
             }
         }
 
@@ -338,17 +338,17 @@ namespace BelraBex
                     int lResult = await DB.ExecuteNonQuery();
                     if (lResult <= 0)
                     {
-                        CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Format("PosTab was not marked as posted to NightsBridge (PosTabID:{0}, ExternalReservationID:{1})", pPosTabID, pNightsBridgeRoom.BookingID));
+                        CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Format("PosTab was not marked as posted to NightsBridge (PosTabID:{0}, ExternalReservationID:{1})", pPosTabID, pNightsBridgeRoom.BookingID));
                     }
                 }
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Format("PosTab was not marked as posted to NightsBridge (PosTabID:{0}, ExternalReservationID:{1})", pPosTabID, pNightsBridgeRoom.BookingID), ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, string.Format("PosTab was not marked as posted to NightsBridge (PosTabID:{0}, ExternalReservationID:{1})", pPosTabID, pNightsBridgeRoom.BookingID), ex);
             }
         }
 
-        private async Task<bool> isPostedToNightsBridge(SdhTransactionModel pTran)
+        private async Task<bool> isPostedToNightsBridge(BrameviaTransactionModel pTran)
         {
             // A transaction without a positive ID counts as not posted, so it is always sent.
             if (pTran.TransactionID <= 0)

@@ -9,6 +9,7 @@ using Infrastructure.Common.Structs;
 using DatabaseHandlers;
 using DatabaseInterface = DatabaseHandlers.DatabaseInterface;
 using Logging;
+using NightsbridgePosApi;
 
 namespace BelraBex
 {

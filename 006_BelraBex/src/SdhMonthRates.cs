@@ -3,6 +3,7 @@ using DatabaseHandlers.DatabaseInterface;
 using System.Data.Common;
 using System.Threading.Tasks;
 using System;
+using System.Data.SqlClient;
 using System.Collections.Generic;
 using Infrastructure.Common.Models;
 using Newtonsoft.Json;

@@ -11,6 +11,7 @@ using Infrastructure.Common;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Utilities;
+using Infrastructure.Common.Extensions;
 
 namespace BelraBex
 {

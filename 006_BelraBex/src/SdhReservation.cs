@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Data.SqlClient;
 using System.Threading.Tasks;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;

@@ -161,6 +161,14 @@ namespace BelraBex
         }
 
         /// <summary>
+        /// SaveNewTransaction under the name that the Zapper interface calls.
+        /// </summary>
+        public static Task<SdhTransactionModel> SaveNew(SdhTransactionModel pModel, int pAccountID, int pReservationID, int pProductID, int pPaymentTypeID, bool pIsCashSale, int pActiveUserID)
+        {
+            return SaveNewTransaction(pModel, pAccountID, pReservationID, pProductID, pPaymentTypeID, pIsCashSale, pActiveUserID);
+        }
+
+        /// <summary>
         /// Saves pModel with its levies left out.
         /// </summary>
         public static async Task<SdhTransactionModel> SaveExcludeLevy(SdhTransactionModel pModel, int pAccountID, int pReservationID, int pOriginalReservationID, int pProductID, int pPaymentTypeID, bool pIsCashSale, bool pIsTransferred, bool pIsQuote, bool pExcludeLevies, int pActiveUserID)

@@ -24,6 +24,7 @@ using ZXing;
 using ZXing.Common;
 using ZXing.QrCode;
 using Newtonsoft.Json.Schema;
+using NightsbridgePosApi;
 using Renci.SshNet;
 using RestSharp;
 using RestSharp.Authenticators;

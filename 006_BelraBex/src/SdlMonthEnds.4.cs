@@ -19,6 +19,7 @@ using System.Data.Common;
 using System.Data;
 using System.Data.SqlTypes;
 using Logging;
+using NightsbridgePosApi;
 using AutoMapper;
 
 

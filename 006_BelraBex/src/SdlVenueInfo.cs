@@ -1896,6 +1896,7 @@ namespace BelraBex
             throw new NotImplementedException();
         }
 
+        /// <summary>
         /// How the venue raises the transactions of pRes: automatically, at the day end, not at
         /// all, or by raising its deposit.
         /// </summary>

@@ -9,6 +9,7 @@ using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
+using Infrastructure.Common.Structs.ChannelManagement;
 using Infrastructure.Common.Utilities;
 
 namespace BelraBex

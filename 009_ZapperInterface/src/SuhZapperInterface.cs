@@ -197,7 +197,7 @@ namespace ZapperInterface
 
                                                 // The transaction is saved as a cash sale only when
                                                 // it has neither an account nor a reservation.
-                                                Rslt = await SdhTransaction.SaveNewTransaction(Rslt, Rslt.AccountID, Rslt.ReservationID, -1, Rslt.PaymentTypeID, Rslt.AccountID <= 0 && !(Rslt.ReservationID > 0), UserID);
+                                                Rslt = await SdhTransaction.SaveNew(Rslt, Rslt.AccountID, Rslt.ReservationID, -1, Rslt.PaymentTypeID, Rslt.AccountID <= 0 && !(Rslt.ReservationID > 0), UserID);
 
                                                 // Gratuity, vouchers, closing and printing only
                                                 // happen when the payment itself was saved, so a
@@ -371,7 +371,7 @@ namespace ZapperInterface
                 }
             }
 
-            tran = await SdhTransaction.SaveNewTransaction(tran, tran.AccountID, tran.ReservationID, tran.ProductID, tran.PaymentTypeID, tran.IsCashSale, tran.UserID);
+            tran = await SdhTransaction.SaveNew(tran, tran.AccountID, tran.ReservationID, tran.ProductID, tran.PaymentTypeID, tran.IsCashSale, tran.UserID);
             return tran.Saved;
         }
 

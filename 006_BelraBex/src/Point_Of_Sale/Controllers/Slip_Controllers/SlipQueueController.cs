@@ -118,7 +118,7 @@ namespace BelraBex.Point_Of_Sale.Controllers.Slip_Controllers
             {
                 // A failure while reading is logged and swallowed, so callers get whatever rows
                 // were read before it, possibly none, and never see the exception.
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.GARLETOR_Printing, "", ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.GARLETOR_Printing, "", ex);
             }
 
             // Filtering happens in memory after every row in the hour has been loaded. Each filter
@@ -280,14 +280,14 @@ namespace BelraBex.Point_Of_Sale.Controllers.Slip_Controllers
                             // A failure affects only its own row, and the loop continues with the
                             // other items.
                             await QueueItemController.PrintFailure(item.QueueID, "Error printing Slip: " + reason);
-                            CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.GARLETOR_Printing, "Error printing Slip: " + item.QueueID + ", Reason: " + reason, ex);
+                            CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.GARLETOR_Printing, "Error printing Slip: " + item.QueueID + ", Reason: " + reason, ex);
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.GARLETOR_Printing, "Error getting slips to print", ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.GARLETOR_Printing, "Error getting slips to print", ex);
             }
 
             return slipsToPrint;
@@ -334,14 +334,14 @@ namespace BelraBex.Point_Of_Sale.Controllers.Slip_Controllers
                         {
                             string reason = ex.InnerException != null && !string.IsNullOrEmpty(ex.InnerException.Message) ? ex.InnerException.Message : ex.Message;
                             await QueueItemController.PrintFailure(item.QueueID, "Error printing Docket: " + reason);
-                            CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.GARLETOR_Printing, "Error printing Docket: " + item.QueueID + ", Reason: " + reason, ex);
+                            CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.GARLETOR_Printing, "Error printing Docket: " + item.QueueID + ", Reason: " + reason, ex);
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.GARLETOR_Printing, "Error getting dockets to print", ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.GARLETOR_Printing, "Error getting dockets to print", ex);
             }
 
             return docketData;
@@ -381,14 +381,14 @@ namespace BelraBex.Point_Of_Sale.Controllers.Slip_Controllers
                         {
                             string reason = ex.InnerException != null && !string.IsNullOrEmpty(ex.InnerException.Message) ? ex.InnerException.Message : ex.Message;
                             await QueueItemController.PrintFailure(item.QueueID, "Error printing Cash drawer: " + reason);
-                            CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.GARLETOR_Printing, "Error printing Cash drawer: " + item.QueueID, ex);
+                            CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.GARLETOR_Printing, "Error printing Cash drawer: " + item.QueueID, ex);
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.GARLETOR_Printing, "", ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.GARLETOR_Printing, "", ex);
             }
 
             return cashDrawerItems;
@@ -432,7 +432,7 @@ namespace BelraBex.Point_Of_Sale.Controllers.Slip_Controllers
             catch (Exception ex)
             {
                 result = false;
-                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.GARLETOR_Printing, "", ex);
+                CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.GARLETOR_Printing, "", ex);
             }
 
             return result;
