@@ -1173,6 +1173,8 @@ namespace SqlServerStandIn
                 }
                 tokens.Add(token);
             }
+            ForXmlPath(tokens);
+            DateArithmetic(tokens);
             Concatenation(tokens);
             return tokens;
         }
@@ -1211,6 +1213,84 @@ namespace SqlServerStandIn
                 else if (depth == 0 && pTokens[j].Is(pWord)) return j;
             }
             throw new NotSupportedException("CAST without AS");
+        }
+
+        /// <summary>
+        /// (SELECT e [AS [text()]] FROM .. FOR XML PATH('')), which joins the rows' e, becomes
+        /// (SELECT group_concat(__x, '') FROM (SELECT e AS __x FROM ..)).
+        /// </summary>
+        private static void ForXmlPath(List<Token> pTokens)
+        {
+            for (int i = 0; i < pTokens.Count; i++)
+            {
+                if (!pTokens[i].Is("FOR")) continue;
+                int xml = NextWord(pTokens, i + 1);
+                if (xml >= pTokens.Count || !pTokens[xml].Is("XML")) continue;
+                int path = NextWord(pTokens, xml + 1);
+                int open = NextWord(pTokens, path + 1);
+                if (!pTokens[path].Is("PATH") || open >= pTokens.Count || pTokens[open].Value != "(") throw new NotSupportedException("FOR XML other than PATH('')");
+                int close = Close(pTokens, open);
+                int start = Open(pTokens, FindEnclosingClose(pTokens, i));
+                int select = NextWord(pTokens, start + 1);
+                if (!pTokens[select].Is("SELECT")) throw new NotSupportedException("FOR XML outside a subquery");
+                int from = -1;
+                int depth = 0;
+                for (int j = select + 1; j < i; j++)
+                {
+                    if (pTokens[j].Value == "(") depth++;
+                    else if (pTokens[j].Value == ")") depth--;
+                    else if (depth == 0 && pTokens[j].Is("FROM")) { from = j; break; }
+                }
+                List<Token> items = pTokens.GetRange(select + 1, (from >= 0 ? from : i) - select - 1);
+                int alias = -1;
+                for (int k = FindTop(items, 0, "AS"); k >= 0; k = FindTop(items, k + 1, "AS")) alias = k;
+                if (alias >= 0) items = items.Take(alias).ToList();
+                List<Token> replacement = new List<Token> { T(Kind.Word, "SELECT group_concat(__x, '') FROM "), T(Kind.Symbol, "("), T(Kind.Word, "SELECT"), T(Kind.Space, " ") };
+                replacement.AddRange(items);
+                replacement.Add(T(Kind.Word, " AS __x "));
+                if (from >= 0) replacement.AddRange(pTokens.GetRange(from, i - from));
+                replacement.Add(T(Kind.Symbol, ")"));
+                pTokens.RemoveRange(select, close - select + 1);
+                pTokens.InsertRange(select, replacement);
+                i = select;
+            }
+        }
+
+        private static int FindEnclosingClose(List<Token> pTokens, int pFrom)
+        {
+            int depth = 0;
+            for (int j = pFrom; j < pTokens.Count; j++)
+            {
+                if (pTokens[j].Value == "(") depth++;
+                else if (pTokens[j].Value == ")" && depth-- == 0) return j;
+            }
+            throw new NotSupportedException("FOR XML outside a subquery");
+        }
+
+        /// <summary>
+        /// A date column or variable plus or minus a number of days (DateValue + 1), as SQL Server
+        /// adds to a datetime, becomes DATEADD.
+        /// </summary>
+        private static void DateArithmetic(List<Token> pTokens)
+        {
+            for (int i = 0; i < pTokens.Count; i++)
+            {
+                Token token = pTokens[i];
+                if (token.Kind != Kind.Word || token.Value.IndexOf("Date", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                int sign = NextWord(pTokens, i + 1);
+                if (sign >= pTokens.Count || (pTokens[sign].Value != "+" && pTokens[sign].Value != "-") || (i + 1 < pTokens.Count && pTokens[i + 1].Value == ".")) continue;
+                int number = NextWord(pTokens, sign + 1);
+                if (number >= pTokens.Count || pTokens[number].Kind != Kind.Number) continue;
+                int after = NextWord(pTokens, number + 1);
+                if (after < pTokens.Count && (pTokens[after].Value == "*" || pTokens[after].Value == "/")) continue;
+                int start = i;
+                while (start >= 2 && pTokens[start - 1].Value == "." && pTokens[start - 2].Kind == Kind.Word) start -= 2;
+                string operand = string.Concat(pTokens.GetRange(start, i - start + 1).Select(t => t.Value));
+                string days = (pTokens[sign].Value == "-" ? "-" : string.Empty) + pTokens[number].Value;
+                pTokens.RemoveRange(start, number - start + 1);
+                pTokens.Insert(start, T(Kind.Word, "DATEADD('dd', " + days + ", " + operand + ")"));
+                i = start;
+            }
         }
 
         /// <summary>
