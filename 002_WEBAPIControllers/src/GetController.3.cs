@@ -1,7 +1,6 @@
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common;
-using Infrastructure.Common.Constants;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Models.SdlReportModels;
@@ -28,6 +27,7 @@ using System.Data.Common;
 using System.IO;
 using System.Threading.Tasks;
 using ZapperInterface;
+using TimeAndAttendance = TorteBex.SystemReports.TimeAndAttendance;
 
 namespace WEBAPI.Controllers
 {

@@ -102,5 +102,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The units of measurement of the kind, the bulk ones if pIsBulk.
+        /// </summary>
+        public static List<Measurements> LoadMeasurements(MeasurementTypes pMeasurementType, bool pIsBulk)
+        {
+            throw new NotImplementedException();
+        }
     }
 }
