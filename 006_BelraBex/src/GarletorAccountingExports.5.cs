@@ -326,7 +326,7 @@ namespace BelraBex
 
             try
             {
-                var _ActiveVenue = SdlCache.ActiveVenueFromDB;
+                var _ActiveVenue = GarletorCache.ActiveVenueFromDB;
 
                 // Taxes go first and run in their own try block, so a tax failure resets mIsPost
                 // and mRePost before any repost check runs.
