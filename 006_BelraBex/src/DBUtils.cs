@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlTypes;
+using System.Net.Mail;
 using System.Threading.Tasks;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
@@ -217,16 +218,22 @@ namespace BelraBex
         /// <summary>
         /// The number of rows of pTable that match pWhere, with pDate1 and pDate2 bound to the parameters pDate1Name and pDate2Name.
         /// </summary>
-        public static Task<int> CountRows(string pTable, DateTime pDate1, DateTime pDate2, string pWhere, string pDate1Name, string pDate2Name)
+        public static async Task<int> CountRows(string pTable, DateTime pDate1, DateTime pDate2, string pWhere, string pDate1Name, string pDate2Name)
         {
-            throw new NotImplementedException();
+            return Convert.ToInt32(await Scalar("SELECT COUNT(*) FROM " + pTable + " WITH (NOLOCK) " + pWhere, null, null, lDB =>
+            {
+                lDB.AddParameter(pDate1Name, DbType.DateTime, pDate1);
+                lDB.AddParameter(pDate2Name, DbType.DateTime, pDate2);
+            }));
         }
 
+        /// <summary>
         /// The e-mail address as it may be sent on: empty when it is not a valid address.
         /// </summary>
         public static string VerifyEmail(string pEmail)
         {
-            throw new NotImplementedException();
+            string lEmail = (pEmail ?? string.Empty).Trim();
+            return MailAddress.TryCreate(lEmail, out MailAddress lAddress) && lAddress.Address == lEmail ? lEmail : string.Empty;
         }
     }
 }
