@@ -1,15 +1,16 @@
 namespace Infrastructure.Common
 {
     /// <summary>
-    /// Payment types (SdTransactions.PaymentTypeID) with a fixed meaning: 1 cash, 2 credit card,
-    /// 4 journal (the POS posting maps these three), 20 a payment of an invoice, 31 the deposit
-    /// account, also paid out as petty cash; the refunds are 25, 27 cash (the cash-up), 28 credit
-    /// card and 29 EFT (the accounting exports pay them from those banks).
+    /// Payment types (SdTransactions.PaymentTypeID) with a fixed meaning: 2 credit card, 4 journal
+    /// (the POS posting maps these with 1), 20 a payment of an invoice, 31 the deposit account,
+    /// paid in and out as cash (the month-end balances test Cash where the same SQL elsewhere
+    /// writes 31) and as petty cash; the refunds are 25, 27 cash (the cash-up), 28 credit card and
+    /// 29 EFT (the accounting exports pay them from those banks).
     /// </summary>
     public enum PaymentTypes
     {
         Unknown = 0,
-        Cash = 1,
+        Cash = 31,
         InvoiceIncome = 20,
         PettyCash = 31,
         CreditCard = 2,

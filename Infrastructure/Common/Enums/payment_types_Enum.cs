@@ -1,10 +1,10 @@
 namespace Infrastructure.Common.Enums
 {
     /// <summary>
-    /// Payment types, by PaymentTypeID.
+    /// Payment types, by PaymentTypeID: 25 is the refund (see FixPaymentType).
     /// </summary>
     public enum payment_types_Enum
     {
-        Refund = 3
+        Refund = 25
     }
 }
