@@ -4,7 +4,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Globalization;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 
 namespace SqlServerStandIn
@@ -272,6 +274,21 @@ namespace SqlServerStandIn
                 if (!command.Parameters.Contains(variable.Key))
                 {
                     command.Parameters.AddWithValue(variable.Key, variable.Value);
+                }
+            }
+            // SQL Server matches parameter names without case; SQLite matches them exactly.
+            foreach (Match name in Regex.Matches(pSql, @"@\w+"))
+            {
+                if (!command.Parameters.Contains(name.Value))
+                {
+                    foreach (SqliteParameter given in command.Parameters.Cast<SqliteParameter>().ToList())
+                    {
+                        if (string.Equals(given.ParameterName, name.Value, StringComparison.OrdinalIgnoreCase))
+                        {
+                            command.Parameters.AddWithValue(name.Value, given.Value);
+                            break;
+                        }
+                    }
                 }
             }
             return command;
