@@ -5,8 +5,8 @@ namespace Infrastructure.Common.Enums
     /// commission, 6 the agent's commission (allowance) and 14 the loan, which counts as paid
     /// commission when CommissionPaid is set (the debtor statements compare the same numbers
     /// written out); 5 is the discount (the reservation report sums expense type 5 as the
-    /// discount). No SQL of the code fixes the numbers of the cash float, the deposit, the tax
-    /// remainder and the income adjustment.
+    /// discount); 24 is the credit note (the exports mark credit notes by expense type 24). No SQL
+    /// of the code fixes the numbers of the others.
     /// </summary>
     public enum ExpenseType
     {
@@ -16,23 +16,23 @@ namespace Infrastructure.Common.Enums
         Agent_Comm = 6,
         Expense_Allowance = 6,
         Loan = 14,
-        CashFloat,
-        Deposit,
-        Tax_Rem,
-        TillShortOver,
-        Credit,
-        Tender,
-        Payment,
-        GeneralAdjustment,
-        StaffMealLodged,
-        Petty_Cash,
-        Insurance,
-        ClientChargebackINC,
-        ClientChargebackEXC,
-        ClientBreakageINC,
-        ClientBreakageEXC,
-        External,
-        IncomeAdjustment,
+        CashFloat = 15,
+        Deposit = 16,
+        Tax_Rem = 17,
+        TillShortOver = 18,
+        Credit = 24,
+        Tender = 20,
+        Payment = 21,
+        GeneralAdjustment = 22,
+        StaffMealLodged = 23,
+        Petty_Cash = 24,
+        Insurance = 25,
+        ClientChargebackINC = 26,
+        ClientChargebackEXC = 27,
+        ClientBreakageINC = 28,
+        ClientBreakageEXC = 29,
+        External = 30,
+        IncomeAdjustment = 31,
         Discount = 5
     }
 }

@@ -1,11 +1,12 @@
 namespace Infrastructure.Common.Enums
 {
     /// <summary>
-    /// Expense types with a fixed ID.
+    /// Expense types with a fixed ID (SdTransactions.ExpenseTypeID): 24 is the credit note (see
+    /// ExpenseType).
     /// </summary>
     public enum SpecSdlTransactionExpenseTypes
     {
-        Credit08,
-        TipPaidTo,
+        Credit08 = 24,
+        TipPaidTo = 1,
     }
 }
