@@ -91,6 +91,7 @@ namespace SqlServerStandIn
             mPending = new StringBuilder();
             mAffected = -1;
             mReturned = false;
+            mCaught = null;
             mTables = pReader && nodes.Exists(n => n.Sql == null || n.Variable != null) ? new List<DataTable>() : null;
             RunNodes(nodes);
             if (mTables != null)
@@ -127,6 +128,7 @@ namespace SqlServerStandIn
         private int mAffected;
         private bool mReturned;
         private List<DataTable> mTables;
+        private Exception mCaught;
 
         private void RunNodes(List<TSql.Node> pNodes)
         {
@@ -139,6 +141,26 @@ namespace SqlServerStandIn
                 if (node.Return)
                 {
                     mReturned = true;
+                }
+                else if (node.Throw)
+                {
+                    throw mCaught ?? new InvalidOperationException("SQL Server stand-in: THROW in " + CommandText);
+                }
+                else if (node.Try)
+                {
+                    try
+                    {
+                        RunNodes(node.Then);
+                        Flush();
+                    }
+                    catch (InvalidOperationException e)
+                    {
+                        mPending.Clear();
+                        mCaught = e;
+                        RunNodes(node.Else);
+                        Flush();
+                        mCaught = null;
+                    }
                 }
                 else if (node.Execute != null)
                 {

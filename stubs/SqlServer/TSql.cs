@@ -142,13 +142,15 @@ namespace SqlServerStandIn
             public string Variable;
             public bool Return;
             public bool Loop;
+            public bool Try;
+            public bool Throw;
             public string Execute;
         }
 
         private static readonly HashSet<string> mStarts = new HashSet<string>
         {
             "SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "DROP", "ALTER", "TRUNCATE", "IF", "ELSE", "BEGIN", "END",
-            "DECLARE", "SET", "EXEC", "EXECUTE", "PRINT", "RETURN", "WITH", "MERGE", "WHILE"
+            "DECLARE", "SET", "EXEC", "EXECUTE", "PRINT", "RETURN", "WITH", "MERGE", "WHILE", "THROW", "RAISERROR"
         };
 
         internal static List<Node> Parse(string pSql)
@@ -195,8 +197,27 @@ namespace SqlServerStandIn
                 {
                     throw new NotSupportedException("BEGIN TRANSACTION inside a batch; the stand-in runs transactions from ADO.NET");
                 }
+                if (next < pTokens.Count && pTokens[next].Is("TRY"))
+                {
+                    // BEGIN TRY .. END TRY BEGIN CATCH .. END CATCH
+                    i = next + 1;
+                    Node node = new Node { Try = true, Then = ParseBlock(pTokens, ref i, true) };
+                    i = NextWord(pTokens, i) + 1;
+                    int begin = NextWord(pTokens, i);
+                    int catchWord = NextWord(pTokens, begin + 1);
+                    if (catchWord >= pTokens.Count || !pTokens[begin].Is("BEGIN") || !pTokens[catchWord].Is("CATCH")) throw new NotSupportedException("BEGIN TRY without BEGIN CATCH");
+                    i = catchWord + 1;
+                    node.Else = ParseBlock(pTokens, ref i, true);
+                    i = NextWord(pTokens, i) + 1;
+                    return new List<Node> { node };
+                }
                 i++;
                 return ParseBlock(pTokens, ref i, true);
+            }
+            if (first.Is("THROW") || first.Is("RAISERROR"))
+            {
+                i = StatementEnd(pTokens, i);
+                return new List<Node> { new Node { Throw = true } };
             }
             if (first.Is("IF") || first.Is("WHILE"))
             {
@@ -493,6 +514,19 @@ namespace SqlServerStandIn
                 if (tokens[what].Is("TABLE"))
                 {
                     return new List<string> { CreateTable(tokens, what) };
+                }
+                List<Token> index = tokens.Where(t => !t.Is("CLUSTERED") && !t.Is("NONCLUSTERED")).ToList();
+                int include = FindTop(index, 0, "INCLUDE");
+                if (include >= 0)
+                {
+                    index.RemoveRange(include, Close(index, NextWord(index, include + 1)) - include + 1);
+                }
+                int indexWord = index.FindIndex(t => t.Is("INDEX"));
+                if (indexWord >= 0 && indexWord <= NextWord(index, NextWord(index, first + 1) + 1))
+                {
+                    int on = FindTop(index, indexWord, "ON");
+                    int columns = NextWord(index, NextWord(index, on + 1) + 1);
+                    return new List<string> { Join(index.Take(Close(index, columns) + 1)) };
                 }
             }
             if (word == "ALTER")
