@@ -1,10 +1,11 @@
 namespace Infrastructure.Common.Enums
 {
     /// <summary>
-    /// What a product is sold as (SdlProducts.ProductOption).
+    /// What a product is sold as, as its type's SdlProductTypes.ProductTypeType stores it: 0
+    /// accommodation (the sales recon splits products by it; see ProductTypeTypes).
     /// </summary>
     public enum ProductOptionEnum
     {
-        Accommodation = 1
+        Accommodation = 0
     }
 }
