@@ -23,6 +23,14 @@ namespace BelraBex
     
 
         /// <summary>
+        /// The payment transactions of the reservation pReservation.
+        /// </summary>
+        public static Task<List<SdhTransactionModel>> getAllPaymentTransaction(SdhReservationModel pReservation)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
         /// The transactions of the point-of-sale table pPosTabID.
         /// </summary>
         public static Task<List<SdhTransactionModel>> LoadPosTableTransactions(int pPosTabID)

@@ -48,6 +48,17 @@ namespace BelraBex
         }
 
         public static List<SdhProductModel> Products { get; set; }
+
+        /// <summary>
+        /// The venue's market categories (its ReservationText1 values).
+        /// </summary>
+        public static List<SdlMarketCategoryModel> MarketCategories { get; set; }
+
+        /// <summary>
+        /// The venue's ReservationText3 values.
+        /// </summary>
+        public static List<SdlReservationText3Model> ReservationText3s { get; set; }
+
         public static List<AccountsStruct> Accounts { get; set; }
         public static List<SdhCurrencyModel> Currencies { get; set; }
         public static List<AppSecurityInfo> AppSecurities { get; set; }

@@ -11,6 +11,14 @@ namespace BelraBex
         }
 
         /// <summary>
+        /// The name of the country pCountryID.
+        /// </summary>
+        public static string getName(int pCountryID)
+        {
+            return GetCountryString(pCountryID);
+        }
+
+        /// <summary>
         /// The country whose ID is pCountryID, written as text.
         /// </summary>
         public static SdlCountryModel CountryGet(string pCountryID)
