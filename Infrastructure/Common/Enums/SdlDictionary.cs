@@ -7,12 +7,13 @@ namespace Infrastructure.Common.Enums
     {
         /// <summary>
         /// Reservation statuses as stored in SdReservations.ReservationStatusID (see ResStatus),
-        /// and EXCLNoShow, a filter value that selects the no-shows.
+        /// and EXCLNoShow, a filter value that selects the no-shows (-2, as the other debtor
+        /// statement writes it).
         /// </summary>
         public enum eReservationStatus
         {
             Cancelled = 5,
-            EXCLNoShow
+            EXCLNoShow = -2
         }
     }
 }
