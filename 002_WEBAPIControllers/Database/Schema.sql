@@ -34,6 +34,20 @@ CREATE TABLE [dbo].[AutomatedReportsSent] (
 )
 GO
 
+CREATE TABLE [dbo].[GarletorAccountingExports] (
+    [AccountingExportID] int NULL,
+    [CloseBalance] money NULL,
+    [DateClosed] datetime NULL,
+    [DateCreated] datetime NULL,
+    [DateExported] datetime NULL,
+    [Expenses] money NULL,
+    [OpenBalance] money NULL,
+    [Payments] money NULL,
+    [Sales] money NULL,
+    [UserID] int NULL
+)
+GO
+
 CREATE TABLE [dbo].[GarletorAccountTypes] (
     [AccountTypeID] int NULL,
     [Name] nvarchar(255) NULL
@@ -90,7 +104,7 @@ GO
 CREATE TABLE [dbo].[GarletorGoodsReceivedDetail] (
     [Discount] money NULL,
     [GoodsID] int NULL,
-    [GoodsOnHand] nvarchar(255) NULL,
+    [GoodsOnHand] decimal(18, 4) NULL,
     [NumUnitsReceived] money NULL,
     [NumUnitsReturned] money NULL,
     [OrderNumber] nvarchar(255) NULL,
@@ -102,7 +116,7 @@ CREATE TABLE [dbo].[GarletorGoodsReceivedDetail] (
 GO
 
 CREATE TABLE [dbo].[GarletorGoodsReceivedHeader] (
-    [CurrencyNumber] nvarchar(255) NULL,
+    [CurrencyNumber] int NULL,
     [DateCreated] datetime NULL,
     [DateTimeReceived] datetime NULL,
     [DeliveryCost] money NULL,
@@ -161,6 +175,27 @@ GO
 CREATE TABLE [dbo].[GarletorMarketCategories] (
     [MarketCategoryID] int NULL,
     [Name] nvarchar(255) NULL
+)
+GO
+
+CREATE TABLE [dbo].[GarletorMonthEnds] (
+    [DateCreated] datetime NULL,
+    [DateExported] datetime NULL,
+    [DepStillToAllocate] money NULL,
+    [GLCloseBalance] money NULL,
+    [GLDateCreated] datetime NULL,
+    [GLOpenBalance] money NULL,
+    [MonthEndDate] datetime NULL,
+    [MonthEndID] int NULL,
+    [OpenBalance] money NULL,
+    [SalesReconID] int NULL,
+    [TB_Closing] money NULL,
+    [TB_GuestLedgerClosingBalance] money NULL,
+    [TB_GuestLedgerOpeningBalance] money NULL,
+    [TB_HotelClosingBalance] money NULL,
+    [TB_HotelOpeningBalance] money NULL,
+    [TB_Opening] money NULL,
+    [UserID] int NULL
 )
 GO
 
@@ -635,7 +670,7 @@ GO
 CREATE TABLE [dbo].[SdlGoodsReceivedDetail] (
     [Discount] money NULL,
     [GoodsID] int NULL,
-    [GoodsOnHand] nvarchar(255) NULL,
+    [GoodsOnHand] decimal(18, 4) NULL,
     [NumUnitsReceived] money NULL,
     [NumUnitsReturned] money NULL,
     [OrderNumber] nvarchar(255) NULL,
@@ -647,7 +682,7 @@ CREATE TABLE [dbo].[SdlGoodsReceivedDetail] (
 GO
 
 CREATE TABLE [dbo].[SdlGoodsReceivedHeader] (
-    [CurrencyNumber] nvarchar(255) NULL,
+    [CurrencyNumber] int NULL,
     [DateCreated] datetime NULL,
     [DateTimeReceived] datetime NULL,
     [DeliveryCost] money NULL,
@@ -2064,6 +2099,7 @@ CREATE TABLE [dbo].[SxSalesCategoryProducts] (
 GO
 
 CREATE SEQUENCE [dbo].[Seq_AutomatedReportsSent] AS int START WITH 1 INCREMENT BY 1;
+CREATE SEQUENCE [dbo].[Seq_GarletorAccountingExports] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_GarletorAccountTypes] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_GarletorContactText1s] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_GarletorContactText2s] AS int START WITH 1 INCREMENT BY 1;
@@ -2076,6 +2112,7 @@ CREATE SEQUENCE [dbo].[Seq_GarletorGoodsReturnedDetail] AS int START WITH 1 INCR
 CREATE SEQUENCE [dbo].[Seq_GarletorIssuedStock] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_GarletorLevies] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_GarletorMarketCategories] AS int START WITH 1 INCREMENT BY 1;
+CREATE SEQUENCE [dbo].[Seq_GarletorMonthEnds] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_GarletorMonthlySuspense] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_GarletorPastelMappings] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_GarletorPaymentTypes] AS int START WITH 1 INCREMENT BY 1;
@@ -2184,6 +2221,7 @@ GO
 
 INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES
     ('AutomatedReportsSent', 1),
+    ('GarletorAccountingExports', 1),
     ('GarletorAccountTypes', 1),
     ('GarletorContactText1s', 1),
     ('GarletorContactText2s', 1),
@@ -2196,6 +2234,7 @@ INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES
     ('GarletorIssuedStock', 1),
     ('GarletorLevies', 1),
     ('GarletorMarketCategories', 1),
+    ('GarletorMonthEnds', 1),
     ('GarletorMonthlySuspense', 1),
     ('GarletorPastelMappings', 1),
     ('GarletorPaymentTypes', 1),
