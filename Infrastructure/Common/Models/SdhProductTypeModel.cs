@@ -21,6 +21,7 @@ namespace Infrastructure.Common.Models
         public bool AlwaysVisible { get; set; }
         public string InternetDescription { get; set; }
         public ProductTypeTypes ProductTypeType { get; set; }
+        public bool IsAccommodation { get; set; }
         public bool IsConference { get; set; }
         public bool IsConferenceRoom { get; set; }
         public bool IsGhostRoom { get; set; }

@@ -8,6 +8,7 @@ namespace Infrastructure.Common.Models
         public int ReservationTypeID { get; set; }
         public string Code { get; set; }
         public string Name { get; set; }
+        public string Description { get; set; }
         public bool IsComplimentary { get; set; }
         public bool IsActive { get; set; }
     }

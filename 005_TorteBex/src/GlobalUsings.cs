@@ -1,0 +1,8 @@
+// Older names of types that the files of this part still use.
+global using GarletorUserModel = Infrastructure.Common.Models.SdlUserModel;
+global using GarletorReferalModel = Infrastructure.Common.Models.SdlReferalModel;
+global using GarletorCountryModel = Infrastructure.Common.Models.SdlCountryModel;
+global using GarletorDivisionModel = Infrastructure.Common.Models.SdlDivisionModel;
+global using GarletorMarketCategoryModel = Infrastructure.Common.Models.SdlMarketCategoryModel;
+global using GarletorReservationTypeModel = Infrastructure.Common.Models.SdlReservationTypeModel;
+global using GarletorConferenceTypeModel = Infrastructure.Common.Models.SdlConferenceTypeModel;
