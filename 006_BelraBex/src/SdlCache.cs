@@ -74,26 +74,6 @@ namespace BelraBex
         /// </summary>
         public static List<SdlReservationReasonModel> ReservationReasons { get; set; }
 
-        /// <summary>
-        /// The numbers that the venue's tables store.
-        /// </summary>
-        public static class Enum
-        {
-            /// <summary>
-            /// Reservation statuses as stored in SdReservations.ReservationStatusID (the numbers of
-            /// ResStatus and ReservationStatuses).
-            /// </summary>
-            public enum ResStatusID
-            {
-                Provisional = 0,
-                Confirmed = 1,
-                InHouse = 2,
-                CheckedOut = 3,
-                ActiveOut = 4,
-                Blocked = 5
-            }
-        }
-
         public static List<AccountsStruct> Accounts { get; set; }
         public static List<SdhCurrencyModel> Currencies { get; set; }
         public static List<AppSecurityInfo> AppSecurities { get; set; }
