@@ -37,7 +37,10 @@ namespace Tests
             protected override void Dispose(bool pDisposing)
             {
                 base.Dispose(pDisposing);
-                File.Delete(mFile);
+                foreach (string file in new[] { mFile, mFile + "-wal", mFile + "-shm" })
+                {
+                    File.Delete(file);
+                }
             }
         }
 
