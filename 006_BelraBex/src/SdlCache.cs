@@ -222,5 +222,29 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Fixed payment types (SdTransactions.PaymentTypeID): 3 is the credit note (refund).
+        /// </summary>
+        public enum TransactionPaymentType
+        {
+            CREDITNOTE = 3
+        }
+
+        /// <summary>
+        /// Fixed products (SdTransactions.ProductID): 3 is the cancellation fee.
+        /// </summary>
+        public enum TransactionProduct
+        {
+            ENTERTAINMENT = 3
+        }
+
+        /// <summary>
+        /// Fixed expense types (SdTransactions.ExpenseTypeID): 24 applies a deposit.
+        /// </summary>
+        public enum ExpenseType
+        {
+            LetAccommodation = 24
+        }
     }
 }
