@@ -1,18 +1,10 @@
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
-using Google.Authenticator;
 using Infrastructure.Common;
 using Infrastructure.Common.Constants;
 using Infrastructure.Common.Enums;
-using Infrastructure.Common.EventModels;
 using Infrastructure.Common.Models;
-using Infrastructure.Common.Models.AccountModels;
-using Infrastructure.Common.Models.CRSModels;
-using Infrastructure.Common.Models.Point_Of_Sale;
 using Infrastructure.Common.Models.SdlReportModels;
-using Infrastructure.Common.Models.LordaliaEntityModels;
-using Infrastructure.Common.Models.User;
-using Infrastructure.Common.Models.User.Permission;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Utilities;
 using Logging;
@@ -35,9 +27,7 @@ using System.Data;
 using System.Data.Common;
 using System.IO;
 using System.Threading.Tasks;
-using WEBAPI.Attributes;
 using ZapperInterface;
-using static CommunicationWrapper.CommunicationCode;
 
 namespace WEBAPI.Controllers
 {

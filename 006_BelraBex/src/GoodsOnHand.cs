@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System;
 using System.Collections.Generic;
 using Infrastructure.Common.Models;
@@ -29,6 +30,30 @@ namespace BelraBex
         /// The cost prices of the given units of the products' stock in the storage area, by product.
         /// </summary>
         public static Dictionary<int, ProductCostPrices> GetCostPricesForProducts(List<int> pProductIDs, List<decimal> pUnits, int pStorageAreaID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The stock transfers that match the search.
+        /// </summary>
+        public static Task<List<StockTransferHistoryInfo>> LoadStockTransferHistory(StockTransferHistorySearchParams pSearchParams)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The goods on hand of the products in the storage area.
+        /// </summary>
+        public static Task<List<ProductGoodsOnHand>> GetProductOnHandData(int pStorageAreaID, List<int> pMasterProductIDs)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Saves the stock transfer on pDate.
+        /// </summary>
+        public static Task<bool> SaveStockTransferInfo(StockTransferInfo pTransferInfo, DateTime pDate)
         {
             throw new NotImplementedException();
         }

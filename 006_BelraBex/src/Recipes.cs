@@ -78,5 +78,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The recipe products that contain the product on pForDate.
+        /// </summary>
+        public static Task<List<SdhProductModel>> LoadRecipeProductsContainingProduct(int pProductID, DateTime pForDate)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

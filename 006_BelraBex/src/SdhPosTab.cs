@@ -48,6 +48,7 @@ namespace BelraBex
             throw new NotImplementedException();
         }
 
+        /// <summary>
         /// The unprocessed products of the reservation pResID, for the account or contact when given.
         /// </summary>
         public static async Task<List<ReservationProductDetails>> GetResUnProcessedProducts(int pResID, int pAccountID, int pContactID)
