@@ -3,7 +3,6 @@ using ClosedXML.Excel;
 using BelraBex;
 using System.Collections.Generic;
 using Infrastructure.Common.Utilities;
-using Infrastructure.Common.ExtensionMethods;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Enums;
 using System.Data.SqlClient;

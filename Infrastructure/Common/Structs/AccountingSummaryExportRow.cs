@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Infrastructure.Common.Enums;
 
 namespace Infrastructure.Common.Structs
@@ -24,5 +25,6 @@ namespace Infrastructure.Common.Structs
         public TagStruct Tag { get; set; }
         public tranType TransTypeID { get; set; }
         public string SubRowDropDownName { get; set; }
+        public List<AccountingSummaryExportRow> SubRows { get; set; }
     }
 }

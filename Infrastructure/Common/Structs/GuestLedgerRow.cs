@@ -18,5 +18,6 @@ namespace Infrastructure.Common.Structs
         public TagStruct Tag { get; set; }
         public tranType TransTypeID { get; set; }
         public string SubRowDropDownName { get; set; }
+        public string CaptureDate { get; set; }
     }
 }
