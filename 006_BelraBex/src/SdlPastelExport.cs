@@ -123,5 +123,21 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The month end or day end that the export is of.
+        /// </summary>
+        public int ReconID
+        {
+            get { throw new NotImplementedException(); }
+        }
+
+        /// <summary>
+        /// Whether the export is of a day end rather than a month end.
+        /// </summary>
+        public bool IsDayEnd
+        {
+            get { throw new NotImplementedException(); }
+        }
     }
 }
