@@ -14,5 +14,13 @@ namespace TorteBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The text of the resource key in the user's language.
+        /// </summary>
+        public static string Translate(this string pKey)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Threading.Tasks;
-using CommunicationWrapper;
 using Infrastructure.Common.Models.SdlReportModels;
 using Infrastructure.Common.Structs;
 using Infrastructure.Common.Utilities;

@@ -9,6 +9,7 @@ using Infrastructure.Common.Structs;
 using TorteBex.ReportConverter;
 using BelraBex;
 using DatabaseHandlers;
+using Wrapper;
 
 namespace TorteBex.Reservations
 {
