@@ -431,5 +431,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The payment transactions of the reservation.
+        /// </summary>
+        public static async Task<List<SdhTransactionModel>> getAllPaymentTransaction(SdhReservationModel pReservation)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

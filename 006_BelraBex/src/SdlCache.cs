@@ -287,5 +287,15 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The market categories of the venue.
+        /// </summary>
+        public static List<SdlMarketCategoryModel> MarketCategories { get; set; }
+
+        /// <summary>
+        /// The values of the venue's third reservation text list.
+        /// </summary>
+        public static List<SdlReservationText3Model> ReservationText3s { get; set; }
     }
 }

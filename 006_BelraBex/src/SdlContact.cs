@@ -63,5 +63,21 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The first name of the contact pContactID.
+        /// </summary>
+        public static async Task<string> GetFirstName(int pContactID)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The last name of the contact pContactID.
+        /// </summary>
+        public static async Task<string> GetLastName(int pContactID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

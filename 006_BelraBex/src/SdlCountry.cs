@@ -17,5 +17,13 @@ namespace BelraBex
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The name of the country pCountryID.
+        /// </summary>
+        public static string getName(int pCountryID)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System;
 
 namespace Infrastructure.Common.Models
@@ -63,5 +64,13 @@ namespace Infrastructure.Common.Models
         public int VenueID { get; set; }
         public int BookedByContactID { get; set; }
         public bool IsTempStorage { get; set; }
+        public List<SdlContactModel> Contacts { get; set; }
+        public int PaymentContactID { get; set; }
+        public int ReferalID { get; set; }
+        public string Remarks { get; set; }
+        public string UserText1 { get; set; }
+        public string UserText3 { get; set; }
+        public int MarketCatID { get; set; }
+        public int ReservationText3ID { get; set; }
     }
 }

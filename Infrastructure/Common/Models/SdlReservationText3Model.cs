@@ -1,0 +1,11 @@
+namespace Infrastructure.Common.Models
+{
+    /// <summary>
+    /// A value of the venue's third reservation text list.
+    /// </summary>
+    public class SdlReservationText3Model
+    {
+        public int ReservationText3ID { get; set; }
+        public string Name { get; set; }
+    }
+}
