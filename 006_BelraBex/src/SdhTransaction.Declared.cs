@@ -23,6 +23,14 @@ namespace BelraBex
     
 
         /// <summary>
+        /// The payment transactions of the reservation pReservation.
+        /// </summary>
+        public static Task<List<SdhTransactionModel>> getAllPaymentTransaction(SdhReservationModel pReservation)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
         /// The transactions of the point-of-sale table pPosTabID.
         /// </summary>
         public static Task<List<SdhTransactionModel>> LoadPosTableTransactions(int pPosTabID)
@@ -428,14 +436,6 @@ namespace BelraBex
         /// Fixes the transactions that CountTransactionsToFix counts.
         /// </summary>
         public static Task<bool> FixTransactions(int pActiveUserID)
-        {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>
-        /// The payment transactions of the reservation.
-        /// </summary>
-        public static async Task<List<SdhTransactionModel>> getAllPaymentTransaction(SdhReservationModel pReservation)
         {
             throw new NotImplementedException();
         }

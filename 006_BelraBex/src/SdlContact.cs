@@ -73,7 +73,7 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// The last name of the contact pContactID.
+        /// The surname of the contact pContactID.
         /// </summary>
         public static async Task<string> GetLastName(int pContactID)
         {

@@ -1,7 +1,7 @@
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// A market category that reservations are put in.
+    /// A market category of reservations (the venue's ReservationText1).
     /// </summary>
     public class SdlMarketCategoryModel
     {

@@ -1,7 +1,7 @@
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// A value of the venue's third reservation text list.
+    /// A value of the venue's ReservationText3 list.
     /// </summary>
     public class SdlReservationText3Model
     {
