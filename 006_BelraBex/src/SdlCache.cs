@@ -59,6 +59,21 @@ namespace BelraBex
         /// </summary>
         public static List<SdlReservationText3Model> ReservationText3s { get; set; }
 
+        /// <summary>
+        /// The countries, with their divisions (provinces or states).
+        /// </summary>
+        public static List<SdlCountryModel> Countries { get; set; }
+
+        /// <summary>
+        /// The venue's conference types.
+        /// </summary>
+        public static List<SdlConferenceTypeModel> ConferenceTypes { get; set; }
+
+        /// <summary>
+        /// The venue's reservation reasons.
+        /// </summary>
+        public static List<SdlReservationReasonModel> ReservationReasons { get; set; }
+
         public static List<AccountsStruct> Accounts { get; set; }
         public static List<SdhCurrencyModel> Currencies { get; set; }
         public static List<AppSecurityInfo> AppSecurities { get; set; }
