@@ -6,3 +6,4 @@ global using GarletorDivisionModel = Infrastructure.Common.Models.SdlDivisionMod
 global using GarletorMarketCategoryModel = Infrastructure.Common.Models.SdlMarketCategoryModel;
 global using GarletorReservationTypeModel = Infrastructure.Common.Models.SdlReservationTypeModel;
 global using GarletorConferenceTypeModel = Infrastructure.Common.Models.SdlConferenceTypeModel;
+global using GarletorLookupElement = Infrastructure.Common.Models.SdlLookupElement;

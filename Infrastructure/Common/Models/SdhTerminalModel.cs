@@ -6,5 +6,8 @@ namespace Infrastructure.Common.Models
     public class SdhTerminalModel
     {
         public string Printer { get; set; }
+        public int TermNo { get; set; }
+        public string Description { get; set; }
+        public int RevGroup { get; set; }
     }
 }

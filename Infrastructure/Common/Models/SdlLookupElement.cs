@@ -7,5 +7,6 @@ namespace Infrastructure.Common.Models
     {
         public int ID { get; set; }
         public string name { get; set; }
+        public string Description { get; set; }
     }
 }

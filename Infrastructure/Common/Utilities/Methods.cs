@@ -13,6 +13,14 @@ namespace Infrastructure.Common.Utilities
         }
 
         /// <summary>
+        /// The date and time that pDateTime holds as text.
+        /// </summary>
+        public static DateTime GetDateTime(string pDateTime)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
         /// Whether this machine is a development machine, whose property server answers at
         /// localhost: set by the environment variable LORDALIA_DEVELOPMENT_PC=1 (README).
         /// </summary>
