@@ -464,7 +464,7 @@ namespace TorteBex
 
                         case 3://Trial Balance
                             AccountingExportStruct lAccountingExport = default(AccountingExportStruct);
-                            TrailBalanceModel lTrailBalanceModel = BelraBex.DayEndAnalysisClass.TrailBalanceReport(pID, ReportAccountingType.DayEnd, ref lAccountingExport);
+                            TrailBalanceModel lTrailBalanceModel = BelraBex.DayEndAnalysisClass.TrailBalanceReport(pID, ReportAccountingType.DayEnd, out lAccountingExport);
 
                             List<List<TrailBalanceRow>> lSubItemData = new List<List<TrailBalanceRow>>();
 

@@ -7,3 +7,6 @@ global using GarletorMarketCategoryModel = Infrastructure.Common.Models.SdlMarke
 global using GarletorReservationTypeModel = Infrastructure.Common.Models.SdlReservationTypeModel;
 global using GarletorConferenceTypeModel = Infrastructure.Common.Models.SdlConferenceTypeModel;
 global using GarletorLookupElement = Infrastructure.Common.Models.SdlLookupElement;
+// Other names of one type.
+global using SdhPosTerminals = BelraBex.SdhTerminal;
+global using POSItem = Infrastructure.Common.Structs.PosRevenueStruct;
