@@ -299,4 +299,11 @@ namespace BelraBex
             }
         }
     }
+
+    /// <summary>
+    /// The month ends under their older name: every member is SdlMonthEnds'.
+    /// </summary>
+    public class GarletorMonthEnds : SdlMonthEnds
+    {
+    }
 }

@@ -189,12 +189,12 @@ namespace BelraBex
         /// <summary>
         /// The volumes that products are sold in.
         /// </summary>
-        public static List<ProductVolume> ProductVolumes { get; set; }
+        public static List<GarletorProductVolumeModel> ProductVolumes { get; set; }
 
         /// <summary>
         /// The weights that products are sold in.
         /// </summary>
-        public static List<ProductWeight> ProductWeights { get; set; }
+        public static List<GarletorProductWeightModel> ProductWeights { get; set; }
 
         /// <summary>
         /// The dates of a stay from pDateArrival to pDateDeparture, one a night; a group booking's stay as the group's.

@@ -48,7 +48,7 @@ namespace TorteBex.Accounting_Close_and_Post
         {
             // The ascending order is required, because the running totals only make sense when
             // periods are added oldest first.
-            var xList = (await SdlAccountingExports.loadAccountsExported(-1)).OrderBy(C => C.AccountingExportID).ToList();
+            var xList = (await GarletorAccountingExports.loadAccountsExported(-1)).OrderBy(C => C.AccountingExportID).ToList();
             Decimal chargesAmount = 0;
             Decimal paymentsAmount = 0;
             Decimal otherAmount = 0;
@@ -128,7 +128,7 @@ namespace TorteBex.Accounting_Close_and_Post
             // Moves the close date to the end of its day, so entries made at any time on the close
             // day count as inside the period.
             pCloseDate = pCloseDate.ToEndOfDay();
-            DateTime xPreviousExportDate = SdlAccountingExports.GetPreviousExportCloseDate(pExportId).Result;
+            DateTime xPreviousExportDate = GarletorAccountingExports.GetPreviousExportCloseDate(pExportId).Result;
             String xReportName = "Outstanding Debtors"; // DebtorType.All
             if (pDebtorType == DebtorType.Guests) xReportName = "Outstanding Guest Debtors"; // DebtorType.Guests
             else if (pDebtorType == DebtorType.All) xReportName = "Outstanding Debtors";
@@ -229,7 +229,7 @@ namespace TorteBex.Accounting_Close_and_Post
                 if (pReportType == ReportType.All || pReportType == ReportType.Charges)
                 {
                     xObjList = new List<JObject>();
-                    SdlAccountingExports.TaxInvoices(false, ref xObjList, false, 1, xExportId, out xFilename, xAccountId);
+                    GarletorAccountingExports.TaxInvoices(false, ref xObjList, false, 1, xExportId, out xFilename, xAccountId);
                     foreach (JObject xProperty in xObjList)
                     {
                         Decimal xTax;
@@ -252,7 +252,7 @@ namespace TorteBex.Accounting_Close_and_Post
                     //RETAINED CREDITS
                     xFilename = "";
                     xObjList = new List<JObject>();
-                    SdlAccountingExports.RetainedCredits(false, ref xObjList, 1, xExportId, out xFilename, xAccountId);
+                    GarletorAccountingExports.RetainedCredits(false, ref xObjList, 1, xExportId, out xFilename, xAccountId);
                     foreach (JObject xProperty in xObjList)
                     {
                         // Because && binds tighter than ||, this is true in two cases. The first
@@ -283,7 +283,7 @@ namespace TorteBex.Accounting_Close_and_Post
                     // The payments export is also loaded for Other, because the cost-payment loops
                     // below read this same list. For a Charges-only report the list stays empty.
                     if (pReportType == ReportType.All || pReportType == ReportType.Payments || pReportType == ReportType.Other)
-                        SdlAccountingExports.Payments(false, ref xObjList, 1, xExportId, out xFilename, xAccountId);
+                        GarletorAccountingExports.Payments(false, ref xObjList, 1, xExportId, out xFilename, xAccountId);
 
                     if (pReportType == ReportType.All || pReportType == ReportType.Payments)
                     {
@@ -373,7 +373,7 @@ namespace TorteBex.Accounting_Close_and_Post
                         xObjList = new List<JObject>();
                         // Expense allocations add their total as it stands, without negating it,
                         // unlike the payment-based sources.
-                        SdlAccountingExports.ExpenseAllocations(false, ref xObjList, 1, xExportId, out xFilename, xAccountId);
+                        GarletorAccountingExports.ExpenseAllocations(false, ref xObjList, 1, xExportId, out xFilename, xAccountId);
                         foreach (var xProperty in xObjList)
                         {
                             xDebtor = new Debtor()
@@ -393,7 +393,7 @@ namespace TorteBex.Accounting_Close_and_Post
                         List<JObject> xObjGuestList = new List<JObject>();
                         // Credit notes come back in two lists. Credit notes with lines are summed
                         // line by line, while guest entries carry a single Total.
-                        SdlAccountingExports.CreditNotes(false, ref xObjList, ref xObjGuestList, false, 1, xExportId, out xFilename, xAccountId);
+                        GarletorAccountingExports.CreditNotes(false, ref xObjList, ref xObjGuestList, false, 1, xExportId, out xFilename, xAccountId);
                         foreach (var lProperty in xObjList)
                         {
                             foreach (var lLine in lProperty["Lines"])

@@ -25,9 +25,9 @@ namespace TorteBex.Accounting_Close_and_Post {
         {
             AccountingExportStruct AccSummary;
             if(AccountingType==ReportAccountingType.AccountingExport)
-                AccSummary = SdlAccountingExports.GetAccountingExportData(pReconID);
+                AccSummary = GarletorAccountingExports.GetAccountingExportData(pReconID);
             else
-                AccSummary = SdlMonthEnds.GetAcountingSummaryData(AccountingType, pStartReconID, pReconID);
+                AccSummary = GarletorMonthEnds.GetAcountingSummaryData(AccountingType, pStartReconID, pReconID);
 
             AccountingSummaryExportModel AccountingSummaryModel = DayEndAnalysisClass.AccountingSummaryExportPrintReport(AccSummary,pStartReconID,pReconID, AccountingType, pDisplayRevCentres);
             // Rows are fetched on demand here: a row that comes back with no sub-rows gets them

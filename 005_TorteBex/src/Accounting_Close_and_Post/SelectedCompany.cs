@@ -48,13 +48,13 @@ namespace TorteBex.Accounting_Close_and_Post
             description.Add("This report shows all the data that was exported to your accounting system for the selected period that was closed off");
             
             // we need to get closed date
-            var closedDate = await SdlAccountingExports.GetClosedAccountingDate(pExportId, 3); // We need the transfer ToBE date
+            var closedDate = await GarletorAccountingExports.GetClosedAccountingDate(pExportId, 3); // We need the transfer ToBE date
             var lastCloseDate = closedDate;
 
             // Export 1 has no earlier close, so the period has no start date and the label reads
             // "Up until".
             if (pExportId > 1)
-                lastCloseDate = await SdlAccountingExports.GetClosedAccountingDate(pExportId - 1, 3); // We need the transfer ToBE date
+                lastCloseDate = await GarletorAccountingExports.GetClosedAccountingDate(pExportId - 1, 3); // We need the transfer ToBE date
 
             var parameters = new List<String>
             {
@@ -179,7 +179,7 @@ namespace TorteBex.Accounting_Close_and_Post
                 var folioNr = "";
                 var invoices = new List<JObject>();
 
-                SdlAccountingExports.TaxInvoices(false, ref invoices, pReportType != reportType.Summary, lClosedExportID, pExportId, out folioNr, mSelectedAccountID);
+                GarletorAccountingExports.TaxInvoices(false, ref invoices, pReportType != reportType.Summary, lClosedExportID, pExportId, out folioNr, mSelectedAccountID);
 
                 // Lines are only collapsed when the report is not Detailed and the caller asked
                 // for it.
@@ -291,7 +291,7 @@ namespace TorteBex.Accounting_Close_and_Post
                 // Retained Credits (Advance Deposits)
                 folioNr = "";
                 invoices = new List<JObject>();
-                SdlAccountingExports.RetainedCredits(false, ref invoices, lClosedExportID, pExportId, out folioNr, mSelectedAccountID);
+                GarletorAccountingExports.RetainedCredits(false, ref invoices, lClosedExportID, pExportId, out folioNr, mSelectedAccountID);
 
                 // In summarised mode this holds the debtors that already have a row, so each
                 // debtor gets exactly one combined row.
@@ -419,7 +419,7 @@ namespace TorteBex.Accounting_Close_and_Post
                 // Deposits Received
 
                 invoices = new List<JObject>();
-                SdlAccountingExports.Payments(false, ref invoices, lClosedExportID, pExportId, out folioNr, mSelectedAccountID);
+                GarletorAccountingExports.Payments(false, ref invoices, lClosedExportID, pExportId, out folioNr, mSelectedAccountID);
 
                 // The same payments list feeds Deposits, Other Payments, Refunds, Gratuity and
                 // Commission. Each section filters it differently.
@@ -708,7 +708,7 @@ namespace TorteBex.Accounting_Close_and_Post
                 invoices = new List<JObject>();
                 // Expense allocations come from a separate fetch. The payments list is replaced
                 // from here on.
-                SdlAccountingExports.ExpenseAllocations(false, ref invoices, lClosedExportID, pExportId, out folioNr, mSelectedAccountID);
+                GarletorAccountingExports.ExpenseAllocations(false, ref invoices, lClosedExportID, pExportId, out folioNr, mSelectedAccountID);
                 grandTotal = 0;
 
                 foreach (var voucher in invoices.Where(ip => mayShow(ip)))
@@ -783,7 +783,7 @@ namespace TorteBex.Accounting_Close_and_Post
 
                 var lCreds = new List<JObject>();
 
-                SdlAccountingExports.CreditNotes(false, ref invoices, ref lCreds, pReportType != reportType.Summary, lClosedExportID, pExportId, out folioNr, mSelectedAccountID);
+                GarletorAccountingExports.CreditNotes(false, ref invoices, ref lCreds, pReportType != reportType.Summary, lClosedExportID, pExportId, out folioNr, mSelectedAccountID);
 
                 grandTotal = 0;
 
@@ -858,7 +858,7 @@ namespace TorteBex.Accounting_Close_and_Post
                 excelView.setCellValue(mRow, mCol, "Amount (Incl.)");
 
                 invoices = new List<JObject>();
-                SdlAccountingExports.SupplierInvoices(false, ref invoices, lClosedExportID, pExportId, out folioNr, mSelectedAccountID);
+                GarletorAccountingExports.SupplierInvoices(false, ref invoices, lClosedExportID, pExportId, out folioNr, mSelectedAccountID);
                 grandTotal = 0;
 
                 foreach (var voucher in invoices.Where(ip => mayShow(ip)))

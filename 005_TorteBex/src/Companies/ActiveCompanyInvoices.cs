@@ -1,7 +1,6 @@
 using ClosedXML.Excel;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
-using BelraBex;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -54,8 +53,8 @@ namespace TorteBex.Companies
             // Only invoices linked to an account are listed, and guest and internal account types
             // are left out.
             whereStr = " AND SdInvoices.AccountID IS NOT NULL " +
-                       " AND " + BelraBex.SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + (int)AccountType.Guest +
-                       " AND " + BelraBex.SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + (int)AccountType.Internal;
+                       " AND " + BelraBex.SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + (int)DefaultAccountType.Guest +
+                       " AND " + BelraBex.SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + (int)DefaultAccountType.Internal;
 
             await getInvTransactions(mStartDate, mEndDate, whereStr, joinStr, pIsCancelled);
         }

@@ -10,7 +10,6 @@ namespace TorteBex.Companies
 
     using Infrastructure.Common.Models;
     using Infrastructure.Common.Structs;
-    using Infrastructure.Common.Enums;
     using Infrastructure.Common.Utilities;
 
     using ReportConverter;
@@ -88,7 +87,7 @@ namespace TorteBex.Companies
                 + "(SELECT TOP 1 (ContactID) FROM SxReservationContacts X WITH (NOLOCK) WHERE X.ReservationID = R.ReservationID ))"
                 + " end) AS Agent,"
                 + "(R.Adults + R.Child1 + R.Child2 + R.Child3) ,"
-                + "(SELECT SUM(Amount) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID = R.ReservationID AND T.Cancel_TransactionID IS NULL AND T.ProductID IN (SELECT P.ProductID FROM GarletorProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (SELECT PT.ProductTypeID FROM GarletorProductTypes PT WITH (NOLOCK) WHERE PT.ProductTypeType <> " + ((int)ProductTypeTypes.Restaurant).ToString() + "))),"
+                + "(SELECT SUM(Amount) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID = R.ReservationID AND T.Cancel_TransactionID IS NULL AND T.ProductID IN (SELECT P.ProductID FROM GarletorProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (SELECT PT.ProductTypeID FROM GarletorProductTypes PT WITH (NOLOCK) WHERE PT.ProductTypeType <> " + ((int)ProductTypeType.Restaurant).ToString() + "))),"
                 + "((R.Adults + R.Child1 + R.Child2 + R.Child3) * DATEDIFF(DAY,R.DateArrival,R.DateDepart)) "
                 + "FROM SdReservations R WITH (NOLOCK) "
                 + "INNER JOIN " + GarletorCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) on A.AccountID = R.Other_AccountID "
@@ -98,7 +97,7 @@ namespace TorteBex.Companies
             if (!pIncludeCompTypes)
             {
                 // Build exclude comp types sql text extension 
-                somSql.Append(" AND R.ReservationTypeID <>" + ((int)ReservationTypes.Comp).ToString());
+                somSql.Append(" AND R.ReservationTypeID <>" + ((int)ReservationType.Comp).ToString());
             }
 
             somSql.Append(" AND R.ProductID IN (SELECT P.ProductID FROM GarletorProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (");

@@ -24,7 +24,7 @@ namespace TorteBex.Day_End
             try
             {
                 //Load the data
-                AccountingReconStruct pReconData = BelraBex.SdlMonthEnds.GetDebtorLedgerReportData(pReconID);
+                AccountingReconStruct pReconData = BelraBex.GarletorMonthEnds.GetDebtorLedgerReportData(pReconID);
                 DebtorLedgerPrintingData pDebtorLedgerReportData = new DebtorLedgerPrintingData();
                 pDebtorLedgerReportData.itemData = BelraBex.DayEndAnalysisClass.DebtorprintReport(pReconData, pReconID);
 

@@ -24,7 +24,7 @@ namespace TorteBex.Day_End
             try
             {
                 //Load the data
-                AccountingReconStruct pReconData = BelraBex.SdlMonthEnds.GetDepositLedgerReportData(pReconID);
+                AccountingReconStruct pReconData = BelraBex.GarletorMonthEnds.GetDepositLedgerReportData(pReconID);
                 DepositLedgerPrintingData pDepositLedgerReportData = new DepositLedgerPrintingData();
                 pDepositLedgerReportData.itemData = BelraBex.DayEndAnalysisClass.DepositLedgerPrintReport(pReconData, pReconID);
 

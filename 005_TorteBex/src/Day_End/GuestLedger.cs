@@ -23,7 +23,7 @@ namespace TorteBex.Day_End
             try
             {
                 //Load the data
-                AccountingReconStruct pReconData = BelraBex.SdlMonthEnds.GetGuestLedgerReportData(pReconID);
+                AccountingReconStruct pReconData = BelraBex.GarletorMonthEnds.GetGuestLedgerReportData(pReconID);
                 GuestLedgerPrintingData pGuestLedgerReportData = new GuestLedgerPrintingData();
                 pGuestLedgerReportData.itemData = BelraBex.DayEndAnalysisClass.GuestLedgerPrintReport(pReconData, pReconID);
 

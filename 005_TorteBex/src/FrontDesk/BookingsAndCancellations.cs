@@ -582,7 +582,7 @@ namespace TorteBex.FrontDesk
                     // Index 21 is the status id, which is looked up in the cached status list. An
                     // id that is not found leaves the Status cell blank rather than throwing.
                     int resStatusID = DBUtils.SQLObjectGetId(vRow[21]);
-                    SdlReservationStatusModel reservationStatus = GarletorCache.ReservationStatuses.FirstOrDefault(RS => RS.ReservationStatusID == resStatusID);
+                    GarletorReservationStatusModel reservationStatus = GarletorCache.ReservationStatuses.FirstOrDefault(RS => RS.ReservationStatusID == resStatusID);
                     mExcelView.setCellAlignment(mCancelledRow, mCol); 
                     mExcelView.setCellValue(mCancelledRow, mCol++, reservationStatus == null ? "" : reservationStatus.Description);
                     mExcelView.setCellAlignment(mCancelledRow, mCol); 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Threading.Tasks;
 using ClosedXML.Excel;
+using Infrastructure.Common.Extensions;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 using DataLayer = DatabaseHandlers.DatabaseHandler;

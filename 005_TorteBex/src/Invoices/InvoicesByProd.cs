@@ -265,7 +265,7 @@ namespace TorteBex.Invoices
         {
             if (GarletorCache.PaymentTypes != null)
             {
-                foreach (SdlPaymentTypeModel paymenttype in GarletorCache.PaymentTypes)
+                foreach (GarletorPaymentTypeModel paymenttype in GarletorCache.PaymentTypes)
                 {
                     if (paymenttype.IsActive == true)
                     {
@@ -282,7 +282,7 @@ namespace TorteBex.Invoices
         {
             if (GarletorCache.ExpenseTypes != null)
             {
-                foreach (SdlExpenseTypeModel expense in GarletorCache.ExpenseTypes)
+                foreach (GarletorExpenseTypeModel expense in GarletorCache.ExpenseTypes)
                 {
                     if (expense.IsActive == true)
                     {
@@ -461,7 +461,7 @@ namespace TorteBex.Invoices
 
             if (GarletorCache.PaymentTypes != null)
             {
-                foreach (SdlPaymentTypeModel paymentType in GarletorCache.PaymentTypes)
+                foreach (GarletorPaymentTypeModel paymentType in GarletorCache.PaymentTypes)
                 {
                     if (paymentType.IsActive == true)
                     {
@@ -496,7 +496,7 @@ namespace TorteBex.Invoices
 
             if (GarletorCache.ExpenseTypes != null)
             {
-                foreach (SdlExpenseTypeModel expense in GarletorCache.ExpenseTypes)
+                foreach (GarletorExpenseTypeModel expense in GarletorCache.ExpenseTypes)
                 {
                     if (expense.IsActive == true)
                     {

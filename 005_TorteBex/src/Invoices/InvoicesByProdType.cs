@@ -245,12 +245,12 @@ namespace TorteBex.Invoices
             decimal totalRowAmount = 0, productTypeAmount = 0;
             if (GarletorCache.ProductTypes != null)
             { 
-                foreach (SdhProductTypeModel ProdT in GarletorCache.ProductTypes)
+                foreach (BrameviaProductTypeModel ProdT in GarletorCache.ProductTypes)
                 {
                     if (ProdT.IsActive == true)
                     {
                         productTypeAmount = 0;
-                        foreach (SdhProductModel Prod in GarletorCache.Products)
+                        foreach (BrameviaProductModel Prod in GarletorCache.Products)
                         {
                             if (ProdT.ProductTypeID == Prod.ProductTypeID)
                             {
@@ -340,7 +340,7 @@ namespace TorteBex.Invoices
             decimal lAmount = 0, totalRowAmount = 0;
             if (GarletorCache.PaymentTypes != null)
             {
-                foreach (SdlPaymentTypeModel PayT in GarletorCache.PaymentTypes)
+                foreach (GarletorPaymentTypeModel PayT in GarletorCache.PaymentTypes)
                 {
                     if (PayT.IsActive == true)
                     {
@@ -379,7 +379,7 @@ namespace TorteBex.Invoices
             decimal lAmount = 0, totalRowAmount = 0;
             if (GarletorCache.ExpenseTypes != null)
             {
-                foreach (SdlExpenseTypeModel ExpT in GarletorCache.ExpenseTypes)
+                foreach (GarletorExpenseTypeModel ExpT in GarletorCache.ExpenseTypes)
                 {
                     if (ExpT.IsActive == true)
                     {
@@ -480,7 +480,7 @@ namespace TorteBex.Invoices
         {
             if (GarletorCache.ProductTypes != null)
             {
-                foreach (SdhProductTypeModel ProdT in GarletorCache.ProductTypes)
+                foreach (BrameviaProductTypeModel ProdT in GarletorCache.ProductTypes)
                 {
                     if (ProdT.IsActive == true)
                     {
@@ -520,7 +520,7 @@ namespace TorteBex.Invoices
         {
             if (GarletorCache.PaymentTypes != null)
             {
-                foreach (SdlPaymentTypeModel PayT in GarletorCache.PaymentTypes)
+                foreach (GarletorPaymentTypeModel PayT in GarletorCache.PaymentTypes)
                 {
                     if (PayT.IsActive == true)
                     {
@@ -540,7 +540,7 @@ namespace TorteBex.Invoices
         {
             if (GarletorCache.ExpenseTypes != null)
             {
-                foreach (SdlExpenseTypeModel ExpT in GarletorCache.ExpenseTypes)
+                foreach (GarletorExpenseTypeModel ExpT in GarletorCache.ExpenseTypes)
                 {
                     if (ExpT.IsActive == true)
                     {

@@ -58,7 +58,7 @@ namespace TorteBex.Marketing
             {
                 //Set up Struct to hold rate, and populate normal rates
                 List<rateInfo> rates = new List<rateInfo>();
-                foreach (SdhRateNameModel a in GarletorCache.RateNames)
+                foreach (BrameviaRateNameModel a in GarletorCache.RateNames)
                 {
                     if (a.IsActive)
                     {

@@ -259,13 +259,13 @@ namespace TorteBex.Month_End
       else if (pType == incomeTypes.Expenses)
       {
         // Expenses of the IncomeAdjustment type are excluded from the expenses column.
-        sql += " FROM SdTransactions WITH (NOLOCK)" + pExport.GetExpensesSQLWhere() + " AND ExpenseTypeID<>" + ((int)ExpenseType.IncomeAdjustment).ToString();
+        sql += " FROM SdTransactions WITH (NOLOCK)" + pExport.GetExpensesSQLWhere() + " AND ExpenseTypeID<>" + ((int)expenseType.IncomeAdjustment).ToString();
       }
       else if (pType == incomeTypes.Reversals)
       {
         // Keeps transactions that have neither a payment type nor an expense type, plus expense
         // transactions other than discounts. Payments and discounts never appear as reversals.
-        sql += " FROM SdTransactions WITH (NOLOCK)" + pExport.GetReversalsSQLWhere() + " AND ((PaymentTypeID IS NULL AND ExpenseTypeID IS NULL) OR (ExpenseTypeID IS NOT NULL AND ExpenseTypeID<>" + ((int)ExpenseType.Discount).ToString() + "))";
+        sql += " FROM SdTransactions WITH (NOLOCK)" + pExport.GetReversalsSQLWhere() + " AND ((PaymentTypeID IS NULL AND ExpenseTypeID IS NULL) OR (ExpenseTypeID IS NOT NULL AND ExpenseTypeID<>" + ((int)expenseType.Discount).ToString() + "))";
       }
 
       if (pType != incomeTypes.Reversals)
@@ -355,7 +355,7 @@ namespace TorteBex.Month_End
                 {
                   // Cancellation-fee charges go to the canFee column, and every other product
                   // counts as a sale. One folio can receive both from separate grouped rows.
-                  if (productID == ((int)Products.CancellationFee))
+                  if (productID == ((int)productTypes.ChargeCancellationFee))
                   {
                     row.canFee += amount;
                     // Because row is a copy, it must be written back to the list, or the added
@@ -412,7 +412,7 @@ namespace TorteBex.Month_End
             }
             else if (pType == incomeTypes.Charges)
             {
-              if (productID == ((int)Products.CancellationFee))
+              if (productID == ((int)productTypes.ChargeCancellationFee))
               {
                 row.canFee = amount;
                 pRows.Add(row);

@@ -44,7 +44,7 @@ namespace TorteBex.POS_And_Stock
             // by printCoversHeader.
             await printCovers();
 
-            return Converter.ConvertFromExcel(pExcelView: mExcelView, pHeader: header, pDescriptions: description, pStartDate: pStartDate, pEndDate: pEndDate);
+            return Converter.ConvertFromExcel(pExcelView: mExcelView, pHeader: header, pDescription: description, pStartDate: pStartDate, pEndDate: pEndDate);
         }
 
         /// <summary>

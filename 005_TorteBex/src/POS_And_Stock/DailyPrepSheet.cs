@@ -182,7 +182,7 @@ namespace TorteBex.POS_And_Stock
                 }
             }
 
-            return TorteBex.ReportConverter.Converter.ConvertFromExcel(pExcelView: mExcelView, pHeader: header, pDescriptions: description, pStartDate: pStartDate, pEndDate: pEndDate);
+            return TorteBex.ReportConverter.Converter.ConvertFromExcel(pExcelView: mExcelView, pHeader: header, pDescription: description, pStartDate: pStartDate, pEndDate: pEndDate);
         }
 
         /// <summary>

@@ -381,7 +381,7 @@ namespace TorteBex.POS_And_Stock
                         // header table are never printed.
                         if (grh[1].ToString() == dtD[0].ToString())
                         {
-                            SdhProductModel prod = BrameviaProduct.GetProduct(DBUtils.SQLObjectGetId(dtD[1]));
+                            BrameviaProductModel prod = BrameviaProduct.GetProduct(DBUtils.SQLObjectGetId(dtD[1]));
                             // Line total excluding tax = unit price × units received, e.g. 2.50 ×
                             // 4 = 10.00.
                             decimal subTotal = DBUtils.SQLObjectGetDecimal(dtD[3]) * Convert.ToDecimal(dtD[2]);
@@ -394,7 +394,7 @@ namespace TorteBex.POS_And_Stock
                             excelView.setCellValue(row, 1, prod.Name);
                             decimal numFullOrPart;
                             decimal numberFraction = 0;
-                            SdhProductModel unitFraction = null;
+                            BrameviaProductModel unitFraction = null;
                             numFullOrPart = Convert.ToDecimal(dtD[2]);
                             // numFullOrPart is passed by ref and may be changed. The other ref values
                             // carry any fractional quantity and the unit it is measured in.

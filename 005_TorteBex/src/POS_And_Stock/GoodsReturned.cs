@@ -78,7 +78,7 @@ namespace TorteBex.POS_And_Stock
                 // repeat of itself.
                 DataRow _previousRow = _parentData.Rows[0];
                 int _dataRow = 0;
-                List<SdhCurrencyModel> _currencies = null;
+                List<BrameviaCurrencyModel> _currencies = null;
                 List<CurrencyCodes.CurrencyCode> _codes = null;
                 foreach (DataRow r in _parentData.Rows)
                 {
@@ -318,7 +318,7 @@ namespace TorteBex.POS_And_Stock
                         if (r[1].ToString() != _requiredRow[0].ToString() || r[0].ToString() != _requiredRow[5].ToString())
                             continue;
 
-                        SdhProductModel _product = BrameviaProduct.GetProduct(DBUtils.SQLObjectGetId(_requiredRow[1]));
+                        BrameviaProductModel _product = BrameviaProduct.GetProduct(DBUtils.SQLObjectGetId(_requiredRow[1]));
 
                         // The line total before tax is unit price times units returned. For
                         // example, 12.50 × 4 gives 50.00.
@@ -332,7 +332,7 @@ namespace TorteBex.POS_And_Stock
 
                         // Break up the returned quantity into foldable units and base units, if required.
                         decimal _quantityBase = 0.0M, _quantityFolding = 0.0M;
-                        SdhProductModel _foldingProduct = null;
+                        BrameviaProductModel _foldingProduct = null;
                         decimal _numUnitsReturned = Convert.ToDecimal(_requiredRow[2]);
                         // This may split the returned quantity. After the call, _numUnitsReturned
                         // holds the base-unit part and _quantityFolding holds the folded part,
@@ -394,7 +394,7 @@ namespace TorteBex.POS_And_Stock
         /// list. An unknown number gives an empty symbol. pCurrencies is filled from the cache only
         /// on the first call, while pCodes is reloaded on every fallback.
         /// </summary>
-        string getCurrencySymbol(ref List<SdhCurrencyModel> pCurrencies, ref List<CurrencyCodes.CurrencyCode> pCodes, int pCurrencyNumber)
+        string getCurrencySymbol(ref List<BrameviaCurrencyModel> pCurrencies, ref List<CurrencyCodes.CurrencyCode> pCodes, int pCurrencyNumber)
         {
             if (pCurrencies == null)
                 pCurrencies = GarletorCache.Currencies;

@@ -160,7 +160,7 @@ namespace TorteBex.POS_And_Stock
             excelView.setCellValue(row++, 1, "Non-Bulk Products");
 
 
-            SdhMonthRatesModel pRateVals1 = new SdhMonthRatesModel();
+            BrameviaMonthRatesModel pRateVals1 = new BrameviaMonthRatesModel();
             DataTable dt = HelperClass.GetDataSetTable(await HelperClass.GetDataSet1("SELECT DISTINCT GarletorGoodsOnHand.ProductID,GarletorProducts.Name,GarletorProducts.IsBulkProduct FROM GarletorGoodsOnHand WITH (NOLOCK) INNER JOIN GarletorProducts WITH (NOLOCK) ON " +
                             "GarletorGoodsOnHand.ProductID = GarletorProducts.ProductID WHERE BalanceAvail <> 0" + " ORDER BY GarletorProducts.IsBulkProduct,GarletorProducts.Name", ""));
 
@@ -179,8 +179,8 @@ namespace TorteBex.POS_And_Stock
                 string pStockQty = "";
                 string pQty = "";
                 int ProductID = DBUtils.SQLObjectGetId(r[0]);
-                SdhProductModel product = BrameviaProduct.GetProduct(ProductID);
-                SdhProductModel smallProd = null;
+                BrameviaProductModel product = BrameviaProduct.GetProduct(ProductID);
+                BrameviaProductModel smallProd = null;
 
                 // Products listed by the query can still total zero across all storage areas.
                 // Those rows are skipped by the check below.
@@ -492,7 +492,7 @@ namespace TorteBex.POS_And_Stock
         /// This blocks on the async Load and returns whether the loaded rates are marked as saved.
         /// ApplicationException is rethrown unchanged.
         /// </summary>
-        private bool loadMonthRates(ref SdhMonthRatesModel pMonthRates, int pRateNameID, int pMonth, int pYear)
+        private bool loadMonthRates(ref BrameviaMonthRatesModel pMonthRates, int pRateNameID, int pMonth, int pYear)
         {
             try
             {

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
-using Infrastructure.Common.Structs;
 
 
 namespace TorteBex.POS_And_Stock
@@ -159,7 +158,7 @@ namespace TorteBex.POS_And_Stock
 			string cProductType = "";
 			foreach (DataRow dr in dt.Rows)
 			{
-				SdhProductModel product = BrameviaProduct.GetProduct(DBUtils.SQLObjectGetId(dr[0]));
+				BrameviaProductModel product = BrameviaProduct.GetProduct(DBUtils.SQLObjectGetId(dr[0]));
 				// Every mode except Product gets group headings. A heading row is written whenever
 				// the type name differs from the previous product's, with a blank row left above
 				// it.
@@ -187,7 +186,7 @@ namespace TorteBex.POS_And_Stock
 					}
 					// When no cached volume equals the sales quantity, the Measure cell stays
 					// empty.
-					foreach (ProductVolume item in GarletorCache.ProductVolumes)
+					foreach (GarletorProductVolumeModel item in GarletorCache.ProductVolumes)
 					{
 						if (product.SalesQuantity == item.AmountInML)
 						{
@@ -204,7 +203,7 @@ namespace TorteBex.POS_And_Stock
 					}
 					// Sales quantity is compared in milligrams here. When no weight matches, the
 					// cell stays empty.
-					foreach (ProductWeight productWeight in GarletorCache.ProductWeights)
+					foreach (GarletorProductWeightModel productWeight in GarletorCache.ProductWeights)
 					{
 						if (product.SalesQuantity == productWeight.AmountInMG)
 						{
@@ -221,7 +220,7 @@ namespace TorteBex.POS_And_Stock
 				// stay blank.
 				if (product.SmallUnitsProductID > 0)
 				{
-					SdhProductModel smallProduct = BrameviaProduct.GetProduct(product.SmallUnitsProductID);
+					BrameviaProductModel smallProduct = BrameviaProduct.GetProduct(product.SmallUnitsProductID);
 					if (smallProduct != null)
 					{
 						mExcelView.setCellValue(mRow, 5, smallProduct.Name);

@@ -13,7 +13,6 @@ using System.Data;
 using System.Drawing;
 using DatabaseHandlers;
 using TorteBex.ReportConverter;
-using Infrastructure.Common.Enums;
 namespace TorteBex.POS_And_Stock {
     public class StorageAreaVariance {
         ClosedXML mExcel;
@@ -28,7 +27,7 @@ namespace TorteBex.POS_And_Stock {
             // Keeps only the selected category IDs that exist in the cached product types. Unknown
             // IDs are dropped, and duplicates in the selection are kept once per match.
             foreach ( int item in pSelected.SelectedCategoryIDs ) {
-                foreach ( SdhProductTypeModel x in GarletorCache.ProductTypes ) {
+                foreach ( BrameviaProductTypeModel x in GarletorCache.ProductTypes ) {
                     if ( x.ProductTypeID == item ) {
                         mProductTypes.Add(x.ProductTypeID);
                     }
@@ -98,7 +97,7 @@ namespace TorteBex.POS_And_Stock {
         /// </summary>
         async Task getProductInfo (int pStorageArea, int pProductType, bool pIsRecipe) {
             //get the product info and insert into excel
-            foreach ( SdhProductModel product in GarletorCache.Products ) {
+            foreach ( BrameviaProductModel product in GarletorCache.Products ) {
                 List<int> recipeProductIDs = null;
                 // Only active, stock-tracked, non-small products of this category are listed. The
                 // recipe flag must match the pass, so each product appears in exactly one of the
@@ -140,9 +139,9 @@ namespace TorteBex.POS_And_Stock {
                     // divided by 1,000, so 2,500 becomes 2.5. Milliliters are divided by
                     // 1,000,000. Other measurement types are left as they are.
                     if ( product.IsBulkProduct ) {
-                        if(product.MeasurementTypeID == (int)MeasurementTypes.Grams){
+                        if(product.MeasurementTypeID == (int)enMeasurementType.Grams){
                             quantityOnHand = quantityOnHand / 1000;
-                        }else if(product.MeasurementTypeID == (int)MeasurementTypes.Milliliters) {
+                        }else if(product.MeasurementTypeID == (int)enMeasurementType.Milliliters) {
                             quantityOnHand = quantityOnHand / 1000000;
                         }
                     }
@@ -156,7 +155,7 @@ namespace TorteBex.POS_And_Stock {
                     // level of 10 with 3.5 on hand gives 6.5; at or above the level it gives 0.
                     decimal mReorderQty = quantityOnHand < (decimal)product.ReOrderLevel ? (decimal)product.ReOrderLevel - quantityOnHand : 0;
                     decimal oFractionQty = 0;
-                    SdhProductModel oProductModel2 = null;
+                    BrameviaProductModel oProductModel2 = null;
                     // Passes quantityOnHand by ref. From here on, the column 4 value and the
                     // comment checks further down use whatever this call leaves in it, not the raw
                     // on-hand figure.
@@ -225,7 +224,7 @@ namespace TorteBex.POS_And_Stock {
                             // They also have no fraction columns, so their cells shift left
                             // compared with the header.
                             int col = 2;
-                            SdhProductModel recipeProduct = BrameviaProduct.GetProduct(item);
+                            BrameviaProductModel recipeProduct = BrameviaProduct.GetProduct(item);
                             // Ingredient stock is read from the parent product's first storage
                             // area, falling back to area 1 when it has none. The storage area
                             // being reported on is not used here.
@@ -235,9 +234,9 @@ namespace TorteBex.POS_And_Stock {
                             // is written, it no longer holds the parent's value.
                             quantityOnHand = recipeProductOnHand / recipeOSaleQty;
                             if ( recipeProduct.IsBulkProduct ) {
-                                if ( recipeProduct.MeasurementTypeID == (int)MeasurementTypes.Grams ) {
+                                if ( recipeProduct.MeasurementTypeID == (int)enMeasurementType.Grams ) {
                                     quantityOnHand = quantityOnHand / 1000;
-                                } else if ( recipeProduct.MeasurementTypeID == (int)MeasurementTypes.Milliliters ) {
+                                } else if ( recipeProduct.MeasurementTypeID == (int)enMeasurementType.Milliliters ) {
                                     quantityOnHand = quantityOnHand / 1000000;
                                 }
                             }

@@ -26,9 +26,9 @@ namespace TorteBex.ReportConverter
         /// <summary>
         /// Passes an empty sub-header list and always keeps the generated-for text.
         /// </summary>
-        public static ReportModel ConvertFromExcel(ClosedXML pExcelView, string pHeader, List<string> pDescriptions, DateTime pStartDate = default, DateTime pEndDate = default)
+        public static ReportModel ConvertFromExcel(ClosedXML pExcelView, string pHeader, List<string> pDescription, DateTime pStartDate = default, DateTime pEndDate = default)
         {
-            var from = new FromExcelReport(pExcelView, pHeader,new List<string>(),  pDescriptions, pStartDate, pEndDate,false);
+            var from = new FromExcelReport(pExcelView, pHeader,new List<string>(),  pDescription, pStartDate, pEndDate,false);
             return from.GetReportViewer();
         }
         /// <summary>

@@ -126,7 +126,7 @@ namespace TorteBex.Reservations
 
             List<DBParam> listDBParams = new List<DBParam>();
 
-            DataTable dataTable = HelperClass.GetDataSetTable(await HelperClass.GetDataSet2(pSQL, listDBParams));
+            DataTable dataTable = (await HelperClass.GetDataSet2(pSQL, listDBParams)).GetDataSetTable();
 
             foreach (DataRow dataRow in dataTable.Rows)
             {

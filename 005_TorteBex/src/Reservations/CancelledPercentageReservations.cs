@@ -71,7 +71,7 @@ namespace TorteBex.Reservations
 
                 // The query has no FROM and always returns exactly one row, so the loop writes
                 // only one data row.
-                DataTable dataTable = HelperClass.GetDataSetTable(await HelperClass.GetDataSet2(pSQL, listDBParams));
+                DataTable dataTable = (await HelperClass.GetDataSet2(pSQL, listDBParams)).GetDataSetTable();
                 foreach (DataRow dataRow in dataTable.Rows)
                 {
                     int pActiveReservations = Convert.ToInt32(dataRow[0]);

@@ -540,7 +540,7 @@ namespace TorteBex.Reservations
 
                                                                 if (GarletorCache.ReservationStatuses != null)
                                                                 {
-                                                                    foreach (SdlReservationStatusModel rs in GarletorCache.ReservationStatuses)
+                                                                    foreach (GarletorReservationStatusModel rs in GarletorCache.ReservationStatuses)
                                                                     {
                                                                         // A reservation whose status id is not in the cached
                                                                         // statuses is not painted and not totalled.
@@ -684,7 +684,7 @@ namespace TorteBex.Reservations
 
                                                 if (GarletorCache.ReservationStatuses != null)
                                                 {
-                                                    foreach (SdlReservationStatusModel rs in GarletorCache.ReservationStatuses)
+                                                    foreach (GarletorReservationStatusModel rs in GarletorCache.ReservationStatuses)
                                                     {
                                                         if (resStatID == rs.ReservationStatusID)
                                                         {

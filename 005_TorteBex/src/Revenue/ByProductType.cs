@@ -134,7 +134,7 @@ namespace TorteBex.Revenue
                 // Payments are filtered by bank date rather than effective date and include
                 // inactive payment types.
                 printRevenueHeader("Payments - By Bank Date");
-                foreach (SdlPaymentTypeModel payment in GarletorCache.PaymentTypes)
+                foreach (GarletorPaymentTypeModel payment in GarletorCache.PaymentTypes)
                 {                    
                     whereStr = " AND SdTransactions.PaymentTypeID = " + payment.PaymentTypeID.ToString();
                     getBankDateTaxAmount(startDate, endDate, whereStr, out currentTaxStruct.Quantity, out currentTaxStruct.ExclTax, out currentTaxStruct.Tax, out currentTaxStruct.InclTax);
@@ -150,7 +150,7 @@ namespace TorteBex.Revenue
             if (GarletorCache.ExpenseTypes != null)
             {
                 printRevenueHeader("Expenses - By Effective Date");
-                foreach (SdlExpenseTypeModel expense in GarletorCache.ExpenseTypes)
+                foreach (GarletorExpenseTypeModel expense in GarletorCache.ExpenseTypes)
                 {
                     // Expense types flagged ShowAsRefund are left out of this section.
                     if (!expense.ShowAsRefund)

@@ -97,14 +97,14 @@ namespace TorteBex.Revenue
                      " (ISNULL((SELECT SUM(SdTransactions.Amount) FROM SdTransactions WITH (NOLOCK) "+
                         "WHERE ((SdTransactions.TransferedFrom_ReservationID IS NULL AND SdTransactions.ReservationID = SdReservations.ReservationID) OR (SdTransactions.TransferedFrom_ReservationID IS NOT NULL AND SdTransactions.TransferedFrom_ReservationID = SdReservations.ReservationID)) "+
                             " AND SdTransactions.Cancel_TransactionID IS NULL AND SdTransactions.ProductID IN (SELECT SdlProducts.ProductID FROM SdlProducts WITH (NOLOCK) WHERE SdlProducts.ProductTypeID IN "+
-                        "(SELECT SdlProductTypes.ProductTypeID FROM SdlProductTypes WITH (NOLOCK) WHERE ProductTypeType = " + ((int)ProductTypeTypes.ACCOMM) +" OR ProductTypeType = " + ((int)ProductTypeTypes.CONFS) + "))),0))";
+                        "(SELECT SdlProductTypes.ProductTypeID FROM SdlProductTypes WITH (NOLOCK) WHERE ProductTypeType = " + ((int)PRODUCT_TYPES.ACCOMM) +" OR ProductTypeType = " + ((int)PRODUCT_TYPES.CONFS) + "))),0))";
 
                 // Charges on delegate products, shown as Other Charges.
                 string dSQL2 =
                      " (ISNULL((SELECT SUM(SdTransactions.Amount) FROM SdTransactions WITH (NOLOCK) "+
                         "WHERE ((SdTransactions.TransferedFrom_ReservationID IS NULL AND SdTransactions.ReservationID = SdReservations.ReservationID) OR (SdTransactions.TransferedFrom_ReservationID IS NOT NULL AND SdTransactions.TransferedFrom_ReservationID = SdReservations.ReservationID)) "+
                             " AND SdTransactions.Cancel_TransactionID IS NULL AND SdTransactions.ProductID IN (SELECT SdlProducts.ProductID FROM SdlProducts WITH (NOLOCK) WHERE SdlProducts.ProductTypeID IN "+
-                        "(SELECT SdlProductTypes.ProductTypeID FROM SdlProductTypes WITH (NOLOCK) WHERE ProductTypeType = " + ((int)ProductTypeTypes.DELEGATES) +"))),0))";
+                        "(SELECT SdlProductTypes.ProductTypeID FROM SdlProductTypes WITH (NOLOCK) WHERE ProductTypeType = " + ((int)PRODUCT_TYPES.DELEGATES) +"))),0))";
 
                 // Levy transactions; this sum has no ISNULL, so it is NULL when the reservation
                 // has no levies.
@@ -164,11 +164,11 @@ namespace TorteBex.Revenue
                 " FROM SdReservations WITH (NOLOCK) "+
                 " WHERE SdReservations.DateArrival >= @StartDate AND SdReservations.DateArrival <= @EndDate"+
                 " AND SdReservations.IsActive=" + DatabaseHandler.SQLBoolean(true) +
-                " AND SdReservations.ReservationStatusID<>" + ((int)ReservationStatus.Cancelled) +
+                " AND SdReservations.ReservationStatusID<>" + ((int)RESERVATION_STATUSES.CANCELLED) +
                 " AND SdReservations.NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND SdReservations.VenueID=" + BelraBex.SdlCache.ActiveVenue.VenueID +
                 " AND ((SdReservations.ProductID IN (SELECT DISTINCT SdlProducts.ProductID FROM SdlProducts WITH (NOLOCK) WHERE SdlProducts.IsHidden=" + DatabaseHandler.SQLBoolean(false) +
-                                " AND SdlProducts.ProductTypeID IN (SELECT DISTINCT SdlProductTypes.ProductTypeID FROM SdlProductTypes WITH (NOLOCK) WHERE (SdlProductTypes.ProductTypeType=" + ((int)ProductTypeTypes.ACCOMM) +
-                                " OR SdlProductTypes.ProductTypeType=" + ((int)ProductTypeTypes.CONFS) + ")))" +                                
+                                " AND SdlProducts.ProductTypeID IN (SELECT DISTINCT SdlProductTypes.ProductTypeID FROM SdlProductTypes WITH (NOLOCK) WHERE (SdlProductTypes.ProductTypeType=" + ((int)PRODUCT_TYPES.ACCOMM) +
+                                " OR SdlProductTypes.ProductTypeType=" + ((int)PRODUCT_TYPES.CONFS) + ")))" +                                
                                 getSelectedParametersString("SdReservations",pProductTypes,pComplimentary);
 
                 List<DBParam> addParams = new List<DBParam>();
@@ -346,7 +346,7 @@ namespace TorteBex.Revenue
             }
             if (!pComplimentary)
             {
-                displayParams += " AND " + pTableAlias + "ReservationTypeID <>" + (int)ReservationTypes.COMPLIMENTARY;
+                displayParams += " AND " + pTableAlias + "ReservationTypeID <>" + (int)RESERVATION_TYPES.COMPLIMENTARY;
             }
             // Closes the inner group opened by "AND ((" in the main query; the product IN list and
             // this filter sit together inside it.

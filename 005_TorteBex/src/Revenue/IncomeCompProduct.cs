@@ -84,7 +84,7 @@ namespace TorteBex.Revenue
 			#endregion
 
 			bool pt;
-			if (await BelraBex.Devices.MayExecuteApp(ModuleTypes.ExcelReports))
+			if (await BelraBex.Devices.MayExecuteApp(AppEnum.ExcelReports))
 				pt = mProductTypes.Any(PT => PT.ProductTypeType == ProductTypeTypes.ConferenceRoom || PT.IsConference || PT.IsConferenceRoom);
 			else
 				pt = false;

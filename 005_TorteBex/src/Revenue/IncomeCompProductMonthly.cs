@@ -164,7 +164,7 @@ namespace TorteBex.Revenue
 
             // The conference row is only emitted when the module may run and at least one
             // conference product type exists. Otherwise the row does not exist for any month.
-            isConfRoomsModuleEnabled = await Devices.MayExecuteApp(ModuleTypes.SD_CONFERENCES) && mProductTypes.Any(PT => PT.ProductTypeType == ProductTypeTypes.CONFERENCE || PT.IsConference || PT.IsConferenceRoom);
+            isConfRoomsModuleEnabled = await Devices.MayExecuteApp(ApplicationAreas.SD_CONFERENCES) && mProductTypes.Any(PT => PT.ProductTypeType == ProductTypeTypes.CONFERENCE || PT.IsConference || PT.IsConferenceRoom);
             // columns to "text"
             mExcelView.setColFormat(1, "@");
             // product-column alignment

@@ -42,7 +42,7 @@ namespace TorteBex.SystemReports
             //list all clocked in users
             List<TimeAndAttendanceModel> _ClockedInUsers = await BelraBex.TimeAndAttendance.LoadAllClockedInUsers(mStartDate, mEndDate);
 
-            SdlUserModel _user = new SdlUserModel();
+            GarletorUserModel _user = new GarletorUserModel();
             decimal _CurrentWage = 0;
             int _col = 1;
             int _row = 1;

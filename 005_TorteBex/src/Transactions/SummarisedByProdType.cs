@@ -269,7 +269,7 @@ namespace TorteBex.Transactions
                     return;
                 }
                 mCol = 1;
-                foreach (SdhProductTypeModel info in BelraBex.GarletorCache.ProductTypes)
+                foreach (BrameviaProductTypeModel info in BelraBex.GarletorCache.ProductTypes)
                 {
                     pWhereStr = " AND GarletorProducts.ProductTypeID = " + info.ProductTypeID;
                     getTaxAmount(mStartDate, mEndDate, pWhereStr, out tempQty, out tempAmountExcl, out tax1, out tempAmountIncl, out maohs1, true);
@@ -343,7 +343,7 @@ namespace TorteBex.Transactions
                 mCol = 1;
 
                 // add product types
-                foreach (SdhProductTypeModel info in BelraBex.GarletorCache.ProductTypes)
+                foreach (BrameviaProductTypeModel info in BelraBex.GarletorCache.ProductTypes)
                 {
                     // Departmental product types are left out of the product list in this layout.
                     // Only non-departmental types are listed by ProductTypeID.
@@ -550,7 +550,7 @@ namespace TorteBex.Transactions
             }
 
             mCol = 1;
-            foreach (SdlPaymentTypeModel paymentType in BelraBex.GarletorCache.PaymentTypes)
+            foreach (GarletorPaymentTypeModel paymentType in BelraBex.GarletorCache.PaymentTypes)
             {
                 strsql = pWhereStr + " AND SdTransactions.PaymentTypeID = " + paymentType.PaymentTypeID;
                 if (useSelectedDate)
@@ -668,7 +668,7 @@ namespace TorteBex.Transactions
                 return;
             }
             mCol = 1;
-            foreach (SdlExpenseTypeModel expenseType in BelraBex.GarletorCache.ExpenseTypes)
+            foreach (GarletorExpenseTypeModel expenseType in BelraBex.GarletorCache.ExpenseTypes)
             {
                 strsql = pWhereStr + " AND SdTransactions.ExpenseTypeID = " + expenseType.ExpenseTypeID;
                 if (useSelectedDate)

@@ -7,6 +7,7 @@ namespace Infrastructure.Common.Enums
     {
         Levy = 1,
         Cancellation,
-        CancellationFee
+        CancellationFee,
+        ChargeCancellationFee = CancellationFee
     }
 }

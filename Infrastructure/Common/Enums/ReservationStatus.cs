@@ -11,6 +11,7 @@ namespace Infrastructure.Common.Enums
         inhouse = 2,
         CheckedOut = 3,
         Cancelled = 5,
+        CANCELLED = 5,
         NoShow
     }
 }

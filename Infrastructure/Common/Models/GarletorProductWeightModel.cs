@@ -1,9 +1,9 @@
-namespace Infrastructure.Common.Structs
+namespace Infrastructure.Common.Models
 {
     /// <summary>
     /// A weight that products are sold in.
     /// </summary>
-    public struct ProductWeight
+    public struct GarletorProductWeightModel
     {
         public int WeightID { get; set; }
         public int AmountInMG { get; set; }

@@ -1,9 +1,9 @@
-namespace Infrastructure.Common.Structs
+namespace Infrastructure.Common.Models
 {
     /// <summary>
     /// A volume that products are sold in.
     /// </summary>
-    public struct ProductVolume
+    public struct GarletorProductVolumeModel
     {
         public int VolumeID { get; set; }
         public int AmountInML { get; set; }
