@@ -6,6 +6,7 @@ global using GarletorDivisionModel = Infrastructure.Common.Models.SdlDivisionMod
 global using GarletorMarketCategoryModel = Infrastructure.Common.Models.SdlMarketCategoryModel;
 global using GarletorReservationTypeModel = Infrastructure.Common.Models.SdlReservationTypeModel;
 global using GarletorConferenceTypeModel = Infrastructure.Common.Models.SdlConferenceTypeModel;
+global using GarletorLookupElement = Infrastructure.Common.Models.SdlLookupElement;
 global using GarletorAccountingExports = BelraBex.SdlAccountingExports;
 global using GarletorPaymentTypeModel = Infrastructure.Common.Models.SdlPaymentTypeModel;
 global using GarletorExpenseTypeModel = Infrastructure.Common.Models.SdlExpenseTypeModel;
