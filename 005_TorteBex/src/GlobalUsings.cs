@@ -17,7 +17,8 @@ global using BrameviaCurrencyModel = Infrastructure.Common.Models.SdhCurrencyMod
 global using BrameviaRateNameModel = Infrastructure.Common.Models.SdhRateNameModel;
 global using BrameviaMonthRatesModel = Infrastructure.Common.Models.SdhMonthRatesModel;
 // Older names of the enums that the files of this part still use.
-global using DefaultAccountType = BelraBex.AccountType;
+global using DefaultAccountType = Infrastructure.Common.Enums.AccountType;
+global using Enums = Infrastructure.Common.Enums;
 global using ProductTypeType = Infrastructure.Common.Enums.ProductTypeTypes;
 global using PRODUCT_TYPES = Infrastructure.Common.Enums.ProductTypeTypes;
 global using ReservationType = Infrastructure.Common.Enums.ReservationTypes;

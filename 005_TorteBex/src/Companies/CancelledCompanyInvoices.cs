@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 using BelraBex;
+using Infrastructure.Common.Enums;
 using ClosedXML.Excel;
 using DatabaseHandlers;
 using Infrastructure.Common.Utilities;

@@ -43,8 +43,8 @@ namespace TorteBex.Companies
                      + " LEFT OUTER JOIN GarletorAccountTypes WITH (NOLOCK) ON " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID = GarletorAccountTypes.AccountTypeID ";
             //Only return payments rec'ed from company accounts
             whereStr = " AND SdTransactions.AccountID IS NOT NULL "
-                  + " AND " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + (int)AccountType.Guest
-                  + " AND " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + (int)AccountType.Supplier
+                  + " AND " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + (int)Enums.AccountType.Guest
+                  + " AND " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + (int)Enums.AccountType.Supplier
                   + " ORDER BY " + GarletorCache.GetSharedTableName("SdAccounts") + ".Name ";
 
 

@@ -6,6 +6,7 @@ using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 using TorteBex.ReportConverter;
 using BelraBex;
+using Infrastructure.Common.Enums;
 using DatabaseHandlers;
 
 namespace TorteBex.Patron_and_Employee_Accounts

@@ -8,6 +8,7 @@ using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 using TorteBex.ReportConverter;
 using BelraBex;
+using Infrastructure.Common.Enums;
 
 namespace TorteBex.Patron_and_Employee_Accounts
 {

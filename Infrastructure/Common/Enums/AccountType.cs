@@ -1,4 +1,4 @@
-namespace BelraBex
+namespace Infrastructure.Common.Enums
 {
     /// <summary>
     /// The type of a debtor account, as SdAccounts.AccountTypeID stores it. The numbers follow the
