@@ -1,28 +1,49 @@
+using System;
+using System.Data;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Mvc.Testing;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>
-    /// Starts the property server through its own Program.
+    /// Calls the property server's routes under its path base, through its own Program, on an
+    /// empty database of this test run.
     /// </summary>
-    public class PropertyServerTests : IClassFixture<WebApplicationFactory<WEBAPI.Program>>
+    public class PropertyServerTests : IClassFixture<DatabaseTests.PropertyServer>
     {
-        private readonly WebApplicationFactory<WEBAPI.Program> mFactory;
+        private readonly DatabaseTests.PropertyServer mFactory;
 
-        public PropertyServerTests(WebApplicationFactory<WEBAPI.Program> pFactory)
+        public PropertyServerTests(DatabaseTests.PropertyServer pFactory)
         {
             mFactory = pFactory;
+            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
+            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
         }
 
         [Fact]
-        public async Task ServerAnswersUnderItsPathBase()
+        public async Task GetDataSet3AnswersTheRowsOfItsQuery()
         {
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("INSERT INTO GarletorAccountTypes (AccountTypeID, Name) VALUES (@ID, @Name)");
+                DB.AddParameter("@ID", DbType.Int32, 7);
+                DB.AddParameter("@Name", DbType.String, "Debtors");
+                await DB.ExecuteNonQuery();
+            }
+
             using HttpClient client = mFactory.CreateClient();
-            using HttpResponseMessage response = await client.GetAsync(WEBAPI.Program.PathBase + "/");
-            Assert.NotNull(response.Content);
+            string sql = Uri.EscapeDataString("SELECT TOP 1 AccountTypeID, Name FROM GarletorAccountTypes WITH (NOLOCK) WHERE AccountTypeID = 7");
+            string json = await client.GetStringAsync(WEBAPI.Program.PathBase + "/GetDataSet3?pSQLstr=" + sql + "&pSharedDBName=");
+
+            DataTable rows = JsonConvert.DeserializeObject<DataSet>(json).Tables[0];
+            Assert.Single(rows.Rows);
+            Assert.Equal("Debtors", rows.Rows[0]["Name"]);
         }
     }
 }
