@@ -73,7 +73,7 @@ namespace Tests
             }
 
             File.WriteAllText(Path.Combine(mDir, "SupportWindowDriver.exe.config"), "<configuration><appSettings><add key=\"ServerURL\" value=\"" + mServerURL + "/LordaliaServer/Web/\" /></appSettings></configuration>");
-            run("mcs", "-out:SupportWindowDriver.exe -r:System.Windows.Forms -r:System.Drawing -r:SulLordaliaSupport.exe " + Path.Combine(pRoot, "Tests", "SupportWindow", "SupportWindowDriver.cs"));
+            run("mcs", "-out:SupportWindowDriver.exe -r:System.Windows.Forms -r:System.Drawing -r:System.Data -r:Newtonsoft.Json.dll -r:SulLordaliaSupport.exe " + Path.Combine(pRoot, "Tests", "SupportWindow", "SupportWindowDriver.cs"));
 
             foreach (string vLine in run("xvfb-run", "-a mono SupportWindowDriver.exe").Split('\n'))
             {
@@ -134,7 +134,8 @@ namespace Tests
     }
 
     /// <summary>
-    /// The support window's start and the handlers that need no password.
+    /// The support window's start, the handlers that need no password, and Legacy2API's calls to
+    /// the server that the buttons behind the passwords make.
     /// </summary>
     public class SupportWindowTests : IClassFixture<SupportWindowFixture>
     {
@@ -171,6 +172,18 @@ namespace Tests
         {
             Assert.StartsWith("MessageBoxForm [Lordalia] ", mResults["checkrates"]);
             Assert.EndsWith(" / busy False", mResults["checkrates"]);
+        }
+
+        [Fact]
+        public void ParametersTravelAsJsonTextAndRowsComeBack()
+        {
+            Assert.Equal("1 1 57", mResults["sequence"]);
+        }
+
+        [Fact]
+        public void AFailedQueryThrowsWithItsEndpoint()
+        {
+            Assert.Contains("GetDataSet3 : 500", mResults["bad-query"]);
         }
     }
 }

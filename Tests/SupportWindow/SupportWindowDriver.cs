@@ -33,6 +33,19 @@ public static class SupportWindowDriver
         run("table-update", () => click("TableButton_Click", "update SdTransactions set SalesReconID = NULL"));
         run("table-select", () => click("TableButton_Click", "SELECT * FROM SdSalesRecon"));
         run("checkrates", () => click("buttonCheckRates_Click", null) + " / busy " + mWindow.Controls.Cast<Control>().Any(C => !C.Enabled));
+
+        // Behind the super password: the day-end reversal's sequence reset, its value as JSON text.
+        run("sequence", () =>
+        {
+            Infrastructure.Common.Structs.DBParamOLD PI = new Infrastructure.Common.Structs.DBParamOLD();
+            PI.Name = "@SalesReconID";
+            PI.DBType = System.Data.DbType.Int32;
+            PI.Value = Newtonsoft.Json.JsonConvert.SerializeObject(57);
+            int vChanged = SdlBase.Legacy2API.SetDataSet2("UPDATE SsSequences SET NextValue = @SalesReconID WHERE TableName = 'SdSalesRecon'", new List<Infrastructure.Common.Structs.DBParamOLD>() { PI });
+            System.Data.DataTable T = SdlBase.SdlDB.GetDataSetTable(SdlBase.Legacy2API.GetDataSet1("SELECT NextValue FROM SsSequences WITH (NOLOCK) WHERE TableName = 'SdSalesRecon'").Result);
+            return vChanged + " " + T.Rows.Count + " " + SdlBase.SdlDB.SQLGetId(T.Rows[0][0]);
+        });
+        run("bad-query", () => SdlBase.SdlDB.GetDataSetTable(SdlBase.Legacy2API.GetDataSet1("SELECT NoSuchColumn FROM SsSequences").Result).Rows.Count.ToString());
     }
 
     private static void run(string pName, Func<string> pScenario)
