@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.Windows.Forms;
 
 namespace Server
@@ -8,38 +7,22 @@ namespace Server
     /// Asks for the execute password as soon as it is created. The password and its check are not
     /// part of this repository, so no entry is accepted and Accepted stays false.
     /// </summary>
-    public class SupportExecutePassword : Form
+    public class SupportExecutePassword : SulSuperPassword
     {
-        private TextBox PasswordTextBox;
-        private Button OKButton;
-        private Button CancelBtn;
-
         /// <summary>
         /// True only once the execute password was entered.
         /// </summary>
-        public Boolean Accepted { get; private set; }
+        public Boolean Accepted
+        {
+            get { return passwordAccepted; }
+        }
 
         public SupportExecutePassword()
         {
             Text = "Execute Password";
-            ClientSize = new Size(300, 80);
-            FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterScreen;
-            PasswordTextBox = new TextBox() { Location = new Point(10, 12), Size = new Size(280, 22), UseSystemPasswordChar = true };
-            OKButton = new Button() { Location = new Point(130, 45), Size = new Size(75, 26), Text = "OK" };
-            CancelBtn = new Button() { Location = new Point(215, 45), Size = new Size(75, 26), Text = "Cancel", DialogResult = DialogResult.Cancel };
-            OKButton.Click += new EventHandler(OKButton_Click);
-            Controls.AddRange(new Control[] { PasswordTextBox, OKButton, CancelBtn });
-            AcceptButton = OKButton;
-            CancelButton = CancelBtn;
 
             ShowDialog();
-        }
-
-        private void OKButton_Click(object sender, EventArgs e)
-        {
-            MessageBox.Show(this, "The password is incorrect.", "Lordalia", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            PasswordTextBox.Clear();
         }
     }
 }
