@@ -1,12 +1,19 @@
 using System;
+using System.ComponentModel;
 using System.Data.Common;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.ApplicationModels;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using SqlServerStandIn;
 
 namespace WEBAPI
@@ -22,7 +29,7 @@ namespace WEBAPI
         public static void Main(string[] pArgs)
         {
             WebApplicationBuilder builder = WebApplication.CreateBuilder(pArgs);
-            builder.Services.AddControllers().AddNewtonsoftJson();
+            builder.Services.AddControllers(pOptions => pOptions.Conventions.Add(new BodyAndQueryConvention())).AddNewtonsoftJson();
 
             DbProviderFactories.RegisterFactory("System.Data.SqlClient", SqlClientFactory.Instance);
             DbProviderFactories.RegisterFactory(StandInFactory.ProviderName, StandInFactory.Instance);
@@ -58,6 +65,71 @@ namespace WEBAPI
                         DB.SetCommandTimeout(0);
                         DB.ExecuteNonQuery().Wait();
                     }
+                }
+            }
+        }
+    
+        /// <summary>
+        /// Where the clients put an action's parameters: a complex one (class, struct, list) is the
+        /// JSON body of the request, a simple one (number, text, date, flag, enum) is in the query
+        /// string. An action with several complex parameters takes each from the property of the
+        /// body's object that bears its name. A parameter that names its own source keeps it.
+        /// </summary>
+        private class BodyAndQueryConvention : IApplicationModelConvention
+        {
+            public void Apply(ApplicationModel pApplication)
+            {
+                foreach (ActionModel action in pApplication.Controllers.SelectMany(pController => pController.Actions))
+                {
+                    int complexCount = action.Parameters.Count(pParameter => pParameter.BindingInfo?.BindingSource == null && isComplex(pParameter.ParameterType));
+
+                    foreach (ParameterModel parameter in action.Parameters.Where(pParameter => pParameter.BindingInfo?.BindingSource == null))
+                    {
+                        if (!isComplex(parameter.ParameterType))
+                        {
+                            parameter.BindingInfo = new BindingInfo { BindingSource = BindingSource.Query };
+                        }
+                        else if (complexCount == 1)
+                        {
+                            parameter.BindingInfo = new BindingInfo { BindingSource = BindingSource.Body };
+                        }
+                        else
+                        {
+                            parameter.BindingInfo = new BindingInfo { BindingSource = BindingSource.Custom, BinderType = typeof(BodyPropertyBinder), BinderModelName = parameter.ParameterName };
+                        }
+                    }
+                }
+            }
+
+            private static bool isComplex(Type pType)
+            {
+                return !TypeDescriptor.GetConverter(pType).CanConvertFrom(typeof(string));
+            }
+        }
+
+        /// <summary>
+        /// Binds a parameter from the property of the JSON body's object that bears its name (read
+        /// once a request); no such property leaves the parameter unset.
+        /// </summary>
+        private class BodyPropertyBinder : IModelBinder
+        {
+            public async Task BindModelAsync(ModelBindingContext pContext)
+            {
+                HttpContext context = pContext.HttpContext;
+                if (!(context.Items[typeof(BodyPropertyBinder)] is JObject body))
+                {
+                    using (StreamReader reader = new StreamReader(context.Request.Body))
+                    {
+                        string text = await reader.ReadToEndAsync();
+                        body = text.Trim().Length == 0 ? new JObject() : JObject.Parse(text);
+                    }
+                    context.Items[typeof(BodyPropertyBinder)] = body;
+                }
+
+                JToken value = body.GetValue(pContext.ModelName, StringComparison.OrdinalIgnoreCase);
+                if (value != null)
+                {
+                    pContext.Result = ModelBindingResult.Success(value.ToObject(pContext.ModelType));
                 }
             }
         }
