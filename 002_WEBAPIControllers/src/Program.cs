@@ -12,9 +12,11 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.ApplicationModels;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using SqlServerStandIn;
+using Wrapper;
 
 namespace WEBAPI
 {
@@ -35,6 +37,7 @@ namespace WEBAPI
             DbProviderFactories.RegisterFactory(StandInFactory.ProviderName, StandInFactory.Instance);
             DatabaseHandler.Configure(builder.Configuration["Database:Provider"], builder.Configuration["Database:ConnectionString"]);
             ApplySchema();
+            CommunicationWrapper.Configure(builder.Configuration.GetSection("WebServices").GetChildren().ToDictionary(pSetting => pSetting.Key, pSetting => pSetting.Value));
 
             WebApplication app = builder.Build();
             app.UsePathBase(PathBase);

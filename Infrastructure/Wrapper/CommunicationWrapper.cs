@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
 using Infrastructure.Common.Enums;
+using Newtonsoft.Json;
 
 namespace Wrapper
 {
@@ -10,6 +14,9 @@ namespace Wrapper
     /// </summary>
     public class CommunicationWrapper
     {
+        private static readonly HttpClient mClient = new HttpClient();
+        private static Dictionary<string, string> mURLs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
         private APIs mApi;
 
         public CommunicationWrapper(APIs pApi)
@@ -17,24 +24,62 @@ namespace Wrapper
             mApi = pApi;
         }
 
-        public T Get<T>(string pRoute)
+        /// <summary>
+        /// The address of each service by its name in APIs (the host's settings WebServices:&lt;name&gt;).
+        /// </summary>
+        public static void Configure(IDictionary<string, string> pURLs)
         {
-            throw new NotImplementedException();
+            mURLs = new Dictionary<string, string>(pURLs, StringComparer.OrdinalIgnoreCase);
         }
 
-        public Task<T> GetAsync<T>(string pRoute)
+        public T Get<T>(string pRoute)
         {
-            throw new NotImplementedException();
+            return GetAsync<T>(pRoute).GetAwaiter().GetResult();
+        }
+
+        public async Task<T> GetAsync<T>(string pRoute)
+        {
+            using (HttpResponseMessage vResponse = await mClient.GetAsync(url(pRoute)).ConfigureAwait(false))
+            {
+                return await read<T>(vResponse).ConfigureAwait(false);
+            }
         }
 
         public T Post<T>(string pRoute, object pBody = null)
         {
-            throw new NotImplementedException();
+            return PostAsync<T>(pRoute, pBody).GetAwaiter().GetResult();
         }
 
-        public Task<T> PostAsync<T>(string pRoute, object pBody = null)
+        public async Task<T> PostAsync<T>(string pRoute, object pBody = null)
         {
-            throw new NotImplementedException();
+            using (StringContent vContent = new StringContent(pBody == null ? "" : JsonConvert.SerializeObject(pBody), Encoding.UTF8, "application/json"))
+            using (HttpResponseMessage vResponse = await mClient.PostAsync(url(pRoute), vContent).ConfigureAwait(false))
+            {
+                return await read<T>(vResponse).ConfigureAwait(false);
+            }
+        }
+
+        private string url(string pRoute)
+        {
+            string vBase;
+            if (!mURLs.TryGetValue(mApi.ToString(), out vBase) || string.IsNullOrEmpty(vBase))
+            {
+                throw new InvalidOperationException("No address for the web service " + mApi + ": set WebServices:" + mApi + " in the settings.");
+            }
+            return vBase.TrimEnd('/') + "/" + pRoute.TrimStart('/');
+        }
+
+        /// <summary>
+        /// The answer's JSON as T; an answer with no body is T's default.
+        /// </summary>
+        private static async Task<T> read<T>(HttpResponseMessage pResponse)
+        {
+            string vBody = await pResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
+            if (!pResponse.IsSuccessStatusCode)
+            {
+                throw new HttpRequestException(pResponse.RequestMessage.RequestUri + " : " + (int)pResponse.StatusCode + " " + pResponse.ReasonPhrase + (string.IsNullOrEmpty(vBody) ? "" : "\n" + vBody));
+            }
+            return string.IsNullOrEmpty(vBody) ? default(T) : JsonConvert.DeserializeObject<T>(vBody);
         }
     }
 }
