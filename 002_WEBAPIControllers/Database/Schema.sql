@@ -2340,3 +2340,13 @@ INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES
     ('SxReservationContacts', 1),
     ('SxSalesCategoryProducts', 1)
 GO
+
+-- the shared core (issue 9)
+CREATE TABLE [dbo].[SdConfInvoiceSetup] (
+    [SummarisePOSTrans] bit NOT NULL DEFAULT ((0)),
+    [ConfSummariseBy] int NOT NULL DEFAULT ((0)),
+    [AccomSummariseBy] int NOT NULL DEFAULT ((0)),
+    [NonAccomSummariseBy] int NOT NULL DEFAULT ((0)),
+    [PayExpSummariseBy] int NOT NULL DEFAULT ((0))
+)
+GO

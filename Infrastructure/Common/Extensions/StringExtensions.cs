@@ -13,7 +13,7 @@ namespace Infrastructure.Common.Extensions
         /// </summary>
         public static string Tad(this string pSQL, SdBalanceTables pTable)
         {
-            throw new NotImplementedException();
+            return pSQL + "Sd" + pTable;
         }
 
         /// <summary>
@@ -21,7 +21,7 @@ namespace Infrastructure.Common.Extensions
         /// </summary>
         public static string Tad(this string pSQL, SdBookingTables pTable)
         {
-            throw new NotImplementedException();
+            return pSQL + "Sd" + pTable;
         }
     }
 }

@@ -1,6 +1,7 @@
 using DatabaseHandlers.DatabaseInterface;
 using System.Threading.Tasks;
 using System;
+using System.Data.Common;
 namespace Infrastructure.Common.Models
 {
     /// <summary>
@@ -16,11 +17,25 @@ namespace Infrastructure.Common.Models
         public int PayExpSummariseBy;
 
         /// <summary>
-        /// Loads the venue's conference invoice setup.
+        /// Loads the venue's conference invoice setup (the row of SdConfInvoiceSetup; none when it
+        /// has no row: nothing summarised).
         /// </summary>
         public static async Task<ConfInvoiceSetupClass> Load(IDatabase pDB)
         {
-            throw new NotImplementedException();
+            ConfInvoiceSetupClass vSetup = new ConfInvoiceSetupClass();
+            pDB.CreateCommand("SELECT TOP 1 SummarisePOSTrans, ConfSummariseBy, AccomSummariseBy, NonAccomSummariseBy, PayExpSummariseBy FROM SdConfInvoiceSetup");
+            using (DbDataReader vReader = await pDB.ExecuteReader())
+            {
+                if (await vReader.ReadAsync())
+                {
+                    vSetup.SummarisePOSTrans = vReader.GetBoolean(0);
+                    vSetup.ConfSummariseBy = vReader.GetInt32(1);
+                    vSetup.AccomSummariseBy = vReader.GetInt32(2);
+                    vSetup.NonAccomSummariseBy = vReader.GetInt32(3);
+                    vSetup.PayExpSummariseBy = vReader.GetInt32(4);
+                }
+            }
+            return vSetup;
         }
     }
 }

@@ -1,4 +1,13 @@
 using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Xml.Linq;
+using Infrastructure.Common.Enums;
+using Wrapper;
 
 namespace Infrastructure.Common.Utilities
 {
@@ -9,7 +18,7 @@ namespace Infrastructure.Common.Utilities
     {
         public static DateTime GetCurrentDate()
         {
-            throw new NotImplementedException();
+            return GetCurrentDateTime();
         }
 
         /// <summary>
@@ -17,7 +26,12 @@ namespace Infrastructure.Common.Utilities
         /// </summary>
         public static DateTime GetDateTime(string pDateTime)
         {
-            throw new NotImplementedException();
+            DateTime vDate;
+            if (DateTime.TryParseExact(pDateTime, new[] { "dd/MM/yyyy HH:mm:ss", "dd/MM/yyyy HH:mm", "dd/MM/yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out vDate))
+            {
+                return vDate;
+            }
+            return DateTime.Parse(pDateTime, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces);
         }
 
         /// <summary>
@@ -43,7 +57,7 @@ namespace Infrastructure.Common.Utilities
         /// </summary>
         public static bool IsLordaliaPC()
         {
-            throw new NotImplementedException();
+            return IsLordaliaDevelopmentPC();
         }
 
         /// <summary>
@@ -56,7 +70,8 @@ namespace Infrastructure.Common.Utilities
         /// </summary>
         public static LordaliaXMLConfig LoadXMLConfig()
         {
-            throw new NotImplementedException();
+            XElement vIDPrefix = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Lordalia.config")).Descendants().FirstOrDefault(pElement => pElement.Name.LocalName == "IDPrefix");
+            return new LordaliaXMLConfig { IDPrefix = vIDPrefix?.Value };
         }
 
         /// <summary>
@@ -64,7 +79,7 @@ namespace Infrastructure.Common.Utilities
         /// </summary>
         public static bool IsConnectedToInternet()
         {
-            throw new NotImplementedException();
+            return NetworkInterface.GetIsNetworkAvailable();
         }
 
         /// <summary>
@@ -72,14 +87,27 @@ namespace Infrastructure.Common.Utilities
         /// </summary>
         public static string GetContractUrl(int pChannelID)
         {
-            throw new NotImplementedException();
+            return new CommunicationWrapper(APIs.CRS).Get<string>("/ChannelContract/GetContractUrl?pChannelID=" + pChannelID);
         }
 
-        /// The current date and time of the venue.
+        /// <summary>
+        /// The current date and time of the venue (its time zone mTimeZoneID; the machine's when none).
         /// </summary>
         public static DateTime GetCurrentDateTime()
         {
-            throw new NotImplementedException();
+            if (string.IsNullOrEmpty(mTimeZoneID))
+            {
+                return DateTime.Now;
+            }
+            try
+            {
+                return TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.UtcNow, mTimeZoneID);
+            }
+            catch (TimeZoneNotFoundException)
+            {
+                // A zone that this machine does not know: its own time.
+                return DateTime.Now;
+            }
         }
 
         /// <summary>
@@ -87,7 +115,12 @@ namespace Infrastructure.Common.Utilities
         /// </summary>
         public static string GetCurrentIP()
         {
-            throw new NotImplementedException();
+            IPAddress vAddress = NetworkInterface.GetAllNetworkInterfaces()
+                .Where(pInterface => pInterface.OperationalStatus == OperationalStatus.Up && pInterface.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                .SelectMany(pInterface => pInterface.GetIPProperties().UnicastAddresses)
+                .Select(pUnicast => pUnicast.Address)
+                .FirstOrDefault(pIP => pIP.AddressFamily == AddressFamily.InterNetwork);
+            return (vAddress ?? IPAddress.Loopback).ToString();
         }
     }
 }
