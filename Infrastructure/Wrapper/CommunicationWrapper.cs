@@ -61,12 +61,32 @@ namespace Wrapper
 
         private string url(string pRoute)
         {
+            return ServiceURL(mApi.ToString(), pRoute);
+        }
+
+        /// <summary>
+        /// The address of pRoute at the service pService (a name of APIs or another service that the
+        /// settings WebServices:&lt;name&gt; name, such as Everlytic).
+        /// </summary>
+        public static string ServiceURL(string pService, string pRoute)
+        {
             string vBase;
-            if (!mURLs.TryGetValue(mApi.ToString(), out vBase) || string.IsNullOrEmpty(vBase))
+            if (!mURLs.TryGetValue(pService, out vBase) || string.IsNullOrEmpty(vBase))
             {
-                throw new InvalidOperationException("No address for the web service " + mApi + ": set WebServices:" + mApi + " in the settings.");
+                throw new InvalidOperationException("No address for the web service " + pService + ": set WebServices:" + pService + " in the settings.");
             }
             return vBase.TrimEnd('/') + "/" + pRoute.TrimStart('/');
+        }
+
+        /// <summary>
+        /// Sends pRequest (its content JSON) and reads the answer as T.
+        /// </summary>
+        internal static async Task<T> SendAsync<T>(HttpRequestMessage pRequest)
+        {
+            using (HttpResponseMessage vResponse = await mClient.SendAsync(pRequest).ConfigureAwait(false))
+            {
+                return await read<T>(vResponse).ConfigureAwait(false);
+            }
         }
 
         /// <summary>
