@@ -15,7 +15,8 @@ using Microsoft.AspNetCore.Http;
 namespace WebServicesStandIn
 {
     /// <summary>
-    /// Starts the stand-in at the address of the setting Urls (http://127.0.0.1:8540).
+    /// Starts the stand-in at the address of the setting Urls (--Urls), by default
+    /// http://127.0.0.1:8540, where the property server's settings WebServices:* point.
     /// </summary>
     public class Program
     {
@@ -41,6 +42,10 @@ namespace WebServicesStandIn
         {
             WebApplicationBuilder builder = WebApplication.CreateBuilder(pArgs);
             WebApplication app = builder.Build();
+            if (string.IsNullOrEmpty(builder.Configuration["Urls"]))
+            {
+                app.Urls.Add("http://127.0.0.1:8540");
+            }
             ConcurrentDictionary<string, List<Entry>> kept = new ConcurrentDictionary<string, List<Entry>>();
 
             app.Run(async pContext =>
