@@ -2340,3 +2340,63 @@ INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES
     ('SxReservationContacts', 1),
     ('SxSalesCategoryProducts', 1)
 GO
+
+-- stored procedures
+-- The procedures and functions that the parts call by name, each its own batch.
+
+-- Fixes the month rates: drops the rates of products that no longer exist, and gives a rate
+-- without an amount or an active flag 0 and active.
+CREATE PROCEDURE [dbo].[FixRates]
+AS
+BEGIN
+    SET NOCOUNT ON;
+    DELETE FROM SdMonthRates WHERE ProductID IS NULL OR ProductID NOT IN (SELECT P.ProductID FROM SdlProducts P WHERE P.ProductID IS NOT NULL);
+    UPDATE SdMonthRates SET Unit = 0 WHERE Unit IS NULL;
+    UPDATE SdMonthRates SET IsActive = 1 WHERE IsActive IS NULL;
+END
+GO
+
+-- Deletes the products that are not accommodation and that no transaction names, with their
+-- month rates.
+CREATE PROCEDURE [dbo].[DeleteProducts]
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SELECT P.ProductID INTO #DeleteProducts FROM SdlProducts P
+    WHERE NOT EXISTS (SELECT 1 FROM SdlProductTypes PT WHERE PT.ProductTypeID = P.ProductTypeID AND PT.ProductTypeType = 0)
+      AND NOT EXISTS (SELECT 1 FROM SdTransactions T WHERE T.ProductID = P.ProductID);
+    DELETE FROM SdMonthRates WHERE ProductID IN (SELECT ProductID FROM #DeleteProducts);
+    DELETE FROM SdlProducts WHERE ProductID IN (SELECT ProductID FROM #DeleteProducts);
+    DROP TABLE #DeleteProducts;
+END
+GO
+
+-- Deletes the history before @SelectedDate: the transactions in effect before it with their
+-- invoice lines, the invoices created before it and the reservations that departed before it.
+CREATE PROCEDURE [dbo].[ClearHistory]
+    @SelectedDate DATETIME
+AS
+BEGIN
+    SET NOCOUNT ON;
+    DELETE FROM SxInvoiceTransaction WHERE TransactionID IN (SELECT T.TransactionID FROM SdTransactions T WHERE T.DateEffective < @SelectedDate);
+    DELETE FROM SdTransactions WHERE DateEffective < @SelectedDate;
+    DELETE FROM SxInvoiceTransaction WHERE InvoiceID IN (SELECT I.InvoiceID FROM SdInvoices I WHERE I.DateCreated < @SelectedDate);
+    DELETE FROM SdInvoices WHERE DateCreated < @SelectedDate;
+    DELETE FROM SdReservations WHERE DateDepart < @SelectedDate;
+END
+GO
+
+-- Deletes the stock history before @SelectedDate: issues, transfers, losses, stock takes and
+-- goods returned.
+CREATE PROCEDURE [dbo].[ClearStockHistory]
+    @SelectedDate DATETIME
+AS
+BEGIN
+    SET NOCOUNT ON;
+    DELETE FROM SdlIssuedStock WHERE DateIssued < @SelectedDate;
+    DELETE FROM SdlStockTransfer WHERE TransferDate < @SelectedDate;
+    DELETE FROM SdlStockLoss WHERE DateCreated < @SelectedDate;
+    DELETE FROM SdlStockTake WHERE StockTakeDateTime < @SelectedDate;
+    DELETE FROM SdlGoodsReturnedDetail WHERE DateReturned < @SelectedDate;
+END
+GO

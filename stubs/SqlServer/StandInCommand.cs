@@ -15,7 +15,7 @@ namespace SqlServerStandIn
     /// Runs its T-SQL batch statement by statement: IF blocks and DECLARE/SET of variables are
     /// worked out here, the other statements run on SQLite in their rewritten form.
     /// </summary>
-    public sealed class StandInCommand : DbCommand
+    public sealed partial class StandInCommand : DbCommand
     {
         private readonly StandInParameterCollection mParameters = new StandInParameterCollection();
 
@@ -65,9 +65,9 @@ namespace SqlServerStandIn
 
         private int Run(bool pReader, out DbDataReader rReader)
         {
-            if (CommandType != CommandType.Text)
+            if (CommandType == CommandType.TableDirect)
             {
-                throw new NotSupportedException("SQL Server stand-in: stored procedures can't run on SQLite: " + CommandText);
+                throw new NotSupportedException("SQL Server stand-in: CommandType.TableDirect: " + CommandText);
             }
             StandInConnection connection = Connection as StandInConnection;
             if (connection == null || connection.State != ConnectionState.Open)
@@ -78,7 +78,12 @@ namespace SqlServerStandIn
             List<TSql.Node> nodes;
             try
             {
-                nodes = TSql.Parse(CommandText);
+                if (CommandType == CommandType.Text && StandInProcedures.Define(connection, (Transaction as StandInTransaction)?.Inner, CommandText))
+                {
+                    rReader = pReader ? new DataTableReader(new DataTable()) : null;
+                    return -1;
+                }
+                nodes = CommandType == CommandType.StoredProcedure ? CallOfCommand() : TSql.Parse(CommandText);
             }
             catch (Exception e) when (!(e is InvalidOperationException))
             {
@@ -94,6 +99,10 @@ namespace SqlServerStandIn
             mCaught = null;
             mTables = pReader && nodes.Exists(n => n.Sql == null || n.Variable != null) ? new List<DataTable>() : null;
             RunNodes(nodes);
+            if (CommandType == CommandType.StoredProcedure)
+            {
+                SetOutputs();
+            }
             if (mTables != null)
             {
                 Flush();
@@ -140,7 +149,16 @@ namespace SqlServerStandIn
                 }
                 if (node.Return)
                 {
+                    if (node.Sql != null)
+                    {
+                        Flush();
+                        mReturnValue = Scalar("SELECT " + node.Sql);
+                    }
                     mReturned = true;
+                }
+                else if (node.Call != null)
+                {
+                    RunCall(node);
                 }
                 else if (node.Throw)
                 {
@@ -286,7 +304,7 @@ namespace SqlServerStandIn
             command.Transaction = mInnerTransaction;
             command.CommandText = pSql;
             command.CommandTimeout = CommandTimeout == 0 ? int.MaxValue / 1000 : CommandTimeout;
-            foreach (DbParameter parameter in mParameters)
+            foreach (DbParameter parameter in mDepth > 0 ? new StandInParameterCollection() : mParameters)
             {
                 string name = parameter.ParameterName.StartsWith("@") ? parameter.ParameterName : "@" + parameter.ParameterName;
                 command.Parameters.AddWithValue(name, ToSqlite(parameter.Value, parameter.DbType));

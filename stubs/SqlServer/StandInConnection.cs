@@ -70,6 +70,7 @@ namespace SqlServerStandIn
                 journal.ExecuteNonQuery();
             }
             TSqlFunctions.Register(mInner);
+            StandInProcedures.RegisterFunctions(this);
         }
 
         public override void Close()
@@ -82,8 +83,14 @@ namespace SqlServerStandIn
         protected override DbTransaction BeginDbTransaction(IsolationLevel pIsolationLevel)
         {
             Open();
-            return new StandInTransaction(this, mInner.BeginTransaction());
+            Current = new StandInTransaction(this, mInner.BeginTransaction());
+            return Current;
         }
+
+        /// <summary>
+        /// The transaction that is open on the connection, in which a function's SQL runs.
+        /// </summary>
+        internal StandInTransaction Current { get; set; }
 
         protected override DbCommand CreateDbCommand()
         {
@@ -143,17 +150,28 @@ namespace SqlServerStandIn
         public override void Commit()
         {
             Inner.Commit();
+            End();
         }
 
         public override void Rollback()
         {
             Inner.Rollback();
+            End();
+        }
+
+        private void End()
+        {
+            if (mConnection.Current == this)
+            {
+                mConnection.Current = null;
+            }
         }
 
         protected override void Dispose(bool pDisposing)
         {
             if (pDisposing)
             {
+                End();
                 Inner.Dispose();
             }
             base.Dispose(pDisposing);

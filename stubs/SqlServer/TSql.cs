@@ -13,7 +13,7 @@ namespace SqlServerStandIn
     /// string +, N'..', #temp tables, SELECT INTO, UPDATE .. FROM, CREATE TABLE and SEQUENCE,
     /// identity values. Anything else is left to SQLite, which rejects what it can't run.
     /// </summary>
-    internal static class TSql
+    internal static partial class TSql
     {
         #region Tokens
 
@@ -145,6 +145,19 @@ namespace SqlServerStandIn
             public bool Try;
             public bool Throw;
             public string Execute;
+            public string Call;
+            public List<Argument> Arguments = new List<Argument>();
+        }
+
+        /// <summary>
+        /// An argument of a procedure's call: the parameter that it names (null for one given by
+        /// its place), its value's expression, and whether it takes the parameter's value back.
+        /// </summary>
+        internal sealed class Argument
+        {
+            public string Name;
+            public string Expression;
+            public bool Output;
         }
 
         private static readonly HashSet<string> mStarts = new HashSet<string>
@@ -279,7 +292,8 @@ namespace SqlServerStandIn
             }
             if (first.Is("RETURN"))
             {
-                return new List<Node> { new Node { Return = true } };
+                string value = Expression(statement.Skip(1).ToList());
+                return new List<Node> { new Node { Return = true, Sql = value.Length > 0 ? value : null } };
             }
             if (first.Is("EXEC") || first.Is("EXECUTE"))
             {
@@ -316,6 +330,29 @@ namespace SqlServerStandIn
             {
                 string[] column = words[2].Value.Trim('\'').Split('.');
                 return new List<Node> { new Node { Sql = "ALTER TABLE " + column[0] + " RENAME COLUMN " + column[1] + " TO " + words[4].Value.Trim('\'') } };
+            }
+            if (words.Count > 1 && words[1].Kind == Kind.Word && !words[1].Value.StartsWith("@") && !words[1].Value.StartsWith("sp_", StringComparison.OrdinalIgnoreCase))
+            {
+                Node call = new Node { Call = words[1].Value.Trim('"') };
+                foreach (List<Token> item in SplitTop(pStatement.Skip(pStatement.IndexOf(words[1]) + 1).ToList(), ","))
+                {
+                    List<Token> argument = item.Where(t => t.Kind != Kind.Space).ToList();
+                    if (argument.Count == 0) continue;
+                    Argument given = new Argument();
+                    if (argument[argument.Count - 1].Is("OUTPUT") || argument[argument.Count - 1].Is("OUT"))
+                    {
+                        given.Output = true;
+                        argument.RemoveAt(argument.Count - 1);
+                    }
+                    if (argument.Count > 2 && argument[0].Value.StartsWith("@") && argument[1].Value == "=")
+                    {
+                        given.Name = argument[0].Value;
+                        argument.RemoveRange(0, 2);
+                    }
+                    given.Expression = Expression(item.SkipWhile(t => t != argument[0]).TakeWhile(t => !t.Is("OUTPUT") && !t.Is("OUT")).ToList());
+                    call.Arguments.Add(given);
+                }
+                return new List<Node> { call };
             }
             throw new NotSupportedException("EXEC is not run by the stand-in: " + Join(pStatement));
         }
