@@ -633,10 +633,12 @@ CREATE TABLE [dbo].[SdlContactTypes] (
 GO
 
 CREATE TABLE [dbo].[SdlExpenseTypes] (
+    [Description] nvarchar(max) NULL,
     [ExpenseTypeID] int NULL,
     [IsActive] bit NULL DEFAULT ((1)),
     [Name] nvarchar(255) NULL,
-    [RepByEffDate] datetime NULL
+    [RepByEffDate] datetime NULL,
+    [ShowRefund] bit NULL DEFAULT ((0))
 )
 GO
 
@@ -662,8 +664,10 @@ GO
 CREATE TABLE [dbo].[SdlGoodsOnHand] (
     [BalanceAvail] money NULL,
     [DateTimeReceived] datetime NULL,
+    [GoodsOnHandID] int IDENTITY(1,1) NOT NULL,
     [ProductID] int NULL,
-    [StorageAreaID] int NULL
+    [StorageAreaID] int NULL,
+    [UnitCost] money NULL
 )
 GO
 
@@ -743,6 +747,10 @@ CREATE TABLE [dbo].[SdlLanguages] (
 GO
 
 CREATE TABLE [dbo].[SdlLevies] (
+    [AccomOnly] bit NULL DEFAULT ((0)),
+    [Amount] decimal(18, 4) NULL,
+    [AmountType] int NULL,
+    [Description] nvarchar(max) NULL,
     [IsActive] bit NULL DEFAULT ((1)),
     [LevyID] int NULL,
     [Name] nvarchar(255) NULL
@@ -818,9 +826,12 @@ CREATE TABLE [dbo].[SdlPastelMappings] (
 GO
 
 CREATE TABLE [dbo].[SdlPaymentTypes] (
+    [Description] nvarchar(max) NULL,
+    [DispSelection] bit NULL DEFAULT ((0)),
     [IsActive] bit NULL DEFAULT ((1)),
     [Name] nvarchar(255) NULL,
     [PaymentTypeID] int NULL,
+    [ProductTypeID] int NULL,
     [ShowRefund] bit NULL DEFAULT ((0))
 )
 GO
@@ -836,40 +847,59 @@ CREATE TABLE [dbo].[SdlPOSRevenueCentres] (
 GO
 
 CREATE TABLE [dbo].[SdlProducts] (
+    [BarCode] nvarchar(255) NULL,
     [CategoryID2] int NULL,
     [CategoryID3] int NULL,
     [CategoryID4] int NULL,
     [CategoryID5] int NULL,
+    [ChargeOnArrival] bit NULL DEFAULT ((0)),
     [CostPrice] money NULL,
     [Description] nvarchar(max) NULL,
+    [DisplaySequence] int NULL,
     [ExcludeFromSurveys] bit NULL DEFAULT ((0)),
     [IsActive] bit NULL DEFAULT ((1)),
     [IsBulkProduct] bit NULL DEFAULT ((0)),
+    [IsGeneralExpense] bit NULL DEFAULT ((0)),
     [IsHidden] bit NULL DEFAULT ((0)),
     [IsRecipe] bit NULL DEFAULT ((0)),
     [IsSmallProduct] bit NULL DEFAULT ((0)),
     [IsTaxable] bit NULL DEFAULT ((0)),
     [LocationID] int NULL,
     [MasterProductID] int NULL,
+    [MealCategoryID] int NULL,
+    [MeasurementTypeID] int NULL,
     [Name] nvarchar(255) NULL,
     [Price] money NULL,
     [ProductID] int NULL,
     [ProductTypeID] int NULL,
+    [ProfitMargin] decimal(18, 4) NULL,
+    [ReOrderLevel] decimal(18, 4) NULL,
+    [SalesQuantity] decimal(18, 4) NULL,
+    [ScaleProdID] int NULL,
     [SmallUnitProductID] int NULL,
     [StockItem] bit NULL DEFAULT ((0)),
-    [SubCategoryID] int NULL
+    [SubCategoryID] int NULL,
+    [TelExt] nvarchar(255) NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdlProductTypes] (
+    [AlwaysVisible] bit NULL DEFAULT ((0)),
+    [ChildPolicy] nvarchar(max) NULL,
     [Description] nvarchar(max) NULL,
+    [DisplayDateTime] datetime NULL,
+    [InternetDescription] nvarchar(max) NULL,
     [Is24Hours] bit NULL DEFAULT ((0)),
+    [IsActive] bit NULL DEFAULT ((1)),
+    [IsConferenceRoom] bit NULL DEFAULT ((0)),
+    [IsGhostRoom] bit NULL DEFAULT ((0)),
     [IsMiniBar] bit NULL DEFAULT ((0)),
     [MaxPax] int NULL,
     [Name] nvarchar(255) NULL,
     [ProductTypeID] int NULL,
     [ProductTypeType] int NULL,
-    [StorageAreas] nvarchar(255) NULL
+    [StorageAreas] nvarchar(255) NULL,
+    [VideoLink] nvarchar(255) NULL
 )
 GO
 
@@ -960,6 +990,7 @@ CREATE TABLE [dbo].[SdlReservationTypes] (
 GO
 
 CREATE TABLE [dbo].[SdlSalesProductTypes] (
+    [IsActive] bit NULL DEFAULT ((1)),
     [Name] nvarchar(255) NULL,
     [SalesProductTypeID] int NULL
 )
@@ -1025,16 +1056,21 @@ CREATE TABLE [dbo].[SdlStorageAreas] (
 GO
 
 CREATE TABLE [dbo].[SdlSubCategories] (
+    [IsActive] bit NULL DEFAULT ((1)),
     [Name] nvarchar(255) NULL,
     [SubCategoryID] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdlTaxes] (
+    [ESDTaxCategoryCode] nvarchar(255) NULL,
     [IsActive] bit NULL DEFAULT ((1)),
+    [IsDefault] bit NULL DEFAULT ((0)),
     [Name] nvarchar(255) NULL,
     [Percentage] decimal(18, 4) NULL,
     [RuleActive] bit NULL DEFAULT ((0)),
+    [RulePercentage] decimal(18, 4) NULL,
+    [RuleRefNumber] int NULL,
     [TaxID] int NULL
 )
 GO
@@ -1047,6 +1083,7 @@ GO
 
 CREATE TABLE [dbo].[SdMonthRates] (
     [IsActive] bit NULL DEFAULT ((1)),
+    [MonthRateID] int NULL,
     [MonthVal] int NULL,
     [ProductID] int NULL,
     [RateNameID] int NULL,
@@ -2339,4 +2376,40 @@ INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES
     ('SxReservationBillAccounts', 1),
     ('SxReservationContacts', 1),
     ('SxSalesCategoryProducts', 1)
+GO
+
+-- products, stock, recipes, rates, taxes and levies
+CREATE TABLE [dbo].[SxExpenseTypeTax] (
+    [ExpenseTypeID] int NULL,
+    [TaxID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SxPackageLevy] (
+    [LevyID] int NULL,
+    [LevyRateType] int NULL,
+    [PackageID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SxProductStorageArea] (
+    [ProductID] int NULL,
+    [StorageAreaID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlProductVolumes] (
+    [AmountInML] int NULL,
+    [IsBulk] bit NULL DEFAULT ((0)),
+    [Name] nvarchar(255) NULL,
+    [VolumeID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlProductWeights] (
+    [AmountInMG] int NULL,
+    [IsBulk] bit NULL DEFAULT ((0)),
+    [Name] nvarchar(255) NULL,
+    [WeightID] int NULL
+)
 GO

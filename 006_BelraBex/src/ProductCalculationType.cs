@@ -12,7 +12,8 @@ namespace BelraBex
         /// </summary>
         public static SdlCache.CalculationType CalculateAmountsFromPriceExcl(decimal pPriceExcl, decimal pCostPrice, decimal pTaxPercentage = 0, bool pTaxable = false)
         {
-            throw new NotImplementedException();
+            // A price that excludes tax has no tax to take out: the gross profit is worked on it as it is.
+            return SdlCache.CalculateAmountsFromPriceIncl(pPriceExcl, pCostPrice, 0, false);
         }
     }
 }

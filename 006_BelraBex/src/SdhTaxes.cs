@@ -14,12 +14,19 @@ namespace BelraBex
     /// </summary>
     public class SdhTaxes
     {
+        private const string TaxColumns = "T.TaxID,T.Name,T.Percentage,T.IsActive,T.RuleActive,T.RulePercentage,T.RuleRefNumber,T.ESDTaxCategoryCode";
+
+        /// <summary>
+        /// The number of nights after which the long-stay rule of a tax applies to accommodation.
+        /// </summary>
+        private const int LongStayNights = 28;
+
         /// <summary>
         /// The tax included in pAmount at pTaxPercentage.
         /// </summary>
         public static decimal CalcTax(decimal pAmount, decimal pTaxPercentage)
         {
-            throw new NotImplementedException();
+            return (100m + pTaxPercentage) == 0m ? 0m : pAmount * pTaxPercentage / (100m + pTaxPercentage);
         }
 
         /// <summary>
@@ -27,7 +34,8 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<TaxInfo>> GetTaxInfos(int pCategoryID, int pReservationID, bool pIsMainCategory)
         {
-            throw new NotImplementedException();
+            return ToTaxInfos(await SdhQuery.Rows("SELECT " + TaxColumns + " FROM SdlTaxes T WITH (NOLOCK) INNER JOIN SxProductTypeTax X WITH (NOLOCK) ON X.TaxID=T.TaxID " +
+                "WHERE X.ProductTypeID=@CategoryID AND ISNULL(X.IsMainCategory,0)=@IsMain ORDER BY T.TaxID", "@CategoryID", pCategoryID, "@IsMain", pIsMainCategory));
         }
 
         /// <summary>
@@ -35,7 +43,8 @@ namespace BelraBex
         /// </summary>
         public static List<TaxInfo> GetExpenseTaxInfos(int pExpenseTypeID)
         {
-            throw new NotImplementedException();
+            return ToTaxInfos(SdhQuery.Rows("SELECT " + TaxColumns + " FROM SdlTaxes T WITH (NOLOCK) INNER JOIN SxExpenseTypeTax X WITH (NOLOCK) ON X.TaxID=T.TaxID " +
+                "WHERE X.ExpenseTypeID=@ExpenseTypeID ORDER BY T.TaxID", "@ExpenseTypeID", pExpenseTypeID).GetAwaiter().GetResult());
         }
 
         /// <summary>
@@ -43,15 +52,17 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<TaxInfo>> GetLevyTaxInfos(int pLevyID)
         {
-            throw new NotImplementedException();
+            return ToTaxInfos(await SdhQuery.Rows("SELECT " + TaxColumns + " FROM SdlTaxes T WITH (NOLOCK) INNER JOIN SxLevyTax X WITH (NOLOCK) ON X.TaxID=T.TaxID " +
+                "WHERE X.LevyID=@LevyID ORDER BY T.TaxID", "@LevyID", pLevyID));
         }
 
         /// <summary>
-        /// The accommodation taxes of the quote pQuoteID for the product pProductID.
+        /// The accommodation taxes of the quote pQuoteID for the product pProductID: those of
+        /// the product's category.
         /// </summary>
         public static async Task<List<TaxInfo>> GetQuoteAccomTaxInfos(int pQuoteID, int pProductID)
         {
-            throw new NotImplementedException();
+            return await GetTaxInfos(SdhProduct.GetProductTypeID(pProductID), -1, false);
         }
 
         /// <summary>
@@ -59,7 +70,7 @@ namespace BelraBex
         /// </summary>
         public static decimal GetTaxPercentage(int pTaxID, int pRateNameID)
         {
-            throw new NotImplementedException();
+            return (decimal)GetTaxInfo(pTaxID).mPercentage;
         }
 
         /// <summary>
@@ -67,15 +78,33 @@ namespace BelraBex
         /// </summary>
         public static decimal CalculateTax(out bool pIsLongStay, decimal pAmount, int pTaxID, int pProductID, DateTime pDateEffective, ref string pTaxLabel, decimal pQuantity, bool pForceLongStayRule, int pRateNameID)
         {
-            throw new NotImplementedException();
+            return CalculateTax(out pIsLongStay, pAmount, pTaxID, pProductID, pDateEffective, pDateEffective, ref pTaxLabel, pQuantity, pForceLongStayRule, pRateNameID);
         }
 
         /// <summary>
         /// The tax pTaxID in pAmount for a stay from pDateArrival to pDateDeparture; pIsLongStay tells whether the long-stay rule applied and pTaxLabel gets the tax label.
+        /// The long-stay rule (the tax's rule percentage) applies to accommodation when the tax's
+        /// rule is active and the stay is longer than LongStayNights or the rule is forced.
         /// </summary>
         public static decimal CalculateTax(out bool pIsLongStay, decimal pAmount, int pTaxID, int pProductID, DateTime pDateArrival, DateTime pDateDeparture, ref string pTaxLabel, decimal pQuantity, bool pForceLongStayRule, int pRateNameID)
         {
-            throw new NotImplementedException();
+            pIsLongStay = false;
+            TaxInfo lTax = GetTaxInfo(pTaxID);
+            if (lTax.mTaxID <= 0 || !lTax.mIsActive)
+            {
+                return 0m;
+            }
+            if (!string.IsNullOrEmpty(lTax.mESDTaxCategoryCode))
+            {
+                pTaxLabel = lTax.mESDTaxCategoryCode;
+            }
+            decimal lPercentage = (decimal)lTax.mPercentage;
+            if (lTax.mRuleActive && (pForceLongStayRule || (pDateDeparture.Date - pDateArrival.Date).TotalDays > LongStayNights) && SdhProduct.IsAccommodation(pProductID))
+            {
+                pIsLongStay = true;
+                lPercentage = (decimal)lTax.mRulePercentage;
+            }
+            return Math.Round(CalcTax(pAmount, lPercentage), 2, MidpointRounding.AwayFromZero);
         }
 
         /// <summary>
@@ -83,22 +112,50 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<int>> GetTaxIDs(int pCategoryID, bool pIsMainCategory = false)
         {
-            throw new NotImplementedException();
-        }
-
-        /// The ID of the venue's default tax.
-        /// </summary>
-        public static int GetDefaultTaxID()
-        {
-            throw new NotImplementedException();
+            List<int> lIDs = new List<int>();
+            foreach (TaxInfo lTax in await GetTaxInfos(pCategoryID, -1, pIsMainCategory))
+            {
+                lIDs.Add(lTax.mTaxID);
+            }
+            return lIDs;
         }
 
         /// <summary>
-        /// The tax of the given ID.
+        /// The ID of the venue's default tax: the active tax marked IsDefault, else the first
+        /// active one; -1 when there is none.
+        /// </summary>
+        public static int GetDefaultTaxID()
+        {
+            return DBUtils.SQLObjectGetId(SdhQuery.Scalar("SELECT TOP 1 TaxID FROM SdlTaxes WITH (NOLOCK) WHERE IsActive=@Active ORDER BY ISNULL(IsDefault,0) DESC,TaxID", "@Active", true).GetAwaiter().GetResult());
+        }
+
+        /// <summary>
+        /// The tax of the given ID; an empty one (mTaxID 0) when there is none.
         /// </summary>
         public static TaxInfo GetTaxInfo(int pTaxID)
         {
-            throw new NotImplementedException();
+            List<TaxInfo> lTaxes = ToTaxInfos(SdhQuery.Rows("SELECT " + TaxColumns + " FROM SdlTaxes T WITH (NOLOCK) WHERE T.TaxID=@TaxID", "@TaxID", pTaxID).GetAwaiter().GetResult());
+            return lTaxes.Count > 0 ? lTaxes[0] : new TaxInfo();
+        }
+
+        private static List<TaxInfo> ToTaxInfos(System.Data.DataTable pRows)
+        {
+            List<TaxInfo> lTaxes = new List<TaxInfo>();
+            foreach (System.Data.DataRow lRow in pRows.Rows)
+            {
+                lTaxes.Add(new TaxInfo
+                {
+                    mTaxID = DBUtils.SQLObjectGetId(lRow[0]),
+                    mName = DBUtils.SQLObjectGetString(lRow[1]),
+                    mPercentage = (double)DBUtils.SQLObjectGetDecimal(lRow[2]),
+                    mIsActive = DBUtils.SQLGetObjectBoolean(lRow[3]),
+                    mRuleActive = DBUtils.SQLGetObjectBoolean(lRow[4]),
+                    mRulePercentage = (double)DBUtils.SQLObjectGetDecimal(lRow[5]),
+                    mRuleRefNumber = DBUtils.SQLGetObjectZeroId(lRow[6]),
+                    mESDTaxCategoryCode = DBUtils.SQLObjectGetString(lRow[7])
+                });
+            }
+            return lTaxes;
         }
     }
 }

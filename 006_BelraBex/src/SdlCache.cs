@@ -85,7 +85,7 @@ namespace BelraBex
 
         public static T DeepCopy<T>(T pObject)
         {
-            throw new NotImplementedException();
+            return pObject == null ? default : Newtonsoft.Json.JsonConvert.DeserializeObject<T>(Newtonsoft.Json.JsonConvert.SerializeObject(pObject));
         }
 
         /// <summary>
@@ -93,7 +93,12 @@ namespace BelraBex
         /// </summary>
         public static CalculationType CalculateAmountsFromPriceIncl(decimal pPriceIncl, decimal pCostPrice, decimal pTaxPercentage = 0, bool pTaxable = false)
         {
-            throw new NotImplementedException();
+            // A taxable price includes pTaxPercentage of tax; the gross profit is on the price excluding it.
+            CalculationType lAmounts = new CalculationType();
+            lAmounts.mPriceExcl = pTaxable ? pPriceIncl - BelraBex.SdhTaxes.CalcTax(pPriceIncl, pTaxPercentage) : pPriceIncl;
+            lAmounts.mGpAmount = lAmounts.mPriceExcl - pCostPrice;
+            lAmounts.mGpPercentage = lAmounts.mPriceExcl == 0m ? 0m : lAmounts.mGpAmount / lAmounts.mPriceExcl * 100m;
+            return lAmounts;
         }
 
         /// <summary>
@@ -111,7 +116,7 @@ namespace BelraBex
         /// </summary>
         public static bool IsZero(decimal pAmount)
         {
-            throw new NotImplementedException();
+            return Math.Round(pAmount, 2, MidpointRounding.AwayFromZero) == 0m;
         }
 
         /// <summary>
@@ -124,7 +129,7 @@ namespace BelraBex
         /// </summary>
         public static bool IsOnlineChannel(int pChannelID)
         {
-            throw new NotImplementedException();
+            return pChannelID != (int)Channels.eWeb;
         }
 
         /// The venue's payment types.
@@ -201,7 +206,18 @@ namespace BelraBex
         /// </summary>
         public static List<DateTime> GetDates(DateTime pDateArrival, DateTime pDateDeparture, bool pIsGroupBooking)
         {
-            throw new NotImplementedException();
+            // A night a date up to the departure; a group (conference) booking has the day of
+            // departure too, and a stay that begins and ends on one day has that day.
+            List<DateTime> lDates = new List<DateTime>();
+            for (DateTime lDate = pDateArrival.Date; lDate < pDateDeparture.Date || (pIsGroupBooking && lDate == pDateDeparture.Date); lDate = lDate.AddDays(1))
+            {
+                lDates.Add(lDate);
+            }
+            if (lDates.Count == 0)
+            {
+                lDates.Add(pDateArrival.Date);
+            }
+            return lDates;
         }
 
         public static List<SdlMealCategoryModel> MealCategories { get; set; }
@@ -232,7 +248,7 @@ namespace BelraBex
         /// </summary>
         public static SdlUserModel GetUser(int pUserID)
         {
-            throw new NotImplementedException();
+            return Users?.Find(U => U.UserID == pUserID);
         }
 
         /// <summary>
@@ -303,7 +319,7 @@ namespace BelraBex
         /// </summary>
         public static System.Data.DataTable GetDataTable(System.Data.DataSet pDataSet)
         {
-            throw new NotImplementedException();
+            return pDataSet != null && pDataSet.Tables.Count > 0 ? pDataSet.Tables[0] : null;
         }
 
         /// <summary>

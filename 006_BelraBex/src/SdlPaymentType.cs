@@ -19,23 +19,39 @@ namespace BelraBex
         /// </summary>
         public static bool IsRefund(int pPaymentTypeID)
         {
-            throw new NotImplementedException();
+            return DBUtils.SQLGetObjectBoolean(SdhQuery.Scalar("SELECT ShowRefund FROM SdlPaymentTypes WITH (NOLOCK) WHERE PaymentTypeID=@PaymentTypeID", "@PaymentTypeID", pPaymentTypeID).GetAwaiter().GetResult());
         }
 
         /// <summary>
-        /// The description of the payment type pPaymentTypeID.
+        /// The description of the payment type pPaymentTypeID, its name where it has none.
         /// </summary>
         public static string GetPaymentTypeDescription(int pPaymentTypeID)
         {
-            throw new NotImplementedException();
+            return DBUtils.SQLObjectGetString(SdhQuery.Scalar("SELECT CASE WHEN ISNULL(Description,'')='' THEN Name ELSE Description END FROM SdlPaymentTypes WITH (NOLOCK) WHERE PaymentTypeID=@PaymentTypeID", "@PaymentTypeID", pPaymentTypeID).GetAwaiter().GetResult());
         }
 
         /// <summary>
         /// The payment types of the venue.
         /// </summary>
-        public static Task<List<SdlPaymentTypeModel>> LoadAll(bool pActiveOnly)
+        public static async Task<List<SdlPaymentTypeModel>> LoadAll(bool pActiveOnly)
         {
-            throw new NotImplementedException();
+            List<SdlPaymentTypeModel> lTypes = new List<SdlPaymentTypeModel>();
+            foreach (System.Data.DataRow lRow in (await SdhQuery.Rows("SELECT PaymentTypeID,Name,Description,IsActive,ShowRefund,DispSelection,ProductTypeID FROM SdlPaymentTypes WITH (NOLOCK)" +
+                (pActiveOnly ? " WHERE IsActive=@Active" : "") + " ORDER BY Name", "@Active", true)).Rows)
+            {
+                lTypes.Add(new SdlPaymentTypeModel
+                {
+                    PaymentTypeID = DBUtils.SQLObjectGetId(lRow[0]),
+                    ID = DBUtils.SQLObjectGetId(lRow[0]),
+                    Name = DBUtils.SQLObjectGetString(lRow[1]),
+                    Description = DBUtils.SQLObjectGetString(lRow[2]),
+                    IsActive = DBUtils.SQLGetObjectBoolean(lRow[3]),
+                    ShowAsRefund = DBUtils.SQLGetObjectBoolean(lRow[4]),
+                    DispSelection = DBUtils.SQLGetObjectBoolean(lRow[5]),
+                    ProductTypeID = DBUtils.SQLObjectGetId(lRow[6])
+                });
+            }
+            return lTypes;
         }
 
         /// <summary>
@@ -43,7 +59,7 @@ namespace BelraBex
         /// </summary>
         public static string GetPaymentTypeName(int pPaymentTypeID)
         {
-            throw new NotImplementedException();
+            return DBUtils.SQLObjectGetString(SdhQuery.Scalar("SELECT Name FROM SdlPaymentTypes WITH (NOLOCK) WHERE PaymentTypeID=@PaymentTypeID", "@PaymentTypeID", pPaymentTypeID).GetAwaiter().GetResult());
         }
     }
 }

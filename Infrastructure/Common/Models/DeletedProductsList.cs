@@ -5,5 +5,12 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class DeletedProductsList
     {
+        public int ID { get; set; }
+        public string Name { get; set; }
+
+        /// <summary>
+        /// What was deleted: Product, Category, SubCategory or MainCategory.
+        /// </summary>
+        public string Kind { get; set; }
     }
 }

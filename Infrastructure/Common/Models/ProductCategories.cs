@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
@@ -5,5 +7,12 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class ProductCategories
     {
+        public int ProductTypeID { get; set; }
+        public string ProductTypeName { get; set; }
+
+        /// <summary>
+        /// The further categories of the product.
+        /// </summary>
+        public List<SdhProductTypeModel> Categories { get; set; }
     }
 }
