@@ -491,7 +491,11 @@ GO
 CREATE TABLE [dbo].[SdClosingStock] (
     [ClosingStockID] int NULL,
     [ClosingStockListID] int NULL,
-    [DayEndID] int NULL
+    [CostValue] money NULL,
+    [DayEndID] int NULL,
+    [ProductID] int NULL,
+    [StorageAreaID] int NULL,
+    [Units] decimal(18, 4) NULL
 )
 GO
 
@@ -503,13 +507,20 @@ GO
 
 CREATE TABLE [dbo].[SdClosingStockList] (
     [ClosingStockListID] int NULL,
-    [SalesReconID] int NULL
+    [DateCreated] datetime NULL,
+    [SalesReconID] int NULL,
+    [UserID] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdClosingStockOnHandData] (
+    [BalanceAvail] money NULL,
     [ClosingStockDataID] int NULL,
-    [ClosingStockListID] int NULL
+    [ClosingStockListID] int NULL,
+    [DateTimeReceived] datetime NULL,
+    [ProductID] int NULL,
+    [StorageAreaID] int NULL,
+    [UnitCost] money NULL
 )
 GO
 
@@ -675,6 +686,7 @@ CREATE TABLE [dbo].[SdlGoodsReceivedDetail] (
     [Discount] money NULL,
     [GoodsID] int NULL,
     [GoodsOnHand] decimal(18, 4) NULL,
+    [MeasurementID] int NULL,
     [NumUnitsReceived] money NULL,
     [NumUnitsReturned] money NULL,
     [OrderNumber] nvarchar(255) NULL,
@@ -1004,6 +1016,12 @@ GO
 
 CREATE TABLE [dbo].[SdlStockLoss] (
     [DateCreated] datetime NULL,
+    [PosTabID] int NULL,
+    [ProductID] int NULL,
+    [Quantity] decimal(18, 4) NULL,
+    [Reason] nvarchar(255) NULL,
+    [SalesDepartmentID] int NULL,
+    [StorageAreaID] int NULL,
     [TransactionID] int NULL
 )
 GO

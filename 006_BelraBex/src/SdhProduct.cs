@@ -247,21 +247,8 @@ namespace BelraBex
         /// </summary>
         public static async Task<decimal> GetAvgPrice(SdhProductModel pProduct, decimal pQuantity)
         {
-            DataTable lLayers = await SdhQuery.Rows("SELECT BalanceAvail,UnitCost FROM SdlGoodsOnHand WITH (NOLOCK) WHERE ProductID=@ProductID AND BalanceAvail > 0 ORDER BY DateTimeReceived",
-                "@ProductID", pProduct.ProductID);
-            decimal lUnits = 0m;
-            decimal lCost = 0m;
-            foreach (DataRow lLayer in lLayers.Rows)
-            {
-                decimal lTake = pQuantity > 0 ? Math.Min(pQuantity - lUnits, DBUtils.SQLObjectGetDecimal(lLayer[0])) : DBUtils.SQLObjectGetDecimal(lLayer[0]);
-                if (lTake <= 0)
-                {
-                    break;
-                }
-                lUnits += lTake;
-                lCost += lTake * DBUtils.SQLObjectGetDecimal(lLayer[1]);
-            }
-            return lUnits > 0 ? lCost / lUnits : pProduct.CostPrice;
+            ProductCostPrices lPrices = await GoodsOnHand.CostOfUnits(pProduct.ProductID, -1, pQuantity);
+            return lPrices.TotalCostPrice == 0m ? pProduct.CostPrice : lPrices.AverageCostPrice;
         }
 
         /// <summary>

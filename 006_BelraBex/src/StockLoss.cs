@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Threading.Tasks;
@@ -19,7 +20,9 @@ namespace BelraBex
         /// </summary>
         public static async Task Save(StockLossModel pModel)
         {
-            throw new NotImplementedException();
+            await SdhQuery.Execute("INSERT INTO SdlStockLoss (TransactionID,PosTabID,ProductID,Quantity,Reason,SalesDepartmentID,StorageAreaID,DateCreated) VALUES (@TransactionID,@PosTabID,@ProductID,@Quantity,@Reason,@DepartmentID,@AreaID,@Date)",
+                "@TransactionID", DBUtils.SQLSetIdParm(pModel.TransactionID), "@PosTabID", DBUtils.SQLSetIdParm(pModel.PosTabID), "@ProductID", DBUtils.SQLSetIdParm(pModel.ProductID), "@Quantity", pModel.Quantity,
+                "@Reason", pModel.Reason, "@DepartmentID", DBUtils.SQLSetIdParm(pModel.SalesDepartmentID), "@AreaID", DBUtils.SQLSetIdParm(pModel.StorageAreaID), "@Date", Infrastructure.Common.Utilities.Methods.GetCurrentDate());
         }
     }
 }

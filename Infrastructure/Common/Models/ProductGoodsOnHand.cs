@@ -5,5 +5,11 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class ProductGoodsOnHand
     {
+        public int ProductID { get; set; }
+        public int MasterProductID { get; set; }
+        public string Name { get; set; }
+        public int StorageAreaID { get; set; }
+        public decimal BalanceAvail { get; set; }
+        public decimal AverageCostPrice { get; set; }
     }
 }

@@ -1,3 +1,5 @@
+using System;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
@@ -5,5 +7,15 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class StockTransferHistorySearchParams
     {
+        public DateTime DateFrom { get; set; }
+        public DateTime DateTo { get; set; }
+
+        /// <summary>
+        /// The product, the storage areas and the user; not positive for any.
+        /// </summary>
+        public int ProductID { get; set; }
+        public int FromStorageAreaID { get; set; }
+        public int ToStorageAreaID { get; set; }
+        public int UserID { get; set; }
     }
 }
