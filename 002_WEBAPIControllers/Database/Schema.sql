@@ -964,7 +964,12 @@ CREATE TABLE [dbo].[SdlRateNames] (
 GO
 
 CREATE TABLE [dbo].[SdlRecipeProductsQty] (
-    [CostPrice] money NULL
+    [CostPrice] money NULL,
+    [DateFrom] datetime NULL,
+    [DateTo] datetime NULL,
+    [ProductID] int NULL,
+    [Qty] decimal(18, 4) NULL,
+    [RecipeID] int NULL
 )
 GO
 
@@ -2429,5 +2434,15 @@ CREATE TABLE [dbo].[SdlProductWeights] (
     [IsBulk] bit NULL DEFAULT ((0)),
     [Name] nvarchar(255) NULL,
     [WeightID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlRecipeSalesData] (
+    [CostPrice] money NULL,
+    [ProductID] int NULL,
+    [Quantity] decimal(18, 4) NULL,
+    [RecipeID] int NULL,
+    [StorageAreaID] int NULL,
+    [TransactionID] int NULL
 )
 GO
