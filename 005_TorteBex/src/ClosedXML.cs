@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
+using System.IO;
+using BelraBex;
 using ClosedXML.Excel;
 
 namespace TorteBex
@@ -25,11 +28,25 @@ namespace TorteBex
 
         #endregion
 
+        #region Fields
+
+        /// <summary>
+        /// The number format that keeps a value as the text that was written.
+        /// </summary>
+        private const string TEXT_FORMAT = "@";
+
+        private XLWorkbook mWorkBook;
+        private IXLWorksheet mSheet;
+        private Dictionary<IXLWorksheet, List<int>> mColumnHeaderRows = new Dictionary<IXLWorksheet, List<int>>();
+        private Dictionary<string, List<(IXLWorksheet, int)>> mNamedRows = new Dictionary<string, List<(IXLWorksheet, int)>>();
+
+        #endregion
+
         #region Properties
 
         public XLWorkbook WorkBook
         {
-            get { throw new NotImplementedException(); }
+            get { return mWorkBook; }
         }
 
         #endregion
@@ -38,7 +55,8 @@ namespace TorteBex
 
         public ClosedXML(string pSheetName)
         {
-            throw new NotImplementedException();
+            mWorkBook = new XLWorkbook();
+            mSheet = mWorkBook.AddWorksheet(getSheetName(pSheetName));
         }
 
         #endregion
@@ -47,72 +65,89 @@ namespace TorteBex
 
         public void addSheet(string pSheetName)
         {
-            throw new NotImplementedException();
+            mSheet = mWorkBook.AddWorksheet(getSheetName(pSheetName));
         }
 
         public void setActiveSheet(int pSheet)
         {
-            throw new NotImplementedException();
+            mSheet = mWorkBook.Worksheet(pSheet);
         }
 
         public void activateSheet(int pSheet)
         {
-            throw new NotImplementedException();
+            mSheet = mWorkBook.Worksheet(pSheet);
+            mSheet.SetTabActive();
         }
 
         public void setActiveSheetName(string pSheetName)
         {
-            throw new NotImplementedException();
+            mSheet.Name = getSheetName(pSheetName);
         }
 
         public string getActiveSheetName()
         {
-            throw new NotImplementedException();
+            return mSheet.Name;
         }
 
         public int setHeader(string pHeader)
         {
-            throw new NotImplementedException();
+            // The header takes the first row; the row after the blank one below it is the next free row.
+            setRowFontBold(1);
+            setRowFontSize(1, 12);
+            setCellValue(1, 1, pHeader);
+            return 3;
         }
 
         public void setPageOrientation(bool pLandscape)
         {
-            throw new NotImplementedException();
+            mSheet.PageSetup.PageOrientation = pLandscape ? XLPageOrientation.Landscape : XLPageOrientation.Portrait;
         }
 
         public void SetMargins(double pLeft, double pRight, double pTop, double pBottom)
         {
-            throw new NotImplementedException();
+            mSheet.PageSetup.Margins.Left = pLeft;
+            mSheet.PageSetup.Margins.Right = pRight;
+            mSheet.PageSetup.Margins.Top = pTop;
+            mSheet.PageSetup.Margins.Bottom = pBottom;
         }
 
         public void FitToPage()
         {
-            throw new NotImplementedException();
+            mSheet.PageSetup.FitToPages(1, 0);
         }
 
         public void adjustToContents()
         {
-            throw new NotImplementedException();
+            mSheet.Columns().AdjustToContents();
         }
 
         public void adjustRowsToContents()
         {
-            throw new NotImplementedException();
+            mSheet.Rows().AdjustToContents();
         }
 
         public void setAllContentAlignment(ContentAlignment pAlignment)
         {
-            throw new NotImplementedException();
+            setAlignment(mSheet.Style, pAlignment);
         }
 
         public byte[] GetAsStreamBytes()
         {
-            throw new NotImplementedException();
+            using (var stream = new MemoryStream())
+            {
+                mWorkBook.SaveAs(stream);
+                return stream.ToArray();
+            }
         }
 
         public string getCurrencyFormat(string pCurrencySymbol = null)
         {
-            throw new NotImplementedException();
+            var symbol = pCurrencySymbol ?? GarletorCache.ActiveVenue?.CurrencySymbol ?? string.Empty;
+            if (string.IsNullOrEmpty(symbol))
+            {
+                return "#,##0.00";
+            }
+            return "\"" + symbol + "\" #,##0.00";
         }
 
         #endregion
@@ -121,67 +156,130 @@ namespace TorteBex
 
         public void addRowToColumnHeadersRange(int pRow)
         {
-            throw new NotImplementedException();
+            if (mColumnHeaderRows.TryGetValue(mSheet, out var rows) == false)
+            {
+                rows = new List<int>();
+                mColumnHeaderRows[mSheet] = rows;
+            }
+            rows.Add(pRow);
         }
 
         public IXLRanges getColumnHeadersRanges(IXLWorksheet pWorksheet)
         {
-            throw new NotImplementedException();
+            if (mColumnHeaderRows.TryGetValue(pWorksheet, out var rows) == false || rows.Count == 0)
+            {
+                return null;
+            }
+            return pWorksheet.Ranges(string.Join(",", rows.ConvertAll(r => "A" + r + ":XFD" + r)));
         }
 
         public void addRowToNamedRange(int pRow, string pRangeName, XLScope pScope = XLScope.Workbook)
         {
-            throw new NotImplementedException();
+            var key = getNamedRangeKey(pRangeName, pScope);
+            if (mNamedRows.TryGetValue(key, out var rows) == false)
+            {
+                rows = new List<(IXLWorksheet, int)>();
+                mNamedRows[key] = rows;
+            }
+            if (rows.Contains((mSheet, pRow)) == false)
+            {
+                rows.Add((mSheet, pRow));
+            }
         }
 
         public void RemoveNamedRangeContent(string pRangeName, XLScope pScope)
         {
-            throw new NotImplementedException();
+            var key = getNamedRangeKey(pRangeName, pScope);
+            if (mNamedRows.TryGetValue(key, out var rows) == false)
+            {
+                return;
+            }
+            // Deleted from the bottom up, so that the rows still to go keep their numbers.
+            rows.Sort((a, b) => b.Item2.CompareTo(a.Item2));
+            foreach (var (sheet, row) in rows)
+            {
+                sheet.Row(row).Delete();
+            }
+            mNamedRows.Remove(key);
         }
 
         public void group(int pFirstRow, int pLastRow)
         {
-            throw new NotImplementedException();
+            mSheet.Rows(pFirstRow, pLastRow).Group();
         }
 
         public void collapseRows()
         {
-            throw new NotImplementedException();
+            mSheet.CollapseRows();
         }
 
         public void Sort(int pFirstRow, int pFirstCol, int pLastRow, int pLastCol, int pSortCol, bool pAscending = true)
         {
-            throw new NotImplementedException();
+            if (pLastRow <= pFirstRow)
+            {
+                return;
+            }
+            mSheet.Range(pFirstRow, pFirstCol, pLastRow, pLastCol).Sort(pSortCol - pFirstCol + 1, pAscending ? XLSortOrder.Ascending : XLSortOrder.Descending);
         }
 
         public void mergeAndAlign(int pFirstRow, int pFirstCol, int pLastRow, int pLastCol, XLDrawingHorizontalAlignment pHorizontal = XLDrawingHorizontalAlignment.Left, XLDrawingVerticalAlignment pVertical = XLDrawingVerticalAlignment.Bottom)
         {
-            throw new NotImplementedException();
+            var range = mSheet.Range(pFirstRow, pFirstCol, pLastRow, pLastCol);
+            range.Merge();
+            range.Style.Alignment.Horizontal = getHorizontal(pHorizontal);
+            range.Style.Alignment.Vertical = getVertical(pVertical);
         }
 
         public void mergeAndAlign(int pFirstRow, int pFirstCol, int pLastRow, int pLastCol, List<int> pMergedWidths, XLDrawingHorizontalAlignment pHorizontal, XLDrawingVerticalAlignment pVertical)
         {
-            throw new NotImplementedException();
+            mergeAndAlign(pFirstRow, pFirstCol, pLastRow, pLastCol, pHorizontal, pVertical);
+            if (pMergedWidths != null)
+            {
+                for (var i = 0; i < pMergedWidths.Count && pFirstCol + i <= pLastCol; i++)
+                {
+                    setColWidth(pFirstCol + i, pMergedWidths[i]);
+                }
+            }
         }
 
         public void setBordersThin(int pFirstRow, int pFirstCol, int pLastRow, int pLastCol, Color pColor, BorderSide pSide)
         {
-            throw new NotImplementedException();
+            var border = mSheet.Range(pFirstRow, pFirstCol, pLastRow, pLastCol).Style.Border;
+            var color = XLColor.FromColor(pColor);
+            switch (pSide)
+            {
+                case BorderSide.All:
+                    border.OutsideBorder = XLBorderStyleValues.Thin;
+                    border.OutsideBorderColor = color;
+                    border.InsideBorder = XLBorderStyleValues.Thin;
+                    border.InsideBorderColor = color;
+                    break;
+                case BorderSide.Bottom:
+                    border.BottomBorder = XLBorderStyleValues.Thin;
+                    border.BottomBorderColor = color;
+                    break;
+                case BorderSide.Right:
+                    border.RightBorder = XLBorderStyleValues.Thin;
+                    border.RightBorderColor = color;
+                    break;
+            }
         }
 
         public void setBorderOutside(int pFirstRow, int pFirstCol, int pLastRow, int pLastCol, Color pColor)
         {
-            throw new NotImplementedException();
+            var border = mSheet.Range(pFirstRow, pFirstCol, pLastRow, pLastCol).Style.Border;
+            border.OutsideBorder = XLBorderStyleValues.Thin;
+            border.OutsideBorderColor = XLColor.FromColor(pColor);
         }
 
         public void setRangeColColor(int pCol, int pFirstRow, int pLastRow, Color pColor)
         {
-            throw new NotImplementedException();
+            mSheet.Range(pFirstRow, pCol, pLastRow, pCol).Style.Fill.BackgroundColor = XLColor.FromColor(pColor);
         }
 
         public void setRangeRowColor(int pRow, int pFirstCol, int pLastCol, Color pColor)
         {
-            throw new NotImplementedException();
+            mSheet.Range(pRow, pFirstCol, pRow, pLastCol).Style.Fill.BackgroundColor = XLColor.FromColor(pColor);
         }
 
         #endregion
@@ -190,67 +288,69 @@ namespace TorteBex
 
         public void InsertRowsBelow(int pRow, int pCount)
         {
-            throw new NotImplementedException();
+            mSheet.Row(pRow).InsertRowsBelow(pCount);
         }
 
         public void DeleteRow(int pRow)
         {
-            throw new NotImplementedException();
+            mSheet.Row(pRow).Delete();
         }
 
         public void setRowFontBold(int pRow)
         {
-            throw new NotImplementedException();
+            mSheet.Row(pRow).Style.Font.Bold = true;
         }
 
         public void setRowFontRegular(int pRow)
         {
-            throw new NotImplementedException();
+            mSheet.Row(pRow).Style.Font.Bold = false;
+            mSheet.Row(pRow).Style.Font.Italic = false;
+            mSheet.Row(pRow).Style.Font.Underline = XLFontUnderlineValues.None;
         }
 
         public void setRowFontSize(int pRow, double pSize)
         {
-            throw new NotImplementedException();
+            mSheet.Row(pRow).Style.Font.FontSize = pSize;
         }
 
         public void setRowFontUnderline(int pRow)
         {
-            throw new NotImplementedException();
+            mSheet.Row(pRow).Style.Font.Underline = XLFontUnderlineValues.Single;
         }
 
         public void setRowFontColor(int pRow, Color pColor)
         {
-            throw new NotImplementedException();
+            mSheet.Row(pRow).Style.Font.FontColor = XLColor.FromColor(pColor);
         }
 
         public void setRowColor(int pRow, Color pColor)
         {
-            throw new NotImplementedException();
+            mSheet.Row(pRow).Style.Fill.BackgroundColor = XLColor.FromColor(pColor);
         }
 
         public void setRowFormat(int pRow, string pFormat)
         {
-            throw new NotImplementedException();
+            mSheet.Row(pRow).Style.NumberFormat.Format = pFormat;
         }
 
         public void setRowFormatText(int pRow)
         {
-            throw new NotImplementedException();
+            mSheet.Row(pRow).Style.NumberFormat.Format = TEXT_FORMAT;
         }
 
         public void setRowAlignment(int pRow, XLDrawingHorizontalAlignment pAlignment)
         {
-            throw new NotImplementedException();
+            mSheet.Row(pRow).Style.Alignment.Horizontal = getHorizontal(pAlignment);
         }
 
         public void setRowWrapText(int pRow)
         {
-            throw new NotImplementedException();
+            mSheet.Row(pRow).Style.Alignment.WrapText = true;
         }
 
         public void setRowHeight(int pRow, double pHeight)
         {
-            throw new NotImplementedException();
+            mSheet.Row(pRow).Height = pHeight;
         }
 
         #endregion
@@ -259,47 +359,47 @@ namespace TorteBex
 
         public void DeleteCol(int pCol)
         {
-            throw new NotImplementedException();
+            mSheet.Column(pCol).Delete();
         }
 
         public void setColWidth(int pCol, double pWidth)
         {
-            throw new NotImplementedException();
+            mSheet.Column(pCol).Width = pWidth;
         }
 
         public void setColAlignment(int pCol, XLDrawingHorizontalAlignment pAlignment)
         {
-            throw new NotImplementedException();
+            mSheet.Column(pCol).Style.Alignment.Horizontal = getHorizontal(pAlignment);
         }
 
         public void setColContentAlignment(int pCol, ContentAlignment pAlignment)
         {
-            throw new NotImplementedException();
+            setAlignment(mSheet.Column(pCol).Style, pAlignment);
         }
 
         public void setColFormat(int pCol, string pFormat)
         {
-            throw new NotImplementedException();
+            mSheet.Column(pCol).Style.NumberFormat.Format = pFormat;
         }
 
         public void setColFormatText(int pCol)
         {
-            throw new NotImplementedException();
+            mSheet.Column(pCol).Style.NumberFormat.Format = TEXT_FORMAT;
         }
 
         public void setColFontSize(int pCol, double pSize)
         {
-            throw new NotImplementedException();
+            mSheet.Column(pCol).Style.Font.FontSize = pSize;
         }
 
         public void setColFontBold(int pCol)
         {
-            throw new NotImplementedException();
+            mSheet.Column(pCol).Style.Font.Bold = true;
         }
 
         public void setColColor(int pCol, Color pColor)
         {
-            throw new NotImplementedException();
+            mSheet.Column(pCol).Style.Fill.BackgroundColor = XLColor.FromColor(pColor);
         }
 
         #endregion
@@ -308,82 +408,91 @@ namespace TorteBex
 
         public string getCellName(int pRow, int pCol)
         {
-            throw new NotImplementedException();
+            return mSheet.Cell(pRow, pCol).Address.ToString();
         }
 
         public string getCellText(int pRow, int pCol)
         {
-            throw new NotImplementedException();
+            var value = mSheet.Cell(pRow, pCol).Value;
+            if (value.IsNumber)
+            {
+                return value.GetNumber().ToString(CultureInfo.InvariantCulture);
+            }
+            return value.ToString(CultureInfo.InvariantCulture);
         }
 
         public void setCellValue(int pRow, int pCol, object pValue)
         {
-            throw new NotImplementedException();
+            setValue(mSheet.Cell(pRow, pCol), pValue);
         }
 
         public void setCellValue(int pRow, string pCol, object pValue)
         {
-            throw new NotImplementedException();
+            setValue(mSheet.Cell(pRow, pCol), pValue);
         }
 
         public void setCellFormat(int pRow, int pCol, string pFormat)
         {
-            throw new NotImplementedException();
+            mSheet.Cell(pRow, pCol).Style.NumberFormat.Format = pFormat;
         }
 
         public void setCellFormatText(int pRow, int pCol)
         {
-            throw new NotImplementedException();
+            mSheet.Cell(pRow, pCol).Style.NumberFormat.Format = TEXT_FORMAT;
         }
 
         public void setCellAlignment(int pRow, int pCol, XLDrawingHorizontalAlignment pAlignment = XLDrawingHorizontalAlignment.Left)
         {
-            throw new NotImplementedException();
+            mSheet.Cell(pRow, pCol).Style.Alignment.Horizontal = getHorizontal(pAlignment);
         }
 
         public void setCellWrapText(int pRow, int pCol)
         {
-            throw new NotImplementedException();
+            mSheet.Cell(pRow, pCol).Style.Alignment.WrapText = true;
         }
 
         public void setCellFontBold(int pRow, int pCol)
         {
-            throw new NotImplementedException();
+            mSheet.Cell(pRow, pCol).Style.Font.Bold = true;
         }
 
         public void setCellFontSize(int pRow, int pCol, double pSize)
         {
-            throw new NotImplementedException();
+            mSheet.Cell(pRow, pCol).Style.Font.FontSize = pSize;
         }
 
         public void setCellFontUnderline(int pRow, int pCol)
         {
-            throw new NotImplementedException();
+            mSheet.Cell(pRow, pCol).Style.Font.Underline = XLFontUnderlineValues.Single;
         }
 
         public void setCellFontColor(int pRow, int pCol, Color pColor)
         {
-            throw new NotImplementedException();
+            mSheet.Cell(pRow, pCol).Style.Font.FontColor = XLColor.FromColor(pColor);
         }
 
         public void setCellColor(int pRow, int pCol, Color pColor)
         {
-            throw new NotImplementedException();
+            mSheet.Cell(pRow, pCol).Style.Fill.BackgroundColor = XLColor.FromColor(pColor);
         }
 
         public void setCellBorders(int pRow, int pCol, Color pColor)
         {
-            throw new NotImplementedException();
+            var border = mSheet.Cell(pRow, pCol).Style.Border;
+            border.OutsideBorder = XLBorderStyleValues.Medium;
+            border.OutsideBorderColor = XLColor.FromColor(pColor);
         }
 
         public void setCellBordersThin(int pRow, int pCol, Color pColor)
         {
-            throw new NotImplementedException();
+            var border = mSheet.Cell(pRow, pCol).Style.Border;
+            border.OutsideBorder = XLBorderStyleValues.Thin;
+            border.OutsideBorderColor = XLColor.FromColor(pColor);
         }
 
         public void addComments(int pRow, int pCol, string pComment)
         {
-            throw new NotImplementedException();
+            mSheet.Cell(pRow, pCol).GetComment().AddText(pComment);
         }
 
         #endregion
@@ -392,32 +501,128 @@ namespace TorteBex
 
         public void setCellFormula1(int pRow, int pCol, string pFormula)
         {
-            throw new NotImplementedException();
+            mSheet.Cell(pRow, pCol).FormulaA1 = pFormula;
         }
 
         public void setCellFormulaR1C1(int pRow, int pCol, string pFormula)
         {
-            throw new NotImplementedException();
+            mSheet.Cell(pRow, pCol).FormulaR1C1 = pFormula;
         }
 
         public void setCellSumFormula1(int pRow, int pCol, string pRange)
         {
-            throw new NotImplementedException();
+            mSheet.Cell(pRow, pCol).FormulaA1 = pRange;
         }
 
         public void setCellSumFormula(int pRow, int pCol, int pFirstRow, int pFirstCol, int pLastRow, int pLastCol, int pDecimals = 0)
         {
-            throw new NotImplementedException();
+            var cell = mSheet.Cell(pRow, pCol);
+            cell.FormulaA1 = "SUM(" + getCellName(pFirstRow, pFirstCol) + ":" + getCellName(pLastRow, pLastCol) + ")";
+            if (pDecimals > 0)
+            {
+                cell.Style.NumberFormat.Format = "0." + new string('0', pDecimals);
+            }
         }
 
         public void setCellFormula(int pRow, int pCol, int pRow1, int pCol1, string pOperator1, int pRow2, int pCol2)
         {
-            throw new NotImplementedException();
+            mSheet.Cell(pRow, pCol).FormulaA1 = getCellName(pRow1, pCol1) + pOperator1 + getCellName(pRow2, pCol2);
         }
 
         public void setCellFormula(int pRow, int pCol, int pRow1, int pCol1, string pOperator1, int pRow2, int pCol2, string pOperator2, int pRow3, int pCol3)
         {
-            throw new NotImplementedException();
+            mSheet.Cell(pRow, pCol).FormulaA1 = getCellName(pRow1, pCol1) + pOperator1 + getCellName(pRow2, pCol2) + pOperator2 + getCellName(pRow3, pCol3);
+        }
+
+        #endregion
+
+        #region Private
+
+        /// <summary>
+        /// A sheet name as Excel takes it: at most 31 characters, none of : \ / ? * [ ].
+        /// </summary>
+        private static string getSheetName(string pSheetName)
+        {
+            var name = pSheetName ?? string.Empty;
+            foreach (var c in new[] { ':', '\\', '/', '?', '*', '[', ']' })
+            {
+                name = name.Replace(c, ' ');
+            }
+            if (name.Length > 31)
+            {
+                name = name.Substring(0, 31);
+            }
+            name = name.Trim().Trim('\'');
+            return name.Length == 0 ? "Sheet1" : name;
+        }
+
+        private string getNamedRangeKey(string pRangeName, XLScope pScope)
+        {
+            return pScope == XLScope.Workbook ? pRangeName : mSheet.Name + "!" + pRangeName;
+        }
+
+        /// <summary>
+        /// Writes pValue into the cell. Text that reads as a plain number is written as that
+        /// number, unless the cell is formatted as text or the text starts with an apostrophe,
+        /// which is dropped.
+        /// </summary>
+        private static void setValue(IXLCell pCell, object pValue)
+        {
+            switch (pValue)
+            {
+                case null:
+                    pCell.Value = Blank.Value;
+                    break;
+                case string text:
+                    if (text.StartsWith("'"))
+                    {
+                        pCell.Value = text.Substring(1);
+                    }
+                    else if (pCell.Style.NumberFormat.Format != TEXT_FORMAT &&
+                        double.TryParse(text, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite, CultureInfo.InvariantCulture, out var number))
+                    {
+                        pCell.Value = number;
+                    }
+                    else
+                    {
+                        pCell.Value = text;
+                    }
+                    break;
+                default:
+                    pCell.Value = XLCellValue.FromObject(pValue, CultureInfo.InvariantCulture);
+                    break;
+            }
+        }
+
+        private static XLAlignmentHorizontalValues getHorizontal(XLDrawingHorizontalAlignment pAlignment)
+        {
+            switch (pAlignment)
+            {
+                case XLDrawingHorizontalAlignment.Center: return XLAlignmentHorizontalValues.Center;
+                case XLDrawingHorizontalAlignment.Right: return XLAlignmentHorizontalValues.Right;
+                case XLDrawingHorizontalAlignment.Justify: return XLAlignmentHorizontalValues.Justify;
+                case XLDrawingHorizontalAlignment.Distributed: return XLAlignmentHorizontalValues.Distributed;
+                default: return XLAlignmentHorizontalValues.Left;
+            }
+        }
+
+        private static XLAlignmentVerticalValues getVertical(XLDrawingVerticalAlignment pAlignment)
+        {
+            switch (pAlignment)
+            {
+                case XLDrawingVerticalAlignment.Top: return XLAlignmentVerticalValues.Top;
+                case XLDrawingVerticalAlignment.Center: return XLAlignmentVerticalValues.Center;
+                case XLDrawingVerticalAlignment.Justify: return XLAlignmentVerticalValues.Justify;
+                case XLDrawingVerticalAlignment.Distributed: return XLAlignmentVerticalValues.Distributed;
+                default: return XLAlignmentVerticalValues.Bottom;
+            }
+        }
+
+        private static void setAlignment(IXLStyle pStyle, ContentAlignment pAlignment)
+        {
+            var name = pAlignment.ToString();
+            pStyle.Alignment.Vertical = name.StartsWith("Top") ? XLAlignmentVerticalValues.Top : name.StartsWith("Middle") ? XLAlignmentVerticalValues.Center : XLAlignmentVerticalValues.Bottom;
+            pStyle.Alignment.Horizontal = name.EndsWith("Left") ? XLAlignmentHorizontalValues.Left : name.EndsWith("Center") ? XLAlignmentHorizontalValues.Center : XLAlignmentHorizontalValues.Right;
         }
 
         #endregion

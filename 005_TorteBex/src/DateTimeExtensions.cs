@@ -12,7 +12,7 @@ namespace TorteBex
         /// </summary>
         public static DateTime ToEndOfDay(this DateTime pDate)
         {
-            throw new NotImplementedException();
+            return pDate.Date.AddDays(1).AddSeconds(-1);
         }
 
         /// <summary>
@@ -20,7 +20,7 @@ namespace TorteBex
         /// </summary>
         public static DateTime ToEndOfMonth(this DateTime pDate)
         {
-            throw new NotImplementedException();
+            return new DateTime(pDate.Year, pDate.Month, 1).AddMonths(1).AddSeconds(-1);
         }
     }
 }

@@ -1,4 +1,7 @@
 using System;
+using BelraBex;
+using Infrastructure.Common.Enums;
+using Logging;
 
 namespace TorteBex
 {
@@ -9,7 +12,8 @@ namespace TorteBex
     {
         public static void ShowError(string pMessage)
         {
-            throw new NotImplementedException();
+            // The server shows no windows: the message goes to the venue's log.
+            CustomLogger.CreateLog(GarletorCache.ActiveVenue?.VenueID ?? 0, LordaliaLogType.Buisness, pMessage);
         }
     }
 }

@@ -27,27 +27,57 @@ namespace TorteBex
 
         public ReportModel.Section NewSection()
         {
-            throw new NotImplementedException();
+            return new ReportModel.Section();
         }
 
         public ReportModel.Column NewColumn(string text, bool isHeader = false, bool isUnderline = false, string backColor = "", string fontColor = "", int angle = 0, int fontSize = 0, int width = 0, int mergeCols = 0, XLDrawingHorizontalAlignment horizontalAlignment = XLDrawingHorizontalAlignment.left, List<int> mergedWidths = null, bool canMergeCells = false)
         {
-            throw new NotImplementedException();
+            var column = new ReportModel.Column { Text = text };
+            column.Style.Bold = isHeader;
+            column.Style.Underline = isUnderline;
+            column.Style.BackColor = backColor;
+            column.Style.FontColor = fontColor;
+            column.Style.Angle = angle;
+            column.Style.FontSize = fontSize;
+            column.Style.Width = width;
+            // A merged heading keeps the widths of the columns it spans.
+            column.Style.MergeCols = mergeCols;
+            column.Style.MergedWidths = mergedWidths ?? new List<int>();
+            column.Style.Alignment = horizontalAlignment.ToString();
+            return column;
         }
 
         public ReportModel.Row NewRow(int entityID = -1, ReportModel.EntityTypeEnum entityType = ReportModel.EntityTypeEnum.UNDEFINED, bool fontBold = false, bool isUnderline = false, string backColor = "", string fontColor = "", int fontSize = 0, int height = 0)
         {
-            throw new NotImplementedException();
+            var row = new ReportModel.Row { EntityID = entityID, EntityType = entityType };
+            row.Style.Bold = fontBold;
+            row.Style.Underline = isUnderline;
+            row.Style.BackColor = backColor;
+            row.Style.FontColor = fontColor;
+            row.Style.FontSize = fontSize;
+            row.Style.Height = height;
+            return row;
         }
 
         public ReportModel.Row NewEmptyRow(int height)
         {
-            throw new NotImplementedException();
+            var row = NewRow(height: height);
+            row.Cells.Add(NewCell(string.Empty));
+            return row;
         }
 
         public ReportModel.Cell NewCell(string text, int entityID = -1, ReportModel.EntityTypeEnum entityType = ReportModel.EntityTypeEnum.UNDEFINED, bool isBold = false, bool isUnderline = false, string backColor = "", string fontColor = "", int fontSize = 0, int mergeCols = 0, XLDrawingHorizontalAlignment horizontalAlignment = XLDrawingHorizontalAlignment.left, string numberFormat = "")
         {
-            throw new NotImplementedException();
+            var cell = new ReportModel.Cell { Text = text, EntityID = entityID, EntityType = entityType };
+            cell.Style.Bold = isBold;
+            cell.Style.Underline = isUnderline;
+            cell.Style.BackColor = backColor;
+            cell.Style.FontColor = fontColor;
+            cell.Style.FontSize = fontSize;
+            cell.Style.MergeCols = mergeCols;
+            cell.Style.Alignment = horizontalAlignment.ToString();
+            cell.Style.NumberFormat = numberFormat;
+            return cell;
         }
 
         #endregion

@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.Resources;
 
 namespace TorteBex
 {
@@ -8,11 +10,20 @@ namespace TorteBex
     public static class StringExtensions
     {
         /// <summary>
+        /// The report texts (Strings.resx beside this file), by key.
+        /// </summary>
+        private static readonly ResourceManager mResources = new ResourceManager("TorteBex.Strings", typeof(StringExtensions).Assembly);
+
+        /// <summary>
         /// The text cut to at most pMaxLength characters.
         /// </summary>
         public static string Truncate(this string pText, int pMaxLength)
         {
-            throw new NotImplementedException();
+            if (string.IsNullOrEmpty(pText) || pText.Length <= pMaxLength)
+            {
+                return pText;
+            }
+            return pText.Substring(0, pMaxLength);
         }
 
         /// <summary>
@@ -20,7 +31,8 @@ namespace TorteBex
         /// </summary>
         public static string Translate(this string pKey)
         {
-            throw new NotImplementedException();
+            // A key without a text in the user's language is shown as it is.
+            return mResources.GetString(pKey, CultureInfo.CurrentUICulture) ?? pKey;
         }
     }
 }

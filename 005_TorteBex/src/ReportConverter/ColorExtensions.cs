@@ -10,7 +10,7 @@ namespace TorteBex.ReportConverter
     {
         public static string ToHtmlColor(this Color pColor)
         {
-            throw new NotImplementedException();
+            return ColorTranslator.ToHtml(pColor);
         }
     }
 }
