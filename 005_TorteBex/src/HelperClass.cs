@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.Threading.Tasks;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
@@ -81,6 +82,67 @@ namespace TorteBex
         {
             DataTable lTable = GetDataSetTable(GetDataSet1(pSQL).Result);
             return lTable.Rows.Count > 0 ? Convert.ToString(lTable.Rows[0][pColumnName]) : string.Empty;
+        }
+
+        /// <summary>
+        /// Writes the headings at pRow (the sheet's column headings), a row under them for each
+        /// row of pTable, and a bold total row of the columns pTotalCols (0-based) when there are
+        /// any. pRow ends on the row after the last one written.
+        /// </summary>
+        public static void WriteTable(ClosedXML pExcelView, ref int pRow, DataTable pTable, string[] pHeadings, params int[] pTotalCols)
+        {
+            pExcelView.setRowFontBold(pRow);
+            pExcelView.addRowToColumnHeadersRange(pRow);
+            for (var col = 0; col < pHeadings.Length; col++)
+            {
+                pExcelView.setCellValue(pRow, col + 1, pHeadings[col]);
+            }
+            pRow++;
+            var totals = new decimal[pHeadings.Length];
+            foreach (DataRow row in pTable.Rows)
+            {
+                for (var col = 0; col < pHeadings.Length && col < pTable.Columns.Count; col++)
+                {
+                    var value = row[col];
+                    if (value is DateTime date)
+                    {
+                        pExcelView.setCellValue(pRow, col + 1, date);
+                        pExcelView.setCellFormat(pRow, col + 1, date.TimeOfDay == TimeSpan.Zero ? "dd/mm/yyyy" : "dd/mm/yyyy hh:mm");
+                    }
+                    else if (Array.IndexOf(pTotalCols, col) >= 0)
+                    {
+                        var number = value == DBNull.Value ? 0 : Convert.ToDecimal(value);
+                        totals[col] += number;
+                        pExcelView.setCellValue(pRow, col + 1, number);
+                        pExcelView.setCellFormat(pRow, col + 1, "0.00");
+                    }
+                    else
+                    {
+                        pExcelView.setCellFormatText(pRow, col + 1);
+                        pExcelView.setCellValue(pRow, col + 1, value == DBNull.Value ? "" : Convert.ToString(value, CultureInfo.InvariantCulture));
+                    }
+                }
+                pRow++;
+            }
+            if (pTotalCols.Length > 0)
+            {
+                pExcelView.setRowFontBold(pRow);
+                pExcelView.setCellValue(pRow, 1, "Total");
+                foreach (var col in pTotalCols)
+                {
+                    pExcelView.setCellValue(pRow, col + 1, totals[col]);
+                    pExcelView.setCellFormat(pRow, col + 1, "0.00");
+                }
+                pRow++;
+            }
+        }
+
+        /// <summary>
+        /// A parameter of the reports' SQL.
+        /// </summary>
+        public static DBParam Param(string pName, DbType pType, object pValue)
+        {
+            return new DBParam { Name = pName, DBType = pType, Value = pValue ?? DBNull.Value };
         }
 
         #endregion

@@ -1,6 +1,10 @@
 using System;
+using System.Data;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
+using TorteBex.ReportConverter;
+using Infrastructure.Common.Structs;
 
 namespace TorteBex.Debtors
 {
@@ -12,9 +16,23 @@ namespace TorteBex.Debtors
         /// <summary>
         /// The debtors' closing balances at the day-end pReconID.
         /// </summary>
-        public Task<ReportModel> DebtorsClosingBalanceReport(int pReconID)
+        public async Task<ReportModel> DebtorsClosingBalanceReport(int pReconID)
         {
-            throw new NotImplementedException();
+            var excelView = new ClosedXML("Debtors Closing Balance");
+            var description = new List<string>
+            {
+                "This report shows the balance of each debtor account at the close of the day-end."
+            };
+            string sql = "SELECT T.AccountID, (SELECT TOP 1 NAME FROM SdAccounts WITH (NOLOCK) WHERE AccountID = T.AccountID), SUM(T.Amount)" +
+                " FROM SdTransactions T WITH (NOLOCK) WHERE T.AccountID IS NOT NULL AND T.ReservationID IS NULL AND T.SalesReconID IS NOT NULL AND T.SalesReconID <= @ReconID" +
+                " GROUP BY T.AccountID HAVING SUM(T.Amount) <> 0 ORDER BY T.AccountID";
+            DataTable table = HelperClass.GetDataSetTable(await HelperClass.GetDataSet2(sql, new List<DBParam>
+            {
+                HelperClass.Param("@ReconID", DbType.Int32, pReconID)
+            }));
+            int row = 1;
+            HelperClass.WriteTable(excelView, ref row, table, new[] { "Account", "Name", "Closing Balance" }, 2);
+            return Converter.ConvertFromExcel(excelView, "Debtors Closing Balance", description, default, default);
         }
     }
 }

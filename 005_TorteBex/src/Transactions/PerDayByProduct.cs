@@ -1,6 +1,10 @@
 using System;
+using System.Data;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
+using TorteBex.ReportConverter;
+using Infrastructure.Common.Structs;
 
 namespace TorteBex.Transactions
 {
@@ -12,9 +16,28 @@ namespace TorteBex.Transactions
         /// <summary>
         /// The sales per day of each product in the period.
         /// </summary>
-        public Task<ReportModel> PerDayByProductReport(DateTime pStartDate, DateTime pEndDate, bool pIncInActive)
+        public async Task<ReportModel> PerDayByProductReport(DateTime pStartDate, DateTime pEndDate, bool pIncInActive)
         {
-            throw new NotImplementedException();
+            var excelView = new ClosedXML("Per Day by Product");
+            var description = new List<string>
+            {
+                "This report shows, for each product, the quantity sold and the amount of each day of the period."
+            };
+            pStartDate = pStartDate.Date;
+            pEndDate = pEndDate.Date.ToEndOfDay();
+            string sql = "SELECT P.Name, CONVERT(date, T.DateEffective), SUM(T.Quantity), SUM(T.Tax), SUM(T.Amount)" +
+                " FROM SdTransactions T WITH (NOLOCK) INNER JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID = T.ProductID" +
+                " WHERE T.DateEffective BETWEEN @StartDate AND @EndDate AND (@IncInActive = 1 OR P.IsActive = 1)" +
+                " GROUP BY P.Name, CONVERT(date, T.DateEffective) ORDER BY P.Name, CONVERT(date, T.DateEffective)";
+            DataTable table = HelperClass.GetDataSetTable(await HelperClass.GetDataSet2(sql, new List<DBParam>
+            {
+                HelperClass.Param("@StartDate", DbType.DateTime, pStartDate),
+                HelperClass.Param("@EndDate", DbType.DateTime, pEndDate),
+                HelperClass.Param("@IncInActive", DbType.Boolean, pIncInActive)
+            }));
+            int row = 1;
+            HelperClass.WriteTable(excelView, ref row, table, new[] { "Product", "Date", "Quantity", "Tax", "Amount" }, 2, 3, 4);
+            return Converter.ConvertFromExcel(excelView, "Per Day by Product", description, pStartDate, pEndDate);
         }
     }
 }
