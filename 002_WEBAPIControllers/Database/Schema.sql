@@ -1057,6 +1057,7 @@ GO
 
 CREATE TABLE [dbo].[SdPosTabs] (
     [Covers] int NULL,
+    [Closed] bit NULL DEFAULT ((0)),
     [DateCreated] datetime NULL,
     [ExternalAccountID] int NULL,
     [ExternalReservationID] int NULL,
