@@ -1,3 +1,5 @@
+using System;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
@@ -5,5 +7,13 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class MonthEndDataTableModel
     {
+        public int ID { get; set; }
+        public DateTime MonthEndDate { get; set; }
+        public DateTime DateCreated { get; set; }
+        public DateTime DateExported { get; set; }
+        public decimal GLOpenBalance { get; set; }
+        public decimal GLCloseBalance { get; set; }
+        public decimal TBOpeningBalance { get; set; }
+        public decimal TBClosingBalance { get; set; }
     }
 }
