@@ -703,11 +703,14 @@ CREATE TABLE [dbo].[SdlGoodsReceivedHeader] (
     [DateTimeReceived] datetime NULL,
     [DeliveryCost] money NULL,
     [DeliveryCostInclTax] money NULL,
+    [DeliveryCostTaxAmount] money NULL,
     [DiscountAmount] money NULL,
     [DiscountIncTax] money NULL,
     [ForeignRate] decimal(18, 4) NULL,
     [InvoiceAmount] money NULL,
     [InvoiceNumber] nvarchar(255) NULL,
+    [InvoiceTaxPerc] decimal(18, 4) NULL,
+    [InvTaxTotal] money NULL,
     [MonthEndID] int NULL,
     [OrderNumber] nvarchar(255) NULL,
     [Pastel_ExportID] int NULL,
@@ -1117,6 +1120,7 @@ GO
 
 CREATE TABLE [dbo].[SdPosTabs] (
     [Covers] int NULL,
+    [Closed] bit NULL DEFAULT ((0)),
     [DateCreated] datetime NULL,
     [ExternalAccountID] int NULL,
     [ExternalReservationID] int NULL,
