@@ -2413,6 +2413,8 @@ CREATE TABLE [dbo].[SdConfInvoiceSetup] (
     [NonAccomSummariseBy] int NOT NULL DEFAULT ((0)),
     [PayExpSummariseBy] int NOT NULL DEFAULT ((0))
 )
+GO
+
 -- stored procedures
 -- The procedures and functions that the parts call by name, each its own batch.
 
@@ -2471,6 +2473,8 @@ BEGIN
     DELETE FROM SdlStockTake WHERE StockTakeDateTime < @SelectedDate;
     DELETE FROM SdlGoodsReturnedDetail WHERE DateReturned < @SelectedDate;
 END
+GO
+
 -- products, stock, recipes, rates, taxes and levies
 CREATE TABLE [dbo].[SxExpenseTypeTax] (
     [ExpenseTypeID] int NULL,
