@@ -12,7 +12,7 @@ namespace Tests
 {
     /// <summary>
     /// Starts the property server (its own Program, on a free loopback port) and runs the support
-    /// window under Mono with Xvfb through SupportWindow/SupportWindowDriver.cs, pointed at it.
+    /// window under Mono, on a display server (Xvfb) of its own, through SupportWindow/SupportWindowDriver.cs, pointed at it.
     /// </summary>
     public class SupportWindowFixture : IDisposable
     {
@@ -75,13 +75,30 @@ namespace Tests
             File.WriteAllText(Path.Combine(mDir, "SupportWindowDriver.exe.config"), "<configuration><appSettings><add key=\"ServerURL\" value=\"" + mServerURL + "/LordaliaServer/Web/\" /></appSettings></configuration>");
             run("mcs", "-out:SupportWindowDriver.exe -r:System.Windows.Forms -r:System.Drawing -r:System.Data -r:Newtonsoft.Json.dll -r:SulLordaliaSupport.exe " + Path.Combine(pRoot, "Tests", "SupportWindow", "SupportWindowDriver.cs"));
 
-            foreach (string vLine in run("xvfb-run", "-a mono SupportWindowDriver.exe").Split('\n'))
+            // A display server of its own (Xvfb picks a free display and writes its number), stopped
+            // by its id once the driver is done.
+            using (Process vDisplay = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
             {
-                int vColon = vLine.IndexOf(": ");
-
-                if (vColon > 0)
+                try
                 {
-                    Results[vLine.Substring(0, vColon)] = vLine.Substring(vColon + 2);
+                    vDisplay.ErrorDataReceived += (s, e) => { };
+                    vDisplay.BeginErrorReadLine();
+                    string vDisplayName = ":" + vDisplay.StandardOutput.ReadLine();
+
+                    foreach (string vLine in run("mono", "SupportWindowDriver.exe", vDisplayName).Split('\n'))
+                    {
+                        int vColon = vLine.IndexOf(": ");
+
+                        if (vColon > 0)
+                        {
+                            Results[vLine.Substring(0, vColon)] = vLine.Substring(vColon + 2);
+                        }
+                    }
+                }
+                finally
+                {
+                    vDisplay.Kill();
+                    vDisplay.WaitForExit();
                 }
             }
         }
@@ -105,9 +122,15 @@ namespace Tests
             }
         }
 
-        private string run(string pFile, string pArgs)
+        private string run(string pFile, string pArgs, string pDisplay = null)
         {
-            using (Process vProcess = Process.Start(new ProcessStartInfo(pFile, pArgs) { WorkingDirectory = mDir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            ProcessStartInfo vStart = new ProcessStartInfo(pFile, pArgs) { WorkingDirectory = mDir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            if (pDisplay != null)
+            {
+                vStart.Environment["DISPLAY"] = pDisplay;
+            }
+
+            using (Process vProcess = Process.Start(vStart))
             {
                 string vError = "";
                 vProcess.ErrorDataReceived += (s, e) => { vError += e.Data + "\n"; };
@@ -116,7 +139,12 @@ namespace Tests
 
                 // Mono may fail while it shuts the window's drawing down, after the driver's lines
                 // are out; only the compiler's exit code counts.
-                if (!vProcess.WaitForExit(180000) || (pFile == "mcs" && vProcess.ExitCode != 0))
+                if (!vProcess.WaitForExit(180000))
+                {
+                    vProcess.Kill(true);
+                    throw new Exception(pFile + " did not end:\n" + vOutput + vError);
+                }
+                if (pFile == "mcs" && vProcess.ExitCode != 0)
                 {
                     throw new Exception(pFile + " failed:\n" + vOutput + vError);
                 }
