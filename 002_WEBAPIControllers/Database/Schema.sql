@@ -549,8 +549,26 @@ CREATE TABLE [dbo].[SdContacts] (
 GO
 
 CREATE TABLE [dbo].[SdCustomRates] (
+    [Adult1] decimal(18, 4) NULL,
+    [Adult2] decimal(18, 4) NULL,
+    [Adult3] decimal(18, 4) NULL,
+    [Adult4] decimal(18, 4) NULL,
+    [Adult5] decimal(18, 4) NULL,
+    [Adult6] decimal(18, 4) NULL,
+    [Adult7] decimal(18, 4) NULL,
+    [Adult8] decimal(18, 4) NULL,
+    [Adult9p] decimal(18, 4) NULL,
+    [Adultpp] decimal(18, 4) NULL,
+    [Child1] decimal(18, 4) NULL,
+    [Child1pp] decimal(18, 4) NULL,
+    [Child2] decimal(18, 4) NULL,
+    [Child2pp] decimal(18, 4) NULL,
+    [Child3] decimal(18, 4) NULL,
+    [Child3pp] decimal(18, 4) NULL,
     [CustomRateID] int NULL,
-    [PackageName] nvarchar(255) NULL
+    [PackageName] nvarchar(255) NULL,
+    [RateType] int NULL,
+    [Unit] decimal(18, 4) NULL
 )
 GO
 
@@ -958,7 +976,16 @@ CREATE TABLE [dbo].[SdlPurchaseOrderHeader] (
 GO
 
 CREATE TABLE [dbo].[SdlRateNames] (
+    [ConfOnlyRate] bit NULL DEFAULT ((0)),
+    [Description] nvarchar(max) NULL,
+    [IsActive] bit NULL DEFAULT ((1)),
+    [IsChargeMonthlyRate] bit NULL DEFAULT ((0)),
+    [IsPackage] bit NULL DEFAULT ((0)),
+    [IsPackageInclusive] bit NULL DEFAULT ((0)),
+    [LastDate] datetime NULL,
     [Name] nvarchar(255) NULL,
+    [OtherChannels] bit NULL DEFAULT ((0)),
+    [OwnWebsite] bit NULL DEFAULT ((0)),
     [RateNameID] int NULL
 )
 GO
@@ -1105,12 +1132,33 @@ CREATE TABLE [dbo].[SdlTitles] (
 GO
 
 CREATE TABLE [dbo].[SdMonthRates] (
+    [Adult1] nvarchar(max) NULL,
+    [Adult2] nvarchar(max) NULL,
+    [Adult3] nvarchar(max) NULL,
+    [Adult4] nvarchar(max) NULL,
+    [Adult5] nvarchar(max) NULL,
+    [Adult6] nvarchar(max) NULL,
+    [Adult7] nvarchar(max) NULL,
+    [Adult8] nvarchar(max) NULL,
+    [Adult9p] nvarchar(max) NULL,
+    [Adultpp] nvarchar(max) NULL,
+    [Child1] nvarchar(max) NULL,
+    [Child1pp] nvarchar(max) NULL,
+    [Child2] nvarchar(max) NULL,
+    [Child2pp] nvarchar(max) NULL,
+    [Child3] nvarchar(max) NULL,
+    [Child3pp] nvarchar(max) NULL,
     [IsActive] bit NULL DEFAULT ((1)),
+    [IsPackage] bit NULL DEFAULT ((0)),
     [MonthRateID] int NULL,
     [MonthVal] int NULL,
     [ProductID] int NULL,
+    [ProductTypeID] int NULL,
+    [Quantity] nvarchar(max) NULL,
     [RateNameID] int NULL,
+    [RateType] int NULL,
     [Unit] nvarchar(255) NULL,
+    [VenueID] int NULL,
     [YearVal] int NULL
 )
 GO
@@ -2444,5 +2492,45 @@ CREATE TABLE [dbo].[SdlRecipeSalesData] (
     [RecipeID] int NULL,
     [StorageAreaID] int NULL,
     [TransactionID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SxAccountRates] (
+    [AccountID] int NULL,
+    [RateNameID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlFeePolicies] (
+    [Amount] int NULL,
+    [ChannelPropertyID] int NULL,
+    [ChargeFrequency] nvarchar(255) NULL,
+    [Code] nvarchar(255) NULL,
+    [Condition] nvarchar(255) NULL,
+    [Coverage] nvarchar(255) NULL,
+    [PolicyType] nvarchar(255) NULL,
+    [Reserve] nvarchar(255) NULL,
+    [Type] nvarchar(255) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlOpenRates] (
+    [DateOpened] datetime NULL,
+    [RateNameID] int NULL,
+    [UserID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlOpenRecipes] (
+    [DateOpened] datetime NULL,
+    [RecipeID] int NULL,
+    [UserID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlOpenReservations] (
+    [DateOpened] datetime NULL,
+    [ReservationID] int NULL,
+    [UserID] int NULL
 )
 GO

@@ -13,7 +13,7 @@ namespace BelraBex
         /// </summary>
         public static Task RemoveAllRates()
         {
-            throw new NotImplementedException();
+            return SdhQuery.Execute("DELETE FROM SdlOpenRates");
         }
     }
 }

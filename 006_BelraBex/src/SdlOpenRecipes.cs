@@ -13,7 +13,7 @@ namespace BelraBex
         /// </summary>
         public static Task RemoveAllRecipes()
         {
-            throw new NotImplementedException();
+            return SdhQuery.Execute("DELETE FROM SdlOpenRecipes");
         }
     }
 }

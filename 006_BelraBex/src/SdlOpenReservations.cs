@@ -13,7 +13,7 @@ namespace BelraBex
         /// </summary>
         public static Task RemoveAllReservations()
         {
-            throw new NotImplementedException();
+            return SdhQuery.Execute("DELETE FROM SdlOpenReservations");
         }
     }
 }

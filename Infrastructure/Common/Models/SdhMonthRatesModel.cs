@@ -46,6 +46,18 @@ namespace Infrastructure.Common.Models
         /// </summary>
         public class APIRateValues
         {
+            public int RateNameID { get; set; }
+            public string RateName { get; set; }
+            public int ProductID { get; set; }
+            public string ProductName { get; set; }
+            public int Month { get; set; }
+            public int Year { get; set; }
+            public int RateType { get; set; }
+
+            /// <summary>
+            /// The unit price of each day of the month.
+            /// </summary>
+            public List<decimal> Unit { get; set; }
         }
     }
 }
