@@ -901,6 +901,7 @@ CREATE TABLE [dbo].[SdlProducts] (
     [Name] nvarchar(255) NULL,
     [Price] money NULL,
     [ProductID] int NULL,
+    [ProductStatusID] int NULL,
     [ProductTypeID] int NULL,
     [ProfitMargin] decimal(18, 4) NULL,
     [ReOrderLevel] decimal(18, 4) NULL,
@@ -1034,6 +1035,7 @@ CREATE TABLE [dbo].[SdlReservationTypes] (
 GO
 
 CREATE TABLE [dbo].[SdlSalesProductTypes] (
+    [Description] nvarchar(max) NULL,
     [IsActive] bit NULL DEFAULT ((1)),
     [Name] nvarchar(255) NULL,
     [SalesProductTypeID] int NULL
@@ -2532,5 +2534,12 @@ CREATE TABLE [dbo].[SdlOpenReservations] (
     [DateOpened] datetime NULL,
     [ReservationID] int NULL,
     [UserID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlProductStatuses] (
+    [IsActive] bit NULL DEFAULT ((1)),
+    [Name] nvarchar(255) NULL,
+    [ProductStatusID] int NULL
 )
 GO

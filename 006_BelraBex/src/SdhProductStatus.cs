@@ -19,15 +19,20 @@ namespace BelraBex
         /// </summary>
         public static SdhProductStatusModel LoadRoomStatus(int pProductID)
         {
-            throw new NotImplementedException();
+            // A room with no status has an empty name.
+            return new SdhProductStatusModel
+            {
+                ProductStatusName = DBUtils.SQLObjectGetString(SdhQuery.Scalar("SELECT S.Name FROM SdlProducts P WITH (NOLOCK) INNER JOIN SdlProductStatuses S WITH (NOLOCK) ON S.ProductStatusID=P.ProductStatusID WHERE P.ProductID=@ProductID",
+                    "@ProductID", pProductID).GetAwaiter().GetResult())
+            };
         }
 
         /// <summary>
         /// Whether no product uses the status, so that it may be deactivated.
         /// </summary>
-        public static Task<bool> MayDeactivate(int pProductStatusID)
+        public static async Task<bool> MayDeactivate(int pProductStatusID)
         {
-            throw new NotImplementedException();
+            return !await DBUtils.Exists("SdlProducts", "WHERE ProductStatusID=" + pProductStatusID);
         }
     }
 }

@@ -9,7 +9,7 @@ namespace BelraBex
     {
         public static string GetStorageAreaName(int pStorageAreaID)
         {
-            throw new NotImplementedException();
+            return DBUtils.SQLObjectGetString(SdhQuery.Scalar("SELECT Name FROM SdlStorageAreas WITH (NOLOCK) WHERE AreaID=@ID", "@ID", pStorageAreaID).GetAwaiter().GetResult());
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 
@@ -16,7 +17,8 @@ namespace BelraBex
         /// </summary>
         public static bool IsSubCategoryNonAccommodation(int pSubCategoryID)
         {
-            throw new NotImplementedException();
+            return !DBUtils.SQLGetObjectBoolean(SdhQuery.Scalar("SELECT CASE WHEN EXISTS (SELECT 1 FROM SdlProducts P WITH (NOLOCK) INNER JOIN SdlProductTypes T WITH (NOLOCK) ON T.ProductTypeID=P.ProductTypeID " +
+                "WHERE P.SubCategoryID=@ID AND T.ProductTypeType=@Accommodation) THEN 1 ELSE 0 END", "@ID", pSubCategoryID, "@Accommodation", (int)ProductTypeTypes.Accommodation).GetAwaiter().GetResult());
         }
 
         /// <summary>
@@ -24,7 +26,8 @@ namespace BelraBex
         /// </summary>
         public static SubCategoryModel GetSubCategory(int pSubCategoryID)
         {
-            throw new NotImplementedException();
+            System.Data.DataTable lRows = SdhQuery.Rows("SELECT SubCategoryID,Name FROM SdlSubCategories WITH (NOLOCK) WHERE SubCategoryID=@ID", "@ID", pSubCategoryID).GetAwaiter().GetResult();
+            return lRows.Rows.Count == 0 ? null : new SubCategoryModel { SubCategoryID = DBUtils.SQLObjectGetId(lRows.Rows[0][0]), Name = DBUtils.SQLObjectGetString(lRows.Rows[0][1]) };
         }
     }
 }
