@@ -203,11 +203,10 @@ namespace BelraBex
         /// </summary>
         public static async Task UpdateStockOnHand(int pProductID, int pStorageAreaID, decimal pQuantityChange, decimal pQuantity, bool pIsReceived, int pActiveUserID, decimal pCostPrice, string pReference, string pComment, int pTransactionID)
         {
-            DateTime lNow = Infrastructure.Common.Utilities.Methods.GetCurrentDate();
             if (pIsReceived || pQuantityChange > 0)
             {
-                await SdhQuery.Execute("INSERT INTO SdlGoodsOnHand (ProductID,StorageAreaID,BalanceAvail,UnitCost,DateTimeReceived) VALUES (@ProductID,@StorageAreaID,@Units,@UnitCost,@Date)",
-                    "@ProductID", pProductID, "@StorageAreaID", pStorageAreaID, "@Units", pQuantityChange, "@UnitCost", pCostPrice, "@Date", lNow);
+                await SdhQuery.Execute("INSERT INTO SdlGoodsOnHand (ProductID,StorageAreaID,BalanceAvail,UnitCost,DateTimeReceived) VALUES (@ProductID,@StorageAreaID,@Units,@UnitCost,GETDATE())",
+                    "@ProductID", pProductID, "@StorageAreaID", pStorageAreaID, "@Units", pQuantityChange, "@UnitCost", pCostPrice);
                 return;
             }
             decimal lLeft = -pQuantityChange;
@@ -227,8 +226,8 @@ namespace BelraBex
             }
             if (lLeft > 0)
             {
-                await SdhQuery.Execute("INSERT INTO SdlGoodsOnHand (ProductID,StorageAreaID,BalanceAvail,UnitCost,DateTimeReceived) VALUES (@ProductID,@StorageAreaID,@Units,@UnitCost,@Date)",
-                    "@ProductID", pProductID, "@StorageAreaID", pStorageAreaID, "@Units", -lLeft, "@UnitCost", lLastCost, "@Date", lNow);
+                await SdhQuery.Execute("INSERT INTO SdlGoodsOnHand (ProductID,StorageAreaID,BalanceAvail,UnitCost,DateTimeReceived) VALUES (@ProductID,@StorageAreaID,@Units,@UnitCost,GETDATE())",
+                    "@ProductID", pProductID, "@StorageAreaID", pStorageAreaID, "@Units", -lLeft, "@UnitCost", lLastCost);
             }
         }
 

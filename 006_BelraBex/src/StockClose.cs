@@ -16,8 +16,8 @@ namespace BelraBex
         public static async Task CloseStock(int pUserID, int pReconID)
         {
             int lListID = await SdlSequence.GetNextValue("SdClosingStockList");
-            await SdhQuery.Execute("INSERT INTO SdClosingStockList (ClosingStockListID,SalesReconID,UserID,DateCreated) VALUES (@ListID,@ReconID,@UserID,@Date)",
-                "@ListID", lListID, "@ReconID", pReconID, "@UserID", DBUtils.SQLSetIdParm(pUserID), "@Date", Infrastructure.Common.Utilities.Methods.GetCurrentDate());
+            await SdhQuery.Execute("INSERT INTO SdClosingStockList (ClosingStockListID,SalesReconID,UserID,DateCreated) VALUES (@ListID,@ReconID,@UserID,GETDATE())",
+                "@ListID", lListID, "@ReconID", pReconID, "@UserID", DBUtils.SQLSetIdParm(pUserID));
             foreach (DataRow lRow in (await SdhQuery.Rows("SELECT ProductID,StorageAreaID,SUM(BalanceAvail),SUM(BalanceAvail * ISNULL(UnitCost,0)) FROM SdlGoodsOnHand WITH (NOLOCK) GROUP BY ProductID,StorageAreaID ORDER BY ProductID,StorageAreaID")).Rows)
             {
                 await SdhQuery.Execute("INSERT INTO SdClosingStock (ClosingStockID,ClosingStockListID,DayEndID,ProductID,StorageAreaID,Units,CostValue) VALUES (@ID,@ListID,@ReconID,@ProductID,@AreaID,@Units,@Cost)",

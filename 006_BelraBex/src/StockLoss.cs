@@ -20,9 +20,9 @@ namespace BelraBex
         /// </summary>
         public static async Task Save(StockLossModel pModel)
         {
-            await SdhQuery.Execute("INSERT INTO SdlStockLoss (TransactionID,PosTabID,ProductID,Quantity,Reason,SalesDepartmentID,StorageAreaID,DateCreated) VALUES (@TransactionID,@PosTabID,@ProductID,@Quantity,@Reason,@DepartmentID,@AreaID,@Date)",
+            await SdhQuery.Execute("INSERT INTO SdlStockLoss (TransactionID,PosTabID,ProductID,Quantity,Reason,SalesDepartmentID,StorageAreaID,DateCreated) VALUES (@TransactionID,@PosTabID,@ProductID,@Quantity,@Reason,@DepartmentID,@AreaID,GETDATE())",
                 "@TransactionID", DBUtils.SQLSetIdParm(pModel.TransactionID), "@PosTabID", DBUtils.SQLSetIdParm(pModel.PosTabID), "@ProductID", DBUtils.SQLSetIdParm(pModel.ProductID), "@Quantity", pModel.Quantity,
-                "@Reason", pModel.Reason, "@DepartmentID", DBUtils.SQLSetIdParm(pModel.SalesDepartmentID), "@AreaID", DBUtils.SQLSetIdParm(pModel.StorageAreaID), "@Date", Infrastructure.Common.Utilities.Methods.GetCurrentDate());
+                "@Reason", pModel.Reason, "@DepartmentID", DBUtils.SQLSetIdParm(pModel.SalesDepartmentID), "@AreaID", DBUtils.SQLSetIdParm(pModel.StorageAreaID));
         }
     }
 }
