@@ -30,8 +30,7 @@ namespace BelraBex
 
         public static bool IsNonAccommodation(int pProductID)
         {
-            int lTypeID = GetProductTypeID(pProductID);
-            return lTypeID > 0 && !IsTypeAccommodation(lTypeID);
+            return !IsAccommodation(pProductID);
         }
 
         /// <summary>
@@ -378,7 +377,7 @@ namespace BelraBex
         /// </summary>
         public static Task<bool> IsStockPerformedOnProduct(int pProductID)
         {
-            return DBUtils.Exists("SdlStockTake", "WHERE ProductID=" + pProductID);
+            return Exists("SdlStockTake", pProductID);
         }
 
         /// <summary>
@@ -386,7 +385,7 @@ namespace BelraBex
         /// </summary>
         public static Task<bool> IsProductLinkedToRate(int pProductID)
         {
-            return DBUtils.Exists("SdMonthRates", "WHERE ProductID=" + pProductID);
+            return Exists("SdMonthRates", pProductID);
         }
 
         /// <summary>
@@ -508,6 +507,14 @@ namespace BelraBex
                 });
             }
             return lProducts;
+        }
+
+        /// <summary>
+        /// Whether pTable holds a row of the product.
+        /// </summary>
+        private static async Task<bool> Exists(string pTable, int pProductID)
+        {
+            return await SdhQuery.Scalar("SELECT TOP 1 ProductID FROM " + pTable + " WITH (NOLOCK) WHERE ProductID=@ProductID", "@ProductID", pProductID) != null;
         }
 
         private static object ProductValue(string pColumn, int pProductID)

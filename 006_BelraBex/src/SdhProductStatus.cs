@@ -32,7 +32,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> MayDeactivate(int pProductStatusID)
         {
-            return !await DBUtils.Exists("SdlProducts", "WHERE ProductStatusID=" + pProductStatusID);
+            return await SdhQuery.Scalar("SELECT TOP 1 ProductID FROM SdlProducts WITH (NOLOCK) WHERE ProductStatusID=@ID", "@ID", pProductStatusID) == null;
         }
     }
 }
