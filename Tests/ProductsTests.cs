@@ -189,5 +189,19 @@ namespace Tests
             Assert.Equal(new[] { 410 }, SdhRateName.LoadRateName(401).ProductIDs);
             Assert.Equal("Room 10", Assert.Single(await SdhMonthRates.LoadAPIRates(1, 2026, 12, 2026, new List<int> { 401 })).ProductName);
         }
+
+        [Fact]
+        public async Task RefundsAndExpensePaymentsFollowTheirTypes()
+        {
+            // With no expense type that is a payment the list matches no ID, so NOT IN keeps all.
+            Assert.Equal("(-1)", SdlExpenseType.GetExpensePayments());
+            await Rows("INSERT INTO SdlPaymentTypes (PaymentTypeID,Name,ShowRefund,IsActive) VALUES (501,'Cash',0,1),(502,'Refund',1,1),(503,'Old',0,0);" +
+                "INSERT INTO SdlExpenseTypes (ExpenseTypeID,Name,ShowRefund,IsActive) VALUES (511,'Paid out',1,1),(512,'Breakage',0,1),(513,'Tips',1,1)");
+
+            Assert.False(SdlPaymentType.IsRefund(501));
+            Assert.True(SdlPaymentType.IsRefund(502));
+            Assert.Equal(2, (await SdlPaymentType.LoadAll(true)).Count);
+            Assert.Equal("(511,513)", SdlExpenseType.GetExpensePayments());
+        }
     }
 }
