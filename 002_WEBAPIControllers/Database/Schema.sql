@@ -1159,7 +1159,7 @@ CREATE TABLE [dbo].[SdMonthRates] (
     [Quantity] nvarchar(max) NULL,
     [RateNameID] int NULL,
     [RateType] int NULL,
-    [Unit] nvarchar(255) NULL,
+    [Unit] nvarchar(max) NULL,
     [VenueID] int NULL,
     [YearVal] int NULL
 )
