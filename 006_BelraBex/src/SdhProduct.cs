@@ -30,8 +30,7 @@ namespace BelraBex
 
         public static bool IsNonAccommodation(int pProductID)
         {
-            int lTypeID = GetProductTypeID(pProductID);
-            return lTypeID > 0 && !IsTypeAccommodation(lTypeID);
+            return !IsAccommodation(pProductID);
         }
 
         /// <summary>
@@ -203,11 +202,10 @@ namespace BelraBex
         /// </summary>
         public static async Task UpdateStockOnHand(int pProductID, int pStorageAreaID, decimal pQuantityChange, decimal pQuantity, bool pIsReceived, int pActiveUserID, decimal pCostPrice, string pReference, string pComment, int pTransactionID)
         {
-            DateTime lNow = Infrastructure.Common.Utilities.Methods.GetCurrentDate();
             if (pIsReceived || pQuantityChange > 0)
             {
-                await SdhQuery.Execute("INSERT INTO SdlGoodsOnHand (ProductID,StorageAreaID,BalanceAvail,UnitCost,DateTimeReceived) VALUES (@ProductID,@StorageAreaID,@Units,@UnitCost,@Date)",
-                    "@ProductID", pProductID, "@StorageAreaID", pStorageAreaID, "@Units", pQuantityChange, "@UnitCost", pCostPrice, "@Date", lNow);
+                await SdhQuery.Execute("INSERT INTO SdlGoodsOnHand (ProductID,StorageAreaID,BalanceAvail,UnitCost,DateTimeReceived) VALUES (@ProductID,@StorageAreaID,@Units,@UnitCost,GETDATE())",
+                    "@ProductID", pProductID, "@StorageAreaID", pStorageAreaID, "@Units", pQuantityChange, "@UnitCost", pCostPrice);
                 return;
             }
             decimal lLeft = -pQuantityChange;
@@ -227,8 +225,8 @@ namespace BelraBex
             }
             if (lLeft > 0)
             {
-                await SdhQuery.Execute("INSERT INTO SdlGoodsOnHand (ProductID,StorageAreaID,BalanceAvail,UnitCost,DateTimeReceived) VALUES (@ProductID,@StorageAreaID,@Units,@UnitCost,@Date)",
-                    "@ProductID", pProductID, "@StorageAreaID", pStorageAreaID, "@Units", -lLeft, "@UnitCost", lLastCost, "@Date", lNow);
+                await SdhQuery.Execute("INSERT INTO SdlGoodsOnHand (ProductID,StorageAreaID,BalanceAvail,UnitCost,DateTimeReceived) VALUES (@ProductID,@StorageAreaID,@Units,@UnitCost,GETDATE())",
+                    "@ProductID", pProductID, "@StorageAreaID", pStorageAreaID, "@Units", -lLeft, "@UnitCost", lLastCost);
             }
         }
 
@@ -379,7 +377,7 @@ namespace BelraBex
         /// </summary>
         public static Task<bool> IsStockPerformedOnProduct(int pProductID)
         {
-            return DBUtils.Exists("SdlStockTake", "WHERE ProductID=" + pProductID);
+            return Exists("SdlStockTake", pProductID);
         }
 
         /// <summary>
@@ -387,7 +385,7 @@ namespace BelraBex
         /// </summary>
         public static Task<bool> IsProductLinkedToRate(int pProductID)
         {
-            return DBUtils.Exists("SdMonthRates", "WHERE ProductID=" + pProductID);
+            return Exists("SdMonthRates", pProductID);
         }
 
         /// <summary>
@@ -509,6 +507,14 @@ namespace BelraBex
                 });
             }
             return lProducts;
+        }
+
+        /// <summary>
+        /// Whether pTable holds a row of the product.
+        /// </summary>
+        private static async Task<bool> Exists(string pTable, int pProductID)
+        {
+            return await SdhQuery.Scalar("SELECT TOP 1 ProductID FROM " + pTable + " WITH (NOLOCK) WHERE ProductID=@ProductID", "@ProductID", pProductID) != null;
         }
 
         private static object ProductValue(string pColumn, int pProductID)
