@@ -4,7 +4,10 @@ using System.Data;
 using System.Data.Common;
 using System.Net.Http;
 using System.Threading.Tasks;
+using BelraBex;
 using DatabaseHandlers;
+using Infrastructure.Common.Enums;
+using Infrastructure.Common.Structs;
 using DatabaseHandlers.DatabaseInterface;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -94,6 +97,76 @@ namespace Tests
             List<object[]> products = await Rows("SELECT ProductID FROM SdlProducts WHERE ProductID IN (621, 622, 623) ORDER BY ProductID");
             Assert.Equal(new object[] { 621, 622 }, products.ConvertAll(p => p[0]));
             Assert.Empty(await Rows("SELECT 1 FROM SdMonthRates WHERE ProductID = 623"));
+        }
+    
+        /// <summary>
+        /// Day ends 701 and 702: a deposit of 500 taken in 701 for a guest who arrives in 702,
+        /// where the room (800) is charged; a sale of 300 on account and a new deposit of 200 in
+        /// 702.
+        /// </summary>
+        private static async Task MakeLedgerRows()
+        {
+            await Run("DELETE FROM SdSalesRecon WHERE SalesReconID IN (701, 702)");
+            await Run("DELETE FROM SdlPaymentTypes WHERE PaymentTypeID = 731");
+            await Run("DELETE FROM SdTransactions WHERE TransactionID BETWEEN 711 AND 714");
+            await Run("INSERT INTO SdSalesRecon (SalesReconID, SalesReconDate, DayEndTotal) VALUES (701, @p0, -500), (702, @p1, 900)", new DateTime(2026, 4, 1, 23, 0, 0), new DateTime(2026, 4, 2, 23, 0, 0));
+            await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name) VALUES (731, 'Cash')");
+            await Run("INSERT INTO SdTransactions (TransactionID, ReservationID, SalesReconID, Amount, PaymentTypeID, ProductID, AccountID, InHouse_DayEnd, Debtors_DayEnd, DateEffective) VALUES "
+                + "(711, 721, 701, -500, 731, NULL, NULL, 702, 0, '2026-04-01'), (712, 721, 702, 800, NULL, 5, NULL, 702, 0, '2026-04-02'), "
+                + "(713, NULL, 702, 300, NULL, 6, 41, 0, 702, '2026-04-02'), (714, 722, 702, -200, 731, NULL, NULL, 0, 0, '2026-04-02')");
+        }
+
+        [Fact]
+        public async Task LedgerTransactionsGiveTheClosingRowsAndTheMovementOfTheDayEnd()
+        {
+            await MakeLedgerRows();
+
+            List<AccountingTransStruct> deposits = SdlMonthEnds.GetLedgerTransactions(702, LedgerType.DepositLedger, 701, new DateTime(2026, 4, 1, 23, 0, 0), out DayEndAnalysisClass.LedgerMovements moves);
+
+            Assert.Equal(-200m, moves.ClosingBal);
+            Assert.Equal(300m, moves.Movement);
+            AccountingTransStruct closing = Assert.Single(deposits, t => t.Section == 0);
+            Assert.Equal(714, closing.TransactionID);
+            Assert.Equal("Cash", closing.PaymentTypeDescription);
+            AccountingTransStruct applied = Assert.Single(deposits, t => t.Section == 1);
+            Assert.Equal(711, applied.TransactionID);
+            Assert.Equal(500m, applied.Amount);
+            Assert.Equal(714, Assert.Single(deposits, t => t.Section == 2).TransactionID);
+
+            SdlMonthEnds.GetLedgerTransactions(702, LedgerType.InHouseGuestLedger, 701, new DateTime(2026, 4, 1, 23, 0, 0), out moves);
+            Assert.Equal(300m, moves.ClosingBal);
+            Assert.Equal(new KeyValuePair<decimal, decimal>(0, 800m), moves.Sales);
+
+            List<AccountingTransStruct> closingOnly = SdlMonthEnds.GetLedgerTransactions(701, LedgerType.DepositLedger, -2, DateTime.MinValue, out moves, true);
+            Assert.Equal(-500m, moves.ClosingBal);
+            Assert.All(closingOnly, t => Assert.Equal(0, t.Section));
+        }
+
+        [Fact]
+        public async Task ReconBalancesCloseFromTheLedgersAndRollTheOpeningForward()
+        {
+            await MakeLedgerRows();
+
+            await GarletorMonthEnds.UpdateReconBalances(701, 1000m, true);
+
+            List<object[]> recons = await Rows("SELECT SalesReconID, OpeningBalance, ClosingBalance, DepositLedger_Closing, InHouseLedger_Closing, DebtorLedger_Opening, DebtorLedger_Closing FROM SdSalesRecon WHERE SalesReconID IN (701, 702) ORDER BY SalesReconID");
+            Assert.Equal(new object[] { 701, 1000m, 500m, -500m, 0m, 0m, 0m }, recons[0]);
+            Assert.Equal(new object[] { 702, 500m, 1400m, -200m, 300m, 0m, 300m }, recons[1]);
+        }
+
+        [Fact]
+        public async Task DayEndsAreListedNewestFirstWithTheirPeriod()
+        {
+            await MakeLedgerRows();
+
+            List<DayEndDataTableModel> dayEnds = await DayEndAnalysisClass.loadDayEnds(0, "");
+
+            DayEndDataTableModel last = dayEnds[0];
+            Assert.Equal(702, last.ID);
+            Assert.Equal(new DateTime(2026, 4, 1, 23, 0, 0), last.Opening);
+            Assert.Equal(new DateTime(2026, 4, 2, 23, 0, 0), last.Closing);
+            Assert.Equal(900m, last.Total);
+            Assert.Equal(701, dayEnds[1].ID);
         }
     }
 }

@@ -2400,3 +2400,151 @@ BEGIN
     DELETE FROM SdlGoodsReturnedDetail WHERE DateReturned < @SelectedDate;
 END
 GO
+
+-- The day ends newest first, a page of 30 from the 1-based row @pFrom (0 from the first): the
+-- number, the period's opening (the previous day end's date) and closing, and the day's total.
+-- The day ends keep no exchange rate. @pText, the text that the list shows for a day end with
+-- closing stock, is not needed for these columns.
+CREATE PROCEDURE [dbo].[sproc_SdSalesRecons_GetList]
+    @pFrom BIGINT,
+    @pText NVARCHAR(255) = NULL
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SELECT R.SalesReconID,
+        (SELECT MAX(P.SalesReconDate) FROM SdSalesRecon P WHERE P.SalesReconID < R.SalesReconID) AS Opening,
+        R.SalesReconDate AS Closing,
+        ISNULL(R.DayEndTotal, 0) AS Total,
+        NULL AS ExchangeRate
+    FROM (SELECT ROW_NUMBER() OVER (ORDER BY SalesReconID DESC) AS RowNum, SalesReconID, SalesReconDate, DayEndTotal FROM SdSalesRecon) R
+    WHERE R.RowNum >= @pFrom AND R.RowNum < CASE WHEN @pFrom < 1 THEN 1 ELSE @pFrom END + 30
+    ORDER BY R.RowNum;
+END
+GO
+
+-- The transactions of a ledger (@LedgerType: 1 in-house guests, 2 debtors, 3 deposits) for the
+-- day end @SalesReconID. A transaction stands in the deposit ledger from its day end until the
+-- day end that its reservation arrives (InHouse_DayEnd) or that it moves to the debtors
+-- (Debtors_DayEnd), and is gone from the day end that reverses it. Section 0 holds the ledger's
+-- rows at the close (@ClosingBal their sum); with @DoOnlyClosingBal 0 the rows that entered or
+-- left the ledger in this day end follow, signed as they move it: 1 deposits applied, 2 deposits
+-- received, 3 sales, 4 expenses, 5 and 6 transfers between the ledgers (debit, credit), 7
+-- payments, 8 refunds; each output is the sum of its section, so together they are the
+-- ledger's movement. @PrevSalesReconID (the day end before) and @DoVerify are the callers'.
+CREATE PROCEDURE [dbo].[GetLedgerTransactions]
+    @SalesReconID INT,
+    @PrevSalesReconID INT,
+    @LedgerType INT,
+    @DoVerify BIT = 0,
+    @DoOnlyClosingBal BIT = 0,
+    @ClosingBal DECIMAL(18,2) = 0 OUTPUT,
+    @TransferredtoARDR DECIMAL(18,2) = 0 OUTPUT,
+    @TransferredtoARCR DECIMAL(18,2) = 0 OUTPUT,
+    @Sales DECIMAL(18,2) = 0 OUTPUT,
+    @Expenses DECIMAL(18,2) = 0 OUTPUT,
+    @DepositsReceived DECIMAL(18,2) = 0 OUTPUT,
+    @DepositsApplied DECIMAL(18,2) = 0 OUTPUT,
+    @Payments DECIMAL(18,2) = 0 OUTPUT,
+    @Refunds DECIMAL(18,2) = 0 OUTPUT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    IF OBJECT_ID('tempdb..#Ledger') IS NOT NULL DROP TABLE #Ledger;
+    CREATE TABLE #Ledger (Section INT, TransactionID INT, Amount DECIMAL(18,2));
+
+    INSERT INTO #Ledger (Section, TransactionID, Amount)
+    SELECT 0, T.TransactionID, T.Amount
+    FROM SdTransactions T
+    WHERE T.SalesReconID <= @SalesReconID AND (T.Reversed_SalesReconID IS NULL OR T.Reversed_SalesReconID > @SalesReconID)
+      AND @LedgerType = CASE WHEN ISNULL(T.Debtors_DayEnd, 0) > 0 AND T.Debtors_DayEnd <= @SalesReconID THEN 2 WHEN ISNULL(T.InHouse_DayEnd, 0) > 0 AND T.InHouse_DayEnd <= @SalesReconID THEN 1 ELSE 3 END;
+
+    IF @DoOnlyClosingBal = 0
+    BEGIN
+        INSERT INTO #Ledger (Section, TransactionID, Amount)
+        SELECT CASE
+                WHEN M.InNow = 1 AND M.SalesReconID = @SalesReconID OR M.InNow = 0 AND M.Reversed_SalesReconID = @SalesReconID THEN
+                    CASE WHEN @LedgerType = 3 THEN 2 WHEN M.Refund_TransactionID IS NOT NULL THEN 8 WHEN M.PaymentTypeID IS NOT NULL THEN 7 WHEN M.ExpenseTypeID IS NOT NULL THEN 4 ELSE 3 END
+                WHEN @LedgerType = 3 OR @LedgerType = 1 AND M.InNow = 1 THEN 1
+                WHEN M.Amount * (M.InNow - M.InBefore) > 0 THEN 5
+                ELSE 6 END,
+            M.TransactionID, M.Amount * (M.InNow - M.InBefore)
+        FROM (SELECT T.TransactionID, T.Amount, T.SalesReconID, T.Reversed_SalesReconID, T.Refund_TransactionID, T.PaymentTypeID, T.ExpenseTypeID,
+                CASE WHEN T.SalesReconID <= @SalesReconID AND (T.Reversed_SalesReconID IS NULL OR T.Reversed_SalesReconID > @SalesReconID)
+                      AND @LedgerType = CASE WHEN ISNULL(T.Debtors_DayEnd, 0) > 0 AND T.Debtors_DayEnd <= @SalesReconID THEN 2 WHEN ISNULL(T.InHouse_DayEnd, 0) > 0 AND T.InHouse_DayEnd <= @SalesReconID THEN 1 ELSE 3 END
+                    THEN 1 ELSE 0 END AS InNow,
+                CASE WHEN T.SalesReconID < @SalesReconID AND (T.Reversed_SalesReconID IS NULL OR T.Reversed_SalesReconID >= @SalesReconID)
+                      AND @LedgerType = CASE WHEN ISNULL(T.Debtors_DayEnd, 0) > 0 AND T.Debtors_DayEnd < @SalesReconID THEN 2 WHEN ISNULL(T.InHouse_DayEnd, 0) > 0 AND T.InHouse_DayEnd < @SalesReconID THEN 1 ELSE 3 END
+                    THEN 1 ELSE 0 END AS InBefore
+            FROM SdTransactions T
+            WHERE T.SalesReconID <= @SalesReconID) M
+        WHERE M.InNow <> M.InBefore;
+    END
+
+    SET @ClosingBal = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 0), 0);
+    SET @DepositsApplied = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 1), 0);
+    SET @DepositsReceived = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 2), 0);
+    SET @Sales = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 3), 0);
+    SET @Expenses = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 4), 0);
+    SET @TransferredtoARDR = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 5), 0);
+    SET @TransferredtoARCR = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 6), 0);
+    SET @Payments = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 7), 0);
+    SET @Refunds = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 8), 0);
+
+    SELECT L.Section, T.TransactionID, T.ReservationID, T.PaymentTypeID, T.ExpenseTypeID, T.SalesReconID AS ReconID,
+        T.SalesReconID AS FromSalesReconID, T.DateEffective, L.Amount, T.Comments, T.Reversed_SalesReconID AS Reversed_ReconID,
+        CASE WHEN T.Refund_TransactionID IS NULL THEN 0 ELSE 1 END AS IsRefund, PT.Name AS PayTypeDescription,
+        CAST(CASE WHEN @LedgerType = 2 THEN NULL WHEN @LedgerType = 1 THEN NULLIF(T.Debtors_DayEnd, 0) ELSE ISNULL(NULLIF(T.InHouse_DayEnd, 0), NULLIF(T.Debtors_DayEnd, 0)) END AS INT) AS ToSalesReconID,
+        T.Refund_TransactionID, T.Cancellation_TransactionID, @LedgerType AS LedgerTypeID, O.ReservationID AS OrigTranResID, T.Refunded,
+        T.ProductID, T.AccountID, T.ContactID, T.LevyID, T.LevySource_TransactionID, T.DateCreated,
+        CAST(ISNULL((SELECT -SUM(F.Amount) FROM SdTransactions F WHERE F.Refund_TransactionID = T.TransactionID), 0) AS DECIMAL(18,2)) AS RefundedAmount,
+        CAST(ISNULL((SELECT -SUM(F.Amount) FROM SdTransactions F WHERE F.Refund_TransactionID = T.TransactionID AND F.SalesReconID = @SalesReconID), 0) AS DECIMAL(18,2)) AS RefundedNowAmount,
+        O.DateEffective AS OrigTranEffectiveDate, O.Amount AS OrigTranAmount, T.BankDate
+    FROM #Ledger L
+    INNER JOIN SdTransactions T ON T.TransactionID = L.TransactionID
+    LEFT JOIN SdTransactions O ON O.TransactionID = T.Refund_TransactionID
+    LEFT JOIN SdlPaymentTypes PT ON PT.PaymentTypeID = T.PaymentTypeID
+    ORDER BY L.Section, T.DateEffective, T.TransactionID;
+
+    DROP TABLE #Ledger;
+END
+GO
+
+-- Brings the balances of the day end @SalesReconID and of those after it up to date: each opens
+-- with the closing balance of the one before (the first with @OpeningBalance when @DoReset is
+-- 1) and closes with its opening plus its day's total; the deposit, in-house and debtor ledgers
+-- close with the sums of their rows (GetLedgerTransactions), the debtor ledger opening with the
+-- previous closing (@DebtorLedgerOpening where there is none).
+CREATE PROCEDURE [dbo].[UpdateReconBalances]
+    @DoReset BIT = 0,
+    @SalesReconID INT,
+    @DebtorLedgerOpening DECIMAL(18,2) = 0,
+    @OpeningBalance DECIMAL(18,2) = 0
+AS
+BEGIN
+    SET NOCOUNT ON;
+    DECLARE @ReconID INT;
+    DECLARE @PrevReconID INT;
+    DECLARE @Deposits DECIMAL(18,2);
+    DECLARE @InHouse DECIMAL(18,2);
+    DECLARE @Debtors DECIMAL(18,2);
+    IF @DoReset = 1
+        UPDATE SdSalesRecon SET OpeningBalance = @OpeningBalance WHERE SalesReconID = @SalesReconID;
+    SET @ReconID = (SELECT SalesReconID FROM SdSalesRecon WHERE SalesReconID = @SalesReconID);
+    WHILE @ReconID IS NOT NULL
+    BEGIN
+        SET @PrevReconID = (SELECT MAX(SalesReconID) FROM SdSalesRecon WHERE SalesReconID < @ReconID);
+        IF @ReconID <> @SalesReconID OR @DoReset = 0
+            UPDATE SdSalesRecon SET OpeningBalance = ISNULL((SELECT P.ClosingBalance FROM SdSalesRecon P WHERE P.SalesReconID = @PrevReconID), 0) WHERE SalesReconID = @ReconID;
+        EXEC GetLedgerTransactions @ReconID, @PrevReconID, 3, 0, 1, @Deposits OUTPUT;
+        EXEC GetLedgerTransactions @ReconID, @PrevReconID, 1, 0, 1, @InHouse OUTPUT;
+        EXEC GetLedgerTransactions @ReconID, @PrevReconID, 2, 0, 1, @Debtors OUTPUT;
+        UPDATE SdSalesRecon SET ClosingBalance = ISNULL(OpeningBalance, 0) + ISNULL(DayEndTotal, 0),
+            DepositLedger_Closing = @Deposits,
+            InHouseLedger_Closing = @InHouse,
+            DebtorLedger_Opening = ISNULL((SELECT P.DebtorLedger_Closing FROM SdSalesRecon P WHERE P.SalesReconID = @PrevReconID), @DebtorLedgerOpening),
+            DebtorLedger_Closing = @Debtors
+        WHERE SalesReconID = @ReconID;
+        SET @ReconID = (SELECT MIN(SalesReconID) FROM SdSalesRecon WHERE SalesReconID > @ReconID);
+    END
+END
+GO

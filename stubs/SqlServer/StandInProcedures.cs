@@ -104,10 +104,10 @@ namespace SqlServerStandIn
             }
             Dictionary<string, object> values = Bind(routine, pCall.Arguments.Select(a => Tuple.Create(a.Name, a.Expression == null ? DBNull.Value : Scalar("SELECT " + a.Expression) ?? DBNull.Value)).ToList());
             Dictionary<string, object> after = RunBody(routine, values);
-            foreach (TSql.Argument argument in pCall.Arguments.Where(a => a.Output && a.Expression != null && a.Expression.StartsWith("@")))
+            foreach (TSql.Argument argument in pCall.Arguments.Where(a => a.Output && (a.Expression == null || a.Expression.StartsWith("@"))))
             {
                 string name = argument.Name ?? routine.Parameters[pCall.Arguments.IndexOf(argument)].Name;
-                mVariables[argument.Expression] = after.TryGetValue(name, out object value) ? value : DBNull.Value;
+                mVariables[argument.Expression ?? name] = after.TryGetValue(name, out object value) ? value : DBNull.Value;
             }
         }
 
