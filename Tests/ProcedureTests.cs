@@ -10,6 +10,7 @@ using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
 using DatabaseHandlers.DatabaseInterface;
 using Microsoft.Extensions.Configuration;
+using TorteBex;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -167,6 +168,102 @@ namespace Tests
             Assert.Equal(new DateTime(2026, 4, 2, 23, 0, 0), last.Closing);
             Assert.Equal(900m, last.Total);
             Assert.Equal(701, dayEnds[1].ID);
+        }
+    
+        [Fact]
+        public async Task DebtorsClosingBalanceSumsTheDebtorLedgerRowsByAccount()
+        {
+            await MakeLedgerRows();
+            await Run("DELETE FROM SdAccounts WHERE AccountID = 41");
+            await Run("INSERT INTO SdAccounts (AccountID, NAME) VALUES (41, 'Acme Travel')");
+
+            AccountingReconStruct data = SdhDebtors.DebtorsClosingBalance.GetReportData(702, new DateTime(2026, 4, 2, 23, 0, 0));
+
+            AccountingDebtorStruct account = Assert.Single(data.Accounts);
+            Assert.Equal(41, account.AccountID);
+            Assert.Equal("Acme Travel", account.Debtor);
+            Assert.Equal(300m, account.Balance);
+        }
+
+        [Fact]
+        public async Task AccountingSummaryTransactionsCoverTheDayEndsAndTheirReversals()
+        {
+            await MakeLedgerRows();
+            await Run("UPDATE SdTransactions SET Reversed_SalesReconID = 702 WHERE TransactionID = 711");
+
+            List<object[]> rows = new List<object[]>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("GetAccountingSummaryTransactions");
+                DB.SetCommandType(CommandType.StoredProcedure);
+                DB.AddParameter("@StartSalesReconID", DbType.Int32, 702);
+                DB.AddParameter("@SalesReconID", DbType.Int32, 702);
+                DB.AddParameter("@LedgerID", DbType.Int32, 0);
+                DB.AddParameter("@ReportType", DbType.Int32, 2);
+                DB.AddParameter("@PrevSalesReconDate", DbType.DateTime, new DateTime(2026, 4, 1, 23, 0, 0));
+                DB.AddParameter("@SalesReconDate", DbType.DateTime, new DateTime(2026, 4, 2, 23, 0, 0));
+                using (DbDataReader reader = await DB.ExecuteReader(true))
+                {
+                    Assert.Equal(43, reader.FieldCount);
+                    while (await reader.ReadAsync())
+                    {
+                        rows.Add(new object[] { await DB.SQLGetId(reader, 0), await DB.SQLGetId(reader, 4), await DB.SQLGetDecimal(reader, 7), await DB.SQLGetId(reader, 9), await DB.SQLGetString(reader, 11) });
+                    }
+                }
+            }
+            Assert.Equal(new[] { 711, 712, 713, 714 }, rows.ConvertAll(r => (int)r[0]));
+            Assert.Equal(new object[] { 711, 701, -500m, 702, "Cash" }, rows[0]);
+        }
+
+        [Fact]
+        public async Task UnInvoicedCancellationFeesAreGroupedByReservation()
+        {
+            await Run("DELETE FROM SdTransactions WHERE TransactionID BETWEEN 741 AND 744");
+            await Run("INSERT INTO SdTransactions (TransactionID, ReservationID, ContactID, ProductID, Amount, InvoiceID, Cancel_TransactionID) VALUES "
+                + "(741, 752, 9, 3, 100, NULL, NULL), (742, 751, 9, 3, 80, NULL, NULL), (743, 751, 9, 3, 60, 77, NULL), (744, 751, 9, 3, 40, NULL, 745)");
+
+            List<int> fees = new List<int>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UnInvoicedCanFees");
+                DB.SetCommandType(CommandType.StoredProcedure);
+                using (DbDataReader reader = await DB.ExecuteReader(true))
+                {
+                    while (await reader.ReadAsync())
+                    {
+                        if (await DB.SQLGetId(reader, 0) >= 741 && await DB.SQLGetId(reader, 0) <= 744)
+                        {
+                            fees.Add(await DB.SQLGetId(reader, 0));
+                        }
+                    }
+                }
+            }
+            Assert.Equal(new[] { 742, 741 }, fees);
+        }
+
+        [Fact]
+        public async Task RateOccupancyGivesTheRoomRevenueOfEachRateByMonth()
+        {
+            await Run("DELETE FROM SdReservations WHERE ReservationID IN (761, 762)");
+            await Run("DELETE FROM SdTransactions WHERE TransactionID BETWEEN 771 AND 774");
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID, Name, ProductTypeType) VALUES (781, 'Suites', 0), (782, 'Spa', 1)");
+            await Run("INSERT INTO SdlProducts (ProductID, ProductTypeID, Name) VALUES (791, 781, 'Suite'), (792, 782, 'Massage')");
+            await Run("INSERT INTO SdReservations (ReservationID, RateNameID) VALUES (761, 4), (762, 5)");
+            await Run("INSERT INTO SdTransactions (TransactionID, ReservationID, ProductID, Amount, DateEffective) VALUES "
+                + "(771, 761, 791, 1200, '2031-01-10'), (772, 761, 791, 800, '2031-03-05'), (773, 761, 792, 300, '2031-01-10'), (774, 762, 791, 500, '2031-01-20')");
+
+            DataTable rows = HelperClass.GetDataSetTable(await HelperClass.GetDataSetStoredProcedure2("RateOccupancy", new List<DBParam>
+            {
+                new DBParam { Name = "@Date", DBType = DbType.DateTime, Value = new DateTime(2031, 1, 1) },
+                new DBParam { Name = "@AccID", DBType = DbType.Int32, Value = 0 }
+            }));
+
+            List<string> found = new List<string>();
+            foreach (DataRow row in rows.Rows)
+            {
+                found.Add(row[0] + "/" + row[1] + "/" + Convert.ToInt32(row[2]));
+            }
+            Assert.Equal(new[] { "4/0/1200", "4/2/800", "5/0/500" }, found);
         }
     }
 }

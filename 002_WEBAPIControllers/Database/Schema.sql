@@ -2548,3 +2548,93 @@ BEGIN
     END
 END
 GO
+
+-- The transactions of the day ends @StartSalesReconID to @SalesReconID, and those that these
+-- day ends reversed, for the accounting summary (@LedgerID other than 0: only those of that GL
+-- account). @ReportType and the two dates are the callers' (the range is by day end). Columns
+-- in the order that the summaries read them: the transaction, its day ends in the ledgers, the
+-- refunded original (Refund_TransactionID), the GL account, the debtor's or guest's name, the
+-- credit note, return and tax, the invoice and revenue centre.
+CREATE PROCEDURE [dbo].[GetAccountingSummaryTransactions]
+    @StartSalesReconID INT,
+    @SalesReconID INT,
+    @LedgerID INT = 0,
+    @ReportType INT = 0,
+    @PrevSalesReconDate DATETIME = NULL,
+    @SalesReconDate DATETIME = NULL
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SELECT T.TransactionID, T.ReservationID, T.PaymentTypeID, T.ExpenseTypeID, T.SalesReconID,
+        CAST(NULLIF(T.Debtors_DayEnd, 0) AS INT) AS Debtors_DayEnd, T.DateEffective, T.Amount, T.Comments, T.Reversed_SalesReconID,
+        CASE WHEN T.Refund_TransactionID IS NULL THEN 0 ELSE 1 END AS IsRefund, PT.Name AS PayTypeDescription,
+        CAST(NULLIF(T.InHouse_DayEnd, 0) AS INT) AS InHouse_DayEnd, T.Refund_TransactionID, T.Cancellation_TransactionID,
+        CAST(NULLIF(O.Debtors_DayEnd, 0) AS INT) AS OrigTranDebtors_DayEnd, O.SalesReconID AS OrigTranReconID, T.Refunded,
+        T.ProductID, T.AccountID, T.ContactID, T.LevyID, T.LevySource_TransactionID, T.DateCreated,
+        CAST(ISNULL((SELECT -SUM(F.Amount) FROM SdTransactions F WHERE F.Refund_TransactionID = T.TransactionID), 0) AS DECIMAL(18,2)) AS RefundedAmount,
+        CAST(ISNULL((SELECT -SUM(F.Amount) FROM SdTransactions F WHERE F.Refund_TransactionID = T.TransactionID AND F.SalesReconID BETWEEN @StartSalesReconID AND @SalesReconID), 0) AS DECIMAL(18,2)) AS RefundedNowAmount,
+        O.DateEffective AS OrigTranEffectiveDate, O.Amount AS OrigTranAmount,
+        (SELECT TOP 1 CAST(G.GLAccount AS NVARCHAR(50)) FROM SdlGLCodes G WHERE G.GLAccount = T.GlAccount) AS GLCode,
+        (SELECT TOP 1 G.GLAccountDescription FROM SdlGLCodes G WHERE G.GLAccount = T.GlAccount) AS GLDescription,
+        CASE WHEN T.AccountID IS NOT NULL THEN (SELECT A.NAME FROM SdAccounts A WHERE A.AccountID = T.AccountID)
+             ELSE (SELECT ISNULL(C.FirstName, '') + ' ' + ISNULL(C.LastName, '') FROM SdContacts C WHERE C.ContactID = T.ContactID) END AS DebtorName,
+        T.CreditNote_InvoiceID, T.CreditNotePaid, T.ReturnedDate, T.Tax, T.Tax1Perc, T.Tax1_TaxID, T.BankDate, T.InvoiceID, T.RevenueCentreID,
+        CAST(T.GlAccount AS NVARCHAR(50)) AS GlAccount, O.Reversed_SalesReconID AS OrigTranReversed_SalesReconID,
+        (SELECT R.SalesReconDate FROM SdSalesRecon R WHERE R.SalesReconID = O.SalesReconID) AS OrigTranCloseDate
+    FROM SdTransactions T
+    LEFT JOIN SdTransactions O ON O.TransactionID = T.Refund_TransactionID
+    LEFT JOIN SdlPaymentTypes PT ON PT.PaymentTypeID = T.PaymentTypeID
+    WHERE (T.SalesReconID BETWEEN @StartSalesReconID AND @SalesReconID OR T.Reversed_SalesReconID BETWEEN @StartSalesReconID AND @SalesReconID)
+      AND (@LedgerID = 0 OR T.GlAccount = @LedgerID)
+    ORDER BY T.SalesReconID, T.DateEffective, T.TransactionID;
+END
+GO
+
+-- The cancellation fees (product 3) that stand on no invoice and were not cancelled, grouped
+-- by reservation, account and contact as they are invoiced, with the reservation's date.
+CREATE PROCEDURE [dbo].[UnInvoicedCanFees]
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SELECT T.TransactionID, T.ReservationID, T.AccountID, T.ContactID, R.DateCreated
+    FROM SdTransactions T
+    LEFT JOIN SdReservations R ON R.ReservationID = T.ReservationID
+    WHERE T.ProductID = 3 AND T.InvoiceID IS NULL AND T.Cancel_TransactionID IS NULL
+    ORDER BY T.ReservationID, T.AccountID, T.ContactID, T.TransactionID;
+END
+GO
+
+-- The accommodation revenue of the twelve months from @Date by the reservations' rate names:
+-- the rate name, the month (0 for the month of @Date to 11) and the revenue; @AccID other than
+-- 0 takes only the transactions of that account.
+CREATE PROCEDURE [dbo].[RateOccupancy]
+    @Date DATETIME,
+    @AccID INT = 0
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SELECT R.RateNameID, DATEDIFF(mm, @Date, T.DateEffective) AS MonthIndex, SUM(T.Amount) AS Revenue
+    FROM SdTransactions T
+    INNER JOIN SdReservations R ON R.ReservationID = T.ReservationID
+    INNER JOIN SdlProducts P ON P.ProductID = T.ProductID
+    INNER JOIN SdlProductTypes PT ON PT.ProductTypeID = P.ProductTypeID
+    WHERE PT.ProductTypeType = 0 AND T.Cancel_TransactionID IS NULL
+      AND DATEDIFF(mm, @Date, T.DateEffective) BETWEEN 0 AND 11
+      AND (@AccID = 0 OR T.AccountID = @AccID)
+    GROUP BY R.RateNameID, DATEDIFF(mm, @Date, T.DateEffective)
+    ORDER BY R.RateNameID, MonthIndex;
+END
+GO
+
+-- A stock balance in units: a bulk product's balance by volume (1) is kept in millilitres and
+-- one by weight (2) in grams, as the stock reports convert them.
+CREATE FUNCTION [dbo].[GetStockBalanceAsUnits] (@ProductID INT, @Balance DECIMAL(18,4))
+RETURNS DECIMAL(18,4)
+AS
+BEGIN
+    RETURN ISNULL((SELECT CASE WHEN P.IsBulkProduct = 1 AND P.MeasurementTypeID = 1 THEN @Balance / 1000
+                               WHEN P.IsBulkProduct = 1 AND P.MeasurementTypeID = 2 THEN @Balance / 1000000
+                               ELSE @Balance END
+                   FROM SdlProducts P WHERE P.ProductID = @ProductID), @Balance);
+END
+GO

@@ -175,6 +175,7 @@ namespace SqlServerStandIn
                     {
                         mPending.Clear();
                         mCaught = e;
+                        Caught(e);
                         RunNodes(node.Else);
                         Flush();
                         mCaught = null;

@@ -103,11 +103,73 @@ namespace SqlServerStandIn
                 throw new InvalidOperationException("SQL Server stand-in: no stored procedure " + pCall.Call + ": " + CommandText);
             }
             Dictionary<string, object> values = Bind(routine, pCall.Arguments.Select(a => Tuple.Create(a.Name, a.Expression == null ? DBNull.Value : Scalar("SELECT " + a.Expression) ?? DBNull.Value)).ToList());
-            Dictionary<string, object> after = RunBody(routine, values);
+            List<DataTable> outerTables = mTables;
+            if (pCall.Into != null)
+            {
+                mTables = new List<DataTable>();
+            }
+            Dictionary<string, object> after;
+            try
+            {
+                after = RunBody(routine, values);
+            }
+            finally
+            {
+                if (pCall.Into != null)
+                {
+                    List<DataTable> rows = mTables;
+                    mTables = outerTables;
+                    outerTables = rows;
+                }
+            }
+            if (pCall.Into != null)
+            {
+                Insert(pCall.Into, outerTables);
+            }
             foreach (TSql.Argument argument in pCall.Arguments.Where(a => a.Output && (a.Expression == null || a.Expression.StartsWith("@"))))
             {
                 string name = argument.Name ?? routine.Parameters[pCall.Arguments.IndexOf(argument)].Name;
                 mVariables[argument.Expression ?? name] = after.TryGetValue(name, out object value) ? value : DBNull.Value;
+            }
+        }
+
+        /// <summary>
+        /// ERROR_MESSAGE(), ERROR_SEVERITY() and ERROR_STATE() in a CATCH block: the fault caught, a
+        /// user error's severity and state.
+        /// </summary>
+        private void Caught(Exception pError)
+        {
+            mInner.CreateFunction("ERROR_MESSAGE", (object[] a) => pError.Message, false);
+            mInner.CreateFunction("ERROR_SEVERITY", (object[] a) => 16L, false);
+            mInner.CreateFunction("ERROR_STATE", (object[] a) => 1L, false);
+        }
+
+        /// <summary>
+        /// INSERT INTO t [(columns)] EXEC ..: the rows of the procedure's result sets go into t.
+        /// </summary>
+        private void Insert(string pInto, List<DataTable> pTables)
+        {
+            foreach (DataTable table in pTables)
+            {
+                string sql = pInto + " VALUES (" + string.Join(", ", Enumerable.Range(0, table.Columns.Count).Select(i => "@__Value" + i)) + ")";
+                foreach (DataRow row in table.Rows)
+                {
+                    using (SqliteCommand command = Make(sql))
+                    {
+                        for (int i = 0; i < table.Columns.Count; i++)
+                        {
+                            command.Parameters.AddWithValue("@__Value" + i, ToSqlite(row[i], DbType.Object));
+                        }
+                        try
+                        {
+                            command.ExecuteNonQuery();
+                        }
+                        catch (SqliteException e)
+                        {
+                            throw Fail(e, sql);
+                        }
+                    }
+                }
             }
         }
 

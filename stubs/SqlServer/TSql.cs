@@ -146,6 +146,7 @@ namespace SqlServerStandIn
             public bool Throw;
             public string Execute;
             public string Call;
+            public string Into;
             public List<Argument> Arguments = new List<Argument>();
         }
 
@@ -264,6 +265,14 @@ namespace SqlServerStandIn
             int end = StatementEnd(pTokens, i);
             List<Token> statement = pTokens.GetRange(i, end - i);
             i = end;
+            if (first.Is("INSERT") && end < pTokens.Count && (pTokens[end].Is("EXEC") || pTokens[end].Is("EXECUTE")))
+            {
+                i = StatementEnd(pTokens, end);
+                List<Node> call = Execute(pTokens.GetRange(end, i - end));
+                if (call.Count != 1 || call[0].Call == null) throw new NotSupportedException("INSERT .. EXEC of other than a procedure: " + Join(pTokens.GetRange(end, i - end)));
+                call[0].Into = Join(statement);
+                return call;
+            }
             if (first.Is("DECLARE"))
             {
                 return Declare(statement);
@@ -524,7 +533,10 @@ namespace SqlServerStandIn
                 if (main > 0)
                 {
                     List<string> rest = Statement(tokens.Skip(main).ToList());
-                    rest[0] = Join(tokens.Take(main)) + " " + rest[0];
+                    List<Token> head = tokens.Take(main).ToList();
+                    Apply(head);
+                    Top(head);
+                    rest[0] = Join(head) + " " + rest[0];
                     return rest;
                 }
             }
@@ -1397,6 +1409,12 @@ namespace SqlServerStandIn
             if (token.Kind == Kind.Text) return true;
             if (pForward)
             {
+                if (token.Value == "(" && NextWord(pTokens, pIndex + 1) < pTokens.Count && pTokens[NextWord(pTokens, pIndex + 1)].Is("CASE"))
+                {
+                    // (CASE WHEN .. THEN 'text' ..): a CASE whose first result is a string.
+                    int then = pTokens.FindIndex(pIndex, t => t.Is("THEN"));
+                    return then >= 0 && NextWord(pTokens, then + 1) < pTokens.Count && pTokens[NextWord(pTokens, then + 1)].Kind == Kind.Text;
+                }
                 return token.Kind == Kind.Word && mStringFunctions.Contains(token.Upper) || token.Kind == Kind.Word && token.Value.EndsWith(" AS TEXT)") || token.Is("CONVERT") && NextText(pTokens, pIndex);
             }
             if (token.Value == ")")
