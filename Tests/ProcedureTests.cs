@@ -265,5 +265,37 @@ namespace Tests
             }
             Assert.Equal(new[] { "4/0/1200", "4/2/800", "5/0/500" }, found);
         }
+    
+        /// <summary>
+        /// Runs a clearing procedure as LordaliaSupport.ClearHistory and ClearStockHistory do.
+        /// </summary>
+        private static async Task Clear(string pProcedure, DateTime pDate)
+        {
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand(pProcedure, null);
+                DB.SetCommandTimeout(0);
+                DB.SetCommandType(CommandType.StoredProcedure);
+                DB.AddParameter("@SelectedDate", DbType.DateTime, pDate.Date, ParameterDirection.Input);
+                await DB.ExecuteNonQuery();
+            }
+        }
+
+        [Fact]
+        public async Task ClearingHistoryDeletesWhatCameBeforeTheDate()
+        {
+            await Run("INSERT INTO SdTransactions (TransactionID, ReservationID, Amount, DateEffective) VALUES (801, 811, 100, @p0), (802, 812, 200, @p1)", new DateTime(2020, 2, 27), new DateTime(2020, 3, 1));
+            await Run("INSERT INTO SdReservations (ReservationID, DateDepart) VALUES (811, @p0), (812, @p1)", new DateTime(2020, 2, 28), new DateTime(2020, 3, 2));
+            await Run("INSERT INTO SdlIssuedStock (ProductID, DateIssued) VALUES (821, @p0), (822, @p1)", new DateTime(2020, 2, 20), new DateTime(2020, 3, 5));
+            await Run("INSERT INTO SdlStockTake (ProductID, StockTakeDateTime) VALUES (821, @p0), (822, @p1)", new DateTime(2020, 2, 20), new DateTime(2020, 3, 5));
+
+            await Clear("ClearHistory", new DateTime(2020, 3, 1, 15, 0, 0));
+            await Clear("ClearStockHistory", new DateTime(2020, 3, 1, 15, 0, 0));
+
+            Assert.Equal(new object[] { 802 }, (await Rows("SELECT TransactionID FROM SdTransactions WHERE TransactionID IN (801, 802)")).ConvertAll(r => r[0]));
+            Assert.Equal(new object[] { 812 }, (await Rows("SELECT ReservationID FROM SdReservations WHERE ReservationID IN (811, 812)")).ConvertAll(r => r[0]));
+            Assert.Equal(new object[] { 822 }, (await Rows("SELECT ProductID FROM SdlIssuedStock WHERE ProductID IN (821, 822)")).ConvertAll(r => r[0]));
+            Assert.Equal(new object[] { 822 }, (await Rows("SELECT ProductID FROM SdlStockTake WHERE ProductID IN (821, 822)")).ConvertAll(r => r[0]));
+        }
     }
 }
