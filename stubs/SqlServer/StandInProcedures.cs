@@ -317,8 +317,8 @@ namespace SqlServerStandIn
             {
                 return false;
             }
-            Run(pConnection.Inner, pTransaction, "CREATE TABLE IF NOT EXISTS " + Table + " (Name TEXT PRIMARY KEY COLLATE NOCASE, Definition TEXT)", null, null);
-            Run(pConnection.Inner, pTransaction, "INSERT OR REPLACE INTO " + Table + " (Name, Definition) VALUES (@Name, @Definition)", routine.Name, pSql);
+            Run(pConnection.Inner, pTransaction, "CREATE TABLE IF NOT EXISTS " + Table + " (Name TEXT PRIMARY KEY COLLATE NOCASE, IsFunction INTEGER, Definition TEXT)", null, null);
+            Run(pConnection.Inner, pTransaction, "INSERT OR REPLACE INTO " + Table + " (Name, IsFunction, Definition) VALUES (@Name, " + (routine.Function ? "1" : "0") + ", @Definition)", routine.Name, pSql);
             if (routine.Function)
             {
                 Register(pConnection, routine);
@@ -359,7 +359,7 @@ namespace SqlServerStandIn
                 {
                     return;
                 }
-                command.CommandText = "SELECT Definition FROM " + Table;
+                command.CommandText = "SELECT Definition FROM " + Table + " WHERE IsFunction = 1";
                 using (SqliteDataReader reader = command.ExecuteReader())
                 {
                     while (reader.Read())
