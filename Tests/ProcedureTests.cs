@@ -12,6 +12,7 @@ using DatabaseHandlers.DatabaseInterface;
 using Microsoft.Extensions.Configuration;
 using TorteBex;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Tests
@@ -160,7 +161,9 @@ namespace Tests
         {
             await MakeLedgerRows();
 
-            List<DayEndDataTableModel> dayEnds = await DayEndAnalysisClass.loadDayEnds(0, "");
+            using HttpClient client = mFactory.CreateClient();
+            HttpResponseMessage response = await client.PostAsync(WEBAPI.Program.PathBase + "/loadDayEnds?pFrom=0&pSpecialText=", null);
+            List<DayEndDataTableModel> dayEnds = JsonConvert.DeserializeObject<List<DayEndDataTableModel>>(await response.Content.ReadAsStringAsync());
 
             DayEndDataTableModel last = dayEnds[0];
             Assert.Equal(702, last.ID);
