@@ -193,6 +193,8 @@ namespace Tests
         {
             await MakeLedgerRows();
             await Run("UPDATE SdTransactions SET Reversed_SalesReconID = 702 WHERE TransactionID = 711");
+            await Run("DELETE FROM SdlGLCodes WHERE PaymentTypeID = 731");
+            await Run("INSERT INTO SdlGLCodes (PaymentTypeID, GLAccount, GLAccountDescription) VALUES (731, '8400', 'Cash on hand')");
 
             List<object[]> rows = new List<object[]>();
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
@@ -210,12 +212,13 @@ namespace Tests
                     Assert.Equal(43, reader.FieldCount);
                     while (await reader.ReadAsync())
                     {
-                        rows.Add(new object[] { await DB.SQLGetId(reader, 0), await DB.SQLGetId(reader, 4), await DB.SQLGetDecimal(reader, 7), await DB.SQLGetId(reader, 9), await DB.SQLGetString(reader, 11) });
+                        rows.Add(new object[] { await DB.SQLGetId(reader, 0), await DB.SQLGetId(reader, 4), await DB.SQLGetDecimal(reader, 7), await DB.SQLGetId(reader, 9), await DB.SQLGetString(reader, 11), await DB.SQLGetString(reader, 28) });
                     }
                 }
             }
             Assert.Equal(new[] { 711, 712, 713, 714 }, rows.ConvertAll(r => (int)r[0]));
-            Assert.Equal(new object[] { 711, 701, -500m, 702, "Cash" }, rows[0]);
+            Assert.Equal(new object[] { 711, 701, -500m, 702, "Cash", "8400" }, rows[0]);
+            Assert.Equal("", rows[1][5]);
         }
 
         [Fact]

@@ -2550,11 +2550,12 @@ END
 GO
 
 -- The transactions of the day ends @StartSalesReconID to @SalesReconID, and those that these
--- day ends reversed, for the accounting summary (@LedgerID other than 0: only those of that GL
--- account). @ReportType and the two dates are the callers' (the range is by day end). Columns
--- in the order that the summaries read them: the transaction, its day ends in the ledgers, the
--- refunded original (Refund_TransactionID), the GL account, the debtor's or guest's name, the
--- credit note, return and tax, the invoice and revenue centre.
+-- day ends reversed, for the accounting summary (@LedgerID 1 to 3: only those that stand in that
+-- ledger of GetLedgerTransactions at the close of @SalesReconID). @ReportType and the two dates
+-- are the callers' (the range is by day end). Columns in the order that the summaries read them:
+-- the transaction, its day ends in the ledgers, the refunded original (Refund_TransactionID),
+-- the GL code of its expense type, payment type, levy or category, the debtor's or guest's name,
+-- the credit note, return and tax, the invoice, the revenue centre and its GL code.
 CREATE PROCEDURE [dbo].[GetAccountingSummaryTransactions]
     @StartSalesReconID INT,
     @SalesReconID INT,
@@ -2574,18 +2575,18 @@ BEGIN
         CAST(ISNULL((SELECT -SUM(F.Amount) FROM SdTransactions F WHERE F.Refund_TransactionID = T.TransactionID), 0) AS DECIMAL(18,2)) AS RefundedAmount,
         CAST(ISNULL((SELECT -SUM(F.Amount) FROM SdTransactions F WHERE F.Refund_TransactionID = T.TransactionID AND F.SalesReconID BETWEEN @StartSalesReconID AND @SalesReconID), 0) AS DECIMAL(18,2)) AS RefundedNowAmount,
         O.DateEffective AS OrigTranEffectiveDate, O.Amount AS OrigTranAmount,
-        (SELECT TOP 1 CAST(G.GLAccount AS NVARCHAR(50)) FROM SdlGLCodes G WHERE G.GLAccount = T.GlAccount) AS GLCode,
-        (SELECT TOP 1 G.GLAccountDescription FROM SdlGLCodes G WHERE G.GLAccount = T.GlAccount) AS GLDescription,
+        (SELECT TOP 1 CAST(G.GLAccount AS NVARCHAR(255)) FROM SdlGLCodes G WHERE G.ExpenseTypeID = T.ExpenseTypeID OR G.PaymentTypeID = T.PaymentTypeID OR G.LevyID = T.LevyID OR G.CategoryID = T.CategoryID) AS GLCode,
+        (SELECT TOP 1 G.GLAccountDescription FROM SdlGLCodes G WHERE G.ExpenseTypeID = T.ExpenseTypeID OR G.PaymentTypeID = T.PaymentTypeID OR G.LevyID = T.LevyID OR G.CategoryID = T.CategoryID) AS GLDescription,
         CASE WHEN T.AccountID IS NOT NULL THEN (SELECT A.NAME FROM SdAccounts A WHERE A.AccountID = T.AccountID)
              ELSE (SELECT ISNULL(C.FirstName, '') + ' ' + ISNULL(C.LastName, '') FROM SdContacts C WHERE C.ContactID = T.ContactID) END AS DebtorName,
         T.CreditNote_InvoiceID, T.CreditNotePaid, T.ReturnedDate, T.Tax, T.Tax1Perc, T.Tax1_TaxID, T.BankDate, T.InvoiceID, T.RevenueCentreID,
-        CAST(T.GlAccount AS NVARCHAR(50)) AS GlAccount, O.Reversed_SalesReconID AS OrigTranReversed_SalesReconID,
+        (SELECT TOP 1 CAST(G.GLAccount AS NVARCHAR(255)) FROM SdlGLCodes G WHERE G.PosRevenueID = T.RevenueCentreID) AS RevenueCentreGLCode, O.Reversed_SalesReconID AS OrigTranReversed_SalesReconID,
         (SELECT R.SalesReconDate FROM SdSalesRecon R WHERE R.SalesReconID = O.SalesReconID) AS OrigTranCloseDate
     FROM SdTransactions T
     LEFT JOIN SdTransactions O ON O.TransactionID = T.Refund_TransactionID
     LEFT JOIN SdlPaymentTypes PT ON PT.PaymentTypeID = T.PaymentTypeID
     WHERE (T.SalesReconID BETWEEN @StartSalesReconID AND @SalesReconID OR T.Reversed_SalesReconID BETWEEN @StartSalesReconID AND @SalesReconID)
-      AND (@LedgerID = 0 OR T.GlAccount = @LedgerID)
+      AND (@LedgerID NOT IN (1, 2, 3) OR @LedgerID = CASE WHEN ISNULL(T.Debtors_DayEnd, 0) > 0 AND T.Debtors_DayEnd <= @SalesReconID THEN 2 WHEN ISNULL(T.InHouse_DayEnd, 0) > 0 AND T.InHouse_DayEnd <= @SalesReconID THEN 1 ELSE 3 END)
     ORDER BY T.SalesReconID, T.DateEffective, T.TransactionID;
 END
 GO
