@@ -97,7 +97,7 @@ namespace SqlServerStandIn
             mAffected = -1;
             mReturned = false;
             mCaught = null;
-            mTables = pReader && nodes.Exists(n => n.Sql == null || n.Variable != null) ? new List<DataTable>() : null;
+            mTables = pReader && nodes.Exists(n => n.Sql == null || n.Variable != null || n.Return) ? new List<DataTable>() : null;
             RunNodes(nodes);
             if (CommandType == CommandType.StoredProcedure)
             {
