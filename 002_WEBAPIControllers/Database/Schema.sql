@@ -2616,4 +2616,241 @@ CREATE TABLE [dbo].[SdlProductStatuses] (
     [Name] nvarchar(255) NULL,
     [ProductStatusID] int NULL
 )
+-- The day ends newest first, a page of 30 from the 1-based row @pFrom (0 from the first): the
+-- number, the period's opening (the previous day end's date) and closing, and the day's total.
+-- The day ends keep no exchange rate. @pText, the text that the list shows for a day end with
+-- closing stock, is not needed for these columns.
+CREATE PROCEDURE [dbo].[sproc_SdSalesRecons_GetList]
+    @pFrom BIGINT,
+    @pText NVARCHAR(255) = NULL
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SELECT R.SalesReconID,
+        (SELECT MAX(P.SalesReconDate) FROM SdSalesRecon P WHERE P.SalesReconID < R.SalesReconID) AS Opening,
+        R.SalesReconDate AS Closing,
+        ISNULL(R.DayEndTotal, 0) AS Total,
+        NULL AS ExchangeRate
+    FROM (SELECT ROW_NUMBER() OVER (ORDER BY SalesReconID DESC) AS RowNum, SalesReconID, SalesReconDate, DayEndTotal FROM SdSalesRecon) R
+    WHERE R.RowNum >= @pFrom AND R.RowNum < CASE WHEN @pFrom < 1 THEN 1 ELSE @pFrom END + 30
+    ORDER BY R.RowNum;
+END
+GO
+
+-- The transactions of a ledger (@LedgerType: 1 in-house guests, 2 debtors, 3 deposits) for the
+-- day end @SalesReconID. A transaction stands in the deposit ledger from its day end until the
+-- day end that its reservation arrives (InHouse_DayEnd) or that it moves to the debtors
+-- (Debtors_DayEnd), and is gone from the day end that reverses it. Section 0 holds the ledger's
+-- rows at the close (@ClosingBal their sum); with @DoOnlyClosingBal 0 the rows that entered or
+-- left the ledger in this day end follow, signed as they move it: 1 deposits applied, 2 deposits
+-- received, 3 sales, 4 expenses, 5 and 6 transfers between the ledgers (debit, credit), 7
+-- payments, 8 refunds; each output is the sum of its section, so together they are the
+-- ledger's movement. @PrevSalesReconID (the day end before) and @DoVerify are the callers'.
+CREATE PROCEDURE [dbo].[GetLedgerTransactions]
+    @SalesReconID INT,
+    @PrevSalesReconID INT,
+    @LedgerType INT,
+    @DoVerify BIT = 0,
+    @DoOnlyClosingBal BIT = 0,
+    @ClosingBal DECIMAL(18,2) = 0 OUTPUT,
+    @TransferredtoARDR DECIMAL(18,2) = 0 OUTPUT,
+    @TransferredtoARCR DECIMAL(18,2) = 0 OUTPUT,
+    @Sales DECIMAL(18,2) = 0 OUTPUT,
+    @Expenses DECIMAL(18,2) = 0 OUTPUT,
+    @DepositsReceived DECIMAL(18,2) = 0 OUTPUT,
+    @DepositsApplied DECIMAL(18,2) = 0 OUTPUT,
+    @Payments DECIMAL(18,2) = 0 OUTPUT,
+    @Refunds DECIMAL(18,2) = 0 OUTPUT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    IF OBJECT_ID('tempdb..#Ledger') IS NOT NULL DROP TABLE #Ledger;
+    CREATE TABLE #Ledger (Section INT, TransactionID INT, Amount DECIMAL(18,2));
+
+    INSERT INTO #Ledger (Section, TransactionID, Amount)
+    SELECT 0, T.TransactionID, T.Amount
+    FROM SdTransactions T
+    WHERE T.SalesReconID <= @SalesReconID AND (T.Reversed_SalesReconID IS NULL OR T.Reversed_SalesReconID > @SalesReconID)
+      AND @LedgerType = CASE WHEN ISNULL(T.Debtors_DayEnd, 0) > 0 AND T.Debtors_DayEnd <= @SalesReconID THEN 2 WHEN ISNULL(T.InHouse_DayEnd, 0) > 0 AND T.InHouse_DayEnd <= @SalesReconID THEN 1 ELSE 3 END;
+
+    IF @DoOnlyClosingBal = 0
+    BEGIN
+        INSERT INTO #Ledger (Section, TransactionID, Amount)
+        SELECT CASE
+                WHEN M.InNow = 1 AND M.SalesReconID = @SalesReconID OR M.InNow = 0 AND M.Reversed_SalesReconID = @SalesReconID THEN
+                    CASE WHEN @LedgerType = 3 THEN 2 WHEN M.Refund_TransactionID IS NOT NULL THEN 8 WHEN M.PaymentTypeID IS NOT NULL THEN 7 WHEN M.ExpenseTypeID IS NOT NULL THEN 4 ELSE 3 END
+                WHEN @LedgerType = 3 OR @LedgerType = 1 AND M.InNow = 1 THEN 1
+                WHEN M.Amount * (M.InNow - M.InBefore) > 0 THEN 5
+                ELSE 6 END,
+            M.TransactionID, M.Amount * (M.InNow - M.InBefore)
+        FROM (SELECT T.TransactionID, T.Amount, T.SalesReconID, T.Reversed_SalesReconID, T.Refund_TransactionID, T.PaymentTypeID, T.ExpenseTypeID,
+                CASE WHEN T.SalesReconID <= @SalesReconID AND (T.Reversed_SalesReconID IS NULL OR T.Reversed_SalesReconID > @SalesReconID)
+                      AND @LedgerType = CASE WHEN ISNULL(T.Debtors_DayEnd, 0) > 0 AND T.Debtors_DayEnd <= @SalesReconID THEN 2 WHEN ISNULL(T.InHouse_DayEnd, 0) > 0 AND T.InHouse_DayEnd <= @SalesReconID THEN 1 ELSE 3 END
+                    THEN 1 ELSE 0 END AS InNow,
+                CASE WHEN T.SalesReconID < @SalesReconID AND (T.Reversed_SalesReconID IS NULL OR T.Reversed_SalesReconID >= @SalesReconID)
+                      AND @LedgerType = CASE WHEN ISNULL(T.Debtors_DayEnd, 0) > 0 AND T.Debtors_DayEnd < @SalesReconID THEN 2 WHEN ISNULL(T.InHouse_DayEnd, 0) > 0 AND T.InHouse_DayEnd < @SalesReconID THEN 1 ELSE 3 END
+                    THEN 1 ELSE 0 END AS InBefore
+            FROM SdTransactions T
+            WHERE T.SalesReconID <= @SalesReconID) M
+        WHERE M.InNow <> M.InBefore;
+    END
+
+    SET @ClosingBal = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 0), 0);
+    SET @DepositsApplied = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 1), 0);
+    SET @DepositsReceived = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 2), 0);
+    SET @Sales = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 3), 0);
+    SET @Expenses = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 4), 0);
+    SET @TransferredtoARDR = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 5), 0);
+    SET @TransferredtoARCR = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 6), 0);
+    SET @Payments = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 7), 0);
+    SET @Refunds = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 8), 0);
+
+    SELECT L.Section, T.TransactionID, T.ReservationID, T.PaymentTypeID, T.ExpenseTypeID, T.SalesReconID AS ReconID,
+        T.SalesReconID AS FromSalesReconID, T.DateEffective, L.Amount, T.Comments, T.Reversed_SalesReconID AS Reversed_ReconID,
+        CASE WHEN T.Refund_TransactionID IS NULL THEN 0 ELSE 1 END AS IsRefund, PT.Name AS PayTypeDescription,
+        CAST(CASE WHEN @LedgerType = 2 THEN NULL WHEN @LedgerType = 1 THEN NULLIF(T.Debtors_DayEnd, 0) ELSE ISNULL(NULLIF(T.InHouse_DayEnd, 0), NULLIF(T.Debtors_DayEnd, 0)) END AS INT) AS ToSalesReconID,
+        T.Refund_TransactionID, T.Cancellation_TransactionID, @LedgerType AS LedgerTypeID, O.ReservationID AS OrigTranResID, T.Refunded,
+        T.ProductID, T.AccountID, T.ContactID, T.LevyID, T.LevySource_TransactionID, T.DateCreated,
+        CAST(ISNULL((SELECT -SUM(F.Amount) FROM SdTransactions F WHERE F.Refund_TransactionID = T.TransactionID), 0) AS DECIMAL(18,2)) AS RefundedAmount,
+        CAST(ISNULL((SELECT -SUM(F.Amount) FROM SdTransactions F WHERE F.Refund_TransactionID = T.TransactionID AND F.SalesReconID = @SalesReconID), 0) AS DECIMAL(18,2)) AS RefundedNowAmount,
+        O.DateEffective AS OrigTranEffectiveDate, O.Amount AS OrigTranAmount, T.BankDate
+    FROM #Ledger L
+    INNER JOIN SdTransactions T ON T.TransactionID = L.TransactionID
+    LEFT JOIN SdTransactions O ON O.TransactionID = T.Refund_TransactionID
+    LEFT JOIN SdlPaymentTypes PT ON PT.PaymentTypeID = T.PaymentTypeID
+    ORDER BY L.Section, T.DateEffective, T.TransactionID;
+
+    DROP TABLE #Ledger;
+END
+GO
+
+-- Brings the balances of the day end @SalesReconID and of those after it up to date: each opens
+-- with the closing balance of the one before (the first with @OpeningBalance when @DoReset is
+-- 1) and closes with its opening plus its day's total; the deposit, in-house and debtor ledgers
+-- close with the sums of their rows (GetLedgerTransactions), the debtor ledger opening with the
+-- previous closing (@DebtorLedgerOpening where there is none).
+CREATE PROCEDURE [dbo].[UpdateReconBalances]
+    @DoReset BIT = 0,
+    @SalesReconID INT,
+    @DebtorLedgerOpening DECIMAL(18,2) = 0,
+    @OpeningBalance DECIMAL(18,2) = 0
+AS
+BEGIN
+    SET NOCOUNT ON;
+    DECLARE @ReconID INT;
+    DECLARE @PrevReconID INT;
+    DECLARE @Deposits DECIMAL(18,2);
+    DECLARE @InHouse DECIMAL(18,2);
+    DECLARE @Debtors DECIMAL(18,2);
+    IF @DoReset = 1
+        UPDATE SdSalesRecon SET OpeningBalance = @OpeningBalance WHERE SalesReconID = @SalesReconID;
+    SET @ReconID = (SELECT SalesReconID FROM SdSalesRecon WHERE SalesReconID = @SalesReconID);
+    WHILE @ReconID IS NOT NULL
+    BEGIN
+        SET @PrevReconID = (SELECT MAX(SalesReconID) FROM SdSalesRecon WHERE SalesReconID < @ReconID);
+        IF @ReconID <> @SalesReconID OR @DoReset = 0
+            UPDATE SdSalesRecon SET OpeningBalance = ISNULL((SELECT P.ClosingBalance FROM SdSalesRecon P WHERE P.SalesReconID = @PrevReconID), 0) WHERE SalesReconID = @ReconID;
+        EXEC GetLedgerTransactions @ReconID, @PrevReconID, 3, 0, 1, @Deposits OUTPUT;
+        EXEC GetLedgerTransactions @ReconID, @PrevReconID, 1, 0, 1, @InHouse OUTPUT;
+        EXEC GetLedgerTransactions @ReconID, @PrevReconID, 2, 0, 1, @Debtors OUTPUT;
+        UPDATE SdSalesRecon SET ClosingBalance = ISNULL(OpeningBalance, 0) + ISNULL(DayEndTotal, 0),
+            DepositLedger_Closing = @Deposits,
+            InHouseLedger_Closing = @InHouse,
+            DebtorLedger_Opening = ISNULL((SELECT P.DebtorLedger_Closing FROM SdSalesRecon P WHERE P.SalesReconID = @PrevReconID), @DebtorLedgerOpening),
+            DebtorLedger_Closing = @Debtors
+        WHERE SalesReconID = @ReconID;
+        SET @ReconID = (SELECT MIN(SalesReconID) FROM SdSalesRecon WHERE SalesReconID > @ReconID);
+    END
+END
+GO
+
+-- The transactions of the day ends @StartSalesReconID to @SalesReconID, and those that these
+-- day ends reversed, for the accounting summary (@LedgerID 1 to 3: only those that stand in that
+-- ledger of GetLedgerTransactions at the close of @SalesReconID). @ReportType and the two dates
+-- are the callers' (the range is by day end). Columns in the order that the summaries read them:
+-- the transaction, its day ends in the ledgers, the refunded original (Refund_TransactionID),
+-- the GL code of its expense type, payment type, levy or category, the debtor's or guest's name,
+-- the credit note, return and tax, the invoice, the revenue centre and its GL code.
+CREATE PROCEDURE [dbo].[GetAccountingSummaryTransactions]
+    @StartSalesReconID INT,
+    @SalesReconID INT,
+    @LedgerID INT = 0,
+    @ReportType INT = 0,
+    @PrevSalesReconDate DATETIME = NULL,
+    @SalesReconDate DATETIME = NULL
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SELECT T.TransactionID, T.ReservationID, T.PaymentTypeID, T.ExpenseTypeID, T.SalesReconID,
+        CAST(NULLIF(T.Debtors_DayEnd, 0) AS INT) AS Debtors_DayEnd, T.DateEffective, T.Amount, T.Comments, T.Reversed_SalesReconID,
+        CASE WHEN T.Refund_TransactionID IS NULL THEN 0 ELSE 1 END AS IsRefund, PT.Name AS PayTypeDescription,
+        CAST(NULLIF(T.InHouse_DayEnd, 0) AS INT) AS InHouse_DayEnd, T.Refund_TransactionID, T.Cancellation_TransactionID,
+        CAST(NULLIF(O.Debtors_DayEnd, 0) AS INT) AS OrigTranDebtors_DayEnd, O.SalesReconID AS OrigTranReconID, T.Refunded,
+        T.ProductID, T.AccountID, T.ContactID, T.LevyID, T.LevySource_TransactionID, T.DateCreated,
+        CAST(ISNULL((SELECT -SUM(F.Amount) FROM SdTransactions F WHERE F.Refund_TransactionID = T.TransactionID), 0) AS DECIMAL(18,2)) AS RefundedAmount,
+        CAST(ISNULL((SELECT -SUM(F.Amount) FROM SdTransactions F WHERE F.Refund_TransactionID = T.TransactionID AND F.SalesReconID BETWEEN @StartSalesReconID AND @SalesReconID), 0) AS DECIMAL(18,2)) AS RefundedNowAmount,
+        O.DateEffective AS OrigTranEffectiveDate, O.Amount AS OrigTranAmount,
+        (SELECT TOP 1 CAST(G.GLAccount AS NVARCHAR(255)) FROM SdlGLCodes G WHERE G.ExpenseTypeID = T.ExpenseTypeID OR G.PaymentTypeID = T.PaymentTypeID OR G.LevyID = T.LevyID OR G.CategoryID = T.CategoryID) AS GLCode,
+        (SELECT TOP 1 G.GLAccountDescription FROM SdlGLCodes G WHERE G.ExpenseTypeID = T.ExpenseTypeID OR G.PaymentTypeID = T.PaymentTypeID OR G.LevyID = T.LevyID OR G.CategoryID = T.CategoryID) AS GLDescription,
+        CASE WHEN T.AccountID IS NOT NULL THEN (SELECT A.NAME FROM SdAccounts A WHERE A.AccountID = T.AccountID)
+             ELSE (SELECT ISNULL(C.FirstName, '') + ' ' + ISNULL(C.LastName, '') FROM SdContacts C WHERE C.ContactID = T.ContactID) END AS DebtorName,
+        T.CreditNote_InvoiceID, T.CreditNotePaid, T.ReturnedDate, T.Tax, T.Tax1Perc, T.Tax1_TaxID, T.BankDate, T.InvoiceID, T.RevenueCentreID,
+        (SELECT TOP 1 CAST(G.GLAccount AS NVARCHAR(255)) FROM SdlGLCodes G WHERE G.PosRevenueID = T.RevenueCentreID) AS RevenueCentreGLCode, O.Reversed_SalesReconID AS OrigTranReversed_SalesReconID,
+        (SELECT R.SalesReconDate FROM SdSalesRecon R WHERE R.SalesReconID = O.SalesReconID) AS OrigTranCloseDate
+    FROM SdTransactions T
+    LEFT JOIN SdTransactions O ON O.TransactionID = T.Refund_TransactionID
+    LEFT JOIN SdlPaymentTypes PT ON PT.PaymentTypeID = T.PaymentTypeID
+    WHERE (T.SalesReconID BETWEEN @StartSalesReconID AND @SalesReconID OR T.Reversed_SalesReconID BETWEEN @StartSalesReconID AND @SalesReconID)
+      AND (@LedgerID NOT IN (1, 2, 3) OR @LedgerID = CASE WHEN ISNULL(T.Debtors_DayEnd, 0) > 0 AND T.Debtors_DayEnd <= @SalesReconID THEN 2 WHEN ISNULL(T.InHouse_DayEnd, 0) > 0 AND T.InHouse_DayEnd <= @SalesReconID THEN 1 ELSE 3 END)
+    ORDER BY T.SalesReconID, T.DateEffective, T.TransactionID;
+END
+GO
+
+-- The cancellation fees (product 3) that stand on no invoice and were not cancelled, grouped
+-- by reservation, account and contact as they are invoiced, with the reservation's date.
+CREATE PROCEDURE [dbo].[UnInvoicedCanFees]
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SELECT T.TransactionID, T.ReservationID, T.AccountID, T.ContactID, R.DateCreated
+    FROM SdTransactions T
+    LEFT JOIN SdReservations R ON R.ReservationID = T.ReservationID
+    WHERE T.ProductID = 3 AND T.InvoiceID IS NULL AND T.Cancel_TransactionID IS NULL
+    ORDER BY T.ReservationID, T.AccountID, T.ContactID, T.TransactionID;
+END
+GO
+
+-- The accommodation revenue of the twelve months from @Date by the reservations' rate names:
+-- the rate name, the month (0 for the month of @Date to 11) and the revenue; @AccID other than
+-- 0 takes only the transactions of that account.
+CREATE PROCEDURE [dbo].[RateOccupancy]
+    @Date DATETIME,
+    @AccID INT = 0
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SELECT R.RateNameID, DATEDIFF(mm, @Date, T.DateEffective) AS MonthIndex, SUM(T.Amount) AS Revenue
+    FROM SdTransactions T
+    INNER JOIN SdReservations R ON R.ReservationID = T.ReservationID
+    INNER JOIN SdlProducts P ON P.ProductID = T.ProductID
+    INNER JOIN SdlProductTypes PT ON PT.ProductTypeID = P.ProductTypeID
+    WHERE PT.ProductTypeType = 0 AND T.Cancel_TransactionID IS NULL
+      AND DATEDIFF(mm, @Date, T.DateEffective) BETWEEN 0 AND 11
+      AND (@AccID = 0 OR T.AccountID = @AccID)
+    GROUP BY R.RateNameID, DATEDIFF(mm, @Date, T.DateEffective)
+    ORDER BY R.RateNameID, MonthIndex;
+END
+GO
+
+-- A stock balance in units: a bulk product's balance by volume (1) is kept in millilitres and
+-- one by weight (2) in grams, as the stock reports convert them.
+CREATE FUNCTION [dbo].[GetStockBalanceAsUnits] (@ProductID INT, @Balance DECIMAL(18,4))
+RETURNS DECIMAL(18,4)
+AS
+BEGIN
+    RETURN ISNULL((SELECT CASE WHEN P.IsBulkProduct = 1 AND P.MeasurementTypeID = 1 THEN @Balance / 1000
+                               WHEN P.IsBulkProduct = 1 AND P.MeasurementTypeID = 2 THEN @Balance / 1000000
+                               ELSE @Balance END
+                   FROM SdlProducts P WHERE P.ProductID = @ProductID), @Balance);
+END
 GO
