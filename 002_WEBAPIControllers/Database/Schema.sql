@@ -2616,6 +2616,9 @@ CREATE TABLE [dbo].[SdlProductStatuses] (
     [Name] nvarchar(255) NULL,
     [ProductStatusID] int NULL
 )
+GO
+
+-- stored procedures (continued)
 -- The day ends newest first, a page of 30 from the 1-based row @pFrom (0 from the first): the
 -- number, the period's opening (the previous day end's date) and closing, and the day's total.
 -- The day ends keep no exchange rate. @pText, the text that the list shows for a day end with
