@@ -38,6 +38,7 @@ namespace WEBAPI
             DatabaseHandler.Configure(builder.Configuration["Database:Provider"], builder.Configuration["Database:ConnectionString"]);
             ApplySchema();
             CommunicationWrapper.Configure(builder.Configuration.GetSection("WebServices").GetChildren().ToDictionary(pSetting => pSetting.Key, pSetting => pSetting.Value));
+            FTPClient.FTPClient.Configure(builder.Configuration.GetSection("FTPServers").GetChildren().ToDictionary(pSetting => pSetting.Key, pSetting => pSetting.Value));
 
             WebApplication app = builder.Build();
             app.UsePathBase(PathBase);

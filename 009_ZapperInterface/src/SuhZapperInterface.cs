@@ -509,7 +509,7 @@ namespace ZapperInterface
                 ContentType = "application/json",
                 Method = "DELETE",
                 LogType = LordaliaLogType.VoucherMoney,
-                URL = $"https://api.zapper.com/business/api/v1/merchants/{ActiveVenue.ZapperMerchantID}/sites/{ActiveVenue.ZapperSiteID}/invoices?externalReference={pPayment.invoiceExternalReference}",
+                URL = Wrapper.CommunicationWrapper.ServiceURL("Zapper", $"/business/api/v1/merchants/{ActiveVenue.ZapperMerchantID}/sites/{ActiveVenue.ZapperSiteID}/invoices?externalReference={pPayment.invoiceExternalReference}"),
                 ExtraHeaders = headers
             }, true);
 
@@ -543,7 +543,7 @@ namespace ZapperInterface
                     Accept = "application/json",
                     Method = "GET",
                     LogType = LordaliaLogType.VoucherMoney,
-                    URL = $"https://api.zapper.com/business/api/v1/merchants/{ActiveVenue.ZapperMerchantID}/sites/{pSiteID}/payments?externalReference={reference}",
+                    URL = Wrapper.CommunicationWrapper.ServiceURL("Zapper", $"/business/api/v1/merchants/{ActiveVenue.ZapperMerchantID}/sites/{pSiteID}/payments?externalReference={reference}"),
                     ExtraHeaders = headers
                 }, true);
 

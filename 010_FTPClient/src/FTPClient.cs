@@ -34,6 +34,39 @@ namespace FTPClient
         public delegate void delUploadResult(string pMessage);
 
         // Methods
+        /// <summary>
+        /// Points the servers at the addresses of the settings FTPServers:&lt;name&gt; ("host:port";
+        /// the names Lordalia, GuestRevu, Majestic and Revinate); a server not named keeps its own.
+        /// </summary>
+        public static void Configure(IDictionary<string, string> pServers)
+        {
+            foreach (KeyValuePair<string, string> server in pServers)
+            {
+                int colon = server.Value.LastIndexOf(':');
+                string host = colon < 0 ? server.Value : server.Value.Substring(0, colon);
+                int port = colon < 0 ? -1 : Convert.ToInt32(server.Value.Substring(colon + 1));
+                switch (server.Key)
+                {
+                    case "Lordalia":
+                        mLordaliaHostname = host;
+                        mLordaliaPort = port > 0 ? port : mLordaliaPort;
+                        break;
+                    case "GuestRevu":
+                        mGuestRevuHostname = host;
+                        mGuestRevuPort = port > 0 ? port : mGuestRevuPort;
+                        break;
+                    case "Majestic":
+                        mMajesticHostname = host;
+                        mMajesticPort = port > 0 ? port : mMajesticPort;
+                        break;
+                    case "Revinate":
+                        mRevinateHostname = host;
+                        mRevinatePort = port > 0 ? port : mRevinatePort;
+                        break;
+                }
+            }
+        }
+
         private static Uri BuildServerUri(string pPath, Infrastructure.Common.Enums.FTPFileType pFileType)
         {
             switch (pFileType)
@@ -194,7 +227,7 @@ namespace FTPClient
                     if (reservs != null && reservs.Count > 0)
                     {
                         string filename = "lordalia__" + BelraBex.SdlCache.ActiveVenue.VenueID.ToString() + "__" + DateTime.UtcNow.ToString("yyyyMMddHHmmss");
-                        string fileToSend = AppDomain.CurrentDomain.BaseDirectory + "\\" + filename + ".tmp";
+                        string fileToSend = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, filename + ".tmp");
 
                         if (pActivateSurveyInterface)
                         {
@@ -447,9 +480,9 @@ namespace FTPClient
                 sshCp.Connect(mGuestRevuPort);
                 if (sshCp.Connected)
                 {
-                    if (!Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\Surveys"))
+                    if (!Directory.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Surveys")))
                     {
-                        Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "\\Surveys");
+                        Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Surveys"));
                     }
 
                     List<string> list = new List<string>();
@@ -460,14 +493,14 @@ namespace FTPClient
                         {
                             list.Add(file);
 
-                            if (!File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\Surveys\\" + file.Replace(".csv", ".done")))
+                            if (!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Surveys", file.Replace(".csv", ".done"))))
                             {
-                                if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\Surveys\\" + file))
+                                if (File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Surveys", file)))
                                 {
-                                    File.Delete(AppDomain.CurrentDomain.BaseDirectory + "\\Surveys\\" + file);
+                                    File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Surveys", file));
                                 }
 
-                                sshCp.Get("../ss_download/" + file.ToString(), AppDomain.CurrentDomain.BaseDirectory + "\\Surveys\\" + file);
+                                sshCp.Get("../ss_download/" + file.ToString(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Surveys", file));
                             }
                         }
                     }
@@ -637,7 +670,7 @@ namespace FTPClient
 
                 foreach (string file in pFiles)
                 {
-                    if (file != "." && file != ".." && file.StartsWith(pVenueID.ToString() + "_") && file.EndsWith(".csv") && File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\Surveys\\" + file))
+                    if (file != "." && file != ".." && file.StartsWith(pVenueID.ToString() + "_") && file.EndsWith(".csv") && File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Surveys", file)))
                     {
                         channel.rm("../ss_download/" + file.ToString());
                         channel.rm("../ss_download/" + file.Replace(".csv", ".done").ToString());

@@ -58,7 +58,7 @@ namespace FTPClient
 							//download  new survey hc files from intellimetrixx
 							FTPClient.DownloadIntelliMetrixxSurveyFiles(BelraBex.SdlCache.ActiveVenue.VenueID,  BelraBex.SdlCache.Interfaces.GuestRevuActive);
 
-							DirectoryInfo di = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory + "\\Surveys");
+							DirectoryInfo di = new DirectoryInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Surveys"));
 							foreach (System.IO.FileInfo fi in di.GetFiles("*.csv"))
 							{
 								try

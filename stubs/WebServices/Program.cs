@@ -2,7 +2,9 @@
 // (PMS2WEB, CRS, MVT, GDS admin, web services, online portal, Garletor API) and the third-party
 // services that the parts call over HTTP. A loopback web service that keeps, by route (path and
 // query string), what is posted or put there, and answers a read of the route with the last thing
-// kept there. It makes up no answer: a route with nothing kept answers 204 with no body.
+// kept there. It makes up no answer: a route with nothing kept answers 204 with no body, and a
+// POST answers the number kept there unless a caller has set the route's answer (a POST to
+// /_answers followed by the route: later POSTs to the route answer that body).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -47,6 +49,7 @@ namespace WebServicesStandIn
                 app.Urls.Add("http://127.0.0.1:8540");
             }
             ConcurrentDictionary<string, List<Entry>> kept = new ConcurrentDictionary<string, List<Entry>>();
+            ConcurrentDictionary<string, Entry> answers = new ConcurrentDictionary<string, Entry>();
 
             app.Run(async pContext =>
             {
@@ -59,11 +62,23 @@ namespace WebServicesStandIn
                     using (MemoryStream body = new MemoryStream())
                     {
                         await request.Body.CopyToAsync(body);
+                        Entry answer;
+                        if (route.StartsWith("/_answers/"))
+                        {
+                            answers[route.Substring("/_answers".Length)] = new Entry { Body = body.ToArray(), ContentType = request.ContentType };
+                            return;
+                        }
                         int count;
                         lock (entries)
                         {
                             entries.Add(new Entry { Body = body.ToArray(), ContentType = request.ContentType });
                             count = entries.Count;
+                        }
+                        if (answers.TryGetValue(route, out answer))
+                        {
+                            pContext.Response.ContentType = answer.ContentType ?? "application/octet-stream";
+                            await pContext.Response.Body.WriteAsync(answer.Body);
+                            return;
                         }
                         // The answer is the number of things kept at the route, this one included.
                         pContext.Response.ContentType = "application/json";

@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using ChannelManagement;
+using DatabaseHandlers;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Wrapper;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Channel management's uploads to the company's web services, kept by the stand-in of
+    /// stubs/WebServices, and its reads of what the services keep.
+    /// </summary>
+    public class ChannelManagementTests : IClassFixture<WebServicesTests.Services>
+    {
+        private readonly WebServicesTests.Services mServices;
+        private readonly string mStandIn;
+
+        public ChannelManagementTests(WebServicesTests.Services pServices)
+        {
+            mServices = pServices;
+            mStandIn = pServices.StandIn.Urls.First();
+            IConfiguration settings = pServices.Services.GetRequiredService<IConfiguration>();
+            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+            CommunicationWrapper.Configure(settings.GetSection("WebServices").GetChildren().ToDictionary(pSetting => pSetting.Key, pSetting => pSetting.Value));
+        }
+
+        private static StringContent json(object pBody)
+        {
+            return new StringContent(JsonConvert.SerializeObject(pBody), Encoding.UTF8, "application/json");
+        }
+
+        [Fact]
+        public async Task UploadOpportunityHandsTheOpportunityToTheChannelServiceAndAnswersWhatItSaid()
+        {
+            using HttpClient standIn = new HttpClient();
+            // What the channel service answers an upload: its result and its message.
+            (await standIn.PostAsync(mStandIn + "/_answers/MVT/AirBNB/UploadBDCPromotions", json(new object[] { false, "Opportunity 4471 is closed" }))).EnsureSuccessStatusCode();
+
+            using HttpClient client = mServices.CreateClient();
+            HttpResponseMessage answer = await client.PostAsync(WEBAPI.Program.PathBase + "/UploadOpportunity", json(new { OpportunityID = 4471, Name = "Genius week" }));
+            answer.EnsureSuccessStatusCode();
+            JObject response = JObject.Parse(await answer.Content.ReadAsStringAsync());
+            Assert.False((bool)response["result"]);
+            Assert.Equal("Opportunity 4471 is closed", (string)response["messageText"]);
+
+            JObject kept = JObject.Parse(await standIn.GetStringAsync(mStandIn + "/MVT/AirBNB/UploadBDCPromotions"));
+            Assert.Equal(4471, (int)kept["OpportunityID"]);
+            Assert.Equal("Genius week", (string)kept["Name"]);
+        }
+
+        [Fact]
+        public async Task RateRulesUploadedInPiecesAreListedAgainAsOneRulePerUpload()
+        {
+            Rates.RateRuleValues inactive() => new Rates.RateRuleValues { WeekDays = new Rates.RateRuleWeekDays() };
+            Rates.RateRules data = new Rates.RateRules
+            {
+                ProductTypeID = 3,
+                // Closed for the whole span, every day.
+                CloseRoom = new Rates.RateRuleValues { RuleType = 0, Active = true, Value = 1, FromDate = new DateTime(2026, 1, 5), ToDate = new DateTime(2026, 1, 18), PublicRateID = 21, WeekDays = new Rates.RateRuleWeekDays() },
+                // Two nights at least, on Fridays and Saturdays only: a piece in each week.
+                MinLengthOfStay = new Rates.RateRuleValues { RuleType = 1, Active = true, Value = 2, FromDate = new DateTime(2026, 1, 5), ToDate = new DateTime(2026, 1, 18), PublicRateID = 21, WeekDays = new Rates.RateRuleWeekDays { Friday = true, Saturday = true } },
+                MaxLengthOfStay = inactive(),
+                ClosedOnArrival = inactive(),
+                ClosedOnDeparture = inactive(),
+                MinAdvance = inactive(),
+                MaxAdvance = inactive()
+            };
+
+            Assert.True(await Rates.UploadRateRules(data, 12, 5, 30, 1));
+
+            using HttpClient standIn = new HttpClient();
+            JArray uploaded = JArray.Parse(await standIn.GetStringAsync(mStandIn + "/PMS2WEB/RateRule/UploadRateRulesInfo"));
+            Assert.Equal(new[] { "2026-01-05..2026-01-18", "2026-01-09..2026-01-10", "2026-01-16..2026-01-17" },
+                uploaded.Select(R => ((DateTime)R["FromDate"]).ToString("yyyy-MM-dd") + ".." + ((DateTime)R["ToDate"]).ToString("yyyy-MM-dd")));
+            Assert.All(uploaded, R => Assert.Equal(3, (int)R["ProductTypeID"]));
+            Assert.Equal((Guid)uploaded[1]["Guid"], (Guid)uploaded[2]["Guid"]);
+
+            // The service lists what it keeps as rules of the venue's channel and rate.
+            int id = 100;
+            var listed = uploaded.Select(R => new
+            {
+                RateRuleID = id++,
+                ProductTypeID = (int)R["ProductTypeID"],
+                Guid = (Guid)R["Guid"],
+                FromDate = (DateTime)R["FromDate"],
+                ToDate = (DateTime)R["ToDate"],
+                RuleType = (int)R["Type"],
+                RuleValue = (int)R["Value"],
+                OffsetType = (string)R["OffsetType"],
+                DateCreated = new DateTime(2026, 1, 1),
+                PublicRateID = (int)R["PublicRateID"],
+                IsActive = (bool)R["IsActive"]
+            }).ToList();
+            (await standIn.PostAsync(mStandIn + "/PMS2WEB/RateRule/GetVenueChannelRateRules?pVenueID=12&pChannelID=5&pPublicRateID=21&pChannelPropertyID=30", json(listed))).EnsureSuccessStatusCode();
+
+            List<Rates.UploadedRateRule> rules = await Rates.GetUploadedRateRules(3, 21, 12, 5, 30);
+
+            Assert.Equal(2, rules.Count);
+            Assert.Equal("Yes", rules[0].Value);
+            Assert.Equal(new DateTime(2026, 1, 18), rules[0].ToDate);
+            Assert.Empty(rules[0].WeekDays);
+            Assert.Equal(101, rules[1].RateRuleID);
+            Assert.Equal("2", rules[1].Value);
+            Assert.Equal(new DateTime(2026, 1, 9), rules[1].FromDate);
+            Assert.Equal(new DateTime(2026, 1, 17), rules[1].ToDate);
+            Assert.Equal(new[] { "Friday", "Saturday" }, rules[1].WeekDays.OrderBy(D => D));
+
+            // Another room type has none of them.
+            Assert.Empty(await Rates.GetUploadedRateRules(4, 21, 12, 5, 30));
+        }
+    }
+}

@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Infrastructure.Common.Enums;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The FTP client against Debian's FTP server (python3-pyftpdlib) and the SFTP stand-in of
+    /// stubs/Sftp, each started here on a free loopback port with a folder of its own.
+    /// </summary>
+    public class FTPClientTests : IClassFixture<FTPClientTests.Servers>
+    {
+        public class Servers : IDisposable
+        {
+            public readonly string FtpRoot = Directory.CreateTempSubdirectory("ftp-").FullName;
+            public readonly string SftpRoot = Directory.CreateTempSubdirectory("sftp-").FullName;
+            public readonly int FtpPort = freePort();
+            public readonly int SftpPort = freePort();
+            private readonly List<Process> mProcesses = new List<Process>();
+
+            public Servers()
+            {
+                string python = File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3";
+                start(python, "-m pyftpdlib -i 127.0.0.1 -p " + FtpPort + " -w -d " + FtpRoot + " -u <FTP_USERNAME> -P <FTP_PASSWORD>", FtpPort);
+                string script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/Sftp/sftp_server.py"));
+                start(python, script + " --port " + SftpPort + " --root " + SftpRoot + " --user <GUESTREVU_USERNAME>:<GUESTREVU_PASSWORD>", SftpPort);
+                FTPClient.FTPClient.Configure(new Dictionary<string, string>
+                {
+                    { "Lordalia", "127.0.0.1:" + FtpPort },
+                    { "GuestRevu", "127.0.0.1:" + SftpPort }
+                });
+            }
+
+            private static int freePort()
+            {
+                TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                return port;
+            }
+
+            private void start(string pFile, string pArguments, int pPort)
+            {
+                ProcessStartInfo info = new ProcessStartInfo(pFile)
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true
+                };
+                foreach (string argument in pArguments.Split(' '))
+                {
+                    info.ArgumentList.Add(argument);
+                }
+                Process process = Process.Start(info);
+                process.OutputDataReceived += (pSender, pLine) => { };
+                process.ErrorDataReceived += (pSender, pLine) => { };
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+                mProcesses.Add(process);
+                for (int i = 0; i < 100; i++)
+                {
+                    try
+                    {
+                        using (TcpClient client = new TcpClient("127.0.0.1", pPort))
+                        {
+                            return;
+                        }
+                    }
+                    catch (SocketException)
+                    {
+                        Assert.False(process.HasExited, pFile + " " + pArguments + " ended at start");
+                        Thread.Sleep(100);
+                    }
+                }
+            }
+
+            public void Dispose()
+            {
+                foreach (Process process in mProcesses)
+                {
+                    process.Kill(true);
+                    process.WaitForExit();
+                    process.Dispose();
+                }
+                Directory.Delete(FtpRoot, true);
+                Directory.Delete(SftpRoot, true);
+            }
+        }
+
+        private readonly Servers mServers;
+
+        public FTPClientTests(Servers pServers)
+        {
+            mServers = pServers;
+        }
+
+        [Fact]
+        public async Task AFileUploadedIsOnTheServerAndDownloadsBackWhereTheCodePutsIt()
+        {
+            string source = Path.GetTempFileName();
+            string target = Path.GetTempFileName();
+            byte[] content = new byte[70000];
+            new Random(17).NextBytes(content);
+            File.WriteAllBytes(source, content);
+            Directory.CreateDirectory(Path.Combine(mServers.FtpRoot, "Client_Backups"));
+
+            TaskCompletionSource<string> result = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            FTPClient.FTPClient.delUploadResult report = pMessage => result.TrySetResult(pMessage);
+            FTPClient.FTPClient.evUploadResult += report;
+            try
+            {
+                FTPClient.FTPClient.UploadFile("Client_Backups/Venue12.bak", source, mServers.FtpPort, "127.0.0.1", "<FTP_USERNAME>", "<FTP_PASSWORD>");
+                Assert.Equal("File transferred successfully !", await result.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+            }
+            finally
+            {
+                FTPClient.FTPClient.evUploadResult -= report;
+            }
+            Assert.Equal(content, File.ReadAllBytes(Path.Combine(mServers.FtpRoot, "Client_Backups", "Venue12.bak")));
+
+            Assert.True(FTPClient.FTPClient.DownloadFile("Venue12.bak", target, FTPFileType.FTPServerBackups));
+            Assert.Equal(content, File.ReadAllBytes(target));
+            File.Delete(source);
+            File.Delete(target);
+        }
+
+        [Fact]
+        public void SurveyResultsOfTheVenueAreFetchedIntoSurveysAndTakenOffTheServer()
+        {
+            string folder = Path.Combine(mServers.SftpRoot, "ss_download");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "12_20260105.csv"), "12_x_301_x_4410,https://survey/1,20260105101500,9,8,\n");
+            File.WriteAllText(Path.Combine(folder, "12_20260105.done"), "byte_size=49\n");
+            File.WriteAllText(Path.Combine(folder, "13_20260105.csv"), "13_x_302_x_4411,https://survey/2,20260105101500,7,7,7\n");
+            string surveys = Path.Combine(AppContext.BaseDirectory, "Surveys");
+
+            FTPClient.FTPClient.DownloadIntelliMetrixxSurveyFiles(12, true);
+
+            Assert.Equal("12_x_301_x_4410,https://survey/1,20260105101500,9,8,\n", File.ReadAllText(Path.Combine(surveys, "12_20260105.csv")));
+            Assert.False(File.Exists(Path.Combine(surveys, "13_20260105.csv")));
+            Assert.Equal(new[] { Path.Combine(folder, "13_20260105.csv") }, Directory.GetFiles(folder));
+            File.Delete(Path.Combine(surveys, "12_20260105.csv"));
+        }
+    }
+}
