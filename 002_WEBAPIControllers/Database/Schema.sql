@@ -1392,7 +1392,8 @@ CREATE TABLE [dbo].[SdTransactions] (
     [UnitPrice] money NULL,
     [UserID] int NULL,
     [VenueID] int NULL,
-    [WriteOff_InvoiceID] int NULL
+    [WriteOff_InvoiceID] int NULL,
+    [ZapperID] nvarchar(255) NULL
 )
 GO
 

@@ -11,8 +11,8 @@ namespace Infrastructure.Common.PMS2WEB.Models
     public class BDCOpportunityModel
     {
         /// <summary>
-        /// The opportunity's fields as the channel's service gives them; no file here reads one, so they
-        /// are handed on as they came.
+        /// The opportunity's fields as the channel's service gives them; no file here reads one, so
+        /// they are handed on as they came.
         /// </summary>
         [JsonExtensionData]
         public IDictionary<string, JToken> Fields { get; set; } = new Dictionary<string, JToken>();

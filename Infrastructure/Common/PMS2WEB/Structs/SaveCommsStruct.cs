@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Infrastructure.Common.PMS2WEB.Structs
 {
@@ -7,5 +10,11 @@ namespace Infrastructure.Common.PMS2WEB.Structs
     /// </summary>
     public struct SaveCommsStruct
     {
+        /// <summary>
+        /// The settings's fields as the web service gives them; no file here reads one, so they are
+        /// handed on as they came.
+        /// </summary>
+        [JsonExtensionData]
+        public IDictionary<string, JToken> Fields { get; set; }
     }
 }

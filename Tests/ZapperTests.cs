@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using BelraBex;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Enums;
+using Infrastructure.Common.Models;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Wrapper;
+using Xunit;
+using ZapperInterface;
+
+namespace Tests
+{
+    /// <summary>
+    /// The Zapper interface against the payment service's stand-in (stubs/WebServices at the
+    /// setting WebServices:Zapper), which holds a payment only where the test has made one.
+    /// </summary>
+    public class ZapperTests : IClassFixture<WebServicesTests.Services>
+    {
+        private readonly string mStandIn;
+
+        public ZapperTests(WebServicesTests.Services pServices)
+        {
+            mStandIn = pServices.StandIn.Urls.First();
+            IConfiguration settings = pServices.Services.GetRequiredService<IConfiguration>();
+            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+            Dictionary<string, string> services = settings.GetSection("WebServices").GetChildren().ToDictionary(pSetting => pSetting.Key, pSetting => pSetting.Value);
+            services["Zapper"] = mStandIn + "/Zapper";
+            CommunicationWrapper.Configure(services);
+        }
+
+        private static async Task execute(string pSQL, params (string Name, DbType Type, object Value)[] pParameters)
+        {
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand(pSQL);
+                foreach ((string name, DbType type, object value) in pParameters)
+                {
+                    DB.AddParameter(name, type, value);
+                }
+                await DB.ExecuteNonQuery();
+            }
+        }
+
+        [Fact(Skip = "Needs the bodies of SdhPosTab (issue 14), SdhTransaction.SaveNew and AddGratuity (issue 13, saving ZapperID) and SdlCache.ActiveVenue (issue 10)")]
+        public async Task APaymentMadeOnZapperForATabIsBookedOnItAndClosesIt()
+        {
+            SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 12, InterfaceUserID = 1, ZapperMerchantID = 3301, ZapperSiteID = 77, ZapperKey = Guid.NewGuid() };
+            try
+            {
+                await execute("INSERT INTO SdPosTabs (POSTabID,Name,Closed,IsDeleted,UserID,DateCreated) VALUES (501,@Name,@No,@No,1,@Date)",
+                    ("@Name", DbType.String, "Table 4"), ("@No", DbType.Boolean, false), ("@Date", DbType.DateTime, DateTime.Today));
+                await execute("INSERT INTO SdTransactions (TransactionID,VenueID,PosTabID,Amount,DateEffective) VALUES (90501,12,501,@Amount,@Date)",
+                    ("@Amount", DbType.Currency, 150m), ("@Date", DbType.DateTime, DateTime.Today));
+                Assert.Equal(150m, await SuhZapperInterFace.GetTabBalanceFromDatabase(501));
+
+                // The guest pays the tab's 150.00 with a 15.00 tip (amounts in cents), under the
+                // tab's name as the reference.
+                using HttpClient standIn = new HttpClient();
+                string payment = "[{\"paymentReference\":\"ZP-501-1\",\"invoiceExternalReference\":\"Table_4\",\"paymentUTCDate\":\"2026-01-05T19:30:00\",\"tenderedAmount\":15000,\"tipAmount\":1500,\"invoicedAmount\":15000,\"currencyISOCode\":\"ZAR\",\"status\":1}]";
+                (await standIn.PostAsync(mStandIn + "/Zapper/business/api/v1/merchants/3301/sites/77/payments?externalReference=Table_4", new StringContent(payment, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+
+                SdhTransactionModel booked = await SuhZapperInterFace.GetZapperPayments(77, 501);
+
+                Assert.True(booked.Saved);
+                Assert.Equal("ZP-501-1", booked.ZapperID);
+                Assert.Equal(501, booked.PosTabID);
+                Assert.Equal((int)SdlConstants.PaymentMethod.Zapper, booked.PaymentTypeID);
+                Assert.Equal(-165m, booked.Amount);
+                SdhPosTabModel tab = await SdhPosTab.Load(501);
+                Assert.True(tab.Closed);
+                Assert.Equal(1, tab.Closed_UserID);
+
+                // The payment is booked once: a second look finds it already filed.
+                Assert.Null(await SuhZapperInterFace.GetZapperPayments(77, 501));
+            }
+            finally
+            {
+                SdlCache.ActiveVenue = null;
+            }
+        }
+    }
+}
