@@ -1,12 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Tests
@@ -15,7 +21,7 @@ namespace Tests
     /// The FTP client against Debian's FTP server (python3-pyftpdlib) and the SFTP stand-in of
     /// stubs/Sftp, each started here on a free loopback port with a folder of its own.
     /// </summary>
-    public class FTPClientTests : IClassFixture<FTPClientTests.Servers>
+    public class FTPClientTests : IClassFixture<FTPClientTests.Servers>, IClassFixture<DatabaseTests.PropertyServer>
     {
         public class Servers : IDisposable
         {
@@ -31,6 +37,14 @@ namespace Tests
                 start(python, "-m pyftpdlib -i 127.0.0.1 -p " + FtpPort + " -w -d " + FtpRoot + " -u <FTP_USERNAME> -P <FTP_PASSWORD>", FtpPort);
                 string script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/Sftp/sftp_server.py"));
                 start(python, script + " --port " + SftpPort + " --root " + SftpRoot + " --user <GUESTREVU_USERNAME>:<GUESTREVU_PASSWORD>", SftpPort);
+            }
+
+            /// <summary>
+            /// Points the client at these servers (the property server's start points it at those of
+            /// its settings).
+            /// </summary>
+            public void Configure()
+            {
                 FTPClient.FTPClient.Configure(new Dictionary<string, string>
                 {
                     { "Lordalia", "127.0.0.1:" + FtpPort },
@@ -97,9 +111,12 @@ namespace Tests
 
         private readonly Servers mServers;
 
-        public FTPClientTests(Servers pServers)
+        public FTPClientTests(Servers pServers, DatabaseTests.PropertyServer pProperty)
         {
             mServers = pServers;
+            IConfiguration settings = pProperty.Services.GetRequiredService<IConfiguration>();
+            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+            pServers.Configure();
         }
 
         [Fact]
@@ -148,6 +165,48 @@ namespace Tests
             Assert.False(File.Exists(Path.Combine(surveys, "13_20260105.csv")));
             Assert.Equal(new[] { Path.Combine(folder, "13_20260105.csv") }, Directory.GetFiles(folder));
             File.Delete(Path.Combine(surveys, "12_20260105.csv"));
+        }
+
+        [Fact(Skip = "Needs SdlCache.GetSharedTableName and its lookups, SdlReferal.GetName, SdlReservationType.GetName and SdlCountry.GetCountryString (issue 10)")]
+        public async Task TheVenuesStaysForASurveyGoToTheSurveyServerWithTheirSize()
+        {
+            BelraBex.SdlCache.ActiveVenue = new Infrastructure.Common.Models.SdlVenueInfoModel { VenueID = 12 };
+            try
+            {
+                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+                {
+                    DB.CreateCommand("INSERT INTO SdContacts (ContactID,FirstName,LastName,EmailAddress) VALUES (301,'Thandi','Mokoena','thandi@example.org')");
+                    await DB.ExecuteNonQuery();
+                    DB.CreateCommand("INSERT INTO SdReservations (ReservationID,ContactID,VenueID,DateArrival,DateDepart,RateTotal,Adults,Child1,Child2,Child3,IsActive,NoShow,IsConference,IsConfRoom,SurveyUploaded,ReservationStatusID)"
+                        + " VALUES (@ID,301,@Venue,@Arrival,@Depart,4500,2,1,0,0,@Yes,@No,@No,@No,@No,@Status)");
+                    DB.AddParameter("@ID", DbType.Int32, 4410);
+                    DB.AddParameter("@Venue", DbType.Int32, 12);
+                    DB.AddParameter("@Arrival", DbType.DateTime, new DateTime(2026, 1, 5));
+                    DB.AddParameter("@Depart", DbType.DateTime, new DateTime(2026, 1, 8));
+                    DB.AddParameter("@Yes", DbType.Boolean, true);
+                    DB.AddParameter("@No", DbType.Boolean, false);
+                    DB.AddParameter("@Status", DbType.Int32, (int)ReservationStatus.Confirmed);
+                    await DB.ExecuteNonQuery();
+                }
+
+                await FTPClient.FTPClient.UploadSurveyFiles(true, false, false, false, false, false, false, false);
+
+                string sent = Directory.GetFiles(mServers.SftpRoot, "lordalia__12__*.csv").Single();
+                Assert.StartsWith("thandi@example.org|Thandi|Mokoena|4500.00|0|3|", File.ReadAllText(sent));
+                Assert.Contains("|20260105|20260108|", File.ReadAllText(sent));
+                Assert.Equal("byte_size=" + new FileInfo(sent).Length, File.ReadAllText(Path.ChangeExtension(sent, ".done")).Trim());
+
+                // The stay is sent once.
+                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+                {
+                    DB.CreateCommand("SELECT SurveyUploaded FROM SdReservations WHERE ReservationID=4410");
+                    Assert.True(Convert.ToBoolean(await DB.ExecuteScalar()));
+                }
+            }
+            finally
+            {
+                BelraBex.SdlCache.ActiveVenue = null;
+            }
         }
     }
 }

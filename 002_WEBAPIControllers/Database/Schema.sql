@@ -538,10 +538,13 @@ CREATE TABLE [dbo].[SdContacts] (
     [DateCreated] datetime NULL,
     [EmailAddress] nvarchar(255) NULL,
     [FirstName] nvarchar(255) NULL,
+    [IDNo] nvarchar(255) NULL,
     [IsActive] bit NULL DEFAULT ((1)),
     [LastName] nvarchar(255) NULL,
+    [LanguageID] int NULL,
     [Name] nvarchar(255) NULL,
     [SdContacts] nvarchar(255) NULL,
+    [StatusComment] nvarchar(max) NULL,
     [TelNumberCell] nvarchar(255) NULL,
     [TelNumberWork] nvarchar(255) NULL,
     [TitleID] int NULL
