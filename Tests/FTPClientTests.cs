@@ -1,0 +1,212 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Enums;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The FTP client against Debian's FTP server (python3-pyftpdlib) and the SFTP stand-in of
+    /// stubs/Sftp, each started here on a free loopback port with a folder of its own.
+    /// </summary>
+    public class FTPClientTests : IClassFixture<FTPClientTests.Servers>, IClassFixture<DatabaseTests.PropertyServer>
+    {
+        public class Servers : IDisposable
+        {
+            public readonly string FtpRoot = Directory.CreateTempSubdirectory("ftp-").FullName;
+            public readonly string SftpRoot = Directory.CreateTempSubdirectory("sftp-").FullName;
+            public readonly int FtpPort = freePort();
+            public readonly int SftpPort = freePort();
+            private readonly List<Process> mProcesses = new List<Process>();
+
+            public Servers()
+            {
+                string python = File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3";
+                start(python, "-m pyftpdlib -i 127.0.0.1 -p " + FtpPort + " -w -d " + FtpRoot + " -u <FTP_USERNAME> -P <FTP_PASSWORD>", FtpPort);
+                string script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/Sftp/sftp_server.py"));
+                start(python, script + " --port " + SftpPort + " --root " + SftpRoot + " --user <GUESTREVU_USERNAME>:<GUESTREVU_PASSWORD>", SftpPort);
+            }
+
+            /// <summary>
+            /// Points the client at these servers (the property server's start points it at those of
+            /// its settings).
+            /// </summary>
+            public void Configure()
+            {
+                FTPClient.FTPClient.Configure(new Dictionary<string, string>
+                {
+                    { "Lordalia", "127.0.0.1:" + FtpPort },
+                    { "GuestRevu", "127.0.0.1:" + SftpPort }
+                });
+            }
+
+            private static int freePort()
+            {
+                TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                return port;
+            }
+
+            private void start(string pFile, string pArguments, int pPort)
+            {
+                ProcessStartInfo info = new ProcessStartInfo(pFile)
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true
+                };
+                foreach (string argument in pArguments.Split(' '))
+                {
+                    info.ArgumentList.Add(argument);
+                }
+                Process process = Process.Start(info);
+                process.OutputDataReceived += (pSender, pLine) => { };
+                process.ErrorDataReceived += (pSender, pLine) => { };
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+                mProcesses.Add(process);
+                for (int i = 0; i < 100; i++)
+                {
+                    try
+                    {
+                        using (TcpClient client = new TcpClient("127.0.0.1", pPort))
+                        {
+                            return;
+                        }
+                    }
+                    catch (SocketException)
+                    {
+                        Assert.False(process.HasExited, pFile + " " + pArguments + " ended at start");
+                        Thread.Sleep(100);
+                    }
+                }
+            }
+
+            public void Dispose()
+            {
+                foreach (Process process in mProcesses)
+                {
+                    process.Kill(true);
+                    process.WaitForExit();
+                    process.Dispose();
+                }
+                Directory.Delete(FtpRoot, true);
+                Directory.Delete(SftpRoot, true);
+            }
+        }
+
+        private readonly Servers mServers;
+
+        public FTPClientTests(Servers pServers, DatabaseTests.PropertyServer pProperty)
+        {
+            mServers = pServers;
+            IConfiguration settings = pProperty.Services.GetRequiredService<IConfiguration>();
+            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+            pServers.Configure();
+        }
+
+        [Fact]
+        public async Task AFileUploadedIsOnTheServerAndDownloadsBackWhereTheCodePutsIt()
+        {
+            string source = Path.GetTempFileName();
+            string target = Path.GetTempFileName();
+            byte[] content = new byte[70000];
+            new Random(17).NextBytes(content);
+            File.WriteAllBytes(source, content);
+            Directory.CreateDirectory(Path.Combine(mServers.FtpRoot, "Client_Backups"));
+
+            TaskCompletionSource<string> result = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            FTPClient.FTPClient.delUploadResult report = pMessage => result.TrySetResult(pMessage);
+            FTPClient.FTPClient.evUploadResult += report;
+            try
+            {
+                FTPClient.FTPClient.UploadFile("Client_Backups/Venue12.bak", source, mServers.FtpPort, "127.0.0.1", "<FTP_USERNAME>", "<FTP_PASSWORD>");
+                Assert.Equal("File transferred successfully !", await result.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+            }
+            finally
+            {
+                FTPClient.FTPClient.evUploadResult -= report;
+            }
+            Assert.Equal(content, File.ReadAllBytes(Path.Combine(mServers.FtpRoot, "Client_Backups", "Venue12.bak")));
+
+            Assert.True(FTPClient.FTPClient.DownloadFile("Venue12.bak", target, FTPFileType.FTPServerBackups));
+            Assert.Equal(content, File.ReadAllBytes(target));
+            File.Delete(source);
+            File.Delete(target);
+        }
+
+        [Fact]
+        public void SurveyResultsOfTheVenueAreFetchedIntoSurveysAndTakenOffTheServer()
+        {
+            string folder = Path.Combine(mServers.SftpRoot, "ss_download");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "12_20260105.csv"), "12_x_301_x_4410,https://survey/1,20260105101500,9,8,\n");
+            File.WriteAllText(Path.Combine(folder, "12_20260105.done"), "byte_size=49\n");
+            File.WriteAllText(Path.Combine(folder, "13_20260105.csv"), "13_x_302_x_4411,https://survey/2,20260105101500,7,7,7\n");
+            string surveys = Path.Combine(AppContext.BaseDirectory, "Surveys");
+
+            FTPClient.FTPClient.DownloadIntelliMetrixxSurveyFiles(12, true);
+
+            Assert.Equal("12_x_301_x_4410,https://survey/1,20260105101500,9,8,\n", File.ReadAllText(Path.Combine(surveys, "12_20260105.csv")));
+            Assert.False(File.Exists(Path.Combine(surveys, "13_20260105.csv")));
+            Assert.Equal(new[] { Path.Combine(folder, "13_20260105.csv") }, Directory.GetFiles(folder));
+            File.Delete(Path.Combine(surveys, "12_20260105.csv"));
+        }
+
+        [Fact(Skip = "Needs SdlCache.GetSharedTableName and its lookups, SdlReferal.GetName, SdlReservationType.GetName and SdlCountry.GetCountryString (issue 10)")]
+        public async Task TheVenuesStaysForASurveyGoToTheSurveyServerWithTheirSize()
+        {
+            BelraBex.SdlCache.ActiveVenue = new Infrastructure.Common.Models.SdlVenueInfoModel { VenueID = 12 };
+            try
+            {
+                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+                {
+                    DB.CreateCommand("INSERT INTO SdContacts (ContactID,FirstName,LastName,EmailAddress) VALUES (301,'Thandi','Mokoena','thandi@example.org')");
+                    await DB.ExecuteNonQuery();
+                    DB.CreateCommand("INSERT INTO SdReservations (ReservationID,ContactID,VenueID,DateArrival,DateDepart,RateTotal,Adults,Child1,Child2,Child3,IsActive,NoShow,IsConference,IsConfRoom,SurveyUploaded,ReservationStatusID)"
+                        + " VALUES (@ID,301,@Venue,@Arrival,@Depart,4500,2,1,0,0,@Yes,@No,@No,@No,@No,@Status)");
+                    DB.AddParameter("@ID", DbType.Int32, 4410);
+                    DB.AddParameter("@Venue", DbType.Int32, 12);
+                    DB.AddParameter("@Arrival", DbType.DateTime, new DateTime(2026, 1, 5));
+                    DB.AddParameter("@Depart", DbType.DateTime, new DateTime(2026, 1, 8));
+                    DB.AddParameter("@Yes", DbType.Boolean, true);
+                    DB.AddParameter("@No", DbType.Boolean, false);
+                    DB.AddParameter("@Status", DbType.Int32, (int)ReservationStatus.Confirmed);
+                    await DB.ExecuteNonQuery();
+                }
+
+                await FTPClient.FTPClient.UploadSurveyFiles(true, false, false, false, false, false, false, false);
+
+                string sent = Directory.GetFiles(mServers.SftpRoot, "lordalia__12__*.csv").Single();
+                Assert.StartsWith("thandi@example.org|Thandi|Mokoena|4500.00|0|3|", File.ReadAllText(sent));
+                Assert.Contains("|20260105|20260108|", File.ReadAllText(sent));
+                Assert.Equal("byte_size=" + new FileInfo(sent).Length, File.ReadAllText(Path.ChangeExtension(sent, ".done")).Trim());
+
+                // The stay is sent once.
+                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+                {
+                    DB.CreateCommand("SELECT SurveyUploaded FROM SdReservations WHERE ReservationID=4410");
+                    Assert.True(Convert.ToBoolean(await DB.ExecuteScalar()));
+                }
+            }
+            finally
+            {
+                BelraBex.SdlCache.ActiveVenue = null;
+            }
+        }
+    }
+}
