@@ -1,10 +1,13 @@
+using System;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// The reservations made on one day.
     /// </summary>
     public class BookingAnalysisCount
     {
+        public DateTime Date { get; set; }
+        public int Count { get; set; }
     }
 }

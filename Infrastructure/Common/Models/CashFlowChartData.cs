@@ -1,10 +1,12 @@
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// The payments received in a date range or a day end with one payment type.
     /// </summary>
     public class CashFlowChartData
     {
+        public int PaymentTypeID { get; set; }
+        public string Name { get; set; }
+        public decimal Amount { get; set; }
     }
 }

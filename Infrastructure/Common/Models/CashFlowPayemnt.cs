@@ -1,10 +1,16 @@
+using System;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// A payment of the cash flow.
     /// </summary>
     public class CashFlowPayemnt
     {
+        public int TransactionID { get; set; }
+        public DateTime DateEffective { get; set; }
+        public int ReservationID { get; set; }
+        public string Comments { get; set; }
+        public decimal Amount { get; set; }
     }
 }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
@@ -5,5 +7,7 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class CompleteEmployeeTaskNotesParams
     {
+        public List<int> NoteIDs { get; set; }
+        public int UserID { get; set; }
     }
 }

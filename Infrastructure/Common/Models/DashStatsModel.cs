@@ -1,10 +1,16 @@
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// The figures of a date range or a day end at the top of the dashboard.
     /// </summary>
     public class DashStatsModel
     {
+        public int Arrivals { get; set; }
+        public int Departures { get; set; }
+        public int InHouse { get; set; }
+        public decimal Occupancy { get; set; }
+        public decimal Revenue { get; set; }
+        public decimal ADR { get; set; }
+        public decimal RevPAR { get; set; }
     }
 }

@@ -1,10 +1,12 @@
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// The sales of stock items in a date range or a day end, their cost and the gross profit.
     /// </summary>
     public class DashboardIncomeAnalysisStockModel
     {
+        public decimal Sales { get; set; }
+        public decimal CostOfSales { get; set; }
+        public decimal GrossProfit { get; set; }
     }
 }

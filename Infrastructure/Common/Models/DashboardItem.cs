@@ -1,10 +1,12 @@
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// An item that the dashboard can show.
     /// </summary>
     public class DashboardItem
     {
+        public int DashboardItemID { get; set; }
+        public string Name { get; set; }
+        public bool IsActive { get; set; }
     }
 }

@@ -1,10 +1,13 @@
+using System;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// A day end.
     /// </summary>
     public class DayEndInfo
     {
+        public int DayEndID { get; set; }
+        public DateTime DayEndDate { get; set; }
     }
 }

@@ -1,10 +1,17 @@
+using System;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// A task note of a user on the dashboard.
     /// </summary>
     public class EmployeeTaskNotes
     {
+        public int NoteID { get; set; }
+        public string Description { get; set; }
+        public int UserID { get; set; }
+        public int UserCreatedID { get; set; }
+        public DateTime DueDate { get; set; }
+        public bool IsComplete { get; set; }
     }
 }

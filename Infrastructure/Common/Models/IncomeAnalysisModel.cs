@@ -1,10 +1,12 @@
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// The income of a date range or a day end: accommodation, the rest, and their total.
     /// </summary>
     public class IncomeAnalysisModel
     {
+        public decimal AccommodationIncome { get; set; }
+        public decimal OtherIncome { get; set; }
+        public decimal TotalIncome { get; set; }
     }
 }

@@ -1,10 +1,14 @@
+using System;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// A stock take scheduled by a date that is not completed.
     /// </summary>
     public class IncompleteStockTakes
     {
+        public int ScheduleID { get; set; }
+        public string StorageArea { get; set; }
+        public DateTime ScheduledDateTime { get; set; }
     }
 }

@@ -1,10 +1,16 @@
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// The counts of what the dashboard warns the management about.
     /// </summary>
     public class ManagementAlerts
     {
+        public int ActiveOutReservations { get; set; }
+        public int UnprocessedProvisional { get; set; }
+        public int ZeroAccomBalanceReservations { get; set; }
+        public int ProductsNoCostPrice { get; set; }
+        public int IncompleteStockTakes { get; set; }
+        public int ExpiryRates { get; set; }
+        public int UnAllocatedPaymentsExpenses { get; set; }
     }
 }

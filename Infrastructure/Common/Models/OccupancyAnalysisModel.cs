@@ -1,10 +1,15 @@
+using System;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// The rooms sold of one day out of the rooms there are, and the occupancy in percent.
     /// </summary>
     public class OccupancyAnalysisModel
     {
+        public DateTime Date { get; set; }
+        public int Rooms { get; set; }
+        public int RoomsSold { get; set; }
+        public decimal Occupancy { get; set; }
     }
 }

@@ -1,10 +1,12 @@
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// A stock product sold since a date that has no cost price.
     /// </summary>
     public class ProductsNoCostPrice
     {
+        public int ProductID { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
     }
 }

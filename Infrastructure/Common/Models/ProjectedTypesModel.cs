@@ -1,10 +1,16 @@
+using System;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// The room nights and rate of one group of the booking analysis in one period (a day, week or month).
     /// </summary>
     public class ProjectedTypesModel
     {
+        public DateTime PeriodStart { get; set; }
+        public int ID { get; set; }
+        public string Name { get; set; }
+        public int RoomNights { get; set; }
+        public decimal Amount { get; set; }
     }
 }

@@ -1,10 +1,13 @@
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// The reservations of one status in a date range and what they are worth.
     /// </summary>
     public class ReservationsBreakdownModel
     {
+        public int ReservationStatusID { get; set; }
+        public string ReservationStatus { get; set; }
+        public int Count { get; set; }
+        public decimal Amount { get; set; }
     }
 }

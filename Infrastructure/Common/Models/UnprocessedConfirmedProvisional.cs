@@ -1,10 +1,17 @@
+using System;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// A provisional or confirmed reservation arriving in a date range that is not checked in.
     /// </summary>
     public class UnprocessedConfirmedProvisional
     {
+        public int Folio { get; set; }
+        public string Room { get; set; }
+        public string GuestName { get; set; }
+        public DateTime ArrivalDate { get; set; }
+        public DateTime DepartureDate { get; set; }
+        public int ReservationStatusID { get; set; }
     }
 }

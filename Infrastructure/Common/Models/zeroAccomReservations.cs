@@ -1,10 +1,16 @@
+using System;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// A reservation in a date range that has no accommodation charged.
     /// </summary>
     public class zeroAccomReservations
     {
+        public int Folio { get; set; }
+        public string Room { get; set; }
+        public string GuestName { get; set; }
+        public DateTime ArrivalDate { get; set; }
+        public DateTime DepartureDate { get; set; }
     }
 }

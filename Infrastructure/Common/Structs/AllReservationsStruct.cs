@@ -1,10 +1,12 @@
 namespace Infrastructure.Common.Structs
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// The number of reservations of one status in a date range.
     /// </summary>
     public class AllReservationsStruct
     {
+        public int ReservationStatusID { get; set; }
+        public string ReservationStatus { get; set; }
+        public int Count { get; set; }
     }
 }

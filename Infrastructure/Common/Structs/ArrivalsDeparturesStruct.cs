@@ -1,10 +1,14 @@
+using System;
+
 namespace Infrastructure.Common.Structs
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// The arrivals and departures of one day on the dashboard.
     /// </summary>
     public class ArrivalsDeparturesStruct
     {
+        public DateTime Date { get; set; }
+        public int Arrivals { get; set; }
+        public int Departures { get; set; }
     }
 }

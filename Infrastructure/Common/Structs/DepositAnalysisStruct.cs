@@ -1,10 +1,12 @@
 namespace Infrastructure.Common.Structs
 {
     /// <summary>
-    /// An answer of a property-server dashboard route that the cloud API calls; the route, and with it
-    /// the members, is still missing (README).
+    /// The deposits received in a date range or a day end with one payment type.
     /// </summary>
     public class DepositAnalysisStruct
     {
+        public int PaymentTypeID { get; set; }
+        public string Name { get; set; }
+        public decimal Amount { get; set; }
     }
 }
