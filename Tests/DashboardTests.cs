@@ -1,0 +1,195 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
+using Lordalia.Api.Services.Models.Manager;
+using Lordalia.Api.Services.Utility;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The dashboard of the cloud API (LordaliaApiHost, DashboardWebserviceBuilder) on the property
+    /// server's own Program, both on one database, with rows made up for each test in its own
+    /// month (dates written in full, as the SQL Server stand-in keeps them).
+    /// </summary>
+    public class DashboardTests : IClassFixture<DatabaseTests.PropertyServer>, IDisposable
+    {
+        private const int cVenueID = 1601;
+        private readonly WebApplicationFactory<Lordalia.Api.Program> mApi;
+
+        /// <summary>
+        /// Hands the cloud API's calls to the property server in the test process.
+        /// </summary>
+        private class PropertyServerClients : IHttpClientFactory
+        {
+            private readonly DatabaseTests.PropertyServer mServer;
+
+            public PropertyServerClients(DatabaseTests.PropertyServer pServer)
+            {
+                mServer = pServer;
+            }
+
+            public HttpClient CreateClient(string pName)
+            {
+                return new HttpClient(mServer.Server.CreateHandler());
+            }
+        }
+
+        public DashboardTests(DatabaseTests.PropertyServer pServer)
+        {
+            IConfiguration settings = pServer.Services.GetRequiredService<IConfiguration>();
+            mApi = new WebApplicationFactory<Lordalia.Api.Program>().WithWebHostBuilder(B =>
+            {
+                B.UseSetting("Database:Provider", settings["Database:Provider"]);
+                B.UseSetting("Database:ConnectionString", settings["Database:ConnectionString"]);
+                B.ConfigureTestServices(S => S.AddSingleton<IHttpClientFactory>(new PropertyServerClients(pServer)));
+            });
+            _ = mApi.Services;
+            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+            Rows("DELETE FROM LoginSessions WHERE SessionToken='dashboard';INSERT INTO LoginSessions (SessionToken,SessionLordaliaUserID,SessionLordaliaVenueID,Role,SessionStatus,SessionDateTime) VALUES ('dashboard',1," + cVenueID + ",'User',1,GETDATE())").Wait();
+            MemoryCacher.Add("url_" + cVenueID, new DatabaseConfigManager { ApiPath = "http://localhost/LordaliaServer/Web/" });
+        }
+
+        public void Dispose()
+        {
+            MemoryCacher.Delete("url_" + cVenueID);
+            mApi.Dispose();
+        }
+
+        private static async Task Rows(string pSQL)
+        {
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand(pSQL);
+                await DB.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
+        /// The answer of the cloud API's Dashboard/pRoute for the venue's session.
+        /// </summary>
+        private async Task<JToken> Dashboard(string pRoute)
+        {
+            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "/Dashboard/" + pRoute);
+            request.Headers.Add("x-api-key", mApi.Services.GetRequiredService<IConfiguration>()["MySettings:ApiKey"]);
+            request.Headers.Add("x-session-token", "dashboard");
+            request.Headers.Add("x-VenueID", cVenueID.ToString());
+            HttpResponseMessage response = await mApi.CreateClient().SendAsync(request);
+            string text = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, text);
+            return JToken.Parse(text);
+        }
+
+        private static int[] Ints(JToken pList, string pName)
+        {
+            return pList.Select(T => (int)T[pName]).ToArray();
+        }
+
+        [Fact]
+        public async Task ArrivalsDeparturesOccupancyAndStatsOfTheRooms()
+        {
+            // Two rooms; a confirmed stay in room A from the 1st, an in-house one in room B from
+            // the 2nd, a cancelled one, and a provisional one in a third room of a ghost type.
+            await Rows("INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType,IsActive,IsGhostRoom) VALUES (1601,'Double',0,1,0),(1602,'Ghost',0,1,1);" +
+                "INSERT INTO SdlProducts (ProductID,Name,ProductTypeID,IsActive) VALUES (1601,'A',1601,1),(1602,'B',1601,1),(1603,'G',1602,1);" +
+                "INSERT INTO SdReservations (ReservationID,ProductID,DateArrival,DateDepart,ReservationStatusID) VALUES " +
+                "(1601,1601,'2026-01-01 14:00','2026-01-03 10:00',1),(1602,1602,'2026-01-02 00:00:00.000','2026-01-03 00:00:00.000',2),(1603,1602,'2026-01-01 00:00:00.000','2026-01-02 00:00:00.000',5),(1604,1603,'2026-01-02 00:00:00.000','2026-01-04 00:00:00.000',0);" +
+                "INSERT INTO SdTransactions (TransactionID,ReservationID,Amount,ProductTypeType,DateEffective) VALUES (1601,1601,900,0,'2026-01-01 00:00:00.000'),(1602,1602,600,0,'2026-01-02 00:00:00.000')");
+
+            JToken days = await Dashboard("GetArrivalsDeparturesSummary?pStartDate=2026-01-01&pEndDate=2026-01-03");
+            Assert.Equal(new[] { 1, 2, 0 }, Ints(days, "arrivals"));
+            Assert.Equal(new[] { 0, 0, 2 }, Ints(days, "departures"));
+
+            // The ghost room is no room and a provisional stay sells none.
+            JToken occupancy = await Dashboard("GetOccupancyAnalysis?pStartDate=2026-01-01&pEndDate=2026-01-03");
+            Assert.Equal(new[] { 1, 2, 0 }, Ints(occupancy, "roomsSold"));
+            Assert.Equal(new[] { 50m, 100m, 0m }, occupancy.Select(T => (decimal)T["occupancy"]));
+
+            JToken stats = await Dashboard("GetDashboardStats?pDayEndID=0&pStartDate=2026-01-01&pEndDate=2026-01-02&pIsGeneral=false");
+            Assert.Equal(3, (int)stats["inHouse"]);
+            Assert.Equal(75m, (decimal)stats["occupancy"]);
+            Assert.Equal(500m, (decimal)stats["adr"]);
+            Assert.Equal(375m, (decimal)stats["revPAR"]);
+        }
+
+        [Fact]
+        public async Task IncomeStockAndCashFlowOfARangeOrADayEnd()
+        {
+            // Accommodation 1000, two drinks of 100 that cost 30 each, a cancelled charge, cash and
+            // card payments, one of them in day end 1602, and a deposit in cash.
+            await Rows("INSERT INTO SdlProducts (ProductID,Name,StockItem) VALUES (1610,'Wine',1);" +
+                "INSERT INTO SdlPaymentTypes (PaymentTypeID,Name) VALUES (1601,'Cash'),(1602,'Card');" +
+                "INSERT INTO SdTransactions (TransactionID,ProductID,ProductTypeType,PaymentTypeID,Amount,CostPrice,Quantity,DateEffective,SalesReconID,Cancel_TransactionID,IsDeposit) VALUES " +
+                "(1610,NULL,0,NULL,1000,NULL,NULL,'2026-02-01 00:00:00.000',1601,NULL,0),(1611,1610,1,NULL,200,30,2,'2026-02-02 00:00:00.000',1602,NULL,0),(1612,1610,1,NULL,500,30,5,'2026-02-02 00:00:00.000',1602,1,0)," +
+                "(1613,NULL,NULL,1601,-700,NULL,NULL,'2026-02-01 00:00:00.000',1601,NULL,0),(1614,NULL,NULL,1602,-400,NULL,NULL,'2026-02-02 00:00:00.000',1602,NULL,0),(1615,NULL,NULL,1601,-50,NULL,NULL,'2026-02-02 00:00:00.000',1602,NULL,0)," +
+                "(1616,NULL,NULL,1601,-90,NULL,NULL,'2026-03-01 00:00:00.000',NULL,NULL,0)");
+
+            JToken income = await Dashboard("GetIncomeAnalysis?pDayEndID=0&pStartDate=2026-02-01&pEndDate=2026-02-02");
+            Assert.Equal((1000m, 200m, 1200m), ((decimal)income["accommodationIncome"], (decimal)income["otherIncome"], (decimal)income["totalIncome"]));
+            Assert.Equal(200m, (decimal)(await Dashboard("GetIncomeAnalysis?pDayEndID=1602&pStartDate=2026-02-01&pEndDate=2026-02-02"))["totalIncome"]);
+
+            JToken stock = await Dashboard("GetIncomeAnalysisStock?pDayEndID=0&pStartDate=2026-02-01&pEndDate=2026-02-28");
+            Assert.Equal((200m, 60m, 140m), ((decimal)stock["sales"], (decimal)stock["costOfSales"], (decimal)stock["grossProfit"]));
+
+            JToken cash = await Dashboard("GetCashFlowSummary?pDayEndID=0&pStartDate=2026-02-01&pEndDate=2026-02-28");
+            Assert.Equal(new[] { "Cash", "Card" }, cash.Select(T => (string)T["name"]));
+            Assert.Equal(new[] { 750m, 400m }, cash.Select(T => (decimal)T["amount"]));
+            JToken dayEnd = await Dashboard("GetCashFlowDetails?pDayEndID=1602&pPaymentTypeID=1601&pStartDate=2026-02-01&pEndDate=2026-02-28");
+            Assert.Equal(new[] { 1615 }, Ints(dayEnd, "transactionID"));
+        }
+
+        [Fact]
+        public async Task BookingAnalysisItsReservationsAndProjectedNights()
+        {
+            // Two reservations of the type Leisure (one of three nights over a month's end), one of
+            // Business and a cancelled one.
+            await Rows("INSERT INTO SdlReservationTypes (ReservationTypeID,Description) VALUES (1601,'Leisure'),(1602,'Business');" +
+                "INSERT INTO SdReservations (ReservationID,ReservationTypeID,DateArrival,DateDepart,ReservationStatusID,RateTotal,DateCreated) VALUES " +
+                "(1620,1601,'2026-03-30 00:00:00.000','2026-04-02 00:00:00.000',1,300,'2026-03-01 00:00:00.000'),(1621,1601,'2026-03-05 00:00:00.000','2026-03-06 00:00:00.000',2,120,'2026-03-01 00:00:00.000')," +
+                "(1622,1602,'2026-03-10 00:00:00.000','2026-03-12 00:00:00.000',1,400,'2026-03-02 00:00:00.000'),(1623,1602,'2026-03-10 00:00:00.000','2026-03-12 00:00:00.000',5,999,'2026-03-02 00:00:00.000')");
+
+            JToken analysis = await Dashboard("GetBookingAnalysis?pTypeID=0&pStartDate=2026-03-01&pEndDate=2026-03-31");
+            Assert.Equal(new[] { "Leisure", "Business" }, analysis.Select(T => (string)T["name"]));
+            Assert.Equal(new[] { 2, 1 }, Ints(analysis, "bookings"));
+            Assert.Equal(new[] { 4, 2 }, Ints(analysis, "roomNights"));
+            Assert.Equal(new[] { 1620, 1621 }, Ints(await Dashboard("GetReservationDetails?pStartDate=2026-03-01&pEndDate=2026-03-31&pTypeID=0&pID=1601"), "folio").OrderBy(F => F));
+            Assert.Equal(new[] { 2, 2 }, Ints(await Dashboard("GetBookingAnalysisCount?pStartDate=2026-03-01&pEndDate=2026-03-02"), "count"));
+
+            // By month: the Leisure stay has two nights in March at 100 and one in April.
+            JToken projected = await Dashboard("GetProjectedTypes?pTypeID=0&pStartDate=2026-03-01&pEndDate=2026-04-30&pPeriodTypeID=2");
+            Assert.Equal(new[] { 3, 2, 1 }, Ints(projected, "roomNights"));
+            Assert.Equal(new[] { 320m, 400m, 100m }, projected.Select(T => (decimal)T["amount"]));
+        }
+
+        [Fact]
+        public async Task ListsOfTheManagementAlerts()
+        {
+            // A provisional arrival, an active out with a balance of 150 whose accommodation is
+            // charged, a confirmed stay with none, a stock item without cost sold, a stock take
+            // not completed, a rate that ends and a day end.
+            await Rows("INSERT INTO SdReservations (ReservationID,DateArrival,DateDepart,ReservationStatusID) VALUES (1630,'2026-05-02 00:00:00.000','2026-05-03 00:00:00.000',0),(1631,'2026-05-01 00:00:00.000','2026-05-02 00:00:00.000',4),(1632,'2026-05-03 00:00:00.000','2026-05-04 00:00:00.000',1);" +
+                "INSERT INTO SdTransactions (TransactionID,ReservationID,ProductID,ProductTypeType,Amount,DateEffective) VALUES (1630,1631,NULL,0,250,'2026-05-01 00:00:00.000'),(1631,1631,NULL,NULL,-100,'2026-05-01 00:00:00.000'),(1632,NULL,1630,1,30,'2026-05-02 00:00:00.000');" +
+                "INSERT INTO SdlProducts (ProductID,Name,StockItem,IsActive,CostPrice) VALUES (1630,'Beer',1,1,0),(1631,'Cider',1,1,5);" +
+                "INSERT INTO SdlStockSchedule (ScheduleID,StorageAreaID,ScheduledDateTime,IsActive,IsCompleted) VALUES (1630,1,'2026-05-02 00:00:00.000',1,0),(1631,1,'2026-05-02 00:00:00.000',1,1),(1632,1,'2026-06-02 00:00:00.000',1,0);" +
+                "INSERT INTO SdlRateNames (RateNameID,Name,IsActive,LastDate) VALUES (1630,'Winter',1,'2026-05-04 00:00:00.000'),(1631,'Summer',1,'2026-12-31 00:00:00.000');" +
+                "INSERT INTO SdSalesRecon (SalesReconID,SalesReconDate) VALUES (1630,'2026-05-01 00:00:00.000'),(1631,'2026-05-02 00:00:00.000')");
+
+            Assert.Equal(new[] { 1630 }, Ints(await Dashboard("GetUnprocessedProvisionalConfirmed?pStartDate=2026-05-01&pEndDate=2026-05-31&pReservationStatus=0"), "folio"));
+            JToken activeOut = await Dashboard("GetActiveOutReservations?pStartDate=2026-05-01&pEndDate=2026-05-31");
+            Assert.Equal((1631, 150m), ((int)activeOut[0]["folio"], (decimal)activeOut[0]["amount"]));
+            Assert.Equal(new[] { 1632 }, Ints(await Dashboard("GetZeroAccomBalanceReservations?pStartDate=2026-05-01&pEndDate=2026-05-31"), "folio"));
+            Assert.Equal(new[] { 1630 }, Ints(await Dashboard("GetProductsNoCostPrice?pStartDate=2026-05-01"), "productID"));
+            Assert.Equal(new[] { 1630 }, Ints(await Dashboard("GetIncompleteStockTakes?pDate=2026-05-31"), "scheduleID"));
+            Assert.Equal(new[] { 1630 }, Ints(await Dashboard("GetExpiryRates?pDate=2026-05-31"), "rateNameID"));
+            Assert.Equal(new[] { 1631, 1630 }, Ints(await Dashboard("GetDashboardDayEnds"), "dayEndID").Take(2));
+        }
+    }
+}
