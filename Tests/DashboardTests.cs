@@ -76,9 +76,10 @@ namespace Tests
         /// <summary>
         /// The answer of the cloud API's Dashboard/pRoute for the venue's session.
         /// </summary>
-        private async Task<JToken> Dashboard(string pRoute)
+        private async Task<JToken> Dashboard(string pRoute, string pBody = null)
         {
-            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "/Dashboard/" + pRoute);
+            HttpRequestMessage request = new HttpRequestMessage(pBody == null ? HttpMethod.Get : HttpMethod.Post, "/Dashboard/" + pRoute);
+            if (pBody != null) request.Content = new StringContent(pBody, System.Text.Encoding.UTF8, "application/json");
             request.Headers.Add("x-api-key", mApi.Services.GetRequiredService<IConfiguration>()["MySettings:ApiKey"]);
             request.Headers.Add("x-session-token", "dashboard");
             request.Headers.Add("x-VenueID", cVenueID.ToString());
@@ -190,6 +191,26 @@ namespace Tests
             Assert.Equal(new[] { 1630 }, Ints(await Dashboard("GetIncompleteStockTakes?pDate=2026-05-31"), "scheduleID"));
             Assert.Equal(new[] { 1630 }, Ints(await Dashboard("GetExpiryRates?pDate=2026-05-31"), "rateNameID"));
             Assert.Equal(new[] { 1631, 1630 }, Ints(await Dashboard("GetDashboardDayEnds"), "dayEndID").Take(2));
+        }
+
+        [Fact]
+        public async Task TaskNotesAreListedSummedAndCompleted()
+        {
+            // User 1 has a note from user 2 due on the 1st and one of his own on the 3rd; user 2 one
+            // of his own long done.
+            await Rows("INSERT INTO SdUsers (UserID,FirstName,LastName) VALUES (1,'Ann','Lee'),(2,'Bob','Kay');" +
+                "INSERT INTO SdNotes (Description,UserCreatedID,UserID,DueDate,IsComplete) VALUES ('Call the bank',2,1,'2026-07-01 09:00:00.000',0),('Order wine',1,1,'2026-07-03 09:00:00.000',0),('Paint',2,2,'2026-06-01 09:00:00.000',1)");
+
+            Assert.Equal(new[] { "Call the bank" }, (await Dashboard("GetOutOfDateNotes?pStartDate=2026-07-02")).Select(T => (string)T["description"]));
+            JToken summary = await Dashboard("GetTaskNotes?pDate=2026-07-02");
+            Assert.Equal((1, "Ann Lee", 1, 1), ((int)summary[0]["userID"], (string)summary[0]["name"], (int)summary[0]["tasks"], (int)summary[0]["overdue"]));
+            Assert.Equal(new[] { "Call the bank" }, (await Dashboard("GetEmployeeTaskNotes?pUserID=2&pTypeID=1&pDate=2026-07-31")).Select(T => (string)T["description"]));
+
+            JToken own = await Dashboard("GetOwnTaskNotes?pUserID=1");
+            Assert.Equal(new[] { "Call the bank", "Order wine" }, own.Select(T => (string)T["description"]));
+            Assert.True((bool)await Dashboard("CompleteEmployeeTaskNotes", "{\"NoteIDs\":[" + (int)own[0]["noteID"] + "]}"));
+            Assert.Equal(new[] { "Order wine" }, (await Dashboard("GetOwnTaskNotes?pUserID=1")).Select(T => (string)T["description"]));
+            Assert.False((bool)await Dashboard("CompleteEmployeeTaskNotes", "{\"NoteIDs\":[" + (int)own[0]["noteID"] + ",99999]}"));
         }
     }
 }

@@ -2617,3 +2617,26 @@ CREATE TABLE [dbo].[SdlProductStatuses] (
     [ProductStatusID] int NULL
 )
 GO
+
+-- dashboard (issue 16)
+-- The notes of issue 10's SdNotes with the ID and completion of an employee's task notes: one
+-- CREATE TABLE of SdNotes stays, with these columns.
+CREATE TABLE [dbo].[SdNotes] (
+    [NoteID] int IDENTITY(1,1) NOT NULL,
+    [Description] nvarchar(max) NULL,
+    [UserCreatedID] int NULL,
+    [IsReminded] bit NULL DEFAULT ((0)),
+    [UserID] int NULL,
+    [DueDate] datetime NULL,
+    [EmployeeGroupID] int NULL,
+    [DateCreated] datetime NULL,
+    [IsComplete] bit NULL DEFAULT ((0))
+)
+GO
+
+CREATE TABLE [dbo].[SdlDashboardItems] (
+    [DashboardItemID] int NULL,
+    [Name] nvarchar(255) NULL,
+    [IsActive] bit NULL DEFAULT ((1))
+)
+GO

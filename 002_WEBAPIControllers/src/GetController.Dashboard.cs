@@ -438,6 +438,73 @@ namespace WEBAPI.Controllers
             }).ToList();
         }
 
+        /// <summary>
+        /// The notes not complete that were due before pStartDate.
+        /// </summary>
+        [HttpGet("GetOutOfDateNotes")]
+        public async Task<List<SdlNoteModel>> GetOutOfDateNotes(DateTime pStartDate)
+        {
+            List<DataRow> rows = await DashRows("SELECT N.Description,N.UserCreatedID,N.IsReminded,N.UserID,N.DueDate,N.EmployeeGroupID FROM SdNotes N WITH (NOLOCK) " +
+                "WHERE ISNULL(N.IsComplete,0)=0 AND N.DueDate < @Start ORDER BY N.DueDate", pStartDate, pStartDate);
+            return rows.ConvertAll(R => new SdlNoteModel
+            {
+                Description = DBUtils.SQLObjectGetString(R[0]), UserCreatedID = DBUtils.SQLObjectGetId(R[1]), IsReminded = DBUtils.SQLGetObjectBoolean(R[2]),
+                UserID = DBUtils.SQLObjectGetId(R[3]), DueDate = DBUtils.SQLObjectGetDateTime(R[4]), EmployeeGroupID = DBUtils.SQLObjectGetId(R[5]), Saved = true
+            });
+        }
+
+        /// <summary>
+        /// The task notes not complete of pUserID (OWN), or else those that pUserID gave other
+        /// users, due by the end of pDate (all when pDate is the first day there is). pTypeID comes
+        /// as a number, or as the name OWN.
+        /// </summary>
+        [HttpGet("GetAllEmployeeTaskNotes")]
+        public async Task<List<EmployeeTaskNotes>> GetAllEmployeeTaskNotes(int pUserID, string pTypeID, DateTime pDate)
+        {
+            List<DataRow> rows = await DashRows("SELECT N.NoteID,N.Description,N.UserID,N.UserCreatedID,N.DueDate FROM SdNotes N WITH (NOLOCK) WHERE ISNULL(N.IsComplete,0)=0 AND " +
+                (Enum.TryParse(pTypeID, out NoteEntityStatusTypes type) && type == NoteEntityStatusTypes.OWN ? "N.UserID=@User" : "N.UserCreatedID=@User AND N.UserID<>@User") + (pDate == DateTime.MinValue ? "" : " AND N.DueDate < @End") +
+                " ORDER BY N.DueDate,N.NoteID", pDate, pDate, "@User", pUserID);
+            return rows.ConvertAll(R => new EmployeeTaskNotes
+            {
+                NoteID = DBUtils.SQLObjectGetId(R[0]), Description = DBUtils.SQLObjectGetString(R[1]), UserID = DBUtils.SQLObjectGetId(R[2]),
+                UserCreatedID = DBUtils.SQLObjectGetId(R[3]), DueDate = DBUtils.SQLObjectGetDateTime(R[4])
+            });
+        }
+
+        /// <summary>
+        /// Each user's task notes not complete that are due by the end of pDate, and how many of
+        /// them were due before it.
+        /// </summary>
+        [HttpGet("GetEmployeeTaskNotesDashboardSummary")]
+        public async Task<List<EmployeeTasksStruct>> GetEmployeeTaskNotesDashboardSummary(DateTime pDate)
+        {
+            List<DataRow> rows = await DashRows("SELECT N.UserID,(SELECT U.FirstName + ' ' + U.LastName FROM SdUsers U WITH (NOLOCK) WHERE U.UserID=N.UserID),COUNT(*)," +
+                "SUM(CASE WHEN N.DueDate < @Start THEN 1 ELSE 0 END) FROM SdNotes N WITH (NOLOCK) WHERE ISNULL(N.IsComplete,0)=0 AND N.DueDate < @End GROUP BY N.UserID ORDER BY N.UserID", pDate, pDate);
+            return rows.ConvertAll(R => new EmployeeTasksStruct
+            {
+                UserID = DBUtils.SQLObjectGetId(R[0]), Name = DBUtils.SQLObjectGetString(R[1]), Tasks = DBUtils.SQLGetObjectZeroId(R[2]), Overdue = DBUtils.SQLGetObjectZeroId(R[3])
+            });
+        }
+
+        /// <summary>
+        /// The users that hold every right of the program (SdlAppSecurities).
+        /// </summary>
+        [HttpGet("GetSuperUsers")]
+        public async Task<List<SdlUserModel>> GetSuperUsers()
+        {
+            List<DataRow> rows = await DashRows("SELECT U.UserID FROM SdUsers U WITH (NOLOCK) WHERE NOT EXISTS (SELECT 1 FROM SdlAppSecurities S WITH (NOLOCK) " +
+                "WHERE NOT EXISTS (SELECT 1 FROM SxUserAppSecurity X WITH (NOLOCK) WHERE X.UserID=U.UserID AND X.AppSecurityID=S.AppSecurityID))", DateTime.Today, DateTime.Today);
+            HashSet<int> superUsers = rows.Select(R => DBUtils.SQLObjectGetId(R[0])).ToHashSet();
+            return (await SdlUser.LoadAll()).FindAll(U => superUsers.Contains(U.UserID));
+        }
+
+        [HttpGet("LoadAllDashboardItems")]
+        public async Task<List<DashboardItem>> LoadAllDashboardItems()
+        {
+            List<DataRow> rows = await DashRows("SELECT DashboardItemID,Name,IsActive FROM SdlDashboardItems WITH (NOLOCK) ORDER BY DashboardItemID", DateTime.Today, DateTime.Today);
+            return rows.ConvertAll(R => new DashboardItem { DashboardItemID = DBUtils.SQLObjectGetId(R[0]), Name = DBUtils.SQLObjectGetString(R[1]), IsActive = DBUtils.SQLGetObjectBoolean(R[2]) });
+        }
+
         #endregion Dashboard
     }
 }

@@ -8,6 +8,5 @@ namespace Infrastructure.Common.Models
     public class CompleteEmployeeTaskNotesParams
     {
         public List<int> NoteIDs { get; set; }
-        public int UserID { get; set; }
     }
 }
