@@ -168,12 +168,13 @@ namespace WEBAPI.Controllers
         }
 
         /// <summary>
-        /// The revenue summary of the product type pProductType (all at 0 or less).
+        /// The revenue summary, with tax, of the product type pProductType (all at 0 or less).
+        /// Commission is an expense of no product type: the summary holds none either way.
         /// </summary>
         [HttpGet("GetRevenueReportDashboardData")]
         public async Task<DashboardRevenueModel> GetRevenueReportDashboardData(int pProductType, bool pIncludeCommission, DateTime pStartDate, DateTime pEndDate)
         {
-            return await Dashboard.GetRevenueSummaryReportData(pProductType > 0 ? new List<int> { pProductType } : new List<int>(), pIncludeCommission, pStartDate, pEndDate);
+            return await Dashboard.GetRevenueSummaryReportData(pProductType > 0 ? new List<int> { pProductType } : new List<int>(), true, pStartDate, pEndDate);
         }
 
         [HttpGet("GetRoomTypesSelection")]
@@ -290,7 +291,8 @@ namespace WEBAPI.Controllers
         }
 
         /// <summary>
-        /// The active stock takes scheduled by the end of pDate that are not completed.
+        /// The active stock takes scheduled by the end of pDate that are not completed, a list
+        /// whether pDoCount or not (the builder reads a list).
         /// </summary>
         [HttpGet("GetIncompleteStockTakes")]
         public async Task<List<IncompleteStockTakes>> GetIncompleteStockTakes(bool pDoCount, DateTime pDate)
