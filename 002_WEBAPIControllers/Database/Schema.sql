@@ -34,24 +34,10 @@ CREATE TABLE [dbo].[AutomatedReportsSent] (
 )
 GO
 
-CREATE TABLE [dbo].[GarletorAccountingExports] (
-    [AccountingExportID] int NULL,
-    [CloseBalance] money NULL,
-    [DateClosed] datetime NULL,
-    [DateCreated] datetime NULL,
-    [DateExported] datetime NULL,
-    [Expenses] money NULL,
-    [OpenBalance] money NULL,
-    [Payments] money NULL,
-    [Sales] money NULL,
-    [UserID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorAccountingExports] FOR [dbo].[SdlAccountingExports]
 GO
 
-CREATE TABLE [dbo].[GarletorAccountTypes] (
-    [AccountTypeID] int NULL,
-    [Name] nvarchar(255) NULL
-)
+CREATE SYNONYM [dbo].[GarletorAccountTypes] FOR [dbo].[SdlAccountTypes]
 GO
 
 CREATE TABLE [dbo].[GarletorContactText1s] (
@@ -66,231 +52,52 @@ CREATE TABLE [dbo].[GarletorContactText2s] (
 )
 GO
 
-CREATE TABLE [dbo].[GarletorExpenseTypes] (
-    [ExpenseTypeID] int NULL,
-    [IsActive] bit NULL DEFAULT ((1)),
-    [Name] nvarchar(255) NULL,
-    [RepByEffDate] datetime NULL
-)
+CREATE SYNONYM [dbo].[GarletorExpenseTypes] FOR [dbo].[SdlExpenseTypes]
 GO
 
-CREATE TABLE [dbo].[GarletorGLCodes] (
-    [CategoryID] int NULL,
-    [ExpenseTypeID] int NULL,
-    [GLAccount] int NULL,
-    [GLAccountDescription] nvarchar(255) NULL,
-    [GLAccountType] int NULL,
-    [GLAccountTypeID] int NULL,
-    [LevyID] int NULL,
-    [PaymentTypeID] int NULL,
-    [PosRevenueID] int NULL,
-    [ProductID] int NULL,
-    [Purchase_CategoryID] int NULL,
-    [Purchase_ProductID] int NULL,
-    [Purchase_SubCategoryID] int NULL,
-    [RefundBankCtrlID] int NULL,
-    [SubCategoryID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorGLCodes] FOR [dbo].[SdlGLCodes]
 GO
 
-CREATE TABLE [dbo].[GarletorGoodsOnHand] (
-    [BalanceAvail] money NULL,
-    [DateTimeReceived] datetime NULL,
-    [ProductID] int NULL,
-    [StorageAreaID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorGoodsOnHand] FOR [dbo].[SdlGoodsOnHand]
 GO
 
-CREATE TABLE [dbo].[GarletorGoodsReceivedDetail] (
-    [Discount] money NULL,
-    [GoodsID] int NULL,
-    [GoodsOnHand] decimal(18, 4) NULL,
-    [NumUnitsReceived] money NULL,
-    [NumUnitsReturned] money NULL,
-    [OrderNumber] nvarchar(255) NULL,
-    [ProductID] int NULL,
-    [TaxPerc] decimal(18, 4) NULL,
-    [TotUnitsReceived] decimal(18, 4) NULL,
-    [UnitPrice] money NULL
-)
+CREATE SYNONYM [dbo].[GarletorGoodsReceivedDetail] FOR [dbo].[SdlGoodsReceivedDetail]
 GO
 
-CREATE TABLE [dbo].[GarletorGoodsReceivedHeader] (
-    [CurrencyNumber] int NULL,
-    [DateCreated] datetime NULL,
-    [DateTimeReceived] datetime NULL,
-    [DeliveryCost] money NULL,
-    [DeliveryCostInclTax] money NULL,
-    [DiscountAmount] money NULL,
-    [DiscountIncTax] money NULL,
-    [ForeignRate] decimal(18, 4) NULL,
-    [InvoiceAmount] money NULL,
-    [InvoiceNumber] nvarchar(255) NULL,
-    [MonthEndID] int NULL,
-    [OrderNumber] nvarchar(255) NULL,
-    [Pastel_ExportID] int NULL,
-    [ReceivingUserID] int NULL,
-    [SalesReconID] int NULL,
-    [StorageAreaID] int NULL,
-    [SupplierID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorGoodsReceivedHeader] FOR [dbo].[SdlGoodsReceivedHeader]
 GO
 
-CREATE TABLE [dbo].[GarletorGoodsReturnedDetail] (
-    [CreditNoteID] int NULL,
-    [DateReturned] datetime NULL,
-    [MonthEndID] int NULL,
-    [NumUnitsReturned] money NULL,
-    [OrderNumber] nvarchar(255) NULL,
-    [Pastel_ExportID] int NULL,
-    [ProductID] int NULL,
-    [SalesReconID] int NULL,
-    [StorageAreaID] int NULL,
-    [TaxPerc] decimal(18, 4) NULL,
-    [UnitPrice] money NULL
-)
+CREATE SYNONYM [dbo].[GarletorGoodsReturnedDetail] FOR [dbo].[SdlGoodsReturnedDetail]
 GO
 
-CREATE TABLE [dbo].[GarletorIssuedStock] (
-    [CostPrice] money NULL,
-    [DateIssued] datetime NULL,
-    [Measurement] nvarchar(255) NULL,
-    [ProductID] int NULL,
-    [ProductName] nvarchar(255) NULL,
-    [Quantity] decimal(18, 4) NULL,
-    [Reason] nvarchar(255) NULL,
-    [ReceivingUserID] int NULL,
-    [RecipeID] int NULL,
-    [StorageAreaID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorIssuedStock] FOR [dbo].[SdlIssuedStock]
 GO
 
-CREATE TABLE [dbo].[GarletorLevies] (
-    [IsActive] bit NULL DEFAULT ((1)),
-    [LevyID] int NULL,
-    [Name] nvarchar(255) NULL
-)
+CREATE SYNONYM [dbo].[GarletorLevies] FOR [dbo].[SdlLevies]
 GO
 
-CREATE TABLE [dbo].[GarletorMarketCategories] (
-    [MarketCategoryID] int NULL,
-    [Name] nvarchar(255) NULL
-)
+CREATE SYNONYM [dbo].[GarletorMarketCategories] FOR [dbo].[SdlMarketCategories]
 GO
 
-CREATE TABLE [dbo].[GarletorMonthEnds] (
-    [DateCreated] datetime NULL,
-    [DateExported] datetime NULL,
-    [DepStillToAllocate] money NULL,
-    [GLCloseBalance] money NULL,
-    [GLDateCreated] datetime NULL,
-    [GLOpenBalance] money NULL,
-    [MonthEndDate] datetime NULL,
-    [MonthEndID] int NULL,
-    [OpenBalance] money NULL,
-    [SalesReconID] int NULL,
-    [TB_Closing] money NULL,
-    [TB_GuestLedgerClosingBalance] money NULL,
-    [TB_GuestLedgerOpeningBalance] money NULL,
-    [TB_HotelClosingBalance] money NULL,
-    [TB_HotelOpeningBalance] money NULL,
-    [TB_Opening] money NULL,
-    [UserID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorMonthEnds] FOR [dbo].[SdlMonthEnds]
 GO
 
-CREATE TABLE [dbo].[GarletorMonthlySuspense] (
-    [MonthEndID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorMonthlySuspense] FOR [dbo].[SdlMonthlySuspense]
 GO
 
-CREATE TABLE [dbo].[GarletorPastelMappings] (
-    [AccountID] int NULL,
-    [CategoryID] int NULL,
-    [CloseID] int NULL,
-    [ContactID] int NULL,
-    [ExpenseTypeID] int NULL,
-    [GLAccount] int NULL,
-    [GRV_CreditNoteID] int NULL,
-    [InternalCode] nvarchar(255) NULL,
-    [InternalGUID] uniqueidentifier NULL,
-    [InvoiceID] int NULL,
-    [IsAllocated] bit NULL DEFAULT ((0)),
-    [IsDeposit] bit NULL DEFAULT ((0)),
-    [LevyID] int NULL,
-    [Link_TransactionID] int NULL,
-    [MappingID] int NULL,
-    [OrderNumber] nvarchar(255) NULL,
-    [Pastel_InternalID] bigint NULL,
-    [Pastel_Supplier_InternalID] bigint NULL,
-    [PaymentTypeID] int NULL,
-    [PosRevenueID] int NULL,
-    [Post_InvoiceID] int NULL,
-    [ProductID] int NULL,
-    [Purchase_CategoryID] int NULL,
-    [Purchase_ProductID] int NULL,
-    [Purchase_SubCategoryID] int NULL,
-    [ReservationID] int NULL,
-    [SubCategoryID] int NULL,
-    [TaxID] int NULL,
-    [TransactionID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorPastelMappings] FOR [dbo].[SdlPastelMappings]
 GO
 
-CREATE TABLE [dbo].[GarletorPaymentTypes] (
-    [IsActive] bit NULL DEFAULT ((1)),
-    [Name] nvarchar(255) NULL,
-    [PaymentTypeID] int NULL,
-    [ShowRefund] bit NULL DEFAULT ((0))
-)
+CREATE SYNONYM [dbo].[GarletorPaymentTypes] FOR [dbo].[SdlPaymentTypes]
 GO
 
-CREATE TABLE [dbo].[GarletorPOSRevenueCentres] (
-    [Accomodation] bit NULL DEFAULT ((0)),
-    [Conference] bit NULL DEFAULT ((0)),
-    [IsActive] bit NULL DEFAULT ((1)),
-    [Name] nvarchar(255) NULL,
-    [POS] bit NULL DEFAULT ((0)),
-    [POSRevenueID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorPOSRevenueCentres] FOR [dbo].[SdlPOSRevenueCentres]
 GO
 
-CREATE TABLE [dbo].[GarletorProducts] (
-    [CategoryID2] int NULL,
-    [CategoryID3] int NULL,
-    [CategoryID4] int NULL,
-    [CategoryID5] int NULL,
-    [CostPrice] money NULL,
-    [Description] nvarchar(max) NULL,
-    [ExcludeFromSurveys] bit NULL DEFAULT ((0)),
-    [IsActive] bit NULL DEFAULT ((1)),
-    [IsBulkProduct] bit NULL DEFAULT ((0)),
-    [IsHidden] bit NULL DEFAULT ((0)),
-    [IsRecipe] bit NULL DEFAULT ((0)),
-    [IsSmallProduct] bit NULL DEFAULT ((0)),
-    [IsTaxable] bit NULL DEFAULT ((0)),
-    [LocationID] int NULL,
-    [MasterProductID] int NULL,
-    [Name] nvarchar(255) NULL,
-    [Price] money NULL,
-    [ProductID] int NULL,
-    [ProductTypeID] int NULL,
-    [SmallUnitProductID] int NULL,
-    [StockItem] bit NULL DEFAULT ((0)),
-    [SubCategoryID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorProducts] FOR [dbo].[SdlProducts]
 GO
 
-CREATE TABLE [dbo].[GarletorProductTypes] (
-    [Description] nvarchar(max) NULL,
-    [Is24Hours] bit NULL DEFAULT ((0)),
-    [IsMiniBar] bit NULL DEFAULT ((0)),
-    [MaxPax] int NULL,
-    [Name] nvarchar(255) NULL,
-    [ProductTypeID] int NULL,
-    [ProductTypeType] int NULL,
-    [StorageAreas] nvarchar(255) NULL
-)
+CREATE SYNONYM [dbo].[GarletorProductTypes] FOR [dbo].[SdlProductTypes]
 GO
 
 CREATE TABLE [dbo].[GarletorProvinces] (
@@ -298,170 +105,58 @@ CREATE TABLE [dbo].[GarletorProvinces] (
 )
 GO
 
-CREATE TABLE [dbo].[GarletorPurchaseOrderDetail] (
-    [CancelledEmployeeID] int NULL,
-    [DateTimeCancelled] datetime NULL,
-    [DateTimeRecieved] datetime NULL,
-    [EmployeeID] int NULL,
-    [ExcludeVat] bit NULL DEFAULT ((0)),
-    [GoodsID] int NULL,
-    [IsCancelled] bit NULL DEFAULT ((0)),
-    [MeasurementID] int NULL,
-    [OrderNumber] nvarchar(255) NULL,
-    [PriceIncl] money NULL,
-    [ProductID] int NULL,
-    [Remarks] nvarchar(max) NULL,
-    [UnitsOrdered] decimal(18, 4) NULL,
-    [UnitsReceived] decimal(18, 4) NULL
-)
+CREATE SYNONYM [dbo].[GarletorPurchaseOrderDetail] FOR [dbo].[SdlPurchaseOrderDetail]
 GO
 
-CREATE TABLE [dbo].[GarletorPurchaseOrderHeader] (
-    [CaptureDateTime] datetime NULL,
-    [CompletedIndicator] bit NULL DEFAULT ((0)),
-    [DeliveryCost] money NULL,
-    [DeliveryCostInclTax] money NULL,
-    [DeliveryDateTime] datetime NULL,
-    [DiscountAmount] money NULL,
-    [DiscountInclTax] money NULL,
-    [InternalOrderNumber] nvarchar(255) NULL,
-    [OrderNumber] nvarchar(255) NULL,
-    [StorageAreaID] int NULL,
-    [SupplierContacCellNo] nvarchar(255) NULL,
-    [SupplierContacTelNo] nvarchar(255) NULL,
-    [SupplierContactID] int NULL,
-    [SupplierID] int NULL,
-    [TaxPercent] decimal(18, 4) NULL,
-    [TotalAmount] money NULL,
-    [TotalOrderAmount] money NULL,
-    [TotalTax] money NULL,
-    [UserID] int NULL,
-    [VenueAccountName] nvarchar(255) NULL
-)
+CREATE SYNONYM [dbo].[GarletorPurchaseOrderHeader] FOR [dbo].[SdlPurchaseOrderHeader]
 GO
 
-CREATE TABLE [dbo].[GarletorRateNames] (
-    [Name] nvarchar(255) NULL,
-    [RateNameID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorRateNames] FOR [dbo].[SdlRateNames]
 GO
 
-CREATE TABLE [dbo].[GarletorRecipeProductsQty] (
-    [CostPrice] money NULL
-)
+CREATE SYNONYM [dbo].[GarletorRecipeProductsQty] FOR [dbo].[SdlRecipeProductsQty]
 GO
 
-CREATE TABLE [dbo].[GarletorReferals] (
-    [Name] nvarchar(255) NULL,
-    [ReferalID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorReferals] FOR [dbo].[SdlReferals]
 GO
 
-CREATE TABLE [dbo].[GarletorReservationReasons] (
-    [Description] nvarchar(max) NULL,
-    [ReservationReasonID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorReservationReasons] FOR [dbo].[SdlReservationReasons]
 GO
 
-CREATE TABLE [dbo].[GarletorReservationStatuses] (
-    [Description] nvarchar(max) NULL,
-    [ReservationStatusID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorReservationStatuses] FOR [dbo].[SdlReservationStatuses]
 GO
 
-CREATE TABLE [dbo].[GarletorReservationText3s] (
-    [Name] nvarchar(255) NULL,
-    [ReservationText3ID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorReservationText3s] FOR [dbo].[SdlReservationText3s]
 GO
 
-CREATE TABLE [dbo].[GarletorReservationTypes] (
-    [Code] nvarchar(255) NULL,
-    [Description] nvarchar(max) NULL,
-    [IsActive] bit NULL DEFAULT ((1)),
-    [IsComplimentary] bit NULL DEFAULT ((0)),
-    [ReservationTypeID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorReservationTypes] FOR [dbo].[SdlReservationTypes]
 GO
 
-CREATE TABLE [dbo].[GarletorSalesProductTypes] (
-    [Name] nvarchar(255) NULL,
-    [SalesProductTypeID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorSalesProductTypes] FOR [dbo].[SdlSalesProductTypes]
 GO
 
-CREATE TABLE [dbo].[GarletorSalesSubCategories] (
-    [Name] nvarchar(255) NULL,
-    [SalesSubCategoryID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorSalesSubCategories] FOR [dbo].[SdlSalesSubCategories]
 GO
 
-CREATE TABLE [dbo].[GarletorStockLoss] (
-    [DateCreated] datetime NULL,
-    [TransactionID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorStockLoss] FOR [dbo].[SdlStockLoss]
 GO
 
-CREATE TABLE [dbo].[GarletorStockSchedule] (
-    [DateStockUpdated] datetime NULL,
-    [IsActive] bit NULL DEFAULT ((1)),
-    [IsCompleted] bit NULL DEFAULT ((0)),
-    [ScheduleID] int NULL,
-    [ScheduledDateTime] datetime NULL,
-    [StockListCreatedDateTime] datetime NULL,
-    [StockListUserID] int NULL,
-    [StockTakenDateTime] datetime NULL,
-    [StockTakenUserID] int NULL,
-    [StorageAreaID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorStockSchedule] FOR [dbo].[SdlStockSchedule]
 GO
 
-CREATE TABLE [dbo].[GarletorStockTake] (
-    [BalanceAvailCost] money NULL,
-    [BalanceAvailable] money NULL,
-    [IsTransCreated] bit NULL DEFAULT ((0)),
-    [ProductID] int NULL,
-    [ProductTypeID] int NULL,
-    [ScheduleID] int NULL,
-    [ScheduledDateTime] datetime NULL,
-    [StockTakeDateTime] datetime NULL,
-    [StockTakeID] int NULL,
-    [StorageAreaID] int NULL,
-    [SubCategoryID] int NULL,
-    [UnitsRecorded] decimal(18, 4) NULL,
-    [UserID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorStockTake] FOR [dbo].[SdlStockTake]
 GO
 
-CREATE TABLE [dbo].[GarletorStockTransfer] (
-    [FromStorageAreaID] int NULL,
-    [ProductID] int NULL,
-    [ToStorageAreaID] int NULL,
-    [TransferDate] datetime NULL,
-    [Units] decimal(18, 4) NULL,
-    [UserID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorStockTransfer] FOR [dbo].[SdlStockTransfer]
 GO
 
-CREATE TABLE [dbo].[GarletorStorageAreas] (
-    [AreaID] int NULL,
-    [Name] nvarchar(255) NULL
-)
+CREATE SYNONYM [dbo].[GarletorStorageAreas] FOR [dbo].[SdlStorageAreas]
 GO
 
-CREATE TABLE [dbo].[GarletorSubCategories] (
-    [Name] nvarchar(255) NULL,
-    [SubCategoryID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorSubCategories] FOR [dbo].[SdlSubCategories]
 GO
 
-CREATE TABLE [dbo].[GarletorTaxes] (
-    [IsActive] bit NULL DEFAULT ((1)),
-    [Name] nvarchar(255) NULL,
-    [Percentage] decimal(18, 4) NULL,
-    [RuleActive] bit NULL DEFAULT ((0)),
-    [TaxID] int NULL
-)
+CREATE SYNONYM [dbo].[GarletorTaxes] FOR [dbo].[SdlTaxes]
 GO
 
 CREATE TABLE [dbo].[GuestOnlineComments] (
@@ -2213,45 +1908,9 @@ CREATE TABLE [dbo].[SxSalesCategoryProducts] (
 GO
 
 CREATE SEQUENCE [dbo].[Seq_AutomatedReportsSent] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorAccountingExports] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorAccountTypes] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_GarletorContactText1s] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_GarletorContactText2s] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorExpenseTypes] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorGLCodes] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorGoodsOnHand] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorGoodsReceivedDetail] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorGoodsReceivedHeader] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorGoodsReturnedDetail] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorIssuedStock] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorLevies] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorMarketCategories] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorMonthEnds] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorMonthlySuspense] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorPastelMappings] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorPaymentTypes] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorPOSRevenueCentres] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorProducts] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorProductTypes] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_GarletorProvinces] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorPurchaseOrderDetail] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorPurchaseOrderHeader] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorRateNames] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorRecipeProductsQty] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorReferals] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorReservationReasons] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorReservationStatuses] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorReservationText3s] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorReservationTypes] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorSalesProductTypes] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorSalesSubCategories] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorStockLoss] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorStockSchedule] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorStockTake] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorStockTransfer] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorStorageAreas] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorSubCategories] AS int START WITH 1 INCREMENT BY 1;
-CREATE SEQUENCE [dbo].[Seq_GarletorTaxes] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_GuestOnlineComments] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_SdAccounts] AS int START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE [dbo].[Seq_SdClosingStock] AS int START WITH 1 INCREMENT BY 1;
@@ -2335,45 +1994,9 @@ GO
 
 INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES
     ('AutomatedReportsSent', 1),
-    ('GarletorAccountingExports', 1),
-    ('GarletorAccountTypes', 1),
     ('GarletorContactText1s', 1),
     ('GarletorContactText2s', 1),
-    ('GarletorExpenseTypes', 1),
-    ('GarletorGLCodes', 1),
-    ('GarletorGoodsOnHand', 1),
-    ('GarletorGoodsReceivedDetail', 1),
-    ('GarletorGoodsReceivedHeader', 1),
-    ('GarletorGoodsReturnedDetail', 1),
-    ('GarletorIssuedStock', 1),
-    ('GarletorLevies', 1),
-    ('GarletorMarketCategories', 1),
-    ('GarletorMonthEnds', 1),
-    ('GarletorMonthlySuspense', 1),
-    ('GarletorPastelMappings', 1),
-    ('GarletorPaymentTypes', 1),
-    ('GarletorPOSRevenueCentres', 1),
-    ('GarletorProducts', 1),
-    ('GarletorProductTypes', 1),
     ('GarletorProvinces', 1),
-    ('GarletorPurchaseOrderDetail', 1),
-    ('GarletorPurchaseOrderHeader', 1),
-    ('GarletorRateNames', 1),
-    ('GarletorRecipeProductsQty', 1),
-    ('GarletorReferals', 1),
-    ('GarletorReservationReasons', 1),
-    ('GarletorReservationStatuses', 1),
-    ('GarletorReservationText3s', 1),
-    ('GarletorReservationTypes', 1),
-    ('GarletorSalesProductTypes', 1),
-    ('GarletorSalesSubCategories', 1),
-    ('GarletorStockLoss', 1),
-    ('GarletorStockSchedule', 1),
-    ('GarletorStockTake', 1),
-    ('GarletorStockTransfer', 1),
-    ('GarletorStorageAreas', 1),
-    ('GarletorSubCategories', 1),
-    ('GarletorTaxes', 1),
     ('GuestOnlineComments', 1),
     ('SdAccounts', 1),
     ('SdClosingStock', 1),

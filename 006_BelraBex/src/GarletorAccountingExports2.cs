@@ -369,7 +369,7 @@ namespace BelraBex
                 internalId = "'" + pAddLinkStruct.InternalCode.Replace("'", "''") + "'";
             }
 
-            string arg1 = @"DECLARE @MappingID INT = NEXT VALUE FOR [Seq_GarletorPastelMappings]; INSERT INTO GarletorPastelMappings (MappingID,"
+            string arg1 = @"DECLARE @MappingID INT = NEXT VALUE FOR [Seq_SdlPastelMappings]; INSERT INTO GarletorPastelMappings (MappingID,"
                             + pAddLinkStruct.UpdateFieldName + @",TaxID,InvoiceID,AccountID,ContactID,ReservationID,TransactionID,GLAccount,OrderNumber,Link_TransactionID,Post_InvoiceID,CloseID,IsDeposit,IsAllocated,
 ProductID,Purchase_ProductID,LevyID,ExpenseTypeID,PaymentTypeID,PosRevenueID,CategoryID,SubCategoryID,Purchase_CategoryID,
 Purchase_SubCategoryID,GRV_CreditNoteID) 

@@ -83,7 +83,7 @@ namespace SqlServerStandIn
                     rReader = pReader ? new DataTableReader(new DataTable()) : null;
                     return -1;
                 }
-                nodes = CommandType == CommandType.StoredProcedure ? CallOfCommand() : TSql.Parse(CommandText);
+                nodes = CommandType == CommandType.StoredProcedure ? CallOfCommand() : Parse(CommandText);
             }
             catch (Exception e) when (!(e is InvalidOperationException))
             {
@@ -184,7 +184,7 @@ namespace SqlServerStandIn
                 else if (node.Execute != null)
                 {
                     Flush();
-                    RunNodes(TSql.Parse(Convert.ToString(Scalar("SELECT " + node.Execute), CultureInfo.InvariantCulture)));
+                    RunNodes(Parse(Convert.ToString(Scalar("SELECT " + node.Execute), CultureInfo.InvariantCulture)));
                 }
                 else if (node.Loop)
                 {

@@ -214,7 +214,7 @@ namespace SqlServerStandIn
             mDepth++;
             try
             {
-                RunNodes(TSql.Parse(pRoutine.Body));
+                RunNodes(Parse(pRoutine.Body));
                 Flush();
                 return mVariables;
             }

@@ -558,6 +558,10 @@ namespace SqlServerStandIn
                 {
                     return Sequence(tokens.Skip(what + 1).ToList());
                 }
+                if (tokens[what].Is("SYNONYM"))
+                {
+                    return Synonym(tokens.Skip(what + 1).ToList());
+                }
                 if (tokens[what].Is("TABLE"))
                 {
                     return new List<string> { CreateTable(tokens, what) };

@@ -1,0 +1,44 @@
+using System.Net.Http;
+using System.Threading.Tasks;
+using BelraBex;
+using DatabaseHandlers;
+using Infrastructure.Common.Enums;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The tables of the older names (Garletor..), synonyms of the current ones (Sdl..) in
+    /// Database/Schema.sql, through the property server's own Program.
+    /// </summary>
+    public class SynonymTests : IClassFixture<DatabaseTests.PropertyServer>
+    {
+        private readonly DatabaseTests.PropertyServer mFactory;
+
+        public SynonymTests(DatabaseTests.PropertyServer pFactory)
+        {
+            mFactory = pFactory;
+            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
+            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+        }
+
+        [Fact]
+        public async Task AnExportStampedByTheCurrentCodeIsSeenUnderTheOlderName()
+        {
+            using (DatabaseHandlers.DatabaseInterface.IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("INSERT INTO SdlAccountingExports (AccountingExportID,DateClosed,DateExported) VALUES (1,'2026-03-01','2026-03-02'),(2,'2026-03-02',NULL)");
+                await DB.ExecuteNonQuery();
+            }
+            using HttpClient client = mFactory.CreateClient();
+            string route = WEBAPI.Program.PathBase + "/LastCloseHasExportDate";
+
+            // The support window's check reads GarletorAccountingExports; the export stamps SdlAccountingExports.
+            Assert.Equal("false", await client.GetStringAsync(route));
+            Assert.True(await SdlMonthEnds.UpdateDateExported(ReportAccountingType.BankSummaries, 2));
+            Assert.Equal("true", await client.GetStringAsync(route));
+        }
+    }
+}
