@@ -53,8 +53,8 @@ namespace SqlServerStandIn
                     string previous = before;
                     if (text[0] != '\'' && text[0] != '-' && text[0] != '/')
                     {
-                        before = text;
                         string name = text.Trim('[', ']', '"');
+                        before = string.Equals(name, "dbo", StringComparison.OrdinalIgnoreCase) ? previous : text;
                         return !string.Equals(previous, "SYNONYM", StringComparison.OrdinalIgnoreCase) && synonyms.TryGetValue(name, out string target) ? text.Replace(name, target) : text;
                     }
                     string named = text[0] == '\'' ? text.Trim('\'') : string.Empty;
