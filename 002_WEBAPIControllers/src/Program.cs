@@ -15,7 +15,7 @@ namespace WEBAPI
     /// The property server's start: hosts GetController and PostController under the path base
     /// that the clients call (http://127.0.0.1:8523/LordaliaServer/Web/ on a development machine).
     /// </summary>
-    public class Program
+    public partial class Program
     {
         public const string PathBase = "/LordaliaServer/Web";
 
@@ -33,6 +33,7 @@ namespace WEBAPI
             app.UsePathBase(PathBase);
             app.UseRouting();
             app.MapControllers();
+            StartBelraBex(app.Configuration, app.Logger);
             app.Run();
         }
 

@@ -1,5 +1,3 @@
-using System;
-
 namespace BelraBex
 {
     /// <summary>
@@ -7,12 +5,24 @@ namespace BelraBex
     /// </summary>
     public static class ConfigResolver
     {
+        private static string mAuthDB = "";
+        private static string mMerchantDBName = "";
+
+        /// <summary>
+        /// Takes the names from the host's settings (Databases:AuthPrefix, Databases:Merchant).
+        /// </summary>
+        public static void Configure(string pAuthDB, string pMerchantDBName)
+        {
+            mAuthDB = pAuthDB ?? "";
+            mMerchantDBName = pMerchantDBName ?? "";
+        }
+
         /// <summary>
         /// The prefix of the authorisation database's connection name.
         /// </summary>
         public static string auth_db
         {
-            get { throw new NotImplementedException(); }
+            get { return mAuthDB; }
         }
 
         /// <summary>
@@ -20,7 +30,7 @@ namespace BelraBex
         /// </summary>
         public static string MerchantDBName
         {
-            get { throw new NotImplementedException(); }
+            get { return mMerchantDBName; }
         }
     }
 }

@@ -118,7 +118,7 @@ namespace BelraBex
         /// The JSON file in the parent directory wins over the XML config. With neither present the
         /// prefix is 0, which is not treated as a slave.
         /// </summary>
-        private static bool IsSymDSSlave()
+        internal static bool IsSymDSSlave()
         {
             int iDPrefix = 0;
             if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "..\\LordaliaConfig.json"))

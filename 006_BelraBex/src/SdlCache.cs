@@ -14,7 +14,27 @@ namespace BelraBex
     /// </summary>
     public class SdlCache
     {
-        public static SdlVenueInfoModel ActiveVenue { get; set; }
+        private static SdlVenueInfoModel mActiveVenue;
+        private static readonly System.Threading.AsyncLocal<int> mLoadingVenueID = new System.Threading.AsyncLocal<int>();
+
+        /// <summary>
+        /// The active venue's settings, loaded from the database on first use and again after it
+        /// is set to null. While they load, a read in the same flow gets only the venue's ID.
+        /// </summary>
+        public static SdlVenueInfoModel ActiveVenue
+        {
+            get
+            {
+                SdlVenueInfoModel lVenue = mActiveVenue;
+                if (lVenue != null) return lVenue;
+                if (mLoadingVenueID.Value != 0) return new SdlVenueInfoModel() { VenueID = mLoadingVenueID.Value };
+                lVenue = ActiveVenueFromDB;
+                // With no venue in the database nothing is kept, so that one saved later is found.
+                if (lVenue.VenueID > 0) mActiveVenue = lVenue;
+                return lVenue;
+            }
+            set { mActiveVenue = value; }
+        }
         public static SdlInterfacesModel Interfaces { get; set; }
         public static List<SdlReservationStatusModel> ReservationStatuses { get; set; }
         public static SdlLookupList LuLookupTitles { get; set; }
@@ -26,7 +46,12 @@ namespace BelraBex
         /// </summary>
         public static string GetSharedTableName(string pTableName)
         {
-            throw new NotImplementedException();
+            string lDatabase = mLoadingVenueID.Value != 0 ? null : ActiveVenue.ContactDatabaseName;
+            if (SdlVenueInfo.ShareContactDatabase(lDatabase))
+            {
+                return "[" + lDatabase + "].dbo." + pTableName;
+            }
+            return pTableName;
         }
 
         /// <summary>
@@ -34,7 +59,7 @@ namespace BelraBex
         /// </summary>
         public static bool IsSymDSSlave()
         {
-            throw new NotImplementedException();
+            return DBScripts.IsSymDSSlave();
         }
 
         /// <summary>
@@ -99,7 +124,7 @@ namespace BelraBex
         /// <summary>
         /// The currency codes and symbols.
         /// </summary>
-        public static global::CurrencyCodes.CurrencyCodes CurrencyCodes { get; set; }
+        public static global::CurrencyCodes.CurrencyCodes CurrencyCodes { get; set; } = new global::CurrencyCodes.CurrencyCodes();
 
         /// <summary>
         /// The users of the venue.
@@ -117,7 +142,22 @@ namespace BelraBex
         /// <summary>
         /// The active venue's settings read again from the database.
         /// </summary>
-        public static SdlVenueInfoModel ActiveVenueFromDB { get { throw new NotImplementedException(); } }
+        public static SdlVenueInfoModel ActiveVenueFromDB
+        {
+            get
+            {
+                int lVenueID = SdlVenueInfo.GetVenueID().Result;
+                mLoadingVenueID.Value = lVenueID;
+                try
+                {
+                    return SdlVenueInfo.Load(lVenueID).Result;
+                }
+                finally
+                {
+                    mLoadingVenueID.Value = 0;
+                }
+            }
+        }
 
         /// <summary>
         /// Whether the channel pChannelID is an online channel rather than the venue's own website.
@@ -293,9 +333,19 @@ namespace BelraBex
         /// <summary>
         /// The rows that pSQL selects.
         /// </summary>
-        public static Task<System.Data.DataSet> GetDataSet(string pSQL, string pSharedDBName, List<DBParam> pParams)
+        public static async Task<System.Data.DataSet> GetDataSet(string pSQL, string pSharedDBName, List<DBParam> pParams)
         {
-            throw new NotImplementedException();
+            System.Data.DataSet lDataSet = new System.Data.DataSet();
+            using (DatabaseHandlers.DatabaseInterface.IDatabase DB = DatabaseHandlers.DatabaseHandler.GetDatabaseHandler(pSharedDBName ?? ""))
+            {
+                DB.CreateCommand(pSQL);
+                foreach (DBParam lParam in pParams ?? new List<DBParam>())
+                {
+                    DB.AddParameter(lParam.Name, lParam.DBType, lParam.Value);
+                }
+                (await DB.CreateAdapter()).Fill(lDataSet);
+            }
+            return lDataSet;
         }
 
         /// <summary>
@@ -303,7 +353,7 @@ namespace BelraBex
         /// </summary>
         public static System.Data.DataTable GetDataTable(System.Data.DataSet pDataSet)
         {
-            throw new NotImplementedException();
+            return pDataSet == null || pDataSet.Tables.Count == 0 ? null : pDataSet.Tables[0];
         }
 
         /// <summary>

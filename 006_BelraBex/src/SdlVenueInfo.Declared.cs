@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 
@@ -16,71 +20,162 @@ namespace BelraBex
         /// </summary>
         public static bool CheckSupportAgreement(SdlVenueInfoModel pVenue, out string pMessage)
         {
-            throw new NotImplementedException();
+            // The agreement is the venue's support type with the date it runs to (VenueSupport).
+            if (pVenue == null || string.IsNullOrEmpty(pVenue.SupportType) || string.IsNullOrEmpty(pVenue.VenueSupport))
+            {
+                pMessage = "The venue has no support agreement.";
+                return false;
+            }
+            if (!DateTime.TryParse(pVenue.VenueSupport, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime lSupportEnd))
+            {
+                pMessage = "The support agreement's end date " + pVenue.VenueSupport + " is not a date.";
+                return false;
+            }
+            if (lSupportEnd.Date < Infrastructure.Common.Utilities.Methods.GetCurrentDate().Date)
+            {
+                pMessage = lSupportEnd.ToString("yyyy-MM-dd");
+                return false;
+            }
+            pMessage = "";
+            return true;
         }
 
         /// <summary>
         /// All venues.
         /// </summary>
-        public static Task<List<SdlVenueInfoModel>> LoadAll()
+        public static async Task<List<SdlVenueInfoModel>> LoadAll()
         {
-            throw new NotImplementedException();
+            List<int> venueIDs = new List<int>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT VenueID FROM SdVenues WITH (NOLOCK) WHERE VenueID > 0 ORDER BY VenueID");
+                using (DbDataReader SQLdta = await DB.ExecuteReader())
+                {
+                    while (await SQLdta.ReadAsync())
+                    {
+                        venueIDs.Add(await DB.SQLGetId(SQLdta, 0));
+                    }
+                }
+            }
+            List<SdlVenueInfoModel> venues = new List<SdlVenueInfoModel>();
+            foreach (int venueID in venueIDs)
+            {
+                venues.Add(await Load(venueID));
+            }
+            return venues;
         }
 
         /// <summary>
         /// The number of reservations on each product in the period.
         /// </summary>
-        public static Task<List<int>> CountReservationsOnAllProducts(DateTime pDateArrival, DateTime pDateDeparture, string pStartTime, string pEndTime, int pIgnoreResID)
+        public static async Task<List<int>> CountReservationsOnAllProducts(DateTime pDateArrival, DateTime pDateDeparture, string pStartTime, string pEndTime, int pIgnoreResID)
         {
-            throw new NotImplementedException();
+            List<int> productIDs = new List<int>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                CreateReservationsOnProductCommand(DB, "SELECT ProductID", pDateArrival, pDateDeparture, pStartTime, pEndTime, -1, pIgnoreResID);
+                using (DbDataReader SQLdta = await DB.ExecuteReader())
+                {
+                    while (await SQLdta.ReadAsync())
+                    {
+                        productIDs.Add(await DB.SQLGetId(SQLdta, 0));
+                    }
+                }
+            }
+            return productIDs;
+        }
+
+        /// <summary>
+        /// The reservations (pProductID below 0: on any product) that are not cancelled and overlap
+        /// the period; with both times given, a booking within the same days must overlap the times.
+        /// </summary>
+        private static void CreateReservationsOnProductCommand(IDatabase pDB, string pSelect, DateTime pDateArrival, DateTime pDateDeparture, string pStartTime, string pEndTime, int pProductID, int pIgnoreResID)
+        {
+            bool byTime = !string.IsNullOrEmpty(pStartTime) && !string.IsNullOrEmpty(pEndTime);
+            pDB.CreateCommand(pSelect + " FROM SdReservations WITH (NOLOCK) WHERE ProductID IS NOT NULL AND CancelDate IS NULL AND ReservationID <> @IgnoreResID" +
+                (pProductID >= 0 ? " AND ProductID = @ProductID" : "") +
+                (byTime ? " AND DateArrival <= @DateDeparture AND DateDepart >= @DateArrival AND (ISNULL(StartTime,'') = '' OR ISNULL(EndTime,'') = '' OR (StartTime < @EndTime AND EndTime > @StartTime))"
+                        : " AND DateArrival < @DateDeparture AND DateDepart > @DateArrival"));
+            pDB.AddParameter("@IgnoreResID", DbType.Int32, pIgnoreResID);
+            pDB.AddParameter("@ProductID", DbType.Int32, pProductID);
+            pDB.AddParameter("@DateArrival", DbType.DateTime, pDateArrival);
+            pDB.AddParameter("@DateDeparture", DbType.DateTime, pDateDeparture);
+            pDB.AddParameter("@StartTime", DbType.String, pStartTime ?? "");
+            pDB.AddParameter("@EndTime", DbType.String, pEndTime ?? "");
         }
 
         /// <summary>
         /// The number of reservations on the product in the period.
         /// </summary>
-        public static Task<int> CountReservationsOnProduct(DateTime pDateArrival, DateTime pDateDeparture, string pStartTime, string pEndTime, int pProductID, int pIgnoreResID)
+        public static async Task<int> CountReservationsOnProduct(DateTime pDateArrival, DateTime pDateDeparture, string pStartTime, string pEndTime, int pProductID, int pIgnoreResID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                CreateReservationsOnProductCommand(DB, "SELECT COUNT(*)", pDateArrival, pDateDeparture, pStartTime, pEndTime, pProductID, pIgnoreResID);
+                return Convert.ToInt32(await DB.ExecuteScalar());
+            }
         }
 
         /// <summary>
         /// The version of the SQL server.
         /// </summary>
-        public static Task<int> GetSQLVersion()
+        public static async Task<int> GetSQLVersion()
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT CAST(SERVERPROPERTY('ProductMajorVersion') AS int)");
+                return Convert.ToInt32(await DB.ExecuteScalar());
+            }
         }
 
         /// <summary>
         /// Runs the stored procedure pName.
         /// </summary>
-        public static Task<int> SetDataSetStoredProcedure1(string pName)
+        public static async Task<int> SetDataSetStoredProcedure1(string pName)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand(pName);
+                DB.SetCommandType(CommandType.StoredProcedure);
+                DB.SetCommandTimeout(0);
+                return await DB.ExecuteNonQuery();
+            }
         }
 
         /// <summary>
         /// Runs the database scripts that run in the background.
         /// </summary>
-        public static Task<bool> RunBackgroundScripts()
+        public static async Task<bool> RunBackgroundScripts()
         {
-            throw new NotImplementedException();
+            DBScripts.Response response = await DBScripts.UpdateDBScripts(await GetVenueID());
+            return response.Success;
         }
 
         /// <summary>
         /// Whether the central reservation system is active for the venue.
         /// </summary>
-        public static Task<bool> CheckCRSActive(int pVenueID)
+        public static async Task<bool> CheckCRSActive(int pVenueID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT CRSActive FROM SdVenues WITH (NOLOCK) WHERE VenueID = @VenueID");
+                DB.AddParameter("@VenueID", DbType.Int32, pVenueID);
+                object active = await DB.ExecuteScalar();
+                return active != null && active != DBNull.Value && Convert.ToBoolean(active);
+            }
         }
 
         /// <summary>
         /// The ID of the venue of the database.
         /// </summary>
-        public static Task<int> GetVenueID()
+        public static async Task<int> GetVenueID()
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT TOP 1 VenueID FROM SdVenues WITH (NOLOCK) WHERE VenueID > 0 ORDER BY VenueID");
+                object venueID = await DB.ExecuteScalar();
+                return venueID == null || venueID == DBNull.Value ? 0 : Convert.ToInt32(venueID);
+            }
         }
 
         /// <summary>

@@ -1867,33 +1867,98 @@ namespace BelraBex
         /// <summary>
         /// Whether the venue takes its contacts from the shared contact database pDatabaseName.
         /// </summary>
-        private static bool ShareContactDatabase(string pDatabaseName)
+        internal static bool ShareContactDatabase(string pDatabaseName)
         {
-            throw new NotImplementedException();
+            return !string.IsNullOrEmpty(pDatabaseName) && !string.Equals(pDatabaseName, DBUtils.DatabaseName(), StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
         /// Saves the venue's settings and answers them as saved.
         /// </summary>
-        public static Task<SdlVenueInfoModel> Save(SdlVenueInfoModel pVenueInfo)
+        public static async Task<SdlVenueInfoModel> Save(SdlVenueInfoModel pVenueInfo)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                if (pVenueInfo.VenueID < 1)
+                {
+                    pVenueInfo.VenueID = await SdlSequence.GetNextValue("SdVenues");
+                }
+                // Every column of SdVenues that a plain property of the model stands for is written.
+                List<string> columns = new List<string>();
+                DB.CreateCommand("SELECT * FROM SdVenues WITH (NOLOCK) WHERE 1 = 0");
+                using (DbDataReader SQLdta = await DB.ExecuteReader())
+                {
+                    for (int i = 0; i < SQLdta.FieldCount; i++)
+                    {
+                        columns.Add(SQLdta.GetName(i));
+                    }
+                }
+                List<string> sets = new List<string>();
+                List<System.Reflection.PropertyInfo> properties = new List<System.Reflection.PropertyInfo>();
+                foreach (string column in columns)
+                {
+                    System.Reflection.PropertyInfo property = typeof(SdlVenueInfoModel).GetProperty(column);
+                    Type type = property == null ? null : Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+                    if (column != "VenueID" && type != null && (type.IsPrimitive || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(Guid)))
+                    {
+                        sets.Add("[" + column + "]=@" + column);
+                        properties.Add(property);
+                    }
+                }
+                DB.CreateCommand("IF NOT EXISTS (SELECT 1 FROM SdVenues WHERE VenueID=@VenueID) BEGIN INSERT INTO SdVenues (VenueID) VALUES (@VenueID) END; UPDATE SdVenues SET " + string.Join(",", sets) + " WHERE VenueID=@VenueID");
+                foreach (System.Reflection.PropertyInfo property in properties)
+                {
+                    DB.AddParameter("@" + property.Name, DbTypeOf(Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType), property.GetValue(pVenueInfo));
+                }
+                DB.AddParameter("@VenueID", System.Data.DbType.Int32, pVenueInfo.VenueID);
+                await DB.ExecuteNonQuery();
+            }
+            SdlVenueInfoModel saved = await Load(pVenueInfo.VenueID);
+            if (SdlCache.ActiveVenue.VenueID == saved.VenueID)
+            {
+                SdlCache.ActiveVenue = saved;
+            }
+            return saved;
+        }
+
+        private static System.Data.DbType DbTypeOf(Type pType)
+        {
+            if (pType == typeof(string)) return System.Data.DbType.String;
+            if (pType == typeof(bool)) return System.Data.DbType.Boolean;
+            if (pType == typeof(decimal)) return System.Data.DbType.Decimal;
+            if (pType == typeof(DateTime)) return System.Data.DbType.DateTime;
+            if (pType == typeof(Guid)) return System.Data.DbType.Guid;
+            if (pType == typeof(long)) return System.Data.DbType.Int64;
+            if (pType == typeof(double) || pType == typeof(float)) return System.Data.DbType.Double;
+            return System.Data.DbType.Int32;
         }
 
         /// <summary>
         /// Saves the online portal's general settings to the venue.
         /// </summary>
-        public static Task<bool> SetOnlinePortalSettings(Infrastructure.Common.OnlinePortal.OnlinePortalGeneralSettigns pSettings)
+        public static async Task<bool> SetOnlinePortalSettings(Infrastructure.Common.OnlinePortal.OnlinePortalGeneralSettigns pSettings)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE SdVenues SET OnlinePortalRateID = @OnlinePortalRateID WHERE VenueID = @VenueID");
+                DB.AddParameter("@OnlinePortalRateID", System.Data.DbType.Int32, pSettings.OnlinePortalRateID);
+                DB.AddParameter("@VenueID", System.Data.DbType.Int32, SdlCache.ActiveVenue.VenueID);
+                return await DB.ExecuteNonQuery() > 0;
+            }
         }
 
         /// <summary>
         /// Marks whether the venue pVenueID takes reservations from the reservation service.
         /// </summary>
-        public static Task UpdateCRSActive(int pVenueID, bool pActive)
+        public static async Task UpdateCRSActive(int pVenueID, bool pActive)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE SdVenues SET CRSActive = @CRSActive WHERE VenueID = @VenueID");
+                DB.AddParameter("@CRSActive", System.Data.DbType.Boolean, pActive);
+                DB.AddParameter("@VenueID", System.Data.DbType.Int32, pVenueID);
+                await DB.ExecuteNonQuery();
+            }
         }
 
         /// <summary>
@@ -1902,7 +1967,13 @@ namespace BelraBex
         /// </summary>
         public static async System.Threading.Tasks.Task<AutomateTransConsts> AutomateTransactions(SdhReservationModel pRes, bool pIsCopy = false)
         {
-            throw new NotImplementedException();
+            // A venue that forces deposits raises the deposit of a reservation that is not a copy.
+            SdlVenueInfoModel venue = await VenueInfo.LoadFromCache();
+            if (venue.ForceDeposit && !pIsCopy)
+            {
+                return AutomateTransConsts.Deposit;
+            }
+            return venue.AutomateTrans;
         }
     }
 }

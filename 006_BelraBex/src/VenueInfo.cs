@@ -14,7 +14,7 @@ namespace BelraBex
         /// </summary>
         public static Task<SdlVenueInfoModel> LoadFromCache()
         {
-            throw new NotImplementedException();
+            return Task.FromResult(SdlCache.ActiveVenue);
         }
     }
 }

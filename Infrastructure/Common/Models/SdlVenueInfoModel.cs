@@ -244,9 +244,9 @@ namespace Infrastructure.Common.Models
         public string EventsActivities { get; set; }
         public string ExpiryValue { get; set; }
         public string ExportPath { get; set; }
-        public List<string> ExtWebsites { get; set; }
+        public List<string> ExtWebsites { get; set; } = new List<string>();
         public int FacilitiesImageID { get; set; }
-        public List<string> FacilitiesProvided { get; set; }
+        public List<string> FacilitiesProvided { get; set; } = new List<string>();
         public bool FixCommission { get; set; }
         public bool ForceCashupsBeforeDayEnd { get; set; }
         public int ForceDayEndDays { get; set; }
@@ -323,7 +323,7 @@ namespace Infrastructure.Common.Models
         public double Latitude { get; set; }
         public string LevyHeading { get; set; }
         public byte LinesToSkip { get; set; }
-        public List<string> Location { get; set; }
+        public List<string> Location { get; set; } = new List<string>();
         public int LogoImageID { get; set; }
         public int LongStayTaxCode { get; set; }
         public double Longitude { get; set; }
