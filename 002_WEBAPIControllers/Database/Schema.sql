@@ -2341,3 +2341,34 @@ INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES
     ('SxReservationContacts', 1),
     ('SxSalesCategoryProducts', 1)
 GO
+
+-- BelraBex core (issue 10)
+CREATE TABLE [dbo].[SdActivityLog] (
+    [Category] int NULL,
+    [UserID] int NULL,
+    [ActionDate] datetime NULL,
+    [Tag] int NULL,
+    [Description] nvarchar(max) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdUserLogins] (
+    [UserID] int NULL,
+    [AppType] int NULL,
+    [DateLogin] datetime NULL,
+    [DateLogout] datetime NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlAppSecurities] (
+    [AppSecurityID] int NULL,
+    [Name] nvarchar(255) NULL,
+    [Description] nvarchar(max) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SxUserAppSecurity] (
+    [UserID] int NULL,
+    [AppSecurityID] int NULL
+)
+GO

@@ -29,11 +29,11 @@ namespace WEBAPI
             DatabaseHandler.Configure(builder.Configuration["Database:Provider"], builder.Configuration["Database:ConnectionString"]);
             ApplySchema();
 
+            StartBelraBex(builder.Configuration, builder.Services);
             WebApplication app = builder.Build();
             app.UsePathBase(PathBase);
             app.UseRouting();
             app.MapControllers();
-            StartBelraBex(app.Configuration, app.Logger);
             app.Run();
         }
 

@@ -12,9 +12,14 @@ namespace BelraBex
         /// <summary>
         /// Whether the licence lets the module pModule (its number) run.
         /// </summary>
+        /// <remarks>
+        /// The licence is the venue's MayRun value (SdVenues), which the vendor writes in a form
+        /// that this program does not read back; without a grant that can be read, no module runs.
+        /// </remarks>
         public static async Task<bool> MayExecuteApp(int pModule)
         {
-            throw new NotImplementedException();
+            await Task.CompletedTask;
+            return false;
         }
 
         /// <summary>
@@ -22,7 +27,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> MayExecuteApp(ModuleTypes pModule)
         {
-            throw new NotImplementedException();
+            return await MayExecuteApp((int)pModule);
         }
     }
 }

@@ -19,7 +19,13 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> UserMayExecute(int pUserID, int pFunctionID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandlers.DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT COUNT(*) FROM SxUserAppSecurity WITH (NOLOCK) WHERE UserID = @UserID AND AppSecurityID = @AppSecurityID");
+                DB.AddParameter("@UserID", System.Data.DbType.Int32, pUserID);
+                DB.AddParameter("@AppSecurityID", System.Data.DbType.Int32, pFunctionID);
+                return Convert.ToInt32(await DB.ExecuteScalar()) > 0;
+            }
         }
     }
 }

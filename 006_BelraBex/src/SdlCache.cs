@@ -101,7 +101,29 @@ namespace BelraBex
 
         public static List<AccountsStruct> Accounts { get; set; }
         public static List<SdhCurrencyModel> Currencies { get; set; }
-        public static List<AppSecurityInfo> AppSecurities { get; set; }
+        private static List<AppSecurityInfo> mAppSecurities;
+
+        /// <summary>
+        /// The permissions that users can be given (SdlAppSecurities), loaded on first use.
+        /// </summary>
+        public static List<AppSecurityInfo> AppSecurities
+        {
+            get
+            {
+                if (mAppSecurities == null)
+                {
+                    List<AppSecurityInfo> securities = new List<AppSecurityInfo>();
+                    System.Data.DataTable rows = GetDataTable(GetDataSet("SELECT AppSecurityID,Name,Description FROM SdlAppSecurities WITH (NOLOCK) ORDER BY AppSecurityID", "", null).Result);
+                    foreach (System.Data.DataRow row in rows.Rows)
+                    {
+                        securities.Add(new AppSecurityInfo { mAppSecuretyID = Convert.ToInt32(row[0]), mName = Convert.ToString(row[1]), mDescription = Convert.ToString(row[2]) });
+                    }
+                    mAppSecurities = securities;
+                }
+                return mAppSecurities;
+            }
+            set { mAppSecurities = value; }
+        }
 
         public static bool ListIsNullOrEmpty<T>(IList<T> pList)
         {
@@ -110,7 +132,7 @@ namespace BelraBex
 
         public static T DeepCopy<T>(T pObject)
         {
-            throw new NotImplementedException();
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(Newtonsoft.Json.JsonConvert.SerializeObject(pObject));
         }
 
         /// <summary>
@@ -118,7 +140,11 @@ namespace BelraBex
         /// </summary>
         public static CalculationType CalculateAmountsFromPriceIncl(decimal pPriceIncl, decimal pCostPrice, decimal pTaxPercentage = 0, bool pTaxable = false)
         {
-            throw new NotImplementedException();
+            CalculationType amounts = new CalculationType();
+            amounts.mPriceExcl = pTaxable ? pPriceIncl / (1 + pTaxPercentage / 100) : pPriceIncl;
+            amounts.mGpAmount = amounts.mPriceExcl - pCostPrice;
+            amounts.mGpPercentage = amounts.mPriceExcl == 0 ? 0 : amounts.mGpAmount / amounts.mPriceExcl * 100;
+            return amounts;
         }
 
         /// <summary>
@@ -126,17 +152,23 @@ namespace BelraBex
         /// </summary>
         public static global::CurrencyCodes.CurrencyCodes CurrencyCodes { get; set; } = new global::CurrencyCodes.CurrencyCodes();
 
+        private static List<SdlUserModel> mUsers;
+
         /// <summary>
-        /// The users of the venue.
+        /// The users of the venue, loaded on first use and again after they are set to null.
         /// </summary>
-        public static List<SdlUserModel> Users { get; set; }
+        public static List<SdlUserModel> Users
+        {
+            get { return mUsers ?? (mUsers = SdlUser.LoadAll().Result); }
+            set { mUsers = value; }
+        }
 
         /// <summary>
         /// Whether pAmount is zero within the rounding of the venue's amounts.
         /// </summary>
         public static bool IsZero(decimal pAmount)
         {
-            throw new NotImplementedException();
+            return Math.Round(pAmount, 2) == 0;
         }
 
         /// <summary>
@@ -164,7 +196,7 @@ namespace BelraBex
         /// </summary>
         public static bool IsOnlineChannel(int pChannelID)
         {
-            throw new NotImplementedException();
+            return pChannelID != (int)Channels.eWeb;
         }
 
         /// The venue's payment types.
@@ -241,7 +273,18 @@ namespace BelraBex
         /// </summary>
         public static List<DateTime> GetDates(DateTime pDateArrival, DateTime pDateDeparture, bool pIsGroupBooking)
         {
-            throw new NotImplementedException();
+            // A conference (group booking) is charged on its last day too; a stay a night, and a
+            // day visit on its one day.
+            List<DateTime> dates = new List<DateTime>();
+            for (DateTime date = pDateArrival.Date; date < pDateDeparture.Date || (pIsGroupBooking && date == pDateDeparture.Date); date = date.AddDays(1))
+            {
+                dates.Add(date);
+            }
+            if (dates.Count == 0)
+            {
+                dates.Add(pDateArrival.Date);
+            }
+            return dates;
         }
 
         public static List<SdlMealCategoryModel> MealCategories { get; set; }
@@ -272,7 +315,7 @@ namespace BelraBex
         /// </summary>
         public static SdlUserModel GetUser(int pUserID)
         {
-            throw new NotImplementedException();
+            return Users.Find(pUser => pUser.UserID == pUserID);
         }
 
         /// <summary>
@@ -280,7 +323,7 @@ namespace BelraBex
         /// </summary>
         public static string GetTransactionTypeName(int pTransactionType)
         {
-            throw new NotImplementedException();
+            return System.Enum.IsDefined(typeof(TransactionTypes), pTransactionType) ? ((TransactionTypes)pTransactionType).ToString() : pTransactionType.ToString();
         }
 
         /// <summary>
@@ -288,7 +331,7 @@ namespace BelraBex
         /// </summary>
         public static string GetSaleTypeName(int pSaleType)
         {
-            throw new NotImplementedException();
+            return System.Enum.IsDefined(typeof(PosTableType), pSaleType) ? ((PosTableType)pSaleType).ToString() : pSaleType.ToString();
         }
 
         /// <summary>
@@ -361,7 +404,17 @@ namespace BelraBex
         /// </summary>
         public static string GetAppName(ShAppTypes pProd, bool pShortName)
         {
-            throw new NotImplementedException();
+            // The enum's name: its first part (HRC) is the short name, all its parts the full one.
+            string[] parts = pProd.ToString().Split('_');
+            if (pShortName)
+            {
+                return parts[0];
+            }
+            for (int i = 1; i < parts.Length; i++)
+            {
+                parts[i] = parts[i].Substring(0, 1) + parts[i].Substring(1).ToLowerInvariant();
+            }
+            return string.Join(" ", parts);
         }
     }
 }

@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 
@@ -11,12 +15,15 @@ namespace BelraBex
     /// </summary>
     public class SdlUser
     {
+        private const string cSelect = "SELECT UserID,FirstName,LastName,Username FROM SdUsers WITH (NOLOCK)";
+
         /// <summary>
         /// The name that a user is shown by.
         /// </summary>
         public static string UserDisplayName(int pUserID)
         {
-            throw new NotImplementedException();
+            SdlUserModel user = Load(pUserID).Result;
+            return string.IsNullOrWhiteSpace(user.FullName) ? user.Name : user.FullName;
         }
 
         /// <summary>
@@ -24,12 +31,23 @@ namespace BelraBex
         /// </summary>
         public static string GetUserFirstLastName(int pUserID)
         {
-            throw new NotImplementedException();
+            return Load(pUserID).Result.FullName;
         }
 
+        /// <summary>
+        /// The user pUserID from SdUsers; a model with only the ID when no row holds it.
+        /// </summary>
         public static async Task<SdlUserModel> Load(int pUserID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand(cSelect + " WHERE UserID = @UserID");
+                DB.AddParameter("@UserID", DbType.Int32, pUserID);
+                using (DbDataReader SQLdta = await DB.ExecuteReader())
+                {
+                    return await SQLdta.ReadAsync() ? await read(DB, SQLdta) : new SdlUserModel { UserID = pUserID, Firstname = "", Lastname = "", FullName = "", Name = "" };
+                }
+            }
         }
 
         /// <summary>
@@ -37,7 +55,7 @@ namespace BelraBex
         /// </summary>
         public static SdlUserModel GetUserFromUserID(int pUserID)
         {
-            throw new NotImplementedException();
+            return SdlCache.GetUser(pUserID);
         }
 
         /// <summary>
@@ -45,7 +63,32 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<SdlUserModel>> LoadAll()
         {
-            throw new NotImplementedException();
+            List<SdlUserModel> users = new List<SdlUserModel>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand(cSelect + " ORDER BY FirstName, LastName");
+                using (DbDataReader SQLdta = await DB.ExecuteReader())
+                {
+                    while (await SQLdta.ReadAsync())
+                    {
+                        users.Add(await read(DB, SQLdta));
+                    }
+                }
+            }
+            return users;
+        }
+
+        private static async Task<SdlUserModel> read(IDatabase pDB, DbDataReader pSQLdta)
+        {
+            SdlUserModel user = new SdlUserModel
+            {
+                UserID = await pDB.SQLGetId(pSQLdta, 0),
+                Firstname = await pDB.SQLGetString(pSQLdta, 1),
+                Lastname = await pDB.SQLGetString(pSQLdta, 2),
+                Name = await pDB.SQLGetString(pSQLdta, 3)
+            };
+            user.FullName = (user.Firstname + " " + user.Lastname).Trim();
+            return user;
         }
     }
 }

@@ -74,6 +74,7 @@ namespace SqlServerStandIn
             {
                 throw new InvalidOperationException("SQL Server stand-in: the command's connection is not open.");
             }
+            if (BackupRestore.TryRun(this, connection)) { rReader = new DataTableReader(new DataTable()); return -1; }
 
             List<TSql.Node> nodes;
             try

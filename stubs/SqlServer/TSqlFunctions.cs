@@ -55,6 +55,7 @@ namespace SqlServerStandIn
             pConnection.CreateFunction("SERVERNAME", (object[] a) => Environment.MachineName, false);
             pConnection.CreateFunction("COLLENGTH", (object[] a) => ColumnLength(Text(a[0])), true);
             pConnection.CreateFunction("NEXTVAL", (object[] a) => NextValue(pConnection, Convert.ToString(a[0])), false);
+            BackupRestore.Register(pConnection);
         }
 
         #region Helpers
