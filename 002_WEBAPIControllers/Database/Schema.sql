@@ -294,7 +294,9 @@ CREATE TABLE [dbo].[GarletorProductTypes] (
 GO
 
 CREATE TABLE [dbo].[GarletorProvinces] (
-    [Name] nvarchar(255) NULL
+    [Name] nvarchar(255) NULL,
+    [ProvinceID] int NULL,
+    [CountryID] int NULL
 )
 GO
 
@@ -718,7 +720,8 @@ CREATE TABLE [dbo].[SdlGoodsReturnedDetail] (
 GO
 
 CREATE TABLE [dbo].[SdlHousekeepingLocations] (
-    [LocationID] int NULL
+    [LocationID] int NULL,
+    [Name] nvarchar(255) NULL
 )
 GO
 
@@ -940,6 +943,9 @@ GO
 
 CREATE TABLE [dbo].[SdlReservationStatuses] (
     [Description] nvarchar(max) NULL,
+    [FillColor] int NULL,
+    [FontColor] int NULL,
+    [IsActive] bit NULL DEFAULT ((1)),
     [ReservationStatusID] int NULL
 )
 GO
@@ -955,6 +961,7 @@ CREATE TABLE [dbo].[SdlReservationTypes] (
     [Description] nvarchar(max) NULL,
     [IsActive] bit NULL DEFAULT ((1)),
     [IsComplimentary] bit NULL DEFAULT ((0)),
+    [Name] nvarchar(255) NULL,
     [ReservationTypeID] int NULL
 )
 GO
@@ -2024,7 +2031,8 @@ CREATE TABLE [dbo].[SxConsCashup] (
 GO
 
 CREATE TABLE [dbo].[SxContactProfileInstance] (
-    [ContactID] int NULL
+    [ContactID] int NULL,
+    [ProfileInstanceID] int NULL
 )
 GO
 
@@ -2370,5 +2378,99 @@ GO
 CREATE TABLE [dbo].[SxUserAppSecurity] (
     [UserID] int NULL,
     [AppSecurityID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlLookups] (
+    [LookupCode] nvarchar(50) NULL,
+    [ID] int NULL,
+    [Name] nvarchar(255) NULL,
+    [Description] nvarchar(max) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlProfileInstances] (
+    [ProfileInstanceID] int NULL,
+    [ProfileClassID] int NULL,
+    [Name] nvarchar(255) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlReportFavorites] (
+    [UserID] int NULL,
+    [Favorites] nvarchar(max) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SlCountries] (
+    [CountryID] int NULL,
+    [Name] nvarchar(255) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlCurrencies] (
+    [CurrencyID] int NULL,
+    [CurrencyNumber] int NULL,
+    [Symbol] nvarchar(20) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdNotes] (
+    [Description] nvarchar(max) NULL,
+    [UserCreatedID] int NULL,
+    [IsReminded] bit NULL DEFAULT ((0)),
+    [UserID] int NULL,
+    [DueDate] datetime NULL,
+    [EmployeeGroupID] int NULL,
+    [DateCreated] datetime NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdAttachments] (
+    [AttachmentID] int NULL,
+    [ReservationID] int NULL,
+    [FileName] nvarchar(255) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlImages] (
+    [ImageID] int NULL,
+    [Image] varbinary(max) NULL,
+    [BDCTagID] int NULL,
+    [IsMain] bit NULL DEFAULT ((0)),
+    [Amenity] nvarchar(255) NULL,
+    [Caption] nvarchar(255) NULL,
+    [IsGalleryImage] bit NULL DEFAULT ((0))
+)
+GO
+CREATE SEQUENCE [dbo].[Seq_SdlImages] AS int START WITH 1 INCREMENT BY 1;
+GO
+INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES ('SdlImages', 1)
+GO
+
+CREATE TABLE [dbo].[SdlInterfaces] (
+    [GuestRevuActive] bit NULL DEFAULT ((0)),
+    [GuestRevuManual] bit NULL DEFAULT ((0)),
+    [MajesticActive] bit NULL DEFAULT ((0)),
+    [RevinateActive] bit NULL DEFAULT ((0)),
+    [RevinateUsername] nvarchar(255) NULL,
+    [RevinatePassword] nvarchar(255) NULL,
+    [EverlyticActive] bit NULL DEFAULT ((0)),
+    [EverlyticUserName] nvarchar(255) NULL,
+    [EverlyticAPIKey] nvarchar(255) NULL,
+    [TorqueActive] bit NULL DEFAULT ((0)),
+    [ActiveCampaignActive] bit NULL DEFAULT ((0)),
+    [ActiveCampaignAPIKey] nvarchar(255) NULL,
+    [ActiveCampaignAccName] nvarchar(255) NULL,
+    [SurveyEmailAddress] nvarchar(255) NULL,
+    [ESDActive] bit NULL DEFAULT ((0)),
+    [ESDDeviceID] int NULL DEFAULT ((0)),
+    [DayEndResetBalBusy] bit NULL DEFAULT ((0)),
+    [DayEndResetBalUserID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlESDCategories] (
+    [Category] nvarchar(max) NULL
 )
 GO

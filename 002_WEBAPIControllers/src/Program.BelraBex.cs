@@ -18,6 +18,7 @@ namespace WEBAPI
         {
             ConfigResolver.Configure(pConfiguration["Databases:AuthPrefix"], pConfiguration["Databases:Merchant"]);
             DBBackups.BackupFolder = pConfiguration["Databases:BackupFolder"] ?? DBBackups.BackupFolder;
+            SdlAttachment.AttachmentFolder = pConfiguration["Databases:AttachmentFolder"] ?? SdlAttachment.AttachmentFolder;
             pServices.Configure<MvcNewtonsoftJsonOptions>(pOptions => pOptions.SerializerSettings.Converters.Add(new FileInfoConverter()));
 
             int venueID = SdlVenueInfo.GetVenueID().Result;

@@ -14,7 +14,7 @@ namespace BelraBex
         /// </summary>
         public static bool IsNullOrEmpty<T>(this IList<T> pList)
         {
-            throw new NotImplementedException();
+            return SdlCache.ListIsNullOrEmpty(pList);
         }
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace BelraBex
         /// </summary>
         public static bool IsInt(this string pValue)
         {
-            throw new NotImplementedException();
+            return int.TryParse(pValue, out _);
         }
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace BelraBex
         /// </summary>
         public static decimal SQLObjectGetDecimal(this object pValue)
         {
-            throw new NotImplementedException();
+            return DBUtils.SQLObjectGetDecimal(pValue);
         }
 
         /// <summary>
@@ -46,15 +46,16 @@ namespace BelraBex
         /// </summary>
         public static int SQLObjectGetId(this object pValue)
         {
-            throw new NotImplementedException();
+            return DBUtils.SQLObjectGetId(pValue);
         }
 
         /// <summary>
         /// Keeps the report pFile online for the user pActiveUserID.
         /// </summary>
-        public static Task SaveToFile(this byte[] pFile, string pReportName, int pActiveUserID)
+        public static async Task SaveToFile(this byte[] pFile, string pReportName, int pActiveUserID)
         {
-            throw new NotImplementedException();
+            // Kept by the web services under the venue and the user, the newest under its name.
+            await new Wrapper.CommunicationWrapper(Infrastructure.Common.Enums.APIs.WebServices).PostAsync<int>("/Reports/File?pVenueID=" + SdlCache.ActiveVenue.VenueID + "&pUserID=" + pActiveUserID + "&pReportName=" + Uri.EscapeDataString(pReportName), Convert.ToBase64String(pFile));
         }
     }
 }

@@ -13,7 +13,7 @@ namespace BelraBex
         /// </summary>
         public static T GetValue<T>(this JToken pToken)
         {
-            throw new NotImplementedException();
+            return pToken.IsNullOrEmpty() ? default(T) : pToken.ToObject<T>();
         }
 
         /// <summary>
@@ -21,7 +21,7 @@ namespace BelraBex
         /// </summary>
         public static JArray GetArray(this JToken pToken)
         {
-            throw new NotImplementedException();
+            return pToken.IsNullOrEmpty() ? new JArray() : (JArray)pToken;
         }
 
         /// <summary>
@@ -29,7 +29,9 @@ namespace BelraBex
         /// </summary>
         public static bool IsNullOrEmpty(this JToken pToken)
         {
-            throw new NotImplementedException();
+            return pToken == null || pToken.Type == JTokenType.Null || pToken.Type == JTokenType.Undefined
+                || (pToken.Type == JTokenType.String && string.IsNullOrEmpty((string)pToken))
+                || (pToken.HasValues == false && (pToken.Type == JTokenType.Array || pToken.Type == JTokenType.Object));
         }
 
         /// <summary>
@@ -37,7 +39,7 @@ namespace BelraBex
         /// </summary>
         public static bool IsNullOrEmpty(this JArray pArray)
         {
-            throw new NotImplementedException();
+            return pArray == null || pArray.Count == 0;
         }
 
         /// <summary>
@@ -45,7 +47,7 @@ namespace BelraBex
         /// </summary>
         public static bool IsNullOrEmpty(this JObject pObject)
         {
-            throw new NotImplementedException();
+            return pObject == null || pObject.Count == 0;
         }
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using Infrastructure.Common.Models;
 
 namespace BelraBex
 {
@@ -12,7 +14,22 @@ namespace BelraBex
         /// </summary>
         public static string GetCurrencyName(int pCurrencyID)
         {
-            throw new NotImplementedException();
+            SdhCurrencyModel currency = SdlCache.Currencies.Find(pCurrency => pCurrency.CurrencyID == pCurrencyID);
+            return currency == null ? "" : SdlCache.CurrencyCodes.GetCode(currency.CurrencyNumber);
+        }
+
+        /// <summary>
+        /// The venue's foreign currencies (SdlCurrencies).
+        /// </summary>
+        public static List<SdhCurrencyModel> LoadAll()
+        {
+            List<SdhCurrencyModel> currencies = new List<SdhCurrencyModel>();
+            System.Data.DataTable rows = SdlCache.GetDataTable(SdlCache.GetDataSet("SELECT CurrencyID,CurrencyNumber,Symbol FROM SdlCurrencies WITH (NOLOCK) ORDER BY CurrencyID", "", null).Result);
+            foreach (System.Data.DataRow row in rows.Rows)
+            {
+                currencies.Add(new SdhCurrencyModel { CurrencyID = DBUtils.SQLObjectGetId(row[0]), CurrencyNumber = DBUtils.SQLObjectGetId(row[1]), Symbol = Convert.ToString(row[2]) });
+            }
+            return currencies;
         }
     }
 }

@@ -1,3 +1,6 @@
+using System.Data;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using System;
 using System.Threading.Tasks;
 
@@ -11,9 +14,31 @@ namespace BelraBex
         /// <summary>
         /// Deletes the attachment and its file.
         /// </summary>
-        public static Task<bool> Delete(int pAttachmentID, int pReservationID, string pFileName, int pActiveUserID)
+        public static async Task<bool> Delete(int pAttachmentID, int pReservationID, string pFileName, int pActiveUserID)
         {
-            throw new NotImplementedException();
+            bool deleted;
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("DELETE FROM SdAttachments WHERE AttachmentID = @AttachmentID AND ReservationID = @ReservationID");
+                DB.AddParameter("@AttachmentID", DbType.Int32, pAttachmentID);
+                DB.AddParameter("@ReservationID", DbType.Int32, pReservationID);
+                deleted = await DB.ExecuteNonQuery() > 0;
+            }
+            if (deleted)
+            {
+                string file = System.IO.Path.Combine(AttachmentFolder, pReservationID.ToString(), System.IO.Path.GetFileName(pFileName ?? ""));
+                if (System.IO.File.Exists(file))
+                {
+                    System.IO.File.Delete(file);
+                }
+                await SdlActivityLog.AddActivity("User deleted the attachment " + pFileName + " of reservation #" + pReservationID, Infrastructure.Common.Enums.ActivityCategory.Reservation, pReservationID, pActiveUserID);
+            }
+            return deleted;
         }
+
+        /// <summary>
+        /// The folder of the attachments, one folder a reservation (the host's setting Databases:AttachmentFolder).
+        /// </summary>
+        public static string AttachmentFolder { get; set; } = "Attachments";
     }
 }

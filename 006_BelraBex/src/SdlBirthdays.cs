@@ -14,9 +14,14 @@ namespace BelraBex
         /// <summary>
         /// The guests with a birthday in the period.
         /// </summary>
-        public static Task<List<BirthdaysStruct>> GetBirthdays(DateTime pStartDate, DateTime pEndDate)
+        public static async Task<List<BirthdaysStruct>> GetBirthdays(DateTime pStartDate, DateTime pEndDate)
         {
-            throw new NotImplementedException();
+            List<BirthdaysStruct> birthdays = new List<BirthdaysStruct>();
+            foreach (System.Data.DataRow row in await SdlAnniversaries.ContactsWithDateIn("Birthdate", pStartDate, pEndDate))
+            {
+                birthdays.Add(new BirthdaysStruct { ContactID = DBUtils.SQLObjectGetId(row[0]), FirstName = Convert.ToString(row[1]), LastName = Convert.ToString(row[2]), Date = Convert.ToDateTime(row[3]) });
+            }
+            return birthdays;
         }
     }
 }

@@ -35,10 +35,48 @@ namespace BelraBex
             }
             set { mActiveVenue = value; }
         }
-        public static SdlInterfacesModel Interfaces { get; set; }
-        public static List<SdlReservationStatusModel> ReservationStatuses { get; set; }
-        public static SdlLookupList LuLookupTitles { get; set; }
-        public static SdlLookupList LuLookupPOSRevenueIDs { get; set; }
+        private static SdlInterfacesModel mInterfaces;
+
+        /// <summary>
+        /// The venue's interfaces, loaded on first use.
+        /// </summary>
+        public static SdlInterfacesModel Interfaces
+        {
+            get { return mInterfaces ?? (mInterfaces = SdlInterfaces.Load()); }
+            set { mInterfaces = value; }
+        }
+        private static List<SdlReservationStatusModel> mReservationStatuses;
+        private static List<SdlReservationTypeModel> mResTypes;
+        private static List<SdlReferalModel> mReferals;
+
+        /// <summary>
+        /// The reservation statuses, loaded on first use.
+        /// </summary>
+        public static List<SdlReservationStatusModel> ReservationStatuses
+        {
+            get { return mReservationStatuses ?? (mReservationStatuses = SdlReservationStatus.LoadAll()); }
+            set { mReservationStatuses = value; }
+        }
+        private static SdlLookupList mLuLookupTitles;
+        private static SdlLookupList mLuLookupPOSRevenueIDs;
+
+        /// <summary>
+        /// The titles of contacts (SdlTitles), loaded on first use.
+        /// </summary>
+        public static SdlLookupList LuLookupTitles
+        {
+            get { return mLuLookupTitles ?? (mLuLookupTitles = SdlLookupList.Load("SELECT TitleID,Name FROM SdlTitles WITH (NOLOCK) ORDER BY TitleID")); }
+            set { mLuLookupTitles = value; }
+        }
+
+        /// <summary>
+        /// The point of sale revenue centres (SdlPOSRevenueCentres), loaded on first use.
+        /// </summary>
+        public static SdlLookupList LuLookupPOSRevenueIDs
+        {
+            get { return mLuLookupPOSRevenueIDs ?? (mLuLookupPOSRevenueIDs = SdlLookupList.Load("SELECT POSRevenueID,Name FROM SdlPOSRevenueCentres WITH (NOLOCK) ORDER BY POSRevenueID")); }
+            set { mLuLookupPOSRevenueIDs = value; }
+        }
         public static LordaliaConfig Config { get; set; }
 
         /// <summary>
@@ -87,7 +125,14 @@ namespace BelraBex
         /// <summary>
         /// The countries, with their divisions (provinces or states).
         /// </summary>
-        public static List<SdlCountryModel> Countries { get; set; }
+        public static List<SdlCountryModel> Countries
+        {
+            get { return mCountries ?? (mCountries = SdlCountry.LoadAll()); }
+            set { mCountries = value; }
+        }
+
+        private static List<SdlCountryModel> mCountries;
+        private static List<SdhCurrencyModel> mCurrencies;
 
         /// <summary>
         /// The venue's conference types.
@@ -100,7 +145,14 @@ namespace BelraBex
         public static List<SdlReservationReasonModel> ReservationReasons { get; set; }
 
         public static List<AccountsStruct> Accounts { get; set; }
-        public static List<SdhCurrencyModel> Currencies { get; set; }
+        /// <summary>
+        /// The venue's foreign currencies, loaded on first use.
+        /// </summary>
+        public static List<SdhCurrencyModel> Currencies
+        {
+            get { return mCurrencies ?? (mCurrencies = SdhCurrency.LoadAll()); }
+            set { mCurrencies = value; }
+        }
         private static List<AppSecurityInfo> mAppSecurities;
 
         /// <summary>
@@ -231,12 +283,20 @@ namespace BelraBex
         /// <summary>
         /// The venue's reservation types.
         /// </summary>
-        public static List<SdlReservationTypeModel> ResTypes { get; set; }
+        public static List<SdlReservationTypeModel> ResTypes
+        {
+            get { return mResTypes ?? (mResTypes = SdlReservationType.LoadAll()); }
+            set { mResTypes = value; }
+        }
 
         /// <summary>
         /// The venue's referrals (business sources).
         /// </summary>
-        public static List<SdlReferalModel> Referals { get; set; }
+        public static List<SdlReferalModel> Referals
+        {
+            get { return mReferals ?? (mReferals = SdlReferal.LoadAll()); }
+            set { mReferals = value; }
+        }
 
         /// <summary>
         /// The venue's stock storage areas.

@@ -1,3 +1,6 @@
+using System.Data;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -14,25 +17,54 @@ namespace BelraBex
         /// <summary>
         /// Marks the day end's balance reset as busy or done, so that interfaces wait for it.
         /// </summary>
-        public static Task<bool> SetDayEndResetBalBusy(bool pBusy, int pActiveUserID)
+        public static async Task<bool> SetDayEndResetBalBusy(bool pBusy, int pActiveUserID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("IF NOT EXISTS (SELECT 1 FROM SdlInterfaces) BEGIN INSERT INTO SdlInterfaces (DayEndResetBalBusy) VALUES (0) END; UPDATE SdlInterfaces SET DayEndResetBalBusy = @Busy, DayEndResetBalUserID = @UserID");
+                DB.AddParameter("@Busy", DbType.Boolean, pBusy);
+                DB.AddParameter("@UserID", DbType.Int32, pActiveUserID);
+                return await DB.ExecuteNonQuery() > 0;
+            }
+        }
+
+        /// <summary>
+        /// The venue's interfaces (the row of SdlInterfaces); none active when there is no row.
+        /// </summary>
+        public static SdlInterfacesModel Load()
+        {
+            System.Data.DataTable rows = SdlCache.GetDataTable(SdlCache.GetDataSet("SELECT TOP 1 * FROM SdlInterfaces WITH (NOLOCK)", "", null).Result);
+            return rows.Rows.Count == 0 ? new SdlInterfacesModel() : Newtonsoft.Json.JsonConvert.DeserializeObject<List<SdlInterfacesModel>>(Newtonsoft.Json.JsonConvert.SerializeObject(rows))[0];
         }
 
         /// <summary>
         /// Saves the categories of the ESD interface.
         /// </summary>
-        public static Task<bool> SaveCategories(List<ESDCategory> pCategories)
+        public static async Task<bool> SaveCategories(List<ESDCategory> pCategories)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("DELETE FROM SdlESDCategories");
+                await DB.ExecuteNonQuery();
+                foreach (ESDCategory category in pCategories ?? new List<ESDCategory>())
+                {
+                    DB.CreateCommand("INSERT INTO SdlESDCategories (Category) VALUES (@Category)");
+                    DB.AddParameter("@Category", DbType.String, Newtonsoft.Json.JsonConvert.SerializeObject(category));
+                    await DB.ExecuteNonQuery();
+                }
+            }
+            return true;
         }
 
         /// <summary>
         /// The settings of the telephone interface.
         /// </summary>
+        /// <remarks>
+        /// TelSetupFormInfo holds no setting yet, so the answer carries none.
+        /// </remarks>
         public static Task<TelSetupFormInfo> GetTelSetupFormInfo(int pVenueID)
         {
-            throw new NotImplementedException();
+            return Task.FromResult(new TelSetupFormInfo());
         }
     }
 }

@@ -1,3 +1,6 @@
+using System.Data;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using System;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
@@ -14,7 +17,20 @@ namespace BelraBex
         /// </summary>
         public static async Task<SdlNoteModel> Save(SdlNoteModel pNote, int pActiveUserID)
         {
-            throw new NotImplementedException();
+            pNote.UserCreatedID = pActiveUserID;
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("INSERT INTO SdNotes (Description,UserCreatedID,IsReminded,UserID,DueDate,EmployeeGroupID,DateCreated) VALUES (@Description,@UserCreatedID,@IsReminded,@UserID,@DueDate,@EmployeeGroupID,@DateCreated)");
+                DB.AddParameter("@Description", DbType.String, pNote.Description);
+                DB.AddParameter("@UserCreatedID", DbType.Int32, pNote.UserCreatedID);
+                DB.AddParameter("@IsReminded", DbType.Boolean, pNote.IsReminded);
+                DB.AddParameter("@UserID", DbType.Int32, pNote.UserID);
+                DB.AddParameter("@DueDate", DbType.DateTime, pNote.DueDate);
+                DB.AddParameter("@EmployeeGroupID", DbType.Int32, pNote.EmployeeGroupID);
+                DB.AddParameter("@DateCreated", DbType.DateTime, Infrastructure.Common.Utilities.Methods.GetCurrentDateTime());
+                pNote.Saved = await DB.ExecuteNonQuery() > 0;
+            }
+            return pNote;
         }
     }
 }

@@ -1,6 +1,9 @@
 using Infrastructure.Common.Models;
 using System.Threading.Tasks;
 using System;
+using System.Data;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 
 namespace BelraBex
 {
@@ -8,15 +11,37 @@ namespace BelraBex
     {
         public static string GetName(int pID)
         {
-            throw new NotImplementedException();
+            SdlReferalModel referal = SdlCache.Referals.Find(pReferal => pReferal.ReferalID == pID);
+            return referal == null ? "" : referal.Name;
         }
 
         /// <summary>
-        /// Saves the referal.
+        /// The referals (SdlReferals).
         /// </summary>
-        public static Task<SdlReferalModel> Save(SdlReferalModel pReferal)
+        public static System.Collections.Generic.List<SdlReferalModel> LoadAll()
         {
-            throw new NotImplementedException();
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<System.Collections.Generic.List<SdlReferalModel>>(Newtonsoft.Json.JsonConvert.SerializeObject(
+                SdlCache.GetDataTable(SdlCache.GetDataSet("SELECT ReferalID,Name FROM SdlReferals WITH (NOLOCK) ORDER BY Name", "", null).Result)));
+        }
+
+        /// <summary>
+        /// Saves the referal (a new one when its ID is below 1).
+        /// </summary>
+        public static async Task<SdlReferalModel> Save(SdlReferalModel pReferal)
+        {
+            if (pReferal.ReferalID < 1)
+            {
+                pReferal.ReferalID = await SdlSequence.GetNextValue("SdlReferals");
+            }
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("DELETE FROM SdlReferals WHERE ReferalID = @ReferalID; INSERT INTO SdlReferals (ReferalID,Name) VALUES (@ReferalID,@Name)");
+                DB.AddParameter("@ReferalID", DbType.Int32, pReferal.ReferalID);
+                DB.AddParameter("@Name", DbType.String, pReferal.Name);
+                await DB.ExecuteNonQuery();
+            }
+            SdlCache.Referals = null;
+            return pReferal;
         }
     }
 }

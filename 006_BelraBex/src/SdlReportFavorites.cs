@@ -14,17 +14,29 @@ namespace BelraBex
         /// <summary>
         /// The favourite reports of the user.
         /// </summary>
-        public static Task<SdlReportFavoritesModel> LoadAll(int pUserID)
+        public static async Task<SdlReportFavoritesModel> LoadAll(int pUserID)
         {
-            throw new NotImplementedException();
+            System.Data.DataTable rows = SdlCache.GetDataTable(await SdlCache.GetDataSet("SELECT Favorites FROM SdlReportFavorites WITH (NOLOCK) WHERE UserID = @UserID", "",
+                new List<DBParam> { new DBParam { Name = "@UserID", DBType = System.Data.DbType.Int32, Value = pUserID } }));
+            return new SdlReportFavoritesModel
+            {
+                ReportFavorites = rows.Rows.Count == 0 ? new List<ReportStruct>() : Newtonsoft.Json.JsonConvert.DeserializeObject<List<ReportStruct>>(Convert.ToString(rows.Rows[0][0]))
+            };
         }
 
         /// <summary>
         /// Saves the favourite reports of the user.
         /// </summary>
-        public static Task<SdlReportFavoritesModel> SaveAll(SdlReportFavoritesModel pFavorites, int pUserID)
+        public static async Task<SdlReportFavoritesModel> SaveAll(SdlReportFavoritesModel pFavorites, int pUserID)
         {
-            throw new NotImplementedException();
+            using (DatabaseHandlers.DatabaseInterface.IDatabase DB = DatabaseHandlers.DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("DELETE FROM SdlReportFavorites WHERE UserID = @UserID; INSERT INTO SdlReportFavorites (UserID, Favorites) VALUES (@UserID, @Favorites)");
+                DB.AddParameter("@UserID", System.Data.DbType.Int32, pUserID);
+                DB.AddParameter("@Favorites", System.Data.DbType.String, Newtonsoft.Json.JsonConvert.SerializeObject(pFavorites.ReportFavorites ?? new List<ReportStruct>()));
+                await DB.ExecuteNonQuery();
+            }
+            return await LoadAll(pUserID);
         }
     }
 }

@@ -1,6 +1,9 @@
 using Infrastructure.Common.Models;
 using System.Threading.Tasks;
 using System;
+using System.Data;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 
 namespace BelraBex
 {
@@ -8,15 +11,41 @@ namespace BelraBex
     {
         public static string GetName(int pID)
         {
-            throw new NotImplementedException();
+            SdlReservationTypeModel resType = SdlCache.ResTypes.Find(pResType => pResType.ReservationTypeID == pID);
+            return resType == null ? "" : resType.Name;
         }
 
         /// <summary>
-        /// Saves the reservation type.
+        /// The reservation types (SdlReservationTypes).
         /// </summary>
-        public static Task<SdlReservationTypeModel> Save(SdlReservationTypeModel pResType)
+        public static System.Collections.Generic.List<SdlReservationTypeModel> LoadAll()
         {
-            throw new NotImplementedException();
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<System.Collections.Generic.List<SdlReservationTypeModel>>(Newtonsoft.Json.JsonConvert.SerializeObject(
+                SdlCache.GetDataTable(SdlCache.GetDataSet("SELECT ReservationTypeID,Code,Name,Description,IsComplimentary,IsActive FROM SdlReservationTypes WITH (NOLOCK) ORDER BY Name", "", null).Result)));
+        }
+
+        /// <summary>
+        /// Saves the reservation type (a new one when its ID is below 1).
+        /// </summary>
+        public static async Task<SdlReservationTypeModel> Save(SdlReservationTypeModel pResType)
+        {
+            if (pResType.ReservationTypeID < 1)
+            {
+                pResType.ReservationTypeID = await SdlSequence.GetNextValue("SdlReservationTypes");
+            }
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("DELETE FROM SdlReservationTypes WHERE ReservationTypeID = @ReservationTypeID; INSERT INTO SdlReservationTypes (ReservationTypeID,Code,Name,Description,IsComplimentary,IsActive) VALUES (@ReservationTypeID,@Code,@Name,@Description,@IsComplimentary,@IsActive)");
+                DB.AddParameter("@ReservationTypeID", DbType.Int32, pResType.ReservationTypeID);
+                DB.AddParameter("@Code", DbType.String, pResType.Code);
+                DB.AddParameter("@Name", DbType.String, pResType.Name);
+                DB.AddParameter("@Description", DbType.String, pResType.Description);
+                DB.AddParameter("@IsComplimentary", DbType.Boolean, pResType.IsComplimentary);
+                DB.AddParameter("@IsActive", DbType.Boolean, pResType.IsActive);
+                await DB.ExecuteNonQuery();
+            }
+            SdlCache.ResTypes = null;
+            return pResType;
         }
     }
 }

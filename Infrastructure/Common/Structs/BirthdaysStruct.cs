@@ -1,3 +1,5 @@
+using System;
+
 namespace Infrastructure.Common.Structs
 {
     /// <summary>
@@ -5,5 +7,9 @@ namespace Infrastructure.Common.Structs
     /// </summary>
     public struct BirthdaysStruct
     {
+        public int ContactID;
+        public string FirstName;
+        public string LastName;
+        public DateTime Date;
     }
 }
