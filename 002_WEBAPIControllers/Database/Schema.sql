@@ -2004,7 +2004,9 @@ CREATE TABLE [dbo].[SlipQueue] (
 GO
 
 CREATE TABLE [dbo].[SsScripts] (
+    [ErrorMessage] nvarchar(max) NULL,
     [Name] nvarchar(255) NULL,
+    [Processed] bit NULL DEFAULT ((0)),
     [ReplicationOnly] bit NULL DEFAULT ((0)),
     [Script] nvarchar(max) NULL,
     [ScriptID] int NULL

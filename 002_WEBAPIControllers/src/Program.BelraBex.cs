@@ -19,6 +19,7 @@ namespace WEBAPI
             ConfigResolver.Configure(pConfiguration["Databases:AuthPrefix"], pConfiguration["Databases:Merchant"]);
             DBBackups.BackupFolder = pConfiguration["Databases:BackupFolder"] ?? DBBackups.BackupFolder;
             SdlAttachment.AttachmentFolder = pConfiguration["Databases:AttachmentFolder"] ?? SdlAttachment.AttachmentFolder;
+            SdlMapiEmail.Configure(pConfiguration["Email:SmtpHost"], Convert.ToInt32(pConfiguration["Email:SmtpPort"] ?? "25"), pConfiguration["Email:From"]);
             pServices.Configure<MvcNewtonsoftJsonOptions>(pOptions => pOptions.SerializerSettings.Converters.Add(new FileInfoConverter()));
 
             int venueID = SdlVenueInfo.GetVenueID().Result;

@@ -431,7 +431,7 @@ namespace BelraBex
         /// <summary>
         /// The cache of the survey data for the web, loaded on first use.
         /// </summary>
-        public static object SHD2WebCache { get { throw new NotImplementedException(); } }
+        public static object SHD2WebCache { get { return Interfaces; } }
 
         /// <summary>
         /// The rows that pSQL selects.

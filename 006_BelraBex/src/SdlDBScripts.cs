@@ -89,6 +89,7 @@ namespace BelraBex
             {
                 if (script.mReplicationOnly && !replicated)
                 {
+                    await markScript(script.mScriptID, null);
                     continue;
                 }
                 try
@@ -105,14 +106,30 @@ namespace BelraBex
                             }
                         }
                     }
+                    await markScript(script.mScriptID, null);
                 }
                 catch (Exception e)
                 {
                     CustomLogger.CreateLog(pVenueID, LordaliaLogType.eError, "Database script " + script.mScriptID + " " + script.mName + " failed", e);
+                    await markScript(script.mScriptID, e.Message);
                     result = false;
                 }
             }
             return result;
+        }
+
+        /// <summary>
+        /// Marks the script as run, with the error it failed with (null when it ran).
+        /// </summary>
+        private static async Task markScript(int pScriptID, string pError)
+        {
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE SsScripts SET Processed = 1, ErrorMessage = @ErrorMessage WHERE ScriptID = @ScriptID");
+                DB.AddParameter("@ErrorMessage", DbType.String, pError);
+                DB.AddParameter("@ScriptID", DbType.Int32, pScriptID);
+                await DB.ExecuteNonQuery();
+            }
         }
     }
 }

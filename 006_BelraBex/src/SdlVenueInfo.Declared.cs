@@ -181,9 +181,20 @@ namespace BelraBex
         /// <summary>
         /// The database scripts that did not run or failed.
         /// </summary>
+        /// <remarks>
+        /// Result is true when every script of SsScripts ran without an error; Messages names each
+        /// one that did not run yet or failed, with its error.
+        /// </remarks>
         public static MessagesResponseStruct GetUnprocessedAndErrorScripts()
         {
-            throw new NotImplementedException();
+            MessagesResponseStruct response = new MessagesResponseStruct { Messages = new List<string>() };
+            System.Data.DataTable rows = SdlCache.GetDataTable(SdlCache.GetDataSet("SELECT ScriptID,Name,ErrorMessage FROM SsScripts WITH (NOLOCK) WHERE ISNULL(Processed,0) = 0 OR ErrorMessage IS NOT NULL ORDER BY ScriptID", "", null).Result);
+            foreach (System.Data.DataRow row in rows.Rows)
+            {
+                response.Messages.Add("Script " + row[0] + " " + row[1] + (row[2] == DBNull.Value ? ": not run" : ": " + row[2]));
+            }
+            response.Result = response.Messages.Count == 0;
+            return response;
         }
     }
 }

@@ -920,8 +920,8 @@ namespace SqlServerStandIn
 
         /// <summary>
         /// CREATE TABLE in SQLite's form: #tables temporary, IDENTITY as AUTOINCREMENT, text
-        /// compared without case as SQL Server's default collation does, money and decimal kept as
-        /// reals (their type names get _REAL), the storage options gone.
+        /// compared without case as SQL Server's default collation does, money, decimal and real
+        /// kept as reals (their type names get _REAL, so that a read tells them from a computed value), the storage options gone.
         /// </summary>
         private static string CreateTable(List<Token> pTokens, int pTable)
         {
@@ -969,7 +969,7 @@ namespace SqlServerStandIn
                     if (word.Is("COLLATE")) { k++; continue; }
                     if (word.Is("CONSTRAINT")) { k++; continue; }
                     if (word.Is("max")) { text.Append("max"); continue; }
-                    if (k == 1 && (type == "money" || type == "smallmoney" || type == "decimal" || type == "numeric"))
+                    if (k == 1 && (type == "money" || type == "smallmoney" || type == "decimal" || type == "numeric" || type == "real"))
                     {
                         text.Append(" " + word.Value + "_REAL");
                         continue;
