@@ -184,7 +184,7 @@ namespace BelraBex
 
         public static T DeepCopy<T>(T pObject)
         {
-            return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(Newtonsoft.Json.JsonConvert.SerializeObject(pObject));
+            return pObject == null ? default : Newtonsoft.Json.JsonConvert.DeserializeObject<T>(Newtonsoft.Json.JsonConvert.SerializeObject(pObject));
         }
 
         /// <summary>
@@ -192,11 +192,12 @@ namespace BelraBex
         /// </summary>
         public static CalculationType CalculateAmountsFromPriceIncl(decimal pPriceIncl, decimal pCostPrice, decimal pTaxPercentage = 0, bool pTaxable = false)
         {
-            CalculationType amounts = new CalculationType();
-            amounts.mPriceExcl = pTaxable ? pPriceIncl / (1 + pTaxPercentage / 100) : pPriceIncl;
-            amounts.mGpAmount = amounts.mPriceExcl - pCostPrice;
-            amounts.mGpPercentage = amounts.mPriceExcl == 0 ? 0 : amounts.mGpAmount / amounts.mPriceExcl * 100;
-            return amounts;
+            // A taxable price includes pTaxPercentage of tax; the gross profit is on the price excluding it.
+            CalculationType lAmounts = new CalculationType();
+            lAmounts.mPriceExcl = pTaxable ? pPriceIncl - BelraBex.SdhTaxes.CalcTax(pPriceIncl, pTaxPercentage) : pPriceIncl;
+            lAmounts.mGpAmount = lAmounts.mPriceExcl - pCostPrice;
+            lAmounts.mGpPercentage = lAmounts.mPriceExcl == 0m ? 0m : lAmounts.mGpAmount / lAmounts.mPriceExcl * 100m;
+            return lAmounts;
         }
 
         /// <summary>
@@ -220,7 +221,7 @@ namespace BelraBex
         /// </summary>
         public static bool IsZero(decimal pAmount)
         {
-            return Math.Round(pAmount, 2) == 0;
+            return Math.Round(pAmount, 2, MidpointRounding.AwayFromZero) == 0m;
         }
 
         /// <summary>
@@ -333,18 +334,18 @@ namespace BelraBex
         /// </summary>
         public static List<DateTime> GetDates(DateTime pDateArrival, DateTime pDateDeparture, bool pIsGroupBooking)
         {
-            // A conference (group booking) is charged on its last day too; a stay a night, and a
-            // day visit on its one day.
-            List<DateTime> dates = new List<DateTime>();
-            for (DateTime date = pDateArrival.Date; date < pDateDeparture.Date || (pIsGroupBooking && date == pDateDeparture.Date); date = date.AddDays(1))
+            // A night a date up to the departure; a group (conference) booking has the day of
+            // departure too, and a stay that begins and ends on one day has that day.
+            List<DateTime> lDates = new List<DateTime>();
+            for (DateTime lDate = pDateArrival.Date; lDate < pDateDeparture.Date || (pIsGroupBooking && lDate == pDateDeparture.Date); lDate = lDate.AddDays(1))
             {
-                dates.Add(date);
+                lDates.Add(lDate);
             }
-            if (dates.Count == 0)
+            if (lDates.Count == 0)
             {
-                dates.Add(pDateArrival.Date);
+                lDates.Add(pDateArrival.Date);
             }
-            return dates;
+            return lDates;
         }
 
         public static List<SdlMealCategoryModel> MealCategories { get; set; }
@@ -375,7 +376,7 @@ namespace BelraBex
         /// </summary>
         public static SdlUserModel GetUser(int pUserID)
         {
-            return Users.Find(pUser => pUser.UserID == pUserID);
+            return Users?.Find(U => U.UserID == pUserID);
         }
 
         /// <summary>
@@ -456,7 +457,7 @@ namespace BelraBex
         /// </summary>
         public static System.Data.DataTable GetDataTable(System.Data.DataSet pDataSet)
         {
-            return pDataSet == null || pDataSet.Tables.Count == 0 ? null : pDataSet.Tables[0];
+            return pDataSet != null && pDataSet.Tables.Count > 0 ? pDataSet.Tables[0] : null;
         }
 
         /// <summary>
