@@ -122,6 +122,7 @@ namespace Tests
 
             restore = await Get<MessagesResponseStruct>("RestoreDatabase?pFile=none.bak&pFromInternet=false");
             Assert.False(restore.Result);
+            Directory.Delete(DBBackups.BackupFolder, true);
         }
 
         [Fact]

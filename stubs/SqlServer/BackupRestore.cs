@@ -40,6 +40,12 @@ namespace SqlServerStandIn
                 {
                     target.Open();
                     pConnection.Inner.BackupDatabase(target);
+                    using (SqliteCommand journal = target.CreateCommand())
+                    {
+                        // The backup is then one file, whole without a write-ahead log beside it.
+                        journal.CommandText = "PRAGMA journal_mode=DELETE";
+                        journal.ExecuteNonQuery();
+                    }
                 }
             }
             else
