@@ -181,6 +181,22 @@ namespace Tests
         }
 
         [Fact]
+        public async Task ANoteIsSavedForItsUserByTheOneWhoWroteIt()
+        {
+            await Run("DELETE FROM SdNotes");
+            using HttpClient client = mFactory.CreateClient();
+            string note = JsonConvert.SerializeObject(new SdlNoteModel { Description = "Call the guest", UserID = 21, DueDate = new DateTime(2026, 6, 1) });
+            HttpResponseMessage answer = await client.PostAsync(WEBAPI.Program.PathBase + "/SaveNote?pActiveUserID=22", new StringContent(note, System.Text.Encoding.UTF8, "application/json"));
+            Assert.True(JsonConvert.DeserializeObject<bool>(await answer.Content.ReadAsStringAsync()));
+            DataTable rows = SdlCache.GetDataTable(await SdlCache.GetDataSet("SELECT Description, UserID, UserCreatedID, DueDate FROM SdNotes", "", null));
+            DataRow row = Assert.Single(rows.AsEnumerable());
+            Assert.Equal("Call the guest", row[0]);
+            Assert.Equal(21, Convert.ToInt32(row[1]));
+            Assert.Equal(22, Convert.ToInt32(row[2]));
+            Assert.Equal(new DateTime(2026, 6, 1), Convert.ToDateTime(row[3]));
+        }
+
+        [Fact]
         public async Task ReservationsOnAProductAreCountedInThePeriod()
         {
             await Run("DELETE FROM SdReservations");
