@@ -101,7 +101,9 @@ CREATE SYNONYM [dbo].[GarletorProductTypes] FOR [dbo].[SdlProductTypes]
 GO
 
 CREATE TABLE [dbo].[GarletorProvinces] (
-    [Name] nvarchar(255) NULL
+    [Name] nvarchar(255) NULL,
+    [ProvinceID] int NULL,
+    [CountryID] int NULL
 )
 GO
 
@@ -453,7 +455,8 @@ CREATE TABLE [dbo].[SdlGoodsReturnedDetail] (
 GO
 
 CREATE TABLE [dbo].[SdlHousekeepingLocations] (
-    [LocationID] int NULL
+    [LocationID] int NULL,
+    [Name] nvarchar(255) NULL
 )
 GO
 
@@ -716,6 +719,9 @@ GO
 
 CREATE TABLE [dbo].[SdlReservationStatuses] (
     [Description] nvarchar(max) NULL,
+    [FillColor] int NULL,
+    [FontColor] int NULL,
+    [IsActive] bit NULL DEFAULT ((1)),
     [ReservationStatusID] int NULL
 )
 GO
@@ -731,6 +737,7 @@ CREATE TABLE [dbo].[SdlReservationTypes] (
     [Description] nvarchar(max) NULL,
     [IsActive] bit NULL DEFAULT ((1)),
     [IsComplimentary] bit NULL DEFAULT ((0)),
+    [Name] nvarchar(255) NULL,
     [ReservationTypeID] int NULL
 )
 GO
@@ -1181,7 +1188,7 @@ CREATE TABLE [dbo].[SdVenues] (
     [AirportCode] nvarchar(255) NULL,
     [AirportName] nvarchar(255) NULL,
     [AllocateSupervisorPaymentsToWaiter] bit NULL DEFAULT ((0)),
-    [AllocationDays] tinyint NULL,
+    [AllocationDays] tinyint NULL DEFAULT ((0)),
     [AllowCRSHistory] bit NULL DEFAULT ((0)),
     [AllowCheckOutWithoutPayments] bit NULL DEFAULT ((0)),
     [AllowDuplicateKeyCards] bit NULL DEFAULT ((0)),
@@ -1241,7 +1248,7 @@ CREATE TABLE [dbo].[SdVenues] (
     [CMSStartMonday] bit NULL DEFAULT ((0)),
     [CMSTimeArrive] nvarchar(255) NULL,
     [CMSTimeDepart] nvarchar(255) NULL,
-    [CRSActive] nvarchar(255) NULL,
+    [CRSActive] bit NULL DEFAULT ((0)),
     [CRSAddress] nvarchar(255) NULL,
     [CRSFullControl] nvarchar(255) NULL,
     [CRSTimerSpeed] nvarchar(255) NULL,
@@ -1258,9 +1265,9 @@ CREATE TABLE [dbo].[SdVenues] (
     [CheckInEmailSMSBody] nvarchar(max) NULL,
     [CheckInEmailSubject] nvarchar(255) NULL,
     [CheckOutWithoutInvoice] bit NULL DEFAULT ((0)),
-    [Child1Text] nvarchar(max) NULL,
-    [Child2Text] nvarchar(max) NULL,
-    [Child3Text] nvarchar(max) NULL,
+    [Child1Text] nvarchar(max) NULL DEFAULT (('')),
+    [Child2Text] nvarchar(max) NULL DEFAULT (('')),
+    [Child3Text] nvarchar(max) NULL DEFAULT (('')),
     [ChildPolicy] nvarchar(255) NULL,
     [ChildPolicy2] nvarchar(255) NULL,
     [CommAutomate] bit NULL DEFAULT ((0)),
@@ -1284,16 +1291,16 @@ CREATE TABLE [dbo].[SdVenues] (
     [ConfDepositAccomConfOnly] bit NULL DEFAULT ((0)),
     [ConfDepositBanking] bit NULL DEFAULT ((0)),
     [ConfDepositCancel] bit NULL DEFAULT ((0)),
-    [ConfDepositDays] smallint NULL,
+    [ConfDepositDays] smallint NULL DEFAULT ((0)),
     [ConfDepositPackage] bit NULL DEFAULT ((0)),
-    [ConfDepositPercentage] real NULL,
+    [ConfDepositPercentage] real NULL DEFAULT ((0)),
     [ConfGuestStatementBanking] bit NULL DEFAULT ((0)),
     [ConfGuestStatementCancel] bit NULL DEFAULT ((0)),
     [ConfInvoiceBanking] bit NULL DEFAULT ((0)),
     [ConfInvoiceCancel] bit NULL DEFAULT ((0)),
     [ConfInvoicePackage] bit NULL DEFAULT ((0)),
-    [ConfPaymentDays] smallint NULL,
-    [ConfPaymentPercentage] real NULL,
+    [ConfPaymentDays] smallint NULL DEFAULT ((0)),
+    [ConfPaymentPercentage] real NULL DEFAULT ((0)),
     [ConfProformaBanking] bit NULL DEFAULT ((0)),
     [ConfProformaCancel] bit NULL DEFAULT ((0)),
     [ConfProformaPackage] bit NULL DEFAULT ((0)),
@@ -1329,15 +1336,15 @@ CREATE TABLE [dbo].[SdVenues] (
     [DebtorProformaCancel] bit NULL DEFAULT ((0)),
     [DebtorProformaPackage] bit NULL DEFAULT ((0)),
     [DefaultCMSCalenderView] int NULL,
-    [DefaultCountryID] int NULL,
-    [DefaultTitleID] int NULL,
-    [DepositAccType] int NULL,
+    [DefaultCountryID] int NULL DEFAULT ((0)),
+    [DefaultTitleID] int NULL DEFAULT ((0)),
+    [DepositAccType] int NULL DEFAULT ((0)),
     [DepositAccomOnly] bit NULL DEFAULT ((0)),
     [DepositBanking] bit NULL DEFAULT ((0)),
     [DepositCancel] bit NULL DEFAULT ((0)),
-    [DepositDateType] int NULL,
+    [DepositDateType] int NULL DEFAULT ((0)),
     [DepositDays] smallint NULL,
-    [DepositFormat] int NULL,
+    [DepositFormat] int NULL DEFAULT ((0)),
     [DepositHeader] nvarchar(255) NULL,
     [DepositLessComm] bit NULL DEFAULT ((0)),
     [DepositMessage] nvarchar(max) NULL,
@@ -1446,14 +1453,14 @@ CREATE TABLE [dbo].[SdVenues] (
     [InvoiceArrivalDepartDateCheck] bit NULL DEFAULT ((0)),
     [InvoiceBanking] bit NULL DEFAULT ((0)),
     [InvoiceCancel] bit NULL DEFAULT ((0)),
-    [InvoiceDescAcc] nvarchar(255) NULL,
-    [InvoiceDescNonAcc] nvarchar(255) NULL,
+    [InvoiceDescAcc] nvarchar(255) NULL DEFAULT (('')),
+    [InvoiceDescNonAcc] nvarchar(255) NULL DEFAULT (('')),
     [InvoiceDetailedConfAccDesc] bit NULL DEFAULT ((0)),
-    [InvoiceDisplayAcc] int NULL,
+    [InvoiceDisplayAcc] int NULL DEFAULT ((0)),
     [InvoiceDisplayNonAcc] int NULL,
-    [InvoiceDisplayPayExp] int NULL,
+    [InvoiceDisplayPayExp] int NULL DEFAULT ((0)),
     [InvoiceExclLevyFromPackage] bit NULL DEFAULT ((0)),
-    [InvoiceFormat] int NULL,
+    [InvoiceFormat] int NULL DEFAULT ((0)),
     [InvoiceGuestName] bit NULL DEFAULT ((0)),
     [InvoiceHeader] nvarchar(255) NULL,
     [InvoiceMessage] nvarchar(max) NULL,
@@ -1465,13 +1472,13 @@ CREATE TABLE [dbo].[SdVenues] (
     [InvoiceShowRateNameAcc] bit NULL DEFAULT ((0)),
     [InvoiceShowRateNameNonAcc] bit NULL DEFAULT ((0)),
     [InvoiceStandardSummary] bit NULL DEFAULT ((0)),
-    [InvoiceSummariseAcc] int NULL,
-    [InvoiceSummariseNonAcc] int NULL,
+    [InvoiceSummariseAcc] int NULL DEFAULT ((0)),
+    [InvoiceSummariseNonAcc] int NULL DEFAULT ((0)),
     [InvoiceSummarisePOSTrans] bit NULL DEFAULT ((0)),
     [InvoiceSummarisePackages] bit NULL DEFAULT ((0)),
     [InvoiceSummarisePackagesByDay] bit NULL DEFAULT ((0)),
     [InvoiceSummarisePackagesByPax] bit NULL DEFAULT ((0)),
-    [InvoiceSummarisePayExp] int NULL,
+    [InvoiceSummarisePayExp] int NULL DEFAULT ((0)),
     [IsHybridDB] bit NULL DEFAULT ((0)),
     [IsLite] bit NULL DEFAULT ((0)),
     [IsRental] bit NULL DEFAULT ((0)),
@@ -1488,7 +1495,7 @@ CREATE TABLE [dbo].[SdVenues] (
     [LastBackupDate] datetime NULL,
     [Latitude] float NULL,
     [LevyHeading] nvarchar(255) NULL,
-    [LinesToSkip] tinyint NULL,
+    [LinesToSkip] tinyint NULL DEFAULT ((0)),
     [Location] nvarchar(255) NULL,
     [Logo_ImageID] int NULL,
     [LongStayTaxCode] int NULL,
@@ -1515,6 +1522,7 @@ CREATE TABLE [dbo].[SdVenues] (
     [NumberOfWorkstations] int NULL,
     [OPAgentMayConfirmFolio] bit NULL DEFAULT ((0)),
     [OnlineReservationText] nvarchar(max) NULL,
+    [OnlinePortalRateID] int NULL,
     [POSRemoteResPostCasualSales] bit NULL DEFAULT ((0)),
     [PastelAccommodationTaxItemCode] nvarchar(255) NULL,
     [PastelAccommodationTaxItemID] bigint NULL,
@@ -1523,7 +1531,7 @@ CREATE TABLE [dbo].[SdVenues] (
     [PastelCashSaleGuid] uniqueidentifier NULL,
     [PastelCashSaleID] bigint NULL,
     [PastelCatDeposit] bigint NULL,
-    [PastelCatagory] tinyint NULL,
+    [PastelCatagory] tinyint NULL DEFAULT ((0)),
     [PastelCompanyID] bigint NULL,
     [PastelCreateItemCode] nvarchar(255) NULL,
     [PastelCreateItemDescription] nvarchar(255) NULL,
@@ -1600,14 +1608,14 @@ CREATE TABLE [dbo].[SdVenues] (
     [ProcessCreditCards] bit NULL DEFAULT ((0)),
     [ProcessVirtualCards] bit NULL DEFAULT ((0)),
     [ProfilesHeaderText] nvarchar(max) NULL,
-    [ProformaFormat] int NULL,
+    [ProformaFormat] int NULL DEFAULT ((0)),
     [PromptCashup] bit NULL DEFAULT ((0)),
     [PromptReason] bit NULL DEFAULT ((0)),
     [ProtectInvoices] bit NULL DEFAULT ((0)),
     [ProtectReports] bit NULL DEFAULT ((0)),
     [QuotationBanking] bit NULL DEFAULT ((0)),
     [QuotationCancel] bit NULL DEFAULT ((0)),
-    [QuotationFormat] int NULL,
+    [QuotationFormat] int NULL DEFAULT ((0)),
     [QuotationHeader] nvarchar(255) NULL,
     [QuotationMessage] nvarchar(max) NULL,
     [QuotationPackage] bit NULL DEFAULT ((0)),
@@ -1625,7 +1633,7 @@ CREATE TABLE [dbo].[SdVenues] (
     [ReportServers] nvarchar(255) NULL,
     [RequestBackup] bit NULL DEFAULT ((0)),
     [ResResponsibleText] nvarchar(max) NULL,
-    [ReserSkin] tinyint NULL,
+    [ReserSkin] tinyint NULL DEFAULT ((0)),
     [Reservation_RateNameID] int NULL,
     [ResetReserColor] bit NULL DEFAULT ((0)),
     [ReviewCleanScore] real NULL,
@@ -1676,7 +1684,7 @@ CREATE TABLE [dbo].[SdVenues] (
     [SinglesFrom] money NULL,
     [SmallRemarks] bit NULL DEFAULT ((0)),
     [Small_ImageID] int NULL,
-    [SrvPortNo] int NULL,
+    [SrvPortNo] int NULL DEFAULT ((0)),
     [StandardAccommodationTaxCode] int NULL,
     [StarGrading] int NULL,
     [SuppOpt1] bit NULL DEFAULT ((0)),
@@ -1700,7 +1708,7 @@ CREATE TABLE [dbo].[SdVenues] (
     [TimeDepart] nvarchar(255) NULL,
     [TimeZoneID] nvarchar(255) NULL,
     [TomsaDisplay] bit NULL DEFAULT ((0)),
-    [TomsaPercentage] real NULL,
+    [TomsaPercentage] real NULL DEFAULT ((0)),
     [TransportArranged] bit NULL DEFAULT ((0)),
     [TransportPrice] money NULL,
     [TransportType] nvarchar(255) NULL,
@@ -1720,7 +1728,7 @@ CREATE TABLE [dbo].[SdVenues] (
     [ViewBrochureText] nvarchar(max) NULL,
     [WaitlistBanking] bit NULL DEFAULT ((0)),
     [WaitlistCancel] bit NULL DEFAULT ((0)),
-    [WaitlistFormat] int NULL,
+    [WaitlistFormat] int NULL DEFAULT ((0)),
     [WaitlistHeader] nvarchar(255) NULL,
     [WaitlistMessage] nvarchar(max) NULL,
     [WaitlistPackage] bit NULL DEFAULT ((0)),
@@ -1761,7 +1769,7 @@ CREATE TABLE [dbo].[SdVenues] (
     [WordQuotationTemplate] int NULL,
     [WordTemplate] int NULL,
     [WordWaitlistTemplate] int NULL,
-    [YearEnd] tinyint NULL,
+    [YearEnd] tinyint NULL DEFAULT ((0)),
     [ZapperCurrencyID] int NULL,
     [ZapperIP] nvarchar(255) NULL,
     [ZapperKey] uniqueidentifier NULL,
@@ -1809,7 +1817,9 @@ CREATE TABLE [dbo].[SlipQueue] (
 GO
 
 CREATE TABLE [dbo].[SsScripts] (
+    [ErrorMessage] nvarchar(max) NULL,
     [Name] nvarchar(255) NULL,
+    [Processed] bit NULL DEFAULT ((0)),
     [ReplicationOnly] bit NULL DEFAULT ((0)),
     [Script] nvarchar(max) NULL,
     [ScriptID] int NULL
@@ -1836,7 +1846,8 @@ CREATE TABLE [dbo].[SxConsCashup] (
 GO
 
 CREATE TABLE [dbo].[SxContactProfileInstance] (
-    [ContactID] int NULL
+    [ContactID] int NULL,
+    [ProfileInstanceID] int NULL
 )
 GO
 
@@ -2485,9 +2496,71 @@ BEGIN
 END
 GO
 
--- dashboard (issue 16)
--- The notes of issue 10's SdNotes with the ID and completion of an employee's task notes: one
--- CREATE TABLE of SdNotes stays, with these columns.
+-- BelraBex core (issue 10)
+CREATE TABLE [dbo].[SdActivityLog] (
+    [Category] int NULL,
+    [UserID] int NULL,
+    [ActionDate] datetime NULL,
+    [Tag] int NULL,
+    [Description] nvarchar(max) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdUserLogins] (
+    [UserID] int NULL,
+    [AppType] int NULL,
+    [DateLogin] datetime NULL,
+    [DateLogout] datetime NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlAppSecurities] (
+    [AppSecurityID] int NULL,
+    [Name] nvarchar(255) NULL,
+    [Description] nvarchar(max) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SxUserAppSecurity] (
+    [UserID] int NULL,
+    [AppSecurityID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlLookups] (
+    [LookupCode] nvarchar(50) NULL,
+    [ID] int NULL,
+    [Name] nvarchar(255) NULL,
+    [Description] nvarchar(max) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlProfileInstances] (
+    [ProfileInstanceID] int NULL,
+    [ProfileClassID] int NULL,
+    [Name] nvarchar(255) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlReportFavorites] (
+    [UserID] int NULL,
+    [Favorites] nvarchar(max) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SlCountries] (
+    [CountryID] int NULL,
+    [Name] nvarchar(255) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlCurrencies] (
+    [CurrencyID] int NULL,
+    [CurrencyNumber] int NULL,
+    [Symbol] nvarchar(20) NULL
+)
+GO
+
 CREATE TABLE [dbo].[SdNotes] (
     [NoteID] int IDENTITY(1,1) NOT NULL,
     [Description] nvarchar(max) NULL,
@@ -2501,9 +2574,59 @@ CREATE TABLE [dbo].[SdNotes] (
 )
 GO
 
+-- dashboard (issue 16)
 CREATE TABLE [dbo].[SdlDashboardItems] (
     [DashboardItemID] int NULL,
     [Name] nvarchar(255) NULL,
     [IsActive] bit NULL DEFAULT ((1))
+)
+GO
+
+CREATE TABLE [dbo].[SdAttachments] (
+    [AttachmentID] int NULL,
+    [ReservationID] int NULL,
+    [FileName] nvarchar(255) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlImages] (
+    [ImageID] int NULL,
+    [Image] varbinary(max) NULL,
+    [BDCTagID] int NULL,
+    [IsMain] bit NULL DEFAULT ((0)),
+    [Amenity] nvarchar(255) NULL,
+    [Caption] nvarchar(255) NULL,
+    [IsGalleryImage] bit NULL DEFAULT ((0))
+)
+GO
+CREATE SEQUENCE [dbo].[Seq_SdlImages] AS int START WITH 1 INCREMENT BY 1;
+GO
+INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES ('SdlImages', 1)
+GO
+
+CREATE TABLE [dbo].[SdlInterfaces] (
+    [GuestRevuActive] bit NULL DEFAULT ((0)),
+    [GuestRevuManual] bit NULL DEFAULT ((0)),
+    [MajesticActive] bit NULL DEFAULT ((0)),
+    [RevinateActive] bit NULL DEFAULT ((0)),
+    [RevinateUsername] nvarchar(255) NULL,
+    [RevinatePassword] nvarchar(255) NULL,
+    [EverlyticActive] bit NULL DEFAULT ((0)),
+    [EverlyticUserName] nvarchar(255) NULL,
+    [EverlyticAPIKey] nvarchar(255) NULL,
+    [TorqueActive] bit NULL DEFAULT ((0)),
+    [ActiveCampaignActive] bit NULL DEFAULT ((0)),
+    [ActiveCampaignAPIKey] nvarchar(255) NULL,
+    [ActiveCampaignAccName] nvarchar(255) NULL,
+    [SurveyEmailAddress] nvarchar(255) NULL,
+    [ESDActive] bit NULL DEFAULT ((0)),
+    [ESDDeviceID] int NULL DEFAULT ((0)),
+    [DayEndResetBalBusy] bit NULL DEFAULT ((0)),
+    [DayEndResetBalUserID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdlESDCategories] (
+    [Category] nvarchar(max) NULL
 )
 GO

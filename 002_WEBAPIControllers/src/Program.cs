@@ -24,7 +24,7 @@ namespace WEBAPI
     /// The property server's start: hosts GetController and PostController under the path base
     /// that the clients call (http://127.0.0.1:8523/LordaliaServer/Web/ on a development machine).
     /// </summary>
-    public class Program
+    public partial class Program
     {
         public const string PathBase = "/LordaliaServer/Web";
 
@@ -40,6 +40,7 @@ namespace WEBAPI
             CommunicationWrapper.Configure(builder.Configuration.GetSection("WebServices").GetChildren().ToDictionary(pSetting => pSetting.Key, pSetting => pSetting.Value));
             FTPClient.FTPClient.Configure(builder.Configuration.GetSection("FTPServers").GetChildren().ToDictionary(pSetting => pSetting.Key, pSetting => pSetting.Value));
 
+            StartBelraBex(builder.Configuration, builder.Services);
             WebApplication app = builder.Build();
             app.UsePathBase(PathBase);
             app.UseRouting();

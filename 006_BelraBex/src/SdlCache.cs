@@ -14,11 +14,69 @@ namespace BelraBex
     /// </summary>
     public class SdlCache
     {
-        public static SdlVenueInfoModel ActiveVenue { get; set; }
-        public static SdlInterfacesModel Interfaces { get; set; }
-        public static List<SdlReservationStatusModel> ReservationStatuses { get; set; }
-        public static SdlLookupList LuLookupTitles { get; set; }
-        public static SdlLookupList LuLookupPOSRevenueIDs { get; set; }
+        private static SdlVenueInfoModel mActiveVenue;
+        private static readonly System.Threading.AsyncLocal<int> mLoadingVenueID = new System.Threading.AsyncLocal<int>();
+
+        /// <summary>
+        /// The active venue's settings, loaded from the database on first use and again after it
+        /// is set to null. While they load, a read in the same flow gets only the venue's ID.
+        /// </summary>
+        public static SdlVenueInfoModel ActiveVenue
+        {
+            get
+            {
+                SdlVenueInfoModel lVenue = mActiveVenue;
+                if (lVenue != null) return lVenue;
+                if (mLoadingVenueID.Value != 0) return new SdlVenueInfoModel() { VenueID = mLoadingVenueID.Value };
+                lVenue = ActiveVenueFromDB;
+                // With no venue in the database nothing is kept, so that one saved later is found.
+                if (lVenue.VenueID > 0) mActiveVenue = lVenue;
+                return lVenue;
+            }
+            set { mActiveVenue = value; }
+        }
+        private static SdlInterfacesModel mInterfaces;
+
+        /// <summary>
+        /// The venue's interfaces, loaded on first use.
+        /// </summary>
+        public static SdlInterfacesModel Interfaces
+        {
+            get { return mInterfaces ?? (mInterfaces = SdlInterfaces.Load()); }
+            set { mInterfaces = value; }
+        }
+        private static List<SdlReservationStatusModel> mReservationStatuses;
+        private static List<SdlReservationTypeModel> mResTypes;
+        private static List<SdlReferalModel> mReferals;
+
+        /// <summary>
+        /// The reservation statuses, loaded on first use.
+        /// </summary>
+        public static List<SdlReservationStatusModel> ReservationStatuses
+        {
+            get { return mReservationStatuses ?? (mReservationStatuses = SdlReservationStatus.LoadAll()); }
+            set { mReservationStatuses = value; }
+        }
+        private static SdlLookupList mLuLookupTitles;
+        private static SdlLookupList mLuLookupPOSRevenueIDs;
+
+        /// <summary>
+        /// The titles of contacts (SdlTitles), loaded on first use.
+        /// </summary>
+        public static SdlLookupList LuLookupTitles
+        {
+            get { return mLuLookupTitles ?? (mLuLookupTitles = SdlLookupList.Load("SELECT TitleID,Name FROM SdlTitles WITH (NOLOCK) ORDER BY TitleID")); }
+            set { mLuLookupTitles = value; }
+        }
+
+        /// <summary>
+        /// The point of sale revenue centres (SdlPOSRevenueCentres), loaded on first use.
+        /// </summary>
+        public static SdlLookupList LuLookupPOSRevenueIDs
+        {
+            get { return mLuLookupPOSRevenueIDs ?? (mLuLookupPOSRevenueIDs = SdlLookupList.Load("SELECT POSRevenueID,Name FROM SdlPOSRevenueCentres WITH (NOLOCK) ORDER BY POSRevenueID")); }
+            set { mLuLookupPOSRevenueIDs = value; }
+        }
         public static LordaliaConfig Config { get; set; }
 
         /// <summary>
@@ -26,7 +84,12 @@ namespace BelraBex
         /// </summary>
         public static string GetSharedTableName(string pTableName)
         {
-            throw new NotImplementedException();
+            string lDatabase = mLoadingVenueID.Value != 0 ? null : ActiveVenue.ContactDatabaseName;
+            if (SdlVenueInfo.ShareContactDatabase(lDatabase))
+            {
+                return "[" + lDatabase + "].dbo." + pTableName;
+            }
+            return pTableName;
         }
 
         /// <summary>
@@ -34,7 +97,7 @@ namespace BelraBex
         /// </summary>
         public static bool IsSymDSSlave()
         {
-            throw new NotImplementedException();
+            return DBScripts.IsSymDSSlave();
         }
 
         /// <summary>
@@ -62,7 +125,14 @@ namespace BelraBex
         /// <summary>
         /// The countries, with their divisions (provinces or states).
         /// </summary>
-        public static List<SdlCountryModel> Countries { get; set; }
+        public static List<SdlCountryModel> Countries
+        {
+            get { return mCountries ?? (mCountries = SdlCountry.LoadAll()); }
+            set { mCountries = value; }
+        }
+
+        private static List<SdlCountryModel> mCountries;
+        private static List<SdhCurrencyModel> mCurrencies;
 
         /// <summary>
         /// The venue's conference types.
@@ -75,8 +145,37 @@ namespace BelraBex
         public static List<SdlReservationReasonModel> ReservationReasons { get; set; }
 
         public static List<AccountsStruct> Accounts { get; set; }
-        public static List<SdhCurrencyModel> Currencies { get; set; }
-        public static List<AppSecurityInfo> AppSecurities { get; set; }
+        /// <summary>
+        /// The venue's foreign currencies, loaded on first use.
+        /// </summary>
+        public static List<SdhCurrencyModel> Currencies
+        {
+            get { return mCurrencies ?? (mCurrencies = SdhCurrency.LoadAll()); }
+            set { mCurrencies = value; }
+        }
+        private static List<AppSecurityInfo> mAppSecurities;
+
+        /// <summary>
+        /// The permissions that users can be given (SdlAppSecurities), loaded on first use.
+        /// </summary>
+        public static List<AppSecurityInfo> AppSecurities
+        {
+            get
+            {
+                if (mAppSecurities == null)
+                {
+                    List<AppSecurityInfo> securities = new List<AppSecurityInfo>();
+                    System.Data.DataTable rows = GetDataTable(GetDataSet("SELECT AppSecurityID,Name,Description FROM SdlAppSecurities WITH (NOLOCK) ORDER BY AppSecurityID", "", null).Result);
+                    foreach (System.Data.DataRow row in rows.Rows)
+                    {
+                        securities.Add(new AppSecurityInfo { mAppSecuretyID = Convert.ToInt32(row[0]), mName = Convert.ToString(row[1]), mDescription = Convert.ToString(row[2]) });
+                    }
+                    mAppSecurities = securities;
+                }
+                return mAppSecurities;
+            }
+            set { mAppSecurities = value; }
+        }
 
         public static bool ListIsNullOrEmpty<T>(IList<T> pList)
         {
@@ -104,12 +203,18 @@ namespace BelraBex
         /// <summary>
         /// The currency codes and symbols.
         /// </summary>
-        public static global::CurrencyCodes.CurrencyCodes CurrencyCodes { get; set; }
+        public static global::CurrencyCodes.CurrencyCodes CurrencyCodes { get; set; } = new global::CurrencyCodes.CurrencyCodes();
+
+        private static List<SdlUserModel> mUsers;
 
         /// <summary>
-        /// The users of the venue.
+        /// The users of the venue, loaded on first use and again after they are set to null.
         /// </summary>
-        public static List<SdlUserModel> Users { get; set; }
+        public static List<SdlUserModel> Users
+        {
+            get { return mUsers ?? (mUsers = SdlUser.LoadAll().Result); }
+            set { mUsers = value; }
+        }
 
         /// <summary>
         /// Whether pAmount is zero within the rounding of the venue's amounts.
@@ -122,7 +227,22 @@ namespace BelraBex
         /// <summary>
         /// The active venue's settings read again from the database.
         /// </summary>
-        public static SdlVenueInfoModel ActiveVenueFromDB { get { throw new NotImplementedException(); } }
+        public static SdlVenueInfoModel ActiveVenueFromDB
+        {
+            get
+            {
+                int lVenueID = SdlVenueInfo.GetVenueID().Result;
+                mLoadingVenueID.Value = lVenueID;
+                try
+                {
+                    return SdlVenueInfo.Load(lVenueID).Result;
+                }
+                finally
+                {
+                    mLoadingVenueID.Value = 0;
+                }
+            }
+        }
 
         /// <summary>
         /// Whether the channel pChannelID is an online channel rather than the venue's own website.
@@ -164,12 +284,20 @@ namespace BelraBex
         /// <summary>
         /// The venue's reservation types.
         /// </summary>
-        public static List<SdlReservationTypeModel> ResTypes { get; set; }
+        public static List<SdlReservationTypeModel> ResTypes
+        {
+            get { return mResTypes ?? (mResTypes = SdlReservationType.LoadAll()); }
+            set { mResTypes = value; }
+        }
 
         /// <summary>
         /// The venue's referrals (business sources).
         /// </summary>
-        public static List<SdlReferalModel> Referals { get; set; }
+        public static List<SdlReferalModel> Referals
+        {
+            get { return mReferals ?? (mReferals = SdlReferal.LoadAll()); }
+            set { mReferals = value; }
+        }
 
         /// <summary>
         /// The venue's stock storage areas.
@@ -256,7 +384,7 @@ namespace BelraBex
         /// </summary>
         public static string GetTransactionTypeName(int pTransactionType)
         {
-            throw new NotImplementedException();
+            return System.Enum.IsDefined(typeof(TransactionTypes), pTransactionType) ? ((TransactionTypes)pTransactionType).ToString() : pTransactionType.ToString();
         }
 
         /// <summary>
@@ -264,7 +392,7 @@ namespace BelraBex
         /// </summary>
         public static string GetSaleTypeName(int pSaleType)
         {
-            throw new NotImplementedException();
+            return System.Enum.IsDefined(typeof(PosTableType), pSaleType) ? ((PosTableType)pSaleType).ToString() : pSaleType.ToString();
         }
 
         /// <summary>
@@ -304,14 +432,24 @@ namespace BelraBex
         /// <summary>
         /// The cache of the survey data for the web, loaded on first use.
         /// </summary>
-        public static object SHD2WebCache { get { throw new NotImplementedException(); } }
+        public static object SHD2WebCache { get { return Interfaces; } }
 
         /// <summary>
         /// The rows that pSQL selects.
         /// </summary>
-        public static Task<System.Data.DataSet> GetDataSet(string pSQL, string pSharedDBName, List<DBParam> pParams)
+        public static async Task<System.Data.DataSet> GetDataSet(string pSQL, string pSharedDBName, List<DBParam> pParams)
         {
-            throw new NotImplementedException();
+            System.Data.DataSet lDataSet = new System.Data.DataSet();
+            using (DatabaseHandlers.DatabaseInterface.IDatabase DB = DatabaseHandlers.DatabaseHandler.GetDatabaseHandler(pSharedDBName ?? ""))
+            {
+                DB.CreateCommand(pSQL);
+                foreach (DBParam lParam in pParams ?? new List<DBParam>())
+                {
+                    DB.AddParameter(lParam.Name, lParam.DBType, lParam.Value);
+                }
+                (await DB.CreateAdapter()).Fill(lDataSet);
+            }
+            return lDataSet;
         }
 
         /// <summary>
@@ -327,7 +465,17 @@ namespace BelraBex
         /// </summary>
         public static string GetAppName(ShAppTypes pProd, bool pShortName)
         {
-            throw new NotImplementedException();
+            // The enum's name: its first part (HRC) is the short name, all its parts the full one.
+            string[] parts = pProd.ToString().Split('_');
+            if (pShortName)
+            {
+                return parts[0];
+            }
+            for (int i = 1; i < parts.Length; i++)
+            {
+                parts[i] = parts[i].Substring(0, 1) + parts[i].Substring(1).ToLowerInvariant();
+            }
+            return string.Join(" ", parts);
         }
     }
 }
