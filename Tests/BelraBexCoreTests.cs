@@ -233,6 +233,26 @@ namespace Tests
         }
 
         [Fact]
+        public async Task TheScriptsShippedWithTheServerAreStoredAndRun()
+        {
+            await Run("DELETE FROM SsScripts");
+            string file = Path.Combine(AppContext.BaseDirectory, "Database", "Scripts", "7_Guest wishes.sql");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "CREATE TABLE i10Wishes (ID int)\nGO\nINSERT INTO i10Wishes (ID) VALUES (1)");
+            try
+            {
+                Assert.True(await Get<bool>("RunBackgroundScripts"));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+            Assert.Equal("7 Guest wishes", string.Join(" ", (await Get<List<DBScriptInfo>>("LoadDBScripts")).Select(pScript => pScript.mScriptID + " " + pScript.mName)));
+            Assert.Equal(1, await DBUtils.CountRows("i10Wishes", ""));
+            Assert.True((await Get<MessagesResponseStruct>("GetUnprocessedAndErrorScripts")).Result);
+        }
+
+        [Fact]
         public async Task AnEmailGoesOutThroughTheSmtpServerOfTheSettings()
         {
             int port;
