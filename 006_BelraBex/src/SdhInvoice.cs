@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.Common;
 using System.Threading.Tasks;
+using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
+using Infrastructure.Common.Utilities;
 
 namespace BelraBex
 {
@@ -19,7 +22,29 @@ namespace BelraBex
         /// </summary>
         public static async Task CancelTransactionInvoices(int pTransactionID, string pReason, int pActiveUserID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DbTransaction lTran = await DB.BeginTransaction();
+                try
+                {
+                    string lInvoices = "SELECT X.InvoiceID FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=@TranID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false);
+                    DB.CreateCommand("UPDATE SdInvoices SET IsCancelled=" + DatabaseHandler.SQLBoolean(true) + ",CancelDate=@Date,CancelReason=@Reason,Cancel_UserID=@UserID WHERE IsCancelled=" + DatabaseHandler.SQLBoolean(false) + " AND InvoiceID IN (" + lInvoices + ")", lTran);
+                    DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
+                    DB.AddParameter("@Reason", DbType.String, (object)pReason ?? DBNull.Value);
+                    DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                    DB.AddParameter("@TranID", DbType.Int32, pTransactionID);
+                    await DB.ExecuteNonQuery();
+                    // Every line of those invoices comes off them, so the transactions can be invoiced again.
+                    DB.CreateCommand("UPDATE SxInvoiceTransaction SET IsCancelled=" + DatabaseHandler.SQLBoolean(true) + " WHERE InvoiceID IN (SELECT I.InvoiceID FROM SdInvoices I WITH (NOLOCK) WHERE I.IsCancelled=" + DatabaseHandler.SQLBoolean(true) + ")", lTran);
+                    await DB.ExecuteNonQuery();
+                    lTran.Commit();
+                }
+                catch
+                {
+                    lTran.Rollback();
+                    throw;
+                }
+            }
         }
 
         /// <summary>
@@ -27,7 +52,19 @@ namespace BelraBex
         /// </summary>
         public static async Task ReversePaymentAllocation(int pTransactionID, int pActiveUserID, int pInvoiceID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
+            try
+            {
+                DB.CreateCommand("UPDATE SxInvoiceTransaction SET IsCancelled=" + DatabaseHandler.SQLBoolean(true) + " WHERE TransactionID=@TranID AND IsPayment=" + DatabaseHandler.SQLBoolean(true) +
+                    (pInvoiceID > 0 ? " AND InvoiceID=@InvoiceID" : ""), pDBTran);
+                DB.AddParameter("@TranID", DbType.Int32, pTransactionID);
+                DB.AddParameter("@InvoiceID", DbType.Int32, pInvoiceID);
+                await DB.ExecuteNonQuery();
+            }
+            finally
+            {
+                if (pDB == null) DB.Dispose();
+            }
         }
 
         /// <summary>
@@ -35,7 +72,11 @@ namespace BelraBex
         /// </summary>
         public static SdhInvoiceModel SaveInvoice(SdhInvoiceModel pModel, int pActiveUserID, out string pMessage)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DbTransaction lTran = DB.BeginTransaction().GetAwaiter().GetResult();
+                return SaveInvoice(pModel, pActiveUserID, Methods.GetCurrentDate(), out pMessage, false, DB, lTran, true);
+            }
         }
 
         /// <summary>
@@ -43,7 +84,52 @@ namespace BelraBex
         /// </summary>
         public static SdhInvoiceModel SaveInvoice(SdhInvoiceModel pInvoice, int pUserID, DateTime pPrevReserDate, out string pError, bool pDoPrint, IDatabase pDB, DbTransaction pTransaction, bool pDoCommit)
         {
-            throw new NotImplementedException();
+            pError = "";
+            try
+            {
+                // Only the transactions that no other invoice holds go on it.
+                List<SdhTransactionModel> lLines = (pInvoice.Transactions ?? new List<SdhTransactionModel>()).FindAll(T => T.TransactionID > 0 && !SdhTransaction.IsInvoiced(T.TransactionID, pDB, pTransaction));
+                if (lLines.Count == 0)
+                {
+                    pError = "There are no transactions to invoice.";
+                    if (pDoCommit) pTransaction?.Rollback();
+                    return pInvoice;
+                }
+                // The ID comes from the invoices' sequence on the caller's connection and transaction.
+                pDB.CreateCommand("SELECT NEXT VALUE FOR [Seq_SdInvoices]", pTransaction);
+                pInvoice.InvoiceID = Convert.ToInt32(pDB.ExecuteScalar().GetAwaiter().GetResult());
+                DateTime lNow = Methods.GetCurrentDate();
+                pDB.CreateCommand("INSERT INTO SdInvoices (InvoiceID,VenueID,ReservationID,AccountID,ContactID,Comments,IssueDate,DateCreated,UserID,IsCancelled) VALUES (@InvoiceID,@VenueID,@ResID,@AccountID,@ContactID,@Comments,@IssueDate,@Now,@UserID," + DatabaseHandler.SQLBoolean(false) + ")", pTransaction);
+                pDB.AddParameter("@InvoiceID", DbType.Int32, pInvoice.InvoiceID);
+                pDB.AddParameter("@VenueID", DbType.Int32, DBUtils.SQLSetIdParm(pInvoice.VenueID));
+                pDB.AddParameter("@ResID", DbType.Int32, DBUtils.SQLSetIdParm(pInvoice.ReservationID));
+                pDB.AddParameter("@AccountID", DbType.Int32, DBUtils.SQLSetIdParm(pInvoice.AccountID));
+                pDB.AddParameter("@ContactID", DbType.Int32, DBUtils.SQLSetIdParm(pInvoice.ContactID));
+                pDB.AddParameter("@Comments", DbType.String, (object)pInvoice.Comments ?? DBNull.Value);
+                pDB.AddParameter("@IssueDate", DbType.DateTime, pPrevReserDate > new DateTime(1900, 1, 1) ? pPrevReserDate : lNow);
+                pDB.AddParameter("@Now", DbType.DateTime, lNow);
+                pDB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pUserID));
+                pDB.ExecuteNonQuery().GetAwaiter().GetResult();
+                foreach (SdhTransactionModel lLine in lLines)
+                {
+                    pDB.CreateCommand("INSERT INTO SxInvoiceTransaction (InvoiceID,TransactionID,Amount,IsPayment,IsAllocated,IsCancelled,DateCreated) VALUES (@InvoiceID,@TranID,@Amount,@IsPayment," + DatabaseHandler.SQLBoolean(false) + "," + DatabaseHandler.SQLBoolean(false) + ",@Now)", pTransaction);
+                    pDB.AddParameter("@InvoiceID", DbType.Int32, pInvoice.InvoiceID);
+                    pDB.AddParameter("@TranID", DbType.Int32, lLine.TransactionID);
+                    pDB.AddParameter("@Amount", DbType.Decimal, lLine.Amount);
+                    pDB.AddParameter("@IsPayment", DbType.Boolean, lLine.PaymentTypeID > 0);
+                    pDB.AddParameter("@Now", DbType.DateTime, lNow);
+                    pDB.ExecuteNonQuery().GetAwaiter().GetResult();
+                }
+                pInvoice.Transactions = lLines;
+                if (pDoCommit) pTransaction?.Commit();
+            }
+            catch (Exception ex)
+            {
+                if (pDoCommit) pTransaction?.Rollback();
+                pInvoice.InvoiceID = 0;
+                pError = ex.Message;
+            }
+            return pInvoice;
         }
 
         /// <summary>
@@ -51,15 +137,16 @@ namespace BelraBex
         /// </summary>
         public static void AddTransaction(ref SdhInvoiceModel pInvoice, int pTransactionID, IDatabase pDB, DbTransaction pTransaction)
         {
-            throw new NotImplementedException();
+            if (pInvoice.Transactions == null) pInvoice.Transactions = new List<SdhTransactionModel>();
+            pInvoice.Transactions.Add(SdhTransaction.Load(pTransactionID, pDB, pTransaction).GetAwaiter().GetResult());
         }
 
         /// <summary>
         /// Whether all transactions of the reservation are invoiced.
         /// </summary>
-        public static Task<bool> IsReservationFullyInvoiced(int pResID)
+        public static async Task<bool> IsReservationFullyInvoiced(int pResID)
         {
-            throw new NotImplementedException();
+            return !await DBUtils.Exists("SdTransactions", " WHERE ReservationID=" + pResID + " AND Cancel_TransactionID IS NULL AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=SdTransactions.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")");
         }
     }
 }

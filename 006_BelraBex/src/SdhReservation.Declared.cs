@@ -1,5 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using DatabaseHandlers;
+using Infrastructure.Common.Utilities;
+using Wrapper;
 using System.Data.Common;
 using System.Threading.Tasks;
 using DatabaseHandlers.DatabaseInterface;
@@ -19,7 +24,40 @@ namespace BelraBex
         /// </summary>
         private static async Task<List<SdhReservationModel>> doLoad(string pSQL, List<DBParam> pParams, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            List<SdhReservationModel> lList = new List<SdhReservationModel>();
+            IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
+            try
+            {
+                lDB.CreateCommand(pSQL, pDBTran);
+                foreach (DBParam lParam in pParams ?? new List<DBParam>()) lDB.AddParameter(lParam.Name, lParam.DBType, lParam.Value);
+                using (DbDataReader SQLdta = await lDB.ExecuteReader(true))
+                {
+                    while (await SQLdta.ReadAsync())
+                    {
+                        SdhReservationModel lRes = new SdhReservationModel();
+                        for (int i = 0; i < mResColumns.Count; i++) mResColumns[i].Set(lRes, SQLdta.GetValue(i));
+                        lList.Add(lRes);
+                    }
+                }
+                foreach (SdhReservationModel lRes in lList)
+                {
+                    lRes.Contacts = new List<SdlContactModel>();
+                    lDB.CreateCommand("SELECT ContactID FROM SxReservationContacts WITH (NOLOCK) WHERE ReservationID=" + lRes.ReservationID + " ORDER BY ContactID", pDBTran);
+                    List<int> lIDs = new List<int>();
+                    using (DbDataReader SQLdta = await lDB.ExecuteReader(true))
+                    {
+                        while (await SQLdta.ReadAsync()) lIDs.Add(await lDB.SQLGetId(SQLdta, 0));
+                    }
+                    foreach (int lID in lIDs) lRes.Contacts.Add(new SdlContactModel(lRes.VenueID) { ContactID = lID });
+                    lRes.Saved = true;
+                    lRes.OriginalClass = lRes.Clone();
+                }
+            }
+            finally
+            {
+                if (DB == null) lDB.Dispose();
+            }
+            return lList;
         }
 
         /// <summary>
@@ -27,7 +65,38 @@ namespace BelraBex
         /// </summary>
         private static async Task<SdhReservationModel> doSave(SdhReservationModel pModel, int pActiveUserID, bool pSkipActivityLog, bool pDoGroupFolioSave, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            bool lIsNew = pModel.ReservationID <= 0;
+            if (lIsNew)
+            {
+                pModel.ReservationID = await SdlSequence.GetNextValue("SdReservations");
+                if (pModel.DateCreated <= new DateTime(1900, 1, 1)) pModel.DateCreated = Methods.GetCurrentDate();
+                if (pModel.VenueID <= 0 && SdlCache.ActiveVenue != null) pModel.VenueID = SdlCache.ActiveVenue.VenueID;
+            }
+            // A group folio saved with its members is the master of its own group.
+            if (pDoGroupFolioSave && pModel.GroupReservationFolio <= 0) pModel.GroupReservationFolio = pModel.ReservationID;
+            IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
+            try
+            {
+                List<ResColumn> lWrite = mResColumns.FindAll(C => C.Name != "ReservationID");
+                lDB.CreateCommand(lIsNew
+                    ? "INSERT INTO SdReservations (ReservationID," + string.Join(",", lWrite.ConvertAll(C => C.Name)) + ") VALUES (@ReservationID," + string.Join(",", lWrite.ConvertAll(C => "@" + C.Name)) + ")"
+                    : "UPDATE SdReservations SET " + string.Join(",", lWrite.ConvertAll(C => C.Name + "=@" + C.Name)) + ",UserID=@UserID WHERE ReservationID=@ReservationID", pDBTran);
+                lDB.AddParameter("@ReservationID", DbType.Int32, pModel.ReservationID);
+                foreach (ResColumn lColumn in lWrite) lDB.AddParameter("@" + lColumn.Name, lColumn.Type, lColumn.Get(pModel) ?? DBNull.Value);
+                if (!lIsNew) lDB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                pModel.Saved = await lDB.ExecuteNonQuery() > 0;
+                if (pModel.Saved && pModel.ContactID > 0 && !await DBUtils.Exists("SxReservationContacts", " WHERE ReservationID=" + pModel.ReservationID + " AND ContactID=" + pModel.ContactID, lDB, pDBTran))
+                {
+                    lDB.CreateCommand("INSERT INTO SxReservationContacts (ReservationID,ContactID) VALUES (" + pModel.ReservationID + "," + pModel.ContactID + ")", pDBTran);
+                    await lDB.ExecuteNonQuery();
+                }
+            }
+            finally
+            {
+                if (DB == null) lDB.Dispose();
+            }
+            if (pModel.Saved) pModel.OriginalClass = pModel.Clone();
+            return pModel;
         }
 
         /// <summary>
@@ -35,7 +104,7 @@ namespace BelraBex
         /// </summary>
         private static string selectQueryString(Guid pWebGUID)
         {
-            throw new NotImplementedException();
+            return getQueryString() + "WHERE SdReservations.WebGUID='" + pWebGUID.ToString() + "'";
         }
 
         /// <summary>
@@ -43,7 +112,7 @@ namespace BelraBex
         /// </summary>
         private static string selectQueryString(int pResID)
         {
-            throw new NotImplementedException();
+            return getQueryString() + "WHERE SdReservations.ReservationID=" + pResID;
         }
 
         /// <summary>
@@ -51,7 +120,7 @@ namespace BelraBex
         /// </summary>
         private static string selectQueryString(List<int> pResIDs)
         {
-            throw new NotImplementedException();
+            return getQueryString() + "WHERE SdReservations.ReservationID IN (" + string.Join(",", pResIDs) + ") ORDER BY SdReservations.ReservationID";
         }
 
         /// <summary>
@@ -59,7 +128,7 @@ namespace BelraBex
         /// </summary>
         private static string getQueryString()
         {
-            throw new NotImplementedException();
+            return "SELECT " + string.Join(",", mResColumns.ConvertAll(C => "SdReservations." + C.Name)) + " FROM SdReservations WITH (NOLOCK) ";
         }
 
         /// <summary>
@@ -67,7 +136,7 @@ namespace BelraBex
         /// </summary>
         private static string getNoCommaString(string pText)
         {
-            throw new NotImplementedException();
+            return (pText ?? "").Replace(",", "");
         }
 
         /// <summary>
@@ -75,7 +144,22 @@ namespace BelraBex
         /// </summary>
         private static async Task<(decimal Amount, DateTime FirstAccomDateCreated)> CalculateDepositAmount1(int pResID, bool pAccomOnly, bool pInclCommission)
         {
-            throw new NotImplementedException();
+            // The charges of the reservation (accommodation only if pAccomOnly), less the commission
+            // booked on them unless pInclCommission.
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT ISNULL(SUM(T.Amount),0),(SELECT MIN(A.DateCreated) FROM SdTransactions A WITH (NOLOCK) WHERE A.ReservationID=@ResID AND A.Cancel_TransactionID IS NULL AND A.ProductTypeType=" + (int)ProductTypeTypes.Accommodation + " AND A.PaymentTypeID IS NULL AND A.ExpenseTypeID IS NULL) " +
+                    "FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=@ResID AND T.Cancel_TransactionID IS NULL AND T.PaymentTypeID IS NULL AND " +
+                    (pInclCommission ? "T.ExpenseTypeID IS NULL" : "(T.ExpenseTypeID IS NULL OR T.ExpenseTypeID=" + (int)eExpenseType.Comm + ")") +
+                    (pAccomOnly ? " AND (T.ProductTypeType=" + (int)ProductTypeTypes.Accommodation + " OR T.ExpenseTypeID IS NOT NULL)" : ""));
+                DB.AddParameter("@ResID", DbType.Int32, pResID);
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    await SQLdta.ReadAsync();
+                    DateTime lFirst = await SQLdta.IsDBNullAsync(1) ? Methods.GetCurrentDate() : await DB.SQLGetDateTime(SQLdta, 1);
+                    return (await DB.SQLGetDecimal(SQLdta, 0), lFirst);
+                }
+            }
         }
 
         /// <summary>
@@ -83,7 +167,19 @@ namespace BelraBex
         /// </summary>
         private static async Task<bool> CanReportToBookingCom(SdhReservationModel pRes, BookingComReportType pReportType, DateTime pDepartureDateBeforeModification)
         {
-            throw new NotImplementedException();
+            // Only a reservation that came from Booking.com, under its number there, is reported; a
+            // modification only when the stay was shortened.
+            if (pRes == null || pRes.ReservationID <= 0) return false;
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT ChannelID,WebResNumber FROM SdReservations WITH (NOLOCK) WHERE ReservationID=" + pRes.ReservationID);
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    if (!await SQLdta.ReadAsync()) return false;
+                    if (await DB.SQLGetId(SQLdta, 0) != (int)Channels.BookingCom || string.IsNullOrEmpty(await DB.SQLGetString(SQLdta, 1))) return false;
+                }
+            }
+            return pReportType != BookingComReportType.Modified || pDepartureDateBeforeModification == default(DateTime) || pRes.DateDeparture.Date < pDepartureDateBeforeModification.Date;
         }
 
         /// <summary>
@@ -91,7 +187,18 @@ namespace BelraBex
         /// </summary>
         private static async Task ReportToBookingCom(SdhReservationModel pRes, BookingComReportType pReportType, bool checkCanReport = true, DateTime pDepartureDateBeforeModification = default(DateTime))
         {
-            throw new NotImplementedException();
+            if (checkCanReport && !await CanReportToBookingCom(pRes, pReportType, pDepartureDateBeforeModification)) return;
+            string lWebResNumber;
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT WebResNumber FROM SdReservations WITH (NOLOCK) WHERE ReservationID=" + pRes.ReservationID);
+                lWebResNumber = DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
+            }
+            await new CommunicationWrapper(APIs.PMS2WEB).PostAsync<object>("/BookingCom/Report" + pReportType.ToString(), new
+            {
+                VenueID = pRes.VenueID, pRes.ReservationID, WebResNumber = lWebResNumber, pRes.DateArrival, pRes.DateDeparture, DepartureBeforeModification = pDepartureDateBeforeModification
+            });
+            await runResUpdate("UPDATE SdReservations SET CCReported=" + DatabaseHandler.SQLBoolean(true) + " WHERE ReservationID=" + pRes.ReservationID);
         }
 
         /// <summary>
@@ -99,7 +206,11 @@ namespace BelraBex
         /// </summary>
         private static async Task<ResponseStruct> DoAllChecks(SdhReservationModel pRes)
         {
-            throw new NotImplementedException();
+            if (pRes.DateDeparture.Date < pRes.DateArrival.Date || (!pRes.Is24Hours && !pRes.IsConference && pRes.DateDeparture.Date == pRes.DateArrival.Date))
+                return new ResponseStruct { Result = false, CaptionText = "Reservation", MessageText = "The departure date must be after the arrival date." };
+            if (pRes.ProductID > 0 && pRes.IsActive && !await isAvailable(pRes.DateArrival, pRes.DateDeparture, pRes.ProductID, pRes.ReservationID))
+                return new ResponseStruct { Result = false, CaptionText = "Reservation", MessageText = "The room " + await getProductName(pRes.ProductID) + " is not available for these dates." };
+            return new ResponseStruct { Result = true, ID = pRes.ReservationID, CaptionText = "", MessageText = "" };
         }
 
         /// <summary>
@@ -107,7 +218,25 @@ namespace BelraBex
         /// </summary>
         private static async Task<List<string>> GetActivityLogs(SdhReservationModel pOld, SdhReservationModel pNew)
         {
-            throw new NotImplementedException();
+            List<string> lLogs = new List<string>();
+            if (pOld == null || pOld.ReservationID <= 0)
+            {
+                lLogs.Add("Reservation " + pNew.ReservationID + " created");
+                return lLogs;
+            }
+            if (pOld.DateArrival != pNew.DateArrival || pOld.DateDeparture != pNew.DateDeparture)
+                lLogs.Add("Dates changed from " + pOld.DateArrival.ToString("yyyy-MM-dd") + " - " + pOld.DateDeparture.ToString("yyyy-MM-dd") + " to " + pNew.DateArrival.ToString("yyyy-MM-dd") + " - " + pNew.DateDeparture.ToString("yyyy-MM-dd"));
+            if (pOld.ProductID != pNew.ProductID)
+                lLogs.Add("Moved from " + await getProductName(pOld.ProductID) + " to " + await getProductName(pNew.ProductID));
+            if (pOld.ReservationStatusID != pNew.ReservationStatusID)
+                lLogs.Add("Status changed from " + pOld.ReservationStatusID + " to " + pNew.ReservationStatusID);
+            if (pOld.Adults != pNew.Adults || pOld.Child1 != pNew.Child1 || pOld.Child2 != pNew.Child2 || pOld.Child3 != pNew.Child3)
+                lLogs.Add("Guests changed from " + pOld.Adults + "/" + (pOld.Child1 + pOld.Child2 + pOld.Child3) + " to " + pNew.Adults + "/" + (pNew.Child1 + pNew.Child2 + pNew.Child3));
+            if (pOld.RateNameID != pNew.RateNameID) lLogs.Add("Rate changed from " + pOld.RateNameID + " to " + pNew.RateNameID);
+            if (pOld.ContactID != pNew.ContactID) lLogs.Add("Guest changed from contact " + pOld.ContactID + " to " + pNew.ContactID);
+            if (pOld.AgentID != pNew.AgentID || pOld.OtherAccID != pNew.OtherAccID) lLogs.Add("Accounts changed");
+            if ((pOld.Remarks ?? "") != (pNew.Remarks ?? "")) lLogs.Add("Remarks changed");
+            return lLogs;
         }
 
         /// <summary>
@@ -115,7 +244,17 @@ namespace BelraBex
         /// </summary>
         private static float GetDepositPerc(int pAccountID, bool pIsConference)
         {
-            throw new NotImplementedException();
+            // An account's own deposit percentage comes first, else the venue's.
+            if (pAccountID > 0)
+            {
+                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+                {
+                    DB.CreateCommand("SELECT " + (pIsConference ? "ConfDepositPercentage" : "DepositPercentage") + " FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=" + pAccountID);
+                    object lValue = DB.ExecuteScalar().GetAwaiter().GetResult();
+                    if (lValue != null && lValue != DBNull.Value) return Convert.ToSingle(lValue);
+                }
+            }
+            return pIsConference ? SdlCache.ActiveVenue.ConfDepositPercentage : SdlCache.ActiveVenue.DepositPercentage;
         }
 
         /// <summary>
@@ -123,7 +262,18 @@ namespace BelraBex
         /// </summary>
         private static async Task SaveDepositValues(ReservationDepositValues pValues)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE SdReservations SET DepositDate=@DepositDate,DepositPercentage=@Perc,DepositAmount=@Amount,CustomDeposit=@Custom,DepositDateType=@DateType,DepositNoDays=@NoDays WHERE ReservationID=@ResID");
+                DB.AddParameter("@DepositDate", DbType.DateTime, pValues.DepositDate);
+                DB.AddParameter("@Perc", DbType.Double, (double)pValues.DepositPercentage);
+                DB.AddParameter("@Amount", DbType.Decimal, pValues.DepositAmount);
+                DB.AddParameter("@Custom", DbType.Boolean, pValues.CustomDeposit);
+                DB.AddParameter("@DateType", DbType.Int32, pValues.DepositDateType);
+                DB.AddParameter("@NoDays", DbType.Int32, pValues.DepositNoDays);
+                DB.AddParameter("@ResID", DbType.Int32, pValues.ReservationID);
+                await DB.ExecuteNonQuery();
+            }
         }
 
         /// <summary>
@@ -131,7 +281,17 @@ namespace BelraBex
         /// </summary>
         public static async Task<int> GetContactID(int pResID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
+            try
+            {
+                DB.CreateCommand("SELECT ContactID FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID", pDBTran);
+                DB.AddParameter("@ResID", DbType.Int32, pResID);
+                return DBUtils.SQLObjectGetId(await DB.ExecuteScalar());
+            }
+            finally
+            {
+                if (pDB == null) DB.Dispose();
+            }
         }
 
         /// <summary>
@@ -139,7 +299,18 @@ namespace BelraBex
         /// </summary>
         public static async Task<string> GetGuestName(int pResID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            // The guest's first name and surname, else the group name of the reservation.
+            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
+            try
+            {
+                DB.CreateCommand("SELECT ISNULL((SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID),R.GroupName) FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=@ResID", pDBTran);
+                DB.AddParameter("@ResID", DbType.Int32, pResID);
+                return DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
+            }
+            finally
+            {
+                if (pDB == null) DB.Dispose();
+            }
         }
 
         /// <summary>
@@ -147,7 +318,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> IsAvailable(DateTime pDateArrival, DateTime pDateDeparture, int pProductID)
         {
-            throw new NotImplementedException();
+            return await isAvailable(pDateArrival, pDateDeparture, pProductID, 0);
         }
 
         /// <summary>
@@ -155,7 +326,7 @@ namespace BelraBex
         /// </summary>
         public static async Task ResetCRSIDs()
         {
-            throw new NotImplementedException();
+            await runResUpdate("UPDATE SdReservations SET CRSFolio=NULL WHERE CRSFolio IS NOT NULL");
         }
 
         /// <summary>
@@ -163,7 +334,12 @@ namespace BelraBex
         /// </summary>
         public static async Task<string> GetRoomName(int pReservationID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT P.Name FROM SdReservations R WITH (NOLOCK) INNER JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID=R.ProductID WHERE R.ReservationID=@ResID");
+                DB.AddParameter("@ResID", DbType.Int32, pReservationID);
+                return DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
+            }
         }
 
         /// <summary>
@@ -171,7 +347,33 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<Infrastructure.Common.IntegrationsAPI.Models.PMSAvailability>> GetAvailability(DateTime pStartDate, DateTime pEndDate, int pProductTypeID, string pProductIDs)
         {
-            throw new NotImplementedException();
+            List<Infrastructure.Common.IntegrationsAPI.Models.PMSAvailability> lDays = new List<Infrastructure.Common.IntegrationsAPI.Models.PMSAvailability>();
+            string lProducts = "SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID=@TypeID AND P.IsActive=" + DatabaseHandler.SQLBoolean(true) +
+                (string.IsNullOrWhiteSpace(pProductIDs) ? "" : " AND P.ProductID IN (" + string.Join(",", Array.ConvertAll(pProductIDs.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), S => int.Parse(S.Trim()))) + ")");
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                for (DateTime lDay = pStartDate.Date; lDay < pEndDate.Date || lDay == pStartDate.Date; lDay = lDay.AddDays(1))
+                {
+                    // The rooms of the type, those booked that night, those out of service (status 5, still active), and the largest room's pax.
+                    DB.CreateCommand("SELECT (SELECT COUNT(*) FROM (" + lProducts + ") X)," +
+                        "(SELECT COUNT(DISTINCT R.ProductID) FROM SdReservations R WITH (NOLOCK) WHERE R.ProductID IN (" + lProducts + ") AND R.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND ISNULL(R.ReservationStatusID,0)<>" + (int)ReservationStatus.NoShow + " AND R.DateArrival<@Next AND R.DateDepart>@Day)," +
+                        "(SELECT COUNT(DISTINCT R.ProductID) FROM SdReservations R WITH (NOLOCK) WHERE R.ProductID IN (" + lProducts + ") AND R.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND R.ReservationStatusID=" + (int)ReservationStatus.Cancelled + " AND R.DateArrival<@Next AND R.DateDepart>@Day)," +
+                        "(SELECT MAX(T.MaxPax) FROM SdlProductTypes T WITH (NOLOCK) WHERE T.ProductTypeID=@TypeID)");
+                    DB.AddParameter("@TypeID", DbType.Int32, pProductTypeID);
+                    DB.AddParameter("@Day", DbType.DateTime, lDay);
+                    DB.AddParameter("@Next", DbType.DateTime, lDay.AddDays(1));
+                    using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                    {
+                        await SQLdta.ReadAsync();
+                        int lTotal = await DB.SQLGetInt(SQLdta, 0);
+                        lDays.Add(new Infrastructure.Common.IntegrationsAPI.Models.PMSAvailability
+                        {
+                            Date = lDay, Total = lTotal, Available = lTotal - await DB.SQLGetInt(SQLdta, 1), OutOfService = await DB.SQLGetInt(SQLdta, 2), MaxPax = await DB.SQLGetInt(SQLdta, 3)
+                        });
+                    }
+                }
+            }
+            return lDays;
         }
 
         /// Invoices the point of sale transactions from pFromDate to pToDate that are not yet
@@ -179,7 +381,9 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> InvoiceAllPOSHistory(DateTime pFromDate, DateTime pToDate, int pUserID)
         {
-            throw new NotImplementedException();
+            // Each uninvoiced POS sale of the period that a reservation, account or contact owes goes on
+            // an invoice of its own party.
+            return (await invoiceHistory("T.PosTabID IS NOT NULL AND T.BankDate>=@From AND T.BankDate<@To", pFromDate.Date, pToDate.Date.AddDays(1), pUserID)).Result;
         }
 
         /// <summary>
@@ -188,7 +392,39 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<RefundReservations>> GetRefundReservations(bool pProcessed, bool pGuest, bool pCompany, bool pAccount, int pPayBy)
         {
-            throw new NotImplementedException();
+            // Per reservation (or conference) and party, what was paid above the charges; processed
+            // ones are those whose refunds have brought it back to zero.
+            List<RefundReservations> lList = new List<RefundReservations>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT T.ReservationID,ISNULL(R.IsConference," + DatabaseHandler.SQLBoolean(false) + "),T.AccountID,T.ContactID,SUM(T.Amount),(SELECT A.AccountTypeID FROM " + SdlCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) WHERE A.AccountID=T.AccountID)," +
+                    "SUM(CASE WHEN T.Refund_TransactionID IS NOT NULL OR T.Cancellation_TransactionID IS NOT NULL THEN 1 ELSE 0 END),R.Agent_AccountID " +
+                    "FROM SdTransactions T WITH (NOLOCK) INNER JOIN SdReservations R WITH (NOLOCK) ON R.ReservationID=T.ReservationID WHERE T.Cancel_TransactionID IS NULL " +
+                    "GROUP BY T.ReservationID,R.IsConference,T.AccountID,T.ContactID,R.Agent_AccountID ORDER BY T.ReservationID");
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    while (await SQLdta.ReadAsync())
+                    {
+                        decimal lBalance = await DB.SQLGetDecimal(SQLdta, 4);
+                        bool lRefunded = await DB.SQLGetInt(SQLdta, 6) > 0;
+                        if (pProcessed ? !(lRefunded && lBalance == 0) : lBalance >= 0) continue;
+                        int lAccountID = await DB.SQLGetId(SQLdta, 2);
+                        bool lIsAgent = lAccountID > 0 && lAccountID == await DB.SQLGetId(SQLdta, 7);
+                        string lPaymentBy = lAccountID <= 0 ? "Guest" : lIsAgent ? "Company" : "Account";
+                        // pPayBy: 0 the guest, 1 a company (agent), 2 another account; any other value all.
+                        if ((pGuest || pCompany || pAccount) && !((pGuest && lPaymentBy == "Guest") || (pCompany && lPaymentBy == "Company") || (pAccount && lPaymentBy == "Account"))) continue;
+                        if (pPayBy >= 0 && pPayBy <= 2 && new[] { "Guest", "Company", "Account" }[pPayBy] != lPaymentBy) continue;
+                        bool lIsConference = await DB.SQLGetBoolean(SQLdta, 1);
+                        int lResID = await DB.SQLGetId(SQLdta, 0);
+                        lList.Add(new RefundReservations
+                        {
+                            ReservationID = lIsConference ? 0 : lResID, ConferenceID = lIsConference ? lResID : 0, AccountID = lAccountID, ContactID = await DB.SQLGetId(SQLdta, 3),
+                            PaymentBy = lPaymentBy, AccountTypeID = await DB.SQLGetId(SQLdta, 5), Balance = -lBalance
+                        });
+                    }
+                }
+            }
+            return lList;
         }
 
         /// <summary>
@@ -196,7 +432,29 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<OutstandingBalanceReportData>> GetOutstandingBalanceReportData(DateTime pStartDate, DateTime pEndDate, int pReservationStatus)
         {
-            throw new NotImplementedException();
+            List<OutstandingBalanceReportData> lList = new List<OutstandingBalanceReportData>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT R.ReservationID,(SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID)," +
+                    "(SELECT A.Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) WHERE A.AccountID=ISNULL(R.Agent_AccountID,R.Other_AccountID)),(SELECT P.Name FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID=R.ProductID)," +
+                    "R.DateArrival,R.DateDepart,ISNULL(R.BalanceGuest,0),ISNULL(R.BalanceCompany,0) FROM SdReservations R WITH (NOLOCK) WHERE R.DateArrival>=@Start AND R.DateArrival<@End AND R.ReservationStatusID=@Status " +
+                    "AND (ISNULL(R.BalanceGuest,0)<>0 OR ISNULL(R.BalanceCompany,0)<>0) ORDER BY R.DateArrival,R.ReservationID");
+                DB.AddParameter("@Start", DbType.DateTime, pStartDate.Date);
+                DB.AddParameter("@End", DbType.DateTime, pEndDate.Date.AddDays(1));
+                DB.AddParameter("@Status", DbType.Int32, pReservationStatus);
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    while (await SQLdta.ReadAsync())
+                    {
+                        lList.Add(new OutstandingBalanceReportData
+                        {
+                            ReservationID = await DB.SQLGetId(SQLdta, 0), GuestName = await DB.SQLGetString(SQLdta, 1), Company = await DB.SQLGetString(SQLdta, 2), ProductName = await DB.SQLGetString(SQLdta, 3),
+                            DateArrival = await DB.SQLGetDateTime(SQLdta, 4), DateDepart = await DB.SQLGetDateTime(SQLdta, 5), BalanceGuest = await DB.SQLGetDecimal(SQLdta, 6), BalanceCompany = await DB.SQLGetDecimal(SQLdta, 7)
+                        });
+                    }
+                }
+            }
+            return lList;
         }
 
         /// <summary>
@@ -204,7 +462,13 @@ namespace BelraBex
         /// </summary>
         public static async Task<string> GetConferenceName(int pReservationID)
         {
-            throw new NotImplementedException();
+            // The group name of the conference that the reservation belongs to (or is).
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT C.GroupName FROM SdReservations R WITH (NOLOCK) INNER JOIN SdReservations C WITH (NOLOCK) ON C.ReservationID=ISNULL(R.Conf_ReservationID,R.ReservationID) WHERE R.ReservationID=@ResID");
+                DB.AddParameter("@ResID", DbType.Int32, pReservationID);
+                return DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
+            }
         }
 
         /// <summary>
@@ -212,7 +476,7 @@ namespace BelraBex
         /// </summary>
         public static Task<bool> InvoiceAllHistoryCancellationFees(DateTime pInvDate, int pActiveUserID)
         {
-            throw new NotImplementedException();
+            return invoiceHistoryResult("T.ProductID=" + (int)Products.CancellationFee + " AND R.DateDepart<@To", pInvDate.Date.AddDays(1), pActiveUserID);
         }
 
         /// <summary>
@@ -220,7 +484,7 @@ namespace BelraBex
         /// </summary>
         public static Task<ResponseStruct> InvoiceAllHistoryTransactions(DateTime pInvDate, int pActiveUserID)
         {
-            throw new NotImplementedException();
+            return invoiceHistory("R.DateDepart<@To AND R.ReservationStatusID IN (" + (int)ReservationStatus.CheckedOut + "," + (int)ReservationStatus.Cancelled + "," + (int)ReservationStatus.NoShow + ")", DateTime.MinValue, pInvDate.Date.AddDays(1), pActiveUserID);
         }
 
         /// <summary>
@@ -228,7 +492,7 @@ namespace BelraBex
         /// </summary>
         public static Task<List<CancelledReservations>> GetCancelledReservationStruct(bool pFutureChecked)
         {
-            throw new NotImplementedException();
+            return loadCancelled<CancelledReservations>(false, pFutureChecked);
         }
 
         /// <summary>
@@ -236,7 +500,7 @@ namespace BelraBex
         /// </summary>
         public static Task<List<CancelledConference>> GetCancelledConferenceStruct(bool pFutureChecked)
         {
-            throw new NotImplementedException();
+            return loadCancelled<CancelledConference>(true, pFutureChecked);
         }
 
         /// <summary>
@@ -244,7 +508,7 @@ namespace BelraBex
         /// </summary>
         public static Task UpdateRestoredID(int pResID, int pRestoredID)
         {
-            throw new NotImplementedException();
+            return runResUpdate("UPDATE SdReservations SET Restored_ReservationID=" + pRestoredID + " WHERE ReservationID=" + pResID);
         }
 
         /// <summary>
@@ -252,7 +516,7 @@ namespace BelraBex
         /// </summary>
         public static Task<List<NoShowReservations>> NoShowsReservations(bool pByArrivalDate, bool pByBalance, DateTime pArrivalDate)
         {
-            throw new NotImplementedException();
+            return noShowsReservations(pByArrivalDate, pByBalance, pArrivalDate);
         }
 
         /// <summary>
@@ -260,7 +524,12 @@ namespace BelraBex
         /// </summary>
         public static bool MoveReservationTo(ref SdhReservationModel pRes, int pProductID, bool pDoRate, ref string pMessage, ref string pCaption, bool pApplyTargetRate, int pActiveUserID)
         {
-            throw new NotImplementedException();
+            SdhReservationModel lRes = pRes;
+            (bool Result, string Message, string Caption) lAnswer = moveReservationTo(lRes, pProductID, pDoRate, pApplyTargetRate, pActiveUserID).GetAwaiter().GetResult();
+            pRes = lRes;
+            pMessage = lAnswer.Message;
+            pCaption = lAnswer.Caption;
+            return lAnswer.Result;
         }
 
         /// <summary>
@@ -268,7 +537,11 @@ namespace BelraBex
         /// </summary>
         public static bool ChangeReservationStatus(ref SdhReservationModel pRes, int pChangeToStatus, bool pCheckGroup, bool pActiveUserMayCheckout, ref string pErrMessage, bool pEntireGroup, StatusChangeAllowed pAllowedStatus, int pActiveUserID)
         {
-            throw new NotImplementedException();
+            SdhReservationModel lRes = pRes;
+            (bool Result, string Message) lAnswer = changeReservationStatus(lRes, pChangeToStatus, pCheckGroup, pActiveUserMayCheckout, pEntireGroup, pActiveUserID).GetAwaiter().GetResult();
+            pRes = lRes;
+            pErrMessage = lAnswer.Message;
+            return lAnswer.Result;
         }
 
         /// <summary>
@@ -276,7 +549,8 @@ namespace BelraBex
         /// </summary>
         public static Task<bool> ReservationHasInHouseTables(SdhReservationModel pReservation)
         {
-            throw new NotImplementedException();
+            // An open tab (not closed) that is charged to the reservation.
+            return DBUtils.Exists("SdPosTabs", " WHERE ReservationID=" + pReservation.ReservationID + " AND DateClosed IS NULL");
         }
 
         /// <summary>
@@ -284,7 +558,8 @@ namespace BelraBex
         /// </summary>
         public static Task<bool> CheckForConfVenueCharge(List<int> pOriginalResIDs)
         {
-            throw new NotImplementedException();
+            if (pOriginalResIDs == null || pOriginalResIDs.Count == 0) return Task.FromResult(false);
+            return DBUtils.Exists("SdTransactions", " WHERE Cancel_TransactionID IS NULL AND ProductTypeType=" + (int)ProductTypeTypes.Conference + " AND (ReservationID IN (" + string.Join(",", pOriginalResIDs) + ") OR Original_ReservationID IN (" + string.Join(",", pOriginalResIDs) + "))");
         }
 
         /// <summary>
@@ -292,7 +567,7 @@ namespace BelraBex
         /// </summary>
         public static Task ResetSurveyReservations()
         {
-            throw new NotImplementedException();
+            return runResUpdate("UPDATE SdReservations SET SurveyUploaded=" + DatabaseHandler.SQLBoolean(false) + " WHERE SurveyUploaded=" + DatabaseHandler.SQLBoolean(true) + " AND SurveyManualControl=" + DatabaseHandler.SQLBoolean(false));
         }
 
         /// <summary>
@@ -300,7 +575,7 @@ namespace BelraBex
         /// </summary>
         public static Task<bool> SetResersUpdated(List<int> pResers, int pReservationStatusID, int pChannelID)
         {
-            throw new NotImplementedException();
+            return setResersUpdated(pResers, pReservationStatusID, pChannelID);
         }
 
         /// <summary>
@@ -308,7 +583,7 @@ namespace BelraBex
         /// </summary>
         public static Task AddContact(SdhReservationModel pModel, int pContactID)
         {
-            throw new NotImplementedException();
+            return addContact(pModel, pContactID);
         }
 
         /// <summary>
@@ -316,7 +591,393 @@ namespace BelraBex
         /// </summary>
         public static Task SaveLegacyRemark(DownloadStruct pRequest, int pActiveUserID)
         {
-            throw new NotImplementedException();
+            return saveLegacyRemark(pRequest, pActiveUserID);
         }
+
+        #region Columns and helpers of the bodies above
+
+        /// <summary>
+        /// A column of SdReservations: how it is read into a model and written from one.
+        /// </summary>
+        private class ResColumn
+        {
+            public string Name;
+            public DbType Type;
+            public Func<SdhReservationModel, object> Get;
+            public Action<SdhReservationModel, object> Set;
+        }
+
+        private static ResColumn rc(string pName, DbType pType, Func<SdhReservationModel, object> pGet, Action<SdhReservationModel, object> pSet)
+        {
+            return new ResColumn { Name = pName, Type = pType, Get = pGet, Set = pSet };
+        }
+
+        private static readonly List<ResColumn> mResColumns = new List<ResColumn>
+        {
+            rc("ReservationID", DbType.Int32, M => M.ReservationID, (M, V) => M.ReservationID = SdhTransaction.toID(V)),
+            rc("VenueID", DbType.Int32, M => SdhTransaction.id(M.VenueID), (M, V) => M.VenueID = SdhTransaction.toID(V)),
+            rc("ProductID", DbType.Int32, M => SdhTransaction.id(M.ProductID), (M, V) => M.ProductID = SdhTransaction.toID(V)),
+            rc("RateNameID", DbType.Int32, M => SdhTransaction.id(M.RateNameID), (M, V) => M.RateNameID = SdhTransaction.toID(V)),
+            rc("ContactID", DbType.Int32, M => SdhTransaction.id(M.ContactID), (M, V) => M.ContactID = SdhTransaction.toID(V)),
+            rc("Agent_AccountID", DbType.Int32, M => SdhTransaction.id(M.AgentID), (M, V) => M.AgentID = SdhTransaction.toID(V)),
+            rc("Other_AccountID", DbType.Int32, M => SdhTransaction.id(M.OtherAccID), (M, V) => M.OtherAccID = SdhTransaction.toID(V)),
+            rc("DateCreated", DbType.DateTime, M => SdhTransaction.date(M.DateCreated), (M, V) => M.DateCreated = SdhTransaction.toDate(V)),
+            rc("DateArrival", DbType.DateTime, M => SdhTransaction.date(M.DateArrival), (M, V) => M.DateArrival = SdhTransaction.toDate(V)),
+            rc("DateDepart", DbType.DateTime, M => SdhTransaction.date(M.DateDeparture), (M, V) => M.DateDeparture = SdhTransaction.toDate(V)),
+            rc("Adults", DbType.Int32, M => (int)M.Adults, (M, V) => M.Adults = (short)SdhTransaction.toID(V)),
+            rc("Child1", DbType.Int32, M => (int)M.Child1, (M, V) => M.Child1 = (short)SdhTransaction.toID(V)),
+            rc("Child2", DbType.Int32, M => (int)M.Child2, (M, V) => M.Child2 = (short)SdhTransaction.toID(V)),
+            rc("Child3", DbType.Int32, M => (int)M.Child3, (M, V) => M.Child3 = (short)SdhTransaction.toID(V)),
+            rc("IsActive", DbType.Boolean, M => M.IsActive, (M, V) => M.IsActive = SdhTransaction.toBool(V)),
+            rc("CancelDate", DbType.DateTime, M => SdhTransaction.date(M.CancelDate), (M, V) => M.CancelDate = SdhTransaction.toDate(V)),
+            rc("AccomodationTotal", DbType.Decimal, M => M.AccommodationTotal, (M, V) => M.AccommodationTotal = SdhTransaction.toDec(V)),
+            rc("CustomRateID", DbType.Int32, M => SdhTransaction.id(M.CustomRateID), (M, V) => M.CustomRateID = SdhTransaction.toID(V)),
+            rc("AutoCancelDate", DbType.DateTime, M => SdhTransaction.date(M.AutoCancelDate), (M, V) => M.AutoCancelDate = SdhTransaction.toDate(V)),
+            rc("ChargeMaster", DbType.Boolean, M => M.ChargeMaster, (M, V) => M.ChargeMaster = SdhTransaction.toBool(V)),
+            rc("CommissionRecalc", DbType.Boolean, M => M.CommissionRecalc, (M, V) => M.CommissionRecalc = SdhTransaction.toBool(V)),
+            rc("Conf_ReservationID", DbType.Int32, M => SdhTransaction.id(M.ConfResID), (M, V) => M.ConfResID = SdhTransaction.toID(V)),
+            rc("CustomDeposit", DbType.Boolean, M => M.CustomDeposit, (M, V) => M.CustomDeposit = SdhTransaction.toBool(V)),
+            rc("DepositAmount", DbType.Decimal, M => M.DepositAmount, (M, V) => M.DepositAmount = SdhTransaction.toDec(V)),
+            rc("DepositDate", DbType.DateTime, M => SdhTransaction.date(M.DepositDate), (M, V) => M.DepositDate = SdhTransaction.toDate(V)),
+            rc("DepositDateType", DbType.Int32, M => M.DepositDateType, (M, V) => M.DepositDateType = SdhTransaction.toID(V)),
+            rc("DepositNoDays", DbType.Int32, M => M.DepositNoDays, (M, V) => M.DepositNoDays = SdhTransaction.toID(V)),
+            rc("DepositPercentage", DbType.Double, M => (double)M.DepositPercentage, (M, V) => M.DepositPercentage = (float)SdhTransaction.toDec(V)),
+            rc("ForceLongStayRule", DbType.Boolean, M => M.ForceLongStayRule, (M, V) => M.ForceLongStayRule = SdhTransaction.toBool(V)),
+            rc("Group_ReservationID", DbType.Int32, M => SdhTransaction.id(M.GroupReservationFolio), (M, V) => M.GroupReservationFolio = SdhTransaction.toID(V)),
+            rc("Is24Hours", DbType.Boolean, M => M.Is24Hours, (M, V) => M.Is24Hours = SdhTransaction.toBool(V)),
+            rc("IsAutoCancel", DbType.Boolean, M => M.IsAutoCancel, (M, V) => M.IsAutoCancel = SdhTransaction.toBool(V)),
+            rc("IsConfRoom", DbType.Boolean, M => M.IsConfRoom, (M, V) => M.IsConfRoom = SdhTransaction.toBool(V)),
+            rc("IsConference", DbType.Boolean, M => M.IsConference, (M, V) => M.IsConference = SdhTransaction.toBool(V)),
+            rc("ReservationStatusID", DbType.Int32, M => M.ReservationStatusID, (M, V) => M.ReservationStatusID = SdhTransaction.toID(V)),
+            rc("BookedBy_ContactID", DbType.Int32, M => SdhTransaction.id(M.BookedByContactID), (M, V) => M.BookedByContactID = SdhTransaction.toID(V)),
+            rc("TempStorage", DbType.Boolean, M => M.IsTempStorage, (M, V) => M.IsTempStorage = SdhTransaction.toBool(V)),
+            rc("Remarks", DbType.String, M => M.Remarks, (M, V) => M.Remarks = SdhTransaction.toStr(V)),
+            rc("Payment_ContactID", DbType.Int32, M => SdhTransaction.id(M.PaymentContactID), (M, V) => M.PaymentContactID = SdhTransaction.toID(V)),
+            rc("ReferalID", DbType.Int32, M => SdhTransaction.id(M.ReferalID), (M, V) => M.ReferalID = SdhTransaction.toID(V)),
+            rc("MarketCategoryID", DbType.Int32, M => SdhTransaction.id(M.MarketCatID), (M, V) => M.MarketCatID = SdhTransaction.toID(V)),
+            rc("ReservationText3ID", DbType.Int32, M => SdhTransaction.id(M.ReservationText3ID), (M, V) => M.ReservationText3ID = SdhTransaction.toID(V)),
+            rc("UserField1", DbType.String, M => M.UserText1, (M, V) => M.UserText1 = SdhTransaction.toStr(V)),
+            rc("UserField3", DbType.String, M => M.UserText3, (M, V) => M.UserText3 = SdhTransaction.toStr(V)),
+        };
+
+        private static async Task runResUpdate(string pSQL)
+        {
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand(pSQL);
+                await DB.ExecuteNonQuery();
+            }
+        }
+
+        private static async Task<string> getProductName(int pProductID)
+        {
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT Name FROM SdlProducts WITH (NOLOCK) WHERE ProductID=@ProductID");
+                DB.AddParameter("@ProductID", DbType.Int32, pProductID);
+                return DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
+            }
+        }
+
+        /// <summary>
+        /// Whether no other active reservation (a no-show aside) holds the product pProductID on
+        /// a night from pDateArrival to pDateDeparture; pExceptResID is left out.
+        /// </summary>
+        private static async Task<bool> isAvailable(DateTime pDateArrival, DateTime pDateDeparture, int pProductID, int pExceptResID)
+        {
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT COUNT(*) FROM SdReservations WITH (NOLOCK) WHERE ProductID=@ProductID AND ReservationID<>@ResID AND IsActive=" + DatabaseHandler.SQLBoolean(true) +
+                    " AND ISNULL(ReservationStatusID,0)<>" + (int)ReservationStatus.NoShow + " AND ISNULL(TempStorage," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(false) +
+                    " AND DateArrival<@Depart AND DateDepart>@Arrive");
+                DB.AddParameter("@ProductID", DbType.Int32, pProductID);
+                DB.AddParameter("@ResID", DbType.Int32, pExceptResID);
+                // A stay of one day (a 24-hour or day booking) holds the product that day.
+                DB.AddParameter("@Depart", DbType.DateTime, pDateDeparture > pDateArrival ? pDateDeparture : pDateArrival.AddDays(1));
+                DB.AddParameter("@Arrive", DbType.DateTime, pDateArrival);
+                return Convert.ToInt32(await DB.ExecuteScalar()) == 0;
+            }
+        }
+
+        private static async Task<(bool Result, string Message, string Caption)> moveReservationTo(SdhReservationModel pRes, int pProductID, bool pDoRate, bool pApplyTargetRate, int pActiveUserID)
+        {
+            const string lCaption = "Move Reservation";
+            if (pProductID == pRes.ProductID) return (true, "", "");
+            if (pProductID <= 0 || string.IsNullOrEmpty(await getProductName(pProductID))) return (false, "The room to move to does not exist.", lCaption);
+            if (!await isAvailable(pRes.DateArrival, pRes.DateDeparture, pProductID, pRes.ReservationID))
+                return (false, await getProductName(pProductID) + " is not available from " + pRes.DateArrival.ToString("yyyy-MM-dd") + " to " + pRes.DateDeparture.ToString("yyyy-MM-dd") + ".", lCaption);
+            int lRateNameID = pRes.RateNameID;
+            if (pApplyTargetRate)
+            {
+                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+                {
+                    DB.CreateCommand("SELECT RateNameID FROM SdlProducts WITH (NOLOCK) WHERE ProductID=" + pProductID);
+                    int lTargetRate = DBUtils.SQLObjectGetId(await DB.ExecuteScalar());
+                    if (lTargetRate > 0) lRateNameID = lTargetRate;
+                }
+            }
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE SdReservations SET ProductID=@ProductID,RateNameID=@RateNameID,UserID=@UserID WHERE ReservationID=@ResID");
+                DB.AddParameter("@ProductID", DbType.Int32, pProductID);
+                DB.AddParameter("@RateNameID", DbType.Int32, DBUtils.SQLSetIdParm(lRateNameID));
+                DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                DB.AddParameter("@ResID", DbType.Int32, pRes.ReservationID);
+                if (await DB.ExecuteNonQuery() == 0) return (false, "Reservation " + pRes.ReservationID + " was not found.", lCaption);
+                if (pDoRate)
+                {
+                    // The uninvoiced accommodation charges of the stay go with it to the new room.
+                    DB.CreateCommand("UPDATE SdTransactions SET Room_ProductID=@ProductID WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL AND ProductTypeType=" + (int)ProductTypeTypes.Accommodation +
+                        " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=SdTransactions.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")");
+                    DB.AddParameter("@ProductID", DbType.Int32, pProductID);
+                    DB.AddParameter("@ResID", DbType.Int32, pRes.ReservationID);
+                    await DB.ExecuteNonQuery();
+                }
+            }
+            pRes.ProductID = pProductID;
+            pRes.RateNameID = lRateNameID;
+            return (true, "", "");
+        }
+
+        /// <summary>
+        /// The rules of a status change: a cancellation of anything but a checked-out stay; a
+        /// no-show or a check-in of a reserved or confirmed one from its arrival day; a check-out
+        /// of an in-house one, with a balance outstanding only by a user who may; back to reserved or confirmed
+        /// (a cancelled one restored) while the room is free.
+        /// </summary>
+        private static async Task<(bool Result, string Message)> changeReservationStatus(SdhReservationModel pRes, int pChangeToStatus, bool pCheckGroup, bool pActiveUserMayCheckout, bool pEntireGroup, int pActiveUserID)
+        {
+            List<int> lResIDs = new List<int> { pRes.ReservationID };
+            if (pCheckGroup && pEntireGroup && pRes.GroupReservationFolio > 0)
+            {
+                lResIDs = (await Load("WHERE SdReservations.Group_ReservationID=" + pRes.GroupReservationFolio + " OR SdReservations.ReservationID=" + pRes.GroupReservationFolio + " ORDER BY SdReservations.ReservationID")).ConvertAll(R => R.ReservationID);
+            }
+            foreach (int lResID in lResIDs)
+            {
+                SdhReservationModel lRes = await Load(lResID);
+                if (!lRes.Saved) return (false, "Reservation " + lResID + " was not found.");
+                string lError = await checkStatusChange(lRes, pChangeToStatus, pActiveUserMayCheckout);
+                if (lError.Length > 0) return (false, lError);
+            }
+            DateTime lNow = Methods.GetCurrentDate();
+            foreach (int lResID in lResIDs)
+            {
+                bool lCancel = pChangeToStatus == (int)ReservationStatus.Cancelled;
+                bool lRestore = pChangeToStatus == (int)ReservationStatus.reserved || pChangeToStatus == (int)ReservationStatus.Confirmed;
+                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+                {
+                    DB.CreateCommand("UPDATE SdReservations SET ReservationStatusID=@Status,UserID=@UserID" +
+                        (lCancel ? ",IsActive=" + DatabaseHandler.SQLBoolean(false) + ",CancelDate=@Now,Cancel_UserID=@UserID" : "") +
+                        (lRestore ? ",IsActive=" + DatabaseHandler.SQLBoolean(true) + ",CancelDate=NULL,Cancel_UserID=NULL,CancelReason=NULL,NoShow=" + DatabaseHandler.SQLBoolean(false) : "") +
+                        (pChangeToStatus == (int)ReservationStatus.NoShow ? ",NoShow=" + DatabaseHandler.SQLBoolean(true) : "") + " WHERE ReservationID=@ResID");
+                    DB.AddParameter("@Status", DbType.Int32, pChangeToStatus);
+                    DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                    DB.AddParameter("@Now", DbType.DateTime, lNow);
+                    DB.AddParameter("@ResID", DbType.Int32, lResID);
+                    await DB.ExecuteNonQuery();
+                }
+            }
+            SdhReservationModel lSaved = await Load(pRes.ReservationID);
+            pRes.ReservationStatusID = lSaved.ReservationStatusID;
+            pRes.IsActive = lSaved.IsActive;
+            pRes.CancelDate = lSaved.CancelDate;
+            return (true, "");
+        }
+
+        private static async Task<string> checkStatusChange(SdhReservationModel pRes, int pTo, bool pMayCheckout)
+        {
+            int lFrom = pRes.ReservationStatusID;
+            bool lBooked = lFrom == (int)ReservationStatus.reserved || lFrom == (int)ReservationStatus.Confirmed;
+            bool lCancelled = !pRes.IsActive;
+            if (lFrom == pTo && !lCancelled) return "";
+            DateTime lToday = Methods.GetCurrentDate().Date;
+            switch (pTo)
+            {
+                case (int)ReservationStatus.Cancelled:
+                    return lFrom == (int)ReservationStatus.CheckedOut ? "Reservation " + pRes.ReservationID + " is checked out and cannot be cancelled." : "";
+                case (int)ReservationStatus.NoShow:
+                    if (!lBooked || lCancelled) return "Only a reserved or confirmed reservation can be a no-show.";
+                    return pRes.DateArrival.Date > lToday ? "Reservation " + pRes.ReservationID + " only arrives on " + pRes.DateArrival.ToString("yyyy-MM-dd") + "." : "";
+                case (int)ReservationStatus.inhouse:
+                    if (!lBooked || lCancelled) return "Only a reserved or confirmed reservation can be checked in.";
+                    return pRes.DateArrival.Date > lToday ? "Reservation " + pRes.ReservationID + " cannot be checked in before " + pRes.DateArrival.ToString("yyyy-MM-dd") + "." : "";
+                case (int)ReservationStatus.CheckedOut:
+                    if (lFrom != (int)ReservationStatus.inhouse || lCancelled) return "Only an in-house reservation can be checked out.";
+                    // With a balance outstanding only a user with the authority may check out (the
+                    // message keys that the controller joins).
+                    return SdhTransaction.CalcReservationBalance(pRes.ReservationID) != 0 && !pMayCheckout ? "strErrNoCheckOutBalOuts,strReqCorrectAuthority" : "";
+                case (int)ReservationStatus.reserved:
+                case (int)ReservationStatus.Confirmed:
+                    if (!lBooked && !lCancelled && lFrom != (int)ReservationStatus.NoShow) return "Reservation " + pRes.ReservationID + " has already arrived.";
+                    return pRes.ProductID > 0 && !await isAvailable(pRes.DateArrival, pRes.DateDeparture, pRes.ProductID, pRes.ReservationID)
+                        ? "The room of reservation " + pRes.ReservationID + " is no longer available." : "";
+                default:
+                    return "Status " + pTo + " is not known.";
+            }
+        }
+
+        private static async Task<List<NoShowReservations>> noShowsReservations(bool pByArrivalDate, bool pByBalance, DateTime pArrivalDate)
+        {
+            // The reserved or confirmed stays that should have arrived: on pArrivalDate, or before today.
+            List<NoShowReservations> lList = new List<NoShowReservations>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT R.ReservationID,(SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID)," +
+                    "(SELECT P.Name FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID=R.ProductID),R.ReservationStatusID,R.DateArrival,R.DateDepart," +
+                    "(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=R.ReservationID AND T.Cancel_TransactionID IS NULL) AS Balance " +
+                    "FROM SdReservations R WITH (NOLOCK) WHERE R.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND ISNULL(R.IsConference," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(false) +
+                    " AND ISNULL(R.ReservationStatusID,0) IN (" + (int)ReservationStatus.reserved + "," + (int)ReservationStatus.Confirmed + ")" +
+                    (pByArrivalDate ? " AND R.DateArrival>=@Date AND R.DateArrival<@Next" : " AND R.DateArrival<@Today") + " ORDER BY R.DateArrival,R.ReservationID");
+                DB.AddParameter("@Date", DbType.DateTime, pArrivalDate.Date);
+                DB.AddParameter("@Next", DbType.DateTime, pArrivalDate.Date.AddDays(1));
+                DB.AddParameter("@Today", DbType.DateTime, Methods.GetCurrentDate().Date);
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    while (await SQLdta.ReadAsync())
+                    {
+                        NoShowReservations lRes = new NoShowReservations
+                        {
+                            ReservationID = await DB.SQLGetId(SQLdta, 0), GuestName = await DB.SQLGetString(SQLdta, 1), RoomName = await DB.SQLGetString(SQLdta, 2), ReservationStatusID = await DB.SQLGetInt(SQLdta, 3),
+                            DateArrival = await DB.SQLGetDateTime(SQLdta, 4), DateDeparture = await DB.SQLGetDateTime(SQLdta, 5), Balance = await DB.SQLGetDecimal(SQLdta, 6)
+                        };
+                        // By balance: only those that still owe.
+                        if (!pByBalance || lRes.Balance > 0) lList.Add(lRes);
+                    }
+                }
+            }
+            return lList;
+        }
+
+        /// <summary>
+        /// Puts the uninvoiced transactions that pFilter (on T, the transaction, and R, its
+        /// reservation, with @From and @To) selects on invoices, one for each reservation, account
+        /// and contact.
+        /// </summary>
+        private static async Task<ResponseStruct> invoiceHistory(string pFilter, DateTime pFrom, DateTime pTo, int pUserID)
+        {
+            List<(int TranID, int ResID, int AccountID, int ContactID, DateTime ResDate)> lTrans = new List<(int, int, int, int, DateTime)>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT T.TransactionID,T.ReservationID,T.AccountID,T.ContactID,R.DateDepart FROM SdTransactions T WITH (NOLOCK) LEFT JOIN SdReservations R WITH (NOLOCK) ON R.ReservationID=T.ReservationID " +
+                    "WHERE T.Cancel_TransactionID IS NULL AND (T.ReservationID IS NOT NULL OR T.AccountID IS NOT NULL OR T.ContactID IS NOT NULL) AND " + pFilter +
+                    " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=T.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")" +
+                    " ORDER BY T.ReservationID,T.AccountID,T.ContactID,T.TransactionID");
+                DB.AddParameter("@From", DbType.DateTime, pFrom);
+                DB.AddParameter("@To", DbType.DateTime, pTo);
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    while (await SQLdta.ReadAsync())
+                        lTrans.Add((await DB.SQLGetId(SQLdta, 0), await DB.SQLGetId(SQLdta, 1), await DB.SQLGetId(SQLdta, 2), await DB.SQLGetId(SQLdta, 3), await SQLdta.IsDBNullAsync(4) ? Methods.GetCurrentDate() : await DB.SQLGetDateTime(SQLdta, 4)));
+                }
+            }
+            int lInvoices = 0;
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DbTransaction lTran = await DB.BeginTransaction();
+                foreach (var lGroup in lTrans.GroupBy(T => (T.ResID, T.AccountID, T.AccountID > 0 ? 0 : T.ContactID)))
+                {
+                    SdhInvoiceModel lInvoice = new SdhInvoiceModel(SdlCache.ActiveVenue?.VenueID ?? 0)
+                    {
+                        ReservationID = lGroup.Key.Item1, AccountID = lGroup.Key.Item2, ContactID = lGroup.Key.Item3, Comments = "Folio " + lGroup.Key.Item1
+                    };
+                    foreach (var lLine in lGroup) SdhInvoice.AddTransaction(ref lInvoice, lLine.TranID, DB, lTran);
+                    lInvoice = SdhInvoice.SaveInvoice(lInvoice, pUserID, lGroup.First().ResDate, out string lError, false, DB, lTran, false);
+                    if (lError.Length > 0)
+                    {
+                        lTran.Rollback();
+                        return new ResponseStruct { Result = false, CaptionText = "Invoice History", MessageText = lError };
+                    }
+                    lInvoices++;
+                }
+                lTran.Commit();
+            }
+            return new ResponseStruct { Result = true, ID = lInvoices, CaptionText = "Invoice History", MessageText = lInvoices + " invoice(s) created." };
+        }
+
+        private static async Task<bool> invoiceHistoryResult(string pFilter, DateTime pTo, int pUserID)
+        {
+            return (await invoiceHistory(pFilter, DateTime.MinValue, pTo, pUserID)).Result;
+        }
+
+        private static async Task<List<T>> loadCancelled<T>(bool pConference, bool pFutureOnly) where T : new()
+        {
+            List<T> lList = new List<T>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT R.ReservationID,(SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID)," +
+                    (pConference ? "R.GroupName" : "(SELECT P.Name FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID=R.ProductID)") + ",R.DateArrival,R.DateDepart,R.CancelDate,R.CancelReason," +
+                    "(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=R.ReservationID AND T.Cancel_TransactionID IS NULL) FROM SdReservations R WITH (NOLOCK) " +
+                    "WHERE R.IsActive=" + DatabaseHandler.SQLBoolean(false) + " AND R.CancelDate IS NOT NULL AND ISNULL(R.IsConference," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(pConference) +
+                    (pFutureOnly ? " AND R.DateArrival>=@Today" : "") + " ORDER BY R.DateArrival,R.ReservationID");
+                DB.AddParameter("@Today", DbType.DateTime, Methods.GetCurrentDate().Date);
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    while (await SQLdta.ReadAsync())
+                    {
+                        object lItem = new T();
+                        int lID = await DB.SQLGetId(SQLdta, 0);
+                        string lGuest = await DB.SQLGetString(SQLdta, 1), lName = await DB.SQLGetString(SQLdta, 2), lReason = await DB.SQLGetString(SQLdta, 6);
+                        DateTime lArrive = await DB.SQLGetDateTime(SQLdta, 3), lDepart = await DB.SQLGetDateTime(SQLdta, 4), lCancel = await DB.SQLGetDateTime(SQLdta, 5);
+                        decimal lBalance = await DB.SQLGetDecimal(SQLdta, 7);
+                        if (lItem is CancelledConference lConf)
+                        {
+                            lConf.ReservationID = lID; lConf.GuestName = lGuest; lConf.ConferenceName = lName; lConf.DateArrival = lArrive; lConf.DateDeparture = lDepart; lConf.CancelDate = lCancel; lConf.CancelReason = lReason; lConf.Balance = lBalance;
+                        }
+                        else if (lItem is CancelledReservations lRes)
+                        {
+                            lRes.ReservationID = lID; lRes.GuestName = lGuest; lRes.RoomName = lName; lRes.DateArrival = lArrive; lRes.DateDeparture = lDepart; lRes.CancelDate = lCancel; lRes.CancelReason = lReason; lRes.Balance = lBalance;
+                        }
+                        lList.Add((T)lItem);
+                    }
+                }
+            }
+            return lList;
+        }
+
+        private static async Task<bool> setResersUpdated(List<int> pResers, int pReservationStatusID, int pChannelID)
+        {
+            // The reservations of the channel at the status are marked as checked by the interface.
+            if (pResers == null || pResers.Count == 0) return false;
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE SdReservations SET IntChecked=" + DatabaseHandler.SQLBoolean(true) + " WHERE ReservationID IN (" + string.Join(",", pResers) + ")" +
+                    (pReservationStatusID >= 0 ? " AND ReservationStatusID=@Status" : "") + (pChannelID > 0 ? " AND ChannelID=@ChannelID" : ""));
+                DB.AddParameter("@Status", DbType.Int32, pReservationStatusID);
+                DB.AddParameter("@ChannelID", DbType.Int32, pChannelID);
+                return await DB.ExecuteNonQuery() > 0;
+            }
+        }
+
+        private static async Task addContact(SdhReservationModel pModel, int pContactID)
+        {
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                if (await DBUtils.Exists("SxReservationContacts", " WHERE ReservationID=" + pModel.ReservationID + " AND ContactID=" + pContactID, DB)) return;
+                DB.CreateCommand("INSERT INTO SxReservationContacts (ReservationID,ContactID) VALUES (@ResID,@ContactID)");
+                DB.AddParameter("@ResID", DbType.Int32, pModel.ReservationID);
+                DB.AddParameter("@ContactID", DbType.Int32, pContactID);
+                await DB.ExecuteNonQuery();
+            }
+            if (pModel.Contacts == null) pModel.Contacts = new List<SdlContactModel>();
+            pModel.Contacts.Add(new SdlContactModel(pModel.VenueID) { ContactID = pContactID });
+        }
+
+        private static async Task saveLegacyRemark(DownloadStruct pRequest, int pActiveUserID)
+        {
+            // The remark is added under the reservation's remarks.
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT Remarks FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID");
+                DB.AddParameter("@ResID", DbType.Int32, pRequest.ReservationID);
+                string lRemarks = DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
+                DB.CreateCommand("UPDATE SdReservations SET Remarks=@Remarks,UserID=@UserID WHERE ReservationID=@ResID");
+                DB.AddParameter("@Remarks", DbType.String, string.IsNullOrEmpty(lRemarks) ? pRequest.Remark : lRemarks + Environment.NewLine + pRequest.Remark);
+                DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                DB.AddParameter("@ResID", DbType.Int32, pRequest.ReservationID);
+                if (await DB.ExecuteNonQuery() == 0) throw new Exception("Reservation " + pRequest.ReservationID + " was not found");
+            }
+        }
+
+        #endregion
     }
 }

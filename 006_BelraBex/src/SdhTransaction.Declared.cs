@@ -5,6 +5,10 @@ using System;
 using Infrastructure.Common.Models;
 using System.Threading.Tasks;
 using System.Collections.Generic;
+using System.Data;
+using DatabaseHandlers;
+using Infrastructure.Common.Enums;
+using Infrastructure.Common.Utilities;
 
 namespace BelraBex
 {
@@ -18,7 +22,7 @@ namespace BelraBex
         /// </summary>
         public static string GetIsDepositString(string pTable)
         {
-            throw new NotImplementedException();
+            return "(" + pTable + ".IsDeposit=" + DatabaseHandler.SQLBoolean(true) + ")";
         }
     
 
@@ -27,7 +31,7 @@ namespace BelraBex
         /// </summary>
         public static Task<List<SdhTransactionModel>> getAllPaymentTransaction(SdhReservationModel pReservation)
         {
-            throw new NotImplementedException();
+            return LoadTransactions("WHERE SdTransactions.ReservationID=" + pReservation.ReservationID + " AND SdTransactions.PaymentTypeID IS NOT NULL AND SdTransactions.Cancel_TransactionID IS NULL ORDER BY SdTransactions.TransactionID");
         }
 
         /// <summary>
@@ -35,7 +39,7 @@ namespace BelraBex
         /// </summary>
         public static Task<List<SdhTransactionModel>> LoadPosTableTransactions(int pPosTabID)
         {
-            throw new NotImplementedException();
+            return LoadTransactions("WHERE SdTransactions.PosTabID=" + pPosTabID + " AND SdTransactions.Cancel_TransactionID IS NULL ORDER BY SdTransactions.TransactionID");
         }
 
         /// <summary>
@@ -43,7 +47,7 @@ namespace BelraBex
         /// </summary>
         private static decimal CalcTax(decimal amount, decimal taxPerc)
         {
-            throw new NotImplementedException();
+            return Math.Round(amount * taxPerc / 100m, 2, MidpointRounding.AwayFromZero);
         }
 
         /// <summary>
@@ -52,7 +56,7 @@ namespace BelraBex
         /// </summary>
         private static decimal CalcTax(decimal amount, int taxID, int productID, int rateNameID, DateTime dateEffective, out bool isExclusive, ref string taxLabel, decimal quantity, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            return CalcTax(amount, taxID, rateNameID, out isExclusive, ref taxLabel, quantity);
         }
 
         /// <summary>
@@ -61,7 +65,14 @@ namespace BelraBex
         /// </summary>
         private static decimal CalcTax(decimal amount, int taxID, int rateNameID, out bool isExclusive, ref string taxLabel, decimal quantity)
         {
-            throw new NotImplementedException();
+            // The rates hold prices with their tax in them: the tax is the part of amount that the
+            // percentage of the tax pTaxID adds, so 115 at 15% holds 15.
+            isExclusive = false;
+            TaxInfo lTax = (SdlCache.Taxes ?? new List<TaxInfo>()).Find(T => T.mTaxID == taxID);
+            if (lTax.mTaxID <= 0 || taxID <= 0) return 0;
+            if (!string.IsNullOrEmpty(lTax.mESDTaxCategoryCode)) taxLabel = lTax.mESDTaxCategoryCode;
+            decimal lPerc = (decimal)lTax.mPercentage;
+            return Math.Round(amount - amount / (1 + lPerc / 100m), 2, MidpointRounding.AwayFromZero);
         }
 
         /// <summary>
@@ -69,7 +80,16 @@ namespace BelraBex
         /// </summary>
         private static async Task<SdhTransactionModel> doSave(SdhTransactionModel pModel, DateTime pDateCreated, int pAccountID, int pReservationID, int pOriginalReservationID, int pProductID, int pPaymentTypeID, bool pIsCashSale, bool pIsQuote, bool pIsTransferred, bool pIsCreditNote, int pActiveUserID, bool pExcludeLevies, bool pIsEdit, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            if (pIsEdit && pModel.TransactionID > 0)
+            {
+                return await CreateFromEdit(pModel, pAccountID, pReservationID, pOriginalReservationID, pProductID, pPaymentTypeID, pIsCashSale, pIsQuote, pIsTransferred, pIsCreditNote, pActiveUserID, pExcludeLevies, DB, pDBTran);
+            }
+            if (pIsQuote)
+            {
+                return await InsertQuote(pModel, pDateCreated, pAccountID, pReservationID, pActiveUserID, DB, pDBTran);
+            }
+            return await saveTranQuote(pModel, false, pDateCreated, pAccountID, pReservationID, pOriginalReservationID, pProductID, pPaymentTypeID, pIsCashSale, pModel.IsCancelled, pIsTransferred,
+                pPaymentTypeID > 0 && SdlPaymentType.IsRefund(pPaymentTypeID), pActiveUserID, pExcludeLevies, true, DB, pDBTran);
         }
 
         /// <summary>
@@ -77,7 +97,7 @@ namespace BelraBex
         /// </summary>
         public static bool IsInvoiced(int pTransactionID, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            return DBUtils.Exists("SxInvoiceTransaction", " WHERE IsCancelled=" + DatabaseHandler.SQLBoolean(false) + " AND TransactionID=" + pTransactionID, DB, pDBTran).GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -85,7 +105,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> IsExported(int pTransactionID, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            return await DBUtils.Exists("SdTransactions", " WHERE Pastel_ExportID IS NOT NULL AND TransactionID=" + pTransactionID, DB, pDBTran);
         }
 
         /// <summary>
@@ -93,7 +113,13 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<SdhTransactionModel>> GetResGroupTrans(int pGroupResID, bool pInclGroupMembers = false, bool pOnlyUninvoiced = false)
         {
-            throw new NotImplementedException();
+            string lWhere = "WHERE SdTransactions.Cancel_TransactionID IS NULL AND (SdTransactions.ReservationID=" + pGroupResID +
+                (pInclGroupMembers ? " OR SdTransactions.ReservationID IN (SELECT R.ReservationID FROM SdReservations R WITH (NOLOCK) WHERE R.Group_ReservationID=" + pGroupResID + ")" : "") + ")";
+            if (pOnlyUninvoiced)
+            {
+                lWhere += " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=SdTransactions.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")";
+            }
+            return await LoadTransactions(lWhere + " ORDER BY SdTransactions.DateEffective,SdTransactions.TransactionID");
         }
 
         /// <summary>
@@ -101,7 +127,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<SdhTransactionModel>> GetSingleResTrans(int pResID)
         {
-            throw new NotImplementedException();
+            return await LoadTransactions("WHERE SdTransactions.ReservationID=" + pResID + " AND SdTransactions.Cancel_TransactionID IS NULL ORDER BY SdTransactions.DateEffective,SdTransactions.TransactionID");
         }
 
         /// <summary>
@@ -109,7 +135,8 @@ namespace BelraBex
         /// </summary>
         public static async Task<SdhTransactionModel> Load(int pTransactionID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            List<SdhTransactionModel> lList = await loadTransactions("WHERE SdTransactions.TransactionID=" + pTransactionID, null, pDB, pDBTran);
+            return lList.Count > 0 ? lList[0] : new SdhTransactionModel(SdlCache.ActiveVenue?.VenueID ?? 0);
         }
 
         /// <summary>
@@ -117,7 +144,33 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<SdhTransactionModel>> LoadTransactions(string pWhere, int pQuoteID = 0)
         {
-            throw new NotImplementedException();
+            if (pQuoteID > 0)
+            {
+                // The lines of a quote: what InsertQuote stored.
+                List<SdhTransactionModel> lLines = new List<SdhTransactionModel>();
+                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+                {
+                    DB.CreateCommand("SELECT QuoteTransactionID,Amount,DateCreated,LevyID,LevySource_TransactionID,RateNameID,UserID,ProductID,Quantity,UnitPrice,Comments,DateEffective,ReservationID,AccountID,Tax1,Tax1_TaxID FROM SdQuoteTransactions WITH (NOLOCK) WHERE QuoteID=@QuoteID ORDER BY QuoteTransactionID");
+                    DB.AddParameter("@QuoteID", DbType.Int32, pQuoteID);
+                    using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                    {
+                        while (await SQLdta.ReadAsync())
+                        {
+                            lLines.Add(new SdhTransactionModel(SdlCache.ActiveVenue?.VenueID ?? 0)
+                            {
+                                TransactionID = await DB.SQLGetId(SQLdta, 0), Amount = await DB.SQLGetDecimal(SQLdta, 1), DateCreated = await DB.SQLGetDateTime(SQLdta, 2),
+                                LevyID = await DB.SQLGetId(SQLdta, 3), LevySource_TransactionID = await DB.SQLGetId(SQLdta, 4), RateNameID = await DB.SQLGetId(SQLdta, 5),
+                                UserID = await DB.SQLGetId(SQLdta, 6), ProductID = await DB.SQLGetId(SQLdta, 7), Quantity = (short)await DB.SQLGetDecimal(SQLdta, 8),
+                                UnitPrice = await DB.SQLGetDecimal(SQLdta, 9), Comments = await DB.SQLGetString(SQLdta, 10), DateEffective = await DB.SQLGetDateTime(SQLdta, 11),
+                                ReservationID = await DB.SQLGetId(SQLdta, 12), AccountID = await DB.SQLGetId(SQLdta, 13), Tax1 = await DB.SQLGetDecimal(SQLdta, 14),
+                                Tax1ID = await DB.SQLGetId(SQLdta, 15), IsQoute = true, Saved = true
+                            });
+                        }
+                    }
+                }
+                return lLines;
+            }
+            return await loadTransactions(pWhere, null);
         }
 
         /// <summary>
@@ -125,7 +178,12 @@ namespace BelraBex
         /// </summary>
         public static decimal CalcReservationBalance(int pResID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT SUM(Amount) FROM SdTransactions WITH (NOLOCK) WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL");
+                DB.AddParameter("@ResID", DbType.Int32, pResID);
+                return DBUtils.SQLObjectGetDecimal(DB.ExecuteScalar().GetAwaiter().GetResult());
+            }
         }
 
         /// <summary>
@@ -133,7 +191,40 @@ namespace BelraBex
         /// </summary>
         private static async Task<SdhTransactionModel> InsertQuote(SdhTransactionModel pModel, DateTime pDateCreated, int pAccountID, int pReservationID, int pActiveUserID, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            pModel.TransactionID = await SdlSequence.GetNextValue("SdQuoteTransactions");
+            pModel.DateCreated = pDateCreated;
+            pModel.UserID = pActiveUserID;
+            IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
+            try
+            {
+                lDB.CreateCommand("INSERT INTO SdQuoteTransactions (QuoteTransactionID,QuoteID,Amount,DateCreated,LevyID,LevySource_TransactionID,RateNameID,UserID,ProductID,Quantity,UnitPrice,Comments,DateEffective,ReservationID,AccountID,Tax1,Tax1_TaxID) " +
+                    "VALUES (@ID,@QuoteID,@Amount,@DateCreated,@LevyID,@LevySource,@RateNameID,@UserID,@ProductID,@Quantity,@UnitPrice,@Comments,@DateEffective,@ReservationID,@AccountID,@Tax1,@TaxID)", pDBTran);
+                lDB.AddParameter("@ID", DbType.Int32, pModel.TransactionID);
+                // A quote line stands under the quote that the caller names as the reservation.
+                lDB.AddParameter("@QuoteID", DbType.Int32, DBUtils.SQLSetIdParm(pReservationID));
+                lDB.AddParameter("@Amount", DbType.Decimal, pModel.Amount);
+                lDB.AddParameter("@DateCreated", DbType.DateTime, pDateCreated);
+                lDB.AddParameter("@LevyID", DbType.Int32, DBUtils.SQLSetIdParm(pModel.LevyID));
+                lDB.AddParameter("@LevySource", DbType.Int32, DBUtils.SQLSetIdParm(pModel.LevySource_TransactionID));
+                lDB.AddParameter("@RateNameID", DbType.Int32, DBUtils.SQLSetIdParm(pModel.RateNameID));
+                lDB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                lDB.AddParameter("@ProductID", DbType.Int32, DBUtils.SQLSetIdParm(pModel.ProductID));
+                lDB.AddParameter("@Quantity", DbType.Decimal, (decimal)pModel.Quantity);
+                lDB.AddParameter("@UnitPrice", DbType.Decimal, pModel.UnitPrice);
+                lDB.AddParameter("@Comments", DbType.String, (object)pModel.Comments ?? DBNull.Value);
+                lDB.AddParameter("@DateEffective", DbType.DateTime, DBUtils.SQLSetDateTimeParm(pModel.DateEffective));
+                lDB.AddParameter("@ReservationID", DbType.Int32, DBUtils.SQLSetIdParm(pReservationID));
+                lDB.AddParameter("@AccountID", DbType.Int32, DBUtils.SQLSetIdParm(pAccountID));
+                lDB.AddParameter("@Tax1", DbType.Decimal, pModel.Tax1);
+                lDB.AddParameter("@TaxID", DbType.Int32, DBUtils.SQLSetIdParm(pModel.Tax1ID));
+                pModel.Saved = await lDB.ExecuteNonQuery() > 0;
+                pModel.IsQoute = true;
+            }
+            finally
+            {
+                if (DB == null) lDB.Dispose();
+            }
+            return pModel;
         }
 
         /// <summary>
@@ -141,7 +232,7 @@ namespace BelraBex
         /// </summary>
         private static bool IsActivitarActivity(SdhTransactionModel pTran)
         {
-            throw new NotImplementedException();
+            return pTran.ProductID > 0 && pTran.ReservationID > 0 && DBUtils.Exists("SdlProducts", " WHERE IsActivitarActivity=" + DatabaseHandler.SQLBoolean(true) + " AND ProductID=" + pTran.ProductID).GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -149,7 +240,17 @@ namespace BelraBex
         /// </summary>
         private static async Task<List<int>> IsAllOnInvoice(List<int> pTransIDs)
         {
-            throw new NotImplementedException();
+            List<int> lInvoiced = new List<int>();
+            if (pTransIDs == null || pTransIDs.Count == 0) return lInvoiced;
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT DISTINCT TransactionID FROM SxInvoiceTransaction WITH (NOLOCK) WHERE IsCancelled=" + DatabaseHandler.SQLBoolean(false) + " AND TransactionID IN (" + string.Join(",", pTransIDs) + ")");
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    while (await SQLdta.ReadAsync()) lInvoiced.Add(await DB.SQLGetId(SQLdta, 0));
+                }
+            }
+            return lInvoiced;
         }
 
         /// <summary>
@@ -157,7 +258,9 @@ namespace BelraBex
         /// </summary>
         private static bool PackageTranExist(int pProductID, int pReservationID, DateTime pDateEffective, bool pInclCancelled, int pOriginalReservationID, int pPackageID)
         {
-            throw new NotImplementedException();
+            string lWhere = " WHERE ProductID=" + pProductID + " AND (ReservationID=" + pReservationID + (pOriginalReservationID > 0 ? " OR Original_ReservationID=" + pOriginalReservationID : "") + ")" +
+                " AND CAST(DateEffective AS DATE)=CAST(@Date AS DATE)" + (pPackageID > 0 ? " AND PackageID=" + pPackageID : "") + (pInclCancelled ? "" : " AND Cancel_TransactionID IS NULL");
+            return DBUtils.Exists("SdTransactions", pDateEffective, lWhere).GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -165,7 +268,9 @@ namespace BelraBex
         /// </summary>
         public static async Task<SdhTransactionModel> SaveNewTransaction(SdhTransactionModel pModel, int pAccountID, int pReservationID, int pProductID, int pPaymentTypeID, bool pIsCashSale, int pActiveUserID)
         {
-            throw new NotImplementedException();
+            pModel.TransactionID = -1;
+            pModel = await doSave(pModel, Methods.GetCurrentDate(), pAccountID, pReservationID, pModel.OriginalReservationID, pProductID, pPaymentTypeID, pIsCashSale, false, pModel.IsTransferred, false, pActiveUserID, false, false);
+            return pModel.Saved ? pModel : null;
         }
 
         /// <summary>
@@ -181,7 +286,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<SdhTransactionModel> SaveExcludeLevy(SdhTransactionModel pModel, int pAccountID, int pReservationID, int pOriginalReservationID, int pProductID, int pPaymentTypeID, bool pIsCashSale, bool pIsTransferred, bool pIsQuote, bool pExcludeLevies, int pActiveUserID)
         {
-            throw new NotImplementedException();
+            return await doSave(pModel, Methods.GetCurrentDate(), pAccountID, pReservationID, pOriginalReservationID, pProductID, pPaymentTypeID, pIsCashSale, pIsQuote, pIsTransferred, false, pActiveUserID, pExcludeLevies, false);
         }
 
         /// <summary>
@@ -189,7 +294,10 @@ namespace BelraBex
         /// </summary>
         public static bool SaveReservationTransaction(ref SdhTransactionModel pModel, int pActiveUserID)
         {
-            throw new NotImplementedException();
+            SdhTransactionModel lModel = pModel;
+            SaveResTran(lModel, pActiveUserID, false).GetAwaiter().GetResult();
+            pModel = lModel;
+            return lModel.Saved;
         }
 
         /// <summary>
@@ -197,7 +305,9 @@ namespace BelraBex
         /// </summary>
         private static async Task SaveResTran(SdhTransactionModel pModel, int pUserID, bool pExcludeLevies, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            SdhTransactionModel lSaved = await doSave(pModel, Methods.GetCurrentDate(), pModel.AccountID, pModel.ReservationID, pModel.OriginalReservationID, pModel.ProductID, pModel.PaymentTypeID, pModel.IsCashSale, false, pModel.IsTransferred, false, pUserID, pExcludeLevies, false, pDB, pDBTran);
+            pModel.TransactionID = lSaved.TransactionID;
+            pModel.Saved = lSaved.Saved;
         }
 
         /// <summary>
@@ -205,7 +315,23 @@ namespace BelraBex
         /// </summary>
         public static async Task TransferTrans(int pTransactionID, int pReservationID, int pActiveUserID)
         {
-            throw new NotImplementedException();
+            int lFromResID;
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT ReservationID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=@ID");
+                DB.AddParameter("@ID", DbType.Int32, pTransactionID);
+                lFromResID = DBUtils.SQLObjectGetId(await DB.ExecuteScalar());
+                // The transaction and its levies move; the reservation it came from is kept.
+                DB.CreateCommand("UPDATE SdTransactions SET ReservationID=@ResID,ContactID=(SELECT R.ContactID FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=@ResID),IsTransferred=" + DatabaseHandler.SQLBoolean(true) +
+                    ",TransferedFrom_ReservationID=@FromResID,DateChanged=@Date,Change_UserID=@UserID WHERE (TransactionID=@ID OR LevySource_TransactionID=@ID) AND Cancel_TransactionID IS NULL");
+                DB.AddParameter("@ResID", DbType.Int32, pReservationID);
+                DB.AddParameter("@FromResID", DbType.Int32, DBUtils.SQLSetIdParm(lFromResID));
+                DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
+                DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                DB.AddParameter("@ID", DbType.Int32, pTransactionID);
+                await DB.ExecuteNonQuery();
+            }
+            await UpdateBalances(new List<int> { lFromResID, pReservationID });
         }
 
         /// <summary>
@@ -213,7 +339,17 @@ namespace BelraBex
         /// </summary>
         public static async Task<SdhTransactionModel> UpdateAccountID(SdhTransactionModel pTran, int pAccountID, int pActiveUserID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE SdTransactions SET AccountID=@AccountID,Original_AccountID=ISNULL(Original_AccountID,AccountID),DateChanged=@Date,Change_UserID=@UserID WHERE TransactionID=@ID OR LevySource_TransactionID=@ID");
+                DB.AddParameter("@AccountID", DbType.Int32, DBUtils.SQLSetIdParm(pAccountID));
+                DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
+                DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                DB.AddParameter("@ID", DbType.Int32, pTran.TransactionID);
+                await DB.ExecuteNonQuery();
+            }
+            if (pTran.ReservationID > 0) await UpdateBalances(pTran.ReservationID);
+            return await Load(pTran.TransactionID);
         }
 
         /// <summary>
@@ -221,7 +357,20 @@ namespace BelraBex
         /// </summary>
         public static async Task UpdateBalances(int pResID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            if (pResID <= 0) return;
+            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
+            try
+            {
+                // What the guest owes and what accounts owe, each the sum of the valid transactions.
+                DB.CreateCommand("UPDATE SdReservations SET BalanceGuest=(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=@ResID AND T.Cancel_TransactionID IS NULL AND T.AccountID IS NULL)," +
+                    "BalanceCompany=(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=@ResID AND T.Cancel_TransactionID IS NULL AND T.AccountID IS NOT NULL) WHERE ReservationID=@ResID", pDBTran);
+                DB.AddParameter("@ResID", DbType.Int32, pResID);
+                await DB.ExecuteNonQuery();
+            }
+            finally
+            {
+                if (pDB == null) DB.Dispose();
+            }
         }
 
         /// <summary>
@@ -229,7 +378,7 @@ namespace BelraBex
         /// </summary>
         public static async Task UpdateBalances(List<int> pResIDs)
         {
-            throw new NotImplementedException();
+            foreach (int lResID in new HashSet<int>(pResIDs)) await UpdateBalances(lResID);
         }
 
         /// <summary>
@@ -237,7 +386,7 @@ namespace BelraBex
         /// </summary>
         private static async Task UpdateCommPaid(bool pPaid, int pTransactionID, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            await runUpdate("UPDATE SdTransactions SET CommissionPaid=" + (pPaid ? 1 : 0) + " WHERE TransactionID=" + pTransactionID, DB, pDBTran);
         }
 
         /// <summary>
@@ -245,7 +394,7 @@ namespace BelraBex
         /// </summary>
         private static async Task UpdateRefunCancellationID(int pTransactionID, int pCancelTransactionID, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            await runUpdate("UPDATE SdTransactions SET Cancellation_TransactionID=" + pCancelTransactionID + " WHERE TransactionID=" + pTransactionID, DB, pDBTran);
         }
 
         /// <summary>
@@ -253,7 +402,10 @@ namespace BelraBex
         /// </summary>
         public static double calcTaxPercentage(decimal pTax, decimal pAmount)
         {
-            throw new NotImplementedException();
+            // The tax as a percentage of the amount without it: 15 of 115 is 15%.
+            decimal lExcl = pAmount - pTax;
+            if (lExcl == 0) return 0;
+            return Math.Round((double)(pTax / lExcl * 100m), 2);
         }
 
         /// <summary>
@@ -261,7 +413,19 @@ namespace BelraBex
         /// </summary>
         private static async Task<int> checkForCommission(int pTransactionID, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
+            try
+            {
+                lDB.CreateCommand("SELECT Comm_TransactionID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + pTransactionID, pDBTran);
+                int lCommID = DBUtils.SQLObjectGetId(await lDB.ExecuteScalar());
+                if (lCommID <= 0) return 0;
+                lDB.CreateCommand("SELECT TransactionID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + lCommID + " AND Cancel_TransactionID IS NULL", pDBTran);
+                return DBUtils.SQLGetObjectZeroId(await lDB.ExecuteScalar());
+            }
+            finally
+            {
+                if (DB == null) lDB.Dispose();
+            }
         }
 
         /// <summary>
@@ -269,7 +433,13 @@ namespace BelraBex
         /// </summary>
         private static async Task<int> getProductTypeTypeID(SdhTransactionModel pModel)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT PT.ProductTypeType FROM SdlProducts P WITH (NOLOCK) INNER JOIN SdlProductTypes PT WITH (NOLOCK) ON PT.ProductTypeID=P.ProductTypeID WHERE P.ProductID=@ProductID");
+                DB.AddParameter("@ProductID", DbType.Int32, pModel.ProductID);
+                object lValue = await DB.ExecuteScalar();
+                return lValue == null || lValue == DBNull.Value ? -1 : Convert.ToInt32(lValue);
+            }
         }
 
         /// <summary>
@@ -277,7 +447,8 @@ namespace BelraBex
         /// </summary>
         private static bool mustEditPayment(SdhTransactionModel pModel, SdhTransactionModel pTran)
         {
-            throw new NotImplementedException();
+            return pModel.Amount != pTran.Amount || pModel.PaymentTypeID != pTran.PaymentTypeID || pModel.DateEffective != pTran.DateEffective ||
+                pModel.AccountID != pTran.AccountID || pModel.ReservationID != pTran.ReservationID || (pModel.Comments ?? "") != (pTran.Comments ?? "");
         }
 
         /// <summary>
@@ -285,7 +456,25 @@ namespace BelraBex
         /// </summary>
         private static async Task<bool> updatePayment(SdhTransactionModel pModel, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
+            try
+            {
+                lDB.CreateCommand("UPDATE SdTransactions SET Amount=@Amount,PaymentTypeID=@PaymentTypeID,DateEffective=@DateEffective,Comments=@Comments,DateChanged=@DateChanged,ChangeReason=@Reason WHERE TransactionID=@ID AND Cancel_TransactionID IS NULL", pDBTran);
+                lDB.AddParameter("@Amount", DbType.Decimal, pModel.Amount);
+                lDB.AddParameter("@PaymentTypeID", DbType.Int32, DBUtils.SQLSetIdParm(pModel.PaymentTypeID));
+                lDB.AddParameter("@DateEffective", DbType.DateTime, DBUtils.SQLSetDateTimeParm(pModel.DateEffective));
+                lDB.AddParameter("@Comments", DbType.String, (object)pModel.Comments ?? DBNull.Value);
+                lDB.AddParameter("@DateChanged", DbType.DateTime, Methods.GetCurrentDate());
+                lDB.AddParameter("@Reason", DbType.String, (object)pModel.ChangeReason ?? DBNull.Value);
+                lDB.AddParameter("@ID", DbType.Int32, pModel.TransactionID);
+                bool lDone = await lDB.ExecuteNonQuery() > 0;
+                if (lDone) await UpdateBalances(pModel.ReservationID, lDB, pDBTran);
+                return lDone;
+            }
+            finally
+            {
+                if (DB == null) lDB.Dispose();
+            }
         }
 
         /// <summary>
@@ -293,7 +482,19 @@ namespace BelraBex
         /// </summary>
         private static async Task updateReceiptID(int pReceiptID, int pTransactionID, string pComments, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
+            try
+            {
+                lDB.CreateCommand("UPDATE SdTransactions SET ReceiptID=@ReceiptID,Comments=@Comments WHERE TransactionID=@ID", pDBTran);
+                lDB.AddParameter("@ReceiptID", DbType.Int32, DBUtils.SQLSetIdParm(pReceiptID));
+                lDB.AddParameter("@Comments", DbType.String, (object)pComments ?? DBNull.Value);
+                lDB.AddParameter("@ID", DbType.Int32, pTransactionID);
+                await lDB.ExecuteNonQuery();
+            }
+            finally
+            {
+                if (DB == null) lDB.Dispose();
+            }
         }
 
         /// <summary>
@@ -301,7 +502,11 @@ namespace BelraBex
         /// </summary>
         private static async Task<int> GetPosRevenueID(int pTransactionID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT RevenueCentreID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + pTransactionID);
+                return DBUtils.SQLObjectGetId(await DB.ExecuteScalar());
+            }
         }
 
         /// <summary>
@@ -309,7 +514,12 @@ namespace BelraBex
         /// </summary>
         private static decimal GetRRPAmount(int pProductID)
         {
-            throw new NotImplementedException();
+            if (pProductID <= 0) return 0;
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT RRP FROM SdlProducts WITH (NOLOCK) WHERE ProductID=" + pProductID);
+                return DBUtils.SQLObjectGetDecimal(DB.ExecuteScalar().GetAwaiter().GetResult());
+            }
         }
 
         /// <summary>
@@ -317,7 +527,10 @@ namespace BelraBex
         /// </summary>
         private static void GetTransRevenueCenter(string pPOSTerminalID, int pCategoryID, int pSubCategoryID, ref int pRevenueCentreID, ref int pMainTerminalRevenueCentreID, string pTerminalID)
         {
-            throw new NotImplementedException();
+            // The revenue centre that the category has on the sale's terminal, else the terminal's own; the
+            // main terminal's the same way.
+            pRevenueCentreID = getRevenueCentre(pPOSTerminalID, pCategoryID, pSubCategoryID);
+            pMainTerminalRevenueCentreID = getRevenueCentre(pTerminalID, pCategoryID, pSubCategoryID);
         }
 
         /// <summary>
@@ -325,7 +538,19 @@ namespace BelraBex
         /// </summary>
         private static async Task<TransactionInsertData> GetTransactionInsertData(SdhTransactionModel pModel, int pPaymentID, bool pIsQuote)
         {
-            throw new NotImplementedException();
+            if (!pIsQuote) pModel.TransactionID = await SdlSequence.GetNextValue("SdTransactions");
+            pModel.PaymentTypeID = pPaymentID;
+            List<SqlParamaterStruct> lParams = new List<SqlParamaterStruct>();
+            foreach (var lColumn in mColumns)
+            {
+                if (lColumn.Get == null) continue;
+                lParams.Add(new SqlParamaterStruct { Name = "@" + lColumn.Name, Type = lColumn.Type, Value = lColumn.Get(pModel) ?? DBNull.Value });
+            }
+            return new TransactionInsertData
+            {
+                InsertStr = "INSERT INTO SdTransactions (" + string.Join(",", lParams.ConvertAll(P => P.Name.Substring(1))) + ") VALUES (" + string.Join(",", lParams.ConvertAll(P => P.Name)) + ")",
+                ParamaterList = lParams
+            };
         }
 
         /// <summary>
@@ -333,7 +558,15 @@ namespace BelraBex
         /// </summary>
         private static async Task<SdhTransactionModel> CreateFromEdit(SdhTransactionModel pModel, int pAccountID, int pReservationID, int pOriginalReservationID, int pProductID, int pPaymentTypeID, bool pIsCashSale, bool pIsQuote, bool pIsTransferred, bool pIsCreditNote, int pActiveUserID, bool pExcludeLevies, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            // The edited transaction is cancelled and its edit saved as a new one that keeps the
+            // creation date of the first.
+            SdhTransactionModel lOld = await Load(pModel.TransactionID, DB, pDBTran);
+            await runUpdate("UPDATE SdTransactions SET Cancel_TransactionID=" + lOld.TransactionID + ",DateChanged=" + "'" + Methods.GetCurrentDate().ToString("yyyy-MM-dd HH:mm:ss") + "'" +
+                ",Change_UserID=" + DBUtils.SQLSetIdStr(pActiveUserID) + " WHERE (TransactionID=" + lOld.TransactionID + " OR LevySource_TransactionID=" + lOld.TransactionID + ") AND Cancel_TransactionID IS NULL", DB, pDBTran);
+            pModel.SaveIsCreateFromEdit = true;
+            pModel.TransactionID = -1;
+            pModel.ChangeTransactionID = lOld.TransactionID;
+            return await doSave(pModel, lOld.DateCreated, pAccountID, pReservationID, pOriginalReservationID, pProductID, pPaymentTypeID, pIsCashSale, pIsQuote, pIsTransferred, pIsCreditNote, pActiveUserID, pExcludeLevies, false, DB, pDBTran);
         }
 
         /// <summary>
@@ -341,7 +574,7 @@ namespace BelraBex
         /// </summary>
         private static async Task ReAllocateModifierTransactions(int pPosTabID, int pTransactionID, int pCancelTransactionID, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            await runUpdate("UPDATE SdTransactions SET Modifier_TransactionID=" + pCancelTransactionID + " WHERE PosTabID=" + pPosTabID + " AND Modifier_TransactionID=" + pTransactionID, DB, pDBTran);
         }
 
         /// <summary>
@@ -349,7 +582,24 @@ namespace BelraBex
         /// </summary>
         private static async Task<bool> SaveChannelComms(SdhTransactionModel pTran)
         {
-            throw new NotImplementedException();
+            // The channel's commission on an accommodation charge is booked as a commission expense (2)
+            // on the reservation, at the channel's percentage.
+            decimal lPerc;
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT C.CommissionPerc FROM SdReservations R WITH (NOLOCK) INNER JOIN SdlChannels C WITH (NOLOCK) ON C.ChannelID=R.ChannelID WHERE R.ReservationID=" + pTran.ReservationID);
+                lPerc = DBUtils.SQLObjectGetDecimal(await DB.ExecuteScalar());
+            }
+            if (lPerc <= 0 || pTran.Amount == 0) return false;
+            SdhTransactionModel lComm = new SdhTransactionModel(pTran.VenueID, TransactionTypes.EXPENSE)
+            {
+                ExpenseTypeID = 2, Amount = -Math.Round(pTran.Amount * lPerc / 100m, 2, MidpointRounding.AwayFromZero), Quantity = 1,
+                ReservationID = pTran.ReservationID, ContactID = pTran.ContactID, AccountID = pTran.AccountID, DateEffective = pTran.DateEffective, BankDate = pTran.DateEffective, RevenueCentreID = 0
+            };
+            await insertTransaction(lComm);
+            await runUpdate("UPDATE SdTransactions SET Comm_TransactionID=" + lComm.TransactionID + " WHERE TransactionID=" + pTran.TransactionID, null, null);
+            await UpdateBalances(pTran.ReservationID);
+            return true;
         }
 
         /// <summary>
@@ -357,7 +607,16 @@ namespace BelraBex
         /// </summary>
         public static async Task AddGratuity(SdhTransactionModel pPayment, decimal pAmount)
         {
-            throw new NotImplementedException();
+            // The tip comes in with the payment pPayment, for the payment's user: a line of the
+            // same payment type beside it, linked to it.
+            SdhTransactionModel lTip = new SdhTransactionModel(pPayment.VenueID, TransactionTypes.DayEnd)
+            {
+                PaymentTypeID = pPayment.PaymentTypeID, Amount = -Math.Abs(pAmount), Quantity = 1, PosTabID = pPayment.PosTabID, ReservationID = pPayment.ReservationID,
+                AccountID = pPayment.AccountID, ContactID = pPayment.ContactID, UserID = pPayment.UserID, Tip_UserID = pPayment.Tip_UserID > 0 ? pPayment.Tip_UserID : pPayment.UserID,
+                DateEffective = Methods.GetCurrentDate(), BankDate = Methods.GetCurrentDate(), DateCreated = Methods.GetCurrentDate(), TerminalID = pPayment.TerminalID,
+                POSTerminalID = pPayment.POSTerminalID, Comments = "Gratuity", RevenueCentreID = pPayment.RevenueCentreID
+            };
+            await insertTransaction(lTip);
         }
 
         /// <summary>
@@ -365,7 +624,9 @@ namespace BelraBex
         /// </summary>
         public static Task<bool> GroupAccomChargeExist(SdhReservationModel pRes)
         {
-            throw new NotImplementedException();
+            int lGroupID = pRes.GroupReservationFolio > 0 ? pRes.GroupReservationFolio : pRes.ReservationID;
+            return DBUtils.Exists("SdTransactions", " WHERE Cancel_TransactionID IS NULL AND ProductTypeType=" + (int)ProductTypeTypes.Accommodation +
+                " AND (ReservationID=" + lGroupID + " OR ReservationID IN (SELECT R.ReservationID FROM SdReservations R WITH (NOLOCK) WHERE R.Group_ReservationID=" + lGroupID + "))");
         }
 
         /// <summary>
@@ -373,7 +634,7 @@ namespace BelraBex
         /// </summary>
         public static Task TransferAccountTransactions(int pResID, int pOldAccountID, int pNewAccountID, int pActiveUserID)
         {
-            throw new NotImplementedException();
+            return transferAccountTransactions(pResID, pOldAccountID, pNewAccountID, pActiveUserID);
         }
 
         /// <summary>
@@ -381,7 +642,7 @@ namespace BelraBex
         /// </summary>
         public static Task<bool> CreateRefund(int pResID, int pAccountID, decimal pAmount, int pRefundTypeID, int pActiveUserID, string pTerminalID, int pConfID, int pOriginalTranID)
         {
-            throw new NotImplementedException();
+            return createRefund(pResID, pAccountID, pAmount, pRefundTypeID, pActiveUserID, pTerminalID, pConfID, pOriginalTranID);
         }
 
         /// <summary>
@@ -389,7 +650,7 @@ namespace BelraBex
         /// </summary>
         public static Task CreateCancellationFee(int pResID, int pAccountID, decimal pAmount, int pActiveUserID, string pTerminalID, int pConfID, int pCancellationTransID)
         {
-            throw new NotImplementedException();
+            return createCancellationFee(pResID, pAccountID, pAmount, pActiveUserID, pTerminalID, pConfID, pCancellationTransID);
         }
 
         /// <summary>
@@ -397,7 +658,7 @@ namespace BelraBex
         /// </summary>
         public static Task<List<RefundTransactions>> GetRefundTransactions(int pResID)
         {
-            throw new NotImplementedException();
+            return loadRefundTransactions("P.ReservationID=@ID", pResID, true);
         }
 
         /// <summary>
@@ -405,7 +666,7 @@ namespace BelraBex
         /// </summary>
         public static Task<List<RefundTransactions>> GetRefundTransactions(bool pIncludeProcessed)
         {
-            throw new NotImplementedException();
+            return loadRefundTransactions("1=1", 0, pIncludeProcessed);
         }
 
         /// <summary>
@@ -413,7 +674,7 @@ namespace BelraBex
         /// </summary>
         public static Task<List<RefundTransactions>> GetRefundedTransactions(int pPaymentTranID)
         {
-            throw new NotImplementedException();
+            return loadRefundedTransactions(pPaymentTranID);
         }
 
         /// <summary>
@@ -421,7 +682,9 @@ namespace BelraBex
         /// </summary>
         public static Task<decimal> GetRefundReservationBalance(int pResID)
         {
-            throw new NotImplementedException();
+            // A reservation in credit (its payments above its charges) can have the credit refunded.
+            decimal lBalance = CalcReservationBalance(pResID);
+            return Task.FromResult(lBalance < 0 ? -lBalance : 0m);
         }
 
         /// <summary>
@@ -429,7 +692,7 @@ namespace BelraBex
         /// </summary>
         public static Task<int> CountTransactionsToFix()
         {
-            throw new NotImplementedException();
+            return DBUtils.CountRows("SdTransactions", mToFixWhere);
         }
 
         /// <summary>
@@ -437,7 +700,325 @@ namespace BelraBex
         /// </summary>
         public static Task<bool> FixTransactions(int pActiveUserID)
         {
-            throw new NotImplementedException();
+            return fixTransactions(pActiveUserID);
         }
+
+        #region Columns and helpers of the bodies above
+
+        /// <summary>
+        /// A column of SdTransactions: how it is read into a model and written from one.
+        /// </summary>
+        private class TranColumn
+        {
+            public string Name;
+            public DbType Type;
+            public Func<SdhTransactionModel, object> Get;
+            public Action<SdhTransactionModel, object> Set;
+        }
+
+        internal static object id(int pID) => pID > 0 ? (object)pID : null;
+        internal static object date(DateTime pDate) => pDate <= new DateTime(1900, 1, 1) ? null : (object)pDate;
+        internal static int toID(object pValue) => pValue == null || pValue == DBNull.Value ? 0 : Convert.ToInt32(pValue);
+        internal static decimal toDec(object pValue) => pValue == null || pValue == DBNull.Value ? 0 : Convert.ToDecimal(pValue);
+        internal static DateTime toDate(object pValue) => pValue == null || pValue == DBNull.Value ? DateTime.MinValue : Convert.ToDateTime(pValue);
+        internal static bool toBool(object pValue) => pValue != null && pValue != DBNull.Value && Convert.ToBoolean(pValue);
+        internal static string toStr(object pValue) => pValue == null || pValue == DBNull.Value ? "" : pValue.ToString();
+
+        private static TranColumn col(string pName, DbType pType, Func<SdhTransactionModel, object> pGet, Action<SdhTransactionModel, object> pSet)
+        {
+            return new TranColumn { Name = pName, Type = pType, Get = pGet, Set = pSet };
+        }
+
+        /// <summary>
+        /// The columns that a transaction is stored in; Cancel_TransactionID is only read (a cancel
+        /// writes it), TransactionID is written from the model.
+        /// </summary>
+        private static readonly List<TranColumn> mColumns = new List<TranColumn>
+        {
+            col("TransactionID", DbType.Int32, M => M.TransactionID, null),
+            col("VenueID", DbType.Int32, M => id(M.VenueID), (M, V) => M.VenueID = toID(V)),
+            col("AccountID", DbType.Int32, M => id(M.AccountID), (M, V) => M.AccountID = toID(V)),
+            col("ReservationID", DbType.Int32, M => id(M.ReservationID), (M, V) => M.ReservationID = toID(V)),
+            col("Original_ReservationID", DbType.Int32, M => id(M.OriginalReservationID), (M, V) => M.OriginalReservationID = toID(V)),
+            col("ContactID", DbType.Int32, M => id(M.ContactID), (M, V) => M.ContactID = toID(V)),
+            col("ProductID", DbType.Int32, M => id(M.ProductID), (M, V) => M.ProductID = toID(V)),
+            col("PaymentTypeID", DbType.Int32, M => id(M.PaymentTypeID), (M, V) => M.PaymentTypeID = toID(V)),
+            col("ExpenseTypeID", DbType.Int32, M => id(M.ExpenseTypeID), (M, V) => M.ExpenseTypeID = toID(V)),
+            col("Amount", DbType.Decimal, M => M.Amount, (M, V) => M.Amount = toDec(V)),
+            col("Tax1", DbType.Decimal, M => M.Tax1, (M, V) => M.Tax1 = toDec(V)),
+            col("Tax1Perc", DbType.Decimal, M => (decimal)M.Tax1Perc, (M, V) => M.Tax1Perc = (double)toDec(V)),
+            col("Tax1_TaxID", DbType.Int32, M => id(M.Tax1ID), (M, V) => M.Tax1ID = toID(V)),
+            col("TaxLabel", DbType.String, M => M.TaxLabel, (M, V) => M.TaxLabel = toStr(V)),
+            col("Quantity", DbType.Decimal, M => (decimal)M.Quantity, (M, V) => M.Quantity = (short)toDec(V)),
+            col("UnitPrice", DbType.Decimal, M => M.UnitPrice, (M, V) => M.UnitPrice = toDec(V)),
+            col("CostPrice", DbType.Decimal, M => M.CostPrice, (M, V) => M.CostPrice = toDec(V)),
+            col("DateCreated", DbType.DateTime, M => date(M.DateCreated), (M, V) => M.DateCreated = toDate(V)),
+            col("DateEffective", DbType.DateTime, M => date(M.DateEffective), (M, V) => M.DateEffective = toDate(V)),
+            col("BankDate", DbType.DateTime, M => date(M.BankDate) ?? date(M.DateCreated), (M, V) => M.BankDate = toDate(V)),
+            col("Comments", DbType.String, M => M.Comments, (M, V) => M.Comments = toStr(V)),
+            col("UserID", DbType.Int32, M => id(M.UserID), (M, V) => M.UserID = toID(V)),
+            col("Cancel_TransactionID", DbType.Int32, null, (M, V) => { M.CancelTransactionID = toID(V); M.IsCancelled = M.CancelTransactionID > 0; }),
+            col("Conf_ReservationID", DbType.Int32, M => id(M.ConfResID), (M, V) => M.ConfResID = toID(V)),
+            col("LevyID", DbType.Int32, M => id(M.LevyID), (M, V) => M.LevyID = toID(V)),
+            col("LevySource_TransactionID", DbType.Int32, M => id(M.LevySource_TransactionID), (M, V) => M.LevySource_TransactionID = toID(V)),
+            col("IsDeposit", DbType.Boolean, M => M.IsDeposit, (M, V) => M.IsDeposit = toBool(V)),
+            col("IsCashSale", DbType.Boolean, M => M.IsCashSale, (M, V) => M.IsCashSale = toBool(V)),
+            col("IsTransferred", DbType.Boolean, M => M.IsTransferred, (M, V) => M.IsTransferred = toBool(V)),
+            col("IsLongStay", DbType.Boolean, M => M.IsLongStay, (M, V) => M.IsLongStay = toBool(V)),
+            col("IsOpenBalance", DbType.Boolean, M => M.IsOpenBalance, (M, V) => M.IsOpenBalance = toBool(V)),
+            col("Original_AccountID", DbType.Int32, M => id(M.OriginalAccountID), (M, V) => M.OriginalAccountID = toID(V)),
+            col("RateNameID", DbType.Int32, M => id(M.RateNameID), (M, V) => M.RateNameID = toID(V)),
+            col("RateType", DbType.Int32, M => M.RateType, (M, V) => M.RateType = toID(V)),
+            col("PosTabID", DbType.Int32, M => id(M.PosTabID), (M, V) => M.PosTabID = toID(V)),
+            col("CategoryID", DbType.Int32, M => id(M.CategoryID), (M, V) => M.CategoryID = toID(V)),
+            col("SubCategoryID", DbType.Int32, M => id(M.SubCategoryID), (M, V) => M.SubCategoryID = toID(V)),
+            col("MainCategoryID", DbType.Int32, M => id(M.MainCategoryID), (M, V) => M.MainCategoryID = toID(V)),
+            col("MainSubCategoryID", DbType.Int32, M => id(M.MainSubCategoryID), (M, V) => M.MainSubCategoryID = toID(V)),
+            col("RevenueCentreID", DbType.Int32, M => id(M.RevenueCentreID), (M, V) => M.RevenueCentreID = toID(V)),
+            col("MainTerminalRevenueCentreID", DbType.Int32, M => id(M.MainTerminalRevenueCentreID), (M, V) => M.MainTerminalRevenueCentreID = toID(V)),
+            col("TerminalID", DbType.String, M => string.IsNullOrEmpty(M.TerminalID) ? null : M.TerminalID, (M, V) => M.TerminalID = toStr(V)),
+            col("POSTerminalIDs", DbType.String, M => M.POSTerminalID, (M, V) => M.POSTerminalID = toStr(V)),
+            col("Pastel_ExportID", DbType.Int32, M => id(M.Pastel_ExportID), (M, V) => M.Pastel_ExportID = toID(V)),
+            col("Refund_TransactionID", DbType.Int32, M => id(M.RefundID), (M, V) => M.RefundID = toID(V)),
+            col("Cancellation_TransactionID", DbType.Int32, M => id(M.CancellationID), (M, V) => M.CancellationID = toID(V)),
+            col("Comm_TransactionID", DbType.Int32, M => id(M.CommTransID), (M, V) => M.CommTransID = toID(V)),
+            col("CommissionPaid", DbType.Int32, M => M.CommissionPaid ? 1 : 0, (M, V) => M.CommissionPaid = toID(V) != 0),
+            col("CreditNote_InvoiceID", DbType.Int32, M => id(M.CreditNote_InvoiceID), (M, V) => M.CreditNote_InvoiceID = toID(V)),
+            col("ProductTypeType", DbType.Int32, M => (int)M.ProductTypeType, (M, V) => M.ProductTypeType = (ProductTypeTypes)toID(V)),
+            col("ReceiptID", DbType.Int32, M => id(M.ReceiptID), (M, V) => M.ReceiptID = toID(V)),
+            col("CashUpNumber", DbType.Int32, M => id(M.CashUpNumber), (M, V) => M.CashUpNumber = toID(V)),
+            col("InHouse_DayEnd", DbType.Int32, M => id(M.InHouse_DayEnd), (M, V) => M.InHouse_DayEnd = toID(V)),
+            col("Debtors_DayEnd", DbType.Int32, M => id(M.Debtors_DayEnd), (M, V) => M.Debtors_DayEnd = toID(V)),
+            col("ChangeReason", DbType.String, M => M.ChangeReason, (M, V) => M.ChangeReason = toStr(V)),
+            col("DateChanged", DbType.DateTime, M => date(M.DateChanged), (M, V) => M.DateChanged = toDate(V)),
+            col("Change_UserID", DbType.Int32, M => id(M.ChangeByUserID), (M, V) => M.ChangeByUserID = toID(V)),
+            col("ForexAmount", DbType.Decimal, M => M.ForexAmount, (M, V) => M.ForexAmount = toDec(V)),
+            col("ForexCurrencyID", DbType.Int32, M => id(M.ForexCurrencyID), (M, V) => M.ForexCurrencyID = toID(V)),
+            col("ForexSymbol", DbType.String, M => M.ForexSymbol, (M, V) => M.ForexSymbol = toStr(V)),
+            col("POSComment", DbType.String, M => M.POSComment, (M, V) => M.POSComment = toStr(V)),
+            col("StorageAreaID", DbType.Int32, M => id(M.StorageAreaID), (M, V) => M.StorageAreaID = toID(V)),
+            col("RetainedCreditSource_TransactionID", DbType.Int32, M => id(M.RetainedCreditSource_TransactionID), (M, V) => M.RetainedCreditSource_TransactionID = toID(V)),
+            col("Room_ProductID", DbType.Int32, M => id(M.Room_ProductID), (M, V) => M.Room_ProductID = toID(V)),
+            col("PackageID", DbType.Int32, M => id(M.PackageID), (M, V) => M.PackageID = toID(V)),
+            col("Adults", DbType.Int32, M => (int)M.Adults, (M, V) => M.Adults = (short)toID(V)),
+            col("IsPOSDouble", DbType.Boolean, M => M.IsPOSDouble, (M, V) => M.IsPOSDouble = toBool(V)),
+            col("Tip_UserID", DbType.Int32, M => id(M.Tip_UserID), (M, V) => M.Tip_UserID = toID(V)),
+            col("StockUpdated", DbType.Boolean, M => M.StockUpdated, (M, V) => M.StockUpdated = toBool(V)),
+            col("StockExcluded", DbType.Boolean, M => M.StockExcluded, (M, V) => M.StockExcluded = toBool(V)),
+            col("IsStockProcessed", DbType.Boolean, M => M.IsStockProcessed, (M, V) => M.IsStockProcessed = toBool(V)),
+        };
+
+        /// <summary>
+        /// The transactions that pWhere (a clause on SdTransactions, with the parameters pParams) selects.
+        /// </summary>
+        private static async Task<List<SdhTransactionModel>> loadTransactions(string pWhere, List<DBParam> pParams, IDatabase pDB = null, DbTransaction pDBTran = null)
+        {
+            List<SdhTransactionModel> lList = new List<SdhTransactionModel>();
+            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
+            try
+            {
+                List<TranColumn> lRead = mColumns.FindAll(C => C.Set != null || C.Name == "TransactionID");
+                DB.CreateCommand("SELECT " + string.Join(",", lRead.ConvertAll(C => "SdTransactions." + C.Name)) + " FROM SdTransactions WITH (NOLOCK) " + pWhere, pDBTran);
+                foreach (DBParam lParam in pParams ?? new List<DBParam>()) DB.AddParameter(lParam.Name, lParam.DBType, lParam.Value);
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    while (await SQLdta.ReadAsync())
+                    {
+                        SdhTransactionModel lTran = new SdhTransactionModel(SdlCache.ActiveVenue?.VenueID ?? 0);
+                        for (int i = 0; i < lRead.Count; i++)
+                        {
+                            object lValue = SQLdta.GetValue(i);
+                            if (lRead[i].Set == null) lTran.TransactionID = toID(lValue);
+                            else lRead[i].Set(lTran, lValue);
+                        }
+                        lTran.Saved = true;
+                        lList.Add(lTran);
+                    }
+                }
+            }
+            finally
+            {
+                if (pDB == null) DB.Dispose();
+            }
+            return lList;
+        }
+
+        private static async Task runUpdate(string pSQL, IDatabase pDB, DbTransaction pDBTran)
+        {
+            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
+            try
+            {
+                DB.CreateCommand(pSQL, pDBTran);
+                await DB.ExecuteNonQuery();
+            }
+            finally
+            {
+                if (pDB == null) DB.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Inserts pModel as it stands, with a new TransactionID.
+        /// </summary>
+        private static async Task insertTransaction(SdhTransactionModel pModel)
+        {
+            TransactionInsertData lInsert = await GetTransactionInsertData(pModel, pModel.PaymentTypeID, false);
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand(lInsert.InsertStr);
+                foreach (SqlParamaterStruct lParam in lInsert.ParamaterList) DB.AddParameter(lParam.Name, lParam.Type, lParam.Value);
+                pModel.Saved = await DB.ExecuteNonQuery() > 0;
+            }
+        }
+
+        /// <summary>
+        /// The revenue centre of the category, else of the terminal, on the first of the terminals pTerminalIDs.
+        /// </summary>
+        private static int getRevenueCentre(string pTerminalIDs, int pCategoryID, int pSubCategoryID)
+        {
+            string lTerminal = (pTerminalIDs ?? "").Split(',')[0].Trim();
+            if (lTerminal.Length == 0) return 0;
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT ISNULL((SELECT TOP 1 X.RevenueCentreID FROM SxTerminalCategoryRevenue X WITH (NOLOCK) WHERE X.TerminalNo=@Terminal AND X.CategoryID=@CategoryID AND (X.SubCategoryID IS NULL OR X.SubCategoryID=@SubCategoryID) ORDER BY X.SubCategoryID DESC)," +
+                    "(SELECT TOP 1 T.RevenueCentreID FROM SdPOSTerminals T WITH (NOLOCK) WHERE T.TerminalNo=@Terminal))");
+                DB.AddParameter("@Terminal", DbType.String, lTerminal);
+                DB.AddParameter("@CategoryID", DbType.Int32, pCategoryID);
+                DB.AddParameter("@SubCategoryID", DbType.Int32, pSubCategoryID);
+                return DBUtils.SQLObjectGetId(DB.ExecuteScalar().GetAwaiter().GetResult());
+            }
+        }
+
+        private static async Task transferAccountTransactions(int pResID, int pOldAccountID, int pNewAccountID, int pActiveUserID)
+        {
+            // The uninvoiced transactions of the reservation on the old account go to the new one
+            // (to the guest when pNewAccountID is none).
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE SdTransactions SET AccountID=@NewAccountID,Original_AccountID=ISNULL(Original_AccountID,AccountID),DateChanged=@Date,Change_UserID=@UserID WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL AND " +
+                    (pOldAccountID > 0 ? "AccountID=@OldAccountID" : "AccountID IS NULL") +
+                    " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=SdTransactions.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")");
+                DB.AddParameter("@NewAccountID", DbType.Int32, DBUtils.SQLSetIdParm(pNewAccountID));
+                DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
+                DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                DB.AddParameter("@ResID", DbType.Int32, pResID);
+                DB.AddParameter("@OldAccountID", DbType.Int32, pOldAccountID);
+                await DB.ExecuteNonQuery();
+            }
+            await UpdateBalances(pResID);
+        }
+
+        /// <summary>
+        /// A refund pays pAmount back out of the reservation (or conference) pResID: a line of the refund
+        /// payment type whose amount is positive, against the payment pOriginalTranID.
+        /// </summary>
+        private static async Task<bool> createRefund(int pResID, int pAccountID, decimal pAmount, int pRefundTypeID, int pActiveUserID, string pTerminalID, int pConfID, int pOriginalTranID)
+        {
+            int lResID = pResID > 0 ? pResID : pConfID;
+            if (pAmount == 0 || pRefundTypeID <= 0) return false;
+            DateTime lNow = Methods.GetCurrentDate();
+            SdhTransactionModel lRefund = new SdhTransactionModel(SdlCache.ActiveVenue?.VenueID ?? 0, TransactionTypes.DayEnd)
+            {
+                ReservationID = lResID, OriginalReservationID = lResID, ConfResID = pConfID, AccountID = pAccountID,
+                ContactID = pAccountID > 0 || lResID <= 0 ? 0 : await SdhReservation.GetContactID(lResID),
+                PaymentTypeID = pRefundTypeID, Amount = Math.Abs(pAmount), Quantity = 1, RefundID = pOriginalTranID,
+                DateCreated = lNow, DateEffective = lNow, BankDate = lNow, UserID = pActiveUserID, TerminalID = pTerminalID,
+                Comments = "Refund" + (lResID > 0 ? " on Folio " + lResID : "")
+            };
+            lRefund.UnitPrice = lRefund.Amount;
+            await insertTransaction(lRefund);
+            await UpdateBalances(lResID);
+            return lRefund.Saved;
+        }
+
+        /// <summary>
+        /// A cancellation fee keeps pAmount of what was paid: a charge of the cancellation fee
+        /// product (3) against the payment pCancellationTransID.
+        /// </summary>
+        private static async Task createCancellationFee(int pResID, int pAccountID, decimal pAmount, int pActiveUserID, string pTerminalID, int pConfID, int pCancellationTransID)
+        {
+            int lResID = pResID > 0 ? pResID : pConfID;
+            DateTime lNow = Methods.GetCurrentDate();
+            SdhTransactionModel lFee = new SdhTransactionModel(SdlCache.ActiveVenue?.VenueID ?? 0, TransactionTypes.DayEnd)
+            {
+                ReservationID = lResID, OriginalReservationID = lResID, ConfResID = pConfID, AccountID = pAccountID,
+                ContactID = pAccountID > 0 || lResID <= 0 ? 0 : await SdhReservation.GetContactID(lResID),
+                ProductID = (int)Products.CancellationFee, Amount = Math.Abs(pAmount), Quantity = 1, CancellationID = pCancellationTransID,
+                DateCreated = lNow, DateEffective = lNow, BankDate = lNow, UserID = pActiveUserID, TerminalID = pTerminalID,
+                Comments = "Cancellation Fee" + (lResID > 0 ? " on Folio " + lResID : "")
+            };
+            lFee.UnitPrice = lFee.Amount;
+            await insertTransaction(lFee);
+            if (!lFee.Saved) throw new Exception("The cancellation fee of folio " + lResID + " was not saved");
+            if (pCancellationTransID > 0) await UpdateRefunCancellationID(pCancellationTransID, lFee.TransactionID);
+            await UpdateBalances(lResID);
+        }
+
+        /// <summary>
+        /// The payments (not refunds) that pWhere selects, each with what was refunded or kept as
+        /// a cancellation fee against it; without pIncludeProcessed only those with something left.
+        /// </summary>
+        private static async Task<List<RefundTransactions>> loadRefundTransactions(string pWhere, int pID, bool pIncludeProcessed)
+        {
+            List<RefundTransactions> lList = new List<RefundTransactions>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT P.TransactionID,P.ReservationID,P.AccountID,P.ContactID,P.PaymentTypeID,P.BankDate,P.Amount,P.Comments," +
+                    "(SELECT ISNULL(SUM(R.Amount),0) FROM SdTransactions R WITH (NOLOCK) WHERE (R.Refund_TransactionID=P.TransactionID OR R.Cancellation_TransactionID=P.TransactionID) AND R.Cancel_TransactionID IS NULL) " +
+                    "FROM SdTransactions P WITH (NOLOCK) LEFT JOIN SdlPaymentTypes PT WITH (NOLOCK) ON PT.PaymentTypeID=P.PaymentTypeID WHERE " + pWhere +
+                    " AND P.PaymentTypeID IS NOT NULL AND P.Amount<0 AND P.Cancel_TransactionID IS NULL AND ISNULL(PT.ShowRefund," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(false) + " ORDER BY P.TransactionID");
+                DB.AddParameter("@ID", DbType.Int32, pID);
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    while (await SQLdta.ReadAsync())
+                    {
+                        RefundTransactions lTran = new RefundTransactions
+                        {
+                            TransactionID = await DB.SQLGetId(SQLdta, 0), ReservationID = await DB.SQLGetId(SQLdta, 1), AccountID = await DB.SQLGetId(SQLdta, 2),
+                            ContactID = await DB.SQLGetId(SQLdta, 3), PaymentTypeID = await DB.SQLGetId(SQLdta, 4), BankDate = await DB.SQLGetDateTime(SQLdta, 5),
+                            Amount = -await DB.SQLGetDecimal(SQLdta, 6), Comments = await DB.SQLGetString(SQLdta, 7), RefundedAmount = await DB.SQLGetDecimal(SQLdta, 8)
+                        };
+                        lTran.Balance = lTran.Amount - lTran.RefundedAmount;
+                        if (pIncludeProcessed || lTran.Balance > 0) lList.Add(lTran);
+                    }
+                }
+            }
+            return lList;
+        }
+
+        private static async Task<List<RefundTransactions>> loadRefundedTransactions(int pPaymentTranID)
+        {
+            List<RefundTransactions> lList = new List<RefundTransactions>();
+            foreach (SdhTransactionModel lTran in await loadTransactions("WHERE SdTransactions.Cancel_TransactionID IS NULL AND (SdTransactions.Refund_TransactionID=@ID OR SdTransactions.Cancellation_TransactionID=@ID) ORDER BY SdTransactions.TransactionID",
+                new List<DBParam> { new DBParam { Name = "@ID", DBType = DbType.Int32, Value = pPaymentTranID } }))
+            {
+                lList.Add(new RefundTransactions
+                {
+                    TransactionID = lTran.TransactionID, ReservationID = lTran.ReservationID, AccountID = lTran.AccountID, ContactID = lTran.ContactID,
+                    PaymentTypeID = lTran.PaymentTypeID, BankDate = lTran.BankDate, Amount = lTran.Amount, Comments = lTran.Comments, RefundedAmount = lTran.Amount
+                });
+            }
+            return lList;
+        }
+
+        /// <summary>
+        /// The reservation transactions that have lost their link: neither a contact nor an account.
+        /// </summary>
+        private const string mToFixWhere = " WHERE ReservationID IS NOT NULL AND ContactID IS NULL AND AccountID IS NULL AND IsCashSale=0";
+
+        private static async Task<bool> fixTransactions(int pActiveUserID)
+        {
+            // Each gets the contact of its reservation, as a save would have given it.
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE SdTransactions SET ContactID=(SELECT R.ContactID FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=SdTransactions.ReservationID),DateChanged=@Date,Change_UserID=@UserID" + mToFixWhere);
+                DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
+                DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                await DB.ExecuteNonQuery();
+            }
+            return await CountTransactionsToFix() == 0;
+        }
+
+        #endregion
     }
 }

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System;
 using System.Data;
 using System.Threading.Tasks;
+using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using System.Data.Common;
-using System.Data;
 using Infrastructure.Common.Models;
 
 namespace BelraBex
@@ -15,12 +15,60 @@ namespace BelraBex
     /// </summary>
     public class SdlAccount
     {
+        private static object dbID(int pID)
+        {
+            return pID > 0 ? (object)pID : DBNull.Value;
+        }
+
         /// <summary>
         /// Loads the account pAccountID.
         /// </summary>
         public static async Task<SdlAccountModel> Load(int pAccountID, bool pLoadContacts = false)
         {
-            throw new NotImplementedException();
+            SdlAccountModel lAccount = null;
+            List<int> lContactIDs = new List<int>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT AccountID,AccountTypeID,Name,AccountNumber,ContactID,VATRegNo,Comment,IsActive,Email,BuyerInvoiceType,TelNumberWork,FaxNumberWork FROM " +
+                    SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=@AccountID");
+                DB.AddParameter("@AccountID", DbType.Int32, pAccountID);
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    if (await SQLdta.ReadAsync())
+                    {
+                        lAccount = new SdlAccountModel
+                        {
+                            AccountID = await DB.SQLGetId(SQLdta, 0),
+                            AccountTypeID = await DB.SQLGetId(SQLdta, 1),
+                            Name = await DB.SQLGetString(SQLdta, 2),
+                            AccountNumber = await DB.SQLGetString(SQLdta, 3),
+                            ContactID = await DB.SQLGetId(SQLdta, 4),
+                            VATRegNo = await DB.SQLGetString(SQLdta, 5),
+                            Comment = await DB.SQLGetString(SQLdta, 6),
+                            IsActive = await DB.SQLGetBoolean(SQLdta, 7),
+                            EmailAddress = await DB.SQLGetString(SQLdta, 8),
+                            BuyerInvoiceType = await DB.SQLGetInt(SQLdta, 9),
+                            TelNo = await DB.SQLGetString(SQLdta, 10),
+                            FaxNo = await DB.SQLGetString(SQLdta, 11)
+                        };
+                    }
+                }
+                if (lAccount != null && pLoadContacts)
+                {
+                    DB.CreateCommand("SELECT ContactID FROM " + SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE AccountID=@AccountID ORDER BY ContactID");
+                    DB.AddParameter("@AccountID", DbType.Int32, pAccountID);
+                    using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                    {
+                        while (await SQLdta.ReadAsync()) lContactIDs.Add(await DB.SQLGetId(SQLdta, 0));
+                    }
+                }
+            }
+            if (lAccount != null && pLoadContacts)
+            {
+                lAccount.Contacts = new List<SdlContactModel>();
+                foreach (int lContactID in lContactIDs) lAccount.Contacts.Add(await SdlContact.Load(lContactID));
+            }
+            return lAccount;
         }
 
         /// <summary>
@@ -28,22 +76,44 @@ namespace BelraBex
         /// </summary>
         public static string GetAccountName(int pAccountID)
         {
-            throw new NotImplementedException();
+            return GetName(pAccountID).GetAwaiter().GetResult();
         }
 
         /// <summary>
         /// The main contact of the account pAccountID.
         /// </summary>
-        public static Task<SdlContactModel> GetMainContact(int pAccountID)
+        public static async Task<SdlContactModel> GetMainContact(int pAccountID)
         {
-            throw new NotImplementedException();
+            int lContactID;
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                // The account's own contact, else the first contact that belongs to the account.
+                DB.CreateCommand("SELECT ISNULL((SELECT ContactID FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=@AccountID)," +
+                    "(SELECT MIN(ContactID) FROM " + SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE AccountID=@AccountID))");
+                DB.AddParameter("@AccountID", DbType.Int32, pAccountID);
+                object lValue = await DB.ExecuteScalar();
+                lContactID = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
+            }
+            return lContactID > 0 ? await SdlContact.Load(lContactID) : null;
         }
 
+        /// <summary>
         /// The name of the account pAccountID.
         /// </summary>
         public static async Task<string> GetName(int pAccountID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
+            try
+            {
+                DB.CreateCommand("SELECT Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=@AccountID", pDBTran);
+                DB.AddParameter("@AccountID", DbType.Int32, pAccountID);
+                object lValue = await DB.ExecuteScalar();
+                return lValue == null || lValue == DBNull.Value ? "" : lValue.ToString();
+            }
+            finally
+            {
+                if (pDB == null) DB.Dispose();
+            }
         }
 
         /// <summary>
@@ -52,31 +122,89 @@ namespace BelraBex
         /// </summary>
         public static void GetAgentRateData(int pAccountID, ref DataTable pRatesDetails)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                string lAccounts = SdlCache.GetSharedTableName("SdAccounts");
+                DB.CreateCommand("SELECT A.Name AS AccountName,R.Name AS RateName,X.Commission," +
+                    "(SELECT ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,'') FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=A.ContactID) AS DefaultContact," +
+                    "A.UserName,A.Link FROM SxAccountRates X WITH (NOLOCK) INNER JOIN " + lAccounts + " A WITH (NOLOCK) ON A.AccountID=X.AccountID " +
+                    "LEFT JOIN SdlRateNames R WITH (NOLOCK) ON R.RateNameID=X.RateNameID WHERE X.AccountID=@AccountID ORDER BY R.Name");
+                DB.AddParameter("@AccountID", DbType.Int32, pAccountID);
+                DataTable lTable = new DataTable();
+                using (DbDataReader SQLdta = DB.ExecuteReader(true).GetAwaiter().GetResult())
+                {
+                    lTable.Load(SQLdta);
+                }
+                pRatesDetails = lTable;
+            }
         }
 
         /// <summary>
         /// Saves the account.
         /// </summary>
-        public static Task<SdlAccountModel> Save(SdlAccountModel pAccount, int pActiveUserID)
+        public static async Task<SdlAccountModel> Save(SdlAccountModel pAccount, int pActiveUserID)
         {
-            throw new NotImplementedException();
+            string lTable = SdlCache.GetSharedTableName("SdAccounts");
+            bool lIsNew = pAccount.AccountID <= 0;
+            if (lIsNew) pAccount.AccountID = await SdlSequence.GetNextValue(lTable);
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand(lIsNew
+                    ? "INSERT INTO " + lTable + " (AccountID,AccountTypeID,Name,AccountNumber,ContactID,VATRegNo,Comment,IsActive,Email,BuyerInvoiceType,TelNumberWork,FaxNumberWork) VALUES (@AccountID,@AccountTypeID,@Name,@AccountNumber,@ContactID,@VATRegNo,@Comment,@IsActive,@Email,@BuyerInvoiceType,@TelNo,@FaxNo)"
+                    : "UPDATE " + lTable + " SET AccountTypeID=@AccountTypeID,Name=@Name,AccountNumber=@AccountNumber,ContactID=@ContactID,VATRegNo=@VATRegNo,Comment=@Comment,IsActive=@IsActive,Email=@Email,BuyerInvoiceType=@BuyerInvoiceType,TelNumberWork=@TelNo,FaxNumberWork=@FaxNo WHERE AccountID=@AccountID");
+                DB.AddParameter("@AccountID", DbType.Int32, pAccount.AccountID);
+                DB.AddParameter("@AccountTypeID", DbType.Int32, dbID(pAccount.AccountTypeID));
+                DB.AddParameter("@Name", DbType.String, (object)pAccount.Name ?? DBNull.Value);
+                DB.AddParameter("@AccountNumber", DbType.String, (object)pAccount.AccountNumber ?? DBNull.Value);
+                DB.AddParameter("@ContactID", DbType.Int32, dbID(pAccount.ContactID));
+                DB.AddParameter("@VATRegNo", DbType.String, (object)pAccount.VATRegNo ?? DBNull.Value);
+                DB.AddParameter("@Comment", DbType.String, (object)pAccount.Comment ?? DBNull.Value);
+                DB.AddParameter("@IsActive", DbType.Boolean, pAccount.IsActive);
+                DB.AddParameter("@Email", DbType.String, (object)pAccount.EmailAddress ?? DBNull.Value);
+                DB.AddParameter("@BuyerInvoiceType", DbType.Int32, pAccount.BuyerInvoiceType);
+                DB.AddParameter("@TelNo", DbType.String, (object)pAccount.TelNo ?? DBNull.Value);
+                DB.AddParameter("@FaxNo", DbType.String, (object)pAccount.FaxNo ?? DBNull.Value);
+                await DB.ExecuteNonQuery();
+            }
+            return await Load(pAccount.AccountID);
         }
 
         /// <summary>
         /// The accounts without a valid accounting code.
         /// </summary>
-        public static Task<List<string>> GetInValidPastelAccounts(int pReconID, bool pIsDayEnd)
+        public static async Task<List<string>> GetInValidPastelAccounts(int pReconID, bool pIsDayEnd)
         {
-            throw new NotImplementedException();
+            // The accounts that have transactions in the day end (or month end) pReconID and no
+            // account number to export them under.
+            List<string> lNames = new List<string>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT A.Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) WHERE ISNULL(A.AccountNumber,'')='' AND EXISTS (SELECT 1 FROM SdTransactions T WITH (NOLOCK) WHERE T.AccountID=A.AccountID AND T." +
+                    (pIsDayEnd ? "SalesReconID" : "MonthEndID") + "=@ReconID) ORDER BY A.Name");
+                DB.AddParameter("@ReconID", DbType.Int32, pReconID);
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    while (await SQLdta.ReadAsync()) lNames.Add(await DB.SQLGetString(SQLdta, 0));
+                }
+            }
+            return lNames;
         }
 
         /// <summary>
         /// The account numbers that more than one account has.
         /// </summary>
-        public static Task<List<string>> GetDuplicateAccNumbers()
+        public static async Task<List<string>> GetDuplicateAccNumbers()
         {
-            throw new NotImplementedException();
+            List<string> lNumbers = new List<string>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT AccountNumber FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE ISNULL(AccountNumber,'')<>'' GROUP BY AccountNumber HAVING COUNT(AccountID)>1 ORDER BY AccountNumber");
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    while (await SQLdta.ReadAsync()) lNumbers.Add(await DB.SQLGetString(SQLdta, 0));
+                }
+            }
+            return lNumbers;
         }
     }
 }

@@ -1,7 +1,11 @@
 using System.Collections.Generic;
 using Infrastructure.Common.Models;
 using System;
+using System.Data;
+using System.Data.Common;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Structs;
 
 namespace BelraBex
@@ -13,7 +17,20 @@ namespace BelraBex
         /// </summary>
         public static async Task AddSurvey(Survey pSurvey)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("INSERT INTO SdContactSurveys (VenueID,ContactID,ReservationID,Link,CompletedDate,Result1,Result2,Result3,Source) VALUES (@VenueID,@ContactID,@ReservationID,@Link,@CompletedDate,@Result1,@Result2,@Result3,@Source)");
+                DB.AddParameter("@VenueID", DbType.Int32, pSurvey.VenueID);
+                DB.AddParameter("@ContactID", DbType.Int32, pSurvey.ContactID);
+                DB.AddParameter("@ReservationID", DbType.Int32, pSurvey.ReservationID);
+                DB.AddParameter("@Link", DbType.String, (object)pSurvey.Link ?? DBNull.Value);
+                DB.AddParameter("@CompletedDate", DbType.DateTime, pSurvey.CompletedDate);
+                DB.AddParameter("@Result1", DbType.Int32, pSurvey.Result1);
+                DB.AddParameter("@Result2", DbType.Int32, pSurvey.Result2);
+                DB.AddParameter("@Result3", DbType.Int32, pSurvey.Result3);
+                DB.AddParameter("@Source", DbType.String, (object)pSurvey.Source ?? DBNull.Value);
+                await DB.ExecuteNonQuery();
+            }
         }
 
         /// <summary>
@@ -21,15 +38,46 @@ namespace BelraBex
         /// </summary>
         public static async Task<SdlContactModel> Load(int pContactID)
         {
-            throw new NotImplementedException();
-        }
-
-        /// <summary>
-        /// The first name and surname of the contact pContactID.
-        /// </summary>
-        public static async Task<string> GetNameSurname(int pContactID)
-        {
-            throw new NotImplementedException();
+            SdlContactModel lContact = null;
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT ContactID,VenueID,EmailAddress,BuyerInvoiceType,FirstName,LastName,CountryID,TelNumberWork,FaxNumberWork,TitleID,TelNumberCell,TelNumberHome,Comment," +
+                    "AddressPostalCntry,AddressPostalProv,AddressPostalCity,AddressPostalAddress,AddressPostalCode,AddressHomeCntry,AddressHomeProv,AddressHomeCity,AddressHomeAddress,AddressHomeCode FROM " +
+                    SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE ContactID=@ContactID");
+                DB.AddParameter("@ContactID", DbType.Int32, pContactID);
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    if (await SQLdta.ReadAsync())
+                    {
+                        lContact = new SdlContactModel(await DB.SQLGetId(SQLdta, 1))
+                        {
+                            ContactID = await DB.SQLGetId(SQLdta, 0),
+                            EmailAddress = await DB.SQLGetString(SQLdta, 2),
+                            BuyerInvoiceType = await DB.SQLGetInt(SQLdta, 3),
+                            Firstname = await DB.SQLGetString(SQLdta, 4),
+                            Lastname = await DB.SQLGetString(SQLdta, 5),
+                            CountryID = await DB.SQLGetId(SQLdta, 6),
+                            TelNumberWork = await DB.SQLGetString(SQLdta, 7),
+                            FaxNumberWork = await DB.SQLGetString(SQLdta, 8),
+                            TitleID = await DB.SQLGetId(SQLdta, 9),
+                            TelNumberCell = await DB.SQLGetString(SQLdta, 10),
+                            TelNumberHome = await DB.SQLGetString(SQLdta, 11),
+                            Comment = await DB.SQLGetString(SQLdta, 12),
+                            AddressPostalCntry = await DB.SQLGetString(SQLdta, 13),
+                            AddressPostalProv = await DB.SQLGetString(SQLdta, 14),
+                            AddressPostalCity = await DB.SQLGetString(SQLdta, 15),
+                            AddressPostalAddress = await DB.SQLGetString(SQLdta, 16),
+                            AddressPostalCode = await DB.SQLGetString(SQLdta, 17),
+                            AddressHomeCntry = await DB.SQLGetString(SQLdta, 18),
+                            AddressHomeProv = await DB.SQLGetString(SQLdta, 19),
+                            AddressHomeCity = await DB.SQLGetString(SQLdta, 20),
+                            AddressHomeAddress = await DB.SQLGetString(SQLdta, 21),
+                            AddressHomeCode = await DB.SQLGetString(SQLdta, 22)
+                        };
+                    }
+                }
+            }
+            return lContact;
         }
 
         /// <summary>
@@ -37,7 +85,38 @@ namespace BelraBex
         /// </summary>
         public static async Task<SdlContactModel> getContact(int pContactID)
         {
-            throw new NotImplementedException();
+            return await Load(pContactID);
+        }
+
+        /// <summary>
+        /// The title, first name and surname of pContactID, each left out when empty or not asked for.
+        /// </summary>
+        private static async Task<string> getName(int pContactID, bool pTitle, bool pFirstName, bool pLastName)
+        {
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT (SELECT T.Name FROM SdlTitles T WITH (NOLOCK) WHERE T.TitleID=C.TitleID),C.FirstName,C.LastName FROM " +
+                    SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=@ContactID");
+                DB.AddParameter("@ContactID", DbType.Int32, pContactID);
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    if (!await SQLdta.ReadAsync()) return "";
+                    List<string> lParts = new List<string>();
+                    if (pTitle) lParts.Add((await DB.SQLGetString(SQLdta, 0)).Trim());
+                    if (pFirstName) lParts.Add((await DB.SQLGetString(SQLdta, 1)).Trim());
+                    if (pLastName) lParts.Add((await DB.SQLGetString(SQLdta, 2)).Trim());
+                    lParts.RemoveAll(string.IsNullOrEmpty);
+                    return string.Join(" ", lParts);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The first name and surname of the contact pContactID.
+        /// </summary>
+        public static async Task<string> GetNameSurname(int pContactID)
+        {
+            return await getName(pContactID, false, true, true);
         }
 
         /// <summary>
@@ -45,7 +124,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<string> GetTitleSurname(int pContactID)
         {
-            throw new NotImplementedException();
+            return await getName(pContactID, true, false, true);
         }
 
         /// <summary>
@@ -53,7 +132,8 @@ namespace BelraBex
         /// </summary>
         public static string ContactDisplayName(SdlContactModel pContact)
         {
-            throw new NotImplementedException();
+            if (pContact == null) return "";
+            return ((pContact.Firstname ?? "").Trim() + " " + (pContact.Lastname ?? "").Trim()).Trim();
         }
 
         /// <summary>
@@ -61,7 +141,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<string> GetTitleNameSurname(int pContactID)
         {
-            throw new NotImplementedException();
+            return await getName(pContactID, true, true, true);
         }
 
         /// <summary>
@@ -69,7 +149,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<string> GetFirstName(int pContactID)
         {
-            throw new NotImplementedException();
+            return await getName(pContactID, false, true, false);
         }
 
         /// <summary>
@@ -77,7 +157,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<string> GetLastName(int pContactID)
         {
-            throw new NotImplementedException();
+            return await getName(pContactID, false, false, true);
         }
     }
 }

@@ -13,7 +13,11 @@ namespace BelraBex
         /// </summary>
         public static string GetSdhTransactionAll
         {
-            get { throw new NotImplementedException(); }
+            get
+            {
+                return "SELECT ID,TransDate,ReceivedAmount,TargetAmount,Freight,QuotedDueAmount,OriginalAmount,QAmount,QCurrency,QCurrRate,QFreight,QAccountID,DcRef,CountryFrom,CountryTo,Currency " +
+                    "FROM SdhTransaction WITH (NOLOCK) WHERE QuoteID = @QuoteID AND SDHTransactionID = @SDHTransactionID ORDER BY ID";
+            }
         }
     }
 }

@@ -1,3 +1,5 @@
+using System;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
@@ -5,5 +7,13 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class CancelledConference
     {
+        public int ReservationID { get; set; }
+        public string ConferenceName { get; set; }
+        public string GuestName { get; set; }
+        public DateTime DateArrival { get; set; }
+        public DateTime DateDeparture { get; set; }
+        public DateTime CancelDate { get; set; }
+        public string CancelReason { get; set; }
+        public decimal Balance { get; set; }
     }
 }

@@ -5,5 +5,7 @@ namespace Infrastructure.Common.Structs
     /// </summary>
     public struct DownloadStruct
     {
+        public int ReservationID { get; set; }
+        public string Remark { get; set; }
     }
 }

@@ -1,0 +1,231 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using BelraBex;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Models;
+using Infrastructure.Common.Structs;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Reservations, their transactions, refunds, invoices and accounts through the property
+    /// server's endpoints, on rows made up for each test.
+    /// </summary>
+    public class ReservationTests : IClassFixture<DatabaseTests.PropertyServer>
+    {
+        private readonly DatabaseTests.PropertyServer mFactory;
+
+        public ReservationTests(DatabaseTests.PropertyServer pFactory)
+        {
+            mFactory = pFactory;
+            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
+            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+        }
+
+        private static async Task<int> Insert(string pTable, Dictionary<string, object> pValues)
+        {
+            int id = await SdlSequence.GetNextValue(pTable);
+            pValues[pTable == "SdlProducts" ? "ProductID" : pTable == "SdReservations" ? "ReservationID" : pTable == "SdContacts" ? "ContactID" : "TransactionID"] = id;
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("INSERT INTO " + pTable + " (" + string.Join(",", pValues.Keys) + ") VALUES (" + string.Join(",", pValues.Keys.Select(K => "@" + K)) + ")");
+                foreach (var value in pValues)
+                {
+                    DB.AddParameter("@" + value.Key, value.Value is DateTime ? DbType.DateTime : value.Value is decimal ? DbType.Decimal : value.Value is string ? DbType.String : value.Value is bool ? DbType.Boolean : DbType.Int32, value.Value);
+                }
+                await DB.ExecuteNonQuery();
+            }
+            return id;
+        }
+
+        private static Task<int> Room(string pName)
+        {
+            return Insert("SdlProducts", new Dictionary<string, object> { ["Name"] = pName, ["IsActive"] = true });
+        }
+
+        private static async Task<int> Stay(int pProductID, DateTime pArrival, DateTime pDepart, int pStatus = 1)
+        {
+            int contactID = await Insert("SdContacts", new Dictionary<string, object> { ["FirstName"] = "Ann", ["LastName"] = "Guest" });
+            return await Insert("SdReservations", new Dictionary<string, object>
+            {
+                ["ProductID"] = pProductID, ["ContactID"] = contactID, ["DateArrival"] = pArrival, ["DateDepart"] = pDepart, ["DateCreated"] = pArrival.AddDays(-10),
+                ["ReservationStatusID"] = pStatus, ["IsActive"] = true, ["VenueID"] = 1, ["Adults"] = 2
+            });
+        }
+
+        /// <summary>A charge (pAmount &gt; 0) or a payment of type pPaymentTypeID (pAmount &lt; 0) on the stay.</summary>
+        private static async Task<int> Line(int pResID, decimal pAmount, int pPaymentTypeID = 0)
+        {
+            var values = new Dictionary<string, object> { ["ReservationID"] = pResID, ["ContactID"] = await SdhReservation.GetContactID(pResID), ["Amount"] = pAmount, ["Quantity"] = 1m, ["DateEffective"] = DateTime.Today, ["BankDate"] = DateTime.Today, ["DateCreated"] = DateTime.Now };
+            if (pPaymentTypeID > 0) values["PaymentTypeID"] = pPaymentTypeID;
+            else values["ProductTypeType"] = 0;
+            return await Insert("SdTransactions", values);
+        }
+
+        private async Task<T> Get<T>(string pRoute)
+        {
+            using HttpClient client = mFactory.CreateClient();
+            HttpResponseMessage response = await client.GetAsync(WEBAPI.Program.PathBase + "/" + pRoute);
+            string text = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, text);
+            return JsonConvert.DeserializeObject<T>(text);
+        }
+
+        /// <summary>Posts pBody as the JSON body and pQuery as the query string.</summary>
+        private async Task<T> Post<T>(string pRoute, object pBody, string pQuery)
+        {
+            using HttpClient client = mFactory.CreateClient();
+            HttpResponseMessage response = await client.PostAsync(WEBAPI.Program.PathBase + "/" + pRoute + "?" + pQuery, new StringContent(JsonConvert.SerializeObject(pBody), Encoding.UTF8, "application/json"));
+            string text = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, text);
+            return JsonConvert.DeserializeObject<T>(text);
+        }
+
+        [Fact]
+        public async Task ReservationMovesOnlyToAFreeRoom()
+        {
+            DateTime arrival = DateTime.Today.AddDays(20);
+            int roomA = await Room("A1"), roomB = await Room("B1"), roomC = await Room("C1");
+            int resID = await Stay(roomA, arrival, arrival.AddDays(3));
+            await Stay(roomB, arrival.AddDays(2), arrival.AddDays(5));
+            SdhReservationModel res = await SdhReservation.Load(resID);
+
+            ResponseStruct refused = await Post<ResponseStruct>("MoveReservationTo", res, "pProductID=" + roomB + "&pDoRate=false&pApplyTargetRate=false&pActiveUserID=1");
+            Assert.False(refused.Result);
+            Assert.StartsWith("B1 is not available", refused.MessageText);
+            Assert.Equal(roomA, (await SdhReservation.Load(resID)).ProductID);
+
+            ResponseStruct moved = await Post<ResponseStruct>("MoveReservationTo", res, "pProductID=" + roomC + "&pDoRate=false&pApplyTargetRate=false&pActiveUserID=1");
+            Assert.True(moved.Result, moved.MessageText);
+            Assert.Equal(roomC, (await SdhReservation.Load(resID)).ProductID);
+            Assert.Equal("C1", await SdhReservation.GetRoomName(resID));
+            Assert.False(await SdhReservation.IsAvailable(arrival, arrival.AddDays(1), roomC));
+            Assert.True(await SdhReservation.IsAvailable(arrival, arrival.AddDays(1), roomA));
+        }
+
+        private Task<ChangeResStatusResponse> ChangeStatus(SdhReservationModel pRes, int pStatus, bool pMayCheckout)
+        {
+            return Post<ChangeResStatusResponse>("ChangeReservationStatus", new { pReservation = pRes, pAllowedStatus = new StatusChangeAllowed() }, "pChangeToStatus=" + pStatus + "&pCheckGroup=false&pActiveUserMayCheckout=" + pMayCheckout + "&pEntireGroup=false&pActiveUserID=1");
+        }
+
+        [Fact]
+        public async Task StatusChangesFollowTheRules()
+        {
+            int room = await Room("S1");
+            // Cancelled: inactive, dated, and the room free again.
+            int cancelID = await Stay(room, DateTime.Today.AddDays(30), DateTime.Today.AddDays(32));
+            ChangeResStatusResponse cancelled = await ChangeStatus(await SdhReservation.Load(cancelID), 5, false);
+            Assert.True(cancelled.Result, cancelled.ErrMessage);
+            SdhReservationModel cancelledRes = await SdhReservation.Load(cancelID);
+            Assert.False(cancelledRes.IsActive);
+            Assert.Equal(5, cancelledRes.ReservationStatusID);
+            Assert.Equal(DateTime.Today, cancelledRes.CancelDate.Date);
+            Assert.True(await SdhReservation.IsAvailable(DateTime.Today.AddDays(30), DateTime.Today.AddDays(32), room));
+            Assert.Contains((await SdhReservation.GetCancelledReservationStruct(true)), C => C.ReservationID == cancelID && C.RoomName == "S1");
+
+            // A no-show only from the arrival day.
+            int futureID = await Stay(room, DateTime.Today.AddDays(3), DateTime.Today.AddDays(4));
+            Assert.False((await ChangeStatus(await SdhReservation.Load(futureID), 6, false)).Result);
+            int dueID = await Stay(room, DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1));
+            Assert.Contains(await Get<List<NoShowReservations>>("LoadNoShowReservations?pByArrivalDate=false&pByBalance=false&pArrivalDate=" + DateTime.Today.ToString("yyyy-MM-dd")), N => N.ReservationID == dueID);
+            Assert.True((await ChangeStatus(await SdhReservation.Load(dueID), 6, false)).Result);
+            Assert.Equal(6, (await SdhReservation.Load(dueID)).ReservationStatusID);
+
+            // A check-out: only in house, and with a balance only by a user with the authority.
+            int stayID = await Stay(await Room("S2"), DateTime.Today.AddDays(-2), DateTime.Today, 2);
+            await Line(stayID, 400m);
+            await Line(stayID, -150m, 2);
+            Assert.False((await ChangeStatus(await SdhReservation.Load(dueID), 3, true)).Result);
+            ChangeResStatusResponse owing = await ChangeStatus(await SdhReservation.Load(stayID), 3, false);
+            Assert.False(owing.Result);
+            Assert.Equal("strErrNoCheckOutBalOuts. strReqCorrectAuthority", owing.ErrMessage);
+            Assert.Equal(2, (await SdhReservation.Load(stayID)).ReservationStatusID);
+            await Line(stayID, -250m, 2);
+            Assert.True((await ChangeStatus(await SdhReservation.Load(stayID), 3, false)).Result);
+            Assert.Equal(3, (await SdhReservation.Load(stayID)).ReservationStatusID);
+        }
+
+        [Fact]
+        public async Task RefundAndCancellationFeeSettleACredit()
+        {
+            int resID = await Stay(await Room("R1"), DateTime.Today.AddDays(-3), DateTime.Today.AddDays(-1), 3);
+            await Line(resID, 500m);
+            int paymentID = await Line(resID, -800m, 2);
+            Assert.Equal(300m, await Get<decimal>("GetRefundReservationBalance?pResID=" + resID));
+            RefundTransactions payment = Assert.Single(await Get<List<RefundTransactions>>("GetRefundTransactionsByResID?pResID=" + resID));
+            Assert.Equal((paymentID, 800m, 0m), (payment.TransactionID, payment.Amount, payment.RefundedAmount));
+            Assert.Contains(await SdhReservation.GetRefundReservations(false, false, false, false, -1), R => R.ReservationID == resID && R.Balance == 300m && R.PaymentBy == "Guest");
+
+            Assert.True(await Get<bool>("CreateCancellationFee?pResID=" + resID + "&pAccountID=0&pAmount=100&pActiveUserID=1&pTerminalID=&pConfID=0&pCancellationTransID=" + paymentID));
+            Assert.Equal(200m, await Get<decimal>("GetRefundReservationBalance?pResID=" + resID));
+            Assert.True(await Get<bool>("CreateRefund?pResID=" + resID + "&pAccountID=0&pContactID=0&pAmount=200&pRefundTypeID=25&pActiveUserID=1&pTerminalID=&pConfID=0&pOriginalTranID=" + paymentID));
+            Assert.Equal(0m, await Get<decimal>("GetRefundReservationBalance?pResID=" + resID));
+
+            List<RefundTransactions> refunded = await Get<List<RefundTransactions>>("GetRefundedTransactions?pPaymentTranID=" + paymentID);
+            Assert.Equal(new[] { 100m, 200m }, refunded.Select(R => R.Amount).OrderBy(A => A));
+            Assert.Equal(300m, Assert.Single(await Get<List<RefundTransactions>>("GetRefundTransactionsByResID?pResID=" + resID)).RefundedAmount);
+            SdhTransactionModel fee = (await SdhTransaction.GetSingleResTrans(resID)).Single(T => T.ProductID == 3);
+            Assert.Equal((paymentID, 100m), (fee.CancellationID, fee.Amount));
+            Assert.Equal(await SdhReservation.GetContactID(resID), fee.ContactID);
+            Assert.Contains(await SdhReservation.GetRefundReservations(true, false, false, false, -1), R => R.ReservationID == resID && R.Balance == 0m);
+            // A refund needs an amount and a refund type.
+            Assert.False(await Get<bool>("CreateRefund?pResID=" + resID + "&pAccountID=0&pContactID=0&pAmount=0&pRefundTypeID=25&pActiveUserID=1&pTerminalID=&pConfID=0&pOriginalTranID=" + paymentID));
+        }
+
+        [Fact]
+        public async Task HistoryIsInvoicedOncePerReservationAndParty()
+        {
+            int resID = await Stay(await Room("H1"), DateTime.Today.AddDays(-5), DateTime.Today.AddDays(-2), 3);
+            int chargeID = await Line(resID, 900m);
+            int paymentID = await Line(resID, -900m, 2);
+            int openID = await Stay(await Room("H2"), DateTime.Today.AddDays(-5), DateTime.Today.AddDays(-2), 2);
+            await Line(openID, 50m);
+            Assert.False(await Get<bool>("IsReservationFullyInvoiced?pResID=" + resID));
+
+            ResponseStruct first = await Get<ResponseStruct>("InvoiceAllHistoryTransactions?pInvDate=" + DateTime.Today.ToString("yyyy-MM-dd") + "&pActiveUserID=1");
+            Assert.True(first.Result, first.MessageText);
+            Assert.True(await Get<bool>("IsReservationFullyInvoiced?pResID=" + resID));
+            Assert.False(await SdhInvoice.IsReservationFullyInvoiced(openID));
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT COUNT(DISTINCT X.InvoiceID),SUM(X.Amount),SUM(CASE WHEN X.IsPayment=1 THEN 1 ELSE 0 END) FROM SxInvoiceTransaction X INNER JOIN SdInvoices I ON I.InvoiceID=X.InvoiceID WHERE I.ReservationID=" + resID);
+                using (var SQLdta = await DB.ExecuteReader(true))
+                {
+                    Assert.True(await SQLdta.ReadAsync());
+                    Assert.Equal((1, 0m, 1), (await DB.SQLGetInt(SQLdta, 0), await DB.SQLGetDecimal(SQLdta, 1), await DB.SQLGetInt(SQLdta, 2)));
+                }
+            }
+            Assert.True(SdhTransaction.IsInvoiced(chargeID) && SdhTransaction.IsInvoiced(paymentID));
+            ResponseStruct again = await Get<ResponseStruct>("InvoiceAllHistoryTransactions?pInvDate=" + DateTime.Today.ToString("yyyy-MM-dd") + "&pActiveUserID=1");
+            Assert.Equal(0, again.ID);
+        }
+
+        [Fact]
+        public async Task AccountIsSavedAndLoaded()
+        {
+            SdlAccountModel account = new SdlAccountModel { Name = "Acme Travel", AccountNumber = "ACM001", AccountTypeID = 2, EmailAddress = "desk@acme.test", TelNo = "021 555", BuyerInvoiceType = 2 };
+            SdlAccountModel saved = await Post<SdlAccountModel>("SaveAccount", account, "pActiveUserID=1");
+            Assert.True(saved.AccountID > 0);
+            SdlAccountModel loaded = await SdlAccount.Load(saved.AccountID);
+            Assert.Equal(("Acme Travel", "ACM001", 2, "desk@acme.test", "021 555", 2), (loaded.Name, loaded.AccountNumber, loaded.AccountTypeID, loaded.EmailAddress, loaded.TelNo, loaded.BuyerInvoiceType));
+            Assert.Equal("Acme Travel", await SdlAccount.GetName(saved.AccountID));
+
+            loaded.Name = "Acme Tours";
+            Assert.Equal(saved.AccountID, (await Post<SdlAccountModel>("SaveAccount", loaded, "pActiveUserID=1")).AccountID);
+            Assert.Equal("Acme Tours", SdlAccount.GetAccountName(saved.AccountID));
+            Assert.DoesNotContain("ACM001", await Get<List<string>>("GetDuplicateAccNumbers"));
+            await Post<SdlAccountModel>("SaveAccount", new SdlAccountModel { Name = "Acme Copy", AccountNumber = "ACM001" }, "pActiveUserID=1");
+            Assert.Contains("ACM001", await Get<List<string>>("GetDuplicateAccNumbers"));
+        }
+    }
+}
