@@ -211,6 +211,43 @@ namespace Tests
         }
 
         [Fact]
+        public async Task RoomingListAddsFreeRoomsToTheGroup()
+        {
+            DateTime arrival = DateTime.Today.AddDays(40);
+            int groupID = await Stay(await Room("G0"), arrival, arrival.AddDays(2));
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE SdReservations SET Group_ReservationID=ReservationID,GroupName='Smith Wedding',ChargeMaster=1 WHERE ReservationID=" + groupID);
+                await DB.ExecuteNonQuery();
+            }
+            int free = await Room("G1"), busy = await Room("G2");
+            await Stay(busy, arrival.AddDays(1), arrival.AddDays(3));
+            var list = new RoomingListSaveDataStruct
+            {
+                GroupReservationID = groupID, ActiveUserID = 1,
+                Rows = new List<RoomingListRow> { new RoomingListRow { ProductID = free, FirstName = "Tom", LastName = "Smith", Adults = 2 }, new RoomingListRow { ProductID = busy, FirstName = "Sue", LastName = "Smith", Adults = 1 } }
+            };
+            MessagesResponseStruct saved = await Post<MessagesResponseStruct>("SaveRoomingListData", list, "");
+            Assert.False(saved.Result);
+            Assert.Equal("G2 is not available for Sue Smith.", Assert.Single(saved.Messages));
+
+            SdhReservationModel member = Assert.Single(await SdhReservation.Load("WHERE SdReservations.Group_ReservationID=" + groupID + " AND SdReservations.ReservationID<>" + groupID));
+            Assert.Equal((free, arrival, arrival.AddDays(2), (short)2, true), (member.ProductID, member.DateArrival, member.DateDeparture, member.Adults, member.ChargeMaster));
+            Assert.Equal("Tom Smith", await SdhReservation.GetGuestName(member.ReservationID));
+            GroupInfo group = Assert.Single(await Get<List<GroupInfo>>("LoadGroups?pDateArrive=" + arrival.ToString("yyyy-MM-dd")), G => G.GroupReservationID == groupID);
+            Assert.Equal(("Smith Wedding", 1, 2, false), (group.GroupName, group.Rooms, group.Adults, group.IsTentative));
+
+            // The same guest again keeps the contact; the group can be made tentative as a whole.
+            list.Rows = new List<RoomingListRow> { new RoomingListRow { ReservationID = member.ReservationID, FirstName = "Tom", LastName = "Smith", Adults = 3 } };
+            Assert.True((await Post<MessagesResponseStruct>("SaveRoomingListData", list, "")).Result);
+            SdhReservationModel again = await SdhReservation.Load(member.ReservationID);
+            Assert.Equal((member.ContactID, (short)3), (again.ContactID, again.Adults));
+            Assert.True(await Get<bool>("ChangeGroupTentative?pResID=" + member.ReservationID + "&pGroupResID=" + groupID + "&pIsTentative=true&pStatusChanged=true"));
+            Assert.True(Assert.Single(await SdhGroupReservation.LoadGroups(arrival), G => G.GroupReservationID == groupID).IsTentative);
+            Assert.Equal(0, (await SdhReservation.Load(member.ReservationID)).ReservationStatusID);
+        }
+
+        [Fact]
         public async Task AccountIsSavedAndLoaded()
         {
             SdlAccountModel account = new SdlAccountModel { Name = "Acme Travel", AccountNumber = "ACM001", AccountTypeID = 2, EmailAddress = "desk@acme.test", TelNo = "021 555", BuyerInvoiceType = 2 };

@@ -1322,7 +1322,6 @@ CREATE TABLE [dbo].[SdTransactions] (
     [Modifier_TransactionID] int NULL,
     [MonthEndID] int NULL,
     [Original_AccountID] int NULL,
-    [Original_ReservationID] int NULL,
     [Originator_UserID] int NULL,
     [Override_UserID] int NULL,
     [Package_RateNameID] int NULL,
@@ -2418,13 +2417,6 @@ CREATE TABLE [dbo].[SxAccountRates] (
     [AccountID] int NULL,
     [RateNameID] int NULL,
     [Commission] decimal(18, 4) NULL
-)
-GO
-
-CREATE TABLE [dbo].[SdlChannels] (
-    [ChannelID] int NULL,
-    [Name] nvarchar(255) NULL,
-    [CommissionPerc] decimal(18, 4) NULL
 )
 GO
 

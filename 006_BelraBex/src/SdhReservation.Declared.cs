@@ -559,7 +559,7 @@ namespace BelraBex
         public static Task<bool> CheckForConfVenueCharge(List<int> pOriginalResIDs)
         {
             if (pOriginalResIDs == null || pOriginalResIDs.Count == 0) return Task.FromResult(false);
-            return DBUtils.Exists("SdTransactions", " WHERE Cancel_TransactionID IS NULL AND ProductTypeType=" + (int)ProductTypeTypes.Conference + " AND (ReservationID IN (" + string.Join(",", pOriginalResIDs) + ") OR Original_ReservationID IN (" + string.Join(",", pOriginalResIDs) + "))");
+            return DBUtils.Exists("SdTransactions", " WHERE Cancel_TransactionID IS NULL AND ProductTypeType=" + (int)ProductTypeTypes.Conference + " AND (ReservationID IN (" + string.Join(",", pOriginalResIDs) + ") OR TransferedFrom_ReservationID IN (" + string.Join(",", pOriginalResIDs) + "))");
         }
 
         /// <summary>

@@ -258,7 +258,7 @@ namespace BelraBex
         /// </summary>
         private static bool PackageTranExist(int pProductID, int pReservationID, DateTime pDateEffective, bool pInclCancelled, int pOriginalReservationID, int pPackageID)
         {
-            string lWhere = " WHERE ProductID=" + pProductID + " AND (ReservationID=" + pReservationID + (pOriginalReservationID > 0 ? " OR Original_ReservationID=" + pOriginalReservationID : "") + ")" +
+            string lWhere = " WHERE ProductID=" + pProductID + " AND (ReservationID=" + pReservationID + (pOriginalReservationID > 0 ? " OR TransferedFrom_ReservationID=" + pOriginalReservationID : "") + ")" +
                 " AND CAST(DateEffective AS DATE)=CAST(@Date AS DATE)" + (pPackageID > 0 ? " AND PackageID=" + pPackageID : "") + (pInclCancelled ? "" : " AND Cancel_TransactionID IS NULL");
             return DBUtils.Exists("SdTransactions", pDateEffective, lWhere).GetAwaiter().GetResult();
         }
@@ -321,9 +321,9 @@ namespace BelraBex
                 DB.CreateCommand("SELECT ReservationID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=@ID");
                 DB.AddParameter("@ID", DbType.Int32, pTransactionID);
                 lFromResID = DBUtils.SQLObjectGetId(await DB.ExecuteScalar());
-                // The transaction and its levies move; the reservation it came from is kept.
+                // The transaction and its levies move; the reservation it was first charged to is kept.
                 DB.CreateCommand("UPDATE SdTransactions SET ReservationID=@ResID,ContactID=(SELECT R.ContactID FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=@ResID),IsTransferred=" + DatabaseHandler.SQLBoolean(true) +
-                    ",TransferedFrom_ReservationID=@FromResID,DateChanged=@Date,Change_UserID=@UserID WHERE (TransactionID=@ID OR LevySource_TransactionID=@ID) AND Cancel_TransactionID IS NULL");
+                    ",TransferedFrom_ReservationID=ISNULL(TransferedFrom_ReservationID,@FromResID),DateChanged=@Date,Change_UserID=@UserID WHERE (TransactionID=@ID OR LevySource_TransactionID=@ID) AND Cancel_TransactionID IS NULL");
                 DB.AddParameter("@ResID", DbType.Int32, pReservationID);
                 DB.AddParameter("@FromResID", DbType.Int32, DBUtils.SQLSetIdParm(lFromResID));
                 DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
@@ -578,28 +578,18 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// Saves the channel commission of pTran.
+        /// Whether the channel commission pTran is kept (saved) when the charges move to the group's folio.
         /// </summary>
         private static async Task<bool> SaveChannelComms(SdhTransactionModel pTran)
         {
-            // The channel's commission on an accommodation charge is booked as a commission expense (2)
-            // on the reservation, at the channel's percentage.
-            decimal lPerc;
+            // The commission that a channel charged on a reservation stays with the charges when
+            // they move to the group's folio; one the venue raised itself does not.
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("SELECT C.CommissionPerc FROM SdReservations R WITH (NOLOCK) INNER JOIN SdlChannels C WITH (NOLOCK) ON C.ChannelID=R.ChannelID WHERE R.ReservationID=" + pTran.ReservationID);
-                lPerc = DBUtils.SQLObjectGetDecimal(await DB.ExecuteScalar());
+                DB.CreateCommand("SELECT ChannelID FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID");
+                DB.AddParameter("@ResID", DbType.Int32, pTran.OriginalReservationID > 0 ? pTran.OriginalReservationID : pTran.ReservationID);
+                return DBUtils.SQLObjectGetId(await DB.ExecuteScalar()) > 0;
             }
-            if (lPerc <= 0 || pTran.Amount == 0) return false;
-            SdhTransactionModel lComm = new SdhTransactionModel(pTran.VenueID, TransactionTypes.EXPENSE)
-            {
-                ExpenseTypeID = 2, Amount = -Math.Round(pTran.Amount * lPerc / 100m, 2, MidpointRounding.AwayFromZero), Quantity = 1,
-                ReservationID = pTran.ReservationID, ContactID = pTran.ContactID, AccountID = pTran.AccountID, DateEffective = pTran.DateEffective, BankDate = pTran.DateEffective, RevenueCentreID = 0
-            };
-            await insertTransaction(lComm);
-            await runUpdate("UPDATE SdTransactions SET Comm_TransactionID=" + lComm.TransactionID + " WHERE TransactionID=" + pTran.TransactionID, null, null);
-            await UpdateBalances(pTran.ReservationID);
-            return true;
         }
 
         /// <summary>
@@ -739,7 +729,7 @@ namespace BelraBex
             col("VenueID", DbType.Int32, M => id(M.VenueID), (M, V) => M.VenueID = toID(V)),
             col("AccountID", DbType.Int32, M => id(M.AccountID), (M, V) => M.AccountID = toID(V)),
             col("ReservationID", DbType.Int32, M => id(M.ReservationID), (M, V) => M.ReservationID = toID(V)),
-            col("Original_ReservationID", DbType.Int32, M => id(M.OriginalReservationID), (M, V) => M.OriginalReservationID = toID(V)),
+            col("TransferedFrom_ReservationID", DbType.Int32, M => id(M.OriginalReservationID), (M, V) => M.OriginalReservationID = toID(V)),
             col("ContactID", DbType.Int32, M => id(M.ContactID), (M, V) => M.ContactID = toID(V)),
             col("ProductID", DbType.Int32, M => id(M.ProductID), (M, V) => M.ProductID = toID(V)),
             col("PaymentTypeID", DbType.Int32, M => id(M.PaymentTypeID), (M, V) => M.PaymentTypeID = toID(V)),

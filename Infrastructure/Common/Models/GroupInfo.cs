@@ -1,3 +1,5 @@
+using System;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
@@ -5,5 +7,12 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class GroupInfo
     {
+        public int GroupReservationID { get; set; }
+        public string GroupName { get; set; }
+        public DateTime DateArrival { get; set; }
+        public DateTime DateDeparture { get; set; }
+        public int Rooms { get; set; }
+        public int Adults { get; set; }
+        public bool IsTentative { get; set; }
     }
 }
