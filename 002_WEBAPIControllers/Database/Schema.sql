@@ -1105,6 +1105,9 @@ GO
 
 CREATE TABLE [dbo].[SdQuotes] (
     [ContactID] int NULL,
+    [DateArrival] datetime NULL,
+    [DateDepart] datetime NULL,
+    [IsWaitlist] bit NULL DEFAULT ((0)),
     [QuoteID] int NULL
 )
 GO
@@ -1132,13 +1135,21 @@ CREATE TABLE [dbo].[SdQuoteTransactions] (
 GO
 
 CREATE TABLE [dbo].[SdReceipts] (
+    [Comments] nvarchar(max) NULL,
+    [DateCreated] datetime NULL,
     [ReceiptID] int NULL,
-    [TransactionID] int NULL
+    [TransactionID] int NULL,
+    [UserID] int NULL,
+    [VenueID] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdReservationCorrespondenceLog] (
-    [ReservationID] int NULL
+    [DateSent] datetime NULL,
+    [EmailAddress] nvarchar(255) NULL,
+    [LogEntryID] int NULL,
+    [ReservationID] int NULL,
+    [Subject] nvarchar(255) NULL
 )
 GO
 
@@ -1441,6 +1452,8 @@ CREATE TABLE [dbo].[SdVenues] (
     [AnniversaryMessage] nvarchar(max) NULL,
     [AttachPhotoButtonText] nvarchar(max) NULL,
     [Attractions] nvarchar(255) NULL,
+    [AutoCancelByCreatedDate] bit NULL DEFAULT ((0)),
+    [AutoCancelDays] int NULL,
     [AutoCancelReservations] bit NULL DEFAULT ((0)),
     [AutoInvPostedDebtorsFromPOS] bit NULL DEFAULT ((0)),
     [AutoInvoiceBanking] bit NULL DEFAULT ((0)),
@@ -2426,4 +2439,69 @@ CREATE TABLE [dbo].[SxTerminalCategoryRevenue] (
     [SubCategoryID] int NULL,
     [RevenueCentreID] int NULL
 )
+GO
+
+CREATE TABLE [dbo].[SdAllocations] (
+    [AllocationID] int NULL,
+    [AccountID] int NULL,
+    [ProductID] int NULL,
+    [DateFrom] datetime NULL,
+    [DateTo] datetime NULL,
+    [UserID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SxInvoiceSetupDoNotSummarise] (
+    [ProductID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdInvoiceLayout] (
+    [VenueID] int NULL,
+    [TransView] int NULL,
+    [HeaderText] nvarchar(max) NULL,
+    [FooterText] nvarchar(max) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdHTMLDocs] (
+    [HTMLDocID] int NULL,
+    [VenueID] int NULL,
+    [Name] nvarchar(255) NULL,
+    [HTMLBody] nvarchar(max) NULL,
+    [HTMLDocType] int NULL,
+    [AttachPDF] bit NULL DEFAULT ((0)),
+    [InvoiceTypeAccount] int NULL,
+    [InvoiceTypeGuest] int NULL,
+    [IsActive] bit NULL DEFAULT ((1))
+)
+GO
+
+CREATE TABLE [dbo].[SdCustomDocsData] (
+    [CustomDocID] int NULL,
+    [ReservationID] int NULL,
+    [ContactID] int NULL,
+    [AccountID] int NULL,
+    [InvoiceID] int NULL,
+    [QuoteID] int NULL,
+    [TranID] int NULL,
+    [ActiveUserID] int NULL,
+    [HTMLDocID] int NULL,
+    [HTMLDocType] int NULL,
+    [InvoiceType] int NULL,
+    [StatementType] int NULL,
+    [UseGroupPax] bit NULL DEFAULT ((0)),
+    [Email] bit NULL DEFAULT ((0)),
+    [StatementFromRes] bit NULL DEFAULT ((0)),
+    [StartDate] datetime NULL,
+    [EndDate] datetime NULL,
+    [CustomTranIDs] nvarchar(max) NULL,
+    [OrderNumber] nvarchar(255) NULL,
+    [DateCreated] datetime NULL,
+    [DateIssued] datetime NULL,
+    [Balance] money NULL
+)
+GO
+
+CREATE SEQUENCE [dbo].[Seq_SdCustomDocsData] AS int START WITH 1 INCREMENT BY 1;
 GO

@@ -1,3 +1,4 @@
+using DatabaseHandlers;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -19,7 +20,27 @@ namespace BelraBex
         /// </summary>
         public static async Task<AutoCancelReservationsModel> Load(IDatabase pDB = null)
         {
-            throw new NotImplementedException();
+            // The venue's own settings: the days after creation (or before arrival) that an
+            // unconfirmed reservation is cancelled.
+            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
+            try
+            {
+                DB.CreateCommand("SELECT TOP 1 AutoCancelByCreatedDate,AutoCancelDays FROM SdVenues WITH (NOLOCK)" + (SdlCache.ActiveVenue != null ? " WHERE VenueID=" + SdlCache.ActiveVenue.VenueID : ""));
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    AutoCancelReservationsModel lModel = new AutoCancelReservationsModel();
+                    if (await SQLdta.ReadAsync())
+                    {
+                        lModel.ByCreatedDate = await DB.SQLGetBoolean(SQLdta, 0);
+                        lModel.CancelDays = await DB.SQLGetInt(SQLdta, 1);
+                    }
+                    return lModel;
+                }
+            }
+            finally
+            {
+                if (pDB == null) DB.Dispose();
+            }
         }
     }
 }

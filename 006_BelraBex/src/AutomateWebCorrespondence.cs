@@ -19,7 +19,51 @@ namespace BelraBex
         /// </summary>
         public static async Task DoAutomatedCorrespondence(AutomatedCorrespondenceType pType, object pData, SdhReservationModel pRes, SdhTransactionModel pTran = null)
         {
-            throw new NotImplementedException();
+            // A reservation that becomes confirmed (its status changed, or a payment made on a
+            // reserved one) sends the guest its confirmation when the venue sends them by itself.
+            SdlVenueInfoModel lVenue = SdlCache.ActiveVenue;
+            if (pRes == null || pRes.ReservationID <= 0 || lVenue == null) return;
+            if (!(pRes.IsConference ? lVenue.AutoSendConfConfirmation : lVenue.AutoSendAccomConfirmation)) return;
+            bool lConfirmed;
+            switch (pType)
+            {
+                case AutomatedCorrespondenceType.ReservationModified:
+                    SdhReservationModel lBefore = pData as SdhReservationModel;
+                    lConfirmed = pRes.ReservationStatusID == (int)ReservationStatus.Confirmed && (lBefore == null || lBefore.ReservationStatusID != (int)ReservationStatus.Confirmed);
+                    break;
+                case AutomatedCorrespondenceType.TransactionSaved:
+                    lConfirmed = pTran != null && pTran.PaymentTypeID > 0 && pRes.ReservationStatusID == (int)ReservationStatus.reserved;
+                    break;
+                default:
+                    lConfirmed = false;
+                    break;
+            }
+            if (!lConfirmed) return;
+            SdlContactModel lGuest = pRes.ContactID > 0 ? await SdlContact.Load(pRes.ContactID) : null;
+            if (lGuest == null || string.IsNullOrWhiteSpace(lGuest.EmailAddress)) return;
+            Email lEmail = new Email
+            {
+                TO = new List<string> { lGuest.EmailAddress },
+                CC = new List<string>(),
+                BCC = new List<string>(),
+                Subject = (lVenue.Name ?? "") + " - Confirmation of reservation " + pRes.ReservationID,
+                Body = "Dear " + SdlContact.ContactDisplayName(lGuest) + ",\r\n\r\nYour reservation " + pRes.ReservationID + " from " + pRes.DateArrival.ToString("yyyy-MM-dd") + " to " +
+                    pRes.DateDeparture.ToString("yyyy-MM-dd") + " is confirmed.\r\n\r\n" + (lVenue.AutomatedEmailMessage ?? "")
+            };
+            foreach (string lCopy in new[] { lVenue.AutomatedNotifyEmail1, lVenue.AutomatedNotifyEmail2 })
+            {
+                if (!string.IsNullOrWhiteSpace(lCopy)) lEmail.CC.Add(lCopy);
+            }
+            if (!await SdlMapiEmail.SendServer(lEmail)) return;
+            using (IDatabase DB = DatabaseHandlers.DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("INSERT INTO SdReservationCorrespondenceLog (LogEntryID,ReservationID,DateSent,Subject,EmailAddress) VALUES (NEXT VALUE FOR [Seq_SdReservationCorrespondenceLog],@ResID,@Now,@Subject,@Email)");
+                DB.AddParameter("@ResID", System.Data.DbType.Int32, pRes.ReservationID);
+                DB.AddParameter("@Now", System.Data.DbType.DateTime, Infrastructure.Common.Utilities.Methods.GetCurrentDate());
+                DB.AddParameter("@Subject", System.Data.DbType.String, lEmail.Subject);
+                DB.AddParameter("@Email", System.Data.DbType.String, lGuest.EmailAddress);
+                await DB.ExecuteNonQuery();
+            }
         }
     }
 }

@@ -1,3 +1,5 @@
+using Infrastructure.Common.Utilities;
+using DatabaseHandlers;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -19,7 +21,55 @@ namespace BelraBex
         /// </summary>
         public static async Task CheckCommissionForReservation(int pResID, int pActiveUserID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            // The agent's commission on the reservation's charges (not payments, expenses or levies)
+            // at the rate that the agent has for the reservation's rate, booked as one commission
+            // expense (2) on the agent's account; one that no longer matches is cancelled first.
+            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
+            try
+            {
+                DB.CreateCommand("SELECT R.Agent_AccountID,ISNULL((SELECT TOP 1 X.Commission FROM SxAccountRates X WITH (NOLOCK) WHERE X.AccountID=R.Agent_AccountID AND X.RateNameID=R.RateNameID),0)," +
+                    "(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=R.ReservationID AND T.Cancel_TransactionID IS NULL AND T.PaymentTypeID IS NULL AND T.ExpenseTypeID IS NULL AND T.LevyID IS NULL)," +
+                    "(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=R.ReservationID AND T.Cancel_TransactionID IS NULL AND T.ExpenseTypeID=" + (int)eExpenseType.Comm + ") " +
+                    "FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=@ResID", pDBTran);
+                DB.AddParameter("@ResID", System.Data.DbType.Int32, pResID);
+                int lAgentID;
+                decimal lPerc, lCharges, lBooked;
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    if (!await SQLdta.ReadAsync()) return;
+                    lAgentID = await DB.SQLGetId(SQLdta, 0);
+                    lPerc = await DB.SQLGetDecimal(SQLdta, 1);
+                    lCharges = await DB.SQLGetDecimal(SQLdta, 2);
+                    lBooked = await DB.SQLGetDecimal(SQLdta, 3);
+                }
+                decimal lDue = lAgentID > 0 ? -Math.Round(lCharges * lPerc / 100m, 2, MidpointRounding.AwayFromZero) : 0;
+                if (lDue == lBooked) return;
+                DateTime lNow = Methods.GetCurrentDate();
+                DB.CreateCommand("UPDATE SdTransactions SET Cancel_TransactionID=TransactionID,DateChanged=@Now,Change_UserID=@UserID,ChangeReason='Commission recalculated' WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL AND ExpenseTypeID=" + (int)eExpenseType.Comm, pDBTran);
+                DB.AddParameter("@Now", System.Data.DbType.DateTime, lNow);
+                DB.AddParameter("@UserID", System.Data.DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                DB.AddParameter("@ResID", System.Data.DbType.Int32, pResID);
+                await DB.ExecuteNonQuery();
+                if (lDue == 0) return;
+                DB.CreateCommand("SELECT NEXT VALUE FOR [Seq_SdTransactions]", pDBTran);
+                int lTranID = Convert.ToInt32(await DB.ExecuteScalar());
+                DB.CreateCommand("INSERT INTO SdTransactions (TransactionID,VenueID,ReservationID,TransferedFrom_ReservationID,AccountID,ExpenseTypeID,Amount,UnitPrice,Quantity,DateCreated,DateEffective,BankDate,UserID,Comments) " +
+                    "VALUES (@ID,@VenueID,@ResID,@ResID,@AgentID," + (int)eExpenseType.Comm + ",@Amount,@Amount,1,@Now,@Now,@Now,@UserID,@Comments)", pDBTran);
+                DB.AddParameter("@ID", System.Data.DbType.Int32, lTranID);
+                DB.AddParameter("@VenueID", System.Data.DbType.Int32, DBUtils.SQLSetIdParm(SdlCache.ActiveVenue?.VenueID ?? 0));
+                DB.AddParameter("@ResID", System.Data.DbType.Int32, pResID);
+                DB.AddParameter("@AgentID", System.Data.DbType.Int32, lAgentID);
+                DB.AddParameter("@Amount", System.Data.DbType.Decimal, lDue);
+                DB.AddParameter("@Now", System.Data.DbType.DateTime, lNow);
+                DB.AddParameter("@UserID", System.Data.DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                DB.AddParameter("@Comments", System.Data.DbType.String, "Commission on Folio " + pResID);
+                await DB.ExecuteNonQuery();
+                await SdhTransaction.UpdateBalances(pResID, DB, pDBTran);
+            }
+            finally
+            {
+                if (pDB == null) DB.Dispose();
+            }
         }
     }
 }

@@ -1,30 +1,63 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Net;
+using System.Text;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
+using Infrastructure.Common.Utilities;
 
 namespace BelraBex
 {
     /// <summary>
-    /// The HTML document templates and the documents built from them.
+    /// The HTML document templates and the documents built from them. A template names what
+    /// it shows as [GuestName], [AccountName], [ReservationID], [Date], [StartDate], [EndDate],
+    /// [OrderNumber], [Transactions] and [Balance].
     /// </summary>
     public class SdhHTMLDoc : SdhHTMLDocModel
     {
+        /// <summary>The invoice type that the template prints for an account.</summary>
+        public int InvoiceTypeAccount { get; set; }
+        /// <summary>The invoice type that the template prints for a guest.</summary>
+        public int InvoiceTypeGuest { get; set; }
+
         /// <summary>
         /// Loads the template pHTMLDocID.
         /// </summary>
         public static async Task<SdhHTMLDoc> Load(int pHTMLDocID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT HTMLDocID,Name,HTMLBody,AttachPDF,InvoiceTypeAccount,InvoiceTypeGuest FROM SdHTMLDocs WITH (NOLOCK) WHERE HTMLDocID=@ID");
+                DB.AddParameter("@ID", DbType.Int32, pHTMLDocID);
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    if (!await SQLdta.ReadAsync()) throw new Exception("Document template " + pHTMLDocID + " was not found");
+                    return new SdhHTMLDoc
+                    {
+                        HTMLDocID = await DB.SQLGetId(SQLdta, 0), Name = await DB.SQLGetString(SQLdta, 1), HTMLBody = await DB.SQLGetString(SQLdta, 2),
+                        AttachPDF = await DB.SQLGetBoolean(SQLdta, 3), InvoiceTypeAccount = await DB.SQLGetInt(SQLdta, 4), InvoiceTypeGuest = await DB.SQLGetInt(SQLdta, 5)
+                    };
+                }
+            }
         }
 
         /// <summary>
-        /// The ID of the venue's template of pType.
+        /// The ID of the venue's template of pType, -1 when it has none.
         /// </summary>
         public static async Task<int> GetHTMLDocID(HTMLDocType pType)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT TOP 1 HTMLDocID FROM SdHTMLDocs WITH (NOLOCK) WHERE HTMLDocType=@Type AND ISNULL(IsActive,1)=1 ORDER BY HTMLDocID");
+                DB.AddParameter("@Type", DbType.Int32, (int)pType);
+                object lValue = await DB.ExecuteScalar();
+                return lValue == null || lValue == DBNull.Value ? -1 : Convert.ToInt32(lValue);
+            }
         }
 
         /// <summary>
@@ -32,7 +65,7 @@ namespace BelraBex
         /// </summary>
         public static InvoiceType MapInvoiceType(SdhHTMLDoc pDocument, bool pIsAccount)
         {
-            throw new NotImplementedException();
+            return (InvoiceType)(pIsAccount ? pDocument.InvoiceTypeAccount : pDocument.InvoiceTypeGuest);
         }
 
         /// <summary>
@@ -40,7 +73,40 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<int>> SaveCustomDocData(List<CustomDocsData> pData)
         {
-            throw new NotImplementedException();
+            List<int> lIDs = new List<int>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                foreach (CustomDocsData lData in pData)
+                {
+                    DB.CreateCommand("SELECT NEXT VALUE FOR [Seq_SdCustomDocsData]");
+                    int lID = Convert.ToInt32(await DB.ExecuteScalar());
+                    DB.CreateCommand("INSERT INTO SdCustomDocsData (CustomDocID,ReservationID,ContactID,AccountID,InvoiceID,QuoteID,TranID,ActiveUserID,HTMLDocID,HTMLDocType,InvoiceType,StatementType,UseGroupPax,Email,StatementFromRes,StartDate,EndDate,CustomTranIDs,OrderNumber,DateCreated) " +
+                        "VALUES (@ID,@ResID,@ContactID,@AccountID,@InvoiceID,@QuoteID,@TranID,@UserID,@HTMLDocID,@DocType,@InvoiceType,@StatementType,@UseGroupPax,@Email,@FromRes,@Start,@End,@TranIDs,@OrderNumber,@Now)");
+                    DB.AddParameter("@ID", DbType.Int32, lID);
+                    DB.AddParameter("@ResID", DbType.Int32, DBUtils.SQLSetIdParm(lData.ReservationID));
+                    DB.AddParameter("@ContactID", DbType.Int32, DBUtils.SQLSetIdParm(lData.ContactID));
+                    DB.AddParameter("@AccountID", DbType.Int32, DBUtils.SQLSetIdParm(lData.AccountID));
+                    DB.AddParameter("@InvoiceID", DbType.Int32, DBUtils.SQLSetIdParm(lData.InvoiceID));
+                    DB.AddParameter("@QuoteID", DbType.Int32, DBUtils.SQLSetIdParm(lData.QuoteID));
+                    DB.AddParameter("@TranID", DbType.Int32, DBUtils.SQLSetIdParm(lData.TranID));
+                    DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(lData.ActiveUserID));
+                    DB.AddParameter("@HTMLDocID", DbType.Int32, DBUtils.SQLSetIdParm(lData.HTMLDocID));
+                    DB.AddParameter("@DocType", DbType.Int32, (int)lData.HTMLDocType);
+                    DB.AddParameter("@InvoiceType", DbType.Int32, (int)lData.InvoiceType);
+                    DB.AddParameter("@StatementType", DbType.Int32, (int)lData.StatementType);
+                    DB.AddParameter("@UseGroupPax", DbType.Boolean, lData.UseGroupPax);
+                    DB.AddParameter("@Email", DbType.Boolean, lData.Email);
+                    DB.AddParameter("@FromRes", DbType.Boolean, lData.StatementFromRes);
+                    DB.AddParameter("@Start", DbType.DateTime, DBUtils.SQLSetDateTimeParm(lData.StartDate));
+                    DB.AddParameter("@End", DbType.DateTime, DBUtils.SQLSetDateTimeParm(lData.EndDate));
+                    DB.AddParameter("@TranIDs", DbType.String, (object)lData.CustomTranIDs ?? DBNull.Value);
+                    DB.AddParameter("@OrderNumber", DbType.String, (object)lData.OrderNumber ?? DBNull.Value);
+                    DB.AddParameter("@Now", DbType.DateTime, Methods.GetCurrentDate());
+                    await DB.ExecuteNonQuery();
+                    lIDs.Add(lID);
+                }
+            }
+            return lIDs;
         }
 
         /// <summary>
@@ -48,7 +114,71 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<SdhHTMLDoc>> LoadHTMLDocWithVariables(List<int> pIDs, bool pPreview)
         {
-            throw new NotImplementedException();
+            List<SdhHTMLDoc> lDocs = new List<SdhHTMLDoc>();
+            foreach (int lID in pIDs)
+            {
+                int lResID, lContactID, lAccountID, lHTMLDocID;
+                StatementType lStatementType;
+                DateTime lStart, lEnd;
+                string lOrderNumber, lTranIDs;
+                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+                {
+                    DB.CreateCommand("SELECT ReservationID,ContactID,AccountID,HTMLDocID,StatementType,StartDate,EndDate,OrderNumber,CustomTranIDs FROM SdCustomDocsData WITH (NOLOCK) WHERE CustomDocID=@ID");
+                    DB.AddParameter("@ID", DbType.Int32, lID);
+                    using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                    {
+                        if (!await SQLdta.ReadAsync()) continue;
+                        lResID = await DB.SQLGetId(SQLdta, 0);
+                        lContactID = await DB.SQLGetId(SQLdta, 1);
+                        lAccountID = await DB.SQLGetId(SQLdta, 2);
+                        lHTMLDocID = await DB.SQLGetId(SQLdta, 3);
+                        lStatementType = (StatementType)await DB.SQLGetInt(SQLdta, 4);
+                        lStart = await DB.SQLGetDateTime(SQLdta, 5);
+                        lEnd = await DB.SQLGetDateTime(SQLdta, 6);
+                        lOrderNumber = await DB.SQLGetString(SQLdta, 7);
+                        lTranIDs = await DB.SQLGetString(SQLdta, 8);
+                    }
+                }
+                SdhHTMLDoc lDoc = await Load(lHTMLDocID);
+                // The party's transactions: the account's, else the guest's on the reservation
+                // (or all of the contact's), only those listed when the document names them.
+                string lWhere = "WHERE SdTransactions.Cancel_TransactionID IS NULL AND " + (lAccountID > 0 ? "SdTransactions.AccountID=" + lAccountID + (lResID > 0 ? " AND SdTransactions.ReservationID=" + lResID : "")
+                    : (lResID > 0 ? "SdTransactions.ReservationID=" + lResID + " AND SdTransactions.AccountID IS NULL" : "SdTransactions.ContactID=" + lContactID + " AND SdTransactions.AccountID IS NULL"));
+                if (!string.IsNullOrWhiteSpace(lTranIDs)) lWhere += " AND SdTransactions.TransactionID IN (" + string.Join(",", Array.ConvertAll(lTranIDs.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), S => int.Parse(S.Trim()))) + ")";
+                List<SdhTransactionModel> lTrans = await SdhTransaction.LoadTransactions(lWhere + " ORDER BY SdTransactions.DateEffective,SdTransactions.TransactionID");
+                decimal lBalance = 0;
+                StringBuilder lRows = new StringBuilder("<table><tr><th>Date</th><th>Description</th><th>Amount</th></tr>");
+                foreach (SdhTransactionModel lTran in lTrans)
+                {
+                    lBalance += lTran.Amount;
+                    lRows.Append("<tr><td>" + lTran.DateEffective.ToString("yyyy-MM-dd") + "</td><td>" + WebUtility.HtmlEncode(lTran.Comments) + "</td><td>" + lTran.Amount.ToString("0.00") + "</td></tr>");
+                }
+                lRows.Append("</table>");
+                lDoc.Balance = lBalance;
+                lDoc.HTMLBody = (lDoc.HTMLBody ?? "")
+                    .Replace("[GuestName]", WebUtility.HtmlEncode(lResID > 0 ? await SdhReservation.GetGuestName(lResID) : lContactID > 0 ? await SdlContact.GetNameSurname(lContactID) : ""))
+                    .Replace("[AccountName]", WebUtility.HtmlEncode(lAccountID > 0 ? await SdlAccount.GetName(lAccountID) : ""))
+                    .Replace("[ReservationID]", lResID > 0 ? lResID.ToString() : "")
+                    .Replace("[Date]", Methods.GetCurrentDate().ToString("yyyy-MM-dd"))
+                    .Replace("[StartDate]", lStart > DateTime.MinValue ? lStart.ToString("yyyy-MM-dd") : "")
+                    .Replace("[EndDate]", lEnd > DateTime.MinValue ? lEnd.ToString("yyyy-MM-dd") : "")
+                    .Replace("[OrderNumber]", WebUtility.HtmlEncode(lOrderNumber))
+                    .Replace("[Transactions]", lStatementType == StatementType.AccountSummaryOnly ? "" : lRows.ToString())
+                    .Replace("[Balance]", lBalance.ToString("0.00"));
+                if (!pPreview)
+                {
+                    using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+                    {
+                        DB.CreateCommand("UPDATE SdCustomDocsData SET DateIssued=@Now,Balance=@Balance WHERE CustomDocID=@ID");
+                        DB.AddParameter("@Now", DbType.DateTime, Methods.GetCurrentDate());
+                        DB.AddParameter("@Balance", DbType.Decimal, lBalance);
+                        DB.AddParameter("@ID", DbType.Int32, lID);
+                        await DB.ExecuteNonQuery();
+                    }
+                }
+                lDocs.Add(lDoc);
+            }
+            return lDocs;
         }
     }
 }

@@ -1,3 +1,4 @@
+using DatabaseHandlers;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -19,7 +20,16 @@ namespace BelraBex
         /// </summary>
         public static async Task<SdhQuoteModel> Load(int pQuoteID, ShAppTypes pAppType)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT DateArrival,DateDepart,IsWaitlist FROM SdQuotes WITH (NOLOCK) WHERE QuoteID=@QuoteID");
+                DB.AddParameter("@QuoteID", System.Data.DbType.Int32, pQuoteID);
+                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                {
+                    if (!await SQLdta.ReadAsync()) throw new Exception("Quote " + pQuoteID + " was not found");
+                    return new SdhQuoteModel { DateArrival = await DB.SQLGetDateTime(SQLdta, 0), DateDeparture = await DB.SQLGetDateTime(SQLdta, 1), IsWaitlist = await DB.SQLGetBoolean(SQLdta, 2) };
+                }
+            }
         }
     }
 }

@@ -1,3 +1,4 @@
+using DatabaseHandlers;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -19,7 +20,32 @@ namespace BelraBex
         /// </summary>
         public static async Task<SdhReceiptsModel> Save(SdhReceiptsModel pModel, int pActiveUserID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
-            throw new NotImplementedException();
+            // A new receipt takes the next number; a saved one keeps it and is written again.
+            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
+            try
+            {
+                bool lIsNew = pModel.ReceiptID <= 0;
+                if (lIsNew)
+                {
+                    DB.CreateCommand("SELECT NEXT VALUE FOR [Seq_SdReceipts]", pDBTran);
+                    pModel.ReceiptID = Convert.ToInt32(await DB.ExecuteScalar());
+                }
+                DB.CreateCommand(lIsNew
+                    ? "INSERT INTO SdReceipts (ReceiptID,TransactionID,VenueID,DateCreated,Comments,UserID) VALUES (@ReceiptID,@TranID,@VenueID,@Date,@Comments,@UserID)"
+                    : "UPDATE SdReceipts SET TransactionID=@TranID,VenueID=@VenueID,DateCreated=@Date,Comments=@Comments,UserID=@UserID WHERE ReceiptID=@ReceiptID", pDBTran);
+                DB.AddParameter("@ReceiptID", System.Data.DbType.Int32, pModel.ReceiptID);
+                DB.AddParameter("@TranID", System.Data.DbType.Int32, DBUtils.SQLSetIdParm(pModel.TransactionID));
+                DB.AddParameter("@VenueID", System.Data.DbType.Int32, DBUtils.SQLSetIdParm(pModel.VenueID));
+                DB.AddParameter("@Date", System.Data.DbType.DateTime, DBUtils.SQLSetDateTimeParm(pModel.DateCreated));
+                DB.AddParameter("@Comments", System.Data.DbType.String, (object)pModel.Comments ?? DBNull.Value);
+                DB.AddParameter("@UserID", System.Data.DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                await DB.ExecuteNonQuery();
+            }
+            finally
+            {
+                if (pDB == null) DB.Dispose();
+            }
+            return pModel;
         }
     }
 }

@@ -1,3 +1,5 @@
+using System;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
@@ -5,5 +7,10 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class AllocationModel
     {
+        public int AllocationID { get; set; }
+        public int AccountID { get; set; }
+        public int ProductID { get; set; }
+        public DateTime DateFrom { get; set; }
+        public DateTime DateTo { get; set; }
     }
 }

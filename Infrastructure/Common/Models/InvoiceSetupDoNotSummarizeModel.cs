@@ -5,5 +5,7 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class InvoiceSetupDoNotSummarizeModel
     {
+        public int ProductID { get; set; }
+        public string ProductName { get; set; }
     }
 }
