@@ -183,6 +183,30 @@ namespace Tests
         }
 
         [Fact]
+        public async Task BalancesFollowWhoPays()
+        {
+            DateTime arrival = DateTime.Today.AddDays(-1);
+            int resID = await Stay(await Room("B9"), arrival, arrival.AddDays(2), 2);
+            await Line(resID, 600m);
+            await Line(resID, 150m);
+            await Line(resID, -100m, 2);
+            int accountID = (await SdlAccount.Save(new SdlAccountModel { Name = "Payer Ltd" }, 1)).AccountID;
+
+            Assert.True(await Post<bool>("TransferAccountTransactions", new TransferAccTransStruct { ResID = resID, OldAccountID = 0, NewAccountID = accountID, ActiveUserID = 1 }, ""));
+            OutstandingBalanceReportData row = Assert.Single(await SdhReservation.GetOutstandingBalanceReportData(arrival, arrival, 2), R => R.ReservationID == resID);
+            Assert.Equal((0m, 650m, "Ann Guest"), (row.BalanceGuest, row.BalanceCompany, row.GuestName));
+            Assert.Equal(650m, SdhTransaction.CalcReservationBalance(resID));
+
+            // Back to the guest, but only what no invoice holds.
+            SdhTransactionModel charge = (await SdhTransaction.GetSingleResTrans(resID)).First(T => T.Amount == 150m);
+            SdhInvoiceModel invoice = new SdhInvoiceModel(1) { ReservationID = resID, AccountID = accountID, Transactions = new List<SdhTransactionModel> { charge } };
+            Assert.True(SdhInvoice.SaveInvoice(invoice, 1, out string message).InvoiceID > 0, message);
+            Assert.True(await Post<bool>("TransferAccountTransactions", new TransferAccTransStruct { ResID = resID, OldAccountID = accountID, NewAccountID = 0, ActiveUserID = 1 }, ""));
+            row = Assert.Single(await SdhReservation.GetOutstandingBalanceReportData(arrival, arrival, 2), R => R.ReservationID == resID);
+            Assert.Equal((500m, 150m), (row.BalanceGuest, row.BalanceCompany));
+        }
+
+        [Fact]
         public async Task HistoryIsInvoicedOncePerReservationAndParty()
         {
             int resID = await Stay(await Room("H1"), DateTime.Today.AddDays(-5), DateTime.Today.AddDays(-2), 3);

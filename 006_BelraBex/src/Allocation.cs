@@ -33,7 +33,7 @@ namespace BelraBex
                     DB.CreateCommand("UPDATE SdAllocations SET DateFrom=@From,DateTo=@To,UserID=@UserID WHERE AllocationID=@ID");
                     DB.AddParameter("@From", System.Data.DbType.DateTime, pFromDate.Date);
                     DB.AddParameter("@To", System.Data.DbType.DateTime, pToDate.Date);
-                    DB.AddParameter("@UserID", System.Data.DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                    DB.AddParameter("@UserID", System.Data.DbType.Int32, SdhTransaction.dbID(pActiveUserID));
                     DB.AddParameter("@ID", System.Data.DbType.Int32, lAllocation.AllocationID);
                     lRows += await DB.ExecuteNonQuery();
                 }

@@ -133,7 +133,7 @@ namespace BelraBex
                 int lContactID = await SdlSequence.GetNextValue(lTable);
                 DB.CreateCommand("INSERT INTO " + lTable + " (ContactID,VenueID,FirstName,LastName,EmailAddress,DateCreated,IsActive) VALUES (@ContactID,@VenueID,@FirstName,@LastName,@Email,@Now," + DatabaseHandler.SQLBoolean(true) + ")");
                 DB.AddParameter("@ContactID", DbType.Int32, lContactID);
-                DB.AddParameter("@VenueID", DbType.Int32, DBUtils.SQLSetIdParm(pVenueID));
+                DB.AddParameter("@VenueID", DbType.Int32, SdhTransaction.dbID(pVenueID));
                 DB.AddParameter("@FirstName", DbType.String, (object)pRow.FirstName ?? DBNull.Value);
                 DB.AddParameter("@LastName", DbType.String, (object)pRow.LastName ?? DBNull.Value);
                 DB.AddParameter("@Email", DbType.String, (object)pRow.EmailAddress ?? DBNull.Value);
@@ -160,13 +160,13 @@ namespace BelraBex
             int lRows = await runGroupUpdate(string.Join(",", lSet), pGroupResID,
                 " AND ReservationID<>@GroupID AND IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND ISNULL(ReservationStatusID,0)<>" + (int)ReservationStatus.CheckedOut, DB =>
             {
-                DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
                 DB.AddParameter("@DateArrival", DbType.DateTime, (object)pGroupDetails.DateArrival ?? DBNull.Value);
                 DB.AddParameter("@DateDepart", DbType.DateTime, (object)pGroupDetails.DateDeparture ?? DBNull.Value);
-                DB.AddParameter("@RateNameID", DbType.Int32, DBUtils.SQLSetIdParm(pGroupDetails.RateNameID ?? 0));
-                DB.AddParameter("@AgentID", DbType.Int32, DBUtils.SQLSetIdParm(pGroupDetails.AgentID ?? 0));
-                DB.AddParameter("@OtherAccID", DbType.Int32, DBUtils.SQLSetIdParm(pGroupDetails.OtherAccID ?? 0));
-                DB.AddParameter("@MarketCatID", DbType.Int32, DBUtils.SQLSetIdParm(pGroupDetails.MarketCatID ?? 0));
+                DB.AddParameter("@RateNameID", DbType.Int32, SdhTransaction.dbID(pGroupDetails.RateNameID ?? 0));
+                DB.AddParameter("@AgentID", DbType.Int32, SdhTransaction.dbID(pGroupDetails.AgentID ?? 0));
+                DB.AddParameter("@OtherAccID", DbType.Int32, SdhTransaction.dbID(pGroupDetails.OtherAccID ?? 0));
+                DB.AddParameter("@MarketCatID", DbType.Int32, SdhTransaction.dbID(pGroupDetails.MarketCatID ?? 0));
                 DB.AddParameter("@Remarks", DbType.String, (object)pGroupDetails.Remarks ?? DBNull.Value);
             });
             return lRows > 0;

@@ -83,14 +83,14 @@ namespace BelraBex
                     DB.CreateCommand("INSERT INTO SdCustomDocsData (CustomDocID,ReservationID,ContactID,AccountID,InvoiceID,QuoteID,TranID,ActiveUserID,HTMLDocID,HTMLDocType,InvoiceType,StatementType,UseGroupPax,Email,StatementFromRes,StartDate,EndDate,CustomTranIDs,OrderNumber,DateCreated) " +
                         "VALUES (@ID,@ResID,@ContactID,@AccountID,@InvoiceID,@QuoteID,@TranID,@UserID,@HTMLDocID,@DocType,@InvoiceType,@StatementType,@UseGroupPax,@Email,@FromRes,@Start,@End,@TranIDs,@OrderNumber,@Now)");
                     DB.AddParameter("@ID", DbType.Int32, lID);
-                    DB.AddParameter("@ResID", DbType.Int32, DBUtils.SQLSetIdParm(lData.ReservationID));
-                    DB.AddParameter("@ContactID", DbType.Int32, DBUtils.SQLSetIdParm(lData.ContactID));
-                    DB.AddParameter("@AccountID", DbType.Int32, DBUtils.SQLSetIdParm(lData.AccountID));
-                    DB.AddParameter("@InvoiceID", DbType.Int32, DBUtils.SQLSetIdParm(lData.InvoiceID));
-                    DB.AddParameter("@QuoteID", DbType.Int32, DBUtils.SQLSetIdParm(lData.QuoteID));
-                    DB.AddParameter("@TranID", DbType.Int32, DBUtils.SQLSetIdParm(lData.TranID));
-                    DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(lData.ActiveUserID));
-                    DB.AddParameter("@HTMLDocID", DbType.Int32, DBUtils.SQLSetIdParm(lData.HTMLDocID));
+                    DB.AddParameter("@ResID", DbType.Int32, SdhTransaction.dbID(lData.ReservationID));
+                    DB.AddParameter("@ContactID", DbType.Int32, SdhTransaction.dbID(lData.ContactID));
+                    DB.AddParameter("@AccountID", DbType.Int32, SdhTransaction.dbID(lData.AccountID));
+                    DB.AddParameter("@InvoiceID", DbType.Int32, SdhTransaction.dbID(lData.InvoiceID));
+                    DB.AddParameter("@QuoteID", DbType.Int32, SdhTransaction.dbID(lData.QuoteID));
+                    DB.AddParameter("@TranID", DbType.Int32, SdhTransaction.dbID(lData.TranID));
+                    DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(lData.ActiveUserID));
+                    DB.AddParameter("@HTMLDocID", DbType.Int32, SdhTransaction.dbID(lData.HTMLDocID));
                     DB.AddParameter("@DocType", DbType.Int32, (int)lData.HTMLDocType);
                     DB.AddParameter("@InvoiceType", DbType.Int32, (int)lData.InvoiceType);
                     DB.AddParameter("@StatementType", DbType.Int32, (int)lData.StatementType);

@@ -31,7 +31,7 @@ namespace BelraBex
                     DB.CreateCommand("UPDATE SdInvoices SET IsCancelled=" + DatabaseHandler.SQLBoolean(true) + ",CancelDate=@Date,CancelReason=@Reason,Cancel_UserID=@UserID WHERE IsCancelled=" + DatabaseHandler.SQLBoolean(false) + " AND InvoiceID IN (" + lInvoices + ")", lTran);
                     DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
                     DB.AddParameter("@Reason", DbType.String, (object)pReason ?? DBNull.Value);
-                    DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                    DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
                     DB.AddParameter("@TranID", DbType.Int32, pTransactionID);
                     await DB.ExecuteNonQuery();
                     // Every line of those invoices comes off them, so the transactions can be invoiced again.
@@ -101,14 +101,14 @@ namespace BelraBex
                 DateTime lNow = Methods.GetCurrentDate();
                 pDB.CreateCommand("INSERT INTO SdInvoices (InvoiceID,VenueID,ReservationID,AccountID,ContactID,Comments,IssueDate,DateCreated,UserID,IsCancelled) VALUES (@InvoiceID,@VenueID,@ResID,@AccountID,@ContactID,@Comments,@IssueDate,@Now,@UserID," + DatabaseHandler.SQLBoolean(false) + ")", pTransaction);
                 pDB.AddParameter("@InvoiceID", DbType.Int32, pInvoice.InvoiceID);
-                pDB.AddParameter("@VenueID", DbType.Int32, DBUtils.SQLSetIdParm(pInvoice.VenueID));
-                pDB.AddParameter("@ResID", DbType.Int32, DBUtils.SQLSetIdParm(pInvoice.ReservationID));
-                pDB.AddParameter("@AccountID", DbType.Int32, DBUtils.SQLSetIdParm(pInvoice.AccountID));
-                pDB.AddParameter("@ContactID", DbType.Int32, DBUtils.SQLSetIdParm(pInvoice.ContactID));
+                pDB.AddParameter("@VenueID", DbType.Int32, SdhTransaction.dbID(pInvoice.VenueID));
+                pDB.AddParameter("@ResID", DbType.Int32, SdhTransaction.dbID(pInvoice.ReservationID));
+                pDB.AddParameter("@AccountID", DbType.Int32, SdhTransaction.dbID(pInvoice.AccountID));
+                pDB.AddParameter("@ContactID", DbType.Int32, SdhTransaction.dbID(pInvoice.ContactID));
                 pDB.AddParameter("@Comments", DbType.String, (object)pInvoice.Comments ?? DBNull.Value);
                 pDB.AddParameter("@IssueDate", DbType.DateTime, pPrevReserDate > new DateTime(1900, 1, 1) ? pPrevReserDate : lNow);
                 pDB.AddParameter("@Now", DbType.DateTime, lNow);
-                pDB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pUserID));
+                pDB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pUserID));
                 pDB.ExecuteNonQuery().GetAwaiter().GetResult();
                 foreach (SdhTransactionModel lLine in lLines)
                 {

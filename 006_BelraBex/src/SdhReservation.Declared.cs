@@ -83,7 +83,7 @@ namespace BelraBex
                     : "UPDATE SdReservations SET " + string.Join(",", lWrite.ConvertAll(C => C.Name + "=@" + C.Name)) + ",UserID=@UserID WHERE ReservationID=@ReservationID", pDBTran);
                 lDB.AddParameter("@ReservationID", DbType.Int32, pModel.ReservationID);
                 foreach (ResColumn lColumn in lWrite) lDB.AddParameter("@" + lColumn.Name, lColumn.Type, lColumn.Get(pModel) ?? DBNull.Value);
-                if (!lIsNew) lDB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                if (!lIsNew) lDB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
                 pModel.Saved = await lDB.ExecuteNonQuery() > 0;
                 if (pModel.Saved && pModel.ContactID > 0 && !await DBUtils.Exists("SxReservationContacts", " WHERE ReservationID=" + pModel.ReservationID + " AND ContactID=" + pModel.ContactID, lDB, pDBTran))
                 {
@@ -720,8 +720,8 @@ namespace BelraBex
             {
                 DB.CreateCommand("UPDATE SdReservations SET ProductID=@ProductID,RateNameID=@RateNameID,UserID=@UserID WHERE ReservationID=@ResID");
                 DB.AddParameter("@ProductID", DbType.Int32, pProductID);
-                DB.AddParameter("@RateNameID", DbType.Int32, DBUtils.SQLSetIdParm(lRateNameID));
-                DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                DB.AddParameter("@RateNameID", DbType.Int32, SdhTransaction.dbID(lRateNameID));
+                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
                 DB.AddParameter("@ResID", DbType.Int32, pRes.ReservationID);
                 if (await DB.ExecuteNonQuery() == 0) return (false, "Reservation " + pRes.ReservationID + " was not found.", lCaption);
                 if (pDoRate)
@@ -772,7 +772,7 @@ namespace BelraBex
                         (lRestore ? ",IsActive=" + DatabaseHandler.SQLBoolean(true) + ",CancelDate=NULL,Cancel_UserID=NULL,CancelReason=NULL,NoShow=" + DatabaseHandler.SQLBoolean(false) : "") +
                         (pChangeToStatus == (int)ReservationStatus.NoShow ? ",NoShow=" + DatabaseHandler.SQLBoolean(true) : "") + " WHERE ReservationID=@ResID");
                     DB.AddParameter("@Status", DbType.Int32, pChangeToStatus);
-                    DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                    DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
                     DB.AddParameter("@Now", DbType.DateTime, lNow);
                     DB.AddParameter("@ResID", DbType.Int32, lResID);
                     await DB.ExecuteNonQuery();
@@ -973,7 +973,7 @@ namespace BelraBex
                 string lRemarks = DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
                 DB.CreateCommand("UPDATE SdReservations SET Remarks=@Remarks,UserID=@UserID WHERE ReservationID=@ResID");
                 DB.AddParameter("@Remarks", DbType.String, string.IsNullOrEmpty(lRemarks) ? pRequest.Remark : lRemarks + Environment.NewLine + pRequest.Remark);
-                DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
                 DB.AddParameter("@ResID", DbType.Int32, pRequest.ReservationID);
                 if (await DB.ExecuteNonQuery() == 0) throw new Exception("Reservation " + pRequest.ReservationID + " was not found");
             }

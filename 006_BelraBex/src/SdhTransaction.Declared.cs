@@ -201,22 +201,22 @@ namespace BelraBex
                     "VALUES (@ID,@QuoteID,@Amount,@DateCreated,@LevyID,@LevySource,@RateNameID,@UserID,@ProductID,@Quantity,@UnitPrice,@Comments,@DateEffective,@ReservationID,@AccountID,@Tax1,@TaxID)", pDBTran);
                 lDB.AddParameter("@ID", DbType.Int32, pModel.TransactionID);
                 // A quote line stands under the quote that the caller names as the reservation.
-                lDB.AddParameter("@QuoteID", DbType.Int32, DBUtils.SQLSetIdParm(pReservationID));
+                lDB.AddParameter("@QuoteID", DbType.Int32, SdhTransaction.dbID(pReservationID));
                 lDB.AddParameter("@Amount", DbType.Decimal, pModel.Amount);
                 lDB.AddParameter("@DateCreated", DbType.DateTime, pDateCreated);
-                lDB.AddParameter("@LevyID", DbType.Int32, DBUtils.SQLSetIdParm(pModel.LevyID));
-                lDB.AddParameter("@LevySource", DbType.Int32, DBUtils.SQLSetIdParm(pModel.LevySource_TransactionID));
-                lDB.AddParameter("@RateNameID", DbType.Int32, DBUtils.SQLSetIdParm(pModel.RateNameID));
-                lDB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
-                lDB.AddParameter("@ProductID", DbType.Int32, DBUtils.SQLSetIdParm(pModel.ProductID));
+                lDB.AddParameter("@LevyID", DbType.Int32, SdhTransaction.dbID(pModel.LevyID));
+                lDB.AddParameter("@LevySource", DbType.Int32, SdhTransaction.dbID(pModel.LevySource_TransactionID));
+                lDB.AddParameter("@RateNameID", DbType.Int32, SdhTransaction.dbID(pModel.RateNameID));
+                lDB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
+                lDB.AddParameter("@ProductID", DbType.Int32, SdhTransaction.dbID(pModel.ProductID));
                 lDB.AddParameter("@Quantity", DbType.Decimal, (decimal)pModel.Quantity);
                 lDB.AddParameter("@UnitPrice", DbType.Decimal, pModel.UnitPrice);
                 lDB.AddParameter("@Comments", DbType.String, (object)pModel.Comments ?? DBNull.Value);
                 lDB.AddParameter("@DateEffective", DbType.DateTime, DBUtils.SQLSetDateTimeParm(pModel.DateEffective));
-                lDB.AddParameter("@ReservationID", DbType.Int32, DBUtils.SQLSetIdParm(pReservationID));
-                lDB.AddParameter("@AccountID", DbType.Int32, DBUtils.SQLSetIdParm(pAccountID));
+                lDB.AddParameter("@ReservationID", DbType.Int32, SdhTransaction.dbID(pReservationID));
+                lDB.AddParameter("@AccountID", DbType.Int32, SdhTransaction.dbID(pAccountID));
                 lDB.AddParameter("@Tax1", DbType.Decimal, pModel.Tax1);
-                lDB.AddParameter("@TaxID", DbType.Int32, DBUtils.SQLSetIdParm(pModel.Tax1ID));
+                lDB.AddParameter("@TaxID", DbType.Int32, SdhTransaction.dbID(pModel.Tax1ID));
                 pModel.Saved = await lDB.ExecuteNonQuery() > 0;
                 pModel.IsQoute = true;
             }
@@ -325,9 +325,9 @@ namespace BelraBex
                 DB.CreateCommand("UPDATE SdTransactions SET ReservationID=@ResID,ContactID=(SELECT R.ContactID FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=@ResID),IsTransferred=" + DatabaseHandler.SQLBoolean(true) +
                     ",TransferedFrom_ReservationID=ISNULL(TransferedFrom_ReservationID,@FromResID),DateChanged=@Date,Change_UserID=@UserID WHERE (TransactionID=@ID OR LevySource_TransactionID=@ID) AND Cancel_TransactionID IS NULL");
                 DB.AddParameter("@ResID", DbType.Int32, pReservationID);
-                DB.AddParameter("@FromResID", DbType.Int32, DBUtils.SQLSetIdParm(lFromResID));
+                DB.AddParameter("@FromResID", DbType.Int32, SdhTransaction.dbID(lFromResID));
                 DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
-                DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
                 DB.AddParameter("@ID", DbType.Int32, pTransactionID);
                 await DB.ExecuteNonQuery();
             }
@@ -342,9 +342,9 @@ namespace BelraBex
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
                 DB.CreateCommand("UPDATE SdTransactions SET AccountID=@AccountID,Original_AccountID=ISNULL(Original_AccountID,AccountID),DateChanged=@Date,Change_UserID=@UserID WHERE TransactionID=@ID OR LevySource_TransactionID=@ID");
-                DB.AddParameter("@AccountID", DbType.Int32, DBUtils.SQLSetIdParm(pAccountID));
+                DB.AddParameter("@AccountID", DbType.Int32, SdhTransaction.dbID(pAccountID));
                 DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
-                DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
                 DB.AddParameter("@ID", DbType.Int32, pTran.TransactionID);
                 await DB.ExecuteNonQuery();
             }
@@ -461,7 +461,7 @@ namespace BelraBex
             {
                 lDB.CreateCommand("UPDATE SdTransactions SET Amount=@Amount,PaymentTypeID=@PaymentTypeID,DateEffective=@DateEffective,Comments=@Comments,DateChanged=@DateChanged,ChangeReason=@Reason WHERE TransactionID=@ID AND Cancel_TransactionID IS NULL", pDBTran);
                 lDB.AddParameter("@Amount", DbType.Decimal, pModel.Amount);
-                lDB.AddParameter("@PaymentTypeID", DbType.Int32, DBUtils.SQLSetIdParm(pModel.PaymentTypeID));
+                lDB.AddParameter("@PaymentTypeID", DbType.Int32, SdhTransaction.dbID(pModel.PaymentTypeID));
                 lDB.AddParameter("@DateEffective", DbType.DateTime, DBUtils.SQLSetDateTimeParm(pModel.DateEffective));
                 lDB.AddParameter("@Comments", DbType.String, (object)pModel.Comments ?? DBNull.Value);
                 lDB.AddParameter("@DateChanged", DbType.DateTime, Methods.GetCurrentDate());
@@ -486,7 +486,7 @@ namespace BelraBex
             try
             {
                 lDB.CreateCommand("UPDATE SdTransactions SET ReceiptID=@ReceiptID,Comments=@Comments WHERE TransactionID=@ID", pDBTran);
-                lDB.AddParameter("@ReceiptID", DbType.Int32, DBUtils.SQLSetIdParm(pReceiptID));
+                lDB.AddParameter("@ReceiptID", DbType.Int32, SdhTransaction.dbID(pReceiptID));
                 lDB.AddParameter("@Comments", DbType.String, (object)pComments ?? DBNull.Value);
                 lDB.AddParameter("@ID", DbType.Int32, pTransactionID);
                 await lDB.ExecuteNonQuery();
@@ -707,6 +707,8 @@ namespace BelraBex
         }
 
         internal static object id(int pID) => pID > 0 ? (object)pID : null;
+        /// <summary>An ID as a parameter value: DBNull for none (0 or less).</summary>
+        internal static object dbID(int pID) => pID > 0 ? (object)pID : DBNull.Value;
         internal static object date(DateTime pDate) => pDate <= new DateTime(1900, 1, 1) ? null : (object)pDate;
         internal static int toID(object pValue) => pValue == null || pValue == DBNull.Value ? 0 : Convert.ToInt32(pValue);
         internal static decimal toDec(object pValue) => pValue == null || pValue == DBNull.Value ? 0 : Convert.ToDecimal(pValue);
@@ -888,9 +890,9 @@ namespace BelraBex
                 DB.CreateCommand("UPDATE SdTransactions SET AccountID=@NewAccountID,Original_AccountID=ISNULL(Original_AccountID,AccountID),DateChanged=@Date,Change_UserID=@UserID WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL AND " +
                     (pOldAccountID > 0 ? "AccountID=@OldAccountID" : "AccountID IS NULL") +
                     " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=SdTransactions.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")");
-                DB.AddParameter("@NewAccountID", DbType.Int32, DBUtils.SQLSetIdParm(pNewAccountID));
+                DB.AddParameter("@NewAccountID", DbType.Int32, SdhTransaction.dbID(pNewAccountID));
                 DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
-                DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
                 DB.AddParameter("@ResID", DbType.Int32, pResID);
                 DB.AddParameter("@OldAccountID", DbType.Int32, pOldAccountID);
                 await DB.ExecuteNonQuery();
@@ -1003,7 +1005,7 @@ namespace BelraBex
             {
                 DB.CreateCommand("UPDATE SdTransactions SET ContactID=(SELECT R.ContactID FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=SdTransactions.ReservationID),DateChanged=@Date,Change_UserID=@UserID" + mToFixWhere);
                 DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
-                DB.AddParameter("@UserID", DbType.Int32, DBUtils.SQLSetIdParm(pActiveUserID));
+                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
                 await DB.ExecuteNonQuery();
             }
             return await CountTransactionsToFix() == 0;

@@ -15,11 +15,6 @@ namespace BelraBex
     /// </summary>
     public class SdlAccount
     {
-        private static object dbID(int pID)
-        {
-            return pID > 0 ? (object)pID : DBNull.Value;
-        }
-
         /// <summary>
         /// Loads the account pAccountID.
         /// </summary>
@@ -153,10 +148,10 @@ namespace BelraBex
                     ? "INSERT INTO " + lTable + " (AccountID,AccountTypeID,Name,AccountNumber,ContactID,VATRegNo,Comment,IsActive,Email,BuyerInvoiceType,TelNumberWork,FaxNumberWork) VALUES (@AccountID,@AccountTypeID,@Name,@AccountNumber,@ContactID,@VATRegNo,@Comment,@IsActive,@Email,@BuyerInvoiceType,@TelNo,@FaxNo)"
                     : "UPDATE " + lTable + " SET AccountTypeID=@AccountTypeID,Name=@Name,AccountNumber=@AccountNumber,ContactID=@ContactID,VATRegNo=@VATRegNo,Comment=@Comment,IsActive=@IsActive,Email=@Email,BuyerInvoiceType=@BuyerInvoiceType,TelNumberWork=@TelNo,FaxNumberWork=@FaxNo WHERE AccountID=@AccountID");
                 DB.AddParameter("@AccountID", DbType.Int32, pAccount.AccountID);
-                DB.AddParameter("@AccountTypeID", DbType.Int32, dbID(pAccount.AccountTypeID));
+                DB.AddParameter("@AccountTypeID", DbType.Int32, SdhTransaction.dbID(pAccount.AccountTypeID));
                 DB.AddParameter("@Name", DbType.String, (object)pAccount.Name ?? DBNull.Value);
                 DB.AddParameter("@AccountNumber", DbType.String, (object)pAccount.AccountNumber ?? DBNull.Value);
-                DB.AddParameter("@ContactID", DbType.Int32, dbID(pAccount.ContactID));
+                DB.AddParameter("@ContactID", DbType.Int32, SdhTransaction.dbID(pAccount.ContactID));
                 DB.AddParameter("@VATRegNo", DbType.String, (object)pAccount.VATRegNo ?? DBNull.Value);
                 DB.AddParameter("@Comment", DbType.String, (object)pAccount.Comment ?? DBNull.Value);
                 DB.AddParameter("@IsActive", DbType.Boolean, pAccount.IsActive);
