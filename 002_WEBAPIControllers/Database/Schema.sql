@@ -1081,7 +1081,7 @@ GO
 
 CREATE TABLE [dbo].[SdPosTabs] (
     [Covers] int NULL,
-    [DateClosed] datetime NULL,
+    [Closed] bit NULL DEFAULT ((0)),
     [DateCreated] datetime NULL,
     [ExternalAccountID] int NULL,
     [ExternalReservationID] int NULL,
@@ -1089,7 +1089,6 @@ CREATE TABLE [dbo].[SdPosTabs] (
     [Name] nvarchar(255) NULL,
     [Open_POSTerminalID] int NULL,
     [POSTabID] int NULL,
-    [ReservationID] int NULL,
     [SdTransactions] nvarchar(255) NULL,
     [TableTypeID] int NULL,
     [UserID] int NULL
@@ -2423,13 +2422,6 @@ CREATE TABLE [dbo].[SdContactSurveys] (
     [Result2] int NULL,
     [Result3] int NULL,
     [Source] nvarchar(255) NULL
-)
-GO
-
-CREATE TABLE [dbo].[SxAccountRates] (
-    [AccountID] int NULL,
-    [RateNameID] int NULL,
-    [Commission] decimal(18, 4) NULL
 )
 GO
 

@@ -550,7 +550,7 @@ namespace BelraBex
         public static Task<bool> ReservationHasInHouseTables(SdhReservationModel pReservation)
         {
             // An open tab (not closed) that is charged to the reservation.
-            return DBUtils.Exists("SdPosTabs", " WHERE ReservationID=" + pReservation.ReservationID + " AND DateClosed IS NULL");
+            return DBUtils.Exists("SdPosTabs", " WHERE ExternalReservationID=" + pReservation.ReservationID + " AND ISNULL(Closed," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(false));
         }
 
         /// <summary>
