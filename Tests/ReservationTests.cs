@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using BelraBex;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 using Microsoft.Extensions.Configuration;
@@ -204,6 +205,34 @@ namespace Tests
             Assert.True(await Post<bool>("TransferAccountTransactions", new TransferAccTransStruct { ResID = resID, OldAccountID = accountID, NewAccountID = 0, ActiveUserID = 1 }, ""));
             row = Assert.Single(await SdhReservation.GetOutstandingBalanceReportData(arrival, arrival, 2), R => R.ReservationID == resID);
             Assert.Equal((500m, 150m), (row.BalanceGuest, row.BalanceCompany));
+        }
+
+        [Fact]
+        public async Task StayIsChargedNightByNightAtItsRates()
+        {
+            // A rate of 100 + the day of the month for each night of March 2027.
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType) VALUES (70,'Suites',0)");
+                await DB.ExecuteNonQuery();
+                DB.CreateCommand("INSERT INTO SdMonthRates (MonthRateID,RateNameID,ProductTypeID,MonthVal,YearVal,RateType,IsActive,Unit) VALUES (70,7,70,3,2027,0,1,@Unit)");
+                DB.AddParameter("@Unit", DbType.String, string.Join(",", Enumerable.Range(1, 31).Select(D => (100 + D).ToString())));
+                await DB.ExecuteNonQuery();
+            }
+            int room = await Insert("SdlProducts", new Dictionary<string, object> { ["Name"] = "Suite 1", ["ProductTypeID"] = 70, ["IsActive"] = true });
+            int resID = await Stay(room, new DateTime(2027, 3, 10), new DateTime(2027, 3, 14));
+            SdhReservationModel res = await SdhReservation.Load(resID);
+            res.RateNameID = 7;
+
+            List<SdhTransactionModel> charges = await Post<List<SdhTransactionModel>>("ChargeReservation2", res, "pDoSave=false&pActiveUserID=1&pActiveTerminalID=&pNoLongStay=false");
+            Assert.Equal(new[] { (10, 110m), (11, 111m), (12, 112m), (13, 113m) }, charges.Select(C => (C.DateEffective.Day, C.Amount)));
+            Assert.All(charges, C => Assert.Equal((resID, room, ProductTypeTypes.Accommodation), (C.ReservationID, C.ProductID, C.ProductTypeType)));
+            Assert.Empty(await SdhTransaction.GetSingleResTrans(resID));
+
+            // A night that is charged already is not charged again.
+            await Insert("SdTransactions", new Dictionary<string, object> { ["ReservationID"] = resID, ["ProductID"] = room, ["ProductTypeType"] = 0, ["Amount"] = 111m, ["DateEffective"] = new DateTime(2027, 3, 11) });
+            charges = await Post<List<SdhTransactionModel>>("ChargeReservation2", res, "pDoSave=false&pActiveUserID=1&pActiveTerminalID=&pNoLongStay=false");
+            Assert.Equal(new[] { 10, 12, 13 }, charges.Select(C => C.DateEffective.Day));
         }
 
         [Fact]
