@@ -171,16 +171,23 @@ GO
 
 CREATE TABLE [dbo].[SdAccounts] (
     [AccountID] int NULL,
+    [AccountNumber] nvarchar(255) NULL,
     [AccountTypeID] int NULL,
     [AddressPostalCntryID] int NULL,
     [AddressWorkCntryID] int NULL,
+    [BuyerInvoiceType] int NULL,
     [Comment] nvarchar(255) NULL,
+    [ConfDepositPercentage] decimal(18, 4) NULL,
     [ContactID] int NULL,
     [CountryID] int NULL,
+    [DepositPercentage] decimal(18, 4) NULL,
     [Email] nvarchar(255) NULL,
+    [FaxNumberWork] nvarchar(255) NULL,
     [IsActive] bit NULL DEFAULT ((1)),
+    [Link] nvarchar(255) NULL,
     [NAME] nvarchar(255) NULL,
     [TelNumberWork] nvarchar(255) NULL,
+    [UserName] nvarchar(255) NULL,
     [VATRegNo] nvarchar(255) NULL
 )
 GO
@@ -244,7 +251,21 @@ CREATE TABLE [dbo].[SdContacts] (
     [StatusComment] nvarchar(max) NULL,
     [TelNumberCell] nvarchar(255) NULL,
     [TelNumberWork] nvarchar(255) NULL,
-    [TitleID] int NULL
+    [TitleID] int NULL,
+    [AddressHomeAddress] nvarchar(255) NULL,
+    [AddressHomeCity] nvarchar(255) NULL,
+    [AddressHomeCntry] nvarchar(255) NULL,
+    [AddressHomeCode] nvarchar(255) NULL,
+    [AddressHomeProv] nvarchar(255) NULL,
+    [AddressPostalAddress] nvarchar(255) NULL,
+    [AddressPostalCity] nvarchar(255) NULL,
+    [AddressPostalCntry] nvarchar(255) NULL,
+    [AddressPostalCode] nvarchar(255) NULL,
+    [BuyerInvoiceType] int NULL,
+    [Comment] nvarchar(max) NULL,
+    [FaxNumberWork] nvarchar(255) NULL,
+    [TelNumberHome] nvarchar(255) NULL,
+    [VenueID] int NULL
 )
 GO
 
@@ -291,7 +312,7 @@ CREATE TABLE [dbo].[SdInvoices] (
     [ESD_Printed] bit NULL DEFAULT ((0)),
     [InvoiceID] int NULL,
     [IsCancelled] bit NULL DEFAULT ((0)),
-    [IssueDate] bit NULL DEFAULT ((0)),
+    [IssueDate] datetime NULL,
     [Pastel_ExportID] int NULL,
     [PosRevenueID] int NULL,
     [ReservationID] int NULL,
@@ -614,7 +635,10 @@ CREATE TABLE [dbo].[SdlProducts] (
     [SmallUnitProductID] int NULL,
     [StockItem] bit NULL DEFAULT ((0)),
     [SubCategoryID] int NULL,
-    [TelExt] nvarchar(255) NULL
+    [TelExt] nvarchar(255) NULL,
+    [IsActivitarActivity] bit NULL DEFAULT ((0)),
+    [RateNameID] int NULL,
+    [RRP] money NULL
 )
 GO
 
@@ -890,6 +914,7 @@ CREATE TABLE [dbo].[SdPosTabs] (
 GO
 
 CREATE TABLE [dbo].[SdPOSTerminals] (
+    [RevenueCentreID] int NULL,
     [RevGroup] nvarchar(255) NULL,
     [TerminalNo] nvarchar(255) NULL
 )
@@ -897,31 +922,51 @@ GO
 
 CREATE TABLE [dbo].[SdQuotes] (
     [ContactID] int NULL,
+    [DateArrival] datetime NULL,
+    [DateDepart] datetime NULL,
+    [IsWaitlist] bit NULL DEFAULT ((0)),
     [QuoteID] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdQuoteTransactions] (
+    [AccountID] int NULL,
     [Amount] money NULL,
+    [Comments] nvarchar(max) NULL,
     [DateCreated] datetime NULL,
+    [DateEffective] datetime NULL,
     [LevyID] int NULL,
     [LevySource_TransactionID] int NULL,
+    [ProductID] int NULL,
+    [Quantity] decimal(18, 4) NULL,
     [QuoteID] int NULL,
     [QuoteTransactionID] int NULL,
     [RateNameID] int NULL,
+    [ReservationID] int NULL,
     [Reversed_SalesReconID] int NULL,
+    [Tax1] money NULL,
+    [Tax1_TaxID] int NULL,
+    [UnitPrice] money NULL,
     [UserID] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdReceipts] (
+    [Comments] nvarchar(max) NULL,
+    [DateCreated] datetime NULL,
     [ReceiptID] int NULL,
-    [TransactionID] int NULL
+    [TransactionID] int NULL,
+    [UserID] int NULL,
+    [VenueID] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdReservationCorrespondenceLog] (
-    [ReservationID] int NULL
+    [DateSent] datetime NULL,
+    [EmailAddress] nvarchar(255) NULL,
+    [LogEntryID] int NULL,
+    [ReservationID] int NULL,
+    [Subject] nvarchar(255) NULL
 )
 GO
 
@@ -934,44 +979,52 @@ CREATE TABLE [dbo].[SdReservations] (
     [AutoCancelDate] datetime NULL,
     [BalanceCompany] money NULL,
     [BalanceGuest] money NULL,
-    [CCReported] bit NULL DEFAULT ((0)),
-    [CRSFolio] nvarchar(255) NULL,
+    [BookedBy_ContactID] int NULL,
+    [Cancel_UserID] int NULL,
     [CancelDate] datetime NULL,
     [CancelReason] nvarchar(255) NULL,
-    [Cancel_UserID] int NULL,
     [CardType] nvarchar(255) NULL,
+    [CCReported] bit NULL DEFAULT ((0)),
     [ChannelID] int NULL,
     [ChargeMaster] bit NULL DEFAULT ((0)),
     [Child1] int NULL,
     [Child2] int NULL,
     [Child3] int NULL,
+    [CommissionRecalc] bit NULL DEFAULT ((0)),
     [Conf_ReservationID] int NULL,
     [ConferenceTypeID] int NULL,
     [ContactID] int NULL,
+    [CRSFolio] nvarchar(255) NULL,
     [CurrencyRate] decimal(18, 4) NULL,
+    [CustomDeposit] bit NULL DEFAULT ((0)),
     [CustomRateID] int NULL,
     [DateArrival] datetime NULL,
     [DateCreated] datetime NULL,
     [DateDepart] datetime NULL,
     [DepositAmount] money NULL,
     [DepositDate] datetime NULL,
+    [DepositDateType] int NULL,
+    [DepositNoDays] int NULL,
+    [DepositPercentage] decimal(18, 4) NULL,
     [EndTime] nvarchar(255) NULL,
+    [ForceLongStayRule] bit NULL DEFAULT ((0)),
     [FromVenueID] int NULL,
-    [GroupName] nvarchar(255) NULL,
     [Group_ReservationID] int NULL,
+    [GroupName] nvarchar(255) NULL,
     [HasVirtualCardPayment] bit NULL DEFAULT ((0)),
     [IntChecked] bit NULL DEFAULT ((0)),
     [IntTourOperatorID] int NULL,
     [Is24Hours] bit NULL DEFAULT ((0)),
     [IsActive] bit NULL DEFAULT ((1)),
     [IsAutoCancel] bit NULL DEFAULT ((0)),
-    [IsConfRoom] bit NULL DEFAULT ((0)),
     [IsConference] bit NULL DEFAULT ((0)),
+    [IsConfRoom] bit NULL DEFAULT ((0)),
     [IsTentative] bit NULL DEFAULT ((0)),
     [KeyCardCreated] bit NULL DEFAULT ((0)),
     [MarketCategoryID] int NULL,
     [NoShow] bit NULL DEFAULT ((0)),
     [Other_AccountID] int NULL,
+    [Payment_ContactID] int NULL,
     [POSBlock] bit NULL DEFAULT ((0)),
     [ProductID] int NULL,
     [RateNameID] int NULL,
@@ -981,8 +1034,10 @@ CREATE TABLE [dbo].[SdReservations] (
     [ReservationID] int NULL,
     [ReservationReasonID] int NULL,
     [ReservationStatusID] int NULL,
+    [ReservationText3ID] int NULL,
     [ReservationTypeID] int NULL,
     [Responsible_UserID] int NULL,
+    [Restored_ReservationID] int NULL,
     [StartTime] nvarchar(255) NULL,
     [SurveyManualControl] bit NULL DEFAULT ((0)),
     [SurveyUploaded] bit NULL DEFAULT ((0)),
@@ -991,14 +1046,15 @@ CREATE TABLE [dbo].[SdReservations] (
     [UserField3] nvarchar(255) NULL,
     [UserID] int NULL,
     [VCCCardNumber] nvarchar(255) NULL,
+    [VCCChargedAmount] money NULL,
     [VCCChargeEndDate] datetime NULL,
     [VCCChargeStartDate] datetime NULL,
-    [VCCChargedAmount] money NULL,
     [VCCExpireDate] datetime NULL,
     [VCCMaxAmount] money NULL,
     [VCCSeriesCode] nvarchar(255) NULL,
     [VenueID] int NULL,
     [Voucher] nvarchar(255) NULL,
+    [WebGUID] uniqueidentifier NULL,
     [WebResNumber] nvarchar(255) NULL
 )
 GO
@@ -1148,7 +1204,18 @@ CREATE TABLE [dbo].[SdTransactions] (
     [UserID] int NULL,
     [VenueID] int NULL,
     [WriteOff_InvoiceID] int NULL,
-    [ZapperID] nvarchar(255) NULL
+    [ZapperID] nvarchar(255) NULL,
+    [Adults] int NULL,
+    [IsOpenBalance] bit NULL DEFAULT ((0)),
+    [IsPOSDouble] bit NULL DEFAULT ((0)),
+    [MainTerminalRevenueCentreID] int NULL,
+    [PackageID] int NULL,
+    [RateNameID] int NULL,
+    [RateType] int NULL,
+    [ReceiptID] int NULL,
+    [Room_ProductID] int NULL,
+    [TaxLabel] nvarchar(255) NULL,
+    [Tip_UserID] int NULL
 )
 GO
 
@@ -1650,9 +1717,6 @@ CREATE TABLE [dbo].[SdVenues] (
     [SageUserName] nvarchar(255) NULL,
     [SaveCancelAsNoShow] bit NULL DEFAULT ((0)),
     [Scale_EAN_Code] int NULL,
-    [SdVenues.Conference_RateNameID] int NULL,
-    [SdVenues.RateNameID] int NULL,
-    [SdVenues.Reservation_RateNameID] int NULL,
     [SecurityDeposit] bit NULL DEFAULT ((0)),
     [SecurityDepositAmount] money NULL,
     [SecurityDepositCollectMethod] nvarchar(255) NULL,
@@ -1780,7 +1844,9 @@ CREATE TABLE [dbo].[SdVenues] (
     [ZeroRatedTaxCode] int NULL,
     [eGuestSurvPDW] nvarchar(255) NULL,
     [eGuestSurvUID] int NULL,
-    [eGuestText] nvarchar(max) NULL
+    [eGuestText] nvarchar(max) NULL,
+    [AutoCancelByCreatedDate] bit NULL DEFAULT ((0)),
+    [AutoCancelDays] int NULL
 )
 GO
 
@@ -2629,4 +2695,91 @@ GO
 CREATE TABLE [dbo].[SdlESDCategories] (
     [Category] nvarchar(max) NULL
 )
+GO
+
+-- reservations, transactions, invoices, accounts and contacts
+CREATE TABLE [dbo].[SdContactSurveys] (
+    [VenueID] int NULL,
+    [ContactID] int NULL,
+    [ReservationID] int NULL,
+    [Link] nvarchar(255) NULL,
+    [CompletedDate] datetime NULL,
+    [Result1] int NULL,
+    [Result2] int NULL,
+    [Result3] int NULL,
+    [Source] nvarchar(255) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SxTerminalCategoryRevenue] (
+    [TerminalNo] nvarchar(255) NULL,
+    [CategoryID] int NULL,
+    [SubCategoryID] int NULL,
+    [RevenueCentreID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdAllocations] (
+    [AllocationID] int NULL,
+    [AccountID] int NULL,
+    [ProductID] int NULL,
+    [DateFrom] datetime NULL,
+    [DateTo] datetime NULL,
+    [UserID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SxInvoiceSetupDoNotSummarise] (
+    [ProductID] int NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdInvoiceLayout] (
+    [VenueID] int NULL,
+    [TransView] int NULL,
+    [HeaderText] nvarchar(max) NULL,
+    [FooterText] nvarchar(max) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdHTMLDocs] (
+    [HTMLDocID] int NULL,
+    [VenueID] int NULL,
+    [Name] nvarchar(255) NULL,
+    [HTMLBody] nvarchar(max) NULL,
+    [HTMLDocType] int NULL,
+    [AttachPDF] bit NULL DEFAULT ((0)),
+    [InvoiceTypeAccount] int NULL,
+    [InvoiceTypeGuest] int NULL,
+    [IsActive] bit NULL DEFAULT ((1))
+)
+GO
+
+CREATE TABLE [dbo].[SdCustomDocsData] (
+    [CustomDocID] int NULL,
+    [ReservationID] int NULL,
+    [ContactID] int NULL,
+    [AccountID] int NULL,
+    [InvoiceID] int NULL,
+    [QuoteID] int NULL,
+    [TranID] int NULL,
+    [ActiveUserID] int NULL,
+    [HTMLDocID] int NULL,
+    [HTMLDocType] int NULL,
+    [InvoiceType] int NULL,
+    [StatementType] int NULL,
+    [UseGroupPax] bit NULL DEFAULT ((0)),
+    [Email] bit NULL DEFAULT ((0)),
+    [StatementFromRes] bit NULL DEFAULT ((0)),
+    [StartDate] datetime NULL,
+    [EndDate] datetime NULL,
+    [CustomTranIDs] nvarchar(max) NULL,
+    [OrderNumber] nvarchar(255) NULL,
+    [DateCreated] datetime NULL,
+    [DateIssued] datetime NULL,
+    [Balance] money NULL
+)
+GO
+
+CREATE SEQUENCE [dbo].[Seq_SdCustomDocsData] AS int START WITH 1 INCREMENT BY 1;
 GO
