@@ -1020,7 +1020,8 @@ GO
 
 CREATE TABLE [dbo].[SdlStorageAreas] (
     [AreaID] int NULL,
-    [Name] nvarchar(255) NULL
+    [Name] nvarchar(255) NULL,
+    [IsActive] bit NULL DEFAULT ((1))
 )
 GO
 
@@ -1057,6 +1058,7 @@ GO
 
 CREATE TABLE [dbo].[SdPosTabs] (
     [Covers] int NULL,
+    [Closed] bit NULL DEFAULT ((0)),
     [DateCreated] datetime NULL,
     [ExternalAccountID] int NULL,
     [ExternalReservationID] int NULL,
@@ -1066,13 +1068,19 @@ CREATE TABLE [dbo].[SdPosTabs] (
     [POSTabID] int NULL,
     [SdTransactions] nvarchar(255) NULL,
     [TableTypeID] int NULL,
-    [UserID] int NULL
+    [UserID] int NULL,
+    [ContactID] int NULL,
+    [Closed_UserID] int NULL,
+    [Closed_Date] datetime NULL,
+    [DocketPrintCount] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdPOSTerminals] (
     [RevGroup] nvarchar(255) NULL,
-    [TerminalNo] nvarchar(255) NULL
+    [TerminalNo] nvarchar(255) NULL,
+    [Description] nvarchar(255) NULL,
+    [Printer] nvarchar(255) NULL
 )
 GO
 
@@ -1338,7 +1346,9 @@ CREATE TABLE [dbo].[SdUsers] (
     [LastName] nvarchar(255) NULL,
     [SdUsers] nvarchar(255) NULL,
     [UserID] int NULL,
-    [Username] nvarchar(255) NULL
+    [Username] nvarchar(255) NULL,
+    [FloatAmount] money NULL,
+    [IsActive] bit NULL DEFAULT ((1))
 )
 GO
 
@@ -1967,23 +1977,23 @@ CREATE TABLE [dbo].[SlipQueue] (
     [AccountName] nvarchar(255) NULL,
     [CMCashupDate] datetime NULL,
     [CMEndDate] datetime NULL,
-    [CMIsSummaryCashup] nvarchar(255) NULL,
+    [CMIsSummaryCashup] bit NULL DEFAULT ((0)),
     [CMRevenueCentreIDs] nvarchar(255) NULL,
     [CMStartDate] datetime NULL,
     [CMSummaryUserIDs] nvarchar(255) NULL,
     [CashupID] int NULL,
     [CashupIDs] nvarchar(255) NULL,
     [DateQueued] datetime NULL,
-    [FailureReason] nvarchar(255) NULL,
+    [FailureReason] nvarchar(max) NULL,
     [InvoiceID] int NULL,
     [IsCashDrawer] bit NULL DEFAULT ((0)),
     [IsStandalone] bit NULL DEFAULT ((0)),
-    [IsVoid] int NULL,
-    [OrderItems] nvarchar(255) NULL,
+    [IsVoid] bit NULL DEFAULT ((0)),
+    [OrderItems] nvarchar(max) NULL,
     [POSTerminalID] int NULL,
     [PosTabID] int NULL,
-    [PrintRaw] nvarchar(255) NULL,
-    [ProductsPerPrinterList] nvarchar(255) NULL,
+    [PrintRaw] bit NULL DEFAULT ((0)),
+    [ProductsPerPrinterList] nvarchar(max) NULL,
     [QueueID] int NULL,
     [ReservationID] int NULL,
     [RoomName] nvarchar(255) NULL,
@@ -2339,4 +2349,34 @@ INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES
     ('SxReservationBillAccounts', 1),
     ('SxReservationContacts', 1),
     ('SxSalesCategoryProducts', 1)
+GO
+
+-- point of sale, slips, online ordering
+CREATE TABLE [dbo].[SdlCountries] (
+    [CountryID] int NULL,
+    [Name] nvarchar(255) NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdTimeAndAttendance] (
+    [UserID] int NULL,
+    [DateTimeClockin] datetime NULL,
+    [DateTimeClockout] datetime NULL,
+    [ClockOutUserID] int NULL,
+    [ChangedClockInUserID] int NULL,
+    [ChangedClockOutUserID] int NULL,
+    [OriginalClockInDate] datetime NULL,
+    [OriginalClockOutDate] datetime NULL,
+    [Rate] money NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdPosTabDocketPrints] (
+    [PosTabID] int NULL,
+    [TableName] nvarchar(255) NULL,
+    [BalanceDue] money NULL,
+    [UserID] int NULL,
+    [SupervisorID] int NULL,
+    [DatePrinted] datetime NULL
+)
 GO

@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
@@ -12,9 +16,20 @@ namespace BelraBex
     /// </summary>
     public class SdhTerminal
     {
-        public static Task<SdhTerminalModel> Load(int pTerminalID)
+        /// <summary>
+        /// The terminal pTerminalID (its TerminalNo); a terminal with no row has no printer.
+        /// </summary>
+        public static async Task<SdhTerminalModel> Load(int pTerminalID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT TerminalNo,Description,RevGroup,Printer FROM SdPOSTerminals WITH (NOLOCK) WHERE TerminalNo = @TerminalNo");
+                DB.AddParameter("@TerminalNo", DbType.Int32, pTerminalID);
+                using (DbDataReader lReader = await DB.ExecuteReader())
+                {
+                    return await lReader.ReadAsync() ? await readTerminal(DB, lReader) : new SdhTerminalModel { TermNo = pTerminalID, Description = "", Printer = "" };
+                }
+            }
         }
 
         /// <summary>
@@ -23,15 +38,41 @@ namespace BelraBex
         /// </summary>
         public static bool IsCategoryAndStorageLinkedToTerminal(int pProductTypeID, int pStorageAreaID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT COUNT(*) FROM SxCategoryStorageArea WITH (NOLOCK) WHERE CategoryID = @CategoryID AND StorageAreaID = @StorageAreaID");
+                DB.AddParameter("@CategoryID", DbType.Int32, pProductTypeID);
+                DB.AddParameter("@StorageAreaID", DbType.Int32, pStorageAreaID);
+                return Convert.ToInt32(DB.ExecuteScalar().Result) > 0;
+            }
         }
 
         /// <summary>
         /// The point-of-sale revenue centres.
         /// </summary>
-        public static Task<List<PosRevenueStruct>> LoadPOSRevenues()
+        public static async Task<List<PosRevenueStruct>> LoadPOSRevenues()
         {
-            throw new NotImplementedException();
+            var lRevenues = new List<PosRevenueStruct>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT POSRevenueID,Name,IsActive,POS,Accomodation,Conference FROM SdlPOSRevenueCentres WITH (NOLOCK) WHERE POS = " + DatabaseHandler.SQLBoolean(true) + " ORDER BY Name");
+                using (DbDataReader lReader = await DB.ExecuteReader())
+                {
+                    while (await lReader.ReadAsync())
+                    {
+                        lRevenues.Add(new PosRevenueStruct
+                        {
+                            PosRevenueID = await DB.SQLGetId(lReader, 0),
+                            Name = await DB.SQLGetString(lReader, 1),
+                            IsActive = await DB.SQLGetBoolean(lReader, 2),
+                            POS = await DB.SQLGetBoolean(lReader, 3),
+                            Accomodation = await DB.SQLGetBoolean(lReader, 4),
+                            Conference = await DB.SQLGetBoolean(lReader, 5)
+                        });
+                    }
+                }
+            }
+            return lRevenues;
         }
 
         /// <summary>
@@ -40,7 +81,43 @@ namespace BelraBex
         /// </summary>
         public static bool TerminalsHasRevenueCentre(ReportAccountingType pAccountingType, int pReconID, ref string pMessage, int pTerminalID)
         {
-            throw new NotImplementedException();
+            string lRunColumn = pAccountingType == ReportAccountingType.MonthEnd ? "MonthEndID" : pAccountingType == ReportAccountingType.AccountingExport ? "Pastel_ExportID" : "SalesReconID";
+            var lMissing = new List<string>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT DISTINCT T.TerminalID FROM SdTransactions T WITH (NOLOCK) LEFT OUTER JOIN SdPOSTerminals PTS WITH (NOLOCK) ON PTS.TerminalNo = T.TerminalID" +
+                    " WHERE T.TerminalID IS NOT NULL AND T." + lRunColumn + " = @ReconID AND (PTS.RevGroup IS NULL OR PTS.RevGroup = '')" + (pTerminalID > 0 ? " AND T.TerminalID = @TerminalID" : ""));
+                DB.AddParameter("@ReconID", DbType.Int32, pReconID);
+                DB.AddParameter("@TerminalID", DbType.Int32, pTerminalID);
+                using (DbDataReader lReader = DB.ExecuteReader().Result)
+                {
+                    while (lReader.Read())
+                    {
+                        lMissing.Add(DB.SQLGetId(lReader, 0).Result.ToString());
+                    }
+                }
+            }
+            if (lMissing.Count > 0)
+            {
+                pMessage = "Terminals without a revenue centre: " + string.Join(", ", lMissing);
+            }
+            return lMissing.Count == 0;
+        }
+
+        /// <summary>
+        /// A terminal from a reader of TerminalNo, Description, RevGroup, Printer.
+        /// </summary>
+        internal static async Task<SdhTerminalModel> readTerminal(IDatabase pDB, DbDataReader pReader)
+        {
+            int.TryParse(await pDB.SQLGetString(pReader, 2), out int lRevGroup);
+            int.TryParse(await pDB.SQLGetString(pReader, 0), out int lTermNo);
+            return new SdhTerminalModel
+            {
+                TermNo = lTermNo,
+                Description = await pDB.SQLGetString(pReader, 1),
+                RevGroup = lRevGroup,
+                Printer = await pDB.SQLGetString(pReader, 3)
+            };
         }
     }
 }

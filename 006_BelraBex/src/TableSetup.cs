@@ -1,5 +1,8 @@
 using System;
+using System.Data;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 
 namespace BelraBex
 {
@@ -11,9 +14,14 @@ namespace BelraBex
         /// <summary>
         /// Whether the table already holds the reason.
         /// </summary>
-        public static Task<bool> CheckReasonExists(string pTableName, string pFieldName, string pReason)
+        public static async Task<bool> CheckReasonExists(string pTableName, string pFieldName, string pReason)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT COUNT(*) FROM " + pTableName + " WITH (NOLOCK) WHERE " + pFieldName + " = @Reason");
+                DB.AddParameter("@Reason", DbType.String, pReason);
+                return Convert.ToInt32(await DB.ExecuteScalar()) > 0;
+            }
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Common;
 using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
 
 namespace BelraBex
@@ -15,7 +17,19 @@ namespace BelraBex
         /// </summary>
         public static List<SdhTerminalModel> GetAllTerminals(SQLCommandList pSQLCommandList)
         {
-            throw new NotImplementedException();
+            var lTerminals = new List<SdhTerminalModel>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT TerminalNo,Description,RevGroup,Printer FROM SdPOSTerminals WITH (NOLOCK) ORDER BY TerminalNo");
+                using (DbDataReader lReader = DB.ExecuteReader().Result)
+                {
+                    while (lReader.Read())
+                    {
+                        lTerminals.Add(SdhTerminal.readTerminal(DB, lReader).Result);
+                    }
+                }
+            }
+            return lTerminals;
         }
     }
 }

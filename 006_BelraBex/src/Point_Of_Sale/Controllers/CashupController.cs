@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 
@@ -14,25 +17,45 @@ namespace BelraBex.Point_Of_Sale.Controllers
         /// <summary>
         /// Sets the user's float.
         /// </summary>
-        public static Task<bool> UpdatePOSFloatAmount(decimal pFloatAmount, int pUserID)
+        public static async Task<bool> UpdatePOSFloatAmount(decimal pFloatAmount, int pUserID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE SdUsers SET FloatAmount = @FloatAmount WHERE UserID = @UserID");
+                DB.AddParameter("@FloatAmount", DbType.Decimal, pFloatAmount);
+                DB.AddParameter("@UserID", DbType.Int32, pUserID);
+                return await DB.ExecuteNonQuery() > 0;
+            }
         }
 
         /// <summary>
-        /// Whether POS cash-ups are outstanding (of the user, or of anyone when -1).
+        /// Whether POS cash-ups are outstanding (of the user, or of anyone when -1): transactions
+        /// rung up on a terminal that no cash-up has taken yet.
         /// </summary>
-        public static Task<bool> AnyOutstandingPOSCashups(int pUserID = -1)
+        public static async Task<bool> AnyOutstandingPOSCashups(int pUserID = -1)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT COUNT(*) FROM SdTransactions WITH (NOLOCK) WHERE CashUpNumber IS NULL AND TerminalID IS NOT NULL" + (pUserID > 0 ? " AND UserID = @UserID" : ""));
+                DB.AddParameter("@UserID", DbType.Int32, pUserID);
+                return Convert.ToInt32(await DB.ExecuteScalar()) > 0;
+            }
         }
 
         /// <summary>
-        /// Whether the user has an open cash-up for another revenue centre.
+        /// Whether the user has an open cash-up for another revenue centre: transactions not yet
+        /// cashed up, rung up on a terminal of another revenue centre.
         /// </summary>
-        public static Task<bool> UserHasCashupForDifferentRevenue(int pRevenueID, int pUserID)
+        public static async Task<bool> UserHasCashupForDifferentRevenue(int pRevenueID, int pUserID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT COUNT(*) FROM SdTransactions T WITH (NOLOCK) INNER JOIN SdPOSTerminals PTS WITH (NOLOCK) ON PTS.TerminalNo = T.TerminalID" +
+                    " WHERE T.CashUpNumber IS NULL AND T.UserID = @UserID AND PTS.RevGroup <> @RevenueID");
+                DB.AddParameter("@UserID", DbType.Int32, pUserID);
+                DB.AddParameter("@RevenueID", DbType.Int32, pRevenueID);
+                return Convert.ToInt32(await DB.ExecuteScalar()) > 0;
+            }
         }
     }
 }

@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 
@@ -12,11 +16,31 @@ namespace BelraBex.Point_Of_Sale.Controllers
     public class ProductsController
     {
         /// <summary>
-        /// The product.
+        /// The product; null when there is none.
         /// </summary>
-        public static Task<POSProductModel> GetPOSProduct(int pProductID)
+        public static async Task<POSProductModel> GetPOSProduct(int pProductID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT ProductID,Name,Description,Price,ProductTypeID,IsActive FROM SdlProducts WITH (NOLOCK) WHERE ProductID = @ProductID");
+                DB.AddParameter("@ProductID", DbType.Int32, pProductID);
+                using (DbDataReader lReader = await DB.ExecuteReader())
+                {
+                    if (!await lReader.ReadAsync())
+                    {
+                        return null;
+                    }
+                    return new POSProductModel
+                    {
+                        ProductID = await DB.SQLGetId(lReader, 0),
+                        Name = await DB.SQLGetString(lReader, 1),
+                        Description = await DB.SQLGetString(lReader, 2),
+                        Price = await DB.SQLGetDecimal(lReader, 3),
+                        ProductTypeID = await DB.SQLGetId(lReader, 4),
+                        IsActive = await DB.SQLGetBoolean(lReader, 5)
+                    };
+                }
+            }
         }
 
         /// <summary>
@@ -24,7 +48,7 @@ namespace BelraBex.Point_Of_Sale.Controllers
         /// </summary>
         public static Task<List<int>> GetPOSRecipeProductIDs(int pRecipeID, DateTime pForDate)
         {
-            throw new NotImplementedException();
+            return Recipes.GetRecipeProductIDs(pRecipeID, pForDate);
         }
 
         /// <summary>
@@ -32,7 +56,12 @@ namespace BelraBex.Point_Of_Sale.Controllers
         /// </summary>
         public static string GetPOSProductDescriptionByName(string pRoomName)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT TOP 1 Description FROM SdlProducts WITH (NOLOCK) WHERE Name = @Name");
+                DB.AddParameter("@Name", DbType.String, pRoomName);
+                return Convert.ToString(DB.ExecuteScalar().Result as string ?? "");
+            }
         }
     }
 }

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Common;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 
@@ -16,7 +19,19 @@ namespace BelraBex.Point_Of_Sale.Controllers
         /// </summary>
         public static List<StorageAreaModel> GetPOSStorageAreas()
         {
-            throw new NotImplementedException();
+            var lAreas = new List<StorageAreaModel>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT AreaID,Name,IsActive FROM SdlStorageAreas WITH (NOLOCK) ORDER BY Name");
+                using (DbDataReader lReader = DB.ExecuteReader().Result)
+                {
+                    while (lReader.Read())
+                    {
+                        lAreas.Add(new StorageAreaModel { AreaID = DB.SQLGetId(lReader, 0).Result, Name = DB.SQLGetString(lReader, 1).Result, IsActive = DB.SQLGetBoolean(lReader, 2).Result });
+                    }
+                }
+            }
+            return lAreas;
         }
     }
 }

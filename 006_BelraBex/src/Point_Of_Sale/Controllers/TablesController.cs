@@ -11,7 +11,7 @@ namespace BelraBex.Point_Of_Sale.Controllers
     {
         public static Task<SdhPosTabModel> Load(int pPosTabID)
         {
-            throw new NotImplementedException();
+            return SdhPosTab.Load(pPosTabID);
         }
     }
 }

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 
@@ -12,11 +15,17 @@ namespace BelraBex.Point_Of_Sale.Controllers
     public class TransactionsController
     {
         /// <summary>
-        /// The product of the transaction.
+        /// The product of the transaction (-1 when it has none).
         /// </summary>
-        public static Task<int> GetProductIDFromPOSTransaction(int pTranID)
+        public static async Task<int> GetProductIDFromPOSTransaction(int pTranID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT ProductID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID = @TransactionID");
+                DB.AddParameter("@TransactionID", DbType.Int32, pTranID);
+                object lProductID = await DB.ExecuteScalar();
+                return lProductID == null || lProductID == DBNull.Value ? -1 : Convert.ToInt32(lProductID);
+            }
         }
     }
 }

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
 
@@ -51,23 +54,34 @@ namespace BelraBex.Point_Of_Sale.Controllers.Slip_Controllers
         /// </summary>
         public static T GetObjectFromJson<T>(string pJson)
         {
-            throw new NotImplementedException();
+            return string.IsNullOrEmpty(pJson) ? default(T) : Newtonsoft.Json.JsonConvert.DeserializeObject<T>(pJson);
         }
 
         /// <summary>
         /// Takes a slip off the queue.
         /// </summary>
-        public static Task<bool> Delete(int pQueueID)
+        public static async Task<bool> Delete(int pQueueID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("DELETE FROM SlipQueue WHERE QueueID = @QueueID");
+                DB.AddParameter("@QueueID", DbType.Int32, pQueueID);
+                return await DB.ExecuteNonQuery() > 0;
+            }
         }
 
         /// <summary>
         /// Records why a queued slip could not be printed.
         /// </summary>
-        public static Task PrintFailure(int pQueueID, string pReason)
+        public static async Task PrintFailure(int pQueueID, string pReason)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE SlipQueue SET FailureReason = @FailureReason WHERE QueueID = @QueueID");
+                DB.AddParameter("@FailureReason", DbType.String, pReason);
+                DB.AddParameter("@QueueID", DbType.Int32, pQueueID);
+                await DB.ExecuteNonQuery();
+            }
         }
 
         #endregion

@@ -13,5 +13,7 @@ namespace BelraBex.Point_Of_Sale.Printing.Formatted
         public decimal BalanceDue { get; set; }
         public int ActiveUserID { get; set; }
         public int SupervisorID { get; set; }
+        public string PrinterName { get; set; }
+        public string PrintText { get; set; }
     }
 }

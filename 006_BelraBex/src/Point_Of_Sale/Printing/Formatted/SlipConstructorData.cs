@@ -1,3 +1,5 @@
+using Infrastructure.Common.Enums;
+
 namespace BelraBex.Point_Of_Sale.Printing.Formatted
 {
     /// <summary>
@@ -6,5 +8,8 @@ namespace BelraBex.Point_Of_Sale.Printing.Formatted
     public class SlipConstructorData
     {
         public int SlipQueueID { get; set; }
+        public SlipTypes SlipType { get; set; }
+        public string PrinterName { get; set; }
+        public string PrintText { get; set; }
     }
 }

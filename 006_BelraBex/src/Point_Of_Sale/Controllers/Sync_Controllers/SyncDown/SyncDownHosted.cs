@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using DatabaseHandlers;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 
@@ -16,7 +17,14 @@ namespace BelraBex.Point_Of_Sale.Controllers.Sync_Controllers.SyncDown
         /// </summary>
         public static Task<SyncDownModel> FetchStandaloneData()
         {
-            throw new NotImplementedException();
+            return Task.FromResult(new SyncDownModel
+            {
+                Users = UsersController.LoadAll(false),
+                Terminals = Terminals.GetAllTerminals(new SQLCommandList()),
+                Countries = CountriesController.GetPOSCountries(),
+                Titles = TitlesController.GetPOSLookupTitles(),
+                StorageAreas = StorageAreasController.GetPOSStorageAreas()
+            });
         }
     }
 }
