@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using BelraBex;
+using BelraBex.Point_Of_Sale.Controllers.Slip_Controllers;
+using BelraBex.Point_Of_Sale.Printing.Formatted;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Models;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The point of sale: tabs, terminals, the slip queue and the printing service's pass over it,
+    /// on the property server's database.
+    /// </summary>
+    public class PointOfSaleTests : IClassFixture<DatabaseTests.PropertyServer>
+    {
+        private readonly DatabaseTests.PropertyServer mFactory;
+
+        public PointOfSaleTests(DatabaseTests.PropertyServer pFactory)
+        {
+            mFactory = pFactory;
+            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
+            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+        }
+
+        private static async Task execute(string pSQL, params object[] pValues)
+        {
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand(pSQL);
+                for (int i = 0; i < pValues.Length; i++)
+                {
+                    DB.AddParameter("@P" + i, pValues[i] is string ? DbType.String : pValues[i] is decimal ? DbType.Decimal : pValues[i] is bool ? DbType.Boolean : DbType.Int32, pValues[i]);
+                }
+                await DB.ExecuteNonQuery();
+            }
+        }
+
+        private static async Task<object> scalar(string pSQL, int pID)
+        {
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand(pSQL);
+                DB.AddParameter("@P0", DbType.Int32, pID);
+                return await DB.ExecuteScalar();
+            }
+        }
+
+        /// <summary>
+        /// A tab with two products and a part payment, rung up on terminal pTerminalNo.
+        /// </summary>
+        private static async Task<SdhPosTabModel> makeTab(int pTerminalNo, string pName, int pFirstTransactionID)
+        {
+            await execute("INSERT INTO SdPOSTerminals (TerminalNo,Description,RevGroup,Printer) VALUES (@P0,@P1,'2',@P2)", pTerminalNo, "Bar " + pTerminalNo, "Bar printer " + pTerminalNo);
+            await execute("INSERT INTO SdlProducts (ProductID,Name,Price) VALUES (@P0,@P1,@P2)", pFirstTransactionID, "Lager " + pFirstTransactionID, 30m);
+            await execute("INSERT INTO SdlProducts (ProductID,Name,Price) VALUES (@P0,@P1,@P2)", pFirstTransactionID + 1, "Burger " + pFirstTransactionID, 95.5m);
+            await execute("INSERT INTO SdlPaymentTypes (PaymentTypeID,Name) VALUES (@P0,@P1)", pFirstTransactionID, "Cash " + pFirstTransactionID);
+            SdhPosTabModel tab = await SdhPosTab.Save(new SdhPosTabModel { Name = pName, OpenTerminalID = pTerminalNo, HeldByUserID = 7 });
+            await execute("INSERT INTO SdTransactions (TransactionID,PosTabID,ProductID,Quantity,Amount,TerminalID,UserID) VALUES (@P0,@P1,@P2,2,60,@P3,7)", pFirstTransactionID, tab.PosTabID, pFirstTransactionID, pTerminalNo);
+            await execute("INSERT INTO SdTransactions (TransactionID,PosTabID,ProductID,Quantity,Amount,TerminalID,UserID) VALUES (@P0,@P1,@P2,1,95.5,@P3,7)", pFirstTransactionID + 1, tab.PosTabID, pFirstTransactionID + 1, pTerminalNo);
+            await execute("INSERT INTO SdTransactions (TransactionID,PosTabID,PaymentTypeID,Amount,TerminalID,UserID) VALUES (@P0,@P1,@P2,-50,@P3,7)", pFirstTransactionID + 2, tab.PosTabID, pFirstTransactionID, pTerminalNo);
+            return tab;
+        }
+
+        [Fact]
+        public async Task PrintingServiceTakesTheDocketOfATabAndRecordsThePrintFailure()
+        {
+            SdhPosTabModel tab = await makeTab(41, "Table 41", 4100);
+            SdhTerminalModel terminal = await SdhTerminal.Load(41);
+            Assert.Equal("Bar printer 41", terminal.Printer);
+
+            await new DocketSlip().PrintDocket(new List<SdhTransactionModel> { new SdhTransactionModel { TransactionID = 4100, PosTabID = tab.PosTabID } }, terminal, tab.Name, false, "Sam", "", -1, 1);
+            int queueID = Convert.ToInt32(await scalar("SELECT QueueID FROM SlipQueue WHERE PosTabID = @P0", tab.PosTabID));
+
+            // The docket as the service gets it: the tab's lines and what is still due.
+            DocketConstructionData docket = (await SlipQueueController.GetFormattedDocketSlipsToPrint()).Single(D => D.SlipQueueID == queueID);
+            Assert.Equal("Table 41", docket.TableName);
+            Assert.Equal(60m + 95.5m - 50m, docket.BalanceDue);
+            Assert.Equal("Bar printer 41", docket.PrinterName);
+            Assert.Contains("2 x Lager 4100", docket.PrintText);
+            Assert.Contains("1 x Burger 4100", docket.PrintText);
+            Assert.Contains("105.50", docket.PrintText);
+
+            // No printer can be had here: the printer call fails and the queue keeps the reason.
+            UpdateQueueModel result = (await PrintingService.Program.PrintQueue(PrintingService.Program.InstalledPrinters(M => { }), false)).Single(R => R.QueueID == queueID);
+            Assert.False(result.Printed);
+            Assert.False(string.IsNullOrEmpty(result.FailureReason));
+            Assert.Equal(result.FailureReason, Convert.ToString(await scalar("SELECT FailureReason FROM SlipQueue WHERE QueueID = @P0", queueID)));
+        }
+
+        [Fact]
+        public async Task APrintedDocketLeavesTheQueueAndIsCounted()
+        {
+            SdhPosTabModel tab = await makeTab(42, "Table 42", 4200);
+            await new DocketSlip().PrintDocket(new List<SdhTransactionModel> { new SdhTransactionModel { TransactionID = 4200, PosTabID = tab.PosTabID } }, await SdhTerminal.Load(42), tab.Name, false, "Sam", "", -1, 1);
+            DocketConstructionData docket = (await SlipQueueController.GetFormattedDocketSlipsToPrint()).Single(D => D.PosTab.PosTabID == tab.PosTabID);
+
+            Assert.True(await SlipQueueController.UpdatePOSPrinterQueue(new List<UpdateQueueModel> { new UpdateQueueModel { QueueID = docket.SlipQueueID, Printed = true, DocketData = docket } }));
+
+            Assert.Equal(0, Convert.ToInt32(await scalar("SELECT COUNT(*) FROM SlipQueue WHERE QueueID = @P0", docket.SlipQueueID)));
+            Assert.Equal(1, Convert.ToInt32(await scalar("SELECT DocketPrintCount FROM SdPosTabs WHERE POSTabID = @P0", tab.PosTabID)));
+            Assert.Equal(105.5m, Convert.ToDecimal(await scalar("SELECT BalanceDue FROM SdPosTabDocketPrints WHERE PosTabID = @P0", tab.PosTabID)));
+        }
+
+        [Fact]
+        public async Task OrderAndPayoutSlipsListTheirTransactionsForTheTerminalsPrinter()
+        {
+            SdhPosTabModel tab = await makeTab(43, "Table 43", 4300);
+            await execute("INSERT INTO SdTransactions (TransactionID,PayoutReason,Amount,TerminalID,UserID) VALUES (4310,'Ice delivery',-120,43,7)");
+
+            List<SlipConstructorData> order = SlipOrderController.GetSlips(new Infrastructure.Common.Models.PrintingModel.OrderPrintModel { PosTabID = tab.PosTabID, UserID = 7, POSTerminalID = 43, TransactionIDs = new List<int> { 4301 } },
+                new List<string> { "BAR PRINTER 43" }, out bool kitchen, out bool locally);
+            Assert.True(locally);
+            Assert.Contains("Table 43", Assert.Single(order).PrintText);
+            Assert.Contains("1 x Burger 4300", order[0].PrintText);
+            Assert.DoesNotContain("Lager", order[0].PrintText);
+
+            List<SlipConstructorData> payout = await SlipPayoutController.GetSlips(new Infrastructure.Common.Models.PrintingModel.PayoutPrintModel { POSTerminalID = 43, UserID = 7, TransactionsIDs = new List<int> { 4310 } });
+            Assert.Equal("Bar printer 43", Assert.Single(payout).PrinterName);
+            Assert.Contains("Ice delivery", payout[0].PrintText);
+
+            // An order of transactions that are not there gives no slip.
+            Assert.Empty(SlipOrderController.GetSlips(new Infrastructure.Common.Models.PrintingModel.OrderPrintModel { PosTabID = tab.PosTabID, POSTerminalID = 43, TransactionIDs = new List<int> { 999999 } }, new List<string>(), out kitchen, out locally));
+        }
+
+        [Fact]
+        public async Task OutstandingCashupEndpointsAnswerFromTheTerminalsRevenueCentres()
+        {
+            await makeTab(44, "Table 44", 4400);
+            using HttpClient client = mFactory.CreateClient();
+            string path = WEBAPI.Program.PathBase + "/";
+
+            Assert.Equal("true", await client.GetStringAsync(path + "AnyOutstandingPOSCashups?pUserID=7"));
+            Assert.Equal("false", await client.GetStringAsync(path + "AnyOutstandingPOSCashups?pUserID=8"));
+            // Terminal 44's revenue centre is 2.
+            Assert.Equal("true", await client.GetStringAsync(path + "UserHasCashupForDifferentRevenue?pRevenueID=3&pUserID=7"));
+            Assert.Equal("false", await client.GetStringAsync(path + "UserHasCashupForDifferentRevenue?pRevenueID=2&pUserID=7"));
+
+            await execute("UPDATE SdTransactions SET CashUpNumber = 5 WHERE UserID = 7");
+            Assert.Equal("false", await client.GetStringAsync(path + "AnyOutstandingPOSCashups?pUserID=7"));
+            Assert.Equal("4401", await client.GetStringAsync(path + "GetProductIDFromPOSTransaction?pTranID=4401"));
+        }
+
+        [Fact]
+        public async Task AChangedClockInKeepsTheOriginalAndWhoChangedIt()
+        {
+            DateTime clockIn = new DateTime(2026, 3, 2, 8, 0, 0);
+            await TimeAndAttendance.SaveUserTimeAndAttendance(new List<TimeAndAttendanceModel> { new TimeAndAttendanceModel { UserID = 12, DateTimeClockin = clockIn, DateTimeClockout = clockIn.AddHours(8), Rate = 50m } }, false, 1);
+            await TimeAndAttendance.SaveUserTimeAndAttendance(new List<TimeAndAttendanceModel> { new TimeAndAttendanceModel { UserID = 12, DateTimeClockin = clockIn.AddMinutes(-30), DateTimeClockout = clockIn.AddHours(8), OriginalClockInDate = clockIn, Rate = 50m } }, true, 3);
+
+            TimeAndAttendanceModel loaded = Assert.Single(await TimeAndAttendance.LoadAllClockedInUsers(clockIn.AddDays(-1), clockIn.AddDays(1)), T => T.UserID == 12);
+            Assert.Equal(clockIn.AddMinutes(-30), loaded.DateTimeClockin);
+            Assert.Equal(clockIn, loaded.OriginalClockInDate);
+            Assert.Equal(3, loaded.ChangedClockInUserID);
+            Assert.Equal(0, loaded.ChangedClockOutUserID);
+        }
+    }
+}
