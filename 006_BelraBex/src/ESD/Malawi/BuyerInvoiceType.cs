@@ -6,5 +6,8 @@ namespace BelraBex.ESD.Malawi
     /// </summary>
     public enum BuyerInvoiceType
     {
+        Normal = 1,
+        TaxZero = 2,
+        TaxZeroENotPaid = 3
     }
 }
