@@ -2380,3 +2380,23 @@ CREATE TABLE [dbo].[SdPosTabDocketPrints] (
     [DatePrinted] datetime NULL
 )
 GO
+
+CREATE TABLE [dbo].[TabletPOSRestaurants] (
+    [RestaurantID] int NULL,
+    [TabletPOSName] nvarchar(255) NULL,
+    [TabletPOSCode] nvarchar(255) NULL
+)
+GO
+
+CREATE SEQUENCE [dbo].[Seq_TabletPOSRestaurants] AS int START WITH 1 INCREMENT BY 1;
+GO
+
+INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES ('TabletPOSRestaurants', 1)
+GO
+
+CREATE TABLE [dbo].[ESDCategoryLink] (
+    [CategoryID] int NULL,
+    [ESDCategoryID] int NULL,
+    [Description] nvarchar(255) NULL
+)
+GO

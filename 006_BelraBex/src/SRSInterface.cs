@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.Common;
 using System.Threading.Tasks;
+using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
+using Infrastructure.Common.Utilities;
+using Wrapper;
 
 namespace BelraBex
 {
@@ -15,19 +19,53 @@ namespace BelraBex
     public class SRSInterface
     {
         /// <summary>
-        /// Sends the availability that the reservation pResID changes.
+        /// Sends the availability that the reservation pResID changes: the web services reset the
+        /// availability of its room's product on every channel (-1).
         /// </summary>
         public static async Task AddAvail(int pResID)
         {
-            throw new NotImplementedException();
+            int lProductID;
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT ProductID FROM SdReservations WITH (NOLOCK) WHERE ReservationID = @ReservationID");
+                DB.AddParameter("@ReservationID", DbType.Int32, pResID);
+                object lValue = await DB.ExecuteScalar();
+                lProductID = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
+            }
+            if (lProductID > 0)
+            {
+                await resetAvailability(lProductID);
+            }
         }
 
         /// <summary>
-        /// Sends the venue's reservations to the reservation service again.
+        /// Sends the venue's reservations to the reservation service again: the availability of
+        /// rooms of the active reservations that have not departed, each room once.
         /// </summary>
         public static async Task ResendSRSReservations()
         {
-            throw new NotImplementedException();
+            var lProductIDs = new List<int>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT DISTINCT ProductID FROM SdReservations WITH (NOLOCK) WHERE IsActive = " + DatabaseHandler.SQLBoolean(true) + " AND DateDepart >= @Today AND ProductID IS NOT NULL ORDER BY ProductID");
+                DB.AddParameter("@Today", DbType.DateTime, Methods.GetCurrentDate().Date);
+                using (DbDataReader lReader = await DB.ExecuteReader())
+                {
+                    while (await lReader.ReadAsync())
+                    {
+                        lProductIDs.Add(await DB.SQLGetId(lReader, 0));
+                    }
+                }
+            }
+            foreach (int lProductID in lProductIDs)
+            {
+                await resetAvailability(lProductID);
+            }
+        }
+
+        private static Task<bool> resetAvailability(int pProductID)
+        {
+            return new CommunicationWrapper(APIs.WebServices).PostAsync<bool>($"/SdlReservation/ResetAvailabilityNew?venueID={SdlCache.ActiveVenue.VenueID}&pChannelID=-1&pProductID={pProductID}");
         }
     }
 }

@@ -5,5 +5,8 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class POSRestaurant
     {
+        public int RestaurantID { get; set; }
+        public string TabletPOSName { get; set; }
+        public string TabletPOSCode { get; set; }
     }
 }
