@@ -2400,3 +2400,64 @@ CREATE TABLE [dbo].[ESDCategoryLink] (
     [Description] nvarchar(255) NULL
 )
 GO
+
+CREATE TABLE [dbo].[OnlineOrderingSetup] (
+    [OnlineOrderingSetupID] int NULL,
+    [TerminalID] int NULL,
+    [RateNameID] int NULL,
+    [EmployeeUserID] int NULL,
+    [IsActive] bit NULL DEFAULT ((0)),
+    [WebsiteURL] nvarchar(255) NULL,
+    [LogoImageID] int NULL,
+    [AddressBackGroundImage] nvarchar(max) NULL
+)
+GO
+
+CREATE TABLE [dbo].[OnlineOrderingImages] (
+    [ImageID] int NULL,
+    [Image] nvarchar(max) NULL
+)
+GO
+
+CREATE TABLE [dbo].[OnlineOrderingOperatingHours] (
+    [DayOfWeek] int NULL,
+    [IsOpen] bit NULL DEFAULT ((1)),
+    [OpenTime] nvarchar(5) NULL,
+    [CloseTime] nvarchar(5) NULL
+)
+GO
+
+CREATE TABLE [dbo].[OnlineOrderingProducts] (
+    [TerminalID] int NULL,
+    [ProductID] int NULL,
+    [Description] nvarchar(max) NULL,
+    [Price] money NULL,
+    [IsActive] bit NULL DEFAULT ((1)),
+    [CategoryID] int NULL,
+    [SubCategoryID] int NULL,
+    [Image] nvarchar(max) NULL
+)
+GO
+
+CREATE TABLE [dbo].[OnlineOrderingCategories] (
+    [TerminalID] int NULL,
+    [CategoryID] int NULL,
+    [Name] nvarchar(255) NULL,
+    [ParentCategoryID] int NULL,
+    [DisplaySequence] int NULL,
+    [IsActive] bit NULL DEFAULT ((1))
+)
+GO
+
+CREATE TABLE [dbo].[OnlineOrderingModifiers] (
+    [CommentID] int NULL,
+    [Comment] nvarchar(255) NULL,
+    [ProductID] int NULL
+)
+GO
+
+CREATE SEQUENCE [dbo].[Seq_OnlineOrderingModifiers] AS int START WITH 1 INCREMENT BY 1;
+GO
+
+INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES ('OnlineOrderingModifiers', 1)
+GO

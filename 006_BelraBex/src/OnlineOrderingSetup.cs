@@ -1,22 +1,30 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Common;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 
 namespace BelraBex
 {
     /// <summary>
-    /// The settings of online ordering.
+    /// The settings of online ordering (OnlineOrderingSetup, OnlineOrderingOperatingHours).
     /// </summary>
     public class OnlineOrderingSetup
     {
         /// <summary>
         /// Whether the online ordering website is active.
         /// </summary>
-        public static Task<ResponseStruct> IsActiveOnline()
+        public static async Task<ResponseStruct> IsActiveOnline()
         {
-            throw new NotImplementedException();
+            OnlineOrderingSetupModel lSetup = await LoadOnlineOrderingExistingSettings();
+            if (lSetup.OnlineOrderingSetupID <= 0)
+            {
+                return new ResponseStruct(false, "Online ordering is not set up");
+            }
+            return new ResponseStruct(lSetup.IsActive, lSetup.IsActive ? "Online ordering is active" : "Online ordering is not active") { ID = lSetup.OnlineOrderingSetupID };
         }
 
         /// <summary>
@@ -24,31 +32,71 @@ namespace BelraBex
         /// </summary>
         public static List<SdhTerminalModel> OnlineOrderingSetupTerminalLoad()
         {
-            throw new NotImplementedException();
+            return Terminals.GetAllTerminals(new SQLCommandList());
         }
 
         /// <summary>
-        /// The saved settings.
+        /// The saved settings (an ID of 0 when there are none).
         /// </summary>
-        public static Task<OnlineOrderingSetupModel> LoadOnlineOrderingExistingSettings()
+        public static async Task<OnlineOrderingSetupModel> LoadOnlineOrderingExistingSettings()
         {
-            throw new NotImplementedException();
+            var lSetup = new OnlineOrderingSetupModel { WebsiteURL = "" };
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT TOP 1 OnlineOrderingSetupID,TerminalID,RateNameID,EmployeeUserID,IsActive,WebsiteURL FROM OnlineOrderingSetup WITH (NOLOCK) WHERE OnlineOrderingSetupID > 0 ORDER BY OnlineOrderingSetupID");
+                using (DbDataReader lReader = await DB.ExecuteReader())
+                {
+                    if (await lReader.ReadAsync())
+                    {
+                        lSetup.OnlineOrderingSetupID = await DB.SQLGetId(lReader, 0);
+                        lSetup.TerminalID = await DB.SQLGetId(lReader, 1);
+                        lSetup.RateNameID = await DB.SQLGetId(lReader, 2);
+                        lSetup.EmployeeUserID = await DB.SQLGetId(lReader, 3);
+                        lSetup.IsActive = await DB.SQLGetBoolean(lReader, 4);
+                        lSetup.WebsiteURL = await DB.SQLGetString(lReader, 5);
+                    }
+                }
+            }
+            return lSetup;
         }
 
         /// <summary>
-        /// The employees for the drop-down list.
+        /// The employees for the drop-down list: the active users, or all with pIsActive false.
         /// </summary>
         public static Task<List<EmployeeUsers>> LoadEmployeesDropDown(bool pIsActive)
         {
-            throw new NotImplementedException();
+            var lEmployees = new List<EmployeeUsers>();
+            foreach (SdlUserModel lUser in Point_Of_Sale.Controllers.UsersController.LoadAll(!pIsActive))
+            {
+                lEmployees.Add(new EmployeeUsers { UserID = lUser.UserID, Name = lUser.FullName });
+            }
+            return Task.FromResult(lEmployees);
         }
 
         /// <summary>
-        /// The saved operating hours.
+        /// The saved operating hours, by day of the week.
         /// </summary>
-        public static Task<OnlineOrderingOperatingHoursModel> LoadExistingOperatingHours()
+        public static async Task<OnlineOrderingOperatingHoursModel> LoadExistingOperatingHours()
         {
-            throw new NotImplementedException();
+            var lHours = new OnlineOrderingOperatingHoursModel { Days = new List<OnlineOrderingOperatingHoursModel.OperatingDay>() };
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT DayOfWeek,IsOpen,OpenTime,CloseTime FROM OnlineOrderingOperatingHours WITH (NOLOCK) ORDER BY DayOfWeek");
+                using (DbDataReader lReader = await DB.ExecuteReader())
+                {
+                    while (await lReader.ReadAsync())
+                    {
+                        lHours.Days.Add(new OnlineOrderingOperatingHoursModel.OperatingDay
+                        {
+                            DayOfWeek = await DB.SQLGetInt(lReader, 0),
+                            IsOpen = await DB.SQLGetBoolean(lReader, 1),
+                            OpenTime = await DB.SQLGetString(lReader, 2),
+                            CloseTime = await DB.SQLGetString(lReader, 3)
+                        });
+                    }
+                }
+            }
+            return lHours;
         }
     }
 }

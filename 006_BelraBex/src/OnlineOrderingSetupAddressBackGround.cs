@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 
@@ -12,11 +14,15 @@ namespace BelraBex
     public class OnlineOrderingSetupAddressBackGround
     {
         /// <summary>
-        /// The address background image.
+        /// The address background image of the setup (empty when there is none).
         /// </summary>
-        public static Task<OnlineOrderingSetupAddressBackGroundModel> LoadAddressBackGround()
+        public static async Task<OnlineOrderingSetupAddressBackGroundModel> LoadAddressBackGround()
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT TOP 1 AddressBackGroundImage FROM OnlineOrderingSetup WITH (NOLOCK) WHERE OnlineOrderingSetupID > 0 ORDER BY OnlineOrderingSetupID");
+                return new OnlineOrderingSetupAddressBackGroundModel { Image = (await DB.ExecuteScalar()) as string ?? "" };
+            }
         }
     }
 }

@@ -1,30 +1,45 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 
 namespace BelraBex
 {
     /// <summary>
-    /// The logos of online ordering.
+    /// The logos of online ordering (OnlineOrderingImages).
     /// </summary>
     public class OnlineOrderingSetupLogo
     {
         /// <summary>
-        /// The logo of the online ordering setup.
+        /// The logo of the online ordering setup (ID 0 when it has none).
         /// </summary>
-        public static Task<OnlineOrderingSetupLogoModel> LoadOnlineSetupLogo()
+        public static async Task<OnlineOrderingSetupLogoModel> LoadOnlineSetupLogo()
         {
-            throw new NotImplementedException();
+            int lImageID;
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT TOP 1 LogoImageID FROM OnlineOrderingSetup WITH (NOLOCK) WHERE OnlineOrderingSetupID > 0 ORDER BY OnlineOrderingSetupID");
+                object lValue = await DB.ExecuteScalar();
+                lImageID = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
+            }
+            return new OnlineOrderingSetupLogoModel { ImageID = lImageID, Image = lImageID > 0 ? await LoadOnlineOrderingWebsiteLogo(lImageID) : "" };
         }
 
         /// <summary>
         /// The website logo pImageID.
         /// </summary>
-        public static Task<string> LoadOnlineOrderingWebsiteLogo(int pImageID)
+        public static async Task<string> LoadOnlineOrderingWebsiteLogo(int pImageID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT Image FROM OnlineOrderingImages WITH (NOLOCK) WHERE ImageID = @ImageID");
+                DB.AddParameter("@ImageID", DbType.Int32, pImageID);
+                return (await DB.ExecuteScalar()) as string ?? "";
+            }
         }
     }
 }

@@ -1,30 +1,79 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
 using System.Threading.Tasks;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
+using Infrastructure.Common.Utilities;
 
 namespace BelraBex
 {
     /// <summary>
-    /// The products and categories of online ordering.
+    /// The products and categories of online ordering, per terminal (OnlineOrderingProducts,
+    /// OnlineOrderingCategories, OnlineOrderingModifiers). A category is a product type; its sub
+    /// categories have it as their parent.
     /// </summary>
     public class SdlOnlineOrderingProduct
     {
+        private const string ProductColumns = "O.TerminalID,O.ProductID,P.Name,O.Description,O.Price,O.IsActive,O.CategoryID,O.SubCategoryID,";
+        private const string CategoryColumns = "CategoryID,Name,ParentCategoryID,DisplaySequence,IsActive";
+
         /// <summary>
-        /// Updates the online ordering products of the terminal.
+        /// Updates the online ordering products of the terminal: adds the active products that it
+        /// lacks, with their categories and sub categories, and prices them all at the rate
+        /// pRateNameID of this month where it has one, else at the product's price.
         /// </summary>
-        public static Task<bool> ExecuteUpdateProcedure(int pTerminalID, int pRateNameID = -1)
+        public static async Task<bool> ExecuteUpdateProcedure(int pTerminalID, int pRateNameID = -1)
         {
-            throw new NotImplementedException();
+            DateTime lToday = Methods.GetCurrentDate();
+            string lTrue = DatabaseHandler.SQLBoolean(true);
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("INSERT INTO OnlineOrderingProducts (TerminalID,ProductID,Description,Price,IsActive,CategoryID,SubCategoryID)" +
+                    " SELECT @TerminalID,P.ProductID,P.Description,P.Price," + lTrue + ",P.ProductTypeID,P.SubCategoryID FROM SdlProducts P WITH (NOLOCK)" +
+                    " WHERE P.IsActive = " + lTrue + " AND NOT EXISTS (SELECT 1 FROM OnlineOrderingProducts O WITH (NOLOCK) WHERE O.TerminalID = @TerminalID AND O.ProductID = P.ProductID)");
+                DB.AddParameter("@TerminalID", DbType.Int32, pTerminalID);
+                await DB.ExecuteNonQuery();
+
+                DB.CreateCommand("UPDATE OnlineOrderingProducts SET Price = ISNULL((SELECT TOP 1 CAST(R.Unit AS money) FROM SdMonthRates R WITH (NOLOCK) WHERE R.ProductID = OnlineOrderingProducts.ProductID" +
+                    " AND R.RateNameID = @RateNameID AND R.MonthVal = @Month AND R.YearVal = @Year AND R.IsActive = " + lTrue + ")," +
+                    " (SELECT P.Price FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID = OnlineOrderingProducts.ProductID)) WHERE TerminalID = @TerminalID");
+                DB.AddParameter("@RateNameID", DbType.Int32, pRateNameID);
+                DB.AddParameter("@Month", DbType.Int32, lToday.Month);
+                DB.AddParameter("@Year", DbType.Int32, lToday.Year);
+                DB.AddParameter("@TerminalID", DbType.Int32, pTerminalID);
+                await DB.ExecuteNonQuery();
+
+                DB.CreateCommand("INSERT INTO OnlineOrderingCategories (TerminalID,CategoryID,Name,ParentCategoryID,DisplaySequence,IsActive)" +
+                    " SELECT DISTINCT @TerminalID,O.CategoryID,T.Name,NULL,O.CategoryID," + lTrue + " FROM OnlineOrderingProducts O WITH (NOLOCK) INNER JOIN SdlProductTypes T WITH (NOLOCK) ON T.ProductTypeID = O.CategoryID" +
+                    " WHERE O.TerminalID = @TerminalID AND NOT EXISTS (SELECT 1 FROM OnlineOrderingCategories C WITH (NOLOCK) WHERE C.TerminalID = @TerminalID AND C.CategoryID = O.CategoryID AND C.ParentCategoryID IS NULL)");
+                DB.AddParameter("@TerminalID", DbType.Int32, pTerminalID);
+                await DB.ExecuteNonQuery();
+
+                DB.CreateCommand("INSERT INTO OnlineOrderingCategories (TerminalID,CategoryID,Name,ParentCategoryID,DisplaySequence,IsActive)" +
+                    " SELECT DISTINCT @TerminalID,O.SubCategoryID,S.Name,O.CategoryID,O.SubCategoryID," + lTrue + " FROM OnlineOrderingProducts O WITH (NOLOCK) INNER JOIN SdlSubCategories S WITH (NOLOCK) ON S.SubCategoryID = O.SubCategoryID" +
+                    " WHERE O.TerminalID = @TerminalID AND NOT EXISTS (SELECT 1 FROM OnlineOrderingCategories C WITH (NOLOCK) WHERE C.TerminalID = @TerminalID AND C.CategoryID = O.SubCategoryID AND C.ParentCategoryID = O.CategoryID)");
+                DB.AddParameter("@TerminalID", DbType.Int32, pTerminalID);
+                await DB.ExecuteNonQuery();
+            }
+            return true;
         }
 
         /// <summary>
-        /// Deactivates (or activates) the sales category online.
+        /// Deactivates (or activates) the sales category online, on every terminal.
         /// </summary>
-        public static Task<bool> DeactivateOnlineOrderingSalesCategory(int pCatID, bool pDeactivate)
+        public static async Task<bool> DeactivateOnlineOrderingSalesCategory(int pCatID, bool pDeactivate)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE OnlineOrderingCategories SET IsActive = @IsActive WHERE CategoryID = @CategoryID");
+                DB.AddParameter("@IsActive", DbType.Boolean, !pDeactivate);
+                DB.AddParameter("@CategoryID", DbType.Int32, pCatID);
+                return await DB.ExecuteNonQuery() > 0;
+            }
         }
 
         /// <summary>
@@ -32,7 +81,7 @@ namespace BelraBex
         /// </summary>
         public static Task<List<OnlineOrderingProductModel>> LoadOnlineOrderingProducts(bool pImages, bool pViewInactive = false)
         {
-            throw new NotImplementedException();
+            return loadProducts(pImages, pViewInactive, -1);
         }
 
         /// <summary>
@@ -40,7 +89,7 @@ namespace BelraBex
         /// </summary>
         public static Task<List<OnlineOrderingProductModel>> GetOnlineOrderingProductsTable(bool pViewInactive, int pTerminalID)
         {
-            throw new NotImplementedException();
+            return loadProducts(false, pViewInactive, pTerminalID);
         }
 
         /// <summary>
@@ -48,31 +97,36 @@ namespace BelraBex
         /// </summary>
         public static List<OnlineOrderingCategoryModel> LoadOnlineOrderingDisplaySequenceCategories()
         {
-            throw new NotImplementedException();
+            return loadCategories("ParentCategoryID IS NULL", null).Result;
         }
 
         /// <summary>
-        /// The categories of the terminal as displayed.
+        /// The categories of the terminal as displayed: the active ones in their sequence.
         /// </summary>
         public static Task<List<OnlineOrderingCategoryModel>> LoadOnlineOrderingProductCategoriesDisplay(int pTerminalID)
         {
-            throw new NotImplementedException();
+            return loadCategories("TerminalID = @ID AND ParentCategoryID IS NULL AND IsActive = " + DatabaseHandler.SQLBoolean(true), pTerminalID);
         }
 
         /// <summary>
-        /// The categories selected for the terminal.
+        /// The categories of the terminal, each telling whether it is selected (active).
         /// </summary>
-        public static Task<List<SelectedOnlineOrderCategoriesModel>> GetOnlineOrderingSelectedCategories(int pTerminalID)
+        public static async Task<List<SelectedOnlineOrderCategoriesModel>> GetOnlineOrderingSelectedCategories(int pTerminalID)
         {
-            throw new NotImplementedException();
+            var lSelected = new List<SelectedOnlineOrderCategoriesModel>();
+            foreach (OnlineOrderingCategoryModel lCategory in await LoadOnlineOrderingProductCategories(pTerminalID))
+            {
+                lSelected.Add(new SelectedOnlineOrderCategoriesModel { CategoryID = lCategory.CategoryID, Name = lCategory.Name, Selected = lCategory.IsActive });
+            }
+            return lSelected;
         }
 
         /// <summary>
-        /// The items of the sub category in their display sequence.
+        /// The items of the sub category in their display sequence: the categories under it.
         /// </summary>
         public static List<OnlineOrderingCategoryModel> GetSubCategoryItems(int pSubCategoryID)
         {
-            throw new NotImplementedException();
+            return loadCategories("ParentCategoryID = @ID", pSubCategoryID).Result;
         }
 
         /// <summary>
@@ -80,7 +134,7 @@ namespace BelraBex
         /// </summary>
         public static Task<List<OnlineOrderingCategoryModel>> LoadOnlineOrderingProductCategories(int pTerminalID)
         {
-            throw new NotImplementedException();
+            return loadCategories("TerminalID = @ID AND ParentCategoryID IS NULL", pTerminalID);
         }
 
         /// <summary>
@@ -88,23 +142,123 @@ namespace BelraBex
         /// </summary>
         public static List<SellingOptionsModel> GetProductModifiers(int pProductID)
         {
-            throw new NotImplementedException();
+            var lModifiers = new List<SellingOptionsModel>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT CommentID,Comment,ProductID FROM OnlineOrderingModifiers WITH (NOLOCK) WHERE ProductID = @ProductID ORDER BY CommentID");
+                DB.AddParameter("@ProductID", DbType.Int32, pProductID);
+                using (DbDataReader lReader = DB.ExecuteReader().Result)
+                {
+                    while (lReader.Read())
+                    {
+                        lModifiers.Add(new SellingOptionsModel { CommentID = DB.SQLGetId(lReader, 0).Result, Comment = DB.SQLGetString(lReader, 1).Result, ProductID = DB.SQLGetId(lReader, 2).Result });
+                    }
+                }
+            }
+            return lModifiers;
         }
 
         /// <summary>
-        /// Saves the edited product.
+        /// Saves the edited product of the terminal.
         /// </summary>
-        public static Task<bool> SaveOnlineOrderingProductChange(EditedOnlineOrderingProductStruct pProduct)
+        public static async Task<bool> SaveOnlineOrderingProductChange(EditedOnlineOrderingProductStruct pProduct)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE OnlineOrderingProducts SET Description = @Description, Price = @Price, IsActive = @IsActive, Image = ISNULL(@Image, Image) WHERE TerminalID = @TerminalID AND ProductID = @ProductID");
+                DB.AddParameter("@Description", DbType.String, pProduct.Description ?? "");
+                DB.AddParameter("@Price", DbType.Decimal, pProduct.Price);
+                DB.AddParameter("@IsActive", DbType.Boolean, pProduct.IsActive);
+                DB.AddParameter("@Image", DbType.String, string.IsNullOrEmpty(pProduct.Image) ? DBNull.Value : (object)pProduct.Image);
+                DB.AddParameter("@TerminalID", DbType.Int32, pProduct.TerminalID);
+                DB.AddParameter("@ProductID", DbType.Int32, pProduct.ProductID);
+                return await DB.ExecuteNonQuery() > 0;
+            }
         }
 
         /// <summary>
-        /// Saves the modifiers.
+        /// Saves the modifiers: changes those with an ID, adds the others.
         /// </summary>
-        public static Task<bool> SaveOnlineOrderingModifiers(IEnumerable<SellingOptionsModel> pModifiers)
+        public static async Task<bool> SaveOnlineOrderingModifiers(IEnumerable<SellingOptionsModel> pModifiers)
         {
-            throw new NotImplementedException();
+            bool lResult = true;
+            foreach (SellingOptionsModel lModifier in pModifiers)
+            {
+                bool lNew = lModifier.CommentID <= 0;
+                if (lNew)
+                {
+                    lModifier.CommentID = await SdlSequence.GetNextValue("OnlineOrderingModifiers");
+                }
+                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+                {
+                    DB.CreateCommand(lNew
+                        ? "INSERT INTO OnlineOrderingModifiers (CommentID,Comment,ProductID) VALUES (@CommentID,@Comment,@ProductID)"
+                        : "UPDATE OnlineOrderingModifiers SET Comment = @Comment, ProductID = @ProductID WHERE CommentID = @CommentID");
+                    DB.AddParameter("@CommentID", DbType.Int32, lModifier.CommentID);
+                    DB.AddParameter("@Comment", DbType.String, lModifier.Comment ?? "");
+                    DB.AddParameter("@ProductID", DbType.Int32, lModifier.ProductID);
+                    lResult &= await DB.ExecuteNonQuery() > 0;
+                }
+            }
+            return lResult;
+        }
+
+        private static async Task<List<OnlineOrderingProductModel>> loadProducts(bool pImages, bool pViewInactive, int pTerminalID)
+        {
+            var lProducts = new List<OnlineOrderingProductModel>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT " + ProductColumns + (pImages ? "O.Image" : "NULL") + " FROM OnlineOrderingProducts O WITH (NOLOCK) LEFT OUTER JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID = O.ProductID WHERE 1 = 1" +
+                    (pViewInactive ? "" : " AND O.IsActive = " + DatabaseHandler.SQLBoolean(true)) + (pTerminalID > 0 ? " AND O.TerminalID = @TerminalID" : "") + " ORDER BY O.TerminalID,P.Name");
+                DB.AddParameter("@TerminalID", DbType.Int32, pTerminalID);
+                using (DbDataReader lReader = await DB.ExecuteReader())
+                {
+                    while (await lReader.ReadAsync())
+                    {
+                        lProducts.Add(new OnlineOrderingProductModel
+                        {
+                            TerminalID = await DB.SQLGetId(lReader, 0),
+                            ProductID = await DB.SQLGetId(lReader, 1),
+                            Name = await DB.SQLGetString(lReader, 2),
+                            Description = await DB.SQLGetString(lReader, 3),
+                            Price = await DB.SQLGetDecimal(lReader, 4),
+                            IsActive = await DB.SQLGetBoolean(lReader, 5),
+                            CategoryID = await DB.SQLGetId(lReader, 6),
+                            SubCategoryID = await DB.SQLGetId(lReader, 7),
+                            Image = await DB.SQLGetString(lReader, 8)
+                        });
+                    }
+                }
+            }
+            return lProducts;
+        }
+
+        private static async Task<List<OnlineOrderingCategoryModel>> loadCategories(string pWhere, int? pID)
+        {
+            var lCategories = new List<OnlineOrderingCategoryModel>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT DISTINCT " + CategoryColumns + " FROM OnlineOrderingCategories WITH (NOLOCK) WHERE " + pWhere + " ORDER BY DisplaySequence,Name");
+                if (pID.HasValue)
+                {
+                    DB.AddParameter("@ID", DbType.Int32, pID.Value);
+                }
+                using (DbDataReader lReader = await DB.ExecuteReader())
+                {
+                    while (await lReader.ReadAsync())
+                    {
+                        lCategories.Add(new OnlineOrderingCategoryModel
+                        {
+                            CategoryID = await DB.SQLGetId(lReader, 0),
+                            Name = await DB.SQLGetString(lReader, 1),
+                            ParentCategoryID = await DB.SQLGetId(lReader, 2),
+                            DisplaySequence = await DB.SQLGetInt(lReader, 3),
+                            IsActive = await DB.SQLGetBoolean(lReader, 4)
+                        });
+                    }
+                }
+            }
+            return lCategories;
         }
     }
 }

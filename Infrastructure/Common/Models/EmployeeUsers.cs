@@ -5,5 +5,7 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class EmployeeUsers
     {
+        public int UserID { get; set; }
+        public string Name { get; set; }
     }
 }

@@ -5,5 +5,10 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class OnlineOrderingCategoryModel
     {
+        public int CategoryID { get; set; }
+        public string Name { get; set; }
+        public int ParentCategoryID { get; set; }
+        public int DisplaySequence { get; set; }
+        public bool IsActive { get; set; }
     }
 }

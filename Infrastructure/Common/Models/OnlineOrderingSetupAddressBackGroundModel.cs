@@ -5,5 +5,6 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class OnlineOrderingSetupAddressBackGroundModel
     {
+        public string Image { get; set; }
     }
 }

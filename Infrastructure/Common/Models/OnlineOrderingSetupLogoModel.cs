@@ -5,5 +5,7 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class OnlineOrderingSetupLogoModel
     {
+        public int ImageID { get; set; }
+        public string Image { get; set; }
     }
 }

@@ -5,5 +5,8 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class SelectedOnlineOrderCategoriesModel
     {
+        public int CategoryID { get; set; }
+        public string Name { get; set; }
+        public bool Selected { get; set; }
     }
 }
