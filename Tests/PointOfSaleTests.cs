@@ -12,6 +12,7 @@ using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Tests
@@ -161,6 +162,52 @@ namespace Tests
             Assert.Equal(clockIn, loaded.OriginalClockInDate);
             Assert.Equal(3, loaded.ChangedClockInUserID);
             Assert.Equal(0, loaded.ChangedClockOutUserID);
+        }
+
+        [Fact]
+        public async Task OnlineOrderingTakesTheTerminalsProductsAtTheRateAndTheirCategories()
+        {
+            await execute("INSERT INTO SdlProductTypes (ProductTypeID,Name) VALUES (4500,'Mains')");
+            await execute("INSERT INTO SdlSubCategories (SubCategoryID,Name) VALUES (4501,'Grills')");
+            await execute("INSERT INTO SdlProducts (ProductID,Name,Price,IsActive,ProductTypeID,SubCategoryID) VALUES (4500,'Steak',150,1,4500,4501)");
+            await execute("INSERT INTO SdlProducts (ProductID,Name,Price,IsActive,ProductTypeID) VALUES (4502,'Ribs',120,1,4500)");
+            await execute("INSERT INTO SdlProducts (ProductID,Name,Price,IsActive,ProductTypeID) VALUES (4503,'Old dish',99,0,4500)");
+            DateTime today = Infrastructure.Common.Utilities.Methods.GetCurrentDate();
+            await execute("INSERT INTO SdMonthRates (ProductID,RateNameID,MonthVal,YearVal,Unit,IsActive) VALUES (4502,45,@P0,@P1,'135',1)", today.Month, today.Year);
+            await execute("INSERT INTO OnlineOrderingSetup (OnlineOrderingSetupID,TerminalID,RateNameID,IsActive) VALUES (1,45,45,1)");
+
+            using HttpClient client = mFactory.CreateClient();
+            string path = WEBAPI.Program.PathBase + "/";
+            Assert.Equal("true", await client.GetStringAsync(path + "CheckExistingOOSettings"));
+            Assert.Equal("true", await client.GetStringAsync(path + "OnlineOrderingTerminalExecuteUpdateProcedure?pTerminalID=45&pRateNameID=45"));
+
+            var products = JsonConvert.DeserializeObject<List<OnlineOrderingProductModel>>(await client.GetStringAsync(path + "GetOnlineOrderingProductsTable?pViewInactive=false&pTerminalID=45")).Where(P => P.ProductID >= 4500 && P.ProductID < 4600).ToList();
+            // The inactive product is not taken; the rate of this month prices Ribs.
+            Assert.Equal(new[] { "Ribs", "Steak" }, products.Select(P => P.Name));
+            Assert.Equal(135m, products[0].Price);
+            Assert.Equal(150m, products[1].Price);
+
+            var category = Assert.Single(JsonConvert.DeserializeObject<List<OnlineOrderingCategoryModel>>(await client.GetStringAsync(path + "GetOnlineOrderingCategories?pTerminalID=45")));
+            Assert.Equal("Mains", category.Name);
+            Assert.Equal("Grills", Assert.Single(SdlOnlineOrderingProduct.GetSubCategoryItems(4500)).Name);
+
+            Assert.Equal("true", await client.GetStringAsync(path + "DeactivateOnlineOrderingCategory?pCatID=4500&pDeactivate=true"));
+            Assert.Empty(await SdlOnlineOrderingProduct.LoadOnlineOrderingProductCategoriesDisplay(45));
+            Assert.False(Assert.Single(await SdlOnlineOrderingProduct.GetOnlineOrderingSelectedCategories(45)).Selected);
+        }
+
+        [Fact]
+        public async Task ATabletRestaurantsCodeIsTakenOnce()
+        {
+            using HttpClient client = mFactory.CreateClient();
+            string path = WEBAPI.Program.PathBase + "/";
+            Assert.Equal("true", await client.GetStringAsync(path + "AddPOSRestaurants?pTabletPOSName=Terrace&pTabletPOSCode=T46"));
+            Assert.Equal("false", await client.GetStringAsync(path + "AddPOSRestaurants?pTabletPOSName=Other&pTabletPOSCode=T46"));
+
+            POSRestaurant terrace = Assert.Single(JsonConvert.DeserializeObject<List<POSRestaurant>>(await client.GetStringAsync(path + "LoadPOSRestaurants")), R => R.TabletPOSCode == "T46");
+            terrace.TabletPOSName = "Roof terrace";
+            Assert.True(await TabletPOSInterface.SavePOSRestaurants(new List<POSRestaurant> { terrace }));
+            Assert.Equal("Roof terrace", Assert.Single(await TabletPOSInterface.LoadPOSRestaurants(), R => R.TabletPOSCode == "T46").TabletPOSName);
         }
     }
 }
