@@ -29,7 +29,8 @@ namespace PrintingService
     {
         public static void Main(string[] pArgs)
         {
-            HostApplicationBuilder builder = Host.CreateApplicationBuilder(pArgs);
+            // The settings beside the program; the database file is found from the folder it runs in.
+            HostApplicationBuilder builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { Args = pArgs, ContentRootPath = AppContext.BaseDirectory });
 
             DbProviderFactories.RegisterFactory("System.Data.SqlClient", SqlClientFactory.Instance);
             DbProviderFactories.RegisterFactory(StandInFactory.ProviderName, StandInFactory.Instance);
