@@ -97,7 +97,8 @@ namespace BelraBex
                 DB.AddParameter("@AccountID", DbType.Int32, idOrNull(pPosTab.AccountID));
                 DB.AddParameter("@ContactID", DbType.Int32, idOrNull(pPosTab.ContactID));
                 DB.AddParameter("@ClosedUserID", DbType.Int32, idOrNull(pPosTab.Closed_UserID));
-                DB.AddParameter("@ClosedDate", DbType.DateTime, pPosTab.Closed ? (object)pPosTab.Closed_Date : DBNull.Value);
+                // A table closed without a date is closed now.
+                DB.AddParameter("@ClosedDate", DbType.DateTime, !pPosTab.Closed ? DBNull.Value : pPosTab.Closed_Date > System.Data.SqlTypes.SqlDateTime.MinValue.Value ? pPosTab.Closed_Date : (object)Methods.GetCurrentDate());
                 DB.AddParameter("@DateCreated", DbType.DateTime, Methods.GetCurrentDate());
                 pPosTab.Saved = await DB.ExecuteNonQuery() > 0;
             }
