@@ -133,6 +133,26 @@ namespace Tests
         }
 
         [Fact]
+        public async Task CashupSlipsTotalTheirPaymentTypes()
+        {
+            await makeTab(47, "Table 47", 4700);
+            await execute("INSERT INTO SdlPaymentTypes (PaymentTypeID,Name) VALUES (4710,'Card 4700')");
+            await execute("INSERT INTO SdTransactions (TransactionID,PaymentTypeID,Amount,TerminalID,UserID) VALUES (4710,4710,-30,47,8)");
+            await execute("UPDATE SdTransactions SET CashUpNumber = 470 WHERE TransactionID IN (4700,4701,4702,4710)");
+
+            SlipConstructorData slip = Assert.Single(await SlipCashupController.GetSlips(new Infrastructure.Common.Models.PrintingModel.CashupPrintingModel { CashupIDs = new List<int> { 470 }, POSTerminalID = 47 }, false));
+            Assert.Contains("Cash 4700", slip.PrintText);
+            Assert.Contains("Card 4700", slip.PrintText);
+            Assert.Contains("-80.00", slip.PrintText);
+            Assert.DoesNotContain("Lager", slip.PrintText);
+
+            // Of one user only: the card payment of user 8 is left out.
+            slip = Assert.Single(await SlipCashupController.GetSlips(new Infrastructure.Common.Models.PrintingModel.CashupPrintingModel { CashupIDs = new List<int> { 470 }, CMSummaryUserIDs = new List<int> { 7 }, POSTerminalID = 47 }, false));
+            Assert.DoesNotContain("Card 4700", slip.PrintText);
+            Assert.Contains("-50.00", slip.PrintText);
+        }
+
+        [Fact]
         public async Task OutstandingCashupEndpointsAnswerFromTheTerminalsRevenueCentres()
         {
             await makeTab(44, "Table 44", 4400);
