@@ -2352,12 +2352,6 @@ INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES
 GO
 
 -- point of sale, slips, online ordering
-CREATE TABLE [dbo].[SdlCountries] (
-    [CountryID] int NULL,
-    [Name] nvarchar(255) NULL
-)
-GO
-
 CREATE TABLE [dbo].[SdTimeAndAttendance] (
     [UserID] int NULL,
     [DateTimeClockin] datetime NULL,

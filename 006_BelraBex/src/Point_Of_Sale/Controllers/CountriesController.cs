@@ -22,7 +22,7 @@ namespace BelraBex.Point_Of_Sale.Controllers
             var lCountries = new List<SdlCountryModel>();
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("SELECT CountryID,Name FROM " + SdlCache.GetSharedTableName("SdlCountries") + " WITH (NOLOCK) ORDER BY Name");
+                DB.CreateCommand("SELECT CountryID,Name FROM " + SdlCache.GetSharedTableName("SlCountries") + " WITH (NOLOCK) ORDER BY Name");
                 using (DbDataReader lReader = DB.ExecuteReader().Result)
                 {
                     while (lReader.Read())
