@@ -835,7 +835,8 @@ GO
 
 CREATE TABLE [dbo].[SdlStorageAreas] (
     [AreaID] int NULL,
-    [Name] nvarchar(255) NULL
+    [Name] nvarchar(255) NULL,
+    [IsActive] bit NULL DEFAULT ((1))
 )
 GO
 
@@ -909,14 +910,20 @@ CREATE TABLE [dbo].[SdPosTabs] (
     [POSTabID] int NULL,
     [SdTransactions] nvarchar(255) NULL,
     [TableTypeID] int NULL,
-    [UserID] int NULL
+    [UserID] int NULL,
+    [ContactID] int NULL,
+    [Closed_UserID] int NULL,
+    [Closed_Date] datetime NULL,
+    [DocketPrintCount] int NULL
 )
 GO
 
 CREATE TABLE [dbo].[SdPOSTerminals] (
     [RevenueCentreID] int NULL,
     [RevGroup] nvarchar(255) NULL,
-    [TerminalNo] nvarchar(255) NULL
+    [TerminalNo] nvarchar(255) NULL,
+    [Description] nvarchar(255) NULL,
+    [Printer] nvarchar(255) NULL
 )
 GO
 
@@ -1225,7 +1232,9 @@ CREATE TABLE [dbo].[SdUsers] (
     [LastName] nvarchar(255) NULL,
     [SdUsers] nvarchar(255) NULL,
     [UserID] int NULL,
-    [Username] nvarchar(255) NULL
+    [Username] nvarchar(255) NULL,
+    [FloatAmount] money NULL,
+    [IsActive] bit NULL DEFAULT ((1))
 )
 GO
 
@@ -1854,23 +1863,23 @@ CREATE TABLE [dbo].[SlipQueue] (
     [AccountName] nvarchar(255) NULL,
     [CMCashupDate] datetime NULL,
     [CMEndDate] datetime NULL,
-    [CMIsSummaryCashup] nvarchar(255) NULL,
+    [CMIsSummaryCashup] bit NULL DEFAULT ((0)),
     [CMRevenueCentreIDs] nvarchar(255) NULL,
     [CMStartDate] datetime NULL,
     [CMSummaryUserIDs] nvarchar(255) NULL,
     [CashupID] int NULL,
     [CashupIDs] nvarchar(255) NULL,
     [DateQueued] datetime NULL,
-    [FailureReason] nvarchar(255) NULL,
+    [FailureReason] nvarchar(max) NULL,
     [InvoiceID] int NULL,
     [IsCashDrawer] bit NULL DEFAULT ((0)),
     [IsStandalone] bit NULL DEFAULT ((0)),
-    [IsVoid] int NULL,
-    [OrderItems] nvarchar(255) NULL,
+    [IsVoid] bit NULL DEFAULT ((0)),
+    [OrderItems] nvarchar(max) NULL,
     [POSTerminalID] int NULL,
     [PosTabID] int NULL,
-    [PrintRaw] nvarchar(255) NULL,
-    [ProductsPerPrinterList] nvarchar(255) NULL,
+    [PrintRaw] bit NULL DEFAULT ((0)),
+    [ProductsPerPrinterList] nvarchar(max) NULL,
     [QueueID] int NULL,
     [ReservationID] int NULL,
     [RoomName] nvarchar(255) NULL,
@@ -2782,4 +2791,109 @@ CREATE TABLE [dbo].[SdCustomDocsData] (
 GO
 
 CREATE SEQUENCE [dbo].[Seq_SdCustomDocsData] AS int START WITH 1 INCREMENT BY 1;
+GO
+
+-- point of sale, slips, online ordering
+CREATE TABLE [dbo].[SdTimeAndAttendance] (
+    [UserID] int NULL,
+    [DateTimeClockin] datetime NULL,
+    [DateTimeClockout] datetime NULL,
+    [ClockOutUserID] int NULL,
+    [ChangedClockInUserID] int NULL,
+    [ChangedClockOutUserID] int NULL,
+    [OriginalClockInDate] datetime NULL,
+    [OriginalClockOutDate] datetime NULL,
+    [Rate] money NULL
+)
+GO
+
+CREATE TABLE [dbo].[SdPosTabDocketPrints] (
+    [PosTabID] int NULL,
+    [TableName] nvarchar(255) NULL,
+    [BalanceDue] money NULL,
+    [UserID] int NULL,
+    [SupervisorID] int NULL,
+    [DatePrinted] datetime NULL
+)
+GO
+
+CREATE TABLE [dbo].[TabletPOSRestaurants] (
+    [RestaurantID] int NULL,
+    [TabletPOSName] nvarchar(255) NULL,
+    [TabletPOSCode] nvarchar(255) NULL
+)
+GO
+
+CREATE SEQUENCE [dbo].[Seq_TabletPOSRestaurants] AS int START WITH 1 INCREMENT BY 1;
+GO
+
+INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES ('TabletPOSRestaurants', 1)
+GO
+
+CREATE TABLE [dbo].[ESDCategoryLink] (
+    [CategoryID] int NULL,
+    [ESDCategoryID] int NULL,
+    [Description] nvarchar(255) NULL
+)
+GO
+
+CREATE TABLE [dbo].[OnlineOrderingSetup] (
+    [OnlineOrderingSetupID] int NULL,
+    [TerminalID] int NULL,
+    [RateNameID] int NULL,
+    [EmployeeUserID] int NULL,
+    [IsActive] bit NULL DEFAULT ((0)),
+    [WebsiteURL] nvarchar(255) NULL,
+    [LogoImageID] int NULL,
+    [AddressBackGroundImage] nvarchar(max) NULL
+)
+GO
+
+CREATE TABLE [dbo].[OnlineOrderingImages] (
+    [ImageID] int NULL,
+    [Image] nvarchar(max) NULL
+)
+GO
+
+CREATE TABLE [dbo].[OnlineOrderingOperatingHours] (
+    [DayOfWeek] int NULL,
+    [IsOpen] bit NULL DEFAULT ((1)),
+    [OpenTime] nvarchar(5) NULL,
+    [CloseTime] nvarchar(5) NULL
+)
+GO
+
+CREATE TABLE [dbo].[OnlineOrderingProducts] (
+    [TerminalID] int NULL,
+    [ProductID] int NULL,
+    [Description] nvarchar(max) NULL,
+    [Price] money NULL,
+    [IsActive] bit NULL DEFAULT ((1)),
+    [CategoryID] int NULL,
+    [SubCategoryID] int NULL,
+    [Image] nvarchar(max) NULL
+)
+GO
+
+CREATE TABLE [dbo].[OnlineOrderingCategories] (
+    [TerminalID] int NULL,
+    [CategoryID] int NULL,
+    [Name] nvarchar(255) NULL,
+    [ParentCategoryID] int NULL,
+    [DisplaySequence] int NULL,
+    [IsActive] bit NULL DEFAULT ((1))
+)
+GO
+
+CREATE TABLE [dbo].[OnlineOrderingModifiers] (
+    [CommentID] int NULL,
+    [Comment] nvarchar(255) NULL,
+    [ProductID] int NULL
+)
+GO
+
+CREATE SEQUENCE [dbo].[Seq_OnlineOrderingModifiers] AS int START WITH 1 INCREMENT BY 1;
+GO
+
+INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES ('OnlineOrderingModifiers', 1)
 GO
