@@ -52,8 +52,8 @@ namespace TorteBex.Reservations
             }
 
 
-            // Sets the font size on columns 0 to 9, which covers all nine data columns.
-            for (int i = 0; i < 10; i++)
+            // Sets the font size on columns 1 to 9, the nine data columns.
+            for (int i = 1; i < 10; i++)
                 mExcelView.setColFontSize(i, 8);
 
             mExcelView.addRowToColumnHeadersRange(mRow);

@@ -1,0 +1,232 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using ClosedXML.Excel;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Models;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// A report a job: rows made up for it, its endpoint called on the property server, its
+    /// figures checked against those rows.
+    /// </summary>
+    public class ReportTests : IClassFixture<DatabaseTests.PropertyServer>
+    {
+        private readonly DatabaseTests.PropertyServer mFactory;
+
+        public ReportTests(DatabaseTests.PropertyServer pFactory)
+        {
+            mFactory = pFactory;
+            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
+            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+        }
+
+        #region Helpers
+
+        /// <summary>
+        /// Inserts a row of the named columns' values into the table.
+        /// </summary>
+        private static async Task Insert(string pTable, object pRow)
+        {
+            var columns = pRow.GetType().GetProperties();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("INSERT INTO " + pTable + " (" + string.Join(", ", columns.Select(c => c.Name)) + ") VALUES (" + string.Join(", ", columns.Select(c => "@" + c.Name)) + ")");
+                foreach (var column in columns)
+                {
+                    var value = column.GetValue(pRow);
+                    var type = value is DateTime ? DbType.DateTime : value is decimal ? DbType.Decimal : value is bool ? DbType.Boolean : value is int ? DbType.Int32 : DbType.String;
+                    DB.AddParameter("@" + column.Name, type, value);
+                }
+                await DB.ExecuteNonQuery();
+            }
+        }
+
+        private static async Task Transaction(int pID, DateTime pDate, decimal pAmount, object pMore = null)
+        {
+            await Insert("SdTransactions", new { TransactionID = pID, DateCreated = pDate, DateEffective = pDate, Amount = pAmount, Tax = Math.Round(pAmount * 0.15m, 2), Quantity = 1, UserID = 3 });
+            if (pMore != null)
+            {
+                foreach (var column in pMore.GetType().GetProperties())
+                {
+                    using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+                    {
+                        DB.CreateCommand("UPDATE SdTransactions SET " + column.Name + " = @Value WHERE TransactionID = @ID");
+                        var value = column.GetValue(pMore);
+                        DB.AddParameter("@Value", value is bool ? DbType.Boolean : value is int ? DbType.Int32 : value is DateTime ? DbType.DateTime : DbType.String, value);
+                        DB.AddParameter("@ID", DbType.Int32, pID);
+                        await DB.ExecuteNonQuery();
+                    }
+                }
+            }
+        }
+
+        private async Task<ReportModel> Get(string pRoute)
+        {
+            using HttpClient client = mFactory.CreateClient();
+            HttpResponseMessage answer = await client.GetAsync(WEBAPI.Program.PathBase + "/" + pRoute);
+            string text = await answer.Content.ReadAsStringAsync();
+            Assert.True(answer.IsSuccessStatusCode, text);
+            return JsonConvert.DeserializeObject<ReportModel>(text);
+        }
+
+        /// <summary>
+        /// The texts of the report's rows, a row a list.
+        /// </summary>
+        private static List<List<string>> Rows(ReportModel pReport)
+        {
+            return pReport.Sections.Single().Rows.Select(r => r.Cells.Select(c => c.Text).ToList()).ToList();
+        }
+
+        #endregion
+
+        [Fact]
+        public async Task CasualSalesListsTheCashSalesOfThePeriod()
+        {
+            await Insert("SdlProducts", new { ProductID = 501, Name = "Coffee" });
+            await Transaction(50101, new DateTime(2025, 4, 2, 10, 0, 0), 20m, new { IsCashSale = true, ProductID = 501 });
+            await Transaction(50102, new DateTime(2025, 4, 3, 11, 0, 0), 30m, new { IsCashSale = true, ProductID = 501 });
+            await Transaction(50103, new DateTime(2025, 4, 3, 12, 0, 0), 99m, new { IsCashSale = false, ProductID = 501 });
+            await Transaction(50104, new DateTime(2025, 5, 3, 12, 0, 0), 77m, new { IsCashSale = true, ProductID = 501 });
+            var rows = Rows(await Get("GetCasualSalesReport?pStartDate=2025-04-01&pEndDate=2025-04-30"));
+            Assert.Equal(3, rows.Count);
+            Assert.Equal("Coffee", rows[0][1]);
+            Assert.Equal(new[] { "Total", "", "2.00", "7.50", "50.00", "" }, rows[2]);
+        }
+        [Fact]
+        public async Task GratuitiesAreTheGratuityExpensesAndThePaidOnesWhenAsked()
+        {
+            await Insert("SdlExpenseTypes", new { ExpenseTypeID = 18, Name = "Gratuity" });
+            await Transaction(50201, new DateTime(2025, 6, 2), 10m, new { ExpenseTypeID = 18 });
+            await Transaction(50202, new DateTime(2025, 6, 3), 15m, new { ExpenseTypeID = 18, TipPaid_TransactionID = 50299 });
+            await Transaction(50203, new DateTime(2025, 6, 3), 40m, new { ExpenseTypeID = 5 });
+            var all = Rows(await Get("GenerateGratuityReport?pStartDate=2025-06-01&pEndDate=2025-06-30&pPaidGratuities=false"));
+            Assert.Equal("Gratuity", all[0][1]);
+            Assert.Equal("25.00", all.Last()[4]);
+            var paid = Rows(await Get("GenerateGratuityReport?pStartDate=2025-06-01&pEndDate=2025-06-30&pPaidGratuities=true"));
+            Assert.Equal(2, paid.Count);
+            Assert.Equal("15.00", paid.Last()[4]);
+        }
+
+        [Fact]
+        public async Task PerDayByProductSumsEachProductsDays()
+        {
+            await Insert("SdlProducts", new { ProductID = 503, Name = "Bread", IsActive = true });
+            await Insert("SdlProducts", new { ProductID = 504, Name = "Old Bread", IsActive = false });
+            await Transaction(50301, new DateTime(2025, 7, 1, 8, 0, 0), 5m, new { ProductID = 503 });
+            await Transaction(50302, new DateTime(2025, 7, 1, 9, 0, 0), 7m, new { ProductID = 503 });
+            await Transaction(50303, new DateTime(2025, 7, 2, 9, 0, 0), 3m, new { ProductID = 503 });
+            await Transaction(50304, new DateTime(2025, 7, 2, 9, 0, 0), 100m, new { ProductID = 504 });
+            var rows = Rows(await Get("GetPerDayByProductReport?pStartDate=2025-07-01&pEndDate=2025-07-02&pIncInActive=false"));
+            Assert.Equal(new[] { "Bread", "01/07/2025", "2.00", "1.80", "12.00" }, rows[0]);
+            Assert.Equal(new[] { "Bread", "02/07/2025", "1.00", "0.45", "3.00" }, rows[1]);
+            Assert.Equal("15.00", rows[2][4]);
+            var withInactive = Rows(await Get("GetPerDayByProductReport?pStartDate=2025-07-01&pEndDate=2025-07-02&pIncInActive=true"));
+            Assert.Equal("115.00", withInactive.Last()[4]);
+        }
+
+        [Fact]
+        public async Task PostedToAccountsAndToReservationsAreTheUsersPostings()
+        {
+            await Insert("SdAccounts", new { AccountID = 504, NAME = "Acme" });
+            await Transaction(50401, new DateTime(2025, 8, 1), 60m, new { AccountID = 504 });
+            await Transaction(50402, new DateTime(2025, 8, 1), 40m, new { AccountID = 504, UserID = 9 });
+            await Transaction(50403, new DateTime(2025, 8, 2), 25m, new { ReservationID = 7001 });
+            var accounts = Rows(await Get("GetPostedToAccountsReport?pStartDate=2025-08-01&pEndDate=2025-08-31&pUserID=3"));
+            Assert.Equal(2, accounts.Count);
+            Assert.Equal("Acme", accounts[0][2]);
+            Assert.Equal("60.00", accounts[1][5]);
+            var everyone = Rows(await Get("GetPostedToAccountsReport?pStartDate=2025-08-01&pEndDate=2025-08-31&pUserID=-1"));
+            Assert.Equal("100.00", everyone.Last()[5]);
+            var reservations = Rows(await Get("GetPostedToReservationReport?pStartDate=2025-08-01&pEndDate=2025-08-31&pUserID=3"));
+            Assert.Equal("7001", reservations[0][2]);
+            Assert.Equal("25.00", reservations.Last()[5]);
+        }
+
+        [Fact]
+        public async Task TransactionLogListsTheAccountsTransactionsInCaptureOrder()
+        {
+            await Insert("SdAccounts", new { AccountID = 505, NAME = "Log Co" });
+            await Transaction(50502, new DateTime(2025, 9, 2), 20m, new { AccountID = 505 });
+            await Transaction(50501, new DateTime(2025, 9, 1), -5m, new { AccountID = 505 });
+            await Transaction(50503, new DateTime(2025, 9, 1), 99m, new { AccountID = 506 });
+            var rows = Rows(await Get("GetTransactionLogReport?pStartDate=2025-09-01&pEndDate=2025-09-30&pAccountID=505&pActiveUserID=1"));
+            Assert.Equal(new[] { "50501", "50502" }, rows.Take(2).Select(r => r[2]));
+            Assert.Equal("15.00", rows.Last()[7]);
+        }
+
+        [Fact]
+        public async Task InHouseAreTheReservationsStayingThatNight()
+        {
+            await Insert("SdlProducts", new { ProductID = 506, Name = "Room 6" });
+            await Insert("SdContacts", new { ContactID = 506, FirstName = "Ann", LastName = "Lee" });
+            var stay = new { IsActive = true, IsConference = false, NoShow = false, TempStorage = false, ProductID = 506, ContactID = 506, Adults = 2 };
+            await Insert("SdReservations", new { ReservationID = 50601, stay.IsActive, stay.IsConference, stay.NoShow, stay.TempStorage, stay.ProductID, stay.ContactID, stay.Adults, DateArrival = new DateTime(2025, 10, 1), DateDepart = new DateTime(2025, 10, 4), BalanceGuest = 300m });
+            await Insert("SdReservations", new { ReservationID = 50602, stay.IsActive, stay.IsConference, stay.NoShow, stay.TempStorage, stay.ProductID, stay.ContactID, stay.Adults, DateArrival = new DateTime(2025, 10, 3), DateDepart = new DateTime(2025, 10, 5), BalanceGuest = 50m });
+            var rows = Rows(await Get("GetInhouseReservationsReport?pStartDate=2025-10-02"));
+            Assert.Equal(new[] { "50601", "Room 6", "Ann Lee", "01/10/2025", "04/10/2025", "2.00", "300.00" }, rows[0]);
+            Assert.Equal(2, rows.Count);
+            Assert.Equal(3, Rows(await Get("GetInhouseReservationsReport?pStartDate=2025-10-03")).Count);
+        }
+
+        [Fact]
+        public async Task CashupSummaryTotalsTheCashupsPaymentsByType()
+        {
+            await Insert("SdlPaymentTypes", new { PaymentTypeID = 1, Name = "Cash" });
+            await Insert("SdlPaymentTypes", new { PaymentTypeID = 2, Name = "Card" });
+            await Transaction(50701, new DateTime(2025, 11, 1), -30m, new { PaymentTypeID = 1, CashUpNumber = 507 });
+            await Transaction(50702, new DateTime(2025, 11, 1), -20m, new { PaymentTypeID = 1, CashUpNumber = 507 });
+            await Transaction(50703, new DateTime(2025, 11, 1), -45m, new { PaymentTypeID = 2, CashUpNumber = 507, BankDate = new DateTime(2025, 11, 2) });
+            await Transaction(50704, new DateTime(2025, 11, 1), -99m, new { PaymentTypeID = 2, CashUpNumber = 508 });
+            var rows = Rows(await Get("GetCashupSummaryReport?pUserID=-1&pCashUpID=507&pExcludeChecked=false&pActiveUserID=1"));
+            Assert.Equal(new[] { "Cash", "2.00", "-50.00" }, rows[0]);
+            Assert.Equal(new[] { "Card", "1.00", "-45.00" }, rows[1]);
+            Assert.Equal("-95.00", rows[2][2]);
+            Assert.Equal(2, Rows(await Get("GetCashupSummaryReport?pUserID=-1&pCashUpID=507&pExcludeChecked=true&pActiveUserID=1")).Count);
+        }
+
+        [Fact]
+        public async Task CashFlowForecastAndProjectionsAreTheArrivingReservations()
+        {
+            var stay = new { IsActive = true, NoShow = false, TempStorage = false };
+            await Insert("SdReservations", new { ReservationID = 50801, stay.IsActive, stay.NoShow, stay.TempStorage, DateArrival = new DateTime(2027, 2, 10), DateDepart = new DateTime(2027, 2, 12), BalanceGuest = 100m, BalanceCompany = 50m, AccomodationTotal = 400m, RateTotal = 450m });
+            await Insert("SdReservations", new { ReservationID = 50802, stay.IsActive, stay.NoShow, stay.TempStorage, DateArrival = new DateTime(2027, 2, 10), DateDepart = new DateTime(2027, 2, 11), BalanceGuest = 20m, BalanceCompany = 0m, AccomodationTotal = 100m, RateTotal = 100m });
+            await Insert("SdReservations", new { ReservationID = 50803, stay.IsActive, NoShow = true, stay.TempStorage, DateArrival = new DateTime(2027, 2, 11), DateDepart = new DateTime(2027, 2, 12), BalanceGuest = 999m, BalanceCompany = 0m, AccomodationTotal = 999m, RateTotal = 999m });
+            var flow = Rows(await Get("GetCashFlowForecastReport?pStartDate=2027-02-01&pEndDate=2027-02-28"));
+            Assert.Equal(new[] { "10/02/2027", "2.00", "120.00", "50.00", "170.00" }, flow[0]);
+            Assert.Equal(2, flow.Count);
+            var projected = Rows(await Get("GenerateRevenueProjectionsReport?pStartDate=2027-01-15"));
+            Assert.Equal(new[] { "2027", "2", "2.00", "500.00", "550.00" }, projected[0]);
+        }
+        [Fact]
+        public async Task AConvertedReportOpensWithItsRows()
+        {
+            await Insert("SdlProducts", new { ProductID = 509, Name = "Cake" });
+            await Transaction(50901, new DateTime(2025, 12, 2, 10, 0, 0), 12.5m, new { IsCashSale = true, ProductID = 509 });
+            ReportModel report = await Get("GetCasualSalesReport?pStartDate=2025-12-01&pEndDate=2025-12-31");
+            // The venue that the sheet's first line names, as the server holds it once it has loaded it.
+            BelraBex.SdlCache.ActiveVenue = new SdlVenueInfoModel { Name = "Test Venue", CurrencySymbol = "R" };
+            using (var workbook = new XLWorkbook(new MemoryStream(TorteBex.ReportConverter.Converter.ConvertToExcel(report))))
+            {
+                var sheet = workbook.Worksheet(1);
+                Assert.Equal("Test Venue", sheet.Cell(1, 1).GetString());
+                Assert.Equal("Casual Sales", sheet.Cell(3, 1).GetString());
+                var heading = sheet.RowsUsed().First(r => r.Cell(2).GetString() == "Product").RowNumber();
+                Assert.Equal("Cake", sheet.Cell(heading + 1, 2).GetString());
+                Assert.Equal(12.5, sheet.Cell(heading + 1, 5).Value.GetNumber());
+                Assert.Equal("Total", sheet.Cell(heading + 2, 1).GetString());
+                Assert.Equal(12.5, sheet.Cell(heading + 2, 5).Value.GetNumber());
+            }
+        }
+    }
+}
