@@ -2,7 +2,8 @@ namespace Infrastructure.Common.Enums
 {
     /// <summary>
     /// When an automated report is sent, as SdAutomatedReports.AutomatedReportType stores it. No
-    /// SQL of the code fixes the numbers.
+    /// SQL of the code fixes the numbers. The day-end (reconciliation) sends the POSEOD reports and
+    /// the accounting export the AccClose ones: the names that their callers use stand for those.
     /// </summary>
     public enum AutoReportType
     {
@@ -10,7 +11,7 @@ namespace Infrastructure.Common.Enums
         POSEOD,
         ReportEOM,
         AccClose,
-        ReconControl,
-        AccountingExport
+        ReconControl = POSEOD,
+        AccountingExport = AccClose
     }
 }
