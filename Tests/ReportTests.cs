@@ -228,5 +228,48 @@ namespace Tests
                 Assert.Equal(12.5, sheet.Cell(heading + 2, 5).Value.GetNumber());
             }
         }
+        [Fact]
+        public async Task CancelledPercentageCountsTheStaysOverlappingThePeriod()
+        {
+            foreach (var (id, active, arrival) in new[] { (51001, true, 3), (51002, true, 10), (51003, false, 12), (51004, true, 28), (51005, false, 40) })
+            {
+                await Insert("SdReservations", new { ReservationID = id, IsActive = active, DateArrival = new DateTime(2028, 3, 1).AddDays(arrival), DateDepart = new DateTime(2028, 3, 1).AddDays(arrival + 2) });
+            }
+            var report = await Get("CancelledPercentageReservationsReport?pStartDate=2028-03-01&pEndDate=2028-03-31");
+            Assert.Equal(new[] { "Active", "Cancelled", "Total Reservations", "% Cancelled" }, report.Sections.Single().Columns.Select(c => c.Text));
+            Assert.Equal(new[] { "3", "1", "4", "25" }, Rows(report)[0]);
+        }
+        [Fact]
+        public async Task InHouseGuestBalancesAreTheInHouseStaysThatOweSomething()
+        {
+            await Insert("GarletorProducts", new { ProductID = 511, Name = "Room 11", Description = "Sea view" });
+            await Insert("SdReservations", new { ReservationID = 51101, ReservationStatusID = 2, ProductID = 511, DateArrival = new DateTime(2028, 4, 1), DateDepart = new DateTime(2028, 4, 3), BalanceGuest = 120m, BalanceCompany = 30m });
+            await Insert("SdReservations", new { ReservationID = 51102, ReservationStatusID = 2, ProductID = 511, DateArrival = new DateTime(2028, 4, 2), DateDepart = new DateTime(2028, 4, 3), BalanceGuest = -20m, BalanceCompany = 0m });
+            await Insert("SdReservations", new { ReservationID = 51103, ReservationStatusID = 2, ProductID = 511, DateArrival = new DateTime(2028, 4, 2), DateDepart = new DateTime(2028, 4, 3), BalanceGuest = 0m, BalanceCompany = 0m });
+            await Insert("SdReservations", new { ReservationID = 51104, ReservationStatusID = 1, ProductID = 511, DateArrival = new DateTime(2028, 4, 2), DateDepart = new DateTime(2028, 4, 3), BalanceGuest = 500m, BalanceCompany = 0m });
+            var rows = Rows(await Get("InHouseGuestBalanceReport")).Where(r => r[0] == "Total" || r[0].StartsWith("511")).ToList();
+            Assert.Equal(new[] { "51101", "Room 11", "Sea view" }, rows[0].Take(3));
+            Assert.Equal("51102", rows[1][0]);
+            Assert.Equal(3, rows.Count);
+            Assert.Equal(new[] { "100.00", "30.00" }, rows[2].Skip(5));
+        }
+        [Fact]
+        public async Task IncomeByTypeTotalsEachTableTypesTabs()
+        {
+            var day = new DateTime(2028, 5, 6, 12, 0, 0);
+            await Insert("SdPosTabs", new { POSTabID = 512, Name = "Table 1", TableTypeID = 0, Covers = 2, IsDeleted = false, DateCreated = day });
+            await Insert("SdPosTabs", new { POSTabID = 513, Name = "Table 2", TableTypeID = 0, Covers = 3, IsDeleted = false, DateCreated = day });
+            await Insert("SdPosTabs", new { POSTabID = 514, Name = "Walk-in", TableTypeID = 2, Covers = 1, IsDeleted = false, DateCreated = day });
+            await Transaction(51201, day, 115m, new { PosTabID = 512, ProductID = 1, Tax1 = "15" });
+            await Transaction(51202, day, -115m, new { PosTabID = 512, PaymentTypeID = 1 });
+            await Transaction(51301, day, 230m, new { PosTabID = 513, ProductID = 1, Tax1 = "30" });
+            await Transaction(51401, day, 46m, new { PosTabID = 514, ProductID = 1, Tax1 = "6" });
+            var rows = Rows(await Get("IncomeByTypeReport?pStartDate=2028-05-06&pEndDate=2028-05-06"));
+            int sitDown = rows.FindIndex(r => r[0] == "SitDown");
+            Assert.Equal(new[] { "Table 1", "", "06/05/2028", "2", "115.00", "100.00", "0.00", "-115.00" }, rows[sitDown + 1]);
+            Assert.Equal(new[] { "Totals:", "5", "345.00", "300.00", "0.00", "-115.00" }, rows[sitDown + 3].Skip(2));
+            int casual = rows.FindIndex(r => r[0] == "CasualSale");
+            Assert.Equal(new[] { "Totals:", "1", "46.00", "40.00", "0.00", "0.00" }, rows[casual + 2].Skip(2));
+        }
     }
 }
