@@ -212,8 +212,8 @@ namespace TorteBex.POS_And_Stock
                 excelView.group(groupStart, row - 1);
             }
 
-            // Column indexes 0 to 3 are passed here.
-            for (int i = 0; i < 4; i++) { excelView.setColWidth(i, 25); }
+            // The first three columns are widened.
+            for (int i = 1; i < 4; i++) { excelView.setColWidth(i, 25); }
 
             return TorteBex.ReportConverter.Converter.ConvertFromExcel(excelView, header, description, Methods.GetCurrentDate(), Methods.GetCurrentDate());
         }

@@ -89,9 +89,9 @@ namespace TorteBex.Reservations
 
                 mRow++;
 
-                // This loop covers indices 0 to 9 only, so columns 10 to 13 (Remarks and the three
+                // This loop covers columns 1 to 9 only, so columns 10 to 13 (Remarks and the three
                 // balances) keep the default font size.
-                for (int i = 0; i < 10; i++)
+                for (int i = 1; i < 10; i++)
 
                 {
                     this.mExcelView.setColFontSize(i, 8);
