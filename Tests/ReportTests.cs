@@ -215,8 +215,18 @@ namespace Tests
             await Transaction(50901, new DateTime(2025, 12, 2, 10, 0, 0), 12.5m, new { IsCashSale = true, ProductID = 509 });
             ReportModel report = await Get("GetCasualSalesReport?pStartDate=2025-12-01&pEndDate=2025-12-31");
             // The venue that the sheet's first line names, as the server holds it once it has loaded it.
+            SdlVenueInfoModel venue = BelraBex.SdlCache.ActiveVenue;
             BelraBex.SdlCache.ActiveVenue = new SdlVenueInfoModel { Name = "Test Venue", CurrencySymbol = "R" };
-            using (var workbook = new XLWorkbook(new MemoryStream(TorteBex.ReportConverter.Converter.ConvertToExcel(report))))
+            byte[] bytes;
+            try
+            {
+                bytes = TorteBex.ReportConverter.Converter.ConvertToExcel(report);
+            }
+            finally
+            {
+                BelraBex.SdlCache.ActiveVenue = venue;
+            }
+            using (var workbook = new XLWorkbook(new MemoryStream(bytes)))
             {
                 var sheet = workbook.Worksheet(1);
                 Assert.Equal("Test Venue", sheet.Cell(1, 1).GetString());
@@ -270,6 +280,38 @@ namespace Tests
             Assert.Equal(new[] { "Totals:", "5", "345.00", "300.00", "0.00", "-115.00" }, rows[sitDown + 3].Skip(2));
             int casual = rows.FindIndex(r => r[0] == "CasualSale");
             Assert.Equal(new[] { "Totals:", "1", "46.00", "40.00", "0.00", "0.00" }, rows[casual + 2].Skip(2));
+        }
+        [Fact]
+        public async Task RoomTypeHistoryForecastCountsTheRoomsOfEachDay()
+        {
+            await Insert("SdlProducts", new { ProductID = 515, Name = "Room 15", ProductTypeID = 15 });
+            await Insert("SdlProducts", new { ProductID = 516, Name = "Room 16", ProductTypeID = 16 });
+            var stay = new { IsActive = true, IsConference = false, NoShow = false, TempStorage = false };
+            await Insert("SdReservations", new { ReservationID = 51501, stay.IsActive, stay.IsConference, stay.NoShow, stay.TempStorage, ProductID = 515, Adults = 2, DateArrival = new DateTime(2028, 6, 1), DateDepart = new DateTime(2028, 6, 3) });
+            await Insert("SdReservations", new { ReservationID = 51502, stay.IsActive, stay.IsConference, stay.NoShow, stay.TempStorage, ProductID = 515, Adults = 1, DateArrival = new DateTime(2028, 6, 2), DateDepart = new DateTime(2028, 6, 4) });
+            await Insert("SdReservations", new { ReservationID = 51503, stay.IsActive, stay.IsConference, stay.NoShow, stay.TempStorage, ProductID = 516, Adults = 4, DateArrival = new DateTime(2028, 6, 2), DateDepart = new DateTime(2028, 6, 4) });
+            var rows = Rows(await new TorteBex.Reservations.RoomTypeHistoryForecast().RoomTypeHistoryForecastReport(new DateTime(2028, 6, 1), new DateTime(2028, 6, 3), 15, false, false, false));
+            Assert.Equal(new[] { "01/06/2028", "Forecast", "1.00", "2.00", "1.00", "0.00" }, rows[0]);
+            Assert.Equal(new[] { "02/06/2028", "Forecast", "2.00", "3.00", "1.00", "0.00" }, rows[1]);
+            Assert.Equal(new[] { "03/06/2028", "Forecast", "1.00", "1.00", "0.00", "1.00" }, rows[2]);
+            Assert.Equal(new[] { "Total", "", "4.00", "6.00", "2.00", "1.00" }, rows[3]);
+        }
+
+        [Fact]
+        public async Task TheRunSummaryShowsTheDayEndsFiguresAndTransactions()
+        {
+            await Insert("SdSalesRecon", new { SalesReconID = 517, SalesReconDate = new DateTime(2028, 7, 1), OpeningBalance = 10m, TotalSales = 300m, TotalPayments = -200m, TotalExpenses = 0m, DepositAmount = 0m, DebtorAmount = 0m, GuestAmount = 0m, ClosingBalance = 110m });
+            await Transaction(51701, new DateTime(2028, 7, 1), 100m, new { ProductID = 1, SalesReconID = 517 });
+            await Transaction(51702, new DateTime(2028, 7, 1), 200m, new { ProductID = 2, SalesReconID = 517 });
+            await Transaction(51703, new DateTime(2028, 7, 1), -200m, new { PaymentTypeID = 1, SalesReconID = 517 });
+            await Transaction(51704, new DateTime(2028, 7, 1), 999m, new { ProductID = 2, SalesReconID = 518 });
+            ReportModel report = new TorteBex.Month_End.ExportSelected(517, Infrastructure.Common.Enums.ReportAccountingType.DayEnd).doExportMonthEnd();
+            var rows = Rows(report);
+            Assert.Equal(new[] { "Total Sales", "300.00" }, rows[1].Take(2));
+            Assert.Equal(new[] { "Closing Balance", "110.00" }, rows[7].Take(2));
+            Assert.Equal(new[] { "Payments", "1.00", "-30.00", "-200.00" }, rows[10]);
+            Assert.Equal(new[] { "Sales", "2.00", "45.00", "300.00" }, rows[11]);
+            Assert.Equal(new[] { "Total", "3.00", "15.00", "100.00" }, rows[12]);
         }
     }
 }

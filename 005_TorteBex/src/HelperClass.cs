@@ -86,8 +86,9 @@ namespace TorteBex
 
         /// <summary>
         /// Writes the headings at pRow (the sheet's column headings), a row under them for each
-        /// row of pTable, and a bold total row of the columns pTotalCols (0-based) when there are
-        /// any. pRow ends on the row after the last one written.
+        /// row of pTable (amounts and the columns pTotalCols, 0-based, as numbers of two decimals),
+        /// and a bold total row of the columns pTotalCols when there are any. pRow ends on the row
+        /// after the last one written.
         /// </summary>
         public static void WriteTable(ClosedXML pExcelView, ref int pRow, DataTable pTable, string[] pHeadings, params int[] pTotalCols)
         {
@@ -109,7 +110,7 @@ namespace TorteBex
                         pExcelView.setCellValue(pRow, col + 1, date);
                         pExcelView.setCellFormat(pRow, col + 1, date.TimeOfDay == TimeSpan.Zero ? "dd/mm/yyyy" : "dd/mm/yyyy hh:mm");
                     }
-                    else if (Array.IndexOf(pTotalCols, col) >= 0)
+                    else if (Array.IndexOf(pTotalCols, col) >= 0 || value is decimal || value is double)
                     {
                         var number = value == DBNull.Value ? 0 : Convert.ToDecimal(value);
                         totals[col] += number;
