@@ -313,5 +313,41 @@ namespace Tests
             Assert.Equal(new[] { "Sales", "2.00", "45.00", "300.00" }, rows[11]);
             Assert.Equal(new[] { "Total", "3.00", "15.00", "100.00" }, rows[12]);
         }
+        [Fact]
+        public async Task CashflowSummaryIsTheMonthEndsPaymentsAndRefunds()
+        {
+            await Insert("SdlMonthEnds", new { MonthEndID = 521, MonthEndDate = new DateTime(2028, 8, 31) });
+            await Insert("SdlPaymentTypes", new { PaymentTypeID = 521, Name = "EFT", IsActive = true, ShowRefund = false });
+            await Insert("SdlPaymentTypes", new { PaymentTypeID = 522, Name = "Refund", IsActive = true, ShowRefund = true });
+            await Transaction(52101, new DateTime(2028, 8, 20), -300m, new { PaymentTypeID = 521, MonthEndID = 521 });
+            await Transaction(52102, new DateTime(2028, 9, 5), -200m, new { PaymentTypeID = 521, MonthEndID = 521, ReservationID = 9 });
+            await Transaction(52103, new DateTime(2028, 8, 21), 50m, new { PaymentTypeID = 522, MonthEndID = 521 });
+            await Transaction(52104, new DateTime(2028, 8, 21), -999m, new { PaymentTypeID = 521, MonthEndID = 522 });
+            var rows = Rows(await Get("GetMonthEndCashflowSummaryReport?pMonthEndID=521")).Where(r => r[0] != "").ToList();
+            Assert.Equal(new[] { "Total payments received", "-500.00" }, rows[0].Take(2));
+            Assert.Equal(new[] { "Future dated deposits received", "-200.00" }, rows[1].Take(2));
+            Assert.Equal(new[] { "Refunds paid", "50.00" }, rows[2].Take(2));
+            Assert.Equal("-450.00", rows[3][1]);
+        }
+        [Fact]
+        public async Task AuditTrailForInvoicesListsEachInvoicesLinesAndTotal()
+        {
+            await Insert("SdUsers", new { UserID = 531, FirstName = "Sam", LastName = "Reed" });
+            await Insert("SdInvoices", new { InvoiceID = 531, Comments = "Wedding", IsCancelled = false, IssueDate = new DateTime(2028, 9, 10), DateCreated = new DateTime(2028, 9, 10), UserID = 531 });
+            await Insert("SdInvoices", new { InvoiceID = 532, Comments = "Cancelled", IsCancelled = true, IssueDate = new DateTime(2028, 9, 10), DateCreated = new DateTime(2028, 9, 10), UserID = 531 });
+            foreach (var (id, invoice, amount, comments) in new[] { (53101, 531, 400m, "Hall hire"), (53102, 531, 150.5m, "Flowers"), (53201, 532, 99m, "Gone") })
+            {
+                await Transaction(id, new DateTime(2028, 9, 10), amount, new { Comments = comments, ProductID = 1 });
+                await Insert("SxInvoiceTransaction", new { TransactionID = id, InvoiceID = invoice, Amount = amount, IsCancelled = false });
+            }
+            var report = await Get("GetTrailForInvoicesReport?pStartDate=2028-09-01&pEndDate=2028-09-30&pByDate=0");
+            Assert.Equal("Invoice No. 531", report.Sections.Single().Columns[0].Text);
+            var rows = Rows(report);
+            Assert.Equal("Wedding - Generated on : 10/09/2028 - By: Sam Reed", rows[0][0]);
+            Assert.Equal(new[] { "Hall hire", "400.00" }, rows[1]);
+            Assert.Equal(new[] { "Flowers", "150.50" }, rows[2]);
+            Assert.Equal(new[] { "Total", "550.50" }, rows[3]);
+            Assert.Equal(4, rows.Count);
+        }
     }
 }
