@@ -349,5 +349,20 @@ namespace Tests
             Assert.Equal(new[] { "Total", "550.50" }, rows[3]);
             Assert.Equal(4, rows.Count);
         }
+        [Fact]
+        public async Task PromotionalLossIsTheQuantityTimesThePromotionalValue()
+        {
+            await Insert("GarletorProducts", new { ProductID = 541, Name = "Soda", Description = "Can" });
+            await Insert("GarletorProductTypes", new { ProductTypeID = 541, Name = "Drinks" });
+            var day = new DateTime(2028, 10, 5, 12, 0, 0);
+            await Transaction(54101, day, 30m, new { ProductID = 541, CategoryID = 541, POSRateRuleID = 1, Quantity = 3, PromotionalValue = "2.5" });
+            await Transaction(54102, day, 0m, new { PosRuleCategoryID = 541, POSRateRuleID = 1, PromotionalValue = "5" });
+            await Transaction(54103, day, 30m, new { ProductID = 541, CategoryID = 541, Quantity = 3, PromotionalValue = "2.5" });
+            var rows = Rows(await Get("PromotionalLossReport?pStartDate=2028-10-05&pEndDate=2028-10-06&pCategoryID=0&pProductID=0"));
+            var product = rows.Single(r => r[1] == "Soda");
+            Assert.Equal(new[] { "Can", "Drinks", "", "3", "7.50" }, product.Skip(2));
+            Assert.Equal(new[] { "Total:", "7.50" }, rows[rows.IndexOf(product) + 1].Skip(5));
+            Assert.Equal(new[] { "Grand Totals:", "12.50" }, rows.Last().Skip(5));
+        }
     }
 }
