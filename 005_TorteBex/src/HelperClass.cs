@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Threading.Tasks;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 
 namespace TorteBex
@@ -15,6 +16,13 @@ namespace TorteBex
     /// </summary>
     public class HelperClass
     {
+        /// <summary>
+        /// The SQL of what a transaction T is (its product, payment, expense or levy, else its
+        /// comments), and of the user who captured it.
+        /// </summary>
+        public const string TRANSACTION_DESCRIPTION = "COALESCE((SELECT TOP 1 Name FROM SdlProducts WITH (NOLOCK) WHERE ProductID = T.ProductID), (SELECT TOP 1 Name FROM SdlPaymentTypes WITH (NOLOCK) WHERE PaymentTypeID = T.PaymentTypeID), (SELECT TOP 1 Name FROM SdlExpenseTypes WITH (NOLOCK) WHERE ExpenseTypeID = T.ExpenseTypeID), (SELECT TOP 1 Name FROM SdlLevies WITH (NOLOCK) WHERE LevyID = T.LevyID), T.Comments)";
+        public const string TRANSACTION_USER = "(SELECT TOP 1 Username FROM SdUsers WITH (NOLOCK) WHERE UserID = T.UserID)";
+
         #region Data sets
 
         /// <summary>
@@ -136,6 +144,19 @@ namespace TorteBex
                 }
                 pRow++;
             }
+        }
+
+        /// <summary>
+        /// The report pTitle of the rows that the SQL answers with its parameters: its table under
+        /// the headings pHeadings, with the totals of the columns pTotalCols (WriteTable).
+        /// </summary>
+        public static async Task<ReportModel> TableReport(string pTitle, List<string> pDescription, string pSQL, List<DBParam> pParams, string[] pHeadings, int[] pTotalCols, DateTime pStartDate, DateTime pEndDate)
+        {
+            var excelView = new ClosedXML(pTitle);
+            DataTable table = GetDataSetTable(await GetDataSet2(pSQL, pParams));
+            int row = 1;
+            WriteTable(excelView, ref row, table, pHeadings, pTotalCols);
+            return ReportConverter.Converter.ConvertFromExcel(excelView, pTitle, pDescription, pStartDate, pEndDate);
         }
 
         /// <summary>

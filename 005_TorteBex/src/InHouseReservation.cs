@@ -3,7 +3,6 @@ using System.Data;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
-using TorteBex.ReportConverter;
 using Infrastructure.Common.Structs;
 
 namespace TorteBex
@@ -18,22 +17,17 @@ namespace TorteBex
         /// </summary>
         public async Task<ReportModel> InHouseReport(DateTime pStartDate)
         {
-            var excelView = new ClosedXML("In House");
-            var description = new List<string>
-            {
-                "This report lists the reservations in house on the date: arrived on or before it and departing after it."
-            };
             pStartDate = pStartDate.Date;
             string sql = "SELECT R.ReservationID, (SELECT TOP 1 Name FROM SdlProducts WITH (NOLOCK) WHERE ProductID = R.ProductID), (SELECT TOP 1 ISNULL(FirstName, '') + ' ' + ISNULL(LastName, '') FROM SdContacts WITH (NOLOCK) WHERE ContactID = R.ContactID)," +
                 " R.DateArrival, R.DateDepart, R.Adults, R.BalanceGuest FROM SdReservations R WITH (NOLOCK)" +
                 " WHERE R.IsActive = 1 AND R.IsConference = 0 AND R.NoShow = 0 AND R.TempStorage = 0 AND R.DateArrival <= @Date AND R.DateDepart > @Date ORDER BY R.ReservationID";
-            DataTable table = HelperClass.GetDataSetTable(await HelperClass.GetDataSet2(sql, new List<DBParam>
+            return await HelperClass.TableReport("In House", new List<string>
+            {
+                "This report lists the reservations in house on the date: arrived on or before it and departing after it."
+            }, sql, new List<DBParam>
             {
                 HelperClass.Param("@Date", DbType.DateTime, pStartDate)
-            }));
-            int row = 1;
-            HelperClass.WriteTable(excelView, ref row, table, new[] { "Folio", "Room", "Guest", "Arrival", "Departure", "Adults", "Balance" }, 5, 6);
-            return Converter.ConvertFromExcel(excelView, "In House", description, pStartDate, pStartDate);
+            }, new[] { "Folio", "Room", "Guest", "Arrival", "Departure", "Adults", "Balance" }, new int[] { 5, 6 }, pStartDate, pStartDate);
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Data;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
-using TorteBex.ReportConverter;
 
 namespace TorteBex.Cashup
 {
@@ -18,24 +17,19 @@ namespace TorteBex.Cashup
         /// </summary>
         public async Task<ReportModel> GetCashupSummaryReport(int pUserID, int pCashUpID, bool pExcludeChecked, int pActiveUserID)
         {
-            var excelView = new ClosedXML("Cash-up Summary");
-            var description = new List<string>
-            {
-                "This report summarises the cash-up by payment type: the number of payments and their amount.",
-                "With checked payments excluded, the payments with a bank date (already checked against the bank) are left out."
-            };
             string sql = "SELECT (SELECT TOP 1 Name FROM SdlPaymentTypes WITH (NOLOCK) WHERE PaymentTypeID = T.PaymentTypeID), COUNT(*), SUM(T.Amount)" +
                 " FROM SdTransactions T WITH (NOLOCK) WHERE T.CashUpNumber = @CashUpID AND T.PaymentTypeID IS NOT NULL AND (@UserID <= 0 OR T.UserID = @UserID)" +
                 " AND (@ExcludeChecked = 0 OR T.BankDate IS NULL) GROUP BY T.PaymentTypeID ORDER BY T.PaymentTypeID";
-            DataTable table = HelperClass.GetDataSetTable(await HelperClass.GetDataSet2(sql, new List<DBParam>
+            return await HelperClass.TableReport("Cash-up Summary", new List<string>
+            {
+                "This report summarises the cash-up by payment type: the number of payments and their amount.",
+                "With checked payments excluded, the payments with a bank date (already checked against the bank) are left out."
+            }, sql, new List<DBParam>
             {
                 HelperClass.Param("@CashUpID", DbType.Int32, pCashUpID),
                 HelperClass.Param("@UserID", DbType.Int32, pUserID),
                 HelperClass.Param("@ExcludeChecked", DbType.Boolean, pExcludeChecked)
-            }));
-            int row = 1;
-            HelperClass.WriteTable(excelView, ref row, table, new[] { "Payment Type", "Payments", "Amount" }, 1, 2);
-            return Converter.ConvertFromExcel(excelView, "Cash-up Summary", description, default, default);
+            }, new[] { "Payment Type", "Payments", "Amount" }, new int[] { 1, 2 }, default, default);
         }
     }
 }

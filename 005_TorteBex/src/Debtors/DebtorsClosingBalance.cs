@@ -3,7 +3,6 @@ using System.Data;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
-using TorteBex.ReportConverter;
 using Infrastructure.Common.Structs;
 
 namespace TorteBex.Debtors
@@ -18,21 +17,16 @@ namespace TorteBex.Debtors
         /// </summary>
         public async Task<ReportModel> DebtorsClosingBalanceReport(int pReconID)
         {
-            var excelView = new ClosedXML("Debtors Closing Balance");
-            var description = new List<string>
-            {
-                "This report shows the balance of each debtor account at the close of the day-end."
-            };
             string sql = "SELECT T.AccountID, (SELECT TOP 1 NAME FROM SdAccounts WITH (NOLOCK) WHERE AccountID = T.AccountID), SUM(T.Amount)" +
                 " FROM SdTransactions T WITH (NOLOCK) WHERE T.AccountID IS NOT NULL AND T.ReservationID IS NULL AND T.SalesReconID IS NOT NULL AND T.SalesReconID <= @ReconID" +
                 " GROUP BY T.AccountID HAVING SUM(T.Amount) <> 0 ORDER BY T.AccountID";
-            DataTable table = HelperClass.GetDataSetTable(await HelperClass.GetDataSet2(sql, new List<DBParam>
+            return await HelperClass.TableReport("Debtors Closing Balance", new List<string>
+            {
+                "This report shows the balance of each debtor account at the close of the day-end."
+            }, sql, new List<DBParam>
             {
                 HelperClass.Param("@ReconID", DbType.Int32, pReconID)
-            }));
-            int row = 1;
-            HelperClass.WriteTable(excelView, ref row, table, new[] { "Account", "Name", "Closing Balance" }, 2);
-            return Converter.ConvertFromExcel(excelView, "Debtors Closing Balance", description, default, default);
+            }, new[] { "Account", "Name", "Closing Balance" }, new int[] { 2 }, default, default);
         }
     }
 }

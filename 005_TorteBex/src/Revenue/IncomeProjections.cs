@@ -4,7 +4,6 @@ using System.Data;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
-using TorteBex.ReportConverter;
 
 namespace TorteBex.Revenue
 {
@@ -18,23 +17,18 @@ namespace TorteBex.Revenue
         /// </summary>
         public async Task<ReportModel> IncomeProjectionsReport(DateTime pStartDate)
         {
-            var excelView = new ClosedXML("Income Projections");
-            var description = new List<string>
-            {
-                "This report projects the accommodation revenue of the reservations arriving from the date on, by month of arrival, for the twelve months that follow."
-            };
             pStartDate = pStartDate.Date;
             string sql = "SELECT YEAR(R.DateArrival), MONTH(R.DateArrival), COUNT(*), SUM(ISNULL(R.AccomodationTotal, 0)), SUM(ISNULL(R.RateTotal, 0))" +
                 " FROM SdReservations R WITH (NOLOCK) WHERE R.IsActive = 1 AND R.NoShow = 0 AND R.TempStorage = 0 AND R.DateArrival >= @StartDate AND R.DateArrival < @EndDate" +
                 " GROUP BY YEAR(R.DateArrival), MONTH(R.DateArrival) ORDER BY YEAR(R.DateArrival), MONTH(R.DateArrival)";
-            DataTable table = HelperClass.GetDataSetTable(await HelperClass.GetDataSet2(sql, new List<DBParam>
+            return await HelperClass.TableReport("Income Projections", new List<string>
+            {
+                "This report projects the accommodation revenue of the reservations arriving from the date on, by month of arrival, for the twelve months that follow."
+            }, sql, new List<DBParam>
             {
                 HelperClass.Param("@StartDate", DbType.DateTime, pStartDate),
                 HelperClass.Param("@EndDate", DbType.DateTime, pStartDate.AddMonths(12))
-            }));
-            int row = 1;
-            HelperClass.WriteTable(excelView, ref row, table, new[] { "Year", "Month", "Reservations", "Accommodation", "Rate Total" }, 2, 3, 4);
-            return Converter.ConvertFromExcel(excelView, "Income Projections", description, pStartDate, pStartDate.AddMonths(12));
+            }, new[] { "Year", "Month", "Reservations", "Accommodation", "Rate Total" }, new int[] { 2, 3, 4 }, pStartDate, pStartDate.AddMonths(12));
         }
     }
 }
