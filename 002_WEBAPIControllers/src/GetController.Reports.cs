@@ -621,6 +621,24 @@ namespace WEBAPI.Controllers
       return await new TorteBex.SystemReports.EmployeeActivityLog().EmployeeActivityLogReport(pStartDate, pEndDate, pResID, pSelectedCategory, pSearchDates, pUserID, pTableName);
     }
 
+    [HttpGet("GetAutomatedReports")]
+    public async Task<List<AutomatedReportsModel>> GetAutomatedReports(int pAutoReportType = -1)
+    {
+      return await TorteBex.AutomatedReports.GetAutomatedReports(pAutoReportType);
+    }
+
+    [HttpGet("DeleteAutomatedReport")]
+    public async Task<bool> DeleteAutomatedReport(int pAutoReportID, int pUserID)
+    {
+      return await TorteBex.AutomatedReports.DeleteAutomatedReport(pAutoReportID, pUserID);
+    }
+
+    [HttpGet("DoTimeBasedAutomatedReports")]
+    public async Task DoTimeBasedAutomatedReports()
+    {
+      await TorteBex.AutomatedReports.DoTimeBasedAutomatedReports();
+    }
+
     #endregion Reports
   }
 }

@@ -249,6 +249,12 @@ namespace WEBAPI.Controllers
       }
     }
 
+    [HttpPost("SaveAutomatedReport")]
+    public async Task<AutomatedReportsModel> SaveAutomatedReport(AutomatedReportsModel pModel, int pUserID)
+    {
+      return await TorteBex.AutomatedReports.Save(pModel, pUserID);
+    }
+
     #endregion Reports
   }
 }
