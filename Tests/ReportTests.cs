@@ -364,5 +364,22 @@ namespace Tests
             Assert.Equal(new[] { "Total:", "7.50" }, rows[rows.IndexOf(product) + 1].Skip(5));
             Assert.Equal(new[] { "Grand Totals:", "12.50" }, rows.Last().Skip(5));
         }
+        [Fact]
+        public async Task CrsTransactionsAreTheChannelReservationsChargesAndPaymentsWhenAsked()
+        {
+            await Insert("GarletorProducts", new { ProductID = 561, Name = "Double", ProductTypeID = 561 });
+            await Insert("GarletorProductTypes", new { ProductTypeID = 561, Name = "Rooms", ProductTypeType = 0 });
+            await Insert("SdReservations", new { ReservationID = 56101, ChannelID = 4, CRSFolio = "9001" });
+            await Insert("SdReservations", new { ReservationID = 56102, CRSFolio = "9002" });
+            var day = new DateTime(2028, 11, 3);
+            await Transaction(56101, day, 230m, new { ReservationID = 56101, ProductID = 561, Tax1 = "30", BankDate = day, Comments = "Night 1" });
+            await Transaction(56102, day, -230m, new { ReservationID = 56101, PaymentTypeID = 1, CRS_TransactionID = 77, Tax1 = "0", BankDate = day, Comments = "Card" });
+            await Transaction(56103, day, 999m, new { ReservationID = 56102, ProductID = 561, Tax1 = "0", BankDate = day, Comments = "Walk-in" });
+            var charges = Rows(await Get("CRSTransactionsReport?pStartDate=2028-11-01&pEndDate=2028-11-30&mPayments=false&mExtras=false"));
+            Assert.Equal(new[] { "9001", "56101", "Night 1", "30.00", "230.00" }, charges[0].Take(5));
+            Assert.Equal(new[] { "Total", "", "", "30.00", "230.00" }, charges[1].Take(5));
+            var withPayments = Rows(await Get("CRSTransactionsReport?pStartDate=2028-11-01&pEndDate=2028-11-30&mPayments=true&mExtras=false"));
+            Assert.Equal(new[] { "Total", "", "", "30.00", "0.00" }, withPayments[2].Take(5));
+        }
     }
 }
