@@ -381,5 +381,42 @@ namespace Tests
             var withPayments = Rows(await Get("CRSTransactionsReport?pStartDate=2028-11-01&pEndDate=2028-11-30&mPayments=true&mExtras=false"));
             Assert.Equal(new[] { "Total", "", "", "30.00", "0.00" }, withPayments[2].Take(5));
         }
+        [Fact]
+        public async Task RoomingListIsTheRoomsOccupiedOnTheDate()
+        {
+            await Insert("SdlProducts", new { ProductID = 571, Name = "Room 71" });
+            await Insert("SdContacts", new { ContactID = 571, FirstName = "Kim", LastName = "Ng" });
+            var stay = new { IsActive = true, IsConference = false, NoShow = false, TempStorage = false, ProductID = 571, ContactID = 571 };
+            await Insert("SdReservations", new { ReservationID = 57101, stay.IsActive, stay.IsConference, stay.NoShow, stay.TempStorage, stay.ProductID, stay.ContactID, GroupName = "Choir", Adults = 2, Child1 = 1, DateArrival = new DateTime(2029, 1, 10, 14, 0, 0), DateDepart = new DateTime(2029, 1, 12) });
+            await Insert("SdReservations", new { ReservationID = 57102, stay.IsActive, stay.IsConference, stay.NoShow, stay.TempStorage, stay.ProductID, stay.ContactID, Adults = 1, DateArrival = new DateTime(2029, 1, 8), DateDepart = new DateTime(2029, 1, 10) });
+            var rows = Rows(await new TorteBex.FrontDesk.RoomingList().RoomingListReport(new DateTime(2029, 1, 10), false, false, true, false, false, default));
+            Assert.Equal(new[] { "Room 71", "57101", "Kim Ng", "Choir" }, rows[0].Take(4));
+            Assert.Equal(new[] { "2.00", "1.00" }, rows[0].Skip(6).Take(2));
+            Assert.Equal(2, rows.Count);
+        }
+
+        [Fact]
+        public async Task ManagementByDepartmentIsTheMonthEndsSalesByCategory()
+        {
+            await Insert("SdlMonthEnds", new { MonthEndID = 581, MonthEndDate = new DateTime(2029, 2, 28) });
+            await Insert("SdlProductTypes", new { ProductTypeID = 581, Name = "Bar" });
+            await Insert("SdlProducts", new { ProductID = 581, Name = "Beer", ProductTypeID = 581 });
+            await Transaction(58101, new DateTime(2029, 2, 3), 115m, new { ProductID = 581, MonthEndID = 581 });
+            await Transaction(58102, new DateTime(2029, 2, 4), 230m, new { ProductID = 581, MonthEndID = 581 });
+            await Transaction(58103, new DateTime(2029, 3, 4), 999m, new { ProductID = 581, MonthEndID = 582 });
+            var report = (await TorteBex.Month_End.ManagementByDepartmentNew.CreateAsync(581, 581, false, false)).GetViewer();
+            Assert.Equal(new[] { "Bar", "2.00", "293.25", "51.75", "345.00" }, Rows(report)[0]);
+        }
+
+        [Fact]
+        public async Task DebtorsClosingBalanceIsEachAccountsBalanceAtTheDayEnd()
+        {
+            await Insert("SdAccounts", new { AccountID = 591, NAME = "Debtor Co" });
+            await Transaction(59101, new DateTime(2029, 4, 1), 500m, new { AccountID = 591, SalesReconID = 590 });
+            await Transaction(59102, new DateTime(2029, 4, 2), -120m, new { AccountID = 591, SalesReconID = 591 });
+            await Transaction(59103, new DateTime(2029, 4, 3), -80m, new { AccountID = 591, SalesReconID = 592 });
+            var rows = Rows(await new TorteBex.Debtors.DebtorsClosingBalance().DebtorsClosingBalanceReport(591));
+            Assert.Equal(new[] { "591", "Debtor Co", "380.00" }, rows.Single(r => r[0] == "591"));
+        }
     }
 }
