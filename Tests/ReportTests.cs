@@ -418,5 +418,27 @@ namespace Tests
             var rows = Rows(await new TorteBex.Debtors.DebtorsClosingBalance().DebtorsClosingBalanceReport(591));
             Assert.Equal(new[] { "591", "Debtor Co", "380.00" }, rows.Single(r => r[0] == "591"));
         }
+        [Fact]
+        public async Task MarketingContactsSheetKeepsEachContactsFields()
+        {
+            string contacts = JsonConvert.SerializeObject(new[]
+            {
+                new { TitleName = "Ms", FirstName = "Ada", LastName = "Obi", EmailAddress = "ada@example.com", CellNumber = "0821234567", NumberOfVisits = 3 },
+                new { TitleName = "Mr", FirstName = "Ben", LastName = "Lu", EmailAddress = "", CellNumber = "", NumberOfVisits = 1 }
+            });
+            using HttpClient client = mFactory.CreateClient();
+            HttpResponseMessage answer = await client.PostAsync(WEBAPI.Program.PathBase + "/MarketingContactsGetBytes", new StringContent(contacts, System.Text.Encoding.UTF8, "application/json"));
+            string text = await answer.Content.ReadAsStringAsync();
+            Assert.True(answer.IsSuccessStatusCode, text);
+            using (var workbook = new XLWorkbook(new MemoryStream(JsonConvert.DeserializeObject<byte[]>(text))))
+            {
+                var sheet = workbook.Worksheet(1);
+                Assert.Equal("Mobile", sheet.Cell(1, 5).GetString());
+                Assert.Equal(new[] { "Ms", "Ada", "Obi", "ada@example.com", "0821234567" }, Enumerable.Range(1, 5).Select(c => sheet.Cell(2, c).GetString()));
+                Assert.Equal(3, sheet.Cell(2, 6).Value.GetNumber());
+                Assert.Equal("Ben", sheet.Cell(3, 2).GetString());
+                Assert.True(sheet.Cell(4, 1).IsEmpty());
+            }
+        }
     }
 }
