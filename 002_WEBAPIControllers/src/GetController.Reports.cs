@@ -621,6 +621,30 @@ namespace WEBAPI.Controllers
       return await new TorteBex.SystemReports.EmployeeActivityLog().EmployeeActivityLogReport(pStartDate, pEndDate, pResID, pSelectedCategory, pSearchDates, pUserID, pTableName);
     }
 
+    [HttpGet("OutstandingBalancesGetBytes")]
+    public async Task<byte[]> OutstandingBalancesGetBytes(DateTime pStartDate, DateTime pEndDate, int pReservationStatus)
+    {
+      var report = new TorteBex.Reservations.OutstandingBalances();
+      await report.OutstandingBalancesReport(pStartDate, pEndDate, pReservationStatus, true);
+      return report.GetBytes();
+    }
+
+    [HttpGet("PricelistGetBytes")]
+    public async Task<byte[]> PricelistGetBytes(int pRateID, bool pStockOnHandOnly, int pActiveUserID, bool pRecalculate = false)
+    {
+      var report = new TorteBex.POS_And_Stock.Pricelist();
+      await report.PricelistReport(pRateID, pStockOnHandOnly, pActiveUserID, true, pRecalculate);
+      return report.GetBytes();
+    }
+
+    [HttpGet("RecipeProductsGetBytes")]
+    public async Task<byte[]> RecipeProductsGetBytes(bool pRecalculate, int pActiveUserID)
+    {
+      var report = new TorteBex.POS_And_Stock.RecipeProducts();
+      await report.RecipeProductsReport(pRecalculate, pActiveUserID, true);
+      return report.GetBytes();
+    }
+
     [HttpGet("GetAutomatedReports")]
     public async Task<List<AutomatedReportsModel>> GetAutomatedReports(int pAutoReportType = -1)
     {
