@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Threading.Tasks;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 
 namespace TorteBex
@@ -15,6 +16,13 @@ namespace TorteBex
     /// </summary>
     public class HelperClass
     {
+        /// <summary>
+        /// The SQL of what a transaction T is (its product, payment, expense or levy, else its
+        /// comments), and of the user who captured it.
+        /// </summary>
+        public const string TRANSACTION_DESCRIPTION = "COALESCE((SELECT TOP 1 Name FROM SdlProducts WITH (NOLOCK) WHERE ProductID = T.ProductID), (SELECT TOP 1 Name FROM SdlPaymentTypes WITH (NOLOCK) WHERE PaymentTypeID = T.PaymentTypeID), (SELECT TOP 1 Name FROM SdlExpenseTypes WITH (NOLOCK) WHERE ExpenseTypeID = T.ExpenseTypeID), (SELECT TOP 1 Name FROM SdlLevies WITH (NOLOCK) WHERE LevyID = T.LevyID), T.Comments)";
+        public const string TRANSACTION_USER = "(SELECT TOP 1 Username FROM SdUsers WITH (NOLOCK) WHERE UserID = T.UserID)";
+
         #region Data sets
 
         /// <summary>
@@ -86,8 +94,9 @@ namespace TorteBex
 
         /// <summary>
         /// Writes the headings at pRow (the sheet's column headings), a row under them for each
-        /// row of pTable, and a bold total row of the columns pTotalCols (0-based) when there are
-        /// any. pRow ends on the row after the last one written.
+        /// row of pTable (amounts and the columns pTotalCols, 0-based, as numbers of two decimals),
+        /// and a bold total row of the columns pTotalCols when there are any. pRow ends on the row
+        /// after the last one written.
         /// </summary>
         public static void WriteTable(ClosedXML pExcelView, ref int pRow, DataTable pTable, string[] pHeadings, params int[] pTotalCols)
         {
@@ -109,7 +118,7 @@ namespace TorteBex
                         pExcelView.setCellValue(pRow, col + 1, date);
                         pExcelView.setCellFormat(pRow, col + 1, date.TimeOfDay == TimeSpan.Zero ? "dd/mm/yyyy" : "dd/mm/yyyy hh:mm");
                     }
-                    else if (Array.IndexOf(pTotalCols, col) >= 0)
+                    else if (Array.IndexOf(pTotalCols, col) >= 0 || value is decimal || value is double)
                     {
                         var number = value == DBNull.Value ? 0 : Convert.ToDecimal(value);
                         totals[col] += number;
@@ -135,6 +144,19 @@ namespace TorteBex
                 }
                 pRow++;
             }
+        }
+
+        /// <summary>
+        /// The report pTitle of the rows that the SQL answers with its parameters: its table under
+        /// the headings pHeadings, with the totals of the columns pTotalCols (WriteTable).
+        /// </summary>
+        public static async Task<ReportModel> TableReport(string pTitle, List<string> pDescription, string pSQL, List<DBParam> pParams, string[] pHeadings, int[] pTotalCols, DateTime pStartDate, DateTime pEndDate)
+        {
+            var excelView = new ClosedXML(pTitle);
+            DataTable table = GetDataSetTable(await GetDataSet2(pSQL, pParams));
+            int row = 1;
+            WriteTable(excelView, ref row, table, pHeadings, pTotalCols);
+            return ReportConverter.Converter.ConvertFromExcel(excelView, pTitle, pDescription, pStartDate, pEndDate);
         }
 
         /// <summary>
