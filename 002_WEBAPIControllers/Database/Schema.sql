@@ -2344,3 +2344,14 @@ INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES
     ('SxReservationContacts', 1),
     ('SxSalesCategoryProducts', 1)
 GO
+
+-- day ends, month ends, cash-ups and accounting exports
+CREATE TABLE [dbo].[SXCashUps] (
+    [CashUpNumber] int NULL,
+    [DateCashedUp] datetime NULL,
+    [FloatReceived] money NULL,
+    [PaymentTypeID] int NULL,
+    [Total] money NULL,
+    [UserID] int NULL
+)
+GO

@@ -1,4 +1,7 @@
 using System;
+using System.Data;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using System.Threading.Tasks;
 
 namespace BelraBex
@@ -11,9 +14,16 @@ namespace BelraBex
         /// <summary>
         /// Whether cash-ups up to pDate are outstanding (of the user, or of anyone when -1).
         /// </summary>
-        public static Task<bool> AnyOutstandingCashups(DateTime pDate, int pUserID = -1)
+        public static async Task<bool> AnyOutstandingCashups(DateTime pDate, int pUserID = -1)
         {
-            throw new NotImplementedException();
+            // A payment taken by the end of pDate and not yet in a cash-up is outstanding.
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT CASE WHEN EXISTS (SELECT 1 FROM SdTransactions WITH (NOLOCK) WHERE CashUpNumber IS NULL AND PaymentTypeID > 0 AND Cancel_TransactionID IS NULL AND DateCreated < @Date AND (@UserID = -1 OR UserID = @UserID)) THEN 1 ELSE 0 END");
+                DB.AddParameter("@Date", DbType.DateTime, pDate.Date.AddDays(1));
+                DB.AddParameter("@UserID", DbType.Int32, pUserID);
+                return Convert.ToInt32(await DB.ExecuteScalar()) == 1;
+            }
         }
     }
 }

@@ -1,5 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Linq;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
@@ -14,9 +19,54 @@ namespace BelraBex
         /// <summary>
         /// The users' cash-ups, summarised.
         /// </summary>
-        public static Task<List<CashUpManagementReportData>> LoadCashUpReportData(CashUpManagementReportParams pData)
+        public static async Task<List<CashUpManagementReportData>> LoadCashUpReportData(CashUpManagementReportParams pData)
         {
-            throw new NotImplementedException();
+            var lCashUps = new List<CashUpManagementReportData>();
+            string lSQL = "SELECT T.CashUpNumber, T.UserID, MAX(ISNULL(U.FirstName,'') + ' ' + ISNULL(U.LastName,'')), MAX(T.DateCashedUp), SUM(T.Amount), " +
+                "ISNULL((SELECT SUM(C.Total) FROM SXCashUps C WITH (NOLOCK) WHERE C.CashUpNumber=T.CashUpNumber),0) " +
+                "FROM SdTransactions T WITH (NOLOCK) LEFT JOIN SdUsers U WITH (NOLOCK) ON U.UserID=T.UserID " +
+                "WHERE T.CashUpNumber IS NOT NULL AND T.PaymentTypeID > 0 AND T.DateCashedUp >= @StartDate AND T.DateCashedUp < @EndDate";
+            List<int> lUserIDs = pData.UserIDs ?? new List<int>();
+            List<int> lRevenueIDs = pData.RevenueCentreIDs ?? new List<int>();
+            if (lUserIDs.Count > 0)
+            {
+                lSQL += " AND T.UserID IN (" + string.Join(",", lUserIDs.Select((x, i) => "@User" + i)) + ")";
+            }
+            if (lRevenueIDs.Count > 0)
+            {
+                lSQL += " AND T.RevenueCentreID IN (" + string.Join(",", lRevenueIDs.Select((x, i) => "@Rev" + i)) + ")";
+            }
+            lSQL += " GROUP BY T.CashUpNumber, T.UserID ORDER BY T.CashUpNumber";
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand(lSQL);
+                DB.AddParameter("@StartDate", DbType.DateTime, pData.StartDate.Date);
+                DB.AddParameter("@EndDate", DbType.DateTime, pData.EndDate.Date.AddDays(1));
+                for (int i = 0; i < lUserIDs.Count; i++)
+                {
+                    DB.AddParameter("@User" + i, DbType.Int32, lUserIDs[i]);
+                }
+                for (int i = 0; i < lRevenueIDs.Count; i++)
+                {
+                    DB.AddParameter("@Rev" + i, DbType.Int32, lRevenueIDs[i]);
+                }
+                using (DbDataReader SQLDta = await DB.ExecuteReader())
+                {
+                    while (await SQLDta.ReadAsync())
+                    {
+                        lCashUps.Add(new CashUpManagementReportData
+                        {
+                            CashUpNumber = await DB.SQLGetId(SQLDta, 0),
+                            UserID = await DB.SQLGetId(SQLDta, 1),
+                            UserName = (await DB.SQLGetString(SQLDta, 2)).Trim(),
+                            DateCashedUp = await DB.SQLGetDateTime(SQLDta, 3),
+                            SystemAmount = await DB.SQLGetDecimal(SQLDta, 4),
+                            CountedAmount = await DB.SQLGetDecimal(SQLDta, 5)
+                        });
+                    }
+                }
+            }
+            return lCashUps;
         }
     }
 }
