@@ -643,10 +643,12 @@ GO
 CREATE TABLE [dbo].[SdlGLCodes] (
     [CategoryID] int NULL,
     [ExpenseTypeID] int NULL,
-    [GLAccount] int NULL,
+    [GLAccount] nvarchar(255) NULL,
     [GLAccountDescription] nvarchar(255) NULL,
     [GLAccountType] int NULL,
     [GLAccountTypeID] int NULL,
+    [GLCodeID] int NULL,
+    [IsNonAccom] bit NULL DEFAULT ((0)),
     [LevyID] int NULL,
     [PaymentTypeID] int NULL,
     [PosRevenueID] int NULL,

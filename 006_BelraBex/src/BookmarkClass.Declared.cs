@@ -22,7 +22,8 @@ namespace BelraBex
         /// </summary>
         private string getTableData(string pText, bool pBorder, string pAlign, int pColSpan)
         {
-            throw new NotImplementedException();
+            return "<td colspan=\"" + pColSpan.ToString() + "\" style=\"font-family: Arial, Helvetica, sans-serif; text-align:" + pAlign + "; vertical-align:middle;" +
+                (pBorder ? " border-bottom: 1px solid #cccccc;" : "") + "\">" + System.Net.WebUtility.HtmlEncode(pText ?? string.Empty) + "</td>";
         }
 
         /// <summary>
@@ -38,7 +39,8 @@ namespace BelraBex
         /// </summary>
         private bool mayNotShow(decimal pBalance, StatementType pStatementType)
         {
-            throw new NotImplementedException();
+            // A summary statement leaves off the invoices that are settled.
+            return pStatementType == StatementType.AccountSummaryOnly && pBalance == 0M;
         }
 
         /// <summary>
@@ -46,7 +48,8 @@ namespace BelraBex
         /// </summary>
         private bool mayNotShow(DateTime pDate, DateTime pStartDate, DateTime pEndDate, StatementType pStatementType)
         {
-            throw new NotImplementedException();
+            // Items outside the statement's period, its last day included, are left off.
+            return pDate < pStartDate.Date || pDate >= pEndDate.Date.AddDays(1);
         }
 
         #endregion

@@ -2,6 +2,12 @@ using Infrastructure.Common.Models;
 using System.Collections.Generic;
 using System;
 using System.Threading.Tasks;
+using System.Data;
+using System.Data.Common;
+using System.Data.SqlTypes;
+using System.Linq;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 
 namespace BelraBex
 {
@@ -15,15 +21,58 @@ namespace BelraBex
         /// </summary>
         public static async Task<DateTime> GetSalesReconDate(int pReconID)
         {
-            throw new NotImplementedException();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT SalesReconDate FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " WITH (NOLOCK) WHERE SalesReconID=@ReconID");
+                DB.AddParameter("@ReconID", DbType.Int32, pReconID);
+                using (DbDataReader SQLDta = await DB.ExecuteReader())
+                {
+                    if (await SQLDta.ReadAsync())
+                    {
+                        return await DB.SQLGetDateTime(SQLDta, 0);
+                    }
+                }
+            }
+            return SqlDateTime.MinValue.Value;
         }
 
         /// <summary>
         /// The revenue summary of the product types for the dashboard.
         /// </summary>
-        public static Task<DashboardRevenueModel> GetRevenueSummaryReportData(List<int> pProductType, bool pGross, DateTime pStartDate, DateTime pEndDate)
+        public static async Task<DashboardRevenueModel> GetRevenueSummaryReportData(List<int> pProductType, bool pGross, DateTime pStartDate, DateTime pEndDate)
         {
-            throw new NotImplementedException();
+            // The charges effective from pStartDate to the end of pEndDate, not cancelled, by the
+            // product type of their product (all types when pProductType is empty); net leaves
+            // out the tax.
+            var lModel = new DashboardRevenueModel { StartDate = pStartDate, EndDate = pEndDate, Gross = pGross };
+            List<int> lTypes = pProductType ?? new List<int>();
+            string lSQL = "SELECT P.ProductTypeID, MAX(PT.Name), SUM(T.Amount" + (pGross ? "" : " - ISNULL(T.Tax1,0)") + ") FROM SdTransactions T WITH (NOLOCK) " +
+                "INNER JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID=T.ProductID LEFT JOIN SdlProductTypes PT WITH (NOLOCK) ON PT.ProductTypeID=P.ProductTypeID " +
+                "WHERE T.Cancel_TransactionID IS NULL AND T.DateEffective >= @StartDate AND T.DateEffective < @EndDate";
+            if (lTypes.Count > 0)
+            {
+                lSQL += " AND P.ProductTypeID IN (" + string.Join(",", lTypes.Select((x, i) => "@Type" + i)) + ")";
+            }
+            lSQL += " GROUP BY P.ProductTypeID ORDER BY P.ProductTypeID";
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand(lSQL);
+                DB.AddParameter("@StartDate", DbType.DateTime, pStartDate.Date);
+                DB.AddParameter("@EndDate", DbType.DateTime, pEndDate.Date.AddDays(1));
+                for (int i = 0; i < lTypes.Count; i++)
+                {
+                    DB.AddParameter("@Type" + i, DbType.Int32, lTypes[i]);
+                }
+                using (DbDataReader SQLDta = await DB.ExecuteReader())
+                {
+                    while (await SQLDta.ReadAsync())
+                    {
+                        lModel.Items.Add(new DashboardRevenueItem { ProductTypeID = await DB.SQLGetId(SQLDta, 0), Name = await DB.SQLGetString(SQLDta, 1), Amount = await DB.SQLGetDecimal(SQLDta, 2) });
+                    }
+                }
+            }
+            lModel.Total = lModel.Items.Sum(i => i.Amount);
+            return lModel;
         }
     }
 }

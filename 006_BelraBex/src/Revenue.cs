@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System.Data.Common;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 
@@ -14,9 +17,27 @@ namespace BelraBex
         /// <summary>
         /// The day ends with their revenue budgets.
         /// </summary>
-        public static Task<List<RevenueBudgetsDayEnds>> RevenueBudgetsDayEnds()
+        public static async Task<List<RevenueBudgetsDayEnds>> RevenueBudgetsDayEnds()
         {
-            throw new NotImplementedException();
+            var lDayEnds = new List<RevenueBudgetsDayEnds>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT SalesReconID, SalesReconDate, ISNULL(TotalSales,0), ISNULL(TB_Revenue,0) FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " WITH (NOLOCK) ORDER BY SalesReconID DESC");
+                using (DbDataReader SQLDta = await DB.ExecuteReader())
+                {
+                    while (await SQLDta.ReadAsync())
+                    {
+                        lDayEnds.Add(new RevenueBudgetsDayEnds
+                        {
+                            SalesReconID = await DB.SQLGetId(SQLDta, 0),
+                            SalesReconDate = await DB.SQLGetDateTime(SQLDta, 1),
+                            TotalSales = await DB.SQLGetDecimal(SQLDta, 2),
+                            Revenue = await DB.SQLGetDecimal(SQLDta, 3)
+                        });
+                    }
+                }
+            }
+            return lDayEnds;
         }
     }
 }

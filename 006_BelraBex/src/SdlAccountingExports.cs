@@ -30,7 +30,9 @@ namespace BelraBex
         /// </summary>
         private static string ActiveVenueConnection
         {
-            get { throw new NotImplementedException(); }
+            // The active venue's data is in the database that the host configures, which the
+            // handler opens for an empty name.
+            get { return string.Empty; }
         }
 
         private static string trimName(string pName)

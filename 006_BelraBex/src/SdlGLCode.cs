@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System.Data;
+using System.Data.Common;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 
@@ -14,9 +18,30 @@ namespace BelraBex
         /// <summary>
         /// The GL codes that match the given WHERE clause.
         /// </summary>
-        public static Task<List<SdlGLCodeModel>> loadall(string pWhere)
+        public static async Task<List<SdlGLCodeModel>> loadall(string pWhere)
         {
-            throw new NotImplementedException();
+            var lCodes = new List<SdlGLCodeModel>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT GLCodeID, ProductID, CategoryID, SubCategoryID, IsNonAccom, GLAccount, GLAccountDescription FROM SdlGLCodes WITH (NOLOCK) " + pWhere);
+                using (DbDataReader SQLDta = await DB.ExecuteReader())
+                {
+                    while (await SQLDta.ReadAsync())
+                    {
+                        lCodes.Add(new SdlGLCodeModel
+                        {
+                            GLCodeID = await DB.SQLGetId(SQLDta, 0),
+                            ProductID = await DB.SQLGetId(SQLDta, 1),
+                            CategoryID = await DB.SQLGetId(SQLDta, 2),
+                            SubCategoryID = await DB.SQLGetId(SQLDta, 3),
+                            IsNonAccom = await DB.SQLGetBoolean(SQLDta, 4),
+                            GLAccount = await DB.SQLGetString(SQLDta, 5),
+                            GLAccountDescription = await DB.SQLGetString(SQLDta, 6)
+                        });
+                    }
+                }
+            }
+            return lCodes;
         }
 
         /// <summary>
@@ -24,7 +49,12 @@ namespace BelraBex
         /// </summary>
         public static string GetInsertString(SdlGLCodeModel pCode)
         {
-            throw new NotImplementedException();
+            // Ids of 0 or less are stored as NULL; the caller runs the statement as it is.
+            Func<int, string> lId = pID => pID > 0 ? pID.ToString() : "NULL";
+            Func<string, string> lText = pText => pText == null ? "NULL" : "N'" + pText.Replace("'", "''") + "'";
+            return "INSERT INTO SdlGLCodes (GLCodeID, ProductID, CategoryID, SubCategoryID, IsNonAccom, GLAccount, GLAccountDescription) VALUES (" +
+                lId(pCode.GLCodeID) + "," + lId(pCode.ProductID) + "," + lId(pCode.CategoryID) + "," + lId(pCode.SubCategoryID) + "," +
+                DatabaseHandler.SQLBoolean(pCode.IsNonAccom) + "," + lText(pCode.GLAccount) + "," + lText(pCode.GLAccountDescription) + ")";
         }
 
         /// <summary>
@@ -33,23 +63,73 @@ namespace BelraBex
         /// </summary>
         public static void CheckAccountingExported(out bool pDoCloseFromMonthEnds, out bool pReConsFromSalesRecon, out bool pExportFromAccountingHolding)
         {
-            throw new NotImplementedException();
+            // The route by which the venue has exported so far: month ends, day ends (sales
+            // reconciliations) or accounting exports.
+            pDoCloseFromMonthEnds = DBUtils.Exists("SdlMonthEnds", "WHERE DateExported IS NOT NULL").Result;
+            pReConsFromSalesRecon = DBUtils.Exists("SdSalesRecon", "WHERE DateExported IS NOT NULL").Result;
+            pExportFromAccountingHolding = DBUtils.Exists("SdlAccountingExports", "WHERE DateExported IS NOT NULL").Result;
         }
 
         /// <summary>
         /// Saves the GL codes of the revenue centres mapped to analysis categories.
         /// </summary>
-        public static Task SaveRevenueCentreCodes(List<AnalysisCategory> pMappings)
+        public static async Task SaveRevenueCentreCodes(List<AnalysisCategory> pMappings)
         {
-            throw new NotImplementedException();
+            // Each revenue centre's GL code is the analysis category it is mapped to; a mapping
+            // without a category clears the centre's code.
+            // The new codes' ids are taken before the transaction, whose writes the sequence's
+            // own connection would wait on.
+            var lIDs = new Dictionary<AnalysisCategory, int>();
+            foreach (AnalysisCategory lMapping in pMappings)
+            {
+                if (lMapping.PosRevenueID > 0 && (lMapping.ID > 0 || !string.IsNullOrEmpty(lMapping.InternalGUID)))
+                {
+                    lIDs[lMapping] = await SdlSequence.GetNextValue("SdlGLCodes");
+                }
+            }
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DbTransaction lTran = await DB.BeginTransaction();
+                try
+                {
+                    foreach (AnalysisCategory lMapping in pMappings)
+                    {
+                        if (lMapping.PosRevenueID <= 0)
+                        {
+                            continue;
+                        }
+                        DB.CreateCommand("DELETE FROM SdlGLCodes WHERE PosRevenueID=@PosRevenueID", lTran);
+                        DB.AddParameter("@PosRevenueID", DbType.Int32, lMapping.PosRevenueID);
+                        await DB.ExecuteNonQuery();
+                        if (!lIDs.TryGetValue(lMapping, out int lID))
+                        {
+                            continue;
+                        }
+                        string lAccount = lMapping.ID > 0 ? lMapping.ID.ToString() : lMapping.InternalGUID;
+                        DB.CreateCommand("INSERT INTO SdlGLCodes (GLCodeID, PosRevenueID, GLAccount, GLAccountDescription) VALUES (@GLCodeID, @PosRevenueID, @GLAccount, @Description)", lTran);
+                        DB.AddParameter("@GLCodeID", DbType.Int32, lID);
+                        DB.AddParameter("@PosRevenueID", DbType.Int32, lMapping.PosRevenueID);
+                        DB.AddParameter("@GLAccount", DbType.String, lAccount);
+                        DB.AddParameter("@Description", DbType.String, (object)lMapping.Description ?? DBNull.Value);
+                        await DB.ExecuteNonQuery();
+                    }
+                    lTran.Commit();
+                }
+                catch
+                {
+                    lTran.Rollback();
+                    throw;
+                }
+            }
         }
 
         /// <summary>
         /// Whether every revenue centre is mapped.
         /// </summary>
-        public static Task<bool> ValidateRevCentreMapping()
+        public static async Task<bool> ValidateRevCentreMapping()
         {
-            throw new NotImplementedException();
+            // Every active revenue centre has a GL code.
+            return !await DBUtils.Exists("SdlPOSRevenueCentres RC", "WHERE RC.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND NOT EXISTS (SELECT 1 FROM SdlGLCodes G WITH (NOLOCK) WHERE G.PosRevenueID=RC.POSRevenueID AND G.GLAccount IS NOT NULL)");
         }
     }
 }
