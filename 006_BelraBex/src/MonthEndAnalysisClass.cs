@@ -123,7 +123,7 @@ namespace BelraBex
             {
                 return new ResponseStruct(false, "The month of " + pCompareMonthDate.ToString("MMMM yyyy") + " has not ended yet.");
             }
-            if (await DBUtils.Exists("SdlMonthEnds", lMonthEnd, "WHERE MonthEndDate >= @Date"))
+            if (await DBUtils.Exists("SdlMonthEnds", lMonthEnd.Date, "WHERE MonthEndDate >= @Date"))
             {
                 return new ResponseStruct(false, "A month end has already been done for " + pCompareMonthDate.ToString("MMMM yyyy") + ".");
             }

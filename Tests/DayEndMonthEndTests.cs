@@ -1,0 +1,155 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using BelraBex;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Models;
+using Infrastructure.Common.Structs;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Month ends, cash-ups and the dashboard's revenue through the property server's routes, on
+    /// rows made up for them.
+    /// </summary>
+    public class DayEndMonthEndTests : IClassFixture<DatabaseTests.PropertyServer>
+    {
+        private readonly DatabaseTests.PropertyServer mFactory;
+
+        public DayEndMonthEndTests(DatabaseTests.PropertyServer pFactory)
+        {
+            mFactory = pFactory;
+            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
+            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+            SdlCache.ActiveVenue ??= new SdlVenueInfoModel { VenueID = 1, AccountID = 1 };
+        }
+
+        private static async Task Run(string pSQL, params (string Name, object Value)[] pParams)
+        {
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand(pSQL);
+                foreach (var p in pParams)
+                {
+                    DB.AddParameter(p.Name, p.Value is DateTime ? DbType.DateTime : p.Value is decimal ? DbType.Decimal : DbType.Int32, p.Value);
+                }
+                await DB.ExecuteNonQuery();
+            }
+        }
+
+        private static Task AddTransaction(int pID, decimal pAmount, DateTime pDate, int? pPaymentTypeID = null, int? pProductID = null, int? pUserID = null, int? pCashUpNumber = null, decimal pTax = 0M)
+        {
+            return Run("INSERT INTO SdTransactions (TransactionID, Amount, Tax1, DateEffective, DateCreated, PaymentTypeID, ProductID, UserID, CashUpNumber, DateCashedUp) VALUES (@ID, @Amount, @Tax, @Date, @Date, @Pay, @Product, @User, @CashUp, @CashedUp)",
+                ("@ID", pID), ("@Amount", pAmount), ("@Tax", pTax), ("@Date", pDate), ("@Pay", (object)pPaymentTypeID ?? DBNull.Value), ("@Product", (object)pProductID ?? DBNull.Value),
+                ("@User", (object)pUserID ?? DBNull.Value), ("@CashUp", (object)pCashUpNumber ?? DBNull.Value), ("@CashedUp", pCashUpNumber.HasValue ? (object)pDate.AddHours(8) : DBNull.Value));
+        }
+
+        private async Task<T> Get<T>(HttpClient pClient, string pRoute)
+        {
+            return JsonConvert.DeserializeObject<T>(await pClient.GetStringAsync(WEBAPI.Program.PathBase + "/" + pRoute));
+        }
+
+        [Fact]
+        public async Task MonthEndClosesWithItsBalancesAndIsReversed()
+        {
+            // The other tests' rows are dated after this month.
+            await Run("INSERT INTO SdlMonthEnds (MonthEndID, MonthEndDate, GLCloseBalance) VALUES (4, '2019-12-31', 1000)");
+            await AddTransaction(401, 300M, new DateTime(2020, 1, 10), pProductID: 10);
+            await AddTransaction(402, 45.5M, new DateTime(2020, 1, 20), pProductID: 10);
+            await AddTransaction(403, 80M, new DateTime(2020, 2, 3), pProductID: 10);
+
+            using HttpClient client = mFactory.CreateClient();
+            Assert.True(await Get<bool>(client, "doMonthEnd?pMonthEndID=5&pMonthEndDate=2020-01-31&pActiveUserID=2"));
+
+            MonthEndDataTableModel monthEnd = (await Get<List<MonthEndDataTableModel>>(client, "loadMonthEnds?pFrom=0")).Single(m => m.ID == 5);
+            Assert.Equal(1000M, monthEnd.GLOpenBalance);
+            Assert.Equal(1345.5M, monthEnd.GLCloseBalance);
+            Assert.Equal(new DateTime(2020, 1, 31), await Get<DateTime>(client, "GetLastMonthEndDate"));
+
+            Assert.Equal(5, await Get<int>(client, "ReverseLastMonthEnd"));
+            Assert.DoesNotContain(await Get<List<MonthEndDataTableModel>>(client, "loadMonthEnds?pFrom=0"), m => m.ID == 5);
+            Assert.False(await DBUtils.Exists("SdTransactions", "WHERE MonthEndID=5"));
+        }
+
+        [Fact]
+        public async Task MonthEndChecksStopAtWhatHoldsTheMonthOpen()
+        {
+            using HttpClient client = mFactory.CreateClient();
+            ResponseStruct notOver = await Get<ResponseStruct>(client, "allowMonthEndPreCheckLoadData?pCompareMonthDate=" + DateTime.Today.AddMonths(1).ToString("yyyy-MM-01") + "&preCheck=true");
+            Assert.False(notOver.Result);
+            Assert.Contains("not ended", notOver.MessageText);
+
+            ResponseStruct noDayEnd = await Get<ResponseStruct>(client, "allowMonthEndPreCheckLoadData?pCompareMonthDate=2024-06-01&preCheck=true");
+            Assert.Contains("day end", noDayEnd.MessageText);
+
+            await Run("INSERT INTO SdSalesRecon (SalesReconID, SalesReconDate) VALUES (60, '2024-07-01')");
+            Assert.True((await Get<ResponseStruct>(client, "allowMonthEndPreCheckLoadData?pCompareMonthDate=2024-06-01&preCheck=true")).Result);
+
+            await Run("INSERT INTO SdlMonthEnds (MonthEndID, MonthEndDate) VALUES (3, '2024-06-30 23:59:59')");
+            Assert.Contains("already", (await Get<ResponseStruct>(client, "allowMonthEndPreCheckLoadData?pCompareMonthDate=2024-06-01&preCheck=true")).MessageText);
+
+            Assert.True((await Get<ResponseStruct>(client, "allowMonthEndNotPreCheckLoadData?pCompareMonthDate=2024-03-01&preCheck=false")).Result);
+            await Run("INSERT INTO SdPosTabs (POSTabID, DateCreated, Closed) VALUES (61, '2024-03-15', 0)");
+            ResponseStruct openTab = await Get<ResponseStruct>(client, "allowMonthEndNotPreCheckLoadData?pCompareMonthDate=2024-03-01&preCheck=false");
+            Assert.False(openTab.Result);
+            Assert.Contains("tabs", openTab.MessageText);
+        }
+
+        [Fact]
+        public async Task CashUpLoadsItsPaymentsAgainstWhatWasCounted()
+        {
+            await Run("INSERT INTO SdUsers (UserID, FirstName, LastName) VALUES (71, 'Ann', 'Lee')");
+            DateTime day = new DateTime(2025, 8, 4, 10, 0, 0);
+            await AddTransaction(701, -100M, day, pPaymentTypeID: 1, pUserID: 71, pCashUpNumber: 70);
+            await AddTransaction(702, -40M, day, pPaymentTypeID: 3, pUserID: 71, pCashUpNumber: 70);
+            await AddTransaction(703, -25M, day.AddDays(1), pPaymentTypeID: 1, pUserID: 71);
+            await Run("INSERT INTO SXCashUps (CashUpNumber, UserID, PaymentTypeID, Total) VALUES (70, 71, NULL, 95), (70, 71, 3, 40)");
+
+            using HttpClient client = mFactory.CreateClient();
+            Assert.False(await Get<bool>(client, "AnyOutstandingCashups?pDate=2025-08-04&pUserID=71"));
+            Assert.True(await Get<bool>(client, "AnyOutstandingCashups?pDate=2025-08-05&pUserID=71"));
+            Assert.False(await Get<bool>(client, "AnyOutstandingCashups?pDate=2025-08-05&pUserID=72"));
+
+            string range = "StartDate=2025-08-01&EndDate=2025-08-31&UserIDs=71";
+            HttpResponseMessage answer = await client.PostAsync(WEBAPI.Program.PathBase + "/LoadSummarizedUserCashUps?" + range,
+                new StringContent("{\"StartDate\":\"2025-08-01\",\"EndDate\":\"2025-08-31\",\"UserIDs\":[71]}", Encoding.UTF8, "application/json"));
+            CashUpManagementReportData cashUp = JsonConvert.DeserializeObject<List<CashUpManagementReportData>>(await answer.Content.ReadAsStringAsync()).Single();
+            Assert.Equal(70, cashUp.CashUpNumber);
+            Assert.Equal("Ann Lee", cashUp.UserName);
+            Assert.Equal(-140M, cashUp.SystemAmount);
+            Assert.Equal(135M, cashUp.CountedAmount);
+
+            List<UserCashupPayments> counted = await CashupPayments.LoadUserCashPayments(new List<int> { 70 });
+            Assert.Equal(95M, counted.Single(p => p.PaymentTypeID == 1).Amount);
+            Assert.Equal(40M, counted.Single(p => p.PaymentTypeID == 3).Amount);
+        }
+
+        [Fact]
+        public async Task DashboardRevenueIsSummedByProductType()
+        {
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID, Name) VALUES (81, 'Rooms'), (82, 'Food')");
+            await Run("INSERT INTO SdlProducts (ProductID, Name, ProductTypeID) VALUES (810, 'Double', 81), (820, 'Lunch', 82)");
+            await AddTransaction(801, 115M, new DateTime(2025, 5, 2), pProductID: 810, pTax: 15M);
+            await AddTransaction(802, 60M, new DateTime(2025, 5, 31, 20, 0, 0), pProductID: 820);
+            await AddTransaction(803, 999M, new DateTime(2025, 6, 1), pProductID: 810);
+
+            using HttpClient client = mFactory.CreateClient();
+            string query = "/GetRevenueSummaryReportDashboardData?pProductType=81&pProductType=82&pStartDate=2025-05-01&pEndDate=2025-05-31&pGross=";
+            StringContent types = new StringContent("[81,82]", Encoding.UTF8, "application/json");
+            DashboardRevenueModel net = JsonConvert.DeserializeObject<DashboardRevenueModel>(await (await client.PostAsync(WEBAPI.Program.PathBase + query + "false", types)).Content.ReadAsStringAsync());
+            Assert.Equal(100M, net.Items.Single(i => i.ProductTypeID == 81).Amount);
+            Assert.Equal(160M, net.Total);
+            DashboardRevenueModel gross = JsonConvert.DeserializeObject<DashboardRevenueModel>(await (await client.PostAsync(WEBAPI.Program.PathBase + query + "true", new StringContent("[81,82]", Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync());
+            Assert.Equal(175M, gross.Total);
+        }
+    }
+}
