@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.IO.Compression;
 
 namespace BelraBex
 {
@@ -8,11 +10,13 @@ namespace BelraBex
     public class PastelSageFileHandler
     {
         /// <summary>
-        /// The folder of the export files.
+        /// The folder of the export files: the active venue's folder under the machine's temporary
+        /// folder, ending with the path separator, as the exports add the file names to it.
         /// </summary>
         public string GetExportPath()
         {
-            throw new NotImplementedException();
+            string lPath = Path.Combine(Path.GetTempPath(), "LordaliaExports", SdlCache.ActiveVenue.VenueID.ToString());
+            return lPath + Path.DirectorySeparatorChar;
         }
 
         /// <summary>
@@ -20,7 +24,15 @@ namespace BelraBex
         /// </summary>
         public void DeleteExportFiles()
         {
-            throw new NotImplementedException();
+            string lPath = GetExportPath();
+            if (!Directory.Exists(lPath))
+            {
+                return;
+            }
+            foreach (string lFile in Directory.GetFiles(lPath))
+            {
+                File.Delete(lFile);
+            }
         }
 
         /// <summary>
@@ -28,7 +40,25 @@ namespace BelraBex
         /// </summary>
         public byte[] GetExportAsZipFileBytes(string pZipFileName)
         {
-            throw new NotImplementedException();
+            string lPath = GetExportPath();
+            using (MemoryStream lStream = new MemoryStream())
+            {
+                using (ZipArchive lZip = new ZipArchive(lStream, ZipArchiveMode.Create, true))
+                {
+                    if (Directory.Exists(lPath))
+                    {
+                        foreach (string lFile in Directory.GetFiles(lPath))
+                        {
+                            // A zip of the same name left in the folder is not zipped into itself.
+                            if (!string.Equals(Path.GetFileName(lFile), pZipFileName, StringComparison.OrdinalIgnoreCase))
+                            {
+                                lZip.CreateEntryFromFile(lFile, Path.GetFileName(lFile));
+                            }
+                        }
+                    }
+                }
+                return lStream.ToArray();
+            }
         }
     }
 }

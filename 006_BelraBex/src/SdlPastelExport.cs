@@ -1,4 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
 
 namespace BelraBex
 {
@@ -7,6 +15,10 @@ namespace BelraBex
     /// </summary>
     public class SdlPastelExport
     {
+        private readonly int mReconID;
+        private readonly DateTime mExportDate;
+        private readonly bool mIsDayEnd;
+        private readonly PastelSageFileHandler mFileHandler = new PastelSageFileHandler();
         /// <summary>
         /// The kind of a line of a Pastel document.
         /// </summary>
@@ -20,7 +32,9 @@ namespace BelraBex
         /// </summary>
         public SdlPastelExport(int pPastelExportID, DateTime pExportDate, bool pIsDayEnd)
         {
-            throw new NotImplementedException();
+            mReconID = pPastelExportID;
+            mExportDate = pExportDate;
+            mIsDayEnd = pIsDayEnd;
         }
 
         /// <summary>
@@ -28,7 +42,62 @@ namespace BelraBex
         /// </summary>
         public void Export(bool pSummarise, bool pGroupAccounts, ref string pFileName, bool pZip)
         {
-            throw new NotImplementedException();
+            // Each section's lines carry the GL account of their product, levy, expense type or
+            // payment type; reversals are posted against their section with the sign turned.
+            var lSections = new List<(string Name, string Where, string IdColumn, int Sign)>
+            {
+                ("Charges", GetChargesSQLWhere(), "ProductID", 1),
+                ("Levies", GetLeviesSQLWhere(), "LevyID", 1),
+                ("Expenses", GetExpensesSQLWhere(), "ExpenseTypeID", 1),
+                ("Payments", GetPaymentsSQLWhere(), "PaymentTypeID", 1),
+                ("Reversals", GetReversalsSQLWhere(), null, -1)
+            };
+            var lLines = new List<(string Section, string GLAccount, int AccountID, int TransactionID, string Description, decimal Amount, decimal Tax)>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                foreach (var lSection in lSections)
+                {
+                    DB.CreateCommand("SELECT SdTransactions.TransactionID, ISNULL(SdTransactions.AccountID,0), ISNULL(SdTransactions.Comments,''), ISNULL(SdTransactions.Amount,0), ISNULL(SdTransactions.Tax1,0), " +
+                        "COALESCE((SELECT TOP 1 G.GLAccount FROM SdlGLCodes G WITH (NOLOCK) WHERE G.ProductID=SdTransactions.ProductID), (SELECT TOP 1 G.GLAccount FROM SdlGLCodes G WITH (NOLOCK) WHERE G.LevyID=SdTransactions.LevyID), " +
+                        "(SELECT TOP 1 G.GLAccount FROM SdlGLCodes G WITH (NOLOCK) WHERE G.ExpenseTypeID=SdTransactions.ExpenseTypeID), (SELECT TOP 1 G.GLAccount FROM SdlGLCodes G WITH (NOLOCK) WHERE G.PaymentTypeID=SdTransactions.PaymentTypeID), 'Undefined') " +
+                        "FROM SdTransactions WITH (NOLOCK)" + lSection.Where + " ORDER BY SdTransactions.TransactionID");
+                    DB.SetCommandTimeout(0);
+                    using (DbDataReader lDR = DB.ExecuteReader().Result)
+                    {
+                        while (lDR.Read())
+                        {
+                            lLines.Add((lSection.Name, DB.SQLGetString(lDR, 5).Result, DB.SQLGetId(lDR, 1).Result, DB.SQLGetId(lDR, 0).Result, DB.SQLGetString(lDR, 2).Result,
+                                DB.SQLGetDecimal(lDR, 3).Result * lSection.Sign, DB.SQLGetDecimal(lDR, 4).Result * lSection.Sign));
+                        }
+                    }
+                }
+            }
+
+            // A summary has one line per section and GL account; grouped accounts one per account
+            // besides; otherwise each transaction is a line.
+            var lRows = lLines.GroupBy(l => (l.Section, l.GLAccount, Key: pSummarise ? 0 : pGroupAccounts ? l.AccountID : l.TransactionID))
+                .Select(g => (g.Key.Section, g.Key.GLAccount, Reference: pSummarise ? "" : pGroupAccounts ? (g.Key.Key > 0 ? "ACC" + g.Key.Key : "") : g.Key.Key.ToString(),
+                    Description: pSummarise || (pGroupAccounts && g.Count() > 1) ? g.Key.Section : g.First().Description, Amount: g.Sum(l => l.Amount), Tax: g.Sum(l => l.Tax)));
+
+            string lPath = mFileHandler.GetExportPath();
+            Directory.CreateDirectory(lPath);
+            mFileHandler.DeleteExportFiles();
+            pFileName = lPath + "Pastel" + (mIsDayEnd ? "DayEnd" : "MonthEnd") + mReconID.ToString() + "_" + mExportDate.ToString("ddMMyyyy") + ".csv";
+            using (StreamWriter lWriter = new StreamWriter(pFileName, false))
+            {
+                lWriter.WriteLine("Date,Section,GLAccount,Reference,Description,Amount,Tax");
+                foreach (var lRow in lRows)
+                {
+                    lWriter.WriteLine(string.Join(",", mExportDate.ToString("dd/MM/yyyy"), lRow.Section, csv(lRow.GLAccount), csv(lRow.Reference), csv(lRow.Description),
+                        lRow.Amount.ToString("0.00", CultureInfo.InvariantCulture), lRow.Tax.ToString("0.00", CultureInfo.InvariantCulture)));
+                }
+            }
+            if (pZip)
+            {
+                string lZipFile = Path.ChangeExtension(pFileName, ".zip");
+                File.WriteAllBytes(lZipFile, mFileHandler.GetExportAsZipFileBytes(Path.GetFileName(lZipFile)));
+                pFileName = lZipFile;
+            }
         }
 
         /// <summary>
@@ -36,7 +105,7 @@ namespace BelraBex
         /// </summary>
         public byte[] GetExportAsZipFileBytes()
         {
-            throw new NotImplementedException();
+            return mFileHandler.GetExportAsZipFileBytes("Pastel" + (mIsDayEnd ? "DayEnd" : "MonthEnd") + mReconID.ToString() + "_" + mExportDate.ToString("ddMMyyyy") + ".zip");
         }
 
         /// <summary>
@@ -44,7 +113,7 @@ namespace BelraBex
         /// </summary>
         public string GetChargesSQLWhere()
         {
-            throw new NotImplementedException();
+            return " WHERE SdTransactions." + (mIsDayEnd ? "SalesReconID" : "MonthEndID") + "=" + mReconID.ToString() + " AND SdTransactions.ProductID IS NOT NULL";
         }
 
         /// <summary>
@@ -52,7 +121,7 @@ namespace BelraBex
         /// </summary>
         public string GetLeviesSQLWhere()
         {
-            throw new NotImplementedException();
+            return " WHERE SdTransactions." + (mIsDayEnd ? "SalesReconID" : "MonthEndID") + "=" + mReconID.ToString() + " AND SdTransactions.LevyID IS NOT NULL";
         }
 
         /// <summary>
@@ -60,7 +129,7 @@ namespace BelraBex
         /// </summary>
         public string GetExpensesSQLWhere()
         {
-            throw new NotImplementedException();
+            return " WHERE SdTransactions." + (mIsDayEnd ? "SalesReconID" : "MonthEndID") + "=" + mReconID.ToString() + " AND SdTransactions.ExpenseTypeID IS NOT NULL";
         }
 
         /// <summary>
@@ -68,7 +137,7 @@ namespace BelraBex
         /// </summary>
         public string GetPaymentsSQLWhere()
         {
-            throw new NotImplementedException();
+            return " WHERE SdTransactions." + (mIsDayEnd ? "SalesReconID" : "MonthEndID") + "=" + mReconID.ToString() + " AND SdTransactions.PaymentTypeID IS NOT NULL";
         }
 
         /// <summary>
@@ -76,7 +145,8 @@ namespace BelraBex
         /// </summary>
         public string GetReversalsSQLWhere()
         {
-            throw new NotImplementedException();
+            // The transactions cancelled in this period, whichever period they were posted in.
+            return " WHERE SdTransactions.Reversed_" + (mIsDayEnd ? "SalesReconID" : "MonthEndID") + "=" + mReconID.ToString();
         }
 
         /// <summary>
@@ -85,7 +155,7 @@ namespace BelraBex
         /// </summary>
         public static string GetChargesSQLWhere(int pMonthEndID, int pMonthEndToID)
         {
-            throw new NotImplementedException();
+            return " WHERE SdTransactions.MonthEndID>=" + pMonthEndID.ToString() + " AND SdTransactions.MonthEndID<=" + pMonthEndToID.ToString() + " AND SdTransactions.ProductID IS NOT NULL";
         }
 
         /// <summary>
@@ -94,7 +164,7 @@ namespace BelraBex
         /// </summary>
         public static string GetLeviesSQL(int pMonthEndID, int pMonthEndToID)
         {
-            throw new NotImplementedException();
+            return " WHERE SdTransactions.MonthEndID>=" + pMonthEndID.ToString() + " AND SdTransactions.MonthEndID<=" + pMonthEndToID.ToString() + " AND SdTransactions.LevyID IS NOT NULL";
         }
 
         /// <summary>
@@ -103,7 +173,7 @@ namespace BelraBex
         /// </summary>
         public static string GetExpensesSQLWhere(int pMonthEndID, int pMonthEndToID)
         {
-            throw new NotImplementedException();
+            return " WHERE SdTransactions.MonthEndID>=" + pMonthEndID.ToString() + " AND SdTransactions.MonthEndID<=" + pMonthEndToID.ToString() + " AND SdTransactions.ExpenseTypeID IS NOT NULL";
         }
 
         /// <summary>
@@ -112,7 +182,7 @@ namespace BelraBex
         /// </summary>
         public static string GetPaymentsSQLWhere(int pMonthEndID, int pMonthEndToID)
         {
-            throw new NotImplementedException();
+            return " WHERE SdTransactions.MonthEndID>=" + pMonthEndID.ToString() + " AND SdTransactions.MonthEndID<=" + pMonthEndToID.ToString() + " AND SdTransactions.PaymentTypeID IS NOT NULL";
         }
 
         /// <summary>
@@ -121,7 +191,16 @@ namespace BelraBex
         /// </summary>
         public static string GetReversalsSQLWhere(int pMonthEndID, int pMonthEndToID)
         {
-            throw new NotImplementedException();
+            return " WHERE SdTransactions.Reversed_MonthEndID>=" + pMonthEndID.ToString() + " AND SdTransactions.Reversed_MonthEndID<=" + pMonthEndToID.ToString();
+        }
+
+        /// <summary>
+        /// pText as a CSV field, quoted when it holds a comma or a quote.
+        /// </summary>
+        private static string csv(string pText)
+        {
+            pText = pText ?? string.Empty;
+            return pText.IndexOfAny(new[] { ',', '"' }) >= 0 ? "\"" + pText.Replace("\"", "\"\"") + "\"" : pText;
         }
 
         /// <summary>
@@ -129,7 +208,7 @@ namespace BelraBex
         /// </summary>
         public int ReconID
         {
-            get { throw new NotImplementedException(); }
+            get { return mReconID; }
         }
 
         /// <summary>
@@ -137,7 +216,7 @@ namespace BelraBex
         /// </summary>
         public bool IsDayEnd
         {
-            get { throw new NotImplementedException(); }
+            get { return mIsDayEnd; }
         }
     }
 }
