@@ -151,5 +151,33 @@ namespace Tests
             DashboardRevenueModel gross = JsonConvert.DeserializeObject<DashboardRevenueModel>(await (await client.PostAsync(WEBAPI.Program.PathBase + query + "true", new StringContent("[81,82]", Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync());
             Assert.Equal(175M, gross.Total);
         }
+
+        [Fact]
+        public async Task PastelExportWritesTheMonthsTransactionsByGLAccount()
+        {
+            // Month end 2 stays below the month end that the other test closes and reverses.
+            await Run("INSERT INTO SdlMonthEnds (MonthEndID, MonthEndDate) VALUES (2, '2019-05-31')");
+            await Run("INSERT INTO SdlGLCodes (GLCodeID, ProductID, GLAccount) VALUES (91, 910, '1000/000')");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, Tax1, ProductID, AccountID, MonthEndID, Comments) VALUES (901, 115, 15, 910, 9, 2, 'Room, night'), (902, 50, 0, 910, 9, 2, 'Dinner'), (903, 70, 0, 910, 9, NULL, 'Later')");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, ProductID, MonthEndID, Reversed_MonthEndID, Comments) VALUES (904, 20, 910, 1, 2, 'Reversed')");
+
+            using HttpClient client = mFactory.CreateClient();
+            string route = WEBAPI.Program.PathBase + "/ExportToPastel?pPastelExportID=2&pMonthEndFilter=0&pIsDayEnd=false&pGroupAccounts=false&pSummarise=";
+            Assert.Equal(new[] { "Charges,1000/000,901,\"Room, night\",115.00,15.00", "Charges,1000/000,902,Dinner,50.00,0.00", "Reversals,1000/000,904,Reversed,-20.00,0.00" }, await exportLines(client, route + "false"));
+            Assert.Equal(new[] { "Charges,1000/000,,Charges,165.00,15.00", "Reversals,1000/000,,Reversals,-20.00,0.00" }, await exportLines(client, route + "true"));
+        }
+
+        /// <summary>
+        /// The lines of the one file in the zip that pRoute answers, past the heading, without
+        /// their date.
+        /// </summary>
+        private static async Task<string[]> exportLines(HttpClient pClient, string pRoute)
+        {
+            using (var zip = new System.IO.Compression.ZipArchive(new System.IO.MemoryStream(await pClient.GetByteArrayAsync(pRoute))))
+            using (var reader = new System.IO.StreamReader(zip.Entries.Single().Open()))
+            {
+                return reader.ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(l => l.Substring(l.IndexOf(',') + 1)).ToArray();
+            }
+        }
     }
 }
