@@ -474,6 +474,7 @@ GO
 
 CREATE TABLE [dbo].[SdAccounts] (
     [AccountID] int NULL,
+    [AccountNumber] nvarchar(255) NULL,
     [AccountTypeID] int NULL,
     [AddressPostalCntryID] int NULL,
     [AddressWorkCntryID] int NULL,
@@ -1257,7 +1258,6 @@ CREATE TABLE [dbo].[SdTransactions] (
     [ForexAmount] money NULL,
     [ForexCurrencyID] int NULL,
     [ForexSymbol] nvarchar(255) NULL,
-    [GlAccount] int NULL,
     [InHouse_DayEnd] money NULL,
     [InternalGuid] uniqueidentifier NULL,
     [InvoiceID] int NULL,

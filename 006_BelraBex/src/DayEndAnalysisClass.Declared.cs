@@ -13,12 +13,13 @@ namespace BelraBex
         #region Report types
 
         /// <summary>
-        /// The kind of period a ledger report covers, passed on as @ReportType; the numbers are
-        /// those of ReportAccountingType (MonthEnd, AccountingExport, SalesRecon).
+        /// The kind of period a ledger report covers, passed on as @ReportType: 1 a month end, 3
+        /// an accounting export, 2 a day end (the number that the day end's callers pass, as
+        /// GetDepositLedgerReportData and the accounting summary's @ReportType do).
         /// </summary>
         public const int ACC_REPORT_TYPE_MONTH_END_MTD = (int)ReportAccountingType.MonthEnd;
         public const int ACC_REPORT_TYPE_PASTELEXPORT = (int)ReportAccountingType.AccountingExport;
-        public const int ACC_REPORT_TYPE_DAYEND = (int)ReportAccountingType.SalesRecon;
+        public const int ACC_REPORT_TYPE_DAYEND = 2;
 
         #endregion
 

@@ -487,7 +487,7 @@ namespace SqlServerStandIn
                 if (main > 0)
                 {
                     List<string> rest = Statement(tokens.Skip(main).ToList());
-                    rest[0] = Join(tokens.Take(main)) + " " + rest[0];
+                    rest[0] = Expression(tokens.Take(main).ToList()) + " " + rest[0];
                     return rest;
                 }
             }
