@@ -535,6 +535,7 @@ namespace SqlServerStandIn
             }
             Apply(tokens);
             Top(tokens);
+            Having(tokens);
             if (word == "SELECT")
             {
                 SelectInto(tokens);
@@ -587,6 +588,32 @@ namespace SqlServerStandIn
                     }
                 }
                 pTokens.InsertRange(end, new[] { T(Kind.Space, " "), T(Kind.Word, "LIMIT"), T(Kind.Space, " "), T(Kind.Word, limit), T(Kind.Space, " ") });
+            }
+        }
+
+        /// <summary>
+        /// HAVING without GROUP BY groups the whole SELECT as one (GROUP BY NULL), which SQLite
+        /// needs when the select list has no aggregate.
+        /// </summary>
+        private static void Having(List<Token> pTokens)
+        {
+            for (int i = 0; i < pTokens.Count; i++)
+            {
+                if (!pTokens[i].Is("HAVING")) continue;
+                int depth = 0;
+                bool grouped = false;
+                for (int j = i - 1; j >= 0; j--)
+                {
+                    if (pTokens[j].Value == ")") depth++;
+                    else if (pTokens[j].Value == "(" && depth-- == 0) break;
+                    else if (depth == 0 && pTokens[j].Is("GROUP")) grouped = true;
+                    else if (depth == 0 && pTokens[j].Is("SELECT")) break;
+                }
+                if (!grouped)
+                {
+                    pTokens.Insert(i, T(Kind.Word, "GROUP BY NULL "));
+                    i++;
+                }
             }
         }
 
