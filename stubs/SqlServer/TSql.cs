@@ -487,7 +487,9 @@ namespace SqlServerStandIn
                 if (main > 0)
                 {
                     List<string> rest = Statement(tokens.Skip(main).ToList());
-                    rest[0] = Expression(tokens.Take(main).ToList()) + " " + rest[0];
+                    List<Token> head = tokens.Take(main).ToList();
+                    Apply(head);
+                    rest[0] = Expression(head) + " " + rest[0];
                     return rest;
                 }
             }
