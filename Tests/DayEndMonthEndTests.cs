@@ -167,6 +167,46 @@ namespace Tests
             Assert.Equal(new[] { "Charges,1000/000,,Charges,165.00,15.00", "Reversals,1000/000,,Reversals,-20.00,0.00" }, await exportLines(client, route + "true"));
         }
 
+        [Fact]
+        public async Task PastelSageExportWritesTheExportsReceipts()
+        {
+            await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) VALUES (31, 'Card', 0)");
+            await Run("INSERT INTO SdAccounts (AccountID, NAME, AccountNumber) VALUES (33, 'Acme', 'ACM01')");
+            await Run("INSERT INTO SdlGLCodes (GLCodeID, PaymentTypeID, GLAccount) VALUES (35, 31, '8400')");
+            await Run("INSERT INTO SdlAccountingExports (AccountingExportID, DateClosed) VALUES (30, '2019-03-03')");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, AccountID, Quantity, DateEffective, DateCreated, BankDate, Pastel_ExportID) VALUES (301, -115, 31, 33, 1, '2019-03-02', '2019-03-02', '2019-03-02', 30)");
+
+            using HttpClient client = mFactory.CreateClient();
+            HttpResponseMessage answer = await client.GetAsync(WEBAPI.Program.PathBase + "/ExportToPastelSage?pExportID=30&pAccountingType=3&pSummary=false");
+            Assert.True(answer.IsSuccessStatusCode, await answer.Content.ReadAsStringAsync());
+            byte[] zipped = await answer.Content.ReadAsByteArrayAsync();
+            using (var zip = new System.IO.Compression.ZipArchive(new System.IO.MemoryStream(zipped)))
+            using (var reader = new System.IO.StreamReader(zip.Entries.Single(e => e.Name.Contains("Receipts")).Open()))
+            {
+                string[] receipt = reader.ReadToEnd().Trim().Split(',').Select(f => f.Trim('"')).ToArray();
+                Assert.Equal(new[] { "02/03/2019", "D", "ACM01" }, receipt.Skip(1).Take(3));
+                Assert.Equal("-115", receipt[6]);
+                Assert.Equal("8400", receipt[11]);
+            }
+        }
+
+        [Fact]
+        public async Task RevenueCentresAreMappedOnlyWhenEachActiveOneHasAGLCode()
+        {
+            await Run("INSERT INTO SdlPOSRevenueCentres (POSRevenueID, Name, IsActive) VALUES (41, 'Bar', 1), (42, 'Old bar', 0)");
+            using HttpClient client = mFactory.CreateClient();
+            Assert.False(await Get<bool>(client, "ValidateRevCentreMapping"));
+
+            await SdlGLCode.SaveRevenueCentreCodes(new List<AnalysisCategory> { new AnalysisCategory { ID = 4000, PosRevenueID = 41, Description = "Bar sales" }, new AnalysisCategory { PosRevenueID = 42 } });
+            Assert.True(await Get<bool>(client, "ValidateRevCentreMapping"));
+            SdlGLCodeModel code = (await SdlGLCode.loadall(" WHERE PosRevenueID=41")).Single();
+            Assert.Equal("4000", code.GLAccount);
+            Assert.Equal("Bar sales", code.GLAccountDescription);
+
+            await SdlGLCode.SaveRevenueCentreCodes(new List<AnalysisCategory> { new AnalysisCategory { PosRevenueID = 41 } });
+            Assert.False(await Get<bool>(client, "ValidateRevCentreMapping"));
+        }
+
         /// <summary>
         /// The lines of the one file in the zip that pRoute answers, past the heading, without
         /// their date.
