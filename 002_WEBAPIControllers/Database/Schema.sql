@@ -1048,7 +1048,6 @@ CREATE TABLE [dbo].[SdlTaxes] (
     [Name] nvarchar(255) NULL,
     [Percentage] decimal(18, 4) NULL,
     [RuleActive] bit NULL DEFAULT ((0)),
-    [RulePercentage] decimal(18, 4) NULL,
     [TaxID] int NULL
 )
 GO

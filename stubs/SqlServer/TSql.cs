@@ -478,6 +478,7 @@ namespace SqlServerStandIn
             string word = tokens[first].Upper;
             if (word == "WITH")
             {
+                Apply(tokens);
                 int main = FindTop(tokens, first + 1, "SELECT");
                 foreach (string other in new[] { "UPDATE", "DELETE", "INSERT" })
                 {
@@ -487,9 +488,7 @@ namespace SqlServerStandIn
                 if (main > 0)
                 {
                     List<string> rest = Statement(tokens.Skip(main).ToList());
-                    List<Token> head = tokens.Take(main).ToList();
-                    Apply(head);
-                    rest[0] = Expression(head) + " " + rest[0];
+                    rest[0] = Expression(tokens.Take(main).ToList()) + " " + rest[0];
                     return rest;
                 }
             }
