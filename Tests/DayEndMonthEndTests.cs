@@ -62,22 +62,40 @@ namespace Tests
         public async Task MonthEndClosesWithItsBalancesAndIsReversed()
         {
             // The other tests' rows are dated after this month.
-            await Run("INSERT INTO SdlMonthEnds (MonthEndID, MonthEndDate, GLCloseBalance) VALUES (4, '2019-12-31', 1000)");
-            await AddTransaction(401, 300M, new DateTime(2020, 1, 10), pProductID: 10);
-            await AddTransaction(402, 45.5M, new DateTime(2020, 1, 20), pProductID: 10);
-            await AddTransaction(403, 80M, new DateTime(2020, 2, 3), pProductID: 10);
+            await Run("INSERT INTO SdlMonthEnds (MonthEndID, MonthEndDate, GLCloseBalance) VALUES (4, '2016-12-31', 1000)");
+            await AddTransaction(401, 300M, new DateTime(2017, 1, 10), pProductID: 10);
+            await AddTransaction(402, 45.5M, new DateTime(2017, 1, 20), pProductID: 10);
+            await AddTransaction(403, 80M, new DateTime(2017, 2, 3), pProductID: 10);
 
             using HttpClient client = mFactory.CreateClient();
-            Assert.True(await Get<bool>(client, "doMonthEnd?pMonthEndID=5&pMonthEndDate=2020-01-31&pActiveUserID=2"));
+            Assert.True(await Get<bool>(client, "doMonthEnd?pMonthEndID=5&pMonthEndDate=2017-01-31&pActiveUserID=2"));
 
             MonthEndDataTableModel monthEnd = (await Get<List<MonthEndDataTableModel>>(client, "loadMonthEnds?pFrom=0")).Single(m => m.ID == 5);
             Assert.Equal(1000M, monthEnd.GLOpenBalance);
             Assert.Equal(1345.5M, monthEnd.GLCloseBalance);
-            Assert.Equal(new DateTime(2020, 1, 31), await Get<DateTime>(client, "GetLastMonthEndDate"));
+            Assert.Equal(new DateTime(2017, 1, 31), await Get<DateTime>(client, "GetLastMonthEndDate"));
 
             Assert.Equal(5, await Get<int>(client, "ReverseLastMonthEnd"));
             Assert.DoesNotContain(await Get<List<MonthEndDataTableModel>>(client, "loadMonthEnds?pFrom=0"), m => m.ID == 5);
             Assert.False(await DBUtils.Exists("SdTransactions", "WHERE MonthEndID=5"));
+        }
+
+        [Fact(Skip = "Needs the stored procedures UpdateReconBalances and GetLedgerTransactions of issue 11, which main has")]
+        public async Task DayEndClosesTheDaysPaymentsIntoTheDepositLedger()
+        {
+            // The other tests' rows are dated after this day.
+            await Run("INSERT INTO SdSalesRecon (SalesReconID, SalesReconDate) VALUES (51, '2018-06-01')");
+            await Run("INSERT INTO SdReservations (ReservationID) VALUES (52)");
+            await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) VALUES (53, 'Deposit', 0)");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, ReservationID, DateEffective, DateCreated, BankDate) VALUES (501, -80, 53, 52, '2018-06-20', '2018-06-02 10:00', '2018-06-02')");
+
+            await SdlMonthEnds.UpdateDayEndID(52, true, new DateTime(2018, 6, 2, 23, 0, 0), 1, false);
+            Assert.True(await DBUtils.Exists("SdTransactions", "WHERE TransactionID=501 AND SalesReconID=52"));
+
+            using HttpClient client = mFactory.CreateClient();
+            AccountingReconStruct deposits = await Get<AccountingReconStruct>(client, "GetDepositLedgerReportData?pReconID=52");
+            Assert.Equal(new DateTime(2018, 6, 1), deposits.PrevReconDate);
+            Assert.Contains(deposits.Transactions, t => t.TransactionID == 501 && t.Amount == -80M);
         }
 
         [Fact]
