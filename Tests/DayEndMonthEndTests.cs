@@ -81,7 +81,7 @@ namespace Tests
         }
 
         [Fact(Skip = "Needs the stored procedures UpdateReconBalances and GetLedgerTransactions of issue 11, which main has")]
-        public async Task DayEndClosesTheDaysPaymentsIntoTheDepositLedger()
+        public async Task DayEndClosesTheDaysPaymentsIntoTheDepositLedgerAndIsReversed()
         {
             // The other tests' rows are dated after this day.
             await Run("INSERT INTO SdSalesRecon (SalesReconID, SalesReconDate) VALUES (51, '2018-06-01')");
@@ -96,6 +96,10 @@ namespace Tests
             AccountingReconStruct deposits = await Get<AccountingReconStruct>(client, "GetDepositLedgerReportData?pReconID=52");
             Assert.Equal(new DateTime(2018, 6, 1), deposits.PrevReconDate);
             Assert.Contains(deposits.Transactions, t => t.TransactionID == 501 && t.Amount == -80M);
+
+            Assert.Equal(51, await Get<int>(client, "ReverseLastDayEnd?pFromSalesReconID=52&pActiveUserID=1"));
+            Assert.False(await DBUtils.Exists("SdSalesRecon", "WHERE SalesReconID=52"));
+            Assert.False(await DBUtils.Exists("SdTransactions", "WHERE SalesReconID=52"));
         }
 
         [Fact]
