@@ -188,7 +188,13 @@ CREATE TABLE [dbo].[SdAccounts] (
     [NAME] nvarchar(255) NULL,
     [TelNumberWork] nvarchar(255) NULL,
     [UserName] nvarchar(255) NULL,
-    [VATRegNo] nvarchar(255) NULL
+    [VATRegNo] nvarchar(255) NULL,
+    [AddressPostalAddress] nvarchar(255) NULL,
+    [AddressPostalCity] nvarchar(255) NULL,
+    [AddressPostalCode] nvarchar(255) NULL,
+    [AddressPostalProv] nvarchar(255) NULL,
+    [AddrWebURL] nvarchar(255) NULL,
+    [TelNumberCell] nvarchar(255) NULL
 )
 GO
 
@@ -395,10 +401,12 @@ GO
 CREATE TABLE [dbo].[SdlGLCodes] (
     [CategoryID] int NULL,
     [ExpenseTypeID] int NULL,
-    [GLAccount] int NULL,
+    [GLAccount] nvarchar(255) NULL,
     [GLAccountDescription] nvarchar(255) NULL,
     [GLAccountType] int NULL,
     [GLAccountTypeID] int NULL,
+    [GLCodeID] int NULL,
+    [IsNonAccom] bit NULL DEFAULT ((0)),
     [LevyID] int NULL,
     [PaymentTypeID] int NULL,
     [PosRevenueID] int NULL,
@@ -1133,7 +1141,6 @@ CREATE TABLE [dbo].[SdTransactions] (
     [ForexAmount] money NULL,
     [ForexCurrencyID] int NULL,
     [ForexSymbol] nvarchar(255) NULL,
-    [GlAccount] int NULL,
     [InHouse_DayEnd] money NULL,
     [InternalGuid] uniqueidentifier NULL,
     [InvoiceID] int NULL,
@@ -2896,4 +2903,15 @@ CREATE SEQUENCE [dbo].[Seq_OnlineOrderingModifiers] AS int START WITH 1 INCREMEN
 GO
 
 INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES ('OnlineOrderingModifiers', 1)
+GO
+
+-- day ends, month ends, cash-ups and accounting exports
+CREATE TABLE [dbo].[SXCashUps] (
+    [CashUpNumber] int NULL,
+    [DateCashedUp] datetime NULL,
+    [FloatReceived] money NULL,
+    [PaymentTypeID] int NULL,
+    [Total] money NULL,
+    [UserID] int NULL
+)
 GO
