@@ -10,6 +10,7 @@ using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ApplicationModels;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.Extensions.Configuration;
@@ -75,8 +76,8 @@ namespace WEBAPI
         }
     
         /// <summary>
-        /// Where the clients put an action's parameters: a complex one (class, struct, list) is the
-        /// JSON body of the request, a simple one (number, text, date, flag, enum) is in the query
+        /// Where the clients put an action's parameters: a complex one (class, struct, list) of a
+        /// POST is the JSON body of the request, a simple one (number, text, date, flag, enum) is in the query
         /// string. An action with several complex parameters takes each from the property of the
         /// body's object that bears its name. A parameter that names its own source keeps it.
         /// </summary>
@@ -87,12 +88,17 @@ namespace WEBAPI
                 foreach (ActionModel action in pApplication.Controllers.SelectMany(pController => pController.Actions))
                 {
                     int complexCount = action.Parameters.Count(pParameter => pParameter.BindingInfo?.BindingSource == null && isComplex(pParameter.ParameterType));
+                    bool isPost = action.Attributes.OfType<HttpPostAttribute>().Any();
 
                     foreach (ParameterModel parameter in action.Parameters.Where(pParameter => pParameter.BindingInfo?.BindingSource == null))
                     {
                         if (!isComplex(parameter.ParameterType))
                         {
                             parameter.BindingInfo = new BindingInfo { BindingSource = BindingSource.Query };
+                        }
+                        else if (!isPost)
+                        {
+                            continue;
                         }
                         else if (complexCount == 1)
                         {
