@@ -119,9 +119,10 @@ namespace Tests
             await Run("INSERT INTO SdlMonthEnds (MonthEndID, MonthEndDate) VALUES (3, '2024-06-30 23:59:59')");
             Assert.Contains("already", (await Get<ResponseStruct>(client, "allowMonthEndPreCheckLoadData?pCompareMonthDate=2024-06-01&preCheck=true")).MessageText);
 
-            Assert.True((await Get<ResponseStruct>(client, "allowMonthEndNotPreCheckLoadData?pCompareMonthDate=2024-03-01&preCheck=false")).Result);
-            await Run("INSERT INTO SdPosTabs (POSTabID, DateCreated, Closed) VALUES (61, '2024-03-15', 0)");
-            ResponseStruct openTab = await Get<ResponseStruct>(client, "allowMonthEndNotPreCheckLoadData?pCompareMonthDate=2024-03-01&preCheck=false");
+            // Before every other test's payments, which are not allocated to invoices.
+            Assert.True((await Get<ResponseStruct>(client, "allowMonthEndNotPreCheckLoadData?pCompareMonthDate=2015-03-01&preCheck=false")).Result);
+            await Run("INSERT INTO SdPosTabs (POSTabID, DateCreated, Closed) VALUES (61, '2015-03-15', 0)");
+            ResponseStruct openTab = await Get<ResponseStruct>(client, "allowMonthEndNotPreCheckLoadData?pCompareMonthDate=2015-03-01&preCheck=false");
             Assert.False(openTab.Result);
             Assert.Contains("tabs", openTab.MessageText);
         }
@@ -209,6 +210,26 @@ namespace Tests
                 Assert.Equal(new[] { "02/03/2019", "D", "ACM01" }, receipt.Skip(1).Take(3));
                 Assert.Equal("-115", receipt[6]);
                 Assert.Equal("8400", receipt[11]);
+            }
+        }
+
+        [Fact]
+        public async Task Sage300ExportWritesTheExportsReceipts()
+        {
+            await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) VALUES (36, 'EFT', 0)");
+            await Run("INSERT INTO SdAccounts (AccountID, NAME, AccountNumber) VALUES (37, 'Bolt', 'BLT01')");
+            await Run("INSERT INTO SdlAccountingExports (AccountingExportID, DateClosed) VALUES (38, '2019-04-03')");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, AccountID, Quantity, DateEffective, DateCreated, BankDate, Pastel_ExportID) VALUES (381, -60, 36, 37, 1, '2019-04-02', '2019-04-02', '2019-04-02', 38)");
+
+            using HttpClient client = mFactory.CreateClient();
+            HttpResponseMessage answer = await client.GetAsync(WEBAPI.Program.PathBase + "/ExportToSage300?pExportID=38&pAccountingType=3&pSummary=false");
+            Assert.True(answer.IsSuccessStatusCode, await answer.Content.ReadAsStringAsync());
+            using (var zip = new System.IO.Compression.ZipArchive(new System.IO.MemoryStream(await answer.Content.ReadAsByteArrayAsync())))
+            {
+                string[] receipt = new System.IO.StreamReader(zip.Entries.Single(e => e.Name.Contains("Receipts")).Open()).ReadToEnd().Trim().Split(',').Select(f => f.Trim('"')).ToArray();
+                Assert.Equal("38", receipt[1]);
+                Assert.Equal("-60", receipt[7]);
+                Assert.Equal("02/04/2019", receipt[14]);
             }
         }
 
