@@ -105,13 +105,12 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// The sums of the ledger movements, the deposits and the payments of the reconciliation
+        /// The movements of the deposit, in-house guest and debtors ledgers at the reconciliation
         /// pReconID.
         /// </summary>
         public static void GetLedgerMovements(int pReconID, out decimal pMovementSum, out decimal pDepositSum, out decimal pPaymentSum)
         {
-            // The movements of the deposit, in-house guest and debtors ledgers, in the order that
-            // TrailBalanceReport takes them.
+            // In the order that TrailBalanceReport takes them.
             DayEndAnalysisClass.LedgerMovements lMovements;
             GetDepositLedgerReportData(pReconID, out lMovements);
             pMovementSum = lMovements.Movement;
