@@ -236,6 +236,18 @@ namespace Tests
         }
 
         [Fact]
+        public async Task TransactionsWithoutAPayerAreFixed()
+        {
+            int resID = await Stay(await Room("F1"), DateTime.Today, DateTime.Today.AddDays(1), 2);
+            int before = await Get<int>("CountTransactionsToFix");
+            int tranID = await Insert("SdTransactions", new Dictionary<string, object> { ["ReservationID"] = resID, ["Amount"] = 80m, ["DateEffective"] = DateTime.Today });
+            Assert.Equal(before + 1, await Get<int>("CountTransactionsToFix"));
+            Assert.True(await Get<bool>("FixTransactions?pActiveUserID=1"));
+            Assert.Equal(0, await Get<int>("CountTransactionsToFix"));
+            Assert.Equal(await SdhReservation.GetContactID(resID), (await SdhTransaction.Load(tranID)).ContactID);
+        }
+
+        [Fact]
         public async Task HistoryIsInvoicedOncePerReservationAndParty()
         {
             int resID = await Stay(await Room("H1"), DateTime.Today.AddDays(-5), DateTime.Today.AddDays(-2), 3);

@@ -88,6 +88,8 @@ namespace BelraBex
             {
                 return await InsertQuote(pModel, pDateCreated, pAccountID, pReservationID, pActiveUserID, DB, pDBTran);
             }
+            // A save within the caller's database transaction takes its IDs on that connection.
+            if (DB != null) mSaveConnection.Value = (DB, pDBTran);
             return await saveTranQuote(pModel, false, pDateCreated, pAccountID, pReservationID, pOriginalReservationID, pProductID, pPaymentTypeID, pIsCashSale, pModel.IsCancelled, pIsTransferred,
                 pPaymentTypeID > 0 && SdlPaymentType.IsRefund(pPaymentTypeID), pActiveUserID, pExcludeLevies, true, DB, pDBTran);
         }
@@ -538,7 +540,7 @@ namespace BelraBex
         /// </summary>
         private static async Task<TransactionInsertData> GetTransactionInsertData(SdhTransactionModel pModel, int pPaymentID, bool pIsQuote)
         {
-            if (!pIsQuote) pModel.TransactionID = await SdlSequence.GetNextValue("SdTransactions");
+            if (!pIsQuote) pModel.TransactionID = await nextTransactionID();
             pModel.PaymentTypeID = pPaymentID;
             List<SqlParamaterStruct> lParams = new List<SqlParamaterStruct>();
             foreach (var lColumn in mColumns)
@@ -833,6 +835,27 @@ namespace BelraBex
                 if (pDB == null) DB.Dispose();
             }
             return lList;
+        }
+
+        /// <summary>
+        /// The connection (and database transaction) of the save in progress, when its caller gave one.
+        /// </summary>
+        private static readonly System.Threading.AsyncLocal<(IDatabase DB, DbTransaction Tran)> mSaveConnection = new System.Threading.AsyncLocal<(IDatabase DB, DbTransaction Tran)>();
+
+        /// <summary>
+        /// The next TransactionID: on the connection of the save in progress, so that a save nested
+        /// in an open database transaction does not wait for it; else as SdlSequence gives it.
+        /// </summary>
+        private static async Task<int> nextTransactionID()
+        {
+            (IDatabase DB, DbTransaction Tran) lSave = mSaveConnection.Value;
+            if (lSave.DB == null) return await SdlSequence.GetNextValue("SdTransactions");
+            lSave.DB.CreateCommand("SELECT NEXT VALUE FOR [Seq_SdTransactions]", lSave.Tran);
+            int lID = Convert.ToInt32(await lSave.DB.ExecuteScalar());
+            lSave.DB.CreateCommand("UPDATE SsSequences SET NextValue=@NextValue WHERE TableName='SdTransactions'", lSave.Tran);
+            lSave.DB.AddParameter("@NextValue", DbType.Int32, lID + 1);
+            await lSave.DB.ExecuteNonQuery();
+            return lID;
         }
 
         private static async Task runUpdate(string pSQL, IDatabase pDB, DbTransaction pDBTran)
