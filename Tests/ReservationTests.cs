@@ -256,6 +256,13 @@ namespace Tests
             int openID = await Stay(await Room("H2"), DateTime.Today.AddDays(-5), DateTime.Today.AddDays(-2), 2);
             await Line(openID, 50m);
             Assert.False(await Get<bool>("IsReservationFullyInvoiced?pResID=" + resID));
+            // The cancellation fees first: only the fee of a cancelled stay, not its payment.
+            int cancelledID = await Stay(await Room("H3"), DateTime.Today.AddDays(-4), DateTime.Today.AddDays(-3), 5);
+            int feeID = await Insert("SdTransactions", new Dictionary<string, object> { ["ReservationID"] = cancelledID, ["ProductID"] = 3, ["Amount"] = 75m, ["DateEffective"] = DateTime.Today });
+            int keptID = await Line(cancelledID, -75m, 2);
+            Assert.True(await Get<bool>("InvoiceAllHistoryCancellationFees?pInvDate=" + DateTime.Today.ToString("yyyy-MM-dd") + "&pActiveUserID=1"));
+            Assert.True(SdhTransaction.IsInvoiced(feeID));
+            Assert.False(SdhTransaction.IsInvoiced(keptID) || SdhTransaction.IsInvoiced(chargeID));
 
             ResponseStruct first = await Get<ResponseStruct>("InvoiceAllHistoryTransactions?pInvDate=" + DateTime.Today.ToString("yyyy-MM-dd") + "&pActiveUserID=1");
             Assert.True(first.Result, first.MessageText);
