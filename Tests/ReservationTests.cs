@@ -320,6 +320,21 @@ namespace Tests
         }
 
         [Fact]
+        public async Task GuestsAndRemarksAreAddedToAReservation()
+        {
+            int resID = await Stay(await Room("N1"), DateTime.Today.AddDays(5), DateTime.Today.AddDays(6));
+            SdhReservationModel res = await SdhReservation.Load(resID);
+            int secondID = await Insert("SdContacts", new Dictionary<string, object> { ["FirstName"] = "Bob", ["LastName"] = "Second" });
+            await Post<object>("AddContactModel", res, "pContactID=" + secondID);
+            await Post<object>("AddContactModel", res, "pContactID=" + secondID);
+            Assert.Equal(new[] { res.ContactID, secondID }, (await SdhReservation.Load(resID)).Contacts.Select(C => C.ContactID));
+
+            await Post<object>("SaveLegacyRemark", new DownloadStruct { ReservationID = resID, Remark = "Late arrival" }, "pActiveUserID=1");
+            await Post<object>("SaveLegacyRemark", new DownloadStruct { ReservationID = resID, Remark = "Cot needed" }, "pActiveUserID=1");
+            Assert.Equal("Late arrival" + Environment.NewLine + "Cot needed", (await SdhReservation.Load(resID)).Remarks);
+        }
+
+        [Fact]
         public async Task AccountIsSavedAndLoaded()
         {
             SdlAccountModel account = new SdlAccountModel { Name = "Acme Travel", AccountNumber = "ACM001", AccountTypeID = 2, EmailAddress = "desk@acme.test", TelNo = "021 555", BuyerInvoiceType = 2 };

@@ -43,10 +43,15 @@ namespace BelraBex
                 {
                     lRes.Contacts = new List<SdlContactModel>();
                     lDB.CreateCommand("SELECT ContactID FROM SxReservationContacts WITH (NOLOCK) WHERE ReservationID=" + lRes.ReservationID + " ORDER BY ContactID", pDBTran);
-                    List<int> lIDs = new List<int>();
+                    // The guest of the reservation first, then the others linked to it.
+                    List<int> lIDs = lRes.ContactID > 0 ? new List<int> { lRes.ContactID } : new List<int>();
                     using (DbDataReader SQLdta = await lDB.ExecuteReader(true))
                     {
-                        while (await SQLdta.ReadAsync()) lIDs.Add(await lDB.SQLGetId(SQLdta, 0));
+                        while (await SQLdta.ReadAsync())
+                        {
+                            int lID = await lDB.SQLGetId(SQLdta, 0);
+                            if (!lIDs.Contains(lID)) lIDs.Add(lID);
+                        }
                     }
                     foreach (int lID in lIDs) lRes.Contacts.Add(new SdlContactModel(lRes.VenueID) { ContactID = lID });
                     lRes.Saved = true;
