@@ -248,6 +248,42 @@ namespace Tests
         }
 
         [Fact]
+        public async Task CommissionFollowsTheAgent()
+        {
+            int agentID = (await SdlAccount.Save(new SdlAccountModel { Name = "Agent Ten" }, 1)).AccountID;
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE SdAccounts SET Commission=10 WHERE AccountID=" + agentID);
+                await DB.ExecuteNonQuery();
+            }
+            int agentRes = await Stay(await Room("C1"), DateTime.Today, DateTime.Today.AddDays(2), 2);
+            int directRes = await Stay(await Room("C2"), DateTime.Today, DateTime.Today.AddDays(2), 2);
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE SdReservations SET Agent_AccountID=" + agentID + " WHERE ReservationID=" + agentRes + "; UPDATE SdReservations SET Other_AccountID=" + agentID + " WHERE ReservationID=" + directRes);
+                await DB.ExecuteNonQuery();
+            }
+            await Line(agentRes, 500m);
+            await Line(directRes, 500m);
+            await Insert("SdTransactions", new Dictionary<string, object> { ["ReservationID"] = directRes, ["AccountID"] = agentID, ["ExpenseTypeID"] = 2, ["Amount"] = -50m, ["DateEffective"] = DateTime.Today });
+
+            // The agent's 10% of the charges, once, and again when the charges change.
+            await SdhCommission.CheckCommissionForReservation(agentRes, 1);
+            await SdhCommission.CheckCommissionForReservation(agentRes, 1);
+            Func<int, Task<List<SdhTransactionModel>>> commissions = async R => (await SdhTransaction.GetSingleResTrans(R)).Where(T => T.ExpenseTypeID == 2).ToList();
+            SdhTransactionModel commission = Assert.Single(await commissions(agentRes));
+            Assert.Equal((-50m, agentID), (commission.Amount, commission.AccountID));
+            await Line(agentRes, 100m);
+            await SdhCommission.CheckCommissionForReservation(agentRes, 1);
+            Assert.Equal(-60m, Assert.Single(await commissions(agentRes)).Amount);
+
+            // A reservation without an agent keeps no commission.
+            Assert.True(await Get<bool>("VerifyCommisions?pStartDate=" + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd") + "&pEndDate=" + DateTime.Today.ToString("yyyy-MM-dd") + "&pActiveUser=1"));
+            Assert.Empty(await commissions(directRes));
+            Assert.Equal(500m, SdhTransaction.CalcReservationBalance(directRes));
+        }
+
+        [Fact]
         public async Task HistoryIsInvoicedOncePerReservationAndParty()
         {
             int resID = await Stay(await Room("H1"), DateTime.Today.AddDays(-5), DateTime.Today.AddDays(-2), 3);

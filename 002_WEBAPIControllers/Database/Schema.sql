@@ -480,6 +480,7 @@ CREATE TABLE [dbo].[SdAccounts] (
     [AddressWorkCntryID] int NULL,
     [BuyerInvoiceType] int NULL,
     [Comment] nvarchar(255) NULL,
+    [Commission] decimal(18, 4) NULL,
     [ConfDepositPercentage] decimal(18, 4) NULL,
     [ContactID] int NULL,
     [CountryID] int NULL,

@@ -22,12 +22,12 @@ namespace BelraBex
         public static async Task CheckCommissionForReservation(int pResID, int pActiveUserID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
             // The agent's commission on the reservation's charges (not payments, expenses or levies)
-            // at the rate that the agent has for the reservation's rate, booked as one commission
+            // at the agent account's commission percentage, booked as one commission
             // expense (2) on the agent's account; one that no longer matches is cancelled first.
             IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
             try
             {
-                DB.CreateCommand("SELECT R.Agent_AccountID,ISNULL((SELECT TOP 1 X.Commission FROM SxAccountRates X WITH (NOLOCK) WHERE X.AccountID=R.Agent_AccountID AND X.RateNameID=R.RateNameID),0)," +
+                DB.CreateCommand("SELECT R.Agent_AccountID,ISNULL((SELECT A.Commission FROM " + SdlCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) WHERE A.AccountID=R.Agent_AccountID),0)," +
                     "(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=R.ReservationID AND T.Cancel_TransactionID IS NULL AND T.PaymentTypeID IS NULL AND T.ExpenseTypeID IS NULL AND T.LevyID IS NULL)," +
                     "(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=R.ReservationID AND T.Cancel_TransactionID IS NULL AND T.ExpenseTypeID=" + (int)eExpenseType.Comm + ") " +
                     "FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=@ResID", pDBTran);
