@@ -236,6 +236,54 @@ namespace Tests
         }
 
         [Fact]
+        public async Task TransactionsWithoutAPayerAreFixed()
+        {
+            int resID = await Stay(await Room("F1"), DateTime.Today, DateTime.Today.AddDays(1), 2);
+            int before = await Get<int>("CountTransactionsToFix");
+            int tranID = await Insert("SdTransactions", new Dictionary<string, object> { ["ReservationID"] = resID, ["Amount"] = 80m, ["DateEffective"] = DateTime.Today });
+            Assert.Equal(before + 1, await Get<int>("CountTransactionsToFix"));
+            Assert.True(await Get<bool>("FixTransactions?pActiveUserID=1"));
+            Assert.Equal(0, await Get<int>("CountTransactionsToFix"));
+            Assert.Equal(await SdhReservation.GetContactID(resID), (await SdhTransaction.Load(tranID)).ContactID);
+        }
+
+        [Fact]
+        public async Task CommissionFollowsTheAgent()
+        {
+            int agentID = (await SdlAccount.Save(new SdlAccountModel { Name = "Agent Ten" }, 1)).AccountID;
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE SdAccounts SET Commission=10 WHERE AccountID=" + agentID);
+                await DB.ExecuteNonQuery();
+            }
+            int agentRes = await Stay(await Room("C1"), DateTime.Today, DateTime.Today.AddDays(2), 2);
+            int directRes = await Stay(await Room("C2"), DateTime.Today, DateTime.Today.AddDays(2), 2);
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE SdReservations SET Agent_AccountID=" + agentID + " WHERE ReservationID=" + agentRes + "; UPDATE SdReservations SET Other_AccountID=" + agentID + " WHERE ReservationID=" + directRes);
+                await DB.ExecuteNonQuery();
+            }
+            await Line(agentRes, 500m);
+            await Line(directRes, 500m);
+            await Insert("SdTransactions", new Dictionary<string, object> { ["ReservationID"] = directRes, ["AccountID"] = agentID, ["ExpenseTypeID"] = 2, ["Amount"] = -50m, ["DateEffective"] = DateTime.Today });
+
+            // The agent's 10% of the charges, once, and again when the charges change.
+            await SdhCommission.CheckCommissionForReservation(agentRes, 1);
+            await SdhCommission.CheckCommissionForReservation(agentRes, 1);
+            Func<int, Task<List<SdhTransactionModel>>> commissions = async R => (await SdhTransaction.GetSingleResTrans(R)).Where(T => T.ExpenseTypeID == 2).ToList();
+            SdhTransactionModel commission = Assert.Single(await commissions(agentRes));
+            Assert.Equal((-50m, agentID), (commission.Amount, commission.AccountID));
+            await Line(agentRes, 100m);
+            await SdhCommission.CheckCommissionForReservation(agentRes, 1);
+            Assert.Equal(-60m, Assert.Single(await commissions(agentRes)).Amount);
+
+            // A reservation without an agent keeps no commission.
+            Assert.True(await Get<bool>("VerifyCommisions?pStartDate=" + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd") + "&pEndDate=" + DateTime.Today.ToString("yyyy-MM-dd") + "&pActiveUser=1"));
+            Assert.Empty(await commissions(directRes));
+            Assert.Equal(500m, SdhTransaction.CalcReservationBalance(directRes));
+        }
+
+        [Fact]
         public async Task HistoryIsInvoicedOncePerReservationAndParty()
         {
             int resID = await Stay(await Room("H1"), DateTime.Today.AddDays(-5), DateTime.Today.AddDays(-2), 3);
@@ -244,6 +292,13 @@ namespace Tests
             int openID = await Stay(await Room("H2"), DateTime.Today.AddDays(-5), DateTime.Today.AddDays(-2), 2);
             await Line(openID, 50m);
             Assert.False(await Get<bool>("IsReservationFullyInvoiced?pResID=" + resID));
+            // The cancellation fees first: only the fee of a cancelled stay, not its payment.
+            int cancelledID = await Stay(await Room("H3"), DateTime.Today.AddDays(-4), DateTime.Today.AddDays(-3), 5);
+            int feeID = await Insert("SdTransactions", new Dictionary<string, object> { ["ReservationID"] = cancelledID, ["ProductID"] = 3, ["Amount"] = 75m, ["DateEffective"] = DateTime.Today });
+            int keptID = await Line(cancelledID, -75m, 2);
+            Assert.True(await Get<bool>("InvoiceAllHistoryCancellationFees?pInvDate=" + DateTime.Today.ToString("yyyy-MM-dd") + "&pActiveUserID=1"));
+            Assert.True(SdhTransaction.IsInvoiced(feeID));
+            Assert.False(SdhTransaction.IsInvoiced(keptID) || SdhTransaction.IsInvoiced(chargeID));
 
             ResponseStruct first = await Get<ResponseStruct>("InvoiceAllHistoryTransactions?pInvDate=" + DateTime.Today.ToString("yyyy-MM-dd") + "&pActiveUserID=1");
             Assert.True(first.Result, first.MessageText);
@@ -298,6 +353,21 @@ namespace Tests
             Assert.True(await Get<bool>("ChangeGroupTentative?pResID=" + member.ReservationID + "&pGroupResID=" + groupID + "&pIsTentative=true&pStatusChanged=true"));
             Assert.True(Assert.Single(await SdhGroupReservation.LoadGroups(arrival), G => G.GroupReservationID == groupID).IsTentative);
             Assert.Equal(0, (await SdhReservation.Load(member.ReservationID)).ReservationStatusID);
+        }
+
+        [Fact]
+        public async Task GuestsAndRemarksAreAddedToAReservation()
+        {
+            int resID = await Stay(await Room("N1"), DateTime.Today.AddDays(5), DateTime.Today.AddDays(6));
+            SdhReservationModel res = await SdhReservation.Load(resID);
+            int secondID = await Insert("SdContacts", new Dictionary<string, object> { ["FirstName"] = "Bob", ["LastName"] = "Second" });
+            await Post<object>("AddContactModel", res, "pContactID=" + secondID);
+            await Post<object>("AddContactModel", res, "pContactID=" + secondID);
+            Assert.Equal(new[] { res.ContactID, secondID }, (await SdhReservation.Load(resID)).Contacts.Select(C => C.ContactID));
+
+            await Post<object>("SaveLegacyRemark", new DownloadStruct { ReservationID = resID, Remark = "Late arrival" }, "pActiveUserID=1");
+            await Post<object>("SaveLegacyRemark", new DownloadStruct { ReservationID = resID, Remark = "Cot needed" }, "pActiveUserID=1");
+            Assert.Equal("Late arrival" + Environment.NewLine + "Cot needed", (await SdhReservation.Load(resID)).Remarks);
         }
 
         [Fact]

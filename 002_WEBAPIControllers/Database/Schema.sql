@@ -194,7 +194,8 @@ CREATE TABLE [dbo].[SdAccounts] (
     [AddressPostalCode] nvarchar(255) NULL,
     [AddressPostalProv] nvarchar(255) NULL,
     [AddrWebURL] nvarchar(255) NULL,
-    [TelNumberCell] nvarchar(255) NULL
+    [TelNumberCell] nvarchar(255) NULL,
+    [Commission] decimal(18, 4) NULL
 )
 GO
 
