@@ -77,9 +77,10 @@ namespace WEBAPI
     
         /// <summary>
         /// Where the clients put an action's parameters: a complex one (class, struct, list) of a
-        /// POST is the JSON body of the request, a simple one (number, text, date, flag, enum) is in the query
-        /// string. An action with several complex parameters takes each from the property of the
-        /// body's object that bears its name. A parameter that names its own source keeps it.
+        /// POST is the JSON body of the request (of a GET, the body where one is sent), a simple one
+        /// (number, text, date, flag, enum) is in the query string. An action with several complex
+        /// parameters takes each from the property of the body's object that bears its name. A
+        /// parameter that names its own source keeps it.
         /// </summary>
         private class BodyAndQueryConvention : IApplicationModelConvention
         {
@@ -98,7 +99,7 @@ namespace WEBAPI
                         }
                         else if (!isPost)
                         {
-                            continue;
+                            parameter.BindingInfo = new BindingInfo { BindingSource = BindingSource.Custom, BinderType = typeof(BodyPropertyBinder), BinderModelName = complexCount == 1 ? "" : parameter.ParameterName };
                         }
                         else if (complexCount == 1)
                         {
@@ -119,25 +120,26 @@ namespace WEBAPI
         }
 
         /// <summary>
-        /// Binds a parameter from the property of the JSON body's object that bears its name (read
-        /// once a request); no such property leaves the parameter unset.
+        /// Binds a parameter from the property of the JSON body's object that bears its name, or
+        /// from the whole body where it is a GET's one complex parameter (read once a request); no
+        /// body or no such property leaves the parameter unset.
         /// </summary>
         private class BodyPropertyBinder : IModelBinder
         {
             public async Task BindModelAsync(ModelBindingContext pContext)
             {
                 HttpContext context = pContext.HttpContext;
-                if (!(context.Items[typeof(BodyPropertyBinder)] is JObject body))
+                if (!(context.Items[typeof(BodyPropertyBinder)] is JToken body))
                 {
                     using (StreamReader reader = new StreamReader(context.Request.Body))
                     {
                         string text = await reader.ReadToEndAsync();
-                        body = text.Trim().Length == 0 ? new JObject() : JObject.Parse(text);
+                        body = text.Trim().Length == 0 ? new JObject() : JToken.Parse(text);
                     }
                     context.Items[typeof(BodyPropertyBinder)] = body;
                 }
 
-                JToken value = body.GetValue(pContext.ModelName, StringComparison.OrdinalIgnoreCase);
+                JToken value = pContext.ModelName.Length == 0 ? (body.HasValues ? body : null) : (body as JObject)?.GetValue(pContext.ModelName, StringComparison.OrdinalIgnoreCase);
                 if (value != null)
                 {
                     pContext.Result = ModelBindingResult.Success(value.ToObject(pContext.ModelType));
