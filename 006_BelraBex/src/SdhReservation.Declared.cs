@@ -752,7 +752,7 @@ namespace BelraBex
         /// </summary>
         private static async Task<(bool Result, string Message)> changeReservationStatus(SdhReservationModel pRes, int pChangeToStatus, bool pCheckGroup, bool pActiveUserMayCheckout, bool pEntireGroup, int pActiveUserID)
         {
-            if (pRes.ReservationID <= 0) return (false, "Only a saved reservation can change its status.");
+            if (pRes == null || pRes.ReservationID <= 0) return (false, "Only a saved reservation can change its status.");
             List<int> lResIDs = new List<int> { pRes.ReservationID };
             if (pCheckGroup && pEntireGroup && pRes.GroupReservationFolio > 0)
             {
