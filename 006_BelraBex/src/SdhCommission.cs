@@ -51,8 +51,7 @@ namespace BelraBex
                 DB.AddParameter("@ResID", System.Data.DbType.Int32, pResID);
                 await DB.ExecuteNonQuery();
                 if (lDue == 0) return;
-                DB.CreateCommand("SELECT NEXT VALUE FOR [Seq_SdTransactions]", pDBTran);
-                int lTranID = Convert.ToInt32(await DB.ExecuteScalar());
+                int lTranID = await SdhTransaction.nextID("SdTransactions", DB, pDBTran);
                 DB.CreateCommand("INSERT INTO SdTransactions (TransactionID,VenueID,ReservationID,TransferedFrom_ReservationID,AccountID,ExpenseTypeID,Amount,UnitPrice,Quantity,DateCreated,DateEffective,BankDate,UserID,Comments) " +
                     "VALUES (@ID,@VenueID,@ResID,@ResID,@AgentID," + (int)eExpenseType.Comm + ",@Amount,@Amount,1,@Now,@Now,@Now,@UserID,@Comments)", pDBTran);
                 DB.AddParameter("@ID", System.Data.DbType.Int32, lTranID);

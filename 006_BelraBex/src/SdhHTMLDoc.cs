@@ -78,8 +78,7 @@ namespace BelraBex
             {
                 foreach (CustomDocsData lData in pData)
                 {
-                    DB.CreateCommand("SELECT NEXT VALUE FOR [Seq_SdCustomDocsData]");
-                    int lID = Convert.ToInt32(await DB.ExecuteScalar());
+                    int lID = await SdhTransaction.nextID("SdCustomDocsData", DB, null);
                     DB.CreateCommand("INSERT INTO SdCustomDocsData (CustomDocID,ReservationID,ContactID,AccountID,InvoiceID,QuoteID,TranID,ActiveUserID,HTMLDocID,HTMLDocType,InvoiceType,StatementType,UseGroupPax,Email,StatementFromRes,StartDate,EndDate,CustomTranIDs,OrderNumber,DateCreated) " +
                         "VALUES (@ID,@ResID,@ContactID,@AccountID,@InvoiceID,@QuoteID,@TranID,@UserID,@HTMLDocID,@DocType,@InvoiceType,@StatementType,@UseGroupPax,@Email,@FromRes,@Start,@End,@TranIDs,@OrderNumber,@Now)");
                     DB.AddParameter("@ID", DbType.Int32, lID);

@@ -96,8 +96,7 @@ namespace BelraBex
                     return pInvoice;
                 }
                 // The ID comes from the invoices' sequence on the caller's connection and transaction.
-                pDB.CreateCommand("SELECT NEXT VALUE FOR [Seq_SdInvoices]", pTransaction);
-                pInvoice.InvoiceID = Convert.ToInt32(pDB.ExecuteScalar().GetAwaiter().GetResult());
+                pInvoice.InvoiceID = SdhTransaction.nextID("SdInvoices", pDB, pTransaction).GetAwaiter().GetResult();
                 DateTime lNow = Methods.GetCurrentDate();
                 pDB.CreateCommand("INSERT INTO SdInvoices (InvoiceID,VenueID,ReservationID,AccountID,ContactID,Comments,IssueDate,DateCreated,UserID,IsCancelled) VALUES (@InvoiceID,@VenueID,@ResID,@AccountID,@ContactID,@Comments,@IssueDate,@Now,@UserID," + DatabaseHandler.SQLBoolean(false) + ")", pTransaction);
                 pDB.AddParameter("@InvoiceID", DbType.Int32, pInvoice.InvoiceID);

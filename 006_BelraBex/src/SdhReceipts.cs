@@ -27,8 +27,7 @@ namespace BelraBex
                 bool lIsNew = pModel.ReceiptID <= 0;
                 if (lIsNew)
                 {
-                    DB.CreateCommand("SELECT NEXT VALUE FOR [Seq_SdReceipts]", pDBTran);
-                    pModel.ReceiptID = Convert.ToInt32(await DB.ExecuteScalar());
+                    pModel.ReceiptID = await SdhTransaction.nextID("SdReceipts", DB, pDBTran);
                 }
                 DB.CreateCommand(lIsNew
                     ? "INSERT INTO SdReceipts (ReceiptID,TransactionID,VenueID,DateCreated,Comments,UserID) VALUES (@ReceiptID,@TranID,@VenueID,@Date,@Comments,@UserID)"

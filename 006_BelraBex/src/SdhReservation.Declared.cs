@@ -73,7 +73,7 @@ namespace BelraBex
             bool lIsNew = pModel.ReservationID <= 0;
             if (lIsNew)
             {
-                pModel.ReservationID = await SdlSequence.GetNextValue("SdReservations");
+                pModel.ReservationID = await SdhTransaction.nextID("SdReservations", DB, pDBTran);
                 if (pModel.DateCreated <= new DateTime(1900, 1, 1)) pModel.DateCreated = Methods.GetCurrentDate();
                 if (pModel.VenueID <= 0 && SdlCache.ActiveVenue != null) pModel.VenueID = SdlCache.ActiveVenue.VenueID;
             }

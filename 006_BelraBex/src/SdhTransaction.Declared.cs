@@ -846,15 +846,24 @@ namespace BelraBex
         /// The next TransactionID: on the connection of the save in progress, so that a save nested
         /// in an open database transaction does not wait for it; else as SdlSequence gives it.
         /// </summary>
-        private static async Task<int> nextTransactionID()
+        private static Task<int> nextTransactionID()
         {
-            (IDatabase DB, DbTransaction Tran) lSave = mSaveConnection.Value;
-            if (lSave.DB == null) return await SdlSequence.GetNextValue("SdTransactions");
-            lSave.DB.CreateCommand("SELECT NEXT VALUE FOR [Seq_SdTransactions]", lSave.Tran);
-            int lID = Convert.ToInt32(await lSave.DB.ExecuteScalar());
-            lSave.DB.CreateCommand("UPDATE SsSequences SET NextValue=@NextValue WHERE TableName='SdTransactions'", lSave.Tran);
-            lSave.DB.AddParameter("@NextValue", DbType.Int32, lID + 1);
-            await lSave.DB.ExecuteNonQuery();
+            return nextID("SdTransactions", mSaveConnection.Value.DB, mSaveConnection.Value.Tran);
+        }
+
+        /// <summary>
+        /// The next ID of pTable: on pDB (in pDBTran) when given, with SsSequences kept in step as
+        /// SdlSequence keeps it; else as SdlSequence gives it.
+        /// </summary>
+        internal static async Task<int> nextID(string pTable, IDatabase pDB, DbTransaction pDBTran)
+        {
+            if (pDB == null) return await SdlSequence.GetNextValue(pTable);
+            pDB.CreateCommand("SELECT NEXT VALUE FOR [Seq_" + pTable + "]", pDBTran);
+            int lID = Convert.ToInt32(await pDB.ExecuteScalar());
+            pDB.CreateCommand("UPDATE SsSequences SET NextValue=@NextValue WHERE TableName=@TableName", pDBTran);
+            pDB.AddParameter("@NextValue", DbType.Int32, lID + 1);
+            pDB.AddParameter("@TableName", DbType.String, pTable);
+            await pDB.ExecuteNonQuery();
             return lID;
         }
 
