@@ -284,6 +284,18 @@ namespace Tests
         }
 
         [Fact]
+        public async Task InvoiceLinesCarryTheirLevies()
+        {
+            int resID = await Stay(await Room("L1"), DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1), 2);
+            int paymentID = await Line(resID, -230m, 2);
+            int chargeID = await Line(resID, 200m);
+            int levyID = await Insert("SdTransactions", new Dictionary<string, object> { ["ReservationID"] = resID, ["LevyID"] = 1, ["LevySource_TransactionID"] = chargeID, ["Amount"] = 30m, ["DateEffective"] = DateTime.Today });
+            List<sTransDispInfo> lines = await Get<List<sTransDispInfo>>("LoadInvoiceSetupDataOnRes?pResID=" + resID + "&pQuoteID=0&pIsQuote=false");
+            // A line each, the levy on its charge's line, the charge before the payment of the same day.
+            Assert.Equal(new[] { new[] { chargeID, levyID }, new[] { paymentID } }, lines.Select(L => L.mTransacts.Select(T => T.TransactionID).ToArray()));
+        }
+
+        [Fact]
         public async Task HistoryIsInvoicedOncePerReservationAndParty()
         {
             int resID = await Stay(await Room("H1"), DateTime.Today.AddDays(-5), DateTime.Today.AddDays(-2), 3);
