@@ -73,7 +73,7 @@ namespace BelraBex
             bool lIsNew = pModel.ReservationID <= 0;
             if (lIsNew)
             {
-                pModel.ReservationID = await SdlSequence.GetNextValue("SdReservations");
+                pModel.ReservationID = await SdhTransaction.nextID("SdReservations", DB, pDBTran);
                 if (pModel.DateCreated <= new DateTime(1900, 1, 1)) pModel.DateCreated = Methods.GetCurrentDate();
                 if (pModel.VenueID <= 0 && SdlCache.ActiveVenue != null) pModel.VenueID = SdlCache.ActiveVenue.VenueID;
             }
@@ -752,7 +752,7 @@ namespace BelraBex
         /// </summary>
         private static async Task<(bool Result, string Message)> changeReservationStatus(SdhReservationModel pRes, int pChangeToStatus, bool pCheckGroup, bool pActiveUserMayCheckout, bool pEntireGroup, int pActiveUserID)
         {
-            if (pRes.ReservationID <= 0) return (false, "Only a saved reservation can change its status.");
+            if (pRes == null || pRes.ReservationID <= 0) return (false, "Only a saved reservation can change its status.");
             List<int> lResIDs = new List<int> { pRes.ReservationID };
             if (pCheckGroup && pEntireGroup && pRes.GroupReservationFolio > 0)
             {
