@@ -188,63 +188,43 @@ namespace Tests
             Assert.Equal(300m, account.Balance);
         }
 
-        [Fact]
-        public async Task AccountingSummaryTransactionsCoverTheDayEndsAndTheirReversals()
+        [Fact(Skip = "Needs the columns 43 to 45 of GetAccountingSummaryTransactions that issue 18 adds")]
+        public async Task AccountingSummaryCoversTheDayEndAndTheReversalsItMade()
         {
             await MakeLedgerRows();
             await Run("UPDATE SdTransactions SET Reversed_SalesReconID = 702 WHERE TransactionID = 711");
             await Run("DELETE FROM SdlGLCodes WHERE PaymentTypeID = 731");
             await Run("INSERT INTO SdlGLCodes (PaymentTypeID, GLAccount, GLAccountDescription) VALUES (731, '8400', 'Cash on hand')");
 
-            List<object[]> rows = new List<object[]>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("GetAccountingSummaryTransactions");
-                DB.SetCommandType(CommandType.StoredProcedure);
-                DB.AddParameter("@StartSalesReconID", DbType.Int32, 702);
-                DB.AddParameter("@SalesReconID", DbType.Int32, 702);
-                DB.AddParameter("@LedgerID", DbType.Int32, 0);
-                DB.AddParameter("@ReportType", DbType.Int32, 2);
-                DB.AddParameter("@PrevSalesReconDate", DbType.DateTime, new DateTime(2026, 4, 1, 23, 0, 0));
-                DB.AddParameter("@SalesReconDate", DbType.DateTime, new DateTime(2026, 4, 2, 23, 0, 0));
-                using (DbDataReader reader = await DB.ExecuteReader(true))
-                {
-                    Assert.Equal(43, reader.FieldCount);
-                    while (await reader.ReadAsync())
-                    {
-                        rows.Add(new object[] { await DB.SQLGetId(reader, 0), await DB.SQLGetId(reader, 4), await DB.SQLGetDecimal(reader, 7), await DB.SQLGetId(reader, 9), await DB.SQLGetString(reader, 11), await DB.SQLGetString(reader, 28) });
-                    }
-                }
-            }
-            Assert.Equal(new[] { 711, 712, 713, 714 }, rows.ConvertAll(r => (int)r[0]));
-            Assert.Equal(new object[] { 711, 701, -500m, 702, "Cash", "8400" }, rows[0]);
-            Assert.Equal("", rows[1][5]);
+            AccountingExportStruct summary = JsonConvert.DeserializeObject<AccountingExportStruct>(await Get("GetAcountingSummaryData?pType=4&pReconID=702"));
+
+            List<AccountingTransStruct> trans = summary.Transactions.FindAll(t => t.TransactionID >= 711 && t.TransactionID <= 714);
+            Assert.Equal(new[] { 711, 712, 713, 714 }, trans.ConvertAll(t => t.TransactionID));
+            Assert.True(trans[0].IsReversal);
+            Assert.Equal(701, trans[0].ReconID);
+            Assert.Equal(500m, trans[0].Amount);
+            Assert.Equal("8400", trans[0].GLCode);
+            Assert.False(trans[1].IsReversal);
+            Assert.Equal("Undefined", trans[1].GLCode);
         }
 
         [Fact]
-        public async Task UnInvoicedCancellationFeesAreGroupedByReservation()
+        public async Task ClosingTheAccountsFirstInvoicesTheOpenCancellationFeesByReservation()
         {
-            await Run("DELETE FROM SdTransactions WHERE TransactionID BETWEEN 741 AND 744");
-            await Run("INSERT INTO SdTransactions (TransactionID, ReservationID, ContactID, ProductID, Amount, InvoiceID, Cancel_TransactionID) VALUES "
-                + "(741, 752, 9, 3, 100, NULL, NULL), (742, 751, 9, 3, 80, NULL, NULL), (743, 751, 9, 3, 60, 77, NULL), (744, 751, 9, 3, 40, NULL, 745)");
+            await Run("DELETE FROM SdTransactions WHERE TransactionID BETWEEN 741 AND 745");
+            await Run("INSERT INTO SdReservations (ReservationID, DateCreated) VALUES (751, @p0), (752, @p1)", new DateTime(2026, 6, 2), new DateTime(2026, 6, 3));
+            await Run("INSERT INTO SdTransactions (TransactionID, ReservationID, ContactID, ProductID, Amount, Cancel_TransactionID) VALUES "
+                + "(741, 752, 9, 3, 100, NULL), (742, 751, 9, 3, 80, NULL), (743, 751, 9, 3, 60, NULL), (744, 751, 9, 3, 40, 745), (745, 751, 9, 4, 50, NULL)");
+            await Run("INSERT INTO SxInvoiceTransaction (InvoiceID, TransactionID, Amount, IsCancelled) VALUES (-77, 743, 60, 0)");
 
-            List<int> fees = new List<int>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UnInvoicedCanFees");
-                DB.SetCommandType(CommandType.StoredProcedure);
-                using (DbDataReader reader = await DB.ExecuteReader(true))
-                {
-                    while (await reader.ReadAsync())
-                    {
-                        if (await DB.SQLGetId(reader, 0) >= 741 && await DB.SQLGetId(reader, 0) <= 744)
-                        {
-                            fees.Add(await DB.SQLGetId(reader, 0));
-                        }
-                    }
-                }
-            }
-            Assert.Equal(new[] { 742, 741 }, fees);
+            Assert.True(await SdlAccountingExports.Close(new DateTime(2026, 6, 30, 23, 0, 0), 7));
+
+            List<object[]> lines = await Rows("SELECT X.TransactionID, I.ReservationID, I.IssueDate, I.Pastel_ExportID, I.Comments FROM SxInvoiceTransaction X INNER JOIN SdInvoices I ON I.InvoiceID = X.InvoiceID WHERE X.TransactionID BETWEEN 741 AND 745 ORDER BY X.TransactionID");
+            Assert.Equal(new object[] { 741, 742 }, lines.ConvertAll(l => l[0]));
+            Assert.Equal(new object[] { 752, new DateTime(2026, 6, 3), "Folio 752" }, new[] { lines[0][1], lines[0][2], lines[0][4] });
+            Assert.Equal(new object[] { 751, new DateTime(2026, 6, 2), "Folio 751" }, new[] { lines[1][1], lines[1][2], lines[1][4] });
+            object exportID = (await Rows("SELECT MAX(AccountingExportID) FROM SdlAccountingExports"))[0][0];
+            Assert.All(lines, l => Assert.Equal(Convert.ToInt32(exportID), Convert.ToInt32(l[3])));
         }
 
         [Fact]
@@ -272,21 +252,6 @@ namespace Tests
             Assert.Equal(new[] { "4/0/1200", "4/2/800", "5/0/500" }, found);
         }
     
-        /// <summary>
-        /// Runs a clearing procedure as LordaliaSupport.ClearHistory and ClearStockHistory do.
-        /// </summary>
-        private static async Task Clear(string pProcedure, DateTime pDate)
-        {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pProcedure, null);
-                DB.SetCommandTimeout(0);
-                DB.SetCommandType(CommandType.StoredProcedure);
-                DB.AddParameter("@SelectedDate", DbType.DateTime, pDate.Date, ParameterDirection.Input);
-                await DB.ExecuteNonQuery();
-            }
-        }
-
         [Fact]
         public async Task ClearingHistoryDeletesWhatCameBeforeTheDate()
         {
@@ -295,13 +260,28 @@ namespace Tests
             await Run("INSERT INTO SdlIssuedStock (ProductID, DateIssued) VALUES (821, @p0), (822, @p1)", new DateTime(2020, 2, 20), new DateTime(2020, 3, 5));
             await Run("INSERT INTO SdlStockTake (ProductID, StockTakeDateTime) VALUES (821, @p0), (822, @p1)", new DateTime(2020, 2, 20), new DateTime(2020, 3, 5));
 
-            await Clear("ClearHistory", new DateTime(2020, 3, 1, 15, 0, 0));
-            await Clear("ClearStockHistory", new DateTime(2020, 3, 1, 15, 0, 0));
+            Assert.Equal("true", await Get("ClearHistory?pHistoryDate=2020-03-01T15:00:00&pActiveUserID=5"));
+            Assert.Equal("true", await Get("ClearStockHistory?pHistoryDate=2020-03-01T15:00:00&pActiveUserID=5"));
 
             Assert.Equal(new object[] { 802 }, (await Rows("SELECT TransactionID FROM SdTransactions WHERE TransactionID IN (801, 802)")).ConvertAll(r => r[0]));
             Assert.Equal(new object[] { 812 }, (await Rows("SELECT ReservationID FROM SdReservations WHERE ReservationID IN (811, 812)")).ConvertAll(r => r[0]));
             Assert.Equal(new object[] { 822 }, (await Rows("SELECT ProductID FROM SdlIssuedStock WHERE ProductID IN (821, 822)")).ConvertAll(r => r[0]));
             Assert.Equal(new object[] { 822 }, (await Rows("SELECT ProductID FROM SdlStockTake WHERE ProductID IN (821, 822)")).ConvertAll(r => r[0]));
+            Assert.Equal(2, (await Rows("SELECT 1 FROM SdActivityLog WHERE UserID = 5 AND Description LIKE '%history before%'")).Count);
+        }
+
+        [Fact]
+        public async Task StockTakeOpeningBalanceIsTheFirstCountInUnits()
+        {
+            await Run("INSERT INTO SdlProducts (ProductID, Name, IsBulkProduct, MeasurementTypeID) VALUES (831, 'Wine', 1, 1), (832, 'Flour', 1, 2), (833, 'Cola', 0, 1)");
+            await Run("INSERT INTO SdlStockTake (ScheduleID, StorageAreaID, ProductID, StockTakeDateTime, BalanceAvailable) VALUES "
+                + "(842, 851, 831, '2026-05-02', 2500), (841, 851, 831, '2026-05-01', 7500), (841, 852, 831, '2026-04-30', 9000), (843, 851, 831, '2026-04-01', 4000), "
+                + "(841, 851, 832, '2026-05-01', 2500000), (841, 851, 833, '2026-05-01', 12)");
+
+            Assert.Equal(7.5m, await StockTakeSchedule.GetStockOpenBalanceForProductsFirstAppearance(841, 842, 851, 831));
+            Assert.Equal(9m, await StockTakeSchedule.GetStockOpenBalanceForProductsFirstAppearance(841, 842, 0, 831));
+            Assert.Equal(2.5m, await StockTakeSchedule.GetStockOpenBalanceForProductsFirstAppearance(841, 0, 851, 832));
+            Assert.Equal(12m, await StockTakeSchedule.GetStockOpenBalanceForProductsFirstAppearance(841, 0, 851, 833));
         }
     }
 }

@@ -2530,8 +2530,9 @@ BEGIN
 END
 GO
 
--- The cancellation fees (product 3) that stand on no invoice and were not cancelled, grouped
--- by reservation, account and contact as they are invoiced, with the reservation's date.
+-- The cancellation fees (product 3) that stand on no invoice (no uncancelled invoice line, as
+-- the history invoicing finds them) and were not cancelled, grouped by reservation, account and
+-- contact as they are invoiced, with the reservation's date.
 CREATE PROCEDURE [dbo].[UnInvoicedCanFees]
 AS
 BEGIN
@@ -2540,6 +2541,7 @@ BEGIN
     FROM SdTransactions T
     LEFT JOIN SdReservations R ON R.ReservationID = T.ReservationID
     WHERE T.ProductID = 3 AND T.InvoiceID IS NULL AND T.Cancel_TransactionID IS NULL
+      AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WHERE X.TransactionID = T.TransactionID AND X.IsCancelled = 0)
     ORDER BY T.ReservationID, T.AccountID, T.ContactID, T.TransactionID;
 END
 GO
@@ -2567,7 +2569,7 @@ END
 GO
 
 -- A stock balance in units: a bulk product's balance by volume (1) is kept in millilitres and
--- one by weight (2) in grams, as the stock reports convert them.
+-- one by weight (2) in milligrams, as the stock reports and the stock take import convert them.
 CREATE FUNCTION [dbo].[GetStockBalanceAsUnits] (@ProductID INT, @Balance DECIMAL(18,4))
 RETURNS DECIMAL(18,4)
 AS
