@@ -8,6 +8,7 @@ using BelraBex;
 using DatabaseHandlers;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
+using Infrastructure.Common.Models;
 using DatabaseHandlers.DatabaseInterface;
 using Microsoft.Extensions.Configuration;
 using TorteBex;
@@ -228,30 +229,42 @@ namespace Tests
         }
 
         [Fact]
-        public async Task RateOccupancyGivesTheRoomRevenueOfEachRateByMonth()
+        public async Task IncomeByRateGivesEachRatesShareOfTheMonthsRoomRevenue()
         {
-            await Run("DELETE FROM SdReservations WHERE ReservationID IN (761, 762)");
-            await Run("DELETE FROM SdTransactions WHERE TransactionID BETWEEN 771 AND 774");
+            await Run("DELETE FROM SdTransactions WHERE TransactionID BETWEEN 771 AND 775");
+            await Run("INSERT INTO SdlRateNames (RateNameID, Name, IsActive) VALUES (764, 'Rack', 1), (765, 'Special', 1), (766, 'Old', 0)");
             await Run("INSERT INTO SdlProductTypes (ProductTypeID, Name, ProductTypeType) VALUES (781, 'Suites', 0), (782, 'Spa', 1)");
             await Run("INSERT INTO SdlProducts (ProductID, ProductTypeID, Name) VALUES (791, 781, 'Suite'), (792, 782, 'Massage')");
-            await Run("INSERT INTO SdReservations (ReservationID, RateNameID) VALUES (761, 4), (762, 5)");
-            await Run("INSERT INTO SdTransactions (TransactionID, ReservationID, ProductID, Amount, DateEffective) VALUES "
-                + "(771, 761, 791, 1200, '2031-01-10'), (772, 761, 791, 800, '2031-03-05'), (773, 761, 792, 300, '2031-01-10'), (774, 762, 791, 500, '2031-01-20')");
+            await Run("INSERT INTO SdReservations (ReservationID, RateNameID) VALUES (761, 764), (762, 765), (763, 766)");
+            await Run("INSERT INTO SdAccounts (AccountID, NAME) VALUES (767, 'Tours')");
+            await Run("INSERT INTO SdTransactions (TransactionID, ReservationID, ProductID, Amount, DateEffective, AccountID) VALUES "
+                + "(771, 761, 791, 1200, '2031-01-10', NULL), (772, 761, 791, 800, '2031-03-05', NULL), (773, 761, 792, 300, '2031-01-10', NULL), "
+                + "(774, 762, 791, 500, '2031-01-20', 767), (775, 763, 791, 300, '2031-01-25', NULL)");
+            SdlCache.RateNames = null;
 
-            DataTable rows = HelperClass.GetDataSetTable(await HelperClass.GetDataSetStoredProcedure2("RateOccupancy", new List<DBParam>
-            {
-                new DBParam { Name = "@Date", DBType = DbType.DateTime, Value = new DateTime(2031, 1, 1) },
-                new DBParam { Name = "@AccID", DBType = DbType.Int32, Value = 0 }
-            }));
+            Dictionary<string, List<string>> rows = ReportRows(await Get("IncomePercentageByRateReport?pStartDate=2031-01-01&pAccountID=0"));
+            Assert.Equal(new[] { "60.0%", "0.0%", "100.0%" }, new[] { rows["Rack"][1], rows["Rack"][2], rows["Rack"][3] });
+            Assert.Equal("25.0%", rows["Special"][1]);
+            Assert.Equal("15.0%", rows["Inactive"][1]);
+            Assert.False(rows.ContainsKey("Old"));
 
-            List<string> found = new List<string>();
-            foreach (DataRow row in rows.Rows)
-            {
-                found.Add(row[0] + "/" + row[1] + "/" + Convert.ToInt32(row[2]));
-            }
-            Assert.Equal(new[] { "4/0/1200", "4/2/800", "5/0/500" }, found);
+            rows = ReportRows(await Get("IncomePercentageByRateReport?pStartDate=2031-01-01&pAccountID=767"));
+            Assert.Equal(new[] { "0.0%", "100.0%" }, new[] { rows["Rack"][1], rows["Special"][1] });
         }
-    
+
+        /// <summary>
+        /// The cells of a report's rows by the text of their first cell.
+        /// </summary>
+        private static Dictionary<string, List<string>> ReportRows(string pReport)
+        {
+            Dictionary<string, List<string>> rows = new Dictionary<string, List<string>>();
+            foreach (ReportModel.Row row in JsonConvert.DeserializeObject<ReportModel>(pReport).Sections[0].Rows)
+            {
+                rows[row.Cells[0].Text] = row.Cells.ConvertAll(c => c.Text);
+            }
+            return rows;
+        }
+
         [Fact]
         public async Task ClearingHistoryDeletesWhatCameBeforeTheDate()
         {

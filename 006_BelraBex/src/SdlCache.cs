@@ -48,6 +48,7 @@ namespace BelraBex
         private static List<SdlReservationStatusModel> mReservationStatuses;
         private static List<SdlReservationTypeModel> mResTypes;
         private static List<SdlReferalModel> mReferals;
+        private static List<SdhRateNameModel> mRateNames;
 
         /// <summary>
         /// The reservation statuses, loaded on first use.
@@ -277,9 +278,13 @@ namespace BelraBex
         public static List<SalesProductTypeModel> SalesProductTypes { get; set; }
 
         /// <summary>
-        /// The venue's rate names.
+        /// The venue's rate names, loaded on first use.
         /// </summary>
-        public static List<SdhRateNameModel> RateNames { get; set; }
+        public static List<SdhRateNameModel> RateNames
+        {
+            get { return mRateNames ?? (mRateNames = SdhRateName.LoadAll(false).GetAwaiter().GetResult()); }
+            set { mRateNames = value; }
+        }
 
         /// <summary>
         /// The venue's reservation types.
