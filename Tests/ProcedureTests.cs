@@ -88,14 +88,14 @@ namespace Tests
         }
 
         [Fact]
-        public async Task ClearProductsDeletesUnusedProductsThatAreNotAccommodation()
+        public async Task TheSupportButtonClearsUnusedProductsThatAreNotAccommodation()
         {
             await Run("INSERT INTO SdlProductTypes (ProductTypeID, Name, ProductTypeType) VALUES (611, 'Rooms', 0), (612, 'Bar', 1)");
             await Run("INSERT INTO SdlProducts (ProductID, ProductTypeID, Name) VALUES (621, 611, 'Double'), (622, 612, 'Beer'), (623, 612, 'Wine')");
             await Run("INSERT INTO SdMonthRates (ProductID, RateNameID, YearVal, MonthVal, Unit) VALUES (623, 2, 2026, 1, 90)");
             await Run("INSERT INTO SdTransactions (TransactionID, ProductID, Amount) VALUES (NEXT VALUE FOR Seq_SdTransactions, 622, 35)");
 
-            await Get("ClearProducts");
+            await Get("SetDataSetStoredProcedure1?pName=DeleteProducts");
 
             List<object[]> products = await Rows("SELECT ProductID FROM SdlProducts WHERE ProductID IN (621, 622, 623) ORDER BY ProductID");
             Assert.Equal(new object[] { 621, 622 }, products.ConvertAll(p => p[0]));
