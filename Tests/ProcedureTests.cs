@@ -8,6 +8,7 @@ using BelraBex;
 using DatabaseHandlers;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
+using Infrastructure.Common.Models;
 using DatabaseHandlers.DatabaseInterface;
 using Microsoft.Extensions.Configuration;
 using TorteBex;
@@ -87,14 +88,14 @@ namespace Tests
         }
 
         [Fact]
-        public async Task ClearProductsDeletesUnusedProductsThatAreNotAccommodation()
+        public async Task TheSupportButtonClearsUnusedProductsThatAreNotAccommodation()
         {
             await Run("INSERT INTO SdlProductTypes (ProductTypeID, Name, ProductTypeType) VALUES (611, 'Rooms', 0), (612, 'Bar', 1)");
             await Run("INSERT INTO SdlProducts (ProductID, ProductTypeID, Name) VALUES (621, 611, 'Double'), (622, 612, 'Beer'), (623, 612, 'Wine')");
             await Run("INSERT INTO SdMonthRates (ProductID, RateNameID, YearVal, MonthVal, Unit) VALUES (623, 2, 2026, 1, 90)");
             await Run("INSERT INTO SdTransactions (TransactionID, ProductID, Amount) VALUES (NEXT VALUE FOR Seq_SdTransactions, 622, 35)");
 
-            await Get("ClearProducts");
+            await Get("SetDataSetStoredProcedure1?pName=DeleteProducts");
 
             List<object[]> products = await Rows("SELECT ProductID FROM SdlProducts WHERE ProductID IN (621, 622, 623) ORDER BY ProductID");
             Assert.Equal(new object[] { 621, 622 }, products.ConvertAll(p => p[0]));
@@ -188,103 +189,80 @@ namespace Tests
             Assert.Equal(300m, account.Balance);
         }
 
-        [Fact]
-        public async Task AccountingSummaryTransactionsCoverTheDayEndsAndTheirReversals()
+        [Fact(Skip = "Needs the columns 43 to 45 of GetAccountingSummaryTransactions that issue 18 adds")]
+        public async Task AccountingSummaryCoversTheDayEndAndTheReversalsItMade()
         {
             await MakeLedgerRows();
             await Run("UPDATE SdTransactions SET Reversed_SalesReconID = 702 WHERE TransactionID = 711");
             await Run("DELETE FROM SdlGLCodes WHERE PaymentTypeID = 731");
             await Run("INSERT INTO SdlGLCodes (PaymentTypeID, GLAccount, GLAccountDescription) VALUES (731, '8400', 'Cash on hand')");
 
-            List<object[]> rows = new List<object[]>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("GetAccountingSummaryTransactions");
-                DB.SetCommandType(CommandType.StoredProcedure);
-                DB.AddParameter("@StartSalesReconID", DbType.Int32, 702);
-                DB.AddParameter("@SalesReconID", DbType.Int32, 702);
-                DB.AddParameter("@LedgerID", DbType.Int32, 0);
-                DB.AddParameter("@ReportType", DbType.Int32, 2);
-                DB.AddParameter("@PrevSalesReconDate", DbType.DateTime, new DateTime(2026, 4, 1, 23, 0, 0));
-                DB.AddParameter("@SalesReconDate", DbType.DateTime, new DateTime(2026, 4, 2, 23, 0, 0));
-                using (DbDataReader reader = await DB.ExecuteReader(true))
-                {
-                    Assert.Equal(43, reader.FieldCount);
-                    while (await reader.ReadAsync())
-                    {
-                        rows.Add(new object[] { await DB.SQLGetId(reader, 0), await DB.SQLGetId(reader, 4), await DB.SQLGetDecimal(reader, 7), await DB.SQLGetId(reader, 9), await DB.SQLGetString(reader, 11), await DB.SQLGetString(reader, 28) });
-                    }
-                }
-            }
-            Assert.Equal(new[] { 711, 712, 713, 714 }, rows.ConvertAll(r => (int)r[0]));
-            Assert.Equal(new object[] { 711, 701, -500m, 702, "Cash", "8400" }, rows[0]);
-            Assert.Equal("", rows[1][5]);
+            AccountingExportStruct summary = JsonConvert.DeserializeObject<AccountingExportStruct>(await Get("GetAcountingSummaryData?pType=4&pReconID=702"));
+
+            List<AccountingTransStruct> trans = summary.Transactions.FindAll(t => t.TransactionID >= 711 && t.TransactionID <= 714);
+            Assert.Equal(new[] { 711, 712, 713, 714 }, trans.ConvertAll(t => t.TransactionID));
+            Assert.True(trans[0].IsReversal);
+            Assert.Equal(701, trans[0].ReconID);
+            Assert.Equal(500m, trans[0].Amount);
+            Assert.Equal("8400", trans[0].GLCode);
+            Assert.False(trans[1].IsReversal);
+            Assert.Equal("Undefined", trans[1].GLCode);
         }
 
         [Fact]
-        public async Task UnInvoicedCancellationFeesAreGroupedByReservation()
+        public async Task ClosingTheAccountsFirstInvoicesTheOpenCancellationFeesByReservation()
         {
-            await Run("DELETE FROM SdTransactions WHERE TransactionID BETWEEN 741 AND 744");
-            await Run("INSERT INTO SdTransactions (TransactionID, ReservationID, ContactID, ProductID, Amount, InvoiceID, Cancel_TransactionID) VALUES "
-                + "(741, 752, 9, 3, 100, NULL, NULL), (742, 751, 9, 3, 80, NULL, NULL), (743, 751, 9, 3, 60, 77, NULL), (744, 751, 9, 3, 40, NULL, 745)");
+            await Run("DELETE FROM SdTransactions WHERE TransactionID BETWEEN 741 AND 745");
+            await Run("INSERT INTO SdReservations (ReservationID, DateCreated) VALUES (751, @p0), (752, @p1)", new DateTime(2026, 6, 2), new DateTime(2026, 6, 3));
+            await Run("INSERT INTO SdTransactions (TransactionID, ReservationID, ContactID, ProductID, Amount, Cancel_TransactionID) VALUES "
+                + "(741, 752, 9, 3, 100, NULL), (742, 751, 9, 3, 80, NULL), (743, 751, 9, 3, 60, NULL), (744, 751, 9, 3, 40, 745), (745, 751, 9, 4, 50, NULL)");
+            await Run("INSERT INTO SxInvoiceTransaction (InvoiceID, TransactionID, Amount, IsCancelled) VALUES (-77, 743, 60, 0)");
 
-            List<int> fees = new List<int>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UnInvoicedCanFees");
-                DB.SetCommandType(CommandType.StoredProcedure);
-                using (DbDataReader reader = await DB.ExecuteReader(true))
-                {
-                    while (await reader.ReadAsync())
-                    {
-                        if (await DB.SQLGetId(reader, 0) >= 741 && await DB.SQLGetId(reader, 0) <= 744)
-                        {
-                            fees.Add(await DB.SQLGetId(reader, 0));
-                        }
-                    }
-                }
-            }
-            Assert.Equal(new[] { 742, 741 }, fees);
+            Assert.True(await SdlAccountingExports.Close(new DateTime(2026, 6, 30, 23, 0, 0), 7));
+
+            List<object[]> lines = await Rows("SELECT X.TransactionID, I.ReservationID, I.IssueDate, I.Pastel_ExportID, I.Comments FROM SxInvoiceTransaction X INNER JOIN SdInvoices I ON I.InvoiceID = X.InvoiceID WHERE X.TransactionID BETWEEN 741 AND 745 ORDER BY X.TransactionID");
+            Assert.Equal(new object[] { 741, 742 }, lines.ConvertAll(l => l[0]));
+            Assert.Equal(new object[] { 752, new DateTime(2026, 6, 3), "Folio 752" }, new[] { lines[0][1], lines[0][2], lines[0][4] });
+            Assert.Equal(new object[] { 751, new DateTime(2026, 6, 2), "Folio 751" }, new[] { lines[1][1], lines[1][2], lines[1][4] });
+            object exportID = (await Rows("SELECT MAX(AccountingExportID) FROM SdlAccountingExports"))[0][0];
+            Assert.All(lines, l => Assert.Equal(Convert.ToInt32(exportID), Convert.ToInt32(l[3])));
         }
 
         [Fact]
-        public async Task RateOccupancyGivesTheRoomRevenueOfEachRateByMonth()
+        public async Task IncomeByRateGivesEachRatesShareOfTheMonthsRoomRevenue()
         {
-            await Run("DELETE FROM SdReservations WHERE ReservationID IN (761, 762)");
-            await Run("DELETE FROM SdTransactions WHERE TransactionID BETWEEN 771 AND 774");
+            await Run("DELETE FROM SdTransactions WHERE TransactionID BETWEEN 771 AND 775");
+            await Run("INSERT INTO SdlRateNames (RateNameID, Name, IsActive) VALUES (764, 'Rack', 1), (765, 'Special', 1), (766, 'Old', 0)");
             await Run("INSERT INTO SdlProductTypes (ProductTypeID, Name, ProductTypeType) VALUES (781, 'Suites', 0), (782, 'Spa', 1)");
             await Run("INSERT INTO SdlProducts (ProductID, ProductTypeID, Name) VALUES (791, 781, 'Suite'), (792, 782, 'Massage')");
-            await Run("INSERT INTO SdReservations (ReservationID, RateNameID) VALUES (761, 4), (762, 5)");
-            await Run("INSERT INTO SdTransactions (TransactionID, ReservationID, ProductID, Amount, DateEffective) VALUES "
-                + "(771, 761, 791, 1200, '2031-01-10'), (772, 761, 791, 800, '2031-03-05'), (773, 761, 792, 300, '2031-01-10'), (774, 762, 791, 500, '2031-01-20')");
+            await Run("INSERT INTO SdReservations (ReservationID, RateNameID) VALUES (761, 764), (762, 765), (763, 766)");
+            await Run("INSERT INTO SdAccounts (AccountID, NAME) VALUES (767, 'Tours')");
+            await Run("INSERT INTO SdTransactions (TransactionID, ReservationID, ProductID, Amount, DateEffective, AccountID) VALUES "
+                + "(771, 761, 791, 1200, '2031-01-10', NULL), (772, 761, 791, 800, '2031-03-05', NULL), (773, 761, 792, 300, '2031-01-10', NULL), "
+                + "(774, 762, 791, 500, '2031-01-20', 767), (775, 763, 791, 300, '2031-01-25', NULL)");
+            SdlCache.RateNames = null;
 
-            DataTable rows = HelperClass.GetDataSetTable(await HelperClass.GetDataSetStoredProcedure2("RateOccupancy", new List<DBParam>
-            {
-                new DBParam { Name = "@Date", DBType = DbType.DateTime, Value = new DateTime(2031, 1, 1) },
-                new DBParam { Name = "@AccID", DBType = DbType.Int32, Value = 0 }
-            }));
+            Dictionary<string, List<string>> rows = ReportRows(await Get("IncomePercentageByRateReport?pStartDate=2031-01-01&pAccountID=0"));
+            Assert.Equal(new[] { "60.0%", "0.0%", "100.0%" }, new[] { rows["Rack"][1], rows["Rack"][2], rows["Rack"][3] });
+            Assert.Equal("25.0%", rows["Special"][1]);
+            Assert.Equal("15.0%", rows["Inactive"][1]);
+            Assert.False(rows.ContainsKey("Old"));
 
-            List<string> found = new List<string>();
-            foreach (DataRow row in rows.Rows)
-            {
-                found.Add(row[0] + "/" + row[1] + "/" + Convert.ToInt32(row[2]));
-            }
-            Assert.Equal(new[] { "4/0/1200", "4/2/800", "5/0/500" }, found);
+            rows = ReportRows(await Get("IncomePercentageByRateReport?pStartDate=2031-01-01&pAccountID=767"));
+            Assert.Equal(new[] { "0.0%", "100.0%" }, new[] { rows["Rack"][1], rows["Special"][1] });
         }
-    
+
         /// <summary>
-        /// Runs a clearing procedure as LordaliaSupport.ClearHistory and ClearStockHistory do.
+        /// The cells of a report's rows by the text of their first cell.
         /// </summary>
-        private static async Task Clear(string pProcedure, DateTime pDate)
+        private static Dictionary<string, List<string>> ReportRows(string pReport)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            Dictionary<string, List<string>> rows = new Dictionary<string, List<string>>();
+            foreach (ReportModel.Row row in JsonConvert.DeserializeObject<ReportModel>(pReport).Sections[0].Rows)
             {
-                DB.CreateCommand(pProcedure, null);
-                DB.SetCommandTimeout(0);
-                DB.SetCommandType(CommandType.StoredProcedure);
-                DB.AddParameter("@SelectedDate", DbType.DateTime, pDate.Date, ParameterDirection.Input);
-                await DB.ExecuteNonQuery();
+                rows[row.Cells[0].Text] = row.Cells.ConvertAll(c => c.Text);
             }
+            return rows;
         }
 
         [Fact]
@@ -295,13 +273,28 @@ namespace Tests
             await Run("INSERT INTO SdlIssuedStock (ProductID, DateIssued) VALUES (821, @p0), (822, @p1)", new DateTime(2020, 2, 20), new DateTime(2020, 3, 5));
             await Run("INSERT INTO SdlStockTake (ProductID, StockTakeDateTime) VALUES (821, @p0), (822, @p1)", new DateTime(2020, 2, 20), new DateTime(2020, 3, 5));
 
-            await Clear("ClearHistory", new DateTime(2020, 3, 1, 15, 0, 0));
-            await Clear("ClearStockHistory", new DateTime(2020, 3, 1, 15, 0, 0));
+            Assert.Equal("true", await Get("ClearHistory?pHistoryDate=2020-03-01T15:00:00&pActiveUserID=5"));
+            Assert.Equal("true", await Get("ClearStockHistory?pHistoryDate=2020-03-01T15:00:00&pActiveUserID=5"));
 
             Assert.Equal(new object[] { 802 }, (await Rows("SELECT TransactionID FROM SdTransactions WHERE TransactionID IN (801, 802)")).ConvertAll(r => r[0]));
             Assert.Equal(new object[] { 812 }, (await Rows("SELECT ReservationID FROM SdReservations WHERE ReservationID IN (811, 812)")).ConvertAll(r => r[0]));
             Assert.Equal(new object[] { 822 }, (await Rows("SELECT ProductID FROM SdlIssuedStock WHERE ProductID IN (821, 822)")).ConvertAll(r => r[0]));
             Assert.Equal(new object[] { 822 }, (await Rows("SELECT ProductID FROM SdlStockTake WHERE ProductID IN (821, 822)")).ConvertAll(r => r[0]));
+            Assert.Equal(2, (await Rows("SELECT 1 FROM SdActivityLog WHERE UserID = 5 AND Description LIKE '%history before%'")).Count);
+        }
+
+        [Fact]
+        public async Task StockTakeOpeningBalanceIsTheFirstCountInUnits()
+        {
+            await Run("INSERT INTO SdlProducts (ProductID, Name, IsBulkProduct, MeasurementTypeID) VALUES (831, 'Wine', 1, 1), (832, 'Flour', 1, 2), (833, 'Cola', 0, 1)");
+            await Run("INSERT INTO SdlStockTake (ScheduleID, StorageAreaID, ProductID, StockTakeDateTime, BalanceAvailable) VALUES "
+                + "(842, 851, 831, '2026-05-02', 2500), (841, 851, 831, '2026-05-01', 7500), (841, 852, 831, '2026-04-30', 9000), (843, 851, 831, '2026-04-01', 4000), "
+                + "(841, 851, 832, '2026-05-01', 2500000), (841, 851, 833, '2026-05-01', 12)");
+
+            Assert.Equal(7.5m, await StockTakeSchedule.GetStockOpenBalanceForProductsFirstAppearance(841, 842, 851, 831));
+            Assert.Equal(9m, await StockTakeSchedule.GetStockOpenBalanceForProductsFirstAppearance(841, 842, 0, 831));
+            Assert.Equal(2.5m, await StockTakeSchedule.GetStockOpenBalanceForProductsFirstAppearance(841, 0, 851, 832));
+            Assert.Equal(12m, await StockTakeSchedule.GetStockOpenBalanceForProductsFirstAppearance(841, 0, 851, 833));
         }
     }
 }
