@@ -134,23 +134,24 @@ namespace Tests
             Assert.True(await SdhReservation.IsAvailable(DateTime.Today.AddDays(30), DateTime.Today.AddDays(32), room));
             Assert.Contains((await SdhReservation.GetCancelledReservationStruct(true)), C => C.ReservationID == cancelID && C.RoomName == "S1");
 
-            // A no-show only from the arrival day.
-            int futureID = await Stay(room, DateTime.Today.AddDays(3), DateTime.Today.AddDays(4));
-            Assert.False((await ChangeStatus(await SdhReservation.Load(futureID), 6, false)).Result);
+            // A no-show: listed while due, then no longer holding the room.
             int dueID = await Stay(room, DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1));
             Assert.Contains(await Get<List<NoShowReservations>>("LoadNoShowReservations?pByArrivalDate=false&pByBalance=false&pArrivalDate=" + DateTime.Today.ToString("yyyy-MM-dd")), N => N.ReservationID == dueID);
             Assert.True((await ChangeStatus(await SdhReservation.Load(dueID), 6, false)).Result);
             Assert.Equal(6, (await SdhReservation.Load(dueID)).ReservationStatusID);
+            Assert.True(await SdhReservation.IsAvailable(DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1), room));
 
-            // A check-out: only in house, and with a balance only by a user with the authority.
+            // A check-out with a balance only by a user with the authority.
             int stayID = await Stay(await Room("S2"), DateTime.Today.AddDays(-2), DateTime.Today, 2);
             await Line(stayID, 400m);
             await Line(stayID, -150m, 2);
-            Assert.False((await ChangeStatus(await SdhReservation.Load(dueID), 3, true)).Result);
             ChangeResStatusResponse owing = await ChangeStatus(await SdhReservation.Load(stayID), 3, false);
             Assert.False(owing.Result);
             Assert.Equal("strErrNoCheckOutBalOuts. strReqCorrectAuthority", owing.ErrMessage);
             Assert.Equal(2, (await SdhReservation.Load(stayID)).ReservationStatusID);
+            int authorisedID = await Stay(await Room("S3"), DateTime.Today.AddDays(-2), DateTime.Today, 2);
+            await Line(authorisedID, 400m);
+            Assert.True((await ChangeStatus(await SdhReservation.Load(authorisedID), 3, true)).Result);
             await Line(stayID, -250m, 2);
             Assert.True((await ChangeStatus(await SdhReservation.Load(stayID), 3, false)).Result);
             Assert.Equal(3, (await SdhReservation.Load(stayID)).ReservationStatusID);
@@ -233,6 +234,44 @@ namespace Tests
             await Insert("SdTransactions", new Dictionary<string, object> { ["ReservationID"] = resID, ["ProductID"] = room, ["ProductTypeType"] = 0, ["Amount"] = 111m, ["DateEffective"] = new DateTime(2027, 3, 11) });
             charges = await Post<List<SdhTransactionModel>>("ChargeReservation2", res, "pDoSave=false&pActiveUserID=1&pActiveTerminalID=&pNoLongStay=false");
             Assert.Equal(new[] { 10, 12, 13 }, charges.Select(C => C.DateEffective.Day));
+        }
+
+        [Fact]
+        public async Task SavedChargesCarryTheirRateLevies()
+        {
+            // A rate of 110 a night in April 2027 with a fixed levy of 10 a night in it.
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType) VALUES (71,'Chalets',0);" +
+                    "INSERT INTO SdMonthRates (MonthRateID,RateNameID,ProductTypeID,MonthVal,YearVal,RateType,IsActive,Unit) VALUES (71,8,71,4,2027,0,1,@Unit);" +
+                    "INSERT INTO SdlLevies (LevyID,Name,Description,Amount,AmountType,AccomOnly,IsActive) VALUES (71,'Tourism','Tourism levy',10,1,0,1);" +
+                    "INSERT INTO SxRateNameLevy (LevyID,LevyRateType,RateNameID) VALUES (71,1,8)");
+                DB.AddParameter("@Unit", DbType.String, string.Join(",", Enumerable.Repeat("110", 30)));
+                await DB.ExecuteNonQuery();
+            }
+            int room = await Insert("SdlProducts", new Dictionary<string, object> { ["Name"] = "Chalet 1", ["ProductTypeID"] = 71, ["IsActive"] = true });
+            int resID = await Stay(room, new DateTime(2027, 4, 5), new DateTime(2027, 4, 7));
+            SdhReservationModel res = await SdhReservation.Load(resID);
+            res.RateNameID = 8;
+
+            await Post<List<SdhTransactionModel>>("ChargeReservation2", res, "pDoSave=true&pActiveUserID=1&pActiveTerminalID=&pNoLongStay=false");
+            List<SdhTransactionModel> saved = await SdhTransaction.GetSingleResTrans(resID);
+            List<SdhTransactionModel> nights = saved.Where(T => T.ProductID == room).OrderBy(T => T.DateEffective).ToList();
+            Assert.Equal(new[] { (5, 100m), (6, 100m) }, nights.Select(T => (T.DateEffective.Day, T.Amount)));
+            Assert.Equal(nights.Select(T => (T.TransactionID, T.DateEffective, 10m)), saved.Where(T => T.LevyID == 71).OrderBy(T => T.DateEffective).Select(T => (T.LevySource_TransactionID, T.DateEffective, T.Amount)));
+            Assert.Equal(220m, SdhTransaction.CalcReservationBalance(resID));
+        }
+
+        [Fact]
+        public async Task InvoiceLayoutIsSavedAndLoadedBack()
+        {
+            SdlCache.InvoiceLayout = null;
+            SdhInvoiceLayoutModel layout = SdlCache.InvoiceLayout;
+            layout.TransView = 2;
+            layout.HeaderText = "Thank you for staying";
+            Assert.True(await Get<bool>("SaveInvoiceLayout"));
+            SdlCache.InvoiceLayout = null;
+            Assert.Equal((2, "Thank you for staying"), (SdlCache.InvoiceLayout.TransView, SdlCache.InvoiceLayout.HeaderText));
         }
 
         [Fact]

@@ -22,6 +22,29 @@ namespace BelraBex
             return save(pLayout);
         }
 
+        /// <summary>
+        /// The layout of the active venue as it is saved, a blank one for the venue before any is.
+        /// </summary>
+        public static SdhInvoiceLayoutModel Load()
+        {
+            SdhInvoiceLayoutModel lLayout = new SdhInvoiceLayoutModel { VenueID = SdlCache.ActiveVenue != null ? SdlCache.ActiveVenue.VenueID : 0 };
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("SELECT TOP 1 TransView,HeaderText,FooterText FROM SdInvoiceLayout WITH (NOLOCK) WHERE VenueID=@VenueID");
+                DB.AddParameter("@VenueID", System.Data.DbType.Int32, lLayout.VenueID);
+                using (System.Data.Common.DbDataReader SQLdta = DB.ExecuteReader(true).GetAwaiter().GetResult())
+                {
+                    if (SQLdta.Read())
+                    {
+                        lLayout.TransView = DB.SQLGetInt(SQLdta, 0).GetAwaiter().GetResult();
+                        lLayout.HeaderText = DB.SQLGetString(SQLdta, 1).GetAwaiter().GetResult();
+                        lLayout.FooterText = DB.SQLGetString(SQLdta, 2).GetAwaiter().GetResult();
+                    }
+                }
+            }
+            return lLayout;
+        }
+
         private static async Task<SdhInvoiceLayoutModel> save(SdhInvoiceLayoutModel pLayout)
         {
             // One layout a venue: replaced as a whole.

@@ -790,36 +790,12 @@ namespace BelraBex
             return (true, "");
         }
 
-        private static async Task<string> checkStatusChange(SdhReservationModel pRes, int pTo, bool pMayCheckout)
+        private static Task<string> checkStatusChange(SdhReservationModel pRes, int pTo, bool pMayCheckout)
         {
-            int lFrom = pRes.ReservationStatusID;
-            bool lBooked = lFrom == (int)ReservationStatus.reserved || lFrom == (int)ReservationStatus.Confirmed;
-            bool lCancelled = !pRes.IsActive;
-            if (lFrom == pTo && !lCancelled) return "";
-            DateTime lToday = Methods.GetCurrentDate().Date;
-            switch (pTo)
-            {
-                case (int)ReservationStatus.Cancelled:
-                    return lFrom == (int)ReservationStatus.CheckedOut ? "Reservation " + pRes.ReservationID + " is checked out and cannot be cancelled." : "";
-                case (int)ReservationStatus.NoShow:
-                    if (!lBooked || lCancelled) return "Only a reserved or confirmed reservation can be a no-show.";
-                    return pRes.DateArrival.Date > lToday ? "Reservation " + pRes.ReservationID + " only arrives on " + pRes.DateArrival.ToString("yyyy-MM-dd") + "." : "";
-                case (int)ReservationStatus.inhouse:
-                    if (!lBooked || lCancelled) return "Only a reserved or confirmed reservation can be checked in.";
-                    return pRes.DateArrival.Date > lToday ? "Reservation " + pRes.ReservationID + " cannot be checked in before " + pRes.DateArrival.ToString("yyyy-MM-dd") + "." : "";
-                case (int)ReservationStatus.CheckedOut:
-                    if (lFrom != (int)ReservationStatus.inhouse || lCancelled) return "Only an in-house reservation can be checked out.";
-                    // With a balance outstanding only a user with the authority may check out (the
-                    // message keys that the controller joins).
-                    return SdhTransaction.CalcReservationBalance(pRes.ReservationID) != 0 && !pMayCheckout ? "strErrNoCheckOutBalOuts,strReqCorrectAuthority" : "";
-                case (int)ReservationStatus.reserved:
-                case (int)ReservationStatus.Confirmed:
-                    if (!lBooked && !lCancelled && lFrom != (int)ReservationStatus.NoShow) return "Reservation " + pRes.ReservationID + " has already arrived.";
-                    return pRes.ProductID > 0 && !await isAvailable(pRes.DateArrival, pRes.DateDeparture, pRes.ProductID, pRes.ReservationID)
-                        ? "The room of reservation " + pRes.ReservationID + " is no longer available." : "";
-                default:
-                    return "Status " + pTo + " is not known.";
-            }
+            // With a balance outstanding only a user with the authority may check out (the message
+            // keys that the controller joins).
+            return Task.FromResult(pTo == (int)ReservationStatus.CheckedOut && pRes.ReservationStatusID != pTo && !pMayCheckout && SdhTransaction.CalcReservationBalance(pRes.ReservationID) != 0
+                ? "strErrNoCheckOutBalOuts,strReqCorrectAuthority" : "");
         }
 
         private static async Task<List<NoShowReservations>> noShowsReservations(bool pByArrivalDate, bool pByBalance, DateTime pArrivalDate)

@@ -420,9 +420,14 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// The invoice layout of the venue.
+        /// The invoice layout of the venue, loaded on first use.
         /// </summary>
-        public static SdhInvoiceLayoutModel InvoiceLayout { get; set; }
+        public static SdhInvoiceLayoutModel InvoiceLayout
+        {
+            get { return mInvoiceLayout ?? (mInvoiceLayout = SdhInvoiceLayout.Load()); }
+            set { mInvoiceLayout = value; }
+        }
+        private static SdhInvoiceLayoutModel mInvoiceLayout;
 
         /// <summary>
         /// The contact types of the lookup list.
