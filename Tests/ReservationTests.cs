@@ -239,7 +239,9 @@ namespace Tests
         [Fact]
         public async Task SavedChargesCarryTheirRateLevies()
         {
-            // A rate of 110 a night in April 2027 with a fixed levy of 10 a night in it.
+            // The levy lines are made for the active venue; a rate of 110 a night in April 2027
+            // with a fixed levy of 10 a night in it.
+            SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1 };
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
                 DB.CreateCommand("INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType) VALUES (71,'Chalets',0);" +

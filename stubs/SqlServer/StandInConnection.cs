@@ -63,6 +63,9 @@ namespace SqlServerStandIn
             Directory.CreateDirectory(folder);
             mInner = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, Pooling = false }.ToString());
             mInner.Open();
+            // A statement that another connection's write holds up waits for it, as on the server
+            // (the sequences' own updates included).
+            SQLitePCL.raw.sqlite3_busy_timeout(mInner.Handle, 30000);
             using (SqliteCommand journal = mInner.CreateCommand())
             {
                 // Readers and a writer then do not wait for each other.

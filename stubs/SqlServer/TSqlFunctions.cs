@@ -270,9 +270,10 @@ namespace SqlServerStandIn
             try
             {
                 raw.sqlite3_bind_text(statement, 1, pSequence);
-                if (raw.sqlite3_step(statement) != raw.SQLITE_ROW)
+                rc = raw.sqlite3_step(statement);
+                if (rc != raw.SQLITE_ROW)
                 {
-                    throw new InvalidOperationException("SQL Server stand-in: no sequence " + pSequence);
+                    throw new InvalidOperationException(rc == raw.SQLITE_DONE ? "SQL Server stand-in: no sequence " + pSequence : "SQL Server stand-in: sequence " + pSequence + ": " + raw.sqlite3_errmsg(db).utf8_to_string());
                 }
                 return raw.sqlite3_column_int64(statement, 0);
             }
