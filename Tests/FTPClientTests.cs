@@ -167,7 +167,7 @@ namespace Tests
             File.Delete(Path.Combine(surveys, "12_20260105.csv"));
         }
 
-        [Fact(Skip = "Needs SdlCache.GetSharedTableName and its lookups, SdlReferal.GetName, SdlReservationType.GetName and SdlCountry.GetCountryString (issue 10)")]
+        [Fact]
         public async Task TheVenuesStaysForASurveyGoToTheSurveyServerWithTheirSize()
         {
             BelraBex.SdlCache.ActiveVenue = new Infrastructure.Common.Models.SdlVenueInfoModel { VenueID = 12 };

@@ -49,7 +49,7 @@ namespace Tests
             }
         }
 
-        [Fact(Skip = "Needs the bodies of SdhPosTab (issue 14), SdhTransaction.SaveNew and AddGratuity (issue 13, saving ZapperID) and SdlCache.ActiveVenue (issue 10)")]
+        [Fact]
         public async Task APaymentMadeOnZapperForATabIsBookedOnItAndClosesIt()
         {
             SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 12, InterfaceUserID = 1, ZapperMerchantID = 3301, ZapperSiteID = 77, ZapperKey = Guid.NewGuid() };
@@ -67,7 +67,8 @@ namespace Tests
                 string payment = "[{\"paymentReference\":\"ZP-501-1\",\"invoiceExternalReference\":\"Table_4\",\"paymentUTCDate\":\"2026-01-05T19:30:00\",\"tenderedAmount\":15000,\"tipAmount\":1500,\"invoicedAmount\":15000,\"currencyISOCode\":\"ZAR\",\"status\":1}]";
                 (await standIn.PostAsync(mStandIn + "/Zapper/business/api/v1/merchants/3301/sites/77/payments?externalReference=Table_4", new StringContent(payment, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
 
-                SdhTransactionModel booked = await SuhZapperInterFace.GetZapperPayments(77, 501);
+                // Each call waits the code's own minute before it looks; bounded here.
+                SdhTransactionModel booked = await SuhZapperInterFace.GetZapperPayments(77, 501).WaitAsync(TimeSpan.FromSeconds(90));
 
                 Assert.True(booked.Saved);
                 Assert.Equal("ZP-501-1", booked.ZapperID);
@@ -79,7 +80,7 @@ namespace Tests
                 Assert.Equal(1, tab.Closed_UserID);
 
                 // The payment is booked once: a second look finds it already filed.
-                Assert.Null(await SuhZapperInterFace.GetZapperPayments(77, 501));
+                Assert.Null(await SuhZapperInterFace.GetZapperPayments(77, 501).WaitAsync(TimeSpan.FromSeconds(90)));
             }
             finally
             {

@@ -599,11 +599,12 @@ namespace BelraBex
         /// </summary>
         public static async Task AddGratuity(SdhTransactionModel pPayment, decimal pAmount)
         {
-            // The tip comes in with the payment pPayment, for the payment's user: a line of the
-            // same payment type beside it, linked to it.
+            // The tip comes in with the payment pPayment, whose amount holds it, and is owed on to
+            // the payment's user: a line of the same payment type beside it that gives the tip
+            // back to the tab, so a tab paid in full with a tip stands at nil.
             SdhTransactionModel lTip = new SdhTransactionModel(pPayment.VenueID, TransactionTypes.DayEnd)
             {
-                PaymentTypeID = pPayment.PaymentTypeID, Amount = -Math.Abs(pAmount), Quantity = 1, PosTabID = pPayment.PosTabID, ReservationID = pPayment.ReservationID,
+                PaymentTypeID = pPayment.PaymentTypeID, Amount = Math.Abs(pAmount), Quantity = 1, PosTabID = pPayment.PosTabID, ReservationID = pPayment.ReservationID,
                 AccountID = pPayment.AccountID, ContactID = pPayment.ContactID, UserID = pPayment.UserID, Tip_UserID = pPayment.Tip_UserID > 0 ? pPayment.Tip_UserID : pPayment.UserID,
                 DateEffective = Methods.GetCurrentDate(), BankDate = Methods.GetCurrentDate(), DateCreated = Methods.GetCurrentDate(), TerminalID = pPayment.TerminalID,
                 POSTerminalID = pPayment.POSTerminalID, Comments = "Gratuity", RevenueCentreID = pPayment.RevenueCentreID
@@ -800,6 +801,7 @@ namespace BelraBex
             col("StockUpdated", DbType.Boolean, M => M.StockUpdated, (M, V) => M.StockUpdated = toBool(V)),
             col("StockExcluded", DbType.Boolean, M => M.StockExcluded, (M, V) => M.StockExcluded = toBool(V)),
             col("IsStockProcessed", DbType.Boolean, M => M.IsStockProcessed, (M, V) => M.IsStockProcessed = toBool(V)),
+            col("ZapperID", DbType.String, M => M.ZapperID, (M, V) => M.ZapperID = toStr(V)),
         };
 
         /// <summary>

@@ -37,7 +37,7 @@ namespace Infrastructure.Common.Models
         public short Child2 { get; set; }
         public short Child3 { get; set; }
         public int CommTransID { get; set; }
-        public string Comments { get; set; }
+        public string Comments { get; set; } = string.Empty;
         public bool CommissionPaid { get; set; }
         public int ConfResID { get; set; }
         public int ContactID { get; set; }
