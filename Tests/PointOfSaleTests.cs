@@ -229,5 +229,56 @@ namespace Tests
             Assert.True(await TabletPOSInterface.SavePOSRestaurants(new List<POSRestaurant> { terrace }));
             Assert.Equal("Roof terrace", Assert.Single(await TabletPOSInterface.LoadPOSRestaurants(), R => R.TabletPOSCode == "T46").TabletPOSName);
         }
+        [Fact]
+        public async Task AStandalonePosDownloadsTheUsersAndTheCountriesWithTheirDivisions()
+        {
+            await execute("INSERT INTO SlCountries (CountryID,Name) VALUES (4801,'Malawi 48'),(4802,'Zambia 48')");
+            await execute("INSERT INTO GarletorProvinces (ProvinceID,Name,CountryID) VALUES (4811,'Central 48',4801),(4812,'Southern 48',4801)");
+            await execute("INSERT INTO SdUsers (UserID,FirstName,LastName,Username,IsActive) VALUES (4820,'Grace','Banda 48','grace48',1),(4821,'Old','User 48','old48',0)");
+            SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 48 };
+            try
+            {
+                using HttpClient client = mFactory.CreateClient();
+                string path = WEBAPI.Program.PathBase + "/";
+                List<SdlCountryModel> countries = JsonConvert.DeserializeObject<List<SdlCountryModel>>(await client.GetStringAsync(path + "GetPOSCountries")).Where(C => C.Name.EndsWith(" 48")).ToList();
+                Assert.Equal(new[] { "Malawi 48", "Zambia 48" }, countries.Select(C => C.Name));
+                Assert.Equal(new[] { "Central 48", "Southern 48" }, countries[0].Divisions.Select(D => D.Name));
+                Assert.False(countries[1].HasDivisions);
+
+                SyncDownModel data = JsonConvert.DeserializeObject<SyncDownModel>(await client.GetStringAsync(path + "GetSyncDownData"));
+                Assert.Equal(2, data.Countries.Single(C => C.CountryID == 4801).Divisions.Count);
+                Assert.Equal("Grace Banda 48", Assert.Single(data.Users, U => U.UserID >= 4820 && U.UserID <= 4821).FullName);
+            }
+            finally
+            {
+                SdlCache.ActiveVenue = null;
+            }
+        }
+
+        [Fact]
+        public async Task OnlineOrderingModifiersAreSavedUnderTheirProductAndChanged()
+        {
+            using HttpClient client = mFactory.CreateClient();
+            string path = WEBAPI.Program.PathBase + "/";
+            StringContent json(object pBody) => new StringContent(JsonConvert.SerializeObject(pBody), System.Text.Encoding.UTF8, "application/json");
+            Assert.Equal("true", await (await client.PostAsync(path + "SaveOnlineOrderingModifiers", json(new[] { new SellingOptionsModel { Comment = "No onions", ProductID = 4900 }, new SellingOptionsModel { Comment = "Extra cheese", ProductID = 4900 } }))).Content.ReadAsStringAsync());
+            List<SellingOptionsModel> saved = JsonConvert.DeserializeObject<List<SellingOptionsModel>>(await client.GetStringAsync(path + "GetOnlineOrderingProductModifiers?pProductID=4900"));
+            Assert.Equal(new[] { "No onions", "Extra cheese" }, saved.Select(M => M.Comment));
+
+            saved[0].Comment = "No onions, no garlic";
+            Assert.Equal("true", await (await client.PostAsync(path + "SaveOnlineOrderingModifiers", json(new[] { saved[0] }))).Content.ReadAsStringAsync());
+            saved = JsonConvert.DeserializeObject<List<SellingOptionsModel>>(await client.GetStringAsync(path + "GetOnlineOrderingProductModifiers?pProductID=4900"));
+            Assert.Equal(new[] { "No onions, no garlic", "Extra cheese" }, saved.Select(M => M.Comment));
+        }
+
+        [Fact]
+        public async Task AReasonIsFoundInTheTableAndFieldNamed()
+        {
+            await execute("INSERT INTO SdlReservationReasons (ReservationReasonID,Description) VALUES (5001,'Flight delayed 50')");
+            using HttpClient client = mFactory.CreateClient();
+            string path = WEBAPI.Program.PathBase + "/CheckReasonExists?pTableName=SdlReservationReasons&pFieldName=Description&pReason=";
+            Assert.Equal("true", await client.GetStringAsync(path + "Flight%20delayed%2050"));
+            Assert.Equal("false", await client.GetStringAsync(path + "Flight%20delayed%2051"));
+        }
     }
 }
