@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using BelraBex;
 using BelraBex.ESD.Malawi;
 using DatabaseHandlers;
-using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -41,17 +40,9 @@ namespace Tests
             CommunicationWrapper.Configure(settings.GetSection("WebServices").GetChildren().ToDictionary(pSetting => pSetting.Key, pSetting => pSetting.Value));
         }
 
-        private static async Task execute(string pSQL, params object[] pValues)
+        private static Task execute(string pSQL, params object[] pValues)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pSQL);
-                for (int i = 0; i < pValues.Length; i++)
-                {
-                    DB.AddParameter("@P" + i, pValues[i] is string ? DbType.String : pValues[i] is decimal ? DbType.Decimal : pValues[i] is DateTime ? DbType.DateTime : pValues[i] is bool ? DbType.Boolean : DbType.Int32, pValues[i]);
-                }
-                await DB.ExecuteNonQuery();
-            }
+            return PointOfSaleTests.execute(pSQL, pValues);
         }
 
         private async Task<HttpStatusCode> keptStatus(string pRoute)

@@ -32,14 +32,14 @@ namespace Tests
             DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
         }
 
-        private static async Task execute(string pSQL, params object[] pValues)
+        internal static async Task execute(string pSQL, params object[] pValues)
         {
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
                 DB.CreateCommand(pSQL);
                 for (int i = 0; i < pValues.Length; i++)
                 {
-                    DB.AddParameter("@P" + i, pValues[i] is string ? DbType.String : pValues[i] is decimal ? DbType.Decimal : pValues[i] is bool ? DbType.Boolean : DbType.Int32, pValues[i]);
+                    DB.AddParameter("@P" + i, pValues[i] is string ? DbType.String : pValues[i] is decimal ? DbType.Decimal : pValues[i] is DateTime ? DbType.DateTime : pValues[i] is bool ? DbType.Boolean : DbType.Int32, pValues[i]);
                 }
                 await DB.ExecuteNonQuery();
             }
