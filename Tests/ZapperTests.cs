@@ -78,6 +78,13 @@ namespace Tests
                 SdhPosTabModel tab = await SdhPosTab.Load(501);
                 Assert.True(tab.Closed);
                 Assert.Equal(1, tab.Closed_UserID);
+                // The tip is owed on, so the tab stands at nil, and its docket is queued.
+                Assert.Equal(0m, await SuhZapperInterFace.GetTabBalanceFromDatabase(501));
+                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+                {
+                    DB.CreateCommand("SELECT COUNT(*) FROM SlipQueue WHERE PosTabID = 501");
+                    Assert.Equal(1, Convert.ToInt32(await DB.ExecuteScalar()));
+                }
 
                 // The payment is booked once: a second look finds it already filed.
                 Assert.Null(await SuhZapperInterFace.GetZapperPayments(77, 501).WaitAsync(TimeSpan.FromSeconds(90)));
