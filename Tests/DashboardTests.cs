@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using BelraBex;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Lordalia.Api.Services.Models.Manager;
@@ -74,7 +75,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// The answer of the cloud API's Dashboard/pRoute for the venue's session.
+        /// The answer of the cloud API's Dashboard/pRoute for the venue's session (a string as text).
         /// </summary>
         private async Task<JToken> Dashboard(string pRoute, string pBody = null)
         {
@@ -86,10 +87,10 @@ namespace Tests
             HttpResponseMessage response = await mApi.CreateClient().SendAsync(request);
             string text = await response.Content.ReadAsStringAsync();
             Assert.True(response.IsSuccessStatusCode, text);
-            return JToken.Parse(text);
+            return response.Content.Headers.ContentType?.MediaType == "text/plain" ? new JValue(text) : JToken.Parse(text);
         }
 
-        private static int[] Ints(JToken pList, string pName)
+        private static int[] Ints(System.Collections.Generic.IEnumerable<JToken> pList, string pName)
         {
             return pList.Select(T => (int)T[pName]).ToArray();
         }
@@ -191,6 +192,94 @@ namespace Tests
             Assert.Equal(new[] { 1630 }, Ints(await Dashboard("GetIncompleteStockTakes?pDate=2026-05-31"), "scheduleID"));
             Assert.Equal(new[] { 1630 }, Ints(await Dashboard("GetExpiryRates?pDate=2026-05-31"), "rateNameID"));
             Assert.Equal(new[] { 1631, 1630 }, Ints(await Dashboard("GetDashboardDayEnds"), "dayEndID").Take(2));
+        }
+
+        [Fact]
+        public async Task ReservationsByStatusUninvoicedRevenueDepositsAndAlertsOfAMonth()
+        {
+            // In August 2031: an active out stay (charged 500, a deposit of 200 in day end 1650),
+            // an in-house one (300 invoiced, wine of 50 not), a checked-out one (100), a provisional
+            // and a confirmed one with nothing charged; an account's payment of 1000 of which 600
+            // is allocated and one of 300 allocated in full.
+            await Rows("DELETE FROM SdlReservationStatuses WHERE ReservationStatusID IN (0,1,2,3,4);INSERT INTO SdlReservationStatuses (ReservationStatusID,Description) VALUES (0,'Provisional'),(1,'Confirmed'),(2,'In house'),(3,'Checked out'),(4,'Active out');" +
+                "INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType,IsActive,IsGhostRoom) VALUES (1650,'Suite',0,1,0),(1651,'Bar',1,1,0);" +
+                "INSERT INTO SdlProducts (ProductID,Name,ProductTypeID,IsActive,StockItem,CostPrice) VALUES (1650,'S1',1650,1,0,0),(1651,'S2',1650,1,0,0),(1655,'Wine',1651,1,1,0);" +
+                "INSERT INTO SdContacts (ContactID,FirstName,LastName) VALUES (1650,'Ann','Lee');INSERT INTO SdAccounts (AccountID,Name) VALUES (1650,'Acme');INSERT INTO SdlPaymentTypes (PaymentTypeID,Name) VALUES (1650,'EFT');" +
+                "INSERT INTO SdSalesRecon (SalesReconID,SalesReconDate) VALUES (1650,'2031-08-01 00:00:00.000'),(1651,'2031-08-02 00:00:00.000');" +
+                "INSERT INTO SdReservations (ReservationID,ContactID,ProductID,ReservationTypeID,DateArrival,DateDepart,ReservationStatusID,RateTotal) VALUES " +
+                "(1650,1650,1650,1650,'2031-08-01 00:00:00.000','2031-08-03 00:00:00.000',4,500),(1651,1650,1651,1650,'2031-08-02 00:00:00.000','2031-08-05 00:00:00.000',2,350),(1652,1650,1650,1651,'2031-08-03 00:00:00.000','2031-08-04 00:00:00.000',3,100)," +
+                "(1653,1650,1651,1650,'2031-08-10 00:00:00.000','2031-08-11 00:00:00.000',0,80),(1654,1650,1651,1651,'2031-08-20 00:00:00.000','2031-08-21 00:00:00.000',1,0);" +
+                "INSERT INTO SdTransactions (TransactionID,ReservationID,ProductID,ProductTypeType,PaymentTypeID,AccountID,Amount,Tax1,DateEffective,DateCreated,SalesReconID,Cancel_TransactionID,IsDeposit) VALUES " +
+                "(1650,1650,1650,0,NULL,NULL,500,65,'2031-08-01 00:00:00.000',NULL,1650,NULL,0),(1651,1650,NULL,NULL,1650,NULL,-200,NULL,'2031-08-01 00:00:00.000',NULL,1650,NULL,1)," +
+                "(1652,1651,1651,0,NULL,NULL,300,0,'2031-08-02 00:00:00.000',NULL,1651,NULL,0),(1653,1651,1655,1,NULL,NULL,50,0,'2031-08-02 00:00:00.000',NULL,1651,NULL,0),(1654,1652,1650,0,NULL,NULL,100,0,'2031-08-03 00:00:00.000',NULL,1651,NULL,0)," +
+                "(1655,NULL,NULL,NULL,1650,1650,-1000,NULL,'2031-08-05 00:00:00.000','2031-08-05 00:00:00.000',NULL,NULL,0),(1656,NULL,NULL,NULL,1650,1650,-300,NULL,'2031-08-05 00:00:00.000','2031-08-05 00:00:00.000',NULL,NULL,0)," +
+                "(1657,1652,1655,1,NULL,NULL,999,0,'2031-08-03 00:00:00.000',NULL,1651,1,0);" +
+                "INSERT INTO SxInvoiceTransaction (TransactionID,Amount,IsCancelled,IsAllocated) VALUES (1652,300,0,0),(1655,-600,0,1),(1656,-300,0,1)");
+            SdlCache.ReservationStatuses = null;
+            SdlCache.ActiveVenue = null;
+
+            JToken all = await Dashboard("GetAllReservations?pStartDate=2031-08-01&pEndDate=2031-08-31");
+            Assert.Equal(new[] { "Provisional", "Confirmed", "In house", "Checked out", "Active out" }, all.Select(T => (string)T["reservationStatus"]));
+            Assert.Equal(new[] { 1, 1, 1, 1, 1 }, Ints(all, "count"));
+            JToken breakdown = await Dashboard("GetReservationsBreakdownData?pResType=1650&pStartDate=2031-08-01&pEndDate=2031-08-31");
+            Assert.Equal(new[] { 0, 2, 4 }, Ints(breakdown, "reservationStatusID"));
+            Assert.Equal(new[] { 80m, 350m, 500m }, breakdown.Select(T => (decimal)T["amount"]));
+
+            // What is not invoiced: of an active out or in-house stay its balance, of a checked-out one nothing.
+            JToken uninvoiced = await Dashboard("GetUnInvoicedCheckedOutResers?pStartDate=2031-09-01&pInclActiveOut=true&pInclInHouse=true&pInclCheckedOut=true");
+            JToken[] ours = uninvoiced.Where(T => (int)T["folio"] >= 1650 && (int)T["folio"] < 1660).ToArray();
+            Assert.Equal(new[] { 1650, 1651, 1652 }, Ints(ours, "folio"));
+            Assert.Equal(new[] { 300m, 50m, 0m }, ours.Select(T => (decimal)T["amount"]));
+            Assert.Equal("Ann Lee", (string)ours[0]["guestName"]);
+            Assert.Equal(new[] { 1650 }, Ints((await Dashboard("GetUnInvoicedCheckedOutResers?pStartDate=2031-09-01&pInclActiveOut=true&pInclInHouse=false&pInclCheckedOut=false")).Where(T => (int)T["folio"] >= 1650 && (int)T["folio"] < 1660), "folio"));
+
+            JToken revenue = await Dashboard("GetRevenueSummary?pProductTypeID=0&pIncludeCommission=false&pStartDate=2031-08-01&pEndDate=2031-08-31");
+            Assert.Equal(new[] { 900m, 50m }, revenue["items"].Select(T => (decimal)T["amount"]));
+            Assert.Equal(950m, (decimal)revenue["total"]);
+            Assert.Equal(50m, (decimal)(await Dashboard("GetRevenueSummary?pProductTypeID=1651&pIncludeCommission=true&pStartDate=2031-08-01&pEndDate=2031-08-31"))["total"]);
+            Assert.Equal(835m, (decimal)(await Dashboard("GetRevenueSummaryData?pGross=false&pStartDate=2031-08-01&pEndDate=2031-08-31", "[1650]"))["total"]);
+
+            JToken deposits = await Dashboard("GetDepositAnalysis?pDayEndID=1650&pStartDate=2031-01-01&pEndDate=2031-01-01");
+            Assert.Equal(("EFT", 200m), ((string)deposits.Single()["name"], (decimal)deposits.Single()["amount"]));
+            Assert.Empty(await Dashboard("GetDepositAnalysis?pDayEndID=1651&pStartDate=2031-08-01&pEndDate=2031-08-31"));
+
+            // Day end 1651 is of the 2nd: one arrival, two rooms sold, its accommodation 400.
+            JToken stats = await Dashboard("GetDashboardStats?pDayEndID=1651&pStartDate=2031-01-01&pEndDate=2031-01-31&pIsGeneral=false");
+            Assert.Equal((1, 0, 2), ((int)stats["arrivals"], (int)stats["departures"], (int)stats["inHouse"]));
+            Assert.Equal((400m, 200m), ((decimal)stats["revenue"], (decimal)stats["adr"]));
+
+            JToken unallocated = (await Dashboard("GetUnAllocatedPaymentsExpenses?pStartDate=2031-08-01")).Single();
+            Assert.Equal((1655, "Acme", -400m), ((int)unallocated["transactionID"], (string)unallocated["companyName"], (decimal)unallocated["unallocatedAmount"]));
+
+            JToken alerts = await Dashboard("GetManagementAlerts?pStartDate=2031-08-01&pEndDate=2031-08-31");
+            Assert.Equal(new[] { 1, 1, 1, 1, 1 }, new[] { "activeOutReservations", "unprocessedProvisional", "zeroAccomBalanceReservations", "productsNoCostPrice", "unAllocatedPaymentsExpenses" }.Select(N => (int)alerts[N]));
+            Assert.Equal((await Dashboard("GetIncompleteStockTakes?pDate=2031-08-31")).Count(), (int)alerts["incompleteStockTakes"]);
+            Assert.Equal((await Dashboard("GetExpiryRates?pDate=2031-08-31")).Count(), (int)alerts["expiryRates"]);
+        }
+
+        [Fact]
+        public async Task TheVenuesCurrencyRoomTypesSuperUsersAndDashboardItems()
+        {
+            // A venue in euros; an active and an inactive room type and a bar; user 1660 holds
+            // every right there is, user 1661 one of them; two dashboard items.
+            await Rows("DELETE FROM SdVenues;INSERT INTO SdVenues (VenueID,Name,CurrencyNumber) VALUES (1660,'Dune Lodge',978);" +
+                "INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType,IsActive) VALUES (1660,'Loft',0,1),(1661,'Old wing',0,0),(1662,'Spa',1,1);" +
+                "INSERT INTO SdUsers (UserID,FirstName,LastName,Username) VALUES (1660,'Zoe','Admin','zoe'),(1661,'Zak','Clerk','zak');" +
+                "INSERT INTO SdlAppSecurities (AppSecurityID,Name) VALUES (1660,'Day end'),(1661,'Rates');" +
+                "INSERT INTO SxUserAppSecurity (UserID,AppSecurityID) SELECT 1660,AppSecurityID FROM SdlAppSecurities;INSERT INTO SxUserAppSecurity (UserID,AppSecurityID) VALUES (1661,1660);" +
+                "INSERT INTO SdlDashboardItems (DashboardItemID,Name,IsActive) VALUES (1660,'Arrivals',1),(1661,'Cash flow',0)");
+            SdlCache.ActiveVenue = null;
+            SdlCache.Users = null;
+
+            Assert.Equal("€", (string)await Dashboard("GetCurrencySymbol"));
+            JToken types = await Dashboard("GetRoomTypesSelection");
+            Assert.Contains(types, T => (int)T["id"] == 1660 && (string)T["text"] == "Loft");
+            Assert.DoesNotContain(types, T => (int)T["id"] == 1661 || (int)T["id"] == 1662);
+            JToken superUsers = await Dashboard("GetSuperUsers");
+            Assert.Contains(superUsers, T => (int)T["userID"] == 1660);
+            Assert.DoesNotContain(superUsers, T => (int)T["userID"] == 1661);
+            JToken items = await Dashboard("LoadAllDashboardItems");
+            Assert.Equal(new[] { ("Arrivals", true), ("Cash flow", false) }, items.Where(T => (int)T["dashboardItemID"] >= 1660).Select(T => ((string)T["name"], (bool)T["isActive"])));
         }
 
         [Fact]
