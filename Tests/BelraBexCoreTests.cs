@@ -54,6 +54,14 @@ namespace Tests
             return JsonConvert.DeserializeObject<T>(await client.GetStringAsync(WEBAPI.Program.PathBase + "/" + pRoute));
         }
 
+        private async Task<T> Post<T>(string pRoute, object pBody)
+        {
+            using HttpClient client = mFactory.CreateClient();
+            HttpResponseMessage answer = await client.PostAsync(WEBAPI.Program.PathBase + "/" + pRoute, new StringContent(JsonConvert.SerializeObject(pBody), System.Text.Encoding.UTF8, "application/json"));
+            Assert.True(answer.IsSuccessStatusCode, await answer.Content.ReadAsStringAsync());
+            return JsonConvert.DeserializeObject<T>(await answer.Content.ReadAsStringAsync());
+        }
+
         private static async Task AddVenue(int pVenueID, string pName, string pSupportType, string pVenueSupport)
         {
             await Run("DELETE FROM SdVenues");
@@ -172,11 +180,11 @@ namespace Tests
             Assert.Equal(new DateTime(2026, 3, 15), birthday.Date);
             Assert.Equal(5, Assert.Single(await Get<List<AnniversariesStruct>>("GetAnniversaries?pStartDate=2026-12-20&pEndDate=2027-01-10")).ContactID);
 
-            SdlReferalModel referal = await SdlReferal.Save(new SdlReferalModel { Name = "Walk-in" });
+            SdlReferalModel referal = await Post<SdlReferalModel>("SaveReferal", new SdlReferalModel { Name = "Walk-in" });
             Assert.Equal("Walk-in", SdlReferal.GetName(referal.ReferalID));
-            SdlReservationTypeModel resType = await SdlReservationType.Save(new SdlReservationTypeModel { Code = "FIT", Name = "Free traveller", IsActive = true });
+            SdlReservationTypeModel resType = await Post<SdlReservationTypeModel>("SaveReservationType", new SdlReservationTypeModel { Code = "FIT", Name = "Free traveller", IsActive = true });
             resType.Name = "Independent traveller";
-            await SdlReservationType.Save(resType);
+            Assert.Equal(resType.ReservationTypeID, (await Post<SdlReservationTypeModel>("SaveReservationType", resType)).ReservationTypeID);
             Assert.Equal("Independent traveller", SdlReservationType.GetName(resType.ReservationTypeID));
         }
 
@@ -188,12 +196,8 @@ namespace Tests
             string note = JsonConvert.SerializeObject(new SdlNoteModel { Description = "Call the guest", UserID = 21, DueDate = new DateTime(2026, 6, 1) });
             HttpResponseMessage answer = await client.PostAsync(WEBAPI.Program.PathBase + "/SaveNote?pActiveUserID=22", new StringContent(note, System.Text.Encoding.UTF8, "application/json"));
             Assert.True(JsonConvert.DeserializeObject<bool>(await answer.Content.ReadAsStringAsync()));
-            DataTable rows = SdlCache.GetDataTable(await SdlCache.GetDataSet("SELECT Description, UserID, UserCreatedID, DueDate FROM SdNotes", "", null));
-            DataRow row = Assert.Single(rows.AsEnumerable());
-            Assert.Equal("Call the guest", row[0]);
-            Assert.Equal(21, Convert.ToInt32(row[1]));
-            Assert.Equal(22, Convert.ToInt32(row[2]));
-            Assert.Equal(new DateTime(2026, 6, 1), Convert.ToDateTime(row[3]));
+            EmployeeTaskNotes saved = Assert.Single(await Get<List<EmployeeTaskNotes>>("GetAllEmployeeTaskNotes?pUserID=21&pTypeID=OWN&pDate=0001-01-01"));
+            Assert.Equal(("Call the guest", 21, 22, new DateTime(2026, 6, 1)), (saved.Description, saved.UserID, saved.UserCreatedID, saved.DueDate));
         }
 
         [Fact]
