@@ -25,7 +25,7 @@ namespace Tests
     /// The core of the business logic through the property server: the venue, users and rights,
     /// the activity log, lookups, backups, database scripts and e-mail.
     /// </summary>
-    public class BelraBexCoreTests : IClassFixture<DatabaseTests.PropertyServer>
+    public class BelraBexCoreTests : IClassFixture<DatabaseTests.PropertyServer>, IDisposable
     {
         private readonly DatabaseTests.PropertyServer mFactory;
 
@@ -37,6 +37,20 @@ namespace Tests
             SdlCache.ActiveVenue = null;
             SdlCache.Users = null;
             SdlCache.LuLookupTitles = null;
+        }
+
+        /// <summary>
+        /// No venue of this class is left for the tests of the others to load (the reports show
+        /// the loaded venue's currency).
+        /// </summary>
+        public void Dispose()
+        {
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("DELETE FROM SdVenues");
+                DB.ExecuteNonQuery().Wait();
+            }
+            SdlCache.ActiveVenue = null;
         }
 
         private static async Task Run(string pSQL)

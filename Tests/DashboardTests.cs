@@ -270,8 +270,16 @@ namespace Tests
                 "INSERT INTO SdlDashboardItems (DashboardItemID,Name,IsActive) VALUES (1660,'Arrivals',1),(1661,'Cash flow',0)");
             SdlCache.ActiveVenue = null;
             SdlCache.Users = null;
-
-            Assert.Equal("€", (string)await Dashboard("GetCurrencySymbol"));
+            try
+            {
+                Assert.Equal("€", (string)await Dashboard("GetCurrencySymbol"));
+            }
+            finally
+            {
+                // The reports of other tests show no venue's currency.
+                await Rows("DELETE FROM SdVenues WHERE VenueID=1660");
+                SdlCache.ActiveVenue = null;
+            }
             JToken types = await Dashboard("GetRoomTypesSelection");
             Assert.Contains(types, T => (int)T["id"] == 1660 && (string)T["text"] == "Loft");
             Assert.DoesNotContain(types, T => (int)T["id"] == 1661 || (int)T["id"] == 1662);

@@ -25,7 +25,7 @@ namespace Tests
     /// The property server's calls of the company's web services, answered by the stand-in of
     /// stubs/WebServices started here on a free port.
     /// </summary>
-    public class WebServicesTests : IClassFixture<WebServicesTests.Services>
+    public class WebServicesTests : IClassFixture<WebServicesTests.Services>, IDisposable
     {
         /// <summary>
         /// The web services' stand-in, and the property server with its settings WebServices:*
@@ -65,6 +65,20 @@ namespace Tests
             IConfiguration settings = pServices.Services.GetRequiredService<IConfiguration>();
             DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
             CommunicationWrapper.Configure(settings.GetSection("WebServices").GetChildren().ToDictionary(pSetting => pSetting.Key, pSetting => pSetting.Value));
+        }
+
+        /// <summary>
+        /// No venue of this class is left for the tests of the others to load (the reports show
+        /// the loaded venue's currency).
+        /// </summary>
+        public void Dispose()
+        {
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("DELETE FROM SdVenues");
+                DB.ExecuteNonQuery().Wait();
+            }
+            SdlCache.ActiveVenue = null;
         }
 
         [Fact]
