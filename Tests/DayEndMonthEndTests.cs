@@ -80,7 +80,7 @@ namespace Tests
             Assert.False(await DBUtils.Exists("SdTransactions", "WHERE MonthEndID=5"));
         }
 
-        [Fact(Skip = "Needs the stored procedures UpdateReconBalances and GetLedgerTransactions of issue 11, which main has")]
+        [Fact]
         public async Task DayEndClosesTheDaysPaymentsIntoTheDepositLedgerAndIsReversed()
         {
             // The other tests' rows are dated after this day.
