@@ -103,6 +103,25 @@ namespace Tests
         }
 
         [Fact]
+        public async Task AccountingSummaryTellsARefundedDepositFromADaysCharge()
+        {
+            await Run("INSERT INTO SdSalesRecon (SalesReconID, SalesReconDate) VALUES (1101, '2026-03-01 23:00'), (1102, '2026-03-02 23:00')");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, ReservationID, DateEffective, DateCreated, SalesReconID, InternalGuid) VALUES (1111, -200, 1, 1120, '2026-03-20', '2026-03-01 09:00', 1101, '6f1c2a9e-0d3b-4e61-9a57-2b8f0c4d7e11')");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, ReservationID, DateEffective, DateCreated, DateChanged, SalesReconID, Refund_TransactionID) VALUES (1112, 50, 1, 1120, '2026-03-02', '2026-03-02 10:00', '2026-03-02 11:00', 1102, 1111)");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, ProductID, ReservationID, DateEffective, DateCreated, SalesReconID) VALUES (1113, 80, 10, 1120, '2026-03-02', '2026-03-02 12:00', 1102)");
+
+            using HttpClient client = mFactory.CreateClient();
+            AccountingExportStruct summary = await Get<AccountingExportStruct>(client, "GetAcountingSummaryData?pType=4&pReconID=1102");
+            Assert.Equal(new[] { 1112, 1113 }, summary.Transactions.Select(t => t.TransactionID));
+            AccountingTransStruct refund = summary.Transactions[0];
+            Assert.True(refund.IsReFund && refund.OrigTranIsDeposit);
+            Assert.Equal(new Guid("6f1c2a9e-0d3b-4e61-9a57-2b8f0c4d7e11"), refund.OrigTranGUID);
+            Assert.Equal(new DateTime(2026, 3, 2, 11, 0, 0), refund.DateChanged);
+            Assert.False(summary.Transactions[1].OrigTranIsDeposit);
+            Assert.Equal(new DateTime(2026, 3, 1, 23, 0, 0), summary.PrevReconDate);
+        }
+
+        [Fact]
         public async Task MonthEndChecksStopAtWhatHoldsTheMonthOpen()
         {
             using HttpClient client = mFactory.CreateClient();

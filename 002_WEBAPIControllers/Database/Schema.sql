@@ -2494,7 +2494,10 @@ GO
 -- are the callers' (the range is by day end). Columns in the order that the summaries read them:
 -- the transaction, its day ends in the ledgers, the refunded original (Refund_TransactionID),
 -- the GL code of its expense type, payment type, levy or category, the debtor's or guest's name,
--- the credit note, return and tax, the invoice, the revenue centre and its GL code.
+-- the credit note, return and tax, the invoice, the revenue centre and its GL code; then of the
+-- original (the refunded transaction, else the transaction itself, as a reversal undoes it):
+-- whether it was a deposit (a reservation's, taking effect after the day end that closed it) and
+-- its GUID in the accounting system.
 CREATE PROCEDURE [dbo].[GetAccountingSummaryTransactions]
     @StartSalesReconID INT,
     @SalesReconID INT,
@@ -2520,9 +2523,12 @@ BEGIN
              ELSE (SELECT ISNULL(C.FirstName, '') + ' ' + ISNULL(C.LastName, '') FROM SdContacts C WHERE C.ContactID = T.ContactID) END AS DebtorName,
         T.CreditNote_InvoiceID, T.CreditNotePaid, T.ReturnedDate, T.Tax, T.Tax1Perc, T.Tax1_TaxID, T.BankDate, T.InvoiceID, T.RevenueCentreID,
         (SELECT TOP 1 CAST(G.GLAccount AS NVARCHAR(255)) FROM SdlGLCodes G WHERE G.PosRevenueID = T.RevenueCentreID) AS RevenueCentreGLCode, O.Reversed_SalesReconID AS OrigTranReversed_SalesReconID,
-        (SELECT R.SalesReconDate FROM SdSalesRecon R WHERE R.SalesReconID = O.SalesReconID) AS OrigTranCloseDate
+        (SELECT R.SalesReconDate FROM SdSalesRecon R WHERE R.SalesReconID = O.SalesReconID) AS OrigTranCloseDate,
+        CAST(CASE WHEN OT.ReservationID > 0 AND OT.DateEffective > ISNULL((SELECT R.SalesReconDate FROM SdSalesRecon R WHERE R.SalesReconID = OT.SalesReconID), @SalesReconDate) THEN 1 ELSE 0 END AS BIT) AS OrigTranIsDeposit,
+        T.DateChanged, OT.InternalGuid AS OrigTranGUID
     FROM SdTransactions T
     LEFT JOIN SdTransactions O ON O.TransactionID = T.Refund_TransactionID
+    LEFT JOIN SdTransactions OT ON OT.TransactionID = ISNULL(T.Refund_TransactionID, T.TransactionID)
     LEFT JOIN SdlPaymentTypes PT ON PT.PaymentTypeID = T.PaymentTypeID
     WHERE (T.SalesReconID BETWEEN @StartSalesReconID AND @SalesReconID OR T.Reversed_SalesReconID BETWEEN @StartSalesReconID AND @SalesReconID)
       AND (@LedgerID NOT IN (1, 2, 3) OR @LedgerID = CASE WHEN ISNULL(T.Debtors_DayEnd, 0) > 0 AND T.Debtors_DayEnd <= @SalesReconID THEN 2 WHEN ISNULL(T.InHouse_DayEnd, 0) > 0 AND T.InHouse_DayEnd <= @SalesReconID THEN 1 ELSE 3 END)
