@@ -210,13 +210,16 @@ namespace Tests
         }
 
         [Fact]
-        public async Task PastelSageExportWritesTheExportsReceipts()
+        public async Task PastelSageExportWritesTheExportsReceiptsAndInvoices()
         {
             await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) VALUES (31, 'Card', 0)");
             await Run("INSERT INTO SdAccounts (AccountID, NAME, AccountNumber) VALUES (33, 'Acme', 'ACM01')");
             await Run("INSERT INTO SdlGLCodes (GLCodeID, PaymentTypeID, GLAccount) VALUES (35, 31, '8400')");
             await Run("INSERT INTO SdlAccountingExports (AccountingExportID, DateClosed) VALUES (30, '2019-03-03')");
             await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, AccountID, Quantity, DateEffective, DateCreated, BankDate, Pastel_ExportID) VALUES (301, -115, 31, 33, 1, '2019-03-02', '2019-03-02', '2019-03-02', 30)");
+            await Run("INSERT INTO SdInvoices (InvoiceID, AccountID, IssueDate, DateCreated, Pastel_ExportID) VALUES (34, 33, '2019-03-01', '2019-03-01', 30)");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, UnitPrice, Tax1, Tax1Perc, ProductID, AccountID, Quantity, DateEffective, DateCreated, Pastel_ExportID, InvoiceID) VALUES (302, 230, 115, 30, 15, 10, 33, 2, '2019-03-01', '2019-03-01', 30, 34)");
+            await Run("INSERT INTO SxInvoiceTransaction (InvoiceID, TransactionID, Amount, IsCancelled, IsAllocated, DateCreated) VALUES (34, 302, 230, 0, 0, '2019-03-01')");
 
             using HttpClient client = mFactory.CreateClient();
             HttpResponseMessage answer = await client.GetAsync(WEBAPI.Program.PathBase + "/ExportToPastelSage?pExportID=30&pAccountingType=3&pSummary=false");
@@ -229,6 +232,12 @@ namespace Tests
                 Assert.Equal(new[] { "02/03/2019", "D", "ACM01" }, receipt.Skip(1).Take(3));
                 Assert.Equal("-115", receipt[6]);
                 Assert.Equal("8400", receipt[11]);
+            }
+            using (var zip = new System.IO.Compression.ZipArchive(new System.IO.MemoryStream(zipped)))
+            {
+                string[] sale = new System.IO.StreamReader(zip.Entries.Single(e => e.Name.Contains("Sales")).Open()).ReadToEnd().Trim().Split(',').Select(f => f.Trim('"')).ToArray();
+                Assert.Equal(new[] { "01/03/2019", "D", "ACM01", "34" }, sale.Skip(1).Take(4));
+                Assert.Equal(new[] { "230", "30" }, new[] { sale[6], sale[8] });
             }
         }
 

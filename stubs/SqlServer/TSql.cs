@@ -740,7 +740,18 @@ namespace SqlServerStandIn
                 {
                     Condition(pTokens, i, "EXISTS (SELECT 1 " + rest + ")");
                 }
-                for (int j = 0; j + 2 < pTokens.Count; j++)
+                // A.c is replaced only in the SELECT that holds the APPLY: in its parentheses, else in its statement.
+                int scope = i, scopeEnd = i, depth = 0;
+                while (scope > 0 && !(depth == 0 && (pTokens[scope - 1].Value == "(" || pTokens[scope - 1].Value == ";")))
+                {
+                    scope--;
+                    depth += pTokens[scope].Value == ")" ? 1 : pTokens[scope].Value == "(" ? -1 : 0;
+                }
+                for (depth = 0; scopeEnd < pTokens.Count && !(depth == 0 && (pTokens[scopeEnd].Value == ")" || pTokens[scopeEnd].Value == ";")); scopeEnd++)
+                {
+                    depth += pTokens[scopeEnd].Value == "(" ? 1 : pTokens[scopeEnd].Value == ")" ? -1 : 0;
+                }
+                for (int j = scope; j + 2 < scopeEnd; j++)
                 {
                     if (pTokens[j].Kind != Kind.Word || !string.Equals(pTokens[j].Value, alias, StringComparison.OrdinalIgnoreCase) || pTokens[j + 1].Value != "." || pTokens[j + 2].Kind != Kind.Word) continue;
                     string column = pTokens[j + 2].Value;
@@ -749,11 +760,31 @@ namespace SqlServerStandIn
                         if (!star) throw new NotSupportedException("APPLY " + alias + " has no column " + column);
                         expression = column;
                     }
+                    bool named = SelectItem(pTokens, j, j + 3);
                     pTokens.RemoveRange(j, 3);
-                    pTokens.Insert(j, T(Kind.Word, "(SELECT " + expression + " " + rest + " LIMIT 1)"));
+                    pTokens.Insert(j, T(Kind.Word, "(SELECT " + expression + " " + rest + " LIMIT 1)" + (named ? " AS " + column : string.Empty)));
+                    scopeEnd -= 2;
                 }
                 i = -1;
             }
+        }
+
+        /// <summary>
+        /// Whether the tokens pAt to pEnd stand alone, unnamed, as an item of a SELECT's list (so
+        /// that a replacement keeps the column's name).
+        /// </summary>
+        private static bool SelectItem(List<Token> pTokens, int pAt, int pEnd)
+        {
+            int previous = PreviousWord(pTokens, pAt - 1), next = NextWord(pTokens, pEnd);
+            if (previous < 0 || next >= pTokens.Count || !(pTokens[next].Value == "," || pTokens[next].Is("FROM"))) return false;
+            int depth = 0;
+            for (int k = previous; k >= 0; k--)
+            {
+                if (pTokens[k].Value == ")") depth++;
+                else if (pTokens[k].Value == "(" && depth-- == 0) return false;
+                else if (depth == 0 && (pTokens[k].Is("SELECT") || pTokens[k].Is("BY") || pTokens[k].Is("WHERE") || pTokens[k].Is("ON") || pTokens[k].Is("SET"))) return pTokens[k].Is("SELECT") && (pTokens[previous].Value == "," || k == previous || pTokens[previous].Is("DISTINCT"));
+            }
+            return false;
         }
 
         /// <summary>
