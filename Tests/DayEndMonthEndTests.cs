@@ -122,6 +122,40 @@ namespace Tests
         }
 
         [Fact]
+        public async Task ManagementSummaryTotalsTheDayEndsSalesAndPayments()
+        {
+            await Run("INSERT INTO SdSalesRecon (SalesReconID, SalesReconDate) VALUES (1201, '2026-05-01 23:00')");
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID, Name) VALUES (1210, 'Suites')");
+            await Run("INSERT INTO SdlProducts (ProductID, Name, ProductTypeID) VALUES (1211, 'Suite', 1210)");
+            await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) VALUES (1212, 'Voucher', 0)");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, Tax1, Quantity, ProductID, SalesReconID, DateEffective, DateCreated) VALUES (1221, 230, 30, 2, 1211, 1201, '2026-05-01', '2026-05-01'), (1222, 999, 0, 1, 1211, 1200, '2026-04-30', '2026-04-30')");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, Quantity, PaymentTypeID, SalesReconID, DateEffective, DateCreated, BankDate) VALUES (1223, -180, 1, 1212, 1201, '2026-05-01', '2026-05-01', '2026-05-01')");
+
+            using HttpClient client = mFactory.CreateClient();
+            string report = await client.GetStringAsync(WEBAPI.Program.PathBase + "/GenerateManagementBySummaryReport?pReconID=1201");
+            string[] cells = Newtonsoft.Json.Linq.JObject.Parse(report).SelectTokens("$..text").Select(t => (string)t).ToArray();
+            Assert.Equal(new[] { "Suites", "200.00", "30.00", "230.00" }, cells.SkipWhile(c => c != "Suites").Take(4));
+            Assert.Contains("-180.00", cells.SkipWhile(c => c != "Voucher"));
+            Assert.DoesNotContain("999.00", cells);
+        }
+
+        [Fact]
+        public async Task TaxMappingForPastelListsTheTaxesAndItemsNotLinked()
+        {
+            await Run("INSERT INTO SdlTaxes (TaxID, Name, Percentage, IsActive, RuleActive) VALUES (1301, 'VAT 1301', 15, 1, 1), (1302, 'Old tax', 10, 0, 0)");
+            await Run("INSERT INTO SdlPastelMappings (TaxID, Pastel_InternalID) VALUES (1301, 77)");
+
+            using HttpClient client = mFactory.CreateClient();
+            ResponseStruct answer = await Get<ResponseStruct>(client, "ValidateTaxMapping?pExportID=0&pAccountingSystem=1&pReportAccountingType=3");
+            Assert.False(answer.Result);
+            string[] missing = answer.MessageText.Split('\n');
+            Assert.Contains("Long Stay Tax", missing);
+            Assert.Contains("VAT 1301 - Long Stay", missing);
+            Assert.DoesNotContain("VAT 1301", missing);
+            Assert.DoesNotContain(missing, m => m.StartsWith("Old tax"));
+        }
+
+        [Fact]
         public async Task MonthEndChecksStopAtWhatHoldsTheMonthOpen()
         {
             using HttpClient client = mFactory.CreateClient();

@@ -1151,6 +1151,7 @@ CREATE TABLE [dbo].[SdTransactions] (
     [IsDeposit] bit NULL DEFAULT ((0)),
     [IsIncome] bit NULL DEFAULT ((0)),
     [IsLongStay] bit NULL DEFAULT ((0)),
+    [IsPOSPrinted] bit NULL DEFAULT ((0)),
     [IsPostedToNightsBridge] bit NULL DEFAULT ((0)),
     [IsStockProcessed] bit NULL DEFAULT ((0)),
     [IsTransferred] bit NULL DEFAULT ((0)),

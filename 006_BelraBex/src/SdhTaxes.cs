@@ -138,6 +138,14 @@ namespace BelraBex
             return lTaxes.Count > 0 ? lTaxes[0] : new TaxInfo();
         }
 
+        /// <summary>
+        /// Every tax, active or not.
+        /// </summary>
+        public static List<TaxInfo> GetAllTaxInfos()
+        {
+            return ToTaxInfos(SdhQuery.Rows("SELECT " + TaxColumns + " FROM SdlTaxes T WITH (NOLOCK) ORDER BY T.TaxID").GetAwaiter().GetResult());
+        }
+
         private static List<TaxInfo> ToTaxInfos(System.Data.DataTable pRows)
         {
             List<TaxInfo> lTaxes = new List<TaxInfo>();

@@ -314,10 +314,16 @@ namespace BelraBex
         /// </summary>
         public static Dictionary<int, SdhProductModel> ProductsDict { get; set; }
 
+        private static List<TaxInfo> mTaxes;
+
         /// <summary>
-        /// The venue's taxes.
+        /// The venue's taxes: those set, else those of the database as they stand.
         /// </summary>
-        public static List<TaxInfo> Taxes { get; set; }
+        public static List<TaxInfo> Taxes
+        {
+            get { return mTaxes ?? SdhTaxes.GetAllTaxInfos(); }
+            set { mTaxes = value; }
+        }
 
         /// <summary>
         /// The volumes that products are sold in.
