@@ -133,7 +133,8 @@ namespace Tests
 
             using HttpClient client = mFactory.CreateClient();
             string report = await client.GetStringAsync(WEBAPI.Program.PathBase + "/GenerateManagementBySummaryReport?pReconID=1201");
-            string[] cells = Newtonsoft.Json.Linq.JObject.Parse(report).SelectTokens("$..text").Select(t => (string)t).ToArray();
+            // The amounts without the currency symbol of the venue that the server holds.
+            string[] cells = Newtonsoft.Json.Linq.JObject.Parse(report).SelectTokens("$..text").Select(t => System.Text.RegularExpressions.Regex.Replace((string)t, @"^\D+ (?=-?\d)", "")).ToArray();
             Assert.Equal(new[] { "Suites", "200.00", "30.00", "230.00" }, cells.SkipWhile(c => c != "Suites").Take(4));
             Assert.Contains("-180.00", cells.SkipWhile(c => c != "Voucher"));
             Assert.DoesNotContain("999.00", cells);
@@ -322,6 +323,50 @@ namespace Tests
             using (var reader = new System.IO.StreamReader(zip.Entries.Single().Open()))
             {
                 return reader.ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(l => l.Substring(l.IndexOf(',') + 1)).ToArray();
+            }
+        }
+    }
+}
+
+namespace Tests
+{
+    /// <summary>
+    /// The accounting exports' Sage API, at the web services' stand-in.
+    /// </summary>
+    public class SageAccountingApiTests : IClassFixture<WebServicesTests.Services>
+    {
+        private readonly WebServicesTests.Services mServices;
+
+        public SageAccountingApiTests(WebServicesTests.Services pServices)
+        {
+            mServices = pServices;
+            IConfiguration settings = pServices.Services.GetRequiredService<IConfiguration>();
+            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+            Dictionary<string, string> services = settings.GetSection("WebServices").GetChildren().ToDictionary(s => s.Key, s => s.Value);
+            services["SageOne"] = pServices.StandIn.Urls.First() + "/SageOne";
+            Wrapper.CommunicationWrapper.Configure(services);
+        }
+
+        [Fact]
+        public async Task AccountCategoriesAreReadFromTheSageApiOfTheSettings()
+        {
+            SdlVenueInfoModel venue = SdlCache.ActiveVenue;
+            SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1, AccountID = 1, AccountingSystem = 1, PastelCompanyID = 4711 };
+            try
+            {
+                string route = Wrapper.CommunicationWrapper.ServiceURL("SageOne", "AccountCategory/Get?apikey=<SAGE_API_KEY>&companyid=4711");
+                using (HttpClient client = new HttpClient())
+                {
+                    (await client.PostAsync(route, new StringContent("{\"Results\":[{\"ID\":12,\"Description\":\"Sales\"},{\"ID\":13,\"Description\":\"Cost of sales\"}]}", Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+                }
+                string message = "";
+                List<AccountingCategory> categories = SdlAccountingExports.GetAccountCategories(ref message);
+                Assert.Equal("", message);
+                Assert.Equal(new[] { "12 Sales", "13 Cost of sales", "-1 Bank" }, categories.Select(c => c.ID + " " + c.Description));
+            }
+            finally
+            {
+                SdlCache.ActiveVenue = venue;
             }
         }
     }

@@ -622,7 +622,8 @@ namespace BelraBex
 
         static string mApikey = "<SAGE_API_KEY>";
         static string mSandboxApikey = "<SAGE_SANDBOX_API_KEY>";
-        static string mBaseUrl = "https://accounting.sageone.co.za/api/2.0.0/";
+        // The Sage accounting API: the service of the host's setting WebServices:SageOne.
+        static string mBaseUrl => Wrapper.CommunicationWrapper.ServiceURL("SageOne", "");
         static string mSandboxBaseUrl = "https://resellers.accounting.sageone.co.za/api/2.0.0/";
         private static string mBaseEvolutionUrl = "http://evolution-host.example:5000/freedom.core/hostagingtransactions/extensions/brilliantlinkimport/rest/import/";
 
