@@ -350,7 +350,6 @@ namespace Tests
         [Fact]
         public async Task AccountCategoriesAreReadFromTheSageApiOfTheSettings()
         {
-            SdlVenueInfoModel venue = SdlCache.ActiveVenue;
             SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1, AccountID = 1, AccountingSystem = 1, PastelCompanyID = 4711 };
             try
             {
@@ -366,7 +365,7 @@ namespace Tests
             }
             finally
             {
-                SdlCache.ActiveVenue = venue;
+                SdlCache.ActiveVenue = null;
             }
         }
     }
