@@ -88,11 +88,21 @@ namespace Tests
             await Run("INSERT INTO SdReservations (ReservationID) VALUES (52)");
             await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) VALUES (53, 'Deposit', 0)");
             await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, ReservationID, DateEffective, DateCreated, BankDate) VALUES (501, -80, 53, 52, '2018-06-20', '2018-06-02 10:00', '2018-06-02')");
-
-            await SdlMonthEnds.UpdateDayEndID(52, true, new DateTime(2018, 6, 2, 23, 0, 0), 1, false);
-            Assert.True(await DBUtils.Exists("SdTransactions", "WHERE TransactionID=501 AND SalesReconID=52"));
+            // A bar sale of a stock item whose stock is not yet taken off, after the last closing stock.
+            await Run("INSERT INTO SdClosingStockList (ClosingStockListID, DateCreated) VALUES (56, '2018-06-01 22:00')");
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID, Name, ProductTypeType, IsMiniBar) VALUES (54, 'Bar', @Type, 0)", ("@Type", (int)Infrastructure.Common.Enums.ProductPosGroupType.Category));
+            await Run("INSERT INTO SdlProducts (ProductID, Name, ProductTypeID, StockItem) VALUES (55, 'Beer', 54, 1)");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, ProductID, CategoryID, StockUpdated, DateEffective, DateCreated) VALUES (502, 30, 55, 54, 0, '2018-06-01 22:30', '2018-06-01 22:30')");
 
             using HttpClient client = mFactory.CreateClient();
+            Assert.True(await Get<bool>(client, "DayEndhasUnprocessedSales"));
+            Assert.False(await Get<bool>(client, "DayEndClosePosTabs?pDate=2018-06-02"));
+            HttpResponseMessage closed = await client.PostAsync(WEBAPI.Program.PathBase + "/UpdateDayEndID?pReconID=52&pIncludeAccomm=true&pReconDate=2018-06-02T23:00:00&pCreatedUserID=1&pDoClosingStock=false&pActiveUserID=1",
+                new StringContent("{\"DoClosingStock\":false}", Encoding.UTF8, "application/json"));
+            Assert.True(closed.IsSuccessStatusCode, await closed.Content.ReadAsStringAsync());
+            Assert.True(await DBUtils.Exists("SdTransactions", "WHERE TransactionID=501 AND SalesReconID=52"));
+            Assert.False(await Get<bool>(client, "DayEndhasUnprocessedSales"));
+
             AccountingReconStruct deposits = await Get<AccountingReconStruct>(client, "GetDepositLedgerReportData?pReconID=52");
             Assert.Equal(new DateTime(2018, 6, 1), deposits.PrevReconDate);
             Assert.Contains(deposits.Transactions, t => t.TransactionID == 501 && t.Amount == -80M);
