@@ -144,7 +144,7 @@ namespace Tests
             using HttpClient client = mFactory.CreateClient();
             string report = await client.GetStringAsync(WEBAPI.Program.PathBase + "/GenerateManagementBySummaryReport?pReconID=1201");
             // The amounts without the currency symbol of the venue that the server holds.
-            string[] cells = Newtonsoft.Json.Linq.JObject.Parse(report).SelectTokens("$..text").Select(t => System.Text.RegularExpressions.Regex.Replace((string)t, @"^\D+ (?=-?\d)", "")).ToArray();
+            string[] cells = Newtonsoft.Json.Linq.JObject.Parse(report).SelectTokens("$..text").Select(t => System.Text.RegularExpressions.Regex.Replace((string)t, @"^(-?)[^\d-]+ (-?)(?=\d)", "$1$2")).ToArray();
             Assert.Equal(new[] { "Suites", "200.00", "30.00", "230.00" }, cells.SkipWhile(c => c != "Suites").Take(4));
             Assert.Contains("-180.00", cells.SkipWhile(c => c != "Voucher"));
             Assert.DoesNotContain("999.00", cells);
