@@ -80,7 +80,7 @@ namespace Tests
             Assert.False(await DBUtils.Exists("SdTransactions", "WHERE MonthEndID=5"));
         }
 
-        [Fact(Skip = "Needs the stored procedures UpdateReconBalances and GetLedgerTransactions of issue 11, which main has")]
+        [Fact]
         public async Task DayEndClosesTheDaysPaymentsIntoTheDepositLedgerAndIsReversed()
         {
             // The other tests' rows are dated after this day.
@@ -88,11 +88,21 @@ namespace Tests
             await Run("INSERT INTO SdReservations (ReservationID) VALUES (52)");
             await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) VALUES (53, 'Deposit', 0)");
             await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, ReservationID, DateEffective, DateCreated, BankDate) VALUES (501, -80, 53, 52, '2018-06-20', '2018-06-02 10:00', '2018-06-02')");
-
-            await SdlMonthEnds.UpdateDayEndID(52, true, new DateTime(2018, 6, 2, 23, 0, 0), 1, false);
-            Assert.True(await DBUtils.Exists("SdTransactions", "WHERE TransactionID=501 AND SalesReconID=52"));
+            // A bar sale of a stock item whose stock is not yet taken off, after the last closing stock.
+            await Run("INSERT INTO SdClosingStockList (ClosingStockListID, DateCreated) VALUES (56, '2018-06-01 22:00')");
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID, Name, ProductTypeType, IsMiniBar) VALUES (54, 'Bar', @Type, 0)", ("@Type", (int)Infrastructure.Common.Enums.ProductPosGroupType.Category));
+            await Run("INSERT INTO SdlProducts (ProductID, Name, ProductTypeID, StockItem) VALUES (55, 'Beer', 54, 1)");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, ProductID, CategoryID, StockUpdated, DateEffective, DateCreated) VALUES (502, 30, 55, 54, 0, '2018-06-01 22:30', '2018-06-01 22:30')");
 
             using HttpClient client = mFactory.CreateClient();
+            Assert.True(await Get<bool>(client, "DayEndhasUnprocessedSales"));
+            Assert.False(await Get<bool>(client, "DayEndClosePosTabs?pDate=2018-06-02"));
+            HttpResponseMessage closed = await client.PostAsync(WEBAPI.Program.PathBase + "/UpdateDayEndID?pReconID=52&pIncludeAccomm=true&pReconDate=2018-06-02T23:00:00&pCreatedUserID=1&pDoClosingStock=false&pActiveUserID=1",
+                new StringContent("{\"DoClosingStock\":false}", Encoding.UTF8, "application/json"));
+            Assert.True(closed.IsSuccessStatusCode, await closed.Content.ReadAsStringAsync());
+            Assert.True(await DBUtils.Exists("SdTransactions", "WHERE TransactionID=501 AND SalesReconID=52"));
+            Assert.False(await Get<bool>(client, "DayEndhasUnprocessedSales"));
+
             AccountingReconStruct deposits = await Get<AccountingReconStruct>(client, "GetDepositLedgerReportData?pReconID=52");
             Assert.Equal(new DateTime(2018, 6, 1), deposits.PrevReconDate);
             Assert.Contains(deposits.Transactions, t => t.TransactionID == 501 && t.Amount == -80M);
@@ -100,6 +110,60 @@ namespace Tests
             Assert.Equal(51, await Get<int>(client, "ReverseLastDayEnd?pFromSalesReconID=52&pActiveUserID=1"));
             Assert.False(await DBUtils.Exists("SdSalesRecon", "WHERE SalesReconID=52"));
             Assert.False(await DBUtils.Exists("SdTransactions", "WHERE SalesReconID=52"));
+        }
+
+        [Fact]
+        public async Task AccountingSummaryTellsARefundedDepositFromADaysCharge()
+        {
+            await Run("INSERT INTO SdSalesRecon (SalesReconID, SalesReconDate) VALUES (1101, '2026-03-01 23:00'), (1102, '2026-03-02 23:00')");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, ReservationID, DateEffective, DateCreated, SalesReconID, InternalGuid) VALUES (1111, -200, 1, 1120, '2026-03-20', '2026-03-01 09:00', 1101, '6f1c2a9e-0d3b-4e61-9a57-2b8f0c4d7e11')");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, ReservationID, DateEffective, DateCreated, DateChanged, SalesReconID, Refund_TransactionID) VALUES (1112, 50, 1, 1120, '2026-03-02', '2026-03-02 10:00', '2026-03-02 11:00', 1102, 1111)");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, ProductID, ReservationID, DateEffective, DateCreated, SalesReconID) VALUES (1113, 80, 10, 1120, '2026-03-02', '2026-03-02 12:00', 1102)");
+
+            using HttpClient client = mFactory.CreateClient();
+            AccountingExportStruct summary = await Get<AccountingExportStruct>(client, "GetAcountingSummaryData?pType=4&pReconID=1102");
+            Assert.Equal(new[] { 1112, 1113 }, summary.Transactions.Select(t => t.TransactionID));
+            AccountingTransStruct refund = summary.Transactions[0];
+            Assert.True(refund.IsReFund && refund.OrigTranIsDeposit);
+            Assert.Equal(new Guid("6f1c2a9e-0d3b-4e61-9a57-2b8f0c4d7e11"), refund.OrigTranGUID);
+            Assert.Equal(new DateTime(2026, 3, 2, 11, 0, 0), refund.DateChanged);
+            Assert.False(summary.Transactions[1].OrigTranIsDeposit);
+            Assert.Equal(new DateTime(2026, 3, 1, 23, 0, 0), summary.PrevReconDate);
+        }
+
+        [Fact]
+        public async Task ManagementSummaryTotalsTheDayEndsSalesAndPayments()
+        {
+            await Run("INSERT INTO SdSalesRecon (SalesReconID, SalesReconDate) VALUES (1201, '2026-05-01 23:00')");
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID, Name) VALUES (1210, 'Suites')");
+            await Run("INSERT INTO SdlProducts (ProductID, Name, ProductTypeID) VALUES (1211, 'Suite', 1210)");
+            await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) VALUES (1212, 'Voucher', 0)");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, Tax1, Quantity, ProductID, SalesReconID, DateEffective, DateCreated) VALUES (1221, 230, 30, 2, 1211, 1201, '2026-05-01', '2026-05-01'), (1222, 999, 0, 1, 1211, 1200, '2026-04-30', '2026-04-30')");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, Quantity, PaymentTypeID, SalesReconID, DateEffective, DateCreated, BankDate) VALUES (1223, -180, 1, 1212, 1201, '2026-05-01', '2026-05-01', '2026-05-01')");
+
+            using HttpClient client = mFactory.CreateClient();
+            string report = await client.GetStringAsync(WEBAPI.Program.PathBase + "/GenerateManagementBySummaryReport?pReconID=1201");
+            // The amounts without the currency symbol of the venue that the server holds.
+            string[] cells = Newtonsoft.Json.Linq.JObject.Parse(report).SelectTokens("$..text").Select(t => System.Text.RegularExpressions.Regex.Replace((string)t, @"^(-?)[^\d-]+ (-?)(?=\d)", "$1$2")).ToArray();
+            Assert.Equal(new[] { "Suites", "200.00", "30.00", "230.00" }, cells.SkipWhile(c => c != "Suites").Take(4));
+            Assert.Contains("-180.00", cells.SkipWhile(c => c != "Voucher"));
+            Assert.DoesNotContain("999.00", cells);
+        }
+
+        [Fact]
+        public async Task TaxMappingForPastelListsTheTaxesAndItemsNotLinked()
+        {
+            await Run("INSERT INTO SdlTaxes (TaxID, Name, Percentage, IsActive, RuleActive) VALUES (1301, 'VAT 1301', 15, 1, 1), (1302, 'Old tax', 10, 0, 0)");
+            await Run("INSERT INTO SdlPastelMappings (TaxID, Pastel_InternalID) VALUES (1301, 77)");
+
+            using HttpClient client = mFactory.CreateClient();
+            ResponseStruct answer = await Get<ResponseStruct>(client, "ValidateTaxMapping?pExportID=0&pAccountingSystem=1&pReportAccountingType=3");
+            Assert.False(answer.Result);
+            string[] missing = answer.MessageText.Split('\n');
+            Assert.Contains("Long Stay Tax", missing);
+            Assert.Contains("VAT 1301 - Long Stay", missing);
+            Assert.DoesNotContain("VAT 1301", missing);
+            Assert.DoesNotContain(missing, m => m.StartsWith("Old tax"));
         }
 
         [Fact]
@@ -191,13 +255,16 @@ namespace Tests
         }
 
         [Fact]
-        public async Task PastelSageExportWritesTheExportsReceipts()
+        public async Task PastelSageExportWritesTheExportsReceiptsAndInvoices()
         {
             await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) VALUES (31, 'Card', 0)");
             await Run("INSERT INTO SdAccounts (AccountID, NAME, AccountNumber) VALUES (33, 'Acme', 'ACM01')");
             await Run("INSERT INTO SdlGLCodes (GLCodeID, PaymentTypeID, GLAccount) VALUES (35, 31, '8400')");
             await Run("INSERT INTO SdlAccountingExports (AccountingExportID, DateClosed) VALUES (30, '2019-03-03')");
             await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, AccountID, Quantity, DateEffective, DateCreated, BankDate, Pastel_ExportID) VALUES (301, -115, 31, 33, 1, '2019-03-02', '2019-03-02', '2019-03-02', 30)");
+            await Run("INSERT INTO SdInvoices (InvoiceID, AccountID, IssueDate, DateCreated, Pastel_ExportID) VALUES (34, 33, '2019-03-01', '2019-03-01', 30)");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, UnitPrice, Tax1, Tax1Perc, ProductID, AccountID, Quantity, DateEffective, DateCreated, Pastel_ExportID, InvoiceID) VALUES (302, 230, 115, 30, 15, 10, 33, 2, '2019-03-01', '2019-03-01', 30, 34)");
+            await Run("INSERT INTO SxInvoiceTransaction (InvoiceID, TransactionID, Amount, IsCancelled, IsAllocated, DateCreated) VALUES (34, 302, 230, 0, 0, '2019-03-01')");
 
             using HttpClient client = mFactory.CreateClient();
             HttpResponseMessage answer = await client.GetAsync(WEBAPI.Program.PathBase + "/ExportToPastelSage?pExportID=30&pAccountingType=3&pSummary=false");
@@ -210,6 +277,12 @@ namespace Tests
                 Assert.Equal(new[] { "02/03/2019", "D", "ACM01" }, receipt.Skip(1).Take(3));
                 Assert.Equal("-115", receipt[6]);
                 Assert.Equal("8400", receipt[11]);
+            }
+            using (var zip = new System.IO.Compression.ZipArchive(new System.IO.MemoryStream(zipped)))
+            {
+                string[] sale = new System.IO.StreamReader(zip.Entries.Single(e => e.Name.Contains("Sales")).Open()).ReadToEnd().Trim().Split(',').Select(f => f.Trim('"')).ToArray();
+                Assert.Equal(new[] { "01/03/2019", "D", "ACM01", "34" }, sale.Skip(1).Take(4));
+                Assert.Equal(new[] { "230", "30" }, new[] { sale[6], sale[8] });
             }
         }
 
@@ -260,6 +333,49 @@ namespace Tests
             using (var reader = new System.IO.StreamReader(zip.Entries.Single().Open()))
             {
                 return reader.ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(l => l.Substring(l.IndexOf(',') + 1)).ToArray();
+            }
+        }
+    }
+}
+
+namespace Tests
+{
+    /// <summary>
+    /// The accounting exports' Sage API, at the web services' stand-in.
+    /// </summary>
+    public class SageAccountingApiTests : IClassFixture<WebServicesTests.Services>
+    {
+        private readonly WebServicesTests.Services mServices;
+
+        public SageAccountingApiTests(WebServicesTests.Services pServices)
+        {
+            mServices = pServices;
+            IConfiguration settings = pServices.Services.GetRequiredService<IConfiguration>();
+            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+            Dictionary<string, string> services = settings.GetSection("WebServices").GetChildren().ToDictionary(s => s.Key, s => s.Value);
+            services["SageOne"] = pServices.StandIn.Urls.First() + "/SageOne";
+            Wrapper.CommunicationWrapper.Configure(services);
+        }
+
+        [Fact]
+        public async Task AccountCategoriesAreReadFromTheSageApiOfTheSettings()
+        {
+            SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1, AccountID = 1, AccountingSystem = 1, PastelCompanyID = 4711 };
+            try
+            {
+                string route = Wrapper.CommunicationWrapper.ServiceURL("SageOne", "AccountCategory/Get?apikey=<SAGE_API_KEY>&companyid=4711");
+                using (HttpClient client = new HttpClient())
+                {
+                    (await client.PostAsync(route, new StringContent("{\"Results\":[{\"ID\":12,\"Description\":\"Sales\"},{\"ID\":13,\"Description\":\"Cost of sales\"}]}", Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+                }
+                string message = "";
+                List<AccountingCategory> categories = SdlAccountingExports.GetAccountCategories(ref message);
+                Assert.Equal("", message);
+                Assert.Equal(new[] { "12 Sales", "13 Cost of sales", "-1 Bank" }, categories.Select(c => c.ID + " " + c.Description));
+            }
+            finally
+            {
+                SdlCache.ActiveVenue = null;
             }
         }
     }

@@ -189,7 +189,7 @@ namespace Tests
             Assert.Equal(300m, account.Balance);
         }
 
-        [Fact(Skip = "Needs the columns 43 to 45 of GetAccountingSummaryTransactions that issue 18 adds")]
+        [Fact]
         public async Task AccountingSummaryCoversTheDayEndAndTheReversalsItMade()
         {
             await MakeLedgerRows();
