@@ -379,7 +379,8 @@ GO
 
 CREATE TABLE [dbo].[SdlConferenceTypes] (
     [ConferenceTypeID] int NULL,
-    [Name] nvarchar(255) NULL
+    [Name] nvarchar(255) NULL,
+    [IsActive] bit NULL DEFAULT ((1))
 )
 GO
 
@@ -523,7 +524,8 @@ GO
 
 CREATE TABLE [dbo].[SdlMarketCategories] (
     [MarketCategoryID] int NULL,
-    [Name] nvarchar(255) NULL
+    [Name] nvarchar(255) NULL,
+    [IsActive] bit NULL DEFAULT ((1))
 )
 GO
 
@@ -2919,5 +2921,13 @@ CREATE TABLE [dbo].[SXCashUps] (
     [PaymentTypeID] int NULL,
     [Total] money NULL,
     [UserID] int NULL
+)
+GO
+
+-- the cached lists (SdlCache)
+CREATE TABLE [dbo].[SdlMealCategories] (
+    [MealCategoryID] int NULL,
+    [Name] nvarchar(255) NULL,
+    [ChargeOnArrival] bit NULL DEFAULT ((0))
 )
 GO

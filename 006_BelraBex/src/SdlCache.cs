@@ -111,17 +111,48 @@ namespace BelraBex
             public decimal mGpPercentage;
         }
 
-        public static List<SdhProductModel> Products { get; set; }
+        private static List<SdhProductModel> mProducts;
+        private static Dictionary<int, SdhProductModel> mProductsDict;
+        private static List<SdlMarketCategoryModel> mMarketCategories;
+        private static List<SdlReservationText3Model> mReservationText3s;
+        private static List<SdlConferenceTypeModel> mConferenceTypes;
+        private static List<SdlReservationReasonModel> mReservationReasons;
+        private static List<AccountsStruct> mAccounts;
 
         /// <summary>
-        /// The venue's market categories (its ReservationText1 values).
+        /// The venue's products, active or not, loaded on first use; setting them sets ProductsDict aside too.
         /// </summary>
-        public static List<SdlMarketCategoryModel> MarketCategories { get; set; }
+        public static List<SdhProductModel> Products
+        {
+            get { return mProducts ?? (mProducts = SdhProduct.LoadProducts("", null, null).GetAwaiter().GetResult()); }
+            set { mProducts = value; mProductsDict = null; }
+        }
 
         /// <summary>
-        /// The venue's ReservationText3 values.
+        /// The venue's market categories (its ReservationText1 values), loaded on first use.
         /// </summary>
-        public static List<SdlReservationText3Model> ReservationText3s { get; set; }
+        public static List<SdlMarketCategoryModel> MarketCategories
+        {
+            get
+            {
+                return mMarketCategories ?? (mMarketCategories = LoadList("SELECT MarketCategoryID,Name,IsActive FROM SdlMarketCategories WITH (NOLOCK) ORDER BY Name",
+                    R => new SdlMarketCategoryModel { MarketCategoryID = DBUtils.SQLObjectGetId(R[0]), Name = DBUtils.SQLObjectGetString(R[1]), IsActive = DBUtils.SQLGetObjectBoolean(R[2]) }));
+            }
+            set { mMarketCategories = value; }
+        }
+
+        /// <summary>
+        /// The venue's ReservationText3 values, loaded on first use.
+        /// </summary>
+        public static List<SdlReservationText3Model> ReservationText3s
+        {
+            get
+            {
+                return mReservationText3s ?? (mReservationText3s = LoadList("SELECT ReservationText3ID,Name FROM SdlReservationText3s WITH (NOLOCK) ORDER BY Name",
+                    R => new SdlReservationText3Model { ReservationText3ID = DBUtils.SQLObjectGetId(R[0]), Name = DBUtils.SQLObjectGetString(R[1]) }));
+            }
+            set { mReservationText3s = value; }
+        }
 
         /// <summary>
         /// The countries, with their divisions (provinces or states).
@@ -136,16 +167,56 @@ namespace BelraBex
         private static List<SdhCurrencyModel> mCurrencies;
 
         /// <summary>
-        /// The venue's conference types.
+        /// The venue's conference types, loaded on first use.
         /// </summary>
-        public static List<SdlConferenceTypeModel> ConferenceTypes { get; set; }
+        public static List<SdlConferenceTypeModel> ConferenceTypes
+        {
+            get
+            {
+                return mConferenceTypes ?? (mConferenceTypes = LoadList("SELECT ConferenceTypeID,Name,IsActive FROM SdlConferenceTypes WITH (NOLOCK) ORDER BY Name",
+                    R => new SdlConferenceTypeModel { ConferenceTypeID = DBUtils.SQLObjectGetId(R[0]), Name = DBUtils.SQLObjectGetString(R[1]), IsActive = DBUtils.SQLGetObjectBoolean(R[2]) }));
+            }
+            set { mConferenceTypes = value; }
+        }
 
         /// <summary>
-        /// The venue's reservation reasons.
+        /// The venue's reservation reasons, loaded on first use.
         /// </summary>
-        public static List<SdlReservationReasonModel> ReservationReasons { get; set; }
+        public static List<SdlReservationReasonModel> ReservationReasons
+        {
+            get
+            {
+                return mReservationReasons ?? (mReservationReasons = LoadList("SELECT ReservationReasonID,Description FROM SdlReservationReasons WITH (NOLOCK) ORDER BY ReservationReasonID",
+                    R => new SdlReservationReasonModel { ReservationReasonID = DBUtils.SQLObjectGetId(R[0]), Description = DBUtils.SQLObjectGetString(R[1]) }));
+            }
+            set { mReservationReasons = value; }
+        }
 
-        public static List<AccountsStruct> Accounts { get; set; }
+        /// <summary>
+        /// The accounts (companies, agents, patrons), loaded on first use.
+        /// </summary>
+        public static List<AccountsStruct> Accounts
+        {
+            get
+            {
+                return mAccounts ?? (mAccounts = LoadList("SELECT AccountID,AccountTypeID,Name,IsActive FROM " + GetSharedTableName("SdAccounts") + " WITH (NOLOCK) ORDER BY Name",
+                    R => new AccountsStruct { mAccountID = DBUtils.SQLObjectGetId(R[0]), mAccountTypeID = DBUtils.SQLGetObjectZeroId(R[1]), mName = DBUtils.SQLObjectGetString(R[2]), mIsActive = DBUtils.SQLGetObjectBoolean(R[3]) }));
+            }
+            set { mAccounts = value; }
+        }
+
+        /// <summary>
+        /// The rows that pSQL selects, each made into an item by pItem.
+        /// </summary>
+        private static List<T> LoadList<T>(string pSQL, Func<System.Data.DataRow, T> pItem)
+        {
+            List<T> lList = new List<T>();
+            foreach (System.Data.DataRow lRow in SdhQuery.Rows(pSQL).GetAwaiter().GetResult().Rows)
+            {
+                lList.Add(pItem(lRow));
+            }
+            return lList;
+        }
         /// <summary>
         /// The venue's foreign currencies, loaded on first use.
         /// </summary>
@@ -253,29 +324,60 @@ namespace BelraBex
             return pChannelID != (int)Channels.eWeb;
         }
 
-        /// The venue's payment types.
-        /// </summary>
-        public static List<SdlPaymentTypeModel> PaymentTypes { get; set; }
+        private static List<SdlPaymentTypeModel> mPaymentTypes;
+        private static List<SdlExpenseTypeModel> mExpenseTypes;
+        private static List<LevyInfo> mLevies;
+        private static List<SdhProductTypeModel> mProductTypes;
+        private static List<SalesProductTypeModel> mSalesProductTypes;
 
         /// <summary>
-        /// The venue's expense types.
+        /// The venue's payment types, active or not, loaded on first use.
         /// </summary>
-        public static List<SdlExpenseTypeModel> ExpenseTypes { get; set; }
+        public static List<SdlPaymentTypeModel> PaymentTypes
+        {
+            get { return mPaymentTypes ?? (mPaymentTypes = SdlPaymentType.LoadAll(false).GetAwaiter().GetResult()); }
+            set { mPaymentTypes = value; }
+        }
 
         /// <summary>
-        /// The venue's levies.
+        /// The venue's expense types, active or not, loaded on first use.
         /// </summary>
-        public static List<LevyInfo> Levies { get; set; }
+        public static List<SdlExpenseTypeModel> ExpenseTypes
+        {
+            get { return mExpenseTypes ?? (mExpenseTypes = SdlExpenseType.LoadAll(false).GetAwaiter().GetResult()); }
+            set { mExpenseTypes = value; }
+        }
 
         /// <summary>
-        /// The venue's product types (categories).
+        /// The venue's levies, active or not, loaded on first use.
         /// </summary>
-        public static List<SdhProductTypeModel> ProductTypes { get; set; }
+        public static List<LevyInfo> Levies
+        {
+            get { return mLevies ?? (mLevies = SdhLevies.LoadAll(false).GetAwaiter().GetResult()); }
+            set { mLevies = value; }
+        }
 
         /// <summary>
-        /// The venue's sales product types.
+        /// The venue's product types (categories), loaded on first use.
         /// </summary>
-        public static List<SalesProductTypeModel> SalesProductTypes { get; set; }
+        public static List<SdhProductTypeModel> ProductTypes
+        {
+            get { return mProductTypes ?? (mProductTypes = SdhProductType.LoadAll().GetAwaiter().GetResult()); }
+            set { mProductTypes = value; }
+        }
+
+        /// <summary>
+        /// The venue's sales product types, loaded on first use.
+        /// </summary>
+        public static List<SalesProductTypeModel> SalesProductTypes
+        {
+            get
+            {
+                return mSalesProductTypes ?? (mSalesProductTypes = LoadList("SELECT SalesProductTypeID,Name,Description,IsActive FROM SdlSalesProductTypes WITH (NOLOCK) ORDER BY Name",
+                    R => new SalesProductTypeModel { SalesProductTypeID = DBUtils.SQLObjectGetId(R[0]), Name = DBUtils.SQLObjectGetString(R[1]), Description = DBUtils.SQLObjectGetString(R[2]), IsActive = DBUtils.SQLGetObjectBoolean(R[3]) }));
+            }
+            set { mSalesProductTypes = value; }
+        }
 
         /// <summary>
         /// The venue's rate names, loaded on first use.
@@ -304,35 +406,95 @@ namespace BelraBex
             set { mReferals = value; }
         }
 
-        /// <summary>
-        /// The venue's stock storage areas.
-        /// </summary>
-        public static List<StorageAreaModel> StorageAreas { get; set; }
+        private static List<StorageAreaModel> mStorageAreas;
+        private static List<SellingOptionsModel> mSellingOptions;
+        private static List<TaxInfo> mTaxes;
+        private static List<GarletorProductVolumeModel> mProductVolumes;
+        private static List<GarletorProductWeightModel> mProductWeights;
+        private static List<SdlMealCategoryModel> mMealCategories;
+        private static List<SdlContactTypeModel> mLuContactTypes;
 
         /// <summary>
-        /// The venue's selling options (modifier comments).
+        /// The venue's stock storage areas, loaded on first use.
         /// </summary>
-        public static List<SellingOptionsModel> SellingOptions { get; set; }
+        public static List<StorageAreaModel> StorageAreas
+        {
+            get { return mStorageAreas ?? (mStorageAreas = Point_Of_Sale.Controllers.StorageAreasController.GetPOSStorageAreas()); }
+            set { mStorageAreas = value; }
+        }
 
         /// <summary>
-        /// The venue's products by their ID.
+        /// The venue's selling options (modifier comments), loaded on first use.
         /// </summary>
-        public static Dictionary<int, SdhProductModel> ProductsDict { get; set; }
+        public static List<SellingOptionsModel> SellingOptions
+        {
+            get
+            {
+                return mSellingOptions ?? (mSellingOptions = LoadList("SELECT CommentID,Comment,ProductID FROM OnlineOrderingModifiers WITH (NOLOCK) ORDER BY CommentID",
+                    R => new SellingOptionsModel { CommentID = DBUtils.SQLObjectGetId(R[0]), Comment = DBUtils.SQLObjectGetString(R[1]), ProductID = DBUtils.SQLObjectGetId(R[2]) }));
+            }
+            set { mSellingOptions = value; }
+        }
 
         /// <summary>
-        /// The venue's taxes.
+        /// The venue's products by their ID, made from Products on first use.
         /// </summary>
-        public static List<TaxInfo> Taxes { get; set; }
+        public static Dictionary<int, SdhProductModel> ProductsDict
+        {
+            get
+            {
+                Dictionary<int, SdhProductModel> lDict = mProductsDict;
+                if (lDict == null)
+                {
+                    lDict = new Dictionary<int, SdhProductModel>();
+                    foreach (SdhProductModel lProduct in Products)
+                    {
+                        lDict[lProduct.ProductID] = lProduct;
+                    }
+                    mProductsDict = lDict;
+                }
+                return lDict;
+            }
+            set { mProductsDict = value; }
+        }
 
         /// <summary>
-        /// The volumes that products are sold in.
+        /// The venue's taxes, active or not, loaded on first use.
         /// </summary>
-        public static List<GarletorProductVolumeModel> ProductVolumes { get; set; }
+        public static List<TaxInfo> Taxes
+        {
+            get
+            {
+                return mTaxes ?? (mTaxes = LoadList("SELECT TaxID FROM SdlTaxes WITH (NOLOCK) ORDER BY TaxID", R => SdhTaxes.GetTaxInfo(DBUtils.SQLObjectGetId(R[0]))));
+            }
+            set { mTaxes = value; }
+        }
 
         /// <summary>
-        /// The weights that products are sold in.
+        /// The volumes that products are sold in, loaded on first use.
         /// </summary>
-        public static List<GarletorProductWeightModel> ProductWeights { get; set; }
+        public static List<GarletorProductVolumeModel> ProductVolumes
+        {
+            get
+            {
+                return mProductVolumes ?? (mProductVolumes = LoadList("SELECT VolumeID,AmountInML,Name FROM SdlProductVolumes WITH (NOLOCK) ORDER BY AmountInML",
+                    R => new GarletorProductVolumeModel { VolumeID = DBUtils.SQLObjectGetId(R[0]), AmountInML = DBUtils.SQLGetObjectZeroId(R[1]), Name = DBUtils.SQLObjectGetString(R[2]) }));
+            }
+            set { mProductVolumes = value; }
+        }
+
+        /// <summary>
+        /// The weights that products are sold in, loaded on first use.
+        /// </summary>
+        public static List<GarletorProductWeightModel> ProductWeights
+        {
+            get
+            {
+                return mProductWeights ?? (mProductWeights = LoadList("SELECT WeightID,AmountInMG,Name FROM SdlProductWeights WITH (NOLOCK) ORDER BY AmountInMG",
+                    R => new GarletorProductWeightModel { WeightID = DBUtils.SQLObjectGetId(R[0]), AmountInMG = DBUtils.SQLGetObjectZeroId(R[1]), Name = DBUtils.SQLObjectGetString(R[2]) }));
+            }
+            set { mProductWeights = value; }
+        }
 
         /// <summary>
         /// The dates of a stay from pDateArrival to pDateDeparture, one a night; a group booking's stay as the group's.
@@ -353,7 +515,18 @@ namespace BelraBex
             return lDates;
         }
 
-        public static List<SdlMealCategoryModel> MealCategories { get; set; }
+        /// <summary>
+        /// The meal categories of products (SdlMealCategories), loaded on first use.
+        /// </summary>
+        public static List<SdlMealCategoryModel> MealCategories
+        {
+            get
+            {
+                return mMealCategories ?? (mMealCategories = LoadList("SELECT MealCategoryID,ChargeOnArrival FROM SdlMealCategories WITH (NOLOCK) ORDER BY MealCategoryID",
+                    R => new SdlMealCategoryModel { MealCategoryID = DBUtils.SQLObjectGetId(R[0]), ChargeOnArrival = DBUtils.SQLGetObjectBoolean(R[1]) }));
+            }
+            set { mMealCategories = value; }
+        }
 
         /// <summary>
         /// The Zapper sites whose payments are being fetched.
@@ -435,9 +608,17 @@ namespace BelraBex
         private static SdhInvoiceLayoutModel mInvoiceLayout;
 
         /// <summary>
-        /// The contact types of the lookup list.
+        /// The contact types of the lookup list, loaded on first use.
         /// </summary>
-        public static List<SdlContactTypeModel> LuContactTypes { get; set; }
+        public static List<SdlContactTypeModel> LuContactTypes
+        {
+            get
+            {
+                return mLuContactTypes ?? (mLuContactTypes = LoadList("SELECT ContactTypeID,Name FROM " + GetSharedTableName("SdlContactTypes") + " WITH (NOLOCK) ORDER BY Name",
+                    R => new SdlContactTypeModel { ContactTypeID = DBUtils.SQLObjectGetId(R[0]), Name = DBUtils.SQLObjectGetString(R[1]) }));
+            }
+            set { mLuContactTypes = value; }
+        }
 
         /// <summary>
         /// The cache of the survey data for the web, loaded on first use.

@@ -5,5 +5,7 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class SdlContactTypeModel
     {
+        public int ContactTypeID { get; set; }
+        public string Name { get; set; }
     }
 }

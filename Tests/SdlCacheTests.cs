@@ -1,0 +1,61 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using BelraBex;
+using DatabaseHandlers;
+using Infrastructure.Common.Models;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using Xunit;
+using RoomsSetup = ChannelManagement.ChannelManagementStructs.RoomsSetup;
+
+namespace Tests
+{
+    /// <summary>
+    /// The lists that SdlCache loads from their tables on first use, read by the jobs that use them.
+    /// </summary>
+    public class SdlCacheTests : IClassFixture<DatabaseTests.PropertyServer>
+    {
+        private readonly DatabaseTests.PropertyServer mFactory;
+
+        public SdlCacheTests(DatabaseTests.PropertyServer pFactory)
+        {
+            mFactory = pFactory;
+            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
+            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+        }
+
+        private static async Task Rows(string pSQL)
+        {
+            using (DatabaseHandlers.DatabaseInterface.IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand(pSQL);
+                await DB.ExecuteNonQuery();
+            }
+        }
+
+        [Fact]
+        public async Task JobsReadTheCachedListsFromTheirTables()
+        {
+            await Rows("DELETE FROM SdlContactTypes WHERE ContactTypeID IN (9101,9102);DELETE FROM SdlProductTypes WHERE ProductTypeID IN (9111,9112);DELETE FROM SdlProducts WHERE ProductID BETWEEN 9121 AND 9123;" +
+                "INSERT INTO SdlContactTypes (ContactTypeID,Name) VALUES (9101,'Supplier 9101'),(9102,'Agent 9102');" +
+                "INSERT INTO SdlProductTypes (ProductTypeID,Name,IsActive,ProductTypeType) VALUES (9111,'Suites 9111',1,0),(9112,'Bar 9112',1,1);" +
+                "INSERT INTO SdlProducts (ProductID,Name,ProductTypeID,IsActive) VALUES (9121,'Suite 9121',9111,1),(9122,'Suite 9122',9111,0),(9123,'Beer 9123',9112,1)");
+            SdlCache.LuContactTypes = null;
+            SdlCache.Products = null;
+
+            using HttpClient client = mFactory.CreateClient();
+            List<SdlContactTypeModel> types = JsonConvert.DeserializeObject<List<SdlContactTypeModel>>(await client.GetStringAsync(WEBAPI.Program.PathBase + "/LoadAllContactTypes"));
+            Assert.Equal("Supplier 9101", types.Single(T => T.ContactTypeID == 9101).Name);
+            Assert.Equal("Agent 9102", types.Single(T => T.ContactTypeID == 9102).Name);
+
+            // The channel manager's rooms to upload: the active products of accommodation types.
+            List<RoomsSetup> rooms = ChannelManagement.Venue.GetUploadRoomRoomTypes().Where(R => R.ProductID >= 9121 && R.ProductID <= 9123).ToList();
+            RoomsSetup room = Assert.Single(rooms);
+            Assert.Equal((9121, 9111, "Suite 9121", "Suites 9111"), (room.ProductID, room.ProductTypeID, room.ProductName, room.ProductTypeName));
+            Assert.Equal("Beer 9123", SdlCache.ProductsDict[9123].Name);
+        }
+    }
+}
