@@ -802,6 +802,7 @@ namespace BelraBex
             col("StockExcluded", DbType.Boolean, M => M.StockExcluded, (M, V) => M.StockExcluded = toBool(V)),
             col("IsStockProcessed", DbType.Boolean, M => M.IsStockProcessed, (M, V) => M.IsStockProcessed = toBool(V)),
             col("ZapperID", DbType.String, M => M.ZapperID, (M, V) => M.ZapperID = toStr(V)),
+            col("IsPOSPrinted", DbType.Boolean, M => M.IsPOSPrinted, (M, V) => M.IsPOSPrinted = toBool(V)),
         };
 
         /// <summary>
