@@ -29,6 +29,8 @@ namespace Tests
             mFactory = pFactory;
             IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
             DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+            // The venue (and with it the currency of the figures) is this database's, not one another test class cached.
+            BelraBex.SdlCache.ActiveVenue = null;
         }
 
         #region Helpers

@@ -1,0 +1,221 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using BelraBex;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Models;
+using Infrastructure.Common.Models.SdlReportModels;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// More reports a job each (contacts, deposits, front desk, month end, automated reports):
+    /// rows made up for it, its endpoint called on the property server, a figure checked.
+    /// </summary>
+    public class ReportTestsA : IClassFixture<DatabaseTests.PropertyServer>
+    {
+        private readonly DatabaseTests.PropertyServer mFactory;
+
+        public ReportTestsA(DatabaseTests.PropertyServer pFactory)
+        {
+            mFactory = pFactory;
+            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
+            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+            SdlCache.ActiveVenue = null;
+        }
+
+        #region Helpers
+
+        private static async Task Insert(string pTable, object pRow)
+        {
+            var columns = pRow.GetType().GetProperties();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("INSERT INTO " + pTable + " (" + string.Join(", ", columns.Select(c => c.Name)) + ") VALUES (" + string.Join(", ", columns.Select(c => "@" + c.Name)) + ")");
+                foreach (var column in columns)
+                {
+                    var value = column.GetValue(pRow);
+                    var type = value is DateTime ? DbType.DateTime : value is decimal ? DbType.Decimal : value is bool ? DbType.Boolean : value is int ? DbType.Int32 : DbType.String;
+                    DB.AddParameter("@" + column.Name, type, value);
+                }
+                await DB.ExecuteNonQuery();
+            }
+        }
+
+        private static Task Contact(int pID, string pFirstname, string pLastname, object pMore = null)
+        {
+            return InsertWith("SdContacts", new { ContactID = pID, Firstname = pFirstname, Lastname = pLastname, IsActive = true, TitleID = 1 }, pMore);
+        }
+
+        private static Task Reservation(int pID, DateTime pArrival, DateTime pDepart, object pMore = null)
+        {
+            return InsertWith("SdReservations", new { ReservationID = pID, DateArrival = pArrival, DateDepart = pDepart, IsActive = true, IsConference = false, IsConfRoom = false, NoShow = false, TempStorage = false, ReservationStatusID = 0, Adults = 2 }, pMore);
+        }
+
+        /// <summary>
+        /// Inserts the row, then sets the further columns of pMore on it (the first column is its key).
+        /// </summary>
+        private static async Task InsertWith(string pTable, object pRow, object pMore)
+        {
+            await Insert(pTable, pRow);
+            var key = pRow.GetType().GetProperties()[0];
+            foreach (var column in pMore?.GetType().GetProperties() ?? new System.Reflection.PropertyInfo[0])
+            {
+                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+                {
+                    DB.CreateCommand("UPDATE " + pTable + " SET " + column.Name + " = @Value WHERE " + key.Name + " = @ID");
+                    var value = column.GetValue(pMore);
+                    DB.AddParameter("@Value", value is bool ? DbType.Boolean : value is int ? DbType.Int32 : value is decimal ? DbType.Decimal : value is DateTime ? DbType.DateTime : DbType.String, value);
+                    DB.AddParameter("@ID", DbType.Int32, key.GetValue(pRow));
+                    await DB.ExecuteNonQuery();
+                }
+            }
+        }
+
+        private static Task Transaction(int pID, DateTime pDate, decimal pAmount, object pMore = null)
+        {
+            return InsertWith("SdTransactions", new { TransactionID = pID, DateCreated = pDate, DateEffective = pDate, Amount = pAmount, Quantity = 1, UserID = 3 }, pMore);
+        }
+
+        private async Task<string> Call(string pRoute, object pBody = null)
+        {
+            using HttpClient client = mFactory.CreateClient();
+            string url = WEBAPI.Program.PathBase + "/" + pRoute;
+            HttpResponseMessage answer = pBody == null ? await client.GetAsync(url) : await client.PostAsync(url, new StringContent(JsonConvert.SerializeObject(pBody), Encoding.UTF8, "application/json"));
+            string text = await answer.Content.ReadAsStringAsync();
+            Assert.True(answer.IsSuccessStatusCode, text);
+            return text;
+        }
+
+        /// <summary>
+        /// The texts of all the report's rows, a row a list.
+        /// </summary>
+        private async Task<List<List<string>>> Rows(string pRoute, object pBody = null)
+        {
+            ReportModel report = JsonConvert.DeserializeObject<ReportModel>(await Call(pRoute, pBody));
+            return report.Sections.SelectMany(s => s.Rows).Select(r => r.Cells.Select(c => c.Text).ToList()).ToList();
+        }
+
+        /// <summary>
+        /// The one row that holds the text.
+        /// </summary>
+        private static List<string> Row(List<List<string>> pRows, string pText)
+        {
+            return Assert.Single(pRows, r => r.Contains(pText));
+        }
+
+        #endregion
+
+        [Fact]
+        public async Task BirthdaysAreTheContactsBornInThePeriodWithTheirAge()
+        {
+            await Contact(70101, "Ann", "Birthday", new { Birthdate = new DateTime(1990, 3, 15), EmailAddress = "ann@example.org" });
+            await Contact(70102, "Ben", "Later", new { Birthdate = new DateTime(1980, 4, 15) });
+            var rows = await Rows("BirthdayAnniversaryReport?pStartDate=2026-03-01&pEndDate=2026-03-31&pBirthday=true&pAnniversary=false&pSelectedViewOption=0");
+            Assert.Equal((DateTime.Now.Year - 1990).ToString(), Row(rows, "Ann Birthday")[2]);
+            Assert.DoesNotContain(rows, r => r.Contains("Ben Later"));
+        }
+
+        [Fact]
+        public async Task GuestOnlineCommentsAreThoseOfThePeriod()
+        {
+            await Contact(70201, "Cara", "Guest");
+            await Reservation(70201, new DateTime(2027, 1, 5), new DateTime(2027, 1, 7));
+            await Insert("GuestOnlineComments", new { ReservationID = 70201, ContactID = 70201, DateCreated = new DateTime(2027, 1, 6, 9, 0, 0), Comments = "Lovely view" });
+            await Insert("GuestOnlineComments", new { ReservationID = 70201, ContactID = 70201, DateCreated = new DateTime(2027, 2, 6, 9, 0, 0), Comments = "Too late" });
+            var rows = await Rows("GuestOnlineCommentsReport?pStartDate=2027-01-01&pEndDate=2027-01-31");
+            Assert.Equal(new[] { "Cara Guest", "70201" }, Row(rows, "Lovely view").Skip(1).Take(2));
+            Assert.DoesNotContain(rows, r => r.Contains("Too late"));
+        }
+
+        [Fact]
+        public async Task OutstandingDepositsAreTheArrivalsOfTheMonthStillOwing()
+        {
+            await Reservation(70401, new DateTime(2027, 6, 10), new DateTime(2027, 6, 12), new { DepositAmount = 500m, DepositDate = new DateTime(2027, 5, 1) });
+            await Transaction(70401, new DateTime(2027, 5, 2), -200m, new { ReservationID = 70401, IsDeposit = true, PaymentTypeID = 1 });
+            var rows = await Rows("OutstandingReport?pStartDate=2027-06-01&pAll=false&pOutstanding=false&pArrivingIn=true");
+            Assert.Contains("300.00", Row(rows, "70401"));
+        }
+
+        [Fact]
+        public async Task DepositsHeldAreTheDepositsPaidForLaterStays()
+        {
+            await Insert("SdlPaymentTypes", new { PaymentTypeID = 705, Name = "EFT 705", ShowRefund = false });
+            SdlCache.ReservationStatuses = new List<SdlReservationStatusModel> { new SdlReservationStatusModel { ReservationStatusID = 0, Description = "Confirmed" } };
+            await Reservation(70501, new DateTime(2027, 8, 10), new DateTime(2027, 8, 12));
+            await Transaction(70501, new DateTime(2027, 7, 2), -250m, new { ReservationID = 70501, IsDeposit = true, PaymentTypeID = 705, VenueID = 0, Refunded = false, DateEffective = new DateTime(2027, 8, 10) });
+            await Transaction(70502, new DateTime(2027, 8, 2), -90m, new { ReservationID = 70501, IsDeposit = true, PaymentTypeID = 705, VenueID = 0, Refunded = false, DateEffective = new DateTime(2027, 8, 10) });
+            var rows = await Rows("DepositsHeldReport?pStartDate=2027-07-01");
+            Assert.DoesNotContain(rows, r => r.Contains("-90.00"));
+            Assert.Contains("-250.00", Row(rows, "70501"));
+        }
+        [Fact]
+        public async Task ASavedAutomatedReportOfTheHourIsMailedWithItsSheet()
+        {
+            int port;
+            using (TcpListener free = new TcpListener(IPAddress.Loopback, 0))
+            {
+                free.Start();
+                port = ((IPEndPoint)free.LocalEndpoint).Port;
+                free.Stop();
+            }
+            string mailbox = Path.Combine(Path.GetTempPath(), "a15-mail-" + Guid.NewGuid().ToString("N"));
+            foreach (string folder in new[] { "tmp", "new", "cur" })
+            {
+                Directory.CreateDirectory(Path.Combine(mailbox, folder));
+            }
+            string hosted = Environment.GetEnvironmentVariable("LORDALIA_HOSTED");
+            using Process smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + port + " -c aiosmtpd.handlers.Mailbox " + mailbox) { UseShellExecute = false });
+            try
+            {
+                Environment.SetEnvironmentVariable("LORDALIA_HOSTED", "1");
+                SdlMapiEmail.Configure("127.0.0.1", port, "reports@venue.localhost");
+                DateTime now = Infrastructure.Common.Utilities.Methods.GetCurrentDate();
+                await Insert("SdlProducts", new { ProductID = 706, Name = "Room 706", ProductTypeID = 706 });
+                await Reservation(70601, now.Date, now.Date.AddDays(2), new { ProductID = 706, Adults = 3 });
+                var saved = JsonConvert.DeserializeObject<AutomatedReportsModel>(await Call("SaveAutomatedReport?pUserID=3", new AutomatedReportsModel { AutomatedReportType = 0, ReportID = 18, ReportName = "Room forecast", Frequency = 0, Time = now.Hour.ToString(), ProductTypeID = 706, Email = "manager@example.org" }));
+                Assert.True(saved.Saved);
+                for (int i = 0; i < 50; i++)
+                {
+                    await Task.Delay(100);
+                    using TcpClient probe = new TcpClient();
+                    if (probe.ConnectAsync(IPAddress.Loopback, port).Wait(200) && probe.Connected) break;
+                }
+                await Call("DoTimeBasedAutomatedReports");
+                string message = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(mailbox, "new"))));
+                Assert.Contains("manager@example.org", message);
+                Assert.Contains("Room forecast", message);
+                // The attachment is the report's sheet: today's forecast of one room and three guests.
+                string part = message.Substring(message.IndexOf("Content-Disposition: attachment"));
+                part = part.Substring(part.IndexOf("\n\n") + 2);
+                byte[] sheet = Convert.FromBase64String(part.Substring(0, part.IndexOf("--")).Replace("\n", "").Replace("\r", ""));
+                using var book = new ClosedXML.Excel.XLWorkbook(new MemoryStream(sheet));
+                var row = book.Worksheets.First().RowsUsed().Single(r => r.Cell(2).GetString() == "Forecast");
+                Assert.Equal(now.Date, row.Cell(1).GetDateTime());
+                Assert.Equal(new[] { "1", "3" }, new[] { row.Cell(3).GetString(), row.Cell(4).GetString() });
+                // Sent once in the hour: a second run sends nothing more.
+                await Call("DoTimeBasedAutomatedReports");
+                Assert.Single(Directory.GetFiles(Path.Combine(mailbox, "new")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("LORDALIA_HOSTED", hosted);
+                smtp.Kill();
+                Directory.Delete(mailbox, true);
+            }
+        }
+    }
+}
