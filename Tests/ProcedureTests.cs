@@ -209,7 +209,7 @@ namespace Tests
                 DB.AddParameter("@SalesReconDate", DbType.DateTime, new DateTime(2026, 4, 2, 23, 0, 0));
                 using (DbDataReader reader = await DB.ExecuteReader(true))
                 {
-                    Assert.Equal(43, reader.FieldCount);
+                    Assert.Equal(46, reader.FieldCount);
                     while (await reader.ReadAsync())
                     {
                         rows.Add(new object[] { await DB.SQLGetId(reader, 0), await DB.SQLGetId(reader, 4), await DB.SQLGetDecimal(reader, 7), await DB.SQLGetId(reader, 9), await DB.SQLGetString(reader, 11), await DB.SQLGetString(reader, 28) });

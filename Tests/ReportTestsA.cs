@@ -62,7 +62,7 @@ namespace Tests
 
         private static Task Reservation(int pID, DateTime pArrival, DateTime pDepart, object pMore = null)
         {
-            return InsertWith("SdReservations", new { ReservationID = pID, DateArrival = pArrival, DateDepart = pDepart, IsActive = true, IsConference = false, IsConfRoom = false, NoShow = false, TempStorage = false, ReservationStatusID = 0, Adults = 2 }, pMore);
+            return InsertWith("SdReservations", new { ReservationID = pID, DateArrival = pArrival, DateDepart = pDepart, IsActive = true, IsConference = false, IsConfRoom = false, NoShow = false, TempStorage = false, ReservationStatusID = 0, Adults = 2, Child1 = 0, Child2 = 0, Child3 = 0, VenueID = 0 }, pMore);
         }
 
         /// <summary>
@@ -114,7 +114,9 @@ namespace Tests
         /// </summary>
         private static List<string> Row(List<List<string>> pRows, string pText)
         {
-            return Assert.Single(pRows, r => r.Contains(pText));
+            var found = pRows.Where(r => r.Contains(pText)).ToList();
+            Assert.True(found.Count == 1, string.Join("\n", pRows.Select(r => string.Join("|", r))));
+            return found[0];
         }
 
         #endregion
@@ -216,6 +218,44 @@ namespace Tests
                 smtp.Kill();
                 Directory.Delete(mailbox, true);
             }
+        }
+        [Fact]
+        public async Task GroupPaxAreEachGroupsGuestsAndRoomsOfTheDay()
+        {
+            await Reservation(70701, new DateTime(2027, 9, 1), new DateTime(2027, 9, 3), new { Group_ReservationID = 70701, GroupName = "Choir 707" });
+            await Reservation(70702, new DateTime(2027, 9, 1), new DateTime(2027, 9, 2), new { Group_ReservationID = 70701, GroupName = "Choir 707", Adults = 3 });
+            await Reservation(70703, new DateTime(2027, 9, 1), new DateTime(2027, 9, 2), new { Group_ReservationID = 70701, GroupName = "Choir 707", NoShow = true });
+            var rows = await Rows("GroupPaxListReport?pStartDate=2027-09-02&pEndDate=2027-09-02");
+            Assert.Equal(new[] { "Choir 707", "2", "1" }, Row(rows, "Choir 707").Skip(1).Take(3));
+        }
+
+        [Fact]
+        public async Task InvoicesForTaxReturnTotalTheInvoicedChargesOfThePeriod()
+        {
+            await Insert("SdInvoices", new { InvoiceID = 70801, IssueDate = new DateTime(2027, 10, 5), DateCreated = new DateTime(2027, 10, 5), IsCancelled = false, UserID = 3 });
+            await Insert("SdInvoices", new { InvoiceID = 70802, IssueDate = new DateTime(2027, 11, 5), DateCreated = new DateTime(2027, 11, 5), IsCancelled = false, UserID = 3 });
+            foreach (var (id, invoice, amount) in new[] { (70801, 70801, 115m), (70802, 70801, 230m), (70803, 70802, 1000m) })
+            {
+                await Transaction(id, new DateTime(2027, 10, 5), amount, new { ProductID = 1, Tax1Perc = 15m, Tax1 = amount * 15 / 115 });
+                await Insert("SxInvoiceTransaction", new { InvoiceID = invoice, TransactionID = id, Amount = amount, IsCancelled = false });
+            }
+            var rows = await Rows("GenerateInvoicesForTaxReturnReport?pStartDate=2027-10-01&pEndDate=2027-10-31&pEffective=true&pCreated=false");
+            Assert.Contains("345.00", Row(rows, "Total"));
+            Assert.Contains("45.00", Row(rows, "Total"));
+        }
+
+        [Fact]
+        public async Task TheDetailExportListsTheDayEndsPostings()
+        {
+            await Insert("SdSalesRecon", new { SalesReconID = 709, SalesReconDate = new DateTime(2027, 12, 1), OpeningBalance = 0m, TotalSales = 300m, TotalPayments = -200m, TotalExpenses = 0m, DepositAmount = 0m, DebtorAmount = 0m, GuestAmount = 0m, ClosingBalance = 100m });
+            await Transaction(70901, new DateTime(2027, 12, 1), 300m, new { ProductID = 1, SalesReconID = 709 });
+            await Transaction(70902, new DateTime(2027, 12, 1), -200m, new { PaymentTypeID = 1, SalesReconID = 709 });
+            byte[] sheet = JsonConvert.DeserializeObject<byte[]>(await Call("GenerateDetailExportReport?pStartReconID=709&pReconID=709&AccountingType=11&pDisplayRevCentres=false"));
+            using var book = new ClosedXML.Excel.XLWorkbook(new MemoryStream(sheet));
+            var rows = book.Worksheets.First().RowsUsed().Select(r => r.Cells().Select(c => c.GetString()).ToList()).ToList();
+            Assert.Equal("300", Row(rows, "Total Sales")[9]);
+            Assert.Equal("-200", Row(rows, "Total Payments")[11]);
+            Assert.Equal("100", Row(rows, "Grand Total")[9]);
         }
     }
 }

@@ -244,6 +244,8 @@ CREATE TABLE [dbo].[SdContacts] (
     [AnniversaryDate] datetime NULL,
     [Birthdate] datetime NULL,
     [ContactID] int NULL,
+    [ContactText1ID] int NULL,
+    [ContactText2ID] int NULL,
     [ContactTypeID] int NULL,
     [CountryID] int NULL,
     [DateCreated] datetime NULL,
@@ -319,6 +321,7 @@ CREATE TABLE [dbo].[SdInvoices] (
     [ESD_Printed] bit NULL DEFAULT ((0)),
     [InvoiceID] int NULL,
     [IsCancelled] bit NULL DEFAULT ((0)),
+    [IsProforma] bit NULL DEFAULT ((0)),
     [IssueDate] datetime NULL,
     [Pastel_ExportID] int NULL,
     [PosRevenueID] int NULL,
@@ -2521,7 +2524,8 @@ BEGIN
              ELSE (SELECT ISNULL(C.FirstName, '') + ' ' + ISNULL(C.LastName, '') FROM SdContacts C WHERE C.ContactID = T.ContactID) END AS DebtorName,
         T.CreditNote_InvoiceID, T.CreditNotePaid, T.ReturnedDate, T.Tax, T.Tax1Perc, T.Tax1_TaxID, T.BankDate, T.InvoiceID, T.RevenueCentreID,
         (SELECT TOP 1 CAST(G.GLAccount AS NVARCHAR(255)) FROM SdlGLCodes G WHERE G.PosRevenueID = T.RevenueCentreID) AS RevenueCentreGLCode, O.Reversed_SalesReconID AS OrigTranReversed_SalesReconID,
-        (SELECT R.SalesReconDate FROM SdSalesRecon R WHERE R.SalesReconID = O.SalesReconID) AS OrigTranCloseDate
+        (SELECT R.SalesReconDate FROM SdSalesRecon R WHERE R.SalesReconID = O.SalesReconID) AS OrigTranCloseDate,
+        O.IsDeposit AS OrigTranIsDeposit, T.DateChanged, O.InternalGuid AS OrigTranGUID
     FROM SdTransactions T
     LEFT JOIN SdTransactions O ON O.TransactionID = T.Refund_TransactionID
     LEFT JOIN SdlPaymentTypes PT ON PT.PaymentTypeID = T.PaymentTypeID

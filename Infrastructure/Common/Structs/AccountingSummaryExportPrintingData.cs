@@ -5,6 +5,6 @@ namespace Infrastructure.Common.Structs
     /// </summary>
     public class AccountingSummaryExportPrintingData
     {
-        public AccountingSummaryExportModel itemData { get; set; }
+        public AccountingSummaryExportModel itemData { get; set; } = new AccountingSummaryExportModel();
     }
 }
