@@ -14,6 +14,7 @@ using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Models.SdlReportModels;
+using Infrastructure.Common.Structs;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
@@ -256,6 +257,16 @@ namespace Tests
             Assert.Equal("300", Row(rows, "Total Sales")[9]);
             Assert.Equal("-200", Row(rows, "Total Payments")[11]);
             Assert.Equal("100", Row(rows, "Grand Total")[9]);
+        }
+        [Fact]
+        public async Task ExportedGLCodesImportBackAsTheyWere()
+        {
+            var codes = new SdlGLCodesWeb();
+            codes.GLCodes.Add(new SdlGLCodeModel { GLCodeID = 7101, ProductID = 12, IsNonAccom = true, GLAccount = "1000/010", GLAccountDescription = "Bar sales" });
+            codes.GLCodes.Add(new SdlGLCodeModel { GLCodeID = 7102, CategoryID = 4, SubCategoryID = 9, GLAccount = "2000/000", GLAccountDescription = "Rooms" });
+            byte[] sheet = JsonConvert.DeserializeObject<byte[]>(await Call("ExportGLCodesToExcel", codes));
+            var back = JsonConvert.DeserializeObject<SdlGLCodesWeb>(await Call("ImportGLCodes", new PostedFile { FileName = "GLCodes.xlsx", Data = sheet }));
+            Assert.Equal(JsonConvert.SerializeObject(codes), JsonConvert.SerializeObject(back));
         }
     }
 }

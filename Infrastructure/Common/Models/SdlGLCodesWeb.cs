@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Infrastructure.Common.Models
 {
     /// <summary>
@@ -5,5 +7,6 @@ namespace Infrastructure.Common.Models
     /// </summary>
     public class SdlGLCodesWeb
     {
+        public List<SdlGLCodeModel> GLCodes { get; set; } = new List<SdlGLCodeModel>();
     }
 }
