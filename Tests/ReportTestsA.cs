@@ -268,5 +268,23 @@ namespace Tests
             var back = JsonConvert.DeserializeObject<SdlGLCodesWeb>(await Call("ImportGLCodes", new PostedFile { FileName = "GLCodes.xlsx", Data = sheet }));
             Assert.Equal(JsonConvert.SerializeObject(codes), JsonConvert.SerializeObject(back));
         }
+        [Fact]
+        public async Task ContactsAreTheActiveOnesArrivingInThePeriod()
+        {
+            await Insert("SdlTitles", new { TitleID = 703, Name = "Dr" });
+            await Insert("SdAccounts", new { AccountID = 703, Name = "Acme 703" });
+            await Contact(70301, "Dora", "Arriving", new { TitleID = 703, EmailAddress = "dora@example.org", AccountID = 703 });
+            await Contact(70302, "Eli", "Elsewhen", new { TitleID = 703 });
+            await Reservation(70301, new DateTime(2027, 3, 5), new DateTime(2027, 3, 7), new { ContactID = 70301 });
+            await Reservation(70302, new DateTime(2027, 5, 5), new DateTime(2027, 5, 7), new { ContactID = 70302 });
+            await Insert("SxReservationContacts", new { ReservationID = 70301, ContactID = 70301 });
+            await Insert("SxReservationContacts", new { ReservationID = 70302, ContactID = 70302 });
+            var filter = new ContactReportModel { ArrivalRadioButton = true, CountryID = -1, NationalityID = -1, ProvinceID = -1, CityID = -1 };
+            var rows = await Rows("GetContactsReport?pStartDate=2027-03-01&pEndDate=2027-03-31", filter);
+            var dora = Row(rows, "dora@example.org");
+            Assert.Equal(new[] { "70301", "Dr", "Dora", "Arriving" }, dora.Take(4));
+            Assert.Contains("Acme 703", dora);
+            Assert.DoesNotContain(rows, r => r.Contains("Eli"));
+        }
     }
 }

@@ -587,6 +587,7 @@ namespace SqlServerStandIn
             Apply(tokens);
             Top(tokens);
             Having(tokens);
+            OuterAggregates(tokens);
             if (word == "SELECT")
             {
                 SelectInto(tokens);
