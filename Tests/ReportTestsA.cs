@@ -69,9 +69,9 @@ namespace Tests
         /// <summary>
         /// Inserts the row, then sets the further columns of pMore on it (the first column is its key).
         /// </summary>
-        private static async Task InsertWith(string pTable, object pRow, object pMore)
+        private static async Task InsertWith(string pTable, object pRow, object pMore, bool pInsert = true)
         {
-            await Insert(pTable, pRow);
+            if (pInsert) await Insert(pTable, pRow);
             var key = pRow.GetType().GetProperties()[0];
             foreach (var column in pMore?.GetType().GetProperties() ?? new System.Reflection.PropertyInfo[0])
             {
@@ -156,11 +156,9 @@ namespace Tests
         [Fact]
         public async Task DepositsHeldAreTheDepositsPaidForLaterStays()
         {
-            await Insert("SdlPaymentTypes", new { PaymentTypeID = 705, Name = "EFT 705", ShowRefund = false });
-            SdlCache.ReservationStatuses = new List<SdlReservationStatusModel> { new SdlReservationStatusModel { ReservationStatusID = 0, Description = "Confirmed" } };
             await Reservation(70501, new DateTime(2027, 8, 10), new DateTime(2027, 8, 12));
-            await Transaction(70501, new DateTime(2027, 7, 2), -250m, new { ReservationID = 70501, IsDeposit = true, PaymentTypeID = 705, VenueID = 0, Refunded = false, DateEffective = new DateTime(2027, 8, 10) });
-            await Transaction(70502, new DateTime(2027, 8, 2), -90m, new { ReservationID = 70501, IsDeposit = true, PaymentTypeID = 705, VenueID = 0, Refunded = false, DateEffective = new DateTime(2027, 8, 10) });
+            await Deposit(70501, 70501, new DateTime(2027, 7, 2), new DateTime(2027, 8, 10), -250m);
+            await Deposit(70502, 70501, new DateTime(2027, 8, 2), new DateTime(2027, 8, 10), -90m);
             var rows = await Rows("DepositsHeldReport?pStartDate=2027-07-01");
             Assert.DoesNotContain(rows, r => r.Contains("-90.00"));
             Assert.Contains("-250.00", Row(rows, "70501"));
@@ -285,6 +283,105 @@ namespace Tests
             Assert.Equal(new[] { "70301", "Dr", "Dora", "Arriving" }, dora.Take(4));
             Assert.Contains("Acme 703", dora);
             Assert.DoesNotContain(rows, r => r.Contains("Eli"));
+        }
+        /// <summary>
+        /// A deposit paid on the reservation (the payment type's row made first).
+        /// </summary>
+        private static async Task Deposit(int pID, int pReservationID, DateTime pCreated, DateTime pEffective, decimal pAmount, object pMore = null)
+        {
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) SELECT 720, 'EFT 720', 0 WHERE NOT EXISTS (SELECT 1 FROM SdlPaymentTypes WHERE PaymentTypeID = 720); "
+                    + "INSERT INTO SdlReservationStatuses (ReservationStatusID, Description, IsActive) SELECT 0, 'Confirmed', 1 WHERE NOT EXISTS (SELECT 1 FROM SdlReservationStatuses WHERE ReservationStatusID = 0)");
+                await DB.ExecuteNonQuery();
+            }
+            SdlCache.ReservationStatuses = null;
+            await Transaction(pID, pCreated, pAmount, new { ReservationID = pReservationID, IsDeposit = true, PaymentTypeID = 720, VenueID = 0, Refunded = false, DateEffective = pEffective });
+            if (pMore != null) await InsertWith("SdTransactions", new { TransactionID = pID }, pMore, false);
+        }
+
+        [Fact]
+        public async Task CompanyDepositsReceivedAreTheAccountsDepositsOfThePeriod()
+        {
+            await Insert("SdAccounts", new { AccountID = 721, Name = "Acme 721", AccountTypeID = 1 });
+            await Reservation(72101, new DateTime(2028, 2, 10), new DateTime(2028, 2, 12));
+            await Deposit(72101, 72101, new DateTime(2028, 1, 5), new DateTime(2028, 2, 10), -400m, new { AccountID = 721 });
+            await Deposit(72102, 72101, new DateTime(2028, 1, 6), new DateTime(2028, 2, 10), -60m);
+            await Deposit(72103, 72101, new DateTime(2028, 2, 6), new DateTime(2028, 2, 10), -70m, new { AccountID = 721 });
+            var rows = await Rows("CompanyDepositsReceivedReport?pStartDate=2028-01-01&pEndDate=2028-01-31");
+            Assert.Contains("-400.00", Row(rows, "Acme 721"));
+            Assert.DoesNotContain(rows, r => r.Contains("-60.00") || r.Contains("-70.00"));
+        }
+
+        [Fact]
+        public async Task DepositsReceivedAndAppliedAreThoseCapturedAndThoseFallingDueInThePeriod()
+        {
+            await Reservation(72201, new DateTime(2028, 4, 10), new DateTime(2028, 4, 12));
+            await Reservation(72202, new DateTime(2028, 3, 20), new DateTime(2028, 3, 22));
+            await Deposit(72201, 72201, new DateTime(2028, 3, 5), new DateTime(2028, 4, 10), -310m);
+            await Deposit(72202, 72202, new DateTime(2028, 2, 5), new DateTime(2028, 3, 20), -220m);
+            var rows = await Rows("ReceivedAndAppliedReport?pStartDate=2028-03-01&pEndDate=2028-03-31");
+            Assert.Contains("-310.00", Row(rows, "72201"));
+            Assert.Contains("-220.00", Row(rows, "72202"));
+            Assert.True(rows.FindIndex(r => r.Contains("72202")) < rows.FindIndex(r => r.Contains("Deposits Received")));
+        }
+        /// <summary>
+        /// An invoice of the day with its lines: a line a transaction, each (ID, amount, further columns).
+        /// </summary>
+        private static async Task Invoice(int pID, DateTime pDate, params (int ID, decimal Amount, object More)[] pLines)
+        {
+            await Insert("SdInvoices", new { InvoiceID = pID, IssueDate = pDate, DateCreated = pDate, IsCancelled = false, UserID = 3 });
+            foreach (var line in pLines)
+            {
+                await Transaction(line.ID, pDate, line.Amount, line.More);
+                await Insert("SxInvoiceTransaction", new { InvoiceID = pID, TransactionID = line.ID, Amount = line.Amount, IsCancelled = false, IsAllocated = false });
+            }
+        }
+
+        [Fact]
+        public async Task InvoiceDetailsAreEachInvoicesChargesAndPayments()
+        {
+            await Invoice(73001, new DateTime(2028, 5, 3), (73001, 115m, new { ProductID = 1 }), (73002, 230m, new { ProductID = 2 }), (73003, -100m, new { PaymentTypeID = 1 }));
+            await Invoice(73002, new DateTime(2028, 6, 3), (73004, 999m, new { ProductID = 1 }));
+            var rows = await Rows("GetInvoiceDetailsReport?pStartDate=2028-05-01&pEndDate=2028-05-31&pByDate=0&pIncludeESD=false");
+            var invoice = Row(rows, "73001");
+            Assert.Contains("345.00", invoice);
+            Assert.Contains("-100.00", invoice);
+            Assert.DoesNotContain(rows, r => r.Contains("73002"));
+        }
+
+        [Fact]
+        public async Task AllInvoicesListTheInvoicesOfThePeriodWithTheirTotals()
+        {
+            await Invoice(73201, new DateTime(2028, 9, 3), (73201, 80m, new { ProductID = 1 }), (73202, 40m, new { ProductID = 2 }));
+            await Invoice(73202, new DateTime(2028, 10, 3), (73203, 999m, new { ProductID = 1 }));
+            var rows = await Rows("GetAllInvoicesReport?pStartDate=2028-09-01&pEndDate=2028-09-30", new AllInvoicesSelectionStruct { Entity = 0, ByDate = 0, SummarisedBy = 0 });
+            Assert.Contains("120.00", Row(rows, "73201"));
+            Assert.DoesNotContain(rows, r => r.Contains("73202"));
+        }
+        [Fact]
+        public async Task ActiveCompanyInvoicesAreTheAccountsInvoiceLines()
+        {
+            await Insert("SdAccounts", new { AccountID = 740, Name = "Acme 740", AccountTypeID = 3 });
+            await Invoice(74001, new DateTime(2028, 11, 3), (74001, 100m, new { ProductID = 1, Comments = "Hall hire" }), (74002, 50m, new { ProductID = 2, Comments = "Coffee" }));
+            await InsertWith("SdInvoices", new { InvoiceID = 74001 }, new { AccountID = 740 }, false);
+            await Invoice(74002, new DateTime(2028, 11, 4), (74003, 70m, new { ProductID = 2, Comments = "Guest tea" }));
+            var rows = await Rows("ActiveCompanyInvoicesReport?pStartDate=2028-11-01&pEndDate=2028-11-30&pByEffective=true");
+            Assert.Contains("100.00", Row(rows, "Hall hire"));
+            Assert.Contains("50.00", Row(rows, "Coffee"));
+            Assert.DoesNotContain(rows, r => r.Contains("Guest tea"));
+        }
+
+        [Fact]
+        public async Task CancelledInvoiceDetailsAreTheInvoicesCancelledInThePeriod()
+        {
+            await Invoice(74101, new DateTime(2028, 12, 3), (74101, 60m, new { ProductID = 1 }), (74102, 15m, new { ProductID = 2 }));
+            await InsertWith("SdInvoices", new { InvoiceID = 74101 }, new { IsCancelled = true, CancelDate = new DateTime(2028, 12, 5), CancelReason = "Wrong guest" }, false);
+            await InsertWith("SxInvoiceTransaction", new { InvoiceID = 74101 }, new { IsCancelled = true }, false);
+            await Invoice(74102, new DateTime(2028, 12, 3), (74103, 99m, new { ProductID = 1 }));
+            var rows = await Rows("GetCancelledInvoiceDetailsReport?pStartDate=2028-12-01&pEndDate=2028-12-31&pByDate=2");
+            Assert.Contains("75.00", Row(rows, "Wrong guest"));
+            Assert.DoesNotContain(rows, r => r.Contains("74102"));
         }
     }
 }
