@@ -383,5 +383,27 @@ namespace Tests
             Assert.Contains("75.00", Row(rows, "Wrong guest"));
             Assert.DoesNotContain(rows, r => r.Contains("74102"));
         }
+        [Fact]
+        public async Task UninvoicedTransactionsAreTheChargesOnNoInvoice()
+        {
+            await Reservation(75001, new DateTime(2029, 1, 10), new DateTime(2029, 1, 12));
+            var charge = new { ReservationID = 75001, ProductID = 1, VenueID = 0, Refunded = false };
+            await Transaction(75001, new DateTime(2029, 1, 10), 200m, new { charge.ReservationID, charge.ProductID, charge.VenueID, charge.Refunded, Comments = "Dinner 750" });
+            await Invoice(75002, new DateTime(2029, 1, 11), (75002, 300m, new { charge.ReservationID, charge.ProductID, charge.VenueID, charge.Refunded, Comments = "Lunch 750" }));
+            var rows = await Rows("AllUninvoicedTransactionsReport?pStartDate=2029-01-01&pEndDate=2029-01-31&pCharges=true&pExpenses=false&pPayments=false");
+            Assert.Contains("200.00", Row(rows, "Dinner 750"));
+            Assert.DoesNotContain(rows, r => r.Contains("Lunch 750"));
+        }
+
+        [Fact]
+        public async Task CommissionTransactionsAreTheAccountsCommissionsOfThePeriod()
+        {
+            await Insert("SdAccounts", new { AccountID = 751, Name = "Agent 751", AccountTypeID = 3 });
+            await Transaction(75101, new DateTime(2029, 2, 3), -45m, new { AccountID = 751, ExpenseTypeID = 2, VenueID = 0 });
+            await Transaction(75102, new DateTime(2029, 3, 3), -99m, new { AccountID = 751, ExpenseTypeID = 2, VenueID = 0 });
+            var rows = await Rows("CommissionTransactionsReport?pStartDate=2029-02-01&pEndDate=2029-02-28&pByEffective=true");
+            Assert.Contains("-45.00", Row(rows, "Agent 751"));
+            Assert.DoesNotContain(rows, r => r.Contains("-99.00"));
+        }
     }
 }
