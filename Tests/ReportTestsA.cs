@@ -405,5 +405,29 @@ namespace Tests
             Assert.Contains("-45.00", Row(rows, "Agent 751"));
             Assert.DoesNotContain(rows, r => r.Contains("-99.00"));
         }
+        [Fact]
+        public async Task MonthEndBalancesAreEachReservationsMonthEndTransactions()
+        {
+            await Insert("SdlMonthEnds", new { MonthEndID = 760, MonthEndDate = new DateTime(2029, 4, 30, 23, 59, 59), OpenBalance = 1000m });
+            await Reservation(76001, new DateTime(2029, 4, 10), new DateTime(2029, 4, 12), new { GroupName = "Team 760" });
+            await Transaction(76001, new DateTime(2029, 4, 10), 300m, new { ReservationID = 76001, ProductID = 1, MonthEndID = 760 });
+            await Transaction(76002, new DateTime(2029, 4, 11), -100m, new { ReservationID = 76001, PaymentTypeID = 1, MonthEndID = 760 });
+            await Transaction(76003, new DateTime(2029, 5, 11), -999m, new { ReservationID = 76001, PaymentTypeID = 1, MonthEndID = 761 });
+            var rows = await Rows("GetMonthEndBalanceReport?pStartDate=2029-04-01&pEndDate=2029-04-30");
+            Assert.Equal(new[] { "300.00", "0.00", "0.00", "-100.00", "0.00", "200.00" }, Row(rows, "76001").Skip(6));
+            Assert.Equal("1,200.00", Row(rows, "Closing Balance")[1]);
+        }
+        [Fact]
+        public async Task FunctionsWithCreditBalancesAreThePastFunctionsOverpaid()
+        {
+            await Reservation(77001, new DateTime(2025, 1, 1), new DateTime(2025, 1, 2), new { GroupName = "Gala 770", IsConference = true });
+            await Reservation(77002, new DateTime(2025, 1, 1), new DateTime(2025, 1, 2), new { GroupName = "Fair 770", IsConference = true });
+            await Transaction(77001, new DateTime(2025, 1, 1), 500m, new { ReservationID = 77001, Conf_ReservationID = 77001, ProductID = 1 });
+            await Transaction(77002, new DateTime(2025, 1, 1), -800m, new { ReservationID = 77001, Conf_ReservationID = 77001, PaymentTypeID = 1 });
+            await Transaction(77003, new DateTime(2025, 1, 1), 100m, new { ReservationID = 77002, Conf_ReservationID = 77002, ProductID = 1 });
+            var rows = await Rows("FunctionsWithCreditBalancesReport");
+            Assert.Contains("-300.00", Row(rows, "Gala 770"));
+            Assert.DoesNotContain(rows, r => r.Contains("Fair 770"));
+        }
     }
 }
