@@ -330,7 +330,7 @@ namespace Tests
         /// </summary>
         private static async Task Invoice(int pID, DateTime pDate, params (int ID, decimal Amount, object More)[] pLines)
         {
-            await Insert("SdInvoices", new { InvoiceID = pID, IssueDate = pDate, DateCreated = pDate, IsCancelled = false, UserID = 3 });
+            await Insert("SdInvoices", new { InvoiceID = pID, IssueDate = pDate, DateCreated = pDate, IsCancelled = false, UserID = 3, VenueID = 0 });
             foreach (var line in pLines)
             {
                 await Transaction(line.ID, pDate, line.Amount, line.More);
@@ -428,6 +428,28 @@ namespace Tests
             var rows = await Rows("FunctionsWithCreditBalancesReport");
             Assert.Contains("-300.00", Row(rows, "Gala 770"));
             Assert.DoesNotContain(rows, r => r.Contains("Fair 770"));
+        }
+        [Fact]
+        public async Task InvoicedTransactionsByGLCodeTotalEachCodesLines()
+        {
+            await Insert("SdlGLCodes", new { GLCodeID = 780, ProductID = 780, GLAccount = "4000/780", GLAccountDescription = "Spa" });
+            await Invoice(78001, new DateTime(2029, 6, 3), (78001, 115m, new { ProductID = 780, Tax1 = 15m, VenueID = 0 }), (78002, 230m, new { ProductID = 780, Tax1 = 30m, VenueID = 0 }));
+            await Invoice(78002, new DateTime(2029, 7, 3), (78003, 999m, new { ProductID = 780, Tax1 = 0m, VenueID = 0 }));
+            var rows = await Rows("GetInvoiceTransByGLCodeReport?pStartDate=2029-06-01&pEndDate=2029-06-30&pByDate=0");
+            Assert.Equal(new[] { "4000/780", "300.00", "45.00", "345.00" }, Row(rows, "4000/780"));
+        }
+
+        [Fact]
+        public async Task TheTrailForCancelledInvoicesListsTheCancelledInvoicesLines()
+        {
+            await Invoice(78101, new DateTime(2029, 8, 3), (78101, 60m, new { ProductID = 1, Comments = "Wine 781" }), (78102, 15m, new { ProductID = 2, Comments = "Bread 781" }));
+            await InsertWith("SdInvoices", new { InvoiceID = 78101 }, new { IsCancelled = true, CancelDate = new DateTime(2029, 8, 5), CancelReason = "Duplicate 781" }, false);
+            await InsertWith("SxInvoiceTransaction", new { InvoiceID = 78101 }, new { IsCancelled = true }, false);
+            await Invoice(78102, new DateTime(2029, 8, 3), (78103, 99m, new { ProductID = 1, Comments = "Kept 781" }));
+            var rows = await Rows("GetTrailForCancelledInvoicesReport?pStartDate=2029-08-01&pEndDate=2029-08-31&pByDate=2");
+            Assert.Equal(new[] { "Wine 781", "60.00" }, Row(rows, "Wine 781"));
+            Assert.Equal(new[] { "Total", "75.00" }, Row(rows, "Total"));
+            Assert.DoesNotContain(rows, r => r.Contains("Kept 781"));
         }
     }
 }
