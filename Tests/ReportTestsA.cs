@@ -451,5 +451,16 @@ namespace Tests
             Assert.Equal(new[] { "Total", "75.00" }, Row(rows, "Total"));
             Assert.DoesNotContain(rows, r => r.Contains("Kept 781"));
         }
+        [Fact]
+        public async Task CrmGroupsEachGuestsStaysByEmailWithTheirNightsAndSpend()
+        {
+            await Contact(79001, "Fay", "Regular", new { EmailAddress = "fay790@example.org" });
+            await Reservation(79001, new DateTime(2029, 9, 1), new DateTime(2029, 9, 3), new { ContactID = 79001 });
+            await Reservation(79002, new DateTime(2029, 9, 10), new DateTime(2029, 9, 13), new { ContactID = 79001 });
+            await Transaction(79001, new DateTime(2029, 9, 1), -200m, new { ReservationID = 79001, PaymentTypeID = 1, VenueID = 0 });
+            await Transaction(79002, new DateTime(2029, 9, 10), -300m, new { ReservationID = 79002, PaymentTypeID = 1, VenueID = 0 });
+            var rows = await Rows("CRMReport?pStartDate=2029-09-01&pEndDate=2029-09-30");
+            Assert.Equal(new[] { "Fay", "Regular", "fay790@example.org", "", "5", "2", "-500.00" }, Row(rows, "fay790@example.org"));
+        }
     }
 }
