@@ -462,5 +462,17 @@ namespace Tests
             var rows = await Rows("CRMReport?pStartDate=2029-09-01&pEndDate=2029-09-30");
             Assert.Equal(new[] { "Fay", "Regular", "fay790@example.org", "", "5", "2", "-500.00" }, Row(rows, "fay790@example.org"));
         }
+        [Fact]
+        public async Task AllocatedRetainedCreditsAreThePaidCreditNotesOfThePeriod()
+        {
+            await Insert("SdAccounts", new { AccountID = 791, Name = "Acme 791", AccountTypeID = 3 });
+            await Transaction(79101, new DateTime(2029, 10, 3), -80m, new { AccountID = 791, PaymentTypeID = 31, CreditNotePaid = true, Comments = "Credit 791" });
+            await Transaction(79102, new DateTime(2029, 10, 4), -20m, new { AccountID = 791, PaymentTypeID = 31, CreditNotePaid = true, Comments = "Credit 791b" });
+            await Transaction(79103, new DateTime(2029, 10, 5), -55m, new { AccountID = 791, PaymentTypeID = 31, CreditNotePaid = false, Comments = "Open 791" });
+            var rows = await Rows("AllocatedRetainCreditReport?pStartDate=2029-10-01&pEndDate=2029-10-31");
+            Assert.Contains("-80.00", Row(rows, "Credit 791"));
+            Assert.Contains("-100.00", Row(rows, "Total"));
+            Assert.DoesNotContain(rows, r => r.Contains("Open 791"));
+        }
     }
 }
