@@ -474,5 +474,16 @@ namespace Tests
             Assert.Contains("-100.00", Row(rows, "Total"));
             Assert.DoesNotContain(rows, r => r.Contains("Open 791"));
         }
+        [Fact]
+        public async Task CompaniesUninvoicedTransactionsAreTheAccountsChargesOnNoInvoice()
+        {
+            await Insert("SdAccounts", new { AccountID = 792, Name = "Acme 792", AccountTypeID = 3 });
+            await Transaction(79201, new DateTime(2029, 11, 3), 120m, new { AccountID = 792, ProductID = 1, VenueID = 0 });
+            await Invoice(79202, new DateTime(2029, 11, 4), (79202, 333m, new { AccountID = 792, ProductID = 1, VenueID = 0 }));
+            await Transaction(79203, new DateTime(2029, 11, 5), 444m, new { ProductID = 1, VenueID = 0 });
+            var rows = await Rows("UninvoicedTransactionCompanyReport?pStartDate=2029-11-01&pEndDate=2029-11-30&pCharges=true&pExpenses=false&pPayments=false");
+            Assert.Contains("120.00", Row(rows, "Acme 792"));
+            Assert.DoesNotContain(rows, r => r.Contains("333.00") || r.Contains("444.00"));
+        }
     }
 }
