@@ -485,5 +485,38 @@ namespace Tests
             Assert.Contains("120.00", Row(rows, "Acme 792"));
             Assert.DoesNotContain(rows, r => r.Contains("333.00") || r.Contains("444.00"));
         }
+        [Fact]
+        public async Task PaymentsReceivedFromCompaniesAreTheirPaymentsBankedInThePeriodByType()
+        {
+            await Insert("SdlPaymentTypes", new { PaymentTypeID = 800, Name = "Card 800", ShowRefund = false });
+            await Insert("SdAccounts", new { AccountID = 800, Name = "Acme 800", AccountTypeID = 3 });
+            await Transaction(80001, new DateTime(2030, 3, 5), -250m, new { AccountID = 800, PaymentTypeID = 800, BankDate = new DateTime(2030, 3, 5), VenueID = 0, Comments = "Pay 800" });
+            await Transaction(80002, new DateTime(2030, 3, 6), -75m, new { PaymentTypeID = 800, BankDate = new DateTime(2030, 3, 6), VenueID = 0, Comments = "Guest 800" });
+            SdlCache.PaymentTypes = null;
+            var rows = await Rows("GetCompaniesPaymentsReceivedReport?pStartDate=2030-03-01&pEndDate=2030-03-31");
+            Assert.Contains("-250.00", Row(rows, "Pay 800"));
+            Assert.Contains("-250.00", Row(rows, "Grand Total"));
+            Assert.DoesNotContain(rows, r => r.Contains("Guest 800"));
+        }
+
+        [Fact]
+        public async Task KeyStatsYearlySumEachBookersAccommodationByMonth()
+        {
+            await Insert("SdAccounts", new { AccountID = 793, Name = "Agent 793", AccountTypeID = 3 });
+            await Insert("SdlProductTypes", new { ProductTypeID = 793, Name = "Rooms 793", ProductTypeType = 0, IsActive = true });
+            await Insert("SdlProducts", new { ProductID = 793, Name = "Room 793", ProductTypeID = 793, IsActive = true });
+            await Contact(79301, "Gus", "Booked");
+            await Reservation(79301, new DateTime(2030, 1, 5), new DateTime(2030, 1, 7), new { ContactID = 79301, Other_AccountID = 793, ProductID = 793, ReservationTypeID = 2 });
+            foreach (var (id, day, amount) in new[] { (79301, new DateTime(2030, 1, 5), 200m), (79302, new DateTime(2030, 1, 6), 200m), (79303, new DateTime(2030, 2, 6), 150m) })
+            {
+                await Transaction(id, day, amount, new { ReservationID = 79301, TransferedFrom_ReservationID = 79301, IsTransferred = false, ProductID = 793 });
+            }
+            SdlCache.Products = null;
+            SdlCache.ProductTypes = null;
+            var rows = await Rows("KeyStatsYearlyReport?pStartDate=2030-01-01&pBookedBy=true", new List<TypeStruct> { new TypeStruct { TypeID = 793 } });
+            var agent = Row(rows, "Agent 793");
+            Assert.Equal(new[] { "400.00", "100", "150.00", "100" }, agent.Skip(1).Take(4));
+            Assert.Equal("550.00", agent[25]);
+        }
     }
 }

@@ -110,7 +110,18 @@ namespace BelraBex
             public decimal mGpPercentage;
         }
 
-        public static List<SdhProductModel> Products { get; set; }
+        private static List<SdhProductModel> mProducts;
+        private static List<SdlPaymentTypeModel> mPaymentTypes;
+        private static List<SdhProductTypeModel> mProductTypes;
+
+        /// <summary>
+        /// The venue's products, loaded on first use and again after they are set to null.
+        /// </summary>
+        public static List<SdhProductModel> Products
+        {
+            get { return mProducts ?? (mProducts = SdhProduct.LoadProducts(string.Empty, null, null).GetAwaiter().GetResult()); }
+            set { mProducts = value; }
+        }
 
         /// <summary>
         /// The venue's market categories (its ReservationText1 values).
@@ -254,7 +265,11 @@ namespace BelraBex
 
         /// The venue's payment types.
         /// </summary>
-        public static List<SdlPaymentTypeModel> PaymentTypes { get; set; }
+        public static List<SdlPaymentTypeModel> PaymentTypes
+        {
+            get { return mPaymentTypes ?? (mPaymentTypes = SdlPaymentType.LoadAll(false).GetAwaiter().GetResult()); }
+            set { mPaymentTypes = value; }
+        }
 
         /// <summary>
         /// The venue's expense types.
@@ -269,7 +284,11 @@ namespace BelraBex
         /// <summary>
         /// The venue's product types (categories).
         /// </summary>
-        public static List<SdhProductTypeModel> ProductTypes { get; set; }
+        public static List<SdhProductTypeModel> ProductTypes
+        {
+            get { return mProductTypes ?? (mProductTypes = SdhProductType.LoadAll().GetAwaiter().GetResult()); }
+            set { mProductTypes = value; }
+        }
 
         /// <summary>
         /// The venue's sales product types.
