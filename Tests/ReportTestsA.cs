@@ -518,5 +518,31 @@ namespace Tests
             Assert.Equal(new[] { "400.00", "100", "150.00", "100" }, agent.Skip(1).Take(4));
             Assert.Equal("550.00", agent[25]);
         }
+        [Fact]
+        public async Task InvoicesByProductTypeTotalEachTypesInvoicedLines()
+        {
+            await Insert("SdlProductTypes", new { ProductTypeID = 731, Name = "Suites 731", IsActive = true });
+            await Insert("SdlProducts", new { ProductID = 731, Name = "Suite 731", ProductTypeID = 731, IsActive = true });
+            await Invoice(73101, new DateTime(2028, 7, 3), (73101, 150m, new { ProductID = 731 }), (73102, 250m, new { ProductID = 731 }));
+            await Invoice(73102, new DateTime(2028, 8, 3), (73103, 999m, new { ProductID = 731 }));
+            SdlCache.Products = null;
+            SdlCache.ProductTypes = null;
+            var rows = await Rows("GetInvoicesByProdTypeReport?pStartDate=2028-07-01&pEndDate=2028-07-31&pByEffective=true");
+            var suites = Row(rows, "Suites 731");
+            Assert.Equal("400.00", suites[3]);
+            Assert.Equal("400.00", suites.Last());
+        }
+        [Fact]
+        public async Task CommissionsOutstandingAreTheUnpaidUninvoicedCommissionsOfOthersBookings()
+        {
+            await Insert("SdAccounts", new { AccountID = 811, Name = "Agent 811", AccountTypeID = 3 });
+            await Reservation(81001, new DateTime(2030, 4, 10), new DateTime(2030, 4, 12), new { Other_AccountID = 810, Agent_AccountID = 811 });
+            var commission = new { ReservationID = 81001, AccountID = 811, ExpenseTypeID = 2, IsIncome = false, VenueID = 0 };
+            await Transaction(81001, new DateTime(2030, 4, 10), -60m, new { commission.ReservationID, commission.AccountID, commission.ExpenseTypeID, commission.IsIncome, commission.VenueID, CommissionPaid = false });
+            await Transaction(81002, new DateTime(2030, 4, 11), -99m, new { commission.ReservationID, commission.AccountID, commission.ExpenseTypeID, commission.IsIncome, commission.VenueID, CommissionPaid = true });
+            var rows = await Rows("GetCommissionsOutstandingReport");
+            Assert.Contains("-60.00", Row(rows, "Agent 811"));
+            Assert.DoesNotContain(rows, r => r.Contains("-99.00"));
+        }
     }
 }
