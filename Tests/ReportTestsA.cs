@@ -544,5 +544,17 @@ namespace Tests
             Assert.Contains("-60.00", Row(rows, "Agent 811"));
             Assert.DoesNotContain(rows, r => r.Contains("-99.00"));
         }
+        [Fact]
+        public async Task CommissionsPaidAreTheCommissionsAndAllowancesMarkedPaid()
+        {
+            await Insert("SdAccounts", new { AccountID = 812, Name = "Agent 812", AccountTypeID = 3 });
+            await Transaction(81201, new DateTime(2030, 5, 10), -70m, new { AccountID = 812, ExpenseTypeID = 2, CommissionPaid = true, VenueID = 0 });
+            await Transaction(81202, new DateTime(2030, 5, 11), -30m, new { AccountID = 812, ExpenseTypeID = 6, CommissionPaid = true, VenueID = 0 });
+            await Transaction(81203, new DateTime(2030, 5, 12), -99m, new { AccountID = 812, ExpenseTypeID = 2, CommissionPaid = false, VenueID = 0 });
+            var rows = await Rows("GetCommissionsPaidReport");
+            Assert.Equal(2, rows.Count(r => r.Contains("Agent 812")));
+            Assert.Contains(rows, r => r.Contains("Agent 812") && r.Contains("-30.00"));
+            Assert.DoesNotContain(rows, r => r.Contains("-99.00"));
+        }
     }
 }
