@@ -556,5 +556,18 @@ namespace Tests
             Assert.Contains(rows, r => r.Contains("Agent 812") && r.Contains("-30.00"));
             Assert.DoesNotContain(rows, r => r.Contains("-99.00"));
         }
+        [Fact]
+        public async Task IncomeAnalysisIsEachStaysMonthEndIncome()
+        {
+            await Insert("SdlMonthEnds", new { MonthEndID = 820, MonthEndDate = new DateTime(2030, 6, 30, 23, 59, 59) });
+            await Contact(82001, "Hal", "Income");
+            await Reservation(82001, new DateTime(2030, 6, 10), new DateTime(2030, 6, 12), new { ContactID = 82001 });
+            await Transaction(82001, new DateTime(2030, 6, 10), 300m, new { ReservationID = 82001, ProductID = 1, MonthEndID = 820 });
+            await Transaction(82002, new DateTime(2030, 6, 11), 200m, new { ReservationID = 82001, ProductID = 1, MonthEndID = 820 });
+            await Transaction(82003, new DateTime(2030, 7, 11), 999m, new { ReservationID = 82001, ProductID = 1, MonthEndID = 821 });
+            var rows = await Rows("MonthEndIncomeAnalysisReport?pMonthEndID=820");
+            Assert.Equal(new[] { "82001", "10/06/2030", "12/06/2030", "Income", "", "", "500.00" }, Row(rows, "82001").Take(7));
+            Assert.Equal("500.00", Row(rows, "GP Income for the month").Last());
+        }
     }
 }
