@@ -102,12 +102,12 @@ namespace Tests
         }
 
         /// <summary>
-        /// The texts of all the report's rows, a row a list.
+        /// The texts of all the report's rows (those of its pages after), a row a list.
         /// </summary>
         private async Task<List<List<string>>> Rows(string pRoute, object pBody = null)
         {
             ReportModel report = JsonConvert.DeserializeObject<ReportModel>(await Call(pRoute, pBody));
-            return report.Sections.SelectMany(s => s.Rows).Select(r => r.Cells.Select(c => c.Text).ToList()).ToList();
+            return report.Sections.Concat(report.Pages.SelectMany(p => p.Sections)).SelectMany(s => s.Rows).Select(r => r.Cells.Select(c => c.Text).ToList()).ToList();
         }
 
         /// <summary>
@@ -568,6 +568,21 @@ namespace Tests
             var rows = await Rows("MonthEndIncomeAnalysisReport?pMonthEndID=820");
             Assert.Equal(new[] { "82001", "10/06/2030", "12/06/2030", "Income", "", "", "500.00" }, Row(rows, "82001").Take(7));
             Assert.Equal("500.00", Row(rows, "GP Income for the month").Last());
+        }
+        [Fact]
+        public async Task TopTourOperatorsRankTheBookersByTheirStaysRevenue()
+        {
+            await Insert("SdAccounts", new { AccountID = 830, Name = "Tours 830", AccountTypeID = 4 });
+            await Insert("SdlProductTypes", new { ProductTypeID = 830, Name = "Rooms 830", ProductTypeType = 0, IsActive = true });
+            await Insert("SdlProducts", new { ProductID = 830, Name = "Room 830", ProductTypeID = 830, IsActive = true });
+            await Reservation(83001, new DateTime(2030, 8, 10), new DateTime(2030, 8, 12), new { Other_AccountID = 830, ProductID = 830, ReservationTypeID = 2 });
+            await Reservation(83002, new DateTime(2030, 8, 11), new DateTime(2030, 8, 12), new { Other_AccountID = 830, ProductID = 830, ReservationTypeID = 2, Adults = 1 });
+            await Transaction(83001, new DateTime(2030, 8, 10), 400m, new { ReservationID = 83001, ProductID = 830 });
+            await Transaction(83002, new DateTime(2030, 8, 11), 100m, new { ReservationID = 83002, ProductID = 830 });
+            var rows = await Rows("GetTopTourOperatorReport?pIncludeCompTypes=false&pStartDate=2030-08-01&pEndDate=2030-08-31", new List<TypeStruct> { new TypeStruct { TypeID = 830 } });
+            // A page each for the ranking by bed nights, revenue and yield: pax, bed nights, rooms, revenue, revenue a bed night.
+            Assert.All(rows.Where(r => r.Contains("Tours 830")), r => Assert.Equal(new[] { "Tours 830", "3", "5", "2", "500.00", "100.00" }, r));
+            Assert.Equal(3, rows.Count(r => r.Contains("Tours 830")));
         }
     }
 }
