@@ -584,5 +584,15 @@ namespace Tests
             Assert.All(rows.Where(r => r.Contains("Tours 830")), r => Assert.Equal(new[] { "Tours 830", "3", "5", "2", "500.00", "100.00" }, r));
             Assert.Equal(3, rows.Count(r => r.Contains("Tours 830")));
         }
+        [Fact]
+        public async Task AnEmployeesSecurityReportMarksTheRightsGranted()
+        {
+            await Insert("SdlAppSecurities", new { AppSecurityID = 840, Name = "Refunds 840", Description = "May refund" });
+            await Insert("SdlAppSecurities", new { AppSecurityID = 841, Name = "Voids 841", Description = "May void" });
+            SdlCache.AppSecurities = null;
+            var rows = await Rows("GetEmployeeReport?pUserID=3", new List<int> { 840 });
+            Assert.Equal(new[] { "Yes", "840", "Refunds 840", "May refund" }, Row(rows, "Refunds 840"));
+            Assert.Equal(new[] { "No", "841", "Voids 841", "May void" }, Row(rows, "Voids 841"));
+        }
     }
 }
