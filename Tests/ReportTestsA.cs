@@ -594,5 +594,32 @@ namespace Tests
             Assert.Equal(new[] { "Yes", "840", "Refunds 840", "May refund" }, Row(rows, "Refunds 840"));
             Assert.Equal(new[] { "No", "841", "Voids 841", "May void" }, Row(rows, "Voids 841"));
         }
+        [Fact]
+        public async Task AStockTakeSheetRecordsEachProductsCountAndCompletesTheStockTake()
+        {
+            await Insert("SdlProducts", new { ProductID = 850, Name = "Flour 850", IsActive = true, StockItem = true, MeasurementTypeID = 0 });
+            await Insert("SdlStockSchedule", new { ScheduleID = 850, StorageAreaID = 850, IsActive = true, IsCompleted = false });
+            await Insert("SdlStockTake", new { ScheduleID = 850, ProductID = 850, StorageAreaID = 850 });
+            SdlCache.Products = null;
+            byte[] sheet;
+            using (var book = new ClosedXML.Excel.XLWorkbook())
+            {
+                var counts = book.AddWorksheet("Stock take");
+                counts.Cell(7, 1).Value = "Product";
+                counts.Cell(8, 1).Value = "Flour 850";
+                counts.Cell(8, 4).Value = 12.6;
+                using var stream = new MemoryStream();
+                book.SaveAs(stream);
+                sheet = stream.ToArray();
+            }
+            var answer = JsonConvert.DeserializeObject<MessagesResponseStruct>(await Call("ImportStockTake?pStockTakeScheduleID=850&pStorageAreaID=850&pActiveUserID=3", new PostedFile { FileName = "count.xlsx", Data = sheet }));
+            Assert.True(answer.Result, string.Join(" ", answer.Messages));
+            using IDatabase DB = DatabaseHandler.GetDatabaseHandler();
+            DB.CreateCommand("SELECT UnitsRecorded, (SELECT IsCompleted FROM SdlStockSchedule WHERE ScheduleID = 850) FROM SdlStockTake WHERE ScheduleID = 850 AND ProductID = 850");
+            using var row = await DB.ExecuteReader();
+            Assert.True(await row.ReadAsync());
+            Assert.Equal(12m, Convert.ToDecimal(row.GetValue(0)));
+            Assert.True(Convert.ToBoolean(row.GetValue(1)));
+        }
     }
 }
