@@ -621,5 +621,17 @@ namespace Tests
             Assert.Equal(12m, Convert.ToDecimal(row.GetValue(0)));
             Assert.True(Convert.ToBoolean(row.GetValue(1)));
         }
+        [Fact]
+        public async Task DepositsOnHandAtMonthEndAreThoseHeldBroughtForward()
+        {
+            await Reservation(86001, new DateTime(2030, 10, 15), new DateTime(2030, 10, 17));
+            await Reservation(86002, new DateTime(2030, 9, 25), new DateTime(2030, 9, 27));
+            await Deposit(86001, 86001, new DateTime(2030, 9, 20), new DateTime(2030, 10, 15), -430m);
+            await Deposit(86002, 86002, new DateTime(2030, 9, 20), new DateTime(2030, 9, 25), -210m);
+            var rows = await Rows("OnHandAtMonthEndReport?pStartDate=2030-10-01");
+            Assert.Equal("-430.00", Row(rows, "Deposits Applied")[2]);
+            Assert.Contains(rows, r => r.Contains("86001") && r.Contains("-430.00"));
+            Assert.DoesNotContain(rows, r => r.Contains("86002"));
+        }
     }
 }
