@@ -633,5 +633,18 @@ namespace Tests
             Assert.Contains(rows, r => r.Contains("86001") && r.Contains("-430.00"));
             Assert.DoesNotContain(rows, r => r.Contains("86002"));
         }
+        [Fact]
+        public async Task TheSummarisedPastelExportOfAMonthEndIsAZipOfItsGLTotals()
+        {
+            await Insert("SdlMonthEnds", new { MonthEndID = 870, MonthEndDate = new DateTime(2030, 11, 30, 23, 59, 59) });
+            await Insert("SdlGLCodes", new { GLCodeID = 870, ProductID = 870, GLAccount = "1000/870" });
+            await Transaction(87001, new DateTime(2030, 11, 3), 115m, new { ProductID = 870, Tax1 = 15m, MonthEndID = 870 });
+            await Transaction(87002, new DateTime(2030, 11, 4), 230m, new { ProductID = 870, Tax1 = 30m, MonthEndID = 870 });
+            await Transaction(87003, new DateTime(2030, 12, 4), 999m, new { ProductID = 870, Tax1 = 0m, MonthEndID = 871 });
+            byte[] zip = JsonConvert.DeserializeObject<byte[]>(await Call("DownloadZipFile?pPastelExportID=870&pSummarise=true&pGroupAccounts=false&pMonthEndFilter=0&pIsDayEnd=false"));
+            using var archive = new System.IO.Compression.ZipArchive(new MemoryStream(zip));
+            using var reader = new StreamReader(Assert.Single(archive.Entries).Open());
+            Assert.Contains("30/11/2030,Charges,1000/870,,Charges,345.00,45.00", reader.ReadToEnd());
+        }
     }
 }
