@@ -113,6 +113,7 @@ namespace BelraBex
         private static List<SdhProductModel> mProducts;
         private static List<SdlPaymentTypeModel> mPaymentTypes;
         private static List<SdhProductTypeModel> mProductTypes;
+        private static List<SdhRateNameModel> mRateNames;
 
         /// <summary>
         /// The venue's products, loaded on first use and again after they are set to null.
@@ -298,7 +299,11 @@ namespace BelraBex
         /// <summary>
         /// The venue's rate names.
         /// </summary>
-        public static List<SdhRateNameModel> RateNames { get; set; }
+        public static List<SdhRateNameModel> RateNames
+        {
+            get { return mRateNames ?? (mRateNames = SdhRateName.LoadAll(false).GetAwaiter().GetResult()); }
+            set { mRateNames = value; }
+        }
 
         /// <summary>
         /// The venue's reservation types.
