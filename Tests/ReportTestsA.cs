@@ -662,5 +662,19 @@ namespace Tests
             Assert.Equal(new[] { "Rack 880", "75.0%", "0.0%" }, Row(rows, "Rack 880").Take(3));
             Assert.Equal(new[] { "Promo 881", "25.0%", "0.0%" }, Row(rows, "Promo 881").Take(3));
         }
+        [Fact]
+        public async Task InvoicesByProductTotalEachProductsInvoicedLinesByDay()
+        {
+            await Insert("SdlProductTypes", new { ProductTypeID = 890, Name = "Bar 890", IsActive = true });
+            await Insert("SdlProducts", new { ProductID = 890, Name = "Beer 890", ProductTypeID = 890, IsActive = true });
+            await Invoice(89001, new DateTime(2031, 2, 2), (89001, 30m, new { ProductID = 890 }), (89002, 45m, new { ProductID = 890 }));
+            await Invoice(89002, new DateTime(2031, 3, 2), (89003, 999m, new { ProductID = 890 }));
+            SdlCache.Products = null;
+            SdlCache.ProductTypes = null;
+            var rows = await Rows("InvoicesByProdReport?pStartDate=2031-02-01&pEndDate=2031-02-28&pByEffective=true");
+            var beer = Row(rows, "Beer 890 - ");
+            Assert.Equal("75.00", beer[2]);
+            Assert.Equal("75.00", beer.Last());
+        }
     }
 }
