@@ -1,3 +1,4 @@
+// Stand-in for SQL Server: a subquery that takes an outer aggregate, rewritten so that SQLite runs it.
 using System.Collections.Generic;
 
 namespace SqlServerStandIn
