@@ -38,7 +38,7 @@ namespace Tests
         /// <summary>
         /// Inserts a row of the named columns' values into the table.
         /// </summary>
-        private static async Task Insert(string pTable, object pRow)
+        internal static async Task Insert(string pTable, object pRow)
         {
             var columns = pRow.GetType().GetProperties();
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())

@@ -40,21 +40,7 @@ namespace Tests
 
         #region Helpers
 
-        private static async Task Insert(string pTable, object pRow)
-        {
-            var columns = pRow.GetType().GetProperties();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("INSERT INTO " + pTable + " (" + string.Join(", ", columns.Select(c => c.Name)) + ") VALUES (" + string.Join(", ", columns.Select(c => "@" + c.Name)) + ")");
-                foreach (var column in columns)
-                {
-                    var value = column.GetValue(pRow);
-                    var type = value is DateTime ? DbType.DateTime : value is decimal ? DbType.Decimal : value is bool ? DbType.Boolean : value is int ? DbType.Int32 : DbType.String;
-                    DB.AddParameter("@" + column.Name, type, value);
-                }
-                await DB.ExecuteNonQuery();
-            }
-        }
+        private static Task Insert(string pTable, object pRow) => ReportTests.Insert(pTable, pRow);
 
         private static Task Contact(int pID, string pFirstname, string pLastname, object pMore = null)
         {
