@@ -29,6 +29,8 @@ namespace Tests
             mFactory = pFactory;
             IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
             DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+            // The venue (and with it the currency of the figures) is this database's, not one another test class cached.
+            BelraBex.SdlCache.ActiveVenue = null;
         }
 
         #region Helpers
@@ -36,7 +38,7 @@ namespace Tests
         /// <summary>
         /// Inserts a row of the named columns' values into the table.
         /// </summary>
-        private static async Task Insert(string pTable, object pRow)
+        internal static async Task Insert(string pTable, object pRow)
         {
             var columns = pRow.GetType().GetProperties();
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
