@@ -244,6 +244,8 @@ CREATE TABLE [dbo].[SdContacts] (
     [AnniversaryDate] datetime NULL,
     [Birthdate] datetime NULL,
     [ContactID] int NULL,
+    [ContactText1ID] int NULL,
+    [ContactText2ID] int NULL,
     [ContactTypeID] int NULL,
     [CountryID] int NULL,
     [DateCreated] datetime NULL,
@@ -319,6 +321,7 @@ CREATE TABLE [dbo].[SdInvoices] (
     [ESD_Printed] bit NULL DEFAULT ((0)),
     [InvoiceID] int NULL,
     [IsCancelled] bit NULL DEFAULT ((0)),
+    [IsProforma] bit NULL DEFAULT ((0)),
     [IssueDate] datetime NULL,
     [Pastel_ExportID] int NULL,
     [PosRevenueID] int NULL,
@@ -500,7 +503,8 @@ CREATE TABLE [dbo].[SdlIssuedStock] (
     [Reason] nvarchar(255) NULL,
     [ReceivingUserID] int NULL,
     [RecipeID] int NULL,
-    [StorageAreaID] int NULL
+    [StorageAreaID] int NULL,
+    [UserIDIssued] int NULL
 )
 GO
 
@@ -1023,6 +1027,7 @@ CREATE TABLE [dbo].[SdReservations] (
     [DepositNoDays] int NULL,
     [DepositPercentage] decimal(18, 4) NULL,
     [EndTime] nvarchar(255) NULL,
+    [ETA] nvarchar(255) NULL,
     [ForceLongStayRule] bit NULL DEFAULT ((0)),
     [FromVenueID] int NULL,
     [Group_ReservationID] int NULL,

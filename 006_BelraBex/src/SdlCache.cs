@@ -110,7 +110,18 @@ namespace BelraBex
             public decimal mGpPercentage;
         }
 
-        public static List<SdhProductModel> Products { get; set; }
+        private static List<SdhProductModel> mProducts;
+        private static List<SdhProductTypeModel> mProductTypes;
+        private static List<StorageAreaModel> mStorageAreas;
+
+        /// <summary>
+        /// The venue's products, loaded on first use.
+        /// </summary>
+        public static List<SdhProductModel> Products
+        {
+            get { return mProducts ?? (mProducts = SdhProduct.LoadProducts(string.Empty, null, null).Result); }
+            set { mProducts = value; }
+        }
 
         /// <summary>
         /// The venue's market categories (its ReservationText1 values).
@@ -144,7 +155,22 @@ namespace BelraBex
         /// </summary>
         public static List<SdlReservationReasonModel> ReservationReasons { get; set; }
 
-        public static List<AccountsStruct> Accounts { get; set; }
+        public static List<AccountsStruct> Accounts
+        {
+            get { return mAccounts ?? (mAccounts = LoadAccounts()); }
+            set { mAccounts = value; }
+        }
+        private static List<AccountsStruct> mAccounts;
+
+        private static List<AccountsStruct> LoadAccounts()
+        {
+            List<AccountsStruct> lAccounts = new List<AccountsStruct>();
+            foreach (System.Data.DataRow lRow in GetDataTable(GetDataSet("SELECT AccountID,AccountTypeID,NAME,IsActive FROM SdAccounts WITH (NOLOCK) ORDER BY NAME", "", null).Result).Rows)
+            {
+                lAccounts.Add(new AccountsStruct { mAccountID = DBUtils.SQLObjectGetId(lRow[0]), mAccountTypeID = DBUtils.SQLObjectGetId(lRow[1]), mName = DBUtils.SQLObjectGetString(lRow[2]), mIsActive = DBUtils.SQLGetObjectBoolean(lRow[3]) });
+            }
+            return lAccounts;
+        }
         /// <summary>
         /// The venue's foreign currencies, loaded on first use.
         /// </summary>
@@ -254,12 +280,22 @@ namespace BelraBex
 
         /// The venue's payment types.
         /// </summary>
-        public static List<SdlPaymentTypeModel> PaymentTypes { get; set; }
+        public static List<SdlPaymentTypeModel> PaymentTypes
+        {
+            get { return mPaymentTypes ?? (mPaymentTypes = SdlPaymentType.LoadAll(false).Result); }
+            set { mPaymentTypes = value; }
+        }
+        private static List<SdlPaymentTypeModel> mPaymentTypes;
 
         /// <summary>
         /// The venue's expense types.
         /// </summary>
-        public static List<SdlExpenseTypeModel> ExpenseTypes { get; set; }
+        public static List<SdlExpenseTypeModel> ExpenseTypes
+        {
+            get { return mExpenseTypes ?? (mExpenseTypes = SdlExpenseType.LoadAll(false).Result); }
+            set { mExpenseTypes = value; }
+        }
+        private static List<SdlExpenseTypeModel> mExpenseTypes;
 
         /// <summary>
         /// The venue's levies.
@@ -269,7 +305,11 @@ namespace BelraBex
         /// <summary>
         /// The venue's product types (categories).
         /// </summary>
-        public static List<SdhProductTypeModel> ProductTypes { get; set; }
+        public static List<SdhProductTypeModel> ProductTypes
+        {
+            get { return mProductTypes ?? (mProductTypes = SdhProductType.LoadAll().Result); }
+            set { mProductTypes = value; }
+        }
 
         /// <summary>
         /// The venue's sales product types.
@@ -279,7 +319,12 @@ namespace BelraBex
         /// <summary>
         /// The venue's rate names.
         /// </summary>
-        public static List<SdhRateNameModel> RateNames { get; set; }
+        public static List<SdhRateNameModel> RateNames
+        {
+            get { return mRateNames ?? (mRateNames = SdhRateName.LoadAll(false).Result); }
+            set { mRateNames = value; }
+        }
+        private static List<SdhRateNameModel> mRateNames;
 
         /// <summary>
         /// The venue's reservation types.
@@ -302,7 +347,11 @@ namespace BelraBex
         /// <summary>
         /// The venue's stock storage areas.
         /// </summary>
-        public static List<StorageAreaModel> StorageAreas { get; set; }
+        public static List<StorageAreaModel> StorageAreas
+        {
+            get { return mStorageAreas ?? (mStorageAreas = Point_Of_Sale.Controllers.StorageAreasController.GetPOSStorageAreas()); }
+            set { mStorageAreas = value; }
+        }
 
         /// <summary>
         /// The venue's selling options (modifier comments).
