@@ -526,6 +526,7 @@ CREATE TABLE [dbo].[SdlLevies] (
 GO
 
 CREATE TABLE [dbo].[SdlMarketCategories] (
+    [IsActive] bit NULL DEFAULT ((1)),
     [MarketCategoryID] int NULL,
     [Name] nvarchar(255) NULL
 )

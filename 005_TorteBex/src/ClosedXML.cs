@@ -244,7 +244,8 @@ namespace TorteBex
 
         public void setBordersThin(int pFirstRow, int pFirstCol, int pLastRow, int pLastCol, Color pColor, BorderSide pSide)
         {
-            var border = mSheet.Range(pFirstRow, pFirstCol, pLastRow, pLastCol).Style.Border;
+            // A block drawn with no rows (the last row before the first) is the range of both rows, as a sheet takes it.
+            var border = mSheet.Range(Math.Min(pFirstRow, pLastRow), pFirstCol, Math.Max(pFirstRow, pLastRow), pLastCol).Style.Border;
             var color = XLColor.FromColor(pColor);
             switch (pSide)
             {

@@ -126,7 +126,25 @@ namespace BelraBex
         /// <summary>
         /// The venue's market categories (its ReservationText1 values).
         /// </summary>
-        public static List<SdlMarketCategoryModel> MarketCategories { get; set; }
+        public static List<SdlMarketCategoryModel> MarketCategories
+        {
+            get { return mMarketCategories ?? (mMarketCategories = LoadRows("SELECT MarketCategoryID,Name,IsActive FROM SdlMarketCategories WITH (NOLOCK) ORDER BY Name", R => new SdlMarketCategoryModel { MarketCategoryID = DBUtils.SQLObjectGetId(R[0]), Name = DBUtils.SQLObjectGetString(R[1]), IsActive = DBUtils.SQLGetObjectBoolean(R[2]) })); }
+            set { mMarketCategories = value; }
+        }
+        private static List<SdlMarketCategoryModel> mMarketCategories;
+
+        /// <summary>
+        /// A model a row of the rows that pSQL selects.
+        /// </summary>
+        private static List<T> LoadRows<T>(string pSQL, Func<System.Data.DataRow, T> pModel)
+        {
+            List<T> lModels = new List<T>();
+            foreach (System.Data.DataRow lRow in GetDataTable(GetDataSet(pSQL, "", null).Result).Rows)
+            {
+                lModels.Add(pModel(lRow));
+            }
+            return lModels;
+        }
 
         /// <summary>
         /// The venue's ReservationText3 values.
@@ -153,24 +171,20 @@ namespace BelraBex
         /// <summary>
         /// The venue's reservation reasons.
         /// </summary>
-        public static List<SdlReservationReasonModel> ReservationReasons { get; set; }
+        public static List<SdlReservationReasonModel> ReservationReasons
+        {
+            get { return mReservationReasons ?? (mReservationReasons = LoadRows("SELECT ReservationReasonID,Description FROM SdlReservationReasons WITH (NOLOCK) ORDER BY Description", R => new SdlReservationReasonModel { ReservationReasonID = DBUtils.SQLObjectGetId(R[0]), Description = DBUtils.SQLObjectGetString(R[1]) })); }
+            set { mReservationReasons = value; }
+        }
+        private static List<SdlReservationReasonModel> mReservationReasons;
 
         public static List<AccountsStruct> Accounts
         {
-            get { return mAccounts ?? (mAccounts = LoadAccounts()); }
+            get { return mAccounts ?? (mAccounts = LoadRows("SELECT AccountID,AccountTypeID,NAME,IsActive FROM SdAccounts WITH (NOLOCK) ORDER BY NAME", R => new AccountsStruct { mAccountID = DBUtils.SQLObjectGetId(R[0]), mAccountTypeID = DBUtils.SQLObjectGetId(R[1]), mName = DBUtils.SQLObjectGetString(R[2]), mIsActive = DBUtils.SQLGetObjectBoolean(R[3]) })); }
             set { mAccounts = value; }
         }
         private static List<AccountsStruct> mAccounts;
 
-        private static List<AccountsStruct> LoadAccounts()
-        {
-            List<AccountsStruct> lAccounts = new List<AccountsStruct>();
-            foreach (System.Data.DataRow lRow in GetDataTable(GetDataSet("SELECT AccountID,AccountTypeID,NAME,IsActive FROM SdAccounts WITH (NOLOCK) ORDER BY NAME", "", null).Result).Rows)
-            {
-                lAccounts.Add(new AccountsStruct { mAccountID = DBUtils.SQLObjectGetId(lRow[0]), mAccountTypeID = DBUtils.SQLObjectGetId(lRow[1]), mName = DBUtils.SQLObjectGetString(lRow[2]), mIsActive = DBUtils.SQLGetObjectBoolean(lRow[3]) });
-            }
-            return lAccounts;
-        }
         /// <summary>
         /// The venue's foreign currencies, loaded on first use.
         /// </summary>

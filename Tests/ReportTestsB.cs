@@ -1,0 +1,245 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using BelraBex;
+using DatabaseHandlers;
+using DatabaseHandlers.DatabaseInterface;
+using Infrastructure.Common.Models;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// A report a job (the stock, account, reservation, revenue, system and transaction reports):
+    /// rows made up for it, its endpoint called on the property server, a figure checked against
+    /// those rows.
+    /// </summary>
+    public class ReportTestsB : IClassFixture<DatabaseTests.PropertyServer>
+    {
+        private readonly DatabaseTests.PropertyServer mFactory;
+
+        public ReportTestsB(DatabaseTests.PropertyServer pFactory)
+        {
+            mFactory = pFactory;
+            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
+            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+        }
+
+        #region Helpers
+
+        /// <summary>
+        /// Inserts a row of the named columns' values into the table.
+        /// </summary>
+        private static async Task Insert(string pTable, object pRow)
+        {
+            var columns = pRow.GetType().GetProperties();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("INSERT INTO " + pTable + " (" + string.Join(", ", columns.Select(c => c.Name)) + ") VALUES (" + string.Join(", ", columns.Select(c => "@" + c.Name)) + ")");
+                foreach (var column in columns)
+                {
+                    var value = column.GetValue(pRow);
+                    var type = value is DateTime ? DbType.DateTime : value is decimal ? DbType.Decimal : value is bool ? DbType.Boolean : value is int ? DbType.Int32 : DbType.String;
+                    DB.AddParameter("@" + column.Name, type, value);
+                }
+                await DB.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
+        /// The venue as the program has one, and the lookup lists read again from the rows.
+        /// </summary>
+        private static async Task Venue()
+        {
+            SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1, Name = "Test Venue", CurrencySymbol = "R", YearEnd = 2 };
+            SdlCache.Products = null;
+            SdlCache.ProductTypes = null;
+            SdlCache.StorageAreas = null;
+            SdlCache.RateNames = null;
+            SdlCache.PaymentTypes = null;
+            SdlCache.ExpenseTypes = null;
+            SdlCache.Accounts = null;
+            SdlCache.ReservationStatuses = null;
+            SdlCache.MarketCategories = null;
+            SdlCache.ReservationReasons = null;
+            SdlCache.Referals = null;
+            SdlCache.ResTypes = null;
+            SdlCache.Users = null;
+            SdlCache.Countries = null;
+            await Task.CompletedTask;
+        }
+
+        private async Task<ReportModel> Call(string pRoute, object pBody = null)
+        {
+            await Venue();
+            using HttpClient client = mFactory.CreateClient();
+            string url = WEBAPI.Program.PathBase + "/" + pRoute;
+            HttpResponseMessage answer = pBody == null ? await client.GetAsync(url) : await client.PostAsync(url, new StringContent(JsonConvert.SerializeObject(pBody), Encoding.UTF8, "application/json"));
+            string text = await answer.Content.ReadAsStringAsync();
+            Assert.True(answer.IsSuccessStatusCode, text);
+            return JsonConvert.DeserializeObject<ReportModel>(text);
+        }
+
+        /// <summary>
+        /// The texts of the report's rows, of all its sections, a row a list.
+        /// </summary>
+        private async Task<List<List<string>>> Rows(string pRoute, object pBody = null)
+        {
+            ReportModel report = await Call(pRoute, pBody);
+            return report.Sections.SelectMany(s => s.Rows).Select(r => r.Cells.Select(c => c.Text).ToList()).ToList();
+        }
+
+        /// <summary>
+        /// The row whose first cell that is not empty is pFirst.
+        /// </summary>
+        private static List<string> Row(List<List<string>> pRows, string pFirst)
+        {
+            return pRows.First(r => r.Contains(pFirst));
+        }
+
+        #endregion
+
+        /// <summary>
+        /// A room of an accommodation type and a guest staying in it from pArrival to pDepart.
+        /// </summary>
+        private static async Task Stay(int pID, DateTime pArrival, DateTime pDepart, int pAdults, int pChildren)
+        {
+            await Insert("SdlProductTypes", new { ProductTypeID = pID, Name = "Rooms " + pID, IsActive = true, ProductTypeType = 0 });
+            await Insert("SdlProducts", new { ProductID = pID, Name = "Room " + pID, IsActive = true, ProductTypeID = pID });
+            await Insert("SdContacts", new { ContactID = pID, FirstName = "Ann", LastName = "Guest" + pID });
+            await Insert("SdReservations", new { ReservationID = pID, ProductID = pID, ContactID = pID, IsConference = false, IsConfRoom = false, IsActive = true, NoShow = false, TempStorage = false, DateArrival = pArrival, DateDepart = pDepart, Adults = pAdults, Child1 = pChildren, Child2 = 0, Child3 = 0, ETA = "14:00", VenueID = 1, ReservationStatusID = 1, IsTentative = false, DateCreated = pArrival.AddMonths(-1) });
+        }
+
+        [Fact]
+        public async Task HospitalityListsTheGuestOnEachDayOfTheStay()
+        {
+            await Stay(962, new DateTime(2031, 5, 2), new DateTime(2031, 5, 5), 2, 1);
+            var rows = (await Rows("HospitalityReport?pStartDate=2031-05-01&pEndDate=2031-05-10")).Where(r => r.Contains("Guest962")).ToList();
+            Assert.Equal(4, rows.Count);
+            Assert.Equal(new[] { "Room 962", "Rooms 962", "Guest962", "3", "14:00" }, rows[0].Skip(2).Take(5));
+        }
+
+        [Fact]
+        public async Task ReservationMonthlyShowsTheStaysPaxOnItsNights()
+        {
+            await Statuses();
+            await Stay(963, new DateTime(2031, 6, 2), new DateTime(2031, 6, 5), 2, 1);
+            var room = Row(await Rows("ReservationMonthlyReport?pStartDate=2031-06-01"), "Room 963 ");
+            Assert.Equal(3, room.Count(c => c == "2 | 1"));
+            Assert.Equal("2 | 1", room[3]);
+        }
+
+        [Fact]
+        public async Task RevenueByProductAndByProductTypeTotalTheMonthsCharges()
+        {
+            await Stay(964, new DateTime(2031, 7, 2), new DateTime(2031, 7, 5), 2, 0);
+            await Insert("SdTransactions", new { TransactionID = 96401, ProductID = 964, ReservationID = 964, Amount = 900m, Tax1 = 0m, Quantity = 3, DateEffective = new DateTime(2031, 7, 2), DateCreated = new DateTime(2031, 7, 2), CategoryID = 964, VenueID = 1 });
+            Assert.Equal("R 900.00", Row(await Rows("GetRevByProductReport?pStartDate=2031-07-03"), "Room 964")[6]);
+            Assert.Equal("R 900.00", Row(await Rows("GenerateRevenueByProductTypeReport?pStartDate=2031-07-03"), "Rooms 964")[6]);
+        }
+
+        [Theory]
+        [InlineData(9651, "IssuedStockReport", "pEmployee=-1")]
+        [InlineData(9652, "IssuedStockByReasonsReport", "pReason=Spoilt{0}")]
+        [InlineData(9653, "IssuedStockPerUserReport", "")]
+        [InlineData(9654, "IssuedStockStorageAreaReport", "pStorageAreaID={0}")]
+        public async Task IssuedStockListsTheIssuesCost(int pID, string pRoute, string pQuery)
+        {
+            await Insert("SdlProducts", new { ProductID = pID, Name = "Gin", IsActive = true });
+            await Insert("SdlStorageAreas", new { AreaID = pID, Name = "Store " + pID, IsActive = true });
+            await Insert("SdUsers", new { UserID = pID, Username = "user" + pID, FirstName = "Re", LastName = "Ceiver" + pID, IsActive = true });
+            await Insert("SdlIssuedStock", new { ProductID = pID, ProductName = "Gin " + pID, Quantity = 4m, StorageAreaID = pID, DateIssued = new DateTime(2031, 8, 5, 10, 20, 30), CostPrice = 12.5m, Reason = "Spoilt" + pID, ReceivingUserID = pID, UserIDIssued = 7, Measurement = "Units" });
+            var rows = await Rows(pRoute + "?pStartDate=2031-08-01&pEndDate=2031-08-31&" + string.Format(pQuery, pID));
+            Assert.Equal(new[] { "Re Ceiver" + pID, "Gin " + pID, "", "4 x Units", "", "Store " + pID }, Row(rows, "Gin " + pID).Take(6));
+            Assert.Equal("R 50.00", Row(rows, "Gin " + pID)[7]);
+        }
+
+        [Fact]
+        public async Task SelectedIssuedStockIsTheIssueOfThatSecondByItsUser()
+        {
+            await Insert("SdlProducts", new { ProductID = 966, Name = "Rum", IsActive = true });
+            await Insert("SdlIssuedStock", new { ProductID = 966, ProductName = "Rum 966", Quantity = 2m, StorageAreaID = 966, DateIssued = new DateTime(2031, 8, 6, 9, 0, 5), CostPrice = 10m, Reason = "Bar", ReceivingUserID = 2, UserIDIssued = 8, Measurement = "Units" });
+            Assert.Equal("R 20.00", Row(await Rows("SelectedIssuedStockReport?pIssueDate=2031-08-06T09:00:05&pIssueUserID=8"), "Rum 966")[7]);
+            Assert.DoesNotContain(await Rows("SelectedIssuedStockReport?pIssueDate=2031-08-06T09:00:05&pIssueUserID=9"), r => r.Contains("Rum 966"));
+        }
+
+        /// <summary>
+        /// The reservation statuses, as the program has them.
+        /// </summary>
+        private static async Task Statuses()
+        {
+            foreach (int status in Enumerable.Range(0, 7))
+            {
+                await Insert("SdlReservationStatuses", new { ReservationStatusID = status, Description = "Status " + status, IsActive = true, FontColor = 0, FillColor = 0 });
+            }
+        }
+
+        /// <summary>
+        /// A stay of the guest "Guest{pID}" with its room, account, user, source, market category,
+        /// country, type, rate, reason and voucher all numbered pID, and R 300.00 charged to it.
+        /// </summary>
+        private static async Task FullStay(int pID)
+        {
+            await Statuses();
+            await Stay(pID, new DateTime(2031, 9, 2), new DateTime(2031, 9, 5), 2, 1);
+            await Insert("SdAccounts", new { AccountID = pID, NAME = "Tours " + pID, AccountTypeID = 1, IsActive = true });
+            await Insert("SdUsers", new { UserID = pID, Username = "clerk" + pID, FirstName = "Cle", LastName = "Rk", IsActive = true });
+            await Insert("SdlReferals", new { ReferalID = pID, Name = "Web " + pID });
+            await Insert("SdlMarketCategories", new { MarketCategoryID = pID, Name = "Leisure " + pID, IsActive = true });
+            await Insert("SlCountries", new { CountryID = pID, Name = "Country " + pID });
+            await Insert("SdlReservationTypes", new { ReservationTypeID = pID, Name = "FIT " + pID, Description = "FIT", IsActive = true, IsComplimentary = false });
+            await Insert("SdlRateNames", new { RateNameID = pID, Name = "Rack " + pID, Description = "Rack", IsActive = true });
+            await Insert("SdlReservationReasons", new { ReservationReasonID = pID, Description = "Holiday " + pID });
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE SdContacts SET CountryID = @ID WHERE ContactID = @ID; UPDATE SdReservations SET Other_AccountID = @ID, Agent_AccountID = @ID, UserID = @ID, Responsible_UserID = @ID, ReferalID = @ID, MarketCategoryID = @ID, ReservationTypeID = @ID, RateNameID = @ID, ReservationReasonID = @ID, Voucher = 'V' + CONVERT(VARCHAR(10), @ID) WHERE ReservationID = @ID");
+                DB.AddParameter("@ID", DbType.Int32, pID);
+                await DB.ExecuteNonQuery();
+            }
+            await Insert("SdTransactions", new { TransactionID = pID * 100 + 1, ProductID = pID, ReservationID = pID, Amount = 300m, Tax1 = 0m, Quantity = 3, DateEffective = new DateTime(2031, 9, 2), DateCreated = new DateTime(2031, 9, 2), VenueID = 1 });
+        }
+
+        [Theory]
+        [InlineData(9701, "ReservationByEmployeeReport", "pEmployee={0}&pCreatedEmployee=true")]
+        [InlineData(9702, "ReservationByBookedByReport", "pBookedBy={0}&pAll=false&pAccount=false&pCompany=true&pGuest=false")]
+        [InlineData(9703, "ReservationByBusinessSourceReport", "pBusSource={0}")]
+        [InlineData(9704, "ReservationByResText1Report", "pResText1={0}")]
+        [InlineData(9705, "ReservationByNationalityReport", "pNationality={0}")]
+        [InlineData(9706, "ReservationByPayResponsibilityReport", "pBookedBy={0}&pAll=false&pAccount=false&pCompany=true")]
+        [InlineData(9707, "ReservationByRoomReport", "pRoom={0}")]
+        [InlineData(9708, "ReservationByRoomTypeReport", "pRoomType={0}")]
+        [InlineData(9709, "ReservationByStatusReport", "pReservationStatus=1")]
+        [InlineData(9710, "ReservationByTypeReport", "pType={0}&pIncCompTypes=true")]
+        [InlineData(9711, "ReservationByVoucherReport", "pVoucher=V{0}")]
+        [InlineData(9712, "ReservationByRateReport", "pSelectedRate={0}")]
+        [InlineData(9713, "ReservationByReasonReport", "pResReason={0}")]
+        [InlineData(9714, "ReservationListReport", "")]
+        public async Task ReservationByListsTheChosenStaysWithTheirCharges(int pID, string pRoute, string pQuery)
+        {
+            await FullStay(pID);
+            var rows = await Rows(pRoute + "?pStartDate=2031-09-01&pEndDate=2031-09-30&pUseRepServer=false&" + string.Format(pQuery, pID), new { Arrival = true, Confirmed = true });
+            var stay = rows.Single(r => r.Any(c => c.Contains("Guest" + pID)));
+            Assert.Contains(pID.ToString(), stay);
+            Assert.Contains("R 300.00", stay);
+        }
+
+        [Fact]
+        public async Task DailyPrepSheetSumsEachStorageAreasSales()
+        {
+            await Insert("SdlStorageAreas", new { AreaID = 961, Name = "Cellar 961", IsActive = true });
+            await Insert("SdlProducts", new { ProductID = 961, Name = "Lager 961", StockItem = true, IsActive = true });
+            await Insert("SdTransactions", new { TransactionID = 96101, ProductID = 961, StorageAreaID = 961, PosTabID = 5, Amount = 30m, Quantity = 2, DateEffective = new DateTime(2031, 3, 2), StockUpdated = true });
+            await Insert("SdTransactions", new { TransactionID = 96102, ProductID = 961, StorageAreaID = 961, PosTabID = 6, Amount = 45m, Quantity = 3, DateEffective = new DateTime(2031, 3, 3), StockUpdated = false });
+            await Insert("SdTransactions", new { TransactionID = 96103, ProductID = 961, StorageAreaID = 961, PosTabID = 6, Amount = 99m, Quantity = 9, DateEffective = new DateTime(2031, 4, 3), StockUpdated = false });
+            var rows = await Rows("DailyPrepSheetReport?pStartDate=2031-03-01&pEndDate=2031-03-31");
+            Assert.Equal(new[] { "Lager 961", "R 75.00", "5" }, Row(rows, "Lager 961").Take(3));
+        }
+    }
+}
