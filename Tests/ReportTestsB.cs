@@ -230,6 +230,105 @@ namespace Tests
             Assert.Contains("R 300.00", stay);
         }
 
+        /// <summary>
+        /// A delivery "PO{pID}" from a supplier of 10 units at R 10.00 plus 15% tax, 2 of them
+        /// returned, all numbered pID.
+        /// </summary>
+        private static async Task Delivery(int pID)
+        {
+            await Insert("SdlProductTypes", new { ProductTypeID = pID, Name = "Drinks " + pID, IsActive = true, ProductTypeType = 1 });
+            await Insert("SdlProducts", new { ProductID = pID, Name = "Cola " + pID, IsActive = true, ProductTypeID = pID });
+            await Insert("SdlStorageAreas", new { AreaID = pID, Name = "Store " + pID, IsActive = true });
+            await Insert("SdUsers", new { UserID = pID, Username = "user" + pID, FirstName = "Re", LastName = "Ceiver" + pID, IsActive = true });
+            await Insert("SdAccounts", new { AccountID = pID, NAME = "Supplier " + pID, AccountTypeID = 5, IsActive = true });
+            await Insert("SdlGoodsReceivedHeader", new { OrderNumber = "PO" + pID, InvoiceNumber = "INV" + pID, DateTimeReceived = new DateTime(2031, 10, 10, 9, 0, 0), DateCreated = new DateTime(2031, 10, 10, 9, 0, 0), SupplierID = pID, StorageAreaID = pID, ReceivingUserID = pID, InvoiceAmount = 115m, DiscountAmount = 0m, DeliveryCost = 0m });
+            await Insert("SdlGoodsReceivedDetail", new { GoodsID = pID, OrderNumber = "PO" + pID, ProductID = pID, NumUnitsReceived = 10m, UnitPrice = 10m, TaxPerc = 15m, NumUnitsReturned = 0m });
+            await Insert("SdlGoodsReturnedDetail", new { OrderNumber = "PO" + pID, ProductID = pID, NumUnitsReturned = 2m, UnitPrice = 10m, TaxPerc = 15m, DateReturned = new DateTime(2031, 10, 12), StorageAreaID = pID });
+        }
+
+        [Fact]
+        public async Task GoodsReceivedListsTheDeliveryAndItsLines()
+        {
+            await Delivery(9801);
+            var rows = await Rows("GoodsReceivedReport?pStartDate=2031-10-01&pEndDate=2031-10-31&pByDate=true&pLordaliaVariance=true&pEmployee=9801&pFilterByDateCreated=false");
+            Assert.Equal(new[] { "Supplier 9801", "Store 9801", "Re Ceiver9801", "R 115.00" }, Row(rows, "PO9801").Skip(8));
+            Assert.Equal(new[] { "R 10.00", "15%", "R 15.00", "R 100.00" }, Row(rows, "Cola 9801").Skip(3).Take(4));
+        }
+
+        [Fact]
+        public async Task GoodsReceivedPerCategoryTotalsTheCategorysLines()
+        {
+            await Delivery(9802);
+            var rows = await Rows("GoodsReceivedPerCatReport?pStartDate=2031-10-01&pEndDate=2031-10-31&pInclLordaliaVariance=true&pCategoryID=9802&pSubCategoryID=-1&pFilterByDateCreated=false&pSplitBySubCategory=false");
+            Assert.Equal(new[] { "R 100.00", "R 15.00", "R 115.00" }, Row(rows, "PO9802").Skip(7));
+        }
+
+        [Fact]
+        public async Task GoodsReceivedPerSupplierTotalsTheSuppliersInvoices()
+        {
+            await Delivery(9803);
+            var rows = await Rows("GoodsReceivedPerSupplierReport?pStartDate=2031-10-01&pEndDate=2031-10-31&pInclLordaliaVariance=true&pSupplierID=9803&pFilterByDateCreated=false");
+            Assert.Equal(new[] { "Supplier 9803", "Store 9803", "Re Ceiver9803", "R 115.00" }, Row(rows, "PO9803").Skip(8).Take(4));
+            Assert.Equal("R 115.00", rows.Last(r => r.Any(c => c.StartsWith("Totals")))[11]);
+        }
+
+        [Fact]
+        public async Task GoodsReturnedListsTheReturnedLines()
+        {
+            await Delivery(9804);
+            var rows = await Rows("GoodsReturnedReport?pStartDate=2031-10-01&pEndDate=2031-10-31&pByDate=true&pEmployee=9804");
+            Assert.Equal(new[] { "2 x Units", "", "R 10.00", "15%", "R 3.00", "R 20.00", "Store 9804" }, Row(rows, "Cola 9804").Skip(1).Take(7));
+        }
+
+        [Fact]
+        public async Task StockTransferListsTheTransfersValue()
+        {
+            await Delivery(9805);
+            await Insert("SdlGoodsOnHand", new { GoodsOnHandID = 9805, ProductID = 9805, StorageAreaID = 9805, BalanceAvail = 8m, UnitCost = 10m, DateTimeReceived = new DateTime(2031, 10, 10) });
+            await Insert("SdlStockTransfer", new { FromStorageAreaID = 9805, ToStorageAreaID = 9805, ProductID = 9805, TransferDate = new DateTime(2031, 10, 15, 8, 0, 0), Units = 6m, UserID = 9805 });
+            var rows = await Rows("StockTransferReport?pStartDate=2031-10-01&pEndDate=2031-10-31&pFromStorageAreaID=9805&pToStorageAreaID=-1&pProductID=-1&pCategoryID=-1&pSubCategoryID=-1");
+            Assert.Equal(new[] { "6 x Units", "Store 9805", "Store 9805", "Re Ceiver9805", "R 10.00", "R 60.00" }, Row(rows, "Cola 9805").Skip(3));
+            var selected = await Rows("SelectedStockTransferReport?pDate=2031-10-15T08:00:00&pUserID=9805");
+            Assert.Equal("R 60.00", Row(selected, "Cola 9805").Last());
+        }
+
+        [Fact]
+        public async Task StockOnHandPerProductValuesTheGoodsOnHand()
+        {
+            await Delivery(9806);
+            await Insert("SdlGoodsOnHand", new { GoodsOnHandID = 9806, ProductID = 9806, StorageAreaID = 9806, BalanceAvail = 8m, UnitCost = 10m, DateTimeReceived = new DateTime(2031, 10, 10) });
+            Assert.Equal(new[] { "8 x Units", "0", "8 Unit", "R 80.00", "R 10.00" }, Row(await Rows("StockOnHandPerProductReport"), "Cola 9806").Skip(2).Take(5));
+        }
+
+        /// <summary>
+        /// A stock product "Soda {pID}" of its own category, sold from its storage area at a POS
+        /// tab: 2 at R 30.00 and 3 at R 45.00, each at a cost of R 5.00 a unit.
+        /// </summary>
+        private static async Task Sales(int pID)
+        {
+            await Insert("SdlProductTypes", new { ProductTypeID = pID, Name = "Drinks " + pID, IsActive = true, ProductTypeType = 1 });
+            await Insert("SdlProducts", new { ProductID = pID, Name = "Soda " + pID, StockItem = true, IsActive = true, ProductTypeID = pID });
+            await Insert("SdlStorageAreas", new { AreaID = pID, Name = "Bar " + pID, IsActive = true });
+            await Insert("SdTransactions", new { TransactionID = pID * 10 + 1, ProductID = pID, StorageAreaID = pID, PosTabID = pID, Amount = 30m, Tax1 = 0m, Quantity = 2, CostPrice = 5m, ProductTypeType = 1, DateEffective = new DateTime(2031, 11, 2), DateCreated = new DateTime(2031, 11, 2), StockUpdated = true });
+            await Insert("SdTransactions", new { TransactionID = pID * 10 + 2, ProductID = pID, StorageAreaID = pID, PosTabID = pID, Amount = 45m, Tax1 = 0m, Quantity = 3, CostPrice = 5m, ProductTypeType = 1, DateEffective = new DateTime(2031, 11, 3), DateCreated = new DateTime(2031, 11, 3), StockUpdated = false });
+        }
+
+        [Fact]
+        public async Task BottomMoversListsTheLeastSoldProducts()
+        {
+            await Sales(9901);
+            var rows = await Rows("BottomMoversReport?pStartDate=2031-11-01&pEndDate=2031-11-30&pUseMainCat=false&pProducts=10&pCategoryID=9901");
+            Assert.Equal(new[] { "Soda 9901", "5 x Units", "R 75.00" }, rows[0]);
+        }
+
+        [Fact]
+        public async Task IncomeAnalysisByCategoryGivesTheProductsCostAndProfit()
+        {
+            await Sales(9902);
+            var rows = await Rows("IncomeAnalByCategoryReport?pStartDate=2031-11-01&pEndDate=2031-11-30");
+            Assert.Equal(new[] { "5 x Units", "", "R 5.00", "R 5.00", "R 25.00", "R 25.00", "R 15.00", "R 15.00", "R 75.00", "R 75.00", "R 50.00", "R 50.00", "66.67%" }, Row(rows, "Soda 9902").Skip(1));
+        }
+
         [Fact]
         public async Task DailyPrepSheetSumsEachStorageAreasSales()
         {
