@@ -309,8 +309,9 @@ namespace Tests
             await Insert("SdlProductTypes", new { ProductTypeID = pID, Name = "Drinks " + pID, IsActive = true, ProductTypeType = 1 });
             await Insert("SdlProducts", new { ProductID = pID, Name = "Soda " + pID, StockItem = true, IsActive = true, ProductTypeID = pID });
             await Insert("SdlStorageAreas", new { AreaID = pID, Name = "Bar " + pID, IsActive = true });
-            await Insert("SdTransactions", new { TransactionID = pID * 10 + 1, ProductID = pID, StorageAreaID = pID, PosTabID = pID, Amount = 30m, Tax1 = 0m, Quantity = 2, CostPrice = 5m, ProductTypeType = 1, DateEffective = new DateTime(2031, 11, 2), DateCreated = new DateTime(2031, 11, 2), StockUpdated = true });
-            await Insert("SdTransactions", new { TransactionID = pID * 10 + 2, ProductID = pID, StorageAreaID = pID, PosTabID = pID, Amount = 45m, Tax1 = 0m, Quantity = 3, CostPrice = 5m, ProductTypeType = 1, DateEffective = new DateTime(2031, 11, 3), DateCreated = new DateTime(2031, 11, 3), StockUpdated = false });
+            await Insert("SdPosTabs", new { PosTabID = pID, Name = "Take Out " + pID, DateCreated = new DateTime(2031, 11, 2) });
+            await Insert("SdTransactions", new { TransactionID = pID * 10 + 1, ProductID = pID, StorageAreaID = pID, PosTabID = pID, CategoryID = pID, Amount = 30m, Tax1 = 0m, Quantity = 2, CostPrice = 5m, ProductTypeType = 1, DateEffective = new DateTime(2031, 11, 2), DateCreated = new DateTime(2031, 11, 2), StockUpdated = true });
+            await Insert("SdTransactions", new { TransactionID = pID * 10 + 2, ProductID = pID, StorageAreaID = pID, PosTabID = pID, CategoryID = pID, Amount = 45m, Tax1 = 0m, Quantity = 3, CostPrice = 5m, ProductTypeType = 1, DateEffective = new DateTime(2031, 11, 3), DateCreated = new DateTime(2031, 11, 3), StockUpdated = false });
         }
 
         [Fact]
@@ -318,7 +319,7 @@ namespace Tests
         {
             await Sales(9901);
             var rows = await Rows("BottomMoversReport?pStartDate=2031-11-01&pEndDate=2031-11-30&pUseMainCat=false&pProducts=10&pCategoryID=9901");
-            Assert.Equal(new[] { "Soda 9901", "5 x Units", "R 75.00" }, rows[0]);
+            Assert.Equal(new[] { "Soda 9901", "5 x Units", "R 75.00" }, Row(rows, "Soda 9901"));
         }
 
         [Fact]
@@ -327,6 +328,85 @@ namespace Tests
             await Sales(9902);
             var rows = await Rows("IncomeAnalByCategoryReport?pStartDate=2031-11-01&pEndDate=2031-11-30");
             Assert.Equal(new[] { "5 x Units", "", "R 5.00", "R 5.00", "R 25.00", "R 25.00", "R 15.00", "R 15.00", "R 75.00", "R 75.00", "R 50.00", "R 50.00", "66.67%" }, Row(rows, "Soda 9902").Skip(1));
+        }
+
+        [Fact]
+        public async Task IncomeBySalesTypeListsTheTabsSales()
+        {
+            await Sales(9903);
+            var rows = (await Rows("IncomeBySalesTypeReport?pStartDate=2031-11-01&pEndDate=2031-11-30&pStatusID=2")).Where(r => r.Contains("Take Out 9903")).ToList();
+            Assert.Equal(new[] { "2", "3" }, rows.Select(r => r[9]));
+            Assert.Equal(new[] { "R 30.00", "R 45.00" }, rows.Select(r => r[12]));
+            Assert.Equal("Drinks 9903", rows[0][6]);
+        }
+
+        [Fact]
+        public async Task ActiveReservationsListTheStaysWithTheirCharges()
+        {
+            await FullStay(9721);
+            var stay = Row(await Rows("ActiveReservationsReport?pStartDate=2031-09-01&pEndDate=2031-09-30"), "9721");
+            Assert.Equal(new[] { "Guest9721", "2", "1", "Tours 9721", "R 300.00" }, stay.Skip(3).Take(5));
+        }
+
+        [Fact]
+        public async Task AllOutstandingBalancesAreTheStaysChargesLessPayments()
+        {
+            await FullStay(9722);
+            await Insert("SdTransactions", new { TransactionID = 972299, PaymentTypeID = 1, ReservationID = 9722, Amount = -100m, Tax1 = 0m, Quantity = 1, DateEffective = new DateTime(2031, 9, 3), DateCreated = new DateTime(2031, 9, 3), VenueID = 1 });
+            var stay = Row(await Rows("AllOutstandingBalancesReport?pReservationStatus=1"), "9722");
+            Assert.Equal("Ann Guest9722", stay[5]);
+            Assert.Equal("R 300.00", stay[8]);
+            Assert.Contains("R 200.00", stay);
+        }
+
+        [Fact]
+        public async Task ResText1PaxListPlacesTheGuestOnTheDaysOfTheStay()
+        {
+            await FullStay(9723);
+            var category = Row(await Rows("ResText1PaxListReport?pStartDate=2031-09-01&pEndDate=2031-09-30"), "Leisure 9723");
+            Assert.Equal(4, category.Count(c => c == "Ann Guest9723"));
+            Assert.Equal("Room 9723", category[category.IndexOf("Ann Guest9723") - 1]);
+        }
+
+        [Fact]
+        public async Task ReservationContactListsTheGuestsOfTheStays()
+        {
+            await FullStay(9724);
+            var stay = Row(await Rows("ReservationContactReport?pStartDate=2031-09-01&pEndDate=2031-09-30"), "9724");
+            Assert.Equal(new[] { "Ann", "Guest9724" }, stay.Skip(3).Take(2));
+            Assert.Contains("Leisure 9724", stay);
+        }
+
+        [Fact]
+        public async Task ReservationsRevenueGivesTheStaysNightsAndIncome()
+        {
+            await FullStay(9725);
+            var stay = Row(await Call("ReservationsRevenueReport?pStartDate=2031-09-01&pEndDate=2031-09-30", new[] { new { TypeID = 9725 } }).ContinueWith(t => t.Result.Sections.SelectMany(s => s.Rows).Select(r => r.Cells.Select(c => c.Text).ToList()).ToList()), "9725");
+            Assert.Equal(new[] { "Tours 9725", "Ann Guest9725" }, stay.Skip(1).Take(2));
+            Assert.Equal(new[] { "3", "9", "3", "R 300.00", "R 33.33", "Rack 9725" }, stay.Skip(6).Take(6));
+        }
+
+        [Theory]
+        [InlineData(9726, "RoomIncomeSummarisedByRoomReport")]
+        [InlineData(9727, "RoomIncomeIncludingResReport")]
+        public async Task RoomIncomeIsTheRoomsTransferredAccommodation(int pID, string pRoute)
+        {
+            await FullStay(pID);
+            await Insert("SdTransactions", new { TransactionID = pID * 100 + 2, ProductID = pID, TransferedFrom_ReservationID = pID, Amount = 450m, Tax1 = 0m, Quantity = 1, DateEffective = new DateTime(2031, 9, 3), DateCreated = new DateTime(2031, 9, 3), VenueID = 1 });
+            var rows = await Rows(pRoute + "?pStartDate=2031-09-01&pEndDate=2031-09-30", new[] { new { TypeID = pID } });
+            Assert.Equal("R 450.00", rows.First(r => r.Contains(pID.ToString()) || r.Contains("Room " + pID)).Last());
+        }
+
+        [Fact]
+        public async Task EmployeeActivityLogListsTheUsersActions()
+        {
+            await Insert("SdUsers", new { UserID = 9741, Username = "clerk9741", FirstName = "Cle", LastName = "Rk", IsActive = true });
+            await Insert("SdActivityLog", new { Category = 3, UserID = 9741, ActionDate = new DateTime(2031, 5, 4, 11, 0, 0), Tag = "9741", Description = "Moved room" });
+            await Insert("SdActivityLog", new { Category = 3, UserID = 9742, ActionDate = new DateTime(2031, 5, 4, 12, 0, 0), Tag = "9742", Description = "Other user" });
+            var rows = (await Rows("EmployeeActivityLogReport?pStartDate=2031-05-01&pEndDate=2031-05-31&pResID=&pSelectedCategory=-1&pSearchDates=true&pUserID=9741&pTableName=")).Where(r => r.Count > 1).ToList();
+            var action = Assert.Single(rows, r => r.Contains("clerk9741"));
+            Assert.Equal(new[] { "9741", "Transaction", "Moved room" }, action.Skip(2));
+            Assert.DoesNotContain(rows, r => r.Contains("Other user"));
         }
 
         [Fact]
