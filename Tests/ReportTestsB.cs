@@ -54,6 +54,19 @@ namespace Tests
         }
 
         /// <summary>
+        /// Runs pSQL with @ID set to pID.
+        /// </summary>
+        private static async Task Run(string pSQL, int pID)
+        {
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand(pSQL);
+                DB.AddParameter("@ID", DbType.Int32, pID);
+                await DB.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
         /// The venue as the program has one, and the lookup lists read again from the rows.
         /// </summary>
         private static async Task Venue()
@@ -197,12 +210,7 @@ namespace Tests
             await Insert("SdlReservationTypes", new { ReservationTypeID = pID, Name = "FIT " + pID, Description = "FIT", IsActive = true, IsComplimentary = false });
             await Insert("SdlRateNames", new { RateNameID = pID, Name = "Rack " + pID, Description = "Rack", IsActive = true });
             await Insert("SdlReservationReasons", new { ReservationReasonID = pID, Description = "Holiday " + pID });
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SdContacts SET CountryID = @ID WHERE ContactID = @ID; UPDATE SdReservations SET Other_AccountID = @ID, Agent_AccountID = @ID, UserID = @ID, Responsible_UserID = @ID, ReferalID = @ID, MarketCategoryID = @ID, ReservationTypeID = @ID, RateNameID = @ID, ReservationReasonID = @ID, Voucher = 'V' + CONVERT(VARCHAR(10), @ID) WHERE ReservationID = @ID");
-                DB.AddParameter("@ID", DbType.Int32, pID);
-                await DB.ExecuteNonQuery();
-            }
+            await Run("UPDATE SdContacts SET CountryID = @ID WHERE ContactID = @ID; UPDATE SdReservations SET Other_AccountID = @ID, Agent_AccountID = @ID, UserID = @ID, Responsible_UserID = @ID, ReferalID = @ID, MarketCategoryID = @ID, ReservationTypeID = @ID, RateNameID = @ID, ReservationReasonID = @ID, Voucher = 'V' + CONVERT(VARCHAR(10), @ID) WHERE ReservationID = @ID", pID);
             await Insert("SdTransactions", new { TransactionID = pID * 100 + 1, ProductID = pID, ReservationID = pID, Amount = 300m, Tax1 = 0m, Quantity = 3, DateEffective = new DateTime(2031, 9, 2), DateCreated = new DateTime(2031, 9, 2), VenueID = 1 });
         }
 
@@ -407,6 +415,123 @@ namespace Tests
             var action = Assert.Single(rows, r => r.Contains("clerk9741"));
             Assert.Equal(new[] { "9741", "Transaction", "Moved room" }, action.Skip(2));
             Assert.DoesNotContain(rows, r => r.Contains("Other user"));
+        }
+
+        [Theory]
+        [InlineData(9751, "IncomeCompProductReport", "Room 9751 - ")]
+        [InlineData(9752, "IncomeCompProductTypeReport", "Rooms 9752 - ")]
+        [InlineData(9753, "IncomeCompProductMonthlyReport", "Room 9753 - ")]
+        [InlineData(9754, "IncomeCompProductTypeMonthlyReport", "Rooms 9754 - ")]
+        public async Task IncomeComparisonGivesTheRoomsAndTheirIncome(int pID, string pRoute, string pIncomeRow)
+        {
+            await FullStay(pID);
+            await Run("UPDATE SdlProductTypes SET Is24Hours = 1, MaxPax = 2 WHERE ProductTypeID = @ID", pID);
+            var rows = await Rows(pRoute, new { StartDate = new DateTime(2031, 9, 1), EndDate = new DateTime(2031, 9, 30), ProductTypes = new[] { new { TypeID = pID } } });
+            Assert.Equal("30", Row(rows, "Total Rooms")[1]);
+            Assert.Equal("R 300.00", Row(rows, pIncomeRow)[1]);
+        }
+
+        /// <summary>
+        /// A patron account with R 120.00 on an invoice, R 55.00 on a cancelled invoice and
+        /// R 80.00 not invoiced, all in June 2031.
+        /// </summary>
+        private static async Task Patron(int pID)
+        {
+            await Insert("SdAccounts", new { AccountID = pID, NAME = "Patron " + pID, AccountTypeID = 7, IsActive = true });
+            await Insert("SdUsers", new { UserID = pID, Username = "clerk" + pID, FirstName = "Cle", LastName = "Rk" + pID, IsActive = true });
+            await Insert("SdInvoices", new { InvoiceID = pID, AccountID = pID, IssueDate = new DateTime(2031, 6, 5), DateCreated = new DateTime(2031, 6, 5), IsCancelled = false, UserID = pID, Comments = "Tab " + pID });
+            await Insert("SdInvoices", new { InvoiceID = pID + 1, AccountID = pID, IssueDate = new DateTime(2031, 6, 7), DateCreated = new DateTime(2031, 6, 7), IsCancelled = true, UserID = pID, Comments = "Wrong tab " + pID, CancelDate = new DateTime(2031, 6, 8), Cancel_UserID = pID, CancelReason = "Duplicate" });
+            int line = 0;
+            foreach (var (amount, invoice, cancelled) in new[] { (120m, pID, false), (55m, pID + 1, true), (80m, 0, false) })
+            {
+                line++;
+                await Insert("SdTransactions", new { TransactionID = pID * 10 + line, AccountID = pID, ProductID = pID, Amount = amount, Tax1 = 0m, Quantity = 1, DateEffective = new DateTime(2031, 6, 4 + line), DateCreated = new DateTime(2031, 6, 4 + line), VenueID = 1, Comments = "Line " + pID + "." + line });
+                if (invoice > 0)
+                {
+                    await Insert("SxInvoiceTransaction", new { InvoiceID = invoice, TransactionID = pID * 10 + line, IsCancelled = cancelled, Amount = amount });
+                }
+            }
+        }
+
+        [Theory]
+        [InlineData(9761, "DetailedActiveInvoicesReport?pEffective=true&pCreated=false", "Tab 9761", "Line 9761.1", "R 120.00")]
+        [InlineData(9763, "DetailedCancelledInvoicesReport?pEffective=true&pCreated=false&pCancelled=false", "Wrong tab 9763", "Line 9763.2", "R 55.00")]
+        public async Task DetailedInvoicesListTheAccountsInvoiceLines(int pID, string pRoute, string pInvoice, string pLine, string pAmount)
+        {
+            await Patron(pID);
+            var rows = await Rows(pRoute + "&pStartDate=2031-06-01&pEndDate=2031-06-30");
+            int invoice = rows.FindIndex(r => r[0].StartsWith(pInvoice + " - "));
+            Assert.Equal(new[] { pLine, pAmount }, rows[invoice + 1]);
+            Assert.Equal(new[] { "Total", pAmount }, rows[invoice + 2]);
+        }
+
+        [Fact]
+        public async Task UninvoicedTransactionsAreTheAccountsChargesOnNoInvoice()
+        {
+            await Patron(9765);
+            var rows = await Rows("UninvoicedTransactionsAccountsReport?pStartDate=2031-06-01&pEndDate=2031-06-30&pCharges=true&pExpenses=false&pPayments=false");
+            Assert.Equal(new[] { "Line 9765.2", "Line 9765.3" }, rows.Where(r => r.Contains("Patron 9765")).Select(r => r[7]));
+            Assert.Equal(new[] { "Patron 9765", "R 0.00", "R 80.00" }, Row(rows, "Line 9765.3").Skip(8).Take(3));
+        }
+
+        [Fact]
+        public async Task SummarisedByProductTotalsEachProductsCharges()
+        {
+            await FullStay(9771);
+            Assert.Equal(new[] { "3", "R 300.00", "R 0.00", "R 300.00" }, Row(await Rows("GetSummarisedByProductReport?pStartDate=2031-09-01&pEndDate=2031-09-30"), "Room 9771 - ").Skip(1));
+        }
+
+        [Fact]
+        public async Task SummarisedByReservationTotalsEachStaysCharges()
+        {
+            await FullStay(9772);
+            var stay = Row(await Rows("GetSummarisedByResReport?pStartDate=2031-09-01&pEndDate=2031-09-30&pDeparture=false"), "9772");
+            Assert.Equal(new[] { "Room 9772", "", "Ann Guest9772", "Country 9772", "Tours 9772", "Rack 9772" }, stay.Skip(3).Take(6));
+            Assert.Equal(new[] { "2", "1", "0", "0", "3", "R 300.00" }, stay.Skip(12));
+        }
+
+        [Fact]
+        public async Task IncomeByRevenueCentreListsTheProductsSalesWithTheirProfit()
+        {
+            await Sales(9773);
+            var rows = await Rows("GetIncomeRevCentreReport?pStartDate=2031-11-01&pEndDate=2031-11-30&pRevenueCentreID=-1&pCategoryID=-1&pProductID=9773&pActiveUserID=1");
+            Assert.Equal(new[] { "5", "R 10.00", "R 0.00", "R 30.00", "R 75.00", "R 75.00", "R 50.00", "66.67%" }, Row(rows, "Total: ").Skip(8));
+        }
+
+        [Fact]
+        public async Task ReversedTransactionsListTheReversalsOfThePeriod()
+        {
+            await FullStay(9774);
+            await Insert("SdTransactions", new { TransactionID = 977499, ReservationID = 9774, ProductID = 9774, Amount = 200m, Tax1 = 0m, Quantity = 1, DateEffective = new DateTime(2031, 9, 3), DateCreated = new DateTime(2031, 9, 3), DateChanged = new DateTime(2031, 9, 4), Cancel_TransactionID = 977498, Change_UserID = 9774, ChangeReason = "Wrong room", Comments = "Room charge", VenueID = 1 });
+            var reversal = Row(await Rows("GetReversedTransactionsReport?pStartDate=2031-09-01&pEndDate=2031-09-30"), "9774");
+            Assert.Equal(new[] { "Room 9774", "Room charge", "R 200.00", "Cle Rk", "Wrong room" }, reversal.Skip(5));
+        }
+
+        [Fact]
+        public async Task StorageAreaVarianceFlagsTheProductsBelowTheirReorderLevel()
+        {
+            await Sales(9904);
+            await Run("UPDATE SdlProducts SET ReOrderLevel = 10 WHERE ProductID = @ID", 9904);
+            await Insert("SxCategoryStorageArea", new { CategoryID = 9904, StorageAreaID = 9904 });
+            await Insert("SdlGoodsOnHand", new { GoodsOnHandID = 9904, ProductID = 9904, StorageAreaID = 9904, BalanceAvail = 8m, UnitCost = 10m, DateTimeReceived = new DateTime(2031, 10, 10) });
+            var rows = await Rows("StorageAreaVarianceReport", new { SelectedCategoryIDs = new[] { 9904 }, SelectedStorageIDs = new[] { 9904 } });
+            Assert.Equal(new[] { "Bar 9904", "Soda 9904", "", "8 x Units", "", "10", "2 x Units" }, Row(rows, "Soda 9904").Take(7));
+            Assert.Equal("Product requires re-order", Row(rows, "Soda 9904").Last());
+        }
+
+        [Fact]
+        public async Task PricelistGivesTheRatesPriceCostAndProfitAndItsSheetOpens()
+        {
+            await Sales(9905);
+            await Insert("SdlRateNames", new { RateNameID = 9905, Name = "POS 9905", Description = "POS", IsActive = true });
+            await Insert("SdlGoodsReceivedDetail", new { GoodsID = 9905, OrderNumber = "PO9905", ProductID = 9905, NumUnitsReceived = 10m, UnitPrice = 10m, TaxPerc = 0m, NumUnitsReturned = 0m });
+            DateTime today = Infrastructure.Common.Utilities.Methods.GetCurrentDate();
+            await Insert("SdMonthRates", new { MonthRateID = 9905, VenueID = 1, RateNameID = 9905, ProductID = 9905, ProductTypeID = 9905, RateType = 0, IsActive = true, IsPackage = false, MonthVal = today.Month, YearVal = today.Year, Unit = string.Join(",", Enumerable.Repeat("23", 31)) });
+            Assert.Equal(new[] { "Soda 9905", "", "R 10.00", "R 23.00", "R 23.00", "R 13.00", "56.52%" }, Row(await Rows("PricelistReport?pRateID=9905&pStockOnHandOnly=false&pActiveUserID=1"), "Soda 9905"));
+            using HttpClient client = mFactory.CreateClient();
+            byte[] sheet = JsonConvert.DeserializeObject<byte[]>(await client.GetStringAsync(WEBAPI.Program.PathBase + "/PricelistGetBytes?pRateID=9905&pStockOnHandOnly=false&pActiveUserID=1"));
+            using var workbook = new ClosedXML.Excel.XLWorkbook(new System.IO.MemoryStream(sheet));
+            Assert.Contains(workbook.Worksheet(1).CellsUsed(), c => c.GetString() == "Soda 9905");
         }
 
         [Fact]
