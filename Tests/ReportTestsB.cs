@@ -535,6 +535,51 @@ namespace Tests
         }
 
         [Fact]
+        public async Task ReservationWeeklyShowsTheGuestFromTheArrivalDay()
+        {
+            await Statuses();
+            await Stay(9781, new DateTime(2031, 12, 2), new DateTime(2031, 12, 5), 2, 1);
+            await Insert("SxReservationContacts", new { ReservationID = 9781, ContactID = 9781 });
+            var rows = await Rows("ReservationWeeklyReport?pStartDate=2031-12-01&pInclRemarks=false&pGroupNameAndPax=false");
+            Assert.Equal(new[] { "", "Ann Guest9781" }, Row(rows, "Room 9781 ").Skip(2).Take(2));
+            Assert.Equal(new[] { "0 / 0", "2 / 1", "2 / 1", "2 / 1", "0 / 0" }, rows.Last(r => r[0] == "Total").Skip(2).Take(5));
+        }
+
+        [Fact]
+        public async Task ReservationByPayPercentageIsThePartOfTheChargesPaid()
+        {
+            await FullStay(9783);
+            await Insert("SdTransactions", new { TransactionID = 978399, ReservationID = 9783, PaymentTypeID = 1, Amount = -150m, Tax1 = 0m, Quantity = 1, DateEffective = new DateTime(2031, 9, 3), DateCreated = new DateTime(2031, 9, 3), VenueID = 1 });
+            var stay = Row(await Rows("ReservationByPayPercentageReport?pStartDate=2031-09-01&pEndDate=2031-09-30&mInclConfRes=false"), "9783");
+            Assert.Equal(new[] { "Room 9783", "", "Tours 9783" }, stay.Skip(1).Take(3));
+            Assert.Equal(new[] { "R 300.00", "-R 150.00", "50.00%" }, stay.Skip(12).Take(3));
+        }
+
+        [Theory]
+        [InlineData(9784, "NoShowsReport?pStartDate=2031-09-01&pEndDate=2031-09-30", "UPDATE SdReservations SET NoShow = 1 WHERE ReservationID = @ID")]
+        [InlineData(9785, "NewlyCreatedReport?pStartDate=2031-08-01&pEndDate=2031-08-31", "")]
+        public async Task NoShowsAndNewlyCreatedListTheStaysWithTheirCharges(int pID, string pRoute, string pUpdate)
+        {
+            await FullStay(pID);
+            if (pUpdate != "")
+            {
+                await Run(pUpdate, pID);
+            }
+            var stay = Row(await Rows(pRoute), pID.ToString());
+            Assert.Contains("Guest" + pID, stay);
+            Assert.Contains("R 300.00", stay);
+        }
+
+        [Fact]
+        public async Task RevenueForecastGivesTheStaysRateForecastAndCharges()
+        {
+            await FullStay(9786);
+            await Insert("SdMonthRates", new { MonthRateID = 9786, VenueID = 1, RateNameID = 9786, ProductTypeID = 9786, RateType = 0, IsActive = true, IsPackage = false, MonthVal = 9, YearVal = 2031, Unit = string.Join(",", Enumerable.Repeat("120", 30)) });
+            var stay = Row(await Rows("RevenueForecastReport?pStartDate=2031-09-01&pEndDate=2031-09-30&pComplimentary=true", new[] { new { TypeID = 9786 } }), "9786");
+            Assert.Equal(new[] { "2", "1", "9", "3", "R 360.00", "R 300.00" }, stay.Skip(10).Take(6));
+        }
+
+        [Fact]
         public async Task DailyPrepSheetSumsEachStorageAreasSales()
         {
             await Insert("SdlStorageAreas", new { AreaID = 961, Name = "Cellar 961", IsActive = true });
