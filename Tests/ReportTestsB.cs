@@ -101,12 +101,12 @@ namespace Tests
         }
 
         /// <summary>
-        /// The texts of the report's rows, of all its sections, a row a list.
+        /// The texts of the report's rows, of all its sections and pages, a row a list.
         /// </summary>
         private async Task<List<List<string>>> Rows(string pRoute, object pBody = null)
         {
             ReportModel report = await Call(pRoute, pBody);
-            return report.Sections.SelectMany(s => s.Rows).Select(r => r.Cells.Select(c => c.Text).ToList()).ToList();
+            return report.Sections.Concat(report.Pages.SelectMany(p => p.Sections)).SelectMany(s => s.Rows).Select(r => r.Cells.Select(c => c.Text).ToList()).ToList();
         }
 
         /// <summary>
@@ -487,7 +487,7 @@ namespace Tests
             await FullStay(9772);
             var stay = Row(await Rows("GetSummarisedByResReport?pStartDate=2031-09-01&pEndDate=2031-09-30&pDeparture=false"), "9772");
             Assert.Equal(new[] { "Room 9772", "", "Ann Guest9772", "Country 9772", "Tours 9772", "Rack 9772" }, stay.Skip(3).Take(6));
-            Assert.Equal(new[] { "2", "1", "0", "0", "3", "R 300.00" }, stay.Skip(12));
+            Assert.Equal(new[] { "2", "1", "0", "0", "3", "R 300.00" }, stay.Skip(12).Take(6));
         }
 
         [Fact]
@@ -577,6 +577,60 @@ namespace Tests
             await Insert("SdMonthRates", new { MonthRateID = 9786, VenueID = 1, RateNameID = 9786, ProductTypeID = 9786, RateType = 0, IsActive = true, IsPackage = false, MonthVal = 9, YearVal = 2031, Unit = string.Join(",", Enumerable.Repeat("120", 30)) });
             var stay = Row(await Rows("RevenueForecastReport?pStartDate=2031-09-01&pEndDate=2031-09-30&pComplimentary=true", new[] { new { TypeID = 9786 } }), "9786");
             Assert.Equal(new[] { "2", "1", "9", "3", "R 360.00", "R 300.00" }, stay.Skip(10).Take(6));
+        }
+
+        [Fact]
+        public async Task AccountDepositsReceivedListTheDepositsOnPatronAccounts()
+        {
+            await FullStay(9766);
+            await Patron(9767);
+            await Insert("SdlPaymentTypes", new { PaymentTypeID = 9767, Name = "Cash 9767" });
+            await Insert("SdTransactions", new { TransactionID = 976799, AccountID = 9767, ReservationID = 9766, PaymentTypeID = 9767, IsDeposit = true, Amount = -250m, Tax1 = 0m, Quantity = 1, DateEffective = new DateTime(2031, 6, 9), DateCreated = new DateTime(2031, 6, 9), VenueID = 1, Comments = "Deposit 9767", UserID = 9767 });
+            var deposit = Row(await Rows("AccountDepositsReceivedReport?pStartDate=2031-06-01&pEndDate=2031-06-30"), "Deposit 9767");
+            Assert.Equal(new[] { "Patron 9767", "Guest9766" }, deposit.Skip(4).Take(2));
+            Assert.Equal(new[] { "-R 250.00", "Cle Rk9767", "Status 1" }, deposit.Skip(9).Take(3));
+        }
+
+        [Fact]
+        public async Task CoversGivesEachTabsSalesPerCover()
+        {
+            await Sales(9906);
+            await Insert("SdPOSTerminals", new { TerminalNo = 9906, RevGroup = 9906 });
+            await Run("UPDATE SdPosTabs SET Covers = 4, IsDeleted = 0, Open_POSTerminalID = @ID WHERE PosTabID = @ID", 9906);
+            var tab = Row(await Rows("CoversReport?pStartDate=2031-11-01&pEndDate=2031-11-30"), "Take Out 9906");
+            Assert.Equal("9906", tab[1]);
+            Assert.Equal(new[] { "4", "R 75.00", "R 75.00", "R 0.00", "R 0.00", "R 18.75" }, tab.Skip(4));
+        }
+
+        [Fact]
+        public async Task POSReturnsListTheReturnedItems()
+        {
+            await Sales(9907);
+            await Insert("SdUsers", new { UserID = 9907, Username = "user9907", FirstName = "Wai", LastName = "Ter", IsActive = true });
+            await Insert("SdTransactions", new { TransactionID = 99079, ProductID = 9907, PosTabID = 9907, Amount = -15m, Tax1 = 0m, Quantity = -1, DateEffective = new DateTime(2031, 11, 3), DateCreated = new DateTime(2031, 11, 3), ReturnedDate = new DateTime(2031, 11, 3, 12, 0, 0), ReturnedReason = "Spilt", UserID = 9907, StockUpdated = true, VenueID = 1 });
+            Assert.Equal(new[] { "Soda 9907", "-R 15.00", "Take Out 9907", "Wai Ter", "Yes", "Spilt" }, Row(await Rows("POSReturnsGetViewer?pStartDate=2031-11-01&pEndDate=2031-11-30"), "Soda 9907").Skip(1));
+        }
+
+        [Fact]
+        public async Task DetailedCancelledReservationsListTheCancelledStays()
+        {
+            await FullStay(9787);
+            await Run("UPDATE SdReservations SET IsActive = 0, CancelDate = '2031-08-15', Cancel_UserID = @ID, CancelReason = 'Changed plans' WHERE ReservationID = @ID", 9787);
+            var stay = Row(await Rows("DetailedCancelledReservationsReport?pStartDate=2031-09-01&pEndDate=2031-09-30&pByArrival=true&pByCancelled=false"), "9787");
+            Assert.Equal(new[] { "Guest9787 Ann" }, stay.Skip(2).Take(1));
+            Assert.Equal(new[] { "2", "1", "Rack 9787", "Tours 9787", "Tours 9787", "Rk Cle" }, stay.Skip(5).Take(6));
+            Assert.Equal("Changed plans", stay[12]);
+        }
+
+        [Fact]
+        public async Task CancelledReservationsListTheCancelledStaysWithTheirReason()
+        {
+            await FullStay(9788);
+            await Run("UPDATE SdReservations SET IsActive = 0, CancelDate = '2031-08-15', Cancel_UserID = @ID, CancelReason = 'No flights' WHERE ReservationID = @ID", 9788);
+            using HttpClient client = mFactory.CreateClient();
+            var cancelled = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(await client.GetStringAsync(WEBAPI.Program.PathBase + "/GetCancelledReservationStruct?pFutureChecked=false"));
+            var stay = Assert.Single(cancelled, c => Convert.ToInt32(c["reservationID"]) == 9788);
+            Assert.Equal(new object[] { "Ann Guest9788", "Room 9788", "No flights" }, new[] { stay["guestName"], stay["roomName"], stay["cancelReason"] });
         }
 
         [Fact]
