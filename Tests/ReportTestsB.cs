@@ -86,6 +86,8 @@ namespace Tests
             SdlCache.ResTypes = null;
             SdlCache.Users = null;
             SdlCache.Countries = null;
+            SdlCache.ReservationText3s = null;
+            SdlCache.LuLookupTitles = null;
             await Task.CompletedTask;
         }
 
@@ -631,6 +633,19 @@ namespace Tests
             var cancelled = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(await client.GetStringAsync(WEBAPI.Program.PathBase + "/GetCancelledReservationStruct?pFutureChecked=false"));
             var stay = Assert.Single(cancelled, c => Convert.ToInt32(c["reservationID"]) == 9788);
             Assert.Equal(new object[] { "Ann Guest9788", "Room 9788", "No flights" }, new[] { stay["guestName"], stay["roomName"], stay["cancelReason"] });
+        }
+
+        [Fact]
+        public async Task ReservationExportListsTheGuestsAndTheirStays()
+        {
+            await FullStay(9789);
+            await Insert("SdlTitles", new { TitleID = 9789, Name = "Ms" });
+            await Insert("SdlReservationText3s", new { ReservationText3ID = 9789, Name = "Text 9789" });
+            await Run("UPDATE SdContacts SET TitleID = @ID WHERE ContactID = @ID; UPDATE SdReservations SET ReservationText3ID = @ID WHERE ReservationID = @ID", 9789);
+            var stay = Row(await Rows("ReservationExportReport?pStartDate=2031-09-01&pEndDate=2031-09-30", new { Arrival = true, Confirmed = true }), "Guest9789");
+            Assert.Equal(new[] { "Ms", "Ann", "Guest9789" }, stay.Take(3));
+            Assert.Equal(new[] { "Room 9789", "2", "1" }, stay.Skip(22).Take(3));
+            Assert.Contains("Text 9789", stay);
         }
 
         [Fact]

@@ -149,7 +149,12 @@ namespace BelraBex
         /// <summary>
         /// The venue's ReservationText3 values.
         /// </summary>
-        public static List<SdlReservationText3Model> ReservationText3s { get; set; }
+        public static List<SdlReservationText3Model> ReservationText3s
+        {
+            get { return mReservationText3s ?? (mReservationText3s = LoadRows("SELECT ReservationText3ID,Name FROM SdlReservationText3s WITH (NOLOCK) ORDER BY Name", R => new SdlReservationText3Model { ReservationText3ID = DBUtils.SQLObjectGetId(R[0]), Name = DBUtils.SQLObjectGetString(R[1]) })); }
+            set { mReservationText3s = value; }
+        }
+        private static List<SdlReservationText3Model> mReservationText3s;
 
         /// <summary>
         /// The countries, with their divisions (provinces or states).
