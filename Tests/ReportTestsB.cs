@@ -88,6 +88,7 @@ namespace Tests
             SdlCache.Countries = null;
             SdlCache.ReservationText3s = null;
             SdlCache.LuLookupTitles = null;
+            SdlCache.SalesProductTypes = null;
             await Task.CompletedTask;
         }
 
@@ -198,7 +199,7 @@ namespace Tests
 
         /// <summary>
         /// A stay of the guest "Guest{pID}" with its room, account, user, source, market category,
-        /// country, type, rate, reason and voucher all numbered pID, and R 300.00 charged to it.
+        /// country, province, type, rate, reason and voucher all numbered pID, and R 300.00 charged to it.
         /// </summary>
         private static async Task FullStay(int pID)
         {
@@ -209,10 +210,11 @@ namespace Tests
             await Insert("SdlReferals", new { ReferalID = pID, Name = "Web " + pID });
             await Insert("SdlMarketCategories", new { MarketCategoryID = pID, Name = "Leisure " + pID, IsActive = true });
             await Insert("SlCountries", new { CountryID = pID, Name = "Country " + pID });
+            await Insert("GarletorProvinces", new { ProvinceID = pID, Name = "Province " + pID, CountryID = pID });
             await Insert("SdlReservationTypes", new { ReservationTypeID = pID, Name = "FIT " + pID, Description = "FIT", IsActive = true, IsComplimentary = false });
             await Insert("SdlRateNames", new { RateNameID = pID, Name = "Rack " + pID, Description = "Rack", IsActive = true });
             await Insert("SdlReservationReasons", new { ReservationReasonID = pID, Description = "Holiday " + pID });
-            await Run("UPDATE SdContacts SET CountryID = @ID WHERE ContactID = @ID; UPDATE SdReservations SET Other_AccountID = @ID, Agent_AccountID = @ID, UserID = @ID, Responsible_UserID = @ID, ReferalID = @ID, MarketCategoryID = @ID, ReservationTypeID = @ID, RateNameID = @ID, ReservationReasonID = @ID, Voucher = 'V' + CONVERT(VARCHAR(10), @ID) WHERE ReservationID = @ID", pID);
+            await Run("UPDATE SdContacts SET CountryID = @ID, AddressPostalProv = 'Province ' + CONVERT(VARCHAR(10), @ID) WHERE ContactID = @ID; UPDATE SdReservations SET Other_AccountID = @ID, Agent_AccountID = @ID, UserID = @ID, Responsible_UserID = @ID, ReferalID = @ID, MarketCategoryID = @ID, ReservationTypeID = @ID, RateNameID = @ID, ReservationReasonID = @ID, Voucher = 'V' + CONVERT(VARCHAR(10), @ID) WHERE ReservationID = @ID", pID);
             await Insert("SdTransactions", new { TransactionID = pID * 100 + 1, ProductID = pID, ReservationID = pID, Amount = 300m, Tax1 = 0m, Quantity = 3, DateEffective = new DateTime(2031, 9, 2), DateCreated = new DateTime(2031, 9, 2), VenueID = 1 });
         }
 
@@ -231,6 +233,7 @@ namespace Tests
         [InlineData(9712, "ReservationByRateReport", "pSelectedRate={0}")]
         [InlineData(9713, "ReservationByReasonReport", "pResReason={0}")]
         [InlineData(9714, "ReservationListReport", "")]
+        [InlineData(9715, "ReservationByProvinceReport", "pCountry={0}&pProvince={0}")]
         public async Task ReservationByListsTheChosenStaysWithTheirCharges(int pID, string pRoute, string pQuery)
         {
             await FullStay(pID);
@@ -317,11 +320,11 @@ namespace Tests
         private static async Task Sales(int pID)
         {
             await Insert("SdlProductTypes", new { ProductTypeID = pID, Name = "Drinks " + pID, IsActive = true, ProductTypeType = 1 });
-            await Insert("SdlProducts", new { ProductID = pID, Name = "Soda " + pID, StockItem = true, IsActive = true, ProductTypeID = pID });
+            await Insert("SdlProducts", new { ProductID = pID, Name = "Soda " + pID, StockItem = true, IsActive = true, IsBulkProduct = false, ProductTypeID = pID });
             await Insert("SdlStorageAreas", new { AreaID = pID, Name = "Bar " + pID, IsActive = true });
             await Insert("SdPosTabs", new { PosTabID = pID, Name = "Take Out " + pID, DateCreated = new DateTime(2031, 11, 2) });
-            await Insert("SdTransactions", new { TransactionID = pID * 10 + 1, ProductID = pID, StorageAreaID = pID, PosTabID = pID, CategoryID = pID, Amount = 30m, Tax1 = 0m, Quantity = 2, CostPrice = 5m, ProductTypeType = 1, DateEffective = new DateTime(2031, 11, 2), DateCreated = new DateTime(2031, 11, 2), StockUpdated = true });
-            await Insert("SdTransactions", new { TransactionID = pID * 10 + 2, ProductID = pID, StorageAreaID = pID, PosTabID = pID, CategoryID = pID, Amount = 45m, Tax1 = 0m, Quantity = 3, CostPrice = 5m, ProductTypeType = 1, DateEffective = new DateTime(2031, 11, 3), DateCreated = new DateTime(2031, 11, 3), StockUpdated = false });
+            await Insert("SdTransactions", new { TransactionID = pID * 10 + 1, ProductID = pID, StorageAreaID = pID, PosTabID = pID, CategoryID = pID, Amount = 30m, Tax1 = 0m, Quantity = 2, CostPrice = 5m, ProductTypeType = 1, DateEffective = new DateTime(2031, 11, 2), DateCreated = new DateTime(2031, 11, 2), StockUpdated = true, VenueID = 1 });
+            await Insert("SdTransactions", new { TransactionID = pID * 10 + 2, ProductID = pID, StorageAreaID = pID, PosTabID = pID, CategoryID = pID, Amount = 45m, Tax1 = 0m, Quantity = 3, CostPrice = 5m, ProductTypeType = 1, DateEffective = new DateTime(2031, 11, 3), DateCreated = new DateTime(2031, 11, 3), StockUpdated = false, VenueID = 1 });
         }
 
         [Fact]
@@ -638,14 +641,76 @@ namespace Tests
         [Fact]
         public async Task ReservationExportListsTheGuestsAndTheirStays()
         {
-            await FullStay(9789);
+            await Statuses();
+            await Stay(9789, new DateTime(2032, 1, 2), new DateTime(2032, 1, 5), 2, 1);
             await Insert("SdlTitles", new { TitleID = 9789, Name = "Ms" });
             await Insert("SdlReservationText3s", new { ReservationText3ID = 9789, Name = "Text 9789" });
             await Run("UPDATE SdContacts SET TitleID = @ID WHERE ContactID = @ID; UPDATE SdReservations SET ReservationText3ID = @ID WHERE ReservationID = @ID", 9789);
-            var stay = Row(await Rows("ReservationExportReport?pStartDate=2031-09-01&pEndDate=2031-09-30", new { Arrival = true, Confirmed = true }), "Guest9789");
+            var stay = Row(await Rows("ReservationExportReport?pStartDate=2032-01-01&pEndDate=2032-01-31", new { Arrival = true, Confirmed = true }), "Guest9789");
             Assert.Equal(new[] { "Ms", "Ann", "Guest9789" }, stay.Take(3));
             Assert.Equal(new[] { "Room 9789", "2", "1" }, stay.Skip(22).Take(3));
             Assert.Contains("Text 9789", stay);
+        }
+
+        [Fact]
+        public async Task POSIncomeAnalysisGivesTheProductsSalesCostAndProfit()
+        {
+            await Sales(9908);
+            var product = Row(await Rows("POSIncomeAnalysisReport?pStartDate=2031-11-01&pEndDate=2031-11-30&pCategoryID=9908&pSubCategoryID=-1&pGroupBy=0"), "Soda 9908");
+            Assert.Equal("5 x Units", product[3]);
+            Assert.Equal(new[] { "R 25.00", "R 25.00", "R 15.00", "R 15.00", "R 75.00", "R 75.00", "R 50.00", "R 50.00", "66.67%" }, product.Skip(7));
+        }
+
+        [Theory]
+        [InlineData(9909, "StockOnHandReport?pStorageAreaID=9909&pCategoryID=9909&pSubCategoryID=-1&pShowBulkProducts=false", 9, "R 80.00")]
+        [InlineData(9910, "StockMarginsReport?pStorageAreaID=9910&pCategoryID=9910&pIsAllProducts=true", 11, "R 10.00")]
+        public async Task StockOnHandAndMarginsValueTheAreasStock(int pID, string pRoute, int pCostColumn, string pCost)
+        {
+            await Sales(pID);
+            await Insert("SdlGoodsOnHand", new { GoodsOnHandID = pID, ProductID = pID, StorageAreaID = pID, BalanceAvail = 8m, UnitCost = 10m, DateTimeReceived = new DateTime(2031, 10, 10) });
+            await Insert("SdlGoodsReceivedDetail", new { GoodsID = pID, OrderNumber = "PO" + pID, ProductID = pID, NumUnitsReceived = 10m, UnitPrice = 10m, TaxPerc = 0m, NumUnitsReturned = 0m });
+            var product = Row(await Rows(pRoute), "Soda " + pID);
+            Assert.Contains("Bar " + pID, product);
+            Assert.Contains("8", product);
+            Assert.Equal(pCost, product[pCostColumn]);
+        }
+
+        [Fact]
+        public async Task SummarisedByProductTypeTotalsEachCategorysSales()
+        {
+            await Sales(9911);
+            var category = Row(await Rows("GetSummarisedByProdTypeReport?pStartDate=2031-11-01&pEndDate=2031-11-30&pMainCategory=true"), "Drinks 9911");
+            Assert.Equal(new[] { "5", "R 75.00" }, category.Skip(1).Take(2));
+            Assert.Equal("R 75.00", category.Last());
+        }
+
+        [Fact]
+        public async Task PerDayByProductTypeSpreadsTheCategorysSalesOverTheDays()
+        {
+            await Sales(9912);
+            var category = Row(await Rows("GetPerDayProdTypeReport?pStartDate=2031-11-01&pEndDate=2031-11-30&pIncludeInActive=true&pMainCategory=true"), "Drinks 9912");
+            Assert.Equal(new[] { "R 0.00", "R 30.00", "R 45.00", "R 0.00" }, category.Skip(1).Take(4));
+            Assert.Equal("R 75.00", category.Last());
+        }
+
+        [Fact]
+        public async Task OutstandingBalancesAreTheGuestAndCompanyBalances()
+        {
+            await FullStay(9790);
+            await Run("UPDATE SdReservations SET BalanceGuest = 120, BalanceCompany = 30 WHERE ReservationID = @ID", 9790);
+            var stay = Row(await Rows("OutstandingBalancesReport?pStartDate=2031-09-01&pEndDate=2031-09-30&pReservationStatus=1"), "9790");
+            Assert.Equal("Room 9790", stay[1]);
+            Assert.Equal(new[] { "Ann Guest9790", "Tours 9790", "R 120.00", "R 30.00", "R 150.00" }, stay.Skip(4));
+        }
+
+        [Fact]
+        public async Task GroupForecastListsTheGroupsStaysWithTheirBalances()
+        {
+            await FullStay(9791);
+            await Run("UPDATE SdReservations SET Group_ReservationID = @ID, GroupName = 'Choir', BalanceGuest = 120, BalanceCompany = 30 WHERE ReservationID = @ID", 9791);
+            var stay = Row(await Rows("GroupForecastReport?pStartDate=2031-09-01&pEndDate=2031-09-30"), "9791");
+            Assert.Equal(new[] { "Choir", "Tours 9791", "Tours 9791" }, stay.Skip(2).Take(3));
+            Assert.Equal(new[] { "2", "1", "", "R 120.00", "R 30.00", "R 150.00" }, stay.Skip(7));
         }
 
         [Fact]

@@ -333,7 +333,12 @@ namespace BelraBex
         /// <summary>
         /// The venue's sales product types.
         /// </summary>
-        public static List<SalesProductTypeModel> SalesProductTypes { get; set; }
+        public static List<SalesProductTypeModel> SalesProductTypes
+        {
+            get { return mSalesProductTypes ?? (mSalesProductTypes = LoadRows("SELECT SalesProductTypeID,Name,Description,IsActive FROM SdlSalesProductTypes WITH (NOLOCK) ORDER BY Name", R => new SalesProductTypeModel { SalesProductTypeID = DBUtils.SQLObjectGetId(R[0]), Name = DBUtils.SQLObjectGetString(R[1]), Description = DBUtils.SQLObjectGetString(R[2]), IsActive = DBUtils.SQLGetObjectBoolean(R[3]) })); }
+            set { mSalesProductTypes = value; }
+        }
+        private static List<SalesProductTypeModel> mSalesProductTypes;
 
         /// <summary>
         /// The venue's rate names.
