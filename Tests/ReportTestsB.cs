@@ -113,10 +113,23 @@ namespace Tests
         }
 
         /// <summary>
+        /// The texts of the cells of the first sheet of the workbook that pRoute answers.
+        /// </summary>
+        private async Task<List<string>> Sheet(string pRoute)
+        {
+            await Venue();
+            using HttpClient client = mFactory.CreateClient();
+            byte[] bytes = JsonConvert.DeserializeObject<byte[]>(await client.GetStringAsync(WEBAPI.Program.PathBase + "/" + pRoute));
+            using var workbook = new ClosedXML.Excel.XLWorkbook(new System.IO.MemoryStream(bytes));
+            return workbook.Worksheet(1).CellsUsed().Select(c => c.GetString()).ToList();
+        }
+
+        /// <summary>
         /// The row whose first cell that is not empty is pFirst.
         /// </summary>
         private static List<string> Row(List<List<string>> pRows, string pFirst)
         {
+            Assert.True(pRows.Any(r => r.Contains(pFirst)), string.Join("\n", pRows.Select(r => string.Join("|", r))));
             return pRows.First(r => r.Contains(pFirst));
         }
 
@@ -533,10 +546,7 @@ namespace Tests
             DateTime today = Infrastructure.Common.Utilities.Methods.GetCurrentDate();
             await Insert("SdMonthRates", new { MonthRateID = 9905, VenueID = 1, RateNameID = 9905, ProductID = 9905, ProductTypeID = 9905, RateType = 0, IsActive = true, IsPackage = false, MonthVal = today.Month, YearVal = today.Year, Unit = string.Join(",", Enumerable.Repeat("23", 31)) });
             Assert.Equal(new[] { "Soda 9905", "", "R 10.00", "R 23.00", "R 23.00", "R 13.00", "56.52%" }, Row(await Rows("PricelistReport?pRateID=9905&pStockOnHandOnly=false&pActiveUserID=1"), "Soda 9905"));
-            using HttpClient client = mFactory.CreateClient();
-            byte[] sheet = JsonConvert.DeserializeObject<byte[]>(await client.GetStringAsync(WEBAPI.Program.PathBase + "/PricelistGetBytes?pRateID=9905&pStockOnHandOnly=false&pActiveUserID=1"));
-            using var workbook = new ClosedXML.Excel.XLWorkbook(new System.IO.MemoryStream(sheet));
-            Assert.Contains(workbook.Worksheet(1).CellsUsed(), c => c.GetString() == "Soda 9905");
+            Assert.Contains("Soda 9905", await Sheet("PricelistGetBytes?pRateID=9905&pStockOnHandOnly=false&pActiveUserID=1"));
         }
 
         [Fact]
@@ -584,16 +594,18 @@ namespace Tests
             Assert.Equal(new[] { "2", "1", "9", "3", "R 360.00", "R 300.00" }, stay.Skip(10).Take(6));
         }
 
-        [Fact]
-        public async Task AccountDepositsReceivedListTheDepositsOnPatronAccounts()
+        [Theory]
+        [InlineData(9766, "AccountDepositsReceivedReport")]
+        [InlineData(9768, "AccountDepositsAppliedReport")]
+        public async Task AccountDepositsListTheDepositsOnPatronAccounts(int pID, string pRoute)
         {
-            await FullStay(9766);
-            await Patron(9767);
-            await Insert("SdlPaymentTypes", new { PaymentTypeID = 9767, Name = "Cash 9767" });
-            await Insert("SdTransactions", new { TransactionID = 976799, AccountID = 9767, ReservationID = 9766, PaymentTypeID = 9767, IsDeposit = true, Amount = -250m, Tax1 = 0m, Quantity = 1, DateEffective = new DateTime(2031, 6, 9), DateCreated = new DateTime(2031, 6, 9), VenueID = 1, Comments = "Deposit 9767", UserID = 9767 });
-            var deposit = Row(await Rows("AccountDepositsReceivedReport?pStartDate=2031-06-01&pEndDate=2031-06-30"), "Deposit 9767");
-            Assert.Equal(new[] { "Patron 9767", "Guest9766" }, deposit.Skip(4).Take(2));
-            Assert.Equal(new[] { "-R 250.00", "Cle Rk9767", "Status 1" }, deposit.Skip(9).Take(3));
+            await FullStay(pID);
+            await Patron(pID + 1);
+            await Insert("SdlPaymentTypes", new { PaymentTypeID = pID, Name = "Cash " + pID, ShowRefund = false });
+            await Insert("SdTransactions", new { TransactionID = pID * 100 + 99, AccountID = pID + 1, ReservationID = pID, PaymentTypeID = pID, IsDeposit = true, Amount = -250m, Tax1 = 0m, Quantity = 1, DateEffective = new DateTime(2031, 6, 9), DateCreated = new DateTime(2031, 6, 9), VenueID = 1, Comments = "Deposit " + pID, UserID = pID + 1 });
+            var deposit = Row(await Rows(pRoute + "?pStartDate=2031-06-01&pEndDate=2031-06-30"), "Deposit " + pID);
+            Assert.Equal(new[] { "Patron " + (pID + 1), "Guest" + pID }, deposit.Skip(4).Take(2));
+            Assert.Equal(new[] { "-R 250.00", "Cle Rk" + (pID + 1), "Status 1" }, deposit.Skip(9).Take(3));
         }
 
         [Fact]
@@ -608,12 +620,13 @@ namespace Tests
         }
 
         [Fact]
-        public async Task POSReturnsListTheReturnedItems()
+        public async Task POSReturnsListTheReturnedItemsAndTheirSheetOpens()
         {
             await Sales(9907);
             await Insert("SdUsers", new { UserID = 9907, Username = "user9907", FirstName = "Wai", LastName = "Ter", IsActive = true });
             await Insert("SdTransactions", new { TransactionID = 99079, ProductID = 9907, PosTabID = 9907, Amount = -15m, Tax1 = 0m, Quantity = -1, DateEffective = new DateTime(2031, 11, 3), DateCreated = new DateTime(2031, 11, 3), ReturnedDate = new DateTime(2031, 11, 3, 12, 0, 0), ReturnedReason = "Spilt", UserID = 9907, StockUpdated = true, VenueID = 1 });
             Assert.Equal(new[] { "Soda 9907", "-R 15.00", "Take Out 9907", "Wai Ter", "Yes", "Spilt" }, Row(await Rows("POSReturnsGetViewer?pStartDate=2031-11-01&pEndDate=2031-11-30"), "Soda 9907").Skip(1));
+            Assert.Contains("Spilt", await Sheet("POSReturnsGetBytes?pStartDate=2031-11-01&pEndDate=2031-11-30"));
         }
 
         [Fact]
@@ -694,13 +707,14 @@ namespace Tests
         }
 
         [Fact]
-        public async Task OutstandingBalancesAreTheGuestAndCompanyBalances()
+        public async Task OutstandingBalancesAreTheGuestAndCompanyBalancesAndTheirSheetOpens()
         {
             await FullStay(9790);
             await Run("UPDATE SdReservations SET BalanceGuest = 120, BalanceCompany = 30 WHERE ReservationID = @ID", 9790);
             var stay = Row(await Rows("OutstandingBalancesReport?pStartDate=2031-09-01&pEndDate=2031-09-30&pReservationStatus=1"), "9790");
             Assert.Equal("Room 9790", stay[1]);
             Assert.Equal(new[] { "Ann Guest9790", "Tours 9790", "R 120.00", "R 30.00", "R 150.00" }, stay.Skip(4));
+            Assert.Contains("Ann Guest9790", await Sheet("OutstandingBalancesGetBytes?pStartDate=2031-09-01&pEndDate=2031-09-30&pReservationStatus=1"));
         }
 
         [Fact]
@@ -711,6 +725,77 @@ namespace Tests
             var stay = Row(await Rows("GroupForecastReport?pStartDate=2031-09-01&pEndDate=2031-09-30"), "9791");
             Assert.Equal(new[] { "Choir", "Tours 9791", "Tours 9791" }, stay.Skip(2).Take(3));
             Assert.Equal(new[] { "2", "1", "", "R 120.00", "R 30.00", "R 150.00" }, stay.Skip(7));
+        }
+
+        [Fact]
+        public async Task ThreeMonthForecastCountsTheRoomNightsOfEachReservationType()
+        {
+            await Statuses();
+            await Stay(9792, new DateTime(2032, 2, 2), new DateTime(2032, 2, 5), 2, 0);
+            await Insert("SdlReservationTypes", new { ReservationTypeID = 9792, Name = "FIT", Description = "FIT 9792", IsActive = true, IsComplimentary = false });
+            await Run("UPDATE SdReservations SET ReservationTypeID = @ID WHERE ReservationID = @ID", 9792);
+            var rows = await Rows("ThreeMonthForecastReport?pMonthID=1&pPackage=false&pYear=2032");
+            Assert.Equal(new[] { "RN", "3", "0", "", "0", "0", "", "0", "0", "", "3", "0" }, Row(rows, "FIT 9792").Skip(1));
+        }
+
+        [Fact]
+        public async Task MonthlyAnalysisGivesEachProductsSalesOfTheMonth()
+        {
+            await FullStay(9793);
+            var rows = await Rows("GetMontlhyAnalysisReport?pStartDate=2031-09-01&pHeldBF=true&pReceived=true&pApplied=true&pHeldCF=true&pAccomIncome=true");
+            Assert.Equal("R 300.00", Row(rows, "Room 9793 - ")[1]);
+        }
+
+        [Fact]
+        public async Task TimeAndAttendanceGivesEachShiftsTimeAndWage()
+        {
+            await Insert("SdUsers", new { UserID = 9794, Username = "user9794", FirstName = "Shi", LastName = "Ft9794", IsActive = true });
+            await Insert("SdTimeAndAttendance", new { UserID = 9794, DateTimeClockin = new DateTime(2032, 3, 4, 8, 0, 0), DateTimeClockout = new DateTime(2032, 3, 4, 16, 30, 0), Rate = 20m });
+            var shift = Row(await Rows("GenerateTimeAndAttendanceReport?pStartDate=2032-03-01&pEndDate=2032-03-31"), "Shi Ft9794");
+            Assert.Equal("8 hours, 30 minutes", shift[3]);
+            Assert.Equal(new[] { "R20.00", "R170.00" }, shift.Skip(9));
+        }
+
+        [Fact]
+        public async Task ActivityScheduleListsTheGuestsOnEachDaysPage()
+        {
+            await FullStay(9795);
+            await Insert("SxReservationContacts", new { ReservationID = 9795, ContactID = 9795 });
+            var rows = (await Rows("ActivityScheduleReport?pStartDate=2031-09-02&pEndDate=2031-09-03", new[] { new { TypeID = 9795 } })).Where(r => r[0] == "Room 9795").ToList();
+            Assert.Equal(2, rows.Count);
+            Assert.Equal(new[] { "Ann Guest9795", "Tours 9795" }, rows[0].Skip(1).Take(2));
+            Assert.Equal(new[] { "3", "3" }, new[] { rows[0][5], rows[0][17] });
+        }
+
+        [Fact]
+        public async Task IncomeAnalysisByRoomGivesEachRoomsReservationsAndCharges()
+        {
+            await FullStay(9796);
+            Assert.Equal(new[] { "Room 9796", "1.00", "300.00" }, Row(await Rows("GetIncomeAnalRoomReport?pStartDate=2031-09-10&pComplimentary=true&pGhostHouse=true&pHourly=true&pTaxInclusive=true"), "Room 9796"));
+        }
+
+        [Fact]
+        public async Task StockTakeListListsTheScheduledProductsByCategoryAndItsSheetOpens()
+        {
+            await Sales(9913);
+            await Insert("SdlStockTake", new { StockTakeID = 9913, ScheduleID = 9913, ProductID = 9913, ProductTypeID = 9913, StorageAreaID = 9913 });
+            var rows = await Rows("StockTakeListToReport?pScheduleID=9913&pStorageAreaID=9913&pOrderBy=Category");
+            Assert.Equal(new[] { "Drinks 9913", "Soda 9913" }, rows.Where(r => r[0] != "").Select(r => r[0]));
+            Assert.Equal("Units", Row(rows, "Soda 9913")[2]);
+            Assert.Contains("Soda 9913", await Sheet("StockTakeListGetBytes?pScheduleID=9913&pStorageAreaID=9913&pOrderBy=Category"));
+        }
+
+        [Fact]
+        public async Task RecipeProductsListEachRecipesLinesAndCostAndItsSheetOpens()
+        {
+            await Sales(9914);
+            await Insert("SdlProducts", new { ProductID = 99140, Name = "Mix 9914", IsActive = true, IsRecipe = true, ProductTypeID = 9914 });
+            await Insert("SdlRecipeProductsQty", new { RecipeID = 99140, ProductID = 9914, Qty = 2m, CostPrice = 10m, DateFrom = new DateTime(2020, 1, 1) });
+            var rows = await Rows("RecipeProductsReport?pRecalculate=false&pActiveUserID=1&pPrintHeader=false");
+            int line = rows.FindIndex(r => r[0] == "Soda 9914");
+            Assert.Equal(new[] { "Soda 9914", "2 -  Units", "R 10.00" }, rows[line]);
+            Assert.Equal("R 10.00", rows.Skip(line).First(r => r[1].StartsWith("Recipe Cost Price"))[2]);
+            Assert.Contains("Mix 9914", await Sheet("RecipeProductsGetBytes?pRecalculate=false&pActiveUserID=1"));
         }
 
         [Fact]
