@@ -799,6 +799,26 @@ namespace Tests
         }
 
         [Fact]
+        public async Task ProductListListsTheMenuProductsOfTheSellingCategory()
+        {
+            await Sales(9915);
+            await Run("UPDATE SdlProductTypes SET ProductTypeType = 8 WHERE ProductTypeID = @ID; UPDATE SdlProducts SET Description = 'Fizzy' WHERE ProductID = @ID", 9915);
+            await Insert("SdlSalesProductTypes", new { SalesProductTypeID = 9915, Name = "Menu 9915", IsActive = true });
+            await Insert("SxSalesCategoryProducts", new { ProductID = 9915, SalesProductTypeID = 9915 });
+            var product = Row(await Rows("ProductListReport?pNotActive=false&pByProduct=true&pCategoryID=9915&pSubCategoryID=-1&pMainCategory=false"), "Soda 9915");
+            Assert.Equal(new[] { "Soda 9915", "Fizzy", "Drinks 9915", "", "Menu 9915" }, product.Take(5));
+        }
+
+        [Fact]
+        public async Task ByGLCodesTotalsTheChargesOfEachCode()
+        {
+            await FullStay(9797);
+            await Insert("SdlGLCodes", new { GLCodeID = 9797, GLAccount = "GL9797", ProductID = 9797 });
+            var rows = await Rows("ByGLCodesReportGetViewer?pStartDate=2031-09-01&pEndDate=2031-09-30", new { InclCompTypes = true, ProductTypeIDs = new[] { 9797 } });
+            Assert.Equal(new[] { "GL9797", "R 300.00", "R 0.00", "R 300.00" }, Row(rows, "GL9797"));
+        }
+
+        [Fact]
         public async Task DailyPrepSheetSumsEachStorageAreasSales()
         {
             await Insert("SdlStorageAreas", new { AreaID = 961, Name = "Cellar 961", IsActive = true });
