@@ -819,6 +819,15 @@ namespace Tests
         }
 
         [Fact]
+        public async Task UsersSelectedListsTheTransactionsOfTheChosenProduct()
+        {
+            await FullStay(9798);
+            var rows = await Rows("GetUsersSelectedReport?pStartDate=2031-09-01&pEndDate=2031-09-30", new { UserID = -1, AccountID = -1, ByDateRadio = 0, CategoryTypeSelection = 0, TransOptionsID = 9798, FilterBySelection = 0, DetailedTrans = true });
+            Assert.Equal(new[] { "Room 9798", "", "3", "R 0.00", "R 300.00" }, Row(rows, "9798").Skip(5).Take(5));
+            Assert.Equal("R 300.00", Row(rows, "Total")[9]);
+        }
+
+        [Fact]
         public async Task DailyPrepSheetSumsEachStorageAreasSales()
         {
             await Insert("SdlStorageAreas", new { AreaID = 961, Name = "Cellar 961", IsActive = true });
