@@ -12,6 +12,7 @@ using Infrastructure.Common.Models;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
+using Wrapper;
 using Xunit;
 
 namespace Tests
@@ -37,7 +38,7 @@ namespace Tests
         /// <summary>
         /// Inserts a row of the named columns' values into the table.
         /// </summary>
-        private static async Task Insert(string pTable, object pRow)
+        internal static async Task Insert(string pTable, object pRow)
         {
             var columns = pRow.GetType().GetProperties();
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
@@ -56,7 +57,7 @@ namespace Tests
         /// <summary>
         /// Runs pSQL with @ID set to pID.
         /// </summary>
-        private static async Task Run(string pSQL, int pID)
+        internal static async Task Run(string pSQL, int pID)
         {
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
@@ -69,7 +70,7 @@ namespace Tests
         /// <summary>
         /// The venue as the program has one, and the lookup lists read again from the rows.
         /// </summary>
-        private static async Task Venue()
+        internal static async Task Venue()
         {
             SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1, Name = "Test Venue", CurrencySymbol = "R", YearEnd = 2 };
             SdlCache.Products = null;
@@ -138,7 +139,7 @@ namespace Tests
         /// <summary>
         /// A room of an accommodation type and a guest staying in it from pArrival to pDepart.
         /// </summary>
-        private static async Task Stay(int pID, DateTime pArrival, DateTime pDepart, int pAdults, int pChildren)
+        internal static async Task Stay(int pID, DateTime pArrival, DateTime pDepart, int pAdults, int pChildren)
         {
             await Insert("SdlProductTypes", new { ProductTypeID = pID, Name = "Rooms " + pID, IsActive = true, ProductTypeType = 0 });
             await Insert("SdlProducts", new { ProductID = pID, Name = "Room " + pID, IsActive = true, ProductTypeID = pID });
@@ -202,7 +203,7 @@ namespace Tests
         /// <summary>
         /// The reservation statuses, as the program has them.
         /// </summary>
-        private static async Task Statuses()
+        internal static async Task Statuses()
         {
             foreach (int status in Enumerable.Range(0, 7))
             {
@@ -214,7 +215,7 @@ namespace Tests
         /// A stay of the guest "Guest{pID}" with its room, account, user, source, market category,
         /// country, province, type, rate, reason and voucher all numbered pID, and R 300.00 charged to it.
         /// </summary>
-        private static async Task FullStay(int pID)
+        internal static async Task FullStay(int pID)
         {
             await Statuses();
             await Stay(pID, new DateTime(2031, 9, 2), new DateTime(2031, 9, 5), 2, 1);
@@ -837,6 +838,41 @@ namespace Tests
             await Insert("SdTransactions", new { TransactionID = 96103, ProductID = 961, StorageAreaID = 961, PosTabID = 6, Amount = 99m, Quantity = 9, DateEffective = new DateTime(2031, 4, 3), StockUpdated = false });
             var rows = await Rows("DailyPrepSheetReport?pStartDate=2031-03-01&pEndDate=2031-03-31");
             Assert.Equal(new[] { "Lager 961", "R 75.00", "5" }, Row(rows, "Lager 961").Take(3));
+        }
+    }
+    /// <summary>
+    /// The own website report, whose venues' names come from the company's web services (their
+    /// stand-in here).
+    /// </summary>
+    public class ReportTestsBWebServices : IClassFixture<WebServicesTests.Services>
+    {
+        private readonly WebServicesTests.Services mServices;
+
+        public ReportTestsBWebServices(WebServicesTests.Services pServices)
+        {
+            mServices = pServices;
+            IConfiguration settings = pServices.Services.GetRequiredService<IConfiguration>();
+            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+            CommunicationWrapper.Configure(settings.GetSection("WebServices").GetChildren().ToDictionary(pSetting => pSetting.Key, pSetting => pSetting.Value));
+        }
+
+        [Fact]
+        public async Task OwnWebsiteListsTheWebsitesStaysUnderTheirVenuesName()
+        {
+            await ReportTestsB.FullStay(9799);
+            await ReportTestsB.Run("UPDATE SdReservations SET FromOwnWebsite = 1, WebResNumber = 'S-9799', FromVenueID = 1 WHERE ReservationID = @ID", 9799);
+            using HttpClient standIn = new HttpClient();
+            (await standIn.PostAsync(mServices.StandIn.Urls.First() + "/_answers/GarletorAPI/GarletorVenue/GetVenueNamesFromSHD", new StringContent("[\"1,Own Site\"]", Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+            await ReportTestsB.Venue();
+            using HttpClient client = mServices.CreateClient();
+            HttpResponseMessage answer = await client.PostAsync(WEBAPI.Program.PathBase + "/OwnWebsiteReport?pStartDate=2031-09-01&pEndDate=2031-09-30", new StringContent("{\"Arrival\":true,\"Confirmed\":true}", Encoding.UTF8, "application/json"));
+            string text = await answer.Content.ReadAsStringAsync();
+            Assert.True(answer.IsSuccessStatusCode, text);
+            var venue = JsonConvert.DeserializeObject<ReportModel>(text).Sections.Single(s => s.Rows.Any(r => r.Cells.Any(c => c.Text == "9799")));
+            Assert.Equal("Own Site", venue.Columns[0].Text);
+            var stay = venue.Rows.Single(r => r.Cells.Any(c => c.Text == "9799")).Cells.Select(c => c.Text).ToList();
+            Assert.Contains("Ann Guest9799", stay);
+            Assert.Contains("R 300.00", stay);
         }
     }
 }

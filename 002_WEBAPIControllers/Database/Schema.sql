@@ -1030,6 +1030,7 @@ CREATE TABLE [dbo].[SdReservations] (
     [EndTime] nvarchar(255) NULL,
     [ETA] nvarchar(255) NULL,
     [ForceLongStayRule] bit NULL DEFAULT ((0)),
+    [FromOwnWebsite] bit NULL DEFAULT ((0)),
     [FromVenueID] int NULL,
     [Group_ReservationID] int NULL,
     [GroupName] nvarchar(255) NULL,
