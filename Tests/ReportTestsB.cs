@@ -22,7 +22,7 @@ namespace Tests
     /// rows made up for it, its endpoint called on the property server, a figure checked against
     /// those rows.
     /// </summary>
-    public class ReportTestsB : IClassFixture<DatabaseTests.PropertyServer>
+    public class ReportTestsB : IClassFixture<DatabaseTests.PropertyServer>, IDisposable
     {
         private readonly DatabaseTests.PropertyServer mFactory;
 
@@ -70,9 +70,18 @@ namespace Tests
         /// <summary>
         /// The venue as the program has one, and the lookup lists read again from the rows.
         /// </summary>
-        internal static async Task Venue()
+        internal static void Venue()
         {
+            Forget();
             SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1, Name = "Test Venue", CurrencySymbol = "R", YearEnd = 2 };
+        }
+
+        /// <summary>
+        /// Forgets the venue and the lookup lists, so that they are read again from the rows.
+        /// </summary>
+        internal static void Forget()
+        {
+            SdlCache.ActiveVenue = null;
             SdlCache.Products = null;
             SdlCache.ProductTypes = null;
             SdlCache.StorageAreas = null;
@@ -90,12 +99,16 @@ namespace Tests
             SdlCache.ReservationText3s = null;
             SdlCache.LuLookupTitles = null;
             SdlCache.SalesProductTypes = null;
-            await Task.CompletedTask;
+        }
+
+        public void Dispose()
+        {
+            Forget();
         }
 
         private async Task<ReportModel> Call(string pRoute, object pBody = null)
         {
-            await Venue();
+            Venue();
             using HttpClient client = mFactory.CreateClient();
             string url = WEBAPI.Program.PathBase + "/" + pRoute;
             HttpResponseMessage answer = pBody == null ? await client.GetAsync(url) : await client.PostAsync(url, new StringContent(JsonConvert.SerializeObject(pBody), Encoding.UTF8, "application/json"));
@@ -118,7 +131,7 @@ namespace Tests
         /// </summary>
         private async Task<List<string>> Sheet(string pRoute)
         {
-            await Venue();
+            Venue();
             using HttpClient client = mFactory.CreateClient();
             byte[] bytes = JsonConvert.DeserializeObject<byte[]>(await client.GetStringAsync(WEBAPI.Program.PathBase + "/" + pRoute));
             using var workbook = new ClosedXML.Excel.XLWorkbook(new System.IO.MemoryStream(bytes));
@@ -408,7 +421,7 @@ namespace Tests
         public async Task ReservationsRevenueGivesTheStaysNightsAndIncome()
         {
             await FullStay(9725);
-            var stay = Row(await Call("ReservationsRevenueReport?pStartDate=2031-09-01&pEndDate=2031-09-30", new[] { new { TypeID = 9725 } }).ContinueWith(t => t.Result.Sections.SelectMany(s => s.Rows).Select(r => r.Cells.Select(c => c.Text).ToList()).ToList()), "9725");
+            var stay = Row(await Rows("ReservationsRevenueReport?pStartDate=2031-09-01&pEndDate=2031-09-30", new[] { new { TypeID = 9725 } }), "9725");
             Assert.Equal(new[] { "Tours 9725", "Ann Guest9725" }, stay.Skip(1).Take(2));
             Assert.Equal(new[] { "3", "9", "3", "R 300.00", "R 33.33", "Rack 9725" }, stay.Skip(6).Take(6));
         }
@@ -844,7 +857,7 @@ namespace Tests
     /// The own website report, whose venues' names come from the company's web services (their
     /// stand-in here).
     /// </summary>
-    public class ReportTestsBWebServices : IClassFixture<WebServicesTests.Services>
+    public class ReportTestsBWebServices : IClassFixture<WebServicesTests.Services>, IDisposable
     {
         private readonly WebServicesTests.Services mServices;
 
@@ -856,6 +869,11 @@ namespace Tests
             CommunicationWrapper.Configure(settings.GetSection("WebServices").GetChildren().ToDictionary(pSetting => pSetting.Key, pSetting => pSetting.Value));
         }
 
+        public void Dispose()
+        {
+            ReportTestsB.Forget();
+        }
+
         [Fact]
         public async Task OwnWebsiteListsTheWebsitesStaysUnderTheirVenuesName()
         {
@@ -863,7 +881,7 @@ namespace Tests
             await ReportTestsB.Run("UPDATE SdReservations SET FromOwnWebsite = 1, WebResNumber = 'S-9799', FromVenueID = 1 WHERE ReservationID = @ID", 9799);
             using HttpClient standIn = new HttpClient();
             (await standIn.PostAsync(mServices.StandIn.Urls.First() + "/_answers/GarletorAPI/GarletorVenue/GetVenueNamesFromSHD", new StringContent("[\"1,Own Site\"]", Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
-            await ReportTestsB.Venue();
+            ReportTestsB.Venue();
             using HttpClient client = mServices.CreateClient();
             HttpResponseMessage answer = await client.PostAsync(WEBAPI.Program.PathBase + "/OwnWebsiteReport?pStartDate=2031-09-01&pEndDate=2031-09-30", new StringContent("{\"Arrival\":true,\"Confirmed\":true}", Encoding.UTF8, "application/json"));
             string text = await answer.Content.ReadAsStringAsync();

@@ -124,7 +124,7 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// The venue's market categories (its ReservationText1 values).
+        /// The venue's market categories (its ReservationText1 values), loaded on first use.
         /// </summary>
         public static List<SdlMarketCategoryModel> MarketCategories
         {
@@ -147,7 +147,7 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// The venue's ReservationText3 values.
+        /// The venue's ReservationText3 values, loaded on first use.
         /// </summary>
         public static List<SdlReservationText3Model> ReservationText3s
         {
@@ -174,7 +174,7 @@ namespace BelraBex
         public static List<SdlConferenceTypeModel> ConferenceTypes { get; set; }
 
         /// <summary>
-        /// The venue's reservation reasons.
+        /// The venue's reservation reasons, loaded on first use.
         /// </summary>
         public static List<SdlReservationReasonModel> ReservationReasons
         {
@@ -183,6 +183,9 @@ namespace BelraBex
         }
         private static List<SdlReservationReasonModel> mReservationReasons;
 
+        /// <summary>
+        /// The accounts, loaded on first use.
+        /// </summary>
         public static List<AccountsStruct> Accounts
         {
             get { return mAccounts ?? (mAccounts = LoadRows("SELECT AccountID,AccountTypeID,NAME,IsActive FROM SdAccounts WITH (NOLOCK) ORDER BY NAME", R => new AccountsStruct { mAccountID = DBUtils.SQLObjectGetId(R[0]), mAccountTypeID = DBUtils.SQLObjectGetId(R[1]), mName = DBUtils.SQLObjectGetString(R[2]), mIsActive = DBUtils.SQLGetObjectBoolean(R[3]) })); }
@@ -297,7 +300,7 @@ namespace BelraBex
             return pChannelID != (int)Channels.eWeb;
         }
 
-        /// The venue's payment types.
+        /// The venue's payment types, loaded on first use.
         /// </summary>
         public static List<SdlPaymentTypeModel> PaymentTypes
         {
@@ -307,7 +310,7 @@ namespace BelraBex
         private static List<SdlPaymentTypeModel> mPaymentTypes;
 
         /// <summary>
-        /// The venue's expense types.
+        /// The venue's expense types, loaded on first use.
         /// </summary>
         public static List<SdlExpenseTypeModel> ExpenseTypes
         {
@@ -322,7 +325,7 @@ namespace BelraBex
         public static List<LevyInfo> Levies { get; set; }
 
         /// <summary>
-        /// The venue's product types (categories).
+        /// The venue's product types (categories), loaded on first use.
         /// </summary>
         public static List<SdhProductTypeModel> ProductTypes
         {
@@ -331,7 +334,7 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// The venue's sales product types.
+        /// The venue's sales product types, loaded on first use.
         /// </summary>
         public static List<SalesProductTypeModel> SalesProductTypes
         {
@@ -341,7 +344,7 @@ namespace BelraBex
         private static List<SalesProductTypeModel> mSalesProductTypes;
 
         /// <summary>
-        /// The venue's rate names.
+        /// The venue's rate names, loaded on first use.
         /// </summary>
         public static List<SdhRateNameModel> RateNames
         {
@@ -369,7 +372,7 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// The venue's stock storage areas.
+        /// The venue's stock storage areas, loaded on first use.
         /// </summary>
         public static List<StorageAreaModel> StorageAreas
         {
