@@ -99,6 +99,7 @@ namespace Tests
             SdlCache.ReservationText3s = null;
             SdlCache.LuLookupTitles = null;
             SdlCache.SalesProductTypes = null;
+            SdlCache.Levies = null;
         }
 
         public void Dispose()
@@ -392,7 +393,8 @@ namespace Tests
         public async Task AllOutstandingBalancesAreTheStaysChargesLessPayments()
         {
             await FullStay(9722);
-            await Insert("SdTransactions", new { TransactionID = 972299, PaymentTypeID = 1, ReservationID = 9722, Amount = -100m, Tax1 = 0m, Quantity = 1, DateEffective = new DateTime(2031, 9, 3), DateCreated = new DateTime(2031, 9, 3), VenueID = 1 });
+            await Insert("SdlPaymentTypes", new { PaymentTypeID = 9722, Name = "Cash 9722" });
+            await Insert("SdTransactions", new { TransactionID = 972299, PaymentTypeID = 9722, ReservationID = 9722, Amount = -100m, Tax1 = 0m, Quantity = 1, DateEffective = new DateTime(2031, 9, 3), DateCreated = new DateTime(2031, 9, 3), VenueID = 1 });
             var stay = Row(await Rows("AllOutstandingBalancesReport?pReservationStatus=1"), "9722");
             Assert.Equal("Ann Guest9722", stay[5]);
             Assert.Equal("R 300.00", stay[8]);
@@ -578,7 +580,8 @@ namespace Tests
         public async Task ReservationByPayPercentageIsThePartOfTheChargesPaid()
         {
             await FullStay(9783);
-            await Insert("SdTransactions", new { TransactionID = 978399, ReservationID = 9783, PaymentTypeID = 1, Amount = -150m, Tax1 = 0m, Quantity = 1, DateEffective = new DateTime(2031, 9, 3), DateCreated = new DateTime(2031, 9, 3), VenueID = 1 });
+            await Insert("SdlPaymentTypes", new { PaymentTypeID = 9783, Name = "Cash 9783" });
+            await Insert("SdTransactions", new { TransactionID = 978399, ReservationID = 9783, PaymentTypeID = 9783, Amount = -150m, Tax1 = 0m, Quantity = 1, DateEffective = new DateTime(2031, 9, 3), DateCreated = new DateTime(2031, 9, 3), VenueID = 1 });
             var stay = Row(await Rows("ReservationByPayPercentageReport?pStartDate=2031-09-01&pEndDate=2031-09-30&mInclConfRes=false"), "9783");
             Assert.Equal(new[] { "Room 9783", "", "Tours 9783" }, stay.Skip(1).Take(3));
             Assert.Equal(new[] { "R 300.00", "-R 150.00", "50.00%" }, stay.Skip(12).Take(3));
