@@ -320,9 +320,14 @@ namespace BelraBex
         private static List<SdlExpenseTypeModel> mExpenseTypes;
 
         /// <summary>
-        /// The venue's levies.
+        /// The venue's levies, loaded on first use.
         /// </summary>
-        public static List<LevyInfo> Levies { get; set; }
+        public static List<LevyInfo> Levies
+        {
+            get { return mLevies ?? (mLevies = SdhLevies.LoadAll(false).Result); }
+            set { mLevies = value; }
+        }
+        private static List<LevyInfo> mLevies;
 
         /// <summary>
         /// The venue's product types (categories), loaded on first use.
