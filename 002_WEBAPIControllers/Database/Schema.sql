@@ -508,7 +508,8 @@ CREATE TABLE [dbo].[SdlIssuedStock] (
     [Reason] nvarchar(255) NULL,
     [ReceivingUserID] int NULL,
     [RecipeID] int NULL,
-    [StorageAreaID] int NULL
+    [StorageAreaID] int NULL,
+    [UserIDIssued] int NULL
 )
 GO
 
@@ -1032,7 +1033,9 @@ CREATE TABLE [dbo].[SdReservations] (
     [DepositNoDays] int NULL,
     [DepositPercentage] decimal(18, 4) NULL,
     [EndTime] nvarchar(255) NULL,
+    [ETA] nvarchar(255) NULL,
     [ForceLongStayRule] bit NULL DEFAULT ((0)),
+    [FromOwnWebsite] bit NULL DEFAULT ((0)),
     [FromVenueID] int NULL,
     [Group_ReservationID] int NULL,
     [GroupName] nvarchar(255) NULL,
