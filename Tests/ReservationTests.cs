@@ -185,6 +185,18 @@ namespace Tests
         }
 
         [Fact]
+        public async Task CheckRefundFindsABalanceLeftOnTheVenuesAccount()
+        {
+            SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1, AccountID = 9401 };
+            int resID = await Stay(await Room("R9401"), DateTime.Today.AddDays(-3), DateTime.Today.AddDays(-1), 3);
+            await Insert("SdTransactions", new Dictionary<string, object> { ["ReservationID"] = resID, ["AccountID"] = 9401, ["Amount"] = 500m, ["Quantity"] = 1m, ["DateEffective"] = DateTime.Today, ["DateCreated"] = DateTime.Now });
+            Assert.True(await Get<bool>("CheckRefund?pResID=" + resID));
+            await Insert("SdTransactions", new Dictionary<string, object> { ["ReservationID"] = resID, ["AccountID"] = 9401, ["Amount"] = -500m, ["PaymentTypeID"] = 2, ["Quantity"] = 1m, ["DateEffective"] = DateTime.Today, ["DateCreated"] = DateTime.Now });
+            Assert.False(await Get<bool>("CheckRefund?pResID=" + resID));
+            SdlCache.ActiveVenue = null;
+        }
+
+        [Fact]
         public async Task BalancesFollowWhoPays()
         {
             DateTime arrival = DateTime.Today.AddDays(-1);

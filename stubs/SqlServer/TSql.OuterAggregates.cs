@@ -10,7 +10,8 @@ namespace SqlServerStandIn
         /// <summary>
         /// A subquery whose WHERE takes an aggregate of the outer query, such as
         /// (SELECT Name FROM A WHERE A.ID = MAX(C.ID)), is one SQLite runs only as an aggregate
-        /// query itself: with no aggregate of its own it gets GROUP BY 1, which keeps its rows.
+        /// query itself: with no aggregate of its own (and no GROUP BY or HAVING) it gets GROUP BY 1,
+        /// which keeps its rows.
         /// </summary>
         private static void OuterAggregates(List<Token> pTokens)
         {
@@ -29,7 +30,7 @@ namespace SqlServerStandIn
                     else if (pTokens[j].Value == ")") depth--;
                     else if (depth != 0) continue;
                     else if (pTokens[j].Is("WHERE")) where = j;
-                    else if (pTokens[j].Is("GROUP")) grouped = true;
+                    else if (pTokens[j].Is("GROUP") || pTokens[j].Is("HAVING")) grouped = true;
                     else if ((pTokens[j].Is("ORDER") || pTokens[j].Is("LIMIT")) && end == close) end = j;
                     else if (pTokens[j].Kind == Kind.Word && mAggregates.Contains(pTokens[j].Upper) && NextWord(pTokens, j + 1) < close && pTokens[NextWord(pTokens, j + 1)].Value == "(")
                     {
