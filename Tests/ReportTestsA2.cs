@@ -67,5 +67,37 @@ namespace Tests
             Assert.Equal(new[] { "Agent Rack", "Amy Agent", "amy@agents.example" }, new[] { row[1], row[3], row[4] });
             Assert.StartsWith("12.5", row[2]);
         }
+
+        [Fact]
+        public async Task ProcessedRefundsAreTheInvoicedTransactionsOfSettledClosedReservations()
+        {
+            await Insert("SdContacts", new { ContactID = 71201, Firstname = "Rita", Lastname = "Refund", IsActive = true });
+            await Insert("SdReservations", new { ReservationID = 71201, DateArrival = new DateTime(2027, 8, 3), DateDepart = new DateTime(2027, 8, 5), IsActive = false, IsConference = false, ContactID = 71201 });
+            decimal[] amounts = { 100m, -150m, 50m };
+            string[] comments = { "A room", "B payment", "C refund" };
+            for (int i = 0; i < 3; i++)
+            {
+                await Insert("SdTransactions", new { TransactionID = 71201 + i, DateCreated = new DateTime(2027, 8, 4), DateEffective = new DateTime(2027, 8, 4), Amount = amounts[i], Quantity = 1, UserID = 3, ReservationID = 71201, ContactID = 71201, Comments = comments[i] });
+                await Insert("SxInvoiceTransaction", new { InvoiceID = 71201, TransactionID = 71201 + i, DateCreated = new DateTime(2027, 8, 6), IsCancelled = false });
+            }
+            var rows = await Rows("GetRefundsReport?pStartDate=2027-08-01&pEndDate=2027-08-31&pProcessed=true&pUnprocessed=false&pAll=false&pAccount=false&pCompany=false&pGuest=true&pPayBy=-1&pRefunds=-1");
+            Assert.Contains(rows, r => r[0].EndsWith("Rita Refund-71201"));
+            Assert.Equal("50.00", Row(rows, "C refund")[1]);
+        }
+
+        [Fact]
+        public async Task BookingsAreTheReservationsCreatedInThePeriodWithTheirAccommodationValue()
+        {
+            await Insert("SdlReferals", new { ReferalID = 71301, Name = "Walk in 71301" });
+            await Insert("SdlProductTypes", new { ProductTypeID = 71301, Name = "Rooms 71301", ProductTypeType = 0, IsActive = true });
+            await Insert("SdlProducts", new { ProductID = 71301, Name = "Room 71301", Description = "Sea room", ProductTypeID = 71301 });
+            await Insert("SdContacts", new { ContactID = 71301, Firstname = "Bob", Lastname = "Booker", IsActive = true });
+            await Insert("SdReservations", new { ReservationID = 71301, DateArrival = new DateTime(2027, 9, 10), DateDepart = new DateTime(2027, 9, 12), DateCreated = new DateTime(2027, 9, 2, 15, 0, 0), IsActive = true, IsConference = false, IsConfRoom = false, NoShow = false, ReservationStatusID = 1, Adults = 2, Child1 = 0, Child2 = 0, Child3 = 0, ContactID = 71301, ProductID = 71301, ReferalID = 71301 });
+            await Insert("SdTransactions", new { TransactionID = 71301, DateCreated = new DateTime(2027, 9, 2), DateEffective = new DateTime(2027, 9, 10), Amount = 300m, Quantity = 1, UserID = 3, ReservationID = 71301, ContactID = 71301, ProductID = 71301 });
+            var row = Row(await Rows("BookingsAndCancellationsReport?pStartDate=2027-09-01&pEndDate=2027-09-02&pFilter=false"), "Booker");
+            Assert.Equal(new[] { "71301", "Sea room" }, row.Take(2));
+            Assert.Contains("Walk in 71301", row);
+            Assert.Equal(2, row.Count(c => c == "300.00"));
+        }
     }
 }
