@@ -99,5 +99,24 @@ namespace Tests
             Assert.Contains("Walk in 71301", row);
             Assert.Equal(2, row.Count(c => c == "300.00"));
         }
+
+        [Fact]
+        public async Task WeeklyFunctionSummaryPutsEachVenueBookingUnderItsDay()
+        {
+            await Insert("SdlProductTypes", new { ProductTypeID = 71401, Name = "Halls 71401", ProductTypeType = 2, IsActive = true });
+            await Insert("SdlProducts", new { ProductID = 71401, Name = "Hall 71401", Description = "Hall 71401", ProductTypeID = 71401, IsActive = true });
+            await Insert("SdReservations", new { ReservationID = 71400, DateArrival = new DateTime(2027, 10, 5), DateDepart = new DateTime(2027, 10, 5), IsActive = true, IsConference = true, IsConfRoom = false, ReservationStatusID = 1, GroupName = "Smith Wedding 71400" });
+            await Insert("SdReservations", new { ReservationID = 71401, Conf_ReservationID = 71400, DateArrival = new DateTime(2027, 10, 5), DateDepart = new DateTime(2027, 10, 6), IsActive = true, IsConference = false, IsConfRoom = true, ReservationStatusID = 1, ProductID = 71401, Adults = 40, StartTime = "09:00", EndTime = "17:00" });
+            SdlCache.Products = null;
+            SdlCache.ProductTypes = null;
+            var rows = await Rows("WeeklyFunctionSummaryReport?pStartDate=2027-10-04&pInclOutOfService=false");
+            var venue = rows.FindIndex(r => r[0] == "Hall 71401");
+            Assert.True(venue >= 0, string.Join("\n", rows.Select(r => string.Join("|", r))));
+            // The 4th is column 1: the booking stands under the 5th and the 6th.
+            Assert.Equal(new[] { "", "Ref No - 71400", "Ref No - 71400", "" }, rows[venue].Skip(1).Take(4));
+            Assert.Equal("Smith Wedding 71400", rows[venue + 1][2]);
+            Assert.StartsWith("40", rows[venue + 2][2]);
+            Assert.Equal("09:00 - 17:00", rows[venue + 4][3]);
+        }
     }
 }
