@@ -118,5 +118,26 @@ namespace Tests
             Assert.StartsWith("40", rows[venue + 2][2]);
             Assert.Equal("09:00 - 17:00", rows[venue + 4][3]);
         }
+
+        [Fact]
+        public async Task DepartmentalIncomeSumsTheGuestsInvoicedChargesOfEachProduct()
+        {
+            await Insert("SdlProducts", new { ProductID = 71501, Name = "Spa 71501", Description = "Massage", ProductTypeID = 71501 });
+            await Insert("SdInvoices", new { InvoiceID = 71501, IssueDate = new DateTime(2027, 11, 3), DateCreated = new DateTime(2027, 11, 3), IsCancelled = false });
+            await Insert("SdInvoices", new { InvoiceID = 71502, IssueDate = new DateTime(2027, 11, 3), DateCreated = new DateTime(2027, 11, 3), IsCancelled = false, AccountID = 71501 });
+            var lines = new[] { (ID: 71501, Invoice: 71501, Amount: 115m, Tax: 15m, Quantity: 1), (ID: 71502, Invoice: 71501, Amount: 230m, Tax: 30m, Quantity: 2), (ID: 71503, Invoice: 71502, Amount: 999m, Tax: 9m, Quantity: 9) };
+            foreach (var line in lines)
+            {
+                await Insert("SdTransactions", new { TransactionID = line.ID, DateCreated = new DateTime(2027, 11, 2), DateEffective = new DateTime(2027, 11, 2), Amount = line.Amount, Tax1 = line.Tax, Quantity = line.Quantity, UserID = 3, ProductID = 71501 });
+                await Insert("SxInvoiceTransaction", new { InvoiceID = line.Invoice, TransactionID = line.ID, DateCreated = new DateTime(2027, 11, 3), IsCancelled = false });
+            }
+            using (var DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                DB.CreateCommand("UPDATE SdTransactions SET AccountID = 71501 WHERE TransactionID = 71503");
+                await DB.ExecuteNonQuery();
+            }
+            var row = Row(await Rows("GetDepartmentalIncomeForAllReport?pStartDate=2027-11-01&pEndDate=2027-11-30&pEntity=1&pEffective=0"), "Spa 71501 - Massage");
+            Assert.Equal(new[] { "3", "300.00", "45.00", "345.00" }, row.Skip(1).Take(4));
+        }
     }
 }
