@@ -139,5 +139,20 @@ namespace Tests
             var row = Row(await Rows("GetDepartmentalIncomeForAllReport?pStartDate=2027-11-01&pEndDate=2027-11-30&pEntity=1&pEffective=0"), "Spa 71501 - Massage");
             Assert.Equal(new[] { "3", "300.00", "45.00", "345.00" }, row.Skip(1).Take(4));
         }
+
+        [Fact]
+        public async Task AgedAnalysisAgesEachInvoicesBalanceByItsIssueDate()
+        {
+            DateTime issued = DateTime.Today.AddDays(-45);
+            await Insert("SdAccounts", new { AccountID = 71601, Name = "Aged Debtor 71601", AccountTypeID = 1, IsActive = true });
+            await Insert("SdInvoices", new { InvoiceID = 71601, AccountID = 71601, IssueDate = issued, DateCreated = issued, IsCancelled = false, Comments = "Conference 71601" });
+            await Insert("SdTransactions", new { TransactionID = 71601, DateCreated = issued, DateEffective = issued, Amount = 500m, Quantity = 1, UserID = 3, AccountID = 71601 });
+            await Insert("SdTransactions", new { TransactionID = 71602, DateCreated = issued, DateEffective = issued, BankDate = issued, Amount = -200m, Quantity = 1, UserID = 3, AccountID = 71601, PaymentTypeID = 1 });
+            await Insert("SxInvoiceTransaction", new { InvoiceID = 71601, TransactionID = 71601, Amount = 500m, DateCreated = issued, IsCancelled = false, IsAllocated = false });
+            await Insert("SxInvoiceTransaction", new { InvoiceID = 71601, TransactionID = 71602, Amount = -200m, DateCreated = issued, IsCancelled = false, IsAllocated = false });
+            var row = Row(await Rows("AgedAnalysisInvoicesReport?pBookedBy=71601&pAll=false&pGuest=false&pCompany=true&pInclContact=false"), "Conference 71601");
+            // Charges, allocated and balance, then current, 30, 60, 90 and 120 days.
+            Assert.Equal(new[] { "500.00", "-200.00", "300.00", "0.00", "300.00", "0.00", "0.00", "0.00" }, row.Skip(5).Take(8));
+        }
     }
 }
