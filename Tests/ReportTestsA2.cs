@@ -154,5 +154,20 @@ namespace Tests
             // Charges, allocated and balance, then current, 30, 60, 90 and 120 days.
             Assert.Equal(new[] { "500.00", "-200.00", "300.00", "0.00", "300.00", "0.00", "0.00", "0.00" }, row.Skip(5).Take(8));
         }
+
+        [Fact]
+        public async Task TheSelectedCompanysExportListsItsInvoicedSales()
+        {
+            foreach (int id in new[] { 71700, 71701 })
+            {
+                await Insert("SdlAccountingExports", new { AccountingExportID = id, DateClosed = new DateTime(2028, 1, id - 71699), DateCreated = new DateTime(2028, 1, id - 71699) });
+            }
+            await Insert("SdAccounts", new { AccountID = 71701, Name = "Exported Co 71701", AccountTypeID = 1, IsActive = true });
+            await Insert("SdInvoices", new { InvoiceID = 71701, AccountID = 71701, IssueDate = new DateTime(2028, 1, 2), DateCreated = new DateTime(2028, 1, 2), IsCancelled = false, Pastel_ExportID = 1, Comments = "Export 71701" });
+            await Insert("SdTransactions", new { TransactionID = 71701, DateCreated = new DateTime(2028, 1, 2), DateEffective = new DateTime(2028, 1, 2), Amount = 115m, Tax1 = 15m, Tax1Perc = 15m, Quantity = 1, UserID = 3, AccountID = 71701, ProductID = 1, Pastel_ExportID = 1 });
+            await Insert("SxInvoiceTransaction", new { InvoiceID = 71701, TransactionID = 71701, Amount = 115m, DateCreated = new DateTime(2028, 1, 2), IsCancelled = false, IsAllocated = false });
+            var row = Row(await Rows("SelectedCompanyReport?pExportId=71701&pSummarise=false&pCloseDate=2028-01-02&pOpenBal=0&pAccount=71701"), "\"Exported Co 71701\"");
+            Assert.Equal(new[] { "02/01/2028", "1", "115.00" }, new[] { row[0], row[8], row.Last(c => c != "") });
+        }
     }
 }
