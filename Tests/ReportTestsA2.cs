@@ -169,5 +169,19 @@ namespace Tests
             var row = Row(await Rows("SelectedCompanyReport?pExportId=71701&pSummarise=false&pCloseDate=2028-01-02&pOpenBal=0&pAccount=71701"), "\"Exported Co 71701\"");
             Assert.Equal(new[] { "02/01/2028", "1", "115.00" }, new[] { row[0], row[8], row.Last(c => c != "") });
         }
+
+        [Fact]
+        public async Task DepositsOnHandAreTheClosedPaymentsForLaterStays()
+        {
+            await Insert("SdContacts", new { ContactID = 71801, Firstname = "Dee", Lastname = "Deposit", IsActive = true });
+            await Insert("SdReservations", new { ReservationID = 71801, DateArrival = new DateTime(2028, 3, 10), DateDepart = new DateTime(2028, 3, 12), IsActive = true, ContactID = 71801 });
+            // Paid and closed (export 71801) before the close date, effective after it: on hand.
+            await Insert("SdTransactions", new { TransactionID = 71801, DateCreated = new DateTime(2028, 2, 20), BankDate = new DateTime(2028, 2, 20), DateEffective = new DateTime(2028, 3, 10), Amount = -500m, Quantity = 1, UserID = 3, ReservationID = 71801, ContactID = 71801, PaymentTypeID = 71801, Pastel_ExportID = 71801 });
+            // Effective by the close date: no longer a deposit.
+            await Insert("SdTransactions", new { TransactionID = 71802, DateCreated = new DateTime(2028, 2, 20), BankDate = new DateTime(2028, 2, 20), DateEffective = new DateTime(2028, 2, 25), Amount = -70m, Quantity = 1, UserID = 3, ReservationID = 71801, ContactID = 71801, PaymentTypeID = 71801, Pastel_ExportID = 71801 });
+            var rows = await Rows("DepositsOnHandReport?pCloseDate=2028-02-28&pExportId=71801");
+            var row = Row(rows, "71801");
+            Assert.Equal(new[] { "20/02/2028", "10/03/2028", "Dee Deposit", "-500.00" }, new[] { row[1], row[2], row[7], row[8] });
+        }
     }
 }
