@@ -183,5 +183,40 @@ namespace Tests
             var row = Row(rows, "71801");
             Assert.Equal(new[] { "20/02/2028", "10/03/2028", "Dee Deposit", "-500.00" }, new[] { row[1], row[2], row[7], row[8] });
         }
+
+        [Fact]
+        public async Task CancelledCompanyInvoicesListTheLinesOfTheCompaniesCancelledInvoices()
+        {
+            await Insert("SdAccounts", new { AccountID = 71901, Name = "Cancelled Co 71901", AccountTypeID = 1, IsActive = true });
+            await Insert("SdInvoices", new { InvoiceID = 71901, AccountID = 71901, IssueDate = new DateTime(2028, 4, 2), DateCreated = new DateTime(2028, 4, 2), CancelDate = new DateTime(2028, 4, 9), IsCancelled = true, UserID = 3, Cancel_UserID = 3, CancelReason = "Wrong company", Comments = "Invoice 71901" });
+            foreach (var (id, amount, comments) in new[] { (71901, 400m, "Room night 71901"), (71902, 100m, "Dinner 71901") })
+            {
+                await Insert("SdTransactions", new { TransactionID = id, DateCreated = new DateTime(2028, 4, 2), DateEffective = new DateTime(2028, 4, 2), Amount = amount, Quantity = 1, UserID = 3, AccountID = 71901, Comments = comments });
+                await Insert("SxInvoiceTransaction", new { InvoiceID = 71901, TransactionID = id, Amount = amount, DateCreated = new DateTime(2028, 4, 2), IsCancelled = true });
+            }
+            var rows = await Rows("GetCancelledCompanyInvoicesReport?pStartDate=2028-04-01&pEndDate=2028-04-30&pDateFilter=3");
+            Assert.Contains("400.00", Row(rows, "Room night 71901"));
+            Assert.Contains(rows, r => r.Any(c => c.StartsWith("Cancelled on : 09/04/2028") && c.EndsWith("Reason: Wrong company")));
+            Assert.Contains("500.00", Row(rows, "Total"));
+        }
+
+        [Fact]
+        public async Task CompanyDepositsAppliedAreTheCompaniesDepositsEffectiveInThePeriod()
+        {
+            await Insert("SdlPaymentTypes", new { PaymentTypeID = 72001, Name = "EFT 72001" });
+            await Insert("SdAccounts", new { AccountID = 72001, Name = "Deposit Co 72001", AccountTypeID = 1, IsActive = true });
+            await Insert("SdlReservationStatuses", new { ReservationStatusID = 72001, Description = "Confirmed 72001", IsActive = true });
+            await Insert("SdReservations", new { ReservationID = 72001, DateArrival = new DateTime(2028, 5, 10), DateDepart = new DateTime(2028, 5, 12), IsActive = true, ReservationStatusID = 72001 });
+            SdlCache.ReservationStatuses = null;
+            foreach (var (id, effective, amount) in new[] { (72001, new DateTime(2028, 5, 10), -600m), (72002, new DateTime(2028, 6, 10), -90m) })
+            {
+                await Insert("SdTransactions", new { TransactionID = id, DateCreated = new DateTime(2028, 4, 1), BankDate = new DateTime(2028, 4, 1), DateEffective = effective, Amount = amount, Quantity = 1, UserID = 3, AccountID = 72001, ReservationID = 72001, PaymentTypeID = 72001, IsDeposit = true, VenueID = 0, Comments = "Deposit " + id });
+            }
+            var rows = await Rows("CompanyDepositsAppliedReport?pStartDate=2028-05-01&pEndDate=2028-05-31");
+            var row = Row(rows, "Deposit 72001");
+            Assert.Equal(new[] { "72001", "Deposit Co 72001" }, new[] { row[0], row[4] });
+            Assert.Equal(new[] { "-600.00", "Confirmed 72001" }, new[] { row[9], row[11] });
+            Assert.DoesNotContain(rows, r => r.Contains("Deposit 72002"));
+        }
     }
 }
