@@ -218,5 +218,21 @@ namespace Tests
             Assert.Equal(new[] { "-600.00", "Confirmed 72001" }, new[] { row[9], row[11] });
             Assert.DoesNotContain(rows, r => r.Contains("Deposit 72002"));
         }
+
+        [Fact]
+        public async Task DepositsOnHandAtMonthEndWithoutRefundsAreThoseHeldBroughtForward()
+        {
+            await Insert("SdlPaymentTypes", new { PaymentTypeID = 72101, Name = "EFT 72101", ShowRefund = false });
+            await Insert("SdlReservationStatuses", new { ReservationStatusID = 72101, Description = "Confirmed 72101", IsActive = true });
+            SdlCache.ReservationStatuses = null;
+            foreach (var (id, arrival, amount) in new[] { (72101, new DateTime(2030, 12, 15), -440m), (72102, new DateTime(2030, 11, 25), -220m) })
+            {
+                await Insert("SdReservations", new { ReservationID = id, DateArrival = arrival, DateDepart = arrival.AddDays(2), IsActive = true, ReservationStatusID = 72101, VenueID = 0 });
+                await Insert("SdTransactions", new { TransactionID = id, DateCreated = new DateTime(2030, 11, 20), BankDate = new DateTime(2030, 11, 20), DateEffective = arrival, Amount = amount, Quantity = 1, UserID = 3, ReservationID = id, PaymentTypeID = 72101, IsDeposit = true, VenueID = 0, Refunded = false });
+            }
+            var rows = await Rows("OnHandAtMonthEndExcludingRefundsReport?pStartDate=2030-12-01");
+            Assert.Contains(rows, r => r.Contains("72101") && r.Contains("-440.00"));
+            Assert.DoesNotContain(rows, r => r.Contains("72102"));
+        }
     }
 }
