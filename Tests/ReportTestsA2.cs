@@ -234,5 +234,26 @@ namespace Tests
             Assert.Contains(rows, r => r.Contains("72101") && r.Contains("-440.00"));
             Assert.DoesNotContain(rows, r => r.Contains("72102"));
         }
+
+        [Fact]
+        public async Task SalesRevenueByReservationSplitsEachFoliosChargesByProduct()
+        {
+            await Insert("SdlProductTypes", new { ProductTypeID = 72201, Name = "Rooms 72201", ProductTypeType = 0, Is24Hours = true, IsActive = true });
+            await Insert("SdlProductTypes", new { ProductTypeID = 72202, Name = "Drinks 72202", ProductTypeType = 1, Is24Hours = false, IsActive = true });
+            await Insert("SdlProducts", new { ProductID = 72201, Name = "Room 72201", ProductTypeID = 72201, IsActive = true });
+            await Insert("SdlProducts", new { ProductID = 72202, Name = "Wine 72202", ProductTypeID = 72202, IsActive = true });
+            await Insert("SdContacts", new { ContactID = 72201, Firstname = "Sal", Lastname = "Revenue72201", IsActive = true });
+            await Insert("SdReservations", new { ReservationID = 72200, Conf_ReservationID = 72200, DateArrival = new DateTime(2031, 3, 4), DateDepart = new DateTime(2031, 3, 6), IsActive = true, IsConference = true, ReservationStatusID = 1, VenueID = 0, Adults = 0, Child1 = 0, Child2 = 0, Child3 = 0 });
+            await Insert("SdReservations", new { ReservationID = 72201, Conf_ReservationID = 72200, DateArrival = new DateTime(2031, 3, 4), DateDepart = new DateTime(2031, 3, 6), IsActive = true, ReservationStatusID = 1, VenueID = 0, ProductID = 72201, ContactID = 72201, Adults = 2, Child1 = 0, Child2 = 0, Child3 = 0 });
+            foreach (var (id, product, amount) in new[] { (72201, 72201, 1000m), (72202, 72202, 150m) })
+            {
+                await Insert("SdTransactions", new { TransactionID = id, DateCreated = new DateTime(2031, 3, 4), DateEffective = new DateTime(2031, 3, 4), Amount = amount, Quantity = 1, UserID = 3, ReservationID = 72201, ProductID = product, VenueID = 0 });
+            }
+            SdlCache.Products = null;
+            SdlCache.ProductTypes = null;
+            var rows = await Rows("SalesRevResReport?pStartDate=2031-03-01&pEndDate=2031-03-31&pInclConf=false");
+            // Accommodation, levies, the wine's own column and the folio's total charges.
+            Assert.Equal(new[] { "1,000.00", "0.00", "150.00", "1,150.00" }, Row(rows, "Sal Revenue72201").Skip(17).Take(4));
+        }
     }
 }
