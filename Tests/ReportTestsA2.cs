@@ -255,5 +255,24 @@ namespace Tests
             // Accommodation, levies, the wine's own column and the folio's total charges.
             Assert.Equal(new[] { "1,000.00", "0.00", "150.00", "1,150.00" }, Row(rows, "Sal Revenue72201").Skip(17).Take(4));
         }
+
+        [Fact]
+        public async Task SalesRevenueByInvoicesOfReservationsSumsTheirInvoicedCharges()
+        {
+            await Insert("SdlProductTypes", new { ProductTypeID = 72301, Name = "Rooms 72301", ProductTypeType = 0, Is24Hours = true, IsActive = true });
+            await Insert("SdlProducts", new { ProductID = 72301, Name = "Room 72301", ProductTypeID = 72301, IsActive = true });
+            await Insert("SdContacts", new { ContactID = 72301, Firstname = "Ivy", Lastname = "Invoiced72301", IsActive = true });
+            await Insert("SdReservations", new { ReservationID = 72301, DateArrival = new DateTime(2031, 5, 4), DateDepart = new DateTime(2031, 5, 6), IsActive = true, ReservationStatusID = 1, VenueID = 0, ProductID = 72301, ContactID = 72301, Adults = 2, Child1 = 0, Child2 = 0, Child3 = 0 });
+            await Insert("SdInvoices", new { InvoiceID = 72301, ReservationID = 72301, IssueDate = new DateTime(2031, 5, 6), DateCreated = new DateTime(2031, 5, 6), IsCancelled = false });
+            await Insert("SdTransactions", new { TransactionID = 72301, DateCreated = new DateTime(2031, 5, 4), DateEffective = new DateTime(2031, 5, 4), Amount = 800m, Quantity = 1, UserID = 3, ReservationID = 72301, ProductID = 72301, VenueID = 0 });
+            await Insert("SxInvoiceTransaction", new { InvoiceID = 72301, TransactionID = 72301, Amount = 800m, DateCreated = new DateTime(2031, 5, 6), IsCancelled = false });
+            SdlCache.Products = null;
+            SdlCache.ProductTypes = null;
+            var rows = await Rows("SalesRevByInvoicesRESReport?pStartDate=2031-05-01&pEndDate=2031-05-31");
+            var row = Row(rows, "72301");
+            Assert.Equal(new[] { "0.00", "800.00", "800.00" }, row.Skip(row.Count - 3));
+            // One room night of the 31 days of May: 1/31 of 100.
+            Assert.Contains("3.23", Row(rows, "Occupancy Days"));
+        }
     }
 }
