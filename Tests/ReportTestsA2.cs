@@ -274,5 +274,23 @@ namespace Tests
             // One room night of the 31 days of May: 1/31 of 100.
             Assert.Contains("3.23", Row(rows, "Occupancy Days"));
         }
+
+        [Fact]
+        public async Task PatronAccountsAreTheAgedBalancesOfThePatronTypeAccounts()
+        {
+            await Insert("SdAccounts", new { AccountID = 72401, Name = "Patron 72401", AccountTypeID = 2, IsActive = true, Comment = "Member" });
+            await Insert("SdAccounts", new { AccountID = 72402, Name = "Company 72402", AccountTypeID = 1, IsActive = true });
+            foreach (int id in new[] { 72401, 72402 })
+            {
+                await Insert("SdInvoices", new { InvoiceID = id, AccountID = id, IssueDate = new DateTime(2031, 7, 30), DateCreated = new DateTime(2031, 7, 30), IsCancelled = false });
+                await Insert("SdTransactions", new { TransactionID = id, DateCreated = new DateTime(2031, 7, 30), DateEffective = new DateTime(2031, 7, 30), Amount = 250m, Quantity = 1, UserID = 3, AccountID = id, ProductID = 1 });
+                await Insert("SxInvoiceTransaction", new { InvoiceID = id, TransactionID = id, Amount = 250m, DateCreated = new DateTime(2031, 7, 30), IsCancelled = false, IsAllocated = false });
+            }
+            SdlCache.Accounts = null;
+            var rows = await Rows("PatronAccountsCustomReport?pStartDate=2031-07-31");
+            var row = Row(rows, "Patron 72401");
+            Assert.Equal(new[] { "250.00", "Member" }, row.Skip(7).Take(2));
+            Assert.DoesNotContain(rows, r => r.Contains("Company 72402"));
+        }
     }
 }
