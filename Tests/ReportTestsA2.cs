@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -7,6 +8,7 @@ using System.Threading.Tasks;
 using BelraBex;
 using DatabaseHandlers;
 using Infrastructure.Common.Models;
+using Infrastructure.Common.Structs;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
@@ -291,6 +293,49 @@ namespace Tests
             var row = Row(rows, "Patron 72401");
             Assert.Equal(new[] { "250.00", "Member" }, row.Skip(7).Take(2));
             Assert.DoesNotContain(rows, r => r.Contains("Company 72402"));
+        }
+
+        /// <summary>
+        /// The answer of a POST of the body to the route.
+        /// </summary>
+        private async Task<string> Post(string pRoute, object pBody)
+        {
+            using HttpClient client = mFactory.CreateClient();
+            HttpResponseMessage answer = await client.PostAsync(WEBAPI.Program.PathBase + "/" + pRoute, new StringContent(JsonConvert.SerializeObject(pBody), Encoding.UTF8, "application/json"));
+            string text = await answer.Content.ReadAsStringAsync();
+            Assert.True(answer.IsSuccessStatusCode, text);
+            return text;
+        }
+
+        [Fact]
+        public async Task TheMarketingContactsSheetHasAContactARow()
+        {
+            var contacts = new List<MarketingContact> { new MarketingContact { TitleName = "Ms", FirstName = "Mia", LastName = "Market", EmailAddress = "mia@example.org", NumberOfVisits = 3, AddressPostalCity = "Durban" } };
+            byte[] sheet = JsonConvert.DeserializeObject<byte[]>(await Post("MarketingContactsGetBytes", contacts));
+            using var book = new ClosedXML.Excel.XLWorkbook(new MemoryStream(sheet));
+            var rows = book.Worksheets.First().RowsUsed().Select(r => r.Cells(1, 10).Select(c => c.GetString()).ToList()).ToList();
+            Assert.Equal(2, rows.Count);
+            Assert.Equal(new[] { "Ms", "Mia", "Market", "mia@example.org", "", "3", "", "", "Durban", "" }, rows[1]);
+        }
+
+        [Fact]
+        public async Task AnImportedSheetIsReadIntoATableOfItsUsedRange()
+        {
+            byte[] sheet;
+            using (var book = new ClosedXML.Excel.XLWorkbook())
+            {
+                var data = book.AddWorksheet("Data");
+                data.Cell(2, 2).Value = "Code";
+                data.Cell(2, 3).Value = "Amount";
+                data.Cell(3, 2).Value = "A1";
+                data.Cell(3, 3).Value = 12.5;
+                using var stream = new MemoryStream();
+                book.SaveAs(stream);
+                sheet = stream.ToArray();
+            }
+            var table = JsonConvert.DeserializeObject<System.Data.DataTable>(await Post("ReadFileToDataTable", new PostedFile { FileName = "data.xlsx", Data = sheet }));
+            Assert.Equal(2, table.Rows.Count);
+            Assert.Equal(new object[] { "A1", "12.5" }, table.Rows[1].ItemArray);
         }
     }
 }
