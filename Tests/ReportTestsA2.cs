@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
 using BelraBex;
 using DatabaseHandlers;
-using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -34,28 +31,9 @@ namespace Tests
 
         private static Task Insert(string pTable, object pRow) => ReportTests.Insert(pTable, pRow);
 
-        /// <summary>
-        /// The texts of all the report's rows (those of its pages after), a row a list.
-        /// </summary>
-        private async Task<List<List<string>>> Rows(string pRoute)
-        {
-            using HttpClient client = mFactory.CreateClient();
-            HttpResponseMessage answer = await client.GetAsync(WEBAPI.Program.PathBase + "/" + pRoute);
-            string text = await answer.Content.ReadAsStringAsync();
-            Assert.True(answer.IsSuccessStatusCode, text);
-            ReportModel report = JsonConvert.DeserializeObject<ReportModel>(text);
-            return report.Sections.Concat(report.Pages.SelectMany(p => p.Sections)).SelectMany(s => s.Rows).Select(r => r.Cells.Select(c => c.Text).ToList()).ToList();
-        }
+        private Task<List<List<string>>> Rows(string pRoute) => ReportTestsA.Rows(mFactory, pRoute);
 
-        /// <summary>
-        /// The one row that holds the text.
-        /// </summary>
-        private static List<string> Row(List<List<string>> pRows, string pText)
-        {
-            var found = pRows.Where(r => r.Contains(pText)).ToList();
-            Assert.True(found.Count == 1, string.Join("\n", pRows.Select(r => string.Join("|", r))));
-            return found[0];
-        }
+        private static List<string> Row(List<List<string>> pRows, string pText) => ReportTestsA.Row(pRows, pText);
 
         [Fact]
         public async Task AgentRatesAreEachAccountsRatesWithItsCommissionAndContact()
@@ -295,23 +273,11 @@ namespace Tests
             Assert.DoesNotContain(rows, r => r.Contains("Company 72402"));
         }
 
-        /// <summary>
-        /// The answer of a POST of the body to the route.
-        /// </summary>
-        private async Task<string> Post(string pRoute, object pBody)
-        {
-            using HttpClient client = mFactory.CreateClient();
-            HttpResponseMessage answer = await client.PostAsync(WEBAPI.Program.PathBase + "/" + pRoute, new StringContent(JsonConvert.SerializeObject(pBody), Encoding.UTF8, "application/json"));
-            string text = await answer.Content.ReadAsStringAsync();
-            Assert.True(answer.IsSuccessStatusCode, text);
-            return text;
-        }
-
         [Fact]
         public async Task TheMarketingContactsSheetHasAContactARow()
         {
             var contacts = new List<MarketingContact> { new MarketingContact { TitleName = "Ms", FirstName = "Mia", LastName = "Market", EmailAddress = "mia@example.org", NumberOfVisits = 3, AddressPostalCity = "Durban" } };
-            byte[] sheet = JsonConvert.DeserializeObject<byte[]>(await Post("MarketingContactsGetBytes", contacts));
+            byte[] sheet = JsonConvert.DeserializeObject<byte[]>(await ReportTestsA.Call(mFactory, "MarketingContactsGetBytes", contacts));
             using var book = new ClosedXML.Excel.XLWorkbook(new MemoryStream(sheet));
             var rows = book.Worksheets.First().RowsUsed().Select(r => r.Cells(1, 10).Select(c => c.GetString()).ToList()).ToList();
             Assert.Equal(2, rows.Count);
@@ -333,7 +299,7 @@ namespace Tests
                 book.SaveAs(stream);
                 sheet = stream.ToArray();
             }
-            var table = JsonConvert.DeserializeObject<System.Data.DataTable>(await Post("ReadFileToDataTable", new PostedFile { FileName = "data.xlsx", Data = sheet }));
+            var table = JsonConvert.DeserializeObject<System.Data.DataTable>(await ReportTestsA.Call(mFactory, "ReadFileToDataTable", new PostedFile { FileName = "data.xlsx", Data = sheet }));
             Assert.Equal(2, table.Rows.Count);
             Assert.Equal(new object[] { "A1", "12.5" }, table.Rows[1].ItemArray);
         }
