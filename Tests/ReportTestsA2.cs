@@ -303,5 +303,25 @@ namespace Tests
             Assert.Equal(2, table.Rows.Count);
             Assert.Equal(new object[] { "A1", "12.5" }, table.Rows[1].ItemArray);
         }
+
+        [Fact]
+        public async Task TheDetailedCashupListsTheCashupsTransactionsBySection()
+        {
+            await Insert("SdlPaymentTypes", new { PaymentTypeID = 72501, Name = "Cash 72501" });
+            await Insert("SdlProducts", new { ProductID = 72501, Name = "Lunch 72501", ProductTypeID = 1 });
+            foreach (var (id, amount, more) in new[] { (72501, -30m, (object)new { PaymentTypeID = 72501 }), (72502, -20m, new { PaymentTypeID = 72501 }), (72503, 50m, new { ProductID = 72501 }) })
+            {
+                await Insert("SdTransactions", new { TransactionID = id, DateCreated = new DateTime(2031, 9, 1), DateEffective = new DateTime(2031, 9, 1), Amount = amount, Quantity = 1, UserID = 3, CashUpNumber = 725, Comments = "Cashup " + id });
+                using var DB = DatabaseHandler.GetDatabaseHandler();
+                DB.CreateCommand(more.GetType().GetProperties()[0].Name == "PaymentTypeID" ? "UPDATE SdTransactions SET PaymentTypeID = 72501 WHERE TransactionID = " + id : "UPDATE SdTransactions SET ProductID = 72501 WHERE TransactionID = " + id);
+                await DB.ExecuteNonQuery();
+            }
+            SdlCache.Products = null;
+            var detailed = await Rows("GetCashupDetailedReport?pUserID=-1&pCashUpID=725&pExcludeChecked=false");
+            Assert.Equal("50.00", Row(detailed, "Cashup 72503")[8]);
+            Assert.Equal(new[] { "-30.00", "-20.00" }, new[] { Row(detailed, "Cashup 72501")[8], Row(detailed, "Cashup 72502")[8] });
+            Assert.Equal("-50.00", Row(detailed, "Total Cash 72501")[8]);
+            Assert.Equal("-50.00", Row(detailed, "Total Payments")[8]);
+        }
     }
 }
