@@ -323,5 +323,23 @@ namespace Tests
             Assert.Equal("-50.00", Row(detailed, "Total Cash 72501")[8]);
             Assert.Equal("-50.00", Row(detailed, "Total Payments")[8]);
         }
+
+        [Fact]
+        public async Task TheConsolidatedCashupSumsItsCashupsSales()
+        {
+            await Insert("SdlProducts", new { ProductID = 72601, Name = "Dinner 72601", ProductTypeID = 1 });
+            foreach (var (id, cashup, amount) in new[] { (72601, 726, 40m), (72602, 727, 60m), (72603, 728, 99m) })
+            {
+                await Insert("SdTransactions", new { TransactionID = id, DateCreated = new DateTime(2031, 10, 1), DateEffective = new DateTime(2031, 10, 1), Amount = amount, Quantity = 1, UserID = 3, CashUpNumber = cashup, ProductID = 72601, Comments = "Consolidated " + id });
+            }
+            foreach (int cashup in new[] { 726, 727 })
+            {
+                await Insert("SxConsCashup", new { CashUpNumber = cashup, ConsCashUpNumber = 7260, DateCashedUp = new DateTime(2031, 10, 2) });
+            }
+            SdlCache.Products = null;
+            var rows = await Rows("GetCashupConsolidatedReport?pUserID=-1&pCashUpID=7260&pExcludeChecked=false");
+            Assert.Equal("100.00", Row(rows, "Total Sales")[8]);
+            Assert.DoesNotContain(rows, r => r.Contains("Consolidated 72603"));
+        }
     }
 }
