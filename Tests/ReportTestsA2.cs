@@ -341,5 +341,20 @@ namespace Tests
             Assert.Equal("100.00", Row(rows, "Total Sales")[8]);
             Assert.DoesNotContain(rows, r => r.Contains("Consolidated 72603"));
         }
+
+        [Fact]
+        public async Task ThePostedDepositsSheetHasARowAPostedLine()
+        {
+            var lines = new List<AccountingSummaryDepositsModel>
+            {
+                new AccountingSummaryDepositsModel { Folio = "72701", EffectiveDate = "10/11/2031", BankDate = "01/11/2031", CaptureDate = "01/11/2031", PaymentDescription = "EFT", GuestName = "Gus Guest", CompanyName = "Co", Amount = "-1,500.00", RefundAmount = "200.00", CancellationFee = "50.00" },
+                new AccountingSummaryDepositsModel { Folio = "Total", Amount = "-1,500.00" }
+            };
+            byte[] sheet = JsonConvert.DeserializeObject<byte[]>(await ReportTestsA.Call(mFactory, "AccountingSummaryDepositsExport?pReportType=" + (int)Infrastructure.Common.Enums.AccountingSummaryDepositsReportType.DepositsOnHandSummary, lines));
+            using var book = new ClosedXML.Excel.XLWorkbook(new MemoryStream(sheet));
+            var rows = book.Worksheets.First().RowsUsed().Select(r => r.Cells(1, 9).Select(c => c.GetString()).ToList()).ToList();
+            Assert.Equal(new[] { "Folio", "72701", "Total" }, rows.Select(r => r[0]));
+            Assert.Equal(new[] { "Gus Guest Co", "-1500", "200", "50" }, rows[1].Skip(5));
+        }
     }
 }
