@@ -356,5 +356,17 @@ namespace Tests
             Assert.Equal(new[] { "Folio", "72701", "Total" }, rows.Select(r => r[0]));
             Assert.Equal(new[] { "Gus Guest Co", "-1500", "200", "50" }, rows[1].Skip(5));
         }
+
+        [Fact]
+        public async Task TheSummaryExportTotalsTheDayEndsPostings()
+        {
+            await Insert("SdSalesRecon", new { SalesReconID = 728, SalesReconDate = new DateTime(2031, 12, 1), OpeningBalance = 0m, TotalSales = 300m, TotalPayments = -200m, TotalExpenses = 0m, DepositAmount = 0m, DebtorAmount = 0m, GuestAmount = 0m, ClosingBalance = 100m });
+            await Insert("SdTransactions", new { TransactionID = 72801, DateCreated = new DateTime(2031, 12, 1), DateEffective = new DateTime(2031, 12, 1), Amount = 300m, Quantity = 1, UserID = 3, ProductID = 1, SalesReconID = 728 });
+            await Insert("SdTransactions", new { TransactionID = 72802, DateCreated = new DateTime(2031, 12, 1), DateEffective = new DateTime(2031, 12, 1), Amount = -200m, Quantity = 1, UserID = 3, PaymentTypeID = 1, SalesReconID = 728 });
+            var rows = await Rows("GenerateSummaryExportReport?pFromReconID=728&pReconID=728&pReportAccountingType=11&pDisplayRevCentres=false");
+            Assert.Equal("300.00", Row(rows, "Total Sales")[9]);
+            Assert.Equal("-200.00", Row(rows, "Total Payments")[11]);
+            Assert.Equal("100.00", Row(rows, "Grand Total")[9]);
+        }
     }
 }
