@@ -35,6 +35,8 @@ namespace Tests
 
         private static List<string> Row(List<List<string>> pRows, string pText) => ReportTestsA.Row(pRows, pText);
 
+        private static List<List<string>> Rows(Infrastructure.Common.Models.ReportModel pReport) => pReport.Sections.Concat(pReport.Pages.SelectMany(p => p.Sections)).SelectMany(s => s.Rows).Select(r => r.Cells.Select(c => c.Text).ToList()).ToList();
+
         [Fact]
         public async Task AgentRatesAreEachAccountsRatesWithItsCommissionAndContact()
         {
@@ -367,6 +369,19 @@ namespace Tests
             Assert.Equal("300.00", Row(rows, "Total Sales")[9]);
             Assert.Equal("-200.00", Row(rows, "Total Payments")[11]);
             Assert.Equal("100.00", Row(rows, "Grand Total")[9]);
+        }
+
+        [Fact]
+        public async Task TheDebtorMovementOfAMonthEndIsEachFoliosChargesAndPayments()
+        {
+            await Insert("SdlMonthEnds", new { MonthEndID = 729, MonthEndDate = new DateTime(2032, 1, 31), OpenBalance = 0m });
+            await Insert("SdAccounts", new { AccountID = 72901, Name = "Moving Co 72901", AccountTypeID = 1, IsActive = true });
+            await Insert("SdTransactions", new { TransactionID = 72901, DateCreated = new DateTime(2032, 1, 5), DateEffective = new DateTime(2032, 1, 5), Amount = 700m, Quantity = 1, UserID = 3, ProductID = 1, AccountID = 72901, MonthEndID = 729 });
+            await Insert("SdTransactions", new { TransactionID = 72902, DateCreated = new DateTime(2032, 1, 6), DateEffective = new DateTime(2032, 1, 6), Amount = -300m, Quantity = 1, UserID = 3, PaymentTypeID = 1, AccountID = 72901, MonthEndID = 729 });
+            // The automated reports' "Debtor Account Movement" builds it so.
+            var rows = Rows(await new TorteBex.Month_End.DebtorMonthlyMovement().GetMonthEndMovementReport(729));
+            Assert.Equal(new[] { "700.00", "0.00", "0.00", "-300.00", "0.00", "400.00" }, Row(rows, "Moving Co 72901").Skip(8));
+            Assert.Equal("400.00", Row(rows, "Debtors total carried forward").Last());
         }
     }
 }
