@@ -383,5 +383,24 @@ namespace Tests
             Assert.Equal(new[] { "700.00", "0.00", "0.00", "-300.00", "0.00", "400.00" }, Row(rows, "Moving Co 72901").Skip(8));
             Assert.Equal("400.00", Row(rows, "Debtors total carried forward").Last());
         }
+
+        [Fact]
+        public async Task TheOutstandingDebtorsOfACloseAreTheirExportedInvoicesBalances()
+        {
+            foreach (int id in new[] { 73000, 73001 })
+            {
+                await Insert("SdlAccountingExports", new { AccountingExportID = id, DateClosed = new DateTime(2032, 2, id - 72999), DateCreated = new DateTime(2032, 2, id - 72999) });
+            }
+            await Insert("SdAccounts", new { AccountID = 73001, Name = "Owing Co 73001", AccountTypeID = 1, IsActive = true });
+            await Insert("SdInvoices", new { InvoiceID = 73001, AccountID = 73001, IssueDate = new DateTime(2032, 2, 2), DateCreated = new DateTime(2032, 2, 2), IsCancelled = false, Pastel_ExportID = 1 });
+            foreach (var (id, amount) in new[] { (73001, 115m), (73002, 85m) })
+            {
+                await Insert("SdTransactions", new { TransactionID = id, DateCreated = new DateTime(2032, 2, 2), DateEffective = new DateTime(2032, 2, 2), Amount = amount, Quantity = 1, UserID = 3, AccountID = 73001, ProductID = 1, Pastel_ExportID = 1 });
+                await Insert("SxInvoiceTransaction", new { InvoiceID = 73001, TransactionID = id, Amount = amount, DateCreated = new DateTime(2032, 2, 2), IsCancelled = false, IsAllocated = false });
+            }
+            // The automated reports' "Debtors Reports" builds it so.
+            var rows = Rows(new TorteBex.Accounting_Close_and_Post.DebtorsReports().GetReport(TorteBex.Accounting_Close_and_Post.DebtorsReports.DebtorType.All, false, 73001, new DateTime(2032, 2, 2)));
+            Assert.Equal("200.00", Row(rows, "Owing Co 73001")[1]);
+        }
     }
 }
