@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using BelraBex;
 using DatabaseHandlers;
@@ -270,34 +271,43 @@ namespace Tests
             Assert.True((await Get<MessagesResponseStruct>("GetUnprocessedAndErrorScripts")).Result);
         }
 
-        [Fact]
-        public async Task AnEmailGoesOutThroughTheSmtpServerOfTheSettings()
+        /// <summary>
+        /// Debian's SMTP server on a free loopback port, keeping each message in a new Maildir
+        /// (pPrefix names its folder); answers once the server takes connections.
+        /// </summary>
+        internal static Process StartSmtpServer(string pPrefix, out int pPort, out string pMailbox)
         {
-            int port;
             using (TcpListener free = new TcpListener(IPAddress.Loopback, 0))
             {
                 free.Start();
-                port = ((IPEndPoint)free.LocalEndpoint).Port;
+                pPort = ((IPEndPoint)free.LocalEndpoint).Port;
                 free.Stop();
             }
-            string mailbox = Path.Combine(Path.GetTempPath(), "i10-mail-" + Guid.NewGuid().ToString("N"));
+            pMailbox = Path.Combine(Path.GetTempPath(), pPrefix + Guid.NewGuid().ToString("N"));
             foreach (string folder in new[] { "tmp", "new", "cur" })
             {
-                Directory.CreateDirectory(Path.Combine(mailbox, folder));
+                Directory.CreateDirectory(Path.Combine(pMailbox, folder));
             }
-            using Process smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + port + " -c aiosmtpd.handlers.Mailbox " + mailbox) { UseShellExecute = false });
+            Process smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + pPort + " -c aiosmtpd.handlers.Mailbox " + pMailbox) { UseShellExecute = false });
+            bool listening = false;
+            for (int i = 0; i < 50 && !listening; i++)
+            {
+                Thread.Sleep(200);
+                using (TcpClient probe = new TcpClient())
+                {
+                    listening = probe.ConnectAsync(IPAddress.Loopback, pPort).Wait(200) && probe.Connected;
+                }
+            }
+            return smtp;
+        }
+
+        [Fact]
+        public async Task AnEmailGoesOutThroughTheSmtpServerOfTheSettings()
+        {
+            using Process smtp = StartSmtpServer("i10-mail-", out int port, out string mailbox);
             try
             {
                 SdlMapiEmail.Configure("127.0.0.1", port, "reservations@venue.localhost");
-                bool sent = false;
-                for (int i = 0; i < 50 && !sent; i++)
-                {
-                    await Task.Delay(200);
-                    using (TcpClient probe = new TcpClient())
-                    {
-                        sent = probe.ConnectAsync(IPAddress.Loopback, port).Wait(200) && probe.Connected;
-                    }
-                }
                 Assert.True(await SdlMapiEmail.SendServer(new Email { TO = new List<string> { "guest@example.org" }, Subject = "Your statement", Body = "<p>Balance 120.00</p>", AttachHTML = new List<SdhHTMLDocModel> { new SdhHTMLDocModel { Name = "Statement", HTMLBody = "<p>Statement</p>" } } }));
                 string message = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(mailbox, "new"))));
                 Assert.Contains("Subject: Your statement", message);

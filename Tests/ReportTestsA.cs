@@ -152,20 +152,8 @@ namespace Tests
         [Fact]
         public async Task ASavedAutomatedReportOfTheHourIsMailedWithItsSheet()
         {
-            int port;
-            using (TcpListener free = new TcpListener(IPAddress.Loopback, 0))
-            {
-                free.Start();
-                port = ((IPEndPoint)free.LocalEndpoint).Port;
-                free.Stop();
-            }
-            string mailbox = Path.Combine(Path.GetTempPath(), "a15-mail-" + Guid.NewGuid().ToString("N"));
-            foreach (string folder in new[] { "tmp", "new", "cur" })
-            {
-                Directory.CreateDirectory(Path.Combine(mailbox, folder));
-            }
             string hosted = Environment.GetEnvironmentVariable("LORDALIA_HOSTED");
-            using Process smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + port + " -c aiosmtpd.handlers.Mailbox " + mailbox) { UseShellExecute = false });
+            using Process smtp = BelraBexCoreTests.StartSmtpServer("a15-mail-", out int port, out string mailbox);
             try
             {
                 Environment.SetEnvironmentVariable("LORDALIA_HOSTED", "1");
@@ -175,12 +163,6 @@ namespace Tests
                 await Reservation(70601, now.Date, now.Date.AddDays(2), new { ProductID = 706, Adults = 3 });
                 var saved = JsonConvert.DeserializeObject<AutomatedReportsModel>(await Call(mFactory, "SaveAutomatedReport?pUserID=3", new AutomatedReportsModel { AutomatedReportType = 0, ReportID = 18, ReportName = "Room forecast", Frequency = 0, Time = now.Hour.ToString(), ProductTypeID = 706, Email = "manager@example.org" }));
                 Assert.True(saved.Saved);
-                for (int i = 0; i < 50; i++)
-                {
-                    await Task.Delay(100);
-                    using TcpClient probe = new TcpClient();
-                    if (probe.ConnectAsync(IPAddress.Loopback, port).Wait(200) && probe.Connected) break;
-                }
                 await Call(mFactory, "DoTimeBasedAutomatedReports");
                 string message = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(mailbox, "new"))));
                 Assert.Contains("manager@example.org", message);
