@@ -38,21 +38,7 @@ namespace Tests
         /// <summary>
         /// Inserts a row of the named columns' values into the table.
         /// </summary>
-        internal static async Task Insert(string pTable, object pRow)
-        {
-            var columns = pRow.GetType().GetProperties();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("INSERT INTO " + pTable + " (" + string.Join(", ", columns.Select(c => c.Name)) + ") VALUES (" + string.Join(", ", columns.Select(c => "@" + c.Name)) + ")");
-                foreach (var column in columns)
-                {
-                    var value = column.GetValue(pRow);
-                    var type = value is DateTime ? DbType.DateTime : value is decimal ? DbType.Decimal : value is bool ? DbType.Boolean : value is int ? DbType.Int32 : DbType.String;
-                    DB.AddParameter("@" + column.Name, type, value);
-                }
-                await DB.ExecuteNonQuery();
-            }
-        }
+        internal static Task Insert(string pTable, object pRow) => ReportTests.Insert(pTable, pRow);
 
         /// <summary>
         /// Runs pSQL with @ID set to pID.
