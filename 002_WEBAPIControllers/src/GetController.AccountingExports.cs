@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using BelraBex;
 using Microsoft.AspNetCore.Mvc;
-using TorteBex.Month_End;
 
 namespace WEBAPI.Controllers
 {
@@ -14,8 +13,7 @@ namespace WEBAPI.Controllers
         [HttpGet("ExportToPastel")]
         public IActionResult ExportToPastel(int pPastelExportID, bool pSummarise, bool pGroupAccounts, int pMonthEndFilter, bool pIsDayEnd)
         {
-            ExportToPastel export = new ExportToPastel(pPastelExportID, pSummarise, pGroupAccounts, pMonthEndFilter, pIsDayEnd);
-            return File(export.DownloadZipFile(), "application/zip", "PastelExport" + pPastelExportID.ToString() + ".zip");
+            return File(DownloadZipFile(pPastelExportID, pSummarise, pGroupAccounts, pMonthEndFilter, pIsDayEnd), "application/zip", "PastelExport" + pPastelExportID.ToString() + ".zip");
         }
 
         /// <summary>

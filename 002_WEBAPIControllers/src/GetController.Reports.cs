@@ -1,17 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Threading.Tasks;
-using ClosedXML.Excel;
 using Infrastructure.Common.Models;
 using Infrastructure.Common.Models.SdlReportModels;
-using Infrastructure.Common.Structs;
 using Microsoft.AspNetCore.Mvc;
-using TorteBex.Contact_And_Accounts;
-using TorteBex.HelperClasses;
-using TorteBex.POS_And_Stock;
-using TorteBex.Reservations;
-using TorteBex.Transactions;
 
 namespace WEBAPI.Controllers
 {

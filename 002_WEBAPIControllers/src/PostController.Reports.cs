@@ -7,11 +7,6 @@ using Infrastructure.Common.Models;
 using Infrastructure.Common.Models.SdlReportModels;
 using Infrastructure.Common.Structs;
 using Microsoft.AspNetCore.Mvc;
-using TorteBex.Contact_And_Accounts;
-using TorteBex.HelperClasses;
-using TorteBex.POS_And_Stock;
-using TorteBex.Reservations;
-using TorteBex.Transactions;
 
 namespace WEBAPI.Controllers
 {
@@ -190,6 +185,12 @@ namespace WEBAPI.Controllers
     public async Task<ReportModel> RevenueForecastReport(DateTime pStartDate, DateTime pEndDate, bool pComplimentary, List<TypeStruct> pProductTypes)
     {
       return await new TorteBex.Revenue.Forecast().RevenueForecastReport(pStartDate, pEndDate, pComplimentary, pProductTypes);
+    }
+
+    [HttpPost("PrintRevenueVSBudget")]
+    public async Task<ReportModel> PrintRevenueVSBudget([FromBody] DailyRevenueDetails pDetails)
+    {
+      return await new TorteBex.Revenue.DailyRevenueVSBudget().printRevenueVSBudget(pDetails);
     }
 
     [HttpPost("IncomeCompProductReport")]
