@@ -117,11 +117,21 @@ namespace BelraBex
         /// </summary>
         public static void GetAgentRateData(int pAccountID, ref DataTable pRatesDetails)
         {
-            string lAccounts = SdlCache.GetSharedTableName("SdAccounts");
-            pRatesDetails = SdhQuery.Rows("SELECT A.Name AS AccountName,R.Name AS RateName,A.Commission," +
-                "(SELECT ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,'') FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=A.ContactID) AS DefaultContact," +
-                "A.UserName,A.Link FROM SxAccountRates X WITH (NOLOCK) INNER JOIN " + lAccounts + " A WITH (NOLOCK) ON A.AccountID=X.AccountID " +
-                "LEFT JOIN SdlRateNames R WITH (NOLOCK) ON R.RateNameID=X.RateNameID WHERE X.AccountID=@AccountID ORDER BY R.Name", "@AccountID", pAccountID).GetAwaiter().GetResult();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                string lAccounts = SdlCache.GetSharedTableName("SdAccounts");
+                DB.CreateCommand("SELECT A.Name AS AccountName,R.Name AS RateName,A.Commission," +
+                    "(SELECT ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,'') FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=A.ContactID) AS DefaultContact," +
+                    "A.UserName,A.Link FROM SxAccountRates X WITH (NOLOCK) INNER JOIN " + lAccounts + " A WITH (NOLOCK) ON A.AccountID=X.AccountID " +
+                    "LEFT JOIN SdlRateNames R WITH (NOLOCK) ON R.RateNameID=X.RateNameID WHERE X.AccountID=@AccountID ORDER BY R.Name");
+                DB.AddParameter("@AccountID", DbType.Int32, pAccountID);
+                DataTable lTable = new DataTable();
+                using (DbDataReader SQLdta = DB.ExecuteReader(true).GetAwaiter().GetResult())
+                {
+                    lTable.Load(SQLdta);
+                }
+                pRatesDetails = lTable;
+            }
         }
 
         /// <summary>

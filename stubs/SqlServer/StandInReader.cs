@@ -1,6 +1,7 @@
 // Stand-in for SQL Server: a data reader that types values as SQL Server would.
 using System;
 using System.Collections;
+using System.Data;
 using System.Data.Common;
 using System.Globalization;
 using Microsoft.Data.Sqlite;
@@ -161,6 +162,24 @@ namespace SqlServerStandIn
             if (name.Contains("char") || name.StartsWith("text") || name.StartsWith("ntext") || name.StartsWith("xml") || name.StartsWith("time")) return typeof(string);
             if (name.Contains("binary") || name.StartsWith("image")) return typeof(byte[]);
             return null;
+        }
+
+        /// <summary>
+        /// A row a column: its name, ordinal, size (not known: -1) and type as GetName and
+        /// GetFieldType give them, what DataTable.Load reads.
+        /// </summary>
+        public override DataTable GetSchemaTable()
+        {
+            DataTable schema = new DataTable("SchemaTable");
+            schema.Columns.Add(SchemaTableColumn.ColumnName, typeof(string));
+            schema.Columns.Add(SchemaTableColumn.ColumnOrdinal, typeof(int));
+            schema.Columns.Add(SchemaTableColumn.ColumnSize, typeof(int));
+            schema.Columns.Add(SchemaTableColumn.DataType, typeof(Type));
+            for (int i = 0; i < FieldCount; i++)
+            {
+                schema.Rows.Add(GetName(i), i, -1, GetFieldType(i));
+            }
+            return schema;
         }
 
         public override int GetValues(object[] pValues)
