@@ -499,11 +499,11 @@ namespace BelraBex
                                 }
                                 if (pAccountingType == ReportAccountingType.Payments)
                                 {
-                                    strReportTypePrev = "MonthEndID"; strReportType = "MonthEndDate"; strReportTable = "SdlMonthEnds";
+                                    strReportTypePrev = "MonthEndID"; strReportType = "MonthEndDate"; strReportTable = "GarletorMonthEnds";
                                 }
                                 if (pAccountingType == ReportAccountingType.Pastel)
                                 {
-                                    strReportTypePrev = "AccountingExportID"; strReportType = "DateClosed"; strReportTable = "SdlAccountingExports";
+                                    strReportTypePrev = "AccountingExportID"; strReportType = "DateClosed"; strReportTable = "GarletorAccountingExports";
                                 }
                                 // If no earlier export exists, @StartDate stays NULL and the lower
                                 // bound is dropped by the IS NULL test.

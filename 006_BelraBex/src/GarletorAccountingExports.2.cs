@@ -73,7 +73,7 @@ namespace BelraBex
                 // DateExported. A re-post resends tax invoices and retained credits only. It skips
                 // suppliers, payments, supplier documents, credit notes and allocations, and it
                 // does not save the posting date again.
-                mRePost = pExportID > 1 && DBUtils.Exists("SdlAccountingExports", "WHERE DateExported IS NOT NULL AND AccountingExportID=" + pExportID).Result;
+                mRePost = pExportID > 1 && DBUtils.Exists("GarletorAccountingExports", "WHERE DateExported IS NOT NULL AND AccountingExportID=" + pExportID).Result;
 
                 List<JObject> ObjList = new List<JObject>();
                 List<JObject> PayObjList = new List<JObject>();

@@ -352,8 +352,8 @@ namespace BelraBex
                 // Repost means the matching export, month-end or sales-recon row already has a
                 // DateExported. When true, only taxes, debtors and tax invoices are sent, and
                 // payments, suppliers, credit notes and the posting date are skipped.
-                mRePost = ((pData.ReportAccountingType == ReportAccountingType.Normal && DBUtils.Exists("SdlAccountingExports", "WHERE DateExported IS NOT NULL AND AccountingExportID=" + pData.ExportID.ToString()).Result) ||
-                           (pData.ReportAccountingType == ReportAccountingType.NormalMonthEnd && DBUtils.Exists("SdlMonthEnds", "WHERE DateExported IS NOT NULL AND MonthEndID=" + pData.ExportID.ToString()).Result) ||
+                mRePost = ((pData.ReportAccountingType == ReportAccountingType.Normal && DBUtils.Exists("GarletorAccountingExports", "WHERE DateExported IS NOT NULL AND AccountingExportID=" + pData.ExportID.ToString()).Result) ||
+                           (pData.ReportAccountingType == ReportAccountingType.NormalMonthEnd && DBUtils.Exists("GarletorMonthEnds", "WHERE DateExported IS NOT NULL AND MonthEndID=" + pData.ExportID.ToString()).Result) ||
                            (pData.ReportAccountingType == ReportAccountingType.SalesRecon && DBUtils.Exists("SdSalesRecon", "WHERE DateExported IS NOT NULL AND SalesReconID=" + pData.ExportID.ToString()).Result)
                           );
                 #region Debtors
@@ -577,9 +577,9 @@ namespace BelraBex
             switch (pReportAccountingType)
             {
                 case ReportAccountingType.Normal:
-                    return await DBUtils.Exists("SdlAccountingExports", "WHERE DateExported IS NOT NULL AND AccountingExportID=" + pExportID.ToString());
+                    return await DBUtils.Exists("GarletorAccountingExports", "WHERE DateExported IS NOT NULL AND AccountingExportID=" + pExportID.ToString());
                 case ReportAccountingType.NormalMonthEnd:
-                    return await DBUtils.Exists("SdlMonthEnds", "WHERE DateExported IS NOT NULL AND MonthEndID=" + pExportID.ToString());
+                    return await DBUtils.Exists("GarletorMonthEnds", "WHERE DateExported IS NOT NULL AND MonthEndID=" + pExportID.ToString());
                 case ReportAccountingType.SalesRecon:
                     return await DBUtils.Exists("SdSalesRecon", "WHERE DateExported IS NOT NULL AND SalesReconID=" + pExportID.ToString());
                 default:

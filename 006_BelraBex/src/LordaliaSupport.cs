@@ -124,8 +124,8 @@ namespace BelraBex
                 "DELETE FROM SXLedgerTrans WHERE FromSalesReconID >= @SalesReconID",
                 "UPDATE SXLedgerTrans SET ToSalesReconID=NULL WHERE ToSalesReconID >= @SalesReconID",
                 "UPDATE SdTransactions SET Reversed_SalesReconID = NULL WHERE Reversed_SalesReconID = @SalesReconID",
-                "UPDATE SdlGoodsReceivedHeader SET SalesReconID = NULL WHERE SalesReconID = @SalesReconID",
-                "UPDATE SdlGoodsReturnedDetail SET SalesReconID = NULL WHERE SalesReconID = @SalesReconID",
+                "UPDATE GarletorGoodsReceivedHeader SET SalesReconID = NULL WHERE SalesReconID = @SalesReconID",
+                "UPDATE GarletorGoodsReturnedDetail SET SalesReconID = NULL WHERE SalesReconID = @SalesReconID",
                 "DELETE FROM SdSalesRecon WHERE SalesReconID = @SalesReconID",
                 //Reset seq - db seems to remember next number from session before, so need to feed in the next no.
                 "DECLARE @sql NVARCHAR(MAX) = 'ALTER SEQUENCE [Seq_SdSalesRecon] RESTART WITH ' + CAST(@SalesReconID AS NVARCHAR(20));"
@@ -238,11 +238,11 @@ namespace BelraBex
             {
                 "UPDATE SdTransactions SET MonthEndID = NULL WHERE MonthEndID = @MonthEndID",
                 "UPDATE SdTransactions SET Reversed_MonthEndID = NULL WHERE Reversed_MonthEndID = @MonthEndID",
-                "UPDATE SdlGoodsReceivedHeader SET MonthEndID = NULL WHERE MonthEndID = @MonthEndID",
-                "UPDATE SdlGoodsReturnedDetail SET MonthEndID = NULL WHERE MonthEndID = @MonthEndID",
-                "DELETE FROM SdlMonthEnds WHERE MonthEndID = @MonthEndID",
-                "UPDATE SdlMonthEnds SET GLOpenBalance = 0, GLCloseBalance = 0, GLDateCreated = NULL WHERE MonthEndID = @MonthEndID",
-                "DELETE FROM SdlMonthlySuspense WHERE MonthEndID = @MonthEndID",
+                "UPDATE GarletorGoodsReceivedHeader SET MonthEndID = NULL WHERE MonthEndID = @MonthEndID",
+                "UPDATE GarletorGoodsReturnedDetail SET MonthEndID = NULL WHERE MonthEndID = @MonthEndID",
+                "DELETE FROM GarletorMonthEnds WHERE MonthEndID = @MonthEndID",
+                "UPDATE GarletorMonthEnds SET GLOpenBalance = 0, GLCloseBalance = 0, GLDateCreated = NULL WHERE MonthEndID = @MonthEndID",
+                "DELETE FROM GarletorMonthlySuspense WHERE MonthEndID = @MonthEndID",
                 "DECLARE @sql NVARCHAR(MAX) = 'ALTER SEQUENCE [Seq_SdlMonthEnds] RESTART WITH ' + CAST(@MonthEndID AS NVARCHAR(20));"
                         + "\r\n\t\t\t\t\t\t EXEC sp_executesql @sql;"
             };
@@ -252,7 +252,7 @@ namespace BelraBex
             {
                 // Only the highest MonthEndID is considered. Months are reversed one at a time,
                 // newest first.
-                SQLstr = "SELECT TOP 1 MonthEndID FROM SdlMonthEnds WITH (NOLOCK) ORDER BY MonthEndID DESC";
+                SQLstr = "SELECT TOP 1 MonthEndID FROM GarletorMonthEnds WITH (NOLOCK) ORDER BY MonthEndID DESC";
                 DB.CreateCommand(SQLstr, dbTran);
                 DbDataReader SQLdta;
                 using (SQLdta = await DB.ExecuteReader())
@@ -266,7 +266,7 @@ namespace BelraBex
                 if (MonthEndID > 0)
                 {
                     //check if the month has been exported
-                    SQLstr = "SELECT DateExported FROM SdlMonthEnds WITH (NOLOCK) WHERE MonthEndID=" + MonthEndID;
+                    SQLstr = "SELECT DateExported FROM GarletorMonthEnds WITH (NOLOCK) WHERE MonthEndID=" + MonthEndID;
                     DB.CreateCommand(SQLstr, dbTran);
                     using (SQLdta = await DB.ExecuteReader())
                     {
@@ -426,12 +426,12 @@ namespace BelraBex
             string SQLstr;
             List<string> SQLscripts = new List<string>
             {
-                "UPDATE SdlMonthEnds SET GLOpenBalance = 0, GLCloseBalance = 0, GLDateCreated = NULL WHERE MonthEndID = @MonthEndID",
-                "DELETE FROM SdlMonthlySuspense WHERE MonthEndID = @MonthEndID"
+                "UPDATE GarletorMonthEnds SET GLOpenBalance = 0, GLCloseBalance = 0, GLDateCreated = NULL WHERE MonthEndID = @MonthEndID",
+                "DELETE FROM GarletorMonthlySuspense WHERE MonthEndID = @MonthEndID"
             };
             // Finds the newest month end that has GL reconciliation data. Older month ends are
             // left untouched.
-            SQLstr = "SELECT TOP 1 MonthEndID FROM SdlMonthEnds WITH (NOLOCK) " +
+            SQLstr = "SELECT TOP 1 MonthEndID FROM GarletorMonthEnds WITH (NOLOCK) " +
                      "WHERE GLDateCreated IS NOT NULL ORDER BY MonthEndID DESC";
             using (var DB = DatabaseHandler.GetDatabaseHandler())
             {
