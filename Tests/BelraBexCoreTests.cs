@@ -26,15 +26,10 @@ namespace Tests
     /// The core of the business logic through the property server: the venue, users and rights,
     /// the activity log, lookups, backups, database scripts and e-mail.
     /// </summary>
-    public class BelraBexCoreTests : IClassFixture<DatabaseTests.PropertyServer>, IDisposable
+    public class BelraBexCoreTests : ServerTests<DatabaseTests.PropertyServer>, IDisposable
     {
-        private readonly DatabaseTests.PropertyServer mFactory;
-
-        public BelraBexCoreTests(DatabaseTests.PropertyServer pFactory)
+        public BelraBexCoreTests(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
-            mFactory = pFactory;
-            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
             SdlCache.ActiveVenue = null;
             SdlCache.Users = null;
             SdlCache.LuLookupTitles = null;
@@ -46,49 +41,13 @@ namespace Tests
         /// </summary>
         public void Dispose()
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("DELETE FROM SdVenues");
-                DB.ExecuteNonQuery().Wait();
-            }
+            Run("DELETE FROM SdVenues").Wait();
             SdlCache.ActiveVenue = null;
-        }
-
-        private static async Task Run(string pSQL)
-        {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pSQL);
-                await DB.ExecuteNonQuery();
-            }
-        }
-
-        private async Task<T> Get<T>(string pRoute)
-        {
-            using HttpClient client = mFactory.CreateClient();
-            return JsonConvert.DeserializeObject<T>(await client.GetStringAsync(WEBAPI.Program.PathBase + "/" + pRoute));
-        }
-
-        private async Task<T> Post<T>(string pRoute, object pBody)
-        {
-            using HttpClient client = mFactory.CreateClient();
-            HttpResponseMessage answer = await client.PostAsync(WEBAPI.Program.PathBase + "/" + pRoute, new StringContent(JsonConvert.SerializeObject(pBody), System.Text.Encoding.UTF8, "application/json"));
-            Assert.True(answer.IsSuccessStatusCode, await answer.Content.ReadAsStringAsync());
-            return JsonConvert.DeserializeObject<T>(await answer.Content.ReadAsStringAsync());
         }
 
         private static async Task AddVenue(int pVenueID, string pName, string pSupportType, string pVenueSupport)
         {
-            await Run("DELETE FROM SdVenues");
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("INSERT INTO SdVenues (VenueID, Name, NumberOfRooms, SupportType, VenueSupport) VALUES (@VenueID, @Name, 12, @SupportType, @VenueSupport)");
-                DB.AddParameter("@VenueID", DbType.Int32, pVenueID);
-                DB.AddParameter("@Name", DbType.String, pName);
-                DB.AddParameter("@SupportType", DbType.String, pSupportType);
-                DB.AddParameter("@VenueSupport", DbType.String, pVenueSupport);
-                await DB.ExecuteNonQuery();
-            }
+            await Run("DELETE FROM SdVenues; INSERT INTO SdVenues (VenueID, Name, NumberOfRooms, SupportType, VenueSupport) VALUES (@VenueID, @Name, 12, @SupportType, @VenueSupport)", pVenueID, pName, pSupportType, pVenueSupport);
             SdlCache.ActiveVenue = null;
         }
 
@@ -153,8 +112,7 @@ namespace Tests
         {
             await Run("DELETE FROM SdUsers; INSERT INTO SdUsers (UserID, FirstName, LastName, Username) VALUES (21, 'Ann', 'Lee', 'ann'), (22, NULL, NULL, 'bob')");
             await Run("DELETE FROM SxUserAppSecurity; INSERT INTO SxUserAppSecurity (UserID, AppSecurityID) VALUES (21, 113)");
-            using HttpClient client = mFactory.CreateClient();
-            Assert.Equal("Ann Lee", await client.GetStringAsync(WEBAPI.Program.PathBase + "/getFirstandLastNameFromCache?pUserID=21"));
+            Assert.Equal("Ann Lee", await Call("getFirstandLastNameFromCache?pUserID=21"));
             Assert.Equal("bob", SdlUser.UserDisplayName(22));
             Assert.Equal("ann", SdlUser.GetUserFromUserID(21).Name);
             Assert.Null(SdlUser.GetUserFromUserID(23));
@@ -221,16 +179,8 @@ namespace Tests
             await Run("DELETE FROM SdReservations");
             foreach ((int id, int product, int arrival, int departure, bool cancelled) in new[] { (1, 9, 1, 4, false), (2, 9, 4, 6, false), (3, 9, 2, 3, true), (4, 8, 2, 5, false) })
             {
-                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                {
-                    DB.CreateCommand("INSERT INTO SdReservations (ReservationID, ProductID, DateArrival, DateDepart, CancelDate) VALUES (@ID, @ProductID, @DateArrival, @DateDepart, @CancelDate)");
-                    DB.AddParameter("@ID", DbType.Int32, id);
-                    DB.AddParameter("@ProductID", DbType.Int32, product);
-                    DB.AddParameter("@DateArrival", DbType.DateTime, new DateTime(2026, 5, arrival));
-                    DB.AddParameter("@DateDepart", DbType.DateTime, new DateTime(2026, 5, departure));
-                    DB.AddParameter("@CancelDate", DbType.DateTime, cancelled ? new DateTime(2026, 4, 1) : (object)DBNull.Value);
-                    await DB.ExecuteNonQuery();
-                }
+                await Run("INSERT INTO SdReservations (ReservationID, ProductID, DateArrival, DateDepart, CancelDate) VALUES (@ID, @ProductID, @DateArrival, @DateDepart, @CancelDate)",
+                    id, product, new DateTime(2026, 5, arrival), new DateTime(2026, 5, departure), cancelled ? new DateTime(2026, 4, 1) : (object)DBNull.Value);
             }
             Assert.Equal(1, await Get<int>("CountReservationsOnProduct1?pDateArrival=2026-05-03&pDateDeparture=2026-05-04&pStartTime=&pEndTime=&pProductID=9&pIgnoreResID=-1"));
             Assert.Equal(2, await Get<int>("CountReservationsOnProduct1?pDateArrival=2026-05-03&pDateDeparture=2026-05-05&pStartTime=&pEndTime=&pProductID=9&pIgnoreResID=-1"));

@@ -19,18 +19,13 @@ namespace Tests
     /// Channel management's uploads to the company's web services, kept by the stand-in of
     /// stubs/WebServices, and its reads of what the services keep.
     /// </summary>
-    public class ChannelManagementTests : IClassFixture<WebServicesTests.Services>
+    public class ChannelManagementTests : ServerTests<WebServicesTests.Services>
     {
-        private readonly WebServicesTests.Services mServices;
         private readonly string mStandIn;
 
-        public ChannelManagementTests(WebServicesTests.Services pServices)
+        public ChannelManagementTests(WebServicesTests.Services pServices) : base(pServices)
         {
-            mServices = pServices;
             mStandIn = pServices.StandIn.Urls.First();
-            IConfiguration settings = pServices.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
-            CommunicationWrapper.Configure(settings.GetSection("WebServices").GetChildren().ToDictionary(pSetting => pSetting.Key, pSetting => pSetting.Value));
         }
 
         private static StringContent json(object pBody)
@@ -45,7 +40,7 @@ namespace Tests
             // What the channel service answers an upload: its result and its message.
             (await standIn.PostAsync(mStandIn + "/_answers/MVT/AirBNB/UploadBDCPromotions", json(new object[] { false, "Opportunity 4471 is closed" }))).EnsureSuccessStatusCode();
 
-            using HttpClient client = mServices.CreateClient();
+            using HttpClient client = mFactory.CreateClient();
             HttpResponseMessage answer = await client.PostAsync(WEBAPI.Program.PathBase + "/UploadOpportunity", json(new { OpportunityID = 4471, Name = "Genius week" }));
             answer.EnsureSuccessStatusCode();
             JObject response = JObject.Parse(await answer.Content.ReadAsStringAsync());

@@ -16,34 +16,29 @@ namespace Tests
     /// <summary>
     /// The day end's revenue and adjustments report against the day end's own figures.
     /// </summary>
-    public class DailyRevenueTests : IClassFixture<DatabaseTests.PropertyServer>, IDisposable
+    public class DailyRevenueTests : ServerTests<DatabaseTests.PropertyServer>, IDisposable
     {
-        private readonly DatabaseTests.PropertyServer mFactory;
-
-        public DailyRevenueTests(DatabaseTests.PropertyServer pFactory)
+        public DailyRevenueTests(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
-            mFactory = pFactory;
-            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
         }
 
         public void Dispose()
         {
-            ReportTestsB.Forget();
+            Forget();
         }
 
         [Fact]
         public async Task RevenueVSBudgetNetsTheDayEndsPostingsLessItsReversals()
         {
-            await ReportTestsB.Insert("SdlProductTypes", new { ProductTypeID = 1590, Name = "Spa 1590", IsActive = true, Is24Hours = true, IsGhostRoom = false, ProductTypeType = 1 });
-            await ReportTestsB.Insert("SdlProducts", new { ProductID = 1590, Name = "Massage", IsActive = true, ProductTypeID = 1590 });
-            await ReportTestsB.Insert("SdSalesRecon", new { SalesReconID = 1590, SalesReconDate = new DateTime(2032, 3, 4), TotalSales = 400m, TB_Revenue = 380m });
+            await Insert("SdlProductTypes", new { ProductTypeID = 1590, Name = "Spa 1590", IsActive = true, Is24Hours = true, IsGhostRoom = false, ProductTypeType = 1 });
+            await Insert("SdlProducts", new { ProductID = 1590, Name = "Massage", IsActive = true, ProductTypeID = 1590 });
+            await Insert("SdSalesRecon", new { SalesReconID = 1590, SalesReconDate = new DateTime(2032, 3, 4), TotalSales = 400m, TB_Revenue = 380m });
             // Posted at the day end; posted and reversed at it; posted at another day end.
-            await ReportTestsB.Insert("SdTransactions", new { TransactionID = 15901, ProductID = 1590, Amount = 300m, Tax1 = 30m, SalesReconID = 1590, VenueID = 1 });
-            await ReportTestsB.Insert("SdTransactions", new { TransactionID = 15902, ProductID = 1590, Amount = 200m, Tax1 = 0m, SalesReconID = 1590, Cancel_TransactionID = 15904, Reversed_SalesReconID = 1590, VenueID = 1 });
-            await ReportTestsB.Insert("SdTransactions", new { TransactionID = 15903, ProductID = 1590, Amount = 500m, Tax1 = 0m, SalesReconID = 1589, VenueID = 1 });
+            await Insert("SdTransactions", new { TransactionID = 15901, ProductID = 1590, Amount = 300m, Tax1 = 30m, SalesReconID = 1590, VenueID = 1 });
+            await Insert("SdTransactions", new { TransactionID = 15902, ProductID = 1590, Amount = 200m, Tax1 = 0m, SalesReconID = 1590, Cancel_TransactionID = 15904, Reversed_SalesReconID = 1590, VenueID = 1 });
+            await Insert("SdTransactions", new { TransactionID = 15903, ProductID = 1590, Amount = 500m, Tax1 = 0m, SalesReconID = 1589, VenueID = 1 });
 
-            ReportTestsB.Venue();
+            Venue();
             using HttpClient client = mFactory.CreateClient();
             var details = new DailyRevenueDetails { ReconID = 1590, IncludeComp = true, DayEndDate = new DateTime(2032, 3, 4) };
             HttpResponseMessage answer = await client.PostAsync(WEBAPI.Program.PathBase + "/PrintRevenueVSBudget", new StringContent(JsonConvert.SerializeObject(details), Encoding.UTF8, "application/json"));

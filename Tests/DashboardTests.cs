@@ -55,7 +55,7 @@ namespace Tests
             });
             _ = mApi.Services;
             DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
-            Rows("DELETE FROM LoginSessions WHERE SessionToken='dashboard';INSERT INTO LoginSessions (SessionToken,SessionLordaliaUserID,SessionLordaliaVenueID,Role,SessionStatus,SessionDateTime) VALUES ('dashboard',1," + cVenueID + ",'User',1,GETDATE())").Wait();
+            Run("DELETE FROM LoginSessions WHERE SessionToken='dashboard';INSERT INTO LoginSessions (SessionToken,SessionLordaliaUserID,SessionLordaliaVenueID,Role,SessionStatus,SessionDateTime) VALUES ('dashboard',1," + cVenueID + ",'User',1,GETDATE())").Wait();
             MemoryCacher.Add("url_" + cVenueID, new DatabaseConfigManager { ApiPath = "http://localhost/LordaliaServer/Web/" });
         }
 
@@ -63,15 +63,6 @@ namespace Tests
         {
             MemoryCacher.Delete("url_" + cVenueID);
             mApi.Dispose();
-        }
-
-        private static async Task Rows(string pSQL)
-        {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pSQL);
-                await DB.ExecuteNonQuery();
-            }
         }
 
         /// <summary>
@@ -100,7 +91,7 @@ namespace Tests
         {
             // Two rooms; a confirmed stay in room A from the 1st, an in-house one in room B from
             // the 2nd, a cancelled one, and a provisional one in a third room of a ghost type.
-            await Rows("INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType,IsActive,IsGhostRoom) VALUES (1601,'Double',0,1,0),(1602,'Ghost',0,1,1);" +
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType,IsActive,IsGhostRoom) VALUES (1601,'Double',0,1,0),(1602,'Ghost',0,1,1);" +
                 "INSERT INTO SdlProducts (ProductID,Name,ProductTypeID,IsActive) VALUES (1601,'A',1601,1),(1602,'B',1601,1),(1603,'G',1602,1);" +
                 "INSERT INTO SdReservations (ReservationID,ProductID,DateArrival,DateDepart,ReservationStatusID) VALUES " +
                 "(1601,1601,'2026-01-01 14:00','2026-01-03 10:00',1),(1602,1602,'2026-01-02 00:00:00.000','2026-01-03 00:00:00.000',2),(1603,1602,'2026-01-01 00:00:00.000','2026-01-02 00:00:00.000',5),(1604,1603,'2026-01-02 00:00:00.000','2026-01-04 00:00:00.000',0);" +
@@ -127,7 +118,7 @@ namespace Tests
         {
             // Accommodation 1000, two drinks of 100 that cost 30 each, a cancelled charge, cash and
             // card payments, one of them in day end 1602, and a deposit in cash.
-            await Rows("INSERT INTO SdlProducts (ProductID,Name,StockItem) VALUES (1610,'Wine',1);" +
+            await Run("INSERT INTO SdlProducts (ProductID,Name,StockItem) VALUES (1610,'Wine',1);" +
                 "INSERT INTO SdlPaymentTypes (PaymentTypeID,Name) VALUES (1601,'Cash'),(1602,'Card');" +
                 "INSERT INTO SdTransactions (TransactionID,ProductID,ProductTypeType,PaymentTypeID,Amount,CostPrice,Quantity,DateEffective,SalesReconID,Cancel_TransactionID,IsDeposit) VALUES " +
                 "(1610,NULL,0,NULL,1000,NULL,NULL,'2026-02-01 00:00:00.000',1601,NULL,0),(1611,1610,1,NULL,200,30,2,'2026-02-02 00:00:00.000',1602,NULL,0),(1612,1610,1,NULL,500,30,5,'2026-02-02 00:00:00.000',1602,1,0)," +
@@ -153,7 +144,7 @@ namespace Tests
         {
             // Two reservations of the type Leisure (one of three nights over a month's end), one of
             // Business and a cancelled one.
-            await Rows("INSERT INTO SdlReservationTypes (ReservationTypeID,Description) VALUES (1601,'Leisure'),(1602,'Business');" +
+            await Run("INSERT INTO SdlReservationTypes (ReservationTypeID,Description) VALUES (1601,'Leisure'),(1602,'Business');" +
                 "INSERT INTO SdReservations (ReservationID,ReservationTypeID,DateArrival,DateDepart,ReservationStatusID,RateTotal,DateCreated) VALUES " +
                 "(1620,1601,'2026-03-30 00:00:00.000','2026-04-02 00:00:00.000',1,300,'2026-03-01 00:00:00.000'),(1621,1601,'2026-03-05 00:00:00.000','2026-03-06 00:00:00.000',2,120,'2026-03-01 00:00:00.000')," +
                 "(1622,1602,'2026-03-10 00:00:00.000','2026-03-12 00:00:00.000',1,400,'2026-03-02 00:00:00.000'),(1623,1602,'2026-03-10 00:00:00.000','2026-03-12 00:00:00.000',5,999,'2026-03-02 00:00:00.000')");
@@ -177,7 +168,7 @@ namespace Tests
             // A provisional arrival, an active out with a balance of 150 whose accommodation is
             // charged, a confirmed stay with none, a stock item without cost sold, a stock take
             // not completed, a rate that ends and a day end.
-            await Rows("INSERT INTO SdReservations (ReservationID,DateArrival,DateDepart,ReservationStatusID) VALUES (1630,'2026-05-02 00:00:00.000','2026-05-03 00:00:00.000',0),(1631,'2026-05-01 00:00:00.000','2026-05-02 00:00:00.000',4),(1632,'2026-05-03 00:00:00.000','2026-05-04 00:00:00.000',1);" +
+            await Run("INSERT INTO SdReservations (ReservationID,DateArrival,DateDepart,ReservationStatusID) VALUES (1630,'2026-05-02 00:00:00.000','2026-05-03 00:00:00.000',0),(1631,'2026-05-01 00:00:00.000','2026-05-02 00:00:00.000',4),(1632,'2026-05-03 00:00:00.000','2026-05-04 00:00:00.000',1);" +
                 "INSERT INTO SdTransactions (TransactionID,ReservationID,ProductID,ProductTypeType,Amount,DateEffective) VALUES (1630,1631,NULL,0,250,'2026-05-01 00:00:00.000'),(1631,1631,NULL,NULL,-100,'2026-05-01 00:00:00.000'),(1632,NULL,1630,1,30,'2026-05-02 00:00:00.000');" +
                 "INSERT INTO SdlProducts (ProductID,Name,StockItem,IsActive,CostPrice) VALUES (1630,'Beer',1,1,0),(1631,'Cider',1,1,5);" +
                 "INSERT INTO SdlStockSchedule (ScheduleID,StorageAreaID,ScheduledDateTime,IsActive,IsCompleted) VALUES (1630,1,'2026-05-02 00:00:00.000',1,0),(1631,1,'2026-05-02 00:00:00.000',1,1),(1632,1,'2026-06-02 00:00:00.000',1,0);" +
@@ -201,7 +192,7 @@ namespace Tests
             // an in-house one (300 invoiced, wine of 50 not), a checked-out one (100), a provisional
             // and a confirmed one with nothing charged; an account's payment of 1000 of which 600
             // is allocated and one of 300 allocated in full.
-            await Rows("DELETE FROM SdlReservationStatuses WHERE ReservationStatusID IN (0,1,2,3,4);INSERT INTO SdlReservationStatuses (ReservationStatusID,Description) VALUES (0,'Provisional'),(1,'Confirmed'),(2,'In house'),(3,'Checked out'),(4,'Active out');" +
+            await Run("DELETE FROM SdlReservationStatuses WHERE ReservationStatusID IN (0,1,2,3,4);INSERT INTO SdlReservationStatuses (ReservationStatusID,Description) VALUES (0,'Provisional'),(1,'Confirmed'),(2,'In house'),(3,'Checked out'),(4,'Active out');" +
                 "INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType,IsActive,IsGhostRoom) VALUES (1650,'Suite',0,1,0),(1651,'Bar',1,1,0);" +
                 "INSERT INTO SdlProducts (ProductID,Name,ProductTypeID,IsActive,StockItem,CostPrice) VALUES (1650,'S1',1650,1,0,0),(1651,'S2',1650,1,0,0),(1655,'Wine',1651,1,1,0);" +
                 "INSERT INTO SdContacts (ContactID,FirstName,LastName) VALUES (1650,'Ann','Lee');INSERT INTO SdAccounts (AccountID,Name) VALUES (1650,'Acme');INSERT INTO SdlPaymentTypes (PaymentTypeID,Name) VALUES (1650,'EFT');" +
@@ -262,7 +253,7 @@ namespace Tests
         {
             // A venue in euros; an active and an inactive room type and a bar; user 1660 holds
             // every right there is, user 1661 one of them; two dashboard items.
-            await Rows("DELETE FROM SdVenues;INSERT INTO SdVenues (VenueID,Name,CurrencyNumber) VALUES (1660,'Dune Lodge',978);" +
+            await Run("DELETE FROM SdVenues;INSERT INTO SdVenues (VenueID,Name,CurrencyNumber) VALUES (1660,'Dune Lodge',978);" +
                 "INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType,IsActive) VALUES (1660,'Loft',0,1),(1661,'Old wing',0,0),(1662,'Spa',1,1);" +
                 "INSERT INTO SdUsers (UserID,FirstName,LastName,Username) VALUES (1660,'Zoe','Admin','zoe'),(1661,'Zak','Clerk','zak');" +
                 "INSERT INTO SdlAppSecurities (AppSecurityID,Name) VALUES (1660,'Day end'),(1661,'Rates');" +
@@ -277,7 +268,7 @@ namespace Tests
             finally
             {
                 // The reports of other tests show no venue's currency.
-                await Rows("DELETE FROM SdVenues WHERE VenueID=1660");
+                await Run("DELETE FROM SdVenues WHERE VenueID=1660");
                 SdlCache.ActiveVenue = null;
             }
             JToken types = await Dashboard("GetRoomTypesSelection");
@@ -295,7 +286,7 @@ namespace Tests
         {
             // User 1 has a note from user 2 due on the 1st and one of his own on the 3rd; user 2 one
             // of his own long done.
-            await Rows("INSERT INTO SdUsers (UserID,FirstName,LastName) VALUES (1,'Ann','Lee'),(2,'Bob','Kay');" +
+            await Run("INSERT INTO SdUsers (UserID,FirstName,LastName) VALUES (1,'Ann','Lee'),(2,'Bob','Kay');" +
                 "INSERT INTO SdNotes (Description,UserCreatedID,UserID,DueDate,IsComplete) VALUES ('Call the bank',2,1,'2026-07-01 09:00:00.000',0),('Order wine',1,1,'2026-07-03 09:00:00.000',0),('Paint',2,2,'2026-06-01 09:00:00.000',1)");
 
             Assert.Equal(new[] { "Call the bank" }, (await Dashboard("GetOutOfDateNotes?pStartDate=2026-07-02")).Select(T => (string)T["description"]));

@@ -20,7 +20,7 @@ namespace Tests
     /// The database through DatabaseHandler as the jobs use it, on the database that the property
     /// server configures and gives its schema at start.
     /// </summary>
-    public class DatabaseTests : IClassFixture<DatabaseTests.PropertyServer>
+    public class DatabaseTests : ServerTests<DatabaseTests.PropertyServer>
     {
         /// <summary>
         /// The property server on an empty database file of this test run.
@@ -34,6 +34,16 @@ namespace Tests
                 pBuilder.UseSetting("Database:ConnectionString", "Data Source=" + mFile);
             }
 
+            /// <summary>
+            /// Points the one DatabaseHandler of the test process (other hosts of it may have
+            /// pointed it elsewhere) at this server's database.
+            /// </summary>
+            public virtual void Use()
+            {
+                IConfiguration settings = Services.GetRequiredService<IConfiguration>();
+                DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+            }
+
             protected override void Dispose(bool pDisposing)
             {
                 base.Dispose(pDisposing);
@@ -44,11 +54,8 @@ namespace Tests
             }
         }
 
-        public DatabaseTests(PropertyServer pFactory)
+        public DatabaseTests(PropertyServer pFactory) : base(pFactory)
         {
-            // Other hosts of this test process may have pointed the one DatabaseHandler elsewhere.
-            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
         }
 
         private static async Task<int> NextTransactionID(IDatabase pDB)

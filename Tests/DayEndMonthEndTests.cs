@@ -21,41 +21,18 @@ namespace Tests
     /// Month ends, cash-ups and the dashboard's revenue through the property server's routes, on
     /// rows made up for them.
     /// </summary>
-    public class DayEndMonthEndTests : IClassFixture<DatabaseTests.PropertyServer>
+    public class DayEndMonthEndTests : ServerTests<DatabaseTests.PropertyServer>
     {
-        private readonly DatabaseTests.PropertyServer mFactory;
-
-        public DayEndMonthEndTests(DatabaseTests.PropertyServer pFactory)
+        public DayEndMonthEndTests(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
-            mFactory = pFactory;
-            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
             SdlCache.ActiveVenue ??= new SdlVenueInfoModel { VenueID = 1, AccountID = 1 };
-        }
-
-        private static async Task Run(string pSQL, params (string Name, object Value)[] pParams)
-        {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pSQL);
-                foreach (var p in pParams)
-                {
-                    DB.AddParameter(p.Name, p.Value is DateTime ? DbType.DateTime : p.Value is decimal ? DbType.Decimal : DbType.Int32, p.Value);
-                }
-                await DB.ExecuteNonQuery();
-            }
         }
 
         private static Task AddTransaction(int pID, decimal pAmount, DateTime pDate, int? pPaymentTypeID = null, int? pProductID = null, int? pUserID = null, int? pCashUpNumber = null, decimal pTax = 0M)
         {
             return Run("INSERT INTO SdTransactions (TransactionID, Amount, Tax1, DateEffective, DateCreated, PaymentTypeID, ProductID, UserID, CashUpNumber, DateCashedUp) VALUES (@ID, @Amount, @Tax, @Date, @Date, @Pay, @Product, @User, @CashUp, @CashedUp)",
-                ("@ID", pID), ("@Amount", pAmount), ("@Tax", pTax), ("@Date", pDate), ("@Pay", (object)pPaymentTypeID ?? DBNull.Value), ("@Product", (object)pProductID ?? DBNull.Value),
-                ("@User", (object)pUserID ?? DBNull.Value), ("@CashUp", (object)pCashUpNumber ?? DBNull.Value), ("@CashedUp", pCashUpNumber.HasValue ? (object)pDate.AddHours(8) : DBNull.Value));
-        }
-
-        private async Task<T> Get<T>(HttpClient pClient, string pRoute)
-        {
-            return JsonConvert.DeserializeObject<T>(await pClient.GetStringAsync(WEBAPI.Program.PathBase + "/" + pRoute));
+                pID, pAmount, pTax, pDate, (object)pPaymentTypeID ?? DBNull.Value, (object)pProductID ?? DBNull.Value,
+                (object)pUserID ?? DBNull.Value, (object)pCashUpNumber ?? DBNull.Value, pCashUpNumber.HasValue ? (object)pDate.AddHours(8) : DBNull.Value);
         }
 
         [Fact]
@@ -67,16 +44,15 @@ namespace Tests
             await AddTransaction(402, 45.5M, new DateTime(2017, 1, 20), pProductID: 10);
             await AddTransaction(403, 80M, new DateTime(2017, 2, 3), pProductID: 10);
 
-            using HttpClient client = mFactory.CreateClient();
-            Assert.True(await Get<bool>(client, "doMonthEnd?pMonthEndID=5&pMonthEndDate=2017-01-31&pActiveUserID=2"));
+            Assert.True(await Get<bool>("doMonthEnd?pMonthEndID=5&pMonthEndDate=2017-01-31&pActiveUserID=2"));
 
-            MonthEndDataTableModel monthEnd = (await Get<List<MonthEndDataTableModel>>(client, "loadMonthEnds?pFrom=0")).Single(m => m.ID == 5);
+            MonthEndDataTableModel monthEnd = (await Get<List<MonthEndDataTableModel>>("loadMonthEnds?pFrom=0")).Single(m => m.ID == 5);
             Assert.Equal(1000M, monthEnd.GLOpenBalance);
             Assert.Equal(1345.5M, monthEnd.GLCloseBalance);
-            Assert.Equal(new DateTime(2017, 1, 31), await Get<DateTime>(client, "GetLastMonthEndDate"));
+            Assert.Equal(new DateTime(2017, 1, 31), await Get<DateTime>("GetLastMonthEndDate"));
 
-            Assert.Equal(5, await Get<int>(client, "ReverseLastMonthEnd"));
-            Assert.DoesNotContain(await Get<List<MonthEndDataTableModel>>(client, "loadMonthEnds?pFrom=0"), m => m.ID == 5);
+            Assert.Equal(5, await Get<int>("ReverseLastMonthEnd"));
+            Assert.DoesNotContain(await Get<List<MonthEndDataTableModel>>("loadMonthEnds?pFrom=0"), m => m.ID == 5);
             Assert.False(await DBUtils.Exists("SdTransactions", "WHERE MonthEndID=5"));
         }
 
@@ -90,24 +66,24 @@ namespace Tests
             await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, ReservationID, DateEffective, DateCreated, BankDate) VALUES (501, -80, 53, 52, '2018-06-20', '2018-06-02 10:00', '2018-06-02')");
             // A bar sale of a stock item whose stock is not yet taken off, after the last closing stock.
             await Run("INSERT INTO SdClosingStockList (ClosingStockListID, DateCreated) VALUES (56, '2018-06-01 22:00')");
-            await Run("INSERT INTO SdlProductTypes (ProductTypeID, Name, ProductTypeType, IsMiniBar) VALUES (54, 'Bar', @Type, 0)", ("@Type", (int)Infrastructure.Common.Enums.ProductPosGroupType.Category));
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID, Name, ProductTypeType, IsMiniBar) VALUES (54, 'Bar', @Type, 0)", (int)Infrastructure.Common.Enums.ProductPosGroupType.Category);
             await Run("INSERT INTO SdlProducts (ProductID, Name, ProductTypeID, StockItem) VALUES (55, 'Beer', 54, 1)");
             await Run("INSERT INTO SdTransactions (TransactionID, Amount, ProductID, CategoryID, StockUpdated, DateEffective, DateCreated) VALUES (502, 30, 55, 54, 0, '2018-06-01 22:30', '2018-06-01 22:30')");
 
             using HttpClient client = mFactory.CreateClient();
-            Assert.True(await Get<bool>(client, "DayEndhasUnprocessedSales"));
-            Assert.False(await Get<bool>(client, "DayEndClosePosTabs?pDate=2018-06-02"));
+            Assert.True(await Get<bool>("DayEndhasUnprocessedSales"));
+            Assert.False(await Get<bool>("DayEndClosePosTabs?pDate=2018-06-02"));
             HttpResponseMessage closed = await client.PostAsync(WEBAPI.Program.PathBase + "/UpdateDayEndID?pReconID=52&pIncludeAccomm=true&pReconDate=2018-06-02T23:00:00&pCreatedUserID=1&pDoClosingStock=false&pActiveUserID=1",
                 new StringContent("{\"DoClosingStock\":false}", Encoding.UTF8, "application/json"));
             Assert.True(closed.IsSuccessStatusCode, await closed.Content.ReadAsStringAsync());
             Assert.True(await DBUtils.Exists("SdTransactions", "WHERE TransactionID=501 AND SalesReconID=52"));
-            Assert.False(await Get<bool>(client, "DayEndhasUnprocessedSales"));
+            Assert.False(await Get<bool>("DayEndhasUnprocessedSales"));
 
-            AccountingReconStruct deposits = await Get<AccountingReconStruct>(client, "GetDepositLedgerReportData?pReconID=52");
+            AccountingReconStruct deposits = await Get<AccountingReconStruct>("GetDepositLedgerReportData?pReconID=52");
             Assert.Equal(new DateTime(2018, 6, 1), deposits.PrevReconDate);
             Assert.Contains(deposits.Transactions, t => t.TransactionID == 501 && t.Amount == -80M);
 
-            Assert.Equal(51, await Get<int>(client, "ReverseLastDayEnd?pFromSalesReconID=52&pActiveUserID=1"));
+            Assert.Equal(51, await Get<int>("ReverseLastDayEnd?pFromSalesReconID=52&pActiveUserID=1"));
             Assert.False(await DBUtils.Exists("SdSalesRecon", "WHERE SalesReconID=52"));
             Assert.False(await DBUtils.Exists("SdTransactions", "WHERE SalesReconID=52"));
         }
@@ -120,8 +96,7 @@ namespace Tests
             await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, ReservationID, DateEffective, DateCreated, DateChanged, SalesReconID, Refund_TransactionID) VALUES (1112, 50, 1, 1120, '2026-03-02', '2026-03-02 10:00', '2026-03-02 11:00', 1102, 1111)");
             await Run("INSERT INTO SdTransactions (TransactionID, Amount, ProductID, ReservationID, DateEffective, DateCreated, SalesReconID) VALUES (1113, 80, 10, 1120, '2026-03-02', '2026-03-02 12:00', 1102)");
 
-            using HttpClient client = mFactory.CreateClient();
-            AccountingExportStruct summary = await Get<AccountingExportStruct>(client, "GetAcountingSummaryData?pType=4&pReconID=1102");
+            AccountingExportStruct summary = await Get<AccountingExportStruct>("GetAcountingSummaryData?pType=4&pReconID=1102");
             Assert.Equal(new[] { 1112, 1113 }, summary.Transactions.Select(t => t.TransactionID));
             AccountingTransStruct refund = summary.Transactions[0];
             Assert.True(refund.IsReFund && refund.OrigTranIsDeposit);
@@ -156,8 +131,7 @@ namespace Tests
             await Run("INSERT INTO SdlTaxes (TaxID, Name, Percentage, IsActive, RuleActive) VALUES (1301, 'VAT 1301', 15, 1, 1), (1302, 'Old tax', 10, 0, 0)");
             await Run("INSERT INTO SdlPastelMappings (TaxID, Pastel_InternalID) VALUES (1301, 77)");
 
-            using HttpClient client = mFactory.CreateClient();
-            ResponseStruct answer = await Get<ResponseStruct>(client, "ValidateTaxMapping?pExportID=0&pAccountingSystem=1&pReportAccountingType=3");
+            ResponseStruct answer = await Get<ResponseStruct>("ValidateTaxMapping?pExportID=0&pAccountingSystem=1&pReportAccountingType=3");
             Assert.False(answer.Result);
             string[] missing = answer.MessageText.Split('\n');
             Assert.Contains("Long Stay Tax", missing);
@@ -169,24 +143,23 @@ namespace Tests
         [Fact]
         public async Task MonthEndChecksStopAtWhatHoldsTheMonthOpen()
         {
-            using HttpClient client = mFactory.CreateClient();
-            ResponseStruct notOver = await Get<ResponseStruct>(client, "allowMonthEndPreCheckLoadData?pCompareMonthDate=" + DateTime.Today.AddMonths(1).ToString("yyyy-MM-01") + "&preCheck=true");
+            ResponseStruct notOver = await Get<ResponseStruct>("allowMonthEndPreCheckLoadData?pCompareMonthDate=" + DateTime.Today.AddMonths(1).ToString("yyyy-MM-01") + "&preCheck=true");
             Assert.False(notOver.Result);
             Assert.Contains("not ended", notOver.MessageText);
 
-            ResponseStruct noDayEnd = await Get<ResponseStruct>(client, "allowMonthEndPreCheckLoadData?pCompareMonthDate=2024-06-01&preCheck=true");
+            ResponseStruct noDayEnd = await Get<ResponseStruct>("allowMonthEndPreCheckLoadData?pCompareMonthDate=2024-06-01&preCheck=true");
             Assert.Contains("day end", noDayEnd.MessageText);
 
             await Run("INSERT INTO SdSalesRecon (SalesReconID, SalesReconDate) VALUES (60, '2024-07-01')");
-            Assert.True((await Get<ResponseStruct>(client, "allowMonthEndPreCheckLoadData?pCompareMonthDate=2024-06-01&preCheck=true")).Result);
+            Assert.True((await Get<ResponseStruct>("allowMonthEndPreCheckLoadData?pCompareMonthDate=2024-06-01&preCheck=true")).Result);
 
             await Run("INSERT INTO SdlMonthEnds (MonthEndID, MonthEndDate) VALUES (3, '2024-06-30 23:59:59')");
-            Assert.Contains("already", (await Get<ResponseStruct>(client, "allowMonthEndPreCheckLoadData?pCompareMonthDate=2024-06-01&preCheck=true")).MessageText);
+            Assert.Contains("already", (await Get<ResponseStruct>("allowMonthEndPreCheckLoadData?pCompareMonthDate=2024-06-01&preCheck=true")).MessageText);
 
             // Before every other test's payments, which are not allocated to invoices.
-            Assert.True((await Get<ResponseStruct>(client, "allowMonthEndNotPreCheckLoadData?pCompareMonthDate=2015-03-01&preCheck=false")).Result);
+            Assert.True((await Get<ResponseStruct>("allowMonthEndNotPreCheckLoadData?pCompareMonthDate=2015-03-01&preCheck=false")).Result);
             await Run("INSERT INTO SdPosTabs (POSTabID, DateCreated, Closed) VALUES (61, '2015-03-15', 0)");
-            ResponseStruct openTab = await Get<ResponseStruct>(client, "allowMonthEndNotPreCheckLoadData?pCompareMonthDate=2015-03-01&preCheck=false");
+            ResponseStruct openTab = await Get<ResponseStruct>("allowMonthEndNotPreCheckLoadData?pCompareMonthDate=2015-03-01&preCheck=false");
             Assert.False(openTab.Result);
             Assert.Contains("tabs", openTab.MessageText);
         }
@@ -202,9 +175,9 @@ namespace Tests
             await Run("INSERT INTO SXCashUps (CashUpNumber, UserID, PaymentTypeID, Total) VALUES (70, 71, NULL, 95), (70, 71, 3, 40)");
 
             using HttpClient client = mFactory.CreateClient();
-            Assert.False(await Get<bool>(client, "AnyOutstandingCashups?pDate=2025-08-04&pUserID=71"));
-            Assert.True(await Get<bool>(client, "AnyOutstandingCashups?pDate=2025-08-05&pUserID=71"));
-            Assert.False(await Get<bool>(client, "AnyOutstandingCashups?pDate=2025-08-05&pUserID=72"));
+            Assert.False(await Get<bool>("AnyOutstandingCashups?pDate=2025-08-04&pUserID=71"));
+            Assert.True(await Get<bool>("AnyOutstandingCashups?pDate=2025-08-05&pUserID=71"));
+            Assert.False(await Get<bool>("AnyOutstandingCashups?pDate=2025-08-05&pUserID=72"));
 
             string range = "StartDate=2025-08-01&EndDate=2025-08-31&UserIDs=71";
             HttpResponseMessage answer = await client.PostAsync(WEBAPI.Program.PathBase + "/LoadSummarizedUserCashUps?" + range,
@@ -310,17 +283,16 @@ namespace Tests
         public async Task RevenueCentresAreMappedOnlyWhenEachActiveOneHasAGLCode()
         {
             await Run("INSERT INTO SdlPOSRevenueCentres (POSRevenueID, Name, IsActive) VALUES (41, 'Bar', 1), (42, 'Old bar', 0)");
-            using HttpClient client = mFactory.CreateClient();
-            Assert.False(await Get<bool>(client, "ValidateRevCentreMapping"));
+            Assert.False(await Get<bool>("ValidateRevCentreMapping"));
 
             await SdlGLCode.SaveRevenueCentreCodes(new List<AnalysisCategory> { new AnalysisCategory { ID = 4000, PosRevenueID = 41, Description = "Bar sales" }, new AnalysisCategory { PosRevenueID = 42 } });
-            Assert.True(await Get<bool>(client, "ValidateRevCentreMapping"));
+            Assert.True(await Get<bool>("ValidateRevCentreMapping"));
             SdlGLCodeModel code = (await SdlGLCode.loadall(" WHERE PosRevenueID=41")).Single();
             Assert.Equal("4000", code.GLAccount);
             Assert.Equal("Bar sales", code.GLAccountDescription);
 
             await SdlGLCode.SaveRevenueCentreCodes(new List<AnalysisCategory> { new AnalysisCategory { PosRevenueID = 41 } });
-            Assert.False(await Get<bool>(client, "ValidateRevCentreMapping"));
+            Assert.False(await Get<bool>("ValidateRevCentreMapping"));
         }
 
         /// <summary>
@@ -343,18 +315,10 @@ namespace Tests
     /// <summary>
     /// The accounting exports' Sage API, at the web services' stand-in.
     /// </summary>
-    public class SageAccountingApiTests : IClassFixture<WebServicesTests.Services>
+    public class SageAccountingApiTests : ServerTests<WebServicesTests.Services>
     {
-        private readonly WebServicesTests.Services mServices;
-
-        public SageAccountingApiTests(WebServicesTests.Services pServices)
+        public SageAccountingApiTests(WebServicesTests.Services pServices) : base(pServices)
         {
-            mServices = pServices;
-            IConfiguration settings = pServices.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
-            Dictionary<string, string> services = settings.GetSection("WebServices").GetChildren().ToDictionary(s => s.Key, s => s.Value);
-            services["SageOne"] = pServices.StandIn.Urls.First() + "/SageOne";
-            Wrapper.CommunicationWrapper.Configure(services);
         }
 
         [Fact]

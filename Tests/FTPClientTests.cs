@@ -114,8 +114,7 @@ namespace Tests
         public FTPClientTests(Servers pServers, DatabaseTests.PropertyServer pProperty)
         {
             mServers = pServers;
-            IConfiguration settings = pProperty.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+            pProperty.Use();
             pServers.Configure();
         }
 
@@ -173,21 +172,9 @@ namespace Tests
             BelraBex.SdlCache.ActiveVenue = new Infrastructure.Common.Models.SdlVenueInfoModel { VenueID = 12 };
             try
             {
-                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                {
-                    DB.CreateCommand("INSERT INTO SdContacts (ContactID,FirstName,LastName,EmailAddress) VALUES (301,'Thandi','Mokoena','thandi@example.org')");
-                    await DB.ExecuteNonQuery();
-                    DB.CreateCommand("INSERT INTO SdReservations (ReservationID,ContactID,VenueID,DateArrival,DateDepart,RateTotal,Adults,Child1,Child2,Child3,IsActive,NoShow,IsConference,IsConfRoom,SurveyUploaded,ReservationStatusID)"
-                        + " VALUES (@ID,301,@Venue,@Arrival,@Depart,4500,2,1,0,0,@Yes,@No,@No,@No,@No,@Status)");
-                    DB.AddParameter("@ID", DbType.Int32, 4410);
-                    DB.AddParameter("@Venue", DbType.Int32, 12);
-                    DB.AddParameter("@Arrival", DbType.DateTime, new DateTime(2026, 1, 5));
-                    DB.AddParameter("@Depart", DbType.DateTime, new DateTime(2026, 1, 8));
-                    DB.AddParameter("@Yes", DbType.Boolean, true);
-                    DB.AddParameter("@No", DbType.Boolean, false);
-                    DB.AddParameter("@Status", DbType.Int32, (int)ReservationStatus.Confirmed);
-                    await DB.ExecuteNonQuery();
-                }
+                await Run("INSERT INTO SdContacts (ContactID,FirstName,LastName,EmailAddress) VALUES (301,'Thandi','Mokoena','thandi@example.org');"
+                    + "INSERT INTO SdReservations (ReservationID,ContactID,VenueID,DateArrival,DateDepart,RateTotal,Adults,Child1,Child2,Child3,IsActive,NoShow,IsConference,IsConfRoom,SurveyUploaded,ReservationStatusID)"
+                    + " VALUES (@ID,301,@Venue,@Arrival,@Depart,4500,2,1,0,0,@Yes,@No,@No,@No,@No,@Status)", 4410, 12, new DateTime(2026, 1, 5), new DateTime(2026, 1, 8), true, false, (int)ReservationStatus.Confirmed);
 
                 await FTPClient.FTPClient.UploadSurveyFiles(true, false, false, false, false, false, false, false);
 
@@ -197,11 +184,7 @@ namespace Tests
                 Assert.Equal("byte_size=" + new FileInfo(sent).Length, File.ReadAllText(Path.ChangeExtension(sent, ".done")).Trim());
 
                 // The stay is sent once.
-                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                {
-                    DB.CreateCommand("SELECT SurveyUploaded FROM SdReservations WHERE ReservationID=4410");
-                    Assert.True(Convert.ToBoolean(await DB.ExecuteScalar()));
-                }
+                Assert.True(Convert.ToBoolean(await Scalar("SELECT SurveyUploaded FROM SdReservations WHERE ReservationID=4410")));
             }
             finally
             {

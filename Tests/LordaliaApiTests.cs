@@ -76,23 +76,13 @@ namespace Tests
 
         private string ApiKey => mFactory.Services.GetRequiredService<IConfiguration>()["MySettings:ApiKey"];
 
-        private static void AddRow(string pSQL, params (string Name, DbType Type, object Value)[] pValues)
-        {
-            using (IDatabase db = DatabaseHandler.GetDatabaseHandler())
-            {
-                db.CreateCommand(pSQL);
-                foreach (var value in pValues) db.AddParameter(value.Name, value.Type, value.Value);
-                db.ExecuteNonQuery().GetAwaiter().GetResult();
-            }
-        }
-
         /// <summary>
         /// An active session of pVenueID, whose property server is the loopback one.
         /// </summary>
         private void AddSession(string pToken, int pVenueID, string pRole)
         {
-            AddRow("INSERT INTO LoginSessions (SessionToken, SessionLordaliaUserID, SessionLordaliaVenueID, Role, SessionStatus, SessionDateTime) VALUES (@Token, 1, @VenueID, @Role, 1, @Date)",
-                   ("@Token", DbType.String, pToken), ("@VenueID", DbType.Int32, pVenueID), ("@Role", DbType.String, pRole), ("@Date", DbType.DateTime, DateTime.Now));
+            Run("INSERT INTO LoginSessions (SessionToken, SessionLordaliaUserID, SessionLordaliaVenueID, Role, SessionStatus, SessionDateTime) VALUES (@Token, 1, @VenueID, @Role, 1, @Date)",
+                pToken, pVenueID, pRole, DateTime.Now).Wait();
             MemoryCacher.Add($"url_{pVenueID}", new DatabaseConfigManager { ApiPath = mPropertyServerUrl });
         }
 
@@ -166,10 +156,10 @@ namespace Tests
         }
 
         [Fact]
-        public void GetUrlsTriesCacheDevelopmentMachineHostedDatabaseThenRegistry()
+        public async Task GetUrlsTriesCacheDevelopmentMachineHostedDatabaseThenRegistry()
         {
             IDatabaseConfigManagerBuilder builder = mFactory.Services.GetRequiredService<IDatabaseConfigManagerBuilder>();
-            AddRow("INSERT INTO DatabaseConfig (CompanyCode, apiValue, apiName, keyValue) VALUES (@Code, @Url, 'api', 'key')", ("@Code", DbType.Int32, 601), ("@Url", DbType.String, "http://127.0.0.1:1/hosted/"));
+            await Run("INSERT INTO DatabaseConfig (CompanyCode, apiValue, apiName, keyValue) VALUES (@Code, @Url, 'api', 'key')", 601, "http://127.0.0.1:1/hosted/");
             try
             {
                 Environment.SetEnvironmentVariable("LORDALIA_DEVELOPMENT_PC", "1");

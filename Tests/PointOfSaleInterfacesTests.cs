@@ -26,23 +26,13 @@ namespace Tests
     /// device and the reservation service on the web services stand-in, the Malawi device's
     /// rules, and the NightsBridge POS API's stand-in.
     /// </summary>
-    public class PointOfSaleInterfacesTests : IClassFixture<WebServicesTests.Services>
+    public class PointOfSaleInterfacesTests : ServerTests<WebServicesTests.Services>
     {
-        private readonly WebServicesTests.Services mServices;
         private readonly string mStandIn;
 
-        public PointOfSaleInterfacesTests(WebServicesTests.Services pServices)
+        public PointOfSaleInterfacesTests(WebServicesTests.Services pServices) : base(pServices)
         {
-            mServices = pServices;
             mStandIn = pServices.StandIn.Urls.First();
-            IConfiguration settings = pServices.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
-            CommunicationWrapper.Configure(settings.GetSection("WebServices").GetChildren().ToDictionary(pSetting => pSetting.Key, pSetting => pSetting.Value));
-        }
-
-        private static Task execute(string pSQL, params object[] pValues)
-        {
-            return PointOfSaleTests.execute(pSQL, pValues);
         }
 
         private async Task<HttpStatusCode> keptStatus(string pRoute)
@@ -55,11 +45,11 @@ namespace Tests
         public async Task TheVFMSDeviceGetsTheServicesCheckInsAndCheckOutsAtTheVenuesESDAddress()
         {
             Uri device = new Uri(mStandIn);
-            await execute("INSERT INTO SdVenues (VenueID,ESDHostName,ESDPort) VALUES (6100,@P0,@P1)", device.Host, device.Port.ToString());
+            await Run("INSERT INTO SdVenues (VenueID,ESDHostName,ESDPort) VALUES (6100,@P0,@P1)", device.Host, device.Port.ToString());
             SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 6100 };
             try
             {
-                using HttpClient client = mServices.CreateClient();
+                using HttpClient client = mFactory.CreateClient();
                 string path = WEBAPI.Program.PathBase + "/";
                 StringContent json(object pBody) => new StringContent(JsonConvert.SerializeObject(pBody), Encoding.UTF8, "application/json");
 
@@ -89,9 +79,9 @@ namespace Tests
         public async Task TheReservationServiceResetsTheAvailabilityOfTheRoomsOfCurrentReservations()
         {
             DateTime today = Infrastructure.Common.Utilities.Methods.GetCurrentDate().Date;
-            await execute("INSERT INTO SdReservations (ReservationID,ProductID,IsActive,DateArrival,DateDepart) VALUES (6201,6211,@P0,@P1,@P2)", true, today.AddDays(-1), today.AddDays(2));
-            await execute("INSERT INTO SdReservations (ReservationID,ProductID,IsActive,DateArrival,DateDepart) VALUES (6202,6212,@P0,@P1,@P2)", true, today.AddDays(-5), today.AddDays(-2));
-            await execute("INSERT INTO SdReservations (ReservationID,ProductID,IsActive,DateArrival,DateDepart) VALUES (6203,6213,@P0,@P1,@P2)", true, today.AddDays(-2), today.AddDays(-1));
+            await Run("INSERT INTO SdReservations (ReservationID,ProductID,IsActive,DateArrival,DateDepart) VALUES (6201,6211,@P0,@P1,@P2)", true, today.AddDays(-1), today.AddDays(2));
+            await Run("INSERT INTO SdReservations (ReservationID,ProductID,IsActive,DateArrival,DateDepart) VALUES (6202,6212,@P0,@P1,@P2)", true, today.AddDays(-5), today.AddDays(-2));
+            await Run("INSERT INTO SdReservations (ReservationID,ProductID,IsActive,DateArrival,DateDepart) VALUES (6203,6213,@P0,@P1,@P2)", true, today.AddDays(-2), today.AddDays(-1));
             SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 62 };
             try
             {
@@ -115,12 +105,12 @@ namespace Tests
         [Fact]
         public async Task ATaxZeroBuyerOfTheMalawiDeviceIsChargedNoLevies()
         {
-            await execute("INSERT INTO SdlProducts (ProductID,Name,Price,ProductTypeID) VALUES (6300,'Room 6300',1000,1)");
-            await execute("INSERT INTO SdlLevies (LevyID,Name,Amount,AmountType,AccomOnly,IsActive) VALUES (6310,'Tourism levy 6310',10,0,0,1)");
-            await execute("INSERT INTO SxRateNameLevy (RateNameID,LevyID,LevyRateType) VALUES (6320,6310,@P0)", (int)Infrastructure.Common.Enums.LevyRateTypes.Levy);
-            await execute("INSERT INTO SdAccounts (AccountID,Name,BuyerInvoiceType) VALUES (6330,'Embassy 6330',2)");
-            await execute("INSERT INTO SdContacts (ContactID,FirstName,BuyerInvoiceType) VALUES (6340,'Normal 6340',1)");
-            await execute("INSERT INTO SdReservations (ReservationID,ContactID,Agent_AccountID) VALUES (6350,6340,6330)");
+            await Run("INSERT INTO SdlProducts (ProductID,Name,Price,ProductTypeID) VALUES (6300,'Room 6300',1000,1)");
+            await Run("INSERT INTO SdlLevies (LevyID,Name,Amount,AmountType,AccomOnly,IsActive) VALUES (6310,'Tourism levy 6310',10,0,0,1)");
+            await Run("INSERT INTO SxRateNameLevy (RateNameID,LevyID,LevyRateType) VALUES (6320,6310,@P0)", (int)Infrastructure.Common.Enums.LevyRateTypes.Levy);
+            await Run("INSERT INTO SdAccounts (AccountID,Name,BuyerInvoiceType) VALUES (6330,'Embassy 6330',2)");
+            await Run("INSERT INTO SdContacts (ContactID,FirstName,BuyerInvoiceType) VALUES (6340,'Normal 6340',1)");
+            await Run("INSERT INTO SdReservations (ReservationID,ContactID,Agent_AccountID) VALUES (6350,6340,6330)");
             SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 63 };
             try
             {
@@ -153,10 +143,10 @@ namespace Tests
             try
             {
                 PosApi.AddHouseGuest("BB6400", new HouseGuest { BookingID = 6401, AccountID = 6402, RoomID = 6403, RoomName = "Room 3", ArrivalDate = DateTime.Today.AddDays(-1), DepartureDate = DateTime.Today.AddDays(2), Clients = new List<Client>() });
-                await execute("INSERT INTO SdlProducts (ProductID,Name,Price) VALUES (6410,'Wine 6410',180)");
+                await Run("INSERT INTO SdlProducts (ProductID,Name,Price) VALUES (6410,'Wine 6410',180)");
                 SdhPosTabModel tab = await SdhPosTab.Save(new SdhPosTabModel { Name = "Table 64", OpenTerminalID = 64, HeldByUserID = 7 });
-                await execute("INSERT INTO SdTransactions (TransactionID,PosTabID,ProductID,Quantity,UnitPrice,Amount,Comments,UserID) VALUES (6420,@P0,6410,2,90,180,'Wine',7)", tab.PosTabID);
-                await execute("INSERT INTO SdTransactions (TransactionID,PosTabID,PaymentTypeID,UnitPrice,Amount,Comments,UserID) VALUES (6421,@P0,1,-50,-50,'Cash',7)", tab.PosTabID);
+                await Run("INSERT INTO SdTransactions (TransactionID,PosTabID,ProductID,Quantity,UnitPrice,Amount,Comments,UserID) VALUES (6420,@P0,6410,2,90,180,'Wine',7)", tab.PosTabID);
+                await Run("INSERT INTO SdTransactions (TransactionID,PosTabID,PaymentTypeID,UnitPrice,Amount,Comments,UserID) VALUES (6421,@P0,1,-50,-50,'Cash',7)", tab.PosTabID);
                 // The venue's products as its cache holds them.
                 SdlCache.Products = new List<SdhProductModel> { new SdhProductModel { ProductID = 6410, Name = "Wine 6410" } };
 

@@ -21,38 +21,10 @@ namespace Tests
     /// The point of sale: tabs, terminals, the slip queue and the printing service's pass over it,
     /// on the property server's database.
     /// </summary>
-    public class PointOfSaleTests : IClassFixture<DatabaseTests.PropertyServer>
+    public class PointOfSaleTests : ServerTests<DatabaseTests.PropertyServer>
     {
-        private readonly DatabaseTests.PropertyServer mFactory;
-
-        public PointOfSaleTests(DatabaseTests.PropertyServer pFactory)
+        public PointOfSaleTests(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
-            mFactory = pFactory;
-            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
-        }
-
-        internal static async Task execute(string pSQL, params object[] pValues)
-        {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pSQL);
-                for (int i = 0; i < pValues.Length; i++)
-                {
-                    DB.AddParameter("@P" + i, pValues[i] is string ? DbType.String : pValues[i] is decimal ? DbType.Decimal : pValues[i] is DateTime ? DbType.DateTime : pValues[i] is bool ? DbType.Boolean : DbType.Int32, pValues[i]);
-                }
-                await DB.ExecuteNonQuery();
-            }
-        }
-
-        private static async Task<object> scalar(string pSQL, int pID)
-        {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pSQL);
-                DB.AddParameter("@P0", DbType.Int32, pID);
-                return await DB.ExecuteScalar();
-            }
         }
 
         /// <summary>
@@ -60,14 +32,14 @@ namespace Tests
         /// </summary>
         private static async Task<SdhPosTabModel> makeTab(int pTerminalNo, string pName, int pFirstTransactionID)
         {
-            await execute("INSERT INTO SdPOSTerminals (TerminalNo,Description,RevGroup,Printer) VALUES (@P0,@P1,'2',@P2)", pTerminalNo, "Bar " + pTerminalNo, "Bar printer " + pTerminalNo);
-            await execute("INSERT INTO SdlProducts (ProductID,Name,Price) VALUES (@P0,@P1,@P2)", pFirstTransactionID, "Lager " + pFirstTransactionID, 30m);
-            await execute("INSERT INTO SdlProducts (ProductID,Name,Price) VALUES (@P0,@P1,@P2)", pFirstTransactionID + 1, "Burger " + pFirstTransactionID, 95.5m);
-            await execute("INSERT INTO SdlPaymentTypes (PaymentTypeID,Name) VALUES (@P0,@P1)", pFirstTransactionID, "Cash " + pFirstTransactionID);
+            await Run("INSERT INTO SdPOSTerminals (TerminalNo,Description,RevGroup,Printer) VALUES (@P0,@P1,'2',@P2)", pTerminalNo, "Bar " + pTerminalNo, "Bar printer " + pTerminalNo);
+            await Run("INSERT INTO SdlProducts (ProductID,Name,Price) VALUES (@P0,@P1,@P2)", pFirstTransactionID, "Lager " + pFirstTransactionID, 30m);
+            await Run("INSERT INTO SdlProducts (ProductID,Name,Price) VALUES (@P0,@P1,@P2)", pFirstTransactionID + 1, "Burger " + pFirstTransactionID, 95.5m);
+            await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID,Name) VALUES (@P0,@P1)", pFirstTransactionID, "Cash " + pFirstTransactionID);
             SdhPosTabModel tab = await SdhPosTab.Save(new SdhPosTabModel { Name = pName, OpenTerminalID = pTerminalNo, HeldByUserID = 7 });
-            await execute("INSERT INTO SdTransactions (TransactionID,PosTabID,ProductID,Quantity,Amount,TerminalID,UserID) VALUES (@P0,@P1,@P2,2,60,@P3,7)", pFirstTransactionID, tab.PosTabID, pFirstTransactionID, pTerminalNo);
-            await execute("INSERT INTO SdTransactions (TransactionID,PosTabID,ProductID,Quantity,Amount,TerminalID,UserID) VALUES (@P0,@P1,@P2,1,95.5,@P3,7)", pFirstTransactionID + 1, tab.PosTabID, pFirstTransactionID + 1, pTerminalNo);
-            await execute("INSERT INTO SdTransactions (TransactionID,PosTabID,PaymentTypeID,Amount,TerminalID,UserID) VALUES (@P0,@P1,@P2,-50,@P3,7)", pFirstTransactionID + 2, tab.PosTabID, pFirstTransactionID, pTerminalNo);
+            await Run("INSERT INTO SdTransactions (TransactionID,PosTabID,ProductID,Quantity,Amount,TerminalID,UserID) VALUES (@P0,@P1,@P2,2,60,@P3,7)", pFirstTransactionID, tab.PosTabID, pFirstTransactionID, pTerminalNo);
+            await Run("INSERT INTO SdTransactions (TransactionID,PosTabID,ProductID,Quantity,Amount,TerminalID,UserID) VALUES (@P0,@P1,@P2,1,95.5,@P3,7)", pFirstTransactionID + 1, tab.PosTabID, pFirstTransactionID + 1, pTerminalNo);
+            await Run("INSERT INTO SdTransactions (TransactionID,PosTabID,PaymentTypeID,Amount,TerminalID,UserID) VALUES (@P0,@P1,@P2,-50,@P3,7)", pFirstTransactionID + 2, tab.PosTabID, pFirstTransactionID, pTerminalNo);
             return tab;
         }
 
@@ -79,7 +51,7 @@ namespace Tests
             Assert.Equal("Bar printer 41", terminal.Printer);
 
             await new DocketSlip().PrintDocket(new List<SdhTransactionModel> { new SdhTransactionModel { TransactionID = 4100, PosTabID = tab.PosTabID } }, terminal, tab.Name, false, "Sam", "", -1, 1);
-            int queueID = Convert.ToInt32(await scalar("SELECT QueueID FROM SlipQueue WHERE PosTabID = @P0", tab.PosTabID));
+            int queueID = Convert.ToInt32(await Scalar("SELECT QueueID FROM SlipQueue WHERE PosTabID = @P0", tab.PosTabID));
 
             // The docket as the service gets it: the tab's lines and what is still due.
             DocketConstructionData docket = (await SlipQueueController.GetFormattedDocketSlipsToPrint()).Single(D => D.SlipQueueID == queueID);
@@ -94,7 +66,7 @@ namespace Tests
             UpdateQueueModel result = (await PrintingService.Program.PrintQueue(PrintingService.Program.InstalledPrinters(M => { }), false)).Single(R => R.QueueID == queueID);
             Assert.False(result.Printed);
             Assert.False(string.IsNullOrEmpty(result.FailureReason));
-            Assert.Equal(result.FailureReason, Convert.ToString(await scalar("SELECT FailureReason FROM SlipQueue WHERE QueueID = @P0", queueID)));
+            Assert.Equal(result.FailureReason, Convert.ToString(await Scalar("SELECT FailureReason FROM SlipQueue WHERE QueueID = @P0", queueID)));
         }
 
         [Fact]
@@ -106,16 +78,16 @@ namespace Tests
 
             Assert.True(await SlipQueueController.UpdatePOSPrinterQueue(new List<UpdateQueueModel> { new UpdateQueueModel { QueueID = docket.SlipQueueID, Printed = true, DocketData = docket } }));
 
-            Assert.Equal(0, Convert.ToInt32(await scalar("SELECT COUNT(*) FROM SlipQueue WHERE QueueID = @P0", docket.SlipQueueID)));
-            Assert.Equal(1, Convert.ToInt32(await scalar("SELECT DocketPrintCount FROM SdPosTabs WHERE POSTabID = @P0", tab.PosTabID)));
-            Assert.Equal(105.5m, Convert.ToDecimal(await scalar("SELECT BalanceDue FROM SdPosTabDocketPrints WHERE PosTabID = @P0", tab.PosTabID)));
+            Assert.Equal(0, Convert.ToInt32(await Scalar("SELECT COUNT(*) FROM SlipQueue WHERE QueueID = @P0", docket.SlipQueueID)));
+            Assert.Equal(1, Convert.ToInt32(await Scalar("SELECT DocketPrintCount FROM SdPosTabs WHERE POSTabID = @P0", tab.PosTabID)));
+            Assert.Equal(105.5m, Convert.ToDecimal(await Scalar("SELECT BalanceDue FROM SdPosTabDocketPrints WHERE PosTabID = @P0", tab.PosTabID)));
         }
 
         [Fact]
         public async Task OrderAndPayoutSlipsListTheirTransactionsForTheTerminalsPrinter()
         {
             SdhPosTabModel tab = await makeTab(43, "Table 43", 4300);
-            await execute("INSERT INTO SdTransactions (TransactionID,PayoutReason,Amount,TerminalID,UserID) VALUES (4310,'Ice delivery',-120,43,7)");
+            await Run("INSERT INTO SdTransactions (TransactionID,PayoutReason,Amount,TerminalID,UserID) VALUES (4310,'Ice delivery',-120,43,7)");
 
             List<SlipConstructorData> order = SlipOrderController.GetSlips(new Infrastructure.Common.Models.PrintingModel.OrderPrintModel { PosTabID = tab.PosTabID, UserID = 7, POSTerminalID = 43, TransactionIDs = new List<int> { 4301 } },
                 new List<string> { "BAR PRINTER 43" }, out bool kitchen, out bool locally);
@@ -136,9 +108,9 @@ namespace Tests
         public async Task CashupSlipsTotalTheirPaymentTypes()
         {
             await makeTab(47, "Table 47", 4700);
-            await execute("INSERT INTO SdlPaymentTypes (PaymentTypeID,Name) VALUES (4710,'Card 4700')");
-            await execute("INSERT INTO SdTransactions (TransactionID,PaymentTypeID,Amount,TerminalID,UserID) VALUES (4710,4710,-30,47,8)");
-            await execute("UPDATE SdTransactions SET CashUpNumber = 470 WHERE TransactionID IN (4700,4701,4702,4710)");
+            await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID,Name) VALUES (4710,'Card 4700')");
+            await Run("INSERT INTO SdTransactions (TransactionID,PaymentTypeID,Amount,TerminalID,UserID) VALUES (4710,4710,-30,47,8)");
+            await Run("UPDATE SdTransactions SET CashUpNumber = 470 WHERE TransactionID IN (4700,4701,4702,4710)");
 
             SlipConstructorData slip = Assert.Single(await SlipCashupController.GetSlips(new Infrastructure.Common.Models.PrintingModel.CashupPrintingModel { CashupIDs = new List<int> { 470 }, POSTerminalID = 47 }, false));
             Assert.Contains("Cash 4700", slip.PrintText);
@@ -165,7 +137,7 @@ namespace Tests
             Assert.Equal("true", await client.GetStringAsync(path + "UserHasCashupForDifferentRevenue?pRevenueID=3&pUserID=7"));
             Assert.Equal("false", await client.GetStringAsync(path + "UserHasCashupForDifferentRevenue?pRevenueID=2&pUserID=7"));
 
-            await execute("UPDATE SdTransactions SET CashUpNumber = 5 WHERE UserID = 7");
+            await Run("UPDATE SdTransactions SET CashUpNumber = 5 WHERE UserID = 7");
             Assert.Equal("false", await client.GetStringAsync(path + "AnyOutstandingPOSCashups?pUserID=7"));
             Assert.Equal("4401", await client.GetStringAsync(path + "GetProductIDFromPOSTransaction?pTranID=4401"));
         }
@@ -187,14 +159,14 @@ namespace Tests
         [Fact]
         public async Task OnlineOrderingTakesTheTerminalsProductsAtTheRateAndTheirCategories()
         {
-            await execute("INSERT INTO SdlProductTypes (ProductTypeID,Name) VALUES (4500,'Mains')");
-            await execute("INSERT INTO SdlSubCategories (SubCategoryID,Name) VALUES (4501,'Grills')");
-            await execute("INSERT INTO SdlProducts (ProductID,Name,Price,IsActive,ProductTypeID,SubCategoryID) VALUES (4500,'Steak',150,1,4500,4501)");
-            await execute("INSERT INTO SdlProducts (ProductID,Name,Price,IsActive,ProductTypeID) VALUES (4502,'Ribs',120,1,4500)");
-            await execute("INSERT INTO SdlProducts (ProductID,Name,Price,IsActive,ProductTypeID) VALUES (4503,'Old dish',99,0,4500)");
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID,Name) VALUES (4500,'Mains')");
+            await Run("INSERT INTO SdlSubCategories (SubCategoryID,Name) VALUES (4501,'Grills')");
+            await Run("INSERT INTO SdlProducts (ProductID,Name,Price,IsActive,ProductTypeID,SubCategoryID) VALUES (4500,'Steak',150,1,4500,4501)");
+            await Run("INSERT INTO SdlProducts (ProductID,Name,Price,IsActive,ProductTypeID) VALUES (4502,'Ribs',120,1,4500)");
+            await Run("INSERT INTO SdlProducts (ProductID,Name,Price,IsActive,ProductTypeID) VALUES (4503,'Old dish',99,0,4500)");
             DateTime today = Infrastructure.Common.Utilities.Methods.GetCurrentDate();
-            await execute("INSERT INTO SdMonthRates (ProductID,RateNameID,MonthVal,YearVal,Unit,IsActive) VALUES (4502,45,@P0,@P1,'135',1)", today.Month, today.Year);
-            await execute("INSERT INTO OnlineOrderingSetup (OnlineOrderingSetupID,TerminalID,RateNameID,IsActive) VALUES (1,45,45,1)");
+            await Run("INSERT INTO SdMonthRates (ProductID,RateNameID,MonthVal,YearVal,Unit,IsActive) VALUES (4502,45,@P0,@P1,'135',1)", today.Month, today.Year);
+            await Run("INSERT INTO OnlineOrderingSetup (OnlineOrderingSetupID,TerminalID,RateNameID,IsActive) VALUES (1,45,45,1)");
 
             using HttpClient client = mFactory.CreateClient();
             string path = WEBAPI.Program.PathBase + "/";
@@ -232,9 +204,9 @@ namespace Tests
         [Fact]
         public async Task AStandalonePosDownloadsTheUsersAndTheCountriesWithTheirDivisions()
         {
-            await execute("INSERT INTO SlCountries (CountryID,Name) VALUES (4801,'Malawi 48'),(4802,'Zambia 48')");
-            await execute("INSERT INTO GarletorProvinces (ProvinceID,Name,CountryID) VALUES (4811,'Central 48',4801),(4812,'Southern 48',4801)");
-            await execute("INSERT INTO SdUsers (UserID,FirstName,LastName,Username,IsActive) VALUES (4820,'Grace','Banda 48','grace48',1),(4821,'Old','User 48','old48',0)");
+            await Run("INSERT INTO SlCountries (CountryID,Name) VALUES (4801,'Malawi 48'),(4802,'Zambia 48')");
+            await Run("INSERT INTO GarletorProvinces (ProvinceID,Name,CountryID) VALUES (4811,'Central 48',4801),(4812,'Southern 48',4801)");
+            await Run("INSERT INTO SdUsers (UserID,FirstName,LastName,Username,IsActive) VALUES (4820,'Grace','Banda 48','grace48',1),(4821,'Old','User 48','old48',0)");
             SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 48 };
             try
             {
@@ -274,7 +246,7 @@ namespace Tests
         [Fact]
         public async Task AReasonIsFoundInTheTableAndFieldNamed()
         {
-            await execute("INSERT INTO SdlReservationReasons (ReservationReasonID,Description) VALUES (5001,'Flight delayed 50')");
+            await Run("INSERT INTO SdlReservationReasons (ReservationReasonID,Description) VALUES (5001,'Flight delayed 50')");
             using HttpClient client = mFactory.CreateClient();
             string path = WEBAPI.Program.PathBase + "/CheckReasonExists?pTableName=SdlReservationReasons&pFieldName=Description&pReason=";
             Assert.Equal("true", await client.GetStringAsync(path + "Flight%20delayed%2050"));

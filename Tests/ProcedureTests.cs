@@ -22,53 +22,10 @@ namespace Tests
     /// The stored procedures of Database/Schema.sql, run from the jobs that call them, on rows
     /// made up for each call.
     /// </summary>
-    public class ProcedureTests : IClassFixture<DatabaseTests.PropertyServer>
+    public class ProcedureTests : ServerTests<DatabaseTests.PropertyServer>
     {
-        private readonly DatabaseTests.PropertyServer mFactory;
-
-        public ProcedureTests(DatabaseTests.PropertyServer pFactory)
+        public ProcedureTests(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
-            mFactory = pFactory;
-            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
-        }
-
-        private static async Task Run(string pSql, params object[] pValues)
-        {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pSql);
-                for (int i = 0; i < pValues.Length; i++)
-                {
-                    DB.AddParameter("@p" + i, pValues[i] is DateTime ? DbType.DateTime : pValues[i] is decimal ? DbType.Decimal : pValues[i] is string ? DbType.String : DbType.Int32, pValues[i]);
-                }
-                await DB.ExecuteNonQuery();
-            }
-        }
-
-        private static async Task<List<object[]>> Rows(string pSql)
-        {
-            List<object[]> rows = new List<object[]>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pSql);
-                using (DbDataReader reader = await DB.ExecuteReader())
-                {
-                    while (await reader.ReadAsync())
-                    {
-                        object[] values = new object[reader.FieldCount];
-                        reader.GetValues(values);
-                        rows.Add(values);
-                    }
-                }
-            }
-            return rows;
-        }
-
-        private async Task<string> Get(string pRoute)
-        {
-            using HttpClient client = mFactory.CreateClient();
-            return await client.GetStringAsync(WEBAPI.Program.PathBase + "/" + pRoute);
         }
 
         [Fact]
@@ -77,9 +34,9 @@ namespace Tests
             await Run("INSERT INTO SdlProducts (ProductID, Name) VALUES (501, 'Room')");
             await Run("INSERT INTO SdMonthRates (ProductID, RateNameID, YearVal, MonthVal, Unit, IsActive) VALUES (501, 2, 2026, 1, NULL, NULL), (501, 2, 2026, 2, 850, 1), (599, 2, 2026, 1, 300, 1)");
 
-            await Get("CheckRates");
+            await Call("CheckRates");
 
-            List<object[]> rates = await Rows("SELECT ProductID, MonthVal, Unit, IsActive FROM SdMonthRates WHERE ProductID IN (501, 599) ORDER BY MonthVal");
+            List<object[]> rates = await Select("SELECT ProductID, MonthVal, Unit, IsActive FROM SdMonthRates WHERE ProductID IN (501, 599) ORDER BY MonthVal");
             Assert.Equal(2, rates.Count);
             Assert.All(rates, r => Assert.Equal(501, r[0]));
             Assert.Equal("0", Convert.ToString(rates[0][2]));
@@ -95,11 +52,11 @@ namespace Tests
             await Run("INSERT INTO SdMonthRates (ProductID, RateNameID, YearVal, MonthVal, Unit) VALUES (623, 2, 2026, 1, 90)");
             await Run("INSERT INTO SdTransactions (TransactionID, ProductID, Amount) VALUES (NEXT VALUE FOR Seq_SdTransactions, 622, 35)");
 
-            await Get("SetDataSetStoredProcedure1?pName=DeleteProducts");
+            await Call("SetDataSetStoredProcedure1?pName=DeleteProducts");
 
-            List<object[]> products = await Rows("SELECT ProductID FROM SdlProducts WHERE ProductID IN (621, 622, 623) ORDER BY ProductID");
+            List<object[]> products = await Select("SELECT ProductID FROM SdlProducts WHERE ProductID IN (621, 622, 623) ORDER BY ProductID");
             Assert.Equal(new object[] { 621, 622 }, products.ConvertAll(p => p[0]));
-            Assert.Empty(await Rows("SELECT 1 FROM SdMonthRates WHERE ProductID = 623"));
+            Assert.Empty(await Select("SELECT 1 FROM SdMonthRates WHERE ProductID = 623"));
         }
     
         /// <summary>
@@ -152,7 +109,7 @@ namespace Tests
 
             await GarletorMonthEnds.UpdateReconBalances(701, 1000m, true);
 
-            List<object[]> recons = await Rows("SELECT SalesReconID, OpeningBalance, ClosingBalance, DepositLedger_Closing, InHouseLedger_Closing, DebtorLedger_Opening, DebtorLedger_Closing FROM SdSalesRecon WHERE SalesReconID IN (701, 702) ORDER BY SalesReconID");
+            List<object[]> recons = await Select("SELECT SalesReconID, OpeningBalance, ClosingBalance, DepositLedger_Closing, InHouseLedger_Closing, DebtorLedger_Opening, DebtorLedger_Closing FROM SdSalesRecon WHERE SalesReconID IN (701, 702) ORDER BY SalesReconID");
             Assert.Equal(new object[] { 701, 1000m, 500m, -500m, 0m, 0m, 0m }, recons[0]);
             Assert.Equal(new object[] { 702, 500m, 1400m, -200m, 300m, 0m, 300m }, recons[1]);
         }
@@ -197,7 +154,7 @@ namespace Tests
             await Run("DELETE FROM SdlGLCodes WHERE PaymentTypeID = 731");
             await Run("INSERT INTO SdlGLCodes (PaymentTypeID, GLAccount, GLAccountDescription) VALUES (731, '8400', 'Cash on hand')");
 
-            AccountingExportStruct summary = JsonConvert.DeserializeObject<AccountingExportStruct>(await Get("GetAcountingSummaryData?pType=4&pReconID=702"));
+            AccountingExportStruct summary = JsonConvert.DeserializeObject<AccountingExportStruct>(await Call("GetAcountingSummaryData?pType=4&pReconID=702"));
 
             List<AccountingTransStruct> trans = summary.Transactions.FindAll(t => t.TransactionID >= 711 && t.TransactionID <= 714);
             Assert.Equal(new[] { 711, 712, 713, 714 }, trans.ConvertAll(t => t.TransactionID));
@@ -220,11 +177,11 @@ namespace Tests
 
             Assert.True(await SdlAccountingExports.Close(new DateTime(2026, 6, 30, 23, 0, 0), 7));
 
-            List<object[]> lines = await Rows("SELECT X.TransactionID, I.ReservationID, I.IssueDate, I.Pastel_ExportID, I.Comments FROM SxInvoiceTransaction X INNER JOIN SdInvoices I ON I.InvoiceID = X.InvoiceID WHERE X.TransactionID BETWEEN 741 AND 745 ORDER BY X.TransactionID");
+            List<object[]> lines = await Select("SELECT X.TransactionID, I.ReservationID, I.IssueDate, I.Pastel_ExportID, I.Comments FROM SxInvoiceTransaction X INNER JOIN SdInvoices I ON I.InvoiceID = X.InvoiceID WHERE X.TransactionID BETWEEN 741 AND 745 ORDER BY X.TransactionID");
             Assert.Equal(new object[] { 741, 742 }, lines.ConvertAll(l => l[0]));
             Assert.Equal(new object[] { 752, new DateTime(2026, 6, 3), "Folio 752" }, new[] { lines[0][1], lines[0][2], lines[0][4] });
             Assert.Equal(new object[] { 751, new DateTime(2026, 6, 2), "Folio 751" }, new[] { lines[1][1], lines[1][2], lines[1][4] });
-            object exportID = (await Rows("SELECT MAX(AccountingExportID) FROM SdlAccountingExports"))[0][0];
+            object exportID = (await Select("SELECT MAX(AccountingExportID) FROM SdlAccountingExports"))[0][0];
             Assert.All(lines, l => Assert.Equal(Convert.ToInt32(exportID), Convert.ToInt32(l[3])));
         }
 
@@ -242,13 +199,13 @@ namespace Tests
                 + "(774, 762, 791, 500, '2031-01-20', 767), (775, 763, 791, 300, '2031-01-25', NULL)");
             SdlCache.RateNames = null;
 
-            Dictionary<string, List<string>> rows = ReportRows(await Get("IncomePercentageByRateReport?pStartDate=2031-01-01&pAccountID=0"));
+            Dictionary<string, List<string>> rows = ReportRows(await Call("IncomePercentageByRateReport?pStartDate=2031-01-01&pAccountID=0"));
             Assert.Equal(new[] { "60.0%", "0.0%", "100.0%" }, new[] { rows["Rack"][1], rows["Rack"][2], rows["Rack"][3] });
             Assert.Equal("25.0%", rows["Special"][1]);
             Assert.Equal("15.0%", rows["Inactive"][1]);
             Assert.False(rows.ContainsKey("Old"));
 
-            rows = ReportRows(await Get("IncomePercentageByRateReport?pStartDate=2031-01-01&pAccountID=767"));
+            rows = ReportRows(await Call("IncomePercentageByRateReport?pStartDate=2031-01-01&pAccountID=767"));
             Assert.Equal(new[] { "0.0%", "100.0%" }, new[] { rows["Rack"][1], rows["Special"][1] });
         }
 
@@ -273,14 +230,14 @@ namespace Tests
             await Run("INSERT INTO SdlIssuedStock (ProductID, DateIssued) VALUES (821, @p0), (822, @p1)", new DateTime(2020, 2, 20), new DateTime(2020, 3, 5));
             await Run("INSERT INTO SdlStockTake (ProductID, StockTakeDateTime) VALUES (821, @p0), (822, @p1)", new DateTime(2020, 2, 20), new DateTime(2020, 3, 5));
 
-            Assert.Equal("true", await Get("ClearHistory?pHistoryDate=2020-03-01T15:00:00&pActiveUserID=5"));
-            Assert.Equal("true", await Get("ClearStockHistory?pHistoryDate=2020-03-01T15:00:00&pActiveUserID=5"));
+            Assert.Equal("true", await Call("ClearHistory?pHistoryDate=2020-03-01T15:00:00&pActiveUserID=5"));
+            Assert.Equal("true", await Call("ClearStockHistory?pHistoryDate=2020-03-01T15:00:00&pActiveUserID=5"));
 
-            Assert.Equal(new object[] { 802 }, (await Rows("SELECT TransactionID FROM SdTransactions WHERE TransactionID IN (801, 802)")).ConvertAll(r => r[0]));
-            Assert.Equal(new object[] { 812 }, (await Rows("SELECT ReservationID FROM SdReservations WHERE ReservationID IN (811, 812)")).ConvertAll(r => r[0]));
-            Assert.Equal(new object[] { 822 }, (await Rows("SELECT ProductID FROM SdlIssuedStock WHERE ProductID IN (821, 822)")).ConvertAll(r => r[0]));
-            Assert.Equal(new object[] { 822 }, (await Rows("SELECT ProductID FROM SdlStockTake WHERE ProductID IN (821, 822)")).ConvertAll(r => r[0]));
-            Assert.Equal(2, (await Rows("SELECT 1 FROM SdActivityLog WHERE UserID = 5 AND Description LIKE '%history before%'")).Count);
+            Assert.Equal(new object[] { 802 }, (await Select("SELECT TransactionID FROM SdTransactions WHERE TransactionID IN (801, 802)")).ConvertAll(r => r[0]));
+            Assert.Equal(new object[] { 812 }, (await Select("SELECT ReservationID FROM SdReservations WHERE ReservationID IN (811, 812)")).ConvertAll(r => r[0]));
+            Assert.Equal(new object[] { 822 }, (await Select("SELECT ProductID FROM SdlIssuedStock WHERE ProductID IN (821, 822)")).ConvertAll(r => r[0]));
+            Assert.Equal(new object[] { 822 }, (await Select("SELECT ProductID FROM SdlStockTake WHERE ProductID IN (821, 822)")).ConvertAll(r => r[0]));
+            Assert.Equal(2, (await Select("SELECT 1 FROM SdActivityLog WHERE UserID = 5 AND Description LIKE '%history before%'")).Count);
         }
 
         [Fact]

@@ -19,36 +19,16 @@ namespace Tests
     /// Products, stock, recipes, rates, taxes and levies on rows made up for each test, through
     /// the property server's own Program and the classes that its endpoints call.
     /// </summary>
-    public class ProductsTests : IClassFixture<DatabaseTests.PropertyServer>
+    public class ProductsTests : ServerTests<DatabaseTests.PropertyServer>
     {
-        private readonly DatabaseTests.PropertyServer mFactory;
-
-        public ProductsTests(DatabaseTests.PropertyServer pFactory)
+        public ProductsTests(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
-            mFactory = pFactory;
-            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
-        }
-
-        private static async Task Rows(string pSQL)
-        {
-            using (DatabaseHandlers.DatabaseInterface.IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pSQL);
-                await DB.ExecuteNonQuery();
-            }
-        }
-
-        private async Task<string> Get(string pRoute)
-        {
-            using HttpClient client = mFactory.CreateClient();
-            return await client.GetStringAsync(WEBAPI.Program.PathBase + "/" + pRoute);
         }
 
         [Fact]
         public async Task ProductListTaxesStockAndRecipeThroughTheEndpoints()
         {
-            await Rows("INSERT INTO SdlTaxes (TaxID,Name,Percentage,IsActive) VALUES (101,'VAT',15,1),(102,'Tourism',1,1),(103,'Old',20,0);" +
+            await Run("INSERT INTO SdlTaxes (TaxID,Name,Percentage,IsActive) VALUES (101,'VAT',15,1),(102,'Tourism',1,1),(103,'Old',20,0);" +
                 "INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType) VALUES (110,'Bar',1);" +
                 "INSERT INTO SxProductTypeTax (ProductTypeID,TaxID,IsMainCategory) VALUES (110,101,0),(110,102,0),(110,103,0);" +
                 "INSERT INTO SdlProducts (ProductID,Name,ProductTypeID,Price,CostPrice,IsActive,StockItem,IsRecipe,MeasurementTypeID,SalesQuantity) VALUES " +
@@ -57,14 +37,14 @@ namespace Tests
                 "INSERT INTO SdlRecipeProductsQty (RecipeID,ProductID,Qty,DateFrom) VALUES (122,120,75,'2026-01-01'),(122,121,1,'2026-01-01')");
 
             // The sum of the category's active taxes, and the highest of them.
-            Assert.Equal("16", await Get("GetProductTaxPerc?pProductTypeID=110"));
-            Assert.Equal("15", await Get("GetProductHighestTaxPerc?pProductID=120"));
-            Assert.Equal(3m, decimal.Parse(await Get("GetProductBalanceInAllStorageAreas?pProductID=120"), CultureInfo.InvariantCulture));
+            Assert.Equal("16", await Call("GetProductTaxPerc?pProductTypeID=110"));
+            Assert.Equal("15", await Call("GetProductHighestTaxPerc?pProductID=120"));
+            Assert.Equal(3m, decimal.Parse(await Call("GetProductBalanceInAllStorageAreas?pProductID=120"), CultureInfo.InvariantCulture));
 
-            JArray list = JArray.Parse(await Get("LoadProductsListStruct?pCategoryID=110&pSubCategoryID=-1&pShowSmallerUnits=false&pSearchStr=gin&pIsMainCategory=false"));
+            JArray list = JArray.Parse(await Call("LoadProductsListStruct?pCategoryID=110&pSubCategoryID=-1&pShowSmallerUnits=false&pSearchStr=gin&pIsMainCategory=false"));
             Assert.Equal(new[] { "Gin", "Gin and tonic" }, list.ToObject<List<ProductsList>>().ConvertAll(P => P.Name));
-            Assert.Equal("[120,121]", await Get("GetRecipeProducts?pRecipeID=122&pForDate=2026-06-01"));
-            Assert.Equal("[]", await Get("GetRecipeProducts?pRecipeID=122&pForDate=2025-06-01"));
+            Assert.Equal("[120,121]", await Call("GetRecipeProducts?pRecipeID=122&pForDate=2026-06-01"));
+            Assert.Equal("[]", await Call("GetRecipeProducts?pRecipeID=122&pForDate=2025-06-01"));
 
             // 75 ml of a 750 ml bottle is a tenth of one; the oldest bottles cost 240. The tonic,
             // of which none is in stock, costs its cost price.
@@ -76,7 +56,7 @@ namespace Tests
         [Fact]
         public async Task StockTransferMovesTheOldestUnitsAtTheirCost()
         {
-            await Rows("INSERT INTO SdlProducts (ProductID,Name,CostPrice,IsActive,StockItem) VALUES (130,'Wine',50,1,1);" +
+            await Run("INSERT INTO SdlProducts (ProductID,Name,CostPrice,IsActive,StockItem) VALUES (130,'Wine',50,1,1);" +
                 "INSERT INTO SdlGoodsOnHand (ProductID,StorageAreaID,BalanceAvail,UnitCost,DateTimeReceived) VALUES (130,1,4,60,'2026-01-01'),(130,1,6,70,'2026-02-01')");
 
             Assert.True(await GoodsOnHand.SaveStockTransferInfo(new StockTransferInfo { ProductID = 130, FromStorageAreaID = 1, ToStorageAreaID = 2, Units = 5, UserID = 1 }, new DateTime(2026, 3, 1)));
@@ -100,19 +80,15 @@ namespace Tests
             Assert.True(await StockClose.GetLastStockCloseDate() < new DateTime(2000, 1, 1));
             await StockClose.CloseStock(1, 7);
             Assert.True(await StockClose.GetLastStockCloseDate() > new DateTime(2000, 1, 1));
-            using (DatabaseHandlers.DatabaseInterface.IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT SUM(CostValue) FROM SdClosingStock WHERE ProductID=130 AND DayEndID=7 AND StorageAreaID=1");
-                Assert.Equal(350m, Convert.ToDecimal(await DB.ExecuteScalar()));
-            }
+            Assert.Equal(350m, Convert.ToDecimal(await Scalar("SELECT SUM(CostValue) FROM SdClosingStock WHERE ProductID=130 AND DayEndID=7 AND StorageAreaID=1")));
         }
 
         [Fact]
-        public void TaxIsTakenOutOfAnInclusiveAmountAndTheLongStayRuleAppliesToLongAccommodationStays()
+        public async Task TaxIsTakenOutOfAnInclusiveAmountAndTheLongStayRuleAppliesToLongAccommodationStays()
         {
-            Rows("INSERT INTO SdlTaxes (TaxID,Name,Percentage,IsActive,RuleActive,RulePercentage,ESDTaxCategoryCode) VALUES (201,'VAT',15,1,1,9,'A'),(202,'Off',15,0,0,0,NULL);" +
+            await Run("INSERT INTO SdlTaxes (TaxID,Name,Percentage,IsActive,RuleActive,RulePercentage,ESDTaxCategoryCode) VALUES (201,'VAT',15,1,1,9,'A'),(202,'Off',15,0,0,0,NULL);" +
                 "INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType) VALUES (210,'Rooms',0),(211,'Bar',1);" +
-                "INSERT INTO SdlProducts (ProductID,Name,ProductTypeID) VALUES (220,'Room',210),(221,'Beer',211)").Wait();
+                "INSERT INTO SdlProducts (ProductID,Name,ProductTypeID) VALUES (220,'Room',210),(221,'Beer',211)");
             DateTime arrival = new DateTime(2026, 1, 1);
             string label = "T";
 
@@ -155,7 +131,7 @@ namespace Tests
         [Fact]
         public async Task LeviesOfARateComeWithTheirTaxes()
         {
-            await Rows("INSERT INTO SdlTaxes (TaxID,Name,Percentage,IsActive) VALUES (301,'VAT',15,1);" +
+            await Run("INSERT INTO SdlTaxes (TaxID,Name,Percentage,IsActive) VALUES (301,'VAT',15,1);" +
                 "INSERT INTO SdlLevies (LevyID,Name,Amount,AmountType,AccomOnly,IsActive) VALUES (310,'Tourism levy',1,0,1,1),(311,'Other',2,0,0,1);" +
                 "INSERT INTO SxLevyTax (LevyID,TaxID) VALUES (310,301);" +
                 "INSERT INTO SxRateNameLevy (RateNameID,LevyID,LevyRateType) VALUES (320,310,2)");
@@ -172,7 +148,7 @@ namespace Tests
         [Fact]
         public async Task MonthRatesHoldAValueADay()
         {
-            await Rows("INSERT INTO SdlRateNames (RateNameID,Name,IsActive) VALUES (401,'Rack',1);" +
+            await Run("INSERT INTO SdlRateNames (RateNameID,Name,IsActive) VALUES (401,'Rack',1);" +
                 "INSERT INTO SdlProducts (ProductID,Name) VALUES (410,'Room 10')");
             Assert.True(await SdhMonthRates.SaveAPIRates(new List<SdhMonthRatesModel.APIRateValues>
             {
@@ -195,7 +171,7 @@ namespace Tests
         {
             // With no expense type that is a payment the list matches no ID, so NOT IN keeps all.
             Assert.Equal("(-1)", SdlExpenseType.GetExpensePayments());
-            await Rows("INSERT INTO SdlPaymentTypes (PaymentTypeID,Name,ShowRefund,IsActive) VALUES (501,'Cash',0,1),(502,'Refund',1,1),(503,'Old',0,0);" +
+            await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID,Name,ShowRefund,IsActive) VALUES (501,'Cash',0,1),(502,'Refund',1,1),(503,'Old',0,0);" +
                 "INSERT INTO SdlExpenseTypes (ExpenseTypeID,Name,ShowRefund,IsActive) VALUES (511,'Paid out',1,1),(512,'Breakage',0,1),(513,'Tips',1,1)");
 
             Assert.False(SdlPaymentType.IsRefund(501));

@@ -15,27 +15,16 @@ namespace Tests
     /// Calls the property server's routes under its path base, through its own Program, on an
     /// empty database of this test run.
     /// </summary>
-    public class PropertyServerTests : IClassFixture<DatabaseTests.PropertyServer>
+    public class PropertyServerTests : ServerTests<DatabaseTests.PropertyServer>
     {
-        private readonly DatabaseTests.PropertyServer mFactory;
-
-        public PropertyServerTests(DatabaseTests.PropertyServer pFactory)
+        public PropertyServerTests(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
-            mFactory = pFactory;
-            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
         }
 
         [Fact]
         public async Task GetDataSet3AnswersTheRowsOfItsQuery()
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("INSERT INTO GarletorAccountTypes (AccountTypeID, Name) VALUES (@ID, @Name)");
-                DB.AddParameter("@ID", DbType.Int32, 7);
-                DB.AddParameter("@Name", DbType.String, "Debtors");
-                await DB.ExecuteNonQuery();
-            }
+            await Run("INSERT INTO GarletorAccountTypes (AccountTypeID, Name) VALUES (@ID, @Name)", 7, "Debtors");
 
             using HttpClient client = mFactory.CreateClient();
             string sql = Uri.EscapeDataString("SELECT TOP 1 AccountTypeID, Name FROM GarletorAccountTypes WITH (NOLOCK) WHERE AccountTypeID = 7");

@@ -20,77 +20,23 @@ namespace Tests
     /// A report a job: rows made up for it, its endpoint called on the property server, its
     /// figures checked against those rows.
     /// </summary>
-    public class ReportTests : IClassFixture<DatabaseTests.PropertyServer>
+    public class ReportTests : ServerTests<DatabaseTests.PropertyServer>
     {
-        private readonly DatabaseTests.PropertyServer mFactory;
-
-        public ReportTests(DatabaseTests.PropertyServer pFactory)
+        public ReportTests(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
-            mFactory = pFactory;
-            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
             // The venue (and with it the currency of the figures) is this database's, not one another test class cached.
             BelraBex.SdlCache.ActiveVenue = null;
         }
 
-        #region Helpers
-
-        /// <summary>
-        /// Inserts a row of the named columns' values into the table.
-        /// </summary>
-        internal static async Task Insert(string pTable, object pRow)
+        private static Task Transaction(int pID, DateTime pDate, decimal pAmount, object pMore = null)
         {
-            var columns = pRow.GetType().GetProperties();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("INSERT INTO " + pTable + " (" + string.Join(", ", columns.Select(c => c.Name)) + ") VALUES (" + string.Join(", ", columns.Select(c => "@" + c.Name)) + ")");
-                foreach (var column in columns)
-                {
-                    var value = column.GetValue(pRow);
-                    var type = value is DateTime ? DbType.DateTime : value is decimal ? DbType.Decimal : value is bool ? DbType.Boolean : value is int ? DbType.Int32 : DbType.String;
-                    DB.AddParameter("@" + column.Name, type, value);
-                }
-                await DB.ExecuteNonQuery();
-            }
+            return InsertWith("SdTransactions", new { TransactionID = pID, DateCreated = pDate, DateEffective = pDate, Amount = pAmount, Tax = Math.Round(pAmount * 0.15m, 2), Quantity = 1, UserID = 3 }, pMore);
         }
 
-        private static async Task Transaction(int pID, DateTime pDate, decimal pAmount, object pMore = null)
+        private Task<ReportModel> Get(string pRoute)
         {
-            await Insert("SdTransactions", new { TransactionID = pID, DateCreated = pDate, DateEffective = pDate, Amount = pAmount, Tax = Math.Round(pAmount * 0.15m, 2), Quantity = 1, UserID = 3 });
-            if (pMore != null)
-            {
-                foreach (var column in pMore.GetType().GetProperties())
-                {
-                    using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                    {
-                        DB.CreateCommand("UPDATE SdTransactions SET " + column.Name + " = @Value WHERE TransactionID = @ID");
-                        var value = column.GetValue(pMore);
-                        DB.AddParameter("@Value", value is bool ? DbType.Boolean : value is int ? DbType.Int32 : value is DateTime ? DbType.DateTime : DbType.String, value);
-                        DB.AddParameter("@ID", DbType.Int32, pID);
-                        await DB.ExecuteNonQuery();
-                    }
-                }
-            }
+            return Get<ReportModel>(pRoute);
         }
-
-        private async Task<ReportModel> Get(string pRoute)
-        {
-            using HttpClient client = mFactory.CreateClient();
-            HttpResponseMessage answer = await client.GetAsync(WEBAPI.Program.PathBase + "/" + pRoute);
-            string text = await answer.Content.ReadAsStringAsync();
-            Assert.True(answer.IsSuccessStatusCode, text);
-            return JsonConvert.DeserializeObject<ReportModel>(text);
-        }
-
-        /// <summary>
-        /// The texts of the report's rows, a row a list.
-        /// </summary>
-        private static List<List<string>> Rows(ReportModel pReport)
-        {
-            return pReport.Sections.Single().Rows.Select(r => r.Cells.Select(c => c.Text).ToList()).ToList();
-        }
-
-        #endregion
 
         [Fact]
         public async Task CasualSalesListsTheCashSalesOfThePeriod()

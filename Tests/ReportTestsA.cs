@@ -26,21 +26,14 @@ namespace Tests
     /// More reports a job each (contacts, deposits, front desk, month end, automated reports):
     /// rows made up for it, its endpoint called on the property server, a figure checked.
     /// </summary>
-    public class ReportTestsA : IClassFixture<DatabaseTests.PropertyServer>
+    public class ReportTestsA : ServerTests<DatabaseTests.PropertyServer>
     {
-        private readonly DatabaseTests.PropertyServer mFactory;
-
-        public ReportTestsA(DatabaseTests.PropertyServer pFactory)
+        public ReportTestsA(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
-            mFactory = pFactory;
-            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
             SdlCache.ActiveVenue = null;
         }
 
         #region Helpers
-
-        private static Task Insert(string pTable, object pRow) => ReportTests.Insert(pTable, pRow);
 
         private static Task Contact(int pID, string pFirstname, string pLastname, object pMore = null)
         {
@@ -52,58 +45,9 @@ namespace Tests
             return InsertWith("SdReservations", new { ReservationID = pID, DateArrival = pArrival, DateDepart = pDepart, IsActive = true, IsConference = false, IsConfRoom = false, NoShow = false, TempStorage = false, ReservationStatusID = 0, Adults = 2, Child1 = 0, Child2 = 0, Child3 = 0, VenueID = 0 }, pMore);
         }
 
-        /// <summary>
-        /// Inserts the row, then sets the further columns of pMore on it (the first column is its key).
-        /// </summary>
-        private static async Task InsertWith(string pTable, object pRow, object pMore, bool pInsert = true)
-        {
-            if (pInsert) await Insert(pTable, pRow);
-            var key = pRow.GetType().GetProperties()[0];
-            foreach (var column in pMore?.GetType().GetProperties() ?? new System.Reflection.PropertyInfo[0])
-            {
-                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                {
-                    DB.CreateCommand("UPDATE " + pTable + " SET " + column.Name + " = @Value WHERE " + key.Name + " = @ID");
-                    var value = column.GetValue(pMore);
-                    DB.AddParameter("@Value", value is bool ? DbType.Boolean : value is int ? DbType.Int32 : value is decimal ? DbType.Decimal : value is DateTime ? DbType.DateTime : DbType.String, value);
-                    DB.AddParameter("@ID", DbType.Int32, key.GetValue(pRow));
-                    await DB.ExecuteNonQuery();
-                }
-            }
-        }
-
         private static Task Transaction(int pID, DateTime pDate, decimal pAmount, object pMore = null)
         {
             return InsertWith("SdTransactions", new { TransactionID = pID, DateCreated = pDate, DateEffective = pDate, Amount = pAmount, Quantity = 1, UserID = 3 }, pMore);
-        }
-
-        internal static async Task<string> Call(DatabaseTests.PropertyServer pFactory, string pRoute, object pBody = null)
-        {
-            using HttpClient client = pFactory.CreateClient();
-            string url = WEBAPI.Program.PathBase + "/" + pRoute;
-            HttpResponseMessage answer = pBody == null ? await client.GetAsync(url) : await client.PostAsync(url, new StringContent(JsonConvert.SerializeObject(pBody), Encoding.UTF8, "application/json"));
-            string text = await answer.Content.ReadAsStringAsync();
-            Assert.True(answer.IsSuccessStatusCode, text);
-            return text;
-        }
-
-        /// <summary>
-        /// The texts of all the report's rows (those of its pages after), a row a list.
-        /// </summary>
-        internal static async Task<List<List<string>>> Rows(DatabaseTests.PropertyServer pFactory, string pRoute, object pBody = null)
-        {
-            ReportModel report = JsonConvert.DeserializeObject<ReportModel>(await Call(pFactory, pRoute, pBody));
-            return report.Sections.Concat(report.Pages.SelectMany(p => p.Sections)).SelectMany(s => s.Rows).Select(r => r.Cells.Select(c => c.Text).ToList()).ToList();
-        }
-
-        /// <summary>
-        /// The one row that holds the text.
-        /// </summary>
-        internal static List<string> Row(List<List<string>> pRows, string pText)
-        {
-            var found = pRows.Where(r => r.Contains(pText)).ToList();
-            Assert.True(found.Count == 1, string.Join("\n", pRows.Select(r => string.Join("|", r))));
-            return found[0];
         }
 
         #endregion

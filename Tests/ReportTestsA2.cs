@@ -17,25 +17,12 @@ namespace Tests
     /// The rest of the reports of ReportTestsA's folders, a job each: rows made up for it, its
     /// endpoint called on the property server, a figure checked.
     /// </summary>
-    public class ReportTestsA2 : IClassFixture<DatabaseTests.PropertyServer>
+    public class ReportTestsA2 : ServerTests<DatabaseTests.PropertyServer>
     {
-        private readonly DatabaseTests.PropertyServer mFactory;
-
-        public ReportTestsA2(DatabaseTests.PropertyServer pFactory)
+        public ReportTestsA2(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
-            mFactory = pFactory;
-            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
             SdlCache.ActiveVenue = null;
         }
-
-        private static Task Insert(string pTable, object pRow) => ReportTests.Insert(pTable, pRow);
-
-        private Task<List<List<string>>> Rows(string pRoute) => ReportTestsA.Rows(mFactory, pRoute);
-
-        private static List<string> Row(List<List<string>> pRows, string pText) => ReportTestsA.Row(pRows, pText);
-
-        private static List<List<string>> Rows(Infrastructure.Common.Models.ReportModel pReport) => pReport.Sections.Concat(pReport.Pages.SelectMany(p => p.Sections)).SelectMany(s => s.Rows).Select(r => r.Cells.Select(c => c.Text).ToList()).ToList();
 
         [Fact]
         public async Task AgentRatesAreEachAccountsRatesWithItsCommissionAndContact()
@@ -279,7 +266,7 @@ namespace Tests
         public async Task TheMarketingContactsSheetHasAContactARow()
         {
             var contacts = new List<MarketingContact> { new MarketingContact { TitleName = "Ms", FirstName = "Mia", LastName = "Market", EmailAddress = "mia@example.org", NumberOfVisits = 3, AddressPostalCity = "Durban" } };
-            byte[] sheet = JsonConvert.DeserializeObject<byte[]>(await ReportTestsA.Call(mFactory, "MarketingContactsGetBytes", contacts));
+            byte[] sheet = JsonConvert.DeserializeObject<byte[]>(await Call(mFactory, "MarketingContactsGetBytes", contacts));
             using var book = new ClosedXML.Excel.XLWorkbook(new MemoryStream(sheet));
             var rows = book.Worksheets.First().RowsUsed().Select(r => r.Cells(1, 10).Select(c => c.GetString()).ToList()).ToList();
             Assert.Equal(2, rows.Count);
@@ -301,7 +288,7 @@ namespace Tests
                 book.SaveAs(stream);
                 sheet = stream.ToArray();
             }
-            var table = JsonConvert.DeserializeObject<System.Data.DataTable>(await ReportTestsA.Call(mFactory, "ReadFileToDataTable", new PostedFile { FileName = "data.xlsx", Data = sheet }));
+            var table = JsonConvert.DeserializeObject<System.Data.DataTable>(await Call(mFactory, "ReadFileToDataTable", new PostedFile { FileName = "data.xlsx", Data = sheet }));
             Assert.Equal(2, table.Rows.Count);
             Assert.Equal(new object[] { "A1", "12.5" }, table.Rows[1].ItemArray);
         }
@@ -352,7 +339,7 @@ namespace Tests
                 new AccountingSummaryDepositsModel { Folio = "72701", EffectiveDate = "10/11/2031", BankDate = "01/11/2031", CaptureDate = "01/11/2031", PaymentDescription = "EFT", GuestName = "Gus Guest", CompanyName = "Co", Amount = "-1,500.00", RefundAmount = "200.00", CancellationFee = "50.00" },
                 new AccountingSummaryDepositsModel { Folio = "Total", Amount = "-1,500.00" }
             };
-            byte[] sheet = JsonConvert.DeserializeObject<byte[]>(await ReportTestsA.Call(mFactory, "AccountingSummaryDepositsExport?pReportType=" + (int)Infrastructure.Common.Enums.AccountingSummaryDepositsReportType.DepositsOnHandSummary, lines));
+            byte[] sheet = JsonConvert.DeserializeObject<byte[]>(await Call(mFactory, "AccountingSummaryDepositsExport?pReportType=" + (int)Infrastructure.Common.Enums.AccountingSummaryDepositsReportType.DepositsOnHandSummary, lines));
             using var book = new ClosedXML.Excel.XLWorkbook(new MemoryStream(sheet));
             var rows = book.Worksheets.First().RowsUsed().Select(r => r.Cells(1, 9).Select(c => c.GetString()).ToList()).ToList();
             Assert.Equal(new[] { "Folio", "72701", "Total" }, rows.Select(r => r[0]));

@@ -22,95 +22,26 @@ namespace Tests
     /// rows made up for it, its endpoint called on the property server, a figure checked against
     /// those rows.
     /// </summary>
-    public class ReportTestsB : IClassFixture<DatabaseTests.PropertyServer>, IDisposable
+    public class ReportTestsB : ServerTests<DatabaseTests.PropertyServer>, IDisposable
     {
-        private readonly DatabaseTests.PropertyServer mFactory;
-
-        public ReportTestsB(DatabaseTests.PropertyServer pFactory)
+        public ReportTestsB(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
-            mFactory = pFactory;
-            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
         }
 
         #region Helpers
-
-        /// <summary>
-        /// Inserts a row of the named columns' values into the table.
-        /// </summary>
-        internal static Task Insert(string pTable, object pRow) => ReportTests.Insert(pTable, pRow);
-
-        /// <summary>
-        /// Runs pSQL with @ID set to pID.
-        /// </summary>
-        internal static async Task Run(string pSQL, int pID)
-        {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pSQL);
-                DB.AddParameter("@ID", DbType.Int32, pID);
-                await DB.ExecuteNonQuery();
-            }
-        }
-
-        /// <summary>
-        /// The venue as the program has one, and the lookup lists read again from the rows.
-        /// </summary>
-        internal static void Venue()
-        {
-            Forget();
-            SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1, Name = "Test Venue", CurrencySymbol = "R", YearEnd = 2 };
-        }
-
-        /// <summary>
-        /// Forgets the venue and the lookup lists, so that they are read again from the rows.
-        /// </summary>
-        internal static void Forget()
-        {
-            SdlCache.ActiveVenue = null;
-            SdlCache.Products = null;
-            SdlCache.ProductTypes = null;
-            SdlCache.StorageAreas = null;
-            SdlCache.RateNames = null;
-            SdlCache.PaymentTypes = null;
-            SdlCache.ExpenseTypes = null;
-            SdlCache.Accounts = null;
-            SdlCache.ReservationStatuses = null;
-            SdlCache.MarketCategories = null;
-            SdlCache.ReservationReasons = null;
-            SdlCache.Referals = null;
-            SdlCache.ResTypes = null;
-            SdlCache.Users = null;
-            SdlCache.Countries = null;
-            SdlCache.ReservationText3s = null;
-            SdlCache.LuLookupTitles = null;
-            SdlCache.SalesProductTypes = null;
-            SdlCache.Levies = null;
-        }
 
         public void Dispose()
         {
             Forget();
         }
 
-        private async Task<ReportModel> Call(string pRoute, object pBody = null)
+        /// <summary>
+        /// The rows of the report that pRoute answers to the venue as the program has one.
+        /// </summary>
+        private new Task<List<List<string>>> Rows(string pRoute, object pBody = null)
         {
             Venue();
-            using HttpClient client = mFactory.CreateClient();
-            string url = WEBAPI.Program.PathBase + "/" + pRoute;
-            HttpResponseMessage answer = pBody == null ? await client.GetAsync(url) : await client.PostAsync(url, new StringContent(JsonConvert.SerializeObject(pBody), Encoding.UTF8, "application/json"));
-            string text = await answer.Content.ReadAsStringAsync();
-            Assert.True(answer.IsSuccessStatusCode, text);
-            return JsonConvert.DeserializeObject<ReportModel>(text);
-        }
-
-        /// <summary>
-        /// The texts of the report's rows, of all its sections and pages, a row a list.
-        /// </summary>
-        private async Task<List<List<string>>> Rows(string pRoute, object pBody = null)
-        {
-            ReportModel report = await Call(pRoute, pBody);
-            return report.Sections.Concat(report.Pages.SelectMany(p => p.Sections)).SelectMany(s => s.Rows).Select(r => r.Cells.Select(c => c.Text).ToList()).ToList();
+            return base.Rows(pRoute, pBody);
         }
 
         /// <summary>
@@ -119,19 +50,9 @@ namespace Tests
         private async Task<List<string>> Sheet(string pRoute)
         {
             Venue();
-            using HttpClient client = mFactory.CreateClient();
-            byte[] bytes = JsonConvert.DeserializeObject<byte[]>(await client.GetStringAsync(WEBAPI.Program.PathBase + "/" + pRoute));
+            byte[] bytes = await Get<byte[]>(pRoute);
             using var workbook = new ClosedXML.Excel.XLWorkbook(new System.IO.MemoryStream(bytes));
             return workbook.Worksheet(1).CellsUsed().Select(c => c.GetString()).ToList();
-        }
-
-        /// <summary>
-        /// The row whose first cell that is not empty is pFirst.
-        /// </summary>
-        private static List<string> Row(List<List<string>> pRows, string pFirst)
-        {
-            Assert.True(pRows.Any(r => r.Contains(pFirst)), string.Join("\n", pRows.Select(r => string.Join("|", r))));
-            return pRows.First(r => r.Contains(pFirst));
         }
 
         #endregion
@@ -846,32 +767,26 @@ namespace Tests
     /// The own website report, whose venues' names come from the company's web services (their
     /// stand-in here).
     /// </summary>
-    public class ReportTestsBWebServices : IClassFixture<WebServicesTests.Services>, IDisposable
+    public class ReportTestsBWebServices : ServerTests<WebServicesTests.Services>, IDisposable
     {
-        private readonly WebServicesTests.Services mServices;
-
-        public ReportTestsBWebServices(WebServicesTests.Services pServices)
+        public ReportTestsBWebServices(WebServicesTests.Services pServices) : base(pServices)
         {
-            mServices = pServices;
-            IConfiguration settings = pServices.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
-            CommunicationWrapper.Configure(settings.GetSection("WebServices").GetChildren().ToDictionary(pSetting => pSetting.Key, pSetting => pSetting.Value));
         }
 
         public void Dispose()
         {
-            ReportTestsB.Forget();
+            Forget();
         }
 
         [Fact]
         public async Task OwnWebsiteListsTheWebsitesStaysUnderTheirVenuesName()
         {
             await ReportTestsB.FullStay(9799);
-            await ReportTestsB.Run("UPDATE SdReservations SET FromOwnWebsite = 1, WebResNumber = 'S-9799', FromVenueID = 1 WHERE ReservationID = @ID", 9799);
+            await Run("UPDATE SdReservations SET FromOwnWebsite = 1, WebResNumber = 'S-9799', FromVenueID = 1 WHERE ReservationID = @ID", 9799);
             using HttpClient standIn = new HttpClient();
-            (await standIn.PostAsync(mServices.StandIn.Urls.First() + "/_answers/GarletorAPI/GarletorVenue/GetVenueNamesFromSHD", new StringContent("[\"1,Own Site\"]", Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
-            ReportTestsB.Venue();
-            using HttpClient client = mServices.CreateClient();
+            (await standIn.PostAsync(mFactory.StandIn.Urls.First() + "/_answers/GarletorAPI/GarletorVenue/GetVenueNamesFromSHD", new StringContent("[\"1,Own Site\"]", Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+            Venue();
+            using HttpClient client = mFactory.CreateClient();
             HttpResponseMessage answer = await client.PostAsync(WEBAPI.Program.PathBase + "/OwnWebsiteReport?pStartDate=2031-09-01&pEndDate=2031-09-30", new StringContent("{\"Arrival\":true,\"Confirmed\":true}", Encoding.UTF8, "application/json"));
             string text = await answer.Content.ReadAsStringAsync();
             Assert.True(answer.IsSuccessStatusCode, text);

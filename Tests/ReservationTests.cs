@@ -22,30 +22,20 @@ namespace Tests
     /// Reservations, their transactions, refunds, invoices and accounts through the property
     /// server's endpoints, on rows made up for each test.
     /// </summary>
-    public class ReservationTests : IClassFixture<DatabaseTests.PropertyServer>
+    public class ReservationTests : ServerTests<DatabaseTests.PropertyServer>
     {
-        private readonly DatabaseTests.PropertyServer mFactory;
-
-        public ReservationTests(DatabaseTests.PropertyServer pFactory)
+        public ReservationTests(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
-            mFactory = pFactory;
-            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
         }
 
+        /// <summary>
+        /// Inserts the row under the table's next key, and answers that key.
+        /// </summary>
         private static async Task<int> Insert(string pTable, Dictionary<string, object> pValues)
         {
             int id = await SdlSequence.GetNextValue(pTable);
             pValues[pTable == "SdlProducts" ? "ProductID" : pTable == "SdReservations" ? "ReservationID" : pTable == "SdContacts" ? "ContactID" : "TransactionID"] = id;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("INSERT INTO " + pTable + " (" + string.Join(",", pValues.Keys) + ") VALUES (" + string.Join(",", pValues.Keys.Select(K => "@" + K)) + ")");
-                foreach (var value in pValues)
-                {
-                    DB.AddParameter("@" + value.Key, value.Value is DateTime ? DbType.DateTime : value.Value is decimal ? DbType.Decimal : value.Value is string ? DbType.String : value.Value is bool ? DbType.Boolean : DbType.Int32, value.Value);
-                }
-                await DB.ExecuteNonQuery();
-            }
+            await TestDb.Insert(pTable, pValues);
             return id;
         }
 
@@ -73,23 +63,10 @@ namespace Tests
             return await Insert("SdTransactions", values);
         }
 
-        private async Task<T> Get<T>(string pRoute)
-        {
-            using HttpClient client = mFactory.CreateClient();
-            HttpResponseMessage response = await client.GetAsync(WEBAPI.Program.PathBase + "/" + pRoute);
-            string text = await response.Content.ReadAsStringAsync();
-            Assert.True(response.IsSuccessStatusCode, text);
-            return JsonConvert.DeserializeObject<T>(text);
-        }
-
         /// <summary>Posts pBody as the JSON body and pQuery as the query string.</summary>
-        private async Task<T> Post<T>(string pRoute, object pBody, string pQuery)
+        private Task<T> Post<T>(string pRoute, object pBody, string pQuery)
         {
-            using HttpClient client = mFactory.CreateClient();
-            HttpResponseMessage response = await client.PostAsync(WEBAPI.Program.PathBase + "/" + pRoute + "?" + pQuery, new StringContent(JsonConvert.SerializeObject(pBody), Encoding.UTF8, "application/json"));
-            string text = await response.Content.ReadAsStringAsync();
-            Assert.True(response.IsSuccessStatusCode, text);
-            return JsonConvert.DeserializeObject<T>(text);
+            return Post<T>(pRoute + "?" + pQuery, pBody);
         }
 
         [Fact]
@@ -224,14 +201,8 @@ namespace Tests
         public async Task StayIsChargedNightByNightAtItsRates()
         {
             // A rate of 100 + the day of the month for each night of March 2027.
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType) VALUES (70,'Suites',0)");
-                await DB.ExecuteNonQuery();
-                DB.CreateCommand("INSERT INTO SdMonthRates (MonthRateID,RateNameID,ProductTypeID,MonthVal,YearVal,RateType,IsActive,Unit) VALUES (70,7,70,3,2027,0,1,@Unit)");
-                DB.AddParameter("@Unit", DbType.String, string.Join(",", Enumerable.Range(1, 31).Select(D => (100 + D).ToString())));
-                await DB.ExecuteNonQuery();
-            }
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType) VALUES (70,'Suites',0);" +
+                "INSERT INTO SdMonthRates (MonthRateID,RateNameID,ProductTypeID,MonthVal,YearVal,RateType,IsActive,Unit) VALUES (70,7,70,3,2027,0,1,@Unit)", string.Join(",", Enumerable.Range(1, 31).Select(D => (100 + D).ToString())));
             int room = await Insert("SdlProducts", new Dictionary<string, object> { ["Name"] = "Suite 1", ["ProductTypeID"] = 70, ["IsActive"] = true });
             int resID = await Stay(room, new DateTime(2027, 3, 10), new DateTime(2027, 3, 14));
             SdhReservationModel res = await SdhReservation.Load(resID);
@@ -254,15 +225,10 @@ namespace Tests
             // The levy lines are made for the active venue; a rate of 110 a night in April 2027
             // with a fixed levy of 10 a night in it.
             SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1 };
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType) VALUES (71,'Chalets',0);" +
-                    "INSERT INTO SdMonthRates (MonthRateID,RateNameID,ProductTypeID,MonthVal,YearVal,RateType,IsActive,Unit) VALUES (71,8,71,4,2027,0,1,@Unit);" +
-                    "INSERT INTO SdlLevies (LevyID,Name,Description,Amount,AmountType,AccomOnly,IsActive) VALUES (71,'Tourism','Tourism levy',10,1,0,1);" +
-                    "INSERT INTO SxRateNameLevy (LevyID,LevyRateType,RateNameID) VALUES (71,1,8)");
-                DB.AddParameter("@Unit", DbType.String, string.Join(",", Enumerable.Repeat("110", 30)));
-                await DB.ExecuteNonQuery();
-            }
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType) VALUES (71,'Chalets',0);" +
+                "INSERT INTO SdMonthRates (MonthRateID,RateNameID,ProductTypeID,MonthVal,YearVal,RateType,IsActive,Unit) VALUES (71,8,71,4,2027,0,1,@Unit);" +
+                "INSERT INTO SdlLevies (LevyID,Name,Description,Amount,AmountType,AccomOnly,IsActive) VALUES (71,'Tourism','Tourism levy',10,1,0,1);" +
+                "INSERT INTO SxRateNameLevy (LevyID,LevyRateType,RateNameID) VALUES (71,1,8)", string.Join(",", Enumerable.Repeat("110", 30)));
             int room = await Insert("SdlProducts", new Dictionary<string, object> { ["Name"] = "Chalet 1", ["ProductTypeID"] = 71, ["IsActive"] = true });
             int resID = await Stay(room, new DateTime(2027, 4, 5), new DateTime(2027, 4, 7));
             SdhReservationModel res = await SdhReservation.Load(resID);
@@ -304,18 +270,10 @@ namespace Tests
         public async Task CommissionFollowsTheAgent()
         {
             int agentID = (await SdlAccount.Save(new SdlAccountModel { Name = "Agent Ten" }, 1)).AccountID;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SdAccounts SET Commission=10 WHERE AccountID=" + agentID);
-                await DB.ExecuteNonQuery();
-            }
+            await Run("UPDATE SdAccounts SET Commission=10 WHERE AccountID=" + agentID);
             int agentRes = await Stay(await Room("C1"), DateTime.Today, DateTime.Today.AddDays(2), 2);
             int directRes = await Stay(await Room("C2"), DateTime.Today, DateTime.Today.AddDays(2), 2);
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SdReservations SET Agent_AccountID=" + agentID + " WHERE ReservationID=" + agentRes + "; UPDATE SdReservations SET Other_AccountID=" + agentID + " WHERE ReservationID=" + directRes);
-                await DB.ExecuteNonQuery();
-            }
+            await Run("UPDATE SdReservations SET Agent_AccountID=" + agentID + " WHERE ReservationID=" + agentRes + "; UPDATE SdReservations SET Other_AccountID=" + agentID + " WHERE ReservationID=" + directRes);
             await Line(agentRes, 500m);
             await Line(directRes, 500m);
             await Insert("SdTransactions", new Dictionary<string, object> { ["ReservationID"] = directRes, ["AccountID"] = agentID, ["ExpenseTypeID"] = 2, ["Amount"] = -50m, ["DateEffective"] = DateTime.Today });
@@ -388,11 +346,7 @@ namespace Tests
         {
             DateTime arrival = DateTime.Today.AddDays(40);
             int groupID = await Stay(await Room("G0"), arrival, arrival.AddDays(2));
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SdReservations SET Group_ReservationID=ReservationID,GroupName='Smith Wedding',ChargeMaster=1 WHERE ReservationID=" + groupID);
-                await DB.ExecuteNonQuery();
-            }
+            await Run("UPDATE SdReservations SET Group_ReservationID=ReservationID,GroupName='Smith Wedding',ChargeMaster=1 WHERE ReservationID=" + groupID);
             int free = await Room("G1"), busy = await Room("G2");
             await Stay(busy, arrival.AddDays(1), arrival.AddDays(3));
             var list = new RoomingListSaveDataStruct

@@ -16,30 +16,16 @@ namespace Tests
     /// <summary>
     /// The lists that SdlCache loads from their tables on first use, read by the jobs that use them.
     /// </summary>
-    public class SdlCacheTests : IClassFixture<DatabaseTests.PropertyServer>
+    public class SdlCacheTests : ServerTests<DatabaseTests.PropertyServer>
     {
-        private readonly DatabaseTests.PropertyServer mFactory;
-
-        public SdlCacheTests(DatabaseTests.PropertyServer pFactory)
+        public SdlCacheTests(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
-            mFactory = pFactory;
-            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
-        }
-
-        private static async Task Rows(string pSQL)
-        {
-            using (DatabaseHandlers.DatabaseInterface.IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pSQL);
-                await DB.ExecuteNonQuery();
-            }
         }
 
         [Fact]
         public async Task JobsReadTheCachedListsFromTheirTables()
         {
-            await Rows("DELETE FROM SdlContactTypes WHERE ContactTypeID IN (9101,9102);DELETE FROM SdlProductTypes WHERE ProductTypeID IN (9111,9112);DELETE FROM SdlProducts WHERE ProductID BETWEEN 9121 AND 9123;" +
+            await Run("DELETE FROM SdlContactTypes WHERE ContactTypeID IN (9101,9102);DELETE FROM SdlProductTypes WHERE ProductTypeID IN (9111,9112);DELETE FROM SdlProducts WHERE ProductID BETWEEN 9121 AND 9123;" +
                 "INSERT INTO SdlContactTypes (ContactTypeID,Name) VALUES (9101,'Supplier 9101'),(9102,'Agent 9102');" +
                 "INSERT INTO SdlProductTypes (ProductTypeID,Name,IsActive,ProductTypeType) VALUES (9111,'Suites 9111',1,0),(9112,'Bar 9112',1,1);" +
                 "INSERT INTO SdlProducts (ProductID,Name,ProductTypeID,IsActive) VALUES (9121,'Suite 9121',9111,1),(9122,'Suite 9122',9111,0),(9123,'Beer 9123',9112,1)");

@@ -13,25 +13,16 @@ namespace Tests
     /// The tables of the older names (Garletor..), synonyms of the current ones (Sdl..) in
     /// Database/Schema.sql, through the property server's own Program.
     /// </summary>
-    public class SynonymTests : IClassFixture<DatabaseTests.PropertyServer>
+    public class SynonymTests : ServerTests<DatabaseTests.PropertyServer>
     {
-        private readonly DatabaseTests.PropertyServer mFactory;
-
-        public SynonymTests(DatabaseTests.PropertyServer pFactory)
+        public SynonymTests(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
-            mFactory = pFactory;
-            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
         }
 
         [Fact]
         public async Task AnExportStampedByTheCurrentCodeIsSeenUnderTheOlderName()
         {
-            using (DatabaseHandlers.DatabaseInterface.IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("INSERT INTO SdlAccountingExports (AccountingExportID,DateClosed,DateExported) VALUES (1,'2026-03-01','2026-03-02'),(2,'2026-03-02',NULL)");
-                await DB.ExecuteNonQuery();
-            }
+            await Run("INSERT INTO SdlAccountingExports (AccountingExportID,DateClosed,DateExported) VALUES (1,'2026-03-01','2026-03-02'),(2,'2026-03-02',NULL)");
             using HttpClient client = mFactory.CreateClient();
             string route = WEBAPI.Program.PathBase + "/LastCloseHasExportDate";
 

@@ -25,7 +25,7 @@ namespace Tests
     /// The property server's calls of the company's web services, answered by the stand-in of
     /// stubs/WebServices started here on a free port.
     /// </summary>
-    public class WebServicesTests : IClassFixture<WebServicesTests.Services>, IDisposable
+    public class WebServicesTests : ServerTests<WebServicesTests.Services>, IDisposable
     {
         /// <summary>
         /// The web services' stand-in, and the property server with its settings WebServices:*
@@ -43,10 +43,19 @@ namespace Tests
             protected override void ConfigureWebHost(IWebHostBuilder pBuilder)
             {
                 base.ConfigureWebHost(pBuilder);
-                foreach (string api in Enum.GetNames(typeof(APIs)).Concat(new[] { "Everlytic", "ActiveCampaign", "Torque" }))
+                foreach (string api in Enum.GetNames(typeof(APIs)).Concat(new[] { "Everlytic", "ActiveCampaign", "Torque", "Zapper", "SageOne" }))
                 {
                     pBuilder.UseSetting("WebServices:" + api, StandIn.Urls.First() + "/" + api);
                 }
+            }
+
+            /// <summary>
+            /// Points the shared core's database and web services at this server's.
+            /// </summary>
+            public override void Use()
+            {
+                base.Use();
+                CommunicationWrapper.Configure(Services.GetRequiredService<IConfiguration>().GetSection("WebServices").GetChildren().ToDictionary(pSetting => pSetting.Key, pSetting => pSetting.Value));
             }
 
             protected override void Dispose(bool pDisposing)
@@ -56,15 +65,8 @@ namespace Tests
             }
         }
 
-        private readonly Services mServices;
-
-        public WebServicesTests(Services pServices)
+        public WebServicesTests(Services pServices) : base(pServices)
         {
-            mServices = pServices;
-            // Other hosts of this test process may have pointed the shared core elsewhere.
-            IConfiguration settings = pServices.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
-            CommunicationWrapper.Configure(settings.GetSection("WebServices").GetChildren().ToDictionary(pSetting => pSetting.Key, pSetting => pSetting.Value));
         }
 
         /// <summary>
@@ -73,54 +75,25 @@ namespace Tests
         /// </summary>
         public void Dispose()
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("DELETE FROM SdVenues");
-                DB.ExecuteNonQuery().Wait();
-            }
+            Run("DELETE FROM SdVenues").Wait();
             SdlCache.ActiveVenue = null;
         }
 
         [Fact]
         public async Task UpdateVenueInfoPMSHandsTheVenueAndItsSurveyFlagsToSHD()
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("INSERT INTO SdVenues (VenueID, Name) VALUES (@ID, @Name)");
-                DB.AddParameter("@ID", DbType.Int32, 12);
-                DB.AddParameter("@Name", DbType.String, "Hill House");
-                await DB.ExecuteNonQuery();
-            }
+            await Run("INSERT INTO SdVenues (VenueID, Name) VALUES (@ID, @Name)", 12, "Hill House");
 
-            using HttpClient client = mServices.CreateClient();
+            using HttpClient client = mFactory.CreateClient();
             HttpResponseMessage answer = await client.PostAsync(WEBAPI.Program.PathBase + "/UpdateVenueInfoPMS?pActivateSurveyInterface=true&pActivateMajesticInterface=false", null);
             answer.EnsureSuccessStatusCode();
 
             using HttpClient standIn = new HttpClient();
-            JObject kept = JObject.Parse(await standIn.GetStringAsync(mServices.StandIn.Urls.First() + "/GarletorAPI/GarletorVenue/UpdateVenueInfo"));
+            JObject kept = JObject.Parse(await standIn.GetStringAsync(mFactory.StandIn.Urls.First() + "/GarletorAPI/GarletorVenue/UpdateVenueInfo"));
             Assert.Equal(12, (int)kept["VenueID"]);
             Assert.Equal("Hill House", (string)kept["VenueName"]);
             Assert.True((bool)kept["ActivateSurveyInterface"]);
             Assert.False((bool)kept["ActivateMajesticInterface"]);
-        }
-
-        private static async Task Run(string pSQL, params (string Name, object Value)[] pParams)
-        {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pSQL);
-                foreach ((string name, object value) in pParams)
-                {
-                    DB.AddParameter(name, value is DateTime ? DbType.DateTime : DbType.String, value);
-                }
-                await DB.ExecuteNonQuery();
-            }
-        }
-
-        private async Task<T> Get<T>(string pRoute)
-        {
-            using HttpClient client = mServices.CreateClient();
-            return JsonConvert.DeserializeObject<T>(await client.GetStringAsync(WEBAPI.Program.PathBase + "/" + pRoute));
         }
 
         /// <summary>
@@ -129,7 +102,7 @@ namespace Tests
         private async Task<string> StandIn(string pRoute, string pBody = null)
         {
             using HttpClient standIn = new HttpClient();
-            string url = mServices.StandIn.Urls.First() + pRoute;
+            string url = mFactory.StandIn.Urls.First() + pRoute;
             return pBody == null ? await standIn.GetStringAsync(url) : await (await standIn.PostAsync(url, new StringContent(pBody, System.Text.Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync();
         }
 
@@ -141,7 +114,7 @@ namespace Tests
             SdlCache.ActiveVenue = null;
             Assert.True(FTPClient.FTPClient.UploadBackup(1670));
             string name = Assert.Single(1670.GetBackups()).Name;
-            using HttpClient client = mServices.CreateClient();
+            using HttpClient client = mFactory.CreateClient();
             Assert.Equal(name, await client.GetStringAsync(WEBAPI.Program.PathBase + "/GetWebBackups?pVenueID=1670"));
 
             // Only the online copy is left to restore from.
@@ -162,7 +135,7 @@ namespace Tests
             await Run("DELETE FROM SdVenues;INSERT INTO SdVenues (VenueID,Name) VALUES (1671,'Cove Inn');INSERT INTO SdlProducts (ProductID,Name,ExcludeFromSurveys) VALUES (1671,'C1',0);" +
                 "INSERT INTO SdContacts (ContactID,FirstName,LastName,EmailAddress,TelNumberCell) VALUES (1671,'Thandi','Mokoena','thandi@example.org','0821234567');" +
                 "INSERT INTO SdReservations (ReservationID,ContactID,VenueID,ProductID,DateArrival,DateDepart,RateTotal,Adults,Child1,Child2,Child3,IsActive,NoShow,IsConference,IsConfRoom,SurveyUploaded,ReservationStatusID) " +
-                "VALUES (1671,1671,1671,1671,@Arrival,@Depart,900,2,0,0,0,1,0,0,0,0,1)", ("@Arrival", DateTime.Today), ("@Depart", DateTime.Today.AddDays(2)));
+                "VALUES (1671,1671,1671,1671,@Arrival,@Depart,900,2,0,0,0,1,0,0,0,0,1)", DateTime.Today, DateTime.Today.AddDays(2));
             SdlCache.ActiveVenue = null;
             SdlCache.Interfaces = new SdlInterfacesModel { EverlyticUserName = "cove", EverlyticAPIKey = "key", ActiveCampaignAPIKey = "token", ActiveCampaignAccName = "cove" };
             await StandIn("/_answers/ActiveCampaign/cove/api/3/contact/sync", "{\"contact\":{\"id\":\"88\"}}");

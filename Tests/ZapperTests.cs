@@ -22,31 +22,13 @@ namespace Tests
     /// The Zapper interface against the payment service's stand-in (stubs/WebServices at the
     /// setting WebServices:Zapper), which holds a payment only where the test has made one.
     /// </summary>
-    public class ZapperTests : IClassFixture<WebServicesTests.Services>
+    public class ZapperTests : ServerTests<WebServicesTests.Services>
     {
         private readonly string mStandIn;
 
-        public ZapperTests(WebServicesTests.Services pServices)
+        public ZapperTests(WebServicesTests.Services pServices) : base(pServices)
         {
             mStandIn = pServices.StandIn.Urls.First();
-            IConfiguration settings = pServices.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
-            Dictionary<string, string> services = settings.GetSection("WebServices").GetChildren().ToDictionary(pSetting => pSetting.Key, pSetting => pSetting.Value);
-            services["Zapper"] = mStandIn + "/Zapper";
-            CommunicationWrapper.Configure(services);
-        }
-
-        private static async Task execute(string pSQL, params (string Name, DbType Type, object Value)[] pParameters)
-        {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pSQL);
-                foreach ((string name, DbType type, object value) in pParameters)
-                {
-                    DB.AddParameter(name, type, value);
-                }
-                await DB.ExecuteNonQuery();
-            }
         }
 
         [Fact]
@@ -55,10 +37,8 @@ namespace Tests
             SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 12, InterfaceUserID = 1, ZapperMerchantID = 3301, ZapperSiteID = 77, ZapperKey = Guid.NewGuid() };
             try
             {
-                await execute("INSERT INTO SdPosTabs (POSTabID,Name,Closed,IsDeleted,UserID,DateCreated) VALUES (501,@Name,@No,@No,1,@Date)",
-                    ("@Name", DbType.String, "Table 4"), ("@No", DbType.Boolean, false), ("@Date", DbType.DateTime, DateTime.Today));
-                await execute("INSERT INTO SdTransactions (TransactionID,VenueID,PosTabID,Amount,DateEffective) VALUES (90501,12,501,@Amount,@Date)",
-                    ("@Amount", DbType.Currency, 150m), ("@Date", DbType.DateTime, DateTime.Today));
+                await Run("INSERT INTO SdPosTabs (POSTabID,Name,Closed,IsDeleted,UserID,DateCreated) VALUES (501,@Name,@No,@No,1,@Date)", "Table 4", false, DateTime.Today);
+                await Run("INSERT INTO SdTransactions (TransactionID,VenueID,PosTabID,Amount,DateEffective) VALUES (90501,12,501,@Amount,@Date)", 150m, DateTime.Today);
                 Assert.Equal(150m, await SuhZapperInterFace.GetTabBalanceFromDatabase(501));
 
                 // The guest pays the tab's 150.00 with a 15.00 tip (amounts in cents), under the
@@ -80,11 +60,7 @@ namespace Tests
                 Assert.Equal(1, tab.Closed_UserID);
                 // The tip is owed on, so the tab stands at nil, and its docket is queued.
                 Assert.Equal(0m, await SuhZapperInterFace.GetTabBalanceFromDatabase(501));
-                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                {
-                    DB.CreateCommand("SELECT COUNT(*) FROM SlipQueue WHERE PosTabID = 501");
-                    Assert.Equal(1, Convert.ToInt32(await DB.ExecuteScalar()));
-                }
+                Assert.Equal(1, Convert.ToInt32(await Scalar("SELECT COUNT(*) FROM SlipQueue WHERE PosTabID = 501")));
 
                 // The payment is booked once: a second look finds it already filed.
                 Assert.Null(await SuhZapperInterFace.GetZapperPayments(77, 501).WaitAsync(TimeSpan.FromSeconds(90)));
