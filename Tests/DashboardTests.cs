@@ -1,18 +1,8 @@
-using System;
-using System.Linq;
-using System.Net.Http;
-using System.Threading.Tasks;
-using BelraBex;
-using DatabaseHandlers;
-using DatabaseHandlers.DatabaseInterface;
 using Lordalia.Api.Services.Models.Manager;
 using Lordalia.Api.Services.Utility;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
-using Xunit;
 
 namespace Tests
 {

@@ -1,18 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.Data;
 using System.Data.Common;
 using System.IO;
-using System.Threading.Tasks;
-using BelraBex;
-using DatabaseHandlers;
-using DatabaseHandlers.DatabaseInterface;
-using Infrastructure.Common.Models;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Xunit;
 
 namespace Tests
 {

@@ -1,19 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.Data;
-using System.Linq;
-using System.Net.Http;
 using System.Text;
-using System.Threading.Tasks;
-using BelraBex;
-using DatabaseHandlers;
-using DatabaseHandlers.DatabaseInterface;
-using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
-using Xunit;
 
 namespace Tests
 {
@@ -116,8 +102,7 @@ namespace Tests
             await Run("INSERT INTO SdTransactions (TransactionID, Amount, Tax1, Quantity, ProductID, SalesReconID, DateEffective, DateCreated) VALUES (1221, 230, 30, 2, 1211, 1201, '2026-05-01', '2026-05-01'), (1222, 999, 0, 1, 1211, 1200, '2026-04-30', '2026-04-30')");
             await Run("INSERT INTO SdTransactions (TransactionID, Amount, Quantity, PaymentTypeID, SalesReconID, DateEffective, DateCreated, BankDate) VALUES (1223, -180, 1, 1212, 1201, '2026-05-01', '2026-05-01', '2026-05-01')");
 
-            using HttpClient client = mFactory.CreateClient();
-            string report = await client.GetStringAsync(WEBAPI.Program.PathBase + "/GenerateManagementBySummaryReport?pReconID=1201");
+            string report = await Call("GenerateManagementBySummaryReport?pReconID=1201");
             // The amounts without the currency symbol of the venue that the server holds.
             string[] cells = Newtonsoft.Json.Linq.JObject.Parse(report).SelectTokens("$..text").Select(t => System.Text.RegularExpressions.Regex.Replace((string)t, @"^(-?)[^\d-]+ (-?)(?=\d)", "$1$2")).ToArray();
             Assert.Equal(new[] { "Suites", "200.00", "30.00", "230.00" }, cells.SkipWhile(c => c != "Suites").Take(4));

@@ -1,5 +1,3 @@
-using DatabaseHandlers;
-using DatabaseHandlers.DatabaseInterface;
 using Lordalia.Api.Services.Communication;
 using Lordalia.Api.Services.Interfaces;
 using Lordalia.Api.Services.Models.Manager;
@@ -7,19 +5,11 @@ using Lordalia.Api.Services.Utility;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using RestSharp;
-using System;
 using System.Collections.Concurrent;
-using System.Data;
 using System.IO;
-using System.Linq;
 using System.Net;
-using System.Net.Http;
-using System.Threading.Tasks;
-using Xunit;
 
 // The hosts under test share the one DatabaseHandler and the environment of the process.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

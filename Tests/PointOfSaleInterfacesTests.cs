@@ -1,23 +1,9 @@
-using System;
-using System.Collections.Generic;
-using System.Data;
-using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Text;
-using System.Threading.Tasks;
-using BelraBex;
 using BelraBex.ESD.Malawi;
-using DatabaseHandlers;
-using Infrastructure.Common.Models;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NightsbridgePosApi.Api;
 using NightsbridgePosApi.Models;
-using Wrapper;
-using Xunit;
 
 namespace Tests
 {
@@ -49,13 +35,9 @@ namespace Tests
             SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 6100 };
             try
             {
-                using HttpClient client = mFactory.CreateClient();
-                string path = WEBAPI.Program.PathBase + "/";
-                StringContent json(object pBody) => new StringContent(JsonConvert.SerializeObject(pBody), Encoding.UTF8, "application/json");
-
-                Assert.Equal("true", await (await client.PostAsync(path + "SendHotelService", json(new[] { new { TransactionID = 6100, Amount = 250m, Comments = "Dinner 6100" } }))).Content.ReadAsStringAsync());
-                Assert.Equal("true", await (await client.PostAsync(path + "CheckInESD", json(new[] { new { ReservationID = 6101 } }))).Content.ReadAsStringAsync());
-                Assert.Equal("true", await (await client.PostAsync(path + "CheckOutESD", json(new[] { new { ReservationID = 6102 } }))).Content.ReadAsStringAsync());
+                Assert.Equal("true", await Call("SendHotelService", new[] { new { TransactionID = 6100, Amount = 250m, Comments = "Dinner 6100" } }));
+                Assert.Equal("true", await Call("CheckInESD", new[] { new { ReservationID = 6101 } }));
+                Assert.Equal("true", await Call("CheckOutESD", new[] { new { ReservationID = 6102 } }));
 
                 using HttpClient standIn = new HttpClient();
                 JObject service = (JObject)Assert.Single(JArray.Parse(await standIn.GetStringAsync(mStandIn + "/HotelServices")));

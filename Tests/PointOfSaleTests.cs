@@ -1,19 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.Data;
-using System.Linq;
-using System.Net.Http;
-using System.Threading.Tasks;
-using BelraBex;
 using BelraBex.Point_Of_Sale.Controllers.Slip_Controllers;
 using BelraBex.Point_Of_Sale.Printing.Formatted;
-using DatabaseHandlers;
-using DatabaseHandlers.DatabaseInterface;
-using Infrastructure.Common.Models;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
-using Xunit;
 
 namespace Tests
 {
@@ -128,18 +114,16 @@ namespace Tests
         public async Task OutstandingCashupEndpointsAnswerFromTheTerminalsRevenueCentres()
         {
             await makeTab(44, "Table 44", 4400);
-            using HttpClient client = mFactory.CreateClient();
-            string path = WEBAPI.Program.PathBase + "/";
 
-            Assert.Equal("true", await client.GetStringAsync(path + "AnyOutstandingPOSCashups?pUserID=7"));
-            Assert.Equal("false", await client.GetStringAsync(path + "AnyOutstandingPOSCashups?pUserID=8"));
+            Assert.Equal("true", await Call("AnyOutstandingPOSCashups?pUserID=7"));
+            Assert.Equal("false", await Call("AnyOutstandingPOSCashups?pUserID=8"));
             // Terminal 44's revenue centre is 2.
-            Assert.Equal("true", await client.GetStringAsync(path + "UserHasCashupForDifferentRevenue?pRevenueID=3&pUserID=7"));
-            Assert.Equal("false", await client.GetStringAsync(path + "UserHasCashupForDifferentRevenue?pRevenueID=2&pUserID=7"));
+            Assert.Equal("true", await Call("UserHasCashupForDifferentRevenue?pRevenueID=3&pUserID=7"));
+            Assert.Equal("false", await Call("UserHasCashupForDifferentRevenue?pRevenueID=2&pUserID=7"));
 
             await Run("UPDATE SdTransactions SET CashUpNumber = 5 WHERE UserID = 7");
-            Assert.Equal("false", await client.GetStringAsync(path + "AnyOutstandingPOSCashups?pUserID=7"));
-            Assert.Equal("4401", await client.GetStringAsync(path + "GetProductIDFromPOSTransaction?pTranID=4401"));
+            Assert.Equal("false", await Call("AnyOutstandingPOSCashups?pUserID=7"));
+            Assert.Equal("4401", await Call("GetProductIDFromPOSTransaction?pTranID=4401"));
         }
 
         [Fact]
@@ -168,22 +152,20 @@ namespace Tests
             await Run("INSERT INTO SdMonthRates (ProductID,RateNameID,MonthVal,YearVal,Unit,IsActive) VALUES (4502,45,@P0,@P1,'135',1)", today.Month, today.Year);
             await Run("INSERT INTO OnlineOrderingSetup (OnlineOrderingSetupID,TerminalID,RateNameID,IsActive) VALUES (1,45,45,1)");
 
-            using HttpClient client = mFactory.CreateClient();
-            string path = WEBAPI.Program.PathBase + "/";
-            Assert.Equal("true", await client.GetStringAsync(path + "CheckExistingOOSettings"));
-            Assert.Equal("true", await client.GetStringAsync(path + "OnlineOrderingTerminalExecuteUpdateProcedure?pTerminalID=45&pRateNameID=45"));
+            Assert.Equal("true", await Call("CheckExistingOOSettings"));
+            Assert.Equal("true", await Call("OnlineOrderingTerminalExecuteUpdateProcedure?pTerminalID=45&pRateNameID=45"));
 
-            var products = JsonConvert.DeserializeObject<List<OnlineOrderingProductModel>>(await client.GetStringAsync(path + "GetOnlineOrderingProductsTable?pViewInactive=false&pTerminalID=45")).Where(P => P.ProductID >= 4500 && P.ProductID < 4600).ToList();
+            var products = (await Get<List<OnlineOrderingProductModel>>("GetOnlineOrderingProductsTable?pViewInactive=false&pTerminalID=45")).Where(P => P.ProductID >= 4500 && P.ProductID < 4600).ToList();
             // The inactive product is not taken; the rate of this month prices Ribs.
             Assert.Equal(new[] { "Ribs", "Steak" }, products.Select(P => P.Name));
             Assert.Equal(135m, products[0].Price);
             Assert.Equal(150m, products[1].Price);
 
-            var category = Assert.Single(JsonConvert.DeserializeObject<List<OnlineOrderingCategoryModel>>(await client.GetStringAsync(path + "GetOnlineOrderingCategories?pTerminalID=45")));
+            var category = Assert.Single(await Get<List<OnlineOrderingCategoryModel>>("GetOnlineOrderingCategories?pTerminalID=45"));
             Assert.Equal("Mains", category.Name);
             Assert.Equal("Grills", Assert.Single(SdlOnlineOrderingProduct.GetSubCategoryItems(4500)).Name);
 
-            Assert.Equal("true", await client.GetStringAsync(path + "DeactivateOnlineOrderingCategory?pCatID=4500&pDeactivate=true"));
+            Assert.Equal("true", await Call("DeactivateOnlineOrderingCategory?pCatID=4500&pDeactivate=true"));
             Assert.Empty(await SdlOnlineOrderingProduct.LoadOnlineOrderingProductCategoriesDisplay(45));
             Assert.False(Assert.Single(await SdlOnlineOrderingProduct.GetOnlineOrderingSelectedCategories(45)).Selected);
         }
@@ -191,12 +173,10 @@ namespace Tests
         [Fact]
         public async Task ATabletRestaurantsCodeIsTakenOnce()
         {
-            using HttpClient client = mFactory.CreateClient();
-            string path = WEBAPI.Program.PathBase + "/";
-            Assert.Equal("true", await client.GetStringAsync(path + "AddPOSRestaurants?pTabletPOSName=Terrace&pTabletPOSCode=T46"));
-            Assert.Equal("false", await client.GetStringAsync(path + "AddPOSRestaurants?pTabletPOSName=Other&pTabletPOSCode=T46"));
+            Assert.Equal("true", await Call("AddPOSRestaurants?pTabletPOSName=Terrace&pTabletPOSCode=T46"));
+            Assert.Equal("false", await Call("AddPOSRestaurants?pTabletPOSName=Other&pTabletPOSCode=T46"));
 
-            POSRestaurant terrace = Assert.Single(JsonConvert.DeserializeObject<List<POSRestaurant>>(await client.GetStringAsync(path + "LoadPOSRestaurants")), R => R.TabletPOSCode == "T46");
+            POSRestaurant terrace = Assert.Single(await Get<List<POSRestaurant>>("LoadPOSRestaurants"), R => R.TabletPOSCode == "T46");
             terrace.TabletPOSName = "Roof terrace";
             Assert.True(await TabletPOSInterface.SavePOSRestaurants(new List<POSRestaurant> { terrace }));
             Assert.Equal("Roof terrace", Assert.Single(await TabletPOSInterface.LoadPOSRestaurants(), R => R.TabletPOSCode == "T46").TabletPOSName);
@@ -210,14 +190,12 @@ namespace Tests
             SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 48 };
             try
             {
-                using HttpClient client = mFactory.CreateClient();
-                string path = WEBAPI.Program.PathBase + "/";
-                List<SdlCountryModel> countries = JsonConvert.DeserializeObject<List<SdlCountryModel>>(await client.GetStringAsync(path + "GetPOSCountries")).Where(C => C.Name.EndsWith(" 48")).ToList();
+                    List<SdlCountryModel> countries = (await Get<List<SdlCountryModel>>("GetPOSCountries")).Where(C => C.Name.EndsWith(" 48")).ToList();
                 Assert.Equal(new[] { "Malawi 48", "Zambia 48" }, countries.Select(C => C.Name));
                 Assert.Equal(new[] { "Central 48", "Southern 48" }, countries[0].Divisions.Select(D => D.Name));
                 Assert.False(countries[1].HasDivisions);
 
-                SyncDownModel data = JsonConvert.DeserializeObject<SyncDownModel>(await client.GetStringAsync(path + "GetSyncDownData"));
+                SyncDownModel data = await Get<SyncDownModel>("GetSyncDownData");
                 Assert.Equal(2, data.Countries.Single(C => C.CountryID == 4801).Divisions.Count);
                 Assert.Equal("Grace Banda 48", Assert.Single(data.Users, U => U.UserID >= 4820 && U.UserID <= 4821).FullName);
             }
@@ -230,16 +208,13 @@ namespace Tests
         [Fact]
         public async Task OnlineOrderingModifiersAreSavedUnderTheirProductAndChanged()
         {
-            using HttpClient client = mFactory.CreateClient();
-            string path = WEBAPI.Program.PathBase + "/";
-            StringContent json(object pBody) => new StringContent(JsonConvert.SerializeObject(pBody), System.Text.Encoding.UTF8, "application/json");
-            Assert.Equal("true", await (await client.PostAsync(path + "SaveOnlineOrderingModifiers", json(new[] { new SellingOptionsModel { Comment = "No onions", ProductID = 4900 }, new SellingOptionsModel { Comment = "Extra cheese", ProductID = 4900 } }))).Content.ReadAsStringAsync());
-            List<SellingOptionsModel> saved = JsonConvert.DeserializeObject<List<SellingOptionsModel>>(await client.GetStringAsync(path + "GetOnlineOrderingProductModifiers?pProductID=4900"));
+            Assert.Equal("true", await Call("SaveOnlineOrderingModifiers", new[] { new SellingOptionsModel { Comment = "No onions", ProductID = 4900 }, new SellingOptionsModel { Comment = "Extra cheese", ProductID = 4900 } }));
+            List<SellingOptionsModel> saved = await Get<List<SellingOptionsModel>>("GetOnlineOrderingProductModifiers?pProductID=4900");
             Assert.Equal(new[] { "No onions", "Extra cheese" }, saved.Select(M => M.Comment));
 
             saved[0].Comment = "No onions, no garlic";
-            Assert.Equal("true", await (await client.PostAsync(path + "SaveOnlineOrderingModifiers", json(new[] { saved[0] }))).Content.ReadAsStringAsync());
-            saved = JsonConvert.DeserializeObject<List<SellingOptionsModel>>(await client.GetStringAsync(path + "GetOnlineOrderingProductModifiers?pProductID=4900"));
+            Assert.Equal("true", await Call("SaveOnlineOrderingModifiers", new[] { saved[0] }));
+            saved = await Get<List<SellingOptionsModel>>("GetOnlineOrderingProductModifiers?pProductID=4900");
             Assert.Equal(new[] { "No onions, no garlic", "Extra cheese" }, saved.Select(M => M.Comment));
         }
 
@@ -247,10 +222,9 @@ namespace Tests
         public async Task AReasonIsFoundInTheTableAndFieldNamed()
         {
             await Run("INSERT INTO SdlReservationReasons (ReservationReasonID,Description) VALUES (5001,'Flight delayed 50')");
-            using HttpClient client = mFactory.CreateClient();
-            string path = WEBAPI.Program.PathBase + "/CheckReasonExists?pTableName=SdlReservationReasons&pFieldName=Description&pReason=";
-            Assert.Equal("true", await client.GetStringAsync(path + "Flight%20delayed%2050"));
-            Assert.Equal("false", await client.GetStringAsync(path + "Flight%20delayed%2051"));
+            string path = "CheckReasonExists?pTableName=SdlReservationReasons&pFieldName=Description&pReason=";
+            Assert.Equal("true", await Call(path + "Flight%20delayed%2050"));
+            Assert.Equal("false", await Call(path + "Flight%20delayed%2051"));
         }
     }
 }

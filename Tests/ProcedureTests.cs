@@ -1,20 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.Data;
-using System.Data.Common;
-using System.Net.Http;
-using System.Threading.Tasks;
-using BelraBex;
-using DatabaseHandlers;
 using Infrastructure.Common.Enums;
 using Infrastructure.Common.Structs;
-using Infrastructure.Common.Models;
-using DatabaseHandlers.DatabaseInterface;
-using Microsoft.Extensions.Configuration;
-using TorteBex;
-using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
-using Xunit;
 
 namespace Tests
 {

@@ -1,17 +1,6 @@
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Net.Http;
-using System.Threading.Tasks;
-using BelraBex;
-using DatabaseHandlers;
-using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Xunit;
 
 namespace Tests
 {

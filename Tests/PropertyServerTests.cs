@@ -1,13 +1,3 @@
-using System;
-using System.Data;
-using System.Net.Http;
-using System.Threading.Tasks;
-using DatabaseHandlers;
-using DatabaseHandlers.DatabaseInterface;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
-using Xunit;
 
 namespace Tests
 {
@@ -26,9 +16,8 @@ namespace Tests
         {
             await Run("INSERT INTO GarletorAccountTypes (AccountTypeID, Name) VALUES (@ID, @Name)", 7, "Debtors");
 
-            using HttpClient client = mFactory.CreateClient();
             string sql = Uri.EscapeDataString("SELECT TOP 1 AccountTypeID, Name FROM GarletorAccountTypes WITH (NOLOCK) WHERE AccountTypeID = 7");
-            string json = await client.GetStringAsync(WEBAPI.Program.PathBase + "/GetDataSet3?pSQLstr=" + sql + "&pSharedDBName=");
+            string json = await Call("GetDataSet3?pSQLstr=" + sql + "&pSharedDBName=");
 
             DataTable rows = JsonConvert.DeserializeObject<DataSet>(json).Tables[0];
             Assert.Single(rows.Rows);

@@ -1,7 +1,5 @@
 using System.IO;
-using System.Linq;
 using ClosedXML.Excel;
-using Xunit;
 
 namespace Tests
 {

@@ -1,18 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.Data;
 using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Threading.Tasks;
 using ClosedXML.Excel;
-using DatabaseHandlers;
-using DatabaseHandlers.DatabaseInterface;
-using Infrastructure.Common.Models;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
-using Xunit;
 
 namespace Tests
 {

@@ -1,14 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
-using System.Net.Http;
-using System.Threading.Tasks;
-using BelraBex;
-using DatabaseHandlers;
-using Infrastructure.Common.Models;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
-using Xunit;
 using RoomsSetup = ChannelManagement.ChannelManagementStructs.RoomsSetup;
 
 namespace Tests
@@ -32,8 +21,7 @@ namespace Tests
             SdlCache.LuContactTypes = null;
             SdlCache.Products = null;
 
-            using HttpClient client = mFactory.CreateClient();
-            List<SdlContactTypeModel> types = JsonConvert.DeserializeObject<List<SdlContactTypeModel>>(await client.GetStringAsync(WEBAPI.Program.PathBase + "/LoadAllContactTypes"));
+            List<SdlContactTypeModel> types = await Get<List<SdlContactTypeModel>>("LoadAllContactTypes");
             Assert.Equal("Supplier 9101", types.Single(T => T.ContactTypeID == 9101).Name);
             Assert.Equal("Agent 9102", types.Single(T => T.ContactTypeID == 9102).Name);
 

@@ -1,11 +1,4 @@
-using System.Net.Http;
-using System.Threading.Tasks;
-using BelraBex;
-using DatabaseHandlers;
 using Infrastructure.Common.Enums;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Xunit;
 
 namespace Tests
 {

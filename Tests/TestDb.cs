@@ -1,19 +1,21 @@
+global using System;
+global using System.Collections.Generic;
+global using System.Data;
+global using System.Linq;
+global using System.Net.Http;
+global using System.Threading.Tasks;
+global using BelraBex;
+global using DatabaseHandlers;
+global using DatabaseHandlers.DatabaseInterface;
+global using Infrastructure.Common.Models;
+global using Microsoft.Extensions.Configuration;
+global using Microsoft.Extensions.DependencyInjection;
+global using Newtonsoft.Json;
+global using Xunit;
 global using static Tests.TestDb;
-using System;
-using System.Collections.Generic;
-using System.Data;
 using System.Data.Common;
-using System.Linq;
-using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
-using BelraBex;
-using DatabaseHandlers;
-using DatabaseHandlers.DatabaseInterface;
-using Infrastructure.Common.Models;
-using Newtonsoft.Json;
-using Xunit;
 
 namespace Tests
 {

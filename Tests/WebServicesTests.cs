@@ -1,23 +1,10 @@
-using System;
-using System.Data;
 using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Threading.Tasks;
-using BelraBex;
-using DatabaseHandlers;
-using DatabaseHandlers.DatabaseInterface;
 using Infrastructure.Common.Enums;
-using Infrastructure.Common.Models;
 using Infrastructure.Common.Structs;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Wrapper;
-using Xunit;
 
 namespace Tests
 {
@@ -114,8 +101,7 @@ namespace Tests
             SdlCache.ActiveVenue = null;
             Assert.True(FTPClient.FTPClient.UploadBackup(1670));
             string name = Assert.Single(1670.GetBackups()).Name;
-            using HttpClient client = mFactory.CreateClient();
-            Assert.Equal(name, await client.GetStringAsync(WEBAPI.Program.PathBase + "/GetWebBackups?pVenueID=1670"));
+            Assert.Equal(name, await Call("GetWebBackups?pVenueID=1670"));
 
             // Only the online copy is left to restore from.
             Directory.Delete(DBBackups.BackupFolder, true);
