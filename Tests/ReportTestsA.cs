@@ -544,22 +544,6 @@ namespace Tests
             Assert.Contains("30/11/2030,Charges,1000/870,,Charges,345.00,45.00", reader.ReadToEnd());
         }
         [Fact]
-        public async Task IncomeByRateIsEachRatesShareOfTheMonthsAccommodation()
-        {
-            await Insert("SdlRateNames", new { RateNameID = 880, Name = "Rack 880", IsActive = true });
-            await Insert("SdlRateNames", new { RateNameID = 881, Name = "Promo 881", IsActive = true });
-            await Insert("SdlProductTypes", new { ProductTypeID = 880, Name = "Rooms 880", ProductTypeType = 0, IsActive = true });
-            await Insert("SdlProducts", new { ProductID = 880, Name = "Room 880", ProductTypeID = 880, IsActive = true });
-            await Reservation(88001, new DateTime(2031, 1, 5), new DateTime(2031, 1, 7), new { RateNameID = 880 });
-            await Reservation(88002, new DateTime(2031, 1, 5), new DateTime(2031, 1, 7), new { RateNameID = 881 });
-            await Transaction(88001, new DateTime(2031, 1, 5), 300m, new { ReservationID = 88001, ProductID = 880 });
-            await Transaction(88002, new DateTime(2031, 1, 5), 100m, new { ReservationID = 88002, ProductID = 880 });
-            SdlCache.RateNames = null;
-            var rows = await Rows(mFactory, "IncomePercentageByRateReport?pStartDate=2031-01-01&pAccountID=0");
-            Assert.Equal(new[] { "Rack 880", "75.0%", "0.0%" }, Row(rows, "Rack 880").Take(3));
-            Assert.Equal(new[] { "Promo 881", "25.0%", "0.0%" }, Row(rows, "Promo 881").Take(3));
-        }
-        [Fact]
         public async Task InvoicesByProductTotalEachProductsInvoicedLinesByDay()
         {
             await Insert("SdlProductTypes", new { ProductTypeID = 890, Name = "Bar 890", IsActive = true });

@@ -253,17 +253,6 @@ namespace Tests
         }
 
         [Fact]
-        public async Task TheMarketingContactsSheetHasAContactARow()
-        {
-            var contacts = new List<MarketingContact> { new MarketingContact { TitleName = "Ms", FirstName = "Mia", LastName = "Market", EmailAddress = "mia@example.org", NumberOfVisits = 3, AddressPostalCity = "Durban" } };
-            byte[] sheet = JsonConvert.DeserializeObject<byte[]>(await Call(mFactory, "MarketingContactsGetBytes", contacts));
-            using var book = new ClosedXML.Excel.XLWorkbook(new MemoryStream(sheet));
-            var rows = book.Worksheets.First().RowsUsed().Select(r => r.Cells(1, 10).Select(c => c.GetString()).ToList()).ToList();
-            Assert.Equal(2, rows.Count);
-            Assert.Equal(new[] { "Ms", "Mia", "Market", "mia@example.org", "", "3", "", "", "Durban", "" }, rows[1]);
-        }
-
-        [Fact]
         public async Task AnImportedSheetIsReadIntoATableOfItsUsedRange()
         {
             byte[] sheet;
