@@ -16,19 +16,12 @@ namespace Tests
     {
         public BelraBexCoreTests(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
-            SdlCache.ActiveVenue = null;
-            SdlCache.Users = null;
-            SdlCache.LuLookupTitles = null;
+            Forget();
         }
 
-        /// <summary>
-        /// No venue of this class is left for the tests of the others to load (the reports show
-        /// the loaded venue's currency).
-        /// </summary>
         public void Dispose()
         {
-            Run("DELETE FROM SdVenues").Wait();
-            SdlCache.ActiveVenue = null;
+            DropVenues();
         }
 
         private static async Task AddVenue(int pVenueID, string pName, string pSupportType, string pVenueSupport)

@@ -44,7 +44,7 @@ namespace Tests
                 B.ConfigureTestServices(S => S.AddSingleton<IHttpClientFactory>(new PropertyServerClients(pServer)));
             });
             _ = mApi.Services;
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
+            pServer.Use();
             Run("DELETE FROM LoginSessions WHERE SessionToken='dashboard';INSERT INTO LoginSessions (SessionToken,SessionLordaliaUserID,SessionLordaliaVenueID,Role,SessionStatus,SessionDateTime) VALUES ('dashboard',1," + cVenueID + ",'User',1,GETDATE())").Wait();
             MemoryCacher.Add("url_" + cVenueID, new DatabaseConfigManager { ApiPath = "http://localhost/LordaliaServer/Web/" });
         }

@@ -111,6 +111,16 @@ namespace Tests
         }
 
         /// <summary>
+        /// Leaves no venue for the tests of other classes to load (the reports show the loaded
+        /// venue's currency).
+        /// </summary>
+        internal static void DropVenues()
+        {
+            Run("DELETE FROM SdVenues").Wait();
+            SdlCache.ActiveVenue = null;
+        }
+
+        /// <summary>
         /// The venue as the program has one, and the lookup lists read again from the rows.
         /// </summary>
         internal static void Venue()

@@ -56,14 +56,9 @@ namespace Tests
         {
         }
 
-        /// <summary>
-        /// No venue of this class is left for the tests of the others to load (the reports show
-        /// the loaded venue's currency).
-        /// </summary>
         public void Dispose()
         {
-            Run("DELETE FROM SdVenues").Wait();
-            SdlCache.ActiveVenue = null;
+            DropVenues();
         }
 
         [Fact]
