@@ -1,19 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.Data;
-using System.Linq;
-using System.Net.Http;
-using System.Threading.Tasks;
-using BelraBex;
 using BelraBex.Point_Of_Sale.Controllers.Slip_Controllers;
 using BelraBex.Point_Of_Sale.Printing.Formatted;
-using DatabaseHandlers;
-using DatabaseHandlers.DatabaseInterface;
-using Infrastructure.Common.Models;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
-using Xunit;
 
 namespace Tests
 {
@@ -21,38 +7,10 @@ namespace Tests
     /// The point of sale: tabs, terminals, the slip queue and the printing service's pass over it,
     /// on the property server's database.
     /// </summary>
-    public class PointOfSaleTests : IClassFixture<DatabaseTests.PropertyServer>
+    public class PointOfSaleTests : ServerTests<DatabaseTests.PropertyServer>
     {
-        private readonly DatabaseTests.PropertyServer mFactory;
-
-        public PointOfSaleTests(DatabaseTests.PropertyServer pFactory)
+        public PointOfSaleTests(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
-            mFactory = pFactory;
-            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
-        }
-
-        internal static async Task execute(string pSQL, params object[] pValues)
-        {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pSQL);
-                for (int i = 0; i < pValues.Length; i++)
-                {
-                    DB.AddParameter("@P" + i, pValues[i] is string ? DbType.String : pValues[i] is decimal ? DbType.Decimal : pValues[i] is DateTime ? DbType.DateTime : pValues[i] is bool ? DbType.Boolean : DbType.Int32, pValues[i]);
-                }
-                await DB.ExecuteNonQuery();
-            }
-        }
-
-        private static async Task<object> scalar(string pSQL, int pID)
-        {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pSQL);
-                DB.AddParameter("@P0", DbType.Int32, pID);
-                return await DB.ExecuteScalar();
-            }
         }
 
         /// <summary>
@@ -60,14 +18,14 @@ namespace Tests
         /// </summary>
         private static async Task<SdhPosTabModel> makeTab(int pTerminalNo, string pName, int pFirstTransactionID)
         {
-            await execute("INSERT INTO SdPOSTerminals (TerminalNo,Description,RevGroup,Printer) VALUES (@P0,@P1,'2',@P2)", pTerminalNo, "Bar " + pTerminalNo, "Bar printer " + pTerminalNo);
-            await execute("INSERT INTO SdlProducts (ProductID,Name,Price) VALUES (@P0,@P1,@P2)", pFirstTransactionID, "Lager " + pFirstTransactionID, 30m);
-            await execute("INSERT INTO SdlProducts (ProductID,Name,Price) VALUES (@P0,@P1,@P2)", pFirstTransactionID + 1, "Burger " + pFirstTransactionID, 95.5m);
-            await execute("INSERT INTO SdlPaymentTypes (PaymentTypeID,Name) VALUES (@P0,@P1)", pFirstTransactionID, "Cash " + pFirstTransactionID);
+            await Run("INSERT INTO SdPOSTerminals (TerminalNo,Description,RevGroup,Printer) VALUES (@P0,@P1,'2',@P2)", pTerminalNo, "Bar " + pTerminalNo, "Bar printer " + pTerminalNo);
+            await Run("INSERT INTO SdlProducts (ProductID,Name,Price) VALUES (@P0,@P1,@P2)", pFirstTransactionID, "Lager " + pFirstTransactionID, 30m);
+            await Run("INSERT INTO SdlProducts (ProductID,Name,Price) VALUES (@P0,@P1,@P2)", pFirstTransactionID + 1, "Burger " + pFirstTransactionID, 95.5m);
+            await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID,Name) VALUES (@P0,@P1)", pFirstTransactionID, "Cash " + pFirstTransactionID);
             SdhPosTabModel tab = await SdhPosTab.Save(new SdhPosTabModel { Name = pName, OpenTerminalID = pTerminalNo, HeldByUserID = 7 });
-            await execute("INSERT INTO SdTransactions (TransactionID,PosTabID,ProductID,Quantity,Amount,TerminalID,UserID) VALUES (@P0,@P1,@P2,2,60,@P3,7)", pFirstTransactionID, tab.PosTabID, pFirstTransactionID, pTerminalNo);
-            await execute("INSERT INTO SdTransactions (TransactionID,PosTabID,ProductID,Quantity,Amount,TerminalID,UserID) VALUES (@P0,@P1,@P2,1,95.5,@P3,7)", pFirstTransactionID + 1, tab.PosTabID, pFirstTransactionID + 1, pTerminalNo);
-            await execute("INSERT INTO SdTransactions (TransactionID,PosTabID,PaymentTypeID,Amount,TerminalID,UserID) VALUES (@P0,@P1,@P2,-50,@P3,7)", pFirstTransactionID + 2, tab.PosTabID, pFirstTransactionID, pTerminalNo);
+            await Run("INSERT INTO SdTransactions (TransactionID,PosTabID,ProductID,Quantity,Amount,TerminalID,UserID) VALUES (@P0,@P1,@P2,2,60,@P3,7)", pFirstTransactionID, tab.PosTabID, pFirstTransactionID, pTerminalNo);
+            await Run("INSERT INTO SdTransactions (TransactionID,PosTabID,ProductID,Quantity,Amount,TerminalID,UserID) VALUES (@P0,@P1,@P2,1,95.5,@P3,7)", pFirstTransactionID + 1, tab.PosTabID, pFirstTransactionID + 1, pTerminalNo);
+            await Run("INSERT INTO SdTransactions (TransactionID,PosTabID,PaymentTypeID,Amount,TerminalID,UserID) VALUES (@P0,@P1,@P2,-50,@P3,7)", pFirstTransactionID + 2, tab.PosTabID, pFirstTransactionID, pTerminalNo);
             return tab;
         }
 
@@ -79,7 +37,7 @@ namespace Tests
             Assert.Equal("Bar printer 41", terminal.Printer);
 
             await new DocketSlip().PrintDocket(new List<SdhTransactionModel> { new SdhTransactionModel { TransactionID = 4100, PosTabID = tab.PosTabID } }, terminal, tab.Name, false, "Sam", "", -1, 1);
-            int queueID = Convert.ToInt32(await scalar("SELECT QueueID FROM SlipQueue WHERE PosTabID = @P0", tab.PosTabID));
+            int queueID = Convert.ToInt32(await Scalar("SELECT QueueID FROM SlipQueue WHERE PosTabID = @P0", tab.PosTabID));
 
             // The docket as the service gets it: the tab's lines and what is still due.
             DocketConstructionData docket = (await SlipQueueController.GetFormattedDocketSlipsToPrint()).Single(D => D.SlipQueueID == queueID);
@@ -94,7 +52,7 @@ namespace Tests
             UpdateQueueModel result = (await PrintingService.Program.PrintQueue(PrintingService.Program.InstalledPrinters(M => { }), false)).Single(R => R.QueueID == queueID);
             Assert.False(result.Printed);
             Assert.False(string.IsNullOrEmpty(result.FailureReason));
-            Assert.Equal(result.FailureReason, Convert.ToString(await scalar("SELECT FailureReason FROM SlipQueue WHERE QueueID = @P0", queueID)));
+            Assert.Equal(result.FailureReason, Convert.ToString(await Scalar("SELECT FailureReason FROM SlipQueue WHERE QueueID = @P0", queueID)));
         }
 
         [Fact]
@@ -106,16 +64,16 @@ namespace Tests
 
             Assert.True(await SlipQueueController.UpdatePOSPrinterQueue(new List<UpdateQueueModel> { new UpdateQueueModel { QueueID = docket.SlipQueueID, Printed = true, DocketData = docket } }));
 
-            Assert.Equal(0, Convert.ToInt32(await scalar("SELECT COUNT(*) FROM SlipQueue WHERE QueueID = @P0", docket.SlipQueueID)));
-            Assert.Equal(1, Convert.ToInt32(await scalar("SELECT DocketPrintCount FROM SdPosTabs WHERE POSTabID = @P0", tab.PosTabID)));
-            Assert.Equal(105.5m, Convert.ToDecimal(await scalar("SELECT BalanceDue FROM SdPosTabDocketPrints WHERE PosTabID = @P0", tab.PosTabID)));
+            Assert.Equal(0, Convert.ToInt32(await Scalar("SELECT COUNT(*) FROM SlipQueue WHERE QueueID = @P0", docket.SlipQueueID)));
+            Assert.Equal(1, Convert.ToInt32(await Scalar("SELECT DocketPrintCount FROM SdPosTabs WHERE POSTabID = @P0", tab.PosTabID)));
+            Assert.Equal(105.5m, Convert.ToDecimal(await Scalar("SELECT BalanceDue FROM SdPosTabDocketPrints WHERE PosTabID = @P0", tab.PosTabID)));
         }
 
         [Fact]
         public async Task OrderAndPayoutSlipsListTheirTransactionsForTheTerminalsPrinter()
         {
             SdhPosTabModel tab = await makeTab(43, "Table 43", 4300);
-            await execute("INSERT INTO SdTransactions (TransactionID,PayoutReason,Amount,TerminalID,UserID) VALUES (4310,'Ice delivery',-120,43,7)");
+            await Run("INSERT INTO SdTransactions (TransactionID,PayoutReason,Amount,TerminalID,UserID) VALUES (4310,'Ice delivery',-120,43,7)");
 
             List<SlipConstructorData> order = SlipOrderController.GetSlips(new Infrastructure.Common.Models.PrintingModel.OrderPrintModel { PosTabID = tab.PosTabID, UserID = 7, POSTerminalID = 43, TransactionIDs = new List<int> { 4301 } },
                 new List<string> { "BAR PRINTER 43" }, out bool kitchen, out bool locally);
@@ -136,9 +94,9 @@ namespace Tests
         public async Task CashupSlipsTotalTheirPaymentTypes()
         {
             await makeTab(47, "Table 47", 4700);
-            await execute("INSERT INTO SdlPaymentTypes (PaymentTypeID,Name) VALUES (4710,'Card 4700')");
-            await execute("INSERT INTO SdTransactions (TransactionID,PaymentTypeID,Amount,TerminalID,UserID) VALUES (4710,4710,-30,47,8)");
-            await execute("UPDATE SdTransactions SET CashUpNumber = 470 WHERE TransactionID IN (4700,4701,4702,4710)");
+            await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID,Name) VALUES (4710,'Card 4700')");
+            await Run("INSERT INTO SdTransactions (TransactionID,PaymentTypeID,Amount,TerminalID,UserID) VALUES (4710,4710,-30,47,8)");
+            await Run("UPDATE SdTransactions SET CashUpNumber = 470 WHERE TransactionID IN (4700,4701,4702,4710)");
 
             SlipConstructorData slip = Assert.Single(await SlipCashupController.GetSlips(new Infrastructure.Common.Models.PrintingModel.CashupPrintingModel { CashupIDs = new List<int> { 470 }, POSTerminalID = 47 }, false));
             Assert.Contains("Cash 4700", slip.PrintText);
@@ -156,18 +114,16 @@ namespace Tests
         public async Task OutstandingCashupEndpointsAnswerFromTheTerminalsRevenueCentres()
         {
             await makeTab(44, "Table 44", 4400);
-            using HttpClient client = mFactory.CreateClient();
-            string path = WEBAPI.Program.PathBase + "/";
 
-            Assert.Equal("true", await client.GetStringAsync(path + "AnyOutstandingPOSCashups?pUserID=7"));
-            Assert.Equal("false", await client.GetStringAsync(path + "AnyOutstandingPOSCashups?pUserID=8"));
+            Assert.Equal("true", await Call("AnyOutstandingPOSCashups?pUserID=7"));
+            Assert.Equal("false", await Call("AnyOutstandingPOSCashups?pUserID=8"));
             // Terminal 44's revenue centre is 2.
-            Assert.Equal("true", await client.GetStringAsync(path + "UserHasCashupForDifferentRevenue?pRevenueID=3&pUserID=7"));
-            Assert.Equal("false", await client.GetStringAsync(path + "UserHasCashupForDifferentRevenue?pRevenueID=2&pUserID=7"));
+            Assert.Equal("true", await Call("UserHasCashupForDifferentRevenue?pRevenueID=3&pUserID=7"));
+            Assert.Equal("false", await Call("UserHasCashupForDifferentRevenue?pRevenueID=2&pUserID=7"));
 
-            await execute("UPDATE SdTransactions SET CashUpNumber = 5 WHERE UserID = 7");
-            Assert.Equal("false", await client.GetStringAsync(path + "AnyOutstandingPOSCashups?pUserID=7"));
-            Assert.Equal("4401", await client.GetStringAsync(path + "GetProductIDFromPOSTransaction?pTranID=4401"));
+            await Run("UPDATE SdTransactions SET CashUpNumber = 5 WHERE UserID = 7");
+            Assert.Equal("false", await Call("AnyOutstandingPOSCashups?pUserID=7"));
+            Assert.Equal("4401", await Call("GetProductIDFromPOSTransaction?pTranID=4401"));
         }
 
         [Fact]
@@ -187,31 +143,29 @@ namespace Tests
         [Fact]
         public async Task OnlineOrderingTakesTheTerminalsProductsAtTheRateAndTheirCategories()
         {
-            await execute("INSERT INTO SdlProductTypes (ProductTypeID,Name) VALUES (4500,'Mains')");
-            await execute("INSERT INTO SdlSubCategories (SubCategoryID,Name) VALUES (4501,'Grills')");
-            await execute("INSERT INTO SdlProducts (ProductID,Name,Price,IsActive,ProductTypeID,SubCategoryID) VALUES (4500,'Steak',150,1,4500,4501)");
-            await execute("INSERT INTO SdlProducts (ProductID,Name,Price,IsActive,ProductTypeID) VALUES (4502,'Ribs',120,1,4500)");
-            await execute("INSERT INTO SdlProducts (ProductID,Name,Price,IsActive,ProductTypeID) VALUES (4503,'Old dish',99,0,4500)");
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID,Name) VALUES (4500,'Mains')");
+            await Run("INSERT INTO SdlSubCategories (SubCategoryID,Name) VALUES (4501,'Grills')");
+            await Run("INSERT INTO SdlProducts (ProductID,Name,Price,IsActive,ProductTypeID,SubCategoryID) VALUES (4500,'Steak',150,1,4500,4501)");
+            await Run("INSERT INTO SdlProducts (ProductID,Name,Price,IsActive,ProductTypeID) VALUES (4502,'Ribs',120,1,4500)");
+            await Run("INSERT INTO SdlProducts (ProductID,Name,Price,IsActive,ProductTypeID) VALUES (4503,'Old dish',99,0,4500)");
             DateTime today = Infrastructure.Common.Utilities.Methods.GetCurrentDate();
-            await execute("INSERT INTO SdMonthRates (ProductID,RateNameID,MonthVal,YearVal,Unit,IsActive) VALUES (4502,45,@P0,@P1,'135',1)", today.Month, today.Year);
-            await execute("INSERT INTO OnlineOrderingSetup (OnlineOrderingSetupID,TerminalID,RateNameID,IsActive) VALUES (1,45,45,1)");
+            await Run("INSERT INTO SdMonthRates (ProductID,RateNameID,MonthVal,YearVal,Unit,IsActive) VALUES (4502,45,@P0,@P1,'135',1)", today.Month, today.Year);
+            await Run("INSERT INTO OnlineOrderingSetup (OnlineOrderingSetupID,TerminalID,RateNameID,IsActive) VALUES (1,45,45,1)");
 
-            using HttpClient client = mFactory.CreateClient();
-            string path = WEBAPI.Program.PathBase + "/";
-            Assert.Equal("true", await client.GetStringAsync(path + "CheckExistingOOSettings"));
-            Assert.Equal("true", await client.GetStringAsync(path + "OnlineOrderingTerminalExecuteUpdateProcedure?pTerminalID=45&pRateNameID=45"));
+            Assert.Equal("true", await Call("CheckExistingOOSettings"));
+            Assert.Equal("true", await Call("OnlineOrderingTerminalExecuteUpdateProcedure?pTerminalID=45&pRateNameID=45"));
 
-            var products = JsonConvert.DeserializeObject<List<OnlineOrderingProductModel>>(await client.GetStringAsync(path + "GetOnlineOrderingProductsTable?pViewInactive=false&pTerminalID=45")).Where(P => P.ProductID >= 4500 && P.ProductID < 4600).ToList();
+            var products = (await Get<List<OnlineOrderingProductModel>>("GetOnlineOrderingProductsTable?pViewInactive=false&pTerminalID=45")).Where(P => P.ProductID >= 4500 && P.ProductID < 4600).ToList();
             // The inactive product is not taken; the rate of this month prices Ribs.
             Assert.Equal(new[] { "Ribs", "Steak" }, products.Select(P => P.Name));
             Assert.Equal(135m, products[0].Price);
             Assert.Equal(150m, products[1].Price);
 
-            var category = Assert.Single(JsonConvert.DeserializeObject<List<OnlineOrderingCategoryModel>>(await client.GetStringAsync(path + "GetOnlineOrderingCategories?pTerminalID=45")));
+            var category = Assert.Single(await Get<List<OnlineOrderingCategoryModel>>("GetOnlineOrderingCategories?pTerminalID=45"));
             Assert.Equal("Mains", category.Name);
             Assert.Equal("Grills", Assert.Single(SdlOnlineOrderingProduct.GetSubCategoryItems(4500)).Name);
 
-            Assert.Equal("true", await client.GetStringAsync(path + "DeactivateOnlineOrderingCategory?pCatID=4500&pDeactivate=true"));
+            Assert.Equal("true", await Call("DeactivateOnlineOrderingCategory?pCatID=4500&pDeactivate=true"));
             Assert.Empty(await SdlOnlineOrderingProduct.LoadOnlineOrderingProductCategoriesDisplay(45));
             Assert.False(Assert.Single(await SdlOnlineOrderingProduct.GetOnlineOrderingSelectedCategories(45)).Selected);
         }
@@ -219,12 +173,10 @@ namespace Tests
         [Fact]
         public async Task ATabletRestaurantsCodeIsTakenOnce()
         {
-            using HttpClient client = mFactory.CreateClient();
-            string path = WEBAPI.Program.PathBase + "/";
-            Assert.Equal("true", await client.GetStringAsync(path + "AddPOSRestaurants?pTabletPOSName=Terrace&pTabletPOSCode=T46"));
-            Assert.Equal("false", await client.GetStringAsync(path + "AddPOSRestaurants?pTabletPOSName=Other&pTabletPOSCode=T46"));
+            Assert.Equal("true", await Call("AddPOSRestaurants?pTabletPOSName=Terrace&pTabletPOSCode=T46"));
+            Assert.Equal("false", await Call("AddPOSRestaurants?pTabletPOSName=Other&pTabletPOSCode=T46"));
 
-            POSRestaurant terrace = Assert.Single(JsonConvert.DeserializeObject<List<POSRestaurant>>(await client.GetStringAsync(path + "LoadPOSRestaurants")), R => R.TabletPOSCode == "T46");
+            POSRestaurant terrace = Assert.Single(await Get<List<POSRestaurant>>("LoadPOSRestaurants"), R => R.TabletPOSCode == "T46");
             terrace.TabletPOSName = "Roof terrace";
             Assert.True(await TabletPOSInterface.SavePOSRestaurants(new List<POSRestaurant> { terrace }));
             Assert.Equal("Roof terrace", Assert.Single(await TabletPOSInterface.LoadPOSRestaurants(), R => R.TabletPOSCode == "T46").TabletPOSName);
@@ -232,20 +184,18 @@ namespace Tests
         [Fact]
         public async Task AStandalonePosDownloadsTheUsersAndTheCountriesWithTheirDivisions()
         {
-            await execute("INSERT INTO SlCountries (CountryID,Name) VALUES (4801,'Malawi 48'),(4802,'Zambia 48')");
-            await execute("INSERT INTO GarletorProvinces (ProvinceID,Name,CountryID) VALUES (4811,'Central 48',4801),(4812,'Southern 48',4801)");
-            await execute("INSERT INTO SdUsers (UserID,FirstName,LastName,Username,IsActive) VALUES (4820,'Grace','Banda 48','grace48',1),(4821,'Old','User 48','old48',0)");
+            await Run("INSERT INTO SlCountries (CountryID,Name) VALUES (4801,'Malawi 48'),(4802,'Zambia 48')");
+            await Run("INSERT INTO GarletorProvinces (ProvinceID,Name,CountryID) VALUES (4811,'Central 48',4801),(4812,'Southern 48',4801)");
+            await Run("INSERT INTO SdUsers (UserID,FirstName,LastName,Username,IsActive) VALUES (4820,'Grace','Banda 48','grace48',1),(4821,'Old','User 48','old48',0)");
             SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 48 };
             try
             {
-                using HttpClient client = mFactory.CreateClient();
-                string path = WEBAPI.Program.PathBase + "/";
-                List<SdlCountryModel> countries = JsonConvert.DeserializeObject<List<SdlCountryModel>>(await client.GetStringAsync(path + "GetPOSCountries")).Where(C => C.Name.EndsWith(" 48")).ToList();
+                    List<SdlCountryModel> countries = (await Get<List<SdlCountryModel>>("GetPOSCountries")).Where(C => C.Name.EndsWith(" 48")).ToList();
                 Assert.Equal(new[] { "Malawi 48", "Zambia 48" }, countries.Select(C => C.Name));
                 Assert.Equal(new[] { "Central 48", "Southern 48" }, countries[0].Divisions.Select(D => D.Name));
                 Assert.False(countries[1].HasDivisions);
 
-                SyncDownModel data = JsonConvert.DeserializeObject<SyncDownModel>(await client.GetStringAsync(path + "GetSyncDownData"));
+                SyncDownModel data = await Get<SyncDownModel>("GetSyncDownData");
                 Assert.Equal(2, data.Countries.Single(C => C.CountryID == 4801).Divisions.Count);
                 Assert.Equal("Grace Banda 48", Assert.Single(data.Users, U => U.UserID >= 4820 && U.UserID <= 4821).FullName);
             }
@@ -258,27 +208,23 @@ namespace Tests
         [Fact]
         public async Task OnlineOrderingModifiersAreSavedUnderTheirProductAndChanged()
         {
-            using HttpClient client = mFactory.CreateClient();
-            string path = WEBAPI.Program.PathBase + "/";
-            StringContent json(object pBody) => new StringContent(JsonConvert.SerializeObject(pBody), System.Text.Encoding.UTF8, "application/json");
-            Assert.Equal("true", await (await client.PostAsync(path + "SaveOnlineOrderingModifiers", json(new[] { new SellingOptionsModel { Comment = "No onions", ProductID = 4900 }, new SellingOptionsModel { Comment = "Extra cheese", ProductID = 4900 } }))).Content.ReadAsStringAsync());
-            List<SellingOptionsModel> saved = JsonConvert.DeserializeObject<List<SellingOptionsModel>>(await client.GetStringAsync(path + "GetOnlineOrderingProductModifiers?pProductID=4900"));
+            Assert.Equal("true", await Call("SaveOnlineOrderingModifiers", new[] { new SellingOptionsModel { Comment = "No onions", ProductID = 4900 }, new SellingOptionsModel { Comment = "Extra cheese", ProductID = 4900 } }));
+            List<SellingOptionsModel> saved = await Get<List<SellingOptionsModel>>("GetOnlineOrderingProductModifiers?pProductID=4900");
             Assert.Equal(new[] { "No onions", "Extra cheese" }, saved.Select(M => M.Comment));
 
             saved[0].Comment = "No onions, no garlic";
-            Assert.Equal("true", await (await client.PostAsync(path + "SaveOnlineOrderingModifiers", json(new[] { saved[0] }))).Content.ReadAsStringAsync());
-            saved = JsonConvert.DeserializeObject<List<SellingOptionsModel>>(await client.GetStringAsync(path + "GetOnlineOrderingProductModifiers?pProductID=4900"));
+            Assert.Equal("true", await Call("SaveOnlineOrderingModifiers", new[] { saved[0] }));
+            saved = await Get<List<SellingOptionsModel>>("GetOnlineOrderingProductModifiers?pProductID=4900");
             Assert.Equal(new[] { "No onions, no garlic", "Extra cheese" }, saved.Select(M => M.Comment));
         }
 
         [Fact]
         public async Task AReasonIsFoundInTheTableAndFieldNamed()
         {
-            await execute("INSERT INTO SdlReservationReasons (ReservationReasonID,Description) VALUES (5001,'Flight delayed 50')");
-            using HttpClient client = mFactory.CreateClient();
-            string path = WEBAPI.Program.PathBase + "/CheckReasonExists?pTableName=SdlReservationReasons&pFieldName=Description&pReason=";
-            Assert.Equal("true", await client.GetStringAsync(path + "Flight%20delayed%2050"));
-            Assert.Equal("false", await client.GetStringAsync(path + "Flight%20delayed%2051"));
+            await Run("INSERT INTO SdlReservationReasons (ReservationReasonID,Description) VALUES (5001,'Flight delayed 50')");
+            string path = "CheckReasonExists?pTableName=SdlReservationReasons&pFieldName=Description&pReason=";
+            Assert.Equal("true", await Call(path + "Flight%20delayed%2050"));
+            Assert.Equal("false", await Call(path + "Flight%20delayed%2051"));
         }
     }
 }

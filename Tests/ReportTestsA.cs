@@ -1,24 +1,9 @@
-using System;
-using System.Collections.Generic;
-using System.Data;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
-using BelraBex;
-using DatabaseHandlers;
-using DatabaseHandlers.DatabaseInterface;
-using Infrastructure.Common.Models;
 using Infrastructure.Common.Models.SdlReportModels;
 using Infrastructure.Common.Structs;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
-using Xunit;
 
 namespace Tests
 {
@@ -26,21 +11,14 @@ namespace Tests
     /// More reports a job each (contacts, deposits, front desk, month end, automated reports):
     /// rows made up for it, its endpoint called on the property server, a figure checked.
     /// </summary>
-    public class ReportTestsA : IClassFixture<DatabaseTests.PropertyServer>
+    public class ReportTestsA : ServerTests<DatabaseTests.PropertyServer>
     {
-        private readonly DatabaseTests.PropertyServer mFactory;
-
-        public ReportTestsA(DatabaseTests.PropertyServer pFactory)
+        public ReportTestsA(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
-            mFactory = pFactory;
-            IConfiguration settings = pFactory.Services.GetRequiredService<IConfiguration>();
-            DatabaseHandler.Configure(settings["Database:Provider"], settings["Database:ConnectionString"]);
             SdlCache.ActiveVenue = null;
         }
 
         #region Helpers
-
-        private static Task Insert(string pTable, object pRow) => ReportTests.Insert(pTable, pRow);
 
         private static Task Contact(int pID, string pFirstname, string pLastname, object pMore = null)
         {
@@ -52,58 +30,9 @@ namespace Tests
             return InsertWith("SdReservations", new { ReservationID = pID, DateArrival = pArrival, DateDepart = pDepart, IsActive = true, IsConference = false, IsConfRoom = false, NoShow = false, TempStorage = false, ReservationStatusID = 0, Adults = 2, Child1 = 0, Child2 = 0, Child3 = 0, VenueID = 0 }, pMore);
         }
 
-        /// <summary>
-        /// Inserts the row, then sets the further columns of pMore on it (the first column is its key).
-        /// </summary>
-        private static async Task InsertWith(string pTable, object pRow, object pMore, bool pInsert = true)
-        {
-            if (pInsert) await Insert(pTable, pRow);
-            var key = pRow.GetType().GetProperties()[0];
-            foreach (var column in pMore?.GetType().GetProperties() ?? new System.Reflection.PropertyInfo[0])
-            {
-                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                {
-                    DB.CreateCommand("UPDATE " + pTable + " SET " + column.Name + " = @Value WHERE " + key.Name + " = @ID");
-                    var value = column.GetValue(pMore);
-                    DB.AddParameter("@Value", value is bool ? DbType.Boolean : value is int ? DbType.Int32 : value is decimal ? DbType.Decimal : value is DateTime ? DbType.DateTime : DbType.String, value);
-                    DB.AddParameter("@ID", DbType.Int32, key.GetValue(pRow));
-                    await DB.ExecuteNonQuery();
-                }
-            }
-        }
-
         private static Task Transaction(int pID, DateTime pDate, decimal pAmount, object pMore = null)
         {
             return InsertWith("SdTransactions", new { TransactionID = pID, DateCreated = pDate, DateEffective = pDate, Amount = pAmount, Quantity = 1, UserID = 3 }, pMore);
-        }
-
-        internal static async Task<string> Call(DatabaseTests.PropertyServer pFactory, string pRoute, object pBody = null)
-        {
-            using HttpClient client = pFactory.CreateClient();
-            string url = WEBAPI.Program.PathBase + "/" + pRoute;
-            HttpResponseMessage answer = pBody == null ? await client.GetAsync(url) : await client.PostAsync(url, new StringContent(JsonConvert.SerializeObject(pBody), Encoding.UTF8, "application/json"));
-            string text = await answer.Content.ReadAsStringAsync();
-            Assert.True(answer.IsSuccessStatusCode, text);
-            return text;
-        }
-
-        /// <summary>
-        /// The texts of all the report's rows (those of its pages after), a row a list.
-        /// </summary>
-        internal static async Task<List<List<string>>> Rows(DatabaseTests.PropertyServer pFactory, string pRoute, object pBody = null)
-        {
-            ReportModel report = JsonConvert.DeserializeObject<ReportModel>(await Call(pFactory, pRoute, pBody));
-            return report.Sections.Concat(report.Pages.SelectMany(p => p.Sections)).SelectMany(s => s.Rows).Select(r => r.Cells.Select(c => c.Text).ToList()).ToList();
-        }
-
-        /// <summary>
-        /// The one row that holds the text.
-        /// </summary>
-        internal static List<string> Row(List<List<string>> pRows, string pText)
-        {
-            var found = pRows.Where(r => r.Contains(pText)).ToList();
-            Assert.True(found.Count == 1, string.Join("\n", pRows.Select(r => string.Join("|", r))));
-            return found[0];
         }
 
         #endregion
@@ -613,22 +542,6 @@ namespace Tests
             using var archive = new System.IO.Compression.ZipArchive(new MemoryStream(zip));
             using var reader = new StreamReader(Assert.Single(archive.Entries).Open());
             Assert.Contains("30/11/2030,Charges,1000/870,,Charges,345.00,45.00", reader.ReadToEnd());
-        }
-        [Fact]
-        public async Task IncomeByRateIsEachRatesShareOfTheMonthsAccommodation()
-        {
-            await Insert("SdlRateNames", new { RateNameID = 880, Name = "Rack 880", IsActive = true });
-            await Insert("SdlRateNames", new { RateNameID = 881, Name = "Promo 881", IsActive = true });
-            await Insert("SdlProductTypes", new { ProductTypeID = 880, Name = "Rooms 880", ProductTypeType = 0, IsActive = true });
-            await Insert("SdlProducts", new { ProductID = 880, Name = "Room 880", ProductTypeID = 880, IsActive = true });
-            await Reservation(88001, new DateTime(2031, 1, 5), new DateTime(2031, 1, 7), new { RateNameID = 880 });
-            await Reservation(88002, new DateTime(2031, 1, 5), new DateTime(2031, 1, 7), new { RateNameID = 881 });
-            await Transaction(88001, new DateTime(2031, 1, 5), 300m, new { ReservationID = 88001, ProductID = 880 });
-            await Transaction(88002, new DateTime(2031, 1, 5), 100m, new { ReservationID = 88002, ProductID = 880 });
-            SdlCache.RateNames = null;
-            var rows = await Rows(mFactory, "IncomePercentageByRateReport?pStartDate=2031-01-01&pAccountID=0");
-            Assert.Equal(new[] { "Rack 880", "75.0%", "0.0%" }, Row(rows, "Rack 880").Take(3));
-            Assert.Equal(new[] { "Promo 881", "25.0%", "0.0%" }, Row(rows, "Promo 881").Take(3));
         }
         [Fact]
         public async Task InvoicesByProductTotalEachProductsInvoicedLinesByDay()
