@@ -149,7 +149,7 @@ namespace Tests
             await Insert("SdTransactions", new { TransactionID = 71701, DateCreated = new DateTime(2028, 1, 2), DateEffective = new DateTime(2028, 1, 2), Amount = 115m, Tax1 = 15m, Tax1Perc = 15m, Quantity = 1, UserID = 3, AccountID = 71701, ProductID = 1, Pastel_ExportID = 1 });
             await Insert("SxInvoiceTransaction", new { InvoiceID = 71701, TransactionID = 71701, Amount = 115m, DateCreated = new DateTime(2028, 1, 2), IsCancelled = false, IsAllocated = false });
             var row = Row(await Rows("SelectedCompanyReport?pExportId=71701&pSummarise=false&pCloseDate=2028-01-02&pOpenBal=0&pAccount=71701"), "\"Exported Co 71701\"");
-            Assert.Equal(new[] { "02/01/2028", "1", "115.00" }, new[] { row[0], row[8], row.Last(c => c != "") });
+            Assert.Equal(new[] { "02/01/2028", "71701", "1", "115.00" }, new[] { row[0], row[2], row[8], row.Last(c => c != "") });
         }
 
         [Fact]

@@ -446,8 +446,13 @@ namespace Tests
         {
             await FullStay(pID);
             await Run("UPDATE SdlProductTypes SET Is24Hours = 1, MaxPax = 2 WHERE ProductTypeID = @ID", pID);
+            // An extra charged only in another month: its empty row goes, not a row of the statistics.
+            await Insert("SdlProductTypes", new { ProductTypeID = pID * 10, Name = "Extras " + pID, IsActive = true, ProductTypeType = 1 });
+            await Insert("SdlProducts", new { ProductID = pID * 10, Name = "Wine " + pID, IsActive = true, ProductTypeID = pID * 10 });
+            await Insert("SdTransactions", new { TransactionID = pID * 100 + 2, ProductID = pID * 10, Amount = 40m, Tax1 = 0m, Quantity = 1, DateEffective = new DateTime(2031, 10, 2), DateCreated = new DateTime(2031, 10, 2), VenueID = 1 });
             var rows = await Rows(pRoute, new { StartDate = new DateTime(2031, 9, 1), EndDate = new DateTime(2031, 9, 30), ProductTypes = new[] { new { TypeID = pID } } });
             Assert.Equal("30", Row(rows, "Total Rooms")[1]);
+            Assert.Equal("3", Row(rows, "No. of Accom Rooms Sold")[1]);
             Assert.Equal("R 300.00", Row(rows, pIncomeRow)[1]);
         }
 

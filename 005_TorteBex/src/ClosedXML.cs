@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using BelraBex;
 using ClosedXML.Excel;
 
@@ -38,7 +39,8 @@ namespace TorteBex
         private XLWorkbook mWorkBook;
         private IXLWorksheet mSheet;
         private Dictionary<IXLWorksheet, List<int>> mColumnHeaderRows = new Dictionary<IXLWorksheet, List<int>>();
-        private Dictionary<string, List<(IXLWorksheet, int)>> mNamedRows = new Dictionary<string, List<(IXLWorksheet, int)>>();
+        // The sheet's own rows, so that they move with the rows inserted above them.
+        private Dictionary<string, List<IXLRow>> mNamedRows = new Dictionary<string, List<IXLRow>>();
 
         #endregion
 
@@ -178,12 +180,12 @@ namespace TorteBex
             var key = getNamedRangeKey(pRangeName, pScope);
             if (mNamedRows.TryGetValue(key, out var rows) == false)
             {
-                rows = new List<(IXLWorksheet, int)>();
+                rows = new List<IXLRow>();
                 mNamedRows[key] = rows;
             }
-            if (rows.Contains((mSheet, pRow)) == false)
+            if (rows.Exists(r => r.Worksheet == mSheet && r.RowNumber() == pRow) == false)
             {
-                rows.Add((mSheet, pRow));
+                rows.Add(mSheet.Row(pRow));
             }
         }
 
@@ -195,10 +197,10 @@ namespace TorteBex
                 return;
             }
             // Deleted from the bottom up, so that the rows still to go keep their numbers.
-            rows.Sort((a, b) => b.Item2.CompareTo(a.Item2));
-            foreach (var (sheet, row) in rows)
+            rows.Sort((a, b) => b.RowNumber().CompareTo(a.RowNumber()));
+            foreach (var row in rows)
             {
-                sheet.Row(row).Delete();
+                row.Delete();
             }
             mNamedRows.Remove(key);
         }
@@ -380,7 +382,11 @@ namespace TorteBex
 
         public void setColFormat(int pCol, string pFormat)
         {
-            mSheet.Column(pCol).Style.NumberFormat.Format = pFormat;
+            // A cell given a format of its own keeps it: the column's format is only its cells' default.
+            var column = mSheet.Column(pCol);
+            var own = column.CellsUsed(XLCellsUsedOptions.NormalFormats).Where(c => c.Style.NumberFormat.Format != column.Style.NumberFormat.Format).Select(c => (c, c.Style.NumberFormat.Format)).ToList();
+            column.Style.NumberFormat.Format = pFormat;
+            own.ForEach(o => o.c.Style.NumberFormat.Format = o.Format);
         }
 
         public void setColFormatText(int pCol)
