@@ -150,13 +150,24 @@ namespace TorteBex
         /// The report pTitle of the rows that the SQL answers with its parameters: its table under
         /// the headings pHeadings, with the totals of the columns pTotalCols (WriteTable).
         /// </summary>
-        public static async Task<ReportModel> TableReport(string pTitle, List<string> pDescription, string pSQL, List<DBParam> pParams, string[] pHeadings, int[] pTotalCols, DateTime pStartDate, DateTime pEndDate)
+        public static async Task<ReportModel> TableReport(string pTitle, string[] pDescription, string pSQL, string[] pHeadings, int[] pTotalCols, DateTime pStartDate, DateTime pEndDate, params DBParam[] pParams)
         {
             var excelView = new ClosedXML(pTitle);
-            DataTable table = GetDataSetTable(await GetDataSet2(pSQL, pParams));
+            DataTable table = GetDataSetTable(await GetDataSet2(pSQL, new List<DBParam>(pParams)));
             int row = 1;
             WriteTable(excelView, ref row, table, pHeadings, pTotalCols);
-            return ReportConverter.Converter.ConvertFromExcel(excelView, pTitle, pDescription, pStartDate, pEndDate);
+            return ReportConverter.Converter.ConvertFromExcel(excelView, pTitle, new List<string>(pDescription), pStartDate, pEndDate);
+        }
+
+        /// <summary>
+        /// The TableReport of the whole days pStartDate to pEndDate, which the SQL reads as
+        /// @StartDate and @EndDate (the end of the last day).
+        /// </summary>
+        public static Task<ReportModel> PeriodReport(string pTitle, string[] pDescription, string pSQL, string[] pHeadings, int[] pTotalCols, DateTime pStartDate, DateTime pEndDate, params DBParam[] pParams)
+        {
+            DateTime start = pStartDate.Date, end = pEndDate.Date.ToEndOfDay();
+            var all = new List<DBParam>(pParams) { Param("@StartDate", DbType.DateTime, start), Param("@EndDate", DbType.DateTime, end) };
+            return TableReport(pTitle, pDescription, pSQL, pHeadings, pTotalCols, start, end, all.ToArray());
         }
 
         /// <summary>

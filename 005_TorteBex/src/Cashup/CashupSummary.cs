@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
-using Infrastructure.Common.Structs;
 
 namespace TorteBex.Cashup
 {
@@ -20,16 +18,8 @@ namespace TorteBex.Cashup
             string sql = "SELECT (SELECT TOP 1 Name FROM SdlPaymentTypes WITH (NOLOCK) WHERE PaymentTypeID = T.PaymentTypeID), COUNT(*), SUM(T.Amount)" +
                 " FROM SdTransactions T WITH (NOLOCK) WHERE T.CashUpNumber = @CashUpID AND T.PaymentTypeID IS NOT NULL AND (@UserID <= 0 OR T.UserID = @UserID)" +
                 " AND (@ExcludeChecked = 0 OR T.BankDate IS NULL) GROUP BY T.PaymentTypeID ORDER BY T.PaymentTypeID";
-            return await HelperClass.TableReport("Cash-up Summary", new List<string>
-            {
-                "This report summarises the cash-up by payment type: the number of payments and their amount.",
-                "With checked payments excluded, the payments with a bank date (already checked against the bank) are left out."
-            }, sql, new List<DBParam>
-            {
-                HelperClass.Param("@CashUpID", DbType.Int32, pCashUpID),
-                HelperClass.Param("@UserID", DbType.Int32, pUserID),
-                HelperClass.Param("@ExcludeChecked", DbType.Boolean, pExcludeChecked)
-            }, new[] { "Payment Type", "Payments", "Amount" }, new int[] { 1, 2 }, default, default);
+            return await HelperClass.TableReport("Cash-up Summary", new[] { "This report summarises the cash-up by payment type: the number of payments and their amount.", "With checked payments excluded, the payments with a bank date (already checked against the bank) are left out." }, sql,
+                new[] { "Payment Type", "Payments", "Amount" }, new[] { 1, 2 }, default, default, HelperClass.Param("@CashUpID", DbType.Int32, pCashUpID), HelperClass.Param("@UserID", DbType.Int32, pUserID), HelperClass.Param("@ExcludeChecked", DbType.Boolean, pExcludeChecked));
         }
     }
 }

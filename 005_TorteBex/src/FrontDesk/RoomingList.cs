@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
-using Infrastructure.Common.Structs;
 using Infrastructure.Common.Structs;
 
 namespace TorteBex.FrontDesk
@@ -24,14 +22,8 @@ namespace TorteBex.FrontDesk
                 " R.DateArrival, R.DateDepart, ISNULL(R.Adults, 0), ISNULL(R.Child1, 0) + ISNULL(R.Child2, 0) + ISNULL(R.Child3, 0), R.Remarks" +
                 " FROM SdReservations R WITH (NOLOCK) WHERE R.IsActive = 1 AND R.IsConference = 0 AND R.NoShow = 0 AND R.TempStorage = 0" +
                 " AND R.DateArrival < @NextDate AND R.DateDepart > @Date ORDER BY 1, R.ReservationID";
-            return await HelperClass.TableReport("Rooming List", new List<string>
-            {
-                "This report lists the rooms occupied on the date: each reservation arriving on or staying over the date, with its guest and pax."
-            }, sql, new List<DBParam>
-            {
-                HelperClass.Param("@Date", DbType.DateTime, pDate),
-                HelperClass.Param("@NextDate", DbType.DateTime, pDate.AddDays(1))
-            }, new[] { "Room", "Folio", "Guest", "Group", "Arrival", "Departure", "Adults", "Children", "Remarks" }, new int[] { 6, 7 }, pDate, pDate);
+            return await HelperClass.TableReport("Rooming List", new[] { "This report lists the rooms occupied on the date: each reservation arriving on or staying over the date, with its guest and pax." }, sql,
+                new[] { "Room", "Folio", "Guest", "Group", "Arrival", "Departure", "Adults", "Children", "Remarks" }, new[] { 6, 7 }, pDate, pDate, HelperClass.Param("@Date", DbType.DateTime, pDate), HelperClass.Param("@NextDate", DbType.DateTime, pDate.AddDays(1)));
         }
     }
 }

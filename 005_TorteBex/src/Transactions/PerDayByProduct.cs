@@ -1,9 +1,7 @@
 using System;
 using System.Data;
-using System.Collections.Generic;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
-using Infrastructure.Common.Structs;
 
 namespace TorteBex.Transactions
 {
@@ -17,21 +15,12 @@ namespace TorteBex.Transactions
         /// </summary>
         public async Task<ReportModel> PerDayByProductReport(DateTime pStartDate, DateTime pEndDate, bool pIncInActive)
         {
-            pStartDate = pStartDate.Date;
-            pEndDate = pEndDate.Date.ToEndOfDay();
             string sql = "SELECT P.Name, CONVERT(date, T.DateEffective), SUM(T.Quantity), SUM(T.Tax), SUM(T.Amount)" +
                 " FROM SdTransactions T WITH (NOLOCK) INNER JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID = T.ProductID" +
                 " WHERE T.DateEffective BETWEEN @StartDate AND @EndDate AND (@IncInActive = 1 OR P.IsActive = 1)" +
                 " GROUP BY P.Name, CONVERT(date, T.DateEffective) ORDER BY P.Name, CONVERT(date, T.DateEffective)";
-            return await HelperClass.TableReport("Per Day by Product", new List<string>
-            {
-                "This report shows, for each product, the quantity sold and the amount of each day of the period."
-            }, sql, new List<DBParam>
-            {
-                HelperClass.Param("@StartDate", DbType.DateTime, pStartDate),
-                HelperClass.Param("@EndDate", DbType.DateTime, pEndDate),
-                HelperClass.Param("@IncInActive", DbType.Boolean, pIncInActive)
-            }, new[] { "Product", "Date", "Quantity", "Tax", "Amount" }, new int[] { 2, 3, 4 }, pStartDate, pEndDate);
+            return await HelperClass.PeriodReport("Per Day by Product", new[] { "This report shows, for each product, the quantity sold and the amount of each day of the period." }, sql,
+                new[] { "Product", "Date", "Quantity", "Tax", "Amount" }, new[] { 2, 3, 4 }, pStartDate, pEndDate, HelperClass.Param("@IncInActive", DbType.Boolean, pIncInActive));
         }
     }
 }

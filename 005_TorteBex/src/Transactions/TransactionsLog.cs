@@ -1,9 +1,7 @@
 using System;
 using System.Data;
-using System.Collections.Generic;
 using System.Threading.Tasks;
 using Infrastructure.Common.Models;
-using Infrastructure.Common.Structs;
 
 namespace TorteBex.Transactions
 {
@@ -17,20 +15,11 @@ namespace TorteBex.Transactions
         /// </summary>
         public async Task<ReportModel> GetTransactionLogReport(DateTime pStartDate, DateTime pEndDate, int pAccountID)
         {
-            pStartDate = pStartDate.Date;
-            pEndDate = pEndDate.Date.ToEndOfDay();
             string sql = "SELECT T.DateCreated, T.DateEffective, T.TransactionID, T.ReservationID, (SELECT TOP 1 NAME FROM SdAccounts WITH (NOLOCK) WHERE AccountID = T.AccountID), " + HelperClass.TRANSACTION_DESCRIPTION + ", " + HelperClass.TRANSACTION_USER + ", T.Amount" +
                 " FROM SdTransactions T WITH (NOLOCK) WHERE T.DateCreated BETWEEN @StartDate AND @EndDate AND (@AccountID <= 0 OR T.AccountID = @AccountID)" +
                 " ORDER BY T.DateCreated, T.TransactionID";
-            return await HelperClass.TableReport("Transaction Log", new List<string>
-            {
-                "This report lists every transaction captured in the period, of the account when one is chosen, in the order they were captured."
-            }, sql, new List<DBParam>
-            {
-                HelperClass.Param("@StartDate", DbType.DateTime, pStartDate),
-                HelperClass.Param("@EndDate", DbType.DateTime, pEndDate),
-                HelperClass.Param("@AccountID", DbType.Int32, pAccountID)
-            }, new[] { "Capture Date", "Effective Date", "Transaction", "Folio", "Account", "Description", "User", "Amount" }, new int[] { 7 }, pStartDate, pEndDate);
+            return await HelperClass.PeriodReport("Transaction Log", new[] { "This report lists every transaction captured in the period, of the account when one is chosen, in the order they were captured." }, sql,
+                new[] { "Capture Date", "Effective Date", "Transaction", "Folio", "Account", "Description", "User", "Amount" }, new[] { 7 }, pStartDate, pEndDate, HelperClass.Param("@AccountID", DbType.Int32, pAccountID));
         }
     }
 }
