@@ -33,12 +33,8 @@ namespace TorteBex
         public ReportModel.Column NewColumn(string text, bool isHeader = false, bool isUnderline = false, string backColor = "", string fontColor = "", int angle = 0, int fontSize = 0, int width = 0, int mergeCols = 0, XLDrawingHorizontalAlignment horizontalAlignment = XLDrawingHorizontalAlignment.left, List<int> mergedWidths = null, bool canMergeCells = false)
         {
             var column = new ReportModel.Column { Text = text };
-            column.Style.Bold = isHeader;
-            column.Style.Underline = isUnderline;
-            column.Style.BackColor = backColor;
-            column.Style.FontColor = fontColor;
+            setFont(column.Style, isHeader, isUnderline, backColor, fontColor, fontSize);
             column.Style.Angle = angle;
-            column.Style.FontSize = fontSize;
             column.Style.Width = width;
             // A merged heading keeps the widths of the columns it spans.
             column.Style.MergeCols = mergeCols;
@@ -50,11 +46,7 @@ namespace TorteBex
         public ReportModel.Row NewRow(int entityID = -1, ReportModel.EntityTypeEnum entityType = ReportModel.EntityTypeEnum.UNDEFINED, bool fontBold = false, bool isUnderline = false, string backColor = "", string fontColor = "", int fontSize = 0, int height = 0)
         {
             var row = new ReportModel.Row { EntityID = entityID, EntityType = entityType };
-            row.Style.Bold = fontBold;
-            row.Style.Underline = isUnderline;
-            row.Style.BackColor = backColor;
-            row.Style.FontColor = fontColor;
-            row.Style.FontSize = fontSize;
+            setFont(row.Style, fontBold, isUnderline, backColor, fontColor, fontSize);
             row.Style.Height = height;
             return row;
         }
@@ -69,15 +61,20 @@ namespace TorteBex
         public ReportModel.Cell NewCell(string text, int entityID = -1, ReportModel.EntityTypeEnum entityType = ReportModel.EntityTypeEnum.UNDEFINED, bool isBold = false, bool isUnderline = false, string backColor = "", string fontColor = "", int fontSize = 0, int mergeCols = 0, XLDrawingHorizontalAlignment horizontalAlignment = XLDrawingHorizontalAlignment.left, string numberFormat = "")
         {
             var cell = new ReportModel.Cell { Text = text, EntityID = entityID, EntityType = entityType };
-            cell.Style.Bold = isBold;
-            cell.Style.Underline = isUnderline;
-            cell.Style.BackColor = backColor;
-            cell.Style.FontColor = fontColor;
-            cell.Style.FontSize = fontSize;
+            setFont(cell.Style, isBold, isUnderline, backColor, fontColor, fontSize);
             cell.Style.MergeCols = mergeCols;
             cell.Style.Alignment = horizontalAlignment.ToString();
             cell.Style.NumberFormat = numberFormat;
             return cell;
+        }
+
+        private static void setFont(ReportModel.TextStyle pStyle, bool pBold, bool pUnderline, string pBackColor, string pFontColor, int pFontSize)
+        {
+            pStyle.Bold = pBold;
+            pStyle.Underline = pUnderline;
+            pStyle.BackColor = pBackColor;
+            pStyle.FontColor = pFontColor;
+            pStyle.FontSize = pFontSize;
         }
 
         #endregion

@@ -58,14 +58,21 @@ namespace Infrastructure.Common.Models
             public CellStyle Style { get; set; } = new CellStyle();
         }
 
-        public class ColStyle
+        /// <summary>
+        /// The font and colours that a column, row or cell style carries.
+        /// </summary>
+        public class TextStyle
         {
             public bool Bold { get; set; }
             public bool Underline { get; set; }
             public string BackColor { get; set; }
             public string FontColor { get; set; }
-            public int Angle { get; set; }
             public int FontSize { get; set; }
+        }
+
+        public class ColStyle : TextStyle
+        {
+            public int Angle { get; set; }
             public int Width { get; set; }
             public int MergeCols { get; set; }
             public List<int> MergedWidths { get; set; }
@@ -73,24 +80,14 @@ namespace Infrastructure.Common.Models
             public bool Sticky { get; set; }
         }
 
-        public class RowStyle
+        public class RowStyle : TextStyle
         {
-            public bool Bold { get; set; }
-            public bool Underline { get; set; }
-            public string BackColor { get; set; }
-            public string FontColor { get; set; }
-            public int FontSize { get; set; }
             public int Height { get; set; }
             public bool Sticky { get; set; }
         }
 
-        public class CellStyle
+        public class CellStyle : TextStyle
         {
-            public bool Bold { get; set; }
-            public bool Underline { get; set; }
-            public string BackColor { get; set; }
-            public string FontColor { get; set; }
-            public int FontSize { get; set; }
             public int MergeCols { get; set; }
             public string Alignment { get; set; }
             public string NumberFormat { get; set; }
