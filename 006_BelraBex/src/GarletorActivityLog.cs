@@ -23,7 +23,7 @@ namespace BelraBex
         /// (pCategory, pUserID, pID, pReservationID) takes every entry; a reservation is an entry
         /// of the reservation category tagged with its ID; pLatestOnly answers the newest entry alone.
         /// </remarks>
-        public static async Task<List<ActivityDetails>> GetActivities(DateTime pStartDate, DateTime pEndDate, int pReservationID, string pTableName, bool pSearchDates, int pCategory, int pUserID, int pID, bool pLatestOnly)
+        public static Task<List<ActivityDetails>> GetActivities(DateTime pStartDate, DateTime pEndDate, int pReservationID, string pTableName, bool pSearchDates, int pCategory, int pUserID, int pID, bool pLatestOnly)
         {
             string table = string.IsNullOrEmpty(pTableName) ? "SdActivityLog" : pTableName;
             string sql = "SELECT " + (pLatestOnly ? "TOP 1 " : "") + "A.Category,A.UserID,(SELECT U.Username FROM SdUsers U WITH (NOLOCK) WHERE U.UserID = A.UserID),A.ActionDate,A.Tag,A.Description FROM " + table + " A WITH (NOLOCK) WHERE 1 = 1";
@@ -34,34 +34,16 @@ namespace BelraBex
             if (pReservationID > 0) sql += " AND A.Category = @ReservationCategory AND A.Tag = @ReservationID";
             sql += " ORDER BY A.ActionDate " + (pLatestOnly ? "DESC" : "ASC");
 
-            List<ActivityDetails> activities = new List<ActivityDetails>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            return SdhQuery.Items(sql, async (DB, SQLdta) => new ActivityDetails
             {
-                DB.CreateCommand(sql);
-                DB.AddParameter("@StartDate", DbType.DateTime, pStartDate.Date);
-                DB.AddParameter("@EndDate", DbType.DateTime, pEndDate.Date.AddDays(1));
-                DB.AddParameter("@Category", DbType.Int32, pCategory);
-                DB.AddParameter("@UserID", DbType.Int32, pUserID);
-                DB.AddParameter("@Tag", DbType.Int32, pID);
-                DB.AddParameter("@ReservationCategory", DbType.Int32, (int)ActivityCategory.Reservation);
-                DB.AddParameter("@ReservationID", DbType.Int32, pReservationID);
-                using (DbDataReader SQLdta = await DB.ExecuteReader())
-                {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        activities.Add(new ActivityDetails
-                        {
-                            Category = await DB.SQLGetInt(SQLdta, 0),
-                            UserID = await DB.SQLGetId(SQLdta, 1),
-                            UserName = await DB.SQLGetString(SQLdta, 2),
-                            ActionDate = await DB.SQLGetDateTime(SQLdta, 3),
-                            Tag = await DB.SQLGetInt(SQLdta, 4),
-                            Description = await DB.SQLGetString(SQLdta, 5)
-                        });
-                    }
-                }
-            }
-            return activities;
+                Category = await DB.SQLGetInt(SQLdta, 0),
+                UserID = await DB.SQLGetId(SQLdta, 1),
+                UserName = await DB.SQLGetString(SQLdta, 2),
+                ActionDate = await DB.SQLGetDateTime(SQLdta, 3),
+                Tag = await DB.SQLGetInt(SQLdta, 4),
+                Description = await DB.SQLGetString(SQLdta, 5)
+            }, "@StartDate", pStartDate.Date, "@EndDate", pEndDate.Date.AddDays(1), "@Category", pCategory, "@UserID", pUserID, "@Tag", pID,
+                "@ReservationCategory", (int)ActivityCategory.Reservation, "@ReservationID", pReservationID);
         }
     }
 }

@@ -17,27 +17,16 @@ namespace BelraBex
         /// <summary>
         /// The day ends with their revenue budgets.
         /// </summary>
-        public static async Task<List<RevenueBudgetsDayEnds>> RevenueBudgetsDayEnds()
+        public static Task<List<RevenueBudgetsDayEnds>> RevenueBudgetsDayEnds()
         {
-            var lDayEnds = new List<RevenueBudgetsDayEnds>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT SalesReconID, SalesReconDate, ISNULL(TotalSales,0), ISNULL(TB_Revenue,0) FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " WITH (NOLOCK) ORDER BY SalesReconID DESC");
-                using (DbDataReader SQLDta = await DB.ExecuteReader())
+            return SdhQuery.Items("SELECT SalesReconID, SalesReconDate, ISNULL(TotalSales,0), ISNULL(TB_Revenue,0) FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " WITH (NOLOCK) ORDER BY SalesReconID DESC",
+                async (DB, SQLDta) => new RevenueBudgetsDayEnds
                 {
-                    while (await SQLDta.ReadAsync())
-                    {
-                        lDayEnds.Add(new RevenueBudgetsDayEnds
-                        {
-                            SalesReconID = await DB.SQLGetId(SQLDta, 0),
-                            SalesReconDate = await DB.SQLGetDateTime(SQLDta, 1),
-                            TotalSales = await DB.SQLGetDecimal(SQLDta, 2),
-                            Revenue = await DB.SQLGetDecimal(SQLDta, 3)
-                        });
-                    }
-                }
-            }
-            return lDayEnds;
+                    SalesReconID = await DB.SQLGetId(SQLDta, 0),
+                    SalesReconDate = await DB.SQLGetDateTime(SQLDta, 1),
+                    TotalSales = await DB.SQLGetDecimal(SQLDta, 2),
+                    Revenue = await DB.SQLGetDecimal(SQLDta, 3)
+                });
         }
     }
 }

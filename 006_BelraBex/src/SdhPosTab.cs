@@ -116,67 +116,42 @@ namespace BelraBex
         /// <summary>
         /// The IDs of the tables that are open.
         /// </summary>
-        public static async Task<List<int>> GetOpenPostabIDs()
+        public static Task<List<int>> GetOpenPostabIDs()
         {
-            var lIDs = new List<int>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT POSTabID FROM SdPosTabs WITH (NOLOCK) WHERE ISNULL(Closed," + DatabaseHandler.SQLBoolean(false) + ") = " + DatabaseHandler.SQLBoolean(false) +
-                    " AND ISNULL(IsDeleted," + DatabaseHandler.SQLBoolean(false) + ") = " + DatabaseHandler.SQLBoolean(false) + " ORDER BY POSTabID");
-                using (DbDataReader lReader = await DB.ExecuteReader())
-                {
-                    while (await lReader.ReadAsync())
-                    {
-                        lIDs.Add(await DB.SQLGetId(lReader, 0));
-                    }
-                }
-            }
-            return lIDs;
+            return SdhQuery.Items("SELECT POSTabID FROM SdPosTabs WITH (NOLOCK) WHERE ISNULL(Closed," + DatabaseHandler.SQLBoolean(false) + ") = " + DatabaseHandler.SQLBoolean(false) +
+                " AND ISNULL(IsDeleted," + DatabaseHandler.SQLBoolean(false) + ") = " + DatabaseHandler.SQLBoolean(false) + " ORDER BY POSTabID",
+                (DB, lReader) => DB.SQLGetId(lReader, 0));
         }
 
         /// <summary>
         /// The unprocessed products of the reservation pResID, for the account or contact when given:
         /// its product charges that are neither cancelled nor invoiced yet.
         /// </summary>
-        public static async Task<List<ReservationProductDetails>> GetResUnProcessedProducts(int pResID, int pAccountID, int pContactID)
+        public static Task<List<ReservationProductDetails>> GetResUnProcessedProducts(int pResID, int pAccountID, int pContactID)
         {
-            var lProducts = new List<ReservationProductDetails>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT T.TransactionID,T.DateEffective,T.ProductID,P.Name,PT.Name,T.Quantity,T.UnitPrice,T.Amount," +
-                    "(SELECT RP.Name FROM SdlProducts RP WITH (NOLOCK) WHERE RP.ProductID = R.ProductID),T.AccountID,T.ContactID" +
-                    " FROM SdTransactions T WITH (NOLOCK) INNER JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID = T.ProductID" +
-                    " LEFT OUTER JOIN SdlProductTypes PT WITH (NOLOCK) ON PT.ProductTypeID = P.ProductTypeID" +
-                    " LEFT OUTER JOIN SdReservations R WITH (NOLOCK) ON R.ReservationID = T.ReservationID" +
-                    " WHERE T.ReservationID = @ReservationID AND T.Cancel_TransactionID IS NULL AND T.InvoiceID IS NULL" +
-                    (pAccountID > 0 ? " AND T.AccountID = @AccountID" : "") + (pContactID > 0 ? " AND T.ContactID = @ContactID" : "") +
-                    " ORDER BY T.DateEffective,T.TransactionID");
-                DB.AddParameter("@ReservationID", DbType.Int32, pResID);
-                DB.AddParameter("@AccountID", DbType.Int32, pAccountID);
-                DB.AddParameter("@ContactID", DbType.Int32, pContactID);
-                using (DbDataReader lReader = await DB.ExecuteReader())
+            return SdhQuery.Items("SELECT T.TransactionID,T.DateEffective,T.ProductID,P.Name,PT.Name,T.Quantity,T.UnitPrice,T.Amount," +
+                "(SELECT RP.Name FROM SdlProducts RP WITH (NOLOCK) WHERE RP.ProductID = R.ProductID),T.AccountID,T.ContactID" +
+                " FROM SdTransactions T WITH (NOLOCK) INNER JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID = T.ProductID" +
+                " LEFT OUTER JOIN SdlProductTypes PT WITH (NOLOCK) ON PT.ProductTypeID = P.ProductTypeID" +
+                " LEFT OUTER JOIN SdReservations R WITH (NOLOCK) ON R.ReservationID = T.ReservationID" +
+                " WHERE T.ReservationID = @ReservationID AND T.Cancel_TransactionID IS NULL AND T.InvoiceID IS NULL" +
+                (pAccountID > 0 ? " AND T.AccountID = @AccountID" : "") + (pContactID > 0 ? " AND T.ContactID = @ContactID" : "") +
+                " ORDER BY T.DateEffective,T.TransactionID",
+                async (DB, lReader) => new ReservationProductDetails
                 {
-                    while (await lReader.ReadAsync())
-                    {
-                        lProducts.Add(new ReservationProductDetails
-                        {
-                            TransactionID = await DB.SQLGetId(lReader, 0),
-                            EffectiveDate = await DB.SQLGetDateTime(lReader, 1),
-                            ProductID = await DB.SQLGetId(lReader, 2),
-                            ProductName = await DB.SQLGetString(lReader, 3),
-                            ProductTypeName = await DB.SQLGetString(lReader, 4),
-                            Quantity = (int)await DB.SQLGetDecimal(lReader, 5),
-                            UnitPrice = await DB.SQLGetDecimal(lReader, 6),
-                            TotalPrice = await DB.SQLGetDecimal(lReader, 7),
-                            ReservationID = pResID,
-                            RoomName = await DB.SQLGetString(lReader, 8),
-                            AccountID = await DB.SQLGetId(lReader, 9),
-                            ContactID = await DB.SQLGetId(lReader, 10)
-                        });
-                    }
-                }
-            }
-            return lProducts;
+                    TransactionID = await DB.SQLGetId(lReader, 0),
+                    EffectiveDate = await DB.SQLGetDateTime(lReader, 1),
+                    ProductID = await DB.SQLGetId(lReader, 2),
+                    ProductName = await DB.SQLGetString(lReader, 3),
+                    ProductTypeName = await DB.SQLGetString(lReader, 4),
+                    Quantity = (int)await DB.SQLGetDecimal(lReader, 5),
+                    UnitPrice = await DB.SQLGetDecimal(lReader, 6),
+                    TotalPrice = await DB.SQLGetDecimal(lReader, 7),
+                    ReservationID = pResID,
+                    RoomName = await DB.SQLGetString(lReader, 8),
+                    AccountID = await DB.SQLGetId(lReader, 9),
+                    ContactID = await DB.SQLGetId(lReader, 10)
+                }, "@ReservationID", pResID, "@AccountID", pAccountID, "@ContactID", pContactID);
         }
 
         private static object idOrNull(int pID)

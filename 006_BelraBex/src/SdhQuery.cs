@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Threading.Tasks;
@@ -50,6 +51,26 @@ namespace BelraBex
         public static Task<DataTable> Rows(string pSQL, params object[] pParams)
         {
             return Rows(pSQL, null, null, pParams);
+        }
+
+        /// <summary>
+        /// The rows that pSQL selects, each read into an item by pItem.
+        /// </summary>
+        public static async Task<List<T>> Items<T>(string pSQL, Func<IDatabase, DbDataReader, Task<T>> pItem, params object[] pParams)
+        {
+            List<T> lItems = new List<T>();
+            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            {
+                Prepare(DB, pSQL, null, pParams);
+                using (DbDataReader lReader = await DB.ExecuteReader())
+                {
+                    while (await lReader.ReadAsync())
+                    {
+                        lItems.Add(await pItem(DB, lReader));
+                    }
+                }
+            }
+            return lItems;
         }
 
         /// <summary>

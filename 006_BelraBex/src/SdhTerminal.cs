@@ -50,29 +50,18 @@ namespace BelraBex
         /// <summary>
         /// The point-of-sale revenue centres.
         /// </summary>
-        public static async Task<List<PosRevenueStruct>> LoadPOSRevenues()
+        public static Task<List<PosRevenueStruct>> LoadPOSRevenues()
         {
-            var lRevenues = new List<PosRevenueStruct>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT POSRevenueID,Name,IsActive,POS,Accomodation,Conference FROM SdlPOSRevenueCentres WITH (NOLOCK) WHERE POS = " + DatabaseHandler.SQLBoolean(true) + " ORDER BY Name");
-                using (DbDataReader lReader = await DB.ExecuteReader())
+            return SdhQuery.Items("SELECT POSRevenueID,Name,IsActive,POS,Accomodation,Conference FROM SdlPOSRevenueCentres WITH (NOLOCK) WHERE POS = " + DatabaseHandler.SQLBoolean(true) + " ORDER BY Name",
+                async (DB, lReader) => new PosRevenueStruct
                 {
-                    while (await lReader.ReadAsync())
-                    {
-                        lRevenues.Add(new PosRevenueStruct
-                        {
-                            PosRevenueID = await DB.SQLGetId(lReader, 0),
-                            Name = await DB.SQLGetString(lReader, 1),
-                            IsActive = await DB.SQLGetBoolean(lReader, 2),
-                            POS = await DB.SQLGetBoolean(lReader, 3),
-                            Accomodation = await DB.SQLGetBoolean(lReader, 4),
-                            Conference = await DB.SQLGetBoolean(lReader, 5)
-                        });
-                    }
-                }
-            }
-            return lRevenues;
+                    PosRevenueID = await DB.SQLGetId(lReader, 0),
+                    Name = await DB.SQLGetString(lReader, 1),
+                    IsActive = await DB.SQLGetBoolean(lReader, 2),
+                    POS = await DB.SQLGetBoolean(lReader, 3),
+                    Accomodation = await DB.SQLGetBoolean(lReader, 4),
+                    Conference = await DB.SQLGetBoolean(lReader, 5)
+                });
         }
 
         /// <summary>

@@ -53,27 +53,16 @@ namespace BelraBex
         /// <summary>
         /// Every script that SsScripts holds, in the order of their IDs.
         /// </summary>
-        public static async Task<List<DBScriptInfo>> LoadScripts()
+        public static Task<List<DBScriptInfo>> LoadScripts()
         {
-            List<DBScriptInfo> scripts = new List<DBScriptInfo>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT ScriptID,Name,ReplicationOnly,Script FROM SsScripts WITH (NOLOCK) ORDER BY ScriptID");
-                using (DbDataReader SQLdta = await DB.ExecuteReader())
+            return SdhQuery.Items("SELECT ScriptID,Name,ReplicationOnly,Script FROM SsScripts WITH (NOLOCK) ORDER BY ScriptID",
+                async (DB, SQLdta) => new DBScriptInfo
                 {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        scripts.Add(new DBScriptInfo
-                        {
-                            mScriptID = await DB.SQLGetId(SQLdta, 0),
-                            mName = await DB.SQLGetString(SQLdta, 1),
-                            mReplicationOnly = await DB.SQLGetBoolean(SQLdta, 2),
-                            mScript = await DB.SQLGetString(SQLdta, 3)
-                        });
-                    }
-                }
-            }
-            return scripts;
+                    mScriptID = await DB.SQLGetId(SQLdta, 0),
+                    mName = await DB.SQLGetString(SQLdta, 1),
+                    mReplicationOnly = await DB.SQLGetBoolean(SQLdta, 2),
+                    mScript = await DB.SQLGetString(SQLdta, 3)
+                });
         }
 
         /// <summary>

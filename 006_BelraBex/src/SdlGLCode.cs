@@ -18,30 +18,19 @@ namespace BelraBex
         /// <summary>
         /// The GL codes that match the given WHERE clause.
         /// </summary>
-        public static async Task<List<SdlGLCodeModel>> loadall(string pWhere)
+        public static Task<List<SdlGLCodeModel>> loadall(string pWhere)
         {
-            var lCodes = new List<SdlGLCodeModel>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT GLCodeID, ProductID, CategoryID, SubCategoryID, IsNonAccom, GLAccount, GLAccountDescription FROM SdlGLCodes WITH (NOLOCK) " + pWhere);
-                using (DbDataReader SQLDta = await DB.ExecuteReader())
+            return SdhQuery.Items("SELECT GLCodeID, ProductID, CategoryID, SubCategoryID, IsNonAccom, GLAccount, GLAccountDescription FROM SdlGLCodes WITH (NOLOCK) " + pWhere,
+                async (DB, SQLDta) => new SdlGLCodeModel
                 {
-                    while (await SQLDta.ReadAsync())
-                    {
-                        lCodes.Add(new SdlGLCodeModel
-                        {
-                            GLCodeID = await DB.SQLGetId(SQLDta, 0),
-                            ProductID = await DB.SQLGetId(SQLDta, 1),
-                            CategoryID = await DB.SQLGetId(SQLDta, 2),
-                            SubCategoryID = await DB.SQLGetId(SQLDta, 3),
-                            IsNonAccom = await DB.SQLGetBoolean(SQLDta, 4),
-                            GLAccount = await DB.SQLGetString(SQLDta, 5),
-                            GLAccountDescription = await DB.SQLGetString(SQLDta, 6)
-                        });
-                    }
-                }
-            }
-            return lCodes;
+                    GLCodeID = await DB.SQLGetId(SQLDta, 0),
+                    ProductID = await DB.SQLGetId(SQLDta, 1),
+                    CategoryID = await DB.SQLGetId(SQLDta, 2),
+                    SubCategoryID = await DB.SQLGetId(SQLDta, 3),
+                    IsNonAccom = await DB.SQLGetBoolean(SQLDta, 4),
+                    GLAccount = await DB.SQLGetString(SQLDta, 5),
+                    GLAccountDescription = await DB.SQLGetString(SQLDta, 6)
+                });
         }
 
         /// <summary>

@@ -67,13 +67,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> DeactivateOnlineOrderingSalesCategory(int pCatID, bool pDeactivate)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE OnlineOrderingCategories SET IsActive = @IsActive WHERE CategoryID = @CategoryID");
-                DB.AddParameter("@IsActive", DbType.Boolean, !pDeactivate);
-                DB.AddParameter("@CategoryID", DbType.Int32, pCatID);
-                return await DB.ExecuteNonQuery() > 0;
-            }
+            return await SdhQuery.Execute("UPDATE OnlineOrderingCategories SET IsActive = @IsActive WHERE CategoryID = @CategoryID", "@IsActive", !pDeactivate, "@CategoryID", pCatID) > 0;
         }
 
         /// <summary>
@@ -142,20 +136,8 @@ namespace BelraBex
         /// </summary>
         public static List<SellingOptionsModel> GetProductModifiers(int pProductID)
         {
-            var lModifiers = new List<SellingOptionsModel>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT CommentID,Comment,ProductID FROM OnlineOrderingModifiers WITH (NOLOCK) WHERE ProductID = @ProductID ORDER BY CommentID");
-                DB.AddParameter("@ProductID", DbType.Int32, pProductID);
-                using (DbDataReader lReader = DB.ExecuteReader().Result)
-                {
-                    while (lReader.Read())
-                    {
-                        lModifiers.Add(new SellingOptionsModel { CommentID = DB.SQLGetId(lReader, 0).Result, Comment = DB.SQLGetString(lReader, 1).Result, ProductID = DB.SQLGetId(lReader, 2).Result });
-                    }
-                }
-            }
-            return lModifiers;
+            return SdhQuery.Items("SELECT CommentID,Comment,ProductID FROM OnlineOrderingModifiers WITH (NOLOCK) WHERE ProductID = @ProductID ORDER BY CommentID",
+                async (DB, lReader) => new SellingOptionsModel { CommentID = await DB.SQLGetId(lReader, 0), Comment = await DB.SQLGetString(lReader, 1), ProductID = await DB.SQLGetId(lReader, 2) }, "@ProductID", pProductID).Result;
         }
 
         /// <summary>
@@ -163,17 +145,9 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> SaveOnlineOrderingProductChange(EditedOnlineOrderingProductStruct pProduct)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE OnlineOrderingProducts SET Description = @Description, Price = @Price, IsActive = @IsActive, Image = ISNULL(@Image, Image) WHERE TerminalID = @TerminalID AND ProductID = @ProductID");
-                DB.AddParameter("@Description", DbType.String, pProduct.Description ?? "");
-                DB.AddParameter("@Price", DbType.Decimal, pProduct.Price);
-                DB.AddParameter("@IsActive", DbType.Boolean, pProduct.IsActive);
-                DB.AddParameter("@Image", DbType.String, string.IsNullOrEmpty(pProduct.Image) ? DBNull.Value : (object)pProduct.Image);
-                DB.AddParameter("@TerminalID", DbType.Int32, pProduct.TerminalID);
-                DB.AddParameter("@ProductID", DbType.Int32, pProduct.ProductID);
-                return await DB.ExecuteNonQuery() > 0;
-            }
+            return await SdhQuery.Execute("UPDATE OnlineOrderingProducts SET Description = @Description, Price = @Price, IsActive = @IsActive, Image = ISNULL(@Image, Image) WHERE TerminalID = @TerminalID AND ProductID = @ProductID",
+                "@Description", pProduct.Description ?? "", "@Price", pProduct.Price, "@IsActive", pProduct.IsActive, "@Image", string.IsNullOrEmpty(pProduct.Image) ? null : pProduct.Image,
+                "@TerminalID", pProduct.TerminalID, "@ProductID", pProduct.ProductID) > 0;
         }
 
         /// <summary>
@@ -189,76 +163,43 @@ namespace BelraBex
                 {
                     lModifier.CommentID = await SdlSequence.GetNextValue("OnlineOrderingModifiers");
                 }
-                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                {
-                    DB.CreateCommand(lNew
-                        ? "INSERT INTO OnlineOrderingModifiers (CommentID,Comment,ProductID) VALUES (@CommentID,@Comment,@ProductID)"
-                        : "UPDATE OnlineOrderingModifiers SET Comment = @Comment, ProductID = @ProductID WHERE CommentID = @CommentID");
-                    DB.AddParameter("@CommentID", DbType.Int32, lModifier.CommentID);
-                    DB.AddParameter("@Comment", DbType.String, lModifier.Comment ?? "");
-                    DB.AddParameter("@ProductID", DbType.Int32, lModifier.ProductID);
-                    lResult &= await DB.ExecuteNonQuery() > 0;
-                }
+                lResult &= await SdhQuery.Execute(lNew
+                    ? "INSERT INTO OnlineOrderingModifiers (CommentID,Comment,ProductID) VALUES (@CommentID,@Comment,@ProductID)"
+                    : "UPDATE OnlineOrderingModifiers SET Comment = @Comment, ProductID = @ProductID WHERE CommentID = @CommentID",
+                    "@CommentID", lModifier.CommentID, "@Comment", lModifier.Comment ?? "", "@ProductID", lModifier.ProductID) > 0;
             }
             return lResult;
         }
 
-        private static async Task<List<OnlineOrderingProductModel>> loadProducts(bool pImages, bool pViewInactive, int pTerminalID)
+        private static Task<List<OnlineOrderingProductModel>> loadProducts(bool pImages, bool pViewInactive, int pTerminalID)
         {
-            var lProducts = new List<OnlineOrderingProductModel>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT " + ProductColumns + (pImages ? "O.Image" : "NULL") + " FROM OnlineOrderingProducts O WITH (NOLOCK) LEFT OUTER JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID = O.ProductID WHERE 1 = 1" +
-                    (pViewInactive ? "" : " AND O.IsActive = " + DatabaseHandler.SQLBoolean(true)) + (pTerminalID > 0 ? " AND O.TerminalID = @TerminalID" : "") + " ORDER BY O.TerminalID,P.Name");
-                DB.AddParameter("@TerminalID", DbType.Int32, pTerminalID);
-                using (DbDataReader lReader = await DB.ExecuteReader())
+            return SdhQuery.Items("SELECT " + ProductColumns + (pImages ? "O.Image" : "NULL") + " FROM OnlineOrderingProducts O WITH (NOLOCK) LEFT OUTER JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID = O.ProductID WHERE 1 = 1" +
+                (pViewInactive ? "" : " AND O.IsActive = " + DatabaseHandler.SQLBoolean(true)) + (pTerminalID > 0 ? " AND O.TerminalID = @TerminalID" : "") + " ORDER BY O.TerminalID,P.Name",
+                async (DB, lReader) => new OnlineOrderingProductModel
                 {
-                    while (await lReader.ReadAsync())
-                    {
-                        lProducts.Add(new OnlineOrderingProductModel
-                        {
-                            TerminalID = await DB.SQLGetId(lReader, 0),
-                            ProductID = await DB.SQLGetId(lReader, 1),
-                            Name = await DB.SQLGetString(lReader, 2),
-                            Description = await DB.SQLGetString(lReader, 3),
-                            Price = await DB.SQLGetDecimal(lReader, 4),
-                            IsActive = await DB.SQLGetBoolean(lReader, 5),
-                            CategoryID = await DB.SQLGetId(lReader, 6),
-                            SubCategoryID = await DB.SQLGetId(lReader, 7),
-                            Image = await DB.SQLGetString(lReader, 8)
-                        });
-                    }
-                }
-            }
-            return lProducts;
+                    TerminalID = await DB.SQLGetId(lReader, 0),
+                    ProductID = await DB.SQLGetId(lReader, 1),
+                    Name = await DB.SQLGetString(lReader, 2),
+                    Description = await DB.SQLGetString(lReader, 3),
+                    Price = await DB.SQLGetDecimal(lReader, 4),
+                    IsActive = await DB.SQLGetBoolean(lReader, 5),
+                    CategoryID = await DB.SQLGetId(lReader, 6),
+                    SubCategoryID = await DB.SQLGetId(lReader, 7),
+                    Image = await DB.SQLGetString(lReader, 8)
+                }, "@TerminalID", pTerminalID);
         }
 
-        private static async Task<List<OnlineOrderingCategoryModel>> loadCategories(string pWhere, int? pID)
+        private static Task<List<OnlineOrderingCategoryModel>> loadCategories(string pWhere, int? pID)
         {
-            var lCategories = new List<OnlineOrderingCategoryModel>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT DISTINCT " + CategoryColumns + " FROM OnlineOrderingCategories WITH (NOLOCK) WHERE " + pWhere + " ORDER BY DisplaySequence,Name");
-                if (pID.HasValue)
+            return SdhQuery.Items("SELECT DISTINCT " + CategoryColumns + " FROM OnlineOrderingCategories WITH (NOLOCK) WHERE " + pWhere + " ORDER BY DisplaySequence,Name",
+                async (DB, lReader) => new OnlineOrderingCategoryModel
                 {
-                    DB.AddParameter("@ID", DbType.Int32, pID.Value);
-                }
-                using (DbDataReader lReader = await DB.ExecuteReader())
-                {
-                    while (await lReader.ReadAsync())
-                    {
-                        lCategories.Add(new OnlineOrderingCategoryModel
-                        {
-                            CategoryID = await DB.SQLGetId(lReader, 0),
-                            Name = await DB.SQLGetString(lReader, 1),
-                            ParentCategoryID = await DB.SQLGetId(lReader, 2),
-                            DisplaySequence = await DB.SQLGetInt(lReader, 3),
-                            IsActive = await DB.SQLGetBoolean(lReader, 4)
-                        });
-                    }
-                }
-            }
-            return lCategories;
+                    CategoryID = await DB.SQLGetId(lReader, 0),
+                    Name = await DB.SQLGetString(lReader, 1),
+                    ParentCategoryID = await DB.SQLGetId(lReader, 2),
+                    DisplaySequence = await DB.SQLGetInt(lReader, 3),
+                    IsActive = await DB.SQLGetBoolean(lReader, 4)
+                }, "@ID", pID);
         }
     }
 }

@@ -61,21 +61,9 @@ namespace BelraBex
         /// <summary>
         /// Loads the venue's users.
         /// </summary>
-        public static async Task<List<SdlUserModel>> LoadAll()
+        public static Task<List<SdlUserModel>> LoadAll()
         {
-            List<SdlUserModel> users = new List<SdlUserModel>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(cSelect + " ORDER BY FirstName, LastName");
-                using (DbDataReader SQLdta = await DB.ExecuteReader())
-                {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        users.Add(await read(DB, SQLdta));
-                    }
-                }
-            }
-            return users;
+            return SdhQuery.Items(cSelect + " ORDER BY FirstName, LastName", read);
         }
 
         private static async Task<SdlUserModel> read(IDatabase pDB, DbDataReader pSQLdta)

@@ -18,21 +18,10 @@ namespace BelraBex
         /// <summary>
         /// The restaurants.
         /// </summary>
-        public static async Task<List<POSRestaurant>> LoadPOSRestaurants()
+        public static Task<List<POSRestaurant>> LoadPOSRestaurants()
         {
-            var lRestaurants = new List<POSRestaurant>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT RestaurantID,TabletPOSName,TabletPOSCode FROM TabletPOSRestaurants WITH (NOLOCK) ORDER BY TabletPOSName");
-                using (DbDataReader lReader = await DB.ExecuteReader())
-                {
-                    while (await lReader.ReadAsync())
-                    {
-                        lRestaurants.Add(new POSRestaurant { RestaurantID = await DB.SQLGetId(lReader, 0), TabletPOSName = await DB.SQLGetString(lReader, 1), TabletPOSCode = await DB.SQLGetString(lReader, 2) });
-                    }
-                }
-            }
-            return lRestaurants;
+            return SdhQuery.Items("SELECT RestaurantID,TabletPOSName,TabletPOSCode FROM TabletPOSRestaurants WITH (NOLOCK) ORDER BY TabletPOSName",
+                async (DB, lReader) => new POSRestaurant { RestaurantID = await DB.SQLGetId(lReader, 0), TabletPOSName = await DB.SQLGetString(lReader, 1), TabletPOSCode = await DB.SQLGetString(lReader, 2) });
         }
 
         /// <summary>
@@ -40,14 +29,9 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> AddPOSRestaurants(string pTabletPOSName, string pTabletPOSCode)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            if (Convert.ToInt32(await SdhQuery.Scalar("SELECT COUNT(*) FROM TabletPOSRestaurants WITH (NOLOCK) WHERE TabletPOSCode = @Code", "@Code", pTabletPOSCode)) > 0)
             {
-                DB.CreateCommand("SELECT COUNT(*) FROM TabletPOSRestaurants WITH (NOLOCK) WHERE TabletPOSCode = @Code");
-                DB.AddParameter("@Code", DbType.String, pTabletPOSCode);
-                if (Convert.ToInt32(await DB.ExecuteScalar()) > 0)
-                {
-                    return false;
-                }
+                return false;
             }
             return await save(new POSRestaurant { TabletPOSName = pTabletPOSName, TabletPOSCode = pTabletPOSCode });
         }
@@ -57,12 +41,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> DeletePOSRestaurants(POSRestaurant pRestaurant)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("DELETE FROM TabletPOSRestaurants WHERE RestaurantID = @RestaurantID");
-                DB.AddParameter("@RestaurantID", DbType.Int32, pRestaurant.RestaurantID);
-                return await DB.ExecuteNonQuery() > 0;
-            }
+            return await SdhQuery.Execute("DELETE FROM TabletPOSRestaurants WHERE RestaurantID = @RestaurantID", "@RestaurantID", pRestaurant.RestaurantID) > 0;
         }
 
         /// <summary>
@@ -85,16 +64,10 @@ namespace BelraBex
             {
                 pRestaurant.RestaurantID = await SdlSequence.GetNextValue("TabletPOSRestaurants");
             }
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(lNew
-                    ? "INSERT INTO TabletPOSRestaurants (RestaurantID,TabletPOSName,TabletPOSCode) VALUES (@RestaurantID,@Name,@Code)"
-                    : "UPDATE TabletPOSRestaurants SET TabletPOSName = @Name, TabletPOSCode = @Code WHERE RestaurantID = @RestaurantID");
-                DB.AddParameter("@RestaurantID", DbType.Int32, pRestaurant.RestaurantID);
-                DB.AddParameter("@Name", DbType.String, pRestaurant.TabletPOSName ?? "");
-                DB.AddParameter("@Code", DbType.String, pRestaurant.TabletPOSCode ?? "");
-                return await DB.ExecuteNonQuery() > 0;
-            }
+            return await SdhQuery.Execute(lNew
+                ? "INSERT INTO TabletPOSRestaurants (RestaurantID,TabletPOSName,TabletPOSCode) VALUES (@RestaurantID,@Name,@Code)"
+                : "UPDATE TabletPOSRestaurants SET TabletPOSName = @Name, TabletPOSCode = @Code WHERE RestaurantID = @RestaurantID",
+                "@RestaurantID", pRestaurant.RestaurantID, "@Name", pRestaurant.TabletPOSName ?? "", "@Code", pRestaurant.TabletPOSCode ?? "") > 0;
         }
     }
 }

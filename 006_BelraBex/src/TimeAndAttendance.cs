@@ -17,35 +17,22 @@ namespace BelraBex
         /// <summary>
         /// Every clock-in between the dates.
         /// </summary>
-        public static async Task<List<TimeAndAttendanceModel>> LoadAllClockedInUsers(DateTime pStartDate, DateTime pEndDate)
+        public static Task<List<TimeAndAttendanceModel>> LoadAllClockedInUsers(DateTime pStartDate, DateTime pEndDate)
         {
-            var lClockIns = new List<TimeAndAttendanceModel>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT UserID,DateTimeClockin,DateTimeClockout,ClockOutUserID,ChangedClockInUserID,ChangedClockOutUserID,OriginalClockInDate,OriginalClockOutDate,Rate" +
-                    " FROM SdTimeAndAttendance WITH (NOLOCK) WHERE DateTimeClockin >= @StartDate AND DateTimeClockin <= @EndDate ORDER BY UserID,DateTimeClockin");
-                DB.AddParameter("@StartDate", DbType.DateTime, pStartDate);
-                DB.AddParameter("@EndDate", DbType.DateTime, pEndDate);
-                using (DbDataReader lReader = await DB.ExecuteReader())
+            return SdhQuery.Items("SELECT UserID,DateTimeClockin,DateTimeClockout,ClockOutUserID,ChangedClockInUserID,ChangedClockOutUserID,OriginalClockInDate,OriginalClockOutDate,Rate" +
+                " FROM SdTimeAndAttendance WITH (NOLOCK) WHERE DateTimeClockin >= @StartDate AND DateTimeClockin <= @EndDate ORDER BY UserID,DateTimeClockin",
+                async (DB, lReader) => new TimeAndAttendanceModel
                 {
-                    while (await lReader.ReadAsync())
-                    {
-                        lClockIns.Add(new TimeAndAttendanceModel
-                        {
-                            UserID = await DB.SQLGetId(lReader, 0),
-                            DateTimeClockin = await DB.SQLGetDateTime(lReader, 1),
-                            DateTimeClockout = await DB.SQLGetDateTime(lReader, 2),
-                            ClockOutUserID = await DB.SQLGetId(lReader, 3),
-                            ChangedClockInUserID = await DB.SQLGetId(lReader, 4),
-                            ChangedClockOutUserID = await DB.SQLGetId(lReader, 5),
-                            OriginalClockInDate = await DB.SQLGetDateTime(lReader, 6),
-                            OriginalClockOutDate = await DB.SQLGetDateTime(lReader, 7),
-                            Rate = await DB.SQLGetDecimal(lReader, 8)
-                        });
-                    }
-                }
-            }
-            return lClockIns;
+                    UserID = await DB.SQLGetId(lReader, 0),
+                    DateTimeClockin = await DB.SQLGetDateTime(lReader, 1),
+                    DateTimeClockout = await DB.SQLGetDateTime(lReader, 2),
+                    ClockOutUserID = await DB.SQLGetId(lReader, 3),
+                    ChangedClockInUserID = await DB.SQLGetId(lReader, 4),
+                    ChangedClockOutUserID = await DB.SQLGetId(lReader, 5),
+                    OriginalClockInDate = await DB.SQLGetDateTime(lReader, 6),
+                    OriginalClockOutDate = await DB.SQLGetDateTime(lReader, 7),
+                    Rate = await DB.SQLGetDecimal(lReader, 8)
+                }, "@StartDate", pStartDate, "@EndDate", pEndDate);
         }
 
         /// <summary>
