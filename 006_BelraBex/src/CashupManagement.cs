@@ -19,9 +19,8 @@ namespace BelraBex
         /// <summary>
         /// The users' cash-ups, summarised.
         /// </summary>
-        public static async Task<List<CashUpManagementReportData>> LoadCashUpReportData(CashUpManagementReportParams pData)
+        public static Task<List<CashUpManagementReportData>> LoadCashUpReportData(CashUpManagementReportParams pData)
         {
-            var lCashUps = new List<CashUpManagementReportData>();
             string lSQL = "SELECT T.CashUpNumber, T.UserID, MAX(ISNULL(U.FirstName,'') + ' ' + ISNULL(U.LastName,'')), MAX(T.DateCashedUp), SUM(T.Amount), " +
                 "ISNULL((SELECT SUM(C.Total) FROM SXCashUps C WITH (NOLOCK) WHERE C.CashUpNumber=T.CashUpNumber),0) " +
                 "FROM SdTransactions T WITH (NOLOCK) LEFT JOIN SdUsers U WITH (NOLOCK) ON U.UserID=T.UserID " +
@@ -37,36 +36,16 @@ namespace BelraBex
                 lSQL += " AND T.RevenueCentreID IN (" + string.Join(",", lRevenueIDs.Select((x, i) => "@Rev" + i)) + ")";
             }
             lSQL += " GROUP BY T.CashUpNumber, T.UserID ORDER BY T.CashUpNumber";
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            return SdhQuery.Items(lSQL, async (DB, SQLDta) => new CashUpManagementReportData
             {
-                DB.CreateCommand(lSQL);
-                DB.AddParameter("@StartDate", DbType.DateTime, pData.StartDate.Date);
-                DB.AddParameter("@EndDate", DbType.DateTime, pData.EndDate.Date.AddDays(1));
-                for (int i = 0; i < lUserIDs.Count; i++)
-                {
-                    DB.AddParameter("@User" + i, DbType.Int32, lUserIDs[i]);
-                }
-                for (int i = 0; i < lRevenueIDs.Count; i++)
-                {
-                    DB.AddParameter("@Rev" + i, DbType.Int32, lRevenueIDs[i]);
-                }
-                using (DbDataReader SQLDta = await DB.ExecuteReader())
-                {
-                    while (await SQLDta.ReadAsync())
-                    {
-                        lCashUps.Add(new CashUpManagementReportData
-                        {
-                            CashUpNumber = await DB.SQLGetId(SQLDta, 0),
-                            UserID = await DB.SQLGetId(SQLDta, 1),
-                            UserName = (await DB.SQLGetString(SQLDta, 2)).Trim(),
-                            DateCashedUp = await DB.SQLGetDateTime(SQLDta, 3),
-                            SystemAmount = await DB.SQLGetDecimal(SQLDta, 4),
-                            CountedAmount = await DB.SQLGetDecimal(SQLDta, 5)
-                        });
-                    }
-                }
-            }
-            return lCashUps;
+                CashUpNumber = await DB.SQLGetId(SQLDta, 0),
+                UserID = await DB.SQLGetId(SQLDta, 1),
+                UserName = (await DB.SQLGetString(SQLDta, 2)).Trim(),
+                DateCashedUp = await DB.SQLGetDateTime(SQLDta, 3),
+                SystemAmount = await DB.SQLGetDecimal(SQLDta, 4),
+                CountedAmount = await DB.SQLGetDecimal(SQLDta, 5)
+            }, new object[] { "@StartDate", pData.StartDate.Date, "@EndDate", pData.EndDate.Date.AddDays(1) }
+                .Concat(lUserIDs.SelectMany((x, i) => new object[] { "@User" + i, x })).Concat(lRevenueIDs.SelectMany((x, i) => new object[] { "@Rev" + i, x })).ToArray());
         }
     }
 }

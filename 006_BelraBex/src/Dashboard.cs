@@ -54,23 +54,8 @@ namespace BelraBex
                 lSQL += " AND P.ProductTypeID IN (" + string.Join(",", lTypes.Select((x, i) => "@Type" + i)) + ")";
             }
             lSQL += " GROUP BY P.ProductTypeID ORDER BY P.ProductTypeID";
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(lSQL);
-                DB.AddParameter("@StartDate", DbType.DateTime, pStartDate.Date);
-                DB.AddParameter("@EndDate", DbType.DateTime, pEndDate.Date.AddDays(1));
-                for (int i = 0; i < lTypes.Count; i++)
-                {
-                    DB.AddParameter("@Type" + i, DbType.Int32, lTypes[i]);
-                }
-                using (DbDataReader SQLDta = await DB.ExecuteReader())
-                {
-                    while (await SQLDta.ReadAsync())
-                    {
-                        lModel.Items.Add(new DashboardRevenueItem { ProductTypeID = await DB.SQLGetId(SQLDta, 0), Name = await DB.SQLGetString(SQLDta, 1), Amount = await DB.SQLGetDecimal(SQLDta, 2) });
-                    }
-                }
-            }
+            lModel.Items.AddRange(await SdhQuery.Items(lSQL, async (DB, SQLDta) => new DashboardRevenueItem { ProductTypeID = await DB.SQLGetId(SQLDta, 0), Name = await DB.SQLGetString(SQLDta, 1), Amount = await DB.SQLGetDecimal(SQLDta, 2) },
+                new object[] { "@StartDate", pStartDate.Date, "@EndDate", pEndDate.Date.AddDays(1) }.Concat(lTypes.SelectMany((x, i) => new object[] { "@Type" + i, x })).ToArray()));
             lModel.Total = lModel.Items.Sum(i => i.Amount);
             return lModel;
         }

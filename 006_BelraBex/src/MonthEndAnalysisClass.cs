@@ -23,38 +23,25 @@ namespace BelraBex
         public static async Task<List<MonthEndDataTableModel>> loadMonthEnds(int pFrom)
         {
             // pFrom is the number of days back to list, as for the day ends; 0 lists them all.
-            var lMonthEnds = new List<MonthEndDataTableModel>();
             try
             {
-                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                {
-                    DB.CreateCommand("SELECT MonthEndID, MonthEndDate, DateCreated, DateExported, ISNULL(GLOpenBalance,0), ISNULL(GLCloseBalance,0), ISNULL(TB_Opening,0), ISNULL(TB_Closing,0) FROM SdlMonthEnds WITH (NOLOCK) WHERE @From<=0 OR MonthEndDate>=@FromDate ORDER BY MonthEndDate DESC");
-                    DB.AddParameter("@From", DbType.Int32, pFrom);
-                    DB.AddParameter("@FromDate", DbType.DateTime, Methods.GetCurrentDate().AddDays(-Math.Max(pFrom, 0)));
-                    using (DbDataReader SQLDta = await DB.ExecuteReader())
+                return await SdhQuery.Items("SELECT MonthEndID, MonthEndDate, DateCreated, DateExported, ISNULL(GLOpenBalance,0), ISNULL(GLCloseBalance,0), ISNULL(TB_Opening,0), ISNULL(TB_Closing,0) FROM SdlMonthEnds WITH (NOLOCK) WHERE @From<=0 OR MonthEndDate>=@FromDate ORDER BY MonthEndDate DESC",
+                    async (DB, SQLDta) => new MonthEndDataTableModel
                     {
-                        while (await SQLDta.ReadAsync())
-                        {
-                            lMonthEnds.Add(new MonthEndDataTableModel
-                            {
-                                ID = await DB.SQLGetId(SQLDta, 0),
-                                MonthEndDate = await DB.SQLGetDateTime(SQLDta, 1),
-                                DateCreated = await DB.SQLGetDateTime(SQLDta, 2),
-                                DateExported = await DB.SQLGetDateTime(SQLDta, 3),
-                                GLOpenBalance = await DB.SQLGetDecimal(SQLDta, 4),
-                                GLCloseBalance = await DB.SQLGetDecimal(SQLDta, 5),
-                                TBOpeningBalance = await DB.SQLGetDecimal(SQLDta, 6),
-                                TBClosingBalance = await DB.SQLGetDecimal(SQLDta, 7)
-                            });
-                        }
-                    }
-                }
+                        ID = await DB.SQLGetId(SQLDta, 0),
+                        MonthEndDate = await DB.SQLGetDateTime(SQLDta, 1),
+                        DateCreated = await DB.SQLGetDateTime(SQLDta, 2),
+                        DateExported = await DB.SQLGetDateTime(SQLDta, 3),
+                        GLOpenBalance = await DB.SQLGetDecimal(SQLDta, 4),
+                        GLCloseBalance = await DB.SQLGetDecimal(SQLDta, 5),
+                        TBOpeningBalance = await DB.SQLGetDecimal(SQLDta, 6),
+                        TBClosingBalance = await DB.SQLGetDecimal(SQLDta, 7)
+                    }, "@From", pFrom, "@FromDate", Methods.GetCurrentDate().AddDays(-Math.Max(pFrom, 0)));
             }
             catch (Exception lex)
             {
                 throw new Exception("Could not load month ends", lex);
             }
-            return lMonthEnds;
         }
 
         /// <summary>

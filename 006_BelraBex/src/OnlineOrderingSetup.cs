@@ -78,25 +78,17 @@ namespace BelraBex
         /// </summary>
         public static async Task<OnlineOrderingOperatingHoursModel> LoadExistingOperatingHours()
         {
-            var lHours = new OnlineOrderingOperatingHoursModel { Days = new List<OnlineOrderingOperatingHoursModel.OperatingDay>() };
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            return new OnlineOrderingOperatingHoursModel
             {
-                DB.CreateCommand("SELECT DayOfWeek,IsOpen,OpenTime,CloseTime FROM OnlineOrderingOperatingHours WITH (NOLOCK) ORDER BY DayOfWeek");
-                using (DbDataReader lReader = await DB.ExecuteReader())
-                {
-                    while (await lReader.ReadAsync())
+                Days = await SdhQuery.Items("SELECT DayOfWeek,IsOpen,OpenTime,CloseTime FROM OnlineOrderingOperatingHours WITH (NOLOCK) ORDER BY DayOfWeek",
+                    async (DB, lReader) => new OnlineOrderingOperatingHoursModel.OperatingDay
                     {
-                        lHours.Days.Add(new OnlineOrderingOperatingHoursModel.OperatingDay
-                        {
-                            DayOfWeek = await DB.SQLGetInt(lReader, 0),
-                            IsOpen = await DB.SQLGetBoolean(lReader, 1),
-                            OpenTime = await DB.SQLGetString(lReader, 2),
-                            CloseTime = await DB.SQLGetString(lReader, 3)
-                        });
-                    }
-                }
-            }
-            return lHours;
+                        DayOfWeek = await DB.SQLGetInt(lReader, 0),
+                        IsOpen = await DB.SQLGetBoolean(lReader, 1),
+                        OpenTime = await DB.SQLGetString(lReader, 2),
+                        CloseTime = await DB.SQLGetString(lReader, 3)
+                    })
+            };
         }
     }
 }

@@ -44,20 +44,8 @@ namespace BelraBex
         /// </summary>
         public static async Task ResendSRSReservations()
         {
-            var lProductIDs = new List<int>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT DISTINCT ProductID FROM SdReservations WITH (NOLOCK) WHERE IsActive = " + DatabaseHandler.SQLBoolean(true) + " AND DateDepart >= @Today AND ProductID IS NOT NULL ORDER BY ProductID");
-                DB.AddParameter("@Today", DbType.DateTime, Methods.GetCurrentDate().Date);
-                using (DbDataReader lReader = await DB.ExecuteReader())
-                {
-                    while (await lReader.ReadAsync())
-                    {
-                        lProductIDs.Add(await DB.SQLGetId(lReader, 0));
-                    }
-                }
-            }
-            foreach (int lProductID in lProductIDs)
+            foreach (int lProductID in await SdhQuery.Items("SELECT DISTINCT ProductID FROM SdReservations WITH (NOLOCK) WHERE IsActive = " + DatabaseHandler.SQLBoolean(true) + " AND DateDepart >= @Today AND ProductID IS NOT NULL ORDER BY ProductID",
+                (DB, lReader) => DB.SQLGetId(lReader, 0), "@Today", Methods.GetCurrentDate().Date))
             {
                 await resetAvailability(lProductID);
             }

@@ -175,29 +175,16 @@ namespace BelraBex
         /// <summary>
         /// The groups arriving on pDateArrive.
         /// </summary>
-        public static async Task<List<GroupInfo>> LoadGroups(DateTime pDateArrive)
+        public static Task<List<GroupInfo>> LoadGroups(DateTime pDateArrive)
         {
-            List<GroupInfo> lGroups = new List<GroupInfo>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT G.ReservationID,G.GroupName,G.DateArrival,G.DateDepart,(SELECT COUNT(*) FROM SdReservations M WITH (NOLOCK) WHERE M.Group_ReservationID=G.ReservationID AND M.ReservationID<>G.ReservationID AND M.IsActive=" + DatabaseHandler.SQLBoolean(true) + ")," +
-                    "(SELECT ISNULL(SUM(M.Adults),0) FROM SdReservations M WITH (NOLOCK) WHERE M.Group_ReservationID=G.ReservationID AND M.ReservationID<>G.ReservationID AND M.IsActive=" + DatabaseHandler.SQLBoolean(true) + "),G.IsTentative " +
-                    "FROM SdReservations G WITH (NOLOCK) WHERE G.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND G.DateArrival>=@Day AND G.DateArrival<@Next AND (G.Group_ReservationID=G.ReservationID OR EXISTS (SELECT 1 FROM SdReservations M WITH (NOLOCK) WHERE M.Group_ReservationID=G.ReservationID AND M.ReservationID<>G.ReservationID)) ORDER BY G.GroupName,G.ReservationID");
-                DB.AddParameter("@Day", DbType.DateTime, pDateArrive.Date);
-                DB.AddParameter("@Next", DbType.DateTime, pDateArrive.Date.AddDays(1));
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+            return SdhQuery.Items("SELECT G.ReservationID,G.GroupName,G.DateArrival,G.DateDepart,(SELECT COUNT(*) FROM SdReservations M WITH (NOLOCK) WHERE M.Group_ReservationID=G.ReservationID AND M.ReservationID<>G.ReservationID AND M.IsActive=" + DatabaseHandler.SQLBoolean(true) + ")," +
+                "(SELECT ISNULL(SUM(M.Adults),0) FROM SdReservations M WITH (NOLOCK) WHERE M.Group_ReservationID=G.ReservationID AND M.ReservationID<>G.ReservationID AND M.IsActive=" + DatabaseHandler.SQLBoolean(true) + "),G.IsTentative " +
+                "FROM SdReservations G WITH (NOLOCK) WHERE G.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND G.DateArrival>=@Day AND G.DateArrival<@Next AND (G.Group_ReservationID=G.ReservationID OR EXISTS (SELECT 1 FROM SdReservations M WITH (NOLOCK) WHERE M.Group_ReservationID=G.ReservationID AND M.ReservationID<>G.ReservationID)) ORDER BY G.GroupName,G.ReservationID",
+                async (DB, SQLdta) => new GroupInfo
                 {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        lGroups.Add(new GroupInfo
-                        {
-                            GroupReservationID = await DB.SQLGetId(SQLdta, 0), GroupName = await DB.SQLGetString(SQLdta, 1), DateArrival = await DB.SQLGetDateTime(SQLdta, 2), DateDeparture = await DB.SQLGetDateTime(SQLdta, 3),
-                            Rooms = await DB.SQLGetInt(SQLdta, 4), Adults = await DB.SQLGetInt(SQLdta, 5), IsTentative = await DB.SQLGetBoolean(SQLdta, 6)
-                        });
-                    }
-                }
-            }
-            return lGroups;
+                    GroupReservationID = await DB.SQLGetId(SQLdta, 0), GroupName = await DB.SQLGetString(SQLdta, 1), DateArrival = await DB.SQLGetDateTime(SQLdta, 2), DateDeparture = await DB.SQLGetDateTime(SQLdta, 3),
+                    Rooms = await DB.SQLGetInt(SQLdta, 4), Adults = await DB.SQLGetInt(SQLdta, 5), IsTentative = await DB.SQLGetBoolean(SQLdta, 6)
+                }, "@Day", pDateArrive.Date, "@Next", pDateArrive.Date.AddDays(1));
         }
 
         /// <summary>

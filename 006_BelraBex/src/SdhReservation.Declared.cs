@@ -435,31 +435,17 @@ namespace BelraBex
         /// <summary>
         /// The reservations of the status that arrive between the dates and have an outstanding balance.
         /// </summary>
-        public static async Task<List<OutstandingBalanceReportData>> GetOutstandingBalanceReportData(DateTime pStartDate, DateTime pEndDate, int pReservationStatus)
+        public static Task<List<OutstandingBalanceReportData>> GetOutstandingBalanceReportData(DateTime pStartDate, DateTime pEndDate, int pReservationStatus)
         {
-            List<OutstandingBalanceReportData> lList = new List<OutstandingBalanceReportData>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT R.ReservationID,(SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID)," +
-                    "(SELECT A.Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) WHERE A.AccountID=ISNULL(R.Agent_AccountID,R.Other_AccountID)),(SELECT P.Name FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID=R.ProductID)," +
-                    "R.DateArrival,R.DateDepart,ISNULL(R.BalanceGuest,0),ISNULL(R.BalanceCompany,0) FROM SdReservations R WITH (NOLOCK) WHERE R.DateArrival>=@Start AND R.DateArrival<@End AND R.ReservationStatusID=@Status " +
-                    "AND (ISNULL(R.BalanceGuest,0)<>0 OR ISNULL(R.BalanceCompany,0)<>0) ORDER BY R.DateArrival,R.ReservationID");
-                DB.AddParameter("@Start", DbType.DateTime, pStartDate.Date);
-                DB.AddParameter("@End", DbType.DateTime, pEndDate.Date.AddDays(1));
-                DB.AddParameter("@Status", DbType.Int32, pReservationStatus);
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+            return SdhQuery.Items("SELECT R.ReservationID,(SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID)," +
+                "(SELECT A.Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) WHERE A.AccountID=ISNULL(R.Agent_AccountID,R.Other_AccountID)),(SELECT P.Name FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID=R.ProductID)," +
+                "R.DateArrival,R.DateDepart,ISNULL(R.BalanceGuest,0),ISNULL(R.BalanceCompany,0) FROM SdReservations R WITH (NOLOCK) WHERE R.DateArrival>=@Start AND R.DateArrival<@End AND R.ReservationStatusID=@Status " +
+                "AND (ISNULL(R.BalanceGuest,0)<>0 OR ISNULL(R.BalanceCompany,0)<>0) ORDER BY R.DateArrival,R.ReservationID",
+                async (DB, SQLdta) => new OutstandingBalanceReportData
                 {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        lList.Add(new OutstandingBalanceReportData
-                        {
-                            ReservationID = await DB.SQLGetId(SQLdta, 0), GuestName = await DB.SQLGetString(SQLdta, 1), Company = await DB.SQLGetString(SQLdta, 2), ProductName = await DB.SQLGetString(SQLdta, 3),
-                            DateArrival = await DB.SQLGetDateTime(SQLdta, 4), DateDepart = await DB.SQLGetDateTime(SQLdta, 5), BalanceGuest = await DB.SQLGetDecimal(SQLdta, 6), BalanceCompany = await DB.SQLGetDecimal(SQLdta, 7)
-                        });
-                    }
-                }
-            }
-            return lList;
+                    ReservationID = await DB.SQLGetId(SQLdta, 0), GuestName = await DB.SQLGetString(SQLdta, 1), Company = await DB.SQLGetString(SQLdta, 2), ProductName = await DB.SQLGetString(SQLdta, 3),
+                    DateArrival = await DB.SQLGetDateTime(SQLdta, 4), DateDepart = await DB.SQLGetDateTime(SQLdta, 5), BalanceGuest = await DB.SQLGetDecimal(SQLdta, 6), BalanceCompany = await DB.SQLGetDecimal(SQLdta, 7)
+                }, "@Start", pStartDate.Date, "@End", pEndDate.Date.AddDays(1), "@Status", pReservationStatus);
         }
 
         /// <summary>
@@ -801,33 +787,19 @@ namespace BelraBex
         private static async Task<List<NoShowReservations>> noShowsReservations(bool pByArrivalDate, bool pByBalance, DateTime pArrivalDate)
         {
             // The reserved or confirmed stays that should have arrived: on pArrivalDate, or before today.
-            List<NoShowReservations> lList = new List<NoShowReservations>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT R.ReservationID,(SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID)," +
-                    "(SELECT P.Name FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID=R.ProductID),R.ReservationStatusID,R.DateArrival,R.DateDepart," +
-                    "(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=R.ReservationID AND T.Cancel_TransactionID IS NULL) AS Balance " +
-                    "FROM SdReservations R WITH (NOLOCK) WHERE R.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND ISNULL(R.IsConference," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(false) +
-                    " AND ISNULL(R.ReservationStatusID,0) IN (" + (int)ReservationStatus.reserved + "," + (int)ReservationStatus.Confirmed + ")" +
-                    (pByArrivalDate ? " AND R.DateArrival>=@Date AND R.DateArrival<@Next" : " AND R.DateArrival<@Today") + " ORDER BY R.DateArrival,R.ReservationID");
-                DB.AddParameter("@Date", DbType.DateTime, pArrivalDate.Date);
-                DB.AddParameter("@Next", DbType.DateTime, pArrivalDate.Date.AddDays(1));
-                DB.AddParameter("@Today", DbType.DateTime, Methods.GetCurrentDate().Date);
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+            List<NoShowReservations> lList = await SdhQuery.Items("SELECT R.ReservationID,(SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID)," +
+                "(SELECT P.Name FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID=R.ProductID),R.ReservationStatusID,R.DateArrival,R.DateDepart," +
+                "(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=R.ReservationID AND T.Cancel_TransactionID IS NULL) AS Balance " +
+                "FROM SdReservations R WITH (NOLOCK) WHERE R.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND ISNULL(R.IsConference," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(false) +
+                " AND ISNULL(R.ReservationStatusID,0) IN (" + (int)ReservationStatus.reserved + "," + (int)ReservationStatus.Confirmed + ")" +
+                (pByArrivalDate ? " AND R.DateArrival>=@Date AND R.DateArrival<@Next" : " AND R.DateArrival<@Today") + " ORDER BY R.DateArrival,R.ReservationID",
+                async (DB, SQLdta) => new NoShowReservations
                 {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        NoShowReservations lRes = new NoShowReservations
-                        {
-                            ReservationID = await DB.SQLGetId(SQLdta, 0), GuestName = await DB.SQLGetString(SQLdta, 1), RoomName = await DB.SQLGetString(SQLdta, 2), ReservationStatusID = await DB.SQLGetInt(SQLdta, 3),
-                            DateArrival = await DB.SQLGetDateTime(SQLdta, 4), DateDeparture = await DB.SQLGetDateTime(SQLdta, 5), Balance = await DB.SQLGetDecimal(SQLdta, 6)
-                        };
-                        // By balance: only those that still owe.
-                        if (!pByBalance || lRes.Balance > 0) lList.Add(lRes);
-                    }
-                }
-            }
-            return lList;
+                    ReservationID = await DB.SQLGetId(SQLdta, 0), GuestName = await DB.SQLGetString(SQLdta, 1), RoomName = await DB.SQLGetString(SQLdta, 2), ReservationStatusID = await DB.SQLGetInt(SQLdta, 3),
+                    DateArrival = await DB.SQLGetDateTime(SQLdta, 4), DateDeparture = await DB.SQLGetDateTime(SQLdta, 5), Balance = await DB.SQLGetDecimal(SQLdta, 6)
+                }, "@Date", pArrivalDate.Date, "@Next", pArrivalDate.Date.AddDays(1), "@Today", Methods.GetCurrentDate().Date);
+            // By balance: only those that still owe.
+            return lList.FindAll(R => !pByBalance || R.Balance > 0);
         }
 
         /// <summary>
@@ -837,21 +809,12 @@ namespace BelraBex
         /// </summary>
         private static async Task<ResponseStruct> invoiceHistory(string pFilter, DateTime pFrom, DateTime pTo, int pUserID)
         {
-            List<(int TranID, int ResID, int AccountID, int ContactID, DateTime ResDate)> lTrans = new List<(int, int, int, int, DateTime)>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT T.TransactionID,T.ReservationID,T.AccountID,T.ContactID,R.DateDepart FROM SdTransactions T WITH (NOLOCK) LEFT JOIN SdReservations R WITH (NOLOCK) ON R.ReservationID=T.ReservationID " +
-                    "WHERE T.Cancel_TransactionID IS NULL AND (T.ReservationID IS NOT NULL OR T.AccountID IS NOT NULL OR T.ContactID IS NOT NULL) AND " + pFilter +
-                    " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=T.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")" +
-                    " ORDER BY T.ReservationID,T.AccountID,T.ContactID,T.TransactionID");
-                DB.AddParameter("@From", DbType.DateTime, pFrom);
-                DB.AddParameter("@To", DbType.DateTime, pTo);
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
-                {
-                    while (await SQLdta.ReadAsync())
-                        lTrans.Add((await DB.SQLGetId(SQLdta, 0), await DB.SQLGetId(SQLdta, 1), await DB.SQLGetId(SQLdta, 2), await DB.SQLGetId(SQLdta, 3), await SQLdta.IsDBNullAsync(4) ? Methods.GetCurrentDate() : await DB.SQLGetDateTime(SQLdta, 4)));
-                }
-            }
+            List<(int TranID, int ResID, int AccountID, int ContactID, DateTime ResDate)> lTrans = await SdhQuery.Items("SELECT T.TransactionID,T.ReservationID,T.AccountID,T.ContactID,R.DateDepart FROM SdTransactions T WITH (NOLOCK) LEFT JOIN SdReservations R WITH (NOLOCK) ON R.ReservationID=T.ReservationID " +
+                "WHERE T.Cancel_TransactionID IS NULL AND (T.ReservationID IS NOT NULL OR T.AccountID IS NOT NULL OR T.ContactID IS NOT NULL) AND " + pFilter +
+                " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=T.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")" +
+                " ORDER BY T.ReservationID,T.AccountID,T.ContactID,T.TransactionID",
+                async (DB, SQLdta) => (await DB.SQLGetId(SQLdta, 0), await DB.SQLGetId(SQLdta, 1), await DB.SQLGetId(SQLdta, 2), await DB.SQLGetId(SQLdta, 3), await SQLdta.IsDBNullAsync(4) ? Methods.GetCurrentDate() : await DB.SQLGetDateTime(SQLdta, 4)),
+                "@From", pFrom, "@To", pTo);
             int lInvoices = 0;
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
@@ -881,39 +844,30 @@ namespace BelraBex
             return (await invoiceHistory(pFilter, DateTime.MinValue, pTo, pUserID)).Result;
         }
 
-        private static async Task<List<T>> loadCancelled<T>(bool pConference, bool pFutureOnly) where T : new()
+        private static Task<List<T>> loadCancelled<T>(bool pConference, bool pFutureOnly) where T : new()
         {
-            List<T> lList = new List<T>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT R.ReservationID,(SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID)," +
-                    (pConference ? "R.GroupName" : "(SELECT P.Name FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID=R.ProductID)") + ",R.DateArrival,R.DateDepart,R.CancelDate,R.CancelReason," +
-                    "(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=R.ReservationID AND T.Cancel_TransactionID IS NULL) FROM SdReservations R WITH (NOLOCK) " +
-                    "WHERE R.IsActive=" + DatabaseHandler.SQLBoolean(false) + " AND R.CancelDate IS NOT NULL AND ISNULL(R.IsConference," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(pConference) +
-                    (pFutureOnly ? " AND R.DateArrival>=@Today" : "") + " ORDER BY R.DateArrival,R.ReservationID");
-                DB.AddParameter("@Today", DbType.DateTime, Methods.GetCurrentDate().Date);
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+            return SdhQuery.Items("SELECT R.ReservationID,(SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID)," +
+                (pConference ? "R.GroupName" : "(SELECT P.Name FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID=R.ProductID)") + ",R.DateArrival,R.DateDepart,R.CancelDate,R.CancelReason," +
+                "(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=R.ReservationID AND T.Cancel_TransactionID IS NULL) FROM SdReservations R WITH (NOLOCK) " +
+                "WHERE R.IsActive=" + DatabaseHandler.SQLBoolean(false) + " AND R.CancelDate IS NOT NULL AND ISNULL(R.IsConference," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(pConference) +
+                (pFutureOnly ? " AND R.DateArrival>=@Today" : "") + " ORDER BY R.DateArrival,R.ReservationID",
+                async (DB, SQLdta) =>
                 {
-                    while (await SQLdta.ReadAsync())
+                    object lItem = new T();
+                    int lID = await DB.SQLGetId(SQLdta, 0);
+                    string lGuest = await DB.SQLGetString(SQLdta, 1), lName = await DB.SQLGetString(SQLdta, 2), lReason = await DB.SQLGetString(SQLdta, 6);
+                    DateTime lArrive = await DB.SQLGetDateTime(SQLdta, 3), lDepart = await DB.SQLGetDateTime(SQLdta, 4), lCancel = await DB.SQLGetDateTime(SQLdta, 5);
+                    decimal lBalance = await DB.SQLGetDecimal(SQLdta, 7);
+                    if (lItem is CancelledConference lConf)
                     {
-                        object lItem = new T();
-                        int lID = await DB.SQLGetId(SQLdta, 0);
-                        string lGuest = await DB.SQLGetString(SQLdta, 1), lName = await DB.SQLGetString(SQLdta, 2), lReason = await DB.SQLGetString(SQLdta, 6);
-                        DateTime lArrive = await DB.SQLGetDateTime(SQLdta, 3), lDepart = await DB.SQLGetDateTime(SQLdta, 4), lCancel = await DB.SQLGetDateTime(SQLdta, 5);
-                        decimal lBalance = await DB.SQLGetDecimal(SQLdta, 7);
-                        if (lItem is CancelledConference lConf)
-                        {
-                            lConf.ReservationID = lID; lConf.GuestName = lGuest; lConf.ConferenceName = lName; lConf.DateArrival = lArrive; lConf.DateDeparture = lDepart; lConf.CancelDate = lCancel; lConf.CancelReason = lReason; lConf.Balance = lBalance;
-                        }
-                        else if (lItem is CancelledReservations lRes)
-                        {
-                            lRes.ReservationID = lID; lRes.GuestName = lGuest; lRes.RoomName = lName; lRes.DateArrival = lArrive; lRes.DateDeparture = lDepart; lRes.CancelDate = lCancel; lRes.CancelReason = lReason; lRes.Balance = lBalance;
-                        }
-                        lList.Add((T)lItem);
+                        lConf.ReservationID = lID; lConf.GuestName = lGuest; lConf.ConferenceName = lName; lConf.DateArrival = lArrive; lConf.DateDeparture = lDepart; lConf.CancelDate = lCancel; lConf.CancelReason = lReason; lConf.Balance = lBalance;
                     }
-                }
-            }
-            return lList;
+                    else if (lItem is CancelledReservations lRes)
+                    {
+                        lRes.ReservationID = lID; lRes.GuestName = lGuest; lRes.RoomName = lName; lRes.DateArrival = lArrive; lRes.DateDeparture = lDepart; lRes.CancelDate = lCancel; lRes.CancelReason = lReason; lRes.Balance = lBalance;
+                    }
+                    return (T)lItem;
+                }, "@Today", Methods.GetCurrentDate().Date);
         }
 
         private static async Task<bool> setResersUpdated(List<int> pResers, int pReservationStatusID, int pChannelID)

@@ -149,28 +149,16 @@ namespace BelraBex
             if (pQuoteID > 0)
             {
                 // The lines of a quote: what InsertQuote stored.
-                List<SdhTransactionModel> lLines = new List<SdhTransactionModel>();
-                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                {
-                    DB.CreateCommand("SELECT QuoteTransactionID,Amount,DateCreated,LevyID,LevySource_TransactionID,RateNameID,UserID,ProductID,Quantity,UnitPrice,Comments,DateEffective,ReservationID,AccountID,Tax1,Tax1_TaxID FROM SdQuoteTransactions WITH (NOLOCK) WHERE QuoteID=@QuoteID ORDER BY QuoteTransactionID");
-                    DB.AddParameter("@QuoteID", DbType.Int32, pQuoteID);
-                    using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                return await SdhQuery.Items("SELECT QuoteTransactionID,Amount,DateCreated,LevyID,LevySource_TransactionID,RateNameID,UserID,ProductID,Quantity,UnitPrice,Comments,DateEffective,ReservationID,AccountID,Tax1,Tax1_TaxID FROM SdQuoteTransactions WITH (NOLOCK) WHERE QuoteID=@QuoteID ORDER BY QuoteTransactionID",
+                    async (DB, SQLdta) => new SdhTransactionModel(SdlCache.ActiveVenue?.VenueID ?? 0)
                     {
-                        while (await SQLdta.ReadAsync())
-                        {
-                            lLines.Add(new SdhTransactionModel(SdlCache.ActiveVenue?.VenueID ?? 0)
-                            {
-                                TransactionID = await DB.SQLGetId(SQLdta, 0), Amount = await DB.SQLGetDecimal(SQLdta, 1), DateCreated = await DB.SQLGetDateTime(SQLdta, 2),
-                                LevyID = await DB.SQLGetId(SQLdta, 3), LevySource_TransactionID = await DB.SQLGetId(SQLdta, 4), RateNameID = await DB.SQLGetId(SQLdta, 5),
-                                UserID = await DB.SQLGetId(SQLdta, 6), ProductID = await DB.SQLGetId(SQLdta, 7), Quantity = (short)await DB.SQLGetDecimal(SQLdta, 8),
-                                UnitPrice = await DB.SQLGetDecimal(SQLdta, 9), Comments = await DB.SQLGetString(SQLdta, 10), DateEffective = await DB.SQLGetDateTime(SQLdta, 11),
-                                ReservationID = await DB.SQLGetId(SQLdta, 12), AccountID = await DB.SQLGetId(SQLdta, 13), Tax1 = await DB.SQLGetDecimal(SQLdta, 14),
-                                Tax1ID = await DB.SQLGetId(SQLdta, 15), IsQoute = true, Saved = true
-                            });
-                        }
-                    }
-                }
-                return lLines;
+                        TransactionID = await DB.SQLGetId(SQLdta, 0), Amount = await DB.SQLGetDecimal(SQLdta, 1), DateCreated = await DB.SQLGetDateTime(SQLdta, 2),
+                        LevyID = await DB.SQLGetId(SQLdta, 3), LevySource_TransactionID = await DB.SQLGetId(SQLdta, 4), RateNameID = await DB.SQLGetId(SQLdta, 5),
+                        UserID = await DB.SQLGetId(SQLdta, 6), ProductID = await DB.SQLGetId(SQLdta, 7), Quantity = (short)await DB.SQLGetDecimal(SQLdta, 8),
+                        UnitPrice = await DB.SQLGetDecimal(SQLdta, 9), Comments = await DB.SQLGetString(SQLdta, 10), DateEffective = await DB.SQLGetDateTime(SQLdta, 11),
+                        ReservationID = await DB.SQLGetId(SQLdta, 12), AccountID = await DB.SQLGetId(SQLdta, 13), Tax1 = await DB.SQLGetDecimal(SQLdta, 14),
+                        Tax1ID = await DB.SQLGetId(SQLdta, 15), IsQoute = true, Saved = true
+                    }, "@QuoteID", pQuoteID);
             }
             return await loadTransactions(pWhere, null);
         }
@@ -242,17 +230,9 @@ namespace BelraBex
         /// </summary>
         private static async Task<List<int>> IsAllOnInvoice(List<int> pTransIDs)
         {
-            List<int> lInvoiced = new List<int>();
-            if (pTransIDs == null || pTransIDs.Count == 0) return lInvoiced;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT DISTINCT TransactionID FROM SxInvoiceTransaction WITH (NOLOCK) WHERE IsCancelled=" + DatabaseHandler.SQLBoolean(false) + " AND TransactionID IN (" + string.Join(",", pTransIDs) + ")");
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
-                {
-                    while (await SQLdta.ReadAsync()) lInvoiced.Add(await DB.SQLGetId(SQLdta, 0));
-                }
-            }
-            return lInvoiced;
+            if (pTransIDs == null || pTransIDs.Count == 0) return new List<int>();
+            return await SdhQuery.Items("SELECT DISTINCT TransactionID FROM SxInvoiceTransaction WITH (NOLOCK) WHERE IsCancelled=" + DatabaseHandler.SQLBoolean(false) + " AND TransactionID IN (" + string.Join(",", pTransIDs) + ")",
+                (DB, SQLdta) => DB.SQLGetId(SQLdta, 0));
         }
 
         /// <summary>
@@ -987,30 +967,18 @@ namespace BelraBex
         /// </summary>
         private static async Task<List<RefundTransactions>> loadRefundTransactions(string pWhere, int pID, bool pIncludeProcessed)
         {
-            List<RefundTransactions> lList = new List<RefundTransactions>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT P.TransactionID,P.ReservationID,P.AccountID,P.ContactID,P.PaymentTypeID,P.BankDate,P.Amount,P.Comments," +
-                    "(SELECT ISNULL(SUM(R.Amount),0) FROM SdTransactions R WITH (NOLOCK) WHERE (R.Refund_TransactionID=P.TransactionID OR R.Cancellation_TransactionID=P.TransactionID) AND R.Cancel_TransactionID IS NULL) " +
-                    "FROM SdTransactions P WITH (NOLOCK) LEFT JOIN SdlPaymentTypes PT WITH (NOLOCK) ON PT.PaymentTypeID=P.PaymentTypeID WHERE " + pWhere +
-                    " AND P.PaymentTypeID IS NOT NULL AND P.Amount<0 AND P.Cancel_TransactionID IS NULL AND ISNULL(PT.ShowRefund," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(false) + " ORDER BY P.TransactionID");
-                DB.AddParameter("@ID", DbType.Int32, pID);
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+            List<RefundTransactions> lList = await SdhQuery.Items("SELECT P.TransactionID,P.ReservationID,P.AccountID,P.ContactID,P.PaymentTypeID,P.BankDate,P.Amount,P.Comments," +
+                "(SELECT ISNULL(SUM(R.Amount),0) FROM SdTransactions R WITH (NOLOCK) WHERE (R.Refund_TransactionID=P.TransactionID OR R.Cancellation_TransactionID=P.TransactionID) AND R.Cancel_TransactionID IS NULL) " +
+                "FROM SdTransactions P WITH (NOLOCK) LEFT JOIN SdlPaymentTypes PT WITH (NOLOCK) ON PT.PaymentTypeID=P.PaymentTypeID WHERE " + pWhere +
+                " AND P.PaymentTypeID IS NOT NULL AND P.Amount<0 AND P.Cancel_TransactionID IS NULL AND ISNULL(PT.ShowRefund," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(false) + " ORDER BY P.TransactionID",
+                async (DB, SQLdta) => new RefundTransactions
                 {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        RefundTransactions lTran = new RefundTransactions
-                        {
-                            TransactionID = await DB.SQLGetId(SQLdta, 0), ReservationID = await DB.SQLGetId(SQLdta, 1), AccountID = await DB.SQLGetId(SQLdta, 2),
-                            ContactID = await DB.SQLGetId(SQLdta, 3), PaymentTypeID = await DB.SQLGetId(SQLdta, 4), BankDate = await DB.SQLGetDateTime(SQLdta, 5),
-                            Amount = -await DB.SQLGetDecimal(SQLdta, 6), Comments = await DB.SQLGetString(SQLdta, 7), RefundedAmount = await DB.SQLGetDecimal(SQLdta, 8)
-                        };
-                        lTran.Balance = lTran.Amount - lTran.RefundedAmount;
-                        if (pIncludeProcessed || lTran.Balance > 0) lList.Add(lTran);
-                    }
-                }
-            }
-            return lList;
+                    TransactionID = await DB.SQLGetId(SQLdta, 0), ReservationID = await DB.SQLGetId(SQLdta, 1), AccountID = await DB.SQLGetId(SQLdta, 2),
+                    ContactID = await DB.SQLGetId(SQLdta, 3), PaymentTypeID = await DB.SQLGetId(SQLdta, 4), BankDate = await DB.SQLGetDateTime(SQLdta, 5),
+                    Amount = -await DB.SQLGetDecimal(SQLdta, 6), Comments = await DB.SQLGetString(SQLdta, 7), RefundedAmount = await DB.SQLGetDecimal(SQLdta, 8)
+                }, "@ID", pID);
+            lList.ForEach(T => T.Balance = T.Amount - T.RefundedAmount);
+            return lList.FindAll(T => pIncludeProcessed || T.Balance > 0);
         }
 
         private static async Task<List<RefundTransactions>> loadRefundedTransactions(int pPaymentTranID)

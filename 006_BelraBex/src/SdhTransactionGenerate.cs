@@ -65,17 +65,8 @@ namespace BelraBex
         private async Task<List<SdhTransactionModel>> chargeNights(SdhReservationModel pRes, bool pDoSave, int pRateNameID, int pActiveUserID, int pChargeToResID, int pChargeToAccountID, DateTime pUpTo)
         {
             List<SdhTransactionModel> lCharges = new List<SdhTransactionModel>();
-            HashSet<DateTime> lCharged = new HashSet<DateTime>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT DateEffective FROM SdTransactions WITH (NOLOCK) WHERE ISNULL(TransferedFrom_ReservationID,ReservationID)=@ResID AND ProductTypeType=" + (int)ProductTypeTypes.Accommodation +
-                    " AND Cancel_TransactionID IS NULL AND LevyID IS NULL AND PaymentTypeID IS NULL AND ExpenseTypeID IS NULL");
-                DB.AddParameter("@ResID", DbType.Int32, pRes.ReservationID);
-                using (var SQLdta = await DB.ExecuteReader(true))
-                {
-                    while (await SQLdta.ReadAsync()) lCharged.Add((await DB.SQLGetDateTime(SQLdta, 0)).Date);
-                }
-            }
+            HashSet<DateTime> lCharged = new HashSet<DateTime>(await SdhQuery.Items("SELECT DateEffective FROM SdTransactions WITH (NOLOCK) WHERE ISNULL(TransferedFrom_ReservationID,ReservationID)=@ResID AND ProductTypeType=" + (int)ProductTypeTypes.Accommodation +
+                " AND Cancel_TransactionID IS NULL AND LevyID IS NULL AND PaymentTypeID IS NULL AND ExpenseTypeID IS NULL", async (DB, SQLdta) => (await DB.SQLGetDateTime(SQLdta, 0)).Date, "@ResID", pRes.ReservationID));
             int lNights = Math.Max(1, (pRes.DateDeparture.Date - pRes.DateArrival.Date).Days);
             for (int i = 0; i < lNights; i++)
             {

@@ -157,39 +157,21 @@ namespace BelraBex
         /// <summary>
         /// The accounts without a valid accounting code.
         /// </summary>
-        public static async Task<List<string>> GetInValidPastelAccounts(int pReconID, bool pIsDayEnd)
+        public static Task<List<string>> GetInValidPastelAccounts(int pReconID, bool pIsDayEnd)
         {
             // The accounts that have transactions in the day end (or month end) pReconID and no
             // account number to export them under.
-            List<string> lNames = new List<string>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT A.Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) WHERE ISNULL(A.AccountNumber,'')='' AND EXISTS (SELECT 1 FROM SdTransactions T WITH (NOLOCK) WHERE T.AccountID=A.AccountID AND T." +
-                    (pIsDayEnd ? "SalesReconID" : "MonthEndID") + "=@ReconID) ORDER BY A.Name");
-                DB.AddParameter("@ReconID", DbType.Int32, pReconID);
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
-                {
-                    while (await SQLdta.ReadAsync()) lNames.Add(await DB.SQLGetString(SQLdta, 0));
-                }
-            }
-            return lNames;
+            return SdhQuery.Items("SELECT A.Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) WHERE ISNULL(A.AccountNumber,'')='' AND EXISTS (SELECT 1 FROM SdTransactions T WITH (NOLOCK) WHERE T.AccountID=A.AccountID AND T." +
+                (pIsDayEnd ? "SalesReconID" : "MonthEndID") + "=@ReconID) ORDER BY A.Name", (DB, SQLdta) => DB.SQLGetString(SQLdta, 0), "@ReconID", pReconID);
         }
 
         /// <summary>
         /// The account numbers that more than one account has.
         /// </summary>
-        public static async Task<List<string>> GetDuplicateAccNumbers()
+        public static Task<List<string>> GetDuplicateAccNumbers()
         {
-            List<string> lNumbers = new List<string>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT AccountNumber FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE ISNULL(AccountNumber,'')<>'' GROUP BY AccountNumber HAVING COUNT(AccountID)>1 ORDER BY AccountNumber");
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
-                {
-                    while (await SQLdta.ReadAsync()) lNumbers.Add(await DB.SQLGetString(SQLdta, 0));
-                }
-            }
-            return lNumbers;
+            return SdhQuery.Items("SELECT AccountNumber FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE ISNULL(AccountNumber,'')<>'' GROUP BY AccountNumber HAVING COUNT(AccountID)>1 ORDER BY AccountNumber",
+                (DB, SQLdta) => DB.SQLGetString(SQLdta, 0));
         }
     }
 }

@@ -23,17 +23,9 @@ namespace BelraBex
         /// </summary>
         public static async Task DoMetaUpdate(int pVenueID)
         {
-            List<string> views = new List<string>();
+            List<string> views = await SdhQuery.Items("SELECT name FROM sys.views", (DB, SQLdta) => DB.SQLGetString(SQLdta, 0));
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("SELECT name FROM sys.views");
-                using (DbDataReader SQLdta = await DB.ExecuteReader())
-                {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        views.Add(await DB.SQLGetString(SQLdta, 0));
-                    }
-                }
                 foreach (string view in views)
                 {
                     try

@@ -81,31 +81,18 @@ namespace BelraBex
             }
         }
 
-        private static async Task<List<SdlImageModel>> load(string pSQL, int pImageID)
+        private static Task<List<SdlImageModel>> load(string pSQL, int pImageID)
         {
-            List<SdlImageModel> images = new List<SdlImageModel>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            return SdhQuery.Items(pSQL, async (DB, SQLdta) => new SdlImageModel
             {
-                DB.CreateCommand(pSQL);
-                DB.AddParameter("@ImageID", DbType.Int32, pImageID);
-                using (System.Data.Common.DbDataReader SQLdta = await DB.ExecuteReader())
-                {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        images.Add(new SdlImageModel
-                        {
-                            ImageID = await DB.SQLGetId(SQLdta, 0),
-                            Image = await SQLdta.IsDBNullAsync(1) ? null : (byte[])SQLdta.GetValue(1),
-                            BDCTagID = await DB.SQLGetId(SQLdta, 2),
-                            IsMain = await DB.SQLGetBoolean(SQLdta, 3),
-                            Amenity = await DB.SQLGetString(SQLdta, 4),
-                            Caption = await DB.SQLGetString(SQLdta, 5),
-                            IsGalleryImage = await DB.SQLGetBoolean(SQLdta, 6)
-                        });
-                    }
-                }
-            }
-            return images;
+                ImageID = await DB.SQLGetId(SQLdta, 0),
+                Image = await SQLdta.IsDBNullAsync(1) ? null : (byte[])SQLdta.GetValue(1),
+                BDCTagID = await DB.SQLGetId(SQLdta, 2),
+                IsMain = await DB.SQLGetBoolean(SQLdta, 3),
+                Amenity = await DB.SQLGetString(SQLdta, 4),
+                Caption = await DB.SQLGetString(SQLdta, 5),
+                IsGalleryImage = await DB.SQLGetBoolean(SQLdta, 6)
+            }, "@ImageID", pImageID);
         }
     }
 }

@@ -45,20 +45,8 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<SdlVenueInfoModel>> LoadAll()
         {
-            List<int> venueIDs = new List<int>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT VenueID FROM SdVenues WITH (NOLOCK) WHERE VenueID > 0 ORDER BY VenueID");
-                using (DbDataReader SQLdta = await DB.ExecuteReader())
-                {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        venueIDs.Add(await DB.SQLGetId(SQLdta, 0));
-                    }
-                }
-            }
             List<SdlVenueInfoModel> venues = new List<SdlVenueInfoModel>();
-            foreach (int venueID in venueIDs)
+            foreach (int venueID in await SdhQuery.Items("SELECT VenueID FROM SdVenues WITH (NOLOCK) WHERE VenueID > 0 ORDER BY VenueID", (DB, SQLdta) => DB.SQLGetId(SQLdta, 0)))
             {
                 venues.Add(await Load(venueID));
             }
