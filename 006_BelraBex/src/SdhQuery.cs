@@ -133,4 +133,40 @@ namespace BelraBex
             }
         }
     }
+
+    /// <summary>
+    /// A column of a table: how it is read into a model of TModel and written from one.
+    /// </summary>
+    internal class SdhColumn<TModel>
+    {
+        public string Name;
+        public DbType Type;
+        public Func<TModel, object> Get;
+        public Action<TModel, object> Set;
+
+        public SdhColumn(string pName, DbType pType, Func<TModel, object> pGet, Action<TModel, object> pSet)
+        {
+            Name = pName;
+            Type = pType;
+            Get = pGet;
+            Set = pSet;
+        }
+
+        /// <summary>
+        /// The column of a property of the type T: an ID (NULL for none, 0 or less), a date
+        /// (NULL for none), a flag, an amount or a text.
+        /// </summary>
+        public static SdhColumn<TModel> Of<T>(string pName, Func<TModel, T> pGet, Action<TModel, T> pSet)
+        {
+            return pGet switch
+            {
+                Func<TModel, int> lID => new SdhColumn<TModel>(pName, DbType.Int32, M => SdhTransaction.id(lID(M)), (M, V) => pSet(M, (T)(object)SdhTransaction.toID(V))),
+                Func<TModel, DateTime> lDate => new SdhColumn<TModel>(pName, DbType.DateTime, M => SdhTransaction.date(lDate(M)), (M, V) => pSet(M, (T)(object)SdhTransaction.toDate(V))),
+                Func<TModel, bool> => new SdhColumn<TModel>(pName, DbType.Boolean, M => pGet(M), (M, V) => pSet(M, (T)(object)SdhTransaction.toBool(V))),
+                Func<TModel, decimal> => new SdhColumn<TModel>(pName, DbType.Decimal, M => pGet(M), (M, V) => pSet(M, (T)(object)SdhTransaction.toDec(V))),
+                Func<TModel, string> => new SdhColumn<TModel>(pName, DbType.String, M => pGet(M), (M, V) => pSet(M, (T)(object)SdhTransaction.toStr(V))),
+                _ => throw new ArgumentException("No column type for " + pName)
+            };
+        }
+    }
 }

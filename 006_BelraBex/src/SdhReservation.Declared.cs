@@ -82,12 +82,12 @@ namespace BelraBex
             IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
             try
             {
-                List<ResColumn> lWrite = mResColumns.FindAll(C => C.Name != "ReservationID");
+                List<SdhColumn<SdhReservationModel>> lWrite = mResColumns.FindAll(C => C.Name != "ReservationID");
                 lDB.CreateCommand(lIsNew
                     ? "INSERT INTO SdReservations (ReservationID," + string.Join(",", lWrite.ConvertAll(C => C.Name)) + ") VALUES (@ReservationID," + string.Join(",", lWrite.ConvertAll(C => "@" + C.Name)) + ")"
                     : "UPDATE SdReservations SET " + string.Join(",", lWrite.ConvertAll(C => C.Name + "=@" + C.Name)) + ",UserID=@UserID WHERE ReservationID=@ReservationID", pDBTran);
                 lDB.AddParameter("@ReservationID", DbType.Int32, pModel.ReservationID);
-                foreach (ResColumn lColumn in lWrite) lDB.AddParameter("@" + lColumn.Name, lColumn.Type, lColumn.Get(pModel) ?? DBNull.Value);
+                foreach (var lColumn in lWrite) lDB.AddParameter("@" + lColumn.Name, lColumn.Type, lColumn.Get(pModel) ?? DBNull.Value);
                 if (!lIsNew) lDB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
                 pModel.Saved = await lDB.ExecuteNonQuery() > 0;
                 if (pModel.Saved && pModel.ContactID > 0 && !await DBUtils.Exists("SxReservationContacts", " WHERE ReservationID=" + pModel.ReservationID + " AND ContactID=" + pModel.ContactID, lDB, pDBTran))
@@ -587,68 +587,62 @@ namespace BelraBex
 
         #region Columns and helpers of the bodies above
 
-        /// <summary>
-        /// A column of SdReservations: how it is read into a model and written from one.
-        /// </summary>
-        private class ResColumn
+        private static SdhColumn<SdhReservationModel> rc(string pName, DbType pType, Func<SdhReservationModel, object> pGet, Action<SdhReservationModel, object> pSet)
         {
-            public string Name;
-            public DbType Type;
-            public Func<SdhReservationModel, object> Get;
-            public Action<SdhReservationModel, object> Set;
+            return new SdhColumn<SdhReservationModel>(pName, pType, pGet, pSet);
         }
 
-        private static ResColumn rc(string pName, DbType pType, Func<SdhReservationModel, object> pGet, Action<SdhReservationModel, object> pSet)
+        private static SdhColumn<SdhReservationModel> rc<T>(string pName, Func<SdhReservationModel, T> pGet, Action<SdhReservationModel, T> pSet)
         {
-            return new ResColumn { Name = pName, Type = pType, Get = pGet, Set = pSet };
+            return SdhColumn<SdhReservationModel>.Of(pName, pGet, pSet);
         }
 
-        private static readonly List<ResColumn> mResColumns = new List<ResColumn>
+        private static readonly List<SdhColumn<SdhReservationModel>> mResColumns = new List<SdhColumn<SdhReservationModel>>
         {
             rc("ReservationID", DbType.Int32, M => M.ReservationID, (M, V) => M.ReservationID = SdhTransaction.toID(V)),
-            rc("VenueID", DbType.Int32, M => SdhTransaction.id(M.VenueID), (M, V) => M.VenueID = SdhTransaction.toID(V)),
-            rc("ProductID", DbType.Int32, M => SdhTransaction.id(M.ProductID), (M, V) => M.ProductID = SdhTransaction.toID(V)),
-            rc("RateNameID", DbType.Int32, M => SdhTransaction.id(M.RateNameID), (M, V) => M.RateNameID = SdhTransaction.toID(V)),
-            rc("ContactID", DbType.Int32, M => SdhTransaction.id(M.ContactID), (M, V) => M.ContactID = SdhTransaction.toID(V)),
-            rc("Agent_AccountID", DbType.Int32, M => SdhTransaction.id(M.AgentID), (M, V) => M.AgentID = SdhTransaction.toID(V)),
-            rc("Other_AccountID", DbType.Int32, M => SdhTransaction.id(M.OtherAccID), (M, V) => M.OtherAccID = SdhTransaction.toID(V)),
-            rc("DateCreated", DbType.DateTime, M => SdhTransaction.date(M.DateCreated), (M, V) => M.DateCreated = SdhTransaction.toDate(V)),
-            rc("DateArrival", DbType.DateTime, M => SdhTransaction.date(M.DateArrival), (M, V) => M.DateArrival = SdhTransaction.toDate(V)),
-            rc("DateDepart", DbType.DateTime, M => SdhTransaction.date(M.DateDeparture), (M, V) => M.DateDeparture = SdhTransaction.toDate(V)),
+            rc("VenueID", M => M.VenueID, (M, V) => M.VenueID = V),
+            rc("ProductID", M => M.ProductID, (M, V) => M.ProductID = V),
+            rc("RateNameID", M => M.RateNameID, (M, V) => M.RateNameID = V),
+            rc("ContactID", M => M.ContactID, (M, V) => M.ContactID = V),
+            rc("Agent_AccountID", M => M.AgentID, (M, V) => M.AgentID = V),
+            rc("Other_AccountID", M => M.OtherAccID, (M, V) => M.OtherAccID = V),
+            rc("DateCreated", M => M.DateCreated, (M, V) => M.DateCreated = V),
+            rc("DateArrival", M => M.DateArrival, (M, V) => M.DateArrival = V),
+            rc("DateDepart", M => M.DateDeparture, (M, V) => M.DateDeparture = V),
             rc("Adults", DbType.Int32, M => (int)M.Adults, (M, V) => M.Adults = (short)SdhTransaction.toID(V)),
             rc("Child1", DbType.Int32, M => (int)M.Child1, (M, V) => M.Child1 = (short)SdhTransaction.toID(V)),
             rc("Child2", DbType.Int32, M => (int)M.Child2, (M, V) => M.Child2 = (short)SdhTransaction.toID(V)),
             rc("Child3", DbType.Int32, M => (int)M.Child3, (M, V) => M.Child3 = (short)SdhTransaction.toID(V)),
-            rc("IsActive", DbType.Boolean, M => M.IsActive, (M, V) => M.IsActive = SdhTransaction.toBool(V)),
-            rc("CancelDate", DbType.DateTime, M => SdhTransaction.date(M.CancelDate), (M, V) => M.CancelDate = SdhTransaction.toDate(V)),
-            rc("AccomodationTotal", DbType.Decimal, M => M.AccommodationTotal, (M, V) => M.AccommodationTotal = SdhTransaction.toDec(V)),
-            rc("CustomRateID", DbType.Int32, M => SdhTransaction.id(M.CustomRateID), (M, V) => M.CustomRateID = SdhTransaction.toID(V)),
-            rc("AutoCancelDate", DbType.DateTime, M => SdhTransaction.date(M.AutoCancelDate), (M, V) => M.AutoCancelDate = SdhTransaction.toDate(V)),
-            rc("ChargeMaster", DbType.Boolean, M => M.ChargeMaster, (M, V) => M.ChargeMaster = SdhTransaction.toBool(V)),
-            rc("CommissionRecalc", DbType.Boolean, M => M.CommissionRecalc, (M, V) => M.CommissionRecalc = SdhTransaction.toBool(V)),
-            rc("Conf_ReservationID", DbType.Int32, M => SdhTransaction.id(M.ConfResID), (M, V) => M.ConfResID = SdhTransaction.toID(V)),
-            rc("CustomDeposit", DbType.Boolean, M => M.CustomDeposit, (M, V) => M.CustomDeposit = SdhTransaction.toBool(V)),
-            rc("DepositAmount", DbType.Decimal, M => M.DepositAmount, (M, V) => M.DepositAmount = SdhTransaction.toDec(V)),
-            rc("DepositDate", DbType.DateTime, M => SdhTransaction.date(M.DepositDate), (M, V) => M.DepositDate = SdhTransaction.toDate(V)),
+            rc("IsActive", M => M.IsActive, (M, V) => M.IsActive = V),
+            rc("CancelDate", M => M.CancelDate, (M, V) => M.CancelDate = V),
+            rc("AccomodationTotal", M => M.AccommodationTotal, (M, V) => M.AccommodationTotal = V),
+            rc("CustomRateID", M => M.CustomRateID, (M, V) => M.CustomRateID = V),
+            rc("AutoCancelDate", M => M.AutoCancelDate, (M, V) => M.AutoCancelDate = V),
+            rc("ChargeMaster", M => M.ChargeMaster, (M, V) => M.ChargeMaster = V),
+            rc("CommissionRecalc", M => M.CommissionRecalc, (M, V) => M.CommissionRecalc = V),
+            rc("Conf_ReservationID", M => M.ConfResID, (M, V) => M.ConfResID = V),
+            rc("CustomDeposit", M => M.CustomDeposit, (M, V) => M.CustomDeposit = V),
+            rc("DepositAmount", M => M.DepositAmount, (M, V) => M.DepositAmount = V),
+            rc("DepositDate", M => M.DepositDate, (M, V) => M.DepositDate = V),
             rc("DepositDateType", DbType.Int32, M => M.DepositDateType, (M, V) => M.DepositDateType = SdhTransaction.toID(V)),
             rc("DepositNoDays", DbType.Int32, M => M.DepositNoDays, (M, V) => M.DepositNoDays = SdhTransaction.toID(V)),
             rc("DepositPercentage", DbType.Double, M => (double)M.DepositPercentage, (M, V) => M.DepositPercentage = (float)SdhTransaction.toDec(V)),
-            rc("ForceLongStayRule", DbType.Boolean, M => M.ForceLongStayRule, (M, V) => M.ForceLongStayRule = SdhTransaction.toBool(V)),
-            rc("Group_ReservationID", DbType.Int32, M => SdhTransaction.id(M.GroupReservationFolio), (M, V) => M.GroupReservationFolio = SdhTransaction.toID(V)),
-            rc("Is24Hours", DbType.Boolean, M => M.Is24Hours, (M, V) => M.Is24Hours = SdhTransaction.toBool(V)),
-            rc("IsAutoCancel", DbType.Boolean, M => M.IsAutoCancel, (M, V) => M.IsAutoCancel = SdhTransaction.toBool(V)),
-            rc("IsConfRoom", DbType.Boolean, M => M.IsConfRoom, (M, V) => M.IsConfRoom = SdhTransaction.toBool(V)),
-            rc("IsConference", DbType.Boolean, M => M.IsConference, (M, V) => M.IsConference = SdhTransaction.toBool(V)),
+            rc("ForceLongStayRule", M => M.ForceLongStayRule, (M, V) => M.ForceLongStayRule = V),
+            rc("Group_ReservationID", M => M.GroupReservationFolio, (M, V) => M.GroupReservationFolio = V),
+            rc("Is24Hours", M => M.Is24Hours, (M, V) => M.Is24Hours = V),
+            rc("IsAutoCancel", M => M.IsAutoCancel, (M, V) => M.IsAutoCancel = V),
+            rc("IsConfRoom", M => M.IsConfRoom, (M, V) => M.IsConfRoom = V),
+            rc("IsConference", M => M.IsConference, (M, V) => M.IsConference = V),
             rc("ReservationStatusID", DbType.Int32, M => M.ReservationStatusID, (M, V) => M.ReservationStatusID = SdhTransaction.toID(V)),
-            rc("BookedBy_ContactID", DbType.Int32, M => SdhTransaction.id(M.BookedByContactID), (M, V) => M.BookedByContactID = SdhTransaction.toID(V)),
-            rc("TempStorage", DbType.Boolean, M => M.IsTempStorage, (M, V) => M.IsTempStorage = SdhTransaction.toBool(V)),
-            rc("Remarks", DbType.String, M => M.Remarks, (M, V) => M.Remarks = SdhTransaction.toStr(V)),
-            rc("Payment_ContactID", DbType.Int32, M => SdhTransaction.id(M.PaymentContactID), (M, V) => M.PaymentContactID = SdhTransaction.toID(V)),
-            rc("ReferalID", DbType.Int32, M => SdhTransaction.id(M.ReferalID), (M, V) => M.ReferalID = SdhTransaction.toID(V)),
-            rc("MarketCategoryID", DbType.Int32, M => SdhTransaction.id(M.MarketCatID), (M, V) => M.MarketCatID = SdhTransaction.toID(V)),
-            rc("ReservationText3ID", DbType.Int32, M => SdhTransaction.id(M.ReservationText3ID), (M, V) => M.ReservationText3ID = SdhTransaction.toID(V)),
-            rc("UserField1", DbType.String, M => M.UserText1, (M, V) => M.UserText1 = SdhTransaction.toStr(V)),
-            rc("UserField3", DbType.String, M => M.UserText3, (M, V) => M.UserText3 = SdhTransaction.toStr(V)),
+            rc("BookedBy_ContactID", M => M.BookedByContactID, (M, V) => M.BookedByContactID = V),
+            rc("TempStorage", M => M.IsTempStorage, (M, V) => M.IsTempStorage = V),
+            rc("Remarks", M => M.Remarks, (M, V) => M.Remarks = V),
+            rc("Payment_ContactID", M => M.PaymentContactID, (M, V) => M.PaymentContactID = V),
+            rc("ReferalID", M => M.ReferalID, (M, V) => M.ReferalID = V),
+            rc("MarketCategoryID", M => M.MarketCatID, (M, V) => M.MarketCatID = V),
+            rc("ReservationText3ID", M => M.ReservationText3ID, (M, V) => M.ReservationText3ID = V),
+            rc("UserField1", M => M.UserText1, (M, V) => M.UserText1 = V),
+            rc("UserField3", M => M.UserText3, (M, V) => M.UserText3 = V),
         };
 
         private static async Task runResUpdate(string pSQL)

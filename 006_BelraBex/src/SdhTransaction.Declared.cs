@@ -678,17 +678,6 @@ namespace BelraBex
 
         #region Columns and helpers of the bodies above
 
-        /// <summary>
-        /// A column of SdTransactions: how it is read into a model and written from one.
-        /// </summary>
-        private class TranColumn
-        {
-            public string Name;
-            public DbType Type;
-            public Func<SdhTransactionModel, object> Get;
-            public Action<SdhTransactionModel, object> Set;
-        }
-
         internal static object id(int pID) => pID > 0 ? (object)pID : null;
         /// <summary>An ID as a parameter value: DBNull for none (0 or less).</summary>
         internal static object dbID(int pID) => pID > 0 ? (object)pID : DBNull.Value;
@@ -699,90 +688,95 @@ namespace BelraBex
         internal static bool toBool(object pValue) => pValue != null && pValue != DBNull.Value && Convert.ToBoolean(pValue);
         internal static string toStr(object pValue) => pValue == null || pValue == DBNull.Value ? "" : pValue.ToString();
 
-        private static TranColumn col(string pName, DbType pType, Func<SdhTransactionModel, object> pGet, Action<SdhTransactionModel, object> pSet)
+        private static SdhColumn<SdhTransactionModel> col(string pName, DbType pType, Func<SdhTransactionModel, object> pGet, Action<SdhTransactionModel, object> pSet)
         {
-            return new TranColumn { Name = pName, Type = pType, Get = pGet, Set = pSet };
+            return new SdhColumn<SdhTransactionModel>(pName, pType, pGet, pSet);
+        }
+
+        private static SdhColumn<SdhTransactionModel> col<T>(string pName, Func<SdhTransactionModel, T> pGet, Action<SdhTransactionModel, T> pSet)
+        {
+            return SdhColumn<SdhTransactionModel>.Of(pName, pGet, pSet);
         }
 
         /// <summary>
         /// The columns that a transaction is stored in; Cancel_TransactionID is only read (a cancel
         /// writes it), TransactionID is written from the model.
         /// </summary>
-        private static readonly List<TranColumn> mColumns = new List<TranColumn>
+        private static readonly List<SdhColumn<SdhTransactionModel>> mColumns = new List<SdhColumn<SdhTransactionModel>>
         {
             col("TransactionID", DbType.Int32, M => M.TransactionID, null),
-            col("VenueID", DbType.Int32, M => id(M.VenueID), (M, V) => M.VenueID = toID(V)),
-            col("AccountID", DbType.Int32, M => id(M.AccountID), (M, V) => M.AccountID = toID(V)),
-            col("ReservationID", DbType.Int32, M => id(M.ReservationID), (M, V) => M.ReservationID = toID(V)),
-            col("TransferedFrom_ReservationID", DbType.Int32, M => id(M.OriginalReservationID), (M, V) => M.OriginalReservationID = toID(V)),
-            col("ContactID", DbType.Int32, M => id(M.ContactID), (M, V) => M.ContactID = toID(V)),
-            col("ProductID", DbType.Int32, M => id(M.ProductID), (M, V) => M.ProductID = toID(V)),
-            col("PaymentTypeID", DbType.Int32, M => id(M.PaymentTypeID), (M, V) => M.PaymentTypeID = toID(V)),
-            col("ExpenseTypeID", DbType.Int32, M => id(M.ExpenseTypeID), (M, V) => M.ExpenseTypeID = toID(V)),
-            col("Amount", DbType.Decimal, M => M.Amount, (M, V) => M.Amount = toDec(V)),
-            col("Tax1", DbType.Decimal, M => M.Tax1, (M, V) => M.Tax1 = toDec(V)),
+            col("VenueID", M => M.VenueID, (M, V) => M.VenueID = V),
+            col("AccountID", M => M.AccountID, (M, V) => M.AccountID = V),
+            col("ReservationID", M => M.ReservationID, (M, V) => M.ReservationID = V),
+            col("TransferedFrom_ReservationID", M => M.OriginalReservationID, (M, V) => M.OriginalReservationID = V),
+            col("ContactID", M => M.ContactID, (M, V) => M.ContactID = V),
+            col("ProductID", M => M.ProductID, (M, V) => M.ProductID = V),
+            col("PaymentTypeID", M => M.PaymentTypeID, (M, V) => M.PaymentTypeID = V),
+            col("ExpenseTypeID", M => M.ExpenseTypeID, (M, V) => M.ExpenseTypeID = V),
+            col("Amount", M => M.Amount, (M, V) => M.Amount = V),
+            col("Tax1", M => M.Tax1, (M, V) => M.Tax1 = V),
             col("Tax1Perc", DbType.Decimal, M => (decimal)M.Tax1Perc, (M, V) => M.Tax1Perc = (double)toDec(V)),
-            col("Tax1_TaxID", DbType.Int32, M => id(M.Tax1ID), (M, V) => M.Tax1ID = toID(V)),
-            col("TaxLabel", DbType.String, M => M.TaxLabel, (M, V) => M.TaxLabel = toStr(V)),
+            col("Tax1_TaxID", M => M.Tax1ID, (M, V) => M.Tax1ID = V),
+            col("TaxLabel", M => M.TaxLabel, (M, V) => M.TaxLabel = V),
             col("Quantity", DbType.Decimal, M => (decimal)M.Quantity, (M, V) => M.Quantity = (short)toDec(V)),
-            col("UnitPrice", DbType.Decimal, M => M.UnitPrice, (M, V) => M.UnitPrice = toDec(V)),
-            col("CostPrice", DbType.Decimal, M => M.CostPrice, (M, V) => M.CostPrice = toDec(V)),
-            col("DateCreated", DbType.DateTime, M => date(M.DateCreated), (M, V) => M.DateCreated = toDate(V)),
-            col("DateEffective", DbType.DateTime, M => date(M.DateEffective), (M, V) => M.DateEffective = toDate(V)),
+            col("UnitPrice", M => M.UnitPrice, (M, V) => M.UnitPrice = V),
+            col("CostPrice", M => M.CostPrice, (M, V) => M.CostPrice = V),
+            col("DateCreated", M => M.DateCreated, (M, V) => M.DateCreated = V),
+            col("DateEffective", M => M.DateEffective, (M, V) => M.DateEffective = V),
             col("BankDate", DbType.DateTime, M => date(M.BankDate) ?? date(M.DateCreated), (M, V) => M.BankDate = toDate(V)),
-            col("Comments", DbType.String, M => M.Comments, (M, V) => M.Comments = toStr(V)),
-            col("UserID", DbType.Int32, M => id(M.UserID), (M, V) => M.UserID = toID(V)),
+            col("Comments", M => M.Comments, (M, V) => M.Comments = V),
+            col("UserID", M => M.UserID, (M, V) => M.UserID = V),
             col("Cancel_TransactionID", DbType.Int32, null, (M, V) => { M.CancelTransactionID = toID(V); M.IsCancelled = M.CancelTransactionID > 0; }),
-            col("Conf_ReservationID", DbType.Int32, M => id(M.ConfResID), (M, V) => M.ConfResID = toID(V)),
-            col("LevyID", DbType.Int32, M => id(M.LevyID), (M, V) => M.LevyID = toID(V)),
-            col("LevySource_TransactionID", DbType.Int32, M => id(M.LevySource_TransactionID), (M, V) => M.LevySource_TransactionID = toID(V)),
-            col("IsDeposit", DbType.Boolean, M => M.IsDeposit, (M, V) => M.IsDeposit = toBool(V)),
-            col("IsCashSale", DbType.Boolean, M => M.IsCashSale, (M, V) => M.IsCashSale = toBool(V)),
-            col("IsTransferred", DbType.Boolean, M => M.IsTransferred, (M, V) => M.IsTransferred = toBool(V)),
-            col("IsLongStay", DbType.Boolean, M => M.IsLongStay, (M, V) => M.IsLongStay = toBool(V)),
-            col("IsOpenBalance", DbType.Boolean, M => M.IsOpenBalance, (M, V) => M.IsOpenBalance = toBool(V)),
-            col("Original_AccountID", DbType.Int32, M => id(M.OriginalAccountID), (M, V) => M.OriginalAccountID = toID(V)),
-            col("RateNameID", DbType.Int32, M => id(M.RateNameID), (M, V) => M.RateNameID = toID(V)),
+            col("Conf_ReservationID", M => M.ConfResID, (M, V) => M.ConfResID = V),
+            col("LevyID", M => M.LevyID, (M, V) => M.LevyID = V),
+            col("LevySource_TransactionID", M => M.LevySource_TransactionID, (M, V) => M.LevySource_TransactionID = V),
+            col("IsDeposit", M => M.IsDeposit, (M, V) => M.IsDeposit = V),
+            col("IsCashSale", M => M.IsCashSale, (M, V) => M.IsCashSale = V),
+            col("IsTransferred", M => M.IsTransferred, (M, V) => M.IsTransferred = V),
+            col("IsLongStay", M => M.IsLongStay, (M, V) => M.IsLongStay = V),
+            col("IsOpenBalance", M => M.IsOpenBalance, (M, V) => M.IsOpenBalance = V),
+            col("Original_AccountID", M => M.OriginalAccountID, (M, V) => M.OriginalAccountID = V),
+            col("RateNameID", M => M.RateNameID, (M, V) => M.RateNameID = V),
             col("RateType", DbType.Int32, M => M.RateType, (M, V) => M.RateType = toID(V)),
-            col("PosTabID", DbType.Int32, M => id(M.PosTabID), (M, V) => M.PosTabID = toID(V)),
-            col("CategoryID", DbType.Int32, M => id(M.CategoryID), (M, V) => M.CategoryID = toID(V)),
-            col("SubCategoryID", DbType.Int32, M => id(M.SubCategoryID), (M, V) => M.SubCategoryID = toID(V)),
-            col("MainCategoryID", DbType.Int32, M => id(M.MainCategoryID), (M, V) => M.MainCategoryID = toID(V)),
-            col("MainSubCategoryID", DbType.Int32, M => id(M.MainSubCategoryID), (M, V) => M.MainSubCategoryID = toID(V)),
-            col("RevenueCentreID", DbType.Int32, M => id(M.RevenueCentreID), (M, V) => M.RevenueCentreID = toID(V)),
-            col("MainTerminalRevenueCentreID", DbType.Int32, M => id(M.MainTerminalRevenueCentreID), (M, V) => M.MainTerminalRevenueCentreID = toID(V)),
+            col("PosTabID", M => M.PosTabID, (M, V) => M.PosTabID = V),
+            col("CategoryID", M => M.CategoryID, (M, V) => M.CategoryID = V),
+            col("SubCategoryID", M => M.SubCategoryID, (M, V) => M.SubCategoryID = V),
+            col("MainCategoryID", M => M.MainCategoryID, (M, V) => M.MainCategoryID = V),
+            col("MainSubCategoryID", M => M.MainSubCategoryID, (M, V) => M.MainSubCategoryID = V),
+            col("RevenueCentreID", M => M.RevenueCentreID, (M, V) => M.RevenueCentreID = V),
+            col("MainTerminalRevenueCentreID", M => M.MainTerminalRevenueCentreID, (M, V) => M.MainTerminalRevenueCentreID = V),
             col("TerminalID", DbType.String, M => string.IsNullOrEmpty(M.TerminalID) ? null : M.TerminalID, (M, V) => M.TerminalID = toStr(V)),
-            col("POSTerminalIDs", DbType.String, M => M.POSTerminalID, (M, V) => M.POSTerminalID = toStr(V)),
-            col("Pastel_ExportID", DbType.Int32, M => id(M.Pastel_ExportID), (M, V) => M.Pastel_ExportID = toID(V)),
-            col("Refund_TransactionID", DbType.Int32, M => id(M.RefundID), (M, V) => M.RefundID = toID(V)),
-            col("Cancellation_TransactionID", DbType.Int32, M => id(M.CancellationID), (M, V) => M.CancellationID = toID(V)),
-            col("Comm_TransactionID", DbType.Int32, M => id(M.CommTransID), (M, V) => M.CommTransID = toID(V)),
+            col("POSTerminalIDs", M => M.POSTerminalID, (M, V) => M.POSTerminalID = V),
+            col("Pastel_ExportID", M => M.Pastel_ExportID, (M, V) => M.Pastel_ExportID = V),
+            col("Refund_TransactionID", M => M.RefundID, (M, V) => M.RefundID = V),
+            col("Cancellation_TransactionID", M => M.CancellationID, (M, V) => M.CancellationID = V),
+            col("Comm_TransactionID", M => M.CommTransID, (M, V) => M.CommTransID = V),
             col("CommissionPaid", DbType.Int32, M => M.CommissionPaid ? 1 : 0, (M, V) => M.CommissionPaid = toID(V) != 0),
-            col("CreditNote_InvoiceID", DbType.Int32, M => id(M.CreditNote_InvoiceID), (M, V) => M.CreditNote_InvoiceID = toID(V)),
+            col("CreditNote_InvoiceID", M => M.CreditNote_InvoiceID, (M, V) => M.CreditNote_InvoiceID = V),
             col("ProductTypeType", DbType.Int32, M => (int)M.ProductTypeType, (M, V) => M.ProductTypeType = (ProductTypeTypes)toID(V)),
-            col("ReceiptID", DbType.Int32, M => id(M.ReceiptID), (M, V) => M.ReceiptID = toID(V)),
-            col("CashUpNumber", DbType.Int32, M => id(M.CashUpNumber), (M, V) => M.CashUpNumber = toID(V)),
-            col("InHouse_DayEnd", DbType.Int32, M => id(M.InHouse_DayEnd), (M, V) => M.InHouse_DayEnd = toID(V)),
-            col("Debtors_DayEnd", DbType.Int32, M => id(M.Debtors_DayEnd), (M, V) => M.Debtors_DayEnd = toID(V)),
-            col("ChangeReason", DbType.String, M => M.ChangeReason, (M, V) => M.ChangeReason = toStr(V)),
-            col("DateChanged", DbType.DateTime, M => date(M.DateChanged), (M, V) => M.DateChanged = toDate(V)),
-            col("Change_UserID", DbType.Int32, M => id(M.ChangeByUserID), (M, V) => M.ChangeByUserID = toID(V)),
-            col("ForexAmount", DbType.Decimal, M => M.ForexAmount, (M, V) => M.ForexAmount = toDec(V)),
-            col("ForexCurrencyID", DbType.Int32, M => id(M.ForexCurrencyID), (M, V) => M.ForexCurrencyID = toID(V)),
-            col("ForexSymbol", DbType.String, M => M.ForexSymbol, (M, V) => M.ForexSymbol = toStr(V)),
-            col("POSComment", DbType.String, M => M.POSComment, (M, V) => M.POSComment = toStr(V)),
-            col("StorageAreaID", DbType.Int32, M => id(M.StorageAreaID), (M, V) => M.StorageAreaID = toID(V)),
-            col("RetainedCreditSource_TransactionID", DbType.Int32, M => id(M.RetainedCreditSource_TransactionID), (M, V) => M.RetainedCreditSource_TransactionID = toID(V)),
-            col("Room_ProductID", DbType.Int32, M => id(M.Room_ProductID), (M, V) => M.Room_ProductID = toID(V)),
-            col("PackageID", DbType.Int32, M => id(M.PackageID), (M, V) => M.PackageID = toID(V)),
+            col("ReceiptID", M => M.ReceiptID, (M, V) => M.ReceiptID = V),
+            col("CashUpNumber", M => M.CashUpNumber, (M, V) => M.CashUpNumber = V),
+            col("InHouse_DayEnd", M => M.InHouse_DayEnd, (M, V) => M.InHouse_DayEnd = V),
+            col("Debtors_DayEnd", M => M.Debtors_DayEnd, (M, V) => M.Debtors_DayEnd = V),
+            col("ChangeReason", M => M.ChangeReason, (M, V) => M.ChangeReason = V),
+            col("DateChanged", M => M.DateChanged, (M, V) => M.DateChanged = V),
+            col("Change_UserID", M => M.ChangeByUserID, (M, V) => M.ChangeByUserID = V),
+            col("ForexAmount", M => M.ForexAmount, (M, V) => M.ForexAmount = V),
+            col("ForexCurrencyID", M => M.ForexCurrencyID, (M, V) => M.ForexCurrencyID = V),
+            col("ForexSymbol", M => M.ForexSymbol, (M, V) => M.ForexSymbol = V),
+            col("POSComment", M => M.POSComment, (M, V) => M.POSComment = V),
+            col("StorageAreaID", M => M.StorageAreaID, (M, V) => M.StorageAreaID = V),
+            col("RetainedCreditSource_TransactionID", M => M.RetainedCreditSource_TransactionID, (M, V) => M.RetainedCreditSource_TransactionID = V),
+            col("Room_ProductID", M => M.Room_ProductID, (M, V) => M.Room_ProductID = V),
+            col("PackageID", M => M.PackageID, (M, V) => M.PackageID = V),
             col("Adults", DbType.Int32, M => (int)M.Adults, (M, V) => M.Adults = (short)toID(V)),
-            col("IsPOSDouble", DbType.Boolean, M => M.IsPOSDouble, (M, V) => M.IsPOSDouble = toBool(V)),
-            col("Tip_UserID", DbType.Int32, M => id(M.Tip_UserID), (M, V) => M.Tip_UserID = toID(V)),
-            col("StockUpdated", DbType.Boolean, M => M.StockUpdated, (M, V) => M.StockUpdated = toBool(V)),
-            col("StockExcluded", DbType.Boolean, M => M.StockExcluded, (M, V) => M.StockExcluded = toBool(V)),
-            col("IsStockProcessed", DbType.Boolean, M => M.IsStockProcessed, (M, V) => M.IsStockProcessed = toBool(V)),
-            col("ZapperID", DbType.String, M => M.ZapperID, (M, V) => M.ZapperID = toStr(V)),
-            col("IsPOSPrinted", DbType.Boolean, M => M.IsPOSPrinted, (M, V) => M.IsPOSPrinted = toBool(V)),
+            col("IsPOSDouble", M => M.IsPOSDouble, (M, V) => M.IsPOSDouble = V),
+            col("Tip_UserID", M => M.Tip_UserID, (M, V) => M.Tip_UserID = V),
+            col("StockUpdated", M => M.StockUpdated, (M, V) => M.StockUpdated = V),
+            col("StockExcluded", M => M.StockExcluded, (M, V) => M.StockExcluded = V),
+            col("IsStockProcessed", M => M.IsStockProcessed, (M, V) => M.IsStockProcessed = V),
+            col("ZapperID", M => M.ZapperID, (M, V) => M.ZapperID = V),
+            col("IsPOSPrinted", M => M.IsPOSPrinted, (M, V) => M.IsPOSPrinted = V),
         };
 
         /// <summary>
@@ -794,7 +788,7 @@ namespace BelraBex
             IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
             try
             {
-                List<TranColumn> lRead = mColumns.FindAll(C => C.Set != null || C.Name == "TransactionID");
+                List<SdhColumn<SdhTransactionModel>> lRead = mColumns.FindAll(C => C.Set != null || C.Name == "TransactionID");
                 DB.CreateCommand("SELECT " + string.Join(",", lRead.ConvertAll(C => "SdTransactions." + C.Name)) + " FROM SdTransactions WITH (NOLOCK) " + pWhere, pDBTran);
                 foreach (DBParam lParam in pParams ?? new List<DBParam>()) DB.AddParameter(lParam.Name, lParam.DBType, lParam.Value);
                 using (DbDataReader SQLdta = await DB.ExecuteReader(true))

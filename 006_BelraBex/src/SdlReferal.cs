@@ -33,13 +33,7 @@ namespace BelraBex
             {
                 pReferal.ReferalID = await SdlSequence.GetNextValue("SdlReferals");
             }
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("DELETE FROM SdlReferals WHERE ReferalID = @ReferalID; INSERT INTO SdlReferals (ReferalID,Name) VALUES (@ReferalID,@Name)");
-                DB.AddParameter("@ReferalID", DbType.Int32, pReferal.ReferalID);
-                DB.AddParameter("@Name", DbType.String, pReferal.Name);
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute("DELETE FROM SdlReferals WHERE ReferalID = @ReferalID; INSERT INTO SdlReferals (ReferalID,Name) VALUES (@ReferalID,@Name)", "@ReferalID", pReferal.ReferalID, "@Name", pReferal.Name);
             SdlCache.Referals = null;
             return pReferal;
         }

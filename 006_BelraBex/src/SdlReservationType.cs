@@ -33,17 +33,8 @@ namespace BelraBex
             {
                 pResType.ReservationTypeID = await SdlSequence.GetNextValue("SdlReservationTypes");
             }
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("DELETE FROM SdlReservationTypes WHERE ReservationTypeID = @ReservationTypeID; INSERT INTO SdlReservationTypes (ReservationTypeID,Code,Name,Description,IsComplimentary,IsActive) VALUES (@ReservationTypeID,@Code,@Name,@Description,@IsComplimentary,@IsActive)");
-                DB.AddParameter("@ReservationTypeID", DbType.Int32, pResType.ReservationTypeID);
-                DB.AddParameter("@Code", DbType.String, pResType.Code);
-                DB.AddParameter("@Name", DbType.String, pResType.Name);
-                DB.AddParameter("@Description", DbType.String, pResType.Description);
-                DB.AddParameter("@IsComplimentary", DbType.Boolean, pResType.IsComplimentary);
-                DB.AddParameter("@IsActive", DbType.Boolean, pResType.IsActive);
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute("DELETE FROM SdlReservationTypes WHERE ReservationTypeID = @ReservationTypeID; INSERT INTO SdlReservationTypes (ReservationTypeID,Code,Name,Description,IsComplimentary,IsActive) VALUES (@ReservationTypeID,@Code,@Name,@Description,@IsComplimentary,@IsActive)",
+                "@ReservationTypeID", pResType.ReservationTypeID, "@Code", pResType.Code, "@Name", pResType.Name, "@Description", pResType.Description, "@IsComplimentary", pResType.IsComplimentary, "@IsActive", pResType.IsActive);
             SdlCache.ResTypes = null;
             return pResType;
         }
