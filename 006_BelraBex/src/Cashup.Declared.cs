@@ -17,13 +17,7 @@ namespace BelraBex
         public static async Task<bool> AnyOutstandingCashups(DateTime pDate, int pUserID = -1)
         {
             // A payment taken by the end of pDate and not yet in a cash-up is outstanding.
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT CASE WHEN EXISTS (SELECT 1 FROM SdTransactions WITH (NOLOCK) WHERE CashUpNumber IS NULL AND PaymentTypeID > 0 AND Cancel_TransactionID IS NULL AND DateCreated < @Date AND (@UserID = -1 OR UserID = @UserID)) THEN 1 ELSE 0 END");
-                DB.AddParameter("@Date", DbType.DateTime, pDate.Date.AddDays(1));
-                DB.AddParameter("@UserID", DbType.Int32, pUserID);
-                return Convert.ToInt32(await DB.ExecuteScalar()) == 1;
-            }
+            return Convert.ToInt32(await SdhQuery.Scalar("SELECT CASE WHEN EXISTS (SELECT 1 FROM SdTransactions WITH (NOLOCK) WHERE CashUpNumber IS NULL AND PaymentTypeID > 0 AND Cancel_TransactionID IS NULL AND DateCreated < @Date AND (@UserID = -1 OR UserID = @UserID)) THEN 1 ELSE 0 END", "@Date", pDate.Date.AddDays(1), "@UserID", pUserID)) == 1;
         }
     }
 }

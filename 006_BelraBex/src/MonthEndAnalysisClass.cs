@@ -51,12 +51,7 @@ namespace BelraBex
         {
             // The opening balance is the previous month end's closing balance.
             decimal lOpening;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT ISNULL((SELECT TOP 1 GLCloseBalance FROM SdlMonthEnds WITH (NOLOCK) WHERE MonthEndID<@ID ORDER BY MonthEndID DESC),0)");
-                DB.AddParameter("@ID", DbType.Int32, pMonthEndID);
-                lOpening = Convert.ToDecimal(await DB.ExecuteScalar());
-            }
+            lOpening = Convert.ToDecimal(await SdhQuery.Scalar("SELECT ISNULL((SELECT TOP 1 GLCloseBalance FROM SdlMonthEnds WITH (NOLOCK) WHERE MonthEndID<@ID ORDER BY MonthEndID DESC),0)", "@ID", pMonthEndID));
             return await GenerateBalances(pMonthEndID, lOpening, true);
         }
 

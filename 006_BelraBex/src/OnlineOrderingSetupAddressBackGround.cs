@@ -18,11 +18,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<OnlineOrderingSetupAddressBackGroundModel> LoadAddressBackGround()
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT TOP 1 AddressBackGroundImage FROM OnlineOrderingSetup WITH (NOLOCK) WHERE OnlineOrderingSetupID > 0 ORDER BY OnlineOrderingSetupID");
-                return new OnlineOrderingSetupAddressBackGroundModel { Image = (await DB.ExecuteScalar()) as string ?? "" };
-            }
+            return new OnlineOrderingSetupAddressBackGroundModel { Image = (await SdhQuery.Scalar("SELECT TOP 1 AddressBackGroundImage FROM OnlineOrderingSetup WITH (NOLOCK) WHERE OnlineOrderingSetupID > 0 ORDER BY OnlineOrderingSetupID")) as string ?? "" };
         }
     }
 }

@@ -34,12 +34,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<string> LoadOnlineOrderingWebsiteLogo(int pImageID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT Image FROM OnlineOrderingImages WITH (NOLOCK) WHERE ImageID = @ImageID");
-                DB.AddParameter("@ImageID", DbType.Int32, pImageID);
-                return (await DB.ExecuteScalar()) as string ?? "";
-            }
+            return (await SdhQuery.Scalar("SELECT Image FROM OnlineOrderingImages WITH (NOLOCK) WHERE ImageID = @ImageID", "@ImageID", pImageID)) as string ?? "";
         }
     }
 }

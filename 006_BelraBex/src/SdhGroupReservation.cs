@@ -106,12 +106,7 @@ namespace BelraBex
 
         private static async Task<string> getProductName(int pProductID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT Name FROM SdlProducts WITH (NOLOCK) WHERE ProductID=@ProductID");
-                DB.AddParameter("@ProductID", DbType.Int32, pProductID);
-                return DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
-            }
+            return DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT Name FROM SdlProducts WITH (NOLOCK) WHERE ProductID=@ProductID", "@ProductID", pProductID));
         }
 
         /// <summary>

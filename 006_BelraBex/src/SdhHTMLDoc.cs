@@ -166,14 +166,7 @@ namespace BelraBex
                     .Replace("[Balance]", lBalance.ToString("0.00"));
                 if (!pPreview)
                 {
-                    using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                    {
-                        DB.CreateCommand("UPDATE SdCustomDocsData SET DateIssued=@Now,Balance=@Balance WHERE CustomDocID=@ID");
-                        DB.AddParameter("@Now", DbType.DateTime, Methods.GetCurrentDate());
-                        DB.AddParameter("@Balance", DbType.Decimal, lBalance);
-                        DB.AddParameter("@ID", DbType.Int32, lID);
-                        await DB.ExecuteNonQuery();
-                    }
+                    await SdhQuery.Execute("UPDATE SdCustomDocsData SET DateIssued=@Now,Balance=@Balance WHERE CustomDocID=@ID", "@Now", Methods.GetCurrentDate(), "@Balance", lBalance, "@ID", lID);
                 }
                 lDocs.Add(lDoc);
             }

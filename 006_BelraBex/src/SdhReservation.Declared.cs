@@ -194,11 +194,7 @@ namespace BelraBex
         {
             if (checkCanReport && !await CanReportToBookingCom(pRes, pReportType, pDepartureDateBeforeModification)) return;
             string lWebResNumber;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT WebResNumber FROM SdReservations WITH (NOLOCK) WHERE ReservationID=" + pRes.ReservationID);
-                lWebResNumber = DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
-            }
+            lWebResNumber = DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT WebResNumber FROM SdReservations WITH (NOLOCK) WHERE ReservationID=" + pRes.ReservationID));
             await new CommunicationWrapper(APIs.PMS2WEB).PostAsync<object>("/BookingCom/Report" + pReportType.ToString(), new
             {
                 VenueID = pRes.VenueID, pRes.ReservationID, WebResNumber = lWebResNumber, pRes.DateArrival, pRes.DateDeparture, DepartureBeforeModification = pDepartureDateBeforeModification
@@ -267,18 +263,7 @@ namespace BelraBex
         /// </summary>
         private static async Task SaveDepositValues(ReservationDepositValues pValues)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SdReservations SET DepositDate=@DepositDate,DepositPercentage=@Perc,DepositAmount=@Amount,CustomDeposit=@Custom,DepositDateType=@DateType,DepositNoDays=@NoDays WHERE ReservationID=@ResID");
-                DB.AddParameter("@DepositDate", DbType.DateTime, pValues.DepositDate);
-                DB.AddParameter("@Perc", DbType.Double, (double)pValues.DepositPercentage);
-                DB.AddParameter("@Amount", DbType.Decimal, pValues.DepositAmount);
-                DB.AddParameter("@Custom", DbType.Boolean, pValues.CustomDeposit);
-                DB.AddParameter("@DateType", DbType.Int32, pValues.DepositDateType);
-                DB.AddParameter("@NoDays", DbType.Int32, pValues.DepositNoDays);
-                DB.AddParameter("@ResID", DbType.Int32, pValues.ReservationID);
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute("UPDATE SdReservations SET DepositDate=@DepositDate,DepositPercentage=@Perc,DepositAmount=@Amount,CustomDeposit=@Custom,DepositDateType=@DateType,DepositNoDays=@NoDays WHERE ReservationID=@ResID", "@DepositDate", pValues.DepositDate, "@Perc", (double)pValues.DepositPercentage, "@Amount", pValues.DepositAmount, "@Custom", pValues.CustomDeposit, "@DateType", pValues.DepositDateType, "@NoDays", pValues.DepositNoDays, "@ResID", pValues.ReservationID);
         }
 
         /// <summary>
@@ -339,12 +324,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<string> GetRoomName(int pReservationID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT P.Name FROM SdReservations R WITH (NOLOCK) INNER JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID=R.ProductID WHERE R.ReservationID=@ResID");
-                DB.AddParameter("@ResID", DbType.Int32, pReservationID);
-                return DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
-            }
+            return DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT P.Name FROM SdReservations R WITH (NOLOCK) INNER JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID=R.ProductID WHERE R.ReservationID=@ResID", "@ResID", pReservationID));
         }
 
         /// <summary>
@@ -454,12 +434,7 @@ namespace BelraBex
         public static async Task<string> GetConferenceName(int pReservationID)
         {
             // The group name of the conference that the reservation belongs to (or is).
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT C.GroupName FROM SdReservations R WITH (NOLOCK) INNER JOIN SdReservations C WITH (NOLOCK) ON C.ReservationID=ISNULL(R.Conf_ReservationID,R.ReservationID) WHERE R.ReservationID=@ResID");
-                DB.AddParameter("@ResID", DbType.Int32, pReservationID);
-                return DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
-            }
+            return DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT C.GroupName FROM SdReservations R WITH (NOLOCK) INNER JOIN SdReservations C WITH (NOLOCK) ON C.ReservationID=ISNULL(R.Conf_ReservationID,R.ReservationID) WHERE R.ReservationID=@ResID", "@ResID", pReservationID));
         }
 
         /// <summary>
@@ -647,21 +622,12 @@ namespace BelraBex
 
         private static async Task runResUpdate(string pSQL)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pSQL);
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute(pSQL);
         }
 
         private static async Task<string> getProductName(int pProductID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT Name FROM SdlProducts WITH (NOLOCK) WHERE ProductID=@ProductID");
-                DB.AddParameter("@ProductID", DbType.Int32, pProductID);
-                return DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
-            }
+            return DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT Name FROM SdlProducts WITH (NOLOCK) WHERE ProductID=@ProductID", "@ProductID", pProductID));
         }
 
         /// <summary>
@@ -750,18 +716,10 @@ namespace BelraBex
             {
                 bool lCancel = pChangeToStatus == (int)ReservationStatus.Cancelled;
                 bool lRestore = pChangeToStatus == (int)ReservationStatus.reserved || pChangeToStatus == (int)ReservationStatus.Confirmed;
-                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                {
-                    DB.CreateCommand("UPDATE SdReservations SET ReservationStatusID=@Status,UserID=@UserID" +
-                        (lCancel ? ",IsActive=" + DatabaseHandler.SQLBoolean(false) + ",CancelDate=@Now,Cancel_UserID=@UserID" : "") +
-                        (lRestore ? ",IsActive=" + DatabaseHandler.SQLBoolean(true) + ",CancelDate=NULL,Cancel_UserID=NULL,CancelReason=NULL,NoShow=" + DatabaseHandler.SQLBoolean(false) : "") +
-                        (pChangeToStatus == (int)ReservationStatus.NoShow ? ",NoShow=" + DatabaseHandler.SQLBoolean(true) : "") + " WHERE ReservationID=@ResID");
-                    DB.AddParameter("@Status", DbType.Int32, pChangeToStatus);
-                    DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                    DB.AddParameter("@Now", DbType.DateTime, lNow);
-                    DB.AddParameter("@ResID", DbType.Int32, lResID);
-                    await DB.ExecuteNonQuery();
-                }
+                await SdhQuery.Execute("UPDATE SdReservations SET ReservationStatusID=@Status,UserID=@UserID" +
+                    (lCancel ? ",IsActive=" + DatabaseHandler.SQLBoolean(false) + ",CancelDate=@Now,Cancel_UserID=@UserID" : "") +
+                    (lRestore ? ",IsActive=" + DatabaseHandler.SQLBoolean(true) + ",CancelDate=NULL,Cancel_UserID=NULL,CancelReason=NULL,NoShow=" + DatabaseHandler.SQLBoolean(false) : "") +
+                    (pChangeToStatus == (int)ReservationStatus.NoShow ? ",NoShow=" + DatabaseHandler.SQLBoolean(true) : "") + " WHERE ReservationID=@ResID", "@Status", pChangeToStatus, "@UserID", SdhTransaction.dbID(pActiveUserID), "@Now", lNow, "@ResID", lResID);
             }
             SdhReservationModel lSaved = await Load(pRes.ReservationID);
             pRes.ReservationStatusID = lSaved.ReservationStatusID;
@@ -868,14 +826,8 @@ namespace BelraBex
         {
             // The reservations of the channel at the status are marked as checked by the interface.
             if (pResers == null || pResers.Count == 0) return false;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SdReservations SET IntChecked=" + DatabaseHandler.SQLBoolean(true) + " WHERE ReservationID IN (" + string.Join(",", pResers) + ")" +
-                    (pReservationStatusID >= 0 ? " AND ReservationStatusID=@Status" : "") + (pChannelID > 0 ? " AND ChannelID=@ChannelID" : ""));
-                DB.AddParameter("@Status", DbType.Int32, pReservationStatusID);
-                DB.AddParameter("@ChannelID", DbType.Int32, pChannelID);
-                return await DB.ExecuteNonQuery() > 0;
-            }
+            return await SdhQuery.Execute("UPDATE SdReservations SET IntChecked=" + DatabaseHandler.SQLBoolean(true) + " WHERE ReservationID IN (" + string.Join(",", pResers) + ")" +
+                (pReservationStatusID >= 0 ? " AND ReservationStatusID=@Status" : "") + (pChannelID > 0 ? " AND ChannelID=@ChannelID" : ""), "@Status", pReservationStatusID, "@ChannelID", pChannelID) > 0;
         }
 
         private static async Task addContact(SdhReservationModel pModel, int pContactID)

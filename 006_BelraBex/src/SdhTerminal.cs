@@ -38,13 +38,7 @@ namespace BelraBex
         /// </summary>
         public static bool IsCategoryAndStorageLinkedToTerminal(int pProductTypeID, int pStorageAreaID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT COUNT(*) FROM SxCategoryStorageArea WITH (NOLOCK) WHERE CategoryID = @CategoryID AND StorageAreaID = @StorageAreaID");
-                DB.AddParameter("@CategoryID", DbType.Int32, pProductTypeID);
-                DB.AddParameter("@StorageAreaID", DbType.Int32, pStorageAreaID);
-                return Convert.ToInt32(DB.ExecuteScalar().Result) > 0;
-            }
+            return Convert.ToInt32(SdhQuery.Scalar("SELECT COUNT(*) FROM SxCategoryStorageArea WITH (NOLOCK) WHERE CategoryID = @CategoryID AND StorageAreaID = @StorageAreaID", "@CategoryID", pProductTypeID, "@StorageAreaID", pStorageAreaID).Result) > 0;
         }
 
         /// <summary>

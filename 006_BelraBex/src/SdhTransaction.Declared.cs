@@ -321,15 +321,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<SdhTransactionModel> UpdateAccountID(SdhTransactionModel pTran, int pAccountID, int pActiveUserID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SdTransactions SET AccountID=@AccountID,Original_AccountID=ISNULL(Original_AccountID,AccountID),DateChanged=@Date,Change_UserID=@UserID WHERE TransactionID=@ID OR LevySource_TransactionID=@ID");
-                DB.AddParameter("@AccountID", DbType.Int32, SdhTransaction.dbID(pAccountID));
-                DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
-                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                DB.AddParameter("@ID", DbType.Int32, pTran.TransactionID);
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute("UPDATE SdTransactions SET AccountID=@AccountID,Original_AccountID=ISNULL(Original_AccountID,AccountID),DateChanged=@Date,Change_UserID=@UserID WHERE TransactionID=@ID OR LevySource_TransactionID=@ID", "@AccountID", SdhTransaction.dbID(pAccountID), "@Date", Methods.GetCurrentDate(), "@UserID", SdhTransaction.dbID(pActiveUserID), "@ID", pTran.TransactionID);
             if (pTran.ReservationID > 0) await UpdateBalances(pTran.ReservationID);
             return await Load(pTran.TransactionID);
         }
@@ -484,11 +476,7 @@ namespace BelraBex
         /// </summary>
         private static async Task<int> GetPosRevenueID(int pTransactionID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT RevenueCentreID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + pTransactionID);
-                return DBUtils.SQLObjectGetId(await DB.ExecuteScalar());
-            }
+            return DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT RevenueCentreID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + pTransactionID));
         }
 
         /// <summary>
@@ -566,12 +554,7 @@ namespace BelraBex
         {
             // The commission that a channel charged on a reservation stays with the charges when
             // they move to the group's folio; one the venue raised itself does not.
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT ChannelID FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID");
-                DB.AddParameter("@ResID", DbType.Int32, pTran.OriginalReservationID > 0 ? pTran.OriginalReservationID : pTran.ReservationID);
-                return DBUtils.SQLObjectGetId(await DB.ExecuteScalar()) > 0;
-            }
+            return DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT ChannelID FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID", "@ResID", pTran.OriginalReservationID > 0 ? pTran.OriginalReservationID : pTran.ReservationID)) > 0;
         }
 
         /// <summary>
@@ -894,18 +877,9 @@ namespace BelraBex
         {
             // The uninvoiced transactions of the reservation on the old account go to the new one
             // (to the guest when pNewAccountID is none).
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SdTransactions SET AccountID=@NewAccountID,Original_AccountID=ISNULL(Original_AccountID,AccountID),DateChanged=@Date,Change_UserID=@UserID WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL AND " +
-                    (pOldAccountID > 0 ? "AccountID=@OldAccountID" : "AccountID IS NULL") +
-                    " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=SdTransactions.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")");
-                DB.AddParameter("@NewAccountID", DbType.Int32, SdhTransaction.dbID(pNewAccountID));
-                DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
-                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                DB.AddParameter("@ResID", DbType.Int32, pResID);
-                DB.AddParameter("@OldAccountID", DbType.Int32, pOldAccountID);
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute("UPDATE SdTransactions SET AccountID=@NewAccountID,Original_AccountID=ISNULL(Original_AccountID,AccountID),DateChanged=@Date,Change_UserID=@UserID WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL AND " +
+                (pOldAccountID > 0 ? "AccountID=@OldAccountID" : "AccountID IS NULL") +
+                " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=SdTransactions.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")", "@NewAccountID", SdhTransaction.dbID(pNewAccountID), "@Date", Methods.GetCurrentDate(), "@UserID", SdhTransaction.dbID(pActiveUserID), "@ResID", pResID, "@OldAccountID", pOldAccountID);
             await UpdateBalances(pResID);
         }
 
@@ -998,13 +972,7 @@ namespace BelraBex
         private static async Task<bool> fixTransactions(int pActiveUserID)
         {
             // Each gets the contact of its reservation, as a save would have given it.
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SdTransactions SET ContactID=(SELECT R.ContactID FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=SdTransactions.ReservationID),DateChanged=@Date,Change_UserID=@UserID" + mToFixWhere);
-                DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
-                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute("UPDATE SdTransactions SET ContactID=(SELECT R.ContactID FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=SdTransactions.ReservationID),DateChanged=@Date,Change_UserID=@UserID" + mToFixWhere, "@Date", Methods.GetCurrentDate(), "@UserID", SdhTransaction.dbID(pActiveUserID));
             return await CountTransactionsToFix() == 0;
         }
 

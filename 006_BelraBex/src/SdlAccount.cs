@@ -132,25 +132,9 @@ namespace BelraBex
             string lTable = SdlCache.GetSharedTableName("SdAccounts");
             bool lIsNew = pAccount.AccountID <= 0;
             if (lIsNew) pAccount.AccountID = await SdlSequence.GetNextValue(lTable);
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(lIsNew
-                    ? "INSERT INTO " + lTable + " (AccountID,AccountTypeID,Name,AccountNumber,ContactID,VATRegNo,Comment,IsActive,Email,BuyerInvoiceType,TelNumberWork,FaxNumberWork) VALUES (@AccountID,@AccountTypeID,@Name,@AccountNumber,@ContactID,@VATRegNo,@Comment,@IsActive,@Email,@BuyerInvoiceType,@TelNo,@FaxNo)"
-                    : "UPDATE " + lTable + " SET AccountTypeID=@AccountTypeID,Name=@Name,AccountNumber=@AccountNumber,ContactID=@ContactID,VATRegNo=@VATRegNo,Comment=@Comment,IsActive=@IsActive,Email=@Email,BuyerInvoiceType=@BuyerInvoiceType,TelNumberWork=@TelNo,FaxNumberWork=@FaxNo WHERE AccountID=@AccountID");
-                DB.AddParameter("@AccountID", DbType.Int32, pAccount.AccountID);
-                DB.AddParameter("@AccountTypeID", DbType.Int32, SdhTransaction.dbID(pAccount.AccountTypeID));
-                DB.AddParameter("@Name", DbType.String, (object)pAccount.Name ?? DBNull.Value);
-                DB.AddParameter("@AccountNumber", DbType.String, (object)pAccount.AccountNumber ?? DBNull.Value);
-                DB.AddParameter("@ContactID", DbType.Int32, SdhTransaction.dbID(pAccount.ContactID));
-                DB.AddParameter("@VATRegNo", DbType.String, (object)pAccount.VATRegNo ?? DBNull.Value);
-                DB.AddParameter("@Comment", DbType.String, (object)pAccount.Comment ?? DBNull.Value);
-                DB.AddParameter("@IsActive", DbType.Boolean, pAccount.IsActive);
-                DB.AddParameter("@Email", DbType.String, (object)pAccount.EmailAddress ?? DBNull.Value);
-                DB.AddParameter("@BuyerInvoiceType", DbType.Int32, pAccount.BuyerInvoiceType);
-                DB.AddParameter("@TelNo", DbType.String, (object)pAccount.TelNo ?? DBNull.Value);
-                DB.AddParameter("@FaxNo", DbType.String, (object)pAccount.FaxNo ?? DBNull.Value);
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute(lIsNew
+                ? "INSERT INTO " + lTable + " (AccountID,AccountTypeID,Name,AccountNumber,ContactID,VATRegNo,Comment,IsActive,Email,BuyerInvoiceType,TelNumberWork,FaxNumberWork) VALUES (@AccountID,@AccountTypeID,@Name,@AccountNumber,@ContactID,@VATRegNo,@Comment,@IsActive,@Email,@BuyerInvoiceType,@TelNo,@FaxNo)"
+                : "UPDATE " + lTable + " SET AccountTypeID=@AccountTypeID,Name=@Name,AccountNumber=@AccountNumber,ContactID=@ContactID,VATRegNo=@VATRegNo,Comment=@Comment,IsActive=@IsActive,Email=@Email,BuyerInvoiceType=@BuyerInvoiceType,TelNumberWork=@TelNo,FaxNumberWork=@FaxNo WHERE AccountID=@AccountID", "@AccountID", pAccount.AccountID, "@AccountTypeID", SdhTransaction.dbID(pAccount.AccountTypeID), "@Name", (object)pAccount.Name ?? DBNull.Value, "@AccountNumber", (object)pAccount.AccountNumber ?? DBNull.Value, "@ContactID", SdhTransaction.dbID(pAccount.ContactID), "@VATRegNo", (object)pAccount.VATRegNo ?? DBNull.Value, "@Comment", (object)pAccount.Comment ?? DBNull.Value, "@IsActive", pAccount.IsActive, "@Email", (object)pAccount.EmailAddress ?? DBNull.Value, "@BuyerInvoiceType", pAccount.BuyerInvoiceType, "@TelNo", (object)pAccount.TelNo ?? DBNull.Value, "@FaxNo", (object)pAccount.FaxNo ?? DBNull.Value);
             return await Load(pAccount.AccountID);
         }
 

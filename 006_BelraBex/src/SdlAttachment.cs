@@ -17,13 +17,7 @@ namespace BelraBex
         public static async Task<bool> Delete(int pAttachmentID, int pReservationID, string pFileName, int pActiveUserID)
         {
             bool deleted;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("DELETE FROM SdAttachments WHERE AttachmentID = @AttachmentID AND ReservationID = @ReservationID");
-                DB.AddParameter("@AttachmentID", DbType.Int32, pAttachmentID);
-                DB.AddParameter("@ReservationID", DbType.Int32, pReservationID);
-                deleted = await DB.ExecuteNonQuery() > 0;
-            }
+            deleted = await SdhQuery.Execute("DELETE FROM SdAttachments WHERE AttachmentID = @AttachmentID AND ReservationID = @ReservationID", "@AttachmentID", pAttachmentID, "@ReservationID", pReservationID) > 0;
             if (deleted)
             {
                 string file = System.IO.Path.Combine(AttachmentFolder, pReservationID.ToString(), System.IO.Path.GetFileName(pFileName ?? ""));

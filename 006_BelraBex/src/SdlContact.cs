@@ -17,20 +17,7 @@ namespace BelraBex
         /// </summary>
         public static async Task AddSurvey(Survey pSurvey)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("INSERT INTO SdContactSurveys (VenueID,ContactID,ReservationID,Link,CompletedDate,Result1,Result2,Result3,Source) VALUES (@VenueID,@ContactID,@ReservationID,@Link,@CompletedDate,@Result1,@Result2,@Result3,@Source)");
-                DB.AddParameter("@VenueID", DbType.Int32, pSurvey.VenueID);
-                DB.AddParameter("@ContactID", DbType.Int32, pSurvey.ContactID);
-                DB.AddParameter("@ReservationID", DbType.Int32, pSurvey.ReservationID);
-                DB.AddParameter("@Link", DbType.String, (object)pSurvey.Link ?? DBNull.Value);
-                DB.AddParameter("@CompletedDate", DbType.DateTime, pSurvey.CompletedDate);
-                DB.AddParameter("@Result1", DbType.Int32, pSurvey.Result1);
-                DB.AddParameter("@Result2", DbType.Int32, pSurvey.Result2);
-                DB.AddParameter("@Result3", DbType.Int32, pSurvey.Result3);
-                DB.AddParameter("@Source", DbType.String, (object)pSurvey.Source ?? DBNull.Value);
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute("INSERT INTO SdContactSurveys (VenueID,ContactID,ReservationID,Link,CompletedDate,Result1,Result2,Result3,Source) VALUES (@VenueID,@ContactID,@ReservationID,@Link,@CompletedDate,@Result1,@Result2,@Result3,@Source)", "@VenueID", pSurvey.VenueID, "@ContactID", pSurvey.ContactID, "@ReservationID", pSurvey.ReservationID, "@Link", (object)pSurvey.Link ?? DBNull.Value, "@CompletedDate", pSurvey.CompletedDate, "@Result1", pSurvey.Result1, "@Result2", pSurvey.Result2, "@Result3", pSurvey.Result3, "@Source", (object)pSurvey.Source ?? DBNull.Value);
         }
 
         /// <summary>

@@ -104,13 +104,7 @@ namespace BelraBex
         /// </summary>
         private static async Task markScript(int pScriptID, string pError)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SsScripts SET Processed = 1, ErrorMessage = @ErrorMessage WHERE ScriptID = @ScriptID");
-                DB.AddParameter("@ErrorMessage", DbType.String, pError);
-                DB.AddParameter("@ScriptID", DbType.Int32, pScriptID);
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute("UPDATE SsScripts SET Processed = 1, ErrorMessage = @ErrorMessage WHERE ScriptID = @ScriptID", "@ErrorMessage", pError, "@ScriptID", pScriptID);
         }
     }
 }

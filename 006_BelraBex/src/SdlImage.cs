@@ -73,12 +73,7 @@ namespace BelraBex
 
         private static async Task execute(string pSQL, int pImageID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pSQL);
-                DB.AddParameter("@ImageID", DbType.Int32, pImageID);
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute(pSQL, "@ImageID", pImageID);
         }
 
         private static Task<List<SdlImageModel>> load(string pSQL, int pImageID)

@@ -19,13 +19,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> SetDayEndResetBalBusy(bool pBusy, int pActiveUserID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("IF NOT EXISTS (SELECT 1 FROM SdlInterfaces) BEGIN INSERT INTO SdlInterfaces (DayEndResetBalBusy) VALUES (0) END; UPDATE SdlInterfaces SET DayEndResetBalBusy = @Busy, DayEndResetBalUserID = @UserID");
-                DB.AddParameter("@Busy", DbType.Boolean, pBusy);
-                DB.AddParameter("@UserID", DbType.Int32, pActiveUserID);
-                return await DB.ExecuteNonQuery() > 0;
-            }
+            return await SdhQuery.Execute("IF NOT EXISTS (SELECT 1 FROM SdlInterfaces) BEGIN INSERT INTO SdlInterfaces (DayEndResetBalBusy) VALUES (0) END; UPDATE SdlInterfaces SET DayEndResetBalBusy = @Busy, DayEndResetBalUserID = @UserID", "@Busy", pBusy, "@UserID", pActiveUserID) > 0;
         }
 
         /// <summary>

@@ -18,18 +18,7 @@ namespace BelraBex
         public static async Task<SdlNoteModel> Save(SdlNoteModel pNote, int pActiveUserID)
         {
             pNote.UserCreatedID = pActiveUserID;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("INSERT INTO SdNotes (Description,UserCreatedID,IsReminded,UserID,DueDate,EmployeeGroupID,DateCreated) VALUES (@Description,@UserCreatedID,@IsReminded,@UserID,@DueDate,@EmployeeGroupID,@DateCreated)");
-                DB.AddParameter("@Description", DbType.String, pNote.Description);
-                DB.AddParameter("@UserCreatedID", DbType.Int32, pNote.UserCreatedID);
-                DB.AddParameter("@IsReminded", DbType.Boolean, pNote.IsReminded);
-                DB.AddParameter("@UserID", DbType.Int32, pNote.UserID);
-                DB.AddParameter("@DueDate", DbType.DateTime, pNote.DueDate);
-                DB.AddParameter("@EmployeeGroupID", DbType.Int32, pNote.EmployeeGroupID);
-                DB.AddParameter("@DateCreated", DbType.DateTime, Infrastructure.Common.Utilities.Methods.GetCurrentDateTime());
-                pNote.Saved = await DB.ExecuteNonQuery() > 0;
-            }
+            pNote.Saved = await SdhQuery.Execute("INSERT INTO SdNotes (Description,UserCreatedID,IsReminded,UserID,DueDate,EmployeeGroupID,DateCreated) VALUES (@Description,@UserCreatedID,@IsReminded,@UserID,@DueDate,@EmployeeGroupID,@DateCreated)", "@Description", pNote.Description, "@UserCreatedID", pNote.UserCreatedID, "@IsReminded", pNote.IsReminded, "@UserID", pNote.UserID, "@DueDate", pNote.DueDate, "@EmployeeGroupID", pNote.EmployeeGroupID, "@DateCreated", Infrastructure.Common.Utilities.Methods.GetCurrentDateTime()) > 0;
             return pNote;
         }
     }

@@ -19,14 +19,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> LogOut(int pCurrentUserID, ShAppTypes pAppType)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SdUserLogins SET DateLogout = @DateLogout WHERE UserID = @UserID AND AppType = @AppType AND DateLogout IS NULL");
-                DB.AddParameter("@DateLogout", DbType.DateTime, Methods.GetCurrentDateTime());
-                DB.AddParameter("@UserID", DbType.Int32, pCurrentUserID);
-                DB.AddParameter("@AppType", DbType.Int32, (int)pAppType);
-                return await DB.ExecuteNonQuery() > 0;
-            }
+            return await SdhQuery.Execute("UPDATE SdUserLogins SET DateLogout = @DateLogout WHERE UserID = @UserID AND AppType = @AppType AND DateLogout IS NULL", "@DateLogout", Methods.GetCurrentDateTime(), "@UserID", pCurrentUserID, "@AppType", (int)pAppType) > 0;
         }
     }
 }

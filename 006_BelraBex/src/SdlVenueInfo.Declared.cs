@@ -109,11 +109,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<int> GetSQLVersion()
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT CAST(SERVERPROPERTY('ProductMajorVersion') AS int)");
-                return Convert.ToInt32(await DB.ExecuteScalar());
-            }
+            return Convert.ToInt32(await SdhQuery.Scalar("SELECT CAST(SERVERPROPERTY('ProductMajorVersion') AS int)"));
         }
 
         /// <summary>

@@ -16,12 +16,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> CheckReasonExists(string pTableName, string pFieldName, string pReason)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT COUNT(*) FROM " + pTableName + " WITH (NOLOCK) WHERE " + pFieldName + " = @Reason");
-                DB.AddParameter("@Reason", DbType.String, pReason);
-                return Convert.ToInt32(await DB.ExecuteScalar()) > 0;
-            }
+            return Convert.ToInt32(await SdhQuery.Scalar("SELECT COUNT(*) FROM " + pTableName + " WITH (NOLOCK) WHERE " + pFieldName + " = @Reason", "@Reason", pReason)) > 0;
         }
     }
 }

@@ -19,13 +19,7 @@ namespace BelraBex.Point_Of_Sale.Controllers
         /// </summary>
         public static async Task<bool> UpdatePOSFloatAmount(decimal pFloatAmount, int pUserID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SdUsers SET FloatAmount = @FloatAmount WHERE UserID = @UserID");
-                DB.AddParameter("@FloatAmount", DbType.Decimal, pFloatAmount);
-                DB.AddParameter("@UserID", DbType.Int32, pUserID);
-                return await DB.ExecuteNonQuery() > 0;
-            }
+            return await SdhQuery.Execute("UPDATE SdUsers SET FloatAmount = @FloatAmount WHERE UserID = @UserID", "@FloatAmount", pFloatAmount, "@UserID", pUserID) > 0;
         }
 
         /// <summary>
@@ -34,12 +28,7 @@ namespace BelraBex.Point_Of_Sale.Controllers
         /// </summary>
         public static async Task<bool> AnyOutstandingPOSCashups(int pUserID = -1)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT COUNT(*) FROM SdTransactions WITH (NOLOCK) WHERE CashUpNumber IS NULL AND TerminalID IS NOT NULL" + (pUserID > 0 ? " AND UserID = @UserID" : ""));
-                DB.AddParameter("@UserID", DbType.Int32, pUserID);
-                return Convert.ToInt32(await DB.ExecuteScalar()) > 0;
-            }
+            return Convert.ToInt32(await SdhQuery.Scalar("SELECT COUNT(*) FROM SdTransactions WITH (NOLOCK) WHERE CashUpNumber IS NULL AND TerminalID IS NOT NULL" + (pUserID > 0 ? " AND UserID = @UserID" : ""), "@UserID", pUserID)) > 0;
         }
 
         /// <summary>
@@ -48,14 +37,8 @@ namespace BelraBex.Point_Of_Sale.Controllers
         /// </summary>
         public static async Task<bool> UserHasCashupForDifferentRevenue(int pRevenueID, int pUserID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT COUNT(*) FROM SdTransactions T WITH (NOLOCK) INNER JOIN SdPOSTerminals PTS WITH (NOLOCK) ON PTS.TerminalNo = T.TerminalID" +
-                    " WHERE T.CashUpNumber IS NULL AND T.UserID = @UserID AND PTS.RevGroup <> @RevenueID");
-                DB.AddParameter("@UserID", DbType.Int32, pUserID);
-                DB.AddParameter("@RevenueID", DbType.Int32, pRevenueID);
-                return Convert.ToInt32(await DB.ExecuteScalar()) > 0;
-            }
+            return Convert.ToInt32(await SdhQuery.Scalar("SELECT COUNT(*) FROM SdTransactions T WITH (NOLOCK) INNER JOIN SdPOSTerminals PTS WITH (NOLOCK) ON PTS.TerminalNo = T.TerminalID" +
+                " WHERE T.CashUpNumber IS NULL AND T.UserID = @UserID AND PTS.RevGroup <> @RevenueID", "@UserID", pUserID, "@RevenueID", pRevenueID)) > 0;
         }
     }
 }

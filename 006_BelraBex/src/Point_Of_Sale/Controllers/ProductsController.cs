@@ -56,12 +56,7 @@ namespace BelraBex.Point_Of_Sale.Controllers
         /// </summary>
         public static string GetPOSProductDescriptionByName(string pRoomName)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT TOP 1 Description FROM SdlProducts WITH (NOLOCK) WHERE Name = @Name");
-                DB.AddParameter("@Name", DbType.String, pRoomName);
-                return Convert.ToString(DB.ExecuteScalar().Result as string ?? "");
-            }
+            return Convert.ToString(SdhQuery.Scalar("SELECT TOP 1 Description FROM SdlProducts WITH (NOLOCK) WHERE Name = @Name", "@Name", pRoomName).Result as string ?? "");
         }
     }
 }

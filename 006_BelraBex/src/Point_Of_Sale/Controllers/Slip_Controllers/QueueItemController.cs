@@ -62,12 +62,7 @@ namespace BelraBex.Point_Of_Sale.Controllers.Slip_Controllers
         /// </summary>
         public static async Task<bool> Delete(int pQueueID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("DELETE FROM SlipQueue WHERE QueueID = @QueueID");
-                DB.AddParameter("@QueueID", DbType.Int32, pQueueID);
-                return await DB.ExecuteNonQuery() > 0;
-            }
+            return await SdhQuery.Execute("DELETE FROM SlipQueue WHERE QueueID = @QueueID", "@QueueID", pQueueID) > 0;
         }
 
         /// <summary>
@@ -75,13 +70,7 @@ namespace BelraBex.Point_Of_Sale.Controllers.Slip_Controllers
         /// </summary>
         public static async Task PrintFailure(int pQueueID, string pReason)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SlipQueue SET FailureReason = @FailureReason WHERE QueueID = @QueueID");
-                DB.AddParameter("@FailureReason", DbType.String, pReason);
-                DB.AddParameter("@QueueID", DbType.Int32, pQueueID);
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute("UPDATE SlipQueue SET FailureReason = @FailureReason WHERE QueueID = @QueueID", "@FailureReason", pReason, "@QueueID", pQueueID);
         }
 
         #endregion

@@ -21,17 +21,7 @@ namespace BelraBex.Point_Of_Sale.Printing.Formatted
         /// </summary>
         public static async Task LogDocketPrint(int pPosTabID, string pTableName, decimal pBalanceDue, int pActiveUserID, int pSupervisorID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("INSERT INTO SdPosTabDocketPrints (PosTabID,TableName,BalanceDue,UserID,SupervisorID,DatePrinted) VALUES (@PosTabID,@TableName,@BalanceDue,@UserID,@SupervisorID,@DatePrinted)");
-                DB.AddParameter("@PosTabID", DbType.Int32, pPosTabID);
-                DB.AddParameter("@TableName", DbType.String, pTableName ?? "");
-                DB.AddParameter("@BalanceDue", DbType.Decimal, pBalanceDue);
-                DB.AddParameter("@UserID", DbType.Int32, pActiveUserID > 0 ? (object)pActiveUserID : DBNull.Value);
-                DB.AddParameter("@SupervisorID", DbType.Int32, pSupervisorID > 0 ? (object)pSupervisorID : DBNull.Value);
-                DB.AddParameter("@DatePrinted", DbType.DateTime, Methods.GetCurrentDate());
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute("INSERT INTO SdPosTabDocketPrints (PosTabID,TableName,BalanceDue,UserID,SupervisorID,DatePrinted) VALUES (@PosTabID,@TableName,@BalanceDue,@UserID,@SupervisorID,@DatePrinted)", "@PosTabID", pPosTabID, "@TableName", pTableName ?? "", "@BalanceDue", pBalanceDue, "@UserID", pActiveUserID > 0 ? (object)pActiveUserID : DBNull.Value, "@SupervisorID", pSupervisorID > 0 ? (object)pSupervisorID : DBNull.Value, "@DatePrinted", Methods.GetCurrentDate());
         }
 
         /// <summary>
@@ -39,12 +29,7 @@ namespace BelraBex.Point_Of_Sale.Printing.Formatted
         /// </summary>
         public static async Task UpdateDocketPrintCount(int pPosTabID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SdPosTabs SET DocketPrintCount = ISNULL(DocketPrintCount, 0) + 1 WHERE POSTabID = @PosTabID");
-                DB.AddParameter("@PosTabID", DbType.Int32, pPosTabID);
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute("UPDATE SdPosTabs SET DocketPrintCount = ISNULL(DocketPrintCount, 0) + 1 WHERE POSTabID = @PosTabID", "@PosTabID", pPosTabID);
         }
 
         /// <summary>
@@ -54,22 +39,8 @@ namespace BelraBex.Point_Of_Sale.Printing.Formatted
         public async Task PrintDocket(List<SdhTransactionModel> pTransactions, SdhTerminalModel pTerminal, string pTableName, bool pReprint, string pUserName, string pRoomName, int pReservationID, long pSiteID)
         {
             int lQueueID = await SdlSequence.GetNextValue("SlipQueue");
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("INSERT INTO SlipQueue (QueueID,PosTabID,POSTerminalID,SlipType,DateQueued,TransactionIDs,ReservationID,RoomName,IsCashDrawer,IsStandalone)" +
-                    " VALUES (@QueueID,@PosTabID,@POSTerminalID,@SlipType,@DateQueued,@TransactionIDs,@ReservationID,@RoomName,@IsCashDrawer,@IsStandalone)");
-                DB.AddParameter("@QueueID", DbType.Int32, lQueueID);
-                DB.AddParameter("@PosTabID", DbType.Int32, pTransactions.Select(T => T.PosTabID).FirstOrDefault(ID => ID > 0));
-                DB.AddParameter("@POSTerminalID", DbType.Int32, pTerminal.TermNo);
-                DB.AddParameter("@SlipType", DbType.Int32, (int)SlipTypes.Docket);
-                DB.AddParameter("@DateQueued", DbType.DateTime, Methods.GetCurrentDate());
-                DB.AddParameter("@TransactionIDs", DbType.String, string.Join(",", pTransactions.Select(T => T.TransactionID)));
-                DB.AddParameter("@ReservationID", DbType.Int32, pReservationID > 0 ? (object)pReservationID : DBNull.Value);
-                DB.AddParameter("@RoomName", DbType.String, pRoomName ?? "");
-                DB.AddParameter("@IsCashDrawer", DbType.Boolean, false);
-                DB.AddParameter("@IsStandalone", DbType.Boolean, false);
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute("INSERT INTO SlipQueue (QueueID,PosTabID,POSTerminalID,SlipType,DateQueued,TransactionIDs,ReservationID,RoomName,IsCashDrawer,IsStandalone)" +
+                " VALUES (@QueueID,@PosTabID,@POSTerminalID,@SlipType,@DateQueued,@TransactionIDs,@ReservationID,@RoomName,@IsCashDrawer,@IsStandalone)", "@QueueID", lQueueID, "@PosTabID", pTransactions.Select(T => T.PosTabID).FirstOrDefault(ID => ID > 0), "@POSTerminalID", pTerminal.TermNo, "@SlipType", (int)SlipTypes.Docket, "@DateQueued", Methods.GetCurrentDate(), "@TransactionIDs", string.Join(",", pTransactions.Select(T => T.TransactionID)), "@ReservationID", pReservationID > 0 ? (object)pReservationID : DBNull.Value, "@RoomName", pRoomName ?? "", "@IsCashDrawer", false, "@IsStandalone", false);
         }
     }
 }
