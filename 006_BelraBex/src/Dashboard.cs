@@ -19,21 +19,10 @@ namespace BelraBex
         /// <summary>
         /// The date of the sales reconciliation pReconID.
         /// </summary>
-        public static async Task<DateTime> GetSalesReconDate(int pReconID)
+        public static Task<DateTime> GetSalesReconDate(int pReconID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT SalesReconDate FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " WITH (NOLOCK) WHERE SalesReconID=@ReconID");
-                DB.AddParameter("@ReconID", DbType.Int32, pReconID);
-                using (DbDataReader SQLDta = await DB.ExecuteReader())
-                {
-                    if (await SQLDta.ReadAsync())
-                    {
-                        return await DB.SQLGetDateTime(SQLDta, 0);
-                    }
-                }
-            }
-            return SqlDateTime.MinValue.Value;
+            return SdhQuery.First("SELECT SalesReconDate FROM " + SdlCache.GetSharedTableName("SdSalesRecon") + " WITH (NOLOCK) WHERE SalesReconID=@ReconID",
+                (DB, SQLDta) => DB.SQLGetDateTime(SQLDta, 0), SqlDateTime.MinValue.Value, "@ReconID", pReconID);
         }
 
         /// <summary>

@@ -155,20 +155,9 @@ namespace BelraBex
         /// <summary>
         /// The date of the last month end.
         /// </summary>
-        public static async Task<DateTime> GetLastMonthEndDate()
+        public static Task<DateTime> GetLastMonthEndDate()
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT TOP 1 MonthEndDate FROM SdlMonthEnds WITH (NOLOCK) ORDER BY MonthEndID DESC");
-                using (DbDataReader SQLDta = await DB.ExecuteReader())
-                {
-                    if (await SQLDta.ReadAsync())
-                    {
-                        return await DB.SQLGetDateTime(SQLDta, 0);
-                    }
-                }
-            }
-            return SqlDateTime.MinValue.Value;
+            return SdhQuery.First("SELECT TOP 1 MonthEndDate FROM SdlMonthEnds WITH (NOLOCK) ORDER BY MonthEndID DESC", (DB, SQLDta) => DB.SQLGetDateTime(SQLDta, 0), SqlDateTime.MinValue.Value);
         }
     }
 }

@@ -30,20 +30,11 @@ namespace BelraBex
         /// </summary>
         public static async Task<SdhHTMLDoc> Load(int pHTMLDocID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            return await SdhQuery.First("SELECT HTMLDocID,Name,HTMLBody,AttachPDF,InvoiceTypeAccount,InvoiceTypeGuest FROM SdHTMLDocs WITH (NOLOCK) WHERE HTMLDocID=@ID", async (DB, SQLdta) => new SdhHTMLDoc
             {
-                DB.CreateCommand("SELECT HTMLDocID,Name,HTMLBody,AttachPDF,InvoiceTypeAccount,InvoiceTypeGuest FROM SdHTMLDocs WITH (NOLOCK) WHERE HTMLDocID=@ID");
-                DB.AddParameter("@ID", DbType.Int32, pHTMLDocID);
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
-                {
-                    if (!await SQLdta.ReadAsync()) throw new Exception("Document template " + pHTMLDocID + " was not found");
-                    return new SdhHTMLDoc
-                    {
-                        HTMLDocID = await DB.SQLGetId(SQLdta, 0), Name = await DB.SQLGetString(SQLdta, 1), HTMLBody = await DB.SQLGetString(SQLdta, 2),
-                        AttachPDF = await DB.SQLGetBoolean(SQLdta, 3), InvoiceTypeAccount = await DB.SQLGetInt(SQLdta, 4), InvoiceTypeGuest = await DB.SQLGetInt(SQLdta, 5)
-                    };
-                }
-            }
+                HTMLDocID = await DB.SQLGetId(SQLdta, 0), Name = await DB.SQLGetString(SQLdta, 1), HTMLBody = await DB.SQLGetString(SQLdta, 2),
+                AttachPDF = await DB.SQLGetBoolean(SQLdta, 3), InvoiceTypeAccount = await DB.SQLGetInt(SQLdta, 4), InvoiceTypeGuest = await DB.SQLGetInt(SQLdta, 5)
+            }, null, "@ID", pHTMLDocID) ?? throw new Exception("Document template " + pHTMLDocID + " was not found");
         }
 
         /// <summary>

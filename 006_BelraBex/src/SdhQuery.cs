@@ -74,6 +74,15 @@ namespace BelraBex
         }
 
         /// <summary>
+        /// The first row that pSQL selects, read by pItem; pNone when it selects none.
+        /// </summary>
+        public static async Task<T> First<T>(string pSQL, Func<IDatabase, DbDataReader, Task<T>> pItem, T pNone, params object[] pParams)
+        {
+            List<T> lItems = await Items(pSQL, pItem, pParams);
+            return lItems.Count > 0 ? lItems[0] : pNone;
+        }
+
+        /// <summary>
         /// The first value that pSQL selects, null when it selects no row.
         /// </summary>
         public static async Task<object> Scalar(string pSQL, IDatabase pDB, DbTransaction pDBTran, params object[] pParams)

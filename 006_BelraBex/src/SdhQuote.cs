@@ -20,16 +20,9 @@ namespace BelraBex
         /// </summary>
         public static async Task<SdhQuoteModel> Load(int pQuoteID, ShAppTypes pAppType)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT DateArrival,DateDepart,IsWaitlist FROM SdQuotes WITH (NOLOCK) WHERE QuoteID=@QuoteID");
-                DB.AddParameter("@QuoteID", System.Data.DbType.Int32, pQuoteID);
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
-                {
-                    if (!await SQLdta.ReadAsync()) throw new Exception("Quote " + pQuoteID + " was not found");
-                    return new SdhQuoteModel { DateArrival = await DB.SQLGetDateTime(SQLdta, 0), DateDeparture = await DB.SQLGetDateTime(SQLdta, 1), IsWaitlist = await DB.SQLGetBoolean(SQLdta, 2) };
-                }
-            }
+            return await SdhQuery.First("SELECT DateArrival,DateDepart,IsWaitlist FROM SdQuotes WITH (NOLOCK) WHERE QuoteID=@QuoteID",
+                async (DB, SQLdta) => new SdhQuoteModel { DateArrival = await DB.SQLGetDateTime(SQLdta, 0), DateDeparture = await DB.SQLGetDateTime(SQLdta, 1), IsWaitlist = await DB.SQLGetBoolean(SQLdta, 2) },
+                null, "@QuoteID", pQuoteID) ?? throw new Exception("Quote " + pQuoteID + " was not found");
         }
     }
 }

@@ -19,17 +19,10 @@ namespace BelraBex
         /// <summary>
         /// The terminal pTerminalID (its TerminalNo); a terminal with no row has no printer.
         /// </summary>
-        public static async Task<SdhTerminalModel> Load(int pTerminalID)
+        public static Task<SdhTerminalModel> Load(int pTerminalID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT TerminalNo,Description,RevGroup,Printer FROM SdPOSTerminals WITH (NOLOCK) WHERE TerminalNo = @TerminalNo");
-                DB.AddParameter("@TerminalNo", DbType.Int32, pTerminalID);
-                using (DbDataReader lReader = await DB.ExecuteReader())
-                {
-                    return await lReader.ReadAsync() ? await readTerminal(DB, lReader) : new SdhTerminalModel { TermNo = pTerminalID, Description = "", Printer = "" };
-                }
-            }
+            return SdhQuery.First("SELECT TerminalNo,Description,RevGroup,Printer FROM SdPOSTerminals WITH (NOLOCK) WHERE TerminalNo = @TerminalNo", readTerminal,
+                new SdhTerminalModel { TermNo = pTerminalID, Description = "", Printer = "" }, "@TerminalNo", pTerminalID);
         }
 
         /// <summary>

@@ -37,17 +37,9 @@ namespace BelraBex
         /// <summary>
         /// The user pUserID from SdUsers; a model with only the ID when no row holds it.
         /// </summary>
-        public static async Task<SdlUserModel> Load(int pUserID)
+        public static Task<SdlUserModel> Load(int pUserID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(cSelect + " WHERE UserID = @UserID");
-                DB.AddParameter("@UserID", DbType.Int32, pUserID);
-                using (DbDataReader SQLdta = await DB.ExecuteReader())
-                {
-                    return await SQLdta.ReadAsync() ? await read(DB, SQLdta) : new SdlUserModel { UserID = pUserID, Firstname = "", Lastname = "", FullName = "", Name = "" };
-                }
-            }
+            return SdhQuery.First(cSelect + " WHERE UserID = @UserID", read, new SdlUserModel { UserID = pUserID, Firstname = "", Lastname = "", FullName = "", Name = "" }, "@UserID", pUserID);
         }
 
         /// <summary>

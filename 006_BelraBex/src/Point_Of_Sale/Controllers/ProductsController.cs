@@ -18,29 +18,17 @@ namespace BelraBex.Point_Of_Sale.Controllers
         /// <summary>
         /// The product; null when there is none.
         /// </summary>
-        public static async Task<POSProductModel> GetPOSProduct(int pProductID)
+        public static Task<POSProductModel> GetPOSProduct(int pProductID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            return SdhQuery.First("SELECT ProductID,Name,Description,Price,ProductTypeID,IsActive FROM SdlProducts WITH (NOLOCK) WHERE ProductID = @ProductID", async (DB, lReader) => new POSProductModel
             {
-                DB.CreateCommand("SELECT ProductID,Name,Description,Price,ProductTypeID,IsActive FROM SdlProducts WITH (NOLOCK) WHERE ProductID = @ProductID");
-                DB.AddParameter("@ProductID", DbType.Int32, pProductID);
-                using (DbDataReader lReader = await DB.ExecuteReader())
-                {
-                    if (!await lReader.ReadAsync())
-                    {
-                        return null;
-                    }
-                    return new POSProductModel
-                    {
-                        ProductID = await DB.SQLGetId(lReader, 0),
-                        Name = await DB.SQLGetString(lReader, 1),
-                        Description = await DB.SQLGetString(lReader, 2),
-                        Price = await DB.SQLGetDecimal(lReader, 3),
-                        ProductTypeID = await DB.SQLGetId(lReader, 4),
-                        IsActive = await DB.SQLGetBoolean(lReader, 5)
-                    };
-                }
-            }
+                ProductID = await DB.SQLGetId(lReader, 0),
+                Name = await DB.SQLGetString(lReader, 1),
+                Description = await DB.SQLGetString(lReader, 2),
+                Price = await DB.SQLGetDecimal(lReader, 3),
+                ProductTypeID = await DB.SQLGetId(lReader, 4),
+                IsActive = await DB.SQLGetBoolean(lReader, 5)
+            }, null, "@ProductID", pProductID);
         }
 
         /// <summary>

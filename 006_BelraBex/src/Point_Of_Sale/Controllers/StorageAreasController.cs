@@ -19,19 +19,8 @@ namespace BelraBex.Point_Of_Sale.Controllers
         /// </summary>
         public static List<StorageAreaModel> GetPOSStorageAreas()
         {
-            var lAreas = new List<StorageAreaModel>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT AreaID,Name,IsActive FROM SdlStorageAreas WITH (NOLOCK) ORDER BY Name");
-                using (DbDataReader lReader = DB.ExecuteReader().Result)
-                {
-                    while (lReader.Read())
-                    {
-                        lAreas.Add(new StorageAreaModel { AreaID = DB.SQLGetId(lReader, 0).Result, Name = DB.SQLGetString(lReader, 1).Result, IsActive = DB.SQLGetBoolean(lReader, 2).Result });
-                    }
-                }
-            }
-            return lAreas;
+            return SdhQuery.Items("SELECT AreaID,Name,IsActive FROM SdlStorageAreas WITH (NOLOCK) ORDER BY Name",
+                async (DB, lReader) => new StorageAreaModel { AreaID = await DB.SQLGetId(lReader, 0), Name = await DB.SQLGetString(lReader, 1), IsActive = await DB.SQLGetBoolean(lReader, 2) }).Result;
         }
     }
 }

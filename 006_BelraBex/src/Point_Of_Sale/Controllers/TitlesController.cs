@@ -19,20 +19,11 @@ namespace BelraBex.Point_Of_Sale.Controllers
         /// </summary>
         public static List<SdlLookupElement> GetPOSLookupTitles()
         {
-            var lTitles = new List<SdlLookupElement>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            return SdhQuery.Items("SELECT TitleID,Name FROM " + SdlCache.GetSharedTableName("SdlTitles") + " WITH (NOLOCK) ORDER BY Name", async (DB, lReader) =>
             {
-                DB.CreateCommand("SELECT TitleID,Name FROM " + SdlCache.GetSharedTableName("SdlTitles") + " WITH (NOLOCK) ORDER BY Name");
-                using (DbDataReader lReader = DB.ExecuteReader().Result)
-                {
-                    while (lReader.Read())
-                    {
-                        string lName = DB.SQLGetString(lReader, 1).Result;
-                        lTitles.Add(new SdlLookupElement { ID = DB.SQLGetId(lReader, 0).Result, name = lName, Description = lName });
-                    }
-                }
-            }
-            return lTitles;
+                string lName = await DB.SQLGetString(lReader, 1);
+                return new SdlLookupElement { ID = await DB.SQLGetId(lReader, 0), name = lName, Description = lName };
+            }).Result;
         }
     }
 }
