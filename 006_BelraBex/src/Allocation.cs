@@ -30,12 +30,8 @@ namespace BelraBex
             {
                 foreach (AllocationModel lAllocation in pAllocations)
                 {
-                    DB.CreateCommand("UPDATE SdAllocations SET DateFrom=@From,DateTo=@To,UserID=@UserID WHERE AllocationID=@ID");
-                    DB.AddParameter("@From", System.Data.DbType.DateTime, pFromDate.Date);
-                    DB.AddParameter("@To", System.Data.DbType.DateTime, pToDate.Date);
-                    DB.AddParameter("@UserID", System.Data.DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                    DB.AddParameter("@ID", System.Data.DbType.Int32, lAllocation.AllocationID);
-                    lRows += await DB.ExecuteNonQuery();
+                    lRows += await SdhQuery.Execute("UPDATE SdAllocations SET DateFrom=@From,DateTo=@To,UserID=@UserID WHERE AllocationID=@ID", DB, null,
+                        "@From", pFromDate.Date, "@To", pToDate.Date, "@UserID", SdhTransaction.dbID(pActiveUserID), "@ID", lAllocation.AllocationID);
                 }
             }
             return lRows == pAllocations.Count;

@@ -57,12 +57,8 @@ namespace BelraBex
             if (!await SdlMapiEmail.SendServer(lEmail)) return;
             using (IDatabase DB = DatabaseHandlers.DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("INSERT INTO SdReservationCorrespondenceLog (LogEntryID,ReservationID,DateSent,Subject,EmailAddress) VALUES (NEXT VALUE FOR [Seq_SdReservationCorrespondenceLog],@ResID,@Now,@Subject,@Email)");
-                DB.AddParameter("@ResID", System.Data.DbType.Int32, pRes.ReservationID);
-                DB.AddParameter("@Now", System.Data.DbType.DateTime, Infrastructure.Common.Utilities.Methods.GetCurrentDate());
-                DB.AddParameter("@Subject", System.Data.DbType.String, lEmail.Subject);
-                DB.AddParameter("@Email", System.Data.DbType.String, lGuest.EmailAddress);
-                await DB.ExecuteNonQuery();
+                await SdhQuery.Execute("INSERT INTO SdReservationCorrespondenceLog (LogEntryID,ReservationID,DateSent,Subject,EmailAddress) VALUES (NEXT VALUE FOR [Seq_SdReservationCorrespondenceLog],@ResID,@Now,@Subject,@Email)", DB, null,
+                    "@ResID", pRes.ReservationID, "@Now", Infrastructure.Common.Utilities.Methods.GetCurrentDate(), "@Subject", lEmail.Subject, "@Email", lGuest.EmailAddress);
             }
         }
     }

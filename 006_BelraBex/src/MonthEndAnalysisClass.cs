@@ -64,15 +64,11 @@ namespace BelraBex
             // or, when pIsOpenBalance is false, the closing balance, and the other follows.
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("DECLARE @Movement AS DECIMAL(18,2); " +
+                if (await SdhQuery.Execute("DECLARE @Movement AS DECIMAL(18,2); " +
                     "SET @Movement = ISNULL((SELECT SUM(Amount) FROM SdTransactions WITH (NOLOCK) WHERE MonthEndID=@ID AND Cancel_TransactionID IS NULL),0); " +
                     "UPDATE SdlMonthEnds SET GLOpenBalance = CASE WHEN @IsOpen=1 THEN @Balance ELSE @Balance-@Movement END, " +
-                    "GLCloseBalance = CASE WHEN @IsOpen=1 THEN @Balance+@Movement ELSE @Balance END, GLDateCreated=@Now WHERE MonthEndID=@ID");
-                DB.AddParameter("@ID", DbType.Int32, pMonthEndID);
-                DB.AddParameter("@IsOpen", DbType.Int32, pIsOpenBalance ? 1 : 0);
-                DB.AddParameter("@Balance", DbType.Decimal, pBalance);
-                DB.AddParameter("@Now", DbType.DateTime, Methods.GetCurrentDate());
-                if (await DB.ExecuteNonQuery() == 0)
+                    "GLCloseBalance = CASE WHEN @IsOpen=1 THEN @Balance+@Movement ELSE @Balance END, GLDateCreated=@Now WHERE MonthEndID=@ID", DB, null,
+                    "@ID", pMonthEndID, "@IsOpen", pIsOpenBalance ? 1 : 0, "@Balance", pBalance, "@Now", Methods.GetCurrentDate()) == 0)
                 {
                     return false;
                 }

@@ -22,8 +22,7 @@ namespace BelraBex
             int lImageID;
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("SELECT TOP 1 LogoImageID FROM OnlineOrderingSetup WITH (NOLOCK) WHERE OnlineOrderingSetupID > 0 ORDER BY OnlineOrderingSetupID");
-                object lValue = await DB.ExecuteScalar();
+                object lValue = await SdhQuery.Scalar("SELECT TOP 1 LogoImageID FROM OnlineOrderingSetup WITH (NOLOCK) WHERE OnlineOrderingSetupID > 0 ORDER BY OnlineOrderingSetupID", DB, null);
                 lImageID = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
             }
             return new OnlineOrderingSetupLogoModel { ImageID = lImageID, Image = lImageID > 0 ? await LoadOnlineOrderingWebsiteLogo(lImageID) : "" };

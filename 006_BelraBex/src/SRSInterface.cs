@@ -27,9 +27,7 @@ namespace BelraBex
             int lProductID;
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("SELECT ProductID FROM SdReservations WITH (NOLOCK) WHERE ReservationID = @ReservationID");
-                DB.AddParameter("@ReservationID", DbType.Int32, pResID);
-                object lValue = await DB.ExecuteScalar();
+                object lValue = await SdhQuery.Scalar("SELECT ProductID FROM SdReservations WITH (NOLOCK) WHERE ReservationID = @ReservationID", DB, null, "@ReservationID", pResID);
                 lProductID = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
             }
             if (lProductID > 0)

@@ -45,24 +45,13 @@ namespace BelraBex
                 decimal lDue = lAgentID > 0 ? -Math.Round(lCharges * lPerc / 100m, 2, MidpointRounding.AwayFromZero) : 0;
                 if (lDue == lBooked) return;
                 DateTime lNow = Methods.GetCurrentDate();
-                DB.CreateCommand("UPDATE SdTransactions SET Cancel_TransactionID=TransactionID,DateChanged=@Now,Change_UserID=@UserID,ChangeReason='Commission recalculated' WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL AND ExpenseTypeID=" + (int)eExpenseType.Comm, pDBTran);
-                DB.AddParameter("@Now", System.Data.DbType.DateTime, lNow);
-                DB.AddParameter("@UserID", System.Data.DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                DB.AddParameter("@ResID", System.Data.DbType.Int32, pResID);
-                await DB.ExecuteNonQuery();
+                await SdhQuery.Execute("UPDATE SdTransactions SET Cancel_TransactionID=TransactionID,DateChanged=@Now,Change_UserID=@UserID,ChangeReason='Commission recalculated' WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL AND ExpenseTypeID=" + (int)eExpenseType.Comm, DB, pDBTran,
+                    "@Now", lNow, "@UserID", SdhTransaction.dbID(pActiveUserID), "@ResID", pResID);
                 if (lDue == 0) return;
                 int lTranID = await SdhTransaction.nextID("SdTransactions", DB, pDBTran);
-                DB.CreateCommand("INSERT INTO SdTransactions (TransactionID,VenueID,ReservationID,TransferedFrom_ReservationID,AccountID,ExpenseTypeID,Amount,UnitPrice,Quantity,DateCreated,DateEffective,BankDate,UserID,Comments) " +
-                    "VALUES (@ID,@VenueID,@ResID,@ResID,@AgentID," + (int)eExpenseType.Comm + ",@Amount,@Amount,1,@Now,@Now,@Now,@UserID,@Comments)", pDBTran);
-                DB.AddParameter("@ID", System.Data.DbType.Int32, lTranID);
-                DB.AddParameter("@VenueID", System.Data.DbType.Int32, SdhTransaction.dbID(SdlCache.ActiveVenue?.VenueID ?? 0));
-                DB.AddParameter("@ResID", System.Data.DbType.Int32, pResID);
-                DB.AddParameter("@AgentID", System.Data.DbType.Int32, lAgentID);
-                DB.AddParameter("@Amount", System.Data.DbType.Decimal, lDue);
-                DB.AddParameter("@Now", System.Data.DbType.DateTime, lNow);
-                DB.AddParameter("@UserID", System.Data.DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                DB.AddParameter("@Comments", System.Data.DbType.String, "Commission on Folio " + pResID);
-                await DB.ExecuteNonQuery();
+                await SdhQuery.Execute("INSERT INTO SdTransactions (TransactionID,VenueID,ReservationID,TransferedFrom_ReservationID,AccountID,ExpenseTypeID,Amount,UnitPrice,Quantity,DateCreated,DateEffective,BankDate,UserID,Comments) " +
+                    "VALUES (@ID,@VenueID,@ResID,@ResID,@AgentID," + (int)eExpenseType.Comm + ",@Amount,@Amount,1,@Now,@Now,@Now,@UserID,@Comments)", DB, pDBTran,
+                    "@ID", lTranID, "@VenueID", SdhTransaction.dbID(SdlCache.ActiveVenue?.VenueID ?? 0), "@ResID", pResID, "@AgentID", lAgentID, "@Amount", lDue, "@Now", lNow, "@UserID", SdhTransaction.dbID(pActiveUserID), "@Comments", "Commission on Folio " + pResID);
                 await SdhTransaction.UpdateBalances(pResID, DB, pDBTran);
             }
             finally

@@ -82,7 +82,7 @@ namespace BelraBex
                 {
                     if (!await SdhReservation.IsAvailable(lRes.DateArrival, lRes.DateDeparture, lRow.ProductID))
                     {
-                        lMessages.Add(await getProductName(lRow.ProductID) + " is not available for " + guestName(lRow) + ".");
+                        lMessages.Add(SdhProduct.GetProductName(lRow.ProductID) + " is not available for " + guestName(lRow) + ".");
                         continue;
                     }
                     lRes.ProductID = lRow.ProductID;
@@ -104,11 +104,6 @@ namespace BelraBex
             return ((pRow.FirstName ?? "") + " " + (pRow.LastName ?? "")).Trim();
         }
 
-        private static async Task<string> getProductName(int pProductID)
-        {
-            return DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT Name FROM SdlProducts WITH (NOLOCK) WHERE ProductID=@ProductID", "@ProductID", pProductID));
-        }
-
         /// <summary>
         /// The contact pContactID when it bears the row's name, else a new contact of that name.
         /// </summary>
@@ -119,21 +114,12 @@ namespace BelraBex
             {
                 if (pContactID > 0)
                 {
-                    DB.CreateCommand("SELECT COUNT(*) FROM " + lTable + " WITH (NOLOCK) WHERE ContactID=@ContactID AND ISNULL(FirstName,'')=@FirstName AND ISNULL(LastName,'')=@LastName");
-                    DB.AddParameter("@ContactID", DbType.Int32, pContactID);
-                    DB.AddParameter("@FirstName", DbType.String, pRow.FirstName ?? "");
-                    DB.AddParameter("@LastName", DbType.String, pRow.LastName ?? "");
-                    if (Convert.ToInt32(await DB.ExecuteScalar()) > 0) return pContactID;
+                    if (Convert.ToInt32(await SdhQuery.Scalar("SELECT COUNT(*) FROM " + lTable + " WITH (NOLOCK) WHERE ContactID=@ContactID AND ISNULL(FirstName,'')=@FirstName AND ISNULL(LastName,'')=@LastName", DB, null,
+                        "@ContactID", pContactID, "@FirstName", pRow.FirstName ?? "", "@LastName", pRow.LastName ?? "")) > 0) return pContactID;
                 }
                 int lContactID = await SdlSequence.GetNextValue(lTable);
-                DB.CreateCommand("INSERT INTO " + lTable + " (ContactID,VenueID,FirstName,LastName,EmailAddress,DateCreated,IsActive) VALUES (@ContactID,@VenueID,@FirstName,@LastName,@Email,@Now," + DatabaseHandler.SQLBoolean(true) + ")");
-                DB.AddParameter("@ContactID", DbType.Int32, lContactID);
-                DB.AddParameter("@VenueID", DbType.Int32, SdhTransaction.dbID(pVenueID));
-                DB.AddParameter("@FirstName", DbType.String, (object)pRow.FirstName ?? DBNull.Value);
-                DB.AddParameter("@LastName", DbType.String, (object)pRow.LastName ?? DBNull.Value);
-                DB.AddParameter("@Email", DbType.String, (object)pRow.EmailAddress ?? DBNull.Value);
-                DB.AddParameter("@Now", DbType.DateTime, Methods.GetCurrentDate());
-                await DB.ExecuteNonQuery();
+                await SdhQuery.Execute("INSERT INTO " + lTable + " (ContactID,VenueID,FirstName,LastName,EmailAddress,DateCreated,IsActive) VALUES (@ContactID,@VenueID,@FirstName,@LastName,@Email,@Now," + DatabaseHandler.SQLBoolean(true) + ")", DB, null,
+                    "@ContactID", lContactID, "@VenueID", SdhTransaction.dbID(pVenueID), "@FirstName", (object)pRow.FirstName ?? DBNull.Value, "@LastName", (object)pRow.LastName ?? DBNull.Value, "@Email", (object)pRow.EmailAddress ?? DBNull.Value, "@Now", Methods.GetCurrentDate());
                 return lContactID;
             }
         }

@@ -44,9 +44,7 @@ namespace BelraBex
         {
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("SELECT TOP 1 HTMLDocID FROM SdHTMLDocs WITH (NOLOCK) WHERE HTMLDocType=@Type AND ISNULL(IsActive,1)=1 ORDER BY HTMLDocID");
-                DB.AddParameter("@Type", DbType.Int32, (int)pType);
-                object lValue = await DB.ExecuteScalar();
+                object lValue = await SdhQuery.Scalar("SELECT TOP 1 HTMLDocID FROM SdHTMLDocs WITH (NOLOCK) WHERE HTMLDocType=@Type AND ISNULL(IsActive,1)=1 ORDER BY HTMLDocID", DB, null, "@Type", (int)pType);
                 return lValue == null || lValue == DBNull.Value ? -1 : Convert.ToInt32(lValue);
             }
         }
@@ -70,29 +68,9 @@ namespace BelraBex
                 foreach (CustomDocsData lData in pData)
                 {
                     int lID = await SdhTransaction.nextID("SdCustomDocsData", DB, null);
-                    DB.CreateCommand("INSERT INTO SdCustomDocsData (CustomDocID,ReservationID,ContactID,AccountID,InvoiceID,QuoteID,TranID,ActiveUserID,HTMLDocID,HTMLDocType,InvoiceType,StatementType,UseGroupPax,Email,StatementFromRes,StartDate,EndDate,CustomTranIDs,OrderNumber,DateCreated) " +
-                        "VALUES (@ID,@ResID,@ContactID,@AccountID,@InvoiceID,@QuoteID,@TranID,@UserID,@HTMLDocID,@DocType,@InvoiceType,@StatementType,@UseGroupPax,@Email,@FromRes,@Start,@End,@TranIDs,@OrderNumber,@Now)");
-                    DB.AddParameter("@ID", DbType.Int32, lID);
-                    DB.AddParameter("@ResID", DbType.Int32, SdhTransaction.dbID(lData.ReservationID));
-                    DB.AddParameter("@ContactID", DbType.Int32, SdhTransaction.dbID(lData.ContactID));
-                    DB.AddParameter("@AccountID", DbType.Int32, SdhTransaction.dbID(lData.AccountID));
-                    DB.AddParameter("@InvoiceID", DbType.Int32, SdhTransaction.dbID(lData.InvoiceID));
-                    DB.AddParameter("@QuoteID", DbType.Int32, SdhTransaction.dbID(lData.QuoteID));
-                    DB.AddParameter("@TranID", DbType.Int32, SdhTransaction.dbID(lData.TranID));
-                    DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(lData.ActiveUserID));
-                    DB.AddParameter("@HTMLDocID", DbType.Int32, SdhTransaction.dbID(lData.HTMLDocID));
-                    DB.AddParameter("@DocType", DbType.Int32, (int)lData.HTMLDocType);
-                    DB.AddParameter("@InvoiceType", DbType.Int32, (int)lData.InvoiceType);
-                    DB.AddParameter("@StatementType", DbType.Int32, (int)lData.StatementType);
-                    DB.AddParameter("@UseGroupPax", DbType.Boolean, lData.UseGroupPax);
-                    DB.AddParameter("@Email", DbType.Boolean, lData.Email);
-                    DB.AddParameter("@FromRes", DbType.Boolean, lData.StatementFromRes);
-                    DB.AddParameter("@Start", DbType.DateTime, DBUtils.SQLSetDateTimeParm(lData.StartDate));
-                    DB.AddParameter("@End", DbType.DateTime, DBUtils.SQLSetDateTimeParm(lData.EndDate));
-                    DB.AddParameter("@TranIDs", DbType.String, (object)lData.CustomTranIDs ?? DBNull.Value);
-                    DB.AddParameter("@OrderNumber", DbType.String, (object)lData.OrderNumber ?? DBNull.Value);
-                    DB.AddParameter("@Now", DbType.DateTime, Methods.GetCurrentDate());
-                    await DB.ExecuteNonQuery();
+                    await SdhQuery.Execute("INSERT INTO SdCustomDocsData (CustomDocID,ReservationID,ContactID,AccountID,InvoiceID,QuoteID,TranID,ActiveUserID,HTMLDocID,HTMLDocType,InvoiceType,StatementType,UseGroupPax,Email,StatementFromRes,StartDate,EndDate,CustomTranIDs,OrderNumber,DateCreated) " +
+                        "VALUES (@ID,@ResID,@ContactID,@AccountID,@InvoiceID,@QuoteID,@TranID,@UserID,@HTMLDocID,@DocType,@InvoiceType,@StatementType,@UseGroupPax,@Email,@FromRes,@Start,@End,@TranIDs,@OrderNumber,@Now)", DB, null,
+                        "@ID", lID, "@ResID", SdhTransaction.dbID(lData.ReservationID), "@ContactID", SdhTransaction.dbID(lData.ContactID), "@AccountID", SdhTransaction.dbID(lData.AccountID), "@InvoiceID", SdhTransaction.dbID(lData.InvoiceID), "@QuoteID", SdhTransaction.dbID(lData.QuoteID), "@TranID", SdhTransaction.dbID(lData.TranID), "@UserID", SdhTransaction.dbID(lData.ActiveUserID), "@HTMLDocID", SdhTransaction.dbID(lData.HTMLDocID), "@DocType", (int)lData.HTMLDocType, "@InvoiceType", (int)lData.InvoiceType, "@StatementType", (int)lData.StatementType, "@UseGroupPax", lData.UseGroupPax, "@Email", lData.Email, "@FromRes", lData.StatementFromRes, "@Start", DBUtils.SQLSetDateTimeParm(lData.StartDate), "@End", DBUtils.SQLSetDateTimeParm(lData.EndDate), "@TranIDs", (object)lData.CustomTranIDs ?? DBNull.Value, "@OrderNumber", (object)lData.OrderNumber ?? DBNull.Value, "@Now", Methods.GetCurrentDate());
                     lIDs.Add(lID);
                 }
             }

@@ -28,15 +28,10 @@ namespace BelraBex
                 try
                 {
                     string lInvoices = "SELECT X.InvoiceID FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=@TranID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false);
-                    DB.CreateCommand("UPDATE SdInvoices SET IsCancelled=" + DatabaseHandler.SQLBoolean(true) + ",CancelDate=@Date,CancelReason=@Reason,Cancel_UserID=@UserID WHERE IsCancelled=" + DatabaseHandler.SQLBoolean(false) + " AND InvoiceID IN (" + lInvoices + ")", lTran);
-                    DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
-                    DB.AddParameter("@Reason", DbType.String, (object)pReason ?? DBNull.Value);
-                    DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                    DB.AddParameter("@TranID", DbType.Int32, pTransactionID);
-                    await DB.ExecuteNonQuery();
+                    await SdhQuery.Execute("UPDATE SdInvoices SET IsCancelled=" + DatabaseHandler.SQLBoolean(true) + ",CancelDate=@Date,CancelReason=@Reason,Cancel_UserID=@UserID WHERE IsCancelled=" + DatabaseHandler.SQLBoolean(false) + " AND InvoiceID IN (" + lInvoices + ")", DB, lTran,
+                        "@Date", Methods.GetCurrentDate(), "@Reason", (object)pReason ?? DBNull.Value, "@UserID", SdhTransaction.dbID(pActiveUserID), "@TranID", pTransactionID);
                     // Every line of those invoices comes off them, so the transactions can be invoiced again.
-                    DB.CreateCommand("UPDATE SxInvoiceTransaction SET IsCancelled=" + DatabaseHandler.SQLBoolean(true) + " WHERE InvoiceID IN (SELECT I.InvoiceID FROM SdInvoices I WITH (NOLOCK) WHERE I.IsCancelled=" + DatabaseHandler.SQLBoolean(true) + ")", lTran);
-                    await DB.ExecuteNonQuery();
+                    await SdhQuery.Execute("UPDATE SxInvoiceTransaction SET IsCancelled=" + DatabaseHandler.SQLBoolean(true) + " WHERE InvoiceID IN (SELECT I.InvoiceID FROM SdInvoices I WITH (NOLOCK) WHERE I.IsCancelled=" + DatabaseHandler.SQLBoolean(true) + ")", DB, lTran);
                     lTran.Commit();
                 }
                 catch
@@ -55,11 +50,8 @@ namespace BelraBex
             IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
             try
             {
-                DB.CreateCommand("UPDATE SxInvoiceTransaction SET IsCancelled=" + DatabaseHandler.SQLBoolean(true) + " WHERE TransactionID=@TranID AND IsPayment=" + DatabaseHandler.SQLBoolean(true) +
-                    (pInvoiceID > 0 ? " AND InvoiceID=@InvoiceID" : ""), pDBTran);
-                DB.AddParameter("@TranID", DbType.Int32, pTransactionID);
-                DB.AddParameter("@InvoiceID", DbType.Int32, pInvoiceID);
-                await DB.ExecuteNonQuery();
+                await SdhQuery.Execute("UPDATE SxInvoiceTransaction SET IsCancelled=" + DatabaseHandler.SQLBoolean(true) + " WHERE TransactionID=@TranID AND IsPayment=" + DatabaseHandler.SQLBoolean(true) +
+                    (pInvoiceID > 0 ? " AND InvoiceID=@InvoiceID" : ""), DB, pDBTran, "@TranID", pTransactionID, "@InvoiceID", pInvoiceID);
             }
             finally
             {

@@ -51,15 +51,9 @@ namespace BelraBex
             if (pLayout.VenueID <= 0 && SdlCache.ActiveVenue != null) pLayout.VenueID = SdlCache.ActiveVenue.VenueID;
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("DELETE FROM SdInvoiceLayout WHERE VenueID=@VenueID");
-                DB.AddParameter("@VenueID", System.Data.DbType.Int32, pLayout.VenueID);
-                await DB.ExecuteNonQuery();
-                DB.CreateCommand("INSERT INTO SdInvoiceLayout (VenueID,TransView,HeaderText,FooterText) VALUES (@VenueID,@TransView,@Header,@Footer)");
-                DB.AddParameter("@VenueID", System.Data.DbType.Int32, pLayout.VenueID);
-                DB.AddParameter("@TransView", System.Data.DbType.Int32, pLayout.TransView);
-                DB.AddParameter("@Header", System.Data.DbType.String, (object)pLayout.HeaderText ?? DBNull.Value);
-                DB.AddParameter("@Footer", System.Data.DbType.String, (object)pLayout.FooterText ?? DBNull.Value);
-                pLayout.Saved = await DB.ExecuteNonQuery() > 0;
+                await SdhQuery.Execute("DELETE FROM SdInvoiceLayout WHERE VenueID=@VenueID", DB, null, "@VenueID", pLayout.VenueID);
+                pLayout.Saved = await SdhQuery.Execute("INSERT INTO SdInvoiceLayout (VenueID,TransView,HeaderText,FooterText) VALUES (@VenueID,@TransView,@Header,@Footer)", DB, null,
+                    "@VenueID", pLayout.VenueID, "@TransView", pLayout.TransView, "@Header", (object)pLayout.HeaderText ?? DBNull.Value, "@Footer", (object)pLayout.FooterText ?? DBNull.Value) > 0;
             }
             return pLayout;
         }

@@ -29,16 +29,10 @@ namespace BelraBex
                 {
                     pModel.ReceiptID = await SdhTransaction.nextID("SdReceipts", DB, pDBTran);
                 }
-                DB.CreateCommand(lIsNew
+                await SdhQuery.Execute(lIsNew
                     ? "INSERT INTO SdReceipts (ReceiptID,TransactionID,VenueID,DateCreated,Comments,UserID) VALUES (@ReceiptID,@TranID,@VenueID,@Date,@Comments,@UserID)"
-                    : "UPDATE SdReceipts SET TransactionID=@TranID,VenueID=@VenueID,DateCreated=@Date,Comments=@Comments,UserID=@UserID WHERE ReceiptID=@ReceiptID", pDBTran);
-                DB.AddParameter("@ReceiptID", System.Data.DbType.Int32, pModel.ReceiptID);
-                DB.AddParameter("@TranID", System.Data.DbType.Int32, SdhTransaction.dbID(pModel.TransactionID));
-                DB.AddParameter("@VenueID", System.Data.DbType.Int32, SdhTransaction.dbID(pModel.VenueID));
-                DB.AddParameter("@Date", System.Data.DbType.DateTime, DBUtils.SQLSetDateTimeParm(pModel.DateCreated));
-                DB.AddParameter("@Comments", System.Data.DbType.String, (object)pModel.Comments ?? DBNull.Value);
-                DB.AddParameter("@UserID", System.Data.DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                await DB.ExecuteNonQuery();
+                    : "UPDATE SdReceipts SET TransactionID=@TranID,VenueID=@VenueID,DateCreated=@Date,Comments=@Comments,UserID=@UserID WHERE ReceiptID=@ReceiptID", DB, pDBTran,
+                    "@ReceiptID", pModel.ReceiptID, "@TranID", SdhTransaction.dbID(pModel.TransactionID), "@VenueID", SdhTransaction.dbID(pModel.VenueID), "@Date", DBUtils.SQLSetDateTimeParm(pModel.DateCreated), "@Comments", (object)pModel.Comments ?? DBNull.Value, "@UserID", SdhTransaction.dbID(pActiveUserID));
             }
             finally
             {

@@ -92,8 +92,7 @@ namespace BelraBex
                 pModel.Saved = await lDB.ExecuteNonQuery() > 0;
                 if (pModel.Saved && pModel.ContactID > 0 && !await DBUtils.Exists("SxReservationContacts", " WHERE ReservationID=" + pModel.ReservationID + " AND ContactID=" + pModel.ContactID, lDB, pDBTran))
                 {
-                    lDB.CreateCommand("INSERT INTO SxReservationContacts (ReservationID,ContactID) VALUES (" + pModel.ReservationID + "," + pModel.ContactID + ")", pDBTran);
-                    await lDB.ExecuteNonQuery();
+                    await SdhQuery.Execute("INSERT INTO SxReservationContacts (ReservationID,ContactID) VALUES (" + pModel.ReservationID + "," + pModel.ContactID + ")", lDB, pDBTran);
                 }
             }
             finally
@@ -199,7 +198,7 @@ namespace BelraBex
             {
                 VenueID = pRes.VenueID, pRes.ReservationID, WebResNumber = lWebResNumber, pRes.DateArrival, pRes.DateDeparture, DepartureBeforeModification = pDepartureDateBeforeModification
             });
-            await runResUpdate("UPDATE SdReservations SET CCReported=" + DatabaseHandler.SQLBoolean(true) + " WHERE ReservationID=" + pRes.ReservationID);
+            await SdhQuery.Execute("UPDATE SdReservations SET CCReported=" + DatabaseHandler.SQLBoolean(true) + " WHERE ReservationID=" + pRes.ReservationID);
         }
 
         /// <summary>
@@ -210,7 +209,7 @@ namespace BelraBex
             if (pRes.DateDeparture.Date < pRes.DateArrival.Date || (!pRes.Is24Hours && !pRes.IsConference && pRes.DateDeparture.Date == pRes.DateArrival.Date))
                 return new ResponseStruct { Result = false, CaptionText = "Reservation", MessageText = "The departure date must be after the arrival date." };
             if (pRes.ProductID > 0 && pRes.IsActive && !await isAvailable(pRes.DateArrival, pRes.DateDeparture, pRes.ProductID, pRes.ReservationID))
-                return new ResponseStruct { Result = false, CaptionText = "Reservation", MessageText = "The room " + await getProductName(pRes.ProductID) + " is not available for these dates." };
+                return new ResponseStruct { Result = false, CaptionText = "Reservation", MessageText = "The room " + SdhProduct.GetProductName(pRes.ProductID) + " is not available for these dates." };
             return new ResponseStruct { Result = true, ID = pRes.ReservationID, CaptionText = "", MessageText = "" };
         }
 
@@ -228,7 +227,7 @@ namespace BelraBex
             if (pOld.DateArrival != pNew.DateArrival || pOld.DateDeparture != pNew.DateDeparture)
                 lLogs.Add("Dates changed from " + pOld.DateArrival.ToString("yyyy-MM-dd") + " - " + pOld.DateDeparture.ToString("yyyy-MM-dd") + " to " + pNew.DateArrival.ToString("yyyy-MM-dd") + " - " + pNew.DateDeparture.ToString("yyyy-MM-dd"));
             if (pOld.ProductID != pNew.ProductID)
-                lLogs.Add("Moved from " + await getProductName(pOld.ProductID) + " to " + await getProductName(pNew.ProductID));
+                lLogs.Add("Moved from " + SdhProduct.GetProductName(pOld.ProductID) + " to " + SdhProduct.GetProductName(pNew.ProductID));
             if (pOld.ReservationStatusID != pNew.ReservationStatusID)
                 lLogs.Add("Status changed from " + pOld.ReservationStatusID + " to " + pNew.ReservationStatusID);
             if (pOld.Adults != pNew.Adults || pOld.Child1 != pNew.Child1 || pOld.Child2 != pNew.Child2 || pOld.Child3 != pNew.Child3)
@@ -274,9 +273,7 @@ namespace BelraBex
             IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
             try
             {
-                DB.CreateCommand("SELECT ContactID FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID", pDBTran);
-                DB.AddParameter("@ResID", DbType.Int32, pResID);
-                return DBUtils.SQLObjectGetId(await DB.ExecuteScalar());
+                return DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT ContactID FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID", DB, pDBTran, "@ResID", pResID));
             }
             finally
             {
@@ -293,9 +290,8 @@ namespace BelraBex
             IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
             try
             {
-                DB.CreateCommand("SELECT ISNULL((SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID),R.GroupName) FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=@ResID", pDBTran);
-                DB.AddParameter("@ResID", DbType.Int32, pResID);
-                return DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
+                return DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT ISNULL((SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID),R.GroupName) FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=@ResID", DB, pDBTran,
+                    "@ResID", pResID));
             }
             finally
             {
@@ -316,7 +312,7 @@ namespace BelraBex
         /// </summary>
         public static async Task ResetCRSIDs()
         {
-            await runResUpdate("UPDATE SdReservations SET CRSFolio=NULL WHERE CRSFolio IS NOT NULL");
+            await SdhQuery.Execute("UPDATE SdReservations SET CRSFolio=NULL WHERE CRSFolio IS NOT NULL");
         }
 
         /// <summary>
@@ -474,7 +470,7 @@ namespace BelraBex
         /// </summary>
         public static Task UpdateRestoredID(int pResID, int pRestoredID)
         {
-            return runResUpdate("UPDATE SdReservations SET Restored_ReservationID=" + pRestoredID + " WHERE ReservationID=" + pResID);
+            return SdhQuery.Execute("UPDATE SdReservations SET Restored_ReservationID=" + pRestoredID + " WHERE ReservationID=" + pResID);
         }
 
         /// <summary>
@@ -533,7 +529,7 @@ namespace BelraBex
         /// </summary>
         public static Task ResetSurveyReservations()
         {
-            return runResUpdate("UPDATE SdReservations SET SurveyUploaded=" + DatabaseHandler.SQLBoolean(false) + " WHERE SurveyUploaded=" + DatabaseHandler.SQLBoolean(true) + " AND SurveyManualControl=" + DatabaseHandler.SQLBoolean(false));
+            return SdhQuery.Execute("UPDATE SdReservations SET SurveyUploaded=" + DatabaseHandler.SQLBoolean(false) + " WHERE SurveyUploaded=" + DatabaseHandler.SQLBoolean(true) + " AND SurveyManualControl=" + DatabaseHandler.SQLBoolean(false));
         }
 
         /// <summary>
@@ -620,16 +616,6 @@ namespace BelraBex
             rc("UserField3", M => M.UserText3, (M, V) => M.UserText3 = V),
         };
 
-        private static async Task runResUpdate(string pSQL)
-        {
-            await SdhQuery.Execute(pSQL);
-        }
-
-        private static async Task<string> getProductName(int pProductID)
-        {
-            return DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT Name FROM SdlProducts WITH (NOLOCK) WHERE ProductID=@ProductID", "@ProductID", pProductID));
-        }
-
         /// <summary>
         /// Whether no other active reservation (a no-show aside) holds the product pProductID on
         /// a night from pDateArrival to pDateDeparture; pExceptResID is left out.
@@ -654,35 +640,28 @@ namespace BelraBex
         {
             const string lCaption = "Move Reservation";
             if (pProductID == pRes.ProductID) return (true, "", "");
-            if (pProductID <= 0 || string.IsNullOrEmpty(await getProductName(pProductID))) return (false, "The room to move to does not exist.", lCaption);
+            if (pProductID <= 0 || string.IsNullOrEmpty(SdhProduct.GetProductName(pProductID))) return (false, "The room to move to does not exist.", lCaption);
             if (!await isAvailable(pRes.DateArrival, pRes.DateDeparture, pProductID, pRes.ReservationID))
-                return (false, await getProductName(pProductID) + " is not available from " + pRes.DateArrival.ToString("yyyy-MM-dd") + " to " + pRes.DateDeparture.ToString("yyyy-MM-dd") + ".", lCaption);
+                return (false, SdhProduct.GetProductName(pProductID) + " is not available from " + pRes.DateArrival.ToString("yyyy-MM-dd") + " to " + pRes.DateDeparture.ToString("yyyy-MM-dd") + ".", lCaption);
             int lRateNameID = pRes.RateNameID;
             if (pApplyTargetRate)
             {
                 using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
                 {
-                    DB.CreateCommand("SELECT RateNameID FROM SdlProducts WITH (NOLOCK) WHERE ProductID=" + pProductID);
-                    int lTargetRate = DBUtils.SQLObjectGetId(await DB.ExecuteScalar());
+                    int lTargetRate = DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT RateNameID FROM SdlProducts WITH (NOLOCK) WHERE ProductID=" + pProductID, DB, null));
                     if (lTargetRate > 0) lRateNameID = lTargetRate;
                 }
             }
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("UPDATE SdReservations SET ProductID=@ProductID,RateNameID=@RateNameID,UserID=@UserID WHERE ReservationID=@ResID");
-                DB.AddParameter("@ProductID", DbType.Int32, pProductID);
-                DB.AddParameter("@RateNameID", DbType.Int32, SdhTransaction.dbID(lRateNameID));
-                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                DB.AddParameter("@ResID", DbType.Int32, pRes.ReservationID);
-                if (await DB.ExecuteNonQuery() == 0) return (false, "Reservation " + pRes.ReservationID + " was not found.", lCaption);
+                if (await SdhQuery.Execute("UPDATE SdReservations SET ProductID=@ProductID,RateNameID=@RateNameID,UserID=@UserID WHERE ReservationID=@ResID", DB, null,
+                    "@ProductID", pProductID, "@RateNameID", SdhTransaction.dbID(lRateNameID), "@UserID", SdhTransaction.dbID(pActiveUserID), "@ResID", pRes.ReservationID) == 0) return (false, "Reservation " + pRes.ReservationID + " was not found.", lCaption);
                 if (pDoRate)
                 {
                     // The uninvoiced accommodation charges of the stay go with it to the new room.
-                    DB.CreateCommand("UPDATE SdTransactions SET Room_ProductID=@ProductID WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL AND ProductTypeType=" + (int)ProductTypeTypes.Accommodation +
-                        " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=SdTransactions.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")");
-                    DB.AddParameter("@ProductID", DbType.Int32, pProductID);
-                    DB.AddParameter("@ResID", DbType.Int32, pRes.ReservationID);
-                    await DB.ExecuteNonQuery();
+                    await SdhQuery.Execute("UPDATE SdTransactions SET Room_ProductID=@ProductID WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL AND ProductTypeType=" + (int)ProductTypeTypes.Accommodation +
+                        " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=SdTransactions.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")", DB, null,
+                        "@ProductID", pProductID, "@ResID", pRes.ReservationID);
                 }
             }
             pRes.ProductID = pProductID;
@@ -835,10 +814,7 @@ namespace BelraBex
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
                 if (await DBUtils.Exists("SxReservationContacts", " WHERE ReservationID=" + pModel.ReservationID + " AND ContactID=" + pContactID, DB)) return;
-                DB.CreateCommand("INSERT INTO SxReservationContacts (ReservationID,ContactID) VALUES (@ResID,@ContactID)");
-                DB.AddParameter("@ResID", DbType.Int32, pModel.ReservationID);
-                DB.AddParameter("@ContactID", DbType.Int32, pContactID);
-                await DB.ExecuteNonQuery();
+                await SdhQuery.Execute("INSERT INTO SxReservationContacts (ReservationID,ContactID) VALUES (@ResID,@ContactID)", DB, null, "@ResID", pModel.ReservationID, "@ContactID", pContactID);
             }
             if (pModel.Contacts == null) pModel.Contacts = new List<SdlContactModel>();
             pModel.Contacts.Add(new SdlContactModel(pModel.VenueID) { ContactID = pContactID });
@@ -849,14 +825,9 @@ namespace BelraBex
             // The remark is added under the reservation's remarks.
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("SELECT Remarks FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID");
-                DB.AddParameter("@ResID", DbType.Int32, pRequest.ReservationID);
-                string lRemarks = DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
-                DB.CreateCommand("UPDATE SdReservations SET Remarks=@Remarks,UserID=@UserID WHERE ReservationID=@ResID");
-                DB.AddParameter("@Remarks", DbType.String, string.IsNullOrEmpty(lRemarks) ? pRequest.Remark : lRemarks + Environment.NewLine + pRequest.Remark);
-                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                DB.AddParameter("@ResID", DbType.Int32, pRequest.ReservationID);
-                if (await DB.ExecuteNonQuery() == 0) throw new Exception("Reservation " + pRequest.ReservationID + " was not found");
+                string lRemarks = DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT Remarks FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID", DB, null, "@ResID", pRequest.ReservationID));
+                if (await SdhQuery.Execute("UPDATE SdReservations SET Remarks=@Remarks,UserID=@UserID WHERE ReservationID=@ResID", DB, null,
+                    "@Remarks", string.IsNullOrEmpty(lRemarks) ? pRequest.Remark : lRemarks + Environment.NewLine + pRequest.Remark, "@UserID", SdhTransaction.dbID(pActiveUserID), "@ResID", pRequest.ReservationID) == 0) throw new Exception("Reservation " + pRequest.ReservationID + " was not found");
             }
         }
 

@@ -300,18 +300,11 @@ namespace BelraBex
             int lFromResID;
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("SELECT ReservationID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=@ID");
-                DB.AddParameter("@ID", DbType.Int32, pTransactionID);
-                lFromResID = DBUtils.SQLObjectGetId(await DB.ExecuteScalar());
+                lFromResID = DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT ReservationID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=@ID", DB, null, "@ID", pTransactionID));
                 // The transaction and its levies move; the reservation it was first charged to is kept.
-                DB.CreateCommand("UPDATE SdTransactions SET ReservationID=@ResID,ContactID=(SELECT R.ContactID FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=@ResID),IsTransferred=" + DatabaseHandler.SQLBoolean(true) +
-                    ",TransferedFrom_ReservationID=ISNULL(TransferedFrom_ReservationID,@FromResID),DateChanged=@Date,Change_UserID=@UserID WHERE (TransactionID=@ID OR LevySource_TransactionID=@ID) AND Cancel_TransactionID IS NULL");
-                DB.AddParameter("@ResID", DbType.Int32, pReservationID);
-                DB.AddParameter("@FromResID", DbType.Int32, SdhTransaction.dbID(lFromResID));
-                DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
-                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                DB.AddParameter("@ID", DbType.Int32, pTransactionID);
-                await DB.ExecuteNonQuery();
+                await SdhQuery.Execute("UPDATE SdTransactions SET ReservationID=@ResID,ContactID=(SELECT R.ContactID FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=@ResID),IsTransferred=" + DatabaseHandler.SQLBoolean(true) +
+                    ",TransferedFrom_ReservationID=ISNULL(TransferedFrom_ReservationID,@FromResID),DateChanged=@Date,Change_UserID=@UserID WHERE (TransactionID=@ID OR LevySource_TransactionID=@ID) AND Cancel_TransactionID IS NULL", DB, null,
+                    "@ResID", pReservationID, "@FromResID", SdhTransaction.dbID(lFromResID), "@Date", Methods.GetCurrentDate(), "@UserID", SdhTransaction.dbID(pActiveUserID), "@ID", pTransactionID);
             }
             await UpdateBalances(new List<int> { lFromResID, pReservationID });
         }
@@ -336,10 +329,9 @@ namespace BelraBex
             try
             {
                 // What the guest owes and what accounts owe, each the sum of the valid transactions.
-                DB.CreateCommand("UPDATE SdReservations SET BalanceGuest=(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=@ResID AND T.Cancel_TransactionID IS NULL AND T.AccountID IS NULL)," +
-                    "BalanceCompany=(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=@ResID AND T.Cancel_TransactionID IS NULL AND T.AccountID IS NOT NULL) WHERE ReservationID=@ResID", pDBTran);
-                DB.AddParameter("@ResID", DbType.Int32, pResID);
-                await DB.ExecuteNonQuery();
+                await SdhQuery.Execute("UPDATE SdReservations SET BalanceGuest=(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=@ResID AND T.Cancel_TransactionID IS NULL AND T.AccountID IS NULL)," +
+                    "BalanceCompany=(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=@ResID AND T.Cancel_TransactionID IS NULL AND T.AccountID IS NOT NULL) WHERE ReservationID=@ResID", DB, pDBTran,
+                    "@ResID", pResID);
             }
             finally
             {
@@ -360,7 +352,7 @@ namespace BelraBex
         /// </summary>
         private static async Task UpdateCommPaid(bool pPaid, int pTransactionID, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            await runUpdate("UPDATE SdTransactions SET CommissionPaid=" + (pPaid ? 1 : 0) + " WHERE TransactionID=" + pTransactionID, DB, pDBTran);
+            await SdhQuery.Execute("UPDATE SdTransactions SET CommissionPaid=" + (pPaid ? 1 : 0) + " WHERE TransactionID=" + pTransactionID, DB, pDBTran);
         }
 
         /// <summary>
@@ -368,7 +360,7 @@ namespace BelraBex
         /// </summary>
         private static async Task UpdateRefunCancellationID(int pTransactionID, int pCancelTransactionID, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            await runUpdate("UPDATE SdTransactions SET Cancellation_TransactionID=" + pCancelTransactionID + " WHERE TransactionID=" + pTransactionID, DB, pDBTran);
+            await SdhQuery.Execute("UPDATE SdTransactions SET Cancellation_TransactionID=" + pCancelTransactionID + " WHERE TransactionID=" + pTransactionID, DB, pDBTran);
         }
 
         /// <summary>
@@ -390,11 +382,9 @@ namespace BelraBex
             IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
             try
             {
-                lDB.CreateCommand("SELECT Comm_TransactionID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + pTransactionID, pDBTran);
-                int lCommID = DBUtils.SQLObjectGetId(await lDB.ExecuteScalar());
+                int lCommID = DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT Comm_TransactionID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + pTransactionID, lDB, pDBTran));
                 if (lCommID <= 0) return 0;
-                lDB.CreateCommand("SELECT TransactionID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + lCommID + " AND Cancel_TransactionID IS NULL", pDBTran);
-                return DBUtils.SQLGetObjectZeroId(await lDB.ExecuteScalar());
+                return DBUtils.SQLGetObjectZeroId(await SdhQuery.Scalar("SELECT TransactionID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + lCommID + " AND Cancel_TransactionID IS NULL", lDB, pDBTran));
             }
             finally
             {
@@ -409,9 +399,8 @@ namespace BelraBex
         {
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("SELECT PT.ProductTypeType FROM SdlProducts P WITH (NOLOCK) INNER JOIN SdlProductTypes PT WITH (NOLOCK) ON PT.ProductTypeID=P.ProductTypeID WHERE P.ProductID=@ProductID");
-                DB.AddParameter("@ProductID", DbType.Int32, pModel.ProductID);
-                object lValue = await DB.ExecuteScalar();
+                object lValue = await SdhQuery.Scalar("SELECT PT.ProductTypeType FROM SdlProducts P WITH (NOLOCK) INNER JOIN SdlProductTypes PT WITH (NOLOCK) ON PT.ProductTypeID=P.ProductTypeID WHERE P.ProductID=@ProductID", DB, null,
+                    "@ProductID", pModel.ProductID);
                 return lValue == null || lValue == DBNull.Value ? -1 : Convert.ToInt32(lValue);
             }
         }
@@ -433,15 +422,8 @@ namespace BelraBex
             IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
             try
             {
-                lDB.CreateCommand("UPDATE SdTransactions SET Amount=@Amount,PaymentTypeID=@PaymentTypeID,DateEffective=@DateEffective,Comments=@Comments,DateChanged=@DateChanged,ChangeReason=@Reason WHERE TransactionID=@ID AND Cancel_TransactionID IS NULL", pDBTran);
-                lDB.AddParameter("@Amount", DbType.Decimal, pModel.Amount);
-                lDB.AddParameter("@PaymentTypeID", DbType.Int32, SdhTransaction.dbID(pModel.PaymentTypeID));
-                lDB.AddParameter("@DateEffective", DbType.DateTime, DBUtils.SQLSetDateTimeParm(pModel.DateEffective));
-                lDB.AddParameter("@Comments", DbType.String, (object)pModel.Comments ?? DBNull.Value);
-                lDB.AddParameter("@DateChanged", DbType.DateTime, Methods.GetCurrentDate());
-                lDB.AddParameter("@Reason", DbType.String, (object)pModel.ChangeReason ?? DBNull.Value);
-                lDB.AddParameter("@ID", DbType.Int32, pModel.TransactionID);
-                bool lDone = await lDB.ExecuteNonQuery() > 0;
+                bool lDone = await SdhQuery.Execute("UPDATE SdTransactions SET Amount=@Amount,PaymentTypeID=@PaymentTypeID,DateEffective=@DateEffective,Comments=@Comments,DateChanged=@DateChanged,ChangeReason=@Reason WHERE TransactionID=@ID AND Cancel_TransactionID IS NULL", lDB, pDBTran,
+                    "@Amount", pModel.Amount, "@PaymentTypeID", SdhTransaction.dbID(pModel.PaymentTypeID), "@DateEffective", DBUtils.SQLSetDateTimeParm(pModel.DateEffective), "@Comments", (object)pModel.Comments ?? DBNull.Value, "@DateChanged", Methods.GetCurrentDate(), "@Reason", (object)pModel.ChangeReason ?? DBNull.Value, "@ID", pModel.TransactionID) > 0;
                 if (lDone) await UpdateBalances(pModel.ReservationID, lDB, pDBTran);
                 return lDone;
             }
@@ -459,11 +441,8 @@ namespace BelraBex
             IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
             try
             {
-                lDB.CreateCommand("UPDATE SdTransactions SET ReceiptID=@ReceiptID,Comments=@Comments WHERE TransactionID=@ID", pDBTran);
-                lDB.AddParameter("@ReceiptID", DbType.Int32, SdhTransaction.dbID(pReceiptID));
-                lDB.AddParameter("@Comments", DbType.String, (object)pComments ?? DBNull.Value);
-                lDB.AddParameter("@ID", DbType.Int32, pTransactionID);
-                await lDB.ExecuteNonQuery();
+                await SdhQuery.Execute("UPDATE SdTransactions SET ReceiptID=@ReceiptID,Comments=@Comments WHERE TransactionID=@ID", lDB, pDBTran,
+                    "@ReceiptID", SdhTransaction.dbID(pReceiptID), "@Comments", (object)pComments ?? DBNull.Value, "@ID", pTransactionID);
             }
             finally
             {
@@ -531,7 +510,7 @@ namespace BelraBex
             // The edited transaction is cancelled and its edit saved as a new one that keeps the
             // creation date of the first.
             SdhTransactionModel lOld = await Load(pModel.TransactionID, DB, pDBTran);
-            await runUpdate("UPDATE SdTransactions SET Cancel_TransactionID=" + lOld.TransactionID + ",DateChanged=" + "'" + Methods.GetCurrentDate().ToString("yyyy-MM-dd HH:mm:ss") + "'" +
+            await SdhQuery.Execute("UPDATE SdTransactions SET Cancel_TransactionID=" + lOld.TransactionID + ",DateChanged=" + "'" + Methods.GetCurrentDate().ToString("yyyy-MM-dd HH:mm:ss") + "'" +
                 ",Change_UserID=" + DBUtils.SQLSetIdStr(pActiveUserID) + " WHERE (TransactionID=" + lOld.TransactionID + " OR LevySource_TransactionID=" + lOld.TransactionID + ") AND Cancel_TransactionID IS NULL", DB, pDBTran);
             pModel.SaveIsCreateFromEdit = true;
             pModel.TransactionID = -1;
@@ -544,7 +523,7 @@ namespace BelraBex
         /// </summary>
         private static async Task ReAllocateModifierTransactions(int pPosTabID, int pTransactionID, int pCancelTransactionID, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            await runUpdate("UPDATE SdTransactions SET Modifier_TransactionID=" + pCancelTransactionID + " WHERE PosTabID=" + pPosTabID + " AND Modifier_TransactionID=" + pTransactionID, DB, pDBTran);
+            await SdhQuery.Execute("UPDATE SdTransactions SET Modifier_TransactionID=" + pCancelTransactionID + " WHERE PosTabID=" + pPosTabID + " AND Modifier_TransactionID=" + pTransactionID, DB, pDBTran);
         }
 
         /// <summary>
@@ -812,33 +791,11 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// The next ID of pTable: on pDB (in pDBTran) when given, with SsSequences kept in step as
-        /// SdlSequence keeps it; else as SdlSequence gives it.
+        /// The next ID of pTable from SdlSequence: on pDB (in pDBTran) when given.
         /// </summary>
-        internal static async Task<int> nextID(string pTable, IDatabase pDB, DbTransaction pDBTran)
+        internal static Task<int> nextID(string pTable, IDatabase pDB, DbTransaction pDBTran)
         {
-            if (pDB == null) return await SdlSequence.GetNextValue(pTable);
-            pDB.CreateCommand("SELECT NEXT VALUE FOR [Seq_" + pTable + "]", pDBTran);
-            int lID = Convert.ToInt32(await pDB.ExecuteScalar());
-            pDB.CreateCommand("UPDATE SsSequences SET NextValue=@NextValue WHERE TableName=@TableName", pDBTran);
-            pDB.AddParameter("@NextValue", DbType.Int32, lID + 1);
-            pDB.AddParameter("@TableName", DbType.String, pTable);
-            await pDB.ExecuteNonQuery();
-            return lID;
-        }
-
-        private static async Task runUpdate(string pSQL, IDatabase pDB, DbTransaction pDBTran)
-        {
-            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                DB.CreateCommand(pSQL, pDBTran);
-                await DB.ExecuteNonQuery();
-            }
-            finally
-            {
-                if (pDB == null) DB.Dispose();
-            }
+            return pDB == null ? SdlSequence.GetNextValue(pTable) : SdlSequence.GetNextValue(pTable, pDB, pDBTran);
         }
 
         /// <summary>

@@ -21,10 +21,8 @@ namespace BelraBex
         {
             using (IDatabase DB = DatabaseHandlers.DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("SELECT COUNT(*) FROM SxUserAppSecurity WITH (NOLOCK) WHERE UserID = @UserID AND AppSecurityID = @AppSecurityID");
-                DB.AddParameter("@UserID", System.Data.DbType.Int32, pUserID);
-                DB.AddParameter("@AppSecurityID", System.Data.DbType.Int32, pFunctionID);
-                return Convert.ToInt32(await DB.ExecuteScalar()) > 0;
+                return Convert.ToInt32(await SdhQuery.Scalar("SELECT COUNT(*) FROM SxUserAppSecurity WITH (NOLOCK) WHERE UserID = @UserID AND AppSecurityID = @AppSecurityID", DB, null,
+                    "@UserID", pUserID, "@AppSecurityID", pFunctionID)) > 0;
             }
         }
     }

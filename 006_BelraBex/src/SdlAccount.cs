@@ -83,10 +83,8 @@ namespace BelraBex
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
                 // The account's own contact, else the first contact that belongs to the account.
-                DB.CreateCommand("SELECT ISNULL((SELECT ContactID FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=@AccountID)," +
-                    "(SELECT MIN(ContactID) FROM " + SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE AccountID=@AccountID))");
-                DB.AddParameter("@AccountID", DbType.Int32, pAccountID);
-                object lValue = await DB.ExecuteScalar();
+                object lValue = await SdhQuery.Scalar("SELECT ISNULL((SELECT ContactID FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=@AccountID)," +
+                    "(SELECT MIN(ContactID) FROM " + SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE AccountID=@AccountID))", DB, null, "@AccountID", pAccountID);
                 lContactID = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
             }
             return lContactID > 0 ? await SdlContact.Load(lContactID) : null;
@@ -100,9 +98,7 @@ namespace BelraBex
             IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
             try
             {
-                DB.CreateCommand("SELECT Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=@AccountID", pDBTran);
-                DB.AddParameter("@AccountID", DbType.Int32, pAccountID);
-                object lValue = await DB.ExecuteScalar();
+                object lValue = await SdhQuery.Scalar("SELECT Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=@AccountID", DB, pDBTran, "@AccountID", pAccountID);
                 return lValue == null || lValue == DBNull.Value ? "" : lValue.ToString();
             }
             finally

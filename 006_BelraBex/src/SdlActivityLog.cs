@@ -20,13 +20,8 @@ namespace BelraBex
             IDatabase DB = pDB ?? DatabaseHandlers.DatabaseHandler.GetDatabaseHandler();
             try
             {
-                DB.CreateCommand("INSERT INTO SdActivityLog (Category,UserID,ActionDate,Tag,Description) VALUES (@Category,@UserID,@ActionDate,@Tag,@Description)", pDBTran);
-                DB.AddParameter("@Category", System.Data.DbType.Int32, (int)pCategory);
-                DB.AddParameter("@UserID", System.Data.DbType.Int32, pUserID);
-                DB.AddParameter("@ActionDate", System.Data.DbType.DateTime, Infrastructure.Common.Utilities.Methods.GetCurrentDateTime());
-                DB.AddParameter("@Tag", System.Data.DbType.Int32, pID);
-                DB.AddParameter("@Description", System.Data.DbType.String, pDescription);
-                await DB.ExecuteNonQuery();
+                await SdhQuery.Execute("INSERT INTO SdActivityLog (Category,UserID,ActionDate,Tag,Description) VALUES (@Category,@UserID,@ActionDate,@Tag,@Description)", DB, pDBTran,
+                    "@Category", (int)pCategory, "@UserID", pUserID, "@ActionDate", Infrastructure.Common.Utilities.Methods.GetCurrentDateTime(), "@Tag", pID, "@Description", pDescription);
             }
             finally
             {

@@ -30,9 +30,7 @@ namespace BelraBex
                 {
                     try
                     {
-                        DB.CreateCommand("EXEC sp_refreshview @View");
-                        DB.AddParameter("@View", DbType.String, view);
-                        await DB.ExecuteNonQuery();
+                        await SdhQuery.Execute("EXEC sp_refreshview @View", DB, null, "@View", view);
                     }
                     catch (Exception e)
                     {

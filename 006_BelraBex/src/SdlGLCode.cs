@@ -87,20 +87,14 @@ namespace BelraBex
                         {
                             continue;
                         }
-                        DB.CreateCommand("DELETE FROM SdlGLCodes WHERE PosRevenueID=@PosRevenueID", lTran);
-                        DB.AddParameter("@PosRevenueID", DbType.Int32, lMapping.PosRevenueID);
-                        await DB.ExecuteNonQuery();
+                        await SdhQuery.Execute("DELETE FROM SdlGLCodes WHERE PosRevenueID=@PosRevenueID", DB, lTran, "@PosRevenueID", lMapping.PosRevenueID);
                         if (!lIDs.TryGetValue(lMapping, out int lID))
                         {
                             continue;
                         }
                         string lAccount = lMapping.ID > 0 ? lMapping.ID.ToString() : lMapping.InternalGUID;
-                        DB.CreateCommand("INSERT INTO SdlGLCodes (GLCodeID, PosRevenueID, GLAccount, GLAccountDescription) VALUES (@GLCodeID, @PosRevenueID, @GLAccount, @Description)", lTran);
-                        DB.AddParameter("@GLCodeID", DbType.Int32, lID);
-                        DB.AddParameter("@PosRevenueID", DbType.Int32, lMapping.PosRevenueID);
-                        DB.AddParameter("@GLAccount", DbType.String, lAccount);
-                        DB.AddParameter("@Description", DbType.String, (object)lMapping.Description ?? DBNull.Value);
-                        await DB.ExecuteNonQuery();
+                        await SdhQuery.Execute("INSERT INTO SdlGLCodes (GLCodeID, PosRevenueID, GLAccount, GLAccountDescription) VALUES (@GLCodeID, @PosRevenueID, @GLAccount, @Description)", DB, lTran,
+                            "@GLCodeID", lID, "@PosRevenueID", lMapping.PosRevenueID, "@GLAccount", lAccount, "@Description", (object)lMapping.Description ?? DBNull.Value);
                     }
                     lTran.Commit();
                 }

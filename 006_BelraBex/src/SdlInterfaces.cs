@@ -38,13 +38,10 @@ namespace BelraBex
         {
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("DELETE FROM SdlESDCategories");
-                await DB.ExecuteNonQuery();
+                await SdhQuery.Execute("DELETE FROM SdlESDCategories", DB, null);
                 foreach (ESDCategory category in pCategories ?? new List<ESDCategory>())
                 {
-                    DB.CreateCommand("INSERT INTO SdlESDCategories (Category) VALUES (@Category)");
-                    DB.AddParameter("@Category", DbType.String, Newtonsoft.Json.JsonConvert.SerializeObject(category));
-                    await DB.ExecuteNonQuery();
+                    await SdhQuery.Execute("INSERT INTO SdlESDCategories (Category) VALUES (@Category)", DB, null, "@Category", Newtonsoft.Json.JsonConvert.SerializeObject(category));
                 }
             }
             return true;

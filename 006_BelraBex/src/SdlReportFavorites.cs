@@ -31,10 +31,8 @@ namespace BelraBex
         {
             using (DatabaseHandlers.DatabaseInterface.IDatabase DB = DatabaseHandlers.DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("DELETE FROM SdlReportFavorites WHERE UserID = @UserID; INSERT INTO SdlReportFavorites (UserID, Favorites) VALUES (@UserID, @Favorites)");
-                DB.AddParameter("@UserID", System.Data.DbType.Int32, pUserID);
-                DB.AddParameter("@Favorites", System.Data.DbType.String, Newtonsoft.Json.JsonConvert.SerializeObject(pFavorites.ReportFavorites ?? new List<ReportStruct>()));
-                await DB.ExecuteNonQuery();
+                await SdhQuery.Execute("DELETE FROM SdlReportFavorites WHERE UserID = @UserID; INSERT INTO SdlReportFavorites (UserID, Favorites) VALUES (@UserID, @Favorites)", DB, null,
+                    "@UserID", pUserID, "@Favorites", Newtonsoft.Json.JsonConvert.SerializeObject(pFavorites.ReportFavorites ?? new List<ReportStruct>()));
             }
             return await LoadAll(pUserID);
         }

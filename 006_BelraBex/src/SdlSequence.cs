@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.Common;
 using System.Threading.Tasks;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
@@ -17,17 +18,21 @@ namespace BelraBex
         /// </summary>
         public static async Task<int> GetNextValue(string pSequenceName)
         {
-            string lTable = pSequenceName.Substring(pSequenceName.LastIndexOf('.') + 1).Trim('[', ']');
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("SELECT NEXT VALUE FOR [Seq_" + lTable + "]");
-                int lID = Convert.ToInt32(await DB.ExecuteScalar());
-                DB.CreateCommand("UPDATE SsSequences SET NextValue = @NextValue WHERE TableName = @TableName");
-                DB.AddParameter("@NextValue", DbType.Int32, lID + 1);
-                DB.AddParameter("@TableName", DbType.String, lTable);
-                await DB.ExecuteNonQuery();
-                return lID;
+                return await GetNextValue(pSequenceName, DB, null);
             }
+        }
+
+        /// <summary>
+        /// Takes the next ID of the table pSequenceName on pDB, inside pDBTran when one is given.
+        /// </summary>
+        internal static async Task<int> GetNextValue(string pSequenceName, IDatabase pDB, DbTransaction pDBTran)
+        {
+            string lTable = pSequenceName.Substring(pSequenceName.LastIndexOf('.') + 1).Trim('[', ']');
+            int lID = Convert.ToInt32(await SdhQuery.Scalar("SELECT NEXT VALUE FOR [Seq_" + lTable + "]", pDB, pDBTran));
+            await SdhQuery.Execute("UPDATE SsSequences SET NextValue = @NextValue WHERE TableName = @TableName", pDB, pDBTran, "@NextValue", lID + 1, "@TableName", lTable);
+            return lID;
         }
     }
 }

@@ -142,9 +142,7 @@ namespace BelraBex
         {
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("SELECT CRSActive FROM SdVenues WITH (NOLOCK) WHERE VenueID = @VenueID");
-                DB.AddParameter("@VenueID", DbType.Int32, pVenueID);
-                object active = await DB.ExecuteScalar();
+                object active = await SdhQuery.Scalar("SELECT CRSActive FROM SdVenues WITH (NOLOCK) WHERE VenueID = @VenueID", DB, null, "@VenueID", pVenueID);
                 return active != null && active != DBNull.Value && Convert.ToBoolean(active);
             }
         }
@@ -156,8 +154,7 @@ namespace BelraBex
         {
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("SELECT TOP 1 VenueID FROM SdVenues WITH (NOLOCK) WHERE VenueID > 0 ORDER BY VenueID");
-                object venueID = await DB.ExecuteScalar();
+                object venueID = await SdhQuery.Scalar("SELECT TOP 1 VenueID FROM SdVenues WITH (NOLOCK) WHERE VenueID > 0 ORDER BY VenueID", DB, null);
                 return venueID == null || venueID == DBNull.Value ? 0 : Convert.ToInt32(venueID);
             }
         }

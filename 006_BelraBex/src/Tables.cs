@@ -20,10 +20,8 @@ namespace BelraBex
             string lTable = pTable.Substring(pTable.LastIndexOf('.') + 1).Trim('[', ']');
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("SELECT CHARACTER_MAXIMUM_LENGTH FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @Table AND COLUMN_NAME = @Column");
-                DB.AddParameter("@Table", DbType.String, lTable);
-                DB.AddParameter("@Column", DbType.String, pColumn);
-                object lLength = await DB.ExecuteScalar();
+                object lLength = await SdhQuery.Scalar("SELECT CHARACTER_MAXIMUM_LENGTH FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @Table AND COLUMN_NAME = @Column", DB, null,
+                    "@Table", lTable, "@Column", pColumn);
                 if (pValue != null && lLength != null && !(lLength is DBNull) && Convert.ToInt32(lLength) > 0 && pValue.Length > Convert.ToInt32(lLength))
                 {
                     pValue = pValue.Substring(0, Convert.ToInt32(lLength));

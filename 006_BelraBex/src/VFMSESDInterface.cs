@@ -51,14 +51,9 @@ namespace BelraBex
         {
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("DELETE FROM ESDCategoryLink WHERE CategoryID = @CategoryID");
-                DB.AddParameter("@CategoryID", DbType.Int32, pCategory.CategoryID);
-                await DB.ExecuteNonQuery();
-                DB.CreateCommand("INSERT INTO ESDCategoryLink (CategoryID,ESDCategoryID,Description) VALUES (@CategoryID,@ESDCategoryID,@Description)");
-                DB.AddParameter("@CategoryID", DbType.Int32, pCategory.CategoryID);
-                DB.AddParameter("@ESDCategoryID", DbType.Int32, pCategory.ESDCategoryID);
-                DB.AddParameter("@Description", DbType.String, pCategory.Description ?? "");
-                return await DB.ExecuteNonQuery() > 0;
+                await SdhQuery.Execute("DELETE FROM ESDCategoryLink WHERE CategoryID = @CategoryID", DB, null, "@CategoryID", pCategory.CategoryID);
+                return await SdhQuery.Execute("INSERT INTO ESDCategoryLink (CategoryID,ESDCategoryID,Description) VALUES (@CategoryID,@ESDCategoryID,@Description)", DB, null,
+                    "@CategoryID", pCategory.CategoryID, "@ESDCategoryID", pCategory.ESDCategoryID, "@Description", pCategory.Description ?? "") > 0;
             }
         }
 

@@ -59,9 +59,7 @@ namespace BelraBex.ESD.Malawi
             int lType;
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand(lSQL);
-                DB.AddParameter("@ID", DbType.Int32, pAccountID > 0 ? pAccountID : pContactID > 0 ? pContactID : pReservationID > 0 ? pReservationID : pPosTabID);
-                object lValue = await DB.ExecuteScalar();
+                object lValue = await SdhQuery.Scalar(lSQL, DB, null, "@ID", pAccountID > 0 ? pAccountID : pContactID > 0 ? pContactID : pReservationID > 0 ? pReservationID : pPosTabID);
                 lType = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
             }
             BuyerInvoiceType lResult = lType > (int)BuyerInvoiceType.Normal ? (BuyerInvoiceType)lType : BuyerInvoiceType.Normal;

@@ -21,9 +21,7 @@ namespace BelraBex.Point_Of_Sale.Controllers
         {
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("SELECT ProductID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID = @TransactionID");
-                DB.AddParameter("@TransactionID", DbType.Int32, pTranID);
-                object lProductID = await DB.ExecuteScalar();
+                object lProductID = await SdhQuery.Scalar("SELECT ProductID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID = @TransactionID", DB, null, "@TransactionID", pTranID);
                 return lProductID == null || lProductID == DBNull.Value ? -1 : Convert.ToInt32(lProductID);
             }
         }
