@@ -18,16 +18,8 @@ namespace BelraBex
         /// </summary>
         public static List<TypeStruct> LoadAllRoomTypes()
         {
-            List<TypeStruct> lTypes = new List<TypeStruct>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT ProductTypeID FROM SdlProductTypes WITH (NOLOCK) WHERE ProductTypeType=" + (int)ProductTypeTypes.Accommodation + " ORDER BY Name,ProductTypeID");
-                using (DbDataReader SQLdta = DB.ExecuteReader(true).GetAwaiter().GetResult())
-                {
-                    while (SQLdta.Read()) lTypes.Add(new TypeStruct { TypeID = DB.SQLGetId(SQLdta, 0).GetAwaiter().GetResult() });
-                }
-            }
-            return lTypes;
+            return SdhQuery.Items("SELECT ProductTypeID FROM SdlProductTypes WITH (NOLOCK) WHERE ProductTypeType=" + (int)ProductTypeTypes.Accommodation + " ORDER BY Name,ProductTypeID",
+                async (DB, SQLdta) => new TypeStruct { TypeID = await DB.SQLGetId(SQLdta, 0) }).GetAwaiter().GetResult();
         }
     }
 }

@@ -19,19 +19,8 @@ namespace BelraBex
         /// </summary>
         public static List<InvoiceSetupDoNotSummarizeModel> RefreshInvoiceSetupDoNotSummarise()
         {
-            List<InvoiceSetupDoNotSummarizeModel> lProducts = new List<InvoiceSetupDoNotSummarizeModel>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT X.ProductID,P.Name FROM SxInvoiceSetupDoNotSummarise X WITH (NOLOCK) LEFT JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID=X.ProductID ORDER BY P.Name,X.ProductID");
-                using (DbDataReader SQLdta = DB.ExecuteReader(true).GetAwaiter().GetResult())
-                {
-                    while (SQLdta.Read())
-                    {
-                        lProducts.Add(new InvoiceSetupDoNotSummarizeModel { ProductID = DB.SQLGetId(SQLdta, 0).GetAwaiter().GetResult(), ProductName = DB.SQLGetString(SQLdta, 1).GetAwaiter().GetResult() });
-                    }
-                }
-            }
-            return lProducts;
+            return SdhQuery.Items("SELECT X.ProductID,P.Name FROM SxInvoiceSetupDoNotSummarise X WITH (NOLOCK) LEFT JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID=X.ProductID ORDER BY P.Name,X.ProductID",
+                async (DB, SQLdta) => new InvoiceSetupDoNotSummarizeModel { ProductID = await DB.SQLGetId(SQLdta, 0), ProductName = await DB.SQLGetString(SQLdta, 1) }).GetAwaiter().GetResult();
         }
     }
 }

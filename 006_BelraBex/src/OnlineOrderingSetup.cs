@@ -38,26 +38,18 @@ namespace BelraBex
         /// <summary>
         /// The saved settings (an ID of 0 when there are none).
         /// </summary>
-        public static async Task<OnlineOrderingSetupModel> LoadOnlineOrderingExistingSettings()
+        public static Task<OnlineOrderingSetupModel> LoadOnlineOrderingExistingSettings()
         {
-            var lSetup = new OnlineOrderingSetupModel { WebsiteURL = "" };
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT TOP 1 OnlineOrderingSetupID,TerminalID,RateNameID,EmployeeUserID,IsActive,WebsiteURL FROM OnlineOrderingSetup WITH (NOLOCK) WHERE OnlineOrderingSetupID > 0 ORDER BY OnlineOrderingSetupID");
-                using (DbDataReader lReader = await DB.ExecuteReader())
+            return SdhQuery.First("SELECT TOP 1 OnlineOrderingSetupID,TerminalID,RateNameID,EmployeeUserID,IsActive,WebsiteURL FROM OnlineOrderingSetup WITH (NOLOCK) WHERE OnlineOrderingSetupID > 0 ORDER BY OnlineOrderingSetupID",
+                async (DB, lReader) => new OnlineOrderingSetupModel
                 {
-                    if (await lReader.ReadAsync())
-                    {
-                        lSetup.OnlineOrderingSetupID = await DB.SQLGetId(lReader, 0);
-                        lSetup.TerminalID = await DB.SQLGetId(lReader, 1);
-                        lSetup.RateNameID = await DB.SQLGetId(lReader, 2);
-                        lSetup.EmployeeUserID = await DB.SQLGetId(lReader, 3);
-                        lSetup.IsActive = await DB.SQLGetBoolean(lReader, 4);
-                        lSetup.WebsiteURL = await DB.SQLGetString(lReader, 5);
-                    }
-                }
-            }
-            return lSetup;
+                    OnlineOrderingSetupID = await DB.SQLGetId(lReader, 0),
+                    TerminalID = await DB.SQLGetId(lReader, 1),
+                    RateNameID = await DB.SQLGetId(lReader, 2),
+                    EmployeeUserID = await DB.SQLGetId(lReader, 3),
+                    IsActive = await DB.SQLGetBoolean(lReader, 4),
+                    WebsiteURL = await DB.SQLGetString(lReader, 5)
+                }, new OnlineOrderingSetupModel { WebsiteURL = "" });
         }
 
         /// <summary>

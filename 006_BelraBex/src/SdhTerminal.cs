@@ -58,21 +58,9 @@ namespace BelraBex
         public static bool TerminalsHasRevenueCentre(ReportAccountingType pAccountingType, int pReconID, ref string pMessage, int pTerminalID)
         {
             string lRunColumn = pAccountingType == ReportAccountingType.MonthEnd ? "MonthEndID" : pAccountingType == ReportAccountingType.AccountingExport ? "Pastel_ExportID" : "SalesReconID";
-            var lMissing = new List<string>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT DISTINCT T.TerminalID FROM SdTransactions T WITH (NOLOCK) LEFT OUTER JOIN SdPOSTerminals PTS WITH (NOLOCK) ON PTS.TerminalNo = T.TerminalID" +
-                    " WHERE T.TerminalID IS NOT NULL AND T." + lRunColumn + " = @ReconID AND (PTS.RevGroup IS NULL OR PTS.RevGroup = '')" + (pTerminalID > 0 ? " AND T.TerminalID = @TerminalID" : ""));
-                DB.AddParameter("@ReconID", DbType.Int32, pReconID);
-                DB.AddParameter("@TerminalID", DbType.Int32, pTerminalID);
-                using (DbDataReader lReader = DB.ExecuteReader().Result)
-                {
-                    while (lReader.Read())
-                    {
-                        lMissing.Add(DB.SQLGetId(lReader, 0).Result.ToString());
-                    }
-                }
-            }
+            List<string> lMissing = SdhQuery.Items("SELECT DISTINCT T.TerminalID FROM SdTransactions T WITH (NOLOCK) LEFT OUTER JOIN SdPOSTerminals PTS WITH (NOLOCK) ON PTS.TerminalNo = T.TerminalID" +
+                " WHERE T.TerminalID IS NOT NULL AND T." + lRunColumn + " = @ReconID AND (PTS.RevGroup IS NULL OR PTS.RevGroup = '')" + (pTerminalID > 0 ? " AND T.TerminalID = @TerminalID" : ""),
+                async (DB, lReader) => (await DB.SQLGetId(lReader, 0)).ToString(), "@ReconID", pReconID, "@TerminalID", pTerminalID).Result;
             if (lMissing.Count > 0)
             {
                 pMessage = "Terminals without a revenue centre: " + string.Join(", ", lMissing);

@@ -20,48 +20,27 @@ namespace BelraBex
         /// </summary>
         public static async Task<SdlAccountModel> Load(int pAccountID, bool pLoadContacts = false)
         {
-            SdlAccountModel lAccount = null;
-            List<int> lContactIDs = new List<int>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT AccountID,AccountTypeID,Name,AccountNumber,ContactID,VATRegNo,Comment,IsActive,Email,BuyerInvoiceType,TelNumberWork,FaxNumberWork FROM " +
-                    SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=@AccountID");
-                DB.AddParameter("@AccountID", DbType.Int32, pAccountID);
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+            SdlAccountModel lAccount = await SdhQuery.First("SELECT AccountID,AccountTypeID,Name,AccountNumber,ContactID,VATRegNo,Comment,IsActive,Email,BuyerInvoiceType,TelNumberWork,FaxNumberWork FROM " +
+                SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=@AccountID", async (DB, SQLdta) => new SdlAccountModel
                 {
-                    if (await SQLdta.ReadAsync())
-                    {
-                        lAccount = new SdlAccountModel
-                        {
-                            AccountID = await DB.SQLGetId(SQLdta, 0),
-                            AccountTypeID = await DB.SQLGetId(SQLdta, 1),
-                            Name = await DB.SQLGetString(SQLdta, 2),
-                            AccountNumber = await DB.SQLGetString(SQLdta, 3),
-                            ContactID = await DB.SQLGetId(SQLdta, 4),
-                            VATRegNo = await DB.SQLGetString(SQLdta, 5),
-                            Comment = await DB.SQLGetString(SQLdta, 6),
-                            IsActive = await DB.SQLGetBoolean(SQLdta, 7),
-                            EmailAddress = await DB.SQLGetString(SQLdta, 8),
-                            BuyerInvoiceType = await DB.SQLGetInt(SQLdta, 9),
-                            TelNo = await DB.SQLGetString(SQLdta, 10),
-                            FaxNo = await DB.SQLGetString(SQLdta, 11)
-                        };
-                    }
-                }
-                if (lAccount != null && pLoadContacts)
-                {
-                    DB.CreateCommand("SELECT ContactID FROM " + SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE AccountID=@AccountID ORDER BY ContactID");
-                    DB.AddParameter("@AccountID", DbType.Int32, pAccountID);
-                    using (DbDataReader SQLdta = await DB.ExecuteReader(true))
-                    {
-                        while (await SQLdta.ReadAsync()) lContactIDs.Add(await DB.SQLGetId(SQLdta, 0));
-                    }
-                }
-            }
+                    AccountID = await DB.SQLGetId(SQLdta, 0),
+                    AccountTypeID = await DB.SQLGetId(SQLdta, 1),
+                    Name = await DB.SQLGetString(SQLdta, 2),
+                    AccountNumber = await DB.SQLGetString(SQLdta, 3),
+                    ContactID = await DB.SQLGetId(SQLdta, 4),
+                    VATRegNo = await DB.SQLGetString(SQLdta, 5),
+                    Comment = await DB.SQLGetString(SQLdta, 6),
+                    IsActive = await DB.SQLGetBoolean(SQLdta, 7),
+                    EmailAddress = await DB.SQLGetString(SQLdta, 8),
+                    BuyerInvoiceType = await DB.SQLGetInt(SQLdta, 9),
+                    TelNo = await DB.SQLGetString(SQLdta, 10),
+                    FaxNo = await DB.SQLGetString(SQLdta, 11)
+                }, null, "@AccountID", pAccountID);
             if (lAccount != null && pLoadContacts)
             {
                 lAccount.Contacts = new List<SdlContactModel>();
-                foreach (int lContactID in lContactIDs) lAccount.Contacts.Add(await SdlContact.Load(lContactID));
+                foreach (int lContactID in await SdhQuery.Items("SELECT ContactID FROM " + SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE AccountID=@AccountID ORDER BY ContactID",
+                    (DB, SQLdta) => DB.SQLGetId(SQLdta, 0), "@AccountID", pAccountID)) lAccount.Contacts.Add(await SdlContact.Load(lContactID));
             }
             return lAccount;
         }

@@ -23,48 +23,36 @@ namespace BelraBex
         /// <summary>
         /// Loads the contact pContactID.
         /// </summary>
-        public static async Task<SdlContactModel> Load(int pContactID)
+        public static Task<SdlContactModel> Load(int pContactID)
         {
-            SdlContactModel lContact = null;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT ContactID,VenueID,EmailAddress,BuyerInvoiceType,FirstName,LastName,CountryID,TelNumberWork,FaxNumberWork,TitleID,TelNumberCell,TelNumberHome,Comment," +
-                    "AddressPostalCntry,AddressPostalProv,AddressPostalCity,AddressPostalAddress,AddressPostalCode,AddressHomeCntry,AddressHomeProv,AddressHomeCity,AddressHomeAddress,AddressHomeCode FROM " +
-                    SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE ContactID=@ContactID");
-                DB.AddParameter("@ContactID", DbType.Int32, pContactID);
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+            return SdhQuery.First("SELECT ContactID,VenueID,EmailAddress,BuyerInvoiceType,FirstName,LastName,CountryID,TelNumberWork,FaxNumberWork,TitleID,TelNumberCell,TelNumberHome,Comment," +
+                "AddressPostalCntry,AddressPostalProv,AddressPostalCity,AddressPostalAddress,AddressPostalCode,AddressHomeCntry,AddressHomeProv,AddressHomeCity,AddressHomeAddress,AddressHomeCode FROM " +
+                SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE ContactID=@ContactID",
+                async (DB, SQLdta) => new SdlContactModel(await DB.SQLGetId(SQLdta, 1))
                 {
-                    if (await SQLdta.ReadAsync())
-                    {
-                        lContact = new SdlContactModel(await DB.SQLGetId(SQLdta, 1))
-                        {
-                            ContactID = await DB.SQLGetId(SQLdta, 0),
-                            EmailAddress = await DB.SQLGetString(SQLdta, 2),
-                            BuyerInvoiceType = await DB.SQLGetInt(SQLdta, 3),
-                            Firstname = await DB.SQLGetString(SQLdta, 4),
-                            Lastname = await DB.SQLGetString(SQLdta, 5),
-                            CountryID = await DB.SQLGetId(SQLdta, 6),
-                            TelNumberWork = await DB.SQLGetString(SQLdta, 7),
-                            FaxNumberWork = await DB.SQLGetString(SQLdta, 8),
-                            TitleID = await DB.SQLGetId(SQLdta, 9),
-                            TelNumberCell = await DB.SQLGetString(SQLdta, 10),
-                            TelNumberHome = await DB.SQLGetString(SQLdta, 11),
-                            Comment = await DB.SQLGetString(SQLdta, 12),
-                            AddressPostalCntry = await DB.SQLGetString(SQLdta, 13),
-                            AddressPostalProv = await DB.SQLGetString(SQLdta, 14),
-                            AddressPostalCity = await DB.SQLGetString(SQLdta, 15),
-                            AddressPostalAddress = await DB.SQLGetString(SQLdta, 16),
-                            AddressPostalCode = await DB.SQLGetString(SQLdta, 17),
-                            AddressHomeCntry = await DB.SQLGetString(SQLdta, 18),
-                            AddressHomeProv = await DB.SQLGetString(SQLdta, 19),
-                            AddressHomeCity = await DB.SQLGetString(SQLdta, 20),
-                            AddressHomeAddress = await DB.SQLGetString(SQLdta, 21),
-                            AddressHomeCode = await DB.SQLGetString(SQLdta, 22)
-                        };
-                    }
-                }
-            }
-            return lContact;
+                    ContactID = await DB.SQLGetId(SQLdta, 0),
+                    EmailAddress = await DB.SQLGetString(SQLdta, 2),
+                    BuyerInvoiceType = await DB.SQLGetInt(SQLdta, 3),
+                    Firstname = await DB.SQLGetString(SQLdta, 4),
+                    Lastname = await DB.SQLGetString(SQLdta, 5),
+                    CountryID = await DB.SQLGetId(SQLdta, 6),
+                    TelNumberWork = await DB.SQLGetString(SQLdta, 7),
+                    FaxNumberWork = await DB.SQLGetString(SQLdta, 8),
+                    TitleID = await DB.SQLGetId(SQLdta, 9),
+                    TelNumberCell = await DB.SQLGetString(SQLdta, 10),
+                    TelNumberHome = await DB.SQLGetString(SQLdta, 11),
+                    Comment = await DB.SQLGetString(SQLdta, 12),
+                    AddressPostalCntry = await DB.SQLGetString(SQLdta, 13),
+                    AddressPostalProv = await DB.SQLGetString(SQLdta, 14),
+                    AddressPostalCity = await DB.SQLGetString(SQLdta, 15),
+                    AddressPostalAddress = await DB.SQLGetString(SQLdta, 16),
+                    AddressPostalCode = await DB.SQLGetString(SQLdta, 17),
+                    AddressHomeCntry = await DB.SQLGetString(SQLdta, 18),
+                    AddressHomeProv = await DB.SQLGetString(SQLdta, 19),
+                    AddressHomeCity = await DB.SQLGetString(SQLdta, 20),
+                    AddressHomeAddress = await DB.SQLGetString(SQLdta, 21),
+                    AddressHomeCode = await DB.SQLGetString(SQLdta, 22)
+                }, null, "@ContactID", pContactID);
         }
 
         /// <summary>
@@ -78,24 +66,18 @@ namespace BelraBex
         /// <summary>
         /// The title, first name and surname of pContactID, each left out when empty or not asked for.
         /// </summary>
-        private static async Task<string> getName(int pContactID, bool pTitle, bool pFirstName, bool pLastName)
+        private static Task<string> getName(int pContactID, bool pTitle, bool pFirstName, bool pLastName)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            return SdhQuery.First("SELECT (SELECT T.Name FROM SdlTitles T WITH (NOLOCK) WHERE T.TitleID=C.TitleID),C.FirstName,C.LastName FROM " +
+                SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=@ContactID", async (DB, SQLdta) =>
             {
-                DB.CreateCommand("SELECT (SELECT T.Name FROM SdlTitles T WITH (NOLOCK) WHERE T.TitleID=C.TitleID),C.FirstName,C.LastName FROM " +
-                    SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=@ContactID");
-                DB.AddParameter("@ContactID", DbType.Int32, pContactID);
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
-                {
-                    if (!await SQLdta.ReadAsync()) return "";
-                    List<string> lParts = new List<string>();
-                    if (pTitle) lParts.Add((await DB.SQLGetString(SQLdta, 0)).Trim());
-                    if (pFirstName) lParts.Add((await DB.SQLGetString(SQLdta, 1)).Trim());
-                    if (pLastName) lParts.Add((await DB.SQLGetString(SQLdta, 2)).Trim());
-                    lParts.RemoveAll(string.IsNullOrEmpty);
-                    return string.Join(" ", lParts);
-                }
-            }
+                List<string> lParts = new List<string>();
+                if (pTitle) lParts.Add((await DB.SQLGetString(SQLdta, 0)).Trim());
+                if (pFirstName) lParts.Add((await DB.SQLGetString(SQLdta, 1)).Trim());
+                if (pLastName) lParts.Add((await DB.SQLGetString(SQLdta, 2)).Trim());
+                lParts.RemoveAll(string.IsNullOrEmpty);
+                return string.Join(" ", lParts);
+            }, "", "@ContactID", pContactID);
         }
 
         /// <summary>

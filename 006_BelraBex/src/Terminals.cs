@@ -17,19 +17,7 @@ namespace BelraBex
         /// </summary>
         public static List<SdhTerminalModel> GetAllTerminals(SQLCommandList pSQLCommandList)
         {
-            var lTerminals = new List<SdhTerminalModel>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT TerminalNo,Description,RevGroup,Printer FROM SdPOSTerminals WITH (NOLOCK) ORDER BY TerminalNo");
-                using (DbDataReader lReader = DB.ExecuteReader().Result)
-                {
-                    while (lReader.Read())
-                    {
-                        lTerminals.Add(SdhTerminal.readTerminal(DB, lReader).Result);
-                    }
-                }
-            }
-            return lTerminals;
+            return SdhQuery.Items("SELECT TerminalNo,Description,RevGroup,Printer FROM SdPOSTerminals WITH (NOLOCK) ORDER BY TerminalNo", SdhTerminal.readTerminal).Result;
         }
     }
 }

@@ -14,22 +14,13 @@ namespace BelraBex.Point_Of_Sale.Controllers
     {
         public static List<SdlUserModel> LoadAll(bool pIncludeInactive)
         {
-            var lUsers = new List<SdlUserModel>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            return SdhQuery.Items("SELECT UserID,FirstName,LastName,Username FROM SdUsers WITH (NOLOCK)" +
+                (pIncludeInactive ? "" : " WHERE ISNULL(IsActive," + DatabaseHandler.SQLBoolean(true) + ") = " + DatabaseHandler.SQLBoolean(true)) + " ORDER BY FirstName,LastName", async (DB, lReader) =>
             {
-                DB.CreateCommand("SELECT UserID,FirstName,LastName,Username FROM SdUsers WITH (NOLOCK)" +
-                    (pIncludeInactive ? "" : " WHERE ISNULL(IsActive," + DatabaseHandler.SQLBoolean(true) + ") = " + DatabaseHandler.SQLBoolean(true)) + " ORDER BY FirstName,LastName");
-                using (DbDataReader lReader = DB.ExecuteReader().Result)
-                {
-                    while (lReader.Read())
-                    {
-                        string lFirst = DB.SQLGetString(lReader, 1).Result;
-                        string lLast = DB.SQLGetString(lReader, 2).Result;
-                        lUsers.Add(new SdlUserModel { UserID = DB.SQLGetId(lReader, 0).Result, Firstname = lFirst, Lastname = lLast, FullName = (lFirst + " " + lLast).Trim(), Name = DB.SQLGetString(lReader, 3).Result });
-                    }
-                }
-            }
-            return lUsers;
+                string lFirst = await DB.SQLGetString(lReader, 1);
+                string lLast = await DB.SQLGetString(lReader, 2);
+                return new SdlUserModel { UserID = await DB.SQLGetId(lReader, 0), Firstname = lFirst, Lastname = lLast, FullName = (lFirst + " " + lLast).Trim(), Name = await DB.SQLGetString(lReader, 3) };
+            }).Result;
         }
     }
 }
