@@ -17,7 +17,8 @@ namespace BelraBex
         public static async Task<bool> AnyOutstandingCashups(DateTime pDate, int pUserID = -1)
         {
             // A payment taken by the end of pDate and not yet in a cash-up is outstanding.
-            return Convert.ToInt32(await SdhQuery.Scalar("SELECT CASE WHEN EXISTS (SELECT 1 FROM SdTransactions WITH (NOLOCK) WHERE CashUpNumber IS NULL AND PaymentTypeID > 0 AND Cancel_TransactionID IS NULL AND DateCreated < @Date AND (@UserID = -1 OR UserID = @UserID)) THEN 1 ELSE 0 END", "@Date", pDate.Date.AddDays(1), "@UserID", pUserID)) == 1;
+            return Convert.ToInt32(await SdhQuery.Scalar("SELECT CASE WHEN EXISTS (SELECT 1 FROM SdTransactions WITH (NOLOCK) WHERE CashUpNumber IS NULL AND PaymentTypeID > 0 AND Cancel_TransactionID IS NULL AND DateCreated < @Date AND (@UserID = -1 OR UserID = @UserID)) THEN 1 ELSE 0 END",
+                "@Date", pDate.Date.AddDays(1), "@UserID", pUserID)) == 1;
         }
     }
 }

@@ -30,7 +30,7 @@ namespace BelraBex
         /// </summary>
         public static Task<bool> Exists(string pTable, string pWhere, IDatabase pDB, DbTransaction pDBTran = null)
         {
-            return Exists(pTable, pWhere, pDB, pDBTran, null);
+            return exists(pTable, pWhere, pDB, pDBTran);
         }
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace BelraBex
         /// </summary>
         public static Task<bool> Exists(string pTable, DateTime pDate, string pWhere, string pDateParam = "@Date")
         {
-            return Exists(pTable, pWhere, null, null, lDB => lDB.AddParameter(pDateParam, DbType.DateTime, pDate));
+            return exists(pTable, pWhere, null, null, pDateParam, pDate);
         }
 
         /// <summary>
@@ -47,17 +47,13 @@ namespace BelraBex
         /// </summary>
         public static Task<bool> Exists(string pTable, DateTime pStart, DateTime pEnd, string pWhere, string pStartParam, string pEndParam)
         {
-            return Exists(pTable, pWhere, null, null, lDB =>
-            {
-                lDB.AddParameter(pStartParam, DbType.DateTime, pStart);
-                lDB.AddParameter(pEndParam, DbType.DateTime, pEnd);
-            });
+            return exists(pTable, pWhere, null, null, pStartParam, pStart, pEndParam, pEnd);
         }
 
-        private static async Task<bool> Exists(string pTable, string pWhere, IDatabase pDB, DbTransaction pDBTran, Action<IDatabase> pParameters)
+        private static async Task<bool> exists(string pTable, string pWhere, IDatabase pDB, DbTransaction pDBTran, params object[] pParams)
         {
             string lSQL = "SELECT CASE WHEN EXISTS (SELECT 1 FROM " + pTable + " WITH (NOLOCK) " + pWhere + ") THEN 1 ELSE 0 END";
-            return Convert.ToInt32(await Scalar(lSQL, pDB, pDBTran, pParameters)) == 1;
+            return Convert.ToInt32(await SdhQuery.Scalar(lSQL, pDB, pDBTran, pParams)) == 1;
         }
 
         /// <summary>
@@ -65,7 +61,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<int> CountRows(string pTable, string pWhere)
         {
-            return Convert.ToInt32(await Scalar("SELECT COUNT(*) FROM " + pTable + " WITH (NOLOCK) " + pWhere, null, null, null));
+            return Convert.ToInt32(await SdhQuery.Scalar("SELECT COUNT(*) FROM " + pTable + " WITH (NOLOCK) " + pWhere));
         }
 
         /// <summary>
@@ -73,7 +69,7 @@ namespace BelraBex
         /// </summary>
         public static string DatabaseServerName()
         {
-            return Convert.ToString(Scalar("SELECT @@SERVERNAME", null, null, null).Result);
+            return Convert.ToString(SdhQuery.Scalar("SELECT @@SERVERNAME").Result);
         }
 
         /// <summary>
@@ -81,25 +77,7 @@ namespace BelraBex
         /// </summary>
         public static string DatabaseName()
         {
-            return Convert.ToString(Scalar("SELECT DB_NAME()", null, null, null).Result);
-        }
-
-        private static async Task<object> Scalar(string pSQL, IDatabase pDB, DbTransaction pDBTran, Action<IDatabase> pParameters)
-        {
-            IDatabase lDB = pDB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                lDB.CreateCommand(pSQL, pDBTran);
-                pParameters?.Invoke(lDB);
-                return await lDB.ExecuteScalar();
-            }
-            finally
-            {
-                if (pDB == null)
-                {
-                    lDB.Dispose();
-                }
-            }
+            return Convert.ToString(SdhQuery.Scalar("SELECT DB_NAME()").Result);
         }
 
         #endregion
@@ -220,11 +198,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<int> CountRows(string pTable, DateTime pDate1, DateTime pDate2, string pWhere, string pDate1Name, string pDate2Name)
         {
-            return Convert.ToInt32(await Scalar("SELECT COUNT(*) FROM " + pTable + " WITH (NOLOCK) " + pWhere, null, null, lDB =>
-            {
-                lDB.AddParameter(pDate1Name, DbType.DateTime, pDate1);
-                lDB.AddParameter(pDate2Name, DbType.DateTime, pDate2);
-            }));
+            return Convert.ToInt32(await SdhQuery.Scalar("SELECT COUNT(*) FROM " + pTable + " WITH (NOLOCK) " + pWhere, pDate1Name, pDate1, pDate2Name, pDate2));
         }
 
         /// <summary>

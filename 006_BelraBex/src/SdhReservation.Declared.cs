@@ -262,7 +262,8 @@ namespace BelraBex
         /// </summary>
         private static async Task SaveDepositValues(ReservationDepositValues pValues)
         {
-            await SdhQuery.Execute("UPDATE SdReservations SET DepositDate=@DepositDate,DepositPercentage=@Perc,DepositAmount=@Amount,CustomDeposit=@Custom,DepositDateType=@DateType,DepositNoDays=@NoDays WHERE ReservationID=@ResID", "@DepositDate", pValues.DepositDate, "@Perc", (double)pValues.DepositPercentage, "@Amount", pValues.DepositAmount, "@Custom", pValues.CustomDeposit, "@DateType", pValues.DepositDateType, "@NoDays", pValues.DepositNoDays, "@ResID", pValues.ReservationID);
+            await SdhQuery.Execute("UPDATE SdReservations SET DepositDate=@DepositDate,DepositPercentage=@Perc,DepositAmount=@Amount,CustomDeposit=@Custom,DepositDateType=@DateType,DepositNoDays=@NoDays WHERE ReservationID=@ResID",
+                "@DepositDate", pValues.DepositDate, "@Perc", (double)pValues.DepositPercentage, "@Amount", pValues.DepositAmount, "@Custom", pValues.CustomDeposit, "@DateType", pValues.DepositDateType, "@NoDays", pValues.DepositNoDays, "@ResID", pValues.ReservationID);
         }
 
         /// <summary>

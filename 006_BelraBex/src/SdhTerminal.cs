@@ -31,7 +31,8 @@ namespace BelraBex
         /// </summary>
         public static bool IsCategoryAndStorageLinkedToTerminal(int pProductTypeID, int pStorageAreaID)
         {
-            return Convert.ToInt32(SdhQuery.Scalar("SELECT COUNT(*) FROM SxCategoryStorageArea WITH (NOLOCK) WHERE CategoryID = @CategoryID AND StorageAreaID = @StorageAreaID", "@CategoryID", pProductTypeID, "@StorageAreaID", pStorageAreaID).Result) > 0;
+            return Convert.ToInt32(SdhQuery.Scalar("SELECT COUNT(*) FROM SxCategoryStorageArea WITH (NOLOCK) WHERE CategoryID = @CategoryID AND StorageAreaID = @StorageAreaID",
+                "@CategoryID", pProductTypeID, "@StorageAreaID", pStorageAreaID).Result) > 0;
         }
 
         /// <summary>

@@ -314,7 +314,8 @@ namespace BelraBex
         /// </summary>
         public static async Task<SdhTransactionModel> UpdateAccountID(SdhTransactionModel pTran, int pAccountID, int pActiveUserID)
         {
-            await SdhQuery.Execute("UPDATE SdTransactions SET AccountID=@AccountID,Original_AccountID=ISNULL(Original_AccountID,AccountID),DateChanged=@Date,Change_UserID=@UserID WHERE TransactionID=@ID OR LevySource_TransactionID=@ID", "@AccountID", SdhTransaction.dbID(pAccountID), "@Date", Methods.GetCurrentDate(), "@UserID", SdhTransaction.dbID(pActiveUserID), "@ID", pTran.TransactionID);
+            await SdhQuery.Execute("UPDATE SdTransactions SET AccountID=@AccountID,Original_AccountID=ISNULL(Original_AccountID,AccountID),DateChanged=@Date,Change_UserID=@UserID WHERE TransactionID=@ID OR LevySource_TransactionID=@ID",
+                "@AccountID", SdhTransaction.dbID(pAccountID), "@Date", Methods.GetCurrentDate(), "@UserID", SdhTransaction.dbID(pActiveUserID), "@ID", pTran.TransactionID);
             if (pTran.ReservationID > 0) await UpdateBalances(pTran.ReservationID);
             return await Load(pTran.TransactionID);
         }
@@ -533,7 +534,8 @@ namespace BelraBex
         {
             // The commission that a channel charged on a reservation stays with the charges when
             // they move to the group's folio; one the venue raised itself does not.
-            return DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT ChannelID FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID", "@ResID", pTran.OriginalReservationID > 0 ? pTran.OriginalReservationID : pTran.ReservationID)) > 0;
+            return DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT ChannelID FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID",
+                "@ResID", pTran.OriginalReservationID > 0 ? pTran.OriginalReservationID : pTran.ReservationID)) > 0;
         }
 
         /// <summary>

@@ -17,7 +17,8 @@ namespace BelraBex
         /// </summary>
         public static async Task AddSurvey(Survey pSurvey)
         {
-            await SdhQuery.Execute("INSERT INTO SdContactSurveys (VenueID,ContactID,ReservationID,Link,CompletedDate,Result1,Result2,Result3,Source) VALUES (@VenueID,@ContactID,@ReservationID,@Link,@CompletedDate,@Result1,@Result2,@Result3,@Source)", "@VenueID", pSurvey.VenueID, "@ContactID", pSurvey.ContactID, "@ReservationID", pSurvey.ReservationID, "@Link", (object)pSurvey.Link ?? DBNull.Value, "@CompletedDate", pSurvey.CompletedDate, "@Result1", pSurvey.Result1, "@Result2", pSurvey.Result2, "@Result3", pSurvey.Result3, "@Source", (object)pSurvey.Source ?? DBNull.Value);
+            await SdhQuery.Execute("INSERT INTO SdContactSurveys (VenueID,ContactID,ReservationID,Link,CompletedDate,Result1,Result2,Result3,Source) VALUES (@VenueID,@ContactID,@ReservationID,@Link,@CompletedDate,@Result1,@Result2,@Result3,@Source)",
+                "@VenueID", pSurvey.VenueID, "@ContactID", pSurvey.ContactID, "@ReservationID", pSurvey.ReservationID, "@Link", (object)pSurvey.Link ?? DBNull.Value, "@CompletedDate", pSurvey.CompletedDate, "@Result1", pSurvey.Result1, "@Result2", pSurvey.Result2, "@Result3", pSurvey.Result3, "@Source", (object)pSurvey.Source ?? DBNull.Value);
         }
 
         /// <summary>

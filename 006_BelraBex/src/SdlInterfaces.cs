@@ -19,7 +19,8 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> SetDayEndResetBalBusy(bool pBusy, int pActiveUserID)
         {
-            return await SdhQuery.Execute("IF NOT EXISTS (SELECT 1 FROM SdlInterfaces) BEGIN INSERT INTO SdlInterfaces (DayEndResetBalBusy) VALUES (0) END; UPDATE SdlInterfaces SET DayEndResetBalBusy = @Busy, DayEndResetBalUserID = @UserID", "@Busy", pBusy, "@UserID", pActiveUserID) > 0;
+            return await SdhQuery.Execute("IF NOT EXISTS (SELECT 1 FROM SdlInterfaces) BEGIN INSERT INTO SdlInterfaces (DayEndResetBalBusy) VALUES (0) END; UPDATE SdlInterfaces SET DayEndResetBalBusy = @Busy, DayEndResetBalUserID = @UserID",
+                "@Busy", pBusy, "@UserID", pActiveUserID) > 0;
         }
 
         /// <summary>

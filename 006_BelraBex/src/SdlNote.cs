@@ -18,7 +18,8 @@ namespace BelraBex
         public static async Task<SdlNoteModel> Save(SdlNoteModel pNote, int pActiveUserID)
         {
             pNote.UserCreatedID = pActiveUserID;
-            pNote.Saved = await SdhQuery.Execute("INSERT INTO SdNotes (Description,UserCreatedID,IsReminded,UserID,DueDate,EmployeeGroupID,DateCreated) VALUES (@Description,@UserCreatedID,@IsReminded,@UserID,@DueDate,@EmployeeGroupID,@DateCreated)", "@Description", pNote.Description, "@UserCreatedID", pNote.UserCreatedID, "@IsReminded", pNote.IsReminded, "@UserID", pNote.UserID, "@DueDate", pNote.DueDate, "@EmployeeGroupID", pNote.EmployeeGroupID, "@DateCreated", Infrastructure.Common.Utilities.Methods.GetCurrentDateTime()) > 0;
+            pNote.Saved = await SdhQuery.Execute("INSERT INTO SdNotes (Description,UserCreatedID,IsReminded,UserID,DueDate,EmployeeGroupID,DateCreated) VALUES (@Description,@UserCreatedID,@IsReminded,@UserID,@DueDate,@EmployeeGroupID,@DateCreated)",
+                "@Description", pNote.Description, "@UserCreatedID", pNote.UserCreatedID, "@IsReminded", pNote.IsReminded, "@UserID", pNote.UserID, "@DueDate", pNote.DueDate, "@EmployeeGroupID", pNote.EmployeeGroupID, "@DateCreated", Infrastructure.Common.Utilities.Methods.GetCurrentDateTime()) > 0;
             return pNote;
         }
     }

@@ -19,7 +19,8 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> LogOut(int pCurrentUserID, ShAppTypes pAppType)
         {
-            return await SdhQuery.Execute("UPDATE SdUserLogins SET DateLogout = @DateLogout WHERE UserID = @UserID AND AppType = @AppType AND DateLogout IS NULL", "@DateLogout", Methods.GetCurrentDateTime(), "@UserID", pCurrentUserID, "@AppType", (int)pAppType) > 0;
+            return await SdhQuery.Execute("UPDATE SdUserLogins SET DateLogout = @DateLogout WHERE UserID = @UserID AND AppType = @AppType AND DateLogout IS NULL",
+                "@DateLogout", Methods.GetCurrentDateTime(), "@UserID", pCurrentUserID, "@AppType", (int)pAppType) > 0;
         }
     }
 }

@@ -21,7 +21,8 @@ namespace BelraBex.Point_Of_Sale.Printing.Formatted
         /// </summary>
         public static async Task LogDocketPrint(int pPosTabID, string pTableName, decimal pBalanceDue, int pActiveUserID, int pSupervisorID)
         {
-            await SdhQuery.Execute("INSERT INTO SdPosTabDocketPrints (PosTabID,TableName,BalanceDue,UserID,SupervisorID,DatePrinted) VALUES (@PosTabID,@TableName,@BalanceDue,@UserID,@SupervisorID,@DatePrinted)", "@PosTabID", pPosTabID, "@TableName", pTableName ?? "", "@BalanceDue", pBalanceDue, "@UserID", pActiveUserID > 0 ? (object)pActiveUserID : DBNull.Value, "@SupervisorID", pSupervisorID > 0 ? (object)pSupervisorID : DBNull.Value, "@DatePrinted", Methods.GetCurrentDate());
+            await SdhQuery.Execute("INSERT INTO SdPosTabDocketPrints (PosTabID,TableName,BalanceDue,UserID,SupervisorID,DatePrinted) VALUES (@PosTabID,@TableName,@BalanceDue,@UserID,@SupervisorID,@DatePrinted)",
+                "@PosTabID", pPosTabID, "@TableName", pTableName ?? "", "@BalanceDue", pBalanceDue, "@UserID", pActiveUserID > 0 ? (object)pActiveUserID : DBNull.Value, "@SupervisorID", pSupervisorID > 0 ? (object)pSupervisorID : DBNull.Value, "@DatePrinted", Methods.GetCurrentDate());
         }
 
         /// <summary>
