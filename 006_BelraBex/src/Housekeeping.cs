@@ -15,13 +15,8 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<Location>> GetLocations()
         {
-            List<Location> locations = new List<Location>();
             System.Data.DataTable rows = SdlCache.GetDataTable(await SdlCache.GetDataSet("SELECT LocationID,Name FROM SdlHousekeepingLocations WITH (NOLOCK) ORDER BY Name", "", null));
-            foreach (System.Data.DataRow row in rows.Rows)
-            {
-                locations.Add(new Location { LocationID = DBUtils.SQLObjectGetId(row[0]), Name = Convert.ToString(row[1]) });
-            }
-            return locations;
+            return SdhQuery.Items(rows, row => new Location { LocationID = DBUtils.SQLObjectGetId(row[0]), Name = Convert.ToString(row[1]) });
         }
     }
 }

@@ -121,12 +121,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<int>> GetRecipeProductIDs(int pProductID, DateTime pDate)
         {
-            List<int> lIDs = new List<int>();
-            foreach (DataRow lRow in (await SdhQuery.Rows("SELECT R.ProductID FROM SdlRecipeProductsQty R WITH (NOLOCK) WHERE R.RecipeID=@RecipeID AND " + OnDate + " ORDER BY R.ProductID", "@RecipeID", pProductID, "@Date", pDate)).Rows)
-            {
-                lIDs.Add(DBUtils.SQLObjectGetId(lRow[0]));
-            }
-            return lIDs;
+            return SdhQuery.Items(await SdhQuery.Rows("SELECT R.ProductID FROM SdlRecipeProductsQty R WITH (NOLOCK) WHERE R.RecipeID=@RecipeID AND " + OnDate + " ORDER BY R.ProductID", "@RecipeID", pProductID, "@Date", pDate), lRow => DBUtils.SQLObjectGetId(lRow[0]));
         }
 
         /// <summary>

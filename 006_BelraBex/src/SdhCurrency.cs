@@ -23,13 +23,8 @@ namespace BelraBex
         /// </summary>
         public static List<SdhCurrencyModel> LoadAll()
         {
-            List<SdhCurrencyModel> currencies = new List<SdhCurrencyModel>();
             System.Data.DataTable rows = SdlCache.GetDataTable(SdlCache.GetDataSet("SELECT CurrencyID,CurrencyNumber,Symbol FROM SdlCurrencies WITH (NOLOCK) ORDER BY CurrencyID", "", null).Result);
-            foreach (System.Data.DataRow row in rows.Rows)
-            {
-                currencies.Add(new SdhCurrencyModel { CurrencyID = DBUtils.SQLObjectGetId(row[0]), CurrencyNumber = DBUtils.SQLObjectGetId(row[1]), Symbol = Convert.ToString(row[2]) });
-            }
-            return currencies;
+            return SdhQuery.Items(rows, row => new SdhCurrencyModel { CurrencyID = DBUtils.SQLObjectGetId(row[0]), CurrencyNumber = DBUtils.SQLObjectGetId(row[1]), Symbol = Convert.ToString(row[2]) });
         }
     }
 }

@@ -472,41 +472,36 @@ namespace BelraBex
         /// </summary>
         internal static async Task<List<SdhProductModel>> LoadProducts(string pWhere, IDatabase pDB, DbTransaction pDBTran, params object[] pParams)
         {
-            List<SdhProductModel> lProducts = new List<SdhProductModel>();
-            foreach (DataRow lRow in (await SdhQuery.Rows("SELECT " + ProductColumns + " FROM SdlProducts P WITH (NOLOCK) " + pWhere + " ORDER BY P.Name", pDB, pDBTran, pParams)).Rows)
+            return SdhQuery.Items(await SdhQuery.Rows("SELECT " + ProductColumns + " FROM SdlProducts P WITH (NOLOCK) " + pWhere + " ORDER BY P.Name", pDB, pDBTran, pParams), lRow => new SdhProductModel
             {
-                lProducts.Add(new SdhProductModel
-                {
-                    ProductID = DBUtils.SQLObjectGetId(lRow[0]),
-                    Name = DBUtils.SQLObjectGetString(lRow[1]),
-                    Description = DBUtils.SQLObjectGetString(lRow[2]),
-                    ProductTypeID = DBUtils.SQLObjectGetId(lRow[3]),
-                    SubCategoryID = DBUtils.SQLObjectGetId(lRow[4]),
-                    Price = DBUtils.SQLObjectGetDecimal(lRow[5]),
-                    CostPrice = DBUtils.SQLObjectGetDecimal(lRow[6]),
-                    IsActive = DBUtils.SQLGetObjectBoolean(lRow[7]),
-                    IsRecipe = DBUtils.SQLGetObjectBoolean(lRow[8]),
-                    IsStockItem = DBUtils.SQLGetObjectBoolean(lRow[9]),
-                    IsBulkProduct = DBUtils.SQLGetObjectBoolean(lRow[10]),
-                    IsTaxable = DBUtils.SQLGetObjectBoolean(lRow[11]),
-                    IsSmallProduct = DBUtils.SQLGetObjectBoolean(lRow[12]),
-                    MasterProductID = DBUtils.SQLObjectGetId(lRow[13]),
-                    SmallUnitsProductID = DBUtils.SQLObjectGetId(lRow[14]),
-                    MeasurementTypeID = DBUtils.SQLGetObjectZeroId(lRow[15]),
-                    SalesQuantity = DBUtils.SQLObjectGetDecimal(lRow[16]),
-                    MealCategoryID = DBUtils.SQLObjectGetId(lRow[17]),
-                    ReOrderLevel = DBUtils.SQLObjectGetDecimal(lRow[18]),
-                    CategoryID2 = DBUtils.SQLObjectGetId(lRow[19]),
-                    CategoryID3 = DBUtils.SQLObjectGetId(lRow[20]),
-                    CategoryID4 = DBUtils.SQLObjectGetId(lRow[21]),
-                    CategoryID5 = DBUtils.SQLObjectGetId(lRow[22]),
-                    IsHidden = DBUtils.SQLGetObjectBoolean(lRow[23]),
-                    DisplaySequence = DBUtils.SQLGetObjectZeroId(lRow[24]),
-                    BarCode = DBUtils.SQLObjectGetString(lRow[25]),
-                    ProfitMargin = DBUtils.SQLObjectGetDecimal(lRow[26])
-                });
-            }
-            return lProducts;
+                ProductID = DBUtils.SQLObjectGetId(lRow[0]),
+                Name = DBUtils.SQLObjectGetString(lRow[1]),
+                Description = DBUtils.SQLObjectGetString(lRow[2]),
+                ProductTypeID = DBUtils.SQLObjectGetId(lRow[3]),
+                SubCategoryID = DBUtils.SQLObjectGetId(lRow[4]),
+                Price = DBUtils.SQLObjectGetDecimal(lRow[5]),
+                CostPrice = DBUtils.SQLObjectGetDecimal(lRow[6]),
+                IsActive = DBUtils.SQLGetObjectBoolean(lRow[7]),
+                IsRecipe = DBUtils.SQLGetObjectBoolean(lRow[8]),
+                IsStockItem = DBUtils.SQLGetObjectBoolean(lRow[9]),
+                IsBulkProduct = DBUtils.SQLGetObjectBoolean(lRow[10]),
+                IsTaxable = DBUtils.SQLGetObjectBoolean(lRow[11]),
+                IsSmallProduct = DBUtils.SQLGetObjectBoolean(lRow[12]),
+                MasterProductID = DBUtils.SQLObjectGetId(lRow[13]),
+                SmallUnitsProductID = DBUtils.SQLObjectGetId(lRow[14]),
+                MeasurementTypeID = DBUtils.SQLGetObjectZeroId(lRow[15]),
+                SalesQuantity = DBUtils.SQLObjectGetDecimal(lRow[16]),
+                MealCategoryID = DBUtils.SQLObjectGetId(lRow[17]),
+                ReOrderLevel = DBUtils.SQLObjectGetDecimal(lRow[18]),
+                CategoryID2 = DBUtils.SQLObjectGetId(lRow[19]),
+                CategoryID3 = DBUtils.SQLObjectGetId(lRow[20]),
+                CategoryID4 = DBUtils.SQLObjectGetId(lRow[21]),
+                CategoryID5 = DBUtils.SQLObjectGetId(lRow[22]),
+                IsHidden = DBUtils.SQLGetObjectBoolean(lRow[23]),
+                DisplaySequence = DBUtils.SQLGetObjectZeroId(lRow[24]),
+                BarCode = DBUtils.SQLObjectGetString(lRow[25]),
+                ProfitMargin = DBUtils.SQLObjectGetDecimal(lRow[26])
+            });
         }
 
         /// <summary>

@@ -74,6 +74,19 @@ namespace BelraBex
         }
 
         /// <summary>
+        /// The rows of pTable, each made into an item by pItem.
+        /// </summary>
+        public static List<T> Items<T>(DataTable pTable, Func<DataRow, T> pItem)
+        {
+            List<T> lItems = new List<T>();
+            foreach (DataRow lRow in pTable.Rows)
+            {
+                lItems.Add(pItem(lRow));
+            }
+            return lItems;
+        }
+
+        /// <summary>
         /// The first row that pSQL selects, read by pItem; pNone when it selects none.
         /// </summary>
         public static async Task<T> First<T>(string pSQL, Func<IDatabase, DbDataReader, Task<T>> pItem, T pNone, params object[] pParams)

@@ -148,22 +148,17 @@ namespace BelraBex
 
         private static List<TaxInfo> ToTaxInfos(System.Data.DataTable pRows)
         {
-            List<TaxInfo> lTaxes = new List<TaxInfo>();
-            foreach (System.Data.DataRow lRow in pRows.Rows)
+            return SdhQuery.Items(pRows, lRow => new TaxInfo
             {
-                lTaxes.Add(new TaxInfo
-                {
-                    mTaxID = DBUtils.SQLObjectGetId(lRow[0]),
-                    mName = DBUtils.SQLObjectGetString(lRow[1]),
-                    mPercentage = (double)DBUtils.SQLObjectGetDecimal(lRow[2]),
-                    mIsActive = DBUtils.SQLGetObjectBoolean(lRow[3]),
-                    mRuleActive = DBUtils.SQLGetObjectBoolean(lRow[4]),
-                    mRulePercentage = (double)DBUtils.SQLObjectGetDecimal(lRow[5]),
-                    mRuleRefNumber = DBUtils.SQLGetObjectZeroId(lRow[6]),
-                    mESDTaxCategoryCode = DBUtils.SQLObjectGetString(lRow[7])
-                });
-            }
-            return lTaxes;
+                mTaxID = DBUtils.SQLObjectGetId(lRow[0]),
+                mName = DBUtils.SQLObjectGetString(lRow[1]),
+                mPercentage = (double)DBUtils.SQLObjectGetDecimal(lRow[2]),
+                mIsActive = DBUtils.SQLGetObjectBoolean(lRow[3]),
+                mRuleActive = DBUtils.SQLGetObjectBoolean(lRow[4]),
+                mRulePercentage = (double)DBUtils.SQLObjectGetDecimal(lRow[5]),
+                mRuleRefNumber = DBUtils.SQLGetObjectZeroId(lRow[6]),
+                mESDTaxCategoryCode = DBUtils.SQLObjectGetString(lRow[7])
+            });
         }
     }
 }

@@ -210,12 +210,7 @@ namespace BelraBex
         /// </summary>
         private static List<T> LoadList<T>(string pSQL, Func<System.Data.DataRow, T> pItem)
         {
-            List<T> lList = new List<T>();
-            foreach (System.Data.DataRow lRow in SdhQuery.Rows(pSQL).GetAwaiter().GetResult().Rows)
-            {
-                lList.Add(pItem(lRow));
-            }
-            return lList;
+            return SdhQuery.Items(SdhQuery.Rows(pSQL).GetAwaiter().GetResult(), pItem);
         }
         /// <summary>
         /// The venue's foreign currencies, loaded on first use.

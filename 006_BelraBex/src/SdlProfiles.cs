@@ -15,14 +15,9 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<ProfileInstance>> LoadInstances(int pClassID)
         {
-            List<ProfileInstance> instances = new List<ProfileInstance>();
             System.Data.DataTable rows = SdlCache.GetDataTable(await SdlCache.GetDataSet("SELECT ProfileInstanceID FROM " + SdlCache.GetSharedTableName("SdlProfileInstances") + " WITH (NOLOCK) WHERE ProfileClassID = @ProfileClassID ORDER BY ProfileInstanceID", "",
                 new List<Infrastructure.Common.Structs.DBParam> { new Infrastructure.Common.Structs.DBParam { Name = "@ProfileClassID", DBType = System.Data.DbType.Int32, Value = pClassID } }));
-            foreach (System.Data.DataRow row in rows.Rows)
-            {
-                instances.Add(new ProfileInstance { ID = DBUtils.SQLObjectGetId(row[0]) });
-            }
-            return instances;
+            return SdhQuery.Items(rows, row => new ProfileInstance { ID = DBUtils.SQLObjectGetId(row[0]) });
         }
     }
 }

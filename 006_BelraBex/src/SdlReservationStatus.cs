@@ -27,20 +27,15 @@ namespace BelraBex
         /// </summary>
         public static List<SdlReservationStatusModel> LoadAll()
         {
-            List<SdlReservationStatusModel> statuses = new List<SdlReservationStatusModel>();
             System.Data.DataTable rows = SdlCache.GetDataTable(SdlCache.GetDataSet("SELECT ReservationStatusID,Description,IsActive,FontColor,FillColor FROM SdlReservationStatuses WITH (NOLOCK) ORDER BY ReservationStatusID", "", null).Result);
-            foreach (System.Data.DataRow row in rows.Rows)
+            return SdhQuery.Items(rows, row => new SdlReservationStatusModel
             {
-                statuses.Add(new SdlReservationStatusModel
-                {
-                    ReservationStatusID = DBUtils.SQLObjectGetId(row[0]),
-                    Description = Convert.ToString(row[1]),
-                    IsActive = row[2] == DBNull.Value || Convert.ToBoolean(row[2]),
-                    FontColor = System.Drawing.Color.FromArgb(row[3] == DBNull.Value ? System.Drawing.Color.Black.ToArgb() : Convert.ToInt32(row[3])),
-                    FillColor = System.Drawing.Color.FromArgb(row[4] == DBNull.Value ? System.Drawing.Color.White.ToArgb() : Convert.ToInt32(row[4]))
-                });
-            }
-            return statuses;
+                ReservationStatusID = DBUtils.SQLObjectGetId(row[0]),
+                Description = Convert.ToString(row[1]),
+                IsActive = row[2] == DBNull.Value || Convert.ToBoolean(row[2]),
+                FontColor = System.Drawing.Color.FromArgb(row[3] == DBNull.Value ? System.Drawing.Color.Black.ToArgb() : Convert.ToInt32(row[3])),
+                FillColor = System.Drawing.Color.FromArgb(row[4] == DBNull.Value ? System.Drawing.Color.White.ToArgb() : Convert.ToInt32(row[4]))
+            });
         }
     }
 }
