@@ -90,26 +90,12 @@ namespace BelraBex
                 // The ID comes from the invoices' sequence on the caller's connection and transaction.
                 pInvoice.InvoiceID = SdhTransaction.nextID("SdInvoices", pDB, pTransaction).GetAwaiter().GetResult();
                 DateTime lNow = Methods.GetCurrentDate();
-                pDB.CreateCommand("INSERT INTO SdInvoices (InvoiceID,VenueID,ReservationID,AccountID,ContactID,Comments,IssueDate,DateCreated,UserID,IsCancelled) VALUES (@InvoiceID,@VenueID,@ResID,@AccountID,@ContactID,@Comments,@IssueDate,@Now,@UserID," + DatabaseHandler.SQLBoolean(false) + ")", pTransaction);
-                pDB.AddParameter("@InvoiceID", DbType.Int32, pInvoice.InvoiceID);
-                pDB.AddParameter("@VenueID", DbType.Int32, SdhTransaction.dbID(pInvoice.VenueID));
-                pDB.AddParameter("@ResID", DbType.Int32, SdhTransaction.dbID(pInvoice.ReservationID));
-                pDB.AddParameter("@AccountID", DbType.Int32, SdhTransaction.dbID(pInvoice.AccountID));
-                pDB.AddParameter("@ContactID", DbType.Int32, SdhTransaction.dbID(pInvoice.ContactID));
-                pDB.AddParameter("@Comments", DbType.String, (object)pInvoice.Comments ?? DBNull.Value);
-                pDB.AddParameter("@IssueDate", DbType.DateTime, pPrevReserDate > new DateTime(1900, 1, 1) ? pPrevReserDate : lNow);
-                pDB.AddParameter("@Now", DbType.DateTime, lNow);
-                pDB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pUserID));
-                pDB.ExecuteNonQuery().GetAwaiter().GetResult();
+                SdhQuery.Execute("INSERT INTO SdInvoices (InvoiceID,VenueID,ReservationID,AccountID,ContactID,Comments,IssueDate,DateCreated,UserID,IsCancelled) VALUES (@InvoiceID,@VenueID,@ResID,@AccountID,@ContactID,@Comments,@IssueDate,@Now,@UserID," + DatabaseHandler.SQLBoolean(false) + ")", pDB, pTransaction,
+                    "@InvoiceID", pInvoice.InvoiceID, "@VenueID", SdhTransaction.dbID(pInvoice.VenueID), "@ResID", SdhTransaction.dbID(pInvoice.ReservationID), "@AccountID", SdhTransaction.dbID(pInvoice.AccountID), "@ContactID", SdhTransaction.dbID(pInvoice.ContactID), "@Comments", (object)pInvoice.Comments ?? DBNull.Value, "@IssueDate", pPrevReserDate > new DateTime(1900, 1, 1) ? pPrevReserDate : lNow, "@Now", lNow, "@UserID", SdhTransaction.dbID(pUserID)).GetAwaiter().GetResult();
                 foreach (SdhTransactionModel lLine in lLines)
                 {
-                    pDB.CreateCommand("INSERT INTO SxInvoiceTransaction (InvoiceID,TransactionID,Amount,IsPayment,IsAllocated,IsCancelled,DateCreated) VALUES (@InvoiceID,@TranID,@Amount,@IsPayment," + DatabaseHandler.SQLBoolean(false) + "," + DatabaseHandler.SQLBoolean(false) + ",@Now)", pTransaction);
-                    pDB.AddParameter("@InvoiceID", DbType.Int32, pInvoice.InvoiceID);
-                    pDB.AddParameter("@TranID", DbType.Int32, lLine.TransactionID);
-                    pDB.AddParameter("@Amount", DbType.Decimal, lLine.Amount);
-                    pDB.AddParameter("@IsPayment", DbType.Boolean, lLine.PaymentTypeID > 0);
-                    pDB.AddParameter("@Now", DbType.DateTime, lNow);
-                    pDB.ExecuteNonQuery().GetAwaiter().GetResult();
+                    SdhQuery.Execute("INSERT INTO SxInvoiceTransaction (InvoiceID,TransactionID,Amount,IsPayment,IsAllocated,IsCancelled,DateCreated) VALUES (@InvoiceID,@TranID,@Amount,@IsPayment," + DatabaseHandler.SQLBoolean(false) + "," + DatabaseHandler.SQLBoolean(false) + ",@Now)", pDB, pTransaction,
+                        "@InvoiceID", pInvoice.InvoiceID, "@TranID", lLine.TransactionID, "@Amount", lLine.Amount, "@IsPayment", lLine.PaymentTypeID > 0, "@Now", lNow).GetAwaiter().GetResult();
                 }
                 pInvoice.Transactions = lLines;
                 if (pDoCommit) pTransaction?.Commit();

@@ -249,8 +249,7 @@ namespace BelraBex
             {
                 using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
                 {
-                    DB.CreateCommand("SELECT " + (pIsConference ? "ConfDepositPercentage" : "DepositPercentage") + " FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=" + pAccountID);
-                    object lValue = DB.ExecuteScalar().GetAwaiter().GetResult();
+                    object lValue = SdhQuery.Scalar("SELECT " + (pIsConference ? "ConfDepositPercentage" : "DepositPercentage") + " FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=" + pAccountID, DB, null).GetAwaiter().GetResult();
                     if (lValue != null && lValue != DBNull.Value) return Convert.ToSingle(lValue);
                 }
             }

@@ -168,12 +168,7 @@ namespace BelraBex
         /// </summary>
         public static decimal CalcReservationBalance(int pResID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT SUM(Amount) FROM SdTransactions WITH (NOLOCK) WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL");
-                DB.AddParameter("@ResID", DbType.Int32, pResID);
-                return DBUtils.SQLObjectGetDecimal(DB.ExecuteScalar().GetAwaiter().GetResult());
-            }
+            return DBUtils.SQLObjectGetDecimal(SdhQuery.Scalar("SELECT SUM(Amount) FROM SdTransactions WITH (NOLOCK) WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL", "@ResID", pResID).GetAwaiter().GetResult());
         }
 
         /// <summary>
@@ -184,36 +179,15 @@ namespace BelraBex
             pModel.TransactionID = await SdlSequence.GetNextValue("SdQuoteTransactions");
             pModel.DateCreated = pDateCreated;
             pModel.UserID = pActiveUserID;
-            IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                lDB.CreateCommand("INSERT INTO SdQuoteTransactions (QuoteTransactionID,QuoteID,Amount,DateCreated,LevyID,LevySource_TransactionID,RateNameID,UserID,ProductID,Quantity,UnitPrice,Comments,DateEffective,ReservationID,AccountID,Tax1,Tax1_TaxID) " +
-                    "VALUES (@ID,@QuoteID,@Amount,@DateCreated,@LevyID,@LevySource,@RateNameID,@UserID,@ProductID,@Quantity,@UnitPrice,@Comments,@DateEffective,@ReservationID,@AccountID,@Tax1,@TaxID)", pDBTran);
-                lDB.AddParameter("@ID", DbType.Int32, pModel.TransactionID);
-                // A quote line stands under the quote that the caller names as the reservation.
-                lDB.AddParameter("@QuoteID", DbType.Int32, SdhTransaction.dbID(pReservationID));
-                lDB.AddParameter("@Amount", DbType.Decimal, pModel.Amount);
-                lDB.AddParameter("@DateCreated", DbType.DateTime, pDateCreated);
-                lDB.AddParameter("@LevyID", DbType.Int32, SdhTransaction.dbID(pModel.LevyID));
-                lDB.AddParameter("@LevySource", DbType.Int32, SdhTransaction.dbID(pModel.LevySource_TransactionID));
-                lDB.AddParameter("@RateNameID", DbType.Int32, SdhTransaction.dbID(pModel.RateNameID));
-                lDB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                lDB.AddParameter("@ProductID", DbType.Int32, SdhTransaction.dbID(pModel.ProductID));
-                lDB.AddParameter("@Quantity", DbType.Decimal, (decimal)pModel.Quantity);
-                lDB.AddParameter("@UnitPrice", DbType.Decimal, pModel.UnitPrice);
-                lDB.AddParameter("@Comments", DbType.String, (object)pModel.Comments ?? DBNull.Value);
-                lDB.AddParameter("@DateEffective", DbType.DateTime, DBUtils.SQLSetDateTimeParm(pModel.DateEffective));
-                lDB.AddParameter("@ReservationID", DbType.Int32, SdhTransaction.dbID(pReservationID));
-                lDB.AddParameter("@AccountID", DbType.Int32, SdhTransaction.dbID(pAccountID));
-                lDB.AddParameter("@Tax1", DbType.Decimal, pModel.Tax1);
-                lDB.AddParameter("@TaxID", DbType.Int32, SdhTransaction.dbID(pModel.Tax1ID));
-                pModel.Saved = await lDB.ExecuteNonQuery() > 0;
-                pModel.IsQoute = true;
-            }
-            finally
-            {
-                if (DB == null) lDB.Dispose();
-            }
+            // A quote line stands under the quote that the caller names as the reservation.
+            pModel.Saved = await SdhQuery.Execute("INSERT INTO SdQuoteTransactions (QuoteTransactionID,QuoteID,Amount,DateCreated,LevyID,LevySource_TransactionID,RateNameID,UserID,ProductID,Quantity,UnitPrice,Comments,DateEffective,ReservationID,AccountID,Tax1,Tax1_TaxID) " +
+                "VALUES (@ID,@QuoteID,@Amount,@DateCreated,@LevyID,@LevySource,@RateNameID,@UserID,@ProductID,@Quantity,@UnitPrice,@Comments,@DateEffective,@ReservationID,@AccountID,@Tax1,@TaxID)", DB, pDBTran,
+                "@ID", pModel.TransactionID, "@QuoteID", SdhTransaction.dbID(pReservationID), "@Amount", pModel.Amount, "@DateCreated", pDateCreated, "@LevyID", SdhTransaction.dbID(pModel.LevyID),
+                "@LevySource", SdhTransaction.dbID(pModel.LevySource_TransactionID), "@RateNameID", SdhTransaction.dbID(pModel.RateNameID), "@UserID", SdhTransaction.dbID(pActiveUserID),
+                "@ProductID", SdhTransaction.dbID(pModel.ProductID), "@Quantity", (decimal)pModel.Quantity, "@UnitPrice", pModel.UnitPrice, "@Comments", (object)pModel.Comments ?? DBNull.Value,
+                "@DateEffective", DBUtils.SQLSetDateTimeParm(pModel.DateEffective), "@ReservationID", SdhTransaction.dbID(pReservationID), "@AccountID", SdhTransaction.dbID(pAccountID),
+                "@Tax1", pModel.Tax1, "@TaxID", SdhTransaction.dbID(pModel.Tax1ID)) > 0;
+            pModel.IsQoute = true;
             return pModel;
         }
 
@@ -465,11 +439,7 @@ namespace BelraBex
         private static decimal GetRRPAmount(int pProductID)
         {
             if (pProductID <= 0) return 0;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT RRP FROM SdlProducts WITH (NOLOCK) WHERE ProductID=" + pProductID);
-                return DBUtils.SQLObjectGetDecimal(DB.ExecuteScalar().GetAwaiter().GetResult());
-            }
+            return DBUtils.SQLObjectGetDecimal(SdhQuery.Scalar("SELECT RRP FROM SdlProducts WITH (NOLOCK) WHERE ProductID=" + pProductID).GetAwaiter().GetResult());
         }
 
         /// <summary>
@@ -821,15 +791,9 @@ namespace BelraBex
         {
             string lTerminal = (pTerminalIDs ?? "").Split(',')[0].Trim();
             if (lTerminal.Length == 0) return 0;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT ISNULL((SELECT TOP 1 X.RevenueCentreID FROM SxTerminalCategoryRevenue X WITH (NOLOCK) WHERE X.TerminalNo=@Terminal AND X.CategoryID=@CategoryID AND (X.SubCategoryID IS NULL OR X.SubCategoryID=@SubCategoryID) ORDER BY X.SubCategoryID DESC)," +
-                    "(SELECT TOP 1 T.RevenueCentreID FROM SdPOSTerminals T WITH (NOLOCK) WHERE T.TerminalNo=@Terminal))");
-                DB.AddParameter("@Terminal", DbType.String, lTerminal);
-                DB.AddParameter("@CategoryID", DbType.Int32, pCategoryID);
-                DB.AddParameter("@SubCategoryID", DbType.Int32, pSubCategoryID);
-                return DBUtils.SQLObjectGetId(DB.ExecuteScalar().GetAwaiter().GetResult());
-            }
+            return DBUtils.SQLObjectGetId(SdhQuery.Scalar("SELECT ISNULL((SELECT TOP 1 X.RevenueCentreID FROM SxTerminalCategoryRevenue X WITH (NOLOCK) WHERE X.TerminalNo=@Terminal AND X.CategoryID=@CategoryID AND (X.SubCategoryID IS NULL OR X.SubCategoryID=@SubCategoryID) ORDER BY X.SubCategoryID DESC)," +
+                "(SELECT TOP 1 T.RevenueCentreID FROM SdPOSTerminals T WITH (NOLOCK) WHERE T.TerminalNo=@Terminal))",
+                "@Terminal", lTerminal, "@CategoryID", pCategoryID, "@SubCategoryID", pSubCategoryID).GetAwaiter().GetResult());
         }
 
         private static async Task transferAccountTransactions(int pResID, int pOldAccountID, int pNewAccountID, int pActiveUserID)

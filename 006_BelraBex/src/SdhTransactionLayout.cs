@@ -110,11 +110,7 @@ namespace BelraBex
             // The same product, or two products of one product type.
             if (pProductID1 == pProductID2) return true;
             if (pProductID1 <= 0 || pProductID2 <= 0) return false;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT COUNT(DISTINCT ProductTypeID) FROM SdlProducts WITH (NOLOCK) WHERE ProductID IN (" + pProductID1 + "," + pProductID2 + ")");
-                return Convert.ToInt32(DB.ExecuteScalar().GetAwaiter().GetResult()) == 1;
-            }
+            return Convert.ToInt32(SdhQuery.Scalar("SELECT COUNT(DISTINCT ProductTypeID) FROM SdlProducts WITH (NOLOCK) WHERE ProductID IN (" + pProductID1 + "," + pProductID2 + ")").GetAwaiter().GetResult()) == 1;
         }
 
         protected void getTotalLevies(int pTransactionID, List<SdhTransactionModel> pTranArr, ref decimal pLevies, ref decimal pTaxes)
