@@ -26,13 +26,10 @@ namespace BelraBex
         private static async Task<bool> changeDates(List<AllocationModel> pAllocations, DateTime pFromDate, DateTime pToDate, int pActiveUserID)
         {
             int lRows = 0;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            foreach (AllocationModel lAllocation in pAllocations)
             {
-                foreach (AllocationModel lAllocation in pAllocations)
-                {
-                    lRows += await SdhQuery.Execute("UPDATE SdAllocations SET DateFrom=@From,DateTo=@To,UserID=@UserID WHERE AllocationID=@ID", DB, null,
-                        "@From", pFromDate.Date, "@To", pToDate.Date, "@UserID", SdhTransaction.dbID(pActiveUserID), "@ID", lAllocation.AllocationID);
-                }
+                lRows += await SdhQuery.Execute("UPDATE SdAllocations SET DateFrom=@From,DateTo=@To,UserID=@UserID WHERE AllocationID=@ID",
+                    "@From", pFromDate.Date, "@To", pToDate.Date, "@UserID", SdhTransaction.dbID(pActiveUserID), "@ID", lAllocation.AllocationID);
             }
             return lRows == pAllocations.Count;
         }

@@ -20,11 +20,8 @@ namespace BelraBex
         public static async Task<OnlineOrderingSetupLogoModel> LoadOnlineSetupLogo()
         {
             int lImageID;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                object lValue = await SdhQuery.Scalar("SELECT TOP 1 LogoImageID FROM OnlineOrderingSetup WITH (NOLOCK) WHERE OnlineOrderingSetupID > 0 ORDER BY OnlineOrderingSetupID", DB, null);
-                lImageID = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
-            }
+            object lValue = await SdhQuery.Scalar("SELECT TOP 1 LogoImageID FROM OnlineOrderingSetup WITH (NOLOCK) WHERE OnlineOrderingSetupID > 0 ORDER BY OnlineOrderingSetupID");
+            lImageID = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
             return new OnlineOrderingSetupLogoModel { ImageID = lImageID, Image = lImageID > 0 ? await LoadOnlineOrderingWebsiteLogo(lImageID) : "" };
         }
 

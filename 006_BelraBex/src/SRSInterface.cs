@@ -25,11 +25,8 @@ namespace BelraBex
         public static async Task AddAvail(int pResID)
         {
             int lProductID;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                object lValue = await SdhQuery.Scalar("SELECT ProductID FROM SdReservations WITH (NOLOCK) WHERE ReservationID = @ReservationID", DB, null, "@ReservationID", pResID);
-                lProductID = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
-            }
+            object lValue = await SdhQuery.Scalar("SELECT ProductID FROM SdReservations WITH (NOLOCK) WHERE ReservationID = @ReservationID", "@ReservationID", pResID);
+            lProductID = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
             if (lProductID > 0)
             {
                 await resetAvailability(lProductID);

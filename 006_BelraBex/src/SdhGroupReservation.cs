@@ -110,18 +110,15 @@ namespace BelraBex
         private static async Task<int> guestContact(int pContactID, RoomingListRow pRow, int pVenueID)
         {
             string lTable = SdlCache.GetSharedTableName("SdContacts");
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            if (pContactID > 0)
             {
-                if (pContactID > 0)
-                {
-                    if (Convert.ToInt32(await SdhQuery.Scalar("SELECT COUNT(*) FROM " + lTable + " WITH (NOLOCK) WHERE ContactID=@ContactID AND ISNULL(FirstName,'')=@FirstName AND ISNULL(LastName,'')=@LastName", DB, null,
-                        "@ContactID", pContactID, "@FirstName", pRow.FirstName ?? "", "@LastName", pRow.LastName ?? "")) > 0) return pContactID;
-                }
-                int lContactID = await SdlSequence.GetNextValue(lTable);
-                await SdhQuery.Execute("INSERT INTO " + lTable + " (ContactID,VenueID,FirstName,LastName,EmailAddress,DateCreated,IsActive) VALUES (@ContactID,@VenueID,@FirstName,@LastName,@Email,@Now," + DatabaseHandler.SQLBoolean(true) + ")", DB, null,
-                    "@ContactID", lContactID, "@VenueID", SdhTransaction.dbID(pVenueID), "@FirstName", (object)pRow.FirstName ?? DBNull.Value, "@LastName", (object)pRow.LastName ?? DBNull.Value, "@Email", (object)pRow.EmailAddress ?? DBNull.Value, "@Now", Methods.GetCurrentDate());
-                return lContactID;
+                if (Convert.ToInt32(await SdhQuery.Scalar("SELECT COUNT(*) FROM " + lTable + " WITH (NOLOCK) WHERE ContactID=@ContactID AND ISNULL(FirstName,'')=@FirstName AND ISNULL(LastName,'')=@LastName",
+                    "@ContactID", pContactID, "@FirstName", pRow.FirstName ?? "", "@LastName", pRow.LastName ?? "")) > 0) return pContactID;
             }
+            int lContactID = await SdlSequence.GetNextValue(lTable);
+            await SdhQuery.Execute("INSERT INTO " + lTable + " (ContactID,VenueID,FirstName,LastName,EmailAddress,DateCreated,IsActive) VALUES (@ContactID,@VenueID,@FirstName,@LastName,@Email,@Now," + DatabaseHandler.SQLBoolean(true) + ")",
+                "@ContactID", lContactID, "@VenueID", SdhTransaction.dbID(pVenueID), "@FirstName", (object)pRow.FirstName ?? DBNull.Value, "@LastName", (object)pRow.LastName ?? DBNull.Value, "@Email", (object)pRow.EmailAddress ?? DBNull.Value, "@Now", Methods.GetCurrentDate());
+            return lContactID;
         }
 
         /// <summary>

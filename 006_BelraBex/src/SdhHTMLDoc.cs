@@ -42,11 +42,8 @@ namespace BelraBex
         /// </summary>
         public static async Task<int> GetHTMLDocID(HTMLDocType pType)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                object lValue = await SdhQuery.Scalar("SELECT TOP 1 HTMLDocID FROM SdHTMLDocs WITH (NOLOCK) WHERE HTMLDocType=@Type AND ISNULL(IsActive,1)=1 ORDER BY HTMLDocID", DB, null, "@Type", (int)pType);
-                return lValue == null || lValue == DBNull.Value ? -1 : Convert.ToInt32(lValue);
-            }
+            object lValue = await SdhQuery.Scalar("SELECT TOP 1 HTMLDocID FROM SdHTMLDocs WITH (NOLOCK) WHERE HTMLDocType=@Type AND ISNULL(IsActive,1)=1 ORDER BY HTMLDocID", "@Type", (int)pType);
+            return lValue == null || lValue == DBNull.Value ? -1 : Convert.ToInt32(lValue);
         }
 
         /// <summary>
@@ -63,16 +60,13 @@ namespace BelraBex
         public static async Task<List<int>> SaveCustomDocData(List<CustomDocsData> pData)
         {
             List<int> lIDs = new List<int>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            foreach (CustomDocsData lData in pData)
             {
-                foreach (CustomDocsData lData in pData)
-                {
-                    int lID = await SdhTransaction.nextID("SdCustomDocsData", DB, null);
-                    await SdhQuery.Execute("INSERT INTO SdCustomDocsData (CustomDocID,ReservationID,ContactID,AccountID,InvoiceID,QuoteID,TranID,ActiveUserID,HTMLDocID,HTMLDocType,InvoiceType,StatementType,UseGroupPax,Email,StatementFromRes,StartDate,EndDate,CustomTranIDs,OrderNumber,DateCreated) " +
-                        "VALUES (@ID,@ResID,@ContactID,@AccountID,@InvoiceID,@QuoteID,@TranID,@UserID,@HTMLDocID,@DocType,@InvoiceType,@StatementType,@UseGroupPax,@Email,@FromRes,@Start,@End,@TranIDs,@OrderNumber,@Now)", DB, null,
-                        "@ID", lID, "@ResID", SdhTransaction.dbID(lData.ReservationID), "@ContactID", SdhTransaction.dbID(lData.ContactID), "@AccountID", SdhTransaction.dbID(lData.AccountID), "@InvoiceID", SdhTransaction.dbID(lData.InvoiceID), "@QuoteID", SdhTransaction.dbID(lData.QuoteID), "@TranID", SdhTransaction.dbID(lData.TranID), "@UserID", SdhTransaction.dbID(lData.ActiveUserID), "@HTMLDocID", SdhTransaction.dbID(lData.HTMLDocID), "@DocType", (int)lData.HTMLDocType, "@InvoiceType", (int)lData.InvoiceType, "@StatementType", (int)lData.StatementType, "@UseGroupPax", lData.UseGroupPax, "@Email", lData.Email, "@FromRes", lData.StatementFromRes, "@Start", DBUtils.SQLSetDateTimeParm(lData.StartDate), "@End", DBUtils.SQLSetDateTimeParm(lData.EndDate), "@TranIDs", (object)lData.CustomTranIDs ?? DBNull.Value, "@OrderNumber", (object)lData.OrderNumber ?? DBNull.Value, "@Now", Methods.GetCurrentDate());
-                    lIDs.Add(lID);
-                }
+                int lID = await SdlSequence.GetNextValue("SdCustomDocsData");
+                await SdhQuery.Execute("INSERT INTO SdCustomDocsData (CustomDocID,ReservationID,ContactID,AccountID,InvoiceID,QuoteID,TranID,ActiveUserID,HTMLDocID,HTMLDocType,InvoiceType,StatementType,UseGroupPax,Email,StatementFromRes,StartDate,EndDate,CustomTranIDs,OrderNumber,DateCreated) " +
+                    "VALUES (@ID,@ResID,@ContactID,@AccountID,@InvoiceID,@QuoteID,@TranID,@UserID,@HTMLDocID,@DocType,@InvoiceType,@StatementType,@UseGroupPax,@Email,@FromRes,@Start,@End,@TranIDs,@OrderNumber,@Now)",
+                    "@ID", lID, "@ResID", SdhTransaction.dbID(lData.ReservationID), "@ContactID", SdhTransaction.dbID(lData.ContactID), "@AccountID", SdhTransaction.dbID(lData.AccountID), "@InvoiceID", SdhTransaction.dbID(lData.InvoiceID), "@QuoteID", SdhTransaction.dbID(lData.QuoteID), "@TranID", SdhTransaction.dbID(lData.TranID), "@UserID", SdhTransaction.dbID(lData.ActiveUserID), "@HTMLDocID", SdhTransaction.dbID(lData.HTMLDocID), "@DocType", (int)lData.HTMLDocType, "@InvoiceType", (int)lData.InvoiceType, "@StatementType", (int)lData.StatementType, "@UseGroupPax", lData.UseGroupPax, "@Email", lData.Email, "@FromRes", lData.StatementFromRes, "@Start", DBUtils.SQLSetDateTimeParm(lData.StartDate), "@End", DBUtils.SQLSetDateTimeParm(lData.EndDate), "@TranIDs", (object)lData.CustomTranIDs ?? DBNull.Value, "@OrderNumber", (object)lData.OrderNumber ?? DBNull.Value, "@Now", Methods.GetCurrentDate());
+                lIDs.Add(lID);
             }
             return lIDs;
         }

@@ -49,12 +49,9 @@ namespace BelraBex
         {
             // One layout a venue: replaced as a whole.
             if (pLayout.VenueID <= 0 && SdlCache.ActiveVenue != null) pLayout.VenueID = SdlCache.ActiveVenue.VenueID;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                await SdhQuery.Execute("DELETE FROM SdInvoiceLayout WHERE VenueID=@VenueID", DB, null, "@VenueID", pLayout.VenueID);
-                pLayout.Saved = await SdhQuery.Execute("INSERT INTO SdInvoiceLayout (VenueID,TransView,HeaderText,FooterText) VALUES (@VenueID,@TransView,@Header,@Footer)", DB, null,
-                    "@VenueID", pLayout.VenueID, "@TransView", pLayout.TransView, "@Header", (object)pLayout.HeaderText ?? DBNull.Value, "@Footer", (object)pLayout.FooterText ?? DBNull.Value) > 0;
-            }
+            await SdhQuery.Execute("DELETE FROM SdInvoiceLayout WHERE VenueID=@VenueID", "@VenueID", pLayout.VenueID);
+            pLayout.Saved = await SdhQuery.Execute("INSERT INTO SdInvoiceLayout (VenueID,TransView,HeaderText,FooterText) VALUES (@VenueID,@TransView,@Header,@Footer)",
+                "@VenueID", pLayout.VenueID, "@TransView", pLayout.TransView, "@Header", (object)pLayout.HeaderText ?? DBNull.Value, "@Footer", (object)pLayout.FooterText ?? DBNull.Value) > 0;
             return pLayout;
         }
     }

@@ -247,11 +247,8 @@ namespace BelraBex
             // An account's own deposit percentage comes first, else the venue's.
             if (pAccountID > 0)
             {
-                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                {
-                    object lValue = SdhQuery.Scalar("SELECT " + (pIsConference ? "ConfDepositPercentage" : "DepositPercentage") + " FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=" + pAccountID, DB, null).GetAwaiter().GetResult();
-                    if (lValue != null && lValue != DBNull.Value) return Convert.ToSingle(lValue);
-                }
+                object lValue = SdhQuery.Scalar("SELECT " + (pIsConference ? "ConfDepositPercentage" : "DepositPercentage") + " FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=" + pAccountID).GetAwaiter().GetResult();
+                if (lValue != null && lValue != DBNull.Value) return Convert.ToSingle(lValue);
             }
             return pIsConference ? SdlCache.ActiveVenue.ConfDepositPercentage : SdlCache.ActiveVenue.DepositPercentage;
         }
@@ -622,18 +619,11 @@ namespace BelraBex
         /// </summary>
         private static async Task<bool> isAvailable(DateTime pDateArrival, DateTime pDateDeparture, int pProductID, int pExceptResID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT COUNT(*) FROM SdReservations WITH (NOLOCK) WHERE ProductID=@ProductID AND ReservationID<>@ResID AND IsActive=" + DatabaseHandler.SQLBoolean(true) +
-                    " AND ISNULL(ReservationStatusID,0)<>" + (int)ReservationStatus.NoShow + " AND ISNULL(TempStorage," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(false) +
-                    " AND DateArrival<@Depart AND DateDepart>@Arrive");
-                DB.AddParameter("@ProductID", DbType.Int32, pProductID);
-                DB.AddParameter("@ResID", DbType.Int32, pExceptResID);
-                // A stay of one day (a 24-hour or day booking) holds the product that day.
-                DB.AddParameter("@Depart", DbType.DateTime, pDateDeparture > pDateArrival ? pDateDeparture : pDateArrival.AddDays(1));
-                DB.AddParameter("@Arrive", DbType.DateTime, pDateArrival);
-                return Convert.ToInt32(await DB.ExecuteScalar()) == 0;
-            }
+            // A stay of one day (a 24-hour or day booking) holds the product that day.
+            return Convert.ToInt32(await SdhQuery.Scalar("SELECT COUNT(*) FROM SdReservations WITH (NOLOCK) WHERE ProductID=@ProductID AND ReservationID<>@ResID AND IsActive=" + DatabaseHandler.SQLBoolean(true) +
+                " AND ISNULL(ReservationStatusID,0)<>" + (int)ReservationStatus.NoShow + " AND ISNULL(TempStorage," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(false) +
+                " AND DateArrival<@Depart AND DateDepart>@Arrive", "@ProductID", pProductID, "@ResID", pExceptResID,
+                "@Depart", pDateDeparture > pDateArrival ? pDateDeparture : pDateArrival.AddDays(1), "@Arrive", pDateArrival)) == 0;
         }
 
         private static async Task<(bool Result, string Message, string Caption)> moveReservationTo(SdhReservationModel pRes, int pProductID, bool pDoRate, bool pApplyTargetRate, int pActiveUserID)
@@ -646,23 +636,17 @@ namespace BelraBex
             int lRateNameID = pRes.RateNameID;
             if (pApplyTargetRate)
             {
-                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                {
-                    int lTargetRate = DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT RateNameID FROM SdlProducts WITH (NOLOCK) WHERE ProductID=" + pProductID, DB, null));
-                    if (lTargetRate > 0) lRateNameID = lTargetRate;
-                }
+                int lTargetRate = DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT RateNameID FROM SdlProducts WITH (NOLOCK) WHERE ProductID=" + pProductID));
+                if (lTargetRate > 0) lRateNameID = lTargetRate;
             }
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            if (await SdhQuery.Execute("UPDATE SdReservations SET ProductID=@ProductID,RateNameID=@RateNameID,UserID=@UserID WHERE ReservationID=@ResID",
+                "@ProductID", pProductID, "@RateNameID", SdhTransaction.dbID(lRateNameID), "@UserID", SdhTransaction.dbID(pActiveUserID), "@ResID", pRes.ReservationID) == 0) return (false, "Reservation " + pRes.ReservationID + " was not found.", lCaption);
+            if (pDoRate)
             {
-                if (await SdhQuery.Execute("UPDATE SdReservations SET ProductID=@ProductID,RateNameID=@RateNameID,UserID=@UserID WHERE ReservationID=@ResID", DB, null,
-                    "@ProductID", pProductID, "@RateNameID", SdhTransaction.dbID(lRateNameID), "@UserID", SdhTransaction.dbID(pActiveUserID), "@ResID", pRes.ReservationID) == 0) return (false, "Reservation " + pRes.ReservationID + " was not found.", lCaption);
-                if (pDoRate)
-                {
-                    // The uninvoiced accommodation charges of the stay go with it to the new room.
-                    await SdhQuery.Execute("UPDATE SdTransactions SET Room_ProductID=@ProductID WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL AND ProductTypeType=" + (int)ProductTypeTypes.Accommodation +
-                        " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=SdTransactions.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")", DB, null,
-                        "@ProductID", pProductID, "@ResID", pRes.ReservationID);
-                }
+                // The uninvoiced accommodation charges of the stay go with it to the new room.
+                await SdhQuery.Execute("UPDATE SdTransactions SET Room_ProductID=@ProductID WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL AND ProductTypeType=" + (int)ProductTypeTypes.Accommodation +
+                    " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=SdTransactions.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")",
+                    "@ProductID", pProductID, "@ResID", pRes.ReservationID);
             }
             pRes.ProductID = pProductID;
             pRes.RateNameID = lRateNameID;
@@ -811,11 +795,8 @@ namespace BelraBex
 
         private static async Task addContact(SdhReservationModel pModel, int pContactID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                if (await DBUtils.Exists("SxReservationContacts", " WHERE ReservationID=" + pModel.ReservationID + " AND ContactID=" + pContactID, DB)) return;
-                await SdhQuery.Execute("INSERT INTO SxReservationContacts (ReservationID,ContactID) VALUES (@ResID,@ContactID)", DB, null, "@ResID", pModel.ReservationID, "@ContactID", pContactID);
-            }
+            if (await DBUtils.Exists("SxReservationContacts", " WHERE ReservationID=" + pModel.ReservationID + " AND ContactID=" + pContactID)) return;
+            await SdhQuery.Execute("INSERT INTO SxReservationContacts (ReservationID,ContactID) VALUES (@ResID,@ContactID)", "@ResID", pModel.ReservationID, "@ContactID", pContactID);
             if (pModel.Contacts == null) pModel.Contacts = new List<SdlContactModel>();
             pModel.Contacts.Add(new SdlContactModel(pModel.VenueID) { ContactID = pContactID });
         }
@@ -823,12 +804,9 @@ namespace BelraBex
         private static async Task saveLegacyRemark(DownloadStruct pRequest, int pActiveUserID)
         {
             // The remark is added under the reservation's remarks.
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                string lRemarks = DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT Remarks FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID", DB, null, "@ResID", pRequest.ReservationID));
-                if (await SdhQuery.Execute("UPDATE SdReservations SET Remarks=@Remarks,UserID=@UserID WHERE ReservationID=@ResID", DB, null,
-                    "@Remarks", string.IsNullOrEmpty(lRemarks) ? pRequest.Remark : lRemarks + Environment.NewLine + pRequest.Remark, "@UserID", SdhTransaction.dbID(pActiveUserID), "@ResID", pRequest.ReservationID) == 0) throw new Exception("Reservation " + pRequest.ReservationID + " was not found");
-            }
+            string lRemarks = DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT Remarks FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID", "@ResID", pRequest.ReservationID));
+            if (await SdhQuery.Execute("UPDATE SdReservations SET Remarks=@Remarks,UserID=@UserID WHERE ReservationID=@ResID",
+                "@Remarks", string.IsNullOrEmpty(lRemarks) ? pRequest.Remark : lRemarks + Environment.NewLine + pRequest.Remark, "@UserID", SdhTransaction.dbID(pActiveUserID), "@ResID", pRequest.ReservationID) == 0) throw new Exception("Reservation " + pRequest.ReservationID + " was not found");
         }
 
         #endregion

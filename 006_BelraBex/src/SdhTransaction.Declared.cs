@@ -272,14 +272,11 @@ namespace BelraBex
         public static async Task TransferTrans(int pTransactionID, int pReservationID, int pActiveUserID)
         {
             int lFromResID;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                lFromResID = DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT ReservationID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=@ID", DB, null, "@ID", pTransactionID));
-                // The transaction and its levies move; the reservation it was first charged to is kept.
-                await SdhQuery.Execute("UPDATE SdTransactions SET ReservationID=@ResID,ContactID=(SELECT R.ContactID FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=@ResID),IsTransferred=" + DatabaseHandler.SQLBoolean(true) +
-                    ",TransferedFrom_ReservationID=ISNULL(TransferedFrom_ReservationID,@FromResID),DateChanged=@Date,Change_UserID=@UserID WHERE (TransactionID=@ID OR LevySource_TransactionID=@ID) AND Cancel_TransactionID IS NULL", DB, null,
-                    "@ResID", pReservationID, "@FromResID", SdhTransaction.dbID(lFromResID), "@Date", Methods.GetCurrentDate(), "@UserID", SdhTransaction.dbID(pActiveUserID), "@ID", pTransactionID);
-            }
+            lFromResID = DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT ReservationID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=@ID", "@ID", pTransactionID));
+            // The transaction and its levies move; the reservation it was first charged to is kept.
+            await SdhQuery.Execute("UPDATE SdTransactions SET ReservationID=@ResID,ContactID=(SELECT R.ContactID FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=@ResID),IsTransferred=" + DatabaseHandler.SQLBoolean(true) +
+                ",TransferedFrom_ReservationID=ISNULL(TransferedFrom_ReservationID,@FromResID),DateChanged=@Date,Change_UserID=@UserID WHERE (TransactionID=@ID OR LevySource_TransactionID=@ID) AND Cancel_TransactionID IS NULL",
+                "@ResID", pReservationID, "@FromResID", SdhTransaction.dbID(lFromResID), "@Date", Methods.GetCurrentDate(), "@UserID", SdhTransaction.dbID(pActiveUserID), "@ID", pTransactionID);
             await UpdateBalances(new List<int> { lFromResID, pReservationID });
         }
 
@@ -372,12 +369,9 @@ namespace BelraBex
         /// </summary>
         private static async Task<int> getProductTypeTypeID(SdhTransactionModel pModel)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                object lValue = await SdhQuery.Scalar("SELECT PT.ProductTypeType FROM SdlProducts P WITH (NOLOCK) INNER JOIN SdlProductTypes PT WITH (NOLOCK) ON PT.ProductTypeID=P.ProductTypeID WHERE P.ProductID=@ProductID", DB, null,
-                    "@ProductID", pModel.ProductID);
-                return lValue == null || lValue == DBNull.Value ? -1 : Convert.ToInt32(lValue);
-            }
+            object lValue = await SdhQuery.Scalar("SELECT PT.ProductTypeType FROM SdlProducts P WITH (NOLOCK) INNER JOIN SdlProductTypes PT WITH (NOLOCK) ON PT.ProductTypeID=P.ProductTypeID WHERE P.ProductID=@ProductID",
+                "@ProductID", pModel.ProductID);
+            return lValue == null || lValue == DBNull.Value ? -1 : Convert.ToInt32(lValue);
         }
 
         /// <summary>
@@ -767,7 +761,7 @@ namespace BelraBex
         /// </summary>
         internal static Task<int> nextID(string pTable, IDatabase pDB, DbTransaction pDBTran)
         {
-            return pDB == null ? SdlSequence.GetNextValue(pTable) : SdlSequence.GetNextValue(pTable, pDB, pDBTran);
+            return SdlSequence.GetNextValue(pTable, pDB, pDBTran);
         }
 
         /// <summary>

@@ -59,13 +59,10 @@ namespace BelraBex
         public static async Task<SdlContactModel> GetMainContact(int pAccountID)
         {
             int lContactID;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                // The account's own contact, else the first contact that belongs to the account.
-                object lValue = await SdhQuery.Scalar("SELECT ISNULL((SELECT ContactID FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=@AccountID)," +
-                    "(SELECT MIN(ContactID) FROM " + SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE AccountID=@AccountID))", DB, null, "@AccountID", pAccountID);
-                lContactID = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
-            }
+            // The account's own contact, else the first contact that belongs to the account.
+            object lValue = await SdhQuery.Scalar("SELECT ISNULL((SELECT ContactID FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=@AccountID)," +
+                "(SELECT MIN(ContactID) FROM " + SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE AccountID=@AccountID))", "@AccountID", pAccountID);
+            lContactID = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
             return lContactID > 0 ? await SdlContact.Load(lContactID) : null;
         }
 

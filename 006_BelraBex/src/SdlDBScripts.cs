@@ -24,18 +24,15 @@ namespace BelraBex
         public static async Task DoMetaUpdate(int pVenueID)
         {
             List<string> views = await SdhQuery.Items("SELECT name FROM sys.views", (DB, SQLdta) => DB.SQLGetString(SQLdta, 0));
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            foreach (string view in views)
             {
-                foreach (string view in views)
+                try
                 {
-                    try
-                    {
-                        await SdhQuery.Execute("EXEC sp_refreshview @View", DB, null, "@View", view);
-                    }
-                    catch (Exception e)
-                    {
-                        CustomLogger.CreateLog(pVenueID, LordaliaLogType.eError, "Could not refresh view " + view, e);
-                    }
+                    await SdhQuery.Execute("EXEC sp_refreshview @View", "@View", view);
+                }
+                catch (Exception e)
+                {
+                    CustomLogger.CreateLog(pVenueID, LordaliaLogType.eError, "Could not refresh view " + view, e);
                 }
             }
         }

@@ -37,13 +37,10 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> SaveCategories(List<ESDCategory> pCategories)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            await SdhQuery.Execute("DELETE FROM SdlESDCategories");
+            foreach (ESDCategory category in pCategories ?? new List<ESDCategory>())
             {
-                await SdhQuery.Execute("DELETE FROM SdlESDCategories", DB, null);
-                foreach (ESDCategory category in pCategories ?? new List<ESDCategory>())
-                {
-                    await SdhQuery.Execute("INSERT INTO SdlESDCategories (Category) VALUES (@Category)", DB, null, "@Category", Newtonsoft.Json.JsonConvert.SerializeObject(category));
-                }
+                await SdhQuery.Execute("INSERT INTO SdlESDCategories (Category) VALUES (@Category)", "@Category", Newtonsoft.Json.JsonConvert.SerializeObject(category));
             }
             return true;
         }

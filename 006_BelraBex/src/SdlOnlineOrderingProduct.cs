@@ -30,28 +30,25 @@ namespace BelraBex
         {
             DateTime lToday = Methods.GetCurrentDate();
             string lTrue = DatabaseHandler.SQLBoolean(true);
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                await SdhQuery.Execute("INSERT INTO OnlineOrderingProducts (TerminalID,ProductID,Description,Price,IsActive,CategoryID,SubCategoryID)" +
-                    " SELECT @TerminalID,P.ProductID,P.Description,P.Price," + lTrue + ",P.ProductTypeID,P.SubCategoryID FROM SdlProducts P WITH (NOLOCK)" +
-                    " WHERE P.IsActive = " + lTrue + " AND NOT EXISTS (SELECT 1 FROM OnlineOrderingProducts O WITH (NOLOCK) WHERE O.TerminalID = @TerminalID AND O.ProductID = P.ProductID)", DB, null,
-                    "@TerminalID", pTerminalID);
+            await SdhQuery.Execute("INSERT INTO OnlineOrderingProducts (TerminalID,ProductID,Description,Price,IsActive,CategoryID,SubCategoryID)" +
+                " SELECT @TerminalID,P.ProductID,P.Description,P.Price," + lTrue + ",P.ProductTypeID,P.SubCategoryID FROM SdlProducts P WITH (NOLOCK)" +
+                " WHERE P.IsActive = " + lTrue + " AND NOT EXISTS (SELECT 1 FROM OnlineOrderingProducts O WITH (NOLOCK) WHERE O.TerminalID = @TerminalID AND O.ProductID = P.ProductID)",
+                "@TerminalID", pTerminalID);
 
-                await SdhQuery.Execute("UPDATE OnlineOrderingProducts SET Price = ISNULL((SELECT TOP 1 CAST(R.Unit AS money) FROM SdMonthRates R WITH (NOLOCK) WHERE R.ProductID = OnlineOrderingProducts.ProductID" +
-                    " AND R.RateNameID = @RateNameID AND R.MonthVal = @Month AND R.YearVal = @Year AND R.IsActive = " + lTrue + ")," +
-                    " (SELECT P.Price FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID = OnlineOrderingProducts.ProductID)) WHERE TerminalID = @TerminalID", DB, null,
-                    "@RateNameID", pRateNameID, "@Month", lToday.Month, "@Year", lToday.Year, "@TerminalID", pTerminalID);
+            await SdhQuery.Execute("UPDATE OnlineOrderingProducts SET Price = ISNULL((SELECT TOP 1 CAST(R.Unit AS money) FROM SdMonthRates R WITH (NOLOCK) WHERE R.ProductID = OnlineOrderingProducts.ProductID" +
+                " AND R.RateNameID = @RateNameID AND R.MonthVal = @Month AND R.YearVal = @Year AND R.IsActive = " + lTrue + ")," +
+                " (SELECT P.Price FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID = OnlineOrderingProducts.ProductID)) WHERE TerminalID = @TerminalID",
+                "@RateNameID", pRateNameID, "@Month", lToday.Month, "@Year", lToday.Year, "@TerminalID", pTerminalID);
 
-                await SdhQuery.Execute("INSERT INTO OnlineOrderingCategories (TerminalID,CategoryID,Name,ParentCategoryID,DisplaySequence,IsActive)" +
-                    " SELECT DISTINCT @TerminalID,O.CategoryID,T.Name,NULL,O.CategoryID," + lTrue + " FROM OnlineOrderingProducts O WITH (NOLOCK) INNER JOIN SdlProductTypes T WITH (NOLOCK) ON T.ProductTypeID = O.CategoryID" +
-                    " WHERE O.TerminalID = @TerminalID AND NOT EXISTS (SELECT 1 FROM OnlineOrderingCategories C WITH (NOLOCK) WHERE C.TerminalID = @TerminalID AND C.CategoryID = O.CategoryID AND C.ParentCategoryID IS NULL)", DB, null,
-                    "@TerminalID", pTerminalID);
+            await SdhQuery.Execute("INSERT INTO OnlineOrderingCategories (TerminalID,CategoryID,Name,ParentCategoryID,DisplaySequence,IsActive)" +
+                " SELECT DISTINCT @TerminalID,O.CategoryID,T.Name,NULL,O.CategoryID," + lTrue + " FROM OnlineOrderingProducts O WITH (NOLOCK) INNER JOIN SdlProductTypes T WITH (NOLOCK) ON T.ProductTypeID = O.CategoryID" +
+                " WHERE O.TerminalID = @TerminalID AND NOT EXISTS (SELECT 1 FROM OnlineOrderingCategories C WITH (NOLOCK) WHERE C.TerminalID = @TerminalID AND C.CategoryID = O.CategoryID AND C.ParentCategoryID IS NULL)",
+                "@TerminalID", pTerminalID);
 
-                await SdhQuery.Execute("INSERT INTO OnlineOrderingCategories (TerminalID,CategoryID,Name,ParentCategoryID,DisplaySequence,IsActive)" +
-                    " SELECT DISTINCT @TerminalID,O.SubCategoryID,S.Name,O.CategoryID,O.SubCategoryID," + lTrue + " FROM OnlineOrderingProducts O WITH (NOLOCK) INNER JOIN SdlSubCategories S WITH (NOLOCK) ON S.SubCategoryID = O.SubCategoryID" +
-                    " WHERE O.TerminalID = @TerminalID AND NOT EXISTS (SELECT 1 FROM OnlineOrderingCategories C WITH (NOLOCK) WHERE C.TerminalID = @TerminalID AND C.CategoryID = O.SubCategoryID AND C.ParentCategoryID = O.CategoryID)", DB, null,
-                    "@TerminalID", pTerminalID);
-            }
+            await SdhQuery.Execute("INSERT INTO OnlineOrderingCategories (TerminalID,CategoryID,Name,ParentCategoryID,DisplaySequence,IsActive)" +
+                " SELECT DISTINCT @TerminalID,O.SubCategoryID,S.Name,O.CategoryID,O.SubCategoryID," + lTrue + " FROM OnlineOrderingProducts O WITH (NOLOCK) INNER JOIN SdlSubCategories S WITH (NOLOCK) ON S.SubCategoryID = O.SubCategoryID" +
+                " WHERE O.TerminalID = @TerminalID AND NOT EXISTS (SELECT 1 FROM OnlineOrderingCategories C WITH (NOLOCK) WHERE C.TerminalID = @TerminalID AND C.CategoryID = O.SubCategoryID AND C.ParentCategoryID = O.CategoryID)",
+                "@TerminalID", pTerminalID);
             return true;
         }
 

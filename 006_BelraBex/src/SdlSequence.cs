@@ -16,12 +16,9 @@ namespace BelraBex
         /// <summary>
         /// Takes the next ID of the table pSequenceName (a shared table's name may be qualified).
         /// </summary>
-        public static async Task<int> GetNextValue(string pSequenceName)
+        public static Task<int> GetNextValue(string pSequenceName)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                return await GetNextValue(pSequenceName, DB, null);
-            }
+            return GetNextValue(pSequenceName, null, null);
         }
 
         /// <summary>

@@ -140,11 +140,8 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> CheckCRSActive(int pVenueID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                object active = await SdhQuery.Scalar("SELECT CRSActive FROM SdVenues WITH (NOLOCK) WHERE VenueID = @VenueID", DB, null, "@VenueID", pVenueID);
-                return active != null && active != DBNull.Value && Convert.ToBoolean(active);
-            }
+            object active = await SdhQuery.Scalar("SELECT CRSActive FROM SdVenues WITH (NOLOCK) WHERE VenueID = @VenueID", "@VenueID", pVenueID);
+            return active != null && active != DBNull.Value && Convert.ToBoolean(active);
         }
 
         /// <summary>
@@ -152,11 +149,8 @@ namespace BelraBex
         /// </summary>
         public static async Task<int> GetVenueID()
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                object venueID = await SdhQuery.Scalar("SELECT TOP 1 VenueID FROM SdVenues WITH (NOLOCK) WHERE VenueID > 0 ORDER BY VenueID", DB, null);
-                return venueID == null || venueID == DBNull.Value ? 0 : Convert.ToInt32(venueID);
-            }
+            object venueID = await SdhQuery.Scalar("SELECT TOP 1 VenueID FROM SdVenues WITH (NOLOCK) WHERE VenueID > 0 ORDER BY VenueID");
+            return venueID == null || venueID == DBNull.Value ? 0 : Convert.ToInt32(venueID);
         }
 
         /// <summary>

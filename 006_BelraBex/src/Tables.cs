@@ -18,14 +18,11 @@ namespace BelraBex
         public static async Task<string> SQLString(string pTable, string pColumn, string pValue, bool pAllowNull = false)
         {
             string lTable = pTable.Substring(pTable.LastIndexOf('.') + 1).Trim('[', ']');
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            object lLength = await SdhQuery.Scalar("SELECT CHARACTER_MAXIMUM_LENGTH FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @Table AND COLUMN_NAME = @Column",
+                "@Table", lTable, "@Column", pColumn);
+            if (pValue != null && lLength != null && !(lLength is DBNull) && Convert.ToInt32(lLength) > 0 && pValue.Length > Convert.ToInt32(lLength))
             {
-                object lLength = await SdhQuery.Scalar("SELECT CHARACTER_MAXIMUM_LENGTH FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @Table AND COLUMN_NAME = @Column", DB, null,
-                    "@Table", lTable, "@Column", pColumn);
-                if (pValue != null && lLength != null && !(lLength is DBNull) && Convert.ToInt32(lLength) > 0 && pValue.Length > Convert.ToInt32(lLength))
-                {
-                    pValue = pValue.Substring(0, Convert.ToInt32(lLength));
-                }
+                pValue = pValue.Substring(0, Convert.ToInt32(lLength));
             }
             return DBUtils.SQLString(pValue, pAllowNull);
         }

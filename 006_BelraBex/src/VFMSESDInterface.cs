@@ -49,12 +49,9 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> AddCategoryToLinkTable(ESDCategory pCategory)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                await SdhQuery.Execute("DELETE FROM ESDCategoryLink WHERE CategoryID = @CategoryID", DB, null, "@CategoryID", pCategory.CategoryID);
-                return await SdhQuery.Execute("INSERT INTO ESDCategoryLink (CategoryID,ESDCategoryID,Description) VALUES (@CategoryID,@ESDCategoryID,@Description)", DB, null,
-                    "@CategoryID", pCategory.CategoryID, "@ESDCategoryID", pCategory.ESDCategoryID, "@Description", pCategory.Description ?? "") > 0;
-            }
+            await SdhQuery.Execute("DELETE FROM ESDCategoryLink WHERE CategoryID = @CategoryID", "@CategoryID", pCategory.CategoryID);
+            return await SdhQuery.Execute("INSERT INTO ESDCategoryLink (CategoryID,ESDCategoryID,Description) VALUES (@CategoryID,@ESDCategoryID,@Description)",
+                "@CategoryID", pCategory.CategoryID, "@ESDCategoryID", pCategory.ESDCategoryID, "@Description", pCategory.Description ?? "") > 0;
         }
 
         /// <summary>

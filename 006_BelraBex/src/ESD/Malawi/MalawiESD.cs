@@ -57,11 +57,8 @@ namespace BelraBex.ESD.Malawi
             }
 
             int lType;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                object lValue = await SdhQuery.Scalar(lSQL, DB, null, "@ID", pAccountID > 0 ? pAccountID : pContactID > 0 ? pContactID : pReservationID > 0 ? pReservationID : pPosTabID);
-                lType = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
-            }
+            object lValue = await SdhQuery.Scalar(lSQL, "@ID", pAccountID > 0 ? pAccountID : pContactID > 0 ? pContactID : pReservationID > 0 ? pReservationID : pPosTabID);
+            lType = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
             BuyerInvoiceType lResult = lType > (int)BuyerInvoiceType.Normal ? (BuyerInvoiceType)lType : BuyerInvoiceType.Normal;
             pCache[lKey] = lResult;
             return lResult;

@@ -19,11 +19,8 @@ namespace BelraBex.Point_Of_Sale.Controllers
         /// </summary>
         public static async Task<int> GetProductIDFromPOSTransaction(int pTranID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                object lProductID = await SdhQuery.Scalar("SELECT ProductID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID = @TransactionID", DB, null, "@TransactionID", pTranID);
-                return lProductID == null || lProductID == DBNull.Value ? -1 : Convert.ToInt32(lProductID);
-            }
+            object lProductID = await SdhQuery.Scalar("SELECT ProductID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID = @TransactionID", "@TransactionID", pTranID);
+            return lProductID == null || lProductID == DBNull.Value ? -1 : Convert.ToInt32(lProductID);
         }
     }
 }
