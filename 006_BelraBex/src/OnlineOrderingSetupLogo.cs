@@ -20,8 +20,7 @@ namespace BelraBex
         public static async Task<OnlineOrderingSetupLogoModel> LoadOnlineSetupLogo()
         {
             int lImageID;
-            object lValue = await SdhQuery.Scalar("SELECT TOP 1 LogoImageID FROM OnlineOrderingSetup WITH (NOLOCK) WHERE OnlineOrderingSetupID > 0 ORDER BY OnlineOrderingSetupID");
-            lImageID = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
+            lImageID = DBUtils.SQLGetObjectZeroId(await SdhQuery.Scalar("SELECT TOP 1 LogoImageID FROM OnlineOrderingSetup WITH (NOLOCK) WHERE OnlineOrderingSetupID > 0 ORDER BY OnlineOrderingSetupID"));
             return new OnlineOrderingSetupLogoModel { ImageID = lImageID, Image = lImageID > 0 ? await LoadOnlineOrderingWebsiteLogo(lImageID) : "" };
         }
 

@@ -25,8 +25,7 @@ namespace BelraBex
         public static async Task AddAvail(int pResID)
         {
             int lProductID;
-            object lValue = await SdhQuery.Scalar("SELECT ProductID FROM SdReservations WITH (NOLOCK) WHERE ReservationID = @ReservationID", "@ReservationID", pResID);
-            lProductID = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
+            lProductID = DBUtils.SQLGetObjectZeroId(await SdhQuery.Scalar("SELECT ProductID FROM SdReservations WITH (NOLOCK) WHERE ReservationID = @ReservationID", "@ReservationID", pResID));
             if (lProductID > 0)
             {
                 await resetAvailability(lProductID);

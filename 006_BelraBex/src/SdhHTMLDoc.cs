@@ -42,8 +42,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<int> GetHTMLDocID(HTMLDocType pType)
         {
-            object lValue = await SdhQuery.Scalar("SELECT TOP 1 HTMLDocID FROM SdHTMLDocs WITH (NOLOCK) WHERE HTMLDocType=@Type AND ISNULL(IsActive,1)=1 ORDER BY HTMLDocID", "@Type", (int)pType);
-            return lValue == null || lValue == DBNull.Value ? -1 : Convert.ToInt32(lValue);
+            return DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT TOP 1 HTMLDocID FROM SdHTMLDocs WITH (NOLOCK) WHERE HTMLDocType=@Type AND ISNULL(IsActive,1)=1 ORDER BY HTMLDocID", "@Type", (int)pType));
         }
 
         /// <summary>

@@ -47,16 +47,8 @@ namespace BelraBex
         /// </summary>
         public static async Task ReversePaymentAllocation(int pTransactionID, int pActiveUserID, int pInvoiceID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
-            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                await SdhQuery.Execute("UPDATE SxInvoiceTransaction SET IsCancelled=" + DatabaseHandler.SQLBoolean(true) + " WHERE TransactionID=@TranID AND IsPayment=" + DatabaseHandler.SQLBoolean(true) +
-                    (pInvoiceID > 0 ? " AND InvoiceID=@InvoiceID" : ""), DB, pDBTran, "@TranID", pTransactionID, "@InvoiceID", pInvoiceID);
-            }
-            finally
-            {
-                if (pDB == null) DB.Dispose();
-            }
+            await SdhQuery.Execute("UPDATE SxInvoiceTransaction SET IsCancelled=" + DatabaseHandler.SQLBoolean(true) + " WHERE TransactionID=@TranID AND IsPayment=" + DatabaseHandler.SQLBoolean(true) +
+                (pInvoiceID > 0 ? " AND InvoiceID=@InvoiceID" : ""), pDB, pDBTran, "@TranID", pTransactionID, "@InvoiceID", pInvoiceID);
         }
 
         /// <summary>

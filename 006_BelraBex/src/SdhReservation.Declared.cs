@@ -267,15 +267,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<int> GetContactID(int pResID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
-            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                return DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT ContactID FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID", DB, pDBTran, "@ResID", pResID));
-            }
-            finally
-            {
-                if (pDB == null) DB.Dispose();
-            }
+            return DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT ContactID FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID", pDB, pDBTran, "@ResID", pResID));
         }
 
         /// <summary>
@@ -284,16 +276,8 @@ namespace BelraBex
         public static async Task<string> GetGuestName(int pResID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
             // The guest's first name and surname, else the group name of the reservation.
-            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                return DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT ISNULL((SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID),R.GroupName) FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=@ResID", DB, pDBTran,
-                    "@ResID", pResID));
-            }
-            finally
-            {
-                if (pDB == null) DB.Dispose();
-            }
+            return DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT ISNULL((SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID),R.GroupName) FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=@ResID", pDB, pDBTran,
+                "@ResID", pResID));
         }
 
         /// <summary>

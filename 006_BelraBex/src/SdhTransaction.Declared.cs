@@ -297,18 +297,10 @@ namespace BelraBex
         public static async Task UpdateBalances(int pResID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
             if (pResID <= 0) return;
-            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                // What the guest owes and what accounts owe, each the sum of the valid transactions.
-                await SdhQuery.Execute("UPDATE SdReservations SET BalanceGuest=(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=@ResID AND T.Cancel_TransactionID IS NULL AND T.AccountID IS NULL)," +
-                    "BalanceCompany=(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=@ResID AND T.Cancel_TransactionID IS NULL AND T.AccountID IS NOT NULL) WHERE ReservationID=@ResID", DB, pDBTran,
-                    "@ResID", pResID);
-            }
-            finally
-            {
-                if (pDB == null) DB.Dispose();
-            }
+            // What the guest owes and what accounts owe, each the sum of the valid transactions.
+            await SdhQuery.Execute("UPDATE SdReservations SET BalanceGuest=(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=@ResID AND T.Cancel_TransactionID IS NULL AND T.AccountID IS NULL)," +
+                "BalanceCompany=(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=@ResID AND T.Cancel_TransactionID IS NULL AND T.AccountID IS NOT NULL) WHERE ReservationID=@ResID", pDB, pDBTran,
+                "@ResID", pResID);
         }
 
         /// <summary>
@@ -351,17 +343,9 @@ namespace BelraBex
         /// </summary>
         private static async Task<int> checkForCommission(int pTransactionID, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                int lCommID = DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT Comm_TransactionID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + pTransactionID, lDB, pDBTran));
-                if (lCommID <= 0) return 0;
-                return DBUtils.SQLGetObjectZeroId(await SdhQuery.Scalar("SELECT TransactionID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + lCommID + " AND Cancel_TransactionID IS NULL", lDB, pDBTran));
-            }
-            finally
-            {
-                if (DB == null) lDB.Dispose();
-            }
+            int lCommID = DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT Comm_TransactionID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + pTransactionID, DB, pDBTran));
+            if (lCommID <= 0) return 0;
+            return DBUtils.SQLGetObjectZeroId(await SdhQuery.Scalar("SELECT TransactionID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + lCommID + " AND Cancel_TransactionID IS NULL", DB, pDBTran));
         }
 
         /// <summary>
@@ -369,9 +353,8 @@ namespace BelraBex
         /// </summary>
         private static async Task<int> getProductTypeTypeID(SdhTransactionModel pModel)
         {
-            object lValue = await SdhQuery.Scalar("SELECT PT.ProductTypeType FROM SdlProducts P WITH (NOLOCK) INNER JOIN SdlProductTypes PT WITH (NOLOCK) ON PT.ProductTypeID=P.ProductTypeID WHERE P.ProductID=@ProductID",
-                "@ProductID", pModel.ProductID);
-            return lValue == null || lValue == DBNull.Value ? -1 : Convert.ToInt32(lValue);
+            return DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT PT.ProductTypeType FROM SdlProducts P WITH (NOLOCK) INNER JOIN SdlProductTypes PT WITH (NOLOCK) ON PT.ProductTypeID=P.ProductTypeID WHERE P.ProductID=@ProductID",
+                "@ProductID", pModel.ProductID));
         }
 
         /// <summary>
@@ -388,18 +371,10 @@ namespace BelraBex
         /// </summary>
         private static async Task<bool> updatePayment(SdhTransactionModel pModel, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                bool lDone = await SdhQuery.Execute("UPDATE SdTransactions SET Amount=@Amount,PaymentTypeID=@PaymentTypeID,DateEffective=@DateEffective,Comments=@Comments,DateChanged=@DateChanged,ChangeReason=@Reason WHERE TransactionID=@ID AND Cancel_TransactionID IS NULL", lDB, pDBTran,
-                    "@Amount", pModel.Amount, "@PaymentTypeID", SdhTransaction.dbID(pModel.PaymentTypeID), "@DateEffective", DBUtils.SQLSetDateTimeParm(pModel.DateEffective), "@Comments", (object)pModel.Comments ?? DBNull.Value, "@DateChanged", Methods.GetCurrentDate(), "@Reason", (object)pModel.ChangeReason ?? DBNull.Value, "@ID", pModel.TransactionID) > 0;
-                if (lDone) await UpdateBalances(pModel.ReservationID, lDB, pDBTran);
-                return lDone;
-            }
-            finally
-            {
-                if (DB == null) lDB.Dispose();
-            }
+            bool lDone = await SdhQuery.Execute("UPDATE SdTransactions SET Amount=@Amount,PaymentTypeID=@PaymentTypeID,DateEffective=@DateEffective,Comments=@Comments,DateChanged=@DateChanged,ChangeReason=@Reason WHERE TransactionID=@ID AND Cancel_TransactionID IS NULL", DB, pDBTran,
+                "@Amount", pModel.Amount, "@PaymentTypeID", SdhTransaction.dbID(pModel.PaymentTypeID), "@DateEffective", DBUtils.SQLSetDateTimeParm(pModel.DateEffective), "@Comments", (object)pModel.Comments ?? DBNull.Value, "@DateChanged", Methods.GetCurrentDate(), "@Reason", (object)pModel.ChangeReason ?? DBNull.Value, "@ID", pModel.TransactionID) > 0;
+            if (lDone) await UpdateBalances(pModel.ReservationID, DB, pDBTran);
+            return lDone;
         }
 
         /// <summary>
@@ -407,16 +382,8 @@ namespace BelraBex
         /// </summary>
         private static async Task updateReceiptID(int pReceiptID, int pTransactionID, string pComments, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                await SdhQuery.Execute("UPDATE SdTransactions SET ReceiptID=@ReceiptID,Comments=@Comments WHERE TransactionID=@ID", lDB, pDBTran,
-                    "@ReceiptID", SdhTransaction.dbID(pReceiptID), "@Comments", (object)pComments ?? DBNull.Value, "@ID", pTransactionID);
-            }
-            finally
-            {
-                if (DB == null) lDB.Dispose();
-            }
+            await SdhQuery.Execute("UPDATE SdTransactions SET ReceiptID=@ReceiptID,Comments=@Comments WHERE TransactionID=@ID", DB, pDBTran,
+                "@ReceiptID", SdhTransaction.dbID(pReceiptID), "@Comments", (object)pComments ?? DBNull.Value, "@ID", pTransactionID);
         }
 
         /// <summary>
@@ -610,11 +577,11 @@ namespace BelraBex
         /// <summary>An ID as a parameter value: DBNull for none (0 or less).</summary>
         internal static object dbID(int pID) => pID > 0 ? (object)pID : DBNull.Value;
         internal static object date(DateTime pDate) => pDate <= new DateTime(1900, 1, 1) ? null : (object)pDate;
-        internal static int toID(object pValue) => pValue == null || pValue == DBNull.Value ? 0 : Convert.ToInt32(pValue);
-        internal static decimal toDec(object pValue) => pValue == null || pValue == DBNull.Value ? 0 : Convert.ToDecimal(pValue);
+        internal static int toID(object pValue) => DBUtils.SQLGetObjectZeroId(pValue);
+        internal static decimal toDec(object pValue) => DBUtils.SQLObjectGetDecimal(pValue);
         internal static DateTime toDate(object pValue) => pValue == null || pValue == DBNull.Value ? DateTime.MinValue : Convert.ToDateTime(pValue);
-        internal static bool toBool(object pValue) => pValue != null && pValue != DBNull.Value && Convert.ToBoolean(pValue);
-        internal static string toStr(object pValue) => pValue == null || pValue == DBNull.Value ? "" : pValue.ToString();
+        internal static bool toBool(object pValue) => DBUtils.SQLGetObjectBoolean(pValue);
+        internal static string toStr(object pValue) => DBUtils.SQLObjectGetString(pValue);
 
         private static SdhColumn<SdhTransactionModel> col(string pName, DbType pType, Func<SdhTransactionModel, object> pGet, Action<SdhTransactionModel, object> pSet)
         {

@@ -60,9 +60,8 @@ namespace BelraBex
         {
             int lContactID;
             // The account's own contact, else the first contact that belongs to the account.
-            object lValue = await SdhQuery.Scalar("SELECT ISNULL((SELECT ContactID FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=@AccountID)," +
-                "(SELECT MIN(ContactID) FROM " + SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE AccountID=@AccountID))", "@AccountID", pAccountID);
-            lContactID = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
+            lContactID = DBUtils.SQLGetObjectZeroId(await SdhQuery.Scalar("SELECT ISNULL((SELECT ContactID FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=@AccountID)," +
+                "(SELECT MIN(ContactID) FROM " + SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) WHERE AccountID=@AccountID))", "@AccountID", pAccountID));
             return lContactID > 0 ? await SdlContact.Load(lContactID) : null;
         }
 
@@ -71,16 +70,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<string> GetName(int pAccountID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
-            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                object lValue = await SdhQuery.Scalar("SELECT Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=@AccountID", DB, pDBTran, "@AccountID", pAccountID);
-                return lValue == null || lValue == DBNull.Value ? "" : lValue.ToString();
-            }
-            finally
-            {
-                if (pDB == null) DB.Dispose();
-            }
+            return DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=@AccountID", pDB, pDBTran, "@AccountID", pAccountID));
         }
 
         /// <summary>

@@ -140,8 +140,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> CheckCRSActive(int pVenueID)
         {
-            object active = await SdhQuery.Scalar("SELECT CRSActive FROM SdVenues WITH (NOLOCK) WHERE VenueID = @VenueID", "@VenueID", pVenueID);
-            return active != null && active != DBNull.Value && Convert.ToBoolean(active);
+            return DBUtils.SQLGetObjectBoolean(await SdhQuery.Scalar("SELECT CRSActive FROM SdVenues WITH (NOLOCK) WHERE VenueID = @VenueID", "@VenueID", pVenueID));
         }
 
         /// <summary>
@@ -149,8 +148,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<int> GetVenueID()
         {
-            object venueID = await SdhQuery.Scalar("SELECT TOP 1 VenueID FROM SdVenues WITH (NOLOCK) WHERE VenueID > 0 ORDER BY VenueID");
-            return venueID == null || venueID == DBNull.Value ? 0 : Convert.ToInt32(venueID);
+            return DBUtils.SQLGetObjectZeroId(await SdhQuery.Scalar("SELECT TOP 1 VenueID FROM SdVenues WITH (NOLOCK) WHERE VenueID > 0 ORDER BY VenueID"));
         }
 
         /// <summary>

@@ -57,8 +57,7 @@ namespace BelraBex.ESD.Malawi
             }
 
             int lType;
-            object lValue = await SdhQuery.Scalar(lSQL, "@ID", pAccountID > 0 ? pAccountID : pContactID > 0 ? pContactID : pReservationID > 0 ? pReservationID : pPosTabID);
-            lType = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
+            lType = DBUtils.SQLGetObjectZeroId(await SdhQuery.Scalar(lSQL, "@ID", pAccountID > 0 ? pAccountID : pContactID > 0 ? pContactID : pReservationID > 0 ? pReservationID : pPosTabID));
             BuyerInvoiceType lResult = lType > (int)BuyerInvoiceType.Normal ? (BuyerInvoiceType)lType : BuyerInvoiceType.Normal;
             pCache[lKey] = lResult;
             return lResult;

@@ -19,8 +19,7 @@ namespace BelraBex.Point_Of_Sale.Controllers
         /// </summary>
         public static async Task<int> GetProductIDFromPOSTransaction(int pTranID)
         {
-            object lProductID = await SdhQuery.Scalar("SELECT ProductID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID = @TransactionID", "@TransactionID", pTranID);
-            return lProductID == null || lProductID == DBNull.Value ? -1 : Convert.ToInt32(lProductID);
+            return DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT ProductID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID = @TransactionID", "@TransactionID", pTranID));
         }
     }
 }
