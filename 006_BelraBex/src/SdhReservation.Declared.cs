@@ -356,37 +356,29 @@ namespace BelraBex
         {
             // Per reservation (or conference) and party, what was paid above the charges; processed
             // ones are those whose refunds have brought it back to zero.
-            List<RefundReservations> lList = new List<RefundReservations>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            List<RefundReservations> lList = await SdhQuery.Items("SELECT T.ReservationID,ISNULL(R.IsConference," + DatabaseHandler.SQLBoolean(false) + "),T.AccountID,T.ContactID,SUM(T.Amount),(SELECT A.AccountTypeID FROM " + SdlCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) WHERE A.AccountID=T.AccountID)," +
+                "SUM(CASE WHEN T.Refund_TransactionID IS NOT NULL OR T.Cancellation_TransactionID IS NOT NULL THEN 1 ELSE 0 END),R.Agent_AccountID " +
+                "FROM SdTransactions T WITH (NOLOCK) INNER JOIN SdReservations R WITH (NOLOCK) ON R.ReservationID=T.ReservationID WHERE T.Cancel_TransactionID IS NULL " +
+                "GROUP BY T.ReservationID,R.IsConference,T.AccountID,T.ContactID,R.Agent_AccountID ORDER BY T.ReservationID", async (DB, SQLdta) =>
             {
-                DB.CreateCommand("SELECT T.ReservationID,ISNULL(R.IsConference," + DatabaseHandler.SQLBoolean(false) + "),T.AccountID,T.ContactID,SUM(T.Amount),(SELECT A.AccountTypeID FROM " + SdlCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) WHERE A.AccountID=T.AccountID)," +
-                    "SUM(CASE WHEN T.Refund_TransactionID IS NOT NULL OR T.Cancellation_TransactionID IS NOT NULL THEN 1 ELSE 0 END),R.Agent_AccountID " +
-                    "FROM SdTransactions T WITH (NOLOCK) INNER JOIN SdReservations R WITH (NOLOCK) ON R.ReservationID=T.ReservationID WHERE T.Cancel_TransactionID IS NULL " +
-                    "GROUP BY T.ReservationID,R.IsConference,T.AccountID,T.ContactID,R.Agent_AccountID ORDER BY T.ReservationID");
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                decimal lBalance = await DB.SQLGetDecimal(SQLdta, 4);
+                bool lRefunded = await DB.SQLGetInt(SQLdta, 6) > 0;
+                if (pProcessed ? !(lRefunded && lBalance == 0) : lBalance >= 0) return null;
+                int lAccountID = await DB.SQLGetId(SQLdta, 2);
+                bool lIsAgent = lAccountID > 0 && lAccountID == await DB.SQLGetId(SQLdta, 7);
+                string lPaymentBy = lAccountID <= 0 ? "Guest" : lIsAgent ? "Company" : "Account";
+                // pPayBy: 0 the guest, 1 a company (agent), 2 another account; any other value all.
+                if ((pGuest || pCompany || pAccount) && !((pGuest && lPaymentBy == "Guest") || (pCompany && lPaymentBy == "Company") || (pAccount && lPaymentBy == "Account"))) return null;
+                if (pPayBy >= 0 && pPayBy <= 2 && new[] { "Guest", "Company", "Account" }[pPayBy] != lPaymentBy) return null;
+                bool lIsConference = await DB.SQLGetBoolean(SQLdta, 1);
+                int lResID = await DB.SQLGetId(SQLdta, 0);
+                return new RefundReservations
                 {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        decimal lBalance = await DB.SQLGetDecimal(SQLdta, 4);
-                        bool lRefunded = await DB.SQLGetInt(SQLdta, 6) > 0;
-                        if (pProcessed ? !(lRefunded && lBalance == 0) : lBalance >= 0) continue;
-                        int lAccountID = await DB.SQLGetId(SQLdta, 2);
-                        bool lIsAgent = lAccountID > 0 && lAccountID == await DB.SQLGetId(SQLdta, 7);
-                        string lPaymentBy = lAccountID <= 0 ? "Guest" : lIsAgent ? "Company" : "Account";
-                        // pPayBy: 0 the guest, 1 a company (agent), 2 another account; any other value all.
-                        if ((pGuest || pCompany || pAccount) && !((pGuest && lPaymentBy == "Guest") || (pCompany && lPaymentBy == "Company") || (pAccount && lPaymentBy == "Account"))) continue;
-                        if (pPayBy >= 0 && pPayBy <= 2 && new[] { "Guest", "Company", "Account" }[pPayBy] != lPaymentBy) continue;
-                        bool lIsConference = await DB.SQLGetBoolean(SQLdta, 1);
-                        int lResID = await DB.SQLGetId(SQLdta, 0);
-                        lList.Add(new RefundReservations
-                        {
-                            ReservationID = lIsConference ? 0 : lResID, ConferenceID = lIsConference ? lResID : 0, AccountID = lAccountID, ContactID = await DB.SQLGetId(SQLdta, 3),
-                            PaymentBy = lPaymentBy, AccountTypeID = await DB.SQLGetId(SQLdta, 5), Balance = -lBalance
-                        });
-                    }
-                }
-            }
-            return lList;
+                    ReservationID = lIsConference ? 0 : lResID, ConferenceID = lIsConference ? lResID : 0, AccountID = lAccountID, ContactID = await DB.SQLGetId(SQLdta, 3),
+                    PaymentBy = lPaymentBy, AccountTypeID = await DB.SQLGetId(SQLdta, 5), Balance = -lBalance
+                };
+            });
+            return lList.FindAll(R => R != null);
         }
 
         /// <summary>
