@@ -23,38 +23,25 @@ namespace BelraBex
         public static async Task<List<MonthEndDataTableModel>> loadMonthEnds(int pFrom)
         {
             // pFrom is the number of days back to list, as for the day ends; 0 lists them all.
-            var lMonthEnds = new List<MonthEndDataTableModel>();
             try
             {
-                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                {
-                    DB.CreateCommand("SELECT MonthEndID, MonthEndDate, DateCreated, DateExported, ISNULL(GLOpenBalance,0), ISNULL(GLCloseBalance,0), ISNULL(TB_Opening,0), ISNULL(TB_Closing,0) FROM SdlMonthEnds WITH (NOLOCK) WHERE @From<=0 OR MonthEndDate>=@FromDate ORDER BY MonthEndDate DESC");
-                    DB.AddParameter("@From", DbType.Int32, pFrom);
-                    DB.AddParameter("@FromDate", DbType.DateTime, Methods.GetCurrentDate().AddDays(-Math.Max(pFrom, 0)));
-                    using (DbDataReader SQLDta = await DB.ExecuteReader())
+                return await SdhQuery.Items("SELECT MonthEndID, MonthEndDate, DateCreated, DateExported, ISNULL(GLOpenBalance,0), ISNULL(GLCloseBalance,0), ISNULL(TB_Opening,0), ISNULL(TB_Closing,0) FROM SdlMonthEnds WITH (NOLOCK) WHERE @From<=0 OR MonthEndDate>=@FromDate ORDER BY MonthEndDate DESC",
+                    async (DB, SQLDta) => new MonthEndDataTableModel
                     {
-                        while (await SQLDta.ReadAsync())
-                        {
-                            lMonthEnds.Add(new MonthEndDataTableModel
-                            {
-                                ID = await DB.SQLGetId(SQLDta, 0),
-                                MonthEndDate = await DB.SQLGetDateTime(SQLDta, 1),
-                                DateCreated = await DB.SQLGetDateTime(SQLDta, 2),
-                                DateExported = await DB.SQLGetDateTime(SQLDta, 3),
-                                GLOpenBalance = await DB.SQLGetDecimal(SQLDta, 4),
-                                GLCloseBalance = await DB.SQLGetDecimal(SQLDta, 5),
-                                TBOpeningBalance = await DB.SQLGetDecimal(SQLDta, 6),
-                                TBClosingBalance = await DB.SQLGetDecimal(SQLDta, 7)
-                            });
-                        }
-                    }
-                }
+                        ID = await DB.SQLGetId(SQLDta, 0),
+                        MonthEndDate = await DB.SQLGetDateTime(SQLDta, 1),
+                        DateCreated = await DB.SQLGetDateTime(SQLDta, 2),
+                        DateExported = await DB.SQLGetDateTime(SQLDta, 3),
+                        GLOpenBalance = await DB.SQLGetDecimal(SQLDta, 4),
+                        GLCloseBalance = await DB.SQLGetDecimal(SQLDta, 5),
+                        TBOpeningBalance = await DB.SQLGetDecimal(SQLDta, 6),
+                        TBClosingBalance = await DB.SQLGetDecimal(SQLDta, 7)
+                    }, "@From", pFrom, "@FromDate", Methods.GetCurrentDate().AddDays(-Math.Max(pFrom, 0)));
             }
             catch (Exception lex)
             {
                 throw new Exception("Could not load month ends", lex);
             }
-            return lMonthEnds;
         }
 
         /// <summary>
@@ -64,12 +51,7 @@ namespace BelraBex
         {
             // The opening balance is the previous month end's closing balance.
             decimal lOpening;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT ISNULL((SELECT TOP 1 GLCloseBalance FROM SdlMonthEnds WITH (NOLOCK) WHERE MonthEndID<@ID ORDER BY MonthEndID DESC),0)");
-                DB.AddParameter("@ID", DbType.Int32, pMonthEndID);
-                lOpening = Convert.ToDecimal(await DB.ExecuteScalar());
-            }
+            lOpening = Convert.ToDecimal(await SdhQuery.Scalar("SELECT ISNULL((SELECT TOP 1 GLCloseBalance FROM SdlMonthEnds WITH (NOLOCK) WHERE MonthEndID<@ID ORDER BY MonthEndID DESC),0)", "@ID", pMonthEndID));
             return await GenerateBalances(pMonthEndID, lOpening, true);
         }
 
@@ -82,15 +64,11 @@ namespace BelraBex
             // or, when pIsOpenBalance is false, the closing balance, and the other follows.
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
-                DB.CreateCommand("DECLARE @Movement AS DECIMAL(18,2); " +
+                if (await SdhQuery.Execute("DECLARE @Movement AS DECIMAL(18,2); " +
                     "SET @Movement = ISNULL((SELECT SUM(Amount) FROM SdTransactions WITH (NOLOCK) WHERE MonthEndID=@ID AND Cancel_TransactionID IS NULL),0); " +
                     "UPDATE SdlMonthEnds SET GLOpenBalance = CASE WHEN @IsOpen=1 THEN @Balance ELSE @Balance-@Movement END, " +
-                    "GLCloseBalance = CASE WHEN @IsOpen=1 THEN @Balance+@Movement ELSE @Balance END, GLDateCreated=@Now WHERE MonthEndID=@ID");
-                DB.AddParameter("@ID", DbType.Int32, pMonthEndID);
-                DB.AddParameter("@IsOpen", DbType.Int32, pIsOpenBalance ? 1 : 0);
-                DB.AddParameter("@Balance", DbType.Decimal, pBalance);
-                DB.AddParameter("@Now", DbType.DateTime, Methods.GetCurrentDate());
-                if (await DB.ExecuteNonQuery() == 0)
+                    "GLCloseBalance = CASE WHEN @IsOpen=1 THEN @Balance+@Movement ELSE @Balance END, GLDateCreated=@Now WHERE MonthEndID=@ID", DB, null,
+                    "@ID", pMonthEndID, "@IsOpen", pIsOpenBalance ? 1 : 0, "@Balance", pBalance, "@Now", Methods.GetCurrentDate()) == 0)
                 {
                     return false;
                 }
@@ -173,20 +151,9 @@ namespace BelraBex
         /// <summary>
         /// The date of the last month end.
         /// </summary>
-        public static async Task<DateTime> GetLastMonthEndDate()
+        public static Task<DateTime> GetLastMonthEndDate()
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT TOP 1 MonthEndDate FROM SdlMonthEnds WITH (NOLOCK) ORDER BY MonthEndID DESC");
-                using (DbDataReader SQLDta = await DB.ExecuteReader())
-                {
-                    if (await SQLDta.ReadAsync())
-                    {
-                        return await DB.SQLGetDateTime(SQLDta, 0);
-                    }
-                }
-            }
-            return SqlDateTime.MinValue.Value;
+            return SdhQuery.First("SELECT TOP 1 MonthEndDate FROM SdlMonthEnds WITH (NOLOCK) ORDER BY MonthEndID DESC", (DB, SQLDta) => DB.SQLGetDateTime(SQLDta, 0), SqlDateTime.MinValue.Value);
         }
     }
 }

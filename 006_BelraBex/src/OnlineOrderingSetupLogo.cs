@@ -20,12 +20,7 @@ namespace BelraBex
         public static async Task<OnlineOrderingSetupLogoModel> LoadOnlineSetupLogo()
         {
             int lImageID;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT TOP 1 LogoImageID FROM OnlineOrderingSetup WITH (NOLOCK) WHERE OnlineOrderingSetupID > 0 ORDER BY OnlineOrderingSetupID");
-                object lValue = await DB.ExecuteScalar();
-                lImageID = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
-            }
+            lImageID = DBUtils.SQLGetObjectZeroId(await SdhQuery.Scalar("SELECT TOP 1 LogoImageID FROM OnlineOrderingSetup WITH (NOLOCK) WHERE OnlineOrderingSetupID > 0 ORDER BY OnlineOrderingSetupID"));
             return new OnlineOrderingSetupLogoModel { ImageID = lImageID, Image = lImageID > 0 ? await LoadOnlineOrderingWebsiteLogo(lImageID) : "" };
         }
 
@@ -34,12 +29,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<string> LoadOnlineOrderingWebsiteLogo(int pImageID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT Image FROM OnlineOrderingImages WITH (NOLOCK) WHERE ImageID = @ImageID");
-                DB.AddParameter("@ImageID", DbType.Int32, pImageID);
-                return (await DB.ExecuteScalar()) as string ?? "";
-            }
+            return (await SdhQuery.Scalar("SELECT Image FROM OnlineOrderingImages WITH (NOLOCK) WHERE ImageID = @ImageID", "@ImageID", pImageID)) as string ?? "";
         }
     }
 }

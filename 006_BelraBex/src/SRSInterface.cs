@@ -25,13 +25,7 @@ namespace BelraBex
         public static async Task AddAvail(int pResID)
         {
             int lProductID;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT ProductID FROM SdReservations WITH (NOLOCK) WHERE ReservationID = @ReservationID");
-                DB.AddParameter("@ReservationID", DbType.Int32, pResID);
-                object lValue = await DB.ExecuteScalar();
-                lProductID = lValue == null || lValue == DBNull.Value ? 0 : Convert.ToInt32(lValue);
-            }
+            lProductID = DBUtils.SQLGetObjectZeroId(await SdhQuery.Scalar("SELECT ProductID FROM SdReservations WITH (NOLOCK) WHERE ReservationID = @ReservationID", "@ReservationID", pResID));
             if (lProductID > 0)
             {
                 await resetAvailability(lProductID);
@@ -44,20 +38,8 @@ namespace BelraBex
         /// </summary>
         public static async Task ResendSRSReservations()
         {
-            var lProductIDs = new List<int>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT DISTINCT ProductID FROM SdReservations WITH (NOLOCK) WHERE IsActive = " + DatabaseHandler.SQLBoolean(true) + " AND DateDepart >= @Today AND ProductID IS NOT NULL ORDER BY ProductID");
-                DB.AddParameter("@Today", DbType.DateTime, Methods.GetCurrentDate().Date);
-                using (DbDataReader lReader = await DB.ExecuteReader())
-                {
-                    while (await lReader.ReadAsync())
-                    {
-                        lProductIDs.Add(await DB.SQLGetId(lReader, 0));
-                    }
-                }
-            }
-            foreach (int lProductID in lProductIDs)
+            foreach (int lProductID in await SdhQuery.Items("SELECT DISTINCT ProductID FROM SdReservations WITH (NOLOCK) WHERE IsActive = " + DatabaseHandler.SQLBoolean(true) + " AND DateDepart >= @Today AND ProductID IS NOT NULL ORDER BY ProductID",
+                (DB, lReader) => DB.SQLGetId(lReader, 0), "@Today", Methods.GetCurrentDate().Date))
             {
                 await resetAvailability(lProductID);
             }

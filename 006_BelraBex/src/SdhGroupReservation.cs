@@ -82,7 +82,7 @@ namespace BelraBex
                 {
                     if (!await SdhReservation.IsAvailable(lRes.DateArrival, lRes.DateDeparture, lRow.ProductID))
                     {
-                        lMessages.Add(await getProductName(lRow.ProductID) + " is not available for " + guestName(lRow) + ".");
+                        lMessages.Add(SdhProduct.GetProductName(lRow.ProductID) + " is not available for " + guestName(lRow) + ".");
                         continue;
                     }
                     lRes.ProductID = lRow.ProductID;
@@ -104,43 +104,21 @@ namespace BelraBex
             return ((pRow.FirstName ?? "") + " " + (pRow.LastName ?? "")).Trim();
         }
 
-        private static async Task<string> getProductName(int pProductID)
-        {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT Name FROM SdlProducts WITH (NOLOCK) WHERE ProductID=@ProductID");
-                DB.AddParameter("@ProductID", DbType.Int32, pProductID);
-                return DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
-            }
-        }
-
         /// <summary>
         /// The contact pContactID when it bears the row's name, else a new contact of that name.
         /// </summary>
         private static async Task<int> guestContact(int pContactID, RoomingListRow pRow, int pVenueID)
         {
             string lTable = SdlCache.GetSharedTableName("SdContacts");
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            if (pContactID > 0)
             {
-                if (pContactID > 0)
-                {
-                    DB.CreateCommand("SELECT COUNT(*) FROM " + lTable + " WITH (NOLOCK) WHERE ContactID=@ContactID AND ISNULL(FirstName,'')=@FirstName AND ISNULL(LastName,'')=@LastName");
-                    DB.AddParameter("@ContactID", DbType.Int32, pContactID);
-                    DB.AddParameter("@FirstName", DbType.String, pRow.FirstName ?? "");
-                    DB.AddParameter("@LastName", DbType.String, pRow.LastName ?? "");
-                    if (Convert.ToInt32(await DB.ExecuteScalar()) > 0) return pContactID;
-                }
-                int lContactID = await SdlSequence.GetNextValue(lTable);
-                DB.CreateCommand("INSERT INTO " + lTable + " (ContactID,VenueID,FirstName,LastName,EmailAddress,DateCreated,IsActive) VALUES (@ContactID,@VenueID,@FirstName,@LastName,@Email,@Now," + DatabaseHandler.SQLBoolean(true) + ")");
-                DB.AddParameter("@ContactID", DbType.Int32, lContactID);
-                DB.AddParameter("@VenueID", DbType.Int32, SdhTransaction.dbID(pVenueID));
-                DB.AddParameter("@FirstName", DbType.String, (object)pRow.FirstName ?? DBNull.Value);
-                DB.AddParameter("@LastName", DbType.String, (object)pRow.LastName ?? DBNull.Value);
-                DB.AddParameter("@Email", DbType.String, (object)pRow.EmailAddress ?? DBNull.Value);
-                DB.AddParameter("@Now", DbType.DateTime, Methods.GetCurrentDate());
-                await DB.ExecuteNonQuery();
-                return lContactID;
+                if (Convert.ToInt32(await SdhQuery.Scalar("SELECT COUNT(*) FROM " + lTable + " WITH (NOLOCK) WHERE ContactID=@ContactID AND ISNULL(FirstName,'')=@FirstName AND ISNULL(LastName,'')=@LastName",
+                    "@ContactID", pContactID, "@FirstName", pRow.FirstName ?? "", "@LastName", pRow.LastName ?? "")) > 0) return pContactID;
             }
+            int lContactID = await SdlSequence.GetNextValue(lTable);
+            await SdhQuery.Execute("INSERT INTO " + lTable + " (ContactID,VenueID,FirstName,LastName,EmailAddress,DateCreated,IsActive) VALUES (@ContactID,@VenueID,@FirstName,@LastName,@Email,@Now," + DatabaseHandler.SQLBoolean(true) + ")",
+                "@ContactID", lContactID, "@VenueID", SdhTransaction.dbID(pVenueID), "@FirstName", (object)pRow.FirstName ?? DBNull.Value, "@LastName", (object)pRow.LastName ?? DBNull.Value, "@Email", (object)pRow.EmailAddress ?? DBNull.Value, "@Now", Methods.GetCurrentDate());
+            return lContactID;
         }
 
         /// <summary>
@@ -175,29 +153,16 @@ namespace BelraBex
         /// <summary>
         /// The groups arriving on pDateArrive.
         /// </summary>
-        public static async Task<List<GroupInfo>> LoadGroups(DateTime pDateArrive)
+        public static Task<List<GroupInfo>> LoadGroups(DateTime pDateArrive)
         {
-            List<GroupInfo> lGroups = new List<GroupInfo>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT G.ReservationID,G.GroupName,G.DateArrival,G.DateDepart,(SELECT COUNT(*) FROM SdReservations M WITH (NOLOCK) WHERE M.Group_ReservationID=G.ReservationID AND M.ReservationID<>G.ReservationID AND M.IsActive=" + DatabaseHandler.SQLBoolean(true) + ")," +
-                    "(SELECT ISNULL(SUM(M.Adults),0) FROM SdReservations M WITH (NOLOCK) WHERE M.Group_ReservationID=G.ReservationID AND M.ReservationID<>G.ReservationID AND M.IsActive=" + DatabaseHandler.SQLBoolean(true) + "),G.IsTentative " +
-                    "FROM SdReservations G WITH (NOLOCK) WHERE G.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND G.DateArrival>=@Day AND G.DateArrival<@Next AND (G.Group_ReservationID=G.ReservationID OR EXISTS (SELECT 1 FROM SdReservations M WITH (NOLOCK) WHERE M.Group_ReservationID=G.ReservationID AND M.ReservationID<>G.ReservationID)) ORDER BY G.GroupName,G.ReservationID");
-                DB.AddParameter("@Day", DbType.DateTime, pDateArrive.Date);
-                DB.AddParameter("@Next", DbType.DateTime, pDateArrive.Date.AddDays(1));
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+            return SdhQuery.Items("SELECT G.ReservationID,G.GroupName,G.DateArrival,G.DateDepart,(SELECT COUNT(*) FROM SdReservations M WITH (NOLOCK) WHERE M.Group_ReservationID=G.ReservationID AND M.ReservationID<>G.ReservationID AND M.IsActive=" + DatabaseHandler.SQLBoolean(true) + ")," +
+                "(SELECT ISNULL(SUM(M.Adults),0) FROM SdReservations M WITH (NOLOCK) WHERE M.Group_ReservationID=G.ReservationID AND M.ReservationID<>G.ReservationID AND M.IsActive=" + DatabaseHandler.SQLBoolean(true) + "),G.IsTentative " +
+                "FROM SdReservations G WITH (NOLOCK) WHERE G.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND G.DateArrival>=@Day AND G.DateArrival<@Next AND (G.Group_ReservationID=G.ReservationID OR EXISTS (SELECT 1 FROM SdReservations M WITH (NOLOCK) WHERE M.Group_ReservationID=G.ReservationID AND M.ReservationID<>G.ReservationID)) ORDER BY G.GroupName,G.ReservationID",
+                async (DB, SQLdta) => new GroupInfo
                 {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        lGroups.Add(new GroupInfo
-                        {
-                            GroupReservationID = await DB.SQLGetId(SQLdta, 0), GroupName = await DB.SQLGetString(SQLdta, 1), DateArrival = await DB.SQLGetDateTime(SQLdta, 2), DateDeparture = await DB.SQLGetDateTime(SQLdta, 3),
-                            Rooms = await DB.SQLGetInt(SQLdta, 4), Adults = await DB.SQLGetInt(SQLdta, 5), IsTentative = await DB.SQLGetBoolean(SQLdta, 6)
-                        });
-                    }
-                }
-            }
-            return lGroups;
+                    GroupReservationID = await DB.SQLGetId(SQLdta, 0), GroupName = await DB.SQLGetString(SQLdta, 1), DateArrival = await DB.SQLGetDateTime(SQLdta, 2), DateDeparture = await DB.SQLGetDateTime(SQLdta, 3),
+                    Rooms = await DB.SQLGetInt(SQLdta, 4), Adults = await DB.SQLGetInt(SQLdta, 5), IsTentative = await DB.SQLGetBoolean(SQLdta, 6)
+                }, "@Day", pDateArrive.Date, "@Next", pDateArrive.Date.AddDays(1));
         }
 
         /// <summary>

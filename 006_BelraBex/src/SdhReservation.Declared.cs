@@ -82,18 +82,17 @@ namespace BelraBex
             IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
             try
             {
-                List<ResColumn> lWrite = mResColumns.FindAll(C => C.Name != "ReservationID");
+                List<SdhColumn<SdhReservationModel>> lWrite = mResColumns.FindAll(C => C.Name != "ReservationID");
                 lDB.CreateCommand(lIsNew
                     ? "INSERT INTO SdReservations (ReservationID," + string.Join(",", lWrite.ConvertAll(C => C.Name)) + ") VALUES (@ReservationID," + string.Join(",", lWrite.ConvertAll(C => "@" + C.Name)) + ")"
                     : "UPDATE SdReservations SET " + string.Join(",", lWrite.ConvertAll(C => C.Name + "=@" + C.Name)) + ",UserID=@UserID WHERE ReservationID=@ReservationID", pDBTran);
                 lDB.AddParameter("@ReservationID", DbType.Int32, pModel.ReservationID);
-                foreach (ResColumn lColumn in lWrite) lDB.AddParameter("@" + lColumn.Name, lColumn.Type, lColumn.Get(pModel) ?? DBNull.Value);
+                foreach (var lColumn in lWrite) lDB.AddParameter("@" + lColumn.Name, lColumn.Type, lColumn.Get(pModel) ?? DBNull.Value);
                 if (!lIsNew) lDB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
                 pModel.Saved = await lDB.ExecuteNonQuery() > 0;
                 if (pModel.Saved && pModel.ContactID > 0 && !await DBUtils.Exists("SxReservationContacts", " WHERE ReservationID=" + pModel.ReservationID + " AND ContactID=" + pModel.ContactID, lDB, pDBTran))
                 {
-                    lDB.CreateCommand("INSERT INTO SxReservationContacts (ReservationID,ContactID) VALUES (" + pModel.ReservationID + "," + pModel.ContactID + ")", pDBTran);
-                    await lDB.ExecuteNonQuery();
+                    await SdhQuery.Execute("INSERT INTO SxReservationContacts (ReservationID,ContactID) VALUES (" + pModel.ReservationID + "," + pModel.ContactID + ")", lDB, pDBTran);
                 }
             }
             finally
@@ -194,16 +193,12 @@ namespace BelraBex
         {
             if (checkCanReport && !await CanReportToBookingCom(pRes, pReportType, pDepartureDateBeforeModification)) return;
             string lWebResNumber;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT WebResNumber FROM SdReservations WITH (NOLOCK) WHERE ReservationID=" + pRes.ReservationID);
-                lWebResNumber = DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
-            }
+            lWebResNumber = DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT WebResNumber FROM SdReservations WITH (NOLOCK) WHERE ReservationID=" + pRes.ReservationID));
             await new CommunicationWrapper(APIs.PMS2WEB).PostAsync<object>("/BookingCom/Report" + pReportType.ToString(), new
             {
                 VenueID = pRes.VenueID, pRes.ReservationID, WebResNumber = lWebResNumber, pRes.DateArrival, pRes.DateDeparture, DepartureBeforeModification = pDepartureDateBeforeModification
             });
-            await runResUpdate("UPDATE SdReservations SET CCReported=" + DatabaseHandler.SQLBoolean(true) + " WHERE ReservationID=" + pRes.ReservationID);
+            await SdhQuery.Execute("UPDATE SdReservations SET CCReported=" + DatabaseHandler.SQLBoolean(true) + " WHERE ReservationID=" + pRes.ReservationID);
         }
 
         /// <summary>
@@ -214,7 +209,7 @@ namespace BelraBex
             if (pRes.DateDeparture.Date < pRes.DateArrival.Date || (!pRes.Is24Hours && !pRes.IsConference && pRes.DateDeparture.Date == pRes.DateArrival.Date))
                 return new ResponseStruct { Result = false, CaptionText = "Reservation", MessageText = "The departure date must be after the arrival date." };
             if (pRes.ProductID > 0 && pRes.IsActive && !await isAvailable(pRes.DateArrival, pRes.DateDeparture, pRes.ProductID, pRes.ReservationID))
-                return new ResponseStruct { Result = false, CaptionText = "Reservation", MessageText = "The room " + await getProductName(pRes.ProductID) + " is not available for these dates." };
+                return new ResponseStruct { Result = false, CaptionText = "Reservation", MessageText = "The room " + SdhProduct.GetProductName(pRes.ProductID) + " is not available for these dates." };
             return new ResponseStruct { Result = true, ID = pRes.ReservationID, CaptionText = "", MessageText = "" };
         }
 
@@ -232,7 +227,7 @@ namespace BelraBex
             if (pOld.DateArrival != pNew.DateArrival || pOld.DateDeparture != pNew.DateDeparture)
                 lLogs.Add("Dates changed from " + pOld.DateArrival.ToString("yyyy-MM-dd") + " - " + pOld.DateDeparture.ToString("yyyy-MM-dd") + " to " + pNew.DateArrival.ToString("yyyy-MM-dd") + " - " + pNew.DateDeparture.ToString("yyyy-MM-dd"));
             if (pOld.ProductID != pNew.ProductID)
-                lLogs.Add("Moved from " + await getProductName(pOld.ProductID) + " to " + await getProductName(pNew.ProductID));
+                lLogs.Add("Moved from " + SdhProduct.GetProductName(pOld.ProductID) + " to " + SdhProduct.GetProductName(pNew.ProductID));
             if (pOld.ReservationStatusID != pNew.ReservationStatusID)
                 lLogs.Add("Status changed from " + pOld.ReservationStatusID + " to " + pNew.ReservationStatusID);
             if (pOld.Adults != pNew.Adults || pOld.Child1 != pNew.Child1 || pOld.Child2 != pNew.Child2 || pOld.Child3 != pNew.Child3)
@@ -252,12 +247,8 @@ namespace BelraBex
             // An account's own deposit percentage comes first, else the venue's.
             if (pAccountID > 0)
             {
-                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                {
-                    DB.CreateCommand("SELECT " + (pIsConference ? "ConfDepositPercentage" : "DepositPercentage") + " FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=" + pAccountID);
-                    object lValue = DB.ExecuteScalar().GetAwaiter().GetResult();
-                    if (lValue != null && lValue != DBNull.Value) return Convert.ToSingle(lValue);
-                }
+                object lValue = SdhQuery.Scalar("SELECT " + (pIsConference ? "ConfDepositPercentage" : "DepositPercentage") + " FROM " + SdlCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE AccountID=" + pAccountID).GetAwaiter().GetResult();
+                if (lValue != null && lValue != DBNull.Value) return Convert.ToSingle(lValue);
             }
             return pIsConference ? SdlCache.ActiveVenue.ConfDepositPercentage : SdlCache.ActiveVenue.DepositPercentage;
         }
@@ -267,18 +258,8 @@ namespace BelraBex
         /// </summary>
         private static async Task SaveDepositValues(ReservationDepositValues pValues)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SdReservations SET DepositDate=@DepositDate,DepositPercentage=@Perc,DepositAmount=@Amount,CustomDeposit=@Custom,DepositDateType=@DateType,DepositNoDays=@NoDays WHERE ReservationID=@ResID");
-                DB.AddParameter("@DepositDate", DbType.DateTime, pValues.DepositDate);
-                DB.AddParameter("@Perc", DbType.Double, (double)pValues.DepositPercentage);
-                DB.AddParameter("@Amount", DbType.Decimal, pValues.DepositAmount);
-                DB.AddParameter("@Custom", DbType.Boolean, pValues.CustomDeposit);
-                DB.AddParameter("@DateType", DbType.Int32, pValues.DepositDateType);
-                DB.AddParameter("@NoDays", DbType.Int32, pValues.DepositNoDays);
-                DB.AddParameter("@ResID", DbType.Int32, pValues.ReservationID);
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute("UPDATE SdReservations SET DepositDate=@DepositDate,DepositPercentage=@Perc,DepositAmount=@Amount,CustomDeposit=@Custom,DepositDateType=@DateType,DepositNoDays=@NoDays WHERE ReservationID=@ResID",
+                "@DepositDate", pValues.DepositDate, "@Perc", (double)pValues.DepositPercentage, "@Amount", pValues.DepositAmount, "@Custom", pValues.CustomDeposit, "@DateType", pValues.DepositDateType, "@NoDays", pValues.DepositNoDays, "@ResID", pValues.ReservationID);
         }
 
         /// <summary>
@@ -286,17 +267,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<int> GetContactID(int pResID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
-            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                DB.CreateCommand("SELECT ContactID FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID", pDBTran);
-                DB.AddParameter("@ResID", DbType.Int32, pResID);
-                return DBUtils.SQLObjectGetId(await DB.ExecuteScalar());
-            }
-            finally
-            {
-                if (pDB == null) DB.Dispose();
-            }
+            return DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT ContactID FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID", pDB, pDBTran, "@ResID", pResID));
         }
 
         /// <summary>
@@ -305,17 +276,8 @@ namespace BelraBex
         public static async Task<string> GetGuestName(int pResID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
             // The guest's first name and surname, else the group name of the reservation.
-            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                DB.CreateCommand("SELECT ISNULL((SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID),R.GroupName) FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=@ResID", pDBTran);
-                DB.AddParameter("@ResID", DbType.Int32, pResID);
-                return DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
-            }
-            finally
-            {
-                if (pDB == null) DB.Dispose();
-            }
+            return DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT ISNULL((SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID),R.GroupName) FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=@ResID", pDB, pDBTran,
+                "@ResID", pResID));
         }
 
         /// <summary>
@@ -331,7 +293,7 @@ namespace BelraBex
         /// </summary>
         public static async Task ResetCRSIDs()
         {
-            await runResUpdate("UPDATE SdReservations SET CRSFolio=NULL WHERE CRSFolio IS NOT NULL");
+            await SdhQuery.Execute("UPDATE SdReservations SET CRSFolio=NULL WHERE CRSFolio IS NOT NULL");
         }
 
         /// <summary>
@@ -339,12 +301,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<string> GetRoomName(int pReservationID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT P.Name FROM SdReservations R WITH (NOLOCK) INNER JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID=R.ProductID WHERE R.ReservationID=@ResID");
-                DB.AddParameter("@ResID", DbType.Int32, pReservationID);
-                return DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
-            }
+            return DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT P.Name FROM SdReservations R WITH (NOLOCK) INNER JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID=R.ProductID WHERE R.ReservationID=@ResID", "@ResID", pReservationID));
         }
 
         /// <summary>
@@ -399,67 +356,45 @@ namespace BelraBex
         {
             // Per reservation (or conference) and party, what was paid above the charges; processed
             // ones are those whose refunds have brought it back to zero.
-            List<RefundReservations> lList = new List<RefundReservations>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            List<RefundReservations> lList = await SdhQuery.Items("SELECT T.ReservationID,ISNULL(R.IsConference," + DatabaseHandler.SQLBoolean(false) + "),T.AccountID,T.ContactID,SUM(T.Amount),(SELECT A.AccountTypeID FROM " + SdlCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) WHERE A.AccountID=T.AccountID)," +
+                "SUM(CASE WHEN T.Refund_TransactionID IS NOT NULL OR T.Cancellation_TransactionID IS NOT NULL THEN 1 ELSE 0 END),R.Agent_AccountID " +
+                "FROM SdTransactions T WITH (NOLOCK) INNER JOIN SdReservations R WITH (NOLOCK) ON R.ReservationID=T.ReservationID WHERE T.Cancel_TransactionID IS NULL " +
+                "GROUP BY T.ReservationID,R.IsConference,T.AccountID,T.ContactID,R.Agent_AccountID ORDER BY T.ReservationID", async (DB, SQLdta) =>
             {
-                DB.CreateCommand("SELECT T.ReservationID,ISNULL(R.IsConference," + DatabaseHandler.SQLBoolean(false) + "),T.AccountID,T.ContactID,SUM(T.Amount),(SELECT A.AccountTypeID FROM " + SdlCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) WHERE A.AccountID=T.AccountID)," +
-                    "SUM(CASE WHEN T.Refund_TransactionID IS NOT NULL OR T.Cancellation_TransactionID IS NOT NULL THEN 1 ELSE 0 END),R.Agent_AccountID " +
-                    "FROM SdTransactions T WITH (NOLOCK) INNER JOIN SdReservations R WITH (NOLOCK) ON R.ReservationID=T.ReservationID WHERE T.Cancel_TransactionID IS NULL " +
-                    "GROUP BY T.ReservationID,R.IsConference,T.AccountID,T.ContactID,R.Agent_AccountID ORDER BY T.ReservationID");
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                decimal lBalance = await DB.SQLGetDecimal(SQLdta, 4);
+                bool lRefunded = await DB.SQLGetInt(SQLdta, 6) > 0;
+                if (pProcessed ? !(lRefunded && lBalance == 0) : lBalance >= 0) return null;
+                int lAccountID = await DB.SQLGetId(SQLdta, 2);
+                bool lIsAgent = lAccountID > 0 && lAccountID == await DB.SQLGetId(SQLdta, 7);
+                string lPaymentBy = lAccountID <= 0 ? "Guest" : lIsAgent ? "Company" : "Account";
+                // pPayBy: 0 the guest, 1 a company (agent), 2 another account; any other value all.
+                if ((pGuest || pCompany || pAccount) && !((pGuest && lPaymentBy == "Guest") || (pCompany && lPaymentBy == "Company") || (pAccount && lPaymentBy == "Account"))) return null;
+                if (pPayBy >= 0 && pPayBy <= 2 && new[] { "Guest", "Company", "Account" }[pPayBy] != lPaymentBy) return null;
+                bool lIsConference = await DB.SQLGetBoolean(SQLdta, 1);
+                int lResID = await DB.SQLGetId(SQLdta, 0);
+                return new RefundReservations
                 {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        decimal lBalance = await DB.SQLGetDecimal(SQLdta, 4);
-                        bool lRefunded = await DB.SQLGetInt(SQLdta, 6) > 0;
-                        if (pProcessed ? !(lRefunded && lBalance == 0) : lBalance >= 0) continue;
-                        int lAccountID = await DB.SQLGetId(SQLdta, 2);
-                        bool lIsAgent = lAccountID > 0 && lAccountID == await DB.SQLGetId(SQLdta, 7);
-                        string lPaymentBy = lAccountID <= 0 ? "Guest" : lIsAgent ? "Company" : "Account";
-                        // pPayBy: 0 the guest, 1 a company (agent), 2 another account; any other value all.
-                        if ((pGuest || pCompany || pAccount) && !((pGuest && lPaymentBy == "Guest") || (pCompany && lPaymentBy == "Company") || (pAccount && lPaymentBy == "Account"))) continue;
-                        if (pPayBy >= 0 && pPayBy <= 2 && new[] { "Guest", "Company", "Account" }[pPayBy] != lPaymentBy) continue;
-                        bool lIsConference = await DB.SQLGetBoolean(SQLdta, 1);
-                        int lResID = await DB.SQLGetId(SQLdta, 0);
-                        lList.Add(new RefundReservations
-                        {
-                            ReservationID = lIsConference ? 0 : lResID, ConferenceID = lIsConference ? lResID : 0, AccountID = lAccountID, ContactID = await DB.SQLGetId(SQLdta, 3),
-                            PaymentBy = lPaymentBy, AccountTypeID = await DB.SQLGetId(SQLdta, 5), Balance = -lBalance
-                        });
-                    }
-                }
-            }
-            return lList;
+                    ReservationID = lIsConference ? 0 : lResID, ConferenceID = lIsConference ? lResID : 0, AccountID = lAccountID, ContactID = await DB.SQLGetId(SQLdta, 3),
+                    PaymentBy = lPaymentBy, AccountTypeID = await DB.SQLGetId(SQLdta, 5), Balance = -lBalance
+                };
+            });
+            return lList.FindAll(R => R != null);
         }
 
         /// <summary>
         /// The reservations of the status that arrive between the dates and have an outstanding balance.
         /// </summary>
-        public static async Task<List<OutstandingBalanceReportData>> GetOutstandingBalanceReportData(DateTime pStartDate, DateTime pEndDate, int pReservationStatus)
+        public static Task<List<OutstandingBalanceReportData>> GetOutstandingBalanceReportData(DateTime pStartDate, DateTime pEndDate, int pReservationStatus)
         {
-            List<OutstandingBalanceReportData> lList = new List<OutstandingBalanceReportData>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT R.ReservationID,(SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID)," +
-                    "(SELECT A.Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) WHERE A.AccountID=ISNULL(R.Agent_AccountID,R.Other_AccountID)),(SELECT P.Name FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID=R.ProductID)," +
-                    "R.DateArrival,R.DateDepart,ISNULL(R.BalanceGuest,0),ISNULL(R.BalanceCompany,0) FROM SdReservations R WITH (NOLOCK) WHERE R.DateArrival>=@Start AND R.DateArrival<@End AND R.ReservationStatusID=@Status " +
-                    "AND (ISNULL(R.BalanceGuest,0)<>0 OR ISNULL(R.BalanceCompany,0)<>0) ORDER BY R.DateArrival,R.ReservationID");
-                DB.AddParameter("@Start", DbType.DateTime, pStartDate.Date);
-                DB.AddParameter("@End", DbType.DateTime, pEndDate.Date.AddDays(1));
-                DB.AddParameter("@Status", DbType.Int32, pReservationStatus);
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+            return SdhQuery.Items("SELECT R.ReservationID,(SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID)," +
+                "(SELECT A.Name FROM " + SdlCache.GetSharedTableName("SdAccounts") + " A WITH (NOLOCK) WHERE A.AccountID=ISNULL(R.Agent_AccountID,R.Other_AccountID)),(SELECT P.Name FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID=R.ProductID)," +
+                "R.DateArrival,R.DateDepart,ISNULL(R.BalanceGuest,0),ISNULL(R.BalanceCompany,0) FROM SdReservations R WITH (NOLOCK) WHERE R.DateArrival>=@Start AND R.DateArrival<@End AND R.ReservationStatusID=@Status " +
+                "AND (ISNULL(R.BalanceGuest,0)<>0 OR ISNULL(R.BalanceCompany,0)<>0) ORDER BY R.DateArrival,R.ReservationID",
+                async (DB, SQLdta) => new OutstandingBalanceReportData
                 {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        lList.Add(new OutstandingBalanceReportData
-                        {
-                            ReservationID = await DB.SQLGetId(SQLdta, 0), GuestName = await DB.SQLGetString(SQLdta, 1), Company = await DB.SQLGetString(SQLdta, 2), ProductName = await DB.SQLGetString(SQLdta, 3),
-                            DateArrival = await DB.SQLGetDateTime(SQLdta, 4), DateDepart = await DB.SQLGetDateTime(SQLdta, 5), BalanceGuest = await DB.SQLGetDecimal(SQLdta, 6), BalanceCompany = await DB.SQLGetDecimal(SQLdta, 7)
-                        });
-                    }
-                }
-            }
-            return lList;
+                    ReservationID = await DB.SQLGetId(SQLdta, 0), GuestName = await DB.SQLGetString(SQLdta, 1), Company = await DB.SQLGetString(SQLdta, 2), ProductName = await DB.SQLGetString(SQLdta, 3),
+                    DateArrival = await DB.SQLGetDateTime(SQLdta, 4), DateDepart = await DB.SQLGetDateTime(SQLdta, 5), BalanceGuest = await DB.SQLGetDecimal(SQLdta, 6), BalanceCompany = await DB.SQLGetDecimal(SQLdta, 7)
+                }, "@Start", pStartDate.Date, "@End", pEndDate.Date.AddDays(1), "@Status", pReservationStatus);
         }
 
         /// <summary>
@@ -468,12 +403,7 @@ namespace BelraBex
         public static async Task<string> GetConferenceName(int pReservationID)
         {
             // The group name of the conference that the reservation belongs to (or is).
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT C.GroupName FROM SdReservations R WITH (NOLOCK) INNER JOIN SdReservations C WITH (NOLOCK) ON C.ReservationID=ISNULL(R.Conf_ReservationID,R.ReservationID) WHERE R.ReservationID=@ResID");
-                DB.AddParameter("@ResID", DbType.Int32, pReservationID);
-                return DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
-            }
+            return DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT C.GroupName FROM SdReservations R WITH (NOLOCK) INNER JOIN SdReservations C WITH (NOLOCK) ON C.ReservationID=ISNULL(R.Conf_ReservationID,R.ReservationID) WHERE R.ReservationID=@ResID", "@ResID", pReservationID));
         }
 
         /// <summary>
@@ -513,7 +443,7 @@ namespace BelraBex
         /// </summary>
         public static Task UpdateRestoredID(int pResID, int pRestoredID)
         {
-            return runResUpdate("UPDATE SdReservations SET Restored_ReservationID=" + pRestoredID + " WHERE ReservationID=" + pResID);
+            return SdhQuery.Execute("UPDATE SdReservations SET Restored_ReservationID=" + pRestoredID + " WHERE ReservationID=" + pResID);
         }
 
         /// <summary>
@@ -572,7 +502,7 @@ namespace BelraBex
         /// </summary>
         public static Task ResetSurveyReservations()
         {
-            return runResUpdate("UPDATE SdReservations SET SurveyUploaded=" + DatabaseHandler.SQLBoolean(false) + " WHERE SurveyUploaded=" + DatabaseHandler.SQLBoolean(true) + " AND SurveyManualControl=" + DatabaseHandler.SQLBoolean(false));
+            return SdhQuery.Execute("UPDATE SdReservations SET SurveyUploaded=" + DatabaseHandler.SQLBoolean(false) + " WHERE SurveyUploaded=" + DatabaseHandler.SQLBoolean(true) + " AND SurveyManualControl=" + DatabaseHandler.SQLBoolean(false));
         }
 
         /// <summary>
@@ -601,88 +531,63 @@ namespace BelraBex
 
         #region Columns and helpers of the bodies above
 
-        /// <summary>
-        /// A column of SdReservations: how it is read into a model and written from one.
-        /// </summary>
-        private class ResColumn
+        private static SdhColumn<SdhReservationModel> rc(string pName, DbType pType, Func<SdhReservationModel, object> pGet, Action<SdhReservationModel, object> pSet)
         {
-            public string Name;
-            public DbType Type;
-            public Func<SdhReservationModel, object> Get;
-            public Action<SdhReservationModel, object> Set;
+            return new SdhColumn<SdhReservationModel>(pName, pType, pGet, pSet);
         }
 
-        private static ResColumn rc(string pName, DbType pType, Func<SdhReservationModel, object> pGet, Action<SdhReservationModel, object> pSet)
+        private static SdhColumn<SdhReservationModel> rc<T>(string pName, Func<SdhReservationModel, T> pGet, Action<SdhReservationModel, T> pSet)
         {
-            return new ResColumn { Name = pName, Type = pType, Get = pGet, Set = pSet };
+            return SdhColumn<SdhReservationModel>.Of(pName, pGet, pSet);
         }
 
-        private static readonly List<ResColumn> mResColumns = new List<ResColumn>
+        private static readonly List<SdhColumn<SdhReservationModel>> mResColumns = new List<SdhColumn<SdhReservationModel>>
         {
             rc("ReservationID", DbType.Int32, M => M.ReservationID, (M, V) => M.ReservationID = SdhTransaction.toID(V)),
-            rc("VenueID", DbType.Int32, M => SdhTransaction.id(M.VenueID), (M, V) => M.VenueID = SdhTransaction.toID(V)),
-            rc("ProductID", DbType.Int32, M => SdhTransaction.id(M.ProductID), (M, V) => M.ProductID = SdhTransaction.toID(V)),
-            rc("RateNameID", DbType.Int32, M => SdhTransaction.id(M.RateNameID), (M, V) => M.RateNameID = SdhTransaction.toID(V)),
-            rc("ContactID", DbType.Int32, M => SdhTransaction.id(M.ContactID), (M, V) => M.ContactID = SdhTransaction.toID(V)),
-            rc("Agent_AccountID", DbType.Int32, M => SdhTransaction.id(M.AgentID), (M, V) => M.AgentID = SdhTransaction.toID(V)),
-            rc("Other_AccountID", DbType.Int32, M => SdhTransaction.id(M.OtherAccID), (M, V) => M.OtherAccID = SdhTransaction.toID(V)),
-            rc("DateCreated", DbType.DateTime, M => SdhTransaction.date(M.DateCreated), (M, V) => M.DateCreated = SdhTransaction.toDate(V)),
-            rc("DateArrival", DbType.DateTime, M => SdhTransaction.date(M.DateArrival), (M, V) => M.DateArrival = SdhTransaction.toDate(V)),
-            rc("DateDepart", DbType.DateTime, M => SdhTransaction.date(M.DateDeparture), (M, V) => M.DateDeparture = SdhTransaction.toDate(V)),
+            rc("VenueID", M => M.VenueID, (M, V) => M.VenueID = V),
+            rc("ProductID", M => M.ProductID, (M, V) => M.ProductID = V),
+            rc("RateNameID", M => M.RateNameID, (M, V) => M.RateNameID = V),
+            rc("ContactID", M => M.ContactID, (M, V) => M.ContactID = V),
+            rc("Agent_AccountID", M => M.AgentID, (M, V) => M.AgentID = V),
+            rc("Other_AccountID", M => M.OtherAccID, (M, V) => M.OtherAccID = V),
+            rc("DateCreated", M => M.DateCreated, (M, V) => M.DateCreated = V),
+            rc("DateArrival", M => M.DateArrival, (M, V) => M.DateArrival = V),
+            rc("DateDepart", M => M.DateDeparture, (M, V) => M.DateDeparture = V),
             rc("Adults", DbType.Int32, M => (int)M.Adults, (M, V) => M.Adults = (short)SdhTransaction.toID(V)),
             rc("Child1", DbType.Int32, M => (int)M.Child1, (M, V) => M.Child1 = (short)SdhTransaction.toID(V)),
             rc("Child2", DbType.Int32, M => (int)M.Child2, (M, V) => M.Child2 = (short)SdhTransaction.toID(V)),
             rc("Child3", DbType.Int32, M => (int)M.Child3, (M, V) => M.Child3 = (short)SdhTransaction.toID(V)),
-            rc("IsActive", DbType.Boolean, M => M.IsActive, (M, V) => M.IsActive = SdhTransaction.toBool(V)),
-            rc("CancelDate", DbType.DateTime, M => SdhTransaction.date(M.CancelDate), (M, V) => M.CancelDate = SdhTransaction.toDate(V)),
-            rc("AccomodationTotal", DbType.Decimal, M => M.AccommodationTotal, (M, V) => M.AccommodationTotal = SdhTransaction.toDec(V)),
-            rc("CustomRateID", DbType.Int32, M => SdhTransaction.id(M.CustomRateID), (M, V) => M.CustomRateID = SdhTransaction.toID(V)),
-            rc("AutoCancelDate", DbType.DateTime, M => SdhTransaction.date(M.AutoCancelDate), (M, V) => M.AutoCancelDate = SdhTransaction.toDate(V)),
-            rc("ChargeMaster", DbType.Boolean, M => M.ChargeMaster, (M, V) => M.ChargeMaster = SdhTransaction.toBool(V)),
-            rc("CommissionRecalc", DbType.Boolean, M => M.CommissionRecalc, (M, V) => M.CommissionRecalc = SdhTransaction.toBool(V)),
-            rc("Conf_ReservationID", DbType.Int32, M => SdhTransaction.id(M.ConfResID), (M, V) => M.ConfResID = SdhTransaction.toID(V)),
-            rc("CustomDeposit", DbType.Boolean, M => M.CustomDeposit, (M, V) => M.CustomDeposit = SdhTransaction.toBool(V)),
-            rc("DepositAmount", DbType.Decimal, M => M.DepositAmount, (M, V) => M.DepositAmount = SdhTransaction.toDec(V)),
-            rc("DepositDate", DbType.DateTime, M => SdhTransaction.date(M.DepositDate), (M, V) => M.DepositDate = SdhTransaction.toDate(V)),
+            rc("IsActive", M => M.IsActive, (M, V) => M.IsActive = V),
+            rc("CancelDate", M => M.CancelDate, (M, V) => M.CancelDate = V),
+            rc("AccomodationTotal", M => M.AccommodationTotal, (M, V) => M.AccommodationTotal = V),
+            rc("CustomRateID", M => M.CustomRateID, (M, V) => M.CustomRateID = V),
+            rc("AutoCancelDate", M => M.AutoCancelDate, (M, V) => M.AutoCancelDate = V),
+            rc("ChargeMaster", M => M.ChargeMaster, (M, V) => M.ChargeMaster = V),
+            rc("CommissionRecalc", M => M.CommissionRecalc, (M, V) => M.CommissionRecalc = V),
+            rc("Conf_ReservationID", M => M.ConfResID, (M, V) => M.ConfResID = V),
+            rc("CustomDeposit", M => M.CustomDeposit, (M, V) => M.CustomDeposit = V),
+            rc("DepositAmount", M => M.DepositAmount, (M, V) => M.DepositAmount = V),
+            rc("DepositDate", M => M.DepositDate, (M, V) => M.DepositDate = V),
             rc("DepositDateType", DbType.Int32, M => M.DepositDateType, (M, V) => M.DepositDateType = SdhTransaction.toID(V)),
             rc("DepositNoDays", DbType.Int32, M => M.DepositNoDays, (M, V) => M.DepositNoDays = SdhTransaction.toID(V)),
             rc("DepositPercentage", DbType.Double, M => (double)M.DepositPercentage, (M, V) => M.DepositPercentage = (float)SdhTransaction.toDec(V)),
-            rc("ForceLongStayRule", DbType.Boolean, M => M.ForceLongStayRule, (M, V) => M.ForceLongStayRule = SdhTransaction.toBool(V)),
-            rc("Group_ReservationID", DbType.Int32, M => SdhTransaction.id(M.GroupReservationFolio), (M, V) => M.GroupReservationFolio = SdhTransaction.toID(V)),
-            rc("Is24Hours", DbType.Boolean, M => M.Is24Hours, (M, V) => M.Is24Hours = SdhTransaction.toBool(V)),
-            rc("IsAutoCancel", DbType.Boolean, M => M.IsAutoCancel, (M, V) => M.IsAutoCancel = SdhTransaction.toBool(V)),
-            rc("IsConfRoom", DbType.Boolean, M => M.IsConfRoom, (M, V) => M.IsConfRoom = SdhTransaction.toBool(V)),
-            rc("IsConference", DbType.Boolean, M => M.IsConference, (M, V) => M.IsConference = SdhTransaction.toBool(V)),
+            rc("ForceLongStayRule", M => M.ForceLongStayRule, (M, V) => M.ForceLongStayRule = V),
+            rc("Group_ReservationID", M => M.GroupReservationFolio, (M, V) => M.GroupReservationFolio = V),
+            rc("Is24Hours", M => M.Is24Hours, (M, V) => M.Is24Hours = V),
+            rc("IsAutoCancel", M => M.IsAutoCancel, (M, V) => M.IsAutoCancel = V),
+            rc("IsConfRoom", M => M.IsConfRoom, (M, V) => M.IsConfRoom = V),
+            rc("IsConference", M => M.IsConference, (M, V) => M.IsConference = V),
             rc("ReservationStatusID", DbType.Int32, M => M.ReservationStatusID, (M, V) => M.ReservationStatusID = SdhTransaction.toID(V)),
-            rc("BookedBy_ContactID", DbType.Int32, M => SdhTransaction.id(M.BookedByContactID), (M, V) => M.BookedByContactID = SdhTransaction.toID(V)),
-            rc("TempStorage", DbType.Boolean, M => M.IsTempStorage, (M, V) => M.IsTempStorage = SdhTransaction.toBool(V)),
-            rc("Remarks", DbType.String, M => M.Remarks, (M, V) => M.Remarks = SdhTransaction.toStr(V)),
-            rc("Payment_ContactID", DbType.Int32, M => SdhTransaction.id(M.PaymentContactID), (M, V) => M.PaymentContactID = SdhTransaction.toID(V)),
-            rc("ReferalID", DbType.Int32, M => SdhTransaction.id(M.ReferalID), (M, V) => M.ReferalID = SdhTransaction.toID(V)),
-            rc("MarketCategoryID", DbType.Int32, M => SdhTransaction.id(M.MarketCatID), (M, V) => M.MarketCatID = SdhTransaction.toID(V)),
-            rc("ReservationText3ID", DbType.Int32, M => SdhTransaction.id(M.ReservationText3ID), (M, V) => M.ReservationText3ID = SdhTransaction.toID(V)),
-            rc("UserField1", DbType.String, M => M.UserText1, (M, V) => M.UserText1 = SdhTransaction.toStr(V)),
-            rc("UserField3", DbType.String, M => M.UserText3, (M, V) => M.UserText3 = SdhTransaction.toStr(V)),
+            rc("BookedBy_ContactID", M => M.BookedByContactID, (M, V) => M.BookedByContactID = V),
+            rc("TempStorage", M => M.IsTempStorage, (M, V) => M.IsTempStorage = V),
+            rc("Remarks", M => M.Remarks, (M, V) => M.Remarks = V),
+            rc("Payment_ContactID", M => M.PaymentContactID, (M, V) => M.PaymentContactID = V),
+            rc("ReferalID", M => M.ReferalID, (M, V) => M.ReferalID = V),
+            rc("MarketCategoryID", M => M.MarketCatID, (M, V) => M.MarketCatID = V),
+            rc("ReservationText3ID", M => M.ReservationText3ID, (M, V) => M.ReservationText3ID = V),
+            rc("UserField1", M => M.UserText1, (M, V) => M.UserText1 = V),
+            rc("UserField3", M => M.UserText3, (M, V) => M.UserText3 = V),
         };
-
-        private static async Task runResUpdate(string pSQL)
-        {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand(pSQL);
-                await DB.ExecuteNonQuery();
-            }
-        }
-
-        private static async Task<string> getProductName(int pProductID)
-        {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT Name FROM SdlProducts WITH (NOLOCK) WHERE ProductID=@ProductID");
-                DB.AddParameter("@ProductID", DbType.Int32, pProductID);
-                return DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
-            }
-        }
 
         /// <summary>
         /// Whether no other active reservation (a no-show aside) holds the product pProductID on
@@ -690,54 +595,34 @@ namespace BelraBex
         /// </summary>
         private static async Task<bool> isAvailable(DateTime pDateArrival, DateTime pDateDeparture, int pProductID, int pExceptResID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT COUNT(*) FROM SdReservations WITH (NOLOCK) WHERE ProductID=@ProductID AND ReservationID<>@ResID AND IsActive=" + DatabaseHandler.SQLBoolean(true) +
-                    " AND ISNULL(ReservationStatusID,0)<>" + (int)ReservationStatus.NoShow + " AND ISNULL(TempStorage," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(false) +
-                    " AND DateArrival<@Depart AND DateDepart>@Arrive");
-                DB.AddParameter("@ProductID", DbType.Int32, pProductID);
-                DB.AddParameter("@ResID", DbType.Int32, pExceptResID);
-                // A stay of one day (a 24-hour or day booking) holds the product that day.
-                DB.AddParameter("@Depart", DbType.DateTime, pDateDeparture > pDateArrival ? pDateDeparture : pDateArrival.AddDays(1));
-                DB.AddParameter("@Arrive", DbType.DateTime, pDateArrival);
-                return Convert.ToInt32(await DB.ExecuteScalar()) == 0;
-            }
+            // A stay of one day (a 24-hour or day booking) holds the product that day.
+            return Convert.ToInt32(await SdhQuery.Scalar("SELECT COUNT(*) FROM SdReservations WITH (NOLOCK) WHERE ProductID=@ProductID AND ReservationID<>@ResID AND IsActive=" + DatabaseHandler.SQLBoolean(true) +
+                " AND ISNULL(ReservationStatusID,0)<>" + (int)ReservationStatus.NoShow + " AND ISNULL(TempStorage," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(false) +
+                " AND DateArrival<@Depart AND DateDepart>@Arrive", "@ProductID", pProductID, "@ResID", pExceptResID,
+                "@Depart", pDateDeparture > pDateArrival ? pDateDeparture : pDateArrival.AddDays(1), "@Arrive", pDateArrival)) == 0;
         }
 
         private static async Task<(bool Result, string Message, string Caption)> moveReservationTo(SdhReservationModel pRes, int pProductID, bool pDoRate, bool pApplyTargetRate, int pActiveUserID)
         {
             const string lCaption = "Move Reservation";
             if (pProductID == pRes.ProductID) return (true, "", "");
-            if (pProductID <= 0 || string.IsNullOrEmpty(await getProductName(pProductID))) return (false, "The room to move to does not exist.", lCaption);
+            if (pProductID <= 0 || string.IsNullOrEmpty(SdhProduct.GetProductName(pProductID))) return (false, "The room to move to does not exist.", lCaption);
             if (!await isAvailable(pRes.DateArrival, pRes.DateDeparture, pProductID, pRes.ReservationID))
-                return (false, await getProductName(pProductID) + " is not available from " + pRes.DateArrival.ToString("yyyy-MM-dd") + " to " + pRes.DateDeparture.ToString("yyyy-MM-dd") + ".", lCaption);
+                return (false, SdhProduct.GetProductName(pProductID) + " is not available from " + pRes.DateArrival.ToString("yyyy-MM-dd") + " to " + pRes.DateDeparture.ToString("yyyy-MM-dd") + ".", lCaption);
             int lRateNameID = pRes.RateNameID;
             if (pApplyTargetRate)
             {
-                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                {
-                    DB.CreateCommand("SELECT RateNameID FROM SdlProducts WITH (NOLOCK) WHERE ProductID=" + pProductID);
-                    int lTargetRate = DBUtils.SQLObjectGetId(await DB.ExecuteScalar());
-                    if (lTargetRate > 0) lRateNameID = lTargetRate;
-                }
+                int lTargetRate = DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT RateNameID FROM SdlProducts WITH (NOLOCK) WHERE ProductID=" + pProductID));
+                if (lTargetRate > 0) lRateNameID = lTargetRate;
             }
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            if (await SdhQuery.Execute("UPDATE SdReservations SET ProductID=@ProductID,RateNameID=@RateNameID,UserID=@UserID WHERE ReservationID=@ResID",
+                "@ProductID", pProductID, "@RateNameID", SdhTransaction.dbID(lRateNameID), "@UserID", SdhTransaction.dbID(pActiveUserID), "@ResID", pRes.ReservationID) == 0) return (false, "Reservation " + pRes.ReservationID + " was not found.", lCaption);
+            if (pDoRate)
             {
-                DB.CreateCommand("UPDATE SdReservations SET ProductID=@ProductID,RateNameID=@RateNameID,UserID=@UserID WHERE ReservationID=@ResID");
-                DB.AddParameter("@ProductID", DbType.Int32, pProductID);
-                DB.AddParameter("@RateNameID", DbType.Int32, SdhTransaction.dbID(lRateNameID));
-                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                DB.AddParameter("@ResID", DbType.Int32, pRes.ReservationID);
-                if (await DB.ExecuteNonQuery() == 0) return (false, "Reservation " + pRes.ReservationID + " was not found.", lCaption);
-                if (pDoRate)
-                {
-                    // The uninvoiced accommodation charges of the stay go with it to the new room.
-                    DB.CreateCommand("UPDATE SdTransactions SET Room_ProductID=@ProductID WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL AND ProductTypeType=" + (int)ProductTypeTypes.Accommodation +
-                        " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=SdTransactions.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")");
-                    DB.AddParameter("@ProductID", DbType.Int32, pProductID);
-                    DB.AddParameter("@ResID", DbType.Int32, pRes.ReservationID);
-                    await DB.ExecuteNonQuery();
-                }
+                // The uninvoiced accommodation charges of the stay go with it to the new room.
+                await SdhQuery.Execute("UPDATE SdTransactions SET Room_ProductID=@ProductID WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL AND ProductTypeType=" + (int)ProductTypeTypes.Accommodation +
+                    " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=SdTransactions.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")",
+                    "@ProductID", pProductID, "@ResID", pRes.ReservationID);
             }
             pRes.ProductID = pProductID;
             pRes.RateNameID = lRateNameID;
@@ -770,18 +655,10 @@ namespace BelraBex
             {
                 bool lCancel = pChangeToStatus == (int)ReservationStatus.Cancelled;
                 bool lRestore = pChangeToStatus == (int)ReservationStatus.reserved || pChangeToStatus == (int)ReservationStatus.Confirmed;
-                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                {
-                    DB.CreateCommand("UPDATE SdReservations SET ReservationStatusID=@Status,UserID=@UserID" +
-                        (lCancel ? ",IsActive=" + DatabaseHandler.SQLBoolean(false) + ",CancelDate=@Now,Cancel_UserID=@UserID" : "") +
-                        (lRestore ? ",IsActive=" + DatabaseHandler.SQLBoolean(true) + ",CancelDate=NULL,Cancel_UserID=NULL,CancelReason=NULL,NoShow=" + DatabaseHandler.SQLBoolean(false) : "") +
-                        (pChangeToStatus == (int)ReservationStatus.NoShow ? ",NoShow=" + DatabaseHandler.SQLBoolean(true) : "") + " WHERE ReservationID=@ResID");
-                    DB.AddParameter("@Status", DbType.Int32, pChangeToStatus);
-                    DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                    DB.AddParameter("@Now", DbType.DateTime, lNow);
-                    DB.AddParameter("@ResID", DbType.Int32, lResID);
-                    await DB.ExecuteNonQuery();
-                }
+                await SdhQuery.Execute("UPDATE SdReservations SET ReservationStatusID=@Status,UserID=@UserID" +
+                    (lCancel ? ",IsActive=" + DatabaseHandler.SQLBoolean(false) + ",CancelDate=@Now,Cancel_UserID=@UserID" : "") +
+                    (lRestore ? ",IsActive=" + DatabaseHandler.SQLBoolean(true) + ",CancelDate=NULL,Cancel_UserID=NULL,CancelReason=NULL,NoShow=" + DatabaseHandler.SQLBoolean(false) : "") +
+                    (pChangeToStatus == (int)ReservationStatus.NoShow ? ",NoShow=" + DatabaseHandler.SQLBoolean(true) : "") + " WHERE ReservationID=@ResID", "@Status", pChangeToStatus, "@UserID", SdhTransaction.dbID(pActiveUserID), "@Now", lNow, "@ResID", lResID);
             }
             SdhReservationModel lSaved = await Load(pRes.ReservationID);
             pRes.ReservationStatusID = lSaved.ReservationStatusID;
@@ -801,33 +678,19 @@ namespace BelraBex
         private static async Task<List<NoShowReservations>> noShowsReservations(bool pByArrivalDate, bool pByBalance, DateTime pArrivalDate)
         {
             // The reserved or confirmed stays that should have arrived: on pArrivalDate, or before today.
-            List<NoShowReservations> lList = new List<NoShowReservations>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT R.ReservationID,(SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID)," +
-                    "(SELECT P.Name FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID=R.ProductID),R.ReservationStatusID,R.DateArrival,R.DateDepart," +
-                    "(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=R.ReservationID AND T.Cancel_TransactionID IS NULL) AS Balance " +
-                    "FROM SdReservations R WITH (NOLOCK) WHERE R.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND ISNULL(R.IsConference," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(false) +
-                    " AND ISNULL(R.ReservationStatusID,0) IN (" + (int)ReservationStatus.reserved + "," + (int)ReservationStatus.Confirmed + ")" +
-                    (pByArrivalDate ? " AND R.DateArrival>=@Date AND R.DateArrival<@Next" : " AND R.DateArrival<@Today") + " ORDER BY R.DateArrival,R.ReservationID");
-                DB.AddParameter("@Date", DbType.DateTime, pArrivalDate.Date);
-                DB.AddParameter("@Next", DbType.DateTime, pArrivalDate.Date.AddDays(1));
-                DB.AddParameter("@Today", DbType.DateTime, Methods.GetCurrentDate().Date);
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+            List<NoShowReservations> lList = await SdhQuery.Items("SELECT R.ReservationID,(SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID)," +
+                "(SELECT P.Name FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID=R.ProductID),R.ReservationStatusID,R.DateArrival,R.DateDepart," +
+                "(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=R.ReservationID AND T.Cancel_TransactionID IS NULL) AS Balance " +
+                "FROM SdReservations R WITH (NOLOCK) WHERE R.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND ISNULL(R.IsConference," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(false) +
+                " AND ISNULL(R.ReservationStatusID,0) IN (" + (int)ReservationStatus.reserved + "," + (int)ReservationStatus.Confirmed + ")" +
+                (pByArrivalDate ? " AND R.DateArrival>=@Date AND R.DateArrival<@Next" : " AND R.DateArrival<@Today") + " ORDER BY R.DateArrival,R.ReservationID",
+                async (DB, SQLdta) => new NoShowReservations
                 {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        NoShowReservations lRes = new NoShowReservations
-                        {
-                            ReservationID = await DB.SQLGetId(SQLdta, 0), GuestName = await DB.SQLGetString(SQLdta, 1), RoomName = await DB.SQLGetString(SQLdta, 2), ReservationStatusID = await DB.SQLGetInt(SQLdta, 3),
-                            DateArrival = await DB.SQLGetDateTime(SQLdta, 4), DateDeparture = await DB.SQLGetDateTime(SQLdta, 5), Balance = await DB.SQLGetDecimal(SQLdta, 6)
-                        };
-                        // By balance: only those that still owe.
-                        if (!pByBalance || lRes.Balance > 0) lList.Add(lRes);
-                    }
-                }
-            }
-            return lList;
+                    ReservationID = await DB.SQLGetId(SQLdta, 0), GuestName = await DB.SQLGetString(SQLdta, 1), RoomName = await DB.SQLGetString(SQLdta, 2), ReservationStatusID = await DB.SQLGetInt(SQLdta, 3),
+                    DateArrival = await DB.SQLGetDateTime(SQLdta, 4), DateDeparture = await DB.SQLGetDateTime(SQLdta, 5), Balance = await DB.SQLGetDecimal(SQLdta, 6)
+                }, "@Date", pArrivalDate.Date, "@Next", pArrivalDate.Date.AddDays(1), "@Today", Methods.GetCurrentDate().Date);
+            // By balance: only those that still owe.
+            return lList.FindAll(R => !pByBalance || R.Balance > 0);
         }
 
         /// <summary>
@@ -837,21 +700,12 @@ namespace BelraBex
         /// </summary>
         private static async Task<ResponseStruct> invoiceHistory(string pFilter, DateTime pFrom, DateTime pTo, int pUserID)
         {
-            List<(int TranID, int ResID, int AccountID, int ContactID, DateTime ResDate)> lTrans = new List<(int, int, int, int, DateTime)>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT T.TransactionID,T.ReservationID,T.AccountID,T.ContactID,R.DateDepart FROM SdTransactions T WITH (NOLOCK) LEFT JOIN SdReservations R WITH (NOLOCK) ON R.ReservationID=T.ReservationID " +
-                    "WHERE T.Cancel_TransactionID IS NULL AND (T.ReservationID IS NOT NULL OR T.AccountID IS NOT NULL OR T.ContactID IS NOT NULL) AND " + pFilter +
-                    " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=T.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")" +
-                    " ORDER BY T.ReservationID,T.AccountID,T.ContactID,T.TransactionID");
-                DB.AddParameter("@From", DbType.DateTime, pFrom);
-                DB.AddParameter("@To", DbType.DateTime, pTo);
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
-                {
-                    while (await SQLdta.ReadAsync())
-                        lTrans.Add((await DB.SQLGetId(SQLdta, 0), await DB.SQLGetId(SQLdta, 1), await DB.SQLGetId(SQLdta, 2), await DB.SQLGetId(SQLdta, 3), await SQLdta.IsDBNullAsync(4) ? Methods.GetCurrentDate() : await DB.SQLGetDateTime(SQLdta, 4)));
-                }
-            }
+            List<(int TranID, int ResID, int AccountID, int ContactID, DateTime ResDate)> lTrans = await SdhQuery.Items("SELECT T.TransactionID,T.ReservationID,T.AccountID,T.ContactID,R.DateDepart FROM SdTransactions T WITH (NOLOCK) LEFT JOIN SdReservations R WITH (NOLOCK) ON R.ReservationID=T.ReservationID " +
+                "WHERE T.Cancel_TransactionID IS NULL AND (T.ReservationID IS NOT NULL OR T.AccountID IS NOT NULL OR T.ContactID IS NOT NULL) AND " + pFilter +
+                " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=T.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")" +
+                " ORDER BY T.ReservationID,T.AccountID,T.ContactID,T.TransactionID",
+                async (DB, SQLdta) => (await DB.SQLGetId(SQLdta, 0), await DB.SQLGetId(SQLdta, 1), await DB.SQLGetId(SQLdta, 2), await DB.SQLGetId(SQLdta, 3), await SQLdta.IsDBNullAsync(4) ? Methods.GetCurrentDate() : await DB.SQLGetDateTime(SQLdta, 4)),
+                "@From", pFrom, "@To", pTo);
             int lInvoices = 0;
             using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
             {
@@ -881,65 +735,44 @@ namespace BelraBex
             return (await invoiceHistory(pFilter, DateTime.MinValue, pTo, pUserID)).Result;
         }
 
-        private static async Task<List<T>> loadCancelled<T>(bool pConference, bool pFutureOnly) where T : new()
+        private static Task<List<T>> loadCancelled<T>(bool pConference, bool pFutureOnly) where T : new()
         {
-            List<T> lList = new List<T>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT R.ReservationID,(SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID)," +
-                    (pConference ? "R.GroupName" : "(SELECT P.Name FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID=R.ProductID)") + ",R.DateArrival,R.DateDepart,R.CancelDate,R.CancelReason," +
-                    "(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=R.ReservationID AND T.Cancel_TransactionID IS NULL) FROM SdReservations R WITH (NOLOCK) " +
-                    "WHERE R.IsActive=" + DatabaseHandler.SQLBoolean(false) + " AND R.CancelDate IS NOT NULL AND ISNULL(R.IsConference," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(pConference) +
-                    (pFutureOnly ? " AND R.DateArrival>=@Today" : "") + " ORDER BY R.DateArrival,R.ReservationID");
-                DB.AddParameter("@Today", DbType.DateTime, Methods.GetCurrentDate().Date);
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+            return SdhQuery.Items("SELECT R.ReservationID,(SELECT LTRIM(RTRIM(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,''))) FROM " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) WHERE C.ContactID=R.ContactID)," +
+                (pConference ? "R.GroupName" : "(SELECT P.Name FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID=R.ProductID)") + ",R.DateArrival,R.DateDepart,R.CancelDate,R.CancelReason," +
+                "(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=R.ReservationID AND T.Cancel_TransactionID IS NULL) FROM SdReservations R WITH (NOLOCK) " +
+                "WHERE R.IsActive=" + DatabaseHandler.SQLBoolean(false) + " AND R.CancelDate IS NOT NULL AND ISNULL(R.IsConference," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(pConference) +
+                (pFutureOnly ? " AND R.DateArrival>=@Today" : "") + " ORDER BY R.DateArrival,R.ReservationID",
+                async (DB, SQLdta) =>
                 {
-                    while (await SQLdta.ReadAsync())
+                    object lItem = new T();
+                    int lID = await DB.SQLGetId(SQLdta, 0);
+                    string lGuest = await DB.SQLGetString(SQLdta, 1), lName = await DB.SQLGetString(SQLdta, 2), lReason = await DB.SQLGetString(SQLdta, 6);
+                    DateTime lArrive = await DB.SQLGetDateTime(SQLdta, 3), lDepart = await DB.SQLGetDateTime(SQLdta, 4), lCancel = await DB.SQLGetDateTime(SQLdta, 5);
+                    decimal lBalance = await DB.SQLGetDecimal(SQLdta, 7);
+                    if (lItem is CancelledConference lConf)
                     {
-                        object lItem = new T();
-                        int lID = await DB.SQLGetId(SQLdta, 0);
-                        string lGuest = await DB.SQLGetString(SQLdta, 1), lName = await DB.SQLGetString(SQLdta, 2), lReason = await DB.SQLGetString(SQLdta, 6);
-                        DateTime lArrive = await DB.SQLGetDateTime(SQLdta, 3), lDepart = await DB.SQLGetDateTime(SQLdta, 4), lCancel = await DB.SQLGetDateTime(SQLdta, 5);
-                        decimal lBalance = await DB.SQLGetDecimal(SQLdta, 7);
-                        if (lItem is CancelledConference lConf)
-                        {
-                            lConf.ReservationID = lID; lConf.GuestName = lGuest; lConf.ConferenceName = lName; lConf.DateArrival = lArrive; lConf.DateDeparture = lDepart; lConf.CancelDate = lCancel; lConf.CancelReason = lReason; lConf.Balance = lBalance;
-                        }
-                        else if (lItem is CancelledReservations lRes)
-                        {
-                            lRes.ReservationID = lID; lRes.GuestName = lGuest; lRes.RoomName = lName; lRes.DateArrival = lArrive; lRes.DateDeparture = lDepart; lRes.CancelDate = lCancel; lRes.CancelReason = lReason; lRes.Balance = lBalance;
-                        }
-                        lList.Add((T)lItem);
+                        lConf.ReservationID = lID; lConf.GuestName = lGuest; lConf.ConferenceName = lName; lConf.DateArrival = lArrive; lConf.DateDeparture = lDepart; lConf.CancelDate = lCancel; lConf.CancelReason = lReason; lConf.Balance = lBalance;
                     }
-                }
-            }
-            return lList;
+                    else if (lItem is CancelledReservations lRes)
+                    {
+                        lRes.ReservationID = lID; lRes.GuestName = lGuest; lRes.RoomName = lName; lRes.DateArrival = lArrive; lRes.DateDeparture = lDepart; lRes.CancelDate = lCancel; lRes.CancelReason = lReason; lRes.Balance = lBalance;
+                    }
+                    return (T)lItem;
+                }, "@Today", Methods.GetCurrentDate().Date);
         }
 
         private static async Task<bool> setResersUpdated(List<int> pResers, int pReservationStatusID, int pChannelID)
         {
             // The reservations of the channel at the status are marked as checked by the interface.
             if (pResers == null || pResers.Count == 0) return false;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SdReservations SET IntChecked=" + DatabaseHandler.SQLBoolean(true) + " WHERE ReservationID IN (" + string.Join(",", pResers) + ")" +
-                    (pReservationStatusID >= 0 ? " AND ReservationStatusID=@Status" : "") + (pChannelID > 0 ? " AND ChannelID=@ChannelID" : ""));
-                DB.AddParameter("@Status", DbType.Int32, pReservationStatusID);
-                DB.AddParameter("@ChannelID", DbType.Int32, pChannelID);
-                return await DB.ExecuteNonQuery() > 0;
-            }
+            return await SdhQuery.Execute("UPDATE SdReservations SET IntChecked=" + DatabaseHandler.SQLBoolean(true) + " WHERE ReservationID IN (" + string.Join(",", pResers) + ")" +
+                (pReservationStatusID >= 0 ? " AND ReservationStatusID=@Status" : "") + (pChannelID > 0 ? " AND ChannelID=@ChannelID" : ""), "@Status", pReservationStatusID, "@ChannelID", pChannelID) > 0;
         }
 
         private static async Task addContact(SdhReservationModel pModel, int pContactID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                if (await DBUtils.Exists("SxReservationContacts", " WHERE ReservationID=" + pModel.ReservationID + " AND ContactID=" + pContactID, DB)) return;
-                DB.CreateCommand("INSERT INTO SxReservationContacts (ReservationID,ContactID) VALUES (@ResID,@ContactID)");
-                DB.AddParameter("@ResID", DbType.Int32, pModel.ReservationID);
-                DB.AddParameter("@ContactID", DbType.Int32, pContactID);
-                await DB.ExecuteNonQuery();
-            }
+            if (await DBUtils.Exists("SxReservationContacts", " WHERE ReservationID=" + pModel.ReservationID + " AND ContactID=" + pContactID)) return;
+            await SdhQuery.Execute("INSERT INTO SxReservationContacts (ReservationID,ContactID) VALUES (@ResID,@ContactID)", "@ResID", pModel.ReservationID, "@ContactID", pContactID);
             if (pModel.Contacts == null) pModel.Contacts = new List<SdlContactModel>();
             pModel.Contacts.Add(new SdlContactModel(pModel.VenueID) { ContactID = pContactID });
         }
@@ -947,17 +780,9 @@ namespace BelraBex
         private static async Task saveLegacyRemark(DownloadStruct pRequest, int pActiveUserID)
         {
             // The remark is added under the reservation's remarks.
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT Remarks FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID");
-                DB.AddParameter("@ResID", DbType.Int32, pRequest.ReservationID);
-                string lRemarks = DBUtils.SQLObjectGetString(await DB.ExecuteScalar());
-                DB.CreateCommand("UPDATE SdReservations SET Remarks=@Remarks,UserID=@UserID WHERE ReservationID=@ResID");
-                DB.AddParameter("@Remarks", DbType.String, string.IsNullOrEmpty(lRemarks) ? pRequest.Remark : lRemarks + Environment.NewLine + pRequest.Remark);
-                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                DB.AddParameter("@ResID", DbType.Int32, pRequest.ReservationID);
-                if (await DB.ExecuteNonQuery() == 0) throw new Exception("Reservation " + pRequest.ReservationID + " was not found");
-            }
+            string lRemarks = DBUtils.SQLObjectGetString(await SdhQuery.Scalar("SELECT Remarks FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID", "@ResID", pRequest.ReservationID));
+            if (await SdhQuery.Execute("UPDATE SdReservations SET Remarks=@Remarks,UserID=@UserID WHERE ReservationID=@ResID",
+                "@Remarks", string.IsNullOrEmpty(lRemarks) ? pRequest.Remark : lRemarks + Environment.NewLine + pRequest.Remark, "@UserID", SdhTransaction.dbID(pActiveUserID), "@ResID", pRequest.ReservationID) == 0) throw new Exception("Reservation " + pRequest.ReservationID + " was not found");
         }
 
         #endregion

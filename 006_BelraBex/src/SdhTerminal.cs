@@ -19,17 +19,10 @@ namespace BelraBex
         /// <summary>
         /// The terminal pTerminalID (its TerminalNo); a terminal with no row has no printer.
         /// </summary>
-        public static async Task<SdhTerminalModel> Load(int pTerminalID)
+        public static Task<SdhTerminalModel> Load(int pTerminalID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT TerminalNo,Description,RevGroup,Printer FROM SdPOSTerminals WITH (NOLOCK) WHERE TerminalNo = @TerminalNo");
-                DB.AddParameter("@TerminalNo", DbType.Int32, pTerminalID);
-                using (DbDataReader lReader = await DB.ExecuteReader())
-                {
-                    return await lReader.ReadAsync() ? await readTerminal(DB, lReader) : new SdhTerminalModel { TermNo = pTerminalID, Description = "", Printer = "" };
-                }
-            }
+            return SdhQuery.First("SELECT TerminalNo,Description,RevGroup,Printer FROM SdPOSTerminals WITH (NOLOCK) WHERE TerminalNo = @TerminalNo", readTerminal,
+                new SdhTerminalModel { TermNo = pTerminalID, Description = "", Printer = "" }, "@TerminalNo", pTerminalID);
         }
 
         /// <summary>
@@ -38,41 +31,25 @@ namespace BelraBex
         /// </summary>
         public static bool IsCategoryAndStorageLinkedToTerminal(int pProductTypeID, int pStorageAreaID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT COUNT(*) FROM SxCategoryStorageArea WITH (NOLOCK) WHERE CategoryID = @CategoryID AND StorageAreaID = @StorageAreaID");
-                DB.AddParameter("@CategoryID", DbType.Int32, pProductTypeID);
-                DB.AddParameter("@StorageAreaID", DbType.Int32, pStorageAreaID);
-                return Convert.ToInt32(DB.ExecuteScalar().Result) > 0;
-            }
+            return Convert.ToInt32(SdhQuery.Scalar("SELECT COUNT(*) FROM SxCategoryStorageArea WITH (NOLOCK) WHERE CategoryID = @CategoryID AND StorageAreaID = @StorageAreaID",
+                "@CategoryID", pProductTypeID, "@StorageAreaID", pStorageAreaID).Result) > 0;
         }
 
         /// <summary>
         /// The point-of-sale revenue centres.
         /// </summary>
-        public static async Task<List<PosRevenueStruct>> LoadPOSRevenues()
+        public static Task<List<PosRevenueStruct>> LoadPOSRevenues()
         {
-            var lRevenues = new List<PosRevenueStruct>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT POSRevenueID,Name,IsActive,POS,Accomodation,Conference FROM SdlPOSRevenueCentres WITH (NOLOCK) WHERE POS = " + DatabaseHandler.SQLBoolean(true) + " ORDER BY Name");
-                using (DbDataReader lReader = await DB.ExecuteReader())
+            return SdhQuery.Items("SELECT POSRevenueID,Name,IsActive,POS,Accomodation,Conference FROM SdlPOSRevenueCentres WITH (NOLOCK) WHERE POS = " + DatabaseHandler.SQLBoolean(true) + " ORDER BY Name",
+                async (DB, lReader) => new PosRevenueStruct
                 {
-                    while (await lReader.ReadAsync())
-                    {
-                        lRevenues.Add(new PosRevenueStruct
-                        {
-                            PosRevenueID = await DB.SQLGetId(lReader, 0),
-                            Name = await DB.SQLGetString(lReader, 1),
-                            IsActive = await DB.SQLGetBoolean(lReader, 2),
-                            POS = await DB.SQLGetBoolean(lReader, 3),
-                            Accomodation = await DB.SQLGetBoolean(lReader, 4),
-                            Conference = await DB.SQLGetBoolean(lReader, 5)
-                        });
-                    }
-                }
-            }
-            return lRevenues;
+                    PosRevenueID = await DB.SQLGetId(lReader, 0),
+                    Name = await DB.SQLGetString(lReader, 1),
+                    IsActive = await DB.SQLGetBoolean(lReader, 2),
+                    POS = await DB.SQLGetBoolean(lReader, 3),
+                    Accomodation = await DB.SQLGetBoolean(lReader, 4),
+                    Conference = await DB.SQLGetBoolean(lReader, 5)
+                });
         }
 
         /// <summary>
@@ -82,21 +59,9 @@ namespace BelraBex
         public static bool TerminalsHasRevenueCentre(ReportAccountingType pAccountingType, int pReconID, ref string pMessage, int pTerminalID)
         {
             string lRunColumn = pAccountingType == ReportAccountingType.MonthEnd ? "MonthEndID" : pAccountingType == ReportAccountingType.AccountingExport ? "Pastel_ExportID" : "SalesReconID";
-            var lMissing = new List<string>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT DISTINCT T.TerminalID FROM SdTransactions T WITH (NOLOCK) LEFT OUTER JOIN SdPOSTerminals PTS WITH (NOLOCK) ON PTS.TerminalNo = T.TerminalID" +
-                    " WHERE T.TerminalID IS NOT NULL AND T." + lRunColumn + " = @ReconID AND (PTS.RevGroup IS NULL OR PTS.RevGroup = '')" + (pTerminalID > 0 ? " AND T.TerminalID = @TerminalID" : ""));
-                DB.AddParameter("@ReconID", DbType.Int32, pReconID);
-                DB.AddParameter("@TerminalID", DbType.Int32, pTerminalID);
-                using (DbDataReader lReader = DB.ExecuteReader().Result)
-                {
-                    while (lReader.Read())
-                    {
-                        lMissing.Add(DB.SQLGetId(lReader, 0).Result.ToString());
-                    }
-                }
-            }
+            List<string> lMissing = SdhQuery.Items("SELECT DISTINCT T.TerminalID FROM SdTransactions T WITH (NOLOCK) LEFT OUTER JOIN SdPOSTerminals PTS WITH (NOLOCK) ON PTS.TerminalNo = T.TerminalID" +
+                " WHERE T.TerminalID IS NOT NULL AND T." + lRunColumn + " = @ReconID AND (PTS.RevGroup IS NULL OR PTS.RevGroup = '')" + (pTerminalID > 0 ? " AND T.TerminalID = @TerminalID" : ""),
+                async (DB, lReader) => (await DB.SQLGetId(lReader, 0)).ToString(), "@ReconID", pReconID, "@TerminalID", pTerminalID).Result;
             if (lMissing.Count > 0)
             {
                 pMessage = "Terminals without a revenue centre: " + string.Join(", ", lMissing);

@@ -149,28 +149,16 @@ namespace BelraBex
             if (pQuoteID > 0)
             {
                 // The lines of a quote: what InsertQuote stored.
-                List<SdhTransactionModel> lLines = new List<SdhTransactionModel>();
-                using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-                {
-                    DB.CreateCommand("SELECT QuoteTransactionID,Amount,DateCreated,LevyID,LevySource_TransactionID,RateNameID,UserID,ProductID,Quantity,UnitPrice,Comments,DateEffective,ReservationID,AccountID,Tax1,Tax1_TaxID FROM SdQuoteTransactions WITH (NOLOCK) WHERE QuoteID=@QuoteID ORDER BY QuoteTransactionID");
-                    DB.AddParameter("@QuoteID", DbType.Int32, pQuoteID);
-                    using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+                return await SdhQuery.Items("SELECT QuoteTransactionID,Amount,DateCreated,LevyID,LevySource_TransactionID,RateNameID,UserID,ProductID,Quantity,UnitPrice,Comments,DateEffective,ReservationID,AccountID,Tax1,Tax1_TaxID FROM SdQuoteTransactions WITH (NOLOCK) WHERE QuoteID=@QuoteID ORDER BY QuoteTransactionID",
+                    async (DB, SQLdta) => new SdhTransactionModel(SdlCache.ActiveVenue?.VenueID ?? 0)
                     {
-                        while (await SQLdta.ReadAsync())
-                        {
-                            lLines.Add(new SdhTransactionModel(SdlCache.ActiveVenue?.VenueID ?? 0)
-                            {
-                                TransactionID = await DB.SQLGetId(SQLdta, 0), Amount = await DB.SQLGetDecimal(SQLdta, 1), DateCreated = await DB.SQLGetDateTime(SQLdta, 2),
-                                LevyID = await DB.SQLGetId(SQLdta, 3), LevySource_TransactionID = await DB.SQLGetId(SQLdta, 4), RateNameID = await DB.SQLGetId(SQLdta, 5),
-                                UserID = await DB.SQLGetId(SQLdta, 6), ProductID = await DB.SQLGetId(SQLdta, 7), Quantity = (short)await DB.SQLGetDecimal(SQLdta, 8),
-                                UnitPrice = await DB.SQLGetDecimal(SQLdta, 9), Comments = await DB.SQLGetString(SQLdta, 10), DateEffective = await DB.SQLGetDateTime(SQLdta, 11),
-                                ReservationID = await DB.SQLGetId(SQLdta, 12), AccountID = await DB.SQLGetId(SQLdta, 13), Tax1 = await DB.SQLGetDecimal(SQLdta, 14),
-                                Tax1ID = await DB.SQLGetId(SQLdta, 15), IsQoute = true, Saved = true
-                            });
-                        }
-                    }
-                }
-                return lLines;
+                        TransactionID = await DB.SQLGetId(SQLdta, 0), Amount = await DB.SQLGetDecimal(SQLdta, 1), DateCreated = await DB.SQLGetDateTime(SQLdta, 2),
+                        LevyID = await DB.SQLGetId(SQLdta, 3), LevySource_TransactionID = await DB.SQLGetId(SQLdta, 4), RateNameID = await DB.SQLGetId(SQLdta, 5),
+                        UserID = await DB.SQLGetId(SQLdta, 6), ProductID = await DB.SQLGetId(SQLdta, 7), Quantity = (short)await DB.SQLGetDecimal(SQLdta, 8),
+                        UnitPrice = await DB.SQLGetDecimal(SQLdta, 9), Comments = await DB.SQLGetString(SQLdta, 10), DateEffective = await DB.SQLGetDateTime(SQLdta, 11),
+                        ReservationID = await DB.SQLGetId(SQLdta, 12), AccountID = await DB.SQLGetId(SQLdta, 13), Tax1 = await DB.SQLGetDecimal(SQLdta, 14),
+                        Tax1ID = await DB.SQLGetId(SQLdta, 15), IsQoute = true, Saved = true
+                    }, "@QuoteID", pQuoteID);
             }
             return await loadTransactions(pWhere, null);
         }
@@ -180,12 +168,7 @@ namespace BelraBex
         /// </summary>
         public static decimal CalcReservationBalance(int pResID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT SUM(Amount) FROM SdTransactions WITH (NOLOCK) WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL");
-                DB.AddParameter("@ResID", DbType.Int32, pResID);
-                return DBUtils.SQLObjectGetDecimal(DB.ExecuteScalar().GetAwaiter().GetResult());
-            }
+            return DBUtils.SQLObjectGetDecimal(SdhQuery.Scalar("SELECT SUM(Amount) FROM SdTransactions WITH (NOLOCK) WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL", "@ResID", pResID).GetAwaiter().GetResult());
         }
 
         /// <summary>
@@ -196,36 +179,15 @@ namespace BelraBex
             pModel.TransactionID = await SdlSequence.GetNextValue("SdQuoteTransactions");
             pModel.DateCreated = pDateCreated;
             pModel.UserID = pActiveUserID;
-            IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                lDB.CreateCommand("INSERT INTO SdQuoteTransactions (QuoteTransactionID,QuoteID,Amount,DateCreated,LevyID,LevySource_TransactionID,RateNameID,UserID,ProductID,Quantity,UnitPrice,Comments,DateEffective,ReservationID,AccountID,Tax1,Tax1_TaxID) " +
-                    "VALUES (@ID,@QuoteID,@Amount,@DateCreated,@LevyID,@LevySource,@RateNameID,@UserID,@ProductID,@Quantity,@UnitPrice,@Comments,@DateEffective,@ReservationID,@AccountID,@Tax1,@TaxID)", pDBTran);
-                lDB.AddParameter("@ID", DbType.Int32, pModel.TransactionID);
-                // A quote line stands under the quote that the caller names as the reservation.
-                lDB.AddParameter("@QuoteID", DbType.Int32, SdhTransaction.dbID(pReservationID));
-                lDB.AddParameter("@Amount", DbType.Decimal, pModel.Amount);
-                lDB.AddParameter("@DateCreated", DbType.DateTime, pDateCreated);
-                lDB.AddParameter("@LevyID", DbType.Int32, SdhTransaction.dbID(pModel.LevyID));
-                lDB.AddParameter("@LevySource", DbType.Int32, SdhTransaction.dbID(pModel.LevySource_TransactionID));
-                lDB.AddParameter("@RateNameID", DbType.Int32, SdhTransaction.dbID(pModel.RateNameID));
-                lDB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                lDB.AddParameter("@ProductID", DbType.Int32, SdhTransaction.dbID(pModel.ProductID));
-                lDB.AddParameter("@Quantity", DbType.Decimal, (decimal)pModel.Quantity);
-                lDB.AddParameter("@UnitPrice", DbType.Decimal, pModel.UnitPrice);
-                lDB.AddParameter("@Comments", DbType.String, (object)pModel.Comments ?? DBNull.Value);
-                lDB.AddParameter("@DateEffective", DbType.DateTime, DBUtils.SQLSetDateTimeParm(pModel.DateEffective));
-                lDB.AddParameter("@ReservationID", DbType.Int32, SdhTransaction.dbID(pReservationID));
-                lDB.AddParameter("@AccountID", DbType.Int32, SdhTransaction.dbID(pAccountID));
-                lDB.AddParameter("@Tax1", DbType.Decimal, pModel.Tax1);
-                lDB.AddParameter("@TaxID", DbType.Int32, SdhTransaction.dbID(pModel.Tax1ID));
-                pModel.Saved = await lDB.ExecuteNonQuery() > 0;
-                pModel.IsQoute = true;
-            }
-            finally
-            {
-                if (DB == null) lDB.Dispose();
-            }
+            // A quote line stands under the quote that the caller names as the reservation.
+            pModel.Saved = await SdhQuery.Execute("INSERT INTO SdQuoteTransactions (QuoteTransactionID,QuoteID,Amount,DateCreated,LevyID,LevySource_TransactionID,RateNameID,UserID,ProductID,Quantity,UnitPrice,Comments,DateEffective,ReservationID,AccountID,Tax1,Tax1_TaxID) " +
+                "VALUES (@ID,@QuoteID,@Amount,@DateCreated,@LevyID,@LevySource,@RateNameID,@UserID,@ProductID,@Quantity,@UnitPrice,@Comments,@DateEffective,@ReservationID,@AccountID,@Tax1,@TaxID)", DB, pDBTran,
+                "@ID", pModel.TransactionID, "@QuoteID", SdhTransaction.dbID(pReservationID), "@Amount", pModel.Amount, "@DateCreated", pDateCreated, "@LevyID", SdhTransaction.dbID(pModel.LevyID),
+                "@LevySource", SdhTransaction.dbID(pModel.LevySource_TransactionID), "@RateNameID", SdhTransaction.dbID(pModel.RateNameID), "@UserID", SdhTransaction.dbID(pActiveUserID),
+                "@ProductID", SdhTransaction.dbID(pModel.ProductID), "@Quantity", (decimal)pModel.Quantity, "@UnitPrice", pModel.UnitPrice, "@Comments", (object)pModel.Comments ?? DBNull.Value,
+                "@DateEffective", DBUtils.SQLSetDateTimeParm(pModel.DateEffective), "@ReservationID", SdhTransaction.dbID(pReservationID), "@AccountID", SdhTransaction.dbID(pAccountID),
+                "@Tax1", pModel.Tax1, "@TaxID", SdhTransaction.dbID(pModel.Tax1ID)) > 0;
+            pModel.IsQoute = true;
             return pModel;
         }
 
@@ -242,17 +204,9 @@ namespace BelraBex
         /// </summary>
         private static async Task<List<int>> IsAllOnInvoice(List<int> pTransIDs)
         {
-            List<int> lInvoiced = new List<int>();
-            if (pTransIDs == null || pTransIDs.Count == 0) return lInvoiced;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT DISTINCT TransactionID FROM SxInvoiceTransaction WITH (NOLOCK) WHERE IsCancelled=" + DatabaseHandler.SQLBoolean(false) + " AND TransactionID IN (" + string.Join(",", pTransIDs) + ")");
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
-                {
-                    while (await SQLdta.ReadAsync()) lInvoiced.Add(await DB.SQLGetId(SQLdta, 0));
-                }
-            }
-            return lInvoiced;
+            if (pTransIDs == null || pTransIDs.Count == 0) return new List<int>();
+            return await SdhQuery.Items("SELECT DISTINCT TransactionID FROM SxInvoiceTransaction WITH (NOLOCK) WHERE IsCancelled=" + DatabaseHandler.SQLBoolean(false) + " AND TransactionID IN (" + string.Join(",", pTransIDs) + ")",
+                (DB, SQLdta) => DB.SQLGetId(SQLdta, 0));
         }
 
         /// <summary>
@@ -318,21 +272,11 @@ namespace BelraBex
         public static async Task TransferTrans(int pTransactionID, int pReservationID, int pActiveUserID)
         {
             int lFromResID;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT ReservationID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=@ID");
-                DB.AddParameter("@ID", DbType.Int32, pTransactionID);
-                lFromResID = DBUtils.SQLObjectGetId(await DB.ExecuteScalar());
-                // The transaction and its levies move; the reservation it was first charged to is kept.
-                DB.CreateCommand("UPDATE SdTransactions SET ReservationID=@ResID,ContactID=(SELECT R.ContactID FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=@ResID),IsTransferred=" + DatabaseHandler.SQLBoolean(true) +
-                    ",TransferedFrom_ReservationID=ISNULL(TransferedFrom_ReservationID,@FromResID),DateChanged=@Date,Change_UserID=@UserID WHERE (TransactionID=@ID OR LevySource_TransactionID=@ID) AND Cancel_TransactionID IS NULL");
-                DB.AddParameter("@ResID", DbType.Int32, pReservationID);
-                DB.AddParameter("@FromResID", DbType.Int32, SdhTransaction.dbID(lFromResID));
-                DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
-                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                DB.AddParameter("@ID", DbType.Int32, pTransactionID);
-                await DB.ExecuteNonQuery();
-            }
+            lFromResID = DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT ReservationID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=@ID", "@ID", pTransactionID));
+            // The transaction and its levies move; the reservation it was first charged to is kept.
+            await SdhQuery.Execute("UPDATE SdTransactions SET ReservationID=@ResID,ContactID=(SELECT R.ContactID FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=@ResID),IsTransferred=" + DatabaseHandler.SQLBoolean(true) +
+                ",TransferedFrom_ReservationID=ISNULL(TransferedFrom_ReservationID,@FromResID),DateChanged=@Date,Change_UserID=@UserID WHERE (TransactionID=@ID OR LevySource_TransactionID=@ID) AND Cancel_TransactionID IS NULL",
+                "@ResID", pReservationID, "@FromResID", SdhTransaction.dbID(lFromResID), "@Date", Methods.GetCurrentDate(), "@UserID", SdhTransaction.dbID(pActiveUserID), "@ID", pTransactionID);
             await UpdateBalances(new List<int> { lFromResID, pReservationID });
         }
 
@@ -341,15 +285,8 @@ namespace BelraBex
         /// </summary>
         public static async Task<SdhTransactionModel> UpdateAccountID(SdhTransactionModel pTran, int pAccountID, int pActiveUserID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SdTransactions SET AccountID=@AccountID,Original_AccountID=ISNULL(Original_AccountID,AccountID),DateChanged=@Date,Change_UserID=@UserID WHERE TransactionID=@ID OR LevySource_TransactionID=@ID");
-                DB.AddParameter("@AccountID", DbType.Int32, SdhTransaction.dbID(pAccountID));
-                DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
-                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                DB.AddParameter("@ID", DbType.Int32, pTran.TransactionID);
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute("UPDATE SdTransactions SET AccountID=@AccountID,Original_AccountID=ISNULL(Original_AccountID,AccountID),DateChanged=@Date,Change_UserID=@UserID WHERE TransactionID=@ID OR LevySource_TransactionID=@ID",
+                "@AccountID", SdhTransaction.dbID(pAccountID), "@Date", Methods.GetCurrentDate(), "@UserID", SdhTransaction.dbID(pActiveUserID), "@ID", pTran.TransactionID);
             if (pTran.ReservationID > 0) await UpdateBalances(pTran.ReservationID);
             return await Load(pTran.TransactionID);
         }
@@ -360,19 +297,10 @@ namespace BelraBex
         public static async Task UpdateBalances(int pResID, IDatabase pDB = null, DbTransaction pDBTran = null)
         {
             if (pResID <= 0) return;
-            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                // What the guest owes and what accounts owe, each the sum of the valid transactions.
-                DB.CreateCommand("UPDATE SdReservations SET BalanceGuest=(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=@ResID AND T.Cancel_TransactionID IS NULL AND T.AccountID IS NULL)," +
-                    "BalanceCompany=(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=@ResID AND T.Cancel_TransactionID IS NULL AND T.AccountID IS NOT NULL) WHERE ReservationID=@ResID", pDBTran);
-                DB.AddParameter("@ResID", DbType.Int32, pResID);
-                await DB.ExecuteNonQuery();
-            }
-            finally
-            {
-                if (pDB == null) DB.Dispose();
-            }
+            // What the guest owes and what accounts owe, each the sum of the valid transactions.
+            await SdhQuery.Execute("UPDATE SdReservations SET BalanceGuest=(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=@ResID AND T.Cancel_TransactionID IS NULL AND T.AccountID IS NULL)," +
+                "BalanceCompany=(SELECT ISNULL(SUM(T.Amount),0) FROM SdTransactions T WITH (NOLOCK) WHERE T.ReservationID=@ResID AND T.Cancel_TransactionID IS NULL AND T.AccountID IS NOT NULL) WHERE ReservationID=@ResID", pDB, pDBTran,
+                "@ResID", pResID);
         }
 
         /// <summary>
@@ -388,7 +316,7 @@ namespace BelraBex
         /// </summary>
         private static async Task UpdateCommPaid(bool pPaid, int pTransactionID, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            await runUpdate("UPDATE SdTransactions SET CommissionPaid=" + (pPaid ? 1 : 0) + " WHERE TransactionID=" + pTransactionID, DB, pDBTran);
+            await SdhQuery.Execute("UPDATE SdTransactions SET CommissionPaid=" + (pPaid ? 1 : 0) + " WHERE TransactionID=" + pTransactionID, DB, pDBTran);
         }
 
         /// <summary>
@@ -396,7 +324,7 @@ namespace BelraBex
         /// </summary>
         private static async Task UpdateRefunCancellationID(int pTransactionID, int pCancelTransactionID, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            await runUpdate("UPDATE SdTransactions SET Cancellation_TransactionID=" + pCancelTransactionID + " WHERE TransactionID=" + pTransactionID, DB, pDBTran);
+            await SdhQuery.Execute("UPDATE SdTransactions SET Cancellation_TransactionID=" + pCancelTransactionID + " WHERE TransactionID=" + pTransactionID, DB, pDBTran);
         }
 
         /// <summary>
@@ -415,19 +343,9 @@ namespace BelraBex
         /// </summary>
         private static async Task<int> checkForCommission(int pTransactionID, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                lDB.CreateCommand("SELECT Comm_TransactionID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + pTransactionID, pDBTran);
-                int lCommID = DBUtils.SQLObjectGetId(await lDB.ExecuteScalar());
-                if (lCommID <= 0) return 0;
-                lDB.CreateCommand("SELECT TransactionID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + lCommID + " AND Cancel_TransactionID IS NULL", pDBTran);
-                return DBUtils.SQLGetObjectZeroId(await lDB.ExecuteScalar());
-            }
-            finally
-            {
-                if (DB == null) lDB.Dispose();
-            }
+            int lCommID = DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT Comm_TransactionID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + pTransactionID, DB, pDBTran));
+            if (lCommID <= 0) return 0;
+            return DBUtils.SQLGetObjectZeroId(await SdhQuery.Scalar("SELECT TransactionID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + lCommID + " AND Cancel_TransactionID IS NULL", DB, pDBTran));
         }
 
         /// <summary>
@@ -435,13 +353,8 @@ namespace BelraBex
         /// </summary>
         private static async Task<int> getProductTypeTypeID(SdhTransactionModel pModel)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT PT.ProductTypeType FROM SdlProducts P WITH (NOLOCK) INNER JOIN SdlProductTypes PT WITH (NOLOCK) ON PT.ProductTypeID=P.ProductTypeID WHERE P.ProductID=@ProductID");
-                DB.AddParameter("@ProductID", DbType.Int32, pModel.ProductID);
-                object lValue = await DB.ExecuteScalar();
-                return lValue == null || lValue == DBNull.Value ? -1 : Convert.ToInt32(lValue);
-            }
+            return DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT PT.ProductTypeType FROM SdlProducts P WITH (NOLOCK) INNER JOIN SdlProductTypes PT WITH (NOLOCK) ON PT.ProductTypeID=P.ProductTypeID WHERE P.ProductID=@ProductID",
+                "@ProductID", pModel.ProductID));
         }
 
         /// <summary>
@@ -458,25 +371,10 @@ namespace BelraBex
         /// </summary>
         private static async Task<bool> updatePayment(SdhTransactionModel pModel, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                lDB.CreateCommand("UPDATE SdTransactions SET Amount=@Amount,PaymentTypeID=@PaymentTypeID,DateEffective=@DateEffective,Comments=@Comments,DateChanged=@DateChanged,ChangeReason=@Reason WHERE TransactionID=@ID AND Cancel_TransactionID IS NULL", pDBTran);
-                lDB.AddParameter("@Amount", DbType.Decimal, pModel.Amount);
-                lDB.AddParameter("@PaymentTypeID", DbType.Int32, SdhTransaction.dbID(pModel.PaymentTypeID));
-                lDB.AddParameter("@DateEffective", DbType.DateTime, DBUtils.SQLSetDateTimeParm(pModel.DateEffective));
-                lDB.AddParameter("@Comments", DbType.String, (object)pModel.Comments ?? DBNull.Value);
-                lDB.AddParameter("@DateChanged", DbType.DateTime, Methods.GetCurrentDate());
-                lDB.AddParameter("@Reason", DbType.String, (object)pModel.ChangeReason ?? DBNull.Value);
-                lDB.AddParameter("@ID", DbType.Int32, pModel.TransactionID);
-                bool lDone = await lDB.ExecuteNonQuery() > 0;
-                if (lDone) await UpdateBalances(pModel.ReservationID, lDB, pDBTran);
-                return lDone;
-            }
-            finally
-            {
-                if (DB == null) lDB.Dispose();
-            }
+            bool lDone = await SdhQuery.Execute("UPDATE SdTransactions SET Amount=@Amount,PaymentTypeID=@PaymentTypeID,DateEffective=@DateEffective,Comments=@Comments,DateChanged=@DateChanged,ChangeReason=@Reason WHERE TransactionID=@ID AND Cancel_TransactionID IS NULL", DB, pDBTran,
+                "@Amount", pModel.Amount, "@PaymentTypeID", SdhTransaction.dbID(pModel.PaymentTypeID), "@DateEffective", DBUtils.SQLSetDateTimeParm(pModel.DateEffective), "@Comments", (object)pModel.Comments ?? DBNull.Value, "@DateChanged", Methods.GetCurrentDate(), "@Reason", (object)pModel.ChangeReason ?? DBNull.Value, "@ID", pModel.TransactionID) > 0;
+            if (lDone) await UpdateBalances(pModel.ReservationID, DB, pDBTran);
+            return lDone;
         }
 
         /// <summary>
@@ -484,19 +382,8 @@ namespace BelraBex
         /// </summary>
         private static async Task updateReceiptID(int pReceiptID, int pTransactionID, string pComments, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            IDatabase lDB = DB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                lDB.CreateCommand("UPDATE SdTransactions SET ReceiptID=@ReceiptID,Comments=@Comments WHERE TransactionID=@ID", pDBTran);
-                lDB.AddParameter("@ReceiptID", DbType.Int32, SdhTransaction.dbID(pReceiptID));
-                lDB.AddParameter("@Comments", DbType.String, (object)pComments ?? DBNull.Value);
-                lDB.AddParameter("@ID", DbType.Int32, pTransactionID);
-                await lDB.ExecuteNonQuery();
-            }
-            finally
-            {
-                if (DB == null) lDB.Dispose();
-            }
+            await SdhQuery.Execute("UPDATE SdTransactions SET ReceiptID=@ReceiptID,Comments=@Comments WHERE TransactionID=@ID", DB, pDBTran,
+                "@ReceiptID", SdhTransaction.dbID(pReceiptID), "@Comments", (object)pComments ?? DBNull.Value, "@ID", pTransactionID);
         }
 
         /// <summary>
@@ -504,11 +391,7 @@ namespace BelraBex
         /// </summary>
         private static async Task<int> GetPosRevenueID(int pTransactionID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT RevenueCentreID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + pTransactionID);
-                return DBUtils.SQLObjectGetId(await DB.ExecuteScalar());
-            }
+            return DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT RevenueCentreID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID=" + pTransactionID));
         }
 
         /// <summary>
@@ -517,11 +400,7 @@ namespace BelraBex
         private static decimal GetRRPAmount(int pProductID)
         {
             if (pProductID <= 0) return 0;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT RRP FROM SdlProducts WITH (NOLOCK) WHERE ProductID=" + pProductID);
-                return DBUtils.SQLObjectGetDecimal(DB.ExecuteScalar().GetAwaiter().GetResult());
-            }
+            return DBUtils.SQLObjectGetDecimal(SdhQuery.Scalar("SELECT RRP FROM SdlProducts WITH (NOLOCK) WHERE ProductID=" + pProductID).GetAwaiter().GetResult());
         }
 
         /// <summary>
@@ -563,7 +442,7 @@ namespace BelraBex
             // The edited transaction is cancelled and its edit saved as a new one that keeps the
             // creation date of the first.
             SdhTransactionModel lOld = await Load(pModel.TransactionID, DB, pDBTran);
-            await runUpdate("UPDATE SdTransactions SET Cancel_TransactionID=" + lOld.TransactionID + ",DateChanged=" + "'" + Methods.GetCurrentDate().ToString("yyyy-MM-dd HH:mm:ss") + "'" +
+            await SdhQuery.Execute("UPDATE SdTransactions SET Cancel_TransactionID=" + lOld.TransactionID + ",DateChanged=" + "'" + Methods.GetCurrentDate().ToString("yyyy-MM-dd HH:mm:ss") + "'" +
                 ",Change_UserID=" + DBUtils.SQLSetIdStr(pActiveUserID) + " WHERE (TransactionID=" + lOld.TransactionID + " OR LevySource_TransactionID=" + lOld.TransactionID + ") AND Cancel_TransactionID IS NULL", DB, pDBTran);
             pModel.SaveIsCreateFromEdit = true;
             pModel.TransactionID = -1;
@@ -576,7 +455,7 @@ namespace BelraBex
         /// </summary>
         private static async Task ReAllocateModifierTransactions(int pPosTabID, int pTransactionID, int pCancelTransactionID, IDatabase DB = null, DbTransaction pDBTran = null)
         {
-            await runUpdate("UPDATE SdTransactions SET Modifier_TransactionID=" + pCancelTransactionID + " WHERE PosTabID=" + pPosTabID + " AND Modifier_TransactionID=" + pTransactionID, DB, pDBTran);
+            await SdhQuery.Execute("UPDATE SdTransactions SET Modifier_TransactionID=" + pCancelTransactionID + " WHERE PosTabID=" + pPosTabID + " AND Modifier_TransactionID=" + pTransactionID, DB, pDBTran);
         }
 
         /// <summary>
@@ -586,12 +465,8 @@ namespace BelraBex
         {
             // The commission that a channel charged on a reservation stays with the charges when
             // they move to the group's folio; one the venue raised itself does not.
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT ChannelID FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID");
-                DB.AddParameter("@ResID", DbType.Int32, pTran.OriginalReservationID > 0 ? pTran.OriginalReservationID : pTran.ReservationID);
-                return DBUtils.SQLObjectGetId(await DB.ExecuteScalar()) > 0;
-            }
+            return DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT ChannelID FROM SdReservations WITH (NOLOCK) WHERE ReservationID=@ResID",
+                "@ResID", pTran.OriginalReservationID > 0 ? pTran.OriginalReservationID : pTran.ReservationID)) > 0;
         }
 
         /// <summary>
@@ -698,111 +573,105 @@ namespace BelraBex
 
         #region Columns and helpers of the bodies above
 
-        /// <summary>
-        /// A column of SdTransactions: how it is read into a model and written from one.
-        /// </summary>
-        private class TranColumn
-        {
-            public string Name;
-            public DbType Type;
-            public Func<SdhTransactionModel, object> Get;
-            public Action<SdhTransactionModel, object> Set;
-        }
-
         internal static object id(int pID) => pID > 0 ? (object)pID : null;
         /// <summary>An ID as a parameter value: DBNull for none (0 or less).</summary>
         internal static object dbID(int pID) => pID > 0 ? (object)pID : DBNull.Value;
         internal static object date(DateTime pDate) => pDate <= new DateTime(1900, 1, 1) ? null : (object)pDate;
-        internal static int toID(object pValue) => pValue == null || pValue == DBNull.Value ? 0 : Convert.ToInt32(pValue);
-        internal static decimal toDec(object pValue) => pValue == null || pValue == DBNull.Value ? 0 : Convert.ToDecimal(pValue);
+        internal static int toID(object pValue) => DBUtils.SQLGetObjectZeroId(pValue);
+        internal static decimal toDec(object pValue) => DBUtils.SQLObjectGetDecimal(pValue);
         internal static DateTime toDate(object pValue) => pValue == null || pValue == DBNull.Value ? DateTime.MinValue : Convert.ToDateTime(pValue);
-        internal static bool toBool(object pValue) => pValue != null && pValue != DBNull.Value && Convert.ToBoolean(pValue);
-        internal static string toStr(object pValue) => pValue == null || pValue == DBNull.Value ? "" : pValue.ToString();
+        internal static bool toBool(object pValue) => DBUtils.SQLGetObjectBoolean(pValue);
+        internal static string toStr(object pValue) => DBUtils.SQLObjectGetString(pValue);
 
-        private static TranColumn col(string pName, DbType pType, Func<SdhTransactionModel, object> pGet, Action<SdhTransactionModel, object> pSet)
+        private static SdhColumn<SdhTransactionModel> col(string pName, DbType pType, Func<SdhTransactionModel, object> pGet, Action<SdhTransactionModel, object> pSet)
         {
-            return new TranColumn { Name = pName, Type = pType, Get = pGet, Set = pSet };
+            return new SdhColumn<SdhTransactionModel>(pName, pType, pGet, pSet);
+        }
+
+        private static SdhColumn<SdhTransactionModel> col<T>(string pName, Func<SdhTransactionModel, T> pGet, Action<SdhTransactionModel, T> pSet)
+        {
+            return SdhColumn<SdhTransactionModel>.Of(pName, pGet, pSet);
         }
 
         /// <summary>
         /// The columns that a transaction is stored in; Cancel_TransactionID is only read (a cancel
         /// writes it), TransactionID is written from the model.
         /// </summary>
-        private static readonly List<TranColumn> mColumns = new List<TranColumn>
+        private static readonly List<SdhColumn<SdhTransactionModel>> mColumns = new List<SdhColumn<SdhTransactionModel>>
         {
             col("TransactionID", DbType.Int32, M => M.TransactionID, null),
-            col("VenueID", DbType.Int32, M => id(M.VenueID), (M, V) => M.VenueID = toID(V)),
-            col("AccountID", DbType.Int32, M => id(M.AccountID), (M, V) => M.AccountID = toID(V)),
-            col("ReservationID", DbType.Int32, M => id(M.ReservationID), (M, V) => M.ReservationID = toID(V)),
-            col("TransferedFrom_ReservationID", DbType.Int32, M => id(M.OriginalReservationID), (M, V) => M.OriginalReservationID = toID(V)),
-            col("ContactID", DbType.Int32, M => id(M.ContactID), (M, V) => M.ContactID = toID(V)),
-            col("ProductID", DbType.Int32, M => id(M.ProductID), (M, V) => M.ProductID = toID(V)),
-            col("PaymentTypeID", DbType.Int32, M => id(M.PaymentTypeID), (M, V) => M.PaymentTypeID = toID(V)),
-            col("ExpenseTypeID", DbType.Int32, M => id(M.ExpenseTypeID), (M, V) => M.ExpenseTypeID = toID(V)),
-            col("Amount", DbType.Decimal, M => M.Amount, (M, V) => M.Amount = toDec(V)),
-            col("Tax1", DbType.Decimal, M => M.Tax1, (M, V) => M.Tax1 = toDec(V)),
+            col("VenueID", M => M.VenueID, (M, V) => M.VenueID = V),
+            col("AccountID", M => M.AccountID, (M, V) => M.AccountID = V),
+            col("ReservationID", M => M.ReservationID, (M, V) => M.ReservationID = V),
+            col("TransferedFrom_ReservationID", M => M.OriginalReservationID, (M, V) => M.OriginalReservationID = V),
+            col("ContactID", M => M.ContactID, (M, V) => M.ContactID = V),
+            col("ProductID", M => M.ProductID, (M, V) => M.ProductID = V),
+            col("PaymentTypeID", M => M.PaymentTypeID, (M, V) => M.PaymentTypeID = V),
+            col("ExpenseTypeID", M => M.ExpenseTypeID, (M, V) => M.ExpenseTypeID = V),
+            col("Amount", M => M.Amount, (M, V) => M.Amount = V),
+            col("Tax1", M => M.Tax1, (M, V) => M.Tax1 = V),
             col("Tax1Perc", DbType.Decimal, M => (decimal)M.Tax1Perc, (M, V) => M.Tax1Perc = (double)toDec(V)),
-            col("Tax1_TaxID", DbType.Int32, M => id(M.Tax1ID), (M, V) => M.Tax1ID = toID(V)),
-            col("TaxLabel", DbType.String, M => M.TaxLabel, (M, V) => M.TaxLabel = toStr(V)),
+            col("Tax1_TaxID", M => M.Tax1ID, (M, V) => M.Tax1ID = V),
+            col("TaxLabel", M => M.TaxLabel, (M, V) => M.TaxLabel = V),
             col("Quantity", DbType.Decimal, M => (decimal)M.Quantity, (M, V) => M.Quantity = (short)toDec(V)),
-            col("UnitPrice", DbType.Decimal, M => M.UnitPrice, (M, V) => M.UnitPrice = toDec(V)),
-            col("CostPrice", DbType.Decimal, M => M.CostPrice, (M, V) => M.CostPrice = toDec(V)),
-            col("DateCreated", DbType.DateTime, M => date(M.DateCreated), (M, V) => M.DateCreated = toDate(V)),
-            col("DateEffective", DbType.DateTime, M => date(M.DateEffective), (M, V) => M.DateEffective = toDate(V)),
+            col("UnitPrice", M => M.UnitPrice, (M, V) => M.UnitPrice = V),
+            col("CostPrice", M => M.CostPrice, (M, V) => M.CostPrice = V),
+            col("DateCreated", M => M.DateCreated, (M, V) => M.DateCreated = V),
+            col("DateEffective", M => M.DateEffective, (M, V) => M.DateEffective = V),
             col("BankDate", DbType.DateTime, M => date(M.BankDate) ?? date(M.DateCreated), (M, V) => M.BankDate = toDate(V)),
-            col("Comments", DbType.String, M => M.Comments, (M, V) => M.Comments = toStr(V)),
-            col("UserID", DbType.Int32, M => id(M.UserID), (M, V) => M.UserID = toID(V)),
+            col("Comments", M => M.Comments, (M, V) => M.Comments = V),
+            col("UserID", M => M.UserID, (M, V) => M.UserID = V),
             col("Cancel_TransactionID", DbType.Int32, null, (M, V) => { M.CancelTransactionID = toID(V); M.IsCancelled = M.CancelTransactionID > 0; }),
-            col("Conf_ReservationID", DbType.Int32, M => id(M.ConfResID), (M, V) => M.ConfResID = toID(V)),
-            col("LevyID", DbType.Int32, M => id(M.LevyID), (M, V) => M.LevyID = toID(V)),
-            col("LevySource_TransactionID", DbType.Int32, M => id(M.LevySource_TransactionID), (M, V) => M.LevySource_TransactionID = toID(V)),
-            col("IsDeposit", DbType.Boolean, M => M.IsDeposit, (M, V) => M.IsDeposit = toBool(V)),
-            col("IsCashSale", DbType.Boolean, M => M.IsCashSale, (M, V) => M.IsCashSale = toBool(V)),
-            col("IsTransferred", DbType.Boolean, M => M.IsTransferred, (M, V) => M.IsTransferred = toBool(V)),
-            col("IsLongStay", DbType.Boolean, M => M.IsLongStay, (M, V) => M.IsLongStay = toBool(V)),
-            col("IsOpenBalance", DbType.Boolean, M => M.IsOpenBalance, (M, V) => M.IsOpenBalance = toBool(V)),
-            col("Original_AccountID", DbType.Int32, M => id(M.OriginalAccountID), (M, V) => M.OriginalAccountID = toID(V)),
-            col("RateNameID", DbType.Int32, M => id(M.RateNameID), (M, V) => M.RateNameID = toID(V)),
+            col("Conf_ReservationID", M => M.ConfResID, (M, V) => M.ConfResID = V),
+            col("LevyID", M => M.LevyID, (M, V) => M.LevyID = V),
+            col("LevySource_TransactionID", M => M.LevySource_TransactionID, (M, V) => M.LevySource_TransactionID = V),
+            col("IsDeposit", M => M.IsDeposit, (M, V) => M.IsDeposit = V),
+            col("IsCashSale", M => M.IsCashSale, (M, V) => M.IsCashSale = V),
+            col("IsTransferred", M => M.IsTransferred, (M, V) => M.IsTransferred = V),
+            col("IsLongStay", M => M.IsLongStay, (M, V) => M.IsLongStay = V),
+            col("IsOpenBalance", M => M.IsOpenBalance, (M, V) => M.IsOpenBalance = V),
+            col("Original_AccountID", M => M.OriginalAccountID, (M, V) => M.OriginalAccountID = V),
+            col("RateNameID", M => M.RateNameID, (M, V) => M.RateNameID = V),
             col("RateType", DbType.Int32, M => M.RateType, (M, V) => M.RateType = toID(V)),
-            col("PosTabID", DbType.Int32, M => id(M.PosTabID), (M, V) => M.PosTabID = toID(V)),
-            col("CategoryID", DbType.Int32, M => id(M.CategoryID), (M, V) => M.CategoryID = toID(V)),
-            col("SubCategoryID", DbType.Int32, M => id(M.SubCategoryID), (M, V) => M.SubCategoryID = toID(V)),
-            col("MainCategoryID", DbType.Int32, M => id(M.MainCategoryID), (M, V) => M.MainCategoryID = toID(V)),
-            col("MainSubCategoryID", DbType.Int32, M => id(M.MainSubCategoryID), (M, V) => M.MainSubCategoryID = toID(V)),
-            col("RevenueCentreID", DbType.Int32, M => id(M.RevenueCentreID), (M, V) => M.RevenueCentreID = toID(V)),
-            col("MainTerminalRevenueCentreID", DbType.Int32, M => id(M.MainTerminalRevenueCentreID), (M, V) => M.MainTerminalRevenueCentreID = toID(V)),
+            col("PosTabID", M => M.PosTabID, (M, V) => M.PosTabID = V),
+            col("CategoryID", M => M.CategoryID, (M, V) => M.CategoryID = V),
+            col("SubCategoryID", M => M.SubCategoryID, (M, V) => M.SubCategoryID = V),
+            col("MainCategoryID", M => M.MainCategoryID, (M, V) => M.MainCategoryID = V),
+            col("MainSubCategoryID", M => M.MainSubCategoryID, (M, V) => M.MainSubCategoryID = V),
+            col("RevenueCentreID", M => M.RevenueCentreID, (M, V) => M.RevenueCentreID = V),
+            col("MainTerminalRevenueCentreID", M => M.MainTerminalRevenueCentreID, (M, V) => M.MainTerminalRevenueCentreID = V),
             col("TerminalID", DbType.String, M => string.IsNullOrEmpty(M.TerminalID) ? null : M.TerminalID, (M, V) => M.TerminalID = toStr(V)),
-            col("POSTerminalIDs", DbType.String, M => M.POSTerminalID, (M, V) => M.POSTerminalID = toStr(V)),
-            col("Pastel_ExportID", DbType.Int32, M => id(M.Pastel_ExportID), (M, V) => M.Pastel_ExportID = toID(V)),
-            col("Refund_TransactionID", DbType.Int32, M => id(M.RefundID), (M, V) => M.RefundID = toID(V)),
-            col("Cancellation_TransactionID", DbType.Int32, M => id(M.CancellationID), (M, V) => M.CancellationID = toID(V)),
-            col("Comm_TransactionID", DbType.Int32, M => id(M.CommTransID), (M, V) => M.CommTransID = toID(V)),
+            col("POSTerminalIDs", M => M.POSTerminalID, (M, V) => M.POSTerminalID = V),
+            col("Pastel_ExportID", M => M.Pastel_ExportID, (M, V) => M.Pastel_ExportID = V),
+            col("Refund_TransactionID", M => M.RefundID, (M, V) => M.RefundID = V),
+            col("Cancellation_TransactionID", M => M.CancellationID, (M, V) => M.CancellationID = V),
+            col("Comm_TransactionID", M => M.CommTransID, (M, V) => M.CommTransID = V),
             col("CommissionPaid", DbType.Int32, M => M.CommissionPaid ? 1 : 0, (M, V) => M.CommissionPaid = toID(V) != 0),
-            col("CreditNote_InvoiceID", DbType.Int32, M => id(M.CreditNote_InvoiceID), (M, V) => M.CreditNote_InvoiceID = toID(V)),
+            col("CreditNote_InvoiceID", M => M.CreditNote_InvoiceID, (M, V) => M.CreditNote_InvoiceID = V),
             col("ProductTypeType", DbType.Int32, M => (int)M.ProductTypeType, (M, V) => M.ProductTypeType = (ProductTypeTypes)toID(V)),
-            col("ReceiptID", DbType.Int32, M => id(M.ReceiptID), (M, V) => M.ReceiptID = toID(V)),
-            col("CashUpNumber", DbType.Int32, M => id(M.CashUpNumber), (M, V) => M.CashUpNumber = toID(V)),
-            col("InHouse_DayEnd", DbType.Int32, M => id(M.InHouse_DayEnd), (M, V) => M.InHouse_DayEnd = toID(V)),
-            col("Debtors_DayEnd", DbType.Int32, M => id(M.Debtors_DayEnd), (M, V) => M.Debtors_DayEnd = toID(V)),
-            col("ChangeReason", DbType.String, M => M.ChangeReason, (M, V) => M.ChangeReason = toStr(V)),
-            col("DateChanged", DbType.DateTime, M => date(M.DateChanged), (M, V) => M.DateChanged = toDate(V)),
-            col("Change_UserID", DbType.Int32, M => id(M.ChangeByUserID), (M, V) => M.ChangeByUserID = toID(V)),
-            col("ForexAmount", DbType.Decimal, M => M.ForexAmount, (M, V) => M.ForexAmount = toDec(V)),
-            col("ForexCurrencyID", DbType.Int32, M => id(M.ForexCurrencyID), (M, V) => M.ForexCurrencyID = toID(V)),
-            col("ForexSymbol", DbType.String, M => M.ForexSymbol, (M, V) => M.ForexSymbol = toStr(V)),
-            col("POSComment", DbType.String, M => M.POSComment, (M, V) => M.POSComment = toStr(V)),
-            col("StorageAreaID", DbType.Int32, M => id(M.StorageAreaID), (M, V) => M.StorageAreaID = toID(V)),
-            col("RetainedCreditSource_TransactionID", DbType.Int32, M => id(M.RetainedCreditSource_TransactionID), (M, V) => M.RetainedCreditSource_TransactionID = toID(V)),
-            col("Room_ProductID", DbType.Int32, M => id(M.Room_ProductID), (M, V) => M.Room_ProductID = toID(V)),
-            col("PackageID", DbType.Int32, M => id(M.PackageID), (M, V) => M.PackageID = toID(V)),
+            col("ReceiptID", M => M.ReceiptID, (M, V) => M.ReceiptID = V),
+            col("CashUpNumber", M => M.CashUpNumber, (M, V) => M.CashUpNumber = V),
+            col("InHouse_DayEnd", M => M.InHouse_DayEnd, (M, V) => M.InHouse_DayEnd = V),
+            col("Debtors_DayEnd", M => M.Debtors_DayEnd, (M, V) => M.Debtors_DayEnd = V),
+            col("ChangeReason", M => M.ChangeReason, (M, V) => M.ChangeReason = V),
+            col("DateChanged", M => M.DateChanged, (M, V) => M.DateChanged = V),
+            col("Change_UserID", M => M.ChangeByUserID, (M, V) => M.ChangeByUserID = V),
+            col("ForexAmount", M => M.ForexAmount, (M, V) => M.ForexAmount = V),
+            col("ForexCurrencyID", M => M.ForexCurrencyID, (M, V) => M.ForexCurrencyID = V),
+            col("ForexSymbol", M => M.ForexSymbol, (M, V) => M.ForexSymbol = V),
+            col("POSComment", M => M.POSComment, (M, V) => M.POSComment = V),
+            col("StorageAreaID", M => M.StorageAreaID, (M, V) => M.StorageAreaID = V),
+            col("RetainedCreditSource_TransactionID", M => M.RetainedCreditSource_TransactionID, (M, V) => M.RetainedCreditSource_TransactionID = V),
+            col("Room_ProductID", M => M.Room_ProductID, (M, V) => M.Room_ProductID = V),
+            col("PackageID", M => M.PackageID, (M, V) => M.PackageID = V),
             col("Adults", DbType.Int32, M => (int)M.Adults, (M, V) => M.Adults = (short)toID(V)),
-            col("IsPOSDouble", DbType.Boolean, M => M.IsPOSDouble, (M, V) => M.IsPOSDouble = toBool(V)),
-            col("Tip_UserID", DbType.Int32, M => id(M.Tip_UserID), (M, V) => M.Tip_UserID = toID(V)),
-            col("StockUpdated", DbType.Boolean, M => M.StockUpdated, (M, V) => M.StockUpdated = toBool(V)),
-            col("StockExcluded", DbType.Boolean, M => M.StockExcluded, (M, V) => M.StockExcluded = toBool(V)),
-            col("IsStockProcessed", DbType.Boolean, M => M.IsStockProcessed, (M, V) => M.IsStockProcessed = toBool(V)),
-            col("ZapperID", DbType.String, M => M.ZapperID, (M, V) => M.ZapperID = toStr(V)),
-            col("IsPOSPrinted", DbType.Boolean, M => M.IsPOSPrinted, (M, V) => M.IsPOSPrinted = toBool(V)),
+            col("IsPOSDouble", M => M.IsPOSDouble, (M, V) => M.IsPOSDouble = V),
+            col("Tip_UserID", M => M.Tip_UserID, (M, V) => M.Tip_UserID = V),
+            col("StockUpdated", M => M.StockUpdated, (M, V) => M.StockUpdated = V),
+            col("StockExcluded", M => M.StockExcluded, (M, V) => M.StockExcluded = V),
+            col("IsStockProcessed", M => M.IsStockProcessed, (M, V) => M.IsStockProcessed = V),
+            col("ZapperID", M => M.ZapperID, (M, V) => M.ZapperID = V),
+            col("IsPOSPrinted", M => M.IsPOSPrinted, (M, V) => M.IsPOSPrinted = V),
         };
 
         /// <summary>
@@ -814,7 +683,7 @@ namespace BelraBex
             IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
             try
             {
-                List<TranColumn> lRead = mColumns.FindAll(C => C.Set != null || C.Name == "TransactionID");
+                List<SdhColumn<SdhTransactionModel>> lRead = mColumns.FindAll(C => C.Set != null || C.Name == "TransactionID");
                 DB.CreateCommand("SELECT " + string.Join(",", lRead.ConvertAll(C => "SdTransactions." + C.Name)) + " FROM SdTransactions WITH (NOLOCK) " + pWhere, pDBTran);
                 foreach (DBParam lParam in pParams ?? new List<DBParam>()) DB.AddParameter(lParam.Name, lParam.DBType, lParam.Value);
                 using (DbDataReader SQLdta = await DB.ExecuteReader(true))
@@ -855,33 +724,11 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// The next ID of pTable: on pDB (in pDBTran) when given, with SsSequences kept in step as
-        /// SdlSequence keeps it; else as SdlSequence gives it.
+        /// The next ID of pTable from SdlSequence: on pDB (in pDBTran) when given.
         /// </summary>
-        internal static async Task<int> nextID(string pTable, IDatabase pDB, DbTransaction pDBTran)
+        internal static Task<int> nextID(string pTable, IDatabase pDB, DbTransaction pDBTran)
         {
-            if (pDB == null) return await SdlSequence.GetNextValue(pTable);
-            pDB.CreateCommand("SELECT NEXT VALUE FOR [Seq_" + pTable + "]", pDBTran);
-            int lID = Convert.ToInt32(await pDB.ExecuteScalar());
-            pDB.CreateCommand("UPDATE SsSequences SET NextValue=@NextValue WHERE TableName=@TableName", pDBTran);
-            pDB.AddParameter("@NextValue", DbType.Int32, lID + 1);
-            pDB.AddParameter("@TableName", DbType.String, pTable);
-            await pDB.ExecuteNonQuery();
-            return lID;
-        }
-
-        private static async Task runUpdate(string pSQL, IDatabase pDB, DbTransaction pDBTran)
-        {
-            IDatabase DB = pDB ?? DatabaseHandler.GetDatabaseHandler();
-            try
-            {
-                DB.CreateCommand(pSQL, pDBTran);
-                await DB.ExecuteNonQuery();
-            }
-            finally
-            {
-                if (pDB == null) DB.Dispose();
-            }
+            return SdlSequence.GetNextValue(pTable, pDB, pDBTran);
         }
 
         /// <summary>
@@ -905,33 +752,18 @@ namespace BelraBex
         {
             string lTerminal = (pTerminalIDs ?? "").Split(',')[0].Trim();
             if (lTerminal.Length == 0) return 0;
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT ISNULL((SELECT TOP 1 X.RevenueCentreID FROM SxTerminalCategoryRevenue X WITH (NOLOCK) WHERE X.TerminalNo=@Terminal AND X.CategoryID=@CategoryID AND (X.SubCategoryID IS NULL OR X.SubCategoryID=@SubCategoryID) ORDER BY X.SubCategoryID DESC)," +
-                    "(SELECT TOP 1 T.RevenueCentreID FROM SdPOSTerminals T WITH (NOLOCK) WHERE T.TerminalNo=@Terminal))");
-                DB.AddParameter("@Terminal", DbType.String, lTerminal);
-                DB.AddParameter("@CategoryID", DbType.Int32, pCategoryID);
-                DB.AddParameter("@SubCategoryID", DbType.Int32, pSubCategoryID);
-                return DBUtils.SQLObjectGetId(DB.ExecuteScalar().GetAwaiter().GetResult());
-            }
+            return DBUtils.SQLObjectGetId(SdhQuery.Scalar("SELECT ISNULL((SELECT TOP 1 X.RevenueCentreID FROM SxTerminalCategoryRevenue X WITH (NOLOCK) WHERE X.TerminalNo=@Terminal AND X.CategoryID=@CategoryID AND (X.SubCategoryID IS NULL OR X.SubCategoryID=@SubCategoryID) ORDER BY X.SubCategoryID DESC)," +
+                "(SELECT TOP 1 T.RevenueCentreID FROM SdPOSTerminals T WITH (NOLOCK) WHERE T.TerminalNo=@Terminal))",
+                "@Terminal", lTerminal, "@CategoryID", pCategoryID, "@SubCategoryID", pSubCategoryID).GetAwaiter().GetResult());
         }
 
         private static async Task transferAccountTransactions(int pResID, int pOldAccountID, int pNewAccountID, int pActiveUserID)
         {
             // The uninvoiced transactions of the reservation on the old account go to the new one
             // (to the guest when pNewAccountID is none).
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SdTransactions SET AccountID=@NewAccountID,Original_AccountID=ISNULL(Original_AccountID,AccountID),DateChanged=@Date,Change_UserID=@UserID WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL AND " +
-                    (pOldAccountID > 0 ? "AccountID=@OldAccountID" : "AccountID IS NULL") +
-                    " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=SdTransactions.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")");
-                DB.AddParameter("@NewAccountID", DbType.Int32, SdhTransaction.dbID(pNewAccountID));
-                DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
-                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                DB.AddParameter("@ResID", DbType.Int32, pResID);
-                DB.AddParameter("@OldAccountID", DbType.Int32, pOldAccountID);
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute("UPDATE SdTransactions SET AccountID=@NewAccountID,Original_AccountID=ISNULL(Original_AccountID,AccountID),DateChanged=@Date,Change_UserID=@UserID WHERE ReservationID=@ResID AND Cancel_TransactionID IS NULL AND " +
+                (pOldAccountID > 0 ? "AccountID=@OldAccountID" : "AccountID IS NULL") +
+                " AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction X WITH (NOLOCK) WHERE X.TransactionID=SdTransactions.TransactionID AND X.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + ")", "@NewAccountID", SdhTransaction.dbID(pNewAccountID), "@Date", Methods.GetCurrentDate(), "@UserID", SdhTransaction.dbID(pActiveUserID), "@ResID", pResID, "@OldAccountID", pOldAccountID);
             await UpdateBalances(pResID);
         }
 
@@ -987,30 +819,18 @@ namespace BelraBex
         /// </summary>
         private static async Task<List<RefundTransactions>> loadRefundTransactions(string pWhere, int pID, bool pIncludeProcessed)
         {
-            List<RefundTransactions> lList = new List<RefundTransactions>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT P.TransactionID,P.ReservationID,P.AccountID,P.ContactID,P.PaymentTypeID,P.BankDate,P.Amount,P.Comments," +
-                    "(SELECT ISNULL(SUM(R.Amount),0) FROM SdTransactions R WITH (NOLOCK) WHERE (R.Refund_TransactionID=P.TransactionID OR R.Cancellation_TransactionID=P.TransactionID) AND R.Cancel_TransactionID IS NULL) " +
-                    "FROM SdTransactions P WITH (NOLOCK) LEFT JOIN SdlPaymentTypes PT WITH (NOLOCK) ON PT.PaymentTypeID=P.PaymentTypeID WHERE " + pWhere +
-                    " AND P.PaymentTypeID IS NOT NULL AND P.Amount<0 AND P.Cancel_TransactionID IS NULL AND ISNULL(PT.ShowRefund," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(false) + " ORDER BY P.TransactionID");
-                DB.AddParameter("@ID", DbType.Int32, pID);
-                using (DbDataReader SQLdta = await DB.ExecuteReader(true))
+            List<RefundTransactions> lList = await SdhQuery.Items("SELECT P.TransactionID,P.ReservationID,P.AccountID,P.ContactID,P.PaymentTypeID,P.BankDate,P.Amount,P.Comments," +
+                "(SELECT ISNULL(SUM(R.Amount),0) FROM SdTransactions R WITH (NOLOCK) WHERE (R.Refund_TransactionID=P.TransactionID OR R.Cancellation_TransactionID=P.TransactionID) AND R.Cancel_TransactionID IS NULL) " +
+                "FROM SdTransactions P WITH (NOLOCK) LEFT JOIN SdlPaymentTypes PT WITH (NOLOCK) ON PT.PaymentTypeID=P.PaymentTypeID WHERE " + pWhere +
+                " AND P.PaymentTypeID IS NOT NULL AND P.Amount<0 AND P.Cancel_TransactionID IS NULL AND ISNULL(PT.ShowRefund," + DatabaseHandler.SQLBoolean(false) + ")=" + DatabaseHandler.SQLBoolean(false) + " ORDER BY P.TransactionID",
+                async (DB, SQLdta) => new RefundTransactions
                 {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        RefundTransactions lTran = new RefundTransactions
-                        {
-                            TransactionID = await DB.SQLGetId(SQLdta, 0), ReservationID = await DB.SQLGetId(SQLdta, 1), AccountID = await DB.SQLGetId(SQLdta, 2),
-                            ContactID = await DB.SQLGetId(SQLdta, 3), PaymentTypeID = await DB.SQLGetId(SQLdta, 4), BankDate = await DB.SQLGetDateTime(SQLdta, 5),
-                            Amount = -await DB.SQLGetDecimal(SQLdta, 6), Comments = await DB.SQLGetString(SQLdta, 7), RefundedAmount = await DB.SQLGetDecimal(SQLdta, 8)
-                        };
-                        lTran.Balance = lTran.Amount - lTran.RefundedAmount;
-                        if (pIncludeProcessed || lTran.Balance > 0) lList.Add(lTran);
-                    }
-                }
-            }
-            return lList;
+                    TransactionID = await DB.SQLGetId(SQLdta, 0), ReservationID = await DB.SQLGetId(SQLdta, 1), AccountID = await DB.SQLGetId(SQLdta, 2),
+                    ContactID = await DB.SQLGetId(SQLdta, 3), PaymentTypeID = await DB.SQLGetId(SQLdta, 4), BankDate = await DB.SQLGetDateTime(SQLdta, 5),
+                    Amount = -await DB.SQLGetDecimal(SQLdta, 6), Comments = await DB.SQLGetString(SQLdta, 7), RefundedAmount = await DB.SQLGetDecimal(SQLdta, 8)
+                }, "@ID", pID);
+            lList.ForEach(T => T.Balance = T.Amount - T.RefundedAmount);
+            return lList.FindAll(T => pIncludeProcessed || T.Balance > 0);
         }
 
         private static async Task<List<RefundTransactions>> loadRefundedTransactions(int pPaymentTranID)
@@ -1036,13 +856,7 @@ namespace BelraBex
         private static async Task<bool> fixTransactions(int pActiveUserID)
         {
             // Each gets the contact of its reservation, as a save would have given it.
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SdTransactions SET ContactID=(SELECT R.ContactID FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=SdTransactions.ReservationID),DateChanged=@Date,Change_UserID=@UserID" + mToFixWhere);
-                DB.AddParameter("@Date", DbType.DateTime, Methods.GetCurrentDate());
-                DB.AddParameter("@UserID", DbType.Int32, SdhTransaction.dbID(pActiveUserID));
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute("UPDATE SdTransactions SET ContactID=(SELECT R.ContactID FROM SdReservations R WITH (NOLOCK) WHERE R.ReservationID=SdTransactions.ReservationID),DateChanged=@Date,Change_UserID=@UserID" + mToFixWhere, "@Date", Methods.GetCurrentDate(), "@UserID", SdhTransaction.dbID(pActiveUserID));
             return await CountTransactionsToFix() == 0;
         }
 

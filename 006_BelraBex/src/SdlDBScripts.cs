@@ -23,29 +23,16 @@ namespace BelraBex
         /// </summary>
         public static async Task DoMetaUpdate(int pVenueID)
         {
-            List<string> views = new List<string>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            List<string> views = await SdhQuery.Items("SELECT name FROM sys.views", (DB, SQLdta) => DB.SQLGetString(SQLdta, 0));
+            foreach (string view in views)
             {
-                DB.CreateCommand("SELECT name FROM sys.views");
-                using (DbDataReader SQLdta = await DB.ExecuteReader())
+                try
                 {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        views.Add(await DB.SQLGetString(SQLdta, 0));
-                    }
+                    await SdhQuery.Execute("EXEC sp_refreshview @View", "@View", view);
                 }
-                foreach (string view in views)
+                catch (Exception e)
                 {
-                    try
-                    {
-                        DB.CreateCommand("EXEC sp_refreshview @View");
-                        DB.AddParameter("@View", DbType.String, view);
-                        await DB.ExecuteNonQuery();
-                    }
-                    catch (Exception e)
-                    {
-                        CustomLogger.CreateLog(pVenueID, LordaliaLogType.eError, "Could not refresh view " + view, e);
-                    }
+                    CustomLogger.CreateLog(pVenueID, LordaliaLogType.eError, "Could not refresh view " + view, e);
                 }
             }
         }
@@ -53,27 +40,16 @@ namespace BelraBex
         /// <summary>
         /// Every script that SsScripts holds, in the order of their IDs.
         /// </summary>
-        public static async Task<List<DBScriptInfo>> LoadScripts()
+        public static Task<List<DBScriptInfo>> LoadScripts()
         {
-            List<DBScriptInfo> scripts = new List<DBScriptInfo>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT ScriptID,Name,ReplicationOnly,Script FROM SsScripts WITH (NOLOCK) ORDER BY ScriptID");
-                using (DbDataReader SQLdta = await DB.ExecuteReader())
+            return SdhQuery.Items("SELECT ScriptID,Name,ReplicationOnly,Script FROM SsScripts WITH (NOLOCK) ORDER BY ScriptID",
+                async (DB, SQLdta) => new DBScriptInfo
                 {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        scripts.Add(new DBScriptInfo
-                        {
-                            mScriptID = await DB.SQLGetId(SQLdta, 0),
-                            mName = await DB.SQLGetString(SQLdta, 1),
-                            mReplicationOnly = await DB.SQLGetBoolean(SQLdta, 2),
-                            mScript = await DB.SQLGetString(SQLdta, 3)
-                        });
-                    }
-                }
-            }
-            return scripts;
+                    mScriptID = await DB.SQLGetId(SQLdta, 0),
+                    mName = await DB.SQLGetString(SQLdta, 1),
+                    mReplicationOnly = await DB.SQLGetBoolean(SQLdta, 2),
+                    mScript = await DB.SQLGetString(SQLdta, 3)
+                });
         }
 
         /// <summary>
@@ -123,13 +99,7 @@ namespace BelraBex
         /// </summary>
         private static async Task markScript(int pScriptID, string pError)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("UPDATE SsScripts SET Processed = 1, ErrorMessage = @ErrorMessage WHERE ScriptID = @ScriptID");
-                DB.AddParameter("@ErrorMessage", DbType.String, pError);
-                DB.AddParameter("@ScriptID", DbType.Int32, pScriptID);
-                await DB.ExecuteNonQuery();
-            }
+            await SdhQuery.Execute("UPDATE SsScripts SET Processed = 1, ErrorMessage = @ErrorMessage WHERE ScriptID = @ScriptID", "@ErrorMessage", pError, "@ScriptID", pScriptID);
         }
     }
 }

@@ -18,30 +18,19 @@ namespace BelraBex
         /// <summary>
         /// The GL codes that match the given WHERE clause.
         /// </summary>
-        public static async Task<List<SdlGLCodeModel>> loadall(string pWhere)
+        public static Task<List<SdlGLCodeModel>> loadall(string pWhere)
         {
-            var lCodes = new List<SdlGLCodeModel>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT GLCodeID, ProductID, CategoryID, SubCategoryID, IsNonAccom, GLAccount, GLAccountDescription FROM SdlGLCodes WITH (NOLOCK) " + pWhere);
-                using (DbDataReader SQLDta = await DB.ExecuteReader())
+            return SdhQuery.Items("SELECT GLCodeID, ProductID, CategoryID, SubCategoryID, IsNonAccom, GLAccount, GLAccountDescription FROM SdlGLCodes WITH (NOLOCK) " + pWhere,
+                async (DB, SQLDta) => new SdlGLCodeModel
                 {
-                    while (await SQLDta.ReadAsync())
-                    {
-                        lCodes.Add(new SdlGLCodeModel
-                        {
-                            GLCodeID = await DB.SQLGetId(SQLDta, 0),
-                            ProductID = await DB.SQLGetId(SQLDta, 1),
-                            CategoryID = await DB.SQLGetId(SQLDta, 2),
-                            SubCategoryID = await DB.SQLGetId(SQLDta, 3),
-                            IsNonAccom = await DB.SQLGetBoolean(SQLDta, 4),
-                            GLAccount = await DB.SQLGetString(SQLDta, 5),
-                            GLAccountDescription = await DB.SQLGetString(SQLDta, 6)
-                        });
-                    }
-                }
-            }
-            return lCodes;
+                    GLCodeID = await DB.SQLGetId(SQLDta, 0),
+                    ProductID = await DB.SQLGetId(SQLDta, 1),
+                    CategoryID = await DB.SQLGetId(SQLDta, 2),
+                    SubCategoryID = await DB.SQLGetId(SQLDta, 3),
+                    IsNonAccom = await DB.SQLGetBoolean(SQLDta, 4),
+                    GLAccount = await DB.SQLGetString(SQLDta, 5),
+                    GLAccountDescription = await DB.SQLGetString(SQLDta, 6)
+                });
         }
 
         /// <summary>
@@ -98,20 +87,14 @@ namespace BelraBex
                         {
                             continue;
                         }
-                        DB.CreateCommand("DELETE FROM SdlGLCodes WHERE PosRevenueID=@PosRevenueID", lTran);
-                        DB.AddParameter("@PosRevenueID", DbType.Int32, lMapping.PosRevenueID);
-                        await DB.ExecuteNonQuery();
+                        await SdhQuery.Execute("DELETE FROM SdlGLCodes WHERE PosRevenueID=@PosRevenueID", DB, lTran, "@PosRevenueID", lMapping.PosRevenueID);
                         if (!lIDs.TryGetValue(lMapping, out int lID))
                         {
                             continue;
                         }
                         string lAccount = lMapping.ID > 0 ? lMapping.ID.ToString() : lMapping.InternalGUID;
-                        DB.CreateCommand("INSERT INTO SdlGLCodes (GLCodeID, PosRevenueID, GLAccount, GLAccountDescription) VALUES (@GLCodeID, @PosRevenueID, @GLAccount, @Description)", lTran);
-                        DB.AddParameter("@GLCodeID", DbType.Int32, lID);
-                        DB.AddParameter("@PosRevenueID", DbType.Int32, lMapping.PosRevenueID);
-                        DB.AddParameter("@GLAccount", DbType.String, lAccount);
-                        DB.AddParameter("@Description", DbType.String, (object)lMapping.Description ?? DBNull.Value);
-                        await DB.ExecuteNonQuery();
+                        await SdhQuery.Execute("INSERT INTO SdlGLCodes (GLCodeID, PosRevenueID, GLAccount, GLAccountDescription) VALUES (@GLCodeID, @PosRevenueID, @GLAccount, @Description)", DB, lTran,
+                            "@GLCodeID", lID, "@PosRevenueID", lMapping.PosRevenueID, "@GLAccount", lAccount, "@Description", (object)lMapping.Description ?? DBNull.Value);
                     }
                     lTran.Commit();
                 }

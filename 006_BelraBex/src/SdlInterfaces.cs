@@ -19,13 +19,8 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> SetDayEndResetBalBusy(bool pBusy, int pActiveUserID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("IF NOT EXISTS (SELECT 1 FROM SdlInterfaces) BEGIN INSERT INTO SdlInterfaces (DayEndResetBalBusy) VALUES (0) END; UPDATE SdlInterfaces SET DayEndResetBalBusy = @Busy, DayEndResetBalUserID = @UserID");
-                DB.AddParameter("@Busy", DbType.Boolean, pBusy);
-                DB.AddParameter("@UserID", DbType.Int32, pActiveUserID);
-                return await DB.ExecuteNonQuery() > 0;
-            }
+            return await SdhQuery.Execute("IF NOT EXISTS (SELECT 1 FROM SdlInterfaces) BEGIN INSERT INTO SdlInterfaces (DayEndResetBalBusy) VALUES (0) END; UPDATE SdlInterfaces SET DayEndResetBalBusy = @Busy, DayEndResetBalUserID = @UserID",
+                "@Busy", pBusy, "@UserID", pActiveUserID) > 0;
         }
 
         /// <summary>
@@ -42,16 +37,10 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> SaveCategories(List<ESDCategory> pCategories)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
+            await SdhQuery.Execute("DELETE FROM SdlESDCategories");
+            foreach (ESDCategory category in pCategories ?? new List<ESDCategory>())
             {
-                DB.CreateCommand("DELETE FROM SdlESDCategories");
-                await DB.ExecuteNonQuery();
-                foreach (ESDCategory category in pCategories ?? new List<ESDCategory>())
-                {
-                    DB.CreateCommand("INSERT INTO SdlESDCategories (Category) VALUES (@Category)");
-                    DB.AddParameter("@Category", DbType.String, Newtonsoft.Json.JsonConvert.SerializeObject(category));
-                    await DB.ExecuteNonQuery();
-                }
+                await SdhQuery.Execute("INSERT INTO SdlESDCategories (Category) VALUES (@Category)", "@Category", Newtonsoft.Json.JsonConvert.SerializeObject(category));
             }
             return true;
         }

@@ -45,20 +45,8 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<SdlVenueInfoModel>> LoadAll()
         {
-            List<int> venueIDs = new List<int>();
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT VenueID FROM SdVenues WITH (NOLOCK) WHERE VenueID > 0 ORDER BY VenueID");
-                using (DbDataReader SQLdta = await DB.ExecuteReader())
-                {
-                    while (await SQLdta.ReadAsync())
-                    {
-                        venueIDs.Add(await DB.SQLGetId(SQLdta, 0));
-                    }
-                }
-            }
             List<SdlVenueInfoModel> venues = new List<SdlVenueInfoModel>();
-            foreach (int venueID in venueIDs)
+            foreach (int venueID in await SdhQuery.Items("SELECT VenueID FROM SdVenues WITH (NOLOCK) WHERE VenueID > 0 ORDER BY VenueID", (DB, SQLdta) => DB.SQLGetId(SQLdta, 0)))
             {
                 venues.Add(await Load(venueID));
             }
@@ -121,11 +109,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<int> GetSQLVersion()
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT CAST(SERVERPROPERTY('ProductMajorVersion') AS int)");
-                return Convert.ToInt32(await DB.ExecuteScalar());
-            }
+            return Convert.ToInt32(await SdhQuery.Scalar("SELECT CAST(SERVERPROPERTY('ProductMajorVersion') AS int)"));
         }
 
         /// <summary>
@@ -156,13 +140,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> CheckCRSActive(int pVenueID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT CRSActive FROM SdVenues WITH (NOLOCK) WHERE VenueID = @VenueID");
-                DB.AddParameter("@VenueID", DbType.Int32, pVenueID);
-                object active = await DB.ExecuteScalar();
-                return active != null && active != DBNull.Value && Convert.ToBoolean(active);
-            }
+            return DBUtils.SQLGetObjectBoolean(await SdhQuery.Scalar("SELECT CRSActive FROM SdVenues WITH (NOLOCK) WHERE VenueID = @VenueID", "@VenueID", pVenueID));
         }
 
         /// <summary>
@@ -170,12 +148,7 @@ namespace BelraBex
         /// </summary>
         public static async Task<int> GetVenueID()
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT TOP 1 VenueID FROM SdVenues WITH (NOLOCK) WHERE VenueID > 0 ORDER BY VenueID");
-                object venueID = await DB.ExecuteScalar();
-                return venueID == null || venueID == DBNull.Value ? 0 : Convert.ToInt32(venueID);
-            }
+            return DBUtils.SQLGetObjectZeroId(await SdhQuery.Scalar("SELECT TOP 1 VenueID FROM SdVenues WITH (NOLOCK) WHERE VenueID > 0 ORDER BY VenueID"));
         }
 
         /// <summary>

@@ -49,17 +49,9 @@ namespace BelraBex
         /// </summary>
         public static async Task<bool> AddCategoryToLinkTable(ESDCategory pCategory)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("DELETE FROM ESDCategoryLink WHERE CategoryID = @CategoryID");
-                DB.AddParameter("@CategoryID", DbType.Int32, pCategory.CategoryID);
-                await DB.ExecuteNonQuery();
-                DB.CreateCommand("INSERT INTO ESDCategoryLink (CategoryID,ESDCategoryID,Description) VALUES (@CategoryID,@ESDCategoryID,@Description)");
-                DB.AddParameter("@CategoryID", DbType.Int32, pCategory.CategoryID);
-                DB.AddParameter("@ESDCategoryID", DbType.Int32, pCategory.ESDCategoryID);
-                DB.AddParameter("@Description", DbType.String, pCategory.Description ?? "");
-                return await DB.ExecuteNonQuery() > 0;
-            }
+            await SdhQuery.Execute("DELETE FROM ESDCategoryLink WHERE CategoryID = @CategoryID", "@CategoryID", pCategory.CategoryID);
+            return await SdhQuery.Execute("INSERT INTO ESDCategoryLink (CategoryID,ESDCategoryID,Description) VALUES (@CategoryID,@ESDCategoryID,@Description)",
+                "@CategoryID", pCategory.CategoryID, "@ESDCategoryID", pCategory.ESDCategoryID, "@Description", pCategory.Description ?? "") > 0;
         }
 
         /// <summary>

@@ -19,13 +19,7 @@ namespace BelraBex.Point_Of_Sale.Controllers
         /// </summary>
         public static async Task<int> GetProductIDFromPOSTransaction(int pTranID)
         {
-            using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
-            {
-                DB.CreateCommand("SELECT ProductID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID = @TransactionID");
-                DB.AddParameter("@TransactionID", DbType.Int32, pTranID);
-                object lProductID = await DB.ExecuteScalar();
-                return lProductID == null || lProductID == DBNull.Value ? -1 : Convert.ToInt32(lProductID);
-            }
+            return DBUtils.SQLObjectGetId(await SdhQuery.Scalar("SELECT ProductID FROM SdTransactions WITH (NOLOCK) WHERE TransactionID = @TransactionID", "@TransactionID", pTranID));
         }
     }
 }
