@@ -50,27 +50,22 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<StockTransferHistoryInfo>> LoadStockTransferHistory(StockTransferHistorySearchParams pSearchParams)
         {
-            List<StockTransferHistoryInfo> lList = new List<StockTransferHistoryInfo>();
-            foreach (DataRow lRow in (await SdhQuery.Rows("SELECT T.TransferDate,T.ProductID,P.Name,T.FromStorageAreaID,F.Name,T.ToStorageAreaID,A.Name,T.Units,T.UserID FROM SdlStockTransfer T WITH (NOLOCK) " +
+            return SdhQuery.Items(await SdhQuery.Rows("SELECT T.TransferDate,T.ProductID,P.Name,T.FromStorageAreaID,F.Name,T.ToStorageAreaID,A.Name,T.Units,T.UserID FROM SdlStockTransfer T WITH (NOLOCK) " +
                 "LEFT JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID=T.ProductID LEFT JOIN SdlStorageAreas F WITH (NOLOCK) ON F.AreaID=T.FromStorageAreaID LEFT JOIN SdlStorageAreas A WITH (NOLOCK) ON A.AreaID=T.ToStorageAreaID " +
                 "WHERE T.TransferDate >= @From AND T.TransferDate <= @To AND (@ProductID <= 0 OR T.ProductID=@ProductID) AND (@FromID <= 0 OR T.FromStorageAreaID=@FromID) AND (@ToID <= 0 OR T.ToStorageAreaID=@ToID) " +
                 "AND (@UserID <= 0 OR T.UserID=@UserID) ORDER BY T.TransferDate,P.Name", "@From", pSearchParams.DateFrom, "@To", pSearchParams.DateTo == DateTime.MinValue ? DateTime.MaxValue : pSearchParams.DateTo,
-                "@ProductID", pSearchParams.ProductID, "@FromID", pSearchParams.FromStorageAreaID, "@ToID", pSearchParams.ToStorageAreaID, "@UserID", pSearchParams.UserID)).Rows)
+                "@ProductID", pSearchParams.ProductID, "@FromID", pSearchParams.FromStorageAreaID, "@ToID", pSearchParams.ToStorageAreaID, "@UserID", pSearchParams.UserID), lRow => new StockTransferHistoryInfo
             {
-                lList.Add(new StockTransferHistoryInfo
-                {
-                    TransferDate = DBUtils.SQLObjectGetDateTime(lRow[0]),
-                    ProductID = DBUtils.SQLObjectGetId(lRow[1]),
-                    ProductName = DBUtils.SQLObjectGetString(lRow[2]),
-                    FromStorageAreaID = DBUtils.SQLObjectGetId(lRow[3]),
-                    FromStorageAreaName = DBUtils.SQLObjectGetString(lRow[4]),
-                    ToStorageAreaID = DBUtils.SQLObjectGetId(lRow[5]),
-                    ToStorageAreaName = DBUtils.SQLObjectGetString(lRow[6]),
-                    Units = DBUtils.SQLObjectGetDecimal(lRow[7]),
-                    UserID = DBUtils.SQLObjectGetId(lRow[8])
-                });
-            }
-            return lList;
+                TransferDate = DBUtils.SQLObjectGetDateTime(lRow[0]),
+                ProductID = DBUtils.SQLObjectGetId(lRow[1]),
+                ProductName = DBUtils.SQLObjectGetString(lRow[2]),
+                FromStorageAreaID = DBUtils.SQLObjectGetId(lRow[3]),
+                FromStorageAreaName = DBUtils.SQLObjectGetString(lRow[4]),
+                ToStorageAreaID = DBUtils.SQLObjectGetId(lRow[5]),
+                ToStorageAreaName = DBUtils.SQLObjectGetString(lRow[6]),
+                Units = DBUtils.SQLObjectGetDecimal(lRow[7]),
+                UserID = DBUtils.SQLObjectGetId(lRow[8])
+            });
         }
 
         /// <summary>

@@ -108,14 +108,9 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<DateTime>> GetAccomSavedDates(int pRateNameID)
         {
-            List<DateTime> lDates = new List<DateTime>();
-            foreach (System.Data.DataRow lRow in (await SdhQuery.Rows("SELECT DISTINCT R.YearVal,R.MonthVal FROM SdMonthRates R WITH (NOLOCK) INNER JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID=R.ProductID " +
+            return SdhQuery.Items(await SdhQuery.Rows("SELECT DISTINCT R.YearVal,R.MonthVal FROM SdMonthRates R WITH (NOLOCK) INNER JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID=R.ProductID " +
                 "INNER JOIN SdlProductTypes T WITH (NOLOCK) ON T.ProductTypeID=P.ProductTypeID WHERE R.RateNameID=@RateNameID AND T.ProductTypeType=@Accommodation ORDER BY R.YearVal,R.MonthVal",
-                "@RateNameID", pRateNameID, "@Accommodation", (int)ProductTypeTypes.Accommodation)).Rows)
-            {
-                lDates.Add(new DateTime(DBUtils.SQLGetObjectZeroId(lRow[0]), DBUtils.SQLGetObjectZeroId(lRow[1]), 1));
-            }
-            return lDates;
+                "@RateNameID", pRateNameID, "@Accommodation", (int)ProductTypeTypes.Accommodation), lRow => new DateTime(DBUtils.SQLGetObjectZeroId(lRow[0]), DBUtils.SQLGetObjectZeroId(lRow[1]), 1));
         }
 
         /// <summary>

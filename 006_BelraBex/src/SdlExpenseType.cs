@@ -21,20 +21,15 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<SdlExpenseTypeModel>> LoadAll(bool pActiveOnly)
         {
-            List<SdlExpenseTypeModel> lTypes = new List<SdlExpenseTypeModel>();
-            foreach (System.Data.DataRow lRow in (await SdhQuery.Rows("SELECT ExpenseTypeID,Name,Description,ShowRefund,IsActive FROM SdlExpenseTypes WITH (NOLOCK)" +
-                (pActiveOnly ? " WHERE IsActive=@Active" : "") + " ORDER BY Name", "@Active", true)).Rows)
+            return SdhQuery.Items(await SdhQuery.Rows("SELECT ExpenseTypeID,Name,Description,ShowRefund,IsActive FROM SdlExpenseTypes WITH (NOLOCK)" +
+                (pActiveOnly ? " WHERE IsActive=@Active" : "") + " ORDER BY Name", "@Active", true), lRow => new SdlExpenseTypeModel
             {
-                lTypes.Add(new SdlExpenseTypeModel
-                {
-                    ExpenseTypeID = DBUtils.SQLObjectGetId(lRow[0]),
-                    Name = DBUtils.SQLObjectGetString(lRow[1]),
-                    Description = DBUtils.SQLObjectGetString(lRow[2]),
-                    ShowAsRefund = DBUtils.SQLGetObjectBoolean(lRow[3]),
-                    IsActive = DBUtils.SQLGetObjectBoolean(lRow[4])
-                });
-            }
-            return lTypes;
+                ExpenseTypeID = DBUtils.SQLObjectGetId(lRow[0]),
+                Name = DBUtils.SQLObjectGetString(lRow[1]),
+                Description = DBUtils.SQLObjectGetString(lRow[2]),
+                ShowAsRefund = DBUtils.SQLGetObjectBoolean(lRow[3]),
+                IsActive = DBUtils.SQLGetObjectBoolean(lRow[4])
+            });
         }
 
         /// <summary>

@@ -15,23 +15,18 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<SdlFeePoliciesModel>> LoadAll(int pChannelPropertyID)
         {
-            List<SdlFeePoliciesModel> lPolicies = new List<SdlFeePoliciesModel>();
-            foreach (System.Data.DataRow lRow in (await SdhQuery.Rows("SELECT ChargeFrequency,Condition,Coverage,PolicyType,Reserve,Type,Code,Amount FROM SdlFeePolicies WITH (NOLOCK) WHERE ChannelPropertyID=@ID ORDER BY Code",
-                "@ID", pChannelPropertyID)).Rows)
+            return SdhQuery.Items(await SdhQuery.Rows("SELECT ChargeFrequency,Condition,Coverage,PolicyType,Reserve,Type,Code,Amount FROM SdlFeePolicies WITH (NOLOCK) WHERE ChannelPropertyID=@ID ORDER BY Code",
+                "@ID", pChannelPropertyID), lRow => new SdlFeePoliciesModel
             {
-                lPolicies.Add(new SdlFeePoliciesModel
-                {
-                    ChargeFrequency = DBUtils.SQLObjectGetString(lRow[0]),
-                    Condition = DBUtils.SQLObjectGetString(lRow[1]),
-                    Coverage = DBUtils.SQLObjectGetString(lRow[2]),
-                    PolicyType = DBUtils.SQLObjectGetString(lRow[3]),
-                    Reserve = DBUtils.SQLObjectGetString(lRow[4]),
-                    Type = DBUtils.SQLObjectGetString(lRow[5]),
-                    Code = DBUtils.SQLObjectGetString(lRow[6]),
-                    Amount = DBUtils.SQLGetObjectZeroId(lRow[7])
-                });
-            }
-            return lPolicies;
+                ChargeFrequency = DBUtils.SQLObjectGetString(lRow[0]),
+                Condition = DBUtils.SQLObjectGetString(lRow[1]),
+                Coverage = DBUtils.SQLObjectGetString(lRow[2]),
+                PolicyType = DBUtils.SQLObjectGetString(lRow[3]),
+                Reserve = DBUtils.SQLObjectGetString(lRow[4]),
+                Type = DBUtils.SQLObjectGetString(lRow[5]),
+                Code = DBUtils.SQLObjectGetString(lRow[6]),
+                Amount = DBUtils.SQLGetObjectZeroId(lRow[7])
+            });
         }
     }
 }

@@ -35,23 +35,18 @@ namespace BelraBex
         /// </summary>
         public static async Task<List<SdlPaymentTypeModel>> LoadAll(bool pActiveOnly)
         {
-            List<SdlPaymentTypeModel> lTypes = new List<SdlPaymentTypeModel>();
-            foreach (System.Data.DataRow lRow in (await SdhQuery.Rows("SELECT PaymentTypeID,Name,Description,IsActive,ShowRefund,DispSelection,ProductTypeID FROM SdlPaymentTypes WITH (NOLOCK)" +
-                (pActiveOnly ? " WHERE IsActive=@Active" : "") + " ORDER BY Name", "@Active", true)).Rows)
+            return SdhQuery.Items(await SdhQuery.Rows("SELECT PaymentTypeID,Name,Description,IsActive,ShowRefund,DispSelection,ProductTypeID FROM SdlPaymentTypes WITH (NOLOCK)" +
+                (pActiveOnly ? " WHERE IsActive=@Active" : "") + " ORDER BY Name", "@Active", true), lRow => new SdlPaymentTypeModel
             {
-                lTypes.Add(new SdlPaymentTypeModel
-                {
-                    PaymentTypeID = DBUtils.SQLObjectGetId(lRow[0]),
-                    ID = DBUtils.SQLObjectGetId(lRow[0]),
-                    Name = DBUtils.SQLObjectGetString(lRow[1]),
-                    Description = DBUtils.SQLObjectGetString(lRow[2]),
-                    IsActive = DBUtils.SQLGetObjectBoolean(lRow[3]),
-                    ShowAsRefund = DBUtils.SQLGetObjectBoolean(lRow[4]),
-                    DispSelection = DBUtils.SQLGetObjectBoolean(lRow[5]),
-                    ProductTypeID = DBUtils.SQLObjectGetId(lRow[6])
-                });
-            }
-            return lTypes;
+                PaymentTypeID = DBUtils.SQLObjectGetId(lRow[0]),
+                ID = DBUtils.SQLObjectGetId(lRow[0]),
+                Name = DBUtils.SQLObjectGetString(lRow[1]),
+                Description = DBUtils.SQLObjectGetString(lRow[2]),
+                IsActive = DBUtils.SQLGetObjectBoolean(lRow[3]),
+                ShowAsRefund = DBUtils.SQLGetObjectBoolean(lRow[4]),
+                DispSelection = DBUtils.SQLGetObjectBoolean(lRow[5]),
+                ProductTypeID = DBUtils.SQLObjectGetId(lRow[6])
+            });
         }
 
         /// <summary>
