@@ -199,6 +199,13 @@ namespace Tests
         }
 
         [Fact]
+        public void CheckCommsShowsTheServersDatabaseName()
+        {
+            // The server answers a string as plain text.
+            Assert.EndsWith(" answers. Database : Support", mResults["comms"]);
+        }
+
+        [Fact]
         public void ParametersTravelAsJsonTextAndRowsComeBack()
         {
             Assert.Equal("1 1 57", mResults["sequence"]);

@@ -32,6 +32,7 @@ public static class SupportWindowDriver
         run("text", () => { control("SQLRichTextBox").Text = "SELECT 1"; return enabled("SQLButton") + " " + enabled("TableButton"); });
         run("table-update", () => click("TableButton_Click", "update SdTransactions set SalesReconID = NULL"));
         run("table-select", () => click("TableButton_Click", "SELECT * FROM SdSalesRecon"));
+        run("comms", () => new Server.SuhVerifyComms().Controls[0].Text);
         run("checkrates", () => click("buttonCheckRates_Click", null) + " / busy " + mWindow.Controls.Cast<Control>().Any(C => !C.Enabled));
 
         // Behind the super password: the day-end reversal's sequence reset, its value as JSON text.

@@ -82,7 +82,8 @@ namespace SdlBase
                 throw new HttpRequestException(pResponse.RequestMessage.RequestUri.AbsolutePath + " : " + (int)pResponse.StatusCode + " " + pResponse.ReasonPhrase + (string.IsNullOrEmpty(vBody) ? "" : "\n" + vBody));
             }
 
-            return JsonConvert.DeserializeObject<T>(vBody);
+            // The server answers a string as plain text, and a null one with no body.
+            return pResponse.Content.Headers.ContentType?.MediaType == "text/plain" ? (T)(object)vBody : JsonConvert.DeserializeObject<T>(vBody);
         }
         #endregion
         #region Data sets
