@@ -31,5 +31,25 @@ namespace Tests
             Assert.Equal((9121, 9111, "Suite 9121", "Suites 9111"), (room.ProductID, room.ProductTypeID, room.ProductName, room.ProductTypeName));
             Assert.Equal("Beer 9123", SdlCache.ProductsDict[9123].Name);
         }
+
+        [Fact]
+        public async Task LoadSHD2WebCacheLoadsAVenueSettingChangedInTheDatabase()
+        {
+            await Run("DELETE FROM SdVenues;INSERT INTO SdVenues (VenueID,Name,CurrencyNumber) VALUES (1690,'Reed Lodge',978)");
+            Forget();
+            try
+            {
+                Assert.Equal("€", await Call("GetCurrencySymbol"));
+                await Run("UPDATE SdVenues SET CurrencyNumber = 840 WHERE VenueID = 1690");
+                Assert.Equal("€", await Call("GetCurrencySymbol"));
+                Assert.True(await Get<bool>("LoadSHD2WebCache"));
+                Assert.Equal("$", await Call("GetCurrencySymbol"));
+            }
+            finally
+            {
+                await Run("DELETE FROM SdVenues WHERE VenueID = 1690");
+                Forget();
+            }
+        }
     }
 }

@@ -616,9 +616,20 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// The cache of the survey data for the web, loaded on first use.
+        /// The cache loaded anew: every member held (its field m...) is set aside, so that it is
+        /// loaded again from the database on its next use.
         /// </summary>
-        public static object SHD2WebCache { get { return Interfaces; } }
+        public static object SHD2WebCache
+        {
+            get
+            {
+                foreach (System.Reflection.FieldInfo lField in typeof(SdlCache).GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static))
+                {
+                    if (lField.Name.StartsWith("m") && !lField.IsInitOnly) lField.SetValue(null, null);
+                }
+                return Interfaces;
+            }
+        }
 
         /// <summary>
         /// The rows that pSQL selects.
