@@ -149,14 +149,16 @@ namespace Tests
             await Run("INSERT INTO SdlProducts (ProductID,Name,Price,IsActive,ProductTypeID) VALUES (4502,'Ribs',120,1,4500)");
             await Run("INSERT INTO SdlProducts (ProductID,Name,Price,IsActive,ProductTypeID) VALUES (4503,'Old dish',99,0,4500)");
             DateTime today = Infrastructure.Common.Utilities.Methods.GetCurrentDate();
-            await Run("INSERT INTO SdMonthRates (ProductID,RateNameID,MonthVal,YearVal,Unit,IsActive) VALUES (4502,45,@P0,@P1,'135',1)", today.Month, today.Year);
+            // Unit holds a value a day of the month: 135 today, 1 on every other day.
+            string unit = string.Join(",", Enumerable.Range(1, DateTime.DaysInMonth(today.Year, today.Month)).Select(D => D == today.Day ? "135" : "1"));
+            await Run("INSERT INTO SdMonthRates (ProductID,RateNameID,MonthVal,YearVal,Unit,IsActive) VALUES (4502,45,@P0,@P1,@P2,1)", today.Month, today.Year, unit);
             await Run("INSERT INTO OnlineOrderingSetup (OnlineOrderingSetupID,TerminalID,RateNameID,IsActive) VALUES (1,45,45,1)");
 
             Assert.Equal("true", await Call("CheckExistingOOSettings"));
             Assert.Equal("true", await Call("OnlineOrderingTerminalExecuteUpdateProcedure?pTerminalID=45&pRateNameID=45"));
 
             var products = (await Get<List<OnlineOrderingProductModel>>("GetOnlineOrderingProductsTable?pViewInactive=false&pTerminalID=45")).Where(P => P.ProductID >= 4500 && P.ProductID < 4600).ToList();
-            // The inactive product is not taken; the rate of this month prices Ribs.
+            // The inactive product is not taken; today's value of the rate prices Ribs.
             Assert.Equal(new[] { "Ribs", "Steak" }, products.Select(P => P.Name));
             Assert.Equal(135m, products[0].Price);
             Assert.Equal(150m, products[1].Price);

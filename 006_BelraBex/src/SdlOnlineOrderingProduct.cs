@@ -24,21 +24,22 @@ namespace BelraBex
         /// <summary>
         /// Updates the online ordering products of the terminal: adds the active products that it
         /// lacks, with their categories and sub categories, and prices them all at the rate
-        /// pRateNameID of this month where it has one, else at the product's price.
+        /// pRateNameID of today where it has one, else at the product's price.
         /// </summary>
         public static async Task<bool> ExecuteUpdateProcedure(int pTerminalID, int pRateNameID = -1)
         {
-            DateTime lToday = Methods.GetCurrentDate();
             string lTrue = DatabaseHandler.SQLBoolean(true);
             await SdhQuery.Execute("INSERT INTO OnlineOrderingProducts (TerminalID,ProductID,Description,Price,IsActive,CategoryID,SubCategoryID)" +
                 " SELECT @TerminalID,P.ProductID,P.Description,P.Price," + lTrue + ",P.ProductTypeID,P.SubCategoryID FROM SdlProducts P WITH (NOLOCK)" +
                 " WHERE P.IsActive = " + lTrue + " AND NOT EXISTS (SELECT 1 FROM OnlineOrderingProducts O WITH (NOLOCK) WHERE O.TerminalID = @TerminalID AND O.ProductID = P.ProductID)",
                 "@TerminalID", pTerminalID);
 
-            await SdhQuery.Execute("UPDATE OnlineOrderingProducts SET Price = ISNULL((SELECT TOP 1 CAST(R.Unit AS money) FROM SdMonthRates R WITH (NOLOCK) WHERE R.ProductID = OnlineOrderingProducts.ProductID" +
-                " AND R.RateNameID = @RateNameID AND R.MonthVal = @Month AND R.YearVal = @Year AND R.IsActive = " + lTrue + ")," +
-                " (SELECT P.Price FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID = OnlineOrderingProducts.ProductID)) WHERE TerminalID = @TerminalID",
-                "@RateNameID", pRateNameID, "@Month", lToday.Month, "@Year", lToday.Year, "@TerminalID", pTerminalID);
+            foreach (DataRow lProduct in (await SdhQuery.Rows("SELECT ProductID FROM OnlineOrderingProducts WITH (NOLOCK) WHERE TerminalID = @TerminalID", "@TerminalID", pTerminalID)).Rows)
+            {
+                int lProductID = DBUtils.SQLObjectGetId(lProduct[0]);
+                await SdhQuery.Execute("UPDATE OnlineOrderingProducts SET Price = @Price WHERE TerminalID = @TerminalID AND ProductID = @ProductID",
+                    "@Price", await SdhProduct.GetProductPrice(lProductID, pRateNameID), "@TerminalID", pTerminalID, "@ProductID", lProductID);
+            }
 
             await SdhQuery.Execute("INSERT INTO OnlineOrderingCategories (TerminalID,CategoryID,Name,ParentCategoryID,DisplaySequence,IsActive)" +
                 " SELECT DISTINCT @TerminalID,O.CategoryID,T.Name,NULL,O.CategoryID," + lTrue + " FROM OnlineOrderingProducts O WITH (NOLOCK) INNER JOIN SdlProductTypes T WITH (NOLOCK) ON T.ProductTypeID = O.CategoryID" +
