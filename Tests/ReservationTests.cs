@@ -375,6 +375,21 @@ namespace Tests
         }
 
         [Fact]
+        public async Task CheckInListFindsArrivalsWrittenAsDateLiterals()
+        {
+            // One stay's arrival set by a literal in SQL, another stay inserted with literal dates:
+            // both arrive on the day that the check-in list is asked for as a parameter.
+            int updated = await Stay(await Room("L1"), new DateTime(2031, 3, 16), new DateTime(2031, 3, 19));
+            await Run("UPDATE SdReservations SET DateArrival = '2031-03-17' WHERE ReservationID = @P0", updated);
+            int inserted = await SdlSequence.GetNextValue("SdReservations");
+            await Run("INSERT INTO SdReservations (ReservationID,ProductID,ContactID,DateArrival,DateDepart,ReservationStatusID,IsActive) VALUES (@P0,@P1,@P2,'2031-03-17','2031-03-18',1,1)",
+                inserted, await Room("L2"), await SdhReservation.GetContactID(updated));
+
+            List<ReadyForCheckInReservations> arrivals = await Get<List<ReadyForCheckInReservations>>("loadReadyForCheckInReservations?pArrivalDate=2031-03-17&pCheckAllGuests=false");
+            Assert.Equal(new[] { updated, inserted }, arrivals.Select(R => R.ReservationID).OrderBy(I => I));
+        }
+
+        [Fact]
         public async Task AccountIsSavedAndLoaded()
         {
             SdlAccountModel account = new SdlAccountModel { Name = "Acme Travel", AccountNumber = "ACM001", AccountTypeID = 2, EmailAddress = "desk@acme.test", TelNo = "021 555", BuyerInvoiceType = 2 };

@@ -564,7 +564,10 @@ namespace SqlServerStandIn
                 }
                 if (tokens[what].Is("TABLE"))
                 {
-                    return new List<string> { CreateTable(tokens, what) };
+                    List<string> dates = new List<string>();
+                    List<string> made = new List<string> { CreateTable(tokens, what, dates) };
+                    made.AddRange(dates.SelectMany(c => DateTriggers(tokens[NextWord(tokens, what + 1)].Value, c)));
+                    return made;
                 }
                 List<Token> index = tokens.Where(t => !t.Is("CLUSTERED") && !t.Is("NONCLUSTERED")).ToList();
                 int include = FindTop(index, 0, "INCLUDE");
@@ -1032,8 +1035,9 @@ namespace SqlServerStandIn
         /// CREATE TABLE in SQLite's form: #tables temporary, IDENTITY as AUTOINCREMENT, text
         /// compared without case as SQL Server's default collation does, money, decimal and real
         /// kept as reals (their type names get _REAL, so that a read tells them from a computed value), the storage options gone.
+        /// The names of its date columns go to rDates.
         /// </summary>
-        private static string CreateTable(List<Token> pTokens, int pTable)
+        private static string CreateTable(List<Token> pTokens, int pTable, List<string> rDates = null)
         {
             int name = NextWord(pTokens, pTable + 1);
             string table = pTokens[name].Value;
@@ -1086,6 +1090,10 @@ namespace SqlServerStandIn
                     }
                     text.Append(word.Kind == Kind.Symbol && (word.Value == "(" || word.Value == ")" || word.Value == ",") ? word.Value : " " + word.Value);
                 }
+                if (type == "date" || type == "datetime" || type == "datetime2" || type == "smalldatetime")
+                {
+                    rDates?.Add(words[0].Value);
+                }
                 string definition = text.ToString().Replace("(max)", string.Empty);
                 if (type.Contains("char") || type == "text" || type == "ntext" || type == "xml")
                 {
@@ -1109,18 +1117,37 @@ namespace SqlServerStandIn
             List<Token> rest = pTokens.Skip(action + 1).ToList();
             if (pTokens[action].Is("ADD"))
             {
-                return SplitTop(rest, ",").Select(c => "ALTER TABLE " + name + " ADD COLUMN " + CreateTable(Tokenize("CREATE TABLE x (" + Join(c) + ")"), 2).Split('(', 2)[1][..^1]).ToList();
+                List<string> dates = new List<string>();
+                List<string> added = SplitTop(rest, ",").Select(c => "ALTER TABLE " + name + " ADD COLUMN " + CreateTable(Tokenize("CREATE TABLE x (" + Join(c) + ")"), 2, dates).Split('(', 2)[1][..^1]).ToList();
+                return added.Concat(dates.SelectMany(c => DateTriggers(name, c))).ToList();
             }
             if (pTokens[action].Is("DROP"))
             {
                 int what = NextWord(rest, 0);
                 if (what < rest.Count && rest[what].Is("COLUMN"))
                 {
-                    return SplitTop(rest.Skip(what + 1).ToList(), ",").Select(c => "ALTER TABLE " + name + " DROP COLUMN " + Join(c)).ToList();
+                    return SplitTop(rest.Skip(what + 1).ToList(), ",").SelectMany(c => DateTriggers(name, Join(c), true).Append("ALTER TABLE " + name + " DROP COLUMN " + Join(c))).ToList();
                 }
                 return new List<string>();
             }
             return new List<string> { Join(pTokens) };
+        }
+
+        /// <summary>
+        /// The triggers that keep a date written to a date column (a literal such as '2026-12-14'
+        /// too) in the form of a date parameter, as SQL Server converts it to the column's type;
+        /// when pDrop, the statements that drop them, which a dropped column needs first.
+        /// </summary>
+        private static IEnumerable<string> DateTriggers(string pTable, string pColumn, bool pDrop = false)
+        {
+            string form = "strftime('%Y-%m-%d %H:%M:%f', NEW." + pColumn + ")";
+            foreach (string change in new[] { "INSERT", "UPDATE OF " + pColumn })
+            {
+                string name = "\"__Date_" + (pTable + "_" + pColumn + "_" + change.Split(' ')[0]).Replace("\"", string.Empty) + "\"";
+                yield return pDrop ? "DROP TRIGGER IF EXISTS " + name : "CREATE TRIGGER IF NOT EXISTS " + name + " AFTER " + change + " ON " + pTable +
+                    " WHEN NEW." + pColumn + " GLOB '[0-9][0-9][0-9][0-9]-*' AND NEW." + pColumn + " <> " + form +
+                    " BEGIN UPDATE " + pTable + " SET " + pColumn + " = " + form + " WHERE rowid = NEW.rowid; END";
+            }
         }
 
         /// <summary>
