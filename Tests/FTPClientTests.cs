@@ -26,7 +26,7 @@ namespace Tests
                 string python = File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3";
                 start(python, "-m pyftpdlib -i 127.0.0.1 -p " + FtpPort + " -w -d " + FtpRoot + " -u <FTP_USERNAME> -P <FTP_PASSWORD>", FtpPort);
                 string script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/Sftp/sftp_server.py"));
-                start(python, script + " --port " + SftpPort + " --root " + SftpRoot + " --user <GUESTREVU_USERNAME>:<GUESTREVU_PASSWORD>", SftpPort);
+                start(python, script + " --port " + SftpPort + " --root " + SftpRoot + " --user <GUESTREVU_USERNAME>:<GUESTREVU_PASSWORD> --user <MAJESTIC_USERNAME>:<MAJESTIC_PASSWORD>", SftpPort);
             }
 
             /// <summary>
@@ -38,7 +38,9 @@ namespace Tests
                 FTPClient.FTPClient.Configure(new Dictionary<string, string>
                 {
                     { "Lordalia", "127.0.0.1:" + FtpPort },
-                    { "GuestRevu", "127.0.0.1:" + SftpPort }
+                    { "GuestRevu", "127.0.0.1:" + SftpPort },
+                    { "Majestic", "127.0.0.1:" + SftpPort },
+                    { "Revinate", "127.0.0.1:" + FtpPort }
                 });
             }
 
@@ -179,6 +181,41 @@ namespace Tests
             finally
             {
                 BelraBex.SdlCache.ActiveVenue = null;
+            }
+        }
+
+        [Fact]
+        public async Task WithMajesticAndRevinateOnEachServerGetsTheFileUnderItsOwnName()
+        {
+            BelraBex.SdlCache.ActiveVenue = new Infrastructure.Common.Models.SdlVenueInfoModel { VenueID = 14 };
+            BelraBex.SdlCache.Interfaces = new Infrastructure.Common.Models.SdlInterfacesModel { RevinateUsername = "<FTP_USERNAME>", RevinatePassword = "<FTP_PASSWORD>" };
+            // Majestic's transfers report before UploadSurveyFiles returns, Revinate's upload after.
+            bool sent = false;
+            TaskCompletionSource<string> result = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            FTPClient.FTPClient.delUploadResult report = pMessage => { if (sent) result.TrySetResult(pMessage); };
+            FTPClient.FTPClient.evUploadResult += report;
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(mServers.SftpRoot, "files"));
+                await Run("INSERT INTO SdContacts (ContactID,FirstName,LastName,EmailAddress) VALUES (302,'Lerato','Dube','lerato@example.org');"
+                    + "INSERT INTO SdReservations (ReservationID,ContactID,VenueID,DateArrival,DateDepart,RateTotal,Adults,Child1,Child2,Child3,IsActive,NoShow,IsConference,IsConfRoom,SurveyUploaded,ReservationStatusID)"
+                    + " VALUES (@ID,302,@Venue,@Arrival,@Depart,3000,2,0,0,0,@Yes,@No,@No,@No,@No,@Status)", 4420, 14, new DateTime(2026, 2, 9), new DateTime(2026, 2, 11), true, false, (int)ReservationStatus.Confirmed);
+
+                await FTPClient.FTPClient.UploadSurveyFiles(false, false, true, false, true, false, false, false);
+                sent = true;
+
+                Assert.Equal("File transferred successfully !", await result.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+                string majestic = Directory.GetFiles(Path.Combine(mServers.SftpRoot, "files"), "lordalia__14__*.csv").Single();
+                Assert.StartsWith("|Lerato|Dube|", File.ReadAllText(majestic));
+                string revinate = Directory.GetFiles(mServers.FtpRoot, "lordalia__14__*.csv").Single();
+                Assert.Equal(Path.GetFileName(majestic), Path.GetFileName(revinate));
+                Assert.StartsWith("|Lerato|Dube|lerato@example.org|09/02/2026|11/02/2026", File.ReadAllText(revinate));
+            }
+            finally
+            {
+                FTPClient.FTPClient.evUploadResult -= report;
+                BelraBex.SdlCache.ActiveVenue = null;
+                BelraBex.SdlCache.Interfaces = null;
             }
         }
     }

@@ -348,8 +348,7 @@ namespace FTPClient
                                     streamWriter.Close();
                                     dataStream.Close();
 
-                                    filename = "files/" + filename;
-                                    sshCp.Put(fileToSend, filename + ".csv");
+                                    sshCp.Put(fileToSend, "files/" + filename + ".csv");
 
                                     FileInfo file = new FileInfo(fileToSend);
                                     long size = file.Length;
@@ -359,7 +358,7 @@ namespace FTPClient
                                     streamWriter.WriteLine("byte_size=" + size.ToString());
                                     streamWriter.Close();
                                     dataStream.Close();
-                                    sshCp.Put(fileToSend, filename + ".done");
+                                    sshCp.Put(fileToSend, "files/" + filename + ".done");
                                     File.Delete(fileToSend);
 
                                     sshCp.Close();
