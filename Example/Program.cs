@@ -26,6 +26,7 @@ namespace Example
             JObject settings = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json")));
             CommunicationWrapper.Configure(((JObject)settings["WebServices"]).Properties().ToDictionary(P => P.Name, P => (string)P.Value));
             FTPClient.FTPClient.Configure(((JObject)settings["FTPServers"]).Properties().ToDictionary(P => P.Name, P => (string)P.Value));
+            BelraBex.SdlCache.ActiveVenue = new Infrastructure.Common.Models.SdlVenueInfoModel { VenueID = 1 }; // the venue it works for, which its logs name
 
             // 001: a minimum length of stay (rule type 1): at least so many nights for arrivals on Fridays and Saturdays of the next four
             // weeks, on channel 5 of venue 1; the channel's service keeps one rule a weekend.

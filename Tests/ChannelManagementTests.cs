@@ -101,5 +101,33 @@ namespace Tests
             // Another room type has none of them.
             Assert.Empty(await Rates.GetUploadedRateRules(4, 21, 12, 5, 30));
         }
+
+        [Fact]
+        public async Task RateRulesThatTheChannelRefusesAnswerFalse()
+        {
+            using HttpClient standIn = new HttpClient();
+            (await standIn.PostAsync(mStandIn + "/_answers/PMS2WEB/RateRule/UploadRateRulesInfo", json(false))).EnsureSuccessStatusCode();
+            try
+            {
+                Rates.RateRuleValues inactive() => new Rates.RateRuleValues { WeekDays = new Rates.RateRuleWeekDays() };
+                Rates.RateRules data = new Rates.RateRules
+                {
+                    ProductTypeID = 3,
+                    CloseRoom = inactive(),
+                    MinLengthOfStay = new Rates.RateRuleValues { RuleType = 1, Active = true, Value = 3, FromDate = new DateTime(2026, 2, 2), ToDate = new DateTime(2026, 2, 8), WeekDays = new Rates.RateRuleWeekDays() },
+                    MaxLengthOfStay = inactive(),
+                    ClosedOnArrival = inactive(),
+                    ClosedOnDeparture = inactive(),
+                    MinAdvance = inactive(),
+                    MaxAdvance = inactive()
+                };
+
+                Assert.False(await Rates.UploadRateRules(data, 12, 5, 30, 1));
+            }
+            finally
+            {
+                (await standIn.PostAsync(mStandIn + "/_answers/PMS2WEB/RateRule/UploadRateRulesInfo", json(true))).EnsureSuccessStatusCode();
+            }
+        }
     }
 }
