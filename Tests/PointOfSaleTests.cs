@@ -48,10 +48,10 @@ namespace Tests
             Assert.Contains("1 x Burger 4100", docket.PrintText);
             Assert.Contains("105.50", docket.PrintText);
 
-            // No printer can be had here: the printer call fails and the queue keeps the reason.
+            // No printer can be had here: the printer named fails and the queue keeps the reason.
             UpdateQueueModel result = (await PrintingService.Program.PrintQueue(PrintingService.Program.InstalledPrinters(M => { }), false)).Single(R => R.QueueID == queueID);
             Assert.False(result.Printed);
-            Assert.False(string.IsNullOrEmpty(result.FailureReason));
+            Assert.Contains("'Bar printer 41'", result.FailureReason);
             Assert.Equal(result.FailureReason, Convert.ToString(await Scalar("SELECT FailureReason FROM SlipQueue WHERE QueueID = @P0", queueID)));
         }
 

@@ -131,6 +131,16 @@ namespace Tests
         }
 
         [Fact]
+        public async Task BookingCashupIsTheTitledReportThatItsBodyBuilds()
+        {
+            // Its body reads no rows: the report is its title and description (its code makes a System.Drawing font first).
+            ReportModel report = await Get("GetBookingCashUpReport?pOutletId=1");
+            Assert.Equal("Booking Cashup", report.Header);
+            Assert.Equal("This report is a detailed breakdown of the Cashup Report.", report.Description[0]);
+            Assert.Equal(4, report.Description.Count);
+        }
+
+        [Fact]
         public async Task CashFlowForecastAndProjectionsAreTheArrivingReservations()
         {
             var stay = new { IsActive = true, NoShow = false, TempStorage = false };

@@ -41,8 +41,8 @@ namespace PrintingService
         }
 
         /// <summary>
-        /// The printers installed on this machine. Printing through System.Drawing is Windows-only:
-        /// elsewhere the list cannot be read, and the reason is told to pLog.
+        /// The printers installed on this machine. Off Windows, System.Drawing needs libgdiplus:
+        /// without it the list cannot be read, and the reason is told to pLog.
         /// </summary>
         public static List<string> InstalledPrinters(Action<string> pLog)
         {
