@@ -74,6 +74,44 @@ namespace Tests
             Assert.False(await DBUtils.Exists("SdTransactions", "WHERE SalesReconID=52"));
         }
 
+        /// <summary>
+        /// Closes day end pReconID at 23:00 of pDay: a guest in house since the day before
+        /// (reservation pReconID * 10 + 1) is charged two nights of 750 and a dinner of 650 and
+        /// pays 500; a deposit of 300 is taken for a stay that arrives later (pReconID * 10 + 2).
+        /// The transactions are pReconID * 100 + 1 to 5, as the job saves them (in no ledger yet).
+        /// </summary>
+        private async Task CloseInHouseDayEnd(int pReconID, DateTime pDay)
+        {
+            int id = pReconID * 10;
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID, Name, ProductTypeType) VALUES (@Rooms, 'Rooms', 0), (@Food, 'Food', @Pos)", id + 1, id + 2, (int)Infrastructure.Common.Enums.ProductTypeTypes.POS);
+            await Run("INSERT INTO SdlProducts (ProductID, Name, ProductTypeID) VALUES (@Rooms, 'Room', @Rooms), (@Food, 'Dinner', @Food)", id + 1, id + 2);
+            await Run("INSERT INTO SdReservations (ReservationID, DateArrival, DateDepart, IsActive) VALUES (@Guest, @Arrival, @Depart, 1), (@Later, @LaterArrival, @LaterDepart, 1)",
+                id + 1, pDay.AddDays(-1), pDay.AddDays(2), id + 2, pDay.AddDays(20), pDay.AddDays(22));
+            var rows = new (int Res, decimal Amount, int? Product, int? Pay, DateTime Date, string Comments)[]
+            {
+                (1, 750M, id + 1, null, pDay.AddDays(-1), "Night one " + pReconID), (1, 750M, id + 1, null, pDay, "Night two " + pReconID),
+                (1, 650M, id + 2, null, pDay.AddDays(-1), "Dinner " + pReconID), (1, -500M, null, 1, pDay.AddHours(10), "Payment " + pReconID),
+                (2, -300M, null, 1, pDay.AddDays(20), "Deposit " + pReconID)
+            };
+            for (int i = 0; i < rows.Length; i++)
+            {
+                await Run("INSERT INTO SdTransactions (TransactionID, ReservationID, Amount, ProductID, PaymentTypeID, DateEffective, DateCreated, Comments, InHouse_DayEnd, Debtors_DayEnd) VALUES (@ID, @Res, @Amount, @Product, @Pay, @Date, @Created, @Comments, 0, 0)",
+                    pReconID * 100 + i + 1, id + rows[i].Res, rows[i].Amount, (object)rows[i].Product ?? DBNull.Value, (object)rows[i].Pay ?? DBNull.Value, rows[i].Date, rows[i].Date < pDay ? rows[i].Date : pDay.AddHours(9), rows[i].Comments);
+            }
+            await Call("UpdateDayEndID?pReconID=" + pReconID + "&pIncludeAccomm=true&pReconDate=" + pDay.AddHours(23).ToString("s") + "&pCreatedUserID=1&pDoClosingStock=false&pActiveUserID=1", new { DoClosingStock = false });
+        }
+
+        [Fact]
+        public async Task DayEndKeepsTheInHouseGuestInTheGuestLedger()
+        {
+            await CloseInHouseDayEnd(45, new DateTime(2017, 9, 11));
+
+            Assert.Equal("1,650.00", Row(await Rows("GuestLedgerPrintReportClick?pReconID=45"), "Closing Balance")[5]);
+            Assert.Equal("-300.00", Row(await Rows("DepositLedgerPrintReportClick?pReconID=45"), "Closing Balance")[4]);
+            AccountingReconStruct deposits = await Get<AccountingReconStruct>("GetDepositLedgerReportData?pReconID=45");
+            Assert.DoesNotContain(deposits.Transactions, t => t.ReservationID == 451);
+        }
+
         [Fact]
         public async Task AccountingSummaryTellsARefundedDepositFromADaysCharge()
         {

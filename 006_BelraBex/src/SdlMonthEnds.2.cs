@@ -126,7 +126,7 @@ namespace BelraBex
 								  "(((SELECT DateArrival FROM SdReservations WITH (NOLOCK) WHERE SdReservations.ReservationID = SdTransactions.ReservationID) > @SalesReconDate) OR " +
 								  "(((SELECT IsActive FROM SdReservations WHERE SdReservations.ReservationID = SdTransactions.ReservationID) = "+ DatabaseHandler.SQLBoolean(false) +") AND (((SELECT CancelDate FROM SdReservations WHERE SdReservations.ReservationID = SdTransactions.ReservationID) <= @SalesReconDate))))) OR " +
 								  " (SdTransactions.ReservationID IS NOT NULL AND ((SELECT DateDepart FROM SdReservations WITH (NOLOCK) WHERE SdReservations.ReservationID = SdTransactions.ReservationID) <= @SalesReconDate))); " +
-								  "UPDATE SdTransactions SET InHouse_DayEnd = Debtors_DayEnd WHERE InHouse_DayEnd > Debtors_DayEnd; ";
+								  "UPDATE SdTransactions SET InHouse_DayEnd = Debtors_DayEnd WHERE Debtors_DayEnd > 0 AND InHouse_DayEnd > Debtors_DayEnd; ";
 
 				DB.CreateCommand(strQuery, dbTran);
 				DB.AddParameter("@SalesReconID", DbType.Int32, pReconID, ParameterDirection.Input);
