@@ -113,6 +113,17 @@ namespace Tests
         }
 
         [Fact]
+        public async Task DayEndLedgersListEachRowOnce()
+        {
+            await CloseInHouseDayEnd(46, new DateTime(2017, 10, 11));
+
+            List<List<string>> guests = await Rows("GuestLedgerPrintReportClick?pReconID=46");
+            Assert.Equal("650.00", Row(guests, "Dinner 46")[5]);
+            AccountingTransStruct deposit = Assert.Single((await Get<AccountingReconStruct>("GetDepositLedgerReportData?pReconID=46")).Transactions, t => t.TransactionID == 4605);
+            Assert.Equal(2, deposit.Section);
+        }
+
+        [Fact]
         public async Task AccountingSummaryTellsARefundedDepositFromADaysCharge()
         {
             await Run("INSERT INTO SdSalesRecon (SalesReconID, SalesReconDate) VALUES (1101, '2026-03-01 23:00'), (1102, '2026-03-02 23:00')");

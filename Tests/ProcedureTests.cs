@@ -70,13 +70,14 @@ namespace Tests
 
             Assert.Equal(-200m, moves.ClosingBal);
             Assert.Equal(300m, moves.Movement);
-            AccountingTransStruct closing = Assert.Single(deposits, t => t.Section == 0);
-            Assert.Equal(714, closing.TransactionID);
-            Assert.Equal("Cash", closing.PaymentTypeDescription);
+            // The deposit of 702, the one row of the close, stands once: in the deposits received.
+            Assert.DoesNotContain(deposits, t => t.Section == 0);
             AccountingTransStruct applied = Assert.Single(deposits, t => t.Section == 1);
             Assert.Equal(711, applied.TransactionID);
             Assert.Equal(500m, applied.Amount);
-            Assert.Equal(714, Assert.Single(deposits, t => t.Section == 2).TransactionID);
+            AccountingTransStruct received = Assert.Single(deposits, t => t.Section == 2);
+            Assert.Equal(714, received.TransactionID);
+            Assert.Equal("Cash", received.PaymentTypeDescription);
 
             SdlMonthEnds.GetLedgerTransactions(702, LedgerType.InHouseGuestLedger, 701, new DateTime(2026, 4, 1, 23, 0, 0), out moves);
             Assert.Equal(300m, moves.ClosingBal);

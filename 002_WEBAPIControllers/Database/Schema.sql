@@ -2385,7 +2385,9 @@ GO
 -- left the ledger in this day end follow, signed as they move it: 1 deposits applied, 2 deposits
 -- received, 3 sales, 4 expenses, 5 and 6 transfers between the ledgers (debit, credit), 7
 -- payments, 8 refunds; each output is the sum of its section, so together they are the
--- ledger's movement. @PrevSalesReconID (the day end before) and @DoVerify are the callers'.
+-- ledger's movement. With @DoVerify 0 (the ledgers' reports) each row comes back once: one that
+-- entered in this day end in its section and not in section 0 as well; with @DoVerify 1 (the
+-- debtors' balances) section 0 keeps every row of the close. @PrevSalesReconID is the callers'.
 CREATE PROCEDURE [dbo].[GetLedgerTransactions]
     @SalesReconID INT,
     @PrevSalesReconID INT,
@@ -2444,6 +2446,10 @@ BEGIN
     SET @TransferredtoARCR = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 6), 0);
     SET @Payments = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 7), 0);
     SET @Refunds = ISNULL((SELECT SUM(Amount) FROM #Ledger WHERE Section = 8), 0);
+    IF @DoVerify = 0
+    BEGIN
+        DELETE FROM #Ledger WHERE Section = 0 AND TransactionID IN (SELECT TransactionID FROM #Ledger WHERE Section > 0);
+    END
 
     SELECT L.Section, T.TransactionID, T.ReservationID, T.PaymentTypeID, T.ExpenseTypeID, T.SalesReconID AS ReconID,
         T.SalesReconID AS FromSalesReconID, T.DateEffective, L.Amount, T.Comments, T.Reversed_SalesReconID AS Reversed_ReconID,
