@@ -124,6 +124,24 @@ namespace Tests
         }
 
         [Fact]
+        public async Task UnprocessedSalesCountBeforeTheFirstStockClose()
+        {
+            // The stock was never closed (the day end test of this class closes some of its own).
+            await Run("DELETE FROM SdClosingStockList");
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID, Name, ProductTypeType, IsMiniBar) VALUES (471, 'Bar', @Type, 0)", (int)Infrastructure.Common.Enums.ProductPosGroupType.Category);
+            await Run("INSERT INTO SdlProducts (ProductID, Name, ProductTypeID, StockItem) VALUES (471, 'Cider', 471, 1)");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, ProductID, CategoryID, StockUpdated, DateEffective, DateCreated) VALUES (4701, 25, 471, 471, 0, @Today, @Today)", DateTime.Today);
+            try
+            {
+                Assert.True(await Get<bool>("DayEndhasUnprocessedSales"));
+            }
+            finally
+            {
+                await Run("DELETE FROM SdTransactions WHERE TransactionID = 4701");
+            }
+        }
+
+        [Fact]
         public async Task AccountingSummaryTellsARefundedDepositFromADaysCharge()
         {
             await Run("INSERT INTO SdSalesRecon (SalesReconID, SalesReconDate) VALUES (1101, '2026-03-01 23:00'), (1102, '2026-03-02 23:00')");

@@ -118,11 +118,12 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// A date as a parameter value, DBNull for SqlDateTime.MinValue or earlier.
+        /// A date as a parameter value, DBNull for one before SqlDateTime.MinValue (which SQL
+        /// Server's datetime cannot hold); SqlDateTime.MinValue itself, the earliest date, is kept.
         /// </summary>
         public static object SQLSetDateTimeParm(DateTime pDate)
         {
-            return pDate <= SqlDateTime.MinValue.Value ? DBNull.Value : pDate;
+            return pDate < SqlDateTime.MinValue.Value ? DBNull.Value : pDate;
         }
 
         /// <summary>
