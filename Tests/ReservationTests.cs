@@ -183,6 +183,37 @@ namespace Tests
         }
 
         [Fact]
+        public async Task ChargesMovedToAnAccountComeBackToTheGuest()
+        {
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType) VALUES (72,'Cabins',0)");
+            int room = await Insert("SdlProducts", new Dictionary<string, object> { ["Name"] = "Cabin 1", ["ProductTypeID"] = 72, ["IsActive"] = true });
+            SdhReservationModel res = await SdhReservation.Load(await Stay(room, DateTime.Today, DateTime.Today.AddDays(2), 2));
+            int chargeID = await Insert("SdTransactions", new Dictionary<string, object> { ["ReservationID"] = res.ReservationID, ["ContactID"] = res.ContactID, ["ProductID"] = room, ["ProductTypeType"] = 0, ["Amount"] = 930m, ["DateEffective"] = DateTime.Today });
+            int accountID = (await SdlAccount.Save(new SdlAccountModel { Name = "Back Ltd" }, 1)).AccountID;
+            int toFix = await Get<int>("CountTransactionsToFix");
+
+            Assert.True(await Post<bool>("ChangeTransactionResposible", res, "pOldAccountID=0&pNewAccountID=" + accountID + "&pActiveUserID=1"));
+            SdhTransactionModel charge = await SdhTransaction.Load(chargeID);
+            Assert.Equal((accountID, 0), (charge.AccountID, charge.ContactID));
+            Assert.True(await Post<bool>("ChangeTransactionResposible", res, "pOldAccountID=" + accountID + "&pNewAccountID=0&pActiveUserID=1"));
+            charge = await SdhTransaction.Load(chargeID);
+            Assert.Equal((0, res.ContactID), (charge.AccountID, charge.ContactID));
+            Assert.Equal(toFix, await Get<int>("CountTransactionsToFix"));
+        }
+
+        [Fact]
+        public async Task PaymentMovedToTheNewDatesKeepsTheReason()
+        {
+            DateTime arrival = DateTime.Today.AddDays(5);
+            int resID = await Stay(await Room("D1"), arrival, arrival.AddDays(2));
+            int paymentID = await Line(resID, -200m, 2);
+            MessagesResponseStruct checkedDates = await Post<MessagesResponseStruct>("CheckTransactionDates", await SdhReservation.Load(resID), "pActiveUserID=1&pOriginalArrivalDate=" + DateTime.Today.ToString("yyyy-MM-dd"));
+            Assert.True(checkedDates.Result);
+            SdhTransactionModel payment = await SdhTransaction.Load(paymentID);
+            Assert.Equal((arrival, -200m, "The dates for this reservation were changed."), (payment.DateEffective, payment.Amount, payment.ChangeReason));
+        }
+
+        [Fact]
         public async Task StayIsChargedNightByNightAtItsRates()
         {
             // A rate of 100 + the day of the month for each night of March 2027.
@@ -202,6 +233,19 @@ namespace Tests
             await Insert("SdTransactions", new Dictionary<string, object> { ["ReservationID"] = resID, ["ProductID"] = room, ["ProductTypeType"] = 0, ["Amount"] = 111m, ["DateEffective"] = new DateTime(2027, 3, 11) });
             charges = await Post<List<SdhTransactionModel>>("ChargeReservation2", res, "pDoSave=false&pActiveUserID=1&pActiveTerminalID=&pNoLongStay=false");
             Assert.Equal(new[] { 10, 12, 13 }, charges.Select(C => C.DateEffective.Day));
+        }
+
+        [Fact]
+        public async Task NightsOfAMonthWithoutRatesAreChargedNothing()
+        {
+            // Rates for May 2027 only: the night of 1 June has none.
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType) VALUES (71,'Lofts',0);" +
+                "INSERT INTO SdMonthRates (MonthRateID,RateNameID,ProductTypeID,MonthVal,YearVal,RateType,IsActive,Unit) VALUES (71,8,71,5,2027,0,1,@Unit)", string.Join(",", Enumerable.Range(1, 31).Select(D => (100 + D).ToString())));
+            int room = await Insert("SdlProducts", new Dictionary<string, object> { ["Name"] = "Loft 1", ["ProductTypeID"] = 71, ["IsActive"] = true });
+            SdhReservationModel res = await SdhReservation.Load(await Stay(room, new DateTime(2027, 5, 30), new DateTime(2027, 6, 2)));
+            res.RateNameID = 8;
+            List<SdhTransactionModel> charges = await Post<List<SdhTransactionModel>>("ChargeReservation2", res, "pDoSave=false&pActiveUserID=1&pActiveTerminalID=&pNoLongStay=false");
+            Assert.Equal(new[] { (30, 130m), (31, 131m), (1, 0m) }, charges.Select(C => (C.DateEffective.Day, C.Amount)));
         }
 
         [Fact]
@@ -357,6 +401,23 @@ namespace Tests
             Assert.True(await Get<bool>("ChangeGroupTentative?pResID=" + member.ReservationID + "&pGroupResID=" + groupID + "&pIsTentative=true&pStatusChanged=true"));
             Assert.True(Assert.Single(await SdhGroupReservation.LoadGroups(arrival), G => G.GroupReservationID == groupID).IsTentative);
             Assert.Equal(0, (await SdhReservation.Load(member.ReservationID)).ReservationStatusID);
+        }
+
+        [Fact]
+        public async Task CheckInListShowsTheLinkedGuests()
+        {
+            int resID = await Stay(await Room("K1"), DateTime.Today, DateTime.Today.AddDays(2));
+            SdhReservationModel res = await SdhReservation.Load(resID);
+            int secondID = await Insert("SdContacts", new Dictionary<string, object> { ["FirstName"] = "Kim", ["LastName"] = "Second" });
+            await Post<object>("AddContactModel", res, "pContactID=" + res.ContactID);
+            await Post<object>("AddContactModel", res, "pContactID=" + secondID);
+            DateTime sent = DateTime.Today.AddHours(9);
+            await Run("UPDATE SxReservationContacts SET PreCheckInSent=@Sent WHERE ReservationID=@ResID AND ContactID=@ContactID", sent, resID, res.ContactID);
+            string route = "loadReadyForCheckInReservations?pArrivalDate=" + DateTime.Today.ToString("yyyy-MM-dd") + "&pCheckAllGuests=";
+            List<ReadyForCheckInReservations> all = (await Get<List<ReadyForCheckInReservations>>(route + "true")).FindAll(R => R.ReservationID == resID);
+            Assert.Equal(new[] { "Ann", "Kim" }, all.Select(R => R.FirstName).OrderBy(N => N));
+            ReadyForCheckInReservations main = Assert.Single(await Get<List<ReadyForCheckInReservations>>(route + "false"), R => R.ReservationID == resID);
+            Assert.Equal(("Ann", sent), (main.FirstName, main.PreCheckInSent));
         }
 
         [Fact]

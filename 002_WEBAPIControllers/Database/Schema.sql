@@ -2008,8 +2008,8 @@ GO
 CREATE TABLE [dbo].[SxReservationContacts] (
     [ContactID] int NULL,
     [HaveAccount] int NULL,
-    [PreCheckIn] bit NULL DEFAULT ((0)),
-    [PreCheckInSent] bit NULL DEFAULT ((0)),
+    [PreCheckIn] datetime NULL,
+    [PreCheckInSent] datetime NULL,
     [ReservationID] int NULL
 )
 GO

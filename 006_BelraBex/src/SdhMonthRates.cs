@@ -63,6 +63,8 @@ namespace BelraBex
                 lModel.mRateVals.Add(lVals);
             }
             lModel.Saved = lModel.mRateVals.Count > 0;
+            // No rows: no list, as the callers test it.
+            if (!lModel.Saved) lModel.mRateVals = null;
             return lModel;
         }
 

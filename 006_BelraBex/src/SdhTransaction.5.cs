@@ -751,7 +751,7 @@ namespace BelraBex
                     // it owns.
                     if (mustEditPayment(pModel, pTran))
                     {
-                        pModel.Saved = await updatePayment(pModel, DB, pDBTran);
+                        pModel.Saved = await updatePayment(pModel, pReason, DB, pDBTran);
                         if (pModel.Saved && disposeDBTran) pDBTran?.Commit();
                         else if(disposeDBTran) pDBTran?.Rollback();
                         return pModel;

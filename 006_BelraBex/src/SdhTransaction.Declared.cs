@@ -281,12 +281,12 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// Puts pTran on the account pAccountID.
+        /// Puts pTran on the account pAccountID, with the contact that pTran holds (none when not above 0).
         /// </summary>
         public static async Task<SdhTransactionModel> UpdateAccountID(SdhTransactionModel pTran, int pAccountID, int pActiveUserID)
         {
-            await SdhQuery.Execute("UPDATE SdTransactions SET AccountID=@AccountID,Original_AccountID=ISNULL(Original_AccountID,AccountID),DateChanged=@Date,Change_UserID=@UserID WHERE TransactionID=@ID OR LevySource_TransactionID=@ID",
-                "@AccountID", SdhTransaction.dbID(pAccountID), "@Date", Methods.GetCurrentDate(), "@UserID", SdhTransaction.dbID(pActiveUserID), "@ID", pTran.TransactionID);
+            await SdhQuery.Execute("UPDATE SdTransactions SET AccountID=@AccountID,ContactID=@ContactID,Original_AccountID=ISNULL(Original_AccountID,AccountID),DateChanged=@Date,Change_UserID=@UserID WHERE TransactionID=@ID OR LevySource_TransactionID=@ID",
+                "@AccountID", SdhTransaction.dbID(pAccountID), "@ContactID", SdhTransaction.dbID(pTran.ContactID), "@Date", Methods.GetCurrentDate(), "@UserID", SdhTransaction.dbID(pActiveUserID), "@ID", pTran.TransactionID);
             if (pTran.ReservationID > 0) await UpdateBalances(pTran.ReservationID);
             return await Load(pTran.TransactionID);
         }
@@ -367,12 +367,12 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// Stores the edited payment pModel.
+        /// Stores the edited payment pModel, changed for the reason pReason.
         /// </summary>
-        private static async Task<bool> updatePayment(SdhTransactionModel pModel, IDatabase DB = null, DbTransaction pDBTran = null)
+        private static async Task<bool> updatePayment(SdhTransactionModel pModel, string pReason, IDatabase DB = null, DbTransaction pDBTran = null)
         {
             bool lDone = await SdhQuery.Execute("UPDATE SdTransactions SET Amount=@Amount,PaymentTypeID=@PaymentTypeID,DateEffective=@DateEffective,Comments=@Comments,DateChanged=@DateChanged,ChangeReason=@Reason WHERE TransactionID=@ID AND Cancel_TransactionID IS NULL", DB, pDBTran,
-                "@Amount", pModel.Amount, "@PaymentTypeID", SdhTransaction.dbID(pModel.PaymentTypeID), "@DateEffective", DBUtils.SQLSetDateTimeParm(pModel.DateEffective), "@Comments", (object)pModel.Comments ?? DBNull.Value, "@DateChanged", Methods.GetCurrentDate(), "@Reason", (object)pModel.ChangeReason ?? DBNull.Value, "@ID", pModel.TransactionID) > 0;
+                "@Amount", pModel.Amount, "@PaymentTypeID", SdhTransaction.dbID(pModel.PaymentTypeID), "@DateEffective", DBUtils.SQLSetDateTimeParm(pModel.DateEffective), "@Comments", (object)pModel.Comments ?? DBNull.Value, "@DateChanged", Methods.GetCurrentDate(), "@Reason", (object)pReason ?? DBNull.Value, "@ID", pModel.TransactionID) > 0;
             if (lDone) await UpdateBalances(pModel.ReservationID, DB, pDBTran);
             return lDone;
         }

@@ -331,6 +331,8 @@ namespace TorteBex.POS_And_Stock
                 if (productTable.Rows.Count > 0)
                 {
                     loadMonthRates(ref monthRates, rateNameID, Methods.GetCurrentDate().Month, Methods.GetCurrentDate().Year);
+                    // A month without rates gives no list: each product's price is then not specified.
+                    monthRates.mRateVals ??= new List<SdhMonthRatesModel.kRateVals>();
                 }
                 foreach (DataRow productData in productTable.Rows)
                 {

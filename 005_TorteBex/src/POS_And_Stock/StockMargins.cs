@@ -192,6 +192,8 @@ namespace TorteBex.POS_And_Stock
                 // Rates are only loaded when at least one product row exists. They are loaded for
                 // the venue's default rate name and the current month.
                 loadMonthRates(ref monthRates, SdlCache.ActiveVenue.DefaultRateNameID, Methods.GetCurrentDate().Month, Methods.GetCurrentDate().Year);
+                // A month without rates gives no list: each product's price is then not specified.
+                monthRates.mRateVals ??= new List<SdhMonthRatesModel.kRateVals>();
             }
 
             string storageAreaNameStr = "";

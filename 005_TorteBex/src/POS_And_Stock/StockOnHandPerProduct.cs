@@ -169,6 +169,8 @@ namespace TorteBex.POS_And_Stock
             if (dt.Rows.Count > 0)
             {
                 loadMonthRates(ref pRateVals1, vRateNameID,Methods.GetCurrentDate().Month,Methods.GetCurrentDate().Year);
+                // A month without rates gives no list: each product's price is then not specified.
+                pRateVals1.mRateVals ??= new List<BrameviaMonthRatesModel.kRateVals>();
             }
 
             foreach (DataRow r in dt.Rows)
