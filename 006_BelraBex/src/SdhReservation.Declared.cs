@@ -630,10 +630,11 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// The rules of a status change: a cancellation of anything but a checked-out stay; a
-        /// no-show or a check-in of a reserved or confirmed one from its arrival day; a check-out
-        /// of an in-house one, with a balance outstanding only by a user who may; back to reserved or confirmed
-        /// (a cancelled one restored) while the room is free.
+        /// Gives the reservation (with pCheckGroup and pEntireGroup, every reservation of its group)
+        /// the status pChangeToStatus, from whatever status it has. Refused, with none changed, when
+        /// one is not saved, or for a check-out with a balance outstanding by a user who may not
+        /// check out. A cancellation makes it inactive, dated and by the user; back to reserved or
+        /// confirmed makes it active again, with no cancellation and no no-show; a no-show marks it so.
         /// </summary>
         private static async Task<(bool Result, string Message)> changeReservationStatus(SdhReservationModel pRes, int pChangeToStatus, bool pCheckGroup, bool pActiveUserMayCheckout, bool pEntireGroup, int pActiveUserID)
         {
