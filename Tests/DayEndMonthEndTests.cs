@@ -93,6 +93,19 @@ namespace Tests
         }
 
         [Fact]
+        public async Task AccountingSummaryTakesAProductsOwnGLCodeBeforeItsCategorys()
+        {
+            await Run("INSERT INTO SdSalesRecon (SalesReconID, SalesReconDate) VALUES (1401, '2026-06-01 23:00')");
+            // The bar's category code stands before the product codes.
+            await Run("INSERT INTO SdlGLCodes (GLCodeID, CategoryID, GLAccount, GLAccountDescription) VALUES (1411, 1421, '2000', 'Bar')");
+            await Run("INSERT INTO SdlGLCodes (GLCodeID, ProductID, GLAccount, GLAccountDescription) VALUES (1412, 1430, '1000/000', 'Rooms'), (1413, 1431, '2100', 'Beer')");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, ProductID, CategoryID, SalesReconID, DateEffective, DateCreated) VALUES (1441, 1150, 1430, 1420, 1401, '2026-06-01', '2026-06-01'), (1442, 30, 1431, 1421, 1401, '2026-06-01', '2026-06-01')");
+
+            AccountingExportStruct summary = await Get<AccountingExportStruct>("GetAcountingSummaryData?pType=4&pReconID=1401");
+            Assert.Equal(new[] { "1000/000 Rooms", "2100 Beer" }, summary.Transactions.Select(t => t.GLCode + " " + t.GLDescription));
+        }
+
+        [Fact]
         public async Task ManagementSummaryTotalsTheDayEndsSalesAndPayments()
         {
             await Run("INSERT INTO SdSalesRecon (SalesReconID, SalesReconDate) VALUES (1201, '2026-05-01 23:00')");

@@ -2509,8 +2509,9 @@ GO
 -- ledger of GetLedgerTransactions at the close of @SalesReconID). @ReportType and the two dates
 -- are the callers' (the range is by day end). Columns in the order that the summaries read them:
 -- the transaction, its day ends in the ledgers, the refunded original (Refund_TransactionID),
--- the GL code of its expense type, payment type, levy or category, the debtor's or guest's name,
--- the credit note, return and tax, the invoice, the revenue centre and its GL code; then of the
+-- the GL code of its product, else of its expense type, payment type, levy or category, the
+-- debtor's or guest's name, the credit note, return and tax, the invoice, the revenue centre and
+-- its GL code; then of the
 -- original (the refunded transaction, else the transaction itself, as a reversal undoes it):
 -- whether it was a deposit (a reservation's, taking effect after the day end that closed it) and
 -- its GUID in the accounting system.
@@ -2533,8 +2534,8 @@ BEGIN
         CAST(ISNULL((SELECT -SUM(F.Amount) FROM SdTransactions F WHERE F.Refund_TransactionID = T.TransactionID), 0) AS DECIMAL(18,2)) AS RefundedAmount,
         CAST(ISNULL((SELECT -SUM(F.Amount) FROM SdTransactions F WHERE F.Refund_TransactionID = T.TransactionID AND F.SalesReconID BETWEEN @StartSalesReconID AND @SalesReconID), 0) AS DECIMAL(18,2)) AS RefundedNowAmount,
         O.DateEffective AS OrigTranEffectiveDate, O.Amount AS OrigTranAmount,
-        (SELECT TOP 1 CAST(G.GLAccount AS NVARCHAR(255)) FROM SdlGLCodes G WHERE G.ExpenseTypeID = T.ExpenseTypeID OR G.PaymentTypeID = T.PaymentTypeID OR G.LevyID = T.LevyID OR G.CategoryID = T.CategoryID) AS GLCode,
-        (SELECT TOP 1 G.GLAccountDescription FROM SdlGLCodes G WHERE G.ExpenseTypeID = T.ExpenseTypeID OR G.PaymentTypeID = T.PaymentTypeID OR G.LevyID = T.LevyID OR G.CategoryID = T.CategoryID) AS GLDescription,
+        (SELECT TOP 1 CAST(G.GLAccount AS NVARCHAR(255)) FROM SdlGLCodes G WHERE G.ProductID = T.ProductID OR G.ExpenseTypeID = T.ExpenseTypeID OR G.PaymentTypeID = T.PaymentTypeID OR G.LevyID = T.LevyID OR G.CategoryID = T.CategoryID ORDER BY CASE WHEN G.ProductID = T.ProductID THEN 0 WHEN G.ExpenseTypeID = T.ExpenseTypeID THEN 1 WHEN G.PaymentTypeID = T.PaymentTypeID THEN 2 WHEN G.LevyID = T.LevyID THEN 3 ELSE 4 END, G.GLCodeID) AS GLCode,
+        (SELECT TOP 1 G.GLAccountDescription FROM SdlGLCodes G WHERE G.ProductID = T.ProductID OR G.ExpenseTypeID = T.ExpenseTypeID OR G.PaymentTypeID = T.PaymentTypeID OR G.LevyID = T.LevyID OR G.CategoryID = T.CategoryID ORDER BY CASE WHEN G.ProductID = T.ProductID THEN 0 WHEN G.ExpenseTypeID = T.ExpenseTypeID THEN 1 WHEN G.PaymentTypeID = T.PaymentTypeID THEN 2 WHEN G.LevyID = T.LevyID THEN 3 ELSE 4 END, G.GLCodeID) AS GLDescription,
         CASE WHEN T.AccountID IS NOT NULL THEN (SELECT A.NAME FROM SdAccounts A WHERE A.AccountID = T.AccountID)
              ELSE (SELECT ISNULL(C.FirstName, '') + ' ' + ISNULL(C.LastName, '') FROM SdContacts C WHERE C.ContactID = T.ContactID) END AS DebtorName,
         T.CreditNote_InvoiceID, T.CreditNotePaid, T.ReturnedDate, T.Tax, T.Tax1Perc, T.Tax1_TaxID, T.BankDate, T.InvoiceID, T.RevenueCentreID,
