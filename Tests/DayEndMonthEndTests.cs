@@ -1,5 +1,6 @@
 using System.Text;
 using Infrastructure.Common.Structs;
+using Newtonsoft.Json.Linq;
 
 namespace Tests
 {
@@ -401,6 +402,39 @@ namespace Tests
                 List<AccountingCategory> categories = SdlAccountingExports.GetAccountCategories(ref message);
                 Assert.Equal("", message);
                 Assert.Equal(new[] { "12 Sales", "13 Cost of sales", "-1 Bank" }, categories.Select(c => c.ID + " " + c.Description));
+            }
+            finally
+            {
+                SdlCache.ActiveVenue = null;
+            }
+        }
+
+        [Fact]
+        public async Task SalesReconPostsEachPaymentOnceAsAReceiptOfItsBankAndNoSale()
+        {
+            SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1, AccountID = 1, AccountingSystem = 1, PastelCompanyID = 4711, PostSummaryTotals = true, PostPaymentsSummary = true };
+            try
+            {
+                // The day's sale, its cash, card and EFT payments, and a card deposit of a stay to come,
+                // each payment type on a GL code and a bank of its own.
+                await Run("INSERT INTO SdSalesRecon (SalesReconID, SalesReconDate) VALUES (1501, '2026-07-01 23:00')");
+                await Run("INSERT INTO SdlGLCodes (GLCodeID, ProductID, GLAccount, GLAccountDescription) VALUES (1511, 1530, '1000', 'Rooms')");
+                await Run("INSERT INTO SdlGLCodes (GLCodeID, PaymentTypeID, GLAccount, GLAccountDescription) VALUES (1512, 1, '8400', 'Cash'), (1513, 2, '8410', 'Card'), (1514, 4, '8420', 'EFT')");
+                await Run("INSERT INTO SdlPastelMappings (MappingID, PaymentTypeID, Pastel_InternalID) VALUES (1521, 1, 91), (1522, 2, 92), (1523, 4, 94)");
+                await Run("INSERT INTO SdTransactions (TransactionID, Amount, ProductID, SalesReconID, DateEffective, DateCreated) VALUES (1541, 880, 1530, 1501, '2026-07-01', '2026-07-01 10:00')");
+                await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, SalesReconID, DateEffective, DateCreated) VALUES (1542, -500, 1, 1501, '2026-07-01', '2026-07-01 11:00'), (1543, -300, 2, 1501, '2026-07-01', '2026-07-01 12:00'), (1544, -80, 4, 1501, '2026-07-01', '2026-07-01 13:00')");
+                await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, ReservationID, SalesReconID, DateEffective, DateCreated) VALUES (1545, -200, 2, 1550, 1501, '2026-07-20', '2026-07-01 14:00')");
+                using (HttpClient client = new HttpClient())
+                {
+                    foreach (string save in new[] { "CustomerReceipt/Save", "TaxInvoice/Save", "Customer/Save", "CustomerCategory/Save" })
+                    {
+                        string route = Wrapper.CommunicationWrapper.ServiceURL("SageOne", save + "?apikey=<SAGE_API_KEY>&companyid=4711");
+                        (await client.PostAsync(route.Replace("/SageOne/", "/_answers/SageOne/"), new StringContent("{\"ID\":7}", Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+                    }
+                }
+                JObject answer = await Post<JObject>("GetAccountingData1?pAccountingType=4&pExportID=1501", new { });
+                Assert.Equal(new[] { "200 True 92 2 2026-07-01", "500 False 91 1 2026-07-01", "300 False 92 2 2026-07-01", "80 False 94 4 2026-07-01" },
+                    answer["Payments"].Select(p => (decimal)p["Total"] + " " + p["IsDeposit"] + " " + p["BankAccountId"] + " " + p["PaymentTypeID"] + " " + ((DateTime)p["Date"]).ToString("yyyy-MM-dd")));
             }
             finally
             {

@@ -967,6 +967,7 @@ namespace BelraBex
                                                 Amount = amt,
                                                 IsDepositPayment = true,
                                                 IsPaymentMade = pReportData.Transactions[index].PaymentTypeID == (int)PaymentCodes.INV_Payment,
+                                                PaymentTypeID = pReportData.Transactions[index].PaymentTypeID,
                                                 IsPayment = true,
                                                 DateCreated = postDate
                                             });
@@ -1093,6 +1094,7 @@ namespace BelraBex
                                                 TransIds = transactionIds,
                                                 Amount = amt,
                                                 IsPaymentMade = pReportData.Transactions[index].PaymentTypeID == (int)PaymentCodes.INV_Payment,
+                                                PaymentTypeID = pReportData.Transactions[index].PaymentTypeID,
                                                 IsPayment = true,
                                                 DateCreated = postDate
                                             });

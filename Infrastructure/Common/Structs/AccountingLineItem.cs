@@ -39,8 +39,16 @@ namespace Infrastructure.Common.Structs
         public bool IsTipPayout;
         public bool IsXeroCommissionPayout;
         public bool IsSpecialDiscount;
+        /// <summary>
+        /// The kind and source that a mapping's Transtype and Source must match: the exports load
+        /// neither on a mapping (0 and NONE), so every line leaves them so.
+        /// </summary>
         public int TransType;
         public TransactionSource TransSource;
-        public int PayMethodID;
+        /// <summary>
+        /// The payment type that a receipt's mapping (PaymentTypeID) must match: a payment line's
+        /// own, and -1, that no mapping holds, for a line that is not a payment.
+        /// </summary>
+        public int PayMethodID => IsPayment ? PaymentTypeID : -1;
     }
 }
