@@ -181,22 +181,24 @@ namespace Tests
         }
 
         [Fact]
-        public async Task TheScriptsShippedWithTheServerAreStoredAndRun()
+        public async Task AScriptShippedWithTheServerRunsOnceOverTwoStarts()
         {
-            await Run("DELETE FROM SsScripts");
+            await Run("DELETE FROM SsScripts; CREATE TABLE i10Wishes (ID int, Wish nvarchar(50))");
             string file = Path.Combine(AppContext.BaseDirectory, "Database", "Scripts", "7_Guest wishes.sql");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, "CREATE TABLE i10Wishes (ID int)\nGO\nINSERT INTO i10Wishes (ID) VALUES (1)");
+            File.WriteAllText(file, "INSERT INTO i10Wishes (ID, Wish) VALUES (1, 'Sea view')\nGO\nINSERT INTO i10Wishes (ID) VALUES (2)");
             try
             {
+                Assert.True(await Get<bool>("RunBackgroundScripts"));
                 Assert.True(await Get<bool>("RunBackgroundScripts"));
             }
             finally
             {
                 File.Delete(file);
             }
-            Assert.Equal("7 Guest wishes", string.Join(" ", (await Get<List<DBScriptInfo>>("LoadDBScripts")).Select(pScript => pScript.mScriptID + " " + pScript.mName)));
-            Assert.Equal(1, await DBUtils.CountRows("i10Wishes", ""));
+            Assert.Equal(2, await DBUtils.CountRows("i10Wishes", ""));
+            Assert.Equal(new[] { 0, 7 }, (await Select("SELECT ScriptID FROM SsScripts ORDER BY ScriptID")).Select(pRow => Convert.ToInt32(pRow[0])));
+            Assert.Empty(await Get<List<DBScriptInfo>>("LoadDBScripts"));
             Assert.True((await Get<MessagesResponseStruct>("GetUnprocessedAndErrorScripts")).Result);
         }
 

@@ -13,7 +13,8 @@ namespace BelraBex
         /// <summary>
         /// The files of Database/Scripts beside the program, each named &lt;ScriptID&gt;_&lt;Name&gt;.sql
         /// (&lt;ScriptID&gt;_&lt;Name&gt;.replication.sql for a script that runs only on a replicated
-        /// database), in the order of their IDs. No folder or no file is an empty set.
+        /// database), in the order of their IDs. No folder or no file is an empty set. A script's
+        /// quotes come doubled, as DBScripts.readScripts puts its text in a string literal.
         /// </summary>
         public static List<DBScriptInfo> GetScripts()
         {
@@ -37,7 +38,7 @@ namespace BelraBex
                     mScriptID = Convert.ToInt32(separator < 0 ? name : name.Substring(0, separator)),
                     mName = separator < 0 ? name : name.Substring(separator + 1),
                     mReplicationOnly = replicationOnly,
-                    mScript = File.ReadAllText(file)
+                    mScript = File.ReadAllText(file).Replace("'", "''")
                 });
             }
             scripts.Sort((pLeft, pRight) => pLeft.mScriptID.CompareTo(pRight.mScriptID));

@@ -38,11 +38,11 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// Every script that SsScripts holds, in the order of their IDs.
+        /// The scripts of SsScripts that have not run yet, in the order of their IDs.
         /// </summary>
         public static Task<List<DBScriptInfo>> LoadScripts()
         {
-            return SdhQuery.Items("SELECT ScriptID,Name,ReplicationOnly,Script FROM SsScripts WITH (NOLOCK) ORDER BY ScriptID",
+            return SdhQuery.Items("SELECT ScriptID,Name,ReplicationOnly,Script FROM SsScripts WITH (NOLOCK) WHERE ISNULL(Processed,0) = 0 ORDER BY ScriptID",
                 async (DB, SQLdta) => new DBScriptInfo
                 {
                     mScriptID = await DB.SQLGetId(SQLdta, 0),

@@ -1,0 +1,2 @@
+-- Script 0 marks the database: while SsScripts holds it, the scripts stored there each run once;
+-- where it is missing, DBScripts.UpdateDBScripts empties SsScripts and every script runs again.
