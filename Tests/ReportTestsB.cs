@@ -343,6 +343,19 @@ namespace Tests
             Assert.DoesNotContain(rows, r => r.Contains("Other user"));
         }
 
+        [Fact]
+        public async Task EmployeeActivityLogNamesEachCategoryAsLogged()
+        {
+            await Insert("SdUsers", new { UserID = 9743, Username = "clerk9743", FirstName = "Cle", LastName = "Rk", IsActive = true });
+            foreach (string category in new[] { "Reservation", "System", "Transaction", "Stock", "AutomatedReport", "General" })
+            {
+                Assert.True(await Get<bool>("AddActivity?pDescription=Did " + category + "&pCategory=" + category + "&pLinkID=9743&pActiveUserID=9743"));
+            }
+            var rows = await Rows("EmployeeActivityLogReport?pStartDate=2000-01-01&pEndDate=2100-12-31&pResID=&pSelectedCategory=-1&pSearchDates=true&pUserID=9743&pTableName=");
+            Assert.Equal(new[] { "Did General Unknown", "Did Reservation Reservation", "Did System System", "Did Transaction Transaction", "Did Stock Stock", "Did AutomatedReport Automated Reports" },
+                rows.Where(r => r.Contains("clerk9743")).Select(r => r[4] + " " + r[3]));
+        }
+
         [Theory]
         [InlineData(9751, "IncomeCompProductReport", "Room 9751 - ")]
         [InlineData(9752, "IncomeCompProductTypeReport", "Rooms 9752 - ")]
