@@ -419,6 +419,25 @@ namespace Tests
         }
 
         [Fact]
+        public async Task PaymentsReceivedAreThePatronAndEmployeePaymentsBankedInThePeriodByType()
+        {
+            await Insert("SdAccounts", new { AccountID = 9811, NAME = "Staff 9811", AccountTypeID = 2, IsActive = true });
+            await Insert("SdAccounts", new { AccountID = 9812, NAME = "Patron 9812", AccountTypeID = 7, IsActive = true });
+            await Insert("SdAccounts", new { AccountID = 9813, NAME = "Agent 9813", AccountTypeID = 3, IsActive = true });
+            await Insert("SdlPaymentTypes", new { PaymentTypeID = 9811, Name = "Cash 9811", ShowRefund = false });
+            await Insert("SdlPaymentTypes", new { PaymentTypeID = 9812, Name = "Card 9812", ShowRefund = false });
+            foreach (var (id, account, type, amount, day, cancelled) in new[] { (1, 9811, 9811, -100m, 3, false), (2, 9812, 9811, -40m, 4, false), (3, 9812, 9812, -60m, 5, false),
+                (4, 9813, 9811, -7m, 5, false), (5, 9812, 9812, -8m, 5, true), (6, 9811, 9812, -9m, 31, false) })
+            {
+                await Insert("SdTransactions", new { TransactionID = 98110 + id, AccountID = account, PaymentTypeID = type, Amount = amount, Quantity = 1, DateEffective = new DateTime(2031, 7, day), DateCreated = new DateTime(2031, 7, day), BankDate = new DateTime(2031, 7, day), VenueID = 1, Comments = "Paid 9811." + id, Cancel_TransactionID = cancelled ? 1 : (object)DBNull.Value });
+            }
+            var rows = await Rows("PaymentsReceivedReport?pStartDate=2031-07-01&pEndDate=2031-07-30");
+            Assert.Equal(new[] { "Staff 9811", "Paid 9811.1", "-R 100.00" }, Row(rows, "Paid 9811.1").Skip(4).Take(3));
+            Assert.Equal(new[] { "Paid 9811.3", "Paid 9811.2", "Paid 9811.1" }, rows.Where(r => r.Count > 5 && r[5].StartsWith("Paid")).Select(r => r[5]));
+            Assert.Equal(new[] { "Total -R 60.00", "Total -R 140.00", "Grand Total -R 200.00" }, rows.Where(r => r[0].EndsWith("Total")).Select(r => r[0] + " " + r.Last(c => c.Length > 0)));
+        }
+
+        [Fact]
         public async Task SummarisedByProductTotalsEachProductsCharges()
         {
             await FullStay(9771);

@@ -499,6 +499,12 @@ namespace WEBAPI.Controllers
       return await new TorteBex.Patron_and_Employee_Accounts.DetailedCancelledInvoices().DetailedCancelledInvoicesReport(pStartDate, pEndDate, pEffective, pCreated, pCancelled);
     }
 
+    [HttpGet("PaymentsReceivedReport")]
+    public async Task<ReportModel> PaymentsReceivedReport(DateTime pStartDate, DateTime pEndDate)
+    {
+      return await new TorteBex.Patron_and_Employee_Accounts.PaymentsReceived().PaymentsReceivedReport(pStartDate, pEndDate);
+    }
+
     [HttpGet("UninvoicedTransactionsAccountsReport")]
     public async Task<ReportModel> UninvoicedTransactionsAccountsReport(DateTime pStartDate, DateTime pEndDate, bool pCharges, bool pExpenses, bool pPayments)
     {
