@@ -343,6 +343,19 @@ namespace Tests
             Assert.DoesNotContain(rows, r => r.Contains("Other user"));
         }
 
+        [Fact]
+        public async Task EmployeeActivityLogNamesEachCategoryAsLogged()
+        {
+            await Insert("SdUsers", new { UserID = 9743, Username = "clerk9743", FirstName = "Cle", LastName = "Rk", IsActive = true });
+            foreach (string category in new[] { "Reservation", "System", "Transaction", "Stock", "AutomatedReport", "General" })
+            {
+                Assert.True(await Get<bool>("AddActivity?pDescription=Did " + category + "&pCategory=" + category + "&pLinkID=9743&pActiveUserID=9743"));
+            }
+            var rows = await Rows("EmployeeActivityLogReport?pStartDate=2000-01-01&pEndDate=2100-12-31&pResID=&pSelectedCategory=-1&pSearchDates=true&pUserID=9743&pTableName=");
+            Assert.Equal(new[] { "Did General Unknown", "Did Reservation Reservation", "Did System System", "Did Transaction Transaction", "Did Stock Stock", "Did AutomatedReport Automated Reports" },
+                rows.Where(r => r.Contains("clerk9743")).Select(r => r[4] + " " + r[3]));
+        }
+
         [Theory]
         [InlineData(9751, "IncomeCompProductReport", "Room 9751 - ")]
         [InlineData(9752, "IncomeCompProductTypeReport", "Rooms 9752 - ")]
@@ -403,6 +416,25 @@ namespace Tests
             var rows = await Rows("UninvoicedTransactionsAccountsReport?pStartDate=2031-06-01&pEndDate=2031-06-30&pCharges=true&pExpenses=false&pPayments=false");
             Assert.Equal(new[] { "Line 9765.2", "Line 9765.3" }, rows.Where(r => r.Contains("Patron 9765")).Select(r => r[7]));
             Assert.Equal(new[] { "Patron 9765", "R 0.00", "R 80.00" }, Row(rows, "Line 9765.3").Skip(8).Take(3));
+        }
+
+        [Fact]
+        public async Task PaymentsReceivedAreThePatronAndEmployeePaymentsBankedInThePeriodByType()
+        {
+            await Insert("SdAccounts", new { AccountID = 9811, NAME = "Staff 9811", AccountTypeID = 2, IsActive = true });
+            await Insert("SdAccounts", new { AccountID = 9812, NAME = "Patron 9812", AccountTypeID = 7, IsActive = true });
+            await Insert("SdAccounts", new { AccountID = 9813, NAME = "Agent 9813", AccountTypeID = 3, IsActive = true });
+            await Insert("SdlPaymentTypes", new { PaymentTypeID = 9811, Name = "Cash 9811", ShowRefund = false });
+            await Insert("SdlPaymentTypes", new { PaymentTypeID = 9812, Name = "Card 9812", ShowRefund = false });
+            foreach (var (id, account, type, amount, day, cancelled) in new[] { (1, 9811, 9811, -100m, 3, false), (2, 9812, 9811, -40m, 4, false), (3, 9812, 9812, -60m, 5, false),
+                (4, 9813, 9811, -7m, 5, false), (5, 9812, 9812, -8m, 5, true), (6, 9811, 9812, -9m, 31, false) })
+            {
+                await Insert("SdTransactions", new { TransactionID = 98110 + id, AccountID = account, PaymentTypeID = type, Amount = amount, Quantity = 1, DateEffective = new DateTime(2031, 7, day), DateCreated = new DateTime(2031, 7, day), BankDate = new DateTime(2031, 7, day), VenueID = 1, Comments = "Paid 9811." + id, Cancel_TransactionID = cancelled ? 1 : (object)DBNull.Value });
+            }
+            var rows = await Rows("PaymentsReceivedReport?pStartDate=2031-07-01&pEndDate=2031-07-30");
+            Assert.Equal(new[] { "Staff 9811", "Paid 9811.1", "-R 100.00" }, Row(rows, "Paid 9811.1").Skip(4).Take(3));
+            Assert.Equal(new[] { "Paid 9811.3", "Paid 9811.2", "Paid 9811.1" }, rows.Where(r => r.Count > 5 && r[5].StartsWith("Paid")).Select(r => r[5]));
+            Assert.Equal(new[] { "Total -R 60.00", "Total -R 140.00", "Grand Total -R 200.00" }, rows.Where(r => r[0].EndsWith("Total")).Select(r => r[0] + " " + r.Last(c => c.Length > 0)));
         }
 
         [Fact]
