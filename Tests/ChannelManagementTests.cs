@@ -41,23 +41,37 @@ namespace Tests
             Assert.Equal("Genius week", (string)kept["Name"]);
         }
 
+        private static Rates.RateRuleValues inactiveRule()
+        {
+            return new Rates.RateRuleValues { WeekDays = new Rates.RateRuleWeekDays() };
+        }
+
+        /// <summary>
+        /// The rules of room type 3: pCloseRoom and pMinLengthOfStay, the others inactive.
+        /// </summary>
+        private static Rates.RateRules rateRules(Rates.RateRuleValues pCloseRoom, Rates.RateRuleValues pMinLengthOfStay)
+        {
+            return new Rates.RateRules
+            {
+                ProductTypeID = 3,
+                CloseRoom = pCloseRoom,
+                MinLengthOfStay = pMinLengthOfStay,
+                MaxLengthOfStay = inactiveRule(),
+                ClosedOnArrival = inactiveRule(),
+                ClosedOnDeparture = inactiveRule(),
+                MinAdvance = inactiveRule(),
+                MaxAdvance = inactiveRule()
+            };
+        }
+
         [Fact]
         public async Task RateRulesUploadedInPiecesAreListedAgainAsOneRulePerUpload()
         {
-            Rates.RateRuleValues inactive() => new Rates.RateRuleValues { WeekDays = new Rates.RateRuleWeekDays() };
-            Rates.RateRules data = new Rates.RateRules
-            {
-                ProductTypeID = 3,
+            Rates.RateRules data = rateRules(
                 // Closed for the whole span, every day.
-                CloseRoom = new Rates.RateRuleValues { RuleType = 0, Active = true, Value = 1, FromDate = new DateTime(2026, 1, 5), ToDate = new DateTime(2026, 1, 18), PublicRateID = 21, WeekDays = new Rates.RateRuleWeekDays() },
+                new Rates.RateRuleValues { RuleType = 0, Active = true, Value = 1, FromDate = new DateTime(2026, 1, 5), ToDate = new DateTime(2026, 1, 18), PublicRateID = 21, WeekDays = new Rates.RateRuleWeekDays() },
                 // Two nights at least, on Fridays and Saturdays only: a piece in each week.
-                MinLengthOfStay = new Rates.RateRuleValues { RuleType = 1, Active = true, Value = 2, FromDate = new DateTime(2026, 1, 5), ToDate = new DateTime(2026, 1, 18), PublicRateID = 21, WeekDays = new Rates.RateRuleWeekDays { Friday = true, Saturday = true } },
-                MaxLengthOfStay = inactive(),
-                ClosedOnArrival = inactive(),
-                ClosedOnDeparture = inactive(),
-                MinAdvance = inactive(),
-                MaxAdvance = inactive()
-            };
+                new Rates.RateRuleValues { RuleType = 1, Active = true, Value = 2, FromDate = new DateTime(2026, 1, 5), ToDate = new DateTime(2026, 1, 18), PublicRateID = 21, WeekDays = new Rates.RateRuleWeekDays { Friday = true, Saturday = true } });
 
             Assert.True(await Rates.UploadRateRules(data, 12, 5, 30, 1));
 
@@ -109,18 +123,7 @@ namespace Tests
             (await standIn.PostAsync(mStandIn + "/_answers/PMS2WEB/RateRule/UploadRateRulesInfo", json(false))).EnsureSuccessStatusCode();
             try
             {
-                Rates.RateRuleValues inactive() => new Rates.RateRuleValues { WeekDays = new Rates.RateRuleWeekDays() };
-                Rates.RateRules data = new Rates.RateRules
-                {
-                    ProductTypeID = 3,
-                    CloseRoom = inactive(),
-                    MinLengthOfStay = new Rates.RateRuleValues { RuleType = 1, Active = true, Value = 3, FromDate = new DateTime(2026, 2, 2), ToDate = new DateTime(2026, 2, 8), WeekDays = new Rates.RateRuleWeekDays() },
-                    MaxLengthOfStay = inactive(),
-                    ClosedOnArrival = inactive(),
-                    ClosedOnDeparture = inactive(),
-                    MinAdvance = inactive(),
-                    MaxAdvance = inactive()
-                };
+                Rates.RateRules data = rateRules(inactiveRule(), new Rates.RateRuleValues { RuleType = 1, Active = true, Value = 3, FromDate = new DateTime(2026, 2, 2), ToDate = new DateTime(2026, 2, 8), WeekDays = new Rates.RateRuleWeekDays() });
 
                 Assert.False(await Rates.UploadRateRules(data, 12, 5, 30, 1));
             }
