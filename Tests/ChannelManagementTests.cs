@@ -132,5 +132,19 @@ namespace Tests
                 (await standIn.PostAsync(mStandIn + "/_answers/PMS2WEB/RateRule/UploadRateRulesInfo", json(true))).EnsureSuccessStatusCode();
             }
         }
+
+        [Fact]
+        public async Task RoomRateAvailabilityOverAMonthEndAnswersTheDaysOfAMonthWithoutRatesWithoutRates()
+        {
+            // Room type 926 with one room and rate 926 of 100 + the day for January 2027 only.
+            Venue();
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType) VALUES (926,'Garden rooms',0);" +
+                "INSERT INTO SdlProducts (ProductID,Name,ProductTypeID,IsActive) VALUES (926,'Garden 1',926,1);" +
+                "INSERT INTO SdMonthRates (MonthRateID,RateNameID,ProductTypeID,MonthVal,YearVal,RateType,IsActive,Unit) VALUES (926,926,926,1,2027,0,1,@Unit)", string.Join(",", Enumerable.Range(1, 31).Select(D => (100 + D).ToString())));
+
+            var days = await new Rooms(1, -1, -1, false).RoomRateAvailability(1, new DateTime(2027, 1, 30), new DateTime(2027, 2, 2), 926, 0, 926);
+
+            Assert.Equal(new[] { "01-30 130", "01-31 131", "02-01 ", "02-02 " }, days.Select(D => D.Date.ToString("MM-dd ") + string.Join(",", D.Rate.Select(R => R.Unit))));
+        }
     }
 }

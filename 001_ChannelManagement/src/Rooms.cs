@@ -245,8 +245,7 @@ namespace ChannelManagement
                                 var dateMonth = date.Day - 1;
                                 // checkRateDetails replaces rate by ref when the day falls in
                                 // another month. After that, rate may be null if that month has no
-                                // values for the room type, and later days keep the reloaded
-                                // month.
+                                // values for the room type, and later days load their month again.
                                 checkRateDetails(ref rate, id, date, pRoomTypeID);
                                 if (rate != null)
                                 {
@@ -294,12 +293,12 @@ namespace ChannelManagement
 
         /// <summary>
         /// Swaps pRate for the matching month's rate values when pQueryDate is outside the month
-        /// that pRate holds. It blocks on .Result, and may set pRate to null if the type has no
-        /// entry.
+        /// that pRate holds, or when pRate is null. It blocks on .Result, and may set pRate to null
+        /// if the type has no entry.
         /// </summary>
         static void checkRateDetails(ref kRateVals pRate, int pRateID, DateTime pQueryDate, int pRoomTypeID)
         {
-            if (!(pQueryDate.Year == pRate.mYear && pQueryDate.Month == pRate.mMonth))
+            if (pRate == null || !(pQueryDate.Year == pRate.mYear && pQueryDate.Month == pRate.mMonth))
             {
                 SdhMonthRatesModel rates = BelraBex.SdhMonthRates.Load(pRateID, pQueryDate.Month, pQueryDate.Year).Result;
                 BelraBex.SdhMonthRates.CheckForEmptyRates(ref rates, pRateID, pQueryDate.Month, pQueryDate.Year);
