@@ -294,6 +294,17 @@ namespace Tests
         }
 
         [Fact]
+        public async Task PastelExportTakesTheCategorysGLCodeOfAProductWithoutItsOwn()
+        {
+            await Run("INSERT INTO SdSalesRecon (SalesReconID, SalesReconDate) VALUES (1701, '2026-08-01 23:00')");
+            await Run("INSERT INTO SdlGLCodes (GLCodeID, CategoryID, GLAccount) VALUES (1711, 1721, '2100')");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, ProductID, CategoryID, SalesReconID, DateEffective, DateCreated, Comments) VALUES (1741, 60, 1731, 1721, 1701, '2026-08-01', '2026-08-01', 'Wine')");
+
+            using HttpClient client = mFactory.CreateClient();
+            Assert.Equal(new[] { "Charges,2100,1741,Wine,60.00,0.00" }, await exportLines(client, WEBAPI.Program.PathBase + "/ExportToPastel?pPastelExportID=1701&pMonthEndFilter=0&pIsDayEnd=true&pGroupAccounts=false&pSummarise=false"));
+        }
+
+        [Fact]
         public async Task PastelSageExportWritesTheExportsReceiptsAndInvoices()
         {
             await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) VALUES (31, 'Card', 0)");

@@ -42,8 +42,8 @@ namespace BelraBex
         /// </summary>
         public void Export(bool pSummarise, bool pGroupAccounts, ref string pFileName, bool pZip)
         {
-            // Each section's lines carry the GL account of their product, levy, expense type or
-            // payment type; reversals are posted against their section with the sign turned.
+            // Each section's lines carry the GL account of their product, else expense type, payment type, levy or
+            // category, as the accounting summary; reversals are posted against their section with the sign turned.
             var lSections = new List<(string Name, string Where, string IdColumn, int Sign)>
             {
                 ("Charges", GetChargesSQLWhere(), "ProductID", 1),
@@ -58,8 +58,8 @@ namespace BelraBex
                 foreach (var lSection in lSections)
                 {
                     DB.CreateCommand("SELECT SdTransactions.TransactionID, ISNULL(SdTransactions.AccountID,0), ISNULL(SdTransactions.Comments,''), ISNULL(SdTransactions.Amount,0), ISNULL(SdTransactions.Tax1,0), " +
-                        "COALESCE((SELECT TOP 1 G.GLAccount FROM SdlGLCodes G WITH (NOLOCK) WHERE G.ProductID=SdTransactions.ProductID), (SELECT TOP 1 G.GLAccount FROM SdlGLCodes G WITH (NOLOCK) WHERE G.LevyID=SdTransactions.LevyID), " +
-                        "(SELECT TOP 1 G.GLAccount FROM SdlGLCodes G WITH (NOLOCK) WHERE G.ExpenseTypeID=SdTransactions.ExpenseTypeID), (SELECT TOP 1 G.GLAccount FROM SdlGLCodes G WITH (NOLOCK) WHERE G.PaymentTypeID=SdTransactions.PaymentTypeID), 'Undefined') " +
+                        "ISNULL((SELECT TOP 1 G.GLAccount FROM SdlGLCodes G WITH (NOLOCK) WHERE G.ProductID=SdTransactions.ProductID OR G.ExpenseTypeID=SdTransactions.ExpenseTypeID OR G.PaymentTypeID=SdTransactions.PaymentTypeID OR G.LevyID=SdTransactions.LevyID OR G.CategoryID=SdTransactions.CategoryID " +
+                        "ORDER BY CASE WHEN G.ProductID=SdTransactions.ProductID THEN 0 WHEN G.ExpenseTypeID=SdTransactions.ExpenseTypeID THEN 1 WHEN G.PaymentTypeID=SdTransactions.PaymentTypeID THEN 2 WHEN G.LevyID=SdTransactions.LevyID THEN 3 ELSE 4 END, G.GLCodeID), 'Undefined') " +
                         "FROM SdTransactions WITH (NOLOCK)" + lSection.Where + " ORDER BY SdTransactions.TransactionID");
                     DB.SetCommandTimeout(0);
                     using (DbDataReader lDR = DB.ExecuteReader().Result)
