@@ -125,6 +125,15 @@ namespace Tests
         }
 
         [Fact]
+        public async Task DayEndTakesAnExpenseOfANewlyAddedExpenseType()
+        {
+            await Run("INSERT INTO SdlExpenseTypes (ExpenseTypeID, Name, IsActive) VALUES (48, 'Paid out', 1)");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, ExpenseTypeID, DateEffective, DateCreated) VALUES (4801, 50, 48, '2017-11-14', '2017-11-14 10:00')");
+            await Call("UpdateDayEndID?pReconID=48&pIncludeAccomm=true&pReconDate=2017-11-14T23:00:00&pCreatedUserID=1&pDoClosingStock=false&pActiveUserID=1", new { DoClosingStock = false });
+            Assert.True(await DBUtils.Exists("SdTransactions", "WHERE TransactionID=4801 AND SalesReconID=48"));
+        }
+
+        [Fact]
         public async Task UnprocessedSalesCountBeforeTheFirstStockClose()
         {
             // The stock was never closed (the day end test of this class closes some of its own).
@@ -322,6 +331,22 @@ namespace Tests
                 string[] sale = new System.IO.StreamReader(zip.Entries.Single(e => e.Name.Contains("Sales")).Open()).ReadToEnd().Trim().Split(',').Select(f => f.Trim('"')).ToArray();
                 Assert.Equal(new[] { "01/03/2019", "D", "ACM01", "34" }, sale.Skip(1).Take(4));
                 Assert.Equal(new[] { "230", "30" }, new[] { sale[6], sale[8] });
+            }
+        }
+
+        [Fact]
+        public async Task PastelSageExportWritesTheInvoicedGuestAsADebtor()
+        {
+            await Run("INSERT INTO SdlAccountingExports (AccountingExportID, DateClosed) VALUES (39, '2019-05-03')");
+            await Run("INSERT INTO SdReservations (ReservationID) VALUES (392)");
+            await Run("INSERT INTO SdContacts (ContactID, FirstName, LastName) VALUES (391, 'Ann', 'Lee')");
+            await Run("INSERT INTO SxReservationContacts (ReservationID, ContactID) VALUES (392, 391)");
+            await Run("INSERT INTO SdInvoices (InvoiceID, ReservationID, IssueDate, DateCreated, Pastel_ExportID) VALUES (393, 392, '2019-05-02', '2019-05-02', 39)");
+
+            using HttpClient client = mFactory.CreateClient();
+            using (var zip = new System.IO.Compression.ZipArchive(new System.IO.MemoryStream(await client.GetByteArrayAsync(WEBAPI.Program.PathBase + "/ExportToPastelSage?pExportID=39&pAccountingType=3&pSummary=false"))))
+            {
+                Assert.Contains("392/Ann Lee", new System.IO.StreamReader(zip.Entries.Single(e => e.Name.Contains("Debtors")).Open()).ReadToEnd());
             }
         }
 

@@ -272,9 +272,11 @@ CREATE TABLE [dbo].[SdContacts] (
     [AddressPostalAddress] nvarchar(255) NULL,
     [AddressPostalCity] nvarchar(255) NULL,
     [AddressPostalCntry] nvarchar(255) NULL,
+    [AddressPostalCntryID] int NULL,
     [AddressPostalCode] nvarchar(255) NULL,
     [BuyerInvoiceType] int NULL,
     [Comment] nvarchar(max) NULL,
+    [FaxNumberHome] nvarchar(255) NULL,
     [FaxNumberWork] nvarchar(255) NULL,
     [TelNumberHome] nvarchar(255) NULL,
     [VenueID] int NULL
@@ -402,7 +404,7 @@ CREATE TABLE [dbo].[SdlExpenseTypes] (
     [ExpenseTypeID] int NULL,
     [IsActive] bit NULL DEFAULT ((1)),
     [Name] nvarchar(255) NULL,
-    [RepByEffDate] datetime NULL,
+    [RepByEffDate] bit NULL DEFAULT ((0)),
     [ShowRefund] bit NULL DEFAULT ((0))
 )
 GO
