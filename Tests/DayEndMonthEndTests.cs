@@ -424,14 +424,7 @@ namespace Tests
                 await Run("INSERT INTO SdTransactions (TransactionID, Amount, ProductID, SalesReconID, DateEffective, DateCreated) VALUES (1541, 880, 1530, 1501, '2026-07-01', '2026-07-01 10:00')");
                 await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, SalesReconID, DateEffective, DateCreated) VALUES (1542, -500, 1, 1501, '2026-07-01', '2026-07-01 11:00'), (1543, -300, 2, 1501, '2026-07-01', '2026-07-01 12:00'), (1544, -80, 4, 1501, '2026-07-01', '2026-07-01 13:00')");
                 await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, ReservationID, SalesReconID, DateEffective, DateCreated) VALUES (1545, -200, 2, 1550, 1501, '2026-07-20', '2026-07-01 14:00')");
-                using (HttpClient client = new HttpClient())
-                {
-                    foreach (string save in new[] { "CustomerReceipt/Save", "TaxInvoice/Save", "Customer/Save", "CustomerCategory/Save" })
-                    {
-                        string route = Wrapper.CommunicationWrapper.ServiceURL("SageOne", save + "?apikey=<SAGE_API_KEY>&companyid=4711");
-                        (await client.PostAsync(route.Replace("/SageOne/", "/_answers/SageOne/"), new StringContent("{\"ID\":7}", Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
-                    }
-                }
+                await answerSageSaves();
                 JObject answer = await Post<JObject>("GetAccountingData1?pAccountingType=4&pExportID=1501", new { });
                 Assert.Equal(new[] { "200 True 92 2 2026-07-01", "500 False 91 1 2026-07-01", "300 False 92 2 2026-07-01", "80 False 94 4 2026-07-01" },
                     answer["Payments"].Select(p => (decimal)p["Total"] + " " + p["IsDeposit"] + " " + p["BankAccountId"] + " " + p["PaymentTypeID"] + " " + ((DateTime)p["Date"]).ToString("yyyy-MM-dd")));
@@ -439,6 +432,44 @@ namespace Tests
             finally
             {
                 SdlCache.ActiveVenue = null;
+            }
+        }
+
+        [Fact]
+        public async Task SalesReconPostsItsPaymentsAsReceiptsAndNoExpense()
+        {
+            SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1, AccountID = 1, AccountingSystem = 1, PastelCompanyID = 4711, PostSummaryTotals = true, PostPaymentsSummary = true };
+            try
+            {
+                // The day's room sale, its card payment and an expense of type 6 (one that the exports
+                // flag as a payment with no payment type), the room product and the card each on a mapping.
+                await Run("INSERT INTO SdSalesRecon (SalesReconID, SalesReconDate) VALUES (1601, '2026-08-01 23:00')");
+                await Run("INSERT INTO SdlGLCodes (GLCodeID, ProductID, GLAccount, GLAccountDescription) VALUES (1611, 1630, '1000', 'Rooms')");
+                await Run("INSERT INTO SdlGLCodes (GLCodeID, PaymentTypeID, ExpenseTypeID, GLAccount, GLAccountDescription) VALUES (1612, 3, NULL, '8430', 'Card'), (1613, NULL, 6, '7000', 'Paid out')");
+                await Run("INSERT INTO SdlPastelMappings (MappingID, ProductID, PaymentTypeID, Pastel_InternalID) VALUES (1620, 1630, NULL, 90), (1621, NULL, 3, 93)");
+                await Run("INSERT INTO SdTransactions (TransactionID, Amount, ProductID, PaymentTypeID, ExpenseTypeID, SalesReconID, DateEffective, DateCreated) VALUES (1641, 880, 1630, NULL, NULL, 1601, '2026-08-01', '2026-08-01 10:00'), (1642, -300, NULL, 3, NULL, 1601, '2026-08-01', '2026-08-01 11:00'), (1643, 50, NULL, NULL, 6, 1601, '2026-08-01', '2026-08-01 12:00')");
+                await answerSageSaves();
+                JObject answer = await Post<JObject>("GetAccountingData1?pAccountingType=4&pExportID=1601", new { });
+                Assert.Equal(new[] { "300 93 3 [1642]" }, answer["Payments"].Select(p => (decimal)p["Total"] + " " + p["BankAccountId"] + " " + p["PaymentTypeID"] + " " + p["TransactionIDs"]));
+            }
+            finally
+            {
+                SdlCache.ActiveVenue = null;
+            }
+        }
+
+        /// <summary>
+        /// Has the stand-in answer the Sage API's saves with the ID 7.
+        /// </summary>
+        private static async Task answerSageSaves()
+        {
+            using (HttpClient client = new HttpClient())
+            {
+                foreach (string save in new[] { "CustomerReceipt/Save", "TaxInvoice/Save", "Customer/Save", "CustomerCategory/Save" })
+                {
+                    string route = Wrapper.CommunicationWrapper.ServiceURL("SageOne", save + "?apikey=<SAGE_API_KEY>&companyid=4711");
+                    (await client.PostAsync(route.Replace("/SageOne/", "/_answers/SageOne/"), new StringContent("{\"ID\":7}", Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+                }
             }
         }
     }

@@ -47,8 +47,9 @@ namespace Infrastructure.Common.Structs
         public TransactionSource TransSource;
         /// <summary>
         /// The payment type that a receipt's mapping (PaymentTypeID) must match: a payment line's
-        /// own, and -1, that no mapping holds, for a line that is not a payment.
+        /// own, and -1, that no mapping holds, for a line that is not a payment or has no payment
+        /// type (the expenses that the exports flag as payments).
         /// </summary>
-        public int PayMethodID => IsPayment ? PaymentTypeID : -1;
+        public int PayMethodID => IsPayment && PaymentTypeID > 0 ? PaymentTypeID : -1;
     }
 }
