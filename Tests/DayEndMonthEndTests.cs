@@ -125,6 +125,26 @@ namespace Tests
         }
 
         [Fact]
+        public async Task DayEndMovesTheSavedChargesOfAStayThatLeftToTheDebtorsLedger()
+        {
+            // An agent's guest (10% commission) stays 8 to 10 December 2017 at 500 a night and leaves
+            // before day end 49; the nights are charged through the route, the commission by its check.
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID, Name, ProductTypeType) VALUES (491, 'Rooms', 0); INSERT INTO SdlProducts (ProductID, Name, ProductTypeID, IsActive) VALUES (491, 'Room 49', 491, 1); " +
+                "INSERT INTO SdMonthRates (MonthRateID, RateNameID, ProductTypeID, MonthVal, YearVal, RateType, IsActive, Unit) VALUES (491, 49, 491, 12, 2017, 0, 1, @Unit); INSERT INTO SdAccounts (AccountID, Name, Commission) VALUES (491, 'Agent', 10); " +
+                "INSERT INTO SdReservations (ReservationID, ProductID, DateArrival, DateDepart, IsActive, VenueID, RateNameID, Agent_AccountID) VALUES (491, 491, '2017-12-08', '2017-12-10', 1, 1, 49, 491)", string.Join(",", Enumerable.Repeat("500", 31)));
+            await Call("ChargeReservation2?pDoSave=true&pActiveUserID=1&pActiveTerminalID=&pNoLongStay=false", await SdhReservation.Load(491));
+            await SdhCommission.CheckCommissionForReservation(491, 1);
+            Func<Task<List<string>>> markers = async () => (await Select("SELECT Amount, InHouse_DayEnd, Debtors_DayEnd FROM SdTransactions WHERE ReservationID = 491 ORDER BY TransactionID")).Select(r => string.Join(" ", r.Select(v => Convert.ToDecimal(v)))).ToList();
+            Assert.Equal(new[] { "500 0 0", "500 0 0", "-100 0 0" }, await markers());
+
+            await Call("UpdateDayEndID?pReconID=49&pIncludeAccomm=true&pReconDate=2017-12-10T23:00:00&pCreatedUserID=1&pDoClosingStock=false&pActiveUserID=1", new { DoClosingStock = false });
+            Assert.Equal(new[] { "500 49 49", "500 49 49", "-100 0 0" }, await markers());
+            List<List<string>> debtors = await Rows("DebtorLedgerPrintReportClick?pReconID=49");
+            Assert.Equal("500.00", Row(debtors, "  Accommodation 2017-12-09")[4]);
+            Assert.DoesNotContain((await Get<AccountingReconStruct>("GetDepositLedgerReportData?pReconID=49")).Transactions, t => t.ReservationID == 491);
+        }
+
+        [Fact]
         public async Task DayEndTakesAnExpenseOfANewlyAddedExpenseType()
         {
             await Run("INSERT INTO SdlExpenseTypes (ExpenseTypeID, Name, IsActive) VALUES (48, 'Paid out', 1)");
