@@ -314,7 +314,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task PastelSageExportWritesTheExportsReceiptsAndInvoices()
+        public async Task PastelSageExportWritesTheExportsReceiptsAndInvoicesAndMarksItExported()
         {
             await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) VALUES (31, 'Card', 0)");
             await Run("INSERT INTO SdAccounts (AccountID, NAME, AccountNumber) VALUES (33, 'Acme', 'ACM01')");
@@ -326,8 +326,10 @@ namespace Tests
             await Run("INSERT INTO SxInvoiceTransaction (InvoiceID, TransactionID, Amount, IsCancelled, IsAllocated, DateCreated) VALUES (34, 302, 230, 0, 0, '2019-03-01')");
 
             using HttpClient client = mFactory.CreateClient();
+            DateTime before = DateTime.Now.AddSeconds(-1);
             HttpResponseMessage answer = await client.GetAsync(WEBAPI.Program.PathBase + "/ExportToPastelSage?pExportID=30&pAccountingType=3&pSummary=false");
             Assert.True(answer.IsSuccessStatusCode, await answer.Content.ReadAsStringAsync());
+            Assert.InRange((DateTime)await Scalar("SELECT DateExported FROM SdlAccountingExports WHERE AccountingExportID=30"), before, DateTime.Now);
             byte[] zipped = await answer.Content.ReadAsByteArrayAsync();
             using (var zip = new System.IO.Compression.ZipArchive(new System.IO.MemoryStream(zipped)))
             using (var reader = new System.IO.StreamReader(zip.Entries.Single(e => e.Name.Contains("Receipts")).Open()))
@@ -362,7 +364,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task Sage300ExportWritesTheExportsReceipts()
+        public async Task Sage300ExportWritesTheExportsReceiptsAndMarksItExported()
         {
             await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) VALUES (36, 'EFT', 0)");
             await Run("INSERT INTO SdAccounts (AccountID, NAME, AccountNumber) VALUES (37, 'Bolt', 'BLT01')");
@@ -370,8 +372,10 @@ namespace Tests
             await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, AccountID, Quantity, DateEffective, DateCreated, BankDate, Pastel_ExportID) VALUES (381, -60, 36, 37, 1, '2019-04-02', '2019-04-02', '2019-04-02', 38)");
 
             using HttpClient client = mFactory.CreateClient();
+            DateTime before = DateTime.Now.AddSeconds(-1);
             HttpResponseMessage answer = await client.GetAsync(WEBAPI.Program.PathBase + "/ExportToSage300?pExportID=38&pAccountingType=3&pSummary=false");
             Assert.True(answer.IsSuccessStatusCode, await answer.Content.ReadAsStringAsync());
+            Assert.InRange((DateTime)await Scalar("SELECT DateExported FROM SdlAccountingExports WHERE AccountingExportID=38"), before, DateTime.Now);
             using (var zip = new System.IO.Compression.ZipArchive(new System.IO.MemoryStream(await answer.Content.ReadAsByteArrayAsync())))
             {
                 string[] receipt = new System.IO.StreamReader(zip.Entries.Single(e => e.Name.Contains("Receipts")).Open()).ReadToEnd().Trim().Split(',').Select(f => f.Trim('"')).ToArray();
@@ -487,6 +491,31 @@ namespace Tests
                 await answerSageSaves();
                 JObject answer = await Post<JObject>("GetAccountingData1?pAccountingType=4&pExportID=1601", new { });
                 Assert.Equal(new[] { "300 93 3 [1642]" }, answer["Payments"].Select(p => (decimal)p["Total"] + " " + p["BankAccountId"] + " " + p["PaymentTypeID"] + " " + p["TransactionIDs"]));
+            }
+            finally
+            {
+                SdlCache.ActiveVenue = null;
+            }
+        }
+
+        [Fact]
+        public async Task SalesReconExportIsMarkedExportedAndItsSecondExportIsARepost()
+        {
+            SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1, AccountID = 1, AccountingSystem = 1, PastelCompanyID = 4711, PostSummaryTotals = true, PostPaymentsSummary = true };
+            try
+            {
+                await Run("INSERT INTO SdSalesRecon (SalesReconID, SalesReconDate) VALUES (1801, '2026-09-01 23:00')");
+                await Run("INSERT INTO SdlGLCodes (GLCodeID, PaymentTypeID, GLAccount, GLAccountDescription) VALUES (1812, 5, '8450', 'Cash')");
+                await Run("INSERT INTO SdlPastelMappings (MappingID, PaymentTypeID, Pastel_InternalID) VALUES (1821, 5, 95)");
+                await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, SalesReconID, DateEffective, DateCreated) VALUES (1842, -500, 5, 1801, '2026-09-01', '2026-09-01 11:00')");
+                await answerSageSaves();
+                DateTime before = DateTime.Now.AddSeconds(-1);
+                Assert.Equal(new[] { 500M }, (await Post<JObject>("GetAccountingData1?pAccountingType=4&pExportID=1801", new { }))["Payments"].Select(p => (decimal)p["Total"]));
+                Assert.InRange((DateTime)await Scalar("SELECT DateExported FROM SdSalesRecon WHERE SalesReconID=1801"), before, DateTime.Now);
+                // A repost sends the debtors and tax invoices again, and no payments.
+                JObject repost = await Post<JObject>("GetAccountingData1?pAccountingType=4&pExportID=1801", new { });
+                Assert.NotNull(repost["TaxInvoices"]);
+                Assert.Null(repost["Payments"]);
             }
             finally
             {
