@@ -76,7 +76,13 @@ namespace ChannelManagement
 
                 //======================================================================
 
-                getCRSCategories(xCategoryName, ref xFoodCRSID, ref xTaxedFoodCRSID, pChannelID);
+                ResponseStruct xCategoryResponse = getCRSCategories(xCategoryName, ref xFoodCRSID, ref xTaxedFoodCRSID, pChannelID);
+                if (!xCategoryResponse.Result)
+                {
+                    response.Result = false;
+                    response.MessageText = xCategoryResponse.MessageText;
+                    continue;
+                }
                 //======================================================================
 
                 //======================================================================
@@ -398,7 +404,7 @@ namespace ChannelManagement
                 // The activity log entry is written only when the service reports the agreement as
                 // saved.
                 await SdlActivityLog.AddActivity(string.Format("User accepted contract for channel ID: {0}", pContractDetails.ChannelID), ActivityCategory.Configuration, -1, pActiveUserID);
-                resp = new ResponseStruct(false, "Saved Contract Agreement !");
+                resp = new ResponseStruct(true, "Saved Contract Agreement !");
             }
 
             return resp;

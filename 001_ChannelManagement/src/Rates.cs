@@ -1573,9 +1573,12 @@ namespace ChannelManagement
             bool upload = false;
             int productTypeID = -1;
 
-            // The result of creating the categories is not checked here. If it fails, the type IDs
-            // stay -1.
-            createCRSPackageCategories(ref crsExtrasProductTypeID, ref crsExtrasTaxedProductTypeID, pChannelID);
+            // If the categories can't be found or created, nothing is uploaded.
+            resp = createCRSPackageCategories(ref crsExtrasProductTypeID, ref crsExtrasTaxedProductTypeID, pChannelID);
+            if (!resp.Result)
+            {
+                return resp;
+            }
             OnlineProductModel[] webProducts = await Products.LoadProductsFromWeb(mVenueID);
 
             foreach (int productID in pPackageProductIDs)
