@@ -1047,7 +1047,9 @@ namespace ChannelManagement.Channels
 							ImageID = pImages[x].ImageID,
 							BDCTagID = pImages[x].BDCTagID,
 							IsGalleryImage = true,
-							IsMain = pImages[x].IsMain
+							IsMain = pImages[x].IsMain,
+							Amenity = pImages[x].Amenity,
+							Caption = pImages[x].Caption
 						};
 
 						Task<bool> uploadGalleryImage = ChannelProperty.UploadGalleryImage(image, pVenueID, pChannelPropertyID);
