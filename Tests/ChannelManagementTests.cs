@@ -146,5 +146,25 @@ namespace Tests
 
             Assert.Equal(new[] { "01-30 130", "01-31 131", "02-01 ", "02-02 " }, days.Select(D => D.Date.ToString("MM-dd ") + string.Join(",", D.Rate.Select(R => R.Unit))));
         }
+
+        [Fact]
+        public async Task ICalendarRoomsListARoomNotYetLinkedToTheChannelWithExportOff()
+        {
+            // Chalets 931 and 932, online both; only 931 is linked to the iCalendar channel (580).
+            Venue();
+            await Run("INSERT INTO SdlProductTypes (ProductTypeID,Name,ProductTypeType) VALUES (931,'Chalets',0);" +
+                "INSERT INTO SdlProducts (ProductID,Name,ProductTypeID,IsActive) VALUES (931,'Chalet 1',931,1);" +
+                "INSERT INTO SdlProducts (ProductID,Name,ProductTypeID,IsActive) VALUES (932,'Chalet 2',931,1)");
+            using HttpClient standIn = new HttpClient();
+            (await standIn.PostAsync(mStandIn + "/WebServices/SdlRoom/DownloadRooms?venueID=1", json(SdlCache.Products.Select(P => new { P.ProductID })))).EnsureSuccessStatusCode();
+            (await standIn.PostAsync(mStandIn + "/PMS2WEB/SdICalendarFeed/GetICalendarFeeds?pVenueID=1", json(new object[0]))).EnsureSuccessStatusCode();
+            (await standIn.PostAsync(mStandIn + "/PMS2WEB/SdlRoom/GetChannelRoomsLinkedToChannel?pVenueID=1&pChannelID=580", json(new[] { new { ProductID = 931, ExportToCalendarFile = true } }))).EnsureSuccessStatusCode();
+
+            var rooms = await ChannelManagement.Channels.ICalendar.GetICalendarRooms();
+
+            Assert.True(rooms.Single(R => R.ProductID == 931).ExportToICalendarFile);
+            Assert.False(rooms.Single(R => R.ProductID == 932).ExportToICalendarFile);
+        }
+
     }
 }

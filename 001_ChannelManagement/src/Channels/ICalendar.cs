@@ -79,7 +79,7 @@ namespace ChannelManagement.Channels
                     ProductName = venueRoom.Name,
                     ProductTypeID = venueRoom.ProductTypeID,
                     ProductTypeName = productTypeName,
-                    ExportToICalendarFile = channelRoom.ExportToCalendarFile,
+                    ExportToICalendarFile = channelRoom != null && channelRoom.ExportToCalendarFile,
                     Feeds = feeds
                 };
             }).ToList();
