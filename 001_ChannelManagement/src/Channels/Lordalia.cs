@@ -182,7 +182,11 @@ namespace ChannelManagement.Channels
                                     bool res = await ratesSetup.UploadRate(special.RateNameID);
                                     if (res)
                                         specials.Add(special);
+                                    else
+                                        specialsMessage += "'" + special.Description + "' could not be uploaded as its rate could not be uploaded" + "\n";
                                 }
+                                else
+                                    specialsMessage += "'" + special.Description + "' could not be uploaded as its package products could not be uploaded" + "\n";
                             }
                         }
                         else
@@ -190,12 +194,14 @@ namespace ChannelManagement.Channels
                             bool res = await ratesSetup.UploadRate(special.RateNameID);
                             if (res)
                                 specials.Add(special);
+                            else
+                                specialsMessage += "'" + special.Description + "' could not be uploaded as its rate could not be uploaded" + "\n";
                         }
                     }
                     else
                         specials.Add(special);
                 }
-                // Errors from package lookups make the result false, but the specials that passed
+                // Errors above make the result false, but the specials that passed
                 // are still posted below.
                 if (!string.IsNullOrEmpty(specialsMessage))
                 {
@@ -239,8 +245,8 @@ namespace ChannelManagement.Channels
             try
             {
                 // All web products for the venue are deleted first, and every selected product is
-                // then re-created; if the delete returns false nothing is uploaded, yet the method
-                // still reports success.
+                // then re-created; if the delete returns false nothing is uploaded and the method
+                // reports failure.
                 var products = await new CommunicationWrapper(APIs.GDSAdminAPI).GetAsync<bool>("/SdlProduct/DeleteVenueProducts?venueID=" + pVenueID);
                 if (products)
                 {
@@ -433,6 +439,14 @@ namespace ChannelManagement.Channels
                             }
                         }
                     }
+                }
+                else
+                {
+                    resp = new Structs.ResponseStruct
+                    {
+                        Result = false,
+                        MessageText = "Could not upload extra products, please try again !"
+                    };
                 }
                 if (resp.Result)
                 {
@@ -813,10 +827,10 @@ namespace ChannelManagement.Channels
 						MessageText = ""
 					};
 				}
-				// The Google tag upload runs regardless of the first result, and its success alone
-				// also sets the result to true, so a failed venue upload can still report success.
+				// The Google tag upload runs regardless of the first result, but its success alone
+				// does not turn a failed venue upload into success.
 				webResult = await new CommunicationWrapper(APIs.GDSAdminAPI).GetAsync<bool>("/SdlVenue/SaveVenueGoogleTagID?pVenueID=" + pVenue.VenueID + "&pChannelID=" + pChannelID + "&pGoogleTagID=" + pVenue.GoogleTagID);
-				if (webResult)
+				if (webResult && resp.Result)
 				{
 					resp = new Structs.ResponseStruct
 					{
@@ -928,6 +942,14 @@ namespace ChannelManagement.Channels
 				if (res)
 				{
 					res = await new CommunicationWrapper(APIs.GDSAdminAPI).PostAsync<bool>("/SdlAgent/UploadLordaliaChannelAgents" + "?pVenueID=" + mVenueID + "&pChannelID=" + mChannelID, pAgents);
+					if (!res)
+					{
+						resp = new Structs.ResponseStruct
+						{
+							Result = false,
+							MessageText = "Could not upload Agent details."
+						};
+					}
 				}
 				if (res)
 				{
