@@ -166,5 +166,17 @@ namespace Tests
             Assert.False(rooms.Single(R => R.ProductID == 932).ExportToICalendarFile);
         }
 
+        [Fact]
+        public async Task PackageExtrasAreTheProductRowsOfTheMonthAndNotItsRoomRow()
+        {
+            // Package rate 933 this month: its room row (no product, per room) and breakfast 934 per person.
+            DateTime today = Infrastructure.Common.Utilities.Methods.GetCurrentDate();
+            await Run("INSERT INTO SdMonthRates (MonthRateID,RateNameID,ProductID,ProductTypeID,MonthVal,YearVal,RateType,IsActive) VALUES (933,933,0,926,@Month,@Year,2,1);" +
+                "INSERT INTO SdMonthRates (MonthRateID,RateNameID,ProductID,MonthVal,YearVal,RateType,IsActive) VALUES (934,933,934,@Month,@Year,0,1)", today.Month, today.Year);
+
+            string message;
+            Assert.Equal(new[] { 934 }, new Rates(0, 0).GetPackageProducts(933, out message));
+            Assert.Empty(message);
+        }
     }
 }

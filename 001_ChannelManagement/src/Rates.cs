@@ -1529,9 +1529,9 @@ namespace ChannelManagement
             {
                 foreach (SdhMonthRatesModel.kRateVals R in monthRates.mRateVals)
                 {
-                    // Rows with mProductID 0 or more are counted as package extras. A rate type of
+                    // Rows with mProductID above 0 are counted as package extras. A rate type of
                     // 2 rejects the whole package.
-                    if (R.mProductID >= 0)
+                    if (R.mProductID > 0)
                     {
                         if (R.mRateType == 2)
                         {
@@ -1587,9 +1587,8 @@ namespace ChannelManagement
                 if (pmsProduct != null && BelraBex.SdhProduct.IsNonAccommodation(pmsProduct.ProductID) && pmsProduct.IsActive && pmsProduct.ProductID == productID)
                 {
                     List<int> categories = BelraBex.SdhMonthRates.GetProductCategoriesFromMonthRate(pmsProduct.ProductID, pRateNameID);
-                    // Taxes are looked up by the product's sales category here, not by its product
-                    // type.
-                    List<int> taxIDs = await BelraBex.SdhTaxes.GetTaxIDs(categories[0], false);
+                    // Taxes are looked up by the product's product type.
+                    List<int> taxIDs = await BelraBex.SdhTaxes.GetTaxIDs(pmsProduct.ProductTypeID, false);
                     if (taxIDs != null)
                     {
                         isTaxable = taxIDs.Count > 0;
