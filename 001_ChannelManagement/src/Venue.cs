@@ -158,7 +158,11 @@ namespace ChannelManagement
             ResponseStruct result = new ResponseStruct { Result = true, MessageText = "Reservations Uploaded successfully." };
             try
             {
-                await new CommunicationWrapper(APIs.Default).GetAsync<bool>("/SdlReservation/DeleteAllReservations?venueID=" + mVenueID.ToString());
+                bool deleted = await new CommunicationWrapper(APIs.Default).GetAsync<bool>("/SdlReservation/DeleteAllReservations?venueID=" + mVenueID.ToString());
+                if (!deleted)
+                {
+                    throw new Exception("Could not delete web reservations");
+                }
                 await SdhReservation.ResetCRSIDs();
                 await SRSInterface.ResendSRSReservations();
                 await SdlActivityLog.AddActivity("User successfully uploaded reservations", ActivityCategory.Channel_Manager, -1, pActiveUserID);
