@@ -39,8 +39,8 @@ namespace Lordalia.Api.Attributes
             if (context.HttpContext.Request.Headers.ContainsKey("x-VenueID") &&
                 context.HttpContext.Request.Headers.ContainsKey("x-session-token"))
             {
-                // Header lookup here compares names case-insensitively, unlike the exact match
-                // used for x-api-key and x-IsServer.
+                // Header lookup here compares names case-insensitively, as for x-api-key and
+                // x-IsServer.
                 var xSessionToken = context.HttpContext.Request.Headers.Where(header => header.Key.ToLower() == "x-session-token".ToLower()).First();
                 sessionToken = xSessionToken.Value.FirstOrDefault();
 
@@ -52,7 +52,7 @@ namespace Lordalia.Api.Attributes
             //this is special session validation for exsiting server consumers
             if (context.HttpContext.Request.Headers.ContainsKey("x-IsServer"))
             {
-                var xIsServer = context.HttpContext.Request.Headers.First(header => header.Key == "x-IsServer");
+                var xIsServer = context.HttpContext.Request.Headers.First(header => string.Equals(header.Key, "x-IsServer", StringComparison.OrdinalIgnoreCase));
 
                 string xIsServerValue = xIsServer.Value.FirstOrDefault();
                 // Only the exact value "1" marks the caller as a server.
@@ -145,7 +145,7 @@ namespace Lordalia.Api.Attributes
         {
             if (!context.HttpContext.Request.Headers.ContainsKey("x-api-key")) throw new UnauthorizedAccessException();
 
-            var apiAuthHeader = context.HttpContext.Request.Headers.Where(header => header.Key == "x-api-key").First();
+            var apiAuthHeader = context.HttpContext.Request.Headers.Where(header => string.Equals(header.Key, "x-api-key", StringComparison.OrdinalIgnoreCase)).First();
             // Repeated x-api-key values are rejected rather than picking one.
             if (apiAuthHeader.Value.Count != 1) throw new UnauthorizedAccessException();
 
@@ -157,7 +157,7 @@ namespace Lordalia.Api.Attributes
 
             if (!context.HttpContext.Request.Headers.ContainsKey("x-session-token")) throw new UnauthorizedAccessException();
 
-            var HeaderValues = context.HttpContext.Request.Headers.Where(header => header.Key == "x-session-token").First();
+            var HeaderValues = context.HttpContext.Request.Headers.Where(header => string.Equals(header.Key, "x-session-token", StringComparison.OrdinalIgnoreCase)).First();
             if (HeaderValues.Value.Count != 1) throw new UnauthorizedAccessException();
 
             return HeaderValues.Value.FirstOrDefault();
