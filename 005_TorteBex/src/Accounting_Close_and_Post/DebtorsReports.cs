@@ -191,7 +191,7 @@ namespace TorteBex.Accounting_Close_and_Post
 
                 // Sorts only the debtor rows, from the first data row to the last, across columns
                 // 1 to 2 by column 1.
-                excelView.Sort(xTotalRow, 1, xToRow, 2, 1);
+                if (xTotalRow > 0) excelView.Sort(xTotalRow, 1, xToRow, 2, 1);
                 var xReport = new FromExcelReport(this.excelView, xReportName, new List<String>(), xNotes, pCloseDate, pCloseDate, xHasNotices);
                 return xReport.GetReportViewer();
             }
