@@ -201,10 +201,11 @@ namespace TorteBex.Accounting_Close_and_Post {
 
             try
             {        
+                // printReportHeaders does not advance mRow, so move past the header row here.
+                mRow++;
                 foreach (AccountingSummaryExportRow AccSum in AccSummaryItems)
                 {
-                    // Row output starts on the header row, because printReportHeaders does not
-                    // advance mRow. The first summary row therefore writes over the header cells.
+                    // Row output starts below the header row, which was stepped past above.
                     mCol = 1;
                     mExcelView.setRowFontBold(mRow);
                     if (AccSum.Debtor != null) 
