@@ -319,9 +319,9 @@ namespace TorteBex.Accounting_Close_and_Post
 
                         printedOutDebtors.Add(lDebtor);
 
-                        // The sum covers every retained credit for this debtor in the list, not
-                        // just this voucher.
-                        foreach (var line in invoices.Where(ip => getDebtor(ip["Debtor"].ToString()) == lDebtor))
+                        // The sum covers every shown retained credit for this debtor in the list,
+                        // not just this voucher.
+                        foreach (var line in invoices.Where(ip => mayShow(ip) && getDebtor(ip["Debtor"].ToString()) == lDebtor))
                         {
                             tax += Convert.ToDecimal(line["ReportTax"]);
                             // The exclusive amount is derived as total minus tax. For example,
