@@ -270,9 +270,8 @@ namespace TorteBex
 
             DateTime dateSent = pReport.DateSent;
             // GetAutomatedReports sets DateSent to SqlDateTime.MinValue when no send is logged.
-            // Only the day part is compared here, so any DateSent whose day matches that value's
-            // day takes the never-sent branch.
-            bool isDateSentMin = dateSent.Day == SqlDateTime.MinValue.Value.Day;
+            // Only a DateSent equal to that value takes the never-sent branch.
+            bool isDateSentMin = dateSent == SqlDateTime.MinValue.Value;
 
             switch ((AutoReportFrequncy)pReport.Frequency)
             {
@@ -506,7 +505,7 @@ namespace TorteBex
                             break;
 
                         default:
-                            break;
+                            continue;
                     }
 
                     await SendAutomatedReportEmail(autoReport, pID, lReport);
