@@ -232,6 +232,7 @@ namespace TorteBex.Cashup
 
                             break;
                     }
+                    mRow += 1;
                 }
                 mRow += 1;
             }
@@ -380,7 +381,7 @@ namespace TorteBex.Cashup
                             break;
 
                         default:
-                            string[] arr = key1.Split(' ');
+                            string[] arr = key1.Split(new[] { "  " }, StringSplitOptions.None);
                             _setValue(arr[1], mRow, 0, TextAlign.Left);
                             _setTotalRed(referToSixDecimalPlaces(pData[3].RevCenterActVs.Where(o => (o.Department + " - " + o.Category) == nkey).Sum(o => o.Qty)), mRow, 1);
                             _setCurrency(Math.Round(rczacakey.Value.Value, 2), mRow, 2);
