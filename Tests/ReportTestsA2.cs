@@ -284,12 +284,15 @@ namespace Tests
                 DB.CreateCommand(more.GetType().GetProperties()[0].Name == "PaymentTypeID" ? "UPDATE SdTransactions SET PaymentTypeID = 72501 WHERE TransactionID = " + id : "UPDATE SdTransactions SET ProductID = 72501 WHERE TransactionID = " + id);
                 await DB.ExecuteNonQuery();
             }
+            // A sale of an earlier cash-up, cancelled in this one.
+            await Insert("SdTransactions", new { TransactionID = 72504, DateCreated = new DateTime(2031, 8, 30), DateEffective = new DateTime(2031, 8, 30), Amount = 15m, Quantity = 1, UserID = 3, CashUpNumber = 724, ProductID = 72501, Cancel_TransactionID = 72504, Reversed_CashUpNumber = 725, Change_UserID = 3, Comments = "Altered 72504" });
             SdlCache.Products = null;
             var detailed = await Rows("GetCashupDetailedReport?pUserID=-1&pCashUpID=725&pExcludeChecked=false");
             Assert.Equal("50.00", Row(detailed, "Cashup 72503")[8]);
             Assert.Equal(new[] { "-30.00", "-20.00" }, new[] { Row(detailed, "Cashup 72501")[8], Row(detailed, "Cashup 72502")[8] });
             Assert.Equal("-50.00", Row(detailed, "Total Cash 72501")[8]);
             Assert.Equal("-50.00", Row(detailed, "Total Payments")[8]);
+            Assert.Equal("-15.00", Row(detailed, "Total Altered Transactions by User")[8]);
         }
 
         [Fact]

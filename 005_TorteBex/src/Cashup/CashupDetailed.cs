@@ -147,8 +147,8 @@ namespace TorteBex.Cashup
             mExcel.setRowFontBold(mRow);
             mRow++;
             // Altered transactions are selected by Reversed_CashUpNumber and Change_UserID and
-            // ignore whereStr. For an open cash-up, pCashUpID of zero or less is matched
-            // literally.
+            // ignore whereStr. For an open cash-up, the not yet reversed cancellations are
+            // used instead.
             decimal Altered = await printCashupAltered(pUserID, pCashUpID);
             printCashupTotals("Total Altered Transactions by User", Altered, System.Drawing.Color.Red);
 
@@ -242,7 +242,10 @@ namespace TorteBex.Cashup
 
             // This string starts directly with conditions because printCashupDetails adds "WHERE"
             // in front of it.
-            addGroupStr += @" SdTransactions.Cancel_TransactionID IS NOT NULL AND SdTransactions.Reversed_CashUpNumber = " + pCashUpID.ToString() + @" AND SdTransactions.Change_UserID = " + (pUserID).ToString() + " GROUP BY "
+            string cashupCondStr = pCashUpID > 0
+                ? @" AND SdTransactions.Reversed_CashUpNumber = " + pCashUpID.ToString() + (pUserID > 0 ? @" AND SdTransactions.Change_UserID = " + (pUserID).ToString() : "")
+                : getNewCashupString("AND", "SdTransactions", pUserID, TranType.Reversals);
+            addGroupStr += @" SdTransactions.Cancel_TransactionID IS NOT NULL" + cashupCondStr + " GROUP BY "
                 + "SdTransactions.DateCreated,SdTransactions.ReservationID,SdTransactions.AccountID,SdTransactions.Comments,SdTransactions.UserID,SdTransactions.Cancel_TransactionID,SdTransactions.DateEffective,"
                 + "SdTransactions.ForexCurrencyID,SdTransactions.PosTabID,SdTransactions.TransactionID,SdTransactions.ChargedByUserID,SdTransactions.ChangeReason";
 
