@@ -202,9 +202,10 @@ namespace Tests
         {
             await Insert("SdAccounts", new { AccountID = 721, Name = "Acme 721", AccountTypeID = 1 });
             await Reservation(72101, new DateTime(2028, 2, 10), new DateTime(2028, 2, 12));
-            await Deposit(72101, 72101, new DateTime(2028, 1, 5), new DateTime(2028, 2, 10), -400m, new { AccountID = 721 });
-            await Deposit(72102, 72101, new DateTime(2028, 1, 6), new DateTime(2028, 2, 10), -60m);
-            await Deposit(72103, 72101, new DateTime(2028, 2, 6), new DateTime(2028, 2, 10), -70m, new { AccountID = 721 });
+            await Deposit(72101, 72101, new DateTime(2028, 1, 5), new DateTime(2028, 2, 10), -400m, new { AccountID = 721, BankDate = new DateTime(2028, 1, 5) });
+            await Deposit(72102, 72101, new DateTime(2028, 1, 6), new DateTime(2028, 2, 10), -60m, new { BankDate = new DateTime(2028, 1, 6) });
+            // Captured in the period, but banked after it.
+            await Deposit(72103, 72101, new DateTime(2028, 1, 20), new DateTime(2028, 2, 10), -70m, new { AccountID = 721, BankDate = new DateTime(2028, 2, 6) });
             var rows = await Rows(mFactory, "CompanyDepositsReceivedReport?pStartDate=2028-01-01&pEndDate=2028-01-31");
             Assert.Contains("-400.00", Row(rows, "Acme 721"));
             Assert.DoesNotContain(rows, r => r.Contains("-60.00") || r.Contains("-70.00"));

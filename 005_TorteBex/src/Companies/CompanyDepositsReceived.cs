@@ -83,7 +83,7 @@ namespace TorteBex.Companies
                 " AND " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <> " + "2" +
                 " AND " + SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID <>  " + "7";
             // deposit received within the period
-            whereStr = whereStr + " AND SdTransactions.DateCreated >= @StartDate AND SdTransactions.DateCreated <= @EndDate ORDER BY SdlPaymentTypes.Name, SdTransactions.DateCreated";
+            whereStr = whereStr + " AND SdTransactions.BankDate >= @StartDate AND SdTransactions.BankDate <= @EndDate ORDER BY SdlPaymentTypes.Name, SdTransactions.DateCreated";
 
             await getDepositDetails(mStartDate, mEndDate, joinStr, whereStr);
 
