@@ -198,10 +198,10 @@ namespace TorteBex.Companies
                 }
 
                 // Add last row
-                if (beds != 0 && revenue != 0)
+                if (rooms != 0)
                 {
                     // The final company has no following row to trigger the flush above. It is
-                    // only added when both its bed nights and revenue are non-zero.
+                    // added here whatever its bed nights and revenue.
                     data.Add(new TopTourOperatorStruct
                     {
                         AgentName = lsAgent,
