@@ -75,8 +75,8 @@ namespace TorteBex.Conference
                           "AND Rb.IsConference=" +
                           DatabaseHandler.SQLBoolean(true) +
                           " AND Rb.IsConfRoom <>" +
-                          DatabaseHandler.SQLBoolean(false) +
-                          " AND Rb.ReservationStatusID=" +
+                          DatabaseHandler.SQLBoolean(true) +
+                          " AND Rb.ReservationStatusID<>" +
                           (int)DefaultReservationStatus.OutOfService + ")," +
                           "DateArrival,DateDepart," +
                           "(select ConferenceTypeID from sdreservations WITH (NOLOCK) where reservationID=Ra.Conf_ReservationID),Ra.ReservationStatusID,StartTime,EndTime FROM SdReservations Ra WITH (NOLOCK) " +
@@ -128,9 +128,9 @@ namespace TorteBex.Conference
                 // keep the empty pax set just above.
                 if (DBUtils.SQLObjectGetId(row[7]) != (int)DefaultReservationStatus.OutOfService)
                 {
-                    // Convert.ToInt16 runs before the null check below, so the check only decides
+                    // A null adult count leaves the pax empty; the check below decides
                     // whether the conference type name is appended to the count.
-                    lPax = Convert.ToInt16(row[2]).ToString();
+                    lPax = DBUtils.SQLObjectGetString(row[2]) != null ? Convert.ToInt16(row[2]).ToString() : "";
                     if (DBUtils.SQLObjectGetString(row[2]) != null)
                     {
                         lPax = lPax + " - " + SdlConferenceType.GetConferenceTypeNameFromID(lConfTypeID);
