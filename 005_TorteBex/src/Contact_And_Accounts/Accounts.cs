@@ -67,11 +67,11 @@ namespace TorteBex.Contact_And_Accounts
                 // Otherwise the guest account (Other_AccountID) is used.
                 if (pParams.PayRespRadioButton) //Use the agent
                 {
-                    join = " LEFT OUTER JOIN SdReservations WITH (NOLOCK) ON SdReservations.Agent_AccountID = " + BelraBex.SdlCache.GetSharedTableName("SdAccounts") + ".AccountID";
+                    where += " AND EXISTS (SELECT 1 FROM SdReservations WITH (NOLOCK) WHERE SdReservations.Agent_AccountID = " + BelraBex.SdlCache.GetSharedTableName("SdAccounts") + ".AccountID";
                 }
                 else
                 {
-                    join = " LEFT OUTER JOIN SdReservations WITH (NOLOCK) ON SdReservations.Other_AccountID = " + BelraBex.SdlCache.GetSharedTableName("SdAccounts") + ".AccountID"; //Use the guest
+                    where += " AND EXISTS (SELECT 1 FROM SdReservations WITH (NOLOCK) WHERE SdReservations.Other_AccountID = " + BelraBex.SdlCache.GetSharedTableName("SdAccounts") + ".AccountID"; //Use the guest
                 }
                 where += " AND SdReservations.IsActive = " + DatabaseHandler.SQLBoolean(true) + " AND SdReservations.VenueID = " + pActiveVenueID;
                 if (pParams.ArrivalRadioButton)
@@ -84,6 +84,7 @@ namespace TorteBex.Contact_And_Accounts
 
                     where += " AND SdReservations.DateDepart >= @StartDate AND SdReservations.DateDepart <= @EndDate";
                 }
+                where += ")";
             }
 
             if (pParams.CountryCheckBox)
@@ -143,7 +144,7 @@ namespace TorteBex.Contact_And_Accounts
 
             }
 
-            // Only the reservation path passes dates and a join. The other path uses the overload
+            // Only the reservation path passes dates. The other path uses the overload
             // that supplies the no-date markers.
             if (selectReservations)
             {
@@ -181,8 +182,8 @@ namespace TorteBex.Contact_And_Accounts
 
             // The order of the selected columns is fixed. The loop below reads them by position,
             // from 0 to 30, so adding, removing or reordering a column here shifts every later
-            // cell in the sheet. The joined query filters on SdAccounts columns by their full
-            // table name, because SdReservations is then part of the FROM clause.
+            // cell in the sheet. SdAccounts columns are filtered by their full table name,
+            // because the reservation filter refers to them from inside a subquery.
             String aQry = "SELECT AccountID,Name,Description," +
                 "(SELECT TOP 1 Name FROM SdlAccountTypes WITH (NOLOCK) WHERE SdlAccountTypes.AccountTypeID=" + BelraBex.SdlCache.GetSharedTableName("SdAccounts") + ".AccountTypeID)" +
                 ",AccountNumber,CompanyRegNo,MerchantNumber," + BelraBex.SdlCache.GetSharedTableName("SdAccounts") + ".VATRegNo,Taxed,TelNumberWork,FaxNumberWork,TelNumberCell,Email,AddrWebURL,(SELECT TOP 1 " + BelraBex.SdlCache.GetSharedTableName("SlCountries") + ".Name FROM " + BelraBex.SdlCache.GetSharedTableName("SlCountries") + " WITH (NOLOCK) WHERE " + BelraBex.SdlCache.GetSharedTableName("SlCountries") + ".CountryID=" + BelraBex.SdlCache.GetSharedTableName("SdAccounts") + ".CountryID) AS Country,DepositRequired,Comment," +
