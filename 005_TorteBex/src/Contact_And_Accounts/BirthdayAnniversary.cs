@@ -172,18 +172,21 @@ namespace TorteBex.Contact_And_Accounts
             // a whole year: with the current date 2024-03-01 and a birthdate 1990-12-25, this
             // gives 34.
             string aAgeQuery = "DATEPART(Year, @CurrentDate) - DATEPART(Year, Birthdate)";
-            // Moves the birthdate into the current year so that only month and day are compared
-            // with the range: 1990-12-25 becomes 2024-12-25.
-            string aBirthdayThisYear = "DATEADD(Year, " + aAgeQuery + ", Birthdate)";
+            // Moves the birthdate into the years of the range start and end so that only month and
+            // day are compared with the range: 1990-12-25 becomes 2024-12-25 for a range in 2024.
+            string aBirthdayStartYear = "DATEADD(Year, " + aAgeQuery.Replace("@CurrentDate", "@Start") + ", Birthdate)";
+            string aBirthdayEndYear = "DATEADD(Year, " + aAgeQuery.Replace("@CurrentDate", "@End") + ", Birthdate)";
             try
             {
                 // Only contacts older than one calendar year appear, and ContactID 1 is always
-                // excluded; a range that crosses into a new year compares dates in the current
-                // year only, so dates after the new year fall outside it.
+                // excluded; a range that holds a whole calendar year between its start and end
+                // years matches every birthday.
                 string aQuery = "SELECT Firstname,Lastname,Birthdate,EmailAddress FROM " +
                                     GarletorCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK)" +
                                 " WHERE Birthdate IS NOT NULL AND (" + aAgeQuery + " > 1) " +
-                                " AND CONVERT(DATE, " + aBirthdayThisYear + ") BETWEEN CONVERT(DATE, @Start) AND CONVERT(DATE, @End) " +
+                                " AND (CONVERT(DATE, " + aBirthdayStartYear + ") BETWEEN CONVERT(DATE, @Start) AND CONVERT(DATE, @End) " +
+                                " OR CONVERT(DATE, " + aBirthdayEndYear + ") BETWEEN CONVERT(DATE, @Start) AND CONVERT(DATE, @End) " +
+                                " OR DATEPART(Year, @End) - DATEPART(Year, @Start) > 1) " +
                                 " AND IsActive =" + DatabaseHandler.SQLBoolean(true) +
                                 " AND ContactID<>" + 1 +
                                 " ORDER BY YEAR(Birthdate) ASC";
@@ -243,13 +246,16 @@ namespace TorteBex.Contact_And_Accounts
             // The anniversary filter has no minimum-years rule, unlike the birthday query, so
             // anniversaries in the current year are listed with 0 years.
             string aYearsQuery = "DATEPART(Year, @CurrentDate) - DATEPART(Year, AnniversaryDate)";
-            string aAnniversaryThisYear = "DATEADD(Year, " + aYearsQuery + ", AnniversaryDate)";
+            string aAnniversaryStartYear = "DATEADD(Year, " + aYearsQuery.Replace("@CurrentDate", "@Start") + ", AnniversaryDate)";
+            string aAnniversaryEndYear = "DATEADD(Year, " + aYearsQuery.Replace("@CurrentDate", "@End") + ", AnniversaryDate)";
             try
             {
                 string aQuery = "SELECT Firstname,Lastname,AnniversaryDate,EmailAddress FROM " +
                                     GarletorCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK)" +
                                 " WHERE AnniversaryDate IS NOT NULL " +
-                                " AND CONVERT(DATE, " + aAnniversaryThisYear + ") BETWEEN CONVERT(DATE, @Start) AND CONVERT(DATE, @End) " +
+                                " AND (CONVERT(DATE, " + aAnniversaryStartYear + ") BETWEEN CONVERT(DATE, @Start) AND CONVERT(DATE, @End) " +
+                                " OR CONVERT(DATE, " + aAnniversaryEndYear + ") BETWEEN CONVERT(DATE, @Start) AND CONVERT(DATE, @End) " +
+                                " OR DATEPART(Year, @End) - DATEPART(Year, @Start) > 1) " +
                                 " AND IsActive =" + DatabaseHandler.SQLBoolean(true) +
                                 " AND ContactID<>" + 1 +
                                 " ORDER BY YEAR(AnniversaryDate) ASC";
