@@ -62,6 +62,8 @@ namespace TorteBex.Contact_And_Accounts
             }
             else
             {
+                mDoDates = false;
+                mJoinStr = "";
                 // The start and end are set to the current date so the report header still has a
                 // period to show.
                 mStartDate = Methods.GetCurrentDate();
@@ -224,10 +226,10 @@ namespace TorteBex.Contact_And_Accounts
             catch (Exception ex)
             {
                 // Any failure while building the filter, running the query or reading the rows
-                // ends here. The user is shown a translated error and null is returned instead of
-                // a row list.
+                // ends here. The user is shown a translated error and an empty row list is
+                // returned.
                 MessageBoxes.ShowError("TorteBex_ErrorGettingReportData".Translate());
-                return null;
+                return new List<ReportModel.Row>();
             }
         }
 
@@ -318,13 +320,13 @@ namespace TorteBex.Contact_And_Accounts
             if (pParams.ClassID > 0) //Custom 1
             {
                 mWhereStr += " AND " + SdlCache.GetSharedTableName("SdContacts") + ".ContactID IN (SELECT ContactID FROM " + SdlCache.GetSharedTableName("SxContactProfileInstance") + " WITH (NOLOCK) WHERE ";
-                // An InstanceID of zero adds no condition after WHERE, so only positive or
-                // negative values give a complete subquery.
+                // A positive InstanceID filters on that instance; zero or negative values filter
+                // on all instances of the class.
                 if (pParams.InstanceID > 0)
                 {
                     mWhereStr += "ProfileInstanceID = " + pParams.InstanceID;
                 }
-                else if (pParams.InstanceID < 0) //If instanceid
+                else //If instanceid
                 {
                     // Relies on the class having at least one instance, because instance[0] is
                     // read before the loop. An empty list throws here, and LoadData catches it and
