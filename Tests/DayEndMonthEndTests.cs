@@ -210,13 +210,16 @@ namespace Tests
             await Run("INSERT INTO SdlProducts (ProductID, Name, ProductTypeID) VALUES (1211, 'Suite', 1210)");
             await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) VALUES (1212, 'Voucher', 0)");
             await Run("INSERT INTO SdTransactions (TransactionID, Amount, Tax1, Quantity, ProductID, SalesReconID, DateEffective, DateCreated) VALUES (1221, 230, 30, 2, 1211, 1201, '2026-05-01', '2026-05-01'), (1222, 999, 0, 1, 1211, 1200, '2026-04-30', '2026-04-30')");
-            await Run("INSERT INTO SdTransactions (TransactionID, Amount, Quantity, PaymentTypeID, SalesReconID, DateEffective, DateCreated, BankDate) VALUES (1223, -180, 1, 1212, 1201, '2026-05-01', '2026-05-01', '2026-05-01')");
+            await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) SELECT 27, 'Cash Refund', 0 WHERE NOT EXISTS (SELECT 1 FROM SdlPaymentTypes WHERE PaymentTypeID = 27)");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, Quantity, PaymentTypeID, SalesReconID, DateEffective, DateCreated, BankDate) VALUES (1223, -180, 1, 1212, 1201, '2026-05-01', '2026-05-01', '2026-05-01'), (1224, 50, 1, 27, 1201, '2026-05-01', '2026-05-01', '2026-05-01')");
 
             string report = await Call("GenerateManagementBySummaryReport?pReconID=1201");
             // The amounts without the currency symbol of the venue that the server holds.
             string[] cells = Newtonsoft.Json.Linq.JObject.Parse(report).SelectTokens("$..text").Select(t => System.Text.RegularExpressions.Regex.Replace((string)t, @"^(-?)[^\d-]+ (-?)(?=\d)", "$1$2")).ToArray();
             Assert.Equal(new[] { "Suites", "200.00", "30.00", "230.00" }, cells.SkipWhile(c => c != "Suites").Take(4));
             Assert.Contains("-180.00", cells.SkipWhile(c => c != "Voucher"));
+            // A refund is counted under refunds only, not under receipts as well.
+            Assert.Equal("-180.00", cells.SkipWhile(c => c != "Total Receipts").ElementAt(3));
             Assert.DoesNotContain("999.00", cells);
         }
 

@@ -225,7 +225,7 @@ namespace TorteBex.Day_End
 
                 foreach (DataRow dRow in dt.Rows)
                 {
-                    if (BelraBex.DBUtils.SQLObjectGetId(dRow[5]) > 0)
+                    if (BelraBex.DBUtils.SQLObjectGetId(dRow[5]) > 0 && BelraBex.DBUtils.SQLObjectGetId(dRow[5]) != 27 && BelraBex.DBUtils.SQLObjectGetId(dRow[5]) != 28 && BelraBex.DBUtils.SQLObjectGetId(dRow[5]) != 29)
                     {
                         // Types 20 and 1 are summed into the cash balance and still listed as rows
                         // below. The "Cash Balance" line is written once, just before the first
@@ -289,9 +289,8 @@ namespace TorteBex.Day_End
                     int paymentType = BelraBex.DBUtils.SQLObjectGetId(dRow[5]);
                     if (paymentType > 0)
                     {
-                        // Types 27, 28 and 29 are also listed in the receipts section above, since
-                        // that loop takes every payment type. Their amounts are therefore added
-                        // into GrandTotal twice, once through receipts and once here.
+                        // Types 27, 28 and 29 are left out of the receipts section above, so their
+                        // amounts are added into GrandTotal only once, here.
                         if (paymentType == 27
                             || paymentType == 28
                             || paymentType == 29)
