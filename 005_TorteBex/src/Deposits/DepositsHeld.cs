@@ -185,9 +185,10 @@ namespace TorteBex.Deposits
 		}
 		private async Task getDetails(DateTime pStartDate, DateTime pEndDate, DateTime pThirdDate, String pJoinStr, String pWhereStr, Boolean pHasThirdDate)
 		{
-			// Only the deposit total is reset here. The cancellation and refund totals are not
-			// reset, so they keep adding up if this instance is reused.
+			// The deposit, cancellation and refund totals are reset here for each run.
 			mTotalDepAmount = 0;
+			mTotalCanFees = 0;
+			mTotalRefunds = 0;
 			DBParam SQLParam = new DBParam();
 			List<DBParam> SQLParams = new List<DBParam>();
 
