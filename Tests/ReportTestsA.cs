@@ -532,6 +532,14 @@ namespace Tests
             Assert.DoesNotContain(rows, r => r.Contains("86002"));
         }
         [Fact]
+        public async Task ADepositCapturedAfterTheMonthButAppliedInItIsNotCarriedForward()
+        {
+            await Reservation(86101, new DateTime(2031, 1, 20), new DateTime(2031, 1, 22));
+            await Deposit(86101, 86101, new DateTime(2031, 2, 3), new DateTime(2031, 1, 20), -150m);
+            var rows = await Rows(mFactory, "OnHandAtMonthEndReport?pStartDate=2031-01-01");
+            Assert.Equal("0.00", Row(rows, "Deposits Carried Forward")[2]);
+        }
+        [Fact]
         public async Task TheSummarisedPastelExportOfAMonthEndIsAZipOfItsGLTotals()
         {
             await Insert("SdlMonthEnds", new { MonthEndID = 870, MonthEndDate = new DateTime(2030, 11, 30, 23, 59, 59) });

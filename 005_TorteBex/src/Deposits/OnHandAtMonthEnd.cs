@@ -136,6 +136,7 @@ namespace TorteBex.Deposits
             mExcelView.addSheet("Deposits Applied");
             mRow = 1;
             await getAllDepositsApplied(includeRefunds);
+            await getAllDepositsAppliedEndDate(includeRefunds);
             mExcelView.addSheet("Deposits CF");
             mRow = 1;
             await getDepositsCF(includeRefunds);
