@@ -249,9 +249,9 @@ namespace TorteBex.Deposits
 
             var paramList = new List<DBParam>();
 
-            // For the outstanding and all modes, only arrivals from today onward are selected. The
-            // due-date window is checked in the loop instead.
-            if (pOutstanding || pAll)
+            // For the outstanding and all modes, and when no mode is set, only arrivals from today
+            // onward are selected. The due-date window is checked in the loop instead.
+            if (pOutstanding || pAll || !pArrivingIn)
             {
                 var param = new DBParam();
                 param.Name = "@DateArrival";
