@@ -47,6 +47,12 @@ namespace TorteBex.FrontDesk
             description.Add("This report generates a list of all newly created and cancelled reservations where the reservation created or cancelled date falls between the user specified time period. Start & End dates are inclusive");
 
             mExcelView = new ClosedXML("Bookings And Cancellations");
+            mRow = 0;
+            mTotGuestBal = 0;
+            mTotCompanyBal = 0;
+            mTotAccVal = 0;
+            mTotConfVal = 0;
+            mTotExtrasVal = 0;
 
             printBookingsHeaderInfo();
 
