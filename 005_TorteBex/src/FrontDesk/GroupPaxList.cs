@@ -164,6 +164,7 @@ namespace TorteBex.FrontDesk
                         rowPax.Cells.Add(mBuilder.NewCell("", -1, ReportModel.EntityTypeEnum.UNDEFINED, true, false, "", "", 0, 0, ReportBuilder.XLDrawingHorizontalAlignment.right));
                         rows.Add(rowPax);
                         IsFirstRow = false;
+                        NewDay = false;
                     }
                     else if (NewDay)
                     {
