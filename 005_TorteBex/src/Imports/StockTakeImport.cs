@@ -171,7 +171,11 @@ namespace TorteBex.Imports
                                         {
                                             xClosestQty += xSmallProductQty * xSmallProduct.SalesQuantity;
                                         }
+                                        else
+                                            pErrorMessage += "\n" + xSmallProduct.Name + " (Invalid sales quantity)";
                                     }
+                                    else
+                                        pErrorMessage += "\n" + xSmallProductName + " (Could not find small product)";
                                 }
                                 catch (Exception ex)
                                 {
@@ -217,6 +221,8 @@ namespace TorteBex.Imports
                         {
                             BelraBex.SdlActivityLog.AddActivity("User completed stock take #" + pStockTakeScheduleID, ActivityCategory.INVENTORY, -1, pActiveUserID).Wait();
                         }
+                        else
+                            return false;
                     }
                     else
                         return false;
