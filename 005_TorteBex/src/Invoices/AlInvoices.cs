@@ -548,8 +548,8 @@ namespace TorteBex.Invoices
             {
                 new DBParam
                 {
-                    // The start date is cut to midnight. The end date is passed unchanged,
-                    // including any time part.
+                    // The start date is cut to midnight. The end date is moved to the last
+                    // second of its day.
                     Name = "@StartDate",
                     DBType = DbType.DateTime,
                     Value = pStartDate.Date
@@ -558,7 +558,7 @@ namespace TorteBex.Invoices
                 {
                     Name = "@EndDate",
                     DBType = DbType.DateTime,
-                    Value = pEndDate,
+                    Value = pEndDate.Date.AddDays(1).AddSeconds(-1),
                 }
             };
 
@@ -592,7 +592,7 @@ namespace TorteBex.Invoices
                     {
                         Name = "@EndDate",
                         DBType = DbType.DateTime,
-                        Value = pEndDate,
+                        Value = pEndDate.Date.AddDays(1).AddSeconds(-1),
                     }
                 };
 
