@@ -240,7 +240,7 @@ namespace TorteBex.Month_End
                   "     SUM(t.Amount), " +
                   "     (SELECT TOP 1 SUM(tcr.Amount * -1) FROM SdTransactions tcr WITH (NOLOCK) " +
                   "         WHERE tcr.ProductID IS NOT NULL AND ExcludeMonthEnds = " + DatabaseHandler.SQLBoolean(false) + " " +
-                  "             AND tcr.Reversed_MonthEndID >= " + pMonthEndID + " AND tcr.Reversed_MonthEndID <= " + pMonthEndID + " AND " +
+                  "             AND tcr.Reversed_MonthEndID >= " + pMonthEndID + " AND tcr.MonthEndID <= " + pMonthEndID + " AND " +
                   "             ( " +
                   "                 (t.AccountID IS NULL AND t.ReservationID IS NULL AND tcr.ReservationID IS NULL AND tcr.AccountID IS NULL) OR " +
                   "                 (t.AccountID IS NULL AND t.ReservationID IS NOT NULL AND tcr.ReservationID=t.ReservationID AND tcr.AccountID IS NULL) OR " +
