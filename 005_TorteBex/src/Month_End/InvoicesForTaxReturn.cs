@@ -41,9 +41,9 @@ namespace TorteBex.Month_End
         private async Task getDetailedSumInvoices(DateTime pStartDate, DateTime pEndDate, bool pEffective, bool pCreated)
         {
             string dateStr = "";
-            // Effective takes precedence when both flags are set. If neither is set the date
-            // filter stays empty and the WHERE clause would begin with AND.
-            if (pEffective)
+            // Effective takes precedence when both flags are set. If neither is set the effective
+            // date is used.
+            if (pEffective || !pCreated)
                 dateStr = " SdInvoices.IssueDate >=@StartDate AND SdInvoices.IssueDate <=@EndDate ";
             else if (pCreated)
                 dateStr = " SdInvoices.DateCreated >=@StartDate AND SdInvoices.DateCreated  <=@EndDate ";
