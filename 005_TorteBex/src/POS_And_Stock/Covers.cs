@@ -48,9 +48,8 @@ namespace TorteBex.POS_And_Stock
         }
 
         /// <summary>
-        /// Daily subtotals assume the rows arrive grouped by date, but the query orders by revenue
-        /// centre, terminal and user, so a date change triggers a subtotal row whenever adjacent
-        /// rows differ in date.
+        /// Daily subtotals assume the rows arrive grouped by date; the query orders by day first and
+        /// then by revenue centre, terminal and user, so a subtotal row is written when the day changes.
         /// </summary>
         private async Task printCovers()
         {
@@ -92,7 +91,7 @@ namespace TorteBex.POS_And_Stock
                                "(((T.POSTerminalIDs IS NOT NULL) AND (T.POSTerminalIDs IN (SELECT TerminalNo FROM SdPOSTerminals WITH (NOLOCK)))) OR " +
                                "((T.POSTerminalIDs IS NULL) AND (T.TerminalID IS NOT NULL) AND (T.TerminalID IN(SELECT TerminalNo FROM SdPOSTerminals WITH (NOLOCK)))) OR " +
                                "((T.POSTerminalIDs IS NULL) AND (T.TerminalID IS NULL) AND (P.Open_POSTerminalID IN(SELECT TerminalNo FROM SdPOSTerminals WITH (NOLOCK))))) " +
-                               "GROUP BY P.PosTabID, P.Name, P.Open_POSTerminalID, P.UserID, P.DateCreated, P.Covers ORDER BY RevenueCentre, Terminal, UserName";
+                               "GROUP BY P.PosTabID, P.Name, P.Open_POSTerminalID, P.UserID, P.DateCreated, P.Covers ORDER BY CAST(P.DateCreated AS DATE), RevenueCentre, Terminal, UserName";
 
                 List<DBParam> @params = new List<DBParam>();
 
@@ -145,8 +144,8 @@ namespace TorteBex.POS_And_Stock
                     mExcelView.setCellValue(mRow, mCol, DBUtils.SQLObjectGetDecimal(row[4]).ToString());
                     inclSubTotal += DBUtils.SQLObjectGetDecimal(row[4]);
                     inclTotal += DBUtils.SQLObjectGetDecimal(row[4]);
-                    // The average per head is summed per tab, not divided over the day. Tabs of
-                    // 100 for 2 covers and 60 for 3 covers add 50 + 20 = 70, not 160 / 5 = 32.
+                    // The per-tab averages are summed here, but the printed subtotals divide the
+                    // day's sales by its covers: 100 for 2 covers and 60 for 3 give 160 / 5 = 32.
                     if (DBUtils.SQLObjectGetDecimal(row[4]) > 0 && DBUtils.SQLObjectGetId(row[3]) > 0)
                     {
                         // Tabs with zero covers or no sales are skipped, which also avoids a
@@ -198,7 +197,7 @@ namespace TorteBex.POS_And_Stock
                             mExcelView.setCellValue(mRow, x++, exclSubTotal.ToString());
                             mExcelView.setCellValue(mRow, x++, expenseSubTotal.ToString());
                             mExcelView.setCellValue(mRow, x++, paymentSubTotal.ToString());
-                            mExcelView.setCellValue(mRow, x++, avePerHeadSubTotal.ToString());
+                            mExcelView.setCellValue(mRow, x++, (coversSubTotal > 0 ? inclSubTotal / coversSubTotal : 0).ToString());
                             mExcelView.setRowFontBold(mRow);
                             mRow++;
 
@@ -224,7 +223,7 @@ namespace TorteBex.POS_And_Stock
                         mExcelView.setCellValue(mRow, x++, exclSubTotal.ToString());
                         mExcelView.setCellValue(mRow, x++, expenseSubTotal.ToString());
                         mExcelView.setCellValue(mRow, x++, paymentSubTotal.ToString());
-                        mExcelView.setCellValue(mRow, x++, avePerHeadSubTotal.ToString());
+                        mExcelView.setCellValue(mRow, x++, (coversSubTotal > 0 ? inclSubTotal / coversSubTotal : 0).ToString());
                         mExcelView.setRowFontBold(mRow);
                         mRow++;
 
@@ -250,7 +249,7 @@ namespace TorteBex.POS_And_Stock
                             mExcelView.setCellValue(mRow, x++, exclTotal.ToString());
                             mExcelView.setCellValue(mRow, x++, expenseTotal.ToString());
                             mExcelView.setCellValue(mRow, x++, paymentTotal.ToString());
-                            mExcelView.setCellValue(mRow, x++, avePerHeadTotal.ToString());
+                            mExcelView.setCellValue(mRow, x++, (coversTotal > 0 ? inclTotal / coversTotal : 0).ToString());
                             mExcelView.setRowFontBold(mRow);
                         }
                     }
