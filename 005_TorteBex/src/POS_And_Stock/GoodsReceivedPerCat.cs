@@ -70,7 +70,7 @@ namespace TorteBex.POS_And_Stock
 					INNER JOIN GarletorGoodsReceivedHeader GH WITH (NOLOCK) ON GD.OrderNumber = GH.OrderNumber
 					INNER JOIN GarletorProducts P WITH (NOLOCK) ON GD.ProductID = P.ProductID
 					INNER JOIN GarletorProductTypes PT WITH (NOLOCK) ON P.ProductTypeID = PT.ProductTypeID
-					LEFT JOIN SdAccounts A WITH (NOLOCK) ON GH.SupplierID = A.AccountID
+					LEFT JOIN " + tableName + @" A WITH (NOLOCK) ON GH.SupplierID = A.AccountID
 					LEFT JOIN GarletorStorageAreas S WITH (NOLOCK) ON GH.StorageAreaID = S.AreaID
 					" + (pSplitBySubCategory ? "LEFT JOIN GarletorSubCategories SC WITH (NOLOCK) ON P.SubCategoryID = SC.SubCategoryID" : "") + @"
 			";
