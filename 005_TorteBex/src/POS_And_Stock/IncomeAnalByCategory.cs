@@ -5,6 +5,7 @@ using BelraBex;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Threading.Tasks;
 
 namespace TorteBex.POS_And_Stock
@@ -454,14 +455,14 @@ namespace TorteBex.POS_And_Stock
             excelView.setCellValue(row, 1, "Net Profit (Excl.):");
             // Net profit is built from the same gross-profit terms with the discount total
             // appended as a literal number.
-            excelView.setCellSumFormula1(row, 2, mProfileTotalFormula + "+" + mTotalDiscExcl.ToString("0.00"));
+            excelView.setCellSumFormula1(row, 2, mProfileTotalFormula + "+" + mTotalDiscExcl.ToString("0.00", CultureInfo.InvariantCulture));
             row++;
             excelView.setRowFontBold(row);
             excelView.setCellFormat(row, 2, excelView.getCurrencyFormat());
             excelView.setCellAlignment(row, 1, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Left);
             excelView.setCellAlignment(row, 2, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Right);
             excelView.setCellValue(row, 1, "Net Profit (Incl.):");
-            excelView.setCellSumFormula1(row, 2, mProfileTotalFormulaIncl + "+" + mTotalDiscIncl.ToString("0.00"));
+            excelView.setCellSumFormula1(row, 2, mProfileTotalFormulaIncl + "+" + mTotalDiscIncl.ToString("0.00", CultureInfo.InvariantCulture));
 
             return Converter.ConvertFromExcel(excelView, mReportName, mContents2, mContents1, pStartDate, pEndDate, true);
         }

@@ -5,6 +5,7 @@ namespace TorteBex.POS_And_Stock
     using System;
     using System.Collections.Generic;
     using System.Data;
+    using System.Globalization;
     using System.Threading.Tasks;
     using Infrastructure.Common.Models;
     using static BelraBex.SdhProduct;
@@ -588,7 +589,7 @@ namespace TorteBex.POS_And_Stock
             // The totals row is nine rows above here. Discounts are embedded as a fixed
             // two-decimal number rather than a cell reference, so editing the discount cell does
             // not update net profit. Voided totals are not subtracted.
-            excelView.setCellSumFormula1(row, 3, "=(" + excelView.getCellName(row - 9, 12) + "-" + excelView.getCellName(row - 9, 8) + ")-" + totalDiscountsExcl.ToString("0.00"));
+            excelView.setCellSumFormula1(row, 3, "=(" + excelView.getCellName(row - 9, 12) + "-" + excelView.getCellName(row - 9, 8) + ")-" + totalDiscountsExcl.ToString("0.00", CultureInfo.InvariantCulture));
 
             row++;
             excelView.setRowFontBold(row);
@@ -598,7 +599,7 @@ namespace TorteBex.POS_And_Stock
             excelView.setCellValue(row, 2, "Net Profit(Incl.):");
             // The totals row is ten rows above here. The incl. discount total is subtracted as a
             // fixed number.
-            excelView.setCellSumFormula1(row, 3, "=(" + excelView.getCellName(row - 10, 13) + "-" + excelView.getCellName(row - 10, 9) + ")-" + totalDiscounts.ToString("0.00"));
+            excelView.setCellSumFormula1(row, 3, "=(" + excelView.getCellName(row - 10, 13) + "-" + excelView.getCellName(row - 10, 9) + ")-" + totalDiscounts.ToString("0.00", CultureInfo.InvariantCulture));
             #endregion
             return ConvertFromExcel(excelView, mReportName, mftr, mhdr, pStartDate, pEndDate, true);
         }
