@@ -620,6 +620,15 @@ namespace Tests
             Assert.Equal(new[] { "R 25.00", "R 25.00", "R 15.00", "R 15.00", "R 75.00", "R 75.00", "R 50.00", "R 50.00", "66.67%" }, product.Skip(7));
         }
 
+        [Fact]
+        public async Task POSIncomeAnalysisListsAProductWhoseSalesWereAllReturned()
+        {
+            await Sales(9930);
+            await Insert("SdTransactions", new { TransactionID = 99303, ProductID = 9930, StorageAreaID = 9930, PosTabID = 9930, CategoryID = 9930, Amount = -75m, Tax1 = 0m, Quantity = -5, CostPrice = 5m, ProductTypeType = 1, DateEffective = new DateTime(2031, 11, 4), DateCreated = new DateTime(2031, 11, 4), VenueID = 1 });
+            var product = Row(await Rows("POSIncomeAnalysisReport?pStartDate=2031-11-01&pEndDate=2031-11-30&pCategoryID=9930&pSubCategoryID=-1&pGroupBy=0"), "Soda 9930");
+            Assert.Equal("0 x Units", product[3]);
+        }
+
         [Theory]
         [InlineData(9909, "StockOnHandReport?pStorageAreaID=9909&pCategoryID=9909&pSubCategoryID=-1&pShowBulkProducts=false", 9, "R 80.00")]
         [InlineData(9910, "StockMarginsReport?pStorageAreaID=9910&pCategoryID=9910&pIsAllProducts=true", 11, "R 10.00")]

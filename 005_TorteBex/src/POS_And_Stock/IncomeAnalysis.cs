@@ -404,9 +404,8 @@ namespace TorteBex.POS_And_Stock
 
                     excelView.setCellValue(row, 5, currentQty > 0 ? currentQty + (prodMeasure != null ? " x " + GetProductMeasurementString(prodMeasure) : "") : "");
 
-                    // If the quantity subtotal is zero, this divides by zero and throws
-                    // DivideByZeroException, because decimal division does not return infinity.
-                    avgCostPrice = subTotalCost / subTotalQty;
+                    // If the quantity subtotal is zero, the average cost is taken as 0.
+                    avgCostPrice = subTotalQty != 0 ? subTotalCost / subTotalQty : 0;
                     avgSellIncl = avgCostPrice;
 
                     doStockProductFractionUnits(product, ref avgCost, ref currentQty, ref prodMeasure);
