@@ -273,7 +273,7 @@ namespace TorteBex.POS_And_Stock {
 
 						SalesExclTotal += salesExcl;
 						SalesInclTotal += totSalesIncl;
-						grandTotal += total;
+						grandTotal += totCostAmountExcl;
 						grossPerc += grossPercRow;
 
 						mRow++;
