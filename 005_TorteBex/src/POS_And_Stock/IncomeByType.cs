@@ -71,8 +71,8 @@ namespace TorteBex.POS_And_Stock
         {
             // Headers on their own row, anchored to row 1.
             excelView.setRowFontBold(mRow);
-            // Sets the text format before writing the value, so the covers count is held as text
-            // in the sheet.
+            // Sets the number format before writing the value, so the covers count is held as a
+            // number in the sheet.
             excelView.addRowToColumnHeadersRange(mRow);
 
             excelView.setCellValue(mRow, mCol, "Table Name");
@@ -93,7 +93,7 @@ namespace TorteBex.POS_And_Stock
             excelView.setColWidth(mCol, 15);
             mCol++;
 
-            excelView.setColFormat(mCol, "@");
+            excelView.setColFormat(mCol, "0");
             excelView.setCellValue(mRow, mCol, "No. of Covers");
             excelView.setColAlignment(mCol, XLDrawingHorizontalAlignment.Center);
             excelView.setColWidth(mCol, 15);
