@@ -53,8 +53,8 @@ namespace TorteBex.POS_And_Stock
 
         public async Task<ReportModel> IssuedStockReport(DateTime pStartDate, DateTime pEndDate, int pEmployee)
         {
-            // Moves the end to 23:59:59 of the following day.
-            pEndDate = pEndDate.AddDays(1).AddSeconds(-1);
+            // Moves the end to 23:59:59 of the same day.
+            pEndDate = pEndDate.Date.AddDays(1).AddSeconds(-1);
 
             // mDescriptions is an instance field, so each call on the same instance appends these
             // lines again.
