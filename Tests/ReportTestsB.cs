@@ -97,6 +97,22 @@ namespace Tests
             Assert.Equal("R 50.00", Row(rows, "Gin " + pID)[7]);
         }
 
+        [Theory]
+        [InlineData(9655, "IssuedStockReport", "pEmployee=-1")]
+        [InlineData(9656, "IssuedStockByReasonsReport", "pReason=Spoilt{0}")]
+        [InlineData(9657, "IssuedStockPerUserReport", "")]
+        [InlineData(9658, "IssuedStockStorageAreaReport", "pStorageAreaID={0}")]
+        public async Task IssuedStockWithoutACostPricesTheSmallerUnitPartAtTheProductsCost(int pID, string pRoute, string pQuery)
+        {
+            await Insert("SdlProducts", new { ProductID = pID * 10, Name = "Tot", IsActive = true, SalesQuantity = 25m });
+            await Insert("SdlProducts", new { ProductID = pID, Name = "Gin", IsActive = true, CostPrice = 30m, SalesQuantity = 750m, SmallUnitProductID = pID * 10 });
+            await Insert("SdlStorageAreas", new { AreaID = pID, Name = "Store " + pID, IsActive = true });
+            await Insert("SdUsers", new { UserID = pID, Username = "user" + pID, FirstName = "Re", LastName = "Ceiver" + pID, IsActive = true });
+            await Insert("SdlIssuedStock", new { ProductID = pID, ProductName = "Gin " + pID, Quantity = 1.5m, StorageAreaID = pID, DateIssued = new DateTime(2031, 8, 5, 10, 20, 30), CostPrice = 0m, Reason = "Spoilt" + pID, ReceivingUserID = pID, UserIDIssued = 7, Measurement = "Units" });
+            var rows = await Rows(pRoute + "?pStartDate=2031-08-01&pEndDate=2031-08-31&" + string.Format(pQuery, pID));
+            Assert.Equal("R 45.00", Row(rows, "Gin " + pID)[7]);
+        }
+
         [Fact]
         public async Task SelectedIssuedStockIsTheIssueOfThatSecondByItsUser()
         {

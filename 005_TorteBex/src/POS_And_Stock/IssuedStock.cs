@@ -234,11 +234,12 @@ namespace TorteBex.POS_And_Stock
                     else if(product.MeasurementTypeID == 2)
                         conversionRate = smallerProduct.SalesQuantity / 1000000;
 
-                    // The fraction part is costed only when a stored cost exists.
-                    productCost += productCostPrice > 0 && smallerProduct != null ? productCostPrice * (conversionRate * fractionQuantity) : 0;
+                    // The fraction part takes the stored cost too, or the product's cost when
+                    // there is none.
+                    productCost += smallerProduct != null ? (productCostPrice > 0 ? productCostPrice : product.CostPrice) * (conversionRate * fractionQuantity) : 0;
                 }
                 else
-                    productCost += (productCostPrice > 0 && smallerProduct != null ? productCostPrice * (smallerProduct.SalesQuantity * fractionQuantity / product.SalesQuantity) : 0);
+                    productCost += (smallerProduct != null ? (productCostPrice > 0 ? productCostPrice : product.CostPrice) * (smallerProduct.SalesQuantity * fractionQuantity / (product.SalesQuantity > 0 ? product.SalesQuantity : 1)) : 0);
 
                 grandCost += productCost;
                 subCost += productCost;

@@ -147,9 +147,9 @@ namespace TorteBex.POS_And_Stock
                 {
                     mrecipe = SdhProduct.GetProduct(vRecipeID);
                 }
-                // Checking for an empty vReason stops a subtotal before the first row. A reason
-                // that is itself empty never gets a subtotal of its own when it comes first.
-                if (vReason2 != vReason && !String.IsNullOrEmpty(vReason))
+                // Checking the row stops a subtotal before the first row, which is written at row
+                // 2.
+                if (vReason2 != vReason && row > 2)
                 {
                     excelView.setRowFontBold(row);
                     excelView.setCellAlignment(row, 8, global::ClosedXML.Excel.XLDrawingHorizontalAlignment.Right);
@@ -206,10 +206,10 @@ namespace TorteBex.POS_And_Stock
                     // Bulk case: the smaller-unit part is turned back into main units first. For
                     // example, SalesQuantity 500 with type 1 is 0.5 per unit, and 3 units give
                     // 1.5.
-                    vTotalPrice += vConvert > 0 && largestUnit != null ? vConvert * (vMainUnitQuantity * vConvertQuantity) : 0;
+                    vTotalPrice += largestUnit != null ? (vConvert > 0 ? vConvert : mproduct.CostPrice) * (vMainUnitQuantity * vConvertQuantity) : 0;
                 }
                 else
-                    vTotalPrice += vConvert > 0 && largestUnit != null ? vConvert * ((decimal)largestUnit.SalesQuantity * vConvertQuantity / (decimal)mproduct.SalesQuantity) : 0;
+                    vTotalPrice += largestUnit != null ? (vConvert > 0 ? vConvert : mproduct.CostPrice) * ((decimal)largestUnit.SalesQuantity * vConvertQuantity / (mproduct.SalesQuantity > 0 ? (decimal)mproduct.SalesQuantity : 1)) : 0;
 
                 vTotal += vTotalPrice;
                 vGrandTotal += vTotalPrice;

@@ -191,10 +191,10 @@ namespace TorteBex.POS_And_Stock
                     // For bulk goods the fraction is priced by the smaller size's sales quantity
                     // scaled to kg or l, e.g. a 500 g smaller size with 2 fractions costs
                     // costPrice x 0.5 x 2.
-                    costNum += costPrice > 0 && smallerSizeProduct != null ? costPrice * (bulkMeasurementToUnitsFormat * fractionQuantity) : 0;
+                    costNum += smallerSizeProduct != null ? (costPrice > 0 ? costPrice : product.CostPrice) * (bulkMeasurementToUnitsFormat * fractionQuantity) : 0;
                 }
                 else
-                    costNum += costPrice > 0 && smallerSizeProduct != null ? costPrice * (smallerSizeProduct.SalesQuantity * fractionQuantity / product.SalesQuantity) : 0;
+                    costNum += smallerSizeProduct != null ? (costPrice > 0 ? costPrice : product.CostPrice) * (smallerSizeProduct.SalesQuantity * fractionQuantity / (product.SalesQuantity > 0 ? product.SalesQuantity : 1)) : 0;
 
                 subTotal += costNum;
 
