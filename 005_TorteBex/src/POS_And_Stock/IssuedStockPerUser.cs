@@ -99,7 +99,7 @@ namespace TorteBex.POS_And_Stock
             row++;
 
             string querySQL = "SELECT stock.ReceivingUserID,stock.ProductID,stock.Quantity,stock.StorageAreaID,stock.DateIssued,stock.ProductName,stock.Measurement,stock.CostPrice,stock.Reason,stock.RecipeID FROM GarletorIssuedStock as stock WITH (NOLOCK) WHERE stock.DateIssued>=@StartDate AND stock.DateIssued<=@EndDate" +
-            " ORDER BY (SELECT FirstName FROM SdUsers WITH (NOLOCK) WHERE UserID = stock.ReceivingUserID)";
+            " ORDER BY (SELECT FirstName FROM SdUsers WITH (NOLOCK) WHERE UserID = stock.ReceivingUserID), stock.ReceivingUserID";
 
             List<Infrastructure.Common.Structs.DBParam> parameters = new List<Infrastructure.Common.Structs.DBParam>();
             parameters.Add(new Infrastructure.Common.Structs.DBParam() { Name = "@StartDate", DBType = System.Data.DbType.DateTime, Value = pStartDate.Date });
@@ -186,8 +186,8 @@ namespace TorteBex.POS_And_Stock
                 // price for the whole part.
                 decimal itemTotal = costPriceOverride > 0 ? (costPriceOverride * quantity) : (product.CostPrice * quantity);
 
-                // The smaller-unit remainder adds cost only when an override price exists; with no
-                // override, only the whole part is charged.
+                // The smaller-unit remainder is priced like the whole part: at the override price,
+                // or at the product's cost price when there is none.
                 if (product.IsBulkProduct && boxProduct != null)
                 {
                     decimal smallSalesQuantity = 0;
@@ -203,14 +203,14 @@ namespace TorteBex.POS_And_Stock
                         smallSalesQuantity = boxProduct.SalesQuantity / 1000000;
                     }
 
-                    itemTotal += costPriceOverride > 0 && boxProduct != null ? (costPriceOverride * (smallSalesQuantity * boxQuantity)) : 0;
+                    itemTotal += boxProduct != null ? ((costPriceOverride > 0 ? costPriceOverride : product.CostPrice) * (smallSalesQuantity * boxQuantity)) : 0;
                 }
                 else
                 {
                     // For non-bulk items the remainder is priced as a share of one whole unit: 6
                     // smaller units of size 1 against a whole unit of 24 cost a quarter of the
                     // price.
-                    itemTotal += costPriceOverride > 0 && boxProduct != null ? (costPriceOverride * (boxProduct.SalesQuantity * boxQuantity / product.SalesQuantity)) : 0;
+                    itemTotal += boxProduct != null ? ((costPriceOverride > 0 ? costPriceOverride : product.CostPrice) * (boxProduct.SalesQuantity * boxQuantity / (product.SalesQuantity > 0 ? product.SalesQuantity : 1))) : 0;
                 }
 
                 usersTotal += itemTotal;
