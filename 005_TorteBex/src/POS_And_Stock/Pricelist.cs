@@ -379,7 +379,9 @@ namespace TorteBex.POS_And_Stock
                             // Smaller units are counted in the small product's sales quantity. For
                             // example, 2 units × 750 / 25 gives 60 smaller units. If the product
                             // has no small unit, the unit count is reused.
-                            if (product.SalesQuantity > 0)
+                            if (SmallProd.SalesQuantity <= 0)
+                            { SmallUnits = UnitsAvailableFractional; }
+                            else if (product.SalesQuantity > 0)
                             { SmallUnits = UnitsAvailableFractional * product.SalesQuantity / SmallProd.SalesQuantity; }
                             else
                             { SmallUnits = UnitsAvailableFractional / SmallProd.SalesQuantity; }
