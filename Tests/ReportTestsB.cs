@@ -660,6 +660,19 @@ namespace Tests
         }
 
         [Fact]
+        public async Task StockOnHandCountsASmallerUnitsStockOnceInTheTotalCost()
+        {
+            await Sales(9931);
+            await Insert("SdlProducts", new { ProductID = 99310, Name = "Glass 9931", StockItem = true, IsActive = true, IsBulkProduct = false, ProductTypeID = 9931, SalesQuantity = 1m });
+            await Run("UPDATE SdlProducts SET SalesQuantity = 12, SmallUnitProductID = 99310 WHERE ProductID = @ID", 9931);
+            await Insert("SdlGoodsOnHand", new { GoodsOnHandID = 9931, ProductID = 9931, StorageAreaID = 9931, BalanceAvail = 8m, UnitCost = 10m, DateTimeReceived = new DateTime(2031, 10, 10) });
+            await Insert("SdlGoodsOnHand", new { GoodsOnHandID = 99310, ProductID = 99310, StorageAreaID = 9931, BalanceAvail = 4m, UnitCost = 2m, DateTimeReceived = new DateTime(2031, 10, 10) });
+            var rows = await Rows("StockOnHandReport?pStorageAreaID=9931&pCategoryID=9931&pSubCategoryID=-1&pShowBulkProducts=false");
+            var total = rows.Last(r => r.Contains("Total Cost Value :"));
+            Assert.Equal("88", total[total.IndexOf("Total Cost Value :") + 1]);
+        }
+
+        [Fact]
         public async Task SummarisedByProductTypeTotalsEachCategorysSales()
         {
             await Sales(9911);

@@ -262,7 +262,9 @@ namespace TorteBex.POS_And_Stock
                     {
                         product.smallProd = SdhProduct.GetProduct(product.product.SmallUnitsProductID);
 
-                        if (product.product.SalesQuantity > decimal.Zero)
+                        if (product.smallProd.SalesQuantity <= decimal.Zero)
+                            smallProdbalanceCost = decimal.Zero;
+                        else if (product.product.SalesQuantity > decimal.Zero)
                             smallProdbalanceCost = balanceInMasterUnits * product.product.SalesQuantity / product.smallProd.SalesQuantity;
                         else
                             smallProdbalanceCost = balanceInMasterUnits / product.smallProd.SalesQuantity;
@@ -416,7 +418,7 @@ namespace TorteBex.POS_And_Stock
                     if (product.smallProd != null)
                     {
                         // sellingValue is the average cost of the smaller product's stock in this
-                        // area, and it is added to totalCost below despite its name.
+                        // area, despite its name.
                         sellingValue = await getValue(product.smallProd, totalUnitBalance, DBUtils.SQLObjectGetId(drGOH[1]));
 
                         decimal pt = product.smallProd.SalesQuantity > decimal.Zero ? product.smallProd.SalesQuantity : decimal.Zero;
@@ -485,7 +487,7 @@ namespace TorteBex.POS_And_Stock
                         gPu.mGpPercentage = decimal.Zero;
                     }
                                    
-                    totalProfit += gPu.mGpAmount ;
+                    totalProfit += gPu.mGpAmount * smallProdbalanceCost;
                     excelView.setCellValue(row, col++, gPu.mGpAmount);
                     GarletorCache.CalculationType gP  =new GarletorCache.CalculationType();
                     // Per-full-unit gross profit compares the default selling price with the last
@@ -504,15 +506,13 @@ namespace TorteBex.POS_And_Stock
                     excelView.setCellValue(row, col++, gPu.mGpPercentage.ToString("0.00") + "%");
                     excelView.setCellValue(row, col++, gP.mGpPercentage.ToString("0.00") + "%");
 
-                    // totalProfit receives both the per-smaller-unit and the per-full-unit gross
-                    // profit for each row, so it is a sum of unit margins rather than margin times
-                    // quantity.
-                    totalCost += goods.TotalCostPrice + sellingValue;
-                    // For products without a smaller unit, smallProdbalanceCost equals the
-                    // full-unit count while smallProductSellprice stays zero, so only the first
-                    // term counts.
-                    totalSelling += balanceInMasterUnits * defaultSellingPrice + smallProdbalanceCost * smallProductSellprice;
-                    totalProfit += gP.mGpAmount;
+                    // totalProfit receives the unit margin times the quantity, in smaller units
+                    // when there is a smaller-unit product and in full units otherwise.
+                    totalCost += goods.TotalCostPrice;
+                    // The stock is valued once: in smaller units when there is a smaller-unit
+                    // product, otherwise in full units.
+                    totalSelling += product.smallProd != null ? smallProdbalanceCost * smallProductSellprice : balanceInMasterUnits * defaultSellingPrice;
+                    if (product.smallProd == null) totalProfit += gP.mGpAmount * balanceInMasterUnits;
                     row++;
                 }
             }
@@ -590,10 +590,9 @@ namespace TorteBex.POS_And_Stock
                     break;
                 case (int)MeasurementTypes.Weight:
                 case (int)MeasurementTypes.Volume:
-                    // A non-bulk product with a SalesQuantity of zero throws DivideByZeroException
-                    // here.
+                    // A non-bulk product with a SalesQuantity of zero is divided by 1.
                     unitsPerStock = !SdhProduct.GetProduct(pProduct.ProductID).IsBulkProduct
-                        ? await SdhProduct.GetCurrentBalanceInStorageArea(pProduct.ProductID, pStorageAreaID) / SdhProduct.GetProduct(pProduct.ProductID).SalesQuantity
+                        ? await SdhProduct.GetCurrentBalanceInStorageArea(pProduct.ProductID, pStorageAreaID) / (pProduct.SalesQuantity > 0 ? pProduct.SalesQuantity : 1)
                         : await SdhProduct.GetCurrentBalanceInStorageArea(pProduct.ProductID, pStorageAreaID) / (SdhProduct.GetProduct(pProduct.ProductID).MeasurementTypeID == 1 ? 1000 : 1000000);
                     break;
             }
