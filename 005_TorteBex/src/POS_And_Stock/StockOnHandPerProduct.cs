@@ -217,7 +217,9 @@ namespace TorteBex.POS_And_Stock
                         smallProd = BrameviaProduct.GetProduct(product.SmallUnitsProductID);
                         // This gives the count in smaller units. For example, 10 units of 750 with
                         // a smaller unit of 250 gives 30.
-                        if (product.SalesQuantity > 0)
+                        if (smallProd.SalesQuantity <= 0)
+                            cQtySmall = 0;
+                        else if (product.SalesQuantity > 0)
                             cQtySmall = (cQty * product.SalesQuantity / smallProd.SalesQuantity);
                         else
                             cQtySmall = (cQty / smallProd.SalesQuantity);
@@ -346,7 +348,7 @@ namespace TorteBex.POS_And_Stock
                             // sales unit. For example, 7500 ml of a 750 ml product gives 10.
                             costPrice = remainQty / (product.MeasurementTypeID == (int)MeasurementTypes.Litres ? 1000M : 1000000M);
                         }
-                        else
+                        else if (product.SalesQuantity > 0)
                         {
                             costPrice = remainQty / product.SalesQuantity;
                         }
