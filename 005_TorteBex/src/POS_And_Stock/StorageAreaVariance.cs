@@ -221,8 +221,8 @@ namespace TorteBex.POS_And_Stock {
                         foreach ( int item in recipeProductIDs ) {
                             // This local col shadows the field and restarts at 2 for each
                             // ingredient, so ingredient rows leave the storage-area column empty.
-                            // They also have no fraction columns, so their cells shift left
-                            // compared with the header.
+                            // They have no fraction values, so the fraction columns are left
+                            // empty.
                             int col = 2;
                             BrameviaProductModel recipeProduct = BrameviaProduct.GetProduct(item);
                             // Ingredient stock is read from the parent product's first storage
@@ -243,8 +243,10 @@ namespace TorteBex.POS_And_Stock {
                             mExcel.setCellValue(row, col++, recipeProduct.Name);
                             mExcel.setCellValue(row, col++, recipeProduct.Description);
                             mExcel.setCellValue(row, col++, quantityOnHand + @" x " + BrameviaProduct.GetProductMeasurementString(recipeProduct));
+                            col++;
                             mExcel.setCellValue(row, col++, recipeProduct.ReOrderLevel);
                             mExcel.setCellValue(row, col++, (quantityOnHand < (decimal)recipeProduct.ReOrderLevel ? ((decimal)recipeProduct.ReOrderLevel - quantityOnHand) + " x " + BrameviaProduct.GetProductMeasurementString(recipeProduct) : 0.ToString()));
+                            col++;
                             mExcel.setCellValue(row, col++, recipeProduct.ProfitMargin + @"%");
 
                             DataSet dsRecipe = await HelperClass.GetDataSet1(@"SELECT TOP 1 Unit FROM SdMonthRates WITH (NOLOCK) WHERE ProductID=" + recipeProduct.ProductID + @" AND MonthVal=" + Methods.GetCurrentDate().Month + " AND YearVal=" + Methods.GetCurrentDate().Year + " AND RateNameID=" + GarletorCache.ActiveVenue.DefaultRateNameID + " AND IsActive=" + DatabaseHandler.SQLBoolean(true), "");
