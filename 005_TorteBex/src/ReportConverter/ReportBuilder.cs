@@ -155,6 +155,7 @@ namespace TorteBex.ReportConverter
                                 mergedCellsToSkip = cell.MergedRange().RangeAddress.ColumnSpan;
                                 columnsToSpan = mergedCellsToSkip;
                                 mergedColumnCell = cell;
+                                columnWidths = new List<int>();
                                 columnWidths.Add(cellWidth);
                                 continue;
                             }
