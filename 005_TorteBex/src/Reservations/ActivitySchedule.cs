@@ -99,6 +99,7 @@ namespace TorteBex.Reservations
                 // Rows come ordered by day and then by product type. The sheet breaks and the type
                 // headings below depend on that order.
                 query += " ORDER BY DateValue,(SELECT P.ProductTypeID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductID=R.ProductID)";
+                query += " OPTION (MAXRECURSION 0)";
 
                 DataTable values = HelperClass.GetDataSetTable(await HelperClass.GetDataSet2(query, param));
 
