@@ -104,16 +104,16 @@ namespace TorteBex.Reservations
                 mCol = 1; mExcelView.setCellValue(mRow, mCol++, (DBUtils.SQLObjectGetId(dr[0]) <= 0 ? "" : "" + DBUtils.SQLObjectGetId(dr[0]) + ""));
                 mExcelView.setCellValue(mRow, mCol++, Convert.ToInt32(dr[1]));
                 mExcelView.setCellValue(mRow, mCol++, DBUtils.SQLObjectGetString(dr[2]));
-                // Totals use the null-tolerant reader, while the cell itself uses
-                // Convert.ToDecimal, so the two are read separately.
+                // Totals and the tax cell use the null-tolerant reader, while the amount cell
+                // uses Convert.ToDecimal, so the two are read separately.
                 mTotalTax += DBUtils.SQLObjectGetDecimal(dr[3]);
-                mExcelView.setCellValue(mRow, mCol++, Convert.ToDecimal(dr[3]));
+                mExcelView.setCellValue(mRow, mCol++, DBUtils.SQLObjectGetDecimal(dr[3]));
                 mTotalAmount += DBUtils.SQLObjectGetDecimal(dr[4]);
                 mExcelView.setCellValue(mRow, mCol++, Convert.ToDecimal(dr[4]));
                 // The three dates are written as text strings, and each column format is applied
                 // to that text.
                 mExcelView.setCellValue(mRow, mCol++, Convert.ToDateTime(dr[5]).ToString());
-                mExcelView.setCellValue(mRow, mCol++, Convert.ToDateTime(dr[6]).ToString());
+                mExcelView.setCellValue(mRow, mCol++, dr.IsNull(6) ? "" : Convert.ToDateTime(dr[6]).ToString());
                 mExcelView.setCellValue(mRow, mCol++, Convert.ToDateTime(dr[7]).ToString());
                 ++mRow;
             }
