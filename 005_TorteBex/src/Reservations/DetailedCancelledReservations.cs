@@ -515,8 +515,7 @@ namespace TorteBex.Reservations
 
                 foreach (DataRow row in dTable.Rows)
                 {
-                    // The column is reset per transaction because the optional name columns below
-                    // advance mCol by a varying amount.
+                    // The column is reset per transaction.
                     mCol = 1;
 
                     mExcelView.setCellValue(mRow, mCol++, DBUtils.SQLObjectGetId(row[0]));
@@ -526,23 +525,24 @@ namespace TorteBex.Reservations
                     mExcelView.setCellValue(mRow, mCol++, DBUtils.SQLObjectGetDateTime(row[2]));
 
                     // Only non-empty names among product, levy, payment and expense are written,
-                    // each taking the next column.
+                    // all into the Code column; a later name replaces an earlier one.
                     if (DBUtils.SQLObjectGetString(row[3]) != "")
                     {
-                        mExcelView.setCellValue(mRow, mCol++, DBUtils.SQLObjectGetString(row[3]).Trim());
+                        mExcelView.setCellValue(mRow, mCol, DBUtils.SQLObjectGetString(row[3]).Trim());
                     }
                     if (DBUtils.SQLObjectGetString(row[4]) != "")
                     {
-                        mExcelView.setCellValue(mRow, mCol++, DBUtils.SQLObjectGetString(row[4]).Trim());
+                        mExcelView.setCellValue(mRow, mCol, DBUtils.SQLObjectGetString(row[4]).Trim());
                     }
                     if (DBUtils.SQLObjectGetString(row[5]) != "")
                     {
-                        mExcelView.setCellValue(mRow, mCol++, DBUtils.SQLObjectGetString(row[5]).Trim());
+                        mExcelView.setCellValue(mRow, mCol, DBUtils.SQLObjectGetString(row[5]).Trim());
                     }
                     if (DBUtils.SQLObjectGetString(row[6]) != "")
                     {
-                        mExcelView.setCellValue(mRow, mCol++, DBUtils.SQLObjectGetString(row[6]).Trim());
+                        mExcelView.setCellValue(mRow, mCol, DBUtils.SQLObjectGetString(row[6]).Trim());
                     }
+                    mCol++;
 
                     mExcelView.setCellValue(mRow, mCol++, DBUtils.SQLObjectGetString(row[7]).Trim());
                     // The total is added before the cell is written. Each transaction row counts
