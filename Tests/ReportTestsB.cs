@@ -179,6 +179,15 @@ namespace Tests
             Assert.Contains("R 300.00", stay);
         }
 
+        [Fact]
+        public async Task ReservationByProvinceListsTheTypedProvincesOfACountryWithoutDivisions()
+        {
+            await FullStay(9716);
+            await Run("DELETE FROM GarletorProvinces WHERE ProvinceID = @ID; UPDATE SdContacts SET AddressPostalCntryID = @ID WHERE ContactID = @ID", 9716);
+            var rows = await Rows("ReservationByProvinceReport?pStartDate=2031-09-01&pEndDate=2031-09-30&pUseRepServer=false&pCountry=9716&pProvince=-1", new { Arrival = true, Confirmed = true });
+            Assert.Contains("R 300.00", rows.Single(r => r.Any(c => c.Contains("Guest9716"))));
+        }
+
         /// <summary>
         /// A delivery "PO{pID}" from a supplier of 10 units at R 10.00 plus 15% tax, 2 of them
         /// returned, all numbered pID.

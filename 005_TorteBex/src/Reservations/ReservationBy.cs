@@ -23,6 +23,7 @@ namespace TorteBex.Reservations
 		private DateTime mStartDate;
 		private DateTime mEndDate;
 		private WebReportName mReportName;
+		private bool mBookedByContact = false;
 		private decimal mTotalPackage = 0;
 		private decimal mTotalPackageExtras = 0;
 		private decimal mTotalAccom = 0;
@@ -121,6 +122,7 @@ namespace TorteBex.Reservations
 		public async Task<ReportModel> ReservationByBookedByReport(DateTime pStartDate, DateTime pEndDate, int pBookedBy, bool pUseRepServer, bool pAll, bool pAccount, bool pCompany, bool pGuest, ReservationByStruct pReservationByStruct)
 		{
 			mReportName = WebReportName.BookedBy;
+			mBookedByContact = pReservationByStruct.BookedByContact;
 			header = "Reservation By Booked By";
 			description.Add("Reservation By Booked By");
 			description.Add("This report selects all reservations that fall within the period selected and are related to reservations only.");
@@ -145,9 +147,9 @@ namespace TorteBex.Reservations
 				// test, active or not.
 				if (Account.mIsActive && pBookedBy == Account.mAccountID || pBookedBy == -1)
 				{
-					// && binds tighter than ||, so accounts of type 7 always pass this filter
-					// whatever the flags are.
-					if (pAll || pCompany && Account.mAccountTypeID != 2 && Account.mAccountTypeID != 7 || pAccount && Account.mAccountTypeID == 2 || Account.mAccountTypeID == 7)
+					// Accounts of type 2 and 7 pass this filter only when the account flag is
+					// set.
+					if (pAll || pCompany && Account.mAccountTypeID != 2 && Account.mAccountTypeID != 7 || pAccount && (Account.mAccountTypeID == 2 || Account.mAccountTypeID == 7))
 					{
 						if (await resersExistOnAccount(Account.mAccountID, pReservationByStruct))
 						{
@@ -351,7 +353,7 @@ namespace TorteBex.Reservations
 			{
 				if (Account.mIsActive)
 				{
-					if (pAll || pCompany && Account.mAccountTypeID != 2 && Account.mAccountTypeID != 7 || pAccount && Account.mAccountTypeID == 2 || Account.mAccountTypeID == 7)
+					if (pAll || pCompany && Account.mAccountTypeID != 2 && Account.mAccountTypeID != 7 || pAccount && (Account.mAccountTypeID == 2 || Account.mAccountTypeID == 7))
 					{
 						if (pBookedBy != -1)
 						{
@@ -454,7 +456,7 @@ namespace TorteBex.Reservations
 							break;
 						}
 					}
-					else if (pCountry != -1)
+					else if (pCountry == -1)
 					{
 						break;
 					}
@@ -824,9 +826,8 @@ namespace TorteBex.Reservations
 		{
 			// The end date is widened here as well because getVenueNamesOnReservations reads
 			// mEndDate before any group runs.
-			pEndDate = pEndDate.AddDays(1).AddSeconds(-1);
 			mStartDate = pStartDate;
-			mEndDate = pEndDate;
+			mEndDate = pEndDate.AddDays(1).AddSeconds(-1);
 			mReportName = WebReportName.OwnWebsite;
 			header = "Reservation By Booking Engine";
 			description.Add("Reservation By Booking Engine");
@@ -1767,8 +1768,8 @@ namespace TorteBex.Reservations
 		/// <summary>
 		/// Returns the column where the "Total" label goes, which is the column just before Adult.
 		/// For most reports this is 16: the 15 columns up to Guest, then the three contact columns,
-		/// counted so that Adult follows the label. BookedBy adds one for the split guest name. The
-		/// value does not account for the optional Booked By Contact column.
+		/// counted so that Adult follows the label. BookedBy adds one for the split guest name, and
+		/// one more for the optional Booked By Contact column.
 		/// </summary>
 		private int getTotalIndex()
 		{
@@ -1782,7 +1783,7 @@ namespace TorteBex.Reservations
 			}
 			if (mReportName == WebReportName.BookedBy)
 			{
-				return 17;
+				return mBookedByContact ? 18 : 17;
 			}
 			if (mReportName == WebReportName.RevenueListCMS)
 			{
