@@ -240,15 +240,15 @@ namespace TorteBex.Reservations
                     mCol = 12;
                     mExcelView.setCellValue(mRow, mCol++, "Total");
                     // The ranges run from the first data row to the last. If the query returned no
-                    // rows, mLastRow is one less than mDataRow, so the range is inverted.
-                    mExcelView.setCellSumFormula1(mRow, mCol, "=SUM(" + mExcelView.getCellName(mDataRow, mCol) + ":" + mExcelView.getCellName(mLastRow, mCol) + ")");
+                    // rows, mLastRow is one less than mDataRow, so the totals are written as zero.
+                    mExcelView.setCellSumFormula1(mRow, mCol, getTotalFormula(mDataRow, mLastRow, mCol));
                     mCol++;
                     if (mInclConfRes)
                     {
-                        mExcelView.setCellSumFormula1(mRow, mCol, "=SUM(" + mExcelView.getCellName(mDataRow, mCol) + ":" + mExcelView.getCellName(mLastRow, mCol) + ")");
+                        mExcelView.setCellSumFormula1(mRow, mCol, getTotalFormula(mDataRow, mLastRow, mCol));
                         mCol++;
                     }
-                    mExcelView.setCellSumFormula1(mRow, mCol, "=SUM(" + mExcelView.getCellName(mDataRow, mCol) + ":" + mExcelView.getCellName(mLastRow, mCol) + ")");
+                    mExcelView.setCellSumFormula1(mRow, mCol, getTotalFormula(mDataRow, mLastRow, mCol));
                     mCol++;
                     mPaymentCell = mExcelView.getCellName(mRow, payCol);
                     mTotalChargeCell = mExcelView.getCellName(mRow, accCol);
@@ -269,6 +269,13 @@ namespace TorteBex.Reservations
                 throw new Exception(e.Message, e);
             }
             return ReportConverter.Converter.ConvertFromExcel(mExcelView, header, description, pStartDate, pEndDate);
+        }
+
+        private string getTotalFormula(int pFirstRow, int pLastRow, int pCol)
+        {
+            if (pLastRow < pFirstRow)
+                return "=0";
+            return "=SUM(" + mExcelView.getCellName(pFirstRow, pCol) + ":" + mExcelView.getCellName(pLastRow, pCol) + ")";
         }
     }
 }
