@@ -630,7 +630,11 @@ namespace Tests
             await Insert("SdlTitles", new { TitleID = 9789, Name = "Ms" });
             await Insert("SdlReservationText3s", new { ReservationText3ID = 9789, Name = "Text 9789" });
             await Run("UPDATE SdContacts SET TitleID = @ID WHERE ContactID = @ID; UPDATE SdReservations SET ReservationText3ID = @ID WHERE ReservationID = @ID", 9789);
-            var stay = Row(await Rows("ReservationExportReport?pStartDate=2032-01-01&pEndDate=2032-01-31", new { Arrival = true, Confirmed = true }), "Guest9789");
+            // A guest with no title is listed too, with the title left blank.
+            await Stay(9780, new DateTime(2032, 1, 3), new DateTime(2032, 1, 4), 1, 0);
+            var rows = await Rows("ReservationExportReport?pStartDate=2032-01-01&pEndDate=2032-01-31", new { Arrival = true, Confirmed = true });
+            Assert.Equal(new[] { "", "Ann", "Guest9780" }, Row(rows, "Guest9780").Take(3));
+            var stay = Row(rows, "Guest9789");
             Assert.Equal(new[] { "Ms", "Ann", "Guest9789" }, stay.Take(3));
             Assert.Equal(new[] { "Room 9789", "2", "1" }, stay.Skip(22).Take(3));
             Assert.Contains("Text 9789", stay);

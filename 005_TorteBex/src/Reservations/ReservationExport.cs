@@ -580,7 +580,7 @@ namespace TorteBex.Reservations
                         // Every value written in the loop must follow the same order as the header
                         // cells above. Columns are placed by position only, so adding or removing
                         // one call shifts every later column.
-                        mExcelView.setCellValue(mRow, mCol++, SdlCache.LuLookupTitles.List.Find(T => T.ID == contact.TitleID).name);
+                        mExcelView.setCellValue(mRow, mCol++, SdlCache.LuLookupTitles.List.Find(T => T.ID == contact.TitleID)?.name ?? "");
                         mExcelView.setCellValue(mRow, mCol++, contact.Firstname);
                         mExcelView.setCellValue(mRow, mCol++, contact.Lastname);
                         mExcelView.setCellValue(mRow, mCol++, contact.TelNumberCell);
@@ -606,7 +606,7 @@ namespace TorteBex.Reservations
                         // This value is written under the "Room Number" header because of its
                         // position. It is the name of the product cached for the reservation's
                         // ProductID.
-                        mExcelView.setCellValue(mRow, mCol++, SdlCache.Products.Find(P => P.ProductID == res.ProductID).Name);
+                        mExcelView.setCellValue(mRow, mCol++, SdlCache.Products.Find(P => P.ProductID == res.ProductID)?.Name ?? "");
                         mExcelView.setCellValue(mRow, mCol++, res.Adults);
                         mExcelView.setCellValue(mRow, mCol++, res.Child1);
                         mExcelView.setCellValue(mRow, mCol++, res.Child2);
@@ -677,7 +677,7 @@ namespace TorteBex.Reservations
                                 {
                                     // These nine values follow the same order as the main
                                     // contact's first nine columns and as each guest header block.
-                                    mExcelView.setCellValue(mRow, mCol++, SdlCache.LuLookupTitles.List.Find(T => T.ID == C.TitleID).name);
+                                    mExcelView.setCellValue(mRow, mCol++, SdlCache.LuLookupTitles.List.Find(T => T.ID == C.TitleID)?.name ?? "");
                                     mExcelView.setCellValue(mRow, mCol++, C.Firstname);
                                     mExcelView.setCellValue(mRow, mCol++, C.Lastname);
                                     mExcelView.setCellValue(mRow, mCol++, C.TelNumberCell);
