@@ -147,9 +147,9 @@ namespace TorteBex.Reservations
 
             sql = "";
             // Column positions in this SELECT are read by index (dr[0] to dr[7]) further down, so
-            // the order must not change. If any one child column is NULL, SQL gives a NULL sum and
-            // the ISNULL turns it into 0.
-            sql = "SELECT ISNULL(Adults, 0), ISNULL((Child1 + Child2 + Child3), 0), DateArrival, DateDepart, ProductID, ReservationStatusID, ReservationID, Is24Hours FROM SdReservations WITH (NOLOCK) ";
+            // the order must not change. A NULL child column counts as 0, so the other child
+            // columns are still added.
+            sql = "SELECT ISNULL(Adults, 0), (ISNULL(Child1, 0) + ISNULL(Child2, 0) + ISNULL(Child3, 0)), DateArrival, DateDepart, ProductID, ReservationStatusID, ReservationID, Is24Hours FROM SdReservations WITH (NOLOCK) ";
             // The window is an overlap test. A booking is kept if it departs after the start and
             // arrives on or before the end, so stays that began before the month still appear.
             // Ordering by ReservationID keeps every row of one reservation together, which the
@@ -338,10 +338,10 @@ namespace TorteBex.Reservations
                                             //find whether to add extra row for every event in month and product on same day
                                             if (pDataSet.Rows.Count > 0)
                                             {
-                                                // A part-day room gets as many rows as its busiest
-                                                // single day has same-day bookings. For example,
+                                                // A part-day room gets one row for each same-day
+                                                // booking in the month. For example,
                                                 // three same-day bookings on the 4th and one on the
-                                                // 9th give 3 rows. If there are none, it still gets
+                                                // 9th give 4 rows. If there are none, it still gets
                                                 // 1 row.
                                                 for (int loop = 0; loop < mReportColumns - 2; loop++)
                                                 {
@@ -368,9 +368,9 @@ namespace TorteBex.Reservations
                                                         }
                                                     }
 
-                                                    if (tmpRecCount > recCount)
+                                                    if (tmpRecCount > 0)
                                                     {
-                                                        recCount = tmpRecCount;
+                                                        recCount = extraRoomProd.Count(r => r.ProductID == pr.ProductID);
                                                     }
                                                 }
                                             }
@@ -507,7 +507,7 @@ namespace TorteBex.Reservations
 
                                                             // Only the room that owns the buffered reservation
                                                             // is painted. Every other room moves the row down by
-                                                            // one.
+                                                            // the number of rows it takes.
                                                             if (pr.ProductID == thisRes)
                                                             {
                                                                 //set the running down row
@@ -568,10 +568,11 @@ namespace TorteBex.Reservations
                                                                                 // minus 2, which is sheet column roomStart + loop.
                                                                                 mBottomRepTotals = addReportTotal(roomStart + loop - 2, Adult, children, mBottomRepTotals);
                                                                                 // The row total is tagged by product id for 24-hour
-                                                                                // rooms and by reservation id for part-day rooms,
-                                                                                // matching the tags set in the layout. If no tag
+                                                                                // rooms and by reservation id for same-day part-day
+                                                                                // bookings; other part-day stays use the room's first
+                                                                                // row tag, matching the layout. If no tag
                                                                                 // matches, nothing is added.
-                                                                                btmTotals = addReportTotal((p24Hours ? thisRes : lastRes), Adult, children, btmTotals);
+                                                                                btmTotals = addReportTotal((p24Hours ? thisRes : partDayRowTag(thisRes, lastRes, extraRoomProd)), Adult, children, btmTotals);
                                                                             }
                                                                             break;
                                                                         }
@@ -580,7 +581,7 @@ namespace TorteBex.Reservations
                                                             }
                                                             else
                                                             {
-                                                                startRow++;
+                                                                startRow += p24Hours ? 1 : Math.Max(1, extraRoomProd.Count(r => r.ProductID == pr.ProductID));
                                                             }
                                                         }
                                                     }
@@ -707,7 +708,7 @@ namespace TorteBex.Reservations
                                                                 mExcelView.setCellBordersThin(startRow, roomStart + loop, System.Drawing.Color.Black);
                                                                 mExcelView.setCellAlignment(startRow, roomStart + loop, XLDrawingHorizontalAlignment.Center);
                                                                 mBottomRepTotals = addReportTotal(roomStart + loop - 2, Adult, children, mBottomRepTotals);
-                                                                btmTotals = addReportTotal((p24Hours ? thisRes : lastRes), Adult, children, btmTotals);
+                                                                btmTotals = addReportTotal((p24Hours ? thisRes : partDayRowTag(thisRes, lastRes, extraRoomProd)), Adult, children, btmTotals);
                                                             }
                                                             break;
                                                         }
@@ -716,7 +717,7 @@ namespace TorteBex.Reservations
                                             }
                                             else
                                             {
-                                                startRow++;
+                                                startRow += p24Hours ? 1 : Math.Max(1, extraRoomProd.Count(r => r.ProductID == pr.ProductID));
                                             }
                                         }
                                     }
@@ -808,6 +809,27 @@ namespace TorteBex.Reservations
             }
 
             return pTotals;
+        }
+
+        /// <summary>
+        /// Returns the row-total tag of a part-day stay. A same-day booking has its own entry,
+        /// and any other stay sits on the room's first row.
+        /// </summary>
+        private int partDayRowTag(int pProductID, int pResID, List<RoomReservations> pExtra)
+        {
+            int firstTag = pProductID;
+            for (int i = pExtra.Count - 1; i >= 0; i--)
+            {
+                if (pExtra[i].ProductID == pProductID)
+                {
+                    if (pExtra[i].ResID == pResID)
+                    {
+                        return pResID;
+                    }
+                    firstTag = pExtra[i].ResID;
+                }
+            }
+            return firstTag;
         }
 
         /// <summary>
