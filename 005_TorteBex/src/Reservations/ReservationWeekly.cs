@@ -223,6 +223,7 @@ namespace TorteBex.Reservations
         private void PrintBookingsReportData(DataTable pDataSet, bool p24Hours)
         {
             List<RoomReservations> lDays = new List<RoomReservations>();
+            Dictionary<int, int> lRoomRows = new Dictionary<int, int>();
             int lPreviousProduct = -1, lPreviousRes = -1;
             string lDataString = "", lAdditionalString = "", lGroupNameString = "", lPaxString = "";
             bool lFirstRead = false;
@@ -361,16 +362,13 @@ namespace TorteBex.Reservations
                         }
                         //see if product has being found, for bottom total
                         bool lRoomAdded = false;
-                        // lDays is not cleared between rooms. Only the entries for this product
-                        // are taken, giving one total per same-day reservation.
+                        // One total per grid row of this room, tagged by its row number.
                         if (lDays != null && lDays.Count > 0)
                         {
-                            for (int j = 0; j < lDays.Count; j++)
+                            for (int j = 0; j < lMaxInDayReservations; j++)
                             {
-                                if (lDays[j].ProductID != lProd.ProductID)
-                                    continue;
                                 mTot = new ReportTotal();
-                                mTot.TagID = lDays[j].ResID;
+                                mTot.TagID = currentRow + j;
                                 lRepTotals.Add(mTot);
                                 lRoomAdded = true;
                             }
@@ -380,11 +378,12 @@ namespace TorteBex.Reservations
                         if (!lRoomAdded)
                         {
                             mTot = new ReportTotal();
-                            mTot.TagID = lProd.ProductID;
+                            mTot.TagID = currentRow;
                             lRepTotals.Add(mTot);
                         }
 
                         //set row height to see all the reservations
+                        lRoomRows[lProd.ProductID] = lMaxInDayReservations;
                         currentRow += lMaxInDayReservations;
                     }
                 }
@@ -503,10 +502,9 @@ namespace TorteBex.Reservations
                                     }
                                     else
                                     {
-                                        // Moves one row for each room that is not this
-                                        // reservation's. This matches the layout pass only where
-                                        // each earlier room took a single row.
-                                        currentRow++;
+                                        // Moves past the rows the layout pass gave each room
+                                        // that is not this reservation's.
+                                        currentRow += lRoomRows.ContainsKey(lProd.ProductID) ? lRoomRows[lProd.ProductID] : 1;
                                         continue;
                                     }
 
@@ -548,9 +546,9 @@ namespace TorteBex.Reservations
                                         {
                                             mBottomRepTotals = addReportTotal(lColEnd + i - 2, lAdults, lChildren, mBottomRepTotals);
                                             // Side totals match on ProductID for 24-hour rooms but
-                                            // on ReservationID otherwise, mirroring how lRepTotals
+                                            // on the grid row otherwise, mirroring how lRepTotals
                                             // entries were tagged during layout.
-                                            lRepTotals = addReportTotal(p24Hours ? lPreviousProduct : lPreviousRes, lAdults, lChildren, lRepTotals);
+                                            lRepTotals = addReportTotal(p24Hours ? lPreviousProduct : currentRow, lAdults, lChildren, lRepTotals);
                                         }
                                         break;
                                     }
@@ -653,7 +651,7 @@ namespace TorteBex.Reservations
                         }
                         else
                         {
-                            currentRow++;
+                            currentRow += lRoomRows.ContainsKey(lProd.ProductID) ? lRoomRows[lProd.ProductID] : 1;
                             continue;
                         }
                         //row write out - upon status set font and border colour
@@ -689,7 +687,7 @@ namespace TorteBex.Reservations
                             for (int i = 0; i < lColStart; i++)
                             {
                                 mBottomRepTotals = addReportTotal(lColEnd + i - 2, lAdults, lChildren, mBottomRepTotals);
-                                lRepTotals = addReportTotal(p24Hours ? lPreviousProduct : lPreviousRes, lAdults, lChildren, lRepTotals);
+                                lRepTotals = addReportTotal(p24Hours ? lPreviousProduct : currentRow, lAdults, lChildren, lRepTotals);
                             }
                             break;
                         }
@@ -803,7 +801,7 @@ namespace TorteBex.Reservations
             firstMon = firstMondayOfYear(pSelectedDate);
             //get the number of weeks from this date to the user selected date
             if (day >= firstMon)
-                week = (day + firstMon) / 7;
+                week = (day - firstMon) / 7 + 1;
             return week;
         }
 
