@@ -519,7 +519,7 @@ namespace TorteBex.Reservations
                             decimal extAllocatedAmt = 0;
                             if (dr[ctr] == DBNull.Value || dr[ctr] == null)
                             {
-                                extAllocatedAmt = DBUtils.SQLObjectGetDecimal(dr[23]);
+                                extAllocatedAmt = DBUtils.SQLObjectGetDecimal(dr["AllocatedPayments"]);
                             }
 
                             payments.Add(new Payment
@@ -573,7 +573,7 @@ namespace TorteBex.Reservations
                             decimal extAllocatedAmt = 0;
                             if (dr[ctr] == DBNull.Value || dr[ctr] == null)
                             {
-                                extAllocatedAmt = DBUtils.SQLObjectGetDecimal(dr[24]);
+                                extAllocatedAmt = DBUtils.SQLObjectGetDecimal(dr["ExpenseAllocated"]);
                             }
 
                             expenses.Add(new Expense
@@ -881,7 +881,7 @@ namespace TorteBex.Reservations
                     // These fixed positions are skipped by number rather than by name. Column 12
                     // is Rate Name and column 13 is Invoice. Adding or removing columns before
                     // them changes what gets skipped.
-                    if (mCol == 12 || mCol == 13 || mCol == 18)
+                    if (mCol == 12 || mCol == 13 || mCol == (GarletorCache.ActiveVenue.VenueID == 16961 ? 20 : 18))
                     {
                         mCol += 1;
                         continue;
