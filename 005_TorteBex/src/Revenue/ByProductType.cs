@@ -80,11 +80,11 @@ namespace TorteBex.Revenue
             DateTime endDateMTD = mStartDate.Date.AddDays(1).AddSeconds(-1);
             // The year-to-date range starts on the day after the previous year end. Example:
             // monthEnd 30 Jun 2024 gives 1 Jul 2023.
-            DateTime startDateYTD = monthEnd.AddYears(-1).AddDays(1);
+            DateTime startDateYTD = monthEnd.AddDays(1).AddYears(-1);
             DateTime endDateYTD = mStartDate.Date.AddDays(1).AddSeconds(-1);
             // Last year-to-date starts one full financial year earlier and ends on the same
             // calendar day a year ago.
-            DateTime startDateLYTD = monthEnd.AddYears(-2).AddDays(1);
+            DateTime startDateLYTD = monthEnd.AddDays(1).AddYears(-2);
             DateTime endDateLYTD = mStartDate.AddYears(-1).Date.AddDays(1).AddSeconds(-1);
 
             if (GarletorCache.ProductTypes != null)

@@ -99,12 +99,12 @@ namespace TorteBex.Revenue
 
 			// Year to date starts the day after the previous year-end. With year-end 30 Jun 2024
 			// this is 1 Jul 2023.
-			DateTime startDate4 = yearEnd.AddYears(-1).AddDays(1);
+			DateTime startDate4 = yearEnd.AddDays(1).AddYears(-1);
 			DateTime endDate4 = mStartDate.Date.AddDays(1).AddSeconds(-1);
 
 			// Last year to date runs from one year before the year-to-date start up to the same
 			// day last year. Example: 1 Jul 2022 to 15 Mar 2023 23:59:59.
-			DateTime startDate6 = yearEnd.AddYears(-2).AddDays(1);
+			DateTime startDate6 = yearEnd.AddDays(1).AddYears(-2);
 			DateTime endDate6 = mStartDate.AddYears(-1).Date.AddDays(1).AddSeconds(-1);
 
             if (pIsByProduct)
