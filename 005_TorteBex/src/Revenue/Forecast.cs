@@ -355,7 +355,8 @@ namespace TorteBex.Revenue
             {
                 // When any selected product is a conference product, reservations flagged as
                 // conferences are also let through as an alternative to the product filter.
-                displayParams += " OR (sdreservations.isconference=" + DatabaseHandler.SQLBoolean(true) + ")";
+                displayParams += " OR (sdreservations.isconference=" + DatabaseHandler.SQLBoolean(true) +
+                                 (!pComplimentary ? " AND " + pTableAlias + "ReservationTypeID <>" + (int)RESERVATION_TYPES.COMPLIMENTARY : "") + ")";
             }
             // Closes the outer "AND ((" group of the main query, so this string must always end
             // with exactly these two closing brackets.
