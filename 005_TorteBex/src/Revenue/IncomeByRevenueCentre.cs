@@ -163,7 +163,7 @@ namespace TorteBex.Revenue
                              "      ISNULL(CAST((((T.Amount / NULLIF((T.CostPrice * T.Quantity), 0)) - 1) * 100) AS NVARCHAR) + '%', 'No Cost Price') AS GrossProfitPerc, " +                       // 13
                              "      TX.Percentage, " +                                                                                                                                             // 14
                              "      P.IsTaxable, " +                                                                                                                                               // 15
-                             "      ((T.Amount - T.Tax1) / T.Quantity) AS UnitPriceExcl, " +                                                                                                       // 16
+                             "      ((T.Amount - T.Tax1) / NULLIF(T.Quantity, 0)) AS UnitPriceExcl, " +                                                                                            // 16
                              "      T.Amount " +                                                                                                                                                   // 17
                              "    FROM SdTransactions T WITH (NOLOCK) " +
                              "    LEFT JOIN GarletorPOSRevenueCentres PR WITH (NOLOCK) ON PR.POSRevenueId = T.RevenueCentreID " +
