@@ -730,8 +730,10 @@ namespace TorteBex.Revenue
 		{
 			outTotalBlockedRooms = 0;
 			outTotalBlockedBeds = 0;
-			// The selected type IDs are joined into the IN list. If nothing is selected, the list
-			// is empty and the SQL is invalid.
+			// The selected type IDs are joined into the IN list. If nothing is selected, nothing
+			// is counted and no query is run.
+			if (mSelectedProductTypes.Count == 0)
+				return;
 			var PT_Ids = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
 			string strSQL = "SELECT ProductID FROM SdReservations " +
 											" WITH (NOLOCK) WHERE " +
@@ -772,6 +774,8 @@ namespace TorteBex.Revenue
 			outTotalSoldRooms = 0;
 			outTotalSoldBeds = 0;
 			outTotalUnSoldBeds = 0;
+			if (mSelectedProductTypes.Count == 0)
+				return;
 			var PT_Ids = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
 			string query = "SELECT ProductID, (Adults+Child1+Child2+Child3) " +
 				" FROM SdReservations " +
@@ -816,6 +820,8 @@ namespace TorteBex.Revenue
 		{
 			outTotalSoldComplRooms = 0;
 			outTotalSoldComplBeds = 0;
+			if (mSelectedProductTypes.Count == 0)
+				return;
 			var PT_Ids = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
 			string strSQL = "SELECT ProductID, (Adults+Child1+Child2+Child3) " +
 											" FROM SdReservations " +
@@ -855,6 +861,8 @@ namespace TorteBex.Revenue
 		{
 			outTotalSoldGhostRooms = 0;
 			outTotalSoldGhostBeds = 0;
+			if (mSelectedProductTypes.Count == 0)
+				return;
 			var PT_Ids = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
 			string strSQL = "SELECT ProductID, (Adults+Child1+Child2+Child3) " +
 											" FROM SdReservations " +
@@ -895,6 +903,8 @@ namespace TorteBex.Revenue
 		{
 			outTotalSoldHourlyRooms = 0;
 			outTotalSoldHourlyBeds = 0;
+			if (mSelectedProductTypes.Count == 0)
+				return;
 			var PT_Ids = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
 			string strSQL = "SELECT ProductID, (Adults+Child1+Child2+Child3) " +
 											" FROM SdReservations " +
@@ -980,7 +990,7 @@ namespace TorteBex.Revenue
 					// cut off here before it is placed inside an OR. It is still added in full
 					// further down, where it follows an AND.
 					strParams = strParams.Substring(4, strParams.Length - 4);
-					strSQL = strSQL + " AND (SdTransactions_1.ReservationID IS NULL OR (SdTransactions_1.ReservationID IS NOT NULL AND SdTransactions_1.ReservationID IN (SELECT R.ReservationID FROM SdReservations R WITH (NOLOCK) WHERE R.IsConference=" + DatabaseHandler.SQLBoolean(true) + " OR  (R.ReservationID = SdTransactions_1.ReservationID OR SdTransactions_1.PaymentTypeID IS NOT NULL OR SdTransactions_1.ExpenseTypeID IS NOT NULL) OR " + strParams + ")))";
+					strSQL = strSQL + " AND (SdTransactions_1.ReservationID IS NULL OR (SdTransactions_1.ReservationID IS NOT NULL AND SdTransactions_1.ReservationID IN (SELECT R.ReservationID FROM SdReservations R WITH (NOLOCK) WHERE R.IsConference=" + DatabaseHandler.SQLBoolean(true) + " OR  (" + (onlyAccom || !pExcludeConferences ? "R.ReservationID = SdTransactions_1.ReservationID OR " : "") + "SdTransactions_1.PaymentTypeID IS NOT NULL OR SdTransactions_1.ExpenseTypeID IS NOT NULL) OR " + strParams + ")))";
 				}
 				// The product type filter chooses the block. Rooms are used for accommodation,
 				// Exstra for extra income, and ConferenceRoom otherwise. With pExcludeConferences
