@@ -1227,6 +1227,10 @@ namespace TorteBex.Revenue
 
             // build a string that contains all selected room ids
             string prodTypeIds = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
+            if (string.IsNullOrEmpty(prodTypeIds))
+            {
+                return;
+            }
 
             // exclude conferences in any case - conf rooms module should be used to manage out of service for the conferences; fillter them by products with type different from Conference
             string query = "SELECT ProductID FROM SdReservations  WITH (NOLOCK) WHERE  "
@@ -1290,6 +1294,10 @@ namespace TorteBex.Revenue
 
             // build a string that contains all selected room ids
             string prodTypeIds = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
+            if (string.IsNullOrEmpty(prodTypeIds))
+            {
+                return;
+            }
 
             // exclude conferences in any case - conf rooms module should be used to manage out of service for the conferences; fillter them by products with type different from Conference
             string query = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  "
@@ -1347,6 +1355,10 @@ namespace TorteBex.Revenue
 
             // build a string that contains all selected room ids
             string prodTypeIds = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
+            if (string.IsNullOrEmpty(prodTypeIds))
+            {
+                return;
+            }
 
             string query = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  "
                            + "IsActive=" + SQLBoolean(true)
@@ -1399,6 +1411,10 @@ namespace TorteBex.Revenue
 
             // build a string that contains all selected room ids
             string prodTypeIds = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
+            if (string.IsNullOrEmpty(prodTypeIds))
+            {
+                return;
+            }
 
             // exclude conferences in any case - conf rooms module should be used to manage out of service for the conferences; fillter them by products with type different from Conference
             string query = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  "
@@ -1456,6 +1472,10 @@ namespace TorteBex.Revenue
 
             // build a string that contains all selected room ids
             string prodTypeIds = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
+            if (string.IsNullOrEmpty(prodTypeIds))
+            {
+                return;
+            }
 
             // exclude conferences in any case - conf rooms module should be used to manage out of service for the conferences; fillter them by products with type different from Conference
             string query = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  "
@@ -1693,7 +1713,7 @@ namespace TorteBex.Revenue
                             mRow++;
                             foreach (HasProductAmounts r in hasProductList)
                             {
-                                if (r.Amount > 0)
+                                if (r.Amount != 0)
                                 {
                                     mExcelView.setCellValue(mRow, 1, BelraBex.SdhProduct.GetProductName(r.ProdID) + " - " + BelraBex.SdhProduct.GetProductDescription(r.ProdID));
                                     // set alignment for each cell
