@@ -708,9 +708,8 @@ namespace TorteBex.Revenue
         {
             outTotalBlockedRooms = 0;
             outTotalBlockedBeds = 0;
-            // An empty selection produces "IN ()", which is invalid SQL. The caller has to have at
-            // least one selected type.
-            string str1 = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
+            // An empty selection uses "IN (NULL)", which matches no rows.
+            string str1 = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
             string pSQLString = "SELECT ProductID FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID=" + 5 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
             int daysInPeriod = getDaysInPeriod(pPeriodEnum);
             // One query runs for each day. A reservation is counted on a day when it arrives on or
@@ -765,7 +764,7 @@ namespace TorteBex.Revenue
             outTotalSoldRooms = 0;
             outTotalSoldBeds = 0;
             outTotalUnSoldBeds = 0;
-            string str1 = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
+            string str1 = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
             string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5 + " AND ReservationTypeID <> " + 1 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
             int daysInPeriod = getDaysInPeriod(pPeriodEnum);
             for (int pDaysToAdd = 0; pDaysToAdd < daysInPeriod; ++pDaysToAdd)
@@ -823,7 +822,7 @@ namespace TorteBex.Revenue
         {
             outTotalSoldComplRooms = 0;
             outTotalSoldComplBeds = 0;
-            string str1 = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
+            string str1 = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
             string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationTypeID = " + 1 + " AND ReservationStatusID <> " + 5 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
             int daysInPeriod = getDaysInPeriod(pPeriodEnum);
             for (int pDaysToAdd = 0; pDaysToAdd < daysInPeriod; ++pDaysToAdd)
@@ -876,7 +875,7 @@ namespace TorteBex.Revenue
         {
             outTotalSoldGhostRooms = 0;
             outTotalSoldGhostBeds = 0;
-            string str1 = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
+            string str1 = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
             string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
             int daysInPeriod = getDaysInPeriod(pPeriodEnum);
             for (int pDaysToAdd = 0; pDaysToAdd < daysInPeriod; ++pDaysToAdd)
@@ -928,7 +927,7 @@ namespace TorteBex.Revenue
         {
             outTotalSoldHourlyRooms = 0;
             outTotalSoldHourlyBeds = 0;
-            string str1 = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
+            string str1 = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
             string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND ((DateArrival<=@DateArrival AND DateDepart>@DateDepart) OR (DateArrival=@DateArrival AND DateDepart=@DateDepart)) AND ReservationStatusID <> " + 5 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
             int daysInPeriod = getDaysInPeriod(pPeriodEnum);
             for (int pDaysToAdd = 0; pDaysToAdd < daysInPeriod; ++pDaysToAdd)
