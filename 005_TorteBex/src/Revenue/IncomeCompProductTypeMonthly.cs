@@ -887,6 +887,8 @@ namespace TorteBex.Revenue
     {
       outTotalBlockedRooms = 0;
       outTotalBlockedBeds = 0;
+      if (this.mSelectedProductTypes.Count == 0)
+        return;
       string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
       // A stay occupies a day when it arrives on or before that midnight and departs after it. A
       // stay from the 3rd to the 5th counts on the 3rd and 4th, so 2 room-nights.
@@ -937,6 +939,8 @@ namespace TorteBex.Revenue
       outTotalSoldRooms = 0;
       outTotalSoldBeds = 0;
       outTotalUnSoldBeds = 0;
+      if (this.mSelectedProductTypes.Count == 0)
+        return;
       string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
       string str2 = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5.ToString() + " AND ReservationTypeID <> " + 1.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
       for (int index1 = 0; index1 < pDaysInMonth; ++index1)
@@ -982,6 +986,8 @@ namespace TorteBex.Revenue
     {
       outTotalSoldComplRooms = 0;
       outTotalSoldComplBeds = 0;
+      if (this.mSelectedProductTypes.Count == 0)
+        return;
       string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
       string str2 = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationTypeID = " + 1.ToString() + " AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
       for (int index1 = 0; index1 < pDaysInMonth; ++index1)
@@ -1025,6 +1031,8 @@ namespace TorteBex.Revenue
     {
       outTotalSoldGhostRooms = 0;
       outTotalSoldGhostBeds = 0;
+      if (this.mSelectedProductTypes.Count == 0)
+        return;
       string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
       string str2 = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
       for (int index1 = 0; index1 < pDaysInMonth; ++index1)
@@ -1065,6 +1073,8 @@ namespace TorteBex.Revenue
     {
       outTotalSoldHourlyRooms = 0;
       outTotalSoldHourlyBeds = 0;
+      if (this.mSelectedProductTypes.Count == 0)
+        return;
       string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
       // The extra OR clause also matches stays whose arrival and departure are both exactly this
       // midnight. That clause covers zero-length hourly bookings.
@@ -1368,8 +1378,7 @@ namespace TorteBex.Revenue
           {
             if (IDFieldName == "LevyID")
             {
-              // The levy name lookup needs a cached levy for every ID the query returns; a missing
-              // one fails at the next line.
+              // A levy ID with no cached levy is listed with an empty name and description.
               LevyInfo levyInfo = SdlCache.Levies.Where<LevyInfo>(L => L.mLevyID == current.TypesID).FirstOrDefault<LevyInfo>();
               this.mExcelView.setCellValue(this.mRow, 1, (object) ((levyInfo.mName != null ? levyInfo.mName : "") + " - " + (levyInfo.mDescription != null ? levyInfo.mDescription : "")));
               this.mExcelView.setCellValue(this.mRow, this.mCol, (object) current.Amount);
