@@ -353,7 +353,7 @@ namespace Tests
             await FullStay(pID);
             await Insert("SdTransactions", new { TransactionID = pID * 100 + 2, ProductID = pID, TransferedFrom_ReservationID = pID, Amount = 450m, Tax1 = 0m, Quantity = 1, DateEffective = new DateTime(2031, 9, 3), DateCreated = new DateTime(2031, 9, 3), VenueID = 1 });
             var rows = await Rows(pRoute + "?pStartDate=2031-09-01&pEndDate=2031-09-30", new[] { new { TypeID = pID } });
-            Assert.Equal("R 450.00", rows.First(r => r.Contains(pID.ToString()) || r.Contains("Room " + pID)).Last());
+            Assert.Equal("R 750.00", rows.First(r => r.Contains(pID.ToString()) || r.Contains("Room " + pID)).Last());
         }
 
         [Fact]

@@ -312,13 +312,14 @@ namespace TorteBex.Revenue
         /// <param name="pEffectiveDate">Unused; the effective date of transactions is always used</param>
         public static string getAccomAmountSumSQLStr(DateTime pStartDate, DateTime pEndDate, string pWhereStr, bool pEffectiveDate)
         {
-            // Transactions must have a transfer-from reservation and a product id above 1, and
+            // Transactions are matched to their transfer-from reservation, or to their own
+            // reservation when not transferred. They must have a product id above 1, and
             // must not be cancelled. Their product type must not have ProductTypeType 1, and they
             // must belong to the active venue. pWhereStr is inserted as raw SQL and must begin
             // with " AND". Both DateEffective bounds are inclusive.
-            return @"SELECT SUM(Amount) FROM SdTransactions  WITH (NOLOCK) INNER JOIN SdReservations WITH (NOLOCK) ON SdTransactions.TransferedFrom_ReservationID =SdReservations.ReservationID " +
+            return @"SELECT SUM(Amount) FROM SdTransactions  WITH (NOLOCK) INNER JOIN SdReservations WITH (NOLOCK) ON ISNULL(SdTransactions.TransferedFrom_ReservationID, SdTransactions.ReservationID) =SdReservations.ReservationID " +
             " INNER JOIN SdlProducts WITH (NOLOCK) ON SdTransactions.ProductID=SdlProducts.ProductID INNER JOIN SdlProductTypes WITH (NOLOCK) ON SdlProducts.ProductTypeID=SdlProductTypes.ProductTypeID " +
-            "WHERE SdlProductTypes.ProductTypeType <> " + 1.ToString() + " AND SdTransactions.TransferedFrom_ReservationID IS NOT NULL " +
+            "WHERE SdlProductTypes.ProductTypeType <> " + 1.ToString() + " " +
             "AND SdTransactions.ProductID IS NOT NULL AND SdTransactions.ProductID>1 AND SdTransactions.Cancel_TransactionID IS NULL " +
             "AND SdTransactions.VenueID=" + SdlCache.ActiveVenue.VenueID.ToString() + " AND SdReservations.ReservationStatusID <> " + 5.ToString() + " " +
             pWhereStr + " AND SdTransactions.DateEffective >= @StartDate AND SdTransactions.DateEffective <= @EndDate";
