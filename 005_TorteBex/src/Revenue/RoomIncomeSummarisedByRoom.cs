@@ -67,7 +67,7 @@ namespace TorteBex.Revenue
             // The grand totals start at zero only because the instance is new.
             // AccomIncomePerProduct clears just the income.
             await AccomIncomePerProduct(pProductTypes);
-            return Converter.ConvertFromExcel(mExcelView, header, subHeaders, description, pStartDate, pStartDate, true);
+            return Converter.ConvertFromExcel(mExcelView, header, subHeaders, description, pStartDate, pEndDate, true);
         }
 
         /// <summary>
