@@ -36,7 +36,7 @@ namespace TorteBex.Transactions
         {
             mStartDate = pStartDate.Date;
             // End of day is 23:59:59 so the range includes the whole last day; the parameter is
-            // still sent as DbType.Date, so that type decides whether the time part reaches the
+            // sent as DbType.DateTime, so the time part reaches the
             // query.
             mEndDate = pEndDate.Date.AddDays(1d).AddSeconds(-1d);
             mGenerateData = pGenerateData;
@@ -189,7 +189,7 @@ namespace TorteBex.Transactions
             {
                 DB.CreateCommand(sqlCmd);
                 DB.AddParameter("@StartDate", System.Data.DbType.Date, mStartDate, System.Data.ParameterDirection.Input);
-                DB.AddParameter("@EndDate", System.Data.DbType.Date, mEndDate, System.Data.ParameterDirection.Input);
+                DB.AddParameter("@EndDate", System.Data.DbType.DateTime, mEndDate, System.Data.ParameterDirection.Input);
                 if (pIsSpecified)
                     DB.AddParameter("@GLName", System.Data.DbType.String, pGLName, System.Data.ParameterDirection.Input);
                 using (DbDataReader SQLdta = await DB.ExecuteReader())
@@ -274,13 +274,14 @@ namespace TorteBex.Transactions
 
                 if (rows > 0)
                 {
-                    // Distinct on account and description together, so an account with two
-                    // descriptions yields more rows than the count, which distinct on account
-                    // alone gave.
-                    sqlCmd = " SELECT DISTINCT GLAccount, GLAccountDescription " +
+                    // Grouped on account alone, so an account with two descriptions still
+                    // yields one row, matching the count of distinct accounts; one description
+                    // is kept per account.
+                    sqlCmd = " SELECT GLAccount, MIN(GLAccountDescription) " +
                     "FROM GarletorGLCodes  WITH (NOLOCK) " +
                     "WHERE " + pFieldName + " IS NOT NULL " + //Yoh only want G/L Codes that are used as payment types, products, expenses or levies
                     "AND GLAccount IS NOT NULL "+
+                    " GROUP BY GLAccount " +
                     " ORDER BY GLAccount ";
 
                     nameArray = new string[rows];
