@@ -190,6 +190,7 @@ namespace TorteBex.Transactions
                 {
                     if (SdlCache.SalesProductTypes != null)
                     {
+                        mProductTypeTotals = new decimal[SdlCache.SalesProductTypes.Count + 1];
                         foreach (SalesProductTypeModel prodType in SdlCache.SalesProductTypes)
                         {
                             if (pIncludeInActive || prodType.IsActive)
