@@ -116,6 +116,10 @@ namespace TorteBex.Transactions
                 this.mDepap = 0;
                 this.mIncome = 0;
                 this.mSales = 0;
+                this.mDepBFDataTable = null;
+                this.mDepCFDataTable = null;
+                this.mDepRcDataTable = null;
+                this.mDepApDataTable = null;
                 for (int i = 1; i <= 10; i++)
                 {
                     this.mExcelView.setColFontSize(i, 8);
