@@ -223,9 +223,9 @@ namespace TorteBex.Transactions
 					// written per row.
 					if ( pTypeSelection == TypeSelectionConsts.Products )
 					{ //Product
-						// Find returns null when the id is not in the cache, and reading Name then
-						// throws; the catch below rethrows it and the whole report fails.
-						mExcelView.setCellValue( mRow, mCol, SdlCache.Products.Find( P => P.ProductID == DBUtils.SQLObjectGetId( myReader[5] ) ).Name );
+						// Find returns null when the id is not in the cache, and the name cell is
+						// then left blank.
+						mExcelView.setCellValue( mRow, mCol, SdlCache.Products.Find( P => P.ProductID == DBUtils.SQLObjectGetId( myReader[5] ) )?.Name ?? string.Empty );
 						mCol++;
 					}
 
@@ -236,12 +236,12 @@ namespace TorteBex.Transactions
 					}
 					else if ( pTypeSelection == TypeSelectionConsts.Payments )
 					{ //Payment
-						mExcelView.setCellValue( mRow, mCol, SdlCache.PaymentTypes.Find( PT => PT.PaymentTypeID == DBUtils.SQLObjectGetId( myReader[5] ) ).Description );
+						mExcelView.setCellValue( mRow, mCol, SdlCache.PaymentTypes.Find( PT => PT.PaymentTypeID == DBUtils.SQLObjectGetId( myReader[5] ) )?.Description ?? string.Empty );
 						mCol++;
 					}
 					else if ( pTypeSelection == TypeSelectionConsts.Expenses )
 					{ //Expense
-						mExcelView.setCellValue( mRow, mCol, SdlCache.ExpenseTypes.Find( E => E.ExpenseTypeID == DBUtils.SQLObjectGetId( myReader[5] ) ).Description );
+						mExcelView.setCellValue( mRow, mCol, SdlCache.ExpenseTypes.Find( E => E.ExpenseTypeID == DBUtils.SQLObjectGetId( myReader[5] ) )?.Description ?? string.Empty );
 						mCol++;
 					}
 
