@@ -985,9 +985,9 @@ namespace TorteBex.Transactions
                 DBParam dbParam = new DBParam();
                 dbParam.Name = "@DateEffective";
                 dbParam.DBType = DbType.DateTime;
-                // Only the date part is sent, so DateEffective is compared with midnight at the
-                // start of pDate. No end-of-day extension is applied here, unlike getTaxAmount.
-                dbParam.Value = System.Convert.ToDateTime(pDate.Date);
+                // The date is moved to the last second of its day, as in getTaxAmount, so the
+                // whole of pDate is included.
+                dbParam.Value = System.Convert.ToDateTime(pDate.Date.AddDays(1).AddSeconds(-1));
                 paramList.Add(dbParam);
 
                 DataTable dt = HelperClass.GetDataSetTable(HelperClass.GetDataSet2(strsql, paramList).Result);
