@@ -715,10 +715,9 @@ namespace TorteBex.Transactions
                 var lParam = new DBParam();
                 lParam.Name = "@DateEffective";
                 lParam.DBType = DbType.DateTime;
-                // The date is cut to midnight and compared with <=. Transactions on the end day
-                // that carry a later time are therefore left out, unlike getTaxAmount, which
-                // extends the end to 23:59:59.
-                lParam.Value = pDate.Date; //date only;
+                // The date is moved to the last second of its day and compared with <=, so the
+                // whole end day is included, as getTaxAmount does.
+                lParam.Value = pDate.Date.AddDays(1).AddSeconds(-1); //date with time
                 lParameters.Add(lParam);
 
                 var lDs = HelperClass.GetDataSet2(lSqlString, lParameters).Result;
