@@ -322,15 +322,16 @@ namespace TorteBex.Transactions
                             }
                             else
                             {
+                                mDataRow[mCol] = "Unspecified";
                                 foreach (SdhRateNameModel SRN in SdlCache.RateNames)
                                 {
                                     if (SRN.RateNameID == DBUtils.SQLObjectGetId(dr[4]))
                                     {
                                         mDataRow[mCol] = SRN.Name;
-                                        mCol++;
                                         break;
                                     }
                                 }
+                                mCol++;
                             }
                             if (DBUtils.SQLObjectGetId(dr[5]) <= -1)
                             {
@@ -339,15 +340,16 @@ namespace TorteBex.Transactions
                             }
                             else
                             {
+                                mDataRow[mCol] = "Unspecified";
                                 foreach (SdlReservationTypeModel SRT in SdlCache.ResTypes)
                                 {
                                     if (SRT.ReservationTypeID == DBUtils.SQLObjectGetId(dr[5]))
                                     {
                                         mDataRow[mCol] = SRT.Code;
-                                        mCol++;
                                         break;
                                     }
                                 }
+                                mCol++;
                             }
                             if (DBUtils.SQLObjectGetId(dr[6]) <= 0)
                             {
@@ -356,15 +358,16 @@ namespace TorteBex.Transactions
                             }
                             else
                             {
+                                mDataRow[mCol] = "Unspecified";
                                 foreach (SdlReferalModel SR in SdlCache.Referals)
                                 {
                                     if (SR.ReferalID == DBUtils.SQLObjectGetId(dr[6]))
                                     {
                                         mDataRow[mCol] = SR.Name;
-                                        mCol++;
                                         break;
                                     }
                                 }
+                                mCol++;
                             }
                             SdlReservationStatusModel RS = SdlReservationStatus.GetReservationStatus(DBUtils.SQLObjectGetId(dr[7]));
                             mDataRow[mCol] = RS.Description;
@@ -525,7 +528,7 @@ namespace TorteBex.Transactions
                 param = new DBParam();
                 param.Name = "@DateDepart";
                 param.DBType = DbType.DateTime;
-                param.Value = pEndDate.Date;
+                param.Value = pEndDate;
                 parameterList.Add(param);
                 foreach (DataRow dr in HelperClass.GetDataSetTable(await HelperClass.GetDataSet2(sql, parameterList)).Rows)
                 {
@@ -557,7 +560,7 @@ namespace TorteBex.Transactions
                     param = new DBParam();
                     param.Name = "@DateDepart";
                     param.DBType = DbType.DateTime;
-                    param.Value = pEndDate.Date;
+                    param.Value = pEndDate;
                     parameterList.Add(param);
                     foreach (DataRow dr in HelperClass.GetDataSetTable(await HelperClass.GetDataSet2(sql, parameterList)).Rows)
                     {
