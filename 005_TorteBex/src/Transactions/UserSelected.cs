@@ -109,6 +109,7 @@ namespace TorteBex.Transactions
                             // above is reused.
                             mRoomTypeWhereStrP2 = " = " + item.TypeID;
                             await setupReport();
+                            mRow++;
                         }
 
                         // Cater for transactions without a room type
@@ -132,6 +133,7 @@ namespace TorteBex.Transactions
                         {
                             mLocationWhereStrP2 = " = " + item.LocationID;
                             await setupReport();
+                            mRow++;
                         }
 
                         // Cater for transactions without a location
