@@ -24,10 +24,15 @@ namespace BelraBex
 
                 sTransDispInfo aTransDispInfo = new sTransDispInfo();
 
-                // Placeholder IDs count down from -2 so they never clash with the -1 and 0 markers
-                // being replaced, nor with each other. With three unsaved transactions the IDs
-                // become -2, -3 and -4.
+                // Placeholder IDs count down from -2, or from below any placeholder already in the
+                // list, so they never clash with the -1 and 0 markers being replaced, nor with each
+                // other. With three unsaved transactions the IDs become -2, -3 and -4.
                 int aNewTranID = -2;
+                foreach (var aTran in pTranArr)
+                {
+                    if (aTran.TransactionID <= aNewTranID)
+                        aNewTranID = aTran.TransactionID - 1;
+                }
 
                 for (int ix = 0; ix < pTranArr.Count; ix++)
                 {
@@ -300,15 +305,14 @@ namespace BelraBex
 
                                 break;
 
-                            // Case 3 puts every summarisable conference row for the first starting
-                            // row's reservation, account and contact onto one single line. Only
-                            // the first summarisable starting row builds that line. Summarisable
-                            // rows for any other reservation, account or contact are left for
-                            // later passes.
+                            // Case 3 puts every summarisable conference row for a starting row's
+                            // reservation, account and contact onto one single line. Each
+                            // unpacked summarisable starting row builds the line for its own
+                            // reservation, account and contact.
                             case 3:
 
-                                // This flag makes sure the combined conference line is built at
-                                // most once per call.
+                                // This flag records whether a combined conference line has been
+                                // built in this call.
                                 bool aConfPacked = false;
 
                                 for (aProdLoop = 0; aProdLoop < pTranArr.Count; aProdLoop++)
@@ -324,7 +328,7 @@ namespace BelraBex
 
                                         if (mayBeSummarised(pTranArr[aProdLoop].ProductID))
                                         {
-                                            if (!aConfPacked)
+                                            if ((!aConfPacked) || (!alreadyPacked(pTranArr[aProdLoop].TransactionID)))
                                             {
                                                 aConfPacked = true;
 
@@ -542,8 +546,8 @@ namespace BelraBex
 
                             case 3:
 
-                                // This flag makes sure the combined accommodation line is built at
-                                // most once per call.
+                                // This flag records whether a combined accommodation line has been
+                                // built in this call.
                                 bool aAccomPacked = false;
 
                                 for (aProdLoop = 0; aProdLoop < pTranArr.Count; aProdLoop++)
@@ -558,7 +562,7 @@ namespace BelraBex
 
                                         if (mayBeSummarised(pTranArr[aProdLoop].ProductID))
                                         {
-                                            if (!aAccomPacked)
+                                            if ((!aAccomPacked) || (!alreadyPacked(pTranArr[aProdLoop].TransactionID)))
                                             {
                                                 aAccomPacked = true;
 
@@ -773,8 +777,8 @@ namespace BelraBex
 
                             case 3:
 
-                                // This flag makes sure the combined non-accommodation line is
-                                // built at most once per call.
+                                // This flag records whether a combined non-accommodation line has
+                                // been built in this call.
                                 bool aNonAccomPacked = false;
 
                                 for (aProdLoop = 0; aProdLoop < pTranArr.Count; aProdLoop++)
@@ -789,7 +793,7 @@ namespace BelraBex
 
                                         if (mayBeSummarised(pTranArr[aProdLoop].ProductID))
                                         {
-                                            if (!aNonAccomPacked)
+                                            if ((!aNonAccomPacked) || (!alreadyPacked(pTranArr[aProdLoop].TransactionID)))
                                             {
                                                 aNonAccomPacked = true;
 
