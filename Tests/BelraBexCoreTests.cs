@@ -181,6 +181,22 @@ namespace Tests
         }
 
         [Fact]
+        public async Task AShippedScriptThatFailsMakesTheUpdateAnswerFalse()
+        {
+            await Run("DELETE FROM SsScripts");
+            string file = Path.Combine(AppContext.BaseDirectory, "Database", "Scripts", "8_Room notes.sql");
+            File.WriteAllText(file, "UPDATE i10NoSuchTable SET Note = 'Late'");
+            try
+            {
+                Assert.False(await Get<bool>("RunBackgroundScripts"));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public async Task AScriptShippedWithTheServerRunsOnceOverTwoStarts()
         {
             await Run("DELETE FROM SsScripts; CREATE TABLE i10Wishes (ID int, Wish nvarchar(50))");

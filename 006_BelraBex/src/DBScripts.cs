@@ -28,7 +28,7 @@ namespace BelraBex
 
 		public static async Task<Response> UpdateDBScripts(int pVenueID)
         {
-            mResponse = new Response();
+            mResponse = new Response { Success = true };
 
             try
             {
@@ -107,8 +107,6 @@ namespace BelraBex
             await SdlDBScripts.DoMetaUpdate(pVenueID);
 
             await SdhAccountRates.FixAgentRates();
-
-            mResponse.Success = true;
 
             return mResponse;
         }
@@ -200,7 +198,7 @@ namespace BelraBex
                     // are.
                     string cmdStr = "IF NOT EXISTS (SELECT 1 FROM SsScripts WITH (NOLOCK) WHERE ScriptID=" + script.mScriptID +
                         ") BEGIN INSERT INTO SsScripts (ScriptID,Name,ReplicationOnly,Script) VALUES ('" + DBUtils.SQLSetIdStr(script.mScriptID) +
-                        "','" + tmpName + "','" + DatabaseHandler.SQLBoolean(script.mReplicationOnly) +
+                        "','" + tmpName.Replace("'", "''") + "','" + DatabaseHandler.SQLBoolean(script.mReplicationOnly) +
                         "','" + script.mScript + "') END";
 
                     DB.CreateCommand(cmdStr);
@@ -241,6 +239,7 @@ namespace BelraBex
                 }
 
                 mResponse.Restart = true;
+                return;
             }
 
             mResponse.Restart = false;
