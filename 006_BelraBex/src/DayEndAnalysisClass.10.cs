@@ -140,7 +140,7 @@ namespace BelraBex
                                     // flip the DR and CR columns.
                                     getBalances(getProductTransactions(reportdata.Transactions[i].GLCode, TaxPercentagelist[j], reportdata, pReconID), out percentageBal, out percentageBalCredit, out creditBal, out debitBal);
 
-                                    if (percentageBal != 0 || percentageBal != 0 || percentageBal != 0)
+                                    if (percentageBal != 0 || debitBal != 0 || creditBal != 0)
                                     {
                                         compareCurrentNet += percentageBal;
                                         compareCurrentTax += percentageBalCredit;
@@ -218,7 +218,7 @@ namespace BelraBex
 
                                     getBalances(getLevyTransactions(reportdata.Transactions[i].GLCode, TaxPercentagelist[j], reportdata, pReconID), out percentageBal, out percentageBalCredit, out creditBal, out debitBal);
 
-                                    // Unlike Sales (which tests only the gross) and Expenses
+                                    // Unlike Sales and Expenses
                                     // (which also accept DR/CR-only rows), a levy row appears only
                                     // when the gross is non-zero. Any DR/CR values in a skipped
                                     // combination are not added to the totals.
