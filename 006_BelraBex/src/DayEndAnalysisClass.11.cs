@@ -76,7 +76,7 @@ namespace BelraBex
                     // matches the parent's.
                     if (!SelectedPostedTypeDepositsSalesRow.IsPayment || (SelectedPostedTypeDepositsSalesRow.IsPayment && SelectedPostedTypeDepositsSalesRow.IsDeposit == vParentRow.IsDeposit))
                     {
-                        if (SelectedPostedTypeDepositsSalesRow.GLCode != mSuppliersGLCode)
+                        if (SelectedPostedTypeDepositsSalesRow.GLCode != mSuppliersGLCode || vParentRow.GLCode == mSuppliersGLCode)
                         {
                             // For TransferCloud, the ExcludeOthers flags must agree. For other
                             // accounting types this check is skipped.
@@ -84,9 +84,9 @@ namespace BelraBex
                             {
                                 if (SelectedPostedTypeDepositsSalesRow.IsExpense == vParentRow.IsExpense)
                                 {
-                                    // Rows tagged with the Suppliers GL code are already stopped
-                                    // by the outer check, so only the non-supplier branch can run
-                                    // here.
+                                    // Rows tagged with the Suppliers GL code take the
+                                    // goods-received branch below; all other rows take the
+                                    // transaction branch here.
                                     if (SelectedPostedTypeDepositsSalesRow.GLCode != mSuppliersGLCode)
                                     {
                                         var vProcessedAccountingInvoiceIDs = new List<int>();
@@ -569,8 +569,8 @@ namespace BelraBex
                                                         vInvoiceRow = new TagStruct();
                                                         // Tagging the child with the Suppliers GL code means
                                                         // expanding it again returns nothing from this
-                                                        // method, because the outer check excludes that
-                                                        // code.
+                                                        // method, because its empty Debtor matches none of
+                                                        // the balance labels.
                                                         vInvoiceRow.GLCode = mSuppliersGLCode;
                                                         vInvoiceRow.SupplierName = reportdata.GRVInvoices[i].SupplierName;
                                                         // Keeps the parent label so a later drill-down can
