@@ -347,7 +347,7 @@ namespace BelraBex
                 lTag = new TagStruct();
                 lTag.Description = "Payments";
                 lRow.FontBold = false;
-                lTag.IsReversal = true;
+                lTag.IsReversal = false;
                 lRow.Tag = lTag;
                 lRow.Folio = string.Empty;
                 lRow.EffectiveDate = string.Empty;
@@ -367,7 +367,7 @@ namespace BelraBex
                     lTag = new TagStruct();
                     lTag.Description = "Payments Adjustments";
                     lRow.FontBold = false;
-                    lTag.IsReversal = false;
+                    lTag.IsReversal = true;
                     lRow.Tag = lTag;
                     lRow.Folio = string.Empty;
                     lRow.EffectiveDate = string.Empty;
@@ -847,7 +847,7 @@ namespace BelraBex
                 //Additional check (remainingAmount - was included in the previously demanded amount)
                 if (lLevySource.ProductID == 3 && lLevySource.Amount > 0
                     && lLevySource.OrigTranAmount != 0
-                    && lLevySource.Amount > -1 * lLevySource.OrigTranAmount)
+                    && lLevySource.Amount < -1 * lLevySource.OrigTranAmount)
                 {
                     // When pTran is in pTrans it is one of these rows, because its
                     // LevySourceTranID points at the source. Its own amount is therefore part of
