@@ -1456,7 +1456,7 @@ namespace BelraBex
                             lBodyFromPreview.Add(lRow);
 
                             //1.collate for audit
-                            lmodel.DepositsTotal = TotalDeposits + TotalDepositReversals;
+                            lmodel.DepositsTotal += TotalDeposits + TotalDepositReversals;
                             //2. fill in space
                             lRow = new AccountingSummaryExportRow();
                             TagStruct t = new TagStruct();
@@ -1879,7 +1879,7 @@ namespace BelraBex
 
                                 lDeposit = new List<AccountingSummaryExportRow>();
                                 //for audit checks
-                                lmodel.PaymentsMadeTotal = TotalPaymentsMade;
+                                lmodel.PaymentsMadeTotal += TotalPaymentsMade;
 
 
                                 //2. fill in space
