@@ -75,6 +75,7 @@ namespace BelraBex
                 CloseDate = ReportData.Balances.CloseDate,
                 AllTaxes = pAllTaxes,
                 PaymentsMade = pPaymentsMade,
+                Transactions = ReportData.Transactions,
             };
             return getPaymentBalances(pBalanceStruct, out balance, out taxBalance);
         }
@@ -399,9 +400,9 @@ namespace BelraBex
 
             decimal depositLedgerOpening = depositLedgerReportData.DepositLedgerOpening;
             decimal inHouseLedgerOpening = guestLedgerReportData.InHouseLedgerOpening;
-            // The debtor opening is seeded from the closing figure, unlike the deposit and
-            // in-house openings, which use their opening fields.
-            decimal debtorLedgerOpening = debtorLedgerReportData.DebtorLedgerClosing;
+            // The debtor opening is seeded from its opening field, like the deposit and
+            // in-house openings.
+            decimal debtorLedgerOpening = debtorLedgerReportData.DebtorLedgerOpening;
 
             DepositLedgerPrintReport(depositLedgerReportData, previousDayEnd.No, out LedgerMovements depositLedgerMovements2, false);
             // Adding the previous day end's movement turns its opening into the expected opening
