@@ -153,10 +153,10 @@ namespace BelraBex
         }
             catch (Exception exception)
         {
-                // Failures are logged and not rethrown, unlike the other methods here. The caller
-                // then gets a default or partly filled struct and cannot tell it from real
-                // balances.
+                // Failures are logged and then rethrown wrapped, like the other methods here, so
+                // the caller never gets a default or partly filled struct.
                 CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.exception, "", exception, false, LordaliaLogCategory.app);
+                throw new Exception("Could not load ledger balances", exception);
             }
             return vAccountingLedger;
         }
