@@ -26,8 +26,7 @@ namespace BelraBex
         /// Builds summary ledger lines from pReportData for one recon. Sections are appended in a
         /// fixed order: accommodation sales, other sales, levies, returns, expenses, credit notes,
         /// refunds and reversals, deposits, payments, payments made, and expense returns. Any
-        /// exception is logged and the lines built so far are returned, so a caller never sees it
-        /// thrown.
+        /// exception is logged and then rethrown, so a caller never receives an incomplete list.
         /// </summary>
         public static List<AccountingLineItem> DoSummaryTotals(AccountingExportStruct pReportData,
             ReportAccountingType pAccountingType, int pReconID)
@@ -305,7 +304,7 @@ namespace BelraBex
                                 // allowed, and GL codes ending in " (Credit Note)" are excluded.
                                 // In other modes only rows with ExpenseTypeID <= 0 qualify. A null
                                 // GLCode reaching the EndsWith test throws, and the catch at the
-                                // end then logs the error and returns a partial list.
+                                // end then logs the error and rethrows it.
                                 if ((pReportData.Transactions[index].PaymentTypeID <= 0) && ((pAccountingType == ReportAccountingType.IndividualTransaction) ? (((pReportData.Transactions[index].ExpenseTypeID <= 0) || (pReportData.Transactions[index].ExpenseTypeID == 26)) && (!(pReportData.Transactions[index].GLCode.EndsWith(" (Credit Note)")))) : (pReportData.Transactions[index].ExpenseTypeID <= 0)))
                                 {
                                     // Only rows with LevyID > 0 produce levy lines.
@@ -1462,9 +1461,9 @@ namespace BelraBex
             }
             catch (Exception ex)
             {
-                // The error is logged against the active venue, and the partial result below is
-                // still returned.
+                // The error is logged against the active venue and then rethrown.
                 Logging.CustomLogger.CreateLog(GarletorCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", ex, false, LordaliaLogCategory.General);
+                throw;
             }
             return result;
         }
