@@ -289,8 +289,8 @@ namespace BelraBex
 				string lSharedAccountsName = GarletorCache.GetSharedTableName("SdAccounts");
 
 				// The join to goods-received headers limits suppliers to those with receipts in
-				// the selected range; one supplier with several receipts yields several rows, so
-				// the list can hold duplicates of one account.
+				// the selected range; one supplier with several receipts yields several rows, of
+				// which only the first is kept in the list.
 				lSql = "SELECT A.AccountID,A.Name,A.VATRegNo,A.Email,A.AddrWebURL,A.TelNumberCell,A.TelNumberWork,A.FaxNumberWork,A.AddressPostalAddress,A.AddressPostalCity,A.AddressPostalCode,A.AddressPostalProv,A.AddressPostalCntryID,A.AccountNumber,(ISNULL(C.FirstName,'') + ' ' + ISNULL(C.LastName,'')),AM.Pastel_Supplier_InternalID,AM.InternalGuid" +
 						$@" FROM {lSharedAccountsName} A WITH (NOLOCK)
 							LEFT JOIN GarletorGoodsReceivedHeader GH WITH (NOLOCK) ON GH.SupplierID=A.AccountID
@@ -350,7 +350,7 @@ namespace BelraBex
 							if (string.IsNullOrEmpty(lClass["Email"].ToString())) { lClass["CommunicationMethod"] = (int)Enums.SupplierCommunicationMethod.XMLEDIOnly; } else { lClass["CommunicationMethod"] = (int)Enums.SupplierCommunicationMethod.Email; }
 							// The venue's own account is skipped here as well as in the query,
 							// since a supplier row can still carry it.
-							if ((int)lClass["AccountID"] != GarletorCache.ActiveVenue.AccountID) { pObjList.Add(lClass); }
+							if ((int)lClass["AccountID"] != GarletorCache.ActiveVenue.AccountID && !pObjList.Any(O => (int)O["AccountID"] == (int)lClass["AccountID"])) { pObjList.Add(lClass); }
 						}
 					}
 				}
