@@ -431,7 +431,10 @@ namespace BelraBex
                                 "AND SdTransactions.TransactionID IN (SELECT SxInvoiceTransaction.TransactionID FROM SxInvoiceTransaction WITH (NOLOCK) " +
                                 "WHERE SxInvoiceTransaction.InvoiceID={7} " +
                                 "AND SxInvoiceTransaction.IsAllocated={8} " +
-                                " AND SxInvoiceTransaction.IsCancelled = {9})",
+                                " AND SxInvoiceTransaction.IsCancelled = {9}) " +
+                                "AND SxInvoiceTransaction.InvoiceID={7} " +
+                                "AND SxInvoiceTransaction.IsAllocated={8} " +
+                                "AND SxInvoiceTransaction.IsCancelled = {9}",
                             lTableName,
                             lContactTable,
                             ((int)ExpenseType.Credit).ToString(),
