@@ -399,9 +399,9 @@ namespace BelraBex
 
                 #endregion
 
-                // This sends mIsPost, which was set true just above, not mRePost, so the value
-                // here is always true.
-                jSent["IsRepost"] = mIsPost;
+                // This sends mRePost, so the value is true only when the export already has a
+                // DateExported.
+                jSent["IsRepost"] = mRePost;
                 jSent["MapRevCentres"] = GarletorCache.ActiveVenue.MapRevCentres;
 
                 if (!mRePost)
