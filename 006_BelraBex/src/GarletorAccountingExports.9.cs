@@ -75,9 +75,8 @@ namespace BelraBex
                         while (lrs.Read())
                         {
                             string lStr = lDatabase.SQLGetString(lrs, 0).Result;
-                            // The query returns only one column. The else branch reads column 1,
-                            // so it would fail on a result of this shape when pExportID is zero or
-                            // negative.
+                            // The query returns only one column. The else branch reads column 1
+                            // only when the result has more than one column.
                             if (pExportID > 0)
                             {
                                 // The Contains check keeps names unique in the list. Two centres
@@ -90,9 +89,12 @@ namespace BelraBex
                             {
                                 if (!string.IsNullOrEmpty(lStr) && !lPendingRevCentres.Contains(lStr))
                                     lPendingRevCentres.Add(lStr);
-                                lStr = lDatabase.SQLGetString(lrs, 1).Result;
-                                if (!string.IsNullOrEmpty(lStr) && !lPendingRevCentres.Contains(lStr))
-                                    lPendingRevCentres.Add(lStr);
+                                if (lrs.FieldCount > 1)
+                                {
+                                    lStr = lDatabase.SQLGetString(lrs, 1).Result;
+                                    if (!string.IsNullOrEmpty(lStr) && !lPendingRevCentres.Contains(lStr))
+                                        lPendingRevCentres.Add(lStr);
+                                }
                             }
                         }
                     }
@@ -255,7 +257,7 @@ namespace BelraBex
                         // An entry with no payment type counts only if its expense type is one of
                         // the five listed kinds. It is then negated into the others total, and any
                         // other expense type is ignored.
-                        if ((int)lPayment["ExpenseTypeID"] > 0)
+                        if ((int)lPayment["PaymentTypeID"] <= 0 && (int)lPayment["ExpenseTypeID"] > 0)
                         {
                             if ((int)lPayment["ExpenseTypeID"] == (int)ExpenseType.Commission || (int)lPayment["ExpenseTypeID"] == (int)ExpenseType.Credit ||
                                 (int)lPayment["ExpenseTypeID"] == (int)ExpenseType.Insurance || (int)lPayment["ExpenseTypeID"] == (int)ExpenseType.Petty_Cash ||
@@ -264,8 +266,7 @@ namespace BelraBex
                         }
                     }
                     // Journal payments go to others and never to the payment total. The earlier
-                    // branch also sends them to the else path, but only entries that also have one
-                    // of the listed expense types are counted there as well.
+                    // branch also sends them to the else path, but they are not counted there.
                     if ((int)lPayment["PaymentTypeID"] > 0 && (int)lPayment["PaymentTypeID"] == (int)PaymentType.Journal)
                     {
                         others = others + Convert.ToDecimal(lPayment["Total"]) * -1;
