@@ -70,7 +70,7 @@ namespace BelraBex
                     "Tax1_TaxID," +
                     "TaxTypeID," +
                     "(SELECT CAST(NULL AS NVARCHAR(100))) AS TaxInternalCode," +
-                    "(SELECT CAST(NULL AS INT)) AS InvoiceID," +
+                    "X.InvoiceID AS InvoiceID," +
                     "(SELECT CAST(NULL AS DATETIME)) AS OrigTranCloseDate," +
                     "RetainedCreditSource_TransactionID," +
                     "(SELECT 0) AS OrigTranIsDeposit," +
@@ -365,9 +365,9 @@ namespace BelraBex
                  
                 for (int i = 0; i < vRetainedCredit.Count; i++) 
                 {
-                    // When several mappings share a GL code, the first one supplies the payment
-                    // type and the contra account.
-                    List<PastelMapping> vMapping = pMappings.Where(M => (M.GLAccount == vRetainedCredit[i].GLCode.ToString())).ToList(); ;
+                    // When several mappings share a GL code, the first retained-credit mapping
+                    // supplies the payment type and the contra account.
+                    List<PastelMapping> vMapping = pMappings.Where(M => (M.GLAccount == vRetainedCredit[i].GLCode.ToString() && M.PaymentTypeID == 31)).ToList(); ;
 
                     if (vMapping != null && vMapping.Count > 0)
                     {
