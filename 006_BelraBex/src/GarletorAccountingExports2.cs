@@ -89,7 +89,7 @@ namespace BelraBex
                     }
                     else if (pAddLinkStruct.InvoiceID != -1)
                     {
-                        filter = " WHERE " + pAddLinkStruct.UpdateFieldName + " = " + pAddLinkStruct.Pastel_InternalID.ToString() + " AND TaxID = " + pAddLinkStruct.TaxID.ToString();
+                        filter = " WHERE " + pAddLinkStruct.UpdateFieldName + " = " + pAddLinkStruct.Pastel_InternalID.ToString() + " AND InvoiceID = " + pAddLinkStruct.InvoiceID.ToString();
                         ret.Append("IF (EXISTS(SELECT 1 FROM GarletorPastelMappings WITH (NOLOCK) " + filter + ")) BEGIN SELECT 1; RETURN; END;");
                     }
                     else if (pAddLinkStruct.AccountID != -1)
