@@ -139,6 +139,7 @@ namespace BelraBex
                         }
                     }
                 }
+                success = true;
             }
             catch (Exception ex)
             {
