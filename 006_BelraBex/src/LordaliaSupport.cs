@@ -93,7 +93,7 @@ namespace BelraBex
                         {
                             if (pSendToLordalia) // Support backup upload
                             {
-                                DBBackups.UploadBackupFile(BackupFileName + BackupFilePath, BackupFilePath);
+                                DBBackups.UploadBackupFile(BackupFilePath + BackupFileName, BackupFileName);
                             }
                         }
                     }
@@ -338,7 +338,7 @@ namespace BelraBex
                 @"DECLARE @NextID INT;
 							SELECT @NextID = ISNULL(MAX(ClosingStockDataID) + 1, 1)
 							FROM SdClosingStockOnHandData;
-							DECLARE @sql NVARCHAR(MAX) = 'ALTER SEQUENCE [SdClosingStockOnHandData] RESTART WITH ' + CAST(@NextID AS NVARCHAR(20));
+							DECLARE @sql NVARCHAR(MAX) = 'ALTER SEQUENCE [Seq_SdClosingStockOnHandData] RESTART WITH ' + CAST(@NextID AS NVARCHAR(20));
 							EXEC sp_executesql @sql;"
             };
             var DB = DatabaseHandler.GetDatabaseHandler();
