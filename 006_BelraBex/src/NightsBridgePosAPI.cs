@@ -289,9 +289,9 @@ namespace BelraBex
                     return;
                 }
 
-                // Marking needs both IDs to be positive; with either at zero the row is left
+                // Marking needs at least one ID to be positive; with both at zero the row is left
                 // unmarked and will be sent again next time.
-                if (pNBAccountID <= 0 || pNBExtraID <= 0)
+                if (pNBAccountID <= 0 && pNBExtraID <= 0)
                 {
                     return;
                 }
