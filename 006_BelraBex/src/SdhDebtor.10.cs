@@ -376,11 +376,12 @@ namespace BelraBex
                 using (DatabaseInterface.IDatabase DB = DatabaseHandler.GetDatabaseHandler(""))
                 {
                     DB.CreateCommand(plainSB.ToString(), null);
-                    // @DateArrival is bound only when both range bounds are set.
-                    if (pStartDate.Date != DateTime.MinValue.Date
+                    // @DateArrival is bound for the zero-value accommodation filter or when both range bounds are set.
+                    if (pVerifyZeroValueAccom
+                        || pStartDate.Date != DateTime.MinValue.Date
                         && pEndDate.Date != DateTime.MaxValue.Date)
                     {
-                        DB.AddParameter("@DateArrival", DbType.DateTime, pStartDate.Date, ParameterDirection.Input);
+                        DB.AddParameter("@DateArrival", DbType.DateTime, pStartDate.Date == DateTime.MinValue ? System.Data.SqlTypes.SqlDateTime.MinValue.Value : pStartDate.Date, ParameterDirection.Input);
                     }
                     if (pVerifyZeroValueAccom
                         || pStartDate.Date != DateTime.MinValue.Date
