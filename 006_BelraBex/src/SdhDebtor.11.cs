@@ -111,9 +111,9 @@ namespace BelraBex
 
                     // Dates count as supplied only when the start is not MinValue and the end is
                     // not MaxValue; parameters are added only when the SQL refers to them.
-                    if (pStartDate.Date != DateTime.MinValue.Date && pEndDate.Date != DateTime.MaxValue.Date)
+                    if (pVerifyZeroValueAccom || (pStartDate.Date != DateTime.MinValue.Date && pEndDate.Date != DateTime.MaxValue.Date))
                     {
-                        DB.AddParameter("@DateArrival", System.Data.DbType.DateTime, pStartDate.Date, System.Data.ParameterDirection.Input);
+                        DB.AddParameter("@DateArrival", System.Data.DbType.DateTime, pStartDate.Date == DateTime.MinValue ? System.Data.SqlTypes.SqlDateTime.MinValue.Value : pStartDate.Date, System.Data.ParameterDirection.Input);
                     }
 
                     // @DateDepart is referenced by both the zero-value check and the date-range
