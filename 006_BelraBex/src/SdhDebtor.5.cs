@@ -174,7 +174,7 @@ namespace BelraBex {
                              "SUM(Trans.Amount) AS DepositsPaid," +
                              "(SELECT " + GarletorCache.GetSharedTableName("SdAccounts") + ".Name FROM " + GarletorCache.GetSharedTableName("SdAccounts") + " WITH (NOLOCK) WHERE " + GarletorCache.GetSharedTableName("SdAccounts") + ".AccountID = Trans.AccountID) as AccountName " +
                              "FROM SdTransactions Trans WITH (NOLOCK) WHERE Trans.ReservationID IS NOT NULL AND Trans.Cancel_TransactionID IS NULL AND" +
-                             " Trans.PaymentTypeID IS NOT NULL AND Trans.BankDate < Trans.DateEffective AND Trans.DateEffective > @CurrentDate GROUP BY Trans.ReservationID, Trans.ContactID, Trans.AccountID";
+                             " Trans.PaymentTypeID IS NOT NULL AND Trans.BankDate < Trans.DateEffective AND Trans.DateEffective > @CurrentDate GROUP BY Trans.ReservationID, Trans.ContactID, Trans.AccountID ORDER BY Trans.ReservationID";
             using (var DB = DatabaseHandler.GetDatabaseHandler())
             {
                 DB.CreateCommand(strSQL, null);
@@ -183,10 +183,10 @@ namespace BelraBex {
                 using (DbDataReader SQLdta = await DB.ExecuteReader()) {
                     while (await SQLdta.ReadAsync()) {
                         // Rows are grouped by reservation, contact and account, so one reservation
-                        // can come back as several rows. Only the first row of each consecutive
-                        // run with the same ReservationID is kept, and its DepositsPaid is that
-                        // group's sum alone. For example, two rows for reservation 50 with 100 and
-                        // 40 give one entry of 100.
+                        // can come back as several rows. Rows are ordered by ReservationID; the
+                        // first row of each reservation supplies the details, and the DepositsPaid
+                        // of all its rows is summed. For example, two rows for reservation 50 with
+                        // 100 and 40 give one entry of 140.
                         int newReservationID = await DB.SQLGetId(SQLdta, 0);
                         if (prevReservationID != newReservationID)
                         {
@@ -207,6 +207,12 @@ namespace BelraBex {
                             prevReservationID = newReservationID;
                             deposits.Add(deposit);
                             deposit = default(DepositsPaid);
+                        }
+                        else
+                        {
+                            DepositsPaid last = deposits[deposits.Count - 1];
+                            last.DespositPaid += await DB.SQLGetDecimal(SQLdta, 5);
+                            deposits[deposits.Count - 1] = last;
                         }
                     }
                 }
