@@ -178,8 +178,8 @@ namespace BelraBex
                 // row exists, SUM gives NULL.
                 var SQL = "SELECT SdTransactions.TransactionID,SdTransactions.BankDate,SdTransactions.Comments,SdTransactions.Amount,SdTransactions.ReservationID,SdTransactions.PaymentTypeID,"
                         + "(CASE WHEN (SdTransactions.PaymentTypeID IS NULL OR SdTransactions.Refunded=" + DatabaseHandler.SQLBoolean(false) + ") THEN (SELECT 0) ELSE (SELECT SUM(T.Amount) FROM SdTransactions T WITH (NOLOCK) WHERE (T.Amount > 0) AND "
-                        + "(T.Cancel_TransactionID IS NULL) AND ((T.Refund_TransactionID IS NOT NULL) AND (T.Refund_TransactionID=SdTransactions.TransactionID OR T.Cancellation_TransactionID=SdTransactions.TransactionID)) OR "
-                        + "((T.Refund_TransactionID IS NULL) AND (T.Refund_TransactionID=SdTransactions.TransactionID OR T.Cancellation_TransactionID=SdTransactions.TransactionID))) END) ,"
+                        + "(T.Cancel_TransactionID IS NULL) AND (((T.Refund_TransactionID IS NOT NULL) AND (T.Refund_TransactionID=SdTransactions.TransactionID OR T.Cancellation_TransactionID=SdTransactions.TransactionID)) OR "
+                        + "((T.Refund_TransactionID IS NULL) AND (T.Refund_TransactionID=SdTransactions.TransactionID OR T.Cancellation_TransactionID=SdTransactions.TransactionID)))) END) ,"
                         + "SdTransactions.CreditNotePaid,SdTransactions.Refund_TransactionID,SdTransactions.PosTabID FROM SdTransactions WITH (NOLOCK) WHERE SdTransactions.AccountID=@AccountID AND SdTransactions.ReservationID IS NULL AND "
                         + "SdTransactions.Cancel_TransactionID IS NULL AND SdTransactions.PaymentTypeID IS NOT NULL AND NOT EXISTS (SELECT 1 FROM SxInvoiceTransaction xi WITH (NOLOCK) WHERE xi.TransactionID=SdTransactions.TransactionID AND xi.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + " AND xi.IsAllocated=" + DatabaseHandler.SQLBoolean(false) + ") ORDER BY BankDate";
                 using (var DB = DatabaseHandler.GetDatabaseHandler())
@@ -269,8 +269,8 @@ namespace BelraBex
             {
                 var SQL = "SELECT SxInvoiceTransaction.TransactionID,SxInvoiceTransaction.InvoiceID,SxInvoiceTransaction.Amount,SdTransactions.Comments,SxInvoiceTransaction.DateCreated,"
                         + "(CASE WHEN (SdTransactions.PaymentTypeID IS NULL OR SdTransactions.Refunded=" + DatabaseHandler.SQLBoolean(false) + ") THEN (SELECT 0) ELSE (SELECT SUM(T.Amount) FROM SdTransactions T WITH (NOLOCK) WHERE (T.Amount > 0) AND "
-                        + "(T.Cancel_TransactionID IS NULL) AND ((T.Refund_TransactionID IS NOT NULL) AND (T.Refund_TransactionID=SdTransactions.TransactionID OR T.Cancellation_TransactionID=SdTransactions.TransactionID)) OR "
-                        + "((T.Refund_TransactionID IS NULL) AND (T.Refund_TransactionID=SdTransactions.TransactionID OR T.Cancellation_TransactionID=SdTransactions.TransactionID))) END) ,"
+                        + "(T.Cancel_TransactionID IS NULL) AND (((T.Refund_TransactionID IS NOT NULL) AND (T.Refund_TransactionID=SdTransactions.TransactionID OR T.Cancellation_TransactionID=SdTransactions.TransactionID)) OR "
+                        + "((T.Refund_TransactionID IS NULL) AND (T.Refund_TransactionID=SdTransactions.TransactionID OR T.Cancellation_TransactionID=SdTransactions.TransactionID)))) END) ,"
                         + "SdTransactions.PosTabID FROM SxInvoiceTransaction WITH (NOLOCK) "
                         + "INNER JOIN SdInvoices WITH (NOLOCK) ON SxInvoiceTransaction.InvoiceID=SdInvoices.InvoiceID "
                         + "INNER JOIN SdTransactions WITH (NOLOCK) ON SxInvoiceTransaction.TransactionID=SdTransactions.TransactionID "

@@ -161,8 +161,8 @@ namespace BelraBex
                                             "FROM SdTransactions T WITH (NOLOCK) " +
                                            "WHERE (T.Amount > 0) " +
                                              "AND (T.Cancel_TransactionID IS NULL) " +
-                                             "AND ((T.Refund_TransactionID IS NOT NULL) AND (T.Refund_TransactionID=SdTransactions.TransactionID OR T.Cancellation_TransactionID=SdTransactions.TransactionID)) " +
-                                             "OR ((T.Refund_TransactionID IS NULL) AND (T.Refund_TransactionID=SdTransactions.TransactionID OR T.Cancellation_TransactionID=SdTransactions.TransactionID))) " +
+                                             "AND (((T.Refund_TransactionID IS NOT NULL) AND (T.Refund_TransactionID=SdTransactions.TransactionID OR T.Cancellation_TransactionID=SdTransactions.TransactionID)) " +
+                                             "OR ((T.Refund_TransactionID IS NULL) AND (T.Refund_TransactionID=SdTransactions.TransactionID OR T.Cancellation_TransactionID=SdTransactions.TransactionID)))) " +
                                "END)" +
                     " FROM SdTransactions WITH (NOLOCK)" +
                          " INNER JOIN SdReservations WITH (NOLOCK) ON SdTransactions.ReservationID=SdReservations.ReservationID" +
