@@ -29,7 +29,7 @@ namespace BelraBex
                 // ordinals read below, from 0 to 4.
                 string SQLTxt = "" +
                     "SELECT SdTransactions.DateEffective," +
-                              "(SELECT DateCreated FROM SdTransactions WITH (NOLOCK) WHERE Comm_TransactionID=SdTransactions.TransactionID)," +
+                              "(SELECT c.DateCreated FROM SdTransactions c WITH (NOLOCK) WHERE c.Comm_TransactionID=SdTransactions.TransactionID)," +
                               "SdTransactions.Comments," +
                               "SdTransactions.Amount," +
                               "SdTransactions.CommissionPaid " +
@@ -85,7 +85,7 @@ namespace BelraBex
                 // ordinals read below.
                 string SQLTxt = "" +
                     "SELECT SdTransactions.DateEffective," +
-                              "(SELECT DateCreated FROM SdTransactions WITH (NOLOCK) WHERE Comm_TransactionID=SdTransactions.TransactionID)," +
+                              "(SELECT c.DateCreated FROM SdTransactions c WITH (NOLOCK) WHERE c.Comm_TransactionID=SdTransactions.TransactionID)," +
                               "SdTransactions.Comments," +
                               "SdTransactions.Amount," +
                               "SdTransactions.CommissionPaid " +
