@@ -260,7 +260,7 @@ namespace BelraBex
                         q = "SELECT SdTransactions.DateEffective,"; //0
                         // Column 1 is a scalar subquery. It needs at most one transaction to point
                         // back through Comm_TransactionID.
-                        q += "(SELECT DateCreated FROM SdTransactions WITH (NOLOCK) WHERE Comm_TransactionID=SdTransactions.TransactionID),"; //1
+                        q += "(SELECT C.DateCreated FROM SdTransactions C WITH (NOLOCK) WHERE C.Comm_TransactionID=SdTransactions.TransactionID),"; //1
                         q += "SdTransactions.Comments,"; //2
                         q += "SdTransactions.Amount,"; //3
                         q += "SdTransactions.CommissionPaid "; //4
