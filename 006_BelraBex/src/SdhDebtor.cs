@@ -120,8 +120,8 @@ namespace BelraBex
 			{
 
 				// InvoiceSums splits live invoice lines into charges, payments and expenses by the
-				// transaction's type columns. InvoiceTotals nets all unallocated lines, cancelled
-				// transactions included, because it does not join SdTransactions.
+				// transaction's type columns. InvoiceTotals nets all unallocated lines of
+				// transactions that are not cancelled.
 				string sql = "WITH InvoiceSums AS ( " +
 					"SELECT i.InvoiceID, " +
 					"SUM(CASE WHEN t.PaymentTypeID IS NULL AND t.ExpenseTypeID IS NULL THEN i.Amount ELSE 0 END) AS Charges, " +
@@ -136,8 +136,9 @@ namespace BelraBex
 					"SELECT i.InvoiceID, " +
 					$"ISNULL(SUM(CASE WHEN i.IsAllocated=" + DatabaseHandler.SQLBoolean(false) + " THEN i.Amount ELSE 0 END), 0) AS Total " +
 					"FROM SxInvoiceTransaction i WITH (NOLOCK) " +
+					"INNER JOIN SdTransactions t WITH (NOLOCK) ON i.TransactionID=t.TransactionID " +
 					"INNER JOIN SdInvoices inv_f WITH (NOLOCK) ON inv_f.InvoiceID=i.InvoiceID " +
-					$"WHERE i.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + " AND inv_f.AccountID=@AccountID AND inv_f.ReservationID=@ReservationID " +
+					$"WHERE i.IsCancelled=" + DatabaseHandler.SQLBoolean(false) + " AND t.Cancel_TransactionID IS NULL AND inv_f.AccountID=@AccountID AND inv_f.ReservationID=@ReservationID " +
 					"GROUP BY i.InvoiceID) " +
 					"SELECT inv.InvoiceID,inv.IssueDate,inv.Comments," +
 					"ISNULL(s.Charges,0),ISNULL(s.Payments,0),ISNULL(s.Expenses,0),ISNULL(tot.Total,0)," +
