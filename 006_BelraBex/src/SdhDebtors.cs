@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlTypes;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using DatabaseHandlers.DatabaseInterface;
 using DatabaseHandlers;
@@ -254,8 +255,10 @@ namespace BelraBex
 			}
 
 			// Sends up to 10 statements at a time, all sharing the CC list and the template cache.
-			Parallel.ForEach(debtorList, new ParallelOptions { MaxDegreeOfParallelism = 10 }, async debtor =>
+			SemaphoreSlim throttle = new SemaphoreSlim(10);
+			await Task.WhenAll(debtorList.Select(async debtor =>
 			{
+				await throttle.WaitAsync();
 				try
 				{
 					// The template depends on conference mode and on whether the debtor is an
@@ -272,14 +275,20 @@ namespace BelraBex
 
 					// Each template type is loaded once, then reused for the other debtors of that
 					// type.
-					cachedDocuments.TryGetValue(documentType, out document);
+					lock (cachedDocuments)
+					{
+						cachedDocuments.TryGetValue(documentType, out document);
+					}
 
 					if (document == null)
 					{
 						document = await SdhHTMLDoc.Load(await SdhHTMLDoc.GetHTMLDocID(documentType));
-						if (!cachedDocuments.ContainsKey(documentType))
+						lock (cachedDocuments)
 						{
-							cachedDocuments.Add(documentType, document);
+							if (!cachedDocuments.ContainsKey(documentType))
+							{
+								cachedDocuments.Add(documentType, document);
+							}
 						}
 					}
 
@@ -389,7 +398,11 @@ namespace BelraBex
 					string debtorType = debtor.AccountID > 0 ? "Company Debtor" : "Guest Debtor";
 					CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.exception, "EmailAllStatements: Failed to send email for " + debtor.DebtorName + " (" + debtorType + ")", e);
 				}
-			});
+				finally
+				{
+					throttle.Release();
+				}
+			}));
 
 			// A failure to save the completion note is logged and does not change the result
 			// returned.
@@ -503,22 +516,22 @@ namespace BelraBex
 										Payments = await DB.SQLGetDecimal(SQLDta, 5)
 									});
 								}
-								if (await SQLDta.NextResultAsync())
+							}
+							if (await SQLDta.NextResultAsync())
+							{
+								while (await SQLDta.ReadAsync())
 								{
-									while (await SQLDta.ReadAsync())
+									items.Add(new DebtorsBasedOnTransactionsItem
 									{
-										items.Add(new DebtorsBasedOnTransactionsItem
-										{
-											AccountID = -1,
-											ReservationID = await DB.SQLGetId(SQLDta, 0),
-											ContactID = await DB.SQLGetId(SQLDta, 1),
-											Name = await DB.SQLGetString(SQLDta, 2),
-											Charges = await DB.SQLGetDecimal(SQLDta, 3),
-											Expenses = await DB.SQLGetDecimal(SQLDta, 4),
-											Refunds = await DB.SQLGetDecimal(SQLDta, 5),
-											Payments = await DB.SQLGetDecimal(SQLDta, 6)
-										});
-									}
+										AccountID = -1,
+										ReservationID = await DB.SQLGetId(SQLDta, 0),
+										ContactID = await DB.SQLGetId(SQLDta, 1),
+										Name = await DB.SQLGetString(SQLDta, 2),
+										Charges = await DB.SQLGetDecimal(SQLDta, 3),
+										Expenses = await DB.SQLGetDecimal(SQLDta, 4),
+										Refunds = await DB.SQLGetDecimal(SQLDta, 5),
+										Payments = await DB.SQLGetDecimal(SQLDta, 6)
+									});
 								}
 							}
 						}
