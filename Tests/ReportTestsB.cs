@@ -563,6 +563,14 @@ namespace Tests
             await Insert("SdMonthRates", new { MonthRateID = 9786, VenueID = 1, RateNameID = 9786, ProductTypeID = 9786, RateType = 0, IsActive = true, IsPackage = false, MonthVal = 9, YearVal = 2031, Unit = string.Join(",", Enumerable.Repeat("120", 30)) });
             var stay = Row(await Rows("RevenueForecastReport?pStartDate=2031-09-01&pEndDate=2031-09-30&pComplimentary=true", new[] { new { TypeID = 9786 } }), "9786");
             Assert.Equal(new[] { "2", "1", "9", "3", "R 360.00", "R 300.00" }, stay.Skip(10).Take(6));
+
+            // A stay from 29 September to 2 October takes two nights at September's 120 and one at October's 150.
+            await FullStay(9780);
+            await Run("UPDATE SdReservations SET DateArrival = '2031-09-29 00:00:00.000', DateDepart = '2031-10-02 00:00:00.000' WHERE ReservationID = @ID", 9780);
+            await Insert("SdMonthRates", new { MonthRateID = 9780, VenueID = 1, RateNameID = 9780, ProductTypeID = 9780, RateType = 0, IsActive = true, IsPackage = false, MonthVal = 9, YearVal = 2031, Unit = string.Join(",", Enumerable.Repeat("120", 30)) });
+            await Insert("SdMonthRates", new { MonthRateID = 9782, VenueID = 1, RateNameID = 9780, ProductTypeID = 9780, RateType = 0, IsActive = true, IsPackage = false, MonthVal = 10, YearVal = 2031, Unit = string.Join(",", Enumerable.Repeat("150", 31)) });
+            var crossing = Row(await Rows("RevenueForecastReport?pStartDate=2031-09-01&pEndDate=2031-09-30&pComplimentary=true", new[] { new { TypeID = 9780 } }), "9780");
+            Assert.Equal("R 390.00", crossing[14]);
         }
 
         [Theory]

@@ -200,8 +200,8 @@ namespace BelraBex
                 // starts at index 14.
                 var index = startDate.Day - 1;
 
-                // The arrival month's table is loaded first. In the loop it is only loaded again
-                // when its first entry matches the current day's month and year.
+                // The arrival month's table is loaded first. In the loop the next month's table is
+                // loaded when the stay crosses into it, and the index starts again at its first day.
                 var rateNameMonth = await SdhMonthRates.Load(pRes.RateNameID, startDate.Month, startDate.Year);
 
                 for (var i = 0; i < days; i++)
@@ -210,6 +210,16 @@ namespace BelraBex
                     // below as well, so nothing is added for that day.
                     if (rateNameMonth.mRateVals == null)
                         continue;
+
+                    if (rateNameMonth.mRateVals[0].mMonth != startDate.AddDays(i).Month ||
+                        rateNameMonth.mRateVals[0].mYear != startDate.AddDays(i).Year)
+                    {
+                        rateNameMonth = await SdhMonthRates.Load(pRes.RateNameID, startDate.AddDays(i).Month, startDate.AddDays(i).Year);
+                        index = 0;
+
+                        if (rateNameMonth.mRateVals == null)
+                            continue;
+                    }
 
                     if (rateNameMonth.mRateVals[0].mMonth == startDate.AddDays(i).Month &&
                         rateNameMonth.mRateVals[0].mYear == startDate.AddDays(i).Year)
