@@ -113,7 +113,7 @@ namespace BelraBex
 
                 string Query = "SELECT P.Name, R.ReservationID, R.Group_ReservationID, RC.ContactID, (SELECT (ISNULL(C.Firstname, '') + ' ' + ISNULL(C.Lastname, ''))), " +
                                 "RS.Description, R.GroupName, R.DateArrival, R.DateDepart, (SELECT (ISNULL(C.Lastname, ''))) FROM SdReservations R WITH (NOLOCK) INNER JOIN SxReservationContacts RC WITH (NOLOCK) ON RC.ReservationID=R.ReservationID" +
-                                " INNER JOIN SdContacts C WITH (NOLOCK) ON C.ContactID=RC.ContactID " +
+                                " INNER JOIN " + SdlCache.GetSharedTableName("SdContacts") + " C WITH (NOLOCK) ON C.ContactID=RC.ContactID " +
                                 " FULL OUTER JOIN SdlProducts P WITH (NOLOCK) ON P.ProductID=R.ProductID " +
                                 " INNER JOIN SdlReservationStatuses RS WITH (NOLOCK) ON RS.ReservationStatusID=R.ReservationStatusID " + whereStr + " AND RC.HaveAccount=" + DatabaseHandler.SQLBoolean(true) +
                                 " ORDER BY R.ReservationID ASC, C.Lastname ASC";
@@ -219,13 +219,13 @@ namespace BelraBex
                 productString.Append(rpd.TransactionID).Append(",");
                 productString.Append(rpd.EffectiveDate.ToShortDateString()).Append(",");
                 productString.Append(rpd.ProductID).Append(",");
-                productString.Append(rpd.ProductName).Append(",");
-                productString.Append(rpd.ProductTypeName).Append(",");
+                productString.Append(getNoCommaString(rpd.ProductName)).Append(",");
+                productString.Append(getNoCommaString(rpd.ProductTypeName)).Append(",");
                 productString.Append(rpd.Quantity).Append(",");
                 productString.Append(rpd.UnitPrice).Append(",");
                 productString.Append(rpd.TotalPrice).Append(",");
                 productString.Append(rpd.ReservationID).Append(",");
-                productString.Append(rpd.RoomName).Append(",");
+                productString.Append(getNoCommaString(rpd.RoomName)).Append(",");
                 productString.Append(rpd.AccountID).Append(",");
                 productString.Append(rpd.ContactID).Append(",");
             }
