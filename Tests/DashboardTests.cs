@@ -206,11 +206,11 @@ namespace Tests
             Assert.Equal(new[] { 0, 2, 4 }, Ints(breakdown, "reservationStatusID"));
             Assert.Equal(new[] { 80m, 350m, 500m }, breakdown.Select(T => (decimal)T["amount"]));
 
-            // What is not invoiced: of an active out or in-house stay its balance, of a checked-out one nothing.
+            // What is not invoiced: of an active out, in-house or checked-out stay its balance.
             JToken uninvoiced = await Dashboard("GetUnInvoicedCheckedOutResers?pStartDate=2031-09-01&pInclActiveOut=true&pInclInHouse=true&pInclCheckedOut=true");
             JToken[] ours = uninvoiced.Where(T => (int)T["folio"] >= 1650 && (int)T["folio"] < 1660).ToArray();
             Assert.Equal(new[] { 1650, 1651, 1652 }, Ints(ours, "folio"));
-            Assert.Equal(new[] { 300m, 50m, 0m }, ours.Select(T => (decimal)T["amount"]));
+            Assert.Equal(new[] { 300m, 50m, 100m }, ours.Select(T => (decimal)T["amount"]));
             Assert.Equal("Ann Lee", (string)ours[0]["guestName"]);
             Assert.Equal(new[] { 1650 }, Ints((await Dashboard("GetUnInvoicedCheckedOutResers?pStartDate=2031-09-01&pInclActiveOut=true&pInclInHouse=false&pInclCheckedOut=false")).Where(T => (int)T["folio"] >= 1650 && (int)T["folio"] < 1660), "folio"));
 
