@@ -609,14 +609,14 @@ namespace BelraBex
                     }
                     if (tmpYesIsLevyNotGeneratedFromExpenseSource || TInfo.PackageID > 0 || (((TInfo.ExpenseTypeID > 0 && 2 == TInfo.ExpenseTypeID) || (TInfo.ProductID > 0 && !SdhProduct.IsNonAccommodation(TInfo.ProductID)))))
                     {
-                        if (tran.PaymentTypeID > 0 && tran.PaymentTypeID == (int)PaymentTypes.BPayRefund)
+                        if (TInfo.PaymentTypeID > 0 && TInfo.PaymentTypeID == (int)PaymentTypes.BPayRefund)
                         {
                             //check if a BPay refund transaction has the Transaction ID as ID.
-                            SdhTransactionModel bPayRefundTran = await Load(tran.TransactionID);
+                            SdhTransactionModel bPayRefundTran = await Load(TInfo.TransactionID);
                             if (bPayRefundTran.BPayRefundID > 0)
                             { continue; }
                         }
-                        if (tran.PaymentTypeID != (int)PaymentTypes.InvoiceIncome && !IsInvoiced(TInfo.TransactionID) && !TInfo.TipPaid)
+                        if (TInfo.PaymentTypeID != (int)PaymentTypes.InvoiceIncome && !IsInvoiced(TInfo.TransactionID) && !TInfo.TipPaid)
                         {
                             // Invoiced, tip-paid and exported transactions are never moved.
                             if (await IsExported(TInfo.TransactionID) == false)
