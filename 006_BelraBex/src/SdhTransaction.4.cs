@@ -358,6 +358,7 @@ namespace BelraBex
             try
             {
                 var transList = await GetSingleResTrans(pReservationID);
+                var cancelledPackageIDs = new HashSet<int>();
                 if (transList != null)
                 {
                     foreach (var trans in transList)
@@ -368,6 +369,8 @@ namespace BelraBex
                             {
                                 if (trans.PackageID > 0)
                                 {
+                                    if (!cancelledPackageIDs.Add(trans.PackageID))
+                                        continue;
                                     var packageTransactions = transList.Where(T => T.PackageID == trans.PackageID && T.DateEffective.Date == pForDate.Date || T.PackageID == trans.PackageID && T.DateEffective.Date == pForDate.Date.AddDays(1)).ToList();
                                     if (packageTransactions == null)
                                         break;
@@ -375,7 +378,7 @@ namespace BelraBex
                                     {
                                         await CancelTransaction(transaction, pReason, pActiveUserID);
                                     }
-                                    break;
+                                    continue;
                                 }
                                 await CancelTransaction(trans, pReason, pActiveUserID);
                             }
