@@ -126,10 +126,10 @@ namespace BelraBex
                         // Update commision
                         if (pModel.CommTransID > 0) //Cancel commission transaction for cancellation order
                         {
-                            pTran = await Load(pModel.CommTransID, DB, pDBTran);
+                            var commTran = await Load(pModel.CommTransID, DB, pDBTran);
 
-                            if (pTran != null)
-                                await UpdateCommPaid(false, pTran.TransactionID, DB, pDBTran);
+                            if (commTran != null)
+                                await UpdateCommPaid(false, commTran.TransactionID, DB, pDBTran);
                         }
                         else // Commission Transaction for Payment
                         {
@@ -137,10 +137,10 @@ namespace BelraBex
 
                             if (commTranID > 0)
                             {
-                                pTran = await Load(commTranID, DB, pDBTran);
+                                var commTran = await Load(commTranID, DB, pDBTran);
 
-                                if (pTran != null)
-                                    await CancelTransaction(pTran, pReason, pActiveUserID, DB: DB, pDBTran: pDBTran);
+                                if (commTran != null)
+                                    await CancelTransaction(commTran, pReason, pActiveUserID, DB: DB, pDBTran: pDBTran);
                             }
                         }
 
@@ -148,25 +148,25 @@ namespace BelraBex
                         // (for room move transactions and resetafternight records)
                         if (!pFromEditTranFunction && pTran.ChangeTransactionID > 0)
                         {
-                            pTran = await Load(pTran.ChangeTransactionID, DB, pDBTran);
+                            var changeTran = await Load(pTran.ChangeTransactionID, DB, pDBTran);
 
-                            if (pTran != null)
-                                await CancelTransaction(pTran, pReason, pActiveUserID, DB: DB, pDBTran: pDBTran);
+                            if (changeTran != null)
+                                await CancelTransaction(changeTran, pReason, pActiveUserID, DB: DB, pDBTran: pDBTran);
                         }
 
                         if (pTran.RecipeCredit_TransactionID > 0)
                         {
-                            pTran = await Load(pTran.RecipeCredit_TransactionID, DB, pDBTran);
+                            var creditTran = await Load(pTran.RecipeCredit_TransactionID, DB, pDBTran);
 
-                            if (pTran != null)
-                                await CancelTransaction(pTran, pReason, pActiveUserID, DB: DB, pDBTran: pDBTran);
+                            if (creditTran != null)
+                                await CancelTransaction(creditTran, pReason, pActiveUserID, DB: DB, pDBTran: pDBTran);
                         }
 
                         // Update reservation balances
                         UpdateBalances(pModel.ReservationID, DB, pDBTran);
 
-                        // pTran here is whichever linked transaction was loaded last, so its
-                        // reservation may differ from the canceled one. Both balances are
+                        // pTran here is the reloaded canceled row, whose reservation may
+                        // differ from the model's. Both balances are
                         // refreshed, and the same reservation is not refreshed twice.
                         if (pTran.ReservationID != pModel.ReservationID)
                             UpdateBalances(pTran.ReservationID, DB, pDBTran);
@@ -218,8 +218,8 @@ namespace BelraBex
 
                                 // This is the same POS-tab, skip and folio condition as the
                                 // StockExcluded clause, so a recorded loss lines up with the stock
-                                // flag change. The loss is built from pTran, which is the last
-                                // transaction loaded above and not necessarily pModel.
+                                // flag change. The loss is built from pTran, the reloaded
+                                // canceled row.
                                 if (pModel.PosTabID > 0 && !pSkipStockLoss && (pModel.ReservationID > 0 || pModel.AccountID > 0))
                                 {
                                     await StockLoss.Save(new StockLossModel
@@ -510,7 +510,7 @@ namespace BelraBex
 
                 var rec = new DetailsStruct
                 {
-                    ProductID = pModel.ProductID,
+                    ProductID = pProduct.IsSmallProduct ? pProduct.MasterProductID : pProduct.ProductID,
                     TaxPercentage = pModel.Tax1Perc,
                     TotalGoodsOnHand = pTotalQty,
                     UnitPrice = pCostPrice,
