@@ -101,7 +101,7 @@ namespace BelraBex
                 pModel.Debtors_DayEnd = 0;
 
             if (pModel.UserID > 0)
-                pModel.UserID = pModel.CashUpNumber > 0 ? pUserID : pModel.UserID;   // don't overwrite user loaded in a cashup
+                pModel.UserID = pModel.CashUpNumber > 0 ? pModel.UserID : pUserID;   // don't overwrite user loaded in a cashup
             else
                 pModel.UserID = pUserID;
 
@@ -178,7 +178,7 @@ namespace BelraBex
             }
 
 
-                if (!pModel.Comments.Contains("(Dbl)") && pModel.ProductID > 0 && pModel.IsPOSDouble)
+                if (!(pModel.Comments?.Contains("(Dbl)") ?? false) && pModel.ProductID > 0 && pModel.IsPOSDouble)
                 {
                     pModel.Comments += " (Dbl)";    
                 }
@@ -408,7 +408,7 @@ namespace BelraBex
                     {
                         pModel.Amount -= pModel.LevyTrans[i].Amount;
                     }
-                    pModel.UnitPrice = pModel.Amount / pModel.Quantity;
+                    pModel.UnitPrice = pModel.Quantity != 0 ? pModel.Amount / pModel.Quantity : pModel.Amount;
                 }
             }
 
