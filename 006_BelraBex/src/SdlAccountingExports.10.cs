@@ -114,6 +114,7 @@ namespace BelraBex
                                     lObj["InternalGuid"] = lDB.SQLGetGuid(lDR, 14).Result;
                                     lObj["DeliveryFeeTax"] = lDB.SQLGetDecimal(lDR, 17).Result;
                                     lObj["DiscountIncTax"] = lDB.SQLGetBoolean(lDR, 18).Result;
+                                    lObj["InvoiceTaxPerc"] = lDB.SQLGetDecimal(lDR, 7).Result;
                                     // All amounts on this document are tax-inclusive. The delivery
                                     // and discount lines below rely on this.
                                     lObj["Inclusive"] = true;
@@ -425,7 +426,7 @@ namespace BelraBex
                                            ",M.Pastel_InternalID,M.InternalGuid FROM SdlGoodsReturnedDetail D WITH (NOLOCK) OUTER APPLY(SELECT TOP 1 *" +
                                            " FROM SdlGLCodes G WITH (NOLOCK) WHERE G.Purchase_ProductID = D.ProductID) G OUTER APPLY(SELECT TOP 1 * FROM SdlPastelMappings M WITH (NOLOCK) " +
                                            "WHERE M.Purchase_ProductID=G.Purchase_ProductID AND M.CloseID IS NULL) M" +
-                                           " WHERE D.OrderNumber IS NOT NULL AND D.OrderNumber = '" + lOrderNumber.Replace("'", "''") + "' AND " + getIDString("D", pStartExportID, pExportID) + " GROUP BY D.OrderNumber, G.GLAccount, G.GLAccountDescription, D.TaxPerc,M.Pastel_InternalID,M.InternalGuid";
+                                           " WHERE D.OrderNumber IS NOT NULL AND D.OrderNumber = '" + lOrderNumber.Replace("'", "''") + "' AND ISNULL(D.CreditNoteID,0) = " + ((int)lObj["CreditNoteID"]).ToString() + " AND " + getIDString("D", pStartExportID, pExportID) + " GROUP BY D.OrderNumber, G.GLAccount, G.GLAccountDescription, D.TaxPerc,M.Pastel_InternalID,M.InternalGuid";
 
                                     lDB.CreateCommand(lSQL, null);
                                     lDB.SetCommandTimeout(0);
