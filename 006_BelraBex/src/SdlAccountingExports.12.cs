@@ -376,12 +376,18 @@ namespace BelraBex
                                     // While a row is smaller than the remaining already-allocated
                                     // amount, the row is treated as fully consumed and skipped.
                                     // For example, with 300 already used and rows of 100 then 250,
-                                    // the 100 is skipped (leaving 200), and the 250 passes on to
-                                    // the cap check.
-                                    if (lAmount < lCheckAllocatedFirst)
+                                    // the 100 is skipped (leaving 200), and the 250 is reduced to 50
+                                    // before it passes on to the cap check.
+                                    if (lAmount <= lCheckAllocatedFirst)
                                     {
                                         lCheckAllocatedFirst -= lAmount;
                                         continue;
+                                    }
+
+                                    if (lCheckAllocatedFirst > 0)
+                                    {
+                                        lAmount -= lCheckAllocatedFirst;
+                                        lCheckAllocatedFirst = 0;
                                     }
 
                                     // The amount is capped at the remaining balance. With 150 left
