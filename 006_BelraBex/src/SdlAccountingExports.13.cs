@@ -43,7 +43,7 @@ namespace BelraBex
                 // Tax is prorated to the allocated part of the transaction: allocated amount /
                 // transaction amount * Tax1. For example, a 200 transaction with Tax1 of 26 and 50
                 // allocated gives 50/200*26 = 6.5.
-                aSQL = aSQL + ",T.Tax1_TaxID,(SELECT CAST(SxInvoiceTransaction.Amount AS DECIMAL(18,4))/CAST(T.Amount AS DECIMAL(18,4))*CAST(Tax1 AS DECIMAL(18,4))) AS Tax_Amount,T.Tax1Perc,T.ExpenseTypeID,T.DateEffective";
+                aSQL = aSQL + ",T.Tax1_TaxID,(SELECT CAST(SxInvoiceTransaction.Amount AS DECIMAL(18,4))/NULLIF(CAST(T.Amount AS DECIMAL(18,4)),0)*CAST(Tax1 AS DECIMAL(18,4))) AS Tax_Amount,T.Tax1Perc,T.ExpenseTypeID,T.DateEffective";
                 aSQL = aSQL + ",(SELECT CAST(NULL AS UNIQUEIDENTIFIER)) AS InternalGuid,(SELECT CAST(NULL AS UNIQUEIDENTIFIER)) AS Invoice_InternalGuid,(SELECT CAST(NULL AS UNIQUEIDENTIFIER)) AS Trans_InternalGuid,(SELECT CAST(NULL AS NVARCHAR(250))) AS InternalCode,T.Pastel_ExportID";
                 aSQL = aSQL + " INTO #TempAllocations FROM SxInvoiceTransaction WITH (NOLOCK) ";
                 aSQL = aSQL + " INNER JOIN SdInvoices WITH (NOLOCK) ON SdInvoices.InvoiceID = SxInvoiceTransaction.InvoiceID ";
