@@ -118,7 +118,7 @@ namespace BelraBex
                                                     codesForTax.Add(tmp[0].GLAccount);
 
                                                     //GROUP BY GL CODES 
-                                                    List<AccountingTransStruct> revGrp = trans.Where(x => x.GLCode == tmp[0].GLAccount).ToList();
+                                                    List<AccountingTransStruct> revGrp = trans.Where(x => x.GLCode == tmp[0].GLAccount && x.TaxPercentage == taxes[d].TaxPerc && x.TaxID == taxes[d].TaxID).ToList();
                                                     if (!SdlCache.ListIsNullOrEmpty(revGrp))
                                                     {
                                                         foreach (SdlLookupElement revCentre in revCentres)
@@ -177,7 +177,7 @@ namespace BelraBex
 
 
                                                     //GROUP BY GL CODES 
-                                                    List<AccountingTransStruct> revGrp = trans.Where(x => x.GLCode == tmp[0].GLAccount).ToList();
+                                                    List<AccountingTransStruct> revGrp = trans.Where(x => x.GLCode == tmp[0].GLAccount && x.TaxPercentage == taxes[d].TaxPerc && x.TaxID == taxes[d].TaxID).ToList();
                                                     if (!SdlCache.ListIsNullOrEmpty(revGrp))
                                                     {
                                                         foreach (SdlLookupElement revCentre in revCentres)
@@ -224,7 +224,7 @@ namespace BelraBex
                                                 codesForTax.Add(tmp[0].GLAccount);
 
                                                 //GROUP BY GL CODES 
-                                                List<AccountingTransStruct> revGrp = trans.Where(x => x.GLCode == tmp[0].GLAccount).ToList();
+                                                List<AccountingTransStruct> revGrp = trans.Where(x => x.GLCode == tmp[0].GLAccount && x.TaxPercentage == taxes[d].TaxPerc && x.TaxID == taxes[d].TaxID).ToList();
                                                 if (!SdlCache.ListIsNullOrEmpty(revGrp))
                                                 {
                                                     foreach (SdlLookupElement revCentre in revCentres)
