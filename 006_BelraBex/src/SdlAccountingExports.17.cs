@@ -78,6 +78,8 @@ namespace BelraBex
                 }
 
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                if (String.IsNullOrEmpty(wRequesturl))
+                    return false;
                 HttpWebRequest wRequest = (HttpWebRequest)WebRequest.Create(wRequesturl);
                 string username;
                 string password;
