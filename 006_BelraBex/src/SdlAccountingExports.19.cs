@@ -16,6 +16,8 @@ namespace BelraBex
             // the inner keys.
             var jsonString = JsonConvert.SerializeObject(pAccountingData);
 
+            try
+            {
             var index = jsonString.IndexOf("pAccountingData");
             // The wrapper is only unwrapped when the key name appears after the first character. A
             // payload without the wrapper is re-parsed as it stands.
@@ -33,15 +35,23 @@ namespace BelraBex
                 // brace, such as the closing quote of the string form. {\"A\":1}" becomes
                 // {\"A\":1}.
                 jsonString = jsonString.Substring(0, jsonString.LastIndexOf("}") + 1);
-                // Removing every backslash turns the escaped string form into plain JSON:
-                // {\"A\":1} becomes {"A":1}. It also removes any backslash inside values.
-                jsonString = jsonString.Replace(@"\", string.Empty);
+                // Unescaping the string form turns it into plain JSON: {\"A\":1} becomes {"A":1}.
+                // The nested-object form already starts with {" and is kept as it stands.
+                if (!jsonString.StartsWith("{\""))
+                    jsonString = JsonConvert.DeserializeObject<string>("\"" + jsonString + "\"");
             }
 
             // The payload is logged after unwrapping and before parsing. The logged text is
             // therefore exactly what the parser received, even when parsing then throws.
             CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Accounting, jsonString);
             pAccountingData = JsonConvert.DeserializeObject<JObject>(jsonString);
+            }
+            catch (Exception ex)
+            {
+                pMessage = ex.Message;
+                CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.General, string.Empty, ex);
+                return false;
+            }
 
             pMessage = string.Empty;
 
