@@ -432,7 +432,7 @@ namespace BelraBex
                             // Rates from the list are stored as fractions and scaled to percent,
                             // so 0.15 becomes 15 before it is compared with TaxPerc. These are
                             // exact double comparisons.
-                            double percentage = Convert.ToDouble(obj["Percentage"]) * 100;
+                            double percentage = (double)(Convert.ToDecimal(obj["Percentage"]) * 100);
                             
                             if (taxID > 0)
                             {
@@ -554,7 +554,7 @@ namespace BelraBex
                                 break;
                             }
                         }
-                        else if (Convert.ToDouble(obj["Percentage"]) * 100 == item.TaxPerc)
+                        else if ((double)(Convert.ToDecimal(obj["Percentage"]) * 100) == item.TaxPerc)
                         {
                             newObject.TaxTypeID = Convert.ToInt64(obj["ID"]);
                             newObject.TaxTypeCode = obj["InternalCode"].ToString();
