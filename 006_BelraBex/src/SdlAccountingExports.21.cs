@@ -397,10 +397,9 @@ namespace BelraBex
                         AccountingTransStruct lTransaction = new AccountingTransStruct();
                         lTransaction.InvoiceID = lCreditNoteObj["InvoiceID"] != null ? Convert.ToInt32(lCreditNoteObj["InvoiceID"]) : -1;
                         lTransaction.InvoiceDate = lCreditNoteObj["DueDate"] != null ? Convert.ToDateTime(lCreditNoteObj["DueDate"]) : DateTime.MinValue;
-                        // The check is on "Effective", but the value is read from "Date". A line
-                        // with "Effective" and no "Date" makes Convert.ToDateTime get null, which
-                        // gives MinValue instead of throwing.
-                        lTransaction.EffectiveDate = lLine["Effective"] != null ? Convert.ToDateTime(lLine["Date"]) : DateTime.MinValue;
+                        // The effective date is read from the line's "Effective" field; a line
+                        // without it gets MinValue.
+                        lTransaction.EffectiveDate = lLine["Effective"] != null ? Convert.ToDateTime(lLine["Effective"]) : DateTime.MinValue;
                         lTransaction.Description = lCreditNoteObj["Debtor"] != null ? lCreditNoteObj["Debtor"].ToString() : string.Empty;
                         // The " (Credit Note)" suffix on the GL code and description keeps these
                         // rows apart from invoice lines that use the same codes.
