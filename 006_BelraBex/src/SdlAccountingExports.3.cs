@@ -201,9 +201,12 @@ namespace BelraBex
                                     inv.Comments = "Folio " + inv.ReservationID;
                                     string outError;
                                     // Each invoice is dated with the reservation date of the last
-                                    // row in its group. The error text from SaveInvoice is not
-                                    // inspected.
+                                    // row in its group. Any error text from SaveInvoice stops the
+                                    // run with a false result.
                                     inv = SdhInvoice.SaveInvoice(inv, pUserID, prevReserDate, out outError, false, DB, pDBTran, false);
+                                    if (!string.IsNullOrEmpty(outError)) {
+                                        return false;
+                                    }
                                     inv = new SdhInvoiceModel(SdlCache.ActiveVenue.VenueID);
                                 }
                             }
@@ -225,6 +228,9 @@ namespace BelraBex
                         inv.Comments = "Folio " + inv.ReservationID;
                         string outError;
                         inv = SdhInvoice.SaveInvoice(inv, pUserID, prevReserDate, out outError, false, DB, pDBTran, false);
+                        if (!string.IsNullOrEmpty(outError)) {
+                            return false;
+                        }
                     }
 
                 }
