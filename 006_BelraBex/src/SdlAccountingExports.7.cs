@@ -169,10 +169,10 @@ namespace BelraBex
 					obj["Category"] = new JObject(new JProperty("ID", SdlCache.ActiveVenue.PastelCustomerCatCash));
 					pObjList.Add(obj);
 				}
-				// For Pastel this deposit control customer is always added. With PostSummary on, a
-				// second one with the same name and ID, but in the guest category, is added later.
-				// Both post to PastelDepositID.
-				if (SdlCache.ActiveVenue.AccountingSystem == (int) AccountingSystemsType.Pastel)
+				// For Pastel with PostSummary off, this deposit control customer is added. With
+				// PostSummary on, one with the same name and ID, but in the guest category, is
+				// added later instead. It posts to PastelDepositID.
+				if ((SdlCache.ActiveVenue.AccountingSystem == (int) AccountingSystemsType.Pastel) && !SdlCache.ActiveVenue.PostSummary)
 				{
 					obj = new JObject();
 					obj["CashSale"] = false;
@@ -209,9 +209,9 @@ namespace BelraBex
 					string contactsTableName = SdlCache.GetSharedTableName("SdContacts");
 					string accountsTableName = SdlCache.GetSharedTableName("SdAccounts");
 					// Account 1 is always included, along with every account that has an invoice
-					// or transaction in the export range. The two LEFT JOINs on contacts, and the
-					// two on mappings, can each match several rows. In that case one account comes
-					// back more than once and is posted once per row.
+					// or transaction in the export range. The two lookups on contacts, and the
+					// two on mappings, each keep at most one row, so each account comes back
+					// once.
 					xSql =	"SELECT "
 							+		"A.AccountID, "
 							+		"A.Name, "
@@ -232,10 +232,10 @@ namespace BelraBex
 							+		"PM2.InternalGuid "
 							+ "FROM "
 							+		accountsTableName + " A WITH (NOLOCK) "
-							+ "LEFT JOIN " + contactsTableName + " C1 WITH (NOLOCK) ON A.ContactID = C1.ContactID "
-							+ "LEFT JOIN " + contactsTableName + " C2 WITH (NOLOCK) ON A.AccountID = C2.AccountID "
-							+ "LEFT JOIN SdlPastelMappings PM1 WITH (NOLOCK) ON A.AccountID = PM1.AccountID AND PM1.Pastel_InternalID IS NOT NULL "
-							+ "LEFT JOIN SdlPastelMappings PM2 WITH (NOLOCK) ON A.AccountID = PM2.AccountID AND PM2.InternalGuid IS NOT NULL "
+							+ "OUTER APPLY (SELECT TOP 1 * FROM " + contactsTableName + " C1 WITH (NOLOCK) WHERE C1.ContactID = A.ContactID) C1 "
+							+ "OUTER APPLY (SELECT TOP 1 * FROM " + contactsTableName + " C2 WITH (NOLOCK) WHERE C2.AccountID = A.AccountID) C2 "
+							+ "OUTER APPLY (SELECT TOP 1 * FROM SdlPastelMappings PM1 WITH (NOLOCK) WHERE PM1.AccountID = A.AccountID AND PM1.Pastel_InternalID IS NOT NULL ORDER BY PM1.Pastel_InternalID DESC) PM1 "
+							+ "OUTER APPLY (SELECT TOP 1 * FROM SdlPastelMappings PM2 WITH (NOLOCK) WHERE PM2.AccountID = A.AccountID AND PM2.InternalGuid IS NOT NULL ORDER BY PM2.InternalGuid DESC) PM2 "
 							+ "WHERE "
 							+		"A.AccountID = 1 OR A.AccountID IN ("
 							+			"SELECT AccountID FROM ("
