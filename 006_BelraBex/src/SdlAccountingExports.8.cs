@@ -570,6 +570,7 @@ INTO #TempInvoices FROM SdInvoices I WHERE " + getIDString("I", pStartExportID, 
 								}
 
 								obj["CustomerId"] = Debtor_Pastel_InternalID;
+								obj["CustomerGuid"] = Debtor_InternalGuid;
 								long Invoice_Pastel_InternalID = Database.SQLGetLongId(reader, 5).Result;
 								obj["ID"] = Invoice_Pastel_InternalID > 0 ? Invoice_Pastel_InternalID : (long)0;
 								obj["ResID"] = Database.SQLGetId(reader, 6).Result.ToString();
