@@ -251,7 +251,7 @@ namespace BelraBex
                     await DB.ExecuteNonQuery();
                     //	5. GRV's (Goods Received Vouchers), note to speed up the export you should assume that all or the great majority of GRV's have been exported already for the venue so remove all the existing GRV's then export 
                     //	those which haven't been already. 
-                    cmdExpInv = "UPDATE SdlGoodsReturnedDetail SET Pastel_ExportID=" + exportID.ToString()
+                    cmdExpInv = "UPDATE SdlGoodsReturnedDetail SET Pastel_ExportID=0"
                         + " WHERE Pastel_ExportID IS NULL AND DateReturned<=@Date";
                     DB.CreateCommand(cmdExpInv, trans);
                     DB.SetCommandTimeout(0);
