@@ -137,8 +137,8 @@ namespace BelraBex
                         // The procedure receives pReconID as both the start and end recon, so it
                         // covers a single period.
                         _dbManager.AddParameter("@StartSalesReconID", DbType.Int32, pReconID, ParameterDirection.Input);
-                        _dbManager.AddParameter("@SalesReconID", DbType.UInt32, pReconID, ParameterDirection.Input);
-                        _dbManager.AddParameter("@LedgerID", DbType.UInt32, pLedgerID, ParameterDirection.Input);
+                        _dbManager.AddParameter("@SalesReconID", DbType.Int32, pReconID, ParameterDirection.Input);
+                        _dbManager.AddParameter("@LedgerID", DbType.Int32, pLedgerID, ParameterDirection.Input);
                         _dbManager.AddParameter("@ReportType", DbType.Int32, pAccountingReportType, ParameterDirection.Input);
                         _dbManager.AddParameter("@PrevSalesReconDate", DbType.DateTime, ret.PrevReconDate, ParameterDirection.Input);
                         _dbManager.AddParameter("@SalesReconDate", DbType.DateTime, ret.ReconDate, ParameterDirection.Input);
