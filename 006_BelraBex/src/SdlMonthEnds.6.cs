@@ -219,8 +219,8 @@ namespace BelraBex
                                 }
                                 lMvt = lDepsReceived;
                                 pMoveMent.Movement += lMvt;
-                                if (lMvt > 0) { pMoveMent.DepositsApplied = new KeyValuePair<decimal, decimal>(0, lMvt); }
-                                else { pMoveMent.DepositsApplied = new KeyValuePair<decimal, decimal>(lMvt, 0); }
+                                if (lMvt > 0) { pMoveMent.DepositsReceived = new KeyValuePair<decimal, decimal>(0, lMvt); }
+                                else { pMoveMent.DepositsReceived = new KeyValuePair<decimal, decimal>(lMvt, 0); }
                                 break;
                         }
                     }                    
