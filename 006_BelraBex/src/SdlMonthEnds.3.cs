@@ -295,12 +295,12 @@ namespace BelraBex
                                         }
                                     }
                                     // Only filled when the row gave no original amount. Sums
-                                    // non-ShowRefund payments up to and including pReconID for the
+                                    // non-refund payments (type 31 by its sign) up to and including pReconID for the
                                     // reservation and contact, or else for the account. With
                                     // neither ID set, no owner filter is added.
                                     if (transact.OrigTranAmount == decimal.Zero)
                                     {
-                                        string str3 = string.Format("SELECT SUM(T2.Amount) FROM {0} T2 WITH (NOLOCK) INNER JOIN SdlPaymentTypes P WITH (NOLOCK) ON P.PaymentTypeID=T2.PaymentTypeID WHERE T2.SalesReconID IS NOT NULL AND T2.SalesReconID<={1} AND P.ShowRefund={2}", SdlCache.GetSharedTableName("SdTransactions"), pReconID, DatabaseHandler.SQLBoolean(false));
+                                        string str3 = string.Format("SELECT SUM(T2.Amount) FROM {0} T2 WITH (NOLOCK) INNER JOIN SdlPaymentTypes P WITH (NOLOCK) ON P.PaymentTypeID=T2.PaymentTypeID WHERE T2.SalesReconID IS NOT NULL AND T2.SalesReconID<={1} AND ((T2.PaymentTypeID={3} AND T2.Amount < 0) OR (T2.PaymentTypeID<>{3} AND P.ShowRefund={2}))", SdlCache.GetSharedTableName("SdTransactions"), pReconID, DatabaseHandler.SQLBoolean(false), 31);
                                         if (transact.ReservationID > 0)
                                         {
 
@@ -525,7 +525,7 @@ namespace BelraBex
 
                                 // Unlike the refund path, this always overwrites OrigTranAmount
                                 // with the sum.
-                                string str7 = string.Format("SELECT SUM(T2.Amount) FROM {0} T2 WITH (NOLOCK) INNER JOIN SdlPaymentTypes P WITH (NOLOCK) ON P.PaymentTypeID=T2.PaymentTypeID WHERE T2.SalesReconID IS NOT NULL AND T2.SalesReconID<={1} AND P.ShowRefund={2}", SdlCache.GetSharedTableName("SdTransactions"), pReconID, DatabaseHandler.SQLBoolean(false));
+                                string str7 = string.Format("SELECT SUM(T2.Amount) FROM {0} T2 WITH (NOLOCK) INNER JOIN SdlPaymentTypes P WITH (NOLOCK) ON P.PaymentTypeID=T2.PaymentTypeID WHERE T2.SalesReconID IS NOT NULL AND T2.SalesReconID<={1} AND ((T2.PaymentTypeID={3} AND T2.Amount < 0) OR (T2.PaymentTypeID<>{3} AND P.ShowRefund={2}))", SdlCache.GetSharedTableName("SdTransactions"), pReconID, DatabaseHandler.SQLBoolean(false), 31);
                                 if (transact.ReservationID > 0)
                                 {
                                     str7 += string.Format(" AND T2.ReservationID={0}", transact.ReservationID);

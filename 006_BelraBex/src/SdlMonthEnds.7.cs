@@ -107,9 +107,9 @@ namespace BelraBex
                         String SQL = string.Format("SELECT SUM(T2.Amount) FROM {0} T2 WITH (NOLOCK) " +
                                        "INNER JOIN SdlPaymentTypes P WITH (NOLOCK) ON P.PaymentTypeID=T2.PaymentTypeID " +
                                        "WHERE T2.SalesReconID IS NOT NULL " +
-                                       "AND T2.SalesReconID<={1} AND P.ShowRefund={2}",
+                                       "AND T2.SalesReconID<={1} AND ((T2.PaymentTypeID={3} AND T2.Amount < 0) OR (T2.PaymentTypeID<>{3} AND P.ShowRefund={2}))",
                                            SdlCache.GetSharedTableName("SdTransactions"),
-                                           pReconID, DatabaseHandler.SQLBoolean(false));
+                                           pReconID, DatabaseHandler.SQLBoolean(false), 31);
                         if (pTran.ReservationID > 0)
                         {
                             SQL += string.Format(" AND T2.ReservationID={0}", pTran.ReservationID);
@@ -349,7 +349,7 @@ namespace BelraBex
         {
             string sSQL = "(CASE WHEN (" + pTableAlias + ".Cancellation_TransactionID IS NOT NULL) THEN (SELECT " + pTableAlias + ".Cancellation_TransactionID) ELSE " +
                 "CASE WHEN " + string.Format("(({0}.ProductID={1}) AND ({2}.ReservationID IS NOT NULL)) THEN {3} ELSE (SELECT NULL) END END)", pTableAlias, 3, pTableAlias,
-                    GetPaymentIDString(pTableAlias + ".SalesReconID", "T.ReservationID", "T.ContactID", "T.AccountID")
+                    GetPaymentIDString(pTableAlias + ".SalesReconID", "T.ReservationID", "T.ContactID", "T.AccountID", pTableAlias)
                 );
 
             return sSQL;
@@ -433,7 +433,7 @@ namespace BelraBex
 
             // Leaves out payments that another row already points to as its refund or cancellation
             // source, so one payment is never matched twice.
-            SQL += " AND (NOT EXISTS(SELECT (Ref.TransactionID) FROM " + TRANTABLE + " Ref WITH (NOLOCK) WHERE Ref.ContactID=Pay.ContactID AND Ref.ReservationID=Pay.ReservationID AND ((Ref.Refund_TransactionID IS NOT NULL AND Ref.Refund_TransactionID=Pay.TransactionID) OR (Ref.Cancellation_TransactionID IS NOT NULL AND Ref.Cancellation_TransactionID=Pay.TransactionID))))";
+            SQL += " AND (NOT EXISTS(SELECT (Ref.TransactionID) FROM " + TRANTABLE + " Ref WITH (NOLOCK) WHERE (Ref.ContactID=Pay.ContactID OR (Ref.ContactID IS NULL AND Pay.ContactID IS NULL)) AND Ref.ReservationID=Pay.ReservationID AND ((Ref.Refund_TransactionID IS NOT NULL AND Ref.Refund_TransactionID=Pay.TransactionID) OR (Ref.Cancellation_TransactionID IS NOT NULL AND Ref.Cancellation_TransactionID=Pay.TransactionID))))";
             SQL += " AND ((pay.PaymentTypeID=" + 31 + " AND pay.Amount < 0) OR SdlPaymentTypes.ShowRefund=" +
                 DatabaseHandler.SQLBoolean(false) + "))";
             return SQL;
