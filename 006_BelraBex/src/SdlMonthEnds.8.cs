@@ -282,10 +282,10 @@ namespace BelraBex
                 // The row is stamped only while its DateExported is still NULL, so a repeat call
                 // updates nothing and returns false.
                 var query = "UPDATE " + tableName + " SET " + tableName + ".DateExported = @DateExported WHERE " + tableName + "." + columnName + " =" + pReconID.ToString();
-                // The row with the next lower ID must already carry DateExported, or the update
-                // matches no row. Unlike the day-end check in CanExport, that row is the plain
-                // previous ID, whether or not it has transactions.
-                query += " AND " + tableName + ".DateExported IS NULL AND ((SELECT E1.DateExported FROM " + tableName + " E1 WITH (NOLOCK) WHERE E1." + columnName + " = (SELECT TOP 1 E2." + columnName + " FROM " + tableName + " E2 WITH (NOLOCK) WHERE E2." + columnName + " <" + pReconID.ToString() + " ORDER BY E2." + columnName + " DESC)) IS NOT NULL)";
+                // When any row with a lower ID exists, the row with the next lower ID must already
+                // carry DateExported, or the update matches no row. Unlike the day-end check in
+                // CanExport, that row is the plain previous ID, whether or not it has transactions.
+                query += " AND " + tableName + ".DateExported IS NULL AND (NOT EXISTS (SELECT 1 FROM " + tableName + " E3 WITH (NOLOCK) WHERE E3." + columnName + " <" + pReconID.ToString() + ") OR (SELECT E1.DateExported FROM " + tableName + " E1 WITH (NOLOCK) WHERE E1." + columnName + " = (SELECT TOP 1 E2." + columnName + " FROM " + tableName + " E2 WITH (NOLOCK) WHERE E2." + columnName + " <" + pReconID.ToString() + " ORDER BY E2." + columnName + " DESC)) IS NOT NULL)";
                 using (var DB = DatabaseHandler.GetDatabaseHandler(string.Empty))
                 {
                     DB.CreateCommand(query);
