@@ -76,8 +76,9 @@ namespace BelraBex
                                     tDayEndTransactionModel.TransactionType = "Levy";
                                 else if (await tDatabase.SQLGetId(tReader, 12) > 0) //product
                                 {
-                                    // Column 15 is read directly as a byte. A NULL there throws,
-                                    // which ends the whole read through the catch below.
+                                    // Column 15 is read directly as a byte. A NULL there leaves
+                                    // TransactionType at the model's default.
+                                    if (!tReader.IsDBNull(15))
                                     switch (((ProductTypeTypes)tReader.GetByte(15))) //producttype
                                     {
                                         case ProductTypeTypes.Accommodation:
