@@ -278,11 +278,11 @@ namespace BelraBex
 			{
 				// This takes three sets of rows: rows stamped with this month end; uncancelled
 				// payments stamped in an earlier month end whose effective date falls after the
-				// previous month end's date and before this one's; and rows whose
+				// previous month end's date and on or before this one's; and rows whose
 				// Cancel_TransactionID points at a transaction stamped in this month end. For the
 				// first month end there is no earlier date, so the comparison is NULL and no
 				// payments are carried in.
-				SQLstr = SQLstr + "((T.MonthEndID = " + pReconID.ToString() + ") OR ((T.MonthEndID < " + pReconID.ToString() + ") AND ((T.Cancel_TransactionID IS NULL) AND (T.PaymentTypeID IS NOT NULL) AND (T.DateEffective > (SELECT MonthEndDate FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = (SELECT TOP 1 (MonthEndID) FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " ME WITH (NOLOCK) WHERE ME.MonthEndID < " + pReconID.ToString() + " ORDER BY ME.MonthEndID DESC))) AND (T.DateEffective < (SELECT MonthEndDate FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = " + pReconID.ToString() + "))) OR ((T.Cancel_TransactionID IS NOT NULL) AND (T.Cancel_TransactionID IN (SELECT S.TransactionID FROM " + SdlCache.GetSharedTableName("SdTransactions") + " S WITH (NOLOCK) WHERE S.MonthEndID = " + pReconID.ToString() + ")))))";
+				SQLstr = SQLstr + "((T.MonthEndID = " + pReconID.ToString() + ") OR ((T.MonthEndID < " + pReconID.ToString() + ") AND ((T.Cancel_TransactionID IS NULL) AND (T.PaymentTypeID IS NOT NULL) AND (T.DateEffective > (SELECT MonthEndDate FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = (SELECT TOP 1 (MonthEndID) FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " ME WITH (NOLOCK) WHERE ME.MonthEndID < " + pReconID.ToString() + " ORDER BY ME.MonthEndID DESC))) AND (T.DateEffective <= (SELECT MonthEndDate FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " M WITH (NOLOCK) WHERE M.MonthEndID = " + pReconID.ToString() + "))) OR ((T.Cancel_TransactionID IS NOT NULL) AND (T.Cancel_TransactionID IN (SELECT S.TransactionID FROM " + SdlCache.GetSharedTableName("SdTransactions") + " S WITH (NOLOCK) WHERE S.MonthEndID = " + pReconID.ToString() + ")))))";
 			}
 			else
 			{
@@ -356,19 +356,19 @@ namespace BelraBex
 					DB.CreateCommand(GuestLedgerSQLstr, (DbTransaction)null);
 					using (DbDataReader SQLdta = await DB.ExecuteReader(true))
 					{
-						// Fields are read from the first row only. With no rows, the ledger
+						// Amount fields are summed over all rows. With no rows, the ledger
 						// figures keep the zeros set above.
-						if (await SQLdta.ReadAsync()) 
+						while (await SQLdta.ReadAsync()) 
 						{
-							LedgerBalances.Charges = await DB.SQLGetDecimal(SQLdta, 0);
-							LedgerBalances.ChargeReversals = await DB.SQLGetDecimal(SQLdta, 1);
-							LedgerBalances.Expenses = await DB.SQLGetDecimal(SQLdta, 2);
-							LedgerBalances.ExpenseReversals = await DB.SQLGetDecimal(SQLdta, 3);
-							LedgerBalances.Payments = await DB.SQLGetDecimal(SQLdta, 4);
-							LedgerBalances.PaymentReversals = await DB.SQLGetDecimal(SQLdta, 5);
+							LedgerBalances.Charges += await DB.SQLGetDecimal(SQLdta, 0);
+							LedgerBalances.ChargeReversals += await DB.SQLGetDecimal(SQLdta, 1);
+							LedgerBalances.Expenses += await DB.SQLGetDecimal(SQLdta, 2);
+							LedgerBalances.ExpenseReversals += await DB.SQLGetDecimal(SQLdta, 3);
+							LedgerBalances.Payments += await DB.SQLGetDecimal(SQLdta, 4);
+							LedgerBalances.PaymentReversals += await DB.SQLGetDecimal(SQLdta, 5);
 							// The seventh column is aliased Payments in the SQL but holds payments
 							// banked before @CurrentDate. It is read into Deposits by position.
-							LedgerBalances.Deposits = await DB.SQLGetDecimal(SQLdta, 6);
+							LedgerBalances.Deposits += await DB.SQLGetDecimal(SQLdta, 6);
 							LedgerBalances.OpeningBalance = await DB.SQLGetDecimal(SQLdta, 7);
 							LedgerBalances.TBOpeningBalance = await DB.SQLGetDecimal(SQLdta, 8);
 							LedgerBalances.HotelOpeningBalance = await DB.SQLGetDecimal(SQLdta, 9);
@@ -378,12 +378,12 @@ namespace BelraBex
 					DB.CreateCommand(ARLedgerSQLstr, (DbTransaction)null);
 					using (DbDataReader SQLdta = await DB.ExecuteReader(true))
 					{
-						// As with the guest ledger, only the first row is read. With no rows, the
+						// As with the guest ledger, the rows are summed. With no rows, the
 						// AR figures are left as they were.
-						if (await SQLdta.ReadAsync())
+						while (await SQLdta.ReadAsync())
 						{
-							LedgerBalances.ARAllocatedPayments = await DB.SQLGetDecimal(SQLdta, 0);
-							LedgerBalances.ARUnAllocatedPayments = await DB.SQLGetDecimal(SQLdta, 1);
+							LedgerBalances.ARAllocatedPayments += await DB.SQLGetDecimal(SQLdta, 0);
+							LedgerBalances.ARUnAllocatedPayments += await DB.SQLGetDecimal(SQLdta, 1);
 						}
 					}
 				}
