@@ -387,6 +387,34 @@ namespace Tests
         }
 
         [Fact]
+        public async Task PastelSageExportForPastelEvolutionWritesItsFilesWithoutDebtors()
+        {
+            // Pastel Evolution (accounting system 3) takes no debtors file.
+            SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1, AccountID = 1, AccountingSystem = 3 };
+            try
+            {
+                await Run("INSERT INTO SdlAccountingExports (AccountingExportID, DateClosed) VALUES (69, '2019-06-03')");
+                await Run("INSERT INTO SdReservations (ReservationID) VALUES (692)");
+                await Run("INSERT INTO SdContacts (ContactID, FirstName, LastName) VALUES (691, 'Ann', 'Lee')");
+                await Run("INSERT INTO SxReservationContacts (ReservationID, ContactID) VALUES (692, 691)");
+                await Run("INSERT INTO SdInvoices (InvoiceID, ReservationID, IssueDate, DateCreated, Pastel_ExportID) VALUES (693, 692, '2019-06-02', '2019-06-02', 69)");
+
+                using HttpClient client = mFactory.CreateClient();
+                HttpResponseMessage answer = await client.GetAsync(WEBAPI.Program.PathBase + "/ExportToPastelSage?pExportID=69&pAccountingType=3&pSummary=false");
+                Assert.True(answer.IsSuccessStatusCode, await answer.Content.ReadAsStringAsync());
+                using (var zip = new System.IO.Compression.ZipArchive(new System.IO.MemoryStream(await answer.Content.ReadAsByteArrayAsync())))
+                {
+                    Assert.Contains(zip.Entries, e => e.Name.Contains("Sales"));
+                    Assert.DoesNotContain(zip.Entries, e => e.Name.Contains("Debtors"));
+                }
+            }
+            finally
+            {
+                SdlCache.ActiveVenue = null;
+            }
+        }
+
+        [Fact]
         public async Task Sage300ExportWritesTheExportsReceiptsAndMarksItExported()
         {
             await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) VALUES (36, 'EFT', 0)");

@@ -104,8 +104,8 @@ namespace BelraBex
             // otherwise add to files left from an earlier run.
             mExportFileHandler.DeleteExportFiles();
 
-            // Accounting system 3 gets no debtor file. closeWriters must skip the same writer, and
-            // writing a debtor row in that mode would hit a null writer.
+            // Accounting system 3 gets no debtor file. closeWriters and addCustomer must skip the
+            // same writer, which is null in that mode.
             if (SdlCache.ActiveVenue.AccountingSystem != 3)
             {
                 mCustomerSR = new StreamWriter(mPath + mDate.Trim() + "Debtors" + mTrnNo.Trim() + ".csv", true);
@@ -357,13 +357,14 @@ namespace BelraBex
                 };
                 List<SdlAccountingExports.PastelMapping> mappings = SdlAccountingExports.GetMapping(out Ret, "");
                 // An empty or failed mapping load stops the export before any rows are written,
-                // although the writers are already open.
+                // and closes the writers already opened.
                 if (mappings == null || mappings.Count <= 0)
                 {
                     if (string.IsNullOrEmpty(Ret))
                     {
                         Ret = "Error loading mapping codes";
                     }
+                    closeWriters();
                     return false;
                 }
                 try
@@ -384,6 +385,7 @@ namespace BelraBex
                 {
                     Ret = ex.Message;
                     Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.DataInconsistency, "", ex);
+                    closeWriters();
                     return false;
                 }
 
@@ -754,7 +756,7 @@ namespace BelraBex
             mCustomerCursor.tInfo41 = "";
             mCustomerCursor.tInfo42 = "";
 
-            if (pTranType == TranType.Debtor)
+            if (pTranType == TranType.Debtor && SdlCache.ActiveVenue.AccountingSystem != 3)
             {
                 writeCustomerFile(mCustomerSR);
             }
