@@ -605,7 +605,7 @@ namespace BelraBex
                     // schedule's line.
                     string sql2 = "UPDATE SdTransactions SET StockExcluded=" + DatabaseHandler.SQLBoolean(true) +
                                   " WHERE ((SdTransactions.ProductID=" + pProduct.ProductID.ToString() +
-                                          " AND SdTransactions.StorageAreaID=(SELECT StorageAreaID FROM SdlStockTake WITH (NOLOCK) WHERE ScheduleID=" + pScheduleID.ToString() + " AND ((SdlStockTake.ProductID=" + pProduct.ProductID.ToString() + ")" +
+                                          " AND SdTransactions.StorageAreaID=(SELECT TOP 1 StorageAreaID FROM SdlStockTake WITH (NOLOCK) WHERE ScheduleID=" + pScheduleID.ToString() + " AND ((SdlStockTake.ProductID=" + pProduct.ProductID.ToString() + ")" +
                                                                             " OR (SdlStockTake.ProductID=(SELECT ISNULL(ProductID,-1) FROM SdlProducts WITH (NOLOCK) WHERE SmallUnitProductID=" + pProduct.ProductID.ToString() + "))))))" + sqlAndString;
 
                     DB.CreateCommand(sql2, pDBTran);
@@ -673,7 +673,7 @@ namespace BelraBex
                 // parameter is always declared.
                 sql.Append(pStorageAreaID > 0 ? " AND T.StorageAreaID = @StorageAreaID" : "");
                 sql.Append(" AND T.ProductID = @ProductID");
-                sql.Append(" ORDER BY StockTakeDateTime ASC");
+                sql.Append(" ORDER BY CASE WHEN StockTakeDateTime IS NULL THEN 1 ELSE 0 END, StockTakeDateTime ASC");
 
                 using (IDatabase DB = DatabaseHandler.GetDatabaseHandler())
                 {
