@@ -163,8 +163,9 @@ namespace Tests
                 Environment.SetEnvironmentVariable("LORDALIA_DEVELOPMENT_PC", null);
                 Assert.Equal("http://127.0.0.1:1/hosted/", builder.GetUrls(601)[0].ApiPath);
                 Assert.NotNull(MemoryCacher.GetValue("url_601"));
-                // A hosted company without a row throws, and nothing is cached for it.
-                Assert.Throws<ArgumentOutOfRangeException>(() => builder.GetUrls(602));
+                // A hosted company without a row has no address and no valid one, and nothing is cached for it.
+                Assert.Empty(builder.GetUrls(602));
+                Assert.False(builder.HasValidUrl(602));
                 Assert.Null(MemoryCacher.GetValue("url_602"));
 
                 Environment.SetEnvironmentVariable("LORDALIA_HOSTED", null);

@@ -59,9 +59,10 @@ namespace Lordalia.Api.Services.Builders
                         }
                     }
                 }
-                // Indexes ret[0] straight away. When no row came back this throws before caching,
-                // so nothing is stored for that company. Only the hosted branch caches its result.
-                MemoryCacher.Add(key, ret[0], null);
+                // When no row came back nothing is stored for that company. Only the hosted branch
+                // caches its result.
+                if (ret.Count > 0)
+                    MemoryCacher.Add(key, ret[0], null);
             }
             else
             {
@@ -110,8 +111,9 @@ namespace Lordalia.Api.Services.Builders
         {
             MemoryCacher.Delete($"url_{companyCode}");
             // An empty or null ApiPath counts as invalid. In hosted mode, a missing database row
-            // throws from GetUrls rather than returning false.
-            return !string.IsNullOrEmpty(GetUrls(companyCode)[0].ApiPath);
+            // also counts as invalid.
+            List<DatabaseConfigManager> urls = GetUrls(companyCode);
+            return urls.Count > 0 && !string.IsNullOrEmpty(urls[0].ApiPath);
         }
 
         public IEnumerable<int> GetHostedIDs()
