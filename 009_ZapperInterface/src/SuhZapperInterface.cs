@@ -448,8 +448,9 @@ namespace ZapperInterface
             catch (Exception ex)
             {
                 CustomLogger.CreateLog(ActiveVenue.VenueID, LordaliaLogType.SDL, "", ex);
-                // Any error makes the balance read as 0.
+                // Any error is logged and passed on to the caller rather than read as a balance.
                 balance = 0;
+                throw;
             }
 
             return balance;
