@@ -633,7 +633,7 @@ namespace FTPClient
 
                 if (!pGuestSurvInterface && !pActivateTorqueInterface && (resers != null) && (resers.Count > 0))
                 {
-                    SQL = "UPDATE SdReservations SET SurveyUploaded=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + SurveyWhere(pActivateTorqueInterface: false);
+                    SQL = "UPDATE SdReservations SET SurveyUploaded=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + SurveyWhere(pActivateTorqueInterface: false) + " AND SdReservations.ReservationID IN (" + string.Join(",", resers.Select(r => r.ReservationID.ToString())) + ")";
                     using (DatabaseHandlers.DatabaseInterface.IDatabase DB = DatabaseHandlers.DatabaseHandler.GetDatabaseHandler())
                     {
                         DB.CreateCommand(SQL);
