@@ -159,6 +159,34 @@ namespace Tests
         }
 
         [Fact]
+        public async Task ASurveyFileWithABadRowIsImportedOnceWithoutIt()
+        {
+            BelraBex.SdlCache.ActiveVenue = new Infrastructure.Common.Models.SdlVenueInfoModel { VenueID = 15 };
+            BelraBex.SdlCache.Interfaces = new Infrastructure.Common.Models.SdlInterfacesModel { GuestRevuActive = true };
+            string done = Path.Combine(AppContext.BaseDirectory, "Surveys", "15_20260106.done");
+            try
+            {
+                // A good row, then one whose reference has no reservation part.
+                Directory.CreateDirectory(Path.Combine(mServers.SftpRoot, "ss_download"));
+                File.WriteAllText(Path.Combine(mServers.SftpRoot, "ss_download", "15_20260106.csv"), "15_x_303_x_4430,https://survey/3,20260106101500,9,8,7\n15_x_303,https://survey/4,20260106101500,6,6,6\n");
+
+                Assert.True(await FTPClient.SyncSurveys.Sync());
+                Assert.True(await FTPClient.SyncSurveys.Sync());
+
+                Assert.Equal(1, Convert.ToInt32(await Scalar("SELECT COUNT(*) FROM SdContactSurveys WHERE VenueID=15")));
+                Assert.Equal(7, Convert.ToInt32(await Scalar("SELECT Result3 FROM SdContactSurveys WHERE ReservationID=4430")));
+                Assert.True(File.Exists(done));
+            }
+            finally
+            {
+                File.Delete(done);
+                File.Delete(Path.ChangeExtension(done, ".csv"));
+                BelraBex.SdlCache.ActiveVenue = null;
+                BelraBex.SdlCache.Interfaces = null;
+            }
+        }
+
+        [Fact]
         public async Task TheVenuesStaysForASurveyGoToTheSurveyServerWithTheirSize()
         {
             BelraBex.SdlCache.ActiveVenue = new Infrastructure.Common.Models.SdlVenueInfoModel { VenueID = 12 };

@@ -79,6 +79,8 @@ namespace FTPClient
 											// The first field is split on underscores: part 0 is
 											// the venue, part 2 the contact and part 4 the
 											// reservation.
+											try
+											{
 											var arr1 = arr[0].Split('_');
 											survey.VenueID = Convert.ToInt32(arr1[0]);
 											survey.ContactID = Convert.ToInt32(arr1[2]);
@@ -92,6 +94,13 @@ namespace FTPClient
 											survey.Result2 = Convert.ToInt32(string.IsNullOrEmpty(arr[4]) ? "-1" : arr[4]);
 											survey.Result3 = Convert.ToInt32(string.IsNullOrEmpty(arr[5]) ? "-1" : arr[5]);
 											survey.Source = "GuestRevu";
+											}
+											catch (Exception exRow)
+											{
+												Logging.CustomLogger.CreateLog(BelraBex.SdlCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.VenueError, "", exRow);
+												line = await sr.ReadLineAsync();
+												continue;
+											}
 
 											await BelraBex.SdlContact.AddSurvey(survey);
 
@@ -100,8 +109,9 @@ namespace FTPClient
 									}
 
 									// The file is renamed to .done only after every row was
-									// stored; a failing row leaves it as .csv, so rows before it
-									// are added again on the next run.
+									// read; malformed rows are logged and skipped, but a failing
+									// store leaves it as .csv, so rows before it are added again
+									// on the next run.
 									File.Move(fi.FullName, fi.FullName.Replace(".csv", ".done"));
 
 								}
@@ -133,6 +143,7 @@ namespace FTPClient
 			}
 			catch (ThreadAbortException)
 			{
+				Thread.ResetAbort();
 			}
 			catch (Exception ex2)
 			{
