@@ -40,7 +40,7 @@ namespace Tests
             Directory.CreateDirectory(mDir);
 
             // The server runs on a database of its own, in the test's folder.
-            ProcessStartInfo vStart = new ProcessStartInfo("dotnet") { WorkingDirectory = Path.Combine(vRoot, "002_WEBAPIControllers", "bin", vConfig, "net10.0"), UseShellExecute = false, RedirectStandardOutput = true };
+            ProcessStartInfo vStart = new ProcessStartInfo("dotnet") { WorkingDirectory = Path.Combine(vRoot, "WEBAPI", "bin", vConfig, "net10.0"), UseShellExecute = false, RedirectStandardOutput = true };
             foreach (string vArg in new[] { "WEBAPI.dll", "--urls", mServerURL, "--Database:ConnectionString", "Data Source=" + Path.Combine(mDir, "Support.db") })
             {
                 vStart.ArgumentList.Add(vArg);
