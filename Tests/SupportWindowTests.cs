@@ -63,7 +63,7 @@ namespace Tests
 
         private void runDriver(string pRoot, string pConfig)
         {
-            foreach (string vFile in Directory.GetFiles(Path.Combine(pRoot, "003_Server", "bin", pConfig, "net48")))
+            foreach (string vFile in Directory.GetFiles(Path.Combine(pRoot, "Server", "bin", pConfig, "net48")))
             {
                 File.Copy(vFile, Path.Combine(mDir, Path.GetFileName(vFile)));
             }
