@@ -2194,7 +2194,7 @@ INSERT INTO [dbo].[SsSequences] ([TableName], [NextValue]) VALUES
     ('SxSalesCategoryProducts', 1)
 GO
 
--- the shared core (issue 9)
+-- the shared core
 CREATE TABLE [dbo].[SdConfInvoiceSetup] (
     [SummarisePOSTrans] bit NOT NULL DEFAULT ((0)),
     [ConfSummariseBy] int NOT NULL DEFAULT ((0)),
@@ -2612,7 +2612,7 @@ BEGIN
 END
 GO
 
--- BelraBex core (issue 10)
+-- BelraBex core
 CREATE TABLE [dbo].[SdActivityLog] (
     [Category] int NULL,
     [UserID] int NULL,
@@ -2690,7 +2690,7 @@ CREATE TABLE [dbo].[SdNotes] (
 )
 GO
 
--- dashboard (issue 16)
+-- dashboard
 CREATE TABLE [dbo].[SdlDashboardItems] (
     [DashboardItemID] int NULL,
     [Name] nvarchar(255) NULL,
