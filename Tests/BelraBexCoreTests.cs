@@ -171,13 +171,13 @@ namespace Tests
         [Fact]
         public async Task AFailedDatabaseScriptIsReportedWithItsError()
         {
-            await Run("DELETE FROM SsScripts; INSERT INTO SsScripts (ScriptID, Name, ReplicationOnly, Script) VALUES (0, 'Start', 0, 'CREATE TABLE i10Made (ID int)'), (1, 'Broken', 0, 'UPDATE NoSuchTable SET A = 1')");
+            await Run("DELETE FROM SsScripts; INSERT INTO SsScripts (ScriptID, Name, ReplicationOnly, Script) VALUES (0, 'Start', 0, 'CREATE TABLE ScriptMade (ID int)'), (1, 'Broken', 0, 'UPDATE NoSuchTable SET A = 1')");
             Assert.False((await Get<MessagesResponseStruct>("GetUnprocessedAndErrorScripts")).Result);
             Assert.False(await SdlDBScripts.ExecuteScripts(await SdlDBScripts.LoadScripts(), 1));
             MessagesResponseStruct left = await Get<MessagesResponseStruct>("GetUnprocessedAndErrorScripts");
             Assert.False(left.Result);
             Assert.StartsWith("Script 1 Broken: ", Assert.Single(left.Messages));
-            Assert.Equal(0L, Convert.ToInt64(await DBUtils.CountRows("i10Made", "")));
+            Assert.Equal(0L, Convert.ToInt64(await DBUtils.CountRows("ScriptMade", "")));
         }
 
         [Fact]
@@ -199,10 +199,10 @@ namespace Tests
         [Fact]
         public async Task AScriptShippedWithTheServerRunsOnceOverTwoStarts()
         {
-            await Run("DELETE FROM SsScripts; CREATE TABLE i10Wishes (ID int, Wish nvarchar(50))");
+            await Run("DELETE FROM SsScripts; CREATE TABLE GuestWishes (ID int, Wish nvarchar(50))");
             string file = Path.Combine(AppContext.BaseDirectory, "Database", "Scripts", "7_Guest wishes.sql");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, "INSERT INTO i10Wishes (ID, Wish) VALUES (1, 'Sea view')\nGO\nINSERT INTO i10Wishes (ID) VALUES (2)");
+            File.WriteAllText(file, "INSERT INTO GuestWishes (ID, Wish) VALUES (1, 'Sea view')\nGO\nINSERT INTO GuestWishes (ID) VALUES (2)");
             try
             {
                 Assert.True(await Get<bool>("RunBackgroundScripts"));
@@ -212,7 +212,7 @@ namespace Tests
             {
                 File.Delete(file);
             }
-            Assert.Equal(2, await DBUtils.CountRows("i10Wishes", ""));
+            Assert.Equal(2, await DBUtils.CountRows("GuestWishes", ""));
             Assert.Equal(new[] { 0, 7 }, (await Select("SELECT ScriptID FROM SsScripts ORDER BY ScriptID")).Select(pRow => Convert.ToInt32(pRow[0])));
             Assert.Empty(await Get<List<DBScriptInfo>>("LoadDBScripts"));
             Assert.True((await Get<MessagesResponseStruct>("GetUnprocessedAndErrorScripts")).Result);
