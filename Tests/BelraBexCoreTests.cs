@@ -185,7 +185,7 @@ namespace Tests
         {
             await Run("DELETE FROM SsScripts");
             string file = Path.Combine(AppContext.BaseDirectory, "Database", "Scripts", "8_Room notes.sql");
-            File.WriteAllText(file, "UPDATE i10NoSuchTable SET Note = 'Late'");
+            File.WriteAllText(file, "UPDATE NoSuchTable SET Note = 'Late'");
             try
             {
                 Assert.False(await Get<bool>("RunBackgroundScripts"));
