@@ -36,8 +36,7 @@ namespace TorteBex.Revenue
             // every query include the whole last day. For example, 2024-03-10 becomes 2024-03-10
             // 23:59:59.
             mReportParams.EndDate = pParams.EndDate.Date.AddDays(1).AddSeconds(-1.0);
-            List<SdhProductTypeModel> sdhProductTypeModelList = await IncomeCompProduct.GetAllRoomProductTypes();
-            mProductTypes = sdhProductTypeModelList;
+            mProductTypes = await IncomeCompProduct.GetAllRoomProductTypes();
             mSelectedProductTypes = getSelectedProductTypes(mProductTypes);
             mIncludeConf = true;
             mStartDate = mReportParams.StartDate;
@@ -49,14 +48,14 @@ namespace TorteBex.Revenue
             mLastMonthEnd = mEndDate.AddMonths(-1);
             if (HelperClass.IsLastDayOfMonth(mEndDate))
                 mLastMonthEnd = mLastMonthEnd.Date.ToEndOfMonth();
-            List<string> list = new List<string>();
-            string str = "Income Comparison by Categories";
-            list.Add("This report generates a list of all the charges, levies, expenses and payments connected to the products and are grouped together by categories.");
-            list.Add("Statistics such as number of room reservations, number of available beds and room occupancy % are generated for now, last month and last year so that figures can be compared.");
+            List<string> descriptionLines = new List<string>();
+            string title = "Income Comparison by Categories";
+            descriptionLines.Add("This report generates a list of all the charges, levies, expenses and payments connected to the products and are grouped together by categories.");
+            descriptionLines.Add("Statistics such as number of room reservations, number of available beds and room occupancy % are generated for now, last month and last year so that figures can be compared.");
             mExcelView = new ClosedXML("Income by Categories");
             mCol = 1; mRow = 1;
             await getIncomeComparisonByCategory();
-            return Converter.ConvertFromExcel(mExcelView, str, list, mStartDate, mEndDate);
+            return Converter.ConvertFromExcel(mExcelView, title, descriptionLines, mStartDate, mEndDate);
         }
 
         private async Task getIncomeComparisonByCategory()
@@ -249,27 +248,27 @@ namespace TorteBex.Revenue
             mRow = rowIndexStartStatistics;
             mExcelView.setCellFormatText(mRow, 3);
             mExcelView.setCellFormatText(mRow, 4);
-            string empty1 = "";
-            string empty2 = "";
+            string lastMonthHeader = "";
+            string lastYearHeader = "";
             // Only a one-day report has a start that, taken to its end of day, equals mEndDate.
             // That case gets a single date in the header, and every other range gets "from to"
             // text.
             if (mStartDate.ToEndOfDay().Equals(mEndDate))
             {
-                empty1 = mStartDate.AddMonths(-1).ToString("dd/MM/yyyy");
-                empty2 = mStartDate.AddYears(-1).ToString("dd/MM/yyyy");
+                lastMonthHeader = mStartDate.AddMonths(-1).ToString("dd/MM/yyyy");
+                lastYearHeader = mStartDate.AddYears(-1).ToString("dd/MM/yyyy");
             }
             else
             {
-                empty1 = mStartDate.AddMonths(-1).ToString("dd/MM/yyyy") + " to " + mLastMonthEnd.ToString("dd/MM/yyyy");
-                empty2 = mStartDate.AddYears(-1).ToString("dd/MM/yyyy") + " to " + mEndDate.AddYears(-1).ToString("dd/MM/yyyy");
+                lastMonthHeader = mStartDate.AddMonths(-1).ToString("dd/MM/yyyy") + " to " + mLastMonthEnd.ToString("dd/MM/yyyy");
+                lastYearHeader = mStartDate.AddYears(-1).ToString("dd/MM/yyyy") + " to " + mEndDate.AddYears(-1).ToString("dd/MM/yyyy");
             }
             mExcelView.addRowToColumnHeadersRange(mRow);
             mExcelView.setRowFontBold(mRow);
             mExcelView.setCellValue(mRow, 1, "Statistics");
             mExcelView.setCellValue(mRow, 2, "Period");
-            mExcelView.setCellValue(mRow, 3, empty1);
-            mExcelView.setCellValue(mRow, 4, empty2);
+            mExcelView.setCellValue(mRow, 3, lastMonthHeader);
+            mExcelView.setCellValue(mRow, 4, lastYearHeader);
             // This starts the first statistic row. Each Current-period row is made by inserting a
             // sheet row, while the LastMonth and LastYear passes write into rows that already
             // exist.
@@ -277,12 +276,12 @@ namespace TorteBex.Revenue
             // All three periods restart at this row, so the three passes must emit the same
             // sequence of rows and blank gaps. Otherwise the values for one label land in
             // different columns' rows.
-            int pStartRow = mRow;
+            int statisticsStartRow = mRow;
             // Current must run first. It is the only pass that inserts rows; the later passes only
             // overwrite columns 3 and 4 of those rows.
-            printStatistics(PeriodEnum.Current, totPeriod1, totAllIncomePeriod, pStartRow);
-            printStatistics(PeriodEnum.LastMonth, totMonth1, totAllIncomeMonth, pStartRow);
-            printStatistics(PeriodEnum.LastYear, totYear1, totAllIncomeYear, pStartRow);
+            printStatistics(PeriodEnum.Current, totPeriod1, totAllIncomePeriod, statisticsStartRow);
+            printStatistics(PeriodEnum.LastMonth, totMonth1, totAllIncomeMonth, statisticsStartRow);
+            printStatistics(PeriodEnum.LastYear, totYear1, totAllIncomeYear, statisticsStartRow);
         }
 
         /// <summary>
@@ -292,8 +291,8 @@ namespace TorteBex.Revenue
         /// </summary>
         private void setFormats(int[] pCols)
         {
-            foreach (int index in pCols)
-                mExcelView.setColFormat(index, mExcelView.getCurrencyFormat());
+            foreach (int col in pCols)
+                mExcelView.setColFormat(col, mExcelView.getCurrencyFormat());
             for (int pRow = 1; pRow < mRow; ++pRow)
             {
                 foreach (int pCol in pCols)
@@ -318,19 +317,19 @@ namespace TorteBex.Revenue
             List<SdhProductTypeModel> selectedProductTypes = new List<SdhProductTypeModel>();
             if (mReportParams.ProductTypes == null || pAllProductTypes == null)
                 return new List<SdhProductTypeModel>();
-            for (var index1 = 0; index1 < pAllProductTypes.Count; ++index1)
+            for (var typeIndex = 0; typeIndex < pAllProductTypes.Count; ++typeIndex)
             {
-                if (mReportParams.InclGhostRooms || !pAllProductTypes[index1].IsGhostRoom)
+                if (mReportParams.InclGhostRooms || !pAllProductTypes[typeIndex].IsGhostRoom)
                 {
-                    if (mReportParams.InclHourlyRooms || pAllProductTypes[index1].Is24Hours || (pAllProductTypes[index1].IsConference || pAllProductTypes[index1].IsConferenceRoom))
+                    if (mReportParams.InclHourlyRooms || pAllProductTypes[typeIndex].Is24Hours || (pAllProductTypes[typeIndex].IsConference || pAllProductTypes[typeIndex].IsConferenceRoom))
                     {
                         // A type appears once for every matching selected entry, so duplicate IDs
                         // in the parameters would add it more than once and inflate the room
                         // counts.
-                        for (var index2 = 0; index2 < mReportParams.ProductTypes.Count; ++index2)
+                        for (var selectedIndex = 0; selectedIndex < mReportParams.ProductTypes.Count; ++selectedIndex)
                         {
-                            if (pAllProductTypes[index1].ProductTypeID == mReportParams.ProductTypes[index2].TypeID)
-                                selectedProductTypes.Add(pAllProductTypes[index1]);
+                            if (pAllProductTypes[typeIndex].ProductTypeID == mReportParams.ProductTypes[selectedIndex].TypeID)
+                                selectedProductTypes.Add(pAllProductTypes[typeIndex]);
                         }
                     }
                 }
@@ -368,31 +367,31 @@ namespace TorteBex.Revenue
         /// </summary>
         private int getDaysInPeriod(PeriodEnum pPeriodEnum)
         {
-            int num = (mEndDate - mStartDate).Days + 1;
-            if (num <= 0)
-                num = 1;
+            int days = (mEndDate - mStartDate).Days + 1;
+            if (days <= 0)
+                days = 1;
             switch (pPeriodEnum)
             {
                 case PeriodEnum.LastMonth:
                     // The last-month span can differ from the current span. For example, 1 to 31
                     // March gives 1 to 29 February in a leap year, which is 29 days.
-                    num = (mLastMonthEnd - mStartDate.AddMonths(-1)).Days + 1;
-                    if (num <= 0)
+                    days = (mLastMonthEnd - mStartDate.AddMonths(-1)).Days + 1;
+                    if (days <= 0)
                     {
-                        num = 1;
+                        days = 1;
                         break;
                     }
                     break;
                 case PeriodEnum.LastYear:
-                    num = (mEndDate.AddYears(-1) - mStartDate.AddYears(-1)).Days + 1;
-                    if (num <= 0)
+                    days = (mEndDate.AddYears(-1) - mStartDate.AddYears(-1)).Days + 1;
+                    if (days <= 0)
                     {
-                        num = 1;
+                        days = 1;
                         break;
                     }
                     break;
             }
-            return num;
+            return days;
         }
 
         /// <summary>
@@ -410,7 +409,7 @@ namespace TorteBex.Revenue
             mRow = pStartRow;
             int colIdxForPeriod = getColIdxForPeriod(pPeriodEnum);
             getTotalRooms(pPeriodEnum, out int outTotalRooms, out int outTotalBeds);
-            getTotalGhostRooms(pPeriodEnum, out int outTotalRooms1, out int outTotalBeds1);
+            getTotalGhostRooms(pPeriodEnum, out int outTotalGhostRooms, out int outTotalGhostBeds);
             getTotalHourlyRooms(pPeriodEnum, out int outTotalHourlyRooms, out int outTotalHourlyBeds);
             getTotalBlockedRooms(pPeriodEnum, out int outTotalBlockedRooms, out int outTotalBlockedBeds);
             getTotalSoldRooms(pPeriodEnum, out int outTotalSoldRooms, out int outTotalSoldBeds, out int outTotalUnSoldBeds);
@@ -426,7 +425,7 @@ namespace TorteBex.Revenue
             if (mReportParams.InclGhostRooms)
             {
                 mExcelView.setCellValue(mRow, 1, "No. of Ghost/House Rooms");
-                mExcelView.setCellValue(mRow, colIdxForPeriod, outTotalRooms1);
+                mExcelView.setCellValue(mRow, colIdxForPeriod, outTotalGhostRooms);
                 mRow = getNextRow(pPeriodEnum);
             }
             mExcelView.setCellValue(mRow, 1, "No. of Out of Service Rooms");
@@ -435,9 +434,9 @@ namespace TorteBex.Revenue
             // Rooms available to sell are total rooms minus ghost rooms minus out-of-service
             // rooms, all per night. For example, 10 rooms over 30 days, with 30 ghost nights and 5
             // blocked nights, gives 300 - 30 - 5 = 265.
-            int num = outTotalRooms - outTotalRooms1 - outTotalBlockedRooms;
+            int roomsAvailable = outTotalRooms - outTotalGhostRooms - outTotalBlockedRooms;
             mExcelView.setCellValue(mRow, 1, "No. of Accom Rooms Available to Sell");
-            mExcelView.setCellValue(mRow, colIdxForPeriod, num);
+            mExcelView.setCellValue(mRow, colIdxForPeriod, roomsAvailable);
             mRow = getNextRow(pPeriodEnum);
             mExcelView.setCellValue(mRow, 1, "No. of Accom Rooms Sold");
             mExcelView.setCellValue(mRow, colIdxForPeriod, outTotalSoldRooms);
@@ -480,99 +479,62 @@ namespace TorteBex.Revenue
             mRow = getNextRow(pPeriodEnum);
             // Available beds are total bed-nights less the guests counted. The complimentary and
             // ghost guest figures are taken off only when those rows are shown.
-            int val2 = outTotalBeds - outTotalSoldBeds;
+            int availableBeds = outTotalBeds - outTotalSoldBeds;
             if (mReportParams.InclComplimentaryTypes)
-                val2 -= outTotalSoldComplBeds;
+                availableBeds -= outTotalSoldComplBeds;
             if (mReportParams.InclGhostRooms)
-                val2 -= outTotalSoldGhostBeds;
+                availableBeds -= outTotalSoldGhostBeds;
             mExcelView.setCellValue(mRow, 1, "No. of Available Beds");
-            mExcelView.setCellValue(mRow, colIdxForPeriod, val2);
+            mExcelView.setCellValue(mRow, colIdxForPeriod, availableBeds);
             mRow = getNextRow(pPeriodEnum);
             mRow = getNextRow(pPeriodEnum);
-            decimal val1 = Decimal.One;
             mExcelView.setRowFormat(mRow, mExcelView.getCurrencyFormat());
             mExcelView.setCellValue(mRow, 1, "Average Room Rate");
-            decimal pNumerator1 = pTotalRoomIncome;
             // The average room rate divides room income by paid plus complimentary room-nights.
             // For example, 26500 / (100 + 6) gives 250.
-            Decimal num1 = outTotalSoldRooms + outTotalSoldComplRooms;
-            decimal pDenominator1 = num1;
-            decimal val2_1 = getSafeDivisionResult(pNumerator1, pDenominator1);
-            mExcelView.setCellValue(mRow, colIdxForPeriod, val2_1);
+            mExcelView.setCellValue(mRow, colIdxForPeriod, getSafeDivisionResult(pTotalRoomIncome, outTotalSoldRooms + outTotalSoldComplRooms));
             mRow = getNextRow(pPeriodEnum);
             mExcelView.setRowFormat(mRow, mExcelView.getCurrencyFormat());
             mExcelView.setCellValue(mRow, 1, "RevPAR (Income per available room) – Rooms Only");
             // RevPAR divides by rooms available to sell, not total rooms. For example, 26500 / 265
             // gives 100.
-            Decimal val1_1 = num;
-            decimal pNumerator2 = pTotalRoomIncome;
-            num1 = val1_1;
-            decimal pDenominator2 = num1;
-            decimal val2_2 = getSafeDivisionResult(pNumerator2, pDenominator2);
-            mExcelView.setCellValue(mRow, colIdxForPeriod, val2_2);
+            mExcelView.setCellValue(mRow, colIdxForPeriod, getSafeDivisionResult(pTotalRoomIncome, roomsAvailable));
             mRow = getNextRow(pPeriodEnum);
             mExcelView.setRowFormat(mRow, mExcelView.getCurrencyFormat());
             mExcelView.setCellValue(mRow, 1, "RevPAR (Revenue per available room) – All Income");
-            Decimal val1_2 = num;
-            decimal pNumerator3 = pTotalIncome;
-            num1 = val1_2;
-            decimal pDenominator3 = num1;
-            decimal val2_3 = getSafeDivisionResult(pNumerator3, pDenominator3);
-            mExcelView.setCellValue(mRow, colIdxForPeriod, val2_3);
+            mExcelView.setCellValue(mRow, colIdxForPeriod, getSafeDivisionResult(pTotalIncome, roomsAvailable));
             mRow = getNextRow(pPeriodEnum);
             mExcelView.setRowFormat(mRow, mExcelView.getCurrencyFormat());
             mExcelView.setCellValue(mRow, 1, "RevPOR (Revenue per occupied room) – Rooms Only");
-            Decimal val1_3 = outTotalSoldRooms + outTotalSoldComplRooms;
-            decimal pNumerator4 = pTotalRoomIncome;
-            num1 = val1_3;
-            decimal pDenominator4 = num1;
-            decimal val2_4 = getSafeDivisionResult(pNumerator4, pDenominator4);
-            mExcelView.setCellValue(mRow, colIdxForPeriod, val2_4);
+            mExcelView.setCellValue(mRow, colIdxForPeriod, getSafeDivisionResult(pTotalRoomIncome, outTotalSoldRooms + outTotalSoldComplRooms));
             mRow = getNextRow(pPeriodEnum);
             mExcelView.setRowFormat(mRow, mExcelView.getCurrencyFormat());
             mExcelView.setCellValue(mRow, 1, "RevPOR (Revenue per occupied room) – All Income");
-            Decimal val1_4 = outTotalSoldRooms + outTotalSoldComplRooms;
-            decimal pNumerator5 = pTotalIncome;
-            num1 = val1_4;
-            decimal pDenominator5 = num1;
-            decimal val2_5 = getSafeDivisionResult(pNumerator5, pDenominator5);
-            mExcelView.setCellValue(mRow, colIdxForPeriod, val2_5);
+            mExcelView.setCellValue(mRow, colIdxForPeriod, getSafeDivisionResult(pTotalIncome, outTotalSoldRooms + outTotalSoldComplRooms));
             mRow = getNextRow(pPeriodEnum);
-            Decimal num2 = outTotalSoldBeds;
-            Decimal val1_5 = num2;
+            Decimal guests = outTotalSoldBeds;
             if (mReportParams.InclComplimentaryTypes)
-                val1_5 += outTotalSoldComplBeds;
+                guests += outTotalSoldComplBeds;
             if (mReportParams.InclGhostRooms)
-                val1_5 += outTotalSoldGhostBeds;
+                guests += outTotalSoldGhostBeds;
             mExcelView.setRowFormat(mRow, mExcelView.getCurrencyFormat());
             mExcelView.setCellValue(mRow, 1, "Income Per Guest – Rooms Only");
-            decimal pNumerator6 = pTotalRoomIncome;
-            num1 = val1_5;
-            decimal pDenominator6 = num1;
-            decimal val2_6 = getSafeDivisionResult(pNumerator6, pDenominator6);
-            mExcelView.setCellValue(mRow, colIdxForPeriod, val2_6);
+            mExcelView.setCellValue(mRow, colIdxForPeriod, getSafeDivisionResult(pTotalRoomIncome, guests));
             mRow = getNextRow(pPeriodEnum);
-            num2 = outTotalSoldBeds;
-            Decimal val1_6 = num2;
+            guests = outTotalSoldBeds;
             if (mReportParams.InclComplimentaryTypes)
-                val1_6 += outTotalSoldComplBeds;
+                guests += outTotalSoldComplBeds;
             if (mReportParams.InclGhostRooms)
-                val1_6 += outTotalSoldGhostBeds;
+                guests += outTotalSoldGhostBeds;
             mExcelView.setRowFormat(mRow, mExcelView.getCurrencyFormat());
             mExcelView.setCellValue(mRow, 1, "Income Per Guest – All Income");
-            decimal pNumerator7 = pTotalIncome;
-            num1 = val1_6;
-            decimal pDenominator7 = num1;
-            decimal val2_7 = getSafeDivisionResult(pNumerator7, pDenominator7);
-            mExcelView.setCellValue(mRow, colIdxForPeriod, val2_7);
+            mExcelView.setCellValue(mRow, colIdxForPeriod, getSafeDivisionResult(pTotalIncome, guests));
             mRow = getNextRow(pPeriodEnum);
             mExcelView.setRowFormatText(mRow);
             mExcelView.setCellValue(mRow, 1, "Room Occupancy %");
-            var val1_7 = (outTotalSoldRooms + outTotalSoldComplRooms);
-            decimal num3 = num;
             // Occupancy is stored as text with a % sign, such as "40.00%", so the cell cannot be
             // used in sums. Its row is given a text format before it is written.
-            mExcelView.setCellValue(mRow, colIdxForPeriod, string.Format("{0}%", (Math.Round(getSafeDivisionResult(val1_7, num3) * new decimal(100), 2))));
+            mExcelView.setCellValue(mRow, colIdxForPeriod, string.Format("{0}%", (Math.Round(getSafeDivisionResult(outTotalSoldRooms + outTotalSoldComplRooms, roomsAvailable) * new decimal(100), 2))));
             mRow = getNextRow(pPeriodEnum);
             mExcelView.setRowFormatText(mRow);
             mExcelView.setCellValue(mRow, 1, "Bed Occupancy %");
@@ -709,8 +671,8 @@ namespace TorteBex.Revenue
             outTotalBlockedRooms = 0;
             outTotalBlockedBeds = 0;
             // An empty selection uses "IN (NULL)", which matches no rows.
-            string str1 = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
-            string pSQLString = "SELECT ProductID FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID=" + 5 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
+            string productTypeIDs = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
+            string pSQLString = "SELECT ProductID FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID=" + 5 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
             int daysInPeriod = getDaysInPeriod(pPeriodEnum);
             // One query runs for each day. A reservation is counted on a day when it arrives on or
             // before that day and departs after it, so the departure day itself is not counted.
@@ -733,10 +695,10 @@ namespace TorteBex.Revenue
                 // The task is waited on synchronously, and each day blocks the caller until its
                 // query returns.
                 DataSet dataSet = HelperClass.GetDataSet2(pSQLString, pParams).Result;
-                foreach (DataRow row2 in HelperClass.GetDataSetTable(dataSet).Rows)
+                foreach (DataRow dataRow in HelperClass.GetDataSetTable(dataSet).Rows)
                 {
-                    int row = DBUtils.SQLObjectGetId(row2[0]);
-                    int productTypeId = SdhProduct.GetProductTypeID(row);
+                    int productID = DBUtils.SQLObjectGetId(dataRow[0]);
+                    int productTypeId = SdhProduct.GetProductTypeID(productID);
                     SdhProductTypeModel sdhProductTypeModel = mProductTypes.FirstOrDefault(pt => pt.ProductTypeID == productTypeId);
 
                     if (sdhProductTypeModel != null && 
@@ -764,8 +726,8 @@ namespace TorteBex.Revenue
             outTotalSoldRooms = 0;
             outTotalSoldBeds = 0;
             outTotalUnSoldBeds = 0;
-            string str1 = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
-            string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5 + " AND ReservationTypeID <> " + 1 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
+            string productTypeIDs = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
+            string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5 + " AND ReservationTypeID <> " + 1 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
             int daysInPeriod = getDaysInPeriod(pPeriodEnum);
             for (int pDaysToAdd = 0; pDaysToAdd < daysInPeriod; ++pDaysToAdd)
             {
@@ -784,13 +746,13 @@ namespace TorteBex.Revenue
                     Value = periodDateVal
                 });
                 DataSet dataSet = HelperClass.GetDataSet2(pSQLString, pParams).Result;
-                foreach (DataRow row2 in HelperClass.GetDataSetTable(dataSet).Rows)
+                foreach (DataRow dataRow in HelperClass.GetDataSetTable(dataSet).Rows)
                 {
-                    int row = DBUtils.SQLObjectGetId(row2[0]);
+                    int productID = DBUtils.SQLObjectGetId(dataRow[0]);
                     // A head count that SQLObjectGetId reports as -1 (no value) counts as 0
                     // guests.
-                    int maxPax = DBUtils.SQLObjectGetId(row2[1]) != -1 ? Convert.ToInt16(row2[1]) : 0;
-                    int productTypeId = SdhProduct.GetProductTypeID(row);
+                    int pax = DBUtils.SQLObjectGetId(dataRow[1]) != -1 ? Convert.ToInt16(dataRow[1]) : 0;
+                    int productTypeId = SdhProduct.GetProductTypeID(productID);
                     SdhProductTypeModel sdhProductTypeModel = mProductTypes.FirstOrDefault(pt => pt.ProductTypeID == productTypeId);
 
                     if (sdhProductTypeModel != null && 
@@ -802,10 +764,10 @@ namespace TorteBex.Revenue
                         mSelectedProductTypes.Any(pt => pt.ProductTypeID == productTypeId))
                     {
                         ++outTotalSoldRooms;
-                        outTotalSoldBeds += maxPax;
+                        outTotalSoldBeds += pax;
                         // This goes negative when a reservation holds more guests than the type's
                         // MaxPax.
-                        outTotalUnSoldBeds += sdhProductTypeModel.MaxPax - maxPax;
+                        outTotalUnSoldBeds += sdhProductTypeModel.MaxPax - pax;
                     }
                 }
             }
@@ -822,8 +784,8 @@ namespace TorteBex.Revenue
         {
             outTotalSoldComplRooms = 0;
             outTotalSoldComplBeds = 0;
-            string str1 = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
-            string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationTypeID = " + 1 + " AND ReservationStatusID <> " + 5 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
+            string productTypeIDs = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
+            string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationTypeID = " + 1 + " AND ReservationStatusID <> " + 5 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
             int daysInPeriod = getDaysInPeriod(pPeriodEnum);
             for (int pDaysToAdd = 0; pDaysToAdd < daysInPeriod; ++pDaysToAdd)
             {
@@ -842,11 +804,11 @@ namespace TorteBex.Revenue
                     Value = periodDateVal
                 });
                 DataSet dataSet = HelperClass.GetDataSet2(pSQLString, pParams).Result;
-                foreach (DataRow row2 in HelperClass.GetDataSetTable(dataSet).Rows)
+                foreach (DataRow dataRow in HelperClass.GetDataSetTable(dataSet).Rows)
                 {
-                    int row = DBUtils.SQLObjectGetId(row2[0]);
-                    int maxPax = DBUtils.SQLObjectGetId(row2[1]) != -1 ? Convert.ToInt16(row2[1]) : 0;
-                    int productTypeId = SdhProduct.GetProductTypeID(row);
+                    int productID = DBUtils.SQLObjectGetId(dataRow[0]);
+                    int pax = DBUtils.SQLObjectGetId(dataRow[1]) != -1 ? Convert.ToInt16(dataRow[1]) : 0;
+                    int productTypeId = SdhProduct.GetProductTypeID(productID);
                     SdhProductTypeModel sdhProductTypeModel = mProductTypes.FirstOrDefault(pt => pt.ProductTypeID == productTypeId);
 
                     if (sdhProductTypeModel != null &&
@@ -858,7 +820,7 @@ namespace TorteBex.Revenue
                         mSelectedProductTypes.Any(pt => pt.ProductTypeID == productTypeId))
                     {
                         ++outTotalSoldComplRooms;
-                        outTotalSoldComplBeds += maxPax;
+                        outTotalSoldComplBeds += pax;
                     }
                 }
             }
@@ -875,8 +837,8 @@ namespace TorteBex.Revenue
         {
             outTotalSoldGhostRooms = 0;
             outTotalSoldGhostBeds = 0;
-            string str1 = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
-            string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
+            string productTypeIDs = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
+            string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
             int daysInPeriod = getDaysInPeriod(pPeriodEnum);
             for (int pDaysToAdd = 0; pDaysToAdd < daysInPeriod; ++pDaysToAdd)
             {
@@ -895,11 +857,11 @@ namespace TorteBex.Revenue
                     Value = periodDateVal
                 });
                 DataSet dataSet = HelperClass.GetDataSet2(pSQLString, pParams).Result;
-                foreach (DataRow row2 in HelperClass.GetDataSetTable(dataSet).Rows)
+                foreach (DataRow dataRow in HelperClass.GetDataSetTable(dataSet).Rows)
                 {
-                    int row = DBUtils.SQLObjectGetId(row2[0]);
-                    int maxPax = DBUtils.SQLObjectGetId(row2[1]) != -1 ? Convert.ToInt16(row2[1]) : 0;
-                    int productTypeId = SdhProduct.GetProductTypeID(row);
+                    int productID = DBUtils.SQLObjectGetId(dataRow[0]);
+                    int pax = DBUtils.SQLObjectGetId(dataRow[1]) != -1 ? Convert.ToInt16(dataRow[1]) : 0;
+                    int productTypeId = SdhProduct.GetProductTypeID(productID);
                     SdhProductTypeModel sdhProductTypeModel = mProductTypes.FirstOrDefault(pt => pt.ProductTypeID == productTypeId);
 
                     if (sdhProductTypeModel != null && 
@@ -910,7 +872,7 @@ namespace TorteBex.Revenue
                         (sdhProductTypeModel.IsGhostRoom || sdhProductTypeModel.IsGhostRoom && !sdhProductTypeModel.Is24Hours))
                     {
                         ++outTotalSoldGhostRooms;
-                        outTotalSoldGhostBeds += maxPax;
+                        outTotalSoldGhostBeds += pax;
                     }
                 }
             }
@@ -927,8 +889,8 @@ namespace TorteBex.Revenue
         {
             outTotalSoldHourlyRooms = 0;
             outTotalSoldHourlyBeds = 0;
-            string str1 = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
-            string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND ((DateArrival<=@DateArrival AND DateDepart>@DateDepart) OR (DateArrival=@DateArrival AND DateDepart=@DateDepart)) AND ReservationStatusID <> " + 5 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
+            string productTypeIDs = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
+            string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND ((DateArrival<=@DateArrival AND DateDepart>@DateDepart) OR (DateArrival=@DateArrival AND DateDepart=@DateDepart)) AND ReservationStatusID <> " + 5 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
             int daysInPeriod = getDaysInPeriod(pPeriodEnum);
             for (int pDaysToAdd = 0; pDaysToAdd < daysInPeriod; ++pDaysToAdd)
             {
@@ -947,11 +909,11 @@ namespace TorteBex.Revenue
                     Value = periodDateVal
                 });
                 DataSet dataSet = HelperClass.GetDataSet2(pSQLString, pParams).Result;
-                foreach (DataRow row2 in HelperClass.GetDataSetTable(dataSet).Rows)
+                foreach (DataRow dataRow in HelperClass.GetDataSetTable(dataSet).Rows)
                 {
-                    int row = DBUtils.SQLObjectGetId(row2[0]);
-                    int maxPax = DBUtils.SQLObjectGetId(row2[1]) != -1 ? Convert.ToInt16(row2[1]) : 0;
-                    int productTypeId = SdhProduct.GetProductTypeID(row);
+                    int productID = DBUtils.SQLObjectGetId(dataRow[0]);
+                    int pax = DBUtils.SQLObjectGetId(dataRow[1]) != -1 ? Convert.ToInt16(dataRow[1]) : 0;
+                    int productTypeId = SdhProduct.GetProductTypeID(productID);
                     SdhProductTypeModel sdhProductTypeModel = mProductTypes.FirstOrDefault(pt => pt.ProductTypeID == productTypeId);
 
                     if (sdhProductTypeModel != null && 
@@ -963,7 +925,7 @@ namespace TorteBex.Revenue
                         !sdhProductTypeModel.Is24Hours)
                     {
                         ++outTotalSoldHourlyRooms;
-                        outTotalSoldHourlyBeds += maxPax;
+                        outTotalSoldHourlyBeds += pax;
                     }
                 }
             }
@@ -1004,30 +966,30 @@ namespace TorteBex.Revenue
             var fieldID = -1;
             var prodTypeID = -1;
             decimal thisPeriod, lastMonth, lastYear;
-            var str1 = "";
-            var str2 = "";
+            var sumSQL = "";
+            var selectSQL = "";
             totalLastYear = totalLastMonth = totalPeriod = 0.0M;
             try
             {
                 // VAT is removed by subtracting Tax1 when amounts are shown without VAT.
                 if (mReportParams.ShowAmountsVatIncl)
-                    str1 = "SELECT SUM(sumTrans.Amount)";
+                    sumSQL = "SELECT SUM(sumTrans.Amount)";
                 else
-                    str1 = "SELECT SUM(sumTrans.Amount - sumTrans.Tax1)";
+                    sumSQL = "SELECT SUM(sumTrans.Amount - sumTrans.Tax1)";
                 // When grouping product income by type, the inner sum matches on the product's
                 // type so that all products of one type roll into a single figure.
                 if (IDFieldName.ToLower() == "productid" && !pIsByProduct)
-                    str1 += " FROM SdTransactions AS sumTrans WITH (NOLOCK) WHERE sumTrans.Cancel_TransactionID IS NULL AND (SELECT ProdSum.ProductTypeID FROM SdlProducts AS ProdSum WITH (NOLOCK) WHERE sumTrans.ProductID = ProdSum.ProductID) = SdlProducts.ProductTypeID";
+                    sumSQL += " FROM SdTransactions AS sumTrans WITH (NOLOCK) WHERE sumTrans.Cancel_TransactionID IS NULL AND (SELECT ProdSum.ProductTypeID FROM SdlProducts AS ProdSum WITH (NOLOCK) WHERE sumTrans.ProductID = ProdSum.ProductID) = SdlProducts.ProductTypeID";
                 else
-                    str1 = str1 + " FROM SdTransactions AS sumTrans WITH (NOLOCK) WHERE sumTrans.Cancel_TransactionID IS NULL AND sumTrans." + IDFieldName + " = SdTransactions_1." + IDFieldName;
+                    sumSQL = sumSQL + " FROM SdTransactions AS sumTrans WITH (NOLOCK) WHERE sumTrans.Cancel_TransactionID IS NULL AND sumTrans." + IDFieldName + " = SdTransactions_1." + IDFieldName;
                 if (IDFieldName.ToLower() == "productid" && !pIsByProduct)
-                    str2 = "SELECT SdlProducts.ProductTypeID,";
+                    selectSQL = "SELECT SdlProducts.ProductTypeID,";
                 else
-                    str2 = "SELECT SdTransactions_1." + IDFieldName + ",";
-                str2 = str2 + "(" + str1 + " AND sumTrans." + DateFieldName + " >= @PeriodStart AND sumTrans." + DateFieldName + " <= @PeriodEnd)," + "(" + str1 + " AND sumTrans." + DateFieldName + " >= @LastMonthStart AND sumTrans." + DateFieldName + " <= @LastMonthEnd)," + "(" + str1 + " AND sumTrans." + DateFieldName + " >= @LastYearStart AND sumTrans." + DateFieldName + " <= @LastYearEnd) FROM SdTransactions AS SdTransactions_1 WITH (NOLOCK)";
+                    selectSQL = "SELECT SdTransactions_1." + IDFieldName + ",";
+                selectSQL = selectSQL + "(" + sumSQL + " AND sumTrans." + DateFieldName + " >= @PeriodStart AND sumTrans." + DateFieldName + " <= @PeriodEnd)," + "(" + sumSQL + " AND sumTrans." + DateFieldName + " >= @LastMonthStart AND sumTrans." + DateFieldName + " <= @LastMonthEnd)," + "(" + sumSQL + " AND sumTrans." + DateFieldName + " >= @LastYearStart AND sumTrans." + DateFieldName + " <= @LastYearEnd) FROM SdTransactions AS SdTransactions_1 WITH (NOLOCK)";
                 if (IDFieldName.ToLower() == "productid")
-                    str2 += " INNER JOIN SdlProducts WITH (NOLOCK) ON SdTransactions_1.ProductID=SdlProducts.ProductID INNER JOIN SdlProductTypes WITH (NOLOCK) ON SdlProducts.ProductTypeID=SdlProductTypes.ProductTypeID";
-                var str3 = str2 + " WHERE SdTransactions_1.Cancel_TransactionID IS NULL AND SdTransactions_1." + IDFieldName + " IS NOT NULL";
+                    selectSQL += " INNER JOIN SdlProducts WITH (NOLOCK) ON SdTransactions_1.ProductID=SdlProducts.ProductID INNER JOIN SdlProductTypes WITH (NOLOCK) ON SdlProducts.ProductTypeID=SdlProductTypes.ProductTypeID";
+                var strSQL = selectSQL + " WHERE SdTransactions_1.Cancel_TransactionID IS NULL AND SdTransactions_1." + IDFieldName + " IS NOT NULL";
                 // The alias is R only when conferences are excluded and the section is not
                 // accommodation. That is the alias the reservation sub-select below uses.
                 var selectedParametersString = getSelectedParametersString(onlyAccom || !pExcludeConferences ? "SdTransactions_1" : "R");
@@ -1038,7 +1000,7 @@ namespace TorteBex.Revenue
                     // Transactions with no reservation always pass. The first OR branch,
                     // ReservationID matching itself, makes every reservation pass, so product
                     // selection is enforced by the later AND only.
-                    str3 = str3 + " AND (SdTransactions_1.ReservationID IS NULL OR (SdTransactions_1.ReservationID IS NOT NULL AND SdTransactions_1.ReservationID IN (SELECT R.ReservationID FROM SdReservations R WITH (NOLOCK) WHERE R.IsConference=" + DatabaseHandler.SQLBoolean(true) + " OR  (R.ReservationID = SdTransactions_1.ReservationID OR SdTransactions_1.PaymentTypeID IS NOT NULL OR SdTransactions_1.ExpenseTypeID IS NOT NULL) OR " + selectedParametersString + ")))";
+                    strSQL = strSQL + " AND (SdTransactions_1.ReservationID IS NULL OR (SdTransactions_1.ReservationID IS NOT NULL AND SdTransactions_1.ReservationID IN (SELECT R.ReservationID FROM SdReservations R WITH (NOLOCK) WHERE R.IsConference=" + DatabaseHandler.SQLBoolean(true) + " OR  (R.ReservationID = SdTransactions_1.ReservationID OR SdTransactions_1.PaymentTypeID IS NOT NULL OR SdTransactions_1.ExpenseTypeID IS NOT NULL) OR " + selectedParametersString + ")))";
                 }
                 if (IDFieldName.ToLower() == "productid")
                 {
@@ -1046,19 +1008,19 @@ namespace TorteBex.Revenue
                     {
                         // ProductTypeType 0 is accommodation only, and the product filter is
                         // applied again here.
-                        str3 = str3 + " AND (SdlProductTypes.ProductTypeType = " + 0 + ")";
+                        strSQL = strSQL + " AND (SdlProductTypes.ProductTypeType = " + 0 + ")";
                         if (!string.IsNullOrEmpty(selectedParametersString.Trim()))
-                            str3 = str3 + " AND" + selectedParametersString;
+                            strSQL = strSQL + " AND" + selectedParametersString;
                     }
                     else if (onlyExstra)
-                        str3 = str3 + " AND (SdlProductTypes.ProductTypeType = " + 1 + ")";
+                        strSQL = strSQL + " AND (SdlProductTypes.ProductTypeType = " + 1 + ")";
                     else if (!pExcludeConferences)
                     {
                         // This branch runs when conferences are not excluded, and it keeps
                         // ProductTypeType 2 only.
-                        str3 = str3 + " AND (SdlProductTypes.ProductTypeType = " + 2 + ")";
+                        strSQL = strSQL + " AND (SdlProductTypes.ProductTypeType = " + 2 + ")";
                         if (!string.IsNullOrEmpty(selectedParametersString.Trim()))
-                            str3 = str3 + " AND" + selectedParametersString;
+                            strSQL = strSQL + " AND" + selectedParametersString;
                     }
                 }
                 if (IDFieldName.ToLower() == "paymenttypeid")
@@ -1066,14 +1028,14 @@ namespace TorteBex.Revenue
                     // Refunds are payment types 25, 27, 28 and 29, plus any payment type flagged
                     // ShowRefund. The non-refund branch is its exact complement.
                     if (pIsRefunds)
-                        str3 = str3 + " AND ((SdTransactions_1.PaymentTypeID = " + 25 + ") OR (SdTransactions_1.PaymentTypeID = " + 29 + ") OR (SdTransactions_1.PaymentTypeID = " + 27 + ") OR (SdTransactions_1.PaymentTypeID = " + 28 + ") OR (SdTransactions_1.PaymentTypeID IN (SELECT P.PaymentTypeID FROM SdlPaymentTypes P WITH (NOLOCK) WHERE P.ShowRefund=" + DatabaseHandler.SQLBoolean(true) + ")))";
+                        strSQL = strSQL + " AND ((SdTransactions_1.PaymentTypeID = " + 25 + ") OR (SdTransactions_1.PaymentTypeID = " + 29 + ") OR (SdTransactions_1.PaymentTypeID = " + 27 + ") OR (SdTransactions_1.PaymentTypeID = " + 28 + ") OR (SdTransactions_1.PaymentTypeID IN (SELECT P.PaymentTypeID FROM SdlPaymentTypes P WITH (NOLOCK) WHERE P.ShowRefund=" + DatabaseHandler.SQLBoolean(true) + ")))";
                     else
-                        str3 = str3 + " AND ((SdTransactions_1.PaymentTypeID <> " + 25 + ") AND (SdTransactions_1.PaymentTypeID <> " + 29 + ") AND (SdTransactions_1.PaymentTypeID <> " + 27 + ") AND (SdTransactions_1.PaymentTypeID <> " + 28 + ") AND (SdTransactions_1.PaymentTypeID NOT IN (SELECT P.PaymentTypeID FROM SdlPaymentTypes P WITH (NOLOCK) WHERE P.ShowRefund=" + DatabaseHandler.SQLBoolean(true) + ")))";
+                        strSQL = strSQL + " AND ((SdTransactions_1.PaymentTypeID <> " + 25 + ") AND (SdTransactions_1.PaymentTypeID <> " + 29 + ") AND (SdTransactions_1.PaymentTypeID <> " + 27 + ") AND (SdTransactions_1.PaymentTypeID <> " + 28 + ") AND (SdTransactions_1.PaymentTypeID NOT IN (SELECT P.PaymentTypeID FROM SdlPaymentTypes P WITH (NOLOCK) WHERE P.ShowRefund=" + DatabaseHandler.SQLBoolean(true) + ")))";
                 }
                 if (IDFieldName.ToLower() == "productid" && !pIsByProduct)
-                    str3 += " GROUP BY SdlProducts.ProductTypeID ORDER BY SdlProducts.ProductTypeID";
+                    strSQL += " GROUP BY SdlProducts.ProductTypeID ORDER BY SdlProducts.ProductTypeID";
                 else
-                    str3 = str3 + " GROUP BY SdTransactions_1." + IDFieldName + " ORDER BY SdTransactions_1." + IDFieldName;
+                    strSQL = strSQL + " GROUP BY SdTransactions_1." + IDFieldName + " ORDER BY SdTransactions_1." + IDFieldName;
                 List<DBParam> pParams = new List<DBParam>();
                 DBParam dbParam1 = new DBParam();
                 dbParam1.Name = "@PeriodStart";
@@ -1105,7 +1067,7 @@ namespace TorteBex.Revenue
                 dbParam6.DBType = DbType.DateTime;
                 dbParam6.Value = mEndDate.AddYears(-1);
                 pParams.Add(dbParam6);
-                foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(str3, pParams).Result).Rows)
+                foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(strSQL, pParams).Result).Rows)
                 {
                     if (IDFieldName == "ProductID")
                     {
@@ -1191,14 +1153,11 @@ namespace TorteBex.Revenue
         /// </summary>
         private string getSelectedParametersString(string pTableAlias)
         {
-            var productTypeModelList = mSelectedProductTypes;
-            var inclComplimentaryTypes1 = mReportParams.InclComplimentaryTypes;
-            var inclGhostRooms = mReportParams.InclGhostRooms;
-            var inclHourlyRooms = mReportParams.InclHourlyRooms;
-            string pString = "";
+            var inclComplimentaryTypes = mReportParams.InclComplimentaryTypes;
+            string retVal = "";
             if (!string.IsNullOrEmpty(pTableAlias.Trim()))
                 pTableAlias += ".";
-            if (productTypeModelList.Count > 0)
+            if (mSelectedProductTypes.Count > 0)
             {
                 foreach (var P in BelraBex.SdlCache.Products)
                 {
@@ -1211,27 +1170,27 @@ namespace TorteBex.Revenue
                             {
                                 if (mIncludeConf || !thisPT.IsConferenceRoom)
                                 {
-                                    if (productTypeModelList.Any(pt => pt.ProductTypeID == P.ProductTypeID))
-                                        pString += pTableAlias + "ProductID = " + P.ProductID.ToString() + " OR ";
+                                    if (mSelectedProductTypes.Any(pt => pt.ProductTypeID == P.ProductTypeID))
+                                        retVal += pTableAlias + "ProductID = " + P.ProductID.ToString() + " OR ";
                                 }
                             }
                         }
                     }
                 }
             }
-            if (!string.IsNullOrEmpty(pString.Trim()))
+            if (!string.IsNullOrEmpty(retVal.Trim()))
             {
                 // Trims the trailing " OR " (4 characters) before wrapping the list in brackets.
-                pString = pString.Substring(0, pString.Length - 4);
-                pString = " AND (" + pString + ")";
+                retVal = retVal.Substring(0, retVal.Length - 4);
+                retVal = " AND (" + retVal + ")";
             }
             else
-                pString = " AND " + pTableAlias + "ProductID IS NULL";
+                retVal = " AND " + pTableAlias + "ProductID IS NULL";
             // Complimentary reservations (type 1) are excluded only on reservation aliases.
             // Transactions carry no ReservationTypeID.
-            if (!inclComplimentaryTypes1 && !pTableAlias.Contains("SdTransactions"))
-                pString = pString + " AND " + pTableAlias + "ReservationTypeID <>" + 1;
-            return pString;
+            if (!inclComplimentaryTypes && !pTableAlias.Contains("SdTransactions"))
+                retVal = retVal + " AND " + pTableAlias + "ReservationTypeID <>" + 1;
+            return retVal;
         }
 
         /// <summary>
