@@ -672,7 +672,7 @@ namespace TorteBex.Revenue
             outTotalBlockedBeds = 0;
             // An empty selection uses "IN (NULL)", which matches no rows.
             string productTypeIDs = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
-            string pSQLString = "SELECT ProductID FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID=" + 5 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+            string pSQLString = "SELECT ProductID FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID=" + (int)ReservationStatuses.Block + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
             int daysInPeriod = getDaysInPeriod(pPeriodEnum);
             // One query runs for each day. A reservation is counted on a day when it arrives on or
             // before that day and departs after it, so the departure day itself is not counted.
@@ -727,7 +727,7 @@ namespace TorteBex.Revenue
             outTotalSoldBeds = 0;
             outTotalUnSoldBeds = 0;
             string productTypeIDs = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
-            string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5 + " AND ReservationTypeID <> " + 1 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+            string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + (int)ReservationStatuses.Block + " AND ReservationTypeID <> " + (int)ReservationTypes.Complimentary + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
             int daysInPeriod = getDaysInPeriod(pPeriodEnum);
             for (int pDaysToAdd = 0; pDaysToAdd < daysInPeriod; ++pDaysToAdd)
             {
@@ -785,7 +785,7 @@ namespace TorteBex.Revenue
             outTotalSoldComplRooms = 0;
             outTotalSoldComplBeds = 0;
             string productTypeIDs = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
-            string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationTypeID = " + 1 + " AND ReservationStatusID <> " + 5 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+            string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationTypeID = " + (int)ReservationTypes.Complimentary + " AND ReservationStatusID <> " + (int)ReservationStatuses.Block + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
             int daysInPeriod = getDaysInPeriod(pPeriodEnum);
             for (int pDaysToAdd = 0; pDaysToAdd < daysInPeriod; ++pDaysToAdd)
             {
@@ -838,7 +838,7 @@ namespace TorteBex.Revenue
             outTotalSoldGhostRooms = 0;
             outTotalSoldGhostBeds = 0;
             string productTypeIDs = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
-            string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+            string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + (int)ReservationStatuses.Block + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
             int daysInPeriod = getDaysInPeriod(pPeriodEnum);
             for (int pDaysToAdd = 0; pDaysToAdd < daysInPeriod; ++pDaysToAdd)
             {
@@ -890,7 +890,7 @@ namespace TorteBex.Revenue
             outTotalSoldHourlyRooms = 0;
             outTotalSoldHourlyBeds = 0;
             string productTypeIDs = mSelectedProductTypes.Count > 0 ? string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',') : "NULL";
-            string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND ((DateArrival<=@DateArrival AND DateDepart>@DateDepart) OR (DateArrival=@DateArrival AND DateDepart=@DateDepart)) AND ReservationStatusID <> " + 5 + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+            string pSQLString = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandler.SQLBoolean(false) + " AND ((DateArrival<=@DateArrival AND DateDepart>@DateDepart) OR (DateArrival=@DateArrival AND DateDepart=@DateDepart)) AND ReservationStatusID <> " + (int)ReservationStatuses.Block + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
             int daysInPeriod = getDaysInPeriod(pPeriodEnum);
             for (int pDaysToAdd = 0; pDaysToAdd < daysInPeriod; ++pDaysToAdd)
             {
@@ -1008,17 +1008,17 @@ namespace TorteBex.Revenue
                     {
                         // ProductTypeType 0 is accommodation only, and the product filter is
                         // applied again here.
-                        strSQL = strSQL + " AND (SdlProductTypes.ProductTypeType = " + 0 + ")";
+                        strSQL = strSQL + " AND (SdlProductTypes.ProductTypeType = " + (int)ProductTypeTypes.Room + ")";
                         if (!string.IsNullOrEmpty(selectedParametersString.Trim()))
                             strSQL = strSQL + " AND" + selectedParametersString;
                     }
                     else if (onlyExstra)
-                        strSQL = strSQL + " AND (SdlProductTypes.ProductTypeType = " + 1 + ")";
+                        strSQL = strSQL + " AND (SdlProductTypes.ProductTypeType = " + (int)ProductTypeTypes.Exstra + ")";
                     else if (!pExcludeConferences)
                     {
                         // This branch runs when conferences are not excluded, and it keeps
                         // ProductTypeType 2 only.
-                        strSQL = strSQL + " AND (SdlProductTypes.ProductTypeType = " + 2 + ")";
+                        strSQL = strSQL + " AND (SdlProductTypes.ProductTypeType = " + (int)ProductTypeTypes.ConferenceRoom + ")";
                         if (!string.IsNullOrEmpty(selectedParametersString.Trim()))
                             strSQL = strSQL + " AND" + selectedParametersString;
                     }
@@ -1189,7 +1189,7 @@ namespace TorteBex.Revenue
             // Complimentary reservations (type 1) are excluded only on reservation aliases.
             // Transactions carry no ReservationTypeID.
             if (!inclComplimentaryTypes && !pTableAlias.Contains("SdTransactions"))
-                retVal = retVal + " AND " + pTableAlias + "ReservationTypeID <>" + 1;
+                retVal = retVal + " AND " + pTableAlias + "ReservationTypeID <>" + (int)ReservationTypes.Complimentary;
             return retVal;
         }
 
