@@ -462,7 +462,7 @@ namespace TorteBex.Revenue
             // with " AND". The DateEffective bounds include both ends.
             return @"SELECT SUM(Amount) FROM SdTransactions  WITH (NOLOCK) INNER JOIN SdReservations WITH (NOLOCK) ON ISNULL(SdTransactions.TransferedFrom_ReservationID, SdTransactions.ReservationID) =SdReservations.ReservationID " +
             " INNER JOIN SdlProducts WITH (NOLOCK) ON SdTransactions.ProductID=SdlProducts.ProductID INNER JOIN SdlProductTypes WITH (NOLOCK) ON SdlProducts.ProductTypeID=SdlProductTypes.ProductTypeID " +
-            "WHERE SdlProductTypes.ProductTypeType <> " + 1.ToString() + " " +
+            "WHERE SdlProductTypes.ProductTypeType <> " + ((int)Infrastructure.Common.Enums.ProductTypeTypes.EXTRAS).ToString() + " " +
             "AND SdTransactions.ProductID IS NOT NULL AND SdTransactions.ProductID>1 AND SdTransactions.Cancel_TransactionID IS NULL " +
             "AND SdTransactions.VenueID=" + SdlCache.ActiveVenue.VenueID.ToString() + " AND SdReservations.ReservationStatusID <> " + 5.ToString() + " " +
             pWhereStr + " AND SdTransactions.DateEffective >= @StartDate AND SdTransactions.DateEffective <= @EndDate";
