@@ -703,7 +703,7 @@ namespace TorteBex.Transactions
                                  " (SELECT ReservationID FROM SdReservations WITH (NOLOCK) " +
                                  "WHERE " +
                                  " IsActive = " + DatabaseHandler.SQLBoolean(true) +
-                                 "     AND ReservationStatusID = " + 2.ToString() +
+                                 "     AND ReservationStatusID = " + ((int)ReservationStatusTypes.CheckedIn).ToString() +
                                  "     AND ProductID IN (SELECT ProductID FROM SdlProducts " +
                                  "                       WITH (NOLOCK) RIGHT OUTER JOIN SdlProductTypes " +
                                  "WITH (NOLOCK) ON SdlProducts.ProductTypeID = SdlProductTypes.ProductTypeID " +
