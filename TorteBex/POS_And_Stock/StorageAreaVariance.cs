@@ -153,7 +153,7 @@ namespace TorteBex.POS_And_Stock {
                     // The re-order quantity is worked out before the fraction split below, because
                     // that call rewrites quantityOnHand through its ref parameter. Example: a
                     // level of 10 with 3.5 on hand gives 6.5; at or above the level it gives 0.
-                    decimal mReorderQty = quantityOnHand < (decimal)product.ReOrderLevel ? (decimal)product.ReOrderLevel - quantityOnHand : 0;
+                    decimal mReorderQty = quantityOnHand < product.ReOrderLevel ? product.ReOrderLevel - quantityOnHand : 0;
                     decimal oFractionQty = 0;
                     BrameviaProductModel oProductModel2 = null;
                     // Passes quantityOnHand by ref. From here on, the column 4 value and the
@@ -195,7 +195,7 @@ namespace TorteBex.POS_And_Stock {
                     if ( !product.IsRecipe ) {
                         if ( quantityOnHand <= 0 ) {
                             oComment.Append(@"No product found in storage area, ");
-                        } else if ( quantityOnHand < (decimal)product.ReOrderLevel ) {
+                        } else if ( quantityOnHand < product.ReOrderLevel ) {
                             oComment.Append(@"Product requires re-order, ");
                         }
                     }
@@ -245,7 +245,7 @@ namespace TorteBex.POS_And_Stock {
                             mExcel.setCellValue(row, col++, quantityOnHand + @" x " + BrameviaProduct.GetProductMeasurementString(recipeProduct));
                             col++;
                             mExcel.setCellValue(row, col++, recipeProduct.ReOrderLevel);
-                            mExcel.setCellValue(row, col++, (quantityOnHand < (decimal)recipeProduct.ReOrderLevel ? ((decimal)recipeProduct.ReOrderLevel - quantityOnHand) + " x " + BrameviaProduct.GetProductMeasurementString(recipeProduct) : 0.ToString()));
+                            mExcel.setCellValue(row, col++, (quantityOnHand < recipeProduct.ReOrderLevel ? (recipeProduct.ReOrderLevel - quantityOnHand) + " x " + BrameviaProduct.GetProductMeasurementString(recipeProduct) : 0.ToString()));
                             col++;
                             mExcel.setCellValue(row, col++, recipeProduct.ProfitMargin + @"%");
 
@@ -275,7 +275,7 @@ namespace TorteBex.POS_And_Stock {
                             oComment = new StringBuilder();
                             if ( (quantityOnHand <= 0) ) {
                                 oComment.Append(@"No product found in storage area, ");
-                            } else if ( (quantityOnHand < (decimal)recipeProduct.ReOrderLevel) ) {
+                            } else if ( (quantityOnHand < recipeProduct.ReOrderLevel) ) {
                                 oComment.Append(@"Product requires re-order, ");
                             }
 
