@@ -112,10 +112,10 @@ namespace TorteBex.Key_Statistics
             // flushed.
             lastID = -2;
 
-            string sql, sqlxx, sqlyy;
+            string sql, sqlYear, sqlMonth;
 
-            sqlxx = "(YEAR(mycte.DateValue))";
-            sqlyy = "(MONTH(mycte.DateValue))";
+            sqlYear = "(YEAR(mycte.DateValue))";
+            sqlMonth = "(MONTH(mycte.DateValue))";
 
             string strSelectedParameters = "SELECT SUM(Amount) FROM SdTransactions WITH (NOLOCK)  INNER JOIN SdlProducts WITH (NOLOCK) ON SdTransactions.ProductID=SdlProducts.ProductID INNER JOIN SdlProductTypes WITH (NOLOCK) ON SdlProducts.ProductTypeID=SdlProductTypes.ProductTypeID WHERE SdTransactions.Cancel_TransactionID IS NULL AND SdlProductTypes.ProductTypeType = " + 0.ToString() + " AND SdTransactions.TransferedFrom_ReservationID IS NOT NULL AND SdTransactions.ProductID IS NOT NULL AND SdTransactions.ProductID>1" +
                     " AND SdTransactions.IsTransferred=" + DatabaseHandler.SQLBoolean(false) +
@@ -124,7 +124,7 @@ namespace TorteBex.Key_Statistics
             // Correlated subquery giving this dimension's amount for the CTE month. It restates
             // contID on the inner Z/C aliases so both sides refer to the same reservation field. A
             // null dimension matches only a null one, since "=" alone never matches nulls.
-            string sgg = ",(" + strSelectedParameters + " AND SdTransactions.DateEffective >= CONVERT(DATETIME, CONVERT(VARCHAR, " + sqlxx + ") + '-' + CONVERT(VARCHAR, " + sqlyy + ") + '-1') AND SdTransactions.DateEffective <= DATEADD(DAY, -1, DATEADD(MONTH, 1, (CONVERT(DATETIME, CONVERT(VARCHAR, " + sqlxx + ") + '-' + CONVERT(VARCHAR, " + sqlyy + ") + '-1')))) and ((" + contID.Replace(SdlCache.GetSharedTableName("SdContacts") + ".", "C.").Replace("X.", "Z.") + " is null and " + contID + " is null) or (" + contID.Replace(SdlCache.GetSharedTableName("SdContacts") + ".", "C.").Replace("X.", "Z.") + " is not null and " + contID + " is not null and " + contID.Replace(SdlCache.GetSharedTableName("SdContacts") + ".", "C.").Replace("X.", "Z.") + "=" + contID + "))))";
+            string sqlDimensionAmount = ",(" + strSelectedParameters + " AND SdTransactions.DateEffective >= CONVERT(DATETIME, CONVERT(VARCHAR, " + sqlYear + ") + '-' + CONVERT(VARCHAR, " + sqlMonth + ") + '-1') AND SdTransactions.DateEffective <= DATEADD(DAY, -1, DATEADD(MONTH, 1, (CONVERT(DATETIME, CONVERT(VARCHAR, " + sqlYear + ") + '-' + CONVERT(VARCHAR, " + sqlMonth + ") + '-1')))) and ((" + contID.Replace(SdlCache.GetSharedTableName("SdContacts") + ".", "C.").Replace("X.", "Z.") + " is null and " + contID + " is null) or (" + contID.Replace(SdlCache.GetSharedTableName("SdContacts") + ".", "C.").Replace("X.", "Z.") + " is not null and " + contID + " is not null and " + contID.Replace(SdlCache.GetSharedTableName("SdContacts") + ".", "C.").Replace("X.", "Z.") + "=" + contID + "))))";
 
             // The CTE yields twelve month starts from @Date. The outer select returns, in order:
             // the month total for all dimensions, the twelve-month total, the dimension ID, the
@@ -133,8 +133,8 @@ namespace TorteBex.Key_Statistics
             sql = "WITH mycte AS (\tSELECT CAST(" +
                 "@Date" +
                 " AS DATETIME) DateValue UNION ALL SELECT DATEADD(MONTH,1,DateValue) FROM mycte WHERE DATEADD(MONTH,1,DateValue) < DATEADD(MONTH,12,@Date)) " +
-                "select (" + strSelectedParameters + " AND SdTransactions.DateEffective >= CONVERT(DATETIME, CONVERT(VARCHAR, " + sqlxx + ") + '-' + CONVERT(VARCHAR, " + sqlyy + ") + '-1') AND SdTransactions.DateEffective <= DATEADD(DAY, -1, DATEADD(MONTH, 1, (CONVERT(DATETIME, CONVERT(VARCHAR, " + sqlxx + ") + '-' + CONVERT(VARCHAR, " + sqlyy + ") + '-1')))))),(" + strSelectedParameters + ") AND SdTransactions.DateEffective >= @Date AND SdTransactions.DateEffective < DATEADD(MONTH,12,@Date))," + contID + "," + sqlyy + " as MonthVal," + sqlxx + " as YearVal" +
-                sgg +
+                "select (" + strSelectedParameters + " AND SdTransactions.DateEffective >= CONVERT(DATETIME, CONVERT(VARCHAR, " + sqlYear + ") + '-' + CONVERT(VARCHAR, " + sqlMonth + ") + '-1') AND SdTransactions.DateEffective <= DATEADD(DAY, -1, DATEADD(MONTH, 1, (CONVERT(DATETIME, CONVERT(VARCHAR, " + sqlYear + ") + '-' + CONVERT(VARCHAR, " + sqlMonth + ") + '-1')))))),(" + strSelectedParameters + ") AND SdTransactions.DateEffective >= @Date AND SdTransactions.DateEffective < DATEADD(MONTH,12,@Date))," + contID + "," + sqlMonth + " as MonthVal," + sqlYear + " as YearVal" +
+                sqlDimensionAmount +
                 "," + contName +
                 " FROM mycte INNER JOIN SdTransactions T WITH (NOLOCK) ON ((MONTH(mycte.DateValue)=(CASE WHEN ((MONTH(T.DateEffective) < MONTH(@Date)) AND (YEAR(T.DateEffective) = YEAR(@Date))) THEN MONTH(@Date) ELSE MONTH(T.DateEffective) END)) AND (YEAR(mycte.DateValue)=(CASE WHEN YEAR(T.DateEffective) < YEAR(@Date) THEN YEAR(@Date) ELSE YEAR(T.DateEffective) END))) INNER JOIN SdReservations X WITH (NOLOCK) " +
                 "ON X.ReservationID=T.ReservationID INNER JOIN " + SdlCache.GetSharedTableName("SdContacts") + " WITH (NOLOCK) ON " + SdlCache.GetSharedTableName("SdContacts") + ".ContactID = X.ContactID where X.IsActive=" + DatabaseHandler.SQLBoolean(true) + " AND X.NoShow=" + DatabaseHandler.SQLBoolean(false) + " and X.ReservationStatusID<>" + 5 + " and X.IsConference=" + DatabaseHandler.SQLBoolean(false) + " and T.DateEffective <= DATEADD(YEAR, 1, @Date) and T.DateEffective >= @Date " + getSelectedParametersString("X", pProductTypes) +
@@ -190,19 +190,19 @@ namespace TorteBex.Key_Statistics
                             mExcelView.setCellValue(this.mRow, 1, DBUtils.SQLObjectGetString(rR[6]));
                         }
 
-                        DateTime dd = new DateTime(year, month, 1);
+                        DateTime monthStart = new DateTime(year, month, 1);
 
                         int colValue = 0;
                         // Each month takes two columns from startCol. For a March start, May gives
                         // 2 + (5 - 3) * 2 = 6, and February of the next year gives 2 + (12 - 3 +
                         // 2) * 2 = 24.
-                        if (mStartDate.Year == dd.Year)
+                        if (mStartDate.Year == monthStart.Year)
                         {
-                            colValue = startCol + ((dd.Month - mStartDate.Month) * 2);
+                            colValue = startCol + ((monthStart.Month - mStartDate.Month) * 2);
                         }
                         else
                         {
-                            colValue = startCol + ((12 - mStartDate.Month + dd.Month) * 2);
+                            colValue = startCol + ((12 - mStartDate.Month + monthStart.Month) * 2);
                         }
                         yearTotal += totalAmount;
                         mExcelView.setCellValue(this.mRow, colValue++, totalAmount);
@@ -337,7 +337,7 @@ namespace TorteBex.Key_Statistics
             // subqueries.
             if(this.checkBoxInclCompTypes == false && !pTableAlias.Contains("SdTransactions"))
             {
-                strSelectedParameters += " AND " + pTableAlias + "ReservationTypeID" + " <>" + 1;
+                strSelectedParameters += " AND " + pTableAlias + "ReservationTypeID" + " <>" + (int)Infrastructure.Common.Enums.ReservationTypes.Complimentary;
             }
 
             return strSelectedParameters;
