@@ -150,16 +150,16 @@ namespace TorteBex.Reservations
                 // that spans several days appears once under each day it covers.
                 foreach (System.Data.DataRow r in dt.Rows)
                 {
-                    DateTime date1 = BelraBex.DBUtils.SQLObjectGetDateTime(r[0]);
-                    DateTime date2 = BelraBex.DBUtils.SQLObjectGetDateTime(r[1]);
-                    bool flag = false;
+                    DateTime dateArrival = BelraBex.DBUtils.SQLObjectGetDateTime(r[0]);
+                    DateTime dateDepart = BelraBex.DBUtils.SQLObjectGetDateTime(r[1]);
+                    bool isOnDay = false;
                     // The booking is listed on day i when it arrives on or before that day and
                     // departs on or after it, so both the arrival day and the departure day are
                     // included.
-                    if (date2 >= pStartDate.AddDays((double)i) && date1 <= pStartDate.AddDays((double)i))
-                        flag = true;
+                    if (dateDepart >= pStartDate.AddDays(i) && dateArrival <= pStartDate.AddDays(i))
+                        isOnDay = true;
 
-                    if (flag)
+                    if (isOnDay)
                     {
                         // Booking details start in column 3, because columns 1 and 2 are used only
                         // by the day heading row.
