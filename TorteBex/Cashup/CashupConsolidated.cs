@@ -248,30 +248,30 @@ namespace TorteBex.Cashup
                 /* Go through all the Cash recs */
                 List<SdhCurrencyModel> currencies = GarletorCache.Currencies;
 
-                foreach (DataRow row1 in cashTable.Rows)
+                foreach (DataRow row in cashTable.Rows)
                 {
                     mCol = 1;
                     string chargedByUser = string.Empty;
 
-                    reservationID = DBUtils.SQLObjectGetId(row1[2]);
-                    accountID = DBUtils.SQLObjectGetId(row1[3]);
-                    type = DBUtils.SQLObjectGetString(row1[4]);
+                    reservationID = DBUtils.SQLObjectGetId(row[2]);
+                    accountID = DBUtils.SQLObjectGetId(row[3]);
+                    type = DBUtils.SQLObjectGetString(row[4]);
 
                     // When pReversals is set, amounts are negated, so a reversal of 100 prints and
                     // totals as -100.
-                    decimal total = (pReversals ? DBUtils.SQLObjectGetDecimal(row1[6]) * -1 : DBUtils.SQLObjectGetDecimal(row1[6]));
+                    decimal total = (pReversals ? DBUtils.SQLObjectGetDecimal(row[6]) * -1 : DBUtils.SQLObjectGetDecimal(row[6]));
 
-                    userName = GarletorUser.UserDisplayName(DBUtils.SQLObjectGetId(row1[7]));
-                    string tableName = DBUtils.SQLObjectGetString(row1[11]);
-                    int invoiceID = DBUtils.SQLObjectGetId(row1[12]);
-                    int chargedByUserID = DBUtils.SQLObjectGetId(row1[13]);
-                    externalReservationID = DBUtils.SQLObjectGetId(row1[14]);
+                    userName = GarletorUser.UserDisplayName(DBUtils.SQLObjectGetId(row[7]));
+                    string tableName = DBUtils.SQLObjectGetString(row[11]);
+                    int invoiceID = DBUtils.SQLObjectGetId(row[12]);
+                    int chargedByUserID = DBUtils.SQLObjectGetId(row[13]);
+                    externalReservationID = DBUtils.SQLObjectGetId(row[14]);
 
                     // Row column 15 is only read when the bank date column was added to the query.
                     // Without it, the index would be out of range.
                     if (!string.IsNullOrEmpty(pBankDateStr))
                     {
-                        DateTime tempDateTime = DBUtils.SQLObjectGetDateTime(row1[15]);
+                        DateTime tempDateTime = DBUtils.SQLObjectGetDateTime(row[15]);
                         bankDate = tempDateTime.ToString("yyyy/MM/dd");
                     }
 
@@ -304,8 +304,8 @@ namespace TorteBex.Cashup
                         tempPaymentType = type;
                     }
 
-                    mExcel.setCellValue(mRow, mCol++, DBUtils.SQLObjectGetDateTime(row1[0]).ToString("dd/MM/yyyy HH:mm:ss"));
-                    mExcel.setCellValue(mRow, mCol++, DBUtils.SQLObjectGetDateTime(row1[1]).ToString("dd/MM/yyyy"));
+                    mExcel.setCellValue(mRow, mCol++, DBUtils.SQLObjectGetDateTime(row[0]).ToString("dd/MM/yyyy HH:mm:ss"));
+                    mExcel.setCellValue(mRow, mCol++, DBUtils.SQLObjectGetDateTime(row[1]).ToString("dd/MM/yyyy"));
 
                     /* Bank Date */
                     mExcel.setCellValue(mRow, mCol++, bankDate);
@@ -326,19 +326,19 @@ namespace TorteBex.Cashup
 
                     mExcel.setCellValue(mRow, mCol++, type.Trim());
 
-                    string description = DBUtils.SQLObjectGetString(row1[5]);
+                    string description = DBUtils.SQLObjectGetString(row[5]);
                     mExcel.setCellValue(mRow, mCol++, description);
 
                     mExcel.setCellValue(mRow, mCol++, total);
 
                     // A zero forex amount prints blank rather than 0. An unknown currency ID gets
                     // a currency format with an empty symbol.
-                    if (DBUtils.SQLObjectGetDecimal(row1[10]) != 0)
+                    if (DBUtils.SQLObjectGetDecimal(row[10]) != 0)
                     {
-                        SdhCurrencyModel tc = currencies.Find(C => C.CurrencyID == DBUtils.SQLObjectGetId(row1[9]));
+                        SdhCurrencyModel tc = currencies.Find(C => C.CurrencyID == DBUtils.SQLObjectGetId(row[9]));
                         var forexCurSymbol = tc != null ? tc.Symbol : "";
                         mExcel.setCellFormat(mRow, mCol, mExcel.getCurrencyFormat(forexCurSymbol));
-                        mExcel.setCellValue(mRow, mCol++, DBUtils.SQLObjectGetDecimal(row1[10]));
+                        mExcel.setCellValue(mRow, mCol++, DBUtils.SQLObjectGetDecimal(row[10]));
                     }
                     else
                     {
@@ -378,7 +378,7 @@ namespace TorteBex.Cashup
 
                     // Rows with a Cancel_TransactionID are shown in red, but they are still added
                     // to the total.
-                    if (DBUtils.SQLObjectGetId(row1[8]) > 0)
+                    if (DBUtils.SQLObjectGetId(row[8]) > 0)
                     {
                         mExcel.setRowFontColor(mRow, System.Drawing.Color.Red);
                     }
