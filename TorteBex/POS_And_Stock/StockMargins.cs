@@ -250,7 +250,7 @@ namespace TorteBex.POS_And_Stock
                     // Converts the raw balance into sale units, rounded to 2 places. Example: a
                     // balance of 5000 with SalesQuantity 750 gives 6.67.
                     if (product.MeasurementTypeID > 0 && product.SalesQuantity > 0)
-                        goh = Math.Round((decimal)(goh / product.SalesQuantity), 2);
+                        goh = Math.Round(goh / product.SalesQuantity, 2);
 
                     if (product.SmallUnitsProductID > 0)
                     {
@@ -258,9 +258,9 @@ namespace TorteBex.POS_And_Stock
                         if (finalProduct != null)
                         {
                             if (product.SalesQuantity > 0)
-                                ohInCurrentStorageArea = ((decimal)goh * product.SalesQuantity) / finalProduct.SalesQuantity;
+                                ohInCurrentStorageArea = (goh * product.SalesQuantity) / finalProduct.SalesQuantity;
                             else
-                                ohInCurrentStorageArea = (decimal)goh / finalProduct.SalesQuantity;
+                                ohInCurrentStorageArea = goh / finalProduct.SalesQuantity;
 
                         }
                         else
@@ -280,11 +280,11 @@ namespace TorteBex.POS_And_Stock
                     {
                         if (product.MeasurementTypeID == 1)
                         {
-                            goh = (decimal)(goh / 1000);
+                            goh = goh / 1000;
                         }
                         else if (product.MeasurementTypeID == 2)
                         {
-                            goh = (decimal)(goh / 1000000);
+                            goh = goh / 1000000;
                         }
                     }
 
@@ -491,10 +491,10 @@ namespace TorteBex.POS_And_Stock
                                     // 1) or 1,000,000 (type 2). It is scaled down to one small
                                     // product. Example: cost 100, SalesQuantity 25 gives 100 /
                                     // (1000 / 25) = 2.50.
-                                    costPrice = (decimal)costPrice / ((decimal)1000 / product.SalesQuantity);
+                                    costPrice = costPrice / ((decimal)1000 / product.SalesQuantity);
                                     break;
                                 case 2:
-                                    costPrice = (decimal)costPrice / ((decimal)1000000 / product.SalesQuantity);
+                                    costPrice = costPrice / ((decimal)1000000 / product.SalesQuantity);
                                     break;
                                 default:
                                     break;
@@ -504,7 +504,7 @@ namespace TorteBex.POS_And_Stock
                         {
                             // Scales a non-bulk master price by the ratio of sale quantities.
                             // Example: master 750, small 25, cost 100 gives 100 / 30 = 3.33.
-                            costPrice = (decimal)costPrice / ((decimal)masterProduct.SalesQuantity / product.SalesQuantity);
+                            costPrice = costPrice / (masterProduct.SalesQuantity / product.SalesQuantity);
                         }
                         
                     }
