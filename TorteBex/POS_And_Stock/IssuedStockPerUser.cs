@@ -114,8 +114,8 @@ namespace TorteBex.POS_And_Stock
             decimal usersTotal = 0, grandTotal = 0;
             foreach (DataRow dataRow in SQLTemp.Rows)
             {
-                string receivingUserName = BelraBex.GarletorUser.UserDisplayName((int)DBUtils.SQLObjectGetId(dataRow[0]));
-                SdhProductModel product = SdhProduct.GetProduct((int)DBUtils.SQLObjectGetId(dataRow[1]));
+                string receivingUserName = BelraBex.GarletorUser.UserDisplayName(DBUtils.SQLObjectGetId(dataRow[0]));
+                SdhProductModel product = SdhProduct.GetProduct(DBUtils.SQLObjectGetId(dataRow[1]));
                 decimal quantity = Convert.ToDecimal(dataRow[2]);
                 int storageAreaId = DBUtils.SQLObjectGetId(dataRow[3]);
                 string prodName = DBUtils.SQLObjectGetString(dataRow[5]);
