@@ -402,26 +402,26 @@ namespace TorteBex.Revenue
 		/// </summary>
 		private int getDaysInPeriod(PeriodEnum pPeriodEnum)
 		{
-			int val = (mEndDate - mStartDate).Days + 1;
-			if (val <= 0)
-				val = 1;
+			int days = (mEndDate - mStartDate).Days + 1;
+			if (days <= 0)
+				days = 1;
 			switch (pPeriodEnum)
 			{
 				case PeriodEnum.LastMonth:
-					val = (mLastMonthEnd - mStartDate.AddMonths(-1)).Days + 1;
-					if (val <= 0)
-						val = 1;
+					days = (mLastMonthEnd - mStartDate.AddMonths(-1)).Days + 1;
+					if (days <= 0)
+						days = 1;
 					break;
 				case PeriodEnum.LastYear:
-					val = (mEndDate.AddYears(-1) - mStartDate.AddYears(-1)).Days + 1;
-					if (val <= 0)
-						val = 1;
+					days = (mEndDate.AddYears(-1) - mStartDate.AddYears(-1)).Days + 1;
+					if (days <= 0)
+						days = 1;
 					break;
 				case PeriodEnum.Current:
 				default:
 					break;
 			}
-			return val;
+			return days;
 		}
 
 		private DateTime getPeriodDateVal(PeriodEnum pPeriodEnum, int pDaysToAdd)
@@ -645,7 +645,7 @@ namespace TorteBex.Revenue
 		/// </summary>
 		private void getTotalRooms(PeriodEnum pPeriodEnum, out int outTotalRooms, out int outTotalBeds)
 		{
-			int num = getDaysInPeriod(pPeriodEnum);
+			int daysInPeriod = getDaysInPeriod(pPeriodEnum);
 			outTotalRooms = 0;
 			outTotalBeds = 0;
 			var PTs = mSelectedProductTypes.ToList();
@@ -667,13 +667,13 @@ namespace TorteBex.Revenue
 					}
 				}
 			}
-			outTotalRooms = outTotalRooms * num;
-			outTotalBeds = outTotalBeds * num;
+			outTotalRooms = outTotalRooms * daysInPeriod;
+			outTotalBeds = outTotalBeds * daysInPeriod;
 		}
 
 		private void getTotalGhostRooms(PeriodEnum pPeriodEnum, out int outTotalRooms, out int outTotalBeds)
 		{
-			int num = getDaysInPeriod(pPeriodEnum);
+			int daysInPeriod = getDaysInPeriod(pPeriodEnum);
 			outTotalRooms = 0;
 			outTotalBeds = 0;
 			var PTs = mSelectedProductTypes.ToList();
@@ -695,13 +695,13 @@ namespace TorteBex.Revenue
 					}
 				}
 			}
-			outTotalRooms = outTotalRooms * num;
-			outTotalBeds = outTotalBeds * num;
+			outTotalRooms = outTotalRooms * daysInPeriod;
+			outTotalBeds = outTotalBeds * daysInPeriod;
 		}
 
 		private void getTotalHourlyRooms(PeriodEnum pPeriodEnum, out int outTotalHourlyRooms, out int outTotalHourlyBeds)
 		{
-			int num = getDaysInPeriod(pPeriodEnum);
+			int daysInPeriod = getDaysInPeriod(pPeriodEnum);
 			outTotalHourlyRooms = 0;
 			outTotalHourlyBeds = 0;
 			var PTs = mSelectedProductTypes.ToList();
@@ -722,8 +722,8 @@ namespace TorteBex.Revenue
 				}
 			}
 
-			outTotalHourlyRooms = outTotalHourlyRooms * num;
-			outTotalHourlyBeds = outTotalHourlyBeds * num;
+			outTotalHourlyRooms = outTotalHourlyRooms * daysInPeriod;
+			outTotalHourlyBeds = outTotalHourlyBeds * daysInPeriod;
 		}
 
 		private void getTotalBlockedRooms(PeriodEnum pPeriodEnum, out int outTotalBlockedRooms, out int outTotalBlockedBeds)
@@ -746,10 +746,10 @@ namespace TorteBex.Revenue
 											" AND ReservationStatusID=" + ((int)ReservationStatuses.Block).ToString() +
 											" AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + PT_Ids + "))";
 
-			int num = getDaysInPeriod(pPeriodEnum);
+			int daysInPeriod = getDaysInPeriod(pPeriodEnum);
 			// Runs one query per day. A reservation counts on a day when it arrived on or before
 			// that day and departs after it, so the departure day is not counted.
-			for (int i = 0; i < num; i++)
+			for (int i = 0; i < daysInPeriod; i++)
 			{
 				List<DBParam> paramList = new List<DBParam>();
 				DateTime periodDateVal = getPeriodDateVal(pPeriodEnum, i);
@@ -790,8 +790,8 @@ namespace TorteBex.Revenue
 				" AND ReservationTypeID <> " + ((int)ReservationTypes.Complimentary).ToString() +
 				" AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + PT_Ids + "))";
 
-			int num = getDaysInPeriod(pPeriodEnum);
-			for (int i = 0; i < num; i++)
+			int daysInPeriod = getDaysInPeriod(pPeriodEnum);
+			for (int i = 0; i < daysInPeriod; i++)
 			{
 				List<DBParam> paramList = new List<DBParam>();
 				DateTime periodDateVal = getPeriodDateVal(pPeriodEnum, i);
@@ -835,8 +835,8 @@ namespace TorteBex.Revenue
 										" AND ReservationTypeID = " + ((int)ReservationTypes.Complimentary).ToString() +
 										" AND ReservationStatusID <> " + ((int)ReservationStatuses.Block).ToString() +
 										" AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + PT_Ids + "))";
-			int num = getDaysInPeriod(pPeriodEnum);
-			for (int i = 0; i < num; i++)
+			int daysInPeriod = getDaysInPeriod(pPeriodEnum);
+			for (int i = 0; i < daysInPeriod; i++)
 			{
 				List<DBParam> paramList = new List<DBParam>();
 				DateTime periodDateVal = getPeriodDateVal(pPeriodEnum, i);
@@ -875,8 +875,8 @@ namespace TorteBex.Revenue
 											" AND DateDepart>@DateDepart" +
 											" AND ReservationStatusID <> " + ((int)ReservationStatuses.Block).ToString() +
 											" AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + PT_Ids + "))";
-			int num = getDaysInPeriod(pPeriodEnum);
-			for (int i = 0; i < num; i++)
+			int daysInPeriod = getDaysInPeriod(pPeriodEnum);
+			for (int i = 0; i < daysInPeriod; i++)
 			{
 				List<DBParam> paramList = new List<DBParam>();
 				DateTime periodDateVal = getPeriodDateVal(pPeriodEnum, i);
@@ -915,8 +915,8 @@ namespace TorteBex.Revenue
 											" AND TempStorage=" + DatabaseHandler.SQLBoolean(false) +
 											" AND ((DateArrival<=@DateArrival AND DateDepart>@DateDepart) OR (DateArrival=@DateArrival AND DateDepart=@DateDepart)) AND ReservationStatusID <> " + ((int)ReservationStatuses.Block).ToString() +
 											" AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + PT_Ids + "))";
-			int num = getDaysInPeriod(pPeriodEnum);
-			for (int i = 0; i < num; i++)
+			int daysInPeriod = getDaysInPeriod(pPeriodEnum);
+			for (int i = 0; i < daysInPeriod; i++)
 			{
 				List<DBParam> paramList = new List<DBParam>();
 				DateTime periodDateVal = getPeriodDateVal(pPeriodEnum, i);
