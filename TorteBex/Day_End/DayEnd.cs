@@ -444,7 +444,7 @@ namespace TorteBex.Day_End
                         var product = BelraBex.DBUtils.SQLObjectGetString(r[0]).Trim();
                         // Quantity is read through the id reader, so it is handled as an integer
                         // and fractions are not kept.
-                        var num = BelraBex.DBUtils.SQLObjectGetId(r[1]);
+                        var qty = BelraBex.DBUtils.SQLObjectGetId(r[1]);
                         var amount = BelraBex.DBUtils.SQLObjectGetDecimal(r[2]);
                         var tax = BelraBex.DBUtils.SQLObjectGetDecimal(r[3]);
                         var amountIncl = BelraBex.DBUtils.SQLObjectGetDecimal(r[4]);
@@ -453,7 +453,7 @@ namespace TorteBex.Day_End
                         mCol = 1;
 
                         mExcelView.setCellValue(mRow, mCol++, product);
-                        mExcelView.setCellValue(mRow, mCol++, num);
+                        mExcelView.setCellValue(mRow, mCol++, qty);
 
                         mExcelView.setCellFormat(mRow, mCol, mCurrencyFormat);
                         mExcelView.setCellValue(mRow, mCol++, amount);
@@ -464,7 +464,7 @@ namespace TorteBex.Day_End
 
                         // The summary totals are sums of the displayed rows, so they always match
                         // what the sheet shows.
-                        totalQty += num;
+                        totalQty += qty;
                         totalExcl += amount;
                         totalTax += tax;
                         total += amountIncl;
@@ -652,7 +652,7 @@ namespace TorteBex.Day_End
                     foreach (DataRow r in dt.Rows)
                     {
                         var product = BelraBex.DBUtils.SQLObjectGetString(r[0]).Trim();
-                        var num = BelraBex.DBUtils.SQLObjectGetId(r[1]);
+                        var qty = BelraBex.DBUtils.SQLObjectGetId(r[1]);
                         var amount = BelraBex.DBUtils.SQLObjectGetDecimal(r[2]);
                         var tax = BelraBex.DBUtils.SQLObjectGetDecimal(r[3]);
                         var amountIncl = BelraBex.DBUtils.SQLObjectGetDecimal(r[4]);
@@ -666,7 +666,7 @@ namespace TorteBex.Day_End
                         // Format "0" keeps quantities as whole numbers even if the column carries
                         // another format.
                         mExcelView.setCellFormat(mRow, mCol, "0"); //Number with 0 decimals
-                        mExcelView.setCellValue(mRow, mCol++, num);
+                        mExcelView.setCellValue(mRow, mCol++, qty);
 
                         mExcelView.setCellFormat(mRow, mCol, mCurrencyFormat);
                         mExcelView.setCellValue(mRow, mCol++, amount);
@@ -675,7 +675,7 @@ namespace TorteBex.Day_End
                         mExcelView.setCellFormat(mRow, mCol, mCurrencyFormat);
                         mExcelView.setCellValue(mRow, mCol++, amountIncl);
 
-                        totalQty += num;
+                        totalQty += qty;
                         totalExcl += amount;
                         totalTax += tax;
                         total += amountIncl;
@@ -847,7 +847,7 @@ namespace TorteBex.Day_End
                     foreach (DataRow r in dt.Rows)
                     {
                         var product = BelraBex.DBUtils.SQLObjectGetString(r[0]).Trim();
-                        var num = BelraBex.DBUtils.SQLObjectGetId(r[1]);
+                        var qty = BelraBex.DBUtils.SQLObjectGetId(r[1]);
                         var amount = BelraBex.DBUtils.SQLObjectGetDecimal(r[2]);
                         var tax = BelraBex.DBUtils.SQLObjectGetDecimal(r[3]);
                         var amountIncl = BelraBex.DBUtils.SQLObjectGetDecimal(r[4]);
@@ -859,12 +859,12 @@ namespace TorteBex.Day_End
                         mExcelView.setCellValue(mRow, mCol++, product);
                         // Summary rows here are written without currency formats, unlike the other
                         // summaries.
-                        mExcelView.setCellValue(mRow, mCol++, num);
+                        mExcelView.setCellValue(mRow, mCol++, qty);
                         mExcelView.setCellValue(mRow, mCol++, amount);
                         mExcelView.setCellValue(mRow, mCol++, tax);
                         mExcelView.setCellValue(mRow, mCol++, amountIncl);
 
-                        totalQty += num;
+                        totalQty += qty;
                         totalExcl += amount;
                         totalTax += tax;
                         total += amountIncl;
@@ -1029,7 +1029,7 @@ namespace TorteBex.Day_End
                     foreach (DataRow r in dt.Rows)
                     {
                         var product = BelraBex.DBUtils.SQLObjectGetString(r[0]).Trim();
-                        var num = BelraBex.DBUtils.SQLObjectGetId(r[1]);
+                        var qty = BelraBex.DBUtils.SQLObjectGetId(r[1]);
                         var amount = BelraBex.DBUtils.SQLObjectGetDecimal(r[2]);
                         var tax = BelraBex.DBUtils.SQLObjectGetDecimal(r[3]);
                         var amountIncl = BelraBex.DBUtils.SQLObjectGetDecimal(r[4]);
@@ -1039,7 +1039,7 @@ namespace TorteBex.Day_End
                         mCol = 1;
 
                         mExcelView.setCellValue(mRow, mCol++, product);
-                        mExcelView.setCellValue(mRow, mCol++, num);
+                        mExcelView.setCellValue(mRow, mCol++, qty);
 
                         mExcelView.setCellFormat(mRow, mCol, mCurrencyFormat);
                         mExcelView.setCellValue(mRow, mCol++, amount);
@@ -1048,7 +1048,7 @@ namespace TorteBex.Day_End
                         mExcelView.setCellFormat(mRow, mCol, mCurrencyFormat);
                         mExcelView.setCellValue(mRow, mCol++, amountIncl);
 
-                        totalQty += num;
+                        totalQty += qty;
                         totalExcl += amount;
                         totalTax += tax;
                         total += amountIncl;
