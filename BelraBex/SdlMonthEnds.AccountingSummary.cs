@@ -53,8 +53,8 @@ namespace BelraBex
                 // Returns this period's MonthEndDate and that of the nearest lower MonthEndID.
                 // With no lower period, the second column is NULL. If pReconID has no row, nothing
                 // comes back and both dates keep their defaults.
-                string str = "DECLARE @MonthEndDate AS DATETIME; SET @MonthEndDate = (SELECT TOP 1 MonthEndDate FROM SdlMonthEnds WITH (NOLOCK) WHERE MonthEndID<" + pReconID.ToString() + " ORDER BY MonthEndID DESC); SELECT R1.MonthEndDate,@MonthEndDate FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " R1 WITH (NOLOCK) WHERE R1.MonthEndID=" + pReconID.ToString();
-                DB.CreateCommand(str, null);
+                string reconDatesSQLstr = "DECLARE @MonthEndDate AS DATETIME; SET @MonthEndDate = (SELECT TOP 1 MonthEndDate FROM SdlMonthEnds WITH (NOLOCK) WHERE MonthEndID<" + pReconID.ToString() + " ORDER BY MonthEndID DESC); SELECT R1.MonthEndDate,@MonthEndDate FROM " + SdlCache.GetSharedTableName("SdlMonthEnds") + " R1 WITH (NOLOCK) WHERE R1.MonthEndID=" + pReconID.ToString();
+                DB.CreateCommand(reconDatesSQLstr, null);
                 DB.SetCommandTimeout(0);
                 // SqlDateTime.MinValue rather than DateTime.MinValue keeps both parameters inside
                 // the SQL Server datetime range when the period row is missing.
@@ -76,46 +76,28 @@ namespace BelraBex
                     while (await SQLdta.ReadAsync())
                     {
                         var item = new AccountingTransStruct();
-                        string GLCode = await DB.SQLGetString(SQLdta, 1);
-                        item.GLCode = GLCode;
-                        GLCode = await DB.SQLGetString(SQLdta, 2);
-                        item.GLDescription = GLCode;
-                        decimal Amount = await DB.SQLGetDecimal(SQLdta, 3);
-                        item.Amount = Amount;
-                        Amount = await DB.SQLGetDecimal(SQLdta, 4);
-                        item.TaxAmount = Amount;
+                        item.GLCode = await DB.SQLGetString(SQLdta, 1);
+                        item.GLDescription = await DB.SQLGetString(SQLdta, 2);
+                        item.Amount = await DB.SQLGetDecimal(SQLdta, 3);
+                        item.TaxAmount = await DB.SQLGetDecimal(SQLdta, 4);
                         item.TaxPercentage = DBUtils.SQLGetDouble(SQLdta[5]);
-                        int ID = await DB.SQLGetId(SQLdta, 6);
-                        item.PaymentTypeID = ID;
-                        ID = await DB.SQLGetId(SQLdta, 7);
-                        item.ExpenseTypeID = ID;
-                        ID = await DB.SQLGetId(SQLdta, 8);
-                        item.InvoiceID = ID;
-                        ID = await DB.SQLGetId(SQLdta, 9);
-                        item.ProductID = ID;
-                        ID = await DB.SQLGetId(SQLdta, 10);
-                        item.CreditNoteID = ID;
-                        GLCode = await DB.SQLGetString(SQLdta, 11);
-                        item.Description = GLCode;
+                        item.PaymentTypeID = await DB.SQLGetId(SQLdta, 6);
+                        item.ExpenseTypeID = await DB.SQLGetId(SQLdta, 7);
+                        item.InvoiceID = await DB.SQLGetId(SQLdta, 8);
+                        item.ProductID = await DB.SQLGetId(SQLdta, 9);
+                        item.CreditNoteID = await DB.SQLGetId(SQLdta, 10);
+                        item.Description = await DB.SQLGetString(SQLdta, 11);
                         // A NULL flag reads as false; the other boolean columns follow the same
                         // rule.
                         item.IsReFund = !(await SQLdta.IsDBNullAsync(12)) && Convert.ToBoolean(SQLdta.GetValue(12));
-                        ID = await DB.SQLGetId(SQLdta, 13);
-                        item.TransactionID = ID;
-                        DateTime Date = await DB.SQLGetDateTime(SQLdta, 14);
-                        item.EffectiveDate = Date;
-                        Date = await DB.SQLGetDateTime(SQLdta, 15);
-                        item.BankDate = Date;
-                        Date = await DB.SQLGetDateTime(SQLdta, 16);
-                        item.CreatedDate = Date;
-                        ID = await DB.SQLGetId(SQLdta, 17);
-                        item.ReservationID = ID;
-                        ID = await DB.SQLGetId(SQLdta, 18);
-                        item.AccountID = ID;
-                        GLCode = await DB.SQLGetString(SQLdta, 19);
-                        item.CompanyName = GLCode;
-                        GLCode = await DB.SQLGetString(SQLdta, 20);
-                        item.GuestName = GLCode;
+                        item.TransactionID = await DB.SQLGetId(SQLdta, 13);
+                        item.EffectiveDate = await DB.SQLGetDateTime(SQLdta, 14);
+                        item.BankDate = await DB.SQLGetDateTime(SQLdta, 15);
+                        item.CreatedDate = await DB.SQLGetDateTime(SQLdta, 16);
+                        item.ReservationID = await DB.SQLGetId(SQLdta, 17);
+                        item.AccountID = await DB.SQLGetId(SQLdta, 18);
+                        item.CompanyName = await DB.SQLGetString(SQLdta, 19);
+                        item.GuestName = await DB.SQLGetString(SQLdta, 20);
                         item.IsReversal = !(await SQLdta.IsDBNullAsync(21)) && Convert.ToBoolean(SQLdta.GetValue(21));
                         // From here on, reversal lines carry negated amount and tax, so the sign
                         // tests further down see the reversed sign. Example: a reversed 100 with
@@ -125,14 +107,10 @@ namespace BelraBex
                             item.Amount *= decimal.MinusOne;
                             item.TaxAmount *= decimal.MinusOne;
                         }
-                        ID = await DB.SQLGetId(SQLdta, 22);
-                        item.LevyID = ID;
-                        ID = await DB.SQLGetId(SQLdta, 23);
-                        item.ReconID = ID;
-                        ID = await DB.SQLGetId(SQLdta, 24);
-                        item.DebtorsDayEnd = ID;
-                        ID = await DB.SQLGetId(SQLdta, 25);
-                        item.InHouseDayEnd = ID;
+                        item.LevyID = await DB.SQLGetId(SQLdta, 22);
+                        item.ReconID = await DB.SQLGetId(SQLdta, 23);
+                        item.DebtorsDayEnd = await DB.SQLGetId(SQLdta, 24);
+                        item.InHouseDayEnd = await DB.SQLGetId(SQLdta, 25);
                         // An empty GL code falls back to column 26 and then to "Undefined".
                         if (string.IsNullOrEmpty(item.GLCode))
                         {
@@ -150,53 +128,37 @@ namespace BelraBex
                         {
                             item.GLDescription = "Undefined";
                         }
-                        Date = await DB.SQLGetDateTime(SQLdta, 27);
-                        item.ReturnedDate = Date;
+                        item.ReturnedDate = await DB.SQLGetDateTime(SQLdta, 27);
                         // A returned date equal to SqlDateTime.MinValue means the line was not
                         // returned.
                         item.IsReturned = item.ReturnedDate != SqlDateTime.MinValue.Value;
-                        ID = await DB.SQLGetId(SQLdta, 28);
-                        item.TaxID = ID;
-                        ID = await DB.SQLGetId(SQLdta, 29);
-                        item.PosRevenueID = ID;
+                        item.TaxID = await DB.SQLGetId(SQLdta, 28);
+                        item.PosRevenueID = await DB.SQLGetId(SQLdta, 29);
                         if (item.PosRevenueID <= 0)
                         {
                             item.PosRevenueID = -1;
                         }
-                        ID = await DB.SQLGetId(SQLdta, 30);
-                        item.RefundID = ID;
-                        ID = await DB.SQLGetId(SQLdta, 31);
-                        item.CancellationID = ID;
-                        ID = await DB.SQLGetId(SQLdta, 32);
-                        item.OrigTranDebtorsDayEnd = ID;
-                        ID = await DB.SQLGetId(SQLdta, 33);
-                        item.OrigTranReconID = ID;
+                        item.RefundID = await DB.SQLGetId(SQLdta, 30);
+                        item.CancellationID = await DB.SQLGetId(SQLdta, 31);
+                        item.OrigTranDebtorsDayEnd = await DB.SQLGetId(SQLdta, 32);
+                        item.OrigTranReconID = await DB.SQLGetId(SQLdta, 33);
                         item.Refunded = (!(await SQLdta.IsDBNullAsync(34)) && Convert.ToBoolean(SQLdta.GetValue(34)));
                         item.CreditNotePaid = (!(await SQLdta.IsDBNullAsync(35)) && Convert.ToBoolean(SQLdta.GetValue(35)));
-                        ID = await DB.SQLGetId(SQLdta, 36);
-                        item.ContactID = ID;
-                        ID = await DB.SQLGetId(SQLdta, 37);
-                        item.LevySourceTranID = ID;
-                        ID = await DB.SQLGetId(SQLdta, 38);
-                        item.ReverseReconID = ID;
-                        Date = await DB.SQLGetDateTime(SQLdta, 39);
-                        item.OrigTranEffectiveDate = Date;
-                        Date = await DB.SQLGetDateTime(SQLdta, 40);
-                        item.OrigTranCloseDate = Date;
-                        Amount = await DB.SQLGetDecimal(SQLdta, 41);
-                        item.RefundedAmount = Amount;
-                        Amount = await DB.SQLGetDecimal(SQLdta, 42);
-                        item.OrigTranAmount = Amount;
+                        item.ContactID = await DB.SQLGetId(SQLdta, 36);
+                        item.LevySourceTranID = await DB.SQLGetId(SQLdta, 37);
+                        item.ReverseReconID = await DB.SQLGetId(SQLdta, 38);
+                        item.OrigTranEffectiveDate = await DB.SQLGetDateTime(SQLdta, 39);
+                        item.OrigTranCloseDate = await DB.SQLGetDateTime(SQLdta, 40);
+                        item.RefundedAmount = await DB.SQLGetDecimal(SQLdta, 41);
+                        item.OrigTranAmount = await DB.SQLGetDecimal(SQLdta, 42);
                         item.OrigTranIsDeposit = (!(await SQLdta.IsDBNullAsync(43)) && Convert.ToBoolean(SQLdta.GetValue(43)));
-                        Date = await DB.SQLGetDateTime(SQLdta, 44);
-                        item.DateChanged = Date;
-                        Guid value = await DB.SQLGetGuid(SQLdta, 45);
-                        item.OrigTranGUID = value;
+                        item.DateChanged = await DB.SQLGetDateTime(SQLdta, 44);
+                        item.OrigTranGUID = await DB.SQLGetGuid(SQLdta, 45);
                         Transactions.Add(item);
                         item = default(AccountingTransStruct);
                     }
                 }
-                if (!SdlCache.ListIsNullOrEmpty<AccountingTransStruct>(Transactions))
+                if (!SdlCache.ListIsNullOrEmpty(Transactions))
                 {
                     for (int i = 0; i < Transactions.Count; i++)
                     {
@@ -208,15 +170,14 @@ namespace BelraBex
                         // from the month-end table, whatever pType is.
                         if (transact.RefundID <= 0 && transact.IsReversal)
                         {
-                            string str2 = string.Format("SELECT M.MonthEndDate FROM {0} M WITH (NOLOCK) WHERE M.MonthEndID={1}", SdlCache.GetSharedTableName("SdlMonthEnds"), transact.ReconID);
-                            DB.CreateCommand(str2, null);
+                            string closeDateSQLstr = string.Format("SELECT M.MonthEndDate FROM {0} M WITH (NOLOCK) WHERE M.MonthEndID={1}", SdlCache.GetSharedTableName("SdlMonthEnds"), transact.ReconID);
+                            DB.CreateCommand(closeDateSQLstr, null);
 
                             using (DbDataReader SQLdta = await DB.ExecuteReader(true))
                             {
                                 if (await SQLdta.ReadAsync())
                                 {
-                                    DateTime Date = await DB.SQLGetDateTime(SQLdta, 0);
-                                    transact.OrigTranCloseDate = Date;
+                                    transact.OrigTranCloseDate = await DB.SQLGetDateTime(SQLdta, 0);
                                 }
                             }
                         }
@@ -242,8 +203,7 @@ namespace BelraBex
                                     {
                                         if (await SQLdta.ReadAsync())
                                         {
-                                            int ID = await DB.SQLGetId(SQLdta, 0);
-                                            transact.RefundID = ID;
+                                            transact.RefundID = await DB.SQLGetId(SQLdta, 0);
                                         }
                                     }
                                 }
@@ -260,15 +220,14 @@ namespace BelraBex
                                     if (transact.OrigTranReconID <= 0)
                                     {
 
-                                        ReportAccountingType reportAccountingType = pType;
-                                        string str2;
-                                        switch (reportAccountingType)
+                                        string origTranSQLstr;
+                                        switch (pType)
                                         {
                                             case ReportAccountingType.Debtors_Recon:
-                                                str2 = string.Format("SELECT T2.MonthEndID, NULL, T2.DateEffective, M.MonthEndDate FROM {0} T2 WITH (NOLOCK) INNER JOIN SdlMonthEnds M WITH (NOLOCK) ON M.MonthEndID=T2.MonthEndID WHERE T2.TransactionID={1}", SdlCache.GetSharedTableName("SdTransactions"), transact.RefundID);
+                                                origTranSQLstr = string.Format("SELECT T2.MonthEndID, NULL, T2.DateEffective, M.MonthEndDate FROM {0} T2 WITH (NOLOCK) INNER JOIN SdlMonthEnds M WITH (NOLOCK) ON M.MonthEndID=T2.MonthEndID WHERE T2.TransactionID={1}", SdlCache.GetSharedTableName("SdTransactions"), transact.RefundID);
                                                 break;
                                             case ReportAccountingType.Sales_Recon:
-                                                str2 = string.Format("SELECT T2.SalesReconID, T2.Debtors_DayEnd, T2.DateEffective, (SELECT D.SalesReconDate FROM SdSalesRecon D WITH (NOLOCK) WHERE D.SalesReconID=T2.SalesReconID) FROM {0} T2 WITH (NOLOCK) WHERE T2.TransactionID={1}", SdlCache.GetSharedTableName("SdTransactions"), transact.RefundID);
+                                                origTranSQLstr = string.Format("SELECT T2.SalesReconID, T2.Debtors_DayEnd, T2.DateEffective, (SELECT D.SalesReconDate FROM SdSalesRecon D WITH (NOLOCK) WHERE D.SalesReconID=T2.SalesReconID) FROM {0} T2 WITH (NOLOCK) WHERE T2.TransactionID={1}", SdlCache.GetSharedTableName("SdTransactions"), transact.RefundID);
                                                 break;
                                             default:
                                                 // Any report type other than Debtors_Recon or
@@ -277,20 +236,16 @@ namespace BelraBex
                                                 // without these lookups.
                                                 return Transactions;
                                         }
-                                        DB.CreateCommand(str2, null);
+                                        DB.CreateCommand(origTranSQLstr, null);
 
                                         using (DbDataReader SQLdta = await DB.ExecuteReader(true))
                                         {
                                             if (await SQLdta.ReadAsync())
                                             {
-                                                int ID = await DB.SQLGetId(SQLdta, 0);
-                                                transact.OrigTranReconID = ID;
-                                                ID = await DB.SQLGetId(SQLdta, 1);
-                                                transact.OrigTranDebtorsDayEnd = ID;
-                                                DateTime Date = await DB.SQLGetDateTime(SQLdta, 2);
-                                                transact.OrigTranEffectiveDate = Date;
-                                                Date = await DB.SQLGetDateTime(SQLdta, 3);
-                                                transact.OrigTranCloseDate = Date;
+                                                transact.OrigTranReconID = await DB.SQLGetId(SQLdta, 0);
+                                                transact.OrigTranDebtorsDayEnd = await DB.SQLGetId(SQLdta, 1);
+                                                transact.OrigTranEffectiveDate = await DB.SQLGetDateTime(SQLdta, 2);
+                                                transact.OrigTranCloseDate = await DB.SQLGetDateTime(SQLdta, 3);
                                             }
                                         }
                                     }
@@ -300,29 +255,28 @@ namespace BelraBex
                                     // neither ID set, no owner filter is added.
                                     if (transact.OrigTranAmount == decimal.Zero)
                                     {
-                                        string str3 = string.Format("SELECT SUM(T2.Amount) FROM {0} T2 WITH (NOLOCK) INNER JOIN SdlPaymentTypes P WITH (NOLOCK) ON P.PaymentTypeID=T2.PaymentTypeID WHERE T2.SalesReconID IS NOT NULL AND T2.SalesReconID<={1} AND ((T2.PaymentTypeID={3} AND T2.Amount < 0) OR (T2.PaymentTypeID<>{3} AND P.ShowRefund={2}))", SdlCache.GetSharedTableName("SdTransactions"), pReconID, DatabaseHandler.SQLBoolean(false), 31);
+                                        string origAmountSQLstr = string.Format("SELECT SUM(T2.Amount) FROM {0} T2 WITH (NOLOCK) INNER JOIN SdlPaymentTypes P WITH (NOLOCK) ON P.PaymentTypeID=T2.PaymentTypeID WHERE T2.SalesReconID IS NOT NULL AND T2.SalesReconID<={1} AND ((T2.PaymentTypeID={3} AND T2.Amount < 0) OR (T2.PaymentTypeID<>{3} AND P.ShowRefund={2}))", SdlCache.GetSharedTableName("SdTransactions"), pReconID, DatabaseHandler.SQLBoolean(false), 31);
                                         if (transact.ReservationID > 0)
                                         {
 
                                             // The reservation takes precedence over the account,
                                             // and ContactID only narrows a reservation match.
-                                            str3 += string.Format(" AND T2.ReservationID={0}", transact.ReservationID);
+                                            origAmountSQLstr += string.Format(" AND T2.ReservationID={0}", transact.ReservationID);
                                             if (transact.ContactID > 0)
                                             {
-                                                str3 += string.Format(" AND T2.ContactID={0}", transact.ContactID);
+                                                origAmountSQLstr += string.Format(" AND T2.ContactID={0}", transact.ContactID);
                                             }
                                         }
                                         else if (transact.AccountID > 0)
                                         {
-                                            str3 += string.Format(" AND T2.AccountID={0}", transact.AccountID);
+                                            origAmountSQLstr += string.Format(" AND T2.AccountID={0}", transact.AccountID);
                                         }
-                                        DB.CreateCommand(str3, null);
+                                        DB.CreateCommand(origAmountSQLstr, null);
                                         using (DbDataReader SQLdta = await DB.ExecuteReader(true))
                                         {
                                             if (await SQLdta.ReadAsync())
                                             {
-                                                decimal Amount = await DB.SQLGetDecimal(SQLdta, 0);
-                                                transact.OrigTranAmount = Amount;
+                                                transact.OrigTranAmount = await DB.SQLGetDecimal(SQLdta, 0);
                                             }
                                         }
                                     }
@@ -337,10 +291,10 @@ namespace BelraBex
                                     // to this line, or a non-ShowRefund type created before this
                                     // line. When DebtorsDayEnd is set and below pReconID, only
                                     // periods before it are taken.
-                                    string str4 = "SELECT Amount,T.SalesReconID,T.PaymentTypeID FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T WITH (NOLOCK)  INNER JOIN SdlPaymentTypes PT WITH (NOLOCK) ON PT.PaymentTypeID=T.PaymentTypeID WHERE" + string.Format(" T.SalesReconID IS NOT NULL AND T.SalesReconID<{0}", pReconID) + string.Format(" AND (T.Reversed_SalesReconID IS NULL OR T.Reversed_SalesReconID>{0})", pReconID) + ((transact.DebtorsDayEnd != 0 && transact.DebtorsDayEnd < pReconID) ? string.Format(" AND T.SalesReconID<{0}", transact.DebtorsDayEnd) : "") + string.Format(" AND (T.ReservationID={0})", transact.ReservationID) + " AND (T.AccountID" + ((transact.AccountID <= 0) ? " is NULL" : ("=" + transact.AccountID.ToString())) + ") AND (T.ContactID" + ((transact.ContactID <= 0) ? " is NULL" : ("=" + transact.ContactID.ToString())) + ")" + string.Format(" AND T.TransactionID<>{0}", transact.TransactionID) + " AND (" + string.Format(" ((PT.ShowRefund={0}) AND ((T.Refund_TransactionID IS NULL) OR (T.Refund_TransactionID={1})))", DatabaseHandler.SQLBoolean(true), transact.TransactionID) + " OR ((PT.ShowRefund=" + DatabaseHandler.SQLBoolean(false) + ") AND T.DateCreated < @Date))";
+                                    string prevPaymentsSQLstr = "SELECT Amount,T.SalesReconID,T.PaymentTypeID FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T WITH (NOLOCK)  INNER JOIN SdlPaymentTypes PT WITH (NOLOCK) ON PT.PaymentTypeID=T.PaymentTypeID WHERE" + string.Format(" T.SalesReconID IS NOT NULL AND T.SalesReconID<{0}", pReconID) + string.Format(" AND (T.Reversed_SalesReconID IS NULL OR T.Reversed_SalesReconID>{0})", pReconID) + ((transact.DebtorsDayEnd != 0 && transact.DebtorsDayEnd < pReconID) ? string.Format(" AND T.SalesReconID<{0}", transact.DebtorsDayEnd) : "") + string.Format(" AND (T.ReservationID={0})", transact.ReservationID) + " AND (T.AccountID" + ((transact.AccountID <= 0) ? " is NULL" : ("=" + transact.AccountID.ToString())) + ") AND (T.ContactID" + ((transact.ContactID <= 0) ? " is NULL" : ("=" + transact.ContactID.ToString())) + ")" + string.Format(" AND T.TransactionID<>{0}", transact.TransactionID) + " AND (" + string.Format(" ((PT.ShowRefund={0}) AND ((T.Refund_TransactionID IS NULL) OR (T.Refund_TransactionID={1})))", DatabaseHandler.SQLBoolean(true), transact.TransactionID) + " OR ((PT.ShowRefund=" + DatabaseHandler.SQLBoolean(false) + ") AND T.DateCreated < @Date))";
                                     decimal refunds = default(decimal);
                                     decimal prevPayments = default(decimal);
-                                    DB.CreateCommand(str4, null);
+                                    DB.CreateCommand(prevPaymentsSQLstr, null);
 
                                     // Non-ShowRefund rows count as earlier payments only when
                                     // created before this line's CreatedDate.
@@ -350,10 +304,10 @@ namespace BelraBex
                                     {
                                         while (await SQLdta.ReadAsync())
                                         {
-                                            int Sales = await DB.SQLGetId(SQLdta, 1);
+                                            int salesReconID = await DB.SQLGetId(SQLdta, 1);
                                             // Repeats the DebtorsDayEnd cut-off of the query, so
                                             // rows at or past that day-end add nothing.
-                                            if (transact.DebtorsDayEnd == 0 || transact.DebtorsDayEnd > pReconID || Sales < transact.DebtorsDayEnd)
+                                            if (transact.DebtorsDayEnd == 0 || transact.DebtorsDayEnd > pReconID || salesReconID < transact.DebtorsDayEnd)
                                             {
                                                 int payID = await DB.SQLGetId(SQLdta, 2);
                                                 // Payment type 31 counts as a refund only when its
@@ -363,15 +317,11 @@ namespace BelraBex
                                                 // prevPayments.
                                                 if (payID > 0 && ((payID == 31) ? (await DB.SQLGetDecimal(SQLdta, 0) > 0m) : (payID != 31 && SdlPaymentType.IsRefund(payID))))
                                                 {
-                                                    decimal Amount = refunds;
-                                                    decimal num = await DB.SQLGetDecimal(SQLdta, 0);
-                                                    refunds = Amount + num;
+                                                    refunds += await DB.SQLGetDecimal(SQLdta, 0);
                                                 }
                                                 else
                                                 {
-                                                    decimal Amount = prevPayments;
-                                                    decimal num = await DB.SQLGetDecimal(SQLdta, 0);
-                                                    prevPayments = Amount + num;
+                                                    prevPayments += await DB.SQLGetDecimal(SQLdta, 0);
                                                 }
                                             }
                                         }
@@ -381,19 +331,17 @@ namespace BelraBex
                                     // lines not cancelled by another transaction, and levies whose
                                     // source is such a line, with the same owner matching and
                                     // DebtorsDayEnd cut-off.
-                                    string str5 = "SELECT Amount,T.SalesReconID FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T WITH (NOLOCK) WHERE" + string.Format(" T.SalesReconID IS NOT NULL AND T.SalesReconID<{0}", pReconID) + string.Format(" AND T.TransactionID<>{0}", transact.TransactionID) + ((transact.DebtorsDayEnd != 0 && transact.DebtorsDayEnd <= pReconID) ? string.Format(" AND T.SalesReconID<{0}", transact.DebtorsDayEnd) : "") + string.Format(" AND (T.ReservationID={0})", transact.ReservationID) + " AND (T.AccountID" + ((transact.AccountID <= 0) ? " is NULL" : ("=" + transact.AccountID.ToString())) + ") AND (T.ContactID" + ((transact.ContactID <= 0) ? " is NULL" : ("=" + transact.ContactID.ToString())) + ")" + " AND (" + string.Format(" ((T.ProductID={0}) AND (T.Cancellation_TransactionID IS NULL OR T.Cancellation_TransactionID={1})) OR ", 3, transact.TransactionID) + "((T.LevySource_TransactionID IS NOT NULL) AND (T.ReservationID IS NOT NULL) AND " + string.Format("((SELECT CF.ProductID FROM SdTransactions CF WITH (NOLOCK) WHERE CF.TransactionID=T.LevySource_TransactionID AND (CF.Cancellation_TransactionID IS NULL OR CF.Cancellation_TransactionID={0}))={1})", transact.TransactionID, 3) + "))";
-                                    DB.CreateCommand(str5, null);
+                                    string cancellationsSQLstr = "SELECT Amount,T.SalesReconID FROM " + SdlCache.GetSharedTableName("SdTransactions") + " T WITH (NOLOCK) WHERE" + string.Format(" T.SalesReconID IS NOT NULL AND T.SalesReconID<{0}", pReconID) + string.Format(" AND T.TransactionID<>{0}", transact.TransactionID) + ((transact.DebtorsDayEnd != 0 && transact.DebtorsDayEnd <= pReconID) ? string.Format(" AND T.SalesReconID<{0}", transact.DebtorsDayEnd) : "") + string.Format(" AND (T.ReservationID={0})", transact.ReservationID) + " AND (T.AccountID" + ((transact.AccountID <= 0) ? " is NULL" : ("=" + transact.AccountID.ToString())) + ") AND (T.ContactID" + ((transact.ContactID <= 0) ? " is NULL" : ("=" + transact.ContactID.ToString())) + ")" + " AND (" + string.Format(" ((T.ProductID={0}) AND (T.Cancellation_TransactionID IS NULL OR T.Cancellation_TransactionID={1})) OR ", 3, transact.TransactionID) + "((T.LevySource_TransactionID IS NOT NULL) AND (T.ReservationID IS NOT NULL) AND " + string.Format("((SELECT CF.ProductID FROM SdTransactions CF WITH (NOLOCK) WHERE CF.TransactionID=T.LevySource_TransactionID AND (CF.Cancellation_TransactionID IS NULL OR CF.Cancellation_TransactionID={0}))={1})", transact.TransactionID, 3) + "))";
+                                    DB.CreateCommand(cancellationsSQLstr, null);
 
                                     using (DbDataReader SQLdta = await DB.ExecuteReader(true))
                                     {
                                         while (await SQLdta.ReadAsync())
                                         {
-                                            int Sales2 = await DB.SQLGetId(SQLdta, 1);
-                                            if (transact.DebtorsDayEnd == 0 || transact.DebtorsDayEnd > pReconID || Sales2 < transact.DebtorsDayEnd)
+                                            int salesReconID = await DB.SQLGetId(SQLdta, 1);
+                                            if (transact.DebtorsDayEnd == 0 || transact.DebtorsDayEnd > pReconID || salesReconID < transact.DebtorsDayEnd)
                                             {
-                                                decimal Amount = refunds;
-                                                decimal num = await DB.SQLGetDecimal(SQLdta, 0);
-                                                refunds = Amount + num;
+                                                refunds += await DB.SQLGetDecimal(SQLdta, 0);
                                             }
                                         }
                                     }
@@ -437,16 +385,15 @@ namespace BelraBex
                                     // matches pType.
                                     if (transact.IsReversal && transact.OrigTranCloseDate <= SqlDateTime.MinValue.Value)
                                     {
-                                        string str6 = string.Empty;
+                                        string closeDateSQLstr = string.Empty;
 
-                                        ReportAccountingType reportAccountingType = pType;
-                                        switch (reportAccountingType)
+                                        switch (pType)
                                         {
                                             case ReportAccountingType.Debtors_Recon:
-                                                str6 = string.Format("SELECT M.MonthEndDate FROM SdlMonthEnds M WITH (NOLOCK) WHERE M.MonthEndID={0}", transact.ReconID);
+                                                closeDateSQLstr = string.Format("SELECT M.MonthEndDate FROM SdlMonthEnds M WITH (NOLOCK) WHERE M.MonthEndID={0}", transact.ReconID);
                                                 break;
                                             case ReportAccountingType.Sales_Recon:
-                                                str6 = string.Format("SELECT D.SalesReconDate FROM SdSalesRecon D WITH (NOLOCK) WHERE D.SalesReconID={0}", transact.ReconID);
+                                                closeDateSQLstr = string.Format("SELECT D.SalesReconDate FROM SdSalesRecon D WITH (NOLOCK) WHERE D.SalesReconID={0}", transact.ReconID);
                                                 break;
                                             default:
                                                 // Same early return as above for report types other
@@ -454,14 +401,13 @@ namespace BelraBex
                                                 return Transactions;
                                         }
 
-                                        DB.CreateCommand(str6, null);
+                                        DB.CreateCommand(closeDateSQLstr, null);
 
                                         using (DbDataReader SQLdta = await DB.ExecuteReader(true))
                                         {
                                             if (await SQLdta.ReadAsync())
                                             {
-                                                DateTime Date = await DB.SQLGetDateTime(SQLdta, 0);
-                                                transact.OrigTranCloseDate = Date;
+                                                transact.OrigTranCloseDate = await DB.SQLGetDateTime(SQLdta, 0);
                                             }
                                         }
                                     }
@@ -480,43 +426,37 @@ namespace BelraBex
                                 {
                                     if (await SQLdta.ReadAsync())
                                     {
-                                        int ID = await DB.SQLGetId(SQLdta, 0);
-                                        transact.CancellationID = ID;
+                                        transact.CancellationID = await DB.SQLGetId(SQLdta, 0);
                                     }
                                 }
                             }
                             if (transact.CancellationID > 0)
                             {
 
-                                ReportAccountingType reportAccountingType = pType;
-                                string str8;
-                                switch (reportAccountingType)
+                                string origTranSQLstr;
+                                switch (pType)
                                 {
                                     case ReportAccountingType.Debtors_Recon:
-                                        str8 = string.Format("SELECT T2.MonthEndID, NULL, T2.DateEffective, M.MonthEndDate FROM {0} T2 WITH (NOLOCK) INNER JOIN SdlMonthEnds M WITH (NOLOCK) ON M.MonthEndID=T2.MonthEndID WHERE T2.TransactionID={1}", SdlCache.GetSharedTableName("SdTransactions"), transact.CancellationID);
+                                        origTranSQLstr = string.Format("SELECT T2.MonthEndID, NULL, T2.DateEffective, M.MonthEndDate FROM {0} T2 WITH (NOLOCK) INNER JOIN SdlMonthEnds M WITH (NOLOCK) ON M.MonthEndID=T2.MonthEndID WHERE T2.TransactionID={1}", SdlCache.GetSharedTableName("SdTransactions"), transact.CancellationID);
                                         break;
                                     case ReportAccountingType.Sales_Recon:
-                                        str8 = string.Format("SELECT T2.SalesReconID, T2.Debtors_DayEnd, T2.DateEffective, (SELECT D.SalesReconDate FROM SdSalesRecon D WITH (NOLOCK) WHERE D.SalesReconID=T2.SalesReconID) FROM {0} T2 WITH (NOLOCK) WHERE T2.TransactionID={1}", SdlCache.GetSharedTableName("SdTransactions"), transact.CancellationID);
+                                        origTranSQLstr = string.Format("SELECT T2.SalesReconID, T2.Debtors_DayEnd, T2.DateEffective, (SELECT D.SalesReconDate FROM SdSalesRecon D WITH (NOLOCK) WHERE D.SalesReconID=T2.SalesReconID) FROM {0} T2 WITH (NOLOCK) WHERE T2.TransactionID={1}", SdlCache.GetSharedTableName("SdTransactions"), transact.CancellationID);
                                         break;
                                     default:
                                         // Same early return as above for report types other than
                                         // Debtors_Recon and Sales_Recon.
                                         return Transactions;
                                 }
-                                DB.CreateCommand(str8, null);
+                                DB.CreateCommand(origTranSQLstr, null);
 
                                 using (DbDataReader SQLdta = await DB.ExecuteReader(true))
                                 {
                                     if (await SQLdta.ReadAsync())
                                     {
-                                        int ID = await DB.SQLGetId(SQLdta, 0);
-                                        transact.OrigTranReconID = ID;
-                                        ID = await DB.SQLGetId(SQLdta, 1);
-                                        transact.OrigTranDebtorsDayEnd = ID;
-                                        DateTime Date = await DB.SQLGetDateTime(SQLdta, 2);
-                                        transact.OrigTranEffectiveDate = Date;
-                                        Date = await DB.SQLGetDateTime(SQLdta, 3);
-                                        transact.OrigTranCloseDate = Date;
+                                        transact.OrigTranReconID = await DB.SQLGetId(SQLdta, 0);
+                                        transact.OrigTranDebtorsDayEnd = await DB.SQLGetId(SQLdta, 1);
+                                        transact.OrigTranEffectiveDate = await DB.SQLGetDateTime(SQLdta, 2);
+                                        transact.OrigTranCloseDate = await DB.SQLGetDateTime(SQLdta, 3);
                                         // An original whose effective date falls after the close
                                         // date of its own period is treated as a deposit.
                                         transact.OrigTranIsDeposit = (transact.OrigTranEffectiveDate > transact.OrigTranCloseDate);
@@ -525,26 +465,25 @@ namespace BelraBex
 
                                 // Unlike the refund path, this always overwrites OrigTranAmount
                                 // with the sum.
-                                string str7 = string.Format("SELECT SUM(T2.Amount) FROM {0} T2 WITH (NOLOCK) INNER JOIN SdlPaymentTypes P WITH (NOLOCK) ON P.PaymentTypeID=T2.PaymentTypeID WHERE T2.SalesReconID IS NOT NULL AND T2.SalesReconID<={1} AND ((T2.PaymentTypeID={3} AND T2.Amount < 0) OR (T2.PaymentTypeID<>{3} AND P.ShowRefund={2}))", SdlCache.GetSharedTableName("SdTransactions"), pReconID, DatabaseHandler.SQLBoolean(false), 31);
+                                string origAmountSQLstr = string.Format("SELECT SUM(T2.Amount) FROM {0} T2 WITH (NOLOCK) INNER JOIN SdlPaymentTypes P WITH (NOLOCK) ON P.PaymentTypeID=T2.PaymentTypeID WHERE T2.SalesReconID IS NOT NULL AND T2.SalesReconID<={1} AND ((T2.PaymentTypeID={3} AND T2.Amount < 0) OR (T2.PaymentTypeID<>{3} AND P.ShowRefund={2}))", SdlCache.GetSharedTableName("SdTransactions"), pReconID, DatabaseHandler.SQLBoolean(false), 31);
                                 if (transact.ReservationID > 0)
                                 {
-                                    str7 += string.Format(" AND T2.ReservationID={0}", transact.ReservationID);
+                                    origAmountSQLstr += string.Format(" AND T2.ReservationID={0}", transact.ReservationID);
                                     if (transact.ContactID > 0)
                                     {
-                                        str7 += string.Format(" AND T2.ContactID={0}", transact.ContactID);
+                                        origAmountSQLstr += string.Format(" AND T2.ContactID={0}", transact.ContactID);
                                     }
                                 }
                                 else if (transact.AccountID > 0)
                                 {
-                                    str7 += string.Format(" AND T2.AccountID={0}", transact.AccountID);
+                                    origAmountSQLstr += string.Format(" AND T2.AccountID={0}", transact.AccountID);
                                 }
-                                DB.CreateCommand(str7, null);
+                                DB.CreateCommand(origAmountSQLstr, null);
                                 using (DbDataReader SQLdta = await DB.ExecuteReader(true))
                                 {
                                     if (await SQLdta.ReadAsync())
                                     {
-                                        decimal Amount = await DB.SQLGetDecimal(SQLdta, 0);
-                                        transact.OrigTranAmount = Amount;
+                                        transact.OrigTranAmount = await DB.SQLGetDecimal(SQLdta, 0);
                                     }
                                 }
                             }
