@@ -35,8 +35,8 @@ namespace BelraBex {
                 // Matches any charge that is not cancelled and whose product type is type 0 or
                 // type 2. TOP 1 is used because the caller only needs to know whether one exists.
                 string sql = "SELECT TOP 1 SdTransactions.TransactionID FROM SdTransactions WITH (NOLOCK) INNER JOIN SdlProducts WITH (NOLOCK) ON SdTransactions.ProductID=SdlProducts.ProductID INNER JOIN SdlProductTypes WITH (NOLOCK) ON SdlProducts.ProductTypeID=SdlProductTypes.ProductTypeID "
-                             + " WHERE SdTransactions.Cancel_TransactionID IS NULL AND (SdlProductTypes.ProductTypeType=" + 0.ToString()
-                             + " OR SdlProductTypes.ProductTypeType=" + 2.ToString() + ")";
+                             + " WHERE SdTransactions.Cancel_TransactionID IS NULL AND (SdlProductTypes.ProductTypeType=" + ((int)ProductTypeTypes.Accommodation).ToString()
+                             + " OR SdlProductTypes.ProductTypeType=" + ((int)ProductTypeTypes.Conference).ToString() + ")";
                 // When pUseOriginal is set, charges moved away from this reservation still count,
                 // as well as charges that now sit on it.
                 if (pUseOriginal) {
