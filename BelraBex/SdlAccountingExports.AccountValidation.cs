@@ -91,7 +91,7 @@ namespace BelraBex
                 // throws a WebException.
                 wRequest.Timeout = 100000;
                 wRequest.Method = "POST";
-                String wData2 = "";
+                String wJsonData = "";
                 if (wData != null)
                 {
                     try
@@ -102,7 +102,7 @@ namespace BelraBex
                     }
                     catch { }
 
-                    wData2 = JsonConvert.SerializeObject(wData);
+                    wJsonData = JsonConvert.SerializeObject(wData);
 
                     // The Basic auth header and JSON content type are set only when there is data
                     // to send. The value is base64 of UTF-8 "username:password".
@@ -110,12 +110,12 @@ namespace BelraBex
                     wRequest.ContentType = "application/json";
                 }
 
-                if (!String.IsNullOrEmpty(wData2))
+                if (!String.IsNullOrEmpty(wJsonData))
                 {
                     // This is a single pass, so runs of more than two spaces are only halved. For
                     // example, four spaces become two and three become two.
-                    wData2 = wData2.Replace("  ", " ");
-                    byte[] data = new UTF8Encoding().GetBytes(wData2);
+                    wJsonData = wJsonData.Replace("  ", " ");
+                    byte[] data = new UTF8Encoding().GetBytes(wJsonData);
                     // ContentLength must be the UTF-8 byte count, not the string length, because
                     // multi-byte characters would otherwise make it too short.
                     wRequest.ContentLength = data.Length;
@@ -163,7 +163,7 @@ namespace BelraBex
             }
             catch (WebException webException)
             {
-                string wResult2 = "";
+                string wErrorResponse = "";
                 CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Integration, "RequestUrl: " + pRequestUrl);
                 string wMessage = string.Empty;
                 if (webException.Response != null)
@@ -173,24 +173,24 @@ namespace BelraBex
                     {
                         if (String.IsNullOrEmpty(response.StatusDescription))
                         {
-                            wResult2 = response.StatusCode.ToString();
+                            wErrorResponse = response.StatusCode.ToString();
                             wMessage = "StatusCode: " + response.StatusCode.ToString();
                         }
                         else
                         {
-                            wResult2 = response.StatusDescription;
+                            wErrorResponse = response.StatusDescription;
                             wMessage = "StatusDescription: " + response.StatusDescription;
                         }
                     }
                     else if (!String.IsNullOrEmpty(webException.Message))
                     {
-                        wResult2 = webException.Message;
+                        wErrorResponse = webException.Message;
                         wMessage = "ExceptionMessage: " + webException.Message;
                     }
                 }
                 else if (!String.IsNullOrEmpty(webException.Message))
                 {
-                    wResult2 = webException.Message;
+                    wErrorResponse = webException.Message;
                     wMessage = "ExceptionMessage: " + webException.Message;
                 }
 
@@ -199,14 +199,14 @@ namespace BelraBex
                 // levels, which guards against very deep chains.
                 if ((wMessage.Contains("see inner exception")) && (webException.InnerException != null))
                 {
-                    Exception wMessage1 = webException.InnerException;
-                    wMessage = wMessage + "\nInner exception: " + wMessage1.Message;
+                    Exception wInnerException = webException.InnerException;
+                    wMessage = wMessage + "\nInner exception: " + wInnerException.Message;
                     int wCount = 0;
-                    while ((wMessage1.Message.Contains("see inner exception")) && (wMessage1.InnerException != null))
+                    while ((wInnerException.Message.Contains("see inner exception")) && (wInnerException.InnerException != null))
                     {
                         wCount++;
-                        wMessage1 = wMessage1.InnerException;
-                        wMessage = wMessage + "\nInner exception: " + wMessage1.Message;
+                        wInnerException = wInnerException.InnerException;
+                        wMessage = wMessage + "\nInner exception: " + wInnerException.Message;
                         if (wCount >= 10)
                             break;
                     }
@@ -224,11 +224,11 @@ namespace BelraBex
                             line += reader.ReadToEnd();
                         }
                     }
-                    wResult2 = wResult2 + "\n" + line;
+                    wErrorResponse = wErrorResponse + "\n" + line;
 
                     wMessage = wMessage + "\nMessage: " + line;
                 }
-                wResult2 = wResult2 + "\n" + pOriginalData["Name"].GetValue<string>();
+                wErrorResponse = wErrorResponse + "\n" + pOriginalData["Name"].GetValue<string>();
 
                 CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Integration, wMessage);
                 if (wData != null)
@@ -237,7 +237,7 @@ namespace BelraBex
                     CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, Infrastructure.Common.Enums.LordaliaLogType.Integration, "Response:\n" + pResponse);
                 // Any body read before the exception is logged above, then replaced by the error
                 // summary.
-                pResponse = wResult2;
+                pResponse = wErrorResponse;
 
                 // A 401 is reported with a readable credentials message. wResult stays true, so
                 // the method still returns false.
