@@ -134,21 +134,21 @@ namespace FTPClient
             {
                 FileStream fs = new FileStream(pSource, FileMode.Open);
                 byte[] buffer = new byte[fs.Length];
-                int num = (int)fs.Length;
+                int bytesLeft = (int)fs.Length;
                 int index = 0;
 
-                while (num > 0)
+                while (bytesLeft > 0)
                 {
-                    int num2 = fs.Read(buffer, index, num);
-                    if (num2 == 0)
+                    int bytesRead = fs.Read(buffer, index, bytesLeft);
+                    if (bytesRead == 0)
                     {
                         break;
                     }
-                    index += num2;
-                    num -= num2;
+                    index += bytesRead;
+                    bytesLeft -= bytesRead;
                 }
 
-                num = buffer.Length;
+                bytesLeft = buffer.Length;
                 fs.Close();
 
                 Uri address = new Uri(string.Format("ftp://{0}:{1}/{2}", pHostname, pPort, pFilename));
@@ -197,7 +197,7 @@ namespace FTPClient
 
                 for (int i = 0; i < array.Length; i++)
                 {
-                    decimal val = (decimal)array[i];
+                    decimal val = array[i];
                     if (((val < 65) || (val > 127)) || ((val > 90) && (val < 97)))
                     {
                         text.Add("&#" + val.ToString() + ";");
