@@ -320,14 +320,14 @@ private static bool AnalysisCategories(ref JArray pObjList, ref string pMessage,
             else
             {
                 //get all registered AnalysisTypes and categories
-                List<AnalysisType> AnalypeList = GetAnalysisTypes();
+                List<AnalysisType> AnalysisTypeList = GetAnalysisTypes();
                 //match them to whatever is mapped
-                if (!SdlCache.ListIsNullOrEmpty(AnalypeList))
+                if (!SdlCache.ListIsNullOrEmpty(AnalysisTypeList))
                 {
                     // Find returns default when no type matches the mapped ID, so
                     // currentAnalysisType.AnalysisCategories may be null below and the exception
                     // is caught by the outer handler.
-                    Infrastructure.Common.Structs.AnalysisType currentAnalysisType = AnalypeList.Find(T => T.ID.ToString() == SdlCache.ActiveVenue.AccountingAnalysisTypeID);
+                    Infrastructure.Common.Structs.AnalysisType currentAnalysisType = AnalysisTypeList.Find(T => T.ID.ToString() == SdlCache.ActiveVenue.AccountingAnalysisTypeID);
                     //loop through lordalia AC's
                     foreach (Newtonsoft.Json.Linq.JObject obj in JanalysisArray)
                     {
