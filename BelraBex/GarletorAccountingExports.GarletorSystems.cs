@@ -119,7 +119,7 @@ namespace BelraBex
                 vSQl += " UPDATE #TempRetCredits SET TaxInternalCode=T.InternalCode FROM (SELECT T.Tax1_TaxID,M.InternalCode FROM #TempRetCredits T INNER JOIN GarletorPastelMappings M WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("M.TaxID", "T.Tax1_TaxID") + " WHERE T.Tax1_TaxID IS NOT NULL) T WHERE #TempRetCredits.Tax1_TaxID=T.Tax1_TaxID;";
 
                 // The original transaction counts as a deposit when it took effect after its own
-                // export closed. Its close date is kept for the test at line 199.
+                // export closed. Its close date is kept for the deposit test below.
                 vSQl += " UPDATE #TempRetCredits SET OrigTranIsDeposit=T.IsDeposit,OrigTranCloseDate=T.DateClosed FROM (SELECT C.RetainedCreditSource_TransactionID,(CASE WHEN (T.DateEffective>A.DateClosed) THEN (SELECT 1) ELSE (SELECT 0) END) AS IsDeposit,A.DateClosed FROM #TempRetCredits C INNER JOIN SdTransactions T WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("T.TransactionID", "C.RetainedCreditSource_TransactionID") + " INNER JOIN GarletorAccountingExports A WITH (NOLOCK) ON " + DatabaseHandler.DoCollateString("A.AccountingExportID", "T.Pastel_ExportID") + " WHERE C.RetainedCreditSource_TransactionID IS NOT NULL) T WHERE #TempRetCredits.RetainedCreditSource_TransactionID=T.RetainedCreditSource_TransactionID;";
 
                 // IsDeposit is set only for negative credits tied to a reservation. It is read
@@ -381,7 +381,7 @@ namespace BelraBex
                         if ((Int64)jsonResult[GarletorSageCoreConstants.ID] <= 0)
                         {
                             // The transaction IDs travel as a JSON string and are parsed back at
-                            // line 396 to link each one.
+                            // the end of this method to link each one.
                             jsonResult[GarletorSageCoreConstants.TransactionIDs] =
                                 ConvertJsonToString(vRetainedCredit[i].TransIds.Select(T => T.TransactionID).ToList());
                             jsonResult[GarletorSageCoreConstants.Reference] = vRetainedCredit[i].GLDescription;
