@@ -69,14 +69,10 @@ namespace BelraBex {
                         while (await reader.ReadAsync())
                         {
                             DebtorUninvoicedReservations debtor = new DebtorUninvoicedReservations();
-                            int resId = await DB.SQLGetId(reader, 0);
-                            debtor.ResID = resId;
-                            string debtorName = await DB.SQLGetString(reader, 1);
-                            debtor.DebtorName = debtorName;
-                            decimal balance = await DB.SQLGetDecimal(reader, 2);
-                            debtor.Balance = balance;
-                            DateTime arrival = await DB.SQLGetDateTime(reader, 3);
-                            debtor.Arrival = arrival;
+                            debtor.ResID = await DB.SQLGetId(reader, 0);
+                            debtor.DebtorName = await DB.SQLGetString(reader, 1);
+                            debtor.Balance = await DB.SQLGetDecimal(reader, 2);
+                            debtor.Arrival = await DB.SQLGetDateTime(reader, 3);
                             results.Add(debtor);
                             debtor = default(DebtorUninvoicedReservations);
                         }
@@ -143,12 +139,9 @@ namespace BelraBex {
                         while (await reader.ReadAsync())
                         {
                             DebtorUninvoicedReservations debtor = new DebtorUninvoicedReservations();
-                            int resId = await DB.SQLGetId(reader, 0);
-                            debtor.ResID = resId;
-                            string debtorName = await DB.SQLGetString(reader, 1);
-                            debtor.DebtorName = debtorName;
-                            decimal balance = await DB.SQLGetDecimal(reader, 2);
-                            debtor.Balance = balance;
+                            debtor.ResID = await DB.SQLGetId(reader, 0);
+                            debtor.DebtorName = await DB.SQLGetString(reader, 1);
+                            debtor.Balance = await DB.SQLGetDecimal(reader, 2);
                             results.Add(debtor);
                             debtor = default(DebtorUninvoicedReservations);
                         }
@@ -192,18 +185,12 @@ namespace BelraBex {
                         {
                             DepositsPaid deposit = new DepositsPaid();
                             deposit.Folio = newReservationID;
-                            string guestName = await DB.SQLGetString(SQLdta, 1);
-                            deposit.GuestName = guestName;
-                            DateTime arrivalDate = await DB.SQLGetDateTime(SQLdta, 2);
-                            deposit.ArrivalDate = arrivalDate;
-                            arrivalDate = await DB.SQLGetDateTime(SQLdta, 3);
-                            deposit.DepartureDate = arrivalDate;
-                            decimal sales = await DB.SQLGetDecimal(SQLdta, 4);
-                            deposit.Sales = sales;
-                            sales = await DB.SQLGetDecimal(SQLdta, 5);
-                            deposit.DespositPaid = sales;
-                            guestName = await DB.SQLGetString(SQLdta, 6);
-                            deposit.CompanyName = guestName;
+                            deposit.GuestName = await DB.SQLGetString(SQLdta, 1);
+                            deposit.ArrivalDate = await DB.SQLGetDateTime(SQLdta, 2);
+                            deposit.DepartureDate = await DB.SQLGetDateTime(SQLdta, 3);
+                            deposit.Sales = await DB.SQLGetDecimal(SQLdta, 4);
+                            deposit.DespositPaid = await DB.SQLGetDecimal(SQLdta, 5);
+                            deposit.CompanyName = await DB.SQLGetString(SQLdta, 6);
                             prevReservationID = newReservationID;
                             deposits.Add(deposit);
                             deposit = default(DepositsPaid);
