@@ -217,8 +217,7 @@ namespace BelraBex
 						{
 							ReservationManagementStruct res = new ReservationManagementStruct();
 							res.ReservationID = await DB.SQLGetId(SQLdta, 0);
-							string webNo = await DB.SQLGetString(SQLdta, 1);
-							res.WebNo = webNo;
+							res.WebNo = await DB.SQLGetString(SQLdta, 1);
 							DateTime tmpDate = await DB.SQLGetDateTime(SQLdta, 2);
 							res.Arrive = tmpDate;
 							tmpDate = await DB.SQLGetDateTime(SQLdta, 3);
@@ -233,24 +232,18 @@ namespace BelraBex
 								res.DaysToArrival = 0;
 							}
 
-							webNo = await DB.SQLGetString(SQLdta, 5);
-							res.Guest = webNo;
-							webNo = await DB.SQLGetString(SQLdta, 6);
-							res.BookedBy = webNo;
-							int tmpInt = await DB.SQLGetId(SQLdta, 7);
-							res.ChannelID = tmpInt;
+							res.Guest = await DB.SQLGetString(SQLdta, 5);
+							res.BookedBy = await DB.SQLGetString(SQLdta, 6);
+							res.ChannelID = await DB.SQLGetId(SQLdta, 7);
 							res.Adults = SQLdta.GetInt16(8);
 							res.Children = SQLdta.GetInt16(9);
 							statusid = await DB.SQLGetId(SQLdta, 11);
 							res.ReservationStatusID = statusid;
-							decimal tmpAmount = await DB.SQLGetDecimal(SQLdta, 12);
-							res.DepositRequired = tmpAmount;
-							tmpAmount = await DB.SQLGetDecimal(SQLdta, 13);
-							res.DepositPaid = tmpAmount;
+							res.DepositRequired = await DB.SQLGetDecimal(SQLdta, 12);
+							res.DepositPaid = await DB.SQLGetDecimal(SQLdta, 13);
 							bool tmpBoolean = await DB.SQLGetBoolean(SQLdta, 14);
 							res.HasVirtualCardPayment = tmpBoolean;
-							webNo = await DB.SQLGetString(SQLdta, 15);
-							res.VirtualCC_CardNumber = webNo;
+							res.VirtualCC_CardNumber = await DB.SQLGetString(SQLdta, 15);
 							tmpDate = await DB.SQLGetDateTime(SQLdta, 16);
 							res.DepositDate = tmpDate;
 							tmpBoolean = await DB.SQLGetBoolean(SQLdta, 17);
@@ -265,16 +258,14 @@ namespace BelraBex
 							res.AutoCancelWarningSent = tmpBoolean;
 							tmpBoolean = await DB.SQLGetBoolean(SQLdta, 22);
 							res.eGuestRecieved = tmpBoolean;
-							tmpInt = await DB.SQLGetId(SQLdta, 23);
-							res.GroupReservationID = tmpInt;
+							res.GroupReservationID = await DB.SQLGetId(SQLdta, 23);
 
 							// Uses the stored guest and company balances only when both are
 							// present; otherwise the balance is recalculated per row, which costs
 							// an extra lookup for each such reservation.
 							if (await SQLdta.IsDBNullAsync(24) || await SQLdta.IsDBNullAsync(25))
 							{
-								decimal decBalance = SdhTransaction.CalcReservationBalance(res.ReservationID);
-								res.Total = decBalance;
+								res.Total = SdhTransaction.CalcReservationBalance(res.ReservationID);
 							}
 							else
 							{
@@ -285,23 +276,15 @@ namespace BelraBex
 							tmpBoolean = await DB.SQLGetBoolean(SQLdta, 26);
 							res.IsCancelled = tmpBoolean;
 
-							tmpAmount = await DB.SQLGetDecimal(SQLdta, 27);
-							res.VirtualCC_MaxAmount = tmpAmount;
-							tmpAmount = await DB.SQLGetDecimal(SQLdta, 28);
-							res.VirtualCC_ChargedAmount = tmpAmount;
-							webNo = await DB.SQLGetString(SQLdta, 29);
-							res.VirtualCC_CVV = webNo;
+							res.VirtualCC_MaxAmount = await DB.SQLGetDecimal(SQLdta, 27);
+							res.VirtualCC_ChargedAmount = await DB.SQLGetDecimal(SQLdta, 28);
+							res.VirtualCC_CVV = await DB.SQLGetString(SQLdta, 29);
 							// Column 47 is CardType, read out of order between columns 29 and 30.
-							webNo = await DB.SQLGetString(SQLdta, 47);
-							res.CardType = webNo;
-							webNo = await DB.SQLGetString(SQLdta, 30);
-							res.GuestEmail = webNo;
-							tmpInt = await DB.SQLGetId(SQLdta, 31);
-							res.ContactID = tmpInt;
-							tmpInt = await DB.SQLGetId(SQLdta, 32);
-							res.PayByAccID = tmpInt;
-							tmpInt = await DB.SQLGetId(SQLdta, 33);
-							res.BookedByAccID = tmpInt;
+							res.CardType = await DB.SQLGetString(SQLdta, 47);
+							res.GuestEmail = await DB.SQLGetString(SQLdta, 30);
+							res.ContactID = await DB.SQLGetId(SQLdta, 31);
+							res.PayByAccID = await DB.SQLGetId(SQLdta, 32);
+							res.BookedByAccID = await DB.SQLGetId(SQLdta, 33);
 							string VCDate = await DB.SQLGetString(SQLdta, 34);
 							res.VirtualCC_ExpireMonth = "";
 							res.VirtualCC_ExpireYear = "";
@@ -354,8 +337,7 @@ namespace BelraBex
 								res.AutoCancelDaysRemaining = -1;
 							}
 
-							tmpInt = await DB.SQLGetId(SQLdta, 37);
-							res.CorrespondenceSentTotal = tmpInt;
+							res.CorrespondenceSentTotal = await DB.SQLGetId(SQLdta, 37);
 							// Column 38 is Is24Hours: day bookings get their length in whole days,
 							// e.g. 12 to 15 May gives "3".
 							if (await DB.SQLGetBoolean(SQLdta, 38))
@@ -368,14 +350,12 @@ namespace BelraBex
 								string endTime = "";
 								if (!await SQLdta.IsDBNullAsync(39))
 								{
-									webNo = await DB.SQLGetString(SQLdta, 39);
-									startTime = webNo;
+									startTime = await DB.SQLGetString(SQLdta, 39);
 								}
 
 								if (!await SQLdta.IsDBNullAsync(40))
 								{
-									webNo = await DB.SQLGetString(SQLdta, 40);
-									endTime = webNo;
+									endTime = await DB.SQLGetString(SQLdta, 40);
 								}
 
 								// Hourly bookings show end minus start as "hhH mmM", e.g. 09:00 to
