@@ -542,7 +542,7 @@ VALUES (@MappingID," +
                                 // dropped, using the supplier column for Supplier/ URLs, and the
                                 // ID is reset to 0 so the record is matched by name below or
                                 // created as new.
-                                if (codes.FirstOrDefault<JObject>(o => o["ID"] != null && Convert.ToInt64(o["ID"]) == Convert.ToInt64(pData["ID"])) == null)
+                                if (codes.FirstOrDefault(o => o["ID"] != null && Convert.ToInt64(o["ID"]) == Convert.ToInt64(pData["ID"])) == null)
                                 {
                                     removeLink(Convert.ToInt64(pData["ID"]), pRequestUrl.StartsWith("Supplier/")).Wait();
 
@@ -557,11 +557,11 @@ VALUES (@MappingID," +
                                 // first hit wins.
                                 if (pRequestUrl.Contains("CustomerCategory"))
                                 {
-                                    orig = codes.FirstOrDefault<JObject>(o => o["Description"] != null && o["Description"].ToString() == pData["Description"].ToString());
+                                    orig = codes.FirstOrDefault(o => o["Description"] != null && o["Description"].ToString() == pData["Description"].ToString());
                                 }
                                 else
                                 {
-                                    orig = codes.FirstOrDefault<JObject>(o => o["Name"] != null && o["Name"].ToString() == pData["Name"].ToString());
+                                    orig = codes.FirstOrDefault(o => o["Name"] != null && o["Name"].ToString() == pData["Name"].ToString());
                                 }
                                 if (orig != null)
                                 {

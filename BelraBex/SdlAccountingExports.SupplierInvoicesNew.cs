@@ -248,7 +248,7 @@ namespace BelraBex
                                 // A detail only matches a mapping by a positive ProductID. A
                                 // detail with ProductID 0 or less never matches, so it aborts the
                                 // export below.
-                                List<PastelMapping> pastelJob = pMappings.Where<PastelMapping>(M => {
+                                List<PastelMapping> pastelJob = pMappings.Where(M => {
                                     if (pReportData.GRVInvoices[i].Details[x].ProductID > 0)
                                     {
                                         //Is mapped to a product on Accounting System

@@ -132,7 +132,7 @@ namespace ChannelManagement.Channels
 				{
 					List<Infrastructure.Common.PMS2WEB.Structs.RoomTypeDescription> tRTDList = JsonConvert.DeserializeObject<List<Infrastructure.Common.PMS2WEB.Structs.RoomTypeDescription>>(_ResponseArray[0].ToString());
 
-					if (!SdlCache.ListIsNullOrEmpty<Infrastructure.Common.PMS2WEB.Structs.RoomTypeDescription>(tRTDList))
+					if (!SdlCache.ListIsNullOrEmpty(tRTDList))
 					{
 						for (int i = 0; i < tRTDList.Count; i++)
 						{
@@ -165,7 +165,7 @@ namespace ChannelManagement.Channels
 				{
 					List<Infrastructure.Common.PMS2WEB.Structs.RoomTypeExpectation> tRTEList = JsonConvert.DeserializeObject<List<Infrastructure.Common.PMS2WEB.Structs.RoomTypeExpectation>>(_ResponseArray[0].ToString());
 
-					if (!SdlCache.ListIsNullOrEmpty<Infrastructure.Common.PMS2WEB.Structs.RoomTypeExpectation>(tRTEList))
+					if (!SdlCache.ListIsNullOrEmpty(tRTEList))
 					{
 						for (int i = 0; i < tRTEList.Count; i++)
 						{
@@ -196,7 +196,7 @@ namespace ChannelManagement.Channels
 				{
 					List<Infrastructure.Common.PMS2WEB.Structs.ChannelDiscount> tCDList = JsonConvert.DeserializeObject<List<Infrastructure.Common.PMS2WEB.Structs.ChannelDiscount>>(_ResponseArray[0].ToString());
 
-					if (!SdlCache.ListIsNullOrEmpty<Infrastructure.Common.PMS2WEB.Structs.ChannelDiscount>(tCDList))
+					if (!SdlCache.ListIsNullOrEmpty(tCDList))
 					{
 						for (int i = 0; i < tCDList.Count; i++)
 						{
@@ -264,7 +264,7 @@ namespace ChannelManagement.Channels
 
 				// A null or empty list still posts an empty array to the backend rather than
 				// skipping the call.
-				if (!SdlCache.ListIsNullOrEmpty<RoomTypeDescription>(pDescriptions))
+				if (!SdlCache.ListIsNullOrEmpty(pDescriptions))
 				{
 					for (int i = 0; i < pDescriptions.Count; i++)
 					{
@@ -293,7 +293,7 @@ namespace ChannelManagement.Channels
 			try
 			{
 				List<Infrastructure.Common.PMS2WEB.Structs.RoomTypeExpectation> tRTEList = new List<Infrastructure.Common.PMS2WEB.Structs.RoomTypeExpectation>();
-				if (!SdlCache.ListIsNullOrEmpty<RoomTypeExpectation>(pExpectations))
+				if (!SdlCache.ListIsNullOrEmpty(pExpectations))
 				{
 					for (int i = 0; i < pExpectations.Count; i++)
 					{
@@ -640,7 +640,7 @@ namespace ChannelManagement.Channels
 				CommunicationWrapper tCommunicationWrapper = new CommunicationWrapper(APIs.MVT);
 				List<OnlineRoomTypeModel.PolicySetup> roomRateInfos = await tCommunicationWrapper.GetAsync<List<OnlineRoomTypeModel.PolicySetup>>("/SdlRoomType/GetPolicySetups1?pVenueID=" + pVenueID + "&pChannelPropertyID=" + pChannelPropertyID);
 
-				if (!SdlCache.ListIsNullOrEmpty<OnlineRoomTypeModel.PolicySetup>(roomRateInfos))
+				if (!SdlCache.ListIsNullOrEmpty(roomRateInfos))
 				{
 					List<SdhRateNameModel> tRateNames = new List<SdhRateNameModel>();
 					List<SdhProductTypeModel> tProductTypes = new List<SdhProductTypeModel>();
@@ -857,10 +857,10 @@ namespace ChannelManagement.Channels
 			try
 			{
 				// A null or empty pRoomTypes returns an empty list without calling the backend.
-				if (!SdlCache.ListIsNullOrEmpty<int>(pRoomTypes))
+				if (!SdlCache.ListIsNullOrEmpty(pRoomTypes))
 				{
 					List<RoomTypeImageStruct> roomTypeImages = await Rooms.GetRoomTypeImages(pVenueID, pChannelID, pChannelPropertyID, pRoomTypes);
-					if (!SdlCache.ListIsNullOrEmpty<RoomTypeImageStruct>(roomTypeImages))
+					if (!SdlCache.ListIsNullOrEmpty(roomTypeImages))
 					{
 						foreach (int RT in pRoomTypes)
 						{
@@ -959,7 +959,7 @@ namespace ChannelManagement.Channels
 					// find product types already mapped, core berth room types cannot be changed in booking.com
 					if (T.IsActive && T.ProductTypeType == ProductTypeTypes.RoomType && T.Is24Hours)
 					{
-						if (!SdlCache.ListIsNullOrEmpty<OnlineRoomTypeModel>(pChannelRoomTypes) && !SdlCache.ListIsNullOrEmpty<OnlineRoomTypeModel>(webRoomTypes))
+						if (!SdlCache.ListIsNullOrEmpty(pChannelRoomTypes) && !SdlCache.ListIsNullOrEmpty(webRoomTypes))
 						{
 							// match found in the list
 							foreach (OnlineRoomTypeModel r in webRoomTypes)
@@ -1172,7 +1172,7 @@ namespace ChannelManagement.Channels
 		public static async Task<ResponseStruct> UploadRoomTypes(List<BookingComRoomTypeDetails> pRoomTypes, int pVenueID, int pChannelPropertyID, int pChannelID)
 		{
 			// A null or empty list does nothing and reports success.
-			if (!SdlCache.ListIsNullOrEmpty<BookingComRoomTypeDetails>(pRoomTypes))
+			if (!SdlCache.ListIsNullOrEmpty(pRoomTypes))
 			{
 				List<OnlineRoomTypeModel> webRoomTypes = await Rooms.GetWebRoomTypes(pVenueID, pChannelID);
 
@@ -1264,7 +1264,7 @@ namespace ChannelManagement.Channels
 
 		public static async Task<ResponseStruct> UploadRoomTypeImages(List<ChannelManagementStructs.ImageStruct> pImages, int pVenueID, int pProductTypeID, int pChannelID)
 		{
-			if (!SdlCache.ListIsNullOrEmpty<ChannelManagementStructs.ImageStruct>(pImages))
+			if (!SdlCache.ListIsNullOrEmpty(pImages))
 			{
 				for (int i = 0; i < pImages.Count; i++)
 				{
@@ -1297,7 +1297,7 @@ namespace ChannelManagement.Channels
 				// pWebResNumber is put into the query string unencoded.
 				List<Infrastructure.Common.PMS2WEB.Structs.AirbnbCancelReason> tCancelReasons = await tCommunicationWrapper.GetAsync<List<Infrastructure.Common.PMS2WEB.Structs.AirbnbCancelReason>>("/AirBNB/GetAirBNBCancelReasons?pVenueID=" + pVenueID + "&pWebResNumber=" + pWebResNumber);
 
-				if (!SdlCache.ListIsNullOrEmpty<Infrastructure.Common.PMS2WEB.Structs.AirbnbCancelReason>(tCancelReasons))
+				if (!SdlCache.ListIsNullOrEmpty(tCancelReasons))
 				{
 					foreach (Infrastructure.Common.PMS2WEB.Structs.AirbnbCancelReason R in tCancelReasons)
 					{
