@@ -600,7 +600,7 @@ INTO #TempInvoices FROM SdInvoices I WHERE " + getIDString("I", pStartExportID, 
 
 							// An empty GL description is sent as "Undefined" so the accounting
 							// line always has a description.
-							if (string.IsNullOrEmpty(((object)Invoice["Description"]).ToString()))
+							if (string.IsNullOrEmpty(Invoice["Description"].ToString()))
 							{
 								Invoice["Description"] = "Undefined";
 							}
@@ -688,7 +688,7 @@ INTO #TempInvoices FROM SdInvoices I WHERE " + getIDString("I", pStartExportID, 
 							Invoice["pIsAccom"] = pIsAccom;
 							Invoice["TaxID"] = Database.SQLGetId(reader, 27).Result;
 							//If the useage category is empty send Undefined instead of blank
-							if (string.IsNullOrEmpty(((object)Invoice["Code"]).ToString()))
+							if (string.IsNullOrEmpty(Invoice["Code"].ToString()))
 							{
 								Invoice["Code"] = "Undefined";
 							}
