@@ -200,13 +200,13 @@ namespace BelraBex
                             Int32 vInt32;
                             vInt32 = await DB.SQLGetId(SQLDta, 0);
                             vCharge.ProductID = vInt32;
-                            vInt32 = (Int32)await DB.SQLGetId(SQLDta, 1);
+                            vInt32 = await DB.SQLGetId(SQLDta, 1);
                             vCharge.RateNameID = vInt32;
                             vCharge.Adults = Convert.ToInt16(SQLDta[2]);
                             vCharge.Child1 = Convert.ToInt16(SQLDta[3]);
                             vCharge.Child2 = Convert.ToInt16(SQLDta[4]);
                             vCharge.Child3 = Convert.ToInt16(SQLDta[5]);
-                            vInt32 = (Int32)await DB.SQLGetId(SQLDta, 6);
+                            vInt32 = await DB.SQLGetId(SQLDta, 6);
                             vCharge.ConfResID = vInt32;
                             vInt32 = await DB.SQLGetId(SQLDta, 7);
                             vCharge.CustomRateID = vInt32;
