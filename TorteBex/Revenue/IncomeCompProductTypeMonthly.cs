@@ -112,16 +112,16 @@ namespace TorteBex.Revenue
       List<SdhProductTypeModel> productTypeModelList = new List<SdhProductTypeModel>();
       if (this.mReportParams.ProductTypes == null || pAllProductTypes == null)
         return new List<SdhProductTypeModel>();
-      for (int index1 = 0; index1 < pAllProductTypes.Count; ++index1)
+      for (int typeIndex = 0; typeIndex < pAllProductTypes.Count; ++typeIndex)
       {
-        if (this.mReportParams.InclGhostRooms || !pAllProductTypes[index1].IsGhostRoom)
+        if (this.mReportParams.InclGhostRooms || !pAllProductTypes[typeIndex].IsGhostRoom)
         {
-          if (this.mReportParams.InclHourlyRooms || pAllProductTypes[index1].Is24Hours || (pAllProductTypes[index1].IsConference || pAllProductTypes[index1].IsConferenceRoom))
+          if (this.mReportParams.InclHourlyRooms || pAllProductTypes[typeIndex].Is24Hours || (pAllProductTypes[typeIndex].IsConference || pAllProductTypes[typeIndex].IsConferenceRoom))
           {
-            for (int index2 = 0; index2 < this.mReportParams.ProductTypes.Count; ++index2)
+            for (int requestedIndex = 0; requestedIndex < this.mReportParams.ProductTypes.Count; ++requestedIndex)
             {
-              if (pAllProductTypes[index1].ProductTypeID == this.mReportParams.ProductTypes[index2].TypeID)
-                productTypeModelList.Add(pAllProductTypes[index1]);
+              if (pAllProductTypes[typeIndex].ProductTypeID == this.mReportParams.ProductTypes[requestedIndex].TypeID)
+                productTypeModelList.Add(pAllProductTypes[typeIndex]);
             }
           }
         }
@@ -165,8 +165,8 @@ namespace TorteBex.Revenue
       decimal totRoom = new Decimal();
       decimal totConf = new Decimal();
       decimal totExtra = new Decimal();
-      decimal levies = new Decimal();
-      decimal num = new Decimal();
+      decimal totExpenses = new Decimal();
+      decimal totIncome = new Decimal();
       bool ConfFeature = await Devices.MayExecuteApp(ModuleTypes.Conferences) && this.mProductTypes.Any<SdhProductTypeModel>(PT => PT.ProductTypeType == ProductTypeTypes.Conference || PT.IsConference || PT.IsConferenceRoom);
       this.mExcelView.setColFormat(1, "@");
       this.mExcelView.setColAlignment(1, XLDrawingHorizontalAlignment.Left);
@@ -319,7 +319,7 @@ namespace TorteBex.Revenue
         // Total income is room plus conference plus extra for this month only. The totals from
         // earlier months are overwritten on every pass.
         this.mExcelView.setCellValue(this.mRow, this.mCol, (object) (totRoom + totConf + totExtra));
-        num = totRoom + totConf + totExtra;
+        totIncome = totRoom + totConf + totExtra;
         ++this.mRow;
         ++this.mRow;
         this.mExcelView.setRowFontBold(this.mRow);
@@ -359,16 +359,16 @@ namespace TorteBex.Revenue
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         ++this.mRow;
-        // At this point pivotPeriod holds the expenses total, not the levies total. The GP row
-        // below adds it to total income.
-        levies = pivotPeriod;
+        // At this point pivotPeriod holds the expenses total. The GP row below adds it to total
+        // income.
+        totExpenses = pivotPeriod;
         ++this.mRow;
         this.mExcelView.setRowFontBold(this.mRow);
         this.mExcelView.setCellValue(this.mRow, 1, (object) "GP (Total income less total expenses)");
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         // GP is total income plus the value captured on line 294. It nets out expenses only if
         // expense amounts are stored with the opposite sign to income.
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) (num + levies));
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) (totIncome + totExpenses));
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         ++this.mRow;
@@ -643,7 +643,7 @@ namespace TorteBex.Revenue
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
         this.mExcelView.setCellValue(this.mRow, 1, (object) "RevPAR (Revenue per available room) – All Income");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(num, dividerRooms));
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totIncome, dividerRooms));
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
@@ -668,7 +668,7 @@ namespace TorteBex.Revenue
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
         this.mExcelView.setCellValue(this.mRow, 1, (object) "RevPOR (Revenue per occupied room) – All Income");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(num, dividerRooms));
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totIncome, dividerRooms));
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
@@ -703,7 +703,7 @@ namespace TorteBex.Revenue
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
         this.mExcelView.setCellValue(this.mRow, 1, (object) "Income Per Guest – All Income");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(num, dividerRooms));
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totIncome, dividerRooms));
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
@@ -711,12 +711,12 @@ namespace TorteBex.Revenue
         // them.
         this.mExcelView.setRowFormatText(this.mRow);
         this.mExcelView.setCellValue(this.mRow, 1, (object) "Room Occupancy %");
-        Decimal num1 = (Decimal) (totalSoldRooms + totalSoldCRooms);
+        Decimal occupiedRooms = (Decimal) (totalSoldRooms + totalSoldCRooms);
         dividerRooms = (Decimal) accomRoomsAvailable;
         // Occupancy = (sold + complimentary room-nights) / rooms available to sell * 100, rounded
         // to 2 decimals. For example, 221 / 260 gives 85.00%. With nothing available to sell the
         // divisor becomes 1, which can push the figure past 100%.
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) string.Format("{0}%", (object) Math.Round(this.getSafeDivisionResult(num1, dividerRooms) * new Decimal(100), 2)));
+        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) string.Format("{0}%", (object) Math.Round(this.getSafeDivisionResult(occupiedRooms, dividerRooms) * new Decimal(100), 2)));
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mExcelView.setRowFormatText(this.mRow);
         this.mExcelView.setCellValue(this.mRow, 1, (object) "Bed Occupancy %");
@@ -776,12 +776,12 @@ namespace TorteBex.Revenue
     /// </summary>
     private void setFormats(int[] pCols)
     {
-      foreach (int pCol in pCols)
-        this.mExcelView.setColFormat(pCol, this.mExcelView.getCurrencyFormat());
-      for (int pRow = 1; pRow < this.mRow; ++pRow)
+      foreach (int col in pCols)
+        this.mExcelView.setColFormat(col, this.mExcelView.getCurrencyFormat());
+      for (int row = 1; row < this.mRow; ++row)
       {
-        foreach (int pCol in pCols)
-          this.mExcelView.setCellFormat(pRow, pCol, "0");
+        foreach (int col in pCols)
+          this.mExcelView.setCellFormat(row, col, "0");
       }
     }
 
@@ -799,10 +799,10 @@ namespace TorteBex.Revenue
     {
       outTotalRooms = 0;
       outTotalBeds = 0;
-      List<SdhProductTypeModel> list = this.mSelectedProductTypes.ToList<SdhProductTypeModel>();
-      if (list == null || SdlCache.Products == null)
+      List<SdhProductTypeModel> selectedProductTypes = this.mSelectedProductTypes.ToList<SdhProductTypeModel>();
+      if (selectedProductTypes == null || SdlCache.Products == null)
         return;
-      foreach (SdhProductTypeModel pt in list)
+      foreach (SdhProductTypeModel pt in selectedProductTypes)
       {
         if (pt.IsActive && pt.Is24Hours && (!pt.IsConferenceRoom && !pt.IsConference) && pt.ProductTypeType == ProductTypeTypes.Room)
         {
@@ -824,10 +824,10 @@ namespace TorteBex.Revenue
     {
       outTotalRooms = 0;
       outTotalBeds = 0;
-      List<SdhProductTypeModel> list = this.mSelectedProductTypes.ToList<SdhProductTypeModel>();
-      if (list == null || SdlCache.Products == null)
+      List<SdhProductTypeModel> selectedProductTypes = this.mSelectedProductTypes.ToList<SdhProductTypeModel>();
+      if (selectedProductTypes == null || SdlCache.Products == null)
         return;
-      foreach (SdhProductTypeModel pt in list)
+      foreach (SdhProductTypeModel pt in selectedProductTypes)
       {
         // The second half of the OR is implied by the first, so any ghost room type matches
         // whether or not it is 24-hour.
@@ -854,10 +854,10 @@ namespace TorteBex.Revenue
     {
       outTotalHourlyRooms = 0;
       outTotalHourlyBeds = 0;
-      List<SdhProductTypeModel> list = this.mSelectedProductTypes.ToList<SdhProductTypeModel>();
-      if (list == null || SdlCache.Products == null)
+      List<SdhProductTypeModel> selectedProductTypes = this.mSelectedProductTypes.ToList<SdhProductTypeModel>();
+      if (selectedProductTypes == null || SdlCache.Products == null)
         return;
-      foreach (SdhProductTypeModel pt in list)
+      foreach (SdhProductTypeModel pt in selectedProductTypes)
       {
         // Hourly rooms are non-ghost, non-conference room types that are not 24-hour.
         if (pt.IsActive && !pt.IsConferenceRoom && !pt.IsConference && !pt.IsGhostRoom && (!pt.Is24Hours && pt.ProductTypeType == ProductTypeTypes.Room))
@@ -889,25 +889,25 @@ namespace TorteBex.Revenue
       outTotalBlockedBeds = 0;
       if (this.mSelectedProductTypes.Count == 0)
         return;
-      string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
+      string productTypeIDs = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
       // A stay occupies a day when it arrives on or before that midnight and departs after it. A
       // stay from the 3rd to the 5th counts on the 3rd and 4th, so 2 room-nights.
-      string sql = "SELECT ProductID FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID=" + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
-      for (int index1 = 0; index1 < pDaysInMonth; ++index1)
+      string sql = "SELECT ProductID FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID=" + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+      for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
-        DateTime dateTime = this.mSelectedStartMonth.AddDays((double) index1);
+        DateTime day = this.mSelectedStartMonth.AddDays((double) dayIndex);
         dbParams.Add(new DBParam()
         {
           Name = "@DateArrival",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = (object) day
         });
         dbParams.Add(new DBParam()
         {
           Name = "@DateDepart",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = (object) day
         });
         // .Result blocks the calling thread until each daily query finishes.
         foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sql, dbParams).Result).Rows)
@@ -941,36 +941,36 @@ namespace TorteBex.Revenue
       outTotalUnSoldBeds = 0;
       if (this.mSelectedProductTypes.Count == 0)
         return;
-      string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
-      string str2 = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5.ToString() + " AND ReservationTypeID <> " + 1.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
-      for (int index1 = 0; index1 < pDaysInMonth; ++index1)
+      string productTypeIDs = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
+      string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5.ToString() + " AND ReservationTypeID <> " + 1.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+      for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
-        DateTime dateTime = this.mSelectedStartMonth.AddDays((double) index1);
+        DateTime day = this.mSelectedStartMonth.AddDays((double) dayIndex);
         dbParams.Add(new DBParam()
         {
           Name = "@DateArrival",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = (object) day
         });
         dbParams.Add(new DBParam()
         {
           Name = "@DateDepart",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = (object) day
         });
-        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(str2, dbParams).Result).Rows)
+        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sql, dbParams).Result).Rows)
         {
           int prodID = DBUtils.SQLObjectGetId(row[0]);
           // A null guest sum counts as 0 guests. Convert.ToInt16 throws on sums above 32767.
-          int num1 = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
+          int guests = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
           int productTypeId = SdhProduct.GetProductTypeID(prodID);
           SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
           if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && productType.Is24Hours && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId)))
           {
             ++outTotalSoldRooms;
-            outTotalSoldBeds += num1;
-            outTotalUnSoldBeds += productType.MaxPax - num1;
+            outTotalSoldBeds += guests;
+            outTotalUnSoldBeds += productType.MaxPax - guests;
           }
         }
       }
@@ -988,34 +988,34 @@ namespace TorteBex.Revenue
       outTotalSoldComplBeds = 0;
       if (this.mSelectedProductTypes.Count == 0)
         return;
-      string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
-      string str2 = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationTypeID = " + 1.ToString() + " AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
-      for (int index1 = 0; index1 < pDaysInMonth; ++index1)
+      string productTypeIDs = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
+      string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationTypeID = " + 1.ToString() + " AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+      for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
-        DateTime dateTime = this.mSelectedStartMonth.AddDays((double) index1);
+        DateTime day = this.mSelectedStartMonth.AddDays((double) dayIndex);
         dbParams.Add(new DBParam()
         {
           Name = "@DateArrival",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = (object) day
         });
         dbParams.Add(new DBParam()
         {
           Name = "@DateDepart",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = (object) day
         });
-        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(str2, dbParams).Result).Rows)
+        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sql, dbParams).Result).Rows)
         {
           int prodID = DBUtils.SQLObjectGetId(row[0]);
-          int num1 = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
+          int guests = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
           int productTypeId = SdhProduct.GetProductTypeID(prodID);
           SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
           if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && productType.Is24Hours && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId)))
           {
             ++outTotalSoldComplRooms;
-            outTotalSoldComplBeds += num1;
+            outTotalSoldComplBeds += guests;
           }
         }
       }
@@ -1033,34 +1033,34 @@ namespace TorteBex.Revenue
       outTotalSoldGhostBeds = 0;
       if (this.mSelectedProductTypes.Count == 0)
         return;
-      string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
-      string str2 = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
-      for (int index1 = 0; index1 < pDaysInMonth; ++index1)
+      string productTypeIDs = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
+      string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+      for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
-        DateTime dateTime = this.mSelectedStartMonth.AddDays((double) index1);
+        DateTime day = this.mSelectedStartMonth.AddDays((double) dayIndex);
         dbParams.Add(new DBParam()
         {
           Name = "@DateArrival",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = (object) day
         });
         dbParams.Add(new DBParam()
         {
           Name = "@DateDepart",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = (object) day
         });
-        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(str2, dbParams).Result).Rows)
+        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sql, dbParams).Result).Rows)
         {
           int prodID = DBUtils.SQLObjectGetId(row[0]);
-          int num1 = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
+          int guests = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
           int productTypeId = SdhProduct.GetProductTypeID(prodID);
           SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
           if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId) && (productType.IsGhostRoom || productType.IsGhostRoom && !productType.Is24Hours))
           {
             ++outTotalSoldGhostRooms;
-            outTotalSoldGhostBeds += num1;
+            outTotalSoldGhostBeds += guests;
           }
         }
       }
@@ -1075,36 +1075,36 @@ namespace TorteBex.Revenue
       outTotalSoldHourlyBeds = 0;
       if (this.mSelectedProductTypes.Count == 0)
         return;
-      string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
+      string productTypeIDs = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
       // The extra OR clause also matches stays whose arrival and departure are both exactly this
       // midnight. That clause covers zero-length hourly bookings.
-      string str2 = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND ((DateArrival<=@DateArrival AND DateDepart>@DateDepart) OR (DateArrival=@DateArrival AND DateDepart=@DateDepart)) AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
-      for (int index1 = 0; index1 < pDaysInMonth; ++index1)
+      string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND ((DateArrival<=@DateArrival AND DateDepart>@DateDepart) OR (DateArrival=@DateArrival AND DateDepart=@DateDepart)) AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+      for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
-        DateTime dateTime = this.mSelectedStartMonth.AddDays((double) index1);
+        DateTime day = this.mSelectedStartMonth.AddDays((double) dayIndex);
         dbParams.Add(new DBParam()
         {
           Name = "@DateArrival",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = (object) day
         });
         dbParams.Add(new DBParam()
         {
           Name = "@DateDepart",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = (object) day
         });
-        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(str2, dbParams).Result).Rows)
+        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sql, dbParams).Result).Rows)
         {
           int prodID = DBUtils.SQLObjectGetId(row[0]);
-          int num1 = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
+          int guests = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
           int productTypeId = SdhProduct.GetProductTypeID(prodID);
           SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
           if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId) && !productType.Is24Hours))
           {
             ++outTotalSoldHourlyRooms;
-            outTotalSoldHourlyBeds += num1;
+            outTotalSoldHourlyBeds += guests;
           }
         }
       }
@@ -1140,33 +1140,33 @@ namespace TorteBex.Revenue
       int PRODID = -1;
       int PRODTYPEID = -1;
       Decimal Amount = new Decimal();
-      string str1 = "";
-      string sql = "";
+      string sumSql = "";
+      string selectSql = "";
       totalPerMonth = new Decimal();
       try
       {
         // Amounts are either VAT-inclusive, or net of Tax1 when ShowAmountsVatIncl is off.
-        str1 = this.mReportParams.ShowAmountsVatIncl ? "SELECT SUM(sumTrans.Amount)" : "SELECT SUM(sumTrans.Amount - sumTrans.Tax1)";
+        sumSql = this.mReportParams.ShowAmountsVatIncl ? "SELECT SUM(sumTrans.Amount)" : "SELECT SUM(sumTrans.Amount - sumTrans.Tax1)";
         if (IDFieldName.ToLower() == "productid" && !pIsByProduct)
         {
           // In this mode the correlated subquery sums all transactions whose product shares the
           // outer row's product type. The result is one total per product type.
-          str1 += " FROM SdTransactions AS sumTrans WITH (NOLOCK) WHERE sumTrans.Cancel_TransactionID IS NULL AND (SELECT ProdSum.ProductTypeID FROM SdlProducts AS ProdSum WITH (NOLOCK) WHERE sumTrans.ProductID = ProdSum.ProductID) = SdlProducts.ProductTypeID";
+          sumSql += " FROM SdTransactions AS sumTrans WITH (NOLOCK) WHERE sumTrans.Cancel_TransactionID IS NULL AND (SELECT ProdSum.ProductTypeID FROM SdlProducts AS ProdSum WITH (NOLOCK) WHERE sumTrans.ProductID = ProdSum.ProductID) = SdlProducts.ProductTypeID";
         }
         else
         {
-          str1 = str1 + " FROM SdTransactions AS sumTrans WITH (NOLOCK) WHERE sumTrans.Cancel_TransactionID IS NULL AND sumTrans." + IDFieldName + " = SdTransactions_1." + IDFieldName;
+          sumSql = sumSql + " FROM SdTransactions AS sumTrans WITH (NOLOCK) WHERE sumTrans.Cancel_TransactionID IS NULL AND sumTrans." + IDFieldName + " = SdTransactions_1." + IDFieldName;
         }
         if (IDFieldName.ToLower() == "productid" && !pIsByProduct)
-          sql = "SELECT SdlProducts.ProductTypeID,";
+          selectSql = "SELECT SdlProducts.ProductTypeID,";
         else
-          sql = "SELECT SdTransactions_1." + IDFieldName + ",";
+          selectSql = "SELECT SdTransactions_1." + IDFieldName + ",";
         // Both date bounds are inclusive. The end parameter is pulled back 2 seconds (line 1038)
         // to the last second of the month.
-        string str2 = sql + "(" + str1 + " AND sumTrans." + DateFieldName + " >= @mSelectedStartMonth AND sumTrans." + DateFieldName + " <= @mSelectedEndMonth) FROM SdTransactions AS SdTransactions_1 WITH (NOLOCK)";
+        string selectFromSql = selectSql + "(" + sumSql + " AND sumTrans." + DateFieldName + " >= @mSelectedStartMonth AND sumTrans." + DateFieldName + " <= @mSelectedEndMonth) FROM SdTransactions AS SdTransactions_1 WITH (NOLOCK)";
         if (IDFieldName.ToLower() == "productid")
-          str2 += " INNER JOIN SdlProducts WITH (NOLOCK) ON SdTransactions_1.ProductID=SdlProducts.ProductID INNER JOIN SdlProductTypes WITH (NOLOCK) ON SdlProducts.ProductTypeID=SdlProductTypes.ProductTypeID";
-        string str3 = str2 + " WHERE SdTransactions_1.Cancel_TransactionID IS NULL AND SdTransactions_1." + IDFieldName + " IS NOT NULL";
+          selectFromSql += " INNER JOIN SdlProducts WITH (NOLOCK) ON SdTransactions_1.ProductID=SdlProducts.ProductID INNER JOIN SdlProductTypes WITH (NOLOCK) ON SdlProducts.ProductTypeID=SdlProductTypes.ProductTypeID";
+        string sql = selectFromSql + " WHERE SdTransactions_1.Cancel_TransactionID IS NULL AND SdTransactions_1." + IDFieldName + " IS NOT NULL";
         // The alias decides whether the product and complimentary filters apply to the transaction
         // columns or to the reservation subquery alias R.
         string parametersString = this.getSelectedParametersString(onlyAccom || !pExcludeConferences ? "SdTransactions_1" : "R");
@@ -1175,25 +1175,25 @@ namespace TorteBex.Revenue
           // Strips the leading " AND" so the clause can go inside the OR below. Line 999 adds "
           // AND" back when it appends the same text as a standalone filter.
           parametersString = parametersString.Substring(4, parametersString.Length - 4);
-          str3 = str3 + " AND (SdTransactions_1.ReservationID IS NULL OR (SdTransactions_1.ReservationID IS NOT NULL AND SdTransactions_1.ReservationID IN (SELECT R.ReservationID FROM SdReservations R WITH (NOLOCK) WHERE R.IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " OR  (R.ReservationID = SdTransactions_1.ReservationID OR SdTransactions_1.PaymentTypeID IS NOT NULL OR SdTransactions_1.ExpenseTypeID IS NOT NULL) OR " + parametersString + ")))";
+          sql = sql + " AND (SdTransactions_1.ReservationID IS NULL OR (SdTransactions_1.ReservationID IS NOT NULL AND SdTransactions_1.ReservationID IN (SELECT R.ReservationID FROM SdReservations R WITH (NOLOCK) WHERE R.IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " OR  (R.ReservationID = SdTransactions_1.ReservationID OR SdTransactions_1.PaymentTypeID IS NOT NULL OR SdTransactions_1.ExpenseTypeID IS NOT NULL) OR " + parametersString + ")))";
         }
         if (IDFieldName.ToLower() == "productid")
         {
           if (onlyAccom)
           {
-            str3 = str3 + " AND (SdlProductTypes.ProductTypeType = " + 0.ToString() + ")";
+            sql = sql + " AND (SdlProductTypes.ProductTypeType = " + 0.ToString() + ")";
             if (!string.IsNullOrEmpty(parametersString.Trim()))
-              str3 = str3 + " AND" + parametersString;
+              sql = sql + " AND" + parametersString;
           }
           else if (onlyExstra)
           {
-            str3 = str3 + " AND (SdlProductTypes.ProductTypeType = " + 1.ToString() + ")";
+            sql = sql + " AND (SdlProductTypes.ProductTypeType = " + 1.ToString() + ")";
           }
           else if (!pExcludeConferences)
           {
-            str3 = str3 + " AND (SdlProductTypes.ProductTypeType = " + 2.ToString() + ")";
+            sql = sql + " AND (SdlProductTypes.ProductTypeType = " + 2.ToString() + ")";
             if (!string.IsNullOrEmpty(parametersString.Trim()))
-              str3 = str3 + " AND" + parametersString;
+              sql = sql + " AND" + parametersString;
           }
         }
         if (IDFieldName.ToLower() == "paymenttypeid")
@@ -1203,49 +1203,49 @@ namespace TorteBex.Revenue
             // Refund types are the four fixed payment type IDs plus any type flagged ShowRefund.
             // The else branch excludes exactly the same set, so each payment falls in only one of
             // the two sections.
-            str3 = str3 + " AND ((SdTransactions_1.PaymentTypeID = " + 25.ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + 29.ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + 27.ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + 28.ToString() + ") OR (SdTransactions_1.PaymentTypeID IN (SELECT P.PaymentTypeID FROM SdlPaymentTypes P WITH (NOLOCK) WHERE P.ShowRefund=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + ")))";
+            sql = sql + " AND ((SdTransactions_1.PaymentTypeID = " + 25.ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + 29.ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + 27.ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + 28.ToString() + ") OR (SdTransactions_1.PaymentTypeID IN (SELECT P.PaymentTypeID FROM SdlPaymentTypes P WITH (NOLOCK) WHERE P.ShowRefund=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + ")))";
           }
           else
           {
-            str3 = str3 + " AND ((SdTransactions_1.PaymentTypeID <> " + 25.ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + 29.ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + 27.ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + 28.ToString() + ") AND (SdTransactions_1.PaymentTypeID NOT IN (SELECT P.PaymentTypeID FROM SdlPaymentTypes P WITH (NOLOCK) WHERE P.ShowRefund=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + ")))";
+            sql = sql + " AND ((SdTransactions_1.PaymentTypeID <> " + 25.ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + 29.ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + 27.ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + 28.ToString() + ") AND (SdTransactions_1.PaymentTypeID NOT IN (SELECT P.PaymentTypeID FROM SdlPaymentTypes P WITH (NOLOCK) WHERE P.ShowRefund=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + ")))";
           }
         }
         if (IDFieldName.ToLower() == "productid" && !pIsByProduct)
         {
-          str3 += " GROUP BY SdlProducts.ProductTypeID ORDER BY SdlProducts.ProductTypeID";
+          sql += " GROUP BY SdlProducts.ProductTypeID ORDER BY SdlProducts.ProductTypeID";
         }
         else
         {
-          str3 = str3 + " GROUP BY SdTransactions_1." + IDFieldName + " ORDER BY SdTransactions_1." + IDFieldName;
+          sql = sql + " GROUP BY SdTransactions_1." + IDFieldName + " ORDER BY SdTransactions_1." + IDFieldName;
         }
-        DBParam dbParam1 = new DBParam();
-        dbParam1.Name = "@mSelectedStartMonth";
-        dbParam1.DBType = DbType.DateTime;
-        dbParam1.Value = (object) this.mSelectedStartMonth;
-        DBParam dbParam2 = new DBParam();
-        dbParam2.Name = "@mSelectedEndMonth";
-        dbParam2.DBType = DbType.DateTime;
+        DBParam startParam = new DBParam();
+        startParam.Name = "@mSelectedStartMonth";
+        startParam.DBType = DbType.DateTime;
+        startParam.Value = (object) this.mSelectedStartMonth;
+        DBParam endParam = new DBParam();
+        endParam.Name = "@mSelectedEndMonth";
+        endParam.DBType = DbType.DateTime;
         // The month window ends at 23:59:59 of the last day. See line 181 for the +1 second this
         // undoes.
-        dbParam2.Value = (object) this.mSelectedEndMonth.AddSeconds(-2.0);
+        endParam.Value = (object) this.mSelectedEndMonth.AddSeconds(-2.0);
         List<DBParam> dbParams = new List<DBParam>()
         {
-          dbParam1,
-          dbParam2
+          startParam,
+          endParam
         };
-        List<int> intList = new List<int>();
+        List<int> productRows = new List<int>();
         // These are structs, so each Add stores a copy. Reusing one instance for every row does
         // not make list entries share values.
-        IncomeCompProductTypeMonthly.HasProductAmounts hasProductAmounts1 = new IncomeCompProductTypeMonthly.HasProductAmounts();
+        IncomeCompProductTypeMonthly.HasProductAmounts productAmount = new IncomeCompProductTypeMonthly.HasProductAmounts();
         List<IncomeCompProductTypeMonthly.HasProductAmounts> productAmountsList = new List<IncomeCompProductTypeMonthly.HasProductAmounts>();
-        IncomeCompProductTypeMonthly.HasProductTypeAmounts hasProductTypeAmounts1 = new IncomeCompProductTypeMonthly.HasProductTypeAmounts();
+        IncomeCompProductTypeMonthly.HasProductTypeAmounts productTypeAmount = new IncomeCompProductTypeMonthly.HasProductTypeAmounts();
         List<IncomeCompProductTypeMonthly.HasProductTypeAmounts> productTypeAmountsList = new List<IncomeCompProductTypeMonthly.HasProductTypeAmounts>();
-        IncomeCompProductTypeMonthly.HasTypeAmounts hasTypeAmounts1 = new IncomeCompProductTypeMonthly.HasTypeAmounts();
+        IncomeCompProductTypeMonthly.HasTypeAmounts typeAmount = new IncomeCompProductTypeMonthly.HasTypeAmounts();
         List<IncomeCompProductTypeMonthly.HasTypeAmounts> hasTypeAmountsList = new List<IncomeCompProductTypeMonthly.HasTypeAmounts>();
-        DataTable dataSetTable = HelperClass.GetDataSetTable(HelperClass.GetDataSet2(str3, dbParams).Result);
-        // Same column as totalPerMonthColumn: months + 2.
-        int num = this.mMonths + 2;
-        int index1 = 0;
+        DataTable dataSetTable = HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sql, dbParams).Result);
+        // The same column as totalPerMonthColumn of getIncomeComparisonByCategoriesMonthly.
+        int totalPerMonthColumn = this.mMonths + 2;
+        int rowCount = 0;
         productAmountsList.Clear();
         productTypeAmountsList.Clear();
         hasTypeAmountsList.Clear();
@@ -1253,33 +1253,33 @@ namespace TorteBex.Revenue
         {
           foreach (DataRow row in dataSetTable.Rows)
           {
-            ++index1;
+            ++rowCount;
             if (IDFieldName == "ProductID")
             {
               if (pIsByProduct)
               {
                 PRODID = DBUtils.SQLObjectGetId(row[0]);
                 Amount = DBUtils.SQLObjectGetDecimal(row[1]);
-                hasProductAmounts1.ProdID = PRODID;
-                hasProductAmounts1.Amount = Amount;
-                productAmountsList.Add(hasProductAmounts1);
+                productAmount.ProdID = PRODID;
+                productAmount.Amount = Amount;
+                productAmountsList.Add(productAmount);
               }
               else
               {
                 PRODTYPEID = DBUtils.SQLObjectGetId(row[0]);
                 Amount = DBUtils.SQLObjectGetDecimal(row[1]);
-                hasProductTypeAmounts1.ProdTypeID = PRODTYPEID;
-                hasProductTypeAmounts1.Amount = Amount;
-                productTypeAmountsList.Add(hasProductTypeAmounts1);
+                productTypeAmount.ProdTypeID = PRODTYPEID;
+                productTypeAmount.Amount = Amount;
+                productTypeAmountsList.Add(productTypeAmount);
               }
             }
             else
             {
               PRODID = DBUtils.SQLObjectGetId(row[0]);
               Amount = DBUtils.SQLObjectGetDecimal(row[1]);
-              hasTypeAmounts1.TypesID = PRODID;
-              hasTypeAmounts1.Amount = Amount;
-              hasTypeAmountsList.Add(hasTypeAmounts1);
+              typeAmount.TypesID = PRODID;
+              typeAmount.Amount = Amount;
+              hasTypeAmountsList.Add(typeAmount);
             }
           }
         }
@@ -1299,9 +1299,9 @@ namespace TorteBex.Revenue
                   this.mExcelView.setCellValue(this.mRow, 1, (object) (SdhProduct.GetProductName(current.ProdID) + " - " + SdhProduct.GetProductDescription(current.ProdID)));
                   this.mExcelView.setCellValue(this.mRow, this.mCol, (object) current.Amount);
                   if (!this.mIsOneMonth)
-                    this.mExcelView.setCellSumFormula1(this.mRow, num, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, num - 1) + ")");
+                    this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
                   this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-                  this.mExcelView.setCellWrapText(this.mRow, num);
+                  this.mExcelView.setCellWrapText(this.mRow, totalPerMonthColumn);
                 }
                 else
                 {
@@ -1309,27 +1309,27 @@ namespace TorteBex.Revenue
                   this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
                   this.mExcelView.setCellValue(this.mRow, this.mCol, (object) "0.00");
                   if (!this.mIsOneMonth)
-                    this.mExcelView.setCellSumFormula1(this.mRow, num, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, num - 1) + ")");
+                    this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
                 }
-                intList.Add(this.mRow);
+                productRows.Add(this.mRow);
                 ++this.mRow;
                 totalPerMonth += current.Amount;
               }
               // Only after the last month is written can a row's total-column cell be read. Rows
               // with an empty or zero total are then marked for removal.
-              if (this.mIsLastCol && intList.Count > 0)
+              if (this.mIsLastCol && productRows.Count > 0)
               {
-                int num2 = intList.Max();
+                int sheetRow = productRows.Max();
                 try
                 {
-                  for (int index2 = intList.Min(); num2 > index2; --num2)
+                  for (int firstRow = productRows.Min(); sheetRow > firstRow; --sheetRow)
                   {
-                    this.mExcelView.getCellText(num2, 1);
-                    string cellText = this.mExcelView.getCellText(num2, num);
+                    this.mExcelView.getCellText(sheetRow, 1);
+                    string cellText = this.mExcelView.getCellText(sheetRow, totalPerMonthColumn);
                     if (string.IsNullOrEmpty(cellText) || cellText == "0.00" || cellText == "0")
                     {
                       this.mHasRowsToDelete = true;
-                      this.mExcelView.addRowToNamedRange(num2, this.ROWS_TO_DELETE_RANGE, XLScope.Workbook);
+                      this.mExcelView.addRowToNamedRange(sheetRow, this.ROWS_TO_DELETE_RANGE, XLScope.Workbook);
                     }
                   }
                 }
@@ -1353,14 +1353,14 @@ namespace TorteBex.Revenue
                 this.mExcelView.setCellValue(this.mRow, this.mCol, (object) productTypeAmounts.Amount);
                 this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
                 if (!this.mIsOneMonth)
-                  this.mExcelView.setCellSumFormula1(this.mRow, num, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, num - 1) + ")");
+                  this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
               }
               else
               {
                 this.mExcelView.setCellValue(this.mRow, 1, (object) (SdhProductType.GetName(productTypeAmounts.ProdTypeID) + " - " + SdhProductType.GetDescription(productTypeAmounts.ProdTypeID)));
                 this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
                 this.mExcelView.setCellValue(this.mRow, this.mCol, (object) "0.00");
-                if (this.mIsLastCol && this.mExcelView.getCellText(this.mRow, num) == "")
+                if (this.mIsLastCol && this.mExcelView.getCellText(this.mRow, totalPerMonthColumn) == "")
                 {
                   this.mHasRowsToDelete = true;
                   this.mExcelView.addRowToNamedRange(this.mRow, this.ROWS_TO_DELETE_RANGE, XLScope.Workbook);
@@ -1384,7 +1384,7 @@ namespace TorteBex.Revenue
               this.mExcelView.setCellValue(this.mRow, this.mCol, (object) current.Amount);
               this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
               if (!this.mIsOneMonth)
-                this.mExcelView.setCellSumFormula1(this.mRow, num, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, num - 1) + ")");
+                this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
             }
             else if (IDFieldName == "ExpenseTypeID")
             {
@@ -1393,7 +1393,7 @@ namespace TorteBex.Revenue
               this.mExcelView.setCellValue(this.mRow, this.mCol, (object) current.Amount);
               this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
               if (!this.mIsOneMonth)
-                this.mExcelView.setCellSumFormula1(this.mRow, num, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, num - 1) + ")");
+                this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
             }
             else if (IDFieldName == "PaymentTypeID")
             {
@@ -1402,7 +1402,7 @@ namespace TorteBex.Revenue
               this.mExcelView.setCellValue(this.mRow, this.mCol, (object) current.Amount);
               this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
               if (!this.mIsOneMonth)
-                this.mExcelView.setCellSumFormula1(this.mRow, num, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, num - 1) + ")");
+                this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
             }
             else
               this.mExcelView.setCellValue(this.mRow, 1, (object) "");
@@ -1433,30 +1433,30 @@ namespace TorteBex.Revenue
     /// </summary>
     private string getSelectedParametersString(string pTableAlias)
     {
-      List<SdhProductTypeModel> mSelectedProductTypes = this.mSelectedProductTypes;
+      List<SdhProductTypeModel> selectedProductTypes = this.mSelectedProductTypes;
       bool inclComplimentaryTypes = this.mReportParams.InclComplimentaryTypes;
-      string str1 = "";
+      string productConditions = "";
       if (!string.IsNullOrEmpty(pTableAlias.Trim()))
         pTableAlias += ".";
-      if (mSelectedProductTypes.Count > 0)
+      if (selectedProductTypes.Count > 0)
       {
         foreach (SdhProductModel product in SdlCache.Products)
         {
           if (product.IsActive)
           {
             SdhProductTypeModel productTypeModel = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(PT => PT.ProductTypeID == product.ProductTypeID);
-            if (productTypeModel != null && (productTypeModel.ProductTypeType == ProductTypeTypes.Room || productTypeModel.ProductTypeType == ProductTypeTypes.Conference) && (this.mIncludeConf || !productTypeModel.IsConferenceRoom) && mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == product.ProductTypeID))
-              str1 = str1 + pTableAlias + "ProductID = " + product.ProductID.ToString() + " OR ";
+            if (productTypeModel != null && (productTypeModel.ProductTypeType == ProductTypeTypes.Room || productTypeModel.ProductTypeType == ProductTypeTypes.Conference) && (this.mIncludeConf || !productTypeModel.IsConferenceRoom) && selectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == product.ProductTypeID))
+              productConditions = productConditions + pTableAlias + "ProductID = " + product.ProductID.ToString() + " OR ";
           }
         }
       }
       // Cuts the trailing " OR " (4 characters) from the joined list.
-      string str2 = !string.IsNullOrEmpty(str1.Trim()) ? " AND (" + str1.Substring(0, str1.Length - 4) + ")" : " AND " + pTableAlias + "ProductID IS NULL";
+      string parametersString = !string.IsNullOrEmpty(productConditions.Trim()) ? " AND (" + productConditions.Substring(0, productConditions.Length - 4) + ")" : " AND " + pTableAlias + "ProductID IS NULL";
       // Complimentary stays are excluded only for the reservation alias. Transaction aliases are
       // left unfiltered.
       if (!inclComplimentaryTypes && !pTableAlias.Contains("SdTransactions"))
-        str2 = str2 + " AND " + pTableAlias + "ReservationTypeID <>" + 1.ToString();
-      return str2;
+        parametersString = parametersString + " AND " + pTableAlias + "ReservationTypeID <>" + 1.ToString();
+      return parametersString;
     }
 
     /// <summary>
