@@ -167,7 +167,7 @@ namespace TorteBex.Revenue
       decimal totExtra = new Decimal();
       decimal totExpenses = new Decimal();
       decimal totIncome = new Decimal();
-      bool ConfFeature = await Devices.MayExecuteApp(ModuleTypes.Conferences) && this.mProductTypes.Any<SdhProductTypeModel>(PT => PT.ProductTypeType == ProductTypeTypes.Conference || PT.IsConference || PT.IsConferenceRoom);
+      bool ConfFeature = await Devices.MayExecuteApp(ModuleTypes.Conferences) && this.mProductTypes.Any(PT => PT.ProductTypeType == ProductTypeTypes.Conference || PT.IsConference || PT.IsConferenceRoom);
       this.mExcelView.setColFormat(1, "@");
       this.mExcelView.setColAlignment(1, XLDrawingHorizontalAlignment.Left);
       this.mExcelView.setColAlignment(2, XLDrawingHorizontalAlignment.Center);
@@ -187,7 +187,7 @@ namespace TorteBex.Revenue
       // mStartDate and mEndDate are now the first of their months, so this lands two days before
       // the end of mEndDate's month. For mEndDate = 1 Mar, AddMonths(1) gives 1 Apr and AddDays(-1
       // - 1) gives 30 Mar. Only its Month is read later, and that is still the same month.
-      this.mEndMonth = this.mEndDate.AddMonths(1).AddDays((double) (-this.mEndDate.Day - 1));
+      this.mEndMonth = this.mEndDate.AddMonths(1).AddDays(-this.mEndDate.Day - 1);
       int months;
       if (this.mStartDate.Year != this.mEndDate.Year)
       {
@@ -244,7 +244,7 @@ namespace TorteBex.Revenue
         // the shifted income rows now are.
         this.mRow = rowIndexAfterStatistics;
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Charges (Sales) - (Selected by effective date)");
+        this.mExcelView.setCellValue(this.mRow, 1, "Charges (Sales) - (Selected by effective date)");
         // onlyAccom = true restricts this query to room-type product types (ProductTypeType 0)
         // within the selected products. The row it ends on carries the month's room total.
         this.getIncomeComparisonMonthly("ProductID", "DateEffective", true, isByProduct, false, out pivotPeriod, true);
@@ -253,15 +253,15 @@ namespace TorteBex.Revenue
         // the same order.
         if (!this.mIsLastCol)
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
           totRoom = pivotPeriod;
         }
         else if (this.mIsLastCol)
         {
           this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
           totRoom = pivotPeriod;
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "Total Room income");
+          this.mExcelView.setCellValue(this.mRow, 1, "Total Room income");
           this.mExcelView.setRowFontBold(this.mRow);
           // With a single month there is no total column, so no SUM formula is written. The same
           // rule applies to every mIsOneMonth check below.
@@ -277,16 +277,16 @@ namespace TorteBex.Revenue
           this.getIncomeComparisonMonthly("ProductID", "DateEffective", false, isByProduct, false, out pivotPeriod);
           if (!this.mIsLastCol)
           {
-            this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+            this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
             totConf = pivotPeriod;
           }
           else if (this.mIsLastCol)
           {
             this.mExcelView.setRowFontBold(this.mRow);
             this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-            this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+            this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
             totConf = pivotPeriod;
-            this.mExcelView.setCellValue(this.mRow, 1, (object) "Total Conference income");
+            this.mExcelView.setCellValue(this.mRow, 1, "Total Conference income");
             if (!this.mIsOneMonth)
               this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
           }
@@ -296,15 +296,15 @@ namespace TorteBex.Revenue
         this.getIncomeComparisonMonthly("ProductID", "DateEffective", false, isByProduct, false, out pivotPeriod, true, true);
         if (!this.mIsLastCol)
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
           totExtra = pivotPeriod;
         }
         else if (this.mIsLastCol)
         {
           this.mExcelView.setRowFontBold(this.mRow);
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "Total Extra income");
+          this.mExcelView.setCellValue(this.mRow, 1, "Total Extra income");
           this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
           totExtra = pivotPeriod;
@@ -312,49 +312,49 @@ namespace TorteBex.Revenue
         ++this.mRow;
         ++this.mRow;
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Total income");
+        this.mExcelView.setCellValue(this.mRow, 1, "Total income");
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         // Total income is room plus conference plus extra for this month only. The totals from
         // earlier months are overwritten on every pass.
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) (totRoom + totConf + totExtra));
+        this.mExcelView.setCellValue(this.mRow, this.mCol, totRoom + totConf + totExtra);
         totIncome = totRoom + totConf + totExtra;
         ++this.mRow;
         ++this.mRow;
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Levies - (Selected by effective date)");
+        this.mExcelView.setCellValue(this.mRow, 1, "Levies - (Selected by effective date)");
         // The four-argument overload always groups by the given ID field, one row per levy,
         // expense, or payment type.
         this.getIncomeComparisonMonthly("LevyID", "DateEffective", out pivotPeriod, false);
         if (!this.mIsLastCol)
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
         }
         else if (this.mIsLastCol)
         {
           this.mExcelView.setRowFontBold(this.mRow);
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "Total levies");
+          this.mExcelView.setCellValue(this.mRow, 1, "Total levies");
           this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         ++this.mRow;
         ++this.mRow;
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Expenses");
+        this.mExcelView.setCellValue(this.mRow, 1, "Expenses");
         this.getIncomeComparisonMonthly("ExpenseTypeID", "DateEffective", out pivotPeriod, false);
         if (!this.mIsLastCol)
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
         }
         else if (this.mIsLastCol)
         {
           this.mExcelView.setRowFontBold(this.mRow);
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "Total expenses");
+          this.mExcelView.setCellValue(this.mRow, 1, "Total expenses");
           this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
@@ -364,37 +364,37 @@ namespace TorteBex.Revenue
         totExpenses = pivotPeriod;
         ++this.mRow;
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "GP (Total income less total expenses)");
+        this.mExcelView.setCellValue(this.mRow, 1, "GP (Total income less total expenses)");
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         // GP is total income plus the value captured on line 294. It nets out expenses only if
         // expense amounts are stored with the opposite sign to income.
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) (totIncome + totExpenses));
+        this.mExcelView.setCellValue(this.mRow, this.mCol, totIncome + totExpenses);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         ++this.mRow;
         ++this.mRow;
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Refunds");
+        this.mExcelView.setCellValue(this.mRow, 1, "Refunds");
         // pIsRefunds = true keeps only the refund payment types. The two payment sections below
         // pass false, which excludes those same types.
         this.getIncomeComparisonMonthly("PaymentTypeID", "DateEffective", out pivotPeriod, true);
         if (!this.mIsLastCol)
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
         }
         else if (this.mIsLastCol)
         {
           this.mExcelView.setRowFontBold(this.mRow);
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "Total refunds");
+          this.mExcelView.setCellValue(this.mRow, 1, "Total refunds");
           this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         ++this.mRow;
         ++this.mRow;
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Payments (Income) recorded - (Selected by capture date)");
+        this.mExcelView.setCellValue(this.mRow, 1, "Payments (Income) recorded - (Selected by capture date)");
         // Recorded payments are selected by capture date (DateCreated). The bank-date section
         // below selects the same payment types by BankDate, so the two totals can differ for the
         // same month.
@@ -403,20 +403,20 @@ namespace TorteBex.Revenue
         // not only the last column. Because of that the total sits on a type's row instead of on a
         // separate line.
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Total payments recorded");
+        this.mExcelView.setCellValue(this.mRow, 1, "Total payments recorded");
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+        this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         ++this.mRow;
         ++this.mRow;
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Payments - by bank date - (Selected by bank date)");
+        this.mExcelView.setCellValue(this.mRow, 1, "Payments - by bank date - (Selected by bank date)");
         this.getIncomeComparisonMonthly("PaymentTypeID", "BankDate", out pivotPeriod, false);
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Total payments as they appear in your bank account");
+        this.mExcelView.setCellValue(this.mRow, 1, "Total payments as they appear in your bank account");
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+        this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         ++this.mRow;
@@ -459,7 +459,7 @@ namespace TorteBex.Revenue
         // printIncomeComparisonByMonthsHeaders, which also advances mCol. mCol is reset to col
         // right after.
         this.mExcelView.setRowFormat(this.mRow, "MMM yyyy");
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Statistics");
+        this.mExcelView.setCellValue(this.mRow, 1, "Statistics");
         this.mExcelView.setRowFontBold(this.mRow);
         this.mExcelView.setRowFormat(this.mRow, "MMM yyyy");
         this.printIncomeComparisonByMonthsHeaders(this.mStartMonth.AddMonths(monthIndex).ToString("MMM yyyy"));
@@ -468,19 +468,19 @@ namespace TorteBex.Revenue
         // the rows the first month created, so each later pass must follow the same row sequence.
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mExcelView.setRowFormat(this.mRow, "");
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Days");
+        this.mExcelView.setCellValue(this.mRow, 1, "No. of Days");
         // The day count is written as text, so the SUM in the total column may not include it,
         // depending on how the spreadsheet treats text cells.
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) DateTime.DaysInMonth(this.mStartDate.AddMonths(monthIndex).Year, this.mStartDate.AddMonths(monthIndex).Month).ToString());
+        this.mExcelView.setCellValue(this.mRow, this.mCol, DateTime.DaysInMonth(this.mStartDate.AddMonths(monthIndex).Year, this.mStartDate.AddMonths(monthIndex).Month).ToString());
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mCol = col;
         this.mExcelView.setRowFormat(this.mRow, "");
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Total Rooms");
+        this.mExcelView.setCellValue(this.mRow, 1, "Total Rooms");
         // getTotalRooms counts only 24-hour, non-conference room types. Ghost rooms are subtracted
         // here again from that figure.
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) (totalRooms - totalGRooms));
+        this.mExcelView.setCellValue(this.mRow, this.mCol, totalRooms - totalGRooms);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
@@ -490,16 +490,16 @@ namespace TorteBex.Revenue
         {
           this.mCol = col;
           this.mExcelView.setRowFormat(this.mRow, "");
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Ghost/House Rooms");
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalGRooms);
+          this.mExcelView.setCellValue(this.mRow, 1, "No. of Ghost/House Rooms");
+          this.mExcelView.setCellValue(this.mRow, this.mCol, totalGRooms);
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
           this.mRow = this.getNextRow(monthIndex == 0);
         }
         this.mCol = col;
         this.mExcelView.setRowFormat(this.mRow, "");
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Out of Service Rooms");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalBlockedRooms);
+        this.mExcelView.setCellValue(this.mRow, 1, "No. of Out of Service Rooms");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, totalBlockedRooms);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
@@ -507,24 +507,24 @@ namespace TorteBex.Revenue
         // room-nights available to sell.
         int accomRoomsAvailable = totalRooms - totalGRooms - totalBlockedRooms;
         this.mCol = col;
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Accom Rooms Available to Sell");
+        this.mExcelView.setCellValue(this.mRow, 1, "No. of Accom Rooms Available to Sell");
         this.mExcelView.setRowFormat(this.mRow, "");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) accomRoomsAvailable);
+        this.mExcelView.setCellValue(this.mRow, this.mCol, accomRoomsAvailable);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mCol = col;
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Accom Rooms Sold");
+        this.mExcelView.setCellValue(this.mRow, 1, "No. of Accom Rooms Sold");
         this.mExcelView.setRowFormat(this.mRow, "");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldRooms);
+        this.mExcelView.setCellValue(this.mRow, this.mCol, totalSoldRooms);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
         if (this.mReportParams.InclGhostRooms)
         {
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Ghost/House Rooms Sold");
+          this.mExcelView.setCellValue(this.mRow, 1, "No. of Ghost/House Rooms Sold");
           this.mExcelView.setRowFormat(this.mRow, "");
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldGRooms);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, totalSoldGRooms);
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
           this.mRow = this.getNextRow(monthIndex == 0);
@@ -533,8 +533,8 @@ namespace TorteBex.Revenue
         {
           this.mCol = col;
           this.mExcelView.setRowFormat(this.mRow, "");
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Complimentary Rooms Sold");
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldCRooms);
+          this.mExcelView.setCellValue(this.mRow, 1, "No. of Complimentary Rooms Sold");
+          this.mExcelView.setCellValue(this.mRow, this.mCol, totalSoldCRooms);
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
           this.mRow = this.getNextRow(monthIndex == 0);
@@ -542,16 +542,16 @@ namespace TorteBex.Revenue
         // This second getNextRow leaves an empty separator row between the room and bed sections.
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mCol = col;
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Total Beds");
+        this.mExcelView.setCellValue(this.mRow, 1, "Total Beds");
         this.mExcelView.setRowFormat(this.mRow, "");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalRoomBeds);
+        this.mExcelView.setCellValue(this.mRow, this.mCol, totalRoomBeds);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mCol = col;
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Guests");
+        this.mExcelView.setCellValue(this.mRow, 1, "No. of Guests");
         this.mExcelView.setRowFormat(this.mRow, "");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldRoomBeds);
+        this.mExcelView.setCellValue(this.mRow, this.mCol, totalSoldRoomBeds);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
@@ -559,8 +559,8 @@ namespace TorteBex.Revenue
         {
           this.mCol = col;
           this.mExcelView.setRowFormat(this.mRow, "");
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Complimentary Guests");
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldCBeds);
+          this.mExcelView.setCellValue(this.mRow, 1, "No. of Complimentary Guests");
+          this.mExcelView.setCellValue(this.mRow, this.mCol, totalSoldCBeds);
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
           this.mRow = this.getNextRow(monthIndex == 0);
@@ -569,16 +569,16 @@ namespace TorteBex.Revenue
         {
           this.mCol = col;
           this.mExcelView.setRowFormat(this.mRow, "");
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Ghost/House Guests");
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldGBeds);
+          this.mExcelView.setCellValue(this.mRow, 1, "No. of Ghost/House Guests");
+          this.mExcelView.setCellValue(this.mRow, this.mCol, totalSoldGBeds);
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
           this.mRow = this.getNextRow(monthIndex == 0);
         }
         this.mCol = col;
         this.mExcelView.setRowFormat(this.mRow, "");
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Available Beds in Existing Reservations");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalUnSoldRoomBeds);
+        this.mExcelView.setCellValue(this.mRow, 1, "No. of Available Beds in Existing Reservations");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, totalUnSoldRoomBeds);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
@@ -591,8 +591,8 @@ namespace TorteBex.Revenue
           availableRoomBeds -= totalSoldGBeds;
         this.mCol = col;
         this.mExcelView.setRowFormat(this.mRow, "");
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Available Beds");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) availableRoomBeds);
+        this.mExcelView.setCellValue(this.mRow, 1, "No. of Available Beds");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, availableRoomBeds);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
@@ -600,21 +600,21 @@ namespace TorteBex.Revenue
         Decimal dividerRooms = Decimal.One;
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Average Room Rate");
+        this.mExcelView.setCellValue(this.mRow, 1, "Average Room Rate");
         // Complimentary rooms count as occupied for the average rate, even when the complimentary
         // rows are hidden.
-        dividerRooms = (Decimal) (totalSoldRooms + totalSoldCRooms);
+        dividerRooms = totalSoldRooms + totalSoldCRooms;
         if (!this.mIsLastCol)
         {
           // If no rooms were sold the divisor falls back to 1, so the cell shows the whole room
           // income rather than failing.
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totRoom, dividerRooms));
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         else
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totRoom, dividerRooms));
           // Only the last column divides the total-column SUM by the number of months. This turns
           // the monthly average rates into their mean; for example, 3 months summing 1500 give
           // 500. The other rate rows keep a plain SUM in the total column.
@@ -624,104 +624,104 @@ namespace TorteBex.Revenue
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "RevPAR (Income per available room) – Rooms Only");
-        dividerRooms = (Decimal) accomRoomsAvailable;
+        this.mExcelView.setCellValue(this.mRow, 1, "RevPAR (Income per available room) – Rooms Only");
+        dividerRooms = accomRoomsAvailable;
         if (!this.mIsLastCol)
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totRoom, dividerRooms));
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         else
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totRoom, dividerRooms));
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         this.mRow = this.getNextRow(monthIndex == 0);
-        dividerRooms = (Decimal) accomRoomsAvailable;
+        dividerRooms = accomRoomsAvailable;
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "RevPAR (Revenue per available room) – All Income");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totIncome, dividerRooms));
+        this.mExcelView.setCellValue(this.mRow, 1, "RevPAR (Revenue per available room) – All Income");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totIncome, dividerRooms));
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "RevPOR (Revenue per occupied room) – Rooms Only");
-        dividerRooms = (Decimal) (totalSoldRooms + totalSoldCRooms);
+        this.mExcelView.setCellValue(this.mRow, 1, "RevPOR (Revenue per occupied room) – Rooms Only");
+        dividerRooms = totalSoldRooms + totalSoldCRooms;
         if (!this.mIsLastCol)
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totRoom, dividerRooms));
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         else
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totRoom, dividerRooms));
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         this.mRow = this.getNextRow(monthIndex == 0);
-        dividerRooms = (Decimal) (totalSoldRooms + totalSoldCRooms);
+        dividerRooms = totalSoldRooms + totalSoldCRooms;
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "RevPOR (Revenue per occupied room) – All Income");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totIncome, dividerRooms));
+        this.mExcelView.setCellValue(this.mRow, 1, "RevPOR (Revenue per occupied room) – All Income");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totIncome, dividerRooms));
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Income Per Guest – Rooms Only");
+        this.mExcelView.setCellValue(this.mRow, 1, "Income Per Guest – Rooms Only");
         // The guest divisor adds complimentary and ghost guests only when their report options are
         // on. A change to those flags therefore changes the per-guest figures.
-        dividerRooms = (Decimal) totalSoldRoomBeds;
+        dividerRooms = totalSoldRoomBeds;
         if (this.mReportParams.InclComplimentaryTypes)
-          dividerRooms += (Decimal) totalSoldCBeds;
+          dividerRooms += totalSoldCBeds;
         if (this.mReportParams.InclGhostRooms)
-          dividerRooms += (Decimal) totalSoldGBeds;
+          dividerRooms += totalSoldGBeds;
         if (!this.mIsLastCol)
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totRoom, dividerRooms));
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         else
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totRoom, dividerRooms));
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         this.mRow = this.getNextRow(monthIndex == 0);
-        dividerRooms = (Decimal) totalSoldRoomBeds;
+        dividerRooms = totalSoldRoomBeds;
         if (this.mReportParams.InclComplimentaryTypes)
-          dividerRooms += (Decimal) totalSoldCBeds;
+          dividerRooms += totalSoldCBeds;
         if (this.mReportParams.InclGhostRooms)
-          dividerRooms += (Decimal) totalSoldGBeds;
+          dividerRooms += totalSoldGBeds;
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Income Per Guest – All Income");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totIncome, dividerRooms));
+        this.mExcelView.setCellValue(this.mRow, 1, "Income Per Guest – All Income");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totIncome, dividerRooms));
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
         // Occupancy cells are written as text such as "85.5%", so no total formula is written for
         // them.
         this.mExcelView.setRowFormatText(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Room Occupancy %");
-        Decimal occupiedRooms = (Decimal) (totalSoldRooms + totalSoldCRooms);
-        dividerRooms = (Decimal) accomRoomsAvailable;
+        this.mExcelView.setCellValue(this.mRow, 1, "Room Occupancy %");
+        Decimal occupiedRooms = totalSoldRooms + totalSoldCRooms;
+        dividerRooms = accomRoomsAvailable;
         // Occupancy = (sold + complimentary room-nights) / rooms available to sell * 100, rounded
         // to 2 decimals. For example, 221 / 260 gives 85.00%. With nothing available to sell the
         // divisor becomes 1, which can push the figure past 100%.
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) string.Format("{0}%", (object) Math.Round(this.getSafeDivisionResult(occupiedRooms, dividerRooms) * new Decimal(100), 2)));
+        this.mExcelView.setCellValue(this.mRow, this.mCol, string.Format("{0}%", Math.Round(this.getSafeDivisionResult(occupiedRooms, dividerRooms) * new Decimal(100), 2)));
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mExcelView.setRowFormatText(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Bed Occupancy %");
+        this.mExcelView.setCellValue(this.mRow, 1, "Bed Occupancy %");
         // Bed occupancy divides guests by all bed-nights. For example, 400 / 600 gives 66.67%.
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) string.Format("{0}%", (object) Math.Round(this.getSafeDivisionResult((Decimal) totalSoldRoomBeds, (Decimal) totalRoomBeds) * new Decimal(100), 2)));
+        this.mExcelView.setCellValue(this.mRow, this.mCol, string.Format("{0}%", Math.Round(this.getSafeDivisionResult(totalSoldRoomBeds, totalRoomBeds) * new Decimal(100), 2)));
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mRow = this.getNextRow(monthIndex == 0);
         if (this.mReportParams.InclHourlyRooms)
@@ -729,24 +729,24 @@ namespace TorteBex.Revenue
           // Hourly rows appear only when hourly rooms are included and at least one loaded product
           // type is not 24-hour. Both conditions are the same for every month, so the rows stay
           // aligned.
-          bool flag = this.mProductTypes.Any<SdhProductTypeModel>(PT => !PT.Is24Hours);
+          bool flag = this.mProductTypes.Any(PT => !PT.Is24Hours);
           if (flag)
           {
             this.mExcelView.setRowFormat(this.mRow, "");
-            this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Hourly Rooms");
-            this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalHRooms);
+            this.mExcelView.setCellValue(this.mRow, 1, "No. of Hourly Rooms");
+            this.mExcelView.setCellValue(this.mRow, this.mCol, totalHRooms);
             if (!this.mIsOneMonth)
               this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
             this.mRow = this.getNextRow(monthIndex == 0);
             this.mExcelView.setRowFormat(this.mRow, "");
-            this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Hourly Reservations");
-            this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldHRooms);
+            this.mExcelView.setCellValue(this.mRow, 1, "No. of Hourly Reservations");
+            this.mExcelView.setCellValue(this.mRow, this.mCol, totalSoldHRooms);
             if (!this.mIsOneMonth)
               this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
             this.mRow = this.getNextRow(monthIndex == 0);
             this.mExcelView.setRowFormat(this.mRow, "");
-            this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Hourly Guests");
-            this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldHBeds);
+            this.mExcelView.setCellValue(this.mRow, 1, "No. of Hourly Guests");
+            this.mExcelView.setCellValue(this.mRow, this.mCol, totalSoldHBeds);
             if (!this.mIsOneMonth)
               this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
             this.mRow = this.getNextRow(monthIndex == 0);
@@ -766,7 +766,7 @@ namespace TorteBex.Revenue
         return;
       this.mExcelView.setRowFontBold(rowIndexStartStatistics);
       this.mExcelView.setColWidth(this.mCol, 16);
-      this.mExcelView.setCellValue(rowIndexStartStatistics, this.mCol, (object) "Total");
+      this.mExcelView.setCellValue(rowIndexStartStatistics, this.mCol, "Total");
       this.mExcelView.setColAlignment(this.mCol, XLDrawingHorizontalAlignment.Center);
     }
 
@@ -787,7 +787,7 @@ namespace TorteBex.Revenue
 
     private void printIncomeComparisonByMonthsHeaders(string pSourceHeader)
     {
-      this.mExcelView.setCellValue(this.mRow, this.mCol++, (object) pSourceHeader.ToString());
+      this.mExcelView.setCellValue(this.mRow, this.mCol++, pSourceHeader.ToString());
     }
 
     /// <summary>
@@ -799,7 +799,7 @@ namespace TorteBex.Revenue
     {
       outTotalRooms = 0;
       outTotalBeds = 0;
-      List<SdhProductTypeModel> selectedProductTypes = this.mSelectedProductTypes.ToList<SdhProductTypeModel>();
+      List<SdhProductTypeModel> selectedProductTypes = this.mSelectedProductTypes.ToList();
       if (selectedProductTypes == null || SdlCache.Products == null)
         return;
       foreach (SdhProductTypeModel pt in selectedProductTypes)
@@ -824,7 +824,7 @@ namespace TorteBex.Revenue
     {
       outTotalRooms = 0;
       outTotalBeds = 0;
-      List<SdhProductTypeModel> selectedProductTypes = this.mSelectedProductTypes.ToList<SdhProductTypeModel>();
+      List<SdhProductTypeModel> selectedProductTypes = this.mSelectedProductTypes.ToList();
       if (selectedProductTypes == null || SdlCache.Products == null)
         return;
       foreach (SdhProductTypeModel pt in selectedProductTypes)
@@ -854,7 +854,7 @@ namespace TorteBex.Revenue
     {
       outTotalHourlyRooms = 0;
       outTotalHourlyBeds = 0;
-      List<SdhProductTypeModel> selectedProductTypes = this.mSelectedProductTypes.ToList<SdhProductTypeModel>();
+      List<SdhProductTypeModel> selectedProductTypes = this.mSelectedProductTypes.ToList();
       if (selectedProductTypes == null || SdlCache.Products == null)
         return;
       foreach (SdhProductTypeModel pt in selectedProductTypes)
@@ -889,35 +889,35 @@ namespace TorteBex.Revenue
       outTotalBlockedBeds = 0;
       if (this.mSelectedProductTypes.Count == 0)
         return;
-      string productTypeIDs = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
+      string productTypeIDs = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
       // A stay occupies a day when it arrives on or before that midnight and departs after it. A
       // stay from the 3rd to the 5th counts on the 3rd and 4th, so 2 room-nights.
       string sql = "SELECT ProductID FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID=" + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
       for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
-        DateTime day = this.mSelectedStartMonth.AddDays((double) dayIndex);
+        DateTime day = this.mSelectedStartMonth.AddDays(dayIndex);
         dbParams.Add(new DBParam()
         {
           Name = "@DateArrival",
           DBType = DbType.DateTime,
-          Value = (object) day
+          Value = day
         });
         dbParams.Add(new DBParam()
         {
           Name = "@DateDepart",
           DBType = DbType.DateTime,
-          Value = (object) day
+          Value = day
         });
         // .Result blocks the calling thread until each daily query finishes.
         foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sql, dbParams).Result).Rows)
         {
           int prodID = DBUtils.SQLObjectGetId(row[0]);
           int productTypeId = SdhProduct.GetProductTypeID(prodID);
-          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
+          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault(pt => pt.ProductTypeID == productTypeId);
           // The SQL already limits rows to the selected product types. The type is still checked
           // again in memory to drop ghost, hourly, and conference types.
-          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && productType.Is24Hours && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId)))
+          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && productType.Is24Hours && this.mSelectedProductTypes.Any(pt => pt.ProductTypeID == productTypeId)))
           {
             ++outTotalBlockedRooms;
             outTotalBlockedBeds += productType.MaxPax;
@@ -941,23 +941,23 @@ namespace TorteBex.Revenue
       outTotalUnSoldBeds = 0;
       if (this.mSelectedProductTypes.Count == 0)
         return;
-      string productTypeIDs = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
+      string productTypeIDs = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
       string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5.ToString() + " AND ReservationTypeID <> " + 1.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
       for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
-        DateTime day = this.mSelectedStartMonth.AddDays((double) dayIndex);
+        DateTime day = this.mSelectedStartMonth.AddDays(dayIndex);
         dbParams.Add(new DBParam()
         {
           Name = "@DateArrival",
           DBType = DbType.DateTime,
-          Value = (object) day
+          Value = day
         });
         dbParams.Add(new DBParam()
         {
           Name = "@DateDepart",
           DBType = DbType.DateTime,
-          Value = (object) day
+          Value = day
         });
         foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sql, dbParams).Result).Rows)
         {
@@ -965,8 +965,8 @@ namespace TorteBex.Revenue
           // A null guest sum counts as 0 guests. Convert.ToInt16 throws on sums above 32767.
           int guests = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
           int productTypeId = SdhProduct.GetProductTypeID(prodID);
-          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
-          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && productType.Is24Hours && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId)))
+          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault(pt => pt.ProductTypeID == productTypeId);
+          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && productType.Is24Hours && this.mSelectedProductTypes.Any(pt => pt.ProductTypeID == productTypeId)))
           {
             ++outTotalSoldRooms;
             outTotalSoldBeds += guests;
@@ -988,31 +988,31 @@ namespace TorteBex.Revenue
       outTotalSoldComplBeds = 0;
       if (this.mSelectedProductTypes.Count == 0)
         return;
-      string productTypeIDs = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
+      string productTypeIDs = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
       string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationTypeID = " + 1.ToString() + " AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
       for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
-        DateTime day = this.mSelectedStartMonth.AddDays((double) dayIndex);
+        DateTime day = this.mSelectedStartMonth.AddDays(dayIndex);
         dbParams.Add(new DBParam()
         {
           Name = "@DateArrival",
           DBType = DbType.DateTime,
-          Value = (object) day
+          Value = day
         });
         dbParams.Add(new DBParam()
         {
           Name = "@DateDepart",
           DBType = DbType.DateTime,
-          Value = (object) day
+          Value = day
         });
         foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sql, dbParams).Result).Rows)
         {
           int prodID = DBUtils.SQLObjectGetId(row[0]);
           int guests = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
           int productTypeId = SdhProduct.GetProductTypeID(prodID);
-          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
-          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && productType.Is24Hours && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId)))
+          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault(pt => pt.ProductTypeID == productTypeId);
+          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && productType.Is24Hours && this.mSelectedProductTypes.Any(pt => pt.ProductTypeID == productTypeId)))
           {
             ++outTotalSoldComplRooms;
             outTotalSoldComplBeds += guests;
@@ -1033,31 +1033,31 @@ namespace TorteBex.Revenue
       outTotalSoldGhostBeds = 0;
       if (this.mSelectedProductTypes.Count == 0)
         return;
-      string productTypeIDs = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
+      string productTypeIDs = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
       string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
       for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
-        DateTime day = this.mSelectedStartMonth.AddDays((double) dayIndex);
+        DateTime day = this.mSelectedStartMonth.AddDays(dayIndex);
         dbParams.Add(new DBParam()
         {
           Name = "@DateArrival",
           DBType = DbType.DateTime,
-          Value = (object) day
+          Value = day
         });
         dbParams.Add(new DBParam()
         {
           Name = "@DateDepart",
           DBType = DbType.DateTime,
-          Value = (object) day
+          Value = day
         });
         foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sql, dbParams).Result).Rows)
         {
           int prodID = DBUtils.SQLObjectGetId(row[0]);
           int guests = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
           int productTypeId = SdhProduct.GetProductTypeID(prodID);
-          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
-          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId) && (productType.IsGhostRoom || productType.IsGhostRoom && !productType.Is24Hours))
+          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault(pt => pt.ProductTypeID == productTypeId);
+          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && this.mSelectedProductTypes.Any(pt => pt.ProductTypeID == productTypeId) && (productType.IsGhostRoom || productType.IsGhostRoom && !productType.Is24Hours))
           {
             ++outTotalSoldGhostRooms;
             outTotalSoldGhostBeds += guests;
@@ -1075,33 +1075,33 @@ namespace TorteBex.Revenue
       outTotalSoldHourlyBeds = 0;
       if (this.mSelectedProductTypes.Count == 0)
         return;
-      string productTypeIDs = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
+      string productTypeIDs = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
       // The extra OR clause also matches stays whose arrival and departure are both exactly this
       // midnight. That clause covers zero-length hourly bookings.
       string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND ((DateArrival<=@DateArrival AND DateDepart>@DateDepart) OR (DateArrival=@DateArrival AND DateDepart=@DateDepart)) AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
       for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
-        DateTime day = this.mSelectedStartMonth.AddDays((double) dayIndex);
+        DateTime day = this.mSelectedStartMonth.AddDays(dayIndex);
         dbParams.Add(new DBParam()
         {
           Name = "@DateArrival",
           DBType = DbType.DateTime,
-          Value = (object) day
+          Value = day
         });
         dbParams.Add(new DBParam()
         {
           Name = "@DateDepart",
           DBType = DbType.DateTime,
-          Value = (object) day
+          Value = day
         });
         foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sql, dbParams).Result).Rows)
         {
           int prodID = DBUtils.SQLObjectGetId(row[0]);
           int guests = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
           int productTypeId = SdhProduct.GetProductTypeID(prodID);
-          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
-          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId) && !productType.Is24Hours))
+          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault(pt => pt.ProductTypeID == productTypeId);
+          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && this.mSelectedProductTypes.Any(pt => pt.ProductTypeID == productTypeId) && !productType.Is24Hours))
           {
             ++outTotalSoldHourlyRooms;
             outTotalSoldHourlyBeds += guests;
@@ -1221,13 +1221,13 @@ namespace TorteBex.Revenue
         DBParam startParam = new DBParam();
         startParam.Name = "@mSelectedStartMonth";
         startParam.DBType = DbType.DateTime;
-        startParam.Value = (object) this.mSelectedStartMonth;
+        startParam.Value = this.mSelectedStartMonth;
         DBParam endParam = new DBParam();
         endParam.Name = "@mSelectedEndMonth";
         endParam.DBType = DbType.DateTime;
         // The month window ends at 23:59:59 of the last day. See line 181 for the +1 second this
         // undoes.
-        endParam.Value = (object) this.mSelectedEndMonth.AddSeconds(-2.0);
+        endParam.Value = this.mSelectedEndMonth.AddSeconds(-2.0);
         List<DBParam> dbParams = new List<DBParam>()
         {
           startParam,
@@ -1296,8 +1296,8 @@ namespace TorteBex.Revenue
                 // the amount is still added to the total.
                 if (current.Amount > Decimal.Zero)
                 {
-                  this.mExcelView.setCellValue(this.mRow, 1, (object) (SdhProduct.GetProductName(current.ProdID) + " - " + SdhProduct.GetProductDescription(current.ProdID)));
-                  this.mExcelView.setCellValue(this.mRow, this.mCol, (object) current.Amount);
+                  this.mExcelView.setCellValue(this.mRow, 1, SdhProduct.GetProductName(current.ProdID) + " - " + SdhProduct.GetProductDescription(current.ProdID));
+                  this.mExcelView.setCellValue(this.mRow, this.mCol, current.Amount);
                   if (!this.mIsOneMonth)
                     this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
                   this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
@@ -1305,9 +1305,9 @@ namespace TorteBex.Revenue
                 }
                 else
                 {
-                  this.mExcelView.setCellValue(this.mRow, 1, (object) (SdhProduct.GetProductName(current.ProdID) + " - " + SdhProduct.GetProductDescription(current.ProdID)));
+                  this.mExcelView.setCellValue(this.mRow, 1, SdhProduct.GetProductName(current.ProdID) + " - " + SdhProduct.GetProductDescription(current.ProdID));
                   this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-                  this.mExcelView.setCellValue(this.mRow, this.mCol, (object) "0.00");
+                  this.mExcelView.setCellValue(this.mRow, this.mCol, "0.00");
                   if (!this.mIsOneMonth)
                     this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
                 }
@@ -1349,17 +1349,17 @@ namespace TorteBex.Revenue
               // total.
               if (onlyAccom || !this.mayNotShowMonthly(productTypeAmounts.Amount))
               {
-                this.mExcelView.setCellValue(this.mRow, 1, (object) (SdhProductType.GetName(productTypeAmounts.ProdTypeID) + " - " + SdhProductType.GetDescription(productTypeAmounts.ProdTypeID)));
-                this.mExcelView.setCellValue(this.mRow, this.mCol, (object) productTypeAmounts.Amount);
+                this.mExcelView.setCellValue(this.mRow, 1, SdhProductType.GetName(productTypeAmounts.ProdTypeID) + " - " + SdhProductType.GetDescription(productTypeAmounts.ProdTypeID));
+                this.mExcelView.setCellValue(this.mRow, this.mCol, productTypeAmounts.Amount);
                 this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
                 if (!this.mIsOneMonth)
                   this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
               }
               else
               {
-                this.mExcelView.setCellValue(this.mRow, 1, (object) (SdhProductType.GetName(productTypeAmounts.ProdTypeID) + " - " + SdhProductType.GetDescription(productTypeAmounts.ProdTypeID)));
+                this.mExcelView.setCellValue(this.mRow, 1, SdhProductType.GetName(productTypeAmounts.ProdTypeID) + " - " + SdhProductType.GetDescription(productTypeAmounts.ProdTypeID));
                 this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-                this.mExcelView.setCellValue(this.mRow, this.mCol, (object) "0.00");
+                this.mExcelView.setCellValue(this.mRow, this.mCol, "0.00");
                 if (this.mIsLastCol && this.mExcelView.getCellText(this.mRow, totalPerMonthColumn) == "")
                 {
                   this.mHasRowsToDelete = true;
@@ -1379,33 +1379,33 @@ namespace TorteBex.Revenue
             if (IDFieldName == "LevyID")
             {
               // A levy ID with no cached levy is listed with an empty name and description.
-              LevyInfo levyInfo = SdlCache.Levies.Where<LevyInfo>(L => L.mLevyID == current.TypesID).FirstOrDefault<LevyInfo>();
-              this.mExcelView.setCellValue(this.mRow, 1, (object) ((levyInfo.mName != null ? levyInfo.mName : "") + " - " + (levyInfo.mDescription != null ? levyInfo.mDescription : "")));
-              this.mExcelView.setCellValue(this.mRow, this.mCol, (object) current.Amount);
+              LevyInfo levyInfo = SdlCache.Levies.Where(L => L.mLevyID == current.TypesID).FirstOrDefault();
+              this.mExcelView.setCellValue(this.mRow, 1, (levyInfo.mName != null ? levyInfo.mName : "") + " - " + (levyInfo.mDescription != null ? levyInfo.mDescription : ""));
+              this.mExcelView.setCellValue(this.mRow, this.mCol, current.Amount);
               this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
               if (!this.mIsOneMonth)
                 this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
             }
             else if (IDFieldName == "ExpenseTypeID")
             {
-              SdlExpenseTypeModel expenseTypeModel = SdlCache.ExpenseTypes.Where<SdlExpenseTypeModel>(ET => ET.ExpenseTypeID == current.TypesID).FirstOrDefault<SdlExpenseTypeModel>();
-              this.mExcelView.setCellValue(this.mRow, 1, (object) ((expenseTypeModel != null ? expenseTypeModel.Name : "") + " - " + (expenseTypeModel != null ? expenseTypeModel.Description : "")));
-              this.mExcelView.setCellValue(this.mRow, this.mCol, (object) current.Amount);
+              SdlExpenseTypeModel expenseTypeModel = SdlCache.ExpenseTypes.Where(ET => ET.ExpenseTypeID == current.TypesID).FirstOrDefault();
+              this.mExcelView.setCellValue(this.mRow, 1, (expenseTypeModel != null ? expenseTypeModel.Name : "") + " - " + (expenseTypeModel != null ? expenseTypeModel.Description : ""));
+              this.mExcelView.setCellValue(this.mRow, this.mCol, current.Amount);
               this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
               if (!this.mIsOneMonth)
                 this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
             }
             else if (IDFieldName == "PaymentTypeID")
             {
-              SdlPaymentTypeModel paymentTypeModel = SdlCache.PaymentTypes.Where<SdlPaymentTypeModel>(PT => PT.PaymentTypeID == current.TypesID).FirstOrDefault<SdlPaymentTypeModel>();
-              this.mExcelView.setCellValue(this.mRow, 1, (object) ((paymentTypeModel != null ? paymentTypeModel.Name : "") + " - " + (paymentTypeModel != null ? paymentTypeModel.Description : "")));
-              this.mExcelView.setCellValue(this.mRow, this.mCol, (object) current.Amount);
+              SdlPaymentTypeModel paymentTypeModel = SdlCache.PaymentTypes.Where(PT => PT.PaymentTypeID == current.TypesID).FirstOrDefault();
+              this.mExcelView.setCellValue(this.mRow, 1, (paymentTypeModel != null ? paymentTypeModel.Name : "") + " - " + (paymentTypeModel != null ? paymentTypeModel.Description : ""));
+              this.mExcelView.setCellValue(this.mRow, this.mCol, current.Amount);
               this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
               if (!this.mIsOneMonth)
                 this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
             }
             else
-              this.mExcelView.setCellValue(this.mRow, 1, (object) "");
+              this.mExcelView.setCellValue(this.mRow, 1, "");
             ++this.mRow;
             totalPerMonth += current.Amount;
           }
@@ -1444,8 +1444,8 @@ namespace TorteBex.Revenue
         {
           if (product.IsActive)
           {
-            SdhProductTypeModel productTypeModel = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(PT => PT.ProductTypeID == product.ProductTypeID);
-            if (productTypeModel != null && (productTypeModel.ProductTypeType == ProductTypeTypes.Room || productTypeModel.ProductTypeType == ProductTypeTypes.Conference) && (this.mIncludeConf || !productTypeModel.IsConferenceRoom) && selectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == product.ProductTypeID))
+            SdhProductTypeModel productTypeModel = this.mProductTypes.FirstOrDefault(PT => PT.ProductTypeID == product.ProductTypeID);
+            if (productTypeModel != null && (productTypeModel.ProductTypeType == ProductTypeTypes.Room || productTypeModel.ProductTypeType == ProductTypeTypes.Conference) && (this.mIncludeConf || !productTypeModel.IsConferenceRoom) && selectedProductTypes.Any(pt => pt.ProductTypeID == product.ProductTypeID))
               productConditions = productConditions + pTableAlias + "ProductID = " + product.ProductID.ToString() + " OR ";
           }
         }
