@@ -892,7 +892,7 @@ namespace TorteBex.Revenue
       string productTypeIDs = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
       // A stay occupies a day when it arrives on or before that midnight and departs after it. A
       // stay from the 3rd to the 5th counts on the 3rd and 4th, so 2 room-nights.
-      string sql = "SELECT ProductID FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID=" + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+      string sql = "SELECT ProductID FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID=" + ((int) ReservationStatuses.Block).ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
       for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
@@ -942,7 +942,7 @@ namespace TorteBex.Revenue
       if (this.mSelectedProductTypes.Count == 0)
         return;
       string productTypeIDs = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
-      string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5.ToString() + " AND ReservationTypeID <> " + 1.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+      string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + ((int) ReservationStatuses.Block).ToString() + " AND ReservationTypeID <> " + ((int) ReservationTypes.Complimentary).ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
       for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
@@ -989,7 +989,7 @@ namespace TorteBex.Revenue
       if (this.mSelectedProductTypes.Count == 0)
         return;
       string productTypeIDs = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
-      string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationTypeID = " + 1.ToString() + " AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+      string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationTypeID = " + ((int) ReservationTypes.Complimentary).ToString() + " AND ReservationStatusID <> " + ((int) ReservationStatuses.Block).ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
       for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
@@ -1034,7 +1034,7 @@ namespace TorteBex.Revenue
       if (this.mSelectedProductTypes.Count == 0)
         return;
       string productTypeIDs = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
-      string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+      string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + ((int) ReservationStatuses.Block).ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
       for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
@@ -1078,7 +1078,7 @@ namespace TorteBex.Revenue
       string productTypeIDs = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
       // The extra OR clause also matches stays whose arrival and departure are both exactly this
       // midnight. That clause covers zero-length hourly bookings.
-      string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND ((DateArrival<=@DateArrival AND DateDepart>@DateDepart) OR (DateArrival=@DateArrival AND DateDepart=@DateDepart)) AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+      string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND ((DateArrival<=@DateArrival AND DateDepart>@DateDepart) OR (DateArrival=@DateArrival AND DateDepart=@DateDepart)) AND ReservationStatusID <> " + ((int) ReservationStatuses.Block).ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
       for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
@@ -1181,17 +1181,17 @@ namespace TorteBex.Revenue
         {
           if (onlyAccom)
           {
-            sql = sql + " AND (SdlProductTypes.ProductTypeType = " + 0.ToString() + ")";
+            sql = sql + " AND (SdlProductTypes.ProductTypeType = " + ((int) ProductTypeTypes.Room).ToString() + ")";
             if (!string.IsNullOrEmpty(parametersString.Trim()))
               sql = sql + " AND" + parametersString;
           }
           else if (onlyExstra)
           {
-            sql = sql + " AND (SdlProductTypes.ProductTypeType = " + 1.ToString() + ")";
+            sql = sql + " AND (SdlProductTypes.ProductTypeType = " + ((int) ProductTypeTypes.Exstra).ToString() + ")";
           }
           else if (!pExcludeConferences)
           {
-            sql = sql + " AND (SdlProductTypes.ProductTypeType = " + 2.ToString() + ")";
+            sql = sql + " AND (SdlProductTypes.ProductTypeType = " + ((int) ProductTypeTypes.Conference).ToString() + ")";
             if (!string.IsNullOrEmpty(parametersString.Trim()))
               sql = sql + " AND" + parametersString;
           }
@@ -1203,11 +1203,11 @@ namespace TorteBex.Revenue
             // Refund types are the four fixed payment type IDs plus any type flagged ShowRefund.
             // The else branch excludes exactly the same set, so each payment falls in only one of
             // the two sections.
-            sql = sql + " AND ((SdTransactions_1.PaymentTypeID = " + 25.ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + 29.ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + 27.ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + 28.ToString() + ") OR (SdTransactions_1.PaymentTypeID IN (SELECT P.PaymentTypeID FROM SdlPaymentTypes P WITH (NOLOCK) WHERE P.ShowRefund=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + ")))";
+            sql = sql + " AND ((SdTransactions_1.PaymentTypeID = " + ((int) FixPaymentType.Refund).ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + ((int) FixPaymentType.CashOver).ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + ((int) FixPaymentType.CashRefund).ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + ((int) FixPaymentType.CashShort).ToString() + ") OR (SdTransactions_1.PaymentTypeID IN (SELECT P.PaymentTypeID FROM SdlPaymentTypes P WITH (NOLOCK) WHERE P.ShowRefund=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + ")))";
           }
           else
           {
-            sql = sql + " AND ((SdTransactions_1.PaymentTypeID <> " + 25.ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + 29.ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + 27.ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + 28.ToString() + ") AND (SdTransactions_1.PaymentTypeID NOT IN (SELECT P.PaymentTypeID FROM SdlPaymentTypes P WITH (NOLOCK) WHERE P.ShowRefund=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + ")))";
+            sql = sql + " AND ((SdTransactions_1.PaymentTypeID <> " + ((int) FixPaymentType.Refund).ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + ((int) FixPaymentType.CashOver).ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + ((int) FixPaymentType.CashRefund).ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + ((int) FixPaymentType.CashShort).ToString() + ") AND (SdTransactions_1.PaymentTypeID NOT IN (SELECT P.PaymentTypeID FROM SdlPaymentTypes P WITH (NOLOCK) WHERE P.ShowRefund=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + ")))";
           }
         }
         if (IDFieldName.ToLower() == "productid" && !pIsByProduct)
@@ -1455,7 +1455,7 @@ namespace TorteBex.Revenue
       // Complimentary stays are excluded only for the reservation alias. Transaction aliases are
       // left unfiltered.
       if (!inclComplimentaryTypes && !pTableAlias.Contains("SdTransactions"))
-        parametersString = parametersString + " AND " + pTableAlias + "ReservationTypeID <>" + 1.ToString();
+        parametersString = parametersString + " AND " + pTableAlias + "ReservationTypeID <>" + ((int) ReservationTypes.Complimentary).ToString();
       return parametersString;
     }
 
