@@ -57,8 +57,7 @@ namespace TorteBex.Revenue
       // 1 to 31 Mar includes all of 31 Mar.
       this.mReportParams.StartDate = this.mReportParams.StartDate.Date;
       this.mReportParams.EndDate = this.mReportParams.EndDate.Date.AddDays(1.0).AddSeconds(-1.0);
-      List<SdhProductTypeModel> productTypes = await IncomeCompProduct.GetAllRoomProductTypes();
-      this.mProductTypes = productTypes;
+      this.mProductTypes = await IncomeCompProduct.GetAllRoomProductTypes();
       // Needs mProductTypes loaded first, because selection filters the full list by the report
       // options.
       this.mSelectedProductTypes = this.getSelectedProductTypes(this.mProductTypes);
@@ -199,8 +198,7 @@ namespace TorteBex.Revenue
       {
         // Within one year only the month numbers are compared. Mar to Jun gives 3, which becomes 4
         // columns after the increment below.
-        int monthsMinus1 = this.mEndMonth.Month - this.mStartMonth.Month;
-        months = monthsMinus1;
+        months = this.mEndMonth.Month - this.mStartMonth.Month;
       }
       this.mCol = 2;
       ++months;
@@ -729,8 +727,7 @@ namespace TorteBex.Revenue
           // Hourly rows appear only when hourly rooms are included and at least one loaded product
           // type is not 24-hour. Both conditions are the same for every month, so the rows stay
           // aligned.
-          bool flag = this.mProductTypes.Any(PT => !PT.Is24Hours);
-          if (flag)
+          if (this.mProductTypes.Any(PT => !PT.Is24Hours))
           {
             this.mExcelView.setRowFormat(this.mRow, "");
             this.mExcelView.setCellValue(this.mRow, 1, "No. of Hourly Rooms");
