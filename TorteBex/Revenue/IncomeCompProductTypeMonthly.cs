@@ -191,7 +191,7 @@ namespace TorteBex.Revenue
       if (this.mStartDate.Year != this.mEndDate.Year)
       {
         // Across a year boundary the month gap comes from year and month together. For Nov 2023 to
-        // Feb 2024 that is (1 * 12) + 2 - 11 = 3, and line 167 turns it into 4 columns.
+        // Feb 2024 that is (1 * 12) + 2 - 11 = 3, and the increment below turns it into 4 columns.
         months = (this.mEndDate.Year - this.mStartDate.Year) * 12 + this.mEndDate.Month - this.mStartDate.Month;
       }
       else
@@ -219,7 +219,7 @@ namespace TorteBex.Revenue
           this.mSelectedStartMonth = this.mSelectedStartMonth.AddMonths(1);
           // Each month window runs from midnight on the 1st to one second past midnight on the 1st
           // of the next month. For Mar that is 1 Mar 00:00:00 to 1 Apr 00:00:01, which gives
-          // daysInMonth = 31 on line 188. The income queries subtract 2 seconds from the end,
+          // daysInMonth = 31 below. The income queries subtract 2 seconds from the end,
           // ending the window at 31 Mar 23:59:59.
           this.mSelectedEndMonth = this.mSelectedStartMonth.AddMonths(1).AddSeconds(1.0);
         }
@@ -364,7 +364,7 @@ namespace TorteBex.Revenue
         this.mExcelView.setRowFontBold(this.mRow);
         this.mExcelView.setCellValue(this.mRow, 1, "GP (Total income less total expenses)");
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-        // GP is total income plus the value captured on line 294. It nets out expenses only if
+        // GP is total income plus totExpenses, the expenses total. It nets out expenses only if
         // expense amounts are stored with the opposite sign to income.
         this.mExcelView.setCellValue(this.mRow, this.mCol, totIncome + totExpenses);
         if (!this.mIsOneMonth)
@@ -1158,7 +1158,7 @@ namespace TorteBex.Revenue
           selectSql = "SELECT SdlProducts.ProductTypeID,";
         else
           selectSql = "SELECT SdTransactions_1." + IDFieldName + ",";
-        // Both date bounds are inclusive. The end parameter is pulled back 2 seconds (line 1038)
+        // Both date bounds are inclusive. The end parameter is pulled back 2 seconds (endParam)
         // to the last second of the month.
         string selectFromSql = selectSql + "(" + sumSql + " AND sumTrans." + DateFieldName + " >= @mSelectedStartMonth AND sumTrans." + DateFieldName + " <= @mSelectedEndMonth) FROM SdTransactions AS SdTransactions_1 WITH (NOLOCK)";
         if (IDFieldName.ToLower() == "productid")
@@ -1169,8 +1169,8 @@ namespace TorteBex.Revenue
         string parametersString = this.getSelectedParametersString(onlyAccom || !pExcludeConferences ? "SdTransactions_1" : "R");
         if (!string.IsNullOrEmpty(parametersString.Trim()))
         {
-          // Strips the leading " AND" so the clause can go inside the OR below. Line 999 adds "
-          // AND" back when it appends the same text as a standalone filter.
+          // Strips the leading " AND" so the clause can go inside the OR below. The filters below add "
+          // AND" back when they append the same text as a standalone filter.
           parametersString = parametersString.Substring(4, parametersString.Length - 4);
           sql = sql + " AND (SdTransactions_1.ReservationID IS NULL OR (SdTransactions_1.ReservationID IS NOT NULL AND SdTransactions_1.ReservationID IN (SELECT R.ReservationID FROM SdReservations R WITH (NOLOCK) WHERE R.IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " OR  (R.ReservationID = SdTransactions_1.ReservationID OR SdTransactions_1.PaymentTypeID IS NOT NULL OR SdTransactions_1.ExpenseTypeID IS NOT NULL) OR " + parametersString + ")))";
         }
@@ -1222,8 +1222,8 @@ namespace TorteBex.Revenue
         DBParam endParam = new DBParam();
         endParam.Name = "@mSelectedEndMonth";
         endParam.DBType = DbType.DateTime;
-        // The month window ends at 23:59:59 of the last day. See line 181 for the +1 second this
-        // undoes.
+        // The month window ends at 23:59:59 of the last day. It undoes the +1 second of
+        // mSelectedEndMonth.
         endParam.Value = this.mSelectedEndMonth.AddSeconds(-2.0);
         List<DBParam> dbParams = new List<DBParam>()
         {
