@@ -57,8 +57,7 @@ namespace TorteBex.Revenue
       // 1 to 31 Mar includes all of 31 Mar.
       this.mReportParams.StartDate = this.mReportParams.StartDate.Date;
       this.mReportParams.EndDate = this.mReportParams.EndDate.Date.AddDays(1.0).AddSeconds(-1.0);
-      List<SdhProductTypeModel> productTypes = await IncomeCompProduct.GetAllRoomProductTypes();
-      this.mProductTypes = productTypes;
+      this.mProductTypes = await IncomeCompProduct.GetAllRoomProductTypes();
       // Needs mProductTypes loaded first, because selection filters the full list by the report
       // options.
       this.mSelectedProductTypes = this.getSelectedProductTypes(this.mProductTypes);
@@ -112,16 +111,16 @@ namespace TorteBex.Revenue
       List<SdhProductTypeModel> productTypeModelList = new List<SdhProductTypeModel>();
       if (this.mReportParams.ProductTypes == null || pAllProductTypes == null)
         return new List<SdhProductTypeModel>();
-      for (int index1 = 0; index1 < pAllProductTypes.Count; ++index1)
+      for (int typeIndex = 0; typeIndex < pAllProductTypes.Count; ++typeIndex)
       {
-        if (this.mReportParams.InclGhostRooms || !pAllProductTypes[index1].IsGhostRoom)
+        if (this.mReportParams.InclGhostRooms || !pAllProductTypes[typeIndex].IsGhostRoom)
         {
-          if (this.mReportParams.InclHourlyRooms || pAllProductTypes[index1].Is24Hours || (pAllProductTypes[index1].IsConference || pAllProductTypes[index1].IsConferenceRoom))
+          if (this.mReportParams.InclHourlyRooms || pAllProductTypes[typeIndex].Is24Hours || (pAllProductTypes[typeIndex].IsConference || pAllProductTypes[typeIndex].IsConferenceRoom))
           {
-            for (int index2 = 0; index2 < this.mReportParams.ProductTypes.Count; ++index2)
+            for (int requestedIndex = 0; requestedIndex < this.mReportParams.ProductTypes.Count; ++requestedIndex)
             {
-              if (pAllProductTypes[index1].ProductTypeID == this.mReportParams.ProductTypes[index2].TypeID)
-                productTypeModelList.Add(pAllProductTypes[index1]);
+              if (pAllProductTypes[typeIndex].ProductTypeID == this.mReportParams.ProductTypes[requestedIndex].TypeID)
+                productTypeModelList.Add(pAllProductTypes[typeIndex]);
             }
           }
         }
@@ -165,9 +164,9 @@ namespace TorteBex.Revenue
       decimal totRoom = new Decimal();
       decimal totConf = new Decimal();
       decimal totExtra = new Decimal();
-      decimal levies = new Decimal();
-      decimal num = new Decimal();
-      bool ConfFeature = await Devices.MayExecuteApp(ModuleTypes.Conferences) && this.mProductTypes.Any<SdhProductTypeModel>(PT => PT.ProductTypeType == ProductTypeTypes.Conference || PT.IsConference || PT.IsConferenceRoom);
+      decimal totExpenses = new Decimal();
+      decimal totIncome = new Decimal();
+      bool ConfFeature = await Devices.MayExecuteApp(ModuleTypes.Conferences) && this.mProductTypes.Any(PT => PT.ProductTypeType == ProductTypeTypes.Conference || PT.IsConference || PT.IsConferenceRoom);
       this.mExcelView.setColFormat(1, "@");
       this.mExcelView.setColAlignment(1, XLDrawingHorizontalAlignment.Left);
       this.mExcelView.setColAlignment(2, XLDrawingHorizontalAlignment.Center);
@@ -187,20 +186,19 @@ namespace TorteBex.Revenue
       // mStartDate and mEndDate are now the first of their months, so this lands two days before
       // the end of mEndDate's month. For mEndDate = 1 Mar, AddMonths(1) gives 1 Apr and AddDays(-1
       // - 1) gives 30 Mar. Only its Month is read later, and that is still the same month.
-      this.mEndMonth = this.mEndDate.AddMonths(1).AddDays((double) (-this.mEndDate.Day - 1));
+      this.mEndMonth = this.mEndDate.AddMonths(1).AddDays(-this.mEndDate.Day - 1);
       int months;
       if (this.mStartDate.Year != this.mEndDate.Year)
       {
         // Across a year boundary the month gap comes from year and month together. For Nov 2023 to
-        // Feb 2024 that is (1 * 12) + 2 - 11 = 3, and line 167 turns it into 4 columns.
+        // Feb 2024 that is (1 * 12) + 2 - 11 = 3, and the increment below turns it into 4 columns.
         months = (this.mEndDate.Year - this.mStartDate.Year) * 12 + this.mEndDate.Month - this.mStartDate.Month;
       }
       else
       {
         // Within one year only the month numbers are compared. Mar to Jun gives 3, which becomes 4
         // columns after the increment below.
-        int monthsMinus1 = this.mEndMonth.Month - this.mStartMonth.Month;
-        months = monthsMinus1;
+        months = this.mEndMonth.Month - this.mStartMonth.Month;
       }
       this.mCol = 2;
       ++months;
@@ -221,7 +219,7 @@ namespace TorteBex.Revenue
           this.mSelectedStartMonth = this.mSelectedStartMonth.AddMonths(1);
           // Each month window runs from midnight on the 1st to one second past midnight on the 1st
           // of the next month. For Mar that is 1 Mar 00:00:00 to 1 Apr 00:00:01, which gives
-          // daysInMonth = 31 on line 188. The income queries subtract 2 seconds from the end,
+          // daysInMonth = 31 below. The income queries subtract 2 seconds from the end,
           // ending the window at 31 Mar 23:59:59.
           this.mSelectedEndMonth = this.mSelectedStartMonth.AddMonths(1).AddSeconds(1.0);
         }
@@ -244,7 +242,7 @@ namespace TorteBex.Revenue
         // the shifted income rows now are.
         this.mRow = rowIndexAfterStatistics;
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Charges (Sales) - (Selected by effective date)");
+        this.mExcelView.setCellValue(this.mRow, 1, "Charges (Sales) - (Selected by effective date)");
         // onlyAccom = true restricts this query to room-type product types (ProductTypeType 0)
         // within the selected products. The row it ends on carries the month's room total.
         this.getIncomeComparisonMonthly("ProductID", "DateEffective", true, isByProduct, false, out pivotPeriod, true);
@@ -253,15 +251,15 @@ namespace TorteBex.Revenue
         // the same order.
         if (!this.mIsLastCol)
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
           totRoom = pivotPeriod;
         }
         else if (this.mIsLastCol)
         {
           this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
           totRoom = pivotPeriod;
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "Total Room income");
+          this.mExcelView.setCellValue(this.mRow, 1, "Total Room income");
           this.mExcelView.setRowFontBold(this.mRow);
           // With a single month there is no total column, so no SUM formula is written. The same
           // rule applies to every mIsOneMonth check below.
@@ -277,16 +275,16 @@ namespace TorteBex.Revenue
           this.getIncomeComparisonMonthly("ProductID", "DateEffective", false, isByProduct, false, out pivotPeriod);
           if (!this.mIsLastCol)
           {
-            this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+            this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
             totConf = pivotPeriod;
           }
           else if (this.mIsLastCol)
           {
             this.mExcelView.setRowFontBold(this.mRow);
             this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-            this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+            this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
             totConf = pivotPeriod;
-            this.mExcelView.setCellValue(this.mRow, 1, (object) "Total Conference income");
+            this.mExcelView.setCellValue(this.mRow, 1, "Total Conference income");
             if (!this.mIsOneMonth)
               this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
           }
@@ -296,15 +294,15 @@ namespace TorteBex.Revenue
         this.getIncomeComparisonMonthly("ProductID", "DateEffective", false, isByProduct, false, out pivotPeriod, true, true);
         if (!this.mIsLastCol)
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
           totExtra = pivotPeriod;
         }
         else if (this.mIsLastCol)
         {
           this.mExcelView.setRowFontBold(this.mRow);
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "Total Extra income");
+          this.mExcelView.setCellValue(this.mRow, 1, "Total Extra income");
           this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
           totExtra = pivotPeriod;
@@ -312,89 +310,89 @@ namespace TorteBex.Revenue
         ++this.mRow;
         ++this.mRow;
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Total income");
+        this.mExcelView.setCellValue(this.mRow, 1, "Total income");
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         // Total income is room plus conference plus extra for this month only. The totals from
         // earlier months are overwritten on every pass.
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) (totRoom + totConf + totExtra));
-        num = totRoom + totConf + totExtra;
+        this.mExcelView.setCellValue(this.mRow, this.mCol, totRoom + totConf + totExtra);
+        totIncome = totRoom + totConf + totExtra;
         ++this.mRow;
         ++this.mRow;
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Levies - (Selected by effective date)");
+        this.mExcelView.setCellValue(this.mRow, 1, "Levies - (Selected by effective date)");
         // The four-argument overload always groups by the given ID field, one row per levy,
         // expense, or payment type.
         this.getIncomeComparisonMonthly("LevyID", "DateEffective", out pivotPeriod, false);
         if (!this.mIsLastCol)
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
         }
         else if (this.mIsLastCol)
         {
           this.mExcelView.setRowFontBold(this.mRow);
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "Total levies");
+          this.mExcelView.setCellValue(this.mRow, 1, "Total levies");
           this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         ++this.mRow;
         ++this.mRow;
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Expenses");
+        this.mExcelView.setCellValue(this.mRow, 1, "Expenses");
         this.getIncomeComparisonMonthly("ExpenseTypeID", "DateEffective", out pivotPeriod, false);
         if (!this.mIsLastCol)
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
         }
         else if (this.mIsLastCol)
         {
           this.mExcelView.setRowFontBold(this.mRow);
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "Total expenses");
+          this.mExcelView.setCellValue(this.mRow, 1, "Total expenses");
           this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         ++this.mRow;
-        // At this point pivotPeriod holds the expenses total, not the levies total. The GP row
-        // below adds it to total income.
-        levies = pivotPeriod;
+        // At this point pivotPeriod holds the expenses total. The GP row below adds it to total
+        // income.
+        totExpenses = pivotPeriod;
         ++this.mRow;
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "GP (Total income less total expenses)");
+        this.mExcelView.setCellValue(this.mRow, 1, "GP (Total income less total expenses)");
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-        // GP is total income plus the value captured on line 294. It nets out expenses only if
+        // GP is total income plus totExpenses, the expenses total. It nets out expenses only if
         // expense amounts are stored with the opposite sign to income.
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) (num + levies));
+        this.mExcelView.setCellValue(this.mRow, this.mCol, totIncome + totExpenses);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         ++this.mRow;
         ++this.mRow;
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Refunds");
+        this.mExcelView.setCellValue(this.mRow, 1, "Refunds");
         // pIsRefunds = true keeps only the refund payment types. The two payment sections below
         // pass false, which excludes those same types.
         this.getIncomeComparisonMonthly("PaymentTypeID", "DateEffective", out pivotPeriod, true);
         if (!this.mIsLastCol)
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
         }
         else if (this.mIsLastCol)
         {
           this.mExcelView.setRowFontBold(this.mRow);
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "Total refunds");
+          this.mExcelView.setCellValue(this.mRow, 1, "Total refunds");
           this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         ++this.mRow;
         ++this.mRow;
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Payments (Income) recorded - (Selected by capture date)");
+        this.mExcelView.setCellValue(this.mRow, 1, "Payments (Income) recorded - (Selected by capture date)");
         // Recorded payments are selected by capture date (DateCreated). The bank-date section
         // below selects the same payment types by BankDate, so the two totals can differ for the
         // same month.
@@ -403,20 +401,20 @@ namespace TorteBex.Revenue
         // not only the last column. Because of that the total sits on a type's row instead of on a
         // separate line.
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Total payments recorded");
+        this.mExcelView.setCellValue(this.mRow, 1, "Total payments recorded");
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+        this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         ++this.mRow;
         ++this.mRow;
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Payments - by bank date - (Selected by bank date)");
+        this.mExcelView.setCellValue(this.mRow, 1, "Payments - by bank date - (Selected by bank date)");
         this.getIncomeComparisonMonthly("PaymentTypeID", "BankDate", out pivotPeriod, false);
         this.mExcelView.setRowFontBold(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Total payments as they appear in your bank account");
+        this.mExcelView.setCellValue(this.mRow, 1, "Total payments as they appear in your bank account");
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) pivotPeriod);
+        this.mExcelView.setCellValue(this.mRow, this.mCol, pivotPeriod);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         ++this.mRow;
@@ -459,7 +457,7 @@ namespace TorteBex.Revenue
         // printIncomeComparisonByMonthsHeaders, which also advances mCol. mCol is reset to col
         // right after.
         this.mExcelView.setRowFormat(this.mRow, "MMM yyyy");
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Statistics");
+        this.mExcelView.setCellValue(this.mRow, 1, "Statistics");
         this.mExcelView.setRowFontBold(this.mRow);
         this.mExcelView.setRowFormat(this.mRow, "MMM yyyy");
         this.printIncomeComparisonByMonthsHeaders(this.mStartMonth.AddMonths(monthIndex).ToString("MMM yyyy"));
@@ -468,19 +466,19 @@ namespace TorteBex.Revenue
         // the rows the first month created, so each later pass must follow the same row sequence.
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mExcelView.setRowFormat(this.mRow, "");
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Days");
+        this.mExcelView.setCellValue(this.mRow, 1, "No. of Days");
         // The day count is written as text, so the SUM in the total column may not include it,
         // depending on how the spreadsheet treats text cells.
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) DateTime.DaysInMonth(this.mStartDate.AddMonths(monthIndex).Year, this.mStartDate.AddMonths(monthIndex).Month).ToString());
+        this.mExcelView.setCellValue(this.mRow, this.mCol, DateTime.DaysInMonth(this.mStartDate.AddMonths(monthIndex).Year, this.mStartDate.AddMonths(monthIndex).Month).ToString());
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mCol = col;
         this.mExcelView.setRowFormat(this.mRow, "");
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Total Rooms");
+        this.mExcelView.setCellValue(this.mRow, 1, "Total Rooms");
         // getTotalRooms counts only 24-hour, non-conference room types. Ghost rooms are subtracted
         // here again from that figure.
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) (totalRooms - totalGRooms));
+        this.mExcelView.setCellValue(this.mRow, this.mCol, totalRooms - totalGRooms);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
@@ -490,16 +488,16 @@ namespace TorteBex.Revenue
         {
           this.mCol = col;
           this.mExcelView.setRowFormat(this.mRow, "");
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Ghost/House Rooms");
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalGRooms);
+          this.mExcelView.setCellValue(this.mRow, 1, "No. of Ghost/House Rooms");
+          this.mExcelView.setCellValue(this.mRow, this.mCol, totalGRooms);
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
           this.mRow = this.getNextRow(monthIndex == 0);
         }
         this.mCol = col;
         this.mExcelView.setRowFormat(this.mRow, "");
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Out of Service Rooms");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalBlockedRooms);
+        this.mExcelView.setCellValue(this.mRow, 1, "No. of Out of Service Rooms");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, totalBlockedRooms);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
@@ -507,24 +505,24 @@ namespace TorteBex.Revenue
         // room-nights available to sell.
         int accomRoomsAvailable = totalRooms - totalGRooms - totalBlockedRooms;
         this.mCol = col;
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Accom Rooms Available to Sell");
+        this.mExcelView.setCellValue(this.mRow, 1, "No. of Accom Rooms Available to Sell");
         this.mExcelView.setRowFormat(this.mRow, "");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) accomRoomsAvailable);
+        this.mExcelView.setCellValue(this.mRow, this.mCol, accomRoomsAvailable);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mCol = col;
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Accom Rooms Sold");
+        this.mExcelView.setCellValue(this.mRow, 1, "No. of Accom Rooms Sold");
         this.mExcelView.setRowFormat(this.mRow, "");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldRooms);
+        this.mExcelView.setCellValue(this.mRow, this.mCol, totalSoldRooms);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
         if (this.mReportParams.InclGhostRooms)
         {
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Ghost/House Rooms Sold");
+          this.mExcelView.setCellValue(this.mRow, 1, "No. of Ghost/House Rooms Sold");
           this.mExcelView.setRowFormat(this.mRow, "");
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldGRooms);
+          this.mExcelView.setCellValue(this.mRow, this.mCol, totalSoldGRooms);
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
           this.mRow = this.getNextRow(monthIndex == 0);
@@ -533,8 +531,8 @@ namespace TorteBex.Revenue
         {
           this.mCol = col;
           this.mExcelView.setRowFormat(this.mRow, "");
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Complimentary Rooms Sold");
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldCRooms);
+          this.mExcelView.setCellValue(this.mRow, 1, "No. of Complimentary Rooms Sold");
+          this.mExcelView.setCellValue(this.mRow, this.mCol, totalSoldCRooms);
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
           this.mRow = this.getNextRow(monthIndex == 0);
@@ -542,16 +540,16 @@ namespace TorteBex.Revenue
         // This second getNextRow leaves an empty separator row between the room and bed sections.
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mCol = col;
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Total Beds");
+        this.mExcelView.setCellValue(this.mRow, 1, "Total Beds");
         this.mExcelView.setRowFormat(this.mRow, "");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalRoomBeds);
+        this.mExcelView.setCellValue(this.mRow, this.mCol, totalRoomBeds);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mCol = col;
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Guests");
+        this.mExcelView.setCellValue(this.mRow, 1, "No. of Guests");
         this.mExcelView.setRowFormat(this.mRow, "");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldRoomBeds);
+        this.mExcelView.setCellValue(this.mRow, this.mCol, totalSoldRoomBeds);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
@@ -559,8 +557,8 @@ namespace TorteBex.Revenue
         {
           this.mCol = col;
           this.mExcelView.setRowFormat(this.mRow, "");
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Complimentary Guests");
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldCBeds);
+          this.mExcelView.setCellValue(this.mRow, 1, "No. of Complimentary Guests");
+          this.mExcelView.setCellValue(this.mRow, this.mCol, totalSoldCBeds);
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
           this.mRow = this.getNextRow(monthIndex == 0);
@@ -569,16 +567,16 @@ namespace TorteBex.Revenue
         {
           this.mCol = col;
           this.mExcelView.setRowFormat(this.mRow, "");
-          this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Ghost/House Guests");
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldGBeds);
+          this.mExcelView.setCellValue(this.mRow, 1, "No. of Ghost/House Guests");
+          this.mExcelView.setCellValue(this.mRow, this.mCol, totalSoldGBeds);
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
           this.mRow = this.getNextRow(monthIndex == 0);
         }
         this.mCol = col;
         this.mExcelView.setRowFormat(this.mRow, "");
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Available Beds in Existing Reservations");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalUnSoldRoomBeds);
+        this.mExcelView.setCellValue(this.mRow, 1, "No. of Available Beds in Existing Reservations");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, totalUnSoldRoomBeds);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
@@ -591,8 +589,8 @@ namespace TorteBex.Revenue
           availableRoomBeds -= totalSoldGBeds;
         this.mCol = col;
         this.mExcelView.setRowFormat(this.mRow, "");
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Available Beds");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) availableRoomBeds);
+        this.mExcelView.setCellValue(this.mRow, 1, "No. of Available Beds");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, availableRoomBeds);
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
@@ -600,21 +598,21 @@ namespace TorteBex.Revenue
         Decimal dividerRooms = Decimal.One;
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Average Room Rate");
+        this.mExcelView.setCellValue(this.mRow, 1, "Average Room Rate");
         // Complimentary rooms count as occupied for the average rate, even when the complimentary
         // rows are hidden.
-        dividerRooms = (Decimal) (totalSoldRooms + totalSoldCRooms);
+        dividerRooms = totalSoldRooms + totalSoldCRooms;
         if (!this.mIsLastCol)
         {
           // If no rooms were sold the divisor falls back to 1, so the cell shows the whole room
           // income rather than failing.
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totRoom, dividerRooms));
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         else
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totRoom, dividerRooms));
           // Only the last column divides the total-column SUM by the number of months. This turns
           // the monthly average rates into their mean; for example, 3 months summing 1500 give
           // 500. The other rate rows keep a plain SUM in the total column.
@@ -624,104 +622,104 @@ namespace TorteBex.Revenue
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "RevPAR (Income per available room) – Rooms Only");
-        dividerRooms = (Decimal) accomRoomsAvailable;
+        this.mExcelView.setCellValue(this.mRow, 1, "RevPAR (Income per available room) – Rooms Only");
+        dividerRooms = accomRoomsAvailable;
         if (!this.mIsLastCol)
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totRoom, dividerRooms));
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         else
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totRoom, dividerRooms));
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         this.mRow = this.getNextRow(monthIndex == 0);
-        dividerRooms = (Decimal) accomRoomsAvailable;
+        dividerRooms = accomRoomsAvailable;
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "RevPAR (Revenue per available room) – All Income");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(num, dividerRooms));
+        this.mExcelView.setCellValue(this.mRow, 1, "RevPAR (Revenue per available room) – All Income");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totIncome, dividerRooms));
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "RevPOR (Revenue per occupied room) – Rooms Only");
-        dividerRooms = (Decimal) (totalSoldRooms + totalSoldCRooms);
+        this.mExcelView.setCellValue(this.mRow, 1, "RevPOR (Revenue per occupied room) – Rooms Only");
+        dividerRooms = totalSoldRooms + totalSoldCRooms;
         if (!this.mIsLastCol)
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totRoom, dividerRooms));
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         else
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totRoom, dividerRooms));
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         this.mRow = this.getNextRow(monthIndex == 0);
-        dividerRooms = (Decimal) (totalSoldRooms + totalSoldCRooms);
+        dividerRooms = totalSoldRooms + totalSoldCRooms;
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "RevPOR (Revenue per occupied room) – All Income");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(num, dividerRooms));
+        this.mExcelView.setCellValue(this.mRow, 1, "RevPOR (Revenue per occupied room) – All Income");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totIncome, dividerRooms));
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Income Per Guest – Rooms Only");
+        this.mExcelView.setCellValue(this.mRow, 1, "Income Per Guest – Rooms Only");
         // The guest divisor adds complimentary and ghost guests only when their report options are
         // on. A change to those flags therefore changes the per-guest figures.
-        dividerRooms = (Decimal) totalSoldRoomBeds;
+        dividerRooms = totalSoldRoomBeds;
         if (this.mReportParams.InclComplimentaryTypes)
-          dividerRooms += (Decimal) totalSoldCBeds;
+          dividerRooms += totalSoldCBeds;
         if (this.mReportParams.InclGhostRooms)
-          dividerRooms += (Decimal) totalSoldGBeds;
+          dividerRooms += totalSoldGBeds;
         if (!this.mIsLastCol)
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totRoom, dividerRooms));
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         else
         {
-          this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(totRoom, dividerRooms));
+          this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totRoom, dividerRooms));
           if (!this.mIsOneMonth)
             this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         }
         this.mRow = this.getNextRow(monthIndex == 0);
-        dividerRooms = (Decimal) totalSoldRoomBeds;
+        dividerRooms = totalSoldRoomBeds;
         if (this.mReportParams.InclComplimentaryTypes)
-          dividerRooms += (Decimal) totalSoldCBeds;
+          dividerRooms += totalSoldCBeds;
         if (this.mReportParams.InclGhostRooms)
-          dividerRooms += (Decimal) totalSoldGBeds;
+          dividerRooms += totalSoldGBeds;
         this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
         this.mExcelView.setCellAlignment(this.mRow, this.mCol, XLDrawingHorizontalAlignment.Center);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Income Per Guest – All Income");
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) this.getSafeDivisionResult(num, dividerRooms));
+        this.mExcelView.setCellValue(this.mRow, 1, "Income Per Guest – All Income");
+        this.mExcelView.setCellValue(this.mRow, this.mCol, this.getSafeDivisionResult(totIncome, dividerRooms));
         if (!this.mIsOneMonth)
           this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
         this.mRow = this.getNextRow(monthIndex == 0);
         // Occupancy cells are written as text such as "85.5%", so no total formula is written for
         // them.
         this.mExcelView.setRowFormatText(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Room Occupancy %");
-        Decimal num1 = (Decimal) (totalSoldRooms + totalSoldCRooms);
-        dividerRooms = (Decimal) accomRoomsAvailable;
+        this.mExcelView.setCellValue(this.mRow, 1, "Room Occupancy %");
+        Decimal occupiedRooms = totalSoldRooms + totalSoldCRooms;
+        dividerRooms = accomRoomsAvailable;
         // Occupancy = (sold + complimentary room-nights) / rooms available to sell * 100, rounded
         // to 2 decimals. For example, 221 / 260 gives 85.00%. With nothing available to sell the
         // divisor becomes 1, which can push the figure past 100%.
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) string.Format("{0}%", (object) Math.Round(this.getSafeDivisionResult(num1, dividerRooms) * new Decimal(100), 2)));
+        this.mExcelView.setCellValue(this.mRow, this.mCol, string.Format("{0}%", Math.Round(this.getSafeDivisionResult(occupiedRooms, dividerRooms) * new Decimal(100), 2)));
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mExcelView.setRowFormatText(this.mRow);
-        this.mExcelView.setCellValue(this.mRow, 1, (object) "Bed Occupancy %");
+        this.mExcelView.setCellValue(this.mRow, 1, "Bed Occupancy %");
         // Bed occupancy divides guests by all bed-nights. For example, 400 / 600 gives 66.67%.
-        this.mExcelView.setCellValue(this.mRow, this.mCol, (object) string.Format("{0}%", (object) Math.Round(this.getSafeDivisionResult((Decimal) totalSoldRoomBeds, (Decimal) totalRoomBeds) * new Decimal(100), 2)));
+        this.mExcelView.setCellValue(this.mRow, this.mCol, string.Format("{0}%", Math.Round(this.getSafeDivisionResult(totalSoldRoomBeds, totalRoomBeds) * new Decimal(100), 2)));
         this.mRow = this.getNextRow(monthIndex == 0);
         this.mRow = this.getNextRow(monthIndex == 0);
         if (this.mReportParams.InclHourlyRooms)
@@ -729,24 +727,23 @@ namespace TorteBex.Revenue
           // Hourly rows appear only when hourly rooms are included and at least one loaded product
           // type is not 24-hour. Both conditions are the same for every month, so the rows stay
           // aligned.
-          bool flag = this.mProductTypes.Any<SdhProductTypeModel>(PT => !PT.Is24Hours);
-          if (flag)
+          if (this.mProductTypes.Any(PT => !PT.Is24Hours))
           {
             this.mExcelView.setRowFormat(this.mRow, "");
-            this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Hourly Rooms");
-            this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalHRooms);
+            this.mExcelView.setCellValue(this.mRow, 1, "No. of Hourly Rooms");
+            this.mExcelView.setCellValue(this.mRow, this.mCol, totalHRooms);
             if (!this.mIsOneMonth)
               this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
             this.mRow = this.getNextRow(monthIndex == 0);
             this.mExcelView.setRowFormat(this.mRow, "");
-            this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Hourly Reservations");
-            this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldHRooms);
+            this.mExcelView.setCellValue(this.mRow, 1, "No. of Hourly Reservations");
+            this.mExcelView.setCellValue(this.mRow, this.mCol, totalSoldHRooms);
             if (!this.mIsOneMonth)
               this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
             this.mRow = this.getNextRow(monthIndex == 0);
             this.mExcelView.setRowFormat(this.mRow, "");
-            this.mExcelView.setCellValue(this.mRow, 1, (object) "No. of Hourly Guests");
-            this.mExcelView.setCellValue(this.mRow, this.mCol, (object) totalSoldHBeds);
+            this.mExcelView.setCellValue(this.mRow, 1, "No. of Hourly Guests");
+            this.mExcelView.setCellValue(this.mRow, this.mCol, totalSoldHBeds);
             if (!this.mIsOneMonth)
               this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
             this.mRow = this.getNextRow(monthIndex == 0);
@@ -766,7 +763,7 @@ namespace TorteBex.Revenue
         return;
       this.mExcelView.setRowFontBold(rowIndexStartStatistics);
       this.mExcelView.setColWidth(this.mCol, 16);
-      this.mExcelView.setCellValue(rowIndexStartStatistics, this.mCol, (object) "Total");
+      this.mExcelView.setCellValue(rowIndexStartStatistics, this.mCol, "Total");
       this.mExcelView.setColAlignment(this.mCol, XLDrawingHorizontalAlignment.Center);
     }
 
@@ -776,18 +773,18 @@ namespace TorteBex.Revenue
     /// </summary>
     private void setFormats(int[] pCols)
     {
-      foreach (int pCol in pCols)
-        this.mExcelView.setColFormat(pCol, this.mExcelView.getCurrencyFormat());
-      for (int pRow = 1; pRow < this.mRow; ++pRow)
+      foreach (int col in pCols)
+        this.mExcelView.setColFormat(col, this.mExcelView.getCurrencyFormat());
+      for (int row = 1; row < this.mRow; ++row)
       {
-        foreach (int pCol in pCols)
-          this.mExcelView.setCellFormat(pRow, pCol, "0");
+        foreach (int col in pCols)
+          this.mExcelView.setCellFormat(row, col, "0");
       }
     }
 
     private void printIncomeComparisonByMonthsHeaders(string pSourceHeader)
     {
-      this.mExcelView.setCellValue(this.mRow, this.mCol++, (object) pSourceHeader.ToString());
+      this.mExcelView.setCellValue(this.mRow, this.mCol++, pSourceHeader.ToString());
     }
 
     /// <summary>
@@ -799,10 +796,10 @@ namespace TorteBex.Revenue
     {
       outTotalRooms = 0;
       outTotalBeds = 0;
-      List<SdhProductTypeModel> list = this.mSelectedProductTypes.ToList<SdhProductTypeModel>();
-      if (list == null || SdlCache.Products == null)
+      List<SdhProductTypeModel> selectedProductTypes = this.mSelectedProductTypes.ToList();
+      if (selectedProductTypes == null || SdlCache.Products == null)
         return;
-      foreach (SdhProductTypeModel pt in list)
+      foreach (SdhProductTypeModel pt in selectedProductTypes)
       {
         if (pt.IsActive && pt.Is24Hours && (!pt.IsConferenceRoom && !pt.IsConference) && pt.ProductTypeType == ProductTypeTypes.Room)
         {
@@ -824,10 +821,10 @@ namespace TorteBex.Revenue
     {
       outTotalRooms = 0;
       outTotalBeds = 0;
-      List<SdhProductTypeModel> list = this.mSelectedProductTypes.ToList<SdhProductTypeModel>();
-      if (list == null || SdlCache.Products == null)
+      List<SdhProductTypeModel> selectedProductTypes = this.mSelectedProductTypes.ToList();
+      if (selectedProductTypes == null || SdlCache.Products == null)
         return;
-      foreach (SdhProductTypeModel pt in list)
+      foreach (SdhProductTypeModel pt in selectedProductTypes)
       {
         // The second half of the OR is implied by the first, so any ghost room type matches
         // whether or not it is 24-hour.
@@ -854,10 +851,10 @@ namespace TorteBex.Revenue
     {
       outTotalHourlyRooms = 0;
       outTotalHourlyBeds = 0;
-      List<SdhProductTypeModel> list = this.mSelectedProductTypes.ToList<SdhProductTypeModel>();
-      if (list == null || SdlCache.Products == null)
+      List<SdhProductTypeModel> selectedProductTypes = this.mSelectedProductTypes.ToList();
+      if (selectedProductTypes == null || SdlCache.Products == null)
         return;
-      foreach (SdhProductTypeModel pt in list)
+      foreach (SdhProductTypeModel pt in selectedProductTypes)
       {
         // Hourly rooms are non-ghost, non-conference room types that are not 24-hour.
         if (pt.IsActive && !pt.IsConferenceRoom && !pt.IsConference && !pt.IsGhostRoom && (!pt.Is24Hours && pt.ProductTypeType == ProductTypeTypes.Room))
@@ -889,35 +886,35 @@ namespace TorteBex.Revenue
       outTotalBlockedBeds = 0;
       if (this.mSelectedProductTypes.Count == 0)
         return;
-      string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
+      string productTypeIDs = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
       // A stay occupies a day when it arrives on or before that midnight and departs after it. A
       // stay from the 3rd to the 5th counts on the 3rd and 4th, so 2 room-nights.
-      string sql = "SELECT ProductID FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID=" + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
-      for (int index1 = 0; index1 < pDaysInMonth; ++index1)
+      string sql = "SELECT ProductID FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID=" + ((int) ReservationStatuses.Block).ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+      for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
-        DateTime dateTime = this.mSelectedStartMonth.AddDays((double) index1);
+        DateTime day = this.mSelectedStartMonth.AddDays(dayIndex);
         dbParams.Add(new DBParam()
         {
           Name = "@DateArrival",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = day
         });
         dbParams.Add(new DBParam()
         {
           Name = "@DateDepart",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = day
         });
         // .Result blocks the calling thread until each daily query finishes.
         foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sql, dbParams).Result).Rows)
         {
           int prodID = DBUtils.SQLObjectGetId(row[0]);
           int productTypeId = SdhProduct.GetProductTypeID(prodID);
-          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
+          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault(pt => pt.ProductTypeID == productTypeId);
           // The SQL already limits rows to the selected product types. The type is still checked
           // again in memory to drop ghost, hourly, and conference types.
-          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && productType.Is24Hours && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId)))
+          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && productType.Is24Hours && this.mSelectedProductTypes.Any(pt => pt.ProductTypeID == productTypeId)))
           {
             ++outTotalBlockedRooms;
             outTotalBlockedBeds += productType.MaxPax;
@@ -941,36 +938,36 @@ namespace TorteBex.Revenue
       outTotalUnSoldBeds = 0;
       if (this.mSelectedProductTypes.Count == 0)
         return;
-      string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
-      string str2 = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5.ToString() + " AND ReservationTypeID <> " + 1.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
-      for (int index1 = 0; index1 < pDaysInMonth; ++index1)
+      string productTypeIDs = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
+      string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + ((int) ReservationStatuses.Block).ToString() + " AND ReservationTypeID <> " + ((int) ReservationTypes.Complimentary).ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+      for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
-        DateTime dateTime = this.mSelectedStartMonth.AddDays((double) index1);
+        DateTime day = this.mSelectedStartMonth.AddDays(dayIndex);
         dbParams.Add(new DBParam()
         {
           Name = "@DateArrival",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = day
         });
         dbParams.Add(new DBParam()
         {
           Name = "@DateDepart",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = day
         });
-        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(str2, dbParams).Result).Rows)
+        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sql, dbParams).Result).Rows)
         {
           int prodID = DBUtils.SQLObjectGetId(row[0]);
           // A null guest sum counts as 0 guests. Convert.ToInt16 throws on sums above 32767.
-          int num1 = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
+          int guests = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
           int productTypeId = SdhProduct.GetProductTypeID(prodID);
-          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
-          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && productType.Is24Hours && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId)))
+          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault(pt => pt.ProductTypeID == productTypeId);
+          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && productType.Is24Hours && this.mSelectedProductTypes.Any(pt => pt.ProductTypeID == productTypeId)))
           {
             ++outTotalSoldRooms;
-            outTotalSoldBeds += num1;
-            outTotalUnSoldBeds += productType.MaxPax - num1;
+            outTotalSoldBeds += guests;
+            outTotalUnSoldBeds += productType.MaxPax - guests;
           }
         }
       }
@@ -988,34 +985,34 @@ namespace TorteBex.Revenue
       outTotalSoldComplBeds = 0;
       if (this.mSelectedProductTypes.Count == 0)
         return;
-      string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
-      string str2 = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationTypeID = " + 1.ToString() + " AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
-      for (int index1 = 0; index1 < pDaysInMonth; ++index1)
+      string productTypeIDs = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
+      string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationTypeID = " + ((int) ReservationTypes.Complimentary).ToString() + " AND ReservationStatusID <> " + ((int) ReservationStatuses.Block).ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+      for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
-        DateTime dateTime = this.mSelectedStartMonth.AddDays((double) index1);
+        DateTime day = this.mSelectedStartMonth.AddDays(dayIndex);
         dbParams.Add(new DBParam()
         {
           Name = "@DateArrival",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = day
         });
         dbParams.Add(new DBParam()
         {
           Name = "@DateDepart",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = day
         });
-        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(str2, dbParams).Result).Rows)
+        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sql, dbParams).Result).Rows)
         {
           int prodID = DBUtils.SQLObjectGetId(row[0]);
-          int num1 = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
+          int guests = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
           int productTypeId = SdhProduct.GetProductTypeID(prodID);
-          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
-          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && productType.Is24Hours && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId)))
+          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault(pt => pt.ProductTypeID == productTypeId);
+          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && productType.Is24Hours && this.mSelectedProductTypes.Any(pt => pt.ProductTypeID == productTypeId)))
           {
             ++outTotalSoldComplRooms;
-            outTotalSoldComplBeds += num1;
+            outTotalSoldComplBeds += guests;
           }
         }
       }
@@ -1033,34 +1030,34 @@ namespace TorteBex.Revenue
       outTotalSoldGhostBeds = 0;
       if (this.mSelectedProductTypes.Count == 0)
         return;
-      string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
-      string str2 = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
-      for (int index1 = 0; index1 < pDaysInMonth; ++index1)
+      string productTypeIDs = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
+      string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND DateArrival<=@DateArrival AND DateDepart>@DateDepart AND ReservationStatusID <> " + ((int) ReservationStatuses.Block).ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+      for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
-        DateTime dateTime = this.mSelectedStartMonth.AddDays((double) index1);
+        DateTime day = this.mSelectedStartMonth.AddDays(dayIndex);
         dbParams.Add(new DBParam()
         {
           Name = "@DateArrival",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = day
         });
         dbParams.Add(new DBParam()
         {
           Name = "@DateDepart",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = day
         });
-        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(str2, dbParams).Result).Rows)
+        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sql, dbParams).Result).Rows)
         {
           int prodID = DBUtils.SQLObjectGetId(row[0]);
-          int num1 = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
+          int guests = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
           int productTypeId = SdhProduct.GetProductTypeID(prodID);
-          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
-          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId) && (productType.IsGhostRoom || productType.IsGhostRoom && !productType.Is24Hours))
+          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault(pt => pt.ProductTypeID == productTypeId);
+          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && this.mSelectedProductTypes.Any(pt => pt.ProductTypeID == productTypeId) && (productType.IsGhostRoom || productType.IsGhostRoom && !productType.Is24Hours))
           {
             ++outTotalSoldGhostRooms;
-            outTotalSoldGhostBeds += num1;
+            outTotalSoldGhostBeds += guests;
           }
         }
       }
@@ -1075,36 +1072,36 @@ namespace TorteBex.Revenue
       outTotalSoldHourlyBeds = 0;
       if (this.mSelectedProductTypes.Count == 0)
         return;
-      string str1 = string.Join<int>(",", mSelectedProductTypes.Select<SdhProductTypeModel, int>(x => x.ProductTypeID)).TrimEnd(',');
+      string productTypeIDs = string.Join(",", mSelectedProductTypes.Select(x => x.ProductTypeID)).TrimEnd(',');
       // The extra OR clause also matches stays whose arrival and departure are both exactly this
       // midnight. That clause covers zero-length hourly bookings.
-      string str2 = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND ((DateArrival<=@DateArrival AND DateDepart>@DateDepart) OR (DateArrival=@DateArrival AND DateDepart=@DateDepart)) AND ReservationStatusID <> " + 5.ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + str1 + "))";
-      for (int index1 = 0; index1 < pDaysInMonth; ++index1)
+      string sql = "SELECT ProductID, (Adults+Child1+Child2+Child3)  FROM SdReservations  WITH (NOLOCK) WHERE  IsActive=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " AND IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND NoShow=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND TempStorage=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(false) + " AND ((DateArrival<=@DateArrival AND DateDepart>@DateDepart) OR (DateArrival=@DateArrival AND DateDepart=@DateDepart)) AND ReservationStatusID <> " + ((int) ReservationStatuses.Block).ToString() + " AND ProductID IN (SELECT P.ProductID FROM SdlProducts P WITH (NOLOCK) WHERE P.ProductTypeID IN (" + productTypeIDs + "))";
+      for (int dayIndex = 0; dayIndex < pDaysInMonth; ++dayIndex)
       {
         List<DBParam> dbParams = new List<DBParam>();
-        DateTime dateTime = this.mSelectedStartMonth.AddDays((double) index1);
+        DateTime day = this.mSelectedStartMonth.AddDays(dayIndex);
         dbParams.Add(new DBParam()
         {
           Name = "@DateArrival",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = day
         });
         dbParams.Add(new DBParam()
         {
           Name = "@DateDepart",
           DBType = DbType.DateTime,
-          Value = (object) dateTime
+          Value = day
         });
-        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(str2, dbParams).Result).Rows)
+        foreach (DataRow row in HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sql, dbParams).Result).Rows)
         {
           int prodID = DBUtils.SQLObjectGetId(row[0]);
-          int num1 = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
+          int guests = DBUtils.SQLObjectGetId(row[1]) == -1 ? 0 : Convert.ToInt16(row[1]);
           int productTypeId = SdhProduct.GetProductTypeID(prodID);
-          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId);
-          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && this.mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == productTypeId) && !productType.Is24Hours))
+          SdhProductTypeModel productType = this.mProductTypes.FirstOrDefault(pt => pt.ProductTypeID == productTypeId);
+          if (productType != null && !productType.IsConferenceRoom && (!productType.IsConference && productType.ProductTypeType == ProductTypeTypes.Room) && (!productType.IsGhostRoom && this.mSelectedProductTypes.Any(pt => pt.ProductTypeID == productTypeId) && !productType.Is24Hours))
           {
             ++outTotalSoldHourlyRooms;
-            outTotalSoldHourlyBeds += num1;
+            outTotalSoldHourlyBeds += guests;
           }
         }
       }
@@ -1140,60 +1137,60 @@ namespace TorteBex.Revenue
       int PRODID = -1;
       int PRODTYPEID = -1;
       Decimal Amount = new Decimal();
-      string str1 = "";
-      string sql = "";
+      string sumSql = "";
+      string selectSql = "";
       totalPerMonth = new Decimal();
       try
       {
         // Amounts are either VAT-inclusive, or net of Tax1 when ShowAmountsVatIncl is off.
-        str1 = this.mReportParams.ShowAmountsVatIncl ? "SELECT SUM(sumTrans.Amount)" : "SELECT SUM(sumTrans.Amount - sumTrans.Tax1)";
+        sumSql = this.mReportParams.ShowAmountsVatIncl ? "SELECT SUM(sumTrans.Amount)" : "SELECT SUM(sumTrans.Amount - sumTrans.Tax1)";
         if (IDFieldName.ToLower() == "productid" && !pIsByProduct)
         {
           // In this mode the correlated subquery sums all transactions whose product shares the
           // outer row's product type. The result is one total per product type.
-          str1 += " FROM SdTransactions AS sumTrans WITH (NOLOCK) WHERE sumTrans.Cancel_TransactionID IS NULL AND (SELECT ProdSum.ProductTypeID FROM SdlProducts AS ProdSum WITH (NOLOCK) WHERE sumTrans.ProductID = ProdSum.ProductID) = SdlProducts.ProductTypeID";
+          sumSql += " FROM SdTransactions AS sumTrans WITH (NOLOCK) WHERE sumTrans.Cancel_TransactionID IS NULL AND (SELECT ProdSum.ProductTypeID FROM SdlProducts AS ProdSum WITH (NOLOCK) WHERE sumTrans.ProductID = ProdSum.ProductID) = SdlProducts.ProductTypeID";
         }
         else
         {
-          str1 = str1 + " FROM SdTransactions AS sumTrans WITH (NOLOCK) WHERE sumTrans.Cancel_TransactionID IS NULL AND sumTrans." + IDFieldName + " = SdTransactions_1." + IDFieldName;
+          sumSql = sumSql + " FROM SdTransactions AS sumTrans WITH (NOLOCK) WHERE sumTrans.Cancel_TransactionID IS NULL AND sumTrans." + IDFieldName + " = SdTransactions_1." + IDFieldName;
         }
         if (IDFieldName.ToLower() == "productid" && !pIsByProduct)
-          sql = "SELECT SdlProducts.ProductTypeID,";
+          selectSql = "SELECT SdlProducts.ProductTypeID,";
         else
-          sql = "SELECT SdTransactions_1." + IDFieldName + ",";
-        // Both date bounds are inclusive. The end parameter is pulled back 2 seconds (line 1038)
+          selectSql = "SELECT SdTransactions_1." + IDFieldName + ",";
+        // Both date bounds are inclusive. The end parameter is pulled back 2 seconds (endParam)
         // to the last second of the month.
-        string str2 = sql + "(" + str1 + " AND sumTrans." + DateFieldName + " >= @mSelectedStartMonth AND sumTrans." + DateFieldName + " <= @mSelectedEndMonth) FROM SdTransactions AS SdTransactions_1 WITH (NOLOCK)";
+        string selectFromSql = selectSql + "(" + sumSql + " AND sumTrans." + DateFieldName + " >= @mSelectedStartMonth AND sumTrans." + DateFieldName + " <= @mSelectedEndMonth) FROM SdTransactions AS SdTransactions_1 WITH (NOLOCK)";
         if (IDFieldName.ToLower() == "productid")
-          str2 += " INNER JOIN SdlProducts WITH (NOLOCK) ON SdTransactions_1.ProductID=SdlProducts.ProductID INNER JOIN SdlProductTypes WITH (NOLOCK) ON SdlProducts.ProductTypeID=SdlProductTypes.ProductTypeID";
-        string str3 = str2 + " WHERE SdTransactions_1.Cancel_TransactionID IS NULL AND SdTransactions_1." + IDFieldName + " IS NOT NULL";
+          selectFromSql += " INNER JOIN SdlProducts WITH (NOLOCK) ON SdTransactions_1.ProductID=SdlProducts.ProductID INNER JOIN SdlProductTypes WITH (NOLOCK) ON SdlProducts.ProductTypeID=SdlProductTypes.ProductTypeID";
+        string sql = selectFromSql + " WHERE SdTransactions_1.Cancel_TransactionID IS NULL AND SdTransactions_1." + IDFieldName + " IS NOT NULL";
         // The alias decides whether the product and complimentary filters apply to the transaction
         // columns or to the reservation subquery alias R.
         string parametersString = this.getSelectedParametersString(onlyAccom || !pExcludeConferences ? "SdTransactions_1" : "R");
         if (!string.IsNullOrEmpty(parametersString.Trim()))
         {
-          // Strips the leading " AND" so the clause can go inside the OR below. Line 999 adds "
-          // AND" back when it appends the same text as a standalone filter.
+          // Strips the leading " AND" so the clause can go inside the OR below. The filters below add "
+          // AND" back when they append the same text as a standalone filter.
           parametersString = parametersString.Substring(4, parametersString.Length - 4);
-          str3 = str3 + " AND (SdTransactions_1.ReservationID IS NULL OR (SdTransactions_1.ReservationID IS NOT NULL AND SdTransactions_1.ReservationID IN (SELECT R.ReservationID FROM SdReservations R WITH (NOLOCK) WHERE R.IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " OR  (R.ReservationID = SdTransactions_1.ReservationID OR SdTransactions_1.PaymentTypeID IS NOT NULL OR SdTransactions_1.ExpenseTypeID IS NOT NULL) OR " + parametersString + ")))";
+          sql = sql + " AND (SdTransactions_1.ReservationID IS NULL OR (SdTransactions_1.ReservationID IS NOT NULL AND SdTransactions_1.ReservationID IN (SELECT R.ReservationID FROM SdReservations R WITH (NOLOCK) WHERE R.IsConference=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + " OR  (R.ReservationID = SdTransactions_1.ReservationID OR SdTransactions_1.PaymentTypeID IS NOT NULL OR SdTransactions_1.ExpenseTypeID IS NOT NULL) OR " + parametersString + ")))";
         }
         if (IDFieldName.ToLower() == "productid")
         {
           if (onlyAccom)
           {
-            str3 = str3 + " AND (SdlProductTypes.ProductTypeType = " + 0.ToString() + ")";
+            sql = sql + " AND (SdlProductTypes.ProductTypeType = " + ((int) ProductTypeTypes.Room).ToString() + ")";
             if (!string.IsNullOrEmpty(parametersString.Trim()))
-              str3 = str3 + " AND" + parametersString;
+              sql = sql + " AND" + parametersString;
           }
           else if (onlyExstra)
           {
-            str3 = str3 + " AND (SdlProductTypes.ProductTypeType = " + 1.ToString() + ")";
+            sql = sql + " AND (SdlProductTypes.ProductTypeType = " + ((int) ProductTypeTypes.Exstra).ToString() + ")";
           }
           else if (!pExcludeConferences)
           {
-            str3 = str3 + " AND (SdlProductTypes.ProductTypeType = " + 2.ToString() + ")";
+            sql = sql + " AND (SdlProductTypes.ProductTypeType = " + ((int) ProductTypeTypes.Conference).ToString() + ")";
             if (!string.IsNullOrEmpty(parametersString.Trim()))
-              str3 = str3 + " AND" + parametersString;
+              sql = sql + " AND" + parametersString;
           }
         }
         if (IDFieldName.ToLower() == "paymenttypeid")
@@ -1203,49 +1200,49 @@ namespace TorteBex.Revenue
             // Refund types are the four fixed payment type IDs plus any type flagged ShowRefund.
             // The else branch excludes exactly the same set, so each payment falls in only one of
             // the two sections.
-            str3 = str3 + " AND ((SdTransactions_1.PaymentTypeID = " + 25.ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + 29.ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + 27.ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + 28.ToString() + ") OR (SdTransactions_1.PaymentTypeID IN (SELECT P.PaymentTypeID FROM SdlPaymentTypes P WITH (NOLOCK) WHERE P.ShowRefund=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + ")))";
+            sql = sql + " AND ((SdTransactions_1.PaymentTypeID = " + ((int) FixPaymentType.Refund).ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + ((int) FixPaymentType.CashOver).ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + ((int) FixPaymentType.CashRefund).ToString() + ") OR (SdTransactions_1.PaymentTypeID = " + ((int) FixPaymentType.CashShort).ToString() + ") OR (SdTransactions_1.PaymentTypeID IN (SELECT P.PaymentTypeID FROM SdlPaymentTypes P WITH (NOLOCK) WHERE P.ShowRefund=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + ")))";
           }
           else
           {
-            str3 = str3 + " AND ((SdTransactions_1.PaymentTypeID <> " + 25.ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + 29.ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + 27.ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + 28.ToString() + ") AND (SdTransactions_1.PaymentTypeID NOT IN (SELECT P.PaymentTypeID FROM SdlPaymentTypes P WITH (NOLOCK) WHERE P.ShowRefund=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + ")))";
+            sql = sql + " AND ((SdTransactions_1.PaymentTypeID <> " + ((int) FixPaymentType.Refund).ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + ((int) FixPaymentType.CashOver).ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + ((int) FixPaymentType.CashRefund).ToString() + ") AND (SdTransactions_1.PaymentTypeID <> " + ((int) FixPaymentType.CashShort).ToString() + ") AND (SdTransactions_1.PaymentTypeID NOT IN (SELECT P.PaymentTypeID FROM SdlPaymentTypes P WITH (NOLOCK) WHERE P.ShowRefund=" + DatabaseHandlers.DatabaseHandler.SQLBoolean(true) + ")))";
           }
         }
         if (IDFieldName.ToLower() == "productid" && !pIsByProduct)
         {
-          str3 += " GROUP BY SdlProducts.ProductTypeID ORDER BY SdlProducts.ProductTypeID";
+          sql += " GROUP BY SdlProducts.ProductTypeID ORDER BY SdlProducts.ProductTypeID";
         }
         else
         {
-          str3 = str3 + " GROUP BY SdTransactions_1." + IDFieldName + " ORDER BY SdTransactions_1." + IDFieldName;
+          sql = sql + " GROUP BY SdTransactions_1." + IDFieldName + " ORDER BY SdTransactions_1." + IDFieldName;
         }
-        DBParam dbParam1 = new DBParam();
-        dbParam1.Name = "@mSelectedStartMonth";
-        dbParam1.DBType = DbType.DateTime;
-        dbParam1.Value = (object) this.mSelectedStartMonth;
-        DBParam dbParam2 = new DBParam();
-        dbParam2.Name = "@mSelectedEndMonth";
-        dbParam2.DBType = DbType.DateTime;
-        // The month window ends at 23:59:59 of the last day. See line 181 for the +1 second this
-        // undoes.
-        dbParam2.Value = (object) this.mSelectedEndMonth.AddSeconds(-2.0);
+        DBParam startParam = new DBParam();
+        startParam.Name = "@mSelectedStartMonth";
+        startParam.DBType = DbType.DateTime;
+        startParam.Value = this.mSelectedStartMonth;
+        DBParam endParam = new DBParam();
+        endParam.Name = "@mSelectedEndMonth";
+        endParam.DBType = DbType.DateTime;
+        // The month window ends at 23:59:59 of the last day. It undoes the +1 second of
+        // mSelectedEndMonth.
+        endParam.Value = this.mSelectedEndMonth.AddSeconds(-2.0);
         List<DBParam> dbParams = new List<DBParam>()
         {
-          dbParam1,
-          dbParam2
+          startParam,
+          endParam
         };
-        List<int> intList = new List<int>();
+        List<int> productRows = new List<int>();
         // These are structs, so each Add stores a copy. Reusing one instance for every row does
         // not make list entries share values.
-        IncomeCompProductTypeMonthly.HasProductAmounts hasProductAmounts1 = new IncomeCompProductTypeMonthly.HasProductAmounts();
+        IncomeCompProductTypeMonthly.HasProductAmounts productAmount = new IncomeCompProductTypeMonthly.HasProductAmounts();
         List<IncomeCompProductTypeMonthly.HasProductAmounts> productAmountsList = new List<IncomeCompProductTypeMonthly.HasProductAmounts>();
-        IncomeCompProductTypeMonthly.HasProductTypeAmounts hasProductTypeAmounts1 = new IncomeCompProductTypeMonthly.HasProductTypeAmounts();
+        IncomeCompProductTypeMonthly.HasProductTypeAmounts productTypeAmount = new IncomeCompProductTypeMonthly.HasProductTypeAmounts();
         List<IncomeCompProductTypeMonthly.HasProductTypeAmounts> productTypeAmountsList = new List<IncomeCompProductTypeMonthly.HasProductTypeAmounts>();
-        IncomeCompProductTypeMonthly.HasTypeAmounts hasTypeAmounts1 = new IncomeCompProductTypeMonthly.HasTypeAmounts();
+        IncomeCompProductTypeMonthly.HasTypeAmounts typeAmount = new IncomeCompProductTypeMonthly.HasTypeAmounts();
         List<IncomeCompProductTypeMonthly.HasTypeAmounts> hasTypeAmountsList = new List<IncomeCompProductTypeMonthly.HasTypeAmounts>();
-        DataTable dataSetTable = HelperClass.GetDataSetTable(HelperClass.GetDataSet2(str3, dbParams).Result);
-        // Same column as totalPerMonthColumn: months + 2.
-        int num = this.mMonths + 2;
-        int index1 = 0;
+        DataTable dataSetTable = HelperClass.GetDataSetTable(HelperClass.GetDataSet2(sql, dbParams).Result);
+        // The same column as totalPerMonthColumn of getIncomeComparisonByCategoriesMonthly.
+        int totalPerMonthColumn = this.mMonths + 2;
+        int rowCount = 0;
         productAmountsList.Clear();
         productTypeAmountsList.Clear();
         hasTypeAmountsList.Clear();
@@ -1253,33 +1250,33 @@ namespace TorteBex.Revenue
         {
           foreach (DataRow row in dataSetTable.Rows)
           {
-            ++index1;
+            ++rowCount;
             if (IDFieldName == "ProductID")
             {
               if (pIsByProduct)
               {
                 PRODID = DBUtils.SQLObjectGetId(row[0]);
                 Amount = DBUtils.SQLObjectGetDecimal(row[1]);
-                hasProductAmounts1.ProdID = PRODID;
-                hasProductAmounts1.Amount = Amount;
-                productAmountsList.Add(hasProductAmounts1);
+                productAmount.ProdID = PRODID;
+                productAmount.Amount = Amount;
+                productAmountsList.Add(productAmount);
               }
               else
               {
                 PRODTYPEID = DBUtils.SQLObjectGetId(row[0]);
                 Amount = DBUtils.SQLObjectGetDecimal(row[1]);
-                hasProductTypeAmounts1.ProdTypeID = PRODTYPEID;
-                hasProductTypeAmounts1.Amount = Amount;
-                productTypeAmountsList.Add(hasProductTypeAmounts1);
+                productTypeAmount.ProdTypeID = PRODTYPEID;
+                productTypeAmount.Amount = Amount;
+                productTypeAmountsList.Add(productTypeAmount);
               }
             }
             else
             {
               PRODID = DBUtils.SQLObjectGetId(row[0]);
               Amount = DBUtils.SQLObjectGetDecimal(row[1]);
-              hasTypeAmounts1.TypesID = PRODID;
-              hasTypeAmounts1.Amount = Amount;
-              hasTypeAmountsList.Add(hasTypeAmounts1);
+              typeAmount.TypesID = PRODID;
+              typeAmount.Amount = Amount;
+              hasTypeAmountsList.Add(typeAmount);
             }
           }
         }
@@ -1296,40 +1293,40 @@ namespace TorteBex.Revenue
                 // the amount is still added to the total.
                 if (current.Amount > Decimal.Zero)
                 {
-                  this.mExcelView.setCellValue(this.mRow, 1, (object) (SdhProduct.GetProductName(current.ProdID) + " - " + SdhProduct.GetProductDescription(current.ProdID)));
-                  this.mExcelView.setCellValue(this.mRow, this.mCol, (object) current.Amount);
+                  this.mExcelView.setCellValue(this.mRow, 1, SdhProduct.GetProductName(current.ProdID) + " - " + SdhProduct.GetProductDescription(current.ProdID));
+                  this.mExcelView.setCellValue(this.mRow, this.mCol, current.Amount);
                   if (!this.mIsOneMonth)
-                    this.mExcelView.setCellSumFormula1(this.mRow, num, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, num - 1) + ")");
+                    this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
                   this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-                  this.mExcelView.setCellWrapText(this.mRow, num);
+                  this.mExcelView.setCellWrapText(this.mRow, totalPerMonthColumn);
                 }
                 else
                 {
-                  this.mExcelView.setCellValue(this.mRow, 1, (object) (SdhProduct.GetProductName(current.ProdID) + " - " + SdhProduct.GetProductDescription(current.ProdID)));
+                  this.mExcelView.setCellValue(this.mRow, 1, SdhProduct.GetProductName(current.ProdID) + " - " + SdhProduct.GetProductDescription(current.ProdID));
                   this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-                  this.mExcelView.setCellValue(this.mRow, this.mCol, (object) "0.00");
+                  this.mExcelView.setCellValue(this.mRow, this.mCol, "0.00");
                   if (!this.mIsOneMonth)
-                    this.mExcelView.setCellSumFormula1(this.mRow, num, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, num - 1) + ")");
+                    this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
                 }
-                intList.Add(this.mRow);
+                productRows.Add(this.mRow);
                 ++this.mRow;
                 totalPerMonth += current.Amount;
               }
               // Only after the last month is written can a row's total-column cell be read. Rows
               // with an empty or zero total are then marked for removal.
-              if (this.mIsLastCol && intList.Count > 0)
+              if (this.mIsLastCol && productRows.Count > 0)
               {
-                int num2 = intList.Max();
+                int sheetRow = productRows.Max();
                 try
                 {
-                  for (int index2 = intList.Min(); num2 > index2; --num2)
+                  for (int firstRow = productRows.Min(); sheetRow > firstRow; --sheetRow)
                   {
-                    this.mExcelView.getCellText(num2, 1);
-                    string cellText = this.mExcelView.getCellText(num2, num);
+                    this.mExcelView.getCellText(sheetRow, 1);
+                    string cellText = this.mExcelView.getCellText(sheetRow, totalPerMonthColumn);
                     if (string.IsNullOrEmpty(cellText) || cellText == "0.00" || cellText == "0")
                     {
                       this.mHasRowsToDelete = true;
-                      this.mExcelView.addRowToNamedRange(num2, this.ROWS_TO_DELETE_RANGE, XLScope.Workbook);
+                      this.mExcelView.addRowToNamedRange(sheetRow, this.ROWS_TO_DELETE_RANGE, XLScope.Workbook);
                     }
                   }
                 }
@@ -1349,18 +1346,18 @@ namespace TorteBex.Revenue
               // total.
               if (onlyAccom || !this.mayNotShowMonthly(productTypeAmounts.Amount))
               {
-                this.mExcelView.setCellValue(this.mRow, 1, (object) (SdhProductType.GetName(productTypeAmounts.ProdTypeID) + " - " + SdhProductType.GetDescription(productTypeAmounts.ProdTypeID)));
-                this.mExcelView.setCellValue(this.mRow, this.mCol, (object) productTypeAmounts.Amount);
+                this.mExcelView.setCellValue(this.mRow, 1, SdhProductType.GetName(productTypeAmounts.ProdTypeID) + " - " + SdhProductType.GetDescription(productTypeAmounts.ProdTypeID));
+                this.mExcelView.setCellValue(this.mRow, this.mCol, productTypeAmounts.Amount);
                 this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
                 if (!this.mIsOneMonth)
-                  this.mExcelView.setCellSumFormula1(this.mRow, num, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, num - 1) + ")");
+                  this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
               }
               else
               {
-                this.mExcelView.setCellValue(this.mRow, 1, (object) (SdhProductType.GetName(productTypeAmounts.ProdTypeID) + " - " + SdhProductType.GetDescription(productTypeAmounts.ProdTypeID)));
+                this.mExcelView.setCellValue(this.mRow, 1, SdhProductType.GetName(productTypeAmounts.ProdTypeID) + " - " + SdhProductType.GetDescription(productTypeAmounts.ProdTypeID));
                 this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
-                this.mExcelView.setCellValue(this.mRow, this.mCol, (object) "0.00");
-                if (this.mIsLastCol && this.mExcelView.getCellText(this.mRow, num) == "")
+                this.mExcelView.setCellValue(this.mRow, this.mCol, "0.00");
+                if (this.mIsLastCol && this.mExcelView.getCellText(this.mRow, totalPerMonthColumn) == "")
                 {
                   this.mHasRowsToDelete = true;
                   this.mExcelView.addRowToNamedRange(this.mRow, this.ROWS_TO_DELETE_RANGE, XLScope.Workbook);
@@ -1379,33 +1376,33 @@ namespace TorteBex.Revenue
             if (IDFieldName == "LevyID")
             {
               // A levy ID with no cached levy is listed with an empty name and description.
-              LevyInfo levyInfo = SdlCache.Levies.Where<LevyInfo>(L => L.mLevyID == current.TypesID).FirstOrDefault<LevyInfo>();
-              this.mExcelView.setCellValue(this.mRow, 1, (object) ((levyInfo.mName != null ? levyInfo.mName : "") + " - " + (levyInfo.mDescription != null ? levyInfo.mDescription : "")));
-              this.mExcelView.setCellValue(this.mRow, this.mCol, (object) current.Amount);
+              LevyInfo levyInfo = SdlCache.Levies.Where(L => L.mLevyID == current.TypesID).FirstOrDefault();
+              this.mExcelView.setCellValue(this.mRow, 1, (levyInfo.mName != null ? levyInfo.mName : "") + " - " + (levyInfo.mDescription != null ? levyInfo.mDescription : ""));
+              this.mExcelView.setCellValue(this.mRow, this.mCol, current.Amount);
               this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
               if (!this.mIsOneMonth)
-                this.mExcelView.setCellSumFormula1(this.mRow, num, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, num - 1) + ")");
+                this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
             }
             else if (IDFieldName == "ExpenseTypeID")
             {
-              SdlExpenseTypeModel expenseTypeModel = SdlCache.ExpenseTypes.Where<SdlExpenseTypeModel>(ET => ET.ExpenseTypeID == current.TypesID).FirstOrDefault<SdlExpenseTypeModel>();
-              this.mExcelView.setCellValue(this.mRow, 1, (object) ((expenseTypeModel != null ? expenseTypeModel.Name : "") + " - " + (expenseTypeModel != null ? expenseTypeModel.Description : "")));
-              this.mExcelView.setCellValue(this.mRow, this.mCol, (object) current.Amount);
+              SdlExpenseTypeModel expenseTypeModel = SdlCache.ExpenseTypes.Where(ET => ET.ExpenseTypeID == current.TypesID).FirstOrDefault();
+              this.mExcelView.setCellValue(this.mRow, 1, (expenseTypeModel != null ? expenseTypeModel.Name : "") + " - " + (expenseTypeModel != null ? expenseTypeModel.Description : ""));
+              this.mExcelView.setCellValue(this.mRow, this.mCol, current.Amount);
               this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
               if (!this.mIsOneMonth)
-                this.mExcelView.setCellSumFormula1(this.mRow, num, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, num - 1) + ")");
+                this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
             }
             else if (IDFieldName == "PaymentTypeID")
             {
-              SdlPaymentTypeModel paymentTypeModel = SdlCache.PaymentTypes.Where<SdlPaymentTypeModel>(PT => PT.PaymentTypeID == current.TypesID).FirstOrDefault<SdlPaymentTypeModel>();
-              this.mExcelView.setCellValue(this.mRow, 1, (object) ((paymentTypeModel != null ? paymentTypeModel.Name : "") + " - " + (paymentTypeModel != null ? paymentTypeModel.Description : "")));
-              this.mExcelView.setCellValue(this.mRow, this.mCol, (object) current.Amount);
+              SdlPaymentTypeModel paymentTypeModel = SdlCache.PaymentTypes.Where(PT => PT.PaymentTypeID == current.TypesID).FirstOrDefault();
+              this.mExcelView.setCellValue(this.mRow, 1, (paymentTypeModel != null ? paymentTypeModel.Name : "") + " - " + (paymentTypeModel != null ? paymentTypeModel.Description : ""));
+              this.mExcelView.setCellValue(this.mRow, this.mCol, current.Amount);
               this.mExcelView.setRowFormat(this.mRow, this.mExcelView.getCurrencyFormat());
               if (!this.mIsOneMonth)
-                this.mExcelView.setCellSumFormula1(this.mRow, num, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, num - 1) + ")");
+                this.mExcelView.setCellSumFormula1(this.mRow, totalPerMonthColumn, "=SUM(" + this.mExcelView.getCellName(this.mRow, 2) + ":" + this.mExcelView.getCellName(this.mRow, totalPerMonthColumn - 1) + ")");
             }
             else
-              this.mExcelView.setCellValue(this.mRow, 1, (object) "");
+              this.mExcelView.setCellValue(this.mRow, 1, "");
             ++this.mRow;
             totalPerMonth += current.Amount;
           }
@@ -1433,30 +1430,30 @@ namespace TorteBex.Revenue
     /// </summary>
     private string getSelectedParametersString(string pTableAlias)
     {
-      List<SdhProductTypeModel> mSelectedProductTypes = this.mSelectedProductTypes;
+      List<SdhProductTypeModel> selectedProductTypes = this.mSelectedProductTypes;
       bool inclComplimentaryTypes = this.mReportParams.InclComplimentaryTypes;
-      string str1 = "";
+      string productConditions = "";
       if (!string.IsNullOrEmpty(pTableAlias.Trim()))
         pTableAlias += ".";
-      if (mSelectedProductTypes.Count > 0)
+      if (selectedProductTypes.Count > 0)
       {
         foreach (SdhProductModel product in SdlCache.Products)
         {
           if (product.IsActive)
           {
-            SdhProductTypeModel productTypeModel = this.mProductTypes.FirstOrDefault<SdhProductTypeModel>(PT => PT.ProductTypeID == product.ProductTypeID);
-            if (productTypeModel != null && (productTypeModel.ProductTypeType == ProductTypeTypes.Room || productTypeModel.ProductTypeType == ProductTypeTypes.Conference) && (this.mIncludeConf || !productTypeModel.IsConferenceRoom) && mSelectedProductTypes.Any<SdhProductTypeModel>(pt => pt.ProductTypeID == product.ProductTypeID))
-              str1 = str1 + pTableAlias + "ProductID = " + product.ProductID.ToString() + " OR ";
+            SdhProductTypeModel productTypeModel = this.mProductTypes.FirstOrDefault(PT => PT.ProductTypeID == product.ProductTypeID);
+            if (productTypeModel != null && (productTypeModel.ProductTypeType == ProductTypeTypes.Room || productTypeModel.ProductTypeType == ProductTypeTypes.Conference) && (this.mIncludeConf || !productTypeModel.IsConferenceRoom) && selectedProductTypes.Any(pt => pt.ProductTypeID == product.ProductTypeID))
+              productConditions = productConditions + pTableAlias + "ProductID = " + product.ProductID.ToString() + " OR ";
           }
         }
       }
       // Cuts the trailing " OR " (4 characters) from the joined list.
-      string str2 = !string.IsNullOrEmpty(str1.Trim()) ? " AND (" + str1.Substring(0, str1.Length - 4) + ")" : " AND " + pTableAlias + "ProductID IS NULL";
+      string parametersString = !string.IsNullOrEmpty(productConditions.Trim()) ? " AND (" + productConditions.Substring(0, productConditions.Length - 4) + ")" : " AND " + pTableAlias + "ProductID IS NULL";
       // Complimentary stays are excluded only for the reservation alias. Transaction aliases are
       // left unfiltered.
       if (!inclComplimentaryTypes && !pTableAlias.Contains("SdTransactions"))
-        str2 = str2 + " AND " + pTableAlias + "ReservationTypeID <>" + 1.ToString();
-      return str2;
+        parametersString = parametersString + " AND " + pTableAlias + "ReservationTypeID <>" + ((int) ReservationTypes.Complimentary).ToString();
+      return parametersString;
     }
 
     /// <summary>
