@@ -1,4 +1,4 @@
-//DT4252 - Toolbox Xero Sync 1.77
+// Toolbox Xero Sync 1.77
 using System;
 using System.Data;
 using System.Data.Common;
@@ -39,7 +39,7 @@ using Infrastructure.Common.Enums;
 #if ! XAMARIN
 #endif
 
-// DT3621 E-Voucher
+// E-Voucher
 #if ! XAMARIN
 #endif
 
@@ -56,7 +56,7 @@ namespace BelraBex
 {
     public partial class SdlAccountingExports
     {
-        //DT6059 - Added pSupplierProducts
+        // Added pSupplierProducts
         private static bool Products(ref Newtonsoft.Json.Linq.JArray pObjList, ref string pMessage, bool pSupplierProducts = false)
         {
             pObjList = new Newtonsoft.Json.Linq.JArray();
@@ -67,7 +67,6 @@ namespace BelraBex
             string lSQLStatement = "";
             try
             {
-                //DT6059
                 if (pSupplierProducts)
                 {
                     objClass = new Newtonsoft.Json.Linq.JObject();
@@ -99,15 +98,12 @@ namespace BelraBex
                     objClass["InternalGuid"] = !GarletorCache.GuidIsNullOrEmpty(GarletorCache.ActiveVenue.PastelSupDiscGuid) ? GarletorCache.ActiveVenue.PastelSupDiscGuid : Guid.Empty;
                     List.Add(objClass);
                 }
-                //DT6059
                 if (!pSupplierProducts)
                 {
-                    //DT6059
                     lSQLStatement = "SELECT GLAccount,GLAccountDescription,(SELECT TOP 1 GarletorPastelMappings.Pastel_InternalID FROM GarletorPastelMappings WITH (NOLOCK) WHERE ( (G.ProductID IS NOT NULL AND GarletorPastelMappings.ProductID=G.ProductID AND GarletorPastelMappings.CloseID IS NULL) OR (GarletorPastelMappings.LevyID=G.LevyID AND GarletorPastelMappings.CloseID IS NULL))),G.ProductID,G.LevyID,NULL,NULL,G.PosRevenueID,G.GLAccountTypeID,G.GLAccountType FROM GarletorGLCodes G WITH (NOLOCK) WHERE ProductID IS NOT NULL OR LevyID IS NOT NULL GROUP BY GLAccount,GLAccountDescription,G.ProductID,G.LevyID,G.PosRevenueID,G.GLAccountTypeID,G.GLAccountType";
                 }
                 else
                 {
-                    //DT6059
                     lSQLStatement = "SELECT GLAccount,GLAccountDescription,(SELECT TOP 1 GarletorPastelMappings.Pastel_InternalID FROM GarletorPastelMappings WITH (NOLOCK) WHERE ( ((GarletorGLCodes.Purchase_ProductID IS NOT NULL) AND (GarletorPastelMappings.Purchase_ProductID=GarletorGLCodes.Purchase_ProductID))) AND GarletorPastelMappings.CloseID IS NULL),Purchase_ProductID,NULL,NULL FROM GarletorGLCodes WITH (NOLOCK) WHERE Purchase_ProductID IS NOT NULL";
                 }
                 using (IDatabase lDatabase = DatabaseHandler.GetDatabaseHandler())
@@ -131,7 +127,7 @@ namespace BelraBex
                             
                             if (pSupplierProducts)
                             {
-                                //DT6059 - Added support for Xero
+                                // Added support for Xero
                                 objCategory = new Newtonsoft.Json.Linq.JObject();
                                 objCategory["ID"] = GarletorCache.ActiveVenue.AccountingSystem == 1 ? 2 : 5;
                                 objCategory["Description"] = "Cost of Sales";
@@ -142,7 +138,7 @@ namespace BelraBex
                             }
                             else
                             {
-                                //DT6046 - Added support for Xero
+                                // Added support for Xero
                                 int lCategoryID = GarletorCache.ActiveVenue.AccountingSystem == 1 ? 1 : 16;
                                 objCategory["ID"] = lReader.IsDBNull(8) ? lCategoryID : lDatabase.SQLGetId(lReader, 8).Result;
                                 objCategory["Description"] = lReader.IsDBNull(9) ? "Sales" : lDatabase.SQLGetString(lReader, 9).Result;
@@ -151,7 +147,6 @@ namespace BelraBex
                                 objClass["LevyID"] = lDatabase.SQLGetId(lReader, 4).Result;
                                 objClass["CategoryID"] = lDatabase.SQLGetId(lReader, 5).Result;
                                 objClass["SubCategoryID"] = lDatabase.SQLGetId(lReader, 6).Result;
-                                //DT6059
                                 objClass["PosRevenueID"] = lDatabase.SQLGetId(lReader, 7).Result;
                             }
 
@@ -173,7 +168,6 @@ namespace BelraBex
                 }
                 else
                 {
-                    //DT6059
                     //Send to Atom API
                     List<AddLinkStruct> LocalList = new List<AddLinkStruct>();
                     List<Newtonsoft.Json.Linq.JObject> jListAccounts = null;        //Default Accounts that were created
@@ -192,7 +186,7 @@ namespace BelraBex
                         }
                         else
                         {
-                            //DT6400 - Found that the code existed already so create it in out GarletorPastelMappings table and continue
+                            // Found that the code existed already so create it in out GarletorPastelMappings table and continue
                             if (!string.IsNullOrEmpty(lFoundCode.GLAccount))
                             {
                                 AddLinkStruct lNew = initStruct();
@@ -204,12 +198,12 @@ namespace BelraBex
                                 lNew.CategoryID = objJObject["CategoryID"] != null ? (int)objJObject["CategoryID"] : -1;
                                 lNew.SubCategoryID = objJObject["SubCategoryID"] != null ? (int)objJObject["SubCategoryID"] : -1;
                                 lNew.LevyID = objJObject["LevyID"] != null ? (int)objJObject["LevyID"] : -1;
-                                //DT4925 - Added Supplier Product support
+                                // Added Supplier Product support
                                 lNew.Purchase_ProductID = objJObject["Purchase_ProductID"] != null ? (int)objJObject["Purchase_ProductID"] : -1;
                                 lNew.Purchase_CategoryID = objJObject["Purchase_CategoryID"] != null ? (int)objJObject["Purchase_CategoryID"] : -1;
                                 lNew.Purchase_SubCategoryID = objJObject["Purchase_SubCategoryID"] != null ? (int)objJObject["Purchase_SubCategoryID"] : -1;
         
-                                //DT6059 - Added Revenue Category
+                                // Added Revenue Category
                                 lNew.PosRevenueID = objJObject["PosRevenueID"] != null ? (int)objJObject["PosRevenueID"] : -1;
                                 if (!addLink(lNew))
                                     Result = false;
@@ -282,9 +276,8 @@ namespace BelraBex
             {
                 using (IDatabase lDatabase = DatabaseHandler.GetDatabaseHandler())
                 {
-                    //DT6046
                     lSQLStatement = "SELECT GLAccount,GLAccountDescription,(SELECT TOP 1 GarletorPastelMappings.Pastel_InternalID FROM GarletorPastelMappings WITH (NOLOCK) WHERE GarletorPastelMappings.PaymentTypeID=GarletorGLCodes.PaymentTypeID AND GarletorPastelMappings.CloseID IS NULL),(SELECT TOP 1 GarletorPastelMappings.InternalGuid FROM GarletorPastelMappings WITH (NOLOCK) WHERE GarletorPastelMappings.PaymentTypeID=GarletorGLCodes.PaymentTypeID AND GarletorPastelMappings.CloseID IS NULL),PaymentTypeID,GLAccountType,GLAccountTypeID FROM GarletorGLCodes WITH (NOLOCK) WHERE PaymentTypeID IS NOT NULL";
-                    //DT6083 - This is to be  more specific to only be Retained Credit which is ID #31
+                    // This is to be  more specific to only be Retained Credit which is ID #31
                     if (pRetainedCreditOnly)
                         lSQLStatement += " AND PaymentTypeID=" + (int)Infrastructure.Common.Enums.GarletorEnums.PosPayType.RetainedCredit;
                     
@@ -310,12 +303,12 @@ namespace BelraBex
                             bool lIsRefund = GarletorPaymentType.IsRefund(lPaymentTypeID);
                             objClass["IsRefund"] = lIsRefund;
 
-                            //DT3931 - Any payment types other than pure refunds are not bank returns.
+                            // Any payment types other than pure refunds are not bank returns.
                             if (lIsRefund || SdlCache.ActiveVenue.AccountingSystem == (int)GarletorEnums.AccountingSystem.Xero)
                             {
                                 string lGLAccountType = lDatabase.SQLGetString(lReader, 5).Result;
                                 int lGLAccountTypeID = lDatabase.SQLGetId(lReader, 6).Result;
-                                if (SdlCache.ActiveVenue.AccountingSystem == (int)GarletorEnums.AccountingSystem.Xero || (!string.IsNullOrEmpty(lGLAccountType) && lGLAccountType.ToLower() != "bank")) //DT4935
+                                if (SdlCache.ActiveVenue.AccountingSystem == (int)GarletorEnums.AccountingSystem.Xero || (!string.IsNullOrEmpty(lGLAccountType) && lGLAccountType.ToLower() != "bank"))
                                 {
                                     Newtonsoft.Json.Linq.JObject objCategory = new Newtonsoft.Json.Linq.JObject();
                                     objCategory["ID"] = lGLAccountTypeID > 0 ? (int)lGLAccountTypeID : 1;
@@ -333,7 +326,6 @@ namespace BelraBex
                         }
                     }
 
-                    //DT6063
                     if (!pRetainedCreditOnly)
                     {
                         //Also add the expense accounting code
@@ -364,7 +356,6 @@ namespace BelraBex
                     }
                 }
 
-                //DT6046
                 if (SdlCache.ActiveVenue.AccountingSystem == (int)GarletorEnums.AccountingSystem.Xero)
                 {
                     foreach (Newtonsoft.Json.Linq.JObject objJObject in List)
@@ -386,7 +377,7 @@ namespace BelraBex
                         //Check if we have already created one
                         AddLinkStruct lFoundCode = LocalList.Find(G => G.GLAccount == objJObject["Name"].ToString());
                         bool isRefund = objJObject["IsRefund"] != null && (bool)objJObject["IsRefund"];
-                        //DT6083 - Added the isRefund && string.IsNullOrEmpty(lfoundCode...
+                        // Added the isRefund && string.IsNullOrEmpty(lfoundCode...
                         if (isRefund && string.IsNullOrEmpty(lFoundCode.GLAccount) && !getWebResponse("Account/Save", objJObject, ref lResult, 0, ref jListAccounts, true))
                         {
                             Result = false;
