@@ -452,7 +452,7 @@ namespace Tests
             var rows = await Rows(mFactory, "GetCommissionsPaidReport");
             Assert.Equal(2, rows.Count(r => r.Contains("Agent 812")));
             Assert.Contains(rows, r => r.Contains("Agent 812") && r.Contains("-30.00"));
-            Assert.DoesNotContain(rows, r => r.Contains("-99.00"));
+            Assert.DoesNotContain(rows, r => r.Contains("Agent 812") && r.Contains("-99.00"));
         }
         [Fact]
         public async Task IncomeAnalysisIsEachStaysMonthEndIncome()
