@@ -8,12 +8,12 @@ using Infrastructure.Common.Structs;
 namespace Tests
 {
     /// <summary>
-    /// More reports a job each (contacts, deposits, front desk, month end, automated reports):
+    /// Reports a job each (invoices, companies, deposits, contacts, front desk, month end, automated reports):
     /// rows made up for it, its endpoint called on the property server, a figure checked.
     /// </summary>
-    public class ReportTestsA : ServerTests<DatabaseTests.PropertyServer>
+    public class InvoiceAndDepositReportTests : ServerTests<DatabaseTests.PropertyServer>
     {
-        public ReportTestsA(DatabaseTests.PropertyServer pFactory) : base(pFactory)
+        public InvoiceAndDepositReportTests(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
             SdlCache.ActiveVenue = null;
         }

@@ -7,9 +7,9 @@ namespace Tests
     /// rows made up for it, its endpoint called on the property server, a figure checked against
     /// those rows.
     /// </summary>
-    public class ReportTestsB : ServerTests<DatabaseTests.PropertyServer>, IDisposable
+    public class StockAndReservationReportTests : ServerTests<DatabaseTests.PropertyServer>, IDisposable
     {
-        public ReportTestsB(DatabaseTests.PropertyServer pFactory) : base(pFactory)
+        public StockAndReservationReportTests(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
         }
 
@@ -848,9 +848,9 @@ namespace Tests
     /// The own website report, whose venues' names come from the company's web services (their
     /// stand-in here).
     /// </summary>
-    public class ReportTestsBWebServices : ServerTests<WebServicesTests.Services>, IDisposable
+    public class OwnWebsiteReportTests : ServerTests<WebServicesTests.Services>, IDisposable
     {
-        public ReportTestsBWebServices(WebServicesTests.Services pServices) : base(pServices)
+        public OwnWebsiteReportTests(WebServicesTests.Services pServices) : base(pServices)
         {
         }
 
@@ -862,7 +862,7 @@ namespace Tests
         [Fact]
         public async Task OwnWebsiteListsTheWebsitesStaysUnderTheirVenuesName()
         {
-            await ReportTestsB.FullStay(9799);
+            await StockAndReservationReportTests.FullStay(9799);
             await Run("UPDATE SdReservations SET FromOwnWebsite = 1, WebResNumber = 'S-9799', FromVenueID = 1 WHERE ReservationID = @ID", 9799);
             using HttpClient standIn = new HttpClient();
             (await standIn.PostAsync(mFactory.StandIn.Urls.First() + "/_answers/GarletorAPI/GarletorVenue/GetVenueNamesFromSHD", new StringContent("[\"1,Own Site\"]", Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();

@@ -4,12 +4,12 @@ using Infrastructure.Common.Structs;
 namespace Tests
 {
     /// <summary>
-    /// The rest of the reports of ReportTestsA's folders, a job each: rows made up for it, its
+    /// The debtor, cash-up, conference, company and close reports, a job each: rows made up for it, its
     /// endpoint called on the property server, a figure checked.
     /// </summary>
-    public class ReportTestsA2 : ServerTests<DatabaseTests.PropertyServer>
+    public class DebtorAndCashupReportTests : ServerTests<DatabaseTests.PropertyServer>
     {
-        public ReportTestsA2(DatabaseTests.PropertyServer pFactory) : base(pFactory)
+        public DebtorAndCashupReportTests(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
             SdlCache.ActiveVenue = null;
         }
