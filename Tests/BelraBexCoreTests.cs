@@ -52,7 +52,7 @@ namespace Tests
         [Fact]
         public async Task TheSupportAgreementRefusesAnExpiredOrMissingAgreementAndNoBackupIsMade()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "i10-backups-" + Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(Path.GetTempPath(), "backups-" + Guid.NewGuid().ToString("N"));
             DBBackups.BackupFolder = folder;
             await AddVenue(3, "Bay Inn", "Standard", "2020-01-31");
             ResponseStruct answer = await Get<ResponseStruct>("CheckSupportAgreement");
@@ -69,7 +69,7 @@ namespace Tests
         [Fact]
         public async Task ABackupIsListedAndRestored()
         {
-            DBBackups.BackupFolder = Path.Combine(Path.GetTempPath(), "i10-backups-" + Guid.NewGuid().ToString("N"));
+            DBBackups.BackupFolder = Path.Combine(Path.GetTempPath(), "backups-" + Guid.NewGuid().ToString("N"));
             await AddVenue(4, "River Camp", "", null);
             MessagesResponseStruct backup = await Get<MessagesResponseStruct>("DataBaseBackUp2?pVenueID=4&pIsSymDSClient=false");
             Assert.True(backup.Result);
@@ -251,7 +251,7 @@ namespace Tests
         [Fact]
         public async Task AnEmailGoesOutThroughTheSmtpServerOfTheSettings()
         {
-            using Process smtp = StartSmtpServer("i10-mail-", out int port, out string mailbox);
+            using Process smtp = StartSmtpServer("mail-", out int port, out string mailbox);
             try
             {
                 SdlMapiEmail.Configure("127.0.0.1", port, "reservations@venue.localhost");

@@ -82,7 +82,7 @@ namespace Tests
         public async Task ASavedAutomatedReportOfTheHourIsMailedWithItsSheet()
         {
             string hosted = Environment.GetEnvironmentVariable("LORDALIA_HOSTED");
-            using Process smtp = BelraBexCoreTests.StartSmtpServer("a15-mail-", out int port, out string mailbox);
+            using Process smtp = BelraBexCoreTests.StartSmtpServer("report-mail-", out int port, out string mailbox);
             try
             {
                 Environment.SetEnvironmentVariable("LORDALIA_HOSTED", "1");

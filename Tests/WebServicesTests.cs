@@ -91,7 +91,7 @@ namespace Tests
         [Fact]
         public async Task ABackupIsUploadedListedOnlineAndRestoredFromThere()
         {
-            DBBackups.BackupFolder = Path.Combine(Path.GetTempPath(), "e16-backups-" + Guid.NewGuid().ToString("N"));
+            DBBackups.BackupFolder = Path.Combine(Path.GetTempPath(), "online-backups-" + Guid.NewGuid().ToString("N"));
             await Run("DELETE FROM SdVenues;INSERT INTO SdVenues (VenueID,Name) VALUES (1670,'Cove Inn')");
             SdlCache.ActiveVenue = null;
             Assert.True(FTPClient.FTPClient.UploadBackup(1670));
