@@ -1,6 +1,6 @@
 // A short example of the front-desk program's use of three libraries: a stay rule uploaded to a
-// channel (001), the currencies of the Zapper interface (009), and a file sent to the FTP server
-// and fetched back (010). It runs against the stand-ins that README starts, at the addresses of
+// channel (ChannelManagement), the currencies of the Zapper interface (ZapperInterface), and a file sent to the FTP server
+// and fetched back (FTPClient). It runs against the stand-ins that README starts, at the addresses of
 // appsettings.json:
 //
 //     dotnet run --project Example -- [file to send] [minimum nights]
@@ -28,7 +28,7 @@ namespace Example
             FTPClient.FTPClient.Configure(((JObject)settings["FTPServers"]).Properties().ToDictionary(P => P.Name, P => (string)P.Value));
             BelraBex.SdlCache.ActiveVenue = new Infrastructure.Common.Models.SdlVenueInfoModel { VenueID = 1 }; // the venue it works for, which its logs name
 
-            // 001: a minimum length of stay (rule type 1): at least so many nights for arrivals on Fridays and Saturdays of the next four
+            // ChannelManagement: a minimum length of stay (rule type 1): at least so many nights for arrivals on Fridays and Saturdays of the next four
             // weeks, on channel 5 of venue 1; the channel's service keeps one rule a weekend.
             Rates.RateRuleValues off() => new Rates.RateRuleValues { WeekDays = new Rates.RateRuleWeekDays() };
             Rates.RateRules rules = new Rates.RateRules
@@ -48,11 +48,11 @@ namespace Example
                 Console.WriteLine("  kept by the channel: at least " + rule.Value + " nights from " + rule.FromDate.ToString("ddd yyyy-MM-dd") + " to " + rule.ToDate.ToString("ddd yyyy-MM-dd"));
             }
 
-            // 009: the currencies that a Zapper site can be set up with.
+            // ZapperInterface: the currencies that a Zapper site can be set up with.
             Console.WriteLine("Zapper: currencies: " + string.Join(", ", SuhZapperInterFace.getZapperCurrencies().Select(C => C.Text + " " + C.ID)));
             SuhZapperInterFace.StopListener();
 
-            // 010: the file to the server's downloads, and back.
+            // FTPClient: the file to the server's downloads, and back.
             string[] server = ((string)settings["FTPServers"]["Lordalia"]).Split(':');
             TaskCompletionSource<string> sent = new TaskCompletionSource<string>();
             FTPClient.FTPClient.evUploadResult += pMessage => sent.TrySetResult(pMessage);
