@@ -171,8 +171,7 @@ namespace SqlServerStandIn
         {
             List<Token> tokens = Rewrite(Tokenize(pSql));
             int i = 0;
-            List<Node> nodes = ParseBlock(tokens, ref i, false);
-            return nodes;
+            return ParseBlock(tokens, ref i, false);
         }
 
         private static List<Node> ParseBlock(List<Token> pTokens, ref int i, bool pUntilEnd)
