@@ -89,7 +89,7 @@ namespace WebServicesStandIn
                 {
                     lock (entries)
                     {
-                        pContext.Response.StatusCode = entries.Count > 0 ? 200 : 204;
+                        pContext.Response.StatusCode = entries.Count > 0 ? StatusCodes.Status200OK : StatusCodes.Status204NoContent;
                         entries.Clear();
                     }
                 }
@@ -102,7 +102,7 @@ namespace WebServicesStandIn
                     }
                     if (last == null)
                     {
-                        pContext.Response.StatusCode = 204;
+                        pContext.Response.StatusCode = StatusCodes.Status204NoContent;
                         return;
                     }
                     pContext.Response.ContentType = last.ContentType ?? "application/octet-stream";
