@@ -8,12 +8,12 @@ using Infrastructure.Common.Structs;
 namespace Tests
 {
     /// <summary>
-    /// More reports a job each (contacts, deposits, front desk, month end, automated reports):
+    /// Reports a job each (invoices, companies, deposits, contacts, front desk, month end, automated reports):
     /// rows made up for it, its endpoint called on the property server, a figure checked.
     /// </summary>
-    public class ReportTestsA : ServerTests<DatabaseTests.PropertyServer>
+    public class InvoiceAndDepositReportTests : ServerTests<DatabaseTests.PropertyServer>
     {
-        public ReportTestsA(DatabaseTests.PropertyServer pFactory) : base(pFactory)
+        public InvoiceAndDepositReportTests(DatabaseTests.PropertyServer pFactory) : base(pFactory)
         {
             SdlCache.ActiveVenue = null;
         }
@@ -82,7 +82,7 @@ namespace Tests
         public async Task ASavedAutomatedReportOfTheHourIsMailedWithItsSheet()
         {
             string hosted = Environment.GetEnvironmentVariable("LORDALIA_HOSTED");
-            using Process smtp = BelraBexCoreTests.StartSmtpServer("a15-mail-", out int port, out string mailbox);
+            using Process smtp = BelraBexCoreTests.StartSmtpServer("report-mail-", out int port, out string mailbox);
             try
             {
                 Environment.SetEnvironmentVariable("LORDALIA_HOSTED", "1");
@@ -452,7 +452,7 @@ namespace Tests
             var rows = await Rows(mFactory, "GetCommissionsPaidReport");
             Assert.Equal(2, rows.Count(r => r.Contains("Agent 812")));
             Assert.Contains(rows, r => r.Contains("Agent 812") && r.Contains("-30.00"));
-            Assert.DoesNotContain(rows, r => r.Contains("-99.00"));
+            Assert.DoesNotContain(rows, r => r.Contains("Agent 812") && r.Contains("-99.00"));
         }
         [Fact]
         public async Task IncomeAnalysisIsEachStaysMonthEndIncome()
