@@ -348,7 +348,7 @@ namespace Tests
         [Theory]
         [InlineData(9726, "RoomIncomeSummarisedByRoomReport")]
         [InlineData(9727, "RoomIncomeIncludingResReport")]
-        public async Task RoomIncomeIsTheRoomsTransferredAccommodation(int pID, string pRoute)
+        public async Task RoomIncomeIsTheRoomsAccommodationPostedOrTransferred(int pID, string pRoute)
         {
             await FullStay(pID);
             await Insert("SdTransactions", new { TransactionID = pID * 100 + 2, ProductID = pID, TransferedFrom_ReservationID = pID, Amount = 450m, Tax1 = 0m, Quantity = 1, DateEffective = new DateTime(2031, 9, 3), DateCreated = new DateTime(2031, 9, 3), VenueID = 1 });
