@@ -449,7 +449,6 @@ namespace ZapperInterface
             {
                 CustomLogger.CreateLog(ActiveVenue.VenueID, LordaliaLogType.SDL, "", ex);
                 // Any error is logged and passed on to the caller rather than read as a balance.
-                balance = 0;
                 throw;
             }
 
