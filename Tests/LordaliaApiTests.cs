@@ -120,6 +120,13 @@ namespace Tests
         }
 
         [Fact]
+        public async Task UnknownUserSessionTokenIsRefused()
+        {
+            HttpResponseMessage response = await Get("/Dashboard/GetCurrencySymbol", ("x-api-key", ApiKey), ("x-session-token", "unknown-505"), ("x-VenueID", "505"));
+            Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+        }
+
+        [Fact]
         public async Task PropertyServerErrorIsAnsweredAsNestedException()
         {
             AddSession("user-504", 504, "User");

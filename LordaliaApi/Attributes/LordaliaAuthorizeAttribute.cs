@@ -105,15 +105,16 @@ namespace Lordalia.Api.Attributes
                     {
                         IAuth _auth = new AuthBuilder(dataFactory, null);
                         session = _auth.IsSessionActiveAttribute(sessionToken, venueID);
-                        // Whatever the lookup returns is cached as is, with no token comparison in
-                        // this branch.
+                        // The lookup matches the token and the venue: with no active session
+                        // the request is refused and nothing is cached.
+                        if (session == null) throw new UnauthorizedAccessException();
                         MemoryCacher.Add(sessionToken, session);
                     }
                 }
             }
             else throw new UnauthorizedAccessException();
 
-            // Throws NullReferenceException if the session or any of these properties is null.
+            // Throws NullReferenceException if any of these properties is null.
             ClaimsIdentity identity = new ClaimsIdentity(new List<Claim> {
                                 new Claim(nameof(LoginSession.SessionLordaliaUserID), session.SessionLordaliaUserID.ToString()),
                                 new Claim(nameof(LoginSession.SessionLordaliaVenueID), session.SessionLordaliaVenueID.ToString()),
