@@ -119,6 +119,21 @@ namespace Tests
             Assert.Equal(HttpStatusCode.OK, right.StatusCode);
         }
 
+        [Theory]
+        [InlineData("User", 506, false)]
+        [InlineData("ServerToken", 508, true)]
+        public async Task SessionOfOneVenueIsRefusedAtAnother(string pRole, int pVenueID, bool pIsServer)
+        {
+            string token = pRole + "-" + pVenueID;
+            AddSession(token, pVenueID, pRole);
+            AddSession(pRole + "-" + (pVenueID + 1), pVenueID + 1, pRole);
+            (string, string)[] server = pIsServer ? new[] { ("x-IsServer", "1") } : new (string, string)[0];
+            HttpResponseMessage own = await Get("/Dashboard/GetCurrencySymbol", server.Concat(new[] { ("x-api-key", ApiKey), ("x-session-token", token), ("x-VenueID", pVenueID.ToString()) }).ToArray());
+            Assert.Equal(HttpStatusCode.OK, own.StatusCode);
+            HttpResponseMessage other = await Get("/Dashboard/GetCurrencySymbol", server.Concat(new[] { ("x-api-key", ApiKey), ("x-session-token", token), ("x-VenueID", (pVenueID + 1).ToString()) }).ToArray());
+            Assert.Equal(HttpStatusCode.Unauthorized, other.StatusCode);
+        }
+
         [Fact]
         public async Task UnknownUserSessionTokenIsRefused()
         {

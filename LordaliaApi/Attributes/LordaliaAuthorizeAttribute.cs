@@ -63,7 +63,8 @@ namespace Lordalia.Api.Attributes
             // AuthorizedValidation.
             if (isServer && context.HttpContext.Request.Headers.ContainsKey("x-VenueID"))
             {
-                var url = sessionToken;
+                // Cached by venue and token, so a token is looked up again at another venue.
+                var url = venueID + "_" + sessionToken;
 
                 //check session in cache 
                 var objCacheSession = MemoryCacher.GetValue(url) as LoginSession;
@@ -95,7 +96,7 @@ namespace Lordalia.Api.Attributes
             {
 
                 //check session in cache 
-                var objCacheSession = MemoryCacher.GetValue(sessionToken) as LoginSession;
+                var objCacheSession = MemoryCacher.GetValue(venueID + "_" + sessionToken) as LoginSession;
 
                 if (objCacheSession != null)
                     session = objCacheSession;
@@ -108,7 +109,7 @@ namespace Lordalia.Api.Attributes
                         // The lookup matches the token and the venue: with no active session
                         // the request is refused and nothing is cached.
                         if (session == null) throw new UnauthorizedAccessException();
-                        MemoryCacher.Add(sessionToken, session);
+                        MemoryCacher.Add(venueID + "_" + sessionToken, session);
                     }
                 }
             }
