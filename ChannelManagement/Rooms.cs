@@ -669,9 +669,9 @@ namespace ChannelManagement
                         if (!uploadedRoomTypes.Contains(typeGroup.Key) && !mVenueChannelInfo.mChannel.OwnWebsiteChannel)
                         {
                             var uploadedRoom = typeGroup.FirstOrDefault(r => r.Uploaded && r.ProductID > 0);
-                            // FirstOrDefault returns null when the group has no uploaded row with
-                            // a positive ProductID, and uploadedRoom.ProductID is then read from
-                            // that null.
+                            // RoomsSetup is a struct: with no uploaded row with a positive
+                            // ProductID, FirstOrDefault gives an empty row (ProductID 0), and the
+                            // group's first row is used.
                             int productID = uploadedRoom.ProductID > 0 ? uploadedRoom.ProductID : typeGroup.First().ProductID;
 
                             await new Wrapper.CommunicationWrapper(APIs.WebServices).PostAsync<bool>($"/SdlReservation/ResetAvailabilityNew?venueID={mVenueID}&pChannelID={channelID}&pProductID={productID}");
