@@ -808,9 +808,10 @@ namespace ChannelManagement
                         for (int i = 0; i < webRoomTypes.Length; i++)
                         {
                             OnlineRoomTypeModel roomType = webRoomTypes[i];
-                            // Find returns null when a web type has no channel entry, and its
-                            // fields are read just below.
+                            // A web type with no channel entry stays as the web gave it, as
+                            // when the channel has no entries at all.
                             OnlineRoomTypeModel.ChannelRoomType room = channelRoomTypes.Find(R => webRoomTypes[i].ProductTypeID == R.ProductTypeID);
+                            if (room == null) continue;
 
                             //Add channel info from channel room
                             roomType.ChannelPropertyID = room.ChannelPropertyID;

@@ -148,6 +148,24 @@ namespace Tests
         }
 
         [Fact]
+        public async Task WebRoomTypesOfAChannelTakeTheChannelsSettingsWhereItHasThem()
+        {
+            // Web room types 938 and 939; channel 938 has settings for 938 only.
+            Venue();
+            using HttpClient standIn = new HttpClient();
+            (await standIn.PostAsync(mStandIn + "/WebServices/SdlRoomType/LoadRoomTypes?pVenueID=1&pChannelID=938", json(new[]
+            {
+                new { ProductTypeID = 938, MaxPax = 2, BedSetups = new[] { new { ChannelPropertyID = 7 }, new { ChannelPropertyID = 8 } }, Facilities = new object[0] },
+                new { ProductTypeID = 939, MaxPax = 4, BedSetups = new[] { new { ChannelPropertyID = 8 } }, Facilities = new object[0] }
+            }))).EnsureSuccessStatusCode();
+            (await standIn.PostAsync(mStandIn + "/WebServices/SdlRoomType/GetChannelRoomTypes?pVenueID=1&pChannelID=938", json(new[] { new { ProductTypeID = 938, ChannelPropertyID = 7, MaxPax = 3 } }))).EnsureSuccessStatusCode();
+
+            var types = await Rooms.GetRoomTypesFromWeb(1, 938);
+
+            Assert.Equal(new[] { "938 7 3 1", "939 0 4 1" }, types.Select(T => $"{T.ProductTypeID} {T.ChannelPropertyID} {T.MaxPax} {T.BedSetups.Count}"));
+        }
+
+        [Fact]
         public async Task ICalendarRoomsListARoomNotYetLinkedToTheChannelWithExportOff()
         {
             // Chalets 931 and 932, online both; only 931 is linked to the iCalendar channel (580).
