@@ -63,7 +63,8 @@ namespace Lordalia.Api.Attributes
             // AuthorizedValidation.
             if (isServer && context.HttpContext.Request.Headers.ContainsKey("x-VenueID"))
             {
-                var url = sessionToken;
+                // Cached by venue and token, so a token is looked up again at another venue.
+                var url = venueID + "_" + sessionToken;
 
                 //check session in cache 
                 var objCacheSession = MemoryCacher.GetValue(url) as LoginSession;
@@ -95,7 +96,7 @@ namespace Lordalia.Api.Attributes
             {
 
                 //check session in cache 
-                var objCacheSession = MemoryCacher.GetValue(sessionToken) as LoginSession;
+                var objCacheSession = MemoryCacher.GetValue(venueID + "_" + sessionToken) as LoginSession;
 
                 if (objCacheSession != null)
                     session = objCacheSession;
@@ -105,15 +106,16 @@ namespace Lordalia.Api.Attributes
                     {
                         IAuth _auth = new AuthBuilder(dataFactory, null);
                         session = _auth.IsSessionActiveAttribute(sessionToken, venueID);
-                        // Whatever the lookup returns is cached as is, with no token comparison in
-                        // this branch.
-                        MemoryCacher.Add(sessionToken, session);
+                        // The lookup matches the token and the venue: with no active session
+                        // the request is refused and nothing is cached.
+                        if (session == null) throw new UnauthorizedAccessException();
+                        MemoryCacher.Add(venueID + "_" + sessionToken, session);
                     }
                 }
             }
             else throw new UnauthorizedAccessException();
 
-            // Throws NullReferenceException if the session or any of these properties is null.
+            // Throws NullReferenceException if any of these properties is null.
             ClaimsIdentity identity = new ClaimsIdentity(new List<Claim> {
                                 new Claim(nameof(LoginSession.SessionLordaliaUserID), session.SessionLordaliaUserID.ToString()),
                                 new Claim(nameof(LoginSession.SessionLordaliaVenueID), session.SessionLordaliaVenueID.ToString()),
