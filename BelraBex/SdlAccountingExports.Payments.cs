@@ -638,8 +638,8 @@ namespace BelraBex
                             {
                                 pastelContactGuid = SdlCache.ActiveVenue.PastelCashSaleGuid;
                             }
-                            // Refund records set no CustomerGuid, unlike the other blocks.
                             valObj["CustomerId"] = pastelContactID;
+                            valObj["CustomerGuid"] = pastelContactGuid;
                             long pastelTransactionID = mCon.SQLGetLongId(reader, 9).Result;
                             valObj["ID"] = (pastelTransactionID > 0 ? pastelTransactionID : 0); //PastelCompanyTransactionID
                             valObj["InvoiceGuid"] = mCon.SQLGetGuid(reader, 23).Result;

@@ -437,6 +437,21 @@ namespace Tests
         }
 
         [Fact]
+        public async Task AccountingDataPairsEachRefundsCustomerIDWithItsGuid()
+        {
+            // A card refund to a guest of a stay, whose guest is on a mapping.
+            Guid guest = Guid.NewGuid();
+            await Run("INSERT INTO SdlAccountingExports (AccountingExportID, DateClosed) VALUES (2601, '2026-10-03')");
+            await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) VALUES (28, 'Card refund', 1)");
+            await Run("INSERT INTO SdlPastelMappings (MappingID, ReservationID, ContactID, Pastel_InternalID, InternalGUID) VALUES (2621, 2602, 2603, 72, '" + guest + "')");
+            await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, ReservationID, ContactID, Quantity, DateEffective, DateCreated, BankDate, Pastel_ExportID) VALUES (2641, 40, 28, 2602, 2603, 1, '2026-10-02', '2026-10-02', '2026-10-02', 2601)");
+
+            JObject answer = await Post<JObject>("GetAccountingData1?pAccountingType=" + (int)Infrastructure.Common.Enums.ReportAccountingType.BTM + "&pExportID=2601", new { });
+            JToken refund = answer["Payments"].Single(p => (int)p["TransactionID"] == 2641);
+            Assert.Equal((72L, guest), ((long)refund["CustomerId"], (Guid)refund["CustomerGuid"]));
+        }
+
+        [Fact]
         public async Task RevenueCentresAreMappedOnlyWhenEachActiveOneHasAGLCode()
         {
             await Run("INSERT INTO SdlPOSRevenueCentres (POSRevenueID, Name, IsActive) VALUES (41, 'Bar', 1), (42, 'Old bar', 0)");
