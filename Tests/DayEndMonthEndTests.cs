@@ -439,16 +439,30 @@ namespace Tests
         [Fact]
         public async Task AccountingDataPairsEachRefundsCustomerIDWithItsGuid()
         {
-            // A card refund to a guest of a stay, whose guest is on a mapping.
-            Guid guest = Guid.NewGuid();
-            await Run("INSERT INTO SdlAccountingExports (AccountingExportID, DateClosed) VALUES (2601, '2026-10-03')");
-            await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) VALUES (28, 'Card refund', 1)");
-            await Run("INSERT INTO SdlPastelMappings (MappingID, ReservationID, ContactID, Pastel_InternalID, InternalGUID) VALUES (2621, 2602, 2603, 72, '" + guest + "')");
-            await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, ReservationID, ContactID, Quantity, DateEffective, DateCreated, BankDate, Pastel_ExportID) VALUES (2641, 40, 28, 2602, 2603, 1, '2026-10-02', '2026-10-02', '2026-10-02', 2601)");
+            SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1, AccountID = 1 };
+            try
+            {
+                // A card refund and a refund expense (type 24) to a guest of a stay, the guest and
+                // the venue's own account each on a mapping.
+                Guid guest = Guid.NewGuid();
+                Guid venue = Guid.NewGuid();
+                await Run("INSERT INTO SdlAccountingExports (AccountingExportID, DateClosed) VALUES (2601, '2026-10-03')");
+                await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) VALUES (28, 'Card refund', 1)");
+                await Run("INSERT INTO SdlPastelMappings (MappingID, ReservationID, ContactID, Pastel_InternalID, InternalGUID) VALUES (2621, 2602, 2603, 72, '" + guest + "')");
+                await Run("INSERT INTO SdlPastelMappings (MappingID, AccountID, Pastel_InternalID, InternalGUID) VALUES (2622, 1, 71, '" + venue + "')");
+                await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, ReservationID, ContactID, Quantity, DateEffective, DateCreated, BankDate, Pastel_ExportID) VALUES (2641, 40, 28, 2602, 2603, 1, '2026-10-02', '2026-10-02', '2026-10-02', 2601)");
+                await Run("INSERT INTO SdTransactions (TransactionID, Amount, ExpenseTypeID, ReservationID, ContactID, Quantity, DateEffective, DateCreated, BankDate, Pastel_ExportID) VALUES (2642, 25, 24, 2602, 2603, 1, '2026-10-02', '2026-10-02', '2026-10-02', 2601)");
 
-            JObject answer = await Post<JObject>("GetAccountingData1?pAccountingType=" + (int)Infrastructure.Common.Enums.ReportAccountingType.BTM + "&pExportID=2601", new { });
-            JToken refund = answer["Payments"].Single(p => (int)p["TransactionID"] == 2641);
-            Assert.Equal((72L, guest), ((long)refund["CustomerId"], (Guid)refund["CustomerGuid"]));
+                JObject answer = await Post<JObject>("GetAccountingData1?pAccountingType=" + (int)Infrastructure.Common.Enums.ReportAccountingType.BTM + "&pExportID=2601", new { });
+                JToken refund = answer["Payments"].Single(p => (int)p["TransactionID"] == 2641);
+                Assert.Equal((72L, guest), ((long)refund["CustomerId"], (Guid)refund["CustomerGuid"]));
+                JToken expense = answer["Payments"].Single(p => (int)p["TransactionID"] == 2642);
+                Assert.Equal((71L, venue), ((long)expense["CustomerId"], (Guid)expense["CustomerGuid"]));
+            }
+            finally
+            {
+                SdlCache.ActiveVenue = null;
+            }
         }
 
         [Fact]
