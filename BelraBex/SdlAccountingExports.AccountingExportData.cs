@@ -13,22 +13,20 @@ namespace BelraBex
         /// Builds the full accounting export for one export batch: a flat list of transaction rows
         /// for the accounting package, grouped supplier invoice and credit note totals, and a JSON
         /// bundle of the raw documents. Every loader is called with the same export ID as both
-        /// bounds, so only that one batch is read. Any exception is logged and the partly filled
-        /// result is still returned, so callers can get fewer rows than the batch holds without
-        /// seeing an error.
+        /// bounds, so only that one batch is read. Any exception is logged and thrown on to the
+        /// caller, as SdlMonthEnds.GetAcountingSummaryData's are, so no partly filled result is
+        /// returned.
         /// </summary>
         public static AccountingExportStruct GetAccountingExportData(int pExportID, AccountingExportBalances pBalances, out JObject pAccountingData)
         {
             AccountingExportStruct result = new AccountingExportStruct();
-            // Assigned before the try block because an out parameter must be set on every path,
-            // including the one where an exception is caught.
+            // Assigned before the try block, so that the caller's variable holds the bundle as far
+            // as it was filled when an exception is thrown on.
             pAccountingData = new JObject();
 
             try
             {
                 List<JObject> lTaxInvObjs = new List<JObject>();
-                // The list is created before any loader runs so that an early exception still
-                // leaves callers an empty list rather than null.
                 result.Transactions = new List<AccountingTransStruct>();
                 result.Balances = pBalances;
 
@@ -626,6 +624,7 @@ namespace BelraBex
             catch (Exception ex)
             {
                 CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.LogError, "", ex);
+                throw;
             }
 
             return result;
