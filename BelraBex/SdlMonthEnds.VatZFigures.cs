@@ -14,8 +14,8 @@ namespace BelraBex
     {
         /// <summary>
         /// Loads every transaction of one day-end batch and classifies it for the month-end tax
-        /// figures. Any failure is logged and the rows read so far are returned, so an empty list
-        /// can mean either no rows or an error.
+        /// figures. Any failure is logged and thrown on to the caller, so a list returned holds
+        /// every row of the batch.
         /// </summary>
         public async Task<List<DayEndTransactionModel>> GetVatZFigures(int pDayEndNo)
         {
@@ -112,6 +112,7 @@ namespace BelraBex
             catch (Exception ex)
             {
                 Logging.CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.Error, "", ex);
+                throw;
             }
             return tList;
         }
