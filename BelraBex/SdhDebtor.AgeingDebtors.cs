@@ -484,22 +484,22 @@ namespace BelraBex {
 
             string strSQL = "";
             // All fragments are joined into one batch with one result set each, then run in a
-            // single round trip. The fragments use totAgeing.ToDate, while pDate is bound only as
-            // @Date1.
-            strSQL += " " + invoicesSQL(totAgeing.ToDate, pAccountID);
-            strSQL += " " + guestDebtorsAllocationsSQL(totAgeing.ToDate, pAccountID);
+            // single round trip. Each fragment takes its open-ended bucket (AllPast for invoices,
+            // Statement for the rest), which needs only @Date1 (pDate), and the rows fill Balance.
+            strSQL += " " + invoicesSQL(totAgeing.AllPast, pAccountID);
+            strSQL += " " + guestDebtorsAllocationsSQL(totAgeing.Statement, pAccountID);
             // Reservation and charge fragments are added only when uninvoiced amounts are
             // requested. This changes how many result sets getDebtorsAsync receives.
             if (pIncludeUninvoiced) {
-                strSQL += " " + reservationsSQL(totAgeing.ToDate, pAccountID);
-                strSQL += " " + chargesSQL(totAgeing.ToDate, pAccountID);
+                strSQL += " " + reservationsSQL(totAgeing.Statement, pAccountID);
+                strSQL += " " + chargesSQL(totAgeing.Statement, pAccountID);
             }
-            strSQL += " " + paymentsSQL(totAgeing.ToDate, pAccountID);
-            strSQL += " " + expensesSQL(totAgeing.ToDate, pAccountID);
+            strSQL += " " + paymentsSQL(totAgeing.Statement, pAccountID);
+            strSQL += " " + expensesSQL(totAgeing.Statement, pAccountID);
 
             // add SQL for guest debtors
             if (pIncludeGuests && pAccountID <= 0) {
-                strSQL += " " + guestDebtorsGuestsSQL(totAgeing.ToDate, false);
+                strSQL += " " + guestDebtorsGuestsSQL(totAgeing.Statement, false);
             }
             DBParam par = default(DBParam);
             par.Name = "@Date1";
@@ -508,7 +508,7 @@ namespace BelraBex {
             
             // Enrichment runs after every result set has been read, so it sees the complete debtor
             // list.
-            await getDebtorsAsync(debtors, strSQL, par, totAgeing.ToDate);
+            await getDebtorsAsync(debtors, strSQL, par, totAgeing.Statement);
             await enrichDebtorsAsync(debtors);
             return debtors;
         }

@@ -115,6 +115,19 @@ namespace Tests
         }
 
         [Fact]
+        public async Task TheDebtorsStatementBalanceIsItsInvoicesLessItsPayments()
+        {
+            DateTime issued = DateTime.Today.AddDays(-45);
+            await Insert("SdAccounts", new { AccountID = 71651, Name = "Statement Co 71651", AccountTypeID = 1, IsActive = true });
+            await Insert("SdInvoices", new { InvoiceID = 71651, AccountID = 71651, IssueDate = issued, DateCreated = issued, IsCancelled = false });
+            await Insert("SdTransactions", new { TransactionID = 71651, DateCreated = issued, DateEffective = issued, Amount = 500m, Quantity = 1, UserID = 3, AccountID = 71651 });
+            await Insert("SxInvoiceTransaction", new { InvoiceID = 71651, TransactionID = 71651, Amount = 500m, DateCreated = issued, IsCancelled = false, IsAllocated = false });
+            await Insert("SdTransactions", new { TransactionID = 71652, DateCreated = issued, DateEffective = issued, BankDate = issued, Amount = -50m, Quantity = 1, UserID = 3, AccountID = 71651, PaymentTypeID = 2 });
+            // The balance to date that the statements and the accounts report show.
+            Assert.Equal(450m, Assert.Single(await SdhDebtor.GetDebtorAgeingDebtorsAsync(), D => D.AccountID == 71651).Balance);
+        }
+
+        [Fact]
         public async Task TheSelectedCompanysExportListsItsInvoicedSales()
         {
             foreach (int id in new[] { 71700, 71701 })
