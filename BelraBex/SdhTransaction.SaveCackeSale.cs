@@ -332,7 +332,8 @@ namespace BelraBex
                                             // this line's. The cast to short truncates quantities
                                             // above 32767.
                                             tModel.Quantity = (short)qty;
-                                            tModel.TerminalID = pTerminalNo.ToString();
+                                            // A terminal set above for the expense type stays.
+                                            tModel.TerminalID ??= pTerminalNo.ToString();
 
                                             if (resModel != null && resModel.IsConference)
                                             {
@@ -621,7 +622,7 @@ namespace BelraBex
                                     tModel.AccountID = pAccountID;
                                     tModel.ContactID = pContactID;
                                     tModel.Quantity = (short)qty;
-                                    tModel.TerminalID = pTerminalNo.ToString();
+                                    tModel.TerminalID ??= pTerminalNo.ToString();
 
                                     if (resModel != null && resModel.IsConference)
                                     {

@@ -1,5 +1,7 @@
 using BelraBex.Point_Of_Sale.Controllers.Slip_Controllers;
 using BelraBex.Point_Of_Sale.Printing.Formatted;
+using Infrastructure.Common.Enums;
+using Infrastructure.Common.Structs;
 
 namespace Tests
 {
@@ -200,6 +202,25 @@ namespace Tests
                 SyncDownModel data = await Get<SyncDownModel>("GetSyncDownData");
                 Assert.Equal(2, data.Countries.Single(C => C.CountryID == 4801).Divisions.Count);
                 Assert.Equal("Grace Banda 48", Assert.Single(data.Users, U => U.UserID >= 4820 && U.UserID <= 4821).FullName);
+            }
+            finally
+            {
+                SdlCache.ActiveVenue = null;
+            }
+        }
+
+        [Fact]
+        public async Task AChargedFreightInsuranceKeepsItsOwnTerminalAndOtherLinesTheTill()
+        {
+            SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1 };
+            try
+            {
+                await Run("INSERT INTO SdAccounts (AccountID,Name,IsActive) VALUES (5101,'Freight Co 5101',1)");
+                ChargeProductTransStruct freight = new ChargeProductTransStruct { ExpenseTypeID = (int)ExpenseTypes.IntlFreightInsurance, Quantity = 1, Amount = 80m };
+                ChargeProductTransStruct revenue = new ChargeProductTransStruct { ExpenseTypeID = (int)ExpenseTypes.REVENUE, Quantity = 1, Amount = 20m };
+                await SdhTransaction.SaveCackeSale(new List<ChargeProductTransStruct> { freight, revenue }, 51, 1, 5101, 0, false);
+                Assert.Equal("One", Convert.ToString(await Scalar("SELECT TerminalID FROM SdTransactions WHERE AccountID = 5101 AND Amount = 80")));
+                Assert.Equal("51", Convert.ToString(await Scalar("SELECT TerminalID FROM SdTransactions WHERE AccountID = 5101 AND Amount = 20")));
             }
             finally
             {
