@@ -15,11 +15,11 @@ namespace BelraBex
         /// Builds the statement table as one HTML string: invoices with their allocations, then
         /// unallocated payments, then uninvoiced expenses, then (unless the statement is summary
         /// only) invoices with allocated payments or expenses, then paid commissions. pBalance and
-        /// pUnAllocated are value parameters, so the totals worked out here stay local and never
-        /// reach the caller. With a null pDebtor only the header row is written, and the closing
-        /// tbody and table tags are not added.
+        /// pUnAllocated give the caller the statement's balance and its unallocated total. With a
+        /// null pDebtor only the header row is written, and the closing tbody and table tags are
+        /// not added.
         /// </summary>
-        private string getStatementTransactions(HTMLDocType pHTMLDocType, List<sTransDispInfo> pTrans, decimal pBalance, decimal pUnAllocated, SdhDebtorModel pDebtor, DateTime pStartDate, DateTime pEndDate, StatementType pStatementType)
+        private string getStatementTransactions(HTMLDocType pHTMLDocType, List<sTransDispInfo> pTrans, out decimal pBalance, out decimal pUnAllocated, SdhDebtorModel pDebtor, DateTime pStartDate, DateTime pEndDate, StatementType pStatementType)
         {
             // format statement rows
             string lHTMLStyle = "##000000";
