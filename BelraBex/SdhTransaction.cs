@@ -557,7 +557,7 @@ namespace BelraBex
                     }
 
                 }
-                        UpdateBalances(pModel.ReservationID, pDB: DB, pDBTran: pDBTran);
+                        await UpdateBalances(pModel.ReservationID, pDB: DB, pDBTran: pDBTran);
 
                 }
                 if (!pExcludeLevies)
