@@ -258,6 +258,24 @@ namespace Tests
             Assert.Equal(new[] { "8 x Units", "0", "8 Unit", "R 80.00", "R 10.00" }, Row(await Rows("StockOnHandPerProductReport"), "Cola 9806").Skip(2).Take(5));
         }
 
+        [Fact]
+        public async Task StockOnHandPerProductCountsASmallerUnitsStockOnceInTheTotalSellingValue()
+        {
+            // 2 cases of 12 cans on hand, a case sold at R 120.00 and a can at R 12.00 on the venue's rate.
+            await Delivery(9807);
+            await Insert("SdlProducts", new { ProductID = 98070, Name = "Can 9807", IsActive = true, SalesQuantity = 1m });
+            await Run("UPDATE SdlProducts SET SalesQuantity = 12, SmallUnitProductID = 98070 WHERE ProductID = @ID", 9807);
+            await Insert("SdlGoodsOnHand", new { GoodsOnHandID = 9807, ProductID = 9807, StorageAreaID = 9807, BalanceAvail = 2m, UnitCost = 10m, DateTimeReceived = new DateTime(2031, 10, 10) });
+            DateTime today = Infrastructure.Common.Utilities.Methods.GetCurrentDate();
+            foreach (var (id, price) in new[] { (9807, "120"), (98070, "12") })
+            {
+                await Insert("SdMonthRates", new { MonthRateID = id, VenueID = 1, RateNameID = 0, ProductID = id, RateType = 0, IsActive = true, IsPackage = false, MonthVal = today.Month, YearVal = today.Year, Unit = string.Join(",", Enumerable.Repeat(price, 31)) });
+            }
+            var rows = await Rows("StockOnHandPerProductReport");
+            Assert.Equal(new[] { "R 288.00", "R 12.00", "R 240.00", "R 120.00" }, Row(rows, "Cola 9807").Skip(8).Take(4));
+            Assert.Contains("Total Selling Value: R 288.00", rows.Last());
+        }
+
         /// <summary>
         /// A stock product "Soda {pID}" of its own category, sold from its storage area at a POS
         /// tab: 2 at R 30.00 and 3 at R 45.00, each at a cost of R 5.00 a unit.

@@ -467,9 +467,9 @@ namespace TorteBex.POS_And_Stock
                     excelView.setCellValue(row, col++, gpValues.mGpPercentage.ToString("0.00") + "%");
 
                     totalCostValue += (avgPrice * costPrice);
-                    // Smaller-unit selling value counts toward the total only when a smaller-unit
-                    // product exists.
-                    totalAmountAmount += (cQty * sPrice) + ((smallProd != null) ? (cQtySmall * smallSellPrice) : 0);
+                    // The stock is valued once: in smaller units when there is a smaller-unit
+                    // product with a selling price, otherwise in units.
+                    totalAmountAmount += (smallProd != null && smallSellPrice > 0) ? (cQtySmall * smallSellPrice) : (cQty * sPrice);
                     totalGPAmount += gpValues.mGpAmount;
 
                     row++;
