@@ -274,6 +274,8 @@ namespace Tests
             var rows = await Rows("StockOnHandPerProductReport");
             Assert.Equal(new[] { "R 288.00", "R 12.00", "R 240.00", "R 120.00" }, Row(rows, "Cola 9807").Skip(8).Take(4));
             Assert.Contains("Total Selling Value: R 288.00", rows.Last());
+            // 24 cans at R 12.00 less a twelfth of the case's last cost of R 10.00 each.
+            Assert.Contains("Total Gross Profit (Excl.): R 268.00", rows.Last());
         }
 
         /// <summary>

@@ -443,9 +443,9 @@ namespace TorteBex.POS_And_Stock
                         smallGp.mGpPercentage = 0;
                     }
 
-                    // Both the smaller-unit and the main-unit gross profit feed the same overall
-                    // total.
-                    totalGPAmount += smallGp.mGpAmount;
+                    // The total gross profit is the unit margin times the stock, counted in the
+                    // same units as the total selling value below.
+                    totalGPAmount += smallGp.mGpAmount * cQtySmall;
 
                     excelView.setCellValue(row, col++, smallGp.mGpAmount);
 
@@ -470,7 +470,7 @@ namespace TorteBex.POS_And_Stock
                     // The stock is valued once: in smaller units when there is a smaller-unit
                     // product with a selling price, otherwise in units.
                     totalAmountAmount += (smallProd != null && smallSellPrice > 0) ? (cQtySmall * smallSellPrice) : (cQty * sPrice);
-                    totalGPAmount += gpValues.mGpAmount;
+                    if (smallProd == null || smallSellPrice <= 0) totalGPAmount += gpValues.mGpAmount * cQty;
 
                     row++;
                 }
