@@ -51,11 +51,14 @@ namespace Tests
             await Insert("SdlProductTypes", new { ProductTypeID = 71301, Name = "Rooms 71301", ProductTypeType = 0, IsActive = true });
             await Insert("SdlProducts", new { ProductID = 71301, Name = "Room 71301", Description = "Sea room", ProductTypeID = 71301 });
             await Insert("SdContacts", new { ContactID = 71301, Firstname = "Bob", Lastname = "Booker", IsActive = true });
-            await Insert("SdReservations", new { ReservationID = 71301, DateArrival = new DateTime(2027, 9, 10), DateDepart = new DateTime(2027, 9, 12), DateCreated = new DateTime(2027, 9, 2, 15, 0, 0), IsActive = true, IsConference = false, IsConfRoom = false, NoShow = false, ReservationStatusID = 1, Adults = 2, Child1 = 0, Child2 = 0, Child3 = 0, ContactID = 71301, ProductID = 71301, ReferalID = 71301 });
+            await Insert("SdReservations", new { ReservationID = 71301, DateArrival = new DateTime(2027, 9, 10), DateDepart = new DateTime(2027, 9, 12), DateCreated = new DateTime(2027, 9, 2, 15, 0, 0), IsActive = true, IsConference = false, IsConfRoom = false, NoShow = false, ReservationStatusID = 1, Adults = 2, Child1 = 0, Child2 = 0, Child3 = 0, ContactID = 71301, ProductID = 71301, ReferalID = 71301, UserID = 71301 });
+            await Insert("SdUsers", new { UserID = 71301, Username = "clerk71301", FirstName = "Cle", LastName = "Rk71301", IsActive = true });
             await Insert("SdTransactions", new { TransactionID = 71301, DateCreated = new DateTime(2027, 9, 2), DateEffective = new DateTime(2027, 9, 10), Amount = 300m, Quantity = 1, UserID = 3, ReservationID = 71301, ContactID = 71301, ProductID = 71301 });
             var row = Row(await Rows("BookingsAndCancellationsReport?pStartDate=2027-09-01&pEndDate=2027-09-02&pFilter=false"), "Booker");
             Assert.Equal(new[] { "71301", "Sea room" }, row.Take(2));
             Assert.Contains("Walk in 71301", row);
+            // The user who made the booking.
+            Assert.Contains("Rk71301 Cle", row);
             Assert.Equal(2, row.Count(c => c == "300.00"));
         }
 

@@ -205,7 +205,7 @@ namespace TorteBex.FrontDesk
                 (SELECT " + GarletorCache.GetSharedTableName("SdAccounts") +  @".Name FROM " + GarletorCache.GetSharedTableName("SdAccounts") + @" WITH (NOLOCK) WHERE " + GarletorCache.GetSharedTableName("SdAccounts") + @".AccountID=SdReservations.Other_AccountID) AS account,
                 (SELECT SUM(SdTransactions.Amount) FROM SdTransactions WITH (NOLOCK) WHERE SdTransactions.ReservationID=SdReservations.ReservationID AND SdTransactions.Cancel_TransactionID IS NULL AND SdTransactions.AccountID IS NULL) AS guest,
                 (SELECT SUM(SdTransactions.Amount) FROM SdTransactions WITH (NOLOCK) WHERE SdTransactions.ReservationID=SdReservations.ReservationID AND SdTransactions.Cancel_TransactionID IS NULL AND SdTransactions.AccountID IS NOT NULL) AS comp,
-                (SELECT (ISNULL(SdUsers.Lastname,'') + ' ' + ISNULL(SdUsers.Firstname,'')) FROM SdUsers WITH (NOLOCK) WHERE SdUsers.UserID=SdReservations.Cancel_UserID) AS username,
+                (SELECT (ISNULL(SdUsers.Lastname,'') + ' ' + ISNULL(SdUsers.Firstname,'')) FROM SdUsers WITH (NOLOCK) WHERE SdUsers.UserID=SdReservations.UserID) AS username,
                 GarletorReferals.Name,
                 SdReservations.DateCreated,
                 CancelDate,
