@@ -540,6 +540,16 @@ namespace Tests
             Assert.Equal("0.00", Row(rows, "Deposits Carried Forward")[2]);
         }
         [Fact]
+        public async Task AnUnallocatedRetainedCreditOfTheMonthIsAppliedInIt()
+        {
+            await Insert("SdlPaymentTypes", new { PaymentTypeID = 31, Name = "Retained Credit", ShowRefund = false });
+            await Transaction(86201, new DateTime(2031, 3, 4), -75m, new { PaymentTypeID = 31, CreditNotePaid = false, VenueID = 0, Refunded = false, Comments = "Credit 86201" });
+            var rows = await Rows(mFactory, "OnHandAtMonthEndReport?pStartDate=2031-03-01");
+            // The applied sheet's unallocated credits: its heading is the third of the four sheets', up to its grand total.
+            int applied = rows.Select((r, i) => (r, i)).Where(x => x.r[0] == "Unallocated Retained Credits").ElementAt(2).i;
+            Assert.Contains(rows.Skip(applied).TakeWhile(r => !r.Contains("Grand Total")), r => r.Contains("Credit 86201") && r.Contains("-75.00"));
+        }
+        [Fact]
         public async Task TheSummarisedPastelExportOfAMonthEndIsAZipOfItsGLTotals()
         {
             await Insert("SdlMonthEnds", new { MonthEndID = 870, MonthEndDate = new DateTime(2030, 11, 30, 23, 59, 59) });

@@ -1046,10 +1046,9 @@ namespace TorteBex.Deposits
             }
             // Kept as the "Deposits Applied" line that the summary subtracts.
             mTotalApplied = printDepositTotals(includeRefunds);
-            // The PaymentTypeID<>31 test is kept in this where clause, so the type-31 branch below
-            // cannot match here.
-            whereStr = " AND SdTransactions.DateEffective >= @StartDate AND SdTransactions.DateEffective <= @EndDate AND SdTransactions.PaymentTypeID<>" +
-                31.ToString();
+            // Unallocated section: type-31 rows effective within the month with no reservation, or
+            // negative amounts effective after the start day, in both cases not paid by credit note.
+            whereStr = " AND SdTransactions.DateEffective >= @StartDate AND SdTransactions.DateEffective <= @EndDate";
             whereStr += " AND ((SdTransactions.PaymentTypeID=" +
                 31.ToString()
                 + " AND ((SdTransactions.ReservationID IS NULL) OR (SdTransactions.Amount < 0 AND DATEADD(dd, DATEDIFF(dd, 0, SdTransactions.DateEffective), 0)>DATEADD(dd, DATEDIFF(dd, 0, @StartDate), 0))) AND SdTransactions.CreditNotePaid=" + DatabaseHandler.SQLBoolean(false) + "))";
