@@ -73,6 +73,20 @@ namespace Tests
         }
 
         [Fact]
+        public async Task ReservationMonthlyTotalsEachSectionsOwnGuests()
+        {
+            await Statuses();
+            await Stay(9631, new DateTime(2033, 6, 2), new DateTime(2033, 6, 5), 2, 1);
+            await Run("UPDATE SdlProductTypes SET Is24Hours = 1 WHERE ProductTypeID = @ID", 9631);
+            await Stay(9632, new DateTime(2033, 6, 3), new DateTime(2033, 6, 4), 1, 0);
+            var rows = await Rows("ReservationMonthlyReport?pStartDate=2033-06-01");
+            // The day totals under the 24-hour rooms, then under the other rooms, from the 1st.
+            var totals = rows.Where(r => r[0] == "Total").ToList();
+            Assert.Equal(new[] { "0 | 0", "2 | 1", "2 | 1", "2 | 1", "0 | 0" }, totals[0].Skip(2).Take(5));
+            Assert.Equal(new[] { "0 | 0", "0 | 0", "1 | 0", "0 | 0", "0 | 0" }, totals[1].Skip(2).Take(5));
+        }
+
+        [Fact]
         public async Task RevenueByProductAndByProductTypeTotalTheMonthsCharges()
         {
             await Stay(964, new DateTime(2031, 7, 2), new DateTime(2031, 7, 5), 2, 0);

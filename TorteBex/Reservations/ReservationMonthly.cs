@@ -171,9 +171,8 @@ namespace TorteBex.Reservations
             DataSet Res24HoursDS = await HelperClass.GetDataSet2(sql, listPars);
             dsReservations = HelperClass.GetDataSetTable(Res24HoursDS);
 
-            // Pass 0 draws the 24-hour rooms and pass 1 draws the other rooms. Both passes add
-            // into the same mBottomRepTotals, so the day totals under the second section also
-            // include the first section's counts.
+            // Pass 0 draws the 24-hour rooms and pass 1 draws the other rooms. The day totals are
+            // cleared between them, so each section totals its own guests.
             for (short loop = 0; loop < 2; loop++)
             {
                 PrintBookingsReportData(dsReservations, loop == 0);
@@ -186,6 +185,7 @@ namespace TorteBex.Reservations
                     mRow = mRow + 3;
                     mExcelView.setCellValue(mRow, 1, "Non 24 Hour rooms");
                     mRow++;
+                    mBottomRepTotals = mBottomRepTotals.Select(t => new ReportTotal { TagID = t.TagID }).ToList();
                 }
             }
 
