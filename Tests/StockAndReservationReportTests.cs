@@ -73,6 +73,20 @@ namespace Tests
         }
 
         [Fact]
+        public async Task ReservationMonthlyTotalsEachSectionsOwnGuests()
+        {
+            await Statuses();
+            await Stay(9631, new DateTime(2033, 6, 2), new DateTime(2033, 6, 5), 2, 1);
+            await Run("UPDATE SdlProductTypes SET Is24Hours = 1 WHERE ProductTypeID = @ID", 9631);
+            await Stay(9632, new DateTime(2033, 6, 3), new DateTime(2033, 6, 4), 1, 0);
+            var rows = await Rows("ReservationMonthlyReport?pStartDate=2033-06-01");
+            // The day totals under the 24-hour rooms, then under the other rooms, from the 1st.
+            var totals = rows.Where(r => r[0] == "Total").ToList();
+            Assert.Equal(new[] { "0 | 0", "2 | 1", "2 | 1", "2 | 1", "0 | 0" }, totals[0].Skip(2).Take(5));
+            Assert.Equal(new[] { "0 | 0", "0 | 0", "1 | 0", "0 | 0", "0 | 0" }, totals[1].Skip(2).Take(5));
+        }
+
+        [Fact]
         public async Task RevenueByProductAndByProductTypeTotalTheMonthsCharges()
         {
             await Stay(964, new DateTime(2031, 7, 2), new DateTime(2031, 7, 5), 2, 0);
@@ -256,6 +270,26 @@ namespace Tests
             await Delivery(9806);
             await Insert("SdlGoodsOnHand", new { GoodsOnHandID = 9806, ProductID = 9806, StorageAreaID = 9806, BalanceAvail = 8m, UnitCost = 10m, DateTimeReceived = new DateTime(2031, 10, 10) });
             Assert.Equal(new[] { "8 x Units", "0", "8 Unit", "R 80.00", "R 10.00" }, Row(await Rows("StockOnHandPerProductReport"), "Cola 9806").Skip(2).Take(5));
+        }
+
+        [Fact]
+        public async Task StockOnHandPerProductCountsASmallerUnitsStockOnceInTheTotalSellingValue()
+        {
+            // 2 cases of 12 cans on hand, a case sold at R 120.00 and a can at R 12.00 on the venue's rate.
+            await Delivery(9807);
+            await Insert("SdlProducts", new { ProductID = 98070, Name = "Can 9807", IsActive = true, SalesQuantity = 1m });
+            await Run("UPDATE SdlProducts SET SalesQuantity = 12, SmallUnitProductID = 98070 WHERE ProductID = @ID", 9807);
+            await Insert("SdlGoodsOnHand", new { GoodsOnHandID = 9807, ProductID = 9807, StorageAreaID = 9807, BalanceAvail = 2m, UnitCost = 10m, DateTimeReceived = new DateTime(2031, 10, 10) });
+            DateTime today = Infrastructure.Common.Utilities.Methods.GetCurrentDate();
+            foreach (var (id, price) in new[] { (9807, "120"), (98070, "12") })
+            {
+                await Insert("SdMonthRates", new { MonthRateID = id, VenueID = 1, RateNameID = 0, ProductID = id, RateType = 0, IsActive = true, IsPackage = false, MonthVal = today.Month, YearVal = today.Year, Unit = string.Join(",", Enumerable.Repeat(price, 31)) });
+            }
+            var rows = await Rows("StockOnHandPerProductReport");
+            Assert.Equal(new[] { "R 288.00", "R 12.00", "R 240.00", "R 120.00" }, Row(rows, "Cola 9807").Skip(8).Take(4));
+            Assert.Contains("Total Selling Value: R 288.00", rows.Last());
+            // 24 cans at R 12.00 less a twelfth of the case's last cost of R 10.00 each.
+            Assert.Contains("Total Gross Profit (Excl.): R 268.00", rows.Last());
         }
 
         /// <summary>

@@ -443,9 +443,9 @@ namespace TorteBex.POS_And_Stock
                         smallGp.mGpPercentage = 0;
                     }
 
-                    // Both the smaller-unit and the main-unit gross profit feed the same overall
-                    // total.
-                    totalGPAmount += smallGp.mGpAmount;
+                    // The total gross profit is the unit margin times the stock, counted in the
+                    // same units as the total selling value below.
+                    totalGPAmount += smallGp.mGpAmount * cQtySmall;
 
                     excelView.setCellValue(row, col++, smallGp.mGpAmount);
 
@@ -467,10 +467,10 @@ namespace TorteBex.POS_And_Stock
                     excelView.setCellValue(row, col++, gpValues.mGpPercentage.ToString("0.00") + "%");
 
                     totalCostValue += (avgPrice * costPrice);
-                    // Smaller-unit selling value counts toward the total only when a smaller-unit
-                    // product exists.
-                    totalAmountAmount += (cQty * sPrice) + ((smallProd != null) ? (cQtySmall * smallSellPrice) : 0);
-                    totalGPAmount += gpValues.mGpAmount;
+                    // The stock is valued once: in smaller units when there is a smaller-unit
+                    // product with a selling price, otherwise in units.
+                    totalAmountAmount += (smallProd != null && smallSellPrice > 0) ? (cQtySmall * smallSellPrice) : (cQty * sPrice);
+                    if (smallProd == null || smallSellPrice <= 0) totalGPAmount += gpValues.mGpAmount * cQty;
 
                     row++;
                 }
