@@ -559,6 +559,10 @@ namespace Tests
             await Statuses();
             await Stay(9781, new DateTime(2031, 12, 2), new DateTime(2031, 12, 5), 2, 1);
             await Insert("SxReservationContacts", new { ReservationID = 9781, ContactID = 9781 });
+            // A guest in a 24-hour room, counted only under its own section.
+            await Stay(97811, new DateTime(2031, 12, 3), new DateTime(2031, 12, 4), 1, 0);
+            await Run("UPDATE SdlProductTypes SET Is24Hours = 1 WHERE ProductTypeID = @ID", 97811);
+            await Insert("SxReservationContacts", new { ReservationID = 97811, ContactID = 97811 });
             var rows = await Rows("ReservationWeeklyReport?pStartDate=2031-12-01&pInclRemarks=false&pGroupNameAndPax=false");
             Assert.Equal(new[] { "", "Ann Guest9781" }, Row(rows, "Room 9781 ").Skip(2).Take(2));
             Assert.Equal(new[] { "0 / 0", "2 / 1", "2 / 1", "2 / 1", "0 / 0" }, rows.Last(r => r[0] == "Total").Skip(2).Take(5));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using System.Drawing;
 using ClosedXML.Excel;
 using Infrastructure.Common.Enums;
@@ -200,6 +201,8 @@ namespace TorteBex.Reservations
                         mRow = mRow + 3;
                         mExcelView.setCellValue(mRow, 1, "Non 24 Hour rooms");
                         mRow++;
+                        // The day totals are cleared, so each section totals its own guests.
+                        mBottomRepTotals = mBottomRepTotals.Select(t => new ReportTotal { TagID = t.TagID }).ToList();
                     }
                 }
 
