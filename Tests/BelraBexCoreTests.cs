@@ -242,7 +242,14 @@ namespace Tests
                 Thread.Sleep(200);
                 using (TcpClient probe = new TcpClient())
                 {
-                    listening = probe.ConnectAsync(IPAddress.Loopback, pPort).Wait(200) && probe.Connected;
+                    try
+                    {
+                        listening = probe.ConnectAsync(IPAddress.Loopback, pPort).Wait(200) && probe.Connected;
+                    }
+                    catch (AggregateException)
+                    {
+                        // Refused: the server is not listening yet.
+                    }
                 }
             }
             return smtp;
