@@ -469,8 +469,8 @@ namespace TorteBex.POS_And_Stock
                     totalCostValue += (avgPrice * costPrice);
                     // The stock is valued once: in smaller units when there is a smaller-unit
                     // product with a selling price, otherwise in units.
-                    totalAmountAmount += (smallProd != null && smallSellPrice > 0) ? (cQtySmall * smallSellPrice) : (cQty * sPrice);
-                    if (smallProd == null || smallSellPrice <= 0) totalGPAmount += gpValues.mGpAmount * cQty;
+                    totalAmountAmount += smallSellPrice > 0 ? (cQtySmall * smallSellPrice) : (cQty * sPrice);
+                    if (smallSellPrice <= 0) totalGPAmount += gpValues.mGpAmount * cQty;
 
                     row++;
                 }
