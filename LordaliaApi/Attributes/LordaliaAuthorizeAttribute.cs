@@ -59,12 +59,14 @@ namespace Lordalia.Api.Attributes
                 if (!string.IsNullOrEmpty(xIsServerValue) && xIsServerValue == "1") isServer = true;
             }
 
+            // Sessions are cached by venue and token, so a token is looked up again at another venue.
+            string cacheKey = venueID + "_" + sessionToken;
+
             // Server callers take this branch even without x-session-token, using the token from
             // AuthorizedValidation.
             if (isServer && context.HttpContext.Request.Headers.ContainsKey("x-VenueID"))
             {
-                // Cached by venue and token, so a token is looked up again at another venue.
-                var url = venueID + "_" + sessionToken;
+                var url = cacheKey;
 
                 //check session in cache 
                 var objCacheSession = MemoryCacher.GetValue(url) as LoginSession;
@@ -96,7 +98,7 @@ namespace Lordalia.Api.Attributes
             {
 
                 //check session in cache 
-                var objCacheSession = MemoryCacher.GetValue(venueID + "_" + sessionToken) as LoginSession;
+                var objCacheSession = MemoryCacher.GetValue(cacheKey) as LoginSession;
 
                 if (objCacheSession != null)
                     session = objCacheSession;
@@ -109,7 +111,7 @@ namespace Lordalia.Api.Attributes
                         // The lookup matches the token and the venue: with no active session
                         // the request is refused and nothing is cached.
                         if (session == null) throw new UnauthorizedAccessException();
-                        MemoryCacher.Add(venueID + "_" + sessionToken, session);
+                        MemoryCacher.Add(cacheKey, session);
                     }
                 }
             }
