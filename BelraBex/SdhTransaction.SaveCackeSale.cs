@@ -32,6 +32,7 @@ namespace BelraBex
             {
                 // assume theres only one record in ProdInfo
                 bool result = false;
+                bool failed = false;
                 int qty = 0;
                 decimal cost = 0;
 
@@ -408,6 +409,7 @@ namespace BelraBex
                                                     }
                                                 }
                                             }
+                                            failed |= !tModel.Saved;
 
                                             // reduce mini bar stock items qty for minibar items, if a not a package item
                                             if (info.IsMiniBarProduct && tModel.StorageAreaID > 0)
@@ -680,6 +682,7 @@ namespace BelraBex
                                     // LevyTrans is cleared after its levies have been copied into
                                     // trans.
                                     tModel.LevyTrans = null;
+                                    failed |= !tModel.Saved;
 
                                     // reduce mini bar stock items qty for minibar items, if a not a package item
                                     if (info.IsMiniBarProduct && tModel.StorageAreaID > 0)
@@ -695,9 +698,8 @@ namespace BelraBex
                         }
                     }
 
-                    // result holds the outcome of the last line saved. An earlier failure is
-                    // overwritten by a later success.
-                    if (result)
+                    // Success only when a line was saved and no line failed to save.
+                    if (result && !failed)
                     {
                         response = new ResponseStruct();
                         response.ID = -1;

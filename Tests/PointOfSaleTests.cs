@@ -229,6 +229,26 @@ namespace Tests
         }
 
         [Fact]
+        public async Task AChargeWithALineThatIsNotSavedIsNotReportedAsSaved()
+        {
+            SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1 };
+            try
+            {
+                await Run("INSERT INTO SdReservations (ReservationID,DateArrival,DateDepart) VALUES (5201,'2026-06-01','2026-06-03')");
+                ChargeProductTransStruct bar = new ChargeProductTransStruct { ReservationID = 5201, ExpenseTypeID = (int)ExpenseTypes.REVENUE, Quantity = 1, Amount = 10m };
+                // Without the reservation, nor an account or contact, the line is linked to nothing and not saved.
+                ChargeProductTransStruct unlinked = new ChargeProductTransStruct { ExpenseTypeID = (int)ExpenseTypes.REVENUE, Quantity = 1, Amount = 20m, Comments = "Minibar 5201" };
+                ResponseStruct response = await SdhTransaction.SaveCackeSale(new List<ChargeProductTransStruct> { bar, unlinked, bar }, 52, 1, 0, 0, false);
+                Assert.Equal(0, Convert.ToInt32(await Scalar("SELECT COUNT(*) FROM SdTransactions WHERE Comments = 'Minibar 5201'")));
+                Assert.False(response.Result);
+            }
+            finally
+            {
+                SdlCache.ActiveVenue = null;
+            }
+        }
+
+        [Fact]
         public async Task OnlineOrderingModifiersAreSavedUnderTheirProductAndChanged()
         {
             Assert.Equal("true", await Call("SaveOnlineOrderingModifiers", new[] { new SellingOptionsModel { Comment = "No onions", ProductID = 4900 }, new SellingOptionsModel { Comment = "Extra cheese", ProductID = 4900 } }));
