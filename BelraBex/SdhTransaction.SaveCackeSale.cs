@@ -223,15 +223,15 @@ namespace BelraBex
                                             cost = info.Amount;
                                             // Amount is a unit price, so the stored amount is the
                                             // line total. For example, 3 at 25.00 gives 75.00.
-                                            // AmountInclLevies is not scaled in this pass, unlike
-                                            // the single-date pass.
+                                            // AmountInclLevies is scaled the same way, as in the
+                                            // single-date pass.
                                             if (qty > 0)
                                             {
                                                 cost *= qty;
                                             }
 
                                             tModel.Amount = cost;
-                                            tModel.AmountInclLevies = info.AmountInclLevies;
+                                            tModel.AmountInclLevies = info.AmountInclLevies * qty;
 
                                             var taxInfos = new List<TaxInfo>();
                                             if (tModel.ProductID > 0)
