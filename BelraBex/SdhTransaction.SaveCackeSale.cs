@@ -32,6 +32,7 @@ namespace BelraBex
             {
                 // assume theres only one record in ProdInfo
                 bool result = false;
+                bool failed = false;
                 int qty = 0;
                 decimal cost = 0;
 
@@ -222,15 +223,15 @@ namespace BelraBex
                                             cost = info.Amount;
                                             // Amount is a unit price, so the stored amount is the
                                             // line total. For example, 3 at 25.00 gives 75.00.
-                                            // AmountInclLevies is not scaled in this pass, unlike
-                                            // the single-date pass.
+                                            // AmountInclLevies is scaled the same way, as in the
+                                            // single-date pass.
                                             if (qty > 0)
                                             {
                                                 cost *= qty;
                                             }
 
                                             tModel.Amount = cost;
-                                            tModel.AmountInclLevies = info.AmountInclLevies;
+                                            tModel.AmountInclLevies = info.AmountInclLevies * qty;
 
                                             var taxInfos = new List<TaxInfo>();
                                             if (tModel.ProductID > 0)
@@ -408,6 +409,7 @@ namespace BelraBex
                                                     }
                                                 }
                                             }
+                                            failed |= !tModel.Saved;
 
                                             // reduce mini bar stock items qty for minibar items, if a not a package item
                                             if (info.IsMiniBarProduct && tModel.StorageAreaID > 0)
@@ -680,6 +682,7 @@ namespace BelraBex
                                     // LevyTrans is cleared after its levies have been copied into
                                     // trans.
                                     tModel.LevyTrans = null;
+                                    failed |= !tModel.Saved;
 
                                     // reduce mini bar stock items qty for minibar items, if a not a package item
                                     if (info.IsMiniBarProduct && tModel.StorageAreaID > 0)
@@ -695,9 +698,8 @@ namespace BelraBex
                         }
                     }
 
-                    // result holds the outcome of the last line saved. An earlier failure is
-                    // overwritten by a later success.
-                    if (result)
+                    // Success only when a line was saved and no line failed to save.
+                    if (result && !failed)
                     {
                         response = new ResponseStruct();
                         response.ID = -1;
