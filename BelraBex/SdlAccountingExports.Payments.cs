@@ -457,7 +457,7 @@ namespace BelraBex
 										)
 										, Mappings AS (
 											SELECT DISTINCT
-														ReservationID,
+														ISNULL(ReservationID, -1) AS ReservationID,
 														ISNULL(ContactID, -1) AS ContactID,
 														ISNULL(AccountID, -1) AS AccountID,
 														Pastel_InternalID,
@@ -543,7 +543,7 @@ namespace BelraBex
 										LEFT JOIN SdlGLCodes WITH (NOLOCK) ON RT.PaymentTypeID = SdlGLCodes.PaymentTypeID
 										LEFT JOIN SdAccounts A WITH (NOLOCK) ON A.AccountID = RT.AccountID
 										LEFT JOIN SdContacts C WITH (NOLOCK) ON C.ContactID = RT.ContactID
-										LEFT JOIN Mappings M WITH (NOLOCK) ON M.ReservationID = RT.ReservationID AND M.ContactID = ISNULL(RT.ContactID, -1) AND M.AccountID = ISNULL(RT.AccountID, -1)
+										LEFT JOIN Mappings M WITH (NOLOCK) ON M.ReservationID = ISNULL(RT.ReservationID, -1) AND M.ContactID = ISNULL(RT.ContactID, -1) AND M.AccountID = ISNULL(RT.AccountID, -1)
 										LEFT JOIN InvoiceMappings IM WITH (NOLOCK) ON IM.TransactionID=RT.TransactionID
 										LEFT JOIN TransMappings TM WITH (NOLOCK) ON TM.TransactionID=RT.TransactionID
 										LEFT JOIN Transactions T WITH (NOLOCK) ON T.TransactionID=RT.Refund_TransactionID
