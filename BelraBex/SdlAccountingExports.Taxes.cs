@@ -109,10 +109,12 @@ namespace BelraBex
                 var mCurrentTaxID = SdhTaxes.GetDefaultTaxID();
                 var mTaxInfo = SdhTaxes.GetTaxInfo(mCurrentTaxID);
                 var mPercentage = mTaxInfo.mPercentage;
-                // Any default tax with a non-positive rate falls back to 15, so the purchase,
-                // expense, accommodation and long-stay rows never carry a zero rate.
+                // Any default tax with a non-positive rate falls back to 15, and a non-positive
+                // long-stay rule rate to 9, so the purchase, expense, accommodation and long-stay
+                // rows never carry a zero rate.
                 if (mPercentage <= 0) { mPercentage = 15; }
                 var mRulePercentage = mTaxInfo.mRulePercentage;
+                if (mRulePercentage <= 0) { mRulePercentage = 9; }
 
                 mObjItem = new JObject();
                 mObjItem["Name"] = "Purchases Tax - " + mPercentage.ToString();
@@ -162,8 +164,8 @@ namespace BelraBex
 
                 mObjItem = new JObject();
                 mObjItem["TaxID"] = mCurrentTaxID;
-                mObjItem["Percentage"] = mPercentage / 100;
-                mObjItem["Name"] = "Standard Long Stay - " + mPercentage.ToString();
+                mObjItem["Percentage"] = mRulePercentage / 100;
+                mObjItem["Name"] = "Standard Long Stay - " + mRulePercentage.ToString();
                 mObjItem["IsDefault"] = false;
                 mObjItem["IsManualTax"] = false;
                 mObjItem["ZeroTaxItem"] = false;
