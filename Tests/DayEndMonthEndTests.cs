@@ -466,6 +466,50 @@ namespace Tests
         }
 
         [Fact]
+        public async Task AccountingDataTakesTheAccountsMappingForARefundToAnAccountWithoutAStay()
+        {
+            SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1, AccountID = 1 };
+            try
+            {
+                // An EFT refund to an account, with no stay, and the account on a mapping.
+                Guid account = Guid.NewGuid();
+                await Run("INSERT INTO SdlAccountingExports (AccountingExportID, DateClosed) VALUES (2651, '2026-10-05')");
+                await Run("INSERT INTO SdlPaymentTypes (PaymentTypeID, Name, ShowRefund) VALUES (29, 'EFT refund', 1)");
+                await Run("INSERT INTO SdlPastelMappings (MappingID, AccountID, Pastel_InternalID, InternalGUID) VALUES (2652, 2653, 73, '" + account + "')");
+                await Run("INSERT INTO SdTransactions (TransactionID, Amount, PaymentTypeID, AccountID, Quantity, DateEffective, DateCreated, BankDate, Pastel_ExportID) VALUES (2654, 30, 29, 2653, 1, '2026-10-04', '2026-10-04', '2026-10-04', 2651)");
+
+                JObject answer = await Post<JObject>("GetAccountingData1?pAccountingType=" + (int)Infrastructure.Common.Enums.ReportAccountingType.BTM + "&pExportID=2651", new { });
+                JToken refund = answer["Payments"].Single(p => (int)p["TransactionID"] == 2654);
+                Assert.Equal((73L, account), ((long)refund["CustomerId"], (Guid)refund["CustomerGuid"]));
+            }
+            finally
+            {
+                SdlCache.ActiveVenue = null;
+            }
+        }
+
+        [Fact]
+        public async Task AccountingDataExportsTheLongStayTaxAtTheRuleRate()
+        {
+            SdlCache.ActiveVenue = new SdlVenueInfoModel { VenueID = 1, AccountID = 1, AccountingSystem = Infrastructure.Common.Enums.AccountingSystemType.XERO };
+            try
+            {
+                // The venue's one tax, at 15, its long-stay rule at 8.
+                await Run("INSERT INTO SdlAccountingExports (AccountingExportID, DateClosed) VALUES (2701, '2026-10-06')");
+                await Run("DELETE FROM SdlTaxes");
+                await Run("INSERT INTO SdlTaxes (TaxID, Name, Percentage, IsActive, IsDefault, RuleActive, RulePercentage) VALUES (2702, 'VAT 2702', 15, 1, 1, 1, 8)");
+
+                JObject answer = await Post<JObject>("GetAccountingData1?pAccountingType=" + (int)Infrastructure.Common.Enums.ReportAccountingType.BTM + "&pExportID=2701", new { });
+                JToken longStay = answer["Taxes"].Single(t => (bool)t["LongStayTaxItem"]);
+                Assert.Equal((0.08, "Standard Long Stay - 8"), ((double)longStay["Percentage"], (string)longStay["Name"]));
+            }
+            finally
+            {
+                SdlCache.ActiveVenue = null;
+            }
+        }
+
+        [Fact]
         public async Task RevenueCentresAreMappedOnlyWhenEachActiveOneHasAGLCode()
         {
             await Run("INSERT INTO SdlPOSRevenueCentres (POSRevenueID, Name, IsActive) VALUES (41, 'Bar', 1), (42, 'Old bar', 0)");
