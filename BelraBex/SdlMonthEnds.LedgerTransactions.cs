@@ -17,8 +17,7 @@ namespace BelraBex
         public static List<AccountingTransStruct> GetLedgerTransactions(int pReconID, LedgerType pLedgerType, int pPrevReconID, DateTime pPrevReconDate, out DayEndAnalysisClass.LedgerMovements pMoveMent, bool pDoOnlyClosingBal = false, bool pDoVerify = false)
         {
             // The out parameter is assigned first, so callers always receive an instance. That
-            // holds on the -1 early return and after a logged exception; its totals then stay at
-            // their defaults.
+            // holds on the -1 early return; its totals then stay at their defaults.
             pMoveMent = new DayEndAnalysisClass.LedgerMovements();
             List<AccountingTransStruct> lTrans = new List<AccountingTransStruct>();
             // -1 means there is no period. The caller gets an empty list and empty movements.
@@ -28,8 +27,6 @@ namespace BelraBex
             
             try {
                 using (DatabaseHandlers.DatabaseInterface.IDatabase lDb = DatabaseHandlers.DatabaseHandler.GetDatabaseHandler()) {
-                    // On failure, rows already added to this list are still returned after the
-                    // exception is logged. Callers cannot tell a partial list from a complete one.
                     lTrans = new List<AccountingTransStruct>();
                     lDb.CreateCommand("GetLedgerTransactions");
                     lDb.SetCommandType(CommandType.StoredProcedure);
@@ -228,9 +225,10 @@ namespace BelraBex
             }
             catch (Exception ex)
             {
-                // Errors are logged against the active venue rather than rethrown, so the caller
-                // still gets a list back.
+                // Errors are logged against the active venue and thrown on, so the caller never
+                // takes a partial list or unread movements for the period's figures.
                 CustomLogger.CreateLog(SdlCache.ActiveVenue.VenueID, LordaliaLogType.BusinessObject, "", ex);
+                throw;
             }
             return lTrans;
         }

@@ -89,6 +89,22 @@ namespace Tests
         }
 
         [Fact]
+        public async Task LedgerTransactionsThatFailToReadAreAFailureNotAnEmptyDayEnd()
+        {
+            await MakeLedgerRows();
+            // The procedure's payment types are missing, so the database fails the read.
+            await Run("ALTER TABLE SdlPaymentTypes RENAME TO SdlPaymentTypesGone");
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => SdlMonthEnds.GetLedgerTransactions(702, LedgerType.DepositLedger, 701, new DateTime(2026, 4, 1, 23, 0, 0), out DayEndAnalysisClass.LedgerMovements moves));
+            }
+            finally
+            {
+                await Run("ALTER TABLE SdlPaymentTypesGone RENAME TO SdlPaymentTypes");
+            }
+        }
+
+        [Fact]
         public async Task ReconBalancesCloseFromTheLedgersAndRollTheOpeningForward()
         {
             await MakeLedgerRows();
