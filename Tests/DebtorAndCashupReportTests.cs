@@ -387,5 +387,13 @@ namespace Tests
             var rows = Rows(new TorteBex.Accounting_Close_and_Post.DebtorsReports().GetReport(TorteBex.Accounting_Close_and_Post.DebtorsReports.DebtorType.All, false, 73001, new DateTime(2032, 2, 2)));
             Assert.Equal("200.00", Row(rows, "Owing Co 73001")[1]);
         }
+
+        [Fact]
+        public async Task VerifyingTheClosesFailsOnAPeriodWhoseDebtorsMissItsCloseBalance()
+        {
+            // The first close records 500 owing, which no debtor of its reports makes up.
+            await Insert("SdlAccountingExports", new { AccountingExportID = 1, DateClosed = new DateTime(2033, 1, 31), DateCreated = new DateTime(2033, 1, 31), CloseBalance = 500m });
+            Assert.False(await TorteBex.Accounting_Close_and_Post.DebtorsReports.VerifyCloseAndPost());
+        }
     }
 }

@@ -42,9 +42,10 @@ namespace TorteBex.Accounting_Close_and_Post
         /// Walks every closed period in export-ID order and rebuilds each report type to compare it
         /// with running totals. Period 1 seeds the running totals from the reports themselves.
         /// Every later period adds its recorded Sales, Payments and Expenses to them. The walk
-        /// stops at the first period where any comparison fails, so later periods are not checked.
+        /// stops at the first period where any comparison fails and returns false, so later
+        /// periods are not checked; true means every period matched.
         /// </summary>
-        public static async System.Threading.Tasks.Task VerifyCloseAndPost()
+        public static async System.Threading.Tasks.Task<Boolean> VerifyCloseAndPost()
         {
             // The ascending order is required, because the running totals only make sense when
             // periods are added oldest first.
@@ -72,14 +73,14 @@ namespace TorteBex.Accounting_Close_and_Post
                 xReport.GetReport(DebtorType.All, false, xData.AccountingExportID, xData.DateClosed, ReportType.Charges, out xChargesTotal);
                 if (!Compare(xChargesTotal, chargesAmount))
                 {
-                    break;
+                    return false;
                 }
 
                 Decimal xPaymentsTotal;
                 xReport.GetReport(DebtorType.All, false, xData.AccountingExportID, xData.DateClosed, ReportType.Payments, out xPaymentsTotal);
                 if (!Compare(xPaymentsTotal, paymentsAmount))
                 {
-                    break;
+                    return false;
                 }
 
                 Decimal xOtherTotal;
@@ -88,9 +89,10 @@ namespace TorteBex.Accounting_Close_and_Post
                 // the same period.
                 if (!Compare(xOtherTotal, otherAmount) || !Compare((xChargesTotal + xPaymentsTotal + xOtherTotal), xData.CloseBalance))
                 {
-                    break;
+                    return false;
                 }
             }
+            return true;
         }
 
         /// <summary>
