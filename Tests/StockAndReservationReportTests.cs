@@ -554,6 +554,25 @@ namespace Tests
         }
 
         [Fact]
+        public async Task PricelistOfStockOnHandCountsASmallerUnitsStockOnceInTheTotals()
+        {
+            // 2 cases of 12 cans on hand, a case sold at R 120.00 and a can at R 12.00 on the rate.
+            await Delivery(9808);
+            await Insert("SdlProducts", new { ProductID = 98080, Name = "Can 9808", IsActive = true, SalesQuantity = 1m });
+            await Run("UPDATE SdlProducts SET SalesQuantity = 12, SmallUnitProductID = 98080 WHERE ProductID = @ID", 9808);
+            await Insert("SdlGoodsOnHand", new { GoodsOnHandID = 9808, ProductID = 9808, StorageAreaID = 9808, BalanceAvail = 2m, UnitCost = 10m, DateTimeReceived = new DateTime(2031, 10, 10) });
+            DateTime today = Infrastructure.Common.Utilities.Methods.GetCurrentDate();
+            foreach (var (id, price) in new[] { (9808, "120"), (98080, "12") })
+            {
+                await Insert("SdMonthRates", new { MonthRateID = id, VenueID = 1, RateNameID = 9808, ProductID = id, RateType = 0, IsActive = true, IsPackage = false, MonthVal = today.Month, YearVal = today.Year, Unit = string.Join(",", Enumerable.Repeat(price, 31)) });
+            }
+            var totals = (await Rows("PricelistReport?pRateID=9808&pStockOnHandOnly=true&pActiveUserID=1")).Last();
+            Assert.Contains("Total Selling Value: R 288.00", totals);
+            // 24 cans at R 12.00 less a twelfth of the case's last cost of R 10.00 each.
+            Assert.Contains("Total Gross Profit (Excl.): R 268.00", totals);
+        }
+
+        [Fact]
         public async Task ReservationWeeklyShowsTheGuestFromTheArrivalDay()
         {
             await Statuses();

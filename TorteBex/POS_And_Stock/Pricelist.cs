@@ -587,9 +587,9 @@ namespace TorteBex.POS_And_Stock
                         // Tax 0 and non-taxable are passed because both prices here have already
                         // had tax removed. With no small-unit price, an empty calculation is used.
                         var gpSmallUnit = (sellingPriceExclBU > 0 ? GarletorCache.CalculateAmountsFromPriceIncl(sellingPriceExclBU, perPortion, 0, false) : new GarletorCache.CalculationType());
-                        // Gross profit for small units and for whole units are both added to the
-                        // running total.
-                        GpValue += gpSmallUnit.mGpAmount;
+                        // The total gross profit is the unit margin times the stock, counted in the
+                        // same units as the total selling value below.
+                        GpValue += gpSmallUnit.mGpAmount * SmallUnits;
                         excelView.setCellValue(row, col++, gpSmallUnit.mGpAmount);
 
                         var gpUnit = (sellingPriceExcl > 0 ? GarletorCache.CalculateAmountsFromPriceIncl(sellingPriceExcl, lastPrice, 0, false) : new GarletorCache.CalculationType());
@@ -598,10 +598,10 @@ namespace TorteBex.POS_And_Stock
                         excelView.setCellValue(row, col++, gpUnit.mGpPercentage.ToString("0.00") + "%");
 
                         unitsAvailableValue += totalCostValue;
-                        // Total selling value adds the whole-unit value and the small-unit value
-                        // for each row.
-                        sellingPriceValue += ((UnitsAvailableFractional * sellingPriceExcl) + (SmallUnits * sellingPriceExclBU));
-                        GpValue += gpUnit.mGpAmount;
+                        // The stock is valued once: in smaller units when the smaller unit has a
+                        // selling price, otherwise in units.
+                        sellingPriceValue += sellingPriceExclBU > 0 ? (SmallUnits * sellingPriceExclBU) : (UnitsAvailableFractional * sellingPriceExcl);
+                        if (sellingPriceExclBU <= 0) GpValue += gpUnit.mGpAmount * UnitsAvailableFractional;
 
                         row++;
                     }
