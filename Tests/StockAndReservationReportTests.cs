@@ -202,6 +202,18 @@ namespace Tests
             Assert.Contains("R 300.00", rows.Single(r => r.Any(c => c.Contains("Guest9716"))));
         }
 
+        [Fact]
+        public async Task ReservationByTypeLeavesOutTheConferenceTypeOfTheChosenTypesNumber()
+        {
+            await FullStay(9717);
+            await Insert("SdlConferenceTypes", new { ConferenceTypeID = 9717, Name = "Wedding 9717", IsActive = true });
+            await Stay(97171, new DateTime(2031, 9, 10), new DateTime(2031, 9, 11), 1, 0);
+            await Run("UPDATE SdReservations SET IsConference = 1, ConferenceTypeID = 9717 WHERE ReservationID = @ID", 97171);
+            var rows = await Rows("ReservationByTypeReport?pStartDate=2031-09-01&pEndDate=2031-09-30&pUseRepServer=false&pType=9717&pIncCompTypes=true", new { Arrival = true, Confirmed = true });
+            Assert.Contains(rows, r => r.Contains("Ann Guest9717"));
+            Assert.DoesNotContain(rows, r => r.Any(c => c.Contains("Guest97171")));
+        }
+
         /// <summary>
         /// A delivery "PO{pID}" from a supplier of 10 units at R 10.00 plus 15% tax, 2 of them
         /// returned, all numbered pID.

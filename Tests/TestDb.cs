@@ -147,6 +147,7 @@ namespace Tests
             SdlCache.ReservationReasons = null;
             SdlCache.Referals = null;
             SdlCache.ResTypes = null;
+            SdlCache.ConferenceTypes = null;
             SdlCache.Users = null;
             SdlCache.Countries = null;
             SdlCache.ReservationText3s = null;

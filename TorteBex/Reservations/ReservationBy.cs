@@ -733,9 +733,9 @@ namespace TorteBex.Reservations
 					}
 				}
 
-				// Conference types are listed after the reservation types. They are filtered on
-				// ConferenceTypeID, so one pType value can match in both lists.
-				if (GarletorCache.ConferenceTypes != null)
+				// Conference types are listed after the reservation types. A selected type that is
+				// a reservation type does not also select the conference type of the same number.
+				if (GarletorCache.ConferenceTypes != null && (pType == -1 || GarletorCache.ResTypes.Exists(R => R.ReservationTypeID == pType) == false))
 				{
 					foreach (GarletorConferenceTypeModel ConfType in GarletorCache.ConferenceTypes)
 					{
