@@ -202,6 +202,18 @@ namespace Tests
             Assert.Contains("R 300.00", rows.Single(r => r.Any(c => c.Contains("Guest9716"))));
         }
 
+        [Fact]
+        public async Task ReservationByTypeLeavesOutTheConferenceTypeOfTheChosenTypesNumber()
+        {
+            await FullStay(9717);
+            await Insert("SdlConferenceTypes", new { ConferenceTypeID = 9717, Name = "Wedding 9717", IsActive = true });
+            await Stay(97171, new DateTime(2031, 9, 10), new DateTime(2031, 9, 11), 1, 0);
+            await Run("UPDATE SdReservations SET IsConference = 1, ConferenceTypeID = 9717 WHERE ReservationID = @ID", 97171);
+            var rows = await Rows("ReservationByTypeReport?pStartDate=2031-09-01&pEndDate=2031-09-30&pUseRepServer=false&pType=9717&pIncCompTypes=true", new { Arrival = true, Confirmed = true });
+            Assert.Contains(rows, r => r.Contains("Ann Guest9717"));
+            Assert.DoesNotContain(rows, r => r.Any(c => c.Contains("Guest97171")));
+        }
+
         /// <summary>
         /// A delivery "PO{pID}" from a supplier of 10 units at R 10.00 plus 15% tax, 2 of them
         /// returned, all numbered pID.
@@ -551,6 +563,25 @@ namespace Tests
             await Insert("SdMonthRates", new { MonthRateID = 9905, VenueID = 1, RateNameID = 9905, ProductID = 9905, ProductTypeID = 9905, RateType = 0, IsActive = true, IsPackage = false, MonthVal = today.Month, YearVal = today.Year, Unit = string.Join(",", Enumerable.Repeat("23", 31)) });
             Assert.Equal(new[] { "Soda 9905", "", "R 10.00", "R 23.00", "R 23.00", "R 13.00", "56.52%" }, Row(await Rows("PricelistReport?pRateID=9905&pStockOnHandOnly=false&pActiveUserID=1"), "Soda 9905"));
             Assert.Contains("Soda 9905", await Sheet("PricelistGetBytes?pRateID=9905&pStockOnHandOnly=false&pActiveUserID=1"));
+        }
+
+        [Fact]
+        public async Task PricelistOfStockOnHandCountsASmallerUnitsStockOnceInTheTotals()
+        {
+            // 2 cases of 12 cans on hand, a case sold at R 120.00 and a can at R 12.00 on the rate.
+            await Delivery(9808);
+            await Insert("SdlProducts", new { ProductID = 98080, Name = "Can 9808", IsActive = true, SalesQuantity = 1m });
+            await Run("UPDATE SdlProducts SET SalesQuantity = 12, SmallUnitProductID = 98080 WHERE ProductID = @ID", 9808);
+            await Insert("SdlGoodsOnHand", new { GoodsOnHandID = 9808, ProductID = 9808, StorageAreaID = 9808, BalanceAvail = 2m, UnitCost = 10m, DateTimeReceived = new DateTime(2031, 10, 10) });
+            DateTime today = Infrastructure.Common.Utilities.Methods.GetCurrentDate();
+            foreach (var (id, price) in new[] { (9808, "120"), (98080, "12") })
+            {
+                await Insert("SdMonthRates", new { MonthRateID = id, VenueID = 1, RateNameID = 9808, ProductID = id, RateType = 0, IsActive = true, IsPackage = false, MonthVal = today.Month, YearVal = today.Year, Unit = string.Join(",", Enumerable.Repeat(price, 31)) });
+            }
+            var totals = (await Rows("PricelistReport?pRateID=9808&pStockOnHandOnly=true&pActiveUserID=1")).Last();
+            Assert.Contains("Total Selling Value: R 288.00", totals);
+            // 24 cans at R 12.00 less a twelfth of the case's last cost of R 10.00 each.
+            Assert.Contains("Total Gross Profit (Excl.): R 268.00", totals);
         }
 
         [Fact]
