@@ -230,6 +230,20 @@ namespace Tests
             await Insert("SdlGoodsReturnedDetail", new { OrderNumber = "PO" + pID, ProductID = pID, NumUnitsReturned = 2m, UnitPrice = 10m, TaxPerc = 15m, DateReturned = new DateTime(2031, 10, 12), StorageAreaID = pID });
         }
 
+        /// <summary>2 cases of 12 cans on hand, a case sold at R 120.00 and a can at R 12.00 on the rate.</summary>
+        private static async Task TwoCasesOfTwelveCans(int pID, int pRateNameID)
+        {
+            await Delivery(pID);
+            await Insert("SdlProducts", new { ProductID = pID * 10, Name = "Can " + pID, IsActive = true, SalesQuantity = 1m });
+            await Run("UPDATE SdlProducts SET SalesQuantity = 12, SmallUnitProductID = @Small WHERE ProductID = @ID", pID * 10, pID);
+            await Insert("SdlGoodsOnHand", new { GoodsOnHandID = pID, ProductID = pID, StorageAreaID = pID, BalanceAvail = 2m, UnitCost = 10m, DateTimeReceived = new DateTime(2031, 10, 10) });
+            DateTime today = Infrastructure.Common.Utilities.Methods.GetCurrentDate();
+            foreach (var (id, price) in new[] { (pID, "120"), (pID * 10, "12") })
+            {
+                await Insert("SdMonthRates", new { MonthRateID = id, VenueID = 1, RateNameID = pRateNameID, ProductID = id, RateType = 0, IsActive = true, IsPackage = false, MonthVal = today.Month, YearVal = today.Year, Unit = string.Join(",", Enumerable.Repeat(price, 31)) });
+            }
+        }
+
         [Fact]
         public async Task GoodsReceivedListsTheDeliveryAndItsLines()
         {
@@ -287,16 +301,7 @@ namespace Tests
         [Fact]
         public async Task StockOnHandPerProductCountsASmallerUnitsStockOnceInTheTotalSellingValue()
         {
-            // 2 cases of 12 cans on hand, a case sold at R 120.00 and a can at R 12.00 on the venue's rate.
-            await Delivery(9807);
-            await Insert("SdlProducts", new { ProductID = 98070, Name = "Can 9807", IsActive = true, SalesQuantity = 1m });
-            await Run("UPDATE SdlProducts SET SalesQuantity = 12, SmallUnitProductID = 98070 WHERE ProductID = @ID", 9807);
-            await Insert("SdlGoodsOnHand", new { GoodsOnHandID = 9807, ProductID = 9807, StorageAreaID = 9807, BalanceAvail = 2m, UnitCost = 10m, DateTimeReceived = new DateTime(2031, 10, 10) });
-            DateTime today = Infrastructure.Common.Utilities.Methods.GetCurrentDate();
-            foreach (var (id, price) in new[] { (9807, "120"), (98070, "12") })
-            {
-                await Insert("SdMonthRates", new { MonthRateID = id, VenueID = 1, RateNameID = 0, ProductID = id, RateType = 0, IsActive = true, IsPackage = false, MonthVal = today.Month, YearVal = today.Year, Unit = string.Join(",", Enumerable.Repeat(price, 31)) });
-            }
+            await TwoCasesOfTwelveCans(9807, 0);
             var rows = await Rows("StockOnHandPerProductReport");
             Assert.Equal(new[] { "R 288.00", "R 12.00", "R 240.00", "R 120.00" }, Row(rows, "Cola 9807").Skip(8).Take(4));
             Assert.Contains("Total Selling Value: R 288.00", rows.Last());
@@ -568,16 +573,7 @@ namespace Tests
         [Fact]
         public async Task PricelistOfStockOnHandCountsASmallerUnitsStockOnceInTheTotals()
         {
-            // 2 cases of 12 cans on hand, a case sold at R 120.00 and a can at R 12.00 on the rate.
-            await Delivery(9808);
-            await Insert("SdlProducts", new { ProductID = 98080, Name = "Can 9808", IsActive = true, SalesQuantity = 1m });
-            await Run("UPDATE SdlProducts SET SalesQuantity = 12, SmallUnitProductID = 98080 WHERE ProductID = @ID", 9808);
-            await Insert("SdlGoodsOnHand", new { GoodsOnHandID = 9808, ProductID = 9808, StorageAreaID = 9808, BalanceAvail = 2m, UnitCost = 10m, DateTimeReceived = new DateTime(2031, 10, 10) });
-            DateTime today = Infrastructure.Common.Utilities.Methods.GetCurrentDate();
-            foreach (var (id, price) in new[] { (9808, "120"), (98080, "12") })
-            {
-                await Insert("SdMonthRates", new { MonthRateID = id, VenueID = 1, RateNameID = 9808, ProductID = id, RateType = 0, IsActive = true, IsPackage = false, MonthVal = today.Month, YearVal = today.Year, Unit = string.Join(",", Enumerable.Repeat(price, 31)) });
-            }
+            await TwoCasesOfTwelveCans(9808, 9808);
             var totals = (await Rows("PricelistReport?pRateID=9808&pStockOnHandOnly=true&pActiveUserID=1")).Last();
             Assert.Contains("Total Selling Value: R 288.00", totals);
             // 24 cans at R 12.00 less a twelfth of the case's last cost of R 10.00 each.
